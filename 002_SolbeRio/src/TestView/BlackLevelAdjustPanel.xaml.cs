@@ -1,0 +1,280 @@
+using DrataNo;
+using SolbeRio.TestViewModel;
+using System;
+using System.Collections.Generic;
+using System.Text.RegularExpressions;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Documents;
+using System.Windows.Input;
+
+namespace SolbeRio.TestView
+{
+    /// <summary>
+    /// Interaction logic for BlackLevelAdjustPanel.xaml
+    /// </summary>
+    public partial class BlackLevelAdjustPanel : CalteBex.Mvvm.ObservableUserControl
+    {
+        /// <summary>
+        /// Tooltip texts are exposed through the read-only properties below, because the XAML binds
+        /// to them through "view".
+        /// </summary>
+        private const string TOOL_TIP_BLACK_LEVEL_ADJUST_FRAME_COUNT = "The number of Frames to expose to find the minimum Black Level.";
+
+        private const string TOOL_TIP_BLACK_LEVEL_ADJUST_OFFSET = "The value added to the calculated minimum Black Level to serve as a buffer.";
+
+        private const string TOOL_TIP_EXPOSURE = "The amount of time the Exposure should last.";
+
+        private const string TOOL_TIP_EXPOSURE_UNIT = "The time unit of the amount of time the Exposure should last.";
+
+        private LanvenoProCameraManager lanvenoProCameraManager;
+
+        private TesterRoutinesViewModel trvm;
+
+        public List<TesterRoutinesViewModel.ExposureUnitClass> ExposureUnitList { get; set; }
+
+        private bool IsInExposureTimeTextChanged;
+
+        private bool MouseIsDown;
+
+        public string ExposureToolTip
+        {
+            get { return TOOL_TIP_EXPOSURE; }
+        }
+
+        public string ExposureUnitToolTip
+        {
+            get { return TOOL_TIP_EXPOSURE_UNIT; }
+        }
+
+        public string BlackLevelAdjustFrameCountToolTip
+        {
+            get { return TOOL_TIP_BLACK_LEVEL_ADJUST_FRAME_COUNT; }
+        }
+
+        public string BlackLevelAdjustOffsetToolTip
+        {
+            get { return TOOL_TIP_BLACK_LEVEL_ADJUST_OFFSET; }
+        }
+
+        /// <summary>
+        /// Takes the camera manager and tester view model singletons, then binds the panel through
+        /// an anonymous DataContext. XAML paths use its names: view, trvm and acam.
+        /// </summary>
+        public BlackLevelAdjustPanel()
+        {
+            lanvenoProCameraManager = LanvenoProCameraManager.Instance;
+            trvm = TesterRoutinesViewModel.Instance;
+            InitializeComponent();
+            this.DataContext = new
+            {
+                view = this,
+                trvm = trvm,
+                acam = lanvenoProCameraManager.ActiveCamera,
+            };
+
+            // The camera captured in "acam" is fixed when the DataContext is built, so a change of
+            // active camera must rebuild the DataContext.
+            lanvenoProCameraManager.NewActiveCameraActionSecondary += NotifyNewActiveCameraActionProc;
+
+            Initialize();
+        }
+
+        /// <summary>
+        /// Fills the unit choices for the exposure ComboBox. SelectedValuePath maps each entry to
+        /// its ExposureUnits_Enum value.
+        /// </summary>
+        private void Initialize()
+        {
+            ExposureUnitList = new List<TesterRoutinesViewModel.ExposureUnitClass>
+            { new TesterRoutinesViewModel.ExposureUnitClass{ValueString = "usec", ValueEnum = LanvenoProCamera.ExposureUnits_Enum.E_uSecs},
+                new TesterRoutinesViewModel.ExposureUnitClass{ValueString = "msec", ValueEnum = LanvenoProCamera.ExposureUnits_Enum.E_mSecs},
+                new TesterRoutinesViewModel.ExposureUnitClass{ValueString = "secs", ValueEnum = LanvenoProCamera.ExposureUnits_Enum.E_Secs},
+                new TesterRoutinesViewModel.ExposureUnitClass{ValueString = "mins", ValueEnum = LanvenoProCamera.ExposureUnits_Enum.E_Mins},
+                new TesterRoutinesViewModel.ExposureUnitClass{ValueString = "hrs", ValueEnum = LanvenoProCamera.ExposureUnits_Enum.E_Hrs}
+            };
+        }
+
+        /// <summary>
+        /// The flag is raised while the view model moves the slider to match the text, so the
+        /// slider handler can tell this change apart from a user drag. It is lowered afterwards.
+        /// </summary>
+        private void BlackLevelAdjustFrameCountTextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
+        {
+            trvm.IsInBlackLevelAdjustFrameCountTextChanged = true;
+            trvm.UpdateBlackLevelAdjustFrameCountSlider(BlackLevelAdjustFrameCountText.Text);
+            trvm.IsInBlackLevelAdjustFrameCountTextChanged = false;
+        }
+
+        /// <summary>
+        /// Notifies when the ActiveCamera has been changed.
+        /// </summary>
+        private void NotifyNewActiveCameraActionProc(object sender, LanvenoProCameraManager.ActiveCameraEventArgs e)
+        {
+            // Raised so that slider ValueChanged events fired during rebinding do not write an
+            // exposure back to the camera.
+            IsInExposureTimeTextChanged = true;
+            // Clearing first forces every binding to re-evaluate against the new ActiveCamera,
+            // even though the new object has the same shape.
+            this.DataContext = null;
+            this.DataContext = new
+            {
+                view = this,
+                trvm = trvm,
+                acam = lanvenoProCameraManager.ActiveCamera,
+            };
+            OnPropertyChanged("EngineeringModeVisibility");
+            IsInExposureTimeTextChanged = false;
+        }
+
+        /// <summary>
+        /// Rejects any typed composition that is not all digits, so the Convert.ToInt32 calls on
+        /// LostFocus see digit-only typed text.
+        /// </summary>
+        private void NumberValidationTextBox(object sender, TextCompositionEventArgs e)
+        {
+            Regex regex = new Regex("^[0-9]+$");
+            e.Handled = !regex.IsMatch(e.Text);
+        }
+
+        /// <summary>
+        /// Clamps the typed exposure to the camera's limits once editing ends. An empty box is
+        /// treated as 0.
+        /// </summary>
+        private void ExposureTimeText_LostFocus(object sender, System.Windows.RoutedEventArgs e)
+        {
+            TextBox ExposureTimeText = (TextBox)sender;
+            if (String.IsNullOrEmpty(ExposureTimeText.Text))
+            {
+                ExposureTimeText.Text = "0";
+            }
+            Int64 num = Convert.ToInt32(ExposureTimeText.Text);
+            Int64 initialExposureTimeValue = num; //save the initial value
+            LanvenoProCamera.ExposureUnits_Enum exposureUnits = lanvenoProCameraManager.ActiveCamera.ExposureUnits,
+                                            exposureDelayUnits = lanvenoProCameraManager.ActiveCamera.ExposureDelayUnits;
+            Int64 exposureDelayTime = lanvenoProCameraManager.ActiveCamera.ExposureDelayTime;
+            // Passes the units, delay time and delay units by ref. The limit check can change them
+            // together with the time, so all three are written back to the camera before the text
+            // is compared.
+            num = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(num, ref exposureUnits, //also updates exposureUnits, exposureDelayTime & exposureDelayUnits
+                                                                 ref exposureDelayTime, ref exposureDelayUnits,
+                                                                 true);
+            lanvenoProCameraManager.ActiveCamera.ExposureUnits = exposureUnits;
+            lanvenoProCameraManager.ActiveCamera.ExposureDelayTime = exposureDelayTime;
+            lanvenoProCameraManager.ActiveCamera.ExposureDelayUnits = exposureDelayUnits;
+            // The text is rewritten only when clamping changed the value. The direct call then
+            // resyncs the slider and clock with the clamped number.
+            if (num != initialExposureTimeValue)
+            {
+                ExposureTimeText.Text = num.ToString();
+                ExposureTimeTextChanged(null, null);
+            }
+        }
+
+        /// <summary>
+        /// Moves the slider and the exposure clock to follow the text. An empty box falls back to
+        /// the camera's current ExposureTime.
+        /// </summary>
+        private void ExposureTimeTextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
+        {
+            long newExpValue = lanvenoProCameraManager.ActiveCamera.ExposureTime;
+            if (!String.IsNullOrEmpty(ExposureTimeText.Text))
+            {
+                newExpValue = Convert.ToInt32(ExposureTimeText.Text);
+            }
+
+            // Saves and restores the outer flag value rather than clearing it. A call nested
+            // inside NotifyNewActiveCameraActionProc or LostFocus therefore keeps the flag raised
+            // for its caller.
+            bool isInTextChanged = IsInExposureTimeTextChanged;
+            IsInExposureTimeTextChanged = true;
+            trvm.ExposureTimeSliderValue = lanvenoProCameraManager.UpdateExposureTimeSlider(newExpValue);
+            slrExposure.Value = trvm.ExposureTimeSliderValue;
+            trvm.ExposureClock = LanvenoProCamera.GetClockFromTime(newExpValue, lanvenoProCameraManager.ActiveCamera.ExposureUnits);
+            IsInExposureTimeTextChanged = isInTextChanged;
+        }
+
+        /// <summary>
+        /// A frame count below 1 or an empty box becomes 1.
+        /// </summary>
+        private void BlackLevelAdjustFrameCountText_LostFocus(object sender, System.Windows.RoutedEventArgs e)
+        {
+            TextBox FrameCountText = (TextBox)sender;
+            if (String.IsNullOrEmpty(FrameCountText.Text))
+            {
+                FrameCountText.Text = "1";
+            }
+            Int64 num = Convert.ToInt32(FrameCountText.Text);
+            if (num < 1)
+            {
+                FrameCountText.Text = "1";
+            }
+        }
+
+        /// <summary>
+        /// An empty offset defaults to 10. Any other value is left as typed.
+        /// </summary>
+        private void BlackLevelAdjustOffsetText_LostFocus(object sender, System.Windows.RoutedEventArgs e)
+        {
+            TextBox OffsetText = (TextBox)sender;
+            if (String.IsNullOrEmpty(OffsetText.Text))
+            {
+                OffsetText.Text = "10";
+            }
+        }
+
+        /// <summary>
+        /// MouseIsDown is true while the pointer is over the slider. Programmatic slider moves made
+        /// with the pointer elsewhere are then ignored in ValueChanged.
+        /// </summary>
+        private void slrExposure_MouseEnter(object sender, MouseEventArgs e)
+        {
+            MouseIsDown = true;
+        }
+
+        private void slrExposure_MouseLeave(object sender, MouseEventArgs e)
+        {
+            MouseIsDown = false;
+        }
+
+        /// <summary>
+        /// Maps the 0..10199 slider position to exposure time on a piecewise scale, then clamps the
+        /// result in the current units.
+        /// </summary>
+        private void slrExposure_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
+        {
+            if (!IsInExposureTimeTextChanged && MouseIsDown)
+            {
+                // 0-10 maps 1:1. Below 29, each step adds 5: 20 -> 60 and 28 -> 100. Below 119,
+                // each step adds 10: 118 -> 990. Below 209, each step adds 100: 208 -> 9900. Above
+                // that, each step adds 1000: 10199 -> 10,000,000.
+                if (e.NewValue < 11)
+                    lanvenoProCameraManager.ActiveCamera.ExposureTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(Convert.ToInt32(e.NewValue), lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
+                else if (e.NewValue < 29)
+                    lanvenoProCameraManager.ActiveCamera.ExposureTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(10 + Convert.ToInt32((e.NewValue - 10) * 5.0), lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
+                else if (e.NewValue < 119)
+                    lanvenoProCameraManager.ActiveCamera.ExposureTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(100 + Convert.ToInt32((e.NewValue - 29) * 10.0), lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
+                else if (e.NewValue < 209)
+                    lanvenoProCameraManager.ActiveCamera.ExposureTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(1000 + Convert.ToInt32((e.NewValue - 119) * 100.0), lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
+                else
+                    lanvenoProCameraManager.ActiveCamera.ExposureTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(10000 + Convert.ToInt32((e.NewValue - 209) * 1000.0), lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
+                trvm.ExposureClock = LanvenoProCamera.GetClockFromTime(lanvenoProCameraManager.ActiveCamera.ExposureTime, lanvenoProCameraManager.ActiveCamera.ExposureUnits);
+            }
+        }
+
+        private void slrBlackLevelAdjustFrameCount_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
+        {
+            trvm.slrBlackLevelAdjustFrameCount_ValueChanged(sender, e);
+        }
+
+        /// <summary>
+        /// A unit change re-clamps the unchanged number in the new units, for example when 500
+        /// becomes 500 hours, and refreshes the clock.
+        /// </summary>
+        private void Units_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+        {
+            lanvenoProCameraManager.ActiveCamera.ExposureTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(lanvenoProCameraManager.ActiveCamera.ExposureTime, lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
+            trvm.ExposureClock = LanvenoProCamera.GetClockFromTime(lanvenoProCameraManager.ActiveCamera.ExposureTime, lanvenoProCameraManager.ActiveCamera.ExposureUnits);
+        }
+    }
+}

@@ -1,0 +1,398 @@
+using System;
+using System.Collections.Generic;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Threading;
+using System.Timers;
+using System.Text.RegularExpressions;
+using System.IO;
+using SolbeRio.TestViewModel;
+using DrataNo;
+using CalteBex.Command;
+using CalteBex.Mvvm;
+using DalnoVel;
+
+namespace SolbeRio.TestView
+{
+    /// <summary>
+    /// Interaction logic for LinearExposurePanel.xaml
+    /// </summary>
+    public partial class LinearExposurePanel : ObservableUserControl
+    {
+        private TesterRoutinesViewModel trvm;
+        private LanvenoProCameraManager lanvenoProCameraManager;
+        private bool IsInExposureTimeTextChanged;
+        private bool MouseIsDown;
+
+        public LinearExposurePanel()
+        {
+            InitializeComponent();
+
+            lanvenoProCameraManager = LanvenoProCameraManager.Instance;
+            trvm = TesterRoutinesViewModel.Instance;
+            DataContext = new
+            {
+                thisLinearExposurePanel = this,
+                trvm = trvm,
+                lanvenoProCamera = this.lanvenoProCameraManager.ActiveCamera,
+            };
+            lanvenoProCameraManager.NewActiveCameraActionSecondary += NotifyNewActiveCameraActionProc;
+
+            Initialize();
+            this.IsVisibleChanged += this.NotifyVisibleChangedProc;
+        }
+
+        private void Initialize()
+        {
+            ExposureUnitList = new List<TesterRoutinesViewModel.ExposureUnitClass>() {
+                    new TesterRoutinesViewModel.ExposureUnitClass() { ValueString="usec", ValueEnum = LanvenoProCamera.ExposureUnits_Enum.usec },
+                    new TesterRoutinesViewModel.ExposureUnitClass() { ValueString="msec", ValueEnum=LanvenoProCamera.ExposureUnits_Enum.msec },
+                    new TesterRoutinesViewModel.ExposureUnitClass() { ValueString="secs", ValueEnum=LanvenoProCamera.ExposureUnits_Enum.secs },
+                    new TesterRoutinesViewModel.ExposureUnitClass() { ValueString="mins", ValueEnum=LanvenoProCamera.ExposureUnits_Enum.mins },
+                    new TesterRoutinesViewModel.ExposureUnitClass() { ValueString="hrs", ValueEnum=LanvenoProCamera.ExposureUnits_Enum.hrs } };
+        }
+        public List<TesterRoutinesViewModel.ExposureUnitClass> ExposureUnitList { get; set; }
+
+        public string ExposureDelayClock
+        {
+            get { return this._ExposureDelayClock; }
+            set { SetValue(ref _ExposureDelayClock, value, "ExposureDelayClock"); }
+        }
+        protected string _ExposureDelayClock = "00:00:00.000";
+
+        public long ExposureDelayTimeSliderValue
+        {
+            get { return _ExposureDelayTimeSliderValue; }
+            set { SetValue(ref _ExposureDelayTimeSliderValue, value, "ExposureDelayTimeSliderValue"); }
+        }
+        private long _ExposureDelayTimeSliderValue;
+
+        public string ExposureFrameIntervalClock
+        {
+            get { return this._ExposureFrameIntervalClock; }
+            set { SetValue(ref _ExposureFrameIntervalClock, value, "ExposureFrameIntervalClock"); }
+        }
+        protected string _ExposureFrameIntervalClock = "00:00:00.000";
+
+        public int ExposureFrameIntervalTimeSliderValue
+        {
+            get { return _ExposureFrameIntervalTimeSliderValue; }
+            set { SetValue(ref _ExposureFrameIntervalTimeSliderValue, value, "ExposureFrameIntervalTimeSliderValue"); }
+        }
+        private int _ExposureFrameIntervalTimeSliderValue;
+
+        public int ExposureTimeSliderValue
+        {
+            get { return _ExposureTimeSliderValue; }
+            set { SetValue(ref _ExposureTimeSliderValue, value, "ExposureTimeSliderValue"); }
+        }
+        private int _ExposureTimeSliderValue = 1;
+
+        public string MaxBlackLevelText
+        {
+            get
+            {
+                return "(Max " + lanvenoProCameraManager.ActiveCamera.MaxBlackLevel.ToString() + ")";
+            }
+        }
+        public string MaxBlackSunText
+        {
+            get
+            {
+                return "(Max " + lanvenoProCameraManager.ActiveCamera.MaxBlackSun.ToString() + ")";
+            }
+        }
+
+        void BrowseCSVFilePath_Click(object sender, RoutedEventArgs e)
+        {
+            trvm.OpenTargetCSVFolder( "Target CSV Folder" );
+            this.txtCSVFilePath.Focus();
+            this.txtCSVFilePath.CaretIndex = this.txtCSVFilePath.Text.Length;
+        }
+        void BrowseParamCSVFile_Click(object sender, RoutedEventArgs e)
+        {
+            string fullPath = trvm.OpenSingleFile("Param CSV File");
+            if (!string.IsNullOrEmpty(fullPath))
+            {
+                this.trvm.ParamCSVFileLinearity = fullPath;
+            }
+            this.txtParamCSVFile.Focus();
+            this.txtParamCSVFile.CaretIndex = this.txtParamCSVFile.Text.Length;
+        }
+        void BrowseRegionDefinitionFile_Click(object sender, RoutedEventArgs e)
+        {
+            trvm.OpenRegionDefinitionFile();
+            this.txtRegionDefinitionFile.Focus();
+            this.txtRegionDefinitionFile.CaretIndex = this.txtRegionDefinitionFile.Text.Length;
+        }
+
+        private void ExposureDelayTimeTextChanged(object sender, TextChangedEventArgs e)
+        {
+            // An empty box counts as zero delay. The text is digits only by PreviewTextInput, but
+            // Convert.ToInt32 throws on a value past Int32 range.
+            long exposureTime = 0;
+            if (!string.IsNullOrEmpty(this.ExposureDelayTimeText.Text))
+            {
+                exposureTime = Convert.ToInt32(this.ExposureDelayTimeText.Text);
+            }
+
+            // The flag is held while the slider value and clock are recomputed, so the slider's
+            // ValueChanged does not write the delay back to the camera.
+            IsInExposureTimeTextChanged = true;
+            ExposureDelayTimeSliderValue = lanvenoProCameraManager.UpdateExposureTimeSlider(exposureTime);
+            ExposureDelayClock = LanvenoProCamera.GetClockFromTime(exposureTime, lanvenoProCameraManager.ActiveCamera.ExposureDelayUnits);
+            IsInExposureTimeTextChanged = false;
+        }
+
+        /// <summary>
+        /// Runs when the exposure box loses focus. An empty box becomes "0" first, so the later
+        /// Convert.ToInt32 always has digits to parse.
+        /// </summary>
+        private void ExposureTimeText_LostFocus(object sender, RoutedEventArgs e)
+        {
+            TextBox textBox = (TextBox)sender;
+
+            if (string.IsNullOrEmpty(textBox.Text))
+            {
+                textBox.Text = "0";
+            }
+
+            Int64 newExposureTime = Convert.ToInt32(textBox.Text);
+            Int64 origExposureTime = newExposureTime;
+
+            LanvenoProCamera.ExposureUnits_Enum exposureUnits = lanvenoProCameraManager.ActiveCamera.ExposureUnits;
+            LanvenoProCamera.ExposureUnits_Enum exposureDelayUnits = lanvenoProCameraManager.ActiveCamera.ExposureDelayUnits;
+            Int64 exposureDelayTime = lanvenoProCameraManager.ActiveCamera.ExposureDelayTime;
+            // GetExposureTimeLimit can change the time, its units and the delay together, so all
+            // three are passed by ref and all three are written back to the camera.
+            newExposureTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(newExposureTime, ref exposureUnits, ref exposureDelayTime, ref exposureDelayUnits);
+            lanvenoProCameraManager.ActiveCamera.ExposureUnits = exposureUnits;
+            lanvenoProCameraManager.ActiveCamera.ExposureDelayTime = exposureDelayTime;
+            lanvenoProCameraManager.ActiveCamera.ExposureDelayUnits = exposureDelayUnits;
+
+            // The box is rewritten only when the limit changed the number. The text handler is
+            // then called directly so the slider and clock match the new value.
+            if (newExposureTime != origExposureTime)
+            {
+                textBox.Text = newExposureTime.ToString();
+                this.ExposureTimeTextChanged(null, null);
+            }
+        }
+
+        /// <summary>
+        /// Without text, the camera's current ExposureTime is used, so the slider and clock keep
+        /// their last value when the box is cleared.
+        /// </summary>
+        private void ExposureTimeTextChanged(object sender, TextChangedEventArgs e)
+        {
+            long exposureTime = lanvenoProCameraManager.ActiveCamera.ExposureTime;
+            if (!string.IsNullOrEmpty(this.ExposureTimeText.Text))
+            {
+                exposureTime = Convert.ToInt32(this.ExposureTimeText.Text);
+            }
+            // The old flag is saved and restored rather than cleared, because this also runs
+            // inside guarded sections such as the LostFocus path and camera rebinding; clearing it
+            // would reopen the slider path too early.
+            bool oldIsInExposureTimeTextChanged = IsInExposureTimeTextChanged;
+            IsInExposureTimeTextChanged = true;
+
+            trvm.ExposureTimeSliderValue = lanvenoProCameraManager.UpdateExposureTimeSlider(exposureTime);
+            // Setting the slider raises slrExposure_ValueChanged. The flag set above makes that
+            // handler skip, so the value is not mapped back into a second exposure time.
+            slrExposure.Value = trvm.ExposureTimeSliderValue;
+            trvm.ExposureClock = LanvenoProCamera.GetClockFromTime(exposureTime, lanvenoProCameraManager.ActiveCamera.ExposureUnits);
+
+            IsInExposureTimeTextChanged = oldIsInExposureTimeTextChanged;
+        }
+
+        void GenerateDefaultParamsFile_Click(object sender, RoutedEventArgs e)
+        {
+            this.trvm.GenerateDefaultLinearityParamsFile();
+        }
+
+        void IgnoreText_LostFocus(object sender, RoutedEventArgs e)
+        {
+            trvm.IgnoreText_LostFocus(sender, e);
+        }
+
+        void LEDsText_LostFocus(object sender, RoutedEventArgs e)
+        {
+            trvm.LEDsText_LostFocus(sender, e);
+        }
+
+        void NumberValidationHexTextBox(object sender, TextCompositionEventArgs e)
+        {
+            trvm.NumberValidationHexTextBox(sender, e);
+        }
+
+        /// <summary>
+        /// Runs when the manager switches the active camera. The anonymous DataContext holds the
+        /// camera object itself, so it must be rebuilt for bindings to reach the new camera.
+        /// </summary>
+        void NotifyNewActiveCameraActionProc(object sender, LanvenoProCameraManager.ActiveCameraEventArgs e)
+        {
+            DateTime time = System.DateTime.Now;
+
+            // Held while bindings reload, so text and slider events raised by the new values do
+            // not write back to the camera.
+            IsInExposureTimeTextChanged = true;
+
+            // Clearing first drops every binding before the new context is attached.
+            DataContext = null;
+
+            DataContext = new
+            {
+                thisLinearExposurePanel = this,
+                trvm = trvm,
+                lanvenoProCamera = this.lanvenoProCameraManager.ActiveCamera,
+            };
+
+            OnPropertyChanged("EngineeringModeVisibility");
+            IsInExposureTimeTextChanged = false;
+        }
+
+        /// <summary>
+        /// Focusing each path box and moving its caret to the end shows the file-name end of long
+        /// paths. The boxes are focused in turn, so the param file box ends up with focus. Only the
+        /// two linearity routines do this.
+        /// </summary>
+        private void NotifyVisibilityChangeActionProc(object sender, EventArgs e)
+        {
+            if ((trvm.ActiveRoutine == TesterRoutinesViewModel.Routine_Enum.Routine_LinearExposure) ||
+                (trvm.ActiveRoutine == TesterRoutinesViewModel.Routine_Enum.Routine_SeriesTestLinearity))
+            {
+                this.txtCSVFilePath.Focus();
+                this.txtCSVFilePath.CaretIndex = this.txtCSVFilePath.Text.Length;
+
+                this.txtRegionDefinitionFile.Focus();
+                this.txtRegionDefinitionFile.CaretIndex = txtRegionDefinitionFile.Text.Length;
+
+                this.txtParamCSVFile.Focus();
+                this.txtParamCSVFile.CaretIndex = txtParamCSVFile.Text.Length;
+            }
+        }
+
+        private void NotifyVisibleChangedProc(object sender, DependencyPropertyChangedEventArgs e)
+        {
+            if (this.IsVisible)
+            {
+                // Runs on a worker thread so the visibility change returns at once; the focus work
+                // is done later on the UI thread.
+                Thread oThread = new Thread(new ThreadStart(this.NotifyVisibilityChanged));
+                oThread.Start();
+            }
+        }
+
+        private void NotifyVisibilityChanged()
+        {
+            LanvenoProCameraManager.NameThread("NotifyVisibilityChanged");
+            // Waits 200 ms before focusing, then marshals back with Dispatcher.Invoke, because the
+            // text boxes may only be touched on the UI thread.
+            System.Threading.Thread.Sleep(200);
+            this.Dispatcher.Invoke(new Action(() => { this.NotifyVisibilityChangeActionProc(null, null); }));
+        }
+
+        void NumberValidationTextBox(object sender, TextCompositionEventArgs e)
+        {
+            // Accepts only typed text made wholly of digits; anything else is marked Handled and
+            // never reaches the box.
+            Regex regex = new Regex("^[0-9]+$");
+            e.Handled = !regex.IsMatch(e.Text);
+        }
+
+        /// <summary>
+        /// The flag is set when the pointer enters a slider and cleared when it leaves. The slider
+        /// handlers act only while it is set, so value changes from bindings while the pointer is
+        /// elsewhere leave the camera alone.
+        /// </summary>
+        private void slrExposure_MouseEnter(object sender, MouseEventArgs e) 
+        { 
+            this.MouseIsDown = true; 
+        }
+        private void slrExposure_MouseLeave(object sender, MouseEventArgs e) 
+        { 
+            this.MouseIsDown = false; 
+        }
+        /// <summary>
+        /// Maps slider position to exposure time piecewise, coarser at each band. For example 5
+        /// gives 5, 20 gives 10+10*5=60, 29 gives 100, 118 gives 990, 119 gives 1000, 208 gives
+        /// 9900, and 210 gives 11000. Each result is passed through GetExposureTimeLimit for the
+        /// current units.
+        /// </summary>
+        private void slrExposure_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
+        {
+            if (!IsInExposureTimeTextChanged && this.MouseIsDown)
+            {
+                // Below 11 the position is used as is. Convert.ToInt32 on a double rounds to the
+                // nearest integer, with ties going to the even value.
+                if (e.NewValue < 11)
+                {
+                    lanvenoProCameraManager.ActiveCamera.ExposureTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(Convert.ToInt32(e.NewValue), lanvenoProCameraManager.ActiveCamera.ExposureUnits);
+                }
+                else if (e.NewValue < 29)
+                {
+                    lanvenoProCameraManager.ActiveCamera.ExposureTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(10 + Convert.ToInt32((e.NewValue - 10) * 5), lanvenoProCameraManager.ActiveCamera.ExposureUnits);
+                }
+                else if (e.NewValue < 119)
+                {
+                    lanvenoProCameraManager.ActiveCamera.ExposureTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(100 + Convert.ToInt32((e.NewValue - 29) * 10), lanvenoProCameraManager.ActiveCamera.ExposureUnits);
+                }
+                else if (e.NewValue < 209)
+                {
+                    lanvenoProCameraManager.ActiveCamera.ExposureTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(1000 + Convert.ToInt32((e.NewValue - 119) * 100), lanvenoProCameraManager.ActiveCamera.ExposureUnits);
+                }
+                else
+                {
+                    lanvenoProCameraManager.ActiveCamera.ExposureTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(10000 + Convert.ToInt32((e.NewValue - 209) * 1000), lanvenoProCameraManager.ActiveCamera.ExposureUnits);
+                }
+
+                trvm.ExposureClock = LanvenoProCamera.GetClockFromTime(lanvenoProCameraManager.ActiveCamera.ExposureTime, lanvenoProCameraManager.ActiveCamera.ExposureUnits);
+            }
+        }
+        /// <summary>
+        /// Uses the same band mapping as slrExposure_ValueChanged, and the same guard flags.
+        /// </summary>
+        private void slrExposureDelay_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
+        {
+            if (!IsInExposureTimeTextChanged && this.MouseIsDown)
+            {
+                if (e.NewValue < 11)
+                {
+                    lanvenoProCameraManager.ActiveCamera.ExposureDelayTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(Convert.ToInt32(e.NewValue), lanvenoProCameraManager.ActiveCamera.ExposureUnits);
+                }
+                else if (e.NewValue < 29)
+                {
+                    lanvenoProCameraManager.ActiveCamera.ExposureDelayTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(10 + Convert.ToInt32((e.NewValue - 10) * 5), lanvenoProCameraManager.ActiveCamera.ExposureUnits);
+                }
+                else if (e.NewValue < 119)
+                {
+                    lanvenoProCameraManager.ActiveCamera.ExposureDelayTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(100 + Convert.ToInt32((e.NewValue - 29) * 10), lanvenoProCameraManager.ActiveCamera.ExposureUnits);
+                }
+                else if (e.NewValue < 209)
+                {
+                    lanvenoProCameraManager.ActiveCamera.ExposureDelayTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(1000 + Convert.ToInt32((e.NewValue - 119) * 100), lanvenoProCameraManager.ActiveCamera.ExposureUnits);
+                }
+                else
+                {
+                    lanvenoProCameraManager.ActiveCamera.ExposureDelayTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(10000 + Convert.ToInt32((e.NewValue - 209) * 1000), lanvenoProCameraManager.ActiveCamera.ExposureUnits);
+                }
+
+                // Re-limits the exposure time and refreshes the exposure clock after the delay has
+                // moved.
+                this.Units_SelectionChanged(null,null);
+            }
+        }
+
+        /// <summary>
+        /// Shared by both unit combo boxes. When units change, the exposure time is re-limited
+        /// against the new units and its clock text is rebuilt.
+        /// </summary>
+        private void Units_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            lanvenoProCameraManager.ActiveCamera.ExposureTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(lanvenoProCameraManager.ActiveCamera.ExposureTime, lanvenoProCameraManager.ActiveCamera.ExposureUnits);
+
+            trvm.ExposureClock = LanvenoProCamera.GetClockFromTime(lanvenoProCameraManager.ActiveCamera.ExposureTime, lanvenoProCameraManager.ActiveCamera.ExposureUnits);
+        }
+    }
+}

@@ -1,0 +1,582 @@
+using CSVLibrary;
+using DrataNo;
+using CalteBex;
+using CalteBex.Mvvm;
+using System;
+using System.Threading;
+using static SolbeRio.Testing.ConsoleWindow;
+using static DrataNo.LanvenoPro;
+using static DrataNo.LanvenoProCamera;
+
+namespace SolbeRio.TestViewModel
+{
+    public partial class TesterRoutinesViewModel : ObservableProperties
+    {
+        private int ProcessLinearFrames(double[] times, TestArea[] rgns,
+                        ref bool isHighGain, ref int HighGainValue, ref int LowGainValue,
+                        ref double[][] lowMean, ref double[][] lowSig, ref double[][] lowSDev,
+                        ref double[] lowBias, ref double[] lowBiasdev,
+                        ref double[][] highMean, ref double[][] highSig, ref double[][] highSDev,
+                        ref double[] highBias, ref double[] highBiasdev,
+                        ref double[][] mergedMean, ref double[][] mergedSig, ref double[][] mergedSDev,
+                        ref double[] mergedBias, ref double[] mergedBiasdev
+            )
+        {
+            // Declared outside the loop so the count of processed exposures survives a break and
+            // can be returned.
+            int index = 0;
+            long longValue = 0;
+            // The centre is computed once from the starting image area. Each later reassignment of
+            // ImageArea then uses the same centre instead of shifting from an already-cropped
+            // area.
+            int centerX = (lanvenoProCameraManager.ActiveCamera.ImageArea.UL.X + lanvenoProCameraManager.ActiveCamera.ImageArea.LR.X) / 2;
+            int centerY = (lanvenoProCameraManager.ActiveCamera.ImageArea.UL.Y + lanvenoProCameraManager.ActiveCamera.ImageArea.LR.Y) / 2;
+            bool gotError = false;
+            LanvenoFrame image;
+            double mean = 0;
+            double stdDev = 0;
+
+            //*** Preserve additional camera hardware parameters ***
+            int expectedFrames = times.Length + 2 + 1;
+            long exposureDelay = 0;
+            uint ledDuration = lanvenoProCameraManager.ActiveCamera.LEDOnDuration;
+            if (lanvenoProCameraManager.ActiveCamera.ExposureDelayTime > 0)
+            {
+                // The exposure delay is normalised to microseconds, the same unit the exposure
+                // times are converted to below.
+                long absExposureTime = lanvenoProCameraManager.ActiveCamera.GetAbsoluteExposureTime(lanvenoProCameraManager.ActiveCamera.ExposureDelayTime, lanvenoProCameraManager.ActiveCamera.ExposureDelayUnits);
+                exposureDelay = lanvenoProCameraManager.ActiveCamera.ConvertAbsoluteTimeToUnits(absExposureTime, ExposureUnits_Enum.Microseconds);
+            }
+            // Reset here so it stays false unless a bias frame actually carries a High pixel
+            // array.
+            isHighGain = false;
+            if (DoubleExposure)
+            {
+                // Expected frames are one per exposure time plus three bias frames, doubled for
+                // DoubleExposure. For example, 10 times gives 13 frames, or 26 with
+                // DoubleExposure. This count only drives the progress bar.
+                expectedFrames = (times.Length + 2 + 1) * 2;
+            }
+
+            lanvenoProCameraManager.ActiveCamera.FrameCountType = LanvenoFrameCount.MULTI_FRAME_COUNT;
+            lanvenoProCameraManager.ActiveCamera.FrameType = LanvenoFrameType.Normal;
+            lanvenoProCameraManager.StatusProgressInitialize(true);
+            lanvenoProCameraManager.SetStatusProgress(expectedFrames);
+            ImageType = LanvenoFrame.LanvenoImageType.Low;
+            for (index = 0; index < times.Length; index++)
+            {
+                // Exposure times are in seconds and converted to microseconds, rounding up. For
+                // example, 0.0015 s gives 1500 and 0.0000012 s gives 2. The same value is passed
+                // to both grabs when DoubleExposure is set.
+                longValue = (long)Math.Ceiling(times[index] * 1000000);
+
+                if (index == 0)
+                {
+                    // grab the bias frames first before deduce
+                    lanvenoProCameraManager.ActiveCamera.FrameType = LanvenoFrameType.BLACK_REFERENCE;
+                    // Three bias grabs (0, 1, 2) are taken, but only the last frame is analysed.
+                    // The earlier ones are taken before the frame that is measured.
+                    for (int _biasgrabloop = 0; _biasgrabloop <= 2; _biasgrabloop++)
+                    {
+                        if (Center200x200 && !usingFileRegions)
+                        {
+                            lanvenoProCameraManager.ActiveCamera.ImageArea = new LanvenoRectangle(centerX - CONTINUOUS_PROGRESS_BAR_COUNT, centerY - CONTINUOUS_PROGRESS_BAR_COUNT, centerX + 99,
+                            centerY + 99);
+                        }
+                        if (lanvenoProCameraManager.ActiveCamera.IsAborted)
+                        {
+                            break;
+                        }
+                        LinearGrab(0, subtractDarkFrame: false, exposureDelay);
+                        image = lanvenoProCameraManager.ActiveCamera.GetLatestFrame();
+                        if (image == null || !image.IsValid)
+                        {
+                            lanvenoProCameraManager.ActiveCamera.IsAborted = true;
+                            break;
+                        }
+                        //even though its a full array here in non regionhw mode, grab it 3 times before starting
+                        if (DoubleExposure)
+                        {
+                            LinearGrab(0, subtractDarkFrame: false, exposureDelay);
+                            image = lanvenoProCameraManager.ActiveCamera.GetLatestFrame();
+                            if (!image.IsValid)
+                            {
+                                lanvenoProCameraManager.ActiveCamera.IsAborted = true;
+                                break;
+                            }
+                        }
+                        if (lanvenoProCameraManager.ActiveCamera.IsAborted)
+                        {
+                            break;
+                        }
+                    }
+                    if (lanvenoProCameraManager.ActiveCamera.IsAborted)
+                    {
+                        break;
+                    }
+                    // take care of zero time averaging
+                    image = lanvenoProCameraManager.ActiveCamera.GetLatestFrame();
+                    if (!image.IsValid)
+                    {
+                        lanvenoProCameraManager.ActiveCamera.IsAborted = true;
+                        break;
+                    }
+
+                    // Gain indices are read from the bias frame's metadata, so they reflect the
+                    // settings in force when the bias was taken. They are read again per region
+                    // below with the same result.
+                    if (image.GetPixelArray(LanvenoFrame.LanvenoImageType.High) != null)
+                    {
+                        isHighGain = true;
+                        HighGainValue = lanvenoProCameraManager.ActiveCamera.GetGainValueFromMetadataIndex(lanvenoProCameraManager.ActiveCamera.HighGainTable, image.FrameMetaData.HighGain).Index;
+                        LowGainValue = lanvenoProCameraManager.ActiveCamera.GetGainValueFromMetadataIndex(lanvenoProCameraManager.ActiveCamera.LowGainTable, image.FrameMetaData.LowGain).Index;
+                    }
+                    for (int q = 0; q < NUM_QUADS; q++)
+                    {
+                        LanvenoRectangle regionVar = rgns[q].region;
+                        // Compute returns true on failure. Any failure stops the region loop and,
+                        // through gotError, the exposure loop.
+                        if (Compute(image, ref regionVar, ref mean, ref stdDev, LanvenoFrame.LanvenoImageType.Low))
+                        {
+                            gotError = true;
+                            break;
+                        }
+                        // Compute may adjust the region through its ref argument. Only the
+                        // low-gain result is written back to rgns, and High and Regions reuse that
+                        // same adjusted region.
+                        rgns[q].region = regionVar;
+                        rgns[q].mean = mean;
+                        rgns[q].stddev = stdDev;
+                        lowBias[q] = rgns[q].mean;
+                        lowBiasdev[q] = rgns[q].stddev;
+                        if (image.GetPixelArray(LanvenoFrame.LanvenoImageType.High) != null)
+                        {
+                            isHighGain = true;
+                            HighGainValue = lanvenoProCameraManager.ActiveCamera.GetGainValueFromMetadataIndex(lanvenoProCameraManager.ActiveCamera.HighGainTable, image.FrameMetaData.HighGain).Index;
+                            LowGainValue = lanvenoProCameraManager.ActiveCamera.GetGainValueFromMetadataIndex(lanvenoProCameraManager.ActiveCamera.LowGainTable, image.FrameMetaData.LowGain).Index;
+
+                            if (Compute(image, ref regionVar, ref mean, ref stdDev, LanvenoFrame.LanvenoImageType.High))
+                            {
+                                gotError = true;
+                                break;
+                            }
+                            // rgns[q].mean and stddev are overwritten by each image type in turn.
+                            // When a High array exists, rgns ends holding the merged (Regions)
+                            // values, not the low-gain ones.
+                            rgns[q].mean = mean;
+                            rgns[q].stddev = stdDev;
+                            highBias[q] = rgns[q].mean;
+                            highBiasdev[q] = rgns[q].stddev;
+                            if (Compute(image, ref regionVar, ref mean, ref stdDev, LanvenoFrame.LanvenoImageType.Regions))
+                            {
+                                gotError = true;
+                                break;
+                            }
+                            rgns[q].mean = mean;
+                            rgns[q].stddev = stdDev;
+                            mergedBias[q] = rgns[q].mean;
+                            mergedBiasdev[q] = rgns[q].stddev;
+                        }
+                    }
+                    if (gotError)
+                    {
+                        break;
+                    }
+
+                    // After the bias frames the shutter is held closed continuously, unless the
+                    // user controls it manually. This state lasts through all the timed exposures
+                    // until it is restored at the end.
+                    if (!lanvenoProCameraManager.ActiveCamera.ManualShutterControlEnabled) // only close shutter if it isn't manually closed
+                    {
+                        lanvenoProCameraManager.ActiveCamera.Shutter = LanvenoShutterControl.CLOSECONTINUOUSLY;
+                    }
+                }
+                // Non-short-circuit OR of two bools. Both are only read, so the result is the same
+                // as with ||.
+                if (lanvenoProCameraManager.ActiveCamera.IsAborted | gotError)
+                {
+                    break;
+                }
+                // FrameType is set back to Normal on every pass, because the first pass switched
+                // it to BLACK_REFERENCE for the bias grabs.
+                lanvenoProCameraManager.ActiveCamera.FrameType = LanvenoFrameType.Normal;
+                if (Center200x200 && !usingFileRegions)
+                {
+                    lanvenoProCameraManager.ActiveCamera.ImageArea =
+                        new LanvenoRectangle(centerX - CONTINUOUS_PROGRESS_BAR_COUNT, centerY - CONTINUOUS_PROGRESS_BAR_COUNT, centerX + 99, centerY + 99);
+                }
+                LinearGrab(longValue, subtractDarkFrame: false, exposureDelay);
+                // With DoubleExposure a second grab is taken at the same time. Only the latest
+                // frame is analysed below.
+                if (DoubleExposure)
+                {
+                    LinearGrab(longValue, subtractDarkFrame: false, exposureDelay);
+                }
+                if (lanvenoProCameraManager.ActiveCamera.IsAborted)
+                {
+                    break;
+                }
+                image = lanvenoProCameraManager.ActiveCamera.GetLatestFrame();
+                if (!image.IsValid)
+                {
+                    lanvenoProCameraManager.ActiveCamera.IsAborted = true;
+                    break;
+                }
+                for (int q = 0; q < NUM_QUADS; q++)
+                {
+                    //*** Low Gain
+                    LanvenoRectangle regionVar = rgns[q].region;
+                    if (Compute(image, ref regionVar, ref mean, ref stdDev, LanvenoFrame.LanvenoImageType.Low))
+                    {
+                        gotError = true;
+                        break;
+                    }
+                    rgns[q].region = regionVar;
+                    rgns[q].mean = mean;
+                    rgns[q].stddev = stdDev;
+                    lowMean[q][index] = rgns[q].mean;
+                    // Signal is measured against the mean of the first timed exposure (index 0),
+                    // not against the bias frames. The first row of every Sig array is therefore
+                    // always zero, and later rows depend on index 0 having been filled first.
+                    lowSig[q][index] = rgns[q].mean - lowMean[q][0];
+                    lowSDev[q][index] = rgns[q].stddev;
+                    //*** High Gain and Reg Merge
+                    if (image.GetPixelArray(LanvenoFrame.LanvenoImageType.High) != null)
+                    {
+                        if (Compute(image, ref regionVar, ref mean, ref stdDev, LanvenoFrame.LanvenoImageType.High))
+                        {
+                            gotError = true;
+                            break;
+                        }
+                        rgns[q].mean = mean;
+                        rgns[q].stddev = stdDev;
+                        highMean[q][index] = rgns[q].mean;
+                        highSig[q][index] = rgns[q].mean - highMean[q][0];
+                        highSDev[q][index] = rgns[q].stddev;
+                        if (Compute(image, ref regionVar, ref mean, ref stdDev, LanvenoFrame.LanvenoImageType.Regions))
+                        {
+                            gotError = true;
+                            break;
+                        }
+
+                        rgns[q].mean = mean;
+                        rgns[q].stddev = stdDev;
+                        mergedMean[q][index] = rgns[q].mean;
+                        mergedSig[q][index] = rgns[q].mean - mergedMean[q][0];
+                        mergedSDev[q][index] = rgns[q].stddev;
+                    }
+                }
+                if (gotError)
+                {
+                    break;
+                }
+            }
+
+            //*** Restore additional camera hardware parameters ***
+            if (!UseTesterforExposure)
+                lanvenoProCameraManager.ActiveCamera.LEDOnDuration = ledDuration;
+            // Returns the shutter to NONE, undoing the CLOSECONTINUOUSLY set after the bias
+            // frames. This is skipped under manual control, matching the condition where it was
+            // set.
+            if (!lanvenoProCameraManager.ActiveCamera.ManualShutterControlEnabled) // only close shutter if it isn't manually closed
+            {
+                lanvenoProCameraManager.ActiveCamera.Shutter = LanvenoShutterControl.NONE;
+            }
+            // Returns how many exposure times were fully processed. On abort or a Compute error
+            // the loop breaks with index still at the failing exposure, so the caller sees only
+            // the completed rows.
+            return index;
+        }
+
+        /// <summary>
+        /// Variant that captures reference frames first and hands per-exposure work to
+        /// ProcessLinearExposure. It saves ManualShutterControlEnabled, Shutter and LEDOnDuration,
+        /// forces manual shutter control for the run, and restores all three on every exit path.
+        /// </summary>
+        private int ProcessLinearFramesWithQuickerGain(double[] times, TestArea[] rgns,
+                        ref bool isHighGain, ref int HighGainValue, ref int LowGainValue,
+                        ref double[][] lowMean, ref double[][] lowMeanHW, ref double[][] lowSig, ref double[][] lowSDev,
+                        ref double[] lowBias, ref double[] lowBiasdev,
+                        ref double[][] highMean, ref double[][] highMeanHW, ref double[][] highSig, ref double[][] highSDev,
+                        ref double[] highBias, ref double[] highBiasdev,
+                        ref double[][] mergedMean, ref double[][] mergedMeanHW, ref double[][] mergedSig, ref double[][] mergedSDev,
+                        ref double[] mergedBias, ref double[] mergedBiasdev,
+                        ref double[] readnoiseArr, ref double[] readnoiseArrHDR, ref double[] readnoiseArrMerge)
+        {
+            int index = 0;
+            ushort[] pixelsReferenceFrame = null;
+            LanvenoFrame referenceFrame = null;
+            int expectedFrames = times.Length;
+            int centerX = (lanvenoProCameraManager.ActiveCamera.ImageArea.UL.X + lanvenoProCameraManager.ActiveCamera.ImageArea.LR.X) / 2;
+            int centerY = (lanvenoProCameraManager.ActiveCamera.ImageArea.UL.Y + lanvenoProCameraManager.ActiveCamera.ImageArea.LR.Y) / 2;
+            bool ledManual = lanvenoProCameraManager.ActiveCamera.ManualShutterControlEnabled;
+            LanvenoShutterControl shutter = lanvenoProCameraManager.ActiveCamera.Shutter;
+
+            //*** Preserve additional camera hardware parameters ***
+            uint ledDuration = lanvenoProCameraManager.ActiveCamera.LEDOnDuration;
+            long exposureDelay = 0;
+            // Forced on for the duration of the run. The original value is held in ledManual and
+            // restored at the end.
+            lanvenoProCameraManager.ActiveCamera.ManualShutterControlEnabled = true;
+
+            if (lanvenoProCameraManager.ActiveCamera.ExposureDelayTime > 0)
+            {
+                long absExposureTime = lanvenoProCameraManager.ActiveCamera.GetAbsoluteExposureTime(lanvenoProCameraManager.ActiveCamera.ExposureDelayTime, lanvenoProCameraManager.ActiveCamera.ExposureDelayUnits);
+                exposureDelay = lanvenoProCameraManager.ActiveCamera.ConvertAbsoluteTimeToUnits(absExposureTime, ExposureUnits_Enum.Microseconds);
+            }
+            lanvenoProCameraManager.ActiveCamera.Shutter = LanvenoShutterControl.NONE;
+            // High gain is inferred from the HDR setting here, not from a captured frame as in
+            // ProcessLinearFrames.
+            isHighGain = lanvenoProCameraManager.ActiveCamera.HDRSetting != HDR_Enum.Off;
+            // Cleared so that errors from a previous run do not suppress reporting in this one.
+            ErrorAlreadyRaised = false;
+
+            if (AddFramePixels)
+            {
+                expectedFrames *= AddFramePixelsFrameCount;
+            }
+            if (lanvenoProCameraManager.UseHardwareMerge)
+            {
+                // Expected frames multiply through the options. For example, 10 times with
+                // AddFramePixelsFrameCount 4 and HardwareMergeAll gives 10*4*4 = 160, then 320
+                // with DoubleExposure. UseQuickerGain then adds 10*4 = 40, for 360.
+                expectedFrames *= lanvenoProCameraManager.ActiveCamera.HardwareMergeAll ? 4 : 2;
+            }
+            if (DoubleExposure)
+            {
+                expectedFrames *= 2;
+            }
+
+            if (UseQuickerGain)
+            {
+                // The extra frames for quicker gain are added after the multipliers, so they are
+                // not doubled or merge-scaled.
+                expectedFrames += AddFramePixels ? (times.Length * AddFramePixelsFrameCount) : times.Length;
+            }
+            if (Center200x200 && !usingFileRegions)
+            {
+                lanvenoProCameraManager.ActiveCamera.ImageArea =
+                    new LanvenoRectangle(centerX - CONTINUOUS_PROGRESS_BAR_COUNT, centerY - CONTINUOUS_PROGRESS_BAR_COUNT, centerX + 99, centerY + 99);
+            }
+
+            // These stay null when SubtractReferencePixels is off, and are passed to
+            // ProcessLinearExposure as null.
+            double[,] mean = null, stdDev = null, median = null;
+            short[,] minimum = null, maximum = null, mode = null;
+
+            if (SubtractReferencePixels)
+            {
+                referenceFrame = CaptureReferenceFrames(ref pixelsReferenceFrame, ref mean, ref stdDev, ref median, ref minimum, ref maximum, ref mode);
+            }
+
+            // If capturing reference frames was aborted, no exposures are taken and index stays 0.
+            if (!lanvenoProCameraManager.ActiveCamera.IsAborted)
+            {
+                // Gain indices are taken from the reference frame only when one was captured and
+                // has a High array. Otherwise the caller's ref values are left unchanged.
+                if (referenceFrame != null && referenceFrame.GetPixelArray(LanvenoFrame.LanvenoImageType.High) != null)
+                {
+                    HighGainValue = lanvenoProCameraManager.ActiveCamera.GetGainValueFromMetadataIndex(lanvenoProCameraManager.ActiveCamera.HighGainTable, referenceFrame.FrameMetaData.HighGain).Index;
+                    LowGainValue = lanvenoProCameraManager.ActiveCamera.GetGainValueFromMetadataIndex(lanvenoProCameraManager.ActiveCamera.LowGainTable, referenceFrame.FrameMetaData.LowGain).Index;
+                }
+                // When the tester drives exposure, the shutter is held closed continuously during
+                // the exposures. It is set back to NONE afterwards, before the saved shutter state
+                // is restored.
+                if (UseTesterforExposure)
+                {
+                    lanvenoProCameraManager.ActiveCamera.Shutter = LanvenoShutterControl.CLOSECONTINUOUSLY;
+                }
+                index = ProcessLinearExposure(ref referenceFrame,
+                              expectedFrames,
+                              exposureDelay,
+                              times, rgns,
+                              ref lowMean, ref lowMeanHW, ref lowSig, ref lowSDev, ref lowBias, ref lowBiasdev,
+                              ref highMean, ref highMeanHW, ref highSig, ref highSDev, ref highBias, ref highBiasdev,
+                              ref mergedMean, ref mergedMeanHW, ref mergedSig, ref mergedSDev, ref mergedBias, ref mergedBiasdev,
+                              ref readnoiseArr, ref readnoiseArrHDR, ref readnoiseArrMerge,
+                              mean, stdDev, median, minimum, maximum, mode);
+
+
+                if (UseTesterforExposure)
+                {
+                    lanvenoProCameraManager.ActiveCamera.Shutter = LanvenoShutterControl.NONE;
+                }
+            }
+
+            //*** Restore additional camera hardware parameters ***
+            if (!UseTesterforExposure)
+                lanvenoProCameraManager.ActiveCamera.LEDOnDuration = ledDuration;
+            lanvenoProCameraManager.ActiveCamera.ManualShutterControlEnabled = ledManual;
+            lanvenoProCameraManager.ActiveCamera.Shutter = shutter;
+            return index;
+        }
+
+        /// <summary>
+        /// Stores pixelArray under imageType if the frame has no array of that type yet. Otherwise
+        /// it goes into the Low slot. Does nothing for a null frame.
+        /// </summary>
+        private void SetPixelArrayHardwareMerge(LanvenoFrame image, LanvenoFrame.LanvenoImageType imageType, ushort[] pixelArray)
+        {
+            if (image != null)
+            {
+                if (image.GetPixelArray(imageType) == null)
+                {
+                    image.SetPixelArray(imageType, image.ImageMode, pixelArray);
+                }
+                else
+                {
+                    image.SetPixelArray(LanvenoFrame.LanvenoImageType.Low, image.ImageMode, pixelArray);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Polls GetNextFrame, sleeping between attempts, until a frame arrives or the camera is
+        /// aborted. It returns null only when aborted before any frame came.
+        /// </summary>
+        private LanvenoFrame WaitForNextImage(LanvenoFrame image)
+        {
+            LanvenoFrame returnVal = null;
+            while (!lanvenoProCameraManager.ActiveCamera.IsAborted && returnVal == null)
+            {
+                returnVal = lanvenoProCameraManager.ActiveCamera.GetNextFrame(image);
+                if (returnVal == null)
+                {
+                    Thread.Sleep(CONTINUOUS_PROGRESS_BAR_COUNT);
+                }
+            }
+            return returnVal;
+        }
+
+        /// <summary>
+        /// ref parameter for filename is to preserve this variable for use with saving results.
+        /// </summary>
+        private CSVClass WriteProcessImageListHeader(ref string Filename, ref string formattedText, bool isHighGain, int HighGainValue, int LowGainValue)
+        {
+            CSVClass analysisCSV = new CSVClass();
+            int row;
+
+
+            // Filename stays empty and the CSV stays unpopulated when no CSV path is set.
+            // formattedText is still assigned in that case.
+            Filename = string.Empty;
+            if (!string.IsNullOrEmpty(CSVFilePath))
+            {
+                Filename = lanvenoProCameraManager.CalculateNameString(null, "");
+                Filename = GetValidFilename(CSVFilePath, Filename, FILE_EXTENSION_CSV);
+                analysisCSV.ReadCSV(Filename, new_file: false, addNewshtLck: true);
+                // Column indices are stored in fields in creation order, and later writes to the
+                // spreadsheet rely on them. Changing this order changes the column layout.
+                COLUMN_INDEX_MAIN = analysisCSV.AddColumn();
+                COLUMN_INDEX_EXPOSE_TIME = analysisCSV.AddColumn();
+                COLUMN_INDEX_RAW_ADU = analysisCSV.AddColumn();
+                COLUMN_INDEX_SIGNAL_ADU = analysisCSV.AddColumn();
+                COLUMN_INDEX_STD_DEV = analysisCSV.AddColumn();
+                COLUMN_INDEX_SHOT = analysisCSV.AddColumn();
+                COLUMN_INDEX_LOG10_SIG = analysisCSV.AddColumn();
+                COLUMN_INDEX_LOG10_SHOT = analysisCSV.AddColumn();
+                COLUMN_INDEX_SIG_CALC = analysisCSV.AddColumn();
+                COLUMN_INDEX_PERCENT_ERROR = analysisCSV.AddColumn();
+                row = analysisCSV.AddRow();
+                analysisCSV.PutData(row, COLUMN_INDEX_MAIN, "Signal = RAW - zero exposure mean");
+                row = analysisCSV.AddRow();
+                analysisCSV.PutData(row, COLUMN_INDEX_MAIN, "~Shot = Sqrt[ StdDev^2 - (Bias frame std dev)^2 ]");
+                row = analysisCSV.AddRow();
+                analysisCSV.PutData(row, COLUMN_INDEX_MAIN, "%%error = 100*(sig[t]-sigcalc)/sigcalc");
+                row = analysisCSV.AddRow();
+                analysisCSV.PutData(row, COLUMN_INDEX_MAIN, "Sig(calc) = t*slope(ADU/us) + intercept (ADU)");
+                row = analysisCSV.AddRow();
+                analysisCSV.PutData(row, COLUMN_INDEX_MAIN, "Using points with signal levels between " + MinimumSignalFitADU.ToString() + " and " + MaximumSignalFitADU.ToString() + " ADU.");
+                row = analysisCSV.AddRow();
+                analysisCSV.PutData(row, COLUMN_INDEX_MAIN, "Mode: " + lanvenoProCameraManager.GetNameValue(LanvenoProCameraManager.NameEntryType.ImageMode, null, "", LanvenoFrame.LanvenoImageType.Low));
+                row = analysisCSV.AddRow();
+                analysisCSV.PutData(row, COLUMN_INDEX_MAIN, "Gains: " + lanvenoProCameraManager.GetNameValue(LanvenoProCameraManager.NameEntryType.ImageGain, null, "", LanvenoFrame.LanvenoImageType.Low).Replace(",", " "));
+                row = analysisCSV.AddRow();
+                analysisCSV.PutData(row, COLUMN_INDEX_MAIN, "Exposure Time: " + lanvenoProCameraManager.ActiveCamera.ExposureClock);
+                row = analysisCSV.AddRow();
+                analysisCSV.PutData(row, COLUMN_INDEX_MAIN, "Temperature: " + lanvenoProCameraManager.GetNameValue(LanvenoProCameraManager.NameEntryType.Temperature, null, "", LanvenoFrame.LanvenoImageType.Low));
+                if (IgnoreDistantPixels)
+                {
+                    row = analysisCSV.AddRow();
+                    analysisCSV.PutData(row, COLUMN_INDEX_MAIN, "Number of Standard Deviations ignored: " + IgnoreValue.ToString());
+                }
+                if (DoubleExposure)
+                {
+                    row = analysisCSV.AddRow();
+                    analysisCSV.PutData(row, COLUMN_INDEX_MAIN, "Double Exposure used.");
+                }
+
+                if (UseQuickerGain)
+                {
+                    row = analysisCSV.AddRow();
+                    analysisCSV.PutData(row, COLUMN_INDEX_MAIN, "Quicker Gain averaging used.");
+                }
+
+                // The first AddRow leaves a blank separator row. The second row receives the
+                // channel labels.
+                row = analysisCSV.AddRow();
+                row = analysisCSV.AddRow();
+
+                analysisCSV.PutData(row, COLUMN_INDEX_MAIN, "Channel");
+                // X0, Y0, X1 and Y1 label the image-area corner coordinates written in the next
+                // row, in the same columns.
+                analysisCSV.PutData(row, COLUMN_INDEX_EXPOSE_TIME, "X0");
+                analysisCSV.PutData(row, COLUMN_INDEX_RAW_ADU, "Y0");
+                analysisCSV.PutData(row, COLUMN_INDEX_SIGNAL_ADU, "X1");
+                analysisCSV.PutData(row, COLUMN_INDEX_STD_DEV, "Y1");
+                analysisCSV.PutData(row, COLUMN_INDEX_SHOT, "Single Channel");
+
+
+                row = analysisCSV.AddRow();
+                analysisCSV.PutData(row, COLUMN_INDEX_MAIN, COLUMN_NAME_MAIN);
+                analysisCSV.PutData(row, COLUMN_INDEX_EXPOSE_TIME, lanvenoProCameraManager.ActiveCamera.ImageArea.UL.X.ToString());
+                analysisCSV.PutData(row, COLUMN_INDEX_RAW_ADU, lanvenoProCameraManager.ActiveCamera.ImageArea.UL.Y.ToString());
+                analysisCSV.PutData(row, COLUMN_INDEX_SIGNAL_ADU, lanvenoProCameraManager.ActiveCamera.ImageArea.LR.X.ToString());
+                analysisCSV.PutData(row, COLUMN_INDEX_STD_DEV, lanvenoProCameraManager.ActiveCamera.ImageArea.LR.Y.ToString());
+                row = analysisCSV.AddRow();
+                // Slope and offset headings are written only when regions are not read from a
+                // file.
+                if (!usingFileRegions)
+                {
+                    analysisCSV.PutData(row, COLUMN_INDEX_SIG_CALC, "Slope");
+                    analysisCSV.PutData(row, COLUMN_INDEX_PERCENT_ERROR, COLUMN_NAME_ANALYSIS_OFS);
+                }
+                if (isHighGain)
+                {
+                    // Merge parameters are written into fixed rows 0 to 5, beside the notes
+                    // column. At least nine rows were already added above, so these rows exist.
+                    analysisCSV.PutData(0, COLUMN_INDEX_LOG10_SIG, "Merge Parameters");
+                    analysisCSV.PutData(0, COLUMN_INDEX_SIG_CALC, "H:");
+                    analysisCSV.PutData(0, COLUMN_INDEX_PERCENT_ERROR, "L:");
+                    analysisCSV.PutData(1, COLUMN_INDEX_LOG10_SIG, COLUMN_HEADER_GAIN);
+                    analysisCSV.PutData(1, COLUMN_INDEX_SIG_CALC, lanvenoProCameraManager.ActiveCamera.GetGainValueFromIndex(lanvenoProCameraManager.ActiveCamera.HighGainTable, HighGainValue).Name);
+                    analysisCSV.PutData(1, COLUMN_INDEX_PERCENT_ERROR, lanvenoProCameraManager.ActiveCamera.GetGainValueFromIndex(lanvenoProCameraManager.ActiveCamera.LowGainTable, LowGainValue).Name);
+                    analysisCSV.PutData(2, COLUMN_INDEX_LOG10_SIG, "e/cnt");
+                    analysisCSV.PutData(2, COLUMN_INDEX_SIG_CALC, lanvenoProCameraManager.ActiveCamera.GetGainValueFromIndex(lanvenoProCameraManager.ActiveCamera.DNETableHG, HighGainValue).Name);
+                    analysisCSV.PutData(2, COLUMN_INDEX_PERCENT_ERROR, lanvenoProCameraManager.ActiveCamera.GetGainValueFromIndex(lanvenoProCameraManager.ActiveCamera.DNETableLG, LowGainValue).Name);
+                    analysisCSV.PutData(3, COLUMN_INDEX_LOG10_SIG, "Line Offset");
+                    analysisCSV.PutData(3, COLUMN_INDEX_SIG_CALC, lanvenoProCameraManager.ActiveCamera.LineOffset.ToString());
+                    analysisCSV.PutData(3, COLUMN_INDEX_PERCENT_ERROR, "adu/e: " + lanvenoProCameraManager.ActiveCamera.ADUsPerElectron.ToString());
+                    analysisCSV.PutData(4, COLUMN_INDEX_LOG10_SIG, "Threshold");
+                    analysisCSV.PutData(4, COLUMN_INDEX_SIG_CALC, lanvenoProCameraManager.ActiveCamera.HighLowThreshold.ToString());
+                    analysisCSV.PutData(5, COLUMN_INDEX_LOG10_SIG, "Gain Ratio:");
+                    // The gain ratio is formatted to three decimals, for example 1.23456 becomes
+                    // "1.235".
+                    analysisCSV.PutData(5, COLUMN_INDEX_SIG_CALC, lanvenoProCameraManager.ActiveCamera.GainRatio.ToString("0.000"));
+
+                }
+
+
+
+
+            }
+            // Console summary header, with tab-separated columns for quad, slope, intercept and R
+            // squared. It is built even when no CSV file is written.
+            formattedText = "Linear Exposure Results:\nQuad\tSlope\tIntcpt\tR^2\n\tADU/us\tADU\n=====\t=====\t=====\t=====\n\n";
+
+
+
+            return analysisCSV;
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace GalroLor {
+  /// <summary>
+  /// Interaction logic for App.xaml
+  /// </summary>
+  public partial class App : System.Windows.Application {
+  }
+
+}

@@ -1,0 +1,39 @@
+using DrataNo;
+using CalteBex.Mvvm;
+using System.Windows;
+
+namespace GalroLor.View
+{
+    /// <summary>
+    /// Interaction logic for FinishDialog.xaml
+    /// </summary>
+    public partial class FinishDialog : Window
+    {
+        private LanvenoProCameraManager  lanvenoProCameraManager;
+
+        public FinishDialog()
+        {
+            InitializeComponent();
+
+            lanvenoProCameraManager = LanvenoProCameraManager.Instance;
+            DataContext = new { Manager = lanvenoProCameraManager, This = this };
+            // The title and the file name are read from the manager when the dialog is shown. The
+            // manager must have set them beforehand.
+            Title = lanvenoProCameraManager.FinishDialogTitle;
+        }
+
+        private void ExitButton_Click(object sender, RoutedEventArgs e)
+        {
+            Close();
+        }
+
+        private void OpenFileButton_Click(object sender, RoutedEventArgs e)
+        {
+            // Opens the file with its shell association. An empty, missing or unassociated file
+            // name makes Process.Start throw, and the dialog then stays open.
+            System.Diagnostics.Process.Start(lanvenoProCameraManager.FinishDialogFilename);
+
+            Close();
+        }
+    }
+}

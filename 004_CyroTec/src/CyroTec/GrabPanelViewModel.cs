@@ -1,0 +1,235 @@
+using CalteBex.Mvvm;
+using System;
+using System.Linq;
+using System.Windows;
+using CalteBex;
+using DrataNo;
+using DrataNo.LanvenoPro;
+using System.Diagnostics;
+using System.Threading;
+using System.Runtime.CompilerServices;
+
+namespace CyroTec
+{
+    public class GrabPanelViewModel : ObservableProperties
+    {
+        public const string GRAB_BUTTON_TITLE_STOP_GRAB = "Stop Grab";
+        public const string GRAB_BUTTON_TITLE_GRAB_START = "Grab ";
+        public const string GRAB_BUTTON_TITLE_GRAB_END = " Frame";
+        public const int CONTINUOUS_PROGRESS_BAR_COUNT = 100;
+        LanvenoProCameraManager lanvenoProCameraManager;
+
+        ControlPanelViewModel cpvm;
+                
+        private bool WaitingForGrabToComplete = false;
+
+        protected bool _GrabButtonIsEnabled = true;
+        public bool GrabButtonIsEnabled
+        {
+            get
+            {
+                return _GrabButtonIsEnabled;
+            }
+            set
+            {
+                SetValue(ref _GrabButtonIsEnabled, value, "GrabButtonIsEnabled");
+            }
+        }
+
+        protected string _GrabButtonTitle = "Grab  Frame";
+        public string GrabButtonTitle
+        {
+            get
+            {
+                return _GrabButtonTitle;
+            }
+            set
+            {
+                SetValue(ref _GrabButtonTitle, value, "GrabButtonTitle");
+            }
+        }
+
+        protected int _RestartCounter = 0;
+        public int RestartCounter
+        {
+            get
+            {
+                return _RestartCounter;
+            }
+            set
+            {
+                SetValue(ref _RestartCounter, value, "RestartCounter");
+            }
+        }
+
+        
+        public GrabPanelViewModel()
+        {
+            lanvenoProCameraManager = LanvenoProCameraManager.Instance;
+        }
+
+        private void SetButtonStates()
+        {
+            // The display camera is disabled only while a grab is in progress, which is shown by
+            // the stop title.
+            if (GrabButtonTitle.Equals(GRAB_BUTTON_TITLE_STOP_GRAB))
+            {
+                lanvenoProCameraManager.DisplayCamera.SetEnabled(false);
+            }
+            else
+            {
+                lanvenoProCameraManager.DisplayCamera.SetEnabled(true);
+            }
+
+            // An empty property name tells WPF bindings that every property on this view model has
+            // changed.
+            OnPropertyChanged("");
+        }
+
+        private static AutoResetEvent autoEvent = new AutoResetEvent(false);
+
+        void StartGrabThread()
+        {
+            // Polls every 10 ms until the active camera stops capturing, then starts a fresh grab
+            // that is not a first call, with a frame count of 0.
+            while (lanvenoProCameraManager.ActiveCamera.IsCapturing)
+            {
+                autoEvent.WaitOne(10);
+            }
+
+            if (!lanvenoProCameraManager.ActiveCamera.IsCapturing)
+            {
+                StartGrab(false, 0);
+            }
+        }
+
+        public string GetGrabTitle()
+        {
+            // First() throws if the camera's frame type is missing from LanvenoFrameTypeList. A
+            // plural "s" is added only for Continuous and Multiple frame counts.
+            return GRAB_BUTTON_TITLE_GRAB_START +
+                 lanvenoProCameraManager.ActiveCamera.LanvenoFrameTypeList.Where(x => x.Value == lanvenoProCameraManager.ActiveCamera.FrameType).First().Name +
+                 GRAB_BUTTON_TITLE_GRAB_END +
+                    ((lanvenoProCameraManager.ActiveCamera.FrameCountType == LanvenoFrameCount.Continuous ||
+                        lanvenoProCameraManager.ActiveCamera.FrameCountType == LanvenoFrameCount.Multiple) ? "s" : String.Empty);
+        }
+
+        public void GrabButtonsEnabled(bool enabled)
+        {
+            GrabButtonIsEnabled = enabled;
+            lanvenoProCameraManager.ActiveCamera.SetEnabled(enabled);
+        }
+
+        public void GrabClick()
+        {
+            // The button title doubles as the running-state flag: while it reads "Stop Grab", a
+            // click cancels the running exposure instead of starting a new one.
+            if (GrabButtonTitle.Equals(GRAB_BUTTON_TITLE_STOP_GRAB))
+            {
+                // Disabling the buttons first keeps a second click from cancelling again before
+                // StartGrabSimple re-enables them and restores the title.
+                GrabButtonsEnabled(false);
+                OnPropertyChanged("GrabButtonIsEnabled");
+                lanvenoProCameraManager.ActiveCamera.CancelExposure();
+            }
+            else
+            {
+                if (lanvenoProCameraManager.ActiveCamera.IsConnected)
+                {
+                    // Per-grab counters and the abort flag are reset before starting, so values
+                    // left over from an earlier grab do not carry into this one.
+                    lanvenoProCameraManager.ActiveCamera.FastThroughput = false;
+                    lanvenoProCameraManager.ActiveCamera.ProcessedFrameThroughputCount = 0;
+                    lanvenoProCameraManager.PublishStatus(GetGrabTitle() + " ... ", false);
+                    lanvenoProCameraManager.FramesCaptured = 0;
+                    lanvenoProCameraManager.ActiveCamera.IsAborted = false;
+                    StartGrab(true, lanvenoProCameraManager.ActiveCamera.FrameCount);
+                }
+                else
+                {
+                    MessageBox.Show("Please select a connected camera");
+                    // Marking the camera aborted before raising the event makes the completion
+                    // report a failure, because success is passed as the negation of IsAborted.
+                    lanvenoProCameraManager.ActiveCamera.IsAborted = true;
+                    lanvenoProCameraManager.OnActiveJobCompleteAction(
+                        new LanvenoProCameraManager.ActiveJobCompleteEventArgs(
+                            !lanvenoProCameraManager.ActiveCamera.IsAborted, null));
+                }
+            }
+
+        }
+
+        public void SetDataContext(ControlPanelViewModel vm)
+        {
+            cpvm = vm;
+        }
+
+        public void StartGrab(bool firstCall, int frameCount)
+        {
+            try
+            {
+                // A negative ActiveIndex means no camera is selected, so ActiveCamera must not be
+                // used.
+                if (lanvenoProCameraManager.ActiveIndex < 0)
+                {
+                    MessageBox.Show("There are no Cameras connected.");
+                    return;
+                }
+                lanvenoProCameraManager.SetActiveCameraToForefront();
+
+                if (!lanvenoProCameraManager.ActiveCamera.IsConnected)
+                {
+                    MessageBox.Show("Camera " + lanvenoProCameraManager.ActiveCamera.SerialNumber + " is no longer connected.\n" +
+                        "Select a Camera from the drop list that is connected.");
+                    return;
+                }
+
+                StartGrabSimple();
+            }
+            catch (Exception e)
+            {
+                // The DefaultDesktopOnly option shows the box on the default desktop with no owner
+                // window, so it can appear even when this is not called from the UI thread.
+                MessageBox.Show("Error in StartGrab:" + "\n" + e.Message + "\n\n" + e.StackTrace, "Warning", MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.OK, MessageBoxOptions.DefaultDesktopOnly);
+            }
+        }
+
+        public void StartGrabSimple()
+        {
+            LanvenoFrame frame;
+
+            lanvenoProCameraManager.SetActiveCameraToForefront();
+            // The stop title must be set before SetButtonStates, which reads it to decide whether
+            // to disable the display camera.
+            GrabButtonTitle = GRAB_BUTTON_TITLE_STOP_GRAB;            
+            SetButtonStates();
+
+            // A null or invalid frame is never written; both cases are reported as "Failed" and
+            // passed to the completion event as unsuccessful.
+            frame = lanvenoProCameraManager.ActiveCamera.GetCompletedFrame();
+
+            if (frame != null)
+            {
+                if (frame.IsValid)
+                {
+                    lanvenoProCameraManager.ActiveCamera.WriteFileBasic(frame, lanvenoProCameraManager.RawFilePath);
+                }
+            }            
+
+            bool frameIsValid = frame != null && frame.IsValid;
+
+            GrabButtonsEnabled(true);
+            
+            GrabButtonTitle = GetGrabTitle();
+            lanvenoProCameraManager.PublishStatus(frameIsValid == false ? "Failed" : "Done", true);                
+            SetButtonStates();
+
+            lanvenoProCameraManager.StatusProgressFinished();
+
+            // The completion event is raised last, after the title, status and progress bar have
+            // been restored.
+            lanvenoProCameraManager.OnActiveJobCompleteAction(new LanvenoProCameraManager.ActiveJobCompleteEventArgs(frameIsValid, frame));
+        }
+        
+    }
+}

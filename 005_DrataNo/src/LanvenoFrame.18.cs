@@ -1,0 +1,808 @@
+using System;
+using System.Windows;
+
+namespace DrataNo
+{
+    public partial class LanvenoFrame : LanvenoPro
+    {
+        private unsafe void GetStraightImageDataWithStatsLowGainOnly400DummyData(byte[] rawData, int currentIndex, ref ushort[] lowGainDummyPixelArray, LanvenoProFrameMetadata frameMetaData, uint rawDataLength, ref ImageStatistics lowGainImageStatistics)
+        {
+            // Total rows in the buffer after binning: image rows plus pre- and post-reference
+            // rows. Only the first num4 rows feed the statistics.
+            int num = (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1 + frameMetaData.PreDummyRows + frameMetaData.PostDummyRows) / frameMetaData.VerticalBinning;
+            // Image pixels per binned row. The inner loops step by two, so an odd count still
+            // unpacks a final pair.
+            int num2 = (frameMetaData.ImageStopColumn - frameMetaData.ImageStartColumn + 1) / frameMetaData.HorizontalBinning;
+            // Reference (dummy) pixels stored after each binned image row.
+            int num3 = frameMetaData.PostDummyPixelsPerRow / frameMetaData.HorizontalBinning;
+
+            try
+            {
+                // Pinning keeps the array from moving while raw pointers walk it. Every write is
+                // checked by EnsurePixelSpan first.
+                fixed (ushort* ptr = lowGainDummyPixelArray)
+                {
+                    // ptr2 is the write cursor for the current row. ptr3 remembers where the
+                    // previous even row's reference block starts.
+                    ushort* ptr2 = ptr;
+                    ushort* ptr3 = ptr;
+                    int num4 = (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1) / frameMetaData.VerticalBinning;
+                    // Divisor for Mean and StandardDeviation. It counts image pixels only, because
+                    // reference pixels are not added to the sums in this method.
+                    int num5 = num4 * num2;
+                    double num6 = 0.0;
+                    double num7 = 0.0;
+                    // Seed values sit outside the 12-bit range, so the first real pixel always
+                    // replaces them.
+                    lowGainImageStatistics.Brightest.Value = 0u;
+                    // Dimmest starts at 65535 and only non-zero pixels lower it. If every pixel is
+                    // zero, it stays 65535 until the fix-up after the loops.
+                    lowGainImageStatistics.Dimmest.Value = 65535u;
+
+                    for (int i = 0; i < num4; i++)
+                    {
+                        // Throws before any write when the row would run past the array. The catch
+                        // below then reports it.
+                        EnsurePixelSpan(ptr, ptr2, num2, lowGainDummyPixelArray.Length);
+                        for (int j = 0; j < num2; j += 2)
+                        {
+                            // Three packed bytes hold two 12-bit pixels. For bytes 0xAB, 0xCD,
+                            // 0xEF, the first pixel is 0xABC and the second is 0xDEF.
+                            byte b = rawData[currentIndex + 1];
+                            *ptr2 = (ushort)((rawData[currentIndex] << 4) | (b >> 4));
+                            ptr2[1] = (ushort)(((b & 0xF) << 8) | rawData[currentIndex + 2]);
+                            // Running sum and sum of squares allow a single-pass variance. Each
+                            // square is at most 4095², so the int products cannot overflow.
+                            num6 += *ptr2 + ptr2[1];
+                            num7 += (*ptr2 * *ptr2) + (ptr2[1] * ptr2[1]);
+                            // HistogramData is indexed by the raw value, so it needs at least 4096
+                            // entries for 12-bit data.
+                            lowGainImageStatistics.HistogramData[*ptr2]++;
+                            lowGainImageStatistics.HistogramData[ptr2[1]]++;
+
+                            if (*ptr2 > lowGainImageStatistics.Brightest.Value)
+                            {
+                                lowGainImageStatistics.Brightest.Value = *ptr2;
+                                lowGainImageStatistics.Brightest.Position.X = j;
+                                lowGainImageStatistics.Brightest.Position.Y = i;
+                            }
+
+                            // Zero pixels are left out of Dimmest so that dead pixels do not pin
+                            // it. HistogramData[0] still counts them.
+                            if (*ptr2 < lowGainImageStatistics.Dimmest.Value && *ptr2 > 0)
+                            {
+                                lowGainImageStatistics.Dimmest.Value = *ptr2;
+                                lowGainImageStatistics.Dimmest.Position.X = j;
+                                lowGainImageStatistics.Dimmest.Position.Y = i;
+                            }
+
+                            if (ptr2[1] > lowGainImageStatistics.Brightest.Value)
+                            {
+                                lowGainImageStatistics.Brightest.Value = ptr2[1];
+                                lowGainImageStatistics.Brightest.Position.X = j;
+                                lowGainImageStatistics.Brightest.Position.Y = i;
+                            }
+
+                            if (ptr2[1] < lowGainImageStatistics.Dimmest.Value && ptr2[1] > 0)
+                            {
+                                lowGainImageStatistics.Dimmest.Value = ptr2[1];
+                                lowGainImageStatistics.Dimmest.Position.X = j;
+                                lowGainImageStatistics.Dimmest.Position.Y = i;
+                            }
+
+                            currentIndex += 3;
+                            ptr2 += 2;
+                        }
+
+                        // Rows are handled in pairs. After an even row, ptr3 marks its reference
+                        // block and ptr2 moves past it.
+                        if ((i & 1) == 0)
+                        {
+                            ptr3 = ptr2;
+                            ptr2 += num3;
+                        }
+
+                        // Both destinations are checked, because each reference pair below is
+                        // written through both pointers.
+                        EnsurePixelSpan(ptr, ptr2, num3, lowGainDummyPixelArray.Length);
+                        EnsurePixelSpan(ptr, ptr3, num3, lowGainDummyPixelArray.Length);
+                        for (int k = 0; k < num3; k += 2)
+                        {
+                            byte b2 = rawData[currentIndex + 1];
+                            *ptr2 = (*ptr3 = (ushort)((rawData[currentIndex] << 4) | (b2 >> 4)));
+                            ptr2[1] = (ptr3[1] = (ushort)(((b2 & 0xF) << 8) | rawData[currentIndex + 2]));
+                            currentIndex += 3;
+                            ptr3 += 2;
+                            ptr2 += 2;
+                        }
+                    }
+
+                    // Reference rows after the image rows are unpacked into the buffer but add
+                    // nothing to the sums, histogram or extremes.
+                    for (int l = num4; l < num; l++)
+                    {
+                        EnsurePixelSpan(ptr, ptr2, num2, lowGainDummyPixelArray.Length);
+                        for (int m = 0; m < num2; m += 2)
+                        {
+                            byte b3 = rawData[currentIndex + 1];
+                            *ptr2 = (ushort)((rawData[currentIndex] << 4) | (b3 >> 4));
+                            ptr2[1] = (ushort)(((b3 & 0xF) << 8) | rawData[currentIndex + 2]);
+                            currentIndex += 3;
+                            ptr2 += 2;
+                        }
+
+                        if ((l & 1) == 0)
+                        {
+                            ptr3 = ptr2;
+                            ptr2 += num3;
+                        }
+
+                        EnsurePixelSpan(ptr, ptr2, num3, lowGainDummyPixelArray.Length);
+                        EnsurePixelSpan(ptr, ptr3, num3, lowGainDummyPixelArray.Length);
+                        for (int n = 0; n < num3; n += 2)
+                        {
+                            byte b4 = rawData[currentIndex + 1];
+                            *ptr2 = (*ptr3 = (ushort)((rawData[currentIndex] << 4) | (b4 >> 4)));
+                            ptr2[1] = (ptr3[1] = (ushort)(((b4 & 0xF) << 8) | rawData[currentIndex + 2]));
+                            currentIndex += 3;
+                            ptr3 += 2;
+                            ptr2 += 2;
+                        }
+                    }
+
+                    // Restores 0 as Dimmest when zero pixels exist and nothing non-zero was dimmer
+                    // than 10, or when every pixel was zero.
+                    if ((lowGainImageStatistics.Dimmest.Value < 10 || lowGainImageStatistics.Dimmest.Value == 65535) && lowGainImageStatistics.HistogramData[0] > 0.0)
+                    {
+                        lowGainImageStatistics.Dimmest.Value = 0u;
+                    }
+
+                    // Midpoint of the value range, rounded up, not the true median. For Dimmest
+                    // 100 and Brightest 201: (201 - 100 + 1) / 2 + 100 = 151.
+                    lowGainImageStatistics.Median = (lowGainImageStatistics.Brightest.Value - lowGainImageStatistics.Dimmest.Value + 1u) / 2u + lowGainImageStatistics.Dimmest.Value;
+                    lowGainImageStatistics.Mean = num6 / (double)num5;
+                    // Population deviation: sqrt((Σx² − (Σx)²/N)/N). The divisor is N, not N−1.
+                    lowGainImageStatistics.StandardDeviation = Math.Sqrt((num7 - num6 * num6 / (double)num5) / (double)num5);
+                    num6 = 0.0;
+                    double num8 = 0.0;
+                    double num9 = double.MaxValue;
+                    // Lower cutoff target, as a pixel count. With 1,000,000 pixels and LDCutoff
+                    // 0.01, LCutoff becomes the first level whose running count reaches 10,000.
+                    double num10 = num5 * lowGainImageStatistics.LDCutoff;
+                    lowGainImageStatistics.Mode = 0.0;
+                    lowGainImageStatistics.AntiMode = 0.0;
+                    // The scan runs only from Dimmest to Brightest. Levels outside that range
+                    // cannot become Mode, AntiMode or a cutoff.
+                    for (long num11 = lowGainImageStatistics.Dimmest.Value; num11 <= lowGainImageStatistics.Brightest.Value; num11++)
+                    {
+                        // A strict comparison keeps the lowest value on ties, for Mode here and
+                        // AntiMode below.
+                        if (lowGainImageStatistics.HistogramData[num11] > num8)
+                        {
+                            num8 = lowGainImageStatistics.HistogramData[num11];
+                            lowGainImageStatistics.Mode = num11;
+                        }
+
+                        if (lowGainImageStatistics.HistogramData[num11] < num9)
+                        {
+                            num9 = lowGainImageStatistics.HistogramData[num11];
+                            lowGainImageStatistics.AntiMode = num11;
+                        }
+
+                        // LCutoff keeps updating while the count below the current level is still
+                        // under the target. It ends on the level where the target is first
+                        // crossed.
+                        if (num6 < num10)
+                        {
+                            lowGainImageStatistics.LCutoff = (ushort)num11;
+                        }
+
+                        // The count is added after the comparison, so the current level's own
+                        // pixels do not decide whether it qualifies.
+                        num6 += lowGainImageStatistics.HistogramData[num11];
+                    }
+
+                    // Absolute thresholds replace the percentile cutoffs entirely, so the UCutoff
+                    // scan is skipped.
+                    if (lowGainImageStatistics.UseAbsoluteThresholdsChecked)
+                    {
+                        lowGainImageStatistics.LCutoff = (ushort)lowGainImageStatistics.AbsoluteDimmestThreshold;
+                        lowGainImageStatistics.UCutoff = (ushort)lowGainImageStatistics.AbsoluteBrightestThreshold;
+                    }
+                    else
+                    {
+                        num6 = 0.0;
+                        num10 = num5 * lowGainImageStatistics.UDCutoff;
+                        // Mirror of the lower scan, counting down from Brightest against the
+                        // UDCutoff fraction.
+                        for (long num12 = lowGainImageStatistics.Brightest.Value; num12 >= lowGainImageStatistics.Dimmest.Value; num12--)
+                        {
+                            if (num6 < num10)
+                            {
+                                lowGainImageStatistics.UCutoff = (ushort)num12;
+                            }
+
+                            num6 += lowGainImageStatistics.HistogramData[num12];
+                        }
+
+                        // Keeps the upper cutoff above the peak of the histogram. If that
+                        // collapses the range, LCutoff drops back to Dimmest, or to 0 for a flat
+                        // frame.
+                        if (lowGainImageStatistics.UCutoff <= lowGainImageStatistics.Mode)
+                        {
+                            lowGainImageStatistics.UCutoff = (ushort)lowGainImageStatistics.Mode;
+                            if (lowGainImageStatistics.LCutoff >= lowGainImageStatistics.UCutoff)
+                            {
+                                if (lowGainImageStatistics.Dimmest.Value < lowGainImageStatistics.Brightest.Value)
+                                {
+                                    lowGainImageStatistics.LCutoff = (ushort)lowGainImageStatistics.Dimmest.Value;
+                                }
+                                else
+                                {
+                                    lowGainImageStatistics.LCutoff = 0;
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                // Any exception, including the range check, ends parsing. The message box reports
+                // it, and statistics already set are left partly filled.
+                MessageBox.Show("Error parsing image: " + ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// Like the method above, but reference columns also count toward the statistics, and every
+        /// row including reference rows is measured.
+        /// </summary>
+        private unsafe void GetStraightImageDataWithTotalStatsLowGainOnly400DummyData(byte[] rawData, int currentIndex, ref ushort[] lowGainDummyPixelArray, LanvenoProFrameMetadata frameMetaData, uint rawDataLength, ref ImageStatistics lowGainImageStatistics)
+        {
+            int num = (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1 + frameMetaData.PreDummyRows + frameMetaData.PostDummyRows) / frameMetaData.VerticalBinning;
+            int num2 = (frameMetaData.ImageStopColumn - frameMetaData.ImageStartColumn + 1) / frameMetaData.HorizontalBinning;
+            // Full stored row width: image pixels plus reference pixels.
+            int num3 = (frameMetaData.ImageStopColumn - frameMetaData.ImageStartColumn + 1 + frameMetaData.PostDummyPixelsPerRow) / frameMetaData.HorizontalBinning;
+            int num4 = frameMetaData.PostDummyPixelsPerRow / frameMetaData.HorizontalBinning;
+
+            try
+            {
+                fixed (ushort* ptr = lowGainDummyPixelArray)
+                {
+                    ushort* ptr2 = ptr;
+                    ushort* ptr3 = ptr;
+                    int num5 = (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1) / frameMetaData.VerticalBinning;
+                    // Divisor covers every row at the full width, because reference pixels enter
+                    // the sums here.
+                    int num6 = num * num3;
+                    double num7 = 0.0;
+                    double num8 = 0.0;
+                    lowGainImageStatistics.Brightest.Value = 0u;
+                    lowGainImageStatistics.Dimmest.Value = 65535u;
+
+                    // Statistics are gathered across all rows, including pre- and post-reference
+                    // rows, unlike the image-only variant.
+                    for (int i = 0; i < num; i++)
+                    {
+                        EnsurePixelSpan(ptr, ptr2, num2, lowGainDummyPixelArray.Length);
+                        for (int j = 0; j < num2; j += 2)
+                        {
+                            byte b = rawData[currentIndex + 1];
+                            *ptr2 = (ushort)((rawData[currentIndex] << 4) | (b >> 4));
+                            ptr2[1] = (ushort)(((b & 0xF) << 8) | rawData[currentIndex + 2]);
+                            num7 += *ptr2 + ptr2[1];
+                            num8 += (*ptr2 * *ptr2) + (ptr2[1] * ptr2[1]);
+                            lowGainImageStatistics.HistogramData[*ptr2]++;
+                            lowGainImageStatistics.HistogramData[ptr2[1]]++;
+
+                            if (*ptr2 > lowGainImageStatistics.Brightest.Value)
+                            {
+                                lowGainImageStatistics.Brightest.Value = *ptr2;
+                                lowGainImageStatistics.Brightest.Position.X = j;
+                                lowGainImageStatistics.Brightest.Position.Y = i;
+                            }
+
+                            if (*ptr2 < lowGainImageStatistics.Dimmest.Value && *ptr2 > 0)
+                            {
+                                lowGainImageStatistics.Dimmest.Value = *ptr2;
+                                lowGainImageStatistics.Dimmest.Position.X = j;
+                                lowGainImageStatistics.Dimmest.Position.Y = i;
+                            }
+
+                            if (ptr2[1] > lowGainImageStatistics.Brightest.Value)
+                            {
+                                lowGainImageStatistics.Brightest.Value = ptr2[1];
+                                lowGainImageStatistics.Brightest.Position.X = j;
+                                lowGainImageStatistics.Brightest.Position.Y = i;
+                            }
+
+                            if (ptr2[1] < lowGainImageStatistics.Dimmest.Value && ptr2[1] > 0)
+                            {
+                                lowGainImageStatistics.Dimmest.Value = ptr2[1];
+                                lowGainImageStatistics.Dimmest.Position.X = j;
+                                lowGainImageStatistics.Dimmest.Position.Y = i;
+                            }
+
+                            currentIndex += 3;
+                            ptr2 += 2;
+                        }
+
+                        // The reference data for a row pair arrives after the odd row. The even
+                        // row only reserves its slot and records it in ptr3.
+                        if ((i & 1) == 0)
+                        {
+                            ptr3 = ptr2;
+                            ptr2 += num4;
+                        }
+                        else
+                        {
+                            EnsurePixelSpan(ptr, ptr2, num4, lowGainDummyPixelArray.Length);
+                            EnsurePixelSpan(ptr, ptr3, num4, lowGainDummyPixelArray.Length);
+                            for (int k = 0; k < num4; k += 2)
+                            {
+                                byte b2 = rawData[currentIndex + 1];
+                                *ptr2 = (*ptr3 = (ushort)((rawData[currentIndex] << 4) | (b2 >> 4)));
+                                ptr2[1] = (ptr3[1] = (ushort)(((b2 & 0xF) << 8) | rawData[currentIndex + 2]));
+                                // Each reference value is stored in two rows, so it is weighted
+                                // twice in the sums and counted twice in the histogram. This keeps
+                                // the totals consistent with the divisor num6.
+                                num7 += 2.0 * (*ptr2 + ptr2[1]);
+                                num8 += 2.0 * ((*ptr2 * *ptr2) + (ptr2[1] * ptr2[1]));
+                                lowGainImageStatistics.HistogramData[*ptr3]++;
+                                lowGainImageStatistics.HistogramData[ptr3[1]]++;
+                                lowGainImageStatistics.HistogramData[*ptr2]++;
+                                lowGainImageStatistics.HistogramData[ptr2[1]]++;
+                                if (*ptr2 > lowGainImageStatistics.Brightest.Value)
+                                {
+                                    lowGainImageStatistics.Brightest.Value = *ptr2;
+                                    // X here is the index inside the reference block, not an image
+                                    // column.
+                                    lowGainImageStatistics.Brightest.Position.X = k;
+                                    lowGainImageStatistics.Brightest.Position.Y = i;
+                                }
+
+                                if (*ptr2 < lowGainImageStatistics.Dimmest.Value && *ptr2 > 0)
+                                {
+                                    lowGainImageStatistics.Dimmest.Value = *ptr2;
+                                    lowGainImageStatistics.Dimmest.Position.X = k;
+                                    lowGainImageStatistics.Dimmest.Position.Y = i;
+                                }
+
+                                if (ptr2[1] > lowGainImageStatistics.Brightest.Value)
+                                {
+                                    lowGainImageStatistics.Brightest.Value = ptr2[1];
+                                    lowGainImageStatistics.Brightest.Position.X = k;
+                                    lowGainImageStatistics.Brightest.Position.Y = i;
+                                }
+
+                                if (ptr2[1] < lowGainImageStatistics.Dimmest.Value && ptr2[1] > 0)
+                                {
+                                    lowGainImageStatistics.Dimmest.Value = ptr2[1];
+                                    lowGainImageStatistics.Dimmest.Position.X = k;
+                                    lowGainImageStatistics.Dimmest.Position.Y = i;
+                                }
+
+                                currentIndex += 3;
+                                ptr3 += 2;
+                                ptr2 += 2;
+                            }
+                        }
+                    }
+
+                    if ((lowGainImageStatistics.Dimmest.Value < 10 || lowGainImageStatistics.Dimmest.Value == 65535) && lowGainImageStatistics.HistogramData[0] > 0.0)
+                    {
+                        lowGainImageStatistics.Dimmest.Value = 0u;
+                    }
+
+                    lowGainImageStatistics.Median = (lowGainImageStatistics.Brightest.Value - lowGainImageStatistics.Dimmest.Value + 1u) / 2u + lowGainImageStatistics.Dimmest.Value;
+                    lowGainImageStatistics.Mean = num7 / (double)num6;
+                    lowGainImageStatistics.StandardDeviation = Math.Sqrt((num8 - num7 * num7 / (double)num6) / (double)num6);
+                    num7 = 0.0;
+                    double num9 = 0.0;
+                    double num10 = double.MaxValue;
+                    double num11 = num6 * lowGainImageStatistics.LDCutoff;
+                    lowGainImageStatistics.Mode = 0.0;
+                    lowGainImageStatistics.AntiMode = 0.0;
+                    for (long num12 = lowGainImageStatistics.Dimmest.Value; num12 <= lowGainImageStatistics.Brightest.Value; num12++)
+                    {
+                        if (lowGainImageStatistics.HistogramData[num12] > num9)
+                        {
+                            num9 = lowGainImageStatistics.HistogramData[num12];
+                            lowGainImageStatistics.Mode = num12;
+                        }
+
+                        if (lowGainImageStatistics.HistogramData[num12] < num10)
+                        {
+                            num10 = lowGainImageStatistics.HistogramData[num12];
+                            lowGainImageStatistics.AntiMode = num12;
+                        }
+
+                        if (num7 < num11)
+                        {
+                            lowGainImageStatistics.LCutoff = (ushort)num12;
+                        }
+
+                        num7 += lowGainImageStatistics.HistogramData[num12];
+                    }
+
+                    if (lowGainImageStatistics.UseAbsoluteThresholdsChecked)
+                    {
+                        lowGainImageStatistics.LCutoff = (ushort)lowGainImageStatistics.AbsoluteDimmestThreshold;
+                        lowGainImageStatistics.UCutoff = (ushort)lowGainImageStatistics.AbsoluteBrightestThreshold;
+                    }
+                    else
+                    {
+                        num7 = 0.0;
+                        num11 = num6 * lowGainImageStatistics.UDCutoff;
+                        for (long num13 = lowGainImageStatistics.Brightest.Value; num13 >= lowGainImageStatistics.Dimmest.Value; num13--)
+                        {
+                            if (num7 < num11)
+                            {
+                                lowGainImageStatistics.UCutoff = (ushort)num13;
+                            }
+
+                            num7 += lowGainImageStatistics.HistogramData[num13];
+                        }
+
+                        if (lowGainImageStatistics.UCutoff <= lowGainImageStatistics.Mode)
+                        {
+                            lowGainImageStatistics.UCutoff = (ushort)lowGainImageStatistics.Mode;
+                            if (lowGainImageStatistics.LCutoff >= lowGainImageStatistics.UCutoff)
+                            {
+                                if (lowGainImageStatistics.Dimmest.Value < lowGainImageStatistics.Brightest.Value)
+                                {
+                                    lowGainImageStatistics.LCutoff = (ushort)lowGainImageStatistics.Dimmest.Value;
+                                }
+                                else
+                                {
+                                    lowGainImageStatistics.LCutoff = 0;
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Error parsing image: " + ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// Variant for frames that may be cut short or shifted. It stops at the first row whose
+        /// bytes are not all present, and can place rows starting at StartingExposureRow.
+        /// </summary>
+        private unsafe void GetStraightImageDataWithTotalStatsLowGainOnlyIncomplete(byte[] rawData, int currentIndex, ref ushort[] lowGainDummyPixelArray, LanvenoProFrameMetadata frameMetaData, uint rawDataLength, ref ImageStatistics lowGainImageStatistics)
+        {
+            int num = 0;
+            // Row offset used only when the frame does not begin on row alignment. Zero disables
+            // all the repositioning below.
+            int num2 = (frameMetaData.NonRowAllignedImage ? frameMetaData.StartingExposureRow : 0);
+            int num3 = (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1 + frameMetaData.PreDummyRows + frameMetaData.PostDummyRows) / frameMetaData.VerticalBinning;
+            int num4 = (frameMetaData.ImageStopColumn - frameMetaData.ImageStartColumn + 1) / frameMetaData.HorizontalBinning;
+            int num5 = (frameMetaData.ImageStopColumn - frameMetaData.ImageStartColumn + 1 + frameMetaData.PostDummyPixelsPerRow) / frameMetaData.HorizontalBinning;
+            // Loop row at which writing jumps back to the start of the image area.
+            int num6 = (frameMetaData.PreDummyRows + (frameMetaData.ImageStopRow - num2) + 1) / frameMetaData.VerticalBinning;
+            // Loop row where post-reference rows begin. From here the cursor is placed after all
+            // pre-reference and image rows.
+            int num7 = frameMetaData.PreDummyRows / frameMetaData.VerticalBinning + num3;
+            int num8 = frameMetaData.PostDummyPixelsPerRow / frameMetaData.HorizontalBinning;
+            // Bytes needed for one row of image pixels at 1.5 bytes per 12-bit pixel. For 2048
+            // pixels that is 3072 bytes.
+            int num9 = Convert.ToInt32((double)num4 * 1.5);
+            // Per-row threshold for the truncation check: image bytes plus the reference pixel
+            // count.
+            int num10 = num9 + frameMetaData.PostDummyPixelsPerRow / frameMetaData.HorizontalBinning;
+
+            try
+            {
+                fixed (ushort* ptr = lowGainDummyPixelArray)
+                {
+                    ushort* ptr2 = ptr;
+                    ushort* ptr3 = ptr;
+                    int num11 = (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1) / frameMetaData.VerticalBinning;
+                    int num12 = num3 * num5;
+                    double num13 = 0.0;
+                    double num14 = 0.0;
+                    lowGainImageStatistics.Brightest.Value = 0u;
+                    lowGainImageStatistics.Dimmest.Value = 65535u;
+
+                    for (int i = 0; i < num3; i++)
+                    {
+                        // Stops cleanly on short data instead of reading past the end. Rows not
+                        // reached keep whatever the buffer held before, but the divisors still
+                        // count them.
+                        if (currentIndex + num10 > rawDataLength || currentIndex + num10 > rawData.Length)
+                        {
+                            break;
+                        }
+
+                        // On a shifted frame, the first image row is written at its exposure
+                        // position.
+                        if (i == frameMetaData.PreDummyRows && num2 > 0)
+                        {
+                            num = (frameMetaData.PreDummyRows + (num2 - frameMetaData.ImageStartRow)) * num5;
+                            ptr2 = ptr + num;
+                        }
+
+                        // After the rows at the bottom are filled, writing moves to the top of the
+                        // image area.
+                        if (i == num6 && num2 > 0)
+                        {
+                            num = frameMetaData.PreDummyRows * num5;
+                            ptr2 = ptr + num;
+                        }
+
+                        // Fixes the position of the post-reference rows regardless of earlier
+                        // jumps.
+                        if (i == num7)
+                        {
+                            num = num7 * num5;
+                            ptr2 = ptr + num;
+                        }
+
+                        EnsurePixelSpan(ptr, ptr2, num4, lowGainDummyPixelArray.Length);
+                        for (int j = 0; j < num4; j += 2)
+                        {
+                            byte b = rawData[currentIndex + 1];
+                            *ptr2 = (ushort)((rawData[currentIndex] << 4) | (b >> 4));
+                            ptr2[1] = (ushort)(((b & 0xF) << 8) | rawData[currentIndex + 2]);
+                            // Casting to ulong before adding keeps the sum unsigned. It is then
+                            // widened to double.
+                            num13 += (ulong)*ptr2 + (ulong)ptr2[1];
+                            num14 += (*ptr2 * *ptr2) + (ptr2[1] * ptr2[1]);
+                            lowGainImageStatistics.HistogramData[*ptr2]++;
+                            lowGainImageStatistics.HistogramData[ptr2[1]]++;
+
+                            if (*ptr2 > lowGainImageStatistics.Brightest.Value)
+                            {
+                                lowGainImageStatistics.Brightest.Value = *ptr2;
+                                lowGainImageStatistics.Brightest.Position.X = j;
+                                lowGainImageStatistics.Brightest.Position.Y = i;
+                            }
+
+                            if (*ptr2 < lowGainImageStatistics.Dimmest.Value && *ptr2 > 0)
+                            {
+                                lowGainImageStatistics.Dimmest.Value = *ptr2;
+                                lowGainImageStatistics.Dimmest.Position.X = j;
+                                lowGainImageStatistics.Dimmest.Position.Y = i;
+                            }
+
+                            if (ptr2[1] > lowGainImageStatistics.Brightest.Value)
+                            {
+                                lowGainImageStatistics.Brightest.Value = ptr2[1];
+                                lowGainImageStatistics.Brightest.Position.X = j;
+                                lowGainImageStatistics.Brightest.Position.Y = i;
+                            }
+
+                            if (ptr2[1] < lowGainImageStatistics.Dimmest.Value && ptr2[1] > 0)
+                            {
+                                lowGainImageStatistics.Dimmest.Value = ptr2[1];
+                                lowGainImageStatistics.Dimmest.Position.X = j;
+                                lowGainImageStatistics.Dimmest.Position.Y = i;
+                            }
+
+                            currentIndex += 3;
+                            ptr2 += 2;
+                        }
+
+                        // Only these two sensor types share reference blocks between row pairs.
+                        // Others read reference pixels inline, once per row.
+                        if (Camera.DeviceType == LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE2020.GetHashCode() || Camera.DeviceType == LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE400.GetHashCode())
+                        {
+                            if ((i & 1) == 0)
+                            {
+                                ptr3 = ptr2;
+                                ptr2 += num8;
+                            }
+                            else
+                            {
+                                EnsurePixelSpan(ptr, ptr2, num8, lowGainDummyPixelArray.Length);
+                                EnsurePixelSpan(ptr, ptr3, num8, lowGainDummyPixelArray.Length);
+                                for (int k = 0; k < num8; k += 2)
+                                {
+                                    byte b2 = rawData[currentIndex + 1];
+                                    ushort* ptr4;
+                                    ushort* ptr5;
+                                    ushort value;
+                                    *ptr2 = (value = (ushort)((rawData[currentIndex] << 4) | (b2 >> 4)));
+                                    *(ptr5 = ptr3 + 1) = (*(ptr4 = ptr3) = value);
+                                    // The second pixel overwrites the slot after ptr3, so the
+                                    // previous row ends up holding this pair.
+                                    ptr2[1] = (value = (ushort)(((b2 & 0xF) << 8) | rawData[currentIndex + 2]));
+                                    *ptr5 = value;
+                                    num13 += 2.0 * (*ptr2 + ptr2[1]);
+                                    num14 += 2.0 * ((*ptr2 * *ptr2) + (ptr2[1] * ptr2[1]));
+                                    // Each value is counted once for each of the two rows that
+                                    // hold it.
+                                    lowGainImageStatistics.HistogramData[*ptr4]++;
+                                    lowGainImageStatistics.HistogramData[ptr4[1]]++;
+                                    lowGainImageStatistics.HistogramData[*ptr2]++;
+                                    lowGainImageStatistics.HistogramData[ptr2[1]]++;
+                                    if (*ptr2 > lowGainImageStatistics.Brightest.Value)
+                                    {
+                                        lowGainImageStatistics.Brightest.Value = *ptr2;
+                                        lowGainImageStatistics.Brightest.Position.X = k;
+                                        lowGainImageStatistics.Brightest.Position.Y = i;
+                                    }
+
+                                    if (*ptr2 < lowGainImageStatistics.Dimmest.Value && *ptr2 > 0)
+                                    {
+                                        lowGainImageStatistics.Dimmest.Value = *ptr2;
+                                        lowGainImageStatistics.Dimmest.Position.X = k;
+                                        lowGainImageStatistics.Dimmest.Position.Y = i;
+                                    }
+
+                                    if (ptr2[1] > lowGainImageStatistics.Brightest.Value)
+                                    {
+                                        lowGainImageStatistics.Brightest.Value = ptr2[1];
+                                        lowGainImageStatistics.Brightest.Position.X = k;
+                                        lowGainImageStatistics.Brightest.Position.Y = i;
+                                    }
+
+                                    if (ptr2[1] < lowGainImageStatistics.Dimmest.Value && ptr2[1] > 0)
+                                    {
+                                        lowGainImageStatistics.Dimmest.Value = ptr2[1];
+                                        lowGainImageStatistics.Dimmest.Position.X = k;
+                                        lowGainImageStatistics.Dimmest.Position.Y = i;
+                                    }
+
+                                    currentIndex += 3;
+                                    ptr3 += 2;
+                                    ptr2 += 2;
+                                }
+                            }
+                        }
+                        else
+                        {
+                            // Non-shared layout: reference pixels are unpacked and measured like
+                            // image pixels, once per row.
+                            EnsurePixelSpan(ptr, ptr2, num8, lowGainDummyPixelArray.Length);
+                            for (int l = 0; l < num8; l += 2)
+                            {
+                                byte b3 = rawData[currentIndex + 1];
+                                *ptr2 = (ushort)((rawData[currentIndex] << 4) | (b3 >> 4));
+                                ptr2[1] = (ushort)(((b3 & 0xF) << 8) | rawData[currentIndex + 2]);
+                                num13 += (ulong)*ptr2 + (ulong)ptr2[1];
+                                num14 += (*ptr2 * *ptr2) + (ptr2[1] * ptr2[1]);
+                                lowGainImageStatistics.HistogramData[*ptr2]++;
+                                lowGainImageStatistics.HistogramData[ptr2[1]]++;
+
+                                if (*ptr2 > lowGainImageStatistics.Brightest.Value)
+                                {
+                                    lowGainImageStatistics.Brightest.Value = *ptr2;
+                                    lowGainImageStatistics.Brightest.Position.X = l;
+                                    lowGainImageStatistics.Brightest.Position.Y = i;
+                                }
+
+                                if (*ptr2 < lowGainImageStatistics.Dimmest.Value && *ptr2 > 0)
+                                {
+                                    lowGainImageStatistics.Dimmest.Value = *ptr2;
+                                    lowGainImageStatistics.Dimmest.Position.X = l;
+                                    lowGainImageStatistics.Dimmest.Position.Y = i;
+                                }
+
+                                if (ptr2[1] > lowGainImageStatistics.Brightest.Value)
+                                {
+                                    lowGainImageStatistics.Brightest.Value = ptr2[1];
+                                    lowGainImageStatistics.Brightest.Position.X = l;
+                                    lowGainImageStatistics.Brightest.Position.Y = i;
+                                }
+
+                                if (ptr2[1] < lowGainImageStatistics.Dimmest.Value && ptr2[1] > 0)
+                                {
+                                    lowGainImageStatistics.Dimmest.Value = ptr2[1];
+                                    lowGainImageStatistics.Dimmest.Position.X = l;
+                                    lowGainImageStatistics.Dimmest.Position.Y = i;
+                                }
+
+                                currentIndex += 3;
+                                ptr2 += 2;
+                            }
+                        }
+                    }
+
+                    // Same zero fix-up as the other variants. Without it, an all-zero frame would
+                    // report Dimmest as 65535.
+                    if ((lowGainImageStatistics.Dimmest.Value < 10 || lowGainImageStatistics.Dimmest.Value == 65535) && lowGainImageStatistics.HistogramData[0] > 0.0)
+                    {
+                        lowGainImageStatistics.Dimmest.Value = 0u;
+                    }
+
+                    lowGainImageStatistics.Median = (lowGainImageStatistics.Brightest.Value - lowGainImageStatistics.Dimmest.Value + 1u) / 2u + lowGainImageStatistics.Dimmest.Value;
+                    // The divisor assumes every row arrived. On a truncated frame, Mean and
+                    // StandardDeviation are taken over rows that were never read.
+                    lowGainImageStatistics.Mean = num13 / (double)num12;
+                    lowGainImageStatistics.StandardDeviation = Math.Sqrt((num14 - num13 * num13 / (double)num12) / (double)num12);
+                    num13 = 0.0;
+                    double num15 = 0.0;
+                    double num16 = double.MaxValue;
+                    double num17 = num12 * lowGainImageStatistics.LDCutoff;
+                    lowGainImageStatistics.Mode = 0.0;
+                    lowGainImageStatistics.AntiMode = 0.0;
+                    for (long num18 = lowGainImageStatistics.Dimmest.Value; num18 <= lowGainImageStatistics.Brightest.Value; num18++)
+                    {
+                        if (lowGainImageStatistics.HistogramData[num18] > num15)
+                        {
+                            num15 = lowGainImageStatistics.HistogramData[num18];
+                            lowGainImageStatistics.Mode = num18;
+                        }
+
+                        if (lowGainImageStatistics.HistogramData[num18] < num16)
+                        {
+                            num16 = lowGainImageStatistics.HistogramData[num18];
+                            lowGainImageStatistics.AntiMode = num18;
+                        }
+
+                        if (num13 < num17)
+                        {
+                            lowGainImageStatistics.LCutoff = (ushort)num18;
+                        }
+
+                        num13 += lowGainImageStatistics.HistogramData[num18];
+                    }
+
+                    if (lowGainImageStatistics.UseAbsoluteThresholdsChecked)
+                    {
+                        lowGainImageStatistics.LCutoff = (ushort)lowGainImageStatistics.AbsoluteDimmestThreshold;
+                        lowGainImageStatistics.UCutoff = (ushort)lowGainImageStatistics.AbsoluteBrightestThreshold;
+                    }
+                    else
+                    {
+                        num13 = 0.0;
+                        num17 = num12 * lowGainImageStatistics.UDCutoff;
+                        for (long num19 = lowGainImageStatistics.Brightest.Value; num19 >= lowGainImageStatistics.Dimmest.Value; num19--)
+                        {
+                            if (num13 < num17)
+                            {
+                                lowGainImageStatistics.UCutoff = (ushort)num19;
+                            }
+
+                            num13 += lowGainImageStatistics.HistogramData[num19];
+                        }
+
+                        if (lowGainImageStatistics.UCutoff <= lowGainImageStatistics.Mode)
+                        {
+                            lowGainImageStatistics.UCutoff = (ushort)lowGainImageStatistics.Mode;
+                            if (lowGainImageStatistics.LCutoff >= lowGainImageStatistics.UCutoff)
+                            {
+                                if (lowGainImageStatistics.Dimmest.Value < lowGainImageStatistics.Brightest.Value)
+                                {
+                                    lowGainImageStatistics.LCutoff = (ushort)lowGainImageStatistics.Dimmest.Value;
+                                }
+                                else
+                                {
+                                    lowGainImageStatistics.LCutoff = 0;
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Error parsing image: " + ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// Throws when writing count pixels from rowPtr would leave the array. The count is rounded
+        /// up to even because callers always write pairs, so a count of 3 checks 4 slots.
+        /// </summary>
+        private static unsafe void EnsurePixelSpan(ushort* basePtr, ushort* rowPtr, int count, int length)
+        {
+            // Nothing is written for an empty or negative span, so no check is needed.
+            if (count <= 0)
+            {
+                return;
+            }
+
+            long offset = rowPtr - basePtr;
+            if (offset < 0 || offset + ((count + 1L) & ~1L) > length)
+            {
+                throw new IndexOutOfRangeException();
+            }
+        }
+    }
+}

@@ -1,0 +1,883 @@
+using System;
+using System.Collections.ObjectModel;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Windows;
+using System.Windows.Media.Imaging;
+using CalteBex;
+
+namespace DrataNo
+{
+    public class LanvenoProCameraFromFile : LanvenoProCamera
+    {
+        public LanvenoProCameraFromFile(String filename = "")
+        {
+            this.Type = LanvenoPro.CameraType.FILE;
+
+            this.FileName = filename;
+
+            // The serial number shown for a file-based camera is the file name without its
+            // directory.
+            this.SerialNumber = Path.GetFileName(filename);
+
+            SetDefaultLanvenoFrameCountList();
+            this.SetDefaultLanvenoFrameTypeList();
+            this.SetDefaultSupportedModes();
+
+            this.SetDefaultSupportedPixelFormats();
+            this.SetDefaultGainTables();
+
+        }
+
+        /// <summary>
+        /// The frame count and frame type choices offered by a file-based camera are defined here.
+        /// </summary>
+        protected override void Initialize()
+        {
+            LanvenoFrameCountList = new ObservableCollection<LanvenoPro.LanvenoFrameCountNameValueClass>();
+            LanvenoFrameCountList.Add(new LanvenoPro.LanvenoFrameCountNameValueClass("Normal", LanvenoPro.LanvenoFrameCount.SINGLE));
+            LanvenoFrameCountList.Add(new LanvenoPro.LanvenoFrameCountNameValueClass("Multiple", LanvenoPro.LanvenoFrameCount.MULTIPLE));
+            LanvenoFrameCountList.Add(new LanvenoPro.LanvenoFrameCountNameValueClass("Continuous", LanvenoPro.LanvenoFrameCount.CONTINUOUS));
+
+            LanvenoFrameTypeList = new ObservableCollection<LanvenoPro.LanvenoFrameTypeNameValueClass>();
+            LanvenoFrameTypeList.Add(new LanvenoPro.LanvenoFrameTypeNameValueClass("Normal", LanvenoPro.LanvenoFrameType.NORMAL));
+            LanvenoFrameTypeList.Add(new LanvenoPro.LanvenoFrameTypeNameValueClass("Flat", LanvenoPro.LanvenoFrameType.FLAT));
+            LanvenoFrameTypeList.Add(new LanvenoPro.LanvenoFrameTypeNameValueClass("Dark", LanvenoPro.LanvenoFrameType.DARK));
+            LanvenoFrameTypeList.Add(new LanvenoPro.LanvenoFrameTypeNameValueClass("Flood", LanvenoPro.LanvenoFrameType.FLOOD));
+            LanvenoFrameTypeList.Add(new LanvenoPro.LanvenoFrameTypeNameValueClass("RBI_Flush", LanvenoPro.LanvenoFrameType.RBI_FLUSH));
+            LanvenoFrameTypeList.Add(new LanvenoPro.LanvenoFrameTypeNameValueClass("Bias", LanvenoPro.LanvenoFrameType.BIAS));
+
+        }
+
+        public const int TIFF_RCD_METADATA_OFFSET = 656;
+        public const int BIG_ENDIAN_VALUE = 0x4D; // M
+        public const int LITTLE_ENDIAN_VALUE = 0x49; // I
+
+        public string FileName { get; set; }
+
+        /// <summary>
+        /// This decodes a TIFF held in memory into the given frame. The frame's RawMetaData must
+        /// already be set, because the decoding step reads the metadata from it.
+        /// </summary>
+        public void ProcessDataFromTiff(LanvenoFrame lanvenoFrame, byte[] byteArray)
+        {
+            var ms = new MemoryStream(byteArray);
+
+            TiffBitmapDecoder decoder = new TiffBitmapDecoder(ms, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.Default);
+            var bitmapSource = decoder.Frames[0];
+            var bitmapMetadata = (BitmapMetadata)decoder.Frames[0].Metadata;
+
+
+            var cValue = new Byte[2];
+
+            ms.Seek(0, SeekOrigin.Begin);
+            ms.Read(cValue, 0, cValue.Length);
+
+            // A TIFF file starts with "II" for little-endian byte order or "MM" for big-endian.
+            // Only "II" sets isLittleEndian, so any other header is handled as big-endian.
+            var isLittleEndian = cValue[0] == LITTLE_ENDIAN_VALUE && cValue[1] == LITTLE_ENDIAN_VALUE;
+
+            GetRawDataFromBitmapSourceTIFF(lanvenoFrame, bitmapSource, isLittleEndian, lanvenoFrame.Camera.Type);
+
+            lanvenoFrame.UnscrambleImage = false;
+            lanvenoFrame.UnscrambleImageBandWidth = 0;
+            lanvenoFrame.IsValid = true;
+        }
+
+        public LanvenoFrame ProcessFileData(String fileName = "", int width = 0, int height = 0)
+        {
+            // This initial frame is replaced in every branch except when the file cannot be read.
+            LanvenoFrame lanvenoFrame = new LanvenoFrame(this, 0); ;
+            var startTime = DateTime.Now;
+
+            // An empty argument falls back to the file name given to the constructor.
+            if (String.IsNullOrEmpty(fileName))
+                fileName = this.FileName;
+
+            //
+            // TIF FILES
+            //
+            if (fileName.IndexOf(FILE_EXTENSION_TIF, StringComparison.OrdinalIgnoreCase) >= 0)
+            {
+                Stream imageStreamSource = new FileStream(fileName, FileMode.Open, FileAccess.Read,
+                    FileShare.Read);
+                TiffBitmapDecoder decoder = new TiffBitmapDecoder(imageStreamSource, BitmapCreateOptions.PreservePixelFormat,
+                    BitmapCacheOption.Default);
+                var bitmapSource = decoder.Frames[0];
+                var bitmapMetadata = (BitmapMetadata)decoder.Frames[0].Metadata;
+
+                // This reads 384 bytes starting at a fixed offset in the TIFF file and keeps them
+                // as the frame's saved metadata. The same 384-byte limit is applied to native
+                // frames further down.
+                var cValue = new Byte[384];
+                imageStreamSource.Seek(TIFF_RCD_METADATA_OFFSET, SeekOrigin.Begin);
+                imageStreamSource.Read(cValue, 0, cValue.Length);
+
+                var rawDataCopy = new Byte[2];
+
+
+                imageStreamSource.Seek(0, SeekOrigin.Begin);
+                imageStreamSource.Read(rawDataCopy, 0, rawDataCopy.Length);
+
+                var isLittleEndian = rawDataCopy[0] == LITTLE_ENDIAN_VALUE && rawDataCopy[1] == LITTLE_ENDIAN_VALUE;
+
+
+                // A fresh frame is created here, and the one built at the top of the method is
+                // discarded for this path.
+                lanvenoFrame = new LanvenoFrame(this, 0);
+                lanvenoFrame.RawMetaData = cValue;
+
+                GetRawDataFromBitmapSourceTIFF(lanvenoFrame, bitmapSource, isLittleEndian, LanvenoPro.CameraType.FILE);
+
+                lanvenoFrame.UnscrambleImage = false;
+                lanvenoFrame.UnscrambleImageBandWidth = 0;
+                lanvenoFrame.IsValid = true;
+
+            }
+            //
+            // JPG FILES
+            //
+            else if (fileName.IndexOf(".j", StringComparison.OrdinalIgnoreCase) >= 0)
+            {
+                Stream imageStreamSource = new FileStream(fileName, FileMode.Open, FileAccess.Read,
+              FileShare.Read);
+                JpegBitmapDecoder decoder = new JpegBitmapDecoder(imageStreamSource, BitmapCreateOptions.PreservePixelFormat,
+                    BitmapCacheOption.Default);
+                var bitmapSource = decoder.Frames[0];
+
+                lanvenoFrame = new LanvenoFrame(this, 0);
+                GetRawDataFromBitmapSourceJPEG(lanvenoFrame, bitmapSource);
+
+                lanvenoFrame.UnscrambleImage = false;
+                lanvenoFrame.UnscrambleImageBandWidth = 0;
+                lanvenoFrame.IsValid = true;
+
+            }
+            //
+            // PNG FILES
+            //
+            else if (fileName.IndexOf(".p", StringComparison.OrdinalIgnoreCase) >= 0)
+            {
+                Stream imageStreamSource = new FileStream(fileName, FileMode.Open, FileAccess.Read,
+                    FileShare.Read);
+                PngBitmapDecoder decoder = new PngBitmapDecoder(imageStreamSource, BitmapCreateOptions.PreservePixelFormat,
+                    BitmapCacheOption.Default);
+                var bitmapSource = decoder.Frames[0];
+
+                lanvenoFrame = new LanvenoFrame(this, 0);
+                GetRawDataFromBitmapSource(lanvenoFrame, bitmapSource);
+
+                lanvenoFrame.UnscrambleImage = false;
+                lanvenoFrame.UnscrambleImageBandWidth = 0;
+                lanvenoFrame.IsValid = true;
+
+            }
+            else if (fileName.IndexOf(".f", StringComparison.OrdinalIgnoreCase) >= 0)
+            {
+                var cFITS = new FITSImageProcessing();
+                lanvenoFrame = cFITS.OpenFitsFile(this, fileName);
+
+                lanvenoFrame.UnscrambleImage = false;
+                lanvenoFrame.UnscrambleImageBandWidth = 0;
+                lanvenoFrame.IsValid = true;
+
+            }
+            else if (fileName.IndexOf(FILE_EXTENSION_RAW, StringComparison.OrdinalIgnoreCase) >= 0)
+            {
+                lanvenoFrame = new LanvenoFrame(this, 0);
+
+                lanvenoFrame.RawData = File.ReadAllBytes(fileName);
+                lanvenoFrame.RawDataLength = (uint)lanvenoFrame.RawData.Length;
+
+                lanvenoFrame.FrameMetaData = new LanvenoProFrameMetadata();
+
+                // A raw file carries no dimensions, so the caller must pass width and height whose
+                // product equals the file length in bytes. For example, a 100 x 50 image needs a
+                // 5000-byte file. If the sizes do not match, the method returns null.
+                if (width * height != lanvenoFrame.RawDataLength)
+                {
+                    MessageBox.Show("Raw files do not contain image dimensions", "Warning", MessageBoxButton.OK,
+                   MessageBoxImage.Warning, MessageBoxResult.OK, MessageBoxOptions.DefaultDesktopOnly);
+
+                    return null;
+                }
+
+                lanvenoFrame.UnscrambleImage = false;
+
+                lanvenoFrame.FrameMetaData.DataPixelBitDepth = 16;
+                lanvenoFrame.FrameMetaData.SensorPixelBitDepth = 16;
+                lanvenoFrame.FrameMetaData.PostDummyPixelsPerRow = 0;
+                lanvenoFrame.FrameMetaData.CameraModel = EMPTY_MODEL;
+                lanvenoFrame.FrameMetaData.CameraSerialNumber = EMPTY_MODEL;
+                lanvenoFrame.FrameMetaData.DataZeroPoint = 0;
+                lanvenoFrame.FrameMetaData.HorizontalPixels = width;
+                lanvenoFrame.FrameMetaData.VerticalPixels = height;
+                lanvenoFrame.FrameMetaData.PixelOrderedImage = true;
+
+                lanvenoFrame.FrameMetaData.HDRMode = false;
+                lanvenoFrame.FrameMetaData.ImageStopRow = height - 1;
+                lanvenoFrame.FrameMetaData.ImageStopColumn = width - 1;
+                lanvenoFrame.FrameMetaData.ImageStartColumnOriginal = lanvenoFrame.FrameMetaData.ImageStartColumn;
+                lanvenoFrame.FrameMetaData.ImageStopColumnOriginal = lanvenoFrame.FrameMetaData.ImageStopColumn;
+                lanvenoFrame.FrameMetaData.FrameNumber = 1;
+                lanvenoFrame.FrameMetaData.PostDummyPixelsPerRow = 0;
+                lanvenoFrame.FrameMetaData.HorizontalBinning = 1;
+                lanvenoFrame.FrameMetaData.VerticalBinning = 1;
+                lanvenoFrame.FrameMetaData.IsSoftwareBinning = false;
+
+            }
+            else if (fileName.IndexOf(".bmp", StringComparison.OrdinalIgnoreCase) >= 0)
+            {
+                //
+                // BMP FILES
+                //
+                System.Drawing.Image imageTest = new System.Drawing.Bitmap(fileName);
+                height = imageTest.Height;
+                width = imageTest.Width;
+
+                lanvenoFrame = new LanvenoFrame(this, 0);
+
+                lanvenoFrame.FrameAreaWH = new LanvenoPro.LanvenoRectangleWH(0, 0, width, height);
+                lanvenoFrame.FrameAreaWHTotal = new LanvenoPro.LanvenoRectangleWH(0, 0, width, height);
+
+                byte[] frameByteData = null;
+
+
+                using (MemoryStream memory = new MemoryStream())
+                {
+                    imageTest.Save(memory, ImageFormat.Bmp);
+                    frameByteData = memory.ToArray();
+                }
+
+                lanvenoFrame.FrameMetaData = new LanvenoProFrameMetadata();
+
+                // Only 8-bit indexed and 16-bit grayscale BMPs set a bit depth here. Other pixel
+                // formats keep the default values from the metadata constructor.
+                if (imageTest.PixelFormat == PixelFormat.Format8bppIndexed)
+                {
+                    lanvenoFrame.FrameMetaData.DataPixelBitDepth = 8;
+                    lanvenoFrame.FrameMetaData.SensorPixelBitDepth = 8;
+                }
+                else if (imageTest.PixelFormat == PixelFormat.Format16bppGrayScale)
+                {
+                    lanvenoFrame.FrameMetaData.DataPixelBitDepth = 16;
+                    lanvenoFrame.FrameMetaData.SensorPixelBitDepth = 16;
+                }
+
+                lanvenoFrame.UnscrambleImage = false;
+                lanvenoFrame.FrameMetaData.PostDummyPixelsPerRow = 0;
+                lanvenoFrame.FrameMetaData.CameraModel = EMPTY_MODEL;
+                lanvenoFrame.FrameMetaData.CameraSerialNumber = EMPTY_MODEL;
+                lanvenoFrame.FrameMetaData.DataZeroPoint = 0;
+                lanvenoFrame.FrameMetaData.HorizontalPixels = width;
+                lanvenoFrame.FrameMetaData.VerticalPixels = height;
+                lanvenoFrame.FrameMetaData.PixelOrderedImage = true;
+
+                lanvenoFrame.FrameMetaData.HDRMode = false;
+                lanvenoFrame.FrameMetaData.ImageStopRow = height - 1;
+                lanvenoFrame.FrameMetaData.ImageStopColumn = width - 1;
+                lanvenoFrame.FrameMetaData.ImageStartColumnOriginal = lanvenoFrame.FrameMetaData.ImageStartColumn;
+                lanvenoFrame.FrameMetaData.ImageStopColumnOriginal = lanvenoFrame.FrameMetaData.ImageStopColumn;
+                lanvenoFrame.FrameMetaData.FrameNumber = 1;
+                lanvenoFrame.FrameMetaData.PostDummyPixelsPerRow = 0;
+                lanvenoFrame.FrameMetaData.HorizontalBinning = 1;
+                lanvenoFrame.FrameMetaData.VerticalBinning = 1;
+                lanvenoFrame.FrameMetaData.IsSoftwareBinning = false;
+
+                //
+                // Add the single frame into a separate buffer that includes the BMP metadata
+                //
+                lanvenoFrame.RawMetaData = lanvenoFrame.FrameMetaData.GetByteArray(false);
+
+                // RawData holds the metadata bytes first, followed by the encoded BMP bytes.
+                lanvenoFrame.RawData = new byte[lanvenoFrame.RawMetaData.Length + frameByteData.Length];
+                Buffer.BlockCopy(lanvenoFrame.RawMetaData, 0, lanvenoFrame.RawData, 0, lanvenoFrame.RawMetaData.Length);
+                Buffer.BlockCopy(frameByteData, 0, lanvenoFrame.RawData, lanvenoFrame.RawMetaData.Length, frameByteData.Length);
+
+
+                lanvenoFrame.RawDataLength = (UInt32)lanvenoFrame.RawMetaData.Length;
+
+                lanvenoFrame.IsValid = true;
+            }
+            else
+            {
+                //
+                // *.fti files
+                //
+                lanvenoFrame = new LanvenoFrame(this, 0);
+
+                lanvenoFrame.RawData = File.ReadAllBytes(fileName);
+
+                // Frames without a valid metadata length have already been rejected by this point,
+                // so the metadata can be sliced from the start of RawData.
+                if (lanvenoFrame.RawData != null)
+                {
+                    lanvenoFrame.RawDataLength = (UInt32)lanvenoFrame.RawData.Length;
+
+                    lanvenoFrame.UnscrambleImage = false;
+                    lanvenoFrame.UnscrambleImageBandWidth = this.UnscrambleImageBandWidth;
+                    lanvenoFrame.IsValid = true;
+
+                    //
+                    // Get the bytes which defined the metadata from the frame buffer itself, these should be removed from the frame for metrix analysis
+                    // of when the frame data is converted into a bitmap file.
+                    //
+                    Int32 metadataLength = LanvenoProFrameMetadata.GetMetadataLengthFromArray(lanvenoFrame.RawData);
+                    // A metadata length of zero, or one above 384 bytes, is rejected. In that case
+                    // the user is told and null is returned, so callers must handle a null frame.
+                    if (metadataLength == 0 || metadataLength > 384)
+                    {
+                        System.Windows.Forms.MessageBox.Show(
+                            "Invalid image file.\n\n" +
+                            "FileName:" + fileName + "\n\n" +
+                            "The expected Metadata was incorrect.", "Invalid image file.", System.Windows.Forms.MessageBoxButtons.OK);
+                        return null;
+                    }
+
+                    lanvenoFrame.RawMetaData = new Byte[metadataLength];
+                    Buffer.BlockCopy(lanvenoFrame.RawData, 0, lanvenoFrame.RawMetaData, 0, metadataLength);
+
+                    lanvenoFrame.FrameMetaData = new LanvenoProFrameMetadata(lanvenoFrame.RawMetaData, LanvenoPro.CameraType.FILE);
+
+                    //
+                    // update the current binning values
+                    //
+                    this.HBin = (uint)lanvenoFrame.FrameMetaData.HorizontalBinning;
+                    this.VBin = (uint)lanvenoFrame.FrameMetaData.VerticalBinning;
+
+                    //
+                    // Set default unscramble based on camera model and metadata
+                    //
+                    lanvenoFrame.UnscrambleImage = lanvenoFrame.FrameMetaData.SensorPixelBitDepth == 12 &&
+                                               lanvenoFrame.FrameMetaData.DataPixelBitDepth == 16 &&
+                                               lanvenoFrame.FrameMetaData.CMS2Image == false
+                                                   ? true
+                                                   : false;
+
+                    if (lanvenoFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_KEPLER_2020))
+                    {
+                        this.DeviceType = LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE2020.GetHashCode();
+                    }
+                    else if (lanvenoFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_KEPLER_0400))
+                    {
+                        this.DeviceType = LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE400.GetHashCode();
+                    }
+                    else if (lanvenoFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_KEPLER_4040))
+                    {
+                        this.DeviceType = LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE4040.GetHashCode();
+                    }
+                    else if (lanvenoFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_COBALT_DC230_42))
+                    {
+                        this.DeviceType = LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_DC230_42.GetHashCode();
+                        this.PreDummyPixelNum = lanvenoFrame.FrameMetaData.PreDummyPixelsPerRow;
+                        this.PostDummyPixelNum = lanvenoFrame.FrameMetaData.PostDummyPixelsPerRow;
+                    }
+                    else if (lanvenoFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_COBALT_DC230_84))
+                    {
+                        this.DeviceType = LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_DC230_84.GetHashCode();
+                        this.PreDummyPixelNum = lanvenoFrame.FrameMetaData.PreDummyPixelsPerRow;
+                        this.PostDummyPixelNum = lanvenoFrame.FrameMetaData.PostDummyPixelsPerRow;
+                    }
+                    else if (lanvenoFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_COBALT_DC4320))
+                    {
+                        this.DeviceType = LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_DC4320.GetHashCode();
+                        this.PreDummyPixelNum = lanvenoFrame.FrameMetaData.PreDummyPixelsPerRow;
+                        this.PostDummyPixelNum = lanvenoFrame.FrameMetaData.PostDummyPixelsPerRow;
+                    }
+                    else if (lanvenoFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_KEPLER_6060))
+                    {
+                        this.DeviceType = LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE6060.GetHashCode();
+                        this.PreDummyPixelNum = lanvenoFrame.FrameMetaData.PreDummyPixelsPerRow;
+                        this.PostDummyPixelNum = lanvenoFrame.FrameMetaData.PostDummyPixelsPerRow;
+                    }
+                    else if (lanvenoFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_SONYT_IMX183))
+                    {
+                        this.DeviceType = LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_IMX183.GetHashCode();
+                        this.PreDummyPixelNum = lanvenoFrame.FrameMetaData.PreDummyPixelsPerRow;
+                        this.PostDummyPixelNum = lanvenoFrame.FrameMetaData.PostDummyPixelsPerRow;
+                    }
+                    else if (lanvenoFrame.FrameMetaData.CameraModel.ToUpper().Contains(CAMERA_MODEL_KEPLER_FTM))
+                    {
+                        this.DeviceType = LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_FTM.GetHashCode();
+                        this.PreDummyPixelNum = lanvenoFrame.FrameMetaData.PreDummyPixelsPerRow;
+                        this.PostDummyPixelNum = lanvenoFrame.FrameMetaData.PostDummyPixelsPerRow;
+                    }
+
+                    if (lanvenoFrame.FrameMetaData.HDRMode)
+                    {
+                        if (lanvenoFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_KEPLER_0400) ||
+                            lanvenoFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_KEPLER_0400_2) ||
+                            lanvenoFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_KEPLER_0400_3) ||
+                            lanvenoFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_KEPLER_0400_4))
+                        {
+                            this.SetDefaultGainTablesKepler0400(true);
+                        }
+                        else if (lanvenoFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_KEPLER_4040))
+                        {
+                            this.SetDefaultGainTablesKepler4040(true);
+                        }
+                        else if (lanvenoFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_KEPLER_6060))
+                        {
+                            this.SetDefaultGainTablesKepler6060(true);
+                        }
+                        else
+                        {
+                            this.SetDefaultGainTables();
+                        }
+                    }
+                }
+                else
+                    return null;
+
+            }
+
+            // This second pass runs for every file type and sets the device type and gain tables
+            // from the camera model. Gain tables for the matched GSENSE models are loaded whether
+            // or not HDR mode is on.
+            if (lanvenoFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_KEPLER_2020))
+            {
+                this.DeviceType = LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE2020.GetHashCode();
+                // The 2020 model is given the same gain tables as the 0400 model.
+                this.SetDefaultGainTablesKepler0400(true);
+            }
+            else if (lanvenoFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_KEPLER_0400) ||
+                       lanvenoFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_KEPLER_0400_2) ||
+                       lanvenoFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_KEPLER_0400_3) ||
+                       lanvenoFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_KEPLER_0400_4))
+            {
+                this.DeviceType = LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE400.GetHashCode();
+                this.SetDefaultGainTablesKepler0400(true);
+            }
+            else if (lanvenoFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_KEPLER_4040))
+            {
+                this.DeviceType = LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE4040.GetHashCode();
+                this.SetDefaultGainTablesKepler4040(true);
+            }
+            else if (lanvenoFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_KEPLER_6060))
+            {
+                this.DeviceType = LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE6060.GetHashCode();
+                this.SetDefaultGainTablesKepler6060(true);
+            }
+            else if (lanvenoFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_COBALT_DC230_84))
+            {
+                this.DeviceType = LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_DC230_84.GetHashCode();
+            }
+            else if (lanvenoFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_COBALT_DC4320))
+            {
+                this.DeviceType = LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_DC4320.GetHashCode();
+            }
+            else if (lanvenoFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_SONYT_IMX183))
+            {
+                this.DeviceType = LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_IMX183.GetHashCode();
+            }
+            else if (lanvenoFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_KEPLER_FTM))
+            {
+                this.DeviceType = LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_FTM.GetHashCode();
+            }
+
+            this.MaxImageHeight = lanvenoFrame.FrameMetaData.VerticalPixels;
+            this.MaxImageWidth = lanvenoFrame.FrameMetaData.HorizontalPixels;
+            // Image size is taken from the inclusive start and stop indices. For example, rows 0
+            // to 1023 give 1023 - 0 + 1 = 1024.
+            this.ImageHeight = (lanvenoFrame.FrameMetaData.ImageStopRow - lanvenoFrame.FrameMetaData.ImageStartRow) + 1;
+            this.ImageWidth = (lanvenoFrame.FrameMetaData.ImageStopColumn - lanvenoFrame.FrameMetaData.ImageStartColumn) + 1;
+            this.PreDummyPixelNum = lanvenoFrame.FrameMetaData.PreDummyPixelsPerRow;
+            this.PreFrameDummyRowCount = lanvenoFrame.FrameMetaData.PreDummyRows;
+            this.ImageAreaWH = new LanvenoPro.LanvenoRectangleWH(lanvenoFrame.FrameMetaData.ImageStartColumn,
+                lanvenoFrame.FrameMetaData.ImageStartRow, ImageWidth, ImageHeight);
+            this.VisibleArea = new LanvenoPro.LanvenoRectangle(lanvenoFrame.FrameMetaData.ImageStartColumn,
+                lanvenoFrame.FrameMetaData.ImageStartRow,
+                lanvenoFrame.FrameMetaData.ImageStopColumn, lanvenoFrame.FrameMetaData.ImageStopRow);
+            this.VisibleAreaWH = this.ImageAreaWH;
+
+
+            lanvenoFrame.CameraID = this.FileName;
+
+            var ts = DateTime.Now - startTime;
+            // The elapsed time is logged as seconds and milliseconds only, so any whole minutes
+            // are dropped from the reading.
+            this.LogEvent("Open file: " + fileName + " time: " + ts.Seconds.ToString("00") + "." + ts.Milliseconds.ToString("000"));
+
+            return lanvenoFrame;
+
+        }
+
+        /// <summary>
+        /// Scan the metadata for camera type before we would load any gain tables
+        /// </summary>
+        public void SetFileGainTables(LanvenoFrame lanvenoFrame)
+        {
+            if (lanvenoFrame.FrameMetaData.HDRMode)
+            {
+                if (lanvenoFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_KEPLER_0400))
+                {
+                    this.SetDefaultGainTablesKepler0400(true);
+                }
+                else if (lanvenoFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_KEPLER_4040))
+                {
+                    this.SetDefaultGainTablesKepler4040(true);
+                }
+                else if (lanvenoFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_COBALT_DC230_84))
+                {
+                    this.SetDefaultGainTablesCobaltDC230(true);
+                }
+                else
+                {
+                    this.SetDefaultGainTables();
+                }
+            }
+        }
+
+        /// <summary>
+        /// This converts a decoded 8-bit or 16-bit grayscale bitmap into a metadata header followed
+        /// by 16-bit pixels. When no metadata is passed in, a default header is built from the
+        /// bitmap and the camera's current settings.
+        /// </summary>
+        private void GetRawDataFromBitmapSource(LanvenoFrame lanvenoFrame, BitmapSource bitmapSource, LanvenoProFrameMetadata frameMetaData = null)
+        {
+
+            Int32 rowBytes = Convert.ToInt32(bitmapSource.PixelWidth * 2);
+            Int32 totalBytes = rowBytes * bitmapSource.PixelHeight;
+
+            if (frameMetaData == null)
+            {
+                var projectMetaData = new LanvenoProFrameMetadata();
+                projectMetaData.SensorPixelBitDepth = LanvenoPro.FPROIMAGEDATABITDEPTH.FPRO_IMAGE_DATA_BITDEPTHMONO16.GetHashCode();
+                projectMetaData.DataPixelBitDepth = LanvenoPro.FPROIMAGEDATABITDEPTH.FPRO_IMAGE_DATA_BITDEPTHMONO16.GetHashCode();
+                projectMetaData.PostDummyPixelsPerRow = 0;
+                projectMetaData.HDRMode = false;
+                projectMetaData.SetPaddedModel(this.Model);
+                projectMetaData.SetPaddedSerialNumber(this.SerialNumber);
+                projectMetaData.HorizontalPixels = bitmapSource.PixelWidth;
+                projectMetaData.VerticalPixels = bitmapSource.PixelHeight;
+                projectMetaData.ImageStartRow = 0;
+                projectMetaData.ImageStopRow = bitmapSource.PixelHeight - 1;
+                projectMetaData.ImageStartColumn = 0;
+                projectMetaData.ImageStopColumn = bitmapSource.PixelWidth - 1;
+                projectMetaData.ImageStartColumnOriginal = projectMetaData.ImageStartColumn;
+                projectMetaData.ImageStopColumnOriginal = projectMetaData.ImageStopColumn;
+
+                projectMetaData.PreDummyRows = 0;
+                projectMetaData.PostDummyRows = 0;
+                projectMetaData.ExposureTime = this.ExposureTime;
+                projectMetaData.SensorColdTemp = Convert.ToInt32(this.BaseTemperature);
+                projectMetaData.SensorTemp = Convert.ToInt32(this.Temperature);
+                projectMetaData.HDRMode = false;
+                projectMetaData.HorizontalBinning = 1;
+                projectMetaData.VerticalBinning = 1;
+                projectMetaData.UseShiftedAveraging = false;
+                projectMetaData.IsStackedFrame = false;
+                projectMetaData.IsHighFrame = false;
+                projectMetaData.IsMergedFrame = false;
+                projectMetaData.IsSoftwareBinning = false;
+                projectMetaData.IsCorrectedFrame = false;
+                projectMetaData.IsFilterWheel1Used = false;
+                projectMetaData.IsFilterWheel2Used = false;
+                projectMetaData.FrameNumber = 1;
+                projectMetaData.FirmwareVersion = this.GetFWRevision();
+
+                frameMetaData = projectMetaData;
+
+            }
+
+            // The buffer length is the metadata length plus two bytes per pixel, since the output
+            // is always 16 bits per pixel. For example, a 10 x 10 image needs 200 bytes plus the
+            // metadata.
+            lanvenoFrame.RawDataLength = (UInt32)(totalBytes + frameMetaData.MetadataLength);
+            lanvenoFrame.FrameMetaData = frameMetaData;
+
+            //
+            // Copy metadata to frame
+            //
+            var metaDataArray = frameMetaData.GetByteArray(false);
+            lanvenoFrame.RawData = new byte[(Int32)lanvenoFrame.RawDataLength];
+            Buffer.BlockCopy(metaDataArray, 0, lanvenoFrame.RawData, 0, frameMetaData.MetadataLength);
+
+            var scanLine_Mono8_bmp = new Byte[bitmapSource.PixelWidth * bitmapSource.PixelHeight];
+
+
+            //
+            // Mono16 grayscale bitmapsource colors are not in the correct order for us
+            //
+            var scanLine_Mono16_bmp = new UInt16[bitmapSource.PixelWidth * bitmapSource.PixelHeight];
+            try
+            {
+                // This first tries to read the pixels as 8-bit values and widen them to 16 bits.
+                // If CopyPixels throws, for example on a 16-bit source, the catch block reads
+                // 16-bit pixels instead.
+                bitmapSource.CopyPixels(scanLine_Mono8_bmp, bitmapSource.PixelWidth, 0);
+
+                for (int i = 0; i < (bitmapSource.PixelWidth * bitmapSource.PixelHeight); ++i)
+                {
+                    var rgb16 = new byte[2];
+                    rgb16[0] = (byte)0;
+                    rgb16[1] = scanLine_Mono8_bmp[i];
+
+                    // After the reverse, the 8-bit value sits in byte 0. On a little-endian host,
+                    // ToUInt16 then yields the value itself, so 200 becomes 200.
+                    Array.Reverse(rgb16);
+                    scanLine_Mono16_bmp[i] = BitConverter.ToUInt16(rgb16, 0);
+                }
+            }
+            catch
+            {
+                bitmapSource.CopyPixels(scanLine_Mono16_bmp, bitmapSource.PixelWidth * 2, 0);
+
+                var rgb16 = new byte[2];
+                for (int i = 0; i < (bitmapSource.PixelWidth * bitmapSource.PixelHeight); ++i)
+                {
+                    // The two bytes of each 16-bit pixel are swapped. For example, on a
+                    // little-endian host 0x1234 becomes 0x3412.
+                    rgb16[0] = (byte)((scanLine_Mono16_bmp[i] & 0xFF00) >> 8);
+                    rgb16[1] = (byte)(scanLine_Mono16_bmp[i] & 0X00FF);
+
+                    scanLine_Mono16_bmp[i] = BitConverter.ToUInt16(rgb16, 0);
+                }
+            }
+
+
+            Buffer.BlockCopy(scanLine_Mono16_bmp, 0, lanvenoFrame.RawData, frameMetaData.MetadataLength, totalBytes);
+        }
+
+        /// <summary>
+        /// This works the same way as GetRawDataFromBitmapSource, but always builds a fresh default
+        /// metadata header.
+        /// </summary>
+        private void GetRawDataFromBitmapSourceJPEG(LanvenoFrame lanvenoFrame, BitmapSource bitmapSource)
+        {
+
+            //
+            // This will be placed at the top of the flat file, followed by the 16bit gray scale pixels
+            //
+            var projectMetaData = new LanvenoProFrameMetadata();
+
+            Int32 rowBytes = Convert.ToInt32(bitmapSource.PixelWidth * 2);
+            Int32 totalBytes = rowBytes * bitmapSource.PixelHeight;
+
+            lanvenoFrame.RawDataLength = (UInt32)(totalBytes + projectMetaData.MetadataLength);
+
+            projectMetaData.SensorPixelBitDepth = LanvenoPro.FPROIMAGEDATABITDEPTH.FPRO_IMAGE_DATA_BITDEPTHMONO16.GetHashCode();
+            projectMetaData.DataPixelBitDepth = LanvenoPro.FPROIMAGEDATABITDEPTH.FPRO_IMAGE_DATA_BITDEPTHMONO16.GetHashCode();
+            projectMetaData.PostDummyPixelsPerRow = 0;
+            projectMetaData.HDRMode = false;
+            projectMetaData.SetPaddedModel(this.Model);
+            projectMetaData.SetPaddedSerialNumber(this.SerialNumber);
+            projectMetaData.HorizontalPixels = bitmapSource.PixelWidth;
+            projectMetaData.VerticalPixels = bitmapSource.PixelHeight;
+            projectMetaData.ImageStartRow = 0;
+            projectMetaData.ImageStopRow = bitmapSource.PixelHeight - 1;
+            projectMetaData.ImageStartColumn = 0;
+            projectMetaData.ImageStopColumn = bitmapSource.PixelWidth - 1;
+            projectMetaData.ImageStartColumnOriginal = projectMetaData.ImageStartColumn;
+            projectMetaData.ImageStopColumnOriginal = projectMetaData.ImageStopColumn;
+            projectMetaData.PreDummyRows = 0;
+            projectMetaData.PostDummyRows = 0;
+            projectMetaData.ExposureTime = this.ExposureTime;
+            projectMetaData.SensorColdTemp = Convert.ToInt32(this.BaseTemperature);
+            projectMetaData.SensorTemp = Convert.ToInt32(this.Temperature);
+            projectMetaData.HDRMode = false;
+            projectMetaData.HorizontalBinning = 1;
+            projectMetaData.VerticalBinning = 1;
+            projectMetaData.UseShiftedAveraging = false;
+            projectMetaData.IsStackedFrame = false;
+            projectMetaData.IsHighFrame = false;
+            projectMetaData.IsMergedFrame = false;
+            projectMetaData.IsSoftwareBinning = false;
+            projectMetaData.IsCorrectedFrame = false;
+            projectMetaData.IsFilterWheel1Used = false;
+            projectMetaData.IsFilterWheel2Used = false;
+            projectMetaData.FrameNumber = 1;
+            projectMetaData.FirmwareVersion = this.GetFWRevision();
+
+            lanvenoFrame.FrameMetaData = projectMetaData;
+
+            //
+            // Copy metadata to frame
+            //
+            var metaDataArray = projectMetaData.GetByteArray(false);
+            lanvenoFrame.RawData = new byte[(Int32)lanvenoFrame.RawDataLength];
+            Buffer.BlockCopy(metaDataArray, 0, lanvenoFrame.RawData, 0, projectMetaData.MetadataLength);
+
+            var scanLine_Mono8_bmp = new Byte[bitmapSource.PixelWidth * bitmapSource.PixelHeight];
+
+
+            //
+            // Mono16 grayscale bitmapsource colors are not in the correct order for us
+            //
+            var scanLine_Mono16_bmp = new UInt16[bitmapSource.PixelWidth * bitmapSource.PixelHeight];
+            try
+            {
+                bitmapSource.CopyPixels(scanLine_Mono8_bmp, bitmapSource.PixelWidth, 0);
+
+                for (int i = 0; i < (bitmapSource.PixelWidth * bitmapSource.PixelHeight); ++i)
+                {
+                    var rgb16 = new byte[2];
+                    rgb16[0] = (byte)0;
+                    rgb16[1] = scanLine_Mono8_bmp[i];
+
+                    Array.Reverse(rgb16);
+                    scanLine_Mono16_bmp[i] = BitConverter.ToUInt16(rgb16, 0);
+                }
+            }
+            catch
+            {
+                bitmapSource.CopyPixels(scanLine_Mono16_bmp, bitmapSource.PixelWidth * 2, 0);
+
+                var rgb16 = new byte[2];
+                for (int i = 0; i < (bitmapSource.PixelWidth * bitmapSource.PixelHeight); ++i)
+                {
+                    rgb16[0] = (byte)((scanLine_Mono16_bmp[i] & 0xFF00) >> 8);
+                    rgb16[1] = (byte)(scanLine_Mono16_bmp[i] & 0X00FF);
+
+                    scanLine_Mono16_bmp[i] = BitConverter.ToUInt16(rgb16, 0);
+                }
+            }
+
+
+            Buffer.BlockCopy(scanLine_Mono16_bmp, 0, lanvenoFrame.RawData, projectMetaData.MetadataLength, totalBytes);
+        }
+
+        /// <summary>
+        /// This builds RawData from a TIFF bitmap, reusing the metadata saved in the file when it
+        /// is valid.
+        /// </summary>
+        private void GetRawDataFromBitmapSourceTIFF(LanvenoFrame lanvenoFrame, BitmapSource bitmapSource, Boolean isLittleEndian, LanvenoPro.CameraType cameraType)
+        {
+            //
+            // Get frame metadata which was saved in the file prior to saving it.
+            //
+            var frameMetaData = new LanvenoProFrameMetadata(lanvenoFrame.RawMetaData, cameraType);
+
+            // An 8 bpp source uses one byte per pixel in a row. Every other format is treated as
+            // two bytes per pixel, and 32 bpp sources are reduced to 16 bits below.
+            Int32 rowBytes = Convert.ToInt32(bitmapSource.PixelWidth * (bitmapSource.Format.BitsPerPixel == 8 ? 1 : 2));
+            Int32 totalBytes = rowBytes * bitmapSource.PixelHeight;
+
+            //
+            // Check to see if proper metadata exists in the buffer
+            //
+            var markerNumber = LanvenoProFrameMetadata.GetMetadataMagicNumberFromArray(lanvenoFrame.RawMetaData);
+            // When the bytes do not carry the expected marker, a default metadata block is built
+            // from the bitmap itself, so the frame still has a consistent header followed by pixel
+            // data.
+            if (frameMetaData.MagicNumber != 0x4D657461)
+            {
+                // Recreate a default metadata array and continue with the processing of the file data
+                var metadata = new LanvenoProFrameMetadata();
+                lanvenoFrame.RawDataLength = (UInt32)(totalBytes + metadata.MetadataLength);
+                metadata.SensorPixelBitDepth = bitmapSource.Format.BitsPerPixel;
+                metadata.DataPixelBitDepth = bitmapSource.Format.BitsPerPixel;
+                metadata.PostDummyPixelsPerRow = 0;
+                metadata.HDRMode = false;
+                metadata.SetPaddedModel(this.Model);
+                metadata.SetPaddedSerialNumber(this.SerialNumber);
+                metadata.HorizontalPixels = bitmapSource.PixelWidth;
+                metadata.VerticalPixels = bitmapSource.PixelHeight;
+                metadata.ImageStartRow = 0;
+                metadata.ImageStopRow = bitmapSource.PixelHeight - 1;
+                metadata.ImageStartColumn = 0;
+                metadata.ImageStopColumn = bitmapSource.PixelWidth - 1;
+                metadata.ImageStartColumnOriginal = metadata.ImageStartColumn;
+                metadata.ImageStopColumnOriginal = metadata.ImageStopColumn;
+                metadata.PreDummyRows = 0;
+                metadata.PostDummyRows = 0;
+                metadata.ExposureTime = this.ExposureTime;
+                metadata.SensorColdTemp = Convert.ToInt32(this.BaseTemperature);
+                metadata.SensorTemp = Convert.ToInt32(this.Temperature);
+                metadata.HDRMode = false;
+                metadata.HorizontalBinning = 1;
+                metadata.VerticalBinning = 1;
+                metadata.UseShiftedAveraging = false;
+                metadata.IsStackedFrame = false;
+                metadata.IsHighFrame = false;
+                metadata.IsMergedFrame = false;
+                metadata.IsSoftwareBinning = false;
+                metadata.IsCorrectedFrame = false;
+                metadata.IsFilterWheel1Used = false;
+                metadata.IsFilterWheel2Used = false;
+                // The byte order of the TIFF header decides the pixel order stored in the rebuilt
+                // metadata. GetEndianArray later uses that value to lay out the pixel bytes.
+                metadata.PixelOrderedImage = isLittleEndian;
+                metadata.FrameNumber = 1;
+                metadata.FirmwareVersion = this.GetFWRevision();
+
+                frameMetaData = metadata;
+            }
+            else
+            {
+                lanvenoFrame.RawDataLength = (UInt32)(totalBytes + frameMetaData.MetadataLength);
+            }
+
+            lanvenoFrame.FrameMetaData = frameMetaData;
+
+            //
+            // Copy metadata to frame
+            //
+            var metaDataArray = frameMetaData.GetByteArray(false);
+            lanvenoFrame.RawData = new byte[(Int32)lanvenoFrame.RawDataLength];
+            Buffer.BlockCopy(metaDataArray, 0, lanvenoFrame.RawData, 0, frameMetaData.MetadataLength);
+
+
+            var targetImageRaw = new UInt16[bitmapSource.PixelWidth * bitmapSource.PixelHeight];
+            if (bitmapSource.Format.BitsPerPixel == 32)
+            {
+                var sourceImageRaw = new Int32[bitmapSource.PixelWidth * bitmapSource.PixelHeight];
+                bitmapSource.CopyPixels(sourceImageRaw, bitmapSource.PixelWidth * 4, 0);
+
+
+                for (int i = 0; i < targetImageRaw.Length; i++)
+                {
+                    // Each 32-bit sample is divided by 65537 and rounded to the nearest integer by
+                    // adding 0.5 before truncation. For example, 655370 / 65537 = 10.0, so it
+                    // becomes 10, and 688138 / 65537 ≈ 10.5, so it becomes 11.
+                    targetImageRaw[i] = (UInt16)(sourceImageRaw[i] / 65537.0 + 0.5);
+                }
+            }
+            else
+            {
+                // 8 and 16bit
+                bitmapSource.CopyPixels(targetImageRaw, rowBytes, 0);
+            }
+
+            // Pixels are written in the byte order recorded in the metadata, not in the host
+            // order. A reader of RawData must therefore honour PixelOrderedImage.
+            var endianArray = GetEndianArray(targetImageRaw, frameMetaData.PixelOrderedImage);
+            Buffer.BlockCopy(endianArray, 0, lanvenoFrame.RawData, frameMetaData.MetadataLength, totalBytes);
+        }
+
+        /// <summary>
+        /// This packs 16-bit pixels into bytes in the requested byte order. The output is always
+        /// twice as long as the input array.
+        /// </summary>
+        private Byte[] GetEndianArray(UInt16[] targetArray, Boolean isLittleEndian)
+        {
+            var pixelArray = new Byte[targetArray.Length * 2];
+
+            var index = 0;
+
+            // In little-endian order the low byte comes first. For example, 0x1234 is stored as
+            // 0x34, 0x12. Otherwise the high byte comes first, giving 0x12, 0x34.
+            if (isLittleEndian)
+            {
+                for (int i = 0; i < targetArray.Length; ++i)
+                {
+                    pixelArray[index] = (Byte)targetArray[i];
+                    pixelArray[index + 1] = (Byte)(targetArray[i] >> 8);
+                    index = index + 2;
+                }
+            }
+            else
+            {
+                for (int i = 0; i < targetArray.Length; ++i)
+                {
+                    pixelArray[index] = (Byte)(targetArray[i] >> 8);
+                    pixelArray[index + 1] = (Byte)targetArray[i];
+                    index = index + 2;
+                }
+
+            }
+
+            return pixelArray;
+        }
+    }
+}

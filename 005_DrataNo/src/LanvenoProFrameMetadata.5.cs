@@ -1,0 +1,377 @@
+using CalteBex;
+using System;
+using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
+
+using static LanvenoPro.Imports;
+
+namespace DrataNo
+{
+    public partial class LanvenoProFrameMetadata
+    {
+        /// <summary>
+        /// Decodes a version 2 header starting at currentIndex, field by field in a fixed order, so
+        /// every step must advance currentIndex by exactly the bytes it consumes or all later
+        /// fields shift. Multi-byte values are big-endian and are reversed on little-endian hosts
+        /// before BitConverter reads them.
+        /// </summary>
+        private void ParseMetadataVersion2(byte[] metadata, int currentIndex, DateTime captureDatetime, LanvenoPro.CameraType cameraType)
+        {
+            LanvenoProCameraManager cameraManager = LanvenoProCameraManager.Instance;
+            byte[] byteArray2 = new byte[2];
+            byte[] byteArray4 = new byte[4];
+            // NOTE: This is used to deduce the command delay sign.
+            int commandDelaySign = 1;
+            // Strips every character except letters, digits, whitespace, '-', ':' and '.', so
+            // padding and control bytes in fixed-width text fields drop out before Trim.
+            Regex rgx = new Regex("[^a-zA-Z0-9\\s\\-\\:\\.]");
+
+            CameraModel = Encoding.UTF8.GetString(metadata, currentIndex, CAMERA_MODEL_SIZE);
+            CameraModel = rgx.Replace(CameraModel, String.Empty).Trim();
+            currentIndex += CAMERA_MODEL_SIZE;
+
+            CameraSerialNumber = Encoding.UTF8.GetString(metadata, currentIndex, CAMERA_SERIAL_NUMBER_SIZE);
+            CameraSerialNumber = rgx.Replace(CameraSerialNumber, String.Empty).Trim();
+            currentIndex += CAMERA_SERIAL_NUMBER_SIZE;
+
+            Array.Copy(metadata, currentIndex, byteArray4, 0, 4);
+            if (BitConverter.IsLittleEndian) Array.Reverse(byteArray4);
+            FirmwareVersion = BitConverter.ToUInt32(byteArray4, 0);
+            currentIndex += 4;
+
+            Array.Copy(metadata, currentIndex, byteArray2, 0, 2);
+            if (BitConverter.IsLittleEndian) Array.Reverse(byteArray2);
+            TemperatureSetPoint = BitConverter.ToInt16(byteArray2, 0);
+            currentIndex += 2;
+
+            CoolerDutyCycle = metadata[currentIndex];
+            currentIndex += 1;
+
+            SensorPixelBitDepth = metadata[currentIndex];
+            currentIndex += 1;
+
+            DataPixelBitDepthOriginal = metadata[currentIndex];
+
+            // The low nibble holds the data bit depth minus one and the high nibble the zero
+            // point; a byte of 0x2B gives a depth of 12 and a zero point of 2.
+            DataPixelBitDepth = (metadata[currentIndex] & 0x0F) + 1;
+            DataZeroPoint = ((metadata[currentIndex] & 0xF0) >> 4);
+
+            currentIndex += 1;
+            
+            Array.Copy(metadata, currentIndex, byteArray2, 0, 2);
+            if (BitConverter.IsLittleEndian) Array.Reverse(byteArray2);
+            HorizontalPixels = BitConverter.ToUInt16(byteArray2, 0);
+            currentIndex += 2;
+
+            Array.Copy(metadata, currentIndex, byteArray2, 0, 2);
+            if (BitConverter.IsLittleEndian) Array.Reverse(byteArray2);
+            VerticalPixels = BitConverter.ToUInt16(byteArray2, 0);
+            currentIndex += 2;
+
+            Array.Copy(metadata, currentIndex, byteArray4, 0, 4);
+            if (BitConverter.IsLittleEndian) Array.Reverse(byteArray4);
+            ExposureTime = BitConverter.ToInt32(byteArray4, 0);
+            currentIndex += 4;
+
+            Array.Copy(metadata, currentIndex, byteArray2, 0, 2);
+            if (BitConverter.IsLittleEndian) Array.Reverse(byteArray2);
+            SensorColdTemp = BitConverter.ToInt16(byteArray2, 0);
+            currentIndex += 2;
+
+            Array.Copy(metadata, currentIndex, byteArray2, 0, 2);
+            if (BitConverter.IsLittleEndian) Array.Reverse(byteArray2);
+            SensorTemp = BitConverter.ToInt16(byteArray2, 0);
+            currentIndex += 2;
+
+            GlobalGain = metadata[currentIndex];
+            currentIndex += 1;
+
+            LowGain = metadata[currentIndex];
+            currentIndex += 1;
+
+            HighGain = metadata[currentIndex];
+            currentIndex += 1;
+
+            PostDummyPixelsPerRow = metadata[currentIndex];
+            currentIndex += 1;
+
+            PreDummyPixelsPerRow = metadata[currentIndex];
+            currentIndex += 1;
+
+            ControlBlock = metadata[currentIndex];
+            DeadPixelCorrection = ((metadata[currentIndex] & 0x80) > 0);
+            PixelOrderedImage = ((metadata[currentIndex] & 0x40) > 0);
+            HDRMode = ((metadata[currentIndex] & 0x20) > 0);
+            LowNoise = ((metadata[currentIndex] & 0x10) > 0);
+            LowDarkCurrent = ((metadata[currentIndex] & 0x8) > 0);
+            HorizontalScanDirectionInvert = ((metadata[currentIndex] & 0x4) > 0);
+            // Unlike the other flags in this byte, this one is true when its bit is clear.
+            VerticalScanDirectionInvert = ((metadata[currentIndex] & 0x2) == 0);
+            NonRowAllignedImage = ((metadata[currentIndex] & 0x1) > 0);
+            currentIndex += 1;
+
+            HorizontalBinning = metadata[currentIndex];
+            currentIndex += 1;
+
+            VerticalBinning = metadata[currentIndex];
+            currentIndex += 1;
+
+            // Three-byte fields are read into the low three bytes of a big-endian word with a zero
+            // high byte, so the result is never negative; bytes 0x01 0x02 0x03 give 66051.
+            byteArray4[0] = 0;
+            Array.Copy(metadata, currentIndex, byteArray4, 1, 3);
+            if (BitConverter.IsLittleEndian) Array.Reverse(byteArray4);
+            BlackLevelAdjust = BitConverter.ToInt32(byteArray4, 0);
+            currentIndex += 3;
+
+            Array.Copy(metadata, currentIndex, byteArray2, 0, 2);
+            if (BitConverter.IsLittleEndian) Array.Reverse(byteArray2);
+            BlackLevelSun = BitConverter.ToInt16(byteArray2, 0);
+            currentIndex += 2;
+
+            Array.Copy(metadata, currentIndex, byteArray2, 0, 2);
+            // The first big-endian byte is passed through CheckForSignMagnitude, which also sets
+            // commandDelaySign; the sign must be set before the multiply below, and each delay
+            // field sets it afresh, so the order of these calls matters.
+            byteArray2[0] = CheckForSignMagnitude(byteArray2[0], ref commandDelaySign);
+            if (BitConverter.IsLittleEndian) Array.Reverse(byteArray2);
+            ShutterOpenDelay = BitConverter.ToInt16(byteArray2, 0) * commandDelaySign;
+            currentIndex += 2;
+
+            Array.Copy(metadata, currentIndex, byteArray2, 0, 2);
+            byteArray2[0] = CheckForSignMagnitude(byteArray2[0], ref commandDelaySign);
+            if (BitConverter.IsLittleEndian) Array.Reverse(byteArray2);
+            ShutterCloseDelay = BitConverter.ToInt16(byteArray2, 0) * commandDelaySign;
+            currentIndex += 2;
+
+            Array.Copy(metadata, currentIndex, byteArray2, 0, 2);
+            byteArray2[0] = CheckForSignMagnitude(byteArray2[0], ref commandDelaySign);
+            if (BitConverter.IsLittleEndian) Array.Reverse(byteArray2);
+            IlluminationStartDelay = BitConverter.ToInt16(byteArray2, 0) * commandDelaySign;
+            currentIndex += 2;
+
+            Array.Copy(metadata, currentIndex, byteArray2, 0, 2);
+            byteArray2[0] = CheckForSignMagnitude(byteArray2[0], ref commandDelaySign);
+            if (BitConverter.IsLittleEndian) Array.Reverse(byteArray2);
+            IlluminationStopDelay = BitConverter.ToInt16(byteArray2, 0) * commandDelaySign;
+            currentIndex += 2;
+
+            Array.Copy(metadata, currentIndex, byteArray2, 0, 2);
+            if (BitConverter.IsLittleEndian) Array.Reverse(byteArray2);
+            TrackingStartRow = BitConverter.ToUInt16(byteArray2, 0);
+            currentIndex += 2;
+
+            Array.Copy(metadata, currentIndex, byteArray2, 0, 2);
+            if (BitConverter.IsLittleEndian) Array.Reverse(byteArray2);
+            TrackingStartColumn = BitConverter.ToUInt16(byteArray2, 0);
+            currentIndex += 2;
+
+            Array.Copy(metadata, currentIndex, byteArray2, 0, 2);
+            if (BitConverter.IsLittleEndian) Array.Reverse(byteArray2);
+            TrackingStopRow = BitConverter.ToUInt16(byteArray2, 0);
+            currentIndex += 2;
+
+            Array.Copy(metadata, currentIndex, byteArray2, 0, 2);
+            if (BitConverter.IsLittleEndian) Array.Reverse(byteArray2);
+            TrackingStopColumn = BitConverter.ToUInt16(byteArray2, 0);
+            currentIndex += 2;
+
+            Array.Copy(metadata, currentIndex, byteArray2, 0, 2);
+            if (BitConverter.IsLittleEndian) Array.Reverse(byteArray2);
+            ImageStartRow = BitConverter.ToUInt16(byteArray2, 0);
+            currentIndex += 2;
+
+            Array.Copy(metadata, currentIndex, byteArray2, 0, 2);
+            if (BitConverter.IsLittleEndian) Array.Reverse(byteArray2);
+            ImageStartColumn = BitConverter.ToUInt16(byteArray2, 0);
+            ImageStartColumnOriginal = ImageStartColumn;
+            currentIndex += 2;
+
+            Array.Copy(metadata, currentIndex, byteArray2, 0, 2);
+            if (BitConverter.IsLittleEndian) Array.Reverse(byteArray2);
+            ImageStopRow = BitConverter.ToUInt16(byteArray2, 0);
+            currentIndex += 2;
+
+            Array.Copy(metadata, currentIndex, byteArray2, 0, 2);
+            if (BitConverter.IsLittleEndian) Array.Reverse(byteArray2);
+            ImageStopColumn = BitConverter.ToUInt16(byteArray2, 0);
+            ImageStopColumnOriginal = ImageStopColumn;
+            currentIndex += 2;
+
+            Array.Copy(metadata, currentIndex, byteArray2, 0, 2);
+            if (BitConverter.IsLittleEndian) Array.Reverse(byteArray2);
+            TrackingFramesPerImageFrame = BitConverter.ToUInt16(byteArray2, 0);
+            currentIndex += 2;
+
+            Array.Copy(metadata, currentIndex, byteArray2, 0, 2);
+            if (BitConverter.IsLittleEndian) Array.Reverse(byteArray2);
+            FrameNumber = BitConverter.ToUInt16(byteArray2, 0);
+            currentIndex += 2;
+
+            Array.Copy(metadata, currentIndex, byteArray2, 0, 2);
+            if (BitConverter.IsLittleEndian) Array.Reverse(byteArray2);
+            StartingExposureRow = BitConverter.ToUInt16(byteArray2, 0);
+            currentIndex += 2;
+
+            // Two 12-bit counts share three bytes; after the reverse, index 0 is the last byte
+            // read. PreDummyRows takes the low nibble of the middle byte above the last byte,
+            // PostDummyRows takes the first byte above the high nibble of the middle byte. Bytes
+            // 0x12 0x34 0x56 give PreDummyRows 0x456 and PostDummyRows 0x123.
+            byteArray4[0] = 0;
+            Array.Copy(metadata, currentIndex, byteArray4, 1, 3);
+            if (BitConverter.IsLittleEndian) Array.Reverse(byteArray4);
+            PreDummyRows = (byteArray4[1] & 0xF) << 8 | byteArray4[0];
+            PostDummyRows = (byteArray4[2] << 4) | ((byteArray4[1] & 0xF0) >> 4);
+            currentIndex += 3;
+
+            NumberOfDataChannels = metadata[currentIndex];
+            currentIndex += 1;
+
+            ControlBlock2 = metadata[currentIndex];
+            BackSideIlluminated = ((metadata[currentIndex] & 0x80) > 0);
+            GPSLocked = ((metadata[currentIndex] & 0x40) > 0);
+            GlobalReset = ((metadata[currentIndex] & 0x2) > 0);
+            GPSError = ((metadata[currentIndex] & 0x1) > 0);
+            currentIndex += 1;
+
+            Array.Copy(metadata, currentIndex, byteArray2, 0, 2);
+            if (BitConverter.IsLittleEndian) Array.Reverse(byteArray2);
+            BaseTemperature = BitConverter.ToUInt16(byteArray2, 0);
+            currentIndex += 2;
+
+            Array.Copy(metadata, currentIndex, byteArray2, 0, 2);
+            if (BitConverter.IsLittleEndian) Array.Reverse(byteArray2);
+            FPGATemperature = BitConverter.ToUInt16(byteArray2, 0);
+            currentIndex += 2;
+
+            UnusedBytesAfterFPGATemperature = new byte[2];
+            Array.Copy(metadata, currentIndex, UnusedBytesAfterFPGATemperature, 0, 2);
+            currentIndex += 2;
+
+            ControlBlockTest = metadata[currentIndex];
+            // In this byte every flag is true when its bit is clear.
+            UseShiftedAveraging = ((metadata[currentIndex] & 0x80) == 0);
+            IsStackedFrame = ((metadata[currentIndex] & 0x40) == 0);
+            IsHighFrame = ((metadata[currentIndex] & 0x20) == 0);
+            IsMergedFrame = ((metadata[currentIndex] & 0x10) == 0);
+            IsSoftwareBinning = ((metadata[currentIndex] & 0x8) == 0);
+            IsCorrectedFrame = ((metadata[currentIndex] & 0x4) == 0);
+            IsFilterWheel1Used = ((metadata[currentIndex] & 0x2) == 0);
+            IsFilterWheel2Used = ((metadata[currentIndex] & 0x1) == 0);
+            currentIndex += 1;
+
+            Array.Copy(metadata, currentIndex, byteArray2, 0, 2);
+            if (BitConverter.IsLittleEndian) Array.Reverse(byteArray2);
+            TestLowGainAbsolute = BitConverter.ToUInt16(byteArray2, 0);
+            currentIndex += 2;
+
+            Array.Copy(metadata, currentIndex, byteArray2, 0, 2);
+            if (BitConverter.IsLittleEndian) Array.Reverse(byteArray2);
+            TestHighGainAbsolute = BitConverter.ToUInt16(byteArray2, 0);
+            currentIndex += 2;
+
+            CaptureString = Encoding.UTF8.GetString(metadata, currentIndex, TIMESTAMP_SIZE);
+            CaptureString = rgx.Replace(CaptureString, String.Empty).Trim();
+            // ParseTimestamp may rewrite CaptureString, using GPSLocked read above and the
+            // supplied capture time, so ControlBlock2 must be decoded before this point.
+            ParseTimestamp(GPSLocked, cameraType, ref CaptureString, captureDatetime);
+            // Writes the corrected timestamp back into the header in place. Only
+            // CaptureString.Length bytes are overwritten, so if the string is shorter than
+            // TIMESTAMP_SIZE the old trailing bytes stay; the ASCII byte count matches Length
+            // because the filter above leaves only ASCII characters.
+            Array.Copy(Encoding.ASCII.GetBytes(CaptureString), 0, metadata, currentIndex, CaptureString.Length);
+            currentIndex += TIMESTAMP_SIZE;
+            
+            Array.Copy(metadata, currentIndex, byteArray4, 0, 4);
+            if (BitConverter.IsLittleEndian) Array.Reverse(byteArray4);
+            LatitudeRaw = BitConverter.ToUInt32(byteArray4, 0);
+            // ParseDirection splits the raw value into a hemisphere flag, degrees and minutes
+            // through the ref arguments.
+            ParseDirection(LatitudeRaw, ref LatitudeNorth, ref LatitudeDegrees, ref LatitudeMinutes);
+            currentIndex += 4;
+
+            Array.Copy(metadata, currentIndex, byteArray4, 0, 4);
+            if (BitConverter.IsLittleEndian) Array.Reverse(byteArray4);
+            LongitudeRaw = BitConverter.ToUInt32(byteArray4, 0);
+            ParseDirection(LongitudeRaw, ref LongitudeEast, ref LongitudeDegrees, ref LongitudeMinutes);
+            currentIndex += 4;
+
+            GalroLorVersion = Encoding.UTF8.GetString(metadata, currentIndex, 12);
+            GalroLorVersion = rgx.Replace(GalroLorVersion, String.Empty).Trim();
+            // An empty version field is filled with the running assembly version, cut to the
+            // 12-byte field width, and written back into the header so later readers see it.
+            if (String.IsNullOrEmpty(GalroLorVersion))
+            {
+                GalroLorVersion = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
+                GalroLorVersion = GalroLorVersion.Substring(0, Math.Min(GalroLorVersion.Length, 12));
+                // Only the version string's length is written; the rest of the 12 bytes keeps
+                // whatever it held, which the filter and Trim above remove on the next read if it
+                // is padding.
+                Array.Copy(Encoding.ASCII.GetBytes(GalroLorVersion), 0, metadata, currentIndex, GalroLorVersion.Length);
+            }
+            currentIndex += 12;
+
+            LibLanvenoProVersion = Encoding.UTF8.GetString(metadata, currentIndex, 12);
+            LibLanvenoProVersion = rgx.Replace(LibLanvenoProVersion, String.Empty).Trim();
+            if (String.IsNullOrEmpty(LibLanvenoProVersion))
+            {
+                // Falls back to the version reported by the camera manager, cut to 12 bytes and
+                // written back like the field above.
+                LibLanvenoProVersion = cameraManager.GetAPIVersion();
+                LibLanvenoProVersion = LibLanvenoProVersion.Substring(0, Math.Min(LibLanvenoProVersion.Length, 12));
+                Array.Copy(Encoding.ASCII.GetBytes(LibLanvenoProVersion), 0, metadata, currentIndex, LibLanvenoProVersion.Length);
+            }
+            currentIndex += 12;
+
+            HorizontalPixelSize = metadata[currentIndex];
+            currentIndex += 1;
+
+            VerticalPixelSize = metadata[currentIndex];
+            currentIndex += 1;
+
+            byteArray4[0] = 0;
+            Array.Copy(metadata, currentIndex, byteArray4, 1, 3);
+            if (BitConverter.IsLittleEndian) Array.Reverse(byteArray4);
+            BlackLevelAdjustHigh = BitConverter.ToInt32(byteArray4, 0);
+            currentIndex += 3;
+
+            Array.Copy(metadata, currentIndex, byteArray2, 0, 2);
+            if (BitConverter.IsLittleEndian) Array.Reverse(byteArray2);
+            BlackLevelSunHigh = BitConverter.ToInt16(byteArray2, 0);
+            currentIndex += 2;
+
+            Array.Copy(metadata, currentIndex, byteArray4, 0, 4);
+            if (BitConverter.IsLittleEndian) Array.Reverse(byteArray4);
+            // Stored in thousandths; a raw value of 1500 gives a ratio of 1.5. The Captured copy
+            // keeps the value read from the header when the working value is changed later.
+            MergeGainRatio = BitConverter.ToInt32(byteArray4, 0) / 1000.0;
+            CapturedMergeGainRatio = MergeGainRatio;
+            currentIndex += 4;
+
+            Array.Copy(metadata, currentIndex, byteArray2, 0, 2);
+            if (BitConverter.IsLittleEndian) Array.Reverse(byteArray2);
+            MergeLineOffset = BitConverter.ToInt16(byteArray2, 0);
+            CapturedMergeLineOffset = MergeLineOffset;
+            currentIndex += 2;
+
+            Array.Copy(metadata, currentIndex, byteArray4, 0, 4);
+            if (BitConverter.IsLittleEndian) Array.Reverse(byteArray4);
+            HighGainADUe = BitConverter.ToInt32(byteArray4, 0) / 1000.0;
+            CapturedHighGainADUe = HighGainADUe;
+            currentIndex += 4;
+
+            ControlBlock3 = metadata[currentIndex];
+            HighGainOnlyImage = ((metadata[currentIndex] & 0x80) > 0);
+            CMS2Image = ((metadata[currentIndex] & 0x40) > 0);
+            currentIndex += 1;
+
+            // The trailing reserved bytes are copied out rather than skipped, so they can be kept
+            // apart from the decoded fields.
+            UnusedBytesAtTheEnd = new byte[UNUSED_BYTES_AFTER_LONGITUDE_SIZE];
+            Array.Copy(metadata, currentIndex, UnusedBytesAtTheEnd, 0, UNUSED_BYTES_AFTER_LONGITUDE_SIZE);
+            currentIndex += UNUSED_BYTES_AFTER_LONGITUDE_SIZE;
+        }
+    }
+}
