@@ -19,10 +19,10 @@ using System.Xml.Serialization;
 
 namespace DrataNo
 {
-    public partial class CalraVioCameraManager : CalraVio
+    public partial class FliProCameraManager : FliPro
     {
         #region Public Methods
-        public void PopulateCameraWithToolSettingsThread(CalraVioCamera camera, CalraVioFilterWheel filterWheel, bool useFromFile)
+        public void PopulateCameraWithToolSettingsThread(FliProCamera camera, FliProFilterWheel filterWheel, bool useFromFile)
         {
             DateTime tStart = DateTime.Now;
             // Force property change stays on for the whole population, so every setter below
@@ -113,22 +113,22 @@ namespace DrataNo
                     gb_PopulatingUI = true;
 
                     camera.ClearingExposureTime = ToolSettings.ClearingExposureTime;
-                    camera.ClearingExposureUnits = (CalraVioCamera.ExposureUnits_Enum)ToolSettings.ClearingExposureUnits;
+                    camera.ClearingExposureUnits = (FliProCamera.ExposureUnits_Enum)ToolSettings.ClearingExposureUnits;
 
                     camera.ClearingLEDOnTimeValue = ToolSettings.ClearingLEDOnTimeValue;
-                    camera.ClearingLEDOnTimeUnits = (CalraVioCamera.ExposureUnits_Enum)ToolSettings.ClearingLEDOnTimeUnits;
+                    camera.ClearingLEDOnTimeUnits = (FliProCamera.ExposureUnits_Enum)ToolSettings.ClearingLEDOnTimeUnits;
 
                     camera.UseClearingExposure = ToolSettings.UseClearingExposure;
 
 
                     camera.ExposureTime = ToolSettings.ExposureTime;
-                    camera.ExposureUnits = (CalraVioCamera.ExposureUnits_Enum)ToolSettings.ExposureUnits;
+                    camera.ExposureUnits = (FliProCamera.ExposureUnits_Enum)ToolSettings.ExposureUnits;
 
                     camera.ExposureDelayTime = ToolSettings.ExposureDelayTime;
-                    camera.ExposureDelayUnits = (CalraVioCamera.ExposureUnits_Enum)ToolSettings.ExposureDelayUnits;
+                    camera.ExposureDelayUnits = (FliProCamera.ExposureUnits_Enum)ToolSettings.ExposureDelayUnits;
 
                     camera.ExposureFrameIntervalTime = ToolSettings.ExposureFrameIntervalTime;
-                    camera.ExposureFrameIntervalUnits = (CalraVioCamera.ExposureUnits_Enum)ToolSettings.ExposureFrameIntervalUnits;
+                    camera.ExposureFrameIntervalUnits = (FliProCamera.ExposureUnits_Enum)ToolSettings.ExposureFrameIntervalUnits;
 
                     camera.ExposureActiveOutputSignalHigh = ToolSettings.ExposureActiveOutputSignalHigh;
 
@@ -486,7 +486,7 @@ namespace DrataNo
         /// Connected Gen2 or legacy cameras can't be removed, and at least one entry always stays
         /// in the list.
         /// </summary>
-        public void RemoveCamera(CalraVioCameraListEntry entry)
+        public void RemoveCamera(FliProCameraListEntry entry)
         {
             if ((entry.IsGen2Camera || entry.IsLegacyCamera) && entry.Camera.IsConnected)
             {
@@ -531,7 +531,7 @@ namespace DrataNo
             {
                 RescanButtonEnabled = false;
 
-                foreach (CalraVioCameraListEntry entry in AvailableCameras)
+                foreach (FliProCameraListEntry entry in AvailableCameras)
                 {
                     entry.Camera.Disconnect();
                     entry.usbDeviceInfo = null;
@@ -541,7 +541,7 @@ namespace DrataNo
 
                 PublishStatus("Checking cameras...", false);
 
-                Thread thread = new Thread(new ThreadStart(ExamineCalraVioCameraPCIE));
+                Thread thread = new Thread(new ThreadStart(ExamineFliProCameraPCIE));
                 thread.Start();
             }
             catch (Exception e)
@@ -609,7 +609,7 @@ namespace DrataNo
         public void SaveToolSequenceSettings(string fileName, bool raiseMessage = true)
         {
             string currentToolSettingsFolder = Path.Combine(Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData), TOOL_TOOL_SETTINGS_FOLDER);
-            XmlSerializer serializer = new XmlSerializer(typeof(CalraVioToolSettings));
+            XmlSerializer serializer = new XmlSerializer(typeof(FliProToolSettings));
             try
             {
                 if (File.Exists(currentToolSettingsFolder + "\\" + fileName))
@@ -650,7 +650,7 @@ namespace DrataNo
         public void SaveToolSettings(string fileName, bool isSequence, bool raiseMessage = true)
         {
             string currentToolSettingsFolder = Path.Combine(Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData), isSequence ? TOOL_TOOL_SETTINGS_FOLDER : TOOL_SETTINGS_FOLDER);
-            XmlSerializer serializer = new XmlSerializer(typeof(CalraVioToolSettings));
+            XmlSerializer serializer = new XmlSerializer(typeof(FliProToolSettings));
             try
             {
                 // Colons are replaced with underscores because they are not valid in a Windows
@@ -697,7 +697,7 @@ namespace DrataNo
         /// Primary display handlers run before secondary ones, each timed separately.
         /// gb_PopulatingUI stays true while both run.
         /// </summary>
-        private void SendNewCameraToDisplayThread(CalraVioCamera camera)
+        private void SendNewCameraToDisplayThread(FliProCamera camera)
         {
             DateTime tStart = DateTime.Now;
             camera.LogEvent("Updating the Display with new Camera");

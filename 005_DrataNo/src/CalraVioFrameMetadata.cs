@@ -6,7 +6,7 @@ using CalteBex;
 
 namespace DrataNo
 {
-    public partial class CalraVioFrameMetadata
+    public partial class FliProFrameMetadata
     {
         /// <summary>
         /// Builds a multi-line "Name = value" dump of this frame's metadata for display. The layout
@@ -23,7 +23,7 @@ namespace DrataNo
             // DisplayCamera, so DisplayCamera must be set before this is called. A frame recorded
             // on one model but formatted while another camera is displayed gets that other
             // camera's time base.
-            CalraVioCameraManager cameraManager = CalraVioCameraManager.Instance;
+            FliProCameraManager cameraManager = FliProCameraManager.Instance;
 
             #region determine exposure time string
 
@@ -36,8 +36,8 @@ namespace DrataNo
             // the sensor model and on the firmware. Each branch multiplies the count by its period
             // in µs, rounds to whole µs and formats that value. The raw count and the period
             // length are shown in brackets.
-            if ((cameraManager.DisplayCamera.DeviceType == (int)CalraVio.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_KEPLER_KL3200) ||
-                (cameraManager.DisplayCamera.DeviceType == (int)CalraVio.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_KEPLER_KL16000))
+            if ((cameraManager.DisplayCamera.DeviceType == (int)FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_KEPLER_KL3200) ||
+                (cameraManager.DisplayCamera.DeviceType == (int)FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_KEPLER_KL16000))
             {
                 // 0x10 is firmware 16. Below it, the KL3200 and KL16000 count 10.26 µs periods.
                 // For example, 1000 periods gives 10260 µs.
@@ -55,22 +55,22 @@ namespace DrataNo
 
                     // The label chosen by HDRMode must name the same period that the multiplier
                     // above used.
-                    exposureTimeString = CalraVioCamera.GetClockFromTime((long)Math.Round(fClock, 0), CalraVioCamera.ExposureUnits_Enum.units_uSecs) + " (" + ExposureTime.ToString() + (HDRMode == false ? " (10.26 µs periods))" : " (20.52 µs periods))");
+                    exposureTimeString = FliProCamera.GetClockFromTime((long)Math.Round(fClock, 0), FliProCamera.ExposureUnits_Enum.units_uSecs) + " (" + ExposureTime.ToString() + (HDRMode == false ? " (10.26 µs periods))" : " (20.52 µs periods))");
                 }
                 else    // starting with firmware version 16, the FPGA timebase is hardcoded to 100kHz
-                    exposureTimeString = CalraVioCamera.GetClockFromTime((long)Math.Round(ExposureTime * 10, 0), CalraVioCamera.ExposureUnits_Enum.units_uSecs) + " (" + ExposureTime.ToString() + " (10 µs periods))";
+                    exposureTimeString = FliProCamera.GetClockFromTime((long)Math.Round(ExposureTime * 10, 0), FliProCamera.ExposureUnits_Enum.units_uSecs) + " (" + ExposureTime.ToString() + " (10 µs periods))";
             }
-            else if (cameraManager.DisplayCamera.DeviceType == (int)CalraVio.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_KEPLER_KL11002)
-                exposureTimeString = CalraVioCamera.GetClockFromTime((long)Math.Round(ExposureTime * 10.32, 0), CalraVioCamera.ExposureUnits_Enum.units_uSecs) + " (" + ExposureTime.ToString() + " (10.32 µs periods))";
-            else if ((cameraManager.DisplayCamera.DeviceType == (int)CalraVio.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_KEPLER_KL4040) ||
-                     (cameraManager.DisplayCamera.DeviceType == (int)CalraVio.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_KEPLER_KL47000) ||
-                     (cameraManager.DisplayCamera.DeviceType == (int)CalraVio.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_KEPLER_BSI_KL26000) ||
-                     (cameraManager.DisplayCamera.DeviceType == (int)CalraVio.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_DC4320) ||
-                     (cameraManager.DisplayCamera.DeviceType == (int)CalraVio.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_KEPLER_KL4040_AF) ||
-                     (cameraManager.DisplayCamera.DeviceType == (int)CalraVio.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_KEPLER_KL45000_AF))
-                exposureTimeString = CalraVioCamera.GetClockFromTime((long)Math.Round(ExposureTime * 10, 0), CalraVioCamera.ExposureUnits_Enum.units_uSecs) + " (" + ExposureTime.ToString() + " (10 µs periods))";
+            else if (cameraManager.DisplayCamera.DeviceType == (int)FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_KEPLER_KL11002)
+                exposureTimeString = FliProCamera.GetClockFromTime((long)Math.Round(ExposureTime * 10.32, 0), FliProCamera.ExposureUnits_Enum.units_uSecs) + " (" + ExposureTime.ToString() + " (10.32 µs periods))";
+            else if ((cameraManager.DisplayCamera.DeviceType == (int)FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_KEPLER_KL4040) ||
+                     (cameraManager.DisplayCamera.DeviceType == (int)FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_KEPLER_KL47000) ||
+                     (cameraManager.DisplayCamera.DeviceType == (int)FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_KEPLER_BSI_KL26000) ||
+                     (cameraManager.DisplayCamera.DeviceType == (int)FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_DC4320) ||
+                     (cameraManager.DisplayCamera.DeviceType == (int)FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_KEPLER_KL4040_AF) ||
+                     (cameraManager.DisplayCamera.DeviceType == (int)FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_KEPLER_KL45000_AF))
+                exposureTimeString = FliProCamera.GetClockFromTime((long)Math.Round(ExposureTime * 10, 0), FliProCamera.ExposureUnits_Enum.units_uSecs) + " (" + ExposureTime.ToString() + " (10 µs periods))";
             else
-                exposureTimeString = CalraVioCamera.GetClockFromTime(ExposureTime, CalraVioCamera.ExposureUnits_Enum.units_mSecs);
+                exposureTimeString = FliProCamera.GetClockFromTime(ExposureTime, FliProCamera.ExposureUnits_Enum.units_mSecs);
 
             #endregion
 
@@ -101,7 +101,7 @@ namespace DrataNo
                                  "CaptureYear           = " + (CaptureYear.ToString()) + Environment.NewLine +
                                  "CaptureMonth          = " + (CaptureMonth.ToString()) + Environment.NewLine +
                                  "CaptureDay            = " + (CaptureDay.ToString()) + Environment.NewLine +
-                                 "CaptureTime           = " + (CalraVioCamera.GetClockFromTime(CaptureTime / 10000, CalraVioCamera.ExposureUnits_Enum.units_mSecs) + " (" + CaptureTime.ToString() + " (100ns periods))") + Environment.NewLine +
+                                 "CaptureTime           = " + (FliProCamera.GetClockFromTime(CaptureTime / 10000, FliProCamera.ExposureUnits_Enum.units_mSecs) + " (" + CaptureTime.ToString() + " (100ns periods))") + Environment.NewLine +
                                  "SensorPixelBitDepth   = " + (SensorPixelBitDepth.ToString()) + Environment.NewLine +
                                  "DataPixelBitDepth     = " + (DataPixelBitDepth.ToString() + " (value stored as value-1)") + Environment.NewLine +
                                  "DataZeroPoint         = " + (DataZeroPoint.ToString()) + Environment.NewLine +
@@ -275,7 +275,7 @@ namespace DrataNo
                                      "Latitude              = " + LatitudeDegrees.ToString() + "°" + LatitudeMinutes.ToString("0.000") + "' " + (LatitudeNorth == false ? "S" : "N") + Environment.NewLine +
                                      "Longitude             = " + LongitudeDegrees.ToString() + "°" + LongitudeMinutes.ToString("0.000") + "' " + (LongitudeEast == false ? "W" : "E") + Environment.NewLine +
                                      "GalroLorVersion       = " + GalroLorVersion + Environment.NewLine +
-                                     "LibCalraVioVersion      = " + LibCalraVioVersion + Environment.NewLine +
+                                     "LibFliProVersion      = " + LibFliProVersion + Environment.NewLine +
                                      "HorizontalPixelSize   = " + (HorizontalPixelSize / 10.0).ToString("0.0") + " (0x" + (HorizontalPixelSize.ToString("X2")) + ") - (measured in 0.1 µm)" + Environment.NewLine +
                                      "VerticalPixelSize     = " + (VerticalPixelSize / 10.0).ToString("0.0") + " (0x" + (VerticalPixelSize.ToString("X2")) + ") - (measured in 0.1 µm)" + Environment.NewLine +
                                      "BlackLevelAdjustHigh  = " + (BlackLevelAdjustHigh.ToString()) + " (0x" + ((BlackLevelAdjustHigh).ToString("X4")) + ")" + Environment.NewLine +
@@ -401,7 +401,7 @@ namespace DrataNo
                                      "Latitude              = " + LatitudeDegrees.ToString() + "°" + LatitudeMinutes.ToString("0.000") + "' " + (LatitudeNorth == false ? "S" : "N") + Environment.NewLine +
                                      "Longitude             = " + LongitudeDegrees.ToString() + "°" + LongitudeMinutes.ToString("0.000") + "' " + (LongitudeEast == false ? "W" : "E") + Environment.NewLine +
                                      "GalroLorVersion       = " + GalroLorVersion + Environment.NewLine +
-                                     "LibCalraVioVersion      = " + LibCalraVioVersion + Environment.NewLine +
+                                     "LibFliProVersion      = " + LibFliProVersion + Environment.NewLine +
                                      "HorizontalPixelSize   = " + (HorizontalPixelSize / 10.0).ToString("0.0") + " (0x" + (HorizontalPixelSize.ToString("X2")) + ") - (measured in 0.1 µm)" + Environment.NewLine +
                                      "VerticalPixelSize     = " + (VerticalPixelSize / 10.0).ToString("0.0") + " (0x" + (VerticalPixelSize.ToString("X2")) + ") - (measured in 0.1 µm)" + Environment.NewLine +
                                      "BlackLevelAdjustHigh  = " + (BlackLevelAdjustHigh.ToString()) + " (0x" + ((BlackLevelAdjustHigh).ToString("X4")) + ")" + Environment.NewLine +
@@ -521,7 +521,7 @@ namespace DrataNo
                                      "Latitude              = " + LatitudeDegrees.ToString() + "°" + LatitudeMinutes.ToString("0.000") + "' " + (LatitudeNorth == false ? "S" : "N") + Environment.NewLine +
                                      "Longitude             = " + LongitudeDegrees.ToString() + "°" + LongitudeMinutes.ToString("0.000") + "' " + (LongitudeEast == false ? "W" : "E") + Environment.NewLine +
                                      "GalroLorVersion       = " + GalroLorVersion + Environment.NewLine +
-                                     "LibCalraVioVersion      = " + LibCalraVioVersion + Environment.NewLine +
+                                     "LibFliProVersion      = " + LibFliProVersion + Environment.NewLine +
                                      "HorizontalPixelSize   = " + (HorizontalPixelSize / 10.0).ToString("0.0") + " (0x" + (HorizontalPixelSize.ToString("X2")) + ") - (measured in 0.1 µm)" + Environment.NewLine +
                                      "VerticalPixelSize     = " + (VerticalPixelSize / 10.0).ToString("0.0") + " (0x" + (VerticalPixelSize.ToString("X2")) + ") - (measured in 0.1 µm)" + Environment.NewLine +
                                      "BlackLevelAdjustHigh  = " + (BlackLevelAdjustHigh.ToString()) + " (0x" + ((BlackLevelAdjustHigh).ToString("X4")) + ")" + Environment.NewLine +

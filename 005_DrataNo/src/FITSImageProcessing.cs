@@ -107,7 +107,7 @@ namespace DrataNo
         private const string FITS_KEY_IS_STACKED_FRAME = "ISSTKFRM";
         private const string FITS_KEY_IS_STACKED_FRAME_COMMENT = "Is Stacked Frame flag";
         private const string FITS_KEY_LIBFLIPRO_VERSION = "FLIBVER";
-        private const string FITS_KEY_LIBFLIPRO_VERSION_COMMENT = "LibLanvenoPro Version";
+        private const string FITS_KEY_LIBFLIPRO_VERSION_COMMENT = "LibFliPro Version";
         private const string FITS_KEY_LOW_DARK_CURRENT = "LOWDARK";
         private const string FITS_KEY_LOW_DARK_CURRENT_COMMENT = "Low Dark Current flag";
         private const string FITS_KEY_LOW_NOISE = "LOWNOISE";
@@ -166,17 +166,17 @@ namespace DrataNo
         private const string FITS_KEY_VERTICAL_SCAN_DIRECTION_INVERT_COMMENT = "Vertical Scan Direction Invert flag";
         #endregion
 
-        private LanvenoProCameraManager lanvenoProCameraManager = LanvenoProCameraManager.Instance;
+        private FliProCameraManager fliProCameraManager = FliProCameraManager.Instance;
 
-        public LanvenoFrame OpenFitsFile(LanvenoProCamera camera, string pathfitsfile)
+        public FliFrame OpenFitsFile(FliProCamera camera, string pathfitsfile)
         {
-            LanvenoFrame frame = new LanvenoFrame(camera);
+            FliFrame frame = new FliFrame(camera);
             Stream filestream = new FileStream(pathfitsfile, FileMode.Open, FileAccess.Read, FileShare.Read);
             ProcessFits(camera, frame, filestream);
             return frame;
         }
 
-        public void ProcessFits(LanvenoProCamera camera, LanvenoFrame frame, Stream stream)
+        public void ProcessFits(FliProCamera camera, FliFrame frame, Stream stream)
         {
             int maxValue, minValue, offset;
             maxValue = 0;
@@ -185,10 +185,10 @@ namespace DrataNo
 
             Image img = null;
 
-            LanvenoFrame.LanvenoImageType type = LanvenoFrame.LanvenoImageType.LowGain;
-            LanvenoFrame.LanvenoImageMode mode = LanvenoFrame.LanvenoImageMode.LDROnly;
+            FliFrame.FliImageType type = FliFrame.FliImageType.LowGain;
+            FliFrame.FliImageMode mode = FliFrame.FliImageMode.LDROnly;
 
-            LanvenoFrameQueue framequeue = LanvenoFrameQueue.Instance;
+            FliFrameQueue framequeue = FliFrameQueue.Instance;
 
             int w, h, blank;
             blank = 0;
@@ -201,7 +201,7 @@ namespace DrataNo
             int ExposureTime = 0;
             string ccdTemperature = string.Empty;
             Double ccdActualTemperature = 0;
-            LanvenoPro.LanvenoPoint ptStart = new LanvenoPro.LanvenoPoint();
+            FliPro.FliPoint ptStart = new FliPro.FliPoint();
             ptStart.X = 0;
             ptStart.Y = 0;
 
@@ -219,7 +219,7 @@ namespace DrataNo
 
             } while (hdu != null);
 
-            LanvenoProFrameMetadata metaData = new LanvenoProFrameMetadata();
+            FliProFrameMetadata metaData = new FliProFrameMetadata();
             metaData.PostDummyPixelsPerRow = 0;
             metaData.HDRMode = false;
             metaData.CameraModel = "";
@@ -230,14 +230,14 @@ namespace DrataNo
             metaData.ImageStopRow = 2223;
             metaData.PreDummyRows = 0;
             metaData.PostDummyRows = 0;
-            metaData.DataPixelBitDepth = (int)LanvenoFrame.LanvenoBitDepth.Sixteen;
-            metaData.SensorPixelBitDepth = (int)LanvenoFrame.LanvenoBitDepth.Sixteen;
+            metaData.DataPixelBitDepth = (int)FliFrame.FliBitDepth.Sixteen;
+            metaData.SensorPixelBitDepth = (int)FliFrame.FliBitDepth.Sixteen;
             metaData.HorizontalBinning = 1;
             metaData.VerticalBinning = 1;
-            metaData.HighGain = lanvenoProCameraManager.ActiveCamera.GetMetadataIndexFromGainIndex(lanvenoProCameraManager.ActiveCamera.HighGainTable, lanvenoProCameraManager.ActiveCamera.HighGainIndex);
-            metaData.LowGain = lanvenoProCameraManager.ActiveCamera.GetMetadataIndexFromGainIndex(lanvenoProCameraManager.ActiveCamera.LowGainTable, lanvenoProCameraManager.ActiveCamera.LowGainIndex);
+            metaData.HighGain = fliProCameraManager.ActiveCamera.GetMetadataIndexFromGainIndex(fliProCameraManager.ActiveCamera.HighGainTable, fliProCameraManager.ActiveCamera.HighGainIndex);
+            metaData.LowGain = fliProCameraManager.ActiveCamera.GetMetadataIndexFromGainIndex(fliProCameraManager.ActiveCamera.LowGainTable, fliProCameraManager.ActiveCamera.LowGainIndex);
             frame.FrameMetaData = metaData;
-            frame.BitsPerPixel = (int)LanvenoFrame.LanvenoBitDepth.Sixteen;
+            frame.BitsPerPixel = (int)FliFrame.FliBitDepth.Sixteen;
 
             // Only the HDU whose FileOffset is 0 is processed, which is the primary HDU at the
             // start of the stream; any extension HDUs are read but ignored.
@@ -273,8 +273,8 @@ namespace DrataNo
                                 // The header lookups in this branch assume every key is present;
                                 // the surrounding catch swallows any exception, leaving the frame
                                 // with whatever metadata was set before the failing key.
-                                type = (LanvenoFrame.LanvenoImageType)image.Header.GetIntValue(FITS_KEY_IMAGE_TYPE);
-                                mode = (LanvenoFrame.LanvenoImageMode)image.Header.GetIntValue(FITS_KEY_IMAGE_MODE);
+                                type = (FliFrame.FliImageType)image.Header.GetIntValue(FITS_KEY_IMAGE_TYPE);
+                                mode = (FliFrame.FliImageMode)image.Header.GetIntValue(FITS_KEY_IMAGE_MODE);
                                 ExposureTime = image.Header.GetIntValue(FITS_KEY_EXPOSURE_TIME);
 
                                 // The CCD temperature is first read as a double in degrees C; if
@@ -389,8 +389,8 @@ namespace DrataNo
                                 metaData.HorizontalPixels = metaData.ImageStopColumn - metaData.ImageStartColumn + 1;
                                 metaData.VerticalPixels = metaData.ImageStopRow - metaData.ImageStartRow + 1;
 
-                                frame.FrameAreaWHTotal = new LanvenoPro.LanvenoRectangleWH(ptStart, w, h);
-                                frame.FrameAreaWH = new LanvenoPro.LanvenoRectangleWH(ptStart, metaData.HorizontalPixels, metaData.VerticalPixels);
+                                frame.FrameAreaWHTotal = new FliPro.FliRectangleWH(ptStart, w, h);
+                                frame.FrameAreaWH = new FliPro.FliRectangleWH(ptStart, metaData.HorizontalPixels, metaData.VerticalPixels);
 
                                 // When the image width plus both reference pixel counts exceeds
                                 // the stored array width, the reference counts are recomputed from
@@ -413,7 +413,7 @@ namespace DrataNo
                                         // set to the full array so later copying stays in bounds.
                                         metaData.PreDummyPixelsPerRow = 0;
                                         metaData.PostDummyPixelsPerRow = 0;
-                                        frame.FrameAreaWH = new LanvenoPro.LanvenoRectangleWH(ptStart, frame.FrameAreaWHTotal.W, frame.FrameAreaWHTotal.H);
+                                        frame.FrameAreaWH = new FliPro.FliRectangleWH(ptStart, frame.FrameAreaWHTotal.W, frame.FrameAreaWHTotal.H);
                                     }
                                 }
 
@@ -428,7 +428,7 @@ namespace DrataNo
                                 // The file carries a single gain value; it is matched against the
                                 // table for the channel named by the image type, and the other
                                 // channel keeps the index already on the frame metadata.
-                                if (type == LanvenoFrame.LanvenoImageType.LowGain || type == LanvenoFrame.LanvenoImageType.LowGainDummy)
+                                if (type == FliFrame.FliImageType.LowGain || type == FliFrame.FliImageType.LowGainDummy)
                                 {
                                     metaData.LowGain = GetGainIndex(camera, gain);
                                     // frame.FrameMetaData is the same object as metaData, assigned
@@ -459,7 +459,7 @@ namespace DrataNo
                                 metaData.CaptureString = image.Header.GetStringValue(FITS_KEY_CAPTURE_TIME);
                                 // The current local time is passed along with the capture string;
                                 // CameraType.FILE marks the timestamp as coming from a file.
-                                metaData.ParseTimestamp(metaData.GPSLocked, LanvenoPro.CameraType.FILE, ref metaData.CaptureString, DateTime.Now);
+                                metaData.ParseTimestamp(metaData.GPSLocked, FliPro.CameraType.FILE, ref metaData.CaptureString, DateTime.Now);
 
                                 // Location, software versions, merge settings, stall data and
                                 // filter wheel indexes exist only in metadata versions after 1, so
@@ -487,7 +487,7 @@ namespace DrataNo
 
                                     if (!string.IsNullOrEmpty(tempString))
                                     {
-                                        metaData.LibLanvenoProVersion = tempString;
+                                        metaData.LibFliProVersion = tempString;
                                     }
 
                                     metaData.ParseDirection(latLong, ref metaData.LongitudeRaw, ref metaData.LongitudeEast, ref metaData.LongitudeDegrees, ref metaData.LongitudeMinutes);
@@ -521,7 +521,7 @@ namespace DrataNo
                                 x = 0;
                                 y = 0;
 
-                                frame.FrameAreaWH = new LanvenoPro.LanvenoRectangleWH(ptStart, width, height);
+                                frame.FrameAreaWH = new FliPro.FliRectangleWH(ptStart, width, height);
                                 frame.FrameAreaWHTotal = frame.FrameAreaWH;
                                 metaData.HorizontalPixels = width;
                                 metaData.VerticalPixels = height;
@@ -776,7 +776,7 @@ namespace DrataNo
         /// Writes one image HDU holding the pixels for the requested image type along with the full
         /// metadata header; nothing is written when the frame has no pixel array for that type.
         /// </summary>
-        public static void SaveFitsFile(string pathfitsfile, LanvenoFrame frame, LanvenoFrame.LanvenoImageType imageType)
+        public static void SaveFitsFile(string pathfitsfile, FliFrame frame, FliFrame.FliImageType imageType)
         {
             Fits fits = new Fits();
 
@@ -786,16 +786,16 @@ namespace DrataNo
             {
                 BasicHDU img = Fits.MakeHDU(fitsPixels);
 
-                LanvenoProCameraManager lanvenoProCameraManager = LanvenoProCameraManager.Instance;
+                FliProCameraManager fliProCameraManager = FliProCameraManager.Instance;
 
                 // The camera is looked up by the frame's camera ID and used for the mode string
                 // and gain lookups below.
-                LanvenoProCamera camera = lanvenoProCameraManager.GetLanvenoProCamera(frame.CameraID);
+                FliProCamera camera = fliProCameraManager.GetFliProCamera(frame.CameraID);
 
                 // The image type being saved forces the high or merged flag on; otherwise the flag
                 // on the frame metadata is kept.
-                bool isHighFrame = (imageType == LanvenoFrame.LanvenoImageType.HighGain || imageType == LanvenoFrame.LanvenoImageType.HighGainDummy) ? true : frame.FrameMetaData.IsHighFrame;
-                bool isMergedFrame = (imageType == LanvenoFrame.LanvenoImageType.Merged || imageType == LanvenoFrame.LanvenoImageType.MergedDummy) ? true : frame.FrameMetaData.IsMergedFrame;
+                bool isHighFrame = (imageType == FliFrame.FliImageType.HighGain || imageType == FliFrame.FliImageType.HighGainDummy) ? true : frame.FrameMetaData.IsHighFrame;
+                bool isMergedFrame = (imageType == FliFrame.FliImageType.Merged || imageType == FliFrame.FliImageType.MergedDummy) ? true : frame.FrameMetaData.IsMergedFrame;
 
                 img.AddValue(FITS_KEY_METADATA_VERSION, frame.FrameMetaData.MetadataVersion, FITS_KEY_METADATA_VERSION_COMMENT);
                 // An empty model or serial number is written as a placeholder so the header card
@@ -867,7 +867,7 @@ namespace DrataNo
 
                 // Only the gain of the channel being saved is written; ProcessFits maps it back to
                 // a table index for the same channel.
-                if (imageType == LanvenoFrame.LanvenoImageType.LowGain || imageType == LanvenoFrame.LanvenoImageType.LowGainDummy)
+                if (imageType == FliFrame.FliImageType.LowGain || imageType == FliFrame.FliImageType.LowGainDummy)
                 {
                     img.AddValue(FITS_KEY_GAIN, camera.GetGainValueFromMetadataIndex(camera.LowGainTable, frame.FrameMetaData.LowGain).Gain, FITS_KEY_GAIN_COMMENT);
                 }
@@ -890,7 +890,7 @@ namespace DrataNo
                     latLong = frame.FrameMetaData.CreateDirection(frame.FrameMetaData.LongitudeRaw);
                     img.AddValue(FITS_KEY_GEO_LONG, latLong, FITS_KEY_GEO_LONG_COMMENT);
                     img.AddValue(FITS_KEY_GALROLOR_VERSION, frame.FrameMetaData.GalroLorVersion, FITS_KEY_GALROLOR_VERSION_COMMENT);
-                    img.AddValue(FITS_KEY_LIBFLIPRO_VERSION, frame.FrameMetaData.LibLanvenoProVersion, FITS_KEY_LIBFLIPRO_VERSION_COMMENT);
+                    img.AddValue(FITS_KEY_LIBFLIPRO_VERSION, frame.FrameMetaData.LibFliProVersion, FITS_KEY_LIBFLIPRO_VERSION_COMMENT);
                     img.AddValue(FITS_KEY_MERGE_GAIN_RATIO, frame.FrameMetaData.MergeGainRatio, FITS_KEY_MERGE_GAIN_RATIO_COMMENT);
                     img.AddValue(FITS_KEY_MERGE_LINE_OFFSET, frame.FrameMetaData.MergeLineOffset, FITS_KEY_MERGE_LINE_OFFSET_COMMENT);
                     img.AddValue(FITS_KEY_HIGH_ADUE, frame.FrameMetaData.HighGainADUe, FITS_KEY_HIGH_ADUE_COMMENT);
@@ -911,7 +911,7 @@ namespace DrataNo
 
         }
 
-        private int GetGainIndex(LanvenoProCamera camera, Double gain)
+        private int GetGainIndex(FliProCamera camera, Double gain)
         {
             // The match is an exact double comparison against the low gain table only, and applies
             // to both channels; a value not found in the table gives index 0.

@@ -6,13 +6,13 @@ using System.Windows;
 
 namespace DrataNo
 {
-    public partial class FliFrame : CalraVio
+    public partial class FliFrame : FliPro
     {
         public bool SubtractReferenceFiles(ushort[] refDummyArrayHDR, ushort[] refDummyArrayLDR)
         {
             bool result = true;
             FliFrame fliFrame;
-            CalraVioCamera displayCamera;
+            FliProCamera displayCamera;
             ushort[] pixelArrayLDR = null, pixelArrayHDR = null, pixelArrayMRG = null;
 
             PlaneInfo planeInfo = new PlaneInfo(); 
@@ -27,7 +27,7 @@ namespace DrataNo
                     return false;
                 }
 
-                displayCamera = this.calraVioCameraManager.DisplayCamera;
+                displayCamera = this.fliProCameraManager.DisplayCamera;
 
                 // The NotSubtract copies are preferred as the source. The Dummy arrays may already
                 // hold subtracted data from the copy-back at the end of this method, and
@@ -99,8 +99,8 @@ namespace DrataNo
                         // The difference factor is added back after subtraction, so the subtracted
                         // image sits on an offset rather than at zero. When the manager disables
                         // difference factors, 0 is added.
-                        int diffFactor = calraVioCameraManager.UseDifferenceFactorsForSubtract ? calraVioCameraManager.SubtractLowGainDiffFactor : 0;
-                        int camWidth_W = this.calraVioCameraManager.DisplayCamera.ImageAreaWH.W;
+                        int diffFactor = fliProCameraManager.UseDifferenceFactorsForSubtract ? fliProCameraManager.SubtractLowGainDiffFactor : 0;
+                        int camWidth_W = this.fliProCameraManager.DisplayCamera.ImageAreaWH.W;
                         int start = 0;
                         for (int rows = fliFrame.FrameMetaData.ImageStartRow; rows <= fliFrame.FrameMetaData.ImageStopRow; rows++)
                         {
@@ -142,7 +142,7 @@ namespace DrataNo
                         planeInfo.ArrayOffset.X = 0;
                         planeInfo.ArrayOffset.Y = 0;
                         fliFrame.LowGainSubtractImageStatistics.Info = planeInfo;
-                        fliFrame.LowGainSubtractImageStatistics.Analyze(new Int32Rect(0, 0, this.FrameAreaWH.W, this.FrameAreaWH.H), Camera.PreDummyPixelNum, this.FrameMetaData.PreDummyRows, this.calraVioCameraManager.ImageAndDummyData);
+                        fliFrame.LowGainSubtractImageStatistics.Analyze(new Int32Rect(0, 0, this.FrameAreaWH.W, this.FrameAreaWH.H), Camera.PreDummyPixelNum, this.FrameMetaData.PreDummyRows, this.fliProCameraManager.ImageAndDummyData);
 
                         // The display map is stored on the display camera, not on the frame. The
                         // transformed bytes are then built from that map, so the map must be
@@ -194,14 +194,14 @@ namespace DrataNo
                         }
 
                         int val = 0;
-                        int diffFactor = calraVioCameraManager.UseDifferenceFactorsForSubtract ? calraVioCameraManager.SubtractHighGainDiffFactor : 0;
+                        int diffFactor = fliProCameraManager.UseDifferenceFactorsForSubtract ? fliProCameraManager.SubtractHighGainDiffFactor : 0;
                         fliFrame.HighGainSubtractPixelArray = new ushort[pixelArrayHDR.Length];
                         // The merged output array is only allocated when merged data exists. Its
                         // length follows the high gain array.
                         if (this.MergedDummyPixelArray != null)
                             fliFrame.MergedSubtractPixelArray = new ushort[pixelArrayHDR.Length];
 
-                        int camWidth_W = this.calraVioCameraManager.DisplayCamera.ImageAreaWH.W;
+                        int camWidth_W = this.fliProCameraManager.DisplayCamera.ImageAreaWH.W;
                         int start = 0;
                         for (int rows = fliFrame.FrameMetaData.ImageStartRow; rows <= fliFrame.FrameMetaData.ImageStopRow; rows++)
                         {
@@ -233,7 +233,7 @@ namespace DrataNo
                         planeInfo.ArrayOffset.X = 0;
                         planeInfo.ArrayOffset.Y = 0;
                         fliFrame.HighGainSubtractImageStatistics.Info = planeInfo;
-                        fliFrame.HighGainSubtractImageStatistics.Analyze(new Int32Rect(0, 0, this.FrameAreaWH.W, this.FrameAreaWH.H), Camera.PreDummyPixelNum, this.FrameMetaData.PreDummyRows, this.calraVioCameraManager.ImageAndDummyData);
+                        fliFrame.HighGainSubtractImageStatistics.Analyze(new Int32Rect(0, 0, this.FrameAreaWH.W, this.FrameAreaWH.H), Camera.PreDummyPixelNum, this.FrameMetaData.PreDummyRows, this.fliProCameraManager.ImageAndDummyData);
 
                         displayCamera.HighGainSubtractTransformedMapArray = CreateTransformMapArray(fliFrame.HighGainSubtractImageStatistics, 65536);
                         fliFrame.HighGainSubtractTransformedArray = TransformImageArray(fliFrame.HighGainSubtractPixelArray, displayCamera.HighGainSubtractTransformedMapArray, fliFrame.HighGainSubtractImageStatistics);
@@ -259,7 +259,7 @@ namespace DrataNo
                             planeInfo.ArrayOffset.X = 0;
                             planeInfo.ArrayOffset.Y = 0;
                             fliFrame.MergedSubtractImageStatistics.Info = planeInfo;
-                            fliFrame.MergedSubtractImageStatistics.Analyze(new Int32Rect(0, 0, this.FrameAreaWH.W, this.FrameAreaWH.H), Camera.PreDummyPixelNum, this.FrameMetaData.PreDummyRows, this.calraVioCameraManager.ImageAndDummyData);
+                            fliFrame.MergedSubtractImageStatistics.Analyze(new Int32Rect(0, 0, this.FrameAreaWH.W, this.FrameAreaWH.H), Camera.PreDummyPixelNum, this.FrameMetaData.PreDummyRows, this.fliProCameraManager.ImageAndDummyData);
 
                             displayCamera.MergedSubtractTransformedMapArray = CreateTransformMapArray(fliFrame.MergedSubtractImageStatistics, 65536);
                             fliFrame.MergedSubtractTransformedArray = TransformImageArray(fliFrame.MergedSubtractPixelArray, displayCamera.MergedSubtractTransformedMapArray, fliFrame.MergedSubtractImageStatistics);
@@ -270,7 +270,7 @@ namespace DrataNo
                 // With flat-field correction on, the subtracted arrays stay separate and the Dummy
                 // arrays are not overwritten. The corrected arrays are cleared so that correction
                 // recomputes from the new subtraction.
-                if (this.calraVioCameraManager.ApplyFlatFieldCorrection)
+                if (this.fliProCameraManager.ApplyFlatFieldCorrection)
                 {
                     // This guard skips recomputation when the correction already used the
                     // subtracted frame.
@@ -279,8 +279,8 @@ namespace DrataNo
                         fliFrame.HighGainCorrectedPixelArray = null;
                         fliFrame.LowGainCorrectedPixelArray = null;
                         fliFrame.MergedCorrectedPixelArray = null;
-                        if (this.calraVioCameraManager.IsValidApplyFlatFieldCorrection())
-                            this.FlatFieldCorrection(this.calraVioCameraManager.FlatFrameHigh, this.calraVioCameraManager.FlatFrameLow);
+                        if (this.fliProCameraManager.IsValidApplyFlatFieldCorrection())
+                            this.FlatFieldCorrection(this.fliProCameraManager.FlatFrameHigh, this.fliProCameraManager.FlatFrameLow);
                     }
                 }
                 else
@@ -329,7 +329,7 @@ namespace DrataNo
             }
             catch (Exception e)
             {
-                calraVioCameraManager.DisplayCamera.LogEvent("ERROR: SubtractReferenceFiles - " + e.Message + " (SFN=" + this.StaticFrameNumber.ToString() + ")");
+                fliProCameraManager.DisplayCamera.LogEvent("ERROR: SubtractReferenceFiles - " + e.Message + " (SFN=" + this.StaticFrameNumber.ToString() + ")");
                 result = false;
             }
 
@@ -345,7 +345,7 @@ namespace DrataNo
         {
             bool result = true;
             FliFrame fliFrame;
-            CalraVioCamera displayCamera;
+            FliProCamera displayCamera;
             ushort[] pixelArrayLDR = null, pixelArrayHDR = null, pixelArrayMRG = null;
 
             PlaneInfo planeInfo = new PlaneInfo(); ;
@@ -358,7 +358,7 @@ namespace DrataNo
             }
 
             fliFrame =  this;
-            displayCamera = calraVioCameraManager.DisplayCamera;
+            displayCamera = fliProCameraManager.DisplayCamera;
 
             if (fliFrame.HighGainNotSubtractPixelArray != null)
                 pixelArrayHDR = fliFrame.HighGainNotSubtractPixelArray;
@@ -389,7 +389,7 @@ namespace DrataNo
 
             // The threshold frame is sized to the full frame area, W*H of FrameAreaWHTotal, before
             // any per-pixel work starts.
-            calraVioCameraManager.PopulateThresholdFrame(FrameAreaWHTotal.W * FrameAreaWHTotal.H);
+            fliProCameraManager.PopulateThresholdFrame(FrameAreaWHTotal.W * FrameAreaWHTotal.H);
 
             if (pixelArrayLDR != null)
             {
@@ -457,7 +457,7 @@ namespace DrataNo
                     planeInfo.ArrayOffset.X = 0;
                     planeInfo.ArrayOffset.Y = 0;
                     fliFrame.LowGainSubtractImageStatistics.Info = planeInfo;
-                    fliFrame.LowGainSubtractImageStatistics.Analyze(new Int32Rect(0, 0, this.FrameAreaWH.W, this.FrameAreaWH.H), Camera.PreDummyPixelNum, this.FrameMetaData.PreDummyRows, this.calraVioCameraManager.ImageAndDummyData);
+                    fliFrame.LowGainSubtractImageStatistics.Analyze(new Int32Rect(0, 0, this.FrameAreaWH.W, this.FrameAreaWH.H), Camera.PreDummyPixelNum, this.FrameMetaData.PreDummyRows, this.fliProCameraManager.ImageAndDummyData);
 
                     displayCamera.LowGainSubtractTransformedMapArray = CreateTransformMapArray(fliFrame.LowGainSubtractImageStatistics, 65536);
                     fliFrame.LowGainSubtractTransformedArray = TransformImageArray(fliFrame.LowGainSubtractPixelArray, displayCamera.LowGainSubtractTransformedMapArray, fliFrame.LowGainSubtractImageStatistics);
@@ -545,7 +545,7 @@ namespace DrataNo
                     planeInfo.ArrayOffset.X = 0;
                     planeInfo.ArrayOffset.Y = 0;
                     fliFrame.HighGainSubtractImageStatistics.Info = planeInfo;
-                    fliFrame.HighGainSubtractImageStatistics.Analyze(new Int32Rect(0, 0, this.FrameAreaWH.W, this.FrameAreaWH.H), Camera.PreDummyPixelNum, this.FrameMetaData.PreDummyRows, this.calraVioCameraManager.ImageAndDummyData);
+                    fliFrame.HighGainSubtractImageStatistics.Analyze(new Int32Rect(0, 0, this.FrameAreaWH.W, this.FrameAreaWH.H), Camera.PreDummyPixelNum, this.FrameMetaData.PreDummyRows, this.fliProCameraManager.ImageAndDummyData);
 
                     displayCamera.HighGainSubtractTransformedMapArray = CreateTransformMapArray(fliFrame.HighGainSubtractImageStatistics, 65536);
                     fliFrame.HighGainSubtractTransformedArray = TransformImageArray(fliFrame.HighGainSubtractPixelArray, displayCamera.HighGainSubtractTransformedMapArray, fliFrame.HighGainSubtractImageStatistics);
@@ -583,7 +583,7 @@ namespace DrataNo
                         planeInfo.ArrayOffset.X = 0;
                         planeInfo.ArrayOffset.Y = 0;
                         fliFrame.MergedSubtractImageStatistics.Info = planeInfo;
-                        fliFrame.MergedSubtractImageStatistics.Analyze(new Int32Rect(0, 0, this.FrameAreaWH.W, this.FrameAreaWH.H), Camera.PreDummyPixelNum, this.FrameMetaData.PreDummyRows, this.calraVioCameraManager.ImageAndDummyData);
+                        fliFrame.MergedSubtractImageStatistics.Analyze(new Int32Rect(0, 0, this.FrameAreaWH.W, this.FrameAreaWH.H), Camera.PreDummyPixelNum, this.FrameMetaData.PreDummyRows, this.fliProCameraManager.ImageAndDummyData);
 
                         displayCamera.MergedSubtractTransformedMapArray = CreateTransformMapArray(fliFrame.MergedSubtractImageStatistics, 65536);
                         fliFrame.MergedSubtractTransformedArray = TransformImageArray(fliFrame.MergedSubtractPixelArray, displayCamera.MergedSubtractTransformedMapArray, 
@@ -594,15 +594,15 @@ namespace DrataNo
 
             // With PRNU files on, the PRNU frames are applied only if the manager validates them.
             // Otherwise the subtracted arrays remain separate and unapplied.
-            if (calraVioCameraManager.UsePRNUFiles)
+            if (fliProCameraManager.UsePRNUFiles)
             {
                 if (this.CorrectedAgainstSubtractFrame == false)
                 {
                     fliFrame.HighGainCorrectedPixelArray = null;
                     fliFrame.LowGainCorrectedPixelArray = null;
                     fliFrame.MergedCorrectedPixelArray = null;
-                    if (calraVioCameraManager.IsValidApplyCorrectionDSNUAndPRNU(false))
-                        FlatFieldCorrectionPRNU(calraVioCameraManager.PRNUFrameHigh, calraVioCameraManager.PRNUFrameLow);
+                    if (fliProCameraManager.IsValidApplyCorrectionDSNUAndPRNU(false))
+                        FlatFieldCorrectionPRNU(fliProCameraManager.PRNUFrameHigh, fliProCameraManager.PRNUFrameLow);
                 }
             }
             else

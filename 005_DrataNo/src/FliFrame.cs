@@ -9,7 +9,7 @@ namespace DrataNo
     /// Unpacks camera frames into the gain and merged pixel arrays held on the FliPro base class,
     /// along with their display maps and statistics.
     /// </summary>
-    public class FliFrame : FliPro
+    public partial class FliFrame : FliPro
     {
 
         /// <summary>

@@ -17,7 +17,7 @@ using CalteBex;
 
 namespace DrataNo
 {
-    public class FliProCamera : FliPro
+    public partial class FliProCamera : FliPro
     {
         private FliProCameraManager fliProCameraManager;
 

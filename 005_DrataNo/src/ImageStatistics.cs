@@ -26,8 +26,8 @@ namespace DrataNo
         public UInt16 LCutoff;
         public double[] HistogramData;
         public PlaneInfo Info;
-        private LanvenoProCameraManager lanvenoProCameraManager = LanvenoProCameraManager.Instance;
-        private LanvenoProCamera Camera = null;
+        private FliProCameraManager fliProCameraManager = FliProCameraManager.Instance;
+        private FliProCamera Camera = null;
         public int AbsoluteBrightestThreshold = 4095;
 
         public int AbsoluteDimmestThreshold = 0;
@@ -352,7 +352,7 @@ namespace DrataNo
             TimeSpan AnalyseEndTime = DateTime.Now - AnalyseStartTime;
             // TimeSpan.Seconds is only the seconds part (0 to 59), so a run of a minute or longer
             // shows without its minutes.
-            lanvenoProCameraManager.DisplayCamera.LogEvent("Analyze time: " + AnalyseEndTime.Seconds.ToString("00") + "." + AnalyseEndTime.Milliseconds.ToString("000"));
+            fliProCameraManager.DisplayCamera.LogEvent("Analyze time: " + AnalyseEndTime.Seconds.ToString("00") + "." + AnalyseEndTime.Milliseconds.ToString("000"));
 
             return true;
         }
@@ -517,7 +517,7 @@ namespace DrataNo
             }
             catch (Exception e)
             {
-                System.Windows.Forms.MessageBox.Show("Error in AnalyzeDouble: " + e.Message + (String.IsNullOrEmpty(lanvenoProCameraManager.RawFilePath) ? "" : "\n\nData written to CrashedFile in folder:\n" + lanvenoProCameraManager.RawFilePath));
+                System.Windows.Forms.MessageBox.Show("Error in AnalyzeDouble: " + e.Message + (String.IsNullOrEmpty(fliProCameraManager.RawFilePath) ? "" : "\n\nData written to CrashedFile in folder:\n" + fliProCameraManager.RawFilePath));
             }
 
             return true;

@@ -8,7 +8,7 @@ using UTIL;
 
 namespace DrataNo
 {
-	public partial class LanvenoProCamera : LanvenoPro
+	public partial class FliProCamera : FliPro
 	{
         /// <summary>
         /// Moves finished frames beyond the first MaximumFrameStorage entries of FrameList back
@@ -29,7 +29,7 @@ namespace DrataNo
 					// displayed; it is not marked in use; and, when disk writing is on, it has
 					// been written, or the purge is forced and no write is pending for it.
 					if ((FrameList[index].IsCapturedAndProcessed || forcePurge == PurgeActionEnum.ForcePurge) && 
-						(!lanvenoProCameraManager.TestRoutineActive || !FrameList[index].IsInUse) && 
+						(!fliProCameraManager.TestRoutineActive || !FrameList[index].IsInUse) && 
 						FrameList[index] != CurrentFrame && !FrameList[index].IsInUse && 
 						(!WriteToDiskEnabled || FrameList[index].IsWrittenToDisk || (forcePurge == PurgeActionEnum.ForcePurge && !FrameList[index].IsWritePending)))
                     {
@@ -39,7 +39,7 @@ namespace DrataNo
                         LogEvent(String.Format("PurgeFrameList.FrameList.Count = {0}, FramePool.Count = {1}, FrameNumber = {2}, IsCapturedAndProcessed = {3}, forcePurge = {4} (SFN={5})", FrameList.Count, FramePool.Count, frameNumberStr, FrameList[index].IsCapturedAndProcessed ? "true" : "false", forcePurge,FrameList[index].StaticFrameNumber));
                         // Takes the reference before RemoveAt, because after removal the index
                         // points at a different frame.
-                        LanvenoFrame frame = FrameList[index];
+                        FliFrame frame = FrameList[index];
 
 						// remove it from the list
                         FrameList.RemoveAt(index);
@@ -82,7 +82,7 @@ namespace DrataNo
         /// Called from Interface Debug test.  This will purge a specific frame from the frame list.
         /// </summary>
         /// <param name="targetFrame">The target frame to purge</param>
-        public void PurgeFrameListTest(LanvenoFrame targetFrame)
+        public void PurgeFrameListTest(FliFrame targetFrame)
         {
             // Unlike PurgeFrameList, this removes frames without returning them to FramePool. It
             // also stops as soon as it reaches targetFrame, so targetFrame and every entry in
@@ -134,7 +134,7 @@ namespace DrataNo
                         // Clears the write and in-use flags, but only for frames that are not
                         // displayed and not still being processed, and only while no test routine
                         // runs. This lets those frames be recycled later without being written.
-                        if (!lanvenoProCameraManager.TestRoutineActive && FrameList[index] != CurrentFrame 
+                        if (!fliProCameraManager.TestRoutineActive && FrameList[index] != CurrentFrame 
 							&& !FrameList[index].IsProcessing)
                         {
                             string frameNumberStr = FrameList[index].FrameMetaData == null ? "??" : FrameList[index].FrameMetaData.FrameNumber.ToString();
@@ -145,7 +145,7 @@ namespace DrataNo
                         }
                         // Marking the frame as written applies even to CurrentFrame and to
                         // processing frames, so none of them is saved to a file after this call.
-                        if (!lanvenoProCameraManager.TestRoutineActive)
+                        if (!fliProCameraManager.TestRoutineActive)
                         {
                             FrameList[index].IsWrittenToDisk = true;  // be sure it's not written to a file
                         }
@@ -158,7 +158,7 @@ namespace DrataNo
 		/// This will set the current frame index to the one given
 		/// </summary>
 		/// <param name="frame"></param>
-		public void SetCurrentFrameIndex(LanvenoFrame frame)
+		public void SetCurrentFrameIndex(FliFrame frame)
 		{
 			// The frame is looked up by reference. If it is not in FrameList, the index stays as
 			// it was and no event is raised.
@@ -184,11 +184,11 @@ namespace DrataNo
 				{
 					// The manager reference is filled lazily from the singleton, because it may
 					// still be null when this is called.
-					if (lanvenoProCameraManager == null)
+					if (fliProCameraManager == null)
 					{
-						lanvenoProCameraManager = LanvenoProCameraManager.Instance;
+						fliProCameraManager = FliProCameraManager.Instance;
 					}
-                    lanvenoProCameraManager.OnActiveCameraAction(new LanvenoProCameraManager.ActiveCameraEventArgs(this));
+                    fliProCameraManager.OnActiveCameraAction(new FliProCameraManager.ActiveCameraEventArgs(this));
 				}
 			}
 		}
@@ -220,7 +220,7 @@ namespace DrataNo
         /// Sets the type of frame (or more precisely which DUT mode) to be captured.
         /// </summary>
         /// <param name="value">This is the DUT mode to capture.</param>
-        protected virtual void SetFrameCountType(LanvenoFrameCount value)
+        protected virtual void SetFrameCountType(FliFrameCount value)
         {
         }
 
@@ -228,14 +228,14 @@ namespace DrataNo
         /// Sets the type of frame (or more precisely which DUT mode) to be captured.
         /// </summary>
         /// <param name="value">This is the DUT mode to capture.</param>
-        protected virtual void SetFrameType(LanvenoFrameType value)
+        protected virtual void SetFrameType(FliFrameType value)
         {
         }
         /// <summary>
         /// Public counterpart of SetFrameType; the base implementation does nothing, so derived
         /// cameras provide the behaviour.
         /// </summary>
-        public virtual void SetFrameTypeForced(LanvenoFrameType value)
+        public virtual void SetFrameTypeForced(FliFrameType value)
         {
         }
 
@@ -254,7 +254,7 @@ namespace DrataNo
 		/// If not, the frame will be reused for the next acquisition.
 		/// </summary>
 		/// <param name="isInUse"></param>
-        public bool SetFrameIsInUse(LanvenoFrame frame, bool isInUse)
+        public bool SetFrameIsInUse(FliFrame frame, bool isInUse)
         {
             // Returns the previous IsInUse value. The one exception is a release that is refused
             // because a write is still due: that path returns true.
@@ -318,9 +318,9 @@ namespace DrataNo
         /// </summary>
         private void StartBackgroundFrameParsingThread()
         {
-            LanvenoProCameraManager.NameThread("StartBackgroundFrameParsingThread");
+            FliProCameraManager.NameThread("StartBackgroundFrameParsingThread");
             // loop while there's still processing of files that need processing
-            for (LanvenoFrame frame = GetUnprocessedFrame(null); frame != null; 
+            for (FliFrame frame = GetUnprocessedFrame(null); frame != null; 
                 frame = GetUnprocessedFrame(frame))
             {
 				if (WriteToDiskEnabled)
@@ -334,7 +334,7 @@ namespace DrataNo
                         LogEvent(String.Format("StartBackgroundFrameParsingThread calling WriteFile for frame number: {0} (SFN={1})", frameNumberStr, frame.StaticFrameNumber));
                         SetCaptureComplete(frame);
                     }
-					WriteFile(frame, lanvenoProCameraManager.RawFilePath);
+					WriteFile(frame, fliProCameraManager.RawFilePath);
 				}
 
                 // With WaitPurge, frames are only written inside the loop; recycling is left for
@@ -374,11 +374,11 @@ namespace DrataNo
         /// </summary>
         private void StartBackgroundFrameDisplayThread()
         {
-			LanvenoProCameraManager.NameThread("StartBackgroundFrameDisplayThread");
+			FliProCameraManager.NameThread("StartBackgroundFrameDisplayThread");
 			LogEvent("StartBackgroundFrameDisplayThread called. Camera = " + SerialNumber + " (SFN=" + CurrentFrame.StaticFrameNumber + ")");
             this.FrameQueue.ProcessFrame(CurrentFrame, this);
             SetCaptureComplete(CurrentFrame);
-            lanvenoProCameraManager.OnActiveCameraAction(new LanvenoProCameraManager.ActiveCameraEventArgs(this));
+            fliProCameraManager.OnActiveCameraAction(new FliProCameraManager.ActiveCameraEventArgs(this));
         }
 
         /// <summary>
@@ -415,20 +415,20 @@ namespace DrataNo
         {
         }
 
-        protected virtual void SetTrackingArea(LanvenoProCamera.LanvenoRectangle value)
+        protected virtual void SetTrackingArea(FliProCamera.FliRectangle value)
         {
         }
-        protected virtual void SetTrackingArea(LanvenoRectangleWH value)
+        protected virtual void SetTrackingArea(FliRectangleWH value)
         {
         }
-        public virtual int SetFTMImageArea(LanvenoProCamera.LanvenoRectangle value)
+        public virtual int SetFTMImageArea(FliProCamera.FliRectangle value)
         {
             return 0;
         }
-        protected virtual void SetImageArea(LanvenoProCamera.LanvenoRectangle value)
+        protected virtual void SetImageArea(FliProCamera.FliRectangle value)
         {
         }
-        protected virtual void SetImageArea(LanvenoRectangleWH value)
+        protected virtual void SetImageArea(FliRectangleWH value)
         {
         }
 
@@ -439,7 +439,7 @@ namespace DrataNo
         /// This function will get the raw imaged data.
         /// </summary>
         /// <returns>returns 0 in success.</returns>
-        protected virtual uint GetRawImageFrame(LanvenoFrame frame, byte[] framebuf, int framesize, bool useDelay)
+        protected virtual uint GetRawImageFrame(FliFrame frame, byte[] framebuf, int framesize, bool useDelay)
         {
             // Derived cameras must override this; calling the base version is treated as an error.
             throw new Exception("Base GetRawImageFrame called!");
@@ -478,43 +478,43 @@ namespace DrataNo
         /// <summary>
         /// Overall sensor pixel array size
         /// </summary>
-        public LanvenoRectangle ArrayArea { get; protected set; }
+        public FliRectangle ArrayArea { get; protected set; }
         /// <summary>
         /// Overall sensor pixel array size
         /// </summary>
-        public LanvenoRectangleWH ArrayAreaWH
+        public FliRectangleWH ArrayAreaWH
         {
             // Every get returns a new width/height object converted from ArrayArea, so changing
             // the returned object does not change the camera's area.
-            get { return new LanvenoRectangleWH(this.ArrayArea); }
-            protected set { this.ArrayArea = new LanvenoRectangle(value); }
+            get { return new FliRectangleWH(this.ArrayArea); }
+            protected set { this.ArrayArea = new FliRectangle(value); }
         }
 
         /// <summary>
         /// View area of sensor pixels that are visible in the image
         /// </summary>
-        public LanvenoRectangle VisibleArea { get; protected set; }
+        public FliRectangle VisibleArea { get; protected set; }
         /// <summary>
         /// View area of sensor pixels that are visible in the image
         /// </summary>
-        public LanvenoRectangleWH VisibleAreaWH
+        public FliRectangleWH VisibleAreaWH
         {
             // Like ArrayAreaWH, this is converted on every access; VisibleArea is the single
             // stored value.
-            get { return new LanvenoRectangleWH(this.VisibleArea); }
-            protected set { this.VisibleArea = new LanvenoRectangle(value); }
+            get { return new FliRectangleWH(this.VisibleArea); }
+            protected set { this.VisibleArea = new FliRectangle(value); }
         }
 
         /// <summary>
         /// This is the physical size of the pixel in nanometers
         /// </summary>
-        public LanvenoPixelSize PixelSize { get; protected set; }
+        public FliPixelSize PixelSize { get; protected set; }
 
 
         /// <summary>
         /// This is the pixel bayer pattern of the camera
         /// </summary>
-        public LanvenoBayerPattern ColorPattern { get; protected set; }
+        public FliBayerPattern ColorPattern { get; protected set; }
 
 
 
@@ -613,10 +613,10 @@ namespace DrataNo
         /// These are the frame modes that this camera supports.  This is a 
         /// concatenation of Frame counts and Frame types.
         /// </summary>
-        public ObservableCollection<LanvenoFrameCountNameValueClass>
-            LanvenoFrameCountList { get; protected set; }
-        public ObservableCollection<LanvenoFrameTypeNameValueClass>
-            LanvenoFrameTypeList { get; protected set; }
+        public ObservableCollection<FliFrameCountNameValueClass>
+            FliFrameCountList { get; protected set; }
+        public ObservableCollection<FliFrameTypeNameValueClass>
+            FliFrameTypeList { get; protected set; }
 
 
         /// <summary>
@@ -936,16 +936,16 @@ namespace DrataNo
         {
             get
             {
-				if (lanvenoProCameraManager == null)
+				if (fliProCameraManager == null)
 				{
-					lanvenoProCameraManager = LanvenoProCameraManager.Instance;
+					fliProCameraManager = FliProCameraManager.Instance;
 				}
 				// This looks at the manager's DisplayCamera, not at this instance, so the result
 				// describes whichever camera is being displayed. When DisplayCamera is null the
 				// result is false.
-				return (lanvenoProCameraManager.DisplayCamera?.DeviceType == (int)LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_DC230_42) ||
-					   (lanvenoProCameraManager.DisplayCamera?.DeviceType == (int)LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_DC230_84) ||
-					   (lanvenoProCameraManager.DisplayCamera?.DeviceType == (int)LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_DC4320);
+				return (fliProCameraManager.DisplayCamera?.DeviceType == (int)FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_DC230_42) ||
+					   (fliProCameraManager.DisplayCamera?.DeviceType == (int)FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_DC230_84) ||
+					   (fliProCameraManager.DisplayCamera?.DeviceType == (int)FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_DC4320);
             }
         }
 
@@ -1019,7 +1019,7 @@ namespace DrataNo
         #endregion
 
         #region Public Derived Interface Functions
-        public virtual LanvenoPro.FPRO_PIXEL_FORMAT PixelFormat
+        public virtual FliPro.FPRO_PIXEL_FORMAT PixelFormat
         {
             get
             {
@@ -1038,7 +1038,7 @@ namespace DrataNo
         /// <summary>
         /// Throws if SupportedPixelFormats has not been set yet.
         /// </summary>
-        public bool IsPixelFormatSupported(LanvenoPro.FPRO_PIXEL_FORMAT format)
+        public bool IsPixelFormatSupported(FliPro.FPRO_PIXEL_FORMAT format)
         {
             bool supported = false;
             for (int i = 0; i < SupportedPixelFormats.Count; i++)
@@ -1165,7 +1165,7 @@ namespace DrataNo
                         // order.
                         this.MaxHBin = (uint)this.MaxImageHeight;
                         this.MaxVBin = (uint)this.MaxImageWidth;
-						if (this.DeviceType == (int)LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE4040)
+						if (this.DeviceType == (int)FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE4040)
 						{
 							// On GSENSE4040, the mode index is lowered by 2 and both bin factors
 							// are reset to 1.
@@ -1351,7 +1351,7 @@ namespace DrataNo
 
 				    // fixup ElectronsPerCount
 					// if this is LSGen camera then read the gain value from the device
-					if (DeviceType == (int)LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_LSGEN)
+					if (DeviceType == (int)FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_LSGEN)
 					{
 						// For this device type, the gain is read from the device instead of being
 						// taken from the DNE tables, and the factory gain value is not updated.
@@ -1422,7 +1422,7 @@ namespace DrataNo
 
 				    // fixup ElectronsPerCount
 					// if this is LSGen camera then read the gain value from the device
-					if (DeviceType == (int)LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_LSGEN)
+					if (DeviceType == (int)FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_LSGEN)
 					{
 						ActiveElectronsPerCountHigh = GetPixelinkAnalogGainSetting();
 					}
@@ -1434,7 +1434,7 @@ namespace DrataNo
 
 					// The link from high gain back to low gain exists only on GSENSE6060 with
 					// HDRSetting 0. Together with LowGainIndex, this keeps the two indices equal.
-					if (this.HDRSetting == 0 && DeviceType == (int)LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE6060)
+					if (this.HDRSetting == 0 && DeviceType == (int)FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE6060)
 					{
 						if (this.LowGainIndex != value)
 							this.LowGainIndex = value;
@@ -1502,25 +1502,25 @@ namespace DrataNo
         /// This function will get the current quadrant reading value.
         /// </summary>
         /// <returns>a value indicating the current quadrant state</returns>
-        public LanvenoProCamera.FPROSENSREADCFG GetCurrentQuadrantValue()
+        public FliProCamera.FPROSENSREADCFG GetCurrentQuadrantValue()
         {
             // Whole image is the default when none of the four quadrant flags is set.
-            LanvenoProCamera.FPROSENSREADCFG ret = LanvenoProCamera.FPROSENSREADCFG.FPRO_SENSREAD_CB_ALL;
+            FliProCamera.FPROSENSREADCFG ret = FliProCamera.FPROSENSREADCFG.FPRO_SENSREAD_CB_ALL;
             if (this.CobaltQuadrantLowerLeft)
             {
-                ret = LanvenoProCamera.FPROSENSREADCFG.FPRO_SENSREAD_CB_BOTTOMLEFT;
+                ret = FliProCamera.FPROSENSREADCFG.FPRO_SENSREAD_CB_BOTTOMLEFT;
             }
             else if (this.CobaltQuadrantLowerRight)
             {
-                ret = LanvenoProCamera.FPROSENSREADCFG.FPRO_SENSREAD_CB_BOTTOMRIGHT;
+                ret = FliProCamera.FPROSENSREADCFG.FPRO_SENSREAD_CB_BOTTOMRIGHT;
             }
             else if (this.CobaltQuadrantUpperLeft)
             {
-                ret = LanvenoProCamera.FPROSENSREADCFG.FPRO_SENSREAD_CB_TOPLEFT;
+                ret = FliProCamera.FPROSENSREADCFG.FPRO_SENSREAD_CB_TOPLEFT;
             }
             else if (this.CobaltQuadrantUpperRight)
             {
-                ret = LanvenoProCamera.FPROSENSREADCFG.FPRO_SENSREAD_CB_TOPRIGHT;
+                ret = FliProCamera.FPROSENSREADCFG.FPRO_SENSREAD_CB_TOPRIGHT;
             }
 
             return ret;
@@ -1581,7 +1581,7 @@ namespace DrataNo
         }
 
         #region Binding functions
-        public void SetArrayAreaWH(LanvenoRectangleWH areaWH)
+        public void SetArrayAreaWH(FliRectangleWH areaWH)
         {
             this.ArrayAreaWH = areaWH;
         }
@@ -1590,22 +1590,22 @@ namespace DrataNo
         /// This function will set the current quadrant reading type.
         /// </summary>
         /// <param name="eReadCfg">indicates the quadrant reading configuration flag</param>
-        public void SetCurrentQuadrantValue(LanvenoProCamera.FPROSENSREADCFG eReadCfg)
+        public void SetCurrentQuadrantValue(FliProCamera.FPROSENSREADCFG eReadCfg)
         {
             // Any value other than the four corner quadrants selects the whole image.
-            if (eReadCfg == LanvenoProCamera.FPROSENSREADCFG.FPRO_SENSREAD_CB_BOTTOMLEFT)
+            if (eReadCfg == FliProCamera.FPROSENSREADCFG.FPRO_SENSREAD_CB_BOTTOMLEFT)
             {
                 this.CobaltQuadrantLowerLeft = true;
             }
-            else if (eReadCfg == LanvenoProCamera.FPROSENSREADCFG.FPRO_SENSREAD_CB_BOTTOMRIGHT)
+            else if (eReadCfg == FliProCamera.FPROSENSREADCFG.FPRO_SENSREAD_CB_BOTTOMRIGHT)
             {
                 this.CobaltQuadrantLowerRight = true;
             }
-            else if (eReadCfg == LanvenoProCamera.FPROSENSREADCFG.FPRO_SENSREAD_CB_TOPLEFT)
+            else if (eReadCfg == FliProCamera.FPROSENSREADCFG.FPRO_SENSREAD_CB_TOPLEFT)
             {
                 this.CobaltQuadrantUpperLeft = true;
             }
-            else if (eReadCfg == LanvenoProCamera.FPROSENSREADCFG.FPRO_SENSREAD_CB_TOPRIGHT)
+            else if (eReadCfg == FliProCamera.FPROSENSREADCFG.FPRO_SENSREAD_CB_TOPRIGHT)
             {
                 this.CobaltQuadrantUpperRight = true;
             }
@@ -1693,7 +1693,7 @@ namespace DrataNo
         /// Sets the pixel format output by the cameraif the camera supports it
         /// </summary>
         /// <param name="format"></param>
-        protected virtual void SetPixelFormat(LanvenoPro.FPRO_PIXEL_FORMAT format)
+        protected virtual void SetPixelFormat(FliPro.FPRO_PIXEL_FORMAT format)
         {
         }
 

@@ -6,10 +6,10 @@ using System.Windows;
 namespace DrataNo
 {
     /// <summary>
-    /// The base Lanveno Frame Class. This is used by all other LanvenoFrame objects.
+    /// The base Fli Frame Class. This is used by all other FliFrame objects.
     /// Handles the reading and capturing of image data.
     /// </summary>
-    public partial class LanvenoFrame : LanvenoPro
+    public partial class FliFrame : FliPro
     {
         /// <summary>
         /// Number of 3-byte packed pixel pairs read for the given pixel count
@@ -47,7 +47,7 @@ namespace DrataNo
         /// </summary>
         private unsafe void GetStraightImageDataWithTotalStatsHighAndLowGain400DummyData(Byte[] rawData, int currentIndex,
             ref UInt16[] lowGainDummyPixelArray, ref UInt16[] highGainDummyPixelArray,
-            LanvenoProFrameMetadata frameMetaData, UInt32 rawDataLength,
+            FliProFrameMetadata frameMetaData, UInt32 rawDataLength,
             ref ImageStatistics lowGainImageStatistics, ref ImageStatistics highGainImageStatistics)
         {
             //Rows the camera is actually sending (sometimes differs from what you set)
@@ -431,7 +431,7 @@ namespace DrataNo
         /// uses a normal histogram
         /// </summary>
         private unsafe void GetImageDataWithStatsHighGainOnly400DummyData(Byte[] rawData, int currentIndex,
-            LanvenoProFrameMetadata frameMetaData, UInt32 rawDataLength)
+            FliProFrameMetadata frameMetaData, UInt32 rawDataLength)
         {
             //Rows the camera is actually sending (sometimes differs from what you set)
             int cameraRowsToRead = (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1) / frameMetaData.VerticalBinning;
@@ -660,7 +660,7 @@ namespace DrataNo
         /// it has 0 prepadding dummy columns and prespacing dummy columns
         /// </summary>
         private unsafe void GetImageDataWithStatsHDRLowGainOnly400DummyData(Byte[] rawData, int currentIndex,
-            LanvenoProFrameMetadata frameMetaData, UInt32 rawDataLength)
+            FliProFrameMetadata frameMetaData, UInt32 rawDataLength)
         {
             //Rows the camera is actually sending (sometimes differs from what you set)
             int cameraRowsToRead = (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1) / frameMetaData.VerticalBinning;

@@ -1,4 +1,4 @@
-using LanvenoUtilities;
+using FliUtilities;
 using Rectangle = System.Windows.Shapes.Rectangle;
 using System;
 using System.Drawing;
@@ -10,14 +10,14 @@ using Microsoft.Win32;
 
 namespace DrataNo
 {
-    public partial class LanvenoFrame : LanvenoPro
+    public partial class FliFrame : FliPro
     {
         #region Obtain Image Data Methods
         //*******************************************************************************************************************************
         //  Methods to obtain image data, each taking a byte stream.
         //*******************************************************************************************************************************
 
-        private unsafe void GetImageDataWithStatsLDRLowGainOnly400DummyData(byte[] rawData, int currentIndex, LanvenoProFrameMetadata frameMetaData, uint rawDataLength)
+        private unsafe void GetImageDataWithStatsLDRLowGainOnly400DummyData(byte[] rawData, int currentIndex, FliProFrameMetadata frameMetaData, uint rawDataLength)
         {
             // Image rows and columns count per binned readout; integer division drops any partial
             // bin, so a 9-row window at binning 2 gives 4 rows.
@@ -296,7 +296,7 @@ namespace DrataNo
         /// Merged readout: each row holds a low-gain line of i0Stride bytes followed by a high-gain
         /// line plus its dummy pixels. Only the high-gain data feeds the statistics.
         /// </summary>
-        private unsafe void GetImageDataWithStatsMergedOnly400DummyData(byte[] rawData, int currentIndex, LanvenoProFrameMetadata frameMetaData, uint rawDataLength)
+        private unsafe void GetImageDataWithStatsMergedOnly400DummyData(byte[] rawData, int currentIndex, FliProFrameMetadata frameMetaData, uint rawDataLength)
         {
             int loopRowMax = (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1) / frameMetaData.VerticalBinning;
             int loopColumnMax = (frameMetaData.ImageStopColumn - frameMetaData.ImageStartColumn + 1) / frameMetaData.HorizontalBinning;
@@ -530,7 +530,7 @@ namespace DrataNo
         /// and each is written into its corner of the output. Right-hand quadrants run backward and
         /// lower ones run bottom-up, which mirrors them into place.
         /// </summary>
-        private unsafe void GetStraightCobaltImageDataWithBinningWithStats(byte[] rawData, int currentIndex, ref ushort[] lowGainDummyPixelArray, LanvenoProFrameMetadata frameMetaData, uint rawDataLength, ref ImageStatistics lowGainImageStatistics)
+        private unsafe void GetStraightCobaltImageDataWithBinningWithStats(byte[] rawData, int currentIndex, ref ushort[] lowGainDummyPixelArray, FliProFrameMetadata frameMetaData, uint rawDataLength, ref ImageStatistics lowGainImageStatistics)
         {
             Int32 trueRowSizeDivTwo;
             Int32 back;
@@ -651,8 +651,8 @@ namespace DrataNo
 
                 // FrameAreaWH is the binned image window and FrameAreaWHTotal is the whole buffer
                 // including the mirrored halves.
-                FrameAreaWH = new LanvenoRectangleWH(0, 0, loopColumnMaxBinned, loopRowMaxBinned);
-                FrameAreaWHTotal = new LanvenoRectangleWH(0, 0, loopColumnMax, loopRowMax);
+                FrameAreaWH = new FliRectangleWH(0, 0, loopColumnMaxBinned, loopRowMaxBinned);
+                FrameAreaWHTotal = new FliRectangleWH(0, 0, loopColumnMax, loopRowMax);
             }
             catch (Exception ex)
             {
@@ -664,7 +664,7 @@ namespace DrataNo
         /// Single-quadrant readout: every stream row goes to the output row and direction for the
         /// quadrant that is set. Upper-left is checked first if more than one flag is set.
         /// </summary>
-        private unsafe void GetStraightCobaltImageDataWithBinningOneChannel(byte[] rawData, int currentIndex, ref ushort[] lowGainDummyPixelArray, LanvenoProFrameMetadata frameMetaData, uint rawDataLength, ref ImageStatistics lowGainImageStatistics)
+        private unsafe void GetStraightCobaltImageDataWithBinningOneChannel(byte[] rawData, int currentIndex, ref ushort[] lowGainDummyPixelArray, FliProFrameMetadata frameMetaData, uint rawDataLength, ref ImageStatistics lowGainImageStatistics)
         {
             // Image and dummy columns are binned separately, each rounded up, so a partial bin in
             // either part still takes a slot.
@@ -730,8 +730,8 @@ namespace DrataNo
                 BitsPerPixel = 16;
                 FrameMetaData.DataPixelBitDepth = 16;
 
-                FrameAreaWH = new LanvenoRectangleWH(0, 0, loopColumnMaxBinned, loopRowMaxBinned);
-                FrameAreaWHTotal = new LanvenoRectangleWH(0, 0, maxHorizCopy, rowLoopCnt);
+                FrameAreaWH = new FliRectangleWH(0, 0, loopColumnMaxBinned, loopRowMaxBinned);
+                FrameAreaWHTotal = new FliRectangleWH(0, 0, maxHorizCopy, rowLoopCnt);
             }
             catch (Exception ex)
             {
@@ -743,7 +743,7 @@ namespace DrataNo
         /// Unbinned four-quadrant readout. Each half-row in the stream is HorizontalPixels bytes,
         /// which is half the row's pixel count at two bytes per pixel.
         /// </summary>
-        private unsafe void GetStraightCobaltImageDataWithStats(byte[] rawData, int currentIndex, ref ushort[] lowGainDummyPixelArray, LanvenoProFrameMetadata frameMetaData, uint rawDataLength)
+        private unsafe void GetStraightCobaltImageDataWithStats(byte[] rawData, int currentIndex, ref ushort[] lowGainDummyPixelArray, FliProFrameMetadata frameMetaData, uint rawDataLength)
         {
 
             Int32 loopRowMax = frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1;
@@ -837,8 +837,8 @@ namespace DrataNo
                 BitsPerPixel = 16;
                 FrameMetaData.DataPixelBitDepth = 16;
 
-                FrameAreaWH = new LanvenoRectangleWH(0, 0, trueColsize, trueRowsize);
-                FrameAreaWHTotal = new LanvenoRectangleWH(0, 0, maxHorizCopy, loopRowMax);
+                FrameAreaWH = new FliRectangleWH(0, 0, trueColsize, trueRowsize);
+                FrameAreaWHTotal = new FliRectangleWH(0, 0, maxHorizCopy, loopRowMax);
             }
             catch (Exception ex)
             {
@@ -849,7 +849,7 @@ namespace DrataNo
         /// <summary>
         /// Unbinned single-quadrant readout, including dummy rows and all horizontal pixels.
         /// </summary>
-        private unsafe void GetStraightCobaltImageDataOneChannel(byte[] rawData, int currentIndex, ref ushort[] lowGainDummyPixelArray, LanvenoProFrameMetadata frameMetaData, uint rawDataLength)
+        private unsafe void GetStraightCobaltImageDataOneChannel(byte[] rawData, int currentIndex, ref ushort[] lowGainDummyPixelArray, FliProFrameMetadata frameMetaData, uint rawDataLength)
         {
             Int32 loopRowCnt = frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1 + frameMetaData.PreDummyRows + frameMetaData.PostDummyRows;
             Int32 loopColumnCnt = frameMetaData.HorizontalPixels;
@@ -911,8 +911,8 @@ namespace DrataNo
                 BitsPerPixel = 16;
                 FrameMetaData.DataPixelBitDepth = 16;
 
-                FrameAreaWH = new LanvenoRectangleWH(0, 0, loopColumnNormal, loopRowNormal);
-                FrameAreaWHTotal = new LanvenoRectangleWH(0, 0, loopColumnCnt, loopRowCnt);
+                FrameAreaWH = new FliRectangleWH(0, 0, loopColumnNormal, loopRowNormal);
+                FrameAreaWHTotal = new FliRectangleWH(0, 0, loopColumnCnt, loopRowCnt);
             }
             catch (Exception ex)
             {

@@ -6,14 +6,14 @@ using BaseTypes;
 
 namespace DrataNo
 {
-    public partial class LanvenoFrame : LanvenoPro
+    public partial class FliFrame : FliPro
     {
         unsafe void GetStraightImageDataWithStatsHighAndLowGain(
             byte[] rawData,
             int currentIndex,
             ref ushort[] lowGainDummyPixelArray,
             ref ushort[] highGainDummyPixelArray,
-            LanvenoProFrameMetadata frameMetaData,
+            FliProFrameMetadata frameMetaData,
             uint rawDataLength,
             ref ImageStatistics lowGainImageStatistics,
             ref ImageStatistics highGainImageStatistics)
@@ -371,7 +371,7 @@ namespace DrataNo
             int currentIndex,
             ref ushort[] lowGainDummyPixelArray,
             ref ushort[] highGainDummyPixelArray,
-            LanvenoProFrameMetadata frameMetaData,
+            FliProFrameMetadata frameMetaData,
             uint rawDataLength,
             ref ImageStatistics lowGainImageStatistics,
             ref ImageStatistics highGainImageStatistics)

@@ -9,10 +9,10 @@ using BaseTypes;
 
 namespace DrataNo
 {
-    public class LanvenoFrame: LanvenoPro
+    public partial class FliFrame: FliPro
     {
 
-        public LanvenoProFrameMetadata FrameMetaData { get; set; }
+        public FliProFrameMetadata FrameMetaData { get; set; }
         /// <summary>
         /// This is replaced with a new empty list at the start of the two-gain unpack routines.
         /// Nothing shown here adds to it.
@@ -29,7 +29,7 @@ namespace DrataNo
         /// currentIndex, and rawDataLength is not read.
         /// </summary>
         private unsafe void GetStraightImageDataWithStatsHighAndLowGainTargetImageArea(byte[] rawData, int currentIndex,
-            ref ushort[] lowGainDummyPixelArray, ref ushort[] highGainDummyPixelArray, LanvenoProFrameMetadata frameMetaData, uint rawDataLength,
+            ref ushort[] lowGainDummyPixelArray, ref ushort[] highGainDummyPixelArray, FliProFrameMetadata frameMetaData, uint rawDataLength,
             ref ImageStatistics lowGainImageStatistics, ref ImageStatistics highGainImageStatistics)
         {
 
@@ -42,7 +42,7 @@ namespace DrataNo
 
 
             // Calculate the target image area
-            LanvenoRectangleWH targetImageArea = Camera.TargetImageAreaWHList[0];
+            FliRectangleWH targetImageArea = Camera.TargetImageAreaWHList[0];
             // The target rectangle is scaled into binned coordinates so it can be compared with
             // the binned column index. Example: X=100 at 2x horizontal binning becomes 50.
             targetImageArea.UL.X = targetImageArea.UL.X / FrameMetaData.HorizontalBinning;
@@ -406,7 +406,7 @@ namespace DrataNo
         /// the start of the full line, including the pre-dummy pixels.
         /// </summary>
         private unsafe void GetStraightImageData6060WithStatsHighAndLowGainTargetImageArea(byte[] rawData, int currentIndex,
-            ref ushort[] lowGainDummyPixelArray, ref ushort[] highGainDummyPixelArray, LanvenoProFrameMetadata frameMetaData, uint rawDataLength,
+            ref ushort[] lowGainDummyPixelArray, ref ushort[] highGainDummyPixelArray, FliProFrameMetadata frameMetaData, uint rawDataLength,
             ref ImageStatistics lowGainImageStatistics, ref ImageStatistics highGainImageStatistics)
         {
 
@@ -420,7 +420,7 @@ namespace DrataNo
             int postDummyPixels   =  outputImageCols - ( imageCols + preDummyPixels);
 
             // Calculate the target image area
-            LanvenoRectangleWH targetImageArea = Camera.TargetImageAreaWHList[0];
+            FliRectangleWH targetImageArea = Camera.TargetImageAreaWHList[0];
             // Unlike the other variant, UL.X is not scaled by binning here. Only the width and
             // height are divided.
             targetImageArea.W = targetImageArea.W / FrameMetaData.HorizontalBinning;
@@ -715,7 +715,7 @@ namespace DrataNo
         /// block of 1.5 bytes per image column.
         /// </summary>
         private unsafe void GetStraightImageDataWithStatsHighGainOnly(byte[] rawData, int currentIndex, ref ushort[] highGainDummyPixelArray,
-            LanvenoProFrameMetadata frameMetaData, uint rawDataLength, ref ImageStatistics highGainImageStatistics)
+            FliProFrameMetadata frameMetaData, uint rawDataLength, ref ImageStatistics highGainImageStatistics)
         {
 
             int trimmedImageRows = ((frameMetaData.ImageStopRow - frameMetaData.ImageStartRow) + 1) / frameMetaData.VerticalBinning;

@@ -3,13 +3,13 @@ using System;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Threading;
-using static DrataNo.LanvenoPro;
+using static DrataNo.FliPro;
 
 namespace DrataNo
 {
-    public partial class LanvenoFrame : LanvenoPro
+    public partial class FliFrame : FliPro
     {
-        private unsafe void GetStraightImageDataWithStatsHighGainOnlyTargetImageArea(byte[] rawData, int currentIndex, ref ushort[] highGainDummyPixelArray, LanvenoProFrameMetadata frameMetaData, uint rawDataLength, ref ImageStatistics highGainImageStatistics)
+        private unsafe void GetStraightImageDataWithStatsHighGainOnlyTargetImageArea(byte[] rawData, int currentIndex, ref ushort[] highGainDummyPixelArray, FliProFrameMetadata frameMetaData, uint rawDataLength, ref ImageStatistics highGainImageStatistics)
         {
             // Pixels per axis are counted after binning, so a 1000-column window with
             // HorizontalBinning 2 gives 500 columns. Integer division drops any remainder.
@@ -27,7 +27,7 @@ namespace DrataNo
 
             // Only the first target area in the list is used. Its width and height are scaled down
             // by the binning so they match the unpacked column and row counts.
-            LanvenoRectangleWH cameraTargetImageWH = Camera.TargetImageAreaWHList[0];
+            FliRectangleWH cameraTargetImageWH = Camera.TargetImageAreaWHList[0];
             cameraTargetImageWH.W /= FrameMetaData.HorizontalBinning;
             cameraTargetImageWH.H /= FrameMetaData.VerticalBinning;
             // iMax is one past the last target column, in binned columns. A pixel pair counts
@@ -315,7 +315,7 @@ namespace DrataNo
         /// This unpacks a frame where the other gain channel's full row width (frameWidth * 1.5
         /// bytes) comes between rows. It gathers statistics over every image pixel.
         /// </summary>
-        private unsafe void GetStraightImageDataWithStatsHDRLowGainOnly(byte[] rawData, int currentIndex, ref ushort[] lowGainDummyPixelArray, LanvenoProFrameMetadata frameMetaData, uint rawDataLength, ref ImageStatistics lowGainImageStatistics)
+        private unsafe void GetStraightImageDataWithStatsHDRLowGainOnly(byte[] rawData, int currentIndex, ref ushort[] lowGainDummyPixelArray, FliProFrameMetadata frameMetaData, uint rawDataLength, ref ImageStatistics lowGainImageStatistics)
         {
             int rows = (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1) / frameMetaData.VerticalBinning;
             int cols = (frameMetaData.ImageStopColumn - frameMetaData.ImageStartColumn + 1) / frameMetaData.HorizontalBinning;
@@ -538,7 +538,7 @@ namespace DrataNo
         /// This combines the HDR layout (a skip before every row after the first) with the
         /// target-area column filter used for the high-gain statistics.
         /// </summary>
-        private unsafe void GetStraightImageDataWithStatsHDRLowGainOnlyTargetImageArea(byte[] rawData, int currentIndex, ref ushort[] lowGainDummyPixelArray, LanvenoProFrameMetadata frameMetaData, uint rawDataLength, ref ImageStatistics lowGainImageStatistics)
+        private unsafe void GetStraightImageDataWithStatsHDRLowGainOnlyTargetImageArea(byte[] rawData, int currentIndex, ref ushort[] lowGainDummyPixelArray, FliProFrameMetadata frameMetaData, uint rawDataLength, ref ImageStatistics lowGainImageStatistics)
         {
             int rows = (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1) / frameMetaData.VerticalBinning;
             int cols = (frameMetaData.ImageStopColumn - frameMetaData.ImageStartColumn + 1) / frameMetaData.HorizontalBinning;
@@ -548,7 +548,7 @@ namespace DrataNo
             // The skip uses the full dummy-row width, the same as the whole-frame HDR method.
             int lowBytesSkip = (int)(frameWidth * 1.5);
 
-            LanvenoRectangleWH cameraTargetImageWH = Camera.TargetImageAreaWHList[0];
+            FliRectangleWH cameraTargetImageWH = Camera.TargetImageAreaWHList[0];
             cameraTargetImageWH.W /= FrameMetaData.HorizontalBinning;
             cameraTargetImageWH.H /= FrameMetaData.VerticalBinning;
             int iMax = cameraTargetImageWH.UL.X + cameraTargetImageWH.W;
@@ -765,7 +765,7 @@ namespace DrataNo
         /// This handles a frame with only one gain channel in the stream. There is no skip between
         /// rows, and every image pixel feeds the statistics.
         /// </summary>
-        private unsafe void GetStraightImageDataWithStatsLDRLowGainOnly(byte[] rawData, int currentIndex, ref ushort[] lowGainDummyPixelArray, LanvenoProFrameMetadata frameMetaData, uint rawDataLength, ref ImageStatistics lowGainImageStatistics)
+        private unsafe void GetStraightImageDataWithStatsLDRLowGainOnly(byte[] rawData, int currentIndex, ref ushort[] lowGainDummyPixelArray, FliProFrameMetadata frameMetaData, uint rawDataLength, ref ImageStatistics lowGainImageStatistics)
         {
             int rows = (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1) / frameMetaData.VerticalBinning;
             int cols = (frameMetaData.ImageStopColumn - frameMetaData.ImageStartColumn + 1) / frameMetaData.HorizontalBinning;

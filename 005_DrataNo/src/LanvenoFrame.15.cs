@@ -2,7 +2,7 @@ using System;
 
 namespace DrataNo
 {
-    public partial class LanvenoFrame : LanvenoPro
+    public partial class FliFrame : FliPro
     {
         /// <summary>
         /// Works on the display camera's latest frame, not on this instance, so it can be called
@@ -12,7 +12,7 @@ namespace DrataNo
         {
             // Returns early when there is no latest frame or it is invalid, leaving all cached
             // arrays untouched.
-            LanvenoFrame currentFrame = lanvenoProCameraManager.DisplayCamera.GetLatestFrame();
+            FliFrame currentFrame = fliProCameraManager.DisplayCamera.GetLatestFrame();
 
             if (currentFrame == null || !currentFrame.IsValid)
                 return;
@@ -27,7 +27,7 @@ namespace DrataNo
                 // copies, so afterwards each Dummy field and its source field share one array. Any
                 // later in-place write to either one, such as an Array.Copy into a Dummy array,
                 // changes both.
-                if (lanvenoProCameraManager.SubtractReferenceFiles)
+                if (fliProCameraManager.SubtractReferenceFiles)
                 {
                     currentFrame.HighGainDummyPixelArray = currentFrame.HighGainSubtractPixelArray;
                     currentFrame.HighGainDummyTransformedArray = currentFrame.HighGainSubtractTransformedArray;
@@ -118,7 +118,7 @@ namespace DrataNo
                 // With a threshold file, the merge is driven by that file. Otherwise the mapping
                 // arrays are built from the camera parameters first, and the merge uses them. That
                 // order must be kept.
-                if (lanvenoProCameraManager.UseThresholdFile)
+                if (fliProCameraManager.UseThresholdFile)
                 {
                     GetMergedPixelArrayFromRawDataThresholdFile(Camera.ADUValue, Camera.GainRatio, Camera.LineOffset,
                                                                 HighGainDummyPixelArray, LowGainDummyPixelArray);
@@ -147,16 +147,16 @@ namespace DrataNo
                 // camera, so the regenerated image is stretched the same way as what is already on
                 // screen.
                 MergedImageStatistics.AbsoluteBrightestThreshold =
-                    lanvenoProCameraManager.DisplayCamera.AbsoluteBrightestThreshold;
-                MergedImageStatistics.AbsoluteDimmestThreshold = lanvenoProCameraManager.DisplayCamera.AbsoluteDimmestThreshold;
-                MergedImageStatistics.LDCutoff = lanvenoProCameraManager.DisplayCamera.DimmestThreshold;
-                MergedImageStatistics.UDCutoff = lanvenoProCameraManager.DisplayCamera.BrightestThreshold;
+                    fliProCameraManager.DisplayCamera.AbsoluteBrightestThreshold;
+                MergedImageStatistics.AbsoluteDimmestThreshold = fliProCameraManager.DisplayCamera.AbsoluteDimmestThreshold;
+                MergedImageStatistics.LDCutoff = fliProCameraManager.DisplayCamera.DimmestThreshold;
+                MergedImageStatistics.UDCutoff = fliProCameraManager.DisplayCamera.BrightestThreshold;
                 MergedImageStatistics.UseAbsoluteThresholdsChecked =
-                    lanvenoProCameraManager.DisplayCamera.IsUseAbsoluteThresholdsChecked;
+                    fliProCameraManager.DisplayCamera.IsUseAbsoluteThresholdsChecked;
 
                 MergedImageStatistics.Analyze(new System.Windows.Int32Rect(0, 0, FrameAreaWH.W, FrameAreaWH.H),
                                               Camera.PreDummyPixelNum, FrameMetaData.PreDummyRows,
-                                              lanvenoProCameraManager.ImageAndDummyData);
+                                              fliProCameraManager.ImageAndDummyData);
 
                 // The map has ushort.MaxValue + 1 = 65536 entries, one for every possible 16-bit
                 // pixel value. Because of this, TransformImageArray can index it directly with any
@@ -183,13 +183,13 @@ namespace DrataNo
         /// </summary>
         public void RestoreNotCorrected()
         {
-            LanvenoFrame currentFrame = lanvenoProCameraManager.DisplayCamera.GetLatestFrame();
+            FliFrame currentFrame = fliProCameraManager.DisplayCamera.GetLatestFrame();
             if (currentFrame != null && currentFrame.IsValid)
             {
                     // In subtract mode, if the high-gain subtracted set is missing, it is
                     // generated from the bias frames instead of copied. The low-gain and merged
                     // checks below then run on whatever that call left behind.
-                    if (lanvenoProCameraManager.SubtractReferenceFiles)
+                    if (fliProCameraManager.SubtractReferenceFiles)
                     {
                         if (currentFrame.HighGainSubtractPixelArray != null)
                         {
@@ -206,7 +206,7 @@ namespace DrataNo
                         }
                         else
                         {
-                            SubtractReferenceFiles(lanvenoProCameraManager.BiasFrameHigh, lanvenoProCameraManager.BiasFrameLow);
+                            SubtractReferenceFiles(fliProCameraManager.BiasFrameHigh, fliProCameraManager.BiasFrameLow);
                         }
 
                         if (currentFrame.LowGainSubtractPixelArray != null)
@@ -282,10 +282,10 @@ namespace DrataNo
         /// </summary>
         public void RestoreNotCorrectedDSNU()
         {
-            LanvenoFrame currentFrame = lanvenoProCameraManager.DisplayCamera.GetLatestFrame();
+            FliFrame currentFrame = fliProCameraManager.DisplayCamera.GetLatestFrame();
             if (currentFrame != null && currentFrame.IsValid)
             {
-                if (lanvenoProCameraManager.UseDSNUFiles)
+                if (fliProCameraManager.UseDSNUFiles)
                 {
                     if (currentFrame.HighGainSubtractPixelArray != null)
                     {
@@ -300,7 +300,7 @@ namespace DrataNo
                     }
                     else
                     {
-                        SubtractReferenceFilesDSNU(lanvenoProCameraManager.DSNUFrameHigh, lanvenoProCameraManager.DSNUFrameLow);
+                        SubtractReferenceFilesDSNU(fliProCameraManager.DSNUFrameHigh, fliProCameraManager.DSNUFrameLow);
                     }
 
                     if (currentFrame.LowGainSubtractPixelArray != null)
@@ -379,8 +379,8 @@ namespace DrataNo
         {
             bool result = true;
 
-            LanvenoProCamera _lanvenoProCamera;
-            LanvenoFrame _lanvenoFrame = this;
+            FliProCamera _fliProCamera;
+            FliFrame _fliFrame = this;
             ushort[] LDRPixelArray = null;
             ushort[] HDRPixelArray = null;
             double highGainAvg = 0;
@@ -389,7 +389,7 @@ namespace DrataNo
             int iCorrectValue = 0;
             PlaneInfo frameMeta = new PlaneInfo();
 
-            if (_lanvenoFrame == null || !_lanvenoFrame.IsValid)
+            if (_fliFrame == null || !_fliFrame.IsValid)
             {
                 System.Windows.MessageBox.Show("The currently displayed image is not valid.", "Warning",
                                                System.Windows.MessageBoxButton.OK,
@@ -399,31 +399,31 @@ namespace DrataNo
                 return false;
             }
 
-            _lanvenoProCamera = lanvenoProCameraManager.DisplayCamera;
+            _fliProCamera = fliProCameraManager.DisplayCamera;
 
             // This flag is sticky. Once any correction has run with subtraction on, it stays true
             // even if later calls run without subtraction.
-            _lanvenoFrame.CorrectedAgainstSubtractFrame = _lanvenoFrame.CorrectedAgainstSubtractFrame ||
-                                                      lanvenoProCameraManager.SubtractReferenceFiles;
+            _fliFrame.CorrectedAgainstSubtractFrame = _fliFrame.CorrectedAgainstSubtractFrame ||
+                                                      fliProCameraManager.SubtractReferenceFiles;
 
             // The subtracted data is used as the source only when subtraction is on and that set
             // exists. Otherwise the current high-gain Dummy data is used.
-            if (lanvenoProCameraManager.SubtractReferenceFiles && _lanvenoFrame.HighGainSubtractPixelArray != null)
+            if (fliProCameraManager.SubtractReferenceFiles && _fliFrame.HighGainSubtractPixelArray != null)
             {
-                HDRPixelArray = _lanvenoFrame.HighGainSubtractPixelArray;
+                HDRPixelArray = _fliFrame.HighGainSubtractPixelArray;
             }
             else
             {
-                HDRPixelArray = _lanvenoFrame.GetPixelArray(LanvenoImageType.HighGainDummy);
+                HDRPixelArray = _fliFrame.GetPixelArray(FliImageType.HighGainDummy);
             }
 
-            if (lanvenoProCameraManager.SubtractReferenceFiles && _lanvenoFrame.LowGainSubtractPixelArray != null)
+            if (fliProCameraManager.SubtractReferenceFiles && _fliFrame.LowGainSubtractPixelArray != null)
             {
-                LDRPixelArray = _lanvenoFrame.LowGainSubtractPixelArray;
+                LDRPixelArray = _fliFrame.LowGainSubtractPixelArray;
             }
             else
             {
-                LDRPixelArray = _lanvenoFrame.GetPixelArray(LanvenoImageType.LowGainDummy);
+                LDRPixelArray = _fliFrame.GetPixelArray(FliImageType.LowGainDummy);
             }
 
             // Low gain is checked first. When both flats are missing, only the low-gain warning is
@@ -456,36 +456,36 @@ namespace DrataNo
                 // The corrected set is cached. If LowGainCorrectedPixelArray already exists, this
                 // whole block is skipped and the existing result is copied to the display at the
                 // end. ClearFlatFieldCorrectionReferences resets this cache.
-                if (_lanvenoFrame.LowGainCorrectedPixelArray == null)
+                if (_fliFrame.LowGainCorrectedPixelArray == null)
                 {
                     // The raw backup is taken only once, before anything is overwritten. Repeated
                     // corrections therefore always restore the first uncorrected data, not data
                     // that was already corrected.
-                    if (_lanvenoFrame.LowGainNotSubtractPixelArray == null)
+                    if (_fliFrame.LowGainNotSubtractPixelArray == null)
                     {
-                        if (_lanvenoFrame.LowGainDummyTransformedArray == null)
+                        if (_fliFrame.LowGainDummyTransformedArray == null)
                         {
                             GetLowGainDummyPixelArray();
                         }
-                        _lanvenoFrame.LowGainNotSubtractPixelArray = new ushort[_lanvenoFrame.LowGainDummyPixelArray.Length];
-                        _lanvenoFrame.LowGainNotSubtractTransformedArray =
-                            new byte[_lanvenoFrame.LowGainDummyTransformedArray.Length];
-                        _lanvenoFrame.LowGainNotSubtractImageStatistics =
-                            new ImageStatistics(_lanvenoFrame.LowGainImageStatistics);
+                        _fliFrame.LowGainNotSubtractPixelArray = new ushort[_fliFrame.LowGainDummyPixelArray.Length];
+                        _fliFrame.LowGainNotSubtractTransformedArray =
+                            new byte[_fliFrame.LowGainDummyTransformedArray.Length];
+                        _fliFrame.LowGainNotSubtractImageStatistics =
+                            new ImageStatistics(_fliFrame.LowGainImageStatistics);
                         // The histogram is copied into a new 65536-entry array so the backup does
                         // not share the live statistics' histogram. This assumes the copy
                         // constructor would otherwise share it.
-                        _lanvenoFrame.LowGainNotSubtractImageStatistics.HistogramData = new double[ushort.MaxValue + 1];
-                        Array.Copy(_lanvenoFrame.LowGainImageStatistics.HistogramData,
-                                   _lanvenoFrame.LowGainNotSubtractImageStatistics.HistogramData,
-                                   _lanvenoFrame.LowGainImageStatistics.HistogramData.Length);
-                        Array.Copy(_lanvenoFrame.LowGainDummyPixelArray,
-                                   _lanvenoFrame.LowGainNotSubtractPixelArray,
-                                   _lanvenoFrame.LowGainDummyPixelArray.Length);
+                        _fliFrame.LowGainNotSubtractImageStatistics.HistogramData = new double[ushort.MaxValue + 1];
+                        Array.Copy(_fliFrame.LowGainImageStatistics.HistogramData,
+                                   _fliFrame.LowGainNotSubtractImageStatistics.HistogramData,
+                                   _fliFrame.LowGainImageStatistics.HistogramData.Length);
+                        Array.Copy(_fliFrame.LowGainDummyPixelArray,
+                                   _fliFrame.LowGainNotSubtractPixelArray,
+                                   _fliFrame.LowGainDummyPixelArray.Length);
 
-                        Array.Copy(_lanvenoFrame.LowGainDummyTransformedArray,
-                                   _lanvenoFrame.LowGainNotSubtractTransformedArray,
-                                   _lanvenoFrame.LowGainDummyTransformedArray.Length);
+                        Array.Copy(_fliFrame.LowGainDummyTransformedArray,
+                                   _fliFrame.LowGainNotSubtractTransformedArray,
+                                   _fliFrame.LowGainDummyTransformedArray.Length);
                     }
 
                     if (flatDummyArrayLDR != null)
@@ -501,8 +501,8 @@ namespace DrataNo
                             return result;
                         }
                         arrayLength = flatDummyArrayLDR.Length;
-                        _lanvenoFrame.LowGainCorrectedPixelArray = new ushort[flatDummyArrayLDR.Length];
-                        Array.Clear(_lanvenoFrame.LowGainCorrectedPixelArray, 0, _lanvenoFrame.LowGainCorrectedPixelArray.Length);
+                        _fliFrame.LowGainCorrectedPixelArray = new ushort[flatDummyArrayLDR.Length];
+                        Array.Clear(_fliFrame.LowGainCorrectedPixelArray, 0, _fliFrame.LowGainCorrectedPixelArray.Length);
                         for (int i = 0; i < arrayLength; i++)
                         {
                             lowGainAvg += flatDummyArrayLDR[i];
@@ -532,97 +532,97 @@ namespace DrataNo
                                 iCorrectValue = MAXDATAVALUE;
                             }
 
-                            _lanvenoFrame.LowGainCorrectedPixelArray[i] = (ushort)iCorrectValue;
+                            _fliFrame.LowGainCorrectedPixelArray[i] = (ushort)iCorrectValue;
                         }
 
-                        _lanvenoFrame.LowGainCorrectedImageStatistics = new ImageStatistics(_lanvenoFrame.LowGainImageStatistics);
-                        _lanvenoFrame.LowGainCorrectedImageStatistics.HistogramData = new double[ushort.MaxValue + 1];
-                        Array.Clear(_lanvenoFrame.LowGainCorrectedImageStatistics.HistogramData, 0,
-                                    _lanvenoFrame.LowGainCorrectedImageStatistics.HistogramData.Length);
+                        _fliFrame.LowGainCorrectedImageStatistics = new ImageStatistics(_fliFrame.LowGainImageStatistics);
+                        _fliFrame.LowGainCorrectedImageStatistics.HistogramData = new double[ushort.MaxValue + 1];
+                        Array.Clear(_fliFrame.LowGainCorrectedImageStatistics.HistogramData, 0,
+                                    _fliFrame.LowGainCorrectedImageStatistics.HistogramData.Length);
                         frameMeta = new PlaneInfo();
                         frameMeta.Resolution.Height = this.FrameAreaWHTotal.H;
                         frameMeta.Resolution.Width = this.FrameAreaWHTotal.W;
-                        frameMeta.Data = _lanvenoFrame.LowGainCorrectedPixelArray;
+                        frameMeta.Data = _fliFrame.LowGainCorrectedPixelArray;
                         frameMeta.ArrayOffset.X = 0;
                         frameMeta.ArrayOffset.Y = 0;
-                        _lanvenoFrame.LowGainCorrectedImageStatistics.Info = frameMeta;
-                        _lanvenoFrame.LowGainCorrectedImageStatistics.Analyze(new System.Windows.Int32Rect(0, 0, FrameAreaWH.W,
+                        _fliFrame.LowGainCorrectedImageStatistics.Info = frameMeta;
+                        _fliFrame.LowGainCorrectedImageStatistics.Analyze(new System.Windows.Int32Rect(0, 0, FrameAreaWH.W,
                                                                                                 FrameAreaWH.H),
                                                                Camera.PreDummyPixelNum, FrameMetaData.PreDummyRows,
-                                                               lanvenoProCameraManager.ImageAndDummyData);
+                                                               fliProCameraManager.ImageAndDummyData);
 
                         // The transform map is stored on the display camera, not on the frame, so
                         // later frames reuse the map computed here.
-                        _lanvenoProCamera.LowGainCorrectedTransformedMapArray =
-                          CreateTransformMapArray(_lanvenoFrame.LowGainCorrectedImageStatistics,
+                        _fliProCamera.LowGainCorrectedTransformedMapArray =
+                          CreateTransformMapArray(_fliFrame.LowGainCorrectedImageStatistics,
                                                   ushort.MaxValue + 1);
 
-                        _lanvenoFrame.LowGainCorrectedTransformedArray = TransformImageArray(
-                                _lanvenoFrame.LowGainCorrectedPixelArray,
-                                _lanvenoProCamera.LowGainCorrectedTransformedMapArray,
-                                _lanvenoFrame.LowGainCorrectedImageStatistics);
+                        _fliFrame.LowGainCorrectedTransformedArray = TransformImageArray(
+                                _fliFrame.LowGainCorrectedPixelArray,
+                                _fliProCamera.LowGainCorrectedTransformedMapArray,
+                                _fliFrame.LowGainCorrectedImageStatistics);
                     }
                 }
             }
 
             if (HDRPixelArray != null)
             {
-                if (_lanvenoFrame.HighGainCorrectedPixelArray == null)
+                if (_fliFrame.HighGainCorrectedPixelArray == null)
                 {
-                    if (_lanvenoFrame.HighGainNotSubtractPixelArray == null)
+                    if (_fliFrame.HighGainNotSubtractPixelArray == null)
                     {
-                        if (_lanvenoFrame.HighGainDummyTransformedArray == null)
+                        if (_fliFrame.HighGainDummyTransformedArray == null)
                         {
                             GetHighGainDummyPixelArray();
                         }
                         // Unlike the low-gain path, the backup is skipped when
                         // GetHighGainDummyPixelArray still leaves no transformed array.
-                        if (_lanvenoFrame.HighGainDummyTransformedArray != null)
+                        if (_fliFrame.HighGainDummyTransformedArray != null)
                         {
-                            _lanvenoFrame.HighGainNotSubtractPixelArray = new ushort[_lanvenoFrame.HighGainDummyPixelArray.Length];
-                            _lanvenoFrame.HighGainNotSubtractTransformedArray =
-                                new byte[_lanvenoFrame.HighGainDummyTransformedArray.Length];
+                            _fliFrame.HighGainNotSubtractPixelArray = new ushort[_fliFrame.HighGainDummyPixelArray.Length];
+                            _fliFrame.HighGainNotSubtractTransformedArray =
+                                new byte[_fliFrame.HighGainDummyTransformedArray.Length];
 
-                            _lanvenoFrame.HighGainNotSubtractImageStatistics =
-                                new ImageStatistics(_lanvenoFrame.HighGainImageStatistics);
+                            _fliFrame.HighGainNotSubtractImageStatistics =
+                                new ImageStatistics(_fliFrame.HighGainImageStatistics);
 
-                            _lanvenoFrame.HighGainNotSubtractImageStatistics.HistogramData = new double[ushort.MaxValue + 1];
-                            Array.Copy(_lanvenoFrame.HighGainImageStatistics.HistogramData,
-                                       _lanvenoFrame.HighGainNotSubtractImageStatistics.HistogramData,
-                                       _lanvenoFrame.HighGainImageStatistics.HistogramData.Length);
+                            _fliFrame.HighGainNotSubtractImageStatistics.HistogramData = new double[ushort.MaxValue + 1];
+                            Array.Copy(_fliFrame.HighGainImageStatistics.HistogramData,
+                                       _fliFrame.HighGainNotSubtractImageStatistics.HistogramData,
+                                       _fliFrame.HighGainImageStatistics.HistogramData.Length);
 
-                            Array.Copy(_lanvenoFrame.HighGainDummyPixelArray,
-                                       _lanvenoFrame.HighGainNotSubtractPixelArray,
-                                       _lanvenoFrame.HighGainDummyPixelArray.Length);
+                            Array.Copy(_fliFrame.HighGainDummyPixelArray,
+                                       _fliFrame.HighGainNotSubtractPixelArray,
+                                       _fliFrame.HighGainDummyPixelArray.Length);
 
-                            Array.Copy(_lanvenoFrame.HighGainDummyTransformedArray,
-                                       _lanvenoFrame.HighGainNotSubtractTransformedArray,
-                                       _lanvenoFrame.HighGainDummyTransformedArray.Length);
+                            Array.Copy(_fliFrame.HighGainDummyTransformedArray,
+                                       _fliFrame.HighGainNotSubtractTransformedArray,
+                                       _fliFrame.HighGainDummyTransformedArray.Length);
                         }
 
                         // The merged backup is taken together with the high-gain backup, so both
                         // come from the same moment.
-                        if (_lanvenoFrame.MergedDummyPixelArray != null)
+                        if (_fliFrame.MergedDummyPixelArray != null)
                         {
-                            _lanvenoFrame.MergedNotSubtractPixelArray = new ushort[_lanvenoFrame.MergedDummyPixelArray.Length];
-                            _lanvenoFrame.MergedNotSubtractTransformedArray =
-                                new byte[_lanvenoFrame.MergedDummyTransformedArray.Length];
+                            _fliFrame.MergedNotSubtractPixelArray = new ushort[_fliFrame.MergedDummyPixelArray.Length];
+                            _fliFrame.MergedNotSubtractTransformedArray =
+                                new byte[_fliFrame.MergedDummyTransformedArray.Length];
 
-                            _lanvenoFrame.MergedNotSubtractImageStatistics =
-                                new ImageStatistics(_lanvenoFrame.MergedImageStatistics);
-                            _lanvenoFrame.MergedNotSubtractImageStatistics.HistogramData = new double[ushort.MaxValue + 1];
+                            _fliFrame.MergedNotSubtractImageStatistics =
+                                new ImageStatistics(_fliFrame.MergedImageStatistics);
+                            _fliFrame.MergedNotSubtractImageStatistics.HistogramData = new double[ushort.MaxValue + 1];
 
-                            Array.Copy(_lanvenoFrame.MergedImageStatistics.HistogramData,
-                                       _lanvenoFrame.MergedNotSubtractImageStatistics.HistogramData,
-                                       _lanvenoFrame.MergedImageStatistics.HistogramData.Length);
+                            Array.Copy(_fliFrame.MergedImageStatistics.HistogramData,
+                                       _fliFrame.MergedNotSubtractImageStatistics.HistogramData,
+                                       _fliFrame.MergedImageStatistics.HistogramData.Length);
 
-                            Array.Copy(_lanvenoFrame.MergedDummyPixelArray,
-                                       _lanvenoFrame.MergedNotSubtractPixelArray,
-                                       _lanvenoFrame.MergedDummyPixelArray.Length);
+                            Array.Copy(_fliFrame.MergedDummyPixelArray,
+                                       _fliFrame.MergedNotSubtractPixelArray,
+                                       _fliFrame.MergedDummyPixelArray.Length);
 
-                            Array.Copy(_lanvenoFrame.MergedDummyTransformedArray,
-                                       _lanvenoFrame.MergedNotSubtractTransformedArray,
-                                       _lanvenoFrame.MergedDummyTransformedArray.Length);
+                            Array.Copy(_fliFrame.MergedDummyTransformedArray,
+                                       _fliFrame.MergedNotSubtractTransformedArray,
+                                       _fliFrame.MergedDummyTransformedArray.Length);
                         }
                     }
 
@@ -638,17 +638,17 @@ namespace DrataNo
                             result = false;
                             return result;
                         }
-                        _lanvenoFrame.HighGainCorrectedPixelArray = new ushort[HDRPixelArray.Length];
+                        _fliFrame.HighGainCorrectedPixelArray = new ushort[HDRPixelArray.Length];
                         // A merged corrected array is created only when the frame has merged data.
                         // It is sized from the high-gain data, so the merged and high-gain arrays
                         // must have the same length.
                         if (MergedDummyPixelArray != null)
                         {
-                            _lanvenoFrame.MergedCorrectedPixelArray = new ushort[HDRPixelArray.Length];
+                            _fliFrame.MergedCorrectedPixelArray = new ushort[HDRPixelArray.Length];
                         }
 
                         arrayLength = HDRPixelArray.Length;
-                        Array.Clear(_lanvenoFrame.HighGainCorrectedPixelArray, 0, _lanvenoFrame.HighGainCorrectedPixelArray.Length);
+                        Array.Clear(_fliFrame.HighGainCorrectedPixelArray, 0, _fliFrame.HighGainCorrectedPixelArray.Length);
                         for (int i = 0; i < arrayLength; i++)
                         {
                             highGainAvg += flatDummyArrayHDR[i];
@@ -665,40 +665,40 @@ namespace DrataNo
                             if (iCorrectValue > MAXDATAVALUE)
                                 iCorrectValue = MAXDATAVALUE;
 
-                            _lanvenoFrame.HighGainCorrectedPixelArray[i] = (ushort)iCorrectValue;
+                            _fliFrame.HighGainCorrectedPixelArray[i] = (ushort)iCorrectValue;
                         }
 
-                        _lanvenoFrame.HighGainCorrectedImageStatistics = new ImageStatistics(_lanvenoFrame.HighGainImageStatistics);
-                        _lanvenoFrame.HighGainCorrectedImageStatistics.HistogramData = new double[ushort.MaxValue + 1];
-                        Array.Clear(_lanvenoFrame.HighGainCorrectedImageStatistics.HistogramData, 0,
-                                    _lanvenoFrame.HighGainCorrectedImageStatistics.HistogramData.Length);
+                        _fliFrame.HighGainCorrectedImageStatistics = new ImageStatistics(_fliFrame.HighGainImageStatistics);
+                        _fliFrame.HighGainCorrectedImageStatistics.HistogramData = new double[ushort.MaxValue + 1];
+                        Array.Clear(_fliFrame.HighGainCorrectedImageStatistics.HistogramData, 0,
+                                    _fliFrame.HighGainCorrectedImageStatistics.HistogramData.Length);
                         frameMeta = new PlaneInfo();
                         frameMeta.Resolution.Height = this.FrameAreaWH.H;
                         frameMeta.Resolution.Width = this.FrameAreaWH.W;
-                        frameMeta.Data = _lanvenoFrame.HighGainCorrectedPixelArray;
+                        frameMeta.Data = _fliFrame.HighGainCorrectedPixelArray;
                         frameMeta.ArrayOffset.X = 0;
                         frameMeta.ArrayOffset.Y = 0;
-                        _lanvenoFrame.HighGainCorrectedImageStatistics.Info = frameMeta;
-                        _lanvenoFrame.HighGainCorrectedImageStatistics.Analyze(new System.Windows.Int32Rect(0, 0, FrameAreaWH.W,
+                        _fliFrame.HighGainCorrectedImageStatistics.Info = frameMeta;
+                        _fliFrame.HighGainCorrectedImageStatistics.Analyze(new System.Windows.Int32Rect(0, 0, FrameAreaWH.W,
                                                                                                FrameAreaWH.H),
                                                               Camera.PreDummyPixelNum, FrameMetaData.PreDummyRows,
-                                                              lanvenoProCameraManager.ImageAndDummyData);
+                                                              fliProCameraManager.ImageAndDummyData);
 
-                        _lanvenoProCamera.HighGainCorrectedTransformedMapArray =
-                          CreateTransformMapArray(_lanvenoFrame.HighGainCorrectedImageStatistics,
+                        _fliProCamera.HighGainCorrectedTransformedMapArray =
+                          CreateTransformMapArray(_fliFrame.HighGainCorrectedImageStatistics,
                                                   ushort.MaxValue + 1);
 
-                        _lanvenoFrame.HighGainCorrectedTransformedArray = TransformImageArray(
-                                        _lanvenoFrame.HighGainCorrectedPixelArray,
-                                        _lanvenoProCamera.HighGainCorrectedTransformedMapArray,
-                                        _lanvenoFrame.HighGainCorrectedImageStatistics);
+                        _fliFrame.HighGainCorrectedTransformedArray = TransformImageArray(
+                                        _fliFrame.HighGainCorrectedPixelArray,
+                                        _fliProCamera.HighGainCorrectedTransformedMapArray,
+                                        _fliFrame.HighGainCorrectedImageStatistics);
 
                         if (MergedDummyPixelArray != null)
                         {
-                            _lanvenoFrame.MergedCorrectedImageStatistics = new ImageStatistics(_lanvenoFrame.MergedImageStatistics);
-                            _lanvenoFrame.MergedCorrectedImageStatistics.HistogramData = new double[ushort.MaxValue + 1];
-                            Array.Clear(_lanvenoFrame.MergedCorrectedImageStatistics.HistogramData, 0,
-                                        _lanvenoFrame.MergedCorrectedImageStatistics.HistogramData.Length);
+                            _fliFrame.MergedCorrectedImageStatistics = new ImageStatistics(_fliFrame.MergedImageStatistics);
+                            _fliFrame.MergedCorrectedImageStatistics.HistogramData = new double[ushort.MaxValue + 1];
+                            Array.Clear(_fliFrame.MergedCorrectedImageStatistics.HistogramData, 0,
+                                        _fliFrame.MergedCorrectedImageStatistics.HistogramData.Length);
 
                             // The merged image is rebuilt from the corrected high- and low-gain
                             // data with an ADU value of 1 and a line offset of 0. The uncorrected
@@ -706,34 +706,34 @@ namespace DrataNo
                             // values, falling back to the source array when there is no backup. If
                             // the low-gain corrected array is still null here, that null is what
                             // gets passed.
-                            GetMergedPixelArrayFromRawData(_lanvenoProCamera, 1, _lanvenoProCamera.GainRatio, 0,
-                                                           (_lanvenoFrame.HighGainNotSubtractPixelArray == null
+                            GetMergedPixelArrayFromRawData(_fliProCamera, 1, _fliProCamera.GainRatio, 0,
+                                                           (_fliFrame.HighGainNotSubtractPixelArray == null
                                                                 ? HDRPixelArray
-                                                                : _lanvenoFrame.HighGainNotSubtractPixelArray),
-                                                           _lanvenoFrame.HighGainCorrectedPixelArray,
-                                                           _lanvenoFrame.LowGainCorrectedPixelArray,
-                                                           _lanvenoFrame.MergedCorrectedPixelArray);
+                                                                : _fliFrame.HighGainNotSubtractPixelArray),
+                                                           _fliFrame.HighGainCorrectedPixelArray,
+                                                           _fliFrame.LowGainCorrectedPixelArray,
+                                                           _fliFrame.MergedCorrectedPixelArray);
 
                             frameMeta = new PlaneInfo();
                             frameMeta.Resolution.Height = this.FrameAreaWHTotal.H;
                             frameMeta.Resolution.Width = this.FrameAreaWHTotal.W;
-                            frameMeta.Data = _lanvenoFrame.MergedCorrectedPixelArray;
+                            frameMeta.Data = _fliFrame.MergedCorrectedPixelArray;
                             frameMeta.ArrayOffset.X = 0;
                             frameMeta.ArrayOffset.Y = 0;
-                            _lanvenoFrame.MergedCorrectedImageStatistics.Info = frameMeta;
-                            _lanvenoFrame.MergedCorrectedImageStatistics.Analyze(new System.Windows.Int32Rect(0, 0, FrameAreaWH.W,
+                            _fliFrame.MergedCorrectedImageStatistics.Info = frameMeta;
+                            _fliFrame.MergedCorrectedImageStatistics.Analyze(new System.Windows.Int32Rect(0, 0, FrameAreaWH.W,
                                                                                                    FrameAreaWH.H),
                                                                   Camera.PreDummyPixelNum, FrameMetaData.PreDummyRows,
-                                                                  lanvenoProCameraManager.ImageAndDummyData);
+                                                                  fliProCameraManager.ImageAndDummyData);
 
-                            _lanvenoProCamera.MergedCorrectedTransformedMapArray =
-                            CreateTransformMapArray(_lanvenoFrame.MergedCorrectedImageStatistics,
+                            _fliProCamera.MergedCorrectedTransformedMapArray =
+                            CreateTransformMapArray(_fliFrame.MergedCorrectedImageStatistics,
                                                     ushort.MaxValue + 1);
 
-                            _lanvenoFrame.MergedCorrectedTransformedArray = TransformImageArray(
-                                        _lanvenoFrame.MergedCorrectedPixelArray,
-                                        _lanvenoProCamera.MergedCorrectedTransformedMapArray,
-                                        _lanvenoFrame.MergedCorrectedImageStatistics);
+                            _fliFrame.MergedCorrectedTransformedArray = TransformImageArray(
+                                        _fliFrame.MergedCorrectedPixelArray,
+                                        _fliProCamera.MergedCorrectedTransformedMapArray,
+                                        _fliFrame.MergedCorrectedImageStatistics);
                         }
                     }
                 }
@@ -742,34 +742,34 @@ namespace DrataNo
             // The corrected results are copied into the existing Dummy arrays, so display code
             // holding those arrays sees the new data. Each channel is copied only when its
             // corrected set exists, which includes a corrected set cached from an earlier call.
-            if (_lanvenoFrame.HighGainCorrectedPixelArray != null)
+            if (_fliFrame.HighGainCorrectedPixelArray != null)
             {
-                Array.Copy(_lanvenoFrame.HighGainCorrectedPixelArray, _lanvenoFrame.HighGainDummyPixelArray,
-                           _lanvenoFrame.HighGainCorrectedPixelArray.Length);
+                Array.Copy(_fliFrame.HighGainCorrectedPixelArray, _fliFrame.HighGainDummyPixelArray,
+                           _fliFrame.HighGainCorrectedPixelArray.Length);
 
-                Array.Copy(_lanvenoFrame.HighGainCorrectedTransformedArray, _lanvenoFrame.HighGainDummyTransformedArray,
-                           _lanvenoFrame.HighGainCorrectedTransformedArray.Length);
-                _lanvenoFrame.HighGainImageStatistics = _lanvenoFrame.HighGainCorrectedImageStatistics;
+                Array.Copy(_fliFrame.HighGainCorrectedTransformedArray, _fliFrame.HighGainDummyTransformedArray,
+                           _fliFrame.HighGainCorrectedTransformedArray.Length);
+                _fliFrame.HighGainImageStatistics = _fliFrame.HighGainCorrectedImageStatistics;
             }
 
-            if (_lanvenoFrame.LowGainCorrectedPixelArray != null)
+            if (_fliFrame.LowGainCorrectedPixelArray != null)
             {
-                Array.Copy(_lanvenoFrame.LowGainCorrectedPixelArray, _lanvenoFrame.LowGainDummyPixelArray,
-                           _lanvenoFrame.LowGainCorrectedPixelArray.Length);
+                Array.Copy(_fliFrame.LowGainCorrectedPixelArray, _fliFrame.LowGainDummyPixelArray,
+                           _fliFrame.LowGainCorrectedPixelArray.Length);
 
-                Array.Copy(_lanvenoFrame.LowGainCorrectedTransformedArray, _lanvenoFrame.LowGainDummyTransformedArray,
-                           _lanvenoFrame.LowGainCorrectedTransformedArray.Length);
-                _lanvenoFrame.LowGainImageStatistics = _lanvenoFrame.LowGainCorrectedImageStatistics;
+                Array.Copy(_fliFrame.LowGainCorrectedTransformedArray, _fliFrame.LowGainDummyTransformedArray,
+                           _fliFrame.LowGainCorrectedTransformedArray.Length);
+                _fliFrame.LowGainImageStatistics = _fliFrame.LowGainCorrectedImageStatistics;
             }
 
-            if (_lanvenoFrame.MergedCorrectedPixelArray != null)
+            if (_fliFrame.MergedCorrectedPixelArray != null)
             {
-                Array.Copy(_lanvenoFrame.MergedCorrectedPixelArray, _lanvenoFrame.MergedDummyPixelArray,
-                           _lanvenoFrame.MergedCorrectedPixelArray.Length);
+                Array.Copy(_fliFrame.MergedCorrectedPixelArray, _fliFrame.MergedDummyPixelArray,
+                           _fliFrame.MergedCorrectedPixelArray.Length);
 
-                Array.Copy(_lanvenoFrame.MergedCorrectedTransformedArray, _lanvenoFrame.MergedDummyTransformedArray,
-                           _lanvenoFrame.MergedCorrectedTransformedArray.Length);
-                _lanvenoFrame.MergedImageStatistics = _lanvenoFrame.MergedCorrectedImageStatistics;
+                Array.Copy(_fliFrame.MergedCorrectedTransformedArray, _fliFrame.MergedDummyTransformedArray,
+                           _fliFrame.MergedCorrectedTransformedArray.Length);
+                _fliFrame.MergedImageStatistics = _fliFrame.MergedCorrectedImageStatistics;
             }
 
             return result;

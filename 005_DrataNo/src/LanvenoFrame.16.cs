@@ -5,7 +5,7 @@ using BaseTypes;
 
 namespace DrataNo
 {
-    public partial class LanvenoFrame : LanvenoPro
+    public partial class FliFrame : FliPro
     {
         #region Frame class extension methods
         #region Unpack image functions for manager frame class
@@ -15,7 +15,7 @@ namespace DrataNo
             ref ushort[] lowGainPixelArray,
             ref ushort[] highGainDummyPixelArray,
             ref ushort[] highGainPixelArray,
-            LanvenoProFrameMetadata frameMetaData, uint rawDataLength)
+            FliProFrameMetadata frameMetaData, uint rawDataLength)
         {
             int rawDataDummyOffset = 0;
             // For a non-row-aligned capture, StartingExposureRow is the row the sensor started
@@ -85,11 +85,11 @@ namespace DrataNo
                 }
 
                 //
-                // unpack the default low/high gain lanvenoFrame type
+                // unpack the default low/high gain fliFrame type
                 //
                 for (int i = 0; i < lowGainPlaneSize; i++)
                 {
-                    // unpack 12bit pixels and store them in a 16 bit array --> the grand lanvenoFrame data pool
+                    // unpack 12bit pixels and store them in a 16 bit array --> the grand fliFrame data pool
                     for (int j = 0; j < frameMetaData.NumberOfDataChannels; j += 2)
                     {
                         // Two 12-bit pixels are packed into three bytes: the first pixel is byte0
@@ -177,7 +177,7 @@ namespace DrataNo
             ref ushort[] lowGainPixelArray,
             ref ushort[] highGainDummyPixelArray,
             ref ushort[] highGainPixelArray,
-            LanvenoProFrameMetadata frameMetaData, uint rawDataLength)
+            FliProFrameMetadata frameMetaData, uint rawDataLength)
         {
             int rawDataDummyOffset = 0;
 
@@ -195,13 +195,13 @@ namespace DrataNo
 
 
             //
-            // unpack the default low/high lanvenoFrame type
+            // unpack the default low/high fliFrame type
             //
             for (int i = 0; i < numberOfImageRows; i++)
             {
                 for (int j = 0; j < lowGainStand_10bitImageRowLength; j++)
                 {
-                    // unpack 12bit pixels and store them in a 16 bit array --> the grand lanvenoFrame data pool
+                    // unpack 12bit pixels and store them in a 16 bit array --> the grand fliFrame data pool
                     for (int k = 0; k < frameMetaData.NumberOfDataChannels; k += 2)
                     {
                         lowGainHoldPixel1 = (ushort)((rawData[currentIndex] << 4) | ((rawData[currentIndex + 1] & 0xf0) >> 4));
@@ -246,7 +246,7 @@ namespace DrataNo
             ref ushort[] lowGainPixelArray,
             ref ushort[] highGainDummyPixelArray,
             ref ushort[] highGainPixelArray,
-            LanvenoProFrameMetadata frameMetaData, uint rawDataLength)
+            FliProFrameMetadata frameMetaData, uint rawDataLength)
         {
             int rawDataDummyOffset = 0;
 
@@ -266,13 +266,13 @@ namespace DrataNo
             ushort lowGainHoldPixel2 = 0;
 
             //
-            // unpack the default low/high lanvenoFrame type
+            // unpack the default low/high fliFrame type
             //
             for (int i = 0; i < numberOfImageRows; i++)
             {
                 for (int j = 0; j < lowGainStand_10bitImageRowLength; j++)
                 {
-                    // unpack 12bit pixels and store them in a 16 bit array --> the grand lanvenoFrame data pool
+                    // unpack 12bit pixels and store them in a 16 bit array --> the grand fliFrame data pool
                     for (int k = 0; k < frameMetaData.NumberOfDataChannels; k += 2)
                     {
                         lowGainHoldPixel1 = (ushort)((rawData[currentIndex] << 4) | ((rawData[currentIndex + 1] & 0xf0) >> 4));
@@ -337,7 +337,7 @@ namespace DrataNo
         private void GetUnscrambledImageDataWithStats(byte[] rawData, int currentIndex,
             ref ushort[] lowGainDummyPixelArray,
             ref ushort[] highGainDummyPixelArray,
-            LanvenoProFrameMetadata frameMetaData, uint rawDataLength,
+            FliProFrameMetadata frameMetaData, uint rawDataLength,
             ref ImageStatistics lowGainImageStatistics, ref ImageStatistics highGainImageStatistics)
         {
             // Integer division drops any rows or columns that do not fill a complete binning
@@ -512,7 +512,7 @@ namespace DrataNo
             ref ushort[] highGainDummyPixelArray,
             ref byte[] lowGainDummyTransformedArray,
             ref byte[] highGainDummyTransformedArray,
-            LanvenoProFrameMetadata frameMetaData, uint rawDataLength,
+            FliProFrameMetadata frameMetaData, uint rawDataLength,
             ref ImageStatistics lowGainImageStatistics, ref ImageStatistics highGainImageStatistics)
         {
             int binnedNumImageRows = (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1) / frameMetaData.VerticalBinning;
@@ -671,7 +671,7 @@ namespace DrataNo
         /// </summary>
         private void GetUnscrambledImageDataWithStatsPixeLINK(byte[] rawData, int currentIndex,
             ref ushort[] lowGainDummyPixelArray,
-            LanvenoProFrameMetadata frameMetaData, uint rawDataLength,
+            FliProFrameMetadata frameMetaData, uint rawDataLength,
             ref ImageStatistics lowGainImageStatistics)
         {
             int plnkVertPix = frameMetaData.VerticalPixels;
@@ -812,7 +812,7 @@ namespace DrataNo
 
             // Analysis covers only the FrameAreaWH region from the origin, with the dummy pixel
             // and row counts passed so they can be accounted for.
-            LowGainImageStatistics.Analyze(new System.Windows.Int32Rect(0, 0, FrameAreaWH.W, FrameAreaWH.H), Camera.PreDummyPixelNum, FrameMetaData.PreDummyRows, lanvenoProCameraManager.ImageAndDummyData);
+            LowGainImageStatistics.Analyze(new System.Windows.Int32Rect(0, 0, FrameAreaWH.W, FrameAreaWH.H), Camera.PreDummyPixelNum, FrameMetaData.PreDummyRows, fliProCameraManager.ImageAndDummyData);
 
             // The transform must run after Analyze, because it uses the statistics just computed.
             LowGainDummyTransformedArray = TransformImageArray(LowGainDummyPixelArray, LowGainImageStatistics);

@@ -9,7 +9,7 @@ using BaseTypes;
 
 namespace DrataNo
 {
-    public partial class LanvenoFrame : LanvenoPro
+    public partial class FliFrame : FliPro
     {
         /// <summary>
         /// Lowest level function for converting 12 bit to 16 bit images, including stats, but only on screen pixels
@@ -24,7 +24,7 @@ namespace DrataNo
         /// <param name="rawDataLength">the length of the rawData array (and the size to use for the buffer)</param>
         /// <param name="imageStatistics">input used to return histrogram data, image level stats, plus
         /// include pixel value and location for the brightest and dimmest pixels</param>
-        unsafe void GetStraightImageDataWithStatsHighAndLowGain400DummyData(byte[] rawData, int currentIndex, ref ushort[] lowGainDummyPixelArray, ref ushort[] highGainDummyPixelArray, LanvenoProFrameMetadata frameMetaData, uint rawDataLength, ref ImageStatistics lowGainImageStatistics, ref ImageStatistics highGainImageStatistics)
+        unsafe void GetStraightImageDataWithStatsHighAndLowGain400DummyData(byte[] rawData, int currentIndex, ref ushort[] lowGainDummyPixelArray, ref ushort[] highGainDummyPixelArray, FliProFrameMetadata frameMetaData, uint rawDataLength, ref ImageStatistics lowGainImageStatistics, ref ImageStatistics highGainImageStatistics)
         {
             //4 size values --> only use this version to get real stats versions------------------------------------------------------------
             int height = (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1 + frameMetaData.PreDummyRows + frameMetaData.PostDummyRows) / frameMetaData.VerticalBinning;
@@ -412,7 +412,7 @@ namespace DrataNo
         /// <param name="rawDataLength">the length of the rawData array (and the size to use for the buffer)</param>
         /// <param name="imageStatistics">input used to return histrogram data, image level stats, plus
         /// include pixel value and location for the brightest and dimmest pixels</param>
-        unsafe void GetStraightImageDataWithTotalStatsHighAndLowGain(byte[] rawData, int currentIndex, ref ushort[] lowGainDummyPixelArray, ref ushort[] highGainDummyPixelArray, LanvenoProFrameMetadata frameMetaData, uint rawDataLength, ref ImageStatistics lowGainImageStatistics, ref ImageStatistics highGainImageStatistics)
+        unsafe void GetStraightImageDataWithTotalStatsHighAndLowGain(byte[] rawData, int currentIndex, ref ushort[] lowGainDummyPixelArray, ref ushort[] highGainDummyPixelArray, FliProFrameMetadata frameMetaData, uint rawDataLength, ref ImageStatistics lowGainImageStatistics, ref ImageStatistics highGainImageStatistics)
         {
             //4 size values --> only use this version to get real stats versions------------------------------------------------------------
             int height = (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1 + frameMetaData.PreDummyRows + frameMetaData.PostDummyRows) / frameMetaData.VerticalBinning;
@@ -706,7 +706,7 @@ namespace DrataNo
         /// <param name="rawDataLength">the length of the rawData array (and the size to use for the buffer)</param>
         /// <param name="imageStatistics">input used to return histrogram data, image level stats, plus
         /// include pixel value and location for the brightest and dimmest pixels</param>
-        unsafe void GetStraightImageDataWithTotalStatsHighAndLowGain(byte[] rawData, int currentIndex, ref ushort[] lowGainDummyPixelArray, ref ushort[] highGainDummyPixelArray, ref byte[] lowGainDummyTransformedArray, ref byte[] highGainDummyTransformedArray, LanvenoProFrameMetadata frameMetaData, uint rawDataLength, ref ImageStatistics lowGainImageStatistics, ref ImageStatistics highGainImageStatistics)
+        unsafe void GetStraightImageDataWithTotalStatsHighAndLowGain(byte[] rawData, int currentIndex, ref ushort[] lowGainDummyPixelArray, ref ushort[] highGainDummyPixelArray, ref byte[] lowGainDummyTransformedArray, ref byte[] highGainDummyTransformedArray, FliProFrameMetadata frameMetaData, uint rawDataLength, ref ImageStatistics lowGainImageStatistics, ref ImageStatistics highGainImageStatistics)
         {
             //4 size values --> only use this version to get real stats versions------------------------------------------------------------
             int height = (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1 + frameMetaData.PreDummyRows + frameMetaData.PostDummyRows) / frameMetaData.VerticalBinning;

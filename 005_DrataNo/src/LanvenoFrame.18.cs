@@ -3,9 +3,9 @@ using System.Windows;
 
 namespace DrataNo
 {
-    public partial class LanvenoFrame : LanvenoPro
+    public partial class FliFrame : FliPro
     {
-        private unsafe void GetStraightImageDataWithStatsLowGainOnly400DummyData(byte[] rawData, int currentIndex, ref ushort[] lowGainDummyPixelArray, LanvenoProFrameMetadata frameMetaData, uint rawDataLength, ref ImageStatistics lowGainImageStatistics)
+        private unsafe void GetStraightImageDataWithStatsLowGainOnly400DummyData(byte[] rawData, int currentIndex, ref ushort[] lowGainDummyPixelArray, FliProFrameMetadata frameMetaData, uint rawDataLength, ref ImageStatistics lowGainImageStatistics)
         {
             // Total rows in the buffer after binning: image rows plus pre- and post-reference
             // rows. Only the first num4 rows feed the statistics.
@@ -258,7 +258,7 @@ namespace DrataNo
         /// Like the method above, but reference columns also count toward the statistics, and every
         /// row including reference rows is measured.
         /// </summary>
-        private unsafe void GetStraightImageDataWithTotalStatsLowGainOnly400DummyData(byte[] rawData, int currentIndex, ref ushort[] lowGainDummyPixelArray, LanvenoProFrameMetadata frameMetaData, uint rawDataLength, ref ImageStatistics lowGainImageStatistics)
+        private unsafe void GetStraightImageDataWithTotalStatsLowGainOnly400DummyData(byte[] rawData, int currentIndex, ref ushort[] lowGainDummyPixelArray, FliProFrameMetadata frameMetaData, uint rawDataLength, ref ImageStatistics lowGainImageStatistics)
         {
             int num = (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1 + frameMetaData.PreDummyRows + frameMetaData.PostDummyRows) / frameMetaData.VerticalBinning;
             int num2 = (frameMetaData.ImageStopColumn - frameMetaData.ImageStartColumn + 1) / frameMetaData.HorizontalBinning;
@@ -473,7 +473,7 @@ namespace DrataNo
         /// Variant for frames that may be cut short or shifted. It stops at the first row whose
         /// bytes are not all present, and can place rows starting at StartingExposureRow.
         /// </summary>
-        private unsafe void GetStraightImageDataWithTotalStatsLowGainOnlyIncomplete(byte[] rawData, int currentIndex, ref ushort[] lowGainDummyPixelArray, LanvenoProFrameMetadata frameMetaData, uint rawDataLength, ref ImageStatistics lowGainImageStatistics)
+        private unsafe void GetStraightImageDataWithTotalStatsLowGainOnlyIncomplete(byte[] rawData, int currentIndex, ref ushort[] lowGainDummyPixelArray, FliProFrameMetadata frameMetaData, uint rawDataLength, ref ImageStatistics lowGainImageStatistics)
         {
             int num = 0;
             // Row offset used only when the frame does not begin on row alignment. Zero disables
@@ -589,7 +589,7 @@ namespace DrataNo
 
                         // Only these two sensor types share reference blocks between row pairs.
                         // Others read reference pixels inline, once per row.
-                        if (Camera.DeviceType == LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE2020.GetHashCode() || Camera.DeviceType == LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE400.GetHashCode())
+                        if (Camera.DeviceType == FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE2020.GetHashCode() || Camera.DeviceType == FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE400.GetHashCode())
                         {
                             if ((i & 1) == 0)
                             {

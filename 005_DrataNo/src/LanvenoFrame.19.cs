@@ -17,7 +17,7 @@ using CalteBex.ND;
 
 namespace DrataNo
 {
-    public partial class LanvenoFrame : LanvenoPro
+    public partial class FliFrame : FliPro
     {
         /// <summary>
         /// Unpacks a 12-bit packed frame into lowGainDummyPixelArray. Statistics cover only the
@@ -26,7 +26,7 @@ namespace DrataNo
         /// the caller's offset does not move. Any exception, including a short rawData, is reported
         /// in a message box and the statistics are left partly updated.
         /// </summary>
-        private unsafe void GetStraightImageDataWithStatsLowGainOnly(byte[] rawData, int currentIndex, ref ushort[] lowGainDummyPixelArray, LanvenoProFrameMetadata frameMetaData, uint rawDataLength, ref ImageStatistics lowGainImageStatistics)
+        private unsafe void GetStraightImageDataWithStatsLowGainOnly(byte[] rawData, int currentIndex, ref ushort[] lowGainDummyPixelArray, FliProFrameMetadata frameMetaData, uint rawDataLength, ref ImageStatistics lowGainImageStatistics)
         {
             // Total rows after binning, dummy rows included. Integer division truncates, so a
             // remainder row that does not fill a bin is dropped.
@@ -237,7 +237,7 @@ namespace DrataNo
         /// Same unpacking and statistics, but every row is laid out as image plus post-dummy
         /// pixels, and all of them, dummy pixels included, count toward the statistics.
         /// </summary>
-        private unsafe void GetStraightImageDataWithTotalStatsLowGainOnly(byte[] rawData, int currentIndex, ref ushort[] lowGainDummyPixelArray,  LanvenoProFrameMetadata frameMetaData, uint rawDataLength, ref ImageStatistics lowGainImageStatistics)
+        private unsafe void GetStraightImageDataWithTotalStatsLowGainOnly(byte[] rawData, int currentIndex, ref ushort[] lowGainDummyPixelArray,  FliProFrameMetadata frameMetaData, uint rawDataLength, ref ImageStatistics lowGainImageStatistics)
         {
             int num = (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1 + frameMetaData.PreDummyRows + frameMetaData.PostDummyRows) / frameMetaData.VerticalBinning;
             int num2 = (frameMetaData.ImageStopColumn - frameMetaData.ImageStartColumn + 1) / frameMetaData.HorizontalBinning;
@@ -383,7 +383,7 @@ namespace DrataNo
         /// Same as the total-statistics overload, and it also fills an 8-bit copy holding the top 8
         /// bits of each 12-bit pixel.
         /// </summary>
-        private unsafe void GetStraightImageDataWithTotalStatsLowGainOnly(byte[] rawData, int currentIndex, ref ushort[] lowGainDummyPixelArray, ref byte[] lowGainDummyTransformedArray, LanvenoProFrameMetadata frameMetaData, uint rawDataLength, ref ImageStatistics lowGainImageStatistics)
+        private unsafe void GetStraightImageDataWithTotalStatsLowGainOnly(byte[] rawData, int currentIndex, ref ushort[] lowGainDummyPixelArray, ref byte[] lowGainDummyTransformedArray, FliProFrameMetadata frameMetaData, uint rawDataLength, ref ImageStatistics lowGainImageStatistics)
         {
             int num = (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1 + frameMetaData.PreDummyRows + frameMetaData.PostDummyRows) / frameMetaData.VerticalBinning;
             int num2 = (frameMetaData.ImageStopColumn - frameMetaData.ImageStartColumn + 1) / frameMetaData.HorizontalBinning;
@@ -548,7 +548,7 @@ namespace DrataNo
         /// Chooses the unpacking routine from the frame layout: HDR or not, pixel-ordered or not,
         /// and whether dummy rows or dummy columns are present.
         /// </summary>
-        private void GetUnscrambledImageDataWithStats(byte[] rawData, int currentIndex, ref ushort[] lowGainDummyPixelArray, ref ushort[] lowGainPixelArray, ref ushort[] highGainDummyPixelArray, ref ushort[] highGainPixelArray, LanvenoProFrameMetadata frameMetaData, uint rawDataLength, ref ImageStatistics lowGainImageStatistics, ref ImageStatistics highGainImageStatistics)
+        private void GetUnscrambledImageDataWithStats(byte[] rawData, int currentIndex, ref ushort[] lowGainDummyPixelArray, ref ushort[] lowGainPixelArray, ref ushort[] highGainDummyPixelArray, ref ushort[] highGainPixelArray, FliProFrameMetadata frameMetaData, uint rawDataLength, ref ImageStatistics lowGainImageStatistics, ref ImageStatistics highGainImageStatistics)
         {
             int currentRow = (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1) / frameMetaData.VerticalBinning;
             int num2 = (frameMetaData.ImageStopColumn - frameMetaData.ImageStartColumn + 1) / frameMetaData.HorizontalBinning;

@@ -12,7 +12,7 @@ namespace DrataNo
     using ThresholdX = System.Int32;
     using ThresholdY = System.Int32;
 
-    public class LanvenoFrame : LanvenoPro {
+    public partial class FliFrame : FliPro {
         /// <summary>
         /// Unpacks one raw frame into display arrays for the selected view: all images, high-gain
         /// only, low-gain only or merged only in HDR mode, and low gain alone outside HDR mode.
@@ -20,7 +20,7 @@ namespace DrataNo
         /// stores statistics back on Camera so the next frame can reuse them.
         /// </summary>
         private void GetUnscrambledKeplerImageDataUseAPIForMerge(byte[] rawData, int currentIndex, 
-            LanvenoProFrameMetadata frameMetaData, uint rawDataLength) {
+            FliProFrameMetadata frameMetaData, uint rawDataLength) {
 
             // Rows and columns are counted after binning. Integer division drops any partial bin,
             // so 101 rows at vertical binning 2 give 50.
@@ -72,7 +72,7 @@ namespace DrataNo
                 // All-images view: both gains are unpacked with fresh statistics, then merged, and
                 // each of the three results gets its own transform. This path never reuses earlier
                 // transform maps.
-                if (lanvenoProCameraManager.IsCheckedAllImages) {
+                if (fliProCameraManager.IsCheckedAllImages) {
                     HighGainDummyTransformedArray = new byte[FrameAreaWHTotal.H * FrameAreaWHTotal.W];
                     Array.Clear(HighGainDummyTransformedArray, 0, HighGainDummyTransformedArray.Length);
                     LowGainDummyTransformedArray = new byte[FrameAreaWHTotal.H * FrameAreaWHTotal.W];
@@ -219,7 +219,7 @@ namespace DrataNo
                     // With a threshold file, the merge goes straight from both pixel arrays.
                     // Otherwise the mapping arrays must be built first, and the frame's
                     // IsCorrectedFrame flag is passed through.
-                    if (lanvenoProCameraManager.UseThresholdFile)
+                    if (fliProCameraManager.UseThresholdFile)
                         GetMergedPixelArrayFromRawDataThresholdFile(Camera.ADUValue, Camera.GainRatio,
                             Camera.LineOffset, HighGainDummyPixelArray, LowGainDummyPixelArray);
                     else {
@@ -240,20 +240,20 @@ namespace DrataNo
                     MergedImageStatistics = new ImageStatistics();
                     MergedImageStatistics.Info = planeInfo;
                     MergedImageStatistics.AbsoluteBrightestThreshold = 
-                        lanvenoProCameraManager.DisplayCamera.AbsoluteBrightestThreshold;
+                        fliProCameraManager.DisplayCamera.AbsoluteBrightestThreshold;
                     MergedImageStatistics.AbsoluteDimmestThreshold = 
-                        lanvenoProCameraManager.DisplayCamera.AbsoluteDimmestThreshold;
+                        fliProCameraManager.DisplayCamera.AbsoluteDimmestThreshold;
                     MergedImageStatistics.LDCutoff = 
-                        lanvenoProCameraManager.DisplayCamera.DimmestThreshold;
+                        fliProCameraManager.DisplayCamera.DimmestThreshold;
                     MergedImageStatistics.UDCutoff = 
-                        lanvenoProCameraManager.DisplayCamera.BrightestThreshold;
+                        fliProCameraManager.DisplayCamera.BrightestThreshold;
                     MergedImageStatistics.UseAbsoluteThresholdsChecked = 
-                        lanvenoProCameraManager.DisplayCamera.IsUseAbsoluteThresholdsChecked;
+                        fliProCameraManager.DisplayCamera.IsUseAbsoluteThresholdsChecked;
                     // Analysis covers the image area FrameAreaWH, offset by the pre-dummy pixels
                     // and rows, while the plane itself is sized to the total area including
                     // dummies.
                     MergedImageStatistics.Analyze(new Int32Rect(0, 0, FrameAreaWH.W, FrameAreaWH.H),
-                        Camera.PreDummyPixelNum, FrameMetaData.PreDummyRows, lanvenoProCameraManager.ImageAndDummyData);
+                        Camera.PreDummyPixelNum, FrameMetaData.PreDummyRows, fliProCameraManager.ImageAndDummyData);
                     Camera.MergedTransformedMapArray = 
                         CreateTransformMapArray(MergedImageStatistics, 65536);
                     MergedDummyTransformedArray = TransformImageArray(MergedDummyPixelArray,
@@ -264,7 +264,7 @@ namespace DrataNo
                     Camera.HighGainImageStatistics = HighGainImageStatistics;
                     Camera.LowGainImageStatistics = LowGainImageStatistics;
                     Camera.MergedImageStatistics = MergedImageStatistics;
-                } else if (lanvenoProCameraManager.IsCheckedHighImagesOnly) {
+                } else if (fliProCameraManager.IsCheckedHighImagesOnly) {
                     HighGainDummyPixelArray = new ushort[FrameAreaWHTotal.H * FrameAreaWHTotal.W];
                     Array.Clear(HighGainDummyPixelArray, 0, HighGainDummyPixelArray.Length);
                     HighGainDummyTransformedArray = new byte[FrameAreaWHTotal.H * FrameAreaWHTotal.W];
@@ -279,9 +279,9 @@ namespace DrataNo
                     // recomputing them. It needs an existing high-gain map, and is never taken
                     // while a test routine runs. MergeOverride enables it as well as the reuse
                     // setting.
-                    if ((lanvenoProCameraManager.ReuseSlopeCalculations || 
-                        lanvenoProCameraManager.ActiveCamera.MergeOverride) &&
-                        (Camera.HighGainTransformedMapArray != null) && !lanvenoProCameraManager.TestRoutineActive) {
+                    if ((fliProCameraManager.ReuseSlopeCalculations || 
+                        fliProCameraManager.ActiveCamera.MergeOverride) &&
+                        (Camera.HighGainTransformedMapArray != null) && !fliProCameraManager.TestRoutineActive) {
                         if (badData || startRow > 0) {
                             GetImageDataHighGainOnlyIncompleteDataReuse(RawData, currentIndex, 
                                 frameMetaData, rawDataLength);
@@ -292,7 +292,7 @@ namespace DrataNo
                                 frameMetaData.PostDummyPixelsPerRow > 0) {
                                 // Only this sensor path offers a 12-bit left-shift variant. Both
                                 // variants log under the same function name.
-                                if (lanvenoProCameraManager.LeftShift12BitImages) {
+                                if (fliProCameraManager.LeftShift12BitImages) {
                                     GetImageDataHighGainOnly400DummyDataReuseLeftShift12Bit(RawData, 
                                          currentIndex, frameMetaData, rawDataLength);
                                 }
@@ -374,7 +374,7 @@ namespace DrataNo
 
                         Camera.HighGainImageStatistics = HighGainImageStatistics;
                     }
-                } else if (lanvenoProCameraManager.IsCheckedLowImagesOnly) {
+                } else if (fliProCameraManager.IsCheckedLowImagesOnly) {
                     LowGainDummyPixelArray = new ushort[FrameAreaWHTotal.H * FrameAreaWHTotal.W];
                     Array.Clear(LowGainDummyPixelArray, 0, LowGainDummyPixelArray.Length);
                     LowGainDummyTransformedArray = new byte[FrameAreaWHTotal.H * FrameAreaWHTotal.W];
@@ -387,8 +387,8 @@ namespace DrataNo
 
                     // Unlike the high-gain and merged views, low-gain reuse is enabled only by
                     // ReuseSlopeCalculations; MergeOverride has no effect here.
-                    if (lanvenoProCameraManager.ReuseSlopeCalculations &&
-                        (Camera.LowGainTransformedMapArray != null) && !lanvenoProCameraManager.TestRoutineActive) {
+                    if (fliProCameraManager.ReuseSlopeCalculations &&
+                        (Camera.LowGainTransformedMapArray != null) && !fliProCameraManager.TestRoutineActive) {
                         if (badData || startRow > 0) {
                             GetImageDataHDRLowGainOnlyIncompleteDataReuse(RawData, currentIndex, 
                                 frameMetaData, rawDataLength);
@@ -466,7 +466,7 @@ namespace DrataNo
 
                         Camera.LowGainImageStatistics = LowGainImageStatistics;
                     }
-                } else if (lanvenoProCameraManager.IsCheckedMergedImagesOnly) {
+                } else if (fliProCameraManager.IsCheckedMergedImagesOnly) {
                     // The merged-only view still unpacks both gains into temporary arrays, which
                     // are released at the end of this branch.
                     HighGainDummyPixelArray = new ushort[FrameAreaWHTotal.H * FrameAreaWHTotal.W];
@@ -490,11 +490,11 @@ namespace DrataNo
 
                     // Merged reuse is never taken with a threshold file, because the stored merged
                     // map only applies to the mapping-array merge.
-                    if (!lanvenoProCameraManager.UseThresholdFile &&
-                        ((lanvenoProCameraManager.ReuseSlopeCalculations ||
-                        lanvenoProCameraManager.ActiveCamera.MergeOverride) && 
+                    if (!fliProCameraManager.UseThresholdFile &&
+                        ((fliProCameraManager.ReuseSlopeCalculations ||
+                        fliProCameraManager.ActiveCamera.MergeOverride) && 
                         (Camera.MergedTransformedMapArray != null) &&
-                        !lanvenoProCameraManager.TestRoutineActive)) {
+                        !fliProCameraManager.TestRoutineActive)) {
                         if (badData || startRow > 0) {
                             GetImageDataMergedOnlyIncompleteDataReuse(RawData, currentIndex, 
                                 frameMetaData, rawDataLength);
@@ -564,7 +564,7 @@ namespace DrataNo
                         }
 
                         GetMergedGainAndSlope(Camera);
-                        if (lanvenoProCameraManager.UseThresholdFile)
+                        if (fliProCameraManager.UseThresholdFile)
                             GetMergedPixelArrayFromRawDataThresholdFile(Camera.ADUValue, Camera.GainRatio,
                                 Camera.LineOffset, HighGainDummyPixelArray, LowGainDummyPixelArray);
                         else {
@@ -580,18 +580,18 @@ namespace DrataNo
                         MergedImageStatistics = new ImageStatistics();
                         MergedImageStatistics.Info = planeInfo;
                         MergedImageStatistics.AbsoluteBrightestThreshold = 
-                            lanvenoProCameraManager.DisplayCamera.AbsoluteBrightestThreshold;
+                            fliProCameraManager.DisplayCamera.AbsoluteBrightestThreshold;
                         MergedImageStatistics.AbsoluteDimmestThreshold = 
-                            lanvenoProCameraManager.DisplayCamera.AbsoluteDimmestThreshold;
+                            fliProCameraManager.DisplayCamera.AbsoluteDimmestThreshold;
                         MergedImageStatistics.LDCutoff = 
-                            lanvenoProCameraManager.DisplayCamera.DimmestThreshold;
+                            fliProCameraManager.DisplayCamera.DimmestThreshold;
                         MergedImageStatistics.UDCutoff = 
-                            lanvenoProCameraManager.DisplayCamera.BrightestThreshold;
+                            fliProCameraManager.DisplayCamera.BrightestThreshold;
                         MergedImageStatistics.UseAbsoluteThresholdsChecked = 
-                            lanvenoProCameraManager.DisplayCamera.IsUseAbsoluteThresholdsChecked;
+                            fliProCameraManager.DisplayCamera.IsUseAbsoluteThresholdsChecked;
                         MergedImageStatistics.Analyze(new Int32Rect(0, 0, FrameAreaWH.W, FrameAreaWH.H),
                             Camera.PreDummyPixelNum, FrameMetaData.PreDummyRows, 
-                            lanvenoProCameraManager.ImageAndDummyData);
+                            fliProCameraManager.ImageAndDummyData);
                         Camera.MergedTransformedMapArray =
                             CreateTransformMapArray(MergedImageStatistics, 65536);
                         MergedDummyTransformedArray = TransformImageArray(MergedDummyPixelArray,
@@ -619,8 +619,8 @@ namespace DrataNo
                 Array.Clear(LowGainImageStatistics.HistogramData, 0, 
                     LowGainImageStatistics.HistogramData.Length);
 
-                if (lanvenoProCameraManager.ReuseSlopeCalculations &&
-                    (Camera.LowGainTransformedMapArray != null) && !lanvenoProCameraManager.TestRoutineActive) {
+                if (fliProCameraManager.ReuseSlopeCalculations &&
+                    (Camera.LowGainTransformedMapArray != null) && !fliProCameraManager.TestRoutineActive) {
                     if (badData || startRow > 0) {
                         GetImageDataLDRLowGainOnlyIncompleteDataReuse(RawData, currentIndex, 
                             frameMetaData, rawDataLength);
@@ -712,18 +712,18 @@ namespace DrataNo
             // path. The switch is one-way here: nothing in this method sets UseMultiCores back to
             // false.
             if (Camera.FastThroughput) {
-                if ((lanvenoProCameraManager.ReuseSlopeCalculations || 
-                    lanvenoProCameraManager.ActiveCamera.MergeOverride) && !lanvenoProCameraManager.TestRoutineActive &&
+                if ((fliProCameraManager.ReuseSlopeCalculations || 
+                    fliProCameraManager.ActiveCamera.MergeOverride) && !fliProCameraManager.TestRoutineActive &&
                     !Camera.UseMultiCores) {
 
                     if (FrameMetaData.HDRMode)
                     {
                         // In the all-images view the low-gain map decides the switch, because the
                         // all-images path always builds it.
-                        if ((lanvenoProCameraManager.IsCheckedAllImages && Camera.LowGainTransformedMapArray != null) ||
-                            (lanvenoProCameraManager.IsCheckedHighImagesOnly && Camera.HighGainTransformedMapArray != null) ||
-                            (lanvenoProCameraManager.IsCheckedLowImagesOnly && Camera.LowGainTransformedMapArray != null) ||
-                            (lanvenoProCameraManager.IsCheckedMergedImagesOnly && Camera.MergedTransformedMapArray != null))
+                        if ((fliProCameraManager.IsCheckedAllImages && Camera.LowGainTransformedMapArray != null) ||
+                            (fliProCameraManager.IsCheckedHighImagesOnly && Camera.HighGainTransformedMapArray != null) ||
+                            (fliProCameraManager.IsCheckedLowImagesOnly && Camera.LowGainTransformedMapArray != null) ||
+                            (fliProCameraManager.IsCheckedMergedImagesOnly && Camera.MergedTransformedMapArray != null))
                         {
                             Camera.UseMultiCores = true;
                         }
@@ -733,7 +733,7 @@ namespace DrataNo
                         // ReuseSlopeCalculations is checked again because the outer test also lets
                         // MergeOverride through. MergeOverride alone never enables multi-core for
                         // non-HDR frames.
-                        if (lanvenoProCameraManager.ReuseSlopeCalculations && Camera.LowGainTransformedMapArray != null)
+                        if (fliProCameraManager.ReuseSlopeCalculations && Camera.LowGainTransformedMapArray != null)
                         {
                             Camera.UseMultiCores = true;
                         }

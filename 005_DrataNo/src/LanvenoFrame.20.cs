@@ -7,14 +7,14 @@ namespace DrataNo
 {
     using BaseTypes;
 
-    /// <seealso cref="DrataNo.LanvenoPro" />
-    public class LanvenoFrame : LanvenoPro
+    /// <seealso cref="DrataNo.FliPro" />
+    public partial class FliFrame : FliPro
     {
         /// <summary>
         /// This provides HighLowThreshold for the threshold pixel sampling. It must be set before
         /// the no-dummy-data method runs.
         /// </summary>
-        private LanvenoProCameraManager lanvenoProCameraManager;
+        private FliProCameraManager fliProCameraManager;
 
 
 
@@ -39,7 +39,7 @@ namespace DrataNo
         private void GetStraightImageDataWithStatsHighAndLowGain(byte[] rawData, int currentIndex
             , ref ushort[] lowGainDummyPixelArray, ref ushort[] lowGainPixelArray
             , ref ushort[] highGainDummyPixelArray, ref ushort[] highGainPixelArray
-            , LanvenoProFrameMetadata frameMetaData, uint rawDataLength
+            , FliProFrameMetadata frameMetaData, uint rawDataLength
             , ref ImageStatistics lowGainImageStatistics, ref ImageStatistics highGainImageStatistics)
         {
             int index = 0;
@@ -466,7 +466,7 @@ namespace DrataNo
         private void GetStraightImageDataWithStatsHighAndLowGainNoDummyData(byte[] rawData, int currentIndex
             , ref ushort[] lowGainDummyPixelArray, ref ushort[] lowGainPixelArray
             , ref ushort[] highGainDummyPixelArray, ref ushort[] highGainPixelArray
-            , LanvenoProFrameMetadata frameMetaData, uint rawDataLength
+            , FliProFrameMetadata frameMetaData, uint rawDataLength
             , ref ImageStatistics lowGainImageStatistics, ref ImageStatistics highGainImageStatistics)
         {
             int index = 0;
@@ -573,7 +573,7 @@ namespace DrataNo
                         // This keeps values strictly within ±4 of HighLowThreshold. For example, a
                         // threshold of 2000 keeps 1996 to 2004. The subtraction is done in int, so
                         // a threshold below 5 does not wrap.
-                        if (lowGainPixelValue > lanvenoProCameraManager.DisplayCamera.HighLowThreshold-5 && lowGainPixelValue < lanvenoProCameraManager.DisplayCamera.HighLowThreshold + 5)
+                        if (lowGainPixelValue > fliProCameraManager.DisplayCamera.HighLowThreshold-5 && lowGainPixelValue < fliProCameraManager.DisplayCamera.HighLowThreshold + 5)
                         {
                             PixelInfo pixelInfo = new PixelInfo();
                             pixelInfo.Value = lowGainPixelValue;
@@ -581,7 +581,7 @@ namespace DrataNo
                             pixelInfo.Position.Y = row;
                             HighGainThresholdPixels.Add(pixelInfo);
                         }
-                        if (highGainPixelValue > lanvenoProCameraManager.DisplayCamera.HighLowThreshold-5 && highGainPixelValue < lanvenoProCameraManager.DisplayCamera.HighLowThreshold + 5)
+                        if (highGainPixelValue > fliProCameraManager.DisplayCamera.HighLowThreshold-5 && highGainPixelValue < fliProCameraManager.DisplayCamera.HighLowThreshold + 5)
                         {
                             PixelInfo pixelInfo = new PixelInfo();
                             pixelInfo.Value = highGainPixelValue;

@@ -6,10 +6,10 @@ using BaseTypes;
 
 namespace DrataNo
 {
-    public partial class LanvenoFrame : LanvenoPro
+    public partial class FliFrame : FliPro
     {
         public List<PixelInfo> HighGainThresholdPixels;
-        private unsafe void GetStraightImageDataWithStatsHighAndLowGainNoDummyDataFast(byte[] rawData, int currentIndex, ref UInt16[] lowGainDummyPixelArray, ref UInt16[] lowGainPixelArray, ref UInt16[] highGainDummyPixelArray, ref UInt16[] highGainPixelArray, LanvenoProFrameMetadata frameMetaData, UInt32 rawDataLength, ref ImageStatistics lowGainImageStatistics, ref ImageStatistics highGainImageStatistics)
+        private unsafe void GetStraightImageDataWithStatsHighAndLowGainNoDummyDataFast(byte[] rawData, int currentIndex, ref UInt16[] lowGainDummyPixelArray, ref UInt16[] lowGainPixelArray, ref UInt16[] highGainDummyPixelArray, ref UInt16[] highGainPixelArray, FliProFrameMetadata frameMetaData, UInt32 rawDataLength, ref ImageStatistics lowGainImageStatistics, ref ImageStatistics highGainImageStatistics)
         {
             // We know for sure that the frame was read in horizontal mode, so no need to figure out if it's vertical        
             int nOfRows = (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1) / frameMetaData.VerticalBinning;   // Rows
@@ -287,7 +287,7 @@ namespace DrataNo
         /// padding pixels. The dummy arrays keep the padding, while the pixel arrays get only the
         /// visible columns.
         /// </summary>
-        private void GetStraightImageDataWithStatsHighAndLowGainNoDummyRows(byte[] rawData, int currentIndex, ref UInt16[] lowGainDummyPixelArray, ref UInt16[] lowGainPixelArray, ref UInt16[] highGainDummyPixelArray, ref UInt16[] highGainPixelArray, LanvenoProFrameMetadata frameMetaData, UInt32 rawDataLength, ref ImageStatistics lowGainImageStatistics, ref ImageStatistics highGainImageStatistics)
+        private void GetStraightImageDataWithStatsHighAndLowGainNoDummyRows(byte[] rawData, int currentIndex, ref UInt16[] lowGainDummyPixelArray, ref UInt16[] lowGainPixelArray, ref UInt16[] highGainDummyPixelArray, ref UInt16[] highGainPixelArray, FliProFrameMetadata frameMetaData, UInt32 rawDataLength, ref ImageStatistics lowGainImageStatistics, ref ImageStatistics highGainImageStatistics)
         {
             // We know for sure that the frame was read in horizontal mode, so no need to figure out if it's vertical        
             int dataIndexCounter = 0;
@@ -558,7 +558,7 @@ namespace DrataNo
         /// This reads only low-gain rows, with optional pre-dummy and post-dummy rows around the
         /// image. The high-gain arguments are left untouched.
         /// </summary>
-        private void GetStraightImageDataWithStatsLowGainOnly(byte[] rawData, int currentIndex, ref UInt16[] lowGainDummyPixelArray, ref UInt16[] lowGainPixelArray, ref UInt16[] highGainDummyPixelArray, ref UInt16[] highGainPixelArray, LanvenoProFrameMetadata frameMetaData, UInt32 rawDataLength, ref ImageStatistics lowGainImageStatistics, ref ImageStatistics highGainImageStatistics)
+        private void GetStraightImageDataWithStatsLowGainOnly(byte[] rawData, int currentIndex, ref UInt16[] lowGainDummyPixelArray, ref UInt16[] lowGainPixelArray, ref UInt16[] highGainDummyPixelArray, ref UInt16[] highGainPixelArray, FliProFrameMetadata frameMetaData, UInt32 rawDataLength, ref ImageStatistics lowGainImageStatistics, ref ImageStatistics highGainImageStatistics)
         {
             // We know for sure that the frame was read in horizontal mode, so no need to figure out if it's vertical        
             int dataIndexCounter = 0;

@@ -10,7 +10,7 @@ namespace DrataNo
     /// ImageStatistics for each, reordering channel taps and dummy rows/pixels into row-major image
     /// order.
     /// </summary>
-    public class LanvenoFrame : LanvenoPro
+    public partial class FliFrame : FliPro
     {
         #region 私有方法
         /// <summary>
@@ -26,7 +26,7 @@ namespace DrataNo
         /// <param name="rawDataLength"></param>
         /// <param name="lowGainImageStatistics"></param>
         /// <param name="highGainImageStatistics"></param>
-        private void GetStraightImageDataWithStatsLowGainOnlyNoDummyData(byte[] rawData, int currentIndex, ref ushort[] lowGainDummyPixelArray, ref ushort[] lowGainPixelArray, ref ushort[] highGainDummyPixelArray, ref ushort[] highGainPixelArray, LanvenoProFrameMetadata frameMetaData, uint rawDataLength, ref ImageStatistics lowGainImageStatistics, ref ImageStatistics highGainImageStatistics)
+        private void GetStraightImageDataWithStatsLowGainOnlyNoDummyData(byte[] rawData, int currentIndex, ref ushort[] lowGainDummyPixelArray, ref ushort[] lowGainPixelArray, ref ushort[] highGainDummyPixelArray, ref ushort[] highGainPixelArray, FliProFrameMetadata frameMetaData, uint rawDataLength, ref ImageStatistics lowGainImageStatistics, ref ImageStatistics highGainImageStatistics)
         {
             //to use dummy array as raw data buffer
             int dummyRowStartPixel = 0;
@@ -220,7 +220,7 @@ namespace DrataNo
         /// <param name="rawDataLength"></param>
         /// <param name="lowGainImageStatistics"></param>
         /// <param name="highGainImageStatistics"></param>
-        private void GetStraightImageDataWithStatsLowGainOnlyNoDummyRows(byte[] rawData, int currentIndex, ref ushort[] lowGainDummyPixelArray, ref ushort[] lowGainPixelArray, ref ushort[] highGainDummyPixelArray, ref ushort[] highGainPixelArray, LanvenoProFrameMetadata frameMetaData, uint rawDataLength, ref ImageStatistics lowGainImageStatistics, ref ImageStatistics highGainImageStatistics)
+        private void GetStraightImageDataWithStatsLowGainOnlyNoDummyRows(byte[] rawData, int currentIndex, ref ushort[] lowGainDummyPixelArray, ref ushort[] lowGainPixelArray, ref ushort[] highGainDummyPixelArray, ref ushort[] highGainPixelArray, FliProFrameMetadata frameMetaData, uint rawDataLength, ref ImageStatistics lowGainImageStatistics, ref ImageStatistics highGainImageStatistics)
         {
             //to use dummy array as raw data buffer
             int dummyRowStartPixel = 0;
@@ -466,7 +466,7 @@ namespace DrataNo
         /// <param name="rawDataLength"></param>
         /// <param name="lowGainImageStatistics"></param>
         /// <param name="highGainImageStatistics"></param>
-        private void GetUnscrambledImageDataWithStatsHighAndLowGain(byte[] rawData, int currentIndex, ref ushort[] lowGainDummyPixelArray, ref ushort[] lowGainPixelArray, ref ushort[] highGainDummyPixelArray, ref ushort[] highGainPixelArray, LanvenoProFrameMetadata frameMetaData, uint rawDataLength, ref ImageStatistics lowGainImageStatistics, ref ImageStatistics highGainImageStatistics)
+        private void GetUnscrambledImageDataWithStatsHighAndLowGain(byte[] rawData, int currentIndex, ref ushort[] lowGainDummyPixelArray, ref ushort[] lowGainPixelArray, ref ushort[] highGainDummyPixelArray, ref ushort[] highGainPixelArray, FliProFrameMetadata frameMetaData, uint rawDataLength, ref ImageStatistics lowGainImageStatistics, ref ImageStatistics highGainImageStatistics)
         {
             //to use dummy array as raw data buffer
             int dummyRowStartPixel = 0;

@@ -5,10 +5,10 @@ using CalteBex;
 
 namespace DrataNo
 {
-    public class LanvenoFrame : LanvenoPro
+    public partial class FliFrame : FliPro
     {
         //Holds reference to the manager to access display camera properties
-        private LanvenoProCameraManager lanvenoProCameraManager;
+        private FliProCameraManager fliProCameraManager;
 
         public List<BaseTypes.PixelInfo> HighGainThresholdPixels;
 
@@ -19,7 +19,7 @@ namespace DrataNo
         /// all rows are done.
         /// </summary>
         private void GetUnscrambledImageDataWithStatsHighAndLowGainNoDummyData(byte[] rawData, int currentIndex, ref ushort[] lowGainDummyPixelArray,
-    ref ushort[] lowGainPixelArray, ref ushort[] highGainDummyPixelArray, ref ushort[] highGainPixelArray, LanvenoProFrameMetadata frameMetaData, uint rawDataLength,
+    ref ushort[] lowGainPixelArray, ref ushort[] highGainDummyPixelArray, ref ushort[] highGainPixelArray, FliProFrameMetadata frameMetaData, uint rawDataLength,
     ref ImageStatistics lowGainImageStatistics, ref ImageStatistics highGainImageStatistics)
         {
             // Unscrambling vars
@@ -153,7 +153,7 @@ namespace DrataNo
                         {
                             // The interval is open. A threshold of 2000 accepts values 1996
                             // through 2004 only.
-                            if (highGainComp1 > (lanvenoProCameraManager.DisplayCamera.HighLowThreshold - 5) && highGainComp1 < (lanvenoProCameraManager.DisplayCamera.HighLowThreshold + 5))
+                            if (highGainComp1 > (fliProCameraManager.DisplayCamera.HighLowThreshold - 5) && highGainComp1 < (fliProCameraManager.DisplayCamera.HighLowThreshold + 5))
                             {
                                 BaseTypes.PixelInfo newPix = new BaseTypes.PixelInfo();
                                 newPix.Value = highGainComp1;
@@ -161,7 +161,7 @@ namespace DrataNo
                                 newPix.Position.Y = row;
                                 HighGainThresholdPixels.Add(newPix);
                             }
-                            if (highGainComp2 > (lanvenoProCameraManager.DisplayCamera.HighLowThreshold - 5) && highGainComp2 < (lanvenoProCameraManager.DisplayCamera.HighLowThreshold + 5))
+                            if (highGainComp2 > (fliProCameraManager.DisplayCamera.HighLowThreshold - 5) && highGainComp2 < (fliProCameraManager.DisplayCamera.HighLowThreshold + 5))
                             {
                                 BaseTypes.PixelInfo newPix = new BaseTypes.PixelInfo();
                                 newPix.Value = highGainComp2;
@@ -365,7 +365,7 @@ namespace DrataNo
         /// imageWidth + PostDummyPixelsPerRow, and must hold imageHeight times that stride.
         /// </summary>
         private void GetUnscrambledImageDataWithStatsHighAndLowGainNoDummyRows(byte[] rawData, int currentIndex, ref ushort[] lowGainDummyPixelArray,
-            ref ushort[] lowGainPixelArray, ref ushort[] highGainDummyPixelArray, ref ushort[] highGainPixelArray, LanvenoProFrameMetadata frameMetaData, uint rawDataLength,
+            ref ushort[] lowGainPixelArray, ref ushort[] highGainDummyPixelArray, ref ushort[] highGainPixelArray, FliProFrameMetadata frameMetaData, uint rawDataLength,
             ref ImageStatistics lowGainImageStatistics, ref ImageStatistics highGainImageStatistics)
         {
             // Image Array vars

@@ -4,11 +4,11 @@ namespace DrataNo
     using System;
     using System.Collections.Generic;
 
-    public class LanvenoFrame : LanvenoPro
+    public partial class FliFrame : FliPro
     {
         public DalnoVel.TestRoutinesClass trvm = DalnoVel.TestRoutinesClass.Instance;
         private int DummyWidth = 0;
-        private LanvenoProCameraManager lanvenoProCameraManager = LanvenoProCameraManager.Instance;
+        private FliProCameraManager fliProCameraManager = FliProCameraManager.Instance;
         public List<BaseTypes.PixelInfo> HighGainThresholdPixels = new List<BaseTypes.PixelInfo>();
         private bool SpeedupCodeActive = true;
         protected object FrameProcessingLock = new object();
@@ -63,7 +63,7 @@ namespace DrataNo
         /// Calling SetMetadata before the clear means that metadata code sees RawData before it is
         /// zeroed. The state flags are reset afterward so that a reused buffer starts idle.
         /// </summary>
-        public LanvenoFrame(LanvenoProCamera camera, byte[] buf, bool newBuffer)
+        public FliFrame(FliProCamera camera, byte[] buf, bool newBuffer)
         {
             if (newBuffer)
             {
@@ -92,14 +92,14 @@ namespace DrataNo
         /// With bufsize 0, no buffer is allocated and null is passed on. SetMetadata runs again
         /// here, after the chained constructor's resets.
         /// </summary>
-        public LanvenoFrame(LanvenoProCamera camera = null, int bufsize = 0)
+        public FliFrame(FliProCamera camera = null, int bufsize = 0)
             : this(camera, ((bufsize == 0) ? null : new byte[bufsize]), true)
         {
             SetMetadata(camera);
             this.IsInUse = false;
         }
 
-        public LanvenoProCamera Camera { get; protected set; }
+        public FliProCamera Camera { get; protected set; }
 
         public int CameraMode { get; protected set; }
 
@@ -129,7 +129,7 @@ namespace DrataNo
 
         public int UnscrambleImageBandWidth { get; set; }
 
-        public LanvenoPro.LanvenoRectangleWH VisibleAreaWH { get; protected set; }
+        public FliPro.FliRectangleWH VisibleAreaWH { get; protected set; }
 
         /// <summary>
         /// Unpacks a low-gain frame that may have pre- and post-dummy rows, dummy pixels after each
@@ -140,7 +140,7 @@ namespace DrataNo
         /// added to, never cleared here, so callers must zero it between frames. The high-gain
         /// arguments are not used.
         /// </summary>
-        private void GetUnscrambledImageDataWithStatsLowGainOnly(byte[] rawData, int currentIndex, ref ushort[] lowGainDummyPixelArray, ref ushort[] lowGainPixelArray, ref ushort[] highGainDummyPixelArray, ref ushort[] highGainPixelArray, LanvenoProFrameMetadata frameMetaData, uint rawDataLength, ref ImageStatistics lowGainImageStatistics, ref ImageStatistics highGainImageStatistics)
+        private void GetUnscrambledImageDataWithStatsLowGainOnly(byte[] rawData, int currentIndex, ref ushort[] lowGainDummyPixelArray, ref ushort[] lowGainPixelArray, ref ushort[] highGainDummyPixelArray, ref ushort[] highGainPixelArray, FliProFrameMetadata frameMetaData, uint rawDataLength, ref ImageStatistics lowGainImageStatistics, ref ImageStatistics highGainImageStatistics)
         {
             int dummyPixelIndex = 0;
 
@@ -447,7 +447,7 @@ namespace DrataNo
         /// width stride, so the whole image is copied out in a single block at the end. There is no
         /// bounds check against rawDataLength, so the buffer must hold the full image.
         /// </summary>
-        private void GetUnscrambledImageDataWithStatsLowGainOnlyNoDummyData(byte[] rawData, int currentIndex, ref ushort[] lowGainDummyPixelArray, ref ushort[] lowGainPixelArray, ref ushort[] highGainDummyPixelArray, ref ushort[] highGainPixelArray, LanvenoProFrameMetadata frameMetaData, uint rawDataLength, ref ImageStatistics lowGainImageStatistics, ref ImageStatistics highGainImageStatistics)
+        private void GetUnscrambledImageDataWithStatsLowGainOnlyNoDummyData(byte[] rawData, int currentIndex, ref ushort[] lowGainDummyPixelArray, ref ushort[] lowGainPixelArray, ref ushort[] highGainDummyPixelArray, ref ushort[] highGainPixelArray, FliProFrameMetadata frameMetaData, uint rawDataLength, ref ImageStatistics lowGainImageStatistics, ref ImageStatistics highGainImageStatistics)
         {
             int dummyPixelIndex = 0;
 
@@ -629,7 +629,7 @@ namespace DrataNo
         /// active, and each row pair has trailing dummy pixels. There is no bounds check against
         /// rawDataLength.
         /// </summary>
-        private void GetUnscrambledImageDataWithStatsLowGainOnlyNoDummyRows(byte[] rawData, int currentIndex, ref ushort[] lowGainDummyPixelArray, ref ushort[] lowGainPixelArray, ref ushort[] highGainDummyPixelArray, ref ushort[] highGainPixelArray, LanvenoProFrameMetadata frameMetaData, uint rawDataLength, ref ImageStatistics lowGainImageStatistics, ref ImageStatistics highGainImageStatistics)
+        private void GetUnscrambledImageDataWithStatsLowGainOnlyNoDummyRows(byte[] rawData, int currentIndex, ref ushort[] lowGainDummyPixelArray, ref ushort[] lowGainPixelArray, ref ushort[] highGainDummyPixelArray, ref ushort[] highGainPixelArray, FliProFrameMetadata frameMetaData, uint rawDataLength, ref ImageStatistics lowGainImageStatistics, ref ImageStatistics highGainImageStatistics)
         {
             int dummyPixelIndex = 0;
 

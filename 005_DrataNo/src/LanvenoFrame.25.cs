@@ -6,11 +6,11 @@ using System.Drawing;
 
 namespace DrataNo
 {
-    public partial class LanvenoFrame : LanvenoPro
+    public partial class FliFrame : FliPro
     {
         #region declarations
 
-        private LanvenoProCameraManager lanvenoProCameraManager;
+        private FliProCameraManager fliProCameraManager;
         public byte[] RawMetaData, RawData, HighGainRawData, LowGainRawData,
             DummyRawData, HighGainDummyTransformedArray, HighGainNotSubtractTransformedArray, HighGainSubtractTransformedArray,
             LowGainDummyTransformedArray, LowGainNotSubtractTransformedArray, LowGainSubtractTransformedArray,
@@ -25,14 +25,14 @@ namespace DrataNo
         /// <summary>
         /// The frame type: FullFrame or PartialFrame
         /// </summary>
-        public LanvenoPro.LanvenoFrameType FrameType { get; protected set; }
+        public FliPro.FliFrameType FrameType { get; protected set; }
         public int ImageStride { get; set; }
-        public LanvenoPro.LanvenoRectangleWH FrameAreaWH { get; set; }
-        public LanvenoPro.LanvenoRectangleWH FrameAreaWHTotal { get; set; }
+        public FliPro.FliRectangleWH FrameAreaWH { get; set; }
+        public FliPro.FliRectangleWH FrameAreaWHTotal { get; set; }
         /// <summary>
         /// Image Mode: Dummy, High Gain, Low Gain, Merged
         /// </summary>
-        public LanvenoImageMode ImageMode { get; set; }
+        public FliImageMode ImageMode { get; set; }
         public uint SequenceNumber { get; set; }
         public long StaticFrameNumber { get; set; }
         public DateTime CaptureTime { get; set; }
@@ -53,7 +53,7 @@ namespace DrataNo
         /// <summary>
         /// Metadata for the frame
         /// </summary>
-        public LanvenoProFrameMetadata FrameMetaData { get; set; }
+        public FliProFrameMetadata FrameMetaData { get; set; }
         public ImageStatistics MergedImageStatistics { get; set; }
         public ImageStatistics MergedCorrectedImageStatistics { get; set; }
         public ImageStatistics MergedNotSubtractImageStatistics { get; set; }
@@ -180,7 +180,7 @@ namespace DrataNo
         /// are stored on the passed camera, so they are shared with the camera rather than owned by
         /// this frame.
         /// </summary>
-        public void CalculateSubtractFrameStatistics(LanvenoProCamera camera)
+        public void CalculateSubtractFrameStatistics(FliProCamera camera)
         {
             PlaneInfo planeInfo = new PlaneInfo();
 
@@ -205,7 +205,7 @@ namespace DrataNo
             LowGainSubtractImageStatistics.Analyze(
                 new System.Windows.Int32Rect(0, 0, this.FrameAreaWH.W, this.FrameAreaWH.H),
                 Camera.PreDummyPixelNum, this.FrameMetaData.PreDummyRows,
-                lanvenoProCameraManager.ImageAndDummyData);
+                fliProCameraManager.ImageAndDummyData);
             // Low-gain and high-gain maps cover 1 << 12 = 4096 input levels; the merged map below
             // uses 1 << 16 = 65536 levels.
             camera.LowGainSubtractTransformedMapArray = CreateTransformMapArray(LowGainSubtractImageStatistics, 1 << 12);
@@ -227,7 +227,7 @@ namespace DrataNo
             HighGainSubtractImageStatistics.Analyze(
                 new System.Windows.Int32Rect(0, 0, this.FrameAreaWH.W, this.FrameAreaWH.H),
                 Camera.PreDummyPixelNum, this.FrameMetaData.PreDummyRows,
-                lanvenoProCameraManager.ImageAndDummyData);
+                fliProCameraManager.ImageAndDummyData);
             camera.HighGainSubtractTransformedMapArray = CreateTransformMapArray(HighGainSubtractImageStatistics, 1 << 12);
             this.HighGainSubtractTransformedArray = TransformImageArray(this.HighGainSubtractPixelArray, camera.HighGainSubtractTransformedMapArray, HighGainSubtractImageStatistics);
             // The merged plane is handled only when merged data exists for this frame.
@@ -249,7 +249,7 @@ namespace DrataNo
                 MergedSubtractImageStatistics.Analyze(
                     new System.Windows.Int32Rect(0, 0, this.FrameAreaWH.W, this.FrameAreaWH.H),
                     Camera.PreDummyPixelNum, this.FrameMetaData.PreDummyRows,
-                    lanvenoProCameraManager.ImageAndDummyData);
+                    fliProCameraManager.ImageAndDummyData);
                 camera.MergedSubtractTransformedMapArray = CreateTransformMapArray(MergedSubtractImageStatistics, 1 << 16);
                 this.MergedSubtractTransformedArray = TransformImageArray(this.MergedSubtractPixelArray, camera.MergedSubtractTransformedMapArray, MergedSubtractImageStatistics);
             }
@@ -302,28 +302,28 @@ namespace DrataNo
         /// Maps an image type to its dummy-inclusive or image-only form of the same gain. Unknown
         /// types fall back to LowGain.
         /// </summary>
-        public LanvenoImageType ConvertImageType(LanvenoImageType imageType, bool isDummyData)
+        public FliImageType ConvertImageType(FliImageType imageType, bool isDummyData)
         {
-            LanvenoImageType returnImageType = LanvenoImageType.LowGain;
+            FliImageType returnImageType = FliImageType.LowGain;
             switch (imageType)
             {
-                case LanvenoImageType.HighGain:
-                    returnImageType =  isDummyData ? LanvenoImageType.HighGainDummy : LanvenoImageType.HighGain;
+                case FliImageType.HighGain:
+                    returnImageType =  isDummyData ? FliImageType.HighGainDummy : FliImageType.HighGain;
                     break;
-                case LanvenoImageType.HighGainDummy:
-                    returnImageType = isDummyData ? LanvenoImageType.HighGainDummy : LanvenoImageType.HighGain;
+                case FliImageType.HighGainDummy:
+                    returnImageType = isDummyData ? FliImageType.HighGainDummy : FliImageType.HighGain;
                     break;
-                case LanvenoImageType.LowGain:
-                    returnImageType = isDummyData ? LanvenoImageType.LowGainDummy : LanvenoImageType.LowGain;
+                case FliImageType.LowGain:
+                    returnImageType = isDummyData ? FliImageType.LowGainDummy : FliImageType.LowGain;
                     break;
-                case LanvenoImageType.LowGainDummy:
-                    returnImageType = isDummyData ? LanvenoImageType.LowGainDummy : LanvenoImageType.LowGain;
+                case FliImageType.LowGainDummy:
+                    returnImageType = isDummyData ? FliImageType.LowGainDummy : FliImageType.LowGain;
                     break;
-                case LanvenoImageType.Merged:
-                    returnImageType = isDummyData ? LanvenoImageType.MergedDummy : LanvenoImageType.Merged;
+                case FliImageType.Merged:
+                    returnImageType = isDummyData ? FliImageType.MergedDummy : FliImageType.Merged;
                     break;
-                case LanvenoImageType.MergedDummy:
-                    returnImageType = isDummyData ? LanvenoImageType.MergedDummy : LanvenoImageType.Merged;
+                case FliImageType.MergedDummy:
+                    returnImageType = isDummyData ? FliImageType.MergedDummy : FliImageType.Merged;
                     break;
             }
             return returnImageType;
@@ -375,19 +375,19 @@ namespace DrataNo
 
         /// <summary>
         /// This method is not very robust - it is important that this method is updated whenever
-        /// fields and properties are added to the LanvenoFrame class. As it is now, it will work for any
+        /// fields and properties are added to the FliFrame class. As it is now, it will work for any
         /// scalar property or field without issues -- however if you need to copy a member array, it
         /// will only copy the pointer to the original. This method could be improved by allocating copies
         /// of arrays and a bit more code - but that seems like overkill.
         /// </summary>
         /// <returns></returns>
-        public LanvenoFrame CopyToNewFrame()
+        public FliFrame CopyToNewFrame()
         {
             // The copy is built on this frame's own camera; the reflected Camera property is then
             // copied over it again from this frame.
-            LanvenoFrame frameCopy = new LanvenoFrame(Camera,0);
+            FliFrame frameCopy = new FliFrame(Camera,0);
 
-            Type type = typeof(LanvenoFrame);
+            Type type = typeof(FliFrame);
 
             System.Reflection.PropertyInfo[] properties = type.GetProperties();
             foreach (System.Reflection.PropertyInfo property in properties)
@@ -401,7 +401,7 @@ namespace DrataNo
                 }
                 catch { }
             }
-            System.Reflection.FieldInfo[] fields = typeof(LanvenoFrame).GetFields();
+            System.Reflection.FieldInfo[] fields = typeof(FliFrame).GetFields();
             foreach (System.Reflection.FieldInfo field in fields)
             {
                 try
@@ -415,7 +415,7 @@ namespace DrataNo
             }
             // Runs after the reflection loops so the shared FrameMetaData reference they copied is
             // replaced by an independent object.
-            frameCopy.FrameMetaData = new LanvenoProFrameMetadata(this.FrameMetaData.GetByteArray(true),Camera.Type);
+            frameCopy.FrameMetaData = new FliProFrameMetadata(this.FrameMetaData.GetByteArray(true),Camera.Type);
             return frameCopy;
         }
 
@@ -425,11 +425,11 @@ namespace DrataNo
         /// passed to the constructor. The metadata is still rebuilt from this frame's Camera.Type,
         /// not the passed camera's.
         /// </summary>
-        public LanvenoFrame CopyToNewFrame(LanvenoProCamera camera)
+        public FliFrame CopyToNewFrame(FliProCamera camera)
         {
-            LanvenoFrame frameCopy = new LanvenoFrame(camera, 0);
+            FliFrame frameCopy = new FliFrame(camera, 0);
 
-            Type type = typeof(LanvenoFrame);
+            Type type = typeof(FliFrame);
 
             System.Reflection.PropertyInfo[] properties = type.GetProperties();
             foreach (System.Reflection.PropertyInfo property in properties)
@@ -450,7 +450,7 @@ namespace DrataNo
                 }
                 catch { }
             }
-            System.Reflection.FieldInfo[] fields = typeof(LanvenoFrame).GetFields();
+            System.Reflection.FieldInfo[] fields = typeof(FliFrame).GetFields();
             foreach (System.Reflection.FieldInfo field in fields)
             {
                 try
@@ -462,7 +462,7 @@ namespace DrataNo
                 }
                 catch { }
             }
-            frameCopy.FrameMetaData = new LanvenoProFrameMetadata(this.FrameMetaData.GetByteArray(true),Camera.Type);
+            frameCopy.FrameMetaData = new FliProFrameMetadata(this.FrameMetaData.GetByteArray(true),Camera.Type);
             return frameCopy;
         }
 
@@ -544,14 +544,14 @@ namespace DrataNo
         /// </summary>
         /// <param name="imageType">The type of image (high, low or merged)</param>
         /// <returns>An array of unsigned shorts to use to display the frame</returns>
-        public ushort[] GetPixelArray(LanvenoImageType imageType)
+        public ushort[] GetPixelArray(FliImageType imageType)
         {
             ushort[] pixels = MergedDummyPixelArray;
 
             switch (imageType)
             {
-                case LanvenoImageType.HighGain:
-                case LanvenoImageType.HighGainDummy:
+                case FliImageType.HighGain:
+                case FliImageType.HighGainDummy:
                     if (HighGainDummyPixelArray == null)
                         GetHighGainDummyPixelArray();
                     pixels = HighGainDummyPixelArray;
@@ -563,14 +563,14 @@ namespace DrataNo
                     }
                     
                     break;
-                case LanvenoImageType.LowGain:
-                case LanvenoImageType.LowGainDummy:
+                case FliImageType.LowGain:
+                case FliImageType.LowGainDummy:
                     if (LowGainDummyPixelArray == null)
                         GetLowGainDummyPixelArray();
                     pixels = LowGainDummyPixelArray;
                      break;
-                case LanvenoImageType.Merged:
-                case LanvenoImageType.MergedDummy:
+                case FliImageType.Merged:
+                case FliImageType.MergedDummy:
                     if (MergedDummyPixelArray == null)
                         GetMergedDummyPixelArray();
                     pixels = MergedDummyPixelArray;
@@ -579,26 +579,26 @@ namespace DrataNo
             return pixels;
         }
 
-        public byte[] GetTransformedPixelArray(LanvenoImageType imageType)
+        public byte[] GetTransformedPixelArray(FliImageType imageType)
         {
             byte[] transformedPixels = MergedDummyTransformedArray;
 
             switch (imageType)
             {
-                case LanvenoImageType.HighGain:
-                case LanvenoImageType.HighGainDummy:
+                case FliImageType.HighGain:
+                case FliImageType.HighGainDummy:
                     if (HighGainDummyTransformedArray == null)
                         GetHighGainDummyPixelArray();
                     transformedPixels = HighGainDummyTransformedArray;
                     break;
-                case LanvenoImageType.LowGain:
-                case LanvenoImageType.LowGainDummy:
+                case FliImageType.LowGain:
+                case FliImageType.LowGainDummy:
                     if (LowGainDummyTransformedArray == null)
                         GetLowGainDummyPixelArray();
                     transformedPixels = LowGainDummyTransformedArray;
                     break;
-                case LanvenoImageType.Merged:
-                case LanvenoImageType.MergedDummy:
+                case FliImageType.Merged:
+                case FliImageType.MergedDummy:
                     if (MergedDummyTransformedArray == null)
                         GetMergedDummyPixelArray();
                     transformedPixels = MergedDummyTransformedArray;
@@ -611,7 +611,7 @@ namespace DrataNo
         /// </summary>
         /// <param name="imageType">The type of image (high, low or merged)</param>
         /// <returns></returns>
-        public byte[] GetTransformedPixelArrayForDisplay(LanvenoImageType imageType)
+        public byte[] GetTransformedPixelArrayForDisplay(FliImageType imageType)
         {
             byte[] transformedPixels = MergedDummyTransformedArray;
             int debugLineNum = 0;
@@ -619,7 +619,7 @@ namespace DrataNo
             {
                 switch (imageType)
                 {
-                    case LanvenoImageType.HighGain:
+                    case FliImageType.HighGain:
                         if (HighGainDummyTransformedArray == null)
                         {
                             debugLineNum = 2;
@@ -632,7 +632,7 @@ namespace DrataNo
                             System.Buffer.BlockCopy(HighGainDummyTransformedArray, FrameMetaData.PreDummyRows * FrameAreaWHTotal.W, transformedPixels, 0, FrameAreaWHTotal.W * FrameAreaWH.H);
                         }
                         break;
-                    case LanvenoImageType.HighGainDummy:
+                    case FliImageType.HighGainDummy:
                         if (HighGainDummyTransformedArray == null)
                         {
                             debugLineNum = 4;
@@ -640,7 +640,7 @@ namespace DrataNo
                         }
                         transformedPixels = HighGainDummyTransformedArray;
                         break;
-                    case LanvenoImageType.LowGain:
+                    case FliImageType.LowGain:
                         if (LowGainDummyTransformedArray == null)
                         {
                             debugLineNum = 5;
@@ -651,7 +651,7 @@ namespace DrataNo
                             // FTM devices store each row as two halves split by dummy pixels, so
                             // the two image halves are copied next to each other into an
                             // image-only width buffer.
-                            if (Camera.DeviceType == (int)LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_FTM) // handles HE-2 field shift
+                            if (Camera.DeviceType == (int)FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_FTM) // handles HE-2 field shift
                             {
                                 transformedPixels = new byte[FrameAreaWH.W * FrameAreaWH.H];
                                 // With PreDummyPixelsPerRow 40, PostDummyPixelsPerRow 40 and W
@@ -678,7 +678,7 @@ namespace DrataNo
                             }
                         }
                         break;
-                    case LanvenoImageType.LowGainDummy:
+                    case FliImageType.LowGainDummy:
                         if (LowGainDummyTransformedArray == null)
                         {
                             debugLineNum = 8;
@@ -686,7 +686,7 @@ namespace DrataNo
                         }
                         transformedPixels = LowGainDummyTransformedArray;
                         break;
-                    case LanvenoImageType.Merged:
+                    case FliImageType.Merged:
                         if ((MergedDummyTransformedArray == null) && (FrameMetaData != null))
                         {
                             debugLineNum = 9;
@@ -699,7 +699,7 @@ namespace DrataNo
                             System.Buffer.BlockCopy(MergedDummyTransformedArray, FrameMetaData.PreDummyRows * FrameAreaWHTotal.W, transformedPixels, 0, FrameAreaWHTotal.W * FrameAreaWH.H);
                         }
                         break;
-                    case LanvenoImageType.MergedDummy:
+                    case FliImageType.MergedDummy:
                         if (MergedDummyTransformedArray == null)
                         {
                             debugLineNum = 11;
@@ -711,7 +711,7 @@ namespace DrataNo
             }
             catch (Exception e)
             {
-                this.lanvenoProCameraManager.DisplayCamera.LogEvent("ERROR in GetTransformedPixelArrayForDisplay: " + e.Message +
+                this.fliProCameraManager.DisplayCamera.LogEvent("ERROR in GetTransformedPixelArrayForDisplay: " + e.Message +
                     " after debugLineNum = " + debugLineNum.ToString() + ", imageType = " + imageType.ToString() + ", (SFN=" + this.StaticFrameNumber.ToString() + ") FrameMetaData = " + (this.FrameMetaData == null ? "null" : "not null"));
             }
             return transformedPixels;
@@ -723,62 +723,62 @@ namespace DrataNo
         /// buffer; otherwise the dummy area is removed. FrameMetaData must not be null for
         /// image-only types.
         /// </summary>
-        public ushort[,] GetPixelArrayTwoDimensional(LanvenoImageType imageType)
+        public ushort[,] GetPixelArrayTwoDimensional(FliImageType imageType)
         {
             ushort[,] pixels = null;
 
             switch (imageType)
             {
-                case LanvenoImageType.HighGain:
+                case FliImageType.HighGain:
                     if (HighGainDummyPixelArray == null)
                         GetHighGainDummyPixelArray();
                     if (FrameMetaData.PostDummyPixelsPerRow == 0 && FrameMetaData.PostDummyRows == 0 && FrameMetaData.PreDummyRows == 0)
                     {
-                        pixels = CopyToTwoDimensionalArray(LanvenoImageType.HighGainDummy, HighGainDummyPixelArray);
+                        pixels = CopyToTwoDimensionalArray(FliImageType.HighGainDummy, HighGainDummyPixelArray);
                     }
                     else
                     {
                         pixels = GetTwoDimensionalNonDummyArray(HighGainDummyPixelArray);
                     }
                     break;
-                case LanvenoImageType.HighGainDummy:
+                case FliImageType.HighGainDummy:
                     if (HighGainDummyPixelArray == null)
                         GetHighGainDummyPixelArray();
-                    pixels = CopyToTwoDimensionalArray(LanvenoImageType.HighGainDummy,HighGainDummyPixelArray);
+                    pixels = CopyToTwoDimensionalArray(FliImageType.HighGainDummy,HighGainDummyPixelArray);
                     break;
-                case LanvenoImageType.LowGain:
+                case FliImageType.LowGain:
                     if (LowGainDummyPixelArray == null)
                         GetLowGainDummyPixelArray();
                     if (FrameMetaData.PostDummyPixelsPerRow == 0 && FrameMetaData.PostDummyRows == 0 && FrameMetaData.PreDummyRows == 0)
                     {
-                        pixels = CopyToTwoDimensionalArray(LanvenoImageType.LowGainDummy,LowGainDummyPixelArray);
+                        pixels = CopyToTwoDimensionalArray(FliImageType.LowGainDummy,LowGainDummyPixelArray);
                     }
                     else
                     {
                         pixels = GetTwoDimensionalNonDummyArray(LowGainDummyPixelArray);
                     }
                     break;
-                case LanvenoImageType.LowGainDummy:
+                case FliImageType.LowGainDummy:
                     if (LowGainDummyPixelArray == null)
                         GetLowGainDummyPixelArray();
-                    pixels = CopyToTwoDimensionalArray(LanvenoImageType.LowGainDummy,LowGainDummyPixelArray);
+                    pixels = CopyToTwoDimensionalArray(FliImageType.LowGainDummy,LowGainDummyPixelArray);
                     break;
-                case LanvenoImageType.Merged:
+                case FliImageType.Merged:
                     if (MergedDummyPixelArray == null)
                         GetMergedDummyPixelArray();
                     if (FrameMetaData.PostDummyPixelsPerRow == 0 && FrameMetaData.PostDummyRows == 0 && FrameMetaData.PreDummyRows == 0)
                     {
-                        pixels = CopyToTwoDimensionalArray(LanvenoImageType.MergedDummy,MergedDummyPixelArray);
+                        pixels = CopyToTwoDimensionalArray(FliImageType.MergedDummy,MergedDummyPixelArray);
                     }
                     else
                     {
                         pixels = GetTwoDimensionalNonDummyArray(MergedDummyPixelArray);
                     }
                     break;
-                case LanvenoImageType.MergedDummy:
+                case FliImageType.MergedDummy:
                     if (MergedDummyPixelArray == null)
                         GetMergedDummyPixelArray();
-                    pixels = CopyToTwoDimensionalArray(LanvenoImageType.MergedDummy,MergedDummyPixelArray);
+                    pixels = CopyToTwoDimensionalArray(FliImageType.MergedDummy,MergedDummyPixelArray);
                     break;
             }
             return pixels;
@@ -788,26 +788,26 @@ namespace DrataNo
         /// FITS output always removes the dummy area, for every type including the dummy-inclusive
         /// ones.
         /// </summary>
-        public ushort[,] GetPixelArrayTwoDimensionalForFITS(LanvenoImageType imageType)
+        public ushort[,] GetPixelArrayTwoDimensionalForFITS(FliImageType imageType)
         {
             ushort[,] pixels = null;
 
             switch (imageType)
             {
-                case LanvenoImageType.HighGain:
-                case LanvenoImageType.HighGainDummy:
+                case FliImageType.HighGain:
+                case FliImageType.HighGainDummy:
                     if (HighGainDummyPixelArray == null)
                         GetHighGainDummyPixelArray();
                     pixels = GetTwoDimensionalNonDummyArrayForFITS(HighGainDummyPixelArray);
                     break;
-                case LanvenoImageType.LowGain:
-                case LanvenoImageType.LowGainDummy:
+                case FliImageType.LowGain:
+                case FliImageType.LowGainDummy:
                     if (LowGainDummyPixelArray == null)
                         GetLowGainDummyPixelArray();
                     pixels = GetTwoDimensionalNonDummyArrayForFITS(LowGainDummyPixelArray);
                     break;
-                case LanvenoImageType.Merged:
-                case LanvenoImageType.MergedDummy:
+                case FliImageType.Merged:
+                case FliImageType.MergedDummy:
                     if (MergedDummyPixelArray == null)
                         GetMergedDummyPixelArray();
                     pixels = GetTwoDimensionalNonDummyArrayForFITS(MergedDummyPixelArray);
@@ -820,28 +820,28 @@ namespace DrataNo
         /// Dummy types use the total height including dummy rows; image types and unknown types use
         /// the image-only height.
         /// </summary>
-        public int GetPixelArrayHeight(LanvenoImageType imageType)
+        public int GetPixelArrayHeight(FliImageType imageType)
         {
             int height = FrameAreaWH.H;
 
             switch (imageType)
             {
-                case LanvenoImageType.HighGain:
+                case FliImageType.HighGain:
                     height = FrameAreaWH.H;
                     break;
-                case LanvenoImageType.HighGainDummy:
+                case FliImageType.HighGainDummy:
                     height = FrameAreaWHTotal.H;
                     break;
-                case LanvenoImageType.LowGain:
+                case FliImageType.LowGain:
                     height = FrameAreaWH.H;
                     break;
-                case LanvenoImageType.LowGainDummy:
+                case FliImageType.LowGainDummy:
                     height = FrameAreaWHTotal.H;
                     break;
-                case LanvenoImageType.Merged:
+                case FliImageType.Merged:
                     height = FrameAreaWH.H;
                     break;
-                case LanvenoImageType.MergedDummy:
+                case FliImageType.MergedDummy:
                     height = FrameAreaWHTotal.H;
                     break;
             }
@@ -853,15 +853,15 @@ namespace DrataNo
         /// devices offset by the binned pre-dummy pixel count, e.g. 40 pre-dummy pixels at 2x
         /// binning gives 20. A HorizontalBinning of 0 throws.
         /// </summary>
-        public int GetPixelArrayOriginX(LanvenoImageType imageType)
+        public int GetPixelArrayOriginX(FliImageType imageType)
         {
             int originX = 0;
             switch (imageType)
             {
-                case LanvenoImageType.HighGain:
-                case LanvenoImageType.LowGain:
-                case LanvenoImageType.Merged:
-                    if (Camera.DeviceType == (int)LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_FTM)
+                case FliImageType.HighGain:
+                case FliImageType.LowGain:
+                case FliImageType.Merged:
+                    if (Camera.DeviceType == (int)FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_FTM)
                         originX = 0;
                     else
                     {
@@ -869,9 +869,9 @@ namespace DrataNo
                             originX = FrameMetaData.PreDummyPixelsPerRow / FrameMetaData.HorizontalBinning;
                     }
                     break;
-                case LanvenoImageType.HighGainDummy:
-                case LanvenoImageType.LowGainDummy:
-                case LanvenoImageType.MergedDummy:
+                case FliImageType.HighGainDummy:
+                case FliImageType.LowGainDummy:
+                case FliImageType.MergedDummy:
                     originX = 0;
                     break;
             }
@@ -882,20 +882,20 @@ namespace DrataNo
         /// The binned pre-frame dummy row count, e.g. 10 rows at 2x binning gives 5. A
         /// VerticalBinning of 0 throws.
         /// </summary>
-        public int GetPixelArrayOriginY(LanvenoImageType imageType)
+        public int GetPixelArrayOriginY(FliImageType imageType)
         {
             int originY = 0;
             switch (imageType)
             {
-                case LanvenoImageType.HighGain:
-                case LanvenoImageType.LowGain:
-                case LanvenoImageType.Merged:
+                case FliImageType.HighGain:
+                case FliImageType.LowGain:
+                case FliImageType.Merged:
                     if (FrameMetaData != null)
                         originY = Camera.PreFrameDummyRowCount / FrameMetaData.VerticalBinning;
                     break;
-                case LanvenoImageType.HighGainDummy:
-                case LanvenoImageType.LowGainDummy:
-                case LanvenoImageType.MergedDummy:
+                case FliImageType.HighGainDummy:
+                case FliImageType.LowGainDummy:
+                case FliImageType.MergedDummy:
                     originY = 0;
                     break;
             }
@@ -906,28 +906,28 @@ namespace DrataNo
         /// Dummy types use the total width including dummy pixels; image types and unknown types
         /// use the image-only width.
         /// </summary>
-        public int GetPixelArrayWidth(LanvenoImageType imageType)
+        public int GetPixelArrayWidth(FliImageType imageType)
         {
             int width = FrameAreaWH.W;
 
             switch (imageType)
             {
-                case LanvenoImageType.HighGain:
+                case FliImageType.HighGain:
                     width = FrameAreaWH.W;
                     break;
-                case LanvenoImageType.HighGainDummy:
+                case FliImageType.HighGainDummy:
                     width = FrameAreaWHTotal.W;
                     break;
-                case LanvenoImageType.LowGain:
+                case FliImageType.LowGain:
                     width = FrameAreaWH.W;
                     break;
-                case LanvenoImageType.LowGainDummy:
+                case FliImageType.LowGainDummy:
                     width = FrameAreaWHTotal.W;
                     break;
-                case LanvenoImageType.Merged:
+                case FliImageType.Merged:
                     width = FrameAreaWH.W;
                     break;
-                case LanvenoImageType.MergedDummy:
+                case FliImageType.MergedDummy:
                     width = FrameAreaWHTotal.W;
                     break;
             }

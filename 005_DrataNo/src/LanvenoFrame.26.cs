@@ -1,18 +1,18 @@
 using BaseTypes;
 using CSharpFITS;
-using LanvenoCamera.Util;
+using FliCamera.Util;
 using DrataNo.Calibration;
 using NGMDataAccess.Schema;
 using System;
 using System.IO;
 using System.Linq;
 using System.Windows;
-using static DrataNo.LanvenoPro;
+using static DrataNo.FliPro;
 namespace DrataNo
 {
-    public partial class LanvenoFrame : LanvenoPro
+    public partial class FliFrame : FliPro
     {
-        public ushort GetPixel(LanvenoImageType imageType, int x, int y)
+        public ushort GetPixel(FliImageType imageType, int x, int y)
         {
             // Returns 0 when the selected array is null or empty, or when the image type matches
             // no case.
@@ -29,8 +29,8 @@ namespace DrataNo
             {
                 // The HighGain and HighGainDummy cases read the same array with no dummy-column
                 // offset, so x addresses total-width columns.
-                case LanvenoImageType.HighGain:
-                case LanvenoImageType.HighGainDummy:
+                case FliImageType.HighGain:
+                case FliImageType.HighGainDummy:
                     if (HighGainDummyPixelArray != null && HighGainDummyPixelArray.Length > 0)
                     {
                         if (x >= FrameAreaWHTotal.W)
@@ -40,7 +40,7 @@ namespace DrataNo
                         value = HighGainDummyPixelArray[y * FrameAreaWHTotal.W + x];
                     }
                     break;
-                case LanvenoImageType.LowGain:
+                case FliImageType.LowGain:
                     if (LowGainDummyPixelArray != null && LowGainDummyPixelArray.Length > 0)
                     {
                         // On FTM each row holds two halves, each with its own pre-dummy and
@@ -79,7 +79,7 @@ namespace DrataNo
                         value = LowGainDummyPixelArray[y * FrameAreaWHTotal.W + x];
                     }
                     break;
-                case LanvenoImageType.LowGainDummy:
+                case FliImageType.LowGainDummy:
                     if (LowGainDummyPixelArray != null && LowGainDummyPixelArray.Length > 0)
                     {
                         if (x >= FrameAreaWHTotal.W)
@@ -89,8 +89,8 @@ namespace DrataNo
                         value = LowGainDummyPixelArray[y * FrameAreaWHTotal.W + x];
                     }
                     break;
-                case LanvenoImageType.Merged:
-                case LanvenoImageType.MergedDummy:
+                case FliImageType.Merged:
+                case FliImageType.MergedDummy:
                     if (MergedDummyPixelArray != null && MergedDummyPixelArray.Length > 0)
                     {
                         if (x >= FrameAreaWHTotal.W)
@@ -153,15 +153,15 @@ namespace DrataNo
             return value;
         }
 
-        public int GetStride(LanvenoImageType imageType)
+        public int GetStride(FliImageType imageType)
         {
             // The default stride is the total width, dummy columns included.
             int value = FrameAreaWHTotal.W;
             switch (imageType)
             {
-                case LanvenoImageType.HighGain:
-                case LanvenoImageType.LowGain:
-                case LanvenoImageType.Merged:
+                case FliImageType.HighGain:
+                case FliImageType.LowGain:
+                case FliImageType.Merged:
                     // For FTM, image types without dummy columns use the data width as the stride,
                     // so rows are W pixels long.
                     if (Camera.DeviceType == FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_FTM.GetHashCode())
@@ -180,12 +180,12 @@ namespace DrataNo
             ushort[] highGainDummyTargetArray = null;
             ushort[] mergedDummyTargetArray = null;
 
-            LanvenoProCamera camera = this.lanvenoProCameraManager.GetLanvenoProCamera(this.CameraID);
+            FliProCamera camera = this.fliProCameraManager.GetFliProCamera(this.CameraID);
 
             if (camera != null && camera.TargetImageAreaWHList != null && camera.TargetImageAreaWHList.Count > 0)
             {
                 // NOTE: We only have one source image (area) so we always start at [0].
-                LanvenoRectangleWH targetImageAreaWH = camera.TargetImageAreaWHList[0];
+                FliRectangleWH targetImageAreaWH = camera.TargetImageAreaWHList[0];
 
                 Camera.LogEvent("GetTargetArrays targetImageAreaWH: ("
                 + targetImageAreaWH.UL.X.ToString() + "," + targetImageAreaWH.UL.Y.ToString() + "),("
@@ -271,7 +271,7 @@ namespace DrataNo
                         BitsPerPixel = 16;
                         FrameMetaData.DataPixelBitDepth = 16;
 
-                        //This is needed for the LanvenoLSU application, which needs to get to ImageStop Row/Column for knowing metadata for saved FITS File.
+                        //This is needed for the FliLSU application, which needs to get to ImageStop Row/Column for knowing metadata for saved FITS File.
                         FrameMetaData.ImageStartColumn = targetImageAreaWH.UL.X;
                         FrameMetaData.ImageStopColumn = targetImageAreaWH.UL.X + targetImageAreaWH.W - 1;
 
@@ -283,10 +283,10 @@ namespace DrataNo
                         }
 
                         //We need to alter these properties so the display software works correctly with the new image.
-                        this.FrameAreaWH = new LanvenoRectangleWH(0, 0, targetImageAreaWH.W, newH);
+                        this.FrameAreaWH = new FliRectangleWH(0, 0, targetImageAreaWH.W, newH);
                         // The new total width is the cropped data width plus the binned post-dummy
                         // columns, which matches the row stride used in the copy loop.
-                        this.FrameAreaWHTotal = new LanvenoRectangleWH(0, 0, targetImageAreaWH.W + dividedTargetPostDummyPixelsPerRow, newH);
+                        this.FrameAreaWHTotal = new FliRectangleWH(0, 0, targetImageAreaWH.W + dividedTargetPostDummyPixelsPerRow, newH);
 
                         //Set result to image area with un active pixels
                         this.LowGainDummyPixelArray = lowGainDummyTargetArray;
@@ -299,24 +299,24 @@ namespace DrataNo
                         planInfoLow.Data = LowGainDummyPixelArray;
                         LowGainImageStatistics = new ImageStatistics();
                         LowGainImageStatistics.Info = planInfoLow;
-                        LowGainImageStatistics.AbsoluteBrightestThreshold = lanvenoProCameraManager.DisplayCamera.AbsoluteBrightestThreshold;
-                        LowGainImageStatistics.AbsoluteDimmestThreshold = lanvenoProCameraManager.DisplayCamera.AbsoluteDimmestThreshold;
-                        LowGainImageStatistics.LDCutoff = lanvenoProCameraManager.DisplayCamera.DimmestThreshold;
-                        LowGainImageStatistics.UDCutoff = lanvenoProCameraManager.DisplayCamera.BrightestThreshold;
+                        LowGainImageStatistics.AbsoluteBrightestThreshold = fliProCameraManager.DisplayCamera.AbsoluteBrightestThreshold;
+                        LowGainImageStatistics.AbsoluteDimmestThreshold = fliProCameraManager.DisplayCamera.AbsoluteDimmestThreshold;
+                        LowGainImageStatistics.LDCutoff = fliProCameraManager.DisplayCamera.DimmestThreshold;
+                        LowGainImageStatistics.UDCutoff = fliProCameraManager.DisplayCamera.BrightestThreshold;
 
                         // Absolute thresholds apply only to the gain shown as the main image; the
                         // other gain always uses relative cutoffs.
-                        if (lanvenoProCameraManager.MainImageType == LanvenoImageType.LowGain
-                        || lanvenoProCameraManager.MainImageType == LanvenoImageType.LowGainDummy)
+                        if (fliProCameraManager.MainImageType == FliImageType.LowGain
+                        || fliProCameraManager.MainImageType == FliImageType.LowGainDummy)
                         {
-                            LowGainImageStatistics.UseAbsoluteThresholdsChecked = lanvenoProCameraManager.DisplayCamera.IsUseAbsoluteThresholdsChecked;
+                            LowGainImageStatistics.UseAbsoluteThresholdsChecked = fliProCameraManager.DisplayCamera.IsUseAbsoluteThresholdsChecked;
                         }
                         else
                         {
                             LowGainImageStatistics.UseAbsoluteThresholdsChecked = false;
                         }
 
-                        LowGainImageStatistics.Analyze(new System.Windows.Int32Rect(0, 0, FrameAreaWH.W, FrameAreaWH.H), (int)Camera.PreDummyPixelNum, (int)FrameMetaData.PreDummyRows, lanvenoProCameraManager.ImageAndDummyData);
+                        LowGainImageStatistics.Analyze(new System.Windows.Int32Rect(0, 0, FrameAreaWH.W, FrameAreaWH.H), (int)Camera.PreDummyPixelNum, (int)FrameMetaData.PreDummyRows, fliProCameraManager.ImageAndDummyData);
 
                         this.LowGainDummyTransformedArray = TransformImageArray(this.LowGainDummyPixelArray, LowGainImageStatistics);
 
@@ -332,21 +332,21 @@ namespace DrataNo
                             planInfoHigh.Data = HighGainDummyPixelArray;
                             HighGainImageStatistics = new ImageStatistics();
                             HighGainImageStatistics.Info = planInfoHigh;
-                            HighGainImageStatistics.AbsoluteBrightestThreshold = lanvenoProCameraManager.DisplayCamera.AbsoluteBrightestThreshold;
-                            HighGainImageStatistics.AbsoluteDimmestThreshold = lanvenoProCameraManager.DisplayCamera.AbsoluteDimmestThreshold;
-                            HighGainImageStatistics.LDCutoff = lanvenoProCameraManager.DisplayCamera.DimmestThreshold;
-                            HighGainImageStatistics.UDCutoff = lanvenoProCameraManager.DisplayCamera.BrightestThreshold;
+                            HighGainImageStatistics.AbsoluteBrightestThreshold = fliProCameraManager.DisplayCamera.AbsoluteBrightestThreshold;
+                            HighGainImageStatistics.AbsoluteDimmestThreshold = fliProCameraManager.DisplayCamera.AbsoluteDimmestThreshold;
+                            HighGainImageStatistics.LDCutoff = fliProCameraManager.DisplayCamera.DimmestThreshold;
+                            HighGainImageStatistics.UDCutoff = fliProCameraManager.DisplayCamera.BrightestThreshold;
 
-                            if (lanvenoProCameraManager.MainImageType == LanvenoImageType.HighGain
-                            || lanvenoProCameraManager.MainImageType == LanvenoImageType.HighGainDummy)
+                            if (fliProCameraManager.MainImageType == FliImageType.HighGain
+                            || fliProCameraManager.MainImageType == FliImageType.HighGainDummy)
                             {
-                                HighGainImageStatistics.UseAbsoluteThresholdsChecked = lanvenoProCameraManager.DisplayCamera.IsUseAbsoluteThresholdsChecked;
+                                HighGainImageStatistics.UseAbsoluteThresholdsChecked = fliProCameraManager.DisplayCamera.IsUseAbsoluteThresholdsChecked;
                             }
                             else
                             {
                                 HighGainImageStatistics.UseAbsoluteThresholdsChecked = false;
                             }
-                            HighGainImageStatistics.Analyze(new System.Windows.Int32Rect(0, 0, FrameAreaWH.W, FrameAreaWH.H), (int)Camera.PreDummyPixelNum, (int)FrameMetaData.PreDummyRows, lanvenoProCameraManager.ImageAndDummyData);
+                            HighGainImageStatistics.Analyze(new System.Windows.Int32Rect(0, 0, FrameAreaWH.W, FrameAreaWH.H), (int)Camera.PreDummyPixelNum, (int)FrameMetaData.PreDummyRows, fliProCameraManager.ImageAndDummyData);
                             this.HighGainDummyTransformedArray = TransformImageArray(this.HighGainDummyPixelArray, HighGainImageStatistics);
                         }
 
@@ -427,17 +427,17 @@ namespace DrataNo
         /// <summary>
         /// Converts the raw image data to pixel arrays for both the low and high gain images.
         /// </summary>
-        public void ProcessPixelArrays(LanvenoProCamera camera)
+        public void ProcessPixelArrays(FliProCamera camera)
         {
             camera.LogEvent("ProcessPixelArrays: ENTERED (SFN=" + StaticFrameNumber.ToString() + ")");
 
             if (LowGainRawData != null)
             {
-                GetPixelArrayFromRawData(LowGainRawData, LanvenoImageType.LowGain);
+                GetPixelArrayFromRawData(LowGainRawData, FliImageType.LowGain);
             }
             if (HighGainRawData != null)
             {
-                GetPixelArrayFromRawData(HighGainRawData, LanvenoImageType.HighGain);
+                GetPixelArrayFromRawData(HighGainRawData, FliImageType.HighGain);
             }
             // The crop and merge steps run only when the speedup path is off or the frame is
             // 16-bit.
@@ -465,57 +465,57 @@ namespace DrataNo
             }
 
             // Bias subtraction takes priority over flat-field correction; only one runs per frame.
-            if (lanvenoProCameraManager.SubtractReferenceFiles == true
-                && lanvenoProCameraManager.IsUseAPIForMerge == false
-                && lanvenoProCameraManager.UseHardwareMerge == false &&
-                lanvenoProCameraManager.IsValidSubtractReferenceFiles())
+            if (fliProCameraManager.SubtractReferenceFiles == true
+                && fliProCameraManager.IsUseAPIForMerge == false
+                && fliProCameraManager.UseHardwareMerge == false &&
+                fliProCameraManager.IsValidSubtractReferenceFiles())
             {
                 //NOTE: SingleFrame properties have already been set to the raw PixelArrays. We only support an image area that has been registered via CalibrationImageArea. 
-                bool boolRet = SubtractReferenceFiles(lanvenoProCameraManager.BiasFrameHigh, lanvenoProCameraManager.BiasFrameLow);
+                bool boolRet = SubtractReferenceFiles(fliProCameraManager.BiasFrameHigh, fliProCameraManager.BiasFrameLow);
                 if (!boolRet)
                 {
                     // A failed correction turns itself off, so later frames skip it.
-                    lanvenoProCameraManager.SubtractReferenceFiles = false;
+                    fliProCameraManager.SubtractReferenceFiles = false;
                 }
             }
-            else if (lanvenoProCameraManager.ApplyFlatFieldCorrection == true
-                     && lanvenoProCameraManager.IsUseAPIForMerge == false
-                     && lanvenoProCameraManager.UseHardwareMerge == false &&
-                     lanvenoProCameraManager.IsValidApplyFlatFieldCorrection())
+            else if (fliProCameraManager.ApplyFlatFieldCorrection == true
+                     && fliProCameraManager.IsUseAPIForMerge == false
+                     && fliProCameraManager.UseHardwareMerge == false &&
+                     fliProCameraManager.IsValidApplyFlatFieldCorrection())
             {
-                bool boolRet = FlatFieldCorrection(lanvenoProCameraManager.FlatFrameHigh, lanvenoProCameraManager.FlatFrameLow);
+                bool boolRet = FlatFieldCorrection(fliProCameraManager.FlatFrameHigh, fliProCameraManager.FlatFrameLow);
                 if (!boolRet)
                 {
-                    lanvenoProCameraManager.ApplyFlatFieldCorrection = false;
+                    fliProCameraManager.ApplyFlatFieldCorrection = false;
                 }
             }
 
             //These two are EITHER/OR
-            bool condIsValidApplyCorrectionDSNUAndPRNU = lanvenoProCameraManager.IsValidApplyCorrectionDSNUAndPRNU(false);
-            if (lanvenoProCameraManager.UseDSNUFiles == true
-                && lanvenoProCameraManager.IsUseAPIForMerge == false
-                && lanvenoProCameraManager.UseHardwareMerge == false
+            bool condIsValidApplyCorrectionDSNUAndPRNU = fliProCameraManager.IsValidApplyCorrectionDSNUAndPRNU(false);
+            if (fliProCameraManager.UseDSNUFiles == true
+                && fliProCameraManager.IsUseAPIForMerge == false
+                && fliProCameraManager.UseHardwareMerge == false
                 && condIsValidApplyCorrectionDSNUAndPRNU)
             {
-                bool boolRet = SubtractReferenceFilesDSNU(lanvenoProCameraManager.DSNUFrameHigh, lanvenoProCameraManager.DSNUFrameLow);
+                bool boolRet = SubtractReferenceFilesDSNU(fliProCameraManager.DSNUFrameHigh, fliProCameraManager.DSNUFrameLow);
                 if (!boolRet)
                 {
-                    lanvenoProCameraManager.UseDSNUFiles = false;
+                    fliProCameraManager.UseDSNUFiles = false;
                 }
             }
-            else if (lanvenoProCameraManager.UsePRNUFiles == true
-                     && lanvenoProCameraManager.IsUseAPIForMerge == false
-                     && lanvenoProCameraManager.UseHardwareMerge == false
+            else if (fliProCameraManager.UsePRNUFiles == true
+                     && fliProCameraManager.IsUseAPIForMerge == false
+                     && fliProCameraManager.UseHardwareMerge == false
                      && condIsValidApplyCorrectionDSNUAndPRNU)
             {
-                bool boolRet = FlatFieldCorrectionPRNU(lanvenoProCameraManager.PRNUFrameHigh, lanvenoProCameraManager.PRNUFrameLow);
+                bool boolRet = FlatFieldCorrectionPRNU(fliProCameraManager.PRNUFrameHigh, fliProCameraManager.PRNUFrameLow);
                 if (!boolRet)
                 {
-                    lanvenoProCameraManager.UsePRNUFiles = false;
+                    fliProCameraManager.UsePRNUFiles = false;
                 }
             }
             // Merging runs after all corrections, so it sees the corrected arrays.
-            if (lanvenoProCameraManager.MergeLowGain)
+            if (fliProCameraManager.MergeLowGain)
             {
                 MergeLowGainImage(this);
             }
@@ -523,14 +523,14 @@ namespace DrataNo
             camera.LogEvent("ProcessPixelArrays: LEAVING (SFN=" + StaticFrameNumber.ToString() + ")");
         }
 
-        public void ReprocessPixelArrays(LanvenoProCamera camera)
+        public void ReprocessPixelArrays(FliProCamera camera)
         {
             ParseRawImageData(camera, (int)(0));
             // The cached merged transformed array is cleared after reparsing so it is rebuilt from
             // the new data.
             MergedDummyTransformedArray = null;
         }
-        public bool ParseRawImageData(LanvenoProCamera camera, int queueCount)
+        public bool ParseRawImageData(FliProCamera camera, int queueCount)
         {
             if (camera != null)
             {

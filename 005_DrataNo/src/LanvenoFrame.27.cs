@@ -3,18 +3,18 @@ using System.Windows.Forms;
 
 namespace DrataNo
 {
-    public partial class LanvenoFrame : LanvenoPro
+    public partial class FliFrame : FliPro
     {
         #region Methods
 
-        public bool ParseRawImageData(LanvenoProCamera camera)
+        public bool ParseRawImageData(FliProCamera camera)
         {
             int currentDataPointer = 0;
             int estimatedImageByteSize = 0;
             int highGainOffset = 0;
             DateTime startTime = DateTime.Now;
             int dummyRows = 0;
-            var parseMetadata = new LanvenoProFrameMetadata(); ;
+            var parseMetadata = new FliProFrameMetadata(); ;
             var parseNumber = new System.Collections.Generic.List<int>();
 
             try
@@ -27,7 +27,7 @@ namespace DrataNo
                 }
 
                 if (camera == null)
-                    camera = lanvenoProCameraManager.ActiveCamera;
+                    camera = fliProCameraManager.ActiveCamera;
 
                 camera.LogEvent("ParseRawImageData: Camera = " + camera.SerialNumber + " (SFN=" + this.StaticFrameNumber + ")");
 
@@ -36,9 +36,9 @@ namespace DrataNo
                     //////////////////////////////////////////////// 
                     //////////////////// Start ////////////////////
 
-                    if (!lanvenoProCameraManager.IsUseAPIForMerge || camera.DeviceType == FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_LSGEN.GetHashCode())
+                    if (!fliProCameraManager.IsUseAPIForMerge || camera.DeviceType == FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_LSGEN.GetHashCode())
                     {
-                        int resim = LanvenoProFrameMetadata.GetMetadataMagicNumberFromArray(RawData);
+                        int resim = FliProFrameMetadata.GetMetadataMagicNumberFromArray(RawData);
 
                         // A wrong magic number means either a TIFF file whose header must be
                         // stripped, or a bad frame that is logged, written out as a bad file and
@@ -46,7 +46,7 @@ namespace DrataNo
                         if (resim != 1298494561)
                         {
                             // continue for .tiff files
-                            if (lanvenoProCameraManager.UseHardwareMerge && lanvenoProCameraManager.SaveFilesInTIFFFormat)
+                            if (fliProCameraManager.UseHardwareMerge && fliProCameraManager.SaveFilesInTIFFFormat)
                             {
                                 ProcessRawImageDataTiff(camera);
                             }
@@ -62,7 +62,7 @@ namespace DrataNo
                                     camera.CancelExposure();
                                     camera.WriteFileInvalidMetadata(
                                         this,
-                                        lanvenoProCameraManager.RawFilePath,
+                                        fliProCameraManager.RawFilePath,
                                         "BadMetadataFile",
                                         false);
                                 }
@@ -74,7 +74,7 @@ namespace DrataNo
                         }
                     }
 
-                    int metadataLength = LanvenoProFrameMetadata.GetMetadataLengthFromArray(RawData);
+                    int metadataLength = FliProFrameMetadata.GetMetadataLengthFromArray(RawData);
 
                     // A declared metadata length past the end of the buffer would make the copy
                     // below throw, so the frame is rejected first.
@@ -90,7 +90,7 @@ namespace DrataNo
                             camera.CancelExposure();
                             camera.WriteFileInvalidMetadata(
                                 this,
-                                lanvenoProCameraManager.RawFilePath,
+                                fliProCameraManager.RawFilePath,
                                 "BadMetadataLengthFile",
                                 false);
                         }
@@ -100,31 +100,31 @@ namespace DrataNo
                         return true;
                     }
 
-                    // Create the metadata and save it in the LanvenoProFrame
+                    // Create the metadata and save it in the FliProFrame
                     RawMetaData = new byte[metadataLength];
                     System.Buffer.BlockCopy(this.RawData, 0, this.RawMetaData, 0, RawMetaData.Length);
 
                     currentDataPointer = RawMetaData.Length;
 
-                    FrameMetaData = new LanvenoProFrameMetadata(this.RawMetaData, this.CaptureTime, camera.Type);
+                    FrameMetaData = new FliProFrameMetadata(this.RawMetaData, this.CaptureTime, camera.Type);
                     FrameMetaData.SaveSettings(camera.GainRatio, camera.LineOffset, camera.ADUsPerElectron);
                     // Image data starts after the metadata block plus the image offset it
                     // declares, not directly after the metadata bytes copied above.
                     currentDataPointer = FrameMetaData.MetadataLength + (int)FrameMetaData.ImageOffset;
 
-                    if (lanvenoProCameraManager.IsUseAPIForMerge)
+                    if (fliProCameraManager.IsUseAPIForMerge)
                     {
                         // fix HDR issue with RawMetaData
-                        parseMetadata = new LanvenoProFrameMetadata(this.RawData, this.CaptureTime, camera.Type);
+                        parseMetadata = new FliProFrameMetadata(this.RawData, this.CaptureTime, camera.Type);
                         FrameMetaData.SaveSettings(camera.GainRatio, camera.LineOffset, camera.ADUsPerElectron);
                         FrameMetaData.HDRMode = parseMetadata.HDRMode;
                     }
 
                     // Fix for GPS lock
                     if (FrameMetaData.GPSLocked)
-                        camera.CurrentGPSState = LanvenoGPSState.Connected_Locked;
+                        camera.CurrentGPSState = FliGPSState.Connected_Locked;
                     else
-                        camera.CurrentGPSState = (camera.IsConnectedGPS) ? LanvenoGPSState.Connected : LanvenoGPSState.Disconnected;
+                        camera.CurrentGPSState = (camera.IsConnectedGPS) ? FliGPSState.Connected : FliGPSState.Disconnected;
 
                     camera.RefreshGPSDisplay();
 
@@ -138,25 +138,25 @@ namespace DrataNo
                         // Map arrays from earlier frames are reused only outside test routines and
                         // only while multi-core processing is off. Reusing them switches
                         // multi-core processing on.
-                        if (lanvenoProCameraManager.ReuseSlopeCalculations || lanvenoProCameraManager.ActiveCamera.MergeOverride)
+                        if (fliProCameraManager.ReuseSlopeCalculations || fliProCameraManager.ActiveCamera.MergeOverride)
                         {
-                            if (!lanvenoProCameraManager.TestRoutineActive && !camera.UseMultiCores)
+                            if (!fliProCameraManager.TestRoutineActive && !camera.UseMultiCores)
                             {
                                 if (FrameMetaData.HDRMode)
                                 {
                                     // Each image selection needs its own cached map array before
                                     // it can be reused.
-                                    if (lanvenoProCameraManager.IsCheckedAllImages && Camera.LowGainTransformedMapArray != null ||
-                                        lanvenoProCameraManager.IsCheckedHighImagesOnly && Camera.HighGainTransformedMapArray != null ||
-                                        lanvenoProCameraManager.IsCheckedLowImagesOnly && Camera.LowGainTransformedMapArray != null ||
-                                        lanvenoProCameraManager.IsCheckedMergedImagesOnly && Camera.MergedTransformedMapArray != null)
+                                    if (fliProCameraManager.IsCheckedAllImages && Camera.LowGainTransformedMapArray != null ||
+                                        fliProCameraManager.IsCheckedHighImagesOnly && Camera.HighGainTransformedMapArray != null ||
+                                        fliProCameraManager.IsCheckedLowImagesOnly && Camera.LowGainTransformedMapArray != null ||
+                                        fliProCameraManager.IsCheckedMergedImagesOnly && Camera.MergedTransformedMapArray != null)
                                     {
                                         reuseMapArrays = true;
                                     }
                                 }
                                 else
                                 {
-                                    if (lanvenoProCameraManager.ReuseSlopeCalculations && Camera.LowGainTransformedMapArray != null)
+                                    if (fliProCameraManager.ReuseSlopeCalculations && Camera.LowGainTransformedMapArray != null)
                                     {
                                         reuseMapArrays = true;
                                     }
@@ -188,7 +188,7 @@ namespace DrataNo
                             camera.CancelExposure();
                             camera.WriteFileInvalidMetadata(
                                 this,
-                                lanvenoProCameraManager.RawFilePath,
+                                fliProCameraManager.RawFilePath,
                                 "BadMetadataFile",
                                 false);
                         }
@@ -205,11 +205,11 @@ namespace DrataNo
 
                     if (FrameMetaData.PostDummyPixelsPerRow > 0)
                     {
-                        ImageMode = (FrameMetaData.HDRMode) ? LanvenoFrame.LanvenoImageMode.HDR_DD : LanvenoFrame.LanvenoImageMode.LDROnly_DD;
+                        ImageMode = (FrameMetaData.HDRMode) ? FliFrame.FliImageMode.HDR_DD : FliFrame.FliImageMode.LDROnly_DD;
                     }
                     else
                     {
-                        ImageMode = (FrameMetaData.HDRMode) ? LanvenoFrame.LanvenoImageMode.HDR : LanvenoFrame.LanvenoImageMode.LDROnly;
+                        ImageMode = (FrameMetaData.HDRMode) ? FliFrame.FliImageMode.HDR : FliFrame.FliImageMode.LDROnly;
                     }
 
                     int dummyWidth = FrameMetaData.PostDummyPixelsPerRow;
@@ -249,7 +249,7 @@ namespace DrataNo
                         FrameMetaData.VerticalBinning);
 
                     // Factor binning values into these calcs
-                    FrameAreaWH = new LanvenoRectangleWH(
+                    FrameAreaWH = new FliRectangleWH(
                         0,
                         0,
                         (FrameMetaData.ImageStopColumn - FrameMetaData.ImageStartColumn + 1) / FrameMetaData.HorizontalBinning,
@@ -257,7 +257,7 @@ namespace DrataNo
 
                     // The total width adds the dummy columns, scaled by the same horizontal
                     // binning as the image area.
-                    FrameAreaWHTotal = new LanvenoRectangleWH(
+                    FrameAreaWHTotal = new FliRectangleWH(
                         0,
                         0,
                         FrameAreaWH.W + (dummyWidth / FrameMetaData.HorizontalBinning),
@@ -278,7 +278,7 @@ namespace DrataNo
                     camera.CancelExposure();
                     camera.WriteFileInvalidMetadata(
                         this,
-                        lanvenoProCameraManager.RawFilePath,
+                        fliProCameraManager.RawFilePath,
                         "BadMetadataFile",
                         false);
 
@@ -295,7 +295,7 @@ namespace DrataNo
                     camera.DeviceType != FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_DC4320.GetHashCode()))
                 {
                     parseNumber.Add(2);
-                    if (!lanvenoProCameraManager.IsUseAPIForMerge || camera.Type == CameraType.FILE)
+                    if (!fliProCameraManager.IsUseAPIForMerge || camera.Type == CameraType.FILE)
                     {
                         LowGainImageStatistics = new ImageStatistics();
                         // There are 65536 bins, one for each possible 16-bit pixel value.
@@ -314,7 +314,7 @@ namespace DrataNo
 
                             // Absolute thresholds apply only when the main displayed image is the
                             // low-gain one. Otherwise they are forced off for this plane.
-                            if (lanvenoProCameraManager.MainImageType == LanvenoFrame.LanvenoImageType.LowGain || lanvenoProCameraManager.MainImageType == LanvenoFrame.LanvenoImageType.LowGainDummy)
+                            if (fliProCameraManager.MainImageType == FliFrame.FliImageType.LowGain || fliProCameraManager.MainImageType == FliFrame.FliImageType.LowGainDummy)
                             {
                                 LowGainImageStatistics.UseAbsoluteThresholdsChecked = camera.IsUseAbsoluteThresholdsChecked;
                             }
@@ -343,7 +343,7 @@ namespace DrataNo
 
                                 // The same rule applies here: absolute thresholds apply only when
                                 // the high-gain image is the main image.
-                                if (lanvenoProCameraManager.MainImageType == LanvenoFrame.LanvenoImageType.HighGain || lanvenoProCameraManager.MainImageType == LanvenoFrame.LanvenoImageType.HighGainDummy)
+                                if (fliProCameraManager.MainImageType == FliFrame.FliImageType.HighGain || fliProCameraManager.MainImageType == FliFrame.FliImageType.HighGainDummy)
                                 {
                                     HighGainImageStatistics.UseAbsoluteThresholdsChecked = camera.IsUseAbsoluteThresholdsChecked;
                                 }
@@ -361,7 +361,7 @@ namespace DrataNo
                     parseNumber.Add(3);
                     if (!SpeedupCodeActive)
                     {
-                        if (!lanvenoProCameraManager.IsUseAPIForMerge) 
+                        if (!fliProCameraManager.IsUseAPIForMerge) 
                         { 
                             // Arrays hold the full frame, including dummy pixels, as total width
                             // times total height.
@@ -373,7 +373,7 @@ namespace DrataNo
 
                         if (this.FrameMetaData.HDRMode)
                         {
-                            if (!lanvenoProCameraManager.IsUseAPIForMerge) 
+                            if (!fliProCameraManager.IsUseAPIForMerge) 
                             { 
                                 HighGainDummyPixelArray = new System.UInt16[FrameAreaWHTotal.H * FrameAreaWHTotal.W];
                                 Array.Clear(HighGainDummyPixelArray, 0, HighGainDummyPixelArray.Length);
@@ -453,7 +453,7 @@ namespace DrataNo
                         this.GetPixeLINKData(this.RawData, currentDataPointer, this.FrameMetaData, this.RawDataLength);
                     }
                     else if (this.RawData != null &&
-                        !lanvenoProCameraManager.IsUseAPIForMerge &&
+                        !fliProCameraManager.IsUseAPIForMerge &&
                         (camera.DeviceType == FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_DC230_42.GetHashCode() ||
                         camera.DeviceType == FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_DC230_84.GetHashCode() ||
                         camera.DeviceType == FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_DC4320.GetHashCode()))
@@ -463,7 +463,7 @@ namespace DrataNo
                     else if (this.RawData != null && this.LowGainRawData == null)
                     {
                         parseNumber.Add(7);
-                        if ((!lanvenoProCameraManager.IsUseAPIForMerge || camera.Type == CameraType.FILE))
+                        if ((!fliProCameraManager.IsUseAPIForMerge || camera.Type == CameraType.FILE))
                         {
                             // Data is 1 byte per pixel only at 8 bits; every other depth is stored
                             // as 2 bytes.
@@ -508,11 +508,11 @@ namespace DrataNo
 
                                     if (FrameMetaData.PostDummyPixelsPerRow > 0)
                                     {
-                                        ImageMode = LanvenoFrame.LanvenoImageMode.LDROnly_DD;
+                                        ImageMode = FliFrame.FliImageMode.LDROnly_DD;
                                     }
                                     else
                                     {
-                                        ImageMode = LanvenoFrame.LanvenoImageMode.LDROnly;
+                                        ImageMode = FliFrame.FliImageMode.LDROnly;
                                     }
 
                                     HighGainImageStatistics = null;
@@ -536,7 +536,7 @@ namespace DrataNo
                     else if (camera.Type == CameraType.GEN1)
                     {
                         parseNumber.Add(8);
-                        var gen1cam = (LanvenoProCameraLegacy)camera;
+                        var gen1cam = (FliProCameraLegacy)camera;
 
                         if (gen1cam.DeviceId.Model.Equals(MICROLINE_ML50100_MODEL) && gen1cam.ApplyChannelAveraging)
                         {
@@ -574,12 +574,12 @@ namespace DrataNo
                     camera.CancelExposure();
                     camera.WriteFileInvalidMetadata(
                         this,
-                        lanvenoProCameraManager.RawFilePath,
+                        fliProCameraManager.RawFilePath,
                         "CrashedFile",
                         false);
                 }
 
-                MessageBox.Show("Error in ParseRawImageData: " + ex.Message + ((String.IsNullOrEmpty(lanvenoProCameraManager.RawFilePath)) ? "" : "\n\nData written to CrashedFile in folder:\n" + lanvenoProCameraManager.RawFilePath)
+                MessageBox.Show("Error in ParseRawImageData: " + ex.Message + ((String.IsNullOrEmpty(fliProCameraManager.RawFilePath)) ? "" : "\n\nData written to CrashedFile in folder:\n" + fliProCameraManager.RawFilePath)
                 );
             }
             // Every path returns true, including rejected frames, so the return value does not
@@ -594,7 +594,7 @@ namespace DrataNo
         /// This strips a fixed 656-byte header in place. A buffer shorter than 656 bytes makes the
         /// array size negative and throws.
         /// </summary>
-        private void ProcessRawImageDataTiff(LanvenoProCamera camera)
+        private void ProcessRawImageDataTiff(FliProCamera camera)
         {
             // Remove the header
             byte[] newRawDataArray = new byte[RawData.Length - 656];
@@ -606,26 +606,26 @@ namespace DrataNo
         /// The transform is rebuilt only when both the pixel array and the statistics of the chosen
         /// plane exist. Otherwise the old transformed array is kept.
         /// </summary>
-        public void RecalculateTransformArray(LanvenoFrame.LanvenoImageType imageType)
+        public void RecalculateTransformArray(FliFrame.FliImageType imageType)
         {
             switch (imageType)
             {
-                case LanvenoFrame.LanvenoImageType.LowGain:
-                case LanvenoFrame.LanvenoImageType.LowGainDummy:
+                case FliFrame.FliImageType.LowGain:
+                case FliFrame.FliImageType.LowGainDummy:
                     if (LowGainDummyPixelArray != null && LowGainImageStatistics != null)
                     {
                         LowGainDummyTransformedArray = TransformImageArray(LowGainDummyPixelArray, LowGainImageStatistics);
                     }
                     break;
-                case LanvenoFrame.LanvenoImageType.HighGain:
-                case LanvenoFrame.LanvenoImageType.HighGainDummy:
+                case FliFrame.FliImageType.HighGain:
+                case FliFrame.FliImageType.HighGainDummy:
                     if (HighGainDummyPixelArray != null && HighGainImageStatistics != null)
                     {
                         HighGainDummyTransformedArray = TransformImageArray(HighGainDummyPixelArray, HighGainImageStatistics);
                     }
                     break;
-                case LanvenoFrame.LanvenoImageType.Merged:
-                case LanvenoFrame.LanvenoImageType.MergedDummy:
+                case FliFrame.FliImageType.Merged:
+                case FliFrame.FliImageType.MergedDummy:
                     if (MergedDummyPixelArray != null && MergedImageStatistics != null)
                     {
                         MergedDummyTransformedArray = TransformImageArray(MergedDummyPixelArray, MergedImageStatistics);
@@ -659,7 +659,7 @@ namespace DrataNo
 
                 this.LowGainRawData = new byte[arraySize];
                 Buffer.BlockCopy(lowDummyArray, 0, LowGainRawData, 0, arraySize);
-                this.GetPixelArray(LanvenoImageType.LowGainDummy);
+                this.GetPixelArray(FliImageType.LowGainDummy);
             }
 
             if (highDummyArray != null)
@@ -670,7 +670,7 @@ namespace DrataNo
 
                 this.HighGainRawData = new byte[arraySize];
                 Buffer.BlockCopy(highDummyArray, 0, HighGainRawData, 0, arraySize);
-                this.GetPixelArray(LanvenoImageType.HighGainDummy);
+                this.GetPixelArray(FliImageType.HighGainDummy);
             }
 
             if (mergedDummyArray != null)
@@ -680,7 +680,7 @@ namespace DrataNo
                 // frame-sized part is copied into it.
                 this.MergedDummyPixelArray = new UInt16[mergedDummyArray.Length];
                 Buffer.BlockCopy(mergedDummyArray, 0, MergedDummyPixelArray, 0, arraySize);
-                this.GetPixelArray(LanvenoImageType.MergedDummy);
+                this.GetPixelArray(FliImageType.MergedDummy);
             }
         }
 
@@ -688,7 +688,7 @@ namespace DrataNo
         /// Coordinates out of range are clamped to the nearest edge pixel rather than rejected. For
         /// example, x = -5 writes column 0, and x = W+3 writes column W-1.
         /// </summary>
-        public void SetPixel(LanvenoImageType imageType, int x, int y, UInt16 pixelValue)
+        public void SetPixel(FliImageType imageType, int x, int y, UInt16 pixelValue)
         {
             if (x < 0)
                 x = 0;
@@ -697,8 +697,8 @@ namespace DrataNo
 
             switch (imageType)
             {
-                case LanvenoFrame.LanvenoImageType.HighGain:
-                case LanvenoFrame.LanvenoImageType.HighGainDummy:
+                case FliFrame.FliImageType.HighGain:
+                case FliFrame.FliImageType.HighGainDummy:
                     if (HighGainDummyPixelArray != null)
                     {
                         if (x >= FrameAreaWHTotal.W)
@@ -709,8 +709,8 @@ namespace DrataNo
                         HighGainDummyPixelArray[y * FrameAreaWHTotal.W + x] = pixelValue;
                     }
                     break;
-                case LanvenoFrame.LanvenoImageType.LowGain:
-                case LanvenoFrame.LanvenoImageType.LowGainDummy:
+                case FliFrame.FliImageType.LowGain:
+                case FliFrame.FliImageType.LowGainDummy:
                     if (LowGainDummyPixelArray != null)
                     {
                         if (x >= FrameAreaWHTotal.W)
@@ -721,8 +721,8 @@ namespace DrataNo
                         LowGainDummyPixelArray[y * FrameAreaWHTotal.W + x] = pixelValue;
                     }
                     break;
-                case LanvenoFrame.LanvenoImageType.Merged:
-                case LanvenoFrame.LanvenoImageType.MergedDummy:
+                case FliFrame.FliImageType.Merged:
+                case FliFrame.FliImageType.MergedDummy:
                     if (MergedDummyPixelArray != null)
                     {
                         if (x >= FrameAreaWHTotal.W)
@@ -740,27 +740,27 @@ namespace DrataNo
         /// The caller's array is stored as given and the image mode is always replaced. No size
         /// check is made against the frame area.
         /// </summary>
-        public void SetPixelArray(LanvenoImageType imageType, LanvenoImageMode imageMode, UInt16[] array)
+        public void SetPixelArray(FliImageType imageType, FliImageMode imageMode, UInt16[] array)
         {
             ImageMode = imageMode;
             switch (imageType)
             {
-                case LanvenoFrame.LanvenoImageType.HighGain:
-                case LanvenoFrame.LanvenoImageType.HighGainDummy:
+                case FliFrame.FliImageType.HighGain:
+                case FliFrame.FliImageType.HighGainDummy:
                     HighGainDummyPixelArray = array;
                     break;
-                case LanvenoFrame.LanvenoImageType.LowGain:
-                case LanvenoFrame.LanvenoImageType.LowGainDummy:
+                case FliFrame.FliImageType.LowGain:
+                case FliFrame.FliImageType.LowGainDummy:
                     LowGainDummyPixelArray = array;
                     break;
-                case LanvenoFrame.LanvenoImageType.Merged:
-                case LanvenoFrame.LanvenoImageType.MergedDummy:
+                case FliFrame.FliImageType.Merged:
+                case FliFrame.FliImageType.MergedDummy:
                     MergedDummyPixelArray = array;
                     break;
             }
         }
 
-        public void SetMetadata(LanvenoProCamera camera)
+        public void SetMetadata(FliProCamera camera)
         {
             Camera = camera;
             SequenceNumber = 0;
@@ -873,7 +873,7 @@ namespace DrataNo
             return newData;
         }
 
-        public UInt16[,] CopyToTwoDimensionalArray(LanvenoImageType imageType, UInt16[] array)
+        public UInt16[,] CopyToTwoDimensionalArray(FliImageType imageType, UInt16[] array)
         {
             UInt16[,] twoDArray = null;
 
@@ -881,7 +881,7 @@ namespace DrataNo
             {
                 // Plain image types use the image area without dummies. Dummy types use the total
                 // area, so the array length must match the chosen area.
-                if (imageType == LanvenoImageType.HighGain || imageType == LanvenoImageType.LowGain || imageType == LanvenoImageType.Merged)
+                if (imageType == FliImageType.HighGain || imageType == FliImageType.LowGain || imageType == FliImageType.Merged)
                 {
                     // non dummy array size
                     twoDArray = new UInt16[FrameAreaWH.H, FrameAreaWH.W];
@@ -902,7 +902,7 @@ namespace DrataNo
         {
             // With no dummy rows or columns, the full arrays are already the image, so they are
             // shared instead of copied.
-            if ((this.ImageMode == LanvenoImageMode.LDROnly || this.ImageMode == LanvenoImageMode.HDR) &&
+            if ((this.ImageMode == FliImageMode.LDROnly || this.ImageMode == FliImageMode.HDR) &&
                 this.FrameMetaData.PreDummyRows == 0 &&
                 this.FrameMetaData.PostDummyRows == 0)
             {

@@ -10,9 +10,9 @@ namespace DrataNo
     using System.Timers;
 
     /// <summary>
-    /// Extends the LanvenoPro class with image frame functionality.  Handles conversion of raw data to pixel arrays.
+    /// Extends the FliPro class with image frame functionality.  Handles conversion of raw data to pixel arrays.
     /// </summary>
-    public partial class LanvenoFrame: LanvenoPro
+    public partial class FliFrame: FliPro
     {
         #region Class methods
 
@@ -31,7 +31,7 @@ namespace DrataNo
             {
                 // This fills HighGainDummyPixelArray as a side effect rather than returning it, so
                 // the field has to be read again on the next line.
-                this.GetPixelArrayFromRawData(HighGainRawData, LanvenoImageType.HighGain);
+                this.GetPixelArrayFromRawData(HighGainRawData, FliImageType.HighGain);
                 dummyPixelArray = HighGainDummyPixelArray;
             }
 
@@ -51,16 +51,16 @@ namespace DrataNo
 
                 HighGainImageStatistics = new ImageStatistics();
                 HighGainImageStatistics.Info = pi;
-                HighGainImageStatistics.AbsoluteBrightestThreshold = lanvenoProCameraManager.DisplayCamera.AbsoluteBrightestThreshold;
-                HighGainImageStatistics.AbsoluteDimmestThreshold = lanvenoProCameraManager.DisplayCamera.AbsoluteDimmestThreshold;
-                HighGainImageStatistics.LDCutoff = lanvenoProCameraManager.DisplayCamera.DimmestThreshold;
-                HighGainImageStatistics.UDCutoff = lanvenoProCameraManager.DisplayCamera.BrightestThreshold;
+                HighGainImageStatistics.AbsoluteBrightestThreshold = fliProCameraManager.DisplayCamera.AbsoluteBrightestThreshold;
+                HighGainImageStatistics.AbsoluteDimmestThreshold = fliProCameraManager.DisplayCamera.AbsoluteDimmestThreshold;
+                HighGainImageStatistics.LDCutoff = fliProCameraManager.DisplayCamera.DimmestThreshold;
+                HighGainImageStatistics.UDCutoff = fliProCameraManager.DisplayCamera.BrightestThreshold;
                 // Absolute thresholds apply only when this gain is the main image shown. For any
                 // other image type the statistics use the relative cutoffs.
-                HighGainImageStatistics.UseAbsoluteThresholdsChecked = (lanvenoProCameraManager.MainImageType == LanvenoImageType.HighGain || lanvenoProCameraManager.MainImageType == LanvenoImageType.HighGainDummy) ? lanvenoProCameraManager.DisplayCamera.IsUseAbsoluteThresholdsChecked : false;
+                HighGainImageStatistics.UseAbsoluteThresholdsChecked = (fliProCameraManager.MainImageType == FliImageType.HighGain || fliProCameraManager.MainImageType == FliImageType.HighGainDummy) ? fliProCameraManager.DisplayCamera.IsUseAbsoluteThresholdsChecked : false;
                 // Analyze is given the pre-dummy column count and row count so it can place the
                 // image rectangle inside the larger plane that includes the wings.
-                HighGainImageStatistics.Analyze(new Int32Rect(0, 0, FrameAreaWH.W, FrameAreaWH.H), Camera.PreDummyPixelNum, FrameMetaData.PreDummyRows, lanvenoProCameraManager.ImageAndDummyData);
+                HighGainImageStatistics.Analyze(new Int32Rect(0, 0, FrameAreaWH.W, FrameAreaWH.H), Camera.PreDummyPixelNum, FrameMetaData.PreDummyRows, fliProCameraManager.ImageAndDummyData);
                 // The transform depends on the statistics just computed, so it must run after
                 // Analyze.
                 HighGainDummyTransformedArray = this.TransformImageArray(HighGainDummyPixelArray, HighGainImageStatistics);
@@ -81,7 +81,7 @@ namespace DrataNo
             // null raw data leaves the result null.
             if (dummyPixelArray == null && HighGainRawData != null)
             {
-                this.GetPixelArrayFromRawData(HighGainRawData, LanvenoImageType.HighGainDummy);
+                this.GetPixelArrayFromRawData(HighGainRawData, FliImageType.HighGainDummy);
                 dummyPixelArray = HighGainDummyPixelArray;
             }
 
@@ -95,12 +95,12 @@ namespace DrataNo
                 pi.Data = HighGainDummyPixelArray;
                 HighGainImageStatistics = new ImageStatistics();
                 HighGainImageStatistics.Info = pi;
-                HighGainImageStatistics.AbsoluteBrightestThreshold = lanvenoProCameraManager.DisplayCamera.AbsoluteBrightestThreshold;
-                HighGainImageStatistics.AbsoluteDimmestThreshold = lanvenoProCameraManager.DisplayCamera.AbsoluteDimmestThreshold;
-                HighGainImageStatistics.LDCutoff = lanvenoProCameraManager.DisplayCamera.DimmestThreshold;
-                HighGainImageStatistics.UDCutoff = lanvenoProCameraManager.DisplayCamera.BrightestThreshold;
-                HighGainImageStatistics.UseAbsoluteThresholdsChecked = (lanvenoProCameraManager.MainImageType == LanvenoImageType.HighGain || lanvenoProCameraManager.MainImageType == LanvenoImageType.HighGainDummy) ? lanvenoProCameraManager.DisplayCamera.IsUseAbsoluteThresholdsChecked : false;
-                HighGainImageStatistics.Analyze(new Int32Rect(0, 0, FrameAreaWH.W, FrameAreaWH.H), Camera.PreDummyPixelNum, FrameMetaData.PreDummyRows, lanvenoProCameraManager.ImageAndDummyData);
+                HighGainImageStatistics.AbsoluteBrightestThreshold = fliProCameraManager.DisplayCamera.AbsoluteBrightestThreshold;
+                HighGainImageStatistics.AbsoluteDimmestThreshold = fliProCameraManager.DisplayCamera.AbsoluteDimmestThreshold;
+                HighGainImageStatistics.LDCutoff = fliProCameraManager.DisplayCamera.DimmestThreshold;
+                HighGainImageStatistics.UDCutoff = fliProCameraManager.DisplayCamera.BrightestThreshold;
+                HighGainImageStatistics.UseAbsoluteThresholdsChecked = (fliProCameraManager.MainImageType == FliImageType.HighGain || fliProCameraManager.MainImageType == FliImageType.HighGainDummy) ? fliProCameraManager.DisplayCamera.IsUseAbsoluteThresholdsChecked : false;
+                HighGainImageStatistics.Analyze(new Int32Rect(0, 0, FrameAreaWH.W, FrameAreaWH.H), Camera.PreDummyPixelNum, FrameMetaData.PreDummyRows, fliProCameraManager.ImageAndDummyData);
                 HighGainDummyTransformedArray = this.TransformImageArray(HighGainDummyPixelArray, HighGainImageStatistics);
             }
 
@@ -119,7 +119,7 @@ namespace DrataNo
             // field is still null and raw data exists.
             if (dummyPixelArray == null && LowGainRawData != null)
             {
-                this.GetPixelArrayFromRawData(LowGainRawData, LanvenoImageType.LowGainDummy);
+                this.GetPixelArrayFromRawData(LowGainRawData, FliImageType.LowGainDummy);
                 dummyPixelArray = LowGainDummyPixelArray;
             }
 
@@ -139,13 +139,13 @@ namespace DrataNo
                 LowGainImageStatistics = new ImageStatistics();
                 LowGainImageStatistics.Info = pi;
 
-                LowGainImageStatistics.AbsoluteBrightestThreshold = lanvenoProCameraManager.DisplayCamera.AbsoluteBrightestThreshold;
-                LowGainImageStatistics.AbsoluteDimmestThreshold = lanvenoProCameraManager.DisplayCamera.AbsoluteDimmestThreshold;
-                LowGainImageStatistics.LDCutoff = lanvenoProCameraManager.DisplayCamera.DimmestThreshold;
-                LowGainImageStatistics.UDCutoff = lanvenoProCameraManager.DisplayCamera.BrightestThreshold;
+                LowGainImageStatistics.AbsoluteBrightestThreshold = fliProCameraManager.DisplayCamera.AbsoluteBrightestThreshold;
+                LowGainImageStatistics.AbsoluteDimmestThreshold = fliProCameraManager.DisplayCamera.AbsoluteDimmestThreshold;
+                LowGainImageStatistics.LDCutoff = fliProCameraManager.DisplayCamera.DimmestThreshold;
+                LowGainImageStatistics.UDCutoff = fliProCameraManager.DisplayCamera.BrightestThreshold;
                 // Absolute thresholds are used only when low gain is the main image type.
-                LowGainImageStatistics.UseAbsoluteThresholdsChecked = (lanvenoProCameraManager.MainImageType == LanvenoImageType.LowGain || lanvenoProCameraManager.MainImageType == LanvenoImageType.LowGainDummy) ? lanvenoProCameraManager.DisplayCamera.IsUseAbsoluteThresholdsChecked : false;
-                LowGainImageStatistics.Analyze(new Int32Rect(0, 0, FrameAreaWH.W, FrameAreaWH.H), Camera.PreDummyPixelNum, FrameMetaData.PreDummyRows, lanvenoProCameraManager.ImageAndDummyData);
+                LowGainImageStatistics.UseAbsoluteThresholdsChecked = (fliProCameraManager.MainImageType == FliImageType.LowGain || fliProCameraManager.MainImageType == FliImageType.LowGainDummy) ? fliProCameraManager.DisplayCamera.IsUseAbsoluteThresholdsChecked : false;
+                LowGainImageStatistics.Analyze(new Int32Rect(0, 0, FrameAreaWH.W, FrameAreaWH.H), Camera.PreDummyPixelNum, FrameMetaData.PreDummyRows, fliProCameraManager.ImageAndDummyData);
                 LowGainDummyTransformedArray = this.TransformImageArray(LowGainDummyPixelArray, LowGainImageStatistics);
             }
 
@@ -186,12 +186,12 @@ namespace DrataNo
                 MergedImageStatistics.HistogramData = new double[65536];
 
                 MergedImageStatistics.Info = pi;
-                MergedImageStatistics.AbsoluteBrightestThreshold = lanvenoProCameraManager.DisplayCamera.AbsoluteBrightestThreshold;
-                MergedImageStatistics.AbsoluteDimmestThreshold = lanvenoProCameraManager.DisplayCamera.AbsoluteDimmestThreshold;
-                MergedImageStatistics.LDCutoff = lanvenoProCameraManager.DisplayCamera.DimmestThreshold; // NEWSTATS
-                MergedImageStatistics.UDCutoff = lanvenoProCameraManager.DisplayCamera.BrightestThreshold; // NEWSTATS
-                MergedImageStatistics.UseAbsoluteThresholdsChecked = (lanvenoProCameraManager.MainImageType == LanvenoImageType.Merged || lanvenoProCameraManager.MainImageType == LanvenoImageType.MergedDummy) ? lanvenoProCameraManager.DisplayCamera.IsUseAbsoluteThresholdsChecked : false;
-                MergedImageStatistics.Analyze(new Int32Rect(0, 0, FrameAreaWH.W, FrameAreaWH.H), Camera.PreDummyPixelNum, FrameMetaData.PreDummyRows, lanvenoProCameraManager.ImageAndDummyData);
+                MergedImageStatistics.AbsoluteBrightestThreshold = fliProCameraManager.DisplayCamera.AbsoluteBrightestThreshold;
+                MergedImageStatistics.AbsoluteDimmestThreshold = fliProCameraManager.DisplayCamera.AbsoluteDimmestThreshold;
+                MergedImageStatistics.LDCutoff = fliProCameraManager.DisplayCamera.DimmestThreshold; // NEWSTATS
+                MergedImageStatistics.UDCutoff = fliProCameraManager.DisplayCamera.BrightestThreshold; // NEWSTATS
+                MergedImageStatistics.UseAbsoluteThresholdsChecked = (fliProCameraManager.MainImageType == FliImageType.Merged || fliProCameraManager.MainImageType == FliImageType.MergedDummy) ? fliProCameraManager.DisplayCamera.IsUseAbsoluteThresholdsChecked : false;
+                MergedImageStatistics.Analyze(new Int32Rect(0, 0, FrameAreaWH.W, FrameAreaWH.H), Camera.PreDummyPixelNum, FrameMetaData.PreDummyRows, fliProCameraManager.ImageAndDummyData);
                 MergedDummyTransformedArray = this.TransformImageArray(MergedDummyPixelArray, MergedImageStatistics);
             }
 
@@ -202,7 +202,7 @@ namespace DrataNo
         /// Only 8, 12 and 16 bits per pixel are handled. Any other depth does nothing and leaves
         /// the pixel arrays as they were.
         /// </summary>
-        private void GetPixelArrayFromRawData(byte[] FrameData, LanvenoImageType imageType)
+        private void GetPixelArrayFromRawData(byte[] FrameData, FliImageType imageType)
         {
             switch (this.BitsPerPixel)
             {
@@ -218,7 +218,7 @@ namespace DrataNo
             }
         }
 
-        private void GetPixelArrayFromRawData8Bits(byte[] FrameData, LanvenoImageType imageType)
+        private void GetPixelArrayFromRawData8Bits(byte[] FrameData, FliImageType imageType)
         {
             bool recalculateImageData = false;
 
@@ -250,7 +250,7 @@ namespace DrataNo
 
             Camera.LogEvent("GetPixelArrayFromRawData8Bits: LEAVING (SFN=" + StaticFrameNumber.ToString() + ")");
         }
-        private void GetPixelArrayFromRawData12Bits(byte[] FrameData, LanvenoImageType imageType)
+        private void GetPixelArrayFromRawData12Bits(byte[] FrameData, FliImageType imageType)
         {
             bool recalculateImageData = false;
 
@@ -298,7 +298,7 @@ namespace DrataNo
             Camera.LogEvent("GetPixelArrayFromRawData12Bits: LEAVING (SFN=" + StaticFrameNumber.ToString() + ")");
         }
 
-        private void GetPixelArrayFromRawData16Bits(byte[] FrameData, LanvenoImageType imageType)
+        private void GetPixelArrayFromRawData16Bits(byte[] FrameData, FliImageType imageType)
         {
             ushort[] tempPixelArray = new ushort[0];
             BaseTypes.PlaneInfo pi = new BaseTypes.PlaneInfo();
@@ -308,12 +308,12 @@ namespace DrataNo
             System.Buffer.BlockCopy(FrameData, 0, tempPixelArray, 0, FrameData.Length);
 
             // fix up lsgen old code
-            if (this.Camera.DeviceType == (int)LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_LSGEN)
+            if (this.Camera.DeviceType == (int)FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_LSGEN)
             {
                 // For these devices, packed 12-bit MSB-first data that is not a stacked frame
                 // arrives shifted into the upper bits. Dividing by 16 moves it back to a 0 to 4095
                 // range, so 65520 / 16 gives 4095.
-                if (this.Camera.PixelFormat == LanvenoPro.FPRO_PIXEL_FORMAT.PFORMAT_MONO12_PACKED_MSFIRST && FrameMetaData.IsStackedFrame == false)
+                if (this.Camera.PixelFormat == FliPro.FPRO_PIXEL_FORMAT.PFORMAT_MONO12_PACKED_MSFIRST && FrameMetaData.IsStackedFrame == false)
                 {
                     for (int index = 0; index < tempPixelArray.Length; index++)
                     {
@@ -332,7 +332,7 @@ namespace DrataNo
                 }
             }
 
-            if (imageType == LanvenoImageType.LowGain || imageType == LanvenoImageType.LowGainDummy)
+            if (imageType == FliImageType.LowGain || imageType == FliImageType.LowGainDummy)
             {
                 if (this.UnscrambleImage == true)
                 {
@@ -357,10 +357,10 @@ namespace DrataNo
                 // LowGainImageStatistics must already exist here; this path does not create it.
                 this.LowGainImageStatistics.Info = pi;
 
-                LowGainImageStatistics.Analyze(new Int32Rect(0, 0, FrameAreaWH.W, FrameAreaWH.H), Camera.PreDummyPixelNum, FrameMetaData.PreDummyRows, lanvenoProCameraManager.ImageAndDummyData); // NEWSTATS
+                LowGainImageStatistics.Analyze(new Int32Rect(0, 0, FrameAreaWH.W, FrameAreaWH.H), Camera.PreDummyPixelNum, FrameMetaData.PreDummyRows, fliProCameraManager.ImageAndDummyData); // NEWSTATS
                 this.LowGainDummyTransformedArray = this.TransformImageArray(this.LowGainDummyPixelArray, this.LowGainImageStatistics);
             }
-            else if (imageType == LanvenoImageType.HighGain || imageType == LanvenoImageType.HighGainDummy)
+            else if (imageType == FliImageType.HighGain || imageType == FliImageType.HighGainDummy)
             {
                 if (this.UnscrambleImage == true)
                 {
@@ -381,10 +381,10 @@ namespace DrataNo
                 // HighGainImageStatistics must already exist here; this path does not create it.
                 this.HighGainImageStatistics.Info = pi;
 
-                HighGainImageStatistics.Analyze(new Int32Rect(0, 0, FrameAreaWH.W, FrameAreaWH.H), Camera.PreDummyPixelNum, FrameMetaData.PreDummyRows, lanvenoProCameraManager.ImageAndDummyData); // NEWSTATS
+                HighGainImageStatistics.Analyze(new Int32Rect(0, 0, FrameAreaWH.W, FrameAreaWH.H), Camera.PreDummyPixelNum, FrameMetaData.PreDummyRows, fliProCameraManager.ImageAndDummyData); // NEWSTATS
                 this.HighGainDummyTransformedArray = this.TransformImageArray(this.HighGainDummyPixelArray, this.HighGainImageStatistics);
             }
-            else if (imageType == LanvenoImageType.Merged || imageType == LanvenoImageType.MergedDummy)
+            else if (imageType == FliImageType.Merged || imageType == FliImageType.MergedDummy)
             {
                 if (this.UnscrambleImage == true)
                 {
@@ -406,7 +406,7 @@ namespace DrataNo
                 // MergedImageStatistics must already exist before this assignment.
                 MergedImageStatistics.Info = pi;
 
-                MergedImageStatistics.Analyze(new Int32Rect(0, 0, FrameAreaWH.W, FrameAreaWH.H), Camera.PreDummyPixelNum, FrameMetaData.PreDummyRows, lanvenoProCameraManager.ImageAndDummyData); // NEWSTATS
+                MergedImageStatistics.Analyze(new Int32Rect(0, 0, FrameAreaWH.W, FrameAreaWH.H), Camera.PreDummyPixelNum, FrameMetaData.PreDummyRows, fliProCameraManager.ImageAndDummyData); // NEWSTATS
                 this.MergedDummyTransformedArray = this.TransformImageArray(this.MergedDummyPixelArray, this.MergedImageStatistics);
             }
         } // GetPixelArrayFromRawData16Bits
@@ -415,7 +415,7 @@ namespace DrataNo
         /// Works out the gain ratio, the line offset and the ADU values used by the merge, and
         /// records them in the frame metadata.
         /// </summary>
-        private void GetMergedGainAndSlope(LanvenoProCamera camera)
+        private void GetMergedGainAndSlope(FliProCamera camera)
         {
             // The start time is used only for the timing log at the end.
             DateTime CurrentStartTime = DateTime.Now;
@@ -433,7 +433,7 @@ namespace DrataNo
 
             // Both indices are clamped to the table size, so a gain code beyond the calibrated
             // range uses the last row or column instead of throwing.
-            LanvenoProCamera.GainOffsetPair gainOffsetPair = camera.GainOffsetPairArray[lowGainIndex, highGainIndex];
+            FliProCamera.GainOffsetPair gainOffsetPair = camera.GainOffsetPairArray[lowGainIndex, highGainIndex];
             ratio = gainOffsetPair.gainRatio;
             lineOffset = gainOffsetPair.lineOffset1; // default to line offset 1, calc below
 
@@ -441,14 +441,14 @@ namespace DrataNo
             // is active. Otherwise the existing camera value is kept.
             if (camera.MergeOverride == false && camera.CorrectHistogram == false)
             {
-                if (lanvenoProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE6060)
+                if (fliProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE6060)
                 {
-                    int activeElectronsPerCountHigh = lanvenoProCameraManager.ActiveCamera.GetFactoryElectronsPerCountHighIndex(lanvenoProCameraManager.ActiveCamera.HighGainIndex);
+                    int activeElectronsPerCountHigh = fliProCameraManager.ActiveCamera.GetFactoryElectronsPerCountHighIndex(fliProCameraManager.ActiveCamera.HighGainIndex);
                     if (activeElectronsPerCountHigh >= 0)
                     {
                         // This is the reciprocal of the factory electrons per count, rounded to 3
                         // places. For example, 0.25 e/count gives 4.0 ADU per electron.
-                        camera.ADUsPerElectron = Math.Round(1 / lanvenoProCameraManager.ActiveCamera.FactoryElectronsPerCountHighGainList[activeElectronsPerCountHigh].ElectronsPerCount, 3);
+                        camera.ADUsPerElectron = Math.Round(1 / fliProCameraManager.ActiveCamera.FactoryElectronsPerCountHighGainList[activeElectronsPerCountHigh].ElectronsPerCount, 3);
                     }
                     else
                     {
@@ -468,7 +468,7 @@ namespace DrataNo
             lineOffset = gainOffsetPair.lineOffset1; // default to line offset 1, calc below
             // A live camera, or a file whose device type matches an active GEN2 camera, uses the
             // camera's current ratio instead of the calibrated table value.
-            if (camera.Type != CameraType.FILE || (lanvenoProCameraManager.ActiveCamera.Type == CameraType.GEN2 && lanvenoProCameraManager.ActiveCamera.DeviceType == camera.DeviceType))
+            if (camera.Type != CameraType.FILE || (fliProCameraManager.ActiveCamera.Type == CameraType.GEN2 && fliProCameraManager.ActiveCamera.DeviceType == camera.DeviceType))
             {
                 ratio = camera.GainRatio;
             }
@@ -572,7 +572,7 @@ namespace DrataNo
 
             #region Get relevant camera
 
-            LanvenoProCamera camera = lanvenoProCameraManager.GetLanvenoProCamera(this.CameraID);
+            FliProCamera camera = fliProCameraManager.GetFliProCamera(this.CameraID);
 
             #endregion
 
@@ -582,7 +582,7 @@ namespace DrataNo
             {
                 if (HighGainRawData != null)
                 {
-                    GetPixelArrayFromRawData(HighGainRawData, LanvenoImageType.HighGain);
+                    GetPixelArrayFromRawData(HighGainRawData, FliImageType.HighGain);
                 }
                 else
                 {
@@ -597,7 +597,7 @@ namespace DrataNo
             {
                 if (LowGainRawData != null)
                 {
-                    GetPixelArrayFromRawData(LowGainRawData, LanvenoImageType.LowGain);
+                    GetPixelArrayFromRawData(LowGainRawData, FliImageType.LowGain);
                 }
                 else
                 {
@@ -627,7 +627,7 @@ namespace DrataNo
                 // them from the camera.
                 GetMergedGainAndSlope(camera);
 
-                if (lanvenoProCameraManager.UseThresholdFile)
+                if (fliProCameraManager.UseThresholdFile)
                 {
                     GetMergedPixelArrayFromRawDataThresholdFile(camera.ADUValue, camera.GainRatio, camera.LineOffset, HighGainDummyPixelArray, LowGainDummyPixelArray);
                 }
@@ -635,7 +635,7 @@ namespace DrataNo
                 {
                     // The threshold frame is sized to the pixel count so it matches the arrays
                     // merged per index.
-                    lanvenoProCameraManager.PopulateThresholdFrame(LowGainDummyPixelArray.Length); // This 'if' eliminates a lock for saturation color change
+                    fliProCameraManager.PopulateThresholdFrame(LowGainDummyPixelArray.Length); // This 'if' eliminates a lock for saturation color change
                     GetMergedPixelArrayFromRawData(camera, camera.ADUValue, camera.GainRatio, camera.LineOffset, HighGainDummyPixelArray, HighGainDummyPixelArray, LowGainDummyPixelArray, MergedDummyPixelArray);
                 }
 
@@ -650,12 +650,12 @@ namespace DrataNo
                 MergedImageStatistics = new ImageStatistics();
 
                 MergedImageStatistics.Info = pi;
-                MergedImageStatistics.AbsoluteBrightestThreshold = lanvenoProCameraManager.DisplayCamera.AbsoluteBrightestThreshold;
-                MergedImageStatistics.AbsoluteDimmestThreshold = lanvenoProCameraManager.DisplayCamera.AbsoluteDimmestThreshold;
-                MergedImageStatistics.LDCutoff = lanvenoProCameraManager.DisplayCamera.DimmestThreshold;
-                MergedImageStatistics.UDCutoff = lanvenoProCameraManager.DisplayCamera.BrightestThreshold;
-                MergedImageStatistics.UseAbsoluteThresholdsChecked = lanvenoProCameraManager.DisplayCamera.IsUseAbsoluteThresholdsChecked;
-                MergedImageStatistics.Analyze(new Int32Rect(0, 0, FrameAreaWH.W, FrameAreaWH.H), camera.PreDummyPixelNum, FrameMetaData.PreDummyRows, lanvenoProCameraManager.ImageAndDummyData); // NEWSTATS
+                MergedImageStatistics.AbsoluteBrightestThreshold = fliProCameraManager.DisplayCamera.AbsoluteBrightestThreshold;
+                MergedImageStatistics.AbsoluteDimmestThreshold = fliProCameraManager.DisplayCamera.AbsoluteDimmestThreshold;
+                MergedImageStatistics.LDCutoff = fliProCameraManager.DisplayCamera.DimmestThreshold;
+                MergedImageStatistics.UDCutoff = fliProCameraManager.DisplayCamera.BrightestThreshold;
+                MergedImageStatistics.UseAbsoluteThresholdsChecked = fliProCameraManager.DisplayCamera.IsUseAbsoluteThresholdsChecked;
+                MergedImageStatistics.Analyze(new Int32Rect(0, 0, FrameAreaWH.W, FrameAreaWH.H), camera.PreDummyPixelNum, FrameMetaData.PreDummyRows, fliProCameraManager.ImageAndDummyData); // NEWSTATS
 
                 // The transform map has 65536 entries, one for each possible merged value. It is
                 // stored on the camera so it can be used again.
@@ -690,12 +690,12 @@ namespace DrataNo
 
 
                 MergedImageStatistics.Info = pi;
-                MergedImageStatistics.AbsoluteBrightestThreshold = lanvenoProCameraManager.DisplayCamera.AbsoluteBrightestThreshold;
-                MergedImageStatistics.AbsoluteDimmestThreshold = lanvenoProCameraManager.DisplayCamera.AbsoluteDimmestThreshold;
-                MergedImageStatistics.LDCutoff = lanvenoProCameraManager.DisplayCamera.DimmestThreshold; // NEWSTATS
-                MergedImageStatistics.UDCutoff = lanvenoProCameraManager.DisplayCamera.BrightestThreshold; // NEWSTATS
-                MergedImageStatistics.UseAbsoluteThresholdsChecked = (lanvenoProCameraManager.MainImageType == LanvenoImageType.Merged || lanvenoProCameraManager.MainImageType == LanvenoImageType.MergedDummy) ? lanvenoProCameraManager.DisplayCamera.IsUseAbsoluteThresholdsChecked : false;
-                MergedImageStatistics.Analyze(new Int32Rect(0, 0, FrameAreaWH.W, FrameAreaWH.H), Camera.PreDummyPixelNum, FrameMetaData.PreDummyRows, lanvenoProCameraManager.ImageAndDummyData); // NEWSTATS
+                MergedImageStatistics.AbsoluteBrightestThreshold = fliProCameraManager.DisplayCamera.AbsoluteBrightestThreshold;
+                MergedImageStatistics.AbsoluteDimmestThreshold = fliProCameraManager.DisplayCamera.AbsoluteDimmestThreshold;
+                MergedImageStatistics.LDCutoff = fliProCameraManager.DisplayCamera.DimmestThreshold; // NEWSTATS
+                MergedImageStatistics.UDCutoff = fliProCameraManager.DisplayCamera.BrightestThreshold; // NEWSTATS
+                MergedImageStatistics.UseAbsoluteThresholdsChecked = (fliProCameraManager.MainImageType == FliImageType.Merged || fliProCameraManager.MainImageType == FliImageType.MergedDummy) ? fliProCameraManager.DisplayCamera.IsUseAbsoluteThresholdsChecked : false;
+                MergedImageStatistics.Analyze(new Int32Rect(0, 0, FrameAreaWH.W, FrameAreaWH.H), Camera.PreDummyPixelNum, FrameMetaData.PreDummyRows, fliProCameraManager.ImageAndDummyData); // NEWSTATS
                 MergedDummyTransformedArray = TransformImageArray(MergedDummyPixelArray, MergedImageStatistics);
                 #endregion
             }
@@ -727,7 +727,7 @@ namespace DrataNo
             {
                 if (isCorrectFrame == true)
                 {
-                    if (lanvenoProCameraManager.MergeAlgorithm_OriginalHighThreshold == true || lanvenoProCameraManager.MergeAlgorithm_CorrectedHighThreshold)
+                    if (fliProCameraManager.MergeAlgorithm_OriginalHighThreshold == true || fliProCameraManager.MergeAlgorithm_CorrectedHighThreshold)
                     {   // Higher of Original, or Corrected Histograms Threshold Boundary decides which data to use
                         for (int index = 0; index < MergedDummyPixelArray.Length; index++)
                         {
@@ -743,7 +743,7 @@ namespace DrataNo
                             }
                         }
                     }
-                    else if (lanvenoProCameraManager.MergeAlgorithm_HighAboveLowBelow == true)
+                    else if (fliProCameraManager.MergeAlgorithm_HighAboveLowBelow == true)
                     {   // Original High data is trusted above Low Data at the intersection boundary.
                         for (int index = 0; index < MergedDummyPixelArray.Length; index++)
                         {
@@ -760,7 +760,7 @@ namespace DrataNo
                             }
                         }
                     }
-                    else if (lanvenoProCameraManager.MergeAlgorithm_HighLowDiffFactor == true)
+                    else if (fliProCameraManager.MergeAlgorithm_HighLowDiffFactor == true)
                     {   // If the original High has a greater value than the intersection boundary, but the two values are closer than the difference factor, keep the Low value.
 
                         for (int index = 0; index < MergedDummyPixelArray.Length; index++)
@@ -769,7 +769,7 @@ namespace DrataNo
                             {
                                 // Both values are promoted to int before subtracting, so a
                                 // negative difference does not wrap around.
-                                if (lowGainDummyPixelArray[index] - highGainDummyPixelArray[index] > lanvenoProCameraManager.HighLowDiffFactor)
+                                if (lowGainDummyPixelArray[index] - highGainDummyPixelArray[index] > fliProCameraManager.HighLowDiffFactor)
                                 {
                                     MergedDummyPixelArray[index] = lowGainDummyPixelArray[index];
                                 }
@@ -822,16 +822,16 @@ namespace DrataNo
                 ADUeTrusted = 1.0;
             }
             // The threshold frame is built on demand and sized to the pixel count.
-            if (lanvenoProCameraManager.ThresholdFrame == null) // Merge algorithm cannot run without it
+            if (fliProCameraManager.ThresholdFrame == null) // Merge algorithm cannot run without it
             {
-                lanvenoProCameraManager.PopulateThresholdFrame(lowGainDummyPixelArray.Length);
+                fliProCameraManager.PopulateThresholdFrame(lowGainDummyPixelArray.Length);
             }
 
             for (int index = 0; index < highGainDummyPixelArray.Length; index++)
             {
                 // Each pixel has its own threshold. High gain is used at or below it, and scaled
                 // low gain above it.
-                if (highGainDummyPixelArray[index] <= lanvenoProCameraManager.ThresholdFrame[index])
+                if (highGainDummyPixelArray[index] <= fliProCameraManager.ThresholdFrame[index])
                 {
                     // The result is clamped to 65535 so it fits in a ushort after scaling.
                     MergedDummyPixelArray[index] = (ushort)Math.Min(65535, highGainDummyPixelArray[index] * ADUeTrusted);
@@ -851,5 +851,5 @@ namespace DrataNo
         }
 
         #endregion
-    } // LanvenoFrame
+    } // FliFrame
 }

@@ -7,9 +7,9 @@ namespace DrataNo
     using System.Threading;
 
     // Frame is based upon the FrameMetaData
-    public partial class LanvenoFrame : LanvenoPro
+    public partial class FliFrame : FliPro
     {
-        public enum LanvenoImageType
+        public enum FliImageType
         {
             HighGain,
             HighGainDummy,
@@ -19,8 +19,8 @@ namespace DrataNo
             MergedDummy
         }
 
-        // These enumerations must match the image/pixel modes in the firmware (lanveno_w5.c).
-        public enum LanvenoImageMode
+        // These enumerations must match the image/pixel modes in the firmware (fli_w5.c).
+        public enum FliImageMode
         {
             LDROnly,
             LDROnly_DD,
@@ -36,7 +36,7 @@ namespace DrataNo
         private static AutoResetEvent autoEvent = new AutoResetEvent(false);
 
         //----------------------------------------------------------------------------------------------
-        public void GetMergedPixelArrayFromRawData(LanvenoProCamera camera, double aduValue, double gainRatio, int lineOffset,
+        public void GetMergedPixelArrayFromRawData(FliProCamera camera, double aduValue, double gainRatio, int lineOffset,
                                                    ushort[] originalHighGainDummyPixelArray, ushort[] highGainDummyPixelArray,
                                                    ushort[] lowGainDummyPixelArray, ushort[] mergedDummyPixelArray)
         {
@@ -50,9 +50,9 @@ namespace DrataNo
 
             // The threshold frame is built lazily, sized to the pixel count, the first time a
             // merge runs.
-            if (lanvenoProCameraManager.ThresholdFrame == null)
+            if (fliProCameraManager.ThresholdFrame == null)
             {
-                lanvenoProCameraManager.PopulateThresholdFrame(lowGainDummyPixelArray.Length);
+                fliProCameraManager.PopulateThresholdFrame(lowGainDummyPixelArray.Length);
             }
 
             // A corrected frame goes to the three-array overload and skips the rules below. If
@@ -60,7 +60,7 @@ namespace DrataNo
             if (FrameMetaData.IsCorrectedFrame)
                 GetMergedPixelArrayFromRawData(highGainDummyPixelArray, lowGainDummyPixelArray, true);
             else
-                if (lanvenoProCameraManager.MergeAlgorithm_CorrectedHighThreshold)
+                if (fliProCameraManager.MergeAlgorithm_CorrectedHighThreshold)
                     {
                     // Not all pixels will have the same threshold value
                     for (int i = 0; i < mergedDummyPixelArray.Length; i++)
@@ -73,7 +73,7 @@ namespace DrataNo
 
                         // Pixels whose high-gain value is above their own threshold take the
                         // low-gain value.
-                        if (highGainDummyPixelArray[i] > lanvenoProCameraManager.ThresholdFrame[i])
+                        if (highGainDummyPixelArray[i] > fliProCameraManager.ThresholdFrame[i])
                             mergedDummyPixelArray[i] = correctedLowValue;
                         else
                             mergedDummyPixelArray[i] = correctedHighValue;
@@ -81,7 +81,7 @@ namespace DrataNo
                 }
                 else
                 {
-                    if (lanvenoProCameraManager.MergeAlgorithm_OriginalHighThreshold)
+                    if (fliProCameraManager.MergeAlgorithm_OriginalHighThreshold)
                         {
                         // Not all pixels will have the same threshold value
                         for (int i = 0; i < mergedDummyPixelArray.Length; i++)
@@ -91,7 +91,7 @@ namespace DrataNo
 
                             // This rule tests the threshold on the original high-gain array, not
                             // on the high-gain array passed in alongside it.
-                            if (originalHighGainDummyPixelArray[i] > lanvenoProCameraManager.ThresholdFrame[i])
+                            if (originalHighGainDummyPixelArray[i] > fliProCameraManager.ThresholdFrame[i])
                                 mergedDummyPixelArray[i] = correctedLowValue;
                             else
                                 mergedDummyPixelArray[i] = correctedHighValue;
@@ -99,7 +99,7 @@ namespace DrataNo
                     }
                     else
                     {
-                        if (lanvenoProCameraManager.MergeAlgorithm_HighAboveLowBelow)
+                        if (fliProCameraManager.MergeAlgorithm_HighAboveLowBelow)
                             {
                             // Not all pixels will have the same threshold value
                             for (int i = 0; i < mergedDummyPixelArray.Length; i++)
@@ -110,16 +110,16 @@ namespace DrataNo
                                 // When the two readouts fall on different sides of the threshold,
                                 // high gain is used if low gain is below it, and low gain is used
                                 // if it is above it. When they agree, the high-gain test decides.
-                                if (highGainDummyPixelArray[i] > lanvenoProCameraManager.ThresholdFrame[i])
+                                if (highGainDummyPixelArray[i] > fliProCameraManager.ThresholdFrame[i])
                                 {
-                                    if (lowGainDummyPixelArray[i] < lanvenoProCameraManager.ThresholdFrame[i])
+                                    if (lowGainDummyPixelArray[i] < fliProCameraManager.ThresholdFrame[i])
                                         mergedDummyPixelArray[i] = correctedHighValue;
                                     else
                                         mergedDummyPixelArray[i] = correctedLowValue;
                                 }
                                 else
                                 {
-                                    if (lowGainDummyPixelArray[i] > lanvenoProCameraManager.ThresholdFrame[i])
+                                    if (lowGainDummyPixelArray[i] > fliProCameraManager.ThresholdFrame[i])
                                         mergedDummyPixelArray[i] = correctedLowValue;
                                     else
                                         mergedDummyPixelArray[i] = correctedHighValue;
@@ -128,7 +128,7 @@ namespace DrataNo
                         }
                         else
                         {
-                            if (lanvenoProCameraManager.MergeAlgorithm_HighLowDiffFactor)
+                            if (fliProCameraManager.MergeAlgorithm_HighLowDiffFactor)
                             { 
                                     // Not all pixels will have the same threshold value
                                     for (int i = 0; i < mergedDummyPixelArray.Length; i++)
@@ -136,9 +136,9 @@ namespace DrataNo
                                     ushort correctedLowValue = (ushort)Math.Min(65535, ((lowGainDummyPixelArray[i] * gainRatio) * electrons));
                                     ushort correctedHighValue = (ushort)Math.Min(65535, (highGainDummyPixelArray[i] * electrons));
 
-                                    if (highGainDummyPixelArray[i] > lanvenoProCameraManager.ThresholdFrame[i])
+                                    if (highGainDummyPixelArray[i] > fliProCameraManager.ThresholdFrame[i])
                                     {
-                                        if (lowGainDummyPixelArray[i] < lanvenoProCameraManager.ThresholdFrame[i])
+                                        if (lowGainDummyPixelArray[i] < fliProCameraManager.ThresholdFrame[i])
                                             mergedDummyPixelArray[i] = correctedHighValue;
                                         else
                                             mergedDummyPixelArray[i] = correctedLowValue;
@@ -149,7 +149,7 @@ namespace DrataNo
                                         // subtracting, so a negative difference stays negative.
                                         // High gain is then kept whenever low gain is not larger
                                         // by at least HighLowDiffFactor.
-                                        if ((correctedLowValue - correctedHighValue) < lanvenoProCameraManager.HighLowDiffFactor)
+                                        if ((correctedLowValue - correctedHighValue) < fliProCameraManager.HighLowDiffFactor)
                                             mergedDummyPixelArray[i] = correctedHighValue;
                                         else
                                             mergedDummyPixelArray[i] = correctedLowValue;
@@ -163,20 +163,20 @@ namespace DrataNo
 
         //---------------------------------------------------------------------
         // LDR Version
-        public void GetMergedPixelArrayFromRawDataDSNU(LanvenoProCamera camera,
+        public void GetMergedPixelArrayFromRawDataDSNU(FliProCamera camera,
                                                        ushort[] originalHighGainDummyPixelArray, ushort[] highGainDummyPixelArray,
                                                        ushort[] lowGainDummyPixelArray, ushort[] mergedDummyPixelArray)
         {
-            if (lanvenoProCameraManager.ThresholdFrame == null)
+            if (fliProCameraManager.ThresholdFrame == null)
             {
-                lanvenoProCameraManager.PopulateThresholdFrame(LowGainDummyPixelArray.Length);
+                fliProCameraManager.PopulateThresholdFrame(LowGainDummyPixelArray.Length);
             }
-            if (lanvenoProCameraManager.MergeAlgorithm_CorrectedHighThreshold)
+            if (fliProCameraManager.MergeAlgorithm_CorrectedHighThreshold)
             {
                 // Not all pixels will have the same threshold value
                 for (int i = 0; i < mergedDummyPixelArray.Length; i++)
                 {
-                    if (highGainDummyPixelArray[i] > lanvenoProCameraManager.ThresholdFrame[i])
+                    if (highGainDummyPixelArray[i] > fliProCameraManager.ThresholdFrame[i])
                         mergedDummyPixelArray[i] = lowGainDummyPixelArray[i];
                     else
                         mergedDummyPixelArray[i] = highGainDummyPixelArray[i];
@@ -184,12 +184,12 @@ namespace DrataNo
             }
             else
             {
-                if (lanvenoProCameraManager.MergeAlgorithm_OriginalHighThreshold)
+                if (fliProCameraManager.MergeAlgorithm_OriginalHighThreshold)
                 {
                     // Not all pixels will have the same threshold value
                     for (int i = 0; i < mergedDummyPixelArray.Length; i++)
                     {
-                        if (originalHighGainDummyPixelArray[i] > lanvenoProCameraManager.ThresholdFrame[i])
+                        if (originalHighGainDummyPixelArray[i] > fliProCameraManager.ThresholdFrame[i])
                             mergedDummyPixelArray[i] = lowGainDummyPixelArray[i];
                         else
                             mergedDummyPixelArray[i] = highGainDummyPixelArray[i];
@@ -197,21 +197,21 @@ namespace DrataNo
                 }
                 else
                 {
-                    if (lanvenoProCameraManager.MergeAlgorithm_HighAboveLowBelow)
+                    if (fliProCameraManager.MergeAlgorithm_HighAboveLowBelow)
                     {
                         // Not all pixels will have the same threshold value
                         for (int i = 0; i < mergedDummyPixelArray.Length; i++)
                         {
-                            if (highGainDummyPixelArray[i] > lanvenoProCameraManager.ThresholdFrame[i])
+                            if (highGainDummyPixelArray[i] > fliProCameraManager.ThresholdFrame[i])
                             {
-                                if (lowGainDummyPixelArray[i] < lanvenoProCameraManager.ThresholdFrame[i])
+                                if (lowGainDummyPixelArray[i] < fliProCameraManager.ThresholdFrame[i])
                                     mergedDummyPixelArray[i] = highGainDummyPixelArray[i];
                                 else
                                     mergedDummyPixelArray[i] = lowGainDummyPixelArray[i];
                             }
                             else
                             {
-                                if (lowGainDummyPixelArray[i] > lanvenoProCameraManager.ThresholdFrame[i])
+                                if (lowGainDummyPixelArray[i] > fliProCameraManager.ThresholdFrame[i])
                                     mergedDummyPixelArray[i] = lowGainDummyPixelArray[i];
                                 else
                                     mergedDummyPixelArray[i] = highGainDummyPixelArray[i];
@@ -220,14 +220,14 @@ namespace DrataNo
                     }
                     else
                     {
-                        if (lanvenoProCameraManager.MergeAlgorithm_HighLowDiffFactor)
+                        if (fliProCameraManager.MergeAlgorithm_HighLowDiffFactor)
                         {
                             // Not all pixels will have the same threshold value
                             for (int i = 0; i < mergedDummyPixelArray.Length; i++)
                             {
-                                if (highGainDummyPixelArray[i] > lanvenoProCameraManager.ThresholdFrame[i])
+                                if (highGainDummyPixelArray[i] > fliProCameraManager.ThresholdFrame[i])
                                 {
-                                    if (lowGainDummyPixelArray[i] < lanvenoProCameraManager.ThresholdFrame[i])
+                                    if (lowGainDummyPixelArray[i] < fliProCameraManager.ThresholdFrame[i])
                                         mergedDummyPixelArray[i] = highGainDummyPixelArray[i];
                                     else
                                         mergedDummyPixelArray[i] = lowGainDummyPixelArray[i];
@@ -236,7 +236,7 @@ namespace DrataNo
                                 {
                                     // This uses the same rules as the scaled merge, but on raw
                                     // values with no gain or electron scaling.
-                                    if ((lowGainDummyPixelArray[i] - highGainDummyPixelArray[i]) < lanvenoProCameraManager.HighLowDiffFactor)
+                                    if ((lowGainDummyPixelArray[i] - highGainDummyPixelArray[i]) < fliProCameraManager.HighLowDiffFactor)
                                         mergedDummyPixelArray[i] = highGainDummyPixelArray[i];
                                     else
                                         mergedDummyPixelArray[i] = lowGainDummyPixelArray[i];
@@ -248,7 +248,7 @@ namespace DrataNo
             }
         }
         //----------------------------------------------------------------------------------------------
-        public void GetMergedLowGainPixelArrayFromRawData(LanvenoProCamera camera, double aduValue, double gainRatio, int lineOffset,
+        public void GetMergedLowGainPixelArrayFromRawData(FliProCamera camera, double aduValue, double gainRatio, int lineOffset,
                                                            ushort[] lowGainDummyPixelArray, ushort[] mergedDummyPixelArray)
         {
             double electrons = aduValue * Camera.ADUsPerElectron;
@@ -275,7 +275,7 @@ namespace DrataNo
             if ((electrons > 0.995) && (electrons < 1.005))    // If it is this close to 1, then 1 it is, since we don't want 0.997 to essentially be 4
                 electrons = 1;
 
-            if (!lanvenoProCameraManager.MergeAlgorithm_HighLowDiffFactor)
+            if (!fliProCameraManager.MergeAlgorithm_HighLowDiffFactor)
             {
                 // Rows 1..HighLowThreshold hold the scaled high-gain value in every column.
                 // HighLowDiffFactor skips this step because it builds its rows column by column
@@ -295,7 +295,7 @@ namespace DrataNo
             int blockStart = i * 8192;
             int blockLen = 8192;
 
-            if (lanvenoProCameraManager.MergeAlgorithm_OriginalHighThreshold)
+            if (fliProCameraManager.MergeAlgorithm_OriginalHighThreshold)
             {
                 for (int j = 0; j < 4096; j++)
                     Camera.MergeMapPixelArray[i, j] = (ushort)Math.Min(65535, Math.Max((int)lowGainValue, Math.Max(0, ((j * gainRatio) - lineOffset) * electrons)));
@@ -311,7 +311,7 @@ namespace DrataNo
             }
             else
             {
-                if (lanvenoProCameraManager.MergeAlgorithm_CorrectedHighThreshold)
+                if (fliProCameraManager.MergeAlgorithm_CorrectedHighThreshold)
                 {
                     // lowGainValue still holds the last scaled value from the fill loop. With
                     // electrons above 1 it can pass the threshold, so i steps back until the
@@ -354,7 +354,7 @@ namespace DrataNo
                 }
                 else
                 {
-                    if (lanvenoProCameraManager.MergeAlgorithm_HighAboveLowBelow)
+                    if (fliProCameraManager.MergeAlgorithm_HighAboveLowBelow)
                     {
                         if (lowGainValue > (int)Camera.HighLowThreshold)
                         {
@@ -404,7 +404,7 @@ namespace DrataNo
                     }
                     else
                     {
-                        if (lanvenoProCameraManager.MergeAlgorithm_HighLowDiffFactor)
+                        if (fliProCameraManager.MergeAlgorithm_HighLowDiffFactor)
                         {
                             ushort highGainValue = 0;
 
@@ -423,7 +423,7 @@ namespace DrataNo
                                     highGainValue = (ushort)Math.Min(65535, Math.Max(0, ((j * gainRatio) - lineOffset) * electrons));
 
                                     // Since we are looking for the first column to fail (not just any column)
-                                    if ((highGainValue - lowGainValue) > lanvenoProCameraManager.HighLowDiffFactor)
+                                    if ((highGainValue - lowGainValue) > fliProCameraManager.HighLowDiffFactor)
                                     {
                                         for (int j2 = j; j2 < 4096; j2++)
                                             Camera.MergeMapPixelArray[i, j2] = (ushort)Math.Min(65535, Math.Max(0, ((j2 * gainRatio) - lineOffset) * electrons));
@@ -498,21 +498,21 @@ namespace DrataNo
             return suggestedFilename;
         }
         //----------------------------------------------------------------------------------------------
-        private ushort[,] ParseOutDummyData(LanvenoImageMode imageMode, ushort[,] array)
+        private ushort[,] ParseOutDummyData(FliImageMode imageMode, ushort[,] array)
         {
             // The switch is on the ImageMode property, not the imageMode parameter.
             switch (ImageMode)
             {
-                case LanvenoImageMode.LDROnly_DD:
+                case FliImageMode.LDROnly_DD:
                     DummyWidth = 8;
                     break;
-                case LanvenoImageMode.HDR_DD:
+                case FliImageMode.HDR_DD:
                     DummyWidth = 8;
                     break;
-                case LanvenoImageMode.RollingHDR_DD:
+                case FliImageMode.RollingHDR_DD:
                     DummyWidth = 92;
                     break;
-                case LanvenoImageMode.GlobalHDR_DD:
+                case FliImageMode.GlobalHDR_DD:
                     DummyWidth = 32;
                     break;
                 default:

@@ -5,10 +5,10 @@ using System.Windows.Forms;
 
 namespace DrataNo
 {
-    public partial class LanvenoFrame : LanvenoPro
+    public partial class FliFrame : FliPro
     {
         private unsafe void GetImageDataAllImagesIncompleteDataReuse(byte[] rawData, int currentIndex,
-            LanvenoProFrameMetadata frameMetaData, uint rawDataLength)
+            FliProFrameMetadata frameMetaData, uint rawDataLength)
         {
             // Only non-row-aligned images start partway down the image block. Otherwise the first
             // raw image row is output row 0 of the image.
@@ -130,7 +130,7 @@ namespace DrataNo
                             // The shift to 16-bit scale comes after every map lookup, because the
                             // lookup tables are indexed by the unshifted 12-bit value. Shifting
                             // first would index past 4095. The merged values are never shifted.
-                            if (lanvenoProCameraManager.LeftShift12BitImages)
+                            if (fliProCameraManager.LeftShift12BitImages)
                             {
                                 *lowGainDummyPtr = (ushort)(*lowGainDummyPtr << 4);
                                 lowGainDummyPtr[1] = (ushort)(lowGainDummyPtr[1] << 4);
@@ -170,7 +170,7 @@ namespace DrataNo
                                 mergeDummyPtr[1] = Camera.MergeMapPixelArray[highGainDummyPtr[1], lowGainDummyPtr[1]];
                                 *mergeDummyTransPtr = Camera.MergedTransformedMapArray[*mergeDummyPtr];
                                 mergeDummyTransPtr[1] = Camera.MergedTransformedMapArray[mergeDummyPtr[1]];
-                                if (lanvenoProCameraManager.LeftShift12BitImages)
+                                if (fliProCameraManager.LeftShift12BitImages)
                                 {
                                     *lowGainDummyPtr = (ushort)(*lowGainDummyPtr << 4);
                                     lowGainDummyPtr[1] = (ushort)(lowGainDummyPtr[1] << 4);
@@ -210,7 +210,7 @@ namespace DrataNo
                                 mergeDummyPtr[1] = Camera.MergeMapPixelArray[highGainDummyPtr[1], lowGainDummyPtr[1]];
                                 *mergeDummyTransPtr = Camera.MergedTransformedMapArray[*mergeDummyPtr];
                                 mergeDummyTransPtr[1] = Camera.MergedTransformedMapArray[mergeDummyPtr[1]];
-                                if (lanvenoProCameraManager.LeftShift12BitImages)
+                                if (fliProCameraManager.LeftShift12BitImages)
                                 {
                                     *lowGainDummyPtr = (ushort)(*lowGainDummyPtr << 4);
                                     lowGainDummyPtr[1] = (ushort)(lowGainDummyPtr[1] << 4);
@@ -304,7 +304,7 @@ namespace DrataNo
                             MergedImageStatistics.HistogramData[*mergeDummyPtr]++;
                             MergedImageStatistics.HistogramData[mergeDummyPtr[1]]++;
 
-                            if (lanvenoProCameraManager.LeftShift12BitImages)
+                            if (fliProCameraManager.LeftShift12BitImages)
                             {
                                 *lowGainDummyPtr = (ushort)(*lowGainDummyPtr << 4);
                                 lowGainDummyPtr[1] = (ushort)(lowGainDummyPtr[1] << 4);
@@ -347,7 +347,7 @@ namespace DrataNo
                                 mergeDummyPtr[1] = Camera.MergeMapPixelArray[highGainDummyPtr[1], lowGainDummyPtr[1]];
                                 *mergeDummyTransPtr = Camera.MergedTransformedMapArray[*mergeDummyPtr];
                                 mergeDummyTransPtr[1] = Camera.MergedTransformedMapArray[mergeDummyPtr[1]];
-                                if (lanvenoProCameraManager.LeftShift12BitImages)
+                                if (fliProCameraManager.LeftShift12BitImages)
                                 {
                                     *lowGainDummyPtr = (ushort)(*lowGainDummyPtr << 4);
                                     lowGainDummyPtr[1] = (ushort)(lowGainDummyPtr[1] << 4);
@@ -385,7 +385,7 @@ namespace DrataNo
                                 mergeDummyPtr[1] = Camera.MergeMapPixelArray[highGainDummyPtr[1], lowGainDummyPtr[1]];
                                 *mergeDummyTransPtr = Camera.MergedTransformedMapArray[*mergeDummyPtr];
                                 mergeDummyTransPtr[1] = Camera.MergedTransformedMapArray[mergeDummyPtr[1]];
-                                if (lanvenoProCameraManager.LeftShift12BitImages)
+                                if (fliProCameraManager.LeftShift12BitImages)
                                 {
                                     *lowGainDummyPtr = (ushort)(*lowGainDummyPtr << 4);
                                     lowGainDummyPtr[1] = (ushort)(lowGainDummyPtr[1] << 4);
@@ -448,7 +448,7 @@ namespace DrataNo
                             mergeDummyPtr[1] = Camera.MergeMapPixelArray[highGainDummyPtr[1], lowGainDummyPtr[1]];
                             *mergeDummyTransPtr = Camera.MergedTransformedMapArray[*mergeDummyPtr];
                             mergeDummyTransPtr[1] = Camera.MergedTransformedMapArray[mergeDummyPtr[1]];
-                            if (lanvenoProCameraManager.LeftShift12BitImages)
+                            if (fliProCameraManager.LeftShift12BitImages)
                             {
                                 *lowGainDummyPtr = (ushort)(*lowGainDummyPtr << 4);
                                 lowGainDummyPtr[1] = (ushort)(lowGainDummyPtr[1] << 4);
@@ -483,7 +483,7 @@ namespace DrataNo
                                 mergeDummyPtr[1] = Camera.MergeMapPixelArray[highGainDummyPtr[1], lowGainDummyPtr[1]];
                                 *mergeDummyTransPtr = Camera.MergedTransformedMapArray[*mergeDummyPtr];
                                 mergeDummyTransPtr[1] = Camera.MergedTransformedMapArray[mergeDummyPtr[1]];
-                                if (lanvenoProCameraManager.LeftShift12BitImages)
+                                if (fliProCameraManager.LeftShift12BitImages)
                                 {
                                     *lowGainDummyPtr = (ushort)(*lowGainDummyPtr << 4);
                                     lowGainDummyPtr[1] = (ushort)(lowGainDummyPtr[1] << 4);
@@ -522,7 +522,7 @@ namespace DrataNo
                                 mergeDummyPtr[1] = Camera.MergeMapPixelArray[highGainDummyPtr[1], lowGainDummyPtr[1]];
                                 *mergeDummyTransPtr = Camera.MergedTransformedMapArray[*mergeDummyPtr];
                                 mergeDummyTransPtr[1] = Camera.MergedTransformedMapArray[mergeDummyPtr[1]];
-                                if (lanvenoProCameraManager.LeftShift12BitImages)
+                                if (fliProCameraManager.LeftShift12BitImages)
                                 {
                                     *lowGainDummyPtr = (ushort)(*lowGainDummyPtr << 4);
                                     lowGainDummyPtr[1] = (ushort)(lowGainDummyPtr[1] << 4);

@@ -4,9 +4,9 @@ using System.Drawing.Imaging;
 
 namespace DrataNo
 {
-    public partial class LanvenoFrame : LanvenoPro
+    public partial class FliFrame : FliPro
     {
-        unsafe private void GetImageDataMergedOnlyIncompleteDataReuse(byte[] rawData, int currentIndex, LanvenoProFrameMetadata frameMetaData, uint rawDataLength)
+        unsafe private void GetImageDataMergedOnlyIncompleteDataReuse(byte[] rawData, int currentIndex, FliProFrameMetadata frameMetaData, uint rawDataLength)
         {
             int skipPreDummyRows = frameMetaData.NonRowAllignedImage ? frameMetaData.StartingExposureRow : 0;
             int imageActiveRows = (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1) / frameMetaData.VerticalBinning;
@@ -362,7 +362,7 @@ namespace DrataNo
             TimeSpan interval = System.DateTime.Now - startTime;
             Camera.LogEvent("Critical Loop time: " + interval.Seconds.ToString("00") + "." + interval.Milliseconds.ToString("000") + " (SFN=" + StaticFrameNumber + ")");
         }
-        unsafe private void GetImageDataAllImages400DummyDataReuse(byte[] rawData, int currentIndex, LanvenoProFrameMetadata frameMetaData, uint rawDataLength)
+        unsafe private void GetImageDataAllImages400DummyDataReuse(byte[] rawData, int currentIndex, FliProFrameMetadata frameMetaData, uint rawDataLength)
         {
 
             int imageActiveRows = (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1) / frameMetaData.VerticalBinning;

@@ -3,7 +3,7 @@ using System.Windows;
 
 namespace DrataNo
 {
-    public partial class LanvenoFrame : LanvenoPro
+    public partial class FliFrame : FliPro
     {
         /// <summary>
         /// Decodes the low-gain stream only. Each row holds numCols packed pixels, and only
@@ -11,7 +11,7 @@ namespace DrataNo
         /// display byte per pixel from LowGainTransformedMapArray, and image rows also feed the
         /// low-gain histogram.
         /// </summary>
-        private unsafe void GetImageDataLDRLowGainOnly400DummyDataReuse(Byte[] rawData, int currentIndex, LanvenoProFrameMetadata frameMetaData, UInt32 rawDataLength)
+        private unsafe void GetImageDataLDRLowGainOnly400DummyDataReuse(Byte[] rawData, int currentIndex, FliProFrameMetadata frameMetaData, UInt32 rawDataLength)
         {
             // These divisions run before the try, so a zero binning throws DivideByZeroException
             // to the caller instead of reaching the message box. Example: rows 0..1023 at binning
@@ -235,7 +235,7 @@ namespace DrataNo
         /// merged through MergeMapPixelArray and mapped to a display byte. Only image rows feed the
         /// merged histogram.
         /// </summary>
-        private unsafe void GetImageDataMergedOnly400DummyDataReuse(Byte[] rawData, int currentIndex, LanvenoProFrameMetadata frameMetaData, UInt32 rawDataLength)
+        private unsafe void GetImageDataMergedOnly400DummyDataReuse(Byte[] rawData, int currentIndex, FliProFrameMetadata frameMetaData, UInt32 rawDataLength)
         {
             // Runs before the try, so a zero binning throws to the caller instead of being
             // swallowed below.
@@ -473,7 +473,7 @@ namespace DrataNo
         /// followed by the high-gain line, each with image columns and then dummy columns. The
         /// low-gain, high-gain and merged histograms count only the image columns of image rows.
         /// </summary>
-        private unsafe void GetImageDataAllImagesReuse(Byte[] rawData, int currentIndex, LanvenoProFrameMetadata frameMetaData, UInt32 rawDataLength)
+        private unsafe void GetImageDataAllImagesReuse(Byte[] rawData, int currentIndex, FliProFrameMetadata frameMetaData, UInt32 rawDataLength)
         {
             Int32 numRows = (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1) / frameMetaData.VerticalBinning;
             Int32 numCols = (frameMetaData.ImageStopColumn - frameMetaData.ImageStartColumn + 1) / frameMetaData.HorizontalBinning;
@@ -703,7 +703,7 @@ namespace DrataNo
         /// from HorizontalPixels, not from the start and stop columns. Only the image columns feed
         /// the three histograms.
         /// </summary>
-        private unsafe void GetImageData6060AllImagesReuse(Byte[] rawData, int currentIndex, LanvenoProFrameMetadata frameMetaData, UInt32 rawDataLength)
+        private unsafe void GetImageData6060AllImagesReuse(Byte[] rawData, int currentIndex, FliProFrameMetadata frameMetaData, UInt32 rawDataLength)
         {
             Int32 numRows = (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1) / frameMetaData.VerticalBinning;
             Int32 dummyColumns = frameMetaData.PreDummyPixelsPerRow / frameMetaData.HorizontalBinning;

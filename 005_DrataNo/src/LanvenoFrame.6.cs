@@ -7,9 +7,9 @@ using System.Windows;
 
 namespace DrataNo
 {
-    public partial class LanvenoFrame : LanvenoPro
+    public partial class FliFrame : FliPro
     {
-        void GetImageDataHighGainOnlyReuse(byte[] rawData, int currentIndex, LanvenoProFrameMetadata frameMetaData, uint rawDataLength)
+        void GetImageDataHighGainOnlyReuse(byte[] rawData, int currentIndex, FliProFrameMetadata frameMetaData, uint rawDataLength)
         {
             int rows = (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1)/ frameMetaData.VerticalBinning;
             int cols = (frameMetaData.ImageStopColumn - frameMetaData.ImageStartColumn + 1 + frameMetaData.PostDummyPixelsPerRow)/ frameMetaData.HorizontalBinning;
@@ -95,7 +95,7 @@ namespace DrataNo
             Camera.LogEvent("Critical Loop time: " + loopTimeSpan.Seconds.ToString("00") + "." + loopTimeSpan.Milliseconds.ToString("000") + " (SFN=" + StaticFrameNumber.ToString() + ")");
         }
 
-        void GetImageDataHDRLowGainOnlyReuse(byte[] rawData, int currentIndex, LanvenoProFrameMetadata frameMetaData, uint rawDataLength)
+        void GetImageDataHDRLowGainOnlyReuse(byte[] rawData, int currentIndex, FliProFrameMetadata frameMetaData, uint rawDataLength)
         {
             int rows = (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1) / frameMetaData.VerticalBinning;
             int cols = (frameMetaData.ImageStopColumn - frameMetaData.ImageStartColumn + 1 + frameMetaData.PostDummyPixelsPerRow)/ frameMetaData.HorizontalBinning;
@@ -177,7 +177,7 @@ namespace DrataNo
             Camera.LogEvent("Critical Loop time: " + loopTimeSpan.Seconds.ToString("00") + "." + loopTimeSpan.Milliseconds.ToString("000") + " (SFN=" + StaticFrameNumber.ToString() + ")");
         }
 
-        void GetImageDataLDRLowGainOnlyReuse(byte[] rawData, int currentIndex, LanvenoProFrameMetadata frameMetaData, uint rawDataLength)
+        void GetImageDataLDRLowGainOnlyReuse(byte[] rawData, int currentIndex, FliProFrameMetadata frameMetaData, uint rawDataLength)
         {
             int rows = (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1) / frameMetaData.VerticalBinning;
             int cols = (frameMetaData.PreDummyPixelsPerRow + (frameMetaData.ImageStopColumn - frameMetaData.ImageStartColumn + 1) + frameMetaData.PostDummyPixelsPerRow) / frameMetaData.HorizontalBinning;
@@ -252,11 +252,11 @@ namespace DrataNo
             }
         }
 
-        void GetImageDataLDRLowGainOnlyTargetImageAreaReuse(byte[] rawData, int currentIndex, LanvenoProFrameMetadata frameMetaData, uint rawDataLength)
+        void GetImageDataLDRLowGainOnlyTargetImageAreaReuse(byte[] rawData, int currentIndex, FliProFrameMetadata frameMetaData, uint rawDataLength)
         {
             int rows = (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1) / frameMetaData.VerticalBinning;
             int cols = (frameMetaData.PreDummyPixelsPerRow + (frameMetaData.ImageStopColumn - frameMetaData.ImageStartColumn + 1) + frameMetaData.PostDummyPixelsPerRow) / frameMetaData.HorizontalBinning;
-            LanvenoRectangleWH tgtAreaWH = Camera.TargetImageAreaWHList[0];
+            FliRectangleWH tgtAreaWH = Camera.TargetImageAreaWHList[0];
             tgtAreaWH.W /= FrameMetaData.HorizontalBinning;
             tgtAreaWH.H /= FrameMetaData.VerticalBinning;
             int tgtImageLimit = tgtAreaWH.UL.X + tgtAreaWH.W;
@@ -343,7 +343,7 @@ namespace DrataNo
             }
         }
 
-        void GetImageDataMergedOnlyReuse(byte[] rawData, int currentIndex, LanvenoProFrameMetadata frameMetaData, uint rawDataLength)
+        void GetImageDataMergedOnlyReuse(byte[] rawData, int currentIndex, FliProFrameMetadata frameMetaData, uint rawDataLength)
         {
             int rows = (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1) / frameMetaData.VerticalBinning;
             int cols = (frameMetaData.ImageStopColumn - frameMetaData.ImageStartColumn + 1 + frameMetaData.PostDummyPixelsPerRow) / frameMetaData.HorizontalBinning;
@@ -473,7 +473,7 @@ namespace DrataNo
             ushort[] newMergedDummyPixelArray = null;
             if (Camera != null && Camera.TargetImageAreaWHList.Count > 0)
             {
-                LanvenoRectangleWH tgtAreaWH = Camera.TargetImageAreaWHList[0];
+                FliRectangleWH tgtAreaWH = Camera.TargetImageAreaWHList[0];
                 tgtAreaWH.W /= FrameMetaData.HorizontalBinning;
                 tgtAreaWH.H /= FrameMetaData.VerticalBinning;
                 tgtAreaWH.UL.X /= FrameMetaData.HorizontalBinning;
@@ -512,10 +512,10 @@ namespace DrataNo
 
                     BitsPerPixel = 16;
                     FrameMetaData.DataPixelBitDepth = 16;
-                    FrameAreaWH = new LanvenoRectangleWH(0, 0, tgtAreaWH.W, tgtAreaWH.H);
+                    FrameAreaWH = new FliRectangleWH(0, 0, tgtAreaWH.W, tgtAreaWH.H);
                     FrameMetaData.ImageStartColumn = tgtAreaWH.UL.X;
                     FrameMetaData.ImageStopColumn = tgtAreaWH.UL.X + tgtAreaWH.W - 1;
-                    FrameAreaWHTotal = new LanvenoRectangleWH(0, 0, tgtAreaWH.W + postDummyPixPerRow, targRows);
+                    FrameAreaWHTotal = new FliRectangleWH(0, 0, tgtAreaWH.W + postDummyPixPerRow, targRows);
                     LowGainDummyPixelArray = newLowGainDummyPixelArray;
                     HighGainDummyPixelArray = newHighGainDummyPixelArray;
                     MergedDummyPixelArray = newMergedDummyPixelArray;
@@ -565,7 +565,7 @@ namespace DrataNo
             ushort[] newLowGainDummyPixelArray = null;
             if (Camera != null && Camera.TargetImageAreaWHList.Count > 0)
             {
-                LanvenoRectangleWH tgtAreaWH = Camera.TargetImageAreaWHList[0];
+                FliRectangleWH tgtAreaWH = Camera.TargetImageAreaWHList[0];
                 tgtAreaWH.W /= FrameMetaData.HorizontalBinning;
                 tgtAreaWH.H /= FrameMetaData.VerticalBinning;
                 tgtAreaWH.UL.X /= FrameMetaData.HorizontalBinning;
@@ -588,12 +588,12 @@ namespace DrataNo
 
                 BitsPerPixel = 16;
                 FrameMetaData.DataPixelBitDepth = 16;
-                FrameAreaWH = new LanvenoRectangleWH(0, 0, tgtAreaWH.W, tgtAreaWH.H);
+                FrameAreaWH = new FliRectangleWH(0, 0, tgtAreaWH.W, tgtAreaWH.H);
                 FrameMetaData.ImageStartColumn = tgtAreaWH.UL.X;
                 FrameMetaData.ImageStopColumn = tgtAreaWH.UL.X + tgtAreaWH.W - 1;
                 FrameMetaData.ImageStartRow = tgtAreaWH.UL.Y;
                 FrameMetaData.ImageStopRow = tgtAreaWH.UL.Y + tgtAreaWH.H - 1;
-                FrameAreaWHTotal = new LanvenoRectangleWH(0, 0, tgtAreaWH.W + postDummyPixPerRow, targRows);
+                FrameAreaWHTotal = new FliRectangleWH(0, 0, tgtAreaWH.W + postDummyPixPerRow, targRows);
                 LowGainDummyPixelArray = newLowGainDummyPixelArray;
             }
         }

@@ -7,7 +7,7 @@ using static CalteBex.Utils;
 
 namespace DrataNo
 {
-    public partial class LanvenoFrame : LanvenoProLib.LanvenoPro  // Aggregation, Frames not created if no camera.
+    public partial class FliFrame : FliProLib.FliPro  // Aggregation, Frames not created if no camera.
     {
         /// <summary>
         /// This crops the full frame to the first target area when the camera delivered a wider
@@ -25,7 +25,7 @@ namespace DrataNo
                 {
                     // Crop the image to the target area. Camera calculatons of minimum image area can expand the image beyond the target.
                     // Note: these calculations are wrong. The false images are the content of the rows between the target area and the minimum image area.
-                    LanvenoPro.LanvenoRectangleWH taw = Camera.TargetImageAreaWHList[0];
+                    FliPro.FliRectangleWH taw = Camera.TargetImageAreaWHList[0];
                     // The target area is in unbinned sensor pixels, and the frame is binned, so
                     // each size and corner is divided by its binning factor. taw is a local copy,
                     // so the camera's list is not altered.
@@ -85,11 +85,11 @@ namespace DrataNo
                         // Replace the Pixel Array with the Target Area Pixel Area
                         BitsPerPixel = 16;
                         FrameMetaData.DataPixelBitDepth = 16;
-                        FrameAreaWH = new LanvenoProLib.LanvenoPro.LanvenoRectangleWH(0, 0, taw.W, taw.H);
+                        FrameAreaWH = new FliProLib.FliPro.FliRectangleWH(0, 0, taw.W, taw.H);
 
                         FrameMetaData.ImageStartColumn = taw.UL.X;
                         FrameMetaData.ImageStopColumn = taw.UL.X + taw.W - 1;
-                        FrameAreaWHTotal = new LanvenoPro.LanvenoRectangleWH(0, 0, taw.W + postDummyPixels, newImageSize);
+                        FrameAreaWHTotal = new FliPro.FliRectangleWH(0, 0, taw.W + postDummyPixels, newImageSize);
                         pixelArray = targetData;
                     }
                 }
@@ -100,7 +100,7 @@ namespace DrataNo
         /// <summary> Get image data with stats but only from the data that was downloaded.  
         /// Assume the last row has been completed so do not check that on every pixel.</summary>
         unsafe private void GetStraightImageDataWithStatsHighAndLowGainIncompleteData(byte[] rawData, int currentIndex, ref UInt16[] lowGainDummyPixelArray,
-            ref UInt16[] highGainDummyPixelArray, LanvenoProFrameMetadata frameMetaData, uint rawDataLength,
+            ref UInt16[] highGainDummyPixelArray, FliProFrameMetadata frameMetaData, uint rawDataLength,
             ref ImageStatistics lowGainImageStatistics, ref ImageStatistics highGainImageStatistics)
         {
             int offset = 0;
@@ -254,8 +254,8 @@ namespace DrataNo
                             // on high-gain rows. They are copied into both buffers, and both
                             // pointers advance, so each buffer receives the same dummy values. On
                             // low-gain rows no dummy bytes are consumed for these sensors.
-                            if (Camera.DeviceType == LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE2020.GetHashCode() ||
-                                Camera.DeviceType == LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE400.GetHashCode())
+                            if (Camera.DeviceType == FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE2020.GetHashCode() ||
+                                Camera.DeviceType == FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE400.GetHashCode())
                             {
                                 // Synthesize 11 bits for LG. 11 bits for HG is separate. 
                                 // LG is the only one at reduced resolution
@@ -559,7 +559,7 @@ namespace DrataNo
         ///  GetStraightImageData60x60WithStatsHighAndLowGain - incomplete data. DifferenceImage with zero exposure=
         /// </summary> 
         unsafe private void GetStraightImageData6060WithStatsHighAndLowGainIncompleteData(byte[] rawData, int currentIndex, ref UInt16[] lowGainDummyPixelArray,
-            ref UInt16[] highGainDummyPixelArray, LanvenoProFrameMetadata frameMetaData, uint rawDataLength,
+            ref UInt16[] highGainDummyPixelArray, FliProFrameMetadata frameMetaData, uint rawDataLength,
             ref ImageStatistics lowGainImageStatistics, ref ImageStatistics highGainImageStatistics)
         {
             int offset = 0;

@@ -13,7 +13,7 @@ using System.IO.Pipes;
 
 namespace DrataNo
 {
-    public partial class LanvenoFrame : LanvenoPro
+    public partial class FliFrame : FliPro
     {
         #region Simultaneous HDR  Retrieve Data
 
@@ -26,7 +26,7 @@ namespace DrataNo
         /// <param name="frameMetaData"></param>
         /// <param name="rawDataLength"></param>
         private unsafe void GetImageDataWithStatsHighGainOnlyIncompleteData(byte[] rawData, int currentIndex,
-            LanvenoProFrameMetadata frameMetaData, uint rawDataLength)
+            FliProFrameMetadata frameMetaData, uint rawDataLength)
         {
             //
             // This version will not access data that is not known to exist
@@ -501,7 +501,7 @@ namespace DrataNo
         /// <param name="frameMetaData"></param>
         /// <param name="rawDataLength"></param>
         private unsafe void GetImageDataWithStatsHDRLowGainOnlyIncompleteData(byte[] rawData, int currentIndex,
-            LanvenoProFrameMetadata frameMetaData, uint rawDataLength)
+            FliProFrameMetadata frameMetaData, uint rawDataLength)
         {
             //
             // This version will not access data that is not known to exist

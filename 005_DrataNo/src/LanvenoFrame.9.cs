@@ -2,7 +2,7 @@ using System;
 using System.Drawing;
 
 namespace DrataNo {
-    public partial class LanvenoFrame : LanvenoPro {
+    public partial class FliFrame : FliPro {
 
         /// <summary>
         /// Pixels are decoded in pairs, so a row always consumes an even count, rounded up. For
@@ -32,7 +32,7 @@ namespace DrataNo {
         /// decoding stops quietly at the first row that doesn't fit. Statistics are built from the
         /// low-gain image area only.
         /// </summary>
-        private unsafe void GetImageDataWithStatsLDRLowGainOnlyIncompleteData(byte[] rawData, int currentIndex, LanvenoProFrameMetadata frameMetaData, uint rawDataLength) {
+        private unsafe void GetImageDataWithStatsLDRLowGainOnlyIncompleteData(byte[] rawData, int currentIndex, FliProFrameMetadata frameMetaData, uint rawDataLength) {
             int startingRow = frameMetaData.NonRowAllignedImage ? frameMetaData.StartingExposureRow : 0; //added 20150829 to support non-row-aligned exposures
             int rows = (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1) / frameMetaData.VerticalBinning;
             int cols = (frameMetaData.ImageStopColumn - frameMetaData.ImageStartColumn + 1) / frameMetaData.HorizontalBinning;
@@ -405,7 +405,7 @@ namespace DrataNo {
         /// of bytesPerLine bytes each. Both gain arrays are filled, but statistics and cutoffs are
         /// computed from the high-gain image only.
         /// </summary>
-        private unsafe void GetImageDataWithStatsMergedOnlyIncompleteData(byte[] rawData, int currentIndex, LanvenoProFrameMetadata frameMetaData, uint rawDataLength) {
+        private unsafe void GetImageDataWithStatsMergedOnlyIncompleteData(byte[] rawData, int currentIndex, FliProFrameMetadata frameMetaData, uint rawDataLength) {
             int startingRow = frameMetaData.NonRowAllignedImage ? frameMetaData.StartingExposureRow : 0; //added 20150829 to support non-row-aligned exposures
             int rows = (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1) / frameMetaData.VerticalBinning;
             int cols = (frameMetaData.ImageStopColumn - frameMetaData.ImageStartColumn + 1) / frameMetaData.HorizontalBinning;

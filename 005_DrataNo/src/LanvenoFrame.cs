@@ -9,10 +9,10 @@ using System.Xml.Serialization;
 namespace DrataNo
 {
     /// <summary>
-    /// defines the unpacked frame of the LanvenoPro Camera
+    /// defines the unpacked frame of the FliPro Camera
     /// it contains the frame properties, the parent camera object and the original data
     /// </summary>
-    public partial class LanvenoFrame : LanvenoPro
+    public partial class FliFrame : FliPro
     {
 
         #region Members
@@ -51,7 +51,7 @@ namespace DrataNo
         /// <param name="currentIndex"></param>
         /// <param name="frameMetaData"></param>
         /// <param name="rawDataLength"></param>
-        private void GetPixeLINKData(byte[] rawData, int currentIndex, LanvenoProFrameMetadata frameMetaData, uint rawDataLength)
+        private void GetPixeLINKData(byte[] rawData, int currentIndex, FliProFrameMetadata frameMetaData, uint rawDataLength)
         {
             Camera.LogEvent("GetPixeLINKData: ENTERED. Camera = " + Camera.SerialNumber + " (SFN=" + StaticFrameNumber + ")");
 
@@ -122,7 +122,7 @@ namespace DrataNo
         /// <param name="rawData"></param>
         /// <param name="currentIndex"></param>
         /// <param name="frameMetaData"></param>
-        private void GetUnscrambledImageData(byte[] rawData, int currentIndex, LanvenoProFrameMetadata frameMetaData, uint rawDataLength)
+        private void GetUnscrambledImageData(byte[] rawData, int currentIndex, FliProFrameMetadata frameMetaData, uint rawDataLength)
         {
             Camera.LogEvent("GetUnscrambledImageData: ENTERED. Camera = " + Camera.SerialNumber + " (SFN=" + StaticFrameNumber + ")");
 
@@ -142,7 +142,7 @@ namespace DrataNo
             else
             {
                 // Kepler
-                if ((lanvenoProCameraManager.IsUseAPIForMerge == true) &&
+                if ((fliProCameraManager.IsUseAPIForMerge == true) &&
                     (this.Camera.Type != CameraType.FILE))
                 {
                     GetUnscrambledKeplerImageDataUseAPIForMerge(rawData, currentIndex, frameMetaData, rawDataLength);
@@ -168,7 +168,7 @@ namespace DrataNo
             Camera.LogEvent("GetUnscrambledImageData: LEAVING. (SFN=" + StaticFrameNumber + ")");
         }
 
-        private void GetUnscrambledCobaltImageData(byte[] rawData, int currentIndex, LanvenoProFrameMetadata frameMetaData, uint rawDataLength)
+        private void GetUnscrambledCobaltImageData(byte[] rawData, int currentIndex, FliProFrameMetadata frameMetaData, uint rawDataLength)
         {
             string unpackFuncName = "";
             DateTime stime = DateTime.Now;
@@ -231,15 +231,15 @@ namespace DrataNo
             // pre-dummy pixels and rows, so the statistics see the image area starting past the
             // dummy region. When it is true, the dummy pixels are part of the analyzed plane and
             // the offset stays at zero.
-            pi.ArrayOffset.X = lanvenoProCameraManager.ImageAndDummyData ? 0 : -frameMetaData.PreDummyPixelsPerRow;
-            pi.ArrayOffset.Y = lanvenoProCameraManager.ImageAndDummyData ? 0 : -frameMetaData.PreDummyRows;
+            pi.ArrayOffset.X = fliProCameraManager.ImageAndDummyData ? 0 : -frameMetaData.PreDummyPixelsPerRow;
+            pi.ArrayOffset.Y = fliProCameraManager.ImageAndDummyData ? 0 : -frameMetaData.PreDummyRows;
             pi.Data = LowGainDummyPixelArray;
             LowGainImageStatistics.Info = pi;
             // Analyze covers FrameAreaWH (the image area), while the plane is sized by
             // FrameAreaWHTotal. The pre-dummy column and row counts tell Analyze how the two line
             // up.
             LowGainImageStatistics.Analyze(new Int32Rect(0, 0, FrameAreaWH.W, FrameAreaWH.H), Camera.PreDummyPixelNum, frameMetaData.PreDummyRows,
-                                                lanvenoProCameraManager.ImageAndDummyData);
+                                                fliProCameraManager.ImageAndDummyData);
 
             // lookup data are sticking around (dependent on base image)
             Camera.LowGainTransformedMapArray = CreateTransformMapArray(LowGainImageStatistics, 65536);
@@ -257,7 +257,7 @@ namespace DrataNo
             Camera.LogEvent("Unpack time(" + frameMetaData.FrameNumber + ")(" + unpackFuncName + "): " + rtime.Seconds.ToString("00") + "." + rtime.Milliseconds.ToString("000") + " (SFN=" + StaticFrameNumber + ")");
         }
 
-        private void GetUnscrambledCobalt_DC4320_ImageData(byte[] rawData, int currentIndex, LanvenoProFrameMetadata frameMetaData, uint rawDataLength)
+        private void GetUnscrambledCobalt_DC4320_ImageData(byte[] rawData, int currentIndex, FliProFrameMetadata frameMetaData, uint rawDataLength)
         {
             string unpackFuncName = "";
             DateTime stime = DateTime.Now;
@@ -324,7 +324,7 @@ namespace DrataNo
             pi.Data = LowGainDummyPixelArray;
             LowGainImageStatistics.Info = pi;
             LowGainImageStatistics.Analyze(new Int32Rect(0, 0, FrameAreaWH.W, FrameAreaWH.H), Camera.PreDummyPixelNum, frameMetaData.PreDummyRows,
-                                               lanvenoProCameraManager.ImageAndDummyData);
+                                               fliProCameraManager.ImageAndDummyData);
 
             // lookup data are sticking around (dependent on base image)
             Camera.LowGainTransformedMapArray = CreateTransformMapArray(LowGainImageStatistics, 65536);

@@ -3,7 +3,7 @@ using System;
 
 namespace DrataNo
 {
-    public partial class LanvenoFrame : LanvenoPro
+    public partial class FliFrame : FliPro
     {
         /// <summary>
         /// Checks, before any unsafe pointer walk, that the packed source bytes and every
@@ -58,7 +58,7 @@ namespace DrataNo
         /// display versions. The low and high values are stored shifted left by 4, so 12-bit data
         /// spans the 16-bit range.
         /// </summary>
-        private unsafe void GetImageDataAllImages400DummyDataReuseLeftShift12Bit(byte[] rawData, int currentIndex, LanvenoProFrameMetadata frameMetaData, uint rawDataLength)
+        private unsafe void GetImageDataAllImages400DummyDataReuseLeftShift12Bit(byte[] rawData, int currentIndex, FliProFrameMetadata frameMetaData, uint rawDataLength)
         {
             // A binning of zero throws DivideByZeroException here, which is outside the try block,
             // so it reaches the caller and no time is logged.
@@ -400,7 +400,7 @@ namespace DrataNo
         /// holds a low-gain line before each high-gain line, and that line is skipped. When it is
         /// true, the rows are single lines back to back. Values are stored as unshifted 12-bit.
         /// </summary>
-        private unsafe void GetImageDataHighGainOnly400DummyDataReuse(byte[] rawData, int currentIndex, LanvenoProFrameMetadata frameMetaData, uint rawDataLength)
+        private unsafe void GetImageDataHighGainOnly400DummyDataReuse(byte[] rawData, int currentIndex, FliProFrameMetadata frameMetaData, uint rawDataLength)
         {
             int imageHeight = (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1) / frameMetaData.VerticalBinning;
             int imageWidth = (frameMetaData.ImageStopColumn - frameMetaData.ImageStartColumn + 1) / frameMetaData.HorizontalBinning;
@@ -575,7 +575,7 @@ namespace DrataNo
         /// This is the same layout handling as the unshifted high-gain-only decode, but the stored
         /// values are shifted left by 4 after the display lookup, as in the combined decode.
         /// </summary>
-        private unsafe void GetImageDataHighGainOnly400DummyDataReuseLeftShift12Bit(byte[] rawData, int currentIndex, LanvenoProFrameMetadata frameMetaData, uint rawDataLength)
+        private unsafe void GetImageDataHighGainOnly400DummyDataReuseLeftShift12Bit(byte[] rawData, int currentIndex, FliProFrameMetadata frameMetaData, uint rawDataLength)
         {
             int imageHeight = (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1) / frameMetaData.VerticalBinning;
             int imageWidth = (frameMetaData.ImageStopColumn - frameMetaData.ImageStartColumn + 1) / frameMetaData.HorizontalBinning;
@@ -757,7 +757,7 @@ namespace DrataNo
         /// high-gain line after it is skipped before the dummy pixels are read. Values are stored
         /// as unshifted 12-bit.
         /// </summary>
-        private unsafe void GetImageDataHDRLowGainOnly400DummyDataReuse(byte[] rawData, int currentIndex, LanvenoProFrameMetadata frameMetaData, uint rawDataLength)
+        private unsafe void GetImageDataHDRLowGainOnly400DummyDataReuse(byte[] rawData, int currentIndex, FliProFrameMetadata frameMetaData, uint rawDataLength)
         {
 
             int imageHeight = (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1) / frameMetaData.VerticalBinning;

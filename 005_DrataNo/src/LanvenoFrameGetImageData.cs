@@ -3,10 +3,10 @@ using System.Diagnostics;
 
 namespace DrataNo
 {
-    public partial class LanvenoFrame : LanvenoPro
+    public partial class FliFrame : FliPro
     {
         // This will work for up to 2 rows of pre and post dummy
-        private unsafe void GetImageDataHDRLowGainOnlyIncompleteDataReuse(byte[] rawData, int currentIndex, LanvenoProFrameMetadata frameMetaData, uint rawDataLength)
+        private unsafe void GetImageDataHDRLowGainOnlyIncompleteDataReuse(byte[] rawData, int currentIndex, FliProFrameMetadata frameMetaData, uint rawDataLength)
         {
             // For a non-row-aligned image the image rows start StartingExposureRow rows into the
             // image block, and the decoder later wraps back to the top of that block; otherwise
@@ -47,7 +47,7 @@ namespace DrataNo
             DateTime startTime = DateTime.Now;
 
             // Kappa and Gsense the 2nd line of post dummy does not have any dummy
-            if ((Camera.DeviceType == LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE2020.GetHashCode()) || (Camera.DeviceType == LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE400.GetHashCode()))
+            if ((Camera.DeviceType == FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE2020.GetHashCode()) || (Camera.DeviceType == FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE400.GetHashCode()))
             {
                 // For these two device types, the post-dummy term in the per-row size check is
                 // counted once rather than twice.
@@ -97,7 +97,7 @@ namespace DrataNo
                             break;
 
                         // Do not process dummy pixels for Gsense and Kappa
-                        if ((Camera.DeviceType != LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE2020.GetHashCode()) && (!(Camera.DeviceType == LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE400.GetHashCode())))
+                        if ((Camera.DeviceType != FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE2020.GetHashCode()) && (!(Camera.DeviceType == FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE400.GetHashCode())))
                         {
                             //Pre Dummy Pixels
                             for (var k = 0; k < postDummyPixels; k += 2, ptrCurrentBytePairRead += 3)
@@ -120,7 +120,7 @@ namespace DrataNo
                                 // so LowGainTransformedMapArray is indexed 0 to 4095 whether or
                                 // not shifting is on. Only the 16-bit buffer receives the shifted
                                 // value, for example 0xABC becomes 0xABC0.
-                                if (lanvenoProCameraManager.LeftShift12BitImages)
+                                if (fliProCameraManager.LeftShift12BitImages)
                                 {
                                     *(lowGainCurrentRowPtr) = (ushort)((*(lowGainCurrentRowPtr)) << 4);
                                     *(lowGainCurrentRowPtr + 1) = (ushort)((*(lowGainCurrentRowPtr + 1)) << 4);
@@ -148,7 +148,7 @@ namespace DrataNo
                             *(lowGainTransCurrentRowPtr + 1) = Camera.LowGainTransformedMapArray[*(lowGainCurrentRowPtr + 1)];
                             // The shift is applied after the lookup so the display mapping is
                             // unaffected by the shift setting.
-                            if (lanvenoProCameraManager.LeftShift12BitImages)
+                            if (fliProCameraManager.LeftShift12BitImages)
                             {
                                 *(lowGainCurrentRowPtr) = (ushort)((*(lowGainCurrentRowPtr)) << 4);
                                 *(lowGainCurrentRowPtr + 1) = (ushort)((*(lowGainCurrentRowPtr + 1)) << 4);
@@ -163,7 +163,7 @@ namespace DrataNo
                         // For these two device types, rawWidthPacket bytes sit between the image
                         // pixels and the post-dummy pixels in the raw row and are skipped without
                         // decoding.
-                        if ((Camera.DeviceType == LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE2020.GetHashCode()) || (Camera.DeviceType == LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE400.GetHashCode()))
+                        if ((Camera.DeviceType == FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE2020.GetHashCode()) || (Camera.DeviceType == FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE400.GetHashCode()))
                         {
                             //postDummyPixels
                             ptrCurrentBytePairRead += rawWidthPacket;
@@ -179,7 +179,7 @@ namespace DrataNo
                                 *(lowGainTransCurrentRowPtr + 1) = Camera.LowGainTransformedMapArray[*(lowGainCurrentRowPtr + 1)];
                                 // Dummy pixels follow the same shift setting as image pixels, so
                                 // dummy and image values stay on one scale.
-                                if (lanvenoProCameraManager.LeftShift12BitImages)
+                                if (fliProCameraManager.LeftShift12BitImages)
                                 {
                                     *(lowGainCurrentRowPtr) = (ushort)((*(lowGainCurrentRowPtr)) << 4);
                                     *(lowGainCurrentRowPtr + 1) = (ushort)((*(lowGainCurrentRowPtr + 1)) << 4);
@@ -203,7 +203,7 @@ namespace DrataNo
                                 *(lowGainCurrentRowPtr + 1) = (ushort)((commonByte & 15) << 8 | (*(ptrCurrentBytePairRead + 2))); //byte2
                                 *(lowGainTransCurrentRowPtr) = Camera.LowGainTransformedMapArray[*(lowGainCurrentRowPtr)];
                                 *(lowGainTransCurrentRowPtr + 1) = Camera.LowGainTransformedMapArray[*(lowGainCurrentRowPtr + 1)];
-                                if (lanvenoProCameraManager.LeftShift12BitImages)
+                                if (fliProCameraManager.LeftShift12BitImages)
                                 {
                                     *(lowGainCurrentRowPtr) = (ushort)((*(lowGainCurrentRowPtr)) << 4);
                                     *(lowGainCurrentRowPtr + 1) = (ushort)((*(lowGainCurrentRowPtr + 1)) << 4);
@@ -253,7 +253,7 @@ namespace DrataNo
                         }
 
                         // Do not process dummy pixels for Gsense 400
-                        if (!(Camera.DeviceType == LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE400.GetHashCode()))
+                        if (!(Camera.DeviceType == FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE400.GetHashCode()))
                         {
                             //preDummyPixels
                             for (var k = 0; k < postDummyPixels; k += 2, ptrCurrentBytePairRead += 3)
@@ -267,7 +267,7 @@ namespace DrataNo
                                 *(lowGainTransCurrentRowPtr) = Camera.LowGainTransformedMapArray[*(lowGainCurrentRowPtr)];
                                 *(lowGainTransCurrentRowPtr + 1) = Camera.LowGainTransformedMapArray[*(lowGainCurrentRowPtr + 1)];
                                 // The shift setting applies here just as it does for image pixels.
-                                if (lanvenoProCameraManager.LeftShift12BitImages)
+                                if (fliProCameraManager.LeftShift12BitImages)
                                 {
                                     *(lowGainCurrentRowPtr) = (ushort)((*(lowGainCurrentRowPtr)) << 4);
                                     *(lowGainCurrentRowPtr + 1) = (ushort)((*(lowGainCurrentRowPtr + 1)) << 4);
@@ -296,7 +296,7 @@ namespace DrataNo
                             // Image pixels are shifted before they are counted, so with shifting
                             // on the histogram is indexed by 16-bit values up to 0xFFF0.
                             // HistogramData must be long enough for that range.
-                            if (lanvenoProCameraManager.LeftShift12BitImages)
+                            if (fliProCameraManager.LeftShift12BitImages)
                             {
                                 *(lowGainCurrentRowPtr) = (ushort)((*(lowGainCurrentRowPtr)) << 4);
                                 *(lowGainCurrentRowPtr + 1) = (ushort)((*(lowGainCurrentRowPtr + 1)) << 4);
@@ -314,7 +314,7 @@ namespace DrataNo
 
                         // For GSENSE400, the skipped block comes before the post-dummy pixels,
                         // mirroring the layout used in the dummy rows above.
-                        if (Camera.DeviceType == LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE400.GetHashCode())
+                        if (Camera.DeviceType == FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE400.GetHashCode())
                         {
                             //postDummyPixels
                             ptrCurrentBytePairRead += rawWidthPacket;
@@ -331,7 +331,7 @@ namespace DrataNo
                                 *(lowGainTransCurrentRowPtr) = Camera.LowGainTransformedMapArray[*(lowGainCurrentRowPtr)];
                                 *(lowGainTransCurrentRowPtr + 1) = Camera.LowGainTransformedMapArray[*(lowGainCurrentRowPtr + 1)];
                                 // The shift setting applies to post-dummy pixels too.
-                                if (lanvenoProCameraManager.LeftShift12BitImages)
+                                if (fliProCameraManager.LeftShift12BitImages)
                                 {
                                     *(lowGainCurrentRowPtr) = (ushort)((*(lowGainCurrentRowPtr)) << 4);
                                     *(lowGainCurrentRowPtr + 1) = (ushort)((*(lowGainCurrentRowPtr + 1)) << 4);
@@ -356,7 +356,7 @@ namespace DrataNo
                                 *(lowGainTransCurrentRowPtr + 1) = Camera.LowGainTransformedMapArray[*(lowGainCurrentRowPtr + 1)];
 
                                 // The shift setting applies here as well.
-                                if (lanvenoProCameraManager.LeftShift12BitImages)
+                                if (fliProCameraManager.LeftShift12BitImages)
                                 {
                                     *(lowGainCurrentRowPtr) = (ushort)((*(lowGainCurrentRowPtr)) << 4);
                                     *(lowGainCurrentRowPtr + 1) = (ushort)((*(lowGainCurrentRowPtr + 1)) << 4);
@@ -391,7 +391,7 @@ namespace DrataNo
                             break;
 
                         // Do not process dummy pixels for Gsense and Kappa
-                        if ((Camera.DeviceType != LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE2020.GetHashCode()) && (!(Camera.DeviceType == LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE400.GetHashCode())))
+                        if ((Camera.DeviceType != FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE2020.GetHashCode()) && (!(Camera.DeviceType == FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE400.GetHashCode())))
                         {
                             //Process preDuumyPixels
                             for (var k = 0; k < postDummyPixels; k += 2, ptrCurrentBytePairRead += 3)
@@ -404,7 +404,7 @@ namespace DrataNo
                                 *(lowGainTransCurrentRowPtr) = Camera.LowGainTransformedMapArray[*(lowGainCurrentRowPtr)];
                                 *(lowGainTransCurrentRowPtr + 1) = Camera.LowGainTransformedMapArray[*(lowGainCurrentRowPtr + 1)];
                                 // The shift setting applies to the pre-dummy pixels of these rows.
-                                if (lanvenoProCameraManager.LeftShift12BitImages)
+                                if (fliProCameraManager.LeftShift12BitImages)
                                 {
                                     *(lowGainCurrentRowPtr) = (ushort)((*(lowGainCurrentRowPtr)) << 4);
                                     *(lowGainCurrentRowPtr + 1) = (ushort)((*(lowGainCurrentRowPtr + 1)) << 4);
@@ -429,7 +429,7 @@ namespace DrataNo
                             *(lowGainTransCurrentRowPtr) = Camera.LowGainTransformedMapArray[*(lowGainCurrentRowPtr)];
                             *(lowGainTransCurrentRowPtr + 1) = Camera.LowGainTransformedMapArray[*(lowGainCurrentRowPtr + 1)];
                             // Pixels in the post-dummy rows are not counted in the histogram.
-                            if (lanvenoProCameraManager.LeftShift12BitImages)
+                            if (fliProCameraManager.LeftShift12BitImages)
                             {
                                 *(lowGainCurrentRowPtr) = (ushort)((*(lowGainCurrentRowPtr)) << 4);
                                 *(lowGainCurrentRowPtr + 1) = (ushort)((*(lowGainCurrentRowPtr + 1)) << 4);
@@ -441,7 +441,7 @@ namespace DrataNo
 
                         // For these two device types, the raw row carries a skipped block ahead of
                         // its post-dummy pixels.
-                        if ((Camera.DeviceType == LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE2020.GetHashCode()) || (Camera.DeviceType == LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE400.GetHashCode()))
+                        if ((Camera.DeviceType == FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE2020.GetHashCode()) || (Camera.DeviceType == FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE400.GetHashCode()))
                         {
                             //postDummyPixels
                             ptrCurrentBytePairRead += rawWidthPacket;
@@ -456,7 +456,7 @@ namespace DrataNo
                                 *(lowGainTransCurrentRowPtr) = Camera.LowGainTransformedMapArray[*(lowGainCurrentRowPtr)];
                                 *(lowGainTransCurrentRowPtr + 1) = Camera.LowGainTransformedMapArray[*(lowGainCurrentRowPtr + 1)];
                                 // The shift setting applies here too.
-                                if (lanvenoProCameraManager.LeftShift12BitImages)
+                                if (fliProCameraManager.LeftShift12BitImages)
                                 {
                                     *(lowGainCurrentRowPtr) = (ushort)((*(lowGainCurrentRowPtr)) << 4);
                                     *(lowGainCurrentRowPtr + 1) = (ushort)((*(lowGainCurrentRowPtr + 1)) << 4);
@@ -478,7 +478,7 @@ namespace DrataNo
                                 *(lowGainTransCurrentRowPtr) = Camera.LowGainTransformedMapArray[*(lowGainCurrentRowPtr)];
                                 *(lowGainTransCurrentRowPtr + 1) = Camera.LowGainTransformedMapArray[*(lowGainCurrentRowPtr + 1)];
                                 // The shift setting applies to these post-dummy pixels.
-                                if (lanvenoProCameraManager.LeftShift12BitImages)
+                                if (fliProCameraManager.LeftShift12BitImages)
                                 {
                                     *(lowGainCurrentRowPtr) = (ushort)((*(lowGainCurrentRowPtr)) << 4);
                                     *(lowGainCurrentRowPtr + 1) = (ushort)((*(lowGainCurrentRowPtr + 1)) << 4);
@@ -506,7 +506,7 @@ namespace DrataNo
         }
 
         // This will work for up to 2 rows of pre and post dummy
-        private unsafe void GetImageDataLDRLowGainOnlyIncompleteDataReuse(byte[] rawData, int currentIndex, LanvenoProFrameMetadata frameMetaData, uint rawDataLength)
+        private unsafe void GetImageDataLDRLowGainOnlyIncompleteDataReuse(byte[] rawData, int currentIndex, FliProFrameMetadata frameMetaData, uint rawDataLength)
         {
             // This is the same exposure-row offset as the HDR decoder. It is nonzero only for
             // non-row-aligned images.
@@ -541,7 +541,7 @@ namespace DrataNo
             DateTime startTime = DateTime.Now;
 
             // Kappa and Gsense the 2nd line of post dummy does not have any dummy
-            if ((Camera.DeviceType == LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE2020.GetHashCode()) || (Camera.DeviceType == LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE400.GetHashCode()))
+            if ((Camera.DeviceType == FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE2020.GetHashCode()) || (Camera.DeviceType == FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE400.GetHashCode()))
             {
                 // For these two device types, the post-dummy term in the per-row size check is
                 // counted once.
@@ -588,7 +588,7 @@ namespace DrataNo
                             break;
 
                         // Do not process dummy pixels for Gsense and Kappa
-                        if ((Camera.DeviceType != LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE2020.GetHashCode()) && (!(Camera.DeviceType == LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE400.GetHashCode())))
+                        if ((Camera.DeviceType != FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE2020.GetHashCode()) && (!(Camera.DeviceType == FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE400.GetHashCode())))
                         {
                             //Process preDummyPixels
                             for (var k = 0; k < preDummyPixels; k += 2, ptrCurrentBytePairRead += 3)
@@ -603,7 +603,7 @@ namespace DrataNo
                                 *(lowGainTransCurrentRowPtr + 1) = Camera.LowGainTransformedMapArray[*(lowGainCurrentRowPtr + 1)];
                                 // The lookup uses the unshifted 12-bit value, so the table needs
                                 // 4096 entries.
-                                if (lanvenoProCameraManager.LeftShift12BitImages)
+                                if (fliProCameraManager.LeftShift12BitImages)
                                 {
                                     *(lowGainCurrentRowPtr) = (ushort)((*(lowGainCurrentRowPtr)) << 4);
                                     *(lowGainCurrentRowPtr + 1) = (ushort)((*(lowGainCurrentRowPtr + 1)) << 4);
@@ -626,7 +626,7 @@ namespace DrataNo
                             *(lowGainTransCurrentRowPtr + 1) = Camera.LowGainTransformedMapArray[*(lowGainCurrentRowPtr + 1)];
 
                             // The shift is applied after the lookup.
-                            if (lanvenoProCameraManager.LeftShift12BitImages)
+                            if (fliProCameraManager.LeftShift12BitImages)
                             {
                                 *(lowGainCurrentRowPtr) = (ushort)((*(lowGainCurrentRowPtr)) << 4);
                                 *(lowGainCurrentRowPtr + 1) = (ushort)((*(lowGainCurrentRowPtr + 1)) << 4);
@@ -638,7 +638,7 @@ namespace DrataNo
                         }
                         // In this mode no raw bytes are skipped between the image pixels and the
                         // post-dummy pixels.
-                        if ((Camera.DeviceType == LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE2020.GetHashCode()) || (Camera.DeviceType == LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE400.GetHashCode()))
+                        if ((Camera.DeviceType == FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE2020.GetHashCode()) || (Camera.DeviceType == FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE400.GetHashCode()))
                         {
                             //Gsense starts process post dummy pixels one row late, so we uses even row to cache buffer, odd row to actually process buffer
                             if ((i & 0x1) == 0)//const value 0x1 bitmask so it will be fast
@@ -673,7 +673,7 @@ namespace DrataNo
                                     *(lowGainTransPrewRowStartPtr + 1) = *(lowGainTransCurrentRowPtr + 1) = Camera.LowGainTransformedMapArray[*(lowGainCurrentRowPtr + 1)];
                                     // Only the current row's copy is shifted; the copy in the
                                     // previous row keeps the unshifted value written above.
-                                    if (lanvenoProCameraManager.LeftShift12BitImages)
+                                    if (fliProCameraManager.LeftShift12BitImages)
                                     {
                                         *(lowGainCurrentRowPtr) = (ushort)((*(lowGainCurrentRowPtr)) << 4);
                                         *(lowGainCurrentRowPtr + 1) = (ushort)((*(lowGainCurrentRowPtr + 1)) << 4);
@@ -703,7 +703,7 @@ namespace DrataNo
                                 *(lowGainTransCurrentRowPtr) = Camera.LowGainTransformedMapArray[*(lowGainCurrentRowPtr)];
                                 *(lowGainTransCurrentRowPtr + 1) = Camera.LowGainTransformedMapArray[*(lowGainCurrentRowPtr + 1)];
                                 // The shift setting applies to these pixels too.
-                                if (lanvenoProCameraManager.LeftShift12BitImages)
+                                if (fliProCameraManager.LeftShift12BitImages)
                                 {
                                     *(lowGainCurrentRowPtr) = (ushort)((*(lowGainCurrentRowPtr)) << 4);
                                     *(lowGainCurrentRowPtr + 1) = (ushort)((*(lowGainCurrentRowPtr + 1)) << 4);
@@ -745,7 +745,7 @@ namespace DrataNo
                         }
 
                         // Do not process dummy pixels for Gsense and Kappa
-                        if ((Camera.DeviceType != LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE2020.GetHashCode()) && (!(Camera.DeviceType == LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE400.GetHashCode())))
+                        if ((Camera.DeviceType != FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE2020.GetHashCode()) && (!(Camera.DeviceType == FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE400.GetHashCode())))
                         {
                             //Process preDummyPixels
                             for (var k = 0; k < preDummyPixels; k += 2, ptrCurrentBytePairRead += 3)
@@ -757,7 +757,7 @@ namespace DrataNo
                                 *(lowGainTransCurrentRowPtr) = Camera.LowGainTransformedMapArray[*(lowGainCurrentRowPtr)];
                                 *(lowGainTransCurrentRowPtr + 1) = Camera.LowGainTransformedMapArray[*(lowGainCurrentRowPtr + 1)];
                                 // The shift setting applies to the pre-dummy pixels.
-                                if (lanvenoProCameraManager.LeftShift12BitImages)
+                                if (fliProCameraManager.LeftShift12BitImages)
                                 {
                                     *(lowGainCurrentRowPtr) = (ushort)((*(lowGainCurrentRowPtr)) << 4);
                                     *(lowGainCurrentRowPtr + 1) = (ushort)((*(lowGainCurrentRowPtr + 1)) << 4);
@@ -783,7 +783,7 @@ namespace DrataNo
                             *(lowGainTransCurrentRowPtr + 1) = Camera.LowGainTransformedMapArray[*(lowGainCurrentRowPtr + 1)];
 
                             // With shifting on, histogram indices reach 0xFFF0 rather than 0xFFF.
-                            if (lanvenoProCameraManager.LeftShift12BitImages)
+                            if (fliProCameraManager.LeftShift12BitImages)
                             {
                                 *(lowGainCurrentRowPtr) = (ushort)((*(lowGainCurrentRowPtr)) << 4);
                                 *(lowGainCurrentRowPtr + 1) = (ushort)((*(lowGainCurrentRowPtr + 1)) << 4);
@@ -800,7 +800,7 @@ namespace DrataNo
                         }
                         // The even/odd row pairing depends on i counted within this loop. An image
                         // that starts at row 0 therefore pairs rows 0 and 1, 2 and 3, and so on.
-                        if ((Camera.DeviceType == LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE2020.GetHashCode()) || (Camera.DeviceType == LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE400.GetHashCode()))
+                        if ((Camera.DeviceType == FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE2020.GetHashCode()) || (Camera.DeviceType == FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE400.GetHashCode()))
                         {
                             //Gsense starts process post dummy pixels one row late, so we uses even row to cache buffer, odd row to actually process buffer
                             if ((i & 0x1) == 0)//const value 0x1 bitmask so it will be fast
@@ -832,7 +832,7 @@ namespace DrataNo
                                     *(lowGainTransPrewRowStartPtr + 1) = *(lowGainTransCurrentRowPtr + 1) = Camera.LowGainTransformedMapArray[*(lowGainCurrentRowPtr + 1)];
                                     // Only the current row's values are shifted; the copies in the
                                     // previous row are not.
-                                    if (lanvenoProCameraManager.LeftShift12BitImages)
+                                    if (fliProCameraManager.LeftShift12BitImages)
                                     {
                                         *(lowGainCurrentRowPtr) = (ushort)((*(lowGainCurrentRowPtr)) << 4);
                                         *(lowGainCurrentRowPtr + 1) = (ushort)((*(lowGainCurrentRowPtr + 1)) << 4);
@@ -862,7 +862,7 @@ namespace DrataNo
                                 *(lowGainTransCurrentRowPtr + 1) = Camera.LowGainTransformedMapArray[*(lowGainCurrentRowPtr + 1)];
 
                                 // The shift setting applies to these pixels too.
-                                if (lanvenoProCameraManager.LeftShift12BitImages)
+                                if (fliProCameraManager.LeftShift12BitImages)
                                 {
                                     *(lowGainCurrentRowPtr) = (ushort)((*(lowGainCurrentRowPtr)) << 4);
                                     *(lowGainCurrentRowPtr + 1) = (ushort)((*(lowGainCurrentRowPtr + 1)) << 4);
@@ -895,7 +895,7 @@ namespace DrataNo
                             break;
 
                         // Do not process dummy pixels for Gsense and Kappa
-                        if ((Camera.DeviceType != LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE2020.GetHashCode()) && (!(Camera.DeviceType == LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE400.GetHashCode())))
+                        if ((Camera.DeviceType != FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE2020.GetHashCode()) && (!(Camera.DeviceType == FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE400.GetHashCode())))
                         {
                             //Process preDummyPixels
                             for (var k = 0; k < preDummyPixels; k += 2, ptrCurrentBytePairRead += 3)
@@ -907,7 +907,7 @@ namespace DrataNo
                                 *(lowGainTransCurrentRowPtr) = Camera.LowGainTransformedMapArray[*(lowGainCurrentRowPtr)];
                                 *(lowGainTransCurrentRowPtr + 1) = Camera.LowGainTransformedMapArray[*(lowGainCurrentRowPtr + 1)];
                                 // The shift setting applies to the pre-dummy pixels.
-                                if (lanvenoProCameraManager.LeftShift12BitImages)
+                                if (fliProCameraManager.LeftShift12BitImages)
                                 {
                                     *(lowGainCurrentRowPtr) = (ushort)((*(lowGainCurrentRowPtr)) << 4);
                                     *(lowGainCurrentRowPtr + 1) = (ushort)((*(lowGainCurrentRowPtr + 1)) << 4);
@@ -932,7 +932,7 @@ namespace DrataNo
 
                             // Pixels in the post-dummy rows are shifted but not counted in the
                             // histogram.
-                            if (lanvenoProCameraManager.LeftShift12BitImages)
+                            if (fliProCameraManager.LeftShift12BitImages)
                             {
                                 *(lowGainCurrentRowPtr) = (ushort)((*(lowGainCurrentRowPtr)) << 4);
                                 *(lowGainCurrentRowPtr + 1) = (ushort)((*(lowGainCurrentRowPtr + 1)) << 4);
@@ -945,7 +945,7 @@ namespace DrataNo
 
                         // The pairing restarts at i = 0 here, so post-dummy row 0 reserves slots
                         // and row 1 fills them.
-                        if ((Camera.DeviceType == LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE2020.GetHashCode()) || (Camera.DeviceType == LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE400.GetHashCode()))
+                        if ((Camera.DeviceType == FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE2020.GetHashCode()) || (Camera.DeviceType == FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE400.GetHashCode()))
                         {
                             //Gsense Kappa start process post dummy pixels one row late, so we uses even row to cache buffer, odd row to actually process buffer
                             if ((i & 0x1) == 0)//const value 0x1 bitmask so it will be fast
@@ -974,7 +974,7 @@ namespace DrataNo
                                     *(lowGainTransPrewRowStartPtr + 1) = *(lowGainTransCurrentRowPtr + 1) = Camera.LowGainTransformedMapArray[*(lowGainCurrentRowPtr + 1)];
 
                                     // Only the current row's copy is shifted.
-                                    if (lanvenoProCameraManager.LeftShift12BitImages)
+                                    if (fliProCameraManager.LeftShift12BitImages)
                                     {
                                         *(lowGainCurrentRowPtr) = (ushort)((*(lowGainCurrentRowPtr)) << 4);
                                         *(lowGainCurrentRowPtr + 1) = (ushort)((*(lowGainCurrentRowPtr + 1)) << 4);
@@ -999,7 +999,7 @@ namespace DrataNo
                                 *(lowGainTransCurrentRowPtr) = Camera.LowGainTransformedMapArray[*(lowGainCurrentRowPtr)];
                                 *(lowGainTransCurrentRowPtr + 1) = Camera.LowGainTransformedMapArray[*(lowGainCurrentRowPtr + 1)];
                                 // The shift setting applies here as well.
-                                if (lanvenoProCameraManager.LeftShift12BitImages)
+                                if (fliProCameraManager.LeftShift12BitImages)
                                 {
                                     *(lowGainCurrentRowPtr) = (ushort)((*(lowGainCurrentRowPtr)) << 4);
                                     *(lowGainCurrentRowPtr + 1) = (ushort)((*(lowGainCurrentRowPtr + 1)) << 4);

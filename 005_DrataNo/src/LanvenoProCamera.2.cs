@@ -5,7 +5,7 @@ using System.Windows;
 namespace DrataNo
 {
     /// <summary>
-    /// LanvenoProCamera - Base class for LanvenoMaxCamera and LanvenoMineCamera
+    /// FliProCamera - Base class for FliMaxCamera and FliMineCamera
     /// Handles all logic and functionality common to all Pro cameras including:
     ///     1. The NVStorage MAGIC_NUMBER.
     ///     2. The NVStorage Version numbers.
@@ -19,12 +19,12 @@ namespace DrataNo
     ///     10. Temperature 2.
     ///     11. Temperature 3.
     ///     12. Number of Electrons per Count (High Gains).
-    ///         For the LANVENO Pro cameras with more than one High Gain (LanvenoMaxCamera),
+    ///         For the FLI Pro cameras with more than one High Gain (FliMaxCamera),
     ///         a List will be used since there can be more than one High Gain, whereas,
     ///         there is only one Low Gain for any camera. A single variable can
     ///         represent the Number of Electrons per Count for the Low Gain.
     /// </summary>
-    public partial class LanvenoProCamera : LanvenoPro
+    public partial class FliProCamera : FliPro
     {
         /// <summary>
         /// Description: Setup default values with NVStorage values - if PRO camera has been configured,

@@ -6,7 +6,7 @@ using CSharpFITS;
 
 namespace DrataNo
 {
-    public partial class LanvenoProCamera : LanvenoPro
+    public partial class FliProCamera : FliPro
     {
         public double NVADUsPerElectron { get; set; }
         public double NVFactoryADUsPerElectron { get; set; }

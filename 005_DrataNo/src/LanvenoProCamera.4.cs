@@ -1,9 +1,9 @@
-using LanvenoCalculationLib;
-using LanvenoProBackgroundFrame;
+using FliCalculationLib;
+using FliProBackgroundFrame;
 using CalteBex;
 using CalteBex.Events;
 using CalteBex.Extensions;
-using LanvenoVideoLib.SaveVideoLib;
+using FliVideoLib.SaveVideoLib;
 using System;
 using System.Collections.Concurrent;
 using System.Drawing;
@@ -17,16 +17,16 @@ using Point = System.Drawing.Point;
 
 namespace DrataNo
 {
-    public partial class LanvenoProCamera : LanvenoPro
+    public partial class FliProCamera : FliPro
     {
         /// <summary>
         /// Returns the current frame.
         /// </summary>
-        public LanvenoFrame GetCurrentFrame(bool forDisplay = false)
+        public FliFrame GetCurrentFrame(bool forDisplay = false)
         {
             // FrameList appears to be ordered newest first: index 0 is searched first as the
             // latest, and CurrentFrameIndex is 1-based.
-            LanvenoFrame frame = null;
+            FliFrame frame = null;
 
             lock (FrameListLock)
             {
@@ -55,7 +55,7 @@ namespace DrataNo
                             // For file cameras no frame may be marked captured yet, so the indexed
                             // frame is returned anyway and queued once if it has never been
                             // inserted.
-                            if (lanvenoProCameraManager.DisplayCamera.Type == LanvenoPro.CameraType.FILE)
+                            if (fliProCameraManager.DisplayCamera.Type == FliPro.CameraType.FILE)
                             {
                                 if (CurrentFrameIndex > 0 && !(CurrentFrameIndex > FrameList.Count))
                                 {
@@ -74,7 +74,7 @@ namespace DrataNo
                     if (CurrentFrameIndex > 0 &&
                         CurrentFrameIndex <= FrameList.Count &&
                        (FrameList[CurrentFrameIndex - 1].IsCapturedAndProcessed ||
-                        (lanvenoProCameraManager.TestRoutineActive && FrameList[CurrentFrameIndex - 1].IsProcessed)))
+                        (fliProCameraManager.TestRoutineActive && FrameList[CurrentFrameIndex - 1].IsProcessed)))
                     {
                         frame = FrameList[CurrentFrameIndex - 1];
                     }
@@ -83,7 +83,7 @@ namespace DrataNo
                         for (int i = 0; i < FrameList.Count; i++)
                         {
                             if (FrameList[i].IsCapturedAndProcessed ||
-                               (lanvenoProCameraManager.TestRoutineActive && FrameList[i].IsProcessed))
+                               (fliProCameraManager.TestRoutineActive && FrameList[i].IsProcessed))
                             {
                                 frame = FrameList[i];
                                 break;
@@ -116,9 +116,9 @@ namespace DrataNo
         /// <summary>
         /// Returns the latest imaging frame.
         /// </summary>
-        public LanvenoFrame GetLatestFrame()
+        public FliFrame GetLatestFrame()
         {
-            LanvenoFrame frame = null;
+            FliFrame frame = null;
 
             lock (FrameListLock)
             {
@@ -137,9 +137,9 @@ namespace DrataNo
         /// <summary>
         /// Searches for the next frame in the FrameList based on the passed in oldFrame.
         /// </summary>
-        public LanvenoFrame GetNextFrame(LanvenoFrame oldFrame)
+        public FliFrame GetNextFrame(FliFrame oldFrame)
         {
-            LanvenoFrame frame = null;
+            FliFrame frame = null;
             lock (FrameListLock)
             {
                 // The search runs from oldest to newest; with a null oldFrame it returns the
@@ -166,9 +166,9 @@ namespace DrataNo
             return frame;
         }
 
-        public LanvenoFrame GetPreviousFrame()
+        public FliFrame GetPreviousFrame()
         {
-            LanvenoFrame frame = null;
+            FliFrame frame = null;
 
             try
             {
@@ -195,7 +195,7 @@ namespace DrataNo
             return frame;
         }
 
-        public void GetReadoutDimensions(out LanvenoRectangleWH rect, out uint hbin, out uint vbin)
+        public void GetReadoutDimensions(out FliRectangleWH rect, out uint hbin, out uint vbin)
         {
             rect = GetReadoutDimensions();
             hbin = HBin;
@@ -218,7 +218,7 @@ namespace DrataNo
         /// <summary>
         /// Returns the readout area.
         /// </summary>
-        public void GetReadoutDimensions(out LanvenoRectangle rect, out uint hbin, out uint vbin)
+        public void GetReadoutDimensions(out FliRectangle rect, out uint hbin, out uint vbin)
         {
             GetReadoutDimensions();
             rect = LastReadoutArea;
@@ -291,7 +291,7 @@ namespace DrataNo
             ImageArea = GetSensorArea();
         }
 
-        public virtual string DumpFrameBuffer(LanvenoFrame frame, int bytes, int offset = 0)
+        public virtual string DumpFrameBuffer(FliFrame frame, int bytes, int offset = 0)
         {
             // Capacity is only a hint: each value takes three hex digits plus a separator, about
             // four characters for every 1.5 bytes.
@@ -363,7 +363,7 @@ namespace DrataNo
             // If no pool available or buffer size changed, then create new pool
             if (init || FramePoolBufSize < bufsize)
             {
-                FramePool = new ConcurrentQueue<LanvenoFrame>();
+                FramePool = new ConcurrentQueue<FliFrame>();
             }
 
             try
@@ -371,7 +371,7 @@ namespace DrataNo
 
                 while (FramePool.Count < MinimumFramePoolCount)
                 {
-                    LanvenoFrame frame = new LanvenoFrame(this, bufsize);
+                    FliFrame frame = new FliFrame(this, bufsize);
                     frame.StaticFrameNumber = StaticFrameCount;
                     StaticFrameCount++;
                     FramePool.Enqueue(frame);
@@ -426,13 +426,13 @@ namespace DrataNo
             {
                 while(FramePool.Count > 0)
                 {
-                    LanvenoFrame frame = null;
+                    FliFrame frame = null;
                     FramePool.TryDequeue(out frame);
                     LogEvent("DisposeFrame (SFN="+frame.StaticFrameNumber+")");
                     frame.DisposeFrame();
                     frame.Dispose();
                 }
-                FramePool = new ConcurrentQueue<LanvenoFrame>();
+                FramePool = new ConcurrentQueue<FliFrame>();
             }
 
             try
@@ -441,7 +441,7 @@ namespace DrataNo
                 // and the grab goes ahead with fewer buffers.
                 while (FramePool.Count < MinimumFramePoolCount)
                 {
-                    LanvenoFrame frame = new LanvenoFrame(this, bufsize);
+                    FliFrame frame = new FliFrame(this, bufsize);
                     frame.StaticFrameNumber = StaticFrameCount;
                     StaticFrameCount++;
                     FramePool.Enqueue(frame);
@@ -479,12 +479,12 @@ namespace DrataNo
 
             if (init || TrackingFramePoolBufSize < bufsize)
             {
-                TrackingFramePool = new ConcurrentQueue<LanvenoFrame>();
+                TrackingFramePool = new ConcurrentQueue<FliFrame>();
             }
 
             while (TrackingFramePool.Count < MinimumTrackingFramePoolCount)
             {
-                TrackingFramePool.Enqueue(new LanvenoFrame(this, bufsize));
+                TrackingFramePool.Enqueue(new FliFrame(this, bufsize));
             }
 
             TrackingFramePoolBufSize = bufsize;
@@ -495,11 +495,11 @@ namespace DrataNo
             SaveSubframeToCamera(ImageUpperLeftX, ImageUpperLeftY, ImageWidth, ImageHeight);
         }
 
-        public void SetCaptureComplete(LanvenoFrame frame)
+        public void SetCaptureComplete(FliFrame frame)
         {
-            if (lanvenoProCameraManager == null)
+            if (fliProCameraManager == null)
             {
-                lanvenoProCameraManager = LanvenoProCameraManager.Instance;
+                fliProCameraManager = FliProCameraManager.Instance;
             }
             
             if (frame != null)
@@ -519,17 +519,17 @@ namespace DrataNo
         /// Returns the camera's sensor area.
         /// </summary>
         /// <returns>The sensor area.</returns>
-        public virtual LanvenoRectangle GetSensorArea()
+        public virtual FliRectangle GetSensorArea()
         {
-            LanvenoRectangle area = new LanvenoRectangle();
+            FliRectangle area = new FliRectangle();
 
             return area;
         }
 
-        public virtual LanvenoRectangle GetVisibleArea()
+        public virtual FliRectangle GetVisibleArea()
         {
             // Corners are inclusive, so this is a 2048 by 2048 area.
-            return new LanvenoRectangle(0, 0, 2047, 2047);
+            return new FliRectangle(0, 0, 2047, 2047);
         }
 
         /// <summary>
@@ -543,7 +543,7 @@ namespace DrataNo
         /// <summary>
         /// Performs a single frame capture on the camera.
         /// </summary>
-        public virtual void GrabFrame(LanvenoFrameCount frameCount)
+        public virtual void GrabFrame(FliFrameCount frameCount)
         {
             IsCapturing = true;
         }
@@ -617,7 +617,7 @@ namespace DrataNo
             GCSettings.LatencyMode = GCLatencyMode.SustainedLowLatency;
             try
             {
-                LanvenoFrame frame = null;
+                FliFrame frame = null;
                 bool insertedFrameValid = true;
                 int frameDatabytes = FrameDataBytes;
                 DateTime processingStart = DateTime.Now;
@@ -634,8 +634,8 @@ namespace DrataNo
                 GetExposure(ref exposureDuration, ref exposureDelay);
                 // Exposure values are divided by 1,000,000 before being stored as milliseconds,
                 // for example 5,000,000 becomes 5.
-                lanvenoProCameraManager.DelayTimeInMSFromCamera = exposureDelay / 1000000;
-                lanvenoProCameraManager.ExposureTimeInMSFromCamera = exposureDuration / 1000000;
+                fliProCameraManager.DelayTimeInMSFromCamera = exposureDelay / 1000000;
+                fliProCameraManager.ExposureTimeInMSFromCamera = exposureDuration / 1000000;
                 DateTime processingStart2 = DateTime.Now;
                 SetStartCapture(FrameCount);
                 if (frame.Camera.UseClearingExposure)
@@ -749,10 +749,10 @@ namespace DrataNo
             // We can't stop grabbing here because if we are at the end of a testroutine we could mess with our IsEveryXSecondsRunning timer.
             // Instead we will allow it to do one more capture then inform the timer it only needs to do one more check.
             // This solves the issue FRI-257 because if we are past 30 seconds, the timer will only notice once we are done capturing.
-            if (lanvenoProCameraManager.DisplayCamera.IsBypassCameraContinuous())
+            if (fliProCameraManager.DisplayCamera.IsBypassCameraContinuous())
             {
                 // We only want to stop after a single grab if we are in multiple grab mode or single grab mode. Unless something special has been done by the test routines!
-                if ((lanvenoProCameraManager.DisplayCamera.FrameCountType == LanvenoFrameCount.MULTIPLE && lanvenoProCameraManager.DisplayCamera.FramesCapturedTotal >= lanvenoProCameraManager.DisplayCamera.MultipleFrameCount && !lanvenoProCameraManager.TestRoutineActive) || lanvenoProCameraManager.DisplayCamera.FrameCountType == LanvenoFrameCount.SINGLE)
+                if ((fliProCameraManager.DisplayCamera.FrameCountType == FliFrameCount.MULTIPLE && fliProCameraManager.DisplayCamera.FramesCapturedTotal >= fliProCameraManager.DisplayCamera.MultipleFrameCount && !fliProCameraManager.TestRoutineActive) || fliProCameraManager.DisplayCamera.FrameCountType == FliFrameCount.SINGLE)
                 {
                     IsCapturing = false;
                 }
@@ -769,7 +769,7 @@ namespace DrataNo
         /// </summary>
         public void FrameCaptureActionResend()
         {
-            if (lanvenoProCameraManager.FrameAcknowledgmentMode)
+            if (fliProCameraManager.FrameAcknowledgmentMode)
             {
                 Thread fcarThread = new Thread(FrameCaptureActionResendThread);
                 fcarThread.Start();
@@ -781,9 +781,9 @@ namespace DrataNo
         /// </summary>
         public void FrameCaptureActionResendThread()
         {
-            LanvenoProCameraManager.NameThread("FrameCaptureActionResendThread");
+            FliProCameraManager.NameThread("FrameCaptureActionResendThread");
 
-            LanvenoFrame frame = null;
+            FliFrame frame = null;
             bool insertedFrameValid = true;
             bool isFinished = false;
             int num = 0;
@@ -800,7 +800,7 @@ namespace DrataNo
 
                     frame.IsAcknowledgmentModeFrame = true;
 
-                    if (lanvenoProCameraManager.UseHardwareMerge && lanvenoProCameraManager.ActiveCamera.HardwareMergeAll)
+                    if (fliProCameraManager.UseHardwareMerge && fliProCameraManager.ActiveCamera.HardwareMergeAll)
                     {
                         // With hardware merge applied to all frames, three passes are made: low
                         // gain (true,false), then high gain (false,true), then both off, and the
@@ -808,13 +808,13 @@ namespace DrataNo
                         switch (num)
                         {
                             case 0:
-                                lanvenoProCameraManager.ActiveCamera.SetHardwareMergeEnable(lanvenoProCameraManager.UseHardwareMerge, lanvenoProCameraManager.SaveFilesInTIFFFormat, true, false);
+                                fliProCameraManager.ActiveCamera.SetHardwareMergeEnable(fliProCameraManager.UseHardwareMerge, fliProCameraManager.SaveFilesInTIFFFormat, true, false);
                                 break;
                             case 1:
-                                lanvenoProCameraManager.ActiveCamera.SetHardwareMergeEnable(lanvenoProCameraManager.UseHardwareMerge, lanvenoProCameraManager.SaveFilesInTIFFFormat, false, true);
+                                fliProCameraManager.ActiveCamera.SetHardwareMergeEnable(fliProCameraManager.UseHardwareMerge, fliProCameraManager.SaveFilesInTIFFFormat, false, true);
                                 break;
                             default:
-                                lanvenoProCameraManager.ActiveCamera.SetHardwareMergeEnable(lanvenoProCameraManager.UseHardwareMerge, lanvenoProCameraManager.SaveFilesInTIFFFormat, false, false);
+                                fliProCameraManager.ActiveCamera.SetHardwareMergeEnable(fliProCameraManager.UseHardwareMerge, fliProCameraManager.SaveFilesInTIFFFormat, false, false);
                                 isFinished = true;
                                 break;
                         }
@@ -822,7 +822,7 @@ namespace DrataNo
                     }
                     else
                     {
-                        lanvenoProCameraManager.ActiveCamera.SetHardwareMergeEnable(lanvenoProCameraManager.UseHardwareMerge, lanvenoProCameraManager.SaveFilesInTIFFFormat, lanvenoProCameraManager.ActiveCamera.HardwareMergeLow, lanvenoProCameraManager.ActiveCamera.HardwareMergeHigh);
+                        fliProCameraManager.ActiveCamera.SetHardwareMergeEnable(fliProCameraManager.UseHardwareMerge, fliProCameraManager.SaveFilesInTIFFFormat, fliProCameraManager.ActiveCamera.HardwareMergeLow, fliProCameraManager.ActiveCamera.HardwareMergeHigh);
                         isFinished = true;
                     }
 
@@ -830,7 +830,7 @@ namespace DrataNo
 
                     // A resend is requested for each pass, and each frame read here is one resent
                     // buffer.
-                    lanvenoProCameraManager.ActiveCamera.FrameResend();
+                    fliProCameraManager.ActiveCamera.FrameResend();
 
                     DateTime processingStart3 = DateTime.Now;
                     LogEvent("Calling GetRawImageFrame for Acknowledgment Frame. (SFN=" + frame.StaticFrameNumber + ")");
@@ -851,7 +851,7 @@ namespace DrataNo
                     if (isFinished)
                     {
                         LogEvent("Calling FrameAcknowledge to stop Acknowledgment Mode. (SFN=" + frame.StaticFrameNumber + ")");
-                        lanvenoProCameraManager.ActiveCamera.FrameAcknowledge();
+                        fliProCameraManager.ActiveCamera.FrameAcknowledge();
                     }
 
                     frame.IsValid = (frame.RawDataLength == frameDatabytes);
@@ -859,15 +859,15 @@ namespace DrataNo
                     // The high-gain pass (num is 2 once the second pass has run) has its metadata
                     // rewritten in place to flag HighGainOnlyImage; this is skipped when the
                     // metadata would fill the whole buffer.
-                    if (frame.IsValid && (lanvenoProCameraManager.ActiveCamera.HardwareMergeHigh || num == 2))// We are merging high and low on the server, we need to set ansr.HighGainOnlyImage = true;
+                    if (frame.IsValid && (fliProCameraManager.ActiveCamera.HardwareMergeHigh || num == 2))// We are merging high and low on the server, we need to set ansr.HighGainOnlyImage = true;
                     {
-                        int metaDataLength = LanvenoProFrameMetadata.GetMetadataLengthFromArray(frame.RawData);
+                        int metaDataLength = FliProFrameMetadata.GetMetadataLengthFromArray(frame.RawData);
                         if (metaDataLength < frame.RawData.Length)
                         {
                             LogEvent("metaDataLength("+ metaDataLength+") < frame.RawData.Length(" + frame.RawData.Length + ") setting HighGainOnlyImage = true (SFN=" + frame.StaticFrameNumber + ")");
                             byte[] mdBuf = new byte[metaDataLength];
                             Buffer.BlockCopy(frame.RawData, 0, mdBuf, 0, mdBuf.Length);
-                            LanvenoProFrameMetadata ansr = new LanvenoProFrameMetadata(mdBuf, LanvenoPro.CameraType.GEN2);
+                            FliProFrameMetadata ansr = new FliProFrameMetadata(mdBuf, FliPro.CameraType.GEN2);
                             ansr.HighGainOnlyImage = true;
                             mdBuf = ansr.GetByteArray(false);
                             Buffer.BlockCopy(mdBuf, 0, frame.RawData, 0, mdBuf.Length);
@@ -894,13 +894,13 @@ namespace DrataNo
                     // stay in acknowledgment mode.
                     isFinished = true;
                     LogEvent("Calling FrameAcknowledge to stop Acknowledgment Mode. - We couldn't get a frame.");
-                    lanvenoProCameraManager.ActiveCamera.FrameAcknowledge();
+                    fliProCameraManager.ActiveCamera.FrameAcknowledge();
                 }
             }
 
         }
         
-       public void FrameCaptureActionStream(LanvenoFrame frame = null)
+       public void FrameCaptureActionStream(FliFrame frame = null)
         {
             if (StreamShowCapturedImages)
             {
@@ -918,16 +918,16 @@ namespace DrataNo
 
         public void FrameCaptureActionStreamThread(object fileFrame)
         {
-            LanvenoProCameraManager.NameThread("FrameCaptureActionStreamThread");
+            FliProCameraManager.NameThread("FrameCaptureActionStreamThread");
 
-            LanvenoFrame frame = (LanvenoFrame)fileFrame;
+            FliFrame frame = (FliFrame)fileFrame;
             bool insertedFrameValid = true;
 
             DateTime processingStart = DateTime.Now;
             TimeSpan myTimeSpan = DateTime.Now - processingStart;
             // A file frame is validated against its own stored length; a live stream is validated
             // against the pool buffer size.
-            int frameDatabytes = (int)(fileFrame == null ? 0 : ((LanvenoFrame)fileFrame).RawDataLength);
+            int frameDatabytes = (int)(fileFrame == null ? 0 : ((FliFrame)fileFrame).RawDataLength);
 
             if (fileFrame == null)
             {
@@ -962,8 +962,8 @@ namespace DrataNo
             else if (SerialNumber.IndexOf(FILE_EXTENSION_TIF, System.StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 //We are loading a BAND file that was saved with Hardware Merge and TIFF formats enabled, we need to ensure that this is enabled for unpacking.
-                lanvenoProCameraManager.UseHardwareMerge = true;
-                lanvenoProCameraManager.SaveFilesInTIFFFormat = true;
+                fliProCameraManager.UseHardwareMerge = true;
+                fliProCameraManager.SaveFilesInTIFFFormat = true;
             }
 
             // Don't process the frame if the FramePool.TryDequeue timed out. (Happens typically after a soft eject or timeout on the camera.)
@@ -1001,10 +1001,10 @@ namespace DrataNo
         /// Returns the readout dimentions
         /// </summary>
         /// <returns>The readout dimentions width height.</returns>
-        public virtual LanvenoRectangleWH GetReadoutDimensions()
+        public virtual FliRectangleWH GetReadoutDimensions()
         {
             // Default implementation to keep Virtual cameras happy
-            LastReadoutAreaWH = new LanvenoRectangleWH();
+            LastReadoutAreaWH = new FliRectangleWH();
             return LastReadoutAreaWH;
         }
 
@@ -1017,10 +1017,10 @@ namespace DrataNo
         /// Always returns a non-null frame taken from FramePool; the caller owns it until it is
         /// queued or returned.
         /// </summary>
-        private LanvenoFrame GetNextFrame()
+        private FliFrame GetNextFrame()
         {
             // Search for a free frame in the pool.
-            LanvenoFrame frame = null;
+            FliFrame frame = null;
 
             FramePool.TryDequeue(out frame);
 
@@ -1040,9 +1040,9 @@ namespace DrataNo
             return frame;
         }
 
-        private LanvenoRectangle GetRootedArea(int root)
+        private FliRectangle GetRootedArea(int root)
         {
-            LanvenoRectangle visibleArea = GetVisibleArea();
+            FliRectangle visibleArea = GetVisibleArea();
 
             // Create area of the same aspect ratio as the vis area
             double scale = 1.0 / Math.Pow(root, 0.5);
@@ -1051,15 +1051,15 @@ namespace DrataNo
             int newLeft = (visibleArea.LR.X - visibleArea.UL.X + 1 - newWidth) / 2;
             int newTop = (visibleArea.LR.Y - visibleArea.UL.Y + 1 - newHeight) / 2;
 
-            // LanvenoRectangle takes inclusive corners, hence the -1 and the +1 in the width
+            // FliRectangle takes inclusive corners, hence the -1 and the +1 in the width
             // calculations.
-            LanvenoRectangle newRect = new LanvenoRectangle(newLeft, newTop, newLeft + newWidth - 1, newTop + newHeight - 1);
+            FliRectangle newRect = new FliRectangle(newLeft, newTop, newLeft + newWidth - 1, newTop + newHeight - 1);
             return newRect;
         }
 
-        private LanvenoFrame GetUnprocessedFrame(LanvenoFrame prevFrame = null)
+        private FliFrame GetUnprocessedFrame(FliFrame prevFrame = null)
         {
-            LanvenoFrame frame = null;
+            FliFrame frame = null;
             lock (FrameListLock)
             {
                 // Searches from the oldest entry, resuming just before prevFrame; if prevFrame is
@@ -1097,7 +1097,7 @@ namespace DrataNo
             return frame;
         }
 
-        public void InsertWriteList(LanvenoFrame frame)
+        public void InsertWriteList(FliFrame frame)
         {
             lock (FrameListLock)
             {
@@ -1120,10 +1120,10 @@ namespace DrataNo
         /// <summary>
         /// Pops a list item in a thread safe manner.
         /// </summary>
-        /// <returns>The out LanvenoFrame that was requested.</returns>
-        public LanvenoFrame PopWriteList()
+        /// <returns>The out FliFrame that was requested.</returns>
+        public FliFrame PopWriteList()
         {
-            LanvenoFrame frame = null;
+            FliFrame frame = null;
             // Shares FrameListLock with InsertWriteList, so a pop never sees a half-finished
             // insert.
             lock (FrameListLock)

@@ -10,7 +10,7 @@ using System.Windows.Media.Imaging;
 
 namespace DrataNo
 {
-    public partial class LanvenoProCamera : LanvenoPro
+    public partial class FliProCamera : FliPro
     {
         #region Methods
 
@@ -19,7 +19,7 @@ namespace DrataNo
         /// extension even when its box is off. A format reached only through extension is saved as
         /// a single low-gain file with no "Low_" suffix.
         /// </summary>
-        public void WriteFileWithFileName(LanvenoFrame frame, string folder, string fileName, string extension, bool addDate = true)
+        public void WriteFileWithFileName(FliFrame frame, string folder, string fileName, string extension, bool addDate = true)
         {
             string name = this.SerialNumber;
             string title = string.Empty;
@@ -45,26 +45,26 @@ namespace DrataNo
                         // Only low-gain names, plus the single-file names, are added to nameList.
                         // High-gain and merged names never enter it.
                         nameList.Add(fileName);
-                        FITSImageProcessing.SaveFitsFile(fileName, frame, LanvenoFrame.LanvenoImageType.LowGainDummy);
+                        FITSImageProcessing.SaveFitsFile(fileName, frame, FliFrame.FliImageType.LowGainDummy);
                     }
                     if (UseHighGainImageChecked)
                     {
                         fileName = GetValidFilename(folder, name2 + "High_", FILE_EXTENSION_FIT);
                         nameList.Add(fileName);
-                        FITSImageProcessing.SaveFitsFile(fileName, frame, LanvenoFrame.LanvenoImageType.HighGainDummy);
+                        FITSImageProcessing.SaveFitsFile(fileName, frame, FliFrame.FliImageType.HighGainDummy);
                     }
                     if (UseMergedImageChecked)
                     {
                         fileName = GetValidFilename(folder, name2 + "Merge_", FILE_EXTENSION_FIT);
                         nameList.Add(fileName);
-                        FITSImageProcessing.SaveFitsFile(fileName, frame, LanvenoFrame.LanvenoImageType.MergedDummy);
+                        FITSImageProcessing.SaveFitsFile(fileName, frame, FliFrame.FliImageType.MergedDummy);
                     }
                 }
                 else
                 {
                     fileName = GetValidFilename(folder, name2, FILE_EXTENSION_FIT);
                     nameList.Add(fileName);
-                    FITSImageProcessing.SaveFitsFile(fileName, frame, LanvenoFrame.LanvenoImageType.LowGainDummy);
+                    FITSImageProcessing.SaveFitsFile(fileName, frame, FliFrame.FliImageType.LowGainDummy);
                 }
             }
 
@@ -79,26 +79,26 @@ namespace DrataNo
                         // wbm is reused by the later PNG and TIFF saves. Once it is set,
                         // SaveImageFile writes that bitmap rather than the pixel array passed to
                         // it.
-                        wbm = SaveImageFile8Bit(frame, fileName, ImageFormat.Jpeg, wbm, frame.GetTransformedPixelArray(LanvenoFrame.LanvenoImageType.LowGain));
+                        wbm = SaveImageFile8Bit(frame, fileName, ImageFormat.Jpeg, wbm, frame.GetTransformedPixelArray(FliFrame.FliImageType.LowGain));
                     }
 
                     if (UseHighGainImageChecked)
                     {
                         fileName = GetValidFilename(folder, name2 + "High_", FILE_EXTENSION_JPEG);
-                        wbmHigh = SaveImageFile8Bit(frame, fileName, ImageFormat.Jpeg, wbmHigh, frame.GetTransformedPixelArray(LanvenoFrame.LanvenoImageType.HighGain));
+                        wbmHigh = SaveImageFile8Bit(frame, fileName, ImageFormat.Jpeg, wbmHigh, frame.GetTransformedPixelArray(FliFrame.FliImageType.HighGain));
                     }
 
                     if (UseMergedImageChecked)
                     {
                         fileName = GetValidFilename(folder, name2 + "Merge_", FILE_EXTENSION_JPEG);
-                        wbmMerge = SaveImageFile8Bit(frame, fileName, ImageFormat.Jpeg, wbmMerge, frame.GetTransformedPixelArray(LanvenoFrame.LanvenoImageType.Merged));
+                        wbmMerge = SaveImageFile8Bit(frame, fileName, ImageFormat.Jpeg, wbmMerge, frame.GetTransformedPixelArray(FliFrame.FliImageType.Merged));
                     }
                 }
                 else
                 {
                     fileName = GetValidFilename(folder, name2, FILE_EXTENSION_JPEG);
                     nameList.Add(fileName);
-                    wbm = SaveImageFile8Bit(frame, fileName, ImageFormat.Jpeg, wbm, frame.GetTransformedPixelArray(LanvenoFrame.LanvenoImageType.LowGain));
+                    wbm = SaveImageFile8Bit(frame, fileName, ImageFormat.Jpeg, wbm, frame.GetTransformedPixelArray(FliFrame.FliImageType.LowGain));
                 }
             }
 
@@ -110,26 +110,26 @@ namespace DrataNo
                     {
                         fileName = GetValidFilename(folder, name2 + "Low_", FILE_EXTENSION_PNG);
                         nameList.Add(fileName);
-                        wbm = SaveImageFile(frame, fileName, ImageFormat.Png, wbm, frame.GetPixelArray(LanvenoFrame.LanvenoImageType.LowGain));
+                        wbm = SaveImageFile(frame, fileName, ImageFormat.Png, wbm, frame.GetPixelArray(FliFrame.FliImageType.LowGain));
                     }
 
                     if (UseHighGainImageChecked)
                     {
                         fileName = GetValidFilename(folder, name2 + "High_", FILE_EXTENSION_PNG);
-                        wbmHigh = SaveImageFile(frame, fileName, ImageFormat.Png, wbmHigh, frame.GetPixelArray(LanvenoFrame.LanvenoImageType.HighGain));
+                        wbmHigh = SaveImageFile(frame, fileName, ImageFormat.Png, wbmHigh, frame.GetPixelArray(FliFrame.FliImageType.HighGain));
                     }
 
                     if (UseMergedImageChecked)
                     {
                         fileName = GetValidFilename(folder, name2 + "Merge_", FILE_EXTENSION_PNG);
-                        wbmMerge = SaveImageFile(frame, fileName, ImageFormat.Png, wbmMerge, frame.GetPixelArray(LanvenoFrame.LanvenoImageType.Merged));
+                        wbmMerge = SaveImageFile(frame, fileName, ImageFormat.Png, wbmMerge, frame.GetPixelArray(FliFrame.FliImageType.Merged));
                     }
                 }
                 else
                 {
                     fileName = GetValidFilename(folder, name2, FILE_EXTENSION_PNG);
                     nameList.Add(fileName);
-                    wbm = SaveImageFile(frame, fileName, ImageFormat.Png, wbm, frame.GetPixelArray(LanvenoFrame.LanvenoImageType.LowGain));
+                    wbm = SaveImageFile(frame, fileName, ImageFormat.Png, wbm, frame.GetPixelArray(FliFrame.FliImageType.LowGain));
                 }
             }
 
@@ -181,28 +181,28 @@ namespace DrataNo
                         fileName = GetValidFilename(folder, name2 + "Low_", FILE_EXTENSION_RAW);
 
                         nameList.Add(fileName);
-                        SaveRAWFile(frame.GetPixelArray(LanvenoFrame.LanvenoImageType.LowGain), fileName);
+                        SaveRAWFile(frame.GetPixelArray(FliFrame.FliImageType.LowGain), fileName);
                     }
 
                     if (UseHighGainImageChecked)
                     {
                         fileName = GetValidFilename(folder, name2 + "High_", FILE_EXTENSION_RAW);
 
-                        SaveRAWFile(frame.GetPixelArray(LanvenoFrame.LanvenoImageType.HighGain), fileName);
+                        SaveRAWFile(frame.GetPixelArray(FliFrame.FliImageType.HighGain), fileName);
                     }
 
                     if (UseMergedImageChecked)
                     {
                         fileName = GetValidFilename(folder, name2 + "Merge_", FILE_EXTENSION_RAW);
 
-                        SaveRAWFile(frame.GetPixelArray(LanvenoFrame.LanvenoImageType.Merged), fileName);
+                        SaveRAWFile(frame.GetPixelArray(FliFrame.FliImageType.Merged), fileName);
                     }
                 }
                 else
                 {
                     fileName = GetValidFilename(folder, name2, FILE_EXTENSION_RAW);
                     nameList.Add(fileName);
-                    SaveRAWFile(frame.GetPixelArray(LanvenoFrame.LanvenoImageType.LowGain), fileName);
+                    SaveRAWFile(frame.GetPixelArray(FliFrame.FliImageType.LowGain), fileName);
                 }
             }
 
@@ -215,25 +215,25 @@ namespace DrataNo
                         fileName = GetValidFilename(folder, name2 + "Low_", FILE_EXTENSION_TIFF);
                         nameList.Add(fileName);
 
-                        wbm = SaveImageFile(frame, fileName, ImageFormat.Tiff, wbm, frame.GetPixelArray(LanvenoFrame.LanvenoImageType.LowGain), IsTiffCompressionZIPChecked ? TiffCompressOption.Zip : TiffCompressOption.None);
+                        wbm = SaveImageFile(frame, fileName, ImageFormat.Tiff, wbm, frame.GetPixelArray(FliFrame.FliImageType.LowGain), IsTiffCompressionZIPChecked ? TiffCompressOption.Zip : TiffCompressOption.None);
                     }
                     if (UseHighGainImageChecked)
                     {
                         fileName = GetValidFilename(folder, name2 + "High_", FILE_EXTENSION_TIFF);
-                        wbmHigh = SaveImageFile(frame, fileName, ImageFormat.Tiff, wbmHigh, frame.GetPixelArray(LanvenoFrame.LanvenoImageType.HighGain), IsTiffCompressionZIPChecked ? TiffCompressOption.Zip : TiffCompressOption.None);
+                        wbmHigh = SaveImageFile(frame, fileName, ImageFormat.Tiff, wbmHigh, frame.GetPixelArray(FliFrame.FliImageType.HighGain), IsTiffCompressionZIPChecked ? TiffCompressOption.Zip : TiffCompressOption.None);
                     }
 
                     if (UseMergedImageChecked)
                     {
                         fileName = GetValidFilename(folder, name2 + "Merge_", FILE_EXTENSION_TIFF);
-                        wbmMerge = SaveImageFile(frame, fileName, ImageFormat.Tiff, wbmMerge, frame.GetPixelArray(LanvenoFrame.LanvenoImageType.Merged), IsTiffCompressionZIPChecked ? TiffCompressOption.Zip : TiffCompressOption.None);
+                        wbmMerge = SaveImageFile(frame, fileName, ImageFormat.Tiff, wbmMerge, frame.GetPixelArray(FliFrame.FliImageType.Merged), IsTiffCompressionZIPChecked ? TiffCompressOption.Zip : TiffCompressOption.None);
                     }
                 }
                 else
                 {
                     fileName = GetValidFilename(folder, name2, FILE_EXTENSION_TIFF);
                     nameList.Add(fileName);
-                    wbm = SaveImageFile(frame, fileName, ImageFormat.Tiff, wbm, frame.GetPixelArray(LanvenoFrame.LanvenoImageType.LowGain), IsTiffCompressionZIPChecked ? TiffCompressOption.Zip : TiffCompressOption.None);
+                    wbm = SaveImageFile(frame, fileName, ImageFormat.Tiff, wbm, frame.GetPixelArray(FliFrame.FliImageType.LowGain), IsTiffCompressionZIPChecked ? TiffCompressOption.Zip : TiffCompressOption.None);
                 }
             }
 
@@ -258,7 +258,7 @@ namespace DrataNo
         /// Every check that matches runs, and the method returns true if at least one of them wrote
         /// a file.
         /// </summary>
-        public bool WriteFile(LanvenoFrame.LanvenoImageType imageType, string fileName, LanvenoFrame frame)
+        public bool WriteFile(FliFrame.FliImageType imageType, string fileName, FliFrame frame)
         {
             BitmapSource wbm = null;
 
@@ -297,11 +297,11 @@ namespace DrataNo
                 if (fileName.EndsWith(FILE_EXTENSION_BIN))
                 {
                     File_Type type = File_Type.RawData;
-                    if (imageType == LanvenoFrame.LanvenoImageType.Raw || imageType == LanvenoFrame.LanvenoImageType.HighGainDummy)
+                    if (imageType == FliFrame.FliImageType.Raw || imageType == FliFrame.FliImageType.HighGainDummy)
                     {
                         type = File_Type.High;
                     }
-                    else if (imageType == LanvenoFrame.LanvenoImageType.LowGain || imageType == LanvenoFrame.LanvenoImageType.LowGainDummy)
+                    else if (imageType == FliFrame.FliImageType.LowGain || imageType == FliFrame.FliImageType.LowGainDummy)
                     {
                         type = File_Type.Low;
                     }
@@ -329,9 +329,9 @@ namespace DrataNo
         /// column 1536. W/8 is integer division, so when W is not a multiple of 8 the last W % 8
         /// columns go into no sector.
         /// </summary>
-        private void WriteFileSectors(LanvenoFrame frame, string folder, List<string> nameList)
+        private void WriteFileSectors(FliFrame frame, string folder, List<string> nameList)
         {
-            LanvenoFrame frameSector = new LanvenoFrame(frame.Camera, 0);
+            FliFrame frameSector = new FliFrame(frame.Camera, 0);
             // Holds a single sector as rows by columns. It is refilled for each sector before it
             // is flattened into frameSector.
             UInt16[,] rawData = new UInt16[frame.FrameAreaWH.H, (frame.FrameAreaWH.W / 8)];
@@ -344,7 +344,7 @@ namespace DrataNo
             // image that is W/8 pixels wide. The savers below use this header rather than the
             // header of the full frame.
             frameSector.FrameMetaData = frame.FrameMetaData;
-            frameSector.FrameAreaWH = new LanvenoPro.LanvenoRectangleWH(0, 0, frame.FrameAreaWH.W / 8, frame.FrameAreaWH.H);
+            frameSector.FrameAreaWH = new FliPro.FliRectangleWH(0, 0, frame.FrameAreaWH.W / 8, frame.FrameAreaWH.H);
             frameSector.FrameMetaData.DataPixelBitDepth = 16;
             frameSector.FrameMetaData.SensorPixelBitDepth = 16;
             frameSector.FrameMetaData.HorizontalPixels = frameSector.FrameAreaWH.W;
@@ -353,8 +353,8 @@ namespace DrataNo
             frameSector.FrameMetaData.HorizontalBinning = 1;
             frameSector.FrameMetaData.VerticalBinning = 1;
             frameSector.FrameMetaData.IsSoftwareBinning = false;
-            frameSector.FrameMetaData.HighGain = lanvenoProCameraManager.ActiveCamera.GetMetadataIndexFromGainIndex(lanvenoProCameraManager.ActiveCamera.HighGainTable, lanvenoProCameraManager.ActiveCamera.HighGainIndex);
-            frameSector.FrameMetaData.LowGain = lanvenoProCameraManager.ActiveCamera.GetMetadataIndexFromGainIndex(lanvenoProCameraManager.ActiveCamera.LowGainTable, lanvenoProCameraManager.ActiveCamera.LowGainIndex);
+            frameSector.FrameMetaData.HighGain = fliProCameraManager.ActiveCamera.GetMetadataIndexFromGainIndex(fliProCameraManager.ActiveCamera.HighGainTable, fliProCameraManager.ActiveCamera.HighGainIndex);
+            frameSector.FrameMetaData.LowGain = fliProCameraManager.ActiveCamera.GetMetadataIndexFromGainIndex(fliProCameraManager.ActiveCamera.LowGainTable, fliProCameraManager.ActiveCamera.LowGainIndex);
 
             for (int x = 0; x < 8; x++)
             {
@@ -364,7 +364,7 @@ namespace DrataNo
                 {
                     for (int xx = 0; xx < frameSector.FrameAreaWH.W; xx++)
                     {
-                        rawData[y, xx] = frame.GetPixel(LanvenoFrame.LanvenoImageType.LowGainDummy, k + xx, y);
+                        rawData[y, xx] = frame.GetPixel(FliFrame.FliImageType.LowGainDummy, k + xx, y);
                     }
                 }
 
@@ -392,7 +392,7 @@ namespace DrataNo
                     name = name.Substring(0, index) + "-Sector" + x.ToString() + name.Substring(index);
                     i++;
 
-                    FITSImageProcessing.SaveFitsFile(name, frameSector, LanvenoFrame.LanvenoImageType.LowGainDummy);
+                    FITSImageProcessing.SaveFitsFile(name, frameSector, FliFrame.FliImageType.LowGainDummy);
                 }
                 if (IsSaveExposureToJPEGFileChecked)
                 {
@@ -401,7 +401,7 @@ namespace DrataNo
                     name = name.Substring(0, index) + "-Sector" + x.ToString() + name.Substring(index);
                     i++;
 
-                    wbm = SaveImageFile8Bit(frameSector, name, ImageFormat.Jpeg, wbm, frameSector.GetTransformedPixelArray(LanvenoFrame.LanvenoImageType.LowGain));
+                    wbm = SaveImageFile8Bit(frameSector, name, ImageFormat.Jpeg, wbm, frameSector.GetTransformedPixelArray(FliFrame.FliImageType.LowGain));
                 }
                 if (IsSaveExposureToPNGFileChecked)
                 {
@@ -410,7 +410,7 @@ namespace DrataNo
                     name = name.Substring(0, index) + "-Sector" + x.ToString() + name.Substring(index);
                     i++;
 
-                    wbm = SaveImageFile(frameSector, name, ImageFormat.Png, wbm, frameSector.GetPixelArray(LanvenoFrame.LanvenoImageType.LowGain));
+                    wbm = SaveImageFile(frameSector, name, ImageFormat.Png, wbm, frameSector.GetPixelArray(FliFrame.FliImageType.LowGain));
                 }
                 if (IsSaveExposureToBINFileChecked)
                 {
@@ -439,7 +439,7 @@ namespace DrataNo
                     name = name.Substring(0, index) + "-Sector" + x.ToString() + name.Substring(index);
                     i++;
 
-                    SaveRAWFile(frameSector.GetPixelArray(LanvenoFrame.LanvenoImageType.LowGain), name);
+                    SaveRAWFile(frameSector.GetPixelArray(FliFrame.FliImageType.LowGain), name);
                 }
                 if (IsSaveExposureToTIFFFileChecked)
                 {
@@ -449,7 +449,7 @@ namespace DrataNo
                     i++;
 
 
-                    wbm = SaveImageFile(frameSector, name, ImageFormat.Tiff, wbm, frameSector.GetPixelArray(LanvenoFrame.LanvenoImageType.LowGain), IsTiffCompressionZIPChecked ? TiffCompressOption.Zip : TiffCompressOption.None);
+                    wbm = SaveImageFile(frameSector, name, ImageFormat.Tiff, wbm, frameSector.GetPixelArray(FliFrame.FliImageType.LowGain), IsTiffCompressionZIPChecked ? TiffCompressOption.Zip : TiffCompressOption.None);
                 }
             }
         }
@@ -459,7 +459,7 @@ namespace DrataNo
         /// exception is swallowed, so a failed write leaves no file or a partial file and gives no
         /// signal to the caller.
         /// </summary>
-        public void SaveBINFile(LanvenoFrame frame, string fileName, File_Type fileType)
+        public void SaveBINFile(FliFrame frame, string fileName, File_Type fileType)
         {
             try
             {
@@ -494,7 +494,7 @@ namespace DrataNo
                 // happens when no raw buffer exists for RawData or Low output. The file then holds
                 // the low-gain dummy image and, unless fileType is Low, the high-gain dummy image
                 // after it.
-                if (lanvenoProCameraManager.SubtractReferenceFiles || lanvenoProCameraManager.ApplyFlatFieldCorrection || lanvenoProCameraManager.UseDSNUFiles || lanvenoProCameraManager.UsePRNUFiles || (frame.RawData == null && (fileType == File_Type.RawData || fileType == File_Type.Low)))
+                if (fliProCameraManager.SubtractReferenceFiles || fliProCameraManager.ApplyFlatFieldCorrection || fliProCameraManager.UseDSNUFiles || fliProCameraManager.UsePRNUFiles || (frame.RawData == null && (fileType == File_Type.RawData || fileType == File_Type.Low)))
                 {
                     hdrMode = frame.FrameMetaData.HDRMode;
                     pixelOrderedImage = frame.FrameMetaData.PixelOrderedImage;
@@ -521,7 +521,7 @@ namespace DrataNo
                     frame.FrameMetaData.DataPixelBitDepth = dataPixelBitDepth;
                     frame.FrameMetaData.SensorPixelBitDepth = sensorPixelBitDepth;
 
-                    pixelData = frame.GetPixelArray(LanvenoFrame.LanvenoImageType.LowGainDummy);
+                    pixelData = frame.GetPixelArray(FliFrame.FliImageType.LowGainDummy);
                     byte[] array;
 
                     if (pixelData != null)
@@ -533,7 +533,7 @@ namespace DrataNo
                         binaryWriter.Write(array);
                     }
 
-                    pixelData = frame.GetPixelArray(LanvenoFrame.LanvenoImageType.HighGainDummy);
+                    pixelData = frame.GetPixelArray(FliFrame.FliImageType.HighGainDummy);
                     if (fileType != File_Type.Low && pixelData != null)
                     {
                         array = new byte[pixelData.Length * 2];
@@ -568,7 +568,7 @@ namespace DrataNo
                             }
                             break;
                         case File_Type.High:
-                            pixelData = frame.GetPixelArray(LanvenoFrame.LanvenoImageType.HighGainDummy);
+                            pixelData = frame.GetPixelArray(FliFrame.FliImageType.HighGainDummy);
                             if (pixelData != null)
                             {
                                 // The same temporary override of the header as above is used, so
@@ -595,7 +595,7 @@ namespace DrataNo
                             }
                             break;
                         case File_Type.Low:
-                            pixelData = frame.GetPixelArray(LanvenoFrame.LanvenoImageType.LowGainDummy);
+                            pixelData = frame.GetPixelArray(FliFrame.FliImageType.LowGainDummy);
                             if (pixelData != null)
                             {
                                 hdrMode = frame.FrameMetaData.HDRMode;
@@ -620,7 +620,7 @@ namespace DrataNo
                             }
                             break;
                         case File_Type.Merged:
-                            pixelData = frame.GetPixelArray(LanvenoFrame.LanvenoImageType.MergedDummy);
+                            pixelData = frame.GetPixelArray(FliFrame.FliImageType.MergedDummy);
                             if (pixelData != null)
                             {
                                 hdrMode = frame.FrameMetaData.HDRMode;
@@ -660,7 +660,7 @@ namespace DrataNo
         /// that bitmap is encoded as it is and targetArray is ignored. The bitmap that was used is
         /// returned so that the caller can pass it back in for the next format.
         /// </summary>
-        public BitmapSource SaveImageFile(LanvenoFrame frame, string fileName, ImageFormat imageFormat, BitmapSource source, UInt16[] targetArray, TiffCompressOption compression = TiffCompressOption.None)
+        public BitmapSource SaveImageFile(FliFrame frame, string fileName, ImageFormat imageFormat, BitmapSource source, UInt16[] targetArray, TiffCompressOption compression = TiffCompressOption.None)
         {
             if (source == null)
             {

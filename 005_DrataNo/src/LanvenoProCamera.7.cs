@@ -15,14 +15,14 @@ namespace DrataNo
     using System.Drawing;
     using System.Drawing.Imaging;
     using System.Linq;
-    using PC = DrataNo.LanvenoProCameraManager.PC_EVENTS;
-    using PN = DrataNo.LanvenoProCameraManager.PC_NAMES;
-    using FC = DrataNo.LanvenoProCameraManager.FrameCount;
+    using PC = DrataNo.FliProCameraManager.PC_EVENTS;
+    using PN = DrataNo.FliProCameraManager.PC_NAMES;
+    using FC = DrataNo.FliProCameraManager.FrameCount;
 
-    public partial class LanvenoProCamera : LanvenoPro
+    public partial class FliProCamera : FliPro
     {
         #region WriteFiles
-        public System.Windows.Media.Imaging.BitmapSource SaveImageFile8Bit(LanvenoFrame frame, string fileName, System.Drawing.Imaging.ImageFormat imageFormat, System.Windows.Media.Imaging.BitmapSource source, byte[] targetArray)
+        public System.Windows.Media.Imaging.BitmapSource SaveImageFile8Bit(FliFrame frame, string fileName, System.Drawing.Imaging.ImageFormat imageFormat, System.Windows.Media.Imaging.BitmapSource source, byte[] targetArray)
         {
             // A source passed in is used as it is, and targetArray is ignored. The returned source
             // lets the caller reuse the same image for other formats.
@@ -89,7 +89,7 @@ namespace DrataNo
             return source;
         }
 
-        public void SaveJPEGFile(LanvenoFrame frame, string fileName, System.Drawing.Imaging.ImageFormat imageFormat)
+        public void SaveJPEGFile(FliFrame frame, string fileName, System.Drawing.Imaging.ImageFormat imageFormat)
         {
             System.Windows.Media.Imaging.BitmapSource sourceFrame = null;
 
@@ -142,7 +142,7 @@ namespace DrataNo
             }
         }
 
-        public void SaveMetadataFile(LanvenoFrame frame, string fileName)
+        public void SaveMetadataFile(FliFrame frame, string fileName)
         {
             string textLine;
             textLine = frame.FrameMetaData.ToString();
@@ -243,15 +243,15 @@ namespace DrataNo
             return endianArray;
         }
 
-        public void GetRawDataFromBitmapSourceJPEG(LanvenoFrame lanvenoFrame, System.Windows.Media.Imaging.BitmapSource bitmapSource)
+        public void GetRawDataFromBitmapSourceJPEG(FliFrame fliFrame, System.Windows.Media.Imaging.BitmapSource bitmapSource)
         {
-            LanvenoProFrameMetadata frameMetadata = new LanvenoProFrameMetadata();
+            FliProFrameMetadata frameMetadata = new FliProFrameMetadata();
             // Two bytes per pixel, because the raw data holds 16-bit samples even though the JPEG
             // source has one byte per pixel.
             int rowLength = Convert.ToInt32(bitmapSource.PixelWidth * 2);
             int imageLength = rowLength * bitmapSource.PixelHeight;
 
-            lanvenoFrame.RawDataLength = (uint)(imageLength + frameMetadata.MetadataLength);
+            fliFrame.RawDataLength = (uint)(imageLength + frameMetadata.MetadataLength);
 
             frameMetadata.SensorPixelBitDepth = 16;
             frameMetadata.DataPixelBitDepth = 16;
@@ -288,13 +288,13 @@ namespace DrataNo
             frameMetadata.FrameNumber = 1;
             frameMetadata.FirmwareVersion = GetFWRevision();
 
-            lanvenoFrame.FrameMetaData = frameMetadata;
+            fliFrame.FrameMetaData = frameMetadata;
 
             byte[] metadataArray = frameMetadata.GetByteArray(false);
             // Layout of RawData: the metadata block first, then the pixel data starting at
             // MetadataLength.
-            lanvenoFrame.RawData = new byte[(int)lanvenoFrame.RawDataLength];
-            Buffer.BlockCopy(metadataArray, 0, lanvenoFrame.RawData, 0, frameMetadata.MetadataLength);
+            fliFrame.RawData = new byte[(int)fliFrame.RawDataLength];
+            Buffer.BlockCopy(metadataArray, 0, fliFrame.RawData, 0, frameMetadata.MetadataLength);
 
             byte[] tempArray8 = new byte[bitmapSource.PixelWidth * bitmapSource.PixelHeight];
             ushort[] tempArray16 = new ushort[bitmapSource.PixelWidth * bitmapSource.PixelHeight];
@@ -308,32 +308,32 @@ namespace DrataNo
                 tempArray16[ii] = BitConverter.ToUInt16(new byte[] { tempArray8[ii], 0 }, 0);
             }
 
-            Buffer.BlockCopy(tempArray16, 0, lanvenoFrame.RawData, frameMetadata.MetadataLength, imageLength);
+            Buffer.BlockCopy(tempArray16, 0, fliFrame.RawData, frameMetadata.MetadataLength, imageLength);
         }
-        public void GetRawDataFromBitmapSourceTIFF(LanvenoFrame lanvenoFrame, System.Windows.Media.Imaging.BitmapSource bitmapSource, bool isLittleEndian, CameraType cameraType)
+        public void GetRawDataFromBitmapSourceTIFF(FliFrame fliFrame, System.Windows.Media.Imaging.BitmapSource bitmapSource, bool isLittleEndian, CameraType cameraType)
         {
             // will need to extract meta data if available
-            LanvenoProFrameMetadata frameMetadata = new LanvenoProFrameMetadata(lanvenoFrame.RawMetaData, cameraType);
+            FliProFrameMetadata frameMetadata = new FliProFrameMetadata(fliFrame.RawMetaData, cameraType);
             // Formats of 8 bits per pixel use 1 byte; every other format is counted as 2 bytes per
             // pixel. That includes 32-bit, which is packed down to 16 bits below.
             int bytesPerPixel = bitmapSource.Format.BitsPerPixel == 8 ? 1 : 2;
             int rowLength = Convert.ToInt32(bitmapSource.PixelWidth * bytesPerPixel);
             int imageLength = rowLength * bitmapSource.PixelHeight;
-            int magicNumber = LanvenoProFrameMetadata.GetMetadataMagicNumberFromArray(lanvenoFrame.RawMetaData);
+            int magicNumber = FliProFrameMetadata.GetMetadataMagicNumberFromArray(fliFrame.RawMetaData);
 
-            lanvenoFrame.RawDataLength = (uint)(imageLength + frameMetadata.MetadataLength);
+            fliFrame.RawDataLength = (uint)(imageLength + frameMetadata.MetadataLength);
 
             // Repair any missing Meta Data; Need to have correct Temperature Info
             if (frameMetadata.MagicNumber != 1298494561L)
             {
-                frameMetadata = new LanvenoProFrameMetadata();
-                lanvenoFrame.RawDataLength = (uint)(imageLength + frameMetadata.MetadataLength);
+                frameMetadata = new FliProFrameMetadata();
+                fliFrame.RawDataLength = (uint)(imageLength + frameMetadata.MetadataLength);
 
                 frameMetadata.SensorPixelBitDepth = bitmapSource.Format.BitsPerPixel;
                 frameMetadata.DataPixelBitDepth = bitmapSource.Format.BitsPerPixel;
 
-                frameMetadata.LowGain = lanvenoProCameraManager.DisplayCamera.GetGainValueFromMetadataIndex(lanvenoProCameraManager.ActiveCamera.LowGainTable, lanvenoProCameraManager.ActiveCamera.LowGainIndex).Index;
-                frameMetadata.HighGain = lanvenoProCameraManager.DisplayCamera.GetGainValueFromMetadataIndex(lanvenoProCameraManager.ActiveCamera.HighGainTable, lanvenoProCameraManager.ActiveCamera.HighGainIndex).Index; 
+                frameMetadata.LowGain = fliProCameraManager.DisplayCamera.GetGainValueFromMetadataIndex(fliProCameraManager.ActiveCamera.LowGainTable, fliProCameraManager.ActiveCamera.LowGainIndex).Index;
+                frameMetadata.HighGain = fliProCameraManager.DisplayCamera.GetGainValueFromMetadataIndex(fliProCameraManager.ActiveCamera.HighGainTable, fliProCameraManager.ActiveCamera.HighGainIndex).Index; 
                 frameMetadata.PostDummyPixelsPerRow= 0;
                 frameMetadata.HDRMode =  false;
                 frameMetadata.SetPaddedModel(Model);
@@ -371,12 +371,12 @@ namespace DrataNo
                 frameMetadata.FirmwareVersion = GetFWRevision();
             }
 
-            lanvenoFrame.FrameMetaData = frameMetadata;
+            fliFrame.FrameMetaData = frameMetadata;
 
             // Now setup the array to put the 16 bit into the array versus the 8 bit into array.
             byte[] metadataArray = frameMetadata.GetByteArray(false);
-            lanvenoFrame.RawData = new byte[(int)lanvenoFrame.RawDataLength];
-            Buffer.BlockCopy(metadataArray, 0, lanvenoFrame.RawData, 0, frameMetadata.MetadataLength);
+            fliFrame.RawData = new byte[(int)fliFrame.RawDataLength];
+            Buffer.BlockCopy(metadataArray, 0, fliFrame.RawData, 0, frameMetadata.MetadataLength);
 
             ushort[] tempArray16 = new ushort[bitmapSource.PixelWidth * bitmapSource.PixelHeight];
 
@@ -393,21 +393,21 @@ namespace DrataNo
                 }
 
                 byte[] endianArray = GetEndianArray(tempArray16, frameMetadata.PixelOrderedImage);
-                Buffer.BlockCopy(endianArray, 0, lanvenoFrame.RawData, frameMetadata.MetadataLength, imageLength);
+                Buffer.BlockCopy(endianArray, 0, fliFrame.RawData, frameMetadata.MetadataLength, imageLength);
 
             }
             else if (bitmapSource.Format.BitsPerPixel == 16)
             {
                 bitmapSource.CopyPixels(tempArray16, rowLength, 0);
                 byte[] endianArray = GetEndianArray(tempArray16, frameMetadata.PixelOrderedImage);
-                Buffer.BlockCopy(endianArray, 0, lanvenoFrame.RawData, frameMetadata.MetadataLength, imageLength);
+                Buffer.BlockCopy(endianArray, 0, fliFrame.RawData, frameMetadata.MetadataLength, imageLength);
             }
             else
             {
                 Byte[] tempArray8 = new byte[bitmapSource.PixelWidth * bitmapSource.PixelHeight];
 
                 bitmapSource.CopyPixels(tempArray8, rowLength, 0);
-                Buffer.BlockCopy(tempArray8, 0, lanvenoFrame.RawData, frameMetadata.MetadataLength, imageLength);
+                Buffer.BlockCopy(tempArray8, 0, fliFrame.RawData, frameMetadata.MetadataLength, imageLength);
             }
 
         }
@@ -498,7 +498,7 @@ namespace DrataNo
 
         private void WriteFileThread()
         {
-            LanvenoProCameraManager.NameThread("WriteFileThread");
+            FliProCameraManager.NameThread("WriteFileThread");
 
             // The current entry stays at the head of the list while it is being written and is
             // removed only by PopWriteFile after the write, so the list never reaches zero
@@ -509,11 +509,11 @@ namespace DrataNo
                 WriteFileFromClass(writeFileSettings);
                 writeFileSettings.Frame.IsWrittenToDisk = true;
                 writeFileSettings.Frame.IsWritePending = false;
-                lanvenoProCameraManager.DisplayCamera.SetFrameIsInUse(writeFileSettings.Frame, lanvenoProCameraManager.TestRoutineActive);
+                fliProCameraManager.DisplayCamera.SetFrameIsInUse(writeFileSettings.Frame, fliProCameraManager.TestRoutineActive);
 
-                lanvenoProCameraManager.FilesRemaining = GetRemainingFramesCount();
+                fliProCameraManager.FilesRemaining = GetRemainingFramesCount();
 
-                if ((lanvenoProCameraManager.DisplayCamera.FrameCountType == LanvenoFrameCount.CONTINUOUS) && (lanvenoProCameraManager.PurgeFilesInContinuous))
+                if ((fliProCameraManager.DisplayCamera.FrameCountType == FliFrameCount.CONTINUOUS) && (fliProCameraManager.PurgeFilesInContinuous))
                 {
                     DirectoryInfo di = new DirectoryInfo(writeFileSettings.Folder);
                     List<FileInfo> files = di.EnumerateFiles().OrderBy(x => x.CreationTime).ToList();
@@ -539,13 +539,13 @@ namespace DrataNo
                 }
                 // Clamped at 0 so that a remaining count larger than the maximum never gives a
                 // negative progress value.
-                lanvenoProCameraManager.FileProgressValue = Math.Max(0, lanvenoProCameraManager.FileProgressMaximum - lanvenoProCameraManager.FilesRemaining);
+                fliProCameraManager.FileProgressValue = Math.Max(0, fliProCameraManager.FileProgressMaximum - fliProCameraManager.FilesRemaining);
             }
             LogEvent("WriteFileThread done.");
-            lanvenoProCameraManager.FilesRemaining = GetRemainingFramesCount();
+            fliProCameraManager.FilesRemaining = GetRemainingFramesCount();
             // The event argument is true only when no frames are left to write once the thread has
             // finished.
-            lanvenoProCameraManager.OnActiveBackgroundWriteFile(new LanvenoProCameraManager.ActiveBackgroundWriteFileEventArgs(lanvenoProCameraManager.FilesRemaining == 0));
+            fliProCameraManager.OnActiveBackgroundWriteFile(new FliProCameraManager.ActiveBackgroundWriteFileEventArgs(fliProCameraManager.FilesRemaining == 0));
         }
     }
 }

@@ -9,7 +9,7 @@ using CalteBex;
 
 namespace DrataNo
 {
-    public partial class LanvenoProCamera : LanvenoPro
+    public partial class FliProCamera : FliPro
     {
         public long MagicNumber { get; set; }
         public int NVLength { get; set; }
@@ -346,9 +346,9 @@ namespace DrataNo
         {
             // The manager singleton is fetched here if it has not been set yet, because the timer
             // and connect code dereference it.
-            if (lanvenoProCameraManager == null)
+            if (fliProCameraManager == null)
             {
-                lanvenoProCameraManager = LanvenoProCameraManager.Instance;
+                fliProCameraManager = FliProCameraManager.Instance;
             }
             ForcePropertyChange = isForce;
         }
@@ -400,7 +400,7 @@ namespace DrataNo
                 SetIsCapturingLocked(true);
                 IsAborted = false;
 
-                if (FrameCountType == LanvenoFrameCount.STREAM_SINGLE || FrameCountType == LanvenoFrameCount.STREAM_MULTIPLE || FrameCountType == LanvenoFrameCount.STREAM_CONTINUOUS)
+                if (FrameCountType == FliFrameCount.STREAM_SINGLE || FrameCountType == FliFrameCount.STREAM_MULTIPLE || FrameCountType == FliFrameCount.STREAM_CONTINUOUS)
                 {
                     start = StartStreaming();
                 }
@@ -487,7 +487,7 @@ namespace DrataNo
             int retVal = 0;
             string status = string.Empty;
 
-            LanvenoProCameraManager.NameThread("TemperatureStatusTimerEvent");
+            FliProCameraManager.NameThread("TemperatureStatusTimerEvent");
             // Holding ImageCaptureLock serializes this tick with SetIsCapturingLocked and
             // ImageCaptureActive, so IsCapturing cannot change partway through a check.
             lock (ImageCaptureLock)
@@ -530,34 +530,34 @@ namespace DrataNo
                         // further down at the end of this block.
                         if (retVal >= 0)
                         {
-                            if (lanvenoProCameraManager.IsCheckedAutoForceTraining && !FirstTraining)
+                            if (fliProCameraManager.IsCheckedAutoForceTraining && !FirstTraining)
                             {
                                 // Training is forced once when the sensor first comes within ±0.2
                                 // of TargetTemperature. For example, with a target of -10,
                                 // readings of -10.19 through -9.81 qualify. That temperature then
                                 // becomes the reference for the drift band.
-                                if (!lanvenoProCameraManager.AutoForceTrainingTargetReached &&
+                                if (!fliProCameraManager.AutoForceTrainingTargetReached &&
                                     (Temperature > TargetTemperature - 0.2 && Temperature < TargetTemperature + 0.2))
                                 {
-                                    lanvenoProCameraManager.AutoForceTrainingTargetReached = true;
-                                    lanvenoProCameraManager.AutoForceTrainingLastTargetTemperature = TargetTemperature;
+                                    fliProCameraManager.AutoForceTrainingTargetReached = true;
+                                    fliProCameraManager.AutoForceTrainingLastTargetTemperature = TargetTemperature;
                                     PreviousXilinxTemperature = xt;
                                     ForceTraining(this);
                                 }
-                                else if (!lanvenoProCameraManager.AutoForceTrainingTargetReached &&
-                                    (Temperature > lanvenoProCameraManager.AutoForceTrainingLastTargetTemperature - lanvenoProCameraManager.AutoForceRangeTemperature &&
-                                    Temperature < lanvenoProCameraManager.AutoForceTrainingLastTargetTemperature + lanvenoProCameraManager.AutoForceRangeTemperature))
+                                else if (!fliProCameraManager.AutoForceTrainingTargetReached &&
+                                    (Temperature > fliProCameraManager.AutoForceTrainingLastTargetTemperature - fliProCameraManager.AutoForceRangeTemperature &&
+                                    Temperature < fliProCameraManager.AutoForceTrainingLastTargetTemperature + fliProCameraManager.AutoForceRangeTemperature))
                                 {
                                     if (String.IsNullOrEmpty(CameraStatusText) || CameraStatusText.Contains("Force Training"))
                                     {
                                         PublishStatus("", false);
                                     }
                                 }
-                                else if (Temperature < lanvenoProCameraManager.AutoForceTrainingLastTargetTemperature - lanvenoProCameraManager.AutoForceRangeTemperature ||
-                                    Temperature > lanvenoProCameraManager.AutoForceTrainingLastTargetTemperature + lanvenoProCameraManager.AutoForceRangeTemperature)
+                                else if (Temperature < fliProCameraManager.AutoForceTrainingLastTargetTemperature - fliProCameraManager.AutoForceRangeTemperature ||
+                                    Temperature > fliProCameraManager.AutoForceTrainingLastTargetTemperature + fliProCameraManager.AutoForceRangeTemperature)
                                 {
-                                    lanvenoProCameraManager.AutoForceTrainingTargetReached = false;
-                                    lanvenoProCameraManager.AutoForceTrainingLastTargetTemperature = Temperature;
+                                    fliProCameraManager.AutoForceTrainingTargetReached = false;
+                                    fliProCameraManager.AutoForceTrainingLastTargetTemperature = Temperature;
                                     PreviousXilinxTemperature = xt;
                                     ForceTraining(this);
                                 }
@@ -570,27 +570,27 @@ namespace DrataNo
                                 }
                             }
 
-                            if (lanvenoProCameraManager.IsCheckedForceTrainOnXilinx && !FirstTraining)
+                            if (fliProCameraManager.IsCheckedForceTrainOnXilinx && !FirstTraining)
                             {
                                 // Training is also forced when the board temperature has moved
                                 // more than AutoForceTrainOnXilinxTemperature away from the value
                                 // recorded at the last forced training. In this block that
                                 // recorded value is refreshed only by the Xilinx rule itself,
                                 // though the rules above also refresh it.
-                                if (xt < PreviousXilinxTemperature - lanvenoProCameraManager.AutoForceTrainOnXilinxTemperature ||
-                                    xt > PreviousXilinxTemperature + lanvenoProCameraManager.AutoForceTrainOnXilinxTemperature)
+                                if (xt < PreviousXilinxTemperature - fliProCameraManager.AutoForceTrainOnXilinxTemperature ||
+                                    xt > PreviousXilinxTemperature + fliProCameraManager.AutoForceTrainOnXilinxTemperature)
                                 {
                                     PreviousXilinxTemperature = xt;
                                     ForceTraining(this);
                                 }
                             }
 
-                            if (lanvenoProCameraManager.IsCheckedAutoForceTrainingMinutes && !FirstTraining)
+                            if (fliProCameraManager.IsCheckedAutoForceTrainingMinutes && !FirstTraining)
                             {
                                 // This is a time-based retrain. The rule checks elapsed minutes
                                 // since LastForceTrainingTime, and it can fire on the same tick as
                                 // the temperature rules, which would force a second training.
-                                if ((DateTime.Now - lanvenoProCameraManager.LastForceTrainingTime).TotalMinutes > lanvenoProCameraManager.AutoForceTrainingMinutes)
+                                if ((DateTime.Now - fliProCameraManager.LastForceTrainingTime).TotalMinutes > fliProCameraManager.AutoForceTrainingMinutes)
                                 {
                                     ForceTraining(this);
                                 }
@@ -632,7 +632,7 @@ namespace DrataNo
                                 retVal = GetStatusPCIe(ref linkStatus);
                                 if (retVal >= 0)
                                 {
-                                    lanvenoProCameraManager.ExposureStatusText = "QSFP: 0x" + linkStatus.ToString("X8") ;
+                                    fliProCameraManager.ExposureStatusText = "QSFP: 0x" + linkStatus.ToString("X8") ;
                                 }
 
                             }
@@ -709,12 +709,12 @@ namespace DrataNo
 
         protected void OnConnectBase()
         {
-            Shutter = LanvenoShutterControl.CLOSE;
+            Shutter = FliShutterControl.CLOSE;
             ReadErrorEncountered = false;
-            TemperatureStatusTimer.Enabled = lanvenoProCameraManager.TemperatureTimerActive;
+            TemperatureStatusTimer.Enabled = fliProCameraManager.TemperatureTimerActive;
         }
 
-        public virtual LanvenoRectangle OverScanData(LanvenoRectangle rec)
+        public virtual FliRectangle OverScanData(FliRectangle rec)
         {
             return rec;
         }
@@ -789,18 +789,18 @@ namespace DrataNo
             HwVersion = 0;
             FwVersion = 0;
             Model = "";
-            ArrayArea = new LanvenoRectangle();
-            VisibleArea = new LanvenoRectangle();
+            ArrayArea = new FliRectangle();
+            VisibleArea = new FliRectangle();
             // ImageArea refers to the same rectangle object as VisibleArea after a reset.
             ImageArea = VisibleArea;
-            PixelSize = new LanvenoPixelSize();
-            ColorPattern = LanvenoBayerPattern.NONE;
-            Shutter = LanvenoShutterControl.CLOSE;
+            PixelSize = new FliPixelSize();
+            ColorPattern = FliBayerPattern.NONE;
+            Shutter = FliShutterControl.CLOSE;
             TDIRate = 0;
             HBin = 1;
             VBin = 1;
-            FrameCountType = LanvenoFrameCount.SINGLE;
-            FrameType = LanvenoFrameType.NORMAL;
+            FrameCountType = FliFrameCount.SINGLE;
+            FrameType = FliFrameType.NORMAL;
             NFlushes = 1;
             VideoModeEnabled = false;
         }

@@ -8,11 +8,11 @@ using CalteBex;
 
 namespace DrataNo
 {
-    public class LanvenoProCameraFromFile : LanvenoProCamera
+    public class FliProCameraFromFile : FliProCamera
     {
-        public LanvenoProCameraFromFile(String filename = "")
+        public FliProCameraFromFile(String filename = "")
         {
-            this.Type = LanvenoPro.CameraType.FILE;
+            this.Type = FliPro.CameraType.FILE;
 
             this.FileName = filename;
 
@@ -20,8 +20,8 @@ namespace DrataNo
             // directory.
             this.SerialNumber = Path.GetFileName(filename);
 
-            SetDefaultLanvenoFrameCountList();
-            this.SetDefaultLanvenoFrameTypeList();
+            SetDefaultFliFrameCountList();
+            this.SetDefaultFliFrameTypeList();
             this.SetDefaultSupportedModes();
 
             this.SetDefaultSupportedPixelFormats();
@@ -34,18 +34,18 @@ namespace DrataNo
         /// </summary>
         protected override void Initialize()
         {
-            LanvenoFrameCountList = new ObservableCollection<LanvenoPro.LanvenoFrameCountNameValueClass>();
-            LanvenoFrameCountList.Add(new LanvenoPro.LanvenoFrameCountNameValueClass("Normal", LanvenoPro.LanvenoFrameCount.SINGLE));
-            LanvenoFrameCountList.Add(new LanvenoPro.LanvenoFrameCountNameValueClass("Multiple", LanvenoPro.LanvenoFrameCount.MULTIPLE));
-            LanvenoFrameCountList.Add(new LanvenoPro.LanvenoFrameCountNameValueClass("Continuous", LanvenoPro.LanvenoFrameCount.CONTINUOUS));
+            FliFrameCountList = new ObservableCollection<FliPro.FliFrameCountNameValueClass>();
+            FliFrameCountList.Add(new FliPro.FliFrameCountNameValueClass("Normal", FliPro.FliFrameCount.SINGLE));
+            FliFrameCountList.Add(new FliPro.FliFrameCountNameValueClass("Multiple", FliPro.FliFrameCount.MULTIPLE));
+            FliFrameCountList.Add(new FliPro.FliFrameCountNameValueClass("Continuous", FliPro.FliFrameCount.CONTINUOUS));
 
-            LanvenoFrameTypeList = new ObservableCollection<LanvenoPro.LanvenoFrameTypeNameValueClass>();
-            LanvenoFrameTypeList.Add(new LanvenoPro.LanvenoFrameTypeNameValueClass("Normal", LanvenoPro.LanvenoFrameType.NORMAL));
-            LanvenoFrameTypeList.Add(new LanvenoPro.LanvenoFrameTypeNameValueClass("Flat", LanvenoPro.LanvenoFrameType.FLAT));
-            LanvenoFrameTypeList.Add(new LanvenoPro.LanvenoFrameTypeNameValueClass("Dark", LanvenoPro.LanvenoFrameType.DARK));
-            LanvenoFrameTypeList.Add(new LanvenoPro.LanvenoFrameTypeNameValueClass("Flood", LanvenoPro.LanvenoFrameType.FLOOD));
-            LanvenoFrameTypeList.Add(new LanvenoPro.LanvenoFrameTypeNameValueClass("RBI_Flush", LanvenoPro.LanvenoFrameType.RBI_FLUSH));
-            LanvenoFrameTypeList.Add(new LanvenoPro.LanvenoFrameTypeNameValueClass("Bias", LanvenoPro.LanvenoFrameType.BIAS));
+            FliFrameTypeList = new ObservableCollection<FliPro.FliFrameTypeNameValueClass>();
+            FliFrameTypeList.Add(new FliPro.FliFrameTypeNameValueClass("Normal", FliPro.FliFrameType.NORMAL));
+            FliFrameTypeList.Add(new FliPro.FliFrameTypeNameValueClass("Flat", FliPro.FliFrameType.FLAT));
+            FliFrameTypeList.Add(new FliPro.FliFrameTypeNameValueClass("Dark", FliPro.FliFrameType.DARK));
+            FliFrameTypeList.Add(new FliPro.FliFrameTypeNameValueClass("Flood", FliPro.FliFrameType.FLOOD));
+            FliFrameTypeList.Add(new FliPro.FliFrameTypeNameValueClass("RBI_Flush", FliPro.FliFrameType.RBI_FLUSH));
+            FliFrameTypeList.Add(new FliPro.FliFrameTypeNameValueClass("Bias", FliPro.FliFrameType.BIAS));
 
         }
 
@@ -59,7 +59,7 @@ namespace DrataNo
         /// This decodes a TIFF held in memory into the given frame. The frame's RawMetaData must
         /// already be set, because the decoding step reads the metadata from it.
         /// </summary>
-        public void ProcessDataFromTiff(LanvenoFrame lanvenoFrame, byte[] byteArray)
+        public void ProcessDataFromTiff(FliFrame fliFrame, byte[] byteArray)
         {
             var ms = new MemoryStream(byteArray);
 
@@ -77,17 +77,17 @@ namespace DrataNo
             // Only "II" sets isLittleEndian, so any other header is handled as big-endian.
             var isLittleEndian = cValue[0] == LITTLE_ENDIAN_VALUE && cValue[1] == LITTLE_ENDIAN_VALUE;
 
-            GetRawDataFromBitmapSourceTIFF(lanvenoFrame, bitmapSource, isLittleEndian, lanvenoFrame.Camera.Type);
+            GetRawDataFromBitmapSourceTIFF(fliFrame, bitmapSource, isLittleEndian, fliFrame.Camera.Type);
 
-            lanvenoFrame.UnscrambleImage = false;
-            lanvenoFrame.UnscrambleImageBandWidth = 0;
-            lanvenoFrame.IsValid = true;
+            fliFrame.UnscrambleImage = false;
+            fliFrame.UnscrambleImageBandWidth = 0;
+            fliFrame.IsValid = true;
         }
 
-        public LanvenoFrame ProcessFileData(String fileName = "", int width = 0, int height = 0)
+        public FliFrame ProcessFileData(String fileName = "", int width = 0, int height = 0)
         {
             // This initial frame is replaced in every branch except when the file cannot be read.
-            LanvenoFrame lanvenoFrame = new LanvenoFrame(this, 0); ;
+            FliFrame fliFrame = new FliFrame(this, 0); ;
             var startTime = DateTime.Now;
 
             // An empty argument falls back to the file name given to the constructor.
@@ -124,14 +124,14 @@ namespace DrataNo
 
                 // A fresh frame is created here, and the one built at the top of the method is
                 // discarded for this path.
-                lanvenoFrame = new LanvenoFrame(this, 0);
-                lanvenoFrame.RawMetaData = cValue;
+                fliFrame = new FliFrame(this, 0);
+                fliFrame.RawMetaData = cValue;
 
-                GetRawDataFromBitmapSourceTIFF(lanvenoFrame, bitmapSource, isLittleEndian, LanvenoPro.CameraType.FILE);
+                GetRawDataFromBitmapSourceTIFF(fliFrame, bitmapSource, isLittleEndian, FliPro.CameraType.FILE);
 
-                lanvenoFrame.UnscrambleImage = false;
-                lanvenoFrame.UnscrambleImageBandWidth = 0;
-                lanvenoFrame.IsValid = true;
+                fliFrame.UnscrambleImage = false;
+                fliFrame.UnscrambleImageBandWidth = 0;
+                fliFrame.IsValid = true;
 
             }
             //
@@ -145,12 +145,12 @@ namespace DrataNo
                     BitmapCacheOption.Default);
                 var bitmapSource = decoder.Frames[0];
 
-                lanvenoFrame = new LanvenoFrame(this, 0);
-                GetRawDataFromBitmapSourceJPEG(lanvenoFrame, bitmapSource);
+                fliFrame = new FliFrame(this, 0);
+                GetRawDataFromBitmapSourceJPEG(fliFrame, bitmapSource);
 
-                lanvenoFrame.UnscrambleImage = false;
-                lanvenoFrame.UnscrambleImageBandWidth = 0;
-                lanvenoFrame.IsValid = true;
+                fliFrame.UnscrambleImage = false;
+                fliFrame.UnscrambleImageBandWidth = 0;
+                fliFrame.IsValid = true;
 
             }
             //
@@ -164,37 +164,37 @@ namespace DrataNo
                     BitmapCacheOption.Default);
                 var bitmapSource = decoder.Frames[0];
 
-                lanvenoFrame = new LanvenoFrame(this, 0);
-                GetRawDataFromBitmapSource(lanvenoFrame, bitmapSource);
+                fliFrame = new FliFrame(this, 0);
+                GetRawDataFromBitmapSource(fliFrame, bitmapSource);
 
-                lanvenoFrame.UnscrambleImage = false;
-                lanvenoFrame.UnscrambleImageBandWidth = 0;
-                lanvenoFrame.IsValid = true;
+                fliFrame.UnscrambleImage = false;
+                fliFrame.UnscrambleImageBandWidth = 0;
+                fliFrame.IsValid = true;
 
             }
             else if (fileName.IndexOf(".f", StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 var cFITS = new FITSImageProcessing();
-                lanvenoFrame = cFITS.OpenFitsFile(this, fileName);
+                fliFrame = cFITS.OpenFitsFile(this, fileName);
 
-                lanvenoFrame.UnscrambleImage = false;
-                lanvenoFrame.UnscrambleImageBandWidth = 0;
-                lanvenoFrame.IsValid = true;
+                fliFrame.UnscrambleImage = false;
+                fliFrame.UnscrambleImageBandWidth = 0;
+                fliFrame.IsValid = true;
 
             }
             else if (fileName.IndexOf(FILE_EXTENSION_RAW, StringComparison.OrdinalIgnoreCase) >= 0)
             {
-                lanvenoFrame = new LanvenoFrame(this, 0);
+                fliFrame = new FliFrame(this, 0);
 
-                lanvenoFrame.RawData = File.ReadAllBytes(fileName);
-                lanvenoFrame.RawDataLength = (uint)lanvenoFrame.RawData.Length;
+                fliFrame.RawData = File.ReadAllBytes(fileName);
+                fliFrame.RawDataLength = (uint)fliFrame.RawData.Length;
 
-                lanvenoFrame.FrameMetaData = new LanvenoProFrameMetadata();
+                fliFrame.FrameMetaData = new FliProFrameMetadata();
 
                 // A raw file carries no dimensions, so the caller must pass width and height whose
                 // product equals the file length in bytes. For example, a 100 x 50 image needs a
                 // 5000-byte file. If the sizes do not match, the method returns null.
-                if (width * height != lanvenoFrame.RawDataLength)
+                if (width * height != fliFrame.RawDataLength)
                 {
                     MessageBox.Show("Raw files do not contain image dimensions", "Warning", MessageBoxButton.OK,
                    MessageBoxImage.Warning, MessageBoxResult.OK, MessageBoxOptions.DefaultDesktopOnly);
@@ -202,28 +202,28 @@ namespace DrataNo
                     return null;
                 }
 
-                lanvenoFrame.UnscrambleImage = false;
+                fliFrame.UnscrambleImage = false;
 
-                lanvenoFrame.FrameMetaData.DataPixelBitDepth = 16;
-                lanvenoFrame.FrameMetaData.SensorPixelBitDepth = 16;
-                lanvenoFrame.FrameMetaData.PostDummyPixelsPerRow = 0;
-                lanvenoFrame.FrameMetaData.CameraModel = EMPTY_MODEL;
-                lanvenoFrame.FrameMetaData.CameraSerialNumber = EMPTY_MODEL;
-                lanvenoFrame.FrameMetaData.DataZeroPoint = 0;
-                lanvenoFrame.FrameMetaData.HorizontalPixels = width;
-                lanvenoFrame.FrameMetaData.VerticalPixels = height;
-                lanvenoFrame.FrameMetaData.PixelOrderedImage = true;
+                fliFrame.FrameMetaData.DataPixelBitDepth = 16;
+                fliFrame.FrameMetaData.SensorPixelBitDepth = 16;
+                fliFrame.FrameMetaData.PostDummyPixelsPerRow = 0;
+                fliFrame.FrameMetaData.CameraModel = EMPTY_MODEL;
+                fliFrame.FrameMetaData.CameraSerialNumber = EMPTY_MODEL;
+                fliFrame.FrameMetaData.DataZeroPoint = 0;
+                fliFrame.FrameMetaData.HorizontalPixels = width;
+                fliFrame.FrameMetaData.VerticalPixels = height;
+                fliFrame.FrameMetaData.PixelOrderedImage = true;
 
-                lanvenoFrame.FrameMetaData.HDRMode = false;
-                lanvenoFrame.FrameMetaData.ImageStopRow = height - 1;
-                lanvenoFrame.FrameMetaData.ImageStopColumn = width - 1;
-                lanvenoFrame.FrameMetaData.ImageStartColumnOriginal = lanvenoFrame.FrameMetaData.ImageStartColumn;
-                lanvenoFrame.FrameMetaData.ImageStopColumnOriginal = lanvenoFrame.FrameMetaData.ImageStopColumn;
-                lanvenoFrame.FrameMetaData.FrameNumber = 1;
-                lanvenoFrame.FrameMetaData.PostDummyPixelsPerRow = 0;
-                lanvenoFrame.FrameMetaData.HorizontalBinning = 1;
-                lanvenoFrame.FrameMetaData.VerticalBinning = 1;
-                lanvenoFrame.FrameMetaData.IsSoftwareBinning = false;
+                fliFrame.FrameMetaData.HDRMode = false;
+                fliFrame.FrameMetaData.ImageStopRow = height - 1;
+                fliFrame.FrameMetaData.ImageStopColumn = width - 1;
+                fliFrame.FrameMetaData.ImageStartColumnOriginal = fliFrame.FrameMetaData.ImageStartColumn;
+                fliFrame.FrameMetaData.ImageStopColumnOriginal = fliFrame.FrameMetaData.ImageStopColumn;
+                fliFrame.FrameMetaData.FrameNumber = 1;
+                fliFrame.FrameMetaData.PostDummyPixelsPerRow = 0;
+                fliFrame.FrameMetaData.HorizontalBinning = 1;
+                fliFrame.FrameMetaData.VerticalBinning = 1;
+                fliFrame.FrameMetaData.IsSoftwareBinning = false;
 
             }
             else if (fileName.IndexOf(".bmp", StringComparison.OrdinalIgnoreCase) >= 0)
@@ -235,10 +235,10 @@ namespace DrataNo
                 height = imageTest.Height;
                 width = imageTest.Width;
 
-                lanvenoFrame = new LanvenoFrame(this, 0);
+                fliFrame = new FliFrame(this, 0);
 
-                lanvenoFrame.FrameAreaWH = new LanvenoPro.LanvenoRectangleWH(0, 0, width, height);
-                lanvenoFrame.FrameAreaWHTotal = new LanvenoPro.LanvenoRectangleWH(0, 0, width, height);
+                fliFrame.FrameAreaWH = new FliPro.FliRectangleWH(0, 0, width, height);
+                fliFrame.FrameAreaWHTotal = new FliPro.FliRectangleWH(0, 0, width, height);
 
                 byte[] frameByteData = null;
 
@@ -249,80 +249,80 @@ namespace DrataNo
                     frameByteData = memory.ToArray();
                 }
 
-                lanvenoFrame.FrameMetaData = new LanvenoProFrameMetadata();
+                fliFrame.FrameMetaData = new FliProFrameMetadata();
 
                 // Only 8-bit indexed and 16-bit grayscale BMPs set a bit depth here. Other pixel
                 // formats keep the default values from the metadata constructor.
                 if (imageTest.PixelFormat == PixelFormat.Format8bppIndexed)
                 {
-                    lanvenoFrame.FrameMetaData.DataPixelBitDepth = 8;
-                    lanvenoFrame.FrameMetaData.SensorPixelBitDepth = 8;
+                    fliFrame.FrameMetaData.DataPixelBitDepth = 8;
+                    fliFrame.FrameMetaData.SensorPixelBitDepth = 8;
                 }
                 else if (imageTest.PixelFormat == PixelFormat.Format16bppGrayScale)
                 {
-                    lanvenoFrame.FrameMetaData.DataPixelBitDepth = 16;
-                    lanvenoFrame.FrameMetaData.SensorPixelBitDepth = 16;
+                    fliFrame.FrameMetaData.DataPixelBitDepth = 16;
+                    fliFrame.FrameMetaData.SensorPixelBitDepth = 16;
                 }
 
-                lanvenoFrame.UnscrambleImage = false;
-                lanvenoFrame.FrameMetaData.PostDummyPixelsPerRow = 0;
-                lanvenoFrame.FrameMetaData.CameraModel = EMPTY_MODEL;
-                lanvenoFrame.FrameMetaData.CameraSerialNumber = EMPTY_MODEL;
-                lanvenoFrame.FrameMetaData.DataZeroPoint = 0;
-                lanvenoFrame.FrameMetaData.HorizontalPixels = width;
-                lanvenoFrame.FrameMetaData.VerticalPixels = height;
-                lanvenoFrame.FrameMetaData.PixelOrderedImage = true;
+                fliFrame.UnscrambleImage = false;
+                fliFrame.FrameMetaData.PostDummyPixelsPerRow = 0;
+                fliFrame.FrameMetaData.CameraModel = EMPTY_MODEL;
+                fliFrame.FrameMetaData.CameraSerialNumber = EMPTY_MODEL;
+                fliFrame.FrameMetaData.DataZeroPoint = 0;
+                fliFrame.FrameMetaData.HorizontalPixels = width;
+                fliFrame.FrameMetaData.VerticalPixels = height;
+                fliFrame.FrameMetaData.PixelOrderedImage = true;
 
-                lanvenoFrame.FrameMetaData.HDRMode = false;
-                lanvenoFrame.FrameMetaData.ImageStopRow = height - 1;
-                lanvenoFrame.FrameMetaData.ImageStopColumn = width - 1;
-                lanvenoFrame.FrameMetaData.ImageStartColumnOriginal = lanvenoFrame.FrameMetaData.ImageStartColumn;
-                lanvenoFrame.FrameMetaData.ImageStopColumnOriginal = lanvenoFrame.FrameMetaData.ImageStopColumn;
-                lanvenoFrame.FrameMetaData.FrameNumber = 1;
-                lanvenoFrame.FrameMetaData.PostDummyPixelsPerRow = 0;
-                lanvenoFrame.FrameMetaData.HorizontalBinning = 1;
-                lanvenoFrame.FrameMetaData.VerticalBinning = 1;
-                lanvenoFrame.FrameMetaData.IsSoftwareBinning = false;
+                fliFrame.FrameMetaData.HDRMode = false;
+                fliFrame.FrameMetaData.ImageStopRow = height - 1;
+                fliFrame.FrameMetaData.ImageStopColumn = width - 1;
+                fliFrame.FrameMetaData.ImageStartColumnOriginal = fliFrame.FrameMetaData.ImageStartColumn;
+                fliFrame.FrameMetaData.ImageStopColumnOriginal = fliFrame.FrameMetaData.ImageStopColumn;
+                fliFrame.FrameMetaData.FrameNumber = 1;
+                fliFrame.FrameMetaData.PostDummyPixelsPerRow = 0;
+                fliFrame.FrameMetaData.HorizontalBinning = 1;
+                fliFrame.FrameMetaData.VerticalBinning = 1;
+                fliFrame.FrameMetaData.IsSoftwareBinning = false;
 
                 //
                 // Add the single frame into a separate buffer that includes the BMP metadata
                 //
-                lanvenoFrame.RawMetaData = lanvenoFrame.FrameMetaData.GetByteArray(false);
+                fliFrame.RawMetaData = fliFrame.FrameMetaData.GetByteArray(false);
 
                 // RawData holds the metadata bytes first, followed by the encoded BMP bytes.
-                lanvenoFrame.RawData = new byte[lanvenoFrame.RawMetaData.Length + frameByteData.Length];
-                Buffer.BlockCopy(lanvenoFrame.RawMetaData, 0, lanvenoFrame.RawData, 0, lanvenoFrame.RawMetaData.Length);
-                Buffer.BlockCopy(frameByteData, 0, lanvenoFrame.RawData, lanvenoFrame.RawMetaData.Length, frameByteData.Length);
+                fliFrame.RawData = new byte[fliFrame.RawMetaData.Length + frameByteData.Length];
+                Buffer.BlockCopy(fliFrame.RawMetaData, 0, fliFrame.RawData, 0, fliFrame.RawMetaData.Length);
+                Buffer.BlockCopy(frameByteData, 0, fliFrame.RawData, fliFrame.RawMetaData.Length, frameByteData.Length);
 
 
-                lanvenoFrame.RawDataLength = (UInt32)lanvenoFrame.RawMetaData.Length;
+                fliFrame.RawDataLength = (UInt32)fliFrame.RawMetaData.Length;
 
-                lanvenoFrame.IsValid = true;
+                fliFrame.IsValid = true;
             }
             else
             {
                 //
                 // *.fti files
                 //
-                lanvenoFrame = new LanvenoFrame(this, 0);
+                fliFrame = new FliFrame(this, 0);
 
-                lanvenoFrame.RawData = File.ReadAllBytes(fileName);
+                fliFrame.RawData = File.ReadAllBytes(fileName);
 
                 // Frames without a valid metadata length have already been rejected by this point,
                 // so the metadata can be sliced from the start of RawData.
-                if (lanvenoFrame.RawData != null)
+                if (fliFrame.RawData != null)
                 {
-                    lanvenoFrame.RawDataLength = (UInt32)lanvenoFrame.RawData.Length;
+                    fliFrame.RawDataLength = (UInt32)fliFrame.RawData.Length;
 
-                    lanvenoFrame.UnscrambleImage = false;
-                    lanvenoFrame.UnscrambleImageBandWidth = this.UnscrambleImageBandWidth;
-                    lanvenoFrame.IsValid = true;
+                    fliFrame.UnscrambleImage = false;
+                    fliFrame.UnscrambleImageBandWidth = this.UnscrambleImageBandWidth;
+                    fliFrame.IsValid = true;
 
                     //
                     // Get the bytes which defined the metadata from the frame buffer itself, these should be removed from the frame for metrix analysis
                     // of when the frame data is converted into a bitmap file.
                     //
-                    Int32 metadataLength = LanvenoProFrameMetadata.GetMetadataLengthFromArray(lanvenoFrame.RawData);
+                    Int32 metadataLength = FliProFrameMetadata.GetMetadataLengthFromArray(fliFrame.RawData);
                     // A metadata length of zero, or one above 384 bytes, is rejected. In that case
                     // the user is told and null is returned, so callers must handle a null frame.
                     if (metadataLength == 0 || metadataLength > 384)
@@ -334,89 +334,89 @@ namespace DrataNo
                         return null;
                     }
 
-                    lanvenoFrame.RawMetaData = new Byte[metadataLength];
-                    Buffer.BlockCopy(lanvenoFrame.RawData, 0, lanvenoFrame.RawMetaData, 0, metadataLength);
+                    fliFrame.RawMetaData = new Byte[metadataLength];
+                    Buffer.BlockCopy(fliFrame.RawData, 0, fliFrame.RawMetaData, 0, metadataLength);
 
-                    lanvenoFrame.FrameMetaData = new LanvenoProFrameMetadata(lanvenoFrame.RawMetaData, LanvenoPro.CameraType.FILE);
+                    fliFrame.FrameMetaData = new FliProFrameMetadata(fliFrame.RawMetaData, FliPro.CameraType.FILE);
 
                     //
                     // update the current binning values
                     //
-                    this.HBin = (uint)lanvenoFrame.FrameMetaData.HorizontalBinning;
-                    this.VBin = (uint)lanvenoFrame.FrameMetaData.VerticalBinning;
+                    this.HBin = (uint)fliFrame.FrameMetaData.HorizontalBinning;
+                    this.VBin = (uint)fliFrame.FrameMetaData.VerticalBinning;
 
                     //
                     // Set default unscramble based on camera model and metadata
                     //
-                    lanvenoFrame.UnscrambleImage = lanvenoFrame.FrameMetaData.SensorPixelBitDepth == 12 &&
-                                               lanvenoFrame.FrameMetaData.DataPixelBitDepth == 16 &&
-                                               lanvenoFrame.FrameMetaData.CMS2Image == false
+                    fliFrame.UnscrambleImage = fliFrame.FrameMetaData.SensorPixelBitDepth == 12 &&
+                                               fliFrame.FrameMetaData.DataPixelBitDepth == 16 &&
+                                               fliFrame.FrameMetaData.CMS2Image == false
                                                    ? true
                                                    : false;
 
-                    if (lanvenoFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_KEPLER_2020))
+                    if (fliFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_KEPLER_2020))
                     {
-                        this.DeviceType = LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE2020.GetHashCode();
+                        this.DeviceType = FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE2020.GetHashCode();
                     }
-                    else if (lanvenoFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_KEPLER_0400))
+                    else if (fliFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_KEPLER_0400))
                     {
-                        this.DeviceType = LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE400.GetHashCode();
+                        this.DeviceType = FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE400.GetHashCode();
                     }
-                    else if (lanvenoFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_KEPLER_4040))
+                    else if (fliFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_KEPLER_4040))
                     {
-                        this.DeviceType = LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE4040.GetHashCode();
+                        this.DeviceType = FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE4040.GetHashCode();
                     }
-                    else if (lanvenoFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_COBALT_DC230_42))
+                    else if (fliFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_COBALT_DC230_42))
                     {
-                        this.DeviceType = LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_DC230_42.GetHashCode();
-                        this.PreDummyPixelNum = lanvenoFrame.FrameMetaData.PreDummyPixelsPerRow;
-                        this.PostDummyPixelNum = lanvenoFrame.FrameMetaData.PostDummyPixelsPerRow;
+                        this.DeviceType = FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_DC230_42.GetHashCode();
+                        this.PreDummyPixelNum = fliFrame.FrameMetaData.PreDummyPixelsPerRow;
+                        this.PostDummyPixelNum = fliFrame.FrameMetaData.PostDummyPixelsPerRow;
                     }
-                    else if (lanvenoFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_COBALT_DC230_84))
+                    else if (fliFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_COBALT_DC230_84))
                     {
-                        this.DeviceType = LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_DC230_84.GetHashCode();
-                        this.PreDummyPixelNum = lanvenoFrame.FrameMetaData.PreDummyPixelsPerRow;
-                        this.PostDummyPixelNum = lanvenoFrame.FrameMetaData.PostDummyPixelsPerRow;
+                        this.DeviceType = FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_DC230_84.GetHashCode();
+                        this.PreDummyPixelNum = fliFrame.FrameMetaData.PreDummyPixelsPerRow;
+                        this.PostDummyPixelNum = fliFrame.FrameMetaData.PostDummyPixelsPerRow;
                     }
-                    else if (lanvenoFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_COBALT_DC4320))
+                    else if (fliFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_COBALT_DC4320))
                     {
-                        this.DeviceType = LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_DC4320.GetHashCode();
-                        this.PreDummyPixelNum = lanvenoFrame.FrameMetaData.PreDummyPixelsPerRow;
-                        this.PostDummyPixelNum = lanvenoFrame.FrameMetaData.PostDummyPixelsPerRow;
+                        this.DeviceType = FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_DC4320.GetHashCode();
+                        this.PreDummyPixelNum = fliFrame.FrameMetaData.PreDummyPixelsPerRow;
+                        this.PostDummyPixelNum = fliFrame.FrameMetaData.PostDummyPixelsPerRow;
                     }
-                    else if (lanvenoFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_KEPLER_6060))
+                    else if (fliFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_KEPLER_6060))
                     {
-                        this.DeviceType = LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE6060.GetHashCode();
-                        this.PreDummyPixelNum = lanvenoFrame.FrameMetaData.PreDummyPixelsPerRow;
-                        this.PostDummyPixelNum = lanvenoFrame.FrameMetaData.PostDummyPixelsPerRow;
+                        this.DeviceType = FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE6060.GetHashCode();
+                        this.PreDummyPixelNum = fliFrame.FrameMetaData.PreDummyPixelsPerRow;
+                        this.PostDummyPixelNum = fliFrame.FrameMetaData.PostDummyPixelsPerRow;
                     }
-                    else if (lanvenoFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_SONYT_IMX183))
+                    else if (fliFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_SONYT_IMX183))
                     {
-                        this.DeviceType = LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_IMX183.GetHashCode();
-                        this.PreDummyPixelNum = lanvenoFrame.FrameMetaData.PreDummyPixelsPerRow;
-                        this.PostDummyPixelNum = lanvenoFrame.FrameMetaData.PostDummyPixelsPerRow;
+                        this.DeviceType = FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_IMX183.GetHashCode();
+                        this.PreDummyPixelNum = fliFrame.FrameMetaData.PreDummyPixelsPerRow;
+                        this.PostDummyPixelNum = fliFrame.FrameMetaData.PostDummyPixelsPerRow;
                     }
-                    else if (lanvenoFrame.FrameMetaData.CameraModel.ToUpper().Contains(CAMERA_MODEL_KEPLER_FTM))
+                    else if (fliFrame.FrameMetaData.CameraModel.ToUpper().Contains(CAMERA_MODEL_KEPLER_FTM))
                     {
-                        this.DeviceType = LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_FTM.GetHashCode();
-                        this.PreDummyPixelNum = lanvenoFrame.FrameMetaData.PreDummyPixelsPerRow;
-                        this.PostDummyPixelNum = lanvenoFrame.FrameMetaData.PostDummyPixelsPerRow;
+                        this.DeviceType = FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_FTM.GetHashCode();
+                        this.PreDummyPixelNum = fliFrame.FrameMetaData.PreDummyPixelsPerRow;
+                        this.PostDummyPixelNum = fliFrame.FrameMetaData.PostDummyPixelsPerRow;
                     }
 
-                    if (lanvenoFrame.FrameMetaData.HDRMode)
+                    if (fliFrame.FrameMetaData.HDRMode)
                     {
-                        if (lanvenoFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_KEPLER_0400) ||
-                            lanvenoFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_KEPLER_0400_2) ||
-                            lanvenoFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_KEPLER_0400_3) ||
-                            lanvenoFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_KEPLER_0400_4))
+                        if (fliFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_KEPLER_0400) ||
+                            fliFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_KEPLER_0400_2) ||
+                            fliFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_KEPLER_0400_3) ||
+                            fliFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_KEPLER_0400_4))
                         {
                             this.SetDefaultGainTablesKepler0400(true);
                         }
-                        else if (lanvenoFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_KEPLER_4040))
+                        else if (fliFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_KEPLER_4040))
                         {
                             this.SetDefaultGainTablesKepler4040(true);
                         }
-                        else if (lanvenoFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_KEPLER_6060))
+                        else if (fliFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_KEPLER_6060))
                         {
                             this.SetDefaultGainTablesKepler6060(true);
                         }
@@ -434,90 +434,90 @@ namespace DrataNo
             // This second pass runs for every file type and sets the device type and gain tables
             // from the camera model. Gain tables for the matched GSENSE models are loaded whether
             // or not HDR mode is on.
-            if (lanvenoFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_KEPLER_2020))
+            if (fliFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_KEPLER_2020))
             {
-                this.DeviceType = LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE2020.GetHashCode();
+                this.DeviceType = FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE2020.GetHashCode();
                 // The 2020 model is given the same gain tables as the 0400 model.
                 this.SetDefaultGainTablesKepler0400(true);
             }
-            else if (lanvenoFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_KEPLER_0400) ||
-                       lanvenoFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_KEPLER_0400_2) ||
-                       lanvenoFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_KEPLER_0400_3) ||
-                       lanvenoFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_KEPLER_0400_4))
+            else if (fliFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_KEPLER_0400) ||
+                       fliFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_KEPLER_0400_2) ||
+                       fliFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_KEPLER_0400_3) ||
+                       fliFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_KEPLER_0400_4))
             {
-                this.DeviceType = LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE400.GetHashCode();
+                this.DeviceType = FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE400.GetHashCode();
                 this.SetDefaultGainTablesKepler0400(true);
             }
-            else if (lanvenoFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_KEPLER_4040))
+            else if (fliFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_KEPLER_4040))
             {
-                this.DeviceType = LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE4040.GetHashCode();
+                this.DeviceType = FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE4040.GetHashCode();
                 this.SetDefaultGainTablesKepler4040(true);
             }
-            else if (lanvenoFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_KEPLER_6060))
+            else if (fliFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_KEPLER_6060))
             {
-                this.DeviceType = LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE6060.GetHashCode();
+                this.DeviceType = FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE6060.GetHashCode();
                 this.SetDefaultGainTablesKepler6060(true);
             }
-            else if (lanvenoFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_COBALT_DC230_84))
+            else if (fliFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_COBALT_DC230_84))
             {
-                this.DeviceType = LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_DC230_84.GetHashCode();
+                this.DeviceType = FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_DC230_84.GetHashCode();
             }
-            else if (lanvenoFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_COBALT_DC4320))
+            else if (fliFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_COBALT_DC4320))
             {
-                this.DeviceType = LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_DC4320.GetHashCode();
+                this.DeviceType = FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_DC4320.GetHashCode();
             }
-            else if (lanvenoFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_SONYT_IMX183))
+            else if (fliFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_SONYT_IMX183))
             {
-                this.DeviceType = LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_IMX183.GetHashCode();
+                this.DeviceType = FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_IMX183.GetHashCode();
             }
-            else if (lanvenoFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_KEPLER_FTM))
+            else if (fliFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_KEPLER_FTM))
             {
-                this.DeviceType = LanvenoPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_FTM.GetHashCode();
+                this.DeviceType = FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_FTM.GetHashCode();
             }
 
-            this.MaxImageHeight = lanvenoFrame.FrameMetaData.VerticalPixels;
-            this.MaxImageWidth = lanvenoFrame.FrameMetaData.HorizontalPixels;
+            this.MaxImageHeight = fliFrame.FrameMetaData.VerticalPixels;
+            this.MaxImageWidth = fliFrame.FrameMetaData.HorizontalPixels;
             // Image size is taken from the inclusive start and stop indices. For example, rows 0
             // to 1023 give 1023 - 0 + 1 = 1024.
-            this.ImageHeight = (lanvenoFrame.FrameMetaData.ImageStopRow - lanvenoFrame.FrameMetaData.ImageStartRow) + 1;
-            this.ImageWidth = (lanvenoFrame.FrameMetaData.ImageStopColumn - lanvenoFrame.FrameMetaData.ImageStartColumn) + 1;
-            this.PreDummyPixelNum = lanvenoFrame.FrameMetaData.PreDummyPixelsPerRow;
-            this.PreFrameDummyRowCount = lanvenoFrame.FrameMetaData.PreDummyRows;
-            this.ImageAreaWH = new LanvenoPro.LanvenoRectangleWH(lanvenoFrame.FrameMetaData.ImageStartColumn,
-                lanvenoFrame.FrameMetaData.ImageStartRow, ImageWidth, ImageHeight);
-            this.VisibleArea = new LanvenoPro.LanvenoRectangle(lanvenoFrame.FrameMetaData.ImageStartColumn,
-                lanvenoFrame.FrameMetaData.ImageStartRow,
-                lanvenoFrame.FrameMetaData.ImageStopColumn, lanvenoFrame.FrameMetaData.ImageStopRow);
+            this.ImageHeight = (fliFrame.FrameMetaData.ImageStopRow - fliFrame.FrameMetaData.ImageStartRow) + 1;
+            this.ImageWidth = (fliFrame.FrameMetaData.ImageStopColumn - fliFrame.FrameMetaData.ImageStartColumn) + 1;
+            this.PreDummyPixelNum = fliFrame.FrameMetaData.PreDummyPixelsPerRow;
+            this.PreFrameDummyRowCount = fliFrame.FrameMetaData.PreDummyRows;
+            this.ImageAreaWH = new FliPro.FliRectangleWH(fliFrame.FrameMetaData.ImageStartColumn,
+                fliFrame.FrameMetaData.ImageStartRow, ImageWidth, ImageHeight);
+            this.VisibleArea = new FliPro.FliRectangle(fliFrame.FrameMetaData.ImageStartColumn,
+                fliFrame.FrameMetaData.ImageStartRow,
+                fliFrame.FrameMetaData.ImageStopColumn, fliFrame.FrameMetaData.ImageStopRow);
             this.VisibleAreaWH = this.ImageAreaWH;
 
 
-            lanvenoFrame.CameraID = this.FileName;
+            fliFrame.CameraID = this.FileName;
 
             var ts = DateTime.Now - startTime;
             // The elapsed time is logged as seconds and milliseconds only, so any whole minutes
             // are dropped from the reading.
             this.LogEvent("Open file: " + fileName + " time: " + ts.Seconds.ToString("00") + "." + ts.Milliseconds.ToString("000"));
 
-            return lanvenoFrame;
+            return fliFrame;
 
         }
 
         /// <summary>
         /// Scan the metadata for camera type before we would load any gain tables
         /// </summary>
-        public void SetFileGainTables(LanvenoFrame lanvenoFrame)
+        public void SetFileGainTables(FliFrame fliFrame)
         {
-            if (lanvenoFrame.FrameMetaData.HDRMode)
+            if (fliFrame.FrameMetaData.HDRMode)
             {
-                if (lanvenoFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_KEPLER_0400))
+                if (fliFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_KEPLER_0400))
                 {
                     this.SetDefaultGainTablesKepler0400(true);
                 }
-                else if (lanvenoFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_KEPLER_4040))
+                else if (fliFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_KEPLER_4040))
                 {
                     this.SetDefaultGainTablesKepler4040(true);
                 }
-                else if (lanvenoFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_COBALT_DC230_84))
+                else if (fliFrame.FrameMetaData.CameraModel.Contains(CAMERA_MODEL_COBALT_DC230_84))
                 {
                     this.SetDefaultGainTablesCobaltDC230(true);
                 }
@@ -533,7 +533,7 @@ namespace DrataNo
         /// by 16-bit pixels. When no metadata is passed in, a default header is built from the
         /// bitmap and the camera's current settings.
         /// </summary>
-        private void GetRawDataFromBitmapSource(LanvenoFrame lanvenoFrame, BitmapSource bitmapSource, LanvenoProFrameMetadata frameMetaData = null)
+        private void GetRawDataFromBitmapSource(FliFrame fliFrame, BitmapSource bitmapSource, FliProFrameMetadata frameMetaData = null)
         {
 
             Int32 rowBytes = Convert.ToInt32(bitmapSource.PixelWidth * 2);
@@ -541,9 +541,9 @@ namespace DrataNo
 
             if (frameMetaData == null)
             {
-                var projectMetaData = new LanvenoProFrameMetadata();
-                projectMetaData.SensorPixelBitDepth = LanvenoPro.FPROIMAGEDATABITDEPTH.FPRO_IMAGE_DATA_BITDEPTHMONO16.GetHashCode();
-                projectMetaData.DataPixelBitDepth = LanvenoPro.FPROIMAGEDATABITDEPTH.FPRO_IMAGE_DATA_BITDEPTHMONO16.GetHashCode();
+                var projectMetaData = new FliProFrameMetadata();
+                projectMetaData.SensorPixelBitDepth = FliPro.FPROIMAGEDATABITDEPTH.FPRO_IMAGE_DATA_BITDEPTHMONO16.GetHashCode();
+                projectMetaData.DataPixelBitDepth = FliPro.FPROIMAGEDATABITDEPTH.FPRO_IMAGE_DATA_BITDEPTHMONO16.GetHashCode();
                 projectMetaData.PostDummyPixelsPerRow = 0;
                 projectMetaData.HDRMode = false;
                 projectMetaData.SetPaddedModel(this.Model);
@@ -583,15 +583,15 @@ namespace DrataNo
             // The buffer length is the metadata length plus two bytes per pixel, since the output
             // is always 16 bits per pixel. For example, a 10 x 10 image needs 200 bytes plus the
             // metadata.
-            lanvenoFrame.RawDataLength = (UInt32)(totalBytes + frameMetaData.MetadataLength);
-            lanvenoFrame.FrameMetaData = frameMetaData;
+            fliFrame.RawDataLength = (UInt32)(totalBytes + frameMetaData.MetadataLength);
+            fliFrame.FrameMetaData = frameMetaData;
 
             //
             // Copy metadata to frame
             //
             var metaDataArray = frameMetaData.GetByteArray(false);
-            lanvenoFrame.RawData = new byte[(Int32)lanvenoFrame.RawDataLength];
-            Buffer.BlockCopy(metaDataArray, 0, lanvenoFrame.RawData, 0, frameMetaData.MetadataLength);
+            fliFrame.RawData = new byte[(Int32)fliFrame.RawDataLength];
+            Buffer.BlockCopy(metaDataArray, 0, fliFrame.RawData, 0, frameMetaData.MetadataLength);
 
             var scanLine_Mono8_bmp = new Byte[bitmapSource.PixelWidth * bitmapSource.PixelHeight];
 
@@ -636,28 +636,28 @@ namespace DrataNo
             }
 
 
-            Buffer.BlockCopy(scanLine_Mono16_bmp, 0, lanvenoFrame.RawData, frameMetaData.MetadataLength, totalBytes);
+            Buffer.BlockCopy(scanLine_Mono16_bmp, 0, fliFrame.RawData, frameMetaData.MetadataLength, totalBytes);
         }
 
         /// <summary>
         /// This works the same way as GetRawDataFromBitmapSource, but always builds a fresh default
         /// metadata header.
         /// </summary>
-        private void GetRawDataFromBitmapSourceJPEG(LanvenoFrame lanvenoFrame, BitmapSource bitmapSource)
+        private void GetRawDataFromBitmapSourceJPEG(FliFrame fliFrame, BitmapSource bitmapSource)
         {
 
             //
             // This will be placed at the top of the flat file, followed by the 16bit gray scale pixels
             //
-            var projectMetaData = new LanvenoProFrameMetadata();
+            var projectMetaData = new FliProFrameMetadata();
 
             Int32 rowBytes = Convert.ToInt32(bitmapSource.PixelWidth * 2);
             Int32 totalBytes = rowBytes * bitmapSource.PixelHeight;
 
-            lanvenoFrame.RawDataLength = (UInt32)(totalBytes + projectMetaData.MetadataLength);
+            fliFrame.RawDataLength = (UInt32)(totalBytes + projectMetaData.MetadataLength);
 
-            projectMetaData.SensorPixelBitDepth = LanvenoPro.FPROIMAGEDATABITDEPTH.FPRO_IMAGE_DATA_BITDEPTHMONO16.GetHashCode();
-            projectMetaData.DataPixelBitDepth = LanvenoPro.FPROIMAGEDATABITDEPTH.FPRO_IMAGE_DATA_BITDEPTHMONO16.GetHashCode();
+            projectMetaData.SensorPixelBitDepth = FliPro.FPROIMAGEDATABITDEPTH.FPRO_IMAGE_DATA_BITDEPTHMONO16.GetHashCode();
+            projectMetaData.DataPixelBitDepth = FliPro.FPROIMAGEDATABITDEPTH.FPRO_IMAGE_DATA_BITDEPTHMONO16.GetHashCode();
             projectMetaData.PostDummyPixelsPerRow = 0;
             projectMetaData.HDRMode = false;
             projectMetaData.SetPaddedModel(this.Model);
@@ -689,14 +689,14 @@ namespace DrataNo
             projectMetaData.FrameNumber = 1;
             projectMetaData.FirmwareVersion = this.GetFWRevision();
 
-            lanvenoFrame.FrameMetaData = projectMetaData;
+            fliFrame.FrameMetaData = projectMetaData;
 
             //
             // Copy metadata to frame
             //
             var metaDataArray = projectMetaData.GetByteArray(false);
-            lanvenoFrame.RawData = new byte[(Int32)lanvenoFrame.RawDataLength];
-            Buffer.BlockCopy(metaDataArray, 0, lanvenoFrame.RawData, 0, projectMetaData.MetadataLength);
+            fliFrame.RawData = new byte[(Int32)fliFrame.RawDataLength];
+            Buffer.BlockCopy(metaDataArray, 0, fliFrame.RawData, 0, projectMetaData.MetadataLength);
 
             var scanLine_Mono8_bmp = new Byte[bitmapSource.PixelWidth * bitmapSource.PixelHeight];
 
@@ -734,19 +734,19 @@ namespace DrataNo
             }
 
 
-            Buffer.BlockCopy(scanLine_Mono16_bmp, 0, lanvenoFrame.RawData, projectMetaData.MetadataLength, totalBytes);
+            Buffer.BlockCopy(scanLine_Mono16_bmp, 0, fliFrame.RawData, projectMetaData.MetadataLength, totalBytes);
         }
 
         /// <summary>
         /// This builds RawData from a TIFF bitmap, reusing the metadata saved in the file when it
         /// is valid.
         /// </summary>
-        private void GetRawDataFromBitmapSourceTIFF(LanvenoFrame lanvenoFrame, BitmapSource bitmapSource, Boolean isLittleEndian, LanvenoPro.CameraType cameraType)
+        private void GetRawDataFromBitmapSourceTIFF(FliFrame fliFrame, BitmapSource bitmapSource, Boolean isLittleEndian, FliPro.CameraType cameraType)
         {
             //
             // Get frame metadata which was saved in the file prior to saving it.
             //
-            var frameMetaData = new LanvenoProFrameMetadata(lanvenoFrame.RawMetaData, cameraType);
+            var frameMetaData = new FliProFrameMetadata(fliFrame.RawMetaData, cameraType);
 
             // An 8 bpp source uses one byte per pixel in a row. Every other format is treated as
             // two bytes per pixel, and 32 bpp sources are reduced to 16 bits below.
@@ -756,15 +756,15 @@ namespace DrataNo
             //
             // Check to see if proper metadata exists in the buffer
             //
-            var markerNumber = LanvenoProFrameMetadata.GetMetadataMagicNumberFromArray(lanvenoFrame.RawMetaData);
+            var markerNumber = FliProFrameMetadata.GetMetadataMagicNumberFromArray(fliFrame.RawMetaData);
             // When the bytes do not carry the expected marker, a default metadata block is built
             // from the bitmap itself, so the frame still has a consistent header followed by pixel
             // data.
             if (frameMetaData.MagicNumber != 0x4D657461)
             {
                 // Recreate a default metadata array and continue with the processing of the file data
-                var metadata = new LanvenoProFrameMetadata();
-                lanvenoFrame.RawDataLength = (UInt32)(totalBytes + metadata.MetadataLength);
+                var metadata = new FliProFrameMetadata();
+                fliFrame.RawDataLength = (UInt32)(totalBytes + metadata.MetadataLength);
                 metadata.SensorPixelBitDepth = bitmapSource.Format.BitsPerPixel;
                 metadata.DataPixelBitDepth = bitmapSource.Format.BitsPerPixel;
                 metadata.PostDummyPixelsPerRow = 0;
@@ -805,17 +805,17 @@ namespace DrataNo
             }
             else
             {
-                lanvenoFrame.RawDataLength = (UInt32)(totalBytes + frameMetaData.MetadataLength);
+                fliFrame.RawDataLength = (UInt32)(totalBytes + frameMetaData.MetadataLength);
             }
 
-            lanvenoFrame.FrameMetaData = frameMetaData;
+            fliFrame.FrameMetaData = frameMetaData;
 
             //
             // Copy metadata to frame
             //
             var metaDataArray = frameMetaData.GetByteArray(false);
-            lanvenoFrame.RawData = new byte[(Int32)lanvenoFrame.RawDataLength];
-            Buffer.BlockCopy(metaDataArray, 0, lanvenoFrame.RawData, 0, frameMetaData.MetadataLength);
+            fliFrame.RawData = new byte[(Int32)fliFrame.RawDataLength];
+            Buffer.BlockCopy(metaDataArray, 0, fliFrame.RawData, 0, frameMetaData.MetadataLength);
 
 
             var targetImageRaw = new UInt16[bitmapSource.PixelWidth * bitmapSource.PixelHeight];
@@ -842,7 +842,7 @@ namespace DrataNo
             // Pixels are written in the byte order recorded in the metadata, not in the host
             // order. A reader of RawData must therefore honour PixelOrderedImage.
             var endianArray = GetEndianArray(targetImageRaw, frameMetaData.PixelOrderedImage);
-            Buffer.BlockCopy(endianArray, 0, lanvenoFrame.RawData, frameMetaData.MetadataLength, totalBytes);
+            Buffer.BlockCopy(endianArray, 0, fliFrame.RawData, frameMetaData.MetadataLength, totalBytes);
         }
 
         /// <summary>

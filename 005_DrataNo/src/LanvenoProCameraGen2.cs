@@ -1,5 +1,5 @@
 namespace DrataNo {
-    using LanvenoPro;
+    using FliPro;
     using CalteBex;
     using System;
     using System.Drawing;
@@ -7,9 +7,9 @@ namespace DrataNo {
     using System.Drawing.Imaging;
     using System.Security.Cryptography;
 
-    public class LanvenoProCameraGen2 : LanvenoProCamera {
+    public partial class FliProCameraGen2 : FliProCamera {
         public const uint PIXELINK_BLACK_LEVEL_OFF = 0xff;
-        private LanvenoProCameraManager lanvenoProCameraManager;
+        private FliProCameraManager fliProCameraManager;
         private System.Timers.Timer winUSBErrorTimer;
         private bool winUSBErrorTimerFlag;
         protected System.Timers.Timer GlowCorrectionTimer;
@@ -192,7 +192,7 @@ namespace DrataNo {
             }
         }
 
-        public override void SetTriggerMode(LanvenoTriggerMode value)
+        public override void SetTriggerMode(FliTriggerMode value)
         {
             if (IsConnected)
             {
@@ -203,22 +203,22 @@ namespace DrataNo {
                 }
                 // While the settings are being read back from the camera, the trigger is not
                 // pushed back to the hardware.
-                if (!lanvenoProCameraManager.gb_PopulatingUI)
+                if (!fliProCameraManager.gb_PopulatingUI)
                 {
                     FPROEXTTRIGINFO pExtTrigHandle;
                     pExtTrigHandle = new FPROEXTTRIGINFO();
                     // INTERNAL and DATE_TIME turn the external trigger off. The trigger type still
                     // needs a valid value, so EXTERNAL_LOW is sent in their place.
-                    pExtTrigHandle.bEnable = (value != LanvenoTriggerMode.INTERNAL) && (value != LanvenoTriggerMode.DATE_TIME);
+                    pExtTrigHandle.bEnable = (value != FliTriggerMode.INTERNAL) && (value != FliTriggerMode.DATE_TIME);
                     pExtTrigHandle.bSingleFramePerTrigger = this.SingleFramePerTrigger;
-                    pExtTrigHandle.eTriggerType = (value == LanvenoTriggerMode.INTERNAL) || (value == LanvenoTriggerMode.DATE_TIME) ?
-                        LanvenoTriggerMode.EXTERNAL_LOW : value;
+                    pExtTrigHandle.eTriggerType = (value == FliTriggerMode.INTERNAL) || (value == FliTriggerMode.DATE_TIME) ?
+                        FliTriggerMode.EXTERNAL_LOW : value;
                     // For the multiple-frame modes the frame count is taken from
                     // MultipleFrameCount. Otherwise FrameCount is used.
-                    int frameCountGen2 = (lanvenoProCameraManager.ActiveCamera.FrameCountType == LanvenoFrameCount.MULTIPLE ||
-                        lanvenoProCameraManager.ActiveCamera.FrameCountType == LanvenoFrameCount.STREAM_MULTIPLE) ?
-                        lanvenoProCameraManager.ActiveCamera.MultipleFrameCount :
-                        lanvenoProCameraManager.ActiveCamera.FrameCount;
+                    int frameCountGen2 = (fliProCameraManager.ActiveCamera.FrameCountType == FliFrameCount.MULTIPLE ||
+                        fliProCameraManager.ActiveCamera.FrameCountType == FliFrameCount.STREAM_MULTIPLE) ?
+                        fliProCameraManager.ActiveCamera.MultipleFrameCount :
+                        fliProCameraManager.ActiveCamera.FrameCount;
                     NativeMethods.FPROCtrl_SetExternalTriggerEnable(Handle, (uint)frameCountGen2, ref pExtTrigHandle);
                 }
             }
@@ -226,8 +226,8 @@ namespace DrataNo {
 
         public void StartGlowCorrection()
         {
-            long ExposureUnitsAbsolute = lanvenoProCameraManager.ActiveCamera.GetAbsoluteExposureTime(
-                lanvenoProCameraManager.ActiveCamera.ExposureTime, lanvenoProCameraManager.ActiveCamera.ExposureUnits);
+            long ExposureUnitsAbsolute = fliProCameraManager.ActiveCamera.GetAbsoluteExposureTime(
+                fliProCameraManager.ActiveCamera.ExposureTime, fliProCameraManager.ActiveCamera.ExposureUnits);
             // The exposure is in milliseconds here, which is also the unit of the timer interval
             // below.
             long TotalDurationInUnits = ConvertAbsoluteTimeToUnits(ExposureUnitsAbsolute, ExposureUnits_Enum.units_mSecs);
@@ -276,10 +276,10 @@ namespace DrataNo {
             return retVal;
         }
 
-        public override LanvenoRectangleWH GetReadoutDimensions()
+        public override FliRectangleWH GetReadoutDimensions()
         {
             // No real readout area is reported. A 0x0 rectangle is stored and returned.
-            LastReadoutAreaWH = new LanvenoRectangleWH(0, 0, 0, 0);
+            LastReadoutAreaWH = new FliRectangleWH(0, 0, 0, 0);
             return LastReadoutAreaWH;
         }
 
@@ -356,7 +356,7 @@ namespace DrataNo {
                 // The factory config is updated even while the UI is being filled. Only the
                 // hardware write is skipped during that time.
                 UpdateFactoryConfigWithBlackLevel(value, isHigh);
-                if (!lanvenoProCameraManager.gb_PopulatingUI)
+                if (!fliProCameraManager.gb_PopulatingUI)
                 {
                     NativeMethods.FPROSensor_SetBlackLevelAdjust(Handle, isHigh ? FPROBLACKADJUSTCHAN.FPRO_BLACK_ADJUST_CHAN_HDR : FPROBLACKADJUSTCHAN.FPRO_BLACK_ADJUST_CHAN_LDR, value);
                 }
@@ -373,7 +373,7 @@ namespace DrataNo {
                     return;
                 }
                 UpdateFactoryConfigWithBlackSun(value, isHigh);
-                if (!lanvenoProCameraManager.gb_PopulatingUI)
+                if (!fliProCameraManager.gb_PopulatingUI)
                 {
                     FPROBLACKADJUSTCHAN channel = isHigh ? FPROBLACKADJUSTCHAN.FPRO_BLACK_ADJUST_CHAN_HDR : FPROBLACKADJUSTCHAN.FPRO_BLACK_ADJUST_CHAN_LDR;
                     if (DeviceType != FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE6060.GetHashCode()) // no BS on GS6060
@@ -425,7 +425,7 @@ namespace DrataNo {
                     return;
                 }
                 UpdateFactoryConfigWithFanEnabled(value);
-                if (!lanvenoProCameraManager.gb_PopulatingUI)
+                if (!fliProCameraManager.gb_PopulatingUI)
                 {
                     NativeMethods.FPROCtrl_SetFanEnable(Handle, value);
                 }
@@ -442,7 +442,7 @@ namespace DrataNo {
                 // The WinUSB error timer runs only around the blocking open call. If it has set
                 // its flag by the time the open fails, the error becomes -223 so callers can tell
                 // it apart from an ordinary failure.
-                winUSBErrorTimer.Enabled = lanvenoProCameraManager.gb_WinUSBTimerEnabled;
+                winUSBErrorTimer.Enabled = fliProCameraManager.gb_WinUSBTimerEnabled;
                 retVal = NativeMethods.FPROCam_Open(ref _DeviceInfo, out _Handle);
                 winUSBErrorTimer.Enabled = false;
                 if (retVal < 0)
@@ -519,7 +519,7 @@ namespace DrataNo {
             // This flag makes the setters change only the stored values and skip hardware writes
             // while the read-back runs. It is cleared at the end. An exception thrown in between
             // would leave it set.
-            lanvenoProCameraManager.gb_PopulatingUI = true;
+            fliProCameraManager.gb_PopulatingUI = true;
             LogEvent("GetCameraControls - enter");
 
             uint value = 0;
@@ -816,10 +816,10 @@ namespace DrataNo {
                 PixelFormat = FPRO_PIXEL_FORMAT.PFORMAT_MONO12_PACKED;
                 PixelLSB = 12;
             }
-            PixelSize = new LanvenoPixelSize(0.0, 0.0);
+            PixelSize = new FliPixelSize(0.0, 0.0);
             LogEvent("FPROFrame_GetPixelFormat(result=" + retVal + ") - uiPixelDepth = " + uiPixelDepth);
 
-            lanvenoProCameraManager.gb_PopulatingUI = false;
+            fliProCameraManager.gb_PopulatingUI = false;
             LogEvent("GetCameraControls - exit");
         }
 
@@ -857,7 +857,7 @@ namespace DrataNo {
             return 0;   // Called many times a second so don't log it
         }
 
-        protected override void SetTrackingArea(LanvenoRectangle value)
+        protected override void SetTrackingArea(FliRectangle value)
         {
             if (IsConnected)
             {

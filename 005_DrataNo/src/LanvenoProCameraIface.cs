@@ -8,7 +8,7 @@ using System.Windows;
 
 namespace DrataNo
 {
-  public partial class LanvenoProCamera : LanvenoPro
+  public partial class FliProCamera : FliPro
   {
 
     /// <summary>

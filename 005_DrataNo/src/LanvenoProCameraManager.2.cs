@@ -8,7 +8,7 @@ using System.Xml.Serialization;
 
 namespace DrataNo
 {
-    public partial class LanvenoProCameraManager : LanvenoPro
+    public partial class FliProCameraManager : FliPro
     {
         /// <summary>
         /// SetActiveCamera sets the active camera.  The active camera is the camera
@@ -29,7 +29,7 @@ namespace DrataNo
                     {
                         // File cameras are matched by file name and generated ones by pattern
                         // name, so CameraID may be either a name or a serial number.
-                        string strFilename = ((LanvenoProCameraFromFile)AvailableCameras[x].Camera).FileName;
+                        string strFilename = ((FliProCameraFromFile)AvailableCameras[x].Camera).FileName;
                         if (CameraID.Equals(strFilename))
                         {
                             DisplayCamera = AvailableCameras[x].Camera;
@@ -39,7 +39,7 @@ namespace DrataNo
                     }
                     else if (AvailableCameras[x].IsGeneratedBitmap)
                     {
-                        string strPatternName = ((LanvenoProCameraGenerated)AvailableCameras[x].Camera).PatternName;
+                        string strPatternName = ((FliProCameraGenerated)AvailableCameras[x].Camera).PatternName;
                         if (CameraID.Equals(strPatternName))
                         {
                             DisplayCamera = AvailableCameras[x].Camera;
@@ -147,7 +147,7 @@ namespace DrataNo
         {
             // Every available camera gets its own new rectangle with the same region.
             for (int i = AvailableCameras.Count - 1; i >= 0; i--)
-                AvailableCameras[i].Camera.RegionAreaWH = new LanvenoRectangleWH(x, y, width, height);
+                AvailableCameras[i].Camera.RegionAreaWH = new FliRectangleWH(x, y, width, height);
         } //END method SetCameraRegion
 
         /// <summary>
@@ -243,7 +243,7 @@ namespace DrataNo
             }
             // The bar hides only for a finite run; a continuous stream, or a continuous test
             // routine, keeps it visible.
-            if ((StatusProgressValue >= StatusProgressMaximum) && ((ActiveCamera.FrameCountType != LanvenoFrameCount.STREAM_CONTINUOUS) && (!TestRoutineActive || !TestRoutineActiveContinuous)))
+            if ((StatusProgressValue >= StatusProgressMaximum) && ((ActiveCamera.FrameCountType != FliFrameCount.STREAM_CONTINUOUS) && (!TestRoutineActive || !TestRoutineActiveContinuous)))
                 StatusProgressVisible = false;
         } //END method StatusProgressAbsolute
 
@@ -328,7 +328,7 @@ namespace DrataNo
             } //END if
 
             //close the progress bar if the loop is exhausted
-            if (((StatusProgressValue >= StatusProgressMaximum) && ((ActiveCamera.FrameCountType != LanvenoFrameCount.CONTINUOUS) && (ActiveCamera.FrameCountType != LanvenoFrameCount.STREAM_CONTINUOUS)) && (!TestRoutineActive || !TestRoutineActiveContinuous)))
+            if (((StatusProgressValue >= StatusProgressMaximum) && ((ActiveCamera.FrameCountType != FliFrameCount.CONTINUOUS) && (ActiveCamera.FrameCountType != FliFrameCount.STREAM_CONTINUOUS)) && (!TestRoutineActive || !TestRoutineActiveContinuous)))
                 StatusProgressVisible = false;
         } //END method StatusProgressIncrement
 
@@ -400,8 +400,8 @@ namespace DrataNo
             {
                 // Bias frames have no exposure, so only the shutter delay counts toward the
                 // countdown.
-                long temp_long_Exposure_Time = (ActiveCamera.FrameType == LanvenoFrameType.BIAS) ? 0 : ActiveCamera.GetAbsoluteExposureTime(ActiveCamera.ExposureTime, ActiveCamera.ExposureUnits);
-                long temp_long_ShutterDelayTime = ActiveCamera.GetAbsoluteExposureTime(ActiveCamera.ShutterOpenDelay, LanvenoProCamera.ExposureUnits_Enum.units_mSecs);
+                long temp_long_Exposure_Time = (ActiveCamera.FrameType == FliFrameType.BIAS) ? 0 : ActiveCamera.GetAbsoluteExposureTime(ActiveCamera.ExposureTime, ActiveCamera.ExposureUnits);
+                long temp_long_ShutterDelayTime = ActiveCamera.GetAbsoluteExposureTime(ActiveCamera.ShutterOpenDelay, FliProCamera.ExposureUnits_Enum.units_mSecs);
 
                 // With automatic shutter control the shutter open delay adds to the time the frame
                 // takes.
@@ -437,9 +437,9 @@ namespace DrataNo
 
                 // A single-frame acquisition on a GEN1 camera runs without the countdown timer;
                 // every other case starts it.
-                if (ActiveCamera.Type != CameraType.GEN1 || (ActiveCamera.FrameCountType == LanvenoFrameCount.CONTINUOUS ||
-                    ActiveCamera.FrameCountType == LanvenoFrameCount.MULTIPLE ||
-                    ActiveCamera.FrameCountType == LanvenoFrameCount.STREAM_CONTINUOUS || ActiveCamera.FrameCountType == LanvenoFrameCount.STREAM_MULTIPLE))
+                if (ActiveCamera.Type != CameraType.GEN1 || (ActiveCamera.FrameCountType == FliFrameCount.CONTINUOUS ||
+                    ActiveCamera.FrameCountType == FliFrameCount.MULTIPLE ||
+                    ActiveCamera.FrameCountType == FliFrameCount.STREAM_CONTINUOUS || ActiveCamera.FrameCountType == FliFrameCount.STREAM_MULTIPLE))
                 {
                     if (StatusProgressTimer != null)
                         StatusProgressTimer.Enabled = true;
@@ -473,10 +473,10 @@ namespace DrataNo
             else
             {/* The above is an ongoing counter consuming elapsed wall clock time. For countdown of how much time is left
               * scale the remaining count back to milliseconds */
-                long ms = (ActiveCamera.FrameType == LanvenoFrameType.BIAS) ? 0 : (ProgressTimeMaximum - ProgressTimeValue) * (ActiveCamera.IsLegacyCamera ? 1 : 100);
+                long ms = (ActiveCamera.FrameType == FliFrameType.BIAS) ? 0 : (ProgressTimeMaximum - ProgressTimeValue) * (ActiveCamera.IsLegacyCamera ? 1 : 100);
 
                 /* Send the countdown to the GUI for UI controls */
-                ExposureStatusText = LanvenoProCamera.GetClockFromTime(ms, LanvenoProCamera.ExposureUnits_Enum.units_mSecs);
+                ExposureStatusText = FliProCamera.GetClockFromTime(ms, FliProCamera.ExposureUnits_Enum.units_mSecs);
                 // Both texts carry the same countdown so each UI control bound to either one shows
                 // the remaining time.
                 ProgressTimerClock = ExposureStatusText;
@@ -563,5 +563,5 @@ namespace DrataNo
             }
             return lRet;
         }
-    } //END class LanvenoProCameraManager
+    } //END class FliProCameraManager
 } //END namespace

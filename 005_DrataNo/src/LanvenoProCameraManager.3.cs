@@ -1,13 +1,13 @@
 using System;
 using System.Windows;
 using System.Windows.Media;
-using LanvenoDotNet;
+using FliDotNet;
 using CalteBex.Framework;
 using CalteBex.Mvvm;
 
 namespace DrataNo
 {
-    public partial class LanvenoProCameraManager : LanvenoPro
+    public partial class FliProCameraManager : FliPro
     {
         /// <summary>
         /// Method to be called to save all tool settings to the internal, in-memory data members of 
@@ -335,7 +335,7 @@ namespace DrataNo
                 //
                 // Write the configuration to the file containg the serial number, if necessary
                 //
-                if (ActiveCamera.Type != LanvenoPro.CameraType.FILE && ActiveCamera.Type != LanvenoPro.CameraType.GENERATED)
+                if (ActiveCamera.Type != FliPro.CameraType.FILE && ActiveCamera.Type != FliPro.CameraType.GENERATED)
                 {
                     // The file name is the serial number plus ".xml"; two cameras reporting the
                     // same serial number share one file.
@@ -608,7 +608,7 @@ namespace DrataNo
         /// <param name="imageArea">The image area to be used for cropping.</param>
         /// <param name="baseFrame">The base frame to be cropped.</param>
         /// <returns>The cropped frame.</returns>
-        public ushort[] GetCroppedFrame(LanvenoPro.LanvenoRectangleWH imageArea, LanvenoFrame baseFrame, ushort[] baseFrameArray)
+        public ushort[] GetCroppedFrame(FliPro.FliRectangleWH imageArea, FliFrame baseFrame, ushort[] baseFrameArray)
         {
             ushort[] retArray = baseFrameArray;
             // Cropping happens only when the stored frame is larger than the area; an equal or
@@ -651,7 +651,7 @@ namespace DrataNo
         /// <param name="yOffset">The first image row of the cropped frame.</param>
         /// <param name="baseFrame">The base frame to be cropped.</param>
         /// <returns>The cropped frame.</returns>
-        private ushort[] GetCroppedFrame(int width, int height, int yOffset, LanvenoFrame baseFrame, ushort[] baseFrameArray)
+        private ushort[] GetCroppedFrame(int width, int height, int yOffset, FliFrame baseFrame, ushort[] baseFrameArray)
         {
             ushort[] retArray = baseFrameArray;
             // As in the public overload, a frame no larger than width by height is returned
@@ -700,27 +700,27 @@ namespace DrataNo
                 {
                     // Each device kind is examined through MvvmUtils.Invoke, keeping the examine
                     // work off this event's direct call path.
-                    case LANVENO_LEGACY_CAMERA_KEY:
+                    case FLI_LEGACY_CAMERA_KEY:
                     {
                         MvvmUtils.Invoke(() => ExamineLegacyCamera(e.Info));
                         break;
                     }
 
-                    case LANVENO_PRO_CAMERA_KEY:
+                    case FLI_PRO_CAMERA_KEY:
                     {
-                        MvvmUtils.Invoke(() => ExamineLanvenoProCamera(e.Info));
+                        MvvmUtils.Invoke(() => ExamineFliProCamera(e.Info));
                         break;
                     }
 
-                    case LANVENO_LEGACY_FILTER_WHEEL_KEY:
+                    case FLI_LEGACY_FILTER_WHEEL_KEY:
                     {
-                        MvvmUtils.Invoke(() => ExamineLanvenoFilterWheel(e.Info));
+                        MvvmUtils.Invoke(() => ExamineFliFilterWheel(e.Info));
                         break;
                     }
 
-                    case LANVENO_NEW_TESTER_KEY:
+                    case FLI_NEW_TESTER_KEY:
                     {
-                        MvvmUtils.Invoke(() => ExamineLanvenoNewTester(e.Info));
+                        MvvmUtils.Invoke(() => ExamineFliNewTester(e.Info));
                         break;
                     }
 
@@ -729,7 +729,7 @@ namespace DrataNo
                         break;
                 }
             }
-            catch (LanvenoPro.LanvenoException exp)
+            catch (FliPro.FliException exp)
             {
                 MessageBox.Show("Error in Monitor_Connected: " + exp.ToString(),
                     "Warning",

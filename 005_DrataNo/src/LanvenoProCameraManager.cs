@@ -15,10 +15,10 @@ namespace DrataNo
     using CalteBex.Logger;
 
     /// <summary>
-    /// Class that wraps the LanvenoDevSys.dll in a easy-to-use C# manner in order to demonstrate
+    /// Class that wraps the FliDevSys.dll in a easy-to-use C# manner in order to demonstrate
     /// usage of the driver suite.
     /// </summary>
-    public partial class LanvenoProCameraManager : LanvenoPro
+    public partial class FliProCameraManager : FliPro
     {
         #region Processing Methods
 
@@ -32,8 +32,8 @@ namespace DrataNo
             // A frame that is already cached and matches the visible area in size is kept, so the
             // file is only read again when the cache is empty or its length no longer fits the
             // current frame geometry.
-            LanvenoFrame lanvenoFrameHigh = null;
-            LanvenoFrame lanvenoFrameLow = null;
+            FliFrame fliFrameHigh = null;
+            FliFrame fliFrameLow = null;
 
             // Store original settings
             var isUseAPIForMerge = IsUseAPIForMerge;
@@ -43,8 +43,8 @@ namespace DrataNo
             // may treat true as "nothing to block" rather than "frames loaded".
             if (ApplyFlatFieldCorrection)
             {
-                lanvenoFrameHigh = null;
-                lanvenoFrameLow = null;
+                fliFrameHigh = null;
+                fliFrameLow = null;
 
                 // Disable flat field correction until we are finished reading in the reference file(s)
                 _ApplyFlatFieldCorrection = false;
@@ -66,16 +66,16 @@ namespace DrataNo
                     // GetFileFrame returns null when the file does not exist. In that case
                     // FlatFrameHigh keeps its previous value, which may be null or a frame of the
                     // wrong size, and the checks below report it.
-                    lanvenoFrameHigh = GetFileFrame(HighFlatFile);
-                    if (lanvenoFrameHigh != null)
+                    fliFrameHigh = GetFileFrame(HighFlatFile);
+                    if (fliFrameHigh != null)
                     {
                         // The high-gain plane is preferred, with the low-gain plane of the same
                         // file as a fallback, so a single-plane file can still serve as the high
                         // flat.
-                        FlatFrameHigh = lanvenoFrameHigh.GetPixelArray(LanvenoFrame.LanvenoImageType.HighGainDummy);
+                        FlatFrameHigh = fliFrameHigh.GetPixelArray(FliFrame.FliImageType.HighGainDummy);
                         if (FlatFrameHigh == null)
                         {
-                            FlatFrameHigh = lanvenoFrameHigh.GetPixelArray(LanvenoFrame.LanvenoImageType.LowGainDummy);
+                            FlatFrameHigh = fliFrameHigh.GetPixelArray(FliFrame.FliImageType.LowGainDummy);
                         }
                     }
                 }
@@ -83,15 +83,15 @@ namespace DrataNo
                 // Try to read a LowFlatFile
                 if (FlatFrameLow == null || (FlatFrameLow.Length != (DisplayCamera.VisibleAreaWH.W * DisplayCamera.VisibleAreaWH.H)))
                 {
-                    lanvenoFrameLow = GetFileFrame(LowFlatFile);
-                    if (lanvenoFrameLow != null)
+                    fliFrameLow = GetFileFrame(LowFlatFile);
+                    if (fliFrameLow != null)
                     {
                         // This is the mirror of the high file: the low-gain plane is preferred and
                         // the high-gain plane is the fallback.
-                        FlatFrameLow = lanvenoFrameLow.GetPixelArray(LanvenoFrame.LanvenoImageType.LowGainDummy);
+                        FlatFrameLow = fliFrameLow.GetPixelArray(FliFrame.FliImageType.LowGainDummy);
                         if (FlatFrameLow == null)
                         {
-                            FlatFrameLow = lanvenoFrameLow.GetPixelArray(LanvenoFrame.LanvenoImageType.HighGainDummy);
+                            FlatFrameLow = fliFrameLow.GetPixelArray(FliFrame.FliImageType.HighGainDummy);
                         }
                         else
                         {
@@ -100,8 +100,8 @@ namespace DrataNo
                             // One two-plane file can then supply both frames.
                             if (FlatFrameHigh == null)
                             {
-                                FlatFrameHigh = lanvenoFrameLow.GetPixelArray(LanvenoFrame.LanvenoImageType.HighGainDummy);
-                                FlatFrameHigh = GetCroppedFrame(DisplayCamera.RequestedImageAreaWH, lanvenoFrameLow, FlatFrameHigh);
+                                FlatFrameHigh = fliFrameLow.GetPixelArray(FliFrame.FliImageType.HighGainDummy);
+                                FlatFrameHigh = GetCroppedFrame(DisplayCamera.RequestedImageAreaWH, fliFrameLow, FlatFrameHigh);
                             }
                         }
                     }
@@ -155,8 +155,8 @@ namespace DrataNo
         {
             // PRNU frames in this method are sized against the requested image area, not the
             // visible area that the flat and bias checks use.
-            LanvenoFrame lanvenoFrameHigh = null;
-            LanvenoFrame lanvenoFrameLow = null;
+            FliFrame fliFrameHigh = null;
+            FliFrame fliFrameLow = null;
 
             // Store original settings
             var isUseAPIForMerge = IsUseAPIForMerge;
@@ -167,8 +167,8 @@ namespace DrataNo
 
             if (UsePRNUFiles)
             {
-                lanvenoFrameHigh = null;
-                lanvenoFrameLow = null;
+                fliFrameHigh = null;
+                fliFrameLow = null;
 
                 // Disable PRNU usage until we are finished reading in the reference file(s)
                 _UsePRNUFiles = false;
@@ -186,36 +186,36 @@ namespace DrataNo
                 // Try to read a HighPRNUFile
                 if (PRNUFrameHigh == null || (PRNUFrameHigh.Length != (DisplayCamera.RequestedImageAreaWH.W * DisplayCamera.RequestedImageAreaWH.H)))
                 {
-                    lanvenoFrameHigh = GetFileFrame(HighPRNUFile);
-                    if (lanvenoFrameHigh != null)
+                    fliFrameHigh = GetFileFrame(HighPRNUFile);
+                    if (fliFrameHigh != null)
                     {
-                        PRNUFrameHigh = lanvenoFrameHigh.GetPixelArray(LanvenoFrame.LanvenoImageType.HighGainDummy);
+                        PRNUFrameHigh = fliFrameHigh.GetPixelArray(FliFrame.FliImageType.HighGainDummy);
                         if (PRNUFrameHigh == null)
                         {
-                            PRNUFrameHigh = lanvenoFrameHigh.GetPixelArray(LanvenoFrame.LanvenoImageType.LowGainDummy);
+                            PRNUFrameHigh = fliFrameHigh.GetPixelArray(FliFrame.FliImageType.LowGainDummy);
                         }
 
                         // The loaded plane is cropped to the requested image area, so a full-size
                         // file can match a smaller requested region.
-                        PRNUFrameHigh = GetCroppedFrame(DisplayCamera.RequestedImageAreaWH, lanvenoFrameHigh, PRNUFrameHigh);
+                        PRNUFrameHigh = GetCroppedFrame(DisplayCamera.RequestedImageAreaWH, fliFrameHigh, PRNUFrameHigh);
                     }
                 }
 
                 // Try to read a LowPRNUFile
                 if (PRNUFrameLow == null || (PRNUFrameLow.Length != (DisplayCamera.RequestedImageAreaWH.W * DisplayCamera.RequestedImageAreaWH.H)))
                 {
-                    lanvenoFrameLow = GetFileFrame(LowPRNUFile);
-                    if (lanvenoFrameLow != null)
+                    fliFrameLow = GetFileFrame(LowPRNUFile);
+                    if (fliFrameLow != null)
                     {
-                        PRNUFrameLow = lanvenoFrameLow.GetPixelArray(LanvenoFrame.LanvenoImageType.LowGainDummy);
+                        PRNUFrameLow = fliFrameLow.GetPixelArray(FliFrame.FliImageType.LowGainDummy);
                         if (PRNUFrameLow == null)
                         {
-                            PRNUFrameLow = lanvenoFrameLow.GetPixelArray(LanvenoFrame.LanvenoImageType.HighGainDummy);
+                            PRNUFrameLow = fliFrameLow.GetPixelArray(FliFrame.FliImageType.HighGainDummy);
                         }
 
                         // The low PRNU plane is cropped to the same requested area as the high
                         // one, so both frames can pass the size check below.
-                        PRNUFrameLow = GetCroppedFrame(DisplayCamera.RequestedImageAreaWH, lanvenoFrameLow, PRNUFrameLow);
+                        PRNUFrameLow = GetCroppedFrame(DisplayCamera.RequestedImageAreaWH, fliFrameLow, PRNUFrameLow);
                     }
                 }
 
@@ -270,8 +270,8 @@ namespace DrataNo
         /// <returns>True if the bias frames correspond with the camera's visible area.</returns>
         public bool IsValidSubtractReferenceFiles()
         {
-            LanvenoFrame lanvenoFrameHigh = null;
-            LanvenoFrame lanvenoFrameLow = null;
+            FliFrame fliFrameHigh = null;
+            FliFrame fliFrameLow = null;
 
             // Store original settings
             var isUseAPIForMerge = IsUseAPIForMerge;
@@ -281,8 +281,8 @@ namespace DrataNo
 
             if (SubtractReferenceFiles)
             {
-                lanvenoFrameHigh = null;
-                lanvenoFrameLow = null;
+                fliFrameHigh = null;
+                fliFrameLow = null;
 
                 // Disable flat field correction until we are finished reading in the reference file(s)
                 _ApplyFlatFieldCorrection = false;
@@ -301,30 +301,30 @@ namespace DrataNo
                 // Try to read a High Reference Files
                 if (BiasFrameHigh == null || (BiasFrameHigh.Length != (DisplayCamera.VisibleAreaWH.W * DisplayCamera.VisibleAreaWH.H)))
                 {
-                    lanvenoFrameHigh = GetFileFrame(HighReferenceFile);
-                    if (lanvenoFrameHigh != null)
+                    fliFrameHigh = GetFileFrame(HighReferenceFile);
+                    if (fliFrameHigh != null)
                     { 
-                        BiasFrameHigh = lanvenoFrameHigh.GetPixelArray(LanvenoFrame.LanvenoImageType.HighGainDummy);
+                        BiasFrameHigh = fliFrameHigh.GetPixelArray(FliFrame.FliImageType.HighGainDummy);
                         if (BiasFrameHigh == null)
                         {
-                            BiasFrameHigh = lanvenoFrameHigh.GetPixelArray(LanvenoFrame.LanvenoImageType.LowGainDummy);
+                            BiasFrameHigh = fliFrameHigh.GetPixelArray(FliFrame.FliImageType.LowGainDummy);
                         }
                         // The high bias plane is cropped to the requested area. Its length is then
                         // checked against the visible area further down.
-                        BiasFrameHigh = GetCroppedFrame(DisplayCamera.RequestedImageAreaWH, lanvenoFrameHigh, BiasFrameHigh);
+                        BiasFrameHigh = GetCroppedFrame(DisplayCamera.RequestedImageAreaWH, fliFrameHigh, BiasFrameHigh);
                     }
                 }
 
                 // Try to read a Low Reference File
                 if (BiasFrameLow == null || (BiasFrameLow.Length != (DisplayCamera.VisibleAreaWH.W * DisplayCamera.VisibleAreaWH.H)))
                 {
-                    lanvenoFrameLow = GetFileFrame(LowReferenceFile);
-                    if (lanvenoFrameLow != null)
+                    fliFrameLow = GetFileFrame(LowReferenceFile);
+                    if (fliFrameLow != null)
                     {
-                        BiasFrameLow = lanvenoFrameLow.GetPixelArray(LanvenoFrame.LanvenoImageType.LowGainDummy);
+                        BiasFrameLow = fliFrameLow.GetPixelArray(FliFrame.FliImageType.LowGainDummy);
                         if (BiasFrameLow == null)
                         {
-                            BiasFrameLow = lanvenoFrameLow.GetPixelArray(LanvenoFrame.LanvenoImageType.HighGainDummy);
+                            BiasFrameLow = fliFrameLow.GetPixelArray(FliFrame.FliImageType.HighGainDummy);
                         }
                         else
                         {
@@ -332,7 +332,7 @@ namespace DrataNo
                             // also fills a missing high bias frame from its high-gain plane.
                             if (BiasFrameHigh == null)
                             {
-                                BiasFrameHigh = lanvenoFrameLow.GetPixelArray(LanvenoFrame.LanvenoImageType.HighGainDummy);
+                                BiasFrameHigh = fliFrameLow.GetPixelArray(FliFrame.FliImageType.HighGainDummy);
                             }
                         }
                     }
@@ -385,8 +385,8 @@ namespace DrataNo
         /// <returns>True if the DSNU and/or PRNU frames are sensor-size.</returns>
         public bool IsValidApplyCorrectionDSNUAndPRNU(bool sendFilesIfNeeded)
         {
-            LanvenoFrame lanvenoFrameHigh = null;
-            LanvenoFrame lanvenoFrameLow = null;
+            FliFrame fliFrameHigh = null;
+            FliFrame fliFrameLow = null;
 
             // Store original settings
             var isUseAPIForMerge = IsUseAPIForMerge;
@@ -412,13 +412,13 @@ namespace DrataNo
                 // Try to read a HighDSNUFile
                 if (DSNUFrameHigh == null || (DSNUFrameHigh.Length != (DisplayCamera.MaxImageWidth * DisplayCamera.MaxImageHeight)))
                 {
-                    lanvenoFrameHigh = GetFileFrame(HighDSNUFile);
-                    if (lanvenoFrameHigh != null)
+                    fliFrameHigh = GetFileFrame(HighDSNUFile);
+                    if (fliFrameHigh != null)
                     { 
-                        DSNUFrameHigh = lanvenoFrameHigh.GetPixelArray(LanvenoFrame.LanvenoImageType.HighGainDummy);
+                        DSNUFrameHigh = fliFrameHigh.GetPixelArray(FliFrame.FliImageType.HighGainDummy);
                         if (DSNUFrameHigh == null)
                         {
-                            DSNUFrameHigh = lanvenoFrameHigh.GetPixelArray(LanvenoFrame.LanvenoImageType.LowGainDummy);
+                            DSNUFrameHigh = fliFrameHigh.GetPixelArray(FliFrame.FliImageType.LowGainDummy);
                         }
                     }
                 }
@@ -427,19 +427,19 @@ namespace DrataNo
                 // if the high frame was just loaded successfully.
                 if (DSNUFrameLow == null || (DSNUFrameLow.Length != (DisplayCamera.MaxImageWidth * DisplayCamera.MaxImageHeight)))
                 {
-                    lanvenoFrameLow = GetFileFrame(LowDSNUFile);
-                    if (lanvenoFrameLow != null)
+                    fliFrameLow = GetFileFrame(LowDSNUFile);
+                    if (fliFrameLow != null)
                     {
-                        DSNUFrameLow = lanvenoFrameLow.GetPixelArray(LanvenoFrame.LanvenoImageType.LowGainDummy);
+                        DSNUFrameLow = fliFrameLow.GetPixelArray(FliFrame.FliImageType.LowGainDummy);
                         if (DSNUFrameLow == null)
                         {
-                            DSNUFrameLow = lanvenoFrameLow.GetPixelArray(LanvenoFrame.LanvenoImageType.HighGainDummy);
+                            DSNUFrameLow = fliFrameLow.GetPixelArray(FliFrame.FliImageType.HighGainDummy);
                         }
                         else
                         {
                             if (DSNUFrameHigh == null)
                             {
-                                DSNUFrameHigh = lanvenoFrameLow.GetPixelArray(LanvenoFrame.LanvenoImageType.HighGainDummy);
+                                DSNUFrameHigh = fliFrameLow.GetPixelArray(FliFrame.FliImageType.HighGainDummy);
                             }
                         }
                     }
@@ -491,26 +491,26 @@ namespace DrataNo
                 // Try to read a HighPRNUFile
                 if (PRNUFrameHigh == null || (PRNUFrameHigh.Length != (DisplayCamera.MaxImageWidth * DisplayCamera.MaxImageHeight)))
                 {
-                    lanvenoFrameHigh = GetFileFrame(HighPRNUFile);
-                    if (lanvenoFrameHigh != null)
+                    fliFrameHigh = GetFileFrame(HighPRNUFile);
+                    if (fliFrameHigh != null)
                     {
-                        PRNUFrameHigh = lanvenoFrameHigh.GetPixelArray(LanvenoFrame.LanvenoImageType.HighGainDummy);
+                        PRNUFrameHigh = fliFrameHigh.GetPixelArray(FliFrame.FliImageType.HighGainDummy);
                         if (PRNUFrameHigh == null)
                         {
-                            PRNUFrameHigh = lanvenoFrameHigh.GetPixelArray(LanvenoFrame.LanvenoImageType.LowGainDummy);
+                            PRNUFrameHigh = fliFrameHigh.GetPixelArray(FliFrame.FliImageType.LowGainDummy);
                         }
                     }
                 }
 
                 if (PRNUFrameLow == null || (PRNUFrameLow.Length != (DisplayCamera.MaxImageWidth * DisplayCamera.MaxImageHeight)))
                 {
-                    lanvenoFrameLow = GetFileFrame(LowPRNUFile);
-                    if (lanvenoFrameLow != null)
+                    fliFrameLow = GetFileFrame(LowPRNUFile);
+                    if (fliFrameLow != null)
                     {
-                        PRNUFrameLow = lanvenoFrameLow.GetPixelArray(LanvenoFrame.LanvenoImageType.LowGainDummy);
+                        PRNUFrameLow = fliFrameLow.GetPixelArray(FliFrame.FliImageType.LowGainDummy);
                         if (PRNUFrameLow == null)
                         {
-                            PRNUFrameLow = lanvenoFrameLow.GetPixelArray(LanvenoFrame.LanvenoImageType.HighGainDummy);
+                            PRNUFrameLow = fliFrameLow.GetPixelArray(FliFrame.FliImageType.HighGainDummy);
                         }
                     }
                 }
@@ -669,7 +669,7 @@ namespace DrataNo
             var directory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), TOOL_TOOL_SETTINGS_FOLDER);
 
             // Instantiate an serializer and deserialize
-            var deserializer = new XmlSerializer(typeof(LanvenoProToolSettings));
+            var deserializer = new XmlSerializer(typeof(FliProToolSettings));
 
             // Read in the existing properties>
             try
@@ -684,7 +684,7 @@ namespace DrataNo
                 var settings = new FileStream(directory + @"\" + fileName, FileMode.Open, FileAccess.Read, FileShare.Read);
                 // Only DeviceType is taken from the deserialized settings. The rest of the object
                 // is discarded.
-                var ts = (LanvenoProToolSettings)deserializer.Deserialize(settings);
+                var ts = (FliProToolSettings)deserializer.Deserialize(settings);
                 retVal = ts.DeviceType;
                 settings.Close();
             }
@@ -707,36 +707,36 @@ namespace DrataNo
         /// </summary>
         /// <param name="fileName"></param>
         /// <returns></returns>
-        public LanvenoFrame GetFileFrame(string fileName)
+        public FliFrame GetFileFrame(string fileName)
         {
             // Returns null when the path does not exist. Callers in this class rely on that null
             // to keep their cached frames.
-            LanvenoFrame lanvenoFrame = null;
+            FliFrame fliFrame = null;
 
             if (File.Exists(fileName))
             {
-                LanvenoProCamera camera = CreateFromFileCamera(fileName);
+                FliProCamera camera = CreateFromFileCamera(fileName);
                 // The temporary file camera copies the active camera's properties, so the frame is
                 // parsed with the same settings as live images.
                 camera.CopyCameraProperties(ActiveCamera);
                 SetHistogramSettings(camera);
                 camera.ClearFrameList();
                 // ProcessFileData is reached through a cast. It assumes CreateFromFileCamera
-                // returns a LanvenoProCameraFromFile.
-                lanvenoFrame = ((LanvenoProCameraFromFile)camera).ProcessFileData(string.Empty, 0, 0);
-                lanvenoFrame.IsCapturedAndProcessed = false;
+                // returns a FliProCameraFromFile.
+                fliFrame = ((FliProCameraFromFile)camera).ProcessFileData(string.Empty, 0, 0);
+                fliFrame.IsCapturedAndProcessed = false;
 
                 // Process and add the frame to the GUI
-                camera.LastFrameQueued = lanvenoFrame;
-                lanvenoFrame.ParseRawImageData(camera, 0);
+                camera.LastFrameQueued = fliFrame;
+                fliFrame.ParseRawImageData(camera, 0);
                 // ForcePurge is used because the frame list was just cleared. The loaded frame
                 // then becomes the only frame, at index 1.
-                camera.AddFrame(lanvenoFrame, LanvenoProCamera.PurgeActionEnum.ForcePurge);
-                camera.CurrentFrame = lanvenoFrame;
+                camera.AddFrame(fliFrame, FliProCamera.PurgeActionEnum.ForcePurge);
+                camera.CurrentFrame = fliFrame;
                 camera.CurrentFrameIndex = 1;
             }
 
-            return lanvenoFrame;
+            return fliFrame;
         }
 
         /// <summary>
@@ -759,7 +759,7 @@ namespace DrataNo
                 fileName = fileName.Replace(":", "_");
 
                 // Instantiate a serializer to read in the XML file.
-                XmlSerializer deserializer = new XmlSerializer(typeof(LanvenoProToolSettings));
+                XmlSerializer deserializer = new XmlSerializer(typeof(FliProToolSettings));
 
                 // Create a data directory (with write-access by all) if it doesn't exist.
                 if (!Directory.Exists(directory))
@@ -771,12 +771,12 @@ namespace DrataNo
                     dirInfo.SetAccessControl(dirSec);
                 }
 
-                // DefaultSettings.xml holds a freshly constructed LanvenoProToolSettings. It is
+                // DefaultSettings.xml holds a freshly constructed FliProToolSettings. It is
                 // written once and never overwritten here.
                 if (!File.Exists(directoryOld + @"\" + @"DefaultSettings.xml"))
                 {
                     TextWriter writerD = new StreamWriter(directoryOld + @"\" + @"DefaultSettings.xml");
-                    LanvenoProToolSettings defaultToolSettingsD = new LanvenoProToolSettings();
+                    FliProToolSettings defaultToolSettingsD = new FliProToolSettings();
                     deserializer.Serialize(writerD, defaultToolSettingsD);
                     writerD.Close();
                 }
@@ -827,7 +827,7 @@ namespace DrataNo
                 FileStream settings = new FileStream(directory + @"\" + fileName, FileMode.Open, FileAccess.Read, FileShare.Read);
                 // This replaces ToolSettings entirely with the file contents, including a file
                 // that was just written from ToolSettings above.
-                ToolSettings = (LanvenoProToolSettings)deserializer.Deserialize(settings);
+                ToolSettings = (FliProToolSettings)deserializer.Deserialize(settings);
 
                 // Update public properties
                 UseSavedSettings = ToolSettings.UseSavedSettings;
@@ -875,7 +875,7 @@ namespace DrataNo
         /// <param name="camera"></param>
         /// <param name="filterWheel"></param>
         /// <param name="useFromFile"></param>
-        public void PopulateCameraWithToolSettings(LanvenoProCamera camera, LanvenoProFilterWheel filterWheel, bool useFromFile)
+        public void PopulateCameraWithToolSettings(FliProCamera camera, FliProFilterWheel filterWheel, bool useFromFile)
         {
             // IsInitializedFromSettings is a re-entry guard. A call made while settings are
             // already being written returns at once.

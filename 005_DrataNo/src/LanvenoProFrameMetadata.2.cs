@@ -2,7 +2,7 @@ using System.Runtime.Serialization.Formatters;
 
 namespace DrataNo
 {
-    public partial class LanvenoProFrameMetadata
+    public partial class FliProFrameMetadata
     {
         /// <summary>
         /// Low 31 bits give magnitude in 1/600000 degree units; clear top bit means negative, e.g.

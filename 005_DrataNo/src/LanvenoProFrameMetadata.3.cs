@@ -7,7 +7,7 @@ using System.Text.RegularExpressions;
 
 namespace DrataNo
 {
-    public partial class LanvenoProFrameMetadata
+    public partial class FliProFrameMetadata
     {
 
         /// <param name="overrideIfNeeded">true if you want to show original columns in meta data</param>
@@ -389,15 +389,15 @@ namespace DrataNo
                 }
                 offset += 12;
                 // Same fill-in rule as above, using the camera manager's API version. The
-                // lanvenoProCameraManager field must be non-null when the slot is empty.
-                LibLanvenoProVersion = Encoding.UTF8.GetString(metaData, offset, 12);
-                LibLanvenoProVersion = riRegEx.Replace(LibLanvenoProVersion, "");
-                LibLanvenoProVersion = LibLanvenoProVersion.Trim();
-                if (string.IsNullOrEmpty(LibLanvenoProVersion))
+                // fliProCameraManager field must be non-null when the slot is empty.
+                LibFliProVersion = Encoding.UTF8.GetString(metaData, offset, 12);
+                LibFliProVersion = riRegEx.Replace(LibFliProVersion, "");
+                LibFliProVersion = LibFliProVersion.Trim();
+                if (string.IsNullOrEmpty(LibFliProVersion))
                 {
-                    LibLanvenoProVersion = lanvenoProCameraManager.GetAPIVersion();
-                    LibLanvenoProVersion = LibLanvenoProVersion.Substring(0, Math.Min(LibLanvenoProVersion.Length, 12));
-                    Array.Copy(Encoding.ASCII.GetBytes(LibLanvenoProVersion), 0, metaData, offset, LibLanvenoProVersion.Length);  // 12 ascii chars
+                    LibFliProVersion = fliProCameraManager.GetAPIVersion();
+                    LibFliProVersion = LibFliProVersion.Substring(0, Math.Min(LibFliProVersion.Length, 12));
+                    Array.Copy(Encoding.ASCII.GetBytes(LibFliProVersion), 0, metaData, offset, LibFliProVersion.Length);  // 12 ascii chars
                 }
                 offset += 12;
                 metaData[offset] = HorizontalPixelSize;    // 1 horizontal pixel size
@@ -574,14 +574,14 @@ namespace DrataNo
                     Array.Copy(Encoding.ASCII.GetBytes(GalroLorVersion), 0, metaData, offset, GalroLorVersion.Length);  // 12 ascii chars
                 }
                 offset += 12;
-                LibLanvenoProVersion = Encoding.UTF8.GetString(metaData, offset, 12);
-                LibLanvenoProVersion = riRegEx.Replace(LibLanvenoProVersion, "");
-                LibLanvenoProVersion = LibLanvenoProVersion.Trim();
-                if (string.IsNullOrEmpty(LibLanvenoProVersion))
+                LibFliProVersion = Encoding.UTF8.GetString(metaData, offset, 12);
+                LibFliProVersion = riRegEx.Replace(LibFliProVersion, "");
+                LibFliProVersion = LibFliProVersion.Trim();
+                if (string.IsNullOrEmpty(LibFliProVersion))
                 {
-                    LibLanvenoProVersion = lanvenoProCameraManager.GetAPIVersion();
-                    LibLanvenoProVersion = LibLanvenoProVersion.Substring(0, Math.Min(LibLanvenoProVersion.Length, 12));
-                    Array.Copy(Encoding.ASCII.GetBytes(LibLanvenoProVersion), 0, metaData, offset, LibLanvenoProVersion.Length);  // 12 ascii chars
+                    LibFliProVersion = fliProCameraManager.GetAPIVersion();
+                    LibFliProVersion = LibFliProVersion.Substring(0, Math.Min(LibFliProVersion.Length, 12));
+                    Array.Copy(Encoding.ASCII.GetBytes(LibFliProVersion), 0, metaData, offset, LibFliProVersion.Length);  // 12 ascii chars
                 }
                 offset += 12;
                 metaData[offset] = HorizontalPixelSize;    // 1 horizontal pixel size
@@ -770,14 +770,14 @@ namespace DrataNo
                     Array.Copy(Encoding.ASCII.GetBytes(GalroLorVersion), 0, metaData, offset, GalroLorVersion.Length);  // 12 ascii chars
                 }
                 offset += 12;
-                LibLanvenoProVersion = Encoding.UTF8.GetString(metaData, offset, 12);
-                LibLanvenoProVersion = riRegEx.Replace(LibLanvenoProVersion, "");
-                LibLanvenoProVersion = LibLanvenoProVersion.Trim();
-                if (string.IsNullOrEmpty(LibLanvenoProVersion))
+                LibFliProVersion = Encoding.UTF8.GetString(metaData, offset, 12);
+                LibFliProVersion = riRegEx.Replace(LibFliProVersion, "");
+                LibFliProVersion = LibFliProVersion.Trim();
+                if (string.IsNullOrEmpty(LibFliProVersion))
                 {
-                    LibLanvenoProVersion = lanvenoProCameraManager.GetAPIVersion();
-                    LibLanvenoProVersion = LibLanvenoProVersion.Substring(0, Math.Min(LibLanvenoProVersion.Length, 12));
-                    Array.Copy(Encoding.ASCII.GetBytes(LibLanvenoProVersion), 0, metaData, offset, LibLanvenoProVersion.Length);  // 12 ascii chars
+                    LibFliProVersion = fliProCameraManager.GetAPIVersion();
+                    LibFliProVersion = LibFliProVersion.Substring(0, Math.Min(LibFliProVersion.Length, 12));
+                    Array.Copy(Encoding.ASCII.GetBytes(LibFliProVersion), 0, metaData, offset, LibFliProVersion.Length);  // 12 ascii chars
                 }
                 offset += 12;
                 metaData[offset] = HorizontalPixelSize;    // 1 horizontal pixel size

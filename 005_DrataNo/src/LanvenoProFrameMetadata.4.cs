@@ -3,7 +3,7 @@ using System.Text.RegularExpressions;
 
 namespace DrataNo
 {
-    public partial class LanvenoProFrameMetadata
+    public partial class FliProFrameMetadata
     {
         /// <summary>
         /// Returns only the spaces needed to reach CAMERA_MODEL_SIZE, not the padded name. A name

@@ -4,11 +4,11 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 
-using static LanvenoPro.Imports;
+using static FliPro.Imports;
 
 namespace DrataNo
 {
-    public partial class LanvenoProFrameMetadata
+    public partial class FliProFrameMetadata
     {
         /// <summary>
         /// Decodes a version 2 header starting at currentIndex, field by field in a fixed order, so
@@ -16,9 +16,9 @@ namespace DrataNo
         /// fields shift. Multi-byte values are big-endian and are reversed on little-endian hosts
         /// before BitConverter reads them.
         /// </summary>
-        private void ParseMetadataVersion2(byte[] metadata, int currentIndex, DateTime captureDatetime, LanvenoPro.CameraType cameraType)
+        private void ParseMetadataVersion2(byte[] metadata, int currentIndex, DateTime captureDatetime, FliPro.CameraType cameraType)
         {
-            LanvenoProCameraManager cameraManager = LanvenoProCameraManager.Instance;
+            FliProCameraManager cameraManager = FliProCameraManager.Instance;
             byte[] byteArray2 = new byte[2];
             byte[] byteArray4 = new byte[4];
             // NOTE: This is used to deduce the command delay sign.
@@ -313,15 +313,15 @@ namespace DrataNo
             }
             currentIndex += 12;
 
-            LibLanvenoProVersion = Encoding.UTF8.GetString(metadata, currentIndex, 12);
-            LibLanvenoProVersion = rgx.Replace(LibLanvenoProVersion, String.Empty).Trim();
-            if (String.IsNullOrEmpty(LibLanvenoProVersion))
+            LibFliProVersion = Encoding.UTF8.GetString(metadata, currentIndex, 12);
+            LibFliProVersion = rgx.Replace(LibFliProVersion, String.Empty).Trim();
+            if (String.IsNullOrEmpty(LibFliProVersion))
             {
                 // Falls back to the version reported by the camera manager, cut to 12 bytes and
                 // written back like the field above.
-                LibLanvenoProVersion = cameraManager.GetAPIVersion();
-                LibLanvenoProVersion = LibLanvenoProVersion.Substring(0, Math.Min(LibLanvenoProVersion.Length, 12));
-                Array.Copy(Encoding.ASCII.GetBytes(LibLanvenoProVersion), 0, metadata, currentIndex, LibLanvenoProVersion.Length);
+                LibFliProVersion = cameraManager.GetAPIVersion();
+                LibFliProVersion = LibFliProVersion.Substring(0, Math.Min(LibFliProVersion.Length, 12));
+                Array.Copy(Encoding.ASCII.GetBytes(LibFliProVersion), 0, metadata, currentIndex, LibFliProVersion.Length);
             }
             currentIndex += 12;
 

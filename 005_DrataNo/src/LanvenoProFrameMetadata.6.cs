@@ -6,7 +6,7 @@ namespace DrataNo
 {
     //this class supplies a standard way of parsing and supplying results from the sensor frame metadata.
     //different cameras have slightly different metadata formats but will all be standardized in this class.
-    public partial class LanvenoProFrameMetadata
+    public partial class FliProFrameMetadata
     {
         /// <summary>
         /// Decodes a version-4 block starting at currentIndex; every field is big-endian and the
@@ -14,9 +14,9 @@ namespace DrataNo
         /// later field. The method also writes into metadata: a substituted timestamp and any empty
         /// version strings are stored back into the block.
         /// </summary>
-        private void ParseMetadataVersion4(byte[] metadata, int currentIndex, DateTime captureDatetime, LanvenoPro.CameraType cameraType)
+        private void ParseMetadataVersion4(byte[] metadata, int currentIndex, DateTime captureDatetime, FliPro.CameraType cameraType)
         {
-            LanvenoProCameraManager cameraManager = LanvenoProCameraManager.Instance;
+            FliProCameraManager cameraManager = FliProCameraManager.Instance;
             byte[] twoByte = new byte[2];
             byte[] fourByte = new byte[4];
             byte[] eightByte = new byte[8];
@@ -429,13 +429,13 @@ namespace DrataNo
             }
             currentIndex += 12;
 
-            LibLanvenoProVersion = System.Text.Encoding.UTF8.GetString(metadata, currentIndex, 12);
-            LibLanvenoProVersion = charsToRemove.Replace(LibLanvenoProVersion, "").Trim();
-            if (string.IsNullOrEmpty(LibLanvenoProVersion))
+            LibFliProVersion = System.Text.Encoding.UTF8.GetString(metadata, currentIndex, 12);
+            LibFliProVersion = charsToRemove.Replace(LibFliProVersion, "").Trim();
+            if (string.IsNullOrEmpty(LibFliProVersion))
             {
-                LibLanvenoProVersion = cameraManager.GetAPIVersion();
-                LibLanvenoProVersion = LibLanvenoProVersion.Substring(0, Math.Min(LibLanvenoProVersion.Length, 12));
-                Array.Copy(Encoding.ASCII.GetBytes(LibLanvenoProVersion), 0, metadata, currentIndex, LibLanvenoProVersion.Length);
+                LibFliProVersion = cameraManager.GetAPIVersion();
+                LibFliProVersion = LibFliProVersion.Substring(0, Math.Min(LibFliProVersion.Length, 12));
+                Array.Copy(Encoding.ASCII.GetBytes(LibFliProVersion), 0, metadata, currentIndex, LibFliProVersion.Length);
             }
             currentIndex += 12;
 
@@ -568,7 +568,7 @@ namespace DrataNo
         /// FILE source never falls back, so a stored timestamp is kept even when it cannot be
         /// parsed.
         /// </summary>
-        public bool ParseTimestamp(bool gpsLocked, LanvenoPro.CameraType cameraType, ref string timeString, DateTime captureDatetime)
+        public bool ParseTimestamp(bool gpsLocked, FliPro.CameraType cameraType, ref string timeString, DateTime captureDatetime)
         {
             //this method uses the date/time buffer to populate the capture//Nanoseconds
             bool useCaptureDateTime = true;
@@ -579,7 +579,7 @@ namespace DrataNo
             // Expected layout: "yyyy-MM-ddTHH:mm:ss." followed by nanoseconds. A string shorter
             // than 26 characters, or a frame with no GPS lock, falls back to the host capture
             // time.
-            if (cameraType != LanvenoPro.CameraType.FILE && (!gpsLocked || timeString.Length < 26))
+            if (cameraType != FliPro.CameraType.FILE && (!gpsLocked || timeString.Length < 26))
             {
                 CaptureYear = captureDatetime.Year;
                 CaptureMonth = captureDatetime.Month;
@@ -623,7 +623,7 @@ namespace DrataNo
 
                 // Years before 2018 count as an unset camera clock, so the host time is used
                 // instead.
-                if (cameraType != LanvenoPro.CameraType.FILE && CaptureYear < 2018)
+                if (cameraType != FliPro.CameraType.FILE && CaptureYear < 2018)
                 {
                     CaptureYear = captureDatetime.Year;
                     CaptureMonth = captureDatetime.Month;

@@ -6,7 +6,7 @@ using System.Reflection;
 
 namespace DrataNo
 {
-    public partial class LanvenoProFrameMetadata
+    public partial class FliProFrameMetadata
     {
         /// <summary>
         /// Byte widths of the header fields, listed in layout order.
@@ -127,7 +127,7 @@ namespace DrataNo
         private const int LATITUDE_SIZE = 4;
         private const int LONGITUDE_SIZE = 4;
         private const int GALROLOR_VERSION_SIZE = 12;
-        private const int LIB_LANVENO_PRO_VERSION_SIZE = 12;
+        private const int LIB_FLI_PRO_VERSION_SIZE = 12;
         private const int HORIZONTAL_PIXEL_SIZE = 1;
         private const int VERTICAL_PIXEL_SIZE = 1;
         private const int BLACK_LEVEL_ADJUST_HIGH_SIZE = 3;
@@ -189,15 +189,15 @@ namespace DrataNo
         /// This field is set before any constructor body runs. The byte-array constructor uses it
         /// for the no-metadata gains.
         /// </summary>
-        private LanvenoProCameraManager lanvenoProCameraManager = LanvenoProCameraManager.Instance;
+        private FliProCameraManager fliProCameraManager = FliProCameraManager.Instance;
         /// <summary>
         /// Builds a version 4, 384-byte header from current state for a frame that has no metadata
         /// block. Only the date parts come from UTC now; hour, minute and second keep their default
         /// of 0.
         /// </summary>
-        public LanvenoProFrameMetadata()
+        public FliProFrameMetadata()
         {
-            LanvenoProCameraManager camMgr = LanvenoProCameraManager.Instance;
+            FliProCameraManager camMgr = FliProCameraManager.Instance;
             MagicNumber = 0x4D657461;
             this.MetadataLength = 384;
             this.MetadataVersion = 4; // version 4 384 bytes
@@ -217,7 +217,7 @@ namespace DrataNo
             IsSoftwareBinning = false;
 
             GalroLorVersion = camMgr.GetGalroLorVersion();
-            LibLanvenoProVersion = camMgr.GetAPIVersion();
+            LibFliProVersion = camMgr.GetAPIVersion();
 
             string aNameAssembly = Assembly.GetExecutingAssembly().GetName().ToString();
 
@@ -240,7 +240,7 @@ namespace DrataNo
             PreDummyPixelsPerRow = 0;
         }
 
-        public LanvenoProFrameMetadata(byte[] metadata, LanvenoPro.CameraType cameraType)
+        public FliProFrameMetadata(byte[] metadata, FliPro.CameraType cameraType)
         {
             int mdOffset = 0;
             byte[] lenBytes = new byte[2];
@@ -255,8 +255,8 @@ namespace DrataNo
             {
                 #region no metadata
                 MagicNumber = 0;
-                LowGain = lanvenoProCameraManager.DisplayCamera.GetGainValueFromMetadataIndex(lanvenoProCameraManager.ActiveCamera.LowGainTable, lanvenoProCameraManager.ActiveCamera.LowGainIndex).Index;
-                HighGain = lanvenoProCameraManager.DisplayCamera.GetGainValueFromMetadataIndex(lanvenoProCameraManager.ActiveCamera.HighGainTable, lanvenoProCameraManager.ActiveCamera.HighGainIndex).Index;
+                LowGain = fliProCameraManager.DisplayCamera.GetGainValueFromMetadataIndex(fliProCameraManager.ActiveCamera.LowGainTable, fliProCameraManager.ActiveCamera.LowGainIndex).Index;
+                HighGain = fliProCameraManager.DisplayCamera.GetGainValueFromMetadataIndex(fliProCameraManager.ActiveCamera.HighGainTable, fliProCameraManager.ActiveCamera.HighGainIndex).Index;
                 CameraModel = "Unknown";
                 #endregion
             }
@@ -348,7 +348,7 @@ namespace DrataNo
             }
         }
 
-        public LanvenoProFrameMetadata(byte[] metadata, DateTime captureDatetime, LanvenoPro.CameraType cameraType)
+        public FliProFrameMetadata(byte[] metadata, DateTime captureDatetime, FliPro.CameraType cameraType)
         {
             int mdOffset = 0;
             byte[] lenBytes = new byte[2];
@@ -579,7 +579,7 @@ namespace DrataNo
         public byte CoolerDutyCycle { get; set; }             // 1 byte, Cooler Duty Cycle;
 
         public string GalroLorVersion { get; set; }                 // 12 bytes
-        public string LibLanvenoProVersion { get; set; }                // 12 bytes
+        public string LibFliProVersion { get; set; }                // 12 bytes
         public byte HorizontalPixelSize { get; set; }               // 1 byte, microns + 50, range 50-200 microns
         public byte VerticalPixelSize { get; set; }                 // 1 byte, microns + 50, range 50-200 microns
         public int BlackLevelAdjustHigh { get; set; }               // 3 bytes, Black Level Adjust

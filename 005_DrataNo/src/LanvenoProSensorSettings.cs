@@ -3,9 +3,9 @@ namespace DrataNo
     //
     // class to act as sensor settings for Fidelity Pro cameras
     //
-    public class LanvenoProSensorSettings : CalteBex.Mvvm.ObservableProperties
+    public class FliProSensorSettings : CalteBex.Mvvm.ObservableProperties
     {
-        public LanvenoProSensorSettings()
+        public FliProSensorSettings()
         {
         }
 

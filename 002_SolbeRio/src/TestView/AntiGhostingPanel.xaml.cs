@@ -36,13 +36,13 @@ namespace SolbeRio.TestView
       private const string TOOL_TIP_GHOSTING_REGISTER = "The Registers to be set for the Ghosting Test.";
       private const string TOOL_TIP_GHOSTING_VALUE = "The Value used during the Ghosting Test.";
 
-      private LanvenoProCameraManager lanvenoProCameraManager;
+      private FliProCameraManager fliProCameraManager;
 
       public AntiGhostingPanel()
       {
          InitializeComponent();
 
-         lanvenoProCameraManager = LanvenoProCameraManager.Instance;
+         fliProCameraManager = FliProCameraManager.Instance;
          trvm = TesterRoutinesViewModel.Instance;
 
          // Anonymous object so XAML can bind to mw, trvm and camera by path. It is replaced as a
@@ -51,11 +51,11 @@ namespace SolbeRio.TestView
          {
             mw = this,
             trvm = trvm,
-            camera = lanvenoProCameraManager.ActiveCamera,
+            camera = fliProCameraManager.ActiveCamera,
          };
 
 
-         lanvenoProCameraManager.NewActiveCameraActionSecondary += NotifyNewActiveCameraActionProc;
+         fliProCameraManager.NewActiveCameraActionSecondary += NotifyNewActiveCameraActionProc;
       }
 
 
@@ -134,7 +134,7 @@ namespace SolbeRio.TestView
       /// Unlike the dark-frame panel, no guard flag is set around the swap. The ghosting slider
       /// handlers check trvm's own flag instead.
       /// </summary>
-      private void NotifyNewActiveCameraActionProc(object sender, LanvenoProCameraManager.ActiveCameraEventArgs e)
+      private void NotifyNewActiveCameraActionProc(object sender, FliProCameraManager.ActiveCameraEventArgs e)
       {
          //Remove uses of the old camera instance from DataContexts
          this.DataContext = null;
@@ -146,7 +146,7 @@ namespace SolbeRio.TestView
          {
             mw = this,
             trvm = trvm,
-            camera = lanvenoProCameraManager.ActiveCamera,
+            camera = fliProCameraManager.ActiveCamera,
          };
       }
 

@@ -15,7 +15,7 @@ namespace SolbeRio.TestView
     {
         #region Private Delcares
 
-        private LanvenoProCameraManager lanvenoProCameraManager;
+        private FliProCameraManager fliProCameraManager;
         private TesterRoutinesViewModel trvm;
         private bool IsInExposureTimeTextChanged;
         private bool MouseIsDown = false;
@@ -38,10 +38,10 @@ namespace SolbeRio.TestView
         public BinningTestPanel()
         {
             InitializeComponent();
-            lanvenoProCameraManager = LanvenoProCameraManager.Instance;
+            fliProCameraManager = FliProCameraManager.Instance;
             trvm = TesterRoutinesViewModel.Instance;
-            DataContext = new { Root = this, TesterRoutinesViewModel = trvm, ActiveCamera = lanvenoProCameraManager.ActiveCamera };
-            lanvenoProCameraManager.NewActiveCameraActionSecondary += new EventHandler<LanvenoProCameraManager.ActiveCameraEventArgs>(NotifyNewActiveCameraActionProc);
+            DataContext = new { Root = this, TesterRoutinesViewModel = trvm, ActiveCamera = fliProCameraManager.ActiveCamera };
+            fliProCameraManager.NewActiveCameraActionSecondary += new EventHandler<FliProCameraManager.ActiveCameraEventArgs>(NotifyNewActiveCameraActionProc);
             this.IsVisibleChanged += new DependencyPropertyChangedEventHandler(NotifyVisibleChangedProc);
             Initialize();
         }
@@ -53,27 +53,27 @@ namespace SolbeRio.TestView
                 new TesterRoutinesViewModel.ExposureUnitClass()
                 {
                     ValueString = "usec",
-                    ValueEnum = LanvenoProCamera.ExposureUnits_Enum.Unit_usec
+                    ValueEnum = FliProCamera.ExposureUnits_Enum.Unit_usec
                 },
                 new TesterRoutinesViewModel.ExposureUnitClass()
                 {
                     ValueString = "msec",
-                    ValueEnum = LanvenoProCamera.ExposureUnits_Enum.Unit_msec
+                    ValueEnum = FliProCamera.ExposureUnits_Enum.Unit_msec
                 },
                 new TesterRoutinesViewModel.ExposureUnitClass()
                 {
                     ValueString = "secs",
-                    ValueEnum = LanvenoProCamera.ExposureUnits_Enum.Unit_sec
+                    ValueEnum = FliProCamera.ExposureUnits_Enum.Unit_sec
                 },
                 new TesterRoutinesViewModel.ExposureUnitClass()
                 {
                     ValueString = "mins",
-                    ValueEnum = LanvenoProCamera.ExposureUnits_Enum.Unit_min
+                    ValueEnum = FliProCamera.ExposureUnits_Enum.Unit_min
                 },
                 new TesterRoutinesViewModel.ExposureUnitClass()
                 {
                     ValueString = "hrs",
-                    ValueEnum = LanvenoProCamera.ExposureUnits_Enum.Unit_hours
+                    ValueEnum = FliProCamera.ExposureUnits_Enum.Unit_hours
                 }
             };
             #endregion
@@ -99,13 +99,13 @@ namespace SolbeRio.TestView
             }
             long exposureTime = System.Convert.ToInt32(textBox.Text);
             long Time = exposureTime;
-            LanvenoProCamera.ExposureUnits_Enum triggerUnit = lanvenoProCameraManager.ActiveCamera.ExposureUnits;
-            LanvenoProCamera.ExposureUnits_Enum delayUnit = lanvenoProCameraManager.ActiveCamera.ExposureDelayUnits;
-            long delayTime = lanvenoProCameraManager.ActiveCamera.ExposureDelayTime;
-            exposureTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(exposureTime, ref triggerUnit, ref delayTime, ref delayUnit, true);
-            lanvenoProCameraManager.ActiveCamera.ExposureUnits = triggerUnit;
-            lanvenoProCameraManager.ActiveCamera.ExposureDelayTime = delayTime;
-            lanvenoProCameraManager.ActiveCamera.ExposureDelayUnits = delayUnit;
+            FliProCamera.ExposureUnits_Enum triggerUnit = fliProCameraManager.ActiveCamera.ExposureUnits;
+            FliProCamera.ExposureUnits_Enum delayUnit = fliProCameraManager.ActiveCamera.ExposureDelayUnits;
+            long delayTime = fliProCameraManager.ActiveCamera.ExposureDelayTime;
+            exposureTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(exposureTime, ref triggerUnit, ref delayTime, ref delayUnit, true);
+            fliProCameraManager.ActiveCamera.ExposureUnits = triggerUnit;
+            fliProCameraManager.ActiveCamera.ExposureDelayTime = delayTime;
+            fliProCameraManager.ActiveCamera.ExposureDelayUnits = delayUnit;
             if (exposureTime != Time)
             {
                 textBox.Text = exposureTime.ToString();
@@ -115,16 +115,16 @@ namespace SolbeRio.TestView
 
         private void ExposureTimeTextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
         {
-            long exposureTime = lanvenoProCameraManager.ActiveCamera.ExposureTime;
+            long exposureTime = fliProCameraManager.ActiveCamera.ExposureTime;
             if (!string.IsNullOrEmpty(ExposureTimeText.Text))
             {
                 exposureTime = System.Convert.ToInt32(ExposureTimeText.Text);
             }
             bool temp = IsInExposureTimeTextChanged;
             IsInExposureTimeTextChanged = true;
-            trvm.ExposureTimeSliderValue = lanvenoProCameraManager.UpdateExposureTimeSlider(exposureTime);
+            trvm.ExposureTimeSliderValue = fliProCameraManager.UpdateExposureTimeSlider(exposureTime);
             slrExposure.Value = trvm.ExposureTimeSliderValue;
-            trvm.ExposureClock = LanvenoProCamera.GetClockFromTime(exposureTime, lanvenoProCameraManager.ActiveCamera.ExposureUnits);
+            trvm.ExposureClock = FliProCamera.GetClockFromTime(exposureTime, fliProCameraManager.ActiveCamera.ExposureUnits);
             IsInExposureTimeTextChanged = temp;
         }
         private void LEDOnTimeTextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
@@ -144,12 +144,12 @@ namespace SolbeRio.TestView
         {
             trvm.LEDsText_LostFocus(sender, e);
         }
-        private void NotifyNewActiveCameraActionProc(object sender, LanvenoProCameraManager.ActiveCameraEventArgs e)
+        private void NotifyNewActiveCameraActionProc(object sender, FliProCameraManager.ActiveCameraEventArgs e)
         {
             var testTime = DateTime.Now;
             IsInExposureTimeTextChanged = true;
             DataContext = null;
-            DataContext = new { Root = this, TesterRoutinesViewModel = trvm, ActiveCamera = lanvenoProCameraManager.ActiveCamera };
+            DataContext = new { Root = this, TesterRoutinesViewModel = trvm, ActiveCamera = fliProCameraManager.ActiveCamera };
             OnPropertyChanged("EngineeringModeVisibility");
             IsInExposureTimeTextChanged = false;
         }
@@ -174,7 +174,7 @@ namespace SolbeRio.TestView
 
         private void NotifyVisibilityChanged()
         {
-            LanvenoProCameraManager.NameThread("NotifyVisibilityChanged");
+            FliProCameraManager.NameThread("NotifyVisibilityChanged");
             System.Threading.Thread.Sleep(200);
             Dispatcher.Invoke(new Action(() => { NotifyVisibilityChangeActionProc(null, null); }));
         }
@@ -234,32 +234,32 @@ namespace SolbeRio.TestView
                 {
                     if (e.NewValue < 11)
                     {
-                        lanvenoProCameraManager.ActiveCamera.ExposureTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit((Int64)Convert.ToInt32(e.NewValue), lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
+                        fliProCameraManager.ActiveCamera.ExposureTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit((Int64)Convert.ToInt32(e.NewValue), fliProCameraManager.ActiveCamera.ExposureUnits, true);
                     }
                     else if (e.NewValue < 29)
                     {
-                        lanvenoProCameraManager.ActiveCamera.ExposureTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit((Int64)(10 + Convert.ToInt32((e.NewValue - 10) * 5)), lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
+                        fliProCameraManager.ActiveCamera.ExposureTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit((Int64)(10 + Convert.ToInt32((e.NewValue - 10) * 5)), fliProCameraManager.ActiveCamera.ExposureUnits, true);
                     }
                     else if (e.NewValue < 119)
                     {
-                        lanvenoProCameraManager.ActiveCamera.ExposureTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit((Int64)(100 + Convert.ToInt32((e.NewValue - 29) * 10)), lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
+                        fliProCameraManager.ActiveCamera.ExposureTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit((Int64)(100 + Convert.ToInt32((e.NewValue - 29) * 10)), fliProCameraManager.ActiveCamera.ExposureUnits, true);
                     }
                     else if (e.NewValue < 209)
                     {
-                        lanvenoProCameraManager.ActiveCamera.ExposureTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit((Int64)(1000 + Convert.ToInt32((e.NewValue - 119) * 100)), lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
+                        fliProCameraManager.ActiveCamera.ExposureTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit((Int64)(1000 + Convert.ToInt32((e.NewValue - 119) * 100)), fliProCameraManager.ActiveCamera.ExposureUnits, true);
                     }
                     else
                     {
-                        lanvenoProCameraManager.ActiveCamera.ExposureTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit((Int64)(10000 + Convert.ToInt32((e.NewValue - 209) * 1000)), lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
+                        fliProCameraManager.ActiveCamera.ExposureTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit((Int64)(10000 + Convert.ToInt32((e.NewValue - 209) * 1000)), fliProCameraManager.ActiveCamera.ExposureUnits, true);
                     }
-                    trvm.ExposureClock = LanvenoProCamera.GetClockFromTime(lanvenoProCameraManager.ActiveCamera.ExposureTime, lanvenoProCameraManager.ActiveCamera.ExposureUnits);
+                    trvm.ExposureClock = FliProCamera.GetClockFromTime(fliProCameraManager.ActiveCamera.ExposureTime, fliProCameraManager.ActiveCamera.ExposureUnits);
                 }
             }
         }
         private void Units_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
         {
-            lanvenoProCameraManager.ActiveCamera.ExposureTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(lanvenoProCameraManager.ActiveCamera.ExposureTime, lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
-            trvm.ExposureClock = LanvenoProCamera.GetClockFromTime(lanvenoProCameraManager.ActiveCamera.ExposureTime, lanvenoProCameraManager.ActiveCamera.ExposureUnits);
+            fliProCameraManager.ActiveCamera.ExposureTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(fliProCameraManager.ActiveCamera.ExposureTime, fliProCameraManager.ActiveCamera.ExposureUnits, true);
+            trvm.ExposureClock = FliProCamera.GetClockFromTime(fliProCameraManager.ActiveCamera.ExposureTime, fliProCameraManager.ActiveCamera.ExposureUnits);
         }
         #endregion
 

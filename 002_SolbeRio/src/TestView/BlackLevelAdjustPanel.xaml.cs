@@ -27,7 +27,7 @@ namespace SolbeRio.TestView
 
         private const string TOOL_TIP_EXPOSURE_UNIT = "The time unit of the amount of time the Exposure should last.";
 
-        private LanvenoProCameraManager lanvenoProCameraManager;
+        private FliProCameraManager fliProCameraManager;
 
         private TesterRoutinesViewModel trvm;
 
@@ -63,19 +63,19 @@ namespace SolbeRio.TestView
         /// </summary>
         public BlackLevelAdjustPanel()
         {
-            lanvenoProCameraManager = LanvenoProCameraManager.Instance;
+            fliProCameraManager = FliProCameraManager.Instance;
             trvm = TesterRoutinesViewModel.Instance;
             InitializeComponent();
             this.DataContext = new
             {
                 view = this,
                 trvm = trvm,
-                acam = lanvenoProCameraManager.ActiveCamera,
+                acam = fliProCameraManager.ActiveCamera,
             };
 
             // The camera captured in "acam" is fixed when the DataContext is built, so a change of
             // active camera must rebuild the DataContext.
-            lanvenoProCameraManager.NewActiveCameraActionSecondary += NotifyNewActiveCameraActionProc;
+            fliProCameraManager.NewActiveCameraActionSecondary += NotifyNewActiveCameraActionProc;
 
             Initialize();
         }
@@ -87,11 +87,11 @@ namespace SolbeRio.TestView
         private void Initialize()
         {
             ExposureUnitList = new List<TesterRoutinesViewModel.ExposureUnitClass>
-            { new TesterRoutinesViewModel.ExposureUnitClass{ValueString = "usec", ValueEnum = LanvenoProCamera.ExposureUnits_Enum.E_uSecs},
-                new TesterRoutinesViewModel.ExposureUnitClass{ValueString = "msec", ValueEnum = LanvenoProCamera.ExposureUnits_Enum.E_mSecs},
-                new TesterRoutinesViewModel.ExposureUnitClass{ValueString = "secs", ValueEnum = LanvenoProCamera.ExposureUnits_Enum.E_Secs},
-                new TesterRoutinesViewModel.ExposureUnitClass{ValueString = "mins", ValueEnum = LanvenoProCamera.ExposureUnits_Enum.E_Mins},
-                new TesterRoutinesViewModel.ExposureUnitClass{ValueString = "hrs", ValueEnum = LanvenoProCamera.ExposureUnits_Enum.E_Hrs}
+            { new TesterRoutinesViewModel.ExposureUnitClass{ValueString = "usec", ValueEnum = FliProCamera.ExposureUnits_Enum.E_uSecs},
+                new TesterRoutinesViewModel.ExposureUnitClass{ValueString = "msec", ValueEnum = FliProCamera.ExposureUnits_Enum.E_mSecs},
+                new TesterRoutinesViewModel.ExposureUnitClass{ValueString = "secs", ValueEnum = FliProCamera.ExposureUnits_Enum.E_Secs},
+                new TesterRoutinesViewModel.ExposureUnitClass{ValueString = "mins", ValueEnum = FliProCamera.ExposureUnits_Enum.E_Mins},
+                new TesterRoutinesViewModel.ExposureUnitClass{ValueString = "hrs", ValueEnum = FliProCamera.ExposureUnits_Enum.E_Hrs}
             };
         }
 
@@ -109,7 +109,7 @@ namespace SolbeRio.TestView
         /// <summary>
         /// Notifies when the ActiveCamera has been changed.
         /// </summary>
-        private void NotifyNewActiveCameraActionProc(object sender, LanvenoProCameraManager.ActiveCameraEventArgs e)
+        private void NotifyNewActiveCameraActionProc(object sender, FliProCameraManager.ActiveCameraEventArgs e)
         {
             // Raised so that slider ValueChanged events fired during rebinding do not write an
             // exposure back to the camera.
@@ -121,7 +121,7 @@ namespace SolbeRio.TestView
             {
                 view = this,
                 trvm = trvm,
-                acam = lanvenoProCameraManager.ActiveCamera,
+                acam = fliProCameraManager.ActiveCamera,
             };
             OnPropertyChanged("EngineeringModeVisibility");
             IsInExposureTimeTextChanged = false;
@@ -150,18 +150,18 @@ namespace SolbeRio.TestView
             }
             Int64 num = Convert.ToInt32(ExposureTimeText.Text);
             Int64 initialExposureTimeValue = num; //save the initial value
-            LanvenoProCamera.ExposureUnits_Enum exposureUnits = lanvenoProCameraManager.ActiveCamera.ExposureUnits,
-                                            exposureDelayUnits = lanvenoProCameraManager.ActiveCamera.ExposureDelayUnits;
-            Int64 exposureDelayTime = lanvenoProCameraManager.ActiveCamera.ExposureDelayTime;
+            FliProCamera.ExposureUnits_Enum exposureUnits = fliProCameraManager.ActiveCamera.ExposureUnits,
+                                            exposureDelayUnits = fliProCameraManager.ActiveCamera.ExposureDelayUnits;
+            Int64 exposureDelayTime = fliProCameraManager.ActiveCamera.ExposureDelayTime;
             // Passes the units, delay time and delay units by ref. The limit check can change them
             // together with the time, so all three are written back to the camera before the text
             // is compared.
-            num = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(num, ref exposureUnits, //also updates exposureUnits, exposureDelayTime & exposureDelayUnits
+            num = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(num, ref exposureUnits, //also updates exposureUnits, exposureDelayTime & exposureDelayUnits
                                                                  ref exposureDelayTime, ref exposureDelayUnits,
                                                                  true);
-            lanvenoProCameraManager.ActiveCamera.ExposureUnits = exposureUnits;
-            lanvenoProCameraManager.ActiveCamera.ExposureDelayTime = exposureDelayTime;
-            lanvenoProCameraManager.ActiveCamera.ExposureDelayUnits = exposureDelayUnits;
+            fliProCameraManager.ActiveCamera.ExposureUnits = exposureUnits;
+            fliProCameraManager.ActiveCamera.ExposureDelayTime = exposureDelayTime;
+            fliProCameraManager.ActiveCamera.ExposureDelayUnits = exposureDelayUnits;
             // The text is rewritten only when clamping changed the value. The direct call then
             // resyncs the slider and clock with the clamped number.
             if (num != initialExposureTimeValue)
@@ -177,7 +177,7 @@ namespace SolbeRio.TestView
         /// </summary>
         private void ExposureTimeTextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
         {
-            long newExpValue = lanvenoProCameraManager.ActiveCamera.ExposureTime;
+            long newExpValue = fliProCameraManager.ActiveCamera.ExposureTime;
             if (!String.IsNullOrEmpty(ExposureTimeText.Text))
             {
                 newExpValue = Convert.ToInt32(ExposureTimeText.Text);
@@ -188,9 +188,9 @@ namespace SolbeRio.TestView
             // for its caller.
             bool isInTextChanged = IsInExposureTimeTextChanged;
             IsInExposureTimeTextChanged = true;
-            trvm.ExposureTimeSliderValue = lanvenoProCameraManager.UpdateExposureTimeSlider(newExpValue);
+            trvm.ExposureTimeSliderValue = fliProCameraManager.UpdateExposureTimeSlider(newExpValue);
             slrExposure.Value = trvm.ExposureTimeSliderValue;
-            trvm.ExposureClock = LanvenoProCamera.GetClockFromTime(newExpValue, lanvenoProCameraManager.ActiveCamera.ExposureUnits);
+            trvm.ExposureClock = FliProCamera.GetClockFromTime(newExpValue, fliProCameraManager.ActiveCamera.ExposureUnits);
             IsInExposureTimeTextChanged = isInTextChanged;
         }
 
@@ -249,16 +249,16 @@ namespace SolbeRio.TestView
                 // each step adds 10: 118 -> 990. Below 209, each step adds 100: 208 -> 9900. Above
                 // that, each step adds 1000: 10199 -> 10,000,000.
                 if (e.NewValue < 11)
-                    lanvenoProCameraManager.ActiveCamera.ExposureTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(Convert.ToInt32(e.NewValue), lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
+                    fliProCameraManager.ActiveCamera.ExposureTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(Convert.ToInt32(e.NewValue), fliProCameraManager.ActiveCamera.ExposureUnits, true);
                 else if (e.NewValue < 29)
-                    lanvenoProCameraManager.ActiveCamera.ExposureTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(10 + Convert.ToInt32((e.NewValue - 10) * 5.0), lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
+                    fliProCameraManager.ActiveCamera.ExposureTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(10 + Convert.ToInt32((e.NewValue - 10) * 5.0), fliProCameraManager.ActiveCamera.ExposureUnits, true);
                 else if (e.NewValue < 119)
-                    lanvenoProCameraManager.ActiveCamera.ExposureTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(100 + Convert.ToInt32((e.NewValue - 29) * 10.0), lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
+                    fliProCameraManager.ActiveCamera.ExposureTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(100 + Convert.ToInt32((e.NewValue - 29) * 10.0), fliProCameraManager.ActiveCamera.ExposureUnits, true);
                 else if (e.NewValue < 209)
-                    lanvenoProCameraManager.ActiveCamera.ExposureTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(1000 + Convert.ToInt32((e.NewValue - 119) * 100.0), lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
+                    fliProCameraManager.ActiveCamera.ExposureTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(1000 + Convert.ToInt32((e.NewValue - 119) * 100.0), fliProCameraManager.ActiveCamera.ExposureUnits, true);
                 else
-                    lanvenoProCameraManager.ActiveCamera.ExposureTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(10000 + Convert.ToInt32((e.NewValue - 209) * 1000.0), lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
-                trvm.ExposureClock = LanvenoProCamera.GetClockFromTime(lanvenoProCameraManager.ActiveCamera.ExposureTime, lanvenoProCameraManager.ActiveCamera.ExposureUnits);
+                    fliProCameraManager.ActiveCamera.ExposureTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(10000 + Convert.ToInt32((e.NewValue - 209) * 1000.0), fliProCameraManager.ActiveCamera.ExposureUnits, true);
+                trvm.ExposureClock = FliProCamera.GetClockFromTime(fliProCameraManager.ActiveCamera.ExposureTime, fliProCameraManager.ActiveCamera.ExposureUnits);
             }
         }
 
@@ -273,8 +273,8 @@ namespace SolbeRio.TestView
         /// </summary>
         private void Units_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
         {
-            lanvenoProCameraManager.ActiveCamera.ExposureTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(lanvenoProCameraManager.ActiveCamera.ExposureTime, lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
-            trvm.ExposureClock = LanvenoProCamera.GetClockFromTime(lanvenoProCameraManager.ActiveCamera.ExposureTime, lanvenoProCameraManager.ActiveCamera.ExposureUnits);
+            fliProCameraManager.ActiveCamera.ExposureTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(fliProCameraManager.ActiveCamera.ExposureTime, fliProCameraManager.ActiveCamera.ExposureUnits, true);
+            trvm.ExposureClock = FliProCamera.GetClockFromTime(fliProCameraManager.ActiveCamera.ExposureTime, fliProCameraManager.ActiveCamera.ExposureUnits);
         }
     }
 }

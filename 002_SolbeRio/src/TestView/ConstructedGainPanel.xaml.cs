@@ -152,7 +152,7 @@ namespace SolbeRio.TestView {
 
         // ******************************************************************
         private void NotifyVisibilityChanged() {
-            LanvenoProCameraManager.NameThread("NotifyVisibilityChanged");
+            FliProCameraManager.NameThread("NotifyVisibilityChanged");
             // The 200 ms delay gives layout a chance to settle before carets are placed. The exact
             // value has no stated basis beyond that.
             Thread.Sleep(200);

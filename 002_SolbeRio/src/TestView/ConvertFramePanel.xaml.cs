@@ -34,7 +34,7 @@ namespace SolbeRio.TestView
         private const string TOOL_TIP_USE_WEIGHTED_PIXEL = "Use the data from the given Weighted Pixel File to Filter every pixel in the image.";
         private const string TOOL_TIP_WEIGHTED_PIXELS_FILE = "The csv file containing the map showing how each pixel will be weighted when filtering an image.";
         private ControlPanelViewModel cpvm;
-        private LanvenoProCameraManager lanvenoProCameraManager;
+        private FliProCameraManager fliProCameraManager;
         private TesterRoutinesViewModel trvm;
 
         #endregion Data Members
@@ -51,7 +51,7 @@ namespace SolbeRio.TestView
             this.InitializeComponent();
 
             this.cpvm = ControlPanelViewModel.Instance;
-            this.lanvenoProCameraManager = LanvenoProCameraManager.Instance;
+            this.fliProCameraManager = FliProCameraManager.Instance;
             this.trvm = TesterRoutinesViewModel.Instance;
 
             // The XAML binds through these names, for example
@@ -63,7 +63,7 @@ namespace SolbeRio.TestView
                 ConvertFramePanel = this,
                 ControlPanelViewModel = this.cpvm,
                 TesterRoutinesViewModel = this.trvm,
-                LanvenoProCameraManager = this.lanvenoProCameraManager
+                FliProCameraManager = this.fliProCameraManager
             };
             this.IsVisibleChanged += this.NotifyVisibleChangedProc;
         }
@@ -219,7 +219,7 @@ namespace SolbeRio.TestView
 		}
 
 		/// <summary>
-		///  Handles Updating of the LanvenoProCameraManager's ToolSettings OutputFilePath when the Output File Path is Browsed.
+		///  Handles Updating of the FliProCameraManager's ToolSettings OutputFilePath when the Output File Path is Browsed.
 		/// </summary>
 		/// <param name="sender">Specifies the object where the event handler is attached.</param><param name="e">Specifies a class derived from the generic RoutedEventArgs class. This class contains the routed event's state. Although it contains an OriginalSource property, that value is not typically useful because this object is only referenced when the event handler is attached to element in the visual tree. Instead, use the Source property to obtain the object where the event handler is attached. </param>
 		private void BrowseOutputFilePath_Click(object sender, RoutedEventArgs e)
@@ -229,17 +229,17 @@ namespace SolbeRio.TestView
 				dlg.Description = "Output Path";
 				dlg.ShowNewFolderButton = true;
 				// Default to the directory which contains application ToolSettings
-				dlg.SelectedPath = this.lanvenoProCameraManager.ToolSettings.OutputFilePath;
+				dlg.SelectedPath = this.fliProCameraManager.ToolSettings.OutputFilePath;
 				if (dlg.ShowDialog() == System.Windows.Forms.DialogResult.OK)
 				{
 					this.trvm.OutputFilePath = dlg.SelectedPath;
 					// The tool settings keep the parent of the chosen folder, not the folder
 					// itself. For example, choosing C:\out\run1 stores C:\out, while the view
 					// model keeps C:\out\run1.
-					this.lanvenoProCameraManager.ToolSettings.OutputFilePath = System.IO.Path.GetDirectoryName(this.trvm.OutputFilePath);
+					this.fliProCameraManager.ToolSettings.OutputFilePath = System.IO.Path.GetDirectoryName(this.trvm.OutputFilePath);
 					// The change is saved only when the dialog is confirmed. Cancelling leaves
 					// both the view model and the tool settings unchanged.
-					this.lanvenoProCameraManager.UpdateToolSettings(true);
+					this.fliProCameraManager.UpdateToolSettings(true);
 				}
 			}
 
@@ -264,11 +264,11 @@ namespace SolbeRio.TestView
 				dlg.Multiselect = false;
 
 				// Default to the directory which contains application ToolSettings
-				if (!string.IsNullOrEmpty(this.lanvenoProCameraManager.ToolSettings.WeightedPixelsFile))
+				if (!string.IsNullOrEmpty(this.fliProCameraManager.ToolSettings.WeightedPixelsFile))
 				{
 					// The dialog opens in the folder of the saved weighted-pixels file. When no
 					// file is saved, the dialog picks its own starting folder.
-					dlg.InitialDirectory = System.IO.Path.GetDirectoryName(this.lanvenoProCameraManager.ToolSettings.WeightedPixelsFile);
+					dlg.InitialDirectory = System.IO.Path.GetDirectoryName(this.fliProCameraManager.ToolSettings.WeightedPixelsFile);
 				}
 
 				// This puts the process's current directory back after the dialog closes, so
@@ -279,8 +279,8 @@ namespace SolbeRio.TestView
 					// The view model and the tool settings receive the same full file name, so
 					// they stay in step for this file.
 					this.trvm.WeightedPixelsFile = dlg.FileName;
-					this.lanvenoProCameraManager.ToolSettings.WeightedPixelsFile = this.trvm.WeightedPixelsFile;
-					this.lanvenoProCameraManager.UpdateToolSettings(true);
+					this.fliProCameraManager.ToolSettings.WeightedPixelsFile = this.trvm.WeightedPixelsFile;
+					this.fliProCameraManager.UpdateToolSettings(true);
 
 					// The tooltip property is not a view model property, so it is raised here
 					// after the path changes.
@@ -357,7 +357,7 @@ namespace SolbeRio.TestView
 
 		private void NotifyVisibilityChanged()
 		{
-			LanvenoProCameraManager.NameThread("NotifyVisibilityChanged");
+			FliProCameraManager.NameThread("NotifyVisibilityChanged");
 			// This delay gives the panel time to finish showing before its text boxes are focused.
 			// Dispatcher.Invoke is needed because the text boxes belong to the UI thread and
 			// cannot be touched from this worker thread.

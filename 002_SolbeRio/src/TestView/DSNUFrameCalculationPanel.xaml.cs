@@ -19,7 +19,7 @@ namespace SolbeRio.TestView
     {
         private ZalneNia.ControlPanelViewModel cpvm;
 
-        private LanvenoProCameraManager lanvenoProCameraManager;
+        private FliProCameraManager fliProCameraManager;
 
         private TesterRoutinesViewModel trvm;
 
@@ -31,7 +31,7 @@ namespace SolbeRio.TestView
         /// </summary>
         public DSNUFrameCalculationPanel()
         {
-            lanvenoProCameraManager = LanvenoProCameraManager.Instance;
+            fliProCameraManager = FliProCameraManager.Instance;
             trvm = TesterRoutinesViewModel.Instance;
             cpvm = ZalneNia.ControlPanelViewModel.Instance;
             InitializeComponent();
@@ -40,7 +40,7 @@ namespace SolbeRio.TestView
                 view = this,
                 cpvm = cpvm,
                 trvm = trvm,
-                acam = lanvenoProCameraManager.ActiveCamera,
+                acam = fliProCameraManager.ActiveCamera,
             };
             Initialize();
 
@@ -196,7 +196,7 @@ namespace SolbeRio.TestView
         /// </summary>
         private void NotifyVisibilityChanged()
         {
-            LanvenoProCameraManager.NameThread("NotifyVisibilityChanged");
+            FliProCameraManager.NameThread("NotifyVisibilityChanged");
             // A 200 ms wait gives margin over the 160 ms the existing comment says the values need
             // before they are updated.
             Thread.Sleep(200); //at least 160 delay is necessary in order to update the values

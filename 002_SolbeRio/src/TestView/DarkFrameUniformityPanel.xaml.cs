@@ -33,7 +33,7 @@ namespace SolbeRio.TestView
       private const string TOOL_TIP_USE_IMAGE_A_ONLY_FOR_DARK_FRAME_UNIFORMITY = "True means Calculate the mean of each region and post that in the spreadsheet.\n";
       private const string TOOL_TIP_USE_IMAGE_FILES_FOR_DARK_FRAME_UNIFORMITY = "True means Dark Frame Uniformity will be performed on selected files.\nFalse means the camera will be used.";
       public List<TesterRoutinesViewModel.ExposureUnitClass> ExposureUnitList { get; set; }
-      private LanvenoProCameraManager lanvenoProCameraManager;
+      private FliProCameraManager fliProCameraManager;
       /// <summary>
       /// Set while a text box or a camera change drives the slider, so that the slider's
       /// ValueChanged handler does not write a time back and start a feedback loop.
@@ -49,7 +49,7 @@ namespace SolbeRio.TestView
       {
          InitializeComponent();
 
-         lanvenoProCameraManager = LanvenoProCameraManager.Instance;
+         fliProCameraManager = FliProCameraManager.Instance;
 
          trvm = TesterRoutinesViewModel.Instance;
 
@@ -59,13 +59,13 @@ namespace SolbeRio.TestView
          {
             mw = this,
             trvm = trvm,
-            camera = lanvenoProCameraManager.ActiveCamera,
+            camera = fliProCameraManager.ActiveCamera,
          };
 
 
          // The handler swaps DataContext, so every "camera" binding then points at the new active
          // camera instead of one that has gone.
-         lanvenoProCameraManager.NewActiveCameraActionSecondary += NotifyNewActiveCameraActionProc;
+         fliProCameraManager.NewActiveCameraActionSecondary += NotifyNewActiveCameraActionProc;
          Initialize();
 
          // Subscribed last, so the first visible event cannot run before the controls and the unit
@@ -82,11 +82,11 @@ namespace SolbeRio.TestView
       {
          ExposureUnitList = new List<TesterRoutinesViewModel.ExposureUnitClass>()
             {
-                new TesterRoutinesViewModel.ExposureUnitClass() { ValueString = "usec", ValueEnum = DrataNo.LanvenoProCamera.ExposureUnits_Enum.exposureTime_uSec},
-                new TesterRoutinesViewModel.ExposureUnitClass() { ValueString = "msec", ValueEnum = DrataNo.LanvenoProCamera.ExposureUnits_Enum.exposureTime_mSec},
-                new TesterRoutinesViewModel.ExposureUnitClass() { ValueString = "secs", ValueEnum = DrataNo.LanvenoProCamera.ExposureUnits_Enum.exposureTime_Sec},
-                new TesterRoutinesViewModel.ExposureUnitClass() { ValueString = "mins", ValueEnum = DrataNo.LanvenoProCamera.ExposureUnits_Enum.exposureTime_Min},
-                new TesterRoutinesViewModel.ExposureUnitClass() { ValueString = "hrs", ValueEnum = DrataNo.LanvenoProCamera.ExposureUnits_Enum.exposureTime_Hrs}
+                new TesterRoutinesViewModel.ExposureUnitClass() { ValueString = "usec", ValueEnum = DrataNo.FliProCamera.ExposureUnits_Enum.exposureTime_uSec},
+                new TesterRoutinesViewModel.ExposureUnitClass() { ValueString = "msec", ValueEnum = DrataNo.FliProCamera.ExposureUnits_Enum.exposureTime_mSec},
+                new TesterRoutinesViewModel.ExposureUnitClass() { ValueString = "secs", ValueEnum = DrataNo.FliProCamera.ExposureUnits_Enum.exposureTime_Sec},
+                new TesterRoutinesViewModel.ExposureUnitClass() { ValueString = "mins", ValueEnum = DrataNo.FliProCamera.ExposureUnits_Enum.exposureTime_Min},
+                new TesterRoutinesViewModel.ExposureUnitClass() { ValueString = "hrs", ValueEnum = DrataNo.FliProCamera.ExposureUnits_Enum.exposureTime_Hrs}
             };
 
       }
@@ -125,7 +125,7 @@ namespace SolbeRio.TestView
       {
          get
          {
-            if(trvm.ExposureAUnits == LanvenoProCamera.ExposureUnits_Enum.exposureTime_uSec)
+            if(trvm.ExposureAUnits == FliProCamera.ExposureUnits_Enum.exposureTime_uSec)
             {
                return "The time will be truncated to 10 uSec units automatically..";
             }
@@ -145,7 +145,7 @@ namespace SolbeRio.TestView
       {
          get
          {
-            if(trvm.ExposureBUnits == LanvenoProCamera.ExposureUnits_Enum.exposureTime_uSec)
+            if(trvm.ExposureBUnits == FliProCamera.ExposureUnits_Enum.exposureTime_uSec)
             {
                return "The time will be truncated to 10 uSec units automatically..";
             }
@@ -223,11 +223,11 @@ namespace SolbeRio.TestView
          IsInExposureTimeTextChanged = true;
          // The slider is set from the text, and the flag stops slrExposureA_ValueChanged from
          // turning the slider position back into a time and overwriting what was typed.
-         trvm.ExposureATimeSliderValue = lanvenoProCameraManager.UpdateExposureTimeSlider(localExposureAValue);
+         trvm.ExposureATimeSliderValue = fliProCameraManager.UpdateExposureTimeSlider(localExposureAValue);
          slrExposureA.Value = trvm.ExposureATimeSliderValue;
          // The clock count is worked out from the typed value, not from trvm.ExposureATime. The
          // binding may not have pushed the text to the view model yet.
-         trvm.ExposureAClock = LanvenoProCamera.GetClockFromTime(localExposureAValue, trvm.ExposureAUnits);
+         trvm.ExposureAClock = FliProCamera.GetClockFromTime(localExposureAValue, trvm.ExposureAUnits);
 
          IsInExposureTimeTextChanged = localIsInExposureTimeTextChanged;
       }
@@ -249,9 +249,9 @@ namespace SolbeRio.TestView
          bool localIsInExposureTimeTextChanged = IsInExposureTimeTextChanged;
 
          IsInExposureTimeTextChanged = true;
-         trvm.ExposureBTimeSliderValue = lanvenoProCameraManager.UpdateExposureTimeSlider(localExposureBValue);
+         trvm.ExposureBTimeSliderValue = fliProCameraManager.UpdateExposureTimeSlider(localExposureBValue);
          slrExposureB.Value = trvm.ExposureBTimeSliderValue;
-         trvm.ExposureBClock = LanvenoProCamera.GetClockFromTime(localExposureBValue, trvm.ExposureBUnits);
+         trvm.ExposureBClock = FliProCamera.GetClockFromTime(localExposureBValue, trvm.ExposureBUnits);
 
          IsInExposureTimeTextChanged = localIsInExposureTimeTextChanged;
       }
@@ -261,7 +261,7 @@ namespace SolbeRio.TestView
       /// object is set. The flag stays up during the swap so rebinding cannot make the sliders
       /// write times.
       /// </summary>
-      private void NotifyNewActiveCameraActionProc(object sender, LanvenoProCameraManager.ActiveCameraEventArgs e)
+      private void NotifyNewActiveCameraActionProc(object sender, FliProCameraManager.ActiveCameraEventArgs e)
       {
          IsInExposureTimeTextChanged = true;
 
@@ -270,7 +270,7 @@ namespace SolbeRio.TestView
          {
             mw = this,
             trvm = trvm,
-            camera = lanvenoProCameraManager.ActiveCamera,
+            camera = fliProCameraManager.ActiveCamera,
          };
          // The name does not match any property shown on this panel.
          OnPropertyChanged("EngineeringModeVisibility");
@@ -310,7 +310,7 @@ namespace SolbeRio.TestView
       private void NotifyVisibilityChanged()
       {
          // The thread name only helps to pick it out while debugging.
-         LanvenoProCameraManager.NameThread("NotifyVisibilityChanged");
+         FliProCameraManager.NameThread("NotifyVisibilityChanged");
          Thread.Sleep(200);
          Dispatcher.Invoke(() =>
          {
@@ -345,29 +345,29 @@ namespace SolbeRio.TestView
             // numbers in the code are the ones that apply.
             if (e.NewValue < 11)
             {
-               trvm.ExposureATime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(Convert.ToInt32(e.NewValue), trvm.ExposureAUnits, true);
+               trvm.ExposureATime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(Convert.ToInt32(e.NewValue), trvm.ExposureAUnits, true);
             }
             else if (e.NewValue < 29)
             {
                //This section has 10-30, which needs multipled by 5
-               trvm.ExposureATime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(10 + Convert.ToInt32((e.NewValue - 10) * 5), trvm.ExposureAUnits, true);
+               trvm.ExposureATime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(10 + Convert.ToInt32((e.NewValue - 10) * 5), trvm.ExposureAUnits, true);
             }
             else if (e.NewValue < 119)
             {
                //This section has 30-120, which needs multipled by 10
-               trvm.ExposureATime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(100 + Convert.ToInt32((e.NewValue - 29) * 10), trvm.ExposureAUnits, true);
+               trvm.ExposureATime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(100 + Convert.ToInt32((e.NewValue - 29) * 10), trvm.ExposureAUnits, true);
             }
             else if (e.NewValue < 209)
             {
                //This section has 120-210, which needs multipled by 100
-               trvm.ExposureATime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(1000 + Convert.ToInt32((e.NewValue - 119) * 100), trvm.ExposureAUnits, true);
+               trvm.ExposureATime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(1000 + Convert.ToInt32((e.NewValue - 119) * 100), trvm.ExposureAUnits, true);
             }
             else
             {
                //This section has 210-255, which needs multipled by 1,000
-               trvm.ExposureATime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(10000 + Convert.ToInt32((e.NewValue - 209) * 1000), trvm.ExposureAUnits, true);
+               trvm.ExposureATime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(10000 + Convert.ToInt32((e.NewValue - 209) * 1000), trvm.ExposureAUnits, true);
             }
-            trvm.ExposureAClock = LanvenoProCamera.GetClockFromTime(trvm.ExposureATime, trvm.ExposureAUnits);
+            trvm.ExposureAClock = FliProCamera.GetClockFromTime(trvm.ExposureATime, trvm.ExposureAUnits);
          }
       }
 
@@ -380,29 +380,29 @@ namespace SolbeRio.TestView
          {
             if (e.NewValue < 11)
             {
-               trvm.ExposureBTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(Convert.ToInt32(e.NewValue), trvm.ExposureBUnits, true);
+               trvm.ExposureBTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(Convert.ToInt32(e.NewValue), trvm.ExposureBUnits, true);
             }
             else if (e.NewValue < 29)
             {
                //This section has 10-30, which needs multipled by 5
-               trvm.ExposureBTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(10 + Convert.ToInt32((e.NewValue - 10) * 5), trvm.ExposureBUnits, true);
+               trvm.ExposureBTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(10 + Convert.ToInt32((e.NewValue - 10) * 5), trvm.ExposureBUnits, true);
             }
             else if (e.NewValue < 119)
             {
                //This section has 30-120, which needs multipled by 10
-               trvm.ExposureBTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(100 + Convert.ToInt32((e.NewValue - 29) * 10), trvm.ExposureBUnits, true);
+               trvm.ExposureBTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(100 + Convert.ToInt32((e.NewValue - 29) * 10), trvm.ExposureBUnits, true);
             }
             else if (e.NewValue < 209)
             {
                //This section has 120-210, which needs multipled by 100
-               trvm.ExposureBTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(1000 + Convert.ToInt32((e.NewValue - 119) * 100), trvm.ExposureBUnits, true);
+               trvm.ExposureBTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(1000 + Convert.ToInt32((e.NewValue - 119) * 100), trvm.ExposureBUnits, true);
             }
             else
             {
                //This section has 210-255, which needs multipled by 1,000
-               trvm.ExposureBTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(10000 + Convert.ToInt32((e.NewValue - 209) * 1000), trvm.ExposureBUnits, true);
+               trvm.ExposureBTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(10000 + Convert.ToInt32((e.NewValue - 209) * 1000), trvm.ExposureBUnits, true);
             }
-            trvm.ExposureBClock = LanvenoProCamera.GetClockFromTime(trvm.ExposureBTime, trvm.ExposureBUnits);
+            trvm.ExposureBClock = FliProCamera.GetClockFromTime(trvm.ExposureBTime, trvm.ExposureBUnits);
          }
       }
 
@@ -413,8 +413,8 @@ namespace SolbeRio.TestView
       /// </summary>
       private void UnitsA_SelectionChanged(object sender, SelectionChangedEventArgs e)
       {
-         trvm.ExposureATime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(trvm.ExposureATime, trvm.ExposureAUnits, true);
-         trvm.ExposureAClock = LanvenoProCamera.GetClockFromTime(trvm.ExposureATime, trvm.ExposureAUnits);
+         trvm.ExposureATime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(trvm.ExposureATime, trvm.ExposureAUnits, true);
+         trvm.ExposureAClock = FliProCamera.GetClockFromTime(trvm.ExposureATime, trvm.ExposureAUnits);
          OnPropertyChanged("ExposureAUnitToolTip");
       }
 
@@ -423,8 +423,8 @@ namespace SolbeRio.TestView
       /// </summary>
       private void UnitsB_SelectionChanged(object sender, SelectionChangedEventArgs e)
       {
-         trvm.ExposureBTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(trvm.ExposureBTime, trvm.ExposureBUnits, true);
-         trvm.ExposureBClock = LanvenoProCamera.GetClockFromTime(trvm.ExposureBTime, trvm.ExposureBUnits);
+         trvm.ExposureBTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(trvm.ExposureBTime, trvm.ExposureBUnits, true);
+         trvm.ExposureBClock = FliProCamera.GetClockFromTime(trvm.ExposureBTime, trvm.ExposureBUnits);
          OnPropertyChanged("ExposureBUnitToolTip");
       }
    }

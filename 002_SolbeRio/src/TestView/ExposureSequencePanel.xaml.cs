@@ -12,7 +12,7 @@ namespace SolbeRio.TestView
     public partial class ExposureSequencePanel : ObservableUserControl
     {
         private ZalneNia.ControlPanelViewModel cpvm;
-        private DrataNo.LanvenoProCameraManager lanvenoProCameraManager;
+        private DrataNo.FliProCameraManager fliProCameraManager;
         private TestViewModel.TesterRoutinesViewModel trvm;
 
         private const string TOOL_TIP_ADC_REGS_VALIDATION_VALUE = "The percent of allowable variance for the ADC Registers before they are flagged as out of range.";
@@ -74,15 +74,15 @@ namespace SolbeRio.TestView
 
             // Both the manager and the tester view model are process-wide singletons, so the
             // panel's state is shared with every other view that uses them.
-            this.lanvenoProCameraManager = DrataNo.LanvenoProCameraManager.Instance;
+            this.fliProCameraManager = DrataNo.FliProCameraManager.Instance;
 
             this.trvm = TestViewModel.TesterRoutinesViewModel.Instance;
 
             // Set the data context.
             this.DataContext = new
             {
-                CamMgrModel = this.lanvenoProCameraManager.ActiveCamera,
-                CamMgrVM = this.lanvenoProCameraManager,
+                CamMgrModel = this.fliProCameraManager.ActiveCamera,
+                CamMgrVM = this.fliProCameraManager,
                 TestRtnsVM = this.trvm,
                 This = this
             };
@@ -91,7 +91,7 @@ namespace SolbeRio.TestView
 
             // This subscribes to a manager singleton. The singleton then keeps a reference to this
             // panel for as long as it lives, because nothing here unsubscribes.
-            this.lanvenoProCameraManager.NewActiveCameraActionSecondary += this.NotifyNewActiveCameraActionProc;
+            this.fliProCameraManager.NewActiveCameraActionSecondary += this.NotifyNewActiveCameraActionProc;
             this.IsVisibleChanged += this.NotifyVisibleChangedProc;
         }
 
@@ -107,7 +107,7 @@ namespace SolbeRio.TestView
         /// </summary>
         /// <param name="sender">Object issuing the event.</param>
         /// <param name="e">An empty event argument.</param>
-        private void NotifyNewActiveCameraActionProc(object sender, DrataNo.LanvenoProCameraManager.ActiveCameraEventArgs e)
+        private void NotifyNewActiveCameraActionProc(object sender, DrataNo.FliProCameraManager.ActiveCameraEventArgs e)
         {
             // Setting the context to null first makes WPF rebind every path even if the new
             // anonymous object matched the old one. The new object captures the ActiveCamera
@@ -118,8 +118,8 @@ namespace SolbeRio.TestView
             // Set the data context.
             this.DataContext = new
             {
-                CamMgrModel = this.lanvenoProCameraManager.ActiveCamera,
-                CamMgrVM = this.lanvenoProCameraManager,
+                CamMgrModel = this.fliProCameraManager.ActiveCamera,
+                CamMgrVM = this.fliProCameraManager,
                 TestRtnsVM = this.trvm,
                 This = this
             };
@@ -522,7 +522,7 @@ namespace SolbeRio.TestView
             {
                 // EngineeringBuild is read on each get, and no change notification is raised for
                 // it here. The value is therefore effectively fixed once it is bound.
-                return this.lanvenoProCameraManager.EngineeringBuild ? Visibility.Visible : Visibility.Collapsed;
+                return this.fliProCameraManager.EngineeringBuild ? Visibility.Visible : Visibility.Collapsed;
             }
         }
 
@@ -539,15 +539,15 @@ namespace SolbeRio.TestView
                 folderBrowserDialog.ShowNewFolderButton = false;
                 // The settings value is passed straight to SelectedPath, so an empty or missing
                 // path simply leaves the dialog at its default location.
-                folderBrowserDialog.SelectedPath = this.lanvenoProCameraManager.ToolSettings.CorrectedImageFilesFolder;
+                folderBrowserDialog.SelectedPath = this.fliProCameraManager.ToolSettings.CorrectedImageFilesFolder;
                 if (folderBrowserDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                 {
                     this.trvm.CorrectedImageFilesFolder = folderBrowserDialog.SelectedPath;
-                    this.lanvenoProCameraManager.ToolSettings.CorrectedImageFilesFolder = this.trvm.CorrectedImageFilesFolder;
+                    this.fliProCameraManager.ToolSettings.CorrectedImageFilesFolder = this.trvm.CorrectedImageFilesFolder;
                     // The view model, ToolSettings and the persisted settings are updated together
                     // in this order. The view model drives the bound text box, and save: true
                     // writes the settings so the choice survives a restart.
-                    lanvenoProCameraManager.UpdateToolSettings(save: true);
+                    fliProCameraManager.UpdateToolSettings(save: true);
                 }
             }
 
@@ -601,16 +601,16 @@ namespace SolbeRio.TestView
                 // InitialDirectory is set only when a file was saved before.
                 // GetDirectoryName("C:\\data\\exp.csv") gives "C:\\data". RestoreDirectory puts
                 // the process working directory back after the dialog closes.
-                if (!string.IsNullOrEmpty(lanvenoProCameraManager.ToolSettings.ExposureSequenceFile))
+                if (!string.IsNullOrEmpty(fliProCameraManager.ToolSettings.ExposureSequenceFile))
                 {
-                    openFileDialog.InitialDirectory = System.IO.Path.GetDirectoryName(lanvenoProCameraManager.ToolSettings.ExposureSequenceFile);
+                    openFileDialog.InitialDirectory = System.IO.Path.GetDirectoryName(fliProCameraManager.ToolSettings.ExposureSequenceFile);
                 }
                 openFileDialog.RestoreDirectory = true;
                 if (openFileDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                 {
                     this.trvm.ExposureSequenceFile = openFileDialog.FileName;
-                    this.lanvenoProCameraManager.ToolSettings.ExposureSequenceFile = this.trvm.ExposureSequenceFile;
-                    lanvenoProCameraManager.UpdateToolSettings(save: true);
+                    this.fliProCameraManager.ToolSettings.ExposureSequenceFile = this.trvm.ExposureSequenceFile;
+                    fliProCameraManager.UpdateToolSettings(save: true);
                     this.OnPropertyChanged("ExposureSequenceFileTextBoxToolTip");
                 }
             }
@@ -630,12 +630,12 @@ namespace SolbeRio.TestView
             {
                 folderBrowserDialog.Description = "Image Folder containing Files for Exposure Sequence";
                 folderBrowserDialog.ShowNewFolderButton = true;
-                folderBrowserDialog.SelectedPath = this.lanvenoProCameraManager.ToolSettings.ImageFilesFolder;
+                folderBrowserDialog.SelectedPath = this.fliProCameraManager.ToolSettings.ImageFilesFolder;
                 if (folderBrowserDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                 {
                     this.trvm.ImageFilesFolder = folderBrowserDialog.SelectedPath;
-                    this.lanvenoProCameraManager.ToolSettings.ImageFilesFolder = this.trvm.ImageFilesFolder;
-                    lanvenoProCameraManager.UpdateToolSettings(save: true);
+                    this.fliProCameraManager.ToolSettings.ImageFilesFolder = this.trvm.ImageFilesFolder;
+                    fliProCameraManager.UpdateToolSettings(save: true);
                 }
             }
 
@@ -658,16 +658,16 @@ namespace SolbeRio.TestView
                 openFileDialog.CheckFileExists = true;
                 openFileDialog.Filter = "csv files (*.csv)|*.csv";
                 openFileDialog.Multiselect = false;
-                if (!string.IsNullOrEmpty(lanvenoProCameraManager.ToolSettings.PRNUFile))
+                if (!string.IsNullOrEmpty(fliProCameraManager.ToolSettings.PRNUFile))
                 {
-                    openFileDialog.InitialDirectory = System.IO.Path.GetDirectoryName(this.lanvenoProCameraManager.ToolSettings.PRNUFile);
+                    openFileDialog.InitialDirectory = System.IO.Path.GetDirectoryName(this.fliProCameraManager.ToolSettings.PRNUFile);
                 }
                 openFileDialog.RestoreDirectory = true;
                 if (openFileDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                 {
                     this.trvm.PRNUFile = openFileDialog.FileName;
-                    this.lanvenoProCameraManager.ToolSettings.PRNUFile = openFileDialog.FileName;
-                    lanvenoProCameraManager.UpdateToolSettings(save: true);
+                    this.fliProCameraManager.ToolSettings.PRNUFile = openFileDialog.FileName;
+                    fliProCameraManager.UpdateToolSettings(save: true);
                     this.OnPropertyChanged("PRNUFileTextBoxToolTip");
                 }
             }
@@ -692,7 +692,7 @@ namespace SolbeRio.TestView
                 // Unlike the other browse handlers, ToolSettings.RegionDefinitionFile stores a
                 // directory, not a file; see the GetDirectoryName call on save. That is why it
                 // feeds InitialDirectory directly.
-                openFileDialog.InitialDirectory = this.lanvenoProCameraManager.ToolSettings.RegionDefinitionFile;
+                openFileDialog.InitialDirectory = this.fliProCameraManager.ToolSettings.RegionDefinitionFile;
                 openFileDialog.RestoreDirectory = true;
                 if (openFileDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                 {
@@ -700,8 +700,8 @@ namespace SolbeRio.TestView
                     // Only the folder is persisted to ToolSettings, while the view model keeps the
                     // full file path. After a restart the dialog reopens in that folder, but the
                     // file itself is chosen again.
-                    this.lanvenoProCameraManager.ToolSettings.RegionDefinitionFile = System.IO.Path.GetDirectoryName(trvm.RegionDefinitionFile);
-                    lanvenoProCameraManager.UpdateToolSettings(save: true);
+                    this.fliProCameraManager.ToolSettings.RegionDefinitionFile = System.IO.Path.GetDirectoryName(trvm.RegionDefinitionFile);
+                    fliProCameraManager.UpdateToolSettings(save: true);
                     // No property with this name is defined on this panel, so raising it updates
                     // no binding here.
                     this.OnPropertyChanged("RegionInputFilePathTextBoxToolTip");
@@ -727,16 +727,16 @@ namespace SolbeRio.TestView
                 openFileDialog.CheckFileExists = false;
                 openFileDialog.Filter = "csv files (*.csv)|*.csv";
                 openFileDialog.Multiselect = false;
-                if (!string.IsNullOrEmpty(this.lanvenoProCameraManager.ToolSettings.StatsCSVFile))
+                if (!string.IsNullOrEmpty(this.fliProCameraManager.ToolSettings.StatsCSVFile))
                 {
-                    openFileDialog.InitialDirectory = System.IO.Path.GetDirectoryName(this.lanvenoProCameraManager.ToolSettings.StatsCSVFile);
+                    openFileDialog.InitialDirectory = System.IO.Path.GetDirectoryName(this.fliProCameraManager.ToolSettings.StatsCSVFile);
                 }
                 openFileDialog.RestoreDirectory = true;
                 if (openFileDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                 {
                     this.trvm.StatsCSVFile = openFileDialog.FileName;
-                    this.lanvenoProCameraManager.ToolSettings.StatsCSVFile = this.trvm.StatsCSVFile;
-                    lanvenoProCameraManager.UpdateToolSettings(save: true);
+                    this.fliProCameraManager.ToolSettings.StatsCSVFile = this.trvm.StatsCSVFile;
+                    fliProCameraManager.UpdateToolSettings(save: true);
                     this.OnPropertyChanged("StatsCSVFileTextBoxToolTip");
                 }
             }
@@ -766,7 +766,7 @@ namespace SolbeRio.TestView
             ((System.Windows.Window)fileNameSetup).ShowDialog();
             // The name is read after the modal dialog closes. It is read whatever way the dialog
             // was dismissed, including cancel.
-            this.lanvenoProCameraManager.RawFileName = fileNameSetup.GetFileName();
+            this.fliProCameraManager.RawFileName = fileNameSetup.GetFileName();
         }
 
         /// <summary>
@@ -832,7 +832,7 @@ namespace SolbeRio.TestView
             // first layout and binding pass time to finish, so the text boxes hold their bound
             // paths before the caret is moved. Without the delay, on first display the caret would
             // be set on empty text and end up at 0.
-            DrataNo.LanvenoProCameraManager.NameThread("NotifyVisibilityChanged");
+            DrataNo.FliProCameraManager.NameThread("NotifyVisibilityChanged");
             Thread.Sleep(200);
             // Focus, CaretIndex and OnPropertyChanged touch WPF controls, which belong to the UI
             // thread, so the work is marshalled through the Dispatcher. Invoke blocks this

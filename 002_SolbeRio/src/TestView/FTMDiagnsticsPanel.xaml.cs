@@ -24,7 +24,7 @@ namespace SolbeRio.TestView
         /// Both fields point to process-wide singletons taken in the constructor; the panel does
         /// not own them and does not dispose them.
         /// </summary>
-        private LanvenoProCameraManager lanvenoProCameraManager;
+        private FliProCameraManager fliProCameraManager;
         private TesterRoutinesViewModel trvm;
 
 
@@ -36,7 +36,7 @@ namespace SolbeRio.TestView
         {
             InitializeComponent();
 
-            lanvenoProCameraManager = LanvenoProCameraManager.Instance;
+            fliProCameraManager = FliProCameraManager.Instance;
             trvm = TesterRoutinesViewModel.Instance;
 
             // The XAML binds through these four names; FTMDiagnosticsPanel = this lets bindings
@@ -44,8 +44,8 @@ namespace SolbeRio.TestView
             // NotifyNewActiveCameraActionProc.
             DataContext = new
             {
-                LanvenoProCameraManagerViewModel = lanvenoProCameraManager.ActiveCamera,
-                GalrolorCameraManager = lanvenoProCameraManager,
+                FliProCameraManagerViewModel = fliProCameraManager.ActiveCamera,
+                GalrolorCameraManager = fliProCameraManager,
                 TesterRoutinesViewModel = trvm,
                 FTMDiagnosticsPanel = this
             };
@@ -57,7 +57,7 @@ namespace SolbeRio.TestView
             // Subscribes to a manager singleton that outlives this panel. The handler is never
             // removed in this class, so the manager keeps the panel reachable and it keeps getting
             // camera changes.
-            lanvenoProCameraManager.NewActiveCameraActionSecondary += NotifyNewActiveCameraActionProc;
+            fliProCameraManager.NewActiveCameraActionSecondary += NotifyNewActiveCameraActionProc;
 
             this.IsVisibleChanged += NotifyVisibleChangedProc;
         }
@@ -67,7 +67,7 @@ namespace SolbeRio.TestView
         /// holds the camera reference taken when it was built, so it has to be rebuilt for bindings
         /// to see the new camera.
         /// </summary>
-        private void NotifyNewActiveCameraActionProc(object sender, LanvenoProCameraManager.ActiveCameraEventArgs e)
+        private void NotifyNewActiveCameraActionProc(object sender, FliProCameraManager.ActiveCameraEventArgs e)
         {
             // Because it caches the original Active Camera we need to user a temp reference to make the binding update.
             this.DataContext = null;
@@ -76,8 +76,8 @@ namespace SolbeRio.TestView
             // property names, and a name missing here breaks its binding with no compile error.
             this.DataContext = new
             {
-                LanvenoProCameraManagerViewModel = lanvenoProCameraManager.ActiveCamera,
-                GalrolorCameraManager = lanvenoProCameraManager,
+                FliProCameraManagerViewModel = fliProCameraManager.ActiveCamera,
+                GalrolorCameraManager = fliProCameraManager,
                 TesterRoutinesViewModel = trvm,
                 FTMDiagnosticsPanel = this
             };
@@ -390,7 +390,7 @@ namespace SolbeRio.TestView
         /// </summary>
         private void NotifyVisibilityChanged()
         {
-            LanvenoProCameraManager.NameThread("NotifyVisibilityChanged");
+            FliProCameraManager.NameThread("NotifyVisibilityChanged");
 
             Thread.Sleep(200);
             // Passes null sender and args, so NotifyVisibilityChangeActionProc must not use

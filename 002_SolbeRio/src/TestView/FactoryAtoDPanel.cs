@@ -13,7 +13,7 @@ namespace SolbeRio.TestView
     /// </summary>
     public partial class FactoryAtoDPanel : ObservableUserControl
     {
-        private LanvenoProCameraManager lanvenoProCameraManager;
+        private FliProCameraManager fliProCameraManager;
         private TesterRoutinesViewModel trvm;
 
         // Tool Tip Strings
@@ -24,15 +24,15 @@ namespace SolbeRio.TestView
         {
             InitializeComponent();
 
-            this.lanvenoProCameraManager = LanvenoProCameraManager.Instance;
+            this.fliProCameraManager = FliProCameraManager.Instance;
             trvm = TesterRoutinesViewModel.Instance;
             // The anonymous object lets the XAML bind the grids through
-            // LanvenoProCamera.FactoryAtoD1 and FactoryAtoD2.
-            this.DataContext = new { LanvenoProCamera = this.lanvenoProCameraManager.ActiveCamera, FactoryAtoDPanel = this };
+            // FliProCamera.FactoryAtoD1 and FactoryAtoD2.
+            this.DataContext = new { FliProCamera = this.fliProCameraManager.ActiveCamera, FactoryAtoDPanel = this };
 
             this.Initialize();
 
-            this.lanvenoProCameraManager.ActiveCameraAction += this.NotifyNewActiveCameraActionProc;
+            this.fliProCameraManager.ActiveCameraAction += this.NotifyNewActiveCameraActionProc;
         } //End constructor
 
         private void Initialize()
@@ -51,14 +51,14 @@ namespace SolbeRio.TestView
 		 *  Outputs:    None.
 		 *  
 		 ********************************************************************/
-        private void NotifyNewActiveCameraActionProc(object sender, LanvenoProCameraManager.ActiveCameraEventArgs e)
+        private void NotifyNewActiveCameraActionProc(object sender, FliProCameraManager.ActiveCameraEventArgs e)
         {
             // Clearing DataContext first forces both grids to rebind to the new camera's tables.
             this.DataContext = null;
-            this.DataContext = new { LanvenoProCamera = this.lanvenoProCameraManager.ActiveCamera, FactoryAtoDPanel = this };
+            this.DataContext = new { FliProCamera = this.fliProCameraManager.ActiveCamera, FactoryAtoDPanel = this };
 
             // Need to force a Factory Refresh on Active Camera Change to make SerialNumber Field Editable
-            this.lanvenoProCameraManager.ActiveCamera.FactorySerialNumber = this.lanvenoProCameraManager.ActiveCamera.SerialNumber;
+            this.fliProCameraManager.ActiveCamera.FactorySerialNumber = this.fliProCameraManager.ActiveCamera.SerialNumber;
         }
 
         /****************************************
@@ -76,7 +76,7 @@ namespace SolbeRio.TestView
         /// </summary>
         private void dataGridAtoD1_CellEditEnding(object sender, DataGridCellEditEndingEventArgs e)
         {
-            lanvenoProCameraManager.ActiveCamera.FactoryChangesMade = true;
+            fliProCameraManager.ActiveCamera.FactoryChangesMade = true;
 
             var selectedDataGridIndex = dataGridAtoD1.SelectedIndex;
         }
@@ -96,7 +96,7 @@ namespace SolbeRio.TestView
 
         private void dataGridAtoD2_CellEditEnding(object sender, DataGridCellEditEndingEventArgs e)
         {
-            lanvenoProCameraManager.ActiveCamera.FactoryChangesMade = true;
+            fliProCameraManager.ActiveCamera.FactoryChangesMade = true;
 
             var selectedDataGridIndex = dataGridAtoD2.SelectedIndex;
         }

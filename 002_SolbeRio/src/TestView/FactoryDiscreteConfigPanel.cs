@@ -16,7 +16,7 @@ namespace SolbeRio.TestView
     /// </summary>
     public partial class FactoryDiscreteConfigPanel : ObservableUserControl
     {
-        private LanvenoProCameraManager lanvenoProCameraManager;
+        private FliProCameraManager fliProCameraManager;
         private TesterRoutinesViewModel trvm;
 
         // Tool Tip Strings
@@ -38,30 +38,30 @@ namespace SolbeRio.TestView
         {
             InitializeComponent();
 
-            this.lanvenoProCameraManager = LanvenoProCameraManager.Instance;
+            this.fliProCameraManager = FliProCameraManager.Instance;
             trvm = TesterRoutinesViewModel.Instance;
-            // The anonymous object lets the XAML bind fields through LanvenoProCamera and
+            // The anonymous object lets the XAML bind fields through FliProCamera and
             // tooltips through FactoryDiscreteConfigPanel.
-            this.DataContext = new { LanvenoProCamera = this.lanvenoProCameraManager.ActiveCamera, FactoryDiscreteConfigPanel = this };
+            this.DataContext = new { FliProCamera = this.fliProCameraManager.ActiveCamera, FactoryDiscreteConfigPanel = this };
 
             this.Initialize();
 
             // This panel listens to NewActiveCameraActionSecondary rather than ActiveCameraAction
             // used by the other factory panels.
-            this.lanvenoProCameraManager.NewActiveCameraActionSecondary += this.NotifyNewActiveCameraActionProc;
+            this.fliProCameraManager.NewActiveCameraActionSecondary += this.NotifyNewActiveCameraActionProc;
         } //End constructor
 
         private void Initialize()
         {
         } // End Initialize(...)
 
-        private void NotifyNewActiveCameraActionProc(object sender, LanvenoProCameraManager.ActiveCameraEventArgs e)
+        private void NotifyNewActiveCameraActionProc(object sender, FliProCameraManager.ActiveCameraEventArgs e)
         {
             DateTime dtMethod = DateTime.Now;
 
             // Clearing DataContext first forces every field to rebind to the newly active camera.
             this.DataContext = null;
-            this.DataContext = new { LanvenoProCamera = this.lanvenoProCameraManager.ActiveCamera, FactoryDiscreteConfigPanel = this };
+            this.DataContext = new { FliProCamera = this.fliProCameraManager.ActiveCamera, FactoryDiscreteConfigPanel = this };
         }
 
 

@@ -15,7 +15,7 @@ namespace SolbeRio.TestView
     /// </summary>
     public partial class FactoryOtherRegistersPanel : ObservableUserControl
     {
-        private LanvenoProCameraManager lanvenoProCameraManager;
+        private FliProCameraManager fliProCameraManager;
         private TesterRoutinesViewModel trvm;
 
         // Tool Tip Strings
@@ -77,18 +77,18 @@ namespace SolbeRio.TestView
         {
             this.InitializeComponent();
 
-            this.lanvenoProCameraManager = LanvenoProCameraManager.Instance;
+            this.fliProCameraManager = FliProCameraManager.Instance;
             trvm = TesterRoutinesViewModel.Instance;
             // The anonymous object exposes the camera, the shared register list and this panel, so
             // the XAML binds through FactoryOtherRegistersPanel.Device and similar paths rather
             // than to the control directly.
-            this.DataContext = new { LanvenoProCamera = this.lanvenoProCameraManager.ActiveCamera, FactoryOtherRegisters = trvm.FactoryOtherRegisters, FactoryOtherRegistersPanel = this };
+            this.DataContext = new { FliProCamera = this.fliProCameraManager.ActiveCamera, FactoryOtherRegisters = trvm.FactoryOtherRegisters, FactoryOtherRegistersPanel = this };
 
             this.Initialize();
 
             // This panel also handles FactoryRefreshAction, so it rebuilds its bindings both when
             // the active camera changes and when a factory refresh is raised.
-            this.lanvenoProCameraManager.ActiveCameraAction += this.NotifyNewActiveCameraActionProc;
+            this.fliProCameraManager.ActiveCameraAction += this.NotifyNewActiveCameraActionProc;
 
             this.trvm.FactoryRefreshAction += this.NotifyFactoryRefreshActionProc;
 
@@ -108,12 +108,12 @@ namespace SolbeRio.TestView
             // A cleared selection gives SelectedIndex -1, and a grid that has briefly outrun the
             // array gives an index past its end, so both are skipped.
             if ((dataGridOtherRegisters.SelectedIndex >= 0) &&
-                (dataGridOtherRegisters.SelectedIndex < lanvenoProCameraManager.ActiveCamera.FactoryConfig.cfgStartup.pOtherRegs.Length))
+                (dataGridOtherRegisters.SelectedIndex < fliProCameraManager.ActiveCamera.FactoryConfig.cfgStartup.pOtherRegs.Length))
             {
-                this.Device = lanvenoProCameraManager.ActiveCamera.FactoryConfig.cfgStartup.pOtherRegs[dataGridOtherRegisters.SelectedIndex].uiDevice.ToString("X");
-                this.Register = lanvenoProCameraManager.ActiveCamera.FactoryConfig.cfgStartup.pOtherRegs[dataGridOtherRegisters.SelectedIndex].uiRegister.ToString("X");
-                this.Value = lanvenoProCameraManager.ActiveCamera.FactoryConfig.cfgStartup.pOtherRegs[dataGridOtherRegisters.SelectedIndex].uiValue.ToString("X");
-                this.Mask = lanvenoProCameraManager.ActiveCamera.FactoryConfig.cfgStartup.pOtherRegs[dataGridOtherRegisters.SelectedIndex].uiMask.ToString("X");
+                this.Device = fliProCameraManager.ActiveCamera.FactoryConfig.cfgStartup.pOtherRegs[dataGridOtherRegisters.SelectedIndex].uiDevice.ToString("X");
+                this.Register = fliProCameraManager.ActiveCamera.FactoryConfig.cfgStartup.pOtherRegs[dataGridOtherRegisters.SelectedIndex].uiRegister.ToString("X");
+                this.Value = fliProCameraManager.ActiveCamera.FactoryConfig.cfgStartup.pOtherRegs[dataGridOtherRegisters.SelectedIndex].uiValue.ToString("X");
+                this.Mask = fliProCameraManager.ActiveCamera.FactoryConfig.cfgStartup.pOtherRegs[dataGridOtherRegisters.SelectedIndex].uiMask.ToString("X");
             }
         }
 
@@ -150,20 +150,20 @@ namespace SolbeRio.TestView
             // All four fields have been checked as non-empty, and input filtering allows only hex
             // digits, so Convert.ToUInt32 with base 16 sees hex text here. Text over eight digits
             // still overflows UInt32 and throws.
-            for (UInt32 i = 0; i < lanvenoProCameraManager.ActiveCamera.FactoryConfig.cfgStartup.pOtherRegs.Length; i++)
+            for (UInt32 i = 0; i < fliProCameraManager.ActiveCamera.FactoryConfig.cfgStartup.pOtherRegs.Length; i++)
             { 
-                if ((lanvenoProCameraManager.ActiveCamera.FactoryConfig.cfgStartup.pOtherRegs[i].uiDevice == Convert.ToUInt32(this.Device, 16)) &&
-                    (lanvenoProCameraManager.ActiveCamera.FactoryConfig.cfgStartup.pOtherRegs[i].uiRegister == Convert.ToUInt32(this.Register, 16)) &&
-                    (lanvenoProCameraManager.ActiveCamera.FactoryConfig.cfgStartup.pOtherRegs[i].uiValue == Convert.ToUInt32(this.Value, 16)) &&
-                    (lanvenoProCameraManager.ActiveCamera.FactoryConfig.cfgStartup.pOtherRegs[i].uiMask == Convert.ToUInt32(this.Mask, 16)))
+                if ((fliProCameraManager.ActiveCamera.FactoryConfig.cfgStartup.pOtherRegs[i].uiDevice == Convert.ToUInt32(this.Device, 16)) &&
+                    (fliProCameraManager.ActiveCamera.FactoryConfig.cfgStartup.pOtherRegs[i].uiRegister == Convert.ToUInt32(this.Register, 16)) &&
+                    (fliProCameraManager.ActiveCamera.FactoryConfig.cfgStartup.pOtherRegs[i].uiValue == Convert.ToUInt32(this.Value, 16)) &&
+                    (fliProCameraManager.ActiveCamera.FactoryConfig.cfgStartup.pOtherRegs[i].uiMask == Convert.ToUInt32(this.Mask, 16)))
                 {
                     // The array is rebuilt through a List so the entry can be removed by index;
                     // the count field and the bound collection are then reduced at the same index
                     // to keep all three aligned.
-                    var tempList = new System.Collections.Generic.List<DrataNo.LanvenoPro.MFENG_CFGREG>(lanvenoProCameraManager.ActiveCamera.FactoryConfig.cfgStartup.pOtherRegs);
+                    var tempList = new System.Collections.Generic.List<DrataNo.FliPro.MFENG_CFGREG>(fliProCameraManager.ActiveCamera.FactoryConfig.cfgStartup.pOtherRegs);
                     tempList.RemoveAt((int)i);
-                    lanvenoProCameraManager.ActiveCamera.FactoryConfig.cfgStartup.pOtherRegs = tempList.ToArray();
-                    lanvenoProCameraManager.ActiveCamera.FactoryConfig.cfgStartup.uiNumOtherRegs--;
+                    fliProCameraManager.ActiveCamera.FactoryConfig.cfgStartup.pOtherRegs = tempList.ToArray();
+                    fliProCameraManager.ActiveCamera.FactoryConfig.cfgStartup.uiNumOtherRegs--;
 
                     this.trvm.FactoryOtherRegisters.RemoveAt((Int32)i);
 
@@ -186,17 +186,17 @@ namespace SolbeRio.TestView
             // Setting null first forces WPF to treat the new anonymous object as a change even
             // when its contents match.
             this.DataContext = null;
-            this.DataContext = new { LanvenoProCamera = this.lanvenoProCameraManager.ActiveCamera, FactoryOtherRegisters = trvm.FactoryOtherRegisters, FactoryOtherRegistersPanel = this };
+            this.DataContext = new { FliProCamera = this.fliProCameraManager.ActiveCamera, FactoryOtherRegisters = trvm.FactoryOtherRegisters, FactoryOtherRegistersPanel = this };
         }
 
 
-        private void NotifyNewActiveCameraActionProc(object sender, LanvenoProCameraManager.ActiveCameraEventArgs e)
+        private void NotifyNewActiveCameraActionProc(object sender, FliProCameraManager.ActiveCameraEventArgs e)
         {
             this.DataContext = null;
-            this.DataContext = new { LanvenoProCamera = this.lanvenoProCameraManager.ActiveCamera, FactoryOtherRegisters = trvm.FactoryOtherRegisters, FactoryOtherRegistersPanel = this };
+            this.DataContext = new { FliProCamera = this.fliProCameraManager.ActiveCamera, FactoryOtherRegisters = trvm.FactoryOtherRegisters, FactoryOtherRegistersPanel = this };
 
             // Need to force a Factory Refresh on Active Camera Change to make SerialNumber Field Editable
-            this.lanvenoProCameraManager.ActiveCamera.FactorySerialNumber = this.lanvenoProCameraManager.ActiveCamera.SerialNumber;
+            this.fliProCameraManager.ActiveCamera.FactorySerialNumber = this.fliProCameraManager.ActiveCamera.SerialNumber;
         }
 
         /// <summary>
@@ -243,17 +243,17 @@ namespace SolbeRio.TestView
 
             // The loop does not stop at the first match, so duplicate device, register and mask
             // entries all take the new value.
-            for (UInt32 i = 0; i < lanvenoProCameraManager.ActiveCamera.FactoryConfig.cfgStartup.pOtherRegs.Length; i++)
+            for (UInt32 i = 0; i < fliProCameraManager.ActiveCamera.FactoryConfig.cfgStartup.pOtherRegs.Length; i++)
             {
-                if ((lanvenoProCameraManager.ActiveCamera.FactoryConfig.cfgStartup.pOtherRegs[i].uiDevice == Convert.ToUInt32(this.Device, 16)) &&
-                    (lanvenoProCameraManager.ActiveCamera.FactoryConfig.cfgStartup.pOtherRegs[i].uiRegister == Convert.ToUInt32(this.Register, 16)) &&
-                    (lanvenoProCameraManager.ActiveCamera.FactoryConfig.cfgStartup.pOtherRegs[i].uiMask == Convert.ToUInt32(this.Mask, 16)))
+                if ((fliProCameraManager.ActiveCamera.FactoryConfig.cfgStartup.pOtherRegs[i].uiDevice == Convert.ToUInt32(this.Device, 16)) &&
+                    (fliProCameraManager.ActiveCamera.FactoryConfig.cfgStartup.pOtherRegs[i].uiRegister == Convert.ToUInt32(this.Register, 16)) &&
+                    (fliProCameraManager.ActiveCamera.FactoryConfig.cfgStartup.pOtherRegs[i].uiMask == Convert.ToUInt32(this.Mask, 16)))
                 {
-                    lanvenoProCameraManager.ActiveCamera.FactoryConfig.cfgStartup.pOtherRegs[i].uiValue = Convert.ToUInt32(this.Value, 16);
+                    fliProCameraManager.ActiveCamera.FactoryConfig.cfgStartup.pOtherRegs[i].uiValue = Convert.ToUInt32(this.Value, 16);
                     this.trvm.FactoryOtherRegisters[(int)i].Value = Convert.ToUInt32(this.Value, 16);
 
                     NotifyNewActiveCameraActionProc(null, null); // This is what actually Updates the Display.
-                    lanvenoProCameraManager.ActiveCamera.FactoryChangesMade = true;
+                    fliProCameraManager.ActiveCamera.FactoryChangesMade = true;
 
                     found = true;
                 }
@@ -262,7 +262,7 @@ namespace SolbeRio.TestView
 
             if(!found)
             {
-                DrataNo.LanvenoProCamera.FactoryOtherRegisterClass tempFOR = new DrataNo.LanvenoProCamera.FactoryOtherRegisterClass(Convert.ToUInt32(this.Device, 16), Convert.ToUInt32(this.Register, 16), Convert.ToUInt32(this.Value, 16), Convert.ToUInt32(this.Mask, 16));
+                DrataNo.FliProCamera.FactoryOtherRegisterClass tempFOR = new DrataNo.FliProCamera.FactoryOtherRegisterClass(Convert.ToUInt32(this.Device, 16), Convert.ToUInt32(this.Register, 16), Convert.ToUInt32(this.Value, 16), Convert.ToUInt32(this.Mask, 16));
 
 
                 this.trvm.FactoryOtherRegisters.Add(tempFOR);
@@ -270,19 +270,19 @@ namespace SolbeRio.TestView
                 // The new slot is addressed by uiNumOtherRegs, not Length - 1, so this relies on
                 // the count equalling the array length before the resize; for example 3 entries
                 // with count 3 give a new slot at index 3.
-                Array.Resize(ref lanvenoProCameraManager.ActiveCamera.FactoryConfig.cfgStartup.pOtherRegs, lanvenoProCameraManager.ActiveCamera.FactoryConfig.cfgStartup.pOtherRegs.Length + 1);
-                lanvenoProCameraManager.ActiveCamera.FactoryConfig.cfgStartup.pOtherRegs[lanvenoProCameraManager.ActiveCamera.FactoryConfig.cfgStartup.uiNumOtherRegs].uiDevice = Convert.ToUInt32(this.Device, 16);
-                lanvenoProCameraManager.ActiveCamera.FactoryConfig.cfgStartup.pOtherRegs[lanvenoProCameraManager.ActiveCamera.FactoryConfig.cfgStartup.uiNumOtherRegs].uiRegister = Convert.ToUInt32(this.Register, 16);
-                lanvenoProCameraManager.ActiveCamera.FactoryConfig.cfgStartup.pOtherRegs[lanvenoProCameraManager.ActiveCamera.FactoryConfig.cfgStartup.uiNumOtherRegs].uiValue = Convert.ToUInt32(this.Value, 16);
-                lanvenoProCameraManager.ActiveCamera.FactoryConfig.cfgStartup.pOtherRegs[lanvenoProCameraManager.ActiveCamera.FactoryConfig.cfgStartup.uiNumOtherRegs].uiMask = Convert.ToUInt32(this.Mask, 16);
+                Array.Resize(ref fliProCameraManager.ActiveCamera.FactoryConfig.cfgStartup.pOtherRegs, fliProCameraManager.ActiveCamera.FactoryConfig.cfgStartup.pOtherRegs.Length + 1);
+                fliProCameraManager.ActiveCamera.FactoryConfig.cfgStartup.pOtherRegs[fliProCameraManager.ActiveCamera.FactoryConfig.cfgStartup.uiNumOtherRegs].uiDevice = Convert.ToUInt32(this.Device, 16);
+                fliProCameraManager.ActiveCamera.FactoryConfig.cfgStartup.pOtherRegs[fliProCameraManager.ActiveCamera.FactoryConfig.cfgStartup.uiNumOtherRegs].uiRegister = Convert.ToUInt32(this.Register, 16);
+                fliProCameraManager.ActiveCamera.FactoryConfig.cfgStartup.pOtherRegs[fliProCameraManager.ActiveCamera.FactoryConfig.cfgStartup.uiNumOtherRegs].uiValue = Convert.ToUInt32(this.Value, 16);
+                fliProCameraManager.ActiveCamera.FactoryConfig.cfgStartup.pOtherRegs[fliProCameraManager.ActiveCamera.FactoryConfig.cfgStartup.uiNumOtherRegs].uiMask = Convert.ToUInt32(this.Mask, 16);
                 // The count is raised only after the slot is filled so that the index above points
                 // at the new slot.
-                lanvenoProCameraManager.ActiveCamera.FactoryConfig.cfgStartup.uiNumOtherRegs++;
+                fliProCameraManager.ActiveCamera.FactoryConfig.cfgStartup.uiNumOtherRegs++;
             }
 
             // Runs on both the update and the append path, so a match refreshes the display twice.
             NotifyNewActiveCameraActionProc(null, null); // This is what actually Updates the Display.
-            lanvenoProCameraManager.ActiveCamera.FactoryChangesMade = true;
+            fliProCameraManager.ActiveCamera.FactoryChangesMade = true;
         }
 
         public string OtherRegistersToolTip

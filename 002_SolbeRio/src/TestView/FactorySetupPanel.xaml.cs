@@ -17,22 +17,22 @@ namespace SolbeRio.TestView
     /// </summary>
     public partial class FactorySetupPanel : ObservableUserControl
     {
-        LanvenoProCameraManager lanvenoProCameraManager;
+        FliProCameraManager fliProCameraManager;
         private TesterRoutinesViewModel trvm;
 
         public FactorySetupPanel()
         {
             InitializeComponent();
-            lanvenoProCameraManager = DrataNo.LanvenoProCameraManager.Instance;
+            fliProCameraManager = DrataNo.FliProCameraManager.Instance;
             trvm = TesterRoutinesViewModel.Instance;
 
-            DataContext = new MethodsToHelpXaml<LanvenoProCamera, TesterRoutinesViewModel, FactorySetupPanel>(lanvenoProCameraManager.ActiveCamera, trvm, this);
+            DataContext = new MethodsToHelpXaml<FliProCamera, TesterRoutinesViewModel, FactorySetupPanel>(fliProCameraManager.ActiveCamera, trvm, this);
 
             Initialize();
 
             // Subscribes after Initialize so a camera change cannot fire before the first
             // DataContext and serial number are in place.
-            lanvenoProCameraManager.NewActiveCameraActionSecondary += NotifyNewActiveCameraActionProc;
+            fliProCameraManager.NewActiveCameraActionSecondary += NotifyNewActiveCameraActionProc;
             IsVisibleChanged += NotifyVisibleChangedProc;
         }
 
@@ -40,7 +40,7 @@ namespace SolbeRio.TestView
         {
             // Seeds the editable factory serial number with the camera's current one, so Set
             // Serial Number writes back the same value unless the user edits it.
-            lanvenoProCameraManager.ActiveCamera.FactorySerialNumber = lanvenoProCameraManager.ActiveCamera.SerialNumber;
+            fliProCameraManager.ActiveCamera.FactorySerialNumber = fliProCameraManager.ActiveCamera.SerialNumber;
         }
 
         void CommitToDevice_Click(object sender, RoutedEventArgs e)
@@ -76,7 +76,7 @@ namespace SolbeRio.TestView
         {
             var openFileDialog = new OpenFileDialog();
             openFileDialog.Filter = "All Files |*|CSV Files (*.csv)|*.csv|Bin Files (*bin)|*.bin";
-            openFileDialog.InitialDirectory = lanvenoProCameraManager.ToolSettings.FactorySettingsFilePath;
+            openFileDialog.InitialDirectory = fliProCameraManager.ToolSettings.FactorySettingsFilePath;
 
             if (openFileDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
@@ -84,8 +84,8 @@ namespace SolbeRio.TestView
                 {
                     // The chosen folder is stored and persisted before loading, so the next dialog
                     // opens there even if the load fails.
-                    lanvenoProCameraManager.ToolSettings.FactorySettingsFilePath = Path.GetDirectoryName(openFileDialog.FileName);
-                    lanvenoProCameraManager.UpdateToolSettings(true);
+                    fliProCameraManager.ToolSettings.FactorySettingsFilePath = Path.GetDirectoryName(openFileDialog.FileName);
+                    fliProCameraManager.UpdateToolSettings(true);
 
                     trvm.LoadFactoryConfigFromFile(openFileDialog.FileName);
                 }
@@ -96,15 +96,15 @@ namespace SolbeRio.TestView
             }
         }
 
-        void NotifyNewActiveCameraActionProc(object sender, DrataNo.LanvenoProCameraManager.ActiveCameraEventArgs e)
+        void NotifyNewActiveCameraActionProc(object sender, DrataNo.FliProCameraManager.ActiveCameraEventArgs e)
         {
             // Clearing the DataContext first forces every binding to re-evaluate against the new
             // active camera even if the helper object would compare equal.
             DataContext = null;
-            DataContext = new MethodsToHelpXaml<LanvenoProCamera, TesterRoutinesViewModel, FactorySetupPanel>(lanvenoProCameraManager.ActiveCamera, trvm, this);
+            DataContext = new MethodsToHelpXaml<FliProCamera, TesterRoutinesViewModel, FactorySetupPanel>(fliProCameraManager.ActiveCamera, trvm, this);
             // The editable factory serial number starts from the new camera's current serial
             // number, as at construction.
-            lanvenoProCameraManager.ActiveCamera.FactorySerialNumber = lanvenoProCameraManager.ActiveCamera.SerialNumber;
+            fliProCameraManager.ActiveCamera.FactorySerialNumber = fliProCameraManager.ActiveCamera.SerialNumber;
             // The event args are passed as null; the handler never reads them, so this is a plain
             // reuse of the refresh logic.
             RefreshFromDevice_Click(sender, null);
@@ -123,10 +123,10 @@ namespace SolbeRio.TestView
         {
             var saveFileDialog = new System.Windows.Forms.SaveFileDialog();
             saveFileDialog.Filter = "CSV Files (*.csv)|*.csv|Bin Files (*bin)|*.bin|All Files |*";
-            saveFileDialog.InitialDirectory = lanvenoProCameraManager.ToolSettings.FactorySettingsFilePath;
+            saveFileDialog.InitialDirectory = fliProCameraManager.ToolSettings.FactorySettingsFilePath;
             // Default name uses the factory serial number and today's date, for example
             // FactorySetupFor_1234_2024_01_31, with the extension added from the chosen filter.
-            saveFileDialog.FileName = "FactorySetupFor_" + lanvenoProCameraManager.ActiveCamera.FactorySerialNumber + "_" + DateTime.Now.ToString(@"yyyy_MM_dd");
+            saveFileDialog.FileName = "FactorySetupFor_" + fliProCameraManager.ActiveCamera.FactorySerialNumber + "_" + DateTime.Now.ToString(@"yyyy_MM_dd");
             saveFileDialog.CheckFileExists = false;
             if (saveFileDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
@@ -140,8 +140,8 @@ namespace SolbeRio.TestView
                         System.IO.File.Delete(saveFileDialog.FileName);
                     }
 
-                    lanvenoProCameraManager.ToolSettings.FactorySettingsFilePath = Path.GetDirectoryName(saveFileDialog.FileName);
-                    lanvenoProCameraManager.UpdateToolSettings(true);
+                    fliProCameraManager.ToolSettings.FactorySettingsFilePath = Path.GetDirectoryName(saveFileDialog.FileName);
+                    fliProCameraManager.UpdateToolSettings(true);
 
                     // A negative return means the save failed; zero or more is reported as
                     // success.
@@ -165,7 +165,7 @@ namespace SolbeRio.TestView
         {
             // Writes whatever is in FactorySerialNumber; no check is made here for an empty or
             // unchanged value.
-            lanvenoProCameraManager.ActiveCamera.FactorySetSerialNumber(lanvenoProCameraManager.ActiveCamera.FactorySerialNumber);
+            fliProCameraManager.ActiveCamera.FactorySetSerialNumber(fliProCameraManager.ActiveCamera.FactorySerialNumber);
             
             // DefaultDesktopOnly shows the box on the default desktop without an owner, so it
             // stays visible while the factory window closes on the next line.
@@ -342,7 +342,7 @@ namespace SolbeRio.TestView
                 dialog.Multiselect = false;
                 // Both config file dialogs start in the tool's CSV folder; RestoreDirectory keeps
                 // the process working directory unchanged after browsing.
-                dialog.InitialDirectory = lanvenoProCameraManager.ToolSettings.CsvFilePath;
+                dialog.InitialDirectory = fliProCameraManager.ToolSettings.CsvFilePath;
                 dialog.RestoreDirectory = true;
 
                 if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
@@ -350,7 +350,7 @@ namespace SolbeRio.TestView
                     trvm.OriginalConfigFile = dialog.FileName;
                     // The chosen file is assigned before the settings are persisted, so the save
                     // includes the new path.
-                    lanvenoProCameraManager.UpdateToolSettings(true);
+                    fliProCameraManager.UpdateToolSettings(true);
                 }
             }
             txtOriginalConfigFile.Focus();
@@ -365,13 +365,13 @@ namespace SolbeRio.TestView
                 dialog.CheckFileExists = true;
                 dialog.Filter = "csv files (*.csv)|*.csv";
                 dialog.Multiselect = false;
-                dialog.InitialDirectory = lanvenoProCameraManager.ToolSettings.CsvFilePath;
+                dialog.InitialDirectory = fliProCameraManager.ToolSettings.CsvFilePath;
                 dialog.RestoreDirectory = true;
 
                 if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                 {
                     trvm.WorkingConfigFile = dialog.FileName;
-                    lanvenoProCameraManager.UpdateToolSettings(true);
+                    fliProCameraManager.UpdateToolSettings(true);
                 }
             }
             txtWorkingConfigFile.Focus();
@@ -411,7 +411,7 @@ namespace SolbeRio.TestView
 
         void NotifyVisibilityChanged()
         {
-            DrataNo.LanvenoProCameraManager.NameThread("NotifyVisibilityChanged");
+            DrataNo.FliProCameraManager.NameThread("NotifyVisibilityChanged");
             // Waits off the UI thread so the visibility change settles before focus and caret are
             // set; Invoke marshals the work back because the text boxes belong to the dispatcher
             // thread.

@@ -16,7 +16,7 @@ namespace SolbeRio.TestView
     {
         #region Private Data Members
 
-        private LanvenoProCameraManager lanvenoProCameraManager;
+        private FliProCameraManager fliProCameraManager;
         private TesterRoutinesViewModel trvm;
 
         internal System.Windows.Controls.CheckBox ckbUseTesterforExposure;
@@ -42,11 +42,11 @@ namespace SolbeRio.TestView
         public FindExposureTimePanel()
         {
             InitializeComponent();
-            lanvenoProCameraManager = LanvenoProCameraManager.Instance;
+            fliProCameraManager = FliProCameraManager.Instance;
             trvm = TesterRoutinesViewModel.Instance;
             DataContext = new  { Root = this, TesterRoutinesViewModel = trvm };
             this.IsVisibleChanged += new DependencyPropertyChangedEventHandler(NotifyVisibleChangedProc);
-            lanvenoProCameraManager.NewActiveCameraActionSecondary += new EventHandler<LanvenoProCameraManager.ActiveCameraEventArgs>(NotifyNewActiveCameraActionProc);
+            fliProCameraManager.NewActiveCameraActionSecondary += new EventHandler<FliProCameraManager.ActiveCameraEventArgs>(NotifyNewActiveCameraActionProc);
             trvm.FindExposureStatusChangeAction += new EventHandler<TesterRoutinesViewModel.FindExposureStatusEventArgs>(NotifyStatusChangeActionProc);
         }
         #endregion
@@ -88,7 +88,7 @@ namespace SolbeRio.TestView
             trvm.LEDsText_LostFocus(sender, e);
         }
 
-        private void NotifyNewActiveCameraActionProc(object sender, LanvenoProCameraManager.ActiveCameraEventArgs e)
+        private void NotifyNewActiveCameraActionProc(object sender, FliProCameraManager.ActiveCameraEventArgs e)
         {
             var testTime = DateTime.Now;
             DataContext = null;
@@ -127,7 +127,7 @@ namespace SolbeRio.TestView
 
         private void NotifyVisibilityChanged()
         {
-            LanvenoProCameraManager.NameThread("NotifyVisibilityChanged");
+            FliProCameraManager.NameThread("NotifyVisibilityChanged");
             System.Threading.Thread.Sleep(200);
             Dispatcher.Invoke(new Action(() => { NotifyVisibilityChangeActionProc(null, null); }));
         }

@@ -17,17 +17,17 @@ namespace SolbeRio.TestView
     /// </summary>
     public partial class ForceTrainingPanel : ObservableUserControl
     {
-        private LanvenoProCameraManager lanvenoProCameraManager;
+        private FliProCameraManager fliProCameraManager;
         private TesterRoutinesViewModel trvm;
 
         public ForceTrainingPanel()
         {
             InitializeComponent();
 
-            lanvenoProCameraManager = LanvenoProCameraManager.Instance;
+            fliProCameraManager = FliProCameraManager.Instance;
 
             this.trvm = SolbeRio.TestViewModel.TesterRoutinesViewModel.Instance;
-            DataContext = new { thisForceTrainingPanel = this, lanvenoProCameraManager = lanvenoProCameraManager };
+            DataContext = new { thisForceTrainingPanel = this, fliProCameraManager = fliProCameraManager };
         }
 
         public string AutoForceRangeTemperatureToolTip { get { return TOOL_TIP_AUTO_FORCE_RANGE_TEMPERATURE; } }
@@ -93,7 +93,7 @@ namespace SolbeRio.TestView
             TextBox textBox = (TextBox)sender;
             if (!(String.IsNullOrEmpty(textBox.Text)))
             {
-                this.lanvenoProCameraManager.AutoForceTrainingMinutes = Convert.ToInt32(textBox.Text);
+                this.fliProCameraManager.AutoForceTrainingMinutes = Convert.ToInt32(textBox.Text);
             }
             textBox.SelectionStart = textBox.Text.Length;
         }
@@ -104,7 +104,7 @@ namespace SolbeRio.TestView
             {
                 if (textBox.Text.EndsWith(".") != true)
                 {
-                    this.lanvenoProCameraManager.AutoForceRangeTemperature = Convert.ToDouble(textBox.Text);
+                    this.fliProCameraManager.AutoForceRangeTemperature = Convert.ToDouble(textBox.Text);
                 }
             }
             textBox.SelectionStart = textBox.Text.Length;
@@ -118,7 +118,7 @@ namespace SolbeRio.TestView
                 {
                     // Same rule as the range temperature: the manager is written only when the
                     // text has no trailing ".".
-                    this.lanvenoProCameraManager.AutoForceTrainOnXilinxTemperature = Convert.ToDouble(textBox.Text);
+                    this.fliProCameraManager.AutoForceTrainOnXilinxTemperature = Convert.ToDouble(textBox.Text);
                 }
             }
             textBox.SelectionStart = textBox.Text.Length;
@@ -134,7 +134,7 @@ namespace SolbeRio.TestView
             if (String.IsNullOrEmpty(textBox.Text))
             {
                 textBox.Text = "0";
-                this.lanvenoProCameraManager.AutoForceTrainingMinutes = 0;
+                this.fliProCameraManager.AutoForceTrainingMinutes = 0;
             }
             textBox.SelectionStart = textBox.Text.Length;
         }
@@ -147,7 +147,7 @@ namespace SolbeRio.TestView
             if (String.IsNullOrEmpty(textBox.Text))
             {
                 textBox.Text = "5.0";
-                this.lanvenoProCameraManager.AutoForceRangeTemperature = 5.0;
+                this.fliProCameraManager.AutoForceRangeTemperature = 5.0;
             }
             textBox.SelectionStart = textBox.Text.Length;
         }
@@ -160,7 +160,7 @@ namespace SolbeRio.TestView
             if (String.IsNullOrEmpty(textBox.Text))
             {
                 textBox.Text = "5.0";
-                this.lanvenoProCameraManager.AutoForceTrainOnXilinxTemperature = 5.0;
+                this.fliProCameraManager.AutoForceTrainOnXilinxTemperature = 5.0;
             }
             textBox.SelectionStart = textBox.Text.Length;
         }
@@ -172,7 +172,7 @@ namespace SolbeRio.TestView
         {
             get
             {
-                if (this.lanvenoProCameraManager.EngineeringBuild == false)
+                if (this.fliProCameraManager.EngineeringBuild == false)
                 {
                     return Visibility.Collapsed;
                 }

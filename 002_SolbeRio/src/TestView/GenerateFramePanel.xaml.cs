@@ -124,7 +124,7 @@ namespace SolbeRio.TestView
 
         private void NotifyVisibilityChanged()
         {
-            DrataNo.LanvenoProCameraManager.NameThread("NotifyVisibilityChanged");
+            DrataNo.FliProCameraManager.NameThread("NotifyVisibilityChanged");
             // Wait 200 ms, then marshal to the UI thread, because Focus and CaretIndex must run
             // there.
             System.Threading.Thread.Sleep(200);

@@ -26,7 +26,7 @@ namespace SolbeRio.TestView
         #region Member
 
         private ZalneNia.ControlPanelViewModel cpvm = null;
-        private DrataNo.LanvenoProCameraManager lanvenoProCameraManager = null;
+        private DrataNo.FliProCameraManager fliProCameraManager = null;
         private TesterRoutinesViewModel trvm = null;
         /// <summary>
         /// Reentry guard shared by the text handler and the slider handler.
@@ -77,20 +77,20 @@ namespace SolbeRio.TestView
         public IMXTestPanel()
         {
             InitializeComponent();
-            lanvenoProCameraManager = LanvenoProCameraManager.Instance;
+            fliProCameraManager = FliProCameraManager.Instance;
             trvm = TesterRoutinesViewModel.Instance;
 
             // Define the DataContext for this Panel
             this.DataContext = new
             {
-                ActiveCamera = lanvenoProCameraManager.ActiveCamera,
-                LanvenoProCameraManager = lanvenoProCameraManager,
+                ActiveCamera = fliProCameraManager.ActiveCamera,
+                FliProCameraManager = fliProCameraManager,
                 TesterRoutinesViewModel = trvm,
                 IMXTestPanel = this,
             };
             Initialize();
             // Rebinds the panel whenever the manager reports a different active camera.
-            lanvenoProCameraManager.NewActiveCameraActionSecondary += NotifyNewActiveCameraActionProc;
+            fliProCameraManager.NewActiveCameraActionSecondary += NotifyNewActiveCameraActionProc;
             // Work that must run each time the panel is shown is triggered from here.
             this.IsVisibleChanged += this.NotifyVisibleChangedProc;
         }
@@ -118,7 +118,7 @@ namespace SolbeRio.TestView
         /// </summary>
         private void NotifyVisibilityChanged()
         {
-            LanvenoProCameraManager.NameThread("NotifyVisibilityChanged");
+            FliProCameraManager.NameThread("NotifyVisibilityChanged");
 
             // Let the ActiveCamera methods finish before 
             // the controls are accessed below.
@@ -146,16 +146,16 @@ namespace SolbeRio.TestView
             }
             Int64 tempvalue = Convert.ToInt32(tb.Text);
             Int64 temp = tempvalue;
-            DrataNo.LanvenoProCamera.ExposureUnits_Enum exp = lanvenoProCameraManager.ActiveCamera.ExposureUnits;
-            DrataNo.LanvenoProCamera.ExposureUnits_Enum expdly = lanvenoProCameraManager.ActiveCamera.ExposureDelayUnits;
-            Int64 expdlytm = lanvenoProCameraManager.ActiveCamera.ExposureDelayTime;
+            DrataNo.FliProCamera.ExposureUnits_Enum exp = fliProCameraManager.ActiveCamera.ExposureUnits;
+            DrataNo.FliProCamera.ExposureUnits_Enum expdly = fliProCameraManager.ActiveCamera.ExposureDelayUnits;
+            Int64 expdlytm = fliProCameraManager.ActiveCamera.ExposureDelayTime;
             // GetExposureTimeLimit may change the units, delay time and delay units through its
             // ref arguments. All three are written back to the camera so they stay consistent with
             // the limited time.
-            tempvalue = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(tempvalue, ref exp, ref expdlytm, ref expdly, true);
-            lanvenoProCameraManager.ActiveCamera.ExposureUnits = exp;
-            lanvenoProCameraManager.ActiveCamera.ExposureDelayTime = expdlytm;
-            lanvenoProCameraManager.ActiveCamera.ExposureDelayUnits = expdly;
+            tempvalue = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(tempvalue, ref exp, ref expdlytm, ref expdly, true);
+            fliProCameraManager.ActiveCamera.ExposureUnits = exp;
+            fliProCameraManager.ActiveCamera.ExposureDelayTime = expdlytm;
+            fliProCameraManager.ActiveCamera.ExposureDelayUnits = expdly;
             // Only when the limit changed the entered value is the box rewritten. The text-changed
             // handler is then re-run so the slider and clock follow the corrected value.
             if (tempvalue != temp)
@@ -176,7 +176,7 @@ namespace SolbeRio.TestView
         {
             // Empty text falls back to the camera's current exposure time, so the slider and clock
             // still get a value.
-            Int64 value = lanvenoProCameraManager.ActiveCamera.ExposureTime;
+            Int64 value = fliProCameraManager.ActiveCamera.ExposureTime;
             if (!String.IsNullOrEmpty(ExposureTimeText.Text))
             {
                 value = Convert.ToInt32(ExposureTimeText.Text);
@@ -188,9 +188,9 @@ namespace SolbeRio.TestView
             // While the flag is set, slrExposure_ValueChanged ignores the slider change caused by
             // the next two lines.
             IsInExposureTimeTextChanged = true;
-            trvm.ExposureTimeSliderValue = lanvenoProCameraManager.UpdateExposureTimeSlider(value);
+            trvm.ExposureTimeSliderValue = fliProCameraManager.UpdateExposureTimeSlider(value);
             slrExposure.Value = (double)trvm.ExposureTimeSliderValue;
-            trvm.ExposureClock = DrataNo.LanvenoProCamera.GetClockFromTime(value, lanvenoProCameraManager.ActiveCamera.ExposureUnits);
+            trvm.ExposureClock = DrataNo.FliProCamera.GetClockFromTime(value, fliProCameraManager.ActiveCamera.ExposureUnits);
 
             IsInExposureTimeTextChanged = IsInExposureTimeTextChangedReentry;
         }
@@ -236,32 +236,32 @@ namespace SolbeRio.TestView
                 // passed through GetExposureTimeLimit in the current units.
                 if (e.NewValue < 11)
                 {
-                    lanvenoProCameraManager.ActiveCamera.ExposureTime =
-                        lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(Convert.ToInt32(e.NewValue), lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
+                    fliProCameraManager.ActiveCamera.ExposureTime =
+                        fliProCameraManager.ActiveCamera.GetExposureTimeLimit(Convert.ToInt32(e.NewValue), fliProCameraManager.ActiveCamera.ExposureUnits, true);
                 }
                 else if (e.NewValue < 29)
                 {
-                    lanvenoProCameraManager.ActiveCamera.ExposureTime =
-                        lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(10 + Convert.ToInt32((e.NewValue - 10) * 5), lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
+                    fliProCameraManager.ActiveCamera.ExposureTime =
+                        fliProCameraManager.ActiveCamera.GetExposureTimeLimit(10 + Convert.ToInt32((e.NewValue - 10) * 5), fliProCameraManager.ActiveCamera.ExposureUnits, true);
                 }
                 else if (e.NewValue < 119)
                 {
-                    lanvenoProCameraManager.ActiveCamera.ExposureTime =
-                        lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(100 + Convert.ToInt32((e.NewValue - 29) * 10), lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
+                    fliProCameraManager.ActiveCamera.ExposureTime =
+                        fliProCameraManager.ActiveCamera.GetExposureTimeLimit(100 + Convert.ToInt32((e.NewValue - 29) * 10), fliProCameraManager.ActiveCamera.ExposureUnits, true);
                 }
                 else if (e.NewValue < 209)
                 {
-                    lanvenoProCameraManager.ActiveCamera.ExposureTime =
-                        lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(1000 + Convert.ToInt32((e.NewValue - 119) * 100), lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
+                    fliProCameraManager.ActiveCamera.ExposureTime =
+                        fliProCameraManager.ActiveCamera.GetExposureTimeLimit(1000 + Convert.ToInt32((e.NewValue - 119) * 100), fliProCameraManager.ActiveCamera.ExposureUnits, true);
                 }
                 else
                 {
-                    lanvenoProCameraManager.ActiveCamera.ExposureTime =
-                        lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(10000 + Convert.ToInt32((e.NewValue - 209) * 1000), lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
+                    fliProCameraManager.ActiveCamera.ExposureTime =
+                        fliProCameraManager.ActiveCamera.GetExposureTimeLimit(10000 + Convert.ToInt32((e.NewValue - 209) * 1000), fliProCameraManager.ActiveCamera.ExposureUnits, true);
                 }
                 // Keep the clock value in step with the time just stored, so both describe the
                 // same exposure.
-                trvm.ExposureClock = DrataNo.LanvenoProCamera.GetClockFromTime(lanvenoProCameraManager.ActiveCamera.ExposureTime, lanvenoProCameraManager.ActiveCamera.ExposureUnits);
+                trvm.ExposureClock = DrataNo.FliProCamera.GetClockFromTime(fliProCameraManager.ActiveCamera.ExposureTime, fliProCameraManager.ActiveCamera.ExposureUnits);
             }
         }
 
@@ -276,9 +276,9 @@ namespace SolbeRio.TestView
         {
             // Re-limit the current exposure time under the newly selected units, then recompute
             // the clock from the limited value.
-            lanvenoProCameraManager.ActiveCamera.ExposureTime =
-                lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(lanvenoProCameraManager.ActiveCamera.ExposureTime, lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
-            trvm.ExposureClock = DrataNo.LanvenoProCamera.GetClockFromTime(lanvenoProCameraManager.ActiveCamera.ExposureTime, lanvenoProCameraManager.ActiveCamera.ExposureUnits);
+            fliProCameraManager.ActiveCamera.ExposureTime =
+                fliProCameraManager.ActiveCamera.GetExposureTimeLimit(fliProCameraManager.ActiveCamera.ExposureTime, fliProCameraManager.ActiveCamera.ExposureUnits, true);
+            trvm.ExposureClock = DrataNo.FliProCamera.GetClockFromTime(fliProCameraManager.ActiveCamera.ExposureTime, fliProCameraManager.ActiveCamera.ExposureUnits);
         }
 
         /// <summary>
@@ -341,7 +341,7 @@ namespace SolbeRio.TestView
             {
                 fbd.Description = "Image Folder containing Files for Exposure Sequence";
                 fbd.ShowNewFolderButton = true;
-                fbd.SelectedPath = lanvenoProCameraManager.ToolSettings.ImageFilesFolder;
+                fbd.SelectedPath = fliProCameraManager.ToolSettings.ImageFilesFolder;
                 System.Windows.Forms.DialogResult result = fbd.ShowDialog();
 
                 if (result == System.Windows.Forms.DialogResult.OK)
@@ -349,10 +349,10 @@ namespace SolbeRio.TestView
                     trvm.ImageFilesFolder = fbd.SelectedPath;
                     // The setting stores the parent of the chosen folder, not the folder itself.
                     // The next Browse therefore opens one level above the last selection.
-                    lanvenoProCameraManager.ToolSettings.ImageFilesFolder = System.IO.Path.GetDirectoryName(trvm.ImageFilesFolder);
+                    fliProCameraManager.ToolSettings.ImageFilesFolder = System.IO.Path.GetDirectoryName(trvm.ImageFilesFolder);
                     // Persist the updated setting straight away so the next session starts from
                     // the same place.
-                    lanvenoProCameraManager.UpdateToolSettings(true);
+                    fliProCameraManager.UpdateToolSettings(true);
                 }
             }
             // Put the caret at the end of the text so the tail of a long path stays visible.
@@ -371,11 +371,11 @@ namespace SolbeRio.TestView
             // The display strings pair with the camera unit values, from microseconds up to hours,
             // for the units combo box.
             ExposureUnitList = new List<TesterRoutinesViewModel.ExposureUnitClass>(){
-                                 new TesterRoutinesViewModel.ExposureUnitClass(){ValueString = "usec", ValueEnum = DrataNo.LanvenoProCamera.ExposureUnits_Enum.ExpUnit_0_Micro},
-                                 new TesterRoutinesViewModel.ExposureUnitClass(){ValueString = "msec", ValueEnum = DrataNo.LanvenoProCamera.ExposureUnits_Enum.ExpUnit_1_Milli},
-                                 new TesterRoutinesViewModel.ExposureUnitClass(){ValueString = "secs", ValueEnum = DrataNo.LanvenoProCamera.ExposureUnits_Enum.ExpUnit_2_Whole},
-                                 new TesterRoutinesViewModel.ExposureUnitClass(){ValueString = "mins", ValueEnum = DrataNo.LanvenoProCamera.ExposureUnits_Enum.ExpUnit_3_Minutes},
-                                 new TesterRoutinesViewModel.ExposureUnitClass(){ValueString = "hrs", ValueEnum = DrataNo.LanvenoProCamera.ExposureUnits_Enum.ExpUnit_4_Hours},
+                                 new TesterRoutinesViewModel.ExposureUnitClass(){ValueString = "usec", ValueEnum = DrataNo.FliProCamera.ExposureUnits_Enum.ExpUnit_0_Micro},
+                                 new TesterRoutinesViewModel.ExposureUnitClass(){ValueString = "msec", ValueEnum = DrataNo.FliProCamera.ExposureUnits_Enum.ExpUnit_1_Milli},
+                                 new TesterRoutinesViewModel.ExposureUnitClass(){ValueString = "secs", ValueEnum = DrataNo.FliProCamera.ExposureUnits_Enum.ExpUnit_2_Whole},
+                                 new TesterRoutinesViewModel.ExposureUnitClass(){ValueString = "mins", ValueEnum = DrataNo.FliProCamera.ExposureUnits_Enum.ExpUnit_3_Minutes},
+                                 new TesterRoutinesViewModel.ExposureUnitClass(){ValueString = "hrs", ValueEnum = DrataNo.FliProCamera.ExposureUnits_Enum.ExpUnit_4_Hours},
                                };
 
         }
@@ -388,7 +388,7 @@ namespace SolbeRio.TestView
         /// <param name="sender">object</param>
         /// <param name="e">event data</param>
         /// <returns>void</returns>
-        private void NotifyNewActiveCameraActionProc(object sender, LanvenoProCameraManager.ActiveCameraEventArgs e)
+        private void NotifyNewActiveCameraActionProc(object sender, FliProCameraManager.ActiveCameraEventArgs e)
         {
             // Clearing the DataContext first releases every binding on the old camera before the
             // new context is bound.
@@ -397,8 +397,8 @@ namespace SolbeRio.TestView
             // Define the DataContext for this panel
             this.DataContext = new
             {
-                ActiveCamera = lanvenoProCameraManager.ActiveCamera,
-                LanvenoProCameraManager = lanvenoProCameraManager,
+                ActiveCamera = fliProCameraManager.ActiveCamera,
+                FliProCameraManager = fliProCameraManager,
                 TesterRoutinesViewModel = trvm,
                 IMXTestPanel = this,
             };
@@ -533,7 +533,7 @@ namespace SolbeRio.TestView
             {
                 // The Engineering Mode control is shown only for an engineering build and
                 // collapsed otherwise.
-                if (lanvenoProCameraManager.EngineeringBuild == true)
+                if (fliProCameraManager.EngineeringBuild == true)
                 {
                     return Visibility.Visible;
                 }

@@ -15,9 +15,9 @@ namespace SolbeRio.TestView {
 	/// </summary>
 	public partial class LEDControlPanel : ObservableUserControl {
 
-		LanvenoProCameraManager lanvenoProCameraManager;
+		FliProCameraManager fliProCameraManager;
 		TesterRoutinesViewModel trvm;
-		List<LanvenoProCamera> cameraList = new List<LanvenoProCamera>();
+		List<FliProCamera> cameraList = new List<FliProCamera>();
 
 
 		// The LED tool tip
@@ -35,7 +35,7 @@ namespace SolbeRio.TestView {
 		public LEDControlPanel() {
 			this.InitializeComponent();
 
-			lanvenoProCameraManager = LanvenoProCameraManager.Instance;
+			fliProCameraManager = FliProCameraManager.Instance;
 
 			trvm = TesterRoutinesViewModel.Instance;
 			//
@@ -43,19 +43,19 @@ namespace SolbeRio.TestView {
 			//
 			this.DataContext = new {
 				This = this,
-				Camera = lanvenoProCameraManager.ActiveCamera,
+				Camera = fliProCameraManager.ActiveCamera,
 				Vm = trvm
 			};
 
-			lanvenoProCameraManager.NewActiveCameraActionSecondary += new EventHandler<LanvenoProCameraManager.ActiveCameraEventArgs>(NotifyNewActiveCameraActionProc);
+			fliProCameraManager.NewActiveCameraActionSecondary += new EventHandler<FliProCameraManager.ActiveCameraEventArgs>(NotifyNewActiveCameraActionProc);
 
 
 
 
-			if(!cameraList.Contains(lanvenoProCameraManager.ActiveCamera)) {
-				cameraList.Add(lanvenoProCameraManager.ActiveCamera);
+			if(!cameraList.Contains(fliProCameraManager.ActiveCamera)) {
+				cameraList.Add(fliProCameraManager.ActiveCamera);
 
-				lanvenoProCameraManager.ActiveCamera.LEDAction += new EventHandler<EventArgs>(NotifyLEDAction);
+				fliProCameraManager.ActiveCamera.LEDAction += new EventHandler<EventArgs>(NotifyLEDAction);
 
 			}
 		}
@@ -70,7 +70,7 @@ namespace SolbeRio.TestView {
 		public bool LEDOnIsEnabled {
 			get {
 				bool ret = false;
-				if(lanvenoProCameraManager.ActiveCamera.IsEnabled &&
+				if(fliProCameraManager.ActiveCamera.IsEnabled &&
 					(trvm.LEDOnDuringExposure == false)) {
 					ret = true;
 				}
@@ -87,8 +87,8 @@ namespace SolbeRio.TestView {
 		public bool LEDOnDuringExposureIsEnabled {
 			get {
 				bool ret = false;
-				if(lanvenoProCameraManager.ActiveCamera.IsEnabled &&
-					(lanvenoProCameraManager.ActiveCamera.LEDOn == false)) {
+				if(fliProCameraManager.ActiveCamera.IsEnabled &&
+					(fliProCameraManager.ActiveCamera.LEDOn == false)) {
 					ret = true;
 				}
 				return ret;
@@ -171,9 +171,9 @@ namespace SolbeRio.TestView {
 			OnPropertyChanged("LEDOnIsEnabled");
 			OnPropertyChanged("LEDOnDuringExposureIsEnabled");
 
-			if(lanvenoProCameraManager.ActiveCamera.LEDOn) {
+			if(fliProCameraManager.ActiveCamera.LEDOn) {
 				if(trvm.LEDOnDuringExposure) {
-					cameraList.Add(lanvenoProCameraManager.ActiveCamera);
+					cameraList.Add(fliProCameraManager.ActiveCamera);
 
 					trvm.LEDOnDuringExposure = false;
 				}
@@ -187,13 +187,13 @@ namespace SolbeRio.TestView {
 		/// </summary>
 		/// <param name="sender"></param>
 		/// <param name="e"></param>
-		private void NotifyNewActiveCameraActionProc(object sender, LanvenoProCameraManager.ActiveCameraEventArgs e) {
+		private void NotifyNewActiveCameraActionProc(object sender, FliProCameraManager.ActiveCameraEventArgs e) {
 			try {
 				DataContext = null;
 
 				DataContext = new {
 					This = this,
-					Camera = lanvenoProCameraManager.ActiveCamera,
+					Camera = fliProCameraManager.ActiveCamera,
 					Vm = trvm
 				};
 			}
@@ -203,9 +203,9 @@ namespace SolbeRio.TestView {
 
 			}
 
-			if(!cameraList.Contains(lanvenoProCameraManager.ActiveCamera)) {
-				cameraList.Add(lanvenoProCameraManager.ActiveCamera);
-				lanvenoProCameraManager.ActiveCamera.LEDAction += new EventHandler<EventArgs>(NotifyLEDAction);
+			if(!cameraList.Contains(fliProCameraManager.ActiveCamera)) {
+				cameraList.Add(fliProCameraManager.ActiveCamera);
+				fliProCameraManager.ActiveCamera.LEDAction += new EventHandler<EventArgs>(NotifyLEDAction);
 			}
 		}
 		#endregion

@@ -13,7 +13,7 @@ namespace SolbeRio.TestView
     /// </summary>
     public partial class LEDSequencePanel : ObservableUserControl
     {
-        private LanvenoProCameraManager lanvenoProCameraManager;
+        private FliProCameraManager fliProCameraManager;
         private TesterRoutinesViewModel trvm;
         private bool IsInExposureTimeTextChanged;
         private bool MouseIsDown;
@@ -21,14 +21,14 @@ namespace SolbeRio.TestView
         public LEDSequencePanel()
         {
             InitializeComponent();
-            lanvenoProCameraManager = LanvenoProCameraManager.Instance;
+            fliProCameraManager = FliProCameraManager.Instance;
             trvm = TesterRoutinesViewModel.Instance;
             // An anonymous object lets the XAML bind to this panel as LEDSeqMVVM, to the shared
             // view model as trvm, and to the active camera as cam.
-            DataContext = new { LEDSeqMVVM = this, trvm, cam = lanvenoProCameraManager.ActiveCamera };
+            DataContext = new { LEDSeqMVVM = this, trvm, cam = fliProCameraManager.ActiveCamera };
             // The DataContext holds the camera that was active at construction, so it has to be
             // rebuilt whenever another camera is selected.
-            lanvenoProCameraManager.NewActiveCameraActionSecondary += NotifyNewActiveCameraActionProc; //register for new camera selections
+            fliProCameraManager.NewActiveCameraActionSecondary += NotifyNewActiveCameraActionProc; //register for new camera selections
             Initialize();
         }
 
@@ -37,11 +37,11 @@ namespace SolbeRio.TestView
             // These are the unit choices shared by all three unit combo boxes. ValueEnum is what
             // gets bound to the camera.
             ExposureUnitList = new List<TesterRoutinesViewModel.ExposureUnitClass>()
-                {new TesterRoutinesViewModel.ExposureUnitClass {ValueString = "usec", ValueEnum = LanvenoProCamera.ExposureUnits_Enum.usec},
-                 new TesterRoutinesViewModel.ExposureUnitClass {ValueString = "msec", ValueEnum = LanvenoProCamera.ExposureUnits_Enum.msec},
-                 new TesterRoutinesViewModel.ExposureUnitClass {ValueString = "secs", ValueEnum = LanvenoProCamera.ExposureUnits_Enum.secs},
-                 new TesterRoutinesViewModel.ExposureUnitClass {ValueString = "mins", ValueEnum = LanvenoProCamera.ExposureUnits_Enum.mins},
-                 new TesterRoutinesViewModel.ExposureUnitClass {ValueString = "hrs", ValueEnum = LanvenoProCamera.ExposureUnits_Enum.hrs}};
+                {new TesterRoutinesViewModel.ExposureUnitClass {ValueString = "usec", ValueEnum = FliProCamera.ExposureUnits_Enum.usec},
+                 new TesterRoutinesViewModel.ExposureUnitClass {ValueString = "msec", ValueEnum = FliProCamera.ExposureUnits_Enum.msec},
+                 new TesterRoutinesViewModel.ExposureUnitClass {ValueString = "secs", ValueEnum = FliProCamera.ExposureUnits_Enum.secs},
+                 new TesterRoutinesViewModel.ExposureUnitClass {ValueString = "mins", ValueEnum = FliProCamera.ExposureUnits_Enum.mins},
+                 new TesterRoutinesViewModel.ExposureUnitClass {ValueString = "hrs", ValueEnum = FliProCamera.ExposureUnits_Enum.hrs}};
 }
 
 
@@ -84,16 +84,16 @@ namespace SolbeRio.TestView
             //need to make sure the value that is entered does not exceed the ExposureDelayTime
             long ExposureTimeCorrected = SenderValue;
 
-            LanvenoProCamera.ExposureUnits_Enum NextUnitsTime = lanvenoProCameraManager.ActiveCamera.ExposureUnits;
-            LanvenoProCamera.ExposureUnits_Enum NextUnitsDelayTime = lanvenoProCameraManager.ActiveCamera.ExposureDelayUnits;
-            long NextDelayTime = lanvenoProCameraManager.ActiveCamera.ExposureDelayTime;
+            FliProCamera.ExposureUnits_Enum NextUnitsTime = fliProCameraManager.ActiveCamera.ExposureUnits;
+            FliProCamera.ExposureUnits_Enum NextUnitsDelayTime = fliProCameraManager.ActiveCamera.ExposureDelayUnits;
+            long NextDelayTime = fliProCameraManager.ActiveCamera.ExposureDelayTime;
             // The limit check may change the units and the delay time as well as the exposure
             // time, which is why all three are passed by ref and written back to the camera.
-            ExposureTimeCorrected = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(SenderValue, 
+            ExposureTimeCorrected = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(SenderValue, 
                 ref NextUnitsTime, ref NextDelayTime, ref NextUnitsDelayTime, true);
-            lanvenoProCameraManager.ActiveCamera.ExposureUnits = NextUnitsTime;
-            lanvenoProCameraManager.ActiveCamera.ExposureDelayTime = NextDelayTime;
-            lanvenoProCameraManager.ActiveCamera.ExposureDelayUnits = NextUnitsDelayTime;
+            fliProCameraManager.ActiveCamera.ExposureUnits = NextUnitsTime;
+            fliProCameraManager.ActiveCamera.ExposureDelayTime = NextDelayTime;
+            fliProCameraManager.ActiveCamera.ExposureDelayUnits = NextUnitsDelayTime;
             // The box is rewritten only when the limit changed the value. The text handler is then
             // called by hand so the slider and clock follow the corrected number.
             if (ExposureTimeCorrected != SenderValue)
@@ -114,8 +114,8 @@ namespace SolbeRio.TestView
             // Keeps slrExposureDelay_ValueChanged from treating the slider move below as an
             // operator drag.
             IsInExposureTimeTextChanged = true;
-            ExposureDelayTimeSliderValue = lanvenoProCameraManager.UpdateExposureTimeSlider(SenderValue);
-            ExposureDelayClock = LanvenoProCamera.GetClockFromTime(SenderValue, lanvenoProCameraManager.ActiveCamera.ExposureDelayUnits);
+            ExposureDelayTimeSliderValue = fliProCameraManager.UpdateExposureTimeSlider(SenderValue);
+            ExposureDelayClock = FliProCamera.GetClockFromTime(SenderValue, fliProCameraManager.ActiveCamera.ExposureDelayUnits);
             IsInExposureTimeTextChanged = false;
         }
 
@@ -123,7 +123,7 @@ namespace SolbeRio.TestView
         {
             // When the box is empty, the camera's current exposure time is used instead of 0, so
             // the slider and clock keep their position.
-            long SenderValue = lanvenoProCameraManager.ActiveCamera.ExposureTime;
+            long SenderValue = fliProCameraManager.ActiveCamera.ExposureTime;
             if (!string.IsNullOrEmpty(ExposureTimeText.Text))
             {
                 SenderValue = Convert.ToInt32(ExposureTimeText.Text);
@@ -135,12 +135,12 @@ namespace SolbeRio.TestView
             // instead of being cleared, because a nested call, such as the one made from
             // LostFocus, may already hold it.
             IsInExposureTimeTextChanged = true;
-            trvm.ExposureTimeSliderValue = lanvenoProCameraManager.UpdateExposureTimeSlider(SenderValue);
+            trvm.ExposureTimeSliderValue = fliProCameraManager.UpdateExposureTimeSlider(SenderValue);
             //reset the value since its not guaranteed to be captured since we're reading it here......
             //we're going back and forth because I can't predict if the callback is going to happen or not. So two states could have regist the value
             slrExposure.Value = trvm.ExposureTimeSliderValue;
 
-            trvm.ExposureClock = LanvenoProCamera.GetClockFromTime(SenderValue, lanvenoProCameraManager.ActiveCamera.ExposureUnits);
+            trvm.ExposureClock = FliProCamera.GetClockFromTime(SenderValue, fliProCameraManager.ActiveCamera.ExposureUnits);
             IsInExposureTimeTextChanged = WasInExposTimeText;   //set back to what it was.
         }
 
@@ -164,14 +164,14 @@ namespace SolbeRio.TestView
         {
             trvm.LEDsText_LostFocus(sender, e);
         }
-        private void NotifyNewActiveCameraActionProc(object sender, LanvenoProCameraManager.ActiveCameraEventArgs e)
+        private void NotifyNewActiveCameraActionProc(object sender, FliProCameraManager.ActiveCameraEventArgs e)
         {
             // The flag stays set while the DataContext is rebuilt, so the rebinding does not push
             // slider values back into the new camera. Clearing the DataContext first makes every
             // binding pick up the new ActiveCamera object.
             IsInExposureTimeTextChanged = true;
             DataContext = null;
-            DataContext = new { LEDSeqMVVM = this, trvm, cam = lanvenoProCameraManager.ActiveCamera };
+            DataContext = new { LEDSeqMVVM = this, trvm, cam = fliProCameraManager.ActiveCamera };
             OnPropertyChanged("EngineeringModeVisibility");
             IsInExposureTimeTextChanged = false;
         }
@@ -221,24 +221,24 @@ namespace SolbeRio.TestView
             {
                 if (e.NewValue < 11)
                     //[1 -> 10] by 1
-                    lanvenoProCameraManager.ActiveCamera.ExposureDelayTime = (long)lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(Convert.ToInt32(e.NewValue),
-                            lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
+                    fliProCameraManager.ActiveCamera.ExposureDelayTime = (long)fliProCameraManager.ActiveCamera.GetExposureTimeLimit(Convert.ToInt32(e.NewValue),
+                            fliProCameraManager.ActiveCamera.ExposureUnits, true);
                 else if (e.NewValue < 29)
                     //[15 -> 100] by 5
-                    lanvenoProCameraManager.ActiveCamera.ExposureDelayTime = (long)lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(10 + (Convert.ToInt32((e.NewValue - 10d) * 5)),
-                            lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
+                    fliProCameraManager.ActiveCamera.ExposureDelayTime = (long)fliProCameraManager.ActiveCamera.GetExposureTimeLimit(10 + (Convert.ToInt32((e.NewValue - 10d) * 5)),
+                            fliProCameraManager.ActiveCamera.ExposureUnits, true);
                 else if (e.NewValue < 119)
                     //[100 -> 990] by 10
-                    lanvenoProCameraManager.ActiveCamera.ExposureDelayTime = (long)lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(100 + (Convert.ToInt32((e.NewValue - 29d) * 10)),
-                            lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
+                    fliProCameraManager.ActiveCamera.ExposureDelayTime = (long)fliProCameraManager.ActiveCamera.GetExposureTimeLimit(100 + (Convert.ToInt32((e.NewValue - 29d) * 10)),
+                            fliProCameraManager.ActiveCamera.ExposureUnits, true);
                 else if (e.NewValue < 209)
                     //[1000 -> 9900] by 100
-                    lanvenoProCameraManager.ActiveCamera.ExposureDelayTime = (long)lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(1000 + (Convert.ToInt32((e.NewValue - 119d) * 100)),
-                            lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
+                    fliProCameraManager.ActiveCamera.ExposureDelayTime = (long)fliProCameraManager.ActiveCamera.GetExposureTimeLimit(1000 + (Convert.ToInt32((e.NewValue - 119d) * 100)),
+                            fliProCameraManager.ActiveCamera.ExposureUnits, true);
                 else
                     //10000 and up by 1000
-                    lanvenoProCameraManager.ActiveCamera.ExposureDelayTime = (long)lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(10000 + (Convert.ToInt32((e.NewValue - 209d) * 1000)),
-                            lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
+                    fliProCameraManager.ActiveCamera.ExposureDelayTime = (long)fliProCameraManager.ActiveCamera.GetExposureTimeLimit(10000 + (Convert.ToInt32((e.NewValue - 209d) * 1000)),
+                            fliProCameraManager.ActiveCamera.ExposureUnits, true);
                 // Runs the units handler so the stored exposure time is clamped again and its
                 // clock is refreshed once the delay has moved.
                 Units_SelectionChanged(null, null);
@@ -258,25 +258,25 @@ namespace SolbeRio.TestView
             {
                 if (e.NewValue < 11)
                     //[1 -> 10] by 1
-                    lanvenoProCameraManager.ActiveCamera.ExposureTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(Convert.ToInt32(e.NewValue),
-                            lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
+                    fliProCameraManager.ActiveCamera.ExposureTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(Convert.ToInt32(e.NewValue),
+                            fliProCameraManager.ActiveCamera.ExposureUnits, true);
                 else if (e.NewValue < 29)
                     //[15 -> 100] by 5
-                    lanvenoProCameraManager.ActiveCamera.ExposureTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit( (10 + (Convert.ToInt32((e.NewValue - 10d) * 5))),
-                            lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
+                    fliProCameraManager.ActiveCamera.ExposureTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit( (10 + (Convert.ToInt32((e.NewValue - 10d) * 5))),
+                            fliProCameraManager.ActiveCamera.ExposureUnits, true);
                 else if (e.NewValue < 119)
                     //[100 -> 990] by 10
-                    lanvenoProCameraManager.ActiveCamera.ExposureTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit( (100 + (Convert.ToInt32((e.NewValue - 29d) * 10))),
-                            lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
+                    fliProCameraManager.ActiveCamera.ExposureTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit( (100 + (Convert.ToInt32((e.NewValue - 29d) * 10))),
+                            fliProCameraManager.ActiveCamera.ExposureUnits, true);
                 else if (e.NewValue < 209)
                     //[1000 -> 9900] by 100
-                    lanvenoProCameraManager.ActiveCamera.ExposureTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit( (1000 + (Convert.ToInt32((e.NewValue - 119d) * 100))),
-                            lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
+                    fliProCameraManager.ActiveCamera.ExposureTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit( (1000 + (Convert.ToInt32((e.NewValue - 119d) * 100))),
+                            fliProCameraManager.ActiveCamera.ExposureUnits, true);
                 else
                     //10000 and up by 1000
-                    lanvenoProCameraManager.ActiveCamera.ExposureTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit( (10000 + (Convert.ToInt32((e.NewValue - 209d) * 1000))),
-                            lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
-                trvm.ExposureClock = LanvenoProCamera.GetClockFromTime(lanvenoProCameraManager.ActiveCamera.ExposureTime, lanvenoProCameraManager.ActiveCamera.ExposureUnits);
+                    fliProCameraManager.ActiveCamera.ExposureTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit( (10000 + (Convert.ToInt32((e.NewValue - 209d) * 1000))),
+                            fliProCameraManager.ActiveCamera.ExposureUnits, true);
+                trvm.ExposureClock = FliProCamera.GetClockFromTime(fliProCameraManager.ActiveCamera.ExposureTime, fliProCameraManager.ActiveCamera.ExposureUnits);
             }
         }
 
@@ -284,10 +284,10 @@ namespace SolbeRio.TestView
         {
             // Applies the camera limits again to the current exposure time under the selected
             // units, then refreshes the clock from the stored result.
-            lanvenoProCameraManager.ActiveCamera.ExposureTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(lanvenoProCameraManager.ActiveCamera.ExposureTime,
-                    lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
-            trvm.ExposureClock = LanvenoProCamera.GetClockFromTime(lanvenoProCameraManager.ActiveCamera.ExposureTime,
-                    lanvenoProCameraManager.ActiveCamera.ExposureUnits);
+            fliProCameraManager.ActiveCamera.ExposureTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(fliProCameraManager.ActiveCamera.ExposureTime,
+                    fliProCameraManager.ActiveCamera.ExposureUnits, true);
+            trvm.ExposureClock = FliProCamera.GetClockFromTime(fliProCameraManager.ActiveCamera.ExposureTime,
+                    fliProCameraManager.ActiveCamera.ExposureUnits);
         }
     }
     }

@@ -21,7 +21,7 @@ namespace SolbeRio.TestView
     public partial class LinearExposurePanel : ObservableUserControl
     {
         private TesterRoutinesViewModel trvm;
-        private LanvenoProCameraManager lanvenoProCameraManager;
+        private FliProCameraManager fliProCameraManager;
         private bool IsInExposureTimeTextChanged;
         private bool MouseIsDown;
 
@@ -29,15 +29,15 @@ namespace SolbeRio.TestView
         {
             InitializeComponent();
 
-            lanvenoProCameraManager = LanvenoProCameraManager.Instance;
+            fliProCameraManager = FliProCameraManager.Instance;
             trvm = TesterRoutinesViewModel.Instance;
             DataContext = new
             {
                 thisLinearExposurePanel = this,
                 trvm = trvm,
-                lanvenoProCamera = this.lanvenoProCameraManager.ActiveCamera,
+                fliProCamera = this.fliProCameraManager.ActiveCamera,
             };
-            lanvenoProCameraManager.NewActiveCameraActionSecondary += NotifyNewActiveCameraActionProc;
+            fliProCameraManager.NewActiveCameraActionSecondary += NotifyNewActiveCameraActionProc;
 
             Initialize();
             this.IsVisibleChanged += this.NotifyVisibleChangedProc;
@@ -46,11 +46,11 @@ namespace SolbeRio.TestView
         private void Initialize()
         {
             ExposureUnitList = new List<TesterRoutinesViewModel.ExposureUnitClass>() {
-                    new TesterRoutinesViewModel.ExposureUnitClass() { ValueString="usec", ValueEnum = LanvenoProCamera.ExposureUnits_Enum.usec },
-                    new TesterRoutinesViewModel.ExposureUnitClass() { ValueString="msec", ValueEnum=LanvenoProCamera.ExposureUnits_Enum.msec },
-                    new TesterRoutinesViewModel.ExposureUnitClass() { ValueString="secs", ValueEnum=LanvenoProCamera.ExposureUnits_Enum.secs },
-                    new TesterRoutinesViewModel.ExposureUnitClass() { ValueString="mins", ValueEnum=LanvenoProCamera.ExposureUnits_Enum.mins },
-                    new TesterRoutinesViewModel.ExposureUnitClass() { ValueString="hrs", ValueEnum=LanvenoProCamera.ExposureUnits_Enum.hrs } };
+                    new TesterRoutinesViewModel.ExposureUnitClass() { ValueString="usec", ValueEnum = FliProCamera.ExposureUnits_Enum.usec },
+                    new TesterRoutinesViewModel.ExposureUnitClass() { ValueString="msec", ValueEnum=FliProCamera.ExposureUnits_Enum.msec },
+                    new TesterRoutinesViewModel.ExposureUnitClass() { ValueString="secs", ValueEnum=FliProCamera.ExposureUnits_Enum.secs },
+                    new TesterRoutinesViewModel.ExposureUnitClass() { ValueString="mins", ValueEnum=FliProCamera.ExposureUnits_Enum.mins },
+                    new TesterRoutinesViewModel.ExposureUnitClass() { ValueString="hrs", ValueEnum=FliProCamera.ExposureUnits_Enum.hrs } };
         }
         public List<TesterRoutinesViewModel.ExposureUnitClass> ExposureUnitList { get; set; }
 
@@ -93,14 +93,14 @@ namespace SolbeRio.TestView
         {
             get
             {
-                return "(Max " + lanvenoProCameraManager.ActiveCamera.MaxBlackLevel.ToString() + ")";
+                return "(Max " + fliProCameraManager.ActiveCamera.MaxBlackLevel.ToString() + ")";
             }
         }
         public string MaxBlackSunText
         {
             get
             {
-                return "(Max " + lanvenoProCameraManager.ActiveCamera.MaxBlackSun.ToString() + ")";
+                return "(Max " + fliProCameraManager.ActiveCamera.MaxBlackSun.ToString() + ")";
             }
         }
 
@@ -140,8 +140,8 @@ namespace SolbeRio.TestView
             // The flag is held while the slider value and clock are recomputed, so the slider's
             // ValueChanged does not write the delay back to the camera.
             IsInExposureTimeTextChanged = true;
-            ExposureDelayTimeSliderValue = lanvenoProCameraManager.UpdateExposureTimeSlider(exposureTime);
-            ExposureDelayClock = LanvenoProCamera.GetClockFromTime(exposureTime, lanvenoProCameraManager.ActiveCamera.ExposureDelayUnits);
+            ExposureDelayTimeSliderValue = fliProCameraManager.UpdateExposureTimeSlider(exposureTime);
+            ExposureDelayClock = FliProCamera.GetClockFromTime(exposureTime, fliProCameraManager.ActiveCamera.ExposureDelayUnits);
             IsInExposureTimeTextChanged = false;
         }
 
@@ -161,15 +161,15 @@ namespace SolbeRio.TestView
             Int64 newExposureTime = Convert.ToInt32(textBox.Text);
             Int64 origExposureTime = newExposureTime;
 
-            LanvenoProCamera.ExposureUnits_Enum exposureUnits = lanvenoProCameraManager.ActiveCamera.ExposureUnits;
-            LanvenoProCamera.ExposureUnits_Enum exposureDelayUnits = lanvenoProCameraManager.ActiveCamera.ExposureDelayUnits;
-            Int64 exposureDelayTime = lanvenoProCameraManager.ActiveCamera.ExposureDelayTime;
+            FliProCamera.ExposureUnits_Enum exposureUnits = fliProCameraManager.ActiveCamera.ExposureUnits;
+            FliProCamera.ExposureUnits_Enum exposureDelayUnits = fliProCameraManager.ActiveCamera.ExposureDelayUnits;
+            Int64 exposureDelayTime = fliProCameraManager.ActiveCamera.ExposureDelayTime;
             // GetExposureTimeLimit can change the time, its units and the delay together, so all
             // three are passed by ref and all three are written back to the camera.
-            newExposureTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(newExposureTime, ref exposureUnits, ref exposureDelayTime, ref exposureDelayUnits);
-            lanvenoProCameraManager.ActiveCamera.ExposureUnits = exposureUnits;
-            lanvenoProCameraManager.ActiveCamera.ExposureDelayTime = exposureDelayTime;
-            lanvenoProCameraManager.ActiveCamera.ExposureDelayUnits = exposureDelayUnits;
+            newExposureTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(newExposureTime, ref exposureUnits, ref exposureDelayTime, ref exposureDelayUnits);
+            fliProCameraManager.ActiveCamera.ExposureUnits = exposureUnits;
+            fliProCameraManager.ActiveCamera.ExposureDelayTime = exposureDelayTime;
+            fliProCameraManager.ActiveCamera.ExposureDelayUnits = exposureDelayUnits;
 
             // The box is rewritten only when the limit changed the number. The text handler is
             // then called directly so the slider and clock match the new value.
@@ -186,7 +186,7 @@ namespace SolbeRio.TestView
         /// </summary>
         private void ExposureTimeTextChanged(object sender, TextChangedEventArgs e)
         {
-            long exposureTime = lanvenoProCameraManager.ActiveCamera.ExposureTime;
+            long exposureTime = fliProCameraManager.ActiveCamera.ExposureTime;
             if (!string.IsNullOrEmpty(this.ExposureTimeText.Text))
             {
                 exposureTime = Convert.ToInt32(this.ExposureTimeText.Text);
@@ -197,11 +197,11 @@ namespace SolbeRio.TestView
             bool oldIsInExposureTimeTextChanged = IsInExposureTimeTextChanged;
             IsInExposureTimeTextChanged = true;
 
-            trvm.ExposureTimeSliderValue = lanvenoProCameraManager.UpdateExposureTimeSlider(exposureTime);
+            trvm.ExposureTimeSliderValue = fliProCameraManager.UpdateExposureTimeSlider(exposureTime);
             // Setting the slider raises slrExposure_ValueChanged. The flag set above makes that
             // handler skip, so the value is not mapped back into a second exposure time.
             slrExposure.Value = trvm.ExposureTimeSliderValue;
-            trvm.ExposureClock = LanvenoProCamera.GetClockFromTime(exposureTime, lanvenoProCameraManager.ActiveCamera.ExposureUnits);
+            trvm.ExposureClock = FliProCamera.GetClockFromTime(exposureTime, fliProCameraManager.ActiveCamera.ExposureUnits);
 
             IsInExposureTimeTextChanged = oldIsInExposureTimeTextChanged;
         }
@@ -230,7 +230,7 @@ namespace SolbeRio.TestView
         /// Runs when the manager switches the active camera. The anonymous DataContext holds the
         /// camera object itself, so it must be rebuilt for bindings to reach the new camera.
         /// </summary>
-        void NotifyNewActiveCameraActionProc(object sender, LanvenoProCameraManager.ActiveCameraEventArgs e)
+        void NotifyNewActiveCameraActionProc(object sender, FliProCameraManager.ActiveCameraEventArgs e)
         {
             DateTime time = System.DateTime.Now;
 
@@ -245,7 +245,7 @@ namespace SolbeRio.TestView
             {
                 thisLinearExposurePanel = this,
                 trvm = trvm,
-                lanvenoProCamera = this.lanvenoProCameraManager.ActiveCamera,
+                fliProCamera = this.fliProCameraManager.ActiveCamera,
             };
 
             OnPropertyChanged("EngineeringModeVisibility");
@@ -286,7 +286,7 @@ namespace SolbeRio.TestView
 
         private void NotifyVisibilityChanged()
         {
-            LanvenoProCameraManager.NameThread("NotifyVisibilityChanged");
+            FliProCameraManager.NameThread("NotifyVisibilityChanged");
             // Waits 200 ms before focusing, then marshals back with Dispatcher.Invoke, because the
             // text boxes may only be touched on the UI thread.
             System.Threading.Thread.Sleep(200);
@@ -328,26 +328,26 @@ namespace SolbeRio.TestView
                 // nearest integer, with ties going to the even value.
                 if (e.NewValue < 11)
                 {
-                    lanvenoProCameraManager.ActiveCamera.ExposureTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(Convert.ToInt32(e.NewValue), lanvenoProCameraManager.ActiveCamera.ExposureUnits);
+                    fliProCameraManager.ActiveCamera.ExposureTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(Convert.ToInt32(e.NewValue), fliProCameraManager.ActiveCamera.ExposureUnits);
                 }
                 else if (e.NewValue < 29)
                 {
-                    lanvenoProCameraManager.ActiveCamera.ExposureTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(10 + Convert.ToInt32((e.NewValue - 10) * 5), lanvenoProCameraManager.ActiveCamera.ExposureUnits);
+                    fliProCameraManager.ActiveCamera.ExposureTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(10 + Convert.ToInt32((e.NewValue - 10) * 5), fliProCameraManager.ActiveCamera.ExposureUnits);
                 }
                 else if (e.NewValue < 119)
                 {
-                    lanvenoProCameraManager.ActiveCamera.ExposureTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(100 + Convert.ToInt32((e.NewValue - 29) * 10), lanvenoProCameraManager.ActiveCamera.ExposureUnits);
+                    fliProCameraManager.ActiveCamera.ExposureTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(100 + Convert.ToInt32((e.NewValue - 29) * 10), fliProCameraManager.ActiveCamera.ExposureUnits);
                 }
                 else if (e.NewValue < 209)
                 {
-                    lanvenoProCameraManager.ActiveCamera.ExposureTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(1000 + Convert.ToInt32((e.NewValue - 119) * 100), lanvenoProCameraManager.ActiveCamera.ExposureUnits);
+                    fliProCameraManager.ActiveCamera.ExposureTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(1000 + Convert.ToInt32((e.NewValue - 119) * 100), fliProCameraManager.ActiveCamera.ExposureUnits);
                 }
                 else
                 {
-                    lanvenoProCameraManager.ActiveCamera.ExposureTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(10000 + Convert.ToInt32((e.NewValue - 209) * 1000), lanvenoProCameraManager.ActiveCamera.ExposureUnits);
+                    fliProCameraManager.ActiveCamera.ExposureTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(10000 + Convert.ToInt32((e.NewValue - 209) * 1000), fliProCameraManager.ActiveCamera.ExposureUnits);
                 }
 
-                trvm.ExposureClock = LanvenoProCamera.GetClockFromTime(lanvenoProCameraManager.ActiveCamera.ExposureTime, lanvenoProCameraManager.ActiveCamera.ExposureUnits);
+                trvm.ExposureClock = FliProCamera.GetClockFromTime(fliProCameraManager.ActiveCamera.ExposureTime, fliProCameraManager.ActiveCamera.ExposureUnits);
             }
         }
         /// <summary>
@@ -359,23 +359,23 @@ namespace SolbeRio.TestView
             {
                 if (e.NewValue < 11)
                 {
-                    lanvenoProCameraManager.ActiveCamera.ExposureDelayTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(Convert.ToInt32(e.NewValue), lanvenoProCameraManager.ActiveCamera.ExposureUnits);
+                    fliProCameraManager.ActiveCamera.ExposureDelayTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(Convert.ToInt32(e.NewValue), fliProCameraManager.ActiveCamera.ExposureUnits);
                 }
                 else if (e.NewValue < 29)
                 {
-                    lanvenoProCameraManager.ActiveCamera.ExposureDelayTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(10 + Convert.ToInt32((e.NewValue - 10) * 5), lanvenoProCameraManager.ActiveCamera.ExposureUnits);
+                    fliProCameraManager.ActiveCamera.ExposureDelayTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(10 + Convert.ToInt32((e.NewValue - 10) * 5), fliProCameraManager.ActiveCamera.ExposureUnits);
                 }
                 else if (e.NewValue < 119)
                 {
-                    lanvenoProCameraManager.ActiveCamera.ExposureDelayTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(100 + Convert.ToInt32((e.NewValue - 29) * 10), lanvenoProCameraManager.ActiveCamera.ExposureUnits);
+                    fliProCameraManager.ActiveCamera.ExposureDelayTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(100 + Convert.ToInt32((e.NewValue - 29) * 10), fliProCameraManager.ActiveCamera.ExposureUnits);
                 }
                 else if (e.NewValue < 209)
                 {
-                    lanvenoProCameraManager.ActiveCamera.ExposureDelayTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(1000 + Convert.ToInt32((e.NewValue - 119) * 100), lanvenoProCameraManager.ActiveCamera.ExposureUnits);
+                    fliProCameraManager.ActiveCamera.ExposureDelayTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(1000 + Convert.ToInt32((e.NewValue - 119) * 100), fliProCameraManager.ActiveCamera.ExposureUnits);
                 }
                 else
                 {
-                    lanvenoProCameraManager.ActiveCamera.ExposureDelayTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(10000 + Convert.ToInt32((e.NewValue - 209) * 1000), lanvenoProCameraManager.ActiveCamera.ExposureUnits);
+                    fliProCameraManager.ActiveCamera.ExposureDelayTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(10000 + Convert.ToInt32((e.NewValue - 209) * 1000), fliProCameraManager.ActiveCamera.ExposureUnits);
                 }
 
                 // Re-limits the exposure time and refreshes the exposure clock after the delay has
@@ -390,9 +390,9 @@ namespace SolbeRio.TestView
         /// </summary>
         private void Units_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            lanvenoProCameraManager.ActiveCamera.ExposureTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(lanvenoProCameraManager.ActiveCamera.ExposureTime, lanvenoProCameraManager.ActiveCamera.ExposureUnits);
+            fliProCameraManager.ActiveCamera.ExposureTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(fliProCameraManager.ActiveCamera.ExposureTime, fliProCameraManager.ActiveCamera.ExposureUnits);
 
-            trvm.ExposureClock = LanvenoProCamera.GetClockFromTime(lanvenoProCameraManager.ActiveCamera.ExposureTime, lanvenoProCameraManager.ActiveCamera.ExposureUnits);
+            trvm.ExposureClock = FliProCamera.GetClockFromTime(fliProCameraManager.ActiveCamera.ExposureTime, fliProCameraManager.ActiveCamera.ExposureUnits);
         }
     }
 }

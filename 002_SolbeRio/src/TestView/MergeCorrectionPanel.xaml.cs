@@ -34,7 +34,7 @@ namespace SolbeRio.TestView
         /// The camera manager and the view model are process-wide singletons, so this panel edits
         /// state that other panels also read.
         /// </summary>
-        private LanvenoProCameraManager lanvenoProCameraManager;
+        private FliProCameraManager fliProCameraManager;
         private TesterRoutinesViewModel trvm;
 
         #endregion
@@ -50,16 +50,16 @@ namespace SolbeRio.TestView
         {
             InitializeComponent();
 
-            this.lanvenoProCameraManager = LanvenoProCameraManager.Instance;
+            this.fliProCameraManager = FliProCameraManager.Instance;
             this.trvm = TesterRoutinesViewModel.Instance;
             // The XAML binds through these member names (ThisControl, TesterRoutinesViewmodel,
-            // LanvenoProCameraManager). Renaming a member here makes those bindings fail without
+            // FliProCameraManager). Renaming a member here makes those bindings fail without
             // any compile error.
             this.DataContext = new
             {
                 ThisControl = this,
                 TesterRoutinesViewmodel = trvm,
-                LanvenoProCameraManager = lanvenoProCameraManager,
+                FliProCameraManager = fliProCameraManager,
             };
 
             // Refreshing happens on every show, not only on load, because the singletons can
@@ -213,9 +213,9 @@ namespace SolbeRio.TestView
                 ofd.Multiselect = false;
                 // The dialog opens in the folder of the last saved file. An empty setting passes
                 // String.Empty, which leaves the choice of start folder to the dialog.
-                ofd.InitialDirectory = (String.IsNullOrEmpty(lanvenoProCameraManager.ToolSettings.HighFlatFile)
+                ofd.InitialDirectory = (String.IsNullOrEmpty(fliProCameraManager.ToolSettings.HighFlatFile)
                                             ? String.Empty
-                                            : System.IO.Path.GetDirectoryName(lanvenoProCameraManager.ToolSettings.HighFlatFile));
+                                            : System.IO.Path.GetDirectoryName(fliProCameraManager.ToolSettings.HighFlatFile));
                 // This restores the process current directory once the dialog closes, so relative
                 // paths used elsewhere are not moved by browsing.
                 ofd.RestoreDirectory = true;
@@ -224,9 +224,9 @@ namespace SolbeRio.TestView
                 {
                     // Order matters here. First set the bound value so the text box updates, then
                     // copy it into the settings, then persist them.
-                    lanvenoProCameraManager.HighFlatFile = ofd.FileName;
-                    lanvenoProCameraManager.ToolSettings.HighFlatFile = lanvenoProCameraManager.HighFlatFile;
-                    lanvenoProCameraManager.UpdateToolSettings(true);
+                    fliProCameraManager.HighFlatFile = ofd.FileName;
+                    fliProCameraManager.ToolSettings.HighFlatFile = fliProCameraManager.HighFlatFile;
+                    fliProCameraManager.UpdateToolSettings(true);
                     // This tooltip is computed from the text box and raises no change of its own,
                     // so it is notified here.
                     OnPropertyChanged("HighFlatFileTextBoxToolTip");
@@ -254,17 +254,17 @@ namespace SolbeRio.TestView
                              "|RCD (*.rcd)|*.rcd" +
                              "|TIFF Files (*.tif; *.tiff)|*.tif; *.tiff";
                 ofd.Multiselect = false;
-                ofd.InitialDirectory = (String.IsNullOrEmpty(lanvenoProCameraManager.ToolSettings.HighReferenceFile)
+                ofd.InitialDirectory = (String.IsNullOrEmpty(fliProCameraManager.ToolSettings.HighReferenceFile)
                                             ? String.Empty
-                                            : System.IO.Path.GetDirectoryName(lanvenoProCameraManager.ToolSettings.HighReferenceFile));
+                                            : System.IO.Path.GetDirectoryName(fliProCameraManager.ToolSettings.HighReferenceFile));
                 ofd.RestoreDirectory = true;
 
                 if (ofd.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                 {
                     // Same order as the high flat file: bound value, then settings, then persist.
-                    lanvenoProCameraManager.HighReferenceFile = ofd.FileName;
-                    lanvenoProCameraManager.ToolSettings.HighReferenceFile = lanvenoProCameraManager.HighReferenceFile;
-                    lanvenoProCameraManager.UpdateToolSettings(true);
+                    fliProCameraManager.HighReferenceFile = ofd.FileName;
+                    fliProCameraManager.ToolSettings.HighReferenceFile = fliProCameraManager.HighReferenceFile;
+                    fliProCameraManager.UpdateToolSettings(true);
                     OnPropertyChanged("HighReferenceFileTextBoxToolTip");
                 }
             }
@@ -288,17 +288,17 @@ namespace SolbeRio.TestView
                              "|RCD (*.rcd)|*.rcd" +
                              "|TIFF Files (*.tif; *.tiff)|*.tif; *.tiff";
                 ofd.Multiselect = false;
-                ofd.InitialDirectory = (String.IsNullOrEmpty(lanvenoProCameraManager.ToolSettings.LowFlatFile)
+                ofd.InitialDirectory = (String.IsNullOrEmpty(fliProCameraManager.ToolSettings.LowFlatFile)
                                             ? String.Empty
-                                            : System.IO.Path.GetDirectoryName(lanvenoProCameraManager.ToolSettings.LowFlatFile));
+                                            : System.IO.Path.GetDirectoryName(fliProCameraManager.ToolSettings.LowFlatFile));
                 ofd.RestoreDirectory = true;
 
                 if (ofd.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                 {
                     // Same order as the high flat file: bound value, then settings, then persist.
-                    lanvenoProCameraManager.LowFlatFile = ofd.FileName;
-                    lanvenoProCameraManager.ToolSettings.LowFlatFile = lanvenoProCameraManager.LowFlatFile;
-                    lanvenoProCameraManager.UpdateToolSettings(true);
+                    fliProCameraManager.LowFlatFile = ofd.FileName;
+                    fliProCameraManager.ToolSettings.LowFlatFile = fliProCameraManager.LowFlatFile;
+                    fliProCameraManager.UpdateToolSettings(true);
                     OnPropertyChanged("LowFlatFileTextBoxToolTip");
                 }
             }
@@ -322,17 +322,17 @@ namespace SolbeRio.TestView
                              "|RCD (*.rcd)|*.rcd" +
                              "|TIFF Files (*.tif; *.tiff)|*.tif; *.tiff";
                 ofd.Multiselect = false;
-                ofd.InitialDirectory = (String.IsNullOrEmpty(lanvenoProCameraManager.ToolSettings.LowReferenceFile)
+                ofd.InitialDirectory = (String.IsNullOrEmpty(fliProCameraManager.ToolSettings.LowReferenceFile)
                                             ? String.Empty
-                                            : System.IO.Path.GetDirectoryName(lanvenoProCameraManager.ToolSettings.LowReferenceFile));
+                                            : System.IO.Path.GetDirectoryName(fliProCameraManager.ToolSettings.LowReferenceFile));
                 ofd.RestoreDirectory = true;
 
                 if (ofd.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                 {
                     // Same order as the high flat file: bound value, then settings, then persist.
-                    lanvenoProCameraManager.LowReferenceFile = ofd.FileName;
-                    lanvenoProCameraManager.ToolSettings.LowReferenceFile = lanvenoProCameraManager.LowReferenceFile;
-                    lanvenoProCameraManager.UpdateToolSettings(true);
+                    fliProCameraManager.LowReferenceFile = ofd.FileName;
+                    fliProCameraManager.ToolSettings.LowReferenceFile = fliProCameraManager.LowReferenceFile;
+                    fliProCameraManager.UpdateToolSettings(true);
                     OnPropertyChanged("LowReferenceFileTextBoxToolTip");
                 }
             }
@@ -387,7 +387,7 @@ namespace SolbeRio.TestView
 
         private void NotifyVisibilityChanged()
         {
-            LanvenoProCameraManager.NameThread("NotifyVisibilityChanged");
+            FliProCameraManager.NameThread("NotifyVisibilityChanged");
             // Wait 200 ms before touching the controls. Focus and CaretIndex must run on the UI
             // thread, hence Dispatcher.Invoke. Invoke blocks this worker until the action
             // finishes.

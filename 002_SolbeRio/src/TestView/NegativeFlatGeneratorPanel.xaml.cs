@@ -35,7 +35,7 @@ namespace SolbeRio.TestView
 
         #region Fields
 
-        private LanvenoProCameraManager lanvenoProCameraManager;
+        private FliProCameraManager fliProCameraManager;
         private TesterRoutinesViewModel trvm;
 
         #endregion
@@ -51,7 +51,7 @@ namespace SolbeRio.TestView
         {
             InitializeComponent();
 
-            this.lanvenoProCameraManager = LanvenoProCameraManager.Instance;
+            this.fliProCameraManager = FliProCameraManager.Instance;
             this.trvm = TesterRoutinesViewModel.Instance;
             // Unlike the merge panel, this one exposes no camera manager. The XAML binds only to
             // the view model.
@@ -208,9 +208,9 @@ namespace SolbeRio.TestView
                 ofd.Multiselect = false;
                 // The dialog opens in the folder of the last saved dark file. An empty setting
                 // passes String.Empty, which leaves the start folder to the dialog.
-                ofd.InitialDirectory = (String.IsNullOrEmpty(lanvenoProCameraManager.ToolSettings.DarkFile)
+                ofd.InitialDirectory = (String.IsNullOrEmpty(fliProCameraManager.ToolSettings.DarkFile)
                                             ? String.Empty
-                                            : System.IO.Path.GetDirectoryName(lanvenoProCameraManager.ToolSettings.DarkFile));
+                                            : System.IO.Path.GetDirectoryName(fliProCameraManager.ToolSettings.DarkFile));
                 ofd.RestoreDirectory = true;
 
                 if (ofd.ShowDialog() == System.Windows.Forms.DialogResult.OK)
@@ -218,8 +218,8 @@ namespace SolbeRio.TestView
                     // The dark file lives on the view model, not the camera manager. It is still
                     // copied into the tool settings and persisted.
                     this.trvm.DarkFile = ofd.FileName;
-                    lanvenoProCameraManager.ToolSettings.DarkFile = this.trvm.DarkFile;
-                    lanvenoProCameraManager.UpdateToolSettings(true);
+                    fliProCameraManager.ToolSettings.DarkFile = this.trvm.DarkFile;
+                    fliProCameraManager.UpdateToolSettings(true);
                     // This tooltip reads the text box and raises no change itself, so it is
                     // notified here.
                     OnPropertyChanged("DarkFileTextBoxToolTip");
@@ -273,7 +273,7 @@ namespace SolbeRio.TestView
 
         private void NotifyVisibilityChanged()
         {
-            LanvenoProCameraManager.NameThread("NotifyVisibilityChanged");
+            FliProCameraManager.NameThread("NotifyVisibilityChanged");
             // Wait 200 ms before touching the controls. Focus must run on the UI thread, hence
             // Dispatcher.Invoke, which blocks this worker until it finishes.
             System.Threading.Thread.Sleep(200);

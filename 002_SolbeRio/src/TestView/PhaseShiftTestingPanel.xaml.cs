@@ -12,7 +12,7 @@ using System.Threading;
 using System.Windows.Threading;
 using CalteBex.Mvvm;
 using CalteBex;
-using static DrataNo.LanvenoProCamera;
+using static DrataNo.FliProCamera;
 
 namespace SolbeRio.TestView
 {
@@ -23,7 +23,7 @@ namespace SolbeRio.TestView
     {
         TesterRoutinesViewModel trvm;
 
-        LanvenoProCameraManager lanvenoProCameraManager;
+        FliProCameraManager fliProCameraManager;
 
         bool IsInExposureTimeTextChanged = false;
         bool MouseIsDown = false;
@@ -32,7 +32,7 @@ namespace SolbeRio.TestView
         {
             InitializeComponent();
 
-            lanvenoProCameraManager = DrataNo.LanvenoProCameraManager.Instance;
+            fliProCameraManager = DrataNo.FliProCameraManager.Instance;
 
             trvm = TesterRoutinesViewModel.Instance;
             // The anonymous object supplies the binding roots solbeRioVM, testRoutinesVM and
@@ -41,11 +41,11 @@ namespace SolbeRio.TestView
             {
                 solbeRioVM = this,
                 testRoutinesVM = trvm,
-                camera = lanvenoProCameraManager.ActiveCamera,
+                camera = fliProCameraManager.ActiveCamera,
             };
 
             // Subscribed here so a new active camera re-binds this panel.
-            lanvenoProCameraManager.NewActiveCameraActionSecondary += NotifyNewActiveCameraActionProc;
+            fliProCameraManager.NewActiveCameraActionSecondary += NotifyNewActiveCameraActionProc;
 
             Initialize();
 
@@ -61,27 +61,27 @@ namespace SolbeRio.TestView
                 new TesterRoutinesViewModel.ExposureUnitClass
                 {
                     ValueString = "usec",
-                    ValueEnum = LanvenoProCamera.ExposureUnits_Enum.usec,
+                    ValueEnum = FliProCamera.ExposureUnits_Enum.usec,
                 },
                 new TesterRoutinesViewModel.ExposureUnitClass
                 {
                     ValueString = "msec",
-                    ValueEnum = LanvenoProCamera.ExposureUnits_Enum.msec,
+                    ValueEnum = FliProCamera.ExposureUnits_Enum.msec,
                 },
                 new TesterRoutinesViewModel.ExposureUnitClass
                 {
                     ValueString = "secs",
-                    ValueEnum = LanvenoProCamera.ExposureUnits_Enum.secs,
+                    ValueEnum = FliProCamera.ExposureUnits_Enum.secs,
                 },
                 new TesterRoutinesViewModel.ExposureUnitClass
                 {
                     ValueString = "mins",
-                    ValueEnum = LanvenoProCamera.ExposureUnits_Enum.mins,
+                    ValueEnum = FliProCamera.ExposureUnits_Enum.mins,
                 },
                 new TesterRoutinesViewModel.ExposureUnitClass
                 {
                     ValueString = "hrs",
-                    ValueEnum = LanvenoProCamera.ExposureUnits_Enum.hrs,
+                    ValueEnum = FliProCamera.ExposureUnits_Enum.hrs,
                 },
             };
         }
@@ -116,14 +116,14 @@ namespace SolbeRio.TestView
             long exposureTime = Convert.ToInt32(tb.Text);
             long temp = exposureTime;
 
-            ExposureUnits_Enum exposureUnits = lanvenoProCameraManager.ActiveCamera.ExposureUnits;
-            ExposureUnits_Enum exposureDelayUnits = lanvenoProCameraManager.ActiveCamera.ExposureDelayUnits;
-            long exposureDelayTime = lanvenoProCameraManager.ActiveCamera.ExposureDelayTime;
+            ExposureUnits_Enum exposureUnits = fliProCameraManager.ActiveCamera.ExposureUnits;
+            ExposureUnits_Enum exposureDelayUnits = fliProCameraManager.ActiveCamera.ExposureDelayUnits;
+            long exposureDelayTime = fliProCameraManager.ActiveCamera.ExposureDelayTime;
 
-            exposureTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(exposureTime, ref exposureUnits, ref exposureDelayTime, ref exposureDelayUnits);
-            lanvenoProCameraManager.ActiveCamera.ExposureUnits = exposureUnits;
-            lanvenoProCameraManager.ActiveCamera.ExposureDelayTime = exposureDelayTime;
-            lanvenoProCameraManager.ActiveCamera.ExposureDelayUnits = exposureDelayUnits;
+            exposureTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(exposureTime, ref exposureUnits, ref exposureDelayTime, ref exposureDelayUnits);
+            fliProCameraManager.ActiveCamera.ExposureUnits = exposureUnits;
+            fliProCameraManager.ActiveCamera.ExposureDelayTime = exposureDelayTime;
+            fliProCameraManager.ActiveCamera.ExposureDelayUnits = exposureDelayUnits;
 
             // Only a value the camera changed is rewritten into the box. The explicit call then
             // updates the slider and clock from the limited value.
@@ -140,7 +140,7 @@ namespace SolbeRio.TestView
         /// </summary>
         private void ExposureTimeTextChanged(object sender, TextChangedEventArgs e)
         {
-            long exposureTime = lanvenoProCameraManager.ActiveCamera.ExposureTime;
+            long exposureTime = fliProCameraManager.ActiveCamera.ExposureTime;
             if (!string.IsNullOrEmpty(ExposureTimeText.Text))
             {
                 exposureTime = Convert.ToInt32(ExposureTimeText.Text);
@@ -152,14 +152,14 @@ namespace SolbeRio.TestView
             IsInExposureTimeTextChanged = true;
 
             trvm.ExposureTimeSliderValue =
-                            lanvenoProCameraManager.UpdateExposureTimeSlider(exposureTime);
+                            fliProCameraManager.UpdateExposureTimeSlider(exposureTime);
 
             // Setting the slider here raises slrExposure_ValueChanged. The flag set above makes
             // that handler skip writing the slider value back to the camera.
             slrExposure.Value = trvm.ExposureTimeSliderValue;
 
-            trvm.ExposureClock = DrataNo.LanvenoProCamera.GetClockFromTime(exposureTime,
-                                            lanvenoProCameraManager.ActiveCamera.ExposureUnits);
+            trvm.ExposureClock = DrataNo.FliProCamera.GetClockFromTime(exposureTime,
+                                            fliProCameraManager.ActiveCamera.ExposureUnits);
 
             IsInExposureTimeTextChanged = isInExposureTimeTextChanged;
         }
@@ -187,7 +187,7 @@ namespace SolbeRio.TestView
         // --------------------------------------------------------
         // There either was a new active camera or charge was erased
         // --------------------------------------------------------
-        void NotifyNewActiveCameraActionProc(object sender, DrataNo.LanvenoProCameraManager.ActiveCameraEventArgs e)
+        void NotifyNewActiveCameraActionProc(object sender, DrataNo.FliProCameraManager.ActiveCameraEventArgs e)
         {
             // Reset the tester and loop page controls
             IsInExposureTimeTextChanged = true;
@@ -199,7 +199,7 @@ namespace SolbeRio.TestView
             {
                 solbeRioVM = this,
                 testRoutinesVM = trvm,
-                camera = lanvenoProCameraManager.ActiveCamera,
+                camera = fliProCameraManager.ActiveCamera,
             };
 
             OnPropertyChanged("EngineeringModeVisibility");
@@ -219,7 +219,7 @@ namespace SolbeRio.TestView
         }
 
         // --------------------------------------------------------
-        // LanvenoPRO tester view visibility changed to Visible or Hidden
+        // FliPRO tester view visibility changed to Visible or Hidden
         // --------------------------------------------------------
         private void NotifyVisibleChangedProc(object sender, DependencyPropertyChangedEventArgs e)
         {
@@ -233,11 +233,11 @@ namespace SolbeRio.TestView
         }
 
         // --------------------------------------------------------
-        // LanvenoPRO thread
+        // FliPRO thread
         // --------------------------------------------------------
         void NotifyVisibilityChanged()
         {
-            LanvenoProCameraManager.NameThread("NotifyVisibilityChanged");
+            FliProCameraManager.NameThread("NotifyVisibilityChanged");
 
             // The 200 ms pause gives the panel time to finish becoming visible before focus is
             // moved into it.
@@ -370,34 +370,34 @@ namespace SolbeRio.TestView
                 {
                     if (e.NewValue < 11.0)
                     {
-                        lanvenoProCameraManager.ActiveCamera.ExposureTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(
-                                                            Convert.ToInt32(e.NewValue), lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
+                        fliProCameraManager.ActiveCamera.ExposureTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(
+                                                            Convert.ToInt32(e.NewValue), fliProCameraManager.ActiveCamera.ExposureUnits, true);
                     }
                     else if (e.NewValue < 29.0)
                     {
-                        lanvenoProCameraManager.ActiveCamera.ExposureTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(
-                                                        10 + Convert.ToInt32((e.NewValue - 10.0) * 5), lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
+                        fliProCameraManager.ActiveCamera.ExposureTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(
+                                                        10 + Convert.ToInt32((e.NewValue - 10.0) * 5), fliProCameraManager.ActiveCamera.ExposureUnits, true);
                     }
                     else if (e.NewValue < 119.0)
                     {
-                        lanvenoProCameraManager.ActiveCamera.ExposureTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(
-                                                        100 + Convert.ToInt32((e.NewValue - 29.0) * 10), lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
+                        fliProCameraManager.ActiveCamera.ExposureTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(
+                                                        100 + Convert.ToInt32((e.NewValue - 29.0) * 10), fliProCameraManager.ActiveCamera.ExposureUnits, true);
                     }
                     else if (e.NewValue < 209.0)
                     {
-                        lanvenoProCameraManager.ActiveCamera.ExposureTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(
-                                                        1000 + Convert.ToInt32((e.NewValue - 119.0) * 100), lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
+                        fliProCameraManager.ActiveCamera.ExposureTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(
+                                                        1000 + Convert.ToInt32((e.NewValue - 119.0) * 100), fliProCameraManager.ActiveCamera.ExposureUnits, true);
                     }
                     else
                     {
-                        lanvenoProCameraManager.ActiveCamera.ExposureTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(
-                                                        10000 + Convert.ToInt32((e.NewValue - 209.0) * 1000), lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
+                        fliProCameraManager.ActiveCamera.ExposureTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(
+                                                        10000 + Convert.ToInt32((e.NewValue - 209.0) * 1000), fliProCameraManager.ActiveCamera.ExposureUnits, true);
                     }
 
                     // The clock is rebuilt from the time the camera kept after limiting, not from
                     // the raw slider value.
-                    trvm.ExposureClock = DrataNo.LanvenoProCamera.GetClockFromTime(lanvenoProCameraManager.ActiveCamera.ExposureTime,
-                                                    lanvenoProCameraManager.ActiveCamera.ExposureUnits);
+                    trvm.ExposureClock = DrataNo.FliProCamera.GetClockFromTime(fliProCameraManager.ActiveCamera.ExposureTime,
+                                                    fliProCameraManager.ActiveCamera.ExposureUnits);
                 }
             }
         }
@@ -408,12 +408,12 @@ namespace SolbeRio.TestView
         /// </summary>
         private void Units_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            lanvenoProCameraManager.ActiveCamera.ExposureTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(
-                                        lanvenoProCameraManager.ActiveCamera.ExposureTime,
-                                        lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
+            fliProCameraManager.ActiveCamera.ExposureTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(
+                                        fliProCameraManager.ActiveCamera.ExposureTime,
+                                        fliProCameraManager.ActiveCamera.ExposureUnits, true);
 
-            trvm.ExposureClock = DrataNo.LanvenoProCamera.GetClockFromTime(lanvenoProCameraManager.ActiveCamera.ExposureTime,
-                                                            lanvenoProCameraManager.ActiveCamera.ExposureUnits);
+            trvm.ExposureClock = DrataNo.FliProCamera.GetClockFromTime(fliProCameraManager.ActiveCamera.ExposureTime,
+                                                            fliProCameraManager.ActiveCamera.ExposureUnits);
         }
     }
 }

@@ -74,7 +74,7 @@ namespace SolbeRio.TestView
 
         private void NotifyVisibilityChanged()
         {
-            LanvenoProCameraManager.NameThread("NotifyVisibilityChanged");
+            FliProCameraManager.NameThread("NotifyVisibilityChanged");
             // A 200 ms pause lets the panel lay out before its path boxes are focused and scrolled
             // to the end.
             System.Threading.Thread.Sleep(200);

@@ -20,7 +20,7 @@ namespace SolbeRio.TestView
         /// Unsafe field on this panel; the camera manager is the shared singleton, not created per
         /// panel.
         /// </summary>
-        private LanvenoProCameraManager cameraManager;
+        private FliProCameraManager cameraManager;
         private TesterRoutinesViewModel trvm;
         /// <summary>
         /// Raised while a typed exposure time is being pushed into the slider, so the slider's
@@ -36,7 +36,7 @@ namespace SolbeRio.TestView
         public QuickerGainPanel()
         {
             this.InitializeComponent();
-            this.cameraManager = LanvenoProCameraManager.Instance;
+            this.cameraManager = FliProCameraManager.Instance;
             this.trvm = TesterRoutinesViewModel.Instance;
 
             // Bindings reach this panel through "Panel" (the unit list) and the shared view model
@@ -58,11 +58,11 @@ namespace SolbeRio.TestView
             // ValueString is what each combo shows; ValueEnum is the value written to the bound
             // units property through SelectedValuePath.
             this.ExposureUnitList = new List<TesterRoutinesViewModel.ExposureUnitClass> {
-                new TesterRoutinesViewModel.ExposureUnitClass { ValueString = "usec",      ValueEnum = LanvenoProCamera.ExposureUnits_Enum.usec },
-                new TesterRoutinesViewModel.ExposureUnitClass { ValueString = "msec",      ValueEnum = LanvenoProCamera.ExposureUnits_Enum.msec },
-                new TesterRoutinesViewModel.ExposureUnitClass { ValueString = "secs",      ValueEnum = LanvenoProCamera.ExposureUnits_Enum.sec },
-                new TesterRoutinesViewModel.ExposureUnitClass { ValueString = "mins",      ValueEnum = LanvenoProCamera.ExposureUnits_Enum.min },
-                new TesterRoutinesViewModel.ExposureUnitClass { ValueString = "hrs",      ValueEnum = LanvenoProCamera.ExposureUnits_Enum.hr },
+                new TesterRoutinesViewModel.ExposureUnitClass { ValueString = "usec",      ValueEnum = FliProCamera.ExposureUnits_Enum.usec },
+                new TesterRoutinesViewModel.ExposureUnitClass { ValueString = "msec",      ValueEnum = FliProCamera.ExposureUnits_Enum.msec },
+                new TesterRoutinesViewModel.ExposureUnitClass { ValueString = "secs",      ValueEnum = FliProCamera.ExposureUnits_Enum.sec },
+                new TesterRoutinesViewModel.ExposureUnitClass { ValueString = "mins",      ValueEnum = FliProCamera.ExposureUnits_Enum.min },
+                new TesterRoutinesViewModel.ExposureUnitClass { ValueString = "hrs",      ValueEnum = FliProCamera.ExposureUnits_Enum.hr },
             };
         }
 
@@ -134,7 +134,7 @@ namespace SolbeRio.TestView
             // The slider is set directly here as well as in the view model; the guard above stops
             // this from triggering slrHighExposure_ValueChanged.
             this.slrHighExposure.Value = this.trvm.HighExposureTimeSliderValue;
-            this.trvm.HighExposureClock = LanvenoProCamera.GetClockFromTime(exposureTime, this.trvm.HighExposureUnits);
+            this.trvm.HighExposureClock = FliProCamera.GetClockFromTime(exposureTime, this.trvm.HighExposureUnits);
             this.IsInExposureTimeTextChanged = temp;
         }
 
@@ -181,7 +181,7 @@ namespace SolbeRio.TestView
             this.IsInExposureTimeTextChanged = true;
             this.trvm.LowExposureTimeSliderValue = this.cameraManager.UpdateExposureTimeSlider(exposureTime);
             this.slrLowExposure.Value = this.trvm.LowExposureTimeSliderValue;
-            this.trvm.LowExposureClock = LanvenoProCamera.GetClockFromTime(exposureTime, this.trvm.LowExposureUnits);
+            this.trvm.LowExposureClock = FliProCamera.GetClockFromTime(exposureTime, this.trvm.LowExposureUnits);
             this.IsInExposureTimeTextChanged = temp;
         }
 
@@ -213,7 +213,7 @@ namespace SolbeRio.TestView
 
         private void NotifyVisibilityChanged()
         {
-            LanvenoProCameraManager.NameThread("NotifyVisibilityChanged");
+            FliProCameraManager.NameThread("NotifyVisibilityChanged");
             // Waits 200 ms so the layout is in place before focus is moved; the UI calls must then
             // go back through the Dispatcher.
             System.Threading.Thread.Sleep(200);
@@ -272,7 +272,7 @@ namespace SolbeRio.TestView
                 }
                 // The clock value is recomputed from the limited time, not from the raw slider
                 // figure.
-                this.trvm.HighExposureClock = LanvenoProCamera.GetClockFromTime(this.trvm.HighExposureTime, this.trvm.HighExposureUnits);
+                this.trvm.HighExposureClock = FliProCamera.GetClockFromTime(this.trvm.HighExposureTime, this.trvm.HighExposureUnits);
             }
         }
 
@@ -326,7 +326,7 @@ namespace SolbeRio.TestView
                 {
                     this.trvm.LowExposureTime = this.cameraManager.ActiveCamera.GetExposureTimeLimit(10000 + Convert.ToInt32((e.NewValue - 209) * 1000), this.trvm.LowExposureUnits, true);
                 }
-                this.trvm.LowExposureClock = LanvenoProCamera.GetClockFromTime(this.trvm.LowExposureTime, this.trvm.LowExposureUnits);
+                this.trvm.LowExposureClock = FliProCamera.GetClockFromTime(this.trvm.LowExposureTime, this.trvm.LowExposureUnits);
             }
         }
 
@@ -335,13 +335,13 @@ namespace SolbeRio.TestView
             // When the units change, the same number is re-limited under the new units and the
             // clock is recalculated.
             this.trvm.HighExposureTime = this.cameraManager.ActiveCamera.GetExposureTimeLimit(this.trvm.HighExposureTime, this.trvm.HighExposureUnits, true);
-            this.trvm.HighExposureClock = LanvenoProCamera.GetClockFromTime(this.trvm.HighExposureTime, this.trvm.HighExposureUnits);
+            this.trvm.HighExposureClock = FliProCamera.GetClockFromTime(this.trvm.HighExposureTime, this.trvm.HighExposureUnits);
         }
 
         private void UnitsLow_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             this.trvm.LowExposureTime = this.cameraManager.ActiveCamera.GetExposureTimeLimit(this.trvm.LowExposureTime, this.trvm.LowExposureUnits, true);
-            this.trvm.LowExposureClock = LanvenoProCamera.GetClockFromTime(this.trvm.LowExposureTime, this.trvm.LowExposureUnits);
+            this.trvm.LowExposureClock = FliProCamera.GetClockFromTime(this.trvm.LowExposureTime, this.trvm.LowExposureUnits);
         }
         #endregion
     }

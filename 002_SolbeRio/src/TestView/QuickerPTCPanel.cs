@@ -86,7 +86,7 @@ namespace SolbeRio.TestView
 
         private void NotifyVisibilityChanged()
         {
-            LanvenoProCameraManager.NameThread("NotifyVisibilityChanged");
+            FliProCameraManager.NameThread("NotifyVisibilityChanged");
             // Waits 200 ms, then hands the focus work back to the UI thread, because controls may
             // only be touched there.
             System.Threading.Thread.Sleep(200);

@@ -31,7 +31,7 @@ namespace SolbeRio.TestView {
         #endregion CONSTANTS
 
         private ControlPanelViewModel cpvm;
-        private LanvenoProCameraManager lanvenoProCameraManager;
+        private FliProCameraManager fliProCameraManager;
         private TesterRoutinesViewModel trvm;
 
         // ******************************************************************
@@ -41,7 +41,7 @@ namespace SolbeRio.TestView {
             // All three are shared singletons, so paths chosen here are seen by the rest of the
             // tool.
             cpvm = ControlPanelViewModel.Instance;
-            lanvenoProCameraManager = LanvenoProCameraManager.Instance;
+            fliProCameraManager = FliProCameraManager.Instance;
             trvm = TesterRoutinesViewModel.Instance;
             // The anonymous object exposes RCP, CPVM, TRVM and FPCM as the binding roots used in
             // the XAML.
@@ -49,7 +49,7 @@ namespace SolbeRio.TestView {
                 RCP = this,
                 CPVM = cpvm,
                 TRVM = trvm,
-                FPCM = lanvenoProCameraManager
+                FPCM = fliProCameraManager
             };
 
             IsVisibleChanged += NotifyVisibleChangedProc;
@@ -121,15 +121,15 @@ namespace SolbeRio.TestView {
                 dlg.Multiselect = false;
                 // The dialog opens in the last folder used, and that folder is saved back to the
                 // tool settings only on OK.
-                dlg.InitialDirectory = lanvenoProCameraManager.ToolSettings.OpenFileDirectory;
+                dlg.InitialDirectory = fliProCameraManager.ToolSettings.OpenFileDirectory;
                 // RestoreDirectory keeps the dialog from changing the process working directory.
                 dlg.RestoreDirectory = true;
 
                 if (dlg.ShowDialog() == System.Windows.Forms.DialogResult.OK) {
-                    lanvenoProCameraManager.ToolSettings.OpenFileDirectory = Path.GetDirectoryName(dlg.FileName);
+                    fliProCameraManager.ToolSettings.OpenFileDirectory = Path.GetDirectoryName(dlg.FileName);
                     // The folder is persisted before the file is assigned, so the setting survives
                     // even if later steps fail.
-                    lanvenoProCameraManager.UpdateToolSettings(true);
+                    fliProCameraManager.UpdateToolSettings(true);
                     imageFile = dlg.FileName;
                 }
             }
@@ -146,14 +146,14 @@ namespace SolbeRio.TestView {
                 folderDlg.Description = "Output Path";
                 folderDlg.ShowNewFolderButton = true;
                 // The dialog starts from the saved output path.
-                folderDlg.SelectedPath = lanvenoProCameraManager.ToolSettings.OutputFilePath;
+                folderDlg.SelectedPath = fliProCameraManager.ToolSettings.OutputFilePath;
 
                 if (folderDlg.ShowDialog() == System.Windows.Forms.DialogResult.OK) {
                     trvm.OutputFilePath = folderDlg.SelectedPath;
                     // The value saved is the parent of the chosen folder, not the folder itself.
                     // For example, choosing C:\out\run1 stores C:\out.
-                    lanvenoProCameraManager.ToolSettings.OutputFilePath = Path.GetDirectoryName(trvm.OutputFilePath);
-                    lanvenoProCameraManager.UpdateToolSettings(true);
+                    fliProCameraManager.ToolSettings.OutputFilePath = Path.GetDirectoryName(trvm.OutputFilePath);
+                    fliProCameraManager.UpdateToolSettings(true);
                 }
             }
 
@@ -195,7 +195,7 @@ namespace SolbeRio.TestView {
 
         // ******************************************************************
         private void NotifyVisibilityChanged() {
-            LanvenoProCameraManager.NameThread("NotifyVisibilityChanged");
+            FliProCameraManager.NameThread("NotifyVisibilityChanged");
             // A 200 ms pause before the UI-thread work; the caret and tool-tip refresh then run
             // through a blocking Dispatcher.Invoke.
             Thread.Sleep(200);

@@ -38,13 +38,13 @@ namespace SolbeRio.TestView {
 		private const string TOOL_TIP_USE_PIXEL_SUMMING = "Selected means the sum of each pixel in the images minus the bias pixels will be used.\nSumming: (Image1pixel1 + Image2pixel1 + ... + ImageNpixel1) - (N * BiasPixel1) = StackedPixel1\nIf the files are being saved to disk, a file containing the summed merge data will also be created.";
 		private const string TOOL_TIP_USE_SHIFTED_AVERAGING = "True means pixel values will be multiplied by 16 before averaging.";
 
-		private LanvenoProCameraManager lanvenoProCameraManager;
+		private FliProCameraManager fliProCameraManager;
 		private TesterRoutinesViewModel trvm;
 		private bool IsInExposureTimeTextChanged;
 		private bool MouseIsDown;
 
 		public StackFramesPanel() {
-			lanvenoProCameraManager = LanvenoProCameraManager.Instance;
+			fliProCameraManager = FliProCameraManager.Instance;
 			trvm				= TesterRoutinesViewModel.Instance;
 
 			InitializeComponent();
@@ -52,10 +52,10 @@ namespace SolbeRio.TestView {
 			DataContext			= new {
 				This	= this,
 				TRVM	= trvm,
-				Camera	= lanvenoProCameraManager.ActiveCamera,
+				Camera	= fliProCameraManager.ActiveCamera,
 			};
 
-			lanvenoProCameraManager.NewActiveCameraActionSecondary += NotifyNewActiveCameraActionProc;
+			fliProCameraManager.NewActiveCameraActionSecondary += NotifyNewActiveCameraActionProc;
 
 			Initialize();
 
@@ -65,11 +65,11 @@ namespace SolbeRio.TestView {
 		private void Initialize() {
 			// Set Exposure unit list.		
 			ExposureUnitList			= new List<TesterRoutinesViewModel.ExposureUnitClass>() {
-				new TesterRoutinesViewModel.ExposureUnitClass() { ValueString = "usec",	ValueEnum = LanvenoProCamera.ExposureUnits_Enum.EXPOSURE_UNITS_MICROSECONDS },
-				new TesterRoutinesViewModel.ExposureUnitClass() { ValueString = "msec",	ValueEnum = LanvenoProCamera.ExposureUnits_Enum.EXPOSURE_UNITS_MILLISECONDS },
-				new TesterRoutinesViewModel.ExposureUnitClass() { ValueString = "secs",	ValueEnum = LanvenoProCamera.ExposureUnits_Enum.EXPOSURE_UNITS_SECONDS },
-				new TesterRoutinesViewModel.ExposureUnitClass() { ValueString = "mins",	ValueEnum = LanvenoProCamera.ExposureUnits_Enum.EXPOSURE_UNITS_MINUTES },
-				new TesterRoutinesViewModel.ExposureUnitClass() { ValueString = "hrs",	ValueEnum = LanvenoProCamera.ExposureUnits_Enum.EXPOSURE_UNITS_HOURS }
+				new TesterRoutinesViewModel.ExposureUnitClass() { ValueString = "usec",	ValueEnum = FliProCamera.ExposureUnits_Enum.EXPOSURE_UNITS_MICROSECONDS },
+				new TesterRoutinesViewModel.ExposureUnitClass() { ValueString = "msec",	ValueEnum = FliProCamera.ExposureUnits_Enum.EXPOSURE_UNITS_MILLISECONDS },
+				new TesterRoutinesViewModel.ExposureUnitClass() { ValueString = "secs",	ValueEnum = FliProCamera.ExposureUnits_Enum.EXPOSURE_UNITS_SECONDS },
+				new TesterRoutinesViewModel.ExposureUnitClass() { ValueString = "mins",	ValueEnum = FliProCamera.ExposureUnits_Enum.EXPOSURE_UNITS_MINUTES },
+				new TesterRoutinesViewModel.ExposureUnitClass() { ValueString = "hrs",	ValueEnum = FliProCamera.ExposureUnits_Enum.EXPOSURE_UNITS_HOURS }
 			};
 		}
 
@@ -125,8 +125,8 @@ namespace SolbeRio.TestView {
 
 		public Visibility EngineeringModeVisibility {
 			get {
-				if (lanvenoProCameraManager != null) {
-					return lanvenoProCameraManager.EngineeringBuild ? Visibility.Visible : Visibility.Collapsed;
+				if (fliProCameraManager != null) {
+					return fliProCameraManager.EngineeringBuild ? Visibility.Visible : Visibility.Collapsed;
 				}
 				return Visibility.Collapsed;
 			}
@@ -160,7 +160,7 @@ namespace SolbeRio.TestView {
 			trvm.LEDsText_LostFocus(sender, e);
 		}
 
-		private void NotifyNewActiveCameraActionProc(object sender, LanvenoProCameraManager.ActiveCameraEventArgs e) {
+		private void NotifyNewActiveCameraActionProc(object sender, FliProCameraManager.ActiveCameraEventArgs e) {
 			DateTime start = DateTime.Now;
 
 			IsInExposureTimeTextChanged			= true;
@@ -169,7 +169,7 @@ namespace SolbeRio.TestView {
 			DataContext							= new {
 				This	= this,
 				TRVM	= trvm,
-				Camera	= lanvenoProCameraManager.ActiveCamera,
+				Camera	= fliProCameraManager.ActiveCamera,
 			};
 
 			OnPropertyChanged("EngineeringModeVisibility");
@@ -247,13 +247,13 @@ namespace SolbeRio.TestView {
 			}
 			long exposureTime						= Convert.ToInt32(exposureTimeText.Text);
 			long prevExposureTime					= exposureTime;
-			LanvenoProCamera.ExposureUnits_Enum units	= lanvenoProCameraManager.ActiveCamera.ExposureUnits;
-			LanvenoProCamera.ExposureUnits_Enum delayUnits	= lanvenoProCameraManager.ActiveCamera.ExposureDelayUnits;
-			long delay								= lanvenoProCameraManager.ActiveCamera.ExposureDelayTime;
-			exposureTime							= lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(exposureTime, ref units, ref delay, ref delayUnits);
-			lanvenoProCameraManager.ActiveCamera.ExposureUnits			= units;
-			lanvenoProCameraManager.ActiveCamera.ExposureDelayTime		= delay;
-			lanvenoProCameraManager.ActiveCamera.ExposureDelayUnits		= delayUnits;
+			FliProCamera.ExposureUnits_Enum units	= fliProCameraManager.ActiveCamera.ExposureUnits;
+			FliProCamera.ExposureUnits_Enum delayUnits	= fliProCameraManager.ActiveCamera.ExposureDelayUnits;
+			long delay								= fliProCameraManager.ActiveCamera.ExposureDelayTime;
+			exposureTime							= fliProCameraManager.ActiveCamera.GetExposureTimeLimit(exposureTime, ref units, ref delay, ref delayUnits);
+			fliProCameraManager.ActiveCamera.ExposureUnits			= units;
+			fliProCameraManager.ActiveCamera.ExposureDelayTime		= delay;
+			fliProCameraManager.ActiveCamera.ExposureDelayUnits		= delayUnits;
 			if (exposureTime != prevExposureTime) {
 				exposureTimeText.Text	= exposureTime.ToString();
 				ExposureTimeTextChanged(null, null);
@@ -261,16 +261,16 @@ namespace SolbeRio.TestView {
 		}
 
 		private void ExposureTimeTextChanged(object sender, TextChangedEventArgs e) {
-			long exposureTime			= lanvenoProCameraManager.ActiveCamera.ExposureTime;
+			long exposureTime			= fliProCameraManager.ActiveCamera.ExposureTime;
 			if (!string.IsNullOrEmpty(ExposureTimeText.Text)) {
 				exposureTime			= Convert.ToInt32(this.ExposureTimeText.Text);
 			}
 			bool	hold				= IsInExposureTimeTextChanged;
 			IsInExposureTimeTextChanged = true;
-			trvm.ExposureTimeSliderValue		= lanvenoProCameraManager.UpdateExposureTimeSlider(exposureTime);
+			trvm.ExposureTimeSliderValue		= fliProCameraManager.UpdateExposureTimeSlider(exposureTime);
 			slrExposure.Value			= trvm.ExposureTimeSliderValue;
-			trvm.ExposureClock			= LanvenoProCamera.GetClockFromTime(exposureTime, 
-												lanvenoProCameraManager.ActiveCamera.ExposureUnits);
+			trvm.ExposureClock			= FliProCamera.GetClockFromTime(exposureTime, 
+												fliProCameraManager.ActiveCamera.ExposureUnits);
 			IsInExposureTimeTextChanged = hold;
 		}
 
@@ -308,7 +308,7 @@ namespace SolbeRio.TestView {
 		}
 
 		private void NotifyVisibilityChanged() {
-			LanvenoProCameraManager.NameThread("NotifyVisibilityChanged");
+			FliProCameraManager.NameThread("NotifyVisibilityChanged");
 			Thread.Sleep(200);
 			Dispatcher.Invoke(() => {
 				NotifyVisibilityChangeActionProc(null, null);
@@ -351,18 +351,18 @@ namespace SolbeRio.TestView {
 		private void slrExposure_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e) {
 			if (!IsInExposureTimeTextChanged && MouseIsDown) {
 				if (e.NewValue < 11) { 
-					lanvenoProCameraManager.ActiveCamera.ExposureTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(Convert.ToInt32(e.NewValue), lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
+					fliProCameraManager.ActiveCamera.ExposureTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(Convert.ToInt32(e.NewValue), fliProCameraManager.ActiveCamera.ExposureUnits, true);
 				} else if (e.NewValue < 29) { 
-					lanvenoProCameraManager.ActiveCamera.ExposureTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(10 + Convert.ToInt32((e.NewValue - 10) * 5), lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
+					fliProCameraManager.ActiveCamera.ExposureTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(10 + Convert.ToInt32((e.NewValue - 10) * 5), fliProCameraManager.ActiveCamera.ExposureUnits, true);
 				} else if (e.NewValue < 119) { 
-					lanvenoProCameraManager.ActiveCamera.ExposureTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(100 + Convert.ToInt32((e.NewValue - 29) * 10), lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
+					fliProCameraManager.ActiveCamera.ExposureTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(100 + Convert.ToInt32((e.NewValue - 29) * 10), fliProCameraManager.ActiveCamera.ExposureUnits, true);
 				} else if (e.NewValue < 209) { 
-					lanvenoProCameraManager.ActiveCamera.ExposureTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(1000 + Convert.ToInt32((e.NewValue - 119) * 100), lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
+					fliProCameraManager.ActiveCamera.ExposureTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(1000 + Convert.ToInt32((e.NewValue - 119) * 100), fliProCameraManager.ActiveCamera.ExposureUnits, true);
 				} else { 
-					lanvenoProCameraManager.ActiveCamera.ExposureTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(10000 + Convert.ToInt32((e.NewValue - 209) * 1000), lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
+					fliProCameraManager.ActiveCamera.ExposureTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(10000 + Convert.ToInt32((e.NewValue - 209) * 1000), fliProCameraManager.ActiveCamera.ExposureUnits, true);
 				}
-				trvm.ExposureClock			= LanvenoProCamera.GetClockFromTime(lanvenoProCameraManager.ActiveCamera.ExposureTime, 
-												lanvenoProCameraManager.ActiveCamera.ExposureUnits);
+				trvm.ExposureClock			= FliProCamera.GetClockFromTime(fliProCameraManager.ActiveCamera.ExposureTime, 
+												fliProCameraManager.ActiveCamera.ExposureUnits);
 			}
 		}
 
@@ -371,9 +371,9 @@ namespace SolbeRio.TestView {
 		}
 
 		private void Units_SelectionChanged(object sender, SelectionChangedEventArgs e) {
-			lanvenoProCameraManager.ActiveCamera.ExposureTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(lanvenoProCameraManager.ActiveCamera.ExposureTime, lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
-			trvm.ExposureClock			= LanvenoProCamera.GetClockFromTime(lanvenoProCameraManager.ActiveCamera.ExposureTime, 
-											lanvenoProCameraManager.ActiveCamera.ExposureUnits);
+			fliProCameraManager.ActiveCamera.ExposureTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(fliProCameraManager.ActiveCamera.ExposureTime, fliProCameraManager.ActiveCamera.ExposureUnits, true);
+			trvm.ExposureClock			= FliProCamera.GetClockFromTime(fliProCameraManager.ActiveCamera.ExposureTime, 
+											fliProCameraManager.ActiveCamera.ExposureUnits);
 		}
 
 		private void NormalizePercentValue_LostFocus(object sender, RoutedEventArgs e) {

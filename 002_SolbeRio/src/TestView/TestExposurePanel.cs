@@ -13,17 +13,17 @@ namespace SolbeRio.TestView
     /// </summary>
     public partial class TestExposurePanel : CalteBex.Mvvm.ObservableUserControl
     {
-        private LanvenoProCameraManager lanvenoProCameraManager;
+        private FliProCameraManager fliProCameraManager;
         private TesterRoutinesViewModel trvm;
         private bool IsInExposureTimeTextChanged;
         private bool MouseIsDown;
         public TestExposurePanel()
         {
             InitializeComponent();
-            lanvenoProCameraManager = LanvenoProCameraManager.Instance;
+            fliProCameraManager = FliProCameraManager.Instance;
             trvm = TesterRoutinesViewModel.Instance;
-            DataContext = new { panel = this, tr = trvm, paramEditor = lanvenoProCameraManager.ActiveCamera };
-            lanvenoProCameraManager.NewActiveCameraActionSecondary += NotifyNewActiveCameraActionProc;
+            DataContext = new { panel = this, tr = trvm, paramEditor = fliProCameraManager.ActiveCamera };
+            fliProCameraManager.NewActiveCameraActionSecondary += NotifyNewActiveCameraActionProc;
             Initialize();
         }
 
@@ -32,11 +32,11 @@ namespace SolbeRio.TestView
         {
             ExposureUnitList = new List<TesterRoutinesViewModel.ExposureUnitClass>
             {
-                new TesterRoutinesViewModel.ExposureUnitClass { ValueString = "usec", ValueEnum = LanvenoProCamera.ExposureUnits_Enum.Microseconds },
-                new TesterRoutinesViewModel.ExposureUnitClass { ValueString = "msec", ValueEnum = LanvenoProCamera.ExposureUnits_Enum.Milliseconds },
-                new TesterRoutinesViewModel.ExposureUnitClass { ValueString = "secs", ValueEnum = LanvenoProCamera.ExposureUnits_Enum.Seconds },
-                new TesterRoutinesViewModel.ExposureUnitClass { ValueString = "mins", ValueEnum = LanvenoProCamera.ExposureUnits_Enum.Minutes },
-                new TesterRoutinesViewModel.ExposureUnitClass { ValueString = "hrs", ValueEnum = LanvenoProCamera.ExposureUnits_Enum.Hours }
+                new TesterRoutinesViewModel.ExposureUnitClass { ValueString = "usec", ValueEnum = FliProCamera.ExposureUnits_Enum.Microseconds },
+                new TesterRoutinesViewModel.ExposureUnitClass { ValueString = "msec", ValueEnum = FliProCamera.ExposureUnits_Enum.Milliseconds },
+                new TesterRoutinesViewModel.ExposureUnitClass { ValueString = "secs", ValueEnum = FliProCamera.ExposureUnits_Enum.Seconds },
+                new TesterRoutinesViewModel.ExposureUnitClass { ValueString = "mins", ValueEnum = FliProCamera.ExposureUnits_Enum.Minutes },
+                new TesterRoutinesViewModel.ExposureUnitClass { ValueString = "hrs", ValueEnum = FliProCamera.ExposureUnits_Enum.Hours }
             };
         }
 
@@ -49,13 +49,13 @@ namespace SolbeRio.TestView
             }
             long UserEnteredValue = Convert.ToInt32(ExposureTimeTextBox.Text);
             long LimitValue = UserEnteredValue;
-            long ExposureDelayTime = lanvenoProCameraManager.ActiveCamera.ExposureDelayTime;
-            LanvenoProCamera.ExposureUnits_Enum ExposureUnits = lanvenoProCameraManager.ActiveCamera.ExposureUnits;
-            LanvenoProCamera.ExposureUnits_Enum ExposureDelayUnits = lanvenoProCameraManager.ActiveCamera.ExposureDelayUnits;
-            LimitValue = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(LimitValue, ref ExposureUnits, ref ExposureDelayTime, ref ExposureDelayUnits, true);
-            lanvenoProCameraManager.ActiveCamera.ExposureUnits = ExposureUnits;
-            lanvenoProCameraManager.ActiveCamera.ExposureDelayTime = ExposureDelayTime;
-            lanvenoProCameraManager.ActiveCamera.ExposureDelayUnits = ExposureDelayUnits;
+            long ExposureDelayTime = fliProCameraManager.ActiveCamera.ExposureDelayTime;
+            FliProCamera.ExposureUnits_Enum ExposureUnits = fliProCameraManager.ActiveCamera.ExposureUnits;
+            FliProCamera.ExposureUnits_Enum ExposureDelayUnits = fliProCameraManager.ActiveCamera.ExposureDelayUnits;
+            LimitValue = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(LimitValue, ref ExposureUnits, ref ExposureDelayTime, ref ExposureDelayUnits, true);
+            fliProCameraManager.ActiveCamera.ExposureUnits = ExposureUnits;
+            fliProCameraManager.ActiveCamera.ExposureDelayTime = ExposureDelayTime;
+            fliProCameraManager.ActiveCamera.ExposureDelayUnits = ExposureDelayUnits;
             if (LimitValue != UserEnteredValue)
             {
                 ExposureTimeTextBox.Text = LimitValue.ToString();
@@ -65,17 +65,17 @@ namespace SolbeRio.TestView
 
         private void ExposureTimeTextChanged(object sender, TextChangedEventArgs e)
         {
-            long SliderValue = lanvenoProCameraManager.ActiveCamera.ExposureTime;
+            long SliderValue = fliProCameraManager.ActiveCamera.ExposureTime;
             if (!string.IsNullOrEmpty(ExposureTimeText.Text))
             {
                 SliderValue = Convert.ToInt32(ExposureTimeText.Text);
             }
             bool IsInExposureTimeTextChangedSave = IsInExposureTimeTextChanged;
             IsInExposureTimeTextChanged = true;
-            trvm.ExposureTimeSliderValue = lanvenoProCameraManager.UpdateExposureTimeSlider(SliderValue);
+            trvm.ExposureTimeSliderValue = fliProCameraManager.UpdateExposureTimeSlider(SliderValue);
             slrExposure.Value = trvm.ExposureTimeSliderValue;
 #if !NO_CLOCK
-            trvm.ExposureClock = LanvenoProCamera.GetClockFromTime(SliderValue, lanvenoProCameraManager.ActiveCamera.ExposureUnits);
+            trvm.ExposureClock = FliProCamera.GetClockFromTime(SliderValue, fliProCameraManager.ActiveCamera.ExposureUnits);
 #endif
             IsInExposureTimeTextChanged = IsInExposureTimeTextChangedSave;
         }
@@ -98,12 +98,12 @@ namespace SolbeRio.TestView
             trvm.LEDsText_LostFocus(sender, e);
         }
 
-        private void NotifyNewActiveCameraActionProc(Object sender, LanvenoProCameraManager.ActiveCameraEventArgs e)
+        private void NotifyNewActiveCameraActionProc(Object sender, FliProCameraManager.ActiveCameraEventArgs e)
         {
             DateTime dt = DateTime.Now;
             IsInExposureTimeTextChanged = true;
             DataContext = null;
-            DataContext = new { panel = this, tr = trvm, paramEditor = lanvenoProCameraManager.ActiveCamera };
+            DataContext = new { panel = this, tr = trvm, paramEditor = fliProCameraManager.ActiveCamera };
             OnPropertyChanged("EngineeringModeVisibility");
             IsInExposureTimeTextChanged = false;
         }
@@ -147,35 +147,35 @@ namespace SolbeRio.TestView
             {
                 if (e.NewValue < 11)
                 {
-                    lanvenoProCameraManager.ActiveCamera.ExposureTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(Convert.ToInt32(e.NewValue), lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
+                    fliProCameraManager.ActiveCamera.ExposureTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(Convert.ToInt32(e.NewValue), fliProCameraManager.ActiveCamera.ExposureUnits, true);
                 }
                 else if (e.NewValue < 29)
                 {
-                    lanvenoProCameraManager.ActiveCamera.ExposureTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(10 + Convert.ToInt32((e.NewValue - 10) * 5), lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
+                    fliProCameraManager.ActiveCamera.ExposureTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(10 + Convert.ToInt32((e.NewValue - 10) * 5), fliProCameraManager.ActiveCamera.ExposureUnits, true);
                 }
                 else if (e.NewValue < 119)
                 {
-                    lanvenoProCameraManager.ActiveCamera.ExposureTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(100 + Convert.ToInt32((e.NewValue - 29) * 10), lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
+                    fliProCameraManager.ActiveCamera.ExposureTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(100 + Convert.ToInt32((e.NewValue - 29) * 10), fliProCameraManager.ActiveCamera.ExposureUnits, true);
                 }
                 else if (e.NewValue < 209)
                 {
-                    lanvenoProCameraManager.ActiveCamera.ExposureTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(1000 + Convert.ToInt32((e.NewValue - 119) * 100), lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
+                    fliProCameraManager.ActiveCamera.ExposureTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(1000 + Convert.ToInt32((e.NewValue - 119) * 100), fliProCameraManager.ActiveCamera.ExposureUnits, true);
                 }
                 else
                 {
-                    lanvenoProCameraManager.ActiveCamera.ExposureTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(10000 + Convert.ToInt32((e.NewValue - 209) * 1000), lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
+                    fliProCameraManager.ActiveCamera.ExposureTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(10000 + Convert.ToInt32((e.NewValue - 209) * 1000), fliProCameraManager.ActiveCamera.ExposureUnits, true);
                 }
 #if !NO_CLOCK
-                trvm.ExposureClock = LanvenoProCamera.GetClockFromTime(lanvenoProCameraManager.ActiveCamera.ExposureTime, lanvenoProCameraManager.ActiveCamera.ExposureUnits);
+                trvm.ExposureClock = FliProCamera.GetClockFromTime(fliProCameraManager.ActiveCamera.ExposureTime, fliProCameraManager.ActiveCamera.ExposureUnits);
 #endif
             }
         }
 
         private void Units_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            lanvenoProCameraManager.ActiveCamera.ExposureTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(lanvenoProCameraManager.ActiveCamera.ExposureTime, lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
+            fliProCameraManager.ActiveCamera.ExposureTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(fliProCameraManager.ActiveCamera.ExposureTime, fliProCameraManager.ActiveCamera.ExposureUnits, true);
 #if !NO_CLOCK
-            trvm.ExposureClock = LanvenoProCamera.GetClockFromTime(lanvenoProCameraManager.ActiveCamera.ExposureTime, lanvenoProCameraManager.ActiveCamera.ExposureUnits);
+            trvm.ExposureClock = FliProCamera.GetClockFromTime(fliProCameraManager.ActiveCamera.ExposureTime, fliProCameraManager.ActiveCamera.ExposureUnits);
 #endif
         }
     }

@@ -58,7 +58,7 @@ namespace SolbeRio.TestView {
 		/// </summary>
 		/// <param name="sender"></param>
 		/// <param name="e"></param>
-		private void NotifyActiveCameraActionProc(object sender, LanvenoProCameraManager.ActiveCameraEventArgs e) {
+		private void NotifyActiveCameraActionProc(object sender, FliProCameraManager.ActiveCameraEventArgs e) {
 
 			DataContext = null;
 

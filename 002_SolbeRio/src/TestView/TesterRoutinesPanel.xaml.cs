@@ -19,7 +19,7 @@ namespace SolbeRio.TestView {
 		// Start button tooltip
 		private const string TOOL_TIP_ROUTINE = "The Test Routine to be Executed.";
 		TesterRoutinesViewModel trvm;
-		LanvenoProCameraManager lanvenoProCameraManager;
+		FliProCameraManager fliProCameraManager;
 		string _SendCommand = string.Empty;
 		#region TesterRoutinesPanel
 		/// <summary>
@@ -61,7 +61,7 @@ namespace SolbeRio.TestView {
 		/// </summary>
 		/// <param name="sender"></param>
 		/// <param name="e"></param>
-		private void NotifyActiveCameraActionProc(object sender, LanvenoProCameraManager.ActiveCameraEventArgs e) {
+		private void NotifyActiveCameraActionProc(object sender, FliProCameraManager.ActiveCameraEventArgs e) {
 
 			DataContext = null;
 
@@ -93,11 +93,11 @@ namespace SolbeRio.TestView {
 			}
 			catch(Exception ex) {
 
-                if (lanvenoProCameraManager == null) {
-                    lanvenoProCameraManager = LanvenoProCameraManager.Instance;
+                if (fliProCameraManager == null) {
+                    fliProCameraManager = FliProCameraManager.Instance;
                 }
 
-                lanvenoProCameraManager.DisplayCamera.LogEvent("Error in NotifyGetSerialNumberActionProc:\n" + ex.Message);
+                fliProCameraManager.DisplayCamera.LogEvent("Error in NotifyGetSerialNumberActionProc:\n" + ex.Message);
 			}
 
 			trvm.NotiftySerialNumberComplete(sn, cancelled);

@@ -11,7 +11,7 @@ using System.Windows.Input;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
-using static DrataNo.LanvenoProCamera;
+using static DrataNo.FliProCamera;
 using ZalneNia.FileService;
 using static DalnoVel.StackedFrames;
 using System.IO;
@@ -57,19 +57,19 @@ namespace SolbeRio.TestViewModel
                     // Only the first connected camera in the list is initialized for factory
                     // settings. The break stops after it, and if no camera is connected the window
                     // still opens with nothing initialized.
-                    for (int i = 0; i < lanvenoProCameraManager.AvailableCameras.Count; i++)
+                    for (int i = 0; i < fliProCameraManager.AvailableCameras.Count; i++)
                     {
-                        if (lanvenoProCameraManager.AvailableCameras[i].Camera.IsConnected)
+                        if (fliProCameraManager.AvailableCameras[i].Camera.IsConnected)
                         {
                             // Property changes are forced on during initialization and switched
                             // off again afterwards, so the values loaded here are pushed to
                             // bindings even when they are unchanged.
-                            lanvenoProCameraManager.AvailableCameras[i].Camera.SetForcePropertyChange(true);
-                            lanvenoProCameraManager.AvailableCameras[i].Camera.InitializeFactory();
+                            fliProCameraManager.AvailableCameras[i].Camera.SetForcePropertyChange(true);
+                            fliProCameraManager.AvailableCameras[i].Camera.InitializeFactory();
                             // Cleared after InitializeFactory so that values loaded during
                             // initialization do not count as user changes.
-                            lanvenoProCameraManager.AvailableCameras[i].Camera.FactoryChangesMade = false;
-                            lanvenoProCameraManager.AvailableCameras[i].Camera.SetForcePropertyChange(false);
+                            fliProCameraManager.AvailableCameras[i].Camera.FactoryChangesMade = false;
+                            fliProCameraManager.AvailableCameras[i].Camera.SetForcePropertyChange(false);
                             break;
                         }
                     }
@@ -120,7 +120,7 @@ namespace SolbeRio.TestViewModel
                 System.Windows.MessageBox.Show("The given Original Config File does not exist:\n" + OriginalConfigFile, "Original Config File Does Not Exist", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
-            lanvenoProCameraManager.ActiveCamera.WriteConfig(OriginalConfigFile);
+            fliProCameraManager.ActiveCamera.WriteConfig(OriginalConfigFile);
         }
 
         // Gets initial config writes the file and leaves it open for updates
@@ -135,13 +135,13 @@ namespace SolbeRio.TestViewModel
             // Drops the first two characters of the device type string, and the next line drops
             // the last one, so the type must be at least three characters long or Substring
             // throws. With "ABXYZ)" the name part becomes "XYZ".
-            string tempString = lanvenoProCameraManager.ActiveCamera.GetDeviceType().Substring(2);
+            string tempString = fliProCameraManager.ActiveCamera.GetDeviceType().Substring(2);
             tempString = tempString.Substring(0, tempString.Length - 1);
 
             // Both file names share one stem built from the output folder, the trimmed device type
             // and the serial number. The working file is that stem plus "-working.csv" and the
             // original is the stem plus "-original.csv".
-            OriginalConfigFile = CSVFilePath + "\\Config-" + tempString + "-" + lanvenoProCameraManager.ActiveCamera.SerialNumber;
+            OriginalConfigFile = CSVFilePath + "\\Config-" + tempString + "-" + fliProCameraManager.ActiveCamera.SerialNumber;
             // WorkingConfigFile has to be built before the "-original.csv" suffix is appended on
             // the next line, or it would carry both suffixes.
             WorkingConfigFile = OriginalConfigFile + "-working.csv";
@@ -161,7 +161,7 @@ namespace SolbeRio.TestViewModel
             // Both paths are stored in the properties before the capture starts, so
             // UpdateConfigCapture and ResetConfig later work on the same files without asking for
             // them again.
-            lanvenoProCameraManager.ActiveCamera.StartConfigCapture(OriginalConfigFile, WorkingConfigFile);
+            fliProCameraManager.ActiveCamera.StartConfigCapture(OriginalConfigFile, WorkingConfigFile);
         }
 
         // Checks for any registers changed (excluding speed) and writes them to the file. Leaves file open for more updates.
@@ -185,7 +185,7 @@ namespace SolbeRio.TestViewModel
             
             // A negative return value counts as a failed write. It is checked only after the
             // cursor pause below, so the error box appears once the wait cursor is gone.
-            int rtn = lanvenoProCameraManager.ActiveCamera.UpdateConfigCapture(WorkingConfigFile);
+            int rtn = fliProCameraManager.ActiveCamera.UpdateConfigCapture(WorkingConfigFile);
 
             // Force a wait cursor here
             System.Windows.Forms.Cursor oldCursor = System.Windows.Forms.Cursor.Current;

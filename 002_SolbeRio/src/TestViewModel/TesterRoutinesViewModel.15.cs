@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using LanvenoSerialCommands;
+using FliSerialCommands;
 using System.Windows;
 using CalteBex.Launchers;
 using ZalneNia.Model;

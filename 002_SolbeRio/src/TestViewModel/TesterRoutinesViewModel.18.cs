@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Windows;
 using DrataNo;
-using DrataNo.LanvenoPro;
+using DrataNo.FliPro;
 using CalteBex.Mvvm;
 using CSVLibrary;
 
@@ -183,7 +183,7 @@ namespace SolbeRio.TestViewModel
         /// Returns one array of sensor means per frame, in the same order as the input. A null or
         /// empty list gives an empty list, not null.
         /// </summary>
-        private List<double[]> ProcessDarkGrowthValues(List<LanvenoFrame> frameList)
+        private List<double[]> ProcessDarkGrowthValues(List<FliFrame> frameList)
         {
             List<double[]> ret = new List<double[]>();
             if (frameList != null && frameList.Count > 0)
@@ -201,7 +201,7 @@ namespace SolbeRio.TestViewModel
         /// Fills slot index of each output array for one exposure step. frameList must hold at
         /// least two frames: frameList[0] is paired with frameList[1].
         /// </summary>
-        private void ProcessFrames(int index, List<LanvenoFrame> frameList, LanvenoFrame biasFrame, bool useSensor2, double[] signal1, double[] signal2, double[] totalNoise1, double[] totalNoise2, double[] deltaNoise)
+        private void ProcessFrames(int index, List<FliFrame> frameList, FliFrame biasFrame, bool useSensor2, double[] signal1, double[] signal2, double[] totalNoise1, double[] totalNoise2, double[] deltaNoise)
         {
             double signal1mean = 0.0;
             double signal2mean = 0.0;
@@ -244,7 +244,7 @@ namespace SolbeRio.TestViewModel
         /// either the second sensor half or the high-gain columns follow. The output arrays must be
         /// long enough for every column written.
         /// </summary>
-        private void ProcessFramesTotals(List<LanvenoFrame> frameList, LanvenoFrame biasFrame, double[] signal1, double[] signal2, double[] totalNoise1, double[] totalNoise2, double[] deltaNoise)
+        private void ProcessFramesTotals(List<FliFrame> frameList, FliFrame biasFrame, double[] signal1, double[] signal2, double[] totalNoise1, double[] totalNoise2, double[] deltaNoise)
         {
             double signal1mean = 0.0;
             double signal2mean = 0.0;
@@ -275,7 +275,7 @@ namespace SolbeRio.TestViewModel
             int endWidth = SENSOR_1_WIDTH;
             // For camera types outside this list, or when the frame is narrower than
             // SENSOR_1_WIDTH, the column span becomes the whole frame width.
-            if (lanvenoProCameraManager.ActiveCamera.DeviceType != ((int)DrataNo.LanvenoPro.FPRODEVICETYPE.FPRO_ML_DEVICE_TYPE) && lanvenoProCameraManager.ActiveCamera.DeviceType != ((int)DrataNo.LanvenoPro.FPRODEVICETYPE.FPRO_ML_DEVICE_TYPE1) && lanvenoProCameraManager.ActiveCamera.Type != CameraType.GPCAM13500D65000KM && lanvenoProCameraManager.ActiveCamera.Type != CameraType.Unknown
+            if (fliProCameraManager.ActiveCamera.DeviceType != ((int)DrataNo.FliPro.FPRODEVICETYPE.FPRO_ML_DEVICE_TYPE) && fliProCameraManager.ActiveCamera.DeviceType != ((int)DrataNo.FliPro.FPRODEVICETYPE.FPRO_ML_DEVICE_TYPE1) && fliProCameraManager.ActiveCamera.Type != CameraType.GPCAM13500D65000KM && fliProCameraManager.ActiveCamera.Type != CameraType.Unknown
                  || endWidth > frameList[0].FrameAreaWHTotal.W)
             {
                 endWidth = frameList[0].FrameAreaWHTotal.W;
@@ -292,8 +292,8 @@ namespace SolbeRio.TestViewModel
                 endHeightDummyPixels = FileRegions[0].LR.Y + 1;
             }
 
-            if (lanvenoProCameraManager.ActiveCamera.DeviceType != ((int)DrataNo.LanvenoPro.FPRODEVICETYPE.FPRO_ML_DEVICE_TYPE) && lanvenoProCameraManager.ActiveCamera.Type != CameraType.GPCAM13500D65000KM
-                && lanvenoProCameraManager.ActiveCamera.Type != CameraType.Unknown)
+            if (fliProCameraManager.ActiveCamera.DeviceType != ((int)DrataNo.FliPro.FPRODEVICETYPE.FPRO_ML_DEVICE_TYPE) && fliProCameraManager.ActiveCamera.Type != CameraType.GPCAM13500D65000KM
+                && fliProCameraManager.ActiveCamera.Type != CameraType.Unknown)
             {
                 endWidth = frameList[0].FrameAreaWHTotal.W;
                 // For these camera types the low-gain pass fills only the first half of the output
@@ -409,8 +409,8 @@ namespace SolbeRio.TestViewModel
             }
             {
                 {
-                    if (lanvenoProCameraManager.ActiveCamera.DeviceType == ((int)DrataNo.LanvenoPro.FPRODEVICETYPE.FPRO_ML_DEVICE_TYPE) || lanvenoProCameraManager.ActiveCamera.DeviceType == ((int)DrataNo.LanvenoPro.FPRODEVICETYPE.FPRO_ML_DEVICE_TYPE1)
-                    || lanvenoProCameraManager.ActiveCamera.Type == CameraType.GPCAM13500D65000KM || lanvenoProCameraManager.ActiveCamera.Type == CameraType.Unknown)
+                    if (fliProCameraManager.ActiveCamera.DeviceType == ((int)DrataNo.FliPro.FPRODEVICETYPE.FPRO_ML_DEVICE_TYPE) || fliProCameraManager.ActiveCamera.DeviceType == ((int)DrataNo.FliPro.FPRODEVICETYPE.FPRO_ML_DEVICE_TYPE1)
+                    || fliProCameraManager.ActiveCamera.Type == CameraType.GPCAM13500D65000KM || fliProCameraManager.ActiveCamera.Type == CameraType.Unknown)
                     {
                         // Without a region file these camera types measure the second sensor half,
                         // still from the low-gain data, and then return. The high-gain pass below
@@ -599,7 +599,7 @@ namespace SolbeRio.TestViewModel
         /// of the offset CSV. The first sensor half or low-gain block comes first, then the second
         /// half or high-gain data.
         /// </summary>
-        private void ProcessOffsetFile(LanvenoFrame biasFrame, string totalDirectoryName, string SerialNumber)
+        private void ProcessOffsetFile(FliFrame biasFrame, string totalDirectoryName, string SerialNumber)
         {
             string filename = string.Empty;
             CSVClass csvClass = OpenCSVFileGains(totalDirectoryName, SerialNumber, "-offset", ref filename);
@@ -612,16 +612,16 @@ namespace SolbeRio.TestViewModel
                 List<string> foundFile = new List<string>(Directory.EnumerateFiles(ImageFilesFolder, regexString, SearchOption.TopDirectoryOnly));
                 if (foundFile.Count > 0)
                 {
-                    LanvenoFrame newLanvenoFile = GetFileFrame(foundFile[0]);
-                    if (newLanvenoFile != null)
+                    FliFrame newFliFile = GetFileFrame(foundFile[0]);
+                    if (newFliFile != null)
                     {
-                        biasFrame = newLanvenoFile;
+                        biasFrame = newFliFile;
                     }
                 }
             }
             // populate the data for all of the high gain dark data
-            ushort[] highgainArray = biasFrame.GetPixelArray(LanvenoFrame.LanvenoImageType.High_Gain_DummyPixels);
-            ushort[] lowgainArray = biasFrame.GetPixelArray(LanvenoFrame.LanvenoImageType.Low_Gain_DummyPixels);
+            ushort[] highgainArray = biasFrame.GetPixelArray(FliFrame.FliImageType.High_Gain_DummyPixels);
+            ushort[] lowgainArray = biasFrame.GetPixelArray(FliFrame.FliImageType.Low_Gain_DummyPixels);
 
             long indexing = 0;
 
@@ -629,8 +629,8 @@ namespace SolbeRio.TestViewModel
             /// space to add the postdummypixels as well.
 
             int count = biasFrame.FrameAreaWH.W;
-            if (!(lanvenoProCameraManager.ActiveCamera.DeviceType == ((int)DrataNo.LanvenoPro.FPRODEVICETYPE.FPRO_ML_DEVICE_TYPE) || lanvenoProCameraManager.ActiveCamera.DeviceType == ((int)DrataNo.LanvenoPro.FPRODEVICETYPE.FPRO_ML_DEVICE_TYPE1)
-                || lanvenoProCameraManager.ActiveCamera.Type == CameraType.GPCAM13500D65000KM || lanvenoProCameraManager.ActiveCamera.Type == CameraType.Unknown))
+            if (!(fliProCameraManager.ActiveCamera.DeviceType == ((int)DrataNo.FliPro.FPRODEVICETYPE.FPRO_ML_DEVICE_TYPE) || fliProCameraManager.ActiveCamera.DeviceType == ((int)DrataNo.FliPro.FPRODEVICETYPE.FPRO_ML_DEVICE_TYPE1)
+                || fliProCameraManager.ActiveCamera.Type == CameraType.GPCAM13500D65000KM || fliProCameraManager.ActiveCamera.Type == CameraType.Unknown))
             {
                 int dummyOffset = 2;
                 // These camera types store both gains side by side, so the buffer holds two widths
@@ -641,8 +641,8 @@ namespace SolbeRio.TestViewModel
 
             int start = biasFrame.FrameMetaData.PreDummyPixelsPerRow / 2;
             int end = SENSOR_1_WIDTH;
-            if (!(lanvenoProCameraManager.ActiveCamera.DeviceType == ((int)DrataNo.LanvenoPro.FPRODEVICETYPE.FPRO_ML_DEVICE_TYPE) || lanvenoProCameraManager.ActiveCamera.DeviceType == ((int)DrataNo.LanvenoPro.FPRODEVICETYPE.FPRO_ML_DEVICE_TYPE1)
-                || lanvenoProCameraManager.ActiveCamera.Type == CameraType.GPCAM13500D65000KM || lanvenoProCameraManager.ActiveCamera.Type == CameraType.Unknown))
+            if (!(fliProCameraManager.ActiveCamera.DeviceType == ((int)DrataNo.FliPro.FPRODEVICETYPE.FPRO_ML_DEVICE_TYPE) || fliProCameraManager.ActiveCamera.DeviceType == ((int)DrataNo.FliPro.FPRODEVICETYPE.FPRO_ML_DEVICE_TYPE1)
+                || fliProCameraManager.ActiveCamera.Type == CameraType.GPCAM13500D65000KM || fliProCameraManager.ActiveCamera.Type == CameraType.Unknown))
             {
                 end = biasFrame.FrameAreaWH.W;
             }
@@ -664,8 +664,8 @@ namespace SolbeRio.TestViewModel
 
                 // This condition leaves out FPRO_ML_DEVICE_TYPE1, although the buffer sizing above
                 // includes it. For that type the second loop below reads low-gain data, if any.
-                if (lanvenoProCameraManager.ActiveCamera.DeviceType == ((int)DrataNo.LanvenoPro.FPRODEVICETYPE.FPRO_ML_DEVICE_TYPE)
-                    || lanvenoProCameraManager.ActiveCamera.Type == CameraType.GPCAM13500D65000KM || lanvenoProCameraManager.ActiveCamera.Type == CameraType.Unknown)
+                if (fliProCameraManager.ActiveCamera.DeviceType == ((int)DrataNo.FliPro.FPRODEVICETYPE.FPRO_ML_DEVICE_TYPE)
+                    || fliProCameraManager.ActiveCamera.Type == CameraType.GPCAM13500D65000KM || fliProCameraManager.ActiveCamera.Type == CameraType.Unknown)
                 {
                     start = SENSOR_1_WIDTH + biasFrame.FrameMetaData.PreDummyPixelsPerRow + (biasFrame.FrameMetaData.PostDummyPixelsPerRow / 2);
                     otherConstant = SENSOR_2_WIDTH + biasFrame.FrameMetaData.PreDummyPixelsPerRow + (biasFrame.FrameMetaData.PostDummyPixelsPerRow / 2);
@@ -698,8 +698,8 @@ namespace SolbeRio.TestViewModel
                 tempData[j - start] /= (biasFrame.FrameAreaWHTotal.H);
                 csvClass.PutData(0, index, tempData[j - start].ToString());
             }
-            if (lanvenoProCameraManager.ActiveCamera.DeviceType == ((int)DrataNo.LanvenoPro.FPRODEVICETYPE.FPRO_ML_DEVICE_TYPE)
-                    || lanvenoProCameraManager.ActiveCamera.Type == CameraType.GPCAM13500D65000KM || lanvenoProCameraManager.ActiveCamera.Type == CameraType.Unknown)
+            if (fliProCameraManager.ActiveCamera.DeviceType == ((int)DrataNo.FliPro.FPRODEVICETYPE.FPRO_ML_DEVICE_TYPE)
+                    || fliProCameraManager.ActiveCamera.Type == CameraType.GPCAM13500D65000KM || fliProCameraManager.ActiveCamera.Type == CameraType.Unknown)
             {
                 start = SENSOR_1_WIDTH + biasFrame.FrameMetaData.PreDummyPixelsPerRow + (biasFrame.FrameMetaData.PostDummyPixelsPerRow / 2);
                 otherConstant = SENSOR_2_WIDTH + biasFrame.FrameMetaData.PreDummyPixelsPerRow + (biasFrame.FrameMetaData.PostDummyPixelsPerRow / 2);
@@ -713,7 +713,7 @@ namespace SolbeRio.TestViewModel
             }
 
             // FPRO_ML_DEVICE_TYPE1 writes only the first block of columns.
-            if (!(lanvenoProCameraManager.ActiveCamera.DeviceType == ((int)DrataNo.LanvenoPro.FPRODEVICETYPE.FPRO_ML_DEVICE_TYPE1)))
+            if (!(fliProCameraManager.ActiveCamera.DeviceType == ((int)DrataNo.FliPro.FPRODEVICETYPE.FPRO_ML_DEVICE_TYPE1)))
             {
                 for (int j = start; j < otherConstant; j++)
                 {

@@ -2,10 +2,10 @@ using CameraControl.Device.Classes;
 using CSVLibrary;
 using EmergentCameraSDK;
 using DrataNo;
-using DrataNo.LanvenoPro;
+using DrataNo.FliPro;
 using DalnoVel;
-using LanvenoRectangle = DrataNo.LanvenoPro.LanvenoRectangle;
-using LanvenoImage = DrataNo.LanvenoPro.LanvenoImage;
+using FliRectangle = DrataNo.FliPro.FliRectangle;
+using FliImage = DrataNo.FliPro.FliImage;
 using GalroLor3.TestFramework;
 using System;
 using System.Collections.Concurrent;
@@ -158,7 +158,7 @@ namespace SolbeRio.TestViewModel
                 // Only this camera type gets the version, ADC gain and offset, temperature and
                 // register block. Other cameras go straight from the serial number to the region
                 // and sigma sections.
-                if (lanvenoProCameraManager.ActiveCamera.Type == CameraType.LABLX_10M)
+                if (fliProCameraManager.ActiveCamera.Type == CameraType.LABLX_10M)
                 {
                     csvRowIndexReadNoiseShot = csvFileReadNoiseShot.AddRow();
                     // Substring(2) drops the first two characters of the raw version string. It
@@ -178,35 +178,35 @@ namespace SolbeRio.TestViewModel
                     // This same four-way camera test picks between the register-based path and the
                     // gain-table path throughout the method. Any change has to be repeated in
                     // every copy.
-                    if (lanvenoProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRODEVTYPE_LABLX_100M.GetHashCode()
+                    if (fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRODEVTYPE_LABLX_100M.GetHashCode()
                         ||
-                        lanvenoProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRODEVTYPE_BLACKFLY
-                        || lanvenoProCameraManager.ActiveCamera.Type == CameraType.LAB_CMOS_100M
-                        || lanvenoProCameraManager.ActiveCamera.Type == CameraType.LABLX_BLACKFLY)
+                        fliProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRODEVTYPE_BLACKFLY
+                        || fliProCameraManager.ActiveCamera.Type == CameraType.LAB_CMOS_100M
+                        || fliProCameraManager.ActiveCamera.Type == CameraType.LABLX_BLACKFLY)
                     {
                         csvFileReadNoiseShot.PutData(csvRowIndexReadNoiseShot, COLUMN_INDEX_EXPOSE, GetGainString(ADC1_Gain, GainList));
                     }
                     else
                     {
                         // new methodology
-                        string gainStr = lanvenoProCameraManager.ActiveCamera.GetGainValueFromIndex(lanvenoProCameraManager.ActiveCamera.LowGainTable, lanvenoProCameraManager.ActiveCamera.LowGainIndex).Name;
+                        string gainStr = fliProCameraManager.ActiveCamera.GetGainValueFromIndex(fliProCameraManager.ActiveCamera.LowGainTable, fliProCameraManager.ActiveCamera.LowGainIndex).Name;
                         csvFileReadNoiseShot.PutData(csvRowIndexReadNoiseShot, COLUMN_INDEX_EXPOSE, gainStr);
                     }
 
                     csvFileReadNoiseShot.PutData(csvRowIndexReadNoiseShot, COLUMN_INDEX_MEAN_1, GetGainString(ADC1_Offset, OffsetList));
                     csvFileReadNoiseShot.PutData(csvRowIndexReadNoiseShot, COLUMN_INDEX_MEAN_2, "S0_TEMP:");
 
-                    if (lanvenoProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRODEVTYPE_LABLX_100M.GetHashCode()
+                    if (fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRODEVTYPE_LABLX_100M.GetHashCode()
                         ||
-                        lanvenoProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRODEVTYPE_BLACKFLY
-                        || lanvenoProCameraManager.ActiveCamera.Type == CameraType.LAB_CMOS_100M
-                        || lanvenoProCameraManager.ActiveCamera.Type == CameraType.LABLX_BLACKFLY)
+                        fliProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRODEVTYPE_BLACKFLY
+                        || fliProCameraManager.ActiveCamera.Type == CameraType.LAB_CMOS_100M
+                        || fliProCameraManager.ActiveCamera.Type == CameraType.LABLX_BLACKFLY)
                     {
                         csvFileReadNoiseShot.PutData(csvRowIndexReadNoiseShot, COLUMN_INDEX_NOISE_2, S0_Temperature_Raw);
                     }
                     else
                     {
-                        csvFileReadNoiseShot.PutData(csvRowIndexReadNoiseShot, COLUMN_INDEX_NOISE_2, lanvenoProCameraManager.ActiveCamera.Temperature.ToString("0.0"));
+                        csvFileReadNoiseShot.PutData(csvRowIndexReadNoiseShot, COLUMN_INDEX_NOISE_2, fliProCameraManager.ActiveCamera.Temperature.ToString("0.0"));
                     }
 
                     Double SensorCelsius0 = 0;
@@ -216,9 +216,9 @@ namespace SolbeRio.TestViewModel
                     // This checks DisplayCamera, not ActiveCamera. When it is the 10M device, both
                     // converted temperatures are overwritten with sensor 0's Celsius reading, so
                     // the S0 and S1 rows show the same value.
-                    if (lanvenoProCameraManager.DisplayCamera.DeviceType == FPRODEVICETYPE.FPRODEVTYPE_LABLX_10M.GetHashCode())
+                    if (fliProCameraManager.DisplayCamera.DeviceType == FPRODEVICETYPE.FPRODEVTYPE_LABLX_10M.GetHashCode())
                     {
-                        lanvenoProCameraManager.DisplayCamera.GetTemperatures(ref SensorCelsius0, ref SensorFahrenheit0, ref SensorCelsius1);
+                        fliProCameraManager.DisplayCamera.GetTemperatures(ref SensorCelsius0, ref SensorFahrenheit0, ref SensorCelsius1);
                         S0_Temperature_Converted = SensorCelsius0.ToString("0.0") + "C";
                         S1_Temperature_Converted = S0_Temperature_Converted;
                     }
@@ -228,34 +228,34 @@ namespace SolbeRio.TestViewModel
                     csvRowIndexReadNoiseShot = csvFileReadNoiseShot.AddRow();
                     csvFileReadNoiseShot.PutData(csvRowIndexReadNoiseShot, COLUMN_INDEX_INDEX, "ADC 2:");
 
-                    if (lanvenoProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRODEVTYPE_LABLX_100M.GetHashCode()
+                    if (fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRODEVTYPE_LABLX_100M.GetHashCode()
                         ||
-                        lanvenoProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRODEVTYPE_BLACKFLY
-                        || lanvenoProCameraManager.ActiveCamera.Type == CameraType.LAB_CMOS_100M
-                        || lanvenoProCameraManager.ActiveCamera.Type == CameraType.LABLX_BLACKFLY)
+                        fliProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRODEVTYPE_BLACKFLY
+                        || fliProCameraManager.ActiveCamera.Type == CameraType.LAB_CMOS_100M
+                        || fliProCameraManager.ActiveCamera.Type == CameraType.LABLX_BLACKFLY)
                     {
                         csvFileReadNoiseShot.PutData(csvRowIndexReadNoiseShot, COLUMN_INDEX_EXPOSE, GetGainString(ADC2_Gain, GainList));
                     }
                     else
                     {
-                        string gainStr = lanvenoProCameraManager.ActiveCamera.GetGainValueFromIndex(lanvenoProCameraManager.ActiveCamera.HighGainTable, lanvenoProCameraManager.ActiveCamera.HighGainIndex).Name;
+                        string gainStr = fliProCameraManager.ActiveCamera.GetGainValueFromIndex(fliProCameraManager.ActiveCamera.HighGainTable, fliProCameraManager.ActiveCamera.HighGainIndex).Name;
                         csvFileReadNoiseShot.PutData(csvRowIndexReadNoiseShot, COLUMN_INDEX_EXPOSE, gainStr);
                     }
 
                     csvFileReadNoiseShot.PutData(csvRowIndexReadNoiseShot, COLUMN_INDEX_MEAN_1, GetGainString(ADC2_Offset, OffsetList));
                     csvFileReadNoiseShot.PutData(csvRowIndexReadNoiseShot, COLUMN_INDEX_MEAN_2, "S1_TEMP:");
 
-                    if (lanvenoProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRODEVTYPE_LABLX_100M.GetHashCode()
+                    if (fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRODEVTYPE_LABLX_100M.GetHashCode()
                         ||
-                        lanvenoProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRODEVTYPE_BLACKFLY
-                        || lanvenoProCameraManager.ActiveCamera.Type == CameraType.LAB_CMOS_100M
-                        || lanvenoProCameraManager.ActiveCamera.Type == CameraType.LABLX_BLACKFLY)
+                        fliProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRODEVTYPE_BLACKFLY
+                        || fliProCameraManager.ActiveCamera.Type == CameraType.LAB_CMOS_100M
+                        || fliProCameraManager.ActiveCamera.Type == CameraType.LABLX_BLACKFLY)
                     {
                         csvFileReadNoiseShot.PutData(csvRowIndexReadNoiseShot, COLUMN_INDEX_NOISE_2, S1_Temperature_Raw);
                     }
                     else
                     {
-                        csvFileReadNoiseShot.PutData(csvRowIndexReadNoiseShot, COLUMN_INDEX_NOISE_2, lanvenoProCameraManager.ActiveCamera.Temperature.ToString("0.0"));
+                        csvFileReadNoiseShot.PutData(csvRowIndexReadNoiseShot, COLUMN_INDEX_NOISE_2, fliProCameraManager.ActiveCamera.Temperature.ToString("0.0"));
                     }
 
                     csvFileReadNoiseShot.PutData(csvRowIndexReadNoiseShot, COLUMN_INDEX_DELTA_NOISE, S1_Temperature_Converted);
@@ -264,11 +264,11 @@ namespace SolbeRio.TestViewModel
 
                     // Record the ADC registers and flag those that are not nominal
                     if (
-                        lanvenoProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRODEVTYPE_LABLX_100M.GetHashCode()
+                        fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRODEVTYPE_LABLX_100M.GetHashCode()
                         ||
-                         lanvenoProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRODEVTYPE_BLACKFLY
-                        || lanvenoProCameraManager.ActiveCamera.Type == CameraType.LAB_CMOS_100M
-                        || lanvenoProCameraManager.ActiveCamera.Type == CameraType.LABLX_BLACKFLY)
+                         fliProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRODEVTYPE_BLACKFLY
+                        || fliProCameraManager.ActiveCamera.Type == CameraType.LAB_CMOS_100M
+                        || fliProCameraManager.ActiveCamera.Type == CameraType.LABLX_BLACKFLY)
                     {
                         // The register dump and range check apply only to the register-based
                         // camera family. The register values are hex strings read elsewhere.
@@ -397,11 +397,11 @@ namespace SolbeRio.TestViewModel
                 csvRowIndexReadNoiseShot = csvFileReadNoiseShot.AddRow();
                 csvRowIndexReadNoiseShot = csvFileReadNoiseShot.AddRow();
 
-                if (lanvenoProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRODEVTYPE_LABLX_100M.GetHashCode()
+                if (fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRODEVTYPE_LABLX_100M.GetHashCode()
                         ||
-                        lanvenoProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRODEVTYPE_BLACKFLY
-                        || lanvenoProCameraManager.ActiveCamera.Type == CameraType.LAB_CMOS_100M
-                        || lanvenoProCameraManager.ActiveCamera.Type == CameraType.LABLX_BLACKFLY)
+                        fliProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRODEVTYPE_BLACKFLY
+                        || fliProCameraManager.ActiveCamera.Type == CameraType.LAB_CMOS_100M
+                        || fliProCameraManager.ActiveCamera.Type == CameraType.LABLX_BLACKFLY)
                 {
                     csvFileReadNoiseShot.PutData(csvRowIndexReadNoiseShot, COLUMN_INDEX_INDEX, "Sensor 0 Sigma Values Counts for Image at index = " + MiddleImageExposureIndex);
                 }
@@ -439,11 +439,11 @@ namespace SolbeRio.TestViewModel
 
                 csvRowIndexReadNoiseShot = csvFileReadNoiseShot.AddRow();
 
-                if (lanvenoProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRODEVTYPE_LABLX_100M.GetHashCode()
+                if (fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRODEVTYPE_LABLX_100M.GetHashCode()
                         ||
-                        lanvenoProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRODEVTYPE_BLACKFLY
-                        || lanvenoProCameraManager.ActiveCamera.Type == CameraType.LAB_CMOS_100M
-                        || lanvenoProCameraManager.ActiveCamera.Type == CameraType.LABLX_BLACKFLY)
+                        fliProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRODEVTYPE_BLACKFLY
+                        || fliProCameraManager.ActiveCamera.Type == CameraType.LAB_CMOS_100M
+                        || fliProCameraManager.ActiveCamera.Type == CameraType.LABLX_BLACKFLY)
                 {
                     csvFileReadNoiseShot.PutData(csvRowIndexReadNoiseShot, COLUMN_INDEX_INDEX, "Sensor 1 Sigma Values Counts for Image at index = " + MiddleImageExposureIndex);
                 }
@@ -471,11 +471,11 @@ namespace SolbeRio.TestViewModel
                 // This is the validation section of the data
                 csvRowIndexReadNoiseShot = csvFileReadNoiseShot.AddRow();
 
-                if (lanvenoProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRODEVTYPE_LABLX_100M.GetHashCode()
+                if (fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRODEVTYPE_LABLX_100M.GetHashCode()
                         ||
-                        lanvenoProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRODEVTYPE_BLACKFLY
-                        || lanvenoProCameraManager.ActiveCamera.Type == CameraType.LAB_CMOS_100M
-                        || lanvenoProCameraManager.ActiveCamera.Type == CameraType.LABLX_BLACKFLY)
+                        fliProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRODEVTYPE_BLACKFLY
+                        || fliProCameraManager.ActiveCamera.Type == CameraType.LAB_CMOS_100M
+                        || fliProCameraManager.ActiveCamera.Type == CameraType.LABLX_BLACKFLY)
                 {
                     csvFileReadNoiseShot.PutData(csvRowIndexReadNoiseShot, COLUMN_INDEX_INDEX, "Data for Sensor 0");
                 }
@@ -749,18 +749,18 @@ namespace SolbeRio.TestViewModel
 
                 // Sensor 1 data
                 if (!UseRegionFile ||
-                        !(lanvenoProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRODEVTYPE_LABLX_100M.GetHashCode()
+                        !(fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRODEVTYPE_LABLX_100M.GetHashCode()
                         ||
-                        lanvenoProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRODEVTYPE_BLACKFLY))
+                        fliProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRODEVTYPE_BLACKFLY))
                 {
                     csvRowIndexReadNoiseShot = csvFileReadNoiseShot.AddRow();
                     csvRowIndexReadNoiseShot = csvFileReadNoiseShot.AddRow();
 
-                    if (lanvenoProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRODEVTYPE_LABLX_100M.GetHashCode()
+                    if (fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRODEVTYPE_LABLX_100M.GetHashCode()
                         ||
-                        lanvenoProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRODEVTYPE_BLACKFLY
-                        || lanvenoProCameraManager.ActiveCamera.Type == CameraType.LAB_CMOS_100M
-                        || lanvenoProCameraManager.ActiveCamera.Type == CameraType.LABLX_BLACKFLY)
+                        fliProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRODEVTYPE_BLACKFLY
+                        || fliProCameraManager.ActiveCamera.Type == CameraType.LAB_CMOS_100M
+                        || fliProCameraManager.ActiveCamera.Type == CameraType.LABLX_BLACKFLY)
                     {
                         csvFileReadNoiseShot.PutData(csvRowIndexReadNoiseShot, COLUMN_INDEX_INDEX, "Data for Sensor 1");
                     }

@@ -3,7 +3,7 @@ namespace SolbeRio.TestViewModel
     using CSVLibrary;
     using SolbeRio.Models;
     using DrataNo;
-    using DrataNo.LanvenoPro;
+    using DrataNo.FliPro;
     using DalnoVel;
     using CalteBex;
     using CalteBex.Mvvm;
@@ -41,11 +41,11 @@ namespace SolbeRio.TestViewModel
 
             // initialize nearly everything orginal then set to values we want to run with
             // Note that we change ExposureTime to use a value that we need and save off the original.
-            long SaveExposureTime = lanvenoProCameraManager.ActiveCamera.ExposureTime;
-            long SaveExposureDelayTime = lanvenoProCameraManager.ActiveCamera.ExposureDelayTime;
-            double SaveTargetTemperature = lanvenoProCameraManager.ActiveCamera.TargetTemperature;
-            LanvenoProCamera.ExposureUnits_Enum SaveExposureUnits = lanvenoProCameraManager.ActiveCamera.ExposureUnits;
-            LanvenoProCamera.ExposureUnits_Enum SaveExposureDelayUnits = lanvenoProCameraManager.ActiveCamera.ExposureDelayUnits;
+            long SaveExposureTime = fliProCameraManager.ActiveCamera.ExposureTime;
+            long SaveExposureDelayTime = fliProCameraManager.ActiveCamera.ExposureDelayTime;
+            double SaveTargetTemperature = fliProCameraManager.ActiveCamera.TargetTemperature;
+            FliProCamera.ExposureUnits_Enum SaveExposureUnits = fliProCameraManager.ActiveCamera.ExposureUnits;
+            FliProCamera.ExposureUnits_Enum SaveExposureDelayUnits = fliProCameraManager.ActiveCamera.ExposureDelayUnits;
             int ExposureUnitsDelta = 0;
             int OldExposureUnitsDelta = 0;
             ushort[] SaveCompleteReferenceFrame = null;
@@ -55,29 +55,29 @@ namespace SolbeRio.TestViewModel
             double[,] SaveReferenceFrame_avg = null;
             double[,] SaveReferenceFrame2_avg = null;
             double[,] SaveReferenceFrame3_avg = null;
-            int SaveCameraImageArea_CenterX = ((lanvenoProCameraManager.ActiveCamera.ImageArea.UL.X + lanvenoProCameraManager.ActiveCamera.ImageArea.LR.X) / 2);
-            int SaveCameraImageArea_CenterY = ((lanvenoProCameraManager.ActiveCamera.ImageArea.UL.Y + lanvenoProCameraManager.ActiveCamera.ImageArea.LR.Y) / 2);
+            int SaveCameraImageArea_CenterX = ((fliProCameraManager.ActiveCamera.ImageArea.UL.X + fliProCameraManager.ActiveCamera.ImageArea.LR.X) / 2);
+            int SaveCameraImageArea_CenterY = ((fliProCameraManager.ActiveCamera.ImageArea.UL.Y + fliProCameraManager.ActiveCamera.ImageArea.LR.Y) / 2);
             string MergeCalculateProgressString = "Done";
             bool allDone = false;
             bool temp1Done = false;
             bool temp2Done = false;
             bool temp3Done = false;
-            bool SaveMergeOverride = lanvenoProCameraManager.ActiveCamera.MergeOverride;
-            bool SaveIsCheckedAllImages = lanvenoProCameraManager.IsCheckedAllImages;
-            bool SaveIsCheckedHighImagesOnly = lanvenoProCameraManager.IsCheckedHighImagesOnly;
-            bool SaveIsCheckedLowImagesOnly = lanvenoProCameraManager.IsCheckedLowImagesOnly;
-            bool SaveIsCheckedMergedImagesOnly = lanvenoProCameraManager.IsCheckedMergedImagesOnly;
+            bool SaveMergeOverride = fliProCameraManager.ActiveCamera.MergeOverride;
+            bool SaveIsCheckedAllImages = fliProCameraManager.IsCheckedAllImages;
+            bool SaveIsCheckedHighImagesOnly = fliProCameraManager.IsCheckedHighImagesOnly;
+            bool SaveIsCheckedLowImagesOnly = fliProCameraManager.IsCheckedLowImagesOnly;
+            bool SaveIsCheckedMergedImagesOnly = fliProCameraManager.IsCheckedMergedImagesOnly;
 
             // determine if GSense400 or GSense2020 based on DeviceType
             bool isGSense400 =
-                lanvenoProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRODEVICETYPE_GSENSE2020 ||
-                lanvenoProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRODEVICETYPE_GSENSE400;
+                fliProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRODEVICETYPE_GSENSE2020 ||
+                fliProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRODEVICETYPE_GSENSE400;
 
             long imageDelayInUnits = 0;
-            LanvenoFrameType saveFrameType = lanvenoProCameraManager.ActiveCamera.FrameType;
-            LanvenoFrameCount saveFrameCount = lanvenoProCameraManager.ActiveCamera.FrameCountType;
-            bool saveManualShutterControl = lanvenoProCameraManager.ActiveCamera.ManualShutterControlEnabled;
-            LanvenoShutterControl saveShutterControl = lanvenoProCameraManager.ActiveCamera.Shutter;
+            FliFrameType saveFrameType = fliProCameraManager.ActiveCamera.FrameType;
+            FliFrameCount saveFrameCount = fliProCameraManager.ActiveCamera.FrameCountType;
+            bool saveManualShutterControl = fliProCameraManager.ActiveCamera.ManualShutterControlEnabled;
+            FliShutterControl saveShutterControl = fliProCameraManager.ActiveCamera.Shutter;
             int saveNumberOfTestFrames = NumberOfTestFrames;
             bool saveLogarithmic = Logarithmic;
             bool saveLowEnd = LowEnd;
@@ -85,17 +85,17 @@ namespace SolbeRio.TestViewModel
             bool saveLinearDistribution = LinearDistribution;
             int saveMinimumSignalFitADU = MinimumSignalFitADU;
             int saveMaximumSignalFitADU = MaximumSignalFitADU;
-            bool saveSubtractReferenceFiles = lanvenoProCameraManager.SubtractReferenceFiles;
-            bool saveLEDOn = lanvenoProCameraManager.ActiveCamera.LEDOn;
-            bool saveLEDOff = lanvenoProCameraManager.ActiveCamera.LEDOff;
+            bool saveSubtractReferenceFiles = fliProCameraManager.SubtractReferenceFiles;
+            bool saveLEDOn = fliProCameraManager.ActiveCamera.LEDOn;
+            bool saveLEDOff = fliProCameraManager.ActiveCamera.LEDOff;
             bool saveLEDOnDuringExposure = LEDOnDuringExposure;
-            uint saveLEDOnDuration = lanvenoProCameraManager.ActiveCamera.LEDOnDuration;
-            bool saveIsCheckedWholeImage = lanvenoProCameraManager.ActiveCamera.IsCheckedWholeImage;
-            bool saveIsCheckedCustom = lanvenoProCameraManager.ActiveCamera.IsCheckedCustom;
-            int saveImageUpperLeftX = lanvenoProCameraManager.ActiveCamera.ImageUpperLeftX;
-            int saveImageUpperLeftY = lanvenoProCameraManager.ActiveCamera.ImageUpperLeftY;
-            int saveImageWidth = lanvenoProCameraManager.ActiveCamera.ImageWidth;
-            int saveImageHeight = lanvenoProCameraManager.ActiveCamera.ImageHeight;
+            uint saveLEDOnDuration = fliProCameraManager.ActiveCamera.LEDOnDuration;
+            bool saveIsCheckedWholeImage = fliProCameraManager.ActiveCamera.IsCheckedWholeImage;
+            bool saveIsCheckedCustom = fliProCameraManager.ActiveCamera.IsCheckedCustom;
+            int saveImageUpperLeftX = fliProCameraManager.ActiveCamera.ImageUpperLeftX;
+            int saveImageUpperLeftY = fliProCameraManager.ActiveCamera.ImageUpperLeftY;
+            int saveImageWidth = fliProCameraManager.ActiveCamera.ImageWidth;
+            int saveImageHeight = fliProCameraManager.ActiveCamera.ImageHeight;
 
             // This is a re-entrancy guard. A second call while the routine is running returns at
             // once, before any settings are changed.
@@ -107,64 +107,64 @@ namespace SolbeRio.TestViewModel
             routineActive = true;
 
             // disable check to update other images
-            lanvenoProCameraManager.IsCheckedAllImages = true;
+            fliProCameraManager.IsCheckedAllImages = true;
 
             NumberOfTestFrames = MergeNumberOfTestFrames;
             StatusListText = string.Empty;
 
             // turn on/off the shutter as needed
-            lanvenoProCameraManager.ActiveCamera.SetForcePropertyChange(true);
-            lanvenoProCameraManager.ActiveCamera.ManualShutterControlEnabled = true;
-            lanvenoProCameraManager.ActiveCamera.Shutter = LanvenoShutterControl.LanvenoShutter_Manual_Open;
-            lanvenoProCameraManager.ActiveCamera.SetForcePropertyChange(false);
+            fliProCameraManager.ActiveCamera.SetForcePropertyChange(true);
+            fliProCameraManager.ActiveCamera.ManualShutterControlEnabled = true;
+            fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.FliShutter_Manual_Open;
+            fliProCameraManager.ActiveCamera.SetForcePropertyChange(false);
 
             long UnitsOfExposureTimeInMicroseconds;
-            if (lanvenoProCameraManager.ActiveCamera.ExposureDelayTime > 0)
+            if (fliProCameraManager.ActiveCamera.ExposureDelayTime > 0)
             {
-                UnitsOfExposureTimeInMicroseconds = lanvenoProCameraManager.ActiveCamera.GetAbsoluteExposureTime(lanvenoProCameraManager.ActiveCamera.ExposureDelayTime, lanvenoProCameraManager.ActiveCamera.ExposureDelayUnits);
-                imageDelayInUnits = lanvenoProCameraManager.ActiveCamera.ConvertAbsoluteTimeToUnits(UnitsOfExposureTimeInMicroseconds, LanvenoProCamera.ExposureUnits_Enum.Milliseconds);
+                UnitsOfExposureTimeInMicroseconds = fliProCameraManager.ActiveCamera.GetAbsoluteExposureTime(fliProCameraManager.ActiveCamera.ExposureDelayTime, fliProCameraManager.ActiveCamera.ExposureDelayUnits);
+                imageDelayInUnits = fliProCameraManager.ActiveCamera.ConvertAbsoluteTimeToUnits(UnitsOfExposureTimeInMicroseconds, FliProCamera.ExposureUnits_Enum.Milliseconds);
             }
 
             // The merge needs both gain images, so if the current mode's name contains neither
             // "High" nor "HDR", the first mode whose name does is selected.
-            if (!lanvenoProCameraManager.ActiveCamera.SupportedModes[lanvenoProCameraManager.ActiveCamera.Mode].Name.Contains("High") && !lanvenoProCameraManager.ActiveCamera.SupportedModes[lanvenoProCameraManager.ActiveCamera.Mode].Name.Contains("HDR"))
+            if (!fliProCameraManager.ActiveCamera.SupportedModes[fliProCameraManager.ActiveCamera.Mode].Name.Contains("High") && !fliProCameraManager.ActiveCamera.SupportedModes[fliProCameraManager.ActiveCamera.Mode].Name.Contains("HDR"))
             {
-                for (int i = 0; i < lanvenoProCameraManager.ActiveCamera.SupportedModes.Count; i++)
+                for (int i = 0; i < fliProCameraManager.ActiveCamera.SupportedModes.Count; i++)
                 {
-                    if (lanvenoProCameraManager.ActiveCamera.SupportedModes[i].Name.Contains("High") || lanvenoProCameraManager.ActiveCamera.SupportedModes[i].Name.Contains("HDR"))
+                    if (fliProCameraManager.ActiveCamera.SupportedModes[i].Name.Contains("High") || fliProCameraManager.ActiveCamera.SupportedModes[i].Name.Contains("HDR"))
                     {
-                        lanvenoProCameraManager.ActiveCamera.Mode = i;
+                        fliProCameraManager.ActiveCamera.Mode = i;
                         break;
                     }
                 }
             }
 
-            List<LanvenoRectangle> regions = new List<LanvenoRectangle>();
+            List<FliRectangle> regions = new List<FliRectangle>();
             if (!string.IsNullOrEmpty(RegionDefinitionFile))
             {
                 // get from Definition file
-                regions = GetRegionFileData(lanvenoProCameraManager.ActiveCamera.HBin, lanvenoProCameraManager.ActiveCamera.VBin);
+                regions = GetRegionFileData(fliProCameraManager.ActiveCamera.HBin, fliProCameraManager.ActiveCamera.VBin);
 
                 // if no region quit because useless code will go into endless loop.
                 if (regions == null || regions.Count == 0)
                 {
                     routineActive = false;
-                    lanvenoProCameraManager.OnActiveJobCompleteAction(new LanvenoProCameraManager.ActiveJobCompleteEventArgs(result: false, Frame: null));
+                    fliProCameraManager.OnActiveJobCompleteAction(new FliProCameraManager.ActiveJobCompleteEventArgs(result: false, Frame: null));
                     return;
                 }
 
                 NUM_QUADS = regions.Count;
-                SetImageArea(regions, lanvenoProCameraManager.ActiveCamera.HBin, lanvenoProCameraManager.ActiveCamera.VBin);
+                SetImageArea(regions, fliProCameraManager.ActiveCamera.HBin, fliProCameraManager.ActiveCamera.VBin);
                 usingFileRegions = true;
             }
             else
             {
                 // default to using whole image
-                LanvenoRectangle oneRegion = new LanvenoRectangle(0, 0,
-                    (int)((lanvenoProCameraManager.ActiveCamera.ImageAreaWH.W - 1) / lanvenoProCameraManager.ActiveCamera.HBin),
-                    (int)((lanvenoProCameraManager.ActiveCamera.ImageAreaWH.H - 1) / lanvenoProCameraManager.ActiveCamera.VBin));
+                FliRectangle oneRegion = new FliRectangle(0, 0,
+                    (int)((fliProCameraManager.ActiveCamera.ImageAreaWH.W - 1) / fliProCameraManager.ActiveCamera.HBin),
+                    (int)((fliProCameraManager.ActiveCamera.ImageAreaWH.H - 1) / fliProCameraManager.ActiveCamera.VBin));
                 regions.Add(oneRegion);
-                lanvenoProCameraManager.ActiveCamera.IsCheckedWholeImage = true;
+                fliProCameraManager.ActiveCamera.IsCheckedWholeImage = true;
                 NUM_QUADS = 1;
             }
 
@@ -213,22 +213,22 @@ namespace SolbeRio.TestViewModel
             else if (Center200x200)
             {
                 // use 200x200 region around the center
-                Calc[0].region = new LanvenoRectangle((SaveCameraImageArea_CenterX - 100), (SaveCameraImageArea_CenterY - 100), (SaveCameraImageArea_CenterX + 100 - 1), (SaveCameraImageArea_CenterY + 100 - 1));
+                Calc[0].region = new FliRectangle((SaveCameraImageArea_CenterX - 100), (SaveCameraImageArea_CenterY - 100), (SaveCameraImageArea_CenterX + 100 - 1), (SaveCameraImageArea_CenterY + 100 - 1));
                 Calc2[0].region = Calc[0].region;
             }
             else
             {
                 // use whole image
-                if (lanvenoProCameraManager.ActiveCamera.TrackingWidth < 10 || lanvenoProCameraManager.ActiveCamera.TrackingHeight < 10)
+                if (fliProCameraManager.ActiveCamera.TrackingWidth < 10 || fliProCameraManager.ActiveCamera.TrackingHeight < 10)
                 {
-                    Calc[0].region = new LanvenoRectangle(0, 0,
-                        (int)((lanvenoProCameraManager.ActiveCamera.ImageAreaWH.W - 1) / lanvenoProCameraManager.ActiveCamera.HBin),
-                        (int)((lanvenoProCameraManager.ActiveCamera.ImageAreaWH.H - 1) / lanvenoProCameraManager.ActiveCamera.VBin));
+                    Calc[0].region = new FliRectangle(0, 0,
+                        (int)((fliProCameraManager.ActiveCamera.ImageAreaWH.W - 1) / fliProCameraManager.ActiveCamera.HBin),
+                        (int)((fliProCameraManager.ActiveCamera.ImageAreaWH.H - 1) / fliProCameraManager.ActiveCamera.VBin));
                     Calc2[0].region = Calc[0].region;
                 }
                 else
                 {
-                    Calc[0].region = new LanvenoRectangle(0, 0, (int)((lanvenoProCameraManager.ActiveCamera.TrackingWidth + 2) / lanvenoProCameraManager.ActiveCamera.HBin), (int)((lanvenoProCameraManager.ActiveCamera.TrackingHeight + 2) / lanvenoProCameraManager.ActiveCamera.VBin));
+                    Calc[0].region = new FliRectangle(0, 0, (int)((fliProCameraManager.ActiveCamera.TrackingWidth + 2) / fliProCameraManager.ActiveCamera.HBin), (int)((fliProCameraManager.ActiveCamera.TrackingHeight + 2) / fliProCameraManager.ActiveCamera.VBin));
                     Calc2[0].region = Calc[0].region;
                 }
             }
@@ -236,33 +236,33 @@ namespace SolbeRio.TestViewModel
             // With RunCompleteMergeCalculate, one pass runs for each of the three temperatures in
             // order, and the gain ratio is locked after the first. Otherwise there is exactly one
             // pass.
-            while (!allDone && !lanvenoProCameraManager.ActiveCamera.IsAborted)
+            while (!allDone && !fliProCameraManager.ActiveCamera.IsAborted)
             {
                 if (RunCompleteMergeCalculate)
                 {
-                    lanvenoProCameraManager.ActiveCamera.CoolerTemperatureOn = true;
+                    fliProCameraManager.ActiveCamera.CoolerTemperatureOn = true;
                     if (!temp1Done)
                     {
                         LockGainRatio = false;
                         Temperature1Checked = true;
-                        lanvenoProCameraManager.ActiveCamera.TargetTemperature = cpvm.Temperature1;
+                        fliProCameraManager.ActiveCamera.TargetTemperature = cpvm.Temperature1;
                     }
                     else if (!temp2Done)
                     {
                         Temperature2Checked = true;
-                        lanvenoProCameraManager.ActiveCamera.TargetTemperature = cpvm.Temperature2;
+                        fliProCameraManager.ActiveCamera.TargetTemperature = cpvm.Temperature2;
                     }
                     else if (!temp3Done)
                     {
                         Temperature3Checked = true;
-                        lanvenoProCameraManager.ActiveCamera.TargetTemperature = cpvm.Temperature3;
+                        fliProCameraManager.ActiveCamera.TargetTemperature = cpvm.Temperature3;
                     }
 
-                    lanvenoProCameraManager.PublishStatus("Waiting for Temperature ... ", false);
-                    PostStatus("Waiting for Camera Temperature to get to " + lanvenoProCameraManager.ActiveCamera.TargetTemperature.ToString("0.0") + "°C");
+                    fliProCameraManager.PublishStatus("Waiting for Temperature ... ", false);
+                    PostStatus("Waiting for Camera Temperature to get to " + fliProCameraManager.ActiveCamera.TargetTemperature.ToString("0.0") + "°C");
                     // This waits for the exact target temperature, checking once a second. Only an
                     // abort ends the wait early.
-                    while (lanvenoProCameraManager.ActiveCamera.TargetTemperature != lanvenoProCameraManager.ActiveCamera.Temperature && lanvenoProCameraManager.ActiveCamera.IsAborted == false)
+                    while (fliProCameraManager.ActiveCamera.TargetTemperature != fliProCameraManager.ActiveCamera.Temperature && fliProCameraManager.ActiveCamera.IsAborted == false)
                     {
                         autoEvent.WaitOne(1000);
                     }
@@ -270,7 +270,7 @@ namespace SolbeRio.TestViewModel
 
                 ForceTraining();
 
-                lanvenoProCameraManager.PublishStatus("Merging Calculate ... ", false);
+                fliProCameraManager.PublishStatus("Merging Calculate ... ", false);
                 if (isClient)
                 {
                     UseTesterforExposure = false;
@@ -282,8 +282,8 @@ namespace SolbeRio.TestViewModel
                 {
                     // we are externally calculation Merge so set the dll merge override
                     // Use the EOM settings we have.
-                    lanvenoProCameraManager.ActiveCamera.MergeOverride = true;
-                    lanvenoProCameraManager.ActiveCamera.FrameCountType = LanvenoFrameCount.One;
+                    fliProCameraManager.ActiveCamera.MergeOverride = true;
+                    fliProCameraManager.ActiveCamera.FrameCountType = FliFrameCount.One;
 
                     UseQuickerGain = false;
                     LinearDistribution = true;
@@ -296,32 +296,32 @@ namespace SolbeRio.TestViewModel
                     // The active temperature slot is chosen by precedence 1, then 2, then 3. A
                     // manual run warns if the sensor is more than 0.2°C off that slot's target.
                     double aTempToUse = Temperature1Checked ? cpvm.Temperature1 : Temperature2Checked ? cpvm.Temperature2 : cpvm.Temperature3;
-                    if (RunCompleteMergeCalculate == false && (lanvenoProCameraManager.ActiveCamera.Temperature < (aTempToUse - 0.2) || lanvenoProCameraManager.ActiveCamera.Temperature > (aTempToUse + 0.2)))
+                    if (RunCompleteMergeCalculate == false && (fliProCameraManager.ActiveCamera.Temperature < (aTempToUse - 0.2) || fliProCameraManager.ActiveCamera.Temperature > (aTempToUse + 0.2)))
                     {
-                        if (System.Windows.MessageBox.Show("The Temperature of the sensor (" + lanvenoProCameraManager.ActiveCamera.Temperature.ToString("0.0") + ") is not at\nthe target Temperature (" + aTempToUse.ToString("0.0") + ") for\nthe selected Merge Calculate run (" + (Temperature1Checked ? "1" : Temperature2Checked ? "2" : "3") + ").\n\nDo you want to continue?", "Temperature Out of Range", System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Warning, System.Windows.MessageBoxResult.OK, System.Windows.MessageBoxOptions.DefaultDesktopOnly) == System.Windows.MessageBoxResult.No)
+                        if (System.Windows.MessageBox.Show("The Temperature of the sensor (" + fliProCameraManager.ActiveCamera.Temperature.ToString("0.0") + ") is not at\nthe target Temperature (" + aTempToUse.ToString("0.0") + ") for\nthe selected Merge Calculate run (" + (Temperature1Checked ? "1" : Temperature2Checked ? "2" : "3") + ").\n\nDo you want to continue?", "Temperature Out of Range", System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Warning, System.Windows.MessageBoxResult.OK, System.Windows.MessageBoxOptions.DefaultDesktopOnly) == System.Windows.MessageBoxResult.No)
                         {
-                            lanvenoProCameraManager.PublishStatus("Cancelled.", true);
+                            fliProCameraManager.PublishStatus("Cancelled.", true);
                             routineActive = false;
                             return;
                         }
                     }
 
-                    if (!lanvenoProCameraManager.ActiveCamera.IsAborted)
+                    if (!fliProCameraManager.ActiveCamera.IsAborted)
                     {
                         if (Temperature1Checked)
                         {
                             // The measured sensor temperature, rounded to 0.1°C, replaces the
                             // slot's target, so the stored calibration records the temperature it
                             // was actually taken at.
-                            cpvm.Temperature1 = lanvenoProCameraManager.ActiveCamera.Temperature1 = Math.Round(lanvenoProCameraManager.ActiveCamera.Temperature, 1);
+                            cpvm.Temperature1 = fliProCameraManager.ActiveCamera.Temperature1 = Math.Round(fliProCameraManager.ActiveCamera.Temperature, 1);
                         }
                         else if (Temperature2Checked)
                         {
-                            cpvm.Temperature2 = lanvenoProCameraManager.ActiveCamera.Temperature2 = Math.Round(lanvenoProCameraManager.ActiveCamera.Temperature, 1);
+                            cpvm.Temperature2 = fliProCameraManager.ActiveCamera.Temperature2 = Math.Round(fliProCameraManager.ActiveCamera.Temperature, 1);
                         }
                         else
                         {
-                            cpvm.Temperature3 = lanvenoProCameraManager.ActiveCamera.Temperature3 = Math.Round(lanvenoProCameraManager.ActiveCamera.Temperature, 1);
+                            cpvm.Temperature3 = fliProCameraManager.ActiveCamera.Temperature3 = Math.Round(fliProCameraManager.ActiveCamera.Temperature, 1);
                         }
                     }
 
@@ -340,12 +340,12 @@ namespace SolbeRio.TestViewModel
                     usingFileRegions = true;
 
                     // Only the first region drives the threshold search.
-                    LanvenoRectangle aRegion = regions[0];
+                    FliRectangle aRegion = regions[0];
 
                     CalculatedGainRatio = 0.0;
                     CalculatedLineOffset = 0;
 
-                    if (!lanvenoProCameraManager.ActiveCamera.IsAborted)
+                    if (!fliProCameraManager.ActiveCamera.IsAborted)
                     {
                         PostStatus("Calculating Threshold LED on time...");
                     }
@@ -359,16 +359,16 @@ namespace SolbeRio.TestViewModel
                     if (UseTesterforExposure)
                     {
                         LEDOnTimeValue = ExposureUnitsDelta = 5;
-                        LEDOnTimeUnits = LanvenoProCamera.ExposureUnits_Enum.Milliseconds;
+                        LEDOnTimeUnits = FliProCamera.ExposureUnits_Enum.Milliseconds;
 
-                        lanvenoProCameraManager.ActiveCamera.SetForcePropertyChange(true);
-                        lanvenoProCameraManager.ActiveCamera.Shutter = LanvenoShutterControl.LanvenoShutter_Manual_Closed;
-                        lanvenoProCameraManager.ActiveCamera.SetForcePropertyChange(false);
+                        fliProCameraManager.ActiveCamera.SetForcePropertyChange(true);
+                        fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.FliShutter_Manual_Closed;
+                        fliProCameraManager.ActiveCamera.SetForcePropertyChange(false);
                     }
                     else
                     {
                         LEDOnTimeValue = ExposureUnitsDelta = 500;
-                        LEDOnTimeUnits = LanvenoProCamera.ExposureUnits_Enum.Microseconds;
+                        LEDOnTimeUnits = FliProCamera.ExposureUnits_Enum.Microseconds;
                     }
 
                     // The R2 target is set from the sensor family. A client run uses the family
@@ -399,16 +399,16 @@ namespace SolbeRio.TestViewModel
                     }
 
                     // note: code was writtent o work with microseconds because this
-                    // was flip pro frame grabbers.  The LanvenoPro expects Milliseconds.
-                    lanvenoProCameraManager.ActiveCamera.ExposureUnits = LanvenoProCamera.ExposureUnits_Enum.Milliseconds;
-                    LanvenoFrame LastFrame;
-                    LanvenoFrame workArea;
-                    LastFrame = lanvenoProCameraManager.ActiveCamera.GetLatestFrame();
+                    // was flip pro frame grabbers.  The FliPro expects Milliseconds.
+                    fliProCameraManager.ActiveCamera.ExposureUnits = FliProCamera.ExposureUnits_Enum.Milliseconds;
+                    FliFrame LastFrame;
+                    FliFrame workArea;
+                    LastFrame = fliProCameraManager.ActiveCamera.GetLatestFrame();
 
                     // start the crossover mean adu analysis loop
                     bool FirstLoop = false;
                     long LoopUpperBound = 0;
-                    double Threshold = lanvenoProCameraManager.ActiveCamera.HighLowThreshold * 0.01; // noise variation % based on the config float value
+                    double Threshold = fliProCameraManager.ActiveCamera.HighLowThreshold * 0.01; // noise variation % based on the config float value
                     long LoopLowerBound = 0;
 
                     // Bracket search for the LED on-time whose high-gain mean lands just above
@@ -416,21 +416,21 @@ namespace SolbeRio.TestViewModel
                     // plus Threshold it bisects between LoopLowerBound and LoopUpperBound. The
                     // loop ends when the mean is within 1% under the threshold, when Compute
                     // reports true, when the bracket collapses, or on abort.
-                    while (lanvenoProCameraManager.ActiveCamera.IsAborted == false && ExposureValue < lanvenoProCameraManager.ActiveCamera.HighLowThreshold)
+                    while (fliProCameraManager.ActiveCamera.IsAborted == false && ExposureValue < fliProCameraManager.ActiveCamera.HighLowThreshold)
                     {
                         // convert the new test range to expo 
-                        LEDOnTime = LanvenoProCamera.GetTimeFromUnits(LEDOnTimeValue, LEDOnTimeUnits);
+                        LEDOnTime = FliProCamera.GetTimeFromUnits(LEDOnTimeValue, LEDOnTimeUnits);
                         // The exposure is the LED on-time in milliseconds plus
                         // ROI_FIFO_CTRL_STATUS, so the exposure always spans the whole LED pulse.
-                        lanvenoProCameraManager.ActiveCamera.ExposureTime = (long)(LanvenoProCamera.ConvertTimeToUnits(LEDOnTime, LanvenoProCamera.ExposureUnits_Enum.Milliseconds) + ROI_FIFO_CTRL_STATUS);
+                        fliProCameraManager.ActiveCamera.ExposureTime = (long)(FliProCamera.ConvertTimeToUnits(LEDOnTime, FliProCamera.ExposureUnits_Enum.Milliseconds) + ROI_FIFO_CTRL_STATUS);
 
                         // Safety limit on the exposure. Past 5000 the threshold was never reached,
                         // which usually means the LED is not lit, so the routine aborts.
-                        if (lanvenoProCameraManager.ActiveCamera.ExposureTime > 5000)
+                        if (fliProCameraManager.ActiveCamera.ExposureTime > 5000)
                         {
                             PostStatus("LED on time failure.");
                             System.Windows.MessageBox.Show("Merge Calculate failed.\nLED time needed to exceed Merge Threshold could not be found.\n\nCheck and see if your camera is equipped with an internal LED.\nGo to the 'LED Control' Tester Routine and select 'On'\nLook at the camera's sensor and verify the LED is on.");
-                            lanvenoProCameraManager.ActiveCamera.IsAborted = true;
+                            fliProCameraManager.ActiveCamera.IsAborted = true;
                             break;
                         }
 
@@ -439,12 +439,12 @@ namespace SolbeRio.TestViewModel
                         // GetNextFrame is called first, then the frame is replaced by the latest
                         // one. The inner loop below skips clearing frames until a real image
                         // arrives or the run is aborted.
-                        workArea = lanvenoProCameraManager.ActiveCamera.GetNextFrame(LastFrame);
-                        workArea = lanvenoProCameraManager.ActiveCamera.GetLatestFrame();
-                        LanvenoFrame fromFrame = workArea;
-                        while (!lanvenoProCameraManager.ActiveCamera.IsAborted && (workArea == null || workArea.IsClearingFrame))
+                        workArea = fliProCameraManager.ActiveCamera.GetNextFrame(LastFrame);
+                        workArea = fliProCameraManager.ActiveCamera.GetLatestFrame();
+                        FliFrame fromFrame = workArea;
+                        while (!fliProCameraManager.ActiveCamera.IsAborted && (workArea == null || workArea.IsClearingFrame))
                         {
-                            workArea = lanvenoProCameraManager.ActiveCamera.GetNextFrame(fromFrame);
+                            workArea = fliProCameraManager.ActiveCamera.GetNextFrame(fromFrame);
                             if (workArea != null && workArea.IsClearingFrame)
                             {
                                 fromFrame = workArea;
@@ -458,7 +458,7 @@ namespace SolbeRio.TestViewModel
                         }
 
                         // compute values, leave the loop when Compute reports true
-                        if (Compute(workArea, ref aRegion, ref MeanADUValue, ref SigmaADUValue, LanvenoFrame.LanvenoImageType.ImageHighGainFrame))
+                        if (Compute(workArea, ref aRegion, ref MeanADUValue, ref SigmaADUValue, FliFrame.FliImageType.ImageHighGainFrame))
                         {
                             break;
                         }
@@ -467,19 +467,19 @@ namespace SolbeRio.TestViewModel
                         // this loop do not pile up.
                         if (LastFrame != null)
                         {
-                            lanvenoProCameraManager.ActiveCamera.SetFrameIsInUse(LastFrame, false);
+                            fliProCameraManager.ActiveCamera.SetFrameIsInUse(LastFrame, false);
                         }
 
                         LastFrame = workArea;
 
-                        PostStatus("LED on time " + LEDOnTimeValue.ToString() + (LEDOnTimeUnits == LanvenoProCamera.ExposureUnits_Enum.Microseconds ? "us" : "ms") + " - mean = " + MeanADUValue.ToString("0.00") + " Expo = " + lanvenoProCameraManager.ActiveCamera.ExposureTime.ToString());
+                        PostStatus("LED on time " + LEDOnTimeValue.ToString() + (LEDOnTimeUnits == FliProCamera.ExposureUnits_Enum.Microseconds ? "us" : "ms") + " - mean = " + MeanADUValue.ToString("0.00") + " Expo = " + fliProCameraManager.ActiveCamera.ExposureTime.ToString());
 
-                        if (MeanADUValue < lanvenoProCameraManager.ActiveCamera.HighLowThreshold)
+                        if (MeanADUValue < fliProCameraManager.ActiveCamera.HighLowThreshold)
                         {
                             // The search stops when the mean is under the threshold by less than
                             // 1%. For example, with a threshold of 4000, a mean of 3970 is 0.75%
                             // under and ends the search.
-                            if ((lanvenoProCameraManager.ActiveCamera.HighLowThreshold - MeanADUValue) / lanvenoProCameraManager.ActiveCamera.HighLowThreshold < 0.01)
+                            if ((fliProCameraManager.ActiveCamera.HighLowThreshold - MeanADUValue) / fliProCameraManager.ActiveCamera.HighLowThreshold < 0.01)
                             {
                                 break;
                             }
@@ -491,7 +491,7 @@ namespace SolbeRio.TestViewModel
                                 // example, 500us giving a mean of 1000 ADU with a threshold of
                                 // 4000 gives 500/1000*4000 - 500 = 1500us, so the next try is
                                 // 2000us.
-                                ExposureUnitsDelta = (int)((LEDOnTimeValue / MeanADUValue * lanvenoProCameraManager.ActiveCamera.HighLowThreshold) - LEDOnTimeValue);
+                                ExposureUnitsDelta = (int)((LEDOnTimeValue / MeanADUValue * fliProCameraManager.ActiveCamera.HighLowThreshold) - LEDOnTimeValue);
                             }
 
                             LoopLowerBound = LEDOnTimeValue;
@@ -500,19 +500,19 @@ namespace SolbeRio.TestViewModel
                             // the search, so every value in the search is rescaled to
                             // microseconds. For example, a lower bound of 3ms becomes 3000us. The
                             // step is then recomputed at the finer resolution.
-                            if (ExposureUnitsDelta <= 1 && LEDOnTimeUnits == LanvenoProCamera.ExposureUnits_Enum.Milliseconds)
+                            if (ExposureUnitsDelta <= 1 && LEDOnTimeUnits == FliProCamera.ExposureUnits_Enum.Milliseconds)
                             {
                                 LoopLowerBound *= 1000;
                                 LoopUpperBound *= 1000;
 
                                 LEDOnTimeValue *= 1000;
-                                LEDOnTimeUnits = LanvenoProCamera.ExposureUnits_Enum.Microseconds;
+                                LEDOnTimeUnits = FliProCamera.ExposureUnits_Enum.Microseconds;
 
                                 ExposureUnitsDelta *= 1000;
                                 OldExposureUnitsDelta *= 1000;
                                 if (MeanADUValue > ExposureValue)
                                 {
-                                    ExposureUnitsDelta = (int)((LEDOnTimeValue / MeanADUValue * lanvenoProCameraManager.ActiveCamera.HighLowThreshold) - LEDOnTimeValue);
+                                    ExposureUnitsDelta = (int)((LEDOnTimeValue / MeanADUValue * fliProCameraManager.ActiveCamera.HighLowThreshold) - LEDOnTimeValue);
                                 }
                             }
 
@@ -534,20 +534,20 @@ namespace SolbeRio.TestViewModel
                                 break;
                             }
                         }
-                        else if (MeanADUValue > (lanvenoProCameraManager.ActiveCamera.HighLowThreshold + Threshold))
+                        else if (MeanADUValue > (fliProCameraManager.ActiveCamera.HighLowThreshold + Threshold))
                         {
                             FirstLoop = true;
                             LoopUpperBound = LEDOnTimeValue;
 
                             if (LoopLowerBound > 0)
                             {
-                                if (LoopUpperBound - LoopLowerBound <= 1 && LEDOnTimeUnits == LanvenoProCamera.ExposureUnits_Enum.Milliseconds)
+                                if (LoopUpperBound - LoopLowerBound <= 1 && LEDOnTimeUnits == FliProCamera.ExposureUnits_Enum.Milliseconds)
                                 {
                                     LoopLowerBound *= 1000;
                                     LoopUpperBound *= 1000;
 
                                     LEDOnTimeValue *= 1000;
-                                    LEDOnTimeUnits = LanvenoProCamera.ExposureUnits_Enum.Microseconds;
+                                    LEDOnTimeUnits = FliProCamera.ExposureUnits_Enum.Microseconds;
 
                                     ExposureUnitsDelta *= 1000;
                                     OldExposureUnitsDelta *= 1000;
@@ -565,14 +565,14 @@ namespace SolbeRio.TestViewModel
                                 // Otherwise the search has failed.
                                 if (LEDOnTimeValue >= LoopUpperBound)
                                 {
-                                    long curTime = lanvenoProCameraManager.ActiveCamera.GetAbsoluteExposureTime(lanvenoProCameraManager.ActiveCamera.ExposureDelayTime, lanvenoProCameraManager.ActiveCamera.ExposureDelayUnits);
-                                    long threshold = lanvenoProCameraManager.ActiveCamera.GetAbsoluteExposureTime(50, LanvenoProCamera.ExposureUnits_Enum.Milliseconds);
+                                    long curTime = fliProCameraManager.ActiveCamera.GetAbsoluteExposureTime(fliProCameraManager.ActiveCamera.ExposureDelayTime, fliProCameraManager.ActiveCamera.ExposureDelayUnits);
+                                    long threshold = fliProCameraManager.ActiveCamera.GetAbsoluteExposureTime(50, FliProCamera.ExposureUnits_Enum.Milliseconds);
                                     if (curTime < threshold)
                                     {
-                                        lanvenoProCameraManager.ActiveCamera.ExposureDelayTime = 50;
-                                        lanvenoProCameraManager.ActiveCamera.ExposureDelayUnits = LanvenoProCamera.ExposureUnits_Enum.Milliseconds;
+                                        fliProCameraManager.ActiveCamera.ExposureDelayTime = 50;
+                                        fliProCameraManager.ActiveCamera.ExposureDelayUnits = FliProCamera.ExposureUnits_Enum.Milliseconds;
 
-                                        imageDelayInUnits = lanvenoProCameraManager.ActiveCamera.ConvertAbsoluteTimeToUnits(threshold, LanvenoProCamera.ExposureUnits_Enum.Milliseconds);
+                                        imageDelayInUnits = fliProCameraManager.ActiveCamera.ConvertAbsoluteTimeToUnits(threshold, FliProCamera.ExposureUnits_Enum.Milliseconds);
                                         ExposureUnitsDelta = 0;
                                         OldExposureUnitsDelta = 0;
                                         ExposureValue = 0;
@@ -581,7 +581,7 @@ namespace SolbeRio.TestViewModel
                                     else
                                     {
                                         System.Windows.MessageBox.Show("Merge Calculate failed.\nLED time needed to exceed Merge Threshold could not be found.");
-                                        lanvenoProCameraManager.ActiveCamera.IsAborted = true;
+                                        fliProCameraManager.ActiveCamera.IsAborted = true;
                                         break;
                                     }
                                 }
@@ -591,13 +591,13 @@ namespace SolbeRio.TestViewModel
                                 // The overshoot came before any under-threshold point, so there is
                                 // no lower bound. The on-time is halved downward instead, after
                                 // switching to microseconds if it is already down to 1ms.
-                                if (LEDOnTimeValue == 1 && LEDOnTimeUnits == LanvenoProCamera.ExposureUnits_Enum.Milliseconds)
+                                if (LEDOnTimeValue == 1 && LEDOnTimeUnits == FliProCamera.ExposureUnits_Enum.Milliseconds)
                                 {
                                     LoopLowerBound *= 1000;
                                     LoopUpperBound *= 1000;
 
                                     LEDOnTimeValue *= 1000;
-                                    LEDOnTimeUnits = LanvenoProCamera.ExposureUnits_Enum.Microseconds;
+                                    LEDOnTimeUnits = FliProCamera.ExposureUnits_Enum.Microseconds;
 
                                     ExposureUnitsDelta *= 1000;
                                     OldExposureUnitsDelta *= 1000;
@@ -619,13 +619,13 @@ namespace SolbeRio.TestViewModel
                         // and the search aborts if the delay is already at least 50ms.
                         if (MeanADUValue > 0.0 && (MeanADUValue * 1.01 <= ExposureValue))
                         {
-                            long curTime = lanvenoProCameraManager.ActiveCamera.GetAbsoluteExposureTime(lanvenoProCameraManager.ActiveCamera.ExposureDelayTime, lanvenoProCameraManager.ActiveCamera.ExposureDelayUnits);
-                            long threshold = lanvenoProCameraManager.ActiveCamera.GetAbsoluteExposureTime(50, LanvenoProCamera.ExposureUnits_Enum.Milliseconds);
+                            long curTime = fliProCameraManager.ActiveCamera.GetAbsoluteExposureTime(fliProCameraManager.ActiveCamera.ExposureDelayTime, fliProCameraManager.ActiveCamera.ExposureDelayUnits);
+                            long threshold = fliProCameraManager.ActiveCamera.GetAbsoluteExposureTime(50, FliProCamera.ExposureUnits_Enum.Milliseconds);
 
                             if (curTime < threshold)
                             {
-                                lanvenoProCameraManager.ActiveCamera.ExposureDelayTime = 50;
-                                lanvenoProCameraManager.ActiveCamera.ExposureDelayUnits = LanvenoProCamera.ExposureUnits_Enum.Milliseconds;
+                                fliProCameraManager.ActiveCamera.ExposureDelayTime = 50;
+                                fliProCameraManager.ActiveCamera.ExposureDelayUnits = FliProCamera.ExposureUnits_Enum.Milliseconds;
 
                                 ExposureUnitsDelta = 0;
                                 OldExposureUnitsDelta = 0;
@@ -635,7 +635,7 @@ namespace SolbeRio.TestViewModel
                             else
                             {
                                 System.Windows.MessageBox.Show("Merge Calculate failed.\nLED time needed to exceed Merge Threshold could not be found.");
-                                lanvenoProCameraManager.ActiveCamera.IsAborted = true;
+                                fliProCameraManager.ActiveCamera.IsAborted = true;
                                 break;
                             }
                         }
@@ -644,14 +644,14 @@ namespace SolbeRio.TestViewModel
                         ExposureValue = Math.Max(MeanADUValue, ExposureValue);
                     }
 
-                    if (!lanvenoProCameraManager.ActiveCamera.IsAborted)
+                    if (!fliProCameraManager.ActiveCamera.IsAborted)
                     {
                         // The series runs up to twice the threshold on-time, so the exposures span
                         // the high-gain to low-gain crossover.
                         LEDOnTimeValue *= 2;
                         LEDOnTime *= 2;
 
-                        MaxLEDOnTime = (int)LanvenoProCamera.GetTimeFromUnits(LEDOnTimeValue, LEDOnTimeUnits);
+                        MaxLEDOnTime = (int)FliProCamera.GetTimeFromUnits(LEDOnTimeValue, LEDOnTimeUnits);
 
                         GetTimesArray(ref Times);
 
@@ -665,7 +665,7 @@ namespace SolbeRio.TestViewModel
 
                         // The exposure is sized for the longest LED on-time in the series, so
                         // every step fits inside one exposure.
-                        lanvenoProCameraManager.ActiveCamera.ExposureTime = (long)(LanvenoProCamera.ConvertTimeToUnits(MaxLEDOnTime, LanvenoProCamera.ExposureUnits_Enum.Milliseconds) + ROI_FIFO_CTRL_STATUS);
+                        fliProCameraManager.ActiveCamera.ExposureTime = (long)(FliProCamera.ConvertTimeToUnits(MaxLEDOnTime, FliProCamera.ExposureUnits_Enum.Milliseconds) + ROI_FIFO_CTRL_STATUS);
 
                         // redim the output arrays
                         for (int i = 0; i < NUM_QUADS; i++)
@@ -691,9 +691,9 @@ namespace SolbeRio.TestViewModel
 
                         // The shutter is opened again for the reference frames and the series,
                         // since it may have been closed for the tester-driven search.
-                        lanvenoProCameraManager.ActiveCamera.SetForcePropertyChange(true);
-                        lanvenoProCameraManager.ActiveCamera.Shutter = LanvenoShutterControl.LanvenoShutter_Manual_Open;
-                        lanvenoProCameraManager.ActiveCamera.SetForcePropertyChange(false);
+                        fliProCameraManager.ActiveCamera.SetForcePropertyChange(true);
+                        fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.FliShutter_Manual_Open;
+                        fliProCameraManager.ActiveCamera.SetForcePropertyChange(false);
 
                         workArea = CaptureReferenceFrames(ref SaveCompleteReferenceFrame, ref SaveReferenceFrame_avg, ref SaveReferenceFrame2_avg, ref SaveReferenceFrame3_avg, ref SaveReferenceFrame, ref SaveReferenceFrame2, ref SaveReferenceFrame3);
 
@@ -704,7 +704,7 @@ namespace SolbeRio.TestViewModel
                         LastInterceptChange = 0;
                         LastPercentTotal = 10000;
                         LastSlopeChange = 0;
-                        if (!lanvenoProCameraManager.ActiveCamera.IsAborted)
+                        if (!fliProCameraManager.ActiveCamera.IsAborted)
                         {
                             PostStatus("Running Linear Exposure to clear the sensor.");
                             ProcessLinearExposure(
@@ -720,7 +720,7 @@ namespace SolbeRio.TestViewModel
                                 SaveReferenceFrame_avg, SaveReferenceFrame2_avg, SaveReferenceFrame3_avg, SaveReferenceFrame, SaveReferenceFrame2, SaveReferenceFrame3);
                         }
 
-                        if (!lanvenoProCameraManager.ActiveCamera.IsAborted)
+                        if (!fliProCameraManager.ActiveCamera.IsAborted)
                         {
                             PostStatus("Calculating GainRatio.");
                             GoodCalc =
@@ -740,7 +740,7 @@ namespace SolbeRio.TestViewModel
                             {
                                 PostStatus("Calculating GainRatio failed.");
                                 MergeCalculateProgressString = "Failed";
-                                lanvenoProCameraManager.ActiveCamera.IsAborted = true;
+                                fliProCameraManager.ActiveCamera.IsAborted = true;
                             }
                         }
 
@@ -748,24 +748,24 @@ namespace SolbeRio.TestViewModel
                         // best fit. The line offset is stored in the slot for whichever
                         // temperature is active.
                         BestFitGainRatioFound = true;
-                        BestFitGainRatio = lanvenoProCameraManager.ActiveCamera.GainRatio;
+                        BestFitGainRatio = fliProCameraManager.ActiveCamera.GainRatio;
                         BestFitLineOffsetFound = true;
-                        BestFitLineOffset = lanvenoProCameraManager.ActiveCamera.LineOffset;
+                        BestFitLineOffset = fliProCameraManager.ActiveCamera.LineOffset;
 
                         if (Temperature1Checked)
                         {
-                            cpvm.Temperature1 = lanvenoProCameraManager.ActiveCamera.Temperature1 = Math.Round(lanvenoProCameraManager.ActiveCamera.Temperature, 1);
-                            lanvenoProCameraManager.ActiveCamera.LineOffset = cpvm.LineOffset1 = lanvenoProCameraManager.ActiveCamera.LineOffset1 = (int)BestFitLineOffset;
+                            cpvm.Temperature1 = fliProCameraManager.ActiveCamera.Temperature1 = Math.Round(fliProCameraManager.ActiveCamera.Temperature, 1);
+                            fliProCameraManager.ActiveCamera.LineOffset = cpvm.LineOffset1 = fliProCameraManager.ActiveCamera.LineOffset1 = (int)BestFitLineOffset;
                         }
                         else if (Temperature2Checked)
                         {
-                            cpvm.Temperature2 = lanvenoProCameraManager.ActiveCamera.Temperature2 = Math.Round(lanvenoProCameraManager.ActiveCamera.Temperature, 1);
-                            lanvenoProCameraManager.ActiveCamera.LineOffset = cpvm.LineOffset2 = lanvenoProCameraManager.ActiveCamera.LineOffset2 = (int)BestFitLineOffset;
+                            cpvm.Temperature2 = fliProCameraManager.ActiveCamera.Temperature2 = Math.Round(fliProCameraManager.ActiveCamera.Temperature, 1);
+                            fliProCameraManager.ActiveCamera.LineOffset = cpvm.LineOffset2 = fliProCameraManager.ActiveCamera.LineOffset2 = (int)BestFitLineOffset;
                         }
                         else
                         {
-                            cpvm.Temperature3 = lanvenoProCameraManager.ActiveCamera.Temperature3 = Math.Round(lanvenoProCameraManager.ActiveCamera.Temperature, 1);
-                            lanvenoProCameraManager.ActiveCamera.LineOffset = cpvm.LineOffset3 = lanvenoProCameraManager.ActiveCamera.LineOffset3 = (int)BestFitLineOffset;
+                            cpvm.Temperature3 = fliProCameraManager.ActiveCamera.Temperature3 = Math.Round(fliProCameraManager.ActiveCamera.Temperature, 1);
+                            fliProCameraManager.ActiveCamera.LineOffset = cpvm.LineOffset3 = fliProCameraManager.ActiveCamera.LineOffset3 = (int)BestFitLineOffset;
                         }
 
                         // The gain ratio is locked after the first fit, so later passes adjust
@@ -774,7 +774,7 @@ namespace SolbeRio.TestViewModel
 
                         DoneLinear = true;
 
-                        if (!lanvenoProCameraManager.ActiveCamera.IsAborted && SaveAllLinearExposureFiles && !string.IsNullOrEmpty(CSVFilePath))
+                        if (!fliProCameraManager.ActiveCamera.IsAborted && SaveAllLinearExposureFiles && !string.IsNullOrEmpty(CSVFilePath))
                         {
                             // reprocess the arrays
                             PostStatus("Running Linear Exposure with current settings.");
@@ -791,13 +791,13 @@ namespace SolbeRio.TestViewModel
                                 SaveReferenceFrame_avg, SaveReferenceFrame2_avg, SaveReferenceFrame3_avg, SaveReferenceFrame, SaveReferenceFrame2, SaveReferenceFrame3);
 
                             // if not been aborted, capture the frames for archive.
-                            if (!lanvenoProCameraManager.ActiveCamera.IsAborted)
+                            if (!fliProCameraManager.ActiveCamera.IsAborted)
                             {
                                 // save off the data for future use
-                                CSVClass CSV = WriteProcessImageListHeader(ref FileName, ref CSVFileName, true, lanvenoProCameraManager.ActiveCamera.HighGainIndex, lanvenoProCameraManager.ActiveCamera.LowGainIndex);
-                                WriteProcessImageListArrays(LanvenoFrame.LanvenoImageType.ImageLowGainFrame, CSV, Times, Calc, LowMeans, LowSigmas, LowMeansADU2, LowSlopes, LowIntercepts, ref CSVFileName);
-                                WriteProcessImageListArrays(LanvenoFrame.LanvenoImageType.ImageHighGainFrame, CSV, Times, Calc, HighMeans, HighSigmas, HighMeansADU2, HighSlopes, HighIntercepts, ref CSVFileName);
-                                WriteProcessImageListArrays(LanvenoFrame.LanvenoImageType.ImageMergedFFP, CSV, Times, Calc, MeanHighsFlip, HighSigmasFlip, MeanHighADU2Flip, HighSlopesFlip, HighInterceptsFlip, ref CSVFileName);
+                                CSVClass CSV = WriteProcessImageListHeader(ref FileName, ref CSVFileName, true, fliProCameraManager.ActiveCamera.HighGainIndex, fliProCameraManager.ActiveCamera.LowGainIndex);
+                                WriteProcessImageListArrays(FliFrame.FliImageType.ImageLowGainFrame, CSV, Times, Calc, LowMeans, LowSigmas, LowMeansADU2, LowSlopes, LowIntercepts, ref CSVFileName);
+                                WriteProcessImageListArrays(FliFrame.FliImageType.ImageHighGainFrame, CSV, Times, Calc, HighMeans, HighSigmas, HighMeansADU2, HighSlopes, HighIntercepts, ref CSVFileName);
+                                WriteProcessImageListArrays(FliFrame.FliImageType.ImageMergedFFP, CSV, Times, Calc, MeanHighsFlip, HighSigmasFlip, MeanHighADU2Flip, HighSlopesFlip, HighInterceptsFlip, ref CSVFileName);
                                 CSV.UpdateCSV(FileName);
                             }
                         }
@@ -806,26 +806,26 @@ namespace SolbeRio.TestViewModel
 
                         if (UseTesterforExposure)
                         {
-                            lanvenoProCameraManager.ActiveCamera.SetForcePropertyChange(true);
-                            lanvenoProCameraManager.ActiveCamera.Shutter = LanvenoShutterControl.LanvenoShutter_Manual_Closed;
-                            lanvenoProCameraManager.ActiveCamera.SetForcePropertyChange(false);
+                            fliProCameraManager.ActiveCamera.SetForcePropertyChange(true);
+                            fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.FliShutter_Manual_Closed;
+                            fliProCameraManager.ActiveCamera.SetForcePropertyChange(false);
                         }
 
-                        if (lanvenoProCameraManager.ActiveCamera.IsAborted)
+                        if (fliProCameraManager.ActiveCamera.IsAborted)
                         {
                             PostStatus("Aborted.");
                         }
                         else if (DoneLinear)
                         {
                             PostStatus("Straight line found.");
-                            PostStatus("Final GainRatio: " + lanvenoProCameraManager.ActiveCamera.GainRatio.ToString("0.00") + " Final Offset: " + lanvenoProCameraManager.ActiveCamera.LineOffset.ToString());
+                            PostStatus("Final GainRatio: " + fliProCameraManager.ActiveCamera.GainRatio.ToString("0.00") + " Final Offset: " + fliProCameraManager.ActiveCamera.LineOffset.ToString());
                         }
                         else
                         {
                             PostStatus("Performing Linear Exposure Series.");
                         }
 
-                        while (!lanvenoProCameraManager.ActiveCamera.IsAborted && !DoneLinear)
+                        while (!fliProCameraManager.ActiveCamera.IsAborted && !DoneLinear)
                         {
                             ProcessLinearExposure(
                                 ref workArea, Times.Length, imageDelayInUnits, Times,
@@ -839,15 +839,15 @@ namespace SolbeRio.TestViewModel
                                 ref DCs, ref Sigmas, ref Slopes,
                                 SaveReferenceFrame_avg, SaveReferenceFrame2_avg, SaveReferenceFrame3_avg, SaveReferenceFrame, SaveReferenceFrame2, SaveReferenceFrame3);
 
-                            if (!lanvenoProCameraManager.ActiveCamera.IsAborted)
+                            if (!fliProCameraManager.ActiveCamera.IsAborted)
                             {
                                 if (SaveAllLinearExposureFiles && !string.IsNullOrEmpty(CSVFilePath))
                                 {
                                     // save off the data for future use
-                                    CSVClass CSV = WriteProcessImageListHeader(ref FileName, ref CSVFileName, true, lanvenoProCameraManager.ActiveCamera.HighGainIndex, lanvenoProCameraManager.ActiveCamera.LowGainIndex);
-                                    WriteProcessImageListArrays(LanvenoFrame.LanvenoImageType.ImageLowGainFrame, CSV, Times, Calc, LowMeans, LowSigmas, LowMeansADU2, LowSlopes, LowIntercepts, ref CSVFileName);
-                                    WriteProcessImageListArrays(LanvenoFrame.LanvenoImageType.ImageHighGainFrame, CSV, Times, Calc, HighMeans, HighSigmas, HighMeansADU2, HighSlopes, HighIntercepts, ref CSVFileName);
-                                    WriteProcessImageListArrays(LanvenoFrame.LanvenoImageType.ImageMergedFFP, CSV, Times, Calc, MeanHighsFlip, HighSigmasFlip, MeanHighADU2Flip, HighSlopesFlip, HighInterceptsFlip, ref CSVFileName);
+                                    CSVClass CSV = WriteProcessImageListHeader(ref FileName, ref CSVFileName, true, fliProCameraManager.ActiveCamera.HighGainIndex, fliProCameraManager.ActiveCamera.LowGainIndex);
+                                    WriteProcessImageListArrays(FliFrame.FliImageType.ImageLowGainFrame, CSV, Times, Calc, LowMeans, LowSigmas, LowMeansADU2, LowSlopes, LowIntercepts, ref CSVFileName);
+                                    WriteProcessImageListArrays(FliFrame.FliImageType.ImageHighGainFrame, CSV, Times, Calc, HighMeans, HighSigmas, HighMeansADU2, HighSlopes, HighIntercepts, ref CSVFileName);
+                                    WriteProcessImageListArrays(FliFrame.FliImageType.ImageMergedFFP, CSV, Times, Calc, MeanHighsFlip, HighSigmasFlip, MeanHighADU2Flip, HighSlopesFlip, HighInterceptsFlip, ref CSVFileName);
                                     CSV.UpdateCSV(FileName);
                                 }
 
@@ -871,7 +871,7 @@ namespace SolbeRio.TestViewModel
                                         // The Calculate is diverging
                                         PostStatus(runawayCalculation ? "The Merge calculation was diverging\nso process was aborted." : "Not enough valid data to Calculate.");
                                         MergeCalculateProgressString = "Failed";
-                                        lanvenoProCameraManager.ActiveCamera.IsAborted = true;
+                                        fliProCameraManager.ActiveCamera.IsAborted = true;
                                         break;
                                     }
 
@@ -907,19 +907,19 @@ namespace SolbeRio.TestViewModel
                                     }
                                 }
                             }
-                        } // while (!lanvenoProCameraManager.ActiveCamera.IsAborted && !DoneLinear)
+                        } // while (!fliProCameraManager.ActiveCamera.IsAborted && !DoneLinear)
 
-                        if (!lanvenoProCameraManager.ActiveCamera.IsAborted)
+                        if (!fliProCameraManager.ActiveCamera.IsAborted)
                         {
                             if (!string.IsNullOrEmpty(CSVFilePath))
                             {
-                                CSVClass CSV = WriteProcessImageListHeader(ref FileName, ref CSVFileName, true, lanvenoProCameraManager.ActiveCamera.HighGainIndex, lanvenoProCameraManager.ActiveCamera.LowGainIndex);
+                                CSVClass CSV = WriteProcessImageListHeader(ref FileName, ref CSVFileName, true, fliProCameraManager.ActiveCamera.HighGainIndex, fliProCameraManager.ActiveCamera.LowGainIndex);
                                 // write out the final stack
-                                WriteProcessImageListArrays(LanvenoFrame.LanvenoImageType.ImageLowGainFrame, CSV, Times, Calc, LowMeans, LowSigmas, LowMeansADU2, LowSlopes, LowIntercepts, ref CSVFileName);
-                                WriteProcessImageListArrays(LanvenoFrame.LanvenoImageType.ImageHighGainFrame, CSV, Times, Calc, HighMeans, HighSigmas, HighMeansADU2, HighSlopes, HighIntercepts, ref CSVFileName);
+                                WriteProcessImageListArrays(FliFrame.FliImageType.ImageLowGainFrame, CSV, Times, Calc, LowMeans, LowSigmas, LowMeansADU2, LowSlopes, LowIntercepts, ref CSVFileName);
+                                WriteProcessImageListArrays(FliFrame.FliImageType.ImageHighGainFrame, CSV, Times, Calc, HighMeans, HighSigmas, HighMeansADU2, HighSlopes, HighIntercepts, ref CSVFileName);
                                 // we want to cal the final merge with proper values
                                 UpdateMergeWithCorrectGainAndOffset(HighMeans, HighSigmas, LowMeans, LowSigmas, MeanHighsFlip, HighSigmasFlip);
-                                WriteProcessImageListArrays(LanvenoFrame.LanvenoImageType.ImageMergedFFP, CSV, Times, Calc, MeanHighsFlip, HighSigmasFlip, MeanHighADU2Flip, HighSlopesFlip, HighInterceptsFlip, ref CSVFileName);
+                                WriteProcessImageListArrays(FliFrame.FliImageType.ImageMergedFFP, CSV, Times, Calc, MeanHighsFlip, HighSigmasFlip, MeanHighADU2Flip, HighSlopesFlip, HighInterceptsFlip, ref CSVFileName);
                                 CSV.UpdateCSV(FileName);
                             }
                         }
@@ -954,7 +954,7 @@ namespace SolbeRio.TestViewModel
                         // Temp 3
                         temp3Done = true;
                         allDone = true;
-                        if (!lanvenoProCameraManager.ActiveCamera.IsAborted)
+                        if (!fliProCameraManager.ActiveCamera.IsAborted)
                         {
                             System.Windows.MessageBox.Show("The Merge values have been successsfully calculated.\nYou will still need to write them to the camera to save these as Defaults.", "Merge Calculate Complete", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning, System.Windows.MessageBoxResult.OK, System.Windows.MessageBoxOptions.DefaultDesktopOnly);
                         }
@@ -968,20 +968,20 @@ namespace SolbeRio.TestViewModel
 
             // Every setting changed by the run is restored, whether it finished, failed or was
             // aborted. The early returns above skip this restore.
-            lanvenoProCameraManager.ActiveCamera.MergeOverride = SaveMergeOverride;
-            lanvenoProCameraManager.ActiveCamera.FrameType = saveFrameType;
-            lanvenoProCameraManager.ActiveCamera.FrameCountType = saveFrameCount;
-            lanvenoProCameraManager.IsCheckedAllImages = SaveIsCheckedAllImages;
-            lanvenoProCameraManager.IsCheckedHighImagesOnly = SaveIsCheckedHighImagesOnly;
-            lanvenoProCameraManager.IsCheckedLowImagesOnly = SaveIsCheckedLowImagesOnly;
-            lanvenoProCameraManager.IsCheckedMergedImagesOnly = SaveIsCheckedMergedImagesOnly;
-            lanvenoProCameraManager.ActiveCamera.ExposureTime = SaveExposureTime;
-            lanvenoProCameraManager.ActiveCamera.ExposureDelayTime = SaveExposureDelayTime;
-            lanvenoProCameraManager.ActiveCamera.ExposureUnits = SaveExposureUnits;
-            lanvenoProCameraManager.ActiveCamera.ExposureDelayUnits = SaveExposureDelayUnits;
-            lanvenoProCameraManager.ActiveCamera.ManualShutterControlEnabled = saveManualShutterControl;
-            lanvenoProCameraManager.ActiveCamera.Shutter = saveShutterControl;
-            lanvenoProCameraManager.ActiveCamera.TargetTemperature = SaveTargetTemperature;
+            fliProCameraManager.ActiveCamera.MergeOverride = SaveMergeOverride;
+            fliProCameraManager.ActiveCamera.FrameType = saveFrameType;
+            fliProCameraManager.ActiveCamera.FrameCountType = saveFrameCount;
+            fliProCameraManager.IsCheckedAllImages = SaveIsCheckedAllImages;
+            fliProCameraManager.IsCheckedHighImagesOnly = SaveIsCheckedHighImagesOnly;
+            fliProCameraManager.IsCheckedLowImagesOnly = SaveIsCheckedLowImagesOnly;
+            fliProCameraManager.IsCheckedMergedImagesOnly = SaveIsCheckedMergedImagesOnly;
+            fliProCameraManager.ActiveCamera.ExposureTime = SaveExposureTime;
+            fliProCameraManager.ActiveCamera.ExposureDelayTime = SaveExposureDelayTime;
+            fliProCameraManager.ActiveCamera.ExposureUnits = SaveExposureUnits;
+            fliProCameraManager.ActiveCamera.ExposureDelayUnits = SaveExposureDelayUnits;
+            fliProCameraManager.ActiveCamera.ManualShutterControlEnabled = saveManualShutterControl;
+            fliProCameraManager.ActiveCamera.Shutter = saveShutterControl;
+            fliProCameraManager.ActiveCamera.TargetTemperature = SaveTargetTemperature;
             NumberOfTestFrames = saveNumberOfTestFrames;
             Logarithmic = saveLogarithmic;
             LowEnd = saveLowEnd;
@@ -989,27 +989,27 @@ namespace SolbeRio.TestViewModel
             LinearDistribution = saveLinearDistribution;
             MinimumSignalFitADU = saveMinimumSignalFitADU;
             MaximumSignalFitADU = saveMaximumSignalFitADU;
-            lanvenoProCameraManager.SubtractReferenceFiles = saveSubtractReferenceFiles;
-            lanvenoProCameraManager.ActiveCamera.LEDOn = saveLEDOn;
-            lanvenoProCameraManager.ActiveCamera.LEDOff = saveLEDOff;
+            fliProCameraManager.SubtractReferenceFiles = saveSubtractReferenceFiles;
+            fliProCameraManager.ActiveCamera.LEDOn = saveLEDOn;
+            fliProCameraManager.ActiveCamera.LEDOff = saveLEDOff;
             LEDOnDuringExposure = saveLEDOnDuringExposure;
-            lanvenoProCameraManager.ActiveCamera.LEDOnDuration = saveLEDOnDuration;
-            lanvenoProCameraManager.ActiveCamera.IsCheckedWholeImage = saveIsCheckedWholeImage;
-            lanvenoProCameraManager.ActiveCamera.IsCheckedCustom = saveIsCheckedCustom;
-            lanvenoProCameraManager.ActiveCamera.ImageUpperLeftX = saveImageUpperLeftX;
-            lanvenoProCameraManager.ActiveCamera.ImageUpperLeftY = saveImageUpperLeftY;
-            lanvenoProCameraManager.ActiveCamera.ImageWidth = saveImageWidth;
-            lanvenoProCameraManager.ActiveCamera.ImageHeight = saveImageHeight;
+            fliProCameraManager.ActiveCamera.LEDOnDuration = saveLEDOnDuration;
+            fliProCameraManager.ActiveCamera.IsCheckedWholeImage = saveIsCheckedWholeImage;
+            fliProCameraManager.ActiveCamera.IsCheckedCustom = saveIsCheckedCustom;
+            fliProCameraManager.ActiveCamera.ImageUpperLeftX = saveImageUpperLeftX;
+            fliProCameraManager.ActiveCamera.ImageUpperLeftY = saveImageUpperLeftY;
+            fliProCameraManager.ActiveCamera.ImageWidth = saveImageWidth;
+            fliProCameraManager.ActiveCamera.ImageHeight = saveImageHeight;
 
-            lanvenoProCameraManager.StatusProgressFinished();
-            lanvenoProCameraManager.PublishStatus(MergeCalculateProgressString, true);
+            fliProCameraManager.StatusProgressFinished();
+            fliProCameraManager.PublishStatus(MergeCalculateProgressString, true);
             routineActive = false;
 
             // Success is reported as the absence of an abort, and background frame parsing is
             // restarted.
-            lanvenoProCameraManager.OnActiveJobCompleteAction(new LanvenoProCameraManager.ActiveJobCompleteEventArgs(!lanvenoProCameraManager.ActiveCamera.IsAborted, null));
+            fliProCameraManager.OnActiveJobCompleteAction(new FliProCameraManager.ActiveJobCompleteEventArgs(!fliProCameraManager.ActiveCamera.IsAborted, null));
 
-            lanvenoProCameraManager.ActiveCamera.StartBackgroundFrameParsing(LanvenoProCamera.PurgeActionEnum.StartAcquisition);
+            fliProCameraManager.ActiveCamera.StartBackgroundFrameParsing(FliProCamera.PurgeActionEnum.StartAcquisition);
         }// private void MergeCalculate()
     }
 }

@@ -10,8 +10,8 @@ using DalnoVel;
 using CalteBex.Event;
 using ZalneNia;
 using CalteBex.Interfaces.PrometheusRemoteCamera;
-using LanvenoLibrary.PrometheusRemoteCamera.Imaging;
-using static DrataNo.LanvenoProCameraManager;
+using FliLibrary.PrometheusRemoteCamera.Imaging;
+using static DrataNo.FliProCameraManager;
 
 
 namespace SolbeRio.TestViewModel
@@ -35,7 +35,7 @@ namespace SolbeRio.TestViewModel
             // sample crosses it, startIndex stays 0 and the guard below rejects the series.
             for (int index = 0; index < highSig[0].Length; index++)
             {
-                if (highSig[0][index] > lanvenoProCameraManager.ActiveCamera.HighLowThreshold)
+                if (highSig[0][index] > fliProCameraManager.ActiveCamera.HighLowThreshold)
                 {
                     startIndex = index;
                     break;
@@ -108,7 +108,7 @@ namespace SolbeRio.TestViewModel
             sloperatio = (vara1 - varb1) / vara1;
 
             // Determine new lineoffset
-            double val = lanvenoProCameraManager.ActiveCamera.HighLowThreshold * lanvenoProCameraManager.ActiveCamera.ActiveElectronsPerCountHigh;
+            double val = fliProCameraManager.ActiveCamera.HighLowThreshold * fliProCameraManager.ActiveCamera.ActiveElectronsPerCountHigh;
 
             double highline;
             double lowline;
@@ -140,7 +140,7 @@ namespace SolbeRio.TestViewModel
                         {
                             if (Math.Abs(sloperatio) <= Math.Abs(BestFitSlopeDiffPercent) || LockGainRatio)
                             {
-                                BestFitGainRatio = lanvenoProCameraManager.ActiveCamera.GainRatio;
+                                BestFitGainRatio = fliProCameraManager.ActiveCamera.GainRatio;
                                 BestFitSlopeDiffPercent = sloperatio;
                                 BestFitLineOffset = Temperature1Checked ? cpvm.LineOffset1 : Temperature2Checked ? cpvm.LineOffset2 : cpvm.LineOffset3;
                                 BestFitInterceptDiff = (lowline - highline) / highline;
@@ -154,23 +154,23 @@ namespace SolbeRio.TestViewModel
                         // temperature is recorded rounded to 0.1.
                         if (Temperature1Checked)
                         {
-                            cpvm.Temperature1 = lanvenoProCameraManager.ActiveCamera.Temperature1 = Math.Round(lanvenoProCameraManager.ActiveCamera.Temperature, 1);
-                            cpvm.LineOffset1 = (int)(lanvenoProCameraManager.ActiveCamera.LineOffset1 = (int)BestFitLineOffset);
-                            lanvenoProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
+                            cpvm.Temperature1 = fliProCameraManager.ActiveCamera.Temperature1 = Math.Round(fliProCameraManager.ActiveCamera.Temperature, 1);
+                            cpvm.LineOffset1 = (int)(fliProCameraManager.ActiveCamera.LineOffset1 = (int)BestFitLineOffset);
+                            fliProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
                         }
 
                         else if (Temperature2Checked)
                         {
-                            cpvm.Temperature2 = lanvenoProCameraManager.ActiveCamera.Temperature2 = Math.Round(lanvenoProCameraManager.ActiveCamera.Temperature, 1);
-                            cpvm.LineOffset2 = (int)(lanvenoProCameraManager.ActiveCamera.LineOffset2 = (int)BestFitLineOffset);
-                            lanvenoProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
+                            cpvm.Temperature2 = fliProCameraManager.ActiveCamera.Temperature2 = Math.Round(fliProCameraManager.ActiveCamera.Temperature, 1);
+                            cpvm.LineOffset2 = (int)(fliProCameraManager.ActiveCamera.LineOffset2 = (int)BestFitLineOffset);
+                            fliProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
                         }
 
                         else
                         {
-                            cpvm.Temperature3 = lanvenoProCameraManager.ActiveCamera.Temperature3 = Math.Round(lanvenoProCameraManager.ActiveCamera.Temperature, 1);
-                            cpvm.LineOffset3 = (int)(lanvenoProCameraManager.ActiveCamera.LineOffset3 = (int)BestFitLineOffset);
-                            lanvenoProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
+                            cpvm.Temperature3 = fliProCameraManager.ActiveCamera.Temperature3 = Math.Round(fliProCameraManager.ActiveCamera.Temperature, 1);
+                            cpvm.LineOffset3 = (int)(fliProCameraManager.ActiveCamera.LineOffset3 = (int)BestFitLineOffset);
+                            fliProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
                         }
 
                         
@@ -185,28 +185,28 @@ namespace SolbeRio.TestViewModel
                 {
                     if (Temperature1Checked)
                     {
-                        cpvm.Temperature1 = lanvenoProCameraManager.ActiveCamera.Temperature1 = Math.Round(lanvenoProCameraManager.ActiveCamera.Temperature, 1);
-                        cpvm.LineOffset1 = (int)(lanvenoProCameraManager.ActiveCamera.LineOffset1 = (int)BestFitLineOffset);
-                        lanvenoProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
+                        cpvm.Temperature1 = fliProCameraManager.ActiveCamera.Temperature1 = Math.Round(fliProCameraManager.ActiveCamera.Temperature, 1);
+                        cpvm.LineOffset1 = (int)(fliProCameraManager.ActiveCamera.LineOffset1 = (int)BestFitLineOffset);
+                        fliProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
                     }
 
                     else if (Temperature2Checked)
                     {
-                        cpvm.Temperature2 = lanvenoProCameraManager.ActiveCamera.Temperature2 = Math.Round(lanvenoProCameraManager.ActiveCamera.Temperature, 1);
-                        cpvm.LineOffset2 = (int)(lanvenoProCameraManager.ActiveCamera.LineOffset2 = (int)BestFitLineOffset);
-                        lanvenoProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
+                        cpvm.Temperature2 = fliProCameraManager.ActiveCamera.Temperature2 = Math.Round(fliProCameraManager.ActiveCamera.Temperature, 1);
+                        cpvm.LineOffset2 = (int)(fliProCameraManager.ActiveCamera.LineOffset2 = (int)BestFitLineOffset);
+                        fliProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
                     }
 
                     else
                     {
-                        cpvm.Temperature3 = lanvenoProCameraManager.ActiveCamera.Temperature3 = Math.Round(lanvenoProCameraManager.ActiveCamera.Temperature, 1);
-                        cpvm.LineOffset3 = (int)(lanvenoProCameraManager.ActiveCamera.LineOffset3 = (int)BestFitLineOffset);
-                        lanvenoProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
+                        cpvm.Temperature3 = fliProCameraManager.ActiveCamera.Temperature3 = Math.Round(fliProCameraManager.ActiveCamera.Temperature, 1);
+                        cpvm.LineOffset3 = (int)(fliProCameraManager.ActiveCamera.LineOffset3 = (int)BestFitLineOffset);
+                        fliProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
                     }
 
                     if (!LockGainRatio)
                     {
-                        lanvenoProCameraManager.ActiveCamera.GainRatio = BestFitGainRatio;
+                        fliProCameraManager.ActiveCamera.GainRatio = BestFitGainRatio;
                     }
                    
 
@@ -218,7 +218,7 @@ namespace SolbeRio.TestViewModel
                 {
                     if (Math.Abs(sloperatio * 100) <= (GainRatioTargetPercent) || LockGainRatio)
                     {
-                        BestFitGainRatio = lanvenoProCameraManager.ActiveCamera.GainRatio;
+                        BestFitGainRatio = fliProCameraManager.ActiveCamera.GainRatio;
                         BestFitSlopeDiffPercent = sloperatio;
                         BestFitLineOffset = Temperature1Checked ? cpvm.LineOffset1 : Temperature2Checked ? cpvm.LineOffset2 : cpvm.LineOffset3;                        
                         BestFitInterceptDiff = (lowline - highline) / highline;
@@ -233,28 +233,28 @@ namespace SolbeRio.TestViewModel
                 {
                     if (Temperature1Checked)
                     {
-                        cpvm.Temperature1 = lanvenoProCameraManager.ActiveCamera.Temperature1 = Math.Round(lanvenoProCameraManager.ActiveCamera.Temperature, 1);
-                        cpvm.LineOffset1 = (int)(lanvenoProCameraManager.ActiveCamera.LineOffset1 = (int)BestFitLineOffset);
-                        lanvenoProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
+                        cpvm.Temperature1 = fliProCameraManager.ActiveCamera.Temperature1 = Math.Round(fliProCameraManager.ActiveCamera.Temperature, 1);
+                        cpvm.LineOffset1 = (int)(fliProCameraManager.ActiveCamera.LineOffset1 = (int)BestFitLineOffset);
+                        fliProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
                     }
 
                     else if (Temperature2Checked)
                     {
-                        cpvm.Temperature2 = lanvenoProCameraManager.ActiveCamera.Temperature2 = Math.Round(lanvenoProCameraManager.ActiveCamera.Temperature, 1);
-                        cpvm.LineOffset2 = (int)(lanvenoProCameraManager.ActiveCamera.LineOffset2 = (int)BestFitLineOffset);
-                        lanvenoProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
+                        cpvm.Temperature2 = fliProCameraManager.ActiveCamera.Temperature2 = Math.Round(fliProCameraManager.ActiveCamera.Temperature, 1);
+                        cpvm.LineOffset2 = (int)(fliProCameraManager.ActiveCamera.LineOffset2 = (int)BestFitLineOffset);
+                        fliProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
                     }
 
                     else
                     {
-                        cpvm.Temperature3 = lanvenoProCameraManager.ActiveCamera.Temperature3 = Math.Round(lanvenoProCameraManager.ActiveCamera.Temperature, 1);
-                        cpvm.LineOffset3 = (int)(lanvenoProCameraManager.ActiveCamera.LineOffset3 = (int)BestFitLineOffset);
-                        lanvenoProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
+                        cpvm.Temperature3 = fliProCameraManager.ActiveCamera.Temperature3 = Math.Round(fliProCameraManager.ActiveCamera.Temperature, 1);
+                        cpvm.LineOffset3 = (int)(fliProCameraManager.ActiveCamera.LineOffset3 = (int)BestFitLineOffset);
+                        fliProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
                     }
 
                     if (!LockGainRatio)
                     {
-                        lanvenoProCameraManager.ActiveCamera.GainRatio = BestFitGainRatio;
+                        fliProCameraManager.ActiveCamera.GainRatio = BestFitGainRatio;
                     }
                     
 
@@ -269,7 +269,7 @@ namespace SolbeRio.TestViewModel
                     (Math.Abs(Math.Round(sloperatio * 100,2)) <= Math.Abs(Math.Round(BestFitSlopeDiffPercent * 100,2)) && Math.Abs((lowline - highline)/highline) < Math.Abs(BestFitInterceptDiff)))
                 {
                     // There is a bug with slope diff percent of 0.0000 != -0.0000
-                    BestFitGainRatio = lanvenoProCameraManager.ActiveCamera.GainRatio;
+                    BestFitGainRatio = fliProCameraManager.ActiveCamera.GainRatio;
                     BestFitSlopeDiffPercent = sloperatio;
                     BestFitLineOffset = Temperature1Checked ? cpvm.LineOffset1 : Temperature2Checked ? cpvm.LineOffset2 : cpvm.LineOffset3;
                     BestFitInterceptDiff = (lowline - highline) / highline;
@@ -280,40 +280,40 @@ namespace SolbeRio.TestViewModel
                     // When no improvement is found, the stored best gain ratio is applied and
                     // locked. Later calls then take the offset-only branch.
                     sloperatio = 0;
-                    lanvenoProCameraManager.ActiveCamera.GainRatio = BestFitGainRatio;
-                    cpvm.GainRatio = Math.Round(lanvenoProCameraManager.ActiveCamera.GainRatio,2);
+                    fliProCameraManager.ActiveCamera.GainRatio = BestFitGainRatio;
+                    cpvm.GainRatio = Math.Round(fliProCameraManager.ActiveCamera.GainRatio,2);
 
                     InternalLockGainRatio = true;
 
                     // Integer division halves the offset difference. For example, 7 - 2 = 5 gives
                     // 2.
-                    interceptDiff = (BestFitLineOffset - lanvenoProCameraManager.ActiveCamera.LineOffset ) / 2;
+                    interceptDiff = (BestFitLineOffset - fliProCameraManager.ActiveCamera.LineOffset ) / 2;
                     // BestFitInterceptDiff is a fraction, while LineOffsetDiff is compared against
                     // percent elsewhere. This check uses them without scaling.
                     if (Math.Abs(BestFitInterceptDiff) <= LineOffsetDiff)
                     {
                         if (Temperature1Checked)
                         {
-                            cpvm.Temperature1 = lanvenoProCameraManager.ActiveCamera.Temperature1 = Math.Round(lanvenoProCameraManager.ActiveCamera.Temperature, 1);
-                            cpvm.LineOffset1 = (int)(lanvenoProCameraManager.ActiveCamera.LineOffset1 = (int)BestFitLineOffset);
-                            lanvenoProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
+                            cpvm.Temperature1 = fliProCameraManager.ActiveCamera.Temperature1 = Math.Round(fliProCameraManager.ActiveCamera.Temperature, 1);
+                            cpvm.LineOffset1 = (int)(fliProCameraManager.ActiveCamera.LineOffset1 = (int)BestFitLineOffset);
+                            fliProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
                         }
 
                         else if (Temperature2Checked)
                         {
-                            cpvm.Temperature2 = lanvenoProCameraManager.ActiveCamera.Temperature2 = Math.Round(lanvenoProCameraManager.ActiveCamera.Temperature, 1);
-                            cpvm.LineOffset2 =(int)(lanvenoProCameraManager.ActiveCamera.LineOffset2 = (int)BestFitLineOffset);
-                            lanvenoProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
+                            cpvm.Temperature2 = fliProCameraManager.ActiveCamera.Temperature2 = Math.Round(fliProCameraManager.ActiveCamera.Temperature, 1);
+                            cpvm.LineOffset2 =(int)(fliProCameraManager.ActiveCamera.LineOffset2 = (int)BestFitLineOffset);
+                            fliProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
                         }
 
                         else
                         {
-                            cpvm.Temperature3 = lanvenoProCameraManager.ActiveCamera.Temperature3 = Math.Round(lanvenoProCameraManager.ActiveCamera.Temperature, 1);
-                            cpvm.LineOffset3 = (int)(lanvenoProCameraManager.ActiveCamera.LineOffset3 = (int)BestFitLineOffset);
-                            lanvenoProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
+                            cpvm.Temperature3 = fliProCameraManager.ActiveCamera.Temperature3 = Math.Round(fliProCameraManager.ActiveCamera.Temperature, 1);
+                            cpvm.LineOffset3 = (int)(fliProCameraManager.ActiveCamera.LineOffset3 = (int)BestFitLineOffset);
+                            fliProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
                         }
 
-                        lanvenoProCameraManager.ActiveCamera.GainRatio = BestFitGainRatio;
+                        fliProCameraManager.ActiveCamera.GainRatio = BestFitGainRatio;
 
                         straightLineFound = true;
                     }
@@ -327,35 +327,35 @@ namespace SolbeRio.TestViewModel
             else if (BestFitGainRatioFound)
             {
                 sloperatio = 0;
-                lanvenoProCameraManager.ActiveCamera.GainRatio = BestFitGainRatio;
-                cpvm.GainRatio = Math.Round(lanvenoProCameraManager.ActiveCamera.GainRatio,2);
+                fliProCameraManager.ActiveCamera.GainRatio = BestFitGainRatio;
+                cpvm.GainRatio = Math.Round(fliProCameraManager.ActiveCamera.GainRatio,2);
 
                 InternalLockGainRatio = true;
-                interceptDiff = (BestFitLineOffset - lanvenoProCameraManager.ActiveCamera.LineOffset) / 2;
+                interceptDiff = (BestFitLineOffset - fliProCameraManager.ActiveCamera.LineOffset) / 2;
                 if (Math.Abs(BestFitInterceptDiff) <= LineOffsetDiff)
                 {
                     if (Temperature1Checked)
                     {
-                        cpvm.Temperature1 = lanvenoProCameraManager.ActiveCamera.Temperature1 = Math.Round(lanvenoProCameraManager.ActiveCamera.Temperature, 1);
-                        cpvm.LineOffset1 = (int)(lanvenoProCameraManager.ActiveCamera.LineOffset1 = (int)BestFitLineOffset);
-                        lanvenoProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
+                        cpvm.Temperature1 = fliProCameraManager.ActiveCamera.Temperature1 = Math.Round(fliProCameraManager.ActiveCamera.Temperature, 1);
+                        cpvm.LineOffset1 = (int)(fliProCameraManager.ActiveCamera.LineOffset1 = (int)BestFitLineOffset);
+                        fliProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
                     }
 
                     else if (Temperature2Checked)
                     {
-                        cpvm.Temperature2 = lanvenoProCameraManager.ActiveCamera.Temperature2 = Math.Round(lanvenoProCameraManager.ActiveCamera.Temperature, 1);
-                        cpvm.LineOffset2 = (int)(lanvenoProCameraManager.ActiveCamera.LineOffset2 = (int)BestFitLineOffset);
-                        lanvenoProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
+                        cpvm.Temperature2 = fliProCameraManager.ActiveCamera.Temperature2 = Math.Round(fliProCameraManager.ActiveCamera.Temperature, 1);
+                        cpvm.LineOffset2 = (int)(fliProCameraManager.ActiveCamera.LineOffset2 = (int)BestFitLineOffset);
+                        fliProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
                     }
 
                     else
                     {
-                        cpvm.Temperature3 = lanvenoProCameraManager.ActiveCamera.Temperature3 = Math.Round(lanvenoProCameraManager.ActiveCamera.Temperature, 1);
-                        cpvm.LineOffset3 = (int)(lanvenoProCameraManager.ActiveCamera.LineOffset3 = (int)BestFitLineOffset);
-                        lanvenoProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
+                        cpvm.Temperature3 = fliProCameraManager.ActiveCamera.Temperature3 = Math.Round(fliProCameraManager.ActiveCamera.Temperature, 1);
+                        cpvm.LineOffset3 = (int)(fliProCameraManager.ActiveCamera.LineOffset3 = (int)BestFitLineOffset);
+                        fliProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
                     }
 
-                    lanvenoProCameraManager.ActiveCamera.GainRatio = BestFitGainRatio;
+                    fliProCameraManager.ActiveCamera.GainRatio = BestFitGainRatio;
 
                     straightLineFound = true;
                 }
@@ -371,7 +371,7 @@ namespace SolbeRio.TestViewModel
             if (straightLineFound) 
             {
                 PostStatus("Straight line found.");
-                PostStatus("Final GainRatio: " + lanvenoProCameraManager.ActiveCamera.GainRatio.ToString("0.00") +" Final Offset: "+BestFitLineOffset.ToString()); 
+                PostStatus("Final GainRatio: " + fliProCameraManager.ActiveCamera.GainRatio.ToString("0.00") +" Final Offset: "+BestFitLineOffset.ToString()); 
             }
             else
             {
@@ -386,33 +386,33 @@ namespace SolbeRio.TestViewModel
                 {
                     // The gain ratio is scaled by the slope mismatch. For example, 10.0 with a
                     // mismatch of 0.05 becomes 10.5.
-                    lanvenoProCameraManager.ActiveCamera.GainRatio = lanvenoProCameraManager.ActiveCamera.GainRatio + lanvenoProCameraManager.ActiveCamera.GainRatio * sloperatio;
-                    cpvm.GainRatio = Math.Round(lanvenoProCameraManager.ActiveCamera.GainRatio, 2);
+                    fliProCameraManager.ActiveCamera.GainRatio = fliProCameraManager.ActiveCamera.GainRatio + fliProCameraManager.ActiveCamera.GainRatio * sloperatio;
+                    cpvm.GainRatio = Math.Round(fliProCameraManager.ActiveCamera.GainRatio, 2);
                 }
 
                 // The rounded intercept gap is added to the checked slot's offset. The camera's
                 // active offset, the slot, and the view model are kept equal.
                 if (Temperature1Checked)
                 {
-                    lanvenoProCameraManager.ActiveCamera.LineOffset = cpvm.LineOffset1 = (lanvenoProCameraManager.ActiveCamera.LineOffset1 = lanvenoProCameraManager.ActiveCamera.LineOffset1 + (int)Math.Round(interceptDiff, 0));
+                    fliProCameraManager.ActiveCamera.LineOffset = cpvm.LineOffset1 = (fliProCameraManager.ActiveCamera.LineOffset1 = fliProCameraManager.ActiveCamera.LineOffset1 + (int)Math.Round(interceptDiff, 0));
                 }
                 else if (Temperature2Checked)
                 {
-                    lanvenoProCameraManager.ActiveCamera.LineOffset = cpvm.LineOffset2 = (lanvenoProCameraManager.ActiveCamera.LineOffset2 = lanvenoProCameraManager.ActiveCamera.LineOffset2 + (int)Math.Round(interceptDiff, 0));
+                    fliProCameraManager.ActiveCamera.LineOffset = cpvm.LineOffset2 = (fliProCameraManager.ActiveCamera.LineOffset2 = fliProCameraManager.ActiveCamera.LineOffset2 + (int)Math.Round(interceptDiff, 0));
                 }
                 else
                 {
-                    lanvenoProCameraManager.ActiveCamera.LineOffset = cpvm.LineOffset3 = (lanvenoProCameraManager.ActiveCamera.LineOffset3 = lanvenoProCameraManager.ActiveCamera.LineOffset3 + (int)Math.Round(interceptDiff, 0));
+                    fliProCameraManager.ActiveCamera.LineOffset = cpvm.LineOffset3 = (fliProCameraManager.ActiveCamera.LineOffset3 = fliProCameraManager.ActiveCamera.LineOffset3 + (int)Math.Round(interceptDiff, 0));
                 }
                 
-                PostStatus("New GainRatio: " + lanvenoProCameraManager.ActiveCamera.GainRatio.ToString("0.000") + " New Offset:" + lanvenoProCameraManager.ActiveCamera.LineOffset);
+                PostStatus("New GainRatio: " + fliProCameraManager.ActiveCamera.GainRatio.ToString("0.000") + " New Offset:" + fliProCameraManager.ActiveCamera.LineOffset);
           
             }
 
             // A gain ratio more than 80% away, or an offset more than 100% away, from the
             // calculated values is treated as runaway. A CalculatedLineOffset of 0 divides by zero
             // here.
-            if (Math.Abs(CalculatedGainRatio - lanvenoProCameraManager.ActiveCamera.GainRatio) / CalculatedGainRatio > 0.8 || Math.Abs(CalculatedLineOffset - lanvenoProCameraManager.ActiveCamera.LineOffset) / CalculatedLineOffset > 1)
+            if (Math.Abs(CalculatedGainRatio - fliProCameraManager.ActiveCamera.GainRatio) / CalculatedGainRatio > 0.8 || Math.Abs(CalculatedLineOffset - fliProCameraManager.ActiveCamera.LineOffset) / CalculatedLineOffset > 1)
             {
                 retVal = false;
                 runawayCalculation = true;
@@ -434,7 +434,7 @@ namespace SolbeRio.TestViewModel
 
             for (int index = 0; index < highSig[0].Length; index++)
             {
-                if (highSig[0][index] > lanvenoProCameraManager.ActiveCamera.HighLowThreshold)
+                if (highSig[0][index] > fliProCameraManager.ActiveCamera.HighLowThreshold)
                 {
                     startIndex = index;
                     break;
@@ -483,7 +483,7 @@ namespace SolbeRio.TestViewModel
 
             // For this sensor type, the low-signal window shrinks from the top end instead of the
             // start.
-            if (lanvenoProCameraManager.ActiveCamera.DeviceType == DrataNo.LanvenoPro.FPRODEVICETYPE.GSENSE6060BSIInGaAs.GetHashCode())     // Lower signal side has only 6 values. It uses a separate algorithm.
+            if (fliProCameraManager.ActiveCamera.DeviceType == DrataNo.FliPro.FPRODEVICETYPE.GSENSE6060BSIInGaAs.GetHashCode())     // Lower signal side has only 6 values. It uses a separate algorithm.
             {
                 // grower + 1 < end keeps at least two points in the fit, so the loop stops even if
                 // the target R² is never reached.
@@ -515,7 +515,7 @@ namespace SolbeRio.TestViewModel
             sloperatio = (vara1 - varb1) / vara1;
 
             // Determine new lineoffset
-            double val = lanvenoProCameraManager.ActiveCamera.HighLowThreshold * lanvenoProCameraManager.ActiveCamera.ActiveElectronsPerCountHigh;
+            double val = fliProCameraManager.ActiveCamera.HighLowThreshold * fliProCameraManager.ActiveCamera.ActiveElectronsPerCountHigh;
 
             double highline;
             double lowline;
@@ -529,7 +529,7 @@ namespace SolbeRio.TestViewModel
                 if (Math.Abs((lowline - highline) / highline * 100) <= Math.Abs(BestFitInterceptDiff * 100))
                 {
                     BestFitLineOffsetFound = true;
-                    BestFitGainRatio = lanvenoProCameraManager.ActiveCamera.GainRatio;
+                    BestFitGainRatio = fliProCameraManager.ActiveCamera.GainRatio;
                     BestFitSlopeDiffPercent = sloperatio;
                     BestFitLineOffset = Temperature1Checked ? cpvm.LineOffset1 : Temperature2Checked ? cpvm.LineOffset2 : cpvm.LineOffset3;
                     BestFitInterceptDiff = (lowline - highline) / highline;
@@ -540,28 +540,28 @@ namespace SolbeRio.TestViewModel
                     InternalLockGainRatio = false;
                     if (Temperature1Checked)
                     {
-                        cpvm.Temperature1 = lanvenoProCameraManager.ActiveCamera.Temperature1 = Math.Round(lanvenoProCameraManager.ActiveCamera.Temperature, 1);
-                        cpvm.LineOffset1 = (int)(lanvenoProCameraManager.ActiveCamera.LineOffset1 = (int)BestFitLineOffset);
-                        lanvenoProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
+                        cpvm.Temperature1 = fliProCameraManager.ActiveCamera.Temperature1 = Math.Round(fliProCameraManager.ActiveCamera.Temperature, 1);
+                        cpvm.LineOffset1 = (int)(fliProCameraManager.ActiveCamera.LineOffset1 = (int)BestFitLineOffset);
+                        fliProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
                     }
 
                     else if (Temperature2Checked)
                     {
-                        cpvm.Temperature2 = lanvenoProCameraManager.ActiveCamera.Temperature2 = Math.Round(lanvenoProCameraManager.ActiveCamera.Temperature, 1);
-                        cpvm.LineOffset2 = (int)(lanvenoProCameraManager.ActiveCamera.LineOffset2 = (int)BestFitLineOffset);
-                        lanvenoProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
+                        cpvm.Temperature2 = fliProCameraManager.ActiveCamera.Temperature2 = Math.Round(fliProCameraManager.ActiveCamera.Temperature, 1);
+                        cpvm.LineOffset2 = (int)(fliProCameraManager.ActiveCamera.LineOffset2 = (int)BestFitLineOffset);
+                        fliProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
                     }
 
                     else
                     {
-                        cpvm.Temperature3 = lanvenoProCameraManager.ActiveCamera.Temperature3 = Math.Round(lanvenoProCameraManager.ActiveCamera.Temperature, 1);
-                        cpvm.LineOffset3 = (int)(lanvenoProCameraManager.ActiveCamera.LineOffset3 = (int)BestFitLineOffset);
-                        lanvenoProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
+                        cpvm.Temperature3 = fliProCameraManager.ActiveCamera.Temperature3 = Math.Round(fliProCameraManager.ActiveCamera.Temperature, 1);
+                        cpvm.LineOffset3 = (int)(fliProCameraManager.ActiveCamera.LineOffset3 = (int)BestFitLineOffset);
+                        fliProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
                     }
 
                     if (!LockGainRatio)
                     {
-                        lanvenoProCameraManager.ActiveCamera.GainRatio = BestFitGainRatio;
+                        fliProCameraManager.ActiveCamera.GainRatio = BestFitGainRatio;
 
                         // With the gain ratio free, the line is only reported straight if no best
                         // offset was recorded. Otherwise the next call keeps tuning.
@@ -584,7 +584,7 @@ namespace SolbeRio.TestViewModel
                     (Math.Abs(Math.Round(sloperatio * 100, 2)) <= Math.Abs(Math.Round(BestFitSlopeDiffPercent * 100, 2)) && Math.Abs((lowline - highline) / highline) < Math.Abs(BestFitInterceptDiff)))
                 {
                     // There is a bug with slope diff percent where 0.0000 != -0.0000
-                    BestFitGainRatio = lanvenoProCameraManager.ActiveCamera.GainRatio;
+                    BestFitGainRatio = fliProCameraManager.ActiveCamera.GainRatio;
                     BestFitSlopeDiffPercent = sloperatio;
                     BestFitLineOffset = Temperature1Checked ? cpvm.LineOffset1 : Temperature2Checked ? cpvm.LineOffset2 : cpvm.LineOffset3;
                     BestFitInterceptDiff = (lowline - highline) / highline;
@@ -592,8 +592,8 @@ namespace SolbeRio.TestViewModel
                 else  // If this algorithm is not converging soon, set gain ratio to the best fit gain ratio that was found so far, 
                 {
                     sloperatio = 0;
-                    lanvenoProCameraManager.ActiveCamera.GainRatio = BestFitGainRatio;
-                    cpvm.GainRatio = Math.Round(lanvenoProCameraManager.ActiveCamera.GainRatio, 2);
+                    fliProCameraManager.ActiveCamera.GainRatio = BestFitGainRatio;
+                    cpvm.GainRatio = Math.Round(fliProCameraManager.ActiveCamera.GainRatio, 2);
 
                     InternalLockGainRatio = true;
 
@@ -602,27 +602,27 @@ namespace SolbeRio.TestViewModel
                     BestFitLineOffsetFound = false;
 
 
-                    interceptDiff = (BestFitLineOffset - lanvenoProCameraManager.ActiveCamera.LineOffset) / 2;
+                    interceptDiff = (BestFitLineOffset - fliProCameraManager.ActiveCamera.LineOffset) / 2;
 
                     if (Temperature1Checked)
                     {
-                        cpvm.Temperature1 = lanvenoProCameraManager.ActiveCamera.Temperature1 = Math.Round(lanvenoProCameraManager.ActiveCamera.Temperature, 1);
-                        cpvm.LineOffset1 = (int)(lanvenoProCameraManager.ActiveCamera.LineOffset1 = (int)BestFitLineOffset);
-                        lanvenoProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
+                        cpvm.Temperature1 = fliProCameraManager.ActiveCamera.Temperature1 = Math.Round(fliProCameraManager.ActiveCamera.Temperature, 1);
+                        cpvm.LineOffset1 = (int)(fliProCameraManager.ActiveCamera.LineOffset1 = (int)BestFitLineOffset);
+                        fliProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
                     }
 
                     else if (Temperature2Checked)
                     {
-                        cpvm.Temperature2 = lanvenoProCameraManager.ActiveCamera.Temperature2 = Math.Round(lanvenoProCameraManager.ActiveCamera.Temperature, 1);
-                        cpvm.LineOffset2 = (int)(lanvenoProCameraManager.ActiveCamera.LineOffset2 = (int)BestFitLineOffset);
-                        lanvenoProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
+                        cpvm.Temperature2 = fliProCameraManager.ActiveCamera.Temperature2 = Math.Round(fliProCameraManager.ActiveCamera.Temperature, 1);
+                        cpvm.LineOffset2 = (int)(fliProCameraManager.ActiveCamera.LineOffset2 = (int)BestFitLineOffset);
+                        fliProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
                     }
 
                     else
                     {
-                        cpvm.Temperature3 = lanvenoProCameraManager.ActiveCamera.Temperature3 = Math.Round(lanvenoProCameraManager.ActiveCamera.Temperature, 1);
-                        cpvm.LineOffset3 = (int)(lanvenoProCameraManager.ActiveCamera.LineOffset3 = (int)BestFitLineOffset);
-                        lanvenoProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
+                        cpvm.Temperature3 = fliProCameraManager.ActiveCamera.Temperature3 = Math.Round(fliProCameraManager.ActiveCamera.Temperature, 1);
+                        cpvm.LineOffset3 = (int)(fliProCameraManager.ActiveCamera.LineOffset3 = (int)BestFitLineOffset);
+                        fliProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
                     }
 
                 }
@@ -632,40 +632,40 @@ namespace SolbeRio.TestViewModel
             else if (BestFitGainRatioFound)
             {
                 sloperatio = 0;
-                lanvenoProCameraManager.ActiveCamera.GainRatio = BestFitGainRatio;
-                cpvm.GainRatio = Math.Round(lanvenoProCameraManager.ActiveCamera.GainRatio, 2);
+                fliProCameraManager.ActiveCamera.GainRatio = BestFitGainRatio;
+                cpvm.GainRatio = Math.Round(fliProCameraManager.ActiveCamera.GainRatio, 2);
 
                 InternalLockGainRatio = true;
                 BestFitLineOffsetFound = false;
 
-                interceptDiff = (BestFitLineOffset - lanvenoProCameraManager.ActiveCamera.LineOffset) / 2;
+                interceptDiff = (BestFitLineOffset - fliProCameraManager.ActiveCamera.LineOffset) / 2;
 
                 if (Temperature1Checked)
                 {
-                    cpvm.Temperature1 = lanvenoProCameraManager.ActiveCamera.Temperature1 = Math.Round(lanvenoProCameraManager.ActiveCamera.Temperature, 1);
-                    cpvm.LineOffset1 = (int)(lanvenoProCameraManager.ActiveCamera.LineOffset1 = (int)BestFitLineOffset);
-                    lanvenoProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
+                    cpvm.Temperature1 = fliProCameraManager.ActiveCamera.Temperature1 = Math.Round(fliProCameraManager.ActiveCamera.Temperature, 1);
+                    cpvm.LineOffset1 = (int)(fliProCameraManager.ActiveCamera.LineOffset1 = (int)BestFitLineOffset);
+                    fliProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
                 }
 
                 else if (Temperature2Checked)
                 {
-                    cpvm.Temperature2 = lanvenoProCameraManager.ActiveCamera.Temperature2 = Math.Round(lanvenoProCameraManager.ActiveCamera.Temperature, 1);
-                    cpvm.LineOffset2 = (int)(lanvenoProCameraManager.ActiveCamera.LineOffset2 = (int)BestFitLineOffset);
-                    lanvenoProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
+                    cpvm.Temperature2 = fliProCameraManager.ActiveCamera.Temperature2 = Math.Round(fliProCameraManager.ActiveCamera.Temperature, 1);
+                    cpvm.LineOffset2 = (int)(fliProCameraManager.ActiveCamera.LineOffset2 = (int)BestFitLineOffset);
+                    fliProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
                 }
 
                 else
                 {
-                    cpvm.Temperature3 = lanvenoProCameraManager.ActiveCamera.Temperature3 = Math.Round(lanvenoProCameraManager.ActiveCamera.Temperature, 1);
-                    cpvm.LineOffset3 = (int)(lanvenoProCameraManager.ActiveCamera.LineOffset3 = (int)BestFitLineOffset);
-                    lanvenoProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
+                    cpvm.Temperature3 = fliProCameraManager.ActiveCamera.Temperature3 = Math.Round(fliProCameraManager.ActiveCamera.Temperature, 1);
+                    cpvm.LineOffset3 = (int)(fliProCameraManager.ActiveCamera.LineOffset3 = (int)BestFitLineOffset);
+                    fliProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
                 }
             }
 
             if (straightLineFound)
             {
                 PostStatus("Straight line found.");
-                PostStatus("Final GainRatio: " + lanvenoProCameraManager.ActiveCamera.GainRatio.ToString("0.00") + " Final Offset: " + BestFitLineOffset.ToString());
+                PostStatus("Final GainRatio: " + fliProCameraManager.ActiveCamera.GainRatio.ToString("0.00") + " Final Offset: " + BestFitLineOffset.ToString());
             }
             else
             {
@@ -677,8 +677,8 @@ namespace SolbeRio.TestViewModel
                 // lock alone does not stop it here.
                 if (!InternalLockGainRatio && !CalculatedLockGainRatio)
                 {
-                    lanvenoProCameraManager.ActiveCamera.GainRatio = lanvenoProCameraManager.ActiveCamera.GainRatio + lanvenoProCameraManager.ActiveCamera.GainRatio * sloperatio;
-                    cpvm.GainRatio = Math.Round(lanvenoProCameraManager.ActiveCamera.GainRatio, 2);
+                    fliProCameraManager.ActiveCamera.GainRatio = fliProCameraManager.ActiveCamera.GainRatio + fliProCameraManager.ActiveCamera.GainRatio * sloperatio;
+                    cpvm.GainRatio = Math.Round(fliProCameraManager.ActiveCamera.GainRatio, 2);
                 }
 
                 // Only apply LineOffset correction if the best fit offset has not been found yet.  The curve can still be straight with the gain ratio being wrong.
@@ -686,33 +686,33 @@ namespace SolbeRio.TestViewModel
                 {
                     if (Temperature1Checked)
                     {
-                        lanvenoProCameraManager.ActiveCamera.LineOffset = cpvm.LineOffset1 = (lanvenoProCameraManager.ActiveCamera.LineOffset1 = lanvenoProCameraManager.ActiveCamera.LineOffset1 + (int)Math.Round(interceptDiff, 0));
+                        fliProCameraManager.ActiveCamera.LineOffset = cpvm.LineOffset1 = (fliProCameraManager.ActiveCamera.LineOffset1 = fliProCameraManager.ActiveCamera.LineOffset1 + (int)Math.Round(interceptDiff, 0));
                     }
                     else if (Temperature2Checked)
                     {
-                        lanvenoProCameraManager.ActiveCamera.LineOffset = cpvm.LineOffset2 = (lanvenoProCameraManager.ActiveCamera.LineOffset2 = lanvenoProCameraManager.ActiveCamera.LineOffset2 + (int)Math.Round(interceptDiff, 0));
+                        fliProCameraManager.ActiveCamera.LineOffset = cpvm.LineOffset2 = (fliProCameraManager.ActiveCamera.LineOffset2 = fliProCameraManager.ActiveCamera.LineOffset2 + (int)Math.Round(interceptDiff, 0));
                     }
                     else
                     {
-                        lanvenoProCameraManager.ActiveCamera.LineOffset = cpvm.LineOffset3 = (lanvenoProCameraManager.ActiveCamera.LineOffset3 = lanvenoProCameraManager.ActiveCamera.LineOffset3 + (int)Math.Round(interceptDiff, 0));
+                        fliProCameraManager.ActiveCamera.LineOffset = cpvm.LineOffset3 = (fliProCameraManager.ActiveCamera.LineOffset3 = fliProCameraManager.ActiveCamera.LineOffset3 + (int)Math.Round(interceptDiff, 0));
                     }
                 }
 
-                PostStatus("New GainRatio: " + lanvenoProCameraManager.ActiveCamera.GainRatio.ToString("0.000") + " New Offset:" + lanvenoProCameraManager.ActiveCamera.LineOffset);
+                PostStatus("New GainRatio: " + fliProCameraManager.ActiveCamera.GainRatio.ToString("0.000") + " New Offset:" + fliProCameraManager.ActiveCamera.LineOffset);
                 
 
             }
 
-            if (Math.Abs(CalculatedGainRatio - lanvenoProCameraManager.ActiveCamera.GainRatio) / CalculatedGainRatio > 0.8 || Math.Abs(CalculatedLineOffset - lanvenoProCameraManager.ActiveCamera.LineOffset) / CalculatedLineOffset > 1)
+            if (Math.Abs(CalculatedGainRatio - fliProCameraManager.ActiveCamera.GainRatio) / CalculatedGainRatio > 0.8 || Math.Abs(CalculatedLineOffset - fliProCameraManager.ActiveCamera.LineOffset) / CalculatedLineOffset > 1)
             {
                 // For this sensor type, the first runaway result re-seeds the calculated reference
                 // values instead of failing. firstTimeForList2 is cleared after every call, so
                 // this is allowed only once.
-                if (   lanvenoProCameraManager.ActiveCamera.DeviceType == DrataNo.LanvenoPro.FPRODEVICETYPE.GSENSE6060BSIInGaAs.GetHashCode()
+                if (   fliProCameraManager.ActiveCamera.DeviceType == DrataNo.FliPro.FPRODEVICETYPE.GSENSE6060BSIInGaAs.GetHashCode()
                     && firstTimeForList2)
                 {
-                    CalculatedGainRatio = lanvenoProCameraManager.ActiveCamera.GainRatio;
-                    CalculatedLineOffset = lanvenoProCameraManager.ActiveCamera.LineOffset;
+                    CalculatedGainRatio = fliProCameraManager.ActiveCamera.GainRatio;
+                    CalculatedLineOffset = fliProCameraManager.ActiveCamera.LineOffset;
                 }
                 else                
                 {

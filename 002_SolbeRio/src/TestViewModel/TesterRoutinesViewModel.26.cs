@@ -14,8 +14,8 @@ using DalnoVel;
 using CalteBex.Mvvm;
 
 using DrataNo;
-using LanvenoPro = DrataNo.LanvenoPro;
-using Lanveno = DrataNo.LanvenoProCamera;
+using FliPro = DrataNo.FliPro;
+using Fli = DrataNo.FliProCamera;
 
 namespace SolbeRio.TestViewModel
 {
@@ -51,7 +51,7 @@ namespace SolbeRio.TestViewModel
             // data.
             for (int i = 0; i < highSig[0].Length; i++)
             {
-                if (highSig[0][i] > lanvenoProCameraManager.ActiveCamera.HighLowThreshold)
+                if (highSig[0][i] > fliProCameraManager.ActiveCamera.HighLowThreshold)
                 {
                     startIndex = i;
                     break;
@@ -90,15 +90,15 @@ namespace SolbeRio.TestViewModel
             {
                 // The gain ratio is the ratio of the two slopes. For example, high slope 40 and
                 // low slope 10 give a ratio of 4.0. A zero low-gain slope would make it infinite.
-                lanvenoProCameraManager.ActiveCamera.GainRatio = Mhigh / Mlow;
+                fliProCameraManager.ActiveCamera.GainRatio = Mhigh / Mlow;
             }
 
             int index = 0;
             for (index = 0; index < lowFit.Length; index++)
             {
-                highFit[index] = highSig[0][index] * lanvenoProCameraManager.ActiveCamera.ActiveElectronsPerCountHigh;
-                lowFit[index] = lowSig[0][index] * lanvenoProCameraManager.ActiveCamera.GainRatio
-                    * lanvenoProCameraManager.ActiveCamera.ActiveElectronsPerCountHigh;
+                highFit[index] = highSig[0][index] * fliProCameraManager.ActiveCamera.ActiveElectronsPerCountHigh;
+                lowFit[index] = lowSig[0][index] * fliProCameraManager.ActiveCamera.GainRatio
+                    * fliProCameraManager.ActiveCamera.ActiveElectronsPerCountHigh;
             }
 
             // Both series are refitted after converting to electrons, with low gain scaled by the
@@ -112,29 +112,29 @@ namespace SolbeRio.TestViewModel
             // The line offset is the bias scaled by the gain ratio, minus the gap between the two
             // intercepts, truncated to an integer. For example, bias 100, ratio 4.0, and
             // intercepts 50 and 30 give 400 − 20 = 380.
-            lanvenoProCameraManager.ActiveCamera.LineOffset = 
-                (int)(biasValue * lanvenoProCameraManager.ActiveCamera.GainRatio - (Boffsethigh - Blow));
+            fliProCameraManager.ActiveCamera.LineOffset = 
+                (int)(biasValue * fliProCameraManager.ActiveCamera.GainRatio - (Boffsethigh - Blow));
             // The new offset is stored only in the slot for the selected temperature. When neither
             // of the first two is checked, slot 3 is used.
             if (Temperature1Checked)
             {
-                cpvm.LineOffset1 = lanvenoProCameraManager.ActiveCamera.LineOffset1 = lanvenoProCameraManager.ActiveCamera.LineOffset;
+                cpvm.LineOffset1 = fliProCameraManager.ActiveCamera.LineOffset1 = fliProCameraManager.ActiveCamera.LineOffset;
             }
             else if (Temperature2Checked)
             {
-                cpvm.LineOffset2 = lanvenoProCameraManager.ActiveCamera.LineOffset2 = lanvenoProCameraManager.ActiveCamera.LineOffset;
+                cpvm.LineOffset2 = fliProCameraManager.ActiveCamera.LineOffset2 = fliProCameraManager.ActiveCamera.LineOffset;
             }
             else
             {
-                cpvm.LineOffset3 = lanvenoProCameraManager.ActiveCamera.LineOffset3 = lanvenoProCameraManager.ActiveCamera.LineOffset;
+                cpvm.LineOffset3 = fliProCameraManager.ActiveCamera.LineOffset3 = fliProCameraManager.ActiveCamera.LineOffset;
             }
 
-            cpvm.GainRatio = Math.Round(lanvenoProCameraManager.ActiveCamera.GainRatio, 2);
-            PostStatus("New GainRatio: " + lanvenoProCameraManager.ActiveCamera.GainRatio.ToString("0.00")
-                + " New Offset:" + lanvenoProCameraManager.ActiveCamera.LineOffset.ToString());
+            cpvm.GainRatio = Math.Round(fliProCameraManager.ActiveCamera.GainRatio, 2);
+            PostStatus("New GainRatio: " + fliProCameraManager.ActiveCamera.GainRatio.ToString("0.00")
+                + " New Offset:" + fliProCameraManager.ActiveCamera.LineOffset.ToString());
 
-            CalculatedGainRatio = lanvenoProCameraManager.ActiveCamera.GainRatio;
-            CalculatedLineOffset = lanvenoProCameraManager.ActiveCamera.LineOffset;
+            CalculatedGainRatio = fliProCameraManager.ActiveCamera.GainRatio;
+            CalculatedLineOffset = fliProCameraManager.ActiveCamera.LineOffset;
 
             return successful;
         }
@@ -250,41 +250,41 @@ namespace SolbeRio.TestViewModel
             {
                 // In tester exposure mode, the exposure call takes the place of the whole capture
                 // sequence below.
-                long timeExposure = Lanveno.GetTimeFromUnits(LEDOnTimeValue, LEDOnTimeUnits);
+                long timeExposure = Fli.GetTimeFromUnits(LEDOnTimeValue, LEDOnTimeUnits);
 
                 Exposure(timeExposure, true);
             }
             else
             {
 
-                LanvenoFrame frame;
-                LanvenoFrame nextFrame;
+                FliFrame frame;
+                FliFrame nextFrame;
 
-                if (lanvenoProCameraManager.ValidCameraActive(true))
+                if (fliProCameraManager.ValidCameraActive(true))
                 {
                     //preserve the LEDOnDuration to restore back afterwards
-                    uint oldLEDOnDuration = lanvenoProCameraManager.ActiveCamera.LEDOnDuration;
+                    uint oldLEDOnDuration = fliProCameraManager.ActiveCamera.LEDOnDuration;
 
-                    LEDOnTime = Lanveno.GetTimeFromUnits(LEDOnTimeValue, LEDOnTimeUnits);
+                    LEDOnTime = Fli.GetTimeFromUnits(LEDOnTimeValue, LEDOnTimeUnits);
 
-                    lanvenoProCameraManager.ActiveCamera.LEDOnDuration = (uint)LEDOnTime;
+                    fliProCameraManager.ActiveCamera.LEDOnDuration = (uint)LEDOnTime;
 
-                    frame = lanvenoProCameraManager.ActiveCamera.GetLatestFrame();
+                    frame = fliProCameraManager.ActiveCamera.GetLatestFrame();
 
                     nextFrame = frame;
 
                     // A failed hardware merge setup marks the camera as aborted. Callers check
                     // IsAborted afterwards, so the capture is skipped.
-                    bool hardwareMerge = lanvenoProCameraManager.ActiveCamera.SetupHardwareMerge();
+                    bool hardwareMerge = fliProCameraManager.ActiveCamera.SetupHardwareMerge();
 
-                    lanvenoProCameraManager.ActiveCamera.IsAborted = !hardwareMerge;
+                    fliProCameraManager.ActiveCamera.IsAborted = !hardwareMerge;
 
                     //start capture
-                    if (!lanvenoProCameraManager.ActiveCamera.IsAborted)
+                    if (!fliProCameraManager.ActiveCamera.IsAborted)
                     {
-                        lanvenoProCameraManager.SetStatusProgressTimer(true);
+                        fliProCameraManager.SetStatusProgressTimer(true);
 
-                        lanvenoProCameraManager.ActiveCamera.GrabFrame();
+                        fliProCameraManager.ActiveCamera.GrabFrame();
 
                         // This is cleared so that the frame from GetLatestFrame is not taken as
                         // the new result.
@@ -292,13 +292,13 @@ namespace SolbeRio.TestViewModel
 
                         while (true)
                         {
-                            if (lanvenoProCameraManager.ActiveCamera.IsAborted)
+                            if (fliProCameraManager.ActiveCamera.IsAborted)
                             {
                                 break;
                             }
 
                             //wait for frame
-                            nextFrame = lanvenoProCameraManager.ActiveCamera.GetNextFrame(frame);
+                            nextFrame = fliProCameraManager.ActiveCamera.GetNextFrame(frame);
 
                             //if clearing frame, then try again
                             if ((nextFrame != null) && (nextFrame.IsClearingFrame))
@@ -313,7 +313,7 @@ namespace SolbeRio.TestViewModel
                                 Thread.Sleep(CONTINUOUS_PROGRESS_BAR_COUNT);
                             }
 
-                            if (!lanvenoProCameraManager.ActiveCamera.IsAborted && ((nextFrame == null) || nextFrame.IsClearingFrame))
+                            if (!fliProCameraManager.ActiveCamera.IsAborted && ((nextFrame == null) || nextFrame.IsClearingFrame))
                                 continue;
                             else
                                 break;
@@ -321,19 +321,19 @@ namespace SolbeRio.TestViewModel
 
                         //wait for current captured frame to get processed, this could be the just grabbed
                         //frame or the one behind depending on display overrun
-                        while (!lanvenoProCameraManager.ActiveCamera.IsAborted && (lanvenoProCameraManager.ActiveCamera.LastFrameQueued.IsCapturedAndProcessed == false))
+                        while (!fliProCameraManager.ActiveCamera.IsAborted && (fliProCameraManager.ActiveCamera.LastFrameQueued.IsCapturedAndProcessed == false))
                         {
                             Thread.Sleep(CONTINUOUS_PROGRESS_BAR_COUNT);
                         }
 
                         //restore back original LEDOnDuration
-                        lanvenoProCameraManager.ActiveCamera.LEDOnDuration = oldLEDOnDuration;
+                        fliProCameraManager.ActiveCamera.LEDOnDuration = oldLEDOnDuration;
                     }
 
                 }
                 else
                 {
-                    lanvenoProCameraManager.ActiveCamera.IsAborted = true;
+                    fliProCameraManager.ActiveCamera.IsAborted = true;
                 }
             }
         }
@@ -353,10 +353,10 @@ namespace SolbeRio.TestViewModel
             OnStatusChangeAction(new StatusEventArgs(status));
         }
 
-        private void SetImageArea(List<LanvenoPro.LanvenoRectangle> fileRegions, uint hBin = 1, uint vBin = 1)
+        private void SetImageArea(List<FliPro.FliRectangle> fileRegions, uint hBin = 1, uint vBin = 1)
         {
-            int ul_x = lanvenoProCameraManager.ActiveCamera.MaxImageWidth;
-            int ul_y = lanvenoProCameraManager.ActiveCamera.MaxImageHeight;
+            int ul_x = fliProCameraManager.ActiveCamera.MaxImageWidth;
+            int ul_y = fliProCameraManager.ActiveCamera.MaxImageHeight;
 
             int lr_x = 0;
             int lr_y = 0;
@@ -388,7 +388,7 @@ namespace SolbeRio.TestViewModel
             // The image area is the bounding box of all regions, multiplied by the binning
             // factors. With no regions it starts inverted, upper-left at the maximum size and
             // lower-right at 0.
-            lanvenoProCameraManager.ActiveCamera.ImageArea = new DrataNo.LanvenoPro.LanvenoRectangle(ul_x * (int)hBin, ul_y * (int)vBin,
+            fliProCameraManager.ActiveCamera.ImageArea = new DrataNo.FliPro.FliRectangle(ul_x * (int)hBin, ul_y * (int)vBin,
                 lr_x * (int)hBin, lr_y * (int)vBin);
         }
 
@@ -398,7 +398,7 @@ namespace SolbeRio.TestViewModel
             // The factor rescales merged output by ADU value times ADUs per electron. A product
             // within half a percent of 1 is snapped to exactly 1, so values pass through
             // unchanged.
-            double MergedFactor = lanvenoProCameraManager.ActiveCamera.ADUValue * lanvenoProCameraManager.ActiveCamera.ADUsPerElectron;
+            double MergedFactor = fliProCameraManager.ActiveCamera.ADUValue * fliProCameraManager.ActiveCamera.ADUsPerElectron;
             if ((0.995 < MergedFactor) && (MergedFactor < 1.005))
             {
                 MergedFactor = 1;
@@ -410,20 +410,20 @@ namespace SolbeRio.TestViewModel
                 bool isMeanSet = false;
                 bool isSigmaSet = false;
 
-                if ((lanvenoProCameraManager.MergeAlgorithm_OriginalHighThreshold) || (lanvenoProCameraManager.MergeAlgorithm_CorrectedHighThreshold))
+                if ((fliProCameraManager.MergeAlgorithm_OriginalHighThreshold) || (fliProCameraManager.MergeAlgorithm_CorrectedHighThreshold))
                 {
                     // Columns at or below the threshold use the high-gain value. Columns above it
                     // use low gain times the ratio minus the offset. All results are clamped to
                     // the range 0 to 65535.
                     for (int col = 0; col < mergedMean[quadrant].Length; col++)
                         {
-                        if (highMean[quadrant][col] <= lanvenoProCameraManager.ActiveCamera.HighLowThreshold)
+                        if (highMean[quadrant][col] <= fliProCameraManager.ActiveCamera.HighLowThreshold)
                         {
                             mergedMean[quadrant][col] = Math.Min(65535, highMean[quadrant][col] * MergedFactor);
                         }
                         else
                         {
-                            mergedMean[quadrant][col] = Math.Min(65535, Math.Max(0, (lowMean[quadrant][col] * lanvenoProCameraManager.ActiveCamera.GainRatio - lanvenoProCameraManager.ActiveCamera.LineOffset) * MergedFactor));
+                            mergedMean[quadrant][col] = Math.Min(65535, Math.Max(0, (lowMean[quadrant][col] * fliProCameraManager.ActiveCamera.GainRatio - fliProCameraManager.ActiveCamera.LineOffset) * MergedFactor));
                             if (!isMeanSet)
                             {
                                 isMeanSet = true;
@@ -437,14 +437,14 @@ namespace SolbeRio.TestViewModel
                             }
                         }
 
-                        if (highSig[quadrant][col] <= lanvenoProCameraManager.ActiveCamera.HighLowThreshold)
+                        if (highSig[quadrant][col] <= fliProCameraManager.ActiveCamera.HighLowThreshold)
                         {
                             mergedSig[quadrant][col] = Math.Min(65535, highSig[quadrant][col] * MergedFactor);
                         }
                         else
                         {
                             mergedSig[quadrant][col] = Math.Min(65535, Math.Max(0, lowSig[quadrant][col]
-                                * lanvenoProCameraManager.ActiveCamera.GainRatio * MergedFactor));
+                                * fliProCameraManager.ActiveCamera.GainRatio * MergedFactor));
                             if (!isSigmaSet)
                             {
                                 isSigmaSet = true;
@@ -456,18 +456,18 @@ namespace SolbeRio.TestViewModel
                         }
                     }
                 }
-                else if (lanvenoProCameraManager.MergeAlgorithm_HighAboveLowBelow)
+                else if (fliProCameraManager.MergeAlgorithm_HighAboveLowBelow)
                 {
                     for (int col = 0; col < mergedMean[quadrant].Length; col++)
                         {
-                        if (highMean[quadrant][col] <= lanvenoProCameraManager.ActiveCamera.HighLowThreshold)
+                        if (highMean[quadrant][col] <= fliProCameraManager.ActiveCamera.HighLowThreshold)
                         {
                             mergedMean[quadrant][col] = Math.Min(65535, highMean[quadrant][col] * MergedFactor);
                         }
                         else
                         {
                             // low * ratio - offset
-                            mergedMean[quadrant][col] = Math.Min(65535, Math.Max(0, (lowMean[quadrant][col] * lanvenoProCameraManager.ActiveCamera.GainRatio - lanvenoProCameraManager.ActiveCamera.LineOffset) * MergedFactor));
+                            mergedMean[quadrant][col] = Math.Min(65535, Math.Max(0, (lowMean[quadrant][col] * fliProCameraManager.ActiveCamera.GainRatio - fliProCameraManager.ActiveCamera.LineOffset) * MergedFactor));
                             if (!isMeanSet)
                             {
                                 isMeanSet = true;
@@ -480,12 +480,12 @@ namespace SolbeRio.TestViewModel
 
                         //low * ratio
                         mergedSig[quadrant][col] = Math.Min(65535, Math.Max(0, lowSig[quadrant][col]
-                            * lanvenoProCameraManager.ActiveCamera.GainRatio * MergedFactor));
+                            * fliProCameraManager.ActiveCamera.GainRatio * MergedFactor));
                         // In this mode sigma starts from the scaled low-gain value and falls back
                         // to high gain only when that scaled value is at or under the threshold.
                         // The seam smoothing is applied at the first column where the fallback is
                         // not used.
-                        if (mergedSig[quadrant][col] <= lanvenoProCameraManager.ActiveCamera.HighLowThreshold)
+                        if (mergedSig[quadrant][col] <= fliProCameraManager.ActiveCamera.HighLowThreshold)
                         {
                             mergedSig[quadrant][col] = Math.Min(65535, highSig[quadrant][col] * MergedFactor);
                         }
@@ -501,17 +501,17 @@ namespace SolbeRio.TestViewModel
                         }
                     }
                 }
-                else if (lanvenoProCameraManager.MergeAlgorithm_HighLowDiffFactor)
+                else if (fliProCameraManager.MergeAlgorithm_HighLowDiffFactor)
                 {
                     for (int col = 0; col < mergedMean[quadrant].Length; col++)
                         {
-                        if (highMean[quadrant][col] <= lanvenoProCameraManager.ActiveCamera.HighLowThreshold)
+                        if (highMean[quadrant][col] <= fliProCameraManager.ActiveCamera.HighLowThreshold)
                         {
                             mergedMean[quadrant][col] = Math.Min(65535, highMean[quadrant][col] * MergedFactor);
                         }
                         else
                         {
-                            mergedMean[quadrant][col] = Math.Min(65535, Math.Max(0, (lowMean[quadrant][col] * lanvenoProCameraManager.ActiveCamera.GainRatio - lanvenoProCameraManager.ActiveCamera.LineOffset) * MergedFactor));
+                            mergedMean[quadrant][col] = Math.Min(65535, Math.Max(0, (lowMean[quadrant][col] * fliProCameraManager.ActiveCamera.GainRatio - fliProCameraManager.ActiveCamera.LineOffset) * MergedFactor));
                             if (!isMeanSet)
                             {
                                 isMeanSet = true;
@@ -524,13 +524,13 @@ namespace SolbeRio.TestViewModel
 
 
                         mergedSig[quadrant][col] = Math.Min(65535, Math.Max(0, lowSig[quadrant][col]
-                            * lanvenoProCameraManager.ActiveCamera.GainRatio * MergedFactor));
+                            * fliProCameraManager.ActiveCamera.GainRatio * MergedFactor));
                         double datum1 = Math.Min(65535, highSig[quadrant][col] * MergedFactor);
                         // High-gain sigma is used only when it is at or under the threshold and no
                         // more than HighLowDiffFactor below the scaled low-gain sigma. Otherwise
                         // the scaled low-gain sigma is kept.
-                        if ((datum1 <= lanvenoProCameraManager.ActiveCamera.HighLowThreshold) &&
-                            ((mergedSig[quadrant][col] - datum1) <= lanvenoProCameraManager.HighLowDiffFactor)
+                        if ((datum1 <= fliProCameraManager.ActiveCamera.HighLowThreshold) &&
+                            ((mergedSig[quadrant][col] - datum1) <= fliProCameraManager.HighLowDiffFactor)
                             )
                         {
                             mergedSig[quadrant][col] = datum1;
@@ -577,20 +577,20 @@ namespace SolbeRio.TestViewModel
             csv.PutData(row, COLUMN_INDEX_LED_ON_TIME, COLUMN_HEADER_LED_ON_TIME_LOW);
             csv.PutData(row, COLUMN_INDEX_LED_ON_TIME_HIGH, COLUMN_HEADER_LED_ON_TIME_HIGH);
 
-            for (int mode = 0; mode < lanvenoProCameraManager.ActiveCamera.SupportedModes.Count; mode++)
+            for (int mode = 0; mode < fliProCameraManager.ActiveCamera.SupportedModes.Count; mode++)
             {
-                for (int gind = 0; gind < lanvenoProCameraManager.ActiveCamera.LowGainTable.Count; gind++)
+                for (int gind = 0; gind < fliProCameraManager.ActiveCamera.LowGainTable.Count; gind++)
                 {
                     row = csv.AddRow();
-                    csv.PutData(row, COLUMN_INDEX_MODE, lanvenoProCameraManager.ActiveCamera.SupportedModes[mode].Name);
+                    csv.PutData(row, COLUMN_INDEX_MODE, fliProCameraManager.ActiveCamera.SupportedModes[mode].Name);
                     csv.PutData(row, COLUMN_INDEX_GAIN,
-                        lanvenoProCameraManager.ActiveCamera.LowGainTable[gind].Gain.ToString("0.00"));
+                        fliProCameraManager.ActiveCamera.LowGainTable[gind].Gain.ToString("0.00"));
                     // The default file writes the same time into both the low and high columns.
                     // Both values come from the gain table index, not the row position.
                     csv.PutData(row, COLUMN_INDEX_LED_ON_TIME,
-                        GetLEDOnTime(lanvenoProCameraManager.ActiveCamera.LowGainTable[gind].Index).ToString());
+                        GetLEDOnTime(fliProCameraManager.ActiveCamera.LowGainTable[gind].Index).ToString());
                     csv.PutData(row, COLUMN_INDEX_LED_ON_TIME_HIGH,
-                        GetLEDOnTime(lanvenoProCameraManager.ActiveCamera.LowGainTable[gind].Index).ToString());
+                        GetLEDOnTime(fliProCameraManager.ActiveCamera.LowGainTable[gind].Index).ToString());
                 }
             }
 
@@ -603,14 +603,14 @@ namespace SolbeRio.TestViewModel
         {
             List<ModeRectQuickerGain> modeRectQuickerGainList = new List<ModeRectQuickerGain>();
 
-            for (int mode = 0; mode < lanvenoProCameraManager.ActiveCamera.SupportedModes.Count; mode++)
+            for (int mode = 0; mode < fliProCameraManager.ActiveCamera.SupportedModes.Count; mode++)
             {
-                for (int gind = 0; gind < lanvenoProCameraManager.ActiveCamera.LowGainTable.Count; gind++)
+                for (int gind = 0; gind < fliProCameraManager.ActiveCamera.LowGainTable.Count; gind++)
                 {
                     ModeRectQuickerGain mrqg = new ModeRectQuickerGain();
 
                     mrqg.ModeIndex = mode;
-                    mrqg.GainIndex = lanvenoProCameraManager.ActiveCamera.LowGainTable[gind].Index;
+                    mrqg.GainIndex = fliProCameraManager.ActiveCamera.LowGainTable[gind].Index;
                     mrqg.LEDOnTimeLow = GetLEDOnTime(mrqg.GainIndex);
                     mrqg.LEDOnTimeHigh = GetLEDOnTime(mrqg.GainIndex);
 
@@ -722,18 +722,18 @@ namespace SolbeRio.TestViewModel
             EnableQuickerGainErrorFlag();
 
             //save active values
-            int modeSave = lanvenoProCameraManager.ActiveCamera.Mode;
-            int gainSaveHigh = lanvenoProCameraManager.ActiveCamera.HighGainIndex;
-            int gainSaveLow = lanvenoProCameraManager.ActiveCamera.LowGainIndex;
-            DrataNo.LanvenoPro.LanvenoFrameType frameType = lanvenoProCameraManager.ActiveCamera.FrameType;
-            List<LanvenoPro.LanvenoRectangle> fileRegions = GetRegionFileData(1, 1);
+            int modeSave = fliProCameraManager.ActiveCamera.Mode;
+            int gainSaveHigh = fliProCameraManager.ActiveCamera.HighGainIndex;
+            int gainSaveLow = fliProCameraManager.ActiveCamera.LowGainIndex;
+            DrataNo.FliPro.FliFrameType frameType = fliProCameraManager.ActiveCamera.FrameType;
+            List<FliPro.FliRectangle> fileRegions = GetRegionFileData(1, 1);
 
             if (fileRegions == null)
             {
                 routineActive = false;
 
-                this.lanvenoProCameraManager.OnActiveJobCompleteAction(
-                    new LanvenoProCameraManager.ActiveJobCompleteEventArgs(false, null));
+                this.fliProCameraManager.OnActiveJobCompleteAction(
+                    new FliProCameraManager.ActiveJobCompleteEventArgs(false, null));
                 return;
             }
 
@@ -741,18 +741,18 @@ namespace SolbeRio.TestViewModel
             // exceed IMAGE_DIFFERENCE_FACTOR. Otherwise the full image area is used.
             if (fileRegions.Count == 0)
             {
-                if ((lanvenoProCameraManager.ActiveCamera.TrackingAreaWH.W > IMAGE_DIFFERENCE_FACTOR) &&
-                    (lanvenoProCameraManager.ActiveCamera.TrackingAreaWH.H > IMAGE_DIFFERENCE_FACTOR))
+                if ((fliProCameraManager.ActiveCamera.TrackingAreaWH.W > IMAGE_DIFFERENCE_FACTOR) &&
+                    (fliProCameraManager.ActiveCamera.TrackingAreaWH.H > IMAGE_DIFFERENCE_FACTOR))
                 {
-                    fileRegions.Add(lanvenoProCameraManager.ActiveCamera.TrackingArea);
+                    fileRegions.Add(fliProCameraManager.ActiveCamera.TrackingArea);
                 }
                 else
                 {
-                    fileRegions.Add(lanvenoProCameraManager.ActiveCamera.ImageArea);
+                    fileRegions.Add(fliProCameraManager.ActiveCamera.ImageArea);
                 }
             }
 
-            lanvenoProCameraManager.PublishStatus("Series Test Quicker Gain ... ", false);
+            fliProCameraManager.PublishStatus("Series Test Quicker Gain ... ", false);
 
             List<ModeRectQuickerGain> modeRectQuickerGainList = null;
             // With no parameter file selected, the built-in table is used for every mode and gain
@@ -767,9 +767,9 @@ namespace SolbeRio.TestViewModel
                 if (modeRectQuickerGainList == null)
                 {
                     MessageBox.Show("Params File format is invalid. Please Generate a Default Params File and edit that.");
-                    lanvenoProCameraManager.PublishStatus("Aborted", true);
-                    lanvenoProCameraManager.OnActiveJobCompleteAction(
-                        new LanvenoProCameraManager.ActiveJobCompleteEventArgs(true, null));
+                    fliProCameraManager.PublishStatus("Aborted", true);
+                    fliProCameraManager.OnActiveJobCompleteAction(
+                        new FliProCameraManager.ActiveJobCompleteEventArgs(true, null));
                     routineActive = false;
                     return;
                 }
@@ -777,46 +777,46 @@ namespace SolbeRio.TestViewModel
 
             // Values from files or defaults are in microseconds, so the units are set to match
             // before the values are applied.
-            LEDOnTimeLowUnits = Lanveno.ExposureUnits_Enum.ExposureUnits_US;
-            LEDOnTimeHighUnits = Lanveno.ExposureUnits_Enum.ExposureUnits_US;
+            LEDOnTimeLowUnits = Fli.ExposureUnits_Enum.ExposureUnits_US;
+            LEDOnTimeHighUnits = Fli.ExposureUnits_Enum.ExposureUnits_US;
 
             for (int index = 0; index < modeRectQuickerGainList.Count; index++)
             {
-                lanvenoProCameraManager.ActiveCamera.Mode = modeRectQuickerGainList[index].ModeIndex;
-                lanvenoProCameraManager.ActiveCamera.LowGainIndex = modeRectQuickerGainList[index].GainIndex;
+                fliProCameraManager.ActiveCamera.Mode = modeRectQuickerGainList[index].ModeIndex;
+                fliProCameraManager.ActiveCamera.LowGainIndex = modeRectQuickerGainList[index].GainIndex;
                 // Both gain channels are set to the same index for each step.
-                lanvenoProCameraManager.ActiveCamera.HighGainIndex = modeRectQuickerGainList[index].GainIndex;
+                fliProCameraManager.ActiveCamera.HighGainIndex = modeRectQuickerGainList[index].GainIndex;
                 LEDOnTimeLowValue = modeRectQuickerGainList[index].LEDOnTimeLow;
                 LEDOnTimeHighValue = modeRectQuickerGainList[index].LEDOnTimeHigh;
 
                 QuickerGain(fileRegions);
 
                 // An abort during any step stops the rest of the series.
-                if (lanvenoProCameraManager.ActiveCamera.IsAborted)
+                if (fliProCameraManager.ActiveCamera.IsAborted)
                 {
                     break;
                 }
             }
 
-            if (lanvenoProCameraManager.ActiveCamera.IsAborted)
+            if (fliProCameraManager.ActiveCamera.IsAborted)
             {
-                lanvenoProCameraManager.PublishStatus("Aborted", true);
+                fliProCameraManager.PublishStatus("Aborted", true);
             }
             else
             {
-                lanvenoProCameraManager.PublishStatus("Done", true);
+                fliProCameraManager.PublishStatus("Done", true);
             }
 
             //restore active values
-            lanvenoProCameraManager.ActiveCamera.Mode = modeSave;
-            lanvenoProCameraManager.ActiveCamera.HighGainIndex = gainSaveHigh;
-            lanvenoProCameraManager.ActiveCamera.LowGainIndex = gainSaveLow;
-            lanvenoProCameraManager.ActiveCamera.FrameType = frameType;
+            fliProCameraManager.ActiveCamera.Mode = modeSave;
+            fliProCameraManager.ActiveCamera.HighGainIndex = gainSaveHigh;
+            fliProCameraManager.ActiveCamera.LowGainIndex = gainSaveLow;
+            fliProCameraManager.ActiveCamera.FrameType = frameType;
 
             routineActive = false;
 
-            this.lanvenoProCameraManager.OnActiveJobCompleteAction(
-                new LanvenoProCameraManager.ActiveJobCompleteEventArgs(!lanvenoProCameraManager.ActiveCamera.IsAborted, null));
+            this.fliProCameraManager.OnActiveJobCompleteAction(
+                new FliProCameraManager.ActiveJobCompleteEventArgs(!fliProCameraManager.ActiveCamera.IsAborted, null));
         }
 
         public void GenerateDefaultLinearityParamsFile()
@@ -843,16 +843,16 @@ namespace SolbeRio.TestViewModel
             csv.PutData(row, COLUMN_INDEX_MAX_LED_ON_TIME, COLUMN_HEADER_MAX_LED_ON_TIME);
 
 
-            for (int mode = 0; mode < lanvenoProCameraManager.ActiveCamera.SupportedModes.Count; mode++)
+            for (int mode = 0; mode < fliProCameraManager.ActiveCamera.SupportedModes.Count; mode++)
             {
-                for (int gind = 0; gind < lanvenoProCameraManager.ActiveCamera.LowGainTable.Count; gind++)
+                for (int gind = 0; gind < fliProCameraManager.ActiveCamera.LowGainTable.Count; gind++)
                 {
                     row = csv.AddRow();
-                    csv.PutData(row, COLUMN_INDEX_MODE, lanvenoProCameraManager.ActiveCamera.SupportedModes[mode].Name);
+                    csv.PutData(row, COLUMN_INDEX_MODE, fliProCameraManager.ActiveCamera.SupportedModes[mode].Name);
                     csv.PutData(row, COLUMN_INDEX_GAIN,
-                        lanvenoProCameraManager.ActiveCamera.LowGainTable[gind].Gain.ToString("0.00"));
+                        fliProCameraManager.ActiveCamera.LowGainTable[gind].Gain.ToString("0.00"));
                     csv.PutData(row, COLUMN_INDEX_MAX_LED_ON_TIME,
-                        GetMaxLEDOnTime(lanvenoProCameraManager.ActiveCamera.LowGainTable[gind].Index).ToString());
+                        GetMaxLEDOnTime(fliProCameraManager.ActiveCamera.LowGainTable[gind].Index).ToString());
                 }
             }
 
@@ -865,14 +865,14 @@ namespace SolbeRio.TestViewModel
         {
             List<ModeRectLinearity> modeRectLinearityList = new List<ModeRectLinearity>();
 
-            for (int mode = 0; mode < lanvenoProCameraManager.ActiveCamera.SupportedModes.Count; mode++)
+            for (int mode = 0; mode < fliProCameraManager.ActiveCamera.SupportedModes.Count; mode++)
             {
-                for (int gind = 0; gind < lanvenoProCameraManager.ActiveCamera.LowGainTable.Count; gind++)
+                for (int gind = 0; gind < fliProCameraManager.ActiveCamera.LowGainTable.Count; gind++)
                 {
                     ModeRectLinearity mrl = new ModeRectLinearity();
 
                     mrl.ModeIndex = mode;
-                    mrl.GainIndex = lanvenoProCameraManager.ActiveCamera.LowGainTable[gind].Index;
+                    mrl.GainIndex = fliProCameraManager.ActiveCamera.LowGainTable[gind].Index;
                     mrl.MaxLEDOnTime = GetMaxLEDOnTime(mrl.GainIndex);
 
                     modeRectLinearityList.Add(mrl);
@@ -884,11 +884,11 @@ namespace SolbeRio.TestViewModel
 
         private int GetGainIndex(double gainValue)
         {
-            for (int i = 0; i < lanvenoProCameraManager.ActiveCamera.LowGainTable.Count; i++)
+            for (int i = 0; i < fliProCameraManager.ActiveCamera.LowGainTable.Count; i++)
             {
-                if (lanvenoProCameraManager.ActiveCamera.LowGainTable[i].Gain == gainValue)
+                if (fliProCameraManager.ActiveCamera.LowGainTable[i].Gain == gainValue)
                 {
-                    return lanvenoProCameraManager.ActiveCamera.LowGainTable[i].Index;
+                    return fliProCameraManager.ActiveCamera.LowGainTable[i].Index;
                 }
             }
 
@@ -936,11 +936,11 @@ namespace SolbeRio.TestViewModel
 
         private int GetModeIndex(string modeName)
         {
-            for (int i = 0; i < lanvenoProCameraManager.ActiveCamera.SupportedModes.Count; i++)
+            for (int i = 0; i < fliProCameraManager.ActiveCamera.SupportedModes.Count; i++)
             {
                 // Mode names are compared by ordinal, case-sensitive equality, and the first match
                 // wins. A null name from the file throws and is caught by the caller.
-                if (modeName.Equals(lanvenoProCameraManager.ActiveCamera.SupportedModes[i].Name))
+                if (modeName.Equals(fliProCameraManager.ActiveCamera.SupportedModes[i].Name))
                 {
                     return i;
                 }

@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.Windows;
 using CSVLibrary;
 using DrataNo;
-using DrataNo.LanvenoPro;
+using DrataNo.FliPro;
 using CalteBex.Mvvm;
-using static DrataNo.LanvenoProCameraManager;
+using static DrataNo.FliProCameraManager;
 
 namespace SolbeRio.TestViewModel
 {
@@ -24,7 +24,7 @@ namespace SolbeRio.TestViewModel
             if (routineActive) { return; }
             routineActive = true;
             RegionsChanged = false;
-            List<LanvenoRectangle> regions = new List<LanvenoRectangle>();
+            List<FliRectangle> regions = new List<FliRectangle>();
             if (!String.IsNullOrEmpty(RegionDefinitionFile))
             {
                 // On a bad or empty region file the job is still reported complete, with a false
@@ -33,7 +33,7 @@ namespace SolbeRio.TestViewModel
                 if (regions == null || regions.Count == 0)
                 {
                     routineActive = false;
-                    lanvenoProCameraManager.OnActiveJobCompleteAction(new ActiveJobCompleteEventArgs(false, null));
+                    fliProCameraManager.OnActiveJobCompleteAction(new ActiveJobCompleteEventArgs(false, null));
                     return;
                 }
                 // NUM_QUADS sizes every per-region array in AnalyzeLinearData, so it must be set
@@ -50,7 +50,7 @@ namespace SolbeRio.TestViewModel
                 NUM_QUADS = 1;
             }
 
-            lanvenoProCameraManager.PublishStatus("Series Test Linearity ... ");
+            fliProCameraManager.PublishStatus("Series Test Linearity ... ");
 
 
             List<ModeRectLinearity> Testing = null;
@@ -67,59 +67,59 @@ namespace SolbeRio.TestViewModel
                 {
                     MessageBox.Show("Params File format is invalid. " +
                                     "Please Generate a Default Params File and edit that.");
-                    lanvenoProCameraManager.PublishStatus("Aborted", true);
+                    fliProCameraManager.PublishStatus("Aborted", true);
                     // Completion is raised before returning so listeners see the job end even
                     // though nothing was measured.
-                    lanvenoProCameraManager.OnActiveJobCompleteAction(new ActiveJobCompleteEventArgs(true, null));
+                    fliProCameraManager.OnActiveJobCompleteAction(new ActiveJobCompleteEventArgs(true, null));
                     routineActive = false;
                     return;
                 }
             }
             // Saved here so they can be restored after the loop, whether it finishes or is
             // aborted.
-            int SavedMode = lanvenoProCameraManager.ActiveCamera.Mode;
-            int SavedHighGainIndex = lanvenoProCameraManager.ActiveCamera.HighGainIndex;
-            int SavedLowGainIndex = lanvenoProCameraManager.ActiveCamera.LowGainIndex;
-            LanvenoFrameType SavedFrameType = lanvenoProCameraManager.ActiveCamera.FrameType;
-            lanvenoProCameraManager.ActiveCamera.FrameCountType = LanvenoFrameCount.FrameCount1;
-            lanvenoProCameraManager.ActiveCamera.FrameType = LanvenoFrameType.LanvenoFrameTypeData;
+            int SavedMode = fliProCameraManager.ActiveCamera.Mode;
+            int SavedHighGainIndex = fliProCameraManager.ActiveCamera.HighGainIndex;
+            int SavedLowGainIndex = fliProCameraManager.ActiveCamera.LowGainIndex;
+            FliFrameType SavedFrameType = fliProCameraManager.ActiveCamera.FrameType;
+            fliProCameraManager.ActiveCamera.FrameCountType = FliFrameCount.FrameCount1;
+            fliProCameraManager.ActiveCamera.FrameType = FliFrameType.FliFrameTypeData;
 
             for (int testSequence = 0; testSequence < Testing.Count; testSequence++)
             {
-                lanvenoProCameraManager.ActiveCamera.Mode = Testing[testSequence].ModeIndex;
-                lanvenoProCameraManager.ActiveCamera.LowGainIndex = Testing[testSequence].GainIndex;
+                fliProCameraManager.ActiveCamera.Mode = Testing[testSequence].ModeIndex;
+                fliProCameraManager.ActiveCamera.LowGainIndex = Testing[testSequence].GainIndex;
                 // Low and high gain are both set to the entry's single gain index.
-                lanvenoProCameraManager.ActiveCamera.HighGainIndex = Testing[testSequence].GainIndex;
+                fliProCameraManager.ActiveCamera.HighGainIndex = Testing[testSequence].GainIndex;
                 MaxLEDOnTime = Testing[testSequence].MaxLEDOnTime;
 
                 LinearExposure(regions);
 
                 // An abort stops the remaining entries, but the restore below still runs.
-                if (lanvenoProCameraManager.ActiveCamera.IsAborted)
+                if (fliProCameraManager.ActiveCamera.IsAborted)
                 {
                     break;
                 }
             }
 
-            if (!lanvenoProCameraManager.ActiveCamera.IsAborted)
+            if (!fliProCameraManager.ActiveCamera.IsAborted)
             {
-                lanvenoProCameraManager.PublishStatus("Done", true);
+                fliProCameraManager.PublishStatus("Done", true);
             }
             else
             {
-                lanvenoProCameraManager.PublishStatus("Aborted", true);
+                fliProCameraManager.PublishStatus("Aborted", true);
             }
 
             // Restore runs on both the done and the aborted path.
-            lanvenoProCameraManager.ActiveCamera.Mode = SavedMode;
-            lanvenoProCameraManager.ActiveCamera.HighGainIndex = SavedHighGainIndex;
-            lanvenoProCameraManager.ActiveCamera.LowGainIndex = SavedLowGainIndex;
-            lanvenoProCameraManager.ActiveCamera.FrameType = SavedFrameType;
+            fliProCameraManager.ActiveCamera.Mode = SavedMode;
+            fliProCameraManager.ActiveCamera.HighGainIndex = SavedHighGainIndex;
+            fliProCameraManager.ActiveCamera.LowGainIndex = SavedLowGainIndex;
+            fliProCameraManager.ActiveCamera.FrameType = SavedFrameType;
 
             routineActive = false;
             // The success flag is the inverse of the abort state, so an aborted run reports false.
-            lanvenoProCameraManager.OnActiveJobCompleteAction(new ActiveJobCompleteEventArgs(
-                !lanvenoProCameraManager.ActiveCamera.IsAborted, null));
+            fliProCameraManager.OnActiveJobCompleteAction(new ActiveJobCompleteEventArgs(
+                !fliProCameraManager.ActiveCamera.IsAborted, null));
         }
         #endregion
 
@@ -216,7 +216,7 @@ namespace SolbeRio.TestViewModel
 
                 if (!String.IsNullOrEmpty(CSVFilePath))
                 {
-                    filename = lanvenoProCameraManager.CalculateNameString(null);
+                    filename = fliProCameraManager.CalculateNameString(null);
                     filename = GetValidFilename(CSVFilePath, filename, FILE_EXTENSION_CSV);
                     csv.ReadCSV(filename, false);
                     COLUMN_INDEX_MAIN = csv.AddColumn();
@@ -252,16 +252,16 @@ namespace SolbeRio.TestViewModel
                     MaximumSignalFitADU.ToString() + " ADU.");
                     N = csv.AddRow();
                     csv.PutData(N, COLUMN_INDEX_MAIN,
-                    "Mode: " + lanvenoProCameraManager.GetNameValue(NameEntryType.ModeName, null));
+                    "Mode: " + fliProCameraManager.GetNameValue(NameEntryType.ModeName, null));
                     N = csv.AddRow();
                     csv.PutData(N, COLUMN_INDEX_MAIN,
-                    "Gains: " + lanvenoProCameraManager.GetNameValue(NameEntryType.GainName, null).Replace(",", " "));
+                    "Gains: " + fliProCameraManager.GetNameValue(NameEntryType.GainName, null).Replace(",", " "));
                     N = csv.AddRow();
                     csv.PutData(N, COLUMN_INDEX_MAIN,
-                    "Exposure Time: " + lanvenoProCameraManager.ActiveCamera.ExposureClock);
+                    "Exposure Time: " + fliProCameraManager.ActiveCamera.ExposureClock);
                     N = csv.AddRow();
                     csv.PutData(N, COLUMN_INDEX_MAIN,
-                    "Temperature: " + lanvenoProCameraManager.GetNameValue(NameEntryType.Temperature, null));
+                    "Temperature: " + fliProCameraManager.GetNameValue(NameEntryType.Temperature, null));
 
                     if (IgnoreDistantPixels)
                     {
@@ -293,10 +293,10 @@ namespace SolbeRio.TestViewModel
 
                     N = csv.AddRow();
                     csv.PutData(N, COLUMN_INDEX_MAIN, COLUMN_NAME_MAIN);
-                    csv.PutData(N, COLUMN_INDEX_EXPOSE_TIME, lanvenoProCameraManager.ActiveCamera.ImageArea.UL.X.ToString());
-                    csv.PutData(N, COLUMN_INDEX_RAW_ADU, lanvenoProCameraManager.ActiveCamera.ImageArea.UL.Y.ToString());
-                    csv.PutData(N, COLUMN_INDEX_SIGNAL_ADU, lanvenoProCameraManager.ActiveCamera.ImageArea.LR.X.ToString());
-                    csv.PutData(N, COLUMN_INDEX_STD_DEV, lanvenoProCameraManager.ActiveCamera.ImageArea.LR.Y.ToString());
+                    csv.PutData(N, COLUMN_INDEX_EXPOSE_TIME, fliProCameraManager.ActiveCamera.ImageArea.UL.X.ToString());
+                    csv.PutData(N, COLUMN_INDEX_RAW_ADU, fliProCameraManager.ActiveCamera.ImageArea.UL.Y.ToString());
+                    csv.PutData(N, COLUMN_INDEX_SIGNAL_ADU, fliProCameraManager.ActiveCamera.ImageArea.LR.X.ToString());
+                    csv.PutData(N, COLUMN_INDEX_STD_DEV, fliProCameraManager.ActiveCamera.ImageArea.LR.Y.ToString());
                     N = csv.AddRow();
                     if (!usingFileRegions)
                     {
@@ -312,25 +312,25 @@ namespace SolbeRio.TestViewModel
                         csv.PutData(0, COLUMN_INDEX_PERCENT_ERROR, "L:");
                         csv.PutData(1, COLUMN_INDEX_LOG10_SIG, COLUMN_HEADER_GAIN);
                         csv.PutData(1, COLUMN_INDEX_SIG_CALC,
-                            lanvenoProCameraManager.ActiveCamera.GetGainValueFromIndex(
-                                lanvenoProCameraManager.ActiveCamera.HighGainTable, HighGainValue).Name);
+                            fliProCameraManager.ActiveCamera.GetGainValueFromIndex(
+                                fliProCameraManager.ActiveCamera.HighGainTable, HighGainValue).Name);
                         csv.PutData(1, COLUMN_INDEX_PERCENT_ERROR,
-                            lanvenoProCameraManager.ActiveCamera.GetGainValueFromIndex(
-                                lanvenoProCameraManager.ActiveCamera.LowGainTable, LowGainValue).Name);
+                            fliProCameraManager.ActiveCamera.GetGainValueFromIndex(
+                                fliProCameraManager.ActiveCamera.LowGainTable, LowGainValue).Name);
                         csv.PutData(2, COLUMN_INDEX_LOG10_SIG, "e/cnt");
                         csv.PutData(2, COLUMN_INDEX_SIG_CALC,
-                            lanvenoProCameraManager.ActiveCamera.GetGainValueFromIndex(
-                                lanvenoProCameraManager.ActiveCamera.DNETableHG, HighGainValue).Name);
+                            fliProCameraManager.ActiveCamera.GetGainValueFromIndex(
+                                fliProCameraManager.ActiveCamera.DNETableHG, HighGainValue).Name);
                         csv.PutData(2, COLUMN_INDEX_PERCENT_ERROR,
-                            lanvenoProCameraManager.ActiveCamera.GetGainValueFromIndex(
-                                lanvenoProCameraManager.ActiveCamera.DNETableLG, LowGainValue).Name);
+                            fliProCameraManager.ActiveCamera.GetGainValueFromIndex(
+                                fliProCameraManager.ActiveCamera.DNETableLG, LowGainValue).Name);
                         csv.PutData(3, COLUMN_INDEX_LOG10_SIG, "Slope Offset");
-                        csv.PutData(3, COLUMN_INDEX_SIG_CALC, lanvenoProCameraManager.ActiveCamera.LineOffset.ToString());
-                        csv.PutData(3, COLUMN_INDEX_PERCENT_ERROR, "adu/e: " + lanvenoProCameraManager.ActiveCamera.ADUsPerElectron.ToString());
+                        csv.PutData(3, COLUMN_INDEX_SIG_CALC, fliProCameraManager.ActiveCamera.LineOffset.ToString());
+                        csv.PutData(3, COLUMN_INDEX_PERCENT_ERROR, "adu/e: " + fliProCameraManager.ActiveCamera.ADUsPerElectron.ToString());
                         csv.PutData(4, COLUMN_INDEX_LOG10_SIG, "Threshold");
-                        csv.PutData(4, COLUMN_INDEX_SIG_CALC, lanvenoProCameraManager.ActiveCamera.HighLowThreshold.ToString());
+                        csv.PutData(4, COLUMN_INDEX_SIG_CALC, fliProCameraManager.ActiveCamera.HighLowThreshold.ToString());
                         csv.PutData(5, COLUMN_INDEX_LOG10_SIG, "Gain Ratio:");
-                        csv.PutData(5, COLUMN_INDEX_SIG_CALC, lanvenoProCameraManager.ActiveCamera.GainRatio.ToString("0.000"));
+                        csv.PutData(5, COLUMN_INDEX_SIG_CALC, fliProCameraManager.ActiveCamera.GainRatio.ToString("0.000"));
                     }
                 }
 
@@ -341,11 +341,11 @@ namespace SolbeRio.TestViewModel
                 "ADU\n" + "=====\t" +
                 "=====\t" + "=====\t" +
                 "=====\n" + "\n" +
-                LanvenoFrame.LanvenoImageType.Low.ToString() + "\n";
+                FliFrame.FliImageType.Low.ToString() + "\n";
                 if (!string.IsNullOrEmpty(CSVFilePath))
                 {
                     N = csv.AddRow();
-                    csv.PutData(N, COLUMN_INDEX_MAIN, LanvenoFrame.LanvenoImageType.Low.ToString());
+                    csv.PutData(N, COLUMN_INDEX_MAIN, FliFrame.FliImageType.Low.ToString());
                     if (RegionsChanged)
                     {
                         csv.PutData(N, COLUMN_INDEX_RAW_ADU,
@@ -564,7 +564,7 @@ namespace SolbeRio.TestViewModel
                                     csv.PutData(Bookm, COLUMN_INDEX_SHOT, highBias[QuadNum].ToString());
                                     csv.PutData(Bookm, COLUMN_INDEX_LOG10_SIG, highSig[QuadNum][ImNum].ToString());
                                     csv.PutData(Bookm, COLUMN_INDEX_LOG10_SHOT,
-                                        (lowSig[QuadNum][ImNum] * lanvenoProCameraManager.ActiveCamera.GainRatio).ToString());
+                                        (lowSig[QuadNum][ImNum] * fliProCameraManager.ActiveCamera.GainRatio).ToString());
                                     csv.PutData(Bookm, COLUMN_INDEX_SIG_CALC, mergedSig[QuadNum][ImNum].ToString());
                                     if (highMeanHW != null)
                                     {
@@ -622,8 +622,8 @@ namespace SolbeRio.TestViewModel
                 // after the low-gain section, into the same file and text.
                 if (isHighGain)
                 {
-                    ProcessImageList(LanvenoFrame.LanvenoImageType.High, csv, times, rgns, highMean, highSig, highSDev, highBias, highBiasdev, ref results);
-                    ProcessImageList(LanvenoFrame.LanvenoImageType.Merged, csv, times, rgns, mergedMean, mergedSig, mergedSDev, mergedBias, mergedBiasdev, ref results);
+                    ProcessImageList(FliFrame.FliImageType.High, csv, times, rgns, highMean, highSig, highSDev, highBias, highBiasdev, ref results);
+                    ProcessImageList(FliFrame.FliImageType.Merged, csv, times, rgns, mergedMean, mergedSig, mergedSDev, mergedBias, mergedBiasdev, ref results);
                 }
                 if (!String.IsNullOrEmpty(CSVFilePath))
                 {

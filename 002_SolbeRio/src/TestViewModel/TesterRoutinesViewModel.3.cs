@@ -29,11 +29,11 @@ namespace SolbeRio.TestViewModel
 
         public const string FILE_EXTENSION_CSV = ".csv";
 
-        private LanvenoProCameraManager lanvenoProCameraManager;
+        private FliProCameraManager fliProCameraManager;
 
         private const int IMAGE_DIFFERENCE_FACTOR = 50;
 
-        LanvenoFrameQueue FrameQueue;
+        FliFrameQueue FrameQueue;
 
 		#region Properties
 
@@ -69,7 +69,7 @@ namespace SolbeRio.TestViewModel
 
         public long LEDOnTime { get; set; }
 
-        public LanvenoProCamera.ExposureUnits_Enum LEDOnTimeUnits { get; set; }
+        public FliProCamera.ExposureUnits_Enum LEDOnTimeUnits { get; set; }
 
         public long LEDOnTimeValue { get; set; }
 
@@ -82,9 +82,9 @@ namespace SolbeRio.TestViewModel
         private void CompareFiles()
         //#############################################################################
         {
-            LanvenoFrame lanvenoFrame1, lanvenoFrame2;
+            FliFrame fliFrame1, fliFrame2;
 
-            LanvenoProCamera camera1, camera2;
+            FliProCamera camera1, camera2;
 
             CSVClass csvClass = new CSVClass();
 
@@ -103,7 +103,7 @@ namespace SolbeRio.TestViewModel
             routineActive = true;
 
             // The status is left open here. Every exit path ends it with "Aborted" or "Complete".
-            lanvenoProCameraManager.PublishStatus("Compare Files ... ", false);
+            fliProCameraManager.PublishStatus("Compare Files ... ", false);
 
             // Make sure that CompareFile1 is valid.
             if (string.IsNullOrEmpty(CompareFile1))
@@ -111,10 +111,10 @@ namespace SolbeRio.TestViewModel
                 MessageBox.Show("Compare File 1 needs to be existing files for this test.", "Warning",
                     MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.OK, MessageBoxOptions.DefaultDesktopOnly);
 
-                lanvenoProCameraManager.PublishStatus("Aborted", true);
+                fliProCameraManager.PublishStatus("Aborted", true);
                 routineActive = false;
 
-                lanvenoProCameraManager.OnActiveJobCompleteAction(new LanvenoProCameraManager.ActiveJobCompleteEventArgs(false));
+                fliProCameraManager.OnActiveJobCompleteAction(new FliProCameraManager.ActiveJobCompleteEventArgs(false));
 
                 return;
             }
@@ -124,21 +124,21 @@ namespace SolbeRio.TestViewModel
             {
                 // The displayed frame is compared as it is. It is not re-parsed, so its gain
                 // layers must already be filled.
-                lanvenoFrame2 = lanvenoProCameraManager.DisplayCamera.GetLatestFrame();
-                if (lanvenoFrame2 == null || !lanvenoFrame2.IsValid)
+                fliFrame2 = fliProCameraManager.DisplayCamera.GetLatestFrame();
+                if (fliFrame2 == null || !fliFrame2.IsValid)
                 {
                     MessageBox.Show("The currently displayed image is not valid.", "Warning",
                         MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.OK, MessageBoxOptions.DefaultDesktopOnly);
 
-                    lanvenoProCameraManager.PublishStatus("Aborted", true);
+                    fliProCameraManager.PublishStatus("Aborted", true);
                     routineActive = false;
 
-                    lanvenoProCameraManager.OnActiveJobCompleteAction(new LanvenoProCameraManager.ActiveJobCompleteEventArgs(false));
+                    fliProCameraManager.OnActiveJobCompleteAction(new FliProCameraManager.ActiveJobCompleteEventArgs(false));
 
                     return;
                 }
 
-                camera2 = lanvenoProCameraManager.DisplayCamera;
+                camera2 = fliProCameraManager.DisplayCamera;
             }
             // So, CompareFile1ToDisplayedImage is false, so CompareFile2 needs to be valid.
             else
@@ -149,44 +149,44 @@ namespace SolbeRio.TestViewModel
                     MessageBox.Show("Compare File 2 needs to be an existing file for this test.", "Warning",
                         MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.OK, MessageBoxOptions.DefaultDesktopOnly);
 
-                    lanvenoProCameraManager.PublishStatus("Aborted", true);
+                    fliProCameraManager.PublishStatus("Aborted", true);
                     routineActive = false;
 
-                    lanvenoProCameraManager.OnActiveJobCompleteAction(new LanvenoProCameraManager.ActiveJobCompleteEventArgs(false));
+                    fliProCameraManager.OnActiveJobCompleteAction(new FliProCameraManager.ActiveJobCompleteEventArgs(false));
 
                     return;
                 }
 
                 // A file camera is created so the file goes through the same frame parsing as a
                 // live capture.
-                camera2 = lanvenoProCameraManager.CreateFromFileCamera(CompareFile2);
+                camera2 = fliProCameraManager.CreateFromFileCamera(CompareFile2);
 
                 camera2.ClearFrameList();
 
                 // ProcessFileData returns null when the file cannot be read as an image, and that
                 // is the only validity check made on file 2.
-                lanvenoFrame2 = ((LanvenoProCameraFromFile)camera2).ProcessFileData("");
+                fliFrame2 = ((FliProCameraFromFile)camera2).ProcessFileData("");
 
-                if (lanvenoFrame2 == null)
+                if (fliFrame2 == null)
                 {
                     MessageBox.Show("Compare File 2 is not a valid Image file.", "Warning",
                         MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.OK, MessageBoxOptions.DefaultDesktopOnly);
 
-                    lanvenoProCameraManager.PublishStatus("Aborted", true);
+                    fliProCameraManager.PublishStatus("Aborted", true);
                     routineActive = false;
 
-                    lanvenoProCameraManager.OnActiveJobCompleteAction(new LanvenoProCameraManager.ActiveJobCompleteEventArgs(false));
+                    fliProCameraManager.OnActiveJobCompleteAction(new FliProCameraManager.ActiveJobCompleteEventArgs(false));
 
                     return;
                 }
 
                 // Splits the raw data into the gain layers that GetPixel reads. It must run before
                 // any comparison.
-                lanvenoFrame2.ParseRawImageData(camera2);
+                fliFrame2.ParseRawImageData(camera2);
 
-                camera2.AddFrame(lanvenoFrame2);
+                camera2.AddFrame(fliFrame2);
 
-                camera2.CurrentFrame = lanvenoFrame2;
+                camera2.CurrentFrame = fliFrame2;
                 // The frame list was cleared and then given this one frame, so it becomes the
                 // current frame.
                 camera2.CurrentFrameIndex = 1;
@@ -194,44 +194,44 @@ namespace SolbeRio.TestViewModel
 
             // File 1 is loaded after file 2 so that the display-image path above can abort before
             // any file camera is created for file 1.
-            camera1 = lanvenoProCameraManager.CreateFromFileCamera(CompareFile1);
+            camera1 = fliProCameraManager.CreateFromFileCamera(CompareFile1);
 
             camera1.ClearFrameList();
 
-            lanvenoFrame1 = ((LanvenoProCameraFromFile)camera1).ProcessFileData("");
+            fliFrame1 = ((FliProCameraFromFile)camera1).ProcessFileData("");
 
-            if (lanvenoFrame1 == null)
+            if (fliFrame1 == null)
             {
                 MessageBox.Show("Compare File 1 is not a valid Image file.", "Warning",
                     MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.OK, MessageBoxOptions.DefaultDesktopOnly);
 
-                lanvenoProCameraManager.PublishStatus("Aborted", true);
+                fliProCameraManager.PublishStatus("Aborted", true);
                 routineActive = false;
 
-                lanvenoProCameraManager.OnActiveJobCompleteAction(new LanvenoProCameraManager.ActiveJobCompleteEventArgs(false));
+                fliProCameraManager.OnActiveJobCompleteAction(new FliProCameraManager.ActiveJobCompleteEventArgs(false));
 
                 return;
             }
 
-            lanvenoFrame1.ParseRawImageData(camera1);
+            fliFrame1.ParseRawImageData(camera1);
 
-            camera1.AddFrame(lanvenoFrame1);
+            camera1.AddFrame(fliFrame1);
 
-            camera1.CurrentFrame = lanvenoFrame1;
+            camera1.CurrentFrame = fliFrame1;
             camera1.CurrentFrameIndex = 1;
 
             // Both frames must match in width and height. The loops below walk frame 1's
             // dimensions and read frame 2 at the same x and y.
-            if (lanvenoFrame1.FrameAreaWHTotal.W != lanvenoFrame2.FrameAreaWHTotal.W ||
-                lanvenoFrame1.FrameAreaWHTotal.H != lanvenoFrame2.FrameAreaWHTotal.H)
+            if (fliFrame1.FrameAreaWHTotal.W != fliFrame2.FrameAreaWHTotal.W ||
+                fliFrame1.FrameAreaWHTotal.H != fliFrame2.FrameAreaWHTotal.H)
             {
                 MessageBox.Show("The files being Compared must be the same size.", "Warning",
                     MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.OK, MessageBoxOptions.DefaultDesktopOnly);
 
-                lanvenoProCameraManager.PublishStatus("Aborted", true);
+                fliProCameraManager.PublishStatus("Aborted", true);
                 routineActive = false;
 
-                lanvenoProCameraManager.OnActiveJobCompleteAction(new LanvenoProCameraManager.ActiveJobCompleteEventArgs(false));
+                fliProCameraManager.OnActiveJobCompleteAction(new FliProCameraManager.ActiveJobCompleteEventArgs(false));
 
                 return;
             }
@@ -276,7 +276,7 @@ namespace SolbeRio.TestViewModel
 
             // Check LowGainImage
             if (CompareLowGainImage && 
-                lanvenoFrame1.LowGainDummyPixelArray != null && lanvenoFrame2.LowGainDummyPixelArray != null)
+                fliFrame1.LowGainDummyPixelArray != null && fliFrame2.LowGainDummyPixelArray != null)
             {
                 PublishHeader(csvClass, "Low Gain Images");
 
@@ -289,35 +289,35 @@ namespace SolbeRio.TestViewModel
                     // Otherwise its factor stays 1 and its pixels are unchanged.
                     double lowGainRatio1 = 1, lowGainRatio2 = 1;
 
-                    if (lanvenoFrame1.HighGainDummyPixelArray != null)
+                    if (fliFrame1.HighGainDummyPixelArray != null)
                     {
-                        lowGainRatio1 = lanvenoFrame1.FrameMetaData.MergeGainRatio;
+                        lowGainRatio1 = fliFrame1.FrameMetaData.MergeGainRatio;
                     }
 
-                    if (lanvenoFrame2.HighGainDummyPixelArray != null)
+                    if (fliFrame2.HighGainDummyPixelArray != null)
                     {
-                        lowGainRatio2 = lanvenoFrame2.FrameMetaData.MergeGainRatio;
+                        lowGainRatio2 = fliFrame2.FrameMetaData.MergeGainRatio;
                     }
 
                     // The loop runs over frame 1's array length, which matches frame 2 only
                     // because the sizes were checked above. For example, a pixel of 1000 with a
                     // ratio of 2.5 becomes 2500 after rounding.
-                    for (int offset = 0; offset < lanvenoFrame1.LowGainDummyPixelArray.Length; offset++)
+                    for (int offset = 0; offset < fliFrame1.LowGainDummyPixelArray.Length; offset++)
                     {
-                        lanvenoFrame1.LowGainDummyPixelArray[offset] = (ushort)
-                            Math.Round(lanvenoFrame1.LowGainDummyPixelArray[offset] * lowGainRatio1, 0);
+                        fliFrame1.LowGainDummyPixelArray[offset] = (ushort)
+                            Math.Round(fliFrame1.LowGainDummyPixelArray[offset] * lowGainRatio1, 0);
 
-                        lanvenoFrame2.LowGainDummyPixelArray[offset] = (ushort)
-                            Math.Round(lanvenoFrame2.LowGainDummyPixelArray[offset] * lowGainRatio2, 0);
+                        fliFrame2.LowGainDummyPixelArray[offset] = (ushort)
+                            Math.Round(fliFrame2.LowGainDummyPixelArray[offset] * lowGainRatio2, 0);
                     }
                 }
 
-                for (int y = 0; y < lanvenoFrame1.FrameAreaWHTotal.H; y ++)
+                for (int y = 0; y < fliFrame1.FrameAreaWHTotal.H; y ++)
                 {
-                    for (int x = 0; x < lanvenoFrame1.FrameAreaWHTotal.W; x ++)
+                    for (int x = 0; x < fliFrame1.FrameAreaWHTotal.W; x ++)
                     {
-                        int pixel1 = lanvenoFrame1.GetPixel(LanvenoFrame.LanvenoImageType.LowGain, x, y);
-                        int pixel2 = lanvenoFrame2.GetPixel(LanvenoFrame.LanvenoImageType.LowGain, x, y);
+                        int pixel1 = fliFrame1.GetPixel(FliFrame.FliImageType.LowGain, x, y);
+                        int pixel2 = fliFrame2.GetPixel(FliFrame.FliImageType.LowGain, x, y);
 
                         // Only unequal pixels are passed on, so identical frames add no rows.
                         if (pixel1 != pixel2)
@@ -343,28 +343,28 @@ namespace SolbeRio.TestViewModel
                 // A frame counts as having high-gain data if it has a separate high-gain array. It
                 // also counts if its only layer is low gain but the metadata marks it as a high
                 // frame.
-                if (lanvenoFrame1.HighGainDummyPixelArray != null ||
-                    (lanvenoFrame1.LowGainDummyPixelArray != null && lanvenoFrame1.FrameMetaData.IsHighFrame))
+                if (fliFrame1.HighGainDummyPixelArray != null ||
+                    (fliFrame1.LowGainDummyPixelArray != null && fliFrame1.FrameMetaData.IsHighFrame))
                 {
-                    if (lanvenoFrame2.HighGainDummyPixelArray != null ||
-                        (lanvenoFrame2.LowGainDummyPixelArray != null && lanvenoFrame2.FrameMetaData.IsHighFrame))
+                    if (fliFrame2.HighGainDummyPixelArray != null ||
+                        (fliFrame2.LowGainDummyPixelArray != null && fliFrame2.FrameMetaData.IsHighFrame))
                     {
                         PublishHeader(csvClass, "High Gain Images");
 
                         // When there is no separate high-gain array, the high-frame data sits in
                         // the low-gain layer. That layer is compared instead.
-                        LanvenoFrame.LanvenoImageType imageType1 = lanvenoFrame1.HighGainDummyPixelArray != null ?
-                            LanvenoFrame.LanvenoImageType.HighGain : LanvenoFrame.LanvenoImageType.LowGain;
+                        FliFrame.FliImageType imageType1 = fliFrame1.HighGainDummyPixelArray != null ?
+                            FliFrame.FliImageType.HighGain : FliFrame.FliImageType.LowGain;
 
-                        LanvenoFrame.LanvenoImageType imageType2 = lanvenoFrame2.HighGainDummyPixelArray != null ?
-                            LanvenoFrame.LanvenoImageType.HighGain : LanvenoFrame.LanvenoImageType.LowGain;
+                        FliFrame.FliImageType imageType2 = fliFrame2.HighGainDummyPixelArray != null ?
+                            FliFrame.FliImageType.HighGain : FliFrame.FliImageType.LowGain;
 
-                        for (int y = 0; y < lanvenoFrame1.FrameAreaWHTotal.H; y++)
+                        for (int y = 0; y < fliFrame1.FrameAreaWHTotal.H; y++)
                         {
-                            for (int x = 0; x < lanvenoFrame1.FrameAreaWHTotal.W; x++)
+                            for (int x = 0; x < fliFrame1.FrameAreaWHTotal.W; x++)
                             {
-                                int pixel1 = lanvenoFrame1.GetPixel(imageType1, x, y);
-                                int pixel2 = lanvenoFrame2.GetPixel(imageType2, x, y);
+                                int pixel1 = fliFrame1.GetPixel(imageType1, x, y);
+                                int pixel2 = fliFrame2.GetPixel(imageType2, x, y);
 
                                 if (pixel1 != pixel2)
                                 {
@@ -387,28 +387,28 @@ namespace SolbeRio.TestViewModel
             {
                 // Same rule as for the high-gain layer: a separate merged array, or a
                 // low-gain-only frame whose metadata marks it as merged.
-                if (lanvenoFrame1.MergedDummyPixelArray != null ||
-                    (lanvenoFrame1.LowGainDummyPixelArray != null && lanvenoFrame1.FrameMetaData.IsMergedFrame))
+                if (fliFrame1.MergedDummyPixelArray != null ||
+                    (fliFrame1.LowGainDummyPixelArray != null && fliFrame1.FrameMetaData.IsMergedFrame))
                 {
-                    if (lanvenoFrame2.MergedDummyPixelArray != null ||
-                        (lanvenoFrame2.LowGainDummyPixelArray != null && lanvenoFrame2.FrameMetaData.IsMergedFrame))
+                    if (fliFrame2.MergedDummyPixelArray != null ||
+                        (fliFrame2.LowGainDummyPixelArray != null && fliFrame2.FrameMetaData.IsMergedFrame))
                     {
                         PublishHeader(csvClass, "Merged Gain Images");
 
                         // When there is no separate merged array, the merged data sits in the
                         // low-gain layer, so that layer is read.
-                        LanvenoFrame.LanvenoImageType imageType1 = lanvenoFrame1.MergedDummyPixelArray != null ?
-                            LanvenoFrame.LanvenoImageType.Merged : LanvenoFrame.LanvenoImageType.LowGain;
+                        FliFrame.FliImageType imageType1 = fliFrame1.MergedDummyPixelArray != null ?
+                            FliFrame.FliImageType.Merged : FliFrame.FliImageType.LowGain;
 
-                        LanvenoFrame.LanvenoImageType imageType2 = lanvenoFrame2.MergedDummyPixelArray != null ?
-                            LanvenoFrame.LanvenoImageType.Merged : LanvenoFrame.LanvenoImageType.LowGain;
+                        FliFrame.FliImageType imageType2 = fliFrame2.MergedDummyPixelArray != null ?
+                            FliFrame.FliImageType.Merged : FliFrame.FliImageType.LowGain;
 
-                        for (int y = 0; y < lanvenoFrame1.FrameAreaWHTotal.H; y++)
+                        for (int y = 0; y < fliFrame1.FrameAreaWHTotal.H; y++)
                         {
-                            for (int x = 0; x < lanvenoFrame1.FrameAreaWHTotal.W; x++)
+                            for (int x = 0; x < fliFrame1.FrameAreaWHTotal.W; x++)
                             {
-                                int pixel1 = lanvenoFrame1.GetPixel(imageType1, x, y);
-                                int pixel2 = lanvenoFrame2.GetPixel(imageType2, x, y);
+                                int pixel1 = fliFrame1.GetPixel(imageType1, x, y);
+                                int pixel2 = fliFrame2.GetPixel(imageType2, x, y);
 
                                 if (pixel1 != pixel2)
                                 {
@@ -435,12 +435,12 @@ namespace SolbeRio.TestViewModel
             MessageBox.Show("The results of the compare are:\n" + resultText, "Compare Files Results",
                 MessageBoxButton.OK, MessageBoxImage.Information, MessageBoxResult.OK, MessageBoxOptions.DefaultDesktopOnly);
 
-            lanvenoProCameraManager.PublishStatus("Complete", true);
+            fliProCameraManager.PublishStatus("Complete", true);
             routineActive = false;
 
             // Success depends on whether the active camera was aborted, not on whether differences
             // were found.
-            lanvenoProCameraManager.OnActiveJobCompleteAction(new LanvenoProCameraManager.ActiveJobCompleteEventArgs(!lanvenoProCameraManager.ActiveCamera.IsAborted));
+            fliProCameraManager.OnActiveJobCompleteAction(new FliProCameraManager.ActiveJobCompleteEventArgs(!fliProCameraManager.ActiveCamera.IsAborted));
         }
 
         //#############################################################################
@@ -540,8 +540,8 @@ namespace SolbeRio.TestViewModel
         private void ConstructedGain()
         //#############################################################################
         {
-            LanvenoFrame lanvenoFrame0, lanvenoFrame1;
-            LanvenoFrame lanvenoFrameBiasLow = null, lanvenoFrameBiasHigh = null;
+            FliFrame fliFrame0, fliFrame1;
+            FliFrame fliFrameBiasLow = null, fliFrameBiasHigh = null;
 
             string[] biasListLow = new string[0];
             char[] delimiterChars = { ';' };
@@ -554,7 +554,7 @@ namespace SolbeRio.TestViewModel
             if (string.IsNullOrEmpty(BiasFileLowList))
             {
                 MessageBox.Show("At least one Bias file is required.");
-                lanvenoProCameraManager.OnActiveJobCompleteAction(new LanvenoProCameraManager.ActiveJobCompleteEventArgs(false));
+                fliProCameraManager.OnActiveJobCompleteAction(new FliProCameraManager.ActiveJobCompleteEventArgs(false));
                 return;
             }
 
@@ -572,14 +572,14 @@ namespace SolbeRio.TestViewModel
             if (biasListLow.Length > 2)
             {
                 MessageBox.Show("At most, only 2 Low Bias files are allowed. One for the Low and one for the High.");
-                lanvenoProCameraManager.OnActiveJobCompleteAction(new LanvenoProCameraManager.ActiveJobCompleteEventArgs(false));
+                fliProCameraManager.OnActiveJobCompleteAction(new FliProCameraManager.ActiveJobCompleteEventArgs(false));
                 return;
             }
 
             if (string.IsNullOrEmpty(NormalFiles))
             {
                 MessageBox.Show("2 Normal files are required.");
-                lanvenoProCameraManager.OnActiveJobCompleteAction(new LanvenoProCameraManager.ActiveJobCompleteEventArgs(false));
+                fliProCameraManager.OnActiveJobCompleteAction(new FliProCameraManager.ActiveJobCompleteEventArgs(false));
                 return;
             }
 
@@ -589,7 +589,7 @@ namespace SolbeRio.TestViewModel
             if (normalList.Length != 2)
             {
                 MessageBox.Show("2 Normal files are required.");
-                lanvenoProCameraManager.OnActiveJobCompleteAction(new LanvenoProCameraManager.ActiveJobCompleteEventArgs(false));
+                fliProCameraManager.OnActiveJobCompleteAction(new FliProCameraManager.ActiveJobCompleteEventArgs(false));
                 return;
             }
 
@@ -601,7 +601,7 @@ namespace SolbeRio.TestViewModel
                 if (highList.Length != 2)
                 {
                     MessageBox.Show("2 High files are required.");
-                    lanvenoProCameraManager.OnActiveJobCompleteAction(new LanvenoProCameraManager.ActiveJobCompleteEventArgs(false));
+                    fliProCameraManager.OnActiveJobCompleteAction(new FliProCameraManager.ActiveJobCompleteEventArgs(false));
                     return;
                 }
             }
@@ -615,172 +615,172 @@ namespace SolbeRio.TestViewModel
 
             routineActive = true;
 
-            LanvenoProCamera cameraRaw0 = lanvenoProCameraManager.CreateFromFileCamera(biasListLow[0]);
+            FliProCamera cameraRaw0 = fliProCameraManager.CreateFromFileCamera(biasListLow[0]);
             cameraRaw0.ClearFrameList();
 
             // Each loaded file becomes the active camera in turn. The tracking area used further
             // down therefore comes from the last camera made active.
-            lanvenoProCameraManager.ActiveCamera = cameraRaw0;
+            fliProCameraManager.ActiveCamera = cameraRaw0;
 
-            lanvenoProCameraManager.PublishStatus("Quicker Gain from Files ... ", false);
+            fliProCameraManager.PublishStatus("Quicker Gain from Files ... ", false);
 
-            lanvenoProCameraManager.ActiveCamera.FrameCountType = LanvenoPro.LanvenoFrameCount.Single;
-            lanvenoProCameraManager.ActiveCamera.FrameType = LanvenoPro.LanvenoFrameType.Snapshot;
+            fliProCameraManager.ActiveCamera.FrameCountType = FliPro.FliFrameCount.Single;
+            fliProCameraManager.ActiveCamera.FrameType = FliPro.FliFrameType.Snapshot;
 
-            lanvenoProCameraManager.StatusProgressInitialize(true);
+            fliProCameraManager.StatusProgressInitialize(true);
             // The progress total is one step per listed file. For example, 1 low bias, 0 high
             // bias, 2 normal and 0 high files give 4.
-            lanvenoProCameraManager.SetStatusProgress(biasListLow.Length + biasListHigh.Length + normalList.Length + highList.Length);
+            fliProCameraManager.SetStatusProgress(biasListLow.Length + biasListHigh.Length + normalList.Length + highList.Length);
 
-            lanvenoFrame0 = ((LanvenoProCameraFromFile)cameraRaw0).ProcessFileData("");
+            fliFrame0 = ((FliProCameraFromFile)cameraRaw0).ProcessFileData("");
 
             // The flag is cleared before queuing, and the frame queue sets it once processing is
             // done. The loop polls every 100 ms, blocks this thread and has no timeout.
-            lanvenoFrame0.IsCapturedAndProcessed = false;
-            lanvenoProCameraManager.ActiveCamera.LastFrameQueued = lanvenoFrame0;
-            FrameQueue.InsertFrame(lanvenoFrame0);
+            fliFrame0.IsCapturedAndProcessed = false;
+            fliProCameraManager.ActiveCamera.LastFrameQueued = fliFrame0;
+            FrameQueue.InsertFrame(fliFrame0);
 
-            while (!lanvenoFrame0.IsCapturedAndProcessed)
+            while (!fliFrame0.IsCapturedAndProcessed)
             {
                 Thread.Sleep(CONTINUOUS_PROGRESS_BAR_COUNT);
             }
 
             // Stop columns and rows are inclusive, hence the +1. A start of 10 and a stop of 19
             // give a width of 10.
-            cameraRaw0.ImageAreaWH = new LanvenoPro.LanvenoRectangleWH(lanvenoFrame0.FrameMetaData.ImageStartColumn, lanvenoFrame0.FrameMetaData.ImageStartRow,
-                lanvenoFrame0.FrameMetaData.ImageStopColumn - lanvenoFrame0.FrameMetaData.ImageStartColumn + 1,
-                lanvenoFrame0.FrameMetaData.ImageStopRow - lanvenoFrame0.FrameMetaData.ImageStartRow + 1);
+            cameraRaw0.ImageAreaWH = new FliPro.FliRectangleWH(fliFrame0.FrameMetaData.ImageStartColumn, fliFrame0.FrameMetaData.ImageStartRow,
+                fliFrame0.FrameMetaData.ImageStopColumn - fliFrame0.FrameMetaData.ImageStartColumn + 1,
+                fliFrame0.FrameMetaData.ImageStopRow - fliFrame0.FrameMetaData.ImageStartRow + 1);
 
-            cameraRaw0.SetArrayAreaWH(lanvenoFrame0.FrameAreaWH);
-            cameraRaw0.ExposureTime = lanvenoFrame0.FrameMetaData.ExposureTime;
+            cameraRaw0.SetArrayAreaWH(fliFrame0.FrameAreaWH);
+            cameraRaw0.ExposureTime = fliFrame0.FrameMetaData.ExposureTime;
 
             if (biasListLow.Length == 2)
             {
-                LanvenoProCamera cameraRaw1 = lanvenoProCameraManager.CreateFromFileCamera(biasListLow[1]);
+                FliProCamera cameraRaw1 = fliProCameraManager.CreateFromFileCamera(biasListLow[1]);
                 cameraRaw1.ClearFrameList();
 
-                lanvenoProCameraManager.ActiveCamera = cameraRaw1;
+                fliProCameraManager.ActiveCamera = cameraRaw1;
 
-                lanvenoProCameraManager.PublishStatus("Quicker Gain from Files ... ", false);
+                fliProCameraManager.PublishStatus("Quicker Gain from Files ... ", false);
 
-                lanvenoProCameraManager.ActiveCamera.FrameCountType = LanvenoPro.LanvenoFrameCount.Single;
-                lanvenoProCameraManager.ActiveCamera.FrameType = LanvenoPro.LanvenoFrameType.Snapshot;
+                fliProCameraManager.ActiveCamera.FrameCountType = FliPro.FliFrameCount.Single;
+                fliProCameraManager.ActiveCamera.FrameType = FliPro.FliFrameType.Snapshot;
 
-                lanvenoFrame1 = ((LanvenoProCameraFromFile)cameraRaw1).ProcessFileData("");
+                fliFrame1 = ((FliProCameraFromFile)cameraRaw1).ProcessFileData("");
 
-                lanvenoFrame1.IsCapturedAndProcessed = false;
-                lanvenoProCameraManager.ActiveCamera.LastFrameQueued = lanvenoFrame0;
-                FrameQueue.InsertFrame(lanvenoFrame1);
+                fliFrame1.IsCapturedAndProcessed = false;
+                fliProCameraManager.ActiveCamera.LastFrameQueued = fliFrame0;
+                FrameQueue.InsertFrame(fliFrame1);
 
-                while (!lanvenoFrame1.IsCapturedAndProcessed)
+                while (!fliFrame1.IsCapturedAndProcessed)
                 {
                     Thread.Sleep(CONTINUOUS_PROGRESS_BAR_COUNT);
                 }
 
-                cameraRaw1.ImageAreaWH = new LanvenoPro.LanvenoRectangleWH(lanvenoFrame1.FrameMetaData.ImageStartColumn, lanvenoFrame1.FrameMetaData.ImageStartRow,
-                    lanvenoFrame1.FrameMetaData.ImageStopColumn - lanvenoFrame1.FrameMetaData.ImageStartColumn + 1,
-                    lanvenoFrame1.FrameMetaData.ImageStopRow - lanvenoFrame1.FrameMetaData.ImageStartRow + 1);
+                cameraRaw1.ImageAreaWH = new FliPro.FliRectangleWH(fliFrame1.FrameMetaData.ImageStartColumn, fliFrame1.FrameMetaData.ImageStartRow,
+                    fliFrame1.FrameMetaData.ImageStopColumn - fliFrame1.FrameMetaData.ImageStartColumn + 1,
+                    fliFrame1.FrameMetaData.ImageStopRow - fliFrame1.FrameMetaData.ImageStartRow + 1);
 
-                cameraRaw1.SetArrayAreaWH(lanvenoFrame1.FrameAreaWH);
-                cameraRaw1.ExposureTime = lanvenoFrame1.FrameMetaData.ExposureTime;
+                cameraRaw1.SetArrayAreaWH(fliFrame1.FrameAreaWH);
+                cameraRaw1.ExposureTime = fliFrame1.FrameMetaData.ExposureTime;
             }
             else
             {
                 // With a single low bias file, the same frame serves as both bias frames.
-                lanvenoFrame1 = lanvenoFrame0;
+                fliFrame1 = fliFrame0;
             }
 
             if (!string.IsNullOrEmpty(BiasFileHighList))
             {
                 biasListHigh = BiasFileHighList.Split(delimiterChars);
 
-                LanvenoProCamera cameraRawHigh0 = lanvenoProCameraManager.CreateFromFileCamera(biasListHigh[0]);
+                FliProCamera cameraRawHigh0 = fliProCameraManager.CreateFromFileCamera(biasListHigh[0]);
                 cameraRawHigh0.ClearFrameList();
 
-                lanvenoProCameraManager.ActiveCamera = cameraRawHigh0;
+                fliProCameraManager.ActiveCamera = cameraRawHigh0;
 
-                lanvenoProCameraManager.ActiveCamera.FrameCountType = LanvenoPro.LanvenoFrameCount.Single;
-                lanvenoProCameraManager.ActiveCamera.FrameType = LanvenoPro.LanvenoFrameType.Snapshot;
+                fliProCameraManager.ActiveCamera.FrameCountType = FliPro.FliFrameCount.Single;
+                fliProCameraManager.ActiveCamera.FrameType = FliPro.FliFrameType.Snapshot;
 
-                lanvenoFrameBiasLow = ((LanvenoProCameraFromFile)cameraRawHigh0).ProcessFileData("");
+                fliFrameBiasLow = ((FliProCameraFromFile)cameraRawHigh0).ProcessFileData("");
 
-                lanvenoFrameBiasLow.IsCapturedAndProcessed = false;
-                lanvenoProCameraManager.ActiveCamera.LastFrameQueued = lanvenoFrameBiasLow;
-                FrameQueue.InsertFrame(lanvenoFrameBiasLow);
+                fliFrameBiasLow.IsCapturedAndProcessed = false;
+                fliProCameraManager.ActiveCamera.LastFrameQueued = fliFrameBiasLow;
+                FrameQueue.InsertFrame(fliFrameBiasLow);
 
-                while (!lanvenoFrameBiasLow.IsCapturedAndProcessed)
+                while (!fliFrameBiasLow.IsCapturedAndProcessed)
                 {
                     Thread.Sleep(CONTINUOUS_PROGRESS_BAR_COUNT);
                 }
 
-                cameraRawHigh0.ImageAreaWH = new LanvenoPro.LanvenoRectangleWH(lanvenoFrameBiasLow.FrameMetaData.ImageStartColumn, lanvenoFrameBiasLow.FrameMetaData.ImageStartRow,
-                    lanvenoFrameBiasLow.FrameMetaData.ImageStopColumn - lanvenoFrameBiasLow.FrameMetaData.ImageStartColumn + 1,
-                    lanvenoFrameBiasLow.FrameMetaData.ImageStopRow - lanvenoFrameBiasLow.FrameMetaData.ImageStartRow + 1);
+                cameraRawHigh0.ImageAreaWH = new FliPro.FliRectangleWH(fliFrameBiasLow.FrameMetaData.ImageStartColumn, fliFrameBiasLow.FrameMetaData.ImageStartRow,
+                    fliFrameBiasLow.FrameMetaData.ImageStopColumn - fliFrameBiasLow.FrameMetaData.ImageStartColumn + 1,
+                    fliFrameBiasLow.FrameMetaData.ImageStopRow - fliFrameBiasLow.FrameMetaData.ImageStartRow + 1);
 
-                cameraRawHigh0.SetArrayAreaWH(lanvenoFrameBiasLow.FrameAreaWH);
-                cameraRawHigh0.ExposureTime = lanvenoFrameBiasLow.FrameMetaData.ExposureTime;
+                cameraRawHigh0.SetArrayAreaWH(fliFrameBiasLow.FrameAreaWH);
+                cameraRawHigh0.ExposureTime = fliFrameBiasLow.FrameMetaData.ExposureTime;
 
                 // The high bias frame must match the first low bias frame in size.
-                if (lanvenoFrame0.FrameAreaWH.W != lanvenoFrameBiasLow.FrameAreaWH.W ||
-                    lanvenoFrame0.FrameAreaWH.H != lanvenoFrameBiasLow.FrameAreaWH.H)
+                if (fliFrame0.FrameAreaWH.W != fliFrameBiasLow.FrameAreaWH.W ||
+                    fliFrame0.FrameAreaWH.H != fliFrameBiasLow.FrameAreaWH.H)
                 {
                     MessageBox.Show("Bias Files must be the same size.");
-                    lanvenoProCameraManager.OnActiveJobCompleteAction(new LanvenoProCameraManager.ActiveJobCompleteEventArgs(false));
+                    fliProCameraManager.OnActiveJobCompleteAction(new FliProCameraManager.ActiveJobCompleteEventArgs(false));
                     routineActive = false;
                     return;
                 }
 
                 if (biasListHigh.Length >= 2)
                 {
-                    LanvenoProCamera cameraRawHigh1 = lanvenoProCameraManager.CreateFromFileCamera(biasListHigh[1]);
+                    FliProCamera cameraRawHigh1 = fliProCameraManager.CreateFromFileCamera(biasListHigh[1]);
                     cameraRawHigh1.ClearFrameList();
 
-                    lanvenoProCameraManager.ActiveCamera = cameraRawHigh1;
+                    fliProCameraManager.ActiveCamera = cameraRawHigh1;
 
-                    lanvenoProCameraManager.PublishStatus("Quicker Gain from Files ... ", false);
+                    fliProCameraManager.PublishStatus("Quicker Gain from Files ... ", false);
 
-                    lanvenoProCameraManager.ActiveCamera.FrameCountType = LanvenoPro.LanvenoFrameCount.Single;
-                    lanvenoProCameraManager.ActiveCamera.FrameType = LanvenoPro.LanvenoFrameType.Snapshot;
+                    fliProCameraManager.ActiveCamera.FrameCountType = FliPro.FliFrameCount.Single;
+                    fliProCameraManager.ActiveCamera.FrameType = FliPro.FliFrameType.Snapshot;
 
-                    lanvenoFrameBiasHigh = ((LanvenoProCameraFromFile)cameraRawHigh1).ProcessFileData("");
+                    fliFrameBiasHigh = ((FliProCameraFromFile)cameraRawHigh1).ProcessFileData("");
 
-                    lanvenoFrameBiasHigh.IsCapturedAndProcessed = false;
-                    lanvenoProCameraManager.ActiveCamera.LastFrameQueued = lanvenoFrame0;
-                    FrameQueue.InsertFrame(lanvenoFrameBiasHigh);
+                    fliFrameBiasHigh.IsCapturedAndProcessed = false;
+                    fliProCameraManager.ActiveCamera.LastFrameQueued = fliFrame0;
+                    FrameQueue.InsertFrame(fliFrameBiasHigh);
 
-                    while (!lanvenoFrameBiasHigh.IsCapturedAndProcessed)
+                    while (!fliFrameBiasHigh.IsCapturedAndProcessed)
                     {
                         Thread.Sleep(CONTINUOUS_PROGRESS_BAR_COUNT);
                     }
 
-                    cameraRawHigh1.ImageAreaWH = new LanvenoPro.LanvenoRectangleWH(lanvenoFrameBiasHigh.FrameMetaData.ImageStartColumn, lanvenoFrameBiasHigh.FrameMetaData.ImageStartRow,
-                        lanvenoFrameBiasHigh.FrameMetaData.ImageStopColumn - lanvenoFrameBiasHigh.FrameMetaData.ImageStartColumn + 1,
-                        lanvenoFrameBiasHigh.FrameMetaData.ImageStopRow - lanvenoFrameBiasHigh.FrameMetaData.ImageStartRow + 1);
+                    cameraRawHigh1.ImageAreaWH = new FliPro.FliRectangleWH(fliFrameBiasHigh.FrameMetaData.ImageStartColumn, fliFrameBiasHigh.FrameMetaData.ImageStartRow,
+                        fliFrameBiasHigh.FrameMetaData.ImageStopColumn - fliFrameBiasHigh.FrameMetaData.ImageStartColumn + 1,
+                        fliFrameBiasHigh.FrameMetaData.ImageStopRow - fliFrameBiasHigh.FrameMetaData.ImageStartRow + 1);
 
-                    cameraRawHigh1.SetArrayAreaWH(lanvenoFrameBiasHigh.FrameAreaWH);
-                    cameraRawHigh1.ExposureTime = lanvenoFrameBiasHigh.FrameMetaData.ExposureTime;
+                    cameraRawHigh1.SetArrayAreaWH(fliFrameBiasHigh.FrameAreaWH);
+                    cameraRawHigh1.ExposureTime = fliFrameBiasHigh.FrameMetaData.ExposureTime;
                 }
                 else
                 {
-                    lanvenoFrame1 = lanvenoFrame0;
+                    fliFrame1 = fliFrame0;
                 }
             }
             else
             {
                 // Without a high bias list, the low bias frames are also used as the high bias
                 // frames.
-                lanvenoFrameBiasLow = lanvenoFrame0;
-                lanvenoFrameBiasHigh = lanvenoFrame1;
+                fliFrameBiasLow = fliFrame0;
+                fliFrameBiasHigh = fliFrame1;
             }
 
             // A null list means the region data could not be obtained, so the run ends as failed.
             // An empty list falls through to the defaults below.
-            List<DrataNo.LanvenoPro.LanvenoRectangle> trackingAreaList = GetRegionFileData(1, 1);
+            List<DrataNo.FliPro.FliRectangle> trackingAreaList = GetRegionFileData(1, 1);
 
             if (trackingAreaList == null)
             {
                 routineActive = false;
-                lanvenoProCameraManager.OnActiveJobCompleteAction(new LanvenoProCameraManager.ActiveJobCompleteEventArgs(false));
+                fliProCameraManager.OnActiveJobCompleteAction(new FliProCameraManager.ActiveJobCompleteEventArgs(false));
                 return;
             }
 
@@ -788,207 +788,207 @@ namespace SolbeRio.TestViewModel
             {
                 // The tracking area is used only if both of its sides exceed 50 pixels. Otherwise
                 // the whole image area is used.
-                if (lanvenoProCameraManager.ActiveCamera.TrackingAreaWH.W > IMAGE_DIFFERENCE_FACTOR &&
-                    lanvenoProCameraManager.ActiveCamera.TrackingAreaWH.H > IMAGE_DIFFERENCE_FACTOR)
+                if (fliProCameraManager.ActiveCamera.TrackingAreaWH.W > IMAGE_DIFFERENCE_FACTOR &&
+                    fliProCameraManager.ActiveCamera.TrackingAreaWH.H > IMAGE_DIFFERENCE_FACTOR)
                 {
-                    trackingAreaList.Add(lanvenoProCameraManager.ActiveCamera.TrackingArea);
+                    trackingAreaList.Add(fliProCameraManager.ActiveCamera.TrackingArea);
                 }
                 else
                 {
-                    trackingAreaList.Add(lanvenoProCameraManager.ActiveCamera.ImageArea);
+                    trackingAreaList.Add(fliProCameraManager.ActiveCamera.ImageArea);
                 }
             }
 
             // Resets the active camera's array area to its image area before the normal files are
             // loaded.
-            lanvenoProCameraManager.ActiveCamera.SetArrayAreaWH(lanvenoProCameraManager.ActiveCamera.ImageAreaWH);
+            fliProCameraManager.ActiveCamera.SetArrayAreaWH(fliProCameraManager.ActiveCamera.ImageAreaWH);
 
-            LanvenoProCamera cameraScaled0 = lanvenoProCameraManager.CreateFromFileCamera(normalList[0]);
+            FliProCamera cameraScaled0 = fliProCameraManager.CreateFromFileCamera(normalList[0]);
             cameraScaled0.ClearFrameList();
 
             // Each normal and high file becomes the display camera while it is processed.
-            lanvenoProCameraManager.DisplayCamera = cameraScaled0;
+            fliProCameraManager.DisplayCamera = cameraScaled0;
 
-            LanvenoFrame lanvenoFrameScaled0 = ((LanvenoProCameraFromFile)cameraScaled0).ProcessFileData("");
-            LanvenoFrame lanvenoFrameScaled1 = null;
+            FliFrame fliFrameScaled0 = ((FliProCameraFromFile)cameraScaled0).ProcessFileData("");
+            FliFrame fliFrameScaled1 = null;
 
-            lanvenoFrameScaled0.IsCapturedAndProcessed = false;
-            cameraScaled0.LastFrameQueued = lanvenoFrameScaled0;
-            FrameQueue.InsertFrame(lanvenoFrameScaled0);
+            fliFrameScaled0.IsCapturedAndProcessed = false;
+            cameraScaled0.LastFrameQueued = fliFrameScaled0;
+            FrameQueue.InsertFrame(fliFrameScaled0);
 
-            while (!lanvenoFrameScaled0.IsCapturedAndProcessed)
+            while (!fliFrameScaled0.IsCapturedAndProcessed)
             {
                 Thread.Sleep(CONTINUOUS_PROGRESS_BAR_COUNT);
             }
 
             // Normal files are checked against the first bias frame, so every input shares one
             // size.
-            if (lanvenoFrame0.FrameAreaWH.W != lanvenoFrameScaled0.FrameAreaWH.W ||
-                lanvenoFrame0.FrameAreaWH.H != lanvenoFrameScaled0.FrameAreaWH.H)
+            if (fliFrame0.FrameAreaWH.W != fliFrameScaled0.FrameAreaWH.W ||
+                fliFrame0.FrameAreaWH.H != fliFrameScaled0.FrameAreaWH.H)
             {
                 MessageBox.Show("Bias file and Normal files must be the same size.");
-                lanvenoProCameraManager.OnActiveJobCompleteAction(new LanvenoProCameraManager.ActiveJobCompleteEventArgs(false));
+                fliProCameraManager.OnActiveJobCompleteAction(new FliProCameraManager.ActiveJobCompleteEventArgs(false));
                 routineActive = false;
                 return;
             }
 
-            cameraScaled0.ImageAreaWH = new LanvenoPro.LanvenoRectangleWH(lanvenoFrameScaled0.FrameMetaData.ImageStartColumn, lanvenoFrameScaled0.FrameMetaData.ImageStartRow,
-                lanvenoFrameScaled0.FrameMetaData.ImageStopColumn - lanvenoFrameScaled0.FrameMetaData.ImageStartColumn + 1,
-                lanvenoFrameScaled0.FrameMetaData.ImageStopRow - lanvenoFrameScaled0.FrameMetaData.ImageStartRow + 1);
+            cameraScaled0.ImageAreaWH = new FliPro.FliRectangleWH(fliFrameScaled0.FrameMetaData.ImageStartColumn, fliFrameScaled0.FrameMetaData.ImageStartRow,
+                fliFrameScaled0.FrameMetaData.ImageStopColumn - fliFrameScaled0.FrameMetaData.ImageStartColumn + 1,
+                fliFrameScaled0.FrameMetaData.ImageStopRow - fliFrameScaled0.FrameMetaData.ImageStartRow + 1);
 
-            cameraScaled0.SetArrayAreaWH(lanvenoFrameScaled0.FrameAreaWH);
-            cameraScaled0.ExposureTime = lanvenoFrameScaled0.FrameMetaData.ExposureTime;
+            cameraScaled0.SetArrayAreaWH(fliFrameScaled0.FrameAreaWH);
+            cameraScaled0.ExposureTime = fliFrameScaled0.FrameMetaData.ExposureTime;
 
             // The LED on-time is converted from the entered value and units.
-            LEDOnTime = LanvenoProCamera.GetTimeFromUnits(LEDOnTimeValue, LEDOnTimeUnits);
+            LEDOnTime = FliProCamera.GetTimeFromUnits(LEDOnTimeValue, LEDOnTimeUnits);
 
-            LanvenoProCamera cameraScaled1 = lanvenoProCameraManager.CreateFromFileCamera(normalList[1]);
+            FliProCamera cameraScaled1 = fliProCameraManager.CreateFromFileCamera(normalList[1]);
             cameraScaled1.ClearFrameList();
 
-            lanvenoProCameraManager.DisplayCamera = cameraScaled1;
+            fliProCameraManager.DisplayCamera = cameraScaled1;
 
-            LanvenoFrame lanvenoFrameScaled2 = ((LanvenoProCameraFromFile)cameraScaled1).ProcessFileData("");
-            LanvenoFrame lanvenoFrameScaled3 = null;
+            FliFrame fliFrameScaled2 = ((FliProCameraFromFile)cameraScaled1).ProcessFileData("");
+            FliFrame fliFrameScaled3 = null;
 
-            lanvenoFrameScaled2.IsCapturedAndProcessed = false;
-            cameraScaled1.LastFrameQueued = lanvenoFrameScaled2;
-            FrameQueue.InsertFrame(lanvenoFrameScaled2);
+            fliFrameScaled2.IsCapturedAndProcessed = false;
+            cameraScaled1.LastFrameQueued = fliFrameScaled2;
+            FrameQueue.InsertFrame(fliFrameScaled2);
 
-            while (!lanvenoFrameScaled2.IsCapturedAndProcessed)
+            while (!fliFrameScaled2.IsCapturedAndProcessed)
             {
                 Thread.Sleep(CONTINUOUS_PROGRESS_BAR_COUNT);
             }
 
-            if (lanvenoFrameScaled0.FrameAreaWH.W != lanvenoFrameScaled2.FrameAreaWH.W ||
-                lanvenoFrameScaled0.FrameAreaWH.H != lanvenoFrameScaled2.FrameAreaWH.H)
+            if (fliFrameScaled0.FrameAreaWH.W != fliFrameScaled2.FrameAreaWH.W ||
+                fliFrameScaled0.FrameAreaWH.H != fliFrameScaled2.FrameAreaWH.H)
             {
                 MessageBox.Show("Normal files must be the same size.");
-                lanvenoProCameraManager.OnActiveJobCompleteAction(new LanvenoProCameraManager.ActiveJobCompleteEventArgs(false));
+                fliProCameraManager.OnActiveJobCompleteAction(new FliProCameraManager.ActiveJobCompleteEventArgs(false));
                 routineActive = false;
                 return;
             }
 
-            cameraScaled1.ImageAreaWH = new LanvenoPro.LanvenoRectangleWH(lanvenoFrameScaled2.FrameMetaData.ImageStartColumn, lanvenoFrameScaled2.FrameMetaData.ImageStartRow,
-                lanvenoFrameScaled2.FrameMetaData.ImageStopColumn - lanvenoFrameScaled2.FrameMetaData.ImageStartColumn + 1,
-                lanvenoFrameScaled2.FrameMetaData.ImageStopRow - lanvenoFrameScaled2.FrameMetaData.ImageStartRow + 1);
+            cameraScaled1.ImageAreaWH = new FliPro.FliRectangleWH(fliFrameScaled2.FrameMetaData.ImageStartColumn, fliFrameScaled2.FrameMetaData.ImageStartRow,
+                fliFrameScaled2.FrameMetaData.ImageStopColumn - fliFrameScaled2.FrameMetaData.ImageStartColumn + 1,
+                fliFrameScaled2.FrameMetaData.ImageStopRow - fliFrameScaled2.FrameMetaData.ImageStartRow + 1);
 
-            cameraScaled1.SetArrayAreaWH(lanvenoFrameScaled2.FrameAreaWH);
-            cameraScaled1.ExposureTime = lanvenoFrameScaled2.FrameMetaData.ExposureTime;
+            cameraScaled1.SetArrayAreaWH(fliFrameScaled2.FrameAreaWH);
+            cameraScaled1.ExposureTime = fliFrameScaled2.FrameMetaData.ExposureTime;
 
             // The high pair is loaded only when high files were given. Otherwise Scaled1 and
             // Scaled3 stay null for ProcessQuickerGain.
             if (highList.Length > 0)
             {
-                LanvenoProCamera cameraScaledHigh0 = lanvenoProCameraManager.CreateFromFileCamera(highList[0]);
+                FliProCamera cameraScaledHigh0 = fliProCameraManager.CreateFromFileCamera(highList[0]);
                 cameraScaledHigh0.ClearFrameList();
 
-                lanvenoProCameraManager.DisplayCamera = cameraScaledHigh0;
+                fliProCameraManager.DisplayCamera = cameraScaledHigh0;
 
-                lanvenoFrameScaled1 = ((LanvenoProCameraFromFile)cameraScaledHigh0).ProcessFileData("");
+                fliFrameScaled1 = ((FliProCameraFromFile)cameraScaledHigh0).ProcessFileData("");
 
-                lanvenoFrameScaled1.IsCapturedAndProcessed = false;
-                cameraScaledHigh0.LastFrameQueued = lanvenoFrameScaled1;
-                FrameQueue.InsertFrame(lanvenoFrameScaled1);
+                fliFrameScaled1.IsCapturedAndProcessed = false;
+                cameraScaledHigh0.LastFrameQueued = fliFrameScaled1;
+                FrameQueue.InsertFrame(fliFrameScaled1);
 
-                while (!lanvenoFrameScaled1.IsCapturedAndProcessed)
+                while (!fliFrameScaled1.IsCapturedAndProcessed)
                 {
                     Thread.Sleep(CONTINUOUS_PROGRESS_BAR_COUNT);
                 }
 
                 // High files must carry HDR data. A non-HDR file ends the run before its size is
                 // checked.
-                if (!lanvenoFrameScaled1.FrameMetaData.HDRMode)
+                if (!fliFrameScaled1.FrameMetaData.HDRMode)
                 {
                     MessageBox.Show("The first High Image does not contain HDR data.\nPlease select a different file.");
 
-                    lanvenoProCameraManager.OnActiveJobCompleteAction(new LanvenoProCameraManager.ActiveJobCompleteEventArgs(false));
+                    fliProCameraManager.OnActiveJobCompleteAction(new FliProCameraManager.ActiveJobCompleteEventArgs(false));
                     routineActive = false;
                     return;
                 }
 
-                if (lanvenoFrameScaled0.FrameAreaWH.W != lanvenoFrameScaled1.FrameAreaWH.W ||
-                    lanvenoFrameScaled0.FrameAreaWH.H != lanvenoFrameScaled1.FrameAreaWH.H)
+                if (fliFrameScaled0.FrameAreaWH.W != fliFrameScaled1.FrameAreaWH.W ||
+                    fliFrameScaled0.FrameAreaWH.H != fliFrameScaled1.FrameAreaWH.H)
                 {
                     MessageBox.Show("Normal files and High Files must be the same size.");
-                    lanvenoProCameraManager.OnActiveJobCompleteAction(new LanvenoProCameraManager.ActiveJobCompleteEventArgs(false));
+                    fliProCameraManager.OnActiveJobCompleteAction(new FliProCameraManager.ActiveJobCompleteEventArgs(false));
                     routineActive = false;
                     return;
                 }
 
-                cameraScaledHigh0.ImageAreaWH = new LanvenoPro.LanvenoRectangleWH(lanvenoFrameScaled1.FrameMetaData.ImageStartColumn, lanvenoFrameScaled1.FrameMetaData.ImageStartRow,
-                    lanvenoFrameScaled1.FrameMetaData.ImageStopColumn - lanvenoFrameScaled1.FrameMetaData.ImageStartColumn + 1,
-                    lanvenoFrameScaled1.FrameMetaData.ImageStopRow - lanvenoFrameScaled1.FrameMetaData.ImageStartRow + 1);
+                cameraScaledHigh0.ImageAreaWH = new FliPro.FliRectangleWH(fliFrameScaled1.FrameMetaData.ImageStartColumn, fliFrameScaled1.FrameMetaData.ImageStartRow,
+                    fliFrameScaled1.FrameMetaData.ImageStopColumn - fliFrameScaled1.FrameMetaData.ImageStartColumn + 1,
+                    fliFrameScaled1.FrameMetaData.ImageStopRow - fliFrameScaled1.FrameMetaData.ImageStartRow + 1);
 
-                cameraScaledHigh0.SetArrayAreaWH(lanvenoFrameScaled1.FrameAreaWH);
-                cameraScaledHigh0.ExposureTime = lanvenoFrameScaled1.FrameMetaData.ExposureTime;
+                cameraScaledHigh0.SetArrayAreaWH(fliFrameScaled1.FrameAreaWH);
+                cameraScaledHigh0.ExposureTime = fliFrameScaled1.FrameMetaData.ExposureTime;
 
-                LEDOnTime = LanvenoProCamera.GetTimeFromUnits(LEDOnTimeValue, LEDOnTimeUnits);
+                LEDOnTime = FliProCamera.GetTimeFromUnits(LEDOnTimeValue, LEDOnTimeUnits);
 
-                LanvenoProCamera cameraScaledHigh1 = lanvenoProCameraManager.CreateFromFileCamera(highList[1]);
+                FliProCamera cameraScaledHigh1 = fliProCameraManager.CreateFromFileCamera(highList[1]);
                 cameraScaledHigh1.ClearFrameList();
 
-                lanvenoProCameraManager.DisplayCamera = cameraScaledHigh1;
+                fliProCameraManager.DisplayCamera = cameraScaledHigh1;
 
-                lanvenoFrameScaled3 = ((LanvenoProCameraFromFile)cameraScaledHigh1).ProcessFileData("");
+                fliFrameScaled3 = ((FliProCameraFromFile)cameraScaledHigh1).ProcessFileData("");
 
-                lanvenoFrameScaled3.IsCapturedAndProcessed = false;
-                cameraScaledHigh1.LastFrameQueued = lanvenoFrameScaled3;
-                FrameQueue.InsertFrame(lanvenoFrameScaled3);
+                fliFrameScaled3.IsCapturedAndProcessed = false;
+                cameraScaledHigh1.LastFrameQueued = fliFrameScaled3;
+                FrameQueue.InsertFrame(fliFrameScaled3);
 
-                while (!lanvenoFrameScaled3.IsCapturedAndProcessed)
+                while (!fliFrameScaled3.IsCapturedAndProcessed)
                 {
                     Thread.Sleep(CONTINUOUS_PROGRESS_BAR_COUNT);
                 }
 
-                if (!lanvenoFrameScaled3.FrameMetaData.HDRMode)
+                if (!fliFrameScaled3.FrameMetaData.HDRMode)
                 {
                     MessageBox.Show("The second High Image does not contain HDR data.\nPlease select a different file.");
 
-                    lanvenoProCameraManager.OnActiveJobCompleteAction(new LanvenoProCameraManager.ActiveJobCompleteEventArgs(false));
+                    fliProCameraManager.OnActiveJobCompleteAction(new FliProCameraManager.ActiveJobCompleteEventArgs(false));
                     routineActive = false;
                     return;
                 }
 
                 // The second high file is compared with the first high file, which has already
                 // been size-checked against the normal files.
-                if (lanvenoFrameScaled1.FrameAreaWH.W != lanvenoFrameScaled3.FrameAreaWH.W ||
-                    lanvenoFrameScaled1.FrameAreaWH.H != lanvenoFrameScaled3.FrameAreaWH.H)
+                if (fliFrameScaled1.FrameAreaWH.W != fliFrameScaled3.FrameAreaWH.W ||
+                    fliFrameScaled1.FrameAreaWH.H != fliFrameScaled3.FrameAreaWH.H)
                 {
                     MessageBox.Show("High Files must be the same size.");
-                    lanvenoProCameraManager.OnActiveJobCompleteAction(new LanvenoProCameraManager.ActiveJobCompleteEventArgs(false));
+                    fliProCameraManager.OnActiveJobCompleteAction(new FliProCameraManager.ActiveJobCompleteEventArgs(false));
                     routineActive = false;
                     return;
                 }
 
-                cameraScaledHigh1.ImageAreaWH = new LanvenoPro.LanvenoRectangleWH(lanvenoFrameScaled3.FrameMetaData.ImageStartColumn, lanvenoFrameScaled3.FrameMetaData.ImageStartRow,
-                    lanvenoFrameScaled3.FrameMetaData.ImageStopColumn - lanvenoFrameScaled3.FrameMetaData.ImageStartColumn + 1,
-                    lanvenoFrameScaled3.FrameMetaData.ImageStopRow - lanvenoFrameScaled3.FrameMetaData.ImageStartRow + 1);
+                cameraScaledHigh1.ImageAreaWH = new FliPro.FliRectangleWH(fliFrameScaled3.FrameMetaData.ImageStartColumn, fliFrameScaled3.FrameMetaData.ImageStartRow,
+                    fliFrameScaled3.FrameMetaData.ImageStopColumn - fliFrameScaled3.FrameMetaData.ImageStartColumn + 1,
+                    fliFrameScaled3.FrameMetaData.ImageStopRow - fliFrameScaled3.FrameMetaData.ImageStartRow + 1);
 
-                cameraScaledHigh1.SetArrayAreaWH(lanvenoFrameScaled3.FrameAreaWH);
-                cameraScaledHigh1.ExposureTime = lanvenoFrameScaled3.FrameMetaData.ExposureTime;
+                cameraScaledHigh1.SetArrayAreaWH(fliFrameScaled3.FrameAreaWH);
+                cameraScaledHigh1.ExposureTime = fliFrameScaled3.FrameMetaData.ExposureTime;
 
-                LEDOnTime = LanvenoProCamera.GetTimeFromUnits(LEDOnTimeValue, LEDOnTimeUnits);
+                LEDOnTime = FliProCamera.GetTimeFromUnits(LEDOnTimeValue, LEDOnTimeUnits);
             }
 
             // A non-empty return is the text to show in the report. An empty return shows no
             // dialog.
-            string errorText = ProcessQuickerGain(lanvenoFrame0, lanvenoFrame1, lanvenoFrameBiasLow, lanvenoFrameBiasHigh,
-                lanvenoFrameScaled0, lanvenoFrameScaled1, lanvenoFrameScaled2, lanvenoFrameScaled3, trackingAreaList);
+            string errorText = ProcessQuickerGain(fliFrame0, fliFrame1, fliFrameBiasLow, fliFrameBiasHigh,
+                fliFrameScaled0, fliFrameScaled1, fliFrameScaled2, fliFrameScaled3, trackingAreaList);
 
             if (!string.IsNullOrEmpty(errorText))
             {
                 // The dialog is taller when the high pair was loaded, because the report then has
                 // more to show.
-                LanvenoProCamera.SimpleReportViewer.ShowDialog(errorText, "Quicker Gain Data", Process.GetCurrentProcess().MainWindowHandle,
-                    600, lanvenoFrameScaled3 != null ? 400 : 230);
+                FliProCamera.SimpleReportViewer.ShowDialog(errorText, "Quicker Gain Data", Process.GetCurrentProcess().MainWindowHandle,
+                    600, fliFrameScaled3 != null ? 400 : 230);
             }
 
             routineActive = false;
-            lanvenoProCameraManager.PublishStatus("Done", true);
+            fliProCameraManager.PublishStatus("Done", true);
 
             // Success is taken from the camera that was active last, which is one of the bias
             // cameras.
-            lanvenoProCameraManager.OnActiveJobCompleteAction(new LanvenoProCameraManager.ActiveJobCompleteEventArgs(!lanvenoProCameraManager.ActiveCamera.IsAborted));
+            fliProCameraManager.OnActiveJobCompleteAction(new FliProCameraManager.ActiveJobCompleteEventArgs(!fliProCameraManager.ActiveCamera.IsAborted));
         }
     }
 }

@@ -13,13 +13,13 @@ namespace SolbeRio.TestViewModel
 {
     public partial class TesterRoutinesViewModel : ObservableProperties
     {
-        public LanvenoFrame CaptureReferenceFrames(
+        public FliFrame CaptureReferenceFrames(
              ref ushort[] baseHighDummyArray,
             ref double[] diffHighDummyArray, ref double[] diffLowDummyArray, ref double[] diffMergeDummyArray)
         {
             int i = 0;
-            LanvenoFrame latestImage = null;
-            LanvenoFrame lastImage;
+            FliFrame latestImage = null;
+            FliFrame lastImage;
             ushort[] lowDummyArray = null;
             ushort[] mergeDummyArray = null;
             ushort[] baseLowDummyArray = null;
@@ -34,19 +34,19 @@ namespace SolbeRio.TestViewModel
             double distantMergedDimit = 0.0;
             int imagesParsed = 0;
 
-            int xmid = (lanvenoProCameraManager.ActiveCamera.ImageArea.UL.X + lanvenoProCameraManager.ActiveCamera.ImageArea.LR.X) / 2;
-            int ymid = (lanvenoProCameraManager.ActiveCamera.ImageArea.UL.Y + lanvenoProCameraManager.ActiveCamera.ImageArea.LR.Y) / 2;
+            int xmid = (fliProCameraManager.ActiveCamera.ImageArea.UL.X + fliProCameraManager.ActiveCamera.ImageArea.LR.X) / 2;
+            int ymid = (fliProCameraManager.ActiveCamera.ImageArea.UL.Y + fliProCameraManager.ActiveCamera.ImageArea.LR.Y) / 2;
 
-            lanvenoProCameraManager.PublishStatus("Capturing References ... ", false);
+            fliProCameraManager.PublishStatus("Capturing References ... ", false);
 
-            lanvenoProCameraManager.ActiveCamera.FrameCountType = LanvenoPro.LanvenoFrameCount.Continuous;
-            lanvenoProCameraManager.ActiveCamera.FrameType = LanvenoPro.LanvenoFrameType.Normal;
-            lanvenoProCameraManager.StatusProgressInitialize(true);
-            lanvenoProCameraManager.SetStatusProgress(ReferenceDataFrames + 4);
-            ImageType = LanvenoFrame.LanvenoImageType.Low;
+            fliProCameraManager.ActiveCamera.FrameCountType = FliPro.FliFrameCount.Continuous;
+            fliProCameraManager.ActiveCamera.FrameType = FliPro.FliFrameType.Normal;
+            fliProCameraManager.StatusProgressInitialize(true);
+            fliProCameraManager.SetStatusProgress(ReferenceDataFrames + 4);
+            ImageType = FliFrame.FliImageType.Low;
             if (Center200x200 && !usingFileRegions)
-                lanvenoProCameraManager.ActiveCamera.ImageArea = new LanvenoPro.LanvenoRectangle(xmid - 100, ymid - 100, xmid + 99, ymid + 99);
-            lastImage = lanvenoProCameraManager.ActiveCamera.GetLatestFrame();
+                fliProCameraManager.ActiveCamera.ImageArea = new FliPro.FliRectangle(xmid - 100, ymid - 100, xmid + 99, ymid + 99);
+            lastImage = fliProCameraManager.ActiveCamera.GetLatestFrame();
 
             // The first four frames are read and released without being used, so the reference
             // average starts from frames grabbed after the capture mode and image area above were
@@ -55,9 +55,9 @@ namespace SolbeRio.TestViewModel
             {
                 LinearGrab(0L, false, 0L);
                 latestImage = null;
-                while (!lanvenoProCameraManager.ActiveCamera.IsAborted && latestImage == null)
+                while (!fliProCameraManager.ActiveCamera.IsAborted && latestImage == null)
                 {
-                    latestImage = lanvenoProCameraManager.ActiveCamera.GetNextFrame(lastImage);
+                    latestImage = fliProCameraManager.ActiveCamera.GetNextFrame(lastImage);
                     // A clearing frame becomes the new lastImage so that the next GetNextFrame
                     // call moves past it. It is never used as data.
                     if (latestImage != null && latestImage.IsClearingFrame) { lastImage = latestImage; latestImage = null; }
@@ -65,11 +65,11 @@ namespace SolbeRio.TestViewModel
                 }
                 // A frame can be returned before its pixels are ready, so this waits until capture
                 // and processing are both done. An abort also ends the wait.
-                while (!lanvenoProCameraManager.ActiveCamera.IsAborted && !latestImage.IsCapturedAndProcessed)
+                while (!fliProCameraManager.ActiveCamera.IsAborted && !latestImage.IsCapturedAndProcessed)
                 {
                     Thread.Sleep(CONTINUOUS_PROGRESS_BAR_COUNT);
                 }
-                if (lanvenoProCameraManager.ActiveCamera.IsAborted)
+                if (fliProCameraManager.ActiveCamera.IsAborted)
                 {
                     break;
                 }
@@ -77,47 +77,47 @@ namespace SolbeRio.TestViewModel
                 // The previous frame is released before lastImage moves on, so the camera holds at
                 // most the current frame as in use.
                 if (lastImage != null)
-                    lanvenoProCameraManager.ActiveCamera.SetFrameIsInUse(lastImage, false);
+                    fliProCameraManager.ActiveCamera.SetFrameIsInUse(lastImage, false);
                 lastImage = latestImage;
             }
             // An abort during warm-up returns at once, and the out arrays are left as the caller
             // passed them.
-            if (lanvenoProCameraManager.ActiveCamera.IsAborted)
+            if (fliProCameraManager.ActiveCamera.IsAborted)
                 return latestImage;
             for (i = 0; i < ReferenceDataFrames; i++)
             {
                 LinearGrab(0L, false, 0L);
                 latestImage = null;
-                while (!lanvenoProCameraManager.ActiveCamera.IsAborted && latestImage == null)
+                while (!fliProCameraManager.ActiveCamera.IsAborted && latestImage == null)
                 {
-                    latestImage = lanvenoProCameraManager.ActiveCamera.GetNextFrame(lastImage);
+                    latestImage = fliProCameraManager.ActiveCamera.GetNextFrame(lastImage);
                     if (latestImage != null && latestImage.IsClearingFrame) { lastImage = latestImage; latestImage = null; }
                     if (latestImage == null) Thread.Sleep(CONTINUOUS_PROGRESS_BAR_COUNT);
                 }
-                while (!lanvenoProCameraManager.ActiveCamera.IsAborted && !latestImage.IsCapturedAndProcessed)
+                while (!fliProCameraManager.ActiveCamera.IsAborted && !latestImage.IsCapturedAndProcessed)
                 {
                     Thread.Sleep(CONTINUOUS_PROGRESS_BAR_COUNT);
                 }
-                if (lanvenoProCameraManager.ActiveCamera.IsAborted)
+                if (fliProCameraManager.ActiveCamera.IsAborted)
                 {
                     break;
                 }
                 if (lastImage != null)
-                    lanvenoProCameraManager.ActiveCamera.SetFrameIsInUse(lastImage, false);
+                    fliProCameraManager.ActiveCamera.SetFrameIsInUse(lastImage, false);
                 lastImage = latestImage;
 
                 // The first usable frame becomes the baseline. Later frames only add their
                 // per-pixel difference from it, and the mean is rebuilt at the end.
                 if (baseLowDummyArray == null)
                 {
-                    baseHighDummyArray = latestImage.GetPixelArray(LanvenoFrame.LanvenoImageType.High);
-                    baseLowDummyArray = latestImage.GetPixelArray(LanvenoFrame.LanvenoImageType.Low);
-                    baseMergeDummyArray = latestImage.GetPixelArray(LanvenoFrame.LanvenoImageType.Merged);
+                    baseHighDummyArray = latestImage.GetPixelArray(FliFrame.FliImageType.High);
+                    baseLowDummyArray = latestImage.GetPixelArray(FliFrame.FliImageType.Low);
+                    baseMergeDummyArray = latestImage.GetPixelArray(FliFrame.FliImageType.Merged);
                     // A frame without a Low array stops the whole capture by setting IsAborted.
                     // The method then returns early at the abort check.
                     if (baseLowDummyArray == null)
                     {
-                        lanvenoProCameraManager.ActiveCamera.IsAborted = true;
+                        fliProCameraManager.ActiveCamera.IsAborted = true;
                         break;
                     }
                     diffLowDummyArray = new double[baseLowDummyArray.Length];
@@ -176,12 +176,12 @@ namespace SolbeRio.TestViewModel
                 }
                 else
                 {
-                    highDummyArray = latestImage.GetPixelArray(LanvenoFrame.LanvenoImageType.High);
-                    lowDummyArray = latestImage.GetPixelArray(LanvenoFrame.LanvenoImageType.Low);
-                    mergeDummyArray = latestImage.GetPixelArray(LanvenoFrame.LanvenoImageType.Merged);
+                    highDummyArray = latestImage.GetPixelArray(FliFrame.FliImageType.High);
+                    lowDummyArray = latestImage.GetPixelArray(FliFrame.FliImageType.Low);
+                    mergeDummyArray = latestImage.GetPixelArray(FliFrame.FliImageType.Merged);
                     if (lowDummyArray == null)
                     {
-                        lanvenoProCameraManager.ActiveCamera.IsAborted = true;
+                        fliProCameraManager.ActiveCamera.IsAborted = true;
                         break;
                     }
                     // A frame whose size differs from the baseline is skipped by the continue
@@ -254,12 +254,12 @@ namespace SolbeRio.TestViewModel
                         continue;
                 }
                 // The frame is purged only after its pixels have been folded into the sums.
-                lanvenoProCameraManager.ActiveCamera.PurgeFrameListTest(latestImage);
+                fliProCameraManager.ActiveCamera.PurgeFrameListTest(latestImage);
                 // imagesParsed also counts the baseline frame, since it is incremented on that
                 // pass too.
                 imagesParsed++;
             }
-            if (lanvenoProCameraManager.ActiveCamera.IsAborted)
+            if (fliProCameraManager.ActiveCamera.IsAborted)
                 return latestImage;
             // The result is baseline + summed difference / imagesParsed, clamped to the ushort
             // range 0..65535. For example, base 1000 with differences 4 and -2 over 3 parsed
@@ -284,34 +284,34 @@ namespace SolbeRio.TestViewModel
         /// frames are read before returning, otherwise one. Outside that mode the given frame is
         /// returned unchanged.
         /// </summary>
-        LanvenoFrame ClearHardwareMergeImages(LanvenoFrame image)
+        FliFrame ClearHardwareMergeImages(FliFrame image)
         {
-            LanvenoFrame latestImage = null;
+            FliFrame latestImage = null;
             int mergedFramesCount = 0;
             bool doFinish = false;
-            LanvenoFrame lastImage;
+            FliFrame lastImage;
             lastImage = image;
-            if (lanvenoProCameraManager.FrameAcknowledgmentMode)
+            if (fliProCameraManager.FrameAcknowledgmentMode)
             {
                 while (!doFinish)
                 {
                     latestImage = null;
-                    while (!lanvenoProCameraManager.ActiveCamera.IsAborted && latestImage == null)
+                    while (!fliProCameraManager.ActiveCamera.IsAborted && latestImage == null)
                     {
-                        latestImage = lanvenoProCameraManager.ActiveCamera.GetNextFrame(lastImage);
+                        latestImage = fliProCameraManager.ActiveCamera.GetNextFrame(lastImage);
                         if (latestImage != null && latestImage.IsClearingFrame) { lastImage = latestImage; latestImage = null; }
                         if (latestImage == null) Thread.Sleep(CONTINUOUS_PROGRESS_BAR_COUNT);
                     }
-                    while (!lanvenoProCameraManager.ActiveCamera.IsAborted && !latestImage.IsCapturedAndProcessed)
+                    while (!fliProCameraManager.ActiveCamera.IsAborted && !latestImage.IsCapturedAndProcessed)
                     {
                         Thread.Sleep(CONTINUOUS_PROGRESS_BAR_COUNT);
                     }
                     // lastImage is updated before the abort check, so an abort still returns the
                     // newest frame seen.
                     lastImage = latestImage;
-                    if (lanvenoProCameraManager.ActiveCamera.IsAborted)
+                    if (fliProCameraManager.ActiveCamera.IsAborted)
                         break;
-                    if (lanvenoProCameraManager.ActiveCamera.HardwareMergeAll)
+                    if (fliProCameraManager.ActiveCamera.HardwareMergeAll)
                     {
                         mergedFramesCount++;
                         doFinish = (mergedFramesCount > 2) ? true : false;
@@ -323,7 +323,7 @@ namespace SolbeRio.TestViewModel
             return lastImage;
         }
 
-        public double[,] CopyToTwoDimensionalArray(LanvenoFrame Image, double[] array)
+        public double[,] CopyToTwoDimensionalArray(FliFrame Image, double[] array)
         {
             // The result is [rows, columns] = [H, W]. BlockCopy fills it row-major from the flat
             // array, and the byte count is elements × element size.
@@ -331,7 +331,7 @@ namespace SolbeRio.TestViewModel
             Buffer.BlockCopy(array, 0, dest, 0, array.Length * sizeof(double));
             return dest;
         }
-        public short[,] CopyToTwoDimensionalArray(LanvenoFrame Image, short[] array)
+        public short[,] CopyToTwoDimensionalArray(FliFrame Image, short[] array)
         {
             short[,] dest = new short[Image.FrameAreaWHTotal.H, Image.FrameAreaWHTotal.W];
             Buffer.BlockCopy(array, 0, dest, 0, array.Length * sizeof(short));
@@ -342,24 +342,24 @@ namespace SolbeRio.TestViewModel
         /// Image is passed by ref and replaced by the next frame read. The caller's frame reference
         /// moves forward. Outside acknowledgment mode the result is null and Image is unchanged.
         /// </summary>
-        ushort[] GetPixelArrayHWMerge(ref LanvenoFrame Image, LanvenoFrame.LanvenoImageType imageType)
+        ushort[] GetPixelArrayHWMerge(ref FliFrame Image, FliFrame.FliImageType imageType)
         {
-            LanvenoFrame lastImage = Image;
+            FliFrame lastImage = Image;
             ushort[] pixArray = null;
-            if (lanvenoProCameraManager.FrameAcknowledgmentMode)
+            if (fliProCameraManager.FrameAcknowledgmentMode)
             {
                 Image = null;
-                while (!lanvenoProCameraManager.ActiveCamera.IsAborted && Image == null)
+                while (!fliProCameraManager.ActiveCamera.IsAborted && Image == null)
                 {
-                    Image = lanvenoProCameraManager.ActiveCamera.GetNextFrame(lastImage);
+                    Image = fliProCameraManager.ActiveCamera.GetNextFrame(lastImage);
                     // Unlike the other wait loops, this one does not skip clearing frames.
                     if (Image == null) Thread.Sleep(CONTINUOUS_PROGRESS_BAR_COUNT);
                 }
-                while (!lanvenoProCameraManager.ActiveCamera.IsAborted && !Image.IsCapturedAndProcessed)
+                while (!fliProCameraManager.ActiveCamera.IsAborted && !Image.IsCapturedAndProcessed)
                 {
                     Thread.Sleep(CONTINUOUS_PROGRESS_BAR_COUNT);
                 }
-                if (!lanvenoProCameraManager.ActiveCamera.IsAborted)
+                if (!fliProCameraManager.ActiveCamera.IsAborted)
                 {
                     pixArray = Image.GetPixelArray(imageType);
                     if (pixArray == null)
@@ -367,11 +367,11 @@ namespace SolbeRio.TestViewModel
                         // With hardware merge, the requested High or Merged data can arrive in the
                         // Low channel. Low is used only when the merge settings and frame metadata
                         // say this frame carries that type.
-                        if (lanvenoProCameraManager.ActiveCamera.HardwareMergeAll
-                            || (imageType == LanvenoFrame.LanvenoImageType.High && lanvenoProCameraManager.ActiveCamera.HardwareMergeHigh && Image.FrameMetaData.IsHighFrame)
-                            || (imageType == LanvenoFrame.LanvenoImageType.Merged && lanvenoProCameraManager.ActiveCamera.HardwareMergeMerged && Image.FrameMetaData.IsMergedFrame))
+                        if (fliProCameraManager.ActiveCamera.HardwareMergeAll
+                            || (imageType == FliFrame.FliImageType.High && fliProCameraManager.ActiveCamera.HardwareMergeHigh && Image.FrameMetaData.IsHighFrame)
+                            || (imageType == FliFrame.FliImageType.Merged && fliProCameraManager.ActiveCamera.HardwareMergeMerged && Image.FrameMetaData.IsMergedFrame))
                         {
-                            pixArray = Image.GetPixelArray(LanvenoFrame.LanvenoImageType.Low);
+                            pixArray = Image.GetPixelArray(FliFrame.FliImageType.Low);
                         }
                     }
                 }
@@ -388,7 +388,7 @@ namespace SolbeRio.TestViewModel
         /// region has too few points inside the window.
         /// </summary>
         bool GetProcessImageListArrays(
-            LanvenoFrame.LanvenoImageType imageType,
+            FliFrame.FliImageType imageType,
             double[] times,
             TestArea[] rgns, double[][] mean, double[][] sig, double[][] sdev,
             double[] bias,
@@ -513,7 +513,7 @@ namespace SolbeRio.TestViewModel
         /// Falls back to the Low array when the requested type is missing. The result is null only
         /// for a null frame or when no Low array exists either.
         /// </summary>
-        ushort[] GetTargetPixelArray(LanvenoFrame Image, LanvenoFrame.LanvenoImageType imageType)
+        ushort[] GetTargetPixelArray(FliFrame Image, FliFrame.FliImageType imageType)
         {
             ushort[] pixArray = null;
             if (Image != null)
@@ -521,7 +521,7 @@ namespace SolbeRio.TestViewModel
                 pixArray = Image.GetPixelArray(imageType);
                 if (pixArray == null)
                 {
-                    pixArray = Image.GetPixelArray(LanvenoFrame.LanvenoImageType.Low);
+                    pixArray = Image.GetPixelArray(FliFrame.FliImageType.Low);
                 }
             }
             return pixArray;
@@ -538,31 +538,31 @@ namespace SolbeRio.TestViewModel
             routineActive = true;
             // The exposure, delay, units and LED settings are saved here and written back after
             // the test, whatever the test changed.
-            long exposureTimeSave = lanvenoProCameraManager.ActiveCamera.ExposureTime;
-            long exposureDelaySave = lanvenoProCameraManager.ActiveCamera.ExposureDelayTime;
-            LanvenoProCamera.ExposureUnits_Enum exposureUnitsSave = lanvenoProCameraManager.ActiveCamera.ExposureUnits;
-            LanvenoProCamera.ExposureUnits_Enum exposureDelayUnitsSave = lanvenoProCameraManager.ActiveCamera.ExposureDelayUnits;
-            bool ledOnSave = lanvenoProCameraManager.ActiveCamera.LEDOn;
-            bool ledOffSave = lanvenoProCameraManager.ActiveCamera.LEDOff;
+            long exposureTimeSave = fliProCameraManager.ActiveCamera.ExposureTime;
+            long exposureDelaySave = fliProCameraManager.ActiveCamera.ExposureDelayTime;
+            FliProCamera.ExposureUnits_Enum exposureUnitsSave = fliProCameraManager.ActiveCamera.ExposureUnits;
+            FliProCamera.ExposureUnits_Enum exposureDelayUnitsSave = fliProCameraManager.ActiveCamera.ExposureDelayUnits;
+            bool ledOnSave = fliProCameraManager.ActiveCamera.LEDOn;
+            bool ledOffSave = fliProCameraManager.ActiveCamera.LEDOff;
 
             // Force mode is turned on around these writes so the shutter settings are applied to
             // the camera even if the values look unchanged.
-            lanvenoProCameraManager.ActiveCamera.SetForcePropertyChange(true);
-            lanvenoProCameraManager.ActiveCamera.ManualShutterControlEnabled = true;
-            lanvenoProCameraManager.ActiveCamera.Shutter = LanvenoPro.LanvenoShutterControl.Normal;
-            lanvenoProCameraManager.ActiveCamera.SetForcePropertyChange(false);
+            fliProCameraManager.ActiveCamera.SetForcePropertyChange(true);
+            fliProCameraManager.ActiveCamera.ManualShutterControlEnabled = true;
+            fliProCameraManager.ActiveCamera.Shutter = FliPro.FliShutterControl.Normal;
+            fliProCameraManager.ActiveCamera.SetForcePropertyChange(false);
             RegionsChanged = false;
-            List<LanvenoPro.LanvenoRectangle> rgns = new List<LanvenoPro.LanvenoRectangle>();
-            lanvenoProCameraManager.ActiveCamera.SetupHardwareMerge();
+            List<FliPro.FliRectangle> rgns = new List<FliPro.FliRectangle>();
+            fliProCameraManager.ActiveCamera.SetupHardwareMerge();
             if (!string.IsNullOrEmpty(RegionDefinitionFile))
             {
-                rgns = GetRegionFileData(lanvenoProCameraManager.ActiveCamera.HBin, lanvenoProCameraManager.ActiveCamera.VBin);
+                rgns = GetRegionFileData(fliProCameraManager.ActiveCamera.HBin, fliProCameraManager.ActiveCamera.VBin);
                 // A region file that yields no regions ends the job as failed. It returns before
                 // any status or progress reporting.
                 if (rgns == null || rgns.Count == 0)
                 {
                     routineActive = false;
-                    lanvenoProCameraManager.OnActiveJobCompleteAction(new LanvenoProCameraManager.ActiveJobCompleteEventArgs(false, null));
+                    fliProCameraManager.OnActiveJobCompleteAction(new FliProCameraManager.ActiveJobCompleteEventArgs(false, null));
                     return;
                 }
 
@@ -580,12 +580,12 @@ namespace SolbeRio.TestViewModel
                 NUM_QUADS = 1;
             }
 
-            lanvenoProCameraManager.PublishStatus("Linear Exposure ... ", false);
+            fliProCameraManager.PublishStatus("Linear Exposure ... ", false);
             // Outside engineering builds the tester is always off for exposure.
-            if (!lanvenoProCameraManager.EngineeringBuild)
+            if (!fliProCameraManager.EngineeringBuild)
                 UseTesterforExposure = false;
             string msg = LinearExposure(rgns);
-            if (!lanvenoProCameraManager.ActiveCamera.IsAborted)
+            if (!fliProCameraManager.ActiveCamera.IsAborted)
             {
                 if (RegionsChanged)
                     msg += "Some regions were modified because they were outside of the image boundary.";
@@ -593,24 +593,24 @@ namespace SolbeRio.TestViewModel
                 // MessageBox.Show blocks until dismissed, so camera settings are restored only
                 // after the user closes it.
                 MessageBox.Show(msg, "Information", MessageBoxButton.OK, MessageBoxImage.Asterisk, MessageBoxResult.OK, MessageBoxOptions.DefaultDesktopOnly);
-                lanvenoProCameraManager.PublishStatus("Done", true);
+                fliProCameraManager.PublishStatus("Done", true);
             }
             else
             {
-                lanvenoProCameraManager.PublishStatus("Aborted", true);
+                fliProCameraManager.PublishStatus("Aborted", true);
             }
-            lanvenoProCameraManager.StatusProgressFinished();
-            lanvenoProCameraManager.ActiveCamera.ExposureTime = exposureTimeSave;
-            lanvenoProCameraManager.ActiveCamera.ExposureDelayTime = exposureDelaySave;
-            lanvenoProCameraManager.ActiveCamera.ExposureUnits = exposureUnitsSave;
-            lanvenoProCameraManager.ActiveCamera.ExposureDelayUnits = exposureDelayUnitsSave;
-            lanvenoProCameraManager.ActiveCamera.LEDOn = ledOnSave;
-            lanvenoProCameraManager.ActiveCamera.LEDOff = ledOffSave;
+            fliProCameraManager.StatusProgressFinished();
+            fliProCameraManager.ActiveCamera.ExposureTime = exposureTimeSave;
+            fliProCameraManager.ActiveCamera.ExposureDelayTime = exposureDelaySave;
+            fliProCameraManager.ActiveCamera.ExposureUnits = exposureUnitsSave;
+            fliProCameraManager.ActiveCamera.ExposureDelayUnits = exposureDelayUnitsSave;
+            fliProCameraManager.ActiveCamera.LEDOn = ledOnSave;
+            fliProCameraManager.ActiveCamera.LEDOff = ledOffSave;
             routineActive = false;
             // Completion is reported after the settings are restored and routineActive is cleared.
             // Background frame parsing restarts last.
-            lanvenoProCameraManager.OnActiveJobCompleteAction(new LanvenoProCameraManager.ActiveJobCompleteEventArgs(!lanvenoProCameraManager.ActiveCamera.IsAborted, null));
-            lanvenoProCameraManager.ActiveCamera.StartBackgroundFrameParsing(LanvenoProCamera.PurgeActionEnum.DontPurgeListWhenFinished);
+            fliProCameraManager.OnActiveJobCompleteAction(new FliProCameraManager.ActiveJobCompleteEventArgs(!fliProCameraManager.ActiveCamera.IsAborted, null));
+            fliProCameraManager.ActiveCamera.StartBackgroundFrameParsing(FliProCamera.PurgeActionEnum.DontPurgeListWhenFinished);
         }
     }
 }

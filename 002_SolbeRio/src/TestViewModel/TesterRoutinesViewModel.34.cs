@@ -5,8 +5,8 @@ using CalteBex.Mvvm;
 using System;
 using System.Threading;
 using static SolbeRio.Testing.ConsoleWindow;
-using static DrataNo.LanvenoPro;
-using static DrataNo.LanvenoProCamera;
+using static DrataNo.FliPro;
+using static DrataNo.FliProCamera;
 
 namespace SolbeRio.TestViewModel
 {
@@ -29,23 +29,23 @@ namespace SolbeRio.TestViewModel
             // The centre is computed once from the starting image area. Each later reassignment of
             // ImageArea then uses the same centre instead of shifting from an already-cropped
             // area.
-            int centerX = (lanvenoProCameraManager.ActiveCamera.ImageArea.UL.X + lanvenoProCameraManager.ActiveCamera.ImageArea.LR.X) / 2;
-            int centerY = (lanvenoProCameraManager.ActiveCamera.ImageArea.UL.Y + lanvenoProCameraManager.ActiveCamera.ImageArea.LR.Y) / 2;
+            int centerX = (fliProCameraManager.ActiveCamera.ImageArea.UL.X + fliProCameraManager.ActiveCamera.ImageArea.LR.X) / 2;
+            int centerY = (fliProCameraManager.ActiveCamera.ImageArea.UL.Y + fliProCameraManager.ActiveCamera.ImageArea.LR.Y) / 2;
             bool gotError = false;
-            LanvenoFrame image;
+            FliFrame image;
             double mean = 0;
             double stdDev = 0;
 
             //*** Preserve additional camera hardware parameters ***
             int expectedFrames = times.Length + 2 + 1;
             long exposureDelay = 0;
-            uint ledDuration = lanvenoProCameraManager.ActiveCamera.LEDOnDuration;
-            if (lanvenoProCameraManager.ActiveCamera.ExposureDelayTime > 0)
+            uint ledDuration = fliProCameraManager.ActiveCamera.LEDOnDuration;
+            if (fliProCameraManager.ActiveCamera.ExposureDelayTime > 0)
             {
                 // The exposure delay is normalised to microseconds, the same unit the exposure
                 // times are converted to below.
-                long absExposureTime = lanvenoProCameraManager.ActiveCamera.GetAbsoluteExposureTime(lanvenoProCameraManager.ActiveCamera.ExposureDelayTime, lanvenoProCameraManager.ActiveCamera.ExposureDelayUnits);
-                exposureDelay = lanvenoProCameraManager.ActiveCamera.ConvertAbsoluteTimeToUnits(absExposureTime, ExposureUnits_Enum.Microseconds);
+                long absExposureTime = fliProCameraManager.ActiveCamera.GetAbsoluteExposureTime(fliProCameraManager.ActiveCamera.ExposureDelayTime, fliProCameraManager.ActiveCamera.ExposureDelayUnits);
+                exposureDelay = fliProCameraManager.ActiveCamera.ConvertAbsoluteTimeToUnits(absExposureTime, ExposureUnits_Enum.Microseconds);
             }
             // Reset here so it stays false unless a bias frame actually carries a High pixel
             // array.
@@ -58,11 +58,11 @@ namespace SolbeRio.TestViewModel
                 expectedFrames = (times.Length + 2 + 1) * 2;
             }
 
-            lanvenoProCameraManager.ActiveCamera.FrameCountType = LanvenoFrameCount.MULTI_FRAME_COUNT;
-            lanvenoProCameraManager.ActiveCamera.FrameType = LanvenoFrameType.Normal;
-            lanvenoProCameraManager.StatusProgressInitialize(true);
-            lanvenoProCameraManager.SetStatusProgress(expectedFrames);
-            ImageType = LanvenoFrame.LanvenoImageType.Low;
+            fliProCameraManager.ActiveCamera.FrameCountType = FliFrameCount.MULTI_FRAME_COUNT;
+            fliProCameraManager.ActiveCamera.FrameType = FliFrameType.Normal;
+            fliProCameraManager.StatusProgressInitialize(true);
+            fliProCameraManager.SetStatusProgress(expectedFrames);
+            ImageType = FliFrame.FliImageType.Low;
             for (index = 0; index < times.Length; index++)
             {
                 // Exposure times are in seconds and converted to microseconds, rounding up. For
@@ -73,70 +73,70 @@ namespace SolbeRio.TestViewModel
                 if (index == 0)
                 {
                     // grab the bias frames first before deduce
-                    lanvenoProCameraManager.ActiveCamera.FrameType = LanvenoFrameType.BLACK_REFERENCE;
+                    fliProCameraManager.ActiveCamera.FrameType = FliFrameType.BLACK_REFERENCE;
                     // Three bias grabs (0, 1, 2) are taken, but only the last frame is analysed.
                     // The earlier ones are taken before the frame that is measured.
                     for (int _biasgrabloop = 0; _biasgrabloop <= 2; _biasgrabloop++)
                     {
                         if (Center200x200 && !usingFileRegions)
                         {
-                            lanvenoProCameraManager.ActiveCamera.ImageArea = new LanvenoRectangle(centerX - CONTINUOUS_PROGRESS_BAR_COUNT, centerY - CONTINUOUS_PROGRESS_BAR_COUNT, centerX + 99,
+                            fliProCameraManager.ActiveCamera.ImageArea = new FliRectangle(centerX - CONTINUOUS_PROGRESS_BAR_COUNT, centerY - CONTINUOUS_PROGRESS_BAR_COUNT, centerX + 99,
                             centerY + 99);
                         }
-                        if (lanvenoProCameraManager.ActiveCamera.IsAborted)
+                        if (fliProCameraManager.ActiveCamera.IsAborted)
                         {
                             break;
                         }
                         LinearGrab(0, subtractDarkFrame: false, exposureDelay);
-                        image = lanvenoProCameraManager.ActiveCamera.GetLatestFrame();
+                        image = fliProCameraManager.ActiveCamera.GetLatestFrame();
                         if (image == null || !image.IsValid)
                         {
-                            lanvenoProCameraManager.ActiveCamera.IsAborted = true;
+                            fliProCameraManager.ActiveCamera.IsAborted = true;
                             break;
                         }
                         //even though its a full array here in non regionhw mode, grab it 3 times before starting
                         if (DoubleExposure)
                         {
                             LinearGrab(0, subtractDarkFrame: false, exposureDelay);
-                            image = lanvenoProCameraManager.ActiveCamera.GetLatestFrame();
+                            image = fliProCameraManager.ActiveCamera.GetLatestFrame();
                             if (!image.IsValid)
                             {
-                                lanvenoProCameraManager.ActiveCamera.IsAborted = true;
+                                fliProCameraManager.ActiveCamera.IsAborted = true;
                                 break;
                             }
                         }
-                        if (lanvenoProCameraManager.ActiveCamera.IsAborted)
+                        if (fliProCameraManager.ActiveCamera.IsAborted)
                         {
                             break;
                         }
                     }
-                    if (lanvenoProCameraManager.ActiveCamera.IsAborted)
+                    if (fliProCameraManager.ActiveCamera.IsAborted)
                     {
                         break;
                     }
                     // take care of zero time averaging
-                    image = lanvenoProCameraManager.ActiveCamera.GetLatestFrame();
+                    image = fliProCameraManager.ActiveCamera.GetLatestFrame();
                     if (!image.IsValid)
                     {
-                        lanvenoProCameraManager.ActiveCamera.IsAborted = true;
+                        fliProCameraManager.ActiveCamera.IsAborted = true;
                         break;
                     }
 
                     // Gain indices are read from the bias frame's metadata, so they reflect the
                     // settings in force when the bias was taken. They are read again per region
                     // below with the same result.
-                    if (image.GetPixelArray(LanvenoFrame.LanvenoImageType.High) != null)
+                    if (image.GetPixelArray(FliFrame.FliImageType.High) != null)
                     {
                         isHighGain = true;
-                        HighGainValue = lanvenoProCameraManager.ActiveCamera.GetGainValueFromMetadataIndex(lanvenoProCameraManager.ActiveCamera.HighGainTable, image.FrameMetaData.HighGain).Index;
-                        LowGainValue = lanvenoProCameraManager.ActiveCamera.GetGainValueFromMetadataIndex(lanvenoProCameraManager.ActiveCamera.LowGainTable, image.FrameMetaData.LowGain).Index;
+                        HighGainValue = fliProCameraManager.ActiveCamera.GetGainValueFromMetadataIndex(fliProCameraManager.ActiveCamera.HighGainTable, image.FrameMetaData.HighGain).Index;
+                        LowGainValue = fliProCameraManager.ActiveCamera.GetGainValueFromMetadataIndex(fliProCameraManager.ActiveCamera.LowGainTable, image.FrameMetaData.LowGain).Index;
                     }
                     for (int q = 0; q < NUM_QUADS; q++)
                     {
-                        LanvenoRectangle regionVar = rgns[q].region;
+                        FliRectangle regionVar = rgns[q].region;
                         // Compute returns true on failure. Any failure stops the region loop and,
                         // through gotError, the exposure loop.
-                        if (Compute(image, ref regionVar, ref mean, ref stdDev, LanvenoFrame.LanvenoImageType.Low))
+                        if (Compute(image, ref regionVar, ref mean, ref stdDev, FliFrame.FliImageType.Low))
                         {
                             gotError = true;
                             break;
@@ -149,13 +149,13 @@ namespace SolbeRio.TestViewModel
                         rgns[q].stddev = stdDev;
                         lowBias[q] = rgns[q].mean;
                         lowBiasdev[q] = rgns[q].stddev;
-                        if (image.GetPixelArray(LanvenoFrame.LanvenoImageType.High) != null)
+                        if (image.GetPixelArray(FliFrame.FliImageType.High) != null)
                         {
                             isHighGain = true;
-                            HighGainValue = lanvenoProCameraManager.ActiveCamera.GetGainValueFromMetadataIndex(lanvenoProCameraManager.ActiveCamera.HighGainTable, image.FrameMetaData.HighGain).Index;
-                            LowGainValue = lanvenoProCameraManager.ActiveCamera.GetGainValueFromMetadataIndex(lanvenoProCameraManager.ActiveCamera.LowGainTable, image.FrameMetaData.LowGain).Index;
+                            HighGainValue = fliProCameraManager.ActiveCamera.GetGainValueFromMetadataIndex(fliProCameraManager.ActiveCamera.HighGainTable, image.FrameMetaData.HighGain).Index;
+                            LowGainValue = fliProCameraManager.ActiveCamera.GetGainValueFromMetadataIndex(fliProCameraManager.ActiveCamera.LowGainTable, image.FrameMetaData.LowGain).Index;
 
-                            if (Compute(image, ref regionVar, ref mean, ref stdDev, LanvenoFrame.LanvenoImageType.High))
+                            if (Compute(image, ref regionVar, ref mean, ref stdDev, FliFrame.FliImageType.High))
                             {
                                 gotError = true;
                                 break;
@@ -167,7 +167,7 @@ namespace SolbeRio.TestViewModel
                             rgns[q].stddev = stdDev;
                             highBias[q] = rgns[q].mean;
                             highBiasdev[q] = rgns[q].stddev;
-                            if (Compute(image, ref regionVar, ref mean, ref stdDev, LanvenoFrame.LanvenoImageType.Regions))
+                            if (Compute(image, ref regionVar, ref mean, ref stdDev, FliFrame.FliImageType.Regions))
                             {
                                 gotError = true;
                                 break;
@@ -186,24 +186,24 @@ namespace SolbeRio.TestViewModel
                     // After the bias frames the shutter is held closed continuously, unless the
                     // user controls it manually. This state lasts through all the timed exposures
                     // until it is restored at the end.
-                    if (!lanvenoProCameraManager.ActiveCamera.ManualShutterControlEnabled) // only close shutter if it isn't manually closed
+                    if (!fliProCameraManager.ActiveCamera.ManualShutterControlEnabled) // only close shutter if it isn't manually closed
                     {
-                        lanvenoProCameraManager.ActiveCamera.Shutter = LanvenoShutterControl.CLOSECONTINUOUSLY;
+                        fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.CLOSECONTINUOUSLY;
                     }
                 }
                 // Non-short-circuit OR of two bools. Both are only read, so the result is the same
                 // as with ||.
-                if (lanvenoProCameraManager.ActiveCamera.IsAborted | gotError)
+                if (fliProCameraManager.ActiveCamera.IsAborted | gotError)
                 {
                     break;
                 }
                 // FrameType is set back to Normal on every pass, because the first pass switched
                 // it to BLACK_REFERENCE for the bias grabs.
-                lanvenoProCameraManager.ActiveCamera.FrameType = LanvenoFrameType.Normal;
+                fliProCameraManager.ActiveCamera.FrameType = FliFrameType.Normal;
                 if (Center200x200 && !usingFileRegions)
                 {
-                    lanvenoProCameraManager.ActiveCamera.ImageArea =
-                        new LanvenoRectangle(centerX - CONTINUOUS_PROGRESS_BAR_COUNT, centerY - CONTINUOUS_PROGRESS_BAR_COUNT, centerX + 99, centerY + 99);
+                    fliProCameraManager.ActiveCamera.ImageArea =
+                        new FliRectangle(centerX - CONTINUOUS_PROGRESS_BAR_COUNT, centerY - CONTINUOUS_PROGRESS_BAR_COUNT, centerX + 99, centerY + 99);
                 }
                 LinearGrab(longValue, subtractDarkFrame: false, exposureDelay);
                 // With DoubleExposure a second grab is taken at the same time. Only the latest
@@ -212,21 +212,21 @@ namespace SolbeRio.TestViewModel
                 {
                     LinearGrab(longValue, subtractDarkFrame: false, exposureDelay);
                 }
-                if (lanvenoProCameraManager.ActiveCamera.IsAborted)
+                if (fliProCameraManager.ActiveCamera.IsAborted)
                 {
                     break;
                 }
-                image = lanvenoProCameraManager.ActiveCamera.GetLatestFrame();
+                image = fliProCameraManager.ActiveCamera.GetLatestFrame();
                 if (!image.IsValid)
                 {
-                    lanvenoProCameraManager.ActiveCamera.IsAborted = true;
+                    fliProCameraManager.ActiveCamera.IsAborted = true;
                     break;
                 }
                 for (int q = 0; q < NUM_QUADS; q++)
                 {
                     //*** Low Gain
-                    LanvenoRectangle regionVar = rgns[q].region;
-                    if (Compute(image, ref regionVar, ref mean, ref stdDev, LanvenoFrame.LanvenoImageType.Low))
+                    FliRectangle regionVar = rgns[q].region;
+                    if (Compute(image, ref regionVar, ref mean, ref stdDev, FliFrame.FliImageType.Low))
                     {
                         gotError = true;
                         break;
@@ -241,9 +241,9 @@ namespace SolbeRio.TestViewModel
                     lowSig[q][index] = rgns[q].mean - lowMean[q][0];
                     lowSDev[q][index] = rgns[q].stddev;
                     //*** High Gain and Reg Merge
-                    if (image.GetPixelArray(LanvenoFrame.LanvenoImageType.High) != null)
+                    if (image.GetPixelArray(FliFrame.FliImageType.High) != null)
                     {
-                        if (Compute(image, ref regionVar, ref mean, ref stdDev, LanvenoFrame.LanvenoImageType.High))
+                        if (Compute(image, ref regionVar, ref mean, ref stdDev, FliFrame.FliImageType.High))
                         {
                             gotError = true;
                             break;
@@ -253,7 +253,7 @@ namespace SolbeRio.TestViewModel
                         highMean[q][index] = rgns[q].mean;
                         highSig[q][index] = rgns[q].mean - highMean[q][0];
                         highSDev[q][index] = rgns[q].stddev;
-                        if (Compute(image, ref regionVar, ref mean, ref stdDev, LanvenoFrame.LanvenoImageType.Regions))
+                        if (Compute(image, ref regionVar, ref mean, ref stdDev, FliFrame.FliImageType.Regions))
                         {
                             gotError = true;
                             break;
@@ -274,13 +274,13 @@ namespace SolbeRio.TestViewModel
 
             //*** Restore additional camera hardware parameters ***
             if (!UseTesterforExposure)
-                lanvenoProCameraManager.ActiveCamera.LEDOnDuration = ledDuration;
+                fliProCameraManager.ActiveCamera.LEDOnDuration = ledDuration;
             // Returns the shutter to NONE, undoing the CLOSECONTINUOUSLY set after the bias
             // frames. This is skipped under manual control, matching the condition where it was
             // set.
-            if (!lanvenoProCameraManager.ActiveCamera.ManualShutterControlEnabled) // only close shutter if it isn't manually closed
+            if (!fliProCameraManager.ActiveCamera.ManualShutterControlEnabled) // only close shutter if it isn't manually closed
             {
-                lanvenoProCameraManager.ActiveCamera.Shutter = LanvenoShutterControl.NONE;
+                fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.NONE;
             }
             // Returns how many exposure times were fully processed. On abort or a Compute error
             // the loop breaks with index still at the failing exposure, so the caller sees only
@@ -305,29 +305,29 @@ namespace SolbeRio.TestViewModel
         {
             int index = 0;
             ushort[] pixelsReferenceFrame = null;
-            LanvenoFrame referenceFrame = null;
+            FliFrame referenceFrame = null;
             int expectedFrames = times.Length;
-            int centerX = (lanvenoProCameraManager.ActiveCamera.ImageArea.UL.X + lanvenoProCameraManager.ActiveCamera.ImageArea.LR.X) / 2;
-            int centerY = (lanvenoProCameraManager.ActiveCamera.ImageArea.UL.Y + lanvenoProCameraManager.ActiveCamera.ImageArea.LR.Y) / 2;
-            bool ledManual = lanvenoProCameraManager.ActiveCamera.ManualShutterControlEnabled;
-            LanvenoShutterControl shutter = lanvenoProCameraManager.ActiveCamera.Shutter;
+            int centerX = (fliProCameraManager.ActiveCamera.ImageArea.UL.X + fliProCameraManager.ActiveCamera.ImageArea.LR.X) / 2;
+            int centerY = (fliProCameraManager.ActiveCamera.ImageArea.UL.Y + fliProCameraManager.ActiveCamera.ImageArea.LR.Y) / 2;
+            bool ledManual = fliProCameraManager.ActiveCamera.ManualShutterControlEnabled;
+            FliShutterControl shutter = fliProCameraManager.ActiveCamera.Shutter;
 
             //*** Preserve additional camera hardware parameters ***
-            uint ledDuration = lanvenoProCameraManager.ActiveCamera.LEDOnDuration;
+            uint ledDuration = fliProCameraManager.ActiveCamera.LEDOnDuration;
             long exposureDelay = 0;
             // Forced on for the duration of the run. The original value is held in ledManual and
             // restored at the end.
-            lanvenoProCameraManager.ActiveCamera.ManualShutterControlEnabled = true;
+            fliProCameraManager.ActiveCamera.ManualShutterControlEnabled = true;
 
-            if (lanvenoProCameraManager.ActiveCamera.ExposureDelayTime > 0)
+            if (fliProCameraManager.ActiveCamera.ExposureDelayTime > 0)
             {
-                long absExposureTime = lanvenoProCameraManager.ActiveCamera.GetAbsoluteExposureTime(lanvenoProCameraManager.ActiveCamera.ExposureDelayTime, lanvenoProCameraManager.ActiveCamera.ExposureDelayUnits);
-                exposureDelay = lanvenoProCameraManager.ActiveCamera.ConvertAbsoluteTimeToUnits(absExposureTime, ExposureUnits_Enum.Microseconds);
+                long absExposureTime = fliProCameraManager.ActiveCamera.GetAbsoluteExposureTime(fliProCameraManager.ActiveCamera.ExposureDelayTime, fliProCameraManager.ActiveCamera.ExposureDelayUnits);
+                exposureDelay = fliProCameraManager.ActiveCamera.ConvertAbsoluteTimeToUnits(absExposureTime, ExposureUnits_Enum.Microseconds);
             }
-            lanvenoProCameraManager.ActiveCamera.Shutter = LanvenoShutterControl.NONE;
+            fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.NONE;
             // High gain is inferred from the HDR setting here, not from a captured frame as in
             // ProcessLinearFrames.
-            isHighGain = lanvenoProCameraManager.ActiveCamera.HDRSetting != HDR_Enum.Off;
+            isHighGain = fliProCameraManager.ActiveCamera.HDRSetting != HDR_Enum.Off;
             // Cleared so that errors from a previous run do not suppress reporting in this one.
             ErrorAlreadyRaised = false;
 
@@ -335,12 +335,12 @@ namespace SolbeRio.TestViewModel
             {
                 expectedFrames *= AddFramePixelsFrameCount;
             }
-            if (lanvenoProCameraManager.UseHardwareMerge)
+            if (fliProCameraManager.UseHardwareMerge)
             {
                 // Expected frames multiply through the options. For example, 10 times with
                 // AddFramePixelsFrameCount 4 and HardwareMergeAll gives 10*4*4 = 160, then 320
                 // with DoubleExposure. UseQuickerGain then adds 10*4 = 40, for 360.
-                expectedFrames *= lanvenoProCameraManager.ActiveCamera.HardwareMergeAll ? 4 : 2;
+                expectedFrames *= fliProCameraManager.ActiveCamera.HardwareMergeAll ? 4 : 2;
             }
             if (DoubleExposure)
             {
@@ -355,8 +355,8 @@ namespace SolbeRio.TestViewModel
             }
             if (Center200x200 && !usingFileRegions)
             {
-                lanvenoProCameraManager.ActiveCamera.ImageArea =
-                    new LanvenoRectangle(centerX - CONTINUOUS_PROGRESS_BAR_COUNT, centerY - CONTINUOUS_PROGRESS_BAR_COUNT, centerX + 99, centerY + 99);
+                fliProCameraManager.ActiveCamera.ImageArea =
+                    new FliRectangle(centerX - CONTINUOUS_PROGRESS_BAR_COUNT, centerY - CONTINUOUS_PROGRESS_BAR_COUNT, centerX + 99, centerY + 99);
             }
 
             // These stay null when SubtractReferencePixels is off, and are passed to
@@ -370,21 +370,21 @@ namespace SolbeRio.TestViewModel
             }
 
             // If capturing reference frames was aborted, no exposures are taken and index stays 0.
-            if (!lanvenoProCameraManager.ActiveCamera.IsAborted)
+            if (!fliProCameraManager.ActiveCamera.IsAborted)
             {
                 // Gain indices are taken from the reference frame only when one was captured and
                 // has a High array. Otherwise the caller's ref values are left unchanged.
-                if (referenceFrame != null && referenceFrame.GetPixelArray(LanvenoFrame.LanvenoImageType.High) != null)
+                if (referenceFrame != null && referenceFrame.GetPixelArray(FliFrame.FliImageType.High) != null)
                 {
-                    HighGainValue = lanvenoProCameraManager.ActiveCamera.GetGainValueFromMetadataIndex(lanvenoProCameraManager.ActiveCamera.HighGainTable, referenceFrame.FrameMetaData.HighGain).Index;
-                    LowGainValue = lanvenoProCameraManager.ActiveCamera.GetGainValueFromMetadataIndex(lanvenoProCameraManager.ActiveCamera.LowGainTable, referenceFrame.FrameMetaData.LowGain).Index;
+                    HighGainValue = fliProCameraManager.ActiveCamera.GetGainValueFromMetadataIndex(fliProCameraManager.ActiveCamera.HighGainTable, referenceFrame.FrameMetaData.HighGain).Index;
+                    LowGainValue = fliProCameraManager.ActiveCamera.GetGainValueFromMetadataIndex(fliProCameraManager.ActiveCamera.LowGainTable, referenceFrame.FrameMetaData.LowGain).Index;
                 }
                 // When the tester drives exposure, the shutter is held closed continuously during
                 // the exposures. It is set back to NONE afterwards, before the saved shutter state
                 // is restored.
                 if (UseTesterforExposure)
                 {
-                    lanvenoProCameraManager.ActiveCamera.Shutter = LanvenoShutterControl.CLOSECONTINUOUSLY;
+                    fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.CLOSECONTINUOUSLY;
                 }
                 index = ProcessLinearExposure(ref referenceFrame,
                               expectedFrames,
@@ -399,15 +399,15 @@ namespace SolbeRio.TestViewModel
 
                 if (UseTesterforExposure)
                 {
-                    lanvenoProCameraManager.ActiveCamera.Shutter = LanvenoShutterControl.NONE;
+                    fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.NONE;
                 }
             }
 
             //*** Restore additional camera hardware parameters ***
             if (!UseTesterforExposure)
-                lanvenoProCameraManager.ActiveCamera.LEDOnDuration = ledDuration;
-            lanvenoProCameraManager.ActiveCamera.ManualShutterControlEnabled = ledManual;
-            lanvenoProCameraManager.ActiveCamera.Shutter = shutter;
+                fliProCameraManager.ActiveCamera.LEDOnDuration = ledDuration;
+            fliProCameraManager.ActiveCamera.ManualShutterControlEnabled = ledManual;
+            fliProCameraManager.ActiveCamera.Shutter = shutter;
             return index;
         }
 
@@ -415,7 +415,7 @@ namespace SolbeRio.TestViewModel
         /// Stores pixelArray under imageType if the frame has no array of that type yet. Otherwise
         /// it goes into the Low slot. Does nothing for a null frame.
         /// </summary>
-        private void SetPixelArrayHardwareMerge(LanvenoFrame image, LanvenoFrame.LanvenoImageType imageType, ushort[] pixelArray)
+        private void SetPixelArrayHardwareMerge(FliFrame image, FliFrame.FliImageType imageType, ushort[] pixelArray)
         {
             if (image != null)
             {
@@ -425,7 +425,7 @@ namespace SolbeRio.TestViewModel
                 }
                 else
                 {
-                    image.SetPixelArray(LanvenoFrame.LanvenoImageType.Low, image.ImageMode, pixelArray);
+                    image.SetPixelArray(FliFrame.FliImageType.Low, image.ImageMode, pixelArray);
                 }
             }
         }
@@ -434,12 +434,12 @@ namespace SolbeRio.TestViewModel
         /// Polls GetNextFrame, sleeping between attempts, until a frame arrives or the camera is
         /// aborted. It returns null only when aborted before any frame came.
         /// </summary>
-        private LanvenoFrame WaitForNextImage(LanvenoFrame image)
+        private FliFrame WaitForNextImage(FliFrame image)
         {
-            LanvenoFrame returnVal = null;
-            while (!lanvenoProCameraManager.ActiveCamera.IsAborted && returnVal == null)
+            FliFrame returnVal = null;
+            while (!fliProCameraManager.ActiveCamera.IsAborted && returnVal == null)
             {
-                returnVal = lanvenoProCameraManager.ActiveCamera.GetNextFrame(image);
+                returnVal = fliProCameraManager.ActiveCamera.GetNextFrame(image);
                 if (returnVal == null)
                 {
                     Thread.Sleep(CONTINUOUS_PROGRESS_BAR_COUNT);
@@ -462,7 +462,7 @@ namespace SolbeRio.TestViewModel
             Filename = string.Empty;
             if (!string.IsNullOrEmpty(CSVFilePath))
             {
-                Filename = lanvenoProCameraManager.CalculateNameString(null, "");
+                Filename = fliProCameraManager.CalculateNameString(null, "");
                 Filename = GetValidFilename(CSVFilePath, Filename, FILE_EXTENSION_CSV);
                 analysisCSV.ReadCSV(Filename, new_file: false, addNewshtLck: true);
                 // Column indices are stored in fields in creation order, and later writes to the
@@ -488,13 +488,13 @@ namespace SolbeRio.TestViewModel
                 row = analysisCSV.AddRow();
                 analysisCSV.PutData(row, COLUMN_INDEX_MAIN, "Using points with signal levels between " + MinimumSignalFitADU.ToString() + " and " + MaximumSignalFitADU.ToString() + " ADU.");
                 row = analysisCSV.AddRow();
-                analysisCSV.PutData(row, COLUMN_INDEX_MAIN, "Mode: " + lanvenoProCameraManager.GetNameValue(LanvenoProCameraManager.NameEntryType.ImageMode, null, "", LanvenoFrame.LanvenoImageType.Low));
+                analysisCSV.PutData(row, COLUMN_INDEX_MAIN, "Mode: " + fliProCameraManager.GetNameValue(FliProCameraManager.NameEntryType.ImageMode, null, "", FliFrame.FliImageType.Low));
                 row = analysisCSV.AddRow();
-                analysisCSV.PutData(row, COLUMN_INDEX_MAIN, "Gains: " + lanvenoProCameraManager.GetNameValue(LanvenoProCameraManager.NameEntryType.ImageGain, null, "", LanvenoFrame.LanvenoImageType.Low).Replace(",", " "));
+                analysisCSV.PutData(row, COLUMN_INDEX_MAIN, "Gains: " + fliProCameraManager.GetNameValue(FliProCameraManager.NameEntryType.ImageGain, null, "", FliFrame.FliImageType.Low).Replace(",", " "));
                 row = analysisCSV.AddRow();
-                analysisCSV.PutData(row, COLUMN_INDEX_MAIN, "Exposure Time: " + lanvenoProCameraManager.ActiveCamera.ExposureClock);
+                analysisCSV.PutData(row, COLUMN_INDEX_MAIN, "Exposure Time: " + fliProCameraManager.ActiveCamera.ExposureClock);
                 row = analysisCSV.AddRow();
-                analysisCSV.PutData(row, COLUMN_INDEX_MAIN, "Temperature: " + lanvenoProCameraManager.GetNameValue(LanvenoProCameraManager.NameEntryType.Temperature, null, "", LanvenoFrame.LanvenoImageType.Low));
+                analysisCSV.PutData(row, COLUMN_INDEX_MAIN, "Temperature: " + fliProCameraManager.GetNameValue(FliProCameraManager.NameEntryType.Temperature, null, "", FliFrame.FliImageType.Low));
                 if (IgnoreDistantPixels)
                 {
                     row = analysisCSV.AddRow();
@@ -529,10 +529,10 @@ namespace SolbeRio.TestViewModel
 
                 row = analysisCSV.AddRow();
                 analysisCSV.PutData(row, COLUMN_INDEX_MAIN, COLUMN_NAME_MAIN);
-                analysisCSV.PutData(row, COLUMN_INDEX_EXPOSE_TIME, lanvenoProCameraManager.ActiveCamera.ImageArea.UL.X.ToString());
-                analysisCSV.PutData(row, COLUMN_INDEX_RAW_ADU, lanvenoProCameraManager.ActiveCamera.ImageArea.UL.Y.ToString());
-                analysisCSV.PutData(row, COLUMN_INDEX_SIGNAL_ADU, lanvenoProCameraManager.ActiveCamera.ImageArea.LR.X.ToString());
-                analysisCSV.PutData(row, COLUMN_INDEX_STD_DEV, lanvenoProCameraManager.ActiveCamera.ImageArea.LR.Y.ToString());
+                analysisCSV.PutData(row, COLUMN_INDEX_EXPOSE_TIME, fliProCameraManager.ActiveCamera.ImageArea.UL.X.ToString());
+                analysisCSV.PutData(row, COLUMN_INDEX_RAW_ADU, fliProCameraManager.ActiveCamera.ImageArea.UL.Y.ToString());
+                analysisCSV.PutData(row, COLUMN_INDEX_SIGNAL_ADU, fliProCameraManager.ActiveCamera.ImageArea.LR.X.ToString());
+                analysisCSV.PutData(row, COLUMN_INDEX_STD_DEV, fliProCameraManager.ActiveCamera.ImageArea.LR.Y.ToString());
                 row = analysisCSV.AddRow();
                 // Slope and offset headings are written only when regions are not read from a
                 // file.
@@ -549,20 +549,20 @@ namespace SolbeRio.TestViewModel
                     analysisCSV.PutData(0, COLUMN_INDEX_SIG_CALC, "H:");
                     analysisCSV.PutData(0, COLUMN_INDEX_PERCENT_ERROR, "L:");
                     analysisCSV.PutData(1, COLUMN_INDEX_LOG10_SIG, COLUMN_HEADER_GAIN);
-                    analysisCSV.PutData(1, COLUMN_INDEX_SIG_CALC, lanvenoProCameraManager.ActiveCamera.GetGainValueFromIndex(lanvenoProCameraManager.ActiveCamera.HighGainTable, HighGainValue).Name);
-                    analysisCSV.PutData(1, COLUMN_INDEX_PERCENT_ERROR, lanvenoProCameraManager.ActiveCamera.GetGainValueFromIndex(lanvenoProCameraManager.ActiveCamera.LowGainTable, LowGainValue).Name);
+                    analysisCSV.PutData(1, COLUMN_INDEX_SIG_CALC, fliProCameraManager.ActiveCamera.GetGainValueFromIndex(fliProCameraManager.ActiveCamera.HighGainTable, HighGainValue).Name);
+                    analysisCSV.PutData(1, COLUMN_INDEX_PERCENT_ERROR, fliProCameraManager.ActiveCamera.GetGainValueFromIndex(fliProCameraManager.ActiveCamera.LowGainTable, LowGainValue).Name);
                     analysisCSV.PutData(2, COLUMN_INDEX_LOG10_SIG, "e/cnt");
-                    analysisCSV.PutData(2, COLUMN_INDEX_SIG_CALC, lanvenoProCameraManager.ActiveCamera.GetGainValueFromIndex(lanvenoProCameraManager.ActiveCamera.DNETableHG, HighGainValue).Name);
-                    analysisCSV.PutData(2, COLUMN_INDEX_PERCENT_ERROR, lanvenoProCameraManager.ActiveCamera.GetGainValueFromIndex(lanvenoProCameraManager.ActiveCamera.DNETableLG, LowGainValue).Name);
+                    analysisCSV.PutData(2, COLUMN_INDEX_SIG_CALC, fliProCameraManager.ActiveCamera.GetGainValueFromIndex(fliProCameraManager.ActiveCamera.DNETableHG, HighGainValue).Name);
+                    analysisCSV.PutData(2, COLUMN_INDEX_PERCENT_ERROR, fliProCameraManager.ActiveCamera.GetGainValueFromIndex(fliProCameraManager.ActiveCamera.DNETableLG, LowGainValue).Name);
                     analysisCSV.PutData(3, COLUMN_INDEX_LOG10_SIG, "Line Offset");
-                    analysisCSV.PutData(3, COLUMN_INDEX_SIG_CALC, lanvenoProCameraManager.ActiveCamera.LineOffset.ToString());
-                    analysisCSV.PutData(3, COLUMN_INDEX_PERCENT_ERROR, "adu/e: " + lanvenoProCameraManager.ActiveCamera.ADUsPerElectron.ToString());
+                    analysisCSV.PutData(3, COLUMN_INDEX_SIG_CALC, fliProCameraManager.ActiveCamera.LineOffset.ToString());
+                    analysisCSV.PutData(3, COLUMN_INDEX_PERCENT_ERROR, "adu/e: " + fliProCameraManager.ActiveCamera.ADUsPerElectron.ToString());
                     analysisCSV.PutData(4, COLUMN_INDEX_LOG10_SIG, "Threshold");
-                    analysisCSV.PutData(4, COLUMN_INDEX_SIG_CALC, lanvenoProCameraManager.ActiveCamera.HighLowThreshold.ToString());
+                    analysisCSV.PutData(4, COLUMN_INDEX_SIG_CALC, fliProCameraManager.ActiveCamera.HighLowThreshold.ToString());
                     analysisCSV.PutData(5, COLUMN_INDEX_LOG10_SIG, "Gain Ratio:");
                     // The gain ratio is formatted to three decimals, for example 1.23456 becomes
                     // "1.235".
-                    analysisCSV.PutData(5, COLUMN_INDEX_SIG_CALC, lanvenoProCameraManager.ActiveCamera.GainRatio.ToString("0.000"));
+                    analysisCSV.PutData(5, COLUMN_INDEX_SIG_CALC, fliProCameraManager.ActiveCamera.GainRatio.ToString("0.000"));
 
                 }
 

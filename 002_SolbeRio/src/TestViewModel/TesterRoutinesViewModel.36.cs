@@ -3,11 +3,11 @@ using DrataNo;
 using System;
 using System.Collections.Generic;
 using System.Windows;
-using static DrataNo.LanvenoProCamera;
-using static DrataNo.LanvenoFrame;
+using static DrataNo.FliProCamera;
+using static DrataNo.FliFrame;
 using static DalnoVel.Definitions;
 
-using static DrataNo.LanvenoPro;
+using static DrataNo.FliPro;
 using System.Linq;
 using DalnoVel;
 
@@ -16,7 +16,7 @@ namespace SolbeRio.TestViewModel
     // This class is used for special testing and for test exercising the camera. 
     public partial class TesterRoutinesViewModel : ObservableProperties
     {
-        private LanvenoProCameraManager lanvenoProCameraManager;
+        private FliProCameraManager fliProCameraManager;
 
         public bool IgnoreDistantPixels { get; set; }
         public int IgnoreValue { get; set; }
@@ -40,7 +40,7 @@ namespace SolbeRio.TestViewModel
         /// <param name="Image2High">Image 2 High gain</param>
         /// <param name="fileRegions">Regions (patches) to evaluate</param>
         /// <returns>Results table as text</returns>
-        private string ProcessQuickerGain(LanvenoFrame DarkImage1Low, LanvenoFrame DarkImage2Low, LanvenoFrame DarkImage1High, LanvenoFrame DarkImage2High, LanvenoFrame Image1, LanvenoFrame Image1High, LanvenoFrame Image2, LanvenoFrame Image2High, List<LanvenoRectangle> fileRegions)
+        private string ProcessQuickerGain(FliFrame DarkImage1Low, FliFrame DarkImage2Low, FliFrame DarkImage1High, FliFrame DarkImage2High, FliFrame Image1, FliFrame Image1High, FliFrame Image2, FliFrame Image2High, List<FliRectangle> fileRegions)
         {
             double stdEvent = 0;
             double stdEventHigh = 0;
@@ -52,7 +52,7 @@ namespace SolbeRio.TestViewModel
             double stdNoiseDarkImage_1Patch = 0;
             double stdNoiseDarkImage_2Patch = 0;
 
-            LanvenoRectangle roi = lanvenoProCameraManager.ActiveCamera.ImageArea;
+            FliRectangle roi = fliProCameraManager.ActiveCamera.ImageArea;
 
             // Remove bad columns from dark images
             RemoveBadColumns(DarkImage1Low, roi);
@@ -74,7 +74,7 @@ namespace SolbeRio.TestViewModel
                 roi = fileRegions[i];
                 // stdEventHigh is passed only as scratch here; it is overwritten before any of its
                 // values are read.
-                Compute(DarkImage1Low, ref roi, ref darkPatchAverageImage1, ref stdEventHigh, LanvenoImageType.LOW);
+                Compute(DarkImage1Low, ref roi, ref darkPatchAverageImage1, ref stdEventHigh, FliImageType.LOW);
                 // Compute takes the region by ref and may change it. Writing it back keeps later
                 // passes on the same adjusted patch.
                 fileRegions[i] = roi;
@@ -83,7 +83,7 @@ namespace SolbeRio.TestViewModel
                 // be present whenever Image1High is not null.
                 if (Image1High != null)
                 {
-                    Compute(DarkImage1High, ref roi, ref darkPatchAverageImage1High, ref stdEventHigh, LanvenoImageType.HIGH);
+                    Compute(DarkImage1High, ref roi, ref darkPatchAverageImage1High, ref stdEventHigh, FliImageType.HIGH);
                     meanDark1High[i] = darkPatchAverageImage1High;
                 }
             }
@@ -91,7 +91,7 @@ namespace SolbeRio.TestViewModel
             {
                 // Hold onto mean pixel values of each patch for bias calculations
                 roi = fileRegions[i];
-                Compute(DarkImage2Low, ref roi, ref darkPatchAverageImage2, ref stdEventHigh, LanvenoImageType.LOW);
+                Compute(DarkImage2Low, ref roi, ref darkPatchAverageImage2, ref stdEventHigh, FliImageType.LOW);
                 fileRegions[i] = roi;
                 // The second pass averages each patch with the first dark frame, so meanDark1 ends
                 // up as the bias of the two dark frames. It must run after the first loop has
@@ -99,15 +99,15 @@ namespace SolbeRio.TestViewModel
                 meanDark1[i] = (meanDark1[i] + darkPatchAverageImage2) / 2;
                 if (Image1High != null)
                 {
-                    Compute(DarkImage2High, ref roi, ref darkPatchAverageImage2High, ref stdEventHigh, LanvenoImageType.HIGH);
+                    Compute(DarkImage2High, ref roi, ref darkPatchAverageImage2High, ref stdEventHigh, FliImageType.HIGH);
                     meanDark1High[i] = (meanDark1High[i] + darkPatchAverageImage2High) / 2;
                 }
             }
 
             // Low gain
-            short[,] imageNoiseNoAvg = new short[lanvenoProCameraManager.ActiveCamera.ArrayAreaWH.H, lanvenoProCameraManager.ActiveCamera.ArrayAreaWH.W]; // for difference between dark images
+            short[,] imageNoiseNoAvg = new short[fliProCameraManager.ActiveCamera.ArrayAreaWH.H, fliProCameraManager.ActiveCamera.ArrayAreaWH.W]; // for difference between dark images
             // High gain
-            short[,] imageNoiseNoAvgHigh = new short[lanvenoProCameraManager.ActiveCamera.ArrayAreaWH.H, lanvenoProCameraManager.ActiveCamera.ArrayAreaWH.W]; // for difference between dark images
+            short[,] imageNoiseNoAvgHigh = new short[fliProCameraManager.ActiveCamera.ArrayAreaWH.H, fliProCameraManager.ActiveCamera.ArrayAreaWH.W]; // for difference between dark images
 
             // Low-gain clipping always uses a fixed 5 sigma. High gain uses the UI IgnoreValue
             // instead.
@@ -125,13 +125,13 @@ namespace SolbeRio.TestViewModel
                 darkImage2StdDev = DarkImage2High.HighGainImageStatistics == null ? 0 : DarkImage2High.HighGainImageStatistics.StandardDeviation * IgnoreValue;
             }
 
-            for (int i = 0; i < lanvenoProCameraManager.ActiveCamera.ArrayAreaWH.H; i++)
+            for (int i = 0; i < fliProCameraManager.ActiveCamera.ArrayAreaWH.H; i++)
             {
-                for (int j = 0; j < lanvenoProCameraManager.ActiveCamera.ArrayAreaWH.W; j++)
+                for (int j = 0; j < fliProCameraManager.ActiveCamera.ArrayAreaWH.W; j++)
                 {
                     // Dark images
-                    var pixel1 = DarkImage1Low.GetPixel(LanvenoImageType.LOW, j + lanvenoProCameraManager.DisplayCamera.PreDummyPixelNum, i + DarkImage1Low.FrameMetaData.PreDummyRows);
-                    var pixel2 = DarkImage2Low.GetPixel(LanvenoImageType.LOW, j + lanvenoProCameraManager.DisplayCamera.PreDummyPixelNum, i + DarkImage2Low.FrameMetaData.PreDummyRows);
+                    var pixel1 = DarkImage1Low.GetPixel(FliImageType.LOW, j + fliProCameraManager.DisplayCamera.PreDummyPixelNum, i + DarkImage1Low.FrameMetaData.PreDummyRows);
+                    var pixel2 = DarkImage2Low.GetPixel(FliImageType.LOW, j + fliProCameraManager.DisplayCamera.PreDummyPixelNum, i + DarkImage2Low.FrameMetaData.PreDummyRows);
                     // Ignore spikes in low gain
                     if (IgnoreDistantPixels)
                     {
@@ -156,8 +156,8 @@ namespace SolbeRio.TestViewModel
                     // Ignore spikes in high gain, using values from Ignore value slider in UI
                     if (Image1High != null)
                     {
-                        pixel1 = DarkImage1High.GetPixel(LanvenoImageType.HIGH, j + lanvenoProCameraManager.DisplayCamera.PreDummyPixelNum, i + DarkImage1High.FrameMetaData.PreDummyRows);
-                        pixel2 = DarkImage2High.GetPixel(LanvenoImageType.HIGH, j + lanvenoProCameraManager.DisplayCamera.PreDummyPixelNum, i + DarkImage2High.FrameMetaData.PreDummyRows);
+                        pixel1 = DarkImage1High.GetPixel(FliImageType.HIGH, j + fliProCameraManager.DisplayCamera.PreDummyPixelNum, i + DarkImage1High.FrameMetaData.PreDummyRows);
+                        pixel2 = DarkImage2High.GetPixel(FliImageType.HIGH, j + fliProCameraManager.DisplayCamera.PreDummyPixelNum, i + DarkImage2High.FrameMetaData.PreDummyRows);
                         if (IgnoreDistantPixels)
                         {
                             if (DarkImage1High.HighGainImageStatistics == null || DarkImage2High.HighGainImageStatistics == null || pixel1 > DarkImage1High.HighGainImageStatistics.Mean + darkImage1StdDev || pixel1 < DarkImage1High.HighGainImageStatistics.Mean - darkImage1StdDev || pixel2 > DarkImage2High.HighGainImageStatistics.Mean + darkImage2StdDev || pixel2 < DarkImage2High.HighGainImageStatistics.Mean - darkImage2StdDev)
@@ -207,13 +207,13 @@ namespace SolbeRio.TestViewModel
             for (int i = 0; i < fileRegions.Count; i++)
             {
                 roi = fileRegions[i];
-                Compute(Image1, ref roi, ref darkPatchAverageImage1, ref stdEvent, LanvenoImageType.LOW);
+                Compute(Image1, ref roi, ref darkPatchAverageImage1, ref stdEvent, FliImageType.LOW);
                 fileRegions[i] = roi;
                 meanSignal[i] = darkPatchAverageImage1;
                 noises[i] = stdEvent;
                 if (Image1High != null)
                 {
-                    Compute(Image1High, ref roi, ref darkPatchAverageImage1High, ref stdEventHigh, LanvenoImageType.HIGH);
+                    Compute(Image1High, ref roi, ref darkPatchAverageImage1High, ref stdEventHigh, FliImageType.HIGH);
                     meanSignalHigh[i] = darkPatchAverageImage1High;
                     noises1[i] = stdEventHigh;
                 }
@@ -228,7 +228,7 @@ namespace SolbeRio.TestViewModel
                 // This write-back comes before Compute, so a region changed by this call is not
                 // stored.
                 fileRegions[i] = roi;
-                Compute(Image2, ref roi, ref darkPatchAverageImage2, ref stdEvent, LanvenoImageType.LOW);
+                Compute(Image2, ref roi, ref darkPatchAverageImage2, ref stdEvent, FliImageType.LOW);
                 // Average pixel value in patch from both images
                 meanSignal[i] = (meanSignal[i] + darkPatchAverageImage2) / 2;
                 // Dark-subtracted signal per patch. This uses the averaged bias, so it must run
@@ -236,14 +236,14 @@ namespace SolbeRio.TestViewModel
                 diffMeanSignal[i] = meanSignal[i] - meanDark1[i];
                 if (Image2High != null)
                 {
-                    Compute(Image2High, ref roi, ref darkPatchAverageImage2High, ref stdEventHigh, LanvenoImageType.HIGH);
+                    Compute(Image2High, ref roi, ref darkPatchAverageImage2High, ref stdEventHigh, FliImageType.HIGH);
                     meanSignalHigh[i] = (meanSignalHigh[i] + darkPatchAverageImage2High) / 2;
                     diffMeanSignalHigh[i] = meanSignalHigh[i] - meanDark1High[i];
                 }
             }
 
-            short[,] imageDiffNoAvg = new short[lanvenoProCameraManager.ActiveCamera.ArrayAreaWH.H, lanvenoProCameraManager.ActiveCamera.ArrayAreaWH.W]; // for difference between images
-            short[,] imageDiffNoAvgHigh = new short[lanvenoProCameraManager.ActiveCamera.ArrayAreaWH.H, lanvenoProCameraManager.ActiveCamera.ArrayAreaWH.W]; // for difference between images
+            short[,] imageDiffNoAvg = new short[fliProCameraManager.ActiveCamera.ArrayAreaWH.H, fliProCameraManager.ActiveCamera.ArrayAreaWH.W]; // for difference between images
+            short[,] imageDiffNoAvgHigh = new short[fliProCameraManager.ActiveCamera.ArrayAreaWH.H, fliProCameraManager.ActiveCamera.ArrayAreaWH.W]; // for difference between images
             
             double i1STD = Image1.LowGainImageStatistics.StandardDeviation * 5;
             double i2STD = Image2.LowGainImageStatistics.StandardDeviation * 5;
@@ -254,12 +254,12 @@ namespace SolbeRio.TestViewModel
                 image1StdDev = Image1High.HighGainImageStatistics == null ? 0 : Image1High.HighGainImageStatistics.StandardDeviation * IgnoreValue;
                 image2StdDev = Image2High.HighGainImageStatistics == null ? 0 : Image2High.HighGainImageStatistics.StandardDeviation * IgnoreValue;
             }
-            for (int i = 0; i < lanvenoProCameraManager.ActiveCamera.ArrayAreaWH.H; i++)
+            for (int i = 0; i < fliProCameraManager.ActiveCamera.ArrayAreaWH.H; i++)
             {
-                for (int j = 0; j < lanvenoProCameraManager.ActiveCamera.ArrayAreaWH.W; j++)
+                for (int j = 0; j < fliProCameraManager.ActiveCamera.ArrayAreaWH.W; j++)
                 {
-                    var pixel1 = Image1.GetPixel(LanvenoImageType.LOW, j + lanvenoProCameraManager.DisplayCamera.PreDummyPixelNum, i + Image1.FrameMetaData.PreDummyRows);
-                    var pixel2 = Image2.GetPixel(LanvenoImageType.LOW, j + lanvenoProCameraManager.DisplayCamera.PreDummyPixelNum, i + Image2.FrameMetaData.PreDummyRows);
+                    var pixel1 = Image1.GetPixel(FliImageType.LOW, j + fliProCameraManager.DisplayCamera.PreDummyPixelNum, i + Image1.FrameMetaData.PreDummyRows);
+                    var pixel2 = Image2.GetPixel(FliImageType.LOW, j + fliProCameraManager.DisplayCamera.PreDummyPixelNum, i + Image2.FrameMetaData.PreDummyRows);
                     // Ignore pixels more than 5 sigma from mean in low gain
                     if (IgnoreDistantPixels)
                     {
@@ -278,8 +278,8 @@ namespace SolbeRio.TestViewModel
                     }
                     if (Image1High != null)
                     {
-                        pixel1 = Image1High.GetPixel(LanvenoImageType.HIGH, j + lanvenoProCameraManager.DisplayCamera.PreDummyPixelNum, i + Image1High.FrameMetaData.PreDummyRows);
-                        pixel2 = Image2High.GetPixel(LanvenoImageType.HIGH, j + lanvenoProCameraManager.DisplayCamera.PreDummyPixelNum, i + Image2High.FrameMetaData.PreDummyRows);
+                        pixel1 = Image1High.GetPixel(FliImageType.HIGH, j + fliProCameraManager.DisplayCamera.PreDummyPixelNum, i + Image1High.FrameMetaData.PreDummyRows);
+                        pixel2 = Image2High.GetPixel(FliImageType.HIGH, j + fliProCameraManager.DisplayCamera.PreDummyPixelNum, i + Image2High.FrameMetaData.PreDummyRows);
                         // Ignore pixels beyond ignore value sigma from mean, using slider on UI
                         if (IgnoreDistantPixels)
                         {
@@ -399,7 +399,7 @@ namespace SolbeRio.TestViewModel
         /// mean. Those pixels are set to the rounded-up patch mean, and the frame is changed in
         /// place.
         /// </summary>
-        private void RemoveBadColumns(LanvenoFrame Image, LanvenoRectangle reg)
+        private void RemoveBadColumns(FliFrame Image, FliRectangle reg)
         {
             int i = 0;
             int j = 0;
@@ -416,7 +416,7 @@ namespace SolbeRio.TestViewModel
             long[] patchSumsLow = new long[regionWidth];
             long[] patchSumsHigh = new long[regionWidth];
             // When Compute returns true, the frame is left unchanged.
-            if (Compute(Image, ref reg, ref dictAveragedPixel, ref stdDevLow, LanvenoImageType.LOW))
+            if (Compute(Image, ref reg, ref dictAveragedPixel, ref stdDevLow, FliImageType.LOW))
             {
                 return;
             }
@@ -425,7 +425,7 @@ namespace SolbeRio.TestViewModel
             Array.Clear(patchSumsLow, 0, regionWidth);
             if (Image.FrameMetaData.HDRMode)
             {
-                if (Compute(Image, ref reg, ref dictAveragedPixel, ref stdDevHigh, LanvenoImageType.HIGH))
+                if (Compute(Image, ref reg, ref dictAveragedPixel, ref stdDevHigh, FliImageType.HIGH))
                 {
                     return;
                 }
@@ -440,10 +440,10 @@ namespace SolbeRio.TestViewModel
                 {
                     // The index named regionHeight actually counts columns. It restarts at 0 for
                     // every row, so each slot accumulates the sum of one column.
-                    patchSumsLow[regionHeight] += Image.GetPixel(LanvenoImageType.LOW, j + lanvenoProCameraManager.DisplayCamera.PreDummyPixelNum, i + Image.FrameMetaData.PreDummyRows);
+                    patchSumsLow[regionHeight] += Image.GetPixel(FliImageType.LOW, j + fliProCameraManager.DisplayCamera.PreDummyPixelNum, i + Image.FrameMetaData.PreDummyRows);
                     if (Image.FrameMetaData.HDRMode)
                     {
-                        patchSumsHigh[regionHeight] += Image.GetPixel(LanvenoImageType.HIGH, j + lanvenoProCameraManager.DisplayCamera.PreDummyPixelNum, i + Image.FrameMetaData.PreDummyRows);
+                        patchSumsHigh[regionHeight] += Image.GetPixel(FliImageType.HIGH, j + fliProCameraManager.DisplayCamera.PreDummyPixelNum, i + Image.FrameMetaData.PreDummyRows);
                     }
                     regionHeight++;
                 }
@@ -468,7 +468,7 @@ namespace SolbeRio.TestViewModel
                     {
                         // SetPixel is called without the dummy offsets that GetPixel uses above,
                         // so it writes with raw coordinates.
-                        Image.SetPixel(LanvenoImageType.LOW, j, i, averagedPixelValue);
+                        Image.SetPixel(FliImageType.LOW, j, i, averagedPixelValue);
                     }
                     numRemovedLow++;
                 }
@@ -479,7 +479,7 @@ namespace SolbeRio.TestViewModel
                     {
                         for (i = reg.UL.Y + 1; i < reg.LR.Y - 1; i++)
                         {
-                            Image.SetPixel(LanvenoImageType.HIGH, j, i, averagedPixelValueHigh);
+                            Image.SetPixel(FliImageType.HIGH, j, i, averagedPixelValueHigh);
                         }
                         numRemovedHigh++;
                     }

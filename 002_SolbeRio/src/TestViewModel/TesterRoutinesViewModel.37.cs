@@ -24,8 +24,8 @@ using System.Windows.Threading;
 
 using ZalneNia;
 using DrataNo;
-using DrataNo.LanvenoPro;
-using DrataNo.LanvenoPro.LanvenoProFilterWheel;
+using DrataNo.FliPro;
+using DrataNo.FliPro.FliProFilterWheel;
 
 namespace SolbeRio.TestViewModel
 {
@@ -38,16 +38,16 @@ namespace SolbeRio.TestViewModel
         /// pixels side by side for each region. Every array is indexed by region, so each must have
         /// at least fileRegions.Count entries.
         /// </summary>
-        private void WriteDataToFile(List<LanvenoRectangle> fileRegions, double[] sigArr, double [] sigArrHDR, double[] stddevArr, double[] stddevArrHDR, double[] readnoiseArr, double[] readnoiseArrHDR, double[] biasArr, double[] biasArrHDR, LanvenoFrame BiasImageLow, LanvenoFrame BiasImageHigh, LanvenoFrame Image1, LanvenoFrame Image1High, LanvenoFrame Image2, LanvenoFrame Image2High)
+        private void WriteDataToFile(List<FliRectangle> fileRegions, double[] sigArr, double [] sigArrHDR, double[] stddevArr, double[] stddevArrHDR, double[] readnoiseArr, double[] readnoiseArrHDR, double[] biasArr, double[] biasArrHDR, FliFrame BiasImageLow, FliFrame BiasImageHigh, FliFrame Image1, FliFrame Image1High, FliFrame Image2, FliFrame Image2High)
         {
             string outpath = string.Empty;
             CSVLibrary.CSVClass csvClass = new CSVLibrary.CSVClass();
-            LanvenoFrame.LanvenoImageType it = LanvenoFrame.LanvenoImageType.VALID_IMAGE;       
+            FliFrame.FliImageType it = FliFrame.FliImageType.VALID_IMAGE;       
             if (!string.IsNullOrEmpty (CSVFilePath))
             {
                 // The file name comes from the first low gain frame. GetValidFilename then fixes
                 // the folder and extension.
-                outpath = lanvenoProCameraManager.CalculateNameString(Image1, String.Empty);
+                outpath = fliProCameraManager.CalculateNameString(Image1, String.Empty);
                 outpath = GetValidFilename(CSVFilePath, outpath, FILE_EXTENSION_CSV);
                 // The file is loaded before columns and rows are added, so new data is placed
                 // after whatever the loader returns.
@@ -95,7 +95,7 @@ namespace SolbeRio.TestViewModel
                 csvClass.PutData(row, COLUMN_INDEX_READNOISE, "ReadNoise");
                 // The LED time is worked out once, in microseconds, and every valid region row
                 // repeats it.
-                long time_us = DrataNo.LanvenoProCamera.GetTimeFromUnits(LEDOnTimeLowValue, LEDOnTimeLowUnits);
+                long time_us = DrataNo.FliProCamera.GetTimeFromUnits(LEDOnTimeLowValue, LEDOnTimeLowUnits);
                 for (int r = 0; r < fileRegions.Count; r++)
                 {
                     row = csvClass.AddRow();
@@ -148,7 +148,7 @@ namespace SolbeRio.TestViewModel
                     csvClass.PutData(row, COLUMN_INDEX_BIAS, "Bias(ADU)");
                     csvClass.PutData(row, COLUMN_INDEX_STDDEV, "StdDev");
                     csvClass.PutData(row, COLUMN_INDEX_READNOISE, "ReadNoise");
-                    time_us = DrataNo.LanvenoProCamera.GetTimeFromUnits(LEDOnTimeHighValue, LEDOnTimeHighUnits);
+                    time_us = DrataNo.FliProCamera.GetTimeFromUnits(LEDOnTimeHighValue, LEDOnTimeHighUnits);
                     for (int r = 0; r < fileRegions.Count; r++)
                     {
                         row = csvClass.AddRow();
@@ -246,9 +246,9 @@ namespace SolbeRio.TestViewModel
                                 }
                                 // Region coordinates refer to the image area. The pre-dummy pixels
                                 // and rows are added to address the raw frame buffer.
-                                csvClass.PutData(row, COLUMN_INDEX_REGION_temp, BiasImageLow.GetPixel(it, Xaxis + lanvenoProCameraManager.DisplayCamera.PreDummyPixelNum, Yaxis + BiasImageLow.FrameMetaData.PreDummyRows).ToString());
-                                csvClass.PutData(row, COLUMN_INDEX_LED_ON_TIME_Temp, Image1.GetPixel(it, Xaxis + lanvenoProCameraManager.DisplayCamera.PreDummyPixelNum, Yaxis + Image1.FrameMetaData.PreDummyRows).ToString());
-                                csvClass.PutData(row, COLUMN_INDEX_SIGNAL_ADU_temp, Image2.GetPixel(it, Xaxis + lanvenoProCameraManager.DisplayCamera.PreDummyPixelNum, Yaxis + Image2.FrameMetaData.PreDummyRows).ToString());
+                                csvClass.PutData(row, COLUMN_INDEX_REGION_temp, BiasImageLow.GetPixel(it, Xaxis + fliProCameraManager.DisplayCamera.PreDummyPixelNum, Yaxis + BiasImageLow.FrameMetaData.PreDummyRows).ToString());
+                                csvClass.PutData(row, COLUMN_INDEX_LED_ON_TIME_Temp, Image1.GetPixel(it, Xaxis + fliProCameraManager.DisplayCamera.PreDummyPixelNum, Yaxis + Image1.FrameMetaData.PreDummyRows).ToString());
+                                csvClass.PutData(row, COLUMN_INDEX_SIGNAL_ADU_temp, Image2.GetPixel(it, Xaxis + fliProCameraManager.DisplayCamera.PreDummyPixelNum, Yaxis + Image2.FrameMetaData.PreDummyRows).ToString());
                             }
                         }
                     }
@@ -301,9 +301,9 @@ namespace SolbeRio.TestViewModel
                                     }
                                     // The high gain pixels are read with the BIAS_FRAME type,
                                     // while the low gain ones use VALID_IMAGE.
-                                    csvClass.PutData(row, COLUMN_INDEX_REGION_temp, BiasImageHigh.GetPixel(LanvenoFrame.LanvenoImageType.BIAS_FRAME, Xaxis + lanvenoProCameraManager.DisplayCamera.PreDummyPixelNum, Yaxis + BiasImageHigh.FrameMetaData.PreDummyRows).ToString());
-                                    csvClass.PutData(row, COLUMN_INDEX_LED_ON_TIME_Temp, Image1High.GetPixel(LanvenoFrame.LanvenoImageType.BIAS_FRAME, Xaxis + lanvenoProCameraManager.DisplayCamera.PreDummyPixelNum, Yaxis + Image1High.FrameMetaData.PreDummyRows).ToString());
-                                    csvClass.PutData(row, COLUMN_INDEX_SIGNAL_ADU_temp, Image2High.GetPixel(LanvenoFrame.LanvenoImageType.BIAS_FRAME, Xaxis + lanvenoProCameraManager.DisplayCamera.PreDummyPixelNum, Yaxis + Image2High.FrameMetaData.PreDummyRows).ToString());
+                                    csvClass.PutData(row, COLUMN_INDEX_REGION_temp, BiasImageHigh.GetPixel(FliFrame.FliImageType.BIAS_FRAME, Xaxis + fliProCameraManager.DisplayCamera.PreDummyPixelNum, Yaxis + BiasImageHigh.FrameMetaData.PreDummyRows).ToString());
+                                    csvClass.PutData(row, COLUMN_INDEX_LED_ON_TIME_Temp, Image1High.GetPixel(FliFrame.FliImageType.BIAS_FRAME, Xaxis + fliProCameraManager.DisplayCamera.PreDummyPixelNum, Yaxis + Image1High.FrameMetaData.PreDummyRows).ToString());
+                                    csvClass.PutData(row, COLUMN_INDEX_SIGNAL_ADU_temp, Image2High.GetPixel(FliFrame.FliImageType.BIAS_FRAME, Xaxis + fliProCameraManager.DisplayCamera.PreDummyPixelNum, Yaxis + Image2High.FrameMetaData.PreDummyRows).ToString());
                                 }
                             }
                         }
@@ -321,7 +321,7 @@ namespace SolbeRio.TestViewModel
         /// and 12-15 straddle the main area's edges. It returns false as soon as a box fails to
         /// compute.
         /// </summary>
-        private bool AnalyzeFlatness(LanvenoFrame Image, string outpath, LanvenoRectangle main, LanvenoRectangle ovs)
+        private bool AnalyzeFlatness(FliFrame Image, string outpath, FliRectangle main, FliRectangle ovs)
         {
             bool anyerr = true;
             CSVLibrary.CSVClass csvClass = new CSVLibrary.CSVClass();
@@ -348,34 +348,34 @@ namespace SolbeRio.TestViewModel
             }
             // The boxes inside the main area are about 20 pixels wide and sit 10 pixels in from
             // the edges. The extra -1 on the upper-left corner makes the span inclusive.
-            tArea[0].region = new LanvenoRectangle(mainXCenter - 10 - 1, main.UL.Y + 10 - 1, mainXCenter + 10, main.UL.Y + 30);
-            tArea[1].region = new LanvenoRectangle(main.LR.X - 30 - 1, main.UL.Y + 10 - 1, main.LR.X - 10, main.UL.Y + 30);
-            tArea[2].region = new LanvenoRectangle(main.LR.X - 30 - 1, mainYCenter - 10 - 1, main.LR.X - 10, mainYCenter + 10);
-            tArea[3].region = new LanvenoRectangle(main.LR.X - 30 - 1, main.LR.Y - 30 - 1, main.LR.X - 10, main.LR.Y - 10);
-            tArea[4].region = new LanvenoRectangle(mainXCenter - 10 - 1, main.LR.Y - 30 - 1, mainXCenter + 10, main.LR.Y - 10);
-            tArea[5].region = new LanvenoRectangle(main.UL.X + 10 - 1, main.LR.Y - 30 - 1, main.UL.X + 30, main.LR.Y - 10);
-            tArea[6].region = new LanvenoRectangle(main.UL.X + 10 - 1, mainYCenter - 10 - 1, main.UL.X + 30, mainYCenter + 10);
-            tArea[7].region = new LanvenoRectangle(main.UL.X + 10 - 1, main.UL.Y + 10 - 1, main.UL.X + 30, main.UL.Y + 30);
-            tArea[8].region = new LanvenoRectangle(mainXCenter - 10 - 1, mainYCenter - 10 - 1, mainXCenter + 10, mainYCenter + 10);
+            tArea[0].region = new FliRectangle(mainXCenter - 10 - 1, main.UL.Y + 10 - 1, mainXCenter + 10, main.UL.Y + 30);
+            tArea[1].region = new FliRectangle(main.LR.X - 30 - 1, main.UL.Y + 10 - 1, main.LR.X - 10, main.UL.Y + 30);
+            tArea[2].region = new FliRectangle(main.LR.X - 30 - 1, mainYCenter - 10 - 1, main.LR.X - 10, mainYCenter + 10);
+            tArea[3].region = new FliRectangle(main.LR.X - 30 - 1, main.LR.Y - 30 - 1, main.LR.X - 10, main.LR.Y - 10);
+            tArea[4].region = new FliRectangle(mainXCenter - 10 - 1, main.LR.Y - 30 - 1, mainXCenter + 10, main.LR.Y - 10);
+            tArea[5].region = new FliRectangle(main.UL.X + 10 - 1, main.LR.Y - 30 - 1, main.UL.X + 30, main.LR.Y - 10);
+            tArea[6].region = new FliRectangle(main.UL.X + 10 - 1, mainYCenter - 10 - 1, main.UL.X + 30, mainYCenter + 10);
+            tArea[7].region = new FliRectangle(main.UL.X + 10 - 1, main.UL.Y + 10 - 1, main.UL.X + 30, main.UL.Y + 30);
+            tArea[8].region = new FliRectangle(mainXCenter - 10 - 1, mainYCenter - 10 - 1, mainXCenter + 10, mainYCenter + 10);
 
-            tArea[9].region = new LanvenoRectangle(ovs.LR.X + 75 - 10 - 1, ovs.UL.Y + 10 - 1, ovs.LR.X + 75 + 10, ovs.UL.Y + 30);
-            tArea[10].region = new LanvenoRectangle(ovs.LR.X + 75 - 10 - 1, ovsYCenter - 10 - 1, ovs.LR.X + 75 + 10, ovsYCenter + 10);
-            tArea[11].region = new LanvenoRectangle(ovs.LR.X + 75 - 10 - 1, ovs.LR.Y - 30 - 1, ovs.LR.X + 75 + 10, ovs.LR.Y - 10);
+            tArea[9].region = new FliRectangle(ovs.LR.X + 75 - 10 - 1, ovs.UL.Y + 10 - 1, ovs.LR.X + 75 + 10, ovs.UL.Y + 30);
+            tArea[10].region = new FliRectangle(ovs.LR.X + 75 - 10 - 1, ovsYCenter - 10 - 1, ovs.LR.X + 75 + 10, ovsYCenter + 10);
+            tArea[11].region = new FliRectangle(ovs.LR.X + 75 - 10 - 1, ovs.LR.Y - 30 - 1, ovs.LR.X + 75 + 10, ovs.LR.Y - 10);
 
             // The edge boxes run 1 pixel outside the main area and 5 pixels into it, and reach
             // STATS_POS_4_SIG_1_COL either side of the centre line.
-            tArea[12].region = new LanvenoRectangle(main.UL.X - 1, mainYCenter - (STATS_POS_4_SIG_1_COL ) - 1, main.UL.X + 5, mainYCenter + (STATS_POS_4_SIG_1_COL ));
-            tArea[13].region = new LanvenoRectangle(main.LR.X - 5, mainYCenter - (STATS_POS_4_SIG_1_COL ) - 1, main.LR.X + 1, mainYCenter + (STATS_POS_4_SIG_1_COL ));
-            tArea[14].region = new LanvenoRectangle(mainXCenter - (STATS_POS_4_SIG_1_COL ) - 1, main.UL.Y  - 1, mainXCenter + (STATS_POS_4_SIG_1_COL ), main.UL.Y + 5);
-            tArea[15].region = new LanvenoRectangle(mainXCenter - (STATS_POS_4_SIG_1_COL ) - 1, main.LR.Y - 5, mainXCenter + (STATS_POS_4_SIG_1_COL ), main.LR.Y + 1 );
+            tArea[12].region = new FliRectangle(main.UL.X - 1, mainYCenter - (STATS_POS_4_SIG_1_COL ) - 1, main.UL.X + 5, mainYCenter + (STATS_POS_4_SIG_1_COL ));
+            tArea[13].region = new FliRectangle(main.LR.X - 5, mainYCenter - (STATS_POS_4_SIG_1_COL ) - 1, main.LR.X + 1, mainYCenter + (STATS_POS_4_SIG_1_COL ));
+            tArea[14].region = new FliRectangle(mainXCenter - (STATS_POS_4_SIG_1_COL ) - 1, main.UL.Y  - 1, mainXCenter + (STATS_POS_4_SIG_1_COL ), main.UL.Y + 5);
+            tArea[15].region = new FliRectangle(mainXCenter - (STATS_POS_4_SIG_1_COL ) - 1, main.LR.Y - 5, mainXCenter + (STATS_POS_4_SIG_1_COL ), main.LR.Y + 1 );
 
             double mean = 0; double sd = 0;
             for (int i = 0; i < 16; i++)
             {
-                LanvenoRectangle region = tArea[i].region;
+                FliRectangle region = tArea[i].region;
                 // Compute may change the region, for example by clipping it. The adjusted
                 // rectangle is stored back, not the requested one.
-                if (Compute(Image, ref region, ref mean, ref sd, LanvenoFrame.LanvenoImageType.RAW_IMAGE))
+                if (Compute(Image, ref region, ref mean, ref sd, FliFrame.FliImageType.RAW_IMAGE))
                 {
                     MessageBox.Show("AnalizeFlatness: Compute error.", "Warning", MessageBoxButton.OK, MessageBoxImage.Exclamation, MessageBoxResult.OK, MessageBoxOptions.DefaultDesktopOnly);
                     return false;
@@ -460,7 +460,7 @@ namespace SolbeRio.TestViewModel
         /// derived column. The raw data collection header follows. All of it is skipped when no CSV
         /// path is set.
         /// </summary>
-        private void CreatePTCFileHeader(CSVLibrary.CSVClass csvClass, List<LanvenoRectangle> fileRegions, double temp, bool showLowGain)
+        private void CreatePTCFileHeader(CSVLibrary.CSVClass csvClass, List<FliRectangle> fileRegions, double temp, bool showLowGain)
         {
             if (!string.IsNullOrEmpty(CSVFilePath))
             {
@@ -477,27 +477,27 @@ namespace SolbeRio.TestViewModel
                 COLUMN_INDEX_AVG_OVS_SD = csvClass.AddColumn();
                 COLUMN_INDEX_RD_NOISE = csvClass.AddColumn();
 
-                csvClass.PutData(row, COLUMN_INDEX_TIME_ON, "Camera model " + lanvenoProCameraManager.ActiveCamera.Model);
+                csvClass.PutData(row, COLUMN_INDEX_TIME_ON, "Camera model " + fliProCameraManager.ActiveCamera.Model);
                 row = csvClass.AddRow();
-                csvClass.PutData(row, COLUMN_INDEX_TIME_ON, "Camera Serial Number " + lanvenoProCameraManager.ActiveCamera.SerialNumber);
+                csvClass.PutData(row, COLUMN_INDEX_TIME_ON, "Camera Serial Number " + fliProCameraManager.ActiveCamera.SerialNumber);
                 row = csvClass.AddRow();
                 csvClass.PutData(row, COLUMN_INDEX_TIME_ON, "GalroLor Version " + System.Windows.Forms.Application.ProductVersion);
                 row = csvClass.AddRow();
-                csvClass.PutData(row, COLUMN_INDEX_TIME_ON, "LANVENO Library Version " + lanvenoProCameraManager.ActiveCamera.GetLibVersion());
+                csvClass.PutData(row, COLUMN_INDEX_TIME_ON, "FLI Library Version " + fliProCameraManager.ActiveCamera.GetLibVersion());
                 row = csvClass.AddRow();
-                csvClass.PutData(row, COLUMN_INDEX_TIME_ON, "Sample size is (" + lanvenoProCameraManager.ActiveCamera.ImageArea.UL.X.ToString() + ":" +  lanvenoProCameraManager.ActiveCamera.ImageArea.UL.Y.ToString() + ") - (w:" + lanvenoProCameraManager.ActiveCamera.ImageAreaWH.W.ToString() + ":h:" + lanvenoProCameraManager.ActiveCamera.ImageAreaWH.H.ToString() + ") = " + (lanvenoProCameraManager.ActiveCamera.ImageAreaWH.W * lanvenoProCameraManager.ActiveCamera.ImageAreaWH.H).ToString() + " pixels");
+                csvClass.PutData(row, COLUMN_INDEX_TIME_ON, "Sample size is (" + fliProCameraManager.ActiveCamera.ImageArea.UL.X.ToString() + ":" +  fliProCameraManager.ActiveCamera.ImageArea.UL.Y.ToString() + ") - (w:" + fliProCameraManager.ActiveCamera.ImageAreaWH.W.ToString() + ":h:" + fliProCameraManager.ActiveCamera.ImageAreaWH.H.ToString() + ") = " + (fliProCameraManager.ActiveCamera.ImageAreaWH.W * fliProCameraManager.ActiveCamera.ImageAreaWH.H).ToString() + " pixels");
                 row = csvClass.AddRow();
-                csvClass.PutData(row, COLUMN_INDEX_TIME_ON, "X Binning " + lanvenoProCameraManager.ActiveCamera.HBin.ToString() + " - Y Binning " + lanvenoProCameraManager.ActiveCamera.VBin.ToString());
+                csvClass.PutData(row, COLUMN_INDEX_TIME_ON, "X Binning " + fliProCameraManager.ActiveCamera.HBin.ToString() + " - Y Binning " + fliProCameraManager.ActiveCamera.VBin.ToString());
                 row = csvClass.AddRow();
                 csvClass.PutData(row, COLUMN_INDEX_TIME_ON, "Camera cooler set to  " + TestTemperature.ToString("0.0") + "C (actual temperature is " + temp.ToString("0.0") + "C) - Ambient " + BlinkyAmbient.ToString("0.0"));
                 row = csvClass.AddRow();
-                csvClass.PutData(row, COLUMN_INDEX_TIME_ON, "Camera Speed = " + lanvenoProCameraManager.ActiveCamera.SupportedModes[lanvenoProCameraManager.ActiveCamera.Mode].Name);
+                csvClass.PutData(row, COLUMN_INDEX_TIME_ON, "Camera Speed = " + fliProCameraManager.ActiveCamera.SupportedModes[fliProCameraManager.ActiveCamera.Mode].Name);
                 row = csvClass.AddRow();
-                csvClass.PutData(row, COLUMN_INDEX_TIME_ON, "Camera LDR Gain = " + lanvenoProCameraManager.ActiveCamera.GetGainValueFromIndex(lanvenoProCameraManager.ActiveCamera.LowGainTable, lanvenoProCameraManager.ActiveCamera.LowGainIndex).Gain.ToString("0.000"));
+                csvClass.PutData(row, COLUMN_INDEX_TIME_ON, "Camera LDR Gain = " + fliProCameraManager.ActiveCamera.GetGainValueFromIndex(fliProCameraManager.ActiveCamera.LowGainTable, fliProCameraManager.ActiveCamera.LowGainIndex).Gain.ToString("0.000"));
                 row = csvClass.AddRow();
                 // The LED code is the enum's numeric value in hex. With LEDs_Other, the raw
                 // LEDsValue is used instead.
-                csvClass.PutData(row, COLUMN_INDEX_TIME_ON, "LANVENO Tester V" + BlinkyVersion.ToString("0.00") + " (clock speed is " + BlinkyFrequency.ToString() + " MHz; LED code is 0x" + ((LEDsEnum == LEDs_Enum.LEDs_Other) ? (LEDsValue.ToString("X2")) : (LEDsEnum.GetHashCode().ToString("X2"))) + ")");
+                csvClass.PutData(row, COLUMN_INDEX_TIME_ON, "FLI Tester V" + BlinkyVersion.ToString("0.00") + " (clock speed is " + BlinkyFrequency.ToString() + " MHz; LED code is 0x" + ((LEDsEnum == LEDs_Enum.LEDs_Other) ? (LEDsValue.ToString("X2")) : (LEDsEnum.GetHashCode().ToString("X2"))) + ")");
                 row = csvClass.AddRow();
                 csvClass.PutData(row, COLUMN_INDEX_TIME_ON, "Raw = Mean ADC value in DN (average for all frames at each illumination)");
                 row = csvClass.AddRow();

@@ -5,13 +5,13 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Threading;
-using LanvenoErrorsAndWarningsViewModel;
-using LanvenoImageViewerViewModel;
-using LanvenoMessageLogViewModel;
+using FliErrorsAndWarningsViewModel;
+using FliImageViewerViewModel;
+using FliMessageLogViewModel;
 using DrataNo;
 using DalnoVel;
-using LanvenoPropertySheetViewModel;
-using LanvenoPropertySheetViewModel.ViewModel;
+using FliPropertySheetViewModel;
+using FliPropertySheetViewModel.ViewModel;
 using CalteBex.Mvvm;
 
 
@@ -46,11 +46,11 @@ namespace SolbeRio.TestViewModel
           // Each label maps to a camera exposure unit. The order here is the order offered to the
           // user, from smallest to largest.
           TimeUnitList = new List<TimeUnitClass>() {
-                                new TimeUnitClass { ValueString = "usec", ValueEnum=LanvenoProCamera.ExposureUnits_Enum.Usec },
-                                new TimeUnitClass { ValueString = "msec", ValueEnum=LanvenoProCamera.ExposureUnits_Enum.Msec },
-                                new TimeUnitClass { ValueString = "secs", ValueEnum=LanvenoProCamera.ExposureUnits_Enum.Seconds },
-                                new TimeUnitClass { ValueString = "mins", ValueEnum=LanvenoProCamera.ExposureUnits_Enum.Minutes },
-                                new TimeUnitClass { ValueString = "hrs", ValueEnum=LanvenoProCamera.ExposureUnits_Enum.Hours }
+                                new TimeUnitClass { ValueString = "usec", ValueEnum=FliProCamera.ExposureUnits_Enum.Usec },
+                                new TimeUnitClass { ValueString = "msec", ValueEnum=FliProCamera.ExposureUnits_Enum.Msec },
+                                new TimeUnitClass { ValueString = "secs", ValueEnum=FliProCamera.ExposureUnits_Enum.Seconds },
+                                new TimeUnitClass { ValueString = "mins", ValueEnum=FliProCamera.ExposureUnits_Enum.Minutes },
+                                new TimeUnitClass { ValueString = "hrs", ValueEnum=FliProCamera.ExposureUnits_Enum.Hours }
                                                    };
           
           // The same hex labelling is used as for the device addresses. "Other" has no fixed
@@ -192,7 +192,7 @@ namespace SolbeRio.TestViewModel
               // The running flag is mirrored to the camera manager so it knows a test routine is
               // in progress. The null check lets the flag be set before a manager exists, as
               // Initialize does.
-              if (lanvenoProCameraManager != null) { lanvenoProCameraManager.TestRoutineActive = value; }
+              if (fliProCameraManager != null) { fliProCameraManager.TestRoutineActive = value; }
           }
       }
 
@@ -264,9 +264,9 @@ namespace SolbeRio.TestViewModel
                   if (_ActiveRoutine == Routine_Enum.Routine_MergeCalculateClient)
                   { 
                      ActiveRoutineTip = ROUTINE_TIP_MERGE_CALCULATE_CLIENT;
-                     // lanvenoProCameraManager is not null-checked on this path, unlike the
+                     // fliProCameraManager is not null-checked on this path, unlike the
                      // routineActive setter, so it must exist before ActiveRoutine is changed.
-                     lanvenoProCameraManager.TestRoutineActiveName = "Merge Calculate";
+                     fliProCameraManager.TestRoutineActiveName = "Merge Calculate";
                   }
                   else
                   {
@@ -277,7 +277,7 @@ namespace SolbeRio.TestViewModel
                       ActiveRoutineTip = RoutineList.Where(item => item.ValueEnum == _ActiveRoutine).First().TIPString;
                       // The manager gets the display name, not the enum. This is the same entry as
                       // the tip lookup above, found again.
-                      lanvenoProCameraManager.TestRoutineActiveName = RoutineList.Where(item => item.ValueEnum == _ActiveRoutine).First().ValueString;
+                      fliProCameraManager.TestRoutineActiveName = RoutineList.Where(item => item.ValueEnum == _ActiveRoutine).First().ValueString;
                   }
                   // This runs after the tip and name are updated, so the parameter display is
                   // rebuilt for the newly selected routine.

@@ -2,8 +2,8 @@ using System.Linq;
 using System.Windows;
 using DrataNo;
 using CalteBex.Mvvm;
-using static DrataNo.LanvenoProCamera;
-using DrataNo.LanvenoFrame;
+using static DrataNo.FliProCamera;
+using DrataNo.FliFrame;
 
 namespace SolbeRio.TestViewModel
 {
@@ -290,7 +290,7 @@ namespace SolbeRio.TestViewModel
             set { SetValue(ref _FrameCountSliderValue, value); }
         }
 
-        public LanvenoImageType ImageType
+        public FliImageType ImageType
         {
             get { return _ImageType; }
             set { SetValue(ref _ImageType, value); }
@@ -436,16 +436,16 @@ namespace SolbeRio.TestViewModel
                     {
                         // Compared first so an unchanged duration is not written to the active
                         // camera again.
-                        if (lanvenoProCameraManager.ActiveCamera.LEDOnDuration != (uint)LEDOnTime)
+                        if (fliProCameraManager.ActiveCamera.LEDOnDuration != (uint)LEDOnTime)
                         {
-                            lanvenoProCameraManager.ActiveCamera.LEDOnDuration = (uint)LEDOnTime;
+                            fliProCameraManager.ActiveCamera.LEDOnDuration = (uint)LEDOnTime;
                         }
                     }
                     else
                     {
                         // Written on every clock change while the LED is off during exposure, even
                         // if the camera already holds zero.
-                        lanvenoProCameraManager.ActiveCamera.LEDOnDuration = 0;
+                        fliProCameraManager.ActiveCamera.LEDOnDuration = 0;
                     }
                 }
             }
@@ -493,7 +493,7 @@ namespace SolbeRio.TestViewModel
         {
             // Visible only for the "other" LED choice and only on an engineering build. Either
             // condition alone keeps the value field collapsed.
-            get { return LEDsEnum == LEDs_Enum.LEDs_Other && lanvenoProCameraManager.EngineeringBuild ? Visibility.Visible : Visibility.Collapsed; }
+            get { return LEDsEnum == LEDs_Enum.LEDs_Other && fliProCameraManager.EngineeringBuild ? Visibility.Visible : Visibility.Collapsed; }
         }
         public double LEDTimeStepFactor
         {
@@ -651,7 +651,7 @@ namespace SolbeRio.TestViewModel
                 if (SetValue(ref _SendCancelBeforeGrab, value))
                 {
                     // It's easier to hang these here because of the timing of events on the camera...
-                    lanvenoProCameraManager.SendCancelBeforeGrab = value;
+                    fliProCameraManager.SendCancelBeforeGrab = value;
                 }
             }
         }
@@ -768,7 +768,7 @@ namespace SolbeRio.TestViewModel
         //***********************************************************************************
         // There's no easy way to dedicate specific parameters to specific routines that run
         // in SolbeRio as well as GalroLor. So, if you create one of those you need to 
-        // make corospondent ones for the routines that only run in Lanveno Pilot...
+        // make corospondent ones for the routines that only run in Fli Pilot...
 
         public bool CreateThresholdFileClientsVisible => ActiveRoutineClients == Routine_Enum.Routine_CreateThresholdFile;
 

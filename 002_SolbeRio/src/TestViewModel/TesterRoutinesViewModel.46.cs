@@ -5,7 +5,7 @@ using ZalneNia;
 using System;
 using DrataNo.CsvHelper;
 using System.Windows.Threading;
-using DrataNo.LanvenoFrame;
+using DrataNo.FliFrame;
 using System.Windows.Forms.Integration;
 
 namespace SolbeRio.TestViewModel
@@ -21,7 +21,7 @@ namespace SolbeRio.TestViewModel
                     // The cast from int to Routine_Enum cannot throw, so this catch only runs if
                     // reading the stored setting throws. A stored 99 is loaded as routine 54
                     // instead of being cast as it stands.
-                    ActiveRoutine = (Routine_Enum)((lanvenoProCameraManager.ToolSettings.ActiveRoutine == 99) ? 54 : lanvenoProCameraManager.ToolSettings.ActiveRoutine);
+                    ActiveRoutine = (Routine_Enum)((fliProCameraManager.ToolSettings.ActiveRoutine == 99) ? 54 : fliProCameraManager.ToolSettings.ActiveRoutine);
                 }
                 catch
                 {
@@ -32,7 +32,7 @@ namespace SolbeRio.TestViewModel
                     // Same rule as ActiveRoutine: a stored 99 is loaded as routine 18, and the
                     // catch falls back to the flash sequence routine only if reading the setting
                     // throws.
-                    ActiveRoutineClients = (Routine_Enum)((lanvenoProCameraManager.ToolSettings.ActiveRoutineClients == 99) ? 18 : lanvenoProCameraManager.ToolSettings.ActiveRoutineClients);
+                    ActiveRoutineClients = (Routine_Enum)((fliProCameraManager.ToolSettings.ActiveRoutineClients == 99) ? 18 : fliProCameraManager.ToolSettings.ActiveRoutineClients);
                 }
                 catch
                 {
@@ -40,7 +40,7 @@ namespace SolbeRio.TestViewModel
                 }
                 // The two active routines are restored even when saved settings are off. Every
                 // value below is restored only when UseSavedSettings is true.
-                if (lanvenoProCameraManager.UseSavedSettings)
+                if (fliProCameraManager.UseSavedSettings)
                 {
                     // Stays true while the properties below are assigned, so their setters can
                     // tell a restore from a user edit. It is cleared after the outer try, so it
@@ -48,344 +48,344 @@ namespace SolbeRio.TestViewModel
                     // silently and those properties keep their previous values.
                     gb_PopulatingFromSettings = true;
                     //General Settings
-                    SendCancelBeforeGrab = lanvenoProCameraManager.ToolSettings.SendCancelBeforeGrab;
+                    SendCancelBeforeGrab = fliProCameraManager.ToolSettings.SendCancelBeforeGrab;
 
                     //Ghosting
-                    GhostingCountValue = lanvenoProCameraManager.ToolSettings.GhostingCountValue;
+                    GhostingCountValue = fliProCameraManager.ToolSettings.GhostingCountValue;
                     // Units are stored as integers and cast back to ExposureUnits_Enum. An
                     // out-of-range number becomes an unnamed enum value rather than an error.
-                    GhostingDurationUnits = (DrataNo.LanvenoProCamera.ExposureUnits_Enum)lanvenoProCameraManager.ToolSettings.GhostingDurationUnits;
-                    GhostingDurationValue = lanvenoProCameraManager.ToolSettings.GhostingDurationValue;
-                    GhostingOffPause = lanvenoProCameraManager.ToolSettings.GhostingOffPause;
-                    GhostingOffValue = lanvenoProCameraManager.ToolSettings.GhostingOffValue;
-                    GhostingOnPause = lanvenoProCameraManager.ToolSettings.GhostingOnPause;
-                    GhostingOnValue = lanvenoProCameraManager.ToolSettings.GhostingOnValue;
+                    GhostingDurationUnits = (DrataNo.FliProCamera.ExposureUnits_Enum)fliProCameraManager.ToolSettings.GhostingDurationUnits;
+                    GhostingDurationValue = fliProCameraManager.ToolSettings.GhostingDurationValue;
+                    GhostingOffPause = fliProCameraManager.ToolSettings.GhostingOffPause;
+                    GhostingOffValue = fliProCameraManager.ToolSettings.GhostingOffValue;
+                    GhostingOnPause = fliProCameraManager.ToolSettings.GhostingOnPause;
+                    GhostingOnValue = fliProCameraManager.ToolSettings.GhostingOnValue;
 
                     //Test External Trigger
 
-                    IsCheckedAuxiliaryIOPinCheck = lanvenoProCameraManager.ToolSettings.IsCheckedAuxiliaryIOPinCheck;
-                    IsCheckedAuxiliaryPins1and2 = lanvenoProCameraManager.ToolSettings.IsCheckedAuxiliaryPins1and2;
-                    IsCheckedExternalTrigger = lanvenoProCameraManager.ToolSettings.IsCheckedExternalTrigger;
+                    IsCheckedAuxiliaryIOPinCheck = fliProCameraManager.ToolSettings.IsCheckedAuxiliaryIOPinCheck;
+                    IsCheckedAuxiliaryPins1and2 = fliProCameraManager.ToolSettings.IsCheckedAuxiliaryPins1and2;
+                    IsCheckedExternalTrigger = fliProCameraManager.ToolSettings.IsCheckedExternalTrigger;
 
                     //Test Binning
-                    BlackLevelAdjustFrameCount = lanvenoProCameraManager.ToolSettings.BlackLevelAdjustFrameCount;
-                    HBinStart = lanvenoProCameraManager.ToolSettings.HBinStart;
-                    HBinStop = lanvenoProCameraManager.ToolSettings.HBinStop;
-                    IsUsedBinningHorizontal = lanvenoProCameraManager.ToolSettings.IsUsedBinningHorizontal;
+                    BlackLevelAdjustFrameCount = fliProCameraManager.ToolSettings.BlackLevelAdjustFrameCount;
+                    HBinStart = fliProCameraManager.ToolSettings.HBinStart;
+                    HBinStop = fliProCameraManager.ToolSettings.HBinStop;
+                    IsUsedBinningHorizontal = fliProCameraManager.ToolSettings.IsUsedBinningHorizontal;
                     // Only the horizontal flag is stored, so vertical binning is always restored
                     // as its opposite and exactly one of the two is on.
                     IsUsedBinningVertical = !IsUsedBinningHorizontal;
-                    VBinStart = lanvenoProCameraManager.ToolSettings.VBinStart;
-                    VBinStop = lanvenoProCameraManager.ToolSettings.VBinStop;
+                    VBinStart = fliProCameraManager.ToolSettings.VBinStart;
+                    VBinStop = fliProCameraManager.ToolSettings.VBinStop;
 
                     //Test Compare
 
-                    CompareFile1 = lanvenoProCameraManager.ToolSettings.CompareFile1;
-                    CompareFile1ToDisplayedImage = lanvenoProCameraManager.ToolSettings.CompareFile1ToDisplayedImage;
-                    CompareFile2 = lanvenoProCameraManager.ToolSettings.CompareFile2;
-                    CompareHighGainImage = lanvenoProCameraManager.ToolSettings.CompareHighGainImage;
-                    CompareLowGainImage = lanvenoProCameraManager.ToolSettings.CompareLowGainImage;
-                    CompareMergedImage = lanvenoProCameraManager.ToolSettings.CompareMergedImage;
-                    CompareMultiplyByGainRatio = lanvenoProCameraManager.ToolSettings.CompareMultiplyByGainRatio;
-                    DifferencesCount = lanvenoProCameraManager.ToolSettings.DifferencesCount;
+                    CompareFile1 = fliProCameraManager.ToolSettings.CompareFile1;
+                    CompareFile1ToDisplayedImage = fliProCameraManager.ToolSettings.CompareFile1ToDisplayedImage;
+                    CompareFile2 = fliProCameraManager.ToolSettings.CompareFile2;
+                    CompareHighGainImage = fliProCameraManager.ToolSettings.CompareHighGainImage;
+                    CompareLowGainImage = fliProCameraManager.ToolSettings.CompareLowGainImage;
+                    CompareMergedImage = fliProCameraManager.ToolSettings.CompareMergedImage;
+                    CompareMultiplyByGainRatio = fliProCameraManager.ToolSettings.CompareMultiplyByGainRatio;
+                    DifferencesCount = fliProCameraManager.ToolSettings.DifferencesCount;
 
                     //Test Exposure
-                    BiasFileLowList = lanvenoProCameraManager.ToolSettings.BiasFileLowList;
-                    BiasFileHighList = lanvenoProCameraManager.ToolSettings.BiasFileHighList;
-                    HighFiles = lanvenoProCameraManager.ToolSettings.HighFiles;
-                    NormalFiles = lanvenoProCameraManager.ToolSettings.NormalFiles;
-                    AverageRowFilterValue = lanvenoProCameraManager.ToolSettings.AverageRowFilterValue;
-                    ImagePixelMultiplier = lanvenoProCameraManager.ToolSettings.ImagePixelMultiplier;
-                    NoiseThreshold = lanvenoProCameraManager.ToolSettings.NoiseThreshold;
-                    OutputFilePath = lanvenoProCameraManager.ToolSettings.OutputFilePath;
-                    PixelsPerRowUsedInCalculation = lanvenoProCameraManager.ToolSettings.PixelsPerRowUsedInCalculation;
-                    UseCalculateRowFilter = lanvenoProCameraManager.ToolSettings.UseCalculateRowFilter;
-                    UseImageFilesForMultiplying = lanvenoProCameraManager.ToolSettings.UseImageFilesForMultiplying;
-                    UseMedianPixels = lanvenoProCameraManager.ToolSettings.UseMedianPixels;
-                    UsePixelMultiplier = lanvenoProCameraManager.ToolSettings.UsePixelMultiplier;
-                    UseRowFiltersAndApply = lanvenoProCameraManager.ToolSettings.UseRowFiltersAndApply;
-                    UseRowSubtraction = lanvenoProCameraManager.ToolSettings.UseRowSubtraction;
-                    UseWeightedPixels = lanvenoProCameraManager.ToolSettings.UseWeightedPixels;
+                    BiasFileLowList = fliProCameraManager.ToolSettings.BiasFileLowList;
+                    BiasFileHighList = fliProCameraManager.ToolSettings.BiasFileHighList;
+                    HighFiles = fliProCameraManager.ToolSettings.HighFiles;
+                    NormalFiles = fliProCameraManager.ToolSettings.NormalFiles;
+                    AverageRowFilterValue = fliProCameraManager.ToolSettings.AverageRowFilterValue;
+                    ImagePixelMultiplier = fliProCameraManager.ToolSettings.ImagePixelMultiplier;
+                    NoiseThreshold = fliProCameraManager.ToolSettings.NoiseThreshold;
+                    OutputFilePath = fliProCameraManager.ToolSettings.OutputFilePath;
+                    PixelsPerRowUsedInCalculation = fliProCameraManager.ToolSettings.PixelsPerRowUsedInCalculation;
+                    UseCalculateRowFilter = fliProCameraManager.ToolSettings.UseCalculateRowFilter;
+                    UseImageFilesForMultiplying = fliProCameraManager.ToolSettings.UseImageFilesForMultiplying;
+                    UseMedianPixels = fliProCameraManager.ToolSettings.UseMedianPixels;
+                    UsePixelMultiplier = fliProCameraManager.ToolSettings.UsePixelMultiplier;
+                    UseRowFiltersAndApply = fliProCameraManager.ToolSettings.UseRowFiltersAndApply;
+                    UseRowSubtraction = fliProCameraManager.ToolSettings.UseRowSubtraction;
+                    UseWeightedPixels = fliProCameraManager.ToolSettings.UseWeightedPixels;
 
                     // Test Threshold
-                    NewThresholdFile = lanvenoProCameraManager.ToolSettings.NewThresholdFile;
-                    ThresholdReferenceFile = lanvenoProCameraManager.ToolSettings.ThresholdReferenceFile;
-                    AnalysisOffsetShiftSize = lanvenoProCameraManager.ToolSettings.AnalysisOffsetShiftSize;
-                    AnalysisSquareSize = lanvenoProCameraManager.ToolSettings.AnalysisSquareSize;
+                    NewThresholdFile = fliProCameraManager.ToolSettings.NewThresholdFile;
+                    ThresholdReferenceFile = fliProCameraManager.ToolSettings.ThresholdReferenceFile;
+                    AnalysisOffsetShiftSize = fliProCameraManager.ToolSettings.AnalysisOffsetShiftSize;
+                    AnalysisSquareSize = fliProCameraManager.ToolSettings.AnalysisSquareSize;
 
                     // Test PRNU
-                    AutoDetectOmittedColumns = lanvenoProCameraManager.ToolSettings.AutoDetectOmittedColumns;
-                    ColumnsOmittedFromCalcuationText = lanvenoProCameraManager.ToolSettings.ColumnsOmittedFromCalcuationText;
+                    AutoDetectOmittedColumns = fliProCameraManager.ToolSettings.AutoDetectOmittedColumns;
+                    ColumnsOmittedFromCalcuationText = fliProCameraManager.ToolSettings.ColumnsOmittedFromCalcuationText;
 
                     // Test Dark Frame Uniformity
-                    ExposureATime = lanvenoProCameraManager.ToolSettings.ExposureATime;
-                    ExposureBTime = lanvenoProCameraManager.ToolSettings.ExposureBTime;
-                    ExposureAUnits = (DrataNo.LanvenoProCamera.ExposureUnits_Enum)lanvenoProCameraManager.ToolSettings.ExposureAUnits;
-                    ExposureBUnits = (DrataNo.LanvenoProCamera.ExposureUnits_Enum)lanvenoProCameraManager.ToolSettings.ExposureBUnits;
-                    ImageFileA = lanvenoProCameraManager.ToolSettings.ImageFileA;
-                    ImageFileB = lanvenoProCameraManager.ToolSettings.ImageFileB;
-                    UseImageAOnlyForDarkFrameUniformity = lanvenoProCameraManager.ToolSettings.UseImageAOnlyForDarkFrameUniformity;
-                    UseImageFilesForDarkFrameUniformity = lanvenoProCameraManager.ToolSettings.UseImageFilesForDarkFrameUniformity;
+                    ExposureATime = fliProCameraManager.ToolSettings.ExposureATime;
+                    ExposureBTime = fliProCameraManager.ToolSettings.ExposureBTime;
+                    ExposureAUnits = (DrataNo.FliProCamera.ExposureUnits_Enum)fliProCameraManager.ToolSettings.ExposureAUnits;
+                    ExposureBUnits = (DrataNo.FliProCamera.ExposureUnits_Enum)fliProCameraManager.ToolSettings.ExposureBUnits;
+                    ImageFileA = fliProCameraManager.ToolSettings.ImageFileA;
+                    ImageFileB = fliProCameraManager.ToolSettings.ImageFileB;
+                    UseImageAOnlyForDarkFrameUniformity = fliProCameraManager.ToolSettings.UseImageAOnlyForDarkFrameUniformity;
+                    UseImageFilesForDarkFrameUniformity = fliProCameraManager.ToolSettings.UseImageFilesForDarkFrameUniformity;
 
                     // Test Dark Signal Non Uniformity
-                    CaptureDSNUFiles = lanvenoProCameraManager.ToolSettings.CaptureDSNUFiles;
-                    CapturePRNUFiles = lanvenoProCameraManager.ToolSettings.CapturePRNUFiles;
+                    CaptureDSNUFiles = fliProCameraManager.ToolSettings.CaptureDSNUFiles;
+                    CapturePRNUFiles = fliProCameraManager.ToolSettings.CapturePRNUFiles;
                     // The view-model property FractionBits is loaded from the setting named
                     // DecimalPlaces.
-                    FractionBits = lanvenoProCameraManager.ToolSettings.DecimalPlaces;
-                    DSNUFrameOffset = lanvenoProCameraManager.ToolSettings.DSNUFrameOffset;
-                    HighGainDSNUFiles = lanvenoProCameraManager.ToolSettings.HighGainDSNUFiles;
-                    HighGainPRNUFiles = lanvenoProCameraManager.ToolSettings.HighGainPRNUFiles;
-                    HighGainPRNU_DSNUFiles = lanvenoProCameraManager.ToolSettings.HighGainPRNU_DSNUFiles;
-                    LowGainDiffFactorDSNU = lanvenoProCameraManager.ToolSettings.LowGainDiffFactorDSNU;
-                    LowGainDSNUFiles = lanvenoProCameraManager.ToolSettings.LowGainDSNUFiles;
-                    LowGainPRNUFiles = lanvenoProCameraManager.ToolSettings.LowGainPRNUFiles;
-                    LowGainPRNU_DSNUFiles = lanvenoProCameraManager.ToolSettings.LowGainPRNU_DSNUFiles;
-                    UseTwosCompliment = lanvenoProCameraManager.ToolSettings.UseTwosCompliment;
+                    FractionBits = fliProCameraManager.ToolSettings.DecimalPlaces;
+                    DSNUFrameOffset = fliProCameraManager.ToolSettings.DSNUFrameOffset;
+                    HighGainDSNUFiles = fliProCameraManager.ToolSettings.HighGainDSNUFiles;
+                    HighGainPRNUFiles = fliProCameraManager.ToolSettings.HighGainPRNUFiles;
+                    HighGainPRNU_DSNUFiles = fliProCameraManager.ToolSettings.HighGainPRNU_DSNUFiles;
+                    LowGainDiffFactorDSNU = fliProCameraManager.ToolSettings.LowGainDiffFactorDSNU;
+                    LowGainDSNUFiles = fliProCameraManager.ToolSettings.LowGainDSNUFiles;
+                    LowGainPRNUFiles = fliProCameraManager.ToolSettings.LowGainPRNUFiles;
+                    LowGainPRNU_DSNUFiles = fliProCameraManager.ToolSettings.LowGainPRNU_DSNUFiles;
+                    UseTwosCompliment = fliProCameraManager.ToolSettings.UseTwosCompliment;
 
                     // Test Final Run
-                    ExposureATime = lanvenoProCameraManager.ToolSettings.ExposureATime;
-                    ExposureBTime = lanvenoProCameraManager.ToolSettings.ExposureBTime;
-                    ADCRegsValidationValue = lanvenoProCameraManager.ToolSettings.ADCRegsValidationValue;
-                    CalculatePRNUFile = lanvenoProCameraManager.ToolSettings.CalculatePRNUFile;
-                    CorrectedImageFilesFolder = lanvenoProCameraManager.ToolSettings.CorrectedImageFilesFolder;
-                    CSVFilePathFinalRun = lanvenoProCameraManager.ToolSettings.CSVFilePathFinalRun;
-                    ExposureIndexApplyTo = lanvenoProCameraManager.ToolSettings.ExposureIndexApplyTo;
-                    ExposureIndexHigh = lanvenoProCameraManager.ToolSettings.ExposureIndexHigh;
-                    ExposureIndexLow = lanvenoProCameraManager.ToolSettings.ExposureIndexLow;
-                    ExposuresAsLEDOnTime = lanvenoProCameraManager.ToolSettings.ExposuresAsLEDOnTime;
-                    ExposureScaleFactor = lanvenoProCameraManager.ToolSettings.ExposureScaleFactor;
-                    ExposureSequenceFile = lanvenoProCameraManager.ToolSettings.ExposureSequenceFile;
-                    ExposureSequenceUseSensor1 = lanvenoProCameraManager.ToolSettings.ExposureSequenceUseSensor1;
-                    ExposureSequenceUseSensor2 = lanvenoProCameraManager.ToolSettings.ExposureSequenceUseSensor2;
-                    FinalRun = lanvenoProCameraManager.ToolSettings.FinalRun;
-                    IsSaveExposureToBINFileChecked = lanvenoProCameraManager.ToolSettings.ExposureSequence_IsSaveExposureToBINFileChecked;
-                    IsSaveExposureToFITFileChecked = lanvenoProCameraManager.ToolSettings.ExposureSequence_IsSaveExposureToFITFileChecked;
-                    IsSaveExposureToJPEGFileChecked = lanvenoProCameraManager.ToolSettings.ExposureSequence_IsSaveExposureToJPEGFileChecked;
-                    IsSaveExposureToPNGFileChecked = lanvenoProCameraManager.ToolSettings.ExposureSequence_IsSaveExposureToPNGFileChecked;
-                    IsSaveExposureToRAWFileChecked = lanvenoProCameraManager.ToolSettings.ExposureSequence_IsSaveExposureToRAWFileChecked;
-                    IsSaveExposureToRCDFileChecked = lanvenoProCameraManager.ToolSettings.ExposureSequence_IsSaveExposureToRCDFileChecked;
-                    IsSaveExposureToTIFFFileChecked = lanvenoProCameraManager.ToolSettings.ExposureSequence_IsSaveExposureToTIFFFileChecked;
-                    IsSaveMetaDataToFileChecked = lanvenoProCameraManager.ToolSettings.ExposureSequence_IsSaveMetaDataToFileChecked;
-                    IsTiffCompressionNoneChecked = lanvenoProCameraManager.ToolSettings.ExposureSequence_IsTiffCompressionNoneChecked;
-                    IsTiffCompressionZIPChecked = lanvenoProCameraManager.ToolSettings.ExposureSequence_IsTiffCompressionZIPChecked;
-                    KADCValidationValue = lanvenoProCameraManager.ToolSettings.KADCValidationValue;
-                    MeanValidationValue = lanvenoProCameraManager.ToolSettings.MeanValidationValue;
-                    NoiseValidationValue = lanvenoProCameraManager.ToolSettings.NoiseValidationValue;
-                    PRNUFile = lanvenoProCameraManager.ToolSettings.PRNUFile;
-                    SaveSectorsAsFiles = lanvenoProCameraManager.ToolSettings.ExposureSequence_SaveSectorsAsFiles;
-                    UseHighGainImageChecked = lanvenoProCameraManager.ToolSettings.ExposureSequence_UseHighGainImageChecked;
-                    UseLowGainImageChecked = lanvenoProCameraManager.ToolSettings.ExposureSequence_UseLowGainImageChecked;
-                    UseMergedImageChecked = lanvenoProCameraManager.ToolSettings.ExposureSequence_UseMergedImageChecked;
+                    ExposureATime = fliProCameraManager.ToolSettings.ExposureATime;
+                    ExposureBTime = fliProCameraManager.ToolSettings.ExposureBTime;
+                    ADCRegsValidationValue = fliProCameraManager.ToolSettings.ADCRegsValidationValue;
+                    CalculatePRNUFile = fliProCameraManager.ToolSettings.CalculatePRNUFile;
+                    CorrectedImageFilesFolder = fliProCameraManager.ToolSettings.CorrectedImageFilesFolder;
+                    CSVFilePathFinalRun = fliProCameraManager.ToolSettings.CSVFilePathFinalRun;
+                    ExposureIndexApplyTo = fliProCameraManager.ToolSettings.ExposureIndexApplyTo;
+                    ExposureIndexHigh = fliProCameraManager.ToolSettings.ExposureIndexHigh;
+                    ExposureIndexLow = fliProCameraManager.ToolSettings.ExposureIndexLow;
+                    ExposuresAsLEDOnTime = fliProCameraManager.ToolSettings.ExposuresAsLEDOnTime;
+                    ExposureScaleFactor = fliProCameraManager.ToolSettings.ExposureScaleFactor;
+                    ExposureSequenceFile = fliProCameraManager.ToolSettings.ExposureSequenceFile;
+                    ExposureSequenceUseSensor1 = fliProCameraManager.ToolSettings.ExposureSequenceUseSensor1;
+                    ExposureSequenceUseSensor2 = fliProCameraManager.ToolSettings.ExposureSequenceUseSensor2;
+                    FinalRun = fliProCameraManager.ToolSettings.FinalRun;
+                    IsSaveExposureToBINFileChecked = fliProCameraManager.ToolSettings.ExposureSequence_IsSaveExposureToBINFileChecked;
+                    IsSaveExposureToFITFileChecked = fliProCameraManager.ToolSettings.ExposureSequence_IsSaveExposureToFITFileChecked;
+                    IsSaveExposureToJPEGFileChecked = fliProCameraManager.ToolSettings.ExposureSequence_IsSaveExposureToJPEGFileChecked;
+                    IsSaveExposureToPNGFileChecked = fliProCameraManager.ToolSettings.ExposureSequence_IsSaveExposureToPNGFileChecked;
+                    IsSaveExposureToRAWFileChecked = fliProCameraManager.ToolSettings.ExposureSequence_IsSaveExposureToRAWFileChecked;
+                    IsSaveExposureToRCDFileChecked = fliProCameraManager.ToolSettings.ExposureSequence_IsSaveExposureToRCDFileChecked;
+                    IsSaveExposureToTIFFFileChecked = fliProCameraManager.ToolSettings.ExposureSequence_IsSaveExposureToTIFFFileChecked;
+                    IsSaveMetaDataToFileChecked = fliProCameraManager.ToolSettings.ExposureSequence_IsSaveMetaDataToFileChecked;
+                    IsTiffCompressionNoneChecked = fliProCameraManager.ToolSettings.ExposureSequence_IsTiffCompressionNoneChecked;
+                    IsTiffCompressionZIPChecked = fliProCameraManager.ToolSettings.ExposureSequence_IsTiffCompressionZIPChecked;
+                    KADCValidationValue = fliProCameraManager.ToolSettings.KADCValidationValue;
+                    MeanValidationValue = fliProCameraManager.ToolSettings.MeanValidationValue;
+                    NoiseValidationValue = fliProCameraManager.ToolSettings.NoiseValidationValue;
+                    PRNUFile = fliProCameraManager.ToolSettings.PRNUFile;
+                    SaveSectorsAsFiles = fliProCameraManager.ToolSettings.ExposureSequence_SaveSectorsAsFiles;
+                    UseHighGainImageChecked = fliProCameraManager.ToolSettings.ExposureSequence_UseHighGainImageChecked;
+                    UseLowGainImageChecked = fliProCameraManager.ToolSettings.ExposureSequence_UseLowGainImageChecked;
+                    UseMergedImageChecked = fliProCameraManager.ToolSettings.ExposureSequence_UseMergedImageChecked;
 
                     // Test Flash Sequence
-                    ImageFilesFolder = lanvenoProCameraManager.ToolSettings.ImageFilesFolder;
-                    SaveProcessFiles = lanvenoProCameraManager.ToolSettings.SaveProcessFiles;
-                    StatsCSVFile = lanvenoProCameraManager.ToolSettings.StatsCSVFile;
-                    UseDeltaBiasReadNoiseCalculation = lanvenoProCameraManager.ToolSettings.UseDeltaBiasReadNoiseCalculation;
-                    UseImageFilesForExposureSequence = lanvenoProCameraManager.ToolSettings.UseImageFilesForExposureSequence;
-                    RCDFilePath = lanvenoProCameraManager.ToolSettings.RCDFilePath;
-                    TargetMeanValue = lanvenoProCameraManager.ToolSettings.TargetMeanValue;
-                    ToleranceForMean = lanvenoProCameraManager.ToolSettings.ToleranceForMean;
-                    UseHighImage = lanvenoProCameraManager.ToolSettings.UseHighImage;
-                    UseLowImage = lanvenoProCameraManager.ToolSettings.UseLowImage;
+                    ImageFilesFolder = fliProCameraManager.ToolSettings.ImageFilesFolder;
+                    SaveProcessFiles = fliProCameraManager.ToolSettings.SaveProcessFiles;
+                    StatsCSVFile = fliProCameraManager.ToolSettings.StatsCSVFile;
+                    UseDeltaBiasReadNoiseCalculation = fliProCameraManager.ToolSettings.UseDeltaBiasReadNoiseCalculation;
+                    UseImageFilesForExposureSequence = fliProCameraManager.ToolSettings.UseImageFilesForExposureSequence;
+                    RCDFilePath = fliProCameraManager.ToolSettings.RCDFilePath;
+                    TargetMeanValue = fliProCameraManager.ToolSettings.TargetMeanValue;
+                    ToleranceForMean = fliProCameraManager.ToolSettings.ToleranceForMean;
+                    UseHighImage = fliProCameraManager.ToolSettings.UseHighImage;
+                    UseLowImage = fliProCameraManager.ToolSettings.UseLowImage;
 
                     //Test Flash Sequence
-                    CSVFilePath = lanvenoProCameraManager.ToolSettings.CSVFilePath;
-                    CyclesCount = lanvenoProCameraManager.ToolSettings.CyclesCount;
-                    FlashSequencePrimary = lanvenoProCameraManager.ToolSettings.FlashSequencePrimary;
-                    FlashSequenceCachedDarks = lanvenoProCameraManager.ToolSettings.FlashSequenceCachedDarks;
-                    FlashSequenceLiveDarks = lanvenoProCameraManager.ToolSettings.FlashSequenceLiveDarks;
-                    PauseTime = lanvenoProCameraManager.ToolSettings.PauseTime;
-                    PauseUnits = (DrataNo.LanvenoProCamera.ExposureUnits_Enum)lanvenoProCameraManager.ToolSettings.PauseUnits;
-                    PreFlashCount = lanvenoProCameraManager.ToolSettings.PreFlashCount;
-                    PreflashExposureTimeUnits = (DrataNo.LanvenoProCamera.ExposureUnits_Enum)lanvenoProCameraManager.ToolSettings.PreflashExposureTimeUnits;
-                    PreflashExposureTimeValue = lanvenoProCameraManager.ToolSettings.PreflashExposureTimeValue;
-                    PreFlashNone = lanvenoProCameraManager.ToolSettings.PreFlashNone;
-                    PreFlashNumberOfTimes = lanvenoProCameraManager.ToolSettings.PreFlashNumberOfTimes;
-                    PreFlashSkipCycles = lanvenoProCameraManager.ToolSettings.PreFlashSkipCycles;
-                    PreFlashSkipCyclesCount = lanvenoProCameraManager.ToolSettings.PreFlashSkipCyclesCount;
-                    PreliminaryPreflashCount = lanvenoProCameraManager.ToolSettings.PreliminaryPreflashCount;
-                    UsePreliminaryPreflashes = lanvenoProCameraManager.ToolSettings.UsePreliminaryPreflashes;
-                    RegionDefinitionFile = lanvenoProCameraManager.ToolSettings.RegionDefinitionFile;
+                    CSVFilePath = fliProCameraManager.ToolSettings.CSVFilePath;
+                    CyclesCount = fliProCameraManager.ToolSettings.CyclesCount;
+                    FlashSequencePrimary = fliProCameraManager.ToolSettings.FlashSequencePrimary;
+                    FlashSequenceCachedDarks = fliProCameraManager.ToolSettings.FlashSequenceCachedDarks;
+                    FlashSequenceLiveDarks = fliProCameraManager.ToolSettings.FlashSequenceLiveDarks;
+                    PauseTime = fliProCameraManager.ToolSettings.PauseTime;
+                    PauseUnits = (DrataNo.FliProCamera.ExposureUnits_Enum)fliProCameraManager.ToolSettings.PauseUnits;
+                    PreFlashCount = fliProCameraManager.ToolSettings.PreFlashCount;
+                    PreflashExposureTimeUnits = (DrataNo.FliProCamera.ExposureUnits_Enum)fliProCameraManager.ToolSettings.PreflashExposureTimeUnits;
+                    PreflashExposureTimeValue = fliProCameraManager.ToolSettings.PreflashExposureTimeValue;
+                    PreFlashNone = fliProCameraManager.ToolSettings.PreFlashNone;
+                    PreFlashNumberOfTimes = fliProCameraManager.ToolSettings.PreFlashNumberOfTimes;
+                    PreFlashSkipCycles = fliProCameraManager.ToolSettings.PreFlashSkipCycles;
+                    PreFlashSkipCyclesCount = fliProCameraManager.ToolSettings.PreFlashSkipCyclesCount;
+                    PreliminaryPreflashCount = fliProCameraManager.ToolSettings.PreliminaryPreflashCount;
+                    UsePreliminaryPreflashes = fliProCameraManager.ToolSettings.UsePreliminaryPreflashes;
+                    RegionDefinitionFile = fliProCameraManager.ToolSettings.RegionDefinitionFile;
 
                     //Test GRR
-                    ExposureTime = lanvenoProCameraManager.ToolSettings.TestExposureTime;
-                    ExposureUnits = (DrataNo.LanvenoProCamera.ExposureUnits_Enum)lanvenoProCameraManager.ToolSettings.TestExposureUnits;
+                    ExposureTime = fliProCameraManager.ToolSettings.TestExposureTime;
+                    ExposureUnits = (DrataNo.FliProCamera.ExposureUnits_Enum)fliProCameraManager.ToolSettings.TestExposureUnits;
 
                     //Test KADC
-                    AddDSNUPixelsToCSV = lanvenoProCameraManager.ToolSettings.AddDSNUPixelsToCSV;
-                    AddPixelsToCSV = lanvenoProCameraManager.ToolSettings.AddPixelsToCSV;
-                    DSNUFiles = lanvenoProCameraManager.ToolSettings.DSNUFiles;
-                    FinalMultiplier = lanvenoProCameraManager.ToolSettings.FinalMultiplier;
-                    ImageFrameFiles = lanvenoProCameraManager.ToolSettings.ImageFrameFiles;
-                    ImagePixelBottomRightX = lanvenoProCameraManager.ToolSettings.ImagePixelBottomRightX;
-                    ImagePixelBottomRightY = lanvenoProCameraManager.ToolSettings.ImagePixelBottomRightY;
-                    ImagePixelTopLeftX = lanvenoProCameraManager.ToolSettings.ImagePixelTopLeftX;
-                    ImagePixelTopLeftY = lanvenoProCameraManager.ToolSettings.ImagePixelTopLeftY;
-                    PixelCSVFile = lanvenoProCameraManager.ToolSettings.PixelCSVFile;
-                    PRNUFiles = lanvenoProCameraManager.ToolSettings.PRNUFiles;
-                    PRNU_DSNUFiles = lanvenoProCameraManager.ToolSettings.PRNU_DSNUFiles;
-                    UseFinalMultiplier = lanvenoProCameraManager.ToolSettings.UseFinalMultiplier;
-                    UsePRNUFilesInCorrection = lanvenoProCameraManager.ToolSettings.UsePRNUFilesInCorrection;
+                    AddDSNUPixelsToCSV = fliProCameraManager.ToolSettings.AddDSNUPixelsToCSV;
+                    AddPixelsToCSV = fliProCameraManager.ToolSettings.AddPixelsToCSV;
+                    DSNUFiles = fliProCameraManager.ToolSettings.DSNUFiles;
+                    FinalMultiplier = fliProCameraManager.ToolSettings.FinalMultiplier;
+                    ImageFrameFiles = fliProCameraManager.ToolSettings.ImageFrameFiles;
+                    ImagePixelBottomRightX = fliProCameraManager.ToolSettings.ImagePixelBottomRightX;
+                    ImagePixelBottomRightY = fliProCameraManager.ToolSettings.ImagePixelBottomRightY;
+                    ImagePixelTopLeftX = fliProCameraManager.ToolSettings.ImagePixelTopLeftX;
+                    ImagePixelTopLeftY = fliProCameraManager.ToolSettings.ImagePixelTopLeftY;
+                    PixelCSVFile = fliProCameraManager.ToolSettings.PixelCSVFile;
+                    PRNUFiles = fliProCameraManager.ToolSettings.PRNUFiles;
+                    PRNU_DSNUFiles = fliProCameraManager.ToolSettings.PRNU_DSNUFiles;
+                    UseFinalMultiplier = fliProCameraManager.ToolSettings.UseFinalMultiplier;
+                    UsePRNUFilesInCorrection = fliProCameraManager.ToolSettings.UsePRNUFilesInCorrection;
 
                     // 18x (Merge Gain Ratio Corrected)
-                    IdealKadc = lanvenoProCameraManager.ToolSettings.IdealKadc;
+                    IdealKadc = fliProCameraManager.ToolSettings.IdealKadc;
 
                     //Load Source - Used by 16, 17, and 18
-                    ExposureInputFile = lanvenoProCameraManager.ToolSettings.ExposureInputFile;
-                    HighCorrectionTargetFile = lanvenoProCameraManager.ToolSettings.HighCorrectionTargetFile;
+                    ExposureInputFile = fliProCameraManager.ToolSettings.ExposureInputFile;
+                    HighCorrectionTargetFile = fliProCameraManager.ToolSettings.HighCorrectionTargetFile;
 
                     //Load Source - Used by 16 and 17
-                    LowCorrectionTargetFile = lanvenoProCameraManager.ToolSettings.LowCorrectionTargetFile;
+                    LowCorrectionTargetFile = fliProCameraManager.ToolSettings.LowCorrectionTargetFile;
 
 
                     // 09 (Linearity Merge) Settings
-                    HighFlatFile = lanvenoProCameraManager.ToolSettings.HighFlatFile;
-                    LowFlatFile = lanvenoProCameraManager.ToolSettings.LowFlatFile;
-                    BaseFile = lanvenoProCameraManager.ToolSettings.BaseFile;
-                    FileList = lanvenoProCameraManager.ToolSettings.FileList;
-                    SubtractFile = lanvenoProCameraManager.ToolSettings.SubtractFile;
-                    SensorSerialNumber = lanvenoProCameraManager.ToolSettings.SensorSerialNumber;
-                    LEDOnDuringExposure = lanvenoProCameraManager.ToolSettings.LEDOnDuringExposure;
-                    LEDOnTimeValue = lanvenoProCameraManager.ToolSettings.LEDOnTimeValue;
-                    LEDOnTimeUnits = (DrataNo.LanvenoProCamera.ExposureUnits_Enum)lanvenoProCameraManager.ToolSettings.LEDOnTimeUnits;
-                    LEDNumberOfTestFrames = lanvenoProCameraManager.ToolSettings.LEDNumberOfTestFrames;
-                    LEDOnFrameCount = lanvenoProCameraManager.ToolSettings.LEDOnFrameCount;
-                    PreLEDOnFrameCount = lanvenoProCameraManager.ToolSettings.PreLEDOnFrameCount;
+                    HighFlatFile = fliProCameraManager.ToolSettings.HighFlatFile;
+                    LowFlatFile = fliProCameraManager.ToolSettings.LowFlatFile;
+                    BaseFile = fliProCameraManager.ToolSettings.BaseFile;
+                    FileList = fliProCameraManager.ToolSettings.FileList;
+                    SubtractFile = fliProCameraManager.ToolSettings.SubtractFile;
+                    SensorSerialNumber = fliProCameraManager.ToolSettings.SensorSerialNumber;
+                    LEDOnDuringExposure = fliProCameraManager.ToolSettings.LEDOnDuringExposure;
+                    LEDOnTimeValue = fliProCameraManager.ToolSettings.LEDOnTimeValue;
+                    LEDOnTimeUnits = (DrataNo.FliProCamera.ExposureUnits_Enum)fliProCameraManager.ToolSettings.LEDOnTimeUnits;
+                    LEDNumberOfTestFrames = fliProCameraManager.ToolSettings.LEDNumberOfTestFrames;
+                    LEDOnFrameCount = fliProCameraManager.ToolSettings.LEDOnFrameCount;
+                    PreLEDOnFrameCount = fliProCameraManager.ToolSettings.PreLEDOnFrameCount;
 
                     // 11 LED Time
-                    CalculateLEDOnTime = lanvenoProCameraManager.ToolSettings.CalculateLEDOnTime;
-                    Center200x200 = lanvenoProCameraManager.ToolSettings.Center200x200;
-                    DoubleExposure = lanvenoProCameraManager.ToolSettings.DoubleExposure;
-                    LEDOnTimeHighUnits = (DrataNo.LanvenoProCamera.ExposureUnits_Enum)lanvenoProCameraManager.ToolSettings.LEDOnTimeHighUnits;
-                    LEDOnTimeHighValue = lanvenoProCameraManager.ToolSettings.LEDOnTimeHighValue;
-                    LEDOnTimeLowUnits = (DrataNo.LanvenoProCamera.ExposureUnits_Enum)lanvenoProCameraManager.ToolSettings.LEDOnTimeLowUnits;
-                    LEDOnTimeLowValue = lanvenoProCameraManager.ToolSettings.LEDOnTimeLowValue;
-                    LEDsEnum = (LEDs_Enum)lanvenoProCameraManager.ToolSettings.LEDsEnum;
-                    LEDsValue = lanvenoProCameraManager.ToolSettings.LEDsValue;
-                    LinearDistribution = lanvenoProCameraManager.ToolSettings.LinearDistribution;
-                    Logarithmic = lanvenoProCameraManager.ToolSettings.Logarithmic;
-                    LowEnd = lanvenoProCameraManager.ToolSettings.LowEnd;
-                    MaxLEDOnTime = lanvenoProCameraManager.ToolSettings.MaxLEDOnTime;
-                    NumberOfTestFrames = lanvenoProCameraManager.ToolSettings.NumberOfTestFrames;
-                    ParamCSVFileLinearity = lanvenoProCameraManager.ToolSettings.ParamCSVFileLinearity;
-                    ReferenceDataFrames = lanvenoProCameraManager.ToolSettings.ReferenceDataFrames;
-                    SubtractReferencePixels = lanvenoProCameraManager.ToolSettings.SubtractReferencePixels;
-                    UseQuickerGain = lanvenoProCameraManager.ToolSettings.UseQuickerGain;
+                    CalculateLEDOnTime = fliProCameraManager.ToolSettings.CalculateLEDOnTime;
+                    Center200x200 = fliProCameraManager.ToolSettings.Center200x200;
+                    DoubleExposure = fliProCameraManager.ToolSettings.DoubleExposure;
+                    LEDOnTimeHighUnits = (DrataNo.FliProCamera.ExposureUnits_Enum)fliProCameraManager.ToolSettings.LEDOnTimeHighUnits;
+                    LEDOnTimeHighValue = fliProCameraManager.ToolSettings.LEDOnTimeHighValue;
+                    LEDOnTimeLowUnits = (DrataNo.FliProCamera.ExposureUnits_Enum)fliProCameraManager.ToolSettings.LEDOnTimeLowUnits;
+                    LEDOnTimeLowValue = fliProCameraManager.ToolSettings.LEDOnTimeLowValue;
+                    LEDsEnum = (LEDs_Enum)fliProCameraManager.ToolSettings.LEDsEnum;
+                    LEDsValue = fliProCameraManager.ToolSettings.LEDsValue;
+                    LinearDistribution = fliProCameraManager.ToolSettings.LinearDistribution;
+                    Logarithmic = fliProCameraManager.ToolSettings.Logarithmic;
+                    LowEnd = fliProCameraManager.ToolSettings.LowEnd;
+                    MaxLEDOnTime = fliProCameraManager.ToolSettings.MaxLEDOnTime;
+                    NumberOfTestFrames = fliProCameraManager.ToolSettings.NumberOfTestFrames;
+                    ParamCSVFileLinearity = fliProCameraManager.ToolSettings.ParamCSVFileLinearity;
+                    ReferenceDataFrames = fliProCameraManager.ToolSettings.ReferenceDataFrames;
+                    SubtractReferencePixels = fliProCameraManager.ToolSettings.SubtractReferencePixels;
+                    UseQuickerGain = fliProCameraManager.ToolSettings.UseQuickerGain;
 
                     // 13.511 Merge and Calculate
-                    SourceFileList = lanvenoProCameraManager.ToolSettings.SourceFileList;
-                    GainRatioTargetPercent = lanvenoProCameraManager.ToolSettings.GainRatioTargetPercent;
-                    LockGainRatio = lanvenoProCameraManager.ToolSettings.LockGainRatio;
-                    MergeNumberOfTestFrames = lanvenoProCameraManager.ToolSettings.MergeNumberOfTestFrames;
-                    LineOffsetDiff = lanvenoProCameraManager.ToolSettings.LineOffsetDiff;
-                    R2TargetPercent = lanvenoProCameraManager.ToolSettings.R2TargetPercent;
-                    R2TargetPercentOverride = lanvenoProCameraManager.ToolSettings.R2TargetPercentOverride;
-                    RunCompleteMergeCalculate = lanvenoProCameraManager.ToolSettings.RunCompleteMergeCalculate;
-                    SaveAllLinearExposureFiles = lanvenoProCameraManager.ToolSettings.SaveAllLinearExposureFiles;
-                    Temperature1Checked = lanvenoProCameraManager.ToolSettings.Temperature1Checked;
-                    Temperature2Checked = lanvenoProCameraManager.ToolSettings.Temperature2Checked;
-                    Temperature3Checked = lanvenoProCameraManager.ToolSettings.Temperature3Checked;
-                    HighGainFile = lanvenoProCameraManager.ToolSettings.HighGainFile;
-                    LowGainFile = lanvenoProCameraManager.ToolSettings.LowGainFile;
-                    UseImageFilesForMerge = lanvenoProCameraManager.ToolSettings.UseImageFilesForMerge;
+                    SourceFileList = fliProCameraManager.ToolSettings.SourceFileList;
+                    GainRatioTargetPercent = fliProCameraManager.ToolSettings.GainRatioTargetPercent;
+                    LockGainRatio = fliProCameraManager.ToolSettings.LockGainRatio;
+                    MergeNumberOfTestFrames = fliProCameraManager.ToolSettings.MergeNumberOfTestFrames;
+                    LineOffsetDiff = fliProCameraManager.ToolSettings.LineOffsetDiff;
+                    R2TargetPercent = fliProCameraManager.ToolSettings.R2TargetPercent;
+                    R2TargetPercentOverride = fliProCameraManager.ToolSettings.R2TargetPercentOverride;
+                    RunCompleteMergeCalculate = fliProCameraManager.ToolSettings.RunCompleteMergeCalculate;
+                    SaveAllLinearExposureFiles = fliProCameraManager.ToolSettings.SaveAllLinearExposureFiles;
+                    Temperature1Checked = fliProCameraManager.ToolSettings.Temperature1Checked;
+                    Temperature2Checked = fliProCameraManager.ToolSettings.Temperature2Checked;
+                    Temperature3Checked = fliProCameraManager.ToolSettings.Temperature3Checked;
+                    HighGainFile = fliProCameraManager.ToolSettings.HighGainFile;
+                    LowGainFile = fliProCameraManager.ToolSettings.LowGainFile;
+                    UseImageFilesForMerge = fliProCameraManager.ToolSettings.UseImageFilesForMerge;
 
                     // 23x Quantum Eff
-                    DarkFile = lanvenoProCameraManager.ToolSettings.DarkFile;
-                    LeftBandLeftEdge = lanvenoProCameraManager.ToolSettings.LeftBandLeftEdge;
-                    LeftBandRightEdge = lanvenoProCameraManager.ToolSettings.LeftBandRightEdge;
-                    RightBandLeftEdge = lanvenoProCameraManager.ToolSettings.RightBandLeftEdge;
-                    RightBandRightEdge = lanvenoProCameraManager.ToolSettings.RightBandRightEdge;
+                    DarkFile = fliProCameraManager.ToolSettings.DarkFile;
+                    LeftBandLeftEdge = fliProCameraManager.ToolSettings.LeftBandLeftEdge;
+                    LeftBandRightEdge = fliProCameraManager.ToolSettings.LeftBandRightEdge;
+                    RightBandLeftEdge = fliProCameraManager.ToolSettings.RightBandLeftEdge;
+                    RightBandRightEdge = fliProCameraManager.ToolSettings.RightBandRightEdge;
 
                     //13.51 Gain Calculate
-                    NoSensorAvailable = lanvenoProCameraManager.ToolSettings.NoSensorAvailable;
-                    SensorConnected = lanvenoProCameraManager.ToolSettings.SensorConnected;
-                    RangeIncrement = lanvenoProCameraManager.ToolSettings.RangeIncrement;
-                    RunNumber = lanvenoProCameraManager.ToolSettings.RunNumber;
-                    StdDevRangeHigh = lanvenoProCameraManager.ToolSettings.StdDevRangeHigh;
-                    StdDevRangeLow = lanvenoProCameraManager.ToolSettings.StdDevRangeLow;
+                    NoSensorAvailable = fliProCameraManager.ToolSettings.NoSensorAvailable;
+                    SensorConnected = fliProCameraManager.ToolSettings.SensorConnected;
+                    RangeIncrement = fliProCameraManager.ToolSettings.RangeIncrement;
+                    RunNumber = fliProCameraManager.ToolSettings.RunNumber;
+                    StdDevRangeHigh = fliProCameraManager.ToolSettings.StdDevRangeHigh;
+                    StdDevRangeLow = fliProCameraManager.ToolSettings.StdDevRangeLow;
 
                     //13.51 Merge Linearity
-                    ApplyToHighGainImage = lanvenoProCameraManager.ToolSettings.ApplyToHighGainImage;
-                    ApplyToLowGainImage = lanvenoProCameraManager.ToolSettings.ApplyToLowGainImage;
-                    ApplyToMergeImage = lanvenoProCameraManager.ToolSettings.ApplyToMergeImage;
-                    ApplyToAllImages = lanvenoProCameraManager.ToolSettings.ApplyToAllImages;
-                    QuarterImageBottomLeft = lanvenoProCameraManager.ToolSettings.QuarterImageBottomLeft;
-                    QuarterImageBottomRight = lanvenoProCameraManager.ToolSettings.QuarterImageBottomRight;
-                    QuarterImageTopLeft = lanvenoProCameraManager.ToolSettings.QuarterImageTopLeft;
-                    QuarterImageTopRight = lanvenoProCameraManager.ToolSettings.QuarterImageTopRight;
-                    UseAddition = lanvenoProCameraManager.ToolSettings.UseAddition;
-                    UseMultiplication = lanvenoProCameraManager.ToolSettings.UseMultiplication;
+                    ApplyToHighGainImage = fliProCameraManager.ToolSettings.ApplyToHighGainImage;
+                    ApplyToLowGainImage = fliProCameraManager.ToolSettings.ApplyToLowGainImage;
+                    ApplyToMergeImage = fliProCameraManager.ToolSettings.ApplyToMergeImage;
+                    ApplyToAllImages = fliProCameraManager.ToolSettings.ApplyToAllImages;
+                    QuarterImageBottomLeft = fliProCameraManager.ToolSettings.QuarterImageBottomLeft;
+                    QuarterImageBottomRight = fliProCameraManager.ToolSettings.QuarterImageBottomRight;
+                    QuarterImageTopLeft = fliProCameraManager.ToolSettings.QuarterImageTopLeft;
+                    QuarterImageTopRight = fliProCameraManager.ToolSettings.QuarterImageTopRight;
+                    UseAddition = fliProCameraManager.ToolSettings.UseAddition;
+                    UseMultiplication = fliProCameraManager.ToolSettings.UseMultiplication;
 
-                    HighExposureTime = lanvenoProCameraManager.ToolSettings.HighExposureTime;
-                    HighExposureUnits = (DrataNo.LanvenoProCamera.ExposureUnits_Enum)lanvenoProCameraManager.ToolSettings.HighExposureUnits;
-                    IgnoreDistantPixels = lanvenoProCameraManager.ToolSettings.IgnoreDistantPixels;
-                    IgnoreValue = lanvenoProCameraManager.ToolSettings.IgnoreValue;
-                    IncludeImageData = lanvenoProCameraManager.ToolSettings.IncludeImageData;
+                    HighExposureTime = fliProCameraManager.ToolSettings.HighExposureTime;
+                    HighExposureUnits = (DrataNo.FliProCamera.ExposureUnits_Enum)fliProCameraManager.ToolSettings.HighExposureUnits;
+                    IgnoreDistantPixels = fliProCameraManager.ToolSettings.IgnoreDistantPixels;
+                    IgnoreValue = fliProCameraManager.ToolSettings.IgnoreValue;
+                    IncludeImageData = fliProCameraManager.ToolSettings.IncludeImageData;
                     // LEDOnTimeUnits and LEDOnTimeValue were already assigned earlier from the
                     // same settings. Here units are set before the value, the reverse of the
                     // earlier order, in case a setter depends on the other property.
-                    LEDOnTimeUnits = (DrataNo.LanvenoProCamera.ExposureUnits_Enum)lanvenoProCameraManager.ToolSettings.LEDOnTimeUnits;
-                    LEDOnTimeValue = lanvenoProCameraManager.ToolSettings.LEDOnTimeValue;
-                    LowExposureTime = lanvenoProCameraManager.ToolSettings.LowExposureTime;
-                    LowExposureUnits = (DrataNo.LanvenoProCamera.ExposureUnits_Enum)lanvenoProCameraManager.ToolSettings.LowExposureUnits;
-                    ParamCSVFileQuickerGain = lanvenoProCameraManager.ToolSettings.ParamCSVFileQuickerGain;
+                    LEDOnTimeUnits = (DrataNo.FliProCamera.ExposureUnits_Enum)fliProCameraManager.ToolSettings.LEDOnTimeUnits;
+                    LEDOnTimeValue = fliProCameraManager.ToolSettings.LEDOnTimeValue;
+                    LowExposureTime = fliProCameraManager.ToolSettings.LowExposureTime;
+                    LowExposureUnits = (DrataNo.FliProCamera.ExposureUnits_Enum)fliProCameraManager.ToolSettings.LowExposureUnits;
+                    ParamCSVFileQuickerGain = fliProCameraManager.ToolSettings.ParamCSVFileQuickerGain;
 
-                    PelmemexBioMarkSpec = lanvenoProCameraManager.ToolSettings.PelmemexBioMarkSpec;
+                    PelmemexBioMarkSpec = fliProCameraManager.ToolSettings.PelmemexBioMarkSpec;
 
                     //Flush Saturated Frame
-                    FlushSaturatedCount = lanvenoProCameraManager.ToolSettings.FlushSaturatedCount;
-                    FlushSaturatedDetector = lanvenoProCameraManager.ToolSettings.FlushSaturatedDetector;
+                    FlushSaturatedCount = fliProCameraManager.ToolSettings.FlushSaturatedCount;
+                    FlushSaturatedDetector = fliProCameraManager.ToolSettings.FlushSaturatedDetector;
 
                     //LED Control
-                    LEDTimeStepFactor = lanvenoProCameraManager.ToolSettings.LEDTimeStepFactor;
+                    LEDTimeStepFactor = fliProCameraManager.ToolSettings.LEDTimeStepFactor;
 
                     //Limit PTC LED Time
-                    LimitPTCLEDOnTime = lanvenoProCameraManager.ToolSettings.LimitPTCLEDOnTime;
-                    LimitPTCLEDOnTimeAmount = lanvenoProCameraManager.ToolSettings.LimitPTCLEDOnTimeAmount;
-                    MaximumSignalFitADU = lanvenoProCameraManager.ToolSettings.MaximumSignalFitADU;
-                    MinimumSignalFitADU = lanvenoProCameraManager.ToolSettings.MinimumSignalFitADU;
+                    LimitPTCLEDOnTime = fliProCameraManager.ToolSettings.LimitPTCLEDOnTime;
+                    LimitPTCLEDOnTimeAmount = fliProCameraManager.ToolSettings.LimitPTCLEDOnTimeAmount;
+                    MaximumSignalFitADU = fliProCameraManager.ToolSettings.MaximumSignalFitADU;
+                    MinimumSignalFitADU = fliProCameraManager.ToolSettings.MinimumSignalFitADU;
 
                     //PTC
-                    TestTemperature = lanvenoProCameraManager.ToolSettings.TestTemperature;
-                    ThreeFramePTC = lanvenoProCameraManager.ToolSettings.ThreeFramePTC;
+                    TestTemperature = fliProCameraManager.ToolSettings.TestTemperature;
+                    ThreeFramePTC = fliProCameraManager.ToolSettings.ThreeFramePTC;
 
                     //PRNU
-                    PRNUFile1 = lanvenoProCameraManager.ToolSettings.PRNUFile1;
-                    PRNUFile2 = lanvenoProCameraManager.ToolSettings.PRNUFile2;
-                    RatioMultiplier = lanvenoProCameraManager.ToolSettings.RatioMultiplier;
+                    PRNUFile1 = fliProCameraManager.ToolSettings.PRNUFile1;
+                    PRNUFile2 = fliProCameraManager.ToolSettings.PRNUFile2;
+                    RatioMultiplier = fliProCameraManager.ToolSettings.RatioMultiplier;
 
                     //Row Capture
-                    RowCaptureEndRow = lanvenoProCameraManager.ToolSettings.RowCaptureEndRow;
-                    RowCaptureImageFile = lanvenoProCameraManager.ToolSettings.RowCaptureImageFile;
-                    RowCaptureStartRow = lanvenoProCameraManager.ToolSettings.RowCaptureStartRow;
-                    UseImageFileForRowCapture = lanvenoProCameraManager.ToolSettings.UseImageFileForRowCapture;
+                    RowCaptureEndRow = fliProCameraManager.ToolSettings.RowCaptureEndRow;
+                    RowCaptureImageFile = fliProCameraManager.ToolSettings.RowCaptureImageFile;
+                    RowCaptureStartRow = fliProCameraManager.ToolSettings.RowCaptureStartRow;
+                    UseImageFileForRowCapture = fliProCameraManager.ToolSettings.UseImageFileForRowCapture;
 
                     //Stacking
-                    BandWidth = lanvenoProCameraManager.ToolSettings.BandWidth;
-                    BiasFileList = lanvenoProCameraManager.ToolSettings.BiasFileList;
-                    HighGainDiffFactor = lanvenoProCameraManager.ToolSettings.HighGainDiffFactor;
-                    LowGainDiffFactor = lanvenoProCameraManager.ToolSettings.LowGainDiffFactor;
-                    SaveAllFilesBeingStacked = lanvenoProCameraManager.ToolSettings.SaveAllFilesBeingStacked;
-                    SaveStackedFile = lanvenoProCameraManager.ToolSettings.SaveStackedFile;
-                    StackedFrameSourceFile = lanvenoProCameraManager.ToolSettings.StackedFrameSourceFile;
-                    SubtractBiasFilesFromDisplay = lanvenoProCameraManager.ToolSettings.SubtractBiasFilesFromDisplay;
-                    UseDifferenceFactors = lanvenoProCameraManager.ToolSettings.UseDifferenceFactors;
-                    UseHistogramCutoffs = lanvenoProCameraManager.ToolSettings.UseHistogramCutoffs;
-                    UseRegionFile = lanvenoProCameraManager.ToolSettings.UseRegionFile;
+                    BandWidth = fliProCameraManager.ToolSettings.BandWidth;
+                    BiasFileList = fliProCameraManager.ToolSettings.BiasFileList;
+                    HighGainDiffFactor = fliProCameraManager.ToolSettings.HighGainDiffFactor;
+                    LowGainDiffFactor = fliProCameraManager.ToolSettings.LowGainDiffFactor;
+                    SaveAllFilesBeingStacked = fliProCameraManager.ToolSettings.SaveAllFilesBeingStacked;
+                    SaveStackedFile = fliProCameraManager.ToolSettings.SaveStackedFile;
+                    StackedFrameSourceFile = fliProCameraManager.ToolSettings.StackedFrameSourceFile;
+                    SubtractBiasFilesFromDisplay = fliProCameraManager.ToolSettings.SubtractBiasFilesFromDisplay;
+                    UseDifferenceFactors = fliProCameraManager.ToolSettings.UseDifferenceFactors;
+                    UseHistogramCutoffs = fliProCameraManager.ToolSettings.UseHistogramCutoffs;
+                    UseRegionFile = fliProCameraManager.ToolSettings.UseRegionFile;
 
                     //Stacking2
-                    ImageFiles = lanvenoProCameraManager.ToolSettings.ImageFiles;
-                    StackFrameCount = lanvenoProCameraManager.ToolSettings.StackFrameCount;
-                    UseImageFilesForStacking = lanvenoProCameraManager.ToolSettings.UseImageFilesForStacking;
-                    UsePixelAveraging = lanvenoProCameraManager.ToolSettings.UsePixelAveraging;
-                    UseReferenceFile = lanvenoProCameraManager.ToolSettings.UseReferenceFile;
-                    UseShiftedAveraging = lanvenoProCameraManager.ToolSettings.UseShiftedAveraging;
-                    UseTesterforExposure = lanvenoProCameraManager.ToolSettings.UseTesterforExposure;
+                    ImageFiles = fliProCameraManager.ToolSettings.ImageFiles;
+                    StackFrameCount = fliProCameraManager.ToolSettings.StackFrameCount;
+                    UseImageFilesForStacking = fliProCameraManager.ToolSettings.UseImageFilesForStacking;
+                    UsePixelAveraging = fliProCameraManager.ToolSettings.UsePixelAveraging;
+                    UseReferenceFile = fliProCameraManager.ToolSettings.UseReferenceFile;
+                    UseShiftedAveraging = fliProCameraManager.ToolSettings.UseShiftedAveraging;
+                    UseTesterforExposure = fliProCameraManager.ToolSettings.UseTesterforExposure;
 
                     // This setting is written to the camera manager, not to this view model.
-                    lanvenoProCameraManager.RawFilePath = lanvenoProCameraManager.ToolSettings.RawFilePath;
+                    fliProCameraManager.RawFilePath = fliProCameraManager.ToolSettings.RawFilePath;
                 }
             }
             catch
@@ -450,9 +450,9 @@ namespace SolbeRio.TestViewModel
         /// Copies the control panel's current histogram settings onto the given camera. The camera
         /// does not track later changes made on the panel.
         /// </summary>
-        private void SetHistogramSettings(LanvenoProCamera camera)
+        private void SetHistogramSettings(FliProCamera camera)
         {
-            LanvenoProCamera.HistogramSettings myHS = cpvm.GetHistogramSettings();
+            FliProCamera.HistogramSettings myHS = cpvm.GetHistogramSettings();
 
             camera.AbsoluteBrightestThreshold = myHS.AbsoluteBrightestThreshold;
             camera.AbsoluteDimmestThreshold = myHS.AbsoluteDimmestThreshold;
@@ -468,7 +468,7 @@ namespace SolbeRio.TestViewModel
             camera.SubtractOffset = myHS.SubtractOffset;
         }
 
-        public void SetMainImage(LanvenoImageType newImageType)
+        public void SetMainImage(FliImageType newImageType)
         {
             MainImageType = newImageType;
         }
@@ -532,7 +532,7 @@ namespace SolbeRio.TestViewModel
 
             // The clock value is recomputed from the new time and the current high units. Changing
             // the units alone does not pass through this path.
-            LEDOnTimeHighClock = DrataNo.LanvenoProCamera.GetClockFromTime(LEDOnTimeHighValue, LEDOnTimeHighUnits);
+            LEDOnTimeHighClock = DrataNo.FliProCamera.GetClockFromTime(LEDOnTimeHighValue, LEDOnTimeHighUnits);
             MouseIsDown = true;
         }
     }

@@ -28,337 +28,337 @@ namespace SolbeRio.TestViewModel
                 // Enum values are stored as ints through GetHashCode(). For an int-backed enum
                 // this is the member's numeric value, so member 3 is stored as 3. Reordering or
                 // renumbering the enum members changes what a stored number reads back as.
-                lanvenoProCameraManager.ToolSettings.ActiveRoutine = ActiveRoutine.GetHashCode();
+                fliProCameraManager.ToolSettings.ActiveRoutine = ActiveRoutine.GetHashCode();
                 // Stored the same way as ActiveRoutine. ChangeParameterDisplay also writes both of
                 // these values.
-                lanvenoProCameraManager.ToolSettings.ActiveRoutineClients = ActiveRoutineClients.GetHashCode();
+                fliProCameraManager.ToolSettings.ActiveRoutineClients = ActiveRoutineClients.GetHashCode();
 
-                lanvenoProCameraManager.ToolSettings.SendCancelBeforeGrab = this.SendCancelBeforeGrab;
+                fliProCameraManager.ToolSettings.SendCancelBeforeGrab = this.SendCancelBeforeGrab;
 
-                lanvenoProCameraManager.ToolSettings.CaptureDSNUFiles = this.CaptureDSNUFiles;
-                lanvenoProCameraManager.ToolSettings.CapturePRNUFiles = this.CapturePRNUFiles;
+                fliProCameraManager.ToolSettings.CaptureDSNUFiles = this.CaptureDSNUFiles;
+                fliProCameraManager.ToolSettings.CapturePRNUFiles = this.CapturePRNUFiles;
                 // The view model's FractionBits value is stored under the name DecimalPlaces. Code
                 // that reads this setting back has to map it onto FractionBits.
-                lanvenoProCameraManager.ToolSettings.DecimalPlaces = this.FractionBits;
-                lanvenoProCameraManager.ToolSettings.DSNUFrameOffset = this.DSNUFrameOffset;
-                lanvenoProCameraManager.ToolSettings.HighGainDSNUFiles = this.HighGainDSNUFiles;
-                lanvenoProCameraManager.ToolSettings.HighGainPRNUFiles = this.HighGainPRNUFiles;
-                lanvenoProCameraManager.ToolSettings.HighGainPRNU_DSNUFiles = this.HighGainPRNU_DSNUFiles;
-                lanvenoProCameraManager.ToolSettings.LowGainDiffFactorDSNU = this.LowGainDiffFactorDSNU;
-                lanvenoProCameraManager.ToolSettings.LowGainDSNUFiles = this.LowGainDSNUFiles;
-                lanvenoProCameraManager.ToolSettings.LowGainPRNUFiles = this.LowGainPRNUFiles;
-                lanvenoProCameraManager.ToolSettings.LowGainPRNU_DSNUFiles = this.LowGainPRNU_DSNUFiles;
-                lanvenoProCameraManager.ToolSettings.UseTwosCompliment = this.UseTwosCompliment;
+                fliProCameraManager.ToolSettings.DecimalPlaces = this.FractionBits;
+                fliProCameraManager.ToolSettings.DSNUFrameOffset = this.DSNUFrameOffset;
+                fliProCameraManager.ToolSettings.HighGainDSNUFiles = this.HighGainDSNUFiles;
+                fliProCameraManager.ToolSettings.HighGainPRNUFiles = this.HighGainPRNUFiles;
+                fliProCameraManager.ToolSettings.HighGainPRNU_DSNUFiles = this.HighGainPRNU_DSNUFiles;
+                fliProCameraManager.ToolSettings.LowGainDiffFactorDSNU = this.LowGainDiffFactorDSNU;
+                fliProCameraManager.ToolSettings.LowGainDSNUFiles = this.LowGainDSNUFiles;
+                fliProCameraManager.ToolSettings.LowGainPRNUFiles = this.LowGainPRNUFiles;
+                fliProCameraManager.ToolSettings.LowGainPRNU_DSNUFiles = this.LowGainPRNU_DSNUFiles;
+                fliProCameraManager.ToolSettings.UseTwosCompliment = this.UseTwosCompliment;
 
                 // update GhostingSettings
-                lanvenoProCameraManager.ToolSettings.GhostingCountValue = this.GhostingCountValue;
+                fliProCameraManager.ToolSettings.GhostingCountValue = this.GhostingCountValue;
                 // The units enum is stored as its numeric value, not its name, so the order of its
                 // members has to stay stable for stored settings to read back the same.
-                lanvenoProCameraManager.ToolSettings.GhostingDurationUnits = this.GhostingDurationUnits.GetHashCode();
-                lanvenoProCameraManager.ToolSettings.GhostingDurationValue = this.GhostingDurationValue;
-                lanvenoProCameraManager.ToolSettings.GhostingOffPause = this.GhostingOffPause;
-                lanvenoProCameraManager.ToolSettings.GhostingOffValue = this.GhostingOffValue;
-                lanvenoProCameraManager.ToolSettings.GhostingOnPause = this.GhostingOnPause;
-                lanvenoProCameraManager.ToolSettings.GhostingOnValue = this.GhostingOnValue;
+                fliProCameraManager.ToolSettings.GhostingDurationUnits = this.GhostingDurationUnits.GetHashCode();
+                fliProCameraManager.ToolSettings.GhostingDurationValue = this.GhostingDurationValue;
+                fliProCameraManager.ToolSettings.GhostingOffPause = this.GhostingOffPause;
+                fliProCameraManager.ToolSettings.GhostingOffValue = this.GhostingOffValue;
+                fliProCameraManager.ToolSettings.GhostingOnPause = this.GhostingOnPause;
+                fliProCameraManager.ToolSettings.GhostingOnValue = this.GhostingOnValue;
 
-                lanvenoProCameraManager.ToolSettings.IsCheckedAuxiliaryIOPinCheck = this.IsCheckedAuxiliaryIOPinCheck;
-                lanvenoProCameraManager.ToolSettings.IsCheckedAuxiliaryPins1and2 = this.IsCheckedAuxiliaryPins1and2;
+                fliProCameraManager.ToolSettings.IsCheckedAuxiliaryIOPinCheck = this.IsCheckedAuxiliaryIOPinCheck;
+                fliProCameraManager.ToolSettings.IsCheckedAuxiliaryPins1and2 = this.IsCheckedAuxiliaryPins1and2;
 
-                lanvenoProCameraManager.ToolSettings.IsCheckedExternalTrigger = this.IsCheckedExternalTrigger;
+                fliProCameraManager.ToolSettings.IsCheckedExternalTrigger = this.IsCheckedExternalTrigger;
 
                 // The start and stop values are copied as they are. Nothing here checks that start
                 // is at or below stop.
-                lanvenoProCameraManager.ToolSettings.HBinStart = this.HBinStart;
-                lanvenoProCameraManager.ToolSettings.HBinStop = this.HBinStop;
-                lanvenoProCameraManager.ToolSettings.IsUsedBinningHorizontal = this.IsUsedBinningHorizontal;
-                lanvenoProCameraManager.ToolSettings.VBinStart = this.VBinStart;
-                lanvenoProCameraManager.ToolSettings.VBinStop = this.VBinStop;
+                fliProCameraManager.ToolSettings.HBinStart = this.HBinStart;
+                fliProCameraManager.ToolSettings.HBinStop = this.HBinStop;
+                fliProCameraManager.ToolSettings.IsUsedBinningHorizontal = this.IsUsedBinningHorizontal;
+                fliProCameraManager.ToolSettings.VBinStart = this.VBinStart;
+                fliProCameraManager.ToolSettings.VBinStop = this.VBinStop;
 
-                lanvenoProCameraManager.ToolSettings.CompareFile1 = this.CompareFile1;
-                lanvenoProCameraManager.ToolSettings.CompareFile1ToDisplayedImage = this.CompareFile1ToDisplayedImage;
-                lanvenoProCameraManager.ToolSettings.CompareFile2 = this.CompareFile2;
-                lanvenoProCameraManager.ToolSettings.CompareHighGainImage = this.CompareHighGainImage;
-                lanvenoProCameraManager.ToolSettings.CompareLowGainImage = this.CompareLowGainImage;
-                lanvenoProCameraManager.ToolSettings.CompareMergedImage = this.CompareMergedImage;
-                lanvenoProCameraManager.ToolSettings.DifferencesCount = this.DifferencesCount;
+                fliProCameraManager.ToolSettings.CompareFile1 = this.CompareFile1;
+                fliProCameraManager.ToolSettings.CompareFile1ToDisplayedImage = this.CompareFile1ToDisplayedImage;
+                fliProCameraManager.ToolSettings.CompareFile2 = this.CompareFile2;
+                fliProCameraManager.ToolSettings.CompareHighGainImage = this.CompareHighGainImage;
+                fliProCameraManager.ToolSettings.CompareLowGainImage = this.CompareLowGainImage;
+                fliProCameraManager.ToolSettings.CompareMergedImage = this.CompareMergedImage;
+                fliProCameraManager.ToolSettings.DifferencesCount = this.DifferencesCount;
 
-                lanvenoProCameraManager.ToolSettings.BlackLevelAdjustFrameCount = this.BlackLevelAdjustFrameCount;
+                fliProCameraManager.ToolSettings.BlackLevelAdjustFrameCount = this.BlackLevelAdjustFrameCount;
 
-                lanvenoProCameraManager.ToolSettings.BiasFileHighList = this.BiasFileHighList;
-                lanvenoProCameraManager.ToolSettings.BiasFileLowList = this.BiasFileLowList;
-                lanvenoProCameraManager.ToolSettings.HighFiles = this.HighFiles;
-                lanvenoProCameraManager.ToolSettings.NormalFiles = this.NormalFiles;
+                fliProCameraManager.ToolSettings.BiasFileHighList = this.BiasFileHighList;
+                fliProCameraManager.ToolSettings.BiasFileLowList = this.BiasFileLowList;
+                fliProCameraManager.ToolSettings.HighFiles = this.HighFiles;
+                fliProCameraManager.ToolSettings.NormalFiles = this.NormalFiles;
 
-                lanvenoProCameraManager.ToolSettings.AverageRowFilterValue = AverageRowFilterValue;
-                lanvenoProCameraManager.ToolSettings.ImagePixelMultiplier = this.ImagePixelMultiplier;
-                lanvenoProCameraManager.ToolSettings.NoiseThreshold = this.NoiseThreshold;
-                lanvenoProCameraManager.ToolSettings.OutputFilePath = this.OutputFilePath;
-                lanvenoProCameraManager.ToolSettings.PixelsPerRowUsedInCalculation = this.PixelsPerRowUsedInCalculation;
-                lanvenoProCameraManager.ToolSettings.UseCalculateRowFilter = this.UseCalculateRowFilter;
-                lanvenoProCameraManager.ToolSettings.UseImageFilesForMultiplying = this.UseImageFilesForMultiplying;
-                lanvenoProCameraManager.ToolSettings.UseMedianPixels = this.UseMedianPixels;
-                lanvenoProCameraManager.ToolSettings.UsePixelMultiplier = this.UsePixelMultiplier;
-                lanvenoProCameraManager.ToolSettings.UseRowFiltersAndApply = this.UseRowFiltersAndApply;
-                lanvenoProCameraManager.ToolSettings.UseRowSubtraction = this.UseRowSubtraction;
-                lanvenoProCameraManager.ToolSettings.UseWeightedPixels = this.UseWeightedPixels;
-                lanvenoProCameraManager.ToolSettings.WeightedPixelsFile = this.WeightedPixelsFile;
-                lanvenoProCameraManager.ToolSettings.NewThresholdFile = this.NewThresholdFile;
-                lanvenoProCameraManager.ToolSettings.ThresholdReferenceFile = this.ThresholdReferenceFile;
-                lanvenoProCameraManager.ToolSettings.AnalysisOffsetShiftSize = this.AnalysisOffsetShiftSize;
-                lanvenoProCameraManager.ToolSettings.AnalysisSquareSize = this.AnalysisSquareSize;
+                fliProCameraManager.ToolSettings.AverageRowFilterValue = AverageRowFilterValue;
+                fliProCameraManager.ToolSettings.ImagePixelMultiplier = this.ImagePixelMultiplier;
+                fliProCameraManager.ToolSettings.NoiseThreshold = this.NoiseThreshold;
+                fliProCameraManager.ToolSettings.OutputFilePath = this.OutputFilePath;
+                fliProCameraManager.ToolSettings.PixelsPerRowUsedInCalculation = this.PixelsPerRowUsedInCalculation;
+                fliProCameraManager.ToolSettings.UseCalculateRowFilter = this.UseCalculateRowFilter;
+                fliProCameraManager.ToolSettings.UseImageFilesForMultiplying = this.UseImageFilesForMultiplying;
+                fliProCameraManager.ToolSettings.UseMedianPixels = this.UseMedianPixels;
+                fliProCameraManager.ToolSettings.UsePixelMultiplier = this.UsePixelMultiplier;
+                fliProCameraManager.ToolSettings.UseRowFiltersAndApply = this.UseRowFiltersAndApply;
+                fliProCameraManager.ToolSettings.UseRowSubtraction = this.UseRowSubtraction;
+                fliProCameraManager.ToolSettings.UseWeightedPixels = this.UseWeightedPixels;
+                fliProCameraManager.ToolSettings.WeightedPixelsFile = this.WeightedPixelsFile;
+                fliProCameraManager.ToolSettings.NewThresholdFile = this.NewThresholdFile;
+                fliProCameraManager.ToolSettings.ThresholdReferenceFile = this.ThresholdReferenceFile;
+                fliProCameraManager.ToolSettings.AnalysisOffsetShiftSize = this.AnalysisOffsetShiftSize;
+                fliProCameraManager.ToolSettings.AnalysisSquareSize = this.AnalysisSquareSize;
 
                 // Colbalt ADC calibration Settings updates
-                lanvenoProCameraManager.ToolSettings.AutoDetectOmittedColumns = this.AutoDetectOmittedColumns;
+                fliProCameraManager.ToolSettings.AutoDetectOmittedColumns = this.AutoDetectOmittedColumns;
                 // The setting name is spelled exactly as it appears here. Correcting the spelling
                 // on only one side breaks the assignment.
-                lanvenoProCameraManager.ToolSettings.ColumnsOmittedFromCalcuationText = this.ColumnsOmittedFromCalcuationText;
-                lanvenoProCameraManager.ToolSettings.ExposureATime = this.ExposureATime;
-                lanvenoProCameraManager.ToolSettings.ExposureBTime = this.ExposureBTime;
+                fliProCameraManager.ToolSettings.ColumnsOmittedFromCalcuationText = this.ColumnsOmittedFromCalcuationText;
+                fliProCameraManager.ToolSettings.ExposureATime = this.ExposureATime;
+                fliProCameraManager.ToolSettings.ExposureBTime = this.ExposureBTime;
                 // Both exposure unit enums are stored as ints, like the other unit fields.
-                lanvenoProCameraManager.ToolSettings.ExposureAUnits = this.ExposureAUnits.GetHashCode();
-                lanvenoProCameraManager.ToolSettings.ExposureBUnits = this.ExposureBUnits.GetHashCode();
-                lanvenoProCameraManager.ToolSettings.ImageFileA = this.ImageFileA;
-                lanvenoProCameraManager.ToolSettings.ImageFileB = this.ImageFileB;
-                lanvenoProCameraManager.ToolSettings.UseImageAOnlyForDarkFrameUniformity = this.UseImageAOnlyForDarkFrameUniformity;
-                lanvenoProCameraManager.ToolSettings.UseImageFilesForDarkFrameUniformity = this.UseImageFilesForDarkFrameUniformity;
-                lanvenoProCameraManager.ToolSettings.ADC1_Gain = this.ADC1_Gain;
-                lanvenoProCameraManager.ToolSettings.ADC1_Offset = this.ADC1_Offset;
-                lanvenoProCameraManager.ToolSettings.ADC2_Gain = this.ADC2_Gain;
-                lanvenoProCameraManager.ToolSettings.ADC2_Offset = this.ADC2_Offset;
-                lanvenoProCameraManager.ToolSettings.ADCRegsValidationValue = this.ADCRegsValidationValue;
-                lanvenoProCameraManager.ToolSettings.CalculatePRNUFile = this.CalculatePRNUFile;
-                lanvenoProCameraManager.ToolSettings.CorrectedImageFilesFolder = this.CorrectedImageFilesFolder;
-                lanvenoProCameraManager.ToolSettings.CSVFilePathFinalRun = this.CSVFilePathFinalRun;
-                lanvenoProCameraManager.ToolSettings.ExposureIndexApplyTo = this.ExposureIndexApplyTo;
-                lanvenoProCameraManager.ToolSettings.ExposureIndexHigh = this.ExposureIndexHigh;
-                lanvenoProCameraManager.ToolSettings.ExposureIndexLow = this.ExposureIndexLow;
-                lanvenoProCameraManager.ToolSettings.ExposuresAsLEDOnTime = this.ExposuresAsLEDOnTime;
-                lanvenoProCameraManager.ToolSettings.ExposureScaleFactor = this.ExposureScaleFactor;
-                lanvenoProCameraManager.ToolSettings.ExposureSequenceFile = this.ExposureSequenceFile;
-                lanvenoProCameraManager.ToolSettings.ExposureSequenceUseSensor1 = this.ExposureSequenceUseSensor1;
-                lanvenoProCameraManager.ToolSettings.ExposureSequenceUseSensor2 = this.ExposureSequenceUseSensor2;
-                lanvenoProCameraManager.ToolSettings.ImageFilesFolder = this.ImageFilesFolder;
+                fliProCameraManager.ToolSettings.ExposureAUnits = this.ExposureAUnits.GetHashCode();
+                fliProCameraManager.ToolSettings.ExposureBUnits = this.ExposureBUnits.GetHashCode();
+                fliProCameraManager.ToolSettings.ImageFileA = this.ImageFileA;
+                fliProCameraManager.ToolSettings.ImageFileB = this.ImageFileB;
+                fliProCameraManager.ToolSettings.UseImageAOnlyForDarkFrameUniformity = this.UseImageAOnlyForDarkFrameUniformity;
+                fliProCameraManager.ToolSettings.UseImageFilesForDarkFrameUniformity = this.UseImageFilesForDarkFrameUniformity;
+                fliProCameraManager.ToolSettings.ADC1_Gain = this.ADC1_Gain;
+                fliProCameraManager.ToolSettings.ADC1_Offset = this.ADC1_Offset;
+                fliProCameraManager.ToolSettings.ADC2_Gain = this.ADC2_Gain;
+                fliProCameraManager.ToolSettings.ADC2_Offset = this.ADC2_Offset;
+                fliProCameraManager.ToolSettings.ADCRegsValidationValue = this.ADCRegsValidationValue;
+                fliProCameraManager.ToolSettings.CalculatePRNUFile = this.CalculatePRNUFile;
+                fliProCameraManager.ToolSettings.CorrectedImageFilesFolder = this.CorrectedImageFilesFolder;
+                fliProCameraManager.ToolSettings.CSVFilePathFinalRun = this.CSVFilePathFinalRun;
+                fliProCameraManager.ToolSettings.ExposureIndexApplyTo = this.ExposureIndexApplyTo;
+                fliProCameraManager.ToolSettings.ExposureIndexHigh = this.ExposureIndexHigh;
+                fliProCameraManager.ToolSettings.ExposureIndexLow = this.ExposureIndexLow;
+                fliProCameraManager.ToolSettings.ExposuresAsLEDOnTime = this.ExposuresAsLEDOnTime;
+                fliProCameraManager.ToolSettings.ExposureScaleFactor = this.ExposureScaleFactor;
+                fliProCameraManager.ToolSettings.ExposureSequenceFile = this.ExposureSequenceFile;
+                fliProCameraManager.ToolSettings.ExposureSequenceUseSensor1 = this.ExposureSequenceUseSensor1;
+                fliProCameraManager.ToolSettings.ExposureSequenceUseSensor2 = this.ExposureSequenceUseSensor2;
+                fliProCameraManager.ToolSettings.ImageFilesFolder = this.ImageFilesFolder;
                 // The ToolSettings names carry an ExposureSequence_ prefix that the view model
                 // properties lack. The file format flags from here to the compression flags are
                 // paired by name without that prefix.
-                lanvenoProCameraManager.ToolSettings.ExposureSequence_IsSaveExposureToBINFileChecked = this.IsSaveExposureToBINFileChecked;
-                lanvenoProCameraManager.ToolSettings.ExposureSequence_IsSaveExposureToFITFileChecked = this.IsSaveExposureToFITFileChecked;
-                lanvenoProCameraManager.ToolSettings.ExposureSequence_IsSaveExposureToJPEGFileChecked = this.IsSaveExposureToJPEGFileChecked;
-                lanvenoProCameraManager.ToolSettings.ExposureSequence_IsSaveExposureToPNGFileChecked = this.IsSaveExposureToPNGFileChecked;
-                lanvenoProCameraManager.ToolSettings.ExposureSequence_IsSaveExposureToRAWFileChecked = this.IsSaveExposureToRAWFileChecked;
-                lanvenoProCameraManager.ToolSettings.ExposureSequence_IsSaveExposureToRCDFileChecked = this.IsSaveExposureToRCDFileChecked;
-                lanvenoProCameraManager.ToolSettings.ExposureSequence_IsSaveExposureToTIFFFileChecked = this.IsSaveExposureToTIFFFileChecked;
-                lanvenoProCameraManager.ToolSettings.ExposureSequence_IsSaveMetaDataToFileChecked = this.IsSaveMetaDataToFileChecked;
+                fliProCameraManager.ToolSettings.ExposureSequence_IsSaveExposureToBINFileChecked = this.IsSaveExposureToBINFileChecked;
+                fliProCameraManager.ToolSettings.ExposureSequence_IsSaveExposureToFITFileChecked = this.IsSaveExposureToFITFileChecked;
+                fliProCameraManager.ToolSettings.ExposureSequence_IsSaveExposureToJPEGFileChecked = this.IsSaveExposureToJPEGFileChecked;
+                fliProCameraManager.ToolSettings.ExposureSequence_IsSaveExposureToPNGFileChecked = this.IsSaveExposureToPNGFileChecked;
+                fliProCameraManager.ToolSettings.ExposureSequence_IsSaveExposureToRAWFileChecked = this.IsSaveExposureToRAWFileChecked;
+                fliProCameraManager.ToolSettings.ExposureSequence_IsSaveExposureToRCDFileChecked = this.IsSaveExposureToRCDFileChecked;
+                fliProCameraManager.ToolSettings.ExposureSequence_IsSaveExposureToTIFFFileChecked = this.IsSaveExposureToTIFFFileChecked;
+                fliProCameraManager.ToolSettings.ExposureSequence_IsSaveMetaDataToFileChecked = this.IsSaveMetaDataToFileChecked;
                 // Both compression flags are stored independently. This method does not enforce
                 // that only one of them is set.
-                lanvenoProCameraManager.ToolSettings.ExposureSequence_IsTiffCompressionNoneChecked = this.IsTiffCompressionNoneChecked;
-                lanvenoProCameraManager.ToolSettings.ExposureSequence_IsTiffCompressionZIPChecked = this.IsTiffCompressionZIPChecked;
-                lanvenoProCameraManager.ToolSettings.ExposureSequence_SaveSectorsAsFiles = this.SaveSectorsAsFiles;
-                lanvenoProCameraManager.ToolSettings.ExposureSequence_UseHighGainImageChecked = this.UseHighGainImageChecked;
-                lanvenoProCameraManager.ToolSettings.ExposureSequence_UseLowGainImageChecked = this.UseLowGainImageChecked;
-                lanvenoProCameraManager.ToolSettings.ExposureSequence_UseMergedImageChecked = this.UseMergedImageChecked;
-                lanvenoProCameraManager.ToolSettings.KADCValidationValue = this.KADCValidationValue;
-                lanvenoProCameraManager.ToolSettings.MeanValidationValue = this.MeanValidationValue;
-                lanvenoProCameraManager.ToolSettings.NoiseValidationValue = this.NoiseValidationValue;
-                lanvenoProCameraManager.ToolSettings.PRNUFile = this.PRNUFile;
-                lanvenoProCameraManager.ToolSettings.UseDeltaBiasReadNoiseCalculation = this.UseDeltaBiasReadNoiseCalculation;
-                lanvenoProCameraManager.ToolSettings.UseImageFilesForExposureSequence = this.UseImageFilesForExposureSequence;
-                lanvenoProCameraManager.ToolSettings.RCDFilePath = RCDFilePath;
-                lanvenoProCameraManager.ToolSettings.TargetMeanValue = TargetMeanValue;
-                lanvenoProCameraManager.ToolSettings.ToleranceForMean = ToleranceForMean;
-                lanvenoProCameraManager.ToolSettings.UseHighImage = UseHighImage;
-                lanvenoProCameraManager.ToolSettings.UseLowImage = UseLowImage;
+                fliProCameraManager.ToolSettings.ExposureSequence_IsTiffCompressionNoneChecked = this.IsTiffCompressionNoneChecked;
+                fliProCameraManager.ToolSettings.ExposureSequence_IsTiffCompressionZIPChecked = this.IsTiffCompressionZIPChecked;
+                fliProCameraManager.ToolSettings.ExposureSequence_SaveSectorsAsFiles = this.SaveSectorsAsFiles;
+                fliProCameraManager.ToolSettings.ExposureSequence_UseHighGainImageChecked = this.UseHighGainImageChecked;
+                fliProCameraManager.ToolSettings.ExposureSequence_UseLowGainImageChecked = this.UseLowGainImageChecked;
+                fliProCameraManager.ToolSettings.ExposureSequence_UseMergedImageChecked = this.UseMergedImageChecked;
+                fliProCameraManager.ToolSettings.KADCValidationValue = this.KADCValidationValue;
+                fliProCameraManager.ToolSettings.MeanValidationValue = this.MeanValidationValue;
+                fliProCameraManager.ToolSettings.NoiseValidationValue = this.NoiseValidationValue;
+                fliProCameraManager.ToolSettings.PRNUFile = this.PRNUFile;
+                fliProCameraManager.ToolSettings.UseDeltaBiasReadNoiseCalculation = this.UseDeltaBiasReadNoiseCalculation;
+                fliProCameraManager.ToolSettings.UseImageFilesForExposureSequence = this.UseImageFilesForExposureSequence;
+                fliProCameraManager.ToolSettings.RCDFilePath = RCDFilePath;
+                fliProCameraManager.ToolSettings.TargetMeanValue = TargetMeanValue;
+                fliProCameraManager.ToolSettings.ToleranceForMean = ToleranceForMean;
+                fliProCameraManager.ToolSettings.UseHighImage = UseHighImage;
+                fliProCameraManager.ToolSettings.UseLowImage = UseLowImage;
 
-                lanvenoProCameraManager.ToolSettings.CSVFilePath = CSVFilePath;
-                lanvenoProCameraManager.ToolSettings.CyclesCount = CyclesCount;
-                lanvenoProCameraManager.ToolSettings.FlashSequencePrimary = FlashSequencePrimary;
-                lanvenoProCameraManager.ToolSettings.FlashSequenceCachedDarks = FlashSequenceCachedDarks;
-                lanvenoProCameraManager.ToolSettings.FlashSequenceLiveDarks = FlashSequenceLiveDarks;
-                lanvenoProCameraManager.ToolSettings.PauseTime = this.PauseTime;
-                lanvenoProCameraManager.ToolSettings.PauseUnits = this.PauseUnits.GetHashCode();
-                lanvenoProCameraManager.ToolSettings.PreFlashCount = this.PreFlashCount;
-                lanvenoProCameraManager.ToolSettings.PreflashExposureTimeUnits = this.PreflashExposureTimeUnits.GetHashCode();
-                lanvenoProCameraManager.ToolSettings.PreflashExposureTimeValue = this.PreflashExposureTimeValue;
-                lanvenoProCameraManager.ToolSettings.PreFlashNone = this.PreFlashNone;
-                lanvenoProCameraManager.ToolSettings.PreFlashNumberOfTimes = this.PreFlashNumberOfTimes;
-                lanvenoProCameraManager.ToolSettings.PreFlashSkipCycles = this.PreFlashSkipCycles;
-                lanvenoProCameraManager.ToolSettings.PreFlashSkipCyclesCount = this.PreFlashSkipCyclesCount;
-                lanvenoProCameraManager.ToolSettings.PreliminaryPreflashCount = this.PreliminaryPreflashCount;
-                lanvenoProCameraManager.ToolSettings.UsePreliminaryPreflashes = this.UsePreliminaryPreflashes;
+                fliProCameraManager.ToolSettings.CSVFilePath = CSVFilePath;
+                fliProCameraManager.ToolSettings.CyclesCount = CyclesCount;
+                fliProCameraManager.ToolSettings.FlashSequencePrimary = FlashSequencePrimary;
+                fliProCameraManager.ToolSettings.FlashSequenceCachedDarks = FlashSequenceCachedDarks;
+                fliProCameraManager.ToolSettings.FlashSequenceLiveDarks = FlashSequenceLiveDarks;
+                fliProCameraManager.ToolSettings.PauseTime = this.PauseTime;
+                fliProCameraManager.ToolSettings.PauseUnits = this.PauseUnits.GetHashCode();
+                fliProCameraManager.ToolSettings.PreFlashCount = this.PreFlashCount;
+                fliProCameraManager.ToolSettings.PreflashExposureTimeUnits = this.PreflashExposureTimeUnits.GetHashCode();
+                fliProCameraManager.ToolSettings.PreflashExposureTimeValue = this.PreflashExposureTimeValue;
+                fliProCameraManager.ToolSettings.PreFlashNone = this.PreFlashNone;
+                fliProCameraManager.ToolSettings.PreFlashNumberOfTimes = this.PreFlashNumberOfTimes;
+                fliProCameraManager.ToolSettings.PreFlashSkipCycles = this.PreFlashSkipCycles;
+                fliProCameraManager.ToolSettings.PreFlashSkipCyclesCount = this.PreFlashSkipCyclesCount;
+                fliProCameraManager.ToolSettings.PreliminaryPreflashCount = this.PreliminaryPreflashCount;
+                fliProCameraManager.ToolSettings.UsePreliminaryPreflashes = this.UsePreliminaryPreflashes;
 
-                lanvenoProCameraManager.ToolSettings.RegionDefinitionFile = this.RegionDefinitionFile;
+                fliProCameraManager.ToolSettings.RegionDefinitionFile = this.RegionDefinitionFile;
                 // The view model's ExposureTime and ExposureUnits are stored as TestExposureTime
                 // and TestExposureUnits.
-                lanvenoProCameraManager.ToolSettings.TestExposureTime = this.ExposureTime;
-                lanvenoProCameraManager.ToolSettings.TestExposureUnits = this.ExposureUnits.GetHashCode();
-                lanvenoProCameraManager.ToolSettings.AddDSNUPixelsToCSV = this.AddDSNUPixelsToCSV;
-                lanvenoProCameraManager.ToolSettings.AddPixelsToCSV = this.AddPixelsToCSV;
-                lanvenoProCameraManager.ToolSettings.DSNUFiles = this.DSNUFiles;
-                lanvenoProCameraManager.ToolSettings.FinalMultiplier = this.FinalMultiplier;
-                lanvenoProCameraManager.ToolSettings.ImageFrameFiles = this.ImageFrameFiles;
-                lanvenoProCameraManager.ToolSettings.ImagePixelBottomRightX = this.ImagePixelBottomRightX;
-                lanvenoProCameraManager.ToolSettings.ImagePixelBottomRightY = this.ImagePixelBottomRightY;
-                lanvenoProCameraManager.ToolSettings.ImagePixelTopLeftX = this.ImagePixelTopLeftX;
-                lanvenoProCameraManager.ToolSettings.ImagePixelTopLeftY = this.ImagePixelTopLeftY;
-                lanvenoProCameraManager.ToolSettings.PixelCSVFile = this.PixelCSVFile;
-                lanvenoProCameraManager.ToolSettings.PRNUFiles = this.PRNUFiles;
-                lanvenoProCameraManager.ToolSettings.PRNU_DSNUFiles = this.PRNU_DSNUFiles;
-                lanvenoProCameraManager.ToolSettings.UseFinalMultiplier = this.UseFinalMultiplier;
-                lanvenoProCameraManager.ToolSettings.UsePRNUFilesInCorrection = this.UsePRNUFilesInCorrection;
-                lanvenoProCameraManager.ToolSettings.IdealKadc = this.IdealKadc;
-                lanvenoProCameraManager.ToolSettings.HighCorrectionTargetFile = this.HighCorrectionTargetFile;
-                lanvenoProCameraManager.ToolSettings.LowCorrectionTargetFile = this.LowCorrectionTargetFile;
+                fliProCameraManager.ToolSettings.TestExposureTime = this.ExposureTime;
+                fliProCameraManager.ToolSettings.TestExposureUnits = this.ExposureUnits.GetHashCode();
+                fliProCameraManager.ToolSettings.AddDSNUPixelsToCSV = this.AddDSNUPixelsToCSV;
+                fliProCameraManager.ToolSettings.AddPixelsToCSV = this.AddPixelsToCSV;
+                fliProCameraManager.ToolSettings.DSNUFiles = this.DSNUFiles;
+                fliProCameraManager.ToolSettings.FinalMultiplier = this.FinalMultiplier;
+                fliProCameraManager.ToolSettings.ImageFrameFiles = this.ImageFrameFiles;
+                fliProCameraManager.ToolSettings.ImagePixelBottomRightX = this.ImagePixelBottomRightX;
+                fliProCameraManager.ToolSettings.ImagePixelBottomRightY = this.ImagePixelBottomRightY;
+                fliProCameraManager.ToolSettings.ImagePixelTopLeftX = this.ImagePixelTopLeftX;
+                fliProCameraManager.ToolSettings.ImagePixelTopLeftY = this.ImagePixelTopLeftY;
+                fliProCameraManager.ToolSettings.PixelCSVFile = this.PixelCSVFile;
+                fliProCameraManager.ToolSettings.PRNUFiles = this.PRNUFiles;
+                fliProCameraManager.ToolSettings.PRNU_DSNUFiles = this.PRNU_DSNUFiles;
+                fliProCameraManager.ToolSettings.UseFinalMultiplier = this.UseFinalMultiplier;
+                fliProCameraManager.ToolSettings.UsePRNUFilesInCorrection = this.UsePRNUFilesInCorrection;
+                fliProCameraManager.ToolSettings.IdealKadc = this.IdealKadc;
+                fliProCameraManager.ToolSettings.HighCorrectionTargetFile = this.HighCorrectionTargetFile;
+                fliProCameraManager.ToolSettings.LowCorrectionTargetFile = this.LowCorrectionTargetFile;
                 // The view model's HighFlatFile and LowFlatFile are stored under names ending in
                 // Test.
-                lanvenoProCameraManager.ToolSettings.HighFlatFileTest = this.HighFlatFile;
-                lanvenoProCameraManager.ToolSettings.LowFlatFileTest = this.LowFlatFile;
-                lanvenoProCameraManager.ToolSettings.BaseFile = this.BaseFile;
-                lanvenoProCameraManager.ToolSettings.FileList = this.FileList;
-                lanvenoProCameraManager.ToolSettings.SubtractFile = this.SubtractFile;
+                fliProCameraManager.ToolSettings.HighFlatFileTest = this.HighFlatFile;
+                fliProCameraManager.ToolSettings.LowFlatFileTest = this.LowFlatFile;
+                fliProCameraManager.ToolSettings.BaseFile = this.BaseFile;
+                fliProCameraManager.ToolSettings.FileList = this.FileList;
+                fliProCameraManager.ToolSettings.SubtractFile = this.SubtractFile;
 
-                lanvenoProCameraManager.ToolSettings.SensorSerialNumber = this.SensorSerialNumber;
+                fliProCameraManager.ToolSettings.SensorSerialNumber = this.SensorSerialNumber;
 
-                lanvenoProCameraManager.ToolSettings.LEDOnDuringExposure = LEDOnDuringExposure;
-                lanvenoProCameraManager.ToolSettings.LEDOnTimeValue = LEDOnTimeValue;
+                fliProCameraManager.ToolSettings.LEDOnDuringExposure = LEDOnDuringExposure;
+                fliProCameraManager.ToolSettings.LEDOnTimeValue = LEDOnTimeValue;
                 // LEDOnTimeValue and LEDOnTimeUnits are written again in the Quicker Gain block
                 // further down. Both writes take the same properties, so the stored result is the
                 // same.
-                lanvenoProCameraManager.ToolSettings.LEDOnTimeUnits = LEDOnTimeUnits.GetHashCode();
+                fliProCameraManager.ToolSettings.LEDOnTimeUnits = LEDOnTimeUnits.GetHashCode();
 
-                lanvenoProCameraManager.ToolSettings.LEDNumberOfTestFrames = LEDNumberOfTestFrames;
-                lanvenoProCameraManager.ToolSettings.LEDOnFrameCount = LEDOnFrameCount;
-                lanvenoProCameraManager.ToolSettings.PreLEDOnFrameCount = PreLEDOnFrameCount;
-                lanvenoProCameraManager.ToolSettings.CalculateLEDOnTime = CalculateLEDOnTime;
+                fliProCameraManager.ToolSettings.LEDNumberOfTestFrames = LEDNumberOfTestFrames;
+                fliProCameraManager.ToolSettings.LEDOnFrameCount = LEDOnFrameCount;
+                fliProCameraManager.ToolSettings.PreLEDOnFrameCount = PreLEDOnFrameCount;
+                fliProCameraManager.ToolSettings.CalculateLEDOnTime = CalculateLEDOnTime;
 
-                lanvenoProCameraManager.ToolSettings.Center200x200 = Center200x200;
-                lanvenoProCameraManager.ToolSettings.DoubleExposure = DoubleExposure;
-                lanvenoProCameraManager.ToolSettings.LEDOnTimeHighUnits = LEDOnTimeHighUnits.GetHashCode();
-                lanvenoProCameraManager.ToolSettings.LEDOnTimeHighValue = LEDOnTimeHighValue;
-                lanvenoProCameraManager.ToolSettings.LEDOnTimeLowUnits = LEDOnTimeLowUnits.GetHashCode();
-                lanvenoProCameraManager.ToolSettings.LEDOnTimeLowValue = LEDOnTimeLowValue;
+                fliProCameraManager.ToolSettings.Center200x200 = Center200x200;
+                fliProCameraManager.ToolSettings.DoubleExposure = DoubleExposure;
+                fliProCameraManager.ToolSettings.LEDOnTimeHighUnits = LEDOnTimeHighUnits.GetHashCode();
+                fliProCameraManager.ToolSettings.LEDOnTimeHighValue = LEDOnTimeHighValue;
+                fliProCameraManager.ToolSettings.LEDOnTimeLowUnits = LEDOnTimeLowUnits.GetHashCode();
+                fliProCameraManager.ToolSettings.LEDOnTimeLowValue = LEDOnTimeLowValue;
 
                 // The LEDs enum is stored as a number, while LEDsValue beside it is stored as it
                 // stands.
-                lanvenoProCameraManager.ToolSettings.LEDsEnum = LEDsEnum.GetHashCode();
-                lanvenoProCameraManager.ToolSettings.LEDsValue = LEDsValue;   // this is the LEDs they wish to use for the test
-                lanvenoProCameraManager.ToolSettings.LinearDistribution = LinearDistribution;
-                lanvenoProCameraManager.ToolSettings.Logarithmic = Logarithmic;
-                lanvenoProCameraManager.ToolSettings.LowEnd = LowEnd;
-                lanvenoProCameraManager.ToolSettings.MaxLEDOnTime = MaxLEDOnTime;
+                fliProCameraManager.ToolSettings.LEDsEnum = LEDsEnum.GetHashCode();
+                fliProCameraManager.ToolSettings.LEDsValue = LEDsValue;   // this is the LEDs they wish to use for the test
+                fliProCameraManager.ToolSettings.LinearDistribution = LinearDistribution;
+                fliProCameraManager.ToolSettings.Logarithmic = Logarithmic;
+                fliProCameraManager.ToolSettings.LowEnd = LowEnd;
+                fliProCameraManager.ToolSettings.MaxLEDOnTime = MaxLEDOnTime;
 
-                lanvenoProCameraManager.ToolSettings.NumberOfTestFrames = NumberOfTestFrames;
-                lanvenoProCameraManager.ToolSettings.ParamCSVFileLinearity = ParamCSVFileLinearity;
-                lanvenoProCameraManager.ToolSettings.ReferenceDataFrames = ReferenceDataFrames;
-                lanvenoProCameraManager.ToolSettings.SubtractReferencePixels = SubtractReferencePixels;
-                lanvenoProCameraManager.ToolSettings.UseQuickerGain = UseQuickerGain;
-                lanvenoProCameraManager.ToolSettings.SourceFileList = SourceFileList;
+                fliProCameraManager.ToolSettings.NumberOfTestFrames = NumberOfTestFrames;
+                fliProCameraManager.ToolSettings.ParamCSVFileLinearity = ParamCSVFileLinearity;
+                fliProCameraManager.ToolSettings.ReferenceDataFrames = ReferenceDataFrames;
+                fliProCameraManager.ToolSettings.SubtractReferencePixels = SubtractReferencePixels;
+                fliProCameraManager.ToolSettings.UseQuickerGain = UseQuickerGain;
+                fliProCameraManager.ToolSettings.SourceFileList = SourceFileList;
 
-                lanvenoProCameraManager.ToolSettings.GainRatioTargetPercent = GainRatioTargetPercent;
-                lanvenoProCameraManager.ToolSettings.LockGainRatio = LockGainRatio;
-                lanvenoProCameraManager.ToolSettings.MergeNumberOfTestFrames = MergeNumberOfTestFrames;
-                lanvenoProCameraManager.ToolSettings.LineOffsetDiff = LineOffsetDiff;
-                lanvenoProCameraManager.ToolSettings.R2TargetPercent = R2TargetPercent;
-                lanvenoProCameraManager.ToolSettings.R2TargetPercentOverride = R2TargetPercentOverride;
-                lanvenoProCameraManager.ToolSettings.RunCompleteMergeCalculate = RunCompleteMergeCalculate;
+                fliProCameraManager.ToolSettings.GainRatioTargetPercent = GainRatioTargetPercent;
+                fliProCameraManager.ToolSettings.LockGainRatio = LockGainRatio;
+                fliProCameraManager.ToolSettings.MergeNumberOfTestFrames = MergeNumberOfTestFrames;
+                fliProCameraManager.ToolSettings.LineOffsetDiff = LineOffsetDiff;
+                fliProCameraManager.ToolSettings.R2TargetPercent = R2TargetPercent;
+                fliProCameraManager.ToolSettings.R2TargetPercentOverride = R2TargetPercentOverride;
+                fliProCameraManager.ToolSettings.RunCompleteMergeCalculate = RunCompleteMergeCalculate;
 
-                lanvenoProCameraManager.ToolSettings.SaveAllLinearExposureFiles = SaveAllLinearExposureFiles;
-                lanvenoProCameraManager.ToolSettings.Temperature1Checked = Temperature1Checked;
-                lanvenoProCameraManager.ToolSettings.Temperature2Checked = Temperature2Checked;
-                lanvenoProCameraManager.ToolSettings.Temperature3Checked = Temperature3Checked;
-                lanvenoProCameraManager.ToolSettings.HighGainFile = HighGainFile;
-                lanvenoProCameraManager.ToolSettings.LowGainFile = LowGainFile;
-                lanvenoProCameraManager.ToolSettings.UseImageFilesForMerge = UseImageFilesForMerge;
+                fliProCameraManager.ToolSettings.SaveAllLinearExposureFiles = SaveAllLinearExposureFiles;
+                fliProCameraManager.ToolSettings.Temperature1Checked = Temperature1Checked;
+                fliProCameraManager.ToolSettings.Temperature2Checked = Temperature2Checked;
+                fliProCameraManager.ToolSettings.Temperature3Checked = Temperature3Checked;
+                fliProCameraManager.ToolSettings.HighGainFile = HighGainFile;
+                fliProCameraManager.ToolSettings.LowGainFile = LowGainFile;
+                fliProCameraManager.ToolSettings.UseImageFilesForMerge = UseImageFilesForMerge;
 
-                lanvenoProCameraManager.ToolSettings.DarkFile = DarkFile;
-                lanvenoProCameraManager.ToolSettings.LeftBandLeftEdge = LeftBandLeftEdge;
-                lanvenoProCameraManager.ToolSettings.LeftBandRightEdge = LeftBandRightEdge;
-                lanvenoProCameraManager.ToolSettings.RightBandLeftEdge = RightBandLeftEdge;
-                lanvenoProCameraManager.ToolSettings.RightBandRightEdge = RightBandRightEdge;
+                fliProCameraManager.ToolSettings.DarkFile = DarkFile;
+                fliProCameraManager.ToolSettings.LeftBandLeftEdge = LeftBandLeftEdge;
+                fliProCameraManager.ToolSettings.LeftBandRightEdge = LeftBandRightEdge;
+                fliProCameraManager.ToolSettings.RightBandLeftEdge = RightBandLeftEdge;
+                fliProCameraManager.ToolSettings.RightBandRightEdge = RightBandRightEdge;
                 // The sensor availability flags are stored along with the test options, so they
                 // persist with the rest of the tool settings.
-                lanvenoProCameraManager.ToolSettings.NoSensorAvailable = this.NoSensorAvailable;
-                lanvenoProCameraManager.ToolSettings.SensorConnected = this.SensorConnected;
+                fliProCameraManager.ToolSettings.NoSensorAvailable = this.NoSensorAvailable;
+                fliProCameraManager.ToolSettings.SensorConnected = this.SensorConnected;
 
-                lanvenoProCameraManager.ToolSettings.RangeIncrement = RangeIncrement;
-                lanvenoProCameraManager.ToolSettings.RunNumber = RunNumber;
-                lanvenoProCameraManager.ToolSettings.StdDevRangeHigh = StdDevRangeHigh;
-                lanvenoProCameraManager.ToolSettings.StdDevRangeLow = StdDevRangeLow;
+                fliProCameraManager.ToolSettings.RangeIncrement = RangeIncrement;
+                fliProCameraManager.ToolSettings.RunNumber = RunNumber;
+                fliProCameraManager.ToolSettings.StdDevRangeHigh = StdDevRangeHigh;
+                fliProCameraManager.ToolSettings.StdDevRangeLow = StdDevRangeLow;
 
                 // settings for StackFrames
-                lanvenoProCameraManager.ToolSettings.ApplyToHighGainImage = this.ApplyToHighGainImage;
-                lanvenoProCameraManager.ToolSettings.ApplyToLowGainImage = this.ApplyToLowGainImage;
-                lanvenoProCameraManager.ToolSettings.ApplyToMergeImage = this.ApplyToMergeImage;
-                lanvenoProCameraManager.ToolSettings.ApplyToAllImages = this.ApplyToAllImages;
+                fliProCameraManager.ToolSettings.ApplyToHighGainImage = this.ApplyToHighGainImage;
+                fliProCameraManager.ToolSettings.ApplyToLowGainImage = this.ApplyToLowGainImage;
+                fliProCameraManager.ToolSettings.ApplyToMergeImage = this.ApplyToMergeImage;
+                fliProCameraManager.ToolSettings.ApplyToAllImages = this.ApplyToAllImages;
 
-                lanvenoProCameraManager.ToolSettings.QuarterImageBottomLeft = this.QuarterImageBottomLeft;
-                lanvenoProCameraManager.ToolSettings.QuarterImageBottomRight = this.QuarterImageBottomRight;
-                lanvenoProCameraManager.ToolSettings.QuarterImageTopLeft = this.QuarterImageTopLeft;
-                lanvenoProCameraManager.ToolSettings.QuarterImageTopRight = this.QuarterImageTopRight;
+                fliProCameraManager.ToolSettings.QuarterImageBottomLeft = this.QuarterImageBottomLeft;
+                fliProCameraManager.ToolSettings.QuarterImageBottomRight = this.QuarterImageBottomRight;
+                fliProCameraManager.ToolSettings.QuarterImageTopLeft = this.QuarterImageTopLeft;
+                fliProCameraManager.ToolSettings.QuarterImageTopRight = this.QuarterImageTopRight;
 
-                lanvenoProCameraManager.ToolSettings.UseAddition = this.UseAddition;
-                lanvenoProCameraManager.ToolSettings.UseMultiplication = this.UseMultiplication;
+                fliProCameraManager.ToolSettings.UseAddition = this.UseAddition;
+                fliProCameraManager.ToolSettings.UseMultiplication = this.UseMultiplication;
 
                 // Quicker Gain settings
-                lanvenoProCameraManager.ToolSettings.HighExposureTime = this.HighExposureTime;
-                lanvenoProCameraManager.ToolSettings.HighExposureUnits = this.HighExposureUnits.GetHashCode();
-                lanvenoProCameraManager.ToolSettings.IgnoreDistantPixels = this.IgnoreDistantPixels;
-                lanvenoProCameraManager.ToolSettings.IgnoreValue = this.IgnoreValue;
-                lanvenoProCameraManager.ToolSettings.IncludeImageData = this.IncludeImageData;
+                fliProCameraManager.ToolSettings.HighExposureTime = this.HighExposureTime;
+                fliProCameraManager.ToolSettings.HighExposureUnits = this.HighExposureUnits.GetHashCode();
+                fliProCameraManager.ToolSettings.IgnoreDistantPixels = this.IgnoreDistantPixels;
+                fliProCameraManager.ToolSettings.IgnoreValue = this.IgnoreValue;
+                fliProCameraManager.ToolSettings.IncludeImageData = this.IncludeImageData;
                 // This repeats the LED on-time writes made earlier in this method, using the same
                 // source properties.
-                lanvenoProCameraManager.ToolSettings.LEDOnTimeUnits = this.LEDOnTimeUnits.GetHashCode();
-                lanvenoProCameraManager.ToolSettings.LEDOnTimeValue = this.LEDOnTimeValue;
-                lanvenoProCameraManager.ToolSettings.LowExposureTime = this.LowExposureTime;
-                lanvenoProCameraManager.ToolSettings.LowExposureUnits = this.LowExposureUnits.GetHashCode();
-                lanvenoProCameraManager.ToolSettings.ParamCSVFileQuickerGain = this.ParamCSVFileQuickerGain;
+                fliProCameraManager.ToolSettings.LEDOnTimeUnits = this.LEDOnTimeUnits.GetHashCode();
+                fliProCameraManager.ToolSettings.LEDOnTimeValue = this.LEDOnTimeValue;
+                fliProCameraManager.ToolSettings.LowExposureTime = this.LowExposureTime;
+                fliProCameraManager.ToolSettings.LowExposureUnits = this.LowExposureUnits.GetHashCode();
+                fliProCameraManager.ToolSettings.ParamCSVFileQuickerGain = this.ParamCSVFileQuickerGain;
 
                 //Linearity Debugging settings
-                lanvenoProCameraManager.ToolSettings.PelmemexBioMarkSpec = this.PelmemexBioMarkSpec;
-                lanvenoProCameraManager.ToolSettings.FlushSaturatedCount = this.FlushSaturatedCount;
-                lanvenoProCameraManager.ToolSettings.FlushSaturatedDetector = this.FlushSaturatedDetector;
-                lanvenoProCameraManager.ToolSettings.LEDTimeStepFactor = this.LEDTimeStepFactor;
-                lanvenoProCameraManager.ToolSettings.LimitPTCLEDOnTime = this.LimitPTCLEDOnTime;
-                lanvenoProCameraManager.ToolSettings.LimitPTCLEDOnTimeAmount = this.LimitPTCLEDOnTimeAmount;
-                lanvenoProCameraManager.ToolSettings.TestTemperature = this.TestTemperature;
-                lanvenoProCameraManager.ToolSettings.ThreeFramePTC = this.ThreeFramePTC;
+                fliProCameraManager.ToolSettings.PelmemexBioMarkSpec = this.PelmemexBioMarkSpec;
+                fliProCameraManager.ToolSettings.FlushSaturatedCount = this.FlushSaturatedCount;
+                fliProCameraManager.ToolSettings.FlushSaturatedDetector = this.FlushSaturatedDetector;
+                fliProCameraManager.ToolSettings.LEDTimeStepFactor = this.LEDTimeStepFactor;
+                fliProCameraManager.ToolSettings.LimitPTCLEDOnTime = this.LimitPTCLEDOnTime;
+                fliProCameraManager.ToolSettings.LimitPTCLEDOnTimeAmount = this.LimitPTCLEDOnTimeAmount;
+                fliProCameraManager.ToolSettings.TestTemperature = this.TestTemperature;
+                fliProCameraManager.ToolSettings.ThreeFramePTC = this.ThreeFramePTC;
 
                 // Quicker PTC settings
-                lanvenoProCameraManager.ToolSettings.MaximumSignalFitADU = this.MaximumSignalFitADU;
-                lanvenoProCameraManager.ToolSettings.MinimumSignalFitADU = this.MinimumSignalFitADU;
-                lanvenoProCameraManager.ToolSettings.PRNUFile1 = this.PRNUFile1;
-                lanvenoProCameraManager.ToolSettings.PRNUFile2 = this.PRNUFile2;
-                lanvenoProCameraManager.ToolSettings.RatioMultiplier = this.RatioMultiplier;
+                fliProCameraManager.ToolSettings.MaximumSignalFitADU = this.MaximumSignalFitADU;
+                fliProCameraManager.ToolSettings.MinimumSignalFitADU = this.MinimumSignalFitADU;
+                fliProCameraManager.ToolSettings.PRNUFile1 = this.PRNUFile1;
+                fliProCameraManager.ToolSettings.PRNUFile2 = this.PRNUFile2;
+                fliProCameraManager.ToolSettings.RatioMultiplier = this.RatioMultiplier;
 
                 // Row Capture Settings
-                lanvenoProCameraManager.ToolSettings.RowCaptureEndRow = this.RowCaptureEndRow;
-                lanvenoProCameraManager.ToolSettings.RowCaptureImageFile = this.RowCaptureImageFile;
-                lanvenoProCameraManager.ToolSettings.RowCaptureStartRow = this.RowCaptureStartRow;
-                lanvenoProCameraManager.ToolSettings.UseImageFileForRowCapture = this.UseImageFileForRowCapture;
+                fliProCameraManager.ToolSettings.RowCaptureEndRow = this.RowCaptureEndRow;
+                fliProCameraManager.ToolSettings.RowCaptureImageFile = this.RowCaptureImageFile;
+                fliProCameraManager.ToolSettings.RowCaptureStartRow = this.RowCaptureStartRow;
+                fliProCameraManager.ToolSettings.UseImageFileForRowCapture = this.UseImageFileForRowCapture;
 
                 // Stack Frames Settings
-                lanvenoProCameraManager.ToolSettings.BandWidth = this.BandWidth;
-                lanvenoProCameraManager.ToolSettings.BiasFileList = this.BiasFileList;
-                lanvenoProCameraManager.ToolSettings.HighGainDiffFactor = this.HighGainDiffFactor;
-                lanvenoProCameraManager.ToolSettings.LowGainDiffFactor = this.LowGainDiffFactor;
-                lanvenoProCameraManager.ToolSettings.SaveAllFilesBeingStacked = this.SaveAllFilesBeingStacked;
-                lanvenoProCameraManager.ToolSettings.SaveStackedFile = this.SaveStackedFile;
+                fliProCameraManager.ToolSettings.BandWidth = this.BandWidth;
+                fliProCameraManager.ToolSettings.BiasFileList = this.BiasFileList;
+                fliProCameraManager.ToolSettings.HighGainDiffFactor = this.HighGainDiffFactor;
+                fliProCameraManager.ToolSettings.LowGainDiffFactor = this.LowGainDiffFactor;
+                fliProCameraManager.ToolSettings.SaveAllFilesBeingStacked = this.SaveAllFilesBeingStacked;
+                fliProCameraManager.ToolSettings.SaveStackedFile = this.SaveStackedFile;
 
-                lanvenoProCameraManager.ToolSettings.StackedFrameSourceFile = this.StackedFrameSourceFile;
-                lanvenoProCameraManager.ToolSettings.SubtractBiasFilesFromDisplay = this.SubtractBiasFilesFromDisplay;
-                lanvenoProCameraManager.ToolSettings.UseDifferenceFactors = this.UseDifferenceFactors;
-                lanvenoProCameraManager.ToolSettings.UseHistogramCutoffs = this.UseHistogramCutoffs;
-                lanvenoProCameraManager.ToolSettings.UseRegionFile = this.UseRegionFile;
+                fliProCameraManager.ToolSettings.StackedFrameSourceFile = this.StackedFrameSourceFile;
+                fliProCameraManager.ToolSettings.SubtractBiasFilesFromDisplay = this.SubtractBiasFilesFromDisplay;
+                fliProCameraManager.ToolSettings.UseDifferenceFactors = this.UseDifferenceFactors;
+                fliProCameraManager.ToolSettings.UseHistogramCutoffs = this.UseHistogramCutoffs;
+                fliProCameraManager.ToolSettings.UseRegionFile = this.UseRegionFile;
 
                 // Stack Difference Settings
-                lanvenoProCameraManager.ToolSettings.ImageFiles = this.ImageFiles;
-                lanvenoProCameraManager.ToolSettings.StackFrameCount = this.StackFrameCount;
-                lanvenoProCameraManager.ToolSettings.UseImageFilesForStacking = this.UseImageFilesForStacking;
-                lanvenoProCameraManager.ToolSettings.UseReferenceFile = this.UseReferenceFile;
+                fliProCameraManager.ToolSettings.ImageFiles = this.ImageFiles;
+                fliProCameraManager.ToolSettings.StackFrameCount = this.StackFrameCount;
+                fliProCameraManager.ToolSettings.UseImageFilesForStacking = this.UseImageFilesForStacking;
+                fliProCameraManager.ToolSettings.UseReferenceFile = this.UseReferenceFile;
 
                 // Test Exposure Settings
-                lanvenoProCameraManager.ToolSettings.UsePixelAveraging = this.UsePixelAveraging;
-                lanvenoProCameraManager.ToolSettings.UseShiftedAveraging = this.UseShiftedAveraging;
-                lanvenoProCameraManager.ToolSettings.UseTesterforExposure = this.UseTesterforExposure;
+                fliProCameraManager.ToolSettings.UsePixelAveraging = this.UsePixelAveraging;
+                fliProCameraManager.ToolSettings.UseShiftedAveraging = this.UseShiftedAveraging;
+                fliProCameraManager.ToolSettings.UseTesterforExposure = this.UseTesterforExposure;
             }
         }
 
@@ -474,8 +474,8 @@ namespace SolbeRio.TestViewModel
             // The routine choice is saved on every display change, even when UpdateToolSettings is
             // skipped while gb_PopulatingFromSettings is set. It is stored as the enum's numeric
             // value.
-            lanvenoProCameraManager.ToolSettings.ActiveRoutine = ActiveRoutine.GetHashCode();
-            lanvenoProCameraManager.ToolSettings.ActiveRoutineClients = ActiveRoutineClients.GetHashCode();
+            fliProCameraManager.ToolSettings.ActiveRoutine = ActiveRoutine.GetHashCode();
+            fliProCameraManager.ToolSettings.ActiveRoutineClients = ActiveRoutineClients.GetHashCode();
 
             // Notify the view that the visibility has been changed.
             OnVisibilityChangeAction(new EventArgs());

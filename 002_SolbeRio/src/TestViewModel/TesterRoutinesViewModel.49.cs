@@ -7,7 +7,7 @@ namespace SolbeRio.TestViewModel
     using System.Windows;
     using CSVLibrary;
     using DrataNo;
-    using DrataNo.LanvenoPro;
+    using DrataNo.FliPro;
     using DalnoVel;
     using CalteBex.Mvvm;
 
@@ -16,7 +16,7 @@ namespace SolbeRio.TestViewModel
     /// frames, plans exposure-time series and reads the box's identity and calibration over a
     /// serial port.
     /// </summary>
-    public class TesterRoutinesViewModel : ObservableProperties
+    public partial class TesterRoutinesViewModel : ObservableProperties
     {
         #region Private properties
 
@@ -36,7 +36,7 @@ namespace SolbeRio.TestViewModel
         /// </summary>
         private const string REGEX_MATCH_DOUBLE = @"[0-9]+(?:\.[0-9]+)?";
         private SerialPortDriverClass SerialPortDriver;
-        private LanvenoProCameraManager lanvenoProCameraManager;
+        private FliProCameraManager fliProCameraManager;
 
         #endregion
 
@@ -71,7 +71,7 @@ namespace SolbeRio.TestViewModel
         /// RegionsChanged is set. Returns true when no result was produced (mean and stddev are
         /// then 0), false on success.
         /// </summary>
-        private bool Compute(LanvenoFrame Image, ref LanvenoRectangle area, ref double mean, ref double stddev, LanvenoFrame.LanvenoImageType imageType)
+        private bool Compute(FliFrame Image, ref FliRectangle area, ref double mean, ref double stddev, FliFrame.FliImageType imageType)
         {
             if (Image == null)
             {
@@ -131,8 +131,8 @@ namespace SolbeRio.TestViewModel
             }
             // Bounds are shifted from image coordinates to frame coordinates by removing the image
             // start and adding the leading dummy pixels and rows.
-            int leftBnd = lanvenoProCameraManager.DisplayCamera.PreDummyPixelNum + area.UL.X - Image.FrameMetaData.ImageStartColumn / Image.FrameMetaData.HorizontalBinning;
-            int rightBnd = lanvenoProCameraManager.DisplayCamera.PreDummyPixelNum + area.LR.X - Image.FrameMetaData.ImageStartColumn / Image.FrameMetaData.HorizontalBinning;
+            int leftBnd = fliProCameraManager.DisplayCamera.PreDummyPixelNum + area.UL.X - Image.FrameMetaData.ImageStartColumn / Image.FrameMetaData.HorizontalBinning;
+            int rightBnd = fliProCameraManager.DisplayCamera.PreDummyPixelNum + area.LR.X - Image.FrameMetaData.ImageStartColumn / Image.FrameMetaData.HorizontalBinning;
             int topBnd = Image.FrameMetaData.PreDummyRows + area.UL.Y - Image.FrameMetaData.ImageStartRow / Image.FrameMetaData.VerticalBinning;
             int botBnd = Image.FrameMetaData.PreDummyRows + area.LR.Y - Image.FrameMetaData.ImageStartRow / Image.FrameMetaData.VerticalBinning;
             // Sums are kept in decimal so that large regions do not lose precision before the
@@ -145,7 +145,7 @@ namespace SolbeRio.TestViewModel
             {
                 for (int x = leftBnd; x <= rightBnd; x++)
                 {
-                    px = Image.GetPixel(imageType, x + lanvenoProCameraManager.DisplayCamera.PreDummyPixelNum, y + Image.FrameMetaData.PreDummyRows);
+                    px = Image.GetPixel(imageType, x + fliProCameraManager.DisplayCamera.PreDummyPixelNum, y + Image.FrameMetaData.PreDummyRows);
                     pixels++;
                     sum += px;
                     sumSquared += px * px;
@@ -185,7 +185,7 @@ namespace SolbeRio.TestViewModel
         /// includes the trailing dummy rows. Returns true when no result was produced; when either
         /// frame is null it returns false and leaves mean and stddev unchanged.
         /// </summary>
-        private bool ComputeSummed(LanvenoFrame Image1, LanvenoFrame Image2, ref LanvenoRectangle area, ref double mean, ref double stddev, LanvenoFrame.LanvenoImageType imageType)
+        private bool ComputeSummed(FliFrame Image1, FliFrame Image2, ref FliRectangle area, ref double mean, ref double stddev, FliFrame.FliImageType imageType)
         {
             int topBnd, botBnd, leftBnd, rightBnd;
             int px;
@@ -291,8 +291,8 @@ namespace SolbeRio.TestViewModel
                 {
                     // Each sample is the sum of the same position in both frames, so the mean is
                     // roughly twice that of a single frame.
-                    px = Image1.GetPixel(imageType, x + lanvenoProCameraManager.DisplayCamera.PreDummyPixelNum / Image1.FrameMetaData.HorizontalBinning, y + Image1.FrameMetaData.PreDummyRows / Image1.FrameMetaData.VerticalBinning) +
-                        Image2.GetPixel(imageType, x + lanvenoProCameraManager.DisplayCamera.PreDummyPixelNum / Image2.FrameMetaData.HorizontalBinning, y + Image2.FrameMetaData.PreDummyRows / Image2.FrameMetaData.VerticalBinning);
+                    px = Image1.GetPixel(imageType, x + fliProCameraManager.DisplayCamera.PreDummyPixelNum / Image1.FrameMetaData.HorizontalBinning, y + Image1.FrameMetaData.PreDummyRows / Image1.FrameMetaData.VerticalBinning) +
+                        Image2.GetPixel(imageType, x + fliProCameraManager.DisplayCamera.PreDummyPixelNum / Image2.FrameMetaData.HorizontalBinning, y + Image2.FrameMetaData.PreDummyRows / Image2.FrameMetaData.VerticalBinning);
                     pixels++;
                     sum += px;
                     // The square is widened to decimal before multiplying, so it does not overflow
@@ -329,7 +329,7 @@ namespace SolbeRio.TestViewModel
         /// edges are further limited to the array size. Returns true when no result was produced
         /// and false when the frame is null.
         /// </summary>
-        private bool Compute(LanvenoFrame Image, double[,] PixelArray, ref LanvenoRectangle area, ref double mean, ref double stddev)
+        private bool Compute(FliFrame Image, double[,] PixelArray, ref FliRectangle area, ref double mean, ref double stddev)
         {
             if (Image == null)
             {
@@ -595,7 +595,7 @@ namespace SolbeRio.TestViewModel
         /// Bounding box of all regions. An empty list returns (100000, 100000, 0, 0), which is an
         /// inverted rectangle.
         /// </summary>
-        private LanvenoRectangle GetAreaFromRegionList(List<LanvenoRectangle> fileRegions)
+        private FliRectangle GetAreaFromRegionList(List<FliRectangle> fileRegions)
         {
             int minX = 100000, minY = 100000, maxX = 0, maxY = 0;
             for (int i = 0; i < fileRegions.Count; i++)
@@ -617,7 +617,7 @@ namespace SolbeRio.TestViewModel
                     maxY = fileRegions[i].LR.Y;
                 }
             }
-            return (new LanvenoRectangle(minX, minY, maxX, maxY));
+            return (new FliRectangle(minX, minY, maxX, maxY));
         }
 
         /// <summary>
@@ -625,9 +625,9 @@ namespace SolbeRio.TestViewModel
         /// Returns an empty list when no file is set or when the user chooses to continue without
         /// regions. Returns null to signal cancel or bad data.
         /// </summary>
-        private List<LanvenoRectangle> GetRegionFileData(uint hBin = 1, uint vBin = 1)
+        private List<FliRectangle> GetRegionFileData(uint hBin = 1, uint vBin = 1)
         {
-            List<LanvenoRectangle> regionList = new List<LanvenoRectangle>();
+            List<FliRectangle> regionList = new List<FliRectangle>();
             if (!string.IsNullOrEmpty(RegionDefinitionFile))
             {
                 CSVClass regionCSV = new CSVClass();
@@ -662,7 +662,7 @@ namespace SolbeRio.TestViewModel
                         int y = Convert.ToInt32(textY0);
                         int w = Convert.ToInt32(textX1);
                         int h = Convert.ToInt32(textY1);
-                        if (lanvenoProCameraManager.ActiveCamera.DeviceType == (int)DrataNo.LanvenoPro.FPRODEVICETYPE.FPRO02_KAF0400STD_RGB)
+                        if (fliProCameraManager.ActiveCamera.DeviceType == (int)DrataNo.FliPro.FPRODEVICETYPE.FPRO02_KAF0400STD_RGB)
                         {
                             // For this camera type, the region's bottom is moved so the row span
                             // becomes a whole number of 8-row blocks. Example: y 10, h 20 gives
@@ -674,7 +674,7 @@ namespace SolbeRio.TestViewModel
                         y = (int)(Math.Ceiling((double)y / vBin));
                         w = (int)(Math.Ceiling((double)w / hBin));
                         h = (int)(Math.Ceiling((double)h / vBin));
-                        LanvenoRectangle singleRegion = new LanvenoRectangle(x, y, w, h);
+                        FliRectangle singleRegion = new FliRectangle(x, y, w, h);
                         regionList.Add(singleRegion);
                     }
                     catch

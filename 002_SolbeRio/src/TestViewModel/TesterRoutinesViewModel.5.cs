@@ -20,7 +20,7 @@ namespace SolbeRio.TestViewModel
         /// <param name="lowStartRow">Output. The row where the low gain image starts.</param>
         /// <param name="highStartRow">Output. The row where the high gain image starts.</param>
         /// <returns>Returns the CSV class of the newly created file.</returns>
-        private CSVLibrary.CSVClass OpenRatioCSVFile(ref string fileName, DrataNo.LanvenoFrame frame1, DrataNo.LanvenoFrame frame2, ref int lowStartRow, ref int highStartRow)
+        private CSVLibrary.CSVClass OpenRatioCSVFile(ref string fileName, DrataNo.FliFrame frame1, DrataNo.FliFrame frame2, ref int lowStartRow, ref int highStartRow)
         {
             CSVLibrary.CSVClass csvClass = new CSVLibrary.CSVClass();
 
@@ -85,7 +85,7 @@ namespace SolbeRio.TestViewModel
                 col = csvClass.AddColumn();
             }
 
-            if (frame1.GetPixelArray(DrataNo.LanvenoFrame.LanvenoImageType.RawLowGainImage) != null)
+            if (frame1.GetPixelArray(DrataNo.FliFrame.FliImageType.RawLowGainImage) != null)
             {
                 row = csvClass.AddRow();
 
@@ -95,7 +95,7 @@ namespace SolbeRio.TestViewModel
                 lowStartRow = SetupGridHeader(csvClass);
             }
 
-            if (frame1.GetPixelArray(DrataNo.LanvenoFrame.LanvenoImageType.RawLowGainImage) != null)
+            if (frame1.GetPixelArray(DrataNo.FliFrame.FliImageType.RawLowGainImage) != null)
             {
                 row = csvClass.AddRow();
 
@@ -140,7 +140,7 @@ namespace SolbeRio.TestViewModel
             return firstRow;
         }
 
-        private bool ValidFiles(DrataNo.LanvenoFrame prnuFrame1, DrataNo.LanvenoFrame prnuFrame2)
+        private bool ValidFiles(DrataNo.FliFrame prnuFrame1, DrataNo.FliFrame prnuFrame2)
         {
             // Both frames must match in size, and each must be at least as wide and tall as the
             // selected region (inclusive bounds, so +1).
@@ -365,7 +365,7 @@ namespace SolbeRio.TestViewModel
         /// <param name="newFrame">The frame to extract the pixel data from.</param>
         /// <param name="highImage">The high gain image array. Can be null.</param>
         /// <param name="lowImage">The low or high gain depending on if only high gain images are captured.</param>
-        private void AddFrameToCSV(DrataNo.LanvenoFrame newFrame, double[] highImage, double[] lowImage)
+        private void AddFrameToCSV(DrataNo.FliFrame newFrame, double[] highImage, double[] lowImage)
         {
             CSVLibrary.CSVClass csvClass = null;
 
@@ -498,13 +498,13 @@ namespace SolbeRio.TestViewModel
                 {
                     // Region coordinates are absolute sensor positions, so the frame's start
                     // column and row are subtracted to index the image.
-                    pixelValue = (int)newFrame.GetPixel(DrataNo.LanvenoFrame.LanvenoImageType.RawLowGainImage,
+                    pixelValue = (int)newFrame.GetPixel(DrataNo.FliFrame.FliImageType.RawLowGainImage,
                         x - newFrame.FrameMetaData.ImageStartColumn, y - newFrame.FrameMetaData.ImageStartRow);
                     csvClass.PutData(row, column, pixelValue.ToString());
 
                     if (highImage != null)
                     {
-                        pixelValue = (int)newFrame.GetPixel(DrataNo.LanvenoFrame.LanvenoImageType.RawHighGainImage,
+                        pixelValue = (int)newFrame.GetPixel(DrataNo.FliFrame.FliImageType.RawHighGainImage,
                         x - newFrame.FrameMetaData.ImageStartColumn, y - newFrame.FrameMetaData.ImageStartRow);
                         csvClass.PutData(row2, column, pixelValue.ToString());
                     }
@@ -549,10 +549,10 @@ namespace SolbeRio.TestViewModel
             bool missedFile = false;
             string missedFiles = "The following files were invalid and could not be used:\n";
 
-            lanvenoProCameraManager.ActiveCamera.FrameCountType = (DrataNo.LanvenoPro.LanvenoFrameCount.Single);
-            lanvenoProCameraManager.StatusProgressInitialize(true);
+            fliProCameraManager.ActiveCamera.FrameCountType = (DrataNo.FliPro.FliFrameCount.Single);
+            fliProCameraManager.StatusProgressInitialize(true);
 
-            lanvenoProCameraManager.SetStatusProgress(fileNames.Count());
+            fliProCameraManager.SetStatusProgress(fileNames.Count());
 
             // An empty list, or a first entry that is empty (as Split gives for an empty string),
             // produces all-zero arrays at the camera's maximum size. Subtracting zero leaves
@@ -565,8 +565,8 @@ namespace SolbeRio.TestViewModel
                     IdentityMessageRaised = true;
                     if (MessageBox.Show("There were no files given to create the DSNU file.\n"
                         + "The Identity DSNU file will be created with image size w="
-                        + lanvenoProCameraManager.ActiveCamera.MaxImageWidth.ToString() + ", h="
-                        + lanvenoProCameraManager.ActiveCamera.MaxImageHeight.ToString(),
+                        + fliProCameraManager.ActiveCamera.MaxImageWidth.ToString() + ", h="
+                        + fliProCameraManager.ActiveCamera.MaxImageHeight.ToString(),
                         "Identity DSNU Creation", MessageBoxButton.OKCancel, MessageBoxImage.Information, MessageBoxResult.OK,
                         MessageBoxOptions.DefaultDesktopOnly) == MessageBoxResult.Cancel)
                     {
@@ -574,10 +574,10 @@ namespace SolbeRio.TestViewModel
                     }
                 }
 
-                highImage = new double[lanvenoProCameraManager.ActiveCamera.MaxImageWidth * lanvenoProCameraManager.ActiveCamera.MaxImageHeight];
+                highImage = new double[fliProCameraManager.ActiveCamera.MaxImageWidth * fliProCameraManager.ActiveCamera.MaxImageHeight];
                 Array.Clear(highImage, 0, highImage.Length);
 
-                lowImage = new double[lanvenoProCameraManager.ActiveCamera.MaxImageWidth * lanvenoProCameraManager.ActiveCamera.MaxImageHeight];
+                lowImage = new double[fliProCameraManager.ActiveCamera.MaxImageWidth * fliProCameraManager.ActiveCamera.MaxImageHeight];
                 Array.Clear(lowImage, 0, lowImage.Length);
 
                 return;
@@ -588,11 +588,11 @@ namespace SolbeRio.TestViewModel
             {
                 try
                 {
-                    DrataNo.LanvenoFrame tempFrame = GetFileFrame(fileName);
+                    DrataNo.FliFrame tempFrame = GetFileFrame(fileName);
 
                     if (RoutineAborted)
                     {
-                        lanvenoProCameraManager.StatusProgressFinished();
+                        fliProCameraManager.StatusProgressFinished();
                         return;
                     }
 
@@ -604,14 +604,14 @@ namespace SolbeRio.TestViewModel
                     }
 
                     // setup the image size properties based on the loaded frame
-                    if (lanvenoProCameraManager.ActiveCamera.DeviceType == DrataNo.LanvenoCameraDevice.FdiDevice.FdHamamatsu)
+                    if (fliProCameraManager.ActiveCamera.DeviceType == DrataNo.FliCameraDevice.FdiDevice.FdHamamatsu)
                     {
-                        lanvenoProCameraManager.ActiveCamera.MaxImageWidth = tempFrame.FrameMetaData.HorizontalPixels;
-                        lanvenoProCameraManager.ActiveCamera.MaxImageHeight = tempFrame.FrameMetaData.VerticalPixels;
+                        fliProCameraManager.ActiveCamera.MaxImageWidth = tempFrame.FrameMetaData.HorizontalPixels;
+                        fliProCameraManager.ActiveCamera.MaxImageHeight = tempFrame.FrameMetaData.VerticalPixels;
                     }
 
-                    highTempImage = tempFrame.GetPixelArray(DrataNo.LanvenoFrame.LanvenoImageType.RawHighGainImage);
-                    lowTempImage = tempFrame.GetPixelArray(DrataNo.LanvenoFrame.LanvenoImageType.RawLowGainImage);
+                    highTempImage = tempFrame.GetPixelArray(DrataNo.FliFrame.FliImageType.RawHighGainImage);
+                    lowTempImage = tempFrame.GetPixelArray(DrataNo.FliFrame.FliImageType.RawLowGainImage);
 
                     if (highTempImage != null)
                     {
@@ -644,7 +644,7 @@ namespace SolbeRio.TestViewModel
                             // The first accepted frame is kept as the metadata source for the
                             // corrected frame. A low-gain first allocation overwrites it with the
                             // same frame.
-                            savedLanvenoFrame = tempFrame;
+                            savedFliFrame = tempFrame;
                         }
                     }
 
@@ -672,7 +672,7 @@ namespace SolbeRio.TestViewModel
                             lowImage = new double[lowTempImage.Length];
                             Array.Clear(lowImage, 0, lowImage.Length);
 
-                            savedLanvenoFrame = tempFrame;
+                            savedFliFrame = tempFrame;
                         }
                     }
 
@@ -688,14 +688,14 @@ namespace SolbeRio.TestViewModel
                         }
                     }
 
-                    lanvenoProCameraManager.StatusProgressIncrement(true);
+                    fliProCameraManager.StatusProgressIncrement(true);
                     validFrames++;
                 }
                 catch (Exception ex)
                 {
                     MessageBox.Show("Error opening file:\n" + fileName + "\n\nError: " + ex.Message, "File Open Error",
                         MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.OK, MessageBoxOptions.DefaultDesktopOnly);
-                    lanvenoProCameraManager.StatusProgressFinished();
+                    fliProCameraManager.StatusProgressFinished();
                     return;
                 }
             }
@@ -746,10 +746,10 @@ namespace SolbeRio.TestViewModel
             }
 
             routineActive = true;
-            lanvenoProCameraManager.PublishStatus("Calculating Frames ... ", false);
+            fliProCameraManager.PublishStatus("Calculating Frames ... ", false);
 
             IdentityMessageRaised = false;
-            savedLanvenoFrame = null;
+            savedFliFrame = null;
 
             string[] fileNames;
 
@@ -768,7 +768,7 @@ namespace SolbeRio.TestViewModel
                 LowDSNUDummyArray = null;
                 LowPRNUDummyArray = null;
                 routineActive = false;
-                lanvenoProCameraManager.PublishStatus("Cancelled.", true);
+                fliProCameraManager.PublishStatus("Cancelled.", true);
                 return;
             }
 
@@ -790,7 +790,7 @@ namespace SolbeRio.TestViewModel
                     LowDSNUDummyArray = null;
                     LowPRNUDummyArray = null;
                     routineActive = false;
-                    lanvenoProCameraManager.PublishStatus("Cancelled.", true);
+                    fliProCameraManager.PublishStatus("Cancelled.", true);
                     return;
                 }
             }
@@ -811,7 +811,7 @@ namespace SolbeRio.TestViewModel
                 LowDSNUDummyArray = null;
                 LowPRNUDummyArray = null;
                 routineActive = false;
-                lanvenoProCameraManager.PublishStatus("Cancelled.", true);
+                fliProCameraManager.PublishStatus("Cancelled.", true);
                 return;
             }
 
@@ -827,10 +827,10 @@ namespace SolbeRio.TestViewModel
             // example, ImageStartRow 4 with 2048 HorizontalPixels gives an offset of 8192.
             if (numFPNPixels != numPixelsInImage)
             {
-                // This relies on savedLanvenoFrame being set by the last averaging call. That
+                // This relies on savedFliFrame being set by the last averaging call. That
                 // call only runs here once the image files gave at least one array.
-                firstRowIndex = savedLanvenoFrame.FrameMetaData.ImageStartRow *
-                    savedLanvenoFrame.FrameMetaData.HorizontalPixels;
+                firstRowIndex = savedFliFrame.FrameMetaData.ImageStartRow *
+                    savedFliFrame.FrameMetaData.HorizontalPixels;
             }
 
             for (int i = 0; i < numFPNPixels; i++)
@@ -878,25 +878,25 @@ namespace SolbeRio.TestViewModel
 
 
             // No frame was loaded from a file, so a blank frame supplies the metadata to copy.
-            if (savedLanvenoFrame == null)
+            if (savedFliFrame == null)
             {
                 // there were no Dark images so make an empty frame to work with
-                savedLanvenoFrame = MakeEmptyFrame();
+                savedFliFrame = MakeEmptyFrame();
             }
 
-            // Works on a copy so that savedLanvenoFrame keeps its original metadata for the field
+            // Works on a copy so that savedFliFrame keeps its original metadata for the field
             // copies below.
-            DrataNo.LanvenoFrame newFrame = savedLanvenoFrame.CopyToNewFrame();
-            DrataNo.LanvenoProCamera tempCamera = lanvenoProCameraManager.GetLanvenoProCamera(newFrame.CameraID);
+            DrataNo.FliFrame newFrame = savedFliFrame.CopyToNewFrame();
+            DrataNo.FliProCamera tempCamera = fliProCameraManager.GetFliProCamera(newFrame.CameraID);
             newFrame.ClearPostProcessingArrays();
 
             // The manager's own reference subtraction and flat-field settings are saved and turned
             // off. This keeps processing of the queued frame from correcting it a second time.
             // They are restored after the wait below.
-            bool subtractReferenceFiles = lanvenoProCameraManager.SubtractReferenceFiles;
-            bool applyFlatFieldCorrection = lanvenoProCameraManager.ApplyFlatFieldCorrection;
-            lanvenoProCameraManager.SubtractReferenceFiles = false;
-            lanvenoProCameraManager.ApplyFlatFieldCorrection = false;
+            bool subtractReferenceFiles = fliProCameraManager.SubtractReferenceFiles;
+            bool applyFlatFieldCorrection = fliProCameraManager.ApplyFlatFieldCorrection;
+            fliProCameraManager.SubtractReferenceFiles = false;
+            fliProCameraManager.ApplyFlatFieldCorrection = false;
 
             newFrame.LowGainImageStatistics = new DrataNo.ImageStatistics();
             if (newFrame.HighGainImageStatistics == null)
@@ -916,16 +916,16 @@ namespace SolbeRio.TestViewModel
             // Frame number carries the count of averaged image frames, set by the last averaging
             // call.
             newFrame.FrameMetaData.FrameNumber = StackFrameCount;
-            newFrame.FrameMetaData.HorizontalBinning = lanvenoProCameraManager.ActiveCamera.UseSoftwareBinning ? 1 : (int)lanvenoProCameraManager.ActiveCamera.HBin;
-            newFrame.FrameMetaData.VerticalBinning = lanvenoProCameraManager.ActiveCamera.UseSoftwareBinning ? 1 : (int)lanvenoProCameraManager.ActiveCamera.VBin;
-            newFrame.FrameMetaData.HighGain = lanvenoProCameraManager.ActiveCamera.GetMetadataIndexFromGainIndex(lanvenoProCameraManager.ActiveCamera.HighGainTable, lanvenoProCameraManager.ActiveCamera.HighGainIndex);
-            newFrame.FrameMetaData.LowGain = lanvenoProCameraManager.ActiveCamera.GetMetadataIndexFromGainIndex(lanvenoProCameraManager.ActiveCamera.LowGainTable, lanvenoProCameraManager.ActiveCamera.LowGainIndex);
+            newFrame.FrameMetaData.HorizontalBinning = fliProCameraManager.ActiveCamera.UseSoftwareBinning ? 1 : (int)fliProCameraManager.ActiveCamera.HBin;
+            newFrame.FrameMetaData.VerticalBinning = fliProCameraManager.ActiveCamera.UseSoftwareBinning ? 1 : (int)fliProCameraManager.ActiveCamera.VBin;
+            newFrame.FrameMetaData.HighGain = fliProCameraManager.ActiveCamera.GetMetadataIndexFromGainIndex(fliProCameraManager.ActiveCamera.HighGainTable, fliProCameraManager.ActiveCamera.HighGainIndex);
+            newFrame.FrameMetaData.LowGain = fliProCameraManager.ActiveCamera.GetMetadataIndexFromGainIndex(fliProCameraManager.ActiveCamera.LowGainTable, fliProCameraManager.ActiveCamera.LowGainIndex);
             newFrame.FrameMetaData.HorizontalPixels = newFrame.FrameAreaWHTotal.W;
-            newFrame.FrameMetaData.ImageStartColumn = savedLanvenoFrame.FrameMetaData.ImageStartColumn;
-            newFrame.FrameMetaData.ImageStartColumnOriginal = savedLanvenoFrame.FrameMetaData.ImageStartColumnOriginal;
-            newFrame.FrameMetaData.ImageStartRow = savedLanvenoFrame.FrameMetaData.ImageStartRow;
-            newFrame.FrameMetaData.ImageStopColumn = savedLanvenoFrame.FrameMetaData.ImageStopColumn;
-            newFrame.FrameMetaData.ImageStopRow = savedLanvenoFrame.FrameMetaData.ImageStopRow;
+            newFrame.FrameMetaData.ImageStartColumn = savedFliFrame.FrameMetaData.ImageStartColumn;
+            newFrame.FrameMetaData.ImageStartColumnOriginal = savedFliFrame.FrameMetaData.ImageStartColumnOriginal;
+            newFrame.FrameMetaData.ImageStartRow = savedFliFrame.FrameMetaData.ImageStartRow;
+            newFrame.FrameMetaData.ImageStopColumn = savedFliFrame.FrameMetaData.ImageStopColumn;
+            newFrame.FrameMetaData.ImageStopRow = savedFliFrame.FrameMetaData.ImageStopRow;
             newFrame.UnscrambleImage = false;
             newFrame.UnscrambleImageBandWidth = 0;
             newFrame.IsTestFrame = true;
@@ -948,12 +948,12 @@ namespace SolbeRio.TestViewModel
             DiagSubroutine = "FPNFrameCalculate";
             // When the camera does not write to disk, the stack-image write is marked complete up
             // front.
-            WriteStackImageComplete = !lanvenoProCameraManager.ActiveCamera.WriteToDiskEnabled;
-            lanvenoProCameraManager.SetActiveCamera(newFrame.CameraID);
+            WriteStackImageComplete = !fliProCameraManager.ActiveCamera.WriteToDiskEnabled;
+            fliProCameraManager.SetActiveCamera(newFrame.CameraID);
             FrameQueue.InsertFrame(newFrame);
 
-            DrataNo.LanvenoFrame outFrame = null;
-            DrataNo.LanvenoFrame priorFrame = null;
+            DrataNo.FliFrame outFrame = null;
+            DrataNo.FliFrame priorFrame = null;
 
             // Polls the camera until it hands back a frame, sleeping between tries while the
             // returned frame is null or not the one just queued. The previous result is passed
@@ -984,19 +984,19 @@ namespace SolbeRio.TestViewModel
 
             // Restores the settings saved before queueing. This runs after both the normal and the
             // aborted wait.
-            lanvenoProCameraManager.SubtractReferenceFiles = subtractReferenceFiles;
-            lanvenoProCameraManager.ApplyFlatFieldCorrection = applyFlatFieldCorrection;
+            fliProCameraManager.SubtractReferenceFiles = subtractReferenceFiles;
+            fliProCameraManager.ApplyFlatFieldCorrection = applyFlatFieldCorrection;
 
-            lanvenoProCameraManager.PublishStatus("Done", true);
+            fliProCameraManager.PublishStatus("Done", true);
 
             routineActive = false;
 
             // Reports completion as successful only when the active camera was not aborted, then
             // restarts background frame parsing.
-            lanvenoProCameraManager.OnActiveJobCompleteAction(
-                new DrataNo.LanvenoProCameraManager.ActiveJobCompleteEventArgs((!lanvenoProCameraManager.ActiveCamera.IsAborted), null));
-            lanvenoProCameraManager.ActiveCamera.StartBackgroundFrameParsing(DrataNo.LanvenoProCamera.PurgeActionEnum.SolicitedStopSequence);
-            lanvenoProCameraManager.PublishStatus(status, true);
+            fliProCameraManager.OnActiveJobCompleteAction(
+                new DrataNo.FliProCameraManager.ActiveJobCompleteEventArgs((!fliProCameraManager.ActiveCamera.IsAborted), null));
+            fliProCameraManager.ActiveCamera.StartBackgroundFrameParsing(DrataNo.FliProCamera.PurgeActionEnum.SolicitedStopSequence);
+            fliProCameraManager.PublishStatus(status, true);
         }
 
         #endregion // FPN Calculation

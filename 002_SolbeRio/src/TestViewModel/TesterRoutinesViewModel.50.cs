@@ -16,20 +16,20 @@ namespace SolbeRio.TestViewModel
     {
       // These are copied from cpvm one property at a time. The first six go to ActiveCamera and
       // the rest go to DisplayCamera.
-      lanvenoProCameraManager.ActiveCamera.ADUsPerElectron = cpvm.ADUsPerElectron;
-      lanvenoProCameraManager.ActiveCamera.MergeOverride = cpvm.MergeOverride;
-      lanvenoProCameraManager.ActiveCamera.CorrectHistogram = cpvm.CorrectHistogram;
-      lanvenoProCameraManager.ActiveCamera.GainRatio = cpvm.GainRatio;
-      lanvenoProCameraManager.ActiveCamera.LineOffset = cpvm.LineOffset;
-      lanvenoProCameraManager.ActiveCamera.HighLowThreshold = cpvm.HighLowThreshold;
-      lanvenoProCameraManager.DisplayCamera.Temperature1 = cpvm.Temperature1;
-      lanvenoProCameraManager.DisplayCamera.Temperature2 = cpvm.Temperature2;
-      lanvenoProCameraManager.DisplayCamera.Temperature3 = cpvm.Temperature3;
-      lanvenoProCameraManager.DisplayCamera.LineOffset1 = cpvm.LineOffset1;
-      lanvenoProCameraManager.DisplayCamera.LineOffset2 = cpvm.LineOffset2;
-      lanvenoProCameraManager.DisplayCamera.LineOffset3 = cpvm.LineOffset3;
-      lanvenoProCameraManager.DisplayCamera.ActiveElectronsPerCountLow = cpvm.ActiveElectronsPerCountLow;
-      lanvenoProCameraManager.DisplayCamera.ActiveElectronsPerCountHigh = cpvm.ActiveElectronsPerCountHigh;
+      fliProCameraManager.ActiveCamera.ADUsPerElectron = cpvm.ADUsPerElectron;
+      fliProCameraManager.ActiveCamera.MergeOverride = cpvm.MergeOverride;
+      fliProCameraManager.ActiveCamera.CorrectHistogram = cpvm.CorrectHistogram;
+      fliProCameraManager.ActiveCamera.GainRatio = cpvm.GainRatio;
+      fliProCameraManager.ActiveCamera.LineOffset = cpvm.LineOffset;
+      fliProCameraManager.ActiveCamera.HighLowThreshold = cpvm.HighLowThreshold;
+      fliProCameraManager.DisplayCamera.Temperature1 = cpvm.Temperature1;
+      fliProCameraManager.DisplayCamera.Temperature2 = cpvm.Temperature2;
+      fliProCameraManager.DisplayCamera.Temperature3 = cpvm.Temperature3;
+      fliProCameraManager.DisplayCamera.LineOffset1 = cpvm.LineOffset1;
+      fliProCameraManager.DisplayCamera.LineOffset2 = cpvm.LineOffset2;
+      fliProCameraManager.DisplayCamera.LineOffset3 = cpvm.LineOffset3;
+      fliProCameraManager.DisplayCamera.ActiveElectronsPerCountLow = cpvm.ActiveElectronsPerCountLow;
+      fliProCameraManager.DisplayCamera.ActiveElectronsPerCountHigh = cpvm.ActiveElectronsPerCountHigh;
     }
 
     public event EventHandler<EventArgs> VisibilityChangeAction;
@@ -44,8 +44,8 @@ namespace SolbeRio.TestViewModel
 
     public void ScrambleFrame()
     {
-      //Overdrive the LanvenoFrame based on the format expected by the hardware (attempts to create an image frame from a scrambled frame)
-      LanvenoFrame frame = lanvenoProCameraManager.ActiveCamera.GetLatestFrame();
+      //Overdrive the FliFrame based on the format expected by the hardware (attempts to create an image frame from a scrambled frame)
+      FliFrame frame = fliProCameraManager.ActiveCamera.GetLatestFrame();
       if (frame == null)
       {
         MessageBox.Show("There are no frames in the selected Camera.", "Warning", MessageBoxButton.OK, MessageBoxImage.Exclamation, MessageBoxResult.OK, MessageBoxOptions.DefaultDesktopOnly);
@@ -54,13 +54,13 @@ namespace SolbeRio.TestViewModel
         goto FinishUp;
       }
 
-      LanvenoFrame scrambledFrame = new LanvenoFrame(lanvenoProCameraManager.ActiveCamera);
+      FliFrame scrambledFrame = new FliFrame(fliProCameraManager.ActiveCamera);
 
       // Two bytes per pixel, because the frame is built at 16 bits per pixel. For example, a 2048
       // x 2048 total area gives 8,388,608 bytes.
       int dummyPixelLength = frame.FrameAreaWHTotal.W * 2 * frame.FrameAreaWHTotal.H;
 
-      lanvenoProCameraManager.PublishStatus("Scramble Frame in progress ... ", false);
+      fliProCameraManager.PublishStatus("Scramble Frame in progress ... ", false);
 
       scrambledFrame.CameraID = frame.CameraID;
       scrambledFrame.BitsPerPixel = 16;
@@ -72,10 +72,10 @@ namespace SolbeRio.TestViewModel
       scrambledFrame.FrameMetaData.DataPixelBitDepth = 16;
       // With software binning, the hardware delivered unbinned data, so the metadata reports 1.
       // Otherwise it reports the camera's hardware binning.
-      scrambledFrame.FrameMetaData.HorizontalBinning = (int)(lanvenoProCameraManager.ActiveCamera.UseSoftwareBinning ? 1 : lanvenoProCameraManager.ActiveCamera.HBin);
-      scrambledFrame.FrameMetaData.VerticalBinning = (int)(lanvenoProCameraManager.ActiveCamera.UseSoftwareBinning ? 1 : lanvenoProCameraManager.ActiveCamera.VBin);
-      scrambledFrame.FrameMetaData.HighGain = lanvenoProCameraManager.ActiveCamera.GetMetadataIndexFromGainIndex(lanvenoProCameraManager.ActiveCamera.HighGainTable, lanvenoProCameraManager.ActiveCamera.HighGainIndex);
-      scrambledFrame.FrameMetaData.LowGain = lanvenoProCameraManager.ActiveCamera.GetMetadataIndexFromGainIndex(lanvenoProCameraManager.ActiveCamera.LowGainTable, lanvenoProCameraManager.ActiveCamera.LowGainIndex);
+      scrambledFrame.FrameMetaData.HorizontalBinning = (int)(fliProCameraManager.ActiveCamera.UseSoftwareBinning ? 1 : fliProCameraManager.ActiveCamera.HBin);
+      scrambledFrame.FrameMetaData.VerticalBinning = (int)(fliProCameraManager.ActiveCamera.UseSoftwareBinning ? 1 : fliProCameraManager.ActiveCamera.VBin);
+      scrambledFrame.FrameMetaData.HighGain = fliProCameraManager.ActiveCamera.GetMetadataIndexFromGainIndex(fliProCameraManager.ActiveCamera.HighGainTable, fliProCameraManager.ActiveCamera.HighGainIndex);
+      scrambledFrame.FrameMetaData.LowGain = fliProCameraManager.ActiveCamera.GetMetadataIndexFromGainIndex(fliProCameraManager.ActiveCamera.LowGainTable, fliProCameraManager.ActiveCamera.LowGainIndex);
       // The raw buffer layout is the metadata, then the low-gain pixels, then the high-gain pixels
       // in HDR mode only. That is why HDR adds a second pixel block of the same size.
       scrambledFrame.RawDataLength = (uint)(dummyPixelLength + scrambledFrame.FrameMetaData.MetadataLength);
@@ -105,14 +105,14 @@ namespace SolbeRio.TestViewModel
       }
 
       // LastFrameQueued is set before the frame is inserted into the queue.
-      lanvenoProCameraManager.ActiveCamera.LastFrameQueued = scrambledFrame;
+      fliProCameraManager.ActiveCamera.LastFrameQueued = scrambledFrame;
       this.DiagSubroutine = "Final";
       FrameQueue.InsertFrame(scrambledFrame);
-      lanvenoProCameraManager.PublishStatus("Done", true);
+      fliProCameraManager.PublishStatus("Done", true);
 
     FinishUp:
 
-      lanvenoProCameraManager.OnActiveJobCompleteAction(new LanvenoProCameraManager.ActiveJobCompleteEventArgs(!lanvenoProCameraManager.ActiveCamera.IsAborted, null));
+      fliProCameraManager.OnActiveJobCompleteAction(new FliProCameraManager.ActiveJobCompleteEventArgs(!fliProCameraManager.ActiveCamera.IsAborted, null));
     }
 
     public bool NoSensorAvailable
@@ -131,7 +131,7 @@ namespace SolbeRio.TestViewModel
     {
 
       // Only for testing purposes on systems that don't have a sensor attached.
-      if (lanvenoProCameraManager.ValidCameraActive(true))
+      if (fliProCameraManager.ValidCameraActive(true))
       {
 
         // Get from FPGA
@@ -144,7 +144,7 @@ namespace SolbeRio.TestViewModel
         theCommand[0] = (byte)((DeviceID_Enum.I2C_DEVICE_ID_FPGA.GetHashCode() << 1) | 1);
         theCommand[1] = (byte)(DEVICE_FPGA_ADDRESS);
         numberOfDataBytes = 2;
-        byte[] result = lanvenoProCameraManager.ActiveCamera.SendRecvRaw(theCommand, numberOfDataBytes);
+        byte[] result = fliProCameraManager.ActiveCamera.SendRecvRaw(theCommand, numberOfDataBytes);
 
         // Index 3 is the byte that holds the control bit, so at least 4 bytes are needed before it
         // can be modified.
@@ -169,7 +169,7 @@ namespace SolbeRio.TestViewModel
           // result makes BlockCopy throw.
           Buffer.BlockCopy(result, 0, theCommand, 2, result.Length);
           numberOfDataBytes = 2 + result.Length;
-          lanvenoProCameraManager.ActiveCamera.SendRaw(theCommand, numberOfDataBytes);
+          fliProCameraManager.ActiveCamera.SendRaw(theCommand, numberOfDataBytes);
 
           if (this.NoSensorAvailable)
             MessageBox.Show("Success! No Sensor Test has been Activated", "Success", MessageBoxButton.OK, MessageBoxImage.Information, MessageBoxResult.OK, MessageBoxOptions.DefaultDesktopOnly);
@@ -184,7 +184,7 @@ namespace SolbeRio.TestViewModel
 
       // The job-complete event is raised whether or not a valid camera was active or the read
       // succeeded.
-      lanvenoProCameraManager.OnActiveJobCompleteAction(new LanvenoProCameraManager.ActiveJobCompleteEventArgs(!lanvenoProCameraManager.ActiveCamera.IsAborted, null));
+      fliProCameraManager.OnActiveJobCompleteAction(new FliProCameraManager.ActiveJobCompleteEventArgs(!fliProCameraManager.ActiveCamera.IsAborted, null));
 
     }
 
@@ -543,7 +543,7 @@ namespace SolbeRio.TestViewModel
 
       UInt64 DataValue = 0;
 
-      if (lanvenoProCameraManager.ValidCameraActive(true))
+      if (fliProCameraManager.ValidCameraActive(true))
       {
         if (string.IsNullOrEmpty(Cobalt230xROIMaskBlockText))
         {
@@ -551,7 +551,7 @@ namespace SolbeRio.TestViewModel
           return;
         }
 
-        lanvenoProCameraManager.PublishStatus("Colbalt 230x ROI ... ", false);
+        fliProCameraManager.PublishStatus("Colbalt 230x ROI ... ", false);
 
         // Reset 
         WriteRegister(DeviceIDEnum, CFG_HOST_ADDR, 0x2);
@@ -563,7 +563,7 @@ namespace SolbeRio.TestViewModel
         if ((DataValue & 0x4) == 0x4)
         {
           MessageBox.Show("An Error occured when trying to Reset the FIFO.", "ERROR RESETTING FIFO", MessageBoxButton.OK, MessageBoxImage.Hand, MessageBoxResult.OK, MessageBoxOptions.DefaultDesktopOnly);
-          lanvenoProCameraManager.PublishStatus("Error.", true);
+          fliProCameraManager.PublishStatus("Error.", true);
           return;
         }
 
@@ -585,7 +585,7 @@ namespace SolbeRio.TestViewModel
             catch (Exception ex)
             {
               MessageBox.Show("Error encountered converting Data to mask: " + parseResult[line] + "\n\nError: " + ex.Message, "Warning", MessageBoxButton.OK, MessageBoxImage.Exclamation, MessageBoxResult.OK, MessageBoxOptions.DefaultDesktopOnly);
-              lanvenoProCameraManager.PublishStatus("Error.", true);
+              fliProCameraManager.PublishStatus("Error.", true);
               return;
             }
 
@@ -597,7 +597,7 @@ namespace SolbeRio.TestViewModel
           if ((DataValue & 0x4) == 0x4)
           {
             MessageBox.Show("An Error occured Writing the mask list the FIFO.", "ERROR WRITING TO FIFO", MessageBoxButton.OK, MessageBoxImage.Hand, MessageBoxResult.OK, MessageBoxOptions.DefaultDesktopOnly);
-            lanvenoProCameraManager.PublishStatus("Error.", true);
+            fliProCameraManager.PublishStatus("Error.", true);
             return;
           }
 
@@ -609,7 +609,7 @@ namespace SolbeRio.TestViewModel
 
           // End
           WriteRegister(DeviceIDEnum, CFG_HOST_ADDR, 0x0);
-          lanvenoProCameraManager.PublishStatus("Done.", true);
+          fliProCameraManager.PublishStatus("Done.", true);
         }
       }
     }
@@ -677,7 +677,7 @@ namespace SolbeRio.TestViewModel
 
     public void ReadRegister()
     {
-      if (lanvenoProCameraManager.ValidCameraActive(true))
+      if (fliProCameraManager.ValidCameraActive(true))
       {
         if (string.IsNullOrEmpty(DeviceAddress))
         {
@@ -749,7 +749,7 @@ namespace SolbeRio.TestViewModel
           numberOfDataBytes = 2;
         }
 
-        byte[] result = lanvenoProCameraManager.ActiveCamera.SendRecvRaw(theCommand, numberOfDataBytes);
+        byte[] result = fliProCameraManager.ActiveCamera.SendRecvRaw(theCommand, numberOfDataBytes);
         if (result == null)
         {
           SetRegisterStatus = "ERROR";
@@ -787,7 +787,7 @@ namespace SolbeRio.TestViewModel
 
       SetRegisterStatus = String.Empty;
 
-      if (lanvenoProCameraManager.ValidCameraActive(true))
+      if (fliProCameraManager.ValidCameraActive(true))
       {
 
         int numberOfDataBytes = 0;
@@ -821,7 +821,7 @@ namespace SolbeRio.TestViewModel
           numberOfDataBytes = 2;
         }
 
-        byte[] result = lanvenoProCameraManager.ActiveCamera.SendRecvRaw(theCommand, numberOfDataBytes);
+        byte[] result = fliProCameraManager.ActiveCamera.SendRecvRaw(theCommand, numberOfDataBytes);
         if (result == null)
         {
           SetRegisterStatus = "ERROR";
@@ -858,7 +858,7 @@ namespace SolbeRio.TestViewModel
     public void ReadRegistersBlock()
     {
       UInt64 dataValue = 0;
-      if (lanvenoProCameraManager.ValidCameraActive(true))
+      if (fliProCameraManager.ValidCameraActive(true))
       {
         RegistersBlockText += "\nCurrent Register Settings (Reg = Value):\n";
         // All 256 one-byte addresses are read in sequence. Each line shows the last value read

@@ -48,8 +48,8 @@ namespace SolbeRio.TestViewModel
             string saveAdditionalInfo = string.Empty;
             string expA = "FileA";
             string expB = "FileB";
-            LanvenoFrame imageA = null;
-            LanvenoFrame imageB = null;
+            FliFrame imageA = null;
+            FliFrame imageB = null;
 
             // Only one run may be active at a time. Every early exit below must clear
             // routineActive, or later calls return here without doing anything.
@@ -60,7 +60,7 @@ namespace SolbeRio.TestViewModel
             }
 
             routineActive = true;
-            lanvenoProCameraManager.PublishStatus("Dark Frame Uniformity ... ", false);
+            fliProCameraManager.PublishStatus("Dark Frame Uniformity ... ", false);
 
             // Entries are split on commas, with each CRLF line break turned into a comma first, so
             // one column number per line and comma lists both work. Any entry that does not parse
@@ -89,7 +89,7 @@ namespace SolbeRio.TestViewModel
                 {
                     MessageBox.Show("A valid File A name must be provided to Use Image Files for Dark Frame Uniformity.");
                     routineActive = false;
-                    lanvenoProCameraManager.PublishStatus("Failed", true);
+                    fliProCameraManager.PublishStatus("Failed", true);
                     return;
                 }
 
@@ -99,7 +99,7 @@ namespace SolbeRio.TestViewModel
                 {
                     MessageBox.Show("Invalid File A name provided.");
                     routineActive = false;
-                    lanvenoProCameraManager.PublishStatus("Failed", true);
+                    fliProCameraManager.PublishStatus("Failed", true);
                     return;
                 }
 
@@ -109,7 +109,7 @@ namespace SolbeRio.TestViewModel
                     {
                         MessageBox.Show("A valid File B name must be provided to Use Image Files for Dark Frame Uniformity.");
                         routineActive = false;
-                        lanvenoProCameraManager.PublishStatus("Failed", true);
+                        fliProCameraManager.PublishStatus("Failed", true);
                         return;
                     }
 
@@ -119,7 +119,7 @@ namespace SolbeRio.TestViewModel
                     {
                         MessageBox.Show("Invalid File B name provided.");
                         routineActive = false;
-                        lanvenoProCameraManager.PublishStatus("Failed", true);
+                        fliProCameraManager.PublishStatus("Failed", true);
                         return;
                     }
 
@@ -129,7 +129,7 @@ namespace SolbeRio.TestViewModel
                     {
                         MessageBox.Show("Both files need to have the same Mode.\nEither both Low Gain or both with High and Low Gain images.");
                         routineActive = false;
-                        lanvenoProCameraManager.PublishStatus("Failed", true);
+                        fliProCameraManager.PublishStatus("Failed", true);
                         return;
                     }
                 }
@@ -137,109 +137,109 @@ namespace SolbeRio.TestViewModel
             else
             {
                 // Save the currently active settings and Get the two images from the camera
-                long exposureTime = lanvenoProCameraManager.ActiveCamera.ExposureTime;
+                long exposureTime = fliProCameraManager.ActiveCamera.ExposureTime;
                 // Saved so the camera can be put back after the grabs. Every failure exit below
                 // restores the same three settings before it returns.
-                LanvenoProCamera.ExposureUnits_Enum exposureDelayUnits = lanvenoProCameraManager.ActiveCamera.ExposureDelayUnits;
-                LanvenoPro.LanvenoFrameType frameType = lanvenoProCameraManager.ActiveCamera.FrameType;
+                FliProCamera.ExposureUnits_Enum exposureDelayUnits = fliProCameraManager.ActiveCamera.ExposureDelayUnits;
+                FliPro.FliFrameType frameType = fliProCameraManager.ActiveCamera.FrameType;
 
                 // Start the work related to the progress bar
-                lanvenoProCameraManager.StatusProgressInitialize(true);
-                lanvenoProCameraManager.SetStatusProgress(2);
+                fliProCameraManager.StatusProgressInitialize(true);
+                fliProCameraManager.SetStatusProgress(2);
 
                 // Use exposure A and get an image
-                lanvenoProCameraManager.ActiveCamera.ExposureTime = ExposureATime;
-                lanvenoProCameraManager.ActiveCamera.ExposureUnits = ExposureAUnits;
+                fliProCameraManager.ActiveCamera.ExposureTime = ExposureATime;
+                fliProCameraManager.ActiveCamera.ExposureUnits = ExposureAUnits;
 
                 // Capture state parameters
-                lanvenoProCameraManager.ActiveCamera.FrameCountType = LanvenoPro.LanvenoFrameCount.Continuous_1;
-                lanvenoProCameraManager.ActiveCamera.FrameType = LanvenoPro.LanvenoFrameType.Normal;
+                fliProCameraManager.ActiveCamera.FrameCountType = FliPro.FliFrameCount.Continuous_1;
+                fliProCameraManager.ActiveCamera.FrameType = FliPro.FliFrameType.Normal;
 
                 expA = GetExposureString(ExposureATime, ExposureAUnits);
 
-                lanvenoProCameraManager.SetStatusProgressTimer(false);
+                fliProCameraManager.SetStatusProgressTimer(false);
 
                 // If the hardware merge setup fails, IsAborted is forced on, so image A is never
                 // grabbed and the abort branch below reports the failure.
-                bool setupValid = lanvenoProCameraManager.ActiveCamera.SetupHardwareMerge();
+                bool setupValid = fliProCameraManager.ActiveCamera.SetupHardwareMerge();
 
-                lanvenoProCameraManager.ActiveCamera.IsAborted = !setupValid;
+                fliProCameraManager.ActiveCamera.IsAborted = !setupValid;
 
-                if (!lanvenoProCameraManager.ActiveCamera.IsAborted)
+                if (!fliProCameraManager.ActiveCamera.IsAborted)
                 {
-                    lanvenoProCameraManager.ActiveCamera.GrabFrame();
-                    if (!lanvenoProCameraManager.ActiveCamera.IsAborted)
+                    fliProCameraManager.ActiveCamera.GrabFrame();
+                    if (!fliProCameraManager.ActiveCamera.IsAborted)
                     {
                         // Capture is asynchronous. The routine waits first for capturing to stop
                         // and then for the last queued frame to be processed before it asks for
                         // the latest frame, because reading any earlier could return a stale frame
                         // or null.
-                        while (lanvenoProCameraManager.ActiveCamera.IsCapturing)     // Wait while capturing images
+                        while (fliProCameraManager.ActiveCamera.IsCapturing)     // Wait while capturing images
                             Thread.Sleep(CONTINUOUS_PROGRESS_BAR_COUNT);
 
-                        while (!lanvenoProCameraManager.ActiveCamera.IsAborted && !lanvenoProCameraManager.ActiveCamera.LastFrameQueued.IsCapturedAndProcessed)     // Wait while capturing images
+                        while (!fliProCameraManager.ActiveCamera.IsAborted && !fliProCameraManager.ActiveCamera.LastFrameQueued.IsCapturedAndProcessed)     // Wait while capturing images
                             Thread.Sleep(CONTINUOUS_PROGRESS_BAR_COUNT);
 
-                        imageA = lanvenoProCameraManager.ActiveCamera.GetLatestFrame();
+                        imageA = fliProCameraManager.ActiveCamera.GetLatestFrame();
                     }
                 }
 
-                if ((lanvenoProCameraManager.ActiveCamera.IsAborted) || (imageA == null))
+                if ((fliProCameraManager.ActiveCamera.IsAborted) || (imageA == null))
                 {
                     MessageBox.Show("Grabbing Image A Failed.");
                     routineActive = false;
-                    lanvenoProCameraManager.PublishStatus("Failed", true);
-                    lanvenoProCameraManager.ActiveCamera.ExposureTime = exposureTime;
-                    lanvenoProCameraManager.ActiveCamera.ExposureDelayUnits = exposureDelayUnits;
-                    lanvenoProCameraManager.ActiveCamera.FrameType = frameType;
-                    lanvenoProCameraManager.StatusProgressFinished();
+                    fliProCameraManager.PublishStatus("Failed", true);
+                    fliProCameraManager.ActiveCamera.ExposureTime = exposureTime;
+                    fliProCameraManager.ActiveCamera.ExposureDelayUnits = exposureDelayUnits;
+                    fliProCameraManager.ActiveCamera.FrameType = frameType;
+                    fliProCameraManager.StatusProgressFinished();
                     return;
                 }
 
                 if (!UseImageAOnlyForDarkFrameUniformity)
                 {
                     // Use the next exposure and get an image
-                    lanvenoProCameraManager.ActiveCamera.ExposureTime = ExposureBTime;
-                    lanvenoProCameraManager.ActiveCamera.ExposureUnits = ExposureBUnits;
+                    fliProCameraManager.ActiveCamera.ExposureTime = ExposureBTime;
+                    fliProCameraManager.ActiveCamera.ExposureUnits = ExposureBUnits;
 
                     // Capture state parameters
-                    lanvenoProCameraManager.ActiveCamera.FrameCountType = LanvenoPro.LanvenoFrameCount.Continuous_1;
-                    lanvenoProCameraManager.ActiveCamera.FrameType = LanvenoPro.LanvenoFrameType.Normal;
+                    fliProCameraManager.ActiveCamera.FrameCountType = FliPro.FliFrameCount.Continuous_1;
+                    fliProCameraManager.ActiveCamera.FrameType = FliPro.FliFrameType.Normal;
 
                     expB = GetExposureString(ExposureBTime, ExposureBUnits);
 
-                    lanvenoProCameraManager.SetStatusProgressTimer(false);
+                    fliProCameraManager.SetStatusProgressTimer(false);
 
                     // Unlike image A, there is no SetupHardwareMerge call here; the setup done for
                     // A is relied on for B.
-                    lanvenoProCameraManager.ActiveCamera.GrabFrame();
-                    while (lanvenoProCameraManager.ActiveCamera.IsCapturing)     // Wait while capturing images
+                    fliProCameraManager.ActiveCamera.GrabFrame();
+                    while (fliProCameraManager.ActiveCamera.IsCapturing)     // Wait while capturing images
                         Thread.Sleep(CONTINUOUS_PROGRESS_BAR_COUNT);
 
-                    while (!lanvenoProCameraManager.ActiveCamera.IsAborted && !lanvenoProCameraManager.ActiveCamera.LastFrameQueued.IsCapturedAndProcessed)     // Wait while capturing images
+                    while (!fliProCameraManager.ActiveCamera.IsAborted && !fliProCameraManager.ActiveCamera.LastFrameQueued.IsCapturedAndProcessed)     // Wait while capturing images
                         Thread.Sleep(CONTINUOUS_PROGRESS_BAR_COUNT);
 
-                    imageB = lanvenoProCameraManager.ActiveCamera.GetLatestFrame();
+                    imageB = fliProCameraManager.ActiveCamera.GetLatestFrame();
 
-                    if ((lanvenoProCameraManager.ActiveCamera.IsAborted) || (imageB == null))
+                    if ((fliProCameraManager.ActiveCamera.IsAborted) || (imageB == null))
                     {
                         MessageBox.Show("Grabbing Image B Failed.");
                         routineActive = false;
-                        lanvenoProCameraManager.PublishStatus("Failed", true);
-                        lanvenoProCameraManager.ActiveCamera.ExposureTime = exposureTime;
-                        lanvenoProCameraManager.ActiveCamera.ExposureDelayUnits = exposureDelayUnits;
-                        lanvenoProCameraManager.ActiveCamera.FrameType = frameType;
-                        lanvenoProCameraManager.StatusProgressFinished();
+                        fliProCameraManager.PublishStatus("Failed", true);
+                        fliProCameraManager.ActiveCamera.ExposureTime = exposureTime;
+                        fliProCameraManager.ActiveCamera.ExposureDelayUnits = exposureDelayUnits;
+                        fliProCameraManager.ActiveCamera.FrameType = frameType;
+                        fliProCameraManager.StatusProgressFinished();
                         return;
                     }
                 }
 
                 // restore the pre-grab camera settings
-                lanvenoProCameraManager.ActiveCamera.ExposureTime = exposureTime;
-                lanvenoProCameraManager.ActiveCamera.ExposureDelayUnits = exposureDelayUnits;
-                lanvenoProCameraManager.ActiveCamera.FrameType = frameType;
+                fliProCameraManager.ActiveCamera.ExposureTime = exposureTime;
+                fliProCameraManager.ActiveCamera.ExposureDelayUnits = exposureDelayUnits;
+                fliProCameraManager.ActiveCamera.FrameType = frameType;
 
-                lanvenoProCameraManager.StatusProgressFinished();
+                fliProCameraManager.StatusProgressFinished();
             }
 
             // if the image frames are not the same size, exit
@@ -251,7 +251,7 @@ namespace SolbeRio.TestViewModel
                 {
                     MessageBox.Show("Both frames are not the same size.");
                     routineActive = false;
-                    lanvenoProCameraManager.PublishStatus("Failed", true);
+                    fliProCameraManager.PublishStatus("Failed", true);
                     return;
                 }
             }
@@ -269,8 +269,8 @@ namespace SolbeRio.TestViewModel
             // keep the value 0.
             Array.Clear(modeValues, 0, modeValues.Length);
 
-            lanvenoProCameraManager.StatusProgressInitialize(true);
-            lanvenoProCameraManager.SetStatusProgress(imageWidthNumColumns * imageHeightNumRows);
+            fliProCameraManager.StatusProgressInitialize(true);
+            fliProCameraManager.SetStatusProgress(imageWidthNumColumns * imageHeightNumRows);
 
             int rowIndex = csv.AddRow();
 
@@ -332,10 +332,10 @@ namespace SolbeRio.TestViewModel
             // when auto detection is off and are then ignored.
             if (AutoDetectOmittedColumns)
             {
-                LanvenoPro.LanvenoRectangle fullArea = new LanvenoPro.LanvenoRectangle(imageA.FrameAreaWHTotal);
+                FliPro.FliRectangle fullArea = new FliPro.FliRectangle(imageA.FrameAreaWHTotal);
 
-                Compute(imageA, ref fullArea, ref lowMean, ref lowStdDev, LanvenoFrame.LanvenoImageType.LowGainCorrected);
-                Compute(imageA, ref fullArea, ref highMean, ref highStdDev, LanvenoFrame.LanvenoImageType.HighGainCorrected);
+                Compute(imageA, ref fullArea, ref lowMean, ref lowStdDev, FliFrame.FliImageType.LowGainCorrected);
+                Compute(imageA, ref fullArea, ref highMean, ref highStdDev, FliFrame.FliImageType.HighGainCorrected);
             }
 
             // Process all rows in the image CCD
@@ -355,7 +355,7 @@ namespace SolbeRio.TestViewModel
                     squareHeight = (((yPosIndex + 1) < (imageHeightNumRows - 1)) ? AnalysisSquareSize : ((yPosIndex + 1) < imageHeightNumRows) ? imageA.FrameAreaWH.H % AnalysisSquareSize : imageA.FrameAreaWH.H % AnalysisOffsetShiftSize);
 
                     // The analysis selection block of pixels
-                    LanvenoPro.LanvenoRectangle lanvenoRectangle = new LanvenoPro.LanvenoRectangle(new LanvenoPro.LanvenoPoint(xPosIndex * AnalysisOffsetShiftSize, yPosIndex * AnalysisOffsetShiftSize), new LanvenoPro.LanvenoSize(squareWidth, squareHeight));
+                    FliPro.FliRectangle fliRectangle = new FliPro.FliRectangle(new FliPro.FliPoint(xPosIndex * AnalysisOffsetShiftSize, yPosIndex * AnalysisOffsetShiftSize), new FliPro.FliSize(squareWidth, squareHeight));
 
                     // Increment the column to put the data
                     if (yPosIndex == 0)
@@ -381,7 +381,7 @@ namespace SolbeRio.TestViewModel
                         // The running totals are passed in fresh for each block, so meanLow and
                         // meanHigh are this block's own means. The whole-image read noise comes
                         // from adding every block's sums together afterwards.
-                        ComputeMode(imageA, lanvenoRectangle, columnsOmitted, lowMean, lowStdDev, highMean, highStdDev, ref meanLow, ref meanHigh, ref lowSum, ref lowSumOfSquares, ref pixelPoints, ref highSum, ref highSumOfSquares);
+                        ComputeMode(imageA, fliRectangle, columnsOmitted, lowMean, lowStdDev, highMean, highStdDev, ref meanLow, ref meanHigh, ref lowSum, ref lowSumOfSquares, ref pixelPoints, ref highSum, ref highSumOfSquares);
 
                         dMaxMean = Math.Max(dMaxMean, meanLow);
                         dMinMean = Math.Min(dMinMean, meanLow);
@@ -407,7 +407,7 @@ namespace SolbeRio.TestViewModel
                         int modeHigh = 0;
 
                         // Calculate the mode for this block of pixels
-                        ComputeMode(imageA, imageB, lanvenoRectangle, ref modeLow, ref modeHigh);
+                        ComputeMode(imageA, imageB, fliRectangle, ref modeLow, ref modeHigh);
 
                         // store the modeLow data
                         csv.PutData(rowIndex, colIndex, modeLow.ToString());
@@ -417,7 +417,7 @@ namespace SolbeRio.TestViewModel
                     }
 
                     // Update the progress bar
-                    lanvenoProCameraManager.StatusProgressIncrement(true);
+                    fliProCameraManager.StatusProgressIncrement(true);
                 }
             }
 
@@ -531,11 +531,11 @@ namespace SolbeRio.TestViewModel
 
             // Frames loaded from files never set IsAborted here, so the status reflects whatever
             // state the camera was last left in.
-            lanvenoProCameraManager.PublishStatus(lanvenoProCameraManager.ActiveCamera.IsAborted ? "Aborted" : "Done", true);
-            lanvenoProCameraManager.StatusProgressFinished();
-            lanvenoProCameraManager.OnFinishDialogAction(new LanvenoProCameraManager.FinishDialogEventArgs(saveFileName, "Dark Frame Uniformity has completed." + saveAdditionalInfo, ROUTINE_DEF_DARK_FRAME_UNIFORMITY));
+            fliProCameraManager.PublishStatus(fliProCameraManager.ActiveCamera.IsAborted ? "Aborted" : "Done", true);
+            fliProCameraManager.StatusProgressFinished();
+            fliProCameraManager.OnFinishDialogAction(new FliProCameraManager.FinishDialogEventArgs(saveFileName, "Dark Frame Uniformity has completed." + saveAdditionalInfo, ROUTINE_DEF_DARK_FRAME_UNIFORMITY));
             routineActive = false;
-            lanvenoProCameraManager.OnActiveJobCompleteAction(new LanvenoProCameraManager.ActiveJobCompleteEventArgs(!lanvenoProCameraManager.ActiveCamera.IsAborted, (LanvenoFrame)null));
+            fliProCameraManager.OnActiveJobCompleteAction(new FliProCameraManager.ActiveJobCompleteEventArgs(!fliProCameraManager.ActiveCamera.IsAborted, (FliFrame)null));
         }
         #endregion
 
@@ -561,12 +561,12 @@ namespace SolbeRio.TestViewModel
         ///   When auto detection is on, a column whose mean lies more than two standard deviations away
         ///   from the total mean is replaced by the total mean.
         /// </summary>
-        /// <param name="lanvenoFrameA"> LanvenoFrame class object containing all of the mono image pixel data </param>
-        /// <param name="region"> A LanvenoRectangle class containing the upper left and lower right to crop the image </param>
+        /// <param name="fliFrameA"> FliFrame class object containing all of the mono image pixel data </param>
+        /// <param name="region"> A FliRectangle class containing the upper left and lower right to crop the image </param>
         /// <param name="omitted"> Columns that are left out of the calculation </param>
         /// <param name="meanLow"> Parameter to return the mean value found for the low gain image </param>
         /// <param name="meanHigh"> Parameter to return the mean value found for the high gain image </param>
-        private void ComputeMode(LanvenoFrame lanvenoFrameA, LanvenoPro.LanvenoRectangle region, List<int> omitted, double lowTotalMean, double lowTotalStdDev, double highTotalMean, double highTotalStdDev, ref double meanLow, ref double meanHigh, ref double sumLow, ref double sumOfSquaresLow, ref int pixelCount, ref double sumHigh, ref double sumOfSquaresHigh)
+        private void ComputeMode(FliFrame fliFrameA, FliPro.FliRectangle region, List<int> omitted, double lowTotalMean, double lowTotalStdDev, double highTotalMean, double highTotalStdDev, ref double meanLow, ref double meanHigh, ref double sumLow, ref double sumOfSquaresLow, ref int pixelCount, ref double sumHigh, ref double sumOfSquaresHigh)
         {
             int xMin = region.UL.X;
             int xMax = region.LR.X;
@@ -589,13 +589,13 @@ namespace SolbeRio.TestViewModel
                     for (int y = yMin; y < yMax; y++)
                     {
                         // sum the pixel values and their squares
-                        ushort pix = lanvenoFrameA.GetPixel(LanvenoFrame.LanvenoImageType.LowGain, x, y);
+                        ushort pix = fliFrameA.GetPixel(FliFrame.FliImageType.LowGain, x, y);
                         lSum += pix;
                         lSumOfSquares += (double)pix * pix;
 
-                        if (lanvenoFrameA.FrameMetaData.HDRMode)
+                        if (fliFrameA.FrameMetaData.HDRMode)
                         {
-                            pix = lanvenoFrameA.GetPixel(LanvenoFrame.LanvenoImageType.HighGain, x, y);
+                            pix = fliFrameA.GetPixel(FliFrame.FliImageType.HighGain, x, y);
                             hSum += pix;
                             hSumOfSquares += (double)pix * pix;
                         }
@@ -617,7 +617,7 @@ namespace SolbeRio.TestViewModel
                             lSumOfSquares = lowTotalMean * lowTotalMean * points;
                         }
 
-                        if (lanvenoFrameA.FrameMetaData.HDRMode)
+                        if (fliFrameA.FrameMetaData.HDRMode)
                         {
                             // The high gain column is judged on its own against the high gain
                             // totals, so a column can be replaced in one gain and kept in the
@@ -639,7 +639,7 @@ namespace SolbeRio.TestViewModel
                     sumLow += lSum;
                     sumOfSquaresLow += lSumOfSquares;
 
-                    if (lanvenoFrameA.FrameMetaData.HDRMode)
+                    if (fliFrameA.FrameMetaData.HDRMode)
                     {
                         sumHigh += hSum;
                         sumOfSquaresHigh += hSumOfSquares;
@@ -652,7 +652,7 @@ namespace SolbeRio.TestViewModel
 
             // meanHigh is left unchanged in non-HDR mode, so the caller's earlier value comes
             // back.
-            if (lanvenoFrameA.FrameMetaData.HDRMode)
+            if (fliFrameA.FrameMetaData.HDRMode)
             {
                 meanHigh = (double)sumHigh / (double)pixelCount;
             }
@@ -662,7 +662,7 @@ namespace SolbeRio.TestViewModel
         ///   Builds a histogram of the pixel values of each frame within the given region and returns
         ///   the difference of the most frequent values, frame B minus frame A.
         /// </summary>
-        private void ComputeMode(LanvenoFrame lanvenoFrameA, LanvenoFrame lanvenoFrameB, LanvenoPro.LanvenoRectangle region, ref int modeLow, ref int modeHigh)
+        private void ComputeMode(FliFrame fliFrameA, FliFrame fliFrameB, FliPro.FliRectangle region, ref int modeLow, ref int modeHigh)
         {
             // Pixel values with the largest number of occurances in each histogram
             int modeIndexLowA = 0;
@@ -690,14 +690,14 @@ namespace SolbeRio.TestViewModel
             {
                 for (int x = xMin; x < xMax; x++)
                 {
-                    lowDataA[lanvenoFrameA.GetPixel(LanvenoFrame.LanvenoImageType.LowGain, x, y)]++;
-                    lowDataB[lanvenoFrameB.GetPixel(LanvenoFrame.LanvenoImageType.LowGain, x, y)]++;
+                    lowDataA[fliFrameA.GetPixel(FliFrame.FliImageType.LowGain, x, y)]++;
+                    lowDataB[fliFrameB.GetPixel(FliFrame.FliImageType.LowGain, x, y)]++;
 
                     // for dual gain
-                    if (lanvenoFrameA.FrameMetaData.HDRMode)
+                    if (fliFrameA.FrameMetaData.HDRMode)
                     {
-                        highDataA[lanvenoFrameA.GetPixel(LanvenoFrame.LanvenoImageType.HighGain, x, y)]++;
-                        highDataB[lanvenoFrameB.GetPixel(LanvenoFrame.LanvenoImageType.HighGain, x, y)]++;
+                        highDataA[fliFrameA.GetPixel(FliFrame.FliImageType.HighGain, x, y)]++;
+                        highDataB[fliFrameB.GetPixel(FliFrame.FliImageType.HighGain, x, y)]++;
                     }
                 }
             }
@@ -744,30 +744,30 @@ namespace SolbeRio.TestViewModel
         /// <summary>
         ///   Exposure time as text followed by its units
         /// </summary>
-        private string GetExposureString(long exposure, LanvenoProCamera.ExposureUnits_Enum units)
+        private string GetExposureString(long exposure, FliProCamera.ExposureUnits_Enum units)
         {
             string exposureString = exposure.ToString();
 
             // Any other unit leaves only the number, with no suffix.
             switch (units)
             {
-                case LanvenoProCamera.ExposureUnits_Enum.uSecs:
+                case FliProCamera.ExposureUnits_Enum.uSecs:
                     exposureString += "uSecs";
                     break;
 
-                case LanvenoProCamera.ExposureUnits_Enum.mSecs:
+                case FliProCamera.ExposureUnits_Enum.mSecs:
                     exposureString += "mSecs";
                     break;
 
-                case LanvenoProCamera.ExposureUnits_Enum.Secs:
+                case FliProCamera.ExposureUnits_Enum.Secs:
                     exposureString += "secs";
                     break;
 
-                case LanvenoProCamera.ExposureUnits_Enum.Mins:
+                case FliProCamera.ExposureUnits_Enum.Mins:
                     exposureString += "mins";
                     break;
 
-                case LanvenoProCamera.ExposureUnits_Enum.Hrs:
+                case FliProCamera.ExposureUnits_Enum.Hrs:
                     exposureString += "hrs";
                     break;
             }
@@ -778,7 +778,7 @@ namespace SolbeRio.TestViewModel
         /// <summary>
         ///      Open the indicated CSV file
         /// </summary>
-        private CSVClass OpenCSVFile(string csvFilePath, string expA, string expB, ref string Filename, LanvenoFrame lanvenoFrameA, LanvenoFrame lanvenoFrameB)
+        private CSVClass OpenCSVFile(string csvFilePath, string expA, string expB, ref string Filename, FliFrame fliFrameA, FliFrame fliFrameB)
         {
 
             CSVClass csv = new CSVClass();
@@ -787,7 +787,7 @@ namespace SolbeRio.TestViewModel
             {
                 // The exposure strings are built into the name so that runs with different
                 // exposures do not overwrite each other's files.
-                Filename = "DarkFrameUniformityStats-Camera_" + lanvenoProCameraManager.ActiveCamera.SerialNumber + "_" + lanvenoProCameraManager.GetNameValue(LanvenoProCameraManager.NameEntryType.CCDSensorType, lanvenoFrameA, "", LanvenoFrame.LanvenoImageType.LowGainCorrected) + "_ExpA-" + expA + ",ExpB-" + expB + "," + lanvenoProCameraManager.ActiveCamera.Model + ",";
+                Filename = "DarkFrameUniformityStats-Camera_" + fliProCameraManager.ActiveCamera.SerialNumber + "_" + fliProCameraManager.GetNameValue(FliProCameraManager.NameEntryType.CCDSensorType, fliFrameA, "", FliFrame.FliImageType.LowGainCorrected) + "_ExpA-" + expA + ",ExpB-" + expB + "," + fliProCameraManager.ActiveCamera.Model + ",";
                 // The final name comes from GetValidFilename, and it is used both for reading and
                 // for the later UpdateCSV call.
                 Filename = GetValidFilename(csvFilePath, Filename, FILE_EXTENSION_CSV);
@@ -816,16 +816,16 @@ namespace SolbeRio.TestViewModel
                     // Camera temperature during capture of the Images
 
                     row = csv.AddRow();
-                    string strTempData = "Temperature A: " + lanvenoProCameraManager.GetNameValue(LanvenoProCameraManager.NameEntryType.CCDSensorType, lanvenoFrameA, "", LanvenoFrame.LanvenoImageType.LowGainCorrected);
+                    string strTempData = "Temperature A: " + fliProCameraManager.GetNameValue(FliProCameraManager.NameEntryType.CCDSensorType, fliFrameA, "", FliFrame.FliImageType.LowGainCorrected);
                     double ambi = 0;
                     double led = 0;
                     double peltier = 0;
 
                     // Temperatures are read only for this device type. For other types, only the
                     // sensor name is written.
-                    if (lanvenoProCameraManager.DisplayCamera.DeviceType == LanvenoPro.FPRODEVICETYPE.DevCamerLinear.GetHashCode())
+                    if (fliProCameraManager.DisplayCamera.DeviceType == FliPro.FPRODEVICETYPE.DevCamerLinear.GetHashCode())
                     {
-                        lanvenoProCameraManager.DisplayCamera.GetTemperatures(ref ambi, ref led, ref peltier);
+                        fliProCameraManager.DisplayCamera.GetTemperatures(ref ambi, ref led, ref peltier);
                         strTempData += "  PL: " + ambi.ToString("0.0") + "C";
                     }
 
@@ -834,9 +834,9 @@ namespace SolbeRio.TestViewModel
                     if (!UseImageAOnlyForDarkFrameUniformity)
                     {
                         row = csv.AddRow();
-                        strTempData = "Temperature B: " + lanvenoProCameraManager.GetNameValue(LanvenoProCameraManager.NameEntryType.CCDSensorType, lanvenoFrameB, "", LanvenoFrame.LanvenoImageType.LowGainCorrected);
+                        strTempData = "Temperature B: " + fliProCameraManager.GetNameValue(FliProCameraManager.NameEntryType.CCDSensorType, fliFrameB, "", FliFrame.FliImageType.LowGainCorrected);
 
-                        if (lanvenoProCameraManager.DisplayCamera.DeviceType == LanvenoPro.FPRODEVICETYPE.DevCamerLinear.GetHashCode())
+                        if (fliProCameraManager.DisplayCamera.DeviceType == FliPro.FPRODEVICETYPE.DevCamerLinear.GetHashCode())
                         {
                             // This repeats frame A's reading, because ambi was filled once, before
                             // the B line.
@@ -861,14 +861,14 @@ namespace SolbeRio.TestViewModel
                     // Camera temperature during capture of the Images
 
                     row = csv.AddRow();
-                    string strTempData = "Temperature A: " + lanvenoProCameraManager.GetNameValue(LanvenoProCameraManager.NameEntryType.CCDSensorType, lanvenoFrameA, "", LanvenoFrame.LanvenoImageType.LowGainCorrected);
+                    string strTempData = "Temperature A: " + fliProCameraManager.GetNameValue(FliProCameraManager.NameEntryType.CCDSensorType, fliFrameA, "", FliFrame.FliImageType.LowGainCorrected);
                     double ambi = 0;
                     double led = 0;
                     double peltier = 0;
 
-                    if (lanvenoProCameraManager.DisplayCamera.DeviceType == LanvenoPro.FPRODEVICETYPE.DevCamerLinear.GetHashCode())
+                    if (fliProCameraManager.DisplayCamera.DeviceType == FliPro.FPRODEVICETYPE.DevCamerLinear.GetHashCode())
                     {
-                        lanvenoProCameraManager.DisplayCamera.GetTemperatures(ref ambi, ref led, ref peltier);
+                        fliProCameraManager.DisplayCamera.GetTemperatures(ref ambi, ref led, ref peltier);
                         strTempData += "  PL: " + ambi.ToString("0.0") + "C";
                     }
 
@@ -877,9 +877,9 @@ namespace SolbeRio.TestViewModel
                     if (!UseImageAOnlyForDarkFrameUniformity)
                     {
                         row = csv.AddRow();
-                        strTempData = "Temperature B: " + lanvenoProCameraManager.GetNameValue(LanvenoProCameraManager.NameEntryType.CCDSensorType, lanvenoFrameB, "", LanvenoFrame.LanvenoImageType.LowGainCorrected);
+                        strTempData = "Temperature B: " + fliProCameraManager.GetNameValue(FliProCameraManager.NameEntryType.CCDSensorType, fliFrameB, "", FliFrame.FliImageType.LowGainCorrected);
 
-                        if (lanvenoProCameraManager.DisplayCamera.DeviceType == LanvenoPro.FPRODEVICETYPE.DevCamerLinear.GetHashCode())
+                        if (fliProCameraManager.DisplayCamera.DeviceType == FliPro.FPRODEVICETYPE.DevCamerLinear.GetHashCode())
                         {
                             strTempData += "  PL: " + ambi.ToString("0.0") + "C";
                         }
@@ -888,10 +888,10 @@ namespace SolbeRio.TestViewModel
                     }
 
                     row = csv.AddRow();
-                    csv.PutData(row, COLUMN_INDEX_MAIN, "Low Gain: " + lanvenoProCameraManager.ActiveCamera.GetGainValueFromIndex(lanvenoProCameraManager.ActiveCamera.LowGainTable, lanvenoProCameraManager.ActiveCamera.LowGainIndex).ToString());
+                    csv.PutData(row, COLUMN_INDEX_MAIN, "Low Gain: " + fliProCameraManager.ActiveCamera.GetGainValueFromIndex(fliProCameraManager.ActiveCamera.LowGainTable, fliProCameraManager.ActiveCamera.LowGainIndex).ToString());
 
                     row = csv.AddRow();
-                    csv.PutData(row, COLUMN_INDEX_MAIN, "High Gain: " + lanvenoProCameraManager.ActiveCamera.GetGainValueFromIndex(lanvenoProCameraManager.ActiveCamera.HighGainTable, lanvenoProCameraManager.ActiveCamera.HighGainIndex).ToString());
+                    csv.PutData(row, COLUMN_INDEX_MAIN, "High Gain: " + fliProCameraManager.ActiveCamera.GetGainValueFromIndex(fliProCameraManager.ActiveCamera.HighGainTable, fliProCameraManager.ActiveCamera.HighGainIndex).ToString());
                 }
 
                 // process information

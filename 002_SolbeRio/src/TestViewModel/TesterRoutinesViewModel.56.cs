@@ -143,7 +143,7 @@ namespace SolbeRio.TestViewModel
         /// </summary>
         public class TestArea
         {
-            public LanvenoPro.LanvenoRectangle region { get; set; }  // LanvenoRectangle specifying area to test.
+            public FliPro.FliRectangle region { get; set; }  // FliRectangle specifying area to test.
             public double mean { get; set; }                 // Mean pixel value
             public double stddev { get; set; }               // Standard Deviation
 
@@ -205,7 +205,7 @@ namespace SolbeRio.TestViewModel
         public class ExposureUnitClass
         {
             public string ValueString { get; set; }     // Value Text - string
-            public LanvenoProCamera.ExposureUnits_Enum ValueEnum { get; set; } // Value Text - Enum
+            public FliProCamera.ExposureUnits_Enum ValueEnum { get; set; } // Value Text - Enum
 
             public ExposureUnitClass() { }
         }
@@ -332,7 +332,7 @@ namespace SolbeRio.TestViewModel
 
         public class CameraClass : ObservableProperties
         {
-            protected LanvenoProCamera _Camera;
+            protected FliProCamera _Camera;
             protected string _CameraName = string.Empty;
             protected int  _RunOrder = 1;
 
@@ -340,7 +340,7 @@ namespace SolbeRio.TestViewModel
             {
             }
 
-            public CameraClass(bool isUsed, int runOrder, string cameraName, LanvenoProCamera camera)
+            public CameraClass(bool isUsed, int runOrder, string cameraName, FliProCamera camera)
             {
                 InsertingRecord = true;
 
@@ -366,7 +366,7 @@ namespace SolbeRio.TestViewModel
                 }
             }
 
-            public LanvenoProCamera Camera
+            public FliProCamera Camera
             {
                 get
                 {
@@ -410,7 +410,7 @@ namespace SolbeRio.TestViewModel
         private void BinningTest()
         {
             string result = "Done";
-            LanvenoFrame frame = null;
+            FliFrame frame = null;
             bool   noise = false;
             string header = "Horizontal";
 
@@ -419,7 +419,7 @@ namespace SolbeRio.TestViewModel
             if (routineActive) { return; }
             routineActive = true;
 
-            lanvenoProCameraManager.PublishStatus("Binning Test... ", false);
+            fliProCameraManager.PublishStatus("Binning Test... ", false);
             // Setup source.
             int     range;
 
@@ -446,10 +446,10 @@ namespace SolbeRio.TestViewModel
 
             // The delay is only converted when it is positive. Otherwise downTime stays 0 and the
             // grabs run with no extra delay.
-            if (lanvenoProCameraManager.ActiveCamera.ExposureDelayTime > 0)
+            if (fliProCameraManager.ActiveCamera.ExposureDelayTime > 0)
             {
-                Int64 exposureDelayTimeInUsec = lanvenoProCameraManager.ActiveCamera.GetAbsoluteExposureTime(lanvenoProCameraManager.ActiveCamera.ExposureDelayTime, lanvenoProCameraManager.ActiveCamera.ExposureDelayUnits);
-                downTime = lanvenoProCameraManager.ActiveCamera.ConvertAbsoluteTimeToUnits(exposureDelayTimeInUsec, LanvenoProCamera.ExposureUnits_Enum.Usec);
+                Int64 exposureDelayTimeInUsec = fliProCameraManager.ActiveCamera.GetAbsoluteExposureTime(fliProCameraManager.ActiveCamera.ExposureDelayTime, fliProCameraManager.ActiveCamera.ExposureDelayUnits);
+                downTime = fliProCameraManager.ActiveCamera.ConvertAbsoluteTimeToUnits(exposureDelayTimeInUsec, FliProCamera.ExposureUnits_Enum.Usec);
             }
 
             // Initialize all arrays for all frame testing.
@@ -470,22 +470,22 @@ namespace SolbeRio.TestViewModel
             }
 
             // Progress bar.
-            lanvenoProCameraManager.StatusProgressInitialize(true);
+            fliProCameraManager.StatusProgressInitialize(true);
 
             // Two frames for each HBin/VBin plus three flush frames.
-            lanvenoProCameraManager.SetStatusProgress((range * 2) + 2 + 1);
+            fliProCameraManager.SetStatusProgress((range * 2) + 2 + 1);
 
-            LEDOnTime = LanvenoProCamera.GetTimeFromUnits(LEDOnTimeValue, LEDOnTimeUnits);
+            LEDOnTime = FliProCamera.GetTimeFromUnits(LEDOnTimeValue, LEDOnTimeUnits);
 
 
             // These camera settings are changed below and restored at the end on every path,
             // including abort and error. Any new setting changed in this routine needs to be saved
             // here and restored there too.
-            LanvenoPro.LanvenoFrameCount frameCountTypeSave =   lanvenoProCameraManager.ActiveCamera.FrameCountType;
-            LanvenoPro.LanvenoFrameType  frameSave          =   lanvenoProCameraManager.ActiveCamera.FrameType;
-            uint          hBinSave           =   lanvenoProCameraManager.ActiveCamera.HBin;
-            uint          vBinSave           =   lanvenoProCameraManager.ActiveCamera.VBin;
-            bool          binningSquaredSave =   lanvenoProCameraManager.ActiveCamera.BinningSquared;
+            FliPro.FliFrameCount frameCountTypeSave =   fliProCameraManager.ActiveCamera.FrameCountType;
+            FliPro.FliFrameType  frameSave          =   fliProCameraManager.ActiveCamera.FrameType;
+            uint          hBinSave           =   fliProCameraManager.ActiveCamera.HBin;
+            uint          vBinSave           =   fliProCameraManager.ActiveCamera.VBin;
+            bool          binningSquaredSave =   fliProCameraManager.ActiveCamera.BinningSquared;
 
             double        signalAve          = 0.0;
             double        slope              = 0.0;
@@ -498,29 +498,29 @@ namespace SolbeRio.TestViewModel
             double        r2                 = 0.0;
 
             // Disable Binning squared.
-            lanvenoProCameraManager.ActiveCamera.BinningSquared = false;
-            lanvenoProCameraManager.ActiveCamera.FrameType = LanvenoPro.LanvenoFrameType.LanvenoFrameTypeDark;
+            fliProCameraManager.ActiveCamera.BinningSquared = false;
+            fliProCameraManager.ActiveCamera.FrameType = FliPro.FliFrameType.FliFrameTypeDark;
 
             // first dark frames to flush
             for (int loop = 0; loop <= 2; loop++)
             {
-                if (RoutineAborted || lanvenoProCameraManager.ActiveCamera.IsAborted)
+                if (RoutineAborted || fliProCameraManager.ActiveCamera.IsAborted)
                 {
                     break;
                 }
                 LinearGrab(0, false, downTime);
-                frame = lanvenoProCameraManager.ActiveCamera.GetLatestFrame();
+                frame = fliProCameraManager.ActiveCamera.GetLatestFrame();
                 // A missing or invalid frame is recorded by setting the camera's IsAborted flag.
                 // Later steps test this flag, and it turns the final result into "Error".
-                if (RoutineAborted || lanvenoProCameraManager.ActiveCamera.IsAborted || (frame == null) || !frame.IsValid)
+                if (RoutineAborted || fliProCameraManager.ActiveCamera.IsAborted || (frame == null) || !frame.IsValid)
                 {
-                    lanvenoProCameraManager.ActiveCamera.IsAborted = true;
+                    fliProCameraManager.ActiveCamera.IsAborted = true;
                     break;
                 }
             }
 
-            LEDOnTime = LanvenoProCamera.GetTimeFromUnits(LEDOnTimeValue, LEDOnTimeUnits);
-            if (!RoutineAborted && !lanvenoProCameraManager.ActiveCamera.IsAborted)
+            LEDOnTime = FliProCamera.GetTimeFromUnits(LEDOnTimeValue, LEDOnTimeUnits);
+            if (!RoutineAborted && !fliProCameraManager.ActiveCamera.IsAborted)
             {
                 for (int loop = 0; loop < range; loop++)
                 {
@@ -528,33 +528,33 @@ namespace SolbeRio.TestViewModel
                     // because only BinningSquared was forced.
                     if (IsUsedBinningHorizontal)
                     {
-                        lanvenoProCameraManager.ActiveCamera.HBin = (uint)loop + HBinStart;
+                        fliProCameraManager.ActiveCamera.HBin = (uint)loop + HBinStart;
                     }
                     else
                     {
-                        lanvenoProCameraManager.ActiveCamera.VBin = (uint)loop + VBinStart;
+                        fliProCameraManager.ActiveCamera.VBin = (uint)loop + VBinStart;
                     }
 
                     //dark frame
-                    lanvenoProCameraManager.ActiveCamera.FrameType = LanvenoPro.LanvenoFrameType.LanvenoFrameTypeDark;
+                    fliProCameraManager.ActiveCamera.FrameType = FliPro.FliFrameType.FliFrameTypeDark;
 
                     LinearGrab(0, false, downTime);
-                    frame = lanvenoProCameraManager.ActiveCamera.GetLatestFrame();
-                    if (RoutineAborted || lanvenoProCameraManager.ActiveCamera.IsAborted || (frame == null) || !frame.IsValid)
+                    frame = fliProCameraManager.ActiveCamera.GetLatestFrame();
+                    if (RoutineAborted || fliProCameraManager.ActiveCamera.IsAborted || (frame == null) || !frame.IsValid)
                     {
-                        lanvenoProCameraManager.ActiveCamera.IsAborted = true;
+                        fliProCameraManager.ActiveCamera.IsAborted = true;
                         break;
                     }
 
                     // Image area in binned pixels.
-                    LanvenoPro.LanvenoRectangle region = new LanvenoPro.LanvenoRectangle(
-                        new LanvenoPro.LanvenoPoint(frame.FrameMetaData.ImageStartColumn / frame.FrameMetaData.HorizontalBinning, frame.FrameMetaData.ImageStartRow / frame.FrameMetaData.VerticalBinning),
-                        new LanvenoPro.LanvenoPoint(frame.FrameMetaData.ImageStopColumn / frame.FrameMetaData.HorizontalBinning, frame.FrameMetaData.ImageStopRow / frame.FrameMetaData.VerticalBinning));
+                    FliPro.FliRectangle region = new FliPro.FliRectangle(
+                        new FliPro.FliPoint(frame.FrameMetaData.ImageStartColumn / frame.FrameMetaData.HorizontalBinning, frame.FrameMetaData.ImageStartRow / frame.FrameMetaData.VerticalBinning),
+                        new FliPro.FliPoint(frame.FrameMetaData.ImageStopColumn / frame.FrameMetaData.HorizontalBinning, frame.FrameMetaData.ImageStopRow / frame.FrameMetaData.VerticalBinning));
 
                     // Compute returning true stops the loop and sets noise. That path does not set
                     // IsAborted, so the averaging, fit and report below still run over the whole
                     // range, including entries never filled.
-                    if (Compute(frame, ref region, ref measurement, ref noiseDiff, LanvenoFrame.LanvenoImageType.Region1))
+                    if (Compute(frame, ref region, ref measurement, ref noiseDiff, FliFrame.FliImageType.Region1))
                     {
                         noise = true;
                         break;
@@ -562,17 +562,17 @@ namespace SolbeRio.TestViewModel
                     bias[loop] = measurement;
 
                     //open frame
-                    lanvenoProCameraManager.ActiveCamera.FrameType = LanvenoPro.LanvenoFrameType.LanvenoFrameTypeNormal;
+                    fliProCameraManager.ActiveCamera.FrameType = FliPro.FliFrameType.FliFrameTypeNormal;
 
                     LinearGrab(LEDOnTime, false, downTime);
-                    frame = lanvenoProCameraManager.ActiveCamera.GetLatestFrame();
-                    if (RoutineAborted || lanvenoProCameraManager.ActiveCamera.IsAborted || (frame == null) || !frame.IsValid)
+                    frame = fliProCameraManager.ActiveCamera.GetLatestFrame();
+                    if (RoutineAborted || fliProCameraManager.ActiveCamera.IsAborted || (frame == null) || !frame.IsValid)
                     {
-                        lanvenoProCameraManager.ActiveCamera.IsAborted = true;
+                        fliProCameraManager.ActiveCamera.IsAborted = true;
                         break;
                     }
 
-                    if (Compute(frame, ref region, ref measurement, ref noiseDiff, LanvenoFrame.LanvenoImageType.Region1))
+                    if (Compute(frame, ref region, ref measurement, ref noiseDiff, FliFrame.FliImageType.Region1))
                     {
                         noise = true;
                         break;
@@ -585,7 +585,7 @@ namespace SolbeRio.TestViewModel
                 }
             }
 
-            if (!RoutineAborted && !lanvenoProCameraManager.ActiveCamera.IsAborted)
+            if (!RoutineAborted && !fliProCameraManager.ActiveCamera.IsAborted)
             {
                 // The divisor is the full range, which assumes every bin was measured.
                 signalAve /= range;
@@ -627,23 +627,23 @@ namespace SolbeRio.TestViewModel
             {
                 result = "Aborted";
             }
-            else if (lanvenoProCameraManager.ActiveCamera.IsAborted)
+            else if (fliProCameraManager.ActiveCamera.IsAborted)
             {
                 result = "Error";
             }
-            lanvenoProCameraManager.PublishStatus(result, true);
+            fliProCameraManager.PublishStatus(result, true);
 
             // Restore all state variables.
-            lanvenoProCameraManager.ActiveCamera.FrameCountType = frameCountTypeSave;
-            lanvenoProCameraManager.ActiveCamera.FrameType = frameSave;
-            lanvenoProCameraManager.ActiveCamera.HBin = hBinSave;
-            lanvenoProCameraManager.ActiveCamera.VBin = vBinSave;
-            lanvenoProCameraManager.ActiveCamera.BinningSquared = binningSquaredSave;
+            fliProCameraManager.ActiveCamera.FrameCountType = frameCountTypeSave;
+            fliProCameraManager.ActiveCamera.FrameType = frameSave;
+            fliProCameraManager.ActiveCamera.HBin = hBinSave;
+            fliProCameraManager.ActiveCamera.VBin = vBinSave;
+            fliProCameraManager.ActiveCamera.BinningSquared = binningSquaredSave;
 
             routineActive = false;
 
-            // Tell lanvenoProCameraManager routine has completed.
-            lanvenoProCameraManager.OnActiveJobCompleteAction(new LanvenoProCameraManager.ActiveJobCompleteEventArgs((RoutineAborted || lanvenoProCameraManager.ActiveCamera.IsAborted) ? false : true, null));
+            // Tell fliProCameraManager routine has completed.
+            fliProCameraManager.OnActiveJobCompleteAction(new FliProCameraManager.ActiveJobCompleteEventArgs((RoutineAborted || fliProCameraManager.ActiveCamera.IsAborted) ? false : true, null));
         }
 
 
@@ -739,63 +739,63 @@ namespace SolbeRio.TestViewModel
             if (routineActive) { return; }
             routineActive = true;
 
-            lanvenoProCameraManager.PublishStatus("Test Exposure ... ", false);
+            fliProCameraManager.PublishStatus("Test Exposure ... ", false);
 
             // Progress bar.
-            lanvenoProCameraManager.StatusProgressInitialize(true);
-            lanvenoProCameraManager.SetStatusProgress(1);
+            fliProCameraManager.StatusProgressInitialize(true);
+            fliProCameraManager.SetStatusProgress(1);
 
-            LEDOnTime = LanvenoProCamera.GetTimeFromUnits(LEDOnTimeValue, LEDOnTimeUnits);
+            LEDOnTime = FliProCamera.GetTimeFromUnits(LEDOnTimeValue, LEDOnTimeUnits);
 
-            LanvenoPro.LanvenoFrameCount frameCountTypeSave = lanvenoProCameraManager.ActiveCamera.FrameCountType;
-            lanvenoProCameraManager.ActiveCamera.FrameCountType = LanvenoPro.LanvenoFrameCount.Single;
+            FliPro.FliFrameCount frameCountTypeSave = fliProCameraManager.ActiveCamera.FrameCountType;
+            fliProCameraManager.ActiveCamera.FrameCountType = FliPro.FliFrameCount.Single;
 
             if (UseTesterforExposure)
             {
                 // This local LEDOnTime hides the field of the same name inside this block only. It
                 // is computed from the same inputs as the field set above, so the two hold the
                 // same value here.
-                Int64 LEDOnTime = LanvenoProCamera.GetTimeFromUnits(LEDOnTimeValue, LEDOnTimeUnits);
+                Int64 LEDOnTime = FliProCamera.GetTimeFromUnits(LEDOnTimeValue, LEDOnTimeUnits);
                 Exposure(LEDOnTime, true);
             }
             else
             {
-                if (lanvenoProCameraManager.ValidCameraActive(true))
+                if (fliProCameraManager.ValidCameraActive(true))
                 {
                     // Save LED settings and set them to what we need for this test.
-                    uint ledOnDurationSave = lanvenoProCameraManager.ActiveCamera.LEDOnDuration;
-                    bool ledOnSave = lanvenoProCameraManager.ActiveCamera.LEDOn;
+                    uint ledOnDurationSave = fliProCameraManager.ActiveCamera.LEDOnDuration;
+                    bool ledOnSave = fliProCameraManager.ActiveCamera.LEDOn;
 
                     // The LED is switched off before the duration is changed. The duration is set
                     // with forced property change so the value is pushed even if it matches the
                     // current one.
-                    lanvenoProCameraManager.ActiveCamera.LEDOn = false;
-                    lanvenoProCameraManager.ActiveCamera.SetForcePropertyChange(true);
-                    lanvenoProCameraManager.ActiveCamera.LEDOnDuration = (uint)LEDOnTime;
-                    lanvenoProCameraManager.ActiveCamera.SetForcePropertyChange(false);
+                    fliProCameraManager.ActiveCamera.LEDOn = false;
+                    fliProCameraManager.ActiveCamera.SetForcePropertyChange(true);
+                    fliProCameraManager.ActiveCamera.LEDOnDuration = (uint)LEDOnTime;
+                    fliProCameraManager.ActiveCamera.SetForcePropertyChange(false);
 
-                    LanvenoFrame frame = lanvenoProCameraManager.ActiveCamera.GetLatestFrame();
+                    FliFrame frame = fliProCameraManager.ActiveCamera.GetLatestFrame();
                     // frame1Last marks the newest frame before the grab, so only frames after it
                     // are picked up.
-                    LanvenoFrame frame1Last = frame;
+                    FliFrame frame1Last = frame;
 
-                    lanvenoProCameraManager.SetStatusProgressTimer(true);
+                    fliProCameraManager.SetStatusProgressTimer(true);
 
-                    bool merged = lanvenoProCameraManager.ActiveCamera.SetupHardwareMerge();
-                    lanvenoProCameraManager.ActiveCamera.IsAborted = !merged;
+                    bool merged = fliProCameraManager.ActiveCamera.SetupHardwareMerge();
+                    fliProCameraManager.ActiveCamera.IsAborted = !merged;
 
-                    if (!lanvenoProCameraManager.ActiveCamera.IsAborted)
+                    if (!fliProCameraManager.ActiveCamera.IsAborted)
                     {
-                        lanvenoProCameraManager.ActiveCamera.GrabFrame();
+                        fliProCameraManager.ActiveCamera.GrabFrame();
 
                         frame = null;
 
                         // Clearing frames are skipped by advancing the reference frame past them.
                         // The loop ends on the first real frame or on abort.
-                        while (lanvenoProCameraManager.ActiveCamera.IsAborted == false &&
+                        while (fliProCameraManager.ActiveCamera.IsAborted == false &&
                                ((frame == null) || frame.IsClearingFrame))
                         {
-                            frame = lanvenoProCameraManager.ActiveCamera.GetNextFrame(frame1Last);
+                            frame = fliProCameraManager.ActiveCamera.GetNextFrame(frame1Last);
                             if ((frame != null) && (frame.IsClearingFrame))
                             {
                                 frame1Last = frame;
@@ -806,36 +806,36 @@ namespace SolbeRio.TestViewModel
                         }
                         // This waits until the last queued frame has finished capture and
                         // processing before the LED settings are restored.
-                        while (lanvenoProCameraManager.ActiveCamera.IsAborted == false &&
-                               (lanvenoProCameraManager.ActiveCamera.LastFrameQueued.IsCapturedAndProcessed == false))
+                        while (fliProCameraManager.ActiveCamera.IsAborted == false &&
+                               (fliProCameraManager.ActiveCamera.LastFrameQueued.IsCapturedAndProcessed == false))
                         {
                             System.Threading.Thread.Sleep(CONTINUOUS_PROGRESS_BAR_COUNT);
                         }
                     }
 
                     // Restore LED duration & State to what is was before we got here.
-                    lanvenoProCameraManager.ActiveCamera.LEDOnDuration = ledOnDurationSave;
-                    lanvenoProCameraManager.ActiveCamera.LEDOn = ledOnSave;
+                    fliProCameraManager.ActiveCamera.LEDOnDuration = ledOnDurationSave;
+                    fliProCameraManager.ActiveCamera.LEDOn = ledOnSave;
                 }
                 else
                 {
-                    lanvenoProCameraManager.ActiveCamera.IsAborted = true;
+                    fliProCameraManager.ActiveCamera.IsAborted = true;
                 }
             }
 
-            if (lanvenoProCameraManager.ActiveCamera.IsAborted)
+            if (fliProCameraManager.ActiveCamera.IsAborted)
             {
                 result = "Error";
             }
-            lanvenoProCameraManager.PublishStatus(result, true);
+            fliProCameraManager.PublishStatus(result, true);
 
             // Restore all state variables.
-            lanvenoProCameraManager.ActiveCamera.FrameCountType = frameCountTypeSave;
+            fliProCameraManager.ActiveCamera.FrameCountType = frameCountTypeSave;
 
             routineActive = false;
 
-            // Tell lanvenoProCameraManager routine has completed.
-            lanvenoProCameraManager.OnActiveJobCompleteAction(new LanvenoProCameraManager.ActiveJobCompleteEventArgs(!lanvenoProCameraManager.ActiveCamera.IsAborted, null));
+            // Tell fliProCameraManager routine has completed.
+            fliProCameraManager.OnActiveJobCompleteAction(new FliProCameraManager.ActiveJobCompleteEventArgs(!fliProCameraManager.ActiveCamera.IsAborted, null));
         }
 
         /// <summary>
@@ -846,10 +846,10 @@ namespace SolbeRio.TestViewModel
         /// <returns>
         /// A frame.
         /// </returns>
-        private LanvenoFrame Exposure(Int64 LEDduration, bool isSingleExposure)
+        private FliFrame Exposure(Int64 LEDduration, bool isSingleExposure)
         {
             // Note these are not using the LEDExposure routine.  That routine inits all the FPN matrix that is not needed for this use.
-            LanvenoFrame frame = null;
+            FliFrame frame = null;
 
             if (HasBlinky())
             {
@@ -857,14 +857,14 @@ namespace SolbeRio.TestViewModel
                 // the frame type is Normal. LEDs_Other sends the free value LEDsValue, and any
                 // other choice sends the enum's numeric value; GetHashCode of an enum returns its
                 // underlying integer. For example, LEDs_Center sends "L128".
-                string LEDArrayState = (LEDduration > 0) && (lanvenoProCameraManager.ActiveCamera.FrameType == (LanvenoPro.LanvenoFrameType.LanvenoFrameTypeNormal)) ? LEDsEnum == LEDs_Enum.LEDs_Other ? LEDsValue.ToString() : LEDsEnum.GetHashCode().ToString() : "0";
+                string LEDArrayState = (LEDduration > 0) && (fliProCameraManager.ActiveCamera.FrameType == (FliPro.FliFrameType.FliFrameTypeNormal)) ? LEDsEnum == LEDs_Enum.LEDs_Other ? LEDsValue.ToString() : LEDsEnum.GetHashCode().ToString() : "0";
                 // The duration is scaled by BlinkyFrequency before being sent as the "D" pulse
                 // width, so the tester receives a count in its own units rather than the raw time.
                 LEDduration = (Int64)(BlinkyFrequency * LEDduration);
                 string LEDpWidth = LEDduration.ToString();
 
                 // The camera's own LED is turned off so the tester alone drives the pulse.
-                lanvenoProCameraManager.ActiveCamera.SetLEDOn(false);
+                fliProCameraManager.ActiveCamera.SetLEDOn(false);
 
                 // The F, L and D commands are sent in this order. The L and D values are set
                 // before the grab starts.
@@ -872,7 +872,7 @@ namespace SolbeRio.TestViewModel
                 SerialPortDriver.SendDataCommand(("L" + LEDArrayState), 1000, true);
                 SerialPortDriver.SendDataCommand(("D" + LEDpWidth), 1000, true);
                 
-                lanvenoProCameraManager.SetStatusProgressTimer(isSingleExposure);
+                fliProCameraManager.SetStatusProgressTimer(isSingleExposure);
 
                 // The aux state is reset to not-tested before the pins are armed, so a result left
                 // from an earlier exposure is not read as this one's.
@@ -882,23 +882,23 @@ namespace SolbeRio.TestViewModel
                 CheckedAuxiliaryPins1and2();
                 // The last queued frame is recorded before the grab, so GetNextFrame returns only
                 // frames newer than it.
-                LanvenoFrame oldframe = lanvenoProCameraManager.ActiveCamera.LastFrameQueued;
+                FliFrame oldframe = fliProCameraManager.ActiveCamera.LastFrameQueued;
 
-                bool GO = lanvenoProCameraManager.ActiveCamera.SetupHardwareMerge();
+                bool GO = fliProCameraManager.ActiveCamera.SetupHardwareMerge();
 
-                lanvenoProCameraManager.ActiveCamera.IsAborted = !GO;
-                if (!lanvenoProCameraManager.ActiveCamera.IsAborted)
+                fliProCameraManager.ActiveCamera.IsAborted = !GO;
+                if (!fliProCameraManager.ActiveCamera.IsAborted)
                 {
-                    lanvenoProCameraManager.ActiveCamera.GrabFrame();
+                    fliProCameraManager.ActiveCamera.GrabFrame();
 
-                    while (lanvenoProCameraManager.ActiveCamera.IsCapturing && !lanvenoProCameraManager.ActiveCamera.IsAborted)
+                    while (fliProCameraManager.ActiveCamera.IsCapturing && !fliProCameraManager.ActiveCamera.IsAborted)
                     {
                         // update the camera aux state now
                         // each time through, check if any new info has come in about its datasignature (if there is any).
                         CheckedAuxiliaryPins1and2();
 
                         Thread.Sleep(10);
-                        frame = lanvenoProCameraManager.ActiveCamera.GetNextFrame(oldframe);
+                        frame = fliProCameraManager.ActiveCamera.GetNextFrame(oldframe);
 
                         if ((frame != null) && (frame.IsClearingFrame))
                         {
@@ -909,16 +909,16 @@ namespace SolbeRio.TestViewModel
                         if (frame == null)
                             Thread.Sleep(CONTINUOUS_PROGRESS_BAR_COUNT);
                     }
-                    while (!lanvenoProCameraManager.ActiveCamera.IsAborted && !lanvenoProCameraManager.ActiveCamera.LastFrameQueued.IsCapturedAndProcessed)
+                    while (!fliProCameraManager.ActiveCamera.IsAborted && !fliProCameraManager.ActiveCamera.LastFrameQueued.IsCapturedAndProcessed)
                     {
                         Thread.Sleep(10);
                     }
 
                     // If capture ended before a usable frame was seen, this loop polls until one
                     // appears or the camera aborts. It has no sleep and no timeout.
-                    while ((frame == null) && !lanvenoProCameraManager.ActiveCamera.IsAborted)
+                    while ((frame == null) && !fliProCameraManager.ActiveCamera.IsAborted)
                     {
-                        frame = lanvenoProCameraManager.ActiveCamera.GetNextFrame(oldframe);
+                        frame = fliProCameraManager.ActiveCamera.GetNextFrame(oldframe);
                     }
                     // After capture the status is read back with F, and the LEDs are switched off
                     // with L0.
@@ -941,7 +941,7 @@ namespace SolbeRio.TestViewModel
                 // The camera is marked aborted so callers that test IsAborted treat the missing
                 // tester as an error. The returned frame is null in this case.
                 MessageBox.Show("Unable to Open the Serial Port to the Tester.", "Warning", MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.OK, MessageBoxOptions.DefaultDesktopOnly);
-                lanvenoProCameraManager.ActiveCamera.IsAborted = true;
+                fliProCameraManager.ActiveCamera.IsAborted = true;
             }
             return frame;
         }
@@ -950,7 +950,7 @@ namespace SolbeRio.TestViewModel
         {
             
             public string ValueString { get; set; }     // Value Text - string
-            public LanvenoProCamera.ExposureUnits_Enum ValueEnum { get; set; } // Value Text - Enum
+            public FliProCamera.ExposureUnits_Enum ValueEnum { get; set; } // Value Text - Enum
 
             public TimeUnitClass() { }
         }

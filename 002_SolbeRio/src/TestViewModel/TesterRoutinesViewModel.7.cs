@@ -22,8 +22,8 @@ namespace SolbeRio.TestViewModel
          /// </summary>
          public void CalculateQuadrantMultipliers()
          {
-             LanvenoFrame frame = lanvenoProCameraManager.DisplayCamera.GetCurrentFrame(false);
-             LanvenoFrame.LanvenoImageType imageType = LanvenoFrame.LanvenoImageType.HighGain;
+             FliFrame frame = fliProCameraManager.DisplayCamera.GetCurrentFrame(false);
+             FliFrame.FliImageType imageType = FliFrame.FliImageType.HighGain;
 
              if (frame == null)
              {
@@ -35,15 +35,15 @@ namespace SolbeRio.TestViewModel
              // high, low nor all is selected.
              if (ApplyToHighGainImage || ApplyToAllImages)
              {
-                 imageType = LanvenoFrame.LanvenoImageType.HighGain;
+                 imageType = FliFrame.FliImageType.HighGain;
              }
              else if (ApplyToLowGainImage)
              {
-                 imageType = LanvenoFrame.LanvenoImageType.LowGain;
+                 imageType = FliFrame.FliImageType.LowGain;
              }
              else
              {
-                 imageType = LanvenoFrame.LanvenoImageType.Merge;
+                 imageType = FliFrame.FliImageType.Merge;
              }
 
              int topCount = 0;
@@ -148,7 +148,7 @@ namespace SolbeRio.TestViewModel
          /// NotSubtract arrays and writes to the Dummy arrays, so applying new factors always
          /// starts from the unscaled data and never compounds earlier factors.
          /// </summary>
-         private void MultiplyValuesToImage(LanvenoFrame frame, double topLeft, double topRight, double bottomLeft, double bottomRight)
+         private void MultiplyValuesToImage(FliFrame frame, double topLeft, double topRight, double bottomLeft, double bottomRight)
          {
              int middle = frame.FrameAreaWHTotal.W / 2;
              int halfHeight = frame.FrameAreaWHTotal.H / 2;
@@ -226,7 +226,7 @@ namespace SolbeRio.TestViewModel
                      planeInfo.ArrayOffset.Y = 0;
                      frame.LowGainImageStatistics.Info = planeInfo;
                      frame.LowGainImageStatistics.Analyze(new System.Windows.Int32Rect(0, 0, frame.FrameAreaWH.W, frame.FrameAreaWH.H),
-                                                          frame.Camera.PreDummyPixelNum, frame.FrameMetaData.PreDummyRows, lanvenoProCameraManager.ImageAndDummyData);
+                                                          frame.Camera.PreDummyPixelNum, frame.FrameMetaData.PreDummyRows, fliProCameraManager.ImageAndDummyData);
 
                      // The map has 65536 entries, one for every possible ushort pixel value. It is
                      // rebuilt after Analyze because it depends on the fresh statistics.
@@ -293,7 +293,7 @@ namespace SolbeRio.TestViewModel
                      planeInfo.ArrayOffset.Y = 0;
                      frame.HighGainImageStatistics.Info = planeInfo;
                      frame.HighGainImageStatistics.Analyze(new System.Windows.Int32Rect(0, 0, frame.FrameAreaWH.W, frame.FrameAreaWH.H),
-                                                          frame.Camera.PreDummyPixelNum, frame.FrameMetaData.PreDummyRows, lanvenoProCameraManager.ImageAndDummyData);
+                                                          frame.Camera.PreDummyPixelNum, frame.FrameMetaData.PreDummyRows, fliProCameraManager.ImageAndDummyData);
 
                      frame.Camera.HighGainTransformedMapArray = frame.CreateTransformMapArray(frame.HighGainImageStatistics, ushort.MaxValue + 1);
                      frame.HighGainDummyTransformedArray = frame.TransformImageArray(frame.HighGainDummyPixelArray, frame.Camera.HighGainTransformedMapArray, frame.HighGainImageStatistics);
@@ -358,7 +358,7 @@ namespace SolbeRio.TestViewModel
                      planeInfo.ArrayOffset.Y = 0;
                      frame.MergedImageStatistics.Info = planeInfo;
                      frame.MergedImageStatistics.Analyze(new System.Windows.Int32Rect(0, 0, frame.FrameAreaWH.W, frame.FrameAreaWH.H),
-                                                         frame.Camera.PreDummyPixelNum, frame.FrameMetaData.PreDummyRows, lanvenoProCameraManager.ImageAndDummyData);
+                                                         frame.Camera.PreDummyPixelNum, frame.FrameMetaData.PreDummyRows, fliProCameraManager.ImageAndDummyData);
 
                      frame.Camera.MergedTransformedMapArray = frame.CreateTransformMapArray(frame.MergedImageStatistics, ushort.MaxValue + 1);
                      frame.MergedDummyTransformedArray = frame.TransformImageArray(frame.MergedDummyPixelArray, frame.Camera.MergedTransformedMapArray, frame.MergedImageStatistics);
@@ -436,7 +436,7 @@ namespace SolbeRio.TestViewModel
              {
                  // Frames are inserted in exposure order as they load, so the CSV index follows
                  // exposure, not file order.
-                 LanvenoFrame frame = GetFileFrame(filenameArray[i]);
+                 FliFrame frame = GetFileFrame(filenameArray[i]);
                  LinearityClass linearityItem = ParseLinearityFrame(frame);
                  InsertLinearityFrame(linearityFrameList, linearityItem);
              }
@@ -525,15 +525,15 @@ namespace SolbeRio.TestViewModel
              return csvClass;
          }
 
-        LinearityClass ParseLinearityFrame(LanvenoFrame frame)
+        LinearityClass ParseLinearityFrame(FliFrame frame)
         {
             LinearityClass linearityItem = new LinearityClass();
             // Divides the raw exposure by 100000. For example, 250000 becomes 2.5 in the report.
             linearityItem.exposureTime = frame.FrameMetaData.ExposureTime / 100000.0;
 
-            ushort[] lowGainArray = frame.GetPixelArray(LanvenoFrame.LanvenoImageType.LowGain);
-            ushort[] highGainArray = frame.GetPixelArray(LanvenoFrame.LanvenoImageType.HighGain);
-            ushort[] mergeArray = frame.GetPixelArray(LanvenoFrame.LanvenoImageType.Merge);
+            ushort[] lowGainArray = frame.GetPixelArray(FliFrame.FliImageType.LowGain);
+            ushort[] highGainArray = frame.GetPixelArray(FliFrame.FliImageType.HighGain);
+            ushort[] mergeArray = frame.GetPixelArray(FliFrame.FliImageType.Merge);
 
             // An image type the frame does not contain leaves its mean at default and its sector
             // arrays null.
@@ -562,7 +562,7 @@ namespace SolbeRio.TestViewModel
         /// Splits one half of the image into eight equal column bands. For W = 2048, each band is
         /// 256 columns wide. Leftover columns from W % 8 fall outside every band.
         /// </summary>
-        double[] ParseSectors(LanvenoFrame frame, ushort[] pixelArray, bool isTop)
+        double[] ParseSectors(FliFrame frame, ushort[] pixelArray, bool isTop)
         {
             double[] retVal = new double[8];
             int xWidth = frame.FrameAreaWHTotal.W / 8;
@@ -765,7 +765,7 @@ namespace SolbeRio.TestViewModel
                 // The camera register is written only when the value actually changes. The ushort
                 // cast keeps the low 16 bits, so 65537 is written as 1.
                 bool result =  SetValue<int>(ref _ADC1_Gain, value, "ADC1_Gain");
-                if (result) lanvenoProCameraManager.ActiveCamera.WriteFTMRegister(FTM_ADC1_GAIN_REGISTER, (ushort)value);
+                if (result) fliProCameraManager.ActiveCamera.WriteFTMRegister(FTM_ADC1_GAIN_REGISTER, (ushort)value);
             }
         }
 
@@ -777,7 +777,7 @@ namespace SolbeRio.TestViewModel
                 // The same rules as ADC1_Gain apply: the register is written only on change, with
                 // a 16-bit truncating cast.
                 bool result = SetValue<int>(ref _ADC1_Offset, value, "ADC1_Offset");
-                if (result) lanvenoProCameraManager.ActiveCamera.WriteFTMRegister(FTM_ADC1_OFFSET_REGISTER, (ushort)value);
+                if (result) fliProCameraManager.ActiveCamera.WriteFTMRegister(FTM_ADC1_OFFSET_REGISTER, (ushort)value);
             }
         }
 
@@ -789,7 +789,7 @@ namespace SolbeRio.TestViewModel
             {
                 // The same rules as ADC1_Gain apply to the ADC2 gain register.
                 bool result = SetValue<int>(ref _ADC2_Gain, value, "ADC2_Gain");
-                if (result) lanvenoProCameraManager.ActiveCamera.WriteFTMRegister(FTM_ADC2_GAIN_REGISTER, (ushort)value);
+                if (result) fliProCameraManager.ActiveCamera.WriteFTMRegister(FTM_ADC2_GAIN_REGISTER, (ushort)value);
             }
         }
 
@@ -800,7 +800,7 @@ namespace SolbeRio.TestViewModel
             {
                 // The same rules as ADC1_Gain apply to the ADC2 offset register.
                 bool result = SetValue<int>(ref _ADC2_Offset, value, "ADC2_Offset");
-                if (result) lanvenoProCameraManager.ActiveCamera.WriteFTMRegister(FTM_ADC2_OFFSET_REGISTER, (ushort)value);
+                if (result) fliProCameraManager.ActiveCamera.WriteFTMRegister(FTM_ADC2_OFFSET_REGISTER, (ushort)value);
             }
         }
 

@@ -25,7 +25,7 @@ namespace GalroLor.View
         /// Set once in the constructor from the manager singleton. Event handlers and StreamVisible
         /// read it afterwards.
         /// </summary>
-        private LanvenoProCameraManager    lanvenoProCameraManager;
+        private FliProCameraManager    fliProCameraManager;
         private ControlPanelViewModel  cpvm;
         private GrabPanelViewModel     gpvm;
         private ToolSettingsPanelViewModel   tspvm;
@@ -47,13 +47,13 @@ namespace GalroLor.View
         {
             InitializeComponent();
 
-            lanvenoProCameraManager = LanvenoProCameraManager.Instance;
+            fliProCameraManager = FliProCameraManager.Instance;
 
-            DataContext = new { Camera = lanvenoProCameraManager.ActiveCamera, This = this };
+            DataContext = new { Camera = fliProCameraManager.ActiveCamera, This = this };
             OnPropertyChanged("StreamVisible");
 
             // This is to allow the switching between camera attributes and windows during runcycles
-            lanvenoProCameraManager.NewActiveCameraActionSecondary += NotifyNewActiveCameraActionProc;
+            fliProCameraManager.NewActiveCameraActionSecondary += NotifyNewActiveCameraActionProc;
 
             // Add the Tester panel and the Engineering Tester panel
             try
@@ -301,7 +301,7 @@ namespace GalroLor.View
             {
                 // Reads ActiveCamera without a null check. This needs the manager to always have
                 // an active camera.
-                return lanvenoProCameraManager != null && lanvenoProCameraManager.ActiveCamera.StreamVisible;
+                return fliProCameraManager != null && fliProCameraManager.ActiveCamera.StreamVisible;
             }
         }
 
@@ -398,10 +398,10 @@ namespace GalroLor.View
         /// Clearing to null first forces every binding to re-evaluate, even when the new anonymous
         /// object has the same shape. This also drops the Vm context set by SetDataContext.
         /// </summary>
-        private void NotifyNewActiveCameraActionProc(object sender, LanvenoProCameraManager.ActiveCameraEventArgs e)
+        private void NotifyNewActiveCameraActionProc(object sender, FliProCameraManager.ActiveCameraEventArgs e)
         {
             DataContext = null;
-            DataContext = new { Camera = lanvenoProCameraManager.ActiveCamera, This = this };
+            DataContext = new { Camera = fliProCameraManager.ActiveCamera, This = this };
             OnPropertyChanged("StreamVisible");
         }
 #endregion

@@ -24,7 +24,7 @@ namespace GalroLor.View
         /// Set once in the constructor from the manager singleton. StreamVisible also tests it for
         /// null, because bindings can read that property at any time.
         /// </summary>
-        private LanvenoProCameraManager    lanvenoProCameraManager;
+        private FliProCameraManager    fliProCameraManager;
         private ControlPanelViewModel  cpvm;
         private GrabPanelViewModel     gpvm;
         private ToolSettingsPanelViewModel   tspvm;
@@ -38,12 +38,12 @@ namespace GalroLor.View
         {
             InitializeComponent();
 
-            lanvenoProCameraManager = LanvenoProCameraManager.Instance;
+            fliProCameraManager = FliProCameraManager.Instance;
 
             // The anonymous object exposes Camera and This. Bindings in the XAML resolve their
             // paths against these two names, so renaming either breaks those bindings without any
             // compile error.
-            DataContext = new { Camera = lanvenoProCameraManager.ActiveCamera, This = this };
+            DataContext = new { Camera = fliProCameraManager.ActiveCamera, This = this };
             // Raised at once so that anything bound to StreamVisible reads the camera state now in
             // place.
             OnPropertyChanged("StreamVisible");
@@ -63,7 +63,7 @@ namespace GalroLor.View
         {
             try
             {
-                LanvenoProCameraManager.NameThread("AddTestRoutines");
+                FliProCameraManager.NameThread("AddTestRoutines");
                 // The folder of this assembly, not the working directory. The test DLLs must sit
                 // next to the executable.
                 string GalroLorFolder = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
@@ -208,7 +208,7 @@ namespace GalroLor.View
             {
                 // Reads ActiveCamera without a null check. This needs the manager to always have
                 // an active camera.
-                return lanvenoProCameraManager != null && lanvenoProCameraManager.ActiveCamera.StreamVisible;
+                return fliProCameraManager != null && fliProCameraManager.ActiveCamera.StreamVisible;
             }
         }
 

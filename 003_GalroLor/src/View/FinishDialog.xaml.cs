@@ -9,17 +9,17 @@ namespace GalroLor.View
     /// </summary>
     public partial class FinishDialog : Window
     {
-        private LanvenoProCameraManager  lanvenoProCameraManager;
+        private FliProCameraManager  fliProCameraManager;
 
         public FinishDialog()
         {
             InitializeComponent();
 
-            lanvenoProCameraManager = LanvenoProCameraManager.Instance;
-            DataContext = new { Manager = lanvenoProCameraManager, This = this };
+            fliProCameraManager = FliProCameraManager.Instance;
+            DataContext = new { Manager = fliProCameraManager, This = this };
             // The title and the file name are read from the manager when the dialog is shown. The
             // manager must have set them beforehand.
-            Title = lanvenoProCameraManager.FinishDialogTitle;
+            Title = fliProCameraManager.FinishDialogTitle;
         }
 
         private void ExitButton_Click(object sender, RoutedEventArgs e)
@@ -31,7 +31,7 @@ namespace GalroLor.View
         {
             // Opens the file with its shell association. An empty, missing or unassociated file
             // name makes Process.Start throw, and the dialog then stays open.
-            System.Diagnostics.Process.Start(lanvenoProCameraManager.FinishDialogFilename);
+            System.Diagnostics.Process.Start(fliProCameraManager.FinishDialogFilename);
 
             Close();
         }

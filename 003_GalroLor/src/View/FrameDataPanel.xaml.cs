@@ -113,9 +113,9 @@ namespace GalroLor.View
         private const string TOOL_TIP_SAVE_CUSTOM_ROI = "Saves the current ROI values to the camera.";
 
         /// <summary>
-        /// Reference to the LANVENO Pro Camera Manager Singleton.
+        /// Reference to the FLI Pro Camera Manager Singleton.
         /// </summary>
-        private DrataNo.LanvenoProCameraManager lanvenoProCameraManager;
+        private DrataNo.FliProCameraManager fliProCameraManager;
 
         #endregion Attributes
 
@@ -131,20 +131,20 @@ namespace GalroLor.View
             this.InitializeComponent();
 
             // Save a reference to the manager.
-            lanvenoProCameraManager = DrataNo.LanvenoProCameraManager.Instance;
+            fliProCameraManager = DrataNo.FliProCameraManager.Instance;
 
             // Set the data context for the tool tips and data binding.
             this.DataContext = new
             {
-                ActiveCamera = lanvenoProCameraManager.ActiveCamera,
-                LanvenoProCameraManager = lanvenoProCameraManager,
+                ActiveCamera = fliProCameraManager.ActiveCamera,
+                FliProCameraManager = fliProCameraManager,
                 ToolTips = this
             };
 
             // The handler keeps the panel's bindings pointed at whichever camera the manager makes
             // active.
-            lanvenoProCameraManager.NewActiveCameraActionSecondary +=
-                new EventHandler<DrataNo.LanvenoProCameraManager.ActiveCameraEventArgs>
+            fliProCameraManager.NewActiveCameraActionSecondary +=
+                new EventHandler<DrataNo.FliProCameraManager.ActiveCameraEventArgs>
                     (NotifyNewActiveCameraActionProc);
         }
 
@@ -154,7 +154,7 @@ namespace GalroLor.View
         /// <param name="sender">Object sending the message.</param>
         /// <param name="e">message arguments</param>
         private void NotifyNewActiveCameraActionProc(object sender,
-            DrataNo.LanvenoProCameraManager.ActiveCameraEventArgs e)
+            DrataNo.FliProCameraManager.ActiveCameraEventArgs e)
         {
             // Reset the data context.
             this.DataContext = null;
@@ -162,8 +162,8 @@ namespace GalroLor.View
             // the ActiveCamera and ToolTips paths.
             this.DataContext = new
             {
-                ActiveCamera = lanvenoProCameraManager.ActiveCamera,
-                LanvenoProCameraManager = lanvenoProCameraManager,
+                ActiveCamera = fliProCameraManager.ActiveCamera,
+                FliProCameraManager = fliProCameraManager,
                 ToolTips = this
             };
         }
@@ -482,9 +482,9 @@ namespace GalroLor.View
             {
                 // When a file has been chosen, its full path is shown as the tool tip, so a long
                 // path cut off in the box can still be read.
-                if (!String.IsNullOrEmpty(lanvenoProCameraManager.ActiveCamera.FrameRegionDefinitionFile))
+                if (!String.IsNullOrEmpty(fliProCameraManager.ActiveCamera.FrameRegionDefinitionFile))
                 {
-                    return lanvenoProCameraManager.ActiveCamera.FrameRegionDefinitionFile;
+                    return fliProCameraManager.ActiveCamera.FrameRegionDefinitionFile;
                 }
                 else
                 {
@@ -602,7 +602,7 @@ namespace GalroLor.View
                 dlg.Multiselect = false;
                 // The setting holds the directory of the last chosen file, which is stored below,
                 // and not a file name.
-                dlg.InitialDirectory = lanvenoProCameraManager.ToolSettings.FrameRegionDefinitionFile;
+                dlg.InitialDirectory = fliProCameraManager.ToolSettings.FrameRegionDefinitionFile;
                 // RestoreDirectory puts the process working directory back after the dialog
                 // closes, so later relative paths are not moved.
                 dlg.RestoreDirectory = true;
@@ -611,15 +611,15 @@ namespace GalroLor.View
                 if (dlg.ShowDialog() == DialogResult.OK)
                 {
                     // Save the user's selection.
-                    lanvenoProCameraManager.ActiveCamera.FrameRegionDefinitionFile = dlg.FileName;
+                    fliProCameraManager.ActiveCamera.FrameRegionDefinitionFile = dlg.FileName;
 
                     // Save the path to the directory.
-                    lanvenoProCameraManager.ToolSettings.FrameRegionDefinitionFile =
-                        System.IO.Path.GetDirectoryName(lanvenoProCameraManager.ActiveCamera.
+                    fliProCameraManager.ToolSettings.FrameRegionDefinitionFile =
+                        System.IO.Path.GetDirectoryName(fliProCameraManager.ActiveCamera.
                         FrameRegionDefinitionFile);
 
                     // Update the saved settings.
-                    lanvenoProCameraManager.UpdateToolSettings(saveNow: true);
+                    fliProCameraManager.UpdateToolSettings(saveNow: true);
 
                     // Update the tool tip.
                     OnPropertyChanged("RegionInputFilePathTextBoxToolTip");
@@ -654,26 +654,26 @@ namespace GalroLor.View
         {
             // The stored ROI is read from the camera; this panel does not copy it into the text
             // boxes itself.
-            lanvenoProCameraManager.ActiveCamera.GetCustomROI();
+            fliProCameraManager.ActiveCamera.GetCustomROI();
         }
 
         /// <summary>
         /// Loads the given Region Definition File and returns the regions it defines.
         /// </summary>
         /// <returns>The regions read from the file, or null if the data could not be used.</returns>
-        private List<DrataNo.LanvenoPro.LanvenoRectangle> GetRegionFileData()
+        private List<DrataNo.FliPro.FliRectangle> GetRegionFileData()
         {
             // The list is made before any check, so every path except a failure returns a list the
             // caller can use.
-            List<DrataNo.LanvenoPro.LanvenoRectangle> regions;
-            regions = new List<DrataNo.LanvenoPro.LanvenoRectangle>();
+            List<DrataNo.FliPro.FliRectangle> regions;
+            regions = new List<DrataNo.FliPro.FliRectangle>();
 
             // Only read the file if one has been given.
-            if (!String.IsNullOrEmpty(lanvenoProCameraManager.ActiveCamera.FrameRegionDefinitionFile))
+            if (!String.IsNullOrEmpty(fliProCameraManager.ActiveCamera.FrameRegionDefinitionFile))
             {
                 CSVLibrary.CSVClass csvFile = new CSVLibrary.CSVClass();
                 // The second argument tells the reader that the first row holds column names.
-                csvFile.ReadCSV(lanvenoProCameraManager.ActiveCamera.FrameRegionDefinitionFile, true);
+                csvFile.ReadCSV(fliProCameraManager.ActiveCamera.FrameRegionDefinitionFile, true);
 
                 // Get the column index for each of the data values.
                 int col_X0 = csvFile.GetColumn("X0");
@@ -718,7 +718,7 @@ namespace GalroLor.View
 
                         // The rectangle takes the corners as upper-left X and Y, then lower-right
                         // X and Y, which is the order used when the regions are merged.
-                        DrataNo.LanvenoPro.LanvenoRectangle roi = new DrataNo.LanvenoPro.LanvenoRectangle(x0, y0, x1, y1);
+                        DrataNo.FliPro.FliRectangle roi = new DrataNo.FliPro.FliRectangle(x0, y0, x1, y1);
                         regions.Add(roi);
                     }
                     catch
@@ -726,7 +726,7 @@ namespace GalroLor.View
                         // The row is reported as its index plus one, so the first data row, index
                         // 1, is shown as row 2.
                         System.Windows.MessageBox.Show("Invalid data found on row " + (row + 1).ToString() + " of the csv file:\n"
-                              + lanvenoProCameraManager.ActiveCamera.FrameRegionDefinitionFile, "Warning",
+                              + fliProCameraManager.ActiveCamera.FrameRegionDefinitionFile, "Warning",
                               MessageBoxButton.OK,
                               MessageBoxImage.Warning,
                               MessageBoxResult.OK,
@@ -773,7 +773,7 @@ namespace GalroLor.View
         /// <param name="e">Event arguments.</param>
         private void LoadRegionFile_Click(object sender, RoutedEventArgs e)
         {
-            List<DrataNo.LanvenoPro.LanvenoRectangle> definedRegions;
+            List<DrataNo.FliPro.FliRectangle> definedRegions;
             definedRegions = GetRegionFileData();
 
             // A null list means the operator cancelled or a row was unreadable, and the current
@@ -781,10 +781,10 @@ namespace GalroLor.View
             if (definedRegions != null)
             {
                 // Extract the ROI values.
-                int x0 = lanvenoProCameraManager.ActiveCamera.ImageArea.LR.X;
-                int y0 = lanvenoProCameraManager.ActiveCamera.ImageArea.LR.Y;
-                int x1 = lanvenoProCameraManager.ActiveCamera.ImageArea.UL.X;
-                int y1 = lanvenoProCameraManager.ActiveCamera.ImageArea.UL.Y;
+                int x0 = fliProCameraManager.ActiveCamera.ImageArea.LR.X;
+                int y0 = fliProCameraManager.ActiveCamera.ImageArea.LR.Y;
+                int x1 = fliProCameraManager.ActiveCamera.ImageArea.UL.X;
+                int y1 = fliProCameraManager.ActiveCamera.ImageArea.UL.Y;
 
                 for (int ii = 0; ii < definedRegions.Count; ii++)
                 {
@@ -813,10 +813,10 @@ namespace GalroLor.View
                 }
 
                 // Set the custom radio button.
-                lanvenoProCameraManager.ActiveCamera.IsCheckedCustom = true;
+                fliProCameraManager.ActiveCamera.IsCheckedCustom = true;
 
                 // Apply the ROI values.
-                lanvenoProCameraManager.ActiveCamera.ImageArea = new DrataNo.LanvenoPro.LanvenoRectangle(x0, y0, x1, y1);
+                fliProCameraManager.ActiveCamera.ImageArea = new DrataNo.FliPro.FliRectangle(x0, y0, x1, y1);
             }
         }
 
@@ -828,12 +828,12 @@ namespace GalroLor.View
         private void ResetCalculations_Click(object sender, RoutedEventArgs e)
         {
             // The slope is worked out again on the next grab.
-            lanvenoProCameraManager.ActiveCamera.ResetCalculations();
+            fliProCameraManager.ActiveCamera.ResetCalculations();
         }
         private void SaveCustomROI_Click(object sender, RoutedEventArgs e)
         {
             // The current ROI is written to the camera.
-            lanvenoProCameraManager.ActiveCamera.SaveCustomROI();
+            fliProCameraManager.ActiveCamera.SaveCustomROI();
         }
 
         /// <summary>
@@ -844,7 +844,7 @@ namespace GalroLor.View
         private void WholeImage_Click(object sender, RoutedEventArgs e)
         {
             // The whole image area is set from the camera.
-            lanvenoProCameraManager.ActiveCamera.ResetImageArea();
+            fliProCameraManager.ActiveCamera.ResetImageArea();
         }
 
         /// <summary>
@@ -855,7 +855,7 @@ namespace GalroLor.View
         private void WholeSensor_Click(object sender, RoutedEventArgs e)
         {
             // The area is reset to the whole sensor, which is what the Whole Sensor button calls.
-            lanvenoProCameraManager.ActiveCamera.ResetSensorArea();
+            fliProCameraManager.ActiveCamera.ResetSensorArea();
         }
 
         #endregion Methods

@@ -21,7 +21,7 @@ namespace GalroLor.View
         /// <summary>
         /// To access the CameraManager
         /// </summary>
-        private LanvenoProCameraManager lanvenoProCameraManager;
+        private FliProCameraManager fliProCameraManager;
 
         /// <summary>
         /// Constructor.
@@ -32,19 +32,19 @@ namespace GalroLor.View
 
             // The manager is a shared single instance. This control holds a reference to it and
             // subscribes to its event below.
-            lanvenoProCameraManager = LanvenoProCameraManager.Instance;
+            fliProCameraManager = FliProCameraManager.Instance;
             // At this point cpvm is still null, so bindings through CPVM resolve to nothing until
             // SetDataContext replaces this object. CP exposes this control so the XAML can bind
             // the tooltip properties as CP.XxxToolTip.
             DataContext = new
             {
-                CameraLib = lanvenoProCameraManager.ActiveCamera,
+                CameraLib = fliProCameraManager.ActiveCamera,
                 CPVM = cpvm,
                 CP = this
             };
             // From here on the DataContext is rebuilt whenever the manager reports a new active
             // camera. CameraLib then follows the selection without the view model taking part.
-            lanvenoProCameraManager.NewActiveCameraActionSecondary += NotifyNewActiveCameraActionProc;
+            fliProCameraManager.NewActiveCameraActionSecondary += NotifyNewActiveCameraActionProc;
         }
 
         /// <summary>
@@ -59,7 +59,7 @@ namespace GalroLor.View
             // the new cpvm and the current active camera.
             DataContext = new
             {
-                CameraLib = lanvenoProCameraManager.ActiveCamera,
+                CameraLib = fliProCameraManager.ActiveCamera,
                 CPVM = cpvm,
                 CP = this
             };
@@ -83,7 +83,7 @@ namespace GalroLor.View
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void NotifyNewActiveCameraActionProc(object sender, LanvenoProCameraManager.ActiveCameraEventArgs e)
+        private void NotifyNewActiveCameraActionProc(object sender, FliProCameraManager.ActiveCameraEventArgs e)
         {
             // Event handler is due to user selecting a different camera.
             // Update the DataContext with the newly active camera.
@@ -94,7 +94,7 @@ namespace GalroLor.View
             // is whatever the manager reports as active when the handler runs.
             DataContext = new
             {
-                CameraLib = lanvenoProCameraManager.ActiveCamera,
+                CameraLib = fliProCameraManager.ActiveCamera,
                 CPVM = cpvm,
                 CP = this
             };
@@ -176,7 +176,7 @@ namespace GalroLor.View
             // The defaults come from whichever camera is active at the moment of the click. Only
             // the two percentage boxes and the three check boxes are written here. Every other box
             // keeps what the user entered.
-            DrataNo.LanvenoProCamera.HistogramSettings currSettings = lanvenoProCameraManager.ActiveCamera.GetHistogramDefaults();
+            DrataNo.FliProCamera.HistogramSettings currSettings = fliProCameraManager.ActiveCamera.GetHistogramDefaults();
 
             txtBrightestThreshold.Text = currSettings.BrightestThreshold.ToString();
             txtDimmestThreshold.Text = currSettings.DimmestThreshold.ToString();

@@ -19,7 +19,7 @@ namespace GalroLor.View
         private ImagePanelViewModel topVM { get; set; }
         private ImagePanelViewModel bottomVM { get; set; }
         private ImagePanelViewModel mainVM { get; set; }
-        private LanvenoProCameraManager lanvenoProCameraManager = null;
+        private FliProCameraManager fliProCameraManager = null;
         private ControlPanelViewModel cpvm = null;
 
         #endregion Member Variables
@@ -50,21 +50,21 @@ namespace GalroLor.View
         {
             InitializeComponent();
 
-            lanvenoProCameraManager = LanvenoProCameraManager.Instance;
+            fliProCameraManager = FliProCameraManager.Instance;
             // cpvm is still null here, so ControlPanelViewModel bindings resolve only after
             // SetDataContext is called.
             DataContext = new
             {
                 ControlPanelViewModel = cpvm,
-                LanvenoProCameraManager = lanvenoProCameraManager,
-                LanvenoProCamera = lanvenoProCameraManager.ActiveCamera,
+                FliProCameraManager = fliProCameraManager,
+                FliProCamera = fliProCameraManager.ActiveCamera,
                 ImageAnalysisPanel = this
             };
 
             Initialize();
             // The manager is a singleton that holds this handler, so the panel stays referenced
             // for as long as the manager lives.
-            lanvenoProCameraManager.NewActiveCameraActionSecondary += NotifyNewActiveCameraActionProc;
+            fliProCameraManager.NewActiveCameraActionSecondary += NotifyNewActiveCameraActionProc;
         }
 
         private void Initialize()
@@ -77,9 +77,9 @@ namespace GalroLor.View
 
         /// <summary>
         /// Rebuilds the binding context when the manager reports a new active camera, so the
-        /// LanvenoProCamera bindings track the new camera.
+        /// FliProCamera bindings track the new camera.
         /// </summary>
-        private void NotifyNewActiveCameraActionProc(object sender, LanvenoProCameraManager.ActiveCameraEventArgs e)
+        private void NotifyNewActiveCameraActionProc(object sender, FliProCameraManager.ActiveCameraEventArgs e)
         {
             // Clearing first makes every binding re-evaluate, even when the new anonymous object
             // holds equal values.
@@ -87,8 +87,8 @@ namespace GalroLor.View
             DataContext = new
             {
                 ControlPanelViewModel = cpvm,
-                LanvenoProCameraManager = lanvenoProCameraManager,
-                LanvenoProCamera = lanvenoProCameraManager.ActiveCamera,
+                FliProCameraManager = fliProCameraManager,
+                FliProCamera = fliProCameraManager.ActiveCamera,
                 ImageAnalysisPanel = this
             };
         }
@@ -99,7 +99,7 @@ namespace GalroLor.View
 
         /// <summary>
         /// Stores the view model so later rebuilds of the context include it. This context has no
-        /// LanvenoProCamera entry, so camera bindings go unresolved until the next active-camera
+        /// FliProCamera entry, so camera bindings go unresolved until the next active-camera
         /// notification.
         /// </summary>
         public void SetDataContext(ControlPanelViewModel vm)
@@ -108,7 +108,7 @@ namespace GalroLor.View
             DataContext = new
             {
                 ControlPanelViewModel = cpvm,
-                LanvenoProCameraManager = lanvenoProCameraManager,
+                FliProCameraManager = fliProCameraManager,
                 ImageAnalysisPanel = this
             };
         }
@@ -260,7 +260,7 @@ namespace GalroLor.View
         /// </summary>
         private void ApplyRegion_Click(object sender, RoutedEventArgs e)
         {
-            mainVM.ApplyRegionDefinition(lanvenoProCameraManager.ActiveCamera.RegionAreaWH);
+            mainVM.ApplyRegionDefinition(fliProCameraManager.ActiveCamera.RegionAreaWH);
         }
 
         /// <summary>

@@ -21,7 +21,7 @@ namespace GalroLor.View
         /// reference and handlers that call it directly must not fire before then.
         /// </summary>
         private ImagePanelViewModel ipvm;
-        LanvenoProCameraManager lanvenoProCameraManager = LanvenoProCameraManager.Instance;
+        FliProCameraManager fliProCameraManager = FliProCameraManager.Instance;
         /// <summary>
         /// Set by NotifyZoomAction while it moves the slider, so slrZoom_ValueChanged skips
         /// re-applying a zoom the view model already performed.
@@ -240,13 +240,13 @@ namespace GalroLor.View
             // Setting the shared flag here enables size handling on every panel before a view
             // model may be set, and ipvm must already be attached for the call below.
             isInitialized = true;
-            if (!lanvenoProCameraManager.USE_D3D11_IMAGE)
+            if (!fliProCameraManager.USE_D3D11_IMAGE)
                 ipvm.GrabPanel_MouseWheel(image, e);    // zoom
         }
 
         private void image_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
-            if (!lanvenoProCameraManager.USE_D3D11_IMAGE)
+            if (!fliProCameraManager.USE_D3D11_IMAGE)
                 image.ReleaseMouseCapture();
             // Resets the override cursor on every left release, whichever drawing path is active.
             Mouse.OverrideCursor = Cursors.Arrow;
@@ -254,19 +254,19 @@ namespace GalroLor.View
 
         private void image_MouseMove(object sender, MouseEventArgs e)
         {
-            if (!lanvenoProCameraManager.USE_D3D11_IMAGE)
+            if (!fliProCameraManager.USE_D3D11_IMAGE)
                 ipvm.image_MouseMove(image, e); // image panning
         }
 
         private void image_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
-            if (!lanvenoProCameraManager.USE_D3D11_IMAGE)
+            if (!fliProCameraManager.USE_D3D11_IMAGE)
                 ipvm.image_MouseLeftButtonDown(image, e);
         }
 
         private void image_MouseRightButtonDown(object sender, MouseButtonEventArgs e)
         {
-            if (!lanvenoProCameraManager.USE_D3D11_IMAGE)
+            if (!fliProCameraManager.USE_D3D11_IMAGE)
                 ipvm.image_MouseRightButtonDown(image, e);
         }
 
@@ -274,13 +274,13 @@ namespace GalroLor.View
         {
             // A right press on the histogram rectangle is forwarded with the image as the
             // reference element, so positions are computed in image coordinates.
-            if (!lanvenoProCameraManager.USE_D3D11_IMAGE)
+            if (!fliProCameraManager.USE_D3D11_IMAGE)
                 ipvm.image_MouseRightButtonDown(image, e);
         }
 
         private void image_MouseRightButtonUp(object sender, MouseButtonEventArgs e)
         {
-            if (!lanvenoProCameraManager.USE_D3D11_IMAGE)
+            if (!fliProCameraManager.USE_D3D11_IMAGE)
                 ipvm.image_MouseRightButtonUp(image, e);
         }
 
@@ -318,7 +318,7 @@ namespace GalroLor.View
         {
             // Zoom is driven by the slider only on the non-accelerated path and only for user
             // changes, not for programmatic sync.
-            if ( !lanvenoProCameraManager.USE_D3D11_IMAGE && !ChangeSliderOnly)
+            if ( !fliProCameraManager.USE_D3D11_IMAGE && !ChangeSliderOnly)
             {
                 if (image != null && ipvm != null)
                 {
@@ -332,7 +332,7 @@ namespace GalroLor.View
         {
             if (isInitialized)
             {
-                if (!lanvenoProCameraManager.USE_D3D11_IMAGE)
+                if (!fliProCameraManager.USE_D3D11_IMAGE)
                 {
                     // Passes the grid cell's actual size, not the image's, so the view model fits
                     // the image into the available area.
@@ -347,7 +347,7 @@ namespace GalroLor.View
             Size isize = ipvm.GetBitmapSize(this);
             // The surface is resized only when the accelerated path is on and the bitmap size
             // differs from the image size, so steady frames skip the resize.
-            if (lanvenoProCameraManager.USE_D3D11_IMAGE  && size != isize)
+            if (fliProCameraManager.USE_D3D11_IMAGE  && size != isize)
             {
                 SetInteropImagePixelSize();
             }
@@ -408,7 +408,7 @@ namespace GalroLor.View
 
         private void InitializeRenderer(IntPtr handle)
         {
-            if (lanvenoProCameraManager.USE_D3D11_IMAGE)
+            if (fliProCameraManager.USE_D3D11_IMAGE)
             {
                 // Old context is released before the surface is resized and the renderer rebuilt,
                 // so no resource refers to the previous surface.
@@ -430,7 +430,7 @@ namespace GalroLor.View
 
         private void Render(IntPtr resourcePointer, bool isNewSurface)
         {
-            if (!lanvenoProCameraManager.USE_D3D11_IMAGE)
+            if (!fliProCameraManager.USE_D3D11_IMAGE)
             {
                 return;
             }

@@ -16,7 +16,7 @@ namespace GalroLor.View
     {
         #region Private member variables
 
-        private LanvenoProCameraManager lanvenoProCameraManager;
+        private FliProCameraManager fliProCameraManager;
         private SolbeRio.TestViewModel.TesterRoutinesViewModel trvm = null;
 
         #endregion
@@ -101,11 +101,11 @@ namespace GalroLor.View
         public PostProcessingPanel()
         {
             InitializeComponent();
-            lanvenoProCameraManager = LanvenoProCameraManager.Instance;
+            fliProCameraManager = FliProCameraManager.Instance;
             // The anonymous DataContext lets bindings reach this panel as "pp", the active camera
             // and the manager. ActiveCamera is read once here, so a later change of active camera
             // is not picked up by this object.
-            DataContext = new { pp = this, lanvenoProCameraManager.ActiveCamera, lanvenoProCameraManager };
+            DataContext = new { pp = this, fliProCameraManager.ActiveCamera, fliProCameraManager };
             IsVisibleChanged += new DependencyPropertyChangedEventHandler(NotifyVisibleChangedProc);
         }
 
@@ -120,13 +120,13 @@ namespace GalroLor.View
         /// </summary>
         private void ApplyFlatFieldCorrection_PreviewMouseDown(object sender, MouseButtonEventArgs e)
         {
-            if(lanvenoProCameraManager.ApplyFlatFieldCorrection)
+            if(fliProCameraManager.ApplyFlatFieldCorrection)
             {
-                lanvenoProCameraManager.ApplyFlatFieldCorrectionMessage = "Restoring...";
+                fliProCameraManager.ApplyFlatFieldCorrectionMessage = "Restoring...";
             }
             else
             {
-                lanvenoProCameraManager.ApplyFlatFieldCorrectionMessage = "Applying Correction...";
+                fliProCameraManager.ApplyFlatFieldCorrectionMessage = "Applying Correction...";
             }
         }
  
@@ -163,7 +163,7 @@ namespace GalroLor.View
 
         private void NotifyVisibilityChanged()
         {
-            LanvenoProCameraManager.NameThread("NotifyVisibilityChanged");
+            FliProCameraManager.NameThread("NotifyVisibilityChanged");
             // The 200 ms wait happens off the UI thread, so the panel finishes appearing before
             // the action runs on the dispatcher.
             Thread.Sleep(200);

@@ -15,8 +15,8 @@ namespace GalroLor.View
     {
         private static AutoResetEvent autoEvent = new AutoResetEvent(false);
 
-        LanvenoFrameQueue lanvenoFrameQueue = LanvenoFrameQueue.Instance;
-        private LanvenoProCameraManager lanvenoProCameraManager;
+        FliFrameQueue fliFrameQueue = FliFrameQueue.Instance;
+        private FliProCameraManager fliProCameraManager;
         private ZalneNia.ControlPanelViewModel cpvm;
         private ZalneNia.SlideShowPanelViewModel sspvm = null;
         private bool IsInCurrentFrameIndexTextChanged = false;
@@ -66,7 +66,7 @@ namespace GalroLor.View
         {
             get
             {
-                return lanvenoProCameraManager.DisplayCamera.FrameList.Count;
+                return fliProCameraManager.DisplayCamera.FrameList.Count;
             }
         }
 
@@ -74,12 +74,12 @@ namespace GalroLor.View
         {
             get
             {
-                return lanvenoProCameraManager.DisplayCamera.CurrentFrameIndex;
+                return fliProCameraManager.DisplayCamera.CurrentFrameIndex;
             }
 
             set
             {
-                lanvenoProCameraManager.DisplayCamera.CurrentFrameIndex = value;
+                fliProCameraManager.DisplayCamera.CurrentFrameIndex = value;
             }
         }
 
@@ -107,7 +107,7 @@ namespace GalroLor.View
         public class ExposureUnitClass
         {
             public string ValueString { get; set; }
-            public LanvenoProCamera.ExposureUnits_Enum ValueEnum { get; set; }
+            public FliProCamera.ExposureUnits_Enum ValueEnum { get; set; }
         }
 
         public List<ExposureUnitClass> ExposureUnitList { get; set; }
@@ -118,28 +118,28 @@ namespace GalroLor.View
         {
             InitializeComponent();
             cpvm = ZalneNia.ControlPanelViewModel.Instance;
-            lanvenoProCameraManager = LanvenoProCameraManager.Instance;
+            fliProCameraManager = FliProCameraManager.Instance;
             // Bindings reach the panel itself as "ssp". sspvm is added later by
             // SetControlPanelDataContext and NotifyNewActiveCameraActionProc.
-            DataContext = new { lanvenoProCameraManager.DisplayCamera, ssp = this };
+            DataContext = new { fliProCameraManager.DisplayCamera, ssp = this };
             Initialize();
-            lanvenoProCameraManager.ActiveCameraAction += new EventHandler<LanvenoProCameraManager.ActiveCameraEventArgs>(NotifyActiveCameraActionProc);
-            lanvenoProCameraManager.NewActiveCameraActionSecondary += new EventHandler<LanvenoProCameraManager.ActiveCameraEventArgs>(NotifyNewActiveCameraActionProc);
-            lanvenoFrameQueue.FrameQueueAction += new EventHandler<LanvenoFrameQueue.FrameQueueEventArgs>(NotifyFrameQueueActionProc);
+            fliProCameraManager.ActiveCameraAction += new EventHandler<FliProCameraManager.ActiveCameraEventArgs>(NotifyActiveCameraActionProc);
+            fliProCameraManager.NewActiveCameraActionSecondary += new EventHandler<FliProCameraManager.ActiveCameraEventArgs>(NotifyNewActiveCameraActionProc);
+            fliFrameQueue.FrameQueueAction += new EventHandler<FliFrameQueue.FrameQueueEventArgs>(NotifyFrameQueueActionProc);
             // The subscription is made on the DisplayCamera current at construction; a camera
             // change subscribes again in NotifyNewActiveCameraActionProc.
-            lanvenoProCameraManager.DisplayCamera.FrameListChanged += new EventHandler<LanvenoProCamera.FrameListEventArgs>(NotifyFrameListActionProc);
+            fliProCameraManager.DisplayCamera.FrameListChanged += new EventHandler<FliProCamera.FrameListEventArgs>(NotifyFrameListActionProc);
         }
 
         private void Initialize()
         {
             ExposureUnitList = new List<ExposureUnitClass>()
             {
-                new ExposureUnitClass(){ValueString = "usec", ValueEnum = LanvenoProCamera.ExposureUnits_Enum.MICROS},
-                new ExposureUnitClass(){ValueString = "msec", ValueEnum = LanvenoProCamera.ExposureUnits_Enum.MILLIS},
-                new ExposureUnitClass(){ValueString = "secs", ValueEnum = LanvenoProCamera.ExposureUnits_Enum.SECS},
-                new ExposureUnitClass(){ValueString = "mins", ValueEnum = LanvenoProCamera.ExposureUnits_Enum.MINS},
-                new ExposureUnitClass(){ValueString = "hrs", ValueEnum = LanvenoProCamera.ExposureUnits_Enum.HRS},
+                new ExposureUnitClass(){ValueString = "usec", ValueEnum = FliProCamera.ExposureUnits_Enum.MICROS},
+                new ExposureUnitClass(){ValueString = "msec", ValueEnum = FliProCamera.ExposureUnits_Enum.MILLIS},
+                new ExposureUnitClass(){ValueString = "secs", ValueEnum = FliProCamera.ExposureUnits_Enum.SECS},
+                new ExposureUnitClass(){ValueString = "mins", ValueEnum = FliProCamera.ExposureUnits_Enum.MINS},
+                new ExposureUnitClass(){ValueString = "hrs", ValueEnum = FliProCamera.ExposureUnits_Enum.HRS},
             };
         }
 
@@ -151,7 +151,7 @@ namespace GalroLor.View
         /// Inserts are ignored here; only removals and other non-insert changes refresh the count
         /// and index bindings.
         /// </summary>
-        private void NotifyFrameListActionProc(object sender, LanvenoProCamera.FrameListEventArgs e)
+        private void NotifyFrameListActionProc(object sender, FliProCamera.FrameListEventArgs e)
         {
             if(!e.IsInsert)
             {
@@ -160,7 +160,7 @@ namespace GalroLor.View
             }
         }
 
-        private void NotifyFrameQueueActionProc(object sender, LanvenoFrameQueue.FrameQueueEventArgs e)
+        private void NotifyFrameQueueActionProc(object sender, FliFrameQueue.FrameQueueEventArgs e)
         {
             OnPropertyChanged("AvailableFrameCount");
             OnPropertyChanged("CurrentFrameIndex");
@@ -172,11 +172,11 @@ namespace GalroLor.View
         /// previous camera's subscription is never removed, and a camera seen twice gets the
         /// handler twice.
         /// </summary>
-        private void NotifyNewActiveCameraActionProc(object sender, LanvenoProCameraManager.ActiveCameraEventArgs e)
+        private void NotifyNewActiveCameraActionProc(object sender, FliProCameraManager.ActiveCameraEventArgs e)
         {
             DataContext = null;
-            DataContext = new { lanvenoProCameraManager.DisplayCamera, sspvm, ssp = this };
-            lanvenoProCameraManager.DisplayCamera.FrameListChanged += new EventHandler<LanvenoProCamera.FrameListEventArgs>(NotifyFrameListActionProc);
+            DataContext = new { fliProCameraManager.DisplayCamera, sspvm, ssp = this };
+            fliProCameraManager.DisplayCamera.FrameListChanged += new EventHandler<FliProCamera.FrameListEventArgs>(NotifyFrameListActionProc);
         }
 
         private void NotifySlideShowActionProc(object sender, ZalneNia.SlideShowPanelViewModel.SlideShowActionEventArgs e)
@@ -185,11 +185,11 @@ namespace GalroLor.View
             // 1-based: 1 through Count.
             if (e.Index < 1 )
             {
-                lanvenoProCameraManager.DisplayCamera.CurrentFrameIndex = lanvenoProCameraManager.DisplayCamera.FrameList.Count;
+                fliProCameraManager.DisplayCamera.CurrentFrameIndex = fliProCameraManager.DisplayCamera.FrameList.Count;
             } 
             else
             {
-                lanvenoProCameraManager.DisplayCamera.CurrentFrameIndex = e.Index;
+                fliProCameraManager.DisplayCamera.CurrentFrameIndex = e.Index;
             }
             OnPropertyChanged("CurrentFrameIndex");
         }
@@ -214,10 +214,10 @@ namespace GalroLor.View
                 // Convert.ToInt32 throws on overflow, so a long enough run of digits raises an
                 // exception here.
                 int newNum = Convert.ToInt32(wholeString);
-                int fCount = lanvenoProCameraManager.DisplayCamera.FrameList.Count;
+                int fCount = fliProCameraManager.DisplayCamera.FrameList.Count;
                 if (newNum > fCount)
                 {
-                    txt.Text = lanvenoProCameraManager.DisplayCamera.FrameList.Count.ToString();
+                    txt.Text = fliProCameraManager.DisplayCamera.FrameList.Count.ToString();
                     e.Handled = true;
                 }
             }
@@ -239,7 +239,7 @@ namespace GalroLor.View
             sspvm.SlideShowAction += new EventHandler<ZalneNia.SlideShowPanelViewModel.SlideShowActionEventArgs>(NotifySlideShowActionProc);
 
             DataContext = null;
-            DataContext = new { lanvenoProCameraManager.DisplayCamera, sspvm, ssp = this };
+            DataContext = new { fliProCameraManager.DisplayCamera, sspvm, ssp = this };
         }
 
         #endregion
@@ -247,7 +247,7 @@ namespace GalroLor.View
 
         private void ClearSavedImages_Click(object sender, RoutedEventArgs e)
         {
-            lanvenoProCameraManager.DisplayCamera.ClearSavedImages();
+            fliProCameraManager.DisplayCamera.ClearSavedImages();
         }
 
         /// <summary>
@@ -259,11 +259,11 @@ namespace GalroLor.View
         {
             if (!String.IsNullOrEmpty(CurrentFrameIndexText.Text))
             {
-                lanvenoProCameraManager.DisplayCamera.CurrentFrameIndex = Convert.ToInt32(CurrentFrameIndexText.Text);
+                fliProCameraManager.DisplayCamera.CurrentFrameIndex = Convert.ToInt32(CurrentFrameIndexText.Text);
                 cpvm.OnHistogramDataAction(new EventArgs());
             }
             IsInCurrentFrameIndexTextChanged = true;
-            CurrentFrameSliderValue = lanvenoProCameraManager.DisplayCamera.CurrentFrameIndex;
+            CurrentFrameSliderValue = fliProCameraManager.DisplayCamera.CurrentFrameIndex;
             slrCurrentFrame.Value = CurrentFrameSliderValue;
             IsInCurrentFrameIndexTextChanged = false;
         }
@@ -299,12 +299,12 @@ namespace GalroLor.View
 
         #endregion
 
-        private void NotifyActiveCameraActionProc(object sender, LanvenoProCameraManager.ActiveCameraEventArgs e)
+        private void NotifyActiveCameraActionProc(object sender, FliProCameraManager.ActiveCameraEventArgs e)
         {
-            if ((lanvenoProCameraManager.DisplayCamera.CurrentFrame != null) &&
-                (lanvenoProCameraManager.DisplayCamera.CurrentFrame.FrameMetaData != null))
+            if ((fliProCameraManager.DisplayCamera.CurrentFrame != null) &&
+                (fliProCameraManager.DisplayCamera.CurrentFrame.FrameMetaData != null))
             {
-                CurrentFrameNumberText.Text = lanvenoProCameraManager.DisplayCamera.CurrentFrame.FrameMetaData.FrameNumber.ToString();
+                CurrentFrameNumberText.Text = fliProCameraManager.DisplayCamera.CurrentFrame.FrameMetaData.FrameNumber.ToString();
             }
         }
 

@@ -13,7 +13,7 @@ namespace GalroLor.View
     {
         #region Member Variables
 
-        private LanvenoProCameraManager lanvenoProCameraManager = LanvenoProCameraManager.Instance;
+        private FliProCameraManager fliProCameraManager = FliProCameraManager.Instance;
         private ThumbnailCapturePanelViewModel tcpvm = null;
 
         #endregion Member Variables
@@ -61,7 +61,7 @@ namespace GalroLor.View
         /// </summary>
         private void NotifyVisibilityChanged()
         {
-            LanvenoProCameraManager.NameThread("NotifyVisibilityChanged");
+            FliProCameraManager.NameThread("NotifyVisibilityChanged");
 
             Thread.Sleep(200);
             Dispatcher.Invoke(() =>
@@ -136,7 +136,7 @@ namespace GalroLor.View
             DataContext = new
             {
                 ImageAnalysisPanel = this,
-                LanvenoProCameraManager = lanvenoProCameraManager,
+                FliProCameraManager = fliProCameraManager,
                 ThumbnailCapturePanelViewModel = tcpvm
             };
         }

@@ -1,6 +1,6 @@
 using ZalneNia;
 using DrataNo;
-using DrataNo.LanvenoPro;
+using DrataNo.FliPro;
 using CalteBex.Mvvm;
 using GalroLor.View;
 using SharpDX;
@@ -74,7 +74,7 @@ namespace GalroLor.ViewModel
 
         int currentScaleY = 1;
 
-        LanvenoProCameraManager lanvenoProCameraManager = LanvenoProCameraManager.Instance;
+        FliProCameraManager fliProCameraManager = FliProCameraManager.Instance;
 
         ControlPanelViewModel cpvm = ControlPanelViewModel.Instance;
 
@@ -98,7 +98,7 @@ namespace GalroLor.ViewModel
 
         // The _ImageType controls the live display image type.
         // We can not grab both images at the same time from the camera so we always have to pick one.
-        private LanvenoFrame.LanvenoImageType _ImageType = LanvenoFrame.LanvenoImageType.merged;
+        private FliFrame.FliImageType _ImageType = FliFrame.FliImageType.merged;
 
         private Visibility _LineHistogramVisibility = Visibility.Collapsed;
         /// <summary>
@@ -141,7 +141,7 @@ namespace GalroLor.ViewModel
             #region Public Properties
 
             public string Title { get; set; }
-            public LanvenoFrame.LanvenoImageType ImageType { get; set; }
+            public FliFrame.FliImageType ImageType { get; set; }
             public System.Windows.Media.ImageSource Source { get; set; }
             public SharpDX.Direct2D1.ImageSource D3DSource { get; set; }
 
@@ -161,7 +161,7 @@ namespace GalroLor.ViewModel
         {
             #region Public Constructors
 
-            public MainImageChangeEventArgs(LanvenoFrame.LanvenoImageType imageType)
+            public MainImageChangeEventArgs(FliFrame.FliImageType imageType)
             {
                 ImageType = imageType;
             }
@@ -170,7 +170,7 @@ namespace GalroLor.ViewModel
 
             #region Public Properties
 
-            public LanvenoFrame.LanvenoImageType ImageType { get; set; }
+            public FliFrame.FliImageType ImageType { get; set; }
 
             #endregion Public Properties
         }
@@ -823,7 +823,7 @@ namespace GalroLor.ViewModel
         /// mouse. The region corners are scaled to displayed units, then to border coordinates
         /// through the zoom and the image's screen offset from the border.
         /// </summary>
-        public void ApplyRegionDefinition(LanvenoRectangleWH regionAreaWH)
+        public void ApplyRegionDefinition(FliRectangleWH regionAreaWH)
         {
 
             ActiveHistogramCapture = false;
@@ -1061,13 +1061,13 @@ namespace GalroLor.ViewModel
                 double tempY = Y;
                 // When the array holds only image data, the pre-dummy rows are added so that
                 // GetPixel reads the right row of the full array.
-                if (!lanvenoProCameraManager.ImageAndDummyData)
+                if (!fliProCameraManager.ImageAndDummyData)
                     tempY += currentFrame.FrameMetaData != null ? currentFrame.FrameMetaData.PreDummyRows : 0;
                 var pixel = currentFrame.GetPixel(ImageType, Convert.ToInt32(Math.Floor(X)), Convert.ToInt32(Math.Floor(tempY)));
                 // With shifted averaging, the stored value is 16 times the displayed value. For
                 // example, a stored 4008 shows as 250.5 unless raw data display is on.
                 string MouseValue = currentFrame.FrameMetaData != null && currentFrame.FrameMetaData.UseShiftedAveraging ?
-                        (lanvenoProCameraManager.ShowRawPixelData ? pixel.ToString("0") : (pixel / 16.0).ToString("0.0"))
+                        (fliProCameraManager.ShowRawPixelData ? pixel.ToString("0") : (pixel / 16.0).ToString("0.0"))
                         : pixel.ToString("0");
                 // The reported position includes the image start column and row from the metadata,
                 // so it is in sensor coordinates.
@@ -1368,7 +1368,7 @@ namespace GalroLor.ViewModel
         public void ClearHistogramRectangle(bool mouseClick = false)
         {
             bool histogramDefined = false;
-            if (!lanvenoProCameraManager.GrabPaused)
+            if (!fliProCameraManager.GrabPaused)
             {
                 foreach (var rec in histoRectangleList)
                 {
@@ -1421,7 +1421,7 @@ namespace GalroLor.ViewModel
             }
         }
 
-        public LanvenoFrame GetImageFrame()
+        public FliFrame GetImageFrame()
         {
             return currentFrame;
         }
@@ -1651,10 +1651,10 @@ namespace GalroLor.ViewModel
 
         public void InitializeSource(BitmapImage image)
         {
-            if (lanvenoProCameraManager.USE_D3D11_IMAGE)
+            if (fliProCameraManager.USE_D3D11_IMAGE)
                 OnFillBitmapAction(new EventArgs());
             else
-                LanvenoImageSource = image;
+                FliImageSource = image;
         }
 
         public ImageSettings GetImageSettings()
@@ -1663,7 +1663,7 @@ namespace GalroLor.ViewModel
             {
                 Title = this.Title,
                 ImageType = this.ImageType,
-                Source = this.LanvenoImageSource,
+                Source = this.FliImageSource,
                 D3DSource = this.D3DImageSource
             };
             return imageSettings;
@@ -1685,7 +1685,7 @@ namespace GalroLor.ViewModel
             ImageHeight = currentFrame.GetPixelArrayHeight(ImageType);
             int stride = currentFrame.GetStride(ImageType);
 
-            if (lanvenoProCameraManager.USE_D3D11_IMAGE)
+            if (fliProCameraManager.USE_D3D11_IMAGE)
                 OnFillBitmapAction(new EventArgs());
             else
             {
@@ -1695,7 +1695,7 @@ namespace GalroLor.ViewModel
 
                 if (bitmapArray != null && bitmapArray.Length > 0)
                 {
-                    var bitmap = (WriteableBitmap)LanvenoImageSource;
+                    var bitmap = (WriteableBitmap)FliImageSource;
 
                     if (bitmap == null || bitmap.PixelWidth != ImageWidth || bitmap.PixelHeight != ImageHeight)
                         bitmap = new WriteableBitmap(ImageWidth, ImageHeight, 96, 96, pixelFormat, null);
@@ -1703,15 +1703,15 @@ namespace GalroLor.ViewModel
                     // The pixels are written starting at startx, the origin offset within the
                     // buffer.
                     bitmap.WritePixels(new Int32Rect(0, 0, this.ImageWidth, this.ImageHeight), bitmapArray, stride, startx);
-                    LanvenoImageSource = bitmap;
+                    FliImageSource = bitmap;
                 }
                 else
                 {
-                    LanvenoImageSource = null;
-                    lanvenoProCameraManager.DisplayCamera.LogEvent("RefreshImageFrame. Null bitmapArray. FrameNumber = " + currentFrame.FrameNumber.ToString() + "(SFN=" + currentFrame.StaticFrameNumber.ToString() + ")");
+                    FliImageSource = null;
+                    fliProCameraManager.DisplayCamera.LogEvent("RefreshImageFrame. Null bitmapArray. FrameNumber = " + currentFrame.FrameNumber.ToString() + "(SFN=" + currentFrame.StaticFrameNumber.ToString() + ")");
                 }
                 var span = System.DateTime.Now - start;
-                lanvenoProCameraManager.DisplayCamera.LogEvent("Display time: " + span.Seconds.ToString("00") + "." + span.Milliseconds.ToString("000") + "(SFN=" + currentFrame.StaticFrameNumber.ToString() + ")");
+                fliProCameraManager.DisplayCamera.LogEvent("Display time: " + span.Seconds.ToString("00") + "." + span.Milliseconds.ToString("000") + "(SFN=" + currentFrame.StaticFrameNumber.ToString() + ")");
             }
         }
 
@@ -1838,7 +1838,7 @@ namespace GalroLor.ViewModel
         {
             Title = imageSettings.Title;
             ImageType = imageSettings.ImageType;
-            LanvenoImageSource = imageSettings.Source;
+            FliImageSource = imageSettings.Source;
             OnFillBitmapAction(new EventArgs());
         }
 
@@ -1847,7 +1847,7 @@ namespace GalroLor.ViewModel
         /// metadata, clears the display. Exceptions are only logged, along with debugLineNum, which
         /// shows the last step reached.
         /// </summary>
-        public void SetImageFrame(LanvenoFrame frame)
+        public void SetImageFrame(FliFrame frame)
         {
             var startTime = System.DateTime.Now;
             currentFrame = frame;
@@ -1856,21 +1856,21 @@ namespace GalroLor.ViewModel
             {
                 if (frame == null || frame.FrameMetaData == null)
                 {
-                    LanvenoImageSource = null;
+                    FliImageSource = null;
                     return;
                 }
 
                 var metaData = currentFrame.FrameMetaData;
-                var camera = lanvenoProCameraManager.DisplayCamera;
+                var camera = fliProCameraManager.DisplayCamera;
                 switch (ImageType)
                 {
-                    case LanvenoFrame.LanvenoImageType.highGain:
-                    case LanvenoFrame.LanvenoImageType.highGainDummy:
+                    case FliFrame.FliImageType.highGain:
+                    case FliFrame.FliImageType.highGainDummy:
                         // Active corrections take precedence over the results type in CameraModel,
                         // which in turn takes precedence over stacked and plain frames.
-                        if (lanvenoProCameraManager.ApplyFlatFieldCorrection)
+                        if (fliProCameraManager.ApplyFlatFieldCorrection)
                             Title = IMAGE_TITLE_HIGH_GAIN + IMAGE_TITLE_FLAT_FIELD_CORRECTED;
-                        else if (lanvenoProCameraManager.SubtractReferenceFiles)
+                        else if (fliProCameraManager.SubtractReferenceFiles)
                             Title = IMAGE_TITLE_HIGH_GAIN + IMAGE_TITLE_FPN_CORRECTED;
                         else if (metaData.CameraModel.Equals("DifferenceResults"))
                             Title = IMAGE_TITLE_HIGH_GAIN + IMAGE_TITLE_DIFFERENCE;
@@ -1886,8 +1886,8 @@ namespace GalroLor.ViewModel
                             Title = IMAGE_TITLE_HIGH_GAIN + camera.GetGainValueFromMetadataIndex(camera.HighGainTable, metaData.HighGain).Name;
                         break;
 
-                    case LanvenoFrame.LanvenoImageType.lowGain:
-                    case LanvenoFrame.LanvenoImageType.lowGainDummy:
+                    case FliFrame.FliImageType.lowGain:
+                    case FliFrame.FliImageType.lowGainDummy:
                         string gainPrefix = IMAGE_TITLE_LOW_GAIN;
                         // For these device types, the name of the current camera mode replaces the
                         // low gain prefix.
@@ -1898,9 +1898,9 @@ namespace GalroLor.ViewModel
                             gainPrefix = camera.SupportedModes[camera.Mode].Name + " - ";
                         }
 
-                        if (lanvenoProCameraManager.ApplyFlatFieldCorrection)
+                        if (fliProCameraManager.ApplyFlatFieldCorrection)
                             Title = gainPrefix + IMAGE_TITLE_FLAT_FIELD_CORRECTED;
-                        else if (lanvenoProCameraManager.SubtractReferenceFiles)
+                        else if (fliProCameraManager.SubtractReferenceFiles)
                             Title = gainPrefix + IMAGE_TITLE_FPN_CORRECTED;
                         else if (metaData.CameraModel.Equals("DifferenceResults"))
                             Title = gainPrefix + IMAGE_TITLE_DIFFERENCE;
@@ -1920,11 +1920,11 @@ namespace GalroLor.ViewModel
                             Title = gainPrefix + camera.GetGainValueFromMetadataIndex(camera.LowGainTable, metaData.LowGain).Name;
                         break;
 
-                    case LanvenoFrame.LanvenoImageType.merged:
-                    case LanvenoFrame.LanvenoImageType.mergedDummy:
-                        if (lanvenoProCameraManager.ApplyFlatFieldCorrection)
+                    case FliFrame.FliImageType.merged:
+                    case FliFrame.FliImageType.mergedDummy:
+                        if (fliProCameraManager.ApplyFlatFieldCorrection)
                             Title = IMAGE_TITLE_MERGED + " - " + IMAGE_TITLE_FLAT_FIELD_CORRECTED;
-                        else if (lanvenoProCameraManager.SubtractReferenceFiles)
+                        else if (fliProCameraManager.SubtractReferenceFiles)
                             Title = IMAGE_TITLE_MERGED + " - " + IMAGE_TITLE_FPN_CORRECTED;
                         else if (metaData.CameraModel.Equals("DifferenceResults"))
                             Title = IMAGE_TITLE_MERGED + " - " + IMAGE_TITLE_DIFFERENCE;
@@ -1942,7 +1942,7 @@ namespace GalroLor.ViewModel
                 }
 
                 debugLineNum = 1;
-                if (lanvenoProCameraManager.USE_D3D11_IMAGE)
+                if (fliProCameraManager.USE_D3D11_IMAGE)
                     OnFillBitmapAction(new EventArgs());
                 else
                 {
@@ -1964,8 +1964,8 @@ namespace GalroLor.ViewModel
                     if (bitmapArray != null && bitmapArray.Length > 0)
                     {
                         WriteableBitmap bitmap = null;
-                        if (LanvenoImageSource != null && LanvenoImageSource.GetType() == typeof(WriteableBitmap))
-                            bitmap = (WriteableBitmap)LanvenoImageSource;
+                        if (FliImageSource != null && FliImageSource.GetType() == typeof(WriteableBitmap))
+                            bitmap = (WriteableBitmap)FliImageSource;
                         debugLineNum = 8;
 
                         if (bitmap == null || bitmap.PixelWidth != ImageWidth || bitmap.PixelHeight != ImageHeight)
@@ -1973,20 +1973,20 @@ namespace GalroLor.ViewModel
                         debugLineNum = 9;
 
                         bitmap.WritePixels(new Int32Rect(0, 0, this.ImageWidth, this.ImageHeight), bitmapArray, stride, startx);
-                        LanvenoImageSource = bitmap;
+                        FliImageSource = bitmap;
                     }
                     else
                     {
-                        LanvenoImageSource = null;
-                        lanvenoProCameraManager.DisplayCamera.LogEvent("SetImageFrame. Null bitmapArray. FrameNumber = " + currentFrame.FrameNumber.ToString() + "(SFN=" + currentFrame.StaticFrameNumber.ToString() + ")");
+                        FliImageSource = null;
+                        fliProCameraManager.DisplayCamera.LogEvent("SetImageFrame. Null bitmapArray. FrameNumber = " + currentFrame.FrameNumber.ToString() + "(SFN=" + currentFrame.StaticFrameNumber.ToString() + ")");
                     }
                     var span = System.DateTime.Now - startTime;
-                    lanvenoProCameraManager.DisplayCamera.LogEvent("Display time: " + span.Seconds.ToString("00") + "." + span.Milliseconds.ToString("000") + " (SFN=" + currentFrame.StaticFrameNumber.ToString() + ")");
+                    fliProCameraManager.DisplayCamera.LogEvent("Display time: " + span.Seconds.ToString("00") + "." + span.Milliseconds.ToString("000") + " (SFN=" + currentFrame.StaticFrameNumber.ToString() + ")");
                 }
             }
             catch (Exception ex)
             {
-                lanvenoProCameraManager.DisplayCamera.LogEvent("ERROR in SetImageFrame: " + ex.Message + " after debugLineNum = " + debugLineNum.ToString() + "(SFN=" + currentFrame.StaticFrameNumber.ToString() + ")");
+                fliProCameraManager.DisplayCamera.LogEvent("ERROR in SetImageFrame: " + ex.Message + " after debugLineNum = " + debugLineNum.ToString() + "(SFN=" + currentFrame.StaticFrameNumber.ToString() + ")");
             }
         }
 
@@ -1994,7 +1994,7 @@ namespace GalroLor.ViewModel
         /// Works like SetImageFrame, but only IsHighFrame selects the high gain title in the low
         /// gain slot. Errors are shown in a message box rather than logged.
         /// </summary>
-        public void SetImageFrameNew(LanvenoFrame frame)
+        public void SetImageFrameNew(FliFrame frame)
         {
             var startTime = System.DateTime.Now;
             currentFrame = frame;
@@ -2003,20 +2003,20 @@ namespace GalroLor.ViewModel
             {
                 if (frame == null || currentFrame.FrameMetaData == null)
                 {
-                    LanvenoImageSource = null;
+                    FliImageSource = null;
                     return;
                 }
 
                 debugLineNum = 1;
                 var metaData = currentFrame.FrameMetaData;
-                var camera = lanvenoProCameraManager.DisplayCamera;
+                var camera = fliProCameraManager.DisplayCamera;
                 switch (ImageType)
                 {
-                    case LanvenoFrame.LanvenoImageType.highGain:
-                    case LanvenoFrame.LanvenoImageType.highGainDummy:
-                        if (lanvenoProCameraManager.ApplyFlatFieldCorrection)
+                    case FliFrame.FliImageType.highGain:
+                    case FliFrame.FliImageType.highGainDummy:
+                        if (fliProCameraManager.ApplyFlatFieldCorrection)
                             Title = IMAGE_TITLE_HIGH_GAIN + IMAGE_TITLE_FLAT_FIELD_CORRECTED;
-                        else if (lanvenoProCameraManager.SubtractReferenceFiles)
+                        else if (fliProCameraManager.SubtractReferenceFiles)
                             Title = IMAGE_TITLE_HIGH_GAIN + IMAGE_TITLE_FPN_CORRECTED;
                         else if (metaData.CameraModel.Equals("DifferenceResults"))
                             Title = IMAGE_TITLE_HIGH_GAIN + IMAGE_TITLE_DIFFERENCE;
@@ -2032,8 +2032,8 @@ namespace GalroLor.ViewModel
                             Title = IMAGE_TITLE_HIGH_GAIN + camera.GetGainValueFromMetadataIndex(camera.HighGainTable, metaData.HighGain).Name;
                         break;
 
-                    case LanvenoFrame.LanvenoImageType.lowGain:
-                    case LanvenoFrame.LanvenoImageType.lowGainDummy:
+                    case FliFrame.FliImageType.lowGain:
+                    case FliFrame.FliImageType.lowGainDummy:
                         string gainPrefix = IMAGE_TITLE_LOW_GAIN;
                         if (camera.DeviceType == FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_DC230_42.GetHashCode()
                             || camera.DeviceType == FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_DC230_84.GetHashCode()
@@ -2042,9 +2042,9 @@ namespace GalroLor.ViewModel
                             gainPrefix = camera.SupportedModes[camera.Mode].Name + " - ";
                         }
 
-                        if (lanvenoProCameraManager.ApplyFlatFieldCorrection)
+                        if (fliProCameraManager.ApplyFlatFieldCorrection)
                             Title = gainPrefix + IMAGE_TITLE_FLAT_FIELD_CORRECTED;
-                        else if (lanvenoProCameraManager.SubtractReferenceFiles)
+                        else if (fliProCameraManager.SubtractReferenceFiles)
                             Title = gainPrefix + IMAGE_TITLE_FPN_CORRECTED;
                         else if (metaData.CameraModel.Equals("DifferenceResults"))
                             Title = gainPrefix + IMAGE_TITLE_DIFFERENCE;
@@ -2064,11 +2064,11 @@ namespace GalroLor.ViewModel
                             Title = gainPrefix + camera.GetGainValueFromMetadataIndex(camera.LowGainTable, metaData.LowGain).Name;
                         break;
 
-                    case LanvenoFrame.LanvenoImageType.merged:
-                    case LanvenoFrame.LanvenoImageType.mergedDummy:
-                        if (lanvenoProCameraManager.ApplyFlatFieldCorrection)
+                    case FliFrame.FliImageType.merged:
+                    case FliFrame.FliImageType.mergedDummy:
+                        if (fliProCameraManager.ApplyFlatFieldCorrection)
                             Title = IMAGE_TITLE_MERGED + " - " + IMAGE_TITLE_FLAT_FIELD_CORRECTED;
-                        else if (lanvenoProCameraManager.SubtractReferenceFiles)
+                        else if (fliProCameraManager.SubtractReferenceFiles)
                             Title = IMAGE_TITLE_MERGED + " - " + IMAGE_TITLE_FPN_CORRECTED;
                         else if (metaData.CameraModel.Equals("DifferenceResults"))
                             Title = IMAGE_TITLE_MERGED + " - " + IMAGE_TITLE_DIFFERENCE;
@@ -2086,7 +2086,7 @@ namespace GalroLor.ViewModel
                 }
 
                 debugLineNum = 2;
-                if (lanvenoProCameraManager.USE_D3D11_IMAGE)
+                if (fliProCameraManager.USE_D3D11_IMAGE)
                     OnFillBitmapAction(new EventArgs());
                 else
                 {
@@ -2108,8 +2108,8 @@ namespace GalroLor.ViewModel
                     if (bitmapArray != null && bitmapArray.Length > 0)
                     {
                         WriteableBitmap bitmap = null;
-                        if (LanvenoImageSource != null && LanvenoImageSource.GetType() == typeof(WriteableBitmap))
-                            bitmap = (WriteableBitmap)LanvenoImageSource;
+                        if (FliImageSource != null && FliImageSource.GetType() == typeof(WriteableBitmap))
+                            bitmap = (WriteableBitmap)FliImageSource;
                         debugLineNum = 9;
 
                         if (bitmap == null || bitmap.PixelWidth != ImageWidth || bitmap.PixelHeight != ImageHeight)
@@ -2121,15 +2121,15 @@ namespace GalroLor.ViewModel
 
                         bitmap.WritePixels(new Int32Rect(0, 0, this.ImageWidth, this.ImageHeight), bitmapArray, stride, startx);
                         debugLineNum = 12;
-                        LanvenoImageSource = bitmap;
+                        FliImageSource = bitmap;
                     }
                     else
                     {
-                        LanvenoImageSource = null;
-                        lanvenoProCameraManager.DisplayCamera.LogEvent("SetImageFrameNew. Null bitmapArray. FrameNumber = " + currentFrame.FrameNumber.ToString() + "(SFN=" + currentFrame.StaticFrameNumber.ToString() + ")");
+                        FliImageSource = null;
+                        fliProCameraManager.DisplayCamera.LogEvent("SetImageFrameNew. Null bitmapArray. FrameNumber = " + currentFrame.FrameNumber.ToString() + "(SFN=" + currentFrame.StaticFrameNumber.ToString() + ")");
                     }
                     var span = System.DateTime.Now - startTime;
-                    lanvenoProCameraManager.DisplayCamera.LogEvent("Display time: " + span.Seconds.ToString("00") + "." + span.Milliseconds.ToString("000") + "(SFN=" + currentFrame.StaticFrameNumber.ToString() + ")");
+                    fliProCameraManager.DisplayCamera.LogEvent("Display time: " + span.Seconds.ToString("00") + "." + span.Milliseconds.ToString("000") + "(SFN=" + currentFrame.StaticFrameNumber.ToString() + ")");
                 }
             }
             catch (Exception ex)
@@ -2643,7 +2643,7 @@ namespace GalroLor.ViewModel
         /// Shows a region given in frame pixels and reports it. The rectangle size includes the end
         /// pixel, hence the +1 before scaling by the zoom.
         /// </summary>
-        public void SetHistogramRectangle(LanvenoRectangle rec, bool analyze)
+        public void SetHistogramRectangle(FliRectangle rec, bool analyze)
         {
             Point p1 = border.PointToScreen(new Point(0, 0));
             Point p2 = image.PointToScreen(new Point(0, 0));
@@ -2776,8 +2776,8 @@ namespace GalroLor.ViewModel
                 return;
             if (currentFrame != null)
             {
-                int preDummyPixelsPerRow = this.lanvenoProCameraManager.ImageAndDummyData ? 0 : this.currentFrame.FrameMetaData.PreDummyPixelsPerRow;
-                int preDummyRows = this.lanvenoProCameraManager.ImageAndDummyData ? 0 : this.currentFrame.FrameMetaData.PreDummyRows;
+                int preDummyPixelsPerRow = this.fliProCameraManager.ImageAndDummyData ? 0 : this.currentFrame.FrameMetaData.PreDummyPixelsPerRow;
+                int preDummyRows = this.fliProCameraManager.ImageAndDummyData ? 0 : this.currentFrame.FrameMetaData.PreDummyRows;
 
                 tlImg.X = currentFrame.FrameAreaWH.UL.X + startHistogram.X * this.ImageWidth / image.ActualWidth + preDummyPixelsPerRow;
                 tlImg.Y = currentFrame.FrameAreaWH.UL.Y + startHistogram.Y * this.ImageHeight / image.ActualHeight + preDummyRows;
@@ -3209,15 +3209,15 @@ namespace GalroLor.ViewModel
             }
         }
 
-        public System.Windows.Media.ImageSource LanvenoImageSource
+        public System.Windows.Media.ImageSource FliImageSource
         {
             get
             {
-                return _LanvenoImageSource;
+                return _FliImageSource;
             }
             set
             {
-                SetValue(ref _LanvenoImageSource, value);
+                SetValue(ref _FliImageSource, value);
             }
         }
 
@@ -3246,7 +3246,7 @@ namespace GalroLor.ViewModel
         }
 
         // This is the current image that is being displayed
-        public LanvenoFrame.LanvenoImageType ImageType
+        public FliFrame.FliImageType ImageType
         {
             get
             {
@@ -3592,7 +3592,7 @@ namespace GalroLor.ViewModel
         {
             get
             {
-                return lanvenoProCameraManager.USE_D3D11_IMAGE ? Visibility.Collapsed : Visibility.Visible;
+                return fliProCameraManager.USE_D3D11_IMAGE ? Visibility.Collapsed : Visibility.Visible;
             }
         }
 
@@ -3600,7 +3600,7 @@ namespace GalroLor.ViewModel
         {
             get
             {
-                return lanvenoProCameraManager.USE_D3D11_IMAGE ? Visibility.Visible : Visibility.Collapsed;
+                return fliProCameraManager.USE_D3D11_IMAGE ? Visibility.Visible : Visibility.Collapsed;
             }
         }
 
@@ -3672,7 +3672,7 @@ namespace GalroLor.ViewModel
 
         private MainWindowViewModel mwvm;
 
-        private LanvenoFrame currentFrame = null;
+        private FliFrame currentFrame = null;
 
         private int ImageWidth;
         private int ImageHeight;
@@ -3697,7 +3697,7 @@ namespace GalroLor.ViewModel
 
         private SharpDX.Direct2D1.ImageSource _D3DImageSource;
 
-        private System.Windows.Media.ImageSource _LanvenoImageSource;
+        private System.Windows.Media.ImageSource _FliImageSource;
 
         private System.Drawing.Rectangle _HistogramRectangle;
 

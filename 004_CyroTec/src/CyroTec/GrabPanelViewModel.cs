@@ -4,7 +4,7 @@ using System.Linq;
 using System.Windows;
 using CalteBex;
 using DrataNo;
-using DrataNo.LanvenoPro;
+using DrataNo.FliPro;
 using System.Diagnostics;
 using System.Threading;
 using System.Runtime.CompilerServices;
@@ -17,7 +17,7 @@ namespace CyroTec
         public const string GRAB_BUTTON_TITLE_GRAB_START = "Grab ";
         public const string GRAB_BUTTON_TITLE_GRAB_END = " Frame";
         public const int CONTINUOUS_PROGRESS_BAR_COUNT = 100;
-        LanvenoProCameraManager lanvenoProCameraManager;
+        FliProCameraManager fliProCameraManager;
 
         ControlPanelViewModel cpvm;
                 
@@ -65,7 +65,7 @@ namespace CyroTec
         
         public GrabPanelViewModel()
         {
-            lanvenoProCameraManager = LanvenoProCameraManager.Instance;
+            fliProCameraManager = FliProCameraManager.Instance;
         }
 
         private void SetButtonStates()
@@ -74,11 +74,11 @@ namespace CyroTec
             // the stop title.
             if (GrabButtonTitle.Equals(GRAB_BUTTON_TITLE_STOP_GRAB))
             {
-                lanvenoProCameraManager.DisplayCamera.SetEnabled(false);
+                fliProCameraManager.DisplayCamera.SetEnabled(false);
             }
             else
             {
-                lanvenoProCameraManager.DisplayCamera.SetEnabled(true);
+                fliProCameraManager.DisplayCamera.SetEnabled(true);
             }
 
             // An empty property name tells WPF bindings that every property on this view model has
@@ -92,12 +92,12 @@ namespace CyroTec
         {
             // Polls every 10 ms until the active camera stops capturing, then starts a fresh grab
             // that is not a first call, with a frame count of 0.
-            while (lanvenoProCameraManager.ActiveCamera.IsCapturing)
+            while (fliProCameraManager.ActiveCamera.IsCapturing)
             {
                 autoEvent.WaitOne(10);
             }
 
-            if (!lanvenoProCameraManager.ActiveCamera.IsCapturing)
+            if (!fliProCameraManager.ActiveCamera.IsCapturing)
             {
                 StartGrab(false, 0);
             }
@@ -105,19 +105,19 @@ namespace CyroTec
 
         public string GetGrabTitle()
         {
-            // First() throws if the camera's frame type is missing from LanvenoFrameTypeList. A
+            // First() throws if the camera's frame type is missing from FliFrameTypeList. A
             // plural "s" is added only for Continuous and Multiple frame counts.
             return GRAB_BUTTON_TITLE_GRAB_START +
-                 lanvenoProCameraManager.ActiveCamera.LanvenoFrameTypeList.Where(x => x.Value == lanvenoProCameraManager.ActiveCamera.FrameType).First().Name +
+                 fliProCameraManager.ActiveCamera.FliFrameTypeList.Where(x => x.Value == fliProCameraManager.ActiveCamera.FrameType).First().Name +
                  GRAB_BUTTON_TITLE_GRAB_END +
-                    ((lanvenoProCameraManager.ActiveCamera.FrameCountType == LanvenoFrameCount.Continuous ||
-                        lanvenoProCameraManager.ActiveCamera.FrameCountType == LanvenoFrameCount.Multiple) ? "s" : String.Empty);
+                    ((fliProCameraManager.ActiveCamera.FrameCountType == FliFrameCount.Continuous ||
+                        fliProCameraManager.ActiveCamera.FrameCountType == FliFrameCount.Multiple) ? "s" : String.Empty);
         }
 
         public void GrabButtonsEnabled(bool enabled)
         {
             GrabButtonIsEnabled = enabled;
-            lanvenoProCameraManager.ActiveCamera.SetEnabled(enabled);
+            fliProCameraManager.ActiveCamera.SetEnabled(enabled);
         }
 
         public void GrabClick()
@@ -130,30 +130,30 @@ namespace CyroTec
                 // StartGrabSimple re-enables them and restores the title.
                 GrabButtonsEnabled(false);
                 OnPropertyChanged("GrabButtonIsEnabled");
-                lanvenoProCameraManager.ActiveCamera.CancelExposure();
+                fliProCameraManager.ActiveCamera.CancelExposure();
             }
             else
             {
-                if (lanvenoProCameraManager.ActiveCamera.IsConnected)
+                if (fliProCameraManager.ActiveCamera.IsConnected)
                 {
                     // Per-grab counters and the abort flag are reset before starting, so values
                     // left over from an earlier grab do not carry into this one.
-                    lanvenoProCameraManager.ActiveCamera.FastThroughput = false;
-                    lanvenoProCameraManager.ActiveCamera.ProcessedFrameThroughputCount = 0;
-                    lanvenoProCameraManager.PublishStatus(GetGrabTitle() + " ... ", false);
-                    lanvenoProCameraManager.FramesCaptured = 0;
-                    lanvenoProCameraManager.ActiveCamera.IsAborted = false;
-                    StartGrab(true, lanvenoProCameraManager.ActiveCamera.FrameCount);
+                    fliProCameraManager.ActiveCamera.FastThroughput = false;
+                    fliProCameraManager.ActiveCamera.ProcessedFrameThroughputCount = 0;
+                    fliProCameraManager.PublishStatus(GetGrabTitle() + " ... ", false);
+                    fliProCameraManager.FramesCaptured = 0;
+                    fliProCameraManager.ActiveCamera.IsAborted = false;
+                    StartGrab(true, fliProCameraManager.ActiveCamera.FrameCount);
                 }
                 else
                 {
                     MessageBox.Show("Please select a connected camera");
                     // Marking the camera aborted before raising the event makes the completion
                     // report a failure, because success is passed as the negation of IsAborted.
-                    lanvenoProCameraManager.ActiveCamera.IsAborted = true;
-                    lanvenoProCameraManager.OnActiveJobCompleteAction(
-                        new LanvenoProCameraManager.ActiveJobCompleteEventArgs(
-                            !lanvenoProCameraManager.ActiveCamera.IsAborted, null));
+                    fliProCameraManager.ActiveCamera.IsAborted = true;
+                    fliProCameraManager.OnActiveJobCompleteAction(
+                        new FliProCameraManager.ActiveJobCompleteEventArgs(
+                            !fliProCameraManager.ActiveCamera.IsAborted, null));
                 }
             }
 
@@ -170,16 +170,16 @@ namespace CyroTec
             {
                 // A negative ActiveIndex means no camera is selected, so ActiveCamera must not be
                 // used.
-                if (lanvenoProCameraManager.ActiveIndex < 0)
+                if (fliProCameraManager.ActiveIndex < 0)
                 {
                     MessageBox.Show("There are no Cameras connected.");
                     return;
                 }
-                lanvenoProCameraManager.SetActiveCameraToForefront();
+                fliProCameraManager.SetActiveCameraToForefront();
 
-                if (!lanvenoProCameraManager.ActiveCamera.IsConnected)
+                if (!fliProCameraManager.ActiveCamera.IsConnected)
                 {
-                    MessageBox.Show("Camera " + lanvenoProCameraManager.ActiveCamera.SerialNumber + " is no longer connected.\n" +
+                    MessageBox.Show("Camera " + fliProCameraManager.ActiveCamera.SerialNumber + " is no longer connected.\n" +
                         "Select a Camera from the drop list that is connected.");
                     return;
                 }
@@ -196,9 +196,9 @@ namespace CyroTec
 
         public void StartGrabSimple()
         {
-            LanvenoFrame frame;
+            FliFrame frame;
 
-            lanvenoProCameraManager.SetActiveCameraToForefront();
+            fliProCameraManager.SetActiveCameraToForefront();
             // The stop title must be set before SetButtonStates, which reads it to decide whether
             // to disable the display camera.
             GrabButtonTitle = GRAB_BUTTON_TITLE_STOP_GRAB;            
@@ -206,13 +206,13 @@ namespace CyroTec
 
             // A null or invalid frame is never written; both cases are reported as "Failed" and
             // passed to the completion event as unsuccessful.
-            frame = lanvenoProCameraManager.ActiveCamera.GetCompletedFrame();
+            frame = fliProCameraManager.ActiveCamera.GetCompletedFrame();
 
             if (frame != null)
             {
                 if (frame.IsValid)
                 {
-                    lanvenoProCameraManager.ActiveCamera.WriteFileBasic(frame, lanvenoProCameraManager.RawFilePath);
+                    fliProCameraManager.ActiveCamera.WriteFileBasic(frame, fliProCameraManager.RawFilePath);
                 }
             }            
 
@@ -221,14 +221,14 @@ namespace CyroTec
             GrabButtonsEnabled(true);
             
             GrabButtonTitle = GetGrabTitle();
-            lanvenoProCameraManager.PublishStatus(frameIsValid == false ? "Failed" : "Done", true);                
+            fliProCameraManager.PublishStatus(frameIsValid == false ? "Failed" : "Done", true);                
             SetButtonStates();
 
-            lanvenoProCameraManager.StatusProgressFinished();
+            fliProCameraManager.StatusProgressFinished();
 
             // The completion event is raised last, after the title, status and progress bar have
             // been restored.
-            lanvenoProCameraManager.OnActiveJobCompleteAction(new LanvenoProCameraManager.ActiveJobCompleteEventArgs(frameIsValid, frame));
+            fliProCameraManager.OnActiveJobCompleteAction(new FliProCameraManager.ActiveJobCompleteEventArgs(frameIsValid, frame));
         }
         
     }

@@ -10,7 +10,7 @@ namespace ZalneNia
     public partial class FileNameSetupDialog : Window
     {
         // To get file name settings.
-        private readonly LanvenoProCameraManager lanvenoProCameraManager;
+        private readonly FliProCameraManager fliProCameraManager;
 
         /// <summary>
         /// Constructor
@@ -20,7 +20,7 @@ namespace ZalneNia
             InitializeComponent();
             // The dialog holds no copy of the settings; all edits go through the shared manager
             // instance.
-            this.lanvenoProCameraManager = LanvenoProCameraManager.Instance;
+            this.fliProCameraManager = FliProCameraManager.Instance;
         }
 
         /// <summary>
@@ -31,7 +31,7 @@ namespace ZalneNia
         {
             // Reads the manager's current value, so after Cancel this reflects the settings that
             // were restored rather than the discarded edits.
-            return lanvenoProCameraManager.RawFileName;
+            return fliProCameraManager.RawFileName;
         }
 
         /// <summary>
@@ -43,7 +43,7 @@ namespace ZalneNia
         {
             // Reset all fields to before this dialog
             // was opened.
-            lanvenoProCameraManager.PopulateFileNameArrayWithToolSettings();
+            fliProCameraManager.PopulateFileNameArrayWithToolSettings();
             Close();
         }
         
@@ -54,7 +54,7 @@ namespace ZalneNia
         /// <param name="e">Unused</param>
         private void ResetDefaults_Click(object sender, RoutedEventArgs e)
         {
-            lanvenoProCameraManager.ResetDefaults();
+            fliProCameraManager.ResetDefaults();
             // The manager's defaults change underneath the panel, so its tooltips are rebuilt here
             // to match the restored values.
             FileNameSetupPanelUserControl.RefreshToolTips();
@@ -67,7 +67,7 @@ namespace ZalneNia
         {
             // Save pushes the edited file name fields into the tool settings before closing, so
             // Cancel's repopulate from tool settings has nothing left to undo after this.
-            lanvenoProCameraManager.UpdateToolSettings(true);
+            fliProCameraManager.UpdateToolSettings(true);
             Close();
         }
     }

@@ -22,18 +22,18 @@ namespace DalnoVel
 
         // The only method that is allowed to read or write 
         // the value is ImageType.
-        private LanvenoFrame.LanvenoImageType _ImageType = LanvenoFrame.LanvenoImageType.LowGain;
+        private FliFrame.FliImageType _ImageType = FliFrame.FliImageType.LowGain;
 
         private TestRoutinesClass()
         {
             // The add-on is looked for only in the folder of this library, not the working
             // directory or probing paths.
-            string DEFAULT_LanvenoTestPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            if (File.Exists(DEFAULT_LanvenoTestPath + @"\SolbeRio.dll"))
+            string DEFAULT_FliTestPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            if (File.Exists(DEFAULT_FliTestPath + @"\SolbeRio.dll"))
             {
                 // LoadFile loads into its own context, so the add-on's types are reached only by
                 // reflection, never by a compile-time reference.
-                asm = Assembly.LoadFile(DEFAULT_LanvenoTestPath + @"\SolbeRio.dll");
+                asm = Assembly.LoadFile(DEFAULT_FliTestPath + @"\SolbeRio.dll");
                 // GetType returns null if the type name no longer matches, and the next line would
                 // then throw inside the constructor.
                 TesterRoutinesViewModel = asm.GetType("SolbeRio.TestViewModel.TesterRoutinesViewModel");
@@ -71,7 +71,7 @@ namespace DalnoVel
         private static object _lock = new object();
         private static object syncRoot = new object();
 
-        public LanvenoFrame.LanvenoImageType ImageType
+        public FliFrame.FliImageType ImageType
         {
             get { return _ImageType; }
             // The local value is stored first, so the getter reflects the last value set even when

@@ -5,9 +5,9 @@ using System.Windows.Media;
 
 namespace CalteBex.Converters
 {
-    // Usage: Background="{Binding Color1, Converter={lanveno:ColorToBrushExtension}}"
+    // Usage: Background="{Binding Color1, Converter={fli:ColorToBrushExtension}}"
     //
-    // where 'lanveno' as declared as: xmlns:lanveno="clr-namespace:CalteBex.Converters;assembly=CalteBex"
+    // where 'fli' as declared as: xmlns:fli="clr-namespace:CalteBex.Converters;assembly=CalteBex"
 
     public class ColorToBrushExtension : ValueConverterBase
     {

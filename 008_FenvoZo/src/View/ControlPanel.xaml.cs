@@ -14,7 +14,7 @@ namespace FenvoZo.View
 	public partial class ControlPanel : ObservableUserControl
 	{
 		private ControlPanelViewModel cpvm;
-		LanvenoProCameraManager lanvenoProCameraManager;
+		FliProCameraManager fliProCameraManager;
 
 		public ControlPanel()
 		{
@@ -25,16 +25,16 @@ namespace FenvoZo.View
 			TesterRoutinesExpander = null;
 			InitializeComponent();
 
-			this.lanvenoProCameraManager = LanvenoProCameraManager.Instance;
+			this.fliProCameraManager = FliProCameraManager.Instance;
 			// This camera DataContext is replaced once SetDataContext runs, but a later camera
 			// change sets it back to the camera.
-			this.DataContext = this.lanvenoProCameraManager.ActiveCamera;
+			this.DataContext = this.fliProCameraManager.ActiveCamera;
 			base.OnPropertyChanged("StreamVisible");
 
 			// Unsubscribe first so the handler is never attached twice to the singleton manager,
 			// which would refresh the panel twice per camera change.
-			this.lanvenoProCameraManager.NewActiveCameraAction -= NotifyNewActiveCameraActionProc;
-			this.lanvenoProCameraManager.NewActiveCameraAction += NotifyNewActiveCameraActionProc;
+			this.fliProCameraManager.NewActiveCameraAction -= NotifyNewActiveCameraActionProc;
+			this.fliProCameraManager.NewActiveCameraAction += NotifyNewActiveCameraActionProc;
 			}
 
 		private GrabPanelViewModel gpvm;
@@ -43,7 +43,7 @@ namespace FenvoZo.View
 		/// Visibility of the Stream Tab is controlled by the ActiveCamera. Only certain cameras will show the Stream
 		/// Tab, such as the Fusion and the FusionEngineering SKUs.
 		/// </summary>
-		public bool StreamVisible { get => this.lanvenoProCameraManager != null && this.lanvenoProCameraManager.ActiveCamera.StreamVisible; }
+		public bool StreamVisible { get => this.fliProCameraManager != null && this.fliProCameraManager.ActiveCamera.StreamVisible; }
 		#region Tool Tips
 		public const string TOOL_TIP_CAMERA_TAB = "Defines the camera settings that will be used to capture the image.";
 
@@ -166,13 +166,13 @@ namespace FenvoZo.View
 		private Expander TesterRoutinesExpander;
 		TestRoutinesClass testRoutinesClass;
 
-		private void NotifyNewActiveCameraActionProc(object sender, DrataNo.LanvenoProCameraManager.ActiveCameraEventArgs e)
+		private void NotifyNewActiveCameraActionProc(object sender, DrataNo.FliProCameraManager.ActiveCameraEventArgs e)
 		{
 			//DataContext is reset this way for making it change from one resolution to another
 			DataContext = null;
 			// Assigning the same camera object again would not count as a DataContext change, so
 			// it is cleared to null first to force every binding to re-evaluate.
-			this.DataContext = this.lanvenoProCameraManager.ActiveCamera;
+			this.DataContext = this.fliProCameraManager.ActiveCamera;
 			// StreamVisible reads from ActiveCamera, so it must be raised again after every camera
 			// change to show or hide the Stream tab.
 			base.OnPropertyChanged("StreamVisible");

@@ -20,7 +20,7 @@ namespace FenvoZo.View {
         /// The camera manager is a shared singleton; the active camera it holds can change while
         /// this panel is alive.
         /// </summary>
-        private LanvenoProCameraManager lanvenoProCameraManager;
+        private FliProCameraManager fliProCameraManager;
         // Tool Tip Strings
         private const string TOOL_TIP_EXPOSURE_DELAY = "The amount of time to Delay from the end of an Exposure to the start of the next.";
         private const string TOOL_TIP_EXPOSURE_FRAME_INTERVAL = "The amount of time between the start of consecutive Exposures.";
@@ -30,7 +30,7 @@ namespace FenvoZo.View {
         private const string TOOL_TIP_IMMEDIATE = "Tells the sensor to start the exposure at the current row being cleared on the sensor.\n(ie. Don't return to row zero of the sensor to start the exposure)";
 
         private bool IsInExposureTimeTextChanged = false;
-        private LanvenoFrameQueue lanvenoFrameQueue = LanvenoFrameQueue.Instance;
+        private FliFrameQueue fliFrameQueue = FliFrameQueue.Instance;
         private bool MouseIsDown = false;
         protected string _ExposureDelayClock = "00:00:00.000";
         private int _ExposureDelayTimeSliderValue = 0;
@@ -45,31 +45,31 @@ namespace FenvoZo.View {
         /// </summary>
         public ExposurePanel() {
             InitializeComponent();
-            lanvenoProCameraManager = LanvenoProCameraManager.Instance;
-            DataContext = new ViewModel<LanvenoProCamera, ExposurePanel>(lanvenoProCameraManager.ActiveCamera, this);
+            fliProCameraManager = FliProCameraManager.Instance;
+            DataContext = new ViewModel<FliProCamera, ExposurePanel>(fliProCameraManager.ActiveCamera, this);
 
             Initialize();
             // Removing before adding keeps the handler from being attached twice to the shared
             // manager.
-            lanvenoProCameraManager.NewActiveCameraAction -= NotifyNewActiveCameraActionProc;
-            lanvenoProCameraManager.NewActiveCameraAction += NotifyNewActiveCameraActionProc;
+            fliProCameraManager.NewActiveCameraAction -= NotifyNewActiveCameraActionProc;
+            fliProCameraManager.NewActiveCameraAction += NotifyNewActiveCameraActionProc;
         }
 
         private void Initialize() {
             ExposureUnitList = new List<ExposureUnitClass> {
-                new ExposureUnitClass { ValueString = "usec", ValueEnum = LanvenoProCamera.ExposureUnits_Enum.USEC },
-                new ExposureUnitClass { ValueString = "msec", ValueEnum = LanvenoProCamera.ExposureUnits_Enum.MSEC },
-                new ExposureUnitClass { ValueString = "secs", ValueEnum = LanvenoProCamera.ExposureUnits_Enum.SECS },
-                new ExposureUnitClass { ValueString = "mins", ValueEnum = LanvenoProCamera.ExposureUnits_Enum.MINS },
-                new ExposureUnitClass { ValueString = "hrs", ValueEnum = LanvenoProCamera.ExposureUnits_Enum.HRS }
+                new ExposureUnitClass { ValueString = "usec", ValueEnum = FliProCamera.ExposureUnits_Enum.USEC },
+                new ExposureUnitClass { ValueString = "msec", ValueEnum = FliProCamera.ExposureUnits_Enum.MSEC },
+                new ExposureUnitClass { ValueString = "secs", ValueEnum = FliProCamera.ExposureUnits_Enum.SECS },
+                new ExposureUnitClass { ValueString = "mins", ValueEnum = FliProCamera.ExposureUnits_Enum.MINS },
+                new ExposureUnitClass { ValueString = "hrs", ValueEnum = FliProCamera.ExposureUnits_Enum.HRS }
             };
         }
 
-        private void NotifyNewActiveCameraActionProc(object sender, LanvenoProCameraManager.ActiveCameraEventArgs e) {
+        private void NotifyNewActiveCameraActionProc(object sender, FliProCameraManager.ActiveCameraEventArgs e) {
             // Clearing the DataContext first makes every binding re-evaluate even if the new view
             // model compares equal to the old one.
             DataContext = null;
-            DataContext = new ViewModel<LanvenoProCamera, ExposurePanel>(lanvenoProCameraManager.ActiveCamera, this);
+            DataContext = new ViewModel<FliProCamera, ExposurePanel>(fliProCameraManager.ActiveCamera, this);
         }
 
         /// <summary>
@@ -105,7 +105,7 @@ namespace FenvoZo.View {
                 // The final false argument is passed here while the focus-loss and slider paths
                 // pass true; if the camera returns a different value, that value replaces the text
                 // and the keystroke is dropped.
-                val = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(val, lanvenoProCameraManager.ActiveCamera.ExposureUnits, false);
+                val = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(val, fliProCameraManager.ActiveCamera.ExposureUnits, false);
                 if (val != origVal) {
                     t.Text = val.ToString();
                     e.Handled = true;
@@ -197,9 +197,9 @@ namespace FenvoZo.View {
             // by typing and do not write back to the camera.
             IsInExposureTimeTextChanged = true;
 
-            ExposureDelayTimeSliderValue = lanvenoProCameraManager.UpdateExposureTimeSlider(val);
+            ExposureDelayTimeSliderValue = fliProCameraManager.UpdateExposureTimeSlider(val);
             // The delay clock uses the delay's own units, not the exposure units.
-            ExposureDelayClock = LanvenoProCamera.GetClockFromTime(val, lanvenoProCameraManager.ActiveCamera.ExposureDelayUnits);
+            ExposureDelayClock = FliProCamera.GetClockFromTime(val, fliProCameraManager.ActiveCamera.ExposureDelayUnits);
 
             IsInExposureTimeTextChanged = false;
         }
@@ -212,8 +212,8 @@ namespace FenvoZo.View {
 
             IsInExposureTimeTextChanged = true;
 
-            ExposureFrameIntervalTimeSliderValue = lanvenoProCameraManager.UpdateExposureTimeSlider(val);
-            ExposureFrameIntervalClock = LanvenoProCamera.GetClockFromTime(val, lanvenoProCameraManager.ActiveCamera.ExposureFrameIntervalUnits);
+            ExposureFrameIntervalTimeSliderValue = fliProCameraManager.UpdateExposureTimeSlider(val);
+            ExposureFrameIntervalClock = FliProCamera.GetClockFromTime(val, fliProCameraManager.ActiveCamera.ExposureFrameIntervalUnits);
 
             IsInExposureTimeTextChanged = false;
         }
@@ -229,7 +229,7 @@ namespace FenvoZo.View {
             int val = Convert.ToInt32(TB.Text);
             int origVal = val;
             // Clamping here passes true, unlike the per-keystroke check.
-            val = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(val, lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
+            val = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(val, fliProCameraManager.ActiveCamera.ExposureUnits, true);
 
             if (val != origVal) {
                 TB.Text = val.ToString();
@@ -245,10 +245,10 @@ namespace FenvoZo.View {
 
             IsInExposureTimeTextChanged = true;
 
-            ExposureTimeSliderValue = lanvenoProCameraManager.UpdateExposureTimeSlider(val);
+            ExposureTimeSliderValue = fliProCameraManager.UpdateExposureTimeSlider(val);
             // The exposure slider has no binding in the markup, so its value is pushed directly.
             slrExposure.Value = ExposureTimeSliderValue;
-            lanvenoProCameraManager.ActiveCamera.ExposureClock = LanvenoProCamera.GetClockFromTime(val, lanvenoProCameraManager.ActiveCamera.ExposureUnits);
+            fliProCameraManager.ActiveCamera.ExposureClock = FliProCamera.GetClockFromTime(val, fliProCameraManager.ActiveCamera.ExposureUnits);
 
             IsInExposureTimeTextChanged = false;
         }
@@ -272,15 +272,15 @@ namespace FenvoZo.View {
             // 90·1000 = 100000, matching the typed cap.
             if (!IsInExposureTimeTextChanged && MouseIsDown) {
                 if (e.NewValue < 11) {
-                    lanvenoProCameraManager.ActiveCamera.ExposureTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(Convert.ToInt32(e.NewValue), lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
+                    fliProCameraManager.ActiveCamera.ExposureTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(Convert.ToInt32(e.NewValue), fliProCameraManager.ActiveCamera.ExposureUnits, true);
                 } else if (e.NewValue < 29) {
-                    lanvenoProCameraManager.ActiveCamera.ExposureTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(10 + Convert.ToInt32((e.NewValue - 10) * 5), lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
+                    fliProCameraManager.ActiveCamera.ExposureTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(10 + Convert.ToInt32((e.NewValue - 10) * 5), fliProCameraManager.ActiveCamera.ExposureUnits, true);
                 } else if (e.NewValue < 119) {
-                    lanvenoProCameraManager.ActiveCamera.ExposureTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(100 + Convert.ToInt32((e.NewValue - 29) * 10), lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
+                    fliProCameraManager.ActiveCamera.ExposureTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(100 + Convert.ToInt32((e.NewValue - 29) * 10), fliProCameraManager.ActiveCamera.ExposureUnits, true);
                 } else if (e.NewValue < 209) {
-                    lanvenoProCameraManager.ActiveCamera.ExposureTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(1000 + Convert.ToInt32((e.NewValue - 119) * 100), lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
+                    fliProCameraManager.ActiveCamera.ExposureTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(1000 + Convert.ToInt32((e.NewValue - 119) * 100), fliProCameraManager.ActiveCamera.ExposureUnits, true);
                 } else {
-                    lanvenoProCameraManager.ActiveCamera.ExposureTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(10000 + Convert.ToInt32((e.NewValue - 209) * 1000), lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
+                    fliProCameraManager.ActiveCamera.ExposureTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(10000 + Convert.ToInt32((e.NewValue - 209) * 1000), fliProCameraManager.ActiveCamera.ExposureUnits, true);
                 }
 
                 // Refreshes all three clock readouts from the camera values just written.
@@ -292,15 +292,15 @@ namespace FenvoZo.View {
             if (!IsInExposureTimeTextChanged && MouseIsDown) {
                 if (e.NewValue < 11) {
                     // These limits are checked against ExposureUnits, not the delay units.
-                    lanvenoProCameraManager.ActiveCamera.ExposureDelayTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(Convert.ToInt32(e.NewValue), lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
+                    fliProCameraManager.ActiveCamera.ExposureDelayTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(Convert.ToInt32(e.NewValue), fliProCameraManager.ActiveCamera.ExposureUnits, true);
                 } else if (e.NewValue < 29) {
-                    lanvenoProCameraManager.ActiveCamera.ExposureDelayTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(10 + Convert.ToInt32((e.NewValue - 10) * 5), lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
+                    fliProCameraManager.ActiveCamera.ExposureDelayTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(10 + Convert.ToInt32((e.NewValue - 10) * 5), fliProCameraManager.ActiveCamera.ExposureUnits, true);
                 } else if (e.NewValue < 119) {
-                    lanvenoProCameraManager.ActiveCamera.ExposureDelayTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(100 + Convert.ToInt32((e.NewValue - 29) * 10), lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
+                    fliProCameraManager.ActiveCamera.ExposureDelayTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(100 + Convert.ToInt32((e.NewValue - 29) * 10), fliProCameraManager.ActiveCamera.ExposureUnits, true);
                 } else if (e.NewValue < 209) {
-                    lanvenoProCameraManager.ActiveCamera.ExposureDelayTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(1000 + Convert.ToInt32((e.NewValue - 119) * 100), lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
+                    fliProCameraManager.ActiveCamera.ExposureDelayTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(1000 + Convert.ToInt32((e.NewValue - 119) * 100), fliProCameraManager.ActiveCamera.ExposureUnits, true);
                 } else {
-                    lanvenoProCameraManager.ActiveCamera.ExposureDelayTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(10000 + Convert.ToInt32((e.NewValue - 209) * 1000), lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
+                    fliProCameraManager.ActiveCamera.ExposureDelayTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(10000 + Convert.ToInt32((e.NewValue - 209) * 1000), fliProCameraManager.ActiveCamera.ExposureUnits, true);
                 }
 
                 Units_SelectionChanged(null, null);
@@ -311,15 +311,15 @@ namespace FenvoZo.View {
             if (!IsInExposureTimeTextChanged && MouseIsDown) {
                 if (e.NewValue < 11) {
                     // These limits are checked against ExposureUnits, not the interval units.
-                    lanvenoProCameraManager.ActiveCamera.ExposureFrameIntervalTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(Convert.ToInt32(e.NewValue), lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
+                    fliProCameraManager.ActiveCamera.ExposureFrameIntervalTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(Convert.ToInt32(e.NewValue), fliProCameraManager.ActiveCamera.ExposureUnits, true);
                 } else if (e.NewValue < 29) {
-                    lanvenoProCameraManager.ActiveCamera.ExposureFrameIntervalTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(10 + Convert.ToInt32((e.NewValue - 10) * 5), lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
+                    fliProCameraManager.ActiveCamera.ExposureFrameIntervalTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(10 + Convert.ToInt32((e.NewValue - 10) * 5), fliProCameraManager.ActiveCamera.ExposureUnits, true);
                 } else if (e.NewValue < 119) {
-                    lanvenoProCameraManager.ActiveCamera.ExposureFrameIntervalTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(100 + Convert.ToInt32((e.NewValue - 29) * 10), lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
+                    fliProCameraManager.ActiveCamera.ExposureFrameIntervalTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(100 + Convert.ToInt32((e.NewValue - 29) * 10), fliProCameraManager.ActiveCamera.ExposureUnits, true);
                 } else if (e.NewValue < 209) {
-                    lanvenoProCameraManager.ActiveCamera.ExposureFrameIntervalTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(1000 + Convert.ToInt32((e.NewValue - 119) * 100), lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
+                    fliProCameraManager.ActiveCamera.ExposureFrameIntervalTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(1000 + Convert.ToInt32((e.NewValue - 119) * 100), fliProCameraManager.ActiveCamera.ExposureUnits, true);
                 } else {
-                    lanvenoProCameraManager.ActiveCamera.ExposureFrameIntervalTime = lanvenoProCameraManager.ActiveCamera.GetExposureTimeLimit(10000 + Convert.ToInt32((e.NewValue - 209) * 1000), lanvenoProCameraManager.ActiveCamera.ExposureUnits, true);
+                    fliProCameraManager.ActiveCamera.ExposureFrameIntervalTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(10000 + Convert.ToInt32((e.NewValue - 209) * 1000), fliProCameraManager.ActiveCamera.ExposureUnits, true);
                 }
 
                 Units_SelectionChanged(null, null);
@@ -331,9 +331,9 @@ namespace FenvoZo.View {
         /// never the arguments.
         /// </summary>
         private void Units_SelectionChanged(object sender, SelectionChangedEventArgs e) {
-            lanvenoProCameraManager.ActiveCamera.ExposureClock = LanvenoProCamera.GetClockFromTime(lanvenoProCameraManager.ActiveCamera.ExposureTime, lanvenoProCameraManager.ActiveCamera.ExposureUnits);
-            ExposureDelayClock = LanvenoProCamera.GetClockFromTime(lanvenoProCameraManager.ActiveCamera.ExposureDelayTime, lanvenoProCameraManager.ActiveCamera.ExposureDelayUnits);
-            ExposureFrameIntervalClock = LanvenoProCamera.GetClockFromTime(lanvenoProCameraManager.ActiveCamera.ExposureFrameIntervalTime, lanvenoProCameraManager.ActiveCamera.ExposureFrameIntervalUnits);
+            fliProCameraManager.ActiveCamera.ExposureClock = FliProCamera.GetClockFromTime(fliProCameraManager.ActiveCamera.ExposureTime, fliProCameraManager.ActiveCamera.ExposureUnits);
+            ExposureDelayClock = FliProCamera.GetClockFromTime(fliProCameraManager.ActiveCamera.ExposureDelayTime, fliProCameraManager.ActiveCamera.ExposureDelayUnits);
+            ExposureFrameIntervalClock = FliProCamera.GetClockFromTime(fliProCameraManager.ActiveCamera.ExposureFrameIntervalTime, fliProCameraManager.ActiveCamera.ExposureFrameIntervalUnits);
         }
 
 
@@ -368,7 +368,7 @@ namespace FenvoZo.View {
         /// </summary>
         public class ExposureUnitClass {
             public string ValueString { get; set; }
-            public LanvenoProCamera.ExposureUnits_Enum ValueEnum { get; set; }
+            public FliProCamera.ExposureUnits_Enum ValueEnum { get; set; }
         }
         #endregion
         private static AutoResetEvent autoEvent = new AutoResetEvent(false);

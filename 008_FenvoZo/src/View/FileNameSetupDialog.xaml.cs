@@ -10,11 +10,11 @@ namespace FenvoZo.View {
     /// Interaction logic for FileNameSetupDialog.xaml
     /// </summary>
     public partial class FileNameSetupDialog : Window {
-        private LanvenoProCameraManager lanvenoProCameraManager;
+        private FliProCameraManager fliProCameraManager;
 
         public FileNameSetupDialog() {
             InitializeComponent();
-            lanvenoProCameraManager = LanvenoProCameraManager.Instance;
+            fliProCameraManager = FliProCameraManager.Instance;
         }
 
         /// <summary>
@@ -22,25 +22,25 @@ namespace FenvoZo.View {
         /// left in place.
         /// </summary>
         public string GetFileName() {
-            return lanvenoProCameraManager.RawFileName;
+            return fliProCameraManager.RawFileName;
         }
 
         private void Cancel_Click(object sender, RoutedEventArgs e) {
             // Reloads the naming fields from the stored tool settings, discarding edits made in
             // the dialog.
-            lanvenoProCameraManager.PopulateFileNameArrayWithToolSettings();
+            fliProCameraManager.PopulateFileNameArrayWithToolSettings();
             Close();
         }
 
         private void ResetDefaults_Click(object sender, RoutedEventArgs e) {
-            lanvenoProCameraManager.ResetDefaults();
+            fliProCameraManager.ResetDefaults();
             // Tool tips are refreshed after a reset so they describe the restored defaults.
             FileNameSetupPanelUserControl.RefreshToolTips();
         }
 
         private void Save_Click(object sender, RoutedEventArgs e) {
             // Stores the edited naming fields as the tool settings before closing.
-            lanvenoProCameraManager.UpdateToolSettings();
+            fliProCameraManager.UpdateToolSettings();
             Close();
         }
     }

@@ -23,7 +23,7 @@ namespace FenvoZo.View
         #region Fields
 
         // Member variables
-        private readonly LanvenoProCameraManager lanvenoProCameraManager;
+        private readonly FliProCameraManager fliProCameraManager;
 
         #endregion
 
@@ -33,14 +33,14 @@ namespace FenvoZo.View
         {
             InitializeComponent();
 
-            lanvenoProCameraManager = LanvenoProCameraManager.Instance;
+            fliProCameraManager = FliProCameraManager.Instance;
 
             // Bindings in the XAML use paths through these anonymous member names, such as
-            // LanvenoProCameraManager.Preamble and FileNameSetupPanelView.OrderToolTip. Renaming
+            // FliProCameraManager.Preamble and FileNameSetupPanelView.OrderToolTip. Renaming
             // a member here breaks the matching bindings without any compile error.
             DataContext = new
             {
-                LanvenoProCameraManager = lanvenoProCameraManager,
+                FliProCameraManager = fliProCameraManager,
                 FileNameSetupPanelView = this
             };
         }
@@ -131,8 +131,8 @@ namespace FenvoZo.View
             {
                 // When a preamble is set, the tooltip shows the preamble itself. When the preamble
                 // is null or empty, it falls back to the fixed help text.
-                return string.IsNullOrEmpty(lanvenoProCameraManager.Preamble) ?
-                    TOOL_TIP_PREAMBLE : lanvenoProCameraManager.Preamble;
+                return string.IsNullOrEmpty(fliProCameraManager.Preamble) ?
+                    TOOL_TIP_PREAMBLE : fliProCameraManager.Preamble;
             }
         }
 
@@ -147,8 +147,8 @@ namespace FenvoZo.View
             get
             {
                 // Same rule as PreambleTextBoxToolTip, applied to the raw file name.
-                return string.IsNullOrEmpty(lanvenoProCameraManager.RawFileName) ? 
-                    TOOL_TIP_RAW_FILE_NAME : lanvenoProCameraManager.RawFileName;
+                return string.IsNullOrEmpty(fliProCameraManager.RawFileName) ? 
+                    TOOL_TIP_RAW_FILE_NAME : fliProCameraManager.RawFileName;
             }
         }
 
@@ -223,7 +223,7 @@ namespace FenvoZo.View
                 long val = Convert.ToInt32(str);
                 // The upper limit is one more than the highest NameEntryType value. For example,
                 // if the highest value is 10, the limit is 11.
-                long max = Enum.GetValues(typeof(LanvenoProCameraManager.NameEntryType)).Cast<int>().Max() + 1;
+                long max = Enum.GetValues(typeof(FliProCameraManager.NameEntryType)).Cast<int>().Max() + 1;
 
                 // Zero, including "0" or "00", and anything above the limit are not accepted as
                 // typed. The box is set to the limit instead and the keystroke is swallowed. For
@@ -247,7 +247,7 @@ namespace FenvoZo.View
 
             if (string.IsNullOrEmpty(tb.Text))
             {
-                long max = Enum.GetValues(typeof(LanvenoProCameraManager.NameEntryType)).Cast<int>().Max() + 1;
+                long max = Enum.GetValues(typeof(FliProCameraManager.NameEntryType)).Cast<int>().Max() + 1;
 
                 tb.Text = max.ToString();
             }

@@ -24,7 +24,7 @@ namespace FenvoZo.View
 
         private ControlPanelViewModel cpvm;
 
-        private readonly LanvenoProCameraManager lanvenoProCameraManager;
+        private readonly FliProCameraManager fliProCameraManager;
 
         #endregion
 
@@ -34,15 +34,15 @@ namespace FenvoZo.View
         {
             InitializeComponent();
 
-            lanvenoProCameraManager = LanvenoProCameraManager.Instance;
+            fliProCameraManager = FliProCameraManager.Instance;
 
-            // Binding paths in the XAML start with these member names. LanvenoProCamera is
+            // Binding paths in the XAML start with these member names. FliProCamera is
             // captured once here, so it goes stale when the active camera changes;
             // NotifyNewActiveCameraActionProc rebuilds the context for that reason.
             DataContext = new
             {
-                LanvenoProCamera = lanvenoProCameraManager.ActiveCamera,
-                LanvenoProCameraManager = lanvenoProCameraManager,
+                FliProCamera = fliProCameraManager.ActiveCamera,
+                FliProCameraManager = fliProCameraManager,
                 FilePanelView = this
             };
 
@@ -51,8 +51,8 @@ namespace FenvoZo.View
 
             // Removing the handler before adding it means this handler is attached at most once
             // for this instance.
-            lanvenoProCameraManager.NewActiveCameraAction -= NotifyNewActiveCameraActionProc;
-            lanvenoProCameraManager.NewActiveCameraAction += NotifyNewActiveCameraActionProc;
+            fliProCameraManager.NewActiveCameraAction -= NotifyNewActiveCameraActionProc;
+            fliProCameraManager.NewActiveCameraAction += NotifyNewActiveCameraActionProc;
 
             // Each time the panel becomes visible, NotifyVisibleChangedProc moves focus to the
             // path box.
@@ -68,19 +68,19 @@ namespace FenvoZo.View
         }
 
         /// <summary>
-        /// Rebuilds the context so that LanvenoProCamera points at the new ActiveCamera. The
+        /// Rebuilds the context so that FliProCamera points at the new ActiveCamera. The
         /// context is set to null first so that every binding detaches before the new object is
         /// attached.
         /// </summary>
-        private void NotifyNewActiveCameraActionProc(System.Object sender, LanvenoProCameraManager.ActiveCameraEventArgs e)
+        private void NotifyNewActiveCameraActionProc(System.Object sender, FliProCameraManager.ActiveCameraEventArgs e)
         {
             // erase the context
             DataContext = null;
             // reset the context
             DataContext = new
             {
-                LanvenoProCamera = lanvenoProCameraManager.ActiveCamera,
-                LanvenoProCameraManager = lanvenoProCameraManager,
+                FliProCamera = fliProCameraManager.ActiveCamera,
+                FliProCameraManager = fliProCameraManager,
                 FilePanelView = this
             };
         }
@@ -179,7 +179,7 @@ namespace FenvoZo.View
 
         public Visibility EngineeringModeVisibility
         {
-            get { return (lanvenoProCameraManager.EngineeringBuild) ? Visibility.Visible : Visibility.Collapsed; }
+            get { return (fliProCameraManager.EngineeringBuild) ? Visibility.Visible : Visibility.Collapsed; }
         }
 
         #endregion // public properties
@@ -195,11 +195,11 @@ namespace FenvoZo.View
                 folderBrowserDlg.ShowNewFolderButton = true;
                 // The dialog opens at the current path. Only an OK result changes RawFilePath, so
                 // cancelling keeps the old folder.
-                folderBrowserDlg.SelectedPath = lanvenoProCameraManager.RawFilePath;
+                folderBrowserDlg.SelectedPath = fliProCameraManager.RawFilePath;
                 System.Windows.Forms.DialogResult result = folderBrowserDlg.ShowDialog();
                 if (result == System.Windows.Forms.DialogResult.OK)
                 {
-                    lanvenoProCameraManager.RawFilePath = folderBrowserDlg.SelectedPath;
+                    fliProCameraManager.RawFilePath = folderBrowserDlg.SelectedPath;
                 }
             }
 
@@ -216,7 +216,7 @@ namespace FenvoZo.View
             dialog.ShowDialog();
             // The file name is read back however the dialog was closed, so the value returned by
             // GetFileName is always written to RawFileName.
-            lanvenoProCameraManager.RawFileName = dialog.GetFileName();
+            fliProCameraManager.RawFileName = dialog.GetFileName();
         }
 
         private void NotifyVisibilityChangeActionProc(System.Object sender, System.EventArgs e)

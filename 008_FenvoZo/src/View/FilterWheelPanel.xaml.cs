@@ -26,7 +26,7 @@ namespace FenvoZo.View
 
         private ControlPanelViewModel cpvm;
 
-        private readonly LanvenoProCameraManager lanvenoProCameraManager;
+        private readonly FliProCameraManager fliProCameraManager;
 
         #endregion
 
@@ -36,25 +36,25 @@ namespace FenvoZo.View
         {
             InitializeComponent();
 
-            lanvenoProCameraManager = LanvenoProCameraManager.Instance;
+            fliProCameraManager = FliProCameraManager.Instance;
 
             // Binding paths start with these member names. The camera and filter wheel are
             // captured at construction time, so they are refreshed only when
             // NotifyNewActiveCameraActionProc rebuilds the context.
             DataContext = new
             {
-                LanvenoProCamera = lanvenoProCameraManager.ActiveCamera,
-                LanvenoProFilterWheel = lanvenoProCameraManager.ActiveFilterWheel,
-                LanvenoProCameraManager = lanvenoProCameraManager,
-                LanvenoProFilterWheelPanelView = this
+                FliProCamera = fliProCameraManager.ActiveCamera,
+                FliProFilterWheel = fliProCameraManager.ActiveFilterWheel,
+                FliProCameraManager = fliProCameraManager,
+                FliProFilterWheelPanelView = this
             };
 
             Initialize();
 
             // Removing the handler before adding it means this handler is attached at most once
             // for this instance.
-            lanvenoProCameraManager.NewActiveCameraAction -= NotifyNewActiveCameraActionProc;
-            lanvenoProCameraManager.NewActiveCameraAction += NotifyNewActiveCameraActionProc;
+            fliProCameraManager.NewActiveCameraAction -= NotifyNewActiveCameraActionProc;
+            fliProCameraManager.NewActiveCameraAction += NotifyNewActiveCameraActionProc;
         }
 
         #endregion Constructors
@@ -71,17 +71,17 @@ namespace FenvoZo.View
         /// ActiveFilterWheel. The context is cleared to null first so every binding detaches before
         /// the new object is attached.
         /// </summary>
-        private void NotifyNewActiveCameraActionProc(System.Object sender, LanvenoProCameraManager.ActiveCameraEventArgs e)
+        private void NotifyNewActiveCameraActionProc(System.Object sender, FliProCameraManager.ActiveCameraEventArgs e)
         {
             // erase the context
             DataContext = null;
             // reset the context
             DataContext = new
             {
-                LanvenoProCamera = lanvenoProCameraManager.ActiveCamera,
-                LanvenoProFilterWheel = lanvenoProCameraManager.ActiveFilterWheel,
-                LanvenoProCameraManager = lanvenoProCameraManager,
-                LanvenoProFilterWheelPanelView = this
+                FliProCamera = fliProCameraManager.ActiveCamera,
+                FliProFilterWheel = fliProCameraManager.ActiveFilterWheel,
+                FliProCameraManager = fliProCameraManager,
+                FliProFilterWheelPanelView = this
             };
         }
 
@@ -179,7 +179,7 @@ namespace FenvoZo.View
 
         public Visibility EngineeringModeVisibility
         {
-            get { return (lanvenoProCameraManager.EngineeringBuild) ? Visibility.Visible : Visibility.Collapsed; }
+            get { return (fliProCameraManager.EngineeringBuild) ? Visibility.Visible : Visibility.Collapsed; }
         }
 
         #endregion // public properties
@@ -190,7 +190,7 @@ namespace FenvoZo.View
         {
             // Connecting goes through the camera manager rather than a wheel object, so it works
             // when no ActiveFilterWheel exists yet.
-            lanvenoProCameraManager.FilterWheelConnect();
+            fliProCameraManager.FilterWheelConnect();
         }
 
         //-------------------------------
@@ -199,11 +199,11 @@ namespace FenvoZo.View
             // Stepping the wheel is only attempted when a filter wheel exists and reports that it
             // is connected. Otherwise the user gets a message box and nothing is sent to the
             // wheel.
-            if((lanvenoProCameraManager.ActiveFilterWheel == null) || (!lanvenoProCameraManager.ActiveFilterWheel.IsConnected))
+            if((fliProCameraManager.ActiveFilterWheel == null) || (!fliProCameraManager.ActiveFilterWheel.IsConnected))
             {
                 MessageBox.Show("Filter Wheel is not connected.");
             }
-            else lanvenoProCameraManager.ActiveFilterWheel.IncrementWheel_Click();
+            else fliProCameraManager.ActiveFilterWheel.IncrementWheel_Click();
         }
 
 

@@ -20,7 +20,7 @@ namespace FenvoZo.View
         /// This is captured once from the singleton, and every handler below goes through its
         /// ActiveCamera at the moment of the click.
         /// </summary>
-        private readonly LanvenoProCameraManager lanvenoProCameraManager;
+        private readonly FliProCameraManager fliProCameraManager;
 
         /// <summary>
         /// The embedded "\n" splits the tooltip across two lines.
@@ -82,30 +82,30 @@ namespace FenvoZo.View
             InitializeComponent();
 
             // The access to the Camera singleton
-            lanvenoProCameraManager = LanvenoProCameraManager.Instance;
+            fliProCameraManager = FliProCameraManager.Instance;
 
             //
             // Setup the DataContext for this control
             //
             DataContext = new
             {
-                LanvenoProCamera = lanvenoProCameraManager.ActiveCamera,
-                LanvenoProCameraManager = lanvenoProCameraManager,
+                FliProCamera = fliProCameraManager.ActiveCamera,
+                FliProCameraManager = fliProCameraManager,
                 FrameDataPanelHandle = this
             };
 
             // Removing before adding keeps this panel subscribed at most once. The manager is a
             // singleton, so the delegate it holds keeps this panel reachable for as long as the
             // subscription exists.
-            this.lanvenoProCameraManager.NewActiveCameraAction -= this.NotifyNewActiveCameraActionProc;
-            this.lanvenoProCameraManager.NewActiveCameraAction += this.NotifyNewActiveCameraActionProc;
+            this.fliProCameraManager.NewActiveCameraAction -= this.NotifyNewActiveCameraActionProc;
+            this.fliProCameraManager.NewActiveCameraAction += this.NotifyNewActiveCameraActionProc;
         }
 
         /// <summary>
         /// This runs whenever the manager switches cameras, so the panel always shows the active
         /// camera and not the one present at construction.
         /// </summary>
-        private void NotifyNewActiveCameraActionProc(object sender, LanvenoProCameraManager.ActiveCameraEventArgs e)
+        private void NotifyNewActiveCameraActionProc(object sender, FliProCameraManager.ActiveCameraEventArgs e)
         {
             // Clearing first drops every binding to the previous camera before the new context
             // object is assigned. This way no binding briefly reads the old camera through the new
@@ -113,12 +113,12 @@ namespace FenvoZo.View
             DataContext = null;
 
             // This must match the shape built in the constructor, because the XAML bindings
-            // resolve LanvenoProCamera, LanvenoProCameraManager and FrameDataPanelHandle by
+            // resolve FliProCamera, FliProCameraManager and FrameDataPanelHandle by
             // name.
             DataContext = new
             {
-                LanvenoProCamera = this.lanvenoProCameraManager.ActiveCamera,
-                LanvenoProCameraManager = this.lanvenoProCameraManager,
+                FliProCamera = this.fliProCameraManager.ActiveCamera,
+                FliProCameraManager = this.fliProCameraManager,
                 FrameDataPanelHandle = this
             };
         }
@@ -355,7 +355,7 @@ namespace FenvoZo.View
             // Clears any existing calculations as well as requests the Device clear the Device calculations.
             //
 
-            lanvenoProCameraManager.ActiveCamera.ResetCalculations();
+            fliProCameraManager.ActiveCamera.ResetCalculations();
         }
 
         private void WholeImage_Click(object sender, RoutedEventArgs e)
@@ -364,7 +364,7 @@ namespace FenvoZo.View
             // Reset to the default image size
             //
 
-            lanvenoProCameraManager.ActiveCamera.ResetImageArea();
+            fliProCameraManager.ActiveCamera.ResetImageArea();
         }
 
         /// <summary>
@@ -377,7 +377,7 @@ namespace FenvoZo.View
             // Reset to the default image size
             //
 
-            lanvenoProCameraManager.ActiveCamera.ResetSensorArea();
+            fliProCameraManager.ActiveCamera.ResetSensorArea();
         }
     }
 }

@@ -5,7 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using CyroTec;
 using DrataNo;
-using DrataNo.LanvenoPro;
+using DrataNo.FliPro;
 
 namespace FenvoZo.View
 {
@@ -15,7 +15,7 @@ namespace FenvoZo.View
         /// Camera manager singleton; every handler below reads and changes its ActiveCamera, so a
         /// null ActiveCamera would throw in those handlers.
         /// </summary>
-        LanvenoProCameraManager lanvenoProCameraManager;
+        FliProCameraManager fliProCameraManager;
         /// <summary>
         /// Stays null until SetDataContext runs; SettingsDisplay_MouseDown uses it without a check.
         /// </summary>
@@ -37,20 +37,20 @@ namespace FenvoZo.View
             InitializeComponent();
 
             // Set up data binding
-            lanvenoProCameraManager = LanvenoProCameraManager.Instance;
+            fliProCameraManager = FliProCameraManager.Instance;
             // Anonymous object bound by the XAML; gpvm is still null here, so bindings to it stay
             // empty until SetDataContext rebuilds this object.
             this.DataContext = new
             {
-                lanvenoProCameraManager.ActiveCamera,
-                lanvenoProCameraManager,
+                fliProCameraManager.ActiveCamera,
+                fliProCameraManager,
                 gpvm,
                 grabPanel = this
             };
 
             // Register for new active camera
-            lanvenoProCameraManager.NewActiveCameraAction -= NotifyNewActiveCameraActionProc;
-            lanvenoProCameraManager.NewActiveCameraAction += NotifyNewActiveCameraActionProc;
+            fliProCameraManager.NewActiveCameraAction -= NotifyNewActiveCameraActionProc;
+            fliProCameraManager.NewActiveCameraAction += NotifyNewActiveCameraActionProc;
         }
         /// <summary>
         /// Must be called before any grab button is used, since the click handlers use gpvm and
@@ -69,8 +69,8 @@ namespace FenvoZo.View
             this.DataContext = null;
             this.DataContext = new
             {
-                lanvenoProCameraManager.ActiveCamera,
-                lanvenoProCameraManager,
+                fliProCameraManager.ActiveCamera,
+                fliProCameraManager,
                 gpvm,
                 grabPanel = this
             };
@@ -80,15 +80,15 @@ namespace FenvoZo.View
         /// A new active camera is captured only when the anonymous object is rebuilt, so the rebind
         /// is repeated here.
         /// </summary>
-        void NotifyNewActiveCameraActionProc(object sender, LanvenoProCameraManager.ActiveCameraEventArgs e)
+        void NotifyNewActiveCameraActionProc(object sender, FliProCameraManager.ActiveCameraEventArgs e)
         {
             changingContext = true;
             // Reset binding
             this.DataContext = null;
             this.DataContext = new
             {
-                lanvenoProCameraManager.ActiveCamera,
-                lanvenoProCameraManager,
+                fliProCameraManager.ActiveCamera,
+                fliProCameraManager,
                 gpvm,
                 grabPanel = this
             };
@@ -266,8 +266,8 @@ namespace FenvoZo.View
         {
             get
             {
-                if ((lanvenoProCameraManager.ActiveCamera.FrameCountType == LanvenoFrameCount.LANVENO_FRAMECOUNT_MULTI_N_FRAMES || lanvenoProCameraManager.ActiveCamera.FrameCountType == LanvenoFrameCount.LANVENO_FRAMECOUNT_TDI_N_FRAMES)
-                    || lanvenoProCameraManager.UseButtons)
+                if ((fliProCameraManager.ActiveCamera.FrameCountType == FliFrameCount.FLI_FRAMECOUNT_MULTI_N_FRAMES || fliProCameraManager.ActiveCamera.FrameCountType == FliFrameCount.FLI_FRAMECOUNT_TDI_N_FRAMES)
+                    || fliProCameraManager.UseButtons)
                 {
                     return Visibility.Visible;
                 }
@@ -288,7 +288,7 @@ namespace FenvoZo.View
         {
             get
             {
-                if (lanvenoProCameraManager.UseButtons)
+                if (fliProCameraManager.UseButtons)
                 {
                     return Visibility.Visible;
                 }
@@ -300,7 +300,7 @@ namespace FenvoZo.View
         {
             get
             {
-                if (!lanvenoProCameraManager.UseButtons)
+                if (!fliProCameraManager.UseButtons)
                 {
                     return Visibility.Visible;
                 }
@@ -314,15 +314,15 @@ namespace FenvoZo.View
         /// </summary>
         private void BiasGrab_Click(object sender, RoutedEventArgs e)
         {
-            lanvenoProCameraManager.ActiveCamera.FrameType = LanvenoFrameType.LANVENO_FRAME_TYPE_DARK;
-            lanvenoProCameraManager.ActiveCamera.FrameCountType = LanvenoFrameCount.LANVENO_FRAMECOUNT_ONE_FRAME;
+            fliProCameraManager.ActiveCamera.FrameType = FliFrameType.FLI_FRAME_TYPE_DARK;
+            fliProCameraManager.ActiveCamera.FrameCountType = FliFrameCount.FLI_FRAMECOUNT_ONE_FRAME;
             Grab_Click(sender, e);
         }
 
         private void ContinuousGrab_Click(object sender, RoutedEventArgs e)
         {
-            lanvenoProCameraManager.ActiveCamera.FrameCountType = LanvenoFrameCount.LANVENO_FRAMECOUNT_CONTINUOUS;
-            lanvenoProCameraManager.ActiveCamera.FrameType = LanvenoFrameType.LANVENO_FRAME_TYPE_NORMAL;
+            fliProCameraManager.ActiveCamera.FrameCountType = FliFrameCount.FLI_FRAMECOUNT_CONTINUOUS;
+            fliProCameraManager.ActiveCamera.FrameType = FliFrameType.FLI_FRAME_TYPE_NORMAL;
             Grab_Click(sender, e);
         }
 
@@ -339,9 +339,9 @@ namespace FenvoZo.View
             OnPropertyChanged("EndGrabButtonIsEnabled");
             // EndExposure is called only while a capture is running, so this click does nothing to
             // the camera when it is idle.
-            if (lanvenoProCameraManager.ActiveCamera.IsCapturing)
+            if (fliProCameraManager.ActiveCamera.IsCapturing)
             {
-                lanvenoProCameraManager.ActiveCamera.EndExposure();
+                fliProCameraManager.ActiveCamera.EndExposure();
             }
         }
 
@@ -371,8 +371,8 @@ namespace FenvoZo.View
 
         private void MultipleGrab_Click(object sender, RoutedEventArgs e)
         {
-            lanvenoProCameraManager.ActiveCamera.FrameCountType = LanvenoFrameCount.LANVENO_FRAMECOUNT_MULTI_N_FRAMES;
-            lanvenoProCameraManager.ActiveCamera.FrameType = LanvenoFrameType.LANVENO_FRAME_TYPE_NORMAL;
+            fliProCameraManager.ActiveCamera.FrameCountType = FliFrameCount.FLI_FRAMECOUNT_MULTI_N_FRAMES;
+            fliProCameraManager.ActiveCamera.FrameType = FliFrameType.FLI_FRAME_TYPE_NORMAL;
             Grab_Click(sender, e);
         }
 
@@ -433,8 +433,8 @@ namespace FenvoZo.View
 
         private void SingleGrab_Click(object sender, RoutedEventArgs e)
         {
-            lanvenoProCameraManager.ActiveCamera.FrameCountType = LanvenoFrameCount.LANVENO_FRAMECOUNT_ONE_FRAME;
-            lanvenoProCameraManager.ActiveCamera.FrameType = LanvenoFrameType.LANVENO_FRAME_TYPE_NORMAL;
+            fliProCameraManager.ActiveCamera.FrameCountType = FliFrameCount.FLI_FRAMECOUNT_ONE_FRAME;
+            fliProCameraManager.ActiveCamera.FrameType = FliFrameType.FLI_FRAME_TYPE_NORMAL;
             Grab_Click(sender, e);
         }
 
@@ -518,7 +518,7 @@ namespace FenvoZo.View
          /// </summary>
          private void RadioButton_Checked(object sender, RoutedEventArgs e)
         {
-            if(lanvenoProCameraManager.UseDropdown)
+            if(fliProCameraManager.UseDropdown)
             {
                 RowSingle.Height = new GridLength(0);
             }

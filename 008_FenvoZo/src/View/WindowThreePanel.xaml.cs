@@ -5,7 +5,7 @@ namespace FenvoZo.View
     /// </summary>
     public partial class WindowThreePanel : System.Windows.Controls.UserControl
     {
-        private DrataNo.LanvenoProCameraManager lanvenoProCameraManager;
+        private DrataNo.FliProCameraManager fliProCameraManager;
 
         /// <summary>
         /// topVM, bottomVM, mainVM and hpvm stay null until SetImagePanelViewModel and
@@ -23,7 +23,7 @@ namespace FenvoZo.View
         public WindowThreePanel()
         {
             this.InitializeComponent();
-            this.lanvenoProCameraManager = DrataNo.LanvenoProCameraManager.Instance;
+            this.fliProCameraManager = DrataNo.FliProCameraManager.Instance;
         }
 
         #region misc public functions
@@ -38,7 +38,7 @@ namespace FenvoZo.View
         /// Returns without swapping or refreshing the histogram when main already shows the type.
         /// Any type the top view does not show swaps the bottom view in.
         /// </summary>
-        public void SetMainImage(DrataNo.LanvenoFrame.LanvenoImageType newImageType)
+        public void SetMainImage(DrataNo.FliFrame.FliImageType newImageType)
         {
             if( mainVM.ImageType == newImageType )
             {
@@ -59,9 +59,9 @@ namespace FenvoZo.View
         /// main, top before bottom. A null frame, or one with data for the main type, changes
         /// nothing and returns the current main type.
         /// </summary>
-        public DrataNo.LanvenoFrame.LanvenoImageType SetActiveImageToMain(DrataNo.LanvenoFrame frame)
+        public DrataNo.FliFrame.FliImageType SetActiveImageToMain(DrataNo.FliFrame frame)
         {
-            DrataNo.LanvenoFrame.LanvenoImageType newImageType = this.mainVM.ImageType;
+            DrataNo.FliFrame.FliImageType newImageType = this.mainVM.ImageType;
             if(frame != null && frame.GetTransformedPixelArray(this.mainVM.ImageType) == null)
             {
                 // The histogram takes the new frame before any swap, and keeps it even when
@@ -85,15 +85,15 @@ namespace FenvoZo.View
         /// Top is checked before bottom, so if both hold a low-gain type the top one wins. When
         /// neither does, nothing changes and the current main type is returned.
         /// </summary>
-        public DrataNo.LanvenoFrame.LanvenoImageType SetLowGainImageToMain()
+        public DrataNo.FliFrame.FliImageType SetLowGainImageToMain()
         {
-            DrataNo.LanvenoFrame.LanvenoImageType newImageType = this.mainVM.ImageType;
-            if ( this.topVM.ImageType == DrataNo.LanvenoFrame.LanvenoImageType.LOW_GAIN || this.topVM.ImageType == DrataNo.LanvenoFrame.LanvenoImageType.LOW_GAIN_WITH_CALIBRATION)
+            DrataNo.FliFrame.FliImageType newImageType = this.mainVM.ImageType;
+            if ( this.topVM.ImageType == DrataNo.FliFrame.FliImageType.LOW_GAIN || this.topVM.ImageType == DrataNo.FliFrame.FliImageType.LOW_GAIN_WITH_CALIBRATION)
             {
                 this.SwitchTopAndMainImageButton_Click(null, null);
                 newImageType = this.topVM.ImageType;
             }
-            else if (this.bottomVM.ImageType == DrataNo.LanvenoFrame.LanvenoImageType.LOW_GAIN || this.bottomVM.ImageType == DrataNo.LanvenoFrame.LanvenoImageType.LOW_GAIN_WITH_CALIBRATION)
+            else if (this.bottomVM.ImageType == DrataNo.FliFrame.FliImageType.LOW_GAIN || this.bottomVM.ImageType == DrataNo.FliFrame.FliImageType.LOW_GAIN_WITH_CALIBRATION)
             {
                 this.SwitchBottomAndMainImageButton_Click(null, null);
                 newImageType = this.bottomVM.ImageType;
@@ -111,7 +111,7 @@ namespace FenvoZo.View
             this.bottomVM = vm2;
             this.mainVM = vm3;
 
-            this.lanvenoProCameraManager.MainImageType = this.mainVM.ImageType;
+            this.fliProCameraManager.MainImageType = this.mainVM.ImageType;
 
             this.ImagePanel_1.SetImagePanelViewModel(vm1);
             this.ImagePanel_2.SetImagePanelViewModel(vm2);
@@ -134,58 +134,58 @@ namespace FenvoZo.View
         /// </summary>
         private void SetStatistics(FenvoZo.ViewModel.ImagePanelViewModel targetVm)
         {
-            DrataNo.LanvenoFrame frame = this.mainVM.GetImageFrame();
+            DrataNo.FliFrame frame = this.mainVM.GetImageFrame();
 
-            if( frame != null && this.lanvenoProCameraManager.DisplayCamera.IsUseAbsoluteThresholdsChecked )
+            if( frame != null && this.fliProCameraManager.DisplayCamera.IsUseAbsoluteThresholdsChecked )
             {
-                if( targetVm.ImageType == DrataNo.LanvenoFrame.LanvenoImageType.HIGH_GAIN || targetVm.ImageType == DrataNo.LanvenoFrame.LanvenoImageType.HIGH_GAIN_WITH_CALIBRATION )
+                if( targetVm.ImageType == DrataNo.FliFrame.FliImageType.HIGH_GAIN || targetVm.ImageType == DrataNo.FliFrame.FliImageType.HIGH_GAIN_WITH_CALIBRATION )
                 {
                     if( frame.HighGainImageStatistics != null )
                     {
-                        frame.HighGainImageStatistics.UseAbsoluteThresholdsChecked = this.lanvenoProCameraManager.DisplayCamera.IsUseAbsoluteThresholdsChecked;
-                        frame.RecalculateTransformArray(DrataNo.LanvenoFrame.LanvenoImageType.HIGH_GAIN);
+                        frame.HighGainImageStatistics.UseAbsoluteThresholdsChecked = this.fliProCameraManager.DisplayCamera.IsUseAbsoluteThresholdsChecked;
+                        frame.RecalculateTransformArray(DrataNo.FliFrame.FliImageType.HIGH_GAIN);
                     }
                 }
-                if( targetVm.ImageType == DrataNo.LanvenoFrame.LanvenoImageType.LOW_GAIN || targetVm.ImageType == DrataNo.LanvenoFrame.LanvenoImageType.LOW_GAIN_WITH_CALIBRATION )
+                if( targetVm.ImageType == DrataNo.FliFrame.FliImageType.LOW_GAIN || targetVm.ImageType == DrataNo.FliFrame.FliImageType.LOW_GAIN_WITH_CALIBRATION )
                 {
                     if( frame.LowGainImageStatistics != null )
                     {
-                        frame.LowGainImageStatistics.UseAbsoluteThresholdsChecked = this.lanvenoProCameraManager.DisplayCamera.IsUseAbsoluteThresholdsChecked;
-                        frame.RecalculateTransformArray(DrataNo.LanvenoFrame.LanvenoImageType.LOW_GAIN);
+                        frame.LowGainImageStatistics.UseAbsoluteThresholdsChecked = this.fliProCameraManager.DisplayCamera.IsUseAbsoluteThresholdsChecked;
+                        frame.RecalculateTransformArray(DrataNo.FliFrame.FliImageType.LOW_GAIN);
                     }
                 }
-                if( targetVm.ImageType == DrataNo.LanvenoFrame.LanvenoImageType.HIGH_GAIN_MERGED || targetVm.ImageType == DrataNo.LanvenoFrame.LanvenoImageType.HIGH_GAIN_MERGED_WITH_CALIBRATION )
+                if( targetVm.ImageType == DrataNo.FliFrame.FliImageType.HIGH_GAIN_MERGED || targetVm.ImageType == DrataNo.FliFrame.FliImageType.HIGH_GAIN_MERGED_WITH_CALIBRATION )
                 {
                     if( frame.MergedImageStatistics != null )
                     {
-                        frame.MergedImageStatistics.UseAbsoluteThresholdsChecked = this.lanvenoProCameraManager.DisplayCamera.IsUseAbsoluteThresholdsChecked;
-                        frame.RecalculateTransformArray(DrataNo.LanvenoFrame.LanvenoImageType.HIGH_GAIN_MERGED);
+                        frame.MergedImageStatistics.UseAbsoluteThresholdsChecked = this.fliProCameraManager.DisplayCamera.IsUseAbsoluteThresholdsChecked;
+                        frame.RecalculateTransformArray(DrataNo.FliFrame.FliImageType.HIGH_GAIN_MERGED);
                     }
                 }
                 // These resets run after the incoming ones, so when the incoming and outgoing
                 // types share one statistics object its flag ends false.
-                if( this.mainVM.ImageType == DrataNo.LanvenoFrame.LanvenoImageType.HIGH_GAIN || this.mainVM.ImageType == DrataNo.LanvenoFrame.LanvenoImageType.HIGH_GAIN_WITH_CALIBRATION )
+                if( this.mainVM.ImageType == DrataNo.FliFrame.FliImageType.HIGH_GAIN || this.mainVM.ImageType == DrataNo.FliFrame.FliImageType.HIGH_GAIN_WITH_CALIBRATION )
                 {
                     if( frame.HighGainImageStatistics != null )
                     {
                         frame.HighGainImageStatistics.UseAbsoluteThresholdsChecked = false;
-                        frame.RecalculateTransformArray(DrataNo.LanvenoFrame.LanvenoImageType.HIGH_GAIN);
+                        frame.RecalculateTransformArray(DrataNo.FliFrame.FliImageType.HIGH_GAIN);
                     }
                 }
-                if( this.mainVM.ImageType == DrataNo.LanvenoFrame.LanvenoImageType.LOW_GAIN || this.mainVM.ImageType == DrataNo.LanvenoFrame.LanvenoImageType.LOW_GAIN_WITH_CALIBRATION )
+                if( this.mainVM.ImageType == DrataNo.FliFrame.FliImageType.LOW_GAIN || this.mainVM.ImageType == DrataNo.FliFrame.FliImageType.LOW_GAIN_WITH_CALIBRATION )
                 {
                     if( frame.LowGainImageStatistics != null )
                     {
                         frame.LowGainImageStatistics.UseAbsoluteThresholdsChecked = false;
-                        frame.RecalculateTransformArray(DrataNo.LanvenoFrame.LanvenoImageType.LOW_GAIN);
+                        frame.RecalculateTransformArray(DrataNo.FliFrame.FliImageType.LOW_GAIN);
                     }
                 }
-                if( this.mainVM.ImageType == DrataNo.LanvenoFrame.LanvenoImageType.HIGH_GAIN_MERGED || this.mainVM.ImageType == DrataNo.LanvenoFrame.LanvenoImageType.HIGH_GAIN_MERGED_WITH_CALIBRATION )
+                if( this.mainVM.ImageType == DrataNo.FliFrame.FliImageType.HIGH_GAIN_MERGED || this.mainVM.ImageType == DrataNo.FliFrame.FliImageType.HIGH_GAIN_MERGED_WITH_CALIBRATION )
                 {
                     if( frame.MergedImageStatistics != null )
                     {
                         frame.MergedImageStatistics.UseAbsoluteThresholdsChecked = false;
-                        frame.RecalculateTransformArray(DrataNo.LanvenoFrame.LanvenoImageType.HIGH_GAIN_MERGED);
+                        frame.RecalculateTransformArray(DrataNo.FliFrame.FliImageType.HIGH_GAIN_MERGED);
                     }
                 }
             }
@@ -212,7 +212,7 @@ namespace FenvoZo.View
                 this.mainVM.SetImageSettings(tempTop);
                 this.topVM.SetImageSettings(tempMain);
 
-                if( lanvenoProCameraManager.DisplayCamera.IsUseAbsoluteThresholdsChecked)
+                if( fliProCameraManager.DisplayCamera.IsUseAbsoluteThresholdsChecked)
                 {
                     // After the swap topVM holds the former main settings, so it is redrawn with
                     // the thresholds SetStatistics just reset.
@@ -246,7 +246,7 @@ namespace FenvoZo.View
             this.mainVM.SetImageSettings(tempBottom);
             this.bottomVM.SetImageSettings(tempMain);
 
-            if (lanvenoProCameraManager.DisplayCamera.IsUseAbsoluteThresholdsChecked)
+            if (fliProCameraManager.DisplayCamera.IsUseAbsoluteThresholdsChecked)
             {
                 this.bottomVM.RefreshImageFrame();
             }

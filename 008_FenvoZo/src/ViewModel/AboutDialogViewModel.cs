@@ -6,7 +6,7 @@ namespace FenvoZo.ViewModel
     /// </summary>
     public class AboutDialogViewModel : CalteBex.Mvvm.ObservableProperties
     {
-        private DrataNo.LanvenoProCameraManager lanvenoProCameraManager = DrataNo.LanvenoProCameraManager.Instance;
+        private DrataNo.FliProCameraManager fliProCameraManager = DrataNo.FliProCameraManager.Instance;
 
         private string _FirmwareVersion = string.Empty;
         public string FirmwareVersion
@@ -24,11 +24,11 @@ namespace FenvoZo.ViewModel
             set { SetValue(ref _FPGAVersion, value, "FPGAVersion"); }
         }
 
-        private string _LibLanvenoProVersion = string.Empty;
-        public string LibLanvenoProVersion
+        private string _LibFliProVersion = string.Empty;
+        public string LibFliProVersion
         {
-            get { return _LibLanvenoProVersion; }
-            set { SetValue(ref _LibLanvenoProVersion, value, "LibLanvenoProVersion"); }
+            get { return _LibFliProVersion; }
+            set { SetValue(ref _LibFliProVersion, value, "LibFliProVersion"); }
         }
 
         private string _ToolVersion = string.Empty;
