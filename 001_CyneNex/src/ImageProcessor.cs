@@ -718,7 +718,7 @@ namespace CyneNex
             double ratioSquareSum = 0.0;
             // This is the n used for StdDev. It is fixed before the scan and is not updated on
             // re-banding.
-            int pixelCount = (Height - StartRow + 1) * Width;
+            int pixelCount = (Height - StartRow) * Width;
             int retries = 0;
             // The reported ranges are bands 2 to 4 as first laid out, and they are captured before
             // any re-banding. Band 1 is not reported.
@@ -1107,29 +1107,27 @@ namespace CyneNex
             double medianRatio = ((belowCount > 0 && aboveCount > 0) ? ((aboveHigh - belowHigh) / Math.Max(1.0, aboveLow - belowLow)) : MANUFATURERS_IDEAL_RATIO);
             // The band slope is preferred. The Median split is used only when either band is
             // empty, and if one side of that is empty as well, the ideal ratio is used.
-            double gainRatio = ((lowBandCount > 0 && highBandCount > 0) ? bandRatio : medianRatio);
+            double gainRatio = GainRatioOverride ? GainRatio : ((lowBandCount > 0 && highBandCount > 0) ? bandRatio : medianRatio);
             double bandOffset = 0.0;
             double medianOffset = 0.0;
             if (lowBandCount > 0)
             {
-                // Here the offset is high minus scaled low, the opposite sign from the other
-                // overloads.
-                bandOffset = (lowBandHigh - lowBandLow * gainRatio) / (double)lowBandCount;
+                bandOffset = lowBandLow * gainRatio - lowBandHigh;
             }
 
             if (highBandCount > 0)
             {
-                bandOffset = (bandOffset + (highBandHigh - highBandLow * gainRatio) / (double)highBandCount) / 2.0;
+                bandOffset = (bandOffset + (highBandLow * gainRatio - highBandHigh)) / 2.0;
             }
 
             if (belowCount > 0)
             {
-                medianOffset = (belowHigh - belowLow * gainRatio) / (double)belowCount;
+                medianOffset = belowLow * gainRatio - belowHigh;
             }
 
             if (aboveCount > 0)
             {
-                medianOffset = (medianOffset + (aboveHigh - aboveLow * gainRatio) / (double)aboveCount) / 2.0;
+                medianOffset = (medianOffset + (aboveLow * gainRatio - aboveHigh)) / 2.0;
             }
 
             // When neither pair of groups is complete, LineOffset keeps the caller's value.

@@ -1,6 +1,6 @@
 using System;
 using System.ComponentModel;
-using System.Linq;
+using System.Linq.Expressions;
 using System.Runtime.CompilerServices;
 
 namespace CalteBex.Mvvm
@@ -44,6 +44,14 @@ namespace CalteBex.Mvvm
             }
 
             return valuechanged;
+        }
+
+        /// <summary>
+        /// Returns the name of the property the expression reads, as in GetName(() => Prop).
+        /// </summary>
+        protected static string GetName<t>(Expression<Func<t>> property)
+        {
+            return ((MemberExpression)property.Body).Member.Name;
         }
 
         /// <summary>

@@ -342,6 +342,8 @@ namespace CalteBex.Usb
         }
     }
 
+    public delegate void USBMonitorEventHandler(object sender, USBMonitorEventArgs e);
+
     public class USBMonitorEventArgs : EventArgs
     {
         public USBDeviceInfo Info { get; private set; }
