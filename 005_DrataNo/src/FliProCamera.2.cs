@@ -19,31 +19,6 @@ namespace DrataNo
 {
     public partial class FliProCamera : FliPro
     {
-        private FliProCameraManager fliProCameraManager;
-
-        public bool SaveSectorsAsFiles { get; set; }
-        public bool IsSaveExposureToBINFileChecked { get; set; }
-        public bool IsSaveExposureToFITFileChecked { get; set; }
-        public bool IsSaveExposureToJPEGFileChecked { get; set; }
-        public bool IsSaveExposureToPNGFileChecked { get; set; }
-        public bool IsSaveExposureToRAWFileChecked { get; set; }
-        public bool IsSaveExposureToRCDFileChecked { get; set; }
-        public bool IsSaveExposureToTIFFFileChecked { get; set; }
-        public bool IsSaveMetaDataToFileChecked { get; set; }
-        public bool IsTiffCompressionZIPChecked { get; set; }
-        public bool UseHighGainImageChecked { get; set; }
-        public bool UseLowGainImageChecked { get; set; }
-        public bool UseMergedImageChecked { get; set; }
-
-        public const string FILE_EXTENSION_BIN = ".bin";
-        public const string FILE_EXTENSION_FIT = ".fit";
-        public const string FILE_EXTENSION_JPEG = ".jpg";
-        public const string FILE_EXTENSION_PNG = ".png";
-        public const string FILE_EXTENSION_RAW = ".raw";
-        public const string FILE_EXTENSION_RCD = ".rcd";
-        public const string FILE_EXTENSION_TIFF = ".tiff";
-        public const string FILE_EXTENSION_TXT = ".txt";
-
         /// <summary>
         /// The value is serialized through ElectronsPerCountString with four decimals, so precision
         /// beyond 0.0001 is lost on a save/load round trip. Parsing uses the current culture.

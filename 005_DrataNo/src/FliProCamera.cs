@@ -65,10 +65,6 @@ namespace DrataNo
         public double Temperature1 { get; set; }
         public double Temperature2 { get; set; }
         public double Temperature3 { get; set; }
-
-        public int LowGainIndex { get; set; }
-        public bool RestoringMergeSettings { get; set; }
-        public int HighGainIndex { get; set; }
         
         public const int LITTLE_ENDIAN_VALUE = 0x49;
         public const string DEFAULT_FOLDER = @"\FLILogs\GalroLor";

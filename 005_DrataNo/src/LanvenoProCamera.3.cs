@@ -8,30 +8,7 @@ namespace DrataNo
 {
     public partial class FliProCamera : FliPro
     {
-        public double NVADUsPerElectron { get; set; }
-        public double NVFactoryADUsPerElectron { get; set; }
-        public double NVGainRatio { get; set; }
-        public double NVFactoryGainRatio { get; set; }
-        public int NVNumberOfElectronsPerCountHighGains { get; set; }
-        public int NVNumberOfElectronsPerCountLowGains { get; set; }
-        public int NVNumberOfMergeLineOffsets { get; set; }
-        public int NVNumberOfFactoryMergeLineOffsets { get; set; }
-        public List<MergeLineOffsetClass> MergeLineOffsetList { get; set; }
-        public List<MergeLineOffsetClass> FactoryMergeLineOffsetList { get; set; }
-        public List<ElectronsPerCountClass> FactoryElectronsPerCountHighGainList { get; set; }
-        public List<ElectronsPerCountClass> FactoryElectronsPerCountLowGainList { get; set; }
-        public double GainRatio { get; set; }
         public int HighLowThreshold { get; set; }
-        public int LineOffset1 { get; set; }
-        public int LineOffset2 { get; set; }
-        public int LineOffset3 { get; set; }
-        public double Temperature1 { get; set; }
-        public double Temperature2 { get; set; }
-        public double Temperature3 { get; set; }
-        public uint BlackLevelHigh { get; set; }
-        public uint BlackLevelLow { get; set; }
-        public int LowGainIndex { get; set; }
-        public int HighGainIndex { get; set; }
         /// <summary>
         /// Parses the version 1 calibration layout, starting at currentIndex. Every multi-byte
         /// field is big-endian. The sections are read strictly in order because each read advances

@@ -11,7 +11,6 @@ namespace DrataNo
 {
     public partial class FliProCamera : FliPro
     {
-        public long MagicNumber { get; set; }
         public int NVLength { get; set; }
         public int NVVersion { get; set; }
         public double NVADUsPerElectron { get; set; }
