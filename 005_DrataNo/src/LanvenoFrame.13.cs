@@ -12,12 +12,6 @@ namespace DrataNo
     public partial class FliFrame: FliPro
     {
 
-        public FliProFrameMetadata FrameMetaData { get; set; }
-        /// <summary>
-        /// This is replaced with a new empty list at the start of the two-gain unpack routines.
-        /// Nothing shown here adds to it.
-        /// </summary>
-        public List<PixelInfo> HighGainThresholdPixels = null;
 
 
         #region Private Methods

@@ -11,19 +11,6 @@ namespace DrataNo
     public partial class FliFrame : FliPro
     {
         /// <summary>
-        /// This provides HighLowThreshold for the threshold pixel sampling. It must be set before
-        /// the no-dummy-data method runs.
-        /// </summary>
-        private FliProCameraManager fliProCameraManager;
-
-
-
-        /// <summary>
-        /// The high gain threshold pixels
-        /// </summary>
-        public List<PixelInfo> HighGainThresholdPixels;
-
-        /// <summary>
         /// Gets the straight image data with statistics high and low gain.
         /// </summary>
         /// <param name="rawData">The raw data.</param>

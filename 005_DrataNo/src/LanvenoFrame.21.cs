@@ -8,7 +8,6 @@ namespace DrataNo
 {
     public partial class FliFrame : FliPro
     {
-        public List<PixelInfo> HighGainThresholdPixels;
         private unsafe void GetStraightImageDataWithStatsHighAndLowGainNoDummyDataFast(byte[] rawData, int currentIndex, ref UInt16[] lowGainDummyPixelArray, ref UInt16[] lowGainPixelArray, ref UInt16[] highGainDummyPixelArray, ref UInt16[] highGainPixelArray, FliProFrameMetadata frameMetaData, UInt32 rawDataLength, ref ImageStatistics lowGainImageStatistics, ref ImageStatistics highGainImageStatistics)
         {
             // We know for sure that the frame was read in horizontal mode, so no need to figure out if it's vertical        

@@ -7,11 +7,6 @@ namespace DrataNo
 {
     public partial class FliFrame : FliPro
     {
-        //Holds reference to the manager to access display camera properties
-        private FliProCameraManager fliProCameraManager;
-
-        public List<BaseTypes.PixelInfo> HighGainThresholdPixels;
-
         /// <summary>
         /// Unpacks one frame from rawData, starting at currentIndex, into low-gain and high-gain
         /// images, and fills in both statistics objects. The dummy arrays are scratch buffers with

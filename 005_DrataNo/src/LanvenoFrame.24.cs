@@ -103,31 +103,7 @@ namespace DrataNo
 
         public int CameraMode { get; protected set; }
 
-        public bool IsCapturedAndProcessed { get; set; }
-
-        public bool IsInUse { get; set; }
-
-        public bool IsProcessed { get; set; }
-
-        public bool IsProcessing { get; set; }
-
-        public bool IsTestFrame { get; set; }
-
-        public bool IsQueued { get; set; }
-
-        public bool IsWrittenToDisk { get; set; }
-
-        public bool IsWriteRequired { get; set; }
-
-        public uint RawDataLength { get; set; }
-
         public double Temperature { get; protected set; }
-
-        public string TestName { get; set; }
-
-        public bool UnscrambleImage { get; set; }
-
-        public int UnscrambleImageBandWidth { get; set; }
 
         public FliPro.FliRectangleWH VisibleAreaWH { get; protected set; }
 

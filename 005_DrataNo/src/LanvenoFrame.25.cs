@@ -10,18 +10,6 @@ namespace DrataNo
     {
         #region declarations
 
-        private FliProCameraManager fliProCameraManager;
-        public byte[] RawMetaData, RawData, HighGainRawData, LowGainRawData,
-            DummyRawData, HighGainDummyTransformedArray, HighGainNotSubtractTransformedArray, HighGainSubtractTransformedArray,
-            LowGainDummyTransformedArray, LowGainNotSubtractTransformedArray, LowGainSubtractTransformedArray,
-            MergedDummyTransformedArray, MergedNotSubtractTransformedArray, MergedSubtractTransformedArray;
-        public ushort[] HighGainCorrectedPixelArray, HighGainDummyPixelArray, HighGainNotSubtractPixelArray, HighGainSubtractPixelArray,
-            LowGainCorrectedPixelArray, LowGainDummyPixelArray, LowGainNotSubtractPixelArray, LowGainSubtractPixelArray,
-            MergedCorrectedPixelArray, MergedDummyPixelArray, MergedNotSubtractPixelArray, MergedSubtractPixelArray;
-        public ImageStatistics LowGainImageStatistics, HighGainImageStatistics,
-            LowGainNotSubtractImageStatistics, HighGainNotSubtractImageStatistics,
-            LowGainSubtractImageStatistics, HighGainSubtractImageStatistics;
-
         /// <summary>
         /// The frame type: FullFrame or PartialFrame
         /// </summary>

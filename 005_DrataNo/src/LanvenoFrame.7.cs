@@ -7,7 +7,7 @@ using static CalteBex.Utils;
 
 namespace DrataNo
 {
-    public partial class FliFrame : FliProLib.FliPro  // Aggregation, Frames not created if no camera.
+    public partial class FliFrame : FliPro  // Aggregation, Frames not created if no camera.
     {
         /// <summary>
         /// This crops the full frame to the first target area when the camera delivered a wider

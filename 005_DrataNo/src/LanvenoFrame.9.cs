@@ -5,15 +5,6 @@ namespace DrataNo {
     public partial class FliFrame : FliPro {
 
         /// <summary>
-        /// Pixels are decoded in pairs, so a row always consumes an even count, rounded up. For
-        /// example, 5 gives 6 and 4 gives 4. Zero or a negative count gives 0, so an empty section
-        /// adds nothing to a row span.
-        /// </summary>
-        private static long EvenPixelCount(int pixels) {
-            return pixels > 0 ? ((long)pixels + 1) & ~1L : 0;
-        }
-
-        /// <summary>
         /// True only when the whole row, starting at rowStart and spanning rowPixelSpan pixels,
         /// lies inside the array. Each row loop checks this before writing through the pointer,
         /// because the start pointer can be moved by the starting-row skip and the wrap-around.
