@@ -1,3 +1,4 @@
+global using static DrataNo.BaseTypes;
 using System.Windows;
 
 namespace DrataNo
@@ -24,6 +25,18 @@ namespace DrataNo
         {
             public IntPoint Position;
             public uint Value;
+        }
+
+        /// <summary>
+        /// One image plane: its size, its offset in the full frame, and its pixels as 16-bit
+        /// values (Data) or as doubles (DoubleData).
+        /// </summary>
+        public class PlaneInfo
+        {
+            public IntSize Resolution;
+            public IntPoint ArrayOffset;
+            public ushort[] Data;
+            public double[] DoubleData;
         }
     }
 }
