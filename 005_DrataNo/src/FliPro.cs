@@ -691,7 +691,18 @@ namespace DrataNo
             FPRO_CAM_DEVICE_TYPE_DC4320 = 0x03004320,
             FPRO_CAM_DEVICE_TYPE_IMX183 = 0x04000183,
             FPRO_CAM_DEVICE_TYPE_FTM = 0x04000F1F,
-            FPRO_CAM_DEVICE_TYPE_LSGEN = 0x850F0000
+            FPRO_CAM_DEVICE_TYPE_LSGEN = 0x850F0000,
+            // The Kepler names that the metadata text dump uses. KL4040 is the GSENSE4040 camera
+            // (the manager names that device "KEPLER KL4040"); no code is given for the others,
+            // so they take their own values in an unused range.
+            FPRO_CAM_DEVICE_TYPE_KEPLER_KL4040 = FPRO_CAM_DEVICE_TYPE_GSENSE4040,
+            FPRO_CAM_DEVICE_TYPE_KEPLER_KL3200 = 0x0F000001,
+            FPRO_CAM_DEVICE_TYPE_KEPLER_KL16000 = 0x0F000002,
+            FPRO_CAM_DEVICE_TYPE_KEPLER_KL11002 = 0x0F000003,
+            FPRO_CAM_DEVICE_TYPE_KEPLER_KL47000 = 0x0F000004,
+            FPRO_CAM_DEVICE_TYPE_KEPLER_BSI_KL26000 = 0x0F000005,
+            FPRO_CAM_DEVICE_TYPE_KEPLER_KL4040_AF = 0x0F000006,
+            FPRO_CAM_DEVICE_TYPE_KEPLER_KL45000_AF = 0x0F000007
         }
 
         /// <summary>
@@ -919,7 +930,12 @@ namespace DrataNo
             /// gps receiver detected with UTC time changing
             FPRO_GPS_DETECTED_AND_SAT_LOCK,
             /// gps is out of bounds error limit for time synchronization
-            FPRO_GPS_DETECTED_SAT_LOCK_TIME_ERROR
+            FPRO_GPS_DETECTED_SAT_LOCK_TIME_ERROR,
+            /// states the frame code sets from the frame's GPS lock bit and the camera's GPS
+            /// connection
+            Connected,
+            Connected_Locked,
+            Disconnected
         };
 
         /// defines the bayer pattern configured for the device if at all
