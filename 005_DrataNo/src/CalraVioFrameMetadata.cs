@@ -1,5 +1,3 @@
-using FliCtrl;
-using FliSdk_V2;
 using System;
 using DrataNo;
 using CalteBex;
@@ -58,7 +56,7 @@ namespace DrataNo
                     exposureTimeString = FliProCamera.GetClockFromTime((long)Math.Round(fClock, 0), FliProCamera.ExposureUnits_Enum.units_uSecs) + " (" + ExposureTime.ToString() + (HDRMode == false ? " (10.26 µs periods))" : " (20.52 µs periods))");
                 }
                 else    // starting with firmware version 16, the FPGA timebase is hardcoded to 100kHz
-                    exposureTimeString = FliProCamera.GetClockFromTime((long)Math.Round(ExposureTime * 10, 0), FliProCamera.ExposureUnits_Enum.units_uSecs) + " (" + ExposureTime.ToString() + " (10 µs periods))";
+                    exposureTimeString = FliProCamera.GetClockFromTime((long)Math.Round(ExposureTime * 10.0, 0), FliProCamera.ExposureUnits_Enum.units_uSecs) + " (" + ExposureTime.ToString() + " (10 µs periods))";
             }
             else if (cameraManager.DisplayCamera.DeviceType == (int)FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_KEPLER_KL11002)
                 exposureTimeString = FliProCamera.GetClockFromTime((long)Math.Round(ExposureTime * 10.32, 0), FliProCamera.ExposureUnits_Enum.units_uSecs) + " (" + ExposureTime.ToString() + " (10.32 µs periods))";
@@ -68,7 +66,7 @@ namespace DrataNo
                      (cameraManager.DisplayCamera.DeviceType == (int)FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_DC4320) ||
                      (cameraManager.DisplayCamera.DeviceType == (int)FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_KEPLER_KL4040_AF) ||
                      (cameraManager.DisplayCamera.DeviceType == (int)FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_KEPLER_KL45000_AF))
-                exposureTimeString = FliProCamera.GetClockFromTime((long)Math.Round(ExposureTime * 10, 0), FliProCamera.ExposureUnits_Enum.units_uSecs) + " (" + ExposureTime.ToString() + " (10 µs periods))";
+                exposureTimeString = FliProCamera.GetClockFromTime((long)Math.Round(ExposureTime * 10.0, 0), FliProCamera.ExposureUnits_Enum.units_uSecs) + " (" + ExposureTime.ToString() + " (10 µs periods))";
             else
                 exposureTimeString = FliProCamera.GetClockFromTime(ExposureTime, FliProCamera.ExposureUnits_Enum.units_mSecs);
 

@@ -3,12 +3,9 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using FliSBUSB;
 using System.Diagnostics;
 using System.Dynamic;
-using BaseTypes;
 using System.Windows.Forms;
-using FliPlaneWorkspace;
 
 namespace DrataNo
 {

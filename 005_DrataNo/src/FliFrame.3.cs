@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.CompilerServices;
-using CSharpFITS;
 using CalteBex;
 
 namespace DrataNo

@@ -1,5 +1,3 @@
-using BaseTypes;
-using CSharpFITS;
 using DrataNo;
 using CalteBex;
 using System;

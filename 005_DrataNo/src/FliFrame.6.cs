@@ -1,4 +1,3 @@
-using BaseTypes;
 using CalteBex;
 using System;
 using System.IO;

@@ -9,7 +9,6 @@ namespace DrataNo
 	using System.Windows.Threading; //for DispatcherTimer
 	using System.IO; //for file reading/writing
 	using System.Windows.Interop;
-	using nom.tam.fits;
 	using DispatcherTimer = System.Windows.Threading.DispatcherTimer;
 
 	#endregion

@@ -1,4 +1,3 @@
-using FliPro;   // For native library access
 using System;
 using System.Linq;
 using System.Windows;

@@ -1,5 +1,3 @@
-using BaseTypes;
-using CustomExtensions;
 using CalteBex;
 using System;
 using System.Collections.Generic;

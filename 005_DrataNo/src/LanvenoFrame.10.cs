@@ -1,4 +1,3 @@
-using BaseTypes;
 using System;
 using System.Collections.Generic;
 using System.Windows;

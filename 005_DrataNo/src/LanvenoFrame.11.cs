@@ -1,11 +1,9 @@
-using FliUtilities;
 using Rectangle = System.Windows.Shapes.Rectangle;
 using System;
 using System.Drawing;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Ink;
-using CSharpFITS;
 using Microsoft.Win32;
 
 namespace DrataNo

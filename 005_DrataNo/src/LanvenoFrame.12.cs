@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing.Imaging;
 using System.Windows;
-using BaseTypes;
 
 namespace DrataNo
 {

@@ -4,8 +4,6 @@ using System.Diagnostics;
 using System.Windows;
 
 
-using DrataNo.Configuration;
-using BaseTypes;
 
 namespace DrataNo
 {

@@ -1,7 +1,5 @@
 using System;
 using INSTANCE_HANDLE = System.Int64;
-using imagespec;
-using BaseTypes;
 
 namespace DrataNo
 {

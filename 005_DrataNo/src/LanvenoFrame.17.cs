@@ -5,7 +5,6 @@ using System.Linq;
 using System.Timers;
 using System.Windows;
 using System.Runtime.CompilerServices;
-using BaseTypes;
 
 namespace DrataNo
 {

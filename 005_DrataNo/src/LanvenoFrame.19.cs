@@ -1,10 +1,7 @@
-using CalteBex.DataObjects;
 using System;
 using System.Drawing;
 using System.IO.Ports;
 using System.Windows;
-using CalteBex.FitsFileControl;
-using CalteBex.Logging;
 using System.Windows.Media;
 using System.Windows.Forms;
 using Application = System.Windows.Forms.Application;
@@ -12,8 +9,6 @@ using Color = System.Drawing.Color;
 using Point = System.Drawing.Point;
 using MessageBox = System.Windows.MessageBox;
 using Size = System.Drawing.Size;
-using CalteBex.Filter;
-using CalteBex.ND;
 
 namespace DrataNo
 {

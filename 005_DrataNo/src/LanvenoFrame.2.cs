@@ -1,9 +1,7 @@
 namespace DrataNo
 {
-    using CalteBex.Shutter;
     using System;
     using System.Windows;
-    using CSharpFITS;
 
     using SlopeX = System.Int32;
     using InterceptX = System.Int32;

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 
 namespace DrataNo
 {
-    using BaseTypes;
 
     /// <seealso cref="DrataNo.FliPro" />
     public partial class FliFrame : FliPro

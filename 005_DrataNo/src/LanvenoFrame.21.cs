@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;  
 using System.Windows;
 using DrataNo;
-using BaseTypes;
 
 namespace DrataNo
 {

@@ -1,8 +1,3 @@
-using BaseTypes;
-using CSharpFITS;
-using FliCamera.Util;
-using DrataNo.Calibration;
-using NGMDataAccess.Schema;
 using System;
 using System.IO;
 using System.Linq;

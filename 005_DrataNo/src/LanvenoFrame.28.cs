@@ -1,6 +1,5 @@
 namespace DrataNo
 {
-    using BaseTypes;
     using System;
     using System.Windows.Media;
     using System.Windows;
@@ -308,7 +307,7 @@ namespace DrataNo
             System.Buffer.BlockCopy(FrameData, 0, tempPixelArray, 0, FrameData.Length);
 
             // fix up lsgen old code
-            if (this.Camera.DeviceType == (int)FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_LSGEN)
+            if (this.Camera.DeviceType == unchecked((int)FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_LSGEN))
             {
                 // For these devices, packed 12-bit MSB-first data that is not a stacked frame
                 // arrives shifted into the upper bits. Dividing by 16 moves it back to a 0 to 4095

@@ -16,7 +16,13 @@ namespace DrataNo
             LowGain,
             LowGainDummy,
             Merged,
-            MergedDummy
+            MergedDummy,
+            Raw
+        }
+
+        public enum FliBitDepth
+        {
+            Sixteen = 16
         }
 
         // These enumerations must match the image/pixel modes in the firmware (fli_w5.c).

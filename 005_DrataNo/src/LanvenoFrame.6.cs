@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 
 using DrataNo;
-using BaseTypes;
 using System.Windows;
 
 namespace DrataNo

@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Windows;
-using CSharpFITS;
-using static BaseTypes.SupplementaryFunctions;
-using static CalteBex.Utils;
 
 namespace DrataNo
 {
@@ -85,7 +82,7 @@ namespace DrataNo
                         // Replace the Pixel Array with the Target Area Pixel Area
                         BitsPerPixel = 16;
                         FrameMetaData.DataPixelBitDepth = 16;
-                        FrameAreaWH = new FliProLib.FliPro.FliRectangleWH(0, 0, taw.W, taw.H);
+                        FrameAreaWH = new FliPro.FliRectangleWH(0, 0, taw.W, taw.H);
 
                         FrameMetaData.ImageStartColumn = taw.UL.X;
                         FrameMetaData.ImageStopColumn = taw.UL.X + taw.W - 1;

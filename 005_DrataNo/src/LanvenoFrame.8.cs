@@ -7,7 +7,6 @@ using System.IO.Compression;
 using CalteBex;
 using System.Runtime.CompilerServices;
 using System.Linq;
-using nom.tam.fits;
 using System.Runtime.ExceptionServices;
 using System.IO.Pipes;
 

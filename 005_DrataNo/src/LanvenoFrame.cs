@@ -1,4 +1,3 @@
-using FileHandlerLib;
 
 using DalnoVel;
 using System;

@@ -1,5 +1,3 @@
-using CSharpFITS;
-using CalteBex.Fileio;
 using System;
 using System.Linq;
 using System.Text;

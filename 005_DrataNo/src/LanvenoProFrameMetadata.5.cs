@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 
-using static FliPro.Imports;
 
 namespace DrataNo
 {
