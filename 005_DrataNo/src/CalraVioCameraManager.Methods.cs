@@ -1,7 +1,3 @@
-using FliCL;
-using DrataNo.Converter;
-using DrataNo.ViewModels;
-using FliSdk;
 using Microsoft.Win32;
 using System;
 using System.Collections.ObjectModel;
@@ -466,12 +462,12 @@ namespace DrataNo
         /// Does nothing when there is no active camera. The message is logged here and also passed
         /// to the camera.
         /// </summary>
-        public void PublishStatus(string text, bool isAppend)
+        public void PublishStatus(string text, bool updatestatus = false)
         {
             if (ActiveCamera != null)
             {
                 LogEvent("PublishStatus: " + text);
-                ActiveCamera.PublishStatus(text, isAppend);
+                ActiveCamera.PublishStatus(text, updatestatus);
 
             }
         }

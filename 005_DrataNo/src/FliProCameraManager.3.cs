@@ -1,7 +1,5 @@
-using CSharpFITS;
 using CalteBex;
 using CalteBex.Mvvm;
-using CalteBex.Utilities;
 using CalteBex.Usb;
 using System;
 using System.CodeDom;
@@ -614,6 +612,9 @@ namespace DrataNo {
         /// </summary>
         public virtual void OnFinishDialogAction(FinishDialogEventArgs e) {
             EventHandler<FinishDialogEventArgs> handler = FinishDialogAction;
+            FinishDialogFilename = e.Filename;
+            FinishDialogMessage = e.Message;
+            FinishDialogTitle = e.Title;
             if (handler != null) {
                 handler(this, e);
             }

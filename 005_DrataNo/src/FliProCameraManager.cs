@@ -3,9 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 using CalteBex;
-using FliProCCDControl;
-using FliUsbCCDControl;
-using CSharpFITS;
 
 namespace DrataNo
 {

@@ -1,8 +1,6 @@
 using System;
 using System.Windows;
 using System.Windows.Media;
-using FliDotNet;
-using CalteBex.Framework;
 using CalteBex.Mvvm;
 
 namespace DrataNo

@@ -3,7 +3,6 @@ namespace DrataNo
 {
     using System;
     using System.Collections.ObjectModel;
-    using CSharpFITS;
     using System.Diagnostics;
     using System.IO;
     using System.Runtime.InteropServices;

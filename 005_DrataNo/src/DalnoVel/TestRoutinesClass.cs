@@ -248,6 +248,7 @@ namespace DalnoVel
 
         public void SetMainImage(Object newImageType)
         {
+            FliProCameraManager.Instance.MainImageType = (FliFrame.FliImageType)newImageType;
             if (TesterRoutinesViewModel != null)
             {
                 // Takes an object rather than the image type enum, and does not update the
