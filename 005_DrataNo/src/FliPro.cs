@@ -200,6 +200,9 @@ namespace DrataNo
         /// invalid device handle
         public const int INVALID_HANDLE = -1;
 
+        /// legacy io port value that drives no output pin
+        public const int FLI_OUTPIN_NONE = 0x00;
+
         #endregion
 
         #region Enumerations
@@ -1117,7 +1120,18 @@ namespace DrataNo
             /// </summary>
             EXTERNAL_TRIGGER_LOW = 0x02,  // mask 0000 0010  // low (default)
             EXTERNAL_TRIGGER_HIGH = 0x04,  // mask 0000 0100  // high
-            EXPOSURE_CONTROL = 0x08   // mask 0000 1000  // generate
+            EXPOSURE_CONTROL = 0x08,   // mask 0000 1000  // generate
+            MAX                        // first value past the valid selections
+        }
+
+        /// <summary>
+        /// temperature channel read from a legacy camera
+        /// </summary>
+        public enum FliTemperature
+        {
+            COOLER = 0,
+            BASE = 1,
+            AMBIENT = 2
         }
 
         /// <summary>
@@ -1213,6 +1227,14 @@ namespace DrataNo
             ROW = 0,
             COLUMN = 1,
             OFF = 255
+        }
+
+        /// <summary>
+        /// pixel bit depth of the image data
+        /// </summary>
+        public enum FPROIMAGEDATABITDEPTH
+        {
+            FPRO_IMAGE_DATA_BITDEPTHMONO16 = 16
         }
 
         /// <summary>

@@ -12,7 +12,6 @@ using System.Timers;
 using System.Windows.Forms;
 using System.Xml.Serialization;
 
-using CSharpFITS;
 using CalteBex;
 
 namespace DrataNo

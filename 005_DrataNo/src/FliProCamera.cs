@@ -1,8 +1,3 @@
-using ConvertFITS_CS;
-using CSharpFITS;
-using FliCamBasicLib;
-using FliCamLib;
-using FliCamUtils;
 using System;
 using System.Collections.Generic;
 using System.Drawing.Imaging;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.ObjectModel;
 using System.Runtime.InteropServices;
 using System.Windows;
-using FliPro;
 using DalnoVel;
 
 namespace DrataNo{

@@ -7,29 +7,28 @@ using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Interop;
 
-using LocalPixelFormatEnum = FliPro.FPRO_PIXEL_FORMAT;
-using NameValuePair = FliPro.NameValuePair;
-using BinRatioClass = FliPro.BinRatio;
-using RectangleClass = FliPro.FliRectangle;
-using RectangleWHClass = FliPro.FliRectangleWH;
-using PixelSizeClass = FliPro.FliPixelSize;
-using GainValueStruct = FliPro.FliGainValue;
+using LocalPixelFormatEnum = DrataNo.FliPro.FPRO_PIXEL_FORMAT;
+using NameValuePair = DrataNo.FliPro.NameValuePair;
+using BinRatioClass = DrataNo.FliPro.BinRatio;
+using RectangleClass = DrataNo.FliPro.FliRectangle;
+using RectangleWHClass = DrataNo.FliPro.FliRectangleWH;
+using PixelSizeClass = DrataNo.FliPro.FliPixelSize;
+using GainValueStruct = DrataNo.FliPro.FliGainValue;
 
-using GainTableType = FliPro.GainTable;
-using FliFrameCount = FliPro.FliFrameCount;
-using FliFrameType = FliPro.FliFrameType;
-using FliBayerPattern = FliPro.FliBayerPattern;
+using GainTableType = DrataNo.FliPro.GainTable;
+using FliFrameCount = DrataNo.FliPro.FliFrameCount;
+using FliFrameType = DrataNo.FliPro.FliFrameType;
+using FliBayerPattern = DrataNo.FliPro.FliBayerPattern;
 
-using OrgSensorGain = FliPro.SensorGain;
-using SensorGain = FliPro.SensorGain;
+using OrgSensorGain = DrataNo.FliPro.SensorGain;
+using SensorGain = DrataNo.FliPro.SensorGain;
 
-using FPROCAPS = FliPro.FPROCAPS;
+using FPROCAPS = DrataNo.FliPro.FPROCAPS;
 
-using FPROAUXIO_EXPTYPE = FliPro.FPROAUXIO_EXPACTIVETYPE;
+using FPROAUXIO_EXPTYPE = DrataNo.FliPro.FPROAUXIO_EXPACTIVETYPE;
 
-using FliRectangle = FliPro.FliRectangle;
+using FliRectangle = DrataNo.FliPro.FliRectangle;
 
-using FliPro;
 
 namespace DrataNo
 {

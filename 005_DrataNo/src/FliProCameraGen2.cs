@@ -8,7 +8,6 @@ using System.Windows;
 using System.Windows.Threading;
 
 using CalteBex;
-using CSharpFITS;
 using Microsoft.Office.Interop.Excel;
 
 namespace DrataNo
@@ -26,7 +25,7 @@ namespace DrataNo
                     Microsoft.Office.Interop.Excel.Application oXL = new Microsoft.Office.Interop.Excel.Application();
                     Workbook workbook = oXL.Workbooks.Open(fileName);
                     Microsoft.Office.Interop.Excel._Worksheet ws = workbook.Sheets[1];
-                    Range xlRange = ws.UsedRange;
+                    Microsoft.Office.Interop.Excel.Range xlRange = ws.UsedRange;
 
                     // The temporary CSV is written beside the source file. It is deleted after
                     // parsing only for Excel input.
@@ -160,7 +159,7 @@ namespace DrataNo
             // With HDR each row is read out twice, once per gain, so the row count doubles. This
             // does not apply when only high gain is captured or when hardware merge combines the
             // pair.
-            if ((this.HDRSetting != FliPro.FPRO_HDR_SETTING.HDR_OFF) && !this.CaptureHighGainImagesOnly && !isHardwareMerge) {
+            if ((this.HDRSetting != FliPro.FPROHDR.FPRO_HDR_DISABLED) && !this.CaptureHighGainImagesOnly && !isHardwareMerge) {
                 height *= 2;
             }
 

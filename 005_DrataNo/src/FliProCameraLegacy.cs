@@ -1449,8 +1449,8 @@ namespace DrataNo
 			int totalBytes = valBits * lastFrame.FrameAreaWH.H;
 			lastFrame.RawDataLength = (uint)(totalBytes + frameMetaData.MetadataLength);
 
-			frameMetaData.SensorPixelBitDepth = ((int)BitsPerPixelType.Bit16);
-			frameMetaData.DataPixelBitDepth = ((int)BitsPerPixelType.Bit16);
+			frameMetaData.SensorPixelBitDepth = ((int)FPROIMAGEDATABITDEPTH.FPRO_IMAGE_DATA_BITDEPTHMONO16);
+			frameMetaData.DataPixelBitDepth = ((int)FPROIMAGEDATABITDEPTH.FPRO_IMAGE_DATA_BITDEPTHMONO16);
 			frameMetaData.PostDummyPixelsPerRow = 0;
 			frameMetaData.HDRMode = false;
 			frameMetaData.SetPaddedModel(Model);

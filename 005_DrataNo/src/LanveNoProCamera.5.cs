@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using System.Windows;
-using UTIL;
 
 namespace DrataNo
 {
@@ -1351,7 +1350,7 @@ namespace DrataNo
 
 				    // fixup ElectronsPerCount
 					// if this is LSGen camera then read the gain value from the device
-					if (DeviceType == (int)FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_LSGEN)
+					if (DeviceType == unchecked((int)FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_LSGEN))
 					{
 						// For this device type, the gain is read from the device instead of being
 						// taken from the DNE tables, and the factory gain value is not updated.
@@ -1422,7 +1421,7 @@ namespace DrataNo
 
 				    // fixup ElectronsPerCount
 					// if this is LSGen camera then read the gain value from the device
-					if (DeviceType == (int)FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_LSGEN)
+					if (DeviceType == unchecked((int)FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_LSGEN))
 					{
 						ActiveElectronsPerCountHigh = GetPixelinkAnalogGainSetting();
 					}

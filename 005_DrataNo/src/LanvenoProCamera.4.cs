@@ -1,9 +1,4 @@
-using FliCalculationLib;
-using FliProBackgroundFrame;
 using CalteBex;
-using CalteBex.Events;
-using CalteBex.Extensions;
-using FliVideoLib.SaveVideoLib;
 using System;
 using System.Collections.Concurrent;
 using System.Drawing;

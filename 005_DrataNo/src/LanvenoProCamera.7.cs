@@ -15,9 +15,6 @@ namespace DrataNo
     using System.Drawing;
     using System.Drawing.Imaging;
     using System.Linq;
-    using PC = DrataNo.FliProCameraManager.PC_EVENTS;
-    using PN = DrataNo.FliProCameraManager.PC_NAMES;
-    using FC = DrataNo.FliProCameraManager.FrameCount;
 
     public partial class FliProCamera : FliPro
     {

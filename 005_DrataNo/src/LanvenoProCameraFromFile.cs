@@ -253,12 +253,12 @@ namespace DrataNo
 
                 // Only 8-bit indexed and 16-bit grayscale BMPs set a bit depth here. Other pixel
                 // formats keep the default values from the metadata constructor.
-                if (imageTest.PixelFormat == PixelFormat.Format8bppIndexed)
+                if (imageTest.PixelFormat == System.Drawing.Imaging.PixelFormat.Format8bppIndexed)
                 {
                     fliFrame.FrameMetaData.DataPixelBitDepth = 8;
                     fliFrame.FrameMetaData.SensorPixelBitDepth = 8;
                 }
-                else if (imageTest.PixelFormat == PixelFormat.Format16bppGrayScale)
+                else if (imageTest.PixelFormat == System.Drawing.Imaging.PixelFormat.Format16bppGrayScale)
                 {
                     fliFrame.FrameMetaData.DataPixelBitDepth = 16;
                     fliFrame.FrameMetaData.SensorPixelBitDepth = 16;

@@ -1,5 +1,4 @@
 namespace DrataNo {
-    using FliPro;
     using CalteBex;
     using System;
     using System.Drawing;

@@ -1,9 +1,9 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Text;
-using FliPro;
+using static DrataNo.FliPro;
 
-namespace DraroTec.ViewModel
+namespace DrataNo
 {
     /// <summary>
     /// Static P/Invoke bridge over libflipro and libflieng. Native results are Int32, and the
@@ -199,7 +199,7 @@ namespace DraroTec.ViewModel
         internal static extern Int32 FPROCtrl_SetExposure(Int32 iHandle, Int64 uiExposureTime, Int64 uiDelayTime, bool bImmediate);
 
         [DllImport("libflipro.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, EntryPoint = "FPROCtrl_SetExternalTriggerEnable")]
-        internal static extern Int32 FPROCtrl_SetExternalTriggerEnable(Int32 iHandle, [MarshalAs(UnmanagedType.U1)] bool bEnable, [MarshalAs(UnmanagedType.I4)] FliTriggerMode eTrigType);
+        internal static extern Int32 FPROCtrl_SetExternalTriggerEnable(Int32 iHandle, UInt32 uiFrameCount, ref FPROEXTTRIGINFO pTrigInfo);
 
         [DllImport("libflipro.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, EntryPoint = "FPROCtrl_SetFanEnable")]
         internal static extern Int32 FPROCtrl_SetFanEnable(Int32 iHandle, [MarshalAs(UnmanagedType.U1)] bool bOn);
@@ -247,13 +247,13 @@ namespace DraroTec.ViewModel
         internal static extern Int32 FPROSensor_GetBinningTable(Int32 iHandle, IntPtr pBinTable, out Int32 pTableSizeBytes);
 
         [DllImport("libflipro.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, EntryPoint = "FPROSensor_GetBlackLevelAdjust")]
-        internal static extern Int32 FPROSensor_GetBlackLevelAdjust(Int32 iHandle, out UInt32 pAdjustValue);
+        internal static extern Int32 FPROSensor_GetBlackLevelAdjust(Int32 iHandle, FPROBLACKADJUSTCHAN eChan, out UInt32 pAdjustValue);
 
         [DllImport("libflipro.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, EntryPoint = "FPROSensor_GetBlackLevelAdjustEx")]
         internal static extern Int32 FPROSensor_GetBlackLevelAdjustEx(Int32 iHandle, UInt32 eChan, out UInt32 pAdjustValue);
 
         [DllImport("libflipro.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, EntryPoint = "FPROSensor_GetBlackSunAdjust")]
-        internal static extern Int32 FPROSensor_GetBlackSunAdjust(Int32 iHandle, out UInt32 pAdjustValue);
+        internal static extern Int32 FPROSensor_GetBlackSunAdjust(Int32 iHandle, FPROBLACKADJUSTCHAN eChan, out UInt32 pAdjustValue);
 
         [DllImport("libflipro.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, EntryPoint = "FPROSensor_GetBlackSunAdjustEx")]
         internal static extern Int32 FPROSensor_GetBlackSunAdjustEx(Int32 iHandle, UInt32 eChan, out UInt32 pAdjustValue);
@@ -286,13 +286,13 @@ namespace DraroTec.ViewModel
         internal static extern Int32 FPROSensor_SetBinning(Int32 iHandle, UInt32 uiVertical, UInt32 uiHorizontal);
 
         [DllImport("libflipro.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, EntryPoint = "FPROSensor_SetBlackLevelAdjust")]
-        internal static extern Int32 FPROSensor_SetBlackLevelAdjust(Int32 iHandle, UInt32 uiAdjustValue);
+        internal static extern Int32 FPROSensor_SetBlackLevelAdjust(Int32 iHandle, FPROBLACKADJUSTCHAN eChan, UInt32 uiAdjustValue);
 
         [DllImport("libflipro.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, EntryPoint = "FPROSensor_SetBlackLevelAdjustEx")]
         internal static extern Int32 FPROSensor_SetBlackLevelAdjustEx(Int32 iHandle, FPROBLACKADJUSTCHAN eChan, UInt32 uiAdjustValue);
 
         [DllImport("libflipro.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, EntryPoint = "FPROSensor_SetBlackSunAdjust")]
-        internal static extern Int32 FPROSensor_SetBlackSunAdjust(Int32 iHandle, UInt32 eChan, UInt32 uiAdjustValue);
+        internal static extern Int32 FPROSensor_SetBlackSunAdjust(Int32 iHandle, FPROBLACKADJUSTCHAN eChan, UInt32 uiAdjustValue);
 
         [DllImport("libflipro.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, EntryPoint = "FPROSensor_SetBlackSunAdjustEx")]
         internal static extern Int32 FPROSensor_SetBlackSunAdjustEx(Int32 iHandle, UInt32 eChan, UInt32 uiAdjustValue);
@@ -313,13 +313,13 @@ namespace DraroTec.ViewModel
         internal static extern Int32 FPROAuxIO_GetPin(Int32 iHandle, FPROAUXIO eAuxIO, out FPROAUXIO_DIR pDirection, out FPROAUXIO_STATE pState);
 
         [DllImport("libflipro.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, EntryPoint = "FPROAuxIO_GetExposureActiveType")]
-        internal static extern Int32 FPROAuxIO_GetExposureActiveType(Int32 iHandle, out FPROAUXIO_EXPACTIVETYPE pType);
+        internal static extern Int32 FPROAuxIO_GetExposureActiveType(Int32 iHandle, FPROAUXIO eAuxIO, out FPROAUXIO_EXPACTIVETYPE pType, [MarshalAs(UnmanagedType.U1)] out bool pActiveHigh);
 
         [DllImport("libflipro.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, EntryPoint = "FPROAuxIO_SetPin")]
         internal static extern Int32 FPROAuxIO_SetPin(Int32 iHandle, FPROAUXIO eAuxIO, FPROAUXIO_DIR pDirection, FPROAUXIO_STATE pState);
 
         [DllImport("libflipro.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, EntryPoint = "FPROAuxIO_SetExposureActiveType")]
-        internal static extern Int32 FPROAuxIO_SetExposureActiveType(Int32 iHandle, FPROAUXIO_EXPACTIVETYPE eType);
+        internal static extern Int32 FPROAuxIO_SetExposureActiveType(Int32 iHandle, FPROAUXIO eAuxIO, FPROAUXIO_EXPACTIVETYPE eType, [MarshalAs(UnmanagedType.U1)] bool bActiveHigh);
 
         [DllImport("libflipro.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, EntryPoint = "FPROCmd_SendRaw")]
         internal static extern Int32 FPROCmd_SendRaw(Int32 iHandle, byte[] TxData, UInt32 uiTxLength);
@@ -338,13 +338,73 @@ namespace DraroTec.ViewModel
         internal static extern Int32 FPROCmd_WriteReg(Int32 iHandle, [MarshalAs(UnmanagedType.U1)] UInt32 uiReg, UInt32 uiValue, UInt32 uiMask);
 
         [DllImport("libflipro.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, EntryPoint = "FPRODebug_EnableLevel")]
-        internal static extern Int32 FPRODebug_EnableLevel([MarshalAs(UnmanagedType.U1)] bool bEnable, [MarshalAs(UnmanagedType.I4)] DBGLEVEL level);
+        internal static extern Int32 FPRODebug_EnableLevel([MarshalAs(UnmanagedType.U1)] bool bEnable, [MarshalAs(UnmanagedType.U4)] UInt32 level);
 
         /// <summary>
         /// Unlike the other imports, this one passes the message as an ANSI string.
         /// </summary>
         [DllImport("libflipro.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, EntryPoint = "FPRODebug_Write")]
-        internal static extern void FPRODebug_Write([MarshalAs(UnmanagedType.I4)] DBGLEVEL level, [MarshalAs(UnmanagedType.LPStr)] string message);
+        internal static extern void FPRODebug_Write([MarshalAs(UnmanagedType.U4)] UInt32 level, [MarshalAs(UnmanagedType.LPStr)] string message);
+
+        [DllImport("libflipro.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, EntryPoint = "FPROAlgo_SetHardwareMergeEnables")]
+        internal static extern Int32 FPROAlgo_SetHardwareMergeEnables(Int32 iHandle, FPRO_HWMERGEENABLE mrgEnable);
+
+        [DllImport("libflipro.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, EntryPoint = "FPROAlgo_SetHardwareMergeReferenceFrames")]
+        internal static extern Int32 FPROAlgo_SetHardwareMergeReferenceFrames(Int32 iHandle, FPRO_REFFRAMES refFrames);
+
+        [DllImport("libflipro.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, EntryPoint = "FPROCmd_ReadDeviceReg")]
+        internal static extern Int32 FPROCmd_ReadDeviceReg(Int32 iHandle, UInt32 uiDeviceId, UInt32 uiReg, out UInt32 uiValue);
+
+        [DllImport("libflipro.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, EntryPoint = "FPROCmd_WriteDeviceReg")]
+        internal static extern Int32 FPROCmd_WriteDeviceReg(Int32 iHandle, UInt32 uiDeviceId, UInt32 uiReg, UInt32 uiValue, UInt32 uiMask);
+
+        [DllImport("libflipro.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, EntryPoint = "FPROCtrl_GetCameraBufferBypass")]
+        internal static extern Int32 FPROCtrl_GetCameraBufferBypass(Int32 iHandle, [MarshalAs(UnmanagedType.U1), Out()] out bool bBypass);
+
+        [DllImport("libflipro.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, EntryPoint = "FPROFAck_FrameAcknowledge")]
+        internal static extern Int32 FPROFAck_FrameAcknowledge(Int32 iHandle);
+
+        [DllImport("libflipro.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, EntryPoint = "FPROFAck_FrameResend")]
+        internal static extern Int32 FPROFAck_FrameResend(Int32 iHandle);
+
+        [DllImport("libflipro.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, EntryPoint = "FPROFAck_SetEnable")]
+        internal static extern Int32 FPROFAck_SetEnable(Int32 iHandle, [MarshalAs(UnmanagedType.U1)] bool bEnable);
+
+        [DllImport("libflipro.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, EntryPoint = "FPROFrame_ComputeFrameSize")]
+        internal static extern Int32 FPROFrame_ComputeFrameSize(Int32 iHandle);
+
+        [DllImport("libflipro.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, EntryPoint = "FPROFrame_FreeUnpackedBuffers")]
+        internal static extern Int32 FPROFrame_FreeUnpackedBuffers(ref FPROUNPACKEDIMAGES pUPBuffers);
+
+        [DllImport("libflipro.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, EntryPoint = "FPROFrame_SetPixelFormat")]
+        internal static extern Int32 FPROFrame_SetPixelFormat(Int32 iHandle, [MarshalAs(UnmanagedType.I4)] FPRO_PIXEL_FORMAT eFormat, UInt32 uiPixelLSB);
+
+        [DllImport("libflipro.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, EntryPoint = "FPROFrame_GetPixelFormat")]
+        internal static extern Int32 FPROFrame_GetPixelFormat(Int32 iHandle, [MarshalAs(UnmanagedType.I4), Out()] out FPRO_PIXEL_FORMAT pFormat, out UInt32 uiPixelLSB);
+
+        [DllImport("libflipro.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, EntryPoint = "FPROFrame_GetVideoFrameUnpacked")]
+        internal static extern Int32 FPROFrame_GetVideoFrameUnpacked(Int32 iHandle, IntPtr pFrameData, ref UInt32 pSize, UInt32 uiTimeoutMS, ref FPROUNPACKEDIMAGES pUPBuffers, ref FPROUNPACKEDSTATS pUPStats);
+
+        [DllImport("libflipro.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, EntryPoint = "FPROFrame_StreamInitialize")]
+        internal static extern Int32 FPROFrame_StreamInitialize(Int32 iHandle, UInt32 uiFrameSizeBytes, [MarshalAs(UnmanagedType.LPWStr)] StringBuilder pRootPath, [MarshalAs(UnmanagedType.LPWStr)] StringBuilder pFilePrefix);
+
+        [DllImport("libflipro.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, EntryPoint = "FPROFrame_StreamStart")]
+        internal static extern Int32 FPROFrame_StreamStart(Int32 iHandle, UInt32 uiFrameCount, UInt64 uiFrameIntervalMS);
+
+        [DllImport("libflipro.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, EntryPoint = "FPROFrame_StreamStop")]
+        internal static extern Int32 FPROFrame_StreamStop(Int32 iHandle);
+
+        [DllImport("libflipro.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, EntryPoint = "FPROFrame_StreamDeinitialize")]
+        internal static extern Int32 FPROFrame_StreamDeinitialize(Int32 iHandle);
+
+        [DllImport("libflipro.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, EntryPoint = "FPROFrame_StreamGetStatistics")]
+        internal static extern Int32 FPROFrame_StreamGetStatistics(Int32 iHandle, out FPROSTREAMSTATS pStats);
+
+        [DllImport("libflipro.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, EntryPoint = "FPROFrame_StreamGetPreviewImage")]
+        internal static extern Int32 FPROFrame_StreamGetPreviewImage(Int32 iHandle, IntPtr pImage, ref UInt32 pLength, UInt32 uiTimeoutMSecs);
+
+        [DllImport("libflipro.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, EntryPoint = "FPROSensor_GetCapabilityList")]
+        internal static extern Int32 FPROSensor_GetCapabilityList(Int32 iHandle, [Out()] UInt32[] pCapList, ref UInt32 pNumCaps);
 
         #endregion
 
@@ -409,6 +469,201 @@ namespace DraroTec.ViewModel
 
         [DllImport("libflieng.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, EntryPoint = "FENG_SetShutterDelay")]
         internal static extern int FENG_SetShutterDelay(int iHandle, UInt32 uiOpenDelay, int uiCloseDelay);
+
+
+        [DllImport("libflieng.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, EntryPoint = "FENGCam_SetConfigFromFile")]
+        internal static extern Int32 FENGCam_SetConfigFromFile(Int32 iHandle, [MarshalAs(UnmanagedType.U4)] FPRODEVICETYPE eDevType, [MarshalAs(UnmanagedType.LPWStr)] StringBuilder pFileName, [MarshalAs(UnmanagedType.U1)] bool bVerify, IntPtr pProgressCallback);
+
+        [DllImport("libflieng.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, EntryPoint = "FENGCam_StartEOLConfigW")]
+        internal static extern Int32 FENGCam_StartEOLConfigW(Int32 iHandle, [MarshalAs(UnmanagedType.LPWStr)] StringBuilder pOriginalFile, [MarshalAs(UnmanagedType.LPWStr)] StringBuilder pWorkingFile);
+
+        [DllImport("libflieng.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, EntryPoint = "FENGCam_UpdateEOLConfigW")]
+        internal static extern Int32 FENGCam_UpdateEOLConfigW(Int32 iHandle, [MarshalAs(UnmanagedType.LPWStr)] StringBuilder pWorkingFile, [MarshalAs(UnmanagedType.LPWStr)] StringBuilder pResult);
+
+        [DllImport("libflieng.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, EntryPoint = "FENGFTM_ReadRegister")]
+        internal static extern Int32 FENGFTM_ReadRegister(Int32 iHandle, UInt32 uiRegister, out UInt16 uiValue);
+
+        [DllImport("libflieng.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, EntryPoint = "FENG_Write8051Register8")]
+        internal static extern Int32 FENG_Write8051Register8(Int32 iHandle, UInt32 uiRegister, UInt32 uiValue);
+
+        [DllImport("libflieng.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, EntryPoint = "FENG_Write8051Register16")]
+        internal static extern Int32 FENG_Write8051Register16(Int32 iHandle, UInt32 uiRegister, UInt32 uiValue);
+
+        [DllImport("libflieng.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, EntryPoint = "FENG_Write8051Register32")]
+        internal static extern Int32 FENG_Write8051Register32(Int32 iHandle, UInt32 uiRegister, UInt32 uiValue);
+
+        [DllImport("libflieng.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, EntryPoint = "FENGFTM_WriteRegister")]
+        internal static extern Int32 FENGFTM_WriteRegister(Int32 iHandle, UInt32 uiRegister, UInt16 uiValue);
+
+        [DllImport("libflieng.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, EntryPoint = "FENG_Read8051Register8")]
+        internal static extern Int32 FENG_Read8051Register8(Int32 iHandle, UInt32 uiRegister, out UInt32 uiValue);
+
+        [DllImport("libflieng.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, EntryPoint = "FENG_Read8051Register16")]
+        internal static extern Int32 FENG_Read8051Register16(Int32 iHandle, UInt32 uiRegister, out UInt32 uiValue);
+
+        [DllImport("libflieng.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, EntryPoint = "FENG_Read8051Register32")]
+        internal static extern Int32 FENG_Read8051Register32(Int32 iHandle, UInt32 uiRegister, out UInt32 uiValue);
+        #endregion
+
+        #region Legacy FLI library Methods
+        [DllImport("libfli.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, EntryPoint = "FLIOpen")]
+        internal static extern Int32 FLIOpen(out Int32 dev, [MarshalAs(UnmanagedType.LPStr)] string name, Int32 domain);
+
+        [DllImport("libfli.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, EntryPoint = "FLIClose")]
+        internal static extern Int32 FLIClose(Int32 dev);
+
+        [DllImport("libfli.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, EntryPoint = "FLIList")]
+        internal static extern Int32 FLIList(Int32 domain, out IntPtr names);
+
+        [DllImport("libfli.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, EntryPoint = "FLIFreeList")]
+        internal static extern Int32 FLIFreeList(IntPtr names);
+
+        [DllImport("libfli.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, EntryPoint = "FLILockDevice")]
+        internal static extern Int32 FLILockDevice(Int32 dev);
+
+        [DllImport("libfli.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, EntryPoint = "FLIUnlockDevice")]
+        internal static extern Int32 FLIUnlockDevice(Int32 dev);
+
+        [DllImport("libfli.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, EntryPoint = "FLIGetLibVersion")]
+        internal static extern Int32 FLIGetLibVersion(StringBuilder ver, IntPtr len);
+
+        [DllImport("libfli.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, EntryPoint = "FLIGetModel")]
+        internal static extern Int32 FLIGetModel(Int32 dev, StringBuilder model, IntPtr len);
+
+        [DllImport("libfli.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, EntryPoint = "FLIGetSerialString")]
+        internal static extern Int32 FLIGetSerialString(Int32 dev, StringBuilder serial, IntPtr len);
+
+        [DllImport("libfli.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, EntryPoint = "FLIGetHWRevision")]
+        internal static extern Int32 FLIGetHWRevision(Int32 dev, out Int32 hwrev);
+
+        [DllImport("libfli.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, EntryPoint = "FLIGetFWRevision")]
+        internal static extern Int32 FLIGetFWRevision(Int32 dev, out UInt32 fwrev);
+
+        [DllImport("libfli.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, EntryPoint = "FLIGetPixelSize")]
+        internal static extern Int32 FLIGetPixelSize(Int32 dev, out double pixel_x, out double pixel_y);
+
+        [DllImport("libfli.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, EntryPoint = "FLIGetArrayArea")]
+        internal static extern Int32 FLIGetArrayArea(Int32 dev, out Int32 ul_x, out Int32 ul_y, out Int32 lr_x, out Int32 lr_y);
+
+        [DllImport("libfli.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, EntryPoint = "FLIGetVisibleArea")]
+        internal static extern Int32 FLIGetVisibleArea(Int32 dev, out Int32 ul_x, out Int32 ul_y, out Int32 lr_x, out Int32 lr_y);
+
+        [DllImport("libfli.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, EntryPoint = "FLIGetReadoutDimensions")]
+        internal static extern Int32 FLIGetReadoutDimensions(Int32 dev, out Int32 width, out Int32 hoffset, out Int32 hbin, out Int32 height, out Int32 voffset, out Int32 vbin);
+
+        [DllImport("libfli.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, EntryPoint = "FLIGetCameraColorPattern")]
+        internal static extern Int32 FLIGetCameraColorPattern(Int32 dev, out Int32 pattern);
+
+        [DllImport("libfli.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, EntryPoint = "FLIGetCameraMode")]
+        internal static extern Int32 FLIGetCameraMode(Int32 dev, out Int32 mode_index);
+
+        [DllImport("libfli.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, EntryPoint = "FLIGetCameraModeString")]
+        internal static extern Int32 FLIGetCameraModeString(Int32 dev, Int32 mode_index, StringBuilder mode_string, IntPtr siz);
+
+        [DllImport("libfli.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, EntryPoint = "FLISetCameraMode")]
+        internal static extern Int32 FLISetCameraMode(Int32 dev, Int32 mode_index);
+
+        [DllImport("libfli.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, EntryPoint = "FLISetImageArea")]
+        internal static extern Int32 FLISetImageArea(Int32 dev, Int32 ul_x, Int32 ul_y, Int32 lr_x, Int32 lr_y);
+
+        [DllImport("libfli.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, EntryPoint = "FLISetHBin")]
+        internal static extern Int32 FLISetHBin(Int32 dev, Int32 hbin);
+
+        [DllImport("libfli.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, EntryPoint = "FLISetVBin")]
+        internal static extern Int32 FLISetVBin(Int32 dev, Int32 vbin);
+
+        [DllImport("libfli.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, EntryPoint = "FLISetFrameType")]
+        internal static extern Int32 FLISetFrameType(Int32 dev, Int32 frametype);
+
+        [DllImport("libfli.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, EntryPoint = "FLISetExposureTime")]
+        internal static extern Int32 FLISetExposureTime(Int32 dev, Int32 exptime);
+
+        [DllImport("libfli.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, EntryPoint = "FLISetNFlushes")]
+        internal static extern Int32 FLISetNFlushes(Int32 dev, Int32 nflushes);
+
+        [DllImport("libfli.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, EntryPoint = "FLISetTDI")]
+        internal static extern Int32 FLISetTDI(Int32 dev, Int32 tdi_rate, Int32 flags);
+
+        [DllImport("libfli.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, EntryPoint = "FLISetTemperature")]
+        internal static extern Int32 FLISetTemperature(Int32 dev, double temperature);
+
+        [DllImport("libfli.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, EntryPoint = "FLIReadTemperature")]
+        internal static extern Int32 FLIReadTemperature(Int32 dev, Int32 channel, out double temperature);
+
+        [DllImport("libfli.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, EntryPoint = "FLIGetCoolerPower")]
+        internal static extern Int32 FLIGetCoolerPower(Int32 dev, out double power);
+
+        [DllImport("libfli.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, EntryPoint = "FLISetFanSpeed")]
+        internal static extern Int32 FLISetFanSpeed(Int32 dev, Int32 fan_speed);
+
+        [DllImport("libfli.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, EntryPoint = "FLIControlShutter")]
+        internal static extern Int32 FLIControlShutter(Int32 dev, Int32 shutter);
+
+        [DllImport("libfli.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, EntryPoint = "FLIControlBackgroundFlush")]
+        internal static extern Int32 FLIControlBackgroundFlush(Int32 dev, Int32 bgflush);
+
+        [DllImport("libfli.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, EntryPoint = "FLIExposeFrame")]
+        internal static extern Int32 FLIExposeFrame(Int32 dev);
+
+        [DllImport("libfli.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, EntryPoint = "FLICancelExposure")]
+        internal static extern Int32 FLICancelExposure(Int32 dev);
+
+        [DllImport("libfli.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, EntryPoint = "FLIEndExposure")]
+        internal static extern Int32 FLIEndExposure(Int32 dev);
+
+        [DllImport("libfli.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, EntryPoint = "FLIGetExposureStatus")]
+        internal static extern Int32 FLIGetExposureStatus(Int32 dev, out Int32 timeleft);
+
+        [DllImport("libfli.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, EntryPoint = "FLIGetDeviceStatus")]
+        internal static extern Int32 FLIGetDeviceStatus(Int32 dev, out Int32 status);
+
+        [DllImport("libfli.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, EntryPoint = "FLIGrabRow")]
+        internal static extern Int32 FLIGrabRow(Int32 dev, [Out()] UInt16[] buff, IntPtr width);
+
+        [DllImport("libfli.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, EntryPoint = "FLIGrabFrame")]
+        internal static extern Int32 FLIGrabFrame(Int32 dev, IntPtr buff, IntPtr buffsize, out IntPtr bytesgrabbed);
+
+        [DllImport("libfli.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, EntryPoint = "FLIStartVideoMode")]
+        internal static extern Int32 FLIStartVideoMode(Int32 dev);
+
+        [DllImport("libfli.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, EntryPoint = "FLIStopVideoMode")]
+        internal static extern Int32 FLIStopVideoMode(Int32 dev);
+
+        [DllImport("libfli.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, EntryPoint = "FLIGrabVideoFrame")]
+        internal static extern Int32 FLIGrabVideoFrame(Int32 dev, [Out()] UInt16[] buff, IntPtr size);
+
+        [DllImport("libfli.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, EntryPoint = "FLIConfigureIOPort")]
+        internal static extern Int32 FLIConfigureIOPort(Int32 dev, Int32 ioportset);
+
+        [DllImport("libfli.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, EntryPoint = "FLIReadIOPort")]
+        internal static extern Int32 FLIReadIOPort(Int32 dev, out Int32 ioportset);
+
+        [DllImport("libfli.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, EntryPoint = "FLIWriteIOPort")]
+        internal static extern Int32 FLIWriteIOPort(Int32 dev, Int32 ioportset);
+
+        [DllImport("libfli.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, EntryPoint = "FLIEnableVerticalTable")]
+        internal static extern Int32 FLIEnableVerticalTable(Int32 dev, Int32 width, Int32 offset, Int32 flags);
+
+        [DllImport("libfli.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, EntryPoint = "FLIGetVerticalTableEntry")]
+        internal static extern Int32 FLIGetVerticalTableEntry(Int32 dev, Int32 index, out Int32 height, out Int32 bin, out Int32 mode);
+
+        [DllImport("libfli.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, EntryPoint = "FLISetVerticalTableEntry")]
+        internal static extern Int32 FLISetVerticalTableEntry(Int32 dev, Int32 index, Int32 height, Int32 bin, Int32 mode);
+
+        [DllImport("libfli.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, EntryPoint = "FLIReadThumbnail")]
+        internal static extern Int32 FLIReadThumbnail(Int32 dev, Int64 length, [Out()] Byte[] rbuf);
+
+        [DllImport("libfli.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, EntryPoint = "FLIWriteThumbnail")]
+        internal static extern Int32 FLIWriteThumbnail(Int32 dev, Int64 length, Byte[] wbuf);
+
+        [DllImport("libfli.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, EntryPoint = "FLIGetFilterPos")]
+        internal static extern Int32 FLIGetFilterPos(Int32 dev, out Int32 filter);
+
+        [DllImport("libfli.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, EntryPoint = "FLIGetFilterCount")]
+        internal static extern Int32 FLIGetFilterCount(Int32 dev, out Int32 filter);
+
+        [DllImport("libfli.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, EntryPoint = "FLISetFilterPos")]
+        internal static extern Int32 FLISetFilterPos(Int32 dev, Int32 filter);
 
         #endregion
 
