@@ -70,9 +70,6 @@ namespace DrataNo
         // USB vendor ID of the cameras the libflipro API lists (FPRODEVICEINFO.conInfo.uiVendorId).
         private const string FLI_PRO_CAMERA_VID = "2392";
 
-        // Scale of the gain values written into file names (gain 1.25 gives "lg0125").
-        private const int GAIN_SCALE_FACTOR = 100;
-
         #endregion
 
         #region Singleton
@@ -81,9 +78,7 @@ namespace DrataNo
         private static object syncRoot = new object();
 
         /// <summary>
-        /// The one manager of the program. It is built on first use; while it is being built,
-        /// _instance is still null, so the cameras found then are listed but get their tool
-        /// settings only in Initialize.
+        /// The one manager of the program, built on first use.
         /// </summary>
         public static FliProCameraManager Instance
         {
@@ -119,17 +114,19 @@ namespace DrataNo
             StatusProgressTimer = new System.Timers.Timer(100);
             StatusProgressTimer.Elapsed += StatusProgressTimerEvent;
 
-            // The monitor reports the devices already plugged in at once, then every change.
+            // The monitor reports the devices already plugged in at once, then every change. The
+            // cameras it connects ask for Instance, so the manager is published before it starts.
             monitor = new USBMonitor();
             monitor.DeviceIDs.Add(new USBDeviceID(FLI_PRO_CAMERA_KEY, FLI_PRO_CAMERA_VID));
             monitor.Connected += Monitor_Connected;
             monitor.Disconnected += Monitor_Disconnected;
+            _instance = this;
             monitor.Start();
         }
 
         /// <summary>
         /// Loads the tool settings of the active camera (or of the last session when no camera
-        /// was found) and applies them, once the views are listening.
+        /// was found) and applies them again, once the views are listening.
         /// </summary>
         public void Initialize()
         {
@@ -568,7 +565,7 @@ namespace DrataNo
             set { SetValue(ref _AutoForceTrainingMinutes, value); }
         }
 
-        private bool _ReuseSlopeCalculations;
+        private bool _ReuseSlopeCalculations = true;
         public bool ReuseSlopeCalculations
         {
             get { return _ReuseSlopeCalculations; }
@@ -610,7 +607,7 @@ namespace DrataNo
             set { SetValue(ref _MergeAlgorithm_HighAboveLowBelow, value); }
         }
 
-        private bool _MergeAlgorithm_HighLowDiffFactor;
+        private bool _MergeAlgorithm_HighLowDiffFactor = true;
         public bool MergeAlgorithm_HighLowDiffFactor
         {
             get { return _MergeAlgorithm_HighLowDiffFactor; }
