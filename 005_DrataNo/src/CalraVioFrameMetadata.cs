@@ -1,6 +1,4 @@
 using System;
-using DrataNo;
-using CalteBex;
 
 namespace DrataNo
 {

@@ -1,11 +1,5 @@
-using CalteBex;
 using System;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Threading;
-using System.Diagnostics;
-using System.Dynamic;
-using System.Windows.Forms;
 
 namespace DrataNo
 {

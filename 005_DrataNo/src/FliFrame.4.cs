@@ -1,13 +1,5 @@
-using DrataNo;
-using CalteBex;
 using System;
-using System.Drawing;
-using System.Drawing.Imaging;
-using System.Linq;
 using System.Windows;
-using System.Windows.Media;
-using static DrataNo.FliPro;
-using Rectangle = System.Drawing.Rectangle;
 
 namespace DrataNo
 {

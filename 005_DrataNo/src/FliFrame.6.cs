@@ -1,6 +1,4 @@
-using CalteBex;
 using System;
-using System.IO;
 using System.Windows;
 
 namespace DrataNo

@@ -3,13 +3,7 @@ namespace DrataNo
 	#region using directives
 
 	using System;
-	using System.Linq;
 	using System.Windows;
-	using System.Windows.Controls;
-	using System.Windows.Threading; //for DispatcherTimer
-	using System.IO; //for file reading/writing
-	using System.Windows.Interop;
-	using DispatcherTimer = System.Windows.Threading.DispatcherTimer;
 
 	#endregion
 	///<summary>

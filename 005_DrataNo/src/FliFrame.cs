@@ -1,7 +1,4 @@
 using System;
-using System.Windows;
-using System.Windows.Forms;
-using System.Windows.Interop;
 
 namespace DrataNo
 {

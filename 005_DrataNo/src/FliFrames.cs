@@ -1,7 +1,5 @@
 using System;
-using System.Linq;
 using System.Windows;
-using static DrataNo.FliFrame;
 
 namespace DrataNo
 {

@@ -1,8 +1,6 @@
-using CalteBex;
 using System;
 using System.Collections.Generic;
 using System.Windows;
-using System.Windows.Forms;
 
 namespace DrataNo
 {

@@ -1,10 +1,5 @@
-using Rectangle = System.Windows.Shapes.Rectangle;
 using System;
-using System.Drawing;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Ink;
-using Microsoft.Win32;
 
 namespace DrataNo
 {

@@ -1,9 +1,5 @@
-using CalteBex;
 using System;
-using System.Runtime.InteropServices;
 using System.Windows;
-using System.Windows.Threading;
-using static DrataNo.FliPro;
 
 namespace DrataNo
 {

@@ -1,5 +1,4 @@
 using System;
-using INSTANCE_HANDLE = System.Int64;
 
 namespace DrataNo
 {

@@ -1,10 +1,6 @@
-using CalteBex;
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using System.Timers;
 using System.Windows;
-using System.Runtime.CompilerServices;
 
 namespace DrataNo
 {

@@ -1,14 +1,5 @@
 using System;
-using System.Drawing;
-using System.IO.Ports;
-using System.Windows;
-using System.Windows.Media;
-using System.Windows.Forms;
-using Application = System.Windows.Forms.Application;
-using Color = System.Drawing.Color;
-using Point = System.Drawing.Point;
 using MessageBox = System.Windows.MessageBox;
-using Size = System.Drawing.Size;
 
 namespace DrataNo
 {

@@ -3,12 +3,6 @@ namespace DrataNo
     using System;
     using System.Windows;
 
-    using SlopeX = System.Int32;
-    using InterceptX = System.Int32;
-    using SlopeY = System.Int32;
-    using InterceptY = System.Int32;
-    using ThresholdX = System.Int32;
-    using ThresholdY = System.Int32;
 
     public partial class FliFrame : FliPro {
         /// <summary>

@@ -1,6 +1,4 @@
 using System;
-using System.Windows;
-using System.Runtime.InteropServices.ComTypes;
 
 
 namespace DrataNo

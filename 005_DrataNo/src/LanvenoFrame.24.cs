@@ -1,6 +1,5 @@
 namespace DrataNo
 {
-    using DalnoVel;
     using System;
     using System.Collections.Generic;
 

@@ -1,8 +1,4 @@
 using System;
-using System.IO;
-using System.Linq;
-using System.Windows;
-using static DrataNo.FliPro;
 namespace DrataNo
 {
     public partial class FliFrame : FliPro

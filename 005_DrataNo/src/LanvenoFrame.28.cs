@@ -1,12 +1,7 @@
 namespace DrataNo
 {
     using System;
-    using System.Windows.Media;
     using System.Windows;
-    using System.Linq;
-    using System.Windows.Controls;
-    using System.Xml.Serialization;
-    using System.Timers;
 
     /// <summary>
     /// Extends the FliPro class with image frame functionality.  Handles conversion of raw data to pixel arrays.

@@ -1,7 +1,4 @@
 using System;
-using System.Drawing.Imaging;
-using System.Security.Cryptography;
-using System.Windows.Forms;
 
 namespace DrataNo
 {

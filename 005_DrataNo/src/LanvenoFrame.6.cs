@@ -1,7 +1,5 @@
 using System;
-using System.Linq;
 
-using DrataNo;
 using System.Windows;
 
 namespace DrataNo

@@ -1,14 +1,4 @@
 using System;
-using System.Windows;
-using System.Drawing;
-using System.Drawing.Imaging;
-using System.Windows.Interop;
-using System.IO.Compression;
-using CalteBex;
-using System.Runtime.CompilerServices;
-using System.Linq;
-using System.Runtime.ExceptionServices;
-using System.IO.Pipes;
 
 namespace DrataNo
 {

@@ -1,9 +1,6 @@
 
-using DalnoVel;
 using System;
-using System.Linq;
 using System.Windows;
-using System.Xml.Serialization;
 
 namespace DrataNo
 {

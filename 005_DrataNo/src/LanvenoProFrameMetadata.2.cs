@@ -1,4 +1,3 @@
-using System.Runtime.Serialization.Formatters;
 
 namespace DrataNo
 {

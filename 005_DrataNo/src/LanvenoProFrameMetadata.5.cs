@@ -1,6 +1,4 @@
-using CalteBex;
 using System;
-using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 
