@@ -47,8 +47,10 @@ namespace DrataNo
         public const bool DEFAULT_IS_CHECKED_SERIAL_NUMBER = false;
 
         // Folders under the common application data folder, and the two fixed settings files.
+        // Named settings share the folder of the per-camera, default and previous settings (the
+        // name list leaves the default and previous files out).
         public const string TOOL_SETTINGS_FOLDER = @"GalroLor\Settings";
-        public const string TOOL_TOOL_SETTINGS_FOLDER = @"GalroLor\ToolSettings";
+        public const string TOOL_TOOL_SETTINGS_FOLDER = TOOL_SETTINGS_FOLDER;
         public const string TOOL_SEQUENCES_FOLDER = @"GalroLor\Sequences";
         public const string TOOL_LOG_FOLDER = @"GalroLor\Logs";
         public const string TOOL_SETTINGS_DEFAULT_FILE = "DefaultSettings.xml";
