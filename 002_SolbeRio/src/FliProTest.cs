@@ -40,7 +40,7 @@ namespace SolbeRio
                 DateTime start = DateTime.Now;
                 // Polls until a camera is found. Moving start ahead 5 s each time limits the
                 // waiting message to once per 5 s instead of once per poll.
-                while ((camera = camMgr.FindCamera(FliPro.CameraType.Gen3, true)) == null)
+                while ((camera = camMgr.FindCamera(FliPro.CameraType.GEN2, true)) == null)
                 {
                     if (start <= DateTime.Now)
                     {
@@ -98,7 +98,7 @@ namespace SolbeRio
                     camera.ImageDataEnabled = true;
 
                     // Set Test Image mode here:
-                    FliPro.TESTIMAGEMODE testImageMode = FliPro.TESTIMAGEMODE.GradientHorSingle;
+                    FliPro.TESTIMAGEMODE testImageMode = FliPro.TESTIMAGEMODE.ROW;
                     Console.WriteLine("\nSetting Test Image Mode to {0}", testImageMode);
                     camera.TestImageMode = testImageMode;
 
@@ -232,7 +232,7 @@ namespace SolbeRio
         /// </summary>
         static int ValidateFrameData(
             FliFrame frame,
-            FliPro.TESTIMAGEMODE mode = FliPro.TESTIMAGEMODE.GradientHorSingle,
+            FliPro.TESTIMAGEMODE mode = FliPro.TESTIMAGEMODE.ROW,
             int maxerrors = 100)
         {
             int errors = 0;
@@ -267,7 +267,7 @@ namespace SolbeRio
             // The first 156 bytes are skipped before pixel data is decoded.
             i += 156;
 
-            if (camera.TestImageMode == FliPro.TESTIMAGEMODE.NoTestImage)
+            if (camera.TestImageMode == FliPro.TESTIMAGEMODE.OFF)
             {
                 Console.WriteLine("{0} bytes, {1} errors", expectedLength, errors);
                 // With no test pattern there is nothing to compare, so only the length result
@@ -291,7 +291,7 @@ namespace SolbeRio
 
                 // In a horizontal gradient every pixel equals its row number. A value of row+1 is
                 // only a candidate row start; the next pixel confirms it.
-                if (camera.TestImageMode == FliPro.TESTIMAGEMODE.GradientHorSingle)
+                if (camera.TestImageMode == FliPro.TESTIMAGEMODE.ROW)
                 {
                     if (row0detected)
                     {
@@ -334,7 +334,7 @@ namespace SolbeRio
                             Console.WriteLine("***4 Row {0} Col {1} Byte 0x{4:x6} expected 0x{2:x3}, actual 0x{3:x3}", row, y0, row, actualData, i - 1);
                     }
                 }
-                else if (camera.TestImageMode == FliPro.TESTIMAGEMODE.GradientVertSingle)
+                else if (camera.TestImageMode == FliPro.TESTIMAGEMODE.COLUMN)
                 {
                     if (row0detected)
                     {
