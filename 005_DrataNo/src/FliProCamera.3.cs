@@ -399,7 +399,7 @@ namespace DrataNo
                 if (SetValue(ref _ExposureTime, value, "ExposureTime"))
                 {
                     SetExposure(value, ExposureDelayTime, ExposureUnits, ExposureDelayUnits, Immediate);
-                    OnPropertyChanged("ExposureClock");
+                    ExposureClock = GetClockFromTime(ExposureTime, ExposureUnits);
                 }
             }
         }
@@ -413,7 +413,7 @@ namespace DrataNo
                 if (SetValue(ref _ExposureUnits, value, "ExposureUnits"))
                 {
                     SetExposure(ExposureTime, ExposureDelayTime, value, ExposureDelayUnits, Immediate);
-                    OnPropertyChanged("ExposureClock");
+                    ExposureClock = GetClockFromTime(ExposureTime, ExposureUnits);
                 }
             }
         }
@@ -1693,12 +1693,113 @@ namespace DrataNo
             set { SetValue(ref _IsCapturing, value, "IsCapturing"); }
         }
 
+        private string _ExposureClock = "00:00:00.000";
         /// <summary>
         /// ExposureTime in its units as a clock, e.g. "00:00:00.600".
         /// </summary>
         public string ExposureClock
         {
-            get { return GetClockFromTime(ExposureTime, ExposureUnits); }
+            get { return _ExposureClock; }
+            set { SetValue(ref _ExposureClock, value, "ExposureClock"); }
+        }
+
+        private string _ClearingExposureClock = "00:00:00.000";
+        public string ClearingExposureClock
+        {
+            get { return _ClearingExposureClock; }
+            set { SetValue(ref _ClearingExposureClock, value, "ClearingExposureClock"); }
+        }
+
+        private string _ClearingLEDOnTimeClock = "00:00:00.000";
+        public string ClearingLEDOnTimeClock
+        {
+            get { return _ClearingLEDOnTimeClock; }
+            set { SetValue(ref _ClearingLEDOnTimeClock, value, "ClearingLEDOnTimeClock"); }
+        }
+
+        // The sample ranges of the last merge calculation (ImageProcessor.CalculateHighLowThreshold)
+        private int _MergeRange1Count;
+        public int MergeRange1Count
+        {
+            get { return _MergeRange1Count; }
+            set { SetValue(ref _MergeRange1Count, value, "MergeRange1Count"); }
+        }
+        private int _MergeRange1Lower;
+        public int MergeRange1Lower
+        {
+            get { return _MergeRange1Lower; }
+            set { SetValue(ref _MergeRange1Lower, value, "MergeRange1Lower"); }
+        }
+        private int _MergeRange1Upper;
+        public int MergeRange1Upper
+        {
+            get { return _MergeRange1Upper; }
+            set { SetValue(ref _MergeRange1Upper, value, "MergeRange1Upper"); }
+        }
+        private int _MergeRange2Count;
+        public int MergeRange2Count
+        {
+            get { return _MergeRange2Count; }
+            set { SetValue(ref _MergeRange2Count, value, "MergeRange2Count"); }
+        }
+        private int _MergeRange2Lower;
+        public int MergeRange2Lower
+        {
+            get { return _MergeRange2Lower; }
+            set { SetValue(ref _MergeRange2Lower, value, "MergeRange2Lower"); }
+        }
+        private int _MergeRange2Upper;
+        public int MergeRange2Upper
+        {
+            get { return _MergeRange2Upper; }
+            set { SetValue(ref _MergeRange2Upper, value, "MergeRange2Upper"); }
+        }
+        private int _MergeRange3Count;
+        public int MergeRange3Count
+        {
+            get { return _MergeRange3Count; }
+            set { SetValue(ref _MergeRange3Count, value, "MergeRange3Count"); }
+        }
+        private int _MergeRange3Lower;
+        public int MergeRange3Lower
+        {
+            get { return _MergeRange3Lower; }
+            set { SetValue(ref _MergeRange3Lower, value, "MergeRange3Lower"); }
+        }
+        private int _MergeRange3Upper;
+        public int MergeRange3Upper
+        {
+            get { return _MergeRange3Upper; }
+            set { SetValue(ref _MergeRange3Upper, value, "MergeRange3Upper"); }
+        }
+
+        // Factory configuration edits
+        private string _FactorySerialNumber = "";
+        public string FactorySerialNumber
+        {
+            get { return _FactorySerialNumber; }
+            set { SetValue(ref _FactorySerialNumber, value, "FactorySerialNumber"); }
+        }
+        private bool _FactoryChangesMade;
+        public bool FactoryChangesMade
+        {
+            get { return _FactoryChangesMade; }
+            set { SetValue(ref _FactoryChangesMade, value, "FactoryChangesMade"); }
+        }
+
+        public int ProcessedFrameThroughputCount { get; set; }
+
+        /// <summary>
+        /// Streaming is offered for cameras on a fibre connection.
+        /// </summary>
+        public bool StreamVisible
+        {
+            get { return DeviceInfo.conInfo.eConnType == FProConnection.FPRO_CONNECTION_FIBER; }
+        }
+
+        public FliRectangle RegionArea
+        {
+            get { return new FliRectangle(RegionAreaWH); }
         }
         #endregion
     }

@@ -213,6 +213,14 @@ namespace DrataNo
         }
 
         /// <summary>
+        /// The clock text of an exposure, delay or frame interval time.
+        /// </summary>
+        public void GetClockFromTimeDisplay(ExposureClockType_Enum clockType, long value, ExposureUnits_Enum unit, ref string clock)
+        {
+            clock = GetClockFromTime(value, unit);
+        }
+
+        /// <summary>
         /// The time in the camera's own unit (microseconds; legacy cameras use milliseconds).
         /// </summary>
         public virtual long GetAbsoluteExposureTime(long value, ExposureUnits_Enum unit)
@@ -257,7 +265,7 @@ namespace DrataNo
             SplitTime(timeInMicroseconds, out value, out unit);
             SetValue(ref _ExposureUnits, unit, "ExposureUnits");
             SetValue(ref _ExposureTime, value, "ExposureTime");
-            OnPropertyChanged("ExposureClock");
+            ExposureClock = GetClockFromTime(ExposureTime, ExposureUnits);
         }
 
         protected void ProcessExposureDelayTime(long timeInMicroseconds)
@@ -636,6 +644,47 @@ namespace DrataNo
             FliFrameCountList.Add(new FliFrameCountNameValueClass("Stream Continuous", FliFrameCount.STREAM_CONTINUOUS));
         }
         #endregion
+
+        public bool GetForcePropertyChange()
+        {
+            return ForcePropertyChange;
+        }
+
+        /// <summary>
+        /// The camera's histogram settings as one set.
+        /// </summary>
+        public HistogramSettings GetHistogramDefaults()
+        {
+            HistogramSettings settings = new HistogramSettings();
+            settings.AbsoluteBrightestThreshold = AbsoluteBrightestThreshold;
+            settings.AbsoluteDimmestThreshold = AbsoluteDimmestThreshold;
+            settings.BrightestThreshold = BrightestThreshold;
+            settings.ContrastCurvePower = ContrastCurvePower;
+            settings.DimmestThreshold = DimmestThreshold;
+            settings.EdgeDiscardPixels = EdgeDiscardPixels;
+            settings.IsDiscardPixelsChecked = IsDiscardPixelsChecked;
+            settings.IsUseLogScaleChecked = IsUseLogScaleChecked;
+            settings.IsUseAbsoluteThresholdsChecked = IsUseAbsoluteThresholdsChecked;
+            settings.SubtractOffset = SubtractOffset;
+            return settings;
+        }
+
+        /// <summary>
+        /// Writes the serial number into the camera.
+        /// </summary>
+        public int FactorySetSerialNumber(string serialNumber)
+        {
+            if (!IsConnected || Handle < 0 || serialNumber == null)
+            {
+                return -1;
+            }
+            int status = NativeMethods.FENGCam_SetSerialNumber(Handle, new System.Text.StringBuilder(serialNumber), (uint)serialNumber.Length);
+            if (status >= 0)
+            {
+                SerialNumber = serialNumber;
+            }
+            return status;
+        }
 
         #region Frames
         /// <summary>
