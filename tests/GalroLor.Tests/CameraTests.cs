@@ -1,0 +1,107 @@
+using System;
+using System.IO;
+using DrataNo;
+using Xunit;
+using Units = DrataNo.FliProCamera.ExposureUnits_Enum;
+
+namespace GalroLor.Tests
+{
+    public class CameraTests
+    {
+        /// <summary>
+        /// A camera whose NV storage is a byte array, so merge settings can be stored and read back.
+        /// </summary>
+        class MemoryNVCamera : FliProCamera
+        {
+            public byte[] NV = new byte[0];
+
+            protected override void ReadNVStorage(uint uiOffset, byte[] pData, uint uiLength)
+            {
+                Array.Copy(NV, uiOffset, pData, 0, Math.Min(uiLength, NV.Length - uiOffset));
+            }
+
+            protected override void WriteNVStorage(uint uiOffset, byte[] pData, uint uiLength)
+            {
+                NV = new byte[uiOffset + uiLength];
+                Array.Copy(pData, 0, NV, uiOffset, uiLength);
+            }
+        }
+
+        [Fact]
+        public void ExposureTimesConvertBetweenUnitsAndClock()
+        {
+            Assert.Equal(3000000, FliProCamera.GetTimeFromUnits(3, Units.units_secs));
+            Assert.Equal(90000000, FliProCamera.GetTimeFromUnits(1, Units.units_mins) + FliProCamera.GetTimeFromUnits(30, Units.units_secs));
+            Assert.Equal(1, FliProCamera.ConvertTimeToUnits(1999999, Units.units_secs));
+            Assert.Equal(1500, FliProCamera.ConvertTimeToUnits(1500000, Units.units_mSecs));
+            Assert.Equal("00:00:00.600", FliProCamera.GetClockFromTime(600, Units.units_mSecs));
+            Assert.Equal("01:02:03.000", FliProCamera.GetClockFromTime(3723, Units.units_secs));
+            Assert.Equal("00:00:00.000250", FliProCamera.GetClockFromTime(250, Units.units_uSecs));
+        }
+
+        [Fact]
+        public void ValidFilenameTakesLowestFreeNumber()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "camtest_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            try
+            {
+                Assert.Equal(dir + "\\img1.raw", FliProCamera.GetValidFilename(dir, "img", ".raw"));
+                foreach (string name in new[] { "img1.raw", "img2.raw", "img4.raw", "imgX.raw", "img3.bin" })
+                {
+                    File.WriteAllText(Path.Combine(dir, name), "");
+                }
+                Assert.Equal(dir + "\\img3.raw", FliProCamera.GetValidFilename(dir, "img", ".raw"));
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
+        public void MergeSettingsSurviveNVStorageRoundTrip()
+        {
+            var source = new MemoryNVCamera();
+            source.NVADUsPerElectron = 2.5;
+            source.NVGainRatio = 16.25;
+            source.FactoryElectronsPerCountHighGainList.Add(new FliProCamera.ElectronsPerCountClass(0, 0.125));
+            source.FactoryElectronsPerCountLowGainList.Add(new FliProCamera.ElectronsPerCountClass(0, 1.75));
+            source.MergeLineOffsetList.Add(new FliProCamera.MergeLineOffsetClass(3800, 120, 90, 0, 0, 14.32, -10, 1900, 5, 2000, 20.5, 2100));
+            source.FactoryMergeLineOffsetList.Add(new FliProCamera.MergeLineOffsetClass(3000, 100, 80, 0, 0, 12.5, -12.25, 1800, 4, 1850, 19, 1990));
+            source.NVNumberOfElectronsPerCountHighGains = 1;
+            source.NVNumberOfElectronsPerCountLowGains = 1;
+            source.NVNumberOfMergeLineOffsets = 1;
+            source.NVNumberOfFactoryMergeLineOffsets = 1;
+            source.NVSubframeSaved = true;
+            source.NVSubframeXOffset = 16;
+            source.NVSubframeWidth = 1024;
+            byte[] bytes = source.GetByteArray();
+
+            // header: magic number, total length and version 4, most significant byte first
+            Assert.Equal(new byte[] { 0x4D, 0x65, 0x74, 0x61 }, bytes[0..4]);
+            Assert.Equal(bytes.Length, (bytes[4] << 8) | bytes[5]);
+            Assert.Equal(new byte[] { 0, 4 }, bytes[6..8]);
+            Assert.Equal(new byte[] { 0, 0, 0x3F, 0x7A }, bytes[16..20]); // 16.25 * 1000 = 16250
+
+            var target = new MemoryNVCamera { NV = bytes };
+            target.SetDefaultGainTables();
+            target.ReadDefaultMergeSettings();
+
+            Assert.Equal(2.5, target.NVADUsPerElectron);
+            Assert.Equal(0.125, target.ActiveElectronsPerCountHigh);
+            Assert.Equal(1.75, target.ActiveElectronsPerCountLow);
+            FliProCamera.MergeLineOffsetClass user = Assert.Single(target.MergeLineOffsetList);
+            Assert.Equal(3800, user.HighLowThreshold);
+            Assert.Equal(120u, user.BlackLevelHigh);
+            Assert.Equal(14.32, user.GainRatio);
+            Assert.Equal(20.5, user.Temperature3);
+            Assert.Equal(2100, user.LineOffset3);
+            Assert.Equal(-12.25, Assert.Single(target.FactoryMergeLineOffsetList).Temperature1);
+            Assert.Equal(14.32, target.GainRatio);
+            Assert.True(target.NVSubframeSaved);
+            Assert.Equal(16, target.NVSubframeXOffset);
+            Assert.Equal(1024, target.NVSubframeWidth);
+        }
+    }
+}
