@@ -1,5 +1,4 @@
 global using static DrataNo.BaseTypes;
-using System.Windows;
 
 namespace DrataNo
 {

@@ -1,13 +1,10 @@
 using System;
 using System.ComponentModel;
-using System.Linq;
 using System.Text;
-using System.Runtime.CompilerServices;
 using System.Windows;
 using CalteBex.Mvvm;
 using System.Runtime.InteropServices;
 using System.Windows.Interop;
-using System.Windows.Forms;
 using System.Windows.Controls;
 
 /* Notes 

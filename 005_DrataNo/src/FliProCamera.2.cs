@@ -1,18 +1,13 @@
 using System;
-using System.ComponentModel;
 using System.Collections.Generic;
-using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.IO;
-using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using System.Timers;
 using System.Windows.Forms;
 using System.Xml.Serialization;
 
-using CalteBex;
 
 namespace DrataNo
 {

@@ -1,14 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.Diagnostics;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows;
-using System.Windows.Interop;
 
 using LocalPixelFormatEnum = DrataNo.FliPro.FPRO_PIXEL_FORMAT;
-using NameValuePair = DrataNo.FliPro.NameValuePair;
 using BinRatioClass = DrataNo.FliPro.BinRatio;
 using RectangleClass = DrataNo.FliPro.FliRectangle;
 using RectangleWHClass = DrataNo.FliPro.FliRectangleWH;
@@ -16,18 +13,15 @@ using PixelSizeClass = DrataNo.FliPro.FliPixelSize;
 using GainValueStruct = DrataNo.FliPro.FliGainValue;
 
 using GainTableType = DrataNo.FliPro.GainTable;
-using FliFrameCount = DrataNo.FliPro.FliFrameCount;
 using FliFrameType = DrataNo.FliPro.FliFrameType;
 using FliBayerPattern = DrataNo.FliPro.FliBayerPattern;
 
 using OrgSensorGain = DrataNo.FliPro.SensorGain;
-using SensorGain = DrataNo.FliPro.SensorGain;
 
 using FPROCAPS = DrataNo.FliPro.FPROCAPS;
 
 using FPROAUXIO_EXPTYPE = DrataNo.FliPro.FPROAUXIO_EXPACTIVETYPE;
 
-using FliRectangle = DrataNo.FliPro.FliRectangle;
 
 
 namespace DrataNo

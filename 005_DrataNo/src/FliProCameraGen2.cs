@@ -5,7 +5,6 @@ using System.Threading;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Windows;
-using System.Windows.Threading;
 
 using CalteBex;
 using Microsoft.Office.Interop.Excel;

@@ -1,4 +1,3 @@
-using CalteBex;
 using System;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -6,7 +5,6 @@ using System.Threading;
 using System.Timers;
 using System.Windows;
 
-using static DrataNo.FliPro;
 
 
 namespace DrataNo

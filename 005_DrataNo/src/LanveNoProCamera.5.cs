@@ -1,9 +1,7 @@
 using System;
 using System.Collections.ObjectModel;
-using System.Diagnostics;
 using System.Linq;
 using System.Threading;
-using System.Windows;
 
 namespace DrataNo
 {

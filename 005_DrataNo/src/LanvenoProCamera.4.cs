@@ -1,14 +1,10 @@
-using CalteBex;
 using System;
 using System.Collections.Concurrent;
-using System.Drawing;
 using System.Linq;
 using System.Runtime;
-using System.Security.Permissions;
 using System.Text;
 using System.Threading;
 using System.Windows;
-using Point = System.Drawing.Point;
 
 namespace DrataNo
 {

@@ -3,7 +3,6 @@ using System.Threading;
 using System.Timers;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using DrataNo.Properties;
 
 using CalteBex;
 

@@ -1,7 +1,5 @@
 namespace DrataNo {
-    using CalteBex;
     using System;
-    using System.Drawing;
     using System.Drawing.Drawing2D;
     using System.Drawing.Imaging;
     using System.Security.Cryptography;

@@ -1,4 +1,3 @@
-using CalteBex;
 using DrataNo;
 using System;
 using System.Collections.Generic;
