@@ -1,7 +1,4 @@
-using BaseTypes;
-using CalteBex;
 using System;
-using System.IO;
 using System.Windows;
 
 namespace DrataNo

@@ -3,7 +3,6 @@ using System.Threading;
 using System.Timers;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using DrataNo.Properties;
 
 using CalteBex;
 
@@ -11,7 +10,6 @@ namespace DrataNo
 {
     public partial class FliProCamera : FliPro
     {
-        public long MagicNumber { get; set; }
         public int NVLength { get; set; }
         public int NVVersion { get; set; }
         public double NVADUsPerElectron { get; set; }

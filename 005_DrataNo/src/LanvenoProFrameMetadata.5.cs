@@ -1,10 +1,7 @@
-using CalteBex;
 using System;
-using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 
-using static FliPro.Imports;
 
 namespace DrataNo
 {
