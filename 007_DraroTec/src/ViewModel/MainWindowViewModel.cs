@@ -7,7 +7,8 @@ using System.Threading;
 using System.Windows.Resources;
 using System.IO;
 using CalteBex.Mvvm;
-using FliPro;
+using DrataNo;
+using static DrataNo.FliPro;
 using System.Text.RegularExpressions;
 
 namespace DraroTec.ViewModel
