@@ -2,12 +2,9 @@ namespace DraroTec
 {
     using System;
     using System.Diagnostics;
-    using System.IO;
     using System.Windows;
-    using System.Windows.Controls;
     using System.Windows.Forms;
     using System.Windows.Interop;
-    using DraroTec.ViewModel;
 
     /// <summary>
     /// Interaction logic for MainWindow.xaml

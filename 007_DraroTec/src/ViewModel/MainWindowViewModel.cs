@@ -1,15 +1,12 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Windows;
 using System.Runtime.InteropServices;
-using System.Threading;
 using System.Windows.Resources;
 using System.IO;
 using CalteBex.Mvvm;
 using DrataNo;
 using static DrataNo.FliPro;
-using System.Text.RegularExpressions;
 
 namespace DraroTec.ViewModel
 {
