@@ -930,12 +930,7 @@ namespace DrataNo
             /// gps receiver detected with UTC time changing
             FPRO_GPS_DETECTED_AND_SAT_LOCK,
             /// gps is out of bounds error limit for time synchronization
-            FPRO_GPS_DETECTED_SAT_LOCK_TIME_ERROR,
-            /// states the frame code sets from the frame's GPS lock bit and the camera's GPS
-            /// connection
-            Connected,
-            Connected_Locked,
-            Disconnected
+            FPRO_GPS_DETECTED_SAT_LOCK_TIME_ERROR
         };
 
         /// defines the bayer pattern configured for the device if at all

@@ -122,9 +122,9 @@ namespace DrataNo
 
                     // Fix for GPS lock
                     if (FrameMetaData.GPSLocked)
-                        camera.CurrentGPSState = FliGPSState.Connected_Locked;
+                        camera.CurrentGPSState = FliGPSState.FPRO_GPS_DETECTED_AND_SAT_LOCK;
                     else
-                        camera.CurrentGPSState = (camera.IsConnectedGPS) ? FliGPSState.Connected : FliGPSState.Disconnected;
+                        camera.CurrentGPSState = (camera.IsConnectedGPS) ? FliGPSState.FPRO_GPS_DETECTED_NO_SAT_LOCK : FliGPSState.FPRO_GPS_NOT_DETECTED;
 
                     camera.RefreshGPSDisplay();
 
