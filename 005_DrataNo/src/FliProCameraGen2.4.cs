@@ -331,7 +331,7 @@ namespace DrataNo
             if (IsDeviceReady && NativeMethods.FPROCtrl_GetGPSState(Handle, out state) >= 0 && state != CurrentGPSState)
             {
                 CurrentGPSState = state;
-                IsConnectedGPS = state != FliGPSState.Disconnected;
+                IsConnectedGPS = state != FliGPSState.FPRO_GPS_NOT_DETECTED;
                 return true;
             }
             return false;
