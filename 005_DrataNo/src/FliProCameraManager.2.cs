@@ -1,6 +1,5 @@
 namespace DrataNo
 {
-    using CalteBex;
     using System;
     using System.Collections.Generic;
     using System.Collections.ObjectModel;
@@ -13,7 +12,6 @@ namespace DrataNo
     using System.Text;
     using System.Threading;
     using System.Windows;
-    using System.Xml.Serialization;
 
     public partial class FliProCameraManager : FliPro
     {

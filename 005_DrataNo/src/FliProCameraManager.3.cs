@@ -1,10 +1,7 @@
-using CalteBex;
 using CalteBex.Mvvm;
 using CalteBex.Usb;
 using System;
-using System.CodeDom;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Drawing.Imaging;
 using System.Threading;
 using System.Windows;

@@ -1,9 +1,7 @@
 using System;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Timers;
 using System.Windows;
-using System.Windows.Controls;
 using System.Xml.Serialization;
 
 namespace DrataNo

@@ -1,6 +1,5 @@
 using System;
 using System.Windows;
-using System.Windows.Media;
 using CalteBex.Mvvm;
 
 namespace DrataNo

@@ -3,14 +3,10 @@ namespace DrataNo
 {
     using System;
     using System.Collections.ObjectModel;
-    using System.Diagnostics;
     using System.IO;
-    using System.Runtime.InteropServices;
     using System.Security.AccessControl;
-    using System.Timers;
     using System.Windows;
     using System.Xml.Serialization;
-    using CalteBex;
     using CalteBex.Logger;
 
     /// <summary>
