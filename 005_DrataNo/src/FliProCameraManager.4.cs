@@ -102,8 +102,6 @@ namespace DrataNo
 
         private FliProCameraManager()
         {
-            debugLogger = Logger.GetInstance("FliProCameraManager",
-                Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), TOOL_LOG_FOLDER));
             ToolSettings = new FliProToolSettings();
 
             AvailableCameras = new ObservableCollection<FliProCameraListEntry>();
@@ -116,9 +114,12 @@ namespace DrataNo
             StatusProgressTimer = new System.Timers.Timer(100);
             StatusProgressTimer.Elapsed += StatusProgressTimerEvent;
 
-            // The monitor reports the devices already plugged in at once, then every change. The
-            // cameras it connects ask for Instance, so the manager is published before it starts.
+            // The monitor (WMI, Windows only) reports the devices already plugged in at once, then
+            // every change. The cameras it connects ask for Instance, so the manager is published
+            // before it starts.
             monitor = new USBMonitor();
+            debugLogger = Logger.GetInstance("FliProCameraManager",
+                Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), TOOL_LOG_FOLDER));
             monitor.DeviceIDs.Add(new USBDeviceID(FLI_PRO_CAMERA_KEY, FLI_PRO_CAMERA_VID));
             monitor.Connected += Monitor_Connected;
             monitor.Disconnected += Monitor_Disconnected;
