@@ -307,6 +307,33 @@ namespace DrataNo
         }
 
         /// <summary>
+        /// Captures one frame outside the capture job and waits for it. The frame is valid when
+        /// the camera returned the whole frame.
+        /// </summary>
+        public FliFrame GetCompletedFrame()
+        {
+            int framesize = FrameDataBytes;
+            FliFrame frame = new FliFrame(this, framesize);
+
+            SetStartCapture(1);
+            frame.RawDataLength = GetRawImageFrame(frame, frame.RawData, framesize, false);
+            frame.IsValid = (frame.RawDataLength == framesize);
+            SetStopCapture();
+            return frame;
+        }
+
+        /// <summary>
+        /// Writes the frame's raw data to the next free RCDData_ file of the folder.
+        /// </summary>
+        public void WriteFileBasic(FliFrame frame, string folder)
+        {
+            if (!String.IsNullOrEmpty(folder))
+            {
+                SaveBINFile(frame, GetValidFilename(folder, "RCDData_", FILE_EXTENSION_RCD), File_Type.RawData);
+            }
+        }
+
+        /// <summary>
         /// Writes size bytes of the value at index, most significant byte first, and moves index
         /// past them. Fractional values are rounded.
         /// </summary>
