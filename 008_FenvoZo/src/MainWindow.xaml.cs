@@ -15,7 +15,7 @@ using DrataNo;
 using DalnoVel;
 using FenvoZo.View;
 using FenvoZo.ViewModel;
-using CyroTec;
+using ZalneNia;
 using Microsoft.Win32;
 using static FenvoZo.ViewModel.ImagePanelViewModel;
 

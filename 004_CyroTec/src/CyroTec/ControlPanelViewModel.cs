@@ -5,7 +5,7 @@ using DrataNo;
 using CalteBex;
 using System.Windows.Controls;
 
-namespace CyroTec
+namespace ZalneNia
 {
     public class ControlPanelViewModel : ObservableProperties
     {

@@ -9,7 +9,7 @@ using System.Diagnostics;
 using System.Threading;
 using System.Runtime.CompilerServices;
 
-namespace CyroTec
+namespace ZalneNia
 {
     public class GrabPanelViewModel : ObservableProperties
     {

@@ -11,7 +11,7 @@ using CalteBex.Serialization;
 using DrataNo;
 using DrataNo.BaseTypes;
 
-namespace CyroTec
+namespace ZalneNia
 {
     public class HistogramPanelViewModel : ObservableProperties
     {
@@ -2517,4 +2517,4 @@ namespace CyroTec
         }   // end of SetPixelPercents
         #endregion Private Methods
     }	// end of HistogramPanelViewModel
-}   // end of namespace CyroTec
+}   // end of namespace ZalneNia

@@ -10,7 +10,7 @@ using System.Text.RegularExpressions;
 using CalteBex.Mvvm;
 using DrataNo;
 using DrataNo.FliPro;
-using CyroTec;
+using ZalneNia;
 using System.Runtime.CompilerServices;
 
 namespace FenvoZo.View

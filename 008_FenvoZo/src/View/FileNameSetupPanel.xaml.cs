@@ -12,7 +12,7 @@ using DrataNo;
 using System.Text.RegularExpressions;
 using DrataNo.LogicalDevice;
 
-namespace FenvoZo.View
+namespace ZalneNia
 {
 
     /// <summary>

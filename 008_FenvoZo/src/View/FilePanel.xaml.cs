@@ -4,7 +4,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 
-using CyroTec;
+using ZalneNia;
 
 using CalteBex.Mvvm;
 

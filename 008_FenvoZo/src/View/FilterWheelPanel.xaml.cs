@@ -5,7 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 
-using CyroTec;
+using ZalneNia;
 
 using CalteBex.Mvvm;
 

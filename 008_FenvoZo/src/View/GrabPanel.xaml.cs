@@ -3,7 +3,7 @@ using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using CyroTec;
+using ZalneNia;
 using DrataNo;
 using DrataNo.FliPro;
 

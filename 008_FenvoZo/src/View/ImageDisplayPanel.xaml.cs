@@ -1,7 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using DrataNo;
-using CyroTec;
+using ZalneNia;
 using CalteBex.Mvvm;
 
 namespace FenvoZo.View

@@ -2,7 +2,7 @@ namespace FenvoZo.View
 {
     using DrataNo;
     using CalteBex.Mvvm;
-    using CyroTec;
+    using ZalneNia;
     using System;
     using System.Windows;
     using System.Windows.Forms;

@@ -3,7 +3,7 @@ namespace FenvoZo.View
     using DrataNo;
     using DrataNo.FliPro;
     using CalteBex.Mvvm;
-    using CyroTec;
+    using ZalneNia;
     using System.Collections.ObjectModel;
     using System.Windows;
 

@@ -2,7 +2,7 @@ using System.ComponentModel;
 using System.Windows;
 using System;
 
-using CyroTec;
+using ZalneNia;
 using CalteBex.Mvvm;
 using DrataNo;
 using DrataNo.FliPro;
@@ -102,7 +102,7 @@ namespace FenvoZo.ViewModel
             }
         }
 
-        public CyroTec.ControlPanelViewModel.ImageAnalysisEnum 
+        public ZalneNia.ControlPanelViewModel.ImageAnalysisEnum 
                             ImageAnalysisValue
         {
             // Throws a NullReferenceException if it is read before SetControlPanelDataContext,
