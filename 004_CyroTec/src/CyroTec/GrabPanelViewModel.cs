@@ -4,7 +4,7 @@ using System.Linq;
 using System.Windows;
 using CalteBex;
 using DrataNo;
-using DrataNo.FliPro;
+using static DrataNo.FliPro;
 using System.Diagnostics;
 using System.Threading;
 using System.Runtime.CompilerServices;
@@ -33,6 +33,35 @@ namespace ZalneNia
             set
             {
                 SetValue(ref _GrabButtonIsEnabled, value, "GrabButtonIsEnabled");
+            }
+        }
+
+        protected bool _EndGrabButtonIsEnabled = true;
+        public bool EndGrabButtonIsEnabled
+        {
+            get
+            {
+                return _EndGrabButtonIsEnabled;
+            }
+            set
+            {
+                SetValue(ref _EndGrabButtonIsEnabled, value, "EndGrabButtonIsEnabled");
+            }
+        }
+
+        /// <summary>
+        /// True while a region or frame is being drawn with the right mouse button on the image.
+        /// </summary>
+        protected bool _FrameDefinitionInProgress = false;
+        public bool FrameDefinitionInProgress
+        {
+            get
+            {
+                return _FrameDefinitionInProgress;
+            }
+            set
+            {
+                SetValue(ref _FrameDefinitionInProgress, value, "FrameDefinitionInProgress");
             }
         }
 
@@ -103,6 +132,17 @@ namespace ZalneNia
             }
         }
 
+        /// <summary>
+        /// Ends a cancel left pending by a Stop Grab click: the grab buttons are enabled again and
+        /// the title goes back from "Stop Grab" to the grab title, so the next GrabClick starts a
+        /// grab instead of cancelling one.
+        /// </summary>
+        public void ClearCancelGrabPending()
+        {
+            GrabButtonsEnabled(true);
+            GrabButtonTitle = GetGrabTitle();
+        }
+
         public string GetGrabTitle()
         {
             // First() throws if the camera's frame type is missing from FliFrameTypeList. A
@@ -110,8 +150,8 @@ namespace ZalneNia
             return GRAB_BUTTON_TITLE_GRAB_START +
                  fliProCameraManager.ActiveCamera.FliFrameTypeList.Where(x => x.Value == fliProCameraManager.ActiveCamera.FrameType).First().Name +
                  GRAB_BUTTON_TITLE_GRAB_END +
-                    ((fliProCameraManager.ActiveCamera.FrameCountType == FliFrameCount.Continuous ||
-                        fliProCameraManager.ActiveCamera.FrameCountType == FliFrameCount.Multiple) ? "s" : String.Empty);
+                    ((fliProCameraManager.ActiveCamera.FrameCountType == FliFrameCount.CONTINUOUS ||
+                        fliProCameraManager.ActiveCamera.FrameCountType == FliFrameCount.MULTIPLE) ? "s" : String.Empty);
         }
 
         public void GrabButtonsEnabled(bool enabled)
@@ -219,6 +259,7 @@ namespace ZalneNia
             bool frameIsValid = frame != null && frame.IsValid;
 
             GrabButtonsEnabled(true);
+            EndGrabButtonIsEnabled = true;
             
             GrabButtonTitle = GetGrabTitle();
             fliProCameraManager.PublishStatus(frameIsValid == false ? "Failed" : "Done", true);                

@@ -5,11 +5,9 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Collections.Generic;
-using CalteBex.Loggers;
 using CalteBex.Mvvm;
-using CalteBex.Serialization;
 using DrataNo;
-using DrataNo.BaseTypes;
+using static DrataNo.BaseTypes;
 
 namespace ZalneNia
 {
@@ -88,13 +86,15 @@ namespace ZalneNia
         Int32Rect currentRegion = new Int32Rect(0, 0, 0, 0);
         // set to true when an change is explicit, such as pressing Optimize or Save buttons.
         bool updateCutoffs = false;
+        // The panel's marker for the hovered value, handed over through SetEllipse.
+        System.Windows.Shapes.Ellipse valueIndicator = null;
         #endregion Shared Fields
 
         #region ObservableProperties
         /// <summary>
-        /// Defaults to the merged planar image until a caller selects another plane.
+        /// Defaults to the merged image until a caller selects another plane.
         /// </summary>
-        private FliFrame.FliImageType _ImageType = FliFrame.FliImageType.MergedPlanar;
+        private FliFrame.FliImageType _ImageType = FliFrame.FliImageType.Merged;
         public FliFrame.FliImageType ImageType
         {
             get { return _ImageType; }
@@ -110,15 +110,15 @@ namespace ZalneNia
                         switch (ImageType)
                         {
                             case FliFrame.FliImageType.HighGain:
-                            case FliFrame.FliImageType.HighGainPlanar:
+                            case FliFrame.FliImageType.HighGainDummy:
                                 currentFrame.ActiveImageStatistics = currentFrame.HighGainImageStatistics;
                                 break;
                             case FliFrame.FliImageType.LowGain:
-                            case FliFrame.FliImageType.LowGainPlanar:
+                            case FliFrame.FliImageType.LowGainDummy:
                                 currentFrame.ActiveImageStatistics = currentFrame.LowGainImageStatistics;
                                 break;
-                            case FliFrame.FliImageType.MergedInterleaved:
-                            case FliFrame.FliImageType.MergedPlanar:
+                            case FliFrame.FliImageType.MergedDummy:
+                            case FliFrame.FliImageType.Merged:
                                 currentFrame.ActiveImageStatistics = currentFrame.MergedImageStatistics;
                                 break;
                         }
@@ -356,7 +356,7 @@ namespace ZalneNia
                 switch (ImageType)
                 {
                     case FliFrame.FliImageType.LowGain:
-                    case FliFrame.FliImageType.LowGainPlanar:
+                    case FliFrame.FliImageType.LowGainDummy:
                         if (currentFrame.LowGainImageStatistics != null)
                         {
                             // Cutoffs are pushed to the frame only on an explicit request, or when
@@ -386,16 +386,15 @@ namespace ZalneNia
                                 // cutoffs take effect. The user's setting is then put back.
                                 absolute = currentFrame.LowGainImageStatistics.UseAbsoluteThresholdsChecked;
                                 if (updateCutoffs) currentFrame.LowGainImageStatistics.UseAbsoluteThresholdsChecked = false;
-                                // The low-gain and high-gain planar types are rebuilt through
-                                // their base image type, and both merged types through
-                                // MergedPlanar.
+                                // The dummy-pixel variants are rebuilt through their base
+                                // image type: LowGain, HighGain and Merged.
                                 currentFrame.RecalculateTransformArray(FliFrame.FliImageType.LowGain);
                                 currentFrame.LowGainImageStatistics.UseAbsoluteThresholdsChecked = absolute;
                             }
                         }
                         break;
                     case FliFrame.FliImageType.HighGain:
-                    case FliFrame.FliImageType.HighGainPlanar:
+                    case FliFrame.FliImageType.HighGainDummy:
                         if (currentFrame.HighGainImageStatistics != null)
                         {
                             if ((updateCutoffs) || (!currentFrame.HighGainImageStatistics.UseAbsoluteThresholdsChecked))
@@ -420,8 +419,8 @@ namespace ZalneNia
                             }
                         }
                         break;
-                    case FliFrame.FliImageType.MergedInterleaved:
-                    case FliFrame.FliImageType.MergedPlanar:
+                    case FliFrame.FliImageType.MergedDummy:
+                    case FliFrame.FliImageType.Merged:
                         if (currentFrame.MergedImageStatistics != null)
                         {
                             if ((updateCutoffs) || (!currentFrame.MergedImageStatistics.UseAbsoluteThresholdsChecked))
@@ -441,7 +440,7 @@ namespace ZalneNia
                             {
                                 absolute = currentFrame.MergedImageStatistics.UseAbsoluteThresholdsChecked;
                                 if (updateCutoffs) currentFrame.MergedImageStatistics.UseAbsoluteThresholdsChecked = false;
-                                currentFrame.RecalculateTransformArray(FliFrame.FliImageType.MergedPlanar);
+                                currentFrame.RecalculateTransformArray(FliFrame.FliImageType.Merged);
                                 currentFrame.MergedImageStatistics.UseAbsoluteThresholdsChecked = absolute;
                             }
                         }
@@ -501,6 +500,18 @@ namespace ZalneNia
                 // Math.Max(0, ...) keeps the index non-negative for collections with fewer than
                 // two points.
                 GetNearestValue((int)Math.Min(Math.Ceiling(dx), Math.Max(0, HistogramPoints.Count - 2)));
+
+                // The value indicator is centred on the curve point of the value just read. The
+                // curve is stretched over the canvas that holds both, so the point is scaled from
+                // the curve's bounds to the canvas size.
+                if ((valueIndicator != null) && (valueIndicator.Parent is FrameworkElement canvas) && (HistogramPoints.Count > 0))
+                {
+                    System.Windows.Point point = HistogramPoints.LastOrDefault(p => p.X == XValue);
+                    double minX = HistogramPoints.Min(p => p.X), maxX = HistogramPoints.Max(p => p.X);
+                    double minY = HistogramPoints.Min(p => p.Y), maxY = HistogramPoints.Max(p => p.Y);
+                    Canvas.SetLeft(valueIndicator, (maxX > minX ? (point.X - minX) / (maxX - minX) * canvas.ActualWidth : 0) - valueIndicator.ActualWidth / 2);
+                    Canvas.SetTop(valueIndicator, (maxY > minY ? (point.Y - minY) / (maxY - minY) * canvas.ActualHeight : 0) - valueIndicator.ActualHeight / 2);
+                }
 
                 // XValueText and XCountText are computed properties, so their change must be
                 // raised by hand after GetNearestValue updates XValue and XCount.
@@ -598,6 +609,49 @@ namespace ZalneNia
             }
         }   // end of GetNearestValue
 
+        /// <summary>Asks for a file name and writes the displayed curve to it as CSV: the title
+        /// on the first line, then one "x,y" line per value, y being the height of the curve
+        /// above its baseline as drawn (the count of a histogram, log-scaled when the log scale
+        /// is on).
+        /// </summary>
+        public void SaveDataToCSVFile()
+        {
+            if ((HistogramPoints == null) || (HistogramPoints.Count == 0))
+            {
+                MessageBox.Show("There is no histogram data to save.");
+                return;
+            }
+            Microsoft.Win32.SaveFileDialog dlg = new Microsoft.Win32.SaveFileDialog();
+            dlg.Filter = "CSV Files (*.csv)|*.csv|All Files |*";
+            dlg.FileName = TitleText;
+            if (dlg.ShowDialog() == true)
+            {
+                double baseline = HistogramPoints[0].Y;
+                using (System.IO.StreamWriter writer = new System.IO.StreamWriter(dlg.FileName))
+                {
+                    writer.WriteLine(TitleText);
+                    // The opening baseline point shares its x with the next point, which holds the
+                    // height, and the closing baseline point after the last value is left out.
+                    for (int i = 0; i < HistogramPoints.Count - 1; i++)
+                    {
+                        if (HistogramPoints[i].X != HistogramPoints[i + 1].X)
+                        {
+                            writer.WriteLine(HistogramPoints[i].X.ToString(System.Globalization.CultureInfo.InvariantCulture) + "," +
+                                (baseline - HistogramPoints[i].Y).ToString(System.Globalization.CultureInfo.InvariantCulture));
+                        }
+                    }
+                }
+            }
+        }
+
+        /// <summary>Takes the panel's value indicator, which OnMouseMove then places on the
+        /// hovered point of the curve.
+        /// </summary>
+        public void SetEllipse(System.Windows.Shapes.Ellipse ellipse)
+        {
+            valueIndicator = ellipse;
+        }
+
         /// <summary>Moves the spot given by "currentRegion" onto the currently
         /// displayed frame and calculates the histogram of the pixels under the spot.
         /// </summary>
@@ -607,13 +661,35 @@ namespace ZalneNia
             SetHistogramRegion(currentRegion);
         }   // end of SetHistogramRegion
 
+        /// <summary>Same as SetHistogramRegion(), with the dummy-pixel layout given by the
+        /// caller.
+        /// </summary>
+        public void SetHistogramRegion(int PreDummyPixelNum, int PreDummyRows, bool showDummys)
+        {
+            SetHistogramRegion(currentRegion, PreDummyPixelNum, PreDummyRows, showDummys);
+        }
+
+        /// <summary>Same as the four-argument form, with the dummy-pixel layout the viewer uses:
+        /// the display camera's pre-dummy pixels, the shown frame's pre-dummy rows and the
+        /// manager's image-and-dummy-data setting.
+        /// </summary>
+        public void SetHistogramRegion(Int32Rect Region)
+        {
+            FliProCameraManager fliProCameraManager = FliProCameraManager.Instance;
+            SetHistogramRegion(Region, fliProCameraManager.DisplayCamera.PreDummyPixelNum,
+                currentFrame?.FrameMetaData?.PreDummyRows ?? 0, fliProCameraManager.ImageAndDummyData);
+        }
+
         /// <summary>Moves the spot given by "Region" onto the currently
         /// displayed frame and calculates the histogram of the pixels under the 
         /// spot.
         /// </summary>
         /// <param name="Region">The area under which the histogram is to be
         /// calculated.</param>
-        public void SetHistogramRegion(Int32Rect Region)
+        /// <param name="PreDummyPixelNum">The dummy pixels at the start of each row.</param>
+        /// <param name="PreDummyRows">The dummy rows at the start of the frame.</param>
+        /// <param name="showDummys">True when the image is shown with its dummy data.</param>
+        public void SetHistogramRegion(Int32Rect Region, int PreDummyPixelNum, int PreDummyRows, bool showDummys)
         {
             FliProFrameMetadata fmd = null;
             ImageStatistics imgstat = null;
@@ -667,15 +743,15 @@ namespace ZalneNia
                     switch (ImageType)
                     {
                         case FliFrame.FliImageType.HighGain:
-                        case FliFrame.FliImageType.HighGainPlanar:
+                        case FliFrame.FliImageType.HighGainDummy:
                             imgstat = currentFrame.HighGainImageStatistics;
                             break;
                         case FliFrame.FliImageType.LowGain:
-                        case FliFrame.FliImageType.LowGainPlanar:
+                        case FliFrame.FliImageType.LowGainDummy:
                             imgstat = currentFrame.LowGainImageStatistics;
                             break;
-                        case FliFrame.FliImageType.MergedInterleaved:
-                        case FliFrame.FliImageType.MergedPlanar:
+                        case FliFrame.FliImageType.MergedDummy:
+                        case FliFrame.FliImageType.Merged:
                             imgstat = currentFrame.MergedImageStatistics;
                             break;
                     }   // end of select
@@ -698,15 +774,15 @@ namespace ZalneNia
                         switch (ImageType)
                         {
                             case FliFrame.FliImageType.HighGain:
-                            case FliFrame.FliImageType.HighGainPlanar:
+                            case FliFrame.FliImageType.HighGainDummy:
                                 currentFrame.HighGainImageStatistics.Info = pi;
                                 break;
                             case FliFrame.FliImageType.LowGain:
-                            case FliFrame.FliImageType.LowGainPlanar:
+                            case FliFrame.FliImageType.LowGainDummy:
                                 currentFrame.LowGainImageStatistics.Info = pi;
                                 break;
-                            case FliFrame.FliImageType.MergedInterleaved:
-                            case FliFrame.FliImageType.MergedPlanar:
+                            case FliFrame.FliImageType.MergedDummy:
+                            case FliFrame.FliImageType.Merged:
                                 currentFrame.MergedImageStatistics.Info = pi;
                                 break;
                         }
@@ -749,7 +825,7 @@ namespace ZalneNia
                 }   // end else not hasarea
 
                 // this call is safe because the class is guaranteed to exist
-                if ((fmd != null) && (imgstat != null) && (imgstat.Analyze(Region)))
+                if ((fmd != null) && (imgstat != null) && (imgstat.Analyze(Region, PreDummyPixelNum, PreDummyRows, showDummys)))
                 {
                     // Cutoffs are read again after Analyze so that the displayed values come from
                     // the statistics just computed rather than the pre-analysis copy.
@@ -923,15 +999,15 @@ namespace ZalneNia
                     switch (ImageType)
                     {
                         case FliFrame.FliImageType.HighGain:
-                        case FliFrame.FliImageType.HighGainPlanar:
+                        case FliFrame.FliImageType.HighGainDummy:
                             imgstat = currentFrame.HighGainImageStatistics;
                             break;
                         case FliFrame.FliImageType.LowGain:
-                        case FliFrame.FliImageType.LowGainPlanar:
+                        case FliFrame.FliImageType.LowGainDummy:
                             imgstat = currentFrame.LowGainImageStatistics;
                             break;
-                        case FliFrame.FliImageType.MergedInterleaved:
-                        case FliFrame.FliImageType.MergedPlanar:
+                        case FliFrame.FliImageType.MergedDummy:
+                        case FliFrame.FliImageType.Merged:
                             imgstat = currentFrame.MergedImageStatistics;
                             break;
                     }   // end of select
@@ -1096,15 +1172,15 @@ namespace ZalneNia
                     switch (ImageType)
                     {
                         case FliFrame.FliImageType.HighGain:
-                        case FliFrame.FliImageType.HighGainPlanar:
+                        case FliFrame.FliImageType.HighGainDummy:
                             imgstat = currentFrame.HighGainImageStatistics;
                             break;
                         case FliFrame.FliImageType.LowGain:
-                        case FliFrame.FliImageType.LowGainPlanar:
+                        case FliFrame.FliImageType.LowGainDummy:
                             imgstat = currentFrame.LowGainImageStatistics;
                             break;
-                        case FliFrame.FliImageType.MergedInterleaved:
-                        case FliFrame.FliImageType.MergedPlanar:
+                        case FliFrame.FliImageType.MergedDummy:
+                        case FliFrame.FliImageType.Merged:
                             imgstat = currentFrame.MergedImageStatistics;
                             break;
                     }   // end of select
@@ -1241,15 +1317,15 @@ namespace ZalneNia
                 switch (ImageType)
                 {
                     case FliFrame.FliImageType.HighGain:
-                    case FliFrame.FliImageType.HighGainPlanar:
+                    case FliFrame.FliImageType.HighGainDummy:
                         imgstat = currentFrame.HighGainImageStatistics;
                         break;
                     case FliFrame.FliImageType.LowGain:
-                    case FliFrame.FliImageType.LowGainPlanar:
+                    case FliFrame.FliImageType.LowGainDummy:
                         imgstat = currentFrame.LowGainImageStatistics;
                         break;
-                    case FliFrame.FliImageType.MergedInterleaved:
-                    case FliFrame.FliImageType.MergedPlanar:
+                    case FliFrame.FliImageType.MergedDummy:
+                    case FliFrame.FliImageType.Merged:
                         imgstat = currentFrame.MergedImageStatistics;
                         break;
                 }   // end of select
@@ -1382,7 +1458,7 @@ namespace ZalneNia
             }
         }
 
-        public void SetHistogramSingleLine(int x1, int y1, int x2, int y2)
+        public void SetHistogramSingleLine(int x1, int y1, int x2, int y2, int PreDummyPixelNum, int PreDummyRows, bool showDummys)
         {
             FliProFrameMetadata fmd = null;
             ImageStatistics imgstat = null;
@@ -1406,7 +1482,7 @@ namespace ZalneNia
                     {
                         Region = new Int32Rect(x1, y1, 2, y2 - y1 + 1);
                     }
-                    SetHistogramRegion(Region);
+                    SetHistogramRegion(Region, PreDummyPixelNum, PreDummyRows, showDummys);
                 }
                 else if (y1 == y2)
                 {
@@ -1418,7 +1494,7 @@ namespace ZalneNia
                     {
                         Region = new Int32Rect(x1, y1, x2 - x1 + 1, 2);
                     }
-                    SetHistogramRegion(Region);
+                    SetHistogramRegion(Region, PreDummyPixelNum, PreDummyRows, showDummys);
                 }
                 else
                 {
@@ -1599,15 +1675,15 @@ namespace ZalneNia
                     switch (ImageType)
                     {
                         case FliFrame.FliImageType.HighGain:
-                        case FliFrame.FliImageType.HighGainPlanar:
+                        case FliFrame.FliImageType.HighGainDummy:
                             imgstat = currentFrame.HighGainImageStatistics;
                             break;
                         case FliFrame.FliImageType.LowGain:
-                        case FliFrame.FliImageType.LowGainPlanar:
+                        case FliFrame.FliImageType.LowGainDummy:
                             imgstat = currentFrame.LowGainImageStatistics;
                             break;
-                        case FliFrame.FliImageType.MergedInterleaved:
-                        case FliFrame.FliImageType.MergedPlanar:
+                        case FliFrame.FliImageType.MergedDummy:
+                        case FliFrame.FliImageType.Merged:
                             imgstat = currentFrame.MergedImageStatistics;
                             break;
                     }   // end of select
@@ -1752,15 +1828,15 @@ namespace ZalneNia
                     switch (ImageType)
                     {
                         case FliFrame.FliImageType.HighGain:
-                        case FliFrame.FliImageType.HighGainPlanar:
+                        case FliFrame.FliImageType.HighGainDummy:
                             imgstat = currentFrame.HighGainImageStatistics;
                             break;
                         case FliFrame.FliImageType.LowGain:
-                        case FliFrame.FliImageType.LowGainPlanar:
+                        case FliFrame.FliImageType.LowGainDummy:
                             imgstat = currentFrame.LowGainImageStatistics;
                             break;
-                        case FliFrame.FliImageType.MergedInterleaved:
-                        case FliFrame.FliImageType.MergedPlanar:
+                        case FliFrame.FliImageType.MergedDummy:
+                        case FliFrame.FliImageType.Merged:
                             imgstat = currentFrame.MergedImageStatistics;
                             break;
                     }   // end of select
@@ -1882,15 +1958,15 @@ namespace ZalneNia
                     switch (ImageType)
                     {
                         case FliFrame.FliImageType.HighGain:
-                        case FliFrame.FliImageType.HighGainPlanar:
+                        case FliFrame.FliImageType.HighGainDummy:
                             imgstat = currentFrame.HighGainImageStatistics;
                             break;
                         case FliFrame.FliImageType.LowGain:
-                        case FliFrame.FliImageType.LowGainPlanar:
+                        case FliFrame.FliImageType.LowGainDummy:
                             imgstat = currentFrame.LowGainImageStatistics;
                             break;
-                        case FliFrame.FliImageType.MergedInterleaved:
-                        case FliFrame.FliImageType.MergedPlanar:
+                        case FliFrame.FliImageType.MergedDummy:
+                        case FliFrame.FliImageType.Merged:
                             imgstat = currentFrame.MergedImageStatistics;
                             break;
                     }   // end of select
@@ -2456,15 +2532,15 @@ namespace ZalneNia
                 switch (ImageType)
                 {
                     case FliFrame.FliImageType.HighGain:
-                    case FliFrame.FliImageType.HighGainPlanar:
+                    case FliFrame.FliImageType.HighGainDummy:
                         imgstat = currentFrame.HighGainImageStatistics;
                         break;
                     case FliFrame.FliImageType.LowGain:
-                    case FliFrame.FliImageType.LowGainPlanar:
+                    case FliFrame.FliImageType.LowGainDummy:
                         imgstat = currentFrame.LowGainImageStatistics;
                         break;
-                    case FliFrame.FliImageType.MergedInterleaved:
-                    case FliFrame.FliImageType.MergedPlanar:
+                    case FliFrame.FliImageType.MergedDummy:
+                    case FliFrame.FliImageType.Merged:
                         imgstat = currentFrame.MergedImageStatistics;
                         break;
                 }   // end of select

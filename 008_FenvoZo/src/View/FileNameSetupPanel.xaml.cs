@@ -10,7 +10,6 @@ using CalteBex.Mvvm;
 using DrataNo;
 
 using System.Text.RegularExpressions;
-using DrataNo.LogicalDevice;
 
 namespace ZalneNia
 {
