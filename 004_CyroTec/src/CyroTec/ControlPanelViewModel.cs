@@ -1,8 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Xml.Serialization;
 using CalteBex.Mvvm;
 using DrataNo;
-using CalteBex;
 using System.Windows.Controls;
 
 namespace ZalneNia
@@ -50,6 +51,38 @@ namespace ZalneNia
         private int _BlackOffsetH = 154;
         private int _BlackOffsetL = 129;
 
+        private bool _CorrectHistogram = false;
+        private bool _EngineeringBuild = false;
+        private bool _ImageAndDummyData = false;
+        private bool _MergeOverride = true;
+        private string _MergeSettingsFile = "";
+        private string _MergeSettingsOutputFilePath = "";
+        /// <summary>
+        /// The window layout shown (WINDOW_ONE_INDEX or WINDOW_THREE_INDEX), and the user's choice
+        /// of one window, which SetWindowDisplayToSingle falls back to.
+        /// </summary>
+        private int _WindowsRBValue = WINDOW_THREE_INDEX;
+        private bool _WindowsRBValue1 = false;
+
+        /// <summary>
+        /// The Histogram tab's values start at the tool-settings defaults until
+        /// UpdateHistogramSettings reads them from the display camera.
+        /// </summary>
+        private int _AbsoluteBrightestThreshold = 0;
+        private int _AbsoluteDimmestThreshold = 0;
+        private double _BrightestThreshold = FliProToolSettings.DEFAULT_HISTOGRAM_THRESHOLD;
+        private double _ContrastCurvePower = 0.7;
+        private double _DimmestThreshold = FliProToolSettings.DEFAULT_HISTOGRAM_THRESHOLD;
+        private int _EdgeDiscardPixels = FliProToolSettings.DEFAULT_HISTOGRAM_EDGE_DISCARD_PIXELS;
+        private bool _IsDiscardPixelsChecked = false;
+        private bool _IsUseAbsoluteThresholdsChecked = false;
+        private bool _IsUseLogScaleChecked = true;
+        private int _SubtractOffset = 0;
+        private int _HistogramHeight;
+        private int _HistogramOriginX;
+        private int _HistogramOriginY;
+        private int _HistogramWidth;
+
         /// <summary>
         /// Each item pairs a menu header with a TAB_INDEX_* value, so a menu choice can be passed
         /// straight to SetTab.
@@ -60,12 +93,17 @@ namespace ZalneNia
         /// instance.
         /// </summary>
         private GrabPanelViewModel GPVM = new GrabPanelViewModel();
+        private SlideShowPanelViewModel SSPVM = null;
 
         private List<TabAction> TabList = new List<TabAction>();
 
         public enum ImageActionEnum { RotateImage, FlipLeftToRight, FlipTopToBottom, ResetImage }
 
-        public enum ImageAnalysisEnum { None, ColumnAndRowProfile, RegionProfile, SingleLineProfile, ColumnAndRowHistogram, RegionHistogram, SingleLineHistogram }
+        /// <summary>
+        /// Region modes analyse the row and column averages of the region drawn; Histogram is the
+        /// plain histogram of the region drawn.
+        /// </summary>
+        public enum ImageAnalysisEnum { None, ColumnAndRowProfile, RegionProfile, SingleLineProfile, ColumnAndRowHistogram, RegionHistogram, SingleLineHistogram, Histogram }
         private ImageAnalysisEnum _ImageAnalysisValue = ImageAnalysisEnum.None;
         private bool _ImageAnalysisScaleData = false;
 
@@ -261,6 +299,74 @@ namespace ZalneNia
         public int BlackOffsetL { get { return _BlackOffsetL; } set { SetValue<int>(ref _BlackOffsetL, value, GetName(() => BlackOffsetL)); } }
         public double GainRatio { get { return _GainRatio; } set { SetValue<double>(ref _GainRatio, value, GetName(() => GainRatio)); } }
         public int HighLowThreshold { get { return _HighLowThreshold; } set { SetValue<int>(ref _HighLowThreshold, value, GetName(() => HighLowThreshold)); } }
+
+        public int AbsoluteBrightestThreshold { get { return _AbsoluteBrightestThreshold; } set { SetValue<int>(ref _AbsoluteBrightestThreshold, value, GetName(() => AbsoluteBrightestThreshold)); } }
+        public int AbsoluteDimmestThreshold { get { return _AbsoluteDimmestThreshold; } set { SetValue<int>(ref _AbsoluteDimmestThreshold, value, GetName(() => AbsoluteDimmestThreshold)); } }
+        public double BrightestThreshold { get { return _BrightestThreshold; } set { SetValue<double>(ref _BrightestThreshold, value, GetName(() => BrightestThreshold)); } }
+        public double ContrastCurvePower { get { return _ContrastCurvePower; } set { SetValue<double>(ref _ContrastCurvePower, value, GetName(() => ContrastCurvePower)); } }
+        public bool CorrectHistogram { get { return _CorrectHistogram; } set { SetValue<bool>(ref _CorrectHistogram, value, GetName(() => CorrectHistogram)); } }
+        public double DimmestThreshold { get { return _DimmestThreshold; } set { SetValue<double>(ref _DimmestThreshold, value, GetName(() => DimmestThreshold)); } }
+        public int EdgeDiscardPixels { get { return _EdgeDiscardPixels; } set { SetValue<int>(ref _EdgeDiscardPixels, value, GetName(() => EdgeDiscardPixels)); } }
+        public bool EngineeringBuild { get { return _EngineeringBuild; } set { SetValue<bool>(ref _EngineeringBuild, value, GetName(() => EngineeringBuild)); } }
+        public int HistogramHeight { get { return _HistogramHeight; } set { SetValue<int>(ref _HistogramHeight, value, GetName(() => HistogramHeight)); } }
+        public int HistogramOriginX { get { return _HistogramOriginX; } set { SetValue<int>(ref _HistogramOriginX, value, GetName(() => HistogramOriginX)); } }
+        public int HistogramOriginY { get { return _HistogramOriginY; } set { SetValue<int>(ref _HistogramOriginY, value, GetName(() => HistogramOriginY)); } }
+        public int HistogramWidth { get { return _HistogramWidth; } set { SetValue<int>(ref _HistogramWidth, value, GetName(() => HistogramWidth)); } }
+        public bool IsDiscardPixelsChecked { get { return _IsDiscardPixelsChecked; } set { SetValue<bool>(ref _IsDiscardPixelsChecked, value, GetName(() => IsDiscardPixelsChecked)); } }
+        public bool IsUseAbsoluteThresholdsChecked { get { return _IsUseAbsoluteThresholdsChecked; } set { SetValue<bool>(ref _IsUseAbsoluteThresholdsChecked, value, GetName(() => IsUseAbsoluteThresholdsChecked)); } }
+        public bool IsUseLogScaleChecked { get { return _IsUseLogScaleChecked; } set { SetValue<bool>(ref _IsUseLogScaleChecked, value, GetName(() => IsUseLogScaleChecked)); } }
+        public bool MergeOverride { get { return _MergeOverride; } set { SetValue<bool>(ref _MergeOverride, value, GetName(() => MergeOverride)); } }
+        public string MergeSettingsFile { get { return _MergeSettingsFile; } set { SetValue<string>(ref _MergeSettingsFile, value, GetName(() => MergeSettingsFile)); } }
+        public string MergeSettingsOutputFilePath { get { return _MergeSettingsOutputFilePath; } set { SetValue<string>(ref _MergeSettingsOutputFilePath, value, GetName(() => MergeSettingsOutputFilePath)); } }
+        public int SubtractOffset { get { return _SubtractOffset; } set { SetValue<int>(ref _SubtractOffset, value, GetName(() => SubtractOffset)); } }
+
+        public bool ImageAndDummyData
+        {
+            get
+            {
+                return _ImageAndDummyData;
+            }
+            set
+            {
+                // The frames read the manager's flag when they analyse; the event lets the main
+                // window switch every panel to or from the dummy-data image.
+                if (SetValue<bool>(ref _ImageAndDummyData, value, GetName(() => ImageAndDummyData)))
+                {
+                    fliProCameraManager.ImageAndDummyData = value;
+                    OnImageDummyDataAction(new EventArgs());
+                }
+            }
+        }
+
+        public int WindowsRBValue
+        {
+            get
+            {
+                return _WindowsRBValue;
+            }
+            set
+            {
+                if (SetValue<int>(ref _WindowsRBValue, value, GetName(() => WindowsRBValue)))
+                {
+                    OnPropertyChanged(GetName(() => WindowsRBValue1));
+                }
+            }
+        }
+        /// <summary>
+        /// The one-window radio button: true shows one window, false three.
+        /// </summary>
+        public bool WindowsRBValue1
+        {
+            get
+            {
+                return _WindowsRBValue1;
+            }
+            set
+            {
+                SetValue<bool>(ref _WindowsRBValue1, value, GetName(() => WindowsRBValue1));
+                WindowsRBValue = value ? WINDOW_ONE_INDEX : WINDOW_THREE_INDEX;
+            }
+        }
 
         public ImageAnalysisEnum ImageAnalysisValue
         {
@@ -487,6 +593,7 @@ namespace ZalneNia
         public void ApplyMergeSettings()
         {
             fliProCameraManager.DisplayCamera.ADUsPerElectron = ADUsPerElectron;
+            fliProCameraManager.DisplayCamera.MergeOverride = MergeOverride;
             fliProCameraManager.DisplayCamera.ADUsPerElectronChangeAction += NotifyADUsPerElectronChangeActionProc;
 
             fliProCameraManager.DisplayCamera.GainRatio = GainRatio;
@@ -504,6 +611,9 @@ namespace ZalneNia
             fliProCameraManager.DisplayCamera.GainRatioChangeAction += NotifyGainRatioChangeActionProc;
             fliProCameraManager.DisplayCamera.MergeRangeChangeAction += NotifyMergeRangeChangeActionProc;
             fliProCameraManager.DisplayCamera.LineOffsetChangeAction += NotifyLineOffsetChangeActionProc;
+
+            // The main window redraws the merged image with the values just applied.
+            OnMergedImageSettingsAction(new EventArgs());
         }
 
         /// <summary>
@@ -532,6 +642,39 @@ namespace ZalneNia
         public GrabPanelViewModel GetGrabPanelViewModel()
         {
             return GPVM;
+        }
+
+        /// <summary>
+        /// The Histogram tab's settings, which the main window and the tester routines hand to the
+        /// cameras and histogram panels.
+        /// </summary>
+        public FliProCamera.HistogramSettings GetHistogramSettings()
+        {
+            FliProCamera.HistogramSettings histogramSettings = new FliProCamera.HistogramSettings();
+            histogramSettings.AbsoluteBrightestThreshold = AbsoluteBrightestThreshold;
+            histogramSettings.AbsoluteDimmestThreshold = AbsoluteDimmestThreshold;
+            histogramSettings.BrightestThreshold = BrightestThreshold;
+            histogramSettings.ContrastCurvePower = ContrastCurvePower;
+            histogramSettings.DimmestThreshold = DimmestThreshold;
+            histogramSettings.EdgeDiscardPixels = EdgeDiscardPixels;
+            histogramSettings.IsDiscardPixelsChecked = IsDiscardPixelsChecked;
+            histogramSettings.IsUseLogScaleChecked = IsUseLogScaleChecked;
+            histogramSettings.IsUseAbsoluteThresholdsChecked = IsUseAbsoluteThresholdsChecked;
+            histogramSettings.SubtractOffset = SubtractOffset;
+            return histogramSettings;
+        }
+
+        /// <summary>
+        /// Made on first use, on the thread of the panel that asks for it, whose dispatcher then
+        /// runs the slide show's timer.
+        /// </summary>
+        public SlideShowPanelViewModel GetSlideShowPanelViewModel()
+        {
+            if (SSPVM == null)
+            {
+                SSPVM = new SlideShowPanelViewModel();
+            }
+            return SSPVM;
         }
 
         public void NewCameraAction()
@@ -590,8 +733,18 @@ namespace ZalneNia
             LineOffset = fliProCameraManager.DisplayCamera.LineOffset;
         }
 
+        /// <summary>
+        /// Loads the settings this view model keeps from the manager's tool settings.
+        /// </summary>
         public void PopulateWithToolSettings()
         {
+            FliProToolSettings ts = fliProCameraManager.ToolSettings;
+            CorrectHistogram = ts.CorrectHistogram;
+            ImageAndDummyData = ts.ImageAndDummyData;
+            MergeOverride = ts.MergeOverride;
+            MergeSettingsFile = ts.MergeSettingsFile;
+            MergeSettingsOutputFilePath = ts.MergeSettingsOutputFilePath;
+            WindowsRBValue1 = ts.WindowsRBValue1;
         }
 
         /// <summary>
@@ -633,6 +786,13 @@ namespace ZalneNia
             ActiveElectronsPerCountLow = fliProCameraManager.ActiveCamera.ActiveElectronsPerCountLow;
         }
 
+        public void ResetImage()
+        {
+            ImageActionEventArgs iae = new ImageActionEventArgs();
+            iae.Action = ImageActionEnum.ResetImage;
+            OnImageAction(iae);
+        }
+
         public void RestoreMergeSettingsFromFactorDefaults()
         {
             // Looks up the factory table only, skipping any saved entry for the current gain pair.
@@ -647,6 +807,37 @@ namespace ZalneNia
             LineOffset3 = fliProCameraManager.ActiveCamera.LineOffset3;
             ActiveElectronsPerCountHigh = fliProCameraManager.ActiveCamera.ActiveElectronsPerCountHigh;
             ActiveElectronsPerCountLow = fliProCameraManager.ActiveCamera.ActiveElectronsPerCountLow;
+        }
+
+        /// <summary>
+        /// Writes the merge settings held in the active camera's non-volatile storage to
+        /// "serial number_MergeSettings.csv" in MergeSettingsOutputFilePath. They are written with
+        /// XmlSerializer, the form MergeSettingsClass is marked up for; the file takes the .csv name
+        /// that the Merge tab's settings-file chooser lists, so WriteSettingsFileToCamera reads it.
+        /// </summary>
+        public void RetrieveCameraSettingsToFile()
+        {
+            try
+            {
+                string fileName = Path.Combine(MergeSettingsOutputFilePath, fliProCameraManager.ActiveCamera.SerialNumber + "_MergeSettings.csv");
+                XmlSerializer serializer = new XmlSerializer(typeof(FliProCamera.MergeSettingsClass));
+                using (StreamWriter writer = new StreamWriter(fileName))
+                {
+                    serializer.Serialize(writer, fliProCameraManager.ActiveCamera.GetCurrentMergeSettingsClass());
+                }
+            }
+            catch (Exception e)
+            {
+                System.Windows.MessageBox.Show("Error retrieving the Merge Settings:\n" + e.Message, "Warning",
+                               System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
+            }
+        }
+
+        public void RotateImage()
+        {
+            ImageActionEventArgs iae = new ImageActionEventArgs();
+            iae.Action = ImageActionEnum.RotateImage;
+            OnImageAction(iae);
         }
 
         /// <summary>
@@ -667,6 +858,17 @@ namespace ZalneNia
             ActiveElectronsPerCountLow = fliProCameraManager.ActiveCamera.ActiveElectronsPerCountLow;
 
             fliProCameraManager.ActiveCamera.StoreNVDataToCamera();
+        }
+
+        /// <summary>
+        /// Shows the region drawn on the image as the Histogram tab's origin and size.
+        /// </summary>
+        public void SetHistogramCorners(int topLeftX, int topLeftY, int bottomRightX, int bottomRightY)
+        {
+            HistogramOriginX = topLeftX;
+            HistogramOriginY = topLeftY;
+            HistogramWidth = Math.Abs(bottomRightX - topLeftX);
+            HistogramHeight = Math.Abs(bottomRightY - topLeftY);
         }
 
         /// <summary>
@@ -699,14 +901,48 @@ namespace ZalneNia
         }
 
         /// <summary>
+        /// Shows one window while the frame has only one image to show; otherwise the layout chosen
+        /// with WindowsRBValue1.
+        /// </summary>
+        public void SetWindowDisplayToSingle(bool single)
+        {
+            WindowsRBValue = (single || WindowsRBValue1) ? WINDOW_ONE_INDEX : WINDOW_THREE_INDEX;
+        }
+
+        /// <summary>
         /// No duplicate check, so registering an index twice leaves the later entry unreachable
-        /// from SetTab.
+        /// from SetTab. Each entry that has a tab or an expander also gets a Help > Contents item
+        /// titled with its header.
         /// </summary>
         public void TabListAdd(int index, TabItem tab, Expander expanderItem)
         {
             TabAction item;
             item = new TabAction(index, tab, expanderItem);
             TabList.Add(item);
+
+            object header = (tab != null) ? tab.Header : expanderItem?.Header;
+            if (header != null)
+            {
+                ContextMenuList.Add(new ContextMenuItem(header.ToString(), index));
+            }
+        }
+
+        /// <summary>
+        /// Reads the histogram settings back from DisplayCamera, as UpdateMergeSettings does for the
+        /// merge values.
+        /// </summary>
+        public void UpdateHistogramSettings()
+        {
+            AbsoluteBrightestThreshold = fliProCameraManager.DisplayCamera.AbsoluteBrightestThreshold;
+            AbsoluteDimmestThreshold = fliProCameraManager.DisplayCamera.AbsoluteDimmestThreshold;
+            BrightestThreshold = fliProCameraManager.DisplayCamera.BrightestThreshold;
+            ContrastCurvePower = fliProCameraManager.DisplayCamera.ContrastCurvePower;
+            DimmestThreshold = fliProCameraManager.DisplayCamera.DimmestThreshold;
+            EdgeDiscardPixels = fliProCameraManager.DisplayCamera.EdgeDiscardPixels;
+            IsDiscardPixelsChecked = fliProCameraManager.DisplayCamera.IsDiscardPixelsChecked;
+            IsUseLogScaleChecked = fliProCameraManager.DisplayCamera.IsUseLogScaleChecked;
+            IsUseAbsoluteThresholdsChecked = fliProCameraManager.DisplayCamera.IsUseAbsoluteThresholdsChecked;
+            SubtractOffset = fliProCameraManager.DisplayCamera.SubtractOffset;
         }
 
 
@@ -728,6 +964,49 @@ namespace ZalneNia
             ActiveElectronsPerCountLow = fliProCameraManager.DisplayCamera.ActiveElectronsPerCountLow;
             ActiveElectronsPerCountHigh = fliProCameraManager.DisplayCamera.ActiveElectronsPerCountHigh;
             HighLowThreshold = fliProCameraManager.DisplayCamera.HighLowThreshold;
+        }
+
+        /// <summary>
+        /// Stores the settings this view model keeps into the manager's tool settings, which the
+        /// manager writes to file.
+        /// </summary>
+        public void UpdateToolSettings()
+        {
+            FliProToolSettings ts = fliProCameraManager.ToolSettings;
+            ts.CorrectHistogram = CorrectHistogram;
+            ts.ImageAndDummyData = ImageAndDummyData;
+            ts.MergeOverride = MergeOverride;
+            ts.MergeSettingsFile = MergeSettingsFile;
+            ts.MergeSettingsOutputFilePath = MergeSettingsOutputFilePath;
+            ts.WindowsRBValue1 = WindowsRBValue1;
+        }
+
+        /// <summary>
+        /// Reads MergeSettingsFile, as RetrieveCameraSettingsToFile writes it, and stores it in the
+        /// active camera's non-volatile storage. The camera refuses a file whose counts do not
+        /// match its lists.
+        /// </summary>
+        public void WriteSettingsFileToCamera()
+        {
+            try
+            {
+                FliProCamera.MergeSettingsClass mergeSettings;
+                XmlSerializer serializer = new XmlSerializer(typeof(FliProCamera.MergeSettingsClass));
+                using (StreamReader reader = new StreamReader(MergeSettingsFile))
+                {
+                    mergeSettings = (FliProCamera.MergeSettingsClass)serializer.Deserialize(reader);
+                }
+                if (!fliProCameraManager.ActiveCamera.SaveMergeSettingsFromFile(mergeSettings))
+                {
+                    System.Windows.MessageBox.Show("The counts in " + MergeSettingsFile + " do not match its lists. Nothing was written to the Camera.", "Warning",
+                                   System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
+                }
+            }
+            catch (Exception e)
+            {
+                System.Windows.MessageBox.Show("Error writing the Merge Settings File to the Camera:\n" + e.Message, "Warning",
+                               System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
+            }
         }
     }
 }
