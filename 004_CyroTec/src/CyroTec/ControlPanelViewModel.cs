@@ -100,10 +100,10 @@ namespace ZalneNia
         public enum ImageActionEnum { RotateImage, FlipLeftToRight, FlipTopToBottom, ResetImage }
 
         /// <summary>
-        /// Region modes analyse the row and column averages of the region drawn; Histogram is the
-        /// plain histogram of the region drawn.
+        /// RegionProfile and RegionHistogram analyse the row and column averages of the region
+        /// drawn; HistogramRegion is the plain histogram of the region drawn.
         /// </summary>
-        public enum ImageAnalysisEnum { None, ColumnAndRowProfile, RegionProfile, SingleLineProfile, ColumnAndRowHistogram, RegionHistogram, SingleLineHistogram, Histogram }
+        public enum ImageAnalysisEnum { None, ColumnAndRowProfile, RegionProfile, SingleLineProfile, ColumnAndRowHistogram, RegionHistogram, SingleLineHistogram, HistogramRegion }
         private ImageAnalysisEnum _ImageAnalysisValue = ImageAnalysisEnum.None;
         private bool _ImageAnalysisScaleData = false;
 
