@@ -1,10 +1,6 @@
-using BaseTypes;
-using CustomExtensions;
-using CalteBex;
 using System;
 using System.Collections.Generic;
 using System.Windows;
-using System.Windows.Forms;
 
 namespace DrataNo
 {

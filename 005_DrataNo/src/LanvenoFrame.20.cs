@@ -1,28 +1,13 @@
-using Microsoft.Win32.SafeHandles;
 
 using System;
 using System.Collections.Generic;
 
 namespace DrataNo
 {
-    using BaseTypes;
 
     /// <seealso cref="DrataNo.FliPro" />
     public partial class FliFrame : FliPro
     {
-        /// <summary>
-        /// This provides HighLowThreshold for the threshold pixel sampling. It must be set before
-        /// the no-dummy-data method runs.
-        /// </summary>
-        private FliProCameraManager fliProCameraManager;
-
-
-
-        /// <summary>
-        /// The high gain threshold pixels
-        /// </summary>
-        public List<PixelInfo> HighGainThresholdPixels;
-
         /// <summary>
         /// Gets the straight image data with statistics high and low gain.
         /// </summary>

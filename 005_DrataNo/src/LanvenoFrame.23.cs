@@ -1,17 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using CalteBex;
 
 namespace DrataNo
 {
     public partial class FliFrame : FliPro
     {
-        //Holds reference to the manager to access display camera properties
-        private FliProCameraManager fliProCameraManager;
-
-        public List<BaseTypes.PixelInfo> HighGainThresholdPixels;
-
         /// <summary>
         /// Unpacks one frame from rawData, starting at currentIndex, into low-gain and high-gain
         /// images, and fills in both statistics objects. The dummy arrays are scratch buffers with

@@ -1,13 +1,4 @@
-using BaseTypes;
-using CSharpFITS;
-using FliCamera.Util;
-using DrataNo.Calibration;
-using NGMDataAccess.Schema;
 using System;
-using System.IO;
-using System.Linq;
-using System.Windows;
-using static DrataNo.FliPro;
 namespace DrataNo
 {
     public partial class FliFrame : FliPro

@@ -1,8 +1,5 @@
 using System;
-using System.Linq;
 
-using DrataNo;
-using BaseTypes;
 using System.Windows;
 
 namespace DrataNo

@@ -1,13 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Windows;
-using CSharpFITS;
-using static BaseTypes.SupplementaryFunctions;
-using static CalteBex.Utils;
 
 namespace DrataNo
 {
-    public partial class FliFrame : FliProLib.FliPro  // Aggregation, Frames not created if no camera.
+    public partial class FliFrame : FliPro  // Aggregation, Frames not created if no camera.
     {
         /// <summary>
         /// This crops the full frame to the first target area when the camera delivered a wider
@@ -85,7 +82,7 @@ namespace DrataNo
                         // Replace the Pixel Array with the Target Area Pixel Area
                         BitsPerPixel = 16;
                         FrameMetaData.DataPixelBitDepth = 16;
-                        FrameAreaWH = new FliProLib.FliPro.FliRectangleWH(0, 0, taw.W, taw.H);
+                        FrameAreaWH = new FliPro.FliRectangleWH(0, 0, taw.W, taw.H);
 
                         FrameMetaData.ImageStartColumn = taw.UL.X;
                         FrameMetaData.ImageStopColumn = taw.UL.X + taw.W - 1;

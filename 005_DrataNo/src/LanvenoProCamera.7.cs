@@ -4,20 +4,15 @@ namespace DrataNo
     using System.Collections.Generic;
     using System.Threading;
     using System.Runtime.InteropServices;
-    using System.Windows;
     using System.Windows.Controls;
     using System.Windows.Documents;
     using System.Windows.Media;
     using System.Windows.Media.Imaging;
-    using System.Windows.Automation.Peers;
     using System.Windows.Automation.Provider;
     using System.IO;
     using System.Drawing;
     using System.Drawing.Imaging;
     using System.Linq;
-    using PC = DrataNo.FliProCameraManager.PC_EVENTS;
-    using PN = DrataNo.FliProCameraManager.PC_NAMES;
-    using FC = DrataNo.FliProCameraManager.FrameCount;
 
     public partial class FliProCamera : FliPro
     {

@@ -1,7 +1,4 @@
-using CSharpFITS;
-using CalteBex.Fileio;
 using System;
-using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 
