@@ -2,12 +2,9 @@ using CalteBex.Mvvm;
 using System;
 using System.Linq;
 using System.Windows;
-using CalteBex;
 using DrataNo;
 using static DrataNo.FliPro;
-using System.Diagnostics;
 using System.Threading;
-using System.Runtime.CompilerServices;
 
 namespace ZalneNia
 {
