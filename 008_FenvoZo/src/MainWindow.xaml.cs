@@ -13,13 +13,13 @@ using System.Xml.Linq;
 using System.Xml.XPath;
 using DrataNo;
 using DalnoVel;
-using FenvoZo.View;
-using FenvoZo.ViewModel;
-using CyroTec;
+using GalroLor.View;
+using GalroLor.ViewModel;
+using ZalneNia;
 using Microsoft.Win32;
-using static FenvoZo.ViewModel.ImagePanelViewModel;
+using static GalroLor.ViewModel.ImagePanelViewModel;
 
-namespace FenvoZo
+namespace GalroLor
 {
 	/// <summary>
 	/// Interaction logic for MainWindow.xaml
@@ -101,9 +101,9 @@ namespace FenvoZo
 					ipvm2.Title = "High Gain Image";
 					ipvm3.Title = "Merged Image";
 
-					ipvm1.ImageType = FliFrame.FliImageType.LowGainImage;
-					ipvm2.ImageType = FliFrame.FliImageType.HighGainImage;
-					ipvm3.ImageType = FliFrame.FliImageType.MergedImage;
+					ipvm1.ImageType = FliFrame.FliImageType.LowGain;
+					ipvm2.ImageType = FliFrame.FliImageType.HighGain;
+					ipvm3.ImageType = FliFrame.FliImageType.Merged;
 
 					ipvm1.ZoomVisibility = Visibility.Collapsed;
 					ipvm2.ZoomVisibility = Visibility.Collapsed;
@@ -229,7 +229,7 @@ namespace FenvoZo
 		{
 			get
 			{
-				return fliProCameraManager.ActiveCamera.CurrentGPSState == DrataNo.FliPro.FliGPSState.Locked ?
+				return fliProCameraManager.ActiveCamera.CurrentGPSState == DrataNo.FliPro.FliGPSState.FPRO_GPS_DETECTED_AND_SAT_LOCK ?
 					TOOL_TIP_GPS_LOCKED : TOOL_TIP_GPS_UNLOCKED;
 			}
 		}
@@ -555,15 +555,15 @@ namespace FenvoZo
 		/// </summary>
 		private void NotifyMergedImageSettingsAction(object sender, EventArgs e)
 		{
-			if (ipvm1.ImageType == FliFrame.FliImageType.MergedImage || ipvm1.ImageType == FliFrame.FliImageType.MergedImageDithered)
+			if (ipvm1.ImageType == FliFrame.FliImageType.Merged || ipvm1.ImageType == FliFrame.FliImageType.MergedDummy)
 			{
 				ipvm1.RefreshImageFrame();
 			}
-			else if (ipvm2.ImageType == FliFrame.FliImageType.MergedImage || ipvm2.ImageType == FliFrame.FliImageType.MergedImageDithered)
+			else if (ipvm2.ImageType == FliFrame.FliImageType.Merged || ipvm2.ImageType == FliFrame.FliImageType.MergedDummy)
 			{
 				ipvm2.RefreshImageFrame();
 			}
-			else if (ipvm3.ImageType == FliFrame.FliImageType.MergedImage || ipvm3.ImageType == FliFrame.FliImageType.MergedImageDithered)
+			else if (ipvm3.ImageType == FliFrame.FliImageType.Merged || ipvm3.ImageType == FliFrame.FliImageType.MergedDummy)
 			{
 				ipvm3.RefreshImageFrame();
 				NotifyHistogramSettingsActionProc(sender, e);
@@ -724,7 +724,7 @@ namespace FenvoZo
 
 		private void NotifyNewActiveCameraActionProc(object sender, FliProCameraManager.ActiveCameraEventArgs e)
 		{
-			if (e.Camera.Type == FliPro.CameraType.USB2 || e.Camera.Type == FliPro.CameraType.USB3)
+			if (e.Camera.Type == FliPro.CameraType.GEN1 || e.Camera.Type == FliPro.CameraType.GEN2)
 			{
 				trvm.PopulateTesterWithToolSettings();
 			}

@@ -313,7 +313,7 @@ namespace GalroLor.Model
             var imageWidth = IMAGE_WIDTH_IN_PIXELS_COBALT + (thisCamera.DummyPixelsEnabled ? thisCamera.ReferenceColCount : 0) * 2 + 100;
             var imageHeight = IMAGE_HEIGHT_IN_PIXELS_COBALT + (thisCamera.PostFrameDummyRowsEnabled ? thisCamera.PostFrameDummyRowCount : 0) * 2;
 
-            thisCamera.FrameType = FliFrameType.FPRO_16_BIT_FRAME;
+            thisCamera.FrameType = FliFrameType.NORMAL;
 
             thisCamera.ClearFrameList();
 
@@ -441,7 +441,7 @@ namespace GalroLor.Model
             Buffer.BlockCopy(fileBytes, 0, im.RawMetaData, 0, im.RawMetaData.Length);
             // Frame geometry below comes from metadata parsed here, so the metadata must be read
             // before any sizes are computed.
-            im.FrameMetaData = new FliProFrameMetadata(im.RawMetaData, CameraType.Unknown);
+            im.FrameMetaData = new FliProFrameMetadata(im.RawMetaData, CameraType.UNKNOWN);
 
             // Only 12-bit sensors need unscrambling, in bands of 256.
             im.UnscrambleImage = (im.FrameMetaData.SensorPixelBitDepth == 12);
@@ -461,14 +461,14 @@ namespace GalroLor.Model
             /* Set this UInt16 array to align with the length of the image.  */
             if (dummyPixelsEnabled)
             {
-                im.ImageMode = HDREnabled ? FliFrame.FliImageMode.FPRO_IMAGE_MODE_HDR_LO_HI_GAIN_W_DUMMY_PIXELS_PER_ROW : FliFrame.FliImageMode.FPRO_IMAGE_MODE_LG_W_DUMMY_PIXELS_PER_ROW;
+                im.ImageMode = HDREnabled ? FliFrame.FliImageMode.HDR_DD : FliFrame.FliImageMode.LDROnly_DD;
                 im.DummyRawData = new byte[Convert.ToInt32(dummyPixelCount * im.FrameAreaWH.H)];
             }
             else
             {
                 im.ImageMode = HDREnabled
-                    ? FliFrame.FliImageMode.FPRO_IMAGE_MODE_HDR_LO_HI_GAIN_W_DUMMY_PIXELS
-                    : FliFrame.FliImageMode.FPRO_IMAGE_MODE_LG;
+                    ? FliFrame.FliImageMode.HDR_DD
+                    : FliFrame.FliImageMode.LDROnly;
             }
 
             if (HDREnabled)

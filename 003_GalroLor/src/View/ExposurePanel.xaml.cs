@@ -55,14 +55,14 @@ namespace GalroLor.View
         /// </summary>
         public string ClearingExposureToolTip                 { get { return TOOL_TIP_CLEARING_EXPOSURE; } }
         public string ClearingLEDOnTimeToolTip                { get { return TOOL_TIP_CLEARING_LED_ON_TIME; } }
-        public string ClearingExposureUnitToolTip             { get { if (fliProCameraManager.ActiveCamera.ClearingExposureUnits != FliProCamera.ExposureUnits_Enum.USec) return TOOL_TIP_EXPOSURE_UNIT; else return TOOL_TIP_EXPOSURE_UNIT_USEC; } }
-        public string ClearingLEDOnTimeUnitToolTip            { get { if (fliProCameraManager.ActiveCamera.ClearingLEDOnTimeUnits != FliProCamera.ExposureUnits_Enum.USec) return TOOL_TIP_EXPOSURE_UNIT; else return TOOL_TIP_EXPOSURE_UNIT_USEC; } }
+        public string ClearingExposureUnitToolTip             { get { if (fliProCameraManager.ActiveCamera.ClearingExposureUnits != FliProCamera.ExposureUnits_Enum.units_uSecs) return TOOL_TIP_EXPOSURE_UNIT; else return TOOL_TIP_EXPOSURE_UNIT_USEC; } }
+        public string ClearingLEDOnTimeUnitToolTip            { get { if (fliProCameraManager.ActiveCamera.ClearingLEDOnTimeUnits != FliProCamera.ExposureUnits_Enum.units_uSecs) return TOOL_TIP_EXPOSURE_UNIT; else return TOOL_TIP_EXPOSURE_UNIT_USEC; } }
         public string ExposureDelayToolTip                    { get { return TOOL_TIP_EXPOSURE_DELAY; } }
         public string ExposureFrameIntervalToolTip            { get { return TOOL_TIP_EXPOSURE_FRAME_INTERVAL; } }
         public string ExposureToolTip                         { get { return TOOL_TIP_EXPOSURE; } }
-        public string ExposureUnitToolTip                     { get { if (fliProCameraManager.ActiveCamera.ExposureUnits != FliProCamera.ExposureUnits_Enum.USec) return TOOL_TIP_EXPOSURE_UNIT; else return TOOL_TIP_EXPOSURE_UNIT_USEC; } }
-        public string ExposureDelayTimeUnitToolTip            { get { if (fliProCameraManager.ActiveCamera.ExposureDelayUnits != FliProCamera.ExposureUnits_Enum.USec) return TOOL_TIP_EXPOSURE_UNIT; else return TOOL_TIP_EXPOSURE_UNIT_USEC; } }
-        public string ExposureFrameIntervalUnitToolTip        { get { if (fliProCameraManager.ActiveCamera.ExposureFrameIntervalUnits != FliProCamera.ExposureUnits_Enum.USec) return TOOL_TIP_EXPOSURE_UNIT; else return TOOL_TIP_EXPOSURE_UNIT_USEC; } }
+        public string ExposureUnitToolTip                     { get { if (fliProCameraManager.ActiveCamera.ExposureUnits != FliProCamera.ExposureUnits_Enum.units_uSecs) return TOOL_TIP_EXPOSURE_UNIT; else return TOOL_TIP_EXPOSURE_UNIT_USEC; } }
+        public string ExposureDelayTimeUnitToolTip            { get { if (fliProCameraManager.ActiveCamera.ExposureDelayUnits != FliProCamera.ExposureUnits_Enum.units_uSecs) return TOOL_TIP_EXPOSURE_UNIT; else return TOOL_TIP_EXPOSURE_UNIT_USEC; } }
+        public string ExposureFrameIntervalUnitToolTip        { get { if (fliProCameraManager.ActiveCamera.ExposureFrameIntervalUnits != FliProCamera.ExposureUnits_Enum.units_uSecs) return TOOL_TIP_EXPOSURE_UNIT; else return TOOL_TIP_EXPOSURE_UNIT_USEC; } }
         public string ImmediateToolTip                        { get { return TOOL_TIP_IMMEDIATE; } }
         public string UseClearingExposureToolTip              { get { return TOOL_TIP_USE_CLEARING_EXPOSURE; } }
 
@@ -124,11 +124,11 @@ namespace GalroLor.View
             // largest.
             ExposureUnitList = new List<ExposureUnitClass>
             {
-                new ExposureUnitClass{ ValueString = "usec", ValueEnum = FliProCamera.ExposureUnits_Enum.USec },
-                new ExposureUnitClass{ ValueString = "msec", ValueEnum = FliProCamera.ExposureUnits_Enum.MSec },
-                new ExposureUnitClass{ ValueString = "secs", ValueEnum = FliProCamera.ExposureUnits_Enum.Secs },
-                new ExposureUnitClass{ ValueString = "mins", ValueEnum = FliProCamera.ExposureUnits_Enum.Mins },
-                new ExposureUnitClass{ ValueString = "hrs",  ValueEnum = FliProCamera.ExposureUnits_Enum.Hrs  },
+                new ExposureUnitClass{ ValueString = "usec", ValueEnum = FliProCamera.ExposureUnits_Enum.units_uSecs },
+                new ExposureUnitClass{ ValueString = "msec", ValueEnum = FliProCamera.ExposureUnits_Enum.units_mSecs },
+                new ExposureUnitClass{ ValueString = "secs", ValueEnum = FliProCamera.ExposureUnits_Enum.units_secs },
+                new ExposureUnitClass{ ValueString = "mins", ValueEnum = FliProCamera.ExposureUnits_Enum.units_mins },
+                new ExposureUnitClass{ ValueString = "hrs",  ValueEnum = FliProCamera.ExposureUnits_Enum.units_hours  },
             };
 
         }
@@ -157,7 +157,7 @@ namespace GalroLor.View
                 // Exposure Delay time
                 //--------------------------
                 fliProCameraManager.ActiveCamera.GetClockFromTimeDisplay(
-                                FliProCamera.ExposureClockType_Enum.Delay,
+                                FliProCamera.ExposureClockType_Enum.delay,
                                 fliProCameraManager.ActiveCamera.ExposureDelayTime,
                                 fliProCameraManager.ActiveCamera.ExposureDelayUnits,
                                 ref ClockString);
@@ -167,7 +167,7 @@ namespace GalroLor.View
                 // Exposure Frame Interval
                 //--------------------------
                 fliProCameraManager.ActiveCamera.GetClockFromTimeDisplay(
-                                FliProCamera.ExposureClockType_Enum.FrameInterval,
+                                FliProCamera.ExposureClockType_Enum.interval,
                                 fliProCameraManager.ActiveCamera.ExposureFrameIntervalTime,
                                 fliProCameraManager.ActiveCamera.ExposureFrameIntervalUnits,
                                 ref ClockString);
@@ -177,7 +177,7 @@ namespace GalroLor.View
                 // Exposure time
                 //--------------------------
                 fliProCameraManager.ActiveCamera.GetClockFromTimeDisplay(
-                                FliProCamera.ExposureClockType_Enum.Exposure,
+                                FliProCamera.ExposureClockType_Enum.exposure,
                                 fliProCameraManager.ActiveCamera.ExposureTime,
                                 fliProCameraManager.ActiveCamera.ExposureUnits,
                                 ref ClockString);

@@ -135,11 +135,11 @@ namespace GalroLor.View
         {
             ExposureUnitList = new List<ExposureUnitClass>()
             {
-                new ExposureUnitClass(){ValueString = "usec", ValueEnum = FliProCamera.ExposureUnits_Enum.MICROS},
-                new ExposureUnitClass(){ValueString = "msec", ValueEnum = FliProCamera.ExposureUnits_Enum.MILLIS},
-                new ExposureUnitClass(){ValueString = "secs", ValueEnum = FliProCamera.ExposureUnits_Enum.SECS},
-                new ExposureUnitClass(){ValueString = "mins", ValueEnum = FliProCamera.ExposureUnits_Enum.MINS},
-                new ExposureUnitClass(){ValueString = "hrs", ValueEnum = FliProCamera.ExposureUnits_Enum.HRS},
+                new ExposureUnitClass(){ValueString = "usec", ValueEnum = FliProCamera.ExposureUnits_Enum.units_uSecs},
+                new ExposureUnitClass(){ValueString = "msec", ValueEnum = FliProCamera.ExposureUnits_Enum.units_mSecs},
+                new ExposureUnitClass(){ValueString = "secs", ValueEnum = FliProCamera.ExposureUnits_Enum.units_secs},
+                new ExposureUnitClass(){ValueString = "mins", ValueEnum = FliProCamera.ExposureUnits_Enum.units_mins},
+                new ExposureUnitClass(){ValueString = "hrs", ValueEnum = FliProCamera.ExposureUnits_Enum.units_hours},
             };
         }
 

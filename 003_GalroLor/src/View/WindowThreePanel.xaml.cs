@@ -125,13 +125,13 @@ namespace GalroLor.View
 
             // See if top and bottom contain the desired image type
             if (topVM.ImageType == DrataNo.FliFrame.FliImageType.LowGain ||
-                topVM.ImageType == DrataNo.FliFrame.FliImageType.CmosProcessedLowGain)
+                topVM.ImageType == DrataNo.FliFrame.FliImageType.LowGainDummy)
             {
                 SwitchTopAndMainImageButton_Click(null, null);
                 ret = topVM.ImageType;
             }
             else if (bottomVM.ImageType == DrataNo.FliFrame.FliImageType.LowGain ||
-                     bottomVM.ImageType == DrataNo.FliFrame.FliImageType.CmosProcessedLowGain)
+                     bottomVM.ImageType == DrataNo.FliFrame.FliImageType.LowGainDummy)
             {
                 SwitchBottomAndMainImageButton_Click(null, null);
                 ret = bottomVM.ImageType;
@@ -224,7 +224,7 @@ namespace GalroLor.View
                 // If the new target display vm imagetype is HighGain or processed HighGain then set its stats to 
                 // the display camera high gain stats.
                 if (targetVm.ImageType == DrataNo.FliFrame.FliImageType.HighGain ||
-                    targetVm.ImageType == DrataNo.FliFrame.FliImageType.CmosProcessedHighGain)
+                    targetVm.ImageType == DrataNo.FliFrame.FliImageType.HighGainDummy)
                 {
                     if (frame.HighGainImageStatistics != null)
                     {
@@ -238,7 +238,7 @@ namespace GalroLor.View
                 }
 
                 if (targetVm.ImageType == DrataNo.FliFrame.FliImageType.LowGain ||
-                    targetVm.ImageType == DrataNo.FliFrame.FliImageType.CmosProcessedLowGain)
+                    targetVm.ImageType == DrataNo.FliFrame.FliImageType.LowGainDummy)
                 {
                     if (frame.LowGainImageStatistics != null)
                     {
@@ -251,8 +251,8 @@ namespace GalroLor.View
                     }
                 }
 
-                if (targetVm.ImageType == DrataNo.FliFrame.FliImageType.MergeHighPriority ||
-                    targetVm.ImageType == DrataNo.FliFrame.FliImageType.MergeLowPriority)
+                if (targetVm.ImageType == DrataNo.FliFrame.FliImageType.Merged ||
+                    targetVm.ImageType == DrataNo.FliFrame.FliImageType.MergedDummy)
                 {
                     if (frame.MergedImageStatistics != null)
                     {
@@ -260,7 +260,7 @@ namespace GalroLor.View
                            fliProCameraManager.DisplayCamera.IsUseAbsoluteThresholdsChecked;
 
                         // Both merge priorities recalculate through MergeHighPriority.
-                        frame.RecalculateTransformArray(DrataNo.FliFrame.FliImageType.MergeHighPriority);
+                        frame.RecalculateTransformArray(DrataNo.FliFrame.FliImageType.Merged);
                     }
                 }
             }

@@ -98,7 +98,7 @@ namespace GalroLor.ViewModel
 
         // The _ImageType controls the live display image type.
         // We can not grab both images at the same time from the camera so we always have to pick one.
-        private FliFrame.FliImageType _ImageType = FliFrame.FliImageType.merged;
+        private FliFrame.FliImageType _ImageType = FliFrame.FliImageType.Merged;
 
         private Visibility _LineHistogramVisibility = Visibility.Collapsed;
         /// <summary>
@@ -1864,8 +1864,8 @@ namespace GalroLor.ViewModel
                 var camera = fliProCameraManager.DisplayCamera;
                 switch (ImageType)
                 {
-                    case FliFrame.FliImageType.highGain:
-                    case FliFrame.FliImageType.highGainDummy:
+                    case FliFrame.FliImageType.HighGain:
+                    case FliFrame.FliImageType.HighGainDummy:
                         // Active corrections take precedence over the results type in CameraModel,
                         // which in turn takes precedence over stacked and plain frames.
                         if (fliProCameraManager.ApplyFlatFieldCorrection)
@@ -1886,8 +1886,8 @@ namespace GalroLor.ViewModel
                             Title = IMAGE_TITLE_HIGH_GAIN + camera.GetGainValueFromMetadataIndex(camera.HighGainTable, metaData.HighGain).Name;
                         break;
 
-                    case FliFrame.FliImageType.lowGain:
-                    case FliFrame.FliImageType.lowGainDummy:
+                    case FliFrame.FliImageType.LowGain:
+                    case FliFrame.FliImageType.LowGainDummy:
                         string gainPrefix = IMAGE_TITLE_LOW_GAIN;
                         // For these device types, the name of the current camera mode replaces the
                         // low gain prefix.
@@ -1920,8 +1920,8 @@ namespace GalroLor.ViewModel
                             Title = gainPrefix + camera.GetGainValueFromMetadataIndex(camera.LowGainTable, metaData.LowGain).Name;
                         break;
 
-                    case FliFrame.FliImageType.merged:
-                    case FliFrame.FliImageType.mergedDummy:
+                    case FliFrame.FliImageType.Merged:
+                    case FliFrame.FliImageType.MergedDummy:
                         if (fliProCameraManager.ApplyFlatFieldCorrection)
                             Title = IMAGE_TITLE_MERGED + " - " + IMAGE_TITLE_FLAT_FIELD_CORRECTED;
                         else if (fliProCameraManager.SubtractReferenceFiles)
@@ -2012,8 +2012,8 @@ namespace GalroLor.ViewModel
                 var camera = fliProCameraManager.DisplayCamera;
                 switch (ImageType)
                 {
-                    case FliFrame.FliImageType.highGain:
-                    case FliFrame.FliImageType.highGainDummy:
+                    case FliFrame.FliImageType.HighGain:
+                    case FliFrame.FliImageType.HighGainDummy:
                         if (fliProCameraManager.ApplyFlatFieldCorrection)
                             Title = IMAGE_TITLE_HIGH_GAIN + IMAGE_TITLE_FLAT_FIELD_CORRECTED;
                         else if (fliProCameraManager.SubtractReferenceFiles)
@@ -2032,8 +2032,8 @@ namespace GalroLor.ViewModel
                             Title = IMAGE_TITLE_HIGH_GAIN + camera.GetGainValueFromMetadataIndex(camera.HighGainTable, metaData.HighGain).Name;
                         break;
 
-                    case FliFrame.FliImageType.lowGain:
-                    case FliFrame.FliImageType.lowGainDummy:
+                    case FliFrame.FliImageType.LowGain:
+                    case FliFrame.FliImageType.LowGainDummy:
                         string gainPrefix = IMAGE_TITLE_LOW_GAIN;
                         if (camera.DeviceType == FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_DC230_42.GetHashCode()
                             || camera.DeviceType == FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_DC230_84.GetHashCode()
@@ -2064,8 +2064,8 @@ namespace GalroLor.ViewModel
                             Title = gainPrefix + camera.GetGainValueFromMetadataIndex(camera.LowGainTable, metaData.LowGain).Name;
                         break;
 
-                    case FliFrame.FliImageType.merged:
-                    case FliFrame.FliImageType.mergedDummy:
+                    case FliFrame.FliImageType.Merged:
+                    case FliFrame.FliImageType.MergedDummy:
                         if (fliProCameraManager.ApplyFlatFieldCorrection)
                             Title = IMAGE_TITLE_MERGED + " - " + IMAGE_TITLE_FLAT_FIELD_CORRECTED;
                         else if (fliProCameraManager.SubtractReferenceFiles)

@@ -10,10 +10,10 @@ using System.Text.RegularExpressions;
 using CalteBex.Mvvm;
 using DrataNo;
 using DrataNo.FliPro;
-using CyroTec;
+using ZalneNia;
 using System.Runtime.CompilerServices;
 
-namespace FenvoZo.View
+namespace GalroLor.View
 {
     public partial class CameraControlPanel : ObservableUserControl
     {
@@ -58,12 +58,12 @@ namespace FenvoZo.View
                     // This is display text for the list. ValueEnum is the value passed to the
                     // camera.
                     ValueString = "Row Period",
-                    ValueEnum = FliProCamera.Resolution_Enum.RowPeriod
+                    ValueEnum = FliProCamera.Resolution_Enum.row_period
                 },
                 new Resolution() 
                 {
                     ValueString = "Clock Period",
-                    ValueEnum = FliProCamera.Resolution_Enum.ClockPeriod
+                    ValueEnum = FliProCamera.Resolution_Enum.clock_period
                 }
             };
         }

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 
-using CyroTec;
+using ZalneNia;
 
 using CalteBex.Mvvm;
 
@@ -13,7 +13,7 @@ using DrataNo;
 using DrataNo.LogicalDevice;
 using System.Threading;
 
-namespace FenvoZo.View
+namespace GalroLor.View
 {
     /// <summary>
     /// Interaction logic for FilePanel.xaml

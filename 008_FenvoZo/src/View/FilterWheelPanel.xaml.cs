@@ -5,7 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 
-using CyroTec;
+using ZalneNia;
 
 using CalteBex.Mvvm;
 
@@ -14,7 +14,7 @@ using DrataNo;
 using System.Text.RegularExpressions;
 using DrataNo.LogicalDevice;
 
-namespace FenvoZo.View
+namespace GalroLor.View
 {
 
     /// <summary>

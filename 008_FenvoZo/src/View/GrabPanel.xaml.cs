@@ -3,11 +3,11 @@ using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using CyroTec;
+using ZalneNia;
 using DrataNo;
 using DrataNo.FliPro;
 
-namespace FenvoZo.View
+namespace GalroLor.View
 {
     public partial class GrabPanel : CalteBex.Mvvm.ObservableUserControl
     {
@@ -266,7 +266,7 @@ namespace FenvoZo.View
         {
             get
             {
-                if ((fliProCameraManager.ActiveCamera.FrameCountType == FliFrameCount.FLI_FRAMECOUNT_MULTI_N_FRAMES || fliProCameraManager.ActiveCamera.FrameCountType == FliFrameCount.FLI_FRAMECOUNT_TDI_N_FRAMES)
+                if ((fliProCameraManager.ActiveCamera.FrameCountType == FliFrameCount.MULTIPLE || fliProCameraManager.ActiveCamera.FrameCountType == FliFrameCount.STREAM_MULTIPLE)
                     || fliProCameraManager.UseButtons)
                 {
                     return Visibility.Visible;
@@ -314,15 +314,15 @@ namespace FenvoZo.View
         /// </summary>
         private void BiasGrab_Click(object sender, RoutedEventArgs e)
         {
-            fliProCameraManager.ActiveCamera.FrameType = FliFrameType.FLI_FRAME_TYPE_DARK;
-            fliProCameraManager.ActiveCamera.FrameCountType = FliFrameCount.FLI_FRAMECOUNT_ONE_FRAME;
+            fliProCameraManager.ActiveCamera.FrameType = FliFrameType.DARK;
+            fliProCameraManager.ActiveCamera.FrameCountType = FliFrameCount.SINGLE;
             Grab_Click(sender, e);
         }
 
         private void ContinuousGrab_Click(object sender, RoutedEventArgs e)
         {
-            fliProCameraManager.ActiveCamera.FrameCountType = FliFrameCount.FLI_FRAMECOUNT_CONTINUOUS;
-            fliProCameraManager.ActiveCamera.FrameType = FliFrameType.FLI_FRAME_TYPE_NORMAL;
+            fliProCameraManager.ActiveCamera.FrameCountType = FliFrameCount.CONTINUOUS;
+            fliProCameraManager.ActiveCamera.FrameType = FliFrameType.NORMAL;
             Grab_Click(sender, e);
         }
 
@@ -371,8 +371,8 @@ namespace FenvoZo.View
 
         private void MultipleGrab_Click(object sender, RoutedEventArgs e)
         {
-            fliProCameraManager.ActiveCamera.FrameCountType = FliFrameCount.FLI_FRAMECOUNT_MULTI_N_FRAMES;
-            fliProCameraManager.ActiveCamera.FrameType = FliFrameType.FLI_FRAME_TYPE_NORMAL;
+            fliProCameraManager.ActiveCamera.FrameCountType = FliFrameCount.MULTIPLE;
+            fliProCameraManager.ActiveCamera.FrameType = FliFrameType.NORMAL;
             Grab_Click(sender, e);
         }
 
@@ -433,8 +433,8 @@ namespace FenvoZo.View
 
         private void SingleGrab_Click(object sender, RoutedEventArgs e)
         {
-            fliProCameraManager.ActiveCamera.FrameCountType = FliFrameCount.FLI_FRAMECOUNT_ONE_FRAME;
-            fliProCameraManager.ActiveCamera.FrameType = FliFrameType.FLI_FRAME_TYPE_NORMAL;
+            fliProCameraManager.ActiveCamera.FrameCountType = FliFrameCount.SINGLE;
+            fliProCameraManager.ActiveCamera.FrameType = FliFrameType.NORMAL;
             Grab_Click(sender, e);
         }
 

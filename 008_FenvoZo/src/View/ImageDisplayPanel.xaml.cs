@@ -1,10 +1,10 @@
 using System.Windows;
 using System.Windows.Controls;
 using DrataNo;
-using CyroTec;
+using ZalneNia;
 using CalteBex.Mvvm;
 
-namespace FenvoZo.View
+namespace GalroLor.View
 {
     public partial class ImageDisplayPanel : ObservableUserControl
     {

@@ -6,7 +6,7 @@ using System.Windows.Shapes;
 using System.Threading;
 using CalteBex.Mvvm;
 
-namespace FenvoZo.View
+namespace GalroLor.View
 {
     /// <summary>
     /// Interaction logic for PostProcessingPanel.xaml

@@ -7,7 +7,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using CalteBex.Mvvm;
 
-namespace FenvoZo.View
+namespace GalroLor.View
 {
     /// <summary>
     /// Interaction logic for SensorPanel.xaml
@@ -154,31 +154,31 @@ namespace FenvoZo.View
         private void Initialize()
         {
             BinningList = new List<Binning>(){   
-                        new Binning{ValueString = "1:1", ValueEnum = FliProSensorSettings.Binning_Enum.BINNING_1x1},
-                        new Binning{ValueString = "2:2", ValueEnum = FliProSensorSettings.Binning_Enum.BINNING_2x2},
-                        new Binning{ValueString = "2:4", ValueEnum = FliProSensorSettings.Binning_Enum.BINNING_2x4}};
+                        new Binning{ValueString = "1:1", ValueEnum = FliProSensorSettings.Binning_Enum.binning_1_1},
+                        new Binning{ValueString = "2:2", ValueEnum = FliProSensorSettings.Binning_Enum.binning_2_2},
+                        new Binning{ValueString = "2:4", ValueEnum = FliProSensorSettings.Binning_Enum.binning_2_4}};
 
             // The display texts are gain figures, not positions. The list order follows the enum
             // names, not the numeric size.
             GainList = new List<Gain>(){
-                new Gain {ValueString = "0.66", ValueEnum = FliProSensorSettings.Gain_Enum.GAIN_HIGH_1},
-                new Gain {ValueString = "1.85", ValueEnum = FliProSensorSettings.Gain_Enum.GAIN_LOW_1},
-                new Gain {ValueString = "2.49", ValueEnum = FliProSensorSettings.Gain_Enum.GAIN_2},
-                new Gain {ValueString = "3.68", ValueEnum = FliProSensorSettings.Gain_Enum.GAIN_3},
-                new Gain {ValueString = "1.29", ValueEnum = FliProSensorSettings.Gain_Enum.GAIN_4},
-                new Gain {ValueString = "3.70", ValueEnum = FliProSensorSettings.Gain_Enum.GAIN_5},
-                new Gain {ValueString = "4.95", ValueEnum = FliProSensorSettings.Gain_Enum.GAIN_6},
-                new Gain {ValueString = "7.25", ValueEnum = FliProSensorSettings.Gain_Enum.GAIN_7}};
+                new Gain {ValueString = "0.66", ValueEnum = FliProSensorSettings.Gain_Enum.gain_0_66},
+                new Gain {ValueString = "1.85", ValueEnum = FliProSensorSettings.Gain_Enum.gain_1_85},
+                new Gain {ValueString = "2.49", ValueEnum = FliProSensorSettings.Gain_Enum.gain_2_49},
+                new Gain {ValueString = "3.68", ValueEnum = FliProSensorSettings.Gain_Enum.gain_3_68},
+                new Gain {ValueString = "1.29", ValueEnum = FliProSensorSettings.Gain_Enum.gain_1_29},
+                new Gain {ValueString = "3.70", ValueEnum = FliProSensorSettings.Gain_Enum.gain_3_70},
+                new Gain {ValueString = "4.95", ValueEnum = FliProSensorSettings.Gain_Enum.gain_4_95},
+                new Gain {ValueString = "7.25", ValueEnum = FliProSensorSettings.Gain_Enum.gain_7_25}};
 
             ImageModeSourceList = new List<ImageModeSource>(){
-                        new ImageModeSource{ValueString = "Sensor", ValueEnum = DrataNo.FliPro.TESTIMAGEMODE.TEST_IMAGE_NONE},
-                        new ImageModeSource{ValueString = "Row Test Pattern", ValueEnum = DrataNo.FliPro.TESTIMAGEMODE.TEST_IMAGE_ROW},
-                        new ImageModeSource{ValueString = "Col Test Pattern", ValueEnum = DrataNo.FliPro.TESTIMAGEMODE.TEST_IMAGE_COL}
+                        new ImageModeSource{ValueString = "Sensor", ValueEnum = DrataNo.FliPro.TESTIMAGEMODE.OFF},
+                        new ImageModeSource{ValueString = "Row Test Pattern", ValueEnum = DrataNo.FliPro.TESTIMAGEMODE.ROW},
+                        new ImageModeSource{ValueString = "Col Test Pattern", ValueEnum = DrataNo.FliPro.TESTIMAGEMODE.COLUMN}
                     };
 
             PixelDepthList = new List<PixelDepth>(){
-                new PixelDepth{ValueString = "12", ValueEnum =FliProSensorSettings.Pixel_Depth.BITDEPTH_12},
-                new PixelDepth{ValueString = "10", ValueEnum = FliProSensorSettings.Pixel_Depth.BITDEPTH_10}};
+                new PixelDepth{ValueString = "12", ValueEnum =FliProSensorSettings.Pixel_Depth.pixelDepth_12},
+                new PixelDepth{ValueString = "10", ValueEnum = FliProSensorSettings.Pixel_Depth.pixelDepth_10}};
         }
         #endregion
 

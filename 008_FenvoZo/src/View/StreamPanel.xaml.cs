@@ -1,8 +1,8 @@
-namespace FenvoZo.View
+namespace GalroLor.View
 {
     using DrataNo;
     using CalteBex.Mvvm;
-    using CyroTec;
+    using ZalneNia;
     using System;
     using System.Windows;
     using System.Windows.Forms;

@@ -1,9 +1,9 @@
-namespace FenvoZo.View
+namespace GalroLor.View
 {
     using DrataNo;
     using DrataNo.FliPro;
     using CalteBex.Mvvm;
-    using CyroTec;
+    using ZalneNia;
     using System.Collections.ObjectModel;
     using System.Windows;
 
@@ -44,11 +44,11 @@ namespace FenvoZo.View
             // SelectedValue. The order of this list is the order in the dropdown.
             this.ExposureTriggersList = new ObservableCollection<ExposureTriggers>
             {
-                new ExposureTriggers { ValueString = "Internal", ValueEnum = FliTriggerMode.EXTERNAL_EXPOSURE_START },
-                new ExposureTriggers{ ValueString = "External High to Low", ValueEnum = FliTriggerMode.EXTERNAL_POSITIVE },
-                new ExposureTriggers{ ValueString = "External Low to High", ValueEnum = FliTriggerMode.EXTERNAL_NEGATIVE },
-                new ExposureTriggers{ ValueString = "External Control H to L", ValueEnum = FliTriggerMode.EXTERNAL_START_AND_STOP },
-                new ExposureTriggers{ ValueString = "External Control L to H", ValueEnum = FliTriggerMode.EXTERNAL_RISING_FALLING }
+                new ExposureTriggers { ValueString = "Internal", ValueEnum = FliTriggerMode.INTERNAL },
+                new ExposureTriggers{ ValueString = "External High to Low", ValueEnum = FliTriggerMode.EXTERNAL_LOW },
+                new ExposureTriggers{ ValueString = "External Low to High", ValueEnum = FliTriggerMode.EXTERNAL_HIGH },
+                new ExposureTriggers{ ValueString = "External Control H to L", ValueEnum = FliTriggerMode.EXTERNAL_CONTROL_LOW },
+                new ExposureTriggers{ ValueString = "External Control L to H", ValueEnum = FliTriggerMode.EXTERNAL_CONTROL_HIGH }
             };
         }
 

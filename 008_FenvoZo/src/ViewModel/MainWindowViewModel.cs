@@ -2,13 +2,13 @@ using System.ComponentModel;
 using System.Windows;
 using System;
 
-using CyroTec;
+using ZalneNia;
 using CalteBex.Mvvm;
 using DrataNo;
 using DrataNo.FliPro;
 using System.Windows.Media;
 
-namespace FenvoZo.ViewModel
+namespace GalroLor.ViewModel
 {
     public class MainWindowViewModel : ObservableProperties
     {
@@ -102,7 +102,7 @@ namespace FenvoZo.ViewModel
             }
         }
 
-        public CyroTec.ControlPanelViewModel.ImageAnalysisEnum 
+        public ZalneNia.ControlPanelViewModel.ImageAnalysisEnum 
                             ImageAnalysisValue
         {
             // Throws a NullReferenceException if it is read before SetControlPanelDataContext,
@@ -440,7 +440,7 @@ namespace FenvoZo.ViewModel
             // Reads ActiveCamera, while the region methods write to DisplayCamera. Throws if there
             // is no active camera.
             return fliProCameraManager.ActiveCamera.FrameCountType == 
-                   FliFrameCount.FliFrameOne;
+                   FliFrameCount.SINGLE;
         }
 
         #endregion
