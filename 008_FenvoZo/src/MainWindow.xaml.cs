@@ -52,6 +52,7 @@ namespace GalroLor
 
 		private FliFrame currentFrame = null;
 		private FliProCameraManager fliProCameraManager;
+		private FileWriteDialog fileWriteDialog = null;
 
 		public MainWindow()
 		{
@@ -111,6 +112,11 @@ namespace GalroLor
 
 					WindowWithOnePanel.SetImagePanelViewModel(ipvm1, ipvm2, ipvm3);
 					WindowWithThreePanel.SetImagePanelViewModel(ipvm1, ipvm2, ipvm3);
+					ControlPanelUserControl.DataAnalysisPanelUserControl.SetImagePanelViewModel(ipvm1, ipvm2, ipvm3);
+
+					ControlPanelUserControl.SetThumbnailCaptureDataContext(new ThumbnailCapturePanelViewModel());
+					ControlPanelUserControl.SetToolSettingsDataContext(new ToolSettingsPanelViewModel());
+					ControlPanelUserControl.SetVideoCaptureDataContext(new VideoCapturePanelViewModel());
 
 					// initialize image panel
 
@@ -159,7 +165,7 @@ namespace GalroLor
 					cpvm.HistogramSettingsAction += NotifyHistogramSettingsActionProc;
 					cpvm.ImageDummyDataAction += NotifyImageDummyDataActionProc;
 					cpvm.MergedImageSettingsAction += NotifyMergedImageSettingsAction;
-					fliProCameraManager.NewActiveCameraAction += NotifyNewActiveCameraActionProc;
+					fliProCameraManager.NewActiveCameraActionPrimary += NotifyNewActiveCameraActionProc;
 					fliProCameraManager.SettingsAction += NotifySettingsActionProc;
 
 					fliProCameraManager.ActiveCamera.ADUsPerElectronChangeAction += cpvm.NotifyADUsPerElectronChangeActionProc;
@@ -180,6 +186,8 @@ namespace GalroLor
 
 					FrameQueue.FrameQueueAction += NotifyFrameQueueActionProc;
 					fliProCameraManager.ActiveCameraAction += NotifyActiveCameraActionProc;
+					fliProCameraManager.ActiveBackgroundWriteFileAction += NotifyActiveBackgroundWriteFileActionProc;
+					fliProCameraManager.FinishDialogAction += NotifyFinishDialogActionProc;
 
 					InitializeContentsMenu();
 				}
@@ -353,6 +361,39 @@ namespace GalroLor
 		}
 
 		/// <summary>
+		/// The file-write dialog shows the progress while the display camera writes its frames in
+		/// the background, and closes when no file is left to write.
+		/// </summary>
+		private void NotifyActiveBackgroundWriteFileActionProc(object sender, FliProCameraManager.ActiveBackgroundWriteFileEventArgs e)
+		{
+			if (e.IsComplete)
+			{
+				fileWriteDialog?.Close();
+			}
+			else if (fileWriteDialog == null)
+			{
+				fileWriteDialog = new FileWriteDialog();
+				fileWriteDialog.Owner = this;
+				fileWriteDialog.Closed += (s, a) => fileWriteDialog = null;
+				fileWriteDialog.Show();
+			}
+		}
+
+		/// <summary>
+		/// A routine that has written its result file raises this on its own thread; the dialog
+		/// that offers to open the file is shown on the window's thread.
+		/// </summary>
+		private void NotifyFinishDialogActionProc(object sender, FliProCameraManager.FinishDialogEventArgs e)
+		{
+			Dispatcher.BeginInvoke(new Action(() =>
+			{
+				FinishDialog finishDialog = new FinishDialog();
+				finishDialog.Owner = this;
+				finishDialog.ShowDialog();
+			}));
+		}
+
+		/// <summary>
 		/// Runs for each frame taken off the queue. A null frame marks the end of the queue, so
 		/// only the progress bar is finished.
 		/// </summary>
@@ -410,7 +451,7 @@ namespace GalroLor
 			// Clearing the analysis mode removes the region rectangles. Any other mode selects the
 			// first window-layout option, because the analysis value is passed only to
 			// WindowWithOnePanel.
-			if (cpvm.ImageAnalysisValue == ControlPanelViewModel.ImageAnalysisEnum.NoAnalysis)
+			if (cpvm.ImageAnalysisValue == ControlPanelViewModel.ImageAnalysisEnum.None)
 			{
 				ipvm1.ClearHistogramRectangle();
 				ipvm2.ClearHistogramRectangle();
@@ -869,16 +910,20 @@ namespace GalroLor
 			AboutDialog aboutView = new AboutDialog();
 			String firmwareVersion = String.Empty;
 			String fpgaVersion = String.Empty;
-			String engineeringBuildVersion = String.Empty;
+			String controllerVersion = String.Empty;
+			String hostHardwareVersion = String.Empty;
 
 
 			Version v = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
 			aboutView.advm.ToolVersion = fliProCameraManager.GetGalroLorVersion();
 			var v2 = System.Reflection.Assembly.GetExecutingAssembly().GetName().ToString();
 			aboutView.advm.LibFliProVersion = fliProCameraManager.GetAPIVersion();
-			fliProCameraManager.GetDeviceVersion(ref firmwareVersion, ref fpgaVersion, ref engineeringBuildVersion);
+			fliProCameraManager.GetDeviceVersion(ref firmwareVersion, ref fpgaVersion, ref controllerVersion, ref hostHardwareVersion);
+			aboutView.advm.CameraModel = fliProCameraManager.GetFliProCameraModel(fliProCameraManager.ActiveCamera.DeviceType);
 			aboutView.advm.FirmwareVersion = firmwareVersion;
 			aboutView.advm.FPGAVersion = fpgaVersion;
+			aboutView.advm.ControllerVersion = controllerVersion;
+			aboutView.advm.SetHardwareVersion(hostHardwareVersion);
 			aboutView.ShowDialog();
 		}
 
@@ -901,6 +946,19 @@ namespace GalroLor
 			}
 
 			fliProCameraManager.RemoveCamera(cameraItem);
+		}
+
+		/// <summary>
+		/// A camera picked in the list becomes the manager's active camera. The list follows
+		/// ActiveIndex one way, so a change made by the manager comes back here with the same index
+		/// and does nothing; an empty selection (-1) is ignored.
+		/// </summary>
+		private void cbxCameraList_SelectionChanged(object sender, SelectionChangedEventArgs e)
+		{
+			if (cbxCameraList.SelectedIndex >= 0 && cbxCameraList.SelectedIndex != fliProCameraManager.ActiveIndex)
+			{
+				fliProCameraManager.ActiveIndex = cbxCameraList.SelectedIndex;
+			}
 		}
 
 		private ComboBoxItem cbxCameraItem = null;

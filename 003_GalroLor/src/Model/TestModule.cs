@@ -1,6 +1,6 @@
 using DrataNo;
 using System;
-using DrataNo.FliPro;
+using static DrataNo.FliPro;
 using ZalneNia;
 using GalroLor.ViewModel;
 using System.Drawing;

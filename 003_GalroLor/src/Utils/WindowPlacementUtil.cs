@@ -25,6 +25,30 @@ namespace GalroLor.Utils
     }
 
     /// <summary>
+    /// The Win32 POINT of WINDOWPLACEMENT.
+    /// </summary>
+    [Serializable]
+    [StructLayout(LayoutKind.Sequential)]
+    public struct POINT
+    {
+        public int X;
+        public int Y;
+    }
+
+    /// <summary>
+    /// The Win32 RECT of WINDOWPLACEMENT.
+    /// </summary>
+    [Serializable]
+    [StructLayout(LayoutKind.Sequential)]
+    public struct RECT
+    {
+        public int Left;
+        public int Top;
+        public int Right;
+        public int Bottom;
+    }
+
+    /// <summary>
     /// Helps persisting the size and state of a window across application runs.
     /// </summary>
     public static class WindowPlacementUtil

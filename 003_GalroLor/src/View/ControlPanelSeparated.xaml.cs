@@ -91,14 +91,11 @@ namespace GalroLor.View
                         Grid.SetColumn(border, 0);
                         Grid testGrid = new Grid();
 
-                        // The same RowDefinition instance is added twice. WPF lets a definition
-                        // belong to only one collection once, so the second Add throws. That
-                        // exception is raised inside Dispatcher.Invoke, so it surfaces on this
-                        // thread and is silently caught.
+                        // Row 0 holds the title band, row 1 the tester panel.
                         RowDefinition rowDefinition = new RowDefinition();
                         rowDefinition.Height = GridLength.Auto;
                         testGrid.RowDefinitions.Add(rowDefinition);
-                        testGrid.RowDefinitions.Add(rowDefinition);
+                        testGrid.RowDefinitions.Add(new RowDefinition() { Height = GridLength.Auto });
 
                         // Rectangle (Draw Shape)
                         Rectangle testRect1 = new Rectangle();

@@ -105,7 +105,7 @@ namespace GalroLor.View
 
             // The controller wraps the camera that is active at construction time.
             // NotifyNewActiveCameraActionProc rebuilds it when the active camera changes.
-            this.DataContext = new CameraController<FliProCamera, ExposurePanel>(fliProCameraManager.ActiveCamera, this);
+            this.DataContext = new { Camera = fliProCameraManager.ActiveCamera, This = this };
 
             Initialize();
 
@@ -192,7 +192,7 @@ namespace GalroLor.View
             // Setting DataContext to null first forces the bindings to re-evaluate against the new
             // camera, so the combobox selections refresh.
             this.DataContext = null;  // Need this to update combobox selection. 
-            this.DataContext = new CameraController<FliProCamera, ExposurePanel>(fliProCameraManager.ActiveCamera, this);
+            this.DataContext = new { Camera = fliProCameraManager.ActiveCamera, This = this };
 
         }
         #endregion

@@ -31,7 +31,7 @@ namespace GalroLor.View
         {
             // Opens the file with its shell association. An empty, missing or unassociated file
             // name makes Process.Start throw, and the dialog then stays open.
-            System.Diagnostics.Process.Start(fliProCameraManager.FinishDialogFilename);
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(fliProCameraManager.FinishDialogFilename) { UseShellExecute = true });
 
             Close();
         }

@@ -619,7 +619,7 @@ namespace GalroLor.View
                         FrameRegionDefinitionFile);
 
                     // Update the saved settings.
-                    fliProCameraManager.UpdateToolSettings(saveNow: true);
+                    fliProCameraManager.UpdateToolSettings(true);
 
                     // Update the tool tip.
                     OnPropertyChanged("RegionInputFilePathTextBoxToolTip");

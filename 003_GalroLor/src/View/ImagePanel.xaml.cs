@@ -6,6 +6,7 @@ using System.Windows.Media;
 using SharpDX.Direct2D1;
 using SharpDX.Direct3D;
 using SharpDX.Mathematics.Interop;
+using FeatureLevel = SharpDX.Direct3D.FeatureLevel;
 using GalroLor.ViewModel;
 using DrataNo;
 
@@ -84,7 +85,7 @@ namespace GalroLor.View
             InitializeComponent();
             // ipvm is still null here; the wrapper is rebuilt with the real view model in
             // SetImagePanelViewModel.
-            DataContext = new ImagePanelUserControlViewModel<ImagePanelViewModel, ImagePanel>(ipvm, this);
+            DataContext = new { Vm = ipvm, This = this };
             ClearColor = Colors.Transparent;
             Loaded += OnLoaded;
             // Mouse wheel inside GrapPanel to zoom in and out
@@ -119,7 +120,7 @@ namespace GalroLor.View
 		public void SetImagePanelViewModel(ImagePanelViewModel vm)
         {
             ipvm = vm;
-            DataContext = new ImagePanelUserControlViewModel<ImagePanelViewModel, ImagePanel>(ipvm, this);
+            DataContext = new { Vm = ipvm, This = this };
             ipvm.ZoomAction += NotifyZoomAction;
             ipvm.FillBitmapAction += NotifyFillBitmapAction;
             Initialize += ipvm.InitializeD3Image;

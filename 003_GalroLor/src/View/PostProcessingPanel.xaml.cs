@@ -143,10 +143,6 @@ namespace GalroLor.View
             }
         }
 
-        private void NotifyVisibilityChangeActionProc(object sender, EventArgs e)
-        {
-        }
-
         /// <summary>
         /// Only becoming visible triggers the delayed notification; hiding does nothing.
         /// </summary>

@@ -160,7 +160,7 @@ namespace GalroLor.View
                     mainVM.LineHistogramVisibility = Visibility.Collapsed;
                     mainVM.SingleLineHistogramVisibility = Visibility.Collapsed;
                     break;
-                case ControlPanelViewModel.ImageAnalysisEnum.Profile:
+                case ControlPanelViewModel.ImageAnalysisEnum.ColumnAndRowProfile:
                     hpvmSingle.TitleText = "Row Profile";
                     pnlSingleHistogram.Visibility = Visibility.Visible;
                     TopRowDefinition.MinHeight = 180;
@@ -188,7 +188,7 @@ namespace GalroLor.View
                     mainVM.ClearHistogramRectangle(false);
 
                     break;
-                case ControlPanelViewModel.ImageAnalysisEnum.ProfileRegionRowSum:
+                case ControlPanelViewModel.ImageAnalysisEnum.RegionProfile:
                     hpvmSingle.TitleText = "Region Row Average Profile";
                     pnlSingleHistogram.Visibility = Visibility.Visible;
                     TopRowDefinition.MinHeight = 180;
@@ -207,7 +207,7 @@ namespace GalroLor.View
 
                     mainVM.ShowHistogramRectangle();
                     break;
-                case ControlPanelViewModel.ImageAnalysisEnum.ProfileSingle:
+                case ControlPanelViewModel.ImageAnalysisEnum.SingleLineProfile:
                     pnlSingleHistogram.Visibility = Visibility.Collapsed;
                     TopRowDefinition.MinHeight = 0;
                     TopRowDefinition.Height = new System.Windows.GridLength(0);
@@ -231,7 +231,7 @@ namespace GalroLor.View
                     mainVM.ClearHistogramRectangle(false);
                     break;
 
-                case ControlPanelViewModel.ImageAnalysisEnum.Histogram:
+                case ControlPanelViewModel.ImageAnalysisEnum.ColumnAndRowHistogram:
                     hpvmSingle.TitleText = "Row Histogram";
                     pnlSingleHistogram.Visibility = Visibility.Visible;
                     TopRowDefinition.MinHeight = 180;
@@ -254,7 +254,7 @@ namespace GalroLor.View
                     bottomVM.ClearHistogramRectangle(false);
                     mainVM.ClearHistogramRectangle(false);
                     break;
-                case ControlPanelViewModel.ImageAnalysisEnum.HistogramRegionRowSum:
+                case ControlPanelViewModel.ImageAnalysisEnum.RegionHistogram:
                     hpvmSingle.TitleText = "Region Row Average Histogram";
                     pnlSingleHistogram.Visibility = Visibility.Visible;
                     TopRowDefinition.MinHeight = 180;
@@ -273,7 +273,7 @@ namespace GalroLor.View
 
                     mainVM.ShowHistogramRectangle();
                     break;
-                case ControlPanelViewModel.ImageAnalysisEnum.HistogramSingle:
+                case ControlPanelViewModel.ImageAnalysisEnum.SingleLineHistogram:
                     pnlSingleHistogram.Visibility = Visibility.Collapsed;
                     TopRowDefinition.MinHeight = 0;
                     TopRowDefinition.Height = new System.Windows.GridLength(0);

@@ -1,6 +1,6 @@
 using ZalneNia;
 using DrataNo;
-using DrataNo.FliPro;
+using static DrataNo.FliPro;
 using CalteBex.Mvvm;
 using GalroLor.View;
 using SharpDX;
@@ -16,6 +16,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using System.Windows.Threading;
+using Border = System.Windows.Controls.Border;
 using Color = System.Windows.Media.Color;
 using Image = System.Windows.Controls.Image;
 using Matrix = System.Windows.Media.Matrix;
@@ -544,15 +545,15 @@ namespace GalroLor.ViewModel
                             rec.Visibility = Visibility.Visible;
                         }
                         break;
-                    case ControlPanelViewModel.ImageAnalysisEnum.ProfileColumnRow:
-                    case ControlPanelViewModel.ImageAnalysisEnum.HistogramColumnRow:
+                    case ControlPanelViewModel.ImageAnalysisEnum.ColumnAndRowProfile:
+                    case ControlPanelViewModel.ImageAnalysisEnum.ColumnAndRowHistogram:
                         ShowColumnRowHistogram();
                         SetColumnRowHistogramPoint((System.Windows.Controls.Image)sender, startHistogramRect);
                         SetHistogramColumnRow(startHistogram);
                         ActiveColumnRowCapture = true;
                         break;
-                    case ControlPanelViewModel.ImageAnalysisEnum.ProfileRegion:
-                    case ControlPanelViewModel.ImageAnalysisEnum.HistogramColumnRowRegion:
+                    case ControlPanelViewModel.ImageAnalysisEnum.RegionProfile:
+                    case ControlPanelViewModel.ImageAnalysisEnum.RegionHistogram:
                         ActiveRegionCapture = true;
                         foreach (var rec in histoRectangleList)
                         {
@@ -564,8 +565,8 @@ namespace GalroLor.ViewModel
                         }
                         mwvm.HistogramDefinedInImage(pImg, pImg, 0, 0, false);
                         break;
-                    case ControlPanelViewModel.ImageAnalysisEnum.ProfileSingle:
-                    case ControlPanelViewModel.ImageAnalysisEnum.HistogramSingle:
+                    case ControlPanelViewModel.ImageAnalysisEnum.SingleLineProfile:
+                    case ControlPanelViewModel.ImageAnalysisEnum.SingleLineHistogram:
                         ShowSingleHistogram();
                         SetSingleHistogramPoint((System.Windows.Controls.Image)sender, startHistogramRect, true);
                         // For a new line, the start point is copied from the end point that was
@@ -797,19 +798,19 @@ namespace GalroLor.ViewModel
                             SetHistogramRectangle(pt, ptImage, true);
                             break;
 
-                        case ControlPanelViewModel.ImageAnalysisEnum.ProfileColumnRow:
-                        case ControlPanelViewModel.ImageAnalysisEnum.HistogramColumnRow:
+                        case ControlPanelViewModel.ImageAnalysisEnum.ColumnAndRowProfile:
+                        case ControlPanelViewModel.ImageAnalysisEnum.ColumnAndRowHistogram:
                             SetColumnRowHistogramPoint((Image)sender, pt);
                             SetHistogramColumnRow(ptImage);
                             break;
 
-                        case ControlPanelViewModel.ImageAnalysisEnum.ProfileRegion:
-                        case ControlPanelViewModel.ImageAnalysisEnum.HistogramColumnRowRegion:
+                        case ControlPanelViewModel.ImageAnalysisEnum.RegionProfile:
+                        case ControlPanelViewModel.ImageAnalysisEnum.RegionHistogram:
                             SetHistogramRectangle(pt, ptImage, true);
                             break;
 
-                        case ControlPanelViewModel.ImageAnalysisEnum.ProfileSingle:
-                        case ControlPanelViewModel.ImageAnalysisEnum.HistogramSingle:
+                        case ControlPanelViewModel.ImageAnalysisEnum.SingleLineProfile:
+                        case ControlPanelViewModel.ImageAnalysisEnum.SingleLineHistogram:
                             SetSingleHistogramPoint((Image)sender, pt, false);
                             SetHistogramSingle(ptImage);
                             break;
@@ -895,19 +896,19 @@ namespace GalroLor.ViewModel
                     SetHistogramRectangle(pt, pImg, true);
                     break;
 
-                case ControlPanelViewModel.ImageAnalysisEnum.ProfileColumnRow:
-                case ControlPanelViewModel.ImageAnalysisEnum.HistogramColumnRow:
+                case ControlPanelViewModel.ImageAnalysisEnum.ColumnAndRowProfile:
+                case ControlPanelViewModel.ImageAnalysisEnum.ColumnAndRowHistogram:
                     SetColumnRowHistogramPoint((System.Windows.Controls.Image)image, pt);
                     SetHistogramColumnRow(pImg);
                     break;
 
-                case ControlPanelViewModel.ImageAnalysisEnum.ProfileRegion:
-                case ControlPanelViewModel.ImageAnalysisEnum.HistogramColumnRowRegion:
+                case ControlPanelViewModel.ImageAnalysisEnum.RegionProfile:
+                case ControlPanelViewModel.ImageAnalysisEnum.RegionHistogram:
                     SetHistogramRectangle(pt, pImg, true);
                     break;
 
-                case ControlPanelViewModel.ImageAnalysisEnum.ProfileSingle:
-                case ControlPanelViewModel.ImageAnalysisEnum.HistogramSingle:
+                case ControlPanelViewModel.ImageAnalysisEnum.SingleLineProfile:
+                case ControlPanelViewModel.ImageAnalysisEnum.SingleLineHistogram:
                     SetSingleHistogramPoint((System.Windows.Controls.Image)image, pt, false);
                     SetHistogramSingle(pImg);
                     break;
@@ -1381,7 +1382,7 @@ namespace GalroLor.ViewModel
 
                 if (currentFrame != null && mwvm.ImageAnalysisValue == ControlPanelViewModel.ImageAnalysisEnum.Histogram)
                 {
-                    mwvm.HistogramDefinedInImage(new Point(0, 0), new Point(0, 0), 0, 0, histogramDefined, true, mouseClick);
+                    mwvm.HistogramDefinedInImage(new Point(0, 0), new Point(0, 0), 0, 0, histogramDefined, true);
                 }
             }
         }
@@ -2497,7 +2498,7 @@ namespace GalroLor.ViewModel
         public void SetHistogramColumnRow()
         {
             Point p = new Point(ColumnHistogramAbsoluteXValue, RowHistogramAbsoluteYValue);
-            if (mwvm.ImageAnalysisValue == ControlPanelViewModel.ImageAnalysisEnum.HistogramColumnRow)
+            if (mwvm.ImageAnalysisValue == ControlPanelViewModel.ImageAnalysisEnum.ColumnAndRowHistogram)
             {
                 mwvm.HistogramColumnRowDefinedInImage(p);
                 return;
@@ -2521,7 +2522,7 @@ namespace GalroLor.ViewModel
                 ptImage.Y = currentFrame.FrameAreaWH.UL.Y + p.Y * this.ImageHeight / image.ActualHeight;
                 ColumnHistogramAbsoluteXValue = Convert.ToInt32(Math.Floor(ptImage.X));
                 RowHistogramAbsoluteYValue = Convert.ToInt32(Math.Floor(ptImage.Y));
-                if (mwvm.ImageAnalysisValue == ControlPanelViewModel.ImageAnalysisEnum.HistogramColumnRow)
+                if (mwvm.ImageAnalysisValue == ControlPanelViewModel.ImageAnalysisEnum.ColumnAndRowHistogram)
                     mwvm.HistogramColumnRowDefinedInImage(ptImage);
                 else
                     mwvm.ProfileColumnRowDefinedInImage(ptImage);
@@ -2624,17 +2625,17 @@ namespace GalroLor.ViewModel
                     brImg.Y += currentFrame.FrameAreaWH.UL.Y;
                 }
                 mwvm.HistogramDefinedInImage(tlImg, brImg, brImg.X - tlImg.X, brImg.Y - tlImg.Y, analyze);
-                if (mwvm.ImageAnalysisValue == ControlPanelViewModel.ImageAnalysisEnum.HistogramColumnRowRegion)
+                if (mwvm.ImageAnalysisValue == ControlPanelViewModel.ImageAnalysisEnum.RegionHistogram)
                     mwvm.HistogramColumnRowRegionDefinedInImage(tlImg, brImg, brImg.X - tlImg.X, brImg.Y - tlImg.Y, analyze);
-                else if (mwvm.ImageAnalysisValue == ControlPanelViewModel.ImageAnalysisEnum.ProfileRegion)
+                else if (mwvm.ImageAnalysisValue == ControlPanelViewModel.ImageAnalysisEnum.RegionProfile)
                     mwvm.ProfileColumnRowRegionDefinedInImage(tlImg, brImg, brImg.X - tlImg.X, brImg.Y - tlImg.Y, analyze);
             }
             else
             {
                 mwvm.HistogramDefinedInImage(brImg, tlImg, tlImg.X - brImg.X, tlImg.Y - brImg.Y, analyze);
-                if (mwvm.ImageAnalysisValue == ControlPanelViewModel.ImageAnalysisEnum.HistogramColumnRowRegion)
+                if (mwvm.ImageAnalysisValue == ControlPanelViewModel.ImageAnalysisEnum.RegionHistogram)
                     mwvm.HistogramColumnRowRegionDefinedInImage(brImg, tlImg, tlImg.X - brImg.X, tlImg.Y - brImg.Y, analyze);
-                else if (mwvm.ImageAnalysisValue == ControlPanelViewModel.ImageAnalysisEnum.ProfileRegion)
+                else if (mwvm.ImageAnalysisValue == ControlPanelViewModel.ImageAnalysisEnum.RegionProfile)
                     mwvm.ProfileColumnRowRegionDefinedInImage(brImg, tlImg, tlImg.X - brImg.X, tlImg.Y - brImg.Y, analyze);
             }
         }
@@ -2701,9 +2702,9 @@ namespace GalroLor.ViewModel
             }
 
             mwvm.HistogramDefinedInImage(tl, br, br.X - tl.X, br.Y - tl.Y, analyze);
-            if (mwvm.ImageAnalysisValue == ControlPanelViewModel.ImageAnalysisEnum.HistogramColumnRowRegion)
+            if (mwvm.ImageAnalysisValue == ControlPanelViewModel.ImageAnalysisEnum.RegionHistogram)
                 mwvm.HistogramColumnRowRegionDefinedInImage(tl, br, br.X - tl.X, br.Y - tl.Y, analyze);
-            else if (mwvm.ImageAnalysisValue == ControlPanelViewModel.ImageAnalysisEnum.ProfileRegion)
+            else if (mwvm.ImageAnalysisValue == ControlPanelViewModel.ImageAnalysisEnum.RegionProfile)
                 mwvm.ProfileColumnRowRegionDefinedInImage(tl, br, br.X - tl.X, br.Y - tl.Y, analyze);
         }
 
@@ -2732,7 +2733,7 @@ namespace GalroLor.ViewModel
                     if (brImg.X > tlImg.X)
                     {
                         mwvm.HistogramDefinedInImage(tlImg, brImg, brImg.X - tlImg.X, brImg.Y - tlImg.Y, analyze);
-                        if (mwvm.ImageAnalysisValue == ControlPanelViewModel.ImageAnalysisEnum.HistogramColumnRowRegion)
+                        if (mwvm.ImageAnalysisValue == ControlPanelViewModel.ImageAnalysisEnum.RegionHistogram)
                             mwvm.HistogramColumnRowRegionDefinedInImage(tlImg, brImg, brImg.X - tlImg.X, brImg.Y - tlImg.Y, analyze);
                         else
                             mwvm.ProfileColumnRowRegionDefinedInImage(tlImg, brImg, brImg.X - tlImg.X, brImg.Y - tlImg.Y, analyze);
@@ -2743,7 +2744,7 @@ namespace GalroLor.ViewModel
                         {
                             mwvm.HistogramDefinedInImage(brImg, tlImg, tlImg.X - brImg.X, tlImg.Y - brImg.Y, analyze);
                         }
-                        else if (mwvm.ImageAnalysisValue == ControlPanelViewModel.ImageAnalysisEnum.HistogramColumnRowRegion)
+                        else if (mwvm.ImageAnalysisValue == ControlPanelViewModel.ImageAnalysisEnum.RegionHistogram)
                             mwvm.HistogramColumnRowRegionDefinedInImage(brImg, tlImg, tlImg.X - brImg.X, tlImg.Y - brImg.Y, analyze);
                         else
                             mwvm.ProfileColumnRowRegionDefinedInImage(brImg, tlImg, tlImg.X - brImg.X, tlImg.Y - brImg.Y, analyze);
@@ -2756,7 +2757,7 @@ namespace GalroLor.ViewModel
         {
             Point startHist = new Point(SingleHistogramAbsoluteValueX1, SingleHistogramAbsoluteValueY1);
             Point endHist = new Point(SingleHistogramAbsoluteValueX2, SingleHistogramAbsoluteValueY2);
-            if (mwvm.ImageAnalysisValue == ControlPanelViewModel.ImageAnalysisEnum.HistogramSingle)
+            if (mwvm.ImageAnalysisValue == ControlPanelViewModel.ImageAnalysisEnum.SingleLineHistogram)
             {
                 mwvm.HistogramSingleDefinedInImage(startHist, endHist);
                 return;
@@ -2790,7 +2791,7 @@ namespace GalroLor.ViewModel
                 SingleHistogramAbsoluteValueX2 = Convert.ToInt32(Math.Floor(brImg.X));
                 SingleHistogramAbsoluteValueY2 = Convert.ToInt32(Math.Floor(brImg.Y));
 
-                if (mwvm.ImageAnalysisValue == ControlPanelViewModel.ImageAnalysisEnum.HistogramSingle)
+                if (mwvm.ImageAnalysisValue == ControlPanelViewModel.ImageAnalysisEnum.SingleLineHistogram)
                     mwvm.HistogramSingleDefinedInImage(tlImg, brImg);
                 else
                     mwvm.ProfileSingleDefinedInImage(tlImg, brImg);

@@ -9,7 +9,7 @@ using System.Windows.Input;
 using System.Text.RegularExpressions;
 using CalteBex.Mvvm;
 using DrataNo;
-using DrataNo.FliPro;
+using static DrataNo.FliPro;
 using ZalneNia;
 using System.Runtime.CompilerServices;
 
@@ -41,8 +41,8 @@ namespace GalroLor.View
             // Removing the handler before adding it means this control holds at most one
             // subscription on the singleton manager, even if this code runs more than once for the
             // same instance.
-            fliProCameraManager.NewActiveCameraAction -= NotifyNewActiveCameraActionProc;
-            fliProCameraManager.NewActiveCameraAction += NotifyNewActiveCameraActionProc;
+            fliProCameraManager.NewActiveCameraActionPrimary -= NotifyNewActiveCameraActionProc;
+            fliProCameraManager.NewActiveCameraActionPrimary += NotifyNewActiveCameraActionProc;
 
         }
         #endregion Constructor(s)

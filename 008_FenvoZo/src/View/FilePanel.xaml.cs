@@ -51,8 +51,8 @@ namespace GalroLor.View
 
             // Removing the handler before adding it means this handler is attached at most once
             // for this instance.
-            fliProCameraManager.NewActiveCameraAction -= NotifyNewActiveCameraActionProc;
-            fliProCameraManager.NewActiveCameraAction += NotifyNewActiveCameraActionProc;
+            fliProCameraManager.NewActiveCameraActionPrimary -= NotifyNewActiveCameraActionProc;
+            fliProCameraManager.NewActiveCameraActionPrimary += NotifyNewActiveCameraActionProc;
 
             // Each time the panel becomes visible, NotifyVisibleChangedProc moves focus to the
             // path box.

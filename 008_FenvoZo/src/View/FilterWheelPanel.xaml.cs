@@ -53,8 +53,8 @@ namespace GalroLor.View
 
             // Removing the handler before adding it means this handler is attached at most once
             // for this instance.
-            fliProCameraManager.NewActiveCameraAction -= NotifyNewActiveCameraActionProc;
-            fliProCameraManager.NewActiveCameraAction += NotifyNewActiveCameraActionProc;
+            fliProCameraManager.NewActiveCameraActionPrimary -= NotifyNewActiveCameraActionProc;
+            fliProCameraManager.NewActiveCameraActionPrimary += NotifyNewActiveCameraActionProc;
         }
 
         #endregion Constructors

@@ -5,7 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using ZalneNia;
 using DrataNo;
-using DrataNo.FliPro;
+using static DrataNo.FliPro;
 
 namespace GalroLor.View
 {
@@ -49,8 +49,8 @@ namespace GalroLor.View
             };
 
             // Register for new active camera
-            fliProCameraManager.NewActiveCameraAction -= NotifyNewActiveCameraActionProc;
-            fliProCameraManager.NewActiveCameraAction += NotifyNewActiveCameraActionProc;
+            fliProCameraManager.NewActiveCameraActionPrimary -= NotifyNewActiveCameraActionProc;
+            fliProCameraManager.NewActiveCameraActionPrimary += NotifyNewActiveCameraActionProc;
         }
         /// <summary>
         /// Must be called before any grab button is used, since the click handlers use gpvm and
@@ -377,9 +377,9 @@ namespace GalroLor.View
         }
 
         /// <summary>
-        /// Maps each clicked setting text to the settings tab that edits it, for example 1 for
-        /// exposure, 3 for mode and binning, 5 for cooler and 11 for histogram. Any other TextBlock
-        /// falls back to tab 1.
+        /// Maps each clicked setting text to the settings tab that edits it, by the indices the
+        /// ControlPanel registers: 1 for exposure, 3 for mode and binning, 6 for cooler (Camera tab)
+        /// and 13 for histogram. Any other TextBlock falls back to tab 1.
         /// </summary>
         private void SettingsDisplay_MouseDown(object sender, MouseButtonEventArgs e)
         {
@@ -391,7 +391,7 @@ namespace GalroLor.View
             }
             else if (tb.Name.Equals(CoolerTempTextCtr.Name))
             {
-                tabIndex = 5;
+                tabIndex = 6;
             }
             else if(tb.Name.Equals(CameraModeTextCtr.Name))
             {
@@ -403,7 +403,7 @@ namespace GalroLor.View
             }
             else if(tb.Name.Equals(HistogramAtDefaultTextCtr.Name))
             {
-                tabIndex = 11;
+                tabIndex = 13;
             }
             else if(tb.Name.Equals(SaveToFileTextCtr.Name))
             {

@@ -25,8 +25,8 @@ namespace GalroLor.View
             Initialize();
             // Removing before adding keeps a single subscription on the shared manager instance,
             // so a second construction does not register the handler twice on the same instance.
-            fliProCameraManager.NewActiveCameraAction -= NotifyNewActiveCameraActionProc;
-            fliProCameraManager.NewActiveCameraAction += NotifyNewActiveCameraActionProc;
+            fliProCameraManager.NewActiveCameraActionPrimary -= NotifyNewActiveCameraActionProc;
+            fliProCameraManager.NewActiveCameraActionPrimary += NotifyNewActiveCameraActionProc;
         }
 
         /// <summary>

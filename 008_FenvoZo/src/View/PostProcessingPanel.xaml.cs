@@ -13,58 +13,6 @@ namespace GalroLor.View
     /// </summary>
     public partial class PostProcessingPanel : ObservableUserControl
     {
-        #region Member Variables
-
-        /// <summary>
-        /// Tooltip text for the flat-file option. It states the correction formula used: each pixel
-        /// is scaled by the flat file's mean divided by the matching flat pixel. For example, a
-        /// pixel of 1000 with a flat mean of 200 and a flat pixel of 250 becomes 1000 * 200 / 250 =
-        /// 800.
-        /// </summary>
-        const string TOOL_TIP_APPLY_FLAT_FILES = "Apply the Flat Files on the current image using the formula:\n" +
-                                                "Image pixel = (Image Pixel) * (Flat File Mean) / (Corresponding Flat Pixel)";
-
-        const string TOOL_TIP_HIGH_FLAT_FILE = "The High Flat file to be used to Correct the High Gain File.";
-        const string TOOL_TIP_LOW_FLAT_FILE = "The Low Flat file to be used to Correct the Low Gain File.";
-        const string TOOL_TIP_HIGH_REFERENCE_FILE = "The High Reference file to be used to Correct the High Gain File.";
-        const string TOOL_TIP_LOW_REFERENCE_FILE = "The Low Reference file to be used to Correct the Low Gain File.";
-
-        const string TOOL_TIP_SUBTRACT_REFERENCE_FILES = "Subtract the given Reference Files from the current image.";
-
-        /// <summary>
-        /// Shared singleton manager. It holds the selected file paths and the persisted
-        /// ToolSettings that the browse handlers write back to.
-        /// </summary>
-        FliProCameraManager fliProCameraManager;
-        #endregion
-        #region Constructors
-
-        /// <summary>
-        /// Constructor for PostProcessingPanel UserControl.
-        /// </summary>
-        public PostProcessingPanel()
-        {
-            InitializeComponent();
-
-            // Manager setup
-            fliProCameraManager = FliProCameraManager.Instance;
-            // The XAML binds through this anonymous object. Parent exposes this control's tooltip
-            // properties, and ActiveCamera and CameraManager expose camera state and file paths.
-            // It is built only once, so the bindings keep the camera that was active at
-            // construction time.
-            this.DataContext = new
-            {
-                Parent = this,
-                ActiveCamera = fliProCameraManager.ActiveCamera,
-                CameraManager = fliProCameraManager
-            };
-
-            // Each time the panel is shown, the focus, caret and tooltips are refreshed (see
-            // NotifyVisibleChangedProc).
-            this.IsVisibleChanged += this.NotifyVisibleChangedProc;
-        }
-        #endregion
-
         #region Events
         #region Framework Event Handlers
         #region Tool Tip Event Handlers
@@ -330,32 +278,6 @@ namespace GalroLor.View
             OnPropertyChanged("HighFlatFileTextBoxToolTip");
         }
 
-        /// <summary>
-        /// Visibility changes to hidden are ignored. The refresh runs only when the panel becomes
-        /// visible.
-        /// </summary>
-        private void NotifyVisibleChangedProc(object sender, DependencyPropertyChangedEventArgs e)
-        {
-            if (IsVisible)
-            {
-                // The wait runs on a separate thread so the UI thread is not blocked while the
-                // panel finishes appearing.
-                Thread thread = new Thread(new ThreadStart(NotifyVisibilityChanged));
-
-                thread.Start();
-            }
-        }
-
-        private void NotifyVisibilityChanged()
-        {            
-            // A 200 ms delay gives the newly shown controls time to render before focus and caret
-            // are changed.
-            Thread.Sleep(200);
-
-            // Controls can only be touched on their owning UI thread, so the work is marshalled
-            // back with Dispatcher.Invoke.
-            Dispatcher.Invoke(() => NotifyVisibilityChangeActionProc(null, null));
-        }
         #endregion
         
         #endregion

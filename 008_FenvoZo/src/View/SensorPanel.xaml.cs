@@ -68,8 +68,8 @@ namespace GalroLor.View
 
             // Removing the handler before adding it keeps it from being attached twice. Removing a
             // handler that is not attached has no effect.
-            fliProCameraManager.NewActiveCameraAction -= NotifyNewActiveCameraActionProc;
-            fliProCameraManager.NewActiveCameraAction += NotifyNewActiveCameraActionProc;
+            fliProCameraManager.NewActiveCameraActionPrimary -= NotifyNewActiveCameraActionProc;
+            fliProCameraManager.NewActiveCameraActionPrimary += NotifyNewActiveCameraActionProc;
         }
         #endregion
 

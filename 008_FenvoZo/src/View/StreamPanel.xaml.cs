@@ -47,8 +47,8 @@ namespace GalroLor.View
             // Removing before adding keeps this instance's handler from being attached twice. The
             // manager is a singleton and keeps a reference to this panel for as long as the
             // handler stays subscribed.
-            this.fliProCameraManager.NewActiveCameraAction -= this.NotifyNewActiveCameraActionProc;
-            this.fliProCameraManager.NewActiveCameraAction += this.NotifyNewActiveCameraActionProc;
+            this.fliProCameraManager.NewActiveCameraActionPrimary -= this.NotifyNewActiveCameraActionProc;
+            this.fliProCameraManager.NewActiveCameraActionPrimary += this.NotifyNewActiveCameraActionProc;
 
             // Each time the panel is shown, the path box gets focus with the caret at the end.
             this.IsVisibleChanged += this.NotifyVisibleChangedProc;

@@ -1,7 +1,7 @@
 namespace GalroLor.View
 {
     using DrataNo;
-    using DrataNo.FliPro;
+    using static DrataNo.FliPro;
     using CalteBex.Mvvm;
     using ZalneNia;
     using System.Collections.ObjectModel;
@@ -35,7 +35,7 @@ namespace GalroLor.View
 
             // The singleton manager holds a reference to this panel from now on. Each new active
             // camera rebuilds the DataContext.
-            this.fliProCameraManager.NewActiveCameraAction += this.NotifyNewActiveCameraActionProc;
+            this.fliProCameraManager.NewActiveCameraActionPrimary += this.NotifyNewActiveCameraActionProc;
         }
 
         private void Initialize()

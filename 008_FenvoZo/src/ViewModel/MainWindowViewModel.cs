@@ -5,7 +5,7 @@ using System;
 using ZalneNia;
 using CalteBex.Mvvm;
 using DrataNo;
-using DrataNo.FliPro;
+using static DrataNo.FliPro;
 using System.Windows.Media;
 
 namespace GalroLor.ViewModel
@@ -299,7 +299,7 @@ namespace GalroLor.ViewModel
         /// <param name="isClear">Is it cleared.</param>
         public void HistogramDefinedInImage(Point topLeftCorner,
                         Point bottomRightCorner, double width, double height,
-                        bool analyze, bool isClear)
+                        bool analyze, bool isClear = false)
         {
             int topleftX = Convert.ToInt32(Math.Floor(topLeftCorner.X));
             int topleftY = Convert.ToInt32(Math.Floor(topLeftCorner.Y));
@@ -453,14 +453,15 @@ namespace GalroLor.ViewModel
         /// down, 
         /// </summary>
         /// <param name="p">The p.</param>
+        /// <param name="pImage">The same point in sensor coordinates.</param>
         /// <param name="imageColor">Color of the image.</param>
-        public void MouseMovedInImage(Point p, string imageColor)
+        public void MouseMovedInImage(Point p, Point pImage, string imageColor)
         {
             int x = Convert.ToInt32(Math.Floor(p.X));
             int y = Convert.ToInt32(Math.Floor(p.Y));
 
             ImagePixelText = String.Format("({0}, {1}) [{2}, {3}] Pixel=({4})",
-                                x, y, x, y, imageColor);
+                                x, y, Convert.ToInt32(Math.Floor(pImage.X)), Convert.ToInt32(Math.Floor(pImage.Y)), imageColor);
         }
 
 
