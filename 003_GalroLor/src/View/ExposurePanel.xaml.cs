@@ -1,7 +1,6 @@
 namespace GalroLor.View
 {
     using DrataNo;
-    using ZalneNia.Camera;
 	using CalteBex.Mvvm;
     using System;
     using System.Collections.Generic;

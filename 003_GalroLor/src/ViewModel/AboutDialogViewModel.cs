@@ -3,7 +3,6 @@ using System.Windows;
 using System.Linq;
 using System.Windows.Controls;
 using System.Windows.Forms;
-using Xceed.Wpf.Toolkit;
 
 namespace GalroLor.ViewModel
 {

@@ -532,7 +532,7 @@ namespace GalroLor.ViewModel
                         originY + (image.ActualHeight == 0 ? 0 : startHistogram.Y * ImageHeight / image.ActualHeight));
                 switch (mwvm.ImageAnalysisValue)
                 {
-                    case ControlPanelViewModel.ImageAnalysisEnum.Histogram:
+                    case ControlPanelViewModel.ImageAnalysisEnum.HistogramRegion:
                         ActiveHistogramCapture = true;
                         mwvm.HistogramDefinedInImage(pImg, pImg, 0, 0, false);
 
@@ -794,7 +794,7 @@ namespace GalroLor.ViewModel
                     Point p2 = image.PointToScreen(new Point(0, 0));
                     switch (mwvm.ImageAnalysisValue)
                     {
-                        case ControlPanelViewModel.ImageAnalysisEnum.Histogram:
+                        case ControlPanelViewModel.ImageAnalysisEnum.HistogramRegion:
                             SetHistogramRectangle(pt, ptImage, true);
                             break;
 
@@ -892,7 +892,7 @@ namespace GalroLor.ViewModel
             pImg.Y = Math.Min(image.ActualHeight * m.M11, pImg.Y);
             switch (mwvm.ImageAnalysisValue)
             {
-                case ControlPanelViewModel.ImageAnalysisEnum.Histogram:
+                case ControlPanelViewModel.ImageAnalysisEnum.HistogramRegion:
                     SetHistogramRectangle(pt, pImg, true);
                     break;
 
@@ -1380,7 +1380,7 @@ namespace GalroLor.ViewModel
                     }
                 }
 
-                if (currentFrame != null && mwvm.ImageAnalysisValue == ControlPanelViewModel.ImageAnalysisEnum.Histogram)
+                if (currentFrame != null && mwvm.ImageAnalysisValue == ControlPanelViewModel.ImageAnalysisEnum.HistogramRegion)
                 {
                     mwvm.HistogramDefinedInImage(new Point(0, 0), new Point(0, 0), 0, 0, histogramDefined, true);
                 }
@@ -2740,7 +2740,7 @@ namespace GalroLor.ViewModel
                     }
                     else
                     {
-                        if (mwvm.ImageAnalysisValue == ControlPanelViewModel.ImageAnalysisEnum.Histogram)
+                        if (mwvm.ImageAnalysisValue == ControlPanelViewModel.ImageAnalysisEnum.HistogramRegion)
                         {
                             mwvm.HistogramDefinedInImage(brImg, tlImg, tlImg.X - brImg.X, tlImg.Y - brImg.Y, analyze);
                         }

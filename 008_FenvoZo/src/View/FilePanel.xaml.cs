@@ -10,7 +10,6 @@ using CalteBex.Mvvm;
 
 using DrataNo;
 
-using DrataNo.LogicalDevice;
 using System.Threading;
 
 namespace GalroLor.View

@@ -12,7 +12,6 @@ using CalteBex.Mvvm;
 using DrataNo;
 
 using System.Text.RegularExpressions;
-using DrataNo.LogicalDevice;
 
 namespace GalroLor.View
 {
