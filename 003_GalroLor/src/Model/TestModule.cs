@@ -291,7 +291,7 @@ namespace GalroLor.Model
 
             {
                 /* fill in the test camera's stored settings, if any */
-                thisCamera.DeviceType = ((int)FPRODEVICETYPE.FPRODEVICETYPE_CXD50475140); // testing for Cobalt.
+                thisCamera.DeviceType = ((int)FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_DC230_84); // testing for Cobalt.
                 thisCamera.ADUsPerElectron = cpvm.ADUsPerElectron;
                 thisCamera.LineOffset = cpvm.LineOffset;
                 thisCamera.HighLowThreshold = cpvm.HighLowThreshold;

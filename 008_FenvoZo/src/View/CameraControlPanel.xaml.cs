@@ -84,7 +84,7 @@ namespace GalroLor.View
             //Need to notify that Active Camera has changed
             DataContext = new { ActiveCamera = fliProCameraManager.ActiveCamera, CameraControlPanel = this };
             //If IMX411 (not on Parallel)
-            if (fliProCameraManager.ActiveCamera.DeviceInfo.eConnType != FProConnection.eCONNECT_PARALLEL)
+            if (fliProCameraManager.ActiveCamera.DeviceInfo.conInfo.eConnType != FProConnection.eCONNECT_PARALLEL)
             {
                 //Restore Manual Shutter Setting
                 fliProCameraManager.ActiveCamera.ManualShutterControlEnabled = reposition;
