@@ -83,12 +83,9 @@ namespace GalroLor.View
             DataContext = null;
             //Need to notify that Active Camera has changed
             DataContext = new { ActiveCamera = fliProCameraManager.ActiveCamera, CameraControlPanel = this };
-            //If IMX411 (not on Parallel)
-            if (fliProCameraManager.ActiveCamera.DeviceInfo.conInfo.eConnType != FProConnection.eCONNECT_PARALLEL)
-            {
-                //Restore Manual Shutter Setting
-                fliProCameraManager.ActiveCamera.ManualShutterControlEnabled = reposition;
-            }
+            // Restore Manual Shutter Setting. The check that skipped this for a parallel
+            // connection named a connection type the library does not have, so it always ran.
+            fliProCameraManager.ActiveCamera.ManualShutterControlEnabled = reposition;
             OnPropertyChanged("ManualShutterEnable");
             OnPropertyChanged("ManualShutterEnable");
             //Notify Control Panel New Active Camera Selection

@@ -384,13 +384,12 @@ namespace GalroLor.View
         }
 
         /// <summary>
-        /// DeviceType is an integer, so the enum is turned into its numeric value for the
-        /// comparison. A MAIA_C camera has a single black level, so it gets the generic text with
-        /// no gain qualifier.
+        /// The library's device types hold no camera with a single black level (the check for one
+        /// named a type the library does not have), so the low-gain text is shown.
         /// </summary>
         public string BlackLevelAdjustLowToolTip
         {
-            get { return (fliProCameraManager.ActiveCamera.DeviceType == FliPro.FPRODEVICETYPE.FPRO_DEVICE_TYPE_MAIA_C.GetHashCode() ? TOOL_TIP_BLACK_LEVEL_ADJUST : TOOL_TIP_BLACK_LEVEL_ADJUST_LOW); }
+            get { return TOOL_TIP_BLACK_LEVEL_ADJUST_LOW; }
         }
 
         public string BlackLevelAdjustToolTip
@@ -404,12 +403,11 @@ namespace GalroLor.View
         }
 
         /// <summary>
-        /// The same device check as BlackLevelAdjustLowToolTip: MAIA_C gets the black level sun
-        /// text with no gain qualifier.
+        /// As BlackLevelAdjustLowToolTip: the low-gain text.
         /// </summary>
         public string BlackLevelSunLowToolTip
         {
-            get { return (fliProCameraManager.ActiveCamera.DeviceType == FliPro.FPRODEVICETYPE.FPRO_DEVICE_TYPE_MAIA_C.GetHashCode() ? TOOL_TIP_BLACK_LEVEL_SUN : TOOL_TIP_BLACK_LEVEL_SUN_LOW); }
+            get { return TOOL_TIP_BLACK_LEVEL_SUN_LOW; }
         }
 
         public string BlackLevelSunToolTip
