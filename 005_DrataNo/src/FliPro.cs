@@ -1,13 +1,10 @@
 using System;
 using System.ComponentModel;
-using System.Linq;
 using System.Text;
-using System.Runtime.CompilerServices;
 using System.Windows;
 using CalteBex.Mvvm;
 using System.Runtime.InteropServices;
 using System.Windows.Interop;
-using System.Windows.Forms;
 using System.Windows.Controls;
 
 /* Notes 
@@ -199,6 +196,9 @@ namespace DrataNo
 
         /// invalid device handle
         public const int INVALID_HANDLE = -1;
+
+        /// legacy io port value that drives no output pin
+        public const int FLI_OUTPIN_NONE = 0x00;
 
         #endregion
 
@@ -691,7 +691,18 @@ namespace DrataNo
             FPRO_CAM_DEVICE_TYPE_DC4320 = 0x03004320,
             FPRO_CAM_DEVICE_TYPE_IMX183 = 0x04000183,
             FPRO_CAM_DEVICE_TYPE_FTM = 0x04000F1F,
-            FPRO_CAM_DEVICE_TYPE_LSGEN = 0x850F0000
+            FPRO_CAM_DEVICE_TYPE_LSGEN = 0x850F0000,
+            // The Kepler names that the metadata text dump uses. KL4040 is the GSENSE4040 camera
+            // (the manager names that device "KEPLER KL4040"); no code is given for the others,
+            // so they take their own values in an unused range.
+            FPRO_CAM_DEVICE_TYPE_KEPLER_KL4040 = FPRO_CAM_DEVICE_TYPE_GSENSE4040,
+            FPRO_CAM_DEVICE_TYPE_KEPLER_KL3200 = 0x0F000001,
+            FPRO_CAM_DEVICE_TYPE_KEPLER_KL16000 = 0x0F000002,
+            FPRO_CAM_DEVICE_TYPE_KEPLER_KL11002 = 0x0F000003,
+            FPRO_CAM_DEVICE_TYPE_KEPLER_KL47000 = 0x0F000004,
+            FPRO_CAM_DEVICE_TYPE_KEPLER_BSI_KL26000 = 0x0F000005,
+            FPRO_CAM_DEVICE_TYPE_KEPLER_KL4040_AF = 0x0F000006,
+            FPRO_CAM_DEVICE_TYPE_KEPLER_KL45000_AF = 0x0F000007
         }
 
         /// <summary>
@@ -919,7 +930,12 @@ namespace DrataNo
             /// gps receiver detected with UTC time changing
             FPRO_GPS_DETECTED_AND_SAT_LOCK,
             /// gps is out of bounds error limit for time synchronization
-            FPRO_GPS_DETECTED_SAT_LOCK_TIME_ERROR
+            FPRO_GPS_DETECTED_SAT_LOCK_TIME_ERROR,
+            /// states the frame code sets from the frame's GPS lock bit and the camera's GPS
+            /// connection
+            Connected,
+            Connected_Locked,
+            Disconnected
         };
 
         /// defines the bayer pattern configured for the device if at all
@@ -1101,7 +1117,18 @@ namespace DrataNo
             /// </summary>
             EXTERNAL_TRIGGER_LOW = 0x02,  // mask 0000 0010  // low (default)
             EXTERNAL_TRIGGER_HIGH = 0x04,  // mask 0000 0100  // high
-            EXPOSURE_CONTROL = 0x08   // mask 0000 1000  // generate
+            EXPOSURE_CONTROL = 0x08,   // mask 0000 1000  // generate
+            MAX                        // first value past the valid selections
+        }
+
+        /// <summary>
+        /// temperature channel read from a legacy camera
+        /// </summary>
+        public enum FliTemperature
+        {
+            COOLER = 0,
+            BASE = 1,
+            AMBIENT = 2
         }
 
         /// <summary>
@@ -1197,6 +1224,14 @@ namespace DrataNo
             ROW = 0,
             COLUMN = 1,
             OFF = 255
+        }
+
+        /// <summary>
+        /// pixel bit depth of the image data
+        /// </summary>
+        public enum FPROIMAGEDATABITDEPTH
+        {
+            FPRO_IMAGE_DATA_BITDEPTHMONO16 = 16
         }
 
         /// <summary>

@@ -1,15 +1,9 @@
-using ConvertFITS_CS;
-using CSharpFITS;
-using FliCamBasicLib;
-using FliCamLib;
-using FliCamUtils;
 using System;
 using System.Collections.Generic;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Windows.Forms;
 using System.Windows.Media.Imaging;
-using System.Windows.Threading;
 
 namespace DrataNo
 {
@@ -65,10 +59,6 @@ namespace DrataNo
         public double Temperature1 { get; set; }
         public double Temperature2 { get; set; }
         public double Temperature3 { get; set; }
-
-        public int LowGainIndex { get; set; }
-        public bool RestoringMergeSettings { get; set; }
-        public int HighGainIndex { get; set; }
         
         public const int LITTLE_ENDIAN_VALUE = 0x49;
         public const string DEFAULT_FOLDER = @"\FLILogs\GalroLor";

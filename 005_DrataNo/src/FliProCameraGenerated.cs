@@ -1,5 +1,3 @@
-using Logging;
-using System;
 
 namespace DrataNo
 {

@@ -1,10 +1,7 @@
 using System;
 using System.Collections.ObjectModel;
-using System.Diagnostics;
 using System.Linq;
 using System.Threading;
-using System.Windows;
-using UTIL;
 
 namespace DrataNo
 {
@@ -1351,7 +1348,7 @@ namespace DrataNo
 
 				    // fixup ElectronsPerCount
 					// if this is LSGen camera then read the gain value from the device
-					if (DeviceType == (int)FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_LSGEN)
+					if (DeviceType == unchecked((int)FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_LSGEN))
 					{
 						// For this device type, the gain is read from the device instead of being
 						// taken from the DNE tables, and the factory gain value is not updated.
@@ -1422,7 +1419,7 @@ namespace DrataNo
 
 				    // fixup ElectronsPerCount
 					// if this is LSGen camera then read the gain value from the device
-					if (DeviceType == (int)FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_LSGEN)
+					if (DeviceType == unchecked((int)FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_LSGEN))
 					{
 						ActiveElectronsPerCountHigh = GetPixelinkAnalogGainSetting();
 					}

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing.Imaging;
 using System.Windows;
-using BaseTypes;
 
 namespace DrataNo
 {

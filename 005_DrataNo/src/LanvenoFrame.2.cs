@@ -1,16 +1,8 @@
 namespace DrataNo
 {
-    using CalteBex.Shutter;
     using System;
     using System.Windows;
-    using CSharpFITS;
 
-    using SlopeX = System.Int32;
-    using InterceptX = System.Int32;
-    using SlopeY = System.Int32;
-    using InterceptY = System.Int32;
-    using ThresholdX = System.Int32;
-    using ThresholdY = System.Int32;
 
     public partial class FliFrame : FliPro {
         /// <summary>

@@ -1,7 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using System.Windows;
-using System.Drawing;
 
 
 namespace DrataNo
@@ -9,18 +7,6 @@ namespace DrataNo
     public partial class FliFrame : FliPro
     {
         #region declarations
-
-        private FliProCameraManager fliProCameraManager;
-        public byte[] RawMetaData, RawData, HighGainRawData, LowGainRawData,
-            DummyRawData, HighGainDummyTransformedArray, HighGainNotSubtractTransformedArray, HighGainSubtractTransformedArray,
-            LowGainDummyTransformedArray, LowGainNotSubtractTransformedArray, LowGainSubtractTransformedArray,
-            MergedDummyTransformedArray, MergedNotSubtractTransformedArray, MergedSubtractTransformedArray;
-        public ushort[] HighGainCorrectedPixelArray, HighGainDummyPixelArray, HighGainNotSubtractPixelArray, HighGainSubtractPixelArray,
-            LowGainCorrectedPixelArray, LowGainDummyPixelArray, LowGainNotSubtractPixelArray, LowGainSubtractPixelArray,
-            MergedCorrectedPixelArray, MergedDummyPixelArray, MergedNotSubtractPixelArray, MergedSubtractPixelArray;
-        public ImageStatistics LowGainImageStatistics, HighGainImageStatistics,
-            LowGainNotSubtractImageStatistics, HighGainNotSubtractImageStatistics,
-            LowGainSubtractImageStatistics, HighGainSubtractImageStatistics;
 
         /// <summary>
         /// The frame type: FullFrame or PartialFrame

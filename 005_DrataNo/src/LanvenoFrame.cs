@@ -1,10 +1,6 @@
-using FileHandlerLib;
 
-using DalnoVel;
 using System;
-using System.Linq;
 using System.Windows;
-using System.Xml.Serialization;
 
 namespace DrataNo
 {

@@ -1,19 +1,10 @@
-using FliCalculationLib;
-using FliProBackgroundFrame;
-using CalteBex;
-using CalteBex.Events;
-using CalteBex.Extensions;
-using FliVideoLib.SaveVideoLib;
 using System;
 using System.Collections.Concurrent;
-using System.Drawing;
 using System.Linq;
 using System.Runtime;
-using System.Security.Permissions;
 using System.Text;
 using System.Threading;
 using System.Windows;
-using Point = System.Drawing.Point;
 
 namespace DrataNo
 {
