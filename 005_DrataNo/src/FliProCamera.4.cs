@@ -143,6 +143,47 @@ namespace DrataNo
         }
 
         /// <summary>
+        /// The logged events, one "time text" line each.
+        /// </summary>
+        private string GetLogText()
+        {
+            System.Text.StringBuilder text = new System.Text.StringBuilder();
+            lock (LogList)
+            {
+                foreach (LogRecord record in LogList)
+                {
+                    text.AppendLine(record.TimeStamp.ToString("yyyy-MM-dd HH:mm:ss.fff") + " " + record.Text);
+                }
+            }
+            return text.ToString();
+        }
+
+        public void ShowLog()
+        {
+            SimpleReportViewer.Show(GetLogText(), "Log: " + SerialNumber);
+        }
+
+        public void ClearLog()
+        {
+            lock (LogList)
+            {
+                LogList.Clear();
+            }
+        }
+
+        /// <summary>
+        /// Writes the logged events to a new numbered file of this camera in the tool's log folder.
+        /// </summary>
+        public void WriteLogToFile()
+        {
+            string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), FliProCameraManager.TOOL_LOG_FOLDER);
+            Directory.CreateDirectory(folder);
+            string fileName = GetValidFilename(folder, SerialNumber + "_Log_", ".log");
+            File.WriteAllText(fileName, GetLogText());
+            PublishStatus("Log written to " + fileName, false);
+        }
+
+        /// <summary>
         /// Clears the status a device warning left while the device was being opened.
         /// </summary>
         protected void CloseMessageBox()

@@ -999,7 +999,7 @@ namespace GalroLor
 		private void MenuItem__DriverDebugLogActive(object sender, RoutedEventArgs e)
 		{
 			MenuItem menuItem = (MenuItem)e.OriginalSource;
-			fliProCameraManager.ActiveCamera.EnableDriverDebugLogActive(menuItem.IsChecked);
+			fliProCameraManager.ActiveCamera.DebugEnable = menuItem.IsChecked;
 		}
 
 		private void MenuItem_DisableTemperatureTimer(object sender, RoutedEventArgs e)

@@ -247,7 +247,7 @@ namespace GalroLor.View
 
         private void ClearSavedImages_Click(object sender, RoutedEventArgs e)
         {
-            fliProCameraManager.DisplayCamera.ClearSavedImages();
+            fliProCameraManager.DisplayCamera.ClearFrameList();
         }
 
         /// <summary>

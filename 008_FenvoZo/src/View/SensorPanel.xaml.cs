@@ -342,7 +342,7 @@ namespace GalroLor.View
         /// </summary>
         public bool HighGainIsEnabled
         {
-            get { return fliProCameraManager.ActiveCamera.IsHDREnable && fliProCameraManager.ActiveCamera.IsEnabled; }
+            get { return fliProCameraManager.ActiveCamera.HDRSetting != FliPro.FPROHDR.FPRO_HDR_DISABLED && fliProCameraManager.ActiveCamera.IsEnabled; }
         }
 
         public bool SoftwareBinning_IsEnabled

@@ -34,7 +34,7 @@ namespace GalroLor.View
 
             // The DataContext is an anonymous object, so its ActiveCamera is fixed when it is
             // built. It must be rebuilt whenever the manager switches cameras. The XAML binds
-            // ActiveCamera.StreamFilePath and the Panel.* tooltip properties through it.
+            // CameraManager.StreamFilePath and the Panel.* tooltip properties through it.
             this.DataContext = new
             {
                 ActiveCamera = this.fliProCameraManager.ActiveCamera,
@@ -150,13 +150,13 @@ namespace GalroLor.View
                 dialog.ShowNewFolderButton = true;
                 // ActiveCamera must be non-null here. An empty or missing path just opens the
                 // dialog at its default location.
-                dialog.SelectedPath = this.fliProCameraManager.ActiveCamera.StreamFilePath;
+                dialog.SelectedPath = this.fliProCameraManager.StreamFilePath;
                 DialogResult result = dialog.ShowDialog();
                 if (result == System.Windows.Forms.DialogResult.OK)
                 {
                     // Only OK writes the path back. Cancel leaves the stored path unchanged. The
                     // TextBox picks up the new value through its binding.
-                    this.fliProCameraManager.ActiveCamera.StreamFilePath = dialog.SelectedPath;
+                    this.fliProCameraManager.StreamFilePath = dialog.SelectedPath;
                 }
             }
             // Putting the caret at the end keeps the tail of a long path visible, which is usually

@@ -338,8 +338,8 @@ namespace GalroLor.ViewModel
 
             // The camera gets the area even when isClear is set or the width is zero, so a
             // zero-width rectangle can reach it.
-            fliProCameraManager.DisplayCamera.HistogramArea = 
-                            new FliRectangle(new FliPoint(topleftX, topleftY),
+            fliProCameraManager.DisplayCamera.RegionAreaWH =
+                            new FliRectangleWH(new FliPoint(topleftX, topleftY),
                             new FliSize(widthINT, heightINT));
 
             HistogramText = string.Format("Histogram: [{0}, {1}], [{2}, {3}] " +
@@ -548,8 +548,8 @@ namespace GalroLor.ViewModel
             HistogramRegion = new System.Windows.Int32Rect(topleftX, topleftY,
                                     widthINT, heightINT);
 
-            fliProCameraManager.DisplayCamera.HistogramArea =
-                            new FliRectangle(new FliPoint(topleftX, topleftY),
+            fliProCameraManager.DisplayCamera.RegionAreaWH =
+                            new FliRectangleWH(new FliPoint(topleftX, topleftY),
                             new FliSize(widthINT, heightINT));
 
             HistogramText = String.Format("Histogram: [{0}, {1}], [{2}, {3}] " +
