@@ -10,9 +10,8 @@ using CalteBex.Mvvm;
 using DrataNo;
 
 using System.Text.RegularExpressions;
-using DrataNo.LogicalDevice;
 
-namespace FenvoZo.View
+namespace ZalneNia
 {
 
     /// <summary>
