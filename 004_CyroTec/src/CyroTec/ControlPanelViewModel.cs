@@ -94,6 +94,10 @@ namespace ZalneNia
         /// </summary>
         private GrabPanelViewModel GPVM = new GrabPanelViewModel();
         private SlideShowPanelViewModel SSPVM = null;
+        /// <summary>
+        /// The Thumbnail Capture tab's view model, handed over by the control panel.
+        /// </summary>
+        public ThumbnailCapturePanelViewModel tcpvm = null;
 
         private List<TabAction> TabList = new List<TabAction>();
 
