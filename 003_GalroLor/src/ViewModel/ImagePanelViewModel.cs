@@ -1,6 +1,6 @@
 using ZalneNia;
 using DrataNo;
-using DrataNo.FliPro;
+using static DrataNo.FliPro;
 using CalteBex.Mvvm;
 using GalroLor.View;
 using SharpDX;
@@ -16,6 +16,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using System.Windows.Threading;
+using Border = System.Windows.Controls.Border;
 using Color = System.Windows.Media.Color;
 using Image = System.Windows.Controls.Image;
 using Matrix = System.Windows.Media.Matrix;
@@ -98,7 +99,7 @@ namespace GalroLor.ViewModel
 
         // The _ImageType controls the live display image type.
         // We can not grab both images at the same time from the camera so we always have to pick one.
-        private FliFrame.FliImageType _ImageType = FliFrame.FliImageType.merged;
+        private FliFrame.FliImageType _ImageType = FliFrame.FliImageType.Merged;
 
         private Visibility _LineHistogramVisibility = Visibility.Collapsed;
         /// <summary>
@@ -531,7 +532,7 @@ namespace GalroLor.ViewModel
                         originY + (image.ActualHeight == 0 ? 0 : startHistogram.Y * ImageHeight / image.ActualHeight));
                 switch (mwvm.ImageAnalysisValue)
                 {
-                    case ControlPanelViewModel.ImageAnalysisEnum.Histogram:
+                    case ControlPanelViewModel.ImageAnalysisEnum.HistogramRegion:
                         ActiveHistogramCapture = true;
                         mwvm.HistogramDefinedInImage(pImg, pImg, 0, 0, false);
 
@@ -544,15 +545,15 @@ namespace GalroLor.ViewModel
                             rec.Visibility = Visibility.Visible;
                         }
                         break;
-                    case ControlPanelViewModel.ImageAnalysisEnum.ProfileColumnRow:
-                    case ControlPanelViewModel.ImageAnalysisEnum.HistogramColumnRow:
+                    case ControlPanelViewModel.ImageAnalysisEnum.ColumnAndRowProfile:
+                    case ControlPanelViewModel.ImageAnalysisEnum.ColumnAndRowHistogram:
                         ShowColumnRowHistogram();
                         SetColumnRowHistogramPoint((System.Windows.Controls.Image)sender, startHistogramRect);
                         SetHistogramColumnRow(startHistogram);
                         ActiveColumnRowCapture = true;
                         break;
-                    case ControlPanelViewModel.ImageAnalysisEnum.ProfileRegion:
-                    case ControlPanelViewModel.ImageAnalysisEnum.HistogramColumnRowRegion:
+                    case ControlPanelViewModel.ImageAnalysisEnum.RegionProfile:
+                    case ControlPanelViewModel.ImageAnalysisEnum.RegionHistogram:
                         ActiveRegionCapture = true;
                         foreach (var rec in histoRectangleList)
                         {
@@ -564,8 +565,8 @@ namespace GalroLor.ViewModel
                         }
                         mwvm.HistogramDefinedInImage(pImg, pImg, 0, 0, false);
                         break;
-                    case ControlPanelViewModel.ImageAnalysisEnum.ProfileSingle:
-                    case ControlPanelViewModel.ImageAnalysisEnum.HistogramSingle:
+                    case ControlPanelViewModel.ImageAnalysisEnum.SingleLineProfile:
+                    case ControlPanelViewModel.ImageAnalysisEnum.SingleLineHistogram:
                         ShowSingleHistogram();
                         SetSingleHistogramPoint((System.Windows.Controls.Image)sender, startHistogramRect, true);
                         // For a new line, the start point is copied from the end point that was
@@ -793,23 +794,23 @@ namespace GalroLor.ViewModel
                     Point p2 = image.PointToScreen(new Point(0, 0));
                     switch (mwvm.ImageAnalysisValue)
                     {
-                        case ControlPanelViewModel.ImageAnalysisEnum.Histogram:
+                        case ControlPanelViewModel.ImageAnalysisEnum.HistogramRegion:
                             SetHistogramRectangle(pt, ptImage, true);
                             break;
 
-                        case ControlPanelViewModel.ImageAnalysisEnum.ProfileColumnRow:
-                        case ControlPanelViewModel.ImageAnalysisEnum.HistogramColumnRow:
+                        case ControlPanelViewModel.ImageAnalysisEnum.ColumnAndRowProfile:
+                        case ControlPanelViewModel.ImageAnalysisEnum.ColumnAndRowHistogram:
                             SetColumnRowHistogramPoint((Image)sender, pt);
                             SetHistogramColumnRow(ptImage);
                             break;
 
-                        case ControlPanelViewModel.ImageAnalysisEnum.ProfileRegion:
-                        case ControlPanelViewModel.ImageAnalysisEnum.HistogramColumnRowRegion:
+                        case ControlPanelViewModel.ImageAnalysisEnum.RegionProfile:
+                        case ControlPanelViewModel.ImageAnalysisEnum.RegionHistogram:
                             SetHistogramRectangle(pt, ptImage, true);
                             break;
 
-                        case ControlPanelViewModel.ImageAnalysisEnum.ProfileSingle:
-                        case ControlPanelViewModel.ImageAnalysisEnum.HistogramSingle:
+                        case ControlPanelViewModel.ImageAnalysisEnum.SingleLineProfile:
+                        case ControlPanelViewModel.ImageAnalysisEnum.SingleLineHistogram:
                             SetSingleHistogramPoint((Image)sender, pt, false);
                             SetHistogramSingle(ptImage);
                             break;
@@ -891,23 +892,23 @@ namespace GalroLor.ViewModel
             pImg.Y = Math.Min(image.ActualHeight * m.M11, pImg.Y);
             switch (mwvm.ImageAnalysisValue)
             {
-                case ControlPanelViewModel.ImageAnalysisEnum.Histogram:
+                case ControlPanelViewModel.ImageAnalysisEnum.HistogramRegion:
                     SetHistogramRectangle(pt, pImg, true);
                     break;
 
-                case ControlPanelViewModel.ImageAnalysisEnum.ProfileColumnRow:
-                case ControlPanelViewModel.ImageAnalysisEnum.HistogramColumnRow:
+                case ControlPanelViewModel.ImageAnalysisEnum.ColumnAndRowProfile:
+                case ControlPanelViewModel.ImageAnalysisEnum.ColumnAndRowHistogram:
                     SetColumnRowHistogramPoint((System.Windows.Controls.Image)image, pt);
                     SetHistogramColumnRow(pImg);
                     break;
 
-                case ControlPanelViewModel.ImageAnalysisEnum.ProfileRegion:
-                case ControlPanelViewModel.ImageAnalysisEnum.HistogramColumnRowRegion:
+                case ControlPanelViewModel.ImageAnalysisEnum.RegionProfile:
+                case ControlPanelViewModel.ImageAnalysisEnum.RegionHistogram:
                     SetHistogramRectangle(pt, pImg, true);
                     break;
 
-                case ControlPanelViewModel.ImageAnalysisEnum.ProfileSingle:
-                case ControlPanelViewModel.ImageAnalysisEnum.HistogramSingle:
+                case ControlPanelViewModel.ImageAnalysisEnum.SingleLineProfile:
+                case ControlPanelViewModel.ImageAnalysisEnum.SingleLineHistogram:
                     SetSingleHistogramPoint((System.Windows.Controls.Image)image, pt, false);
                     SetHistogramSingle(pImg);
                     break;
@@ -1379,9 +1380,9 @@ namespace GalroLor.ViewModel
                     }
                 }
 
-                if (currentFrame != null && mwvm.ImageAnalysisValue == ControlPanelViewModel.ImageAnalysisEnum.Histogram)
+                if (currentFrame != null && mwvm.ImageAnalysisValue == ControlPanelViewModel.ImageAnalysisEnum.HistogramRegion)
                 {
-                    mwvm.HistogramDefinedInImage(new Point(0, 0), new Point(0, 0), 0, 0, histogramDefined, true, mouseClick);
+                    mwvm.HistogramDefinedInImage(new Point(0, 0), new Point(0, 0), 0, 0, histogramDefined, true);
                 }
             }
         }
@@ -1864,8 +1865,8 @@ namespace GalroLor.ViewModel
                 var camera = fliProCameraManager.DisplayCamera;
                 switch (ImageType)
                 {
-                    case FliFrame.FliImageType.highGain:
-                    case FliFrame.FliImageType.highGainDummy:
+                    case FliFrame.FliImageType.HighGain:
+                    case FliFrame.FliImageType.HighGainDummy:
                         // Active corrections take precedence over the results type in CameraModel,
                         // which in turn takes precedence over stacked and plain frames.
                         if (fliProCameraManager.ApplyFlatFieldCorrection)
@@ -1886,8 +1887,8 @@ namespace GalroLor.ViewModel
                             Title = IMAGE_TITLE_HIGH_GAIN + camera.GetGainValueFromMetadataIndex(camera.HighGainTable, metaData.HighGain).Name;
                         break;
 
-                    case FliFrame.FliImageType.lowGain:
-                    case FliFrame.FliImageType.lowGainDummy:
+                    case FliFrame.FliImageType.LowGain:
+                    case FliFrame.FliImageType.LowGainDummy:
                         string gainPrefix = IMAGE_TITLE_LOW_GAIN;
                         // For these device types, the name of the current camera mode replaces the
                         // low gain prefix.
@@ -1920,8 +1921,8 @@ namespace GalroLor.ViewModel
                             Title = gainPrefix + camera.GetGainValueFromMetadataIndex(camera.LowGainTable, metaData.LowGain).Name;
                         break;
 
-                    case FliFrame.FliImageType.merged:
-                    case FliFrame.FliImageType.mergedDummy:
+                    case FliFrame.FliImageType.Merged:
+                    case FliFrame.FliImageType.MergedDummy:
                         if (fliProCameraManager.ApplyFlatFieldCorrection)
                             Title = IMAGE_TITLE_MERGED + " - " + IMAGE_TITLE_FLAT_FIELD_CORRECTED;
                         else if (fliProCameraManager.SubtractReferenceFiles)
@@ -2012,8 +2013,8 @@ namespace GalroLor.ViewModel
                 var camera = fliProCameraManager.DisplayCamera;
                 switch (ImageType)
                 {
-                    case FliFrame.FliImageType.highGain:
-                    case FliFrame.FliImageType.highGainDummy:
+                    case FliFrame.FliImageType.HighGain:
+                    case FliFrame.FliImageType.HighGainDummy:
                         if (fliProCameraManager.ApplyFlatFieldCorrection)
                             Title = IMAGE_TITLE_HIGH_GAIN + IMAGE_TITLE_FLAT_FIELD_CORRECTED;
                         else if (fliProCameraManager.SubtractReferenceFiles)
@@ -2032,8 +2033,8 @@ namespace GalroLor.ViewModel
                             Title = IMAGE_TITLE_HIGH_GAIN + camera.GetGainValueFromMetadataIndex(camera.HighGainTable, metaData.HighGain).Name;
                         break;
 
-                    case FliFrame.FliImageType.lowGain:
-                    case FliFrame.FliImageType.lowGainDummy:
+                    case FliFrame.FliImageType.LowGain:
+                    case FliFrame.FliImageType.LowGainDummy:
                         string gainPrefix = IMAGE_TITLE_LOW_GAIN;
                         if (camera.DeviceType == FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_DC230_42.GetHashCode()
                             || camera.DeviceType == FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_DC230_84.GetHashCode()
@@ -2064,8 +2065,8 @@ namespace GalroLor.ViewModel
                             Title = gainPrefix + camera.GetGainValueFromMetadataIndex(camera.LowGainTable, metaData.LowGain).Name;
                         break;
 
-                    case FliFrame.FliImageType.merged:
-                    case FliFrame.FliImageType.mergedDummy:
+                    case FliFrame.FliImageType.Merged:
+                    case FliFrame.FliImageType.MergedDummy:
                         if (fliProCameraManager.ApplyFlatFieldCorrection)
                             Title = IMAGE_TITLE_MERGED + " - " + IMAGE_TITLE_FLAT_FIELD_CORRECTED;
                         else if (fliProCameraManager.SubtractReferenceFiles)
@@ -2497,7 +2498,7 @@ namespace GalroLor.ViewModel
         public void SetHistogramColumnRow()
         {
             Point p = new Point(ColumnHistogramAbsoluteXValue, RowHistogramAbsoluteYValue);
-            if (mwvm.ImageAnalysisValue == ControlPanelViewModel.ImageAnalysisEnum.HistogramColumnRow)
+            if (mwvm.ImageAnalysisValue == ControlPanelViewModel.ImageAnalysisEnum.ColumnAndRowHistogram)
             {
                 mwvm.HistogramColumnRowDefinedInImage(p);
                 return;
@@ -2521,7 +2522,7 @@ namespace GalroLor.ViewModel
                 ptImage.Y = currentFrame.FrameAreaWH.UL.Y + p.Y * this.ImageHeight / image.ActualHeight;
                 ColumnHistogramAbsoluteXValue = Convert.ToInt32(Math.Floor(ptImage.X));
                 RowHistogramAbsoluteYValue = Convert.ToInt32(Math.Floor(ptImage.Y));
-                if (mwvm.ImageAnalysisValue == ControlPanelViewModel.ImageAnalysisEnum.HistogramColumnRow)
+                if (mwvm.ImageAnalysisValue == ControlPanelViewModel.ImageAnalysisEnum.ColumnAndRowHistogram)
                     mwvm.HistogramColumnRowDefinedInImage(ptImage);
                 else
                     mwvm.ProfileColumnRowDefinedInImage(ptImage);
@@ -2624,17 +2625,17 @@ namespace GalroLor.ViewModel
                     brImg.Y += currentFrame.FrameAreaWH.UL.Y;
                 }
                 mwvm.HistogramDefinedInImage(tlImg, brImg, brImg.X - tlImg.X, brImg.Y - tlImg.Y, analyze);
-                if (mwvm.ImageAnalysisValue == ControlPanelViewModel.ImageAnalysisEnum.HistogramColumnRowRegion)
+                if (mwvm.ImageAnalysisValue == ControlPanelViewModel.ImageAnalysisEnum.RegionHistogram)
                     mwvm.HistogramColumnRowRegionDefinedInImage(tlImg, brImg, brImg.X - tlImg.X, brImg.Y - tlImg.Y, analyze);
-                else if (mwvm.ImageAnalysisValue == ControlPanelViewModel.ImageAnalysisEnum.ProfileRegion)
+                else if (mwvm.ImageAnalysisValue == ControlPanelViewModel.ImageAnalysisEnum.RegionProfile)
                     mwvm.ProfileColumnRowRegionDefinedInImage(tlImg, brImg, brImg.X - tlImg.X, brImg.Y - tlImg.Y, analyze);
             }
             else
             {
                 mwvm.HistogramDefinedInImage(brImg, tlImg, tlImg.X - brImg.X, tlImg.Y - brImg.Y, analyze);
-                if (mwvm.ImageAnalysisValue == ControlPanelViewModel.ImageAnalysisEnum.HistogramColumnRowRegion)
+                if (mwvm.ImageAnalysisValue == ControlPanelViewModel.ImageAnalysisEnum.RegionHistogram)
                     mwvm.HistogramColumnRowRegionDefinedInImage(brImg, tlImg, tlImg.X - brImg.X, tlImg.Y - brImg.Y, analyze);
-                else if (mwvm.ImageAnalysisValue == ControlPanelViewModel.ImageAnalysisEnum.ProfileRegion)
+                else if (mwvm.ImageAnalysisValue == ControlPanelViewModel.ImageAnalysisEnum.RegionProfile)
                     mwvm.ProfileColumnRowRegionDefinedInImage(brImg, tlImg, tlImg.X - brImg.X, tlImg.Y - brImg.Y, analyze);
             }
         }
@@ -2701,9 +2702,9 @@ namespace GalroLor.ViewModel
             }
 
             mwvm.HistogramDefinedInImage(tl, br, br.X - tl.X, br.Y - tl.Y, analyze);
-            if (mwvm.ImageAnalysisValue == ControlPanelViewModel.ImageAnalysisEnum.HistogramColumnRowRegion)
+            if (mwvm.ImageAnalysisValue == ControlPanelViewModel.ImageAnalysisEnum.RegionHistogram)
                 mwvm.HistogramColumnRowRegionDefinedInImage(tl, br, br.X - tl.X, br.Y - tl.Y, analyze);
-            else if (mwvm.ImageAnalysisValue == ControlPanelViewModel.ImageAnalysisEnum.ProfileRegion)
+            else if (mwvm.ImageAnalysisValue == ControlPanelViewModel.ImageAnalysisEnum.RegionProfile)
                 mwvm.ProfileColumnRowRegionDefinedInImage(tl, br, br.X - tl.X, br.Y - tl.Y, analyze);
         }
 
@@ -2732,18 +2733,18 @@ namespace GalroLor.ViewModel
                     if (brImg.X > tlImg.X)
                     {
                         mwvm.HistogramDefinedInImage(tlImg, brImg, brImg.X - tlImg.X, brImg.Y - tlImg.Y, analyze);
-                        if (mwvm.ImageAnalysisValue == ControlPanelViewModel.ImageAnalysisEnum.HistogramColumnRowRegion)
+                        if (mwvm.ImageAnalysisValue == ControlPanelViewModel.ImageAnalysisEnum.RegionHistogram)
                             mwvm.HistogramColumnRowRegionDefinedInImage(tlImg, brImg, brImg.X - tlImg.X, brImg.Y - tlImg.Y, analyze);
                         else
                             mwvm.ProfileColumnRowRegionDefinedInImage(tlImg, brImg, brImg.X - tlImg.X, brImg.Y - tlImg.Y, analyze);
                     }
                     else
                     {
-                        if (mwvm.ImageAnalysisValue == ControlPanelViewModel.ImageAnalysisEnum.Histogram)
+                        if (mwvm.ImageAnalysisValue == ControlPanelViewModel.ImageAnalysisEnum.HistogramRegion)
                         {
                             mwvm.HistogramDefinedInImage(brImg, tlImg, tlImg.X - brImg.X, tlImg.Y - brImg.Y, analyze);
                         }
-                        else if (mwvm.ImageAnalysisValue == ControlPanelViewModel.ImageAnalysisEnum.HistogramColumnRowRegion)
+                        else if (mwvm.ImageAnalysisValue == ControlPanelViewModel.ImageAnalysisEnum.RegionHistogram)
                             mwvm.HistogramColumnRowRegionDefinedInImage(brImg, tlImg, tlImg.X - brImg.X, tlImg.Y - brImg.Y, analyze);
                         else
                             mwvm.ProfileColumnRowRegionDefinedInImage(brImg, tlImg, tlImg.X - brImg.X, tlImg.Y - brImg.Y, analyze);
@@ -2756,7 +2757,7 @@ namespace GalroLor.ViewModel
         {
             Point startHist = new Point(SingleHistogramAbsoluteValueX1, SingleHistogramAbsoluteValueY1);
             Point endHist = new Point(SingleHistogramAbsoluteValueX2, SingleHistogramAbsoluteValueY2);
-            if (mwvm.ImageAnalysisValue == ControlPanelViewModel.ImageAnalysisEnum.HistogramSingle)
+            if (mwvm.ImageAnalysisValue == ControlPanelViewModel.ImageAnalysisEnum.SingleLineHistogram)
             {
                 mwvm.HistogramSingleDefinedInImage(startHist, endHist);
                 return;
@@ -2790,7 +2791,7 @@ namespace GalroLor.ViewModel
                 SingleHistogramAbsoluteValueX2 = Convert.ToInt32(Math.Floor(brImg.X));
                 SingleHistogramAbsoluteValueY2 = Convert.ToInt32(Math.Floor(brImg.Y));
 
-                if (mwvm.ImageAnalysisValue == ControlPanelViewModel.ImageAnalysisEnum.HistogramSingle)
+                if (mwvm.ImageAnalysisValue == ControlPanelViewModel.ImageAnalysisEnum.SingleLineHistogram)
                     mwvm.HistogramSingleDefinedInImage(tlImg, brImg);
                 else
                     mwvm.ProfileSingleDefinedInImage(tlImg, brImg);

@@ -9,11 +9,11 @@ using System.Windows.Input;
 using System.Text.RegularExpressions;
 using CalteBex.Mvvm;
 using DrataNo;
-using DrataNo.FliPro;
+using static DrataNo.FliPro;
 using ZalneNia;
 using System.Runtime.CompilerServices;
 
-namespace FenvoZo.View
+namespace GalroLor.View
 {
     public partial class CameraControlPanel : ObservableUserControl
     {
@@ -41,8 +41,8 @@ namespace FenvoZo.View
             // Removing the handler before adding it means this control holds at most one
             // subscription on the singleton manager, even if this code runs more than once for the
             // same instance.
-            fliProCameraManager.NewActiveCameraAction -= NotifyNewActiveCameraActionProc;
-            fliProCameraManager.NewActiveCameraAction += NotifyNewActiveCameraActionProc;
+            fliProCameraManager.NewActiveCameraActionPrimary -= NotifyNewActiveCameraActionProc;
+            fliProCameraManager.NewActiveCameraActionPrimary += NotifyNewActiveCameraActionProc;
 
         }
         #endregion Constructor(s)
@@ -58,12 +58,12 @@ namespace FenvoZo.View
                     // This is display text for the list. ValueEnum is the value passed to the
                     // camera.
                     ValueString = "Row Period",
-                    ValueEnum = FliProCamera.Resolution_Enum.RowPeriod
+                    ValueEnum = FliProCamera.Resolution_Enum.row_period
                 },
                 new Resolution() 
                 {
                     ValueString = "Clock Period",
-                    ValueEnum = FliProCamera.Resolution_Enum.ClockPeriod
+                    ValueEnum = FliProCamera.Resolution_Enum.clock_period
                 }
             };
         }
@@ -83,12 +83,9 @@ namespace FenvoZo.View
             DataContext = null;
             //Need to notify that Active Camera has changed
             DataContext = new { ActiveCamera = fliProCameraManager.ActiveCamera, CameraControlPanel = this };
-            //If IMX411 (not on Parallel)
-            if (fliProCameraManager.ActiveCamera.DeviceInfo.eConnType != FProConnection.eCONNECT_PARALLEL)
-            {
-                //Restore Manual Shutter Setting
-                fliProCameraManager.ActiveCamera.ManualShutterControlEnabled = reposition;
-            }
+            // Restore Manual Shutter Setting. The check that skipped this for a parallel
+            // connection named a connection type the library does not have, so it always ran.
+            fliProCameraManager.ActiveCamera.ManualShutterControlEnabled = reposition;
             OnPropertyChanged("ManualShutterEnable");
             OnPropertyChanged("ManualShutterEnable");
             //Notify Control Panel New Active Camera Selection

@@ -10,10 +10,9 @@ using CalteBex.Mvvm;
 
 using DrataNo;
 
-using DrataNo.LogicalDevice;
 using System.Threading;
 
-namespace FenvoZo.View
+namespace GalroLor.View
 {
     /// <summary>
     /// Interaction logic for FilePanel.xaml
@@ -51,8 +50,8 @@ namespace FenvoZo.View
 
             // Removing the handler before adding it means this handler is attached at most once
             // for this instance.
-            fliProCameraManager.NewActiveCameraAction -= NotifyNewActiveCameraActionProc;
-            fliProCameraManager.NewActiveCameraAction += NotifyNewActiveCameraActionProc;
+            fliProCameraManager.NewActiveCameraActionPrimary -= NotifyNewActiveCameraActionProc;
+            fliProCameraManager.NewActiveCameraActionPrimary += NotifyNewActiveCameraActionProc;
 
             // Each time the panel becomes visible, NotifyVisibleChangedProc moves focus to the
             // path box.

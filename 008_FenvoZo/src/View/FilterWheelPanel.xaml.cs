@@ -12,9 +12,8 @@ using CalteBex.Mvvm;
 using DrataNo;
 
 using System.Text.RegularExpressions;
-using DrataNo.LogicalDevice;
 
-namespace FenvoZo.View
+namespace GalroLor.View
 {
 
     /// <summary>
@@ -53,8 +52,8 @@ namespace FenvoZo.View
 
             // Removing the handler before adding it means this handler is attached at most once
             // for this instance.
-            fliProCameraManager.NewActiveCameraAction -= NotifyNewActiveCameraActionProc;
-            fliProCameraManager.NewActiveCameraAction += NotifyNewActiveCameraActionProc;
+            fliProCameraManager.NewActiveCameraActionPrimary -= NotifyNewActiveCameraActionProc;
+            fliProCameraManager.NewActiveCameraActionPrimary += NotifyNewActiveCameraActionProc;
         }
 
         #endregion Constructors

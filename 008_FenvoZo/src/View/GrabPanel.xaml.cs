@@ -5,9 +5,9 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using ZalneNia;
 using DrataNo;
-using DrataNo.FliPro;
+using static DrataNo.FliPro;
 
-namespace FenvoZo.View
+namespace GalroLor.View
 {
     public partial class GrabPanel : CalteBex.Mvvm.ObservableUserControl
     {
@@ -49,8 +49,8 @@ namespace FenvoZo.View
             };
 
             // Register for new active camera
-            fliProCameraManager.NewActiveCameraAction -= NotifyNewActiveCameraActionProc;
-            fliProCameraManager.NewActiveCameraAction += NotifyNewActiveCameraActionProc;
+            fliProCameraManager.NewActiveCameraActionPrimary -= NotifyNewActiveCameraActionProc;
+            fliProCameraManager.NewActiveCameraActionPrimary += NotifyNewActiveCameraActionProc;
         }
         /// <summary>
         /// Must be called before any grab button is used, since the click handlers use gpvm and
@@ -266,7 +266,7 @@ namespace FenvoZo.View
         {
             get
             {
-                if ((fliProCameraManager.ActiveCamera.FrameCountType == FliFrameCount.FLI_FRAMECOUNT_MULTI_N_FRAMES || fliProCameraManager.ActiveCamera.FrameCountType == FliFrameCount.FLI_FRAMECOUNT_TDI_N_FRAMES)
+                if ((fliProCameraManager.ActiveCamera.FrameCountType == FliFrameCount.MULTIPLE || fliProCameraManager.ActiveCamera.FrameCountType == FliFrameCount.STREAM_MULTIPLE)
                     || fliProCameraManager.UseButtons)
                 {
                     return Visibility.Visible;
@@ -314,15 +314,15 @@ namespace FenvoZo.View
         /// </summary>
         private void BiasGrab_Click(object sender, RoutedEventArgs e)
         {
-            fliProCameraManager.ActiveCamera.FrameType = FliFrameType.FLI_FRAME_TYPE_DARK;
-            fliProCameraManager.ActiveCamera.FrameCountType = FliFrameCount.FLI_FRAMECOUNT_ONE_FRAME;
+            fliProCameraManager.ActiveCamera.FrameType = FliFrameType.DARK;
+            fliProCameraManager.ActiveCamera.FrameCountType = FliFrameCount.SINGLE;
             Grab_Click(sender, e);
         }
 
         private void ContinuousGrab_Click(object sender, RoutedEventArgs e)
         {
-            fliProCameraManager.ActiveCamera.FrameCountType = FliFrameCount.FLI_FRAMECOUNT_CONTINUOUS;
-            fliProCameraManager.ActiveCamera.FrameType = FliFrameType.FLI_FRAME_TYPE_NORMAL;
+            fliProCameraManager.ActiveCamera.FrameCountType = FliFrameCount.CONTINUOUS;
+            fliProCameraManager.ActiveCamera.FrameType = FliFrameType.NORMAL;
             Grab_Click(sender, e);
         }
 
@@ -371,15 +371,15 @@ namespace FenvoZo.View
 
         private void MultipleGrab_Click(object sender, RoutedEventArgs e)
         {
-            fliProCameraManager.ActiveCamera.FrameCountType = FliFrameCount.FLI_FRAMECOUNT_MULTI_N_FRAMES;
-            fliProCameraManager.ActiveCamera.FrameType = FliFrameType.FLI_FRAME_TYPE_NORMAL;
+            fliProCameraManager.ActiveCamera.FrameCountType = FliFrameCount.MULTIPLE;
+            fliProCameraManager.ActiveCamera.FrameType = FliFrameType.NORMAL;
             Grab_Click(sender, e);
         }
 
         /// <summary>
-        /// Maps each clicked setting text to the settings tab that edits it, for example 1 for
-        /// exposure, 3 for mode and binning, 5 for cooler and 11 for histogram. Any other TextBlock
-        /// falls back to tab 1.
+        /// Maps each clicked setting text to the settings tab that edits it, by the indices the
+        /// ControlPanel registers: 1 for exposure, 3 for mode and binning, 6 for cooler (Camera tab)
+        /// and 13 for histogram. Any other TextBlock falls back to tab 1.
         /// </summary>
         private void SettingsDisplay_MouseDown(object sender, MouseButtonEventArgs e)
         {
@@ -391,7 +391,7 @@ namespace FenvoZo.View
             }
             else if (tb.Name.Equals(CoolerTempTextCtr.Name))
             {
-                tabIndex = 5;
+                tabIndex = 6;
             }
             else if(tb.Name.Equals(CameraModeTextCtr.Name))
             {
@@ -403,7 +403,7 @@ namespace FenvoZo.View
             }
             else if(tb.Name.Equals(HistogramAtDefaultTextCtr.Name))
             {
-                tabIndex = 11;
+                tabIndex = 13;
             }
             else if(tb.Name.Equals(SaveToFileTextCtr.Name))
             {
@@ -433,8 +433,8 @@ namespace FenvoZo.View
 
         private void SingleGrab_Click(object sender, RoutedEventArgs e)
         {
-            fliProCameraManager.ActiveCamera.FrameCountType = FliFrameCount.FLI_FRAMECOUNT_ONE_FRAME;
-            fliProCameraManager.ActiveCamera.FrameType = FliFrameType.FLI_FRAME_TYPE_NORMAL;
+            fliProCameraManager.ActiveCamera.FrameCountType = FliFrameCount.SINGLE;
+            fliProCameraManager.ActiveCamera.FrameType = FliFrameType.NORMAL;
             Grab_Click(sender, e);
         }
 

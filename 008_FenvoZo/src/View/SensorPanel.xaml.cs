@@ -7,7 +7,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using CalteBex.Mvvm;
 
-namespace FenvoZo.View
+namespace GalroLor.View
 {
     /// <summary>
     /// Interaction logic for SensorPanel.xaml
@@ -68,8 +68,8 @@ namespace FenvoZo.View
 
             // Removing the handler before adding it keeps it from being attached twice. Removing a
             // handler that is not attached has no effect.
-            fliProCameraManager.NewActiveCameraAction -= NotifyNewActiveCameraActionProc;
-            fliProCameraManager.NewActiveCameraAction += NotifyNewActiveCameraActionProc;
+            fliProCameraManager.NewActiveCameraActionPrimary -= NotifyNewActiveCameraActionProc;
+            fliProCameraManager.NewActiveCameraActionPrimary += NotifyNewActiveCameraActionProc;
         }
         #endregion
 
@@ -154,31 +154,31 @@ namespace FenvoZo.View
         private void Initialize()
         {
             BinningList = new List<Binning>(){   
-                        new Binning{ValueString = "1:1", ValueEnum = FliProSensorSettings.Binning_Enum.BINNING_1x1},
-                        new Binning{ValueString = "2:2", ValueEnum = FliProSensorSettings.Binning_Enum.BINNING_2x2},
-                        new Binning{ValueString = "2:4", ValueEnum = FliProSensorSettings.Binning_Enum.BINNING_2x4}};
+                        new Binning{ValueString = "1:1", ValueEnum = FliProSensorSettings.Binning_Enum.binning_1_1},
+                        new Binning{ValueString = "2:2", ValueEnum = FliProSensorSettings.Binning_Enum.binning_2_2},
+                        new Binning{ValueString = "2:4", ValueEnum = FliProSensorSettings.Binning_Enum.binning_2_4}};
 
             // The display texts are gain figures, not positions. The list order follows the enum
             // names, not the numeric size.
             GainList = new List<Gain>(){
-                new Gain {ValueString = "0.66", ValueEnum = FliProSensorSettings.Gain_Enum.GAIN_HIGH_1},
-                new Gain {ValueString = "1.85", ValueEnum = FliProSensorSettings.Gain_Enum.GAIN_LOW_1},
-                new Gain {ValueString = "2.49", ValueEnum = FliProSensorSettings.Gain_Enum.GAIN_2},
-                new Gain {ValueString = "3.68", ValueEnum = FliProSensorSettings.Gain_Enum.GAIN_3},
-                new Gain {ValueString = "1.29", ValueEnum = FliProSensorSettings.Gain_Enum.GAIN_4},
-                new Gain {ValueString = "3.70", ValueEnum = FliProSensorSettings.Gain_Enum.GAIN_5},
-                new Gain {ValueString = "4.95", ValueEnum = FliProSensorSettings.Gain_Enum.GAIN_6},
-                new Gain {ValueString = "7.25", ValueEnum = FliProSensorSettings.Gain_Enum.GAIN_7}};
+                new Gain {ValueString = "0.66", ValueEnum = FliProSensorSettings.Gain_Enum.gain_0_66},
+                new Gain {ValueString = "1.85", ValueEnum = FliProSensorSettings.Gain_Enum.gain_1_85},
+                new Gain {ValueString = "2.49", ValueEnum = FliProSensorSettings.Gain_Enum.gain_2_49},
+                new Gain {ValueString = "3.68", ValueEnum = FliProSensorSettings.Gain_Enum.gain_3_68},
+                new Gain {ValueString = "1.29", ValueEnum = FliProSensorSettings.Gain_Enum.gain_1_29},
+                new Gain {ValueString = "3.70", ValueEnum = FliProSensorSettings.Gain_Enum.gain_3_70},
+                new Gain {ValueString = "4.95", ValueEnum = FliProSensorSettings.Gain_Enum.gain_4_95},
+                new Gain {ValueString = "7.25", ValueEnum = FliProSensorSettings.Gain_Enum.gain_7_25}};
 
             ImageModeSourceList = new List<ImageModeSource>(){
-                        new ImageModeSource{ValueString = "Sensor", ValueEnum = DrataNo.FliPro.TESTIMAGEMODE.TEST_IMAGE_NONE},
-                        new ImageModeSource{ValueString = "Row Test Pattern", ValueEnum = DrataNo.FliPro.TESTIMAGEMODE.TEST_IMAGE_ROW},
-                        new ImageModeSource{ValueString = "Col Test Pattern", ValueEnum = DrataNo.FliPro.TESTIMAGEMODE.TEST_IMAGE_COL}
+                        new ImageModeSource{ValueString = "Sensor", ValueEnum = DrataNo.FliPro.TESTIMAGEMODE.OFF},
+                        new ImageModeSource{ValueString = "Row Test Pattern", ValueEnum = DrataNo.FliPro.TESTIMAGEMODE.ROW},
+                        new ImageModeSource{ValueString = "Col Test Pattern", ValueEnum = DrataNo.FliPro.TESTIMAGEMODE.COLUMN}
                     };
 
             PixelDepthList = new List<PixelDepth>(){
-                new PixelDepth{ValueString = "12", ValueEnum =FliProSensorSettings.Pixel_Depth.BITDEPTH_12},
-                new PixelDepth{ValueString = "10", ValueEnum = FliProSensorSettings.Pixel_Depth.BITDEPTH_10}};
+                new PixelDepth{ValueString = "12", ValueEnum =FliProSensorSettings.Pixel_Depth.pixelDepth_12},
+                new PixelDepth{ValueString = "10", ValueEnum = FliProSensorSettings.Pixel_Depth.pixelDepth_10}};
         }
         #endregion
 
@@ -342,7 +342,7 @@ namespace FenvoZo.View
         /// </summary>
         public bool HighGainIsEnabled
         {
-            get { return fliProCameraManager.ActiveCamera.IsHDREnable && fliProCameraManager.ActiveCamera.IsEnabled; }
+            get { return fliProCameraManager.ActiveCamera.HDRSetting != FliPro.FPROHDR.FPRO_HDR_DISABLED && fliProCameraManager.ActiveCamera.IsEnabled; }
         }
 
         public bool SoftwareBinning_IsEnabled
@@ -384,13 +384,12 @@ namespace FenvoZo.View
         }
 
         /// <summary>
-        /// DeviceType is an integer, so the enum is turned into its numeric value for the
-        /// comparison. A MAIA_C camera has a single black level, so it gets the generic text with
-        /// no gain qualifier.
+        /// The library's device types hold no camera with a single black level (the check for one
+        /// named a type the library does not have), so the low-gain text is shown.
         /// </summary>
         public string BlackLevelAdjustLowToolTip
         {
-            get { return (fliProCameraManager.ActiveCamera.DeviceType == FliPro.FPRODEVICETYPE.FPRO_DEVICE_TYPE_MAIA_C.GetHashCode() ? TOOL_TIP_BLACK_LEVEL_ADJUST : TOOL_TIP_BLACK_LEVEL_ADJUST_LOW); }
+            get { return TOOL_TIP_BLACK_LEVEL_ADJUST_LOW; }
         }
 
         public string BlackLevelAdjustToolTip
@@ -404,12 +403,11 @@ namespace FenvoZo.View
         }
 
         /// <summary>
-        /// The same device check as BlackLevelAdjustLowToolTip: MAIA_C gets the black level sun
-        /// text with no gain qualifier.
+        /// As BlackLevelAdjustLowToolTip: the low-gain text.
         /// </summary>
         public string BlackLevelSunLowToolTip
         {
-            get { return (fliProCameraManager.ActiveCamera.DeviceType == FliPro.FPRODEVICETYPE.FPRO_DEVICE_TYPE_MAIA_C.GetHashCode() ? TOOL_TIP_BLACK_LEVEL_SUN : TOOL_TIP_BLACK_LEVEL_SUN_LOW); }
+            get { return TOOL_TIP_BLACK_LEVEL_SUN_LOW; }
         }
 
         public string BlackLevelSunToolTip

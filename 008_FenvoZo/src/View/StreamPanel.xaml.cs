@@ -1,4 +1,4 @@
-namespace FenvoZo.View
+namespace GalroLor.View
 {
     using DrataNo;
     using CalteBex.Mvvm;
@@ -34,7 +34,7 @@ namespace FenvoZo.View
 
             // The DataContext is an anonymous object, so its ActiveCamera is fixed when it is
             // built. It must be rebuilt whenever the manager switches cameras. The XAML binds
-            // ActiveCamera.StreamFilePath and the Panel.* tooltip properties through it.
+            // CameraManager.StreamFilePath and the Panel.* tooltip properties through it.
             this.DataContext = new
             {
                 ActiveCamera = this.fliProCameraManager.ActiveCamera,
@@ -47,8 +47,8 @@ namespace FenvoZo.View
             // Removing before adding keeps this instance's handler from being attached twice. The
             // manager is a singleton and keeps a reference to this panel for as long as the
             // handler stays subscribed.
-            this.fliProCameraManager.NewActiveCameraAction -= this.NotifyNewActiveCameraActionProc;
-            this.fliProCameraManager.NewActiveCameraAction += this.NotifyNewActiveCameraActionProc;
+            this.fliProCameraManager.NewActiveCameraActionPrimary -= this.NotifyNewActiveCameraActionProc;
+            this.fliProCameraManager.NewActiveCameraActionPrimary += this.NotifyNewActiveCameraActionProc;
 
             // Each time the panel is shown, the path box gets focus with the caret at the end.
             this.IsVisibleChanged += this.NotifyVisibleChangedProc;
@@ -150,13 +150,13 @@ namespace FenvoZo.View
                 dialog.ShowNewFolderButton = true;
                 // ActiveCamera must be non-null here. An empty or missing path just opens the
                 // dialog at its default location.
-                dialog.SelectedPath = this.fliProCameraManager.ActiveCamera.StreamFilePath;
+                dialog.SelectedPath = this.fliProCameraManager.StreamFilePath;
                 DialogResult result = dialog.ShowDialog();
                 if (result == System.Windows.Forms.DialogResult.OK)
                 {
                     // Only OK writes the path back. Cancel leaves the stored path unchanged. The
                     // TextBox picks up the new value through its binding.
-                    this.fliProCameraManager.ActiveCamera.StreamFilePath = dialog.SelectedPath;
+                    this.fliProCameraManager.StreamFilePath = dialog.SelectedPath;
                 }
             }
             // Putting the caret at the end keeps the tail of a long path visible, which is usually

@@ -5,10 +5,10 @@ using System;
 using ZalneNia;
 using CalteBex.Mvvm;
 using DrataNo;
-using DrataNo.FliPro;
+using static DrataNo.FliPro;
 using System.Windows.Media;
 
-namespace FenvoZo.ViewModel
+namespace GalroLor.ViewModel
 {
     public class MainWindowViewModel : ObservableProperties
     {
@@ -299,7 +299,7 @@ namespace FenvoZo.ViewModel
         /// <param name="isClear">Is it cleared.</param>
         public void HistogramDefinedInImage(Point topLeftCorner,
                         Point bottomRightCorner, double width, double height,
-                        bool analyze, bool isClear)
+                        bool analyze, bool isClear = false)
         {
             int topleftX = Convert.ToInt32(Math.Floor(topLeftCorner.X));
             int topleftY = Convert.ToInt32(Math.Floor(topLeftCorner.Y));
@@ -338,8 +338,8 @@ namespace FenvoZo.ViewModel
 
             // The camera gets the area even when isClear is set or the width is zero, so a
             // zero-width rectangle can reach it.
-            fliProCameraManager.DisplayCamera.HistogramArea = 
-                            new FliRectangle(new FliPoint(topleftX, topleftY),
+            fliProCameraManager.DisplayCamera.RegionAreaWH =
+                            new FliRectangleWH(new FliPoint(topleftX, topleftY),
                             new FliSize(widthINT, heightINT));
 
             HistogramText = string.Format("Histogram: [{0}, {1}], [{2}, {3}] " +
@@ -440,7 +440,7 @@ namespace FenvoZo.ViewModel
             // Reads ActiveCamera, while the region methods write to DisplayCamera. Throws if there
             // is no active camera.
             return fliProCameraManager.ActiveCamera.FrameCountType == 
-                   FliFrameCount.FliFrameOne;
+                   FliFrameCount.SINGLE;
         }
 
         #endregion
@@ -453,14 +453,15 @@ namespace FenvoZo.ViewModel
         /// down, 
         /// </summary>
         /// <param name="p">The p.</param>
+        /// <param name="pImage">The same point in sensor coordinates.</param>
         /// <param name="imageColor">Color of the image.</param>
-        public void MouseMovedInImage(Point p, string imageColor)
+        public void MouseMovedInImage(Point p, Point pImage, string imageColor)
         {
             int x = Convert.ToInt32(Math.Floor(p.X));
             int y = Convert.ToInt32(Math.Floor(p.Y));
 
             ImagePixelText = String.Format("({0}, {1}) [{2}, {3}] Pixel=({4})",
-                                x, y, x, y, imageColor);
+                                x, y, Convert.ToInt32(Math.Floor(pImage.X)), Convert.ToInt32(Math.Floor(pImage.Y)), imageColor);
         }
 
 
@@ -547,8 +548,8 @@ namespace FenvoZo.ViewModel
             HistogramRegion = new System.Windows.Int32Rect(topleftX, topleftY,
                                     widthINT, heightINT);
 
-            fliProCameraManager.DisplayCamera.HistogramArea =
-                            new FliRectangle(new FliPoint(topleftX, topleftY),
+            fliProCameraManager.DisplayCamera.RegionAreaWH =
+                            new FliRectangleWH(new FliPoint(topleftX, topleftY),
                             new FliSize(widthINT, heightINT));
 
             HistogramText = String.Format("Histogram: [{0}, {1}], [{2}, {3}] " +
