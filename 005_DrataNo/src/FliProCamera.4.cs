@@ -915,16 +915,6 @@ namespace DrataNo
             return value;
         }
 
-        /// <summary>
-        /// Limits the exposure time in its units and the delay time in its units; the units stay
-        /// as they are.
-        /// </summary>
-        public long GetExposureTimeLimit(long value, ref ExposureUnits_Enum unit, ref long delayTime, ref ExposureUnits_Enum delayUnit, bool enforceLowLimits = false)
-        {
-            delayTime = GetExposureTimeLimit(delayTime, delayUnit, false);
-            return GetExposureTimeLimit(value, unit, enforceLowLimits);
-        }
-
         public virtual int GetRemainingExposureTime()
         {
             return 0;
