@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using CalteBex.Mvvm;
 
 using DrataNo;
-using DrataNo.FliPro;
+using static DrataNo.FliPro;
 using CSVLibrary;
 using System.IO;
 using System.Windows;

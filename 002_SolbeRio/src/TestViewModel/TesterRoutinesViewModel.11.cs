@@ -14,32 +14,6 @@ namespace SolbeRio.TestViewModel
 {
     public partial class TesterRoutinesViewModel : ObservableProperties
     {
-        int COLUMN_INDEX_MEAN_01;
-        int COLUMN_INDEX_MEAN_02;
-        int COLUMN_INDEX_MEAN_03;
-        int COLUMN_INDEX_MEAN_04;
-        int COLUMN_INDEX_MEAN_05;
-        int COLUMN_INDEX_MEAN_06;
-
-        public string CSVFilePath { get; set; }
-        public bool SaveProcessFiles { get; set; }
-        public const int CONTINUOUS_PROGRESS_BAR_COUNT = 100;
-        const int STATS_POS_4_SIG_1_COL = 40;
-        public const string FILE_EXTENSION_CSV = ".csv";
-        int SCILAB_COLUMN_INDEX_SERIAL_NUMBER;
-        int SCILAB_COLUMN_INDEX_IMAGE_COUNT;
-        int SCILAB_COLUMN_INDEX_MEAN_1;
-        int SCILAB_COLUMN_INDEX_NOISE_1;
-        int SCILAB_COLUMN_INDEX_OFFSET_1;
-        int SCILAB_COLUMN_INDEX_OFFSET_NOISE_1;
-        int SCILAB_COLUMN_INDEX_MEAN_2;
-        int SCILAB_COLUMN_INDEX_NOISE_2;
-        int SCILAB_COLUMN_INDEX_OFFSET_2;
-        int SCILAB_COLUMN_INDEX_OFFSET_NOISE_2;
-        int SCILAB_COLUMN_INDEX_DELTA_NOISE;
-        int SCILAB_COLUMN_INDEX_OFFSET_DELTA_NOISE;
-
-        const int IMAGE_DIFFERENCE_FACTOR = 50;
         /// <summary>
         /// Returns null when saving is off or no path is set, and Filename is then left unchanged;
         /// callers go through PutData, which ignores a null csvClass.

@@ -290,10 +290,6 @@ namespace SolbeRio.TestViewModel
         public string ExposureToolTip { get { return TOOL_TIP_EXPOSURE; } }
         public string ExposureUnitToolTip { get { return TOOL_TIP_EXPOSURE_UNIT; } }
 
-        /// <summary>
-        /// Changing the file list refreshes its tooltip, which shows one file per line.
-        /// </summary>
-        public string FileList { get { return _FileList; } set { if (SetValue(ref _FileList, value, nameof(FileList))) { OnPropertyChanged(nameof(FileListTextBoxToolTip)); } } }
         public string FileListTextBoxToolTip { get { if (!string.IsNullOrEmpty(FileList)) { return FileList.Replace(";", "\n"); } return TOOL_TIP_FILE_LIST; } }
         public string FileListToolTip { get { return TOOL_TIP_FILE_LIST; } }
 

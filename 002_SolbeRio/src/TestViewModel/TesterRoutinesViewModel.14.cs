@@ -10,21 +10,6 @@ namespace SolbeRio.TestViewModel
 {
     public partial class TesterRoutinesViewModel : ObservableProperties
     {
-        #region String Backing fields
-
-        private string _CSVFilePathFinalRun;
-        private string _ExposureInputFile;
-        private string _FileList;
-        private string _HighFiles;
-        private string _NormalFiles;
-        private string _ParamCSVFileLinearity;
-        private string _ParamCSVFileQuickerGain;
-        private string _RegionDefinitionFile;
-        private string _StackedFrameSourceFile;
-        private string _SubtractFile;
-
-        #endregion String Backing fields
-
         /// <summary>
         /// Builds the next unused numbered name for a file in a folder, as
         /// path\filename&lt;N&gt;extension, where N is the smallest positive integer not already

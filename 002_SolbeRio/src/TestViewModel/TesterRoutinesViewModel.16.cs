@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using DrataNo;
-using DrataNo.FliPro;
+using static DrataNo.FliPro;
 using DalnoVel.Models;
 using DalnoVel.ProcessStatistics;
 using System.Windows;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Windows;
 using DrataNo;
-using DrataNo.FliPro;
+using static DrataNo.FliPro;
 using CalteBex.Mvvm;
 using CSVLibrary;
 

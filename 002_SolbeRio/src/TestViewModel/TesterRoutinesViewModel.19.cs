@@ -6,78 +6,20 @@ using System.Collections.Generic;
 using CSVLibrary;
 using CalteBex.Mvvm;
 using DrataNo;
-using DrataNo.FliPro;
+using static DrataNo.FliPro;
 
 namespace SolbeRio.TestViewModel
 {
     public partial class TesterRoutinesViewModel : ObservableProperties
     {
-        #region Auto Beam Sweep
-
-        public const int CONTINUOUS_PROGRESS_BAR_COUNT = 100;
-        #endregion Auto Beam Sweep
-
-        #region Private/Protected constants
-
-        // For 16810 camera (new version of code that always starts the sensor 1 scrambling on an even location - so always the same pixel alignment)
-        // start sensor2: 4098
-        // stop sensor1: 4093
-        // stop sensor2: 8189
-        //
-        // Follows the same only for rows that are not divisible by 3
-        private const int START_SENSOR_2_X = 4098;
-        private const int STOP_SENSOR_1_X = 4093;
-        private const int STOP_SENSOR_2_X = 8189;
-
-        private const double PRNU_WHOLE_IMAGE_MAX_RATIO_THRESHOLD = 10;
-        private const double PRNU_WHOLE_IMAGE_MIN_RATIO_THRESHOLD = -10;
-
-        private const int STATS_PRNU_NEG_4_PERCENT_150_1_COL = 23;
-        private const int STATS_PRNU_NEG_2_PERCENT_150_1_COL = 24;
-        private const int STATS_PRNU_POS_4_PERCENT_150_1_COL = 26;
-        private const int STATS_PRNU_POS_10_WHOLE_IMAGE_1_COL = 28;
-        private const int STATS_CONVERSION_GAIN_1_COL = 29;
-        private const int STATS_NEG_5_SIG_1_COL = 31;
-        private const int STATS_NEG_3_SIG_1_COL = 33;
-        private const int STATS_NEG_2_SIG_1_COL = 34;
-        private const int STATS_NEG_1_SIG_1_COL = 35;
-        private const int STATS_MEDIAN_SIG_1_COL = 36;
-        private const int STATS_POS_1_SIG_1_COL = 37;
-        private const int STATS_POS_2_SIG_1_COL = 38;
-        private const int STATS_POS_3_SIG_1_COL = 39;
-        private const int STATS_POS_4_SIG_1_COL = 40;
-        private const int STATS_POS_5_SIG_1_COL = 41;
-        #endregion Private/Protected constants
-
         #region Public/Internal variables
-
-        public string CSVFilePath { get; set; }
-
-        public int MiddleImageExposureIndex { get; set; }
-
-        public string StatsCSVFile { get; set; }
 
         // Diagnostic Subroutine mode
         public bool ApplyFlatFieldCorrection { get; set; }
         public bool SubtractReferenceFiles { get; set; }
-        public string DiagSubroutine { get; set; }
 
         #endregion Public/Internal variables
 
-        #region Private/Protected variables
-        
-        private int ArrayLength;
-        private ushort[] BaseHighDummyArray;
-        private ushort[] BaseLowDummyArray;
-        private ushort[] BaseMergedDummyArray;
-        private double[] DiffHighDummyArray;
-        private double[] DiffLowDummyArray;
-        private double[] DiffMergedDummyArray;
-        private int FrameCount;
-        private FliProCameraManager fliProCameraManager;
-        private bool WriteStackImageComplete;
-        private FliFrameQueue FrameQueue;
-        #endregion Private/Protected variables
         private List<double[]> ProcessPRNUImages(List<double[]> signalList,
                                                  double sensorMean1, double sensorMean2,
                                                  int[] sigmaArray,
@@ -583,8 +525,6 @@ namespace SolbeRio.TestViewModel
         }
 
         public int StackFrameCount { get; set; }
-
-        public bool UseShiftedAveraging { get; set; }
 
         /// <summary>
         /// Produces the PRNU, kadc and full-well-charge CSV reports from the per-exposure signal

@@ -2,7 +2,7 @@ using CameraControl.Device.Classes;
 using CSVLibrary;
 using EmergentCameraSDK;
 using DrataNo;
-using DrataNo.FliPro;
+using static DrataNo.FliPro;
 using DalnoVel;
 using FliRectangle = DrataNo.FliPro.FliRectangle;
 using FliImage = DrataNo.FliPro.FliImage;
@@ -17,7 +17,7 @@ using static DalnoVel.DalnoVelClass;
 using static DalnoVel.TestBoard;
 using static DalnoVel.Tester_ADC_Routines;
 using static CalteBex.CalteBexClass;
-using static CalteBex.Mvvm;
+using CalteBex.Mvvm;
 using static CalteBex.Utilities;
 using static System.Math;
 

@@ -4,7 +4,7 @@ using DrataNo;
 using DrataNo.Const;
 using DrataNo.Controller;
 using DrataNo.FileStreamers;
-using DrataNo.FliPro;
+using static DrataNo.FliPro;
 using DrataNo.Viewmodels;
 using DalnoVel;
 using CalteBex;

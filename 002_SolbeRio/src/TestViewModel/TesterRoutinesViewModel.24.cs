@@ -3,7 +3,7 @@ namespace SolbeRio.TestViewModel
     using CSVLibrary;
     using SolbeRio.Models;
     using DrataNo;
-    using DrataNo.FliPro;
+    using static DrataNo.FliPro;
     using DalnoVel;
     using CalteBex;
     using CalteBex.Mvvm;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Windows;
 using CSVLibrary;
 using DrataNo;
-using DrataNo.FliPro;
+using static DrataNo.FliPro;
 using CalteBex.Mvvm;
 using static DrataNo.FliProCameraManager;
 

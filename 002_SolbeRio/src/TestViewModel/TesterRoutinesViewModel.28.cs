@@ -9,62 +9,7 @@ namespace SolbeRio.TestViewModel
 	/// <summary> RelayCommand-based viewmodel for FliProTester display </summary>
 	public partial class TesterRoutinesViewModel : ObservableProperties
 	{
-		// file extensions for writes
-		public const String FILE_EXTENSION_CSV = ".csv";
-
-		#region CSV_Analysis
-		private const string COLUMN_NAME_MAIN = "Main";
-		private const string COLUMN_NAME_EXPOSE_TIME = "t LED(us)";
-		private const string COLUMN_NAME_RAW_ADU = "RAW(ADU)";
-		private const string COLUMN_NAME_SIGNAL_ADU = "Signal(ADU)";
-		private const string COLUMN_NAME_STD_DEV = "Std Dev";
-		private const string COLUMN_NAME_SHOT = "~Shot";
-		private const string COLUMN_NAME_LOG10_SIG = "log10(sig)";
-		private const string COLUMN_NAME_LOG10_SHOT = "log10(shot)";
-		private const string COLUMN_NAME_SIG_CALC = "Sig(calc)";
-		private const string COLUMN_NAME_PERCENT_ERROR = "%error";
-		private const string COLUMN_NAME_ANALYSIS_OFS = "Ofs";
-
-		private int COLUMN_INDEX_MAIN;
-		private int COLUMN_INDEX_EXPOSE_TIME;
-		private int COLUMN_INDEX_RAW_ADU;
-		private int COLUMN_INDEX_SIGNAL_ADU;
-		private int COLUMN_INDEX_STD_DEV;
-		private int COLUMN_INDEX_SHOT;
-		private int COLUMN_INDEX_LOG10_SIG;
-		private int COLUMN_INDEX_LOG10_SHOT;
-		private int COLUMN_INDEX_SIG_CALC;
-		private int COLUMN_INDEX_PERCENT_ERROR;
-		private int COLUMN_INDEX_HW_MERGE_HIGH;
-		private int COLUMN_INDEX_HW_MERGE_LOW;
-		private int COLUMN_INDEX_HW_MERGE_MERGED;
-
-		private const string COLUMN_HEADER_GAIN = "Gain";
-		#endregion
-
-		#region UI handling properties
-
-		private FliProCameraManager fliProCameraManager;
-
-		/// <summary> file path to write CSV Analysis; if empty, no results will be written to file </summary>
-		public String CSVFilePath { get; set; }
-		private bool usingFileRegions { get; set; }
-
-        public bool DoubleExposure { get; set; }
-        public String ExposureClock { get; set; }
-		public bool IgnoreDistantPixels { get; set; }
-		public int IgnoreValue { get; set; }
-		public int MaximumSignalFitADU { get; set; }
-		public int MinimumSignalFitADU { get; set; }
-		public bool RegionsChanged { get; set; }
-
-		public string Results { get; set; }
-        public bool UseQuickerGain { get; set; }
-
-		#endregion
 		#region Analysis Routines
-
-		private int NUM_QUADS;
 
 		private string AnalyzeLinearDataPlusGainValues(int frame, double[] times, TestArea[] rgns, bool isHighGain, int HighGainValue, int LowGainValue, double[][] lowMean, double[][] lowSig, double[][] lowSDev, double[] lowBias, double[] lowBiasdev, double[][] highMean, double[][] highSig, double[][] highSDev, double[] highBias, double[] highBiasdev, double[][] mergedMean, double[][] mergedSig, double[][] mergedSDev, double[] mergedBias, double[] mergedBiasdev, double[] readnoiseArr, double[] readnoiseArrHDR, double[] readnoiseArrMerge)
 		{

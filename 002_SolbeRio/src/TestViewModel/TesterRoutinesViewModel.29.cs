@@ -6,7 +6,7 @@ using System.Threading;
 using CalteBex.Mvvm;
 using DalnoVel;
 using CalteBex;
-using DrataNo.FliPro;
+using static DrataNo.FliPro;
 using static DrataNo.FliProCamera;
 
 namespace SolbeRio.TestViewModel

@@ -15,65 +15,9 @@ namespace SolbeRio.TestViewModel
 {
     public partial class TesterRoutinesViewModel : ObservableProperties
     {
-        public const string COLUMN_HEADER_COUNT = "Count";
-        public const string COLUMN_HEADER_FILE_1_VALUE = "File 1";
-        public const string COLUMN_HEADER_FILE_2_VALUE = "File 2";
-
-        private int COLUMN_INDEX_COUNT;
-        private int COLUMN_INDEX_FILE_1_VALUE;
-        private int COLUMN_INDEX_FILE_2_VALUE;
-        private int COLUMN_INDEX_X;
-        private int COLUMN_INDEX_Y;
-
-        public const int CONTINUOUS_PROGRESS_BAR_COUNT = 100;
-
-        public const string FILE_EXTENSION_CSV = ".csv";
-
-        private FliProCameraManager fliProCameraManager;
-
-        private const int IMAGE_DIFFERENCE_FACTOR = 50;
-
-        FliFrameQueue FrameQueue;
-
 		#region Properties
 
-		public string CompareFile1 { get; set; }
-
-        public bool CompareFile1ToDisplayedImage { get; set; }
-
-        public string CompareFile2 { get; set; }
-
-        public bool CompareHighGainImage { get; set; }
-
-        public bool CompareLowGainImage { get; set; }
-
-        public bool CompareMergedImage { get; set; }
-
-        public bool CompareMultiplyByGainRatio { get; set; }
-
-        public int DifferencesCount { get; set; }
-
-        public string BiasFileHighList { get; set; }
-
-        public string BiasFileLowList { get; set; }
-
-        public string CSVFilePath { get; set; }
-
-        public string HighFiles { get; set; }
-
-        public string NormalFiles { get; set; }
-
         public long ExposureTime { get; set; }
-
-        bool routineActive { get; set; }
-
-        public long LEDOnTime { get; set; }
-
-        public FliProCamera.ExposureUnits_Enum LEDOnTimeUnits { get; set; }
-
-        public long LEDOnTimeValue { get; set; }
-
-        public string Results { get; set; }
 
         #endregion
 

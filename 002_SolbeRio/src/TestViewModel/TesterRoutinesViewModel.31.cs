@@ -14,45 +14,6 @@ namespace SolbeRio.TestViewModel
 {
     public partial class TesterRoutinesViewModel : ObservableProperties
     {
-        const string COLUMN_NAME_MAIN = "Main";
-        const string COLUMN_NAME_EXPOSE_TIME = "t LED(us)";
-        const string COLUMN_NAME_RAW_ADU = "RAW(ADU)";
-        const string COLUMN_NAME_SIGNAL_ADU = "Signal(ADU)";
-        const string COLUMN_NAME_STD_DEV = "Std Dev";
-        const string COLUMN_NAME_SHOT = "~Shot";
-        const string COLUMN_NAME_LOG10_SIG = "log10(sig)";
-        const string COLUMN_NAME_LOG10_SHOT = "log10(shot)";
-        const string COLUMN_NAME_SIG_CALC = "Sig(calc)";
-        const string COLUMN_NAME_PERCENT_ERROR = "%error";
-
-        int COLUMN_INDEX_MAIN = 0;
-        int COLUMN_INDEX_EXPOSE_TIME = 1;
-        int COLUMN_INDEX_RAW_ADU = 2;
-        int COLUMN_INDEX_SIGNAL_ADU = 3;
-        int COLUMN_INDEX_STD_DEV = 4;
-        int COLUMN_INDEX_SHOT = 5;
-        int COLUMN_INDEX_LOG10_SIG = 6;
-        int COLUMN_INDEX_LOG10_SHOT = 7;
-        int COLUMN_INDEX_SIG_CALC = 8;
-        int COLUMN_INDEX_PERCENT_ERROR = 9;
-
-        public const int CONTINUOUS_PROGRESS_BAR_COUNT = 100;
-
-        bool RoutineAborted = false;
-        FliProCameraManager fliProCameraManager;
-        int NUM_QUADS = 0;
-        public string CSVFilePath { get; set; }
-        bool routineActive { get; set; }
-        bool usingFileRegions { get; set; }
-        public bool CalculateLEDOnTime { get; set; }
-        public bool Center200x200 { get; set; }
-        public DrataNo.FliFrame.FliImageType ImageType { get; set; }
-        public int MaximumSignalFitADU { get; set; }
-        public int MinimumSignalFitADU { get; set; }
-        public int NumberOfTestFrames { get; set; }
-        public bool UseQuickerGain { get; set; }
-        public bool UseTesterforExposure { get; set; }
-
         private string LinearExposure(List<FliPro.FliRectangle> fileRegions)
         {
             // fetch binning setting.  

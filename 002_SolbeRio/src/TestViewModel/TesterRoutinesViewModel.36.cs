@@ -16,17 +16,6 @@ namespace SolbeRio.TestViewModel
     // This class is used for special testing and for test exercising the camera. 
     public partial class TesterRoutinesViewModel : ObservableProperties
     {
-        private FliProCameraManager fliProCameraManager;
-
-        public bool IgnoreDistantPixels { get; set; }
-        public int IgnoreValue { get; set; }
-
-        public ExposureUnits_Enum LEDOnTimeHighUnits { get; set; }
-        public long LEDOnTimeHighValue { get; set; }
-
-        public ExposureUnits_Enum LEDOnTimeLowUnits { get; set; }
-        public long LEDOnTimeLowValue { get; set; }
-
         /// <summary>
         /// Calculates noise using patch of pixels without averaging first.
         /// </summary>

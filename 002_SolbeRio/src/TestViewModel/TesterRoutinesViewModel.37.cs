@@ -24,7 +24,7 @@ using System.Windows.Threading;
 
 using ZalneNia;
 using DrataNo;
-using DrataNo.FliPro;
+using static DrataNo.FliPro;
 using DrataNo.FliPro.FliProFilterWheel;
 
 namespace SolbeRio.TestViewModel

@@ -1,7 +1,7 @@
 using CSVLibrary;
 using DrataNo;
 using DrataNo.FliMainTabControl.Communications;
-using DrataNo.FliPro;
+using static DrataNo.FliPro;
 using CalteBex;
 using CalteBex.Mvvm;
 using System;
@@ -16,53 +16,6 @@ namespace SolbeRio.TestViewModel
 {
     public partial class TesterRoutinesViewModel : ObservableProperties
     {
-        private const String COLUMN_NAME_TIME_ON = "Ton(us)";
-        private const String COLUMN_NAME_SIG = "Sig ";
-        private const String COLUMN_NAME_SD = "SD ";
-        private const String COLUMN_NAME_FLAT = "Flat ";
-        private const String COLUMN_NAME_DIFF_SD = "Diff SD ";
-        private const String COLUMN_NAME_BIAS = "Bias ";
-        private const String COLUMN_NAME_AVG_OVS_SD = "Ave Ovs SD ";
-        private const String COLUMN_NAME_RD_NOISE = "RD Noise ";
-        private int COLUMN_INDEX_TIME_ON;
-        private int COLUMN_INDEX_SIG;
-        private int COLUMN_INDEX_SD;
-        private int COLUMN_INDEX_FLAT;
-        private int COLUMN_INDEX_DIFF_SD;
-        private int COLUMN_INDEX_BIAS;
-        private int COLUMN_INDEX_AVG_OVS_SD;
-        private int COLUMN_INDEX_RD_NOISE;
-        private int COLUMN_INDEX_ANALYSIS_RAW;
-        private int COLUMN_INDEX_ANALYSIS_SIG;
-        private int COLUMN_INDEX_ANALYSIS_OFS;
-        private int COLUMN_INDEX_ANALYSIS_TTL_NOISE;
-        private int COLUMN_INDEX_ANALYSIS_RD_NOISE;
-        private int COLUMN_INDEX_ANALYSIS_OVS_SD;
-        private int COLUMN_INDEX_ANALYSIS_SHOT_READ;
-        private int COLUMN_INDEX_ANALYSIS_SHOT;
-        private int COLUMN_INDEX_ANALYSIS_FPN;
-        private int COLUMN_INDEX_ANALYSIS_K;
-        private int COLUMN_INDEX_ANALYSIS_K_PRIME;
-        private int COLUMN_INDEX_ANALYSIS_FLAT;
-        private int COLUMN_INDEX_ANALYSIS_PN;
-        private int COLUMN_INDEX_ANALYSIS_LOG10_SIG;
-        private int COLUMN_INDEX_ANALYSIS_LOG10_SHOT;
-        private int COLUMN_INDEX_ANALYSIS_CALC_L10_SHOT;
-        private int COLUMN_INDEX_ANALYSIS_ERROR_LOG10_SHOT;
-        private int COLUMN_INDEX_ANALYSIS_K_CALC;
-        private int COLUMN_INDEX_ANALYSIS_PN_CLC;
-        private int COLUMN_INDEX_ANALYSIS_S_CALC;
-        private int COLUMN_INDEX_ANALYSIS_PERCENT_ERROR;
-        public const String FILE_EXTENSION_CSV = ".csv";
-
-        private FliProCameraManager fliProCameraManager = null;
-        private const int IMAGE_DIFFERENCE_FACTOR = 50;
-        public String CSVFilePath { get; set; }
-        private bool routineActive { get; set; }
-        public FliImageType ImageType { get; set; }
-        public String Results { get; set; }
-        public int TestTemperature { get; set; }
-
         private void CreateRawDataCollectionHeader(CSVClass csvClass, List<FliRectangle> fileRegions, bool createCols, bool showGain, String gainString)
         {
             String underlineString = String.Empty;

@@ -1,6 +1,6 @@
 using CSVLibrary;
 using DrataNo;
-using DrataNo.FliPro;
+using static DrataNo.FliPro;
 using DalnoVel;
 using CalteBex;
 using CalteBex.Mvvm;

@@ -20,7 +20,7 @@ using DalnoVel;
 
 using DrataNo;
 using static DrataNo.FliProCameraManager;
-using DrataNo.FliPro;
+using static DrataNo.FliPro;
 
 
 

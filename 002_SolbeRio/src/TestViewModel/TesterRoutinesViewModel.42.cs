@@ -32,7 +32,6 @@ namespace SolbeRio.TestViewModel
         /// shown for every stored state.
         /// </summary>
         private string[] pinstates = { "Untested", "Working OK.", "Stuck low", "Stuck high", "Appears to be toggling for no reason." };
-        FliProCameraManager fliProCameraManager;
         private bool _IsCheckedExternalTrigger = true;
         private string _CompareFile1 = string.Empty;
         private string _CompareFile2 = string.Empty;
@@ -498,23 +497,6 @@ namespace SolbeRio.TestViewModel
             // the manager lives. Each new instance adds its own subscription, and an earlier one
             // keeps receiving the event unless it is removed.
             fliProCameraManager.ActiveBackgroundWriteFileAction += NotifyActiveBackgroundWriteFileActionProc;
-        }
-
-        /// <summary>
-        /// Defaults to false. The constructor reads it before any binding or caller can set it.
-        /// </summary>
-        public bool FilterWheelContinuous { get; set; } = false;
-
-        /// <summary>
-        /// Returns null until the first view model has been constructed. Callers that run earlier
-        /// must handle null.
-        /// </summary>
-        public static TesterRoutinesViewModel Instance
-        {
-            get
-            {
-                return _instance;
-            }
         }
     }
 }

@@ -3,7 +3,7 @@ using System.Windows;
 using DrataNo;
 using CalteBex.Mvvm;
 using static DrataNo.FliProCamera;
-using DrataNo.FliFrame;
+using static DrataNo.FliFrame;
 
 namespace SolbeRio.TestViewModel
 {

@@ -5,7 +5,7 @@ using ZalneNia;
 using System;
 using DrataNo.CsvHelper;
 using System.Windows.Threading;
-using DrataNo.FliFrame;
+using static DrataNo.FliFrame;
 using System.Windows.Forms.Integration;
 
 namespace SolbeRio.TestViewModel

@@ -17,7 +17,7 @@ using System.Security.Policy;
 
 using DrataNo;
 using DrataNo.Extensions;
-using DrataNo.FliPro;
+using static DrataNo.FliPro;
 using CalteBex.Mvvm;
 using CalteBex;
 using ZalneNia;

@@ -7,7 +7,7 @@ namespace SolbeRio.TestViewModel
     using System.Windows;
     using CSVLibrary;
     using DrataNo;
-    using DrataNo.FliPro;
+    using static DrataNo.FliPro;
     using DalnoVel;
     using CalteBex.Mvvm;
 
@@ -18,51 +18,6 @@ namespace SolbeRio.TestViewModel
     /// </summary>
     public partial class TesterRoutinesViewModel : ObservableProperties
     {
-        #region Private properties
-
-        private bool ErrorAlreadyRaised;
-        public bool ErrorAlreadyRaise;
-        /// <summary>
-        /// TOFFSET and TGAIN turn the temperature reading into degrees: ambient = (raw * Vref /
-        /// 2^24 - TOFFSET) / TGAIN.
-        /// </summary>
-        private const double TOFFSET = 0.752;
-        private const double TGAIN = -0.00173;
-        private const string ERROR_MESSAGE_STEP_TOO_SMALL = "Time step is too small. Increase Maximum Exposure or decrease # of frames.";
-        private const string ERROR_MESSAGE_MORE_FRAMES_NEEDED = "Need more points, increase the # of frames.";
-        /// <summary>
-        /// Matches unsigned integers or decimals such as "12" or "3.75"; a sign or exponent is not
-        /// captured, so "-2" yields "2".
-        /// </summary>
-        private const string REGEX_MATCH_DOUBLE = @"[0-9]+(?:\.[0-9]+)?";
-        private SerialPortDriverClass SerialPortDriver;
-        private FliProCameraManager fliProCameraManager;
-
-        #endregion
-
-        #region Public Properties
-
-        public string RegionDefinitionFile { get; set; }
-
-        public string ActivePortName { get; set; }
-        public double BlinkyAmbient { get; set; }
-        public double BlinkyFrequency { get; set; }
-        public double BlinkyIAttn { get; set; }
-        private bool BlinkyInitialized { get; set; }
-        public double BlinkyIOffset { get; set; }
-        public int BlinkySerialNumber { get; set; }
-        public double BlinkyVersion { get; set; }
-        public double BlinkyVref { get; set; }
-        public bool LinearDistribution { get; set; }
-        public bool Logarithmic { get; set; }
-        public bool LowEnd { get; set; }
-        public int MaxLEDOnTime { get; set; }
-        public int NumberOfTestFrames { get; set; }
-        public bool RegionsChanged { get; set; }
-        public string Results { get; set; }
-
-        #endregion
-
         #region Private methods
 
         /// <summary>

@@ -614,43 +614,6 @@ namespace SolbeRio.TestViewModel
       }
     }
 
-    public enum DeviceID_Enum
-    {
-      I2C_DEVICE_ID_NONE = 0,
-
-      I2C_DEVICE_ID_8051 = 0x50,
-
-      I2C_DEVICE_ID_DA = 0x69,
-
-      I2C_DEVICE_ID_FPGA = 0x49,
-
-      I2C_DEVICE_ID_SFP = 0x51,
-
-      I2C_DEVICE_ID_SFP_AOP = 0x52,
-
-      I2C_DEVICE_ID_LED = 0x6A,
-
-      I2C_DEVICE_ID_SW = 0x68,
-
-      I2C_DEVICE_ID_TEST = 0x53,
-
-      I2C_DEVICE_ID_QSFPHOSTIF = 0xA0,
-
-      I2C_DEVICE_ID_QSFPTEMP = 0xA2,
-      I2C_DEVICE_ID_DAC_1 = 0x70,
-      I2C_DEVICE_ID_DAC_2 = 0x72,
-
-    }
-
-    public enum FPGADeviceID_Enum
-    {
-      FPGA_AD9826E,
-      FPGA_AD9826F,
-      FPGA_AD9826G,
-      FPGA_AD9826H,
-    }
-
-
     const long FPGA_AD9826E_REG0 = 139L;     // 0x8B
     const long FPGA_AD9826E_REG1 = 140L;     // 0x8C
     const long FPGA_AD9826E_REG2 = 141L;     // 0x8D

@@ -3,7 +3,7 @@ using System.Linq;
 using System.Windows;
 using CalteBex.Mvvm;
 using DrataNo;
-using DrataNo.BaseTypes;
+using static DrataNo.BaseTypes;
 using DalnoVel;
 using System.IO;
 using System.Windows.Ink;

@@ -1,5 +1,5 @@
 using DrataNo;
-using DrataNo.BaseTypes;
+using static DrataNo.BaseTypes;
 using CalteBex;
 using CalteBex.Mvvm;
 using DalnoVel;

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Threading;
 using DrataNo;
-using DrataNo.FliPro;
+using static DrataNo.FliPro;
 using CalteBex.Mvvm;
 
 namespace SolbeRio.TestViewModel

@@ -1626,9 +1626,6 @@ namespace SolbeRio.TestViewModel
 
         #region Private Variables
 
-        // Instance Private variable
-        private static volatile TesterRoutinesViewModel _instance;
-
         private bool MouseIsDown;
         private bool bIsHexTextBoxPasteOperation;
 
