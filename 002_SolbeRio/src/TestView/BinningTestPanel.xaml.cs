@@ -11,7 +11,7 @@ using System.Diagnostics;
 
 namespace SolbeRio.TestView
 {
-    public class BinningTestPanel : CalteBex.Mvvm.ObservableUserControl, System.Windows.Markup.IComponentConnector
+    public partial class BinningTestPanel : CalteBex.Mvvm.ObservableUserControl, System.Windows.Markup.IComponentConnector
     {
         #region Private Delcares
 
@@ -19,17 +19,6 @@ namespace SolbeRio.TestView
         private TesterRoutinesViewModel trvm;
         private bool IsInExposureTimeTextChanged;
         private bool MouseIsDown = false;
-
-        internal System.Windows.Controls.CheckBox ckbSaveExposureToRawFile;
-        internal System.Windows.Controls.TextBox ExposureTimeText;
-        internal System.Windows.Controls.StackPanel ExposureParentPanel;
-        internal System.Windows.Controls.Slider slrExposure;
-        internal System.Windows.Controls.TextBox LEDOnTimeText;
-        internal System.Windows.Controls.StackPanel LEDOnTimeParentPanel;
-        internal System.Windows.Controls.Slider slrLEDOnTime;
-        internal System.Windows.Controls.TextBox LEDsText;
-        internal System.Windows.Controls.TextBox txtCSVFilePath;
-        private bool _contentLoaded;
 
         #endregion
 
@@ -53,27 +42,27 @@ namespace SolbeRio.TestView
                 new TesterRoutinesViewModel.ExposureUnitClass()
                 {
                     ValueString = "usec",
-                    ValueEnum = FliProCamera.ExposureUnits_Enum.Unit_usec
+                    ValueEnum = FliProCamera.ExposureUnits_Enum.units_uSecs
                 },
                 new TesterRoutinesViewModel.ExposureUnitClass()
                 {
                     ValueString = "msec",
-                    ValueEnum = FliProCamera.ExposureUnits_Enum.Unit_msec
+                    ValueEnum = FliProCamera.ExposureUnits_Enum.units_mSecs
                 },
                 new TesterRoutinesViewModel.ExposureUnitClass()
                 {
                     ValueString = "secs",
-                    ValueEnum = FliProCamera.ExposureUnits_Enum.Unit_sec
+                    ValueEnum = FliProCamera.ExposureUnits_Enum.units_secs
                 },
                 new TesterRoutinesViewModel.ExposureUnitClass()
                 {
                     ValueString = "mins",
-                    ValueEnum = FliProCamera.ExposureUnits_Enum.Unit_min
+                    ValueEnum = FliProCamera.ExposureUnits_Enum.units_mins
                 },
                 new TesterRoutinesViewModel.ExposureUnitClass()
                 {
                     ValueString = "hrs",
-                    ValueEnum = FliProCamera.ExposureUnits_Enum.Unit_hours
+                    ValueEnum = FliProCamera.ExposureUnits_Enum.units_hours
                 }
             };
             #endregion
@@ -208,7 +197,7 @@ namespace SolbeRio.TestView
 
         private void slrLEDOnTime_MouseLeave(object sender, MouseEventArgs e)
         {
-            trvm.slrLEDOnTime_MouseEnter(sender, e);
+            trvm.slrLEDOnTime_MouseLeave(sender, e);
         }
 
         private void slrLEDOnTime_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
@@ -260,98 +249,6 @@ namespace SolbeRio.TestView
         {
             fliProCameraManager.ActiveCamera.ExposureTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(fliProCameraManager.ActiveCamera.ExposureTime, fliProCameraManager.ActiveCamera.ExposureUnits, true);
             trvm.ExposureClock = FliProCamera.GetClockFromTime(fliProCameraManager.ActiveCamera.ExposureTime, fliProCameraManager.ActiveCamera.ExposureUnits);
-        }
-        #endregion
-
-        #region InitializeComponent
-        /// <summary>
-        /// InitializeComponent
-        /// </summary>
-        [System.Diagnostics.DebuggerNonUserCode]
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
-        public void InitializeComponent()
-        {
-            if (_contentLoaded)
-            {
-                return;
-            }
-            _contentLoaded = true;
-
-            System.Uri resourceLocater = new System.Uri("/SolbeRio;component/testview/binningtestpanel.xaml", System.UriKind.Relative);
-
-            System.Windows.Application.LoadComponent(this, resourceLocater);
-        }
-
-        [System.Diagnostics.DebuggerNonUserCode]
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
-        [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Never)]
-        void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target)
-        {
-            switch (connectionId)
-            {
-                case 1:
-                    this.ckbSaveExposureToRawFile = ((System.Windows.Controls.CheckBox)(target));
-                    return;
-                case 2:
-                    this.ExposureTimeText = ((System.Windows.Controls.TextBox)(target));
-                    this.ExposureTimeText.PreviewTextInput += new System.Windows.Input.TextCompositionEventHandler(this.NumberValidationTextBox);
-                    this.ExposureTimeText.TextChanged += new System.Windows.Controls.TextChangedEventHandler(this.ExposureTimeTextChanged);
-                    this.ExposureTimeText.LostFocus += new System.Windows.RoutedEventHandler(this.ExposureTimeText_LostFocus);
-                    return;
-                case 3:
-                    ((System.Windows.Controls.ComboBox)(target)).SelectionChanged += new System.Windows.Controls.SelectionChangedEventHandler(this.Units_SelectionChanged);
-                    return;
-                case 4:
-                    this.ExposureParentPanel = ((System.Windows.Controls.StackPanel)(target));
-                    return;
-                case 5:
-                    this.slrExposure = ((System.Windows.Controls.Slider)(target));
-                    this.slrExposure.ValueChanged += new System.Windows.RoutedPropertyChangedEventHandler<double>(this.slrExposure_ValueChanged);
-                    this.slrExposure.MouseEnter += new System.Windows.Input.MouseEventHandler(this.slrExposure_MouseEnter);
-                    this.slrExposure.MouseLeave += new System.Windows.Input.MouseEventHandler(this.slrExposure_MouseLeave);
-                    return;
-                case 6:
-                    this.LEDOnTimeText = ((System.Windows.Controls.TextBox)(target));
-                    this.LEDOnTimeText.PreviewTextInput += new System.Windows.Input.TextCompositionEventHandler(this.NumberValidationTextBox);
-                    this.LEDOnTimeText.TextChanged += new System.Windows.Controls.TextChangedEventHandler(this.LEDOnTimeTextChanged);
-                    return;
-                case 7:
-                    ((System.Windows.Controls.ComboBox)(target)).SelectionChanged += new System.Windows.Controls.SelectionChangedEventHandler(this.LEDOnTimeUnits_SelectionChanged);
-                    return;
-                case 8:
-                    this.LEDOnTimeParentPanel = ((System.Windows.Controls.StackPanel)(target));
-                    return;
-                case 9:
-                    this.slrLEDOnTime = ((System.Windows.Controls.Slider)(target));
-                    this.slrLEDOnTime.ValueChanged += new System.Windows.RoutedPropertyChangedEventHandler<double>(this.slrLEDOnTime_ValueChanged);
-                    this.slrLEDOnTime.MouseEnter += new System.Windows.Input.MouseEventHandler(this.slrLEDOnTime_MouseEnter);
-                    this.slrLEDOnTime.MouseLeave += new System.Windows.Input.MouseEventHandler(this.slrLEDOnTime_MouseLeave);
-                    return;
-                case 10:
-                    this.LEDsText = ((System.Windows.Controls.TextBox)(target));
-                    this.LEDsText.PreviewTextInput += new System.Windows.Input.TextCompositionEventHandler(this.NumberValidationHexTextBox);
-                    this.LEDsText.LostFocus += new System.Windows.RoutedEventHandler(this.LEDsText_LostFocus);
-                    return;
-                case 11:
-                    ((Xceed.Wpf.Toolkit.IntegerUpDown)(target)).PreviewTextInput += new System.Windows.Input.TextCompositionEventHandler(this.NumberValidationForBinning);
-                    return;
-                case 12:
-                    ((Xceed.Wpf.Toolkit.IntegerUpDown)(target)).PreviewTextInput += new System.Windows.Input.TextCompositionEventHandler(this.NumberValidationForBinning);
-                    return;
-                case 13:
-                    ((Xceed.Wpf.Toolkit.IntegerUpDown)(target)).PreviewTextInput += new System.Windows.Input.TextCompositionEventHandler(this.NumberValidationForBinning);
-                    return;
-                case 14:
-                    ((Xceed.Wpf.Toolkit.IntegerUpDown)(target)).PreviewTextInput += new System.Windows.Input.TextCompositionEventHandler(this.NumberValidationForBinning);
-                    return;
-                case 15:
-                    this.txtCSVFilePath = ((System.Windows.Controls.TextBox)(target));
-                    return;
-                case 16:
-                    ((System.Windows.Controls.Button)(target)).Click += new System.Windows.RoutedEventHandler(this.BrowseCSVFilePath_Click);
-                    return;
-            }
-            this._contentLoaded = true;
         }
         #endregion
     }

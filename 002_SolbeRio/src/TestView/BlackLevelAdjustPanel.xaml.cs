@@ -87,11 +87,11 @@ namespace SolbeRio.TestView
         private void Initialize()
         {
             ExposureUnitList = new List<TesterRoutinesViewModel.ExposureUnitClass>
-            { new TesterRoutinesViewModel.ExposureUnitClass{ValueString = "usec", ValueEnum = FliProCamera.ExposureUnits_Enum.E_uSecs},
-                new TesterRoutinesViewModel.ExposureUnitClass{ValueString = "msec", ValueEnum = FliProCamera.ExposureUnits_Enum.E_mSecs},
-                new TesterRoutinesViewModel.ExposureUnitClass{ValueString = "secs", ValueEnum = FliProCamera.ExposureUnits_Enum.E_Secs},
-                new TesterRoutinesViewModel.ExposureUnitClass{ValueString = "mins", ValueEnum = FliProCamera.ExposureUnits_Enum.E_Mins},
-                new TesterRoutinesViewModel.ExposureUnitClass{ValueString = "hrs", ValueEnum = FliProCamera.ExposureUnits_Enum.E_Hrs}
+            { new TesterRoutinesViewModel.ExposureUnitClass{ValueString = "usec", ValueEnum = FliProCamera.ExposureUnits_Enum.units_uSecs},
+                new TesterRoutinesViewModel.ExposureUnitClass{ValueString = "msec", ValueEnum = FliProCamera.ExposureUnits_Enum.units_mSecs},
+                new TesterRoutinesViewModel.ExposureUnitClass{ValueString = "secs", ValueEnum = FliProCamera.ExposureUnits_Enum.units_secs},
+                new TesterRoutinesViewModel.ExposureUnitClass{ValueString = "mins", ValueEnum = FliProCamera.ExposureUnits_Enum.units_mins},
+                new TesterRoutinesViewModel.ExposureUnitClass{ValueString = "hrs", ValueEnum = FliProCamera.ExposureUnits_Enum.units_hours}
             };
         }
 

@@ -9,7 +9,6 @@ namespace SolbeRio.TestView {
     using System.Windows;
     using System.Windows.Controls;
     using System.Windows.Input;
-    using Xceed.Wpf.Toolkit;
 
     /// <summary>
     /// Interaction logic for ConstructedGainPanel.xaml

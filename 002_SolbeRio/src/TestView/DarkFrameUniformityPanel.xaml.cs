@@ -82,11 +82,11 @@ namespace SolbeRio.TestView
       {
          ExposureUnitList = new List<TesterRoutinesViewModel.ExposureUnitClass>()
             {
-                new TesterRoutinesViewModel.ExposureUnitClass() { ValueString = "usec", ValueEnum = DrataNo.FliProCamera.ExposureUnits_Enum.exposureTime_uSec},
-                new TesterRoutinesViewModel.ExposureUnitClass() { ValueString = "msec", ValueEnum = DrataNo.FliProCamera.ExposureUnits_Enum.exposureTime_mSec},
-                new TesterRoutinesViewModel.ExposureUnitClass() { ValueString = "secs", ValueEnum = DrataNo.FliProCamera.ExposureUnits_Enum.exposureTime_Sec},
-                new TesterRoutinesViewModel.ExposureUnitClass() { ValueString = "mins", ValueEnum = DrataNo.FliProCamera.ExposureUnits_Enum.exposureTime_Min},
-                new TesterRoutinesViewModel.ExposureUnitClass() { ValueString = "hrs", ValueEnum = DrataNo.FliProCamera.ExposureUnits_Enum.exposureTime_Hrs}
+                new TesterRoutinesViewModel.ExposureUnitClass() { ValueString = "usec", ValueEnum = DrataNo.FliProCamera.ExposureUnits_Enum.units_uSecs},
+                new TesterRoutinesViewModel.ExposureUnitClass() { ValueString = "msec", ValueEnum = DrataNo.FliProCamera.ExposureUnits_Enum.units_mSecs},
+                new TesterRoutinesViewModel.ExposureUnitClass() { ValueString = "secs", ValueEnum = DrataNo.FliProCamera.ExposureUnits_Enum.units_secs},
+                new TesterRoutinesViewModel.ExposureUnitClass() { ValueString = "mins", ValueEnum = DrataNo.FliProCamera.ExposureUnits_Enum.units_mins},
+                new TesterRoutinesViewModel.ExposureUnitClass() { ValueString = "hrs", ValueEnum = DrataNo.FliProCamera.ExposureUnits_Enum.units_hours}
             };
 
       }
@@ -125,7 +125,7 @@ namespace SolbeRio.TestView
       {
          get
          {
-            if(trvm.ExposureAUnits == FliProCamera.ExposureUnits_Enum.exposureTime_uSec)
+            if(trvm.ExposureAUnits == FliProCamera.ExposureUnits_Enum.units_uSecs)
             {
                return "The time will be truncated to 10 uSec units automatically..";
             }
@@ -145,7 +145,7 @@ namespace SolbeRio.TestView
       {
          get
          {
-            if(trvm.ExposureBUnits == FliProCamera.ExposureUnits_Enum.exposureTime_uSec)
+            if(trvm.ExposureBUnits == FliProCamera.ExposureUnits_Enum.units_uSecs)
             {
                return "The time will be truncated to 10 uSec units automatically..";
             }

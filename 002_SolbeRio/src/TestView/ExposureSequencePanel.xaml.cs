@@ -545,9 +545,9 @@ namespace SolbeRio.TestView
                     this.trvm.CorrectedImageFilesFolder = folderBrowserDialog.SelectedPath;
                     this.fliProCameraManager.ToolSettings.CorrectedImageFilesFolder = this.trvm.CorrectedImageFilesFolder;
                     // The view model, ToolSettings and the persisted settings are updated together
-                    // in this order. The view model drives the bound text box, and save: true
+                    // in this order. The view model drives the bound text box, and writeToFile: true
                     // writes the settings so the choice survives a restart.
-                    fliProCameraManager.UpdateToolSettings(save: true);
+                    fliProCameraManager.UpdateToolSettings(writeToFile: true);
                 }
             }
 
@@ -610,7 +610,7 @@ namespace SolbeRio.TestView
                 {
                     this.trvm.ExposureSequenceFile = openFileDialog.FileName;
                     this.fliProCameraManager.ToolSettings.ExposureSequenceFile = this.trvm.ExposureSequenceFile;
-                    fliProCameraManager.UpdateToolSettings(save: true);
+                    fliProCameraManager.UpdateToolSettings(writeToFile: true);
                     this.OnPropertyChanged("ExposureSequenceFileTextBoxToolTip");
                 }
             }
@@ -635,7 +635,7 @@ namespace SolbeRio.TestView
                 {
                     this.trvm.ImageFilesFolder = folderBrowserDialog.SelectedPath;
                     this.fliProCameraManager.ToolSettings.ImageFilesFolder = this.trvm.ImageFilesFolder;
-                    fliProCameraManager.UpdateToolSettings(save: true);
+                    fliProCameraManager.UpdateToolSettings(writeToFile: true);
                 }
             }
 
@@ -667,7 +667,7 @@ namespace SolbeRio.TestView
                 {
                     this.trvm.PRNUFile = openFileDialog.FileName;
                     this.fliProCameraManager.ToolSettings.PRNUFile = openFileDialog.FileName;
-                    fliProCameraManager.UpdateToolSettings(save: true);
+                    fliProCameraManager.UpdateToolSettings(writeToFile: true);
                     this.OnPropertyChanged("PRNUFileTextBoxToolTip");
                 }
             }
@@ -701,7 +701,7 @@ namespace SolbeRio.TestView
                     // full file path. After a restart the dialog reopens in that folder, but the
                     // file itself is chosen again.
                     this.fliProCameraManager.ToolSettings.RegionDefinitionFile = System.IO.Path.GetDirectoryName(trvm.RegionDefinitionFile);
-                    fliProCameraManager.UpdateToolSettings(save: true);
+                    fliProCameraManager.UpdateToolSettings(writeToFile: true);
                     // No property with this name is defined on this panel, so raising it updates
                     // no binding here.
                     this.OnPropertyChanged("RegionInputFilePathTextBoxToolTip");
@@ -736,7 +736,7 @@ namespace SolbeRio.TestView
                 {
                     this.trvm.StatsCSVFile = openFileDialog.FileName;
                     this.fliProCameraManager.ToolSettings.StatsCSVFile = this.trvm.StatsCSVFile;
-                    fliProCameraManager.UpdateToolSettings(save: true);
+                    fliProCameraManager.UpdateToolSettings(writeToFile: true);
                     this.OnPropertyChanged("StatsCSVFileTextBoxToolTip");
                 }
             }

@@ -46,12 +46,12 @@ namespace SolbeRio.TestView {
 
             InitializeComponent();
 
-            DataContext = new vm<FPNFrameCalculationTotalsPanel, ControlPanelViewModel, TesterRoutinesViewModel, FliProCamera>(
-                this,
-                cpvm,
-                trvm,
-                fliProCameraManager.ActiveCamera
-            )
+            DataContext = new {
+                This = this,
+                Cpvm = cpvm,
+                Trvm = trvm,
+                Camera = fliProCameraManager.ActiveCamera
+            }
             ;
 
             IsVisibleChanged += NotifyVisibleChangedProc;

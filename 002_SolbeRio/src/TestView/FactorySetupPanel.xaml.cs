@@ -26,7 +26,7 @@ namespace SolbeRio.TestView
             fliProCameraManager = DrataNo.FliProCameraManager.Instance;
             trvm = TesterRoutinesViewModel.Instance;
 
-            DataContext = new MethodsToHelpXaml<FliProCamera, TesterRoutinesViewModel, FactorySetupPanel>(fliProCameraManager.ActiveCamera, trvm, this);
+            DataContext = new { Camera = fliProCameraManager.ActiveCamera, Trvm = trvm, This = this };
 
             Initialize();
 
@@ -101,7 +101,7 @@ namespace SolbeRio.TestView
             // Clearing the DataContext first forces every binding to re-evaluate against the new
             // active camera even if the helper object would compare equal.
             DataContext = null;
-            DataContext = new MethodsToHelpXaml<FliProCamera, TesterRoutinesViewModel, FactorySetupPanel>(fliProCameraManager.ActiveCamera, trvm, this);
+            DataContext = new { Camera = fliProCameraManager.ActiveCamera, Trvm = trvm, This = this };
             // The editable factory serial number starts from the new camera's current serial
             // number, as at construction.
             fliProCameraManager.ActiveCamera.FactorySerialNumber = fliProCameraManager.ActiveCamera.SerialNumber;

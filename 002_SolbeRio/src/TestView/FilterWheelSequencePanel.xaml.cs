@@ -28,7 +28,7 @@ namespace SolbeRio.TestView {
 			// first binding pass shows them.
 			trvm.CyclesCount = 10;
 
-			trvm.ExposureUnits = FliProCamera.ExposureUnits_Enum.Seconds;
+			trvm.ExposureUnits = FliProCamera.ExposureUnits_Enum.units_secs;
 			trvm.ExposureTime = 19;
 
 			this.DataContext = new {
@@ -45,11 +45,11 @@ namespace SolbeRio.TestView {
 
 		private void Initialize() {
             ExposureUnitList = new List<TesterRoutinesViewModel.ExposureUnitClass>() {
-                new TesterRoutinesViewModel.ExposureUnitClass() {ValueString = "usec", ValueEnum = FliProCamera.ExposureUnits_Enum.USec},
-                new TesterRoutinesViewModel.ExposureUnitClass() {ValueString = "msec", ValueEnum = FliProCamera.ExposureUnits_Enum.MSec},
-                new TesterRoutinesViewModel.ExposureUnitClass() {ValueString = "secs", ValueEnum = FliProCamera.ExposureUnits_Enum.Seconds},
-                new TesterRoutinesViewModel.ExposureUnitClass() {ValueString = "mins", ValueEnum = FliProCamera.ExposureUnits_Enum.Minutes},
-                new TesterRoutinesViewModel.ExposureUnitClass() {ValueString = "hrs", ValueEnum = FliProCamera.ExposureUnits_Enum.Hours}
+                new TesterRoutinesViewModel.ExposureUnitClass() {ValueString = "usec", ValueEnum = FliProCamera.ExposureUnits_Enum.units_uSecs},
+                new TesterRoutinesViewModel.ExposureUnitClass() {ValueString = "msec", ValueEnum = FliProCamera.ExposureUnits_Enum.units_mSecs},
+                new TesterRoutinesViewModel.ExposureUnitClass() {ValueString = "secs", ValueEnum = FliProCamera.ExposureUnits_Enum.units_secs},
+                new TesterRoutinesViewModel.ExposureUnitClass() {ValueString = "mins", ValueEnum = FliProCamera.ExposureUnits_Enum.units_mins},
+                new TesterRoutinesViewModel.ExposureUnitClass() {ValueString = "hrs", ValueEnum = FliProCamera.ExposureUnits_Enum.units_hours}
             };
         }
 

@@ -12,18 +12,12 @@ namespace SolbeRio.TestView
     /// <summary>
     /// Interaction logic for FindExposureTimePanel.xaml
     /// </summary>
-    public class FindExposureTimePanel : CalteBex.Mvvm.ObservableUserControl, System.Windows.Markup.IComponentConnector
+    public partial class FindExposureTimePanel : CalteBex.Mvvm.ObservableUserControl, System.Windows.Markup.IComponentConnector
     {
         #region Private Data Members
 
         private FliProCameraManager fliProCameraManager;
         private TesterRoutinesViewModel trvm;
-
-        internal System.Windows.Controls.CheckBox ckbUseTesterforExposure;
-        internal System.Windows.Controls.TextBox LEDsText;
-        internal System.Windows.Controls.TextBox txtMeanStatusText;
-        internal System.Windows.Controls.TextBox txtRegionDefinitionFile;
-        private bool _contentLoaded;
 
         #region ToolTips
         
@@ -176,60 +170,6 @@ namespace SolbeRio.TestView
         private void NumberValidationHexTextBox(object sender, TextCompositionEventArgs e)
         {
             trvm.NumberValidationHexTextBox(sender, e);
-        }
-        #endregion
-
-        #region InitializeComponent
-
-        /// <summary>
-        /// InitializeComponent
-        /// </summary>
-        [System.Diagnostics.DebuggerNonUserCode]
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
-        public void InitializeComponent()
-        {
-            if (_contentLoaded)
-            {
-                return;
-            }
-            _contentLoaded = true;
-            System.Uri resourceLocater = new System.Uri("/SolbeRio;component/testview/findexposuretimepanel.xaml", System.UriKind.Relative);
-
-            System.Windows.Application.LoadComponent(this, resourceLocater);
-        }
-
-        [System.Diagnostics.DebuggerNonUserCode]
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
-        [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Never)]
-        void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target)
-        {
-            switch (connectionId)
-            {
-                case 1:
-                    this.ckbUseTesterforExposure = ((System.Windows.Controls.CheckBox)(target));
-                    return;
-                case 2:
-                    ((System.Windows.Controls.TextBox)(target)).PreviewTextInput += new System.Windows.Input.TextCompositionEventHandler(this.NumberRealValidationTextBox);
-                    return;
-                case 3:
-                    ((System.Windows.Controls.TextBox)(target)).PreviewTextInput += new System.Windows.Input.TextCompositionEventHandler(this.NumberRealValidationTextBox);
-                    return;
-                case 4:
-                    this.LEDsText = ((System.Windows.Controls.TextBox)(target));
-                    this.LEDsText.PreviewTextInput += new System.Windows.Input.TextCompositionEventHandler(this.NumberValidationHexTextBox);
-                    this.LEDsText.LostFocus += new System.Windows.RoutedEventHandler(this.LEDsText_LostFocus);
-                    return;
-                case 5:
-                    this.txtMeanStatusText = ((System.Windows.Controls.TextBox)(target));
-                    return;
-                case 6:
-                    this.txtRegionDefinitionFile = ((System.Windows.Controls.TextBox)(target));
-                    return;
-                case 7:
-                    ((System.Windows.Controls.Button)(target)).Click += new System.Windows.RoutedEventHandler(this.BrowseRegionDefinitionFile_Click);
-                    return;
-            }
-            this._contentLoaded = true;
         }
         #endregion
     }

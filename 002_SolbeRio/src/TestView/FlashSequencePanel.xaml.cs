@@ -26,7 +26,7 @@ namespace SolbeRio.TestView
 
             InitializeComponent();
             trvm.CyclesCount = 10;
-            trvm.ExposureUnits = DrataNo.FliProCamera.ExposureUnits_Enum.ExposureUnit_Milliseconds;
+            trvm.ExposureUnits = DrataNo.FliProCamera.ExposureUnits_Enum.units_mSecs;
             trvm.ExposureTime = 19;
             // The XAML binds through "View" for members of this control and "SubViewModel" for the
             // tester routines, so both names must stay in this anonymous object.

@@ -7,7 +7,6 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
-using Xceed.Wpf.Toolkit;
 using static SolbeRio.TestViewModel.TesterRoutinesViewModel;
 
 namespace SolbeRio.TestView

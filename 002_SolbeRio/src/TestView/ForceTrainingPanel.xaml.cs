@@ -6,7 +6,6 @@ using System.Timers;
 using System.Text.RegularExpressions;
 using SolbeRio.TestViewModel;
 using DrataNo;
-using CalteBex.Command;
 using CalteBex.Mvvm;
 using DalnoVel;
 

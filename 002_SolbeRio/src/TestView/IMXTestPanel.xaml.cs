@@ -371,11 +371,11 @@ namespace SolbeRio.TestView
             // The display strings pair with the camera unit values, from microseconds up to hours,
             // for the units combo box.
             ExposureUnitList = new List<TesterRoutinesViewModel.ExposureUnitClass>(){
-                                 new TesterRoutinesViewModel.ExposureUnitClass(){ValueString = "usec", ValueEnum = DrataNo.FliProCamera.ExposureUnits_Enum.ExpUnit_0_Micro},
-                                 new TesterRoutinesViewModel.ExposureUnitClass(){ValueString = "msec", ValueEnum = DrataNo.FliProCamera.ExposureUnits_Enum.ExpUnit_1_Milli},
-                                 new TesterRoutinesViewModel.ExposureUnitClass(){ValueString = "secs", ValueEnum = DrataNo.FliProCamera.ExposureUnits_Enum.ExpUnit_2_Whole},
-                                 new TesterRoutinesViewModel.ExposureUnitClass(){ValueString = "mins", ValueEnum = DrataNo.FliProCamera.ExposureUnits_Enum.ExpUnit_3_Minutes},
-                                 new TesterRoutinesViewModel.ExposureUnitClass(){ValueString = "hrs", ValueEnum = DrataNo.FliProCamera.ExposureUnits_Enum.ExpUnit_4_Hours},
+                                 new TesterRoutinesViewModel.ExposureUnitClass(){ValueString = "usec", ValueEnum = DrataNo.FliProCamera.ExposureUnits_Enum.units_uSecs},
+                                 new TesterRoutinesViewModel.ExposureUnitClass(){ValueString = "msec", ValueEnum = DrataNo.FliProCamera.ExposureUnits_Enum.units_mSecs},
+                                 new TesterRoutinesViewModel.ExposureUnitClass(){ValueString = "secs", ValueEnum = DrataNo.FliProCamera.ExposureUnits_Enum.units_secs},
+                                 new TesterRoutinesViewModel.ExposureUnitClass(){ValueString = "mins", ValueEnum = DrataNo.FliProCamera.ExposureUnits_Enum.units_mins},
+                                 new TesterRoutinesViewModel.ExposureUnitClass(){ValueString = "hrs", ValueEnum = DrataNo.FliProCamera.ExposureUnits_Enum.units_hours},
                                };
 
         }

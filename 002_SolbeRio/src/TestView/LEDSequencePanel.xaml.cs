@@ -37,11 +37,11 @@ namespace SolbeRio.TestView
             // These are the unit choices shared by all three unit combo boxes. ValueEnum is what
             // gets bound to the camera.
             ExposureUnitList = new List<TesterRoutinesViewModel.ExposureUnitClass>()
-                {new TesterRoutinesViewModel.ExposureUnitClass {ValueString = "usec", ValueEnum = FliProCamera.ExposureUnits_Enum.usec},
-                 new TesterRoutinesViewModel.ExposureUnitClass {ValueString = "msec", ValueEnum = FliProCamera.ExposureUnits_Enum.msec},
-                 new TesterRoutinesViewModel.ExposureUnitClass {ValueString = "secs", ValueEnum = FliProCamera.ExposureUnits_Enum.secs},
-                 new TesterRoutinesViewModel.ExposureUnitClass {ValueString = "mins", ValueEnum = FliProCamera.ExposureUnits_Enum.mins},
-                 new TesterRoutinesViewModel.ExposureUnitClass {ValueString = "hrs", ValueEnum = FliProCamera.ExposureUnits_Enum.hrs}};
+                {new TesterRoutinesViewModel.ExposureUnitClass {ValueString = "usec", ValueEnum = FliProCamera.ExposureUnits_Enum.units_uSecs},
+                 new TesterRoutinesViewModel.ExposureUnitClass {ValueString = "msec", ValueEnum = FliProCamera.ExposureUnits_Enum.units_mSecs},
+                 new TesterRoutinesViewModel.ExposureUnitClass {ValueString = "secs", ValueEnum = FliProCamera.ExposureUnits_Enum.units_secs},
+                 new TesterRoutinesViewModel.ExposureUnitClass {ValueString = "mins", ValueEnum = FliProCamera.ExposureUnits_Enum.units_mins},
+                 new TesterRoutinesViewModel.ExposureUnitClass {ValueString = "hrs", ValueEnum = FliProCamera.ExposureUnits_Enum.units_hours}};
 }
 
 

@@ -9,7 +9,6 @@ using System.Text.RegularExpressions;
 using System.IO;
 using SolbeRio.TestViewModel;
 using DrataNo;
-using CalteBex.Command;
 using CalteBex.Mvvm;
 using DalnoVel;
 
@@ -46,11 +45,11 @@ namespace SolbeRio.TestView
         private void Initialize()
         {
             ExposureUnitList = new List<TesterRoutinesViewModel.ExposureUnitClass>() {
-                    new TesterRoutinesViewModel.ExposureUnitClass() { ValueString="usec", ValueEnum = FliProCamera.ExposureUnits_Enum.usec },
-                    new TesterRoutinesViewModel.ExposureUnitClass() { ValueString="msec", ValueEnum=FliProCamera.ExposureUnits_Enum.msec },
-                    new TesterRoutinesViewModel.ExposureUnitClass() { ValueString="secs", ValueEnum=FliProCamera.ExposureUnits_Enum.secs },
-                    new TesterRoutinesViewModel.ExposureUnitClass() { ValueString="mins", ValueEnum=FliProCamera.ExposureUnits_Enum.mins },
-                    new TesterRoutinesViewModel.ExposureUnitClass() { ValueString="hrs", ValueEnum=FliProCamera.ExposureUnits_Enum.hrs } };
+                    new TesterRoutinesViewModel.ExposureUnitClass() { ValueString="usec", ValueEnum = FliProCamera.ExposureUnits_Enum.units_uSecs },
+                    new TesterRoutinesViewModel.ExposureUnitClass() { ValueString="msec", ValueEnum=FliProCamera.ExposureUnits_Enum.units_mSecs },
+                    new TesterRoutinesViewModel.ExposureUnitClass() { ValueString="secs", ValueEnum=FliProCamera.ExposureUnits_Enum.units_secs },
+                    new TesterRoutinesViewModel.ExposureUnitClass() { ValueString="mins", ValueEnum=FliProCamera.ExposureUnits_Enum.units_mins },
+                    new TesterRoutinesViewModel.ExposureUnitClass() { ValueString="hrs", ValueEnum=FliProCamera.ExposureUnits_Enum.units_hours } };
         }
         public List<TesterRoutinesViewModel.ExposureUnitClass> ExposureUnitList { get; set; }
 

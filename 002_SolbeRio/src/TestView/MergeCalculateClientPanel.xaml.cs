@@ -759,27 +759,27 @@ namespace SolbeRio.TestView
                 new TesterRoutinesViewModel.ExposureUnitClass
                 {
                     ValueString = "usec",
-                    ValueEnum = DrataNo.FliProCamera.ExposureUnits_Enum.Exposure_us
+                    ValueEnum = DrataNo.FliProCamera.ExposureUnits_Enum.units_uSecs
                 },
                 new TesterRoutinesViewModel.ExposureUnitClass
                 {
                     ValueString = "msec",
-                    ValueEnum = DrataNo.FliProCamera.ExposureUnits_Enum.Exposure_ms
+                    ValueEnum = DrataNo.FliProCamera.ExposureUnits_Enum.units_mSecs
                 },
                 new TesterRoutinesViewModel.ExposureUnitClass
                 {
                     ValueString = "secs",
-                    ValueEnum = DrataNo.FliProCamera.ExposureUnits_Enum.Exposure_Sec
+                    ValueEnum = DrataNo.FliProCamera.ExposureUnits_Enum.units_secs
                 },
                 new TesterRoutinesViewModel.ExposureUnitClass
                 {
                     ValueString = "mins",
-                    ValueEnum = DrataNo.FliProCamera.ExposureUnits_Enum.Exposure_Min
+                    ValueEnum = DrataNo.FliProCamera.ExposureUnits_Enum.units_mins
                 },
                 new TesterRoutinesViewModel.ExposureUnitClass
                 {
                     ValueString = "hrs",
-                    ValueEnum = DrataNo.FliProCamera.ExposureUnits_Enum.Exposure_Hr
+                    ValueEnum = DrataNo.FliProCamera.ExposureUnits_Enum.units_hours
                 }
             };
         }

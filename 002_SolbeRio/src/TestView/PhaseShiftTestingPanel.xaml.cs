@@ -61,27 +61,27 @@ namespace SolbeRio.TestView
                 new TesterRoutinesViewModel.ExposureUnitClass
                 {
                     ValueString = "usec",
-                    ValueEnum = FliProCamera.ExposureUnits_Enum.usec,
+                    ValueEnum = FliProCamera.ExposureUnits_Enum.units_uSecs,
                 },
                 new TesterRoutinesViewModel.ExposureUnitClass
                 {
                     ValueString = "msec",
-                    ValueEnum = FliProCamera.ExposureUnits_Enum.msec,
+                    ValueEnum = FliProCamera.ExposureUnits_Enum.units_mSecs,
                 },
                 new TesterRoutinesViewModel.ExposureUnitClass
                 {
                     ValueString = "secs",
-                    ValueEnum = FliProCamera.ExposureUnits_Enum.secs,
+                    ValueEnum = FliProCamera.ExposureUnits_Enum.units_secs,
                 },
                 new TesterRoutinesViewModel.ExposureUnitClass
                 {
                     ValueString = "mins",
-                    ValueEnum = FliProCamera.ExposureUnits_Enum.mins,
+                    ValueEnum = FliProCamera.ExposureUnits_Enum.units_mins,
                 },
                 new TesterRoutinesViewModel.ExposureUnitClass
                 {
                     ValueString = "hrs",
-                    ValueEnum = FliProCamera.ExposureUnits_Enum.hrs,
+                    ValueEnum = FliProCamera.ExposureUnits_Enum.units_hours,
                 },
             };
         }

@@ -7,7 +7,6 @@ using System.Text.RegularExpressions;
 
 using CalteBex;
 using CalteBex.Mvvm;
-using CalteBex.Collections;
 using DrataNo;
 using SolbeRio.TestViewModel;
 

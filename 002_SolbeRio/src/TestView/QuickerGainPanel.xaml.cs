@@ -58,11 +58,11 @@ namespace SolbeRio.TestView
             // ValueString is what each combo shows; ValueEnum is the value written to the bound
             // units property through SelectedValuePath.
             this.ExposureUnitList = new List<TesterRoutinesViewModel.ExposureUnitClass> {
-                new TesterRoutinesViewModel.ExposureUnitClass { ValueString = "usec",      ValueEnum = FliProCamera.ExposureUnits_Enum.usec },
-                new TesterRoutinesViewModel.ExposureUnitClass { ValueString = "msec",      ValueEnum = FliProCamera.ExposureUnits_Enum.msec },
-                new TesterRoutinesViewModel.ExposureUnitClass { ValueString = "secs",      ValueEnum = FliProCamera.ExposureUnits_Enum.sec },
-                new TesterRoutinesViewModel.ExposureUnitClass { ValueString = "mins",      ValueEnum = FliProCamera.ExposureUnits_Enum.min },
-                new TesterRoutinesViewModel.ExposureUnitClass { ValueString = "hrs",      ValueEnum = FliProCamera.ExposureUnits_Enum.hr },
+                new TesterRoutinesViewModel.ExposureUnitClass { ValueString = "usec",      ValueEnum = FliProCamera.ExposureUnits_Enum.units_uSecs },
+                new TesterRoutinesViewModel.ExposureUnitClass { ValueString = "msec",      ValueEnum = FliProCamera.ExposureUnits_Enum.units_mSecs },
+                new TesterRoutinesViewModel.ExposureUnitClass { ValueString = "secs",      ValueEnum = FliProCamera.ExposureUnits_Enum.units_secs },
+                new TesterRoutinesViewModel.ExposureUnitClass { ValueString = "mins",      ValueEnum = FliProCamera.ExposureUnits_Enum.units_mins },
+                new TesterRoutinesViewModel.ExposureUnitClass { ValueString = "hrs",      ValueEnum = FliProCamera.ExposureUnits_Enum.units_hours },
             };
         }
 

@@ -34,11 +34,11 @@ namespace SolbeRio.TestView {
 
             InitializeComponent();
 
-            DataContext = new vm<RatioCalculationPanel, TesterRoutinesViewModel, FliProCamera>(
-                this,
-                trvm,
-                fliProCameraManager.ActiveCamera
-            )
+            DataContext = new {
+                This = this,
+                Trvm = trvm,
+                Camera = fliProCameraManager.ActiveCamera
+            }
             ;
 
             IsVisibleChanged += NotifyVisibleChangedProc;

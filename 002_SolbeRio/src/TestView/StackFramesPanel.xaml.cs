@@ -65,11 +65,11 @@ namespace SolbeRio.TestView {
 		private void Initialize() {
 			// Set Exposure unit list.		
 			ExposureUnitList			= new List<TesterRoutinesViewModel.ExposureUnitClass>() {
-				new TesterRoutinesViewModel.ExposureUnitClass() { ValueString = "usec",	ValueEnum = FliProCamera.ExposureUnits_Enum.EXPOSURE_UNITS_MICROSECONDS },
-				new TesterRoutinesViewModel.ExposureUnitClass() { ValueString = "msec",	ValueEnum = FliProCamera.ExposureUnits_Enum.EXPOSURE_UNITS_MILLISECONDS },
-				new TesterRoutinesViewModel.ExposureUnitClass() { ValueString = "secs",	ValueEnum = FliProCamera.ExposureUnits_Enum.EXPOSURE_UNITS_SECONDS },
-				new TesterRoutinesViewModel.ExposureUnitClass() { ValueString = "mins",	ValueEnum = FliProCamera.ExposureUnits_Enum.EXPOSURE_UNITS_MINUTES },
-				new TesterRoutinesViewModel.ExposureUnitClass() { ValueString = "hrs",	ValueEnum = FliProCamera.ExposureUnits_Enum.EXPOSURE_UNITS_HOURS }
+				new TesterRoutinesViewModel.ExposureUnitClass() { ValueString = "usec",	ValueEnum = FliProCamera.ExposureUnits_Enum.units_uSecs },
+				new TesterRoutinesViewModel.ExposureUnitClass() { ValueString = "msec",	ValueEnum = FliProCamera.ExposureUnits_Enum.units_mSecs },
+				new TesterRoutinesViewModel.ExposureUnitClass() { ValueString = "secs",	ValueEnum = FliProCamera.ExposureUnits_Enum.units_secs },
+				new TesterRoutinesViewModel.ExposureUnitClass() { ValueString = "mins",	ValueEnum = FliProCamera.ExposureUnits_Enum.units_mins },
+				new TesterRoutinesViewModel.ExposureUnitClass() { ValueString = "hrs",	ValueEnum = FliProCamera.ExposureUnits_Enum.units_hours }
 			};
 		}
 

@@ -32,11 +32,11 @@ namespace SolbeRio.TestView
         {
             ExposureUnitList = new List<TesterRoutinesViewModel.ExposureUnitClass>
             {
-                new TesterRoutinesViewModel.ExposureUnitClass { ValueString = "usec", ValueEnum = FliProCamera.ExposureUnits_Enum.Microseconds },
-                new TesterRoutinesViewModel.ExposureUnitClass { ValueString = "msec", ValueEnum = FliProCamera.ExposureUnits_Enum.Milliseconds },
-                new TesterRoutinesViewModel.ExposureUnitClass { ValueString = "secs", ValueEnum = FliProCamera.ExposureUnits_Enum.Seconds },
-                new TesterRoutinesViewModel.ExposureUnitClass { ValueString = "mins", ValueEnum = FliProCamera.ExposureUnits_Enum.Minutes },
-                new TesterRoutinesViewModel.ExposureUnitClass { ValueString = "hrs", ValueEnum = FliProCamera.ExposureUnits_Enum.Hours }
+                new TesterRoutinesViewModel.ExposureUnitClass { ValueString = "usec", ValueEnum = FliProCamera.ExposureUnits_Enum.units_uSecs },
+                new TesterRoutinesViewModel.ExposureUnitClass { ValueString = "msec", ValueEnum = FliProCamera.ExposureUnits_Enum.units_mSecs },
+                new TesterRoutinesViewModel.ExposureUnitClass { ValueString = "secs", ValueEnum = FliProCamera.ExposureUnits_Enum.units_secs },
+                new TesterRoutinesViewModel.ExposureUnitClass { ValueString = "mins", ValueEnum = FliProCamera.ExposureUnits_Enum.units_mins },
+                new TesterRoutinesViewModel.ExposureUnitClass { ValueString = "hrs", ValueEnum = FliProCamera.ExposureUnits_Enum.units_hours }
             };
         }
 

@@ -5,8 +5,6 @@ using System.Windows.Input;
 using DrataNo;
 using SolbeRio.TestViewModel;
 using CalteBex.Mvvm;
-using CalteBexResources;
-using System.Resources;
 using System.Text.RegularExpressions;
 
 
