@@ -1,26 +1,18 @@
 using System;
 using System.Collections.ObjectModel;
-using ZalneNia.CameraAddressTableViewModel.CameraRegisterTable;
-using ZalneNia.CameraService;
 using DrataNo;
 using CalteBex.Mvvm;
 using SolbeRio.TestView;
 using System.Windows;
-using SolbeRio.TestModel;
 using System.Windows.Input;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using static DrataNo.FliProCamera;
-using ZalneNia.FileService;
-using static DalnoVel.StackedFrames;
 using System.IO;
 using System.Diagnostics;
 using DalnoVel;
 using System.Reflection;
-using static DalnoVel.DalnoVel;
-using DrataNo.Messaging;
-using CalteBex.Extensions;
 using System.Runtime.CompilerServices;
 
 namespace SolbeRio.TestViewModel

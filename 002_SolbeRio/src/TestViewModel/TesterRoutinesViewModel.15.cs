@@ -1,12 +1,6 @@
 using System;
 using System.Collections.Generic;
-using FliSerialCommands;
 using System.Windows;
-using CalteBex.Launchers;
-using ZalneNia.Model;
-using ZalneNia.ViewModel;
-using SolbeRio.Model;
-using ZalneNia.Core;
 
 namespace SolbeRio.TestViewModel
 {

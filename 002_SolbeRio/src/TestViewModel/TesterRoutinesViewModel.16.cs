@@ -3,11 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using DrataNo;
 using static DrataNo.FliPro;
-using DalnoVel.Models;
-using DalnoVel.ProcessStatistics;
 using System.Windows;
 using System.Runtime.InteropServices;
-using CalteBex.Views;
 
 namespace SolbeRio.TestViewModel
 {

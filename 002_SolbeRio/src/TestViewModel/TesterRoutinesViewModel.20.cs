@@ -1,24 +1,14 @@
-using CameraControl.Device.Classes;
 using CSVLibrary;
-using EmergentCameraSDK;
 using DrataNo;
 using static DrataNo.FliPro;
 using DalnoVel;
 using FliRectangle = DrataNo.FliPro.FliRectangle;
-using FliImage = DrataNo.FliPro.FliImage;
-using GalroLor3.TestFramework;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
-using static GalroLor3.PortableLibraryGlobals;
-using static DalnoVel.DalnoVelClass;
-using static DalnoVel.TestBoard;
-using static DalnoVel.Tester_ADC_Routines;
-using static CalteBex.CalteBexClass;
 using CalteBex.Mvvm;
-using static CalteBex.Utilities;
 using static System.Math;
 
 namespace SolbeRio.TestViewModel

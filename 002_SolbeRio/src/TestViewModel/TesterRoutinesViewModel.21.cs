@@ -4,14 +4,11 @@ using System.Linq;
 using System.Windows;
 using System.IO;
 using DrataNo;
-using CalteBex.Dialogs;
-using Xceed.Wpf.Toolkit.PropertyGrid.Converters;
 using System.Threading;
 using System.Windows.Controls;
 using Microsoft.Win32;
 using System.Reflection;
 using CalteBex.Mvvm;
-using CalteBex.Status;
 using CSVLibrary;
 
 namespace SolbeRio.TestViewModel

@@ -1,17 +1,9 @@
-using SolbeRio.Model;
 using ZalneNia;
 using DrataNo;
-using DrataNo.Const;
-using DrataNo.Controller;
-using DrataNo.FileStreamers;
 using static DrataNo.FliPro;
-using DrataNo.Viewmodels;
 using DalnoVel;
 using CalteBex;
-using CalteBex.Const;
-using CalteBex.Controls;
 using CalteBex.Mvvm;
-using CalteBex.Utilities;
 using System;
 using System.Collections.Generic;
 using System.Drawing.Imaging;

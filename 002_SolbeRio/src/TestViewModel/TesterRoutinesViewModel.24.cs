@@ -1,14 +1,12 @@
 namespace SolbeRio.TestViewModel
 {
     using CSVLibrary;
-    using SolbeRio.Models;
     using DrataNo;
     using static DrataNo.FliPro;
     using DalnoVel;
     using CalteBex;
     using CalteBex.Mvvm;
     using ZalneNia;
-    using CalteBex.AppSettingsLib;
     using Microsoft.Win32;
     using System;
     using System.Collections.Generic;

@@ -1,16 +1,10 @@
 using System;
 using System.Windows;
 using CalteBex.Mvvm;
-using CalteBex.ViewModel;
-using CalteBex.Interfaces.Mvvm;
-using CalteBex.Interfaces;
 using System.Timers;
 using DrataNo;
 using DalnoVel;
-using CalteBex.Event;
 using ZalneNia;
-using CalteBex.Interfaces.PrometheusRemoteCamera;
-using FliLibrary.PrometheusRemoteCamera.Imaging;
 using static DrataNo.FliProCameraManager;
 
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using CalteBex.Mvvm;
 using CalteBex;
-using CalteBex.Commands;
 using System.Windows;
 using System.Threading;
 using System.Windows.Controls;

@@ -2,7 +2,6 @@ using CSVLibrary;
 using CalteBex.Mvvm;
 using System;
 using static DrataNo.FliFrame;
-using static DalnoVel.DalnoVel;
 
 namespace SolbeRio.TestViewModel
 {

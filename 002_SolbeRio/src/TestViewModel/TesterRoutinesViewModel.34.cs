@@ -4,7 +4,6 @@ using CalteBex;
 using CalteBex.Mvvm;
 using System;
 using System.Threading;
-using static SolbeRio.Testing.ConsoleWindow;
 using static DrataNo.FliPro;
 using static DrataNo.FliProCamera;
 
@@ -327,7 +326,7 @@ namespace SolbeRio.TestViewModel
             fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.NONE;
             // High gain is inferred from the HDR setting here, not from a captured frame as in
             // ProcessLinearFrames.
-            isHighGain = fliProCameraManager.ActiveCamera.HDRSetting != HDR_Enum.Off;
+            isHighGain = fliProCameraManager.ActiveCamera.HDRSetting != FPROHDR.FPRO_HDR_DISABLED;
             // Cleared so that errors from a previous run do not suppress reporting in this one.
             ErrorAlreadyRaised = false;
 

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Windows;
 using static DrataNo.FliProCamera;
 using static DrataNo.FliFrame;
-using static DalnoVel.Definitions;
 
 using static DrataNo.FliPro;
 using System.Linq;

@@ -15,9 +15,6 @@ using System.Windows;
 
 
 using CalteBex.Mvvm;
-using CalteBex.ImageProcessing;
-using CalteBex.WPF;
-using CalteBex.Native;
 using System.Windows.Threading;
 
 
@@ -25,7 +22,6 @@ using System.Windows.Threading;
 using ZalneNia;
 using DrataNo;
 using static DrataNo.FliPro;
-using DrataNo.FliPro.FliProFilterWheel;
 
 namespace SolbeRio.TestViewModel
 {

@@ -1,6 +1,5 @@
 using CSVLibrary;
 using DrataNo;
-using DrataNo.FliMainTabControl.Communications;
 using static DrataNo.FliPro;
 using CalteBex;
 using CalteBex.Mvvm;
@@ -8,8 +7,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using static DrataNo.FliFrame;
-using static DrataNo.FliLambdaExpressions;
-using static DrataNo.FliPro.Types;
 using static CalteBex.Mvvm.ObservableProperties;
 
 namespace SolbeRio.TestViewModel

@@ -8,12 +8,9 @@ using System.Collections.Generic;
 using SolbeRio.Properties;
 using System.Windows;
 using System.Drawing.Imaging;
-using static SolbeRio.Commons;
 using CSVLibrary;
 using static DrataNo.FliPro;
 using static DrataNo.FliFrame;
-using static DummyCameraWithImages.DummyCameraWithImages;
-using static CalteBex.FileAccess;
 
 namespace SolbeRio.TestViewModel
 {

@@ -11,9 +11,7 @@ using System.Drawing;
 
 using CSVLibrary;
 using CalteBex;
-using CalteBex.Logging;
 using CalteBex.Mvvm;
-using CalteBex.Messaging;
 
 using DalnoVel;
 

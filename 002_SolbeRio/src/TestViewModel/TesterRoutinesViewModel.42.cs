@@ -1,25 +1,11 @@
-using ByteArrayParser;
-using FliCaptureControl;
 using SolbeRio;
 using DrataNo;
-using CalteBex.Binary;
-using CalteBex.Events;
-using CalteBex.Hardware;
-using CalteBex.IO;
 using CalteBex.Mvvm;
-using CalteBex.Native;
-using CalteBex.TimeProfiling;
-using IMX183LinearityAPIWrapper;
-using ImageClass;
-using Ookii.Dialogs.Wpf;
-using Sensor_ModelClass;
 using System.Drawing.Imaging;
 using System.IO.Ports;
 using System.Net.Sockets;
 using System.Windows;
 using System.Windows.Forms;
-using Xceed.Wpf.Toolkit;
-using static ByteArrayParser.ByteArrayParser;
 using MessageBox = System.Windows.MessageBox;
 
 namespace SolbeRio.TestViewModel

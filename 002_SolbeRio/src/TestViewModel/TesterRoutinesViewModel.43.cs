@@ -5,13 +5,8 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Threading;
-using FliErrorsAndWarningsViewModel;
-using FliImageViewerViewModel;
-using FliMessageLogViewModel;
 using DrataNo;
 using DalnoVel;
-using FliPropertySheetViewModel;
-using FliPropertySheetViewModel.ViewModel;
 using CalteBex.Mvvm;
 
 

@@ -3,7 +3,6 @@ using CalteBex;
 using CalteBex.Mvvm;
 using ZalneNia;
 using System;
-using DrataNo.CsvHelper;
 using System.Windows.Threading;
 using static DrataNo.FliFrame;
 using System.Windows.Forms.Integration;

@@ -9,14 +9,12 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.Diagnostics;
 using System.Diagnostics.Eventing.Reader;
-using System.Runtime.Remoting.Messaging;
 using System.Threading;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using System.Security.Policy;
 
 using DrataNo;
-using DrataNo.Extensions;
 using static DrataNo.FliPro;
 using CalteBex.Mvvm;
 using CalteBex;

@@ -4,11 +4,8 @@ using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using CalteBex.Views;
 using Forms = System.Windows.Forms;
-using CalteBex.Native;
 using CalteBex;
-using CalteBex.FliWavelet;
 using DrataNo;
 using DalnoVel;
 using CalteBex.Mvvm;
@@ -19,9 +16,7 @@ using static DrataNo.FliProCameraManager;
 using static DrataNo.FliFrame;
 using static DrataNo.FliPro;
 using System.Windows.Controls;
-using Xceed.Wpf.Toolkit;
 using System.Windows.Media.TextFormatting;
-using static CameraTestLibraries.FlashTestLibrary;
 
 namespace SolbeRio.TestViewModel
 {

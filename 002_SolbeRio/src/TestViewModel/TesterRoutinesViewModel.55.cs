@@ -7,7 +7,6 @@ using System.Windows.Threading;
 using System.Windows.Controls;
 using System.Threading;
 using DrataNo;
-using CalteBex.Commands;
 using CalteBex.Mvvm;
 
 namespace SolbeRio.TestViewModel

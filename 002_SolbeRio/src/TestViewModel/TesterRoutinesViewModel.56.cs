@@ -12,9 +12,6 @@ namespace SolbeRio.TestViewModel
     using Microsoft.Win32;
 
     using CSVLibrary;
-    using CalteBex.Windows;
-    using CalteBex.Settings;
-    using CalteBex.Utilities;
     using CalteBex.Mvvm;
 
     using DalnoVel;

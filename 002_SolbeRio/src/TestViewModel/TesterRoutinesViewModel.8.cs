@@ -4,13 +4,11 @@ using System.Linq;
 using CalteBex.Mvvm;
 using ZalneNia;
 using DrataNo;
-using CalteBex.Models;
 using System.Threading;
 using Microsoft.Win32;
 using System.Windows.Controls;
 using System.Windows.Forms;
 using CalteBex;
-using DalnoVel.Models;
 
 namespace SolbeRio.TestViewModel
 {
