@@ -69,9 +69,9 @@ namespace SolbeRio.TestView {
         }
         public Visibility MultipleFrameCountVisibility {
             get {
-                // The frame-count box is shown only for Multiple and ControlledMultiple. It is
+                // The frame-count box is shown only for MULTIPLE and STREAM_MULTIPLE. It is
                 // hidden rather than collapsed, so the layout does not shift.
-                if (fliProCameraManager.ActiveCamera.FrameCountType == FliPro.FliFrameCount.Multiple || fliProCameraManager.ActiveCamera.FrameCountType == FliPro.FliFrameCount.ControlledMultiple) { return Visibility.Visible; }
+                if (fliProCameraManager.ActiveCamera.FrameCountType == FliPro.FliFrameCount.MULTIPLE || fliProCameraManager.ActiveCamera.FrameCountType == FliPro.FliFrameCount.STREAM_MULTIPLE) { return Visibility.Visible; }
                 else { return Visibility.Hidden; }
             }
         }
