@@ -583,12 +583,12 @@ namespace SolbeRio.TestViewModel
                 wiDarkSensor0NoisePercnt.Add(d5);
 
                 // A live dark master is built from the stacked total of all captured darks.
-                var dark_frame = UseImageFilesForExposureSequence ? darkMasterFrame : ProcessStackedFiles(frame1);
+                var dark_frame = UseImageFilesForExposureSequence ? darkMasterFrame : ProcessStackedFiles(frame1, false);
 
 
                 if (!UseImageFilesForExposureSequence && SaveProcessFiles && dark_frame != null)
                 {
-                    ForcedWriteFile(dark_frame, path, "dark-master");
+                    ForcedWriteFile(dark_frame, path, "dark-master", string.Empty);
                     // Offset correction data comes from the dark master, so it is written only
                     // when the dark master is saved.
                     ProcessOffsetFile(dark_frame, path, filePrefixIdentifier);

@@ -15,8 +15,8 @@ namespace SolbeRio.TestViewModel
         #region Public/Internal variables
 
         // Diagnostic Subroutine mode
-        public bool ApplyFlatFieldCorrection { get; set; }
-        public bool SubtractReferenceFiles { get; set; }
+        public bool ApplyFlatFieldCorrection { get { return _ApplyFlatFieldCorrection; } set { SetValue(ref _ApplyFlatFieldCorrection, value); } }
+        public bool SubtractReferenceFiles { get { return _SubtractReferenceFiles; } set { SetValue(ref _SubtractReferenceFiles, value); } }
 
         #endregion Public/Internal variables
 
@@ -524,7 +524,7 @@ namespace SolbeRio.TestViewModel
             return fliFrame;
         }
 
-        public int StackFrameCount { get; set; }
+        public int StackFrameCount { get { return _StackFrameCount; } set { SetValue(ref _StackFrameCount, value); } }
 
         /// <summary>
         /// Produces the PRNU, kadc and full-well-charge CSV reports from the per-exposure signal

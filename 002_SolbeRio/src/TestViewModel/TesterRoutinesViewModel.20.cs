@@ -291,12 +291,12 @@ namespace SolbeRio.TestViewModel
                             // Each tolerance is ADCRegsValidationValue percent of the nominal,
                             // rounded to a whole count. For example, nominal 129 at 10 percent
                             // gives 12.9, which rounds to 13, so the accepted range is 116 to 142.
-                            Int32 i0x41MinVal = (Int32)Round(ADC_REGISTER_0x41_NOMINAL_VALUE * ADCRegsValidationValue / 100, 0);
-                            Int32 i0x43MinVal = (Int32)Round(ADC_REGISTER_0x43_NOMINAL_VALUE * ADCRegsValidationValue / 100, 0);
-                            Int32 i0x44MinVal = (Int32)Round(129 * ADCRegsValidationValue / 100, 0);
-                            Int32 i0x45MinVal = (Int32)Round(ADC_REGISTER_0x45_NOMINAL_VALUE * ADCRegsValidationValue / 100, 0);
-                            Int32 i0x46MinVal = (Int32)Round(129 * ADCRegsValidationValue / 100, 0);
-                            Int32 i0x47MinVal = (Int32)Round(129 * ADCRegsValidationValue / 100, 0);
+                            Int32 i0x41MinVal = (Int32)Round(ADC_REGISTER_0x41_NOMINAL_VALUE * ADCRegsValidationValue / 100.0, 0);
+                            Int32 i0x43MinVal = (Int32)Round(ADC_REGISTER_0x43_NOMINAL_VALUE * ADCRegsValidationValue / 100.0, 0);
+                            Int32 i0x44MinVal = (Int32)Round(129 * ADCRegsValidationValue / 100.0, 0);
+                            Int32 i0x45MinVal = (Int32)Round(ADC_REGISTER_0x45_NOMINAL_VALUE * ADCRegsValidationValue / 100.0, 0);
+                            Int32 i0x46MinVal = (Int32)Round(129 * ADCRegsValidationValue / 100.0, 0);
+                            Int32 i0x47MinVal = (Int32)Round(129 * ADCRegsValidationValue / 100.0, 0);
 
                             // The combined test decides whether to add an error row at all. The
                             // per-register tests inside it must use the same bounds, or the row

@@ -125,7 +125,7 @@ namespace SolbeRio.TestViewModel
                 fliFrame.FrameMetaData.PixelOrderedImage = true;
                 // The metadata bytes are captured here, before the binning and gain fields below
                 // are set. Those later values are not in the header bytes copied into RawData.
-                var metadataArray = fliFrame.FrameMetaData.GetByteArray(bStampOnly: false);
+                var metadataArray = fliFrame.FrameMetaData.GetByteArray(false);
                 // The layout is the metadata header followed by H*W 16-bit pixels. For example, a
                 // 2048x2048 image needs 8,388,608 pixel bytes plus MetadataLength.
                 fliFrame.RawDataLength = (uint)(imageWhite.ArrayAreaWH.H * imageWhite.ArrayAreaWH.W * 2 + fliFrame.FrameMetaData.MetadataLength);
@@ -304,7 +304,7 @@ namespace SolbeRio.TestViewModel
             fliFrame3.FrameMetaData.LowGain = fliProCameraManager.ActiveCamera.GetMetadataIndexFromGainIndex(fliProCameraManager.ActiveCamera.LowGainTable, fliProCameraManager.ActiveCamera.LowGainIndex);
             // The header bytes are taken before RawDataLength and CameraID are set. Only the
             // metadata fields set above end up in the file.
-            var metadataArray = fliFrame3.FrameMetaData.GetByteArray(bStampOnly: false);
+            var metadataArray = fliFrame3.FrameMetaData.GetByteArray(false);
             fliFrame3.RawDataLength = (uint)(fliFrame.FrameAreaWHTotal.H * fliFrame.FrameAreaWHTotal.W * 2 + fliFrame3.FrameMetaData.MetadataLength);
             fliFrame3.RawData = new byte[fliFrame3.RawDataLength];
             fliFrame3.CameraID = directoryName;

@@ -17,7 +17,7 @@ namespace SolbeRio.TestViewModel
     {
 		#region Properties
 
-        public long ExposureTime { get; set; }
+        public long ExposureTime { get { return _ExposureTime; } set { SetValue(ref _ExposureTime, value); } }
 
         #endregion
 

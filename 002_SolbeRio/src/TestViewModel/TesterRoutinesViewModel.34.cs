@@ -86,7 +86,7 @@ namespace SolbeRio.TestViewModel
                         {
                             break;
                         }
-                        LinearGrab(0, subtractDarkFrame: false, exposureDelay);
+                        LinearGrab(0, false, exposureDelay);
                         image = fliProCameraManager.ActiveCamera.GetLatestFrame();
                         if (image == null || !image.IsValid)
                         {
@@ -96,7 +96,7 @@ namespace SolbeRio.TestViewModel
                         //even though its a full array here in non regionhw mode, grab it 3 times before starting
                         if (DoubleExposure)
                         {
-                            LinearGrab(0, subtractDarkFrame: false, exposureDelay);
+                            LinearGrab(0, false, exposureDelay);
                             image = fliProCameraManager.ActiveCamera.GetLatestFrame();
                             if (!image.IsValid)
                             {
@@ -204,12 +204,12 @@ namespace SolbeRio.TestViewModel
                     fliProCameraManager.ActiveCamera.ImageArea =
                         new FliRectangle(centerX - CONTINUOUS_PROGRESS_BAR_COUNT, centerY - CONTINUOUS_PROGRESS_BAR_COUNT, centerX + 99, centerY + 99);
                 }
-                LinearGrab(longValue, subtractDarkFrame: false, exposureDelay);
+                LinearGrab(longValue, false, exposureDelay);
                 // With DoubleExposure a second grab is taken at the same time. Only the latest
                 // frame is analysed below.
                 if (DoubleExposure)
                 {
-                    LinearGrab(longValue, subtractDarkFrame: false, exposureDelay);
+                    LinearGrab(longValue, false, exposureDelay);
                 }
                 if (fliProCameraManager.ActiveCamera.IsAborted)
                 {

@@ -229,21 +229,21 @@ namespace SolbeRio.TestViewModel
             set { SetValue(ref _ExposureTimeSliderValue, value); }
         }
         /// <summary>
-        /// FluidigmBioMark specification is used to verify gain and offset certification. 
+        /// PelmemexBioMark specification is used to verify gain and offset certification. 
         /// By doing so, no more modification of settings.xml is required. 
         /// Just run!
         /// </summary>
-        public bool FluidigmBioMarkSpec
+        public bool PelmemexBioMarkSpec
         {
-            get { return _FluidigmBioMarkSpec; }
+            get { return _PelmemexBioMarkSpec; }
             set
             {
                 // Runs only when the flag actually changes, so setting the same value again leaves
                 // any hand-edited signal-fit limits alone. Limits typed in later are kept until
                 // the flag is toggled again.
-                if (SetValue(ref _FluidigmBioMarkSpec, value))
+                if (SetValue(ref _PelmemexBioMarkSpec, value))
                 {
-                    if (_FluidigmBioMarkSpec)
+                    if (_PelmemexBioMarkSpec)
                     {
                         // Spec window runs 720 to 43165 ADU, 42445 ADU wide. The default window
                         // below runs 1000 to 40000, 39000 wide, so turning the spec on both lowers

@@ -926,13 +926,13 @@ namespace SolbeRio.TestViewModel
             fliProCameraManager.ActiveCamera.ReadFTMRegister(FTM_ADC1_GAIN_REGISTER, ref value);
             // Math.Min caps the raw register value at ADC_REG_MINIMUM_GAIN, so the stored gain
             // code never exceeds that constant.
-            ADC1_Gain = Math.Min(value, ADC_REG_MINIMUM_GAIN);
+            ADC1_Gain = Math.Min((int)value, ADC_REG_MINIMUM_GAIN);
 
             fliProCameraManager.ActiveCamera.ReadFTMRegister(FTM_ADC1_OFFSET_REGISTER, ref value);
             ADC1_Offset = value;
 
             fliProCameraManager.ActiveCamera.ReadFTMRegister(FTM_ADC2_GAIN_REGISTER, ref value);
-            ADC2_Gain = Math.Min(value, ADC_REG_MINIMUM_GAIN);
+            ADC2_Gain = Math.Min((int)value, ADC_REG_MINIMUM_GAIN);
 
             fliProCameraManager.ActiveCamera.ReadFTMRegister(FTM_ADC2_OFFSET_REGISTER, ref value);
             ADC2_Offset = value;

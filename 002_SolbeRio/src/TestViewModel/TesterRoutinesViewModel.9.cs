@@ -422,7 +422,7 @@ namespace SolbeRio.TestViewModel
                 case ( uint ) FTMRegister.ADC1_GAIN_REGISTER:
                     fliProCameraManager.ActiveCamera.ReadFTMRegister( FTM_ADC1_GAIN_REGISTER, ref readValue );
                     // Math.Min keeps the shown gain at or below ADC_REG_MINIMUM_GAIN.
-                    ADC1_Gain = Math.Min( readValue, ADC_REG_MINIMUM_GAIN );
+                    ADC1_Gain = Math.Min( (int)readValue, ADC_REG_MINIMUM_GAIN );
                     break;
                 case ( uint ) FTMRegister.ADC1_OFFSET_REGISTER:
                     fliProCameraManager.ActiveCamera.ReadFTMRegister( FTM_ADC1_OFFSET_REGISTER, ref readValue );
@@ -430,7 +430,7 @@ namespace SolbeRio.TestViewModel
                     break;
                 case ( uint ) FTMRegister.ADC2_GAIN_REGISTER:
                     fliProCameraManager.ActiveCamera.ReadFTMRegister( FTM_ADC2_GAIN_REGISTER, ref readValue );
-                    ADC2_Gain = Math.Min( readValue, ADC_REG_MINIMUM_GAIN );
+                    ADC2_Gain = Math.Min( (int)readValue, ADC_REG_MINIMUM_GAIN );
                     break;
                 case ( uint ) FTMRegister.ADC2_OFFSET_REGISTER:
                     fliProCameraManager.ActiveCamera.ReadFTMRegister( FTM_ADC2_OFFSET_REGISTER, ref readValue );
