@@ -27,11 +27,11 @@ namespace SolbeRio
                 // tests below switch both to microseconds and change the exposure time.
                 long testExposure = fliProCameraManager.ActiveCamera.ExposureTime;
                 FliProCamera.ExposureUnits_Enum exposureUnits = fliProCameraManager.ActiveCamera.ExposureUnits;
-                fliProCameraManager.ActiveCamera.ExposureUnits = FliProCamera.ExposureUnits_Enum.EXPOSURE_IN_MICRO_SECONDS;
+                fliProCameraManager.ActiveCamera.ExposureUnits = FliProCamera.ExposureUnits_Enum.units_uSecs;
 
                 long delayTime = fliProCameraManager.ActiveCamera.ExposureDelayTime;
                 FliProCamera.ExposureUnits_Enum delayUnits = fliProCameraManager.ActiveCamera.ExposureDelayUnits;
-                fliProCameraManager.ActiveCamera.ExposureDelayUnits = FliProCamera.ExposureUnits_Enum.EXPOSURE_IN_MICRO_SECONDS;
+                fliProCameraManager.ActiveCamera.ExposureDelayUnits = FliProCamera.ExposureUnits_Enum.units_uSecs;
 
                 if (CheckDataTestActive)
                 {
@@ -126,7 +126,7 @@ namespace SolbeRio
                 DrataNo.FliPro.FliFrameCount oldFrameCountType = fliProCameraManager.ActiveCamera.FrameCountType;
                 // The frame count type is switched to multiple so SetStartCapture can take a block
                 // count. It is put back after the loop.
-                fliProCameraManager.ActiveCamera.FrameCountType = DrataNo.FliPro.FliFrameCount.FRAME_COUNT_TYPE_MULTIPLE;
+                fliProCameraManager.ActiveCamera.FrameCountType = DrataNo.FliPro.FliFrameCount.MULTIPLE;
 
                 fliProCameraManager.StatusProgressInitialize(true);
                 fliProCameraManager.SetStatusProgress(fliProCameraManager.ActiveCamera.MultipleFrameCount);
@@ -361,7 +361,7 @@ namespace SolbeRio
                 if (fliProCameraManager.ActiveCamera.ExposureDelayTime > 0)
                 {
                     long absTime = fliProCameraManager.ActiveCamera.GetAbsoluteExposureTime(fliProCameraManager.ActiveCamera.ExposureDelayTime, fliProCameraManager.ActiveCamera.ExposureDelayUnits);
-                    absDelayTime = fliProCameraManager.ActiveCamera.ConvertAbsoluteTimeToUnits(absTime, FliProCamera.ExposureUnits_Enum.EXPOSURE_IN_MILLI_SECONDS);
+                    absDelayTime = fliProCameraManager.ActiveCamera.ConvertAbsoluteTimeToUnits(absTime, FliProCamera.ExposureUnits_Enum.units_mSecs);
                 }
 
                 DrataNo.FliPro.FliPoint imageProportions = new DrataNo.FliPro.FliPoint(5472, 3648);
@@ -390,7 +390,7 @@ namespace SolbeRio
                         break;
                     }
 
-                    ushort[] light_frame = frame.GetPixelArray(FliFrame.FliImageType.FLI_LAST_IMAGE_MEASURED);
+                    ushort[] light_frame = frame.GetPixelArray(FliFrame.FliImageType.LowGain);
 
                     image_width = frame.FrameAreaWHTotal.W;
                     image_height = frame.FrameAreaWHTotal.H;

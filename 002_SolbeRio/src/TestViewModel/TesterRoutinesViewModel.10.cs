@@ -76,8 +76,8 @@ namespace SolbeRio.TestViewModel
                 PutData(phCSV_DN_Counts, rowIndex, COLUMN_INDEX_MEAN_01, "Serial Number: " + SensorSerialNumber);
                 
                 // First compute black exposure - no Dark; 0 LED pulse.
-                fliProCameraManager.ActiveCamera.FrameType = FliFrameType.Normal;
-                fliProCameraManager.ActiveCamera.ExposureUnits = FliProCamera.ExposureUnits_Enum.Microseconds;
+                fliProCameraManager.ActiveCamera.FrameType = FliFrameType.NORMAL;
+                fliProCameraManager.ActiveCamera.ExposureUnits = FliProCamera.ExposureUnits_Enum.units_uSecs;
                 // Exposure and LED time are both zero, so this frame holds only the dark level
                 // that the percentage targets are offset by.
                 fliProCameraManager.ActiveCamera.ExposureTime = 0;  // 0 time - the internat test will run exposure 0.
@@ -94,7 +94,7 @@ namespace SolbeRio.TestViewModel
                     roiPosX = frame.FrameAreaWHTotal.W / 2 - IMAGE_DIFFERENCE_FACTOR;
                     roiPosY = frame.FrameAreaWHTotal.H / 2 - IMAGE_DIFFERENCE_FACTOR;
                     // get black stats
-                    Stats(frame.GetPixelArray(FliFrame.FliImageType.ImageRaw), frame.FrameAreaWHTotal.W, frame.FrameAreaWHTotal.H, roiStartPos.X + roiPosX, roiStartPos.Y + roiPosY, roiStartPos.X + roiPosX + 100, roiStartPos.Y + roiPosY + 100, ref blackMean, ref targetMean);
+                    Stats(frame.GetPixelArray(FliFrame.FliImageType.LowGain), frame.FrameAreaWHTotal.W, frame.FrameAreaWHTotal.H, roiStartPos.X + roiPosX, roiStartPos.Y + roiPosY, roiStartPos.X + roiPosX + 100, roiStartPos.Y + roiPosY + 100, ref blackMean, ref targetMean);
                     // report it
                     rowIndex = AddRow(phCSV_DN_Counts);  // add it to the data CSV file.
                     PutData(phCSV_DN_Counts, rowIndex, COLUMN_INDEX_MEAN_01, "Average dark: " + blackMean.ToString("0.0"));
@@ -108,10 +108,10 @@ namespace SolbeRio.TestViewModel
 
                 // Searches for the percentage exposures run in Raw mode; only the zero-exposure
                 // dark frame uses Normal.
-                fliProCameraManager.ActiveCamera.FrameType = FliFrameType.Raw;
+                fliProCameraManager.ActiveCamera.FrameType = FliFrameType.NORMAL;
 
                 // ... and implement it's return as time in usec - 1 ms/usec
-                exposure = FliProCamera.GetTimeFromUnits(LED_ON_DIFFERENCE_IN_MICRO_SECONDS, FliProCamera.ExposureUnits_Enum.Milliseconds);
+                exposure = FliProCamera.GetTimeFromUnits(LED_ON_DIFFERENCE_IN_MICRO_SECONDS, FliProCamera.ExposureUnits_Enum.units_mSecs);
             
                 fliProCameraManager.PublishStatus("Finding 25% ... ", false);
 
@@ -252,7 +252,7 @@ namespace SolbeRio.TestViewModel
                     // Only a positive delay is converted; otherwise frames are grabbed with no
                     // inter-frame delay.
                     long delayAsAbs = fliProCameraManager.ActiveCamera.GetAbsoluteExposureTime(fliProCameraManager.ActiveCamera.ExposureDelayTime, fliProCameraManager.ActiveCamera.ExposureDelayUnits);
-                    delay_in_micros = fliProCameraManager.ActiveCamera.ConvertAbsoluteTimeToUnits(delayAsAbs, FliProCamera.ExposureUnits_Enum.Milliseconds);
+                    delay_in_micros = fliProCameraManager.ActiveCamera.ConvertAbsoluteTimeToUnits(delayAsAbs, FliProCamera.ExposureUnits_Enum.units_mSecs);
                 }
                 double blackDN = 0;
                 double currentFrameMean = 0;
@@ -294,13 +294,13 @@ namespace SolbeRio.TestViewModel
                             break;
                         }
 
-                        ushort[] pixels = frame.GetPixelArray(FliFrame.FliImageType.ImageRaw);
+                        ushort[] pixels = frame.GetPixelArray(FliFrame.FliImageType.LowGain);
                         
                         // The first frame of each step is kept so the second frame can be
                         // processed against it.
                         if (i == 0)
                         {
-                           pixels100 = frame.GetPixelArray(FliFrame.FliImageType.ImageRaw);
+                           pixels100 = frame.GetPixelArray(FliFrame.FliImageType.LowGain);
                         }
 
                         // Science data is written only on the second frame of a step, so a step
@@ -599,11 +599,11 @@ namespace SolbeRio.TestViewModel
                 if (exposure == 0)
                 {
                     // exposure of zero... just go to normal mode for dark data.
-                    fliProCameraManager.ActiveCamera.FrameType = FliFrameType.Normal;
+                    fliProCameraManager.ActiveCamera.FrameType = FliFrameType.NORMAL;
                 }
                 else
                 {
-                    fliProCameraManager.ActiveCamera.FrameType = FliFrameType.Raw;
+                    fliProCameraManager.ActiveCamera.FrameType = FliFrameType.NORMAL;
                 }
 
                 frame = GrabFrame(interFrameDelay, true);

@@ -410,7 +410,7 @@ namespace SolbeRio.TestViewModel
         /// </summary>
         private void ProcessSciLabData(CSVLibrary.CSVClass csvClass, FliFrame frame, UInt16[] imageArray1, string serialNumber, int index)
         {
-            UInt16[] imageArray2 = frame.GetPixelArray(FliFrame.FliImageType.FullArraysSummed);
+            UInt16[] imageArray2 = frame.GetPixelArray(FliFrame.FliImageType.LowGain);
             double mean1 = 0;
             double mean2 = 0;
             double noise1 = 0;

@@ -383,7 +383,7 @@ namespace SolbeRio.TestViewModel
             // The file name is serial-exposure-count with two-digit indexes, e.g. exposure 3,
             // frame 7 gives "<serial>-03-07"; frames with the same indexes overwrite each other.
             string filename = targetDirectory + "\\" + this.SensorSerialNumber + "-" + exposureIndex.ToString("00") + "-" + countIndex.ToString("00") + FILE_EXTENSION_FIT;
-            this.fliProCameraManager.ActiveCamera.WriteFile(DrataNo.FliFrame.FliImageType.e_FITS_16Bit, filename, frame);
+            this.fliProCameraManager.ActiveCamera.WriteFile(DrataNo.FliFrame.FliImageType.LowGain, filename, frame);
         }
         #endregion
 
@@ -417,26 +417,26 @@ namespace SolbeRio.TestViewModel
                 {
                     item.uiNumBlackLevel = 1;
                     item.pBlackLevel = new FliPro.MFENG_CFGBLACK[1];
-                    item.pBlackLevel[0].eChannel = (uint)FliPro.FPROBLACKADJUSTCHAN.FPROBLACKADJUSTCHAN_LOW.GetHashCode();
+                    item.pBlackLevel[0].eChannel = (uint)FliPro.FPROBLACKADJUSTCHAN.FPRO_BLACK_ADJUST_CHAN_LDR.GetHashCode();
                     item.pBlackLevel[0].uiValue = fliProCameraManager.ActiveCamera.FactoryBlackLevelLow;
                     item.uiNumBlackSun = 1;
                     item.pBlackSun = new FliPro.MFENG_CFGBLACK[1];
-                    item.pBlackSun[0].eChannel = (uint)FliPro.FPROBLACKADJUSTCHAN.FPROBLACKADJUSTCHAN_LOW.GetHashCode();
+                    item.pBlackSun[0].eChannel = (uint)FliPro.FPROBLACKADJUSTCHAN.FPRO_BLACK_ADJUST_CHAN_LDR.GetHashCode();
                     item.pBlackSun[0].uiValue = fliProCameraManager.ActiveCamera.FactoryBlackSunLow;
                 }
                 else
                 {
                     item.uiNumBlackLevel = 2;
                     item.pBlackLevel = new FliPro.MFENG_CFGBLACK[2];
-                    item.pBlackLevel[0].eChannel = (uint)FliPro.FPROBLACKADJUSTCHAN.FPROBLACKADJUSTCHAN_LOW.GetHashCode();
+                    item.pBlackLevel[0].eChannel = (uint)FliPro.FPROBLACKADJUSTCHAN.FPRO_BLACK_ADJUST_CHAN_LDR.GetHashCode();
                     item.pBlackLevel[0].uiValue = fliProCameraManager.ActiveCamera.FactoryBlackLevelLow;
-                    item.pBlackLevel[1].eChannel = (uint)FliPro.FPROBLACKADJUSTCHAN.FPROBLACKADJUSTCHAN_HIGH.GetHashCode();
+                    item.pBlackLevel[1].eChannel = (uint)FliPro.FPROBLACKADJUSTCHAN.FPRO_BLACK_ADJUST_CHAN_HDR.GetHashCode();
                     item.pBlackLevel[1].uiValue = fliProCameraManager.ActiveCamera.FactoryBlackLevelHigh;
                     item.uiNumBlackSun = 2;
                     item.pBlackSun = new FliPro.MFENG_CFGBLACK[2];
-                    item.pBlackSun[0].eChannel = (uint)FliPro.FPROBLACKADJUSTCHAN.FPROBLACKADJUSTCHAN_LOW.GetHashCode();
+                    item.pBlackSun[0].eChannel = (uint)FliPro.FPROBLACKADJUSTCHAN.FPRO_BLACK_ADJUST_CHAN_LDR.GetHashCode();
                     item.pBlackSun[0].uiValue = fliProCameraManager.ActiveCamera.FactoryBlackSunLow;
-                    item.pBlackSun[1].eChannel = (uint)FliPro.FPROBLACKADJUSTCHAN.FPROBLACKADJUSTCHAN_HIGH.GetHashCode();
+                    item.pBlackSun[1].eChannel = (uint)FliPro.FPROBLACKADJUSTCHAN.FPRO_BLACK_ADJUST_CHAN_HDR.GetHashCode();
                     item.pBlackSun[1].uiValue = fliProCameraManager.ActiveCamera.FactoryBlackSunHigh;
                 }
 

@@ -553,12 +553,12 @@ namespace SolbeRio.TestViewModel
                 return;
             }
 
-            if (fliProCameraManager.ActiveCamera.FrameCountType == DrataNo.FliPro.FliFrameCount.Continuous)
+            if (fliProCameraManager.ActiveCamera.FrameCountType == DrataNo.FliPro.FliFrameCount.CONTINUOUS)
             {
                 CyclesCount = 1;
             }
-            else if (fliProCameraManager.ActiveCamera.FrameCountType == DrataNo.FliPro.FliFrameCount.Burst ||
-                     fliProCameraManager.ActiveCamera.FrameCountType == DrataNo.FliPro.FliFrameCount.Multiple)
+            else if (fliProCameraManager.ActiveCamera.FrameCountType == DrataNo.FliPro.FliFrameCount.MULTIPLE ||
+                     fliProCameraManager.ActiveCamera.FrameCountType == DrataNo.FliPro.FliFrameCount.MULTIPLE)
             {
                 CyclesCount = fliProCameraManager.ActiveCamera.MultipleFrameCount;
             }
@@ -590,7 +590,7 @@ namespace SolbeRio.TestViewModel
                 // Each cycle grabs in Continuous frame mode using the camera's present frame type
                 // and exposure; the temperatures are read back through the refs and then not used
                 // here.
-                GrabImage(DrataNo.FliPro.FliFrameCount.Continuous, fliProCameraManager.ActiveCamera.FrameType, fliProCameraManager.ActiveCamera.ExposureTime, fliProCameraManager.ActiveCamera.ExposureUnits, ref baseTemp, ref cfTemp, ref ambientTemp);
+                GrabImage(DrataNo.FliPro.FliFrameCount.CONTINUOUS, fliProCameraManager.ActiveCamera.FrameType, fliProCameraManager.ActiveCamera.ExposureTime, fliProCameraManager.ActiveCamera.ExposureUnits, ref baseTemp, ref cfTemp, ref ambientTemp);
                 if (fliProCameraManager.ActiveCamera.IsAborted) break;
 
                 if (!FilterWheelContinuous)

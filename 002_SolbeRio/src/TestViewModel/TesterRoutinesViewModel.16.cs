@@ -137,13 +137,13 @@ namespace SolbeRio.TestViewModel
             // Filled only by the register read below. It is formatted as four hex digits, so 0x12
             // gives "-ftm0012".
             ushort value = 0;
-            if (fliProCameraManager.ActiveCamera.Type == CameraType.PEGASUS)
+            if (fliProCameraManager.ActiveCamera.Type == CameraType.GEN2)
             {
                 // This test runs inside the PEGASUS branch, so the CENTAURUS checks cannot change
                 // the result there.
-                if ((fliProCameraManager.ActiveCamera.DeviceType != FPRODEVICETYPE.FPRODEVICETYPE_MAIN_FTM.GetHashCode()) &&
-                    (fliProCameraManager.ActiveCamera.DeviceType != FPRODEVICETYPE.FPRODEVICETYPE_MAIN_ISB.GetHashCode()) &&
-                    (fliProCameraManager.ActiveCamera.Type != CameraType.CENTAURUS) && (fliProCameraManager.ActiveCamera.Type != CameraType.CENTAURUS2))
+                if ((fliProCameraManager.ActiveCamera.DeviceType != FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_FTM.GetHashCode()) &&
+                    (fliProCameraManager.ActiveCamera.DeviceType != FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_IMX183.GetHashCode()) &&
+                    (fliProCameraManager.ActiveCamera.Type != CameraType.GEN2) && (fliProCameraManager.ActiveCamera.Type != CameraType.GEN2))
                 {
                     fliProCameraManager.ActiveCamera.ReadFTMRegister(1u, ref value);
                     deviceIdentifier = fliProCameraManager.ActiveCamera.SerialNumber + "-ftm" + value.ToString("X4");
@@ -231,14 +231,14 @@ namespace SolbeRio.TestViewModel
 
             // CSV exposure times are in microseconds, so the camera units are forced to match. The
             // original units are restored after the camera loop.
-            fliProCameraManager.ActiveCamera.ExposureUnits = FliProCamera.ExposureUnits_Enum.EU_MICROSEC;
+            fliProCameraManager.ActiveCamera.ExposureUnits = FliProCamera.ExposureUnits_Enum.units_uSecs;
 
             // Save LED On Time and restore after last exposure
             bool saveLEDOnDuringExposure = LEDOnDuringExposure;
             long saveLEDOnTime = LEDOnTime;
             // Fixed margin that is subtracted from the exposure time to get the ISB LED on time at
             // each signal exposure.
-            long LEDOffTime = FliProCamera.GetTimeFromUnits(LED_ON_DIFFERENCE_IN_MICRO_SECONDS, FliProCamera.ExposureUnits_Enum.EU_ACTUAL_MICROSEC);
+            long LEDOffTime = FliProCamera.GetTimeFromUnits(LED_ON_DIFFERENCE_IN_MICRO_SECONDS, FliProCamera.ExposureUnits_Enum.units_uSecs);
 
             // Force the Exposure Time selection and Normal frame count; both are restored at end of routine.
             bool ExposureTimeRadioButton = fliProCameraManager.IsCheckedExposureTime;
@@ -246,7 +246,7 @@ namespace SolbeRio.TestViewModel
             // set for its step.
             fliProCameraManager.IsCheckedExposureTime = true;
             FliFrameCount frameCountType = fliProCameraManager.ActiveCamera.FrameCountType;
-            fliProCameraManager.ActiveCamera.FrameCountType = FliFrameCount.FFC_NORMAL;
+            fliProCameraManager.ActiveCamera.FrameCountType = FliFrameCount.SINGLE;
 
             // Save the crop conditions and restore them at end of routine.
             bool wasWholeImage = fliProCameraManager.ActiveCamera.IsCheckedWholeImage;
@@ -314,9 +314,9 @@ namespace SolbeRio.TestViewModel
 
                 if (!UseImageFilesForExposureSequence)
                 {
-                    if (fliProCameraManager.ActiveCamera.Type == CameraType.PEGASUS)
+                    if (fliProCameraManager.ActiveCamera.Type == CameraType.GEN2)
                     {
-                        if (fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRODEVICETYPE_MAIN_FTM.GetHashCode())
+                        if (fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_FTM.GetHashCode())
                         {
                             FTMReadRegistersForDisplay();
                             FTMReadGainAndOffsetRegisters();
@@ -422,7 +422,7 @@ namespace SolbeRio.TestViewModel
                 if(fliProCameraManager.ActiveCamera.ExposureDelayTime > 0)
                 {
                     long exposureDelayInUSeconds = fliProCameraManager.ActiveCamera.GetAbsoluteExposureTime(fliProCameraManager.ActiveCamera.ExposureDelayTime, fliProCameraManager.ActiveCamera.ExposureDelayUnits);
-                    LEDOnMicroSeconds = fliProCameraManager.ActiveCamera.ConvertAbsoluteTimeToUnits(exposureDelayInUSeconds, FliProCamera.ExposureUnits_Enum.EU_MICROSEC);
+                    LEDOnMicroSeconds = fliProCameraManager.ActiveCamera.ConvertAbsoluteTimeToUnits(exposureDelayInUSeconds, FliProCamera.ExposureUnits_Enum.units_uSecs);
                 }
 
                 fliProCameraManager.StatusProgressInitialize(true);
@@ -435,15 +435,15 @@ namespace SolbeRio.TestViewModel
                 FliFrameType ftype = fliProCameraManager.ActiveCamera.FrameType;
                 // Darks are always captured as normal frames. The user's frame type is applied
                 // again before the signal frames.
-                fliProCameraManager.ActiveCamera.FrameType = FliFrameType.FRAME_TYPE_NORMAL;
-                fliProCameraManager.ActiveCamera.ExposureUnits = FliProCamera.ExposureUnits_Enum.EU_MICROSEC;
+                fliProCameraManager.ActiveCamera.FrameType = FliFrameType.NORMAL;
+                fliProCameraManager.ActiveCamera.ExposureUnits = FliProCamera.ExposureUnits_Enum.units_uSecs;
 
                 if (!isISB)
                 {
                     if (!UseImageFilesForExposureSequence)
                     {
-                        if ((fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRODEVICETYPE_MAIN_FTM.GetHashCode()) ||
-                            (fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRODEVICETYPE_MAIN_ISB.GetHashCode()))
+                        if ((fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_FTM.GetHashCode()) ||
+                            (fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_IMX183.GetHashCode()))
                         {
                             // FTM and ISB boards have no internal LED, so the operator has to
                             // switch the LEDs off by hand.
@@ -548,11 +548,11 @@ namespace SolbeRio.TestViewModel
 
                 // The width comes from the last dark frame captured.
                 int totalWidth = frame1.FrameAreaWH.W;
-                if (fliProCameraManager.ActiveCamera.DeviceType != FPRODEVICETYPE.FPRODEVICETYPE_MAIN_FTM.GetHashCode())
+                if (fliProCameraManager.ActiveCamera.DeviceType != FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_FTM.GetHashCode())
                 {
-                    if (fliProCameraManager.ActiveCamera.DeviceType != FPRODEVICETYPE.FPRODEVICETYPE_MAIN_ISB.GetHashCode())
+                    if (fliProCameraManager.ActiveCamera.DeviceType != FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_IMX183.GetHashCode())
                     {
-                        if ((fliProCameraManager.ActiveCamera.Type != CameraType.CENTAURUS) && (fliProCameraManager.ActiveCamera.Type != CameraType.CENTAURUS2))
+                        if ((fliProCameraManager.ActiveCamera.Type != CameraType.GEN2) && (fliProCameraManager.ActiveCamera.Type != CameraType.GEN2))
                         {
                             // Cameras that are not FTM, ISB or CENTAURUS get arrays twice the
                             // frame width.
@@ -614,8 +614,8 @@ namespace SolbeRio.TestViewModel
                 {
                     if (!UseImageFilesForExposureSequence)
                     {
-                        if ((fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRODEVICETYPE_MAIN_FTM.GetHashCode()) ||
-                                                (fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRODEVICETYPE_MAIN_ISB.GetHashCode()))
+                        if ((fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_FTM.GetHashCode()) ||
+                                                (fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_IMX183.GetHashCode()))
                         {
                             result = MessageBox.Show("Ready to capture the Images Frames.\nPlease turn ON the LEDs and select OK.\n\nCancel will Stop the routine.",
                                                "Capturing Image Frames",
@@ -650,7 +650,7 @@ namespace SolbeRio.TestViewModel
 
                 if (!ExposuresAsLEDOnTime)
                 {
-                    fliProCameraManager.ActiveCamera.ExposureUnits = FliProCamera.ExposureUnits_Enum.EU_MICROSEC;
+                    fliProCameraManager.ActiveCamera.ExposureUnits = FliProCamera.ExposureUnits_Enum.units_uSecs;
                 }
                 // Start apply noise values for each exposure time
                 for (int exposure = 1; exposure < exposureData.Count - 1; exposure++)
@@ -666,7 +666,7 @@ namespace SolbeRio.TestViewModel
                         {
                             // On ISB the LED on time is either the CSV value itself, or the
                             // exposure time minus LEDOffTime.
-                            LEDOnTime = FliProCamera.GetTimeFromUnits(exposureData[exposure].Exposure, FliProCamera.ExposureUnits_Enum.EU_MICROSEC);
+                            LEDOnTime = FliProCamera.GetTimeFromUnits(exposureData[exposure].Exposure, FliProCamera.ExposureUnits_Enum.units_uSecs);
                         }
                         else
                         {
@@ -824,8 +824,8 @@ namespace SolbeRio.TestViewModel
 
                         if (!isISB)
                         {
-                            if ((fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRODEVICETYPE_MAIN_FTM.GetHashCode()) ||
-                                                (fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRODEVICETYPE_MAIN_ISB.GetHashCode()))
+                            if ((fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_FTM.GetHashCode()) ||
+                                                (fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_IMX183.GetHashCode()))
                             {
                                 result = MessageBox.Show("Ready to capture the Final 2 Dark Frames.\nPlease turn OFF the LEDs and select OK.\n\nCancel will Stop the routine.",
                                                    "Capturing Dark Frames",
@@ -985,7 +985,7 @@ namespace SolbeRio.TestViewModel
             // The job is reported as successful only if the original camera is not marked aborted.
             fliProCameraManager.OnActiveJobCompleteAction(new FliProCameraManager.ActiveJobCompleteEventArgs(!fliProCameraManager.ActiveCamera.IsAborted));
             // Done so that threads in Debug mode can still check temperature:
-            fliProCameraManager.ActiveCamera.StartBackgroundFrameParsing(FliProCamera.PurgeActionEnum.REMOVE_ALL_FRAMES);
+            fliProCameraManager.ActiveCamera.StartBackgroundFrameParsing(FliProCamera.PurgeActionEnum.ForcePurge);
 
         }
 

@@ -97,7 +97,7 @@ namespace SolbeRio.TestViewModel
                 PrimaryFliFrame = frame;
                 ushort[] pixelArray;
 
-                pixelArray = frame.GetPixelArray(FliFrame.FliImageType.FPRO_HIGHGAIN_DUMMY_FRAME_DATA);
+                pixelArray = frame.GetPixelArray(FliFrame.FliImageType.HighGainDummy);
                 if (pixelArray != null)
                 {
                     BaseHighDummyArray = new ushort[pixelArray.Length];
@@ -106,14 +106,14 @@ namespace SolbeRio.TestViewModel
                     Array.Copy(pixelArray, BaseHighDummyArray, pixelArray.Length);
                 }
 
-                pixelArray = frame.GetPixelArray(FliFrame.FliImageType.FPRO_LOWGAIN_DUMMY_FRAME_DATA);
+                pixelArray = frame.GetPixelArray(FliFrame.FliImageType.LowGainDummy);
                 if (pixelArray != null)
                 {
                     BaseLowDummyArray = new ushort[pixelArray.Length];
                     Array.Copy(pixelArray, BaseLowDummyArray, pixelArray.Length);
                 }
 
-                pixelArray = frame.GetPixelArray(FliFrame.FliImageType.FPRO_MERGED_DUMMY_FRAME_DATA);
+                pixelArray = frame.GetPixelArray(FliFrame.FliImageType.MergedDummy);
                 if (pixelArray != null)
                 {
                     BaseMergedDummyArray = new ushort[pixelArray.Length];
@@ -154,9 +154,9 @@ namespace SolbeRio.TestViewModel
             else
             {
                 // Add the new frame
-                ushort[] pixelArray1 = frame.GetPixelArray(FliFrame.FliImageType.FPRO_HIGHGAIN_DUMMY_FRAME_DATA);
-                ushort[] pixelArray2 = frame.GetPixelArray(FliFrame.FliImageType.FPRO_LOWGAIN_DUMMY_FRAME_DATA);
-                ushort[] pixelArray3 = frame.GetPixelArray(FliFrame.FliImageType.FPRO_MERGED_DUMMY_FRAME_DATA);
+                ushort[] pixelArray1 = frame.GetPixelArray(FliFrame.FliImageType.HighGainDummy);
+                ushort[] pixelArray2 = frame.GetPixelArray(FliFrame.FliImageType.LowGainDummy);
+                ushort[] pixelArray3 = frame.GetPixelArray(FliFrame.FliImageType.MergedDummy);
 
                 // A frame with no pixel data at all aborts the camera run rather than being
                 // counted.
@@ -477,7 +477,7 @@ namespace SolbeRio.TestViewModel
                                     double pixel = fliFrame.GetPixelFromArray(fliFrame.LowGainDummyPixelArray, x, filey) * prnuArray[2][x];
                                     // The product is rounded and cast to ushort. For example, a
                                     // pixel of 1000 with factor 1.02 gives 1020.
-                                    fliFrame.SetPixel(FliFrame.FliImageType.FPRO_LOWGAIN_DUMMY_FRAME_DATA, x, filey, (ushort)Math.Round(pixel, 0));
+                                    fliFrame.SetPixel(FliFrame.FliImageType.LowGainDummy, x, filey, (ushort)Math.Round(pixel, 0));
                                 }
                             }
                         }
@@ -571,8 +571,8 @@ namespace SolbeRio.TestViewModel
             if (fliProCameraManager.ActiveCamera.DeviceType != DrataNo.FliPro.FPRODEVICETYPE.FPRO_DEV_KITE.GetHashCode())
             {
                 if (fliProCameraManager.ActiveCamera.DeviceType != DrataNo.FliPro.FPRODEVICETYPE.FPRO_DEV_LANCEHARQ.GetHashCode()
-                    && fliProCameraManager.ActiveCamera.Type != FliPro.CameraType.WUSB_CL
-                    && fliProCameraManager.ActiveCamera.Type != FliPro.CameraType.MINI_FL602SER_CL)
+                    && fliProCameraManager.ActiveCamera.Type != FliPro.CameraType.GEN1
+                    && fliProCameraManager.ActiveCamera.Type != FliPro.CameraType.GEN1)
                 {
                     xStart = 0;
                     yStart = 0;
@@ -602,8 +602,8 @@ namespace SolbeRio.TestViewModel
                 if (fliProCameraManager.ActiveCamera.DeviceType != DrataNo.FliPro.FPRODEVICETYPE.FPRO_DEV_KITE.GetHashCode())
                 {
                     if (fliProCameraManager.ActiveCamera.DeviceType != DrataNo.FliPro.FPRODEVICETYPE.FPRO_DEV_LANCEHARQ.GetHashCode()
-                        && fliProCameraManager.ActiveCamera.Type != FliPro.CameraType.WUSB_CL
-                        && fliProCameraManager.ActiveCamera.Type != FliPro.CameraType.MINI_FL602SER_CL)
+                        && fliProCameraManager.ActiveCamera.Type != FliPro.CameraType.GEN1
+                        && fliProCameraManager.ActiveCamera.Type != FliPro.CameraType.GEN1)
                     {
                         pixelArray = fliFrame.HighGainDummyPixelArray;
                         darkArray = biasFrame.HighGainDummyPixelArray;
@@ -621,8 +621,8 @@ namespace SolbeRio.TestViewModel
                 if (fliProCameraManager.ActiveCamera.DeviceType != DrataNo.FliPro.FPRODEVICETYPE.FPRO_DEV_KITE.GetHashCode())
                 {
                     if (fliProCameraManager.ActiveCamera.DeviceType != DrataNo.FliPro.FPRODEVICETYPE.FPRO_DEV_LANCEHARQ.GetHashCode()
-                        && fliProCameraManager.ActiveCamera.Type != FliPro.CameraType.WUSB_CL
-                        && fliProCameraManager.ActiveCamera.Type != FliPro.CameraType.MINI_FL602SER_CL)
+                        && fliProCameraManager.ActiveCamera.Type != FliPro.CameraType.GEN1
+                        && fliProCameraManager.ActiveCamera.Type != FliPro.CameraType.GEN1)
                     {
                         pixelArray = fliFrame.HighGainDummyPixelArray;
                         darkArray = biasFrame.HighGainDummyPixelArray;

@@ -275,7 +275,7 @@ namespace SolbeRio.TestViewModel
             int endWidth = SENSOR_1_WIDTH;
             // For camera types outside this list, or when the frame is narrower than
             // SENSOR_1_WIDTH, the column span becomes the whole frame width.
-            if (fliProCameraManager.ActiveCamera.DeviceType != ((int)DrataNo.FliPro.FPRODEVICETYPE.FPRO_ML_DEVICE_TYPE) && fliProCameraManager.ActiveCamera.DeviceType != ((int)DrataNo.FliPro.FPRODEVICETYPE.FPRO_ML_DEVICE_TYPE1) && fliProCameraManager.ActiveCamera.Type != CameraType.GPCAM13500D65000KM && fliProCameraManager.ActiveCamera.Type != CameraType.Unknown
+            if (fliProCameraManager.ActiveCamera.DeviceType != ((int)DrataNo.FliPro.FPRODEVICETYPE.FPRO_ML_DEVICE_TYPE) && fliProCameraManager.ActiveCamera.DeviceType != ((int)DrataNo.FliPro.FPRODEVICETYPE.FPRO_ML_DEVICE_TYPE1) && fliProCameraManager.ActiveCamera.Type != CameraType.GEN2 && fliProCameraManager.ActiveCamera.Type != CameraType.UNKNOWN
                  || endWidth > frameList[0].FrameAreaWHTotal.W)
             {
                 endWidth = frameList[0].FrameAreaWHTotal.W;
@@ -292,8 +292,8 @@ namespace SolbeRio.TestViewModel
                 endHeightDummyPixels = FileRegions[0].LR.Y + 1;
             }
 
-            if (fliProCameraManager.ActiveCamera.DeviceType != ((int)DrataNo.FliPro.FPRODEVICETYPE.FPRO_ML_DEVICE_TYPE) && fliProCameraManager.ActiveCamera.Type != CameraType.GPCAM13500D65000KM
-                && fliProCameraManager.ActiveCamera.Type != CameraType.Unknown)
+            if (fliProCameraManager.ActiveCamera.DeviceType != ((int)DrataNo.FliPro.FPRODEVICETYPE.FPRO_ML_DEVICE_TYPE) && fliProCameraManager.ActiveCamera.Type != CameraType.GEN2
+                && fliProCameraManager.ActiveCamera.Type != CameraType.UNKNOWN)
             {
                 endWidth = frameList[0].FrameAreaWHTotal.W;
                 // For these camera types the low-gain pass fills only the first half of the output
@@ -410,7 +410,7 @@ namespace SolbeRio.TestViewModel
             {
                 {
                     if (fliProCameraManager.ActiveCamera.DeviceType == ((int)DrataNo.FliPro.FPRODEVICETYPE.FPRO_ML_DEVICE_TYPE) || fliProCameraManager.ActiveCamera.DeviceType == ((int)DrataNo.FliPro.FPRODEVICETYPE.FPRO_ML_DEVICE_TYPE1)
-                    || fliProCameraManager.ActiveCamera.Type == CameraType.GPCAM13500D65000KM || fliProCameraManager.ActiveCamera.Type == CameraType.Unknown)
+                    || fliProCameraManager.ActiveCamera.Type == CameraType.GEN2 || fliProCameraManager.ActiveCamera.Type == CameraType.UNKNOWN)
                     {
                         // Without a region file these camera types measure the second sensor half,
                         // still from the low-gain data, and then return. The high-gain pass below
@@ -620,8 +620,8 @@ namespace SolbeRio.TestViewModel
                 }
             }
             // populate the data for all of the high gain dark data
-            ushort[] highgainArray = biasFrame.GetPixelArray(FliFrame.FliImageType.High_Gain_DummyPixels);
-            ushort[] lowgainArray = biasFrame.GetPixelArray(FliFrame.FliImageType.Low_Gain_DummyPixels);
+            ushort[] highgainArray = biasFrame.GetPixelArray(FliFrame.FliImageType.HighGainDummy);
+            ushort[] lowgainArray = biasFrame.GetPixelArray(FliFrame.FliImageType.LowGainDummy);
 
             long indexing = 0;
 
@@ -630,7 +630,7 @@ namespace SolbeRio.TestViewModel
 
             int count = biasFrame.FrameAreaWH.W;
             if (!(fliProCameraManager.ActiveCamera.DeviceType == ((int)DrataNo.FliPro.FPRODEVICETYPE.FPRO_ML_DEVICE_TYPE) || fliProCameraManager.ActiveCamera.DeviceType == ((int)DrataNo.FliPro.FPRODEVICETYPE.FPRO_ML_DEVICE_TYPE1)
-                || fliProCameraManager.ActiveCamera.Type == CameraType.GPCAM13500D65000KM || fliProCameraManager.ActiveCamera.Type == CameraType.Unknown))
+                || fliProCameraManager.ActiveCamera.Type == CameraType.GEN2 || fliProCameraManager.ActiveCamera.Type == CameraType.UNKNOWN))
             {
                 int dummyOffset = 2;
                 // These camera types store both gains side by side, so the buffer holds two widths
@@ -642,7 +642,7 @@ namespace SolbeRio.TestViewModel
             int start = biasFrame.FrameMetaData.PreDummyPixelsPerRow / 2;
             int end = SENSOR_1_WIDTH;
             if (!(fliProCameraManager.ActiveCamera.DeviceType == ((int)DrataNo.FliPro.FPRODEVICETYPE.FPRO_ML_DEVICE_TYPE) || fliProCameraManager.ActiveCamera.DeviceType == ((int)DrataNo.FliPro.FPRODEVICETYPE.FPRO_ML_DEVICE_TYPE1)
-                || fliProCameraManager.ActiveCamera.Type == CameraType.GPCAM13500D65000KM || fliProCameraManager.ActiveCamera.Type == CameraType.Unknown))
+                || fliProCameraManager.ActiveCamera.Type == CameraType.GEN2 || fliProCameraManager.ActiveCamera.Type == CameraType.UNKNOWN))
             {
                 end = biasFrame.FrameAreaWH.W;
             }
@@ -665,7 +665,7 @@ namespace SolbeRio.TestViewModel
                 // This condition leaves out FPRO_ML_DEVICE_TYPE1, although the buffer sizing above
                 // includes it. For that type the second loop below reads low-gain data, if any.
                 if (fliProCameraManager.ActiveCamera.DeviceType == ((int)DrataNo.FliPro.FPRODEVICETYPE.FPRO_ML_DEVICE_TYPE)
-                    || fliProCameraManager.ActiveCamera.Type == CameraType.GPCAM13500D65000KM || fliProCameraManager.ActiveCamera.Type == CameraType.Unknown)
+                    || fliProCameraManager.ActiveCamera.Type == CameraType.GEN2 || fliProCameraManager.ActiveCamera.Type == CameraType.UNKNOWN)
                 {
                     start = SENSOR_1_WIDTH + biasFrame.FrameMetaData.PreDummyPixelsPerRow + (biasFrame.FrameMetaData.PostDummyPixelsPerRow / 2);
                     otherConstant = SENSOR_2_WIDTH + biasFrame.FrameMetaData.PreDummyPixelsPerRow + (biasFrame.FrameMetaData.PostDummyPixelsPerRow / 2);
@@ -699,7 +699,7 @@ namespace SolbeRio.TestViewModel
                 csvClass.PutData(0, index, tempData[j - start].ToString());
             }
             if (fliProCameraManager.ActiveCamera.DeviceType == ((int)DrataNo.FliPro.FPRODEVICETYPE.FPRO_ML_DEVICE_TYPE)
-                    || fliProCameraManager.ActiveCamera.Type == CameraType.GPCAM13500D65000KM || fliProCameraManager.ActiveCamera.Type == CameraType.Unknown)
+                    || fliProCameraManager.ActiveCamera.Type == CameraType.GEN2 || fliProCameraManager.ActiveCamera.Type == CameraType.UNKNOWN)
             {
                 start = SENSOR_1_WIDTH + biasFrame.FrameMetaData.PreDummyPixelsPerRow + (biasFrame.FrameMetaData.PostDummyPixelsPerRow / 2);
                 otherConstant = SENSOR_2_WIDTH + biasFrame.FrameMetaData.PreDummyPixelsPerRow + (biasFrame.FrameMetaData.PostDummyPixelsPerRow / 2);

@@ -44,8 +44,8 @@ namespace SolbeRio.TestViewModel
             if (fliProCameraManager.ActiveCamera.DeviceType != FPRODEVICETYPE.FPRODEVICETYPE_TRIPLEASO.GetHashCode())
             {
                 if (fliProCameraManager.ActiveCamera.DeviceType != FPRODEVICETYPE.FPRODEVICETYPE_SINGLEASO.GetHashCode() &&
-                   fliProCameraManager.ActiveCamera.Type != CameraType.ML3___G3_100 &&
-                    fliProCameraManager.ActiveCamera.Type != CameraType.NULL)
+                   fliProCameraManager.ActiveCamera.Type != CameraType.GEN1 &&
+                    fliProCameraManager.ActiveCamera.Type != CameraType.UNKNOWN)
                 {
                     // Two halves of ImageWidth each lose a 150-pixel window plus one pixel. With
                     // ImageWidth 4096 that gives (4096 - 151) * 2 = 7890 slots.

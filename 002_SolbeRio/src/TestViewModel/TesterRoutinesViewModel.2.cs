@@ -233,8 +233,8 @@ namespace SolbeRio.TestViewModel
             LEDsEnum = LEDs_Enum.LEDs_Center;
 
             fliProCameraManager.ActiveCamera.ExposureTime = 0;
-            fliProCameraManager.ActiveCamera.ExposureUnits = DrataNo.FliProCamera.ExposureUnits_Enum.Microseconds;
-            fliProCameraManager.ActiveCamera.FrameType = DrataNo.FliPro.FliFrameType.FLI_FRAME_TYPE_RBI_FLUSH;
+            fliProCameraManager.ActiveCamera.ExposureUnits = DrataNo.FliProCamera.ExposureUnits_Enum.units_uSecs;
+            fliProCameraManager.ActiveCamera.FrameType = DrataNo.FliPro.FliFrameType.RBI_FLUSH;
 
             Exposure(1000, true);
 
@@ -281,7 +281,7 @@ namespace SolbeRio.TestViewModel
 
             if ((AUX1res == auxdigsig.isOK) && (AUX2res == auxdigsig.isOK))
             {
-                fliProCameraManager.ActiveCamera.FrameType = DrataNo.FliPro.FliFrameType.FLI_FRAME_TYPE_DARK_FLUSH;
+                fliProCameraManager.ActiveCamera.FrameType = DrataNo.FliPro.FliFrameType.DARK;
                 fliProCameraManager.ActiveCamera.ExposureTime = 600;
 
                 Exposure(1000, true);
@@ -327,7 +327,7 @@ namespace SolbeRio.TestViewModel
 
             if ((AUX1res == auxdigsig.isOK) && (AUX2res == auxdigsig.isOK))
             {
-                fliProCameraManager.ActiveCamera.FrameType = DrataNo.FliPro.FliFrameType.FLI_FRAME_TYPE_NORMAL;
+                fliProCameraManager.ActiveCamera.FrameType = DrataNo.FliPro.FliFrameType.NORMAL;
                 fliProCameraManager.ActiveCamera.ExposureTime = 2000;
 
                 Exposure(1000, true);
@@ -449,7 +449,7 @@ namespace SolbeRio.TestViewModel
             // Frame type, trigger mode and shutter are saved here and restored at the end,
             // whatever the outcome.
             DrataNo.FliPro.FliFrameType FrameTypeVal = fliProCameraManager.ActiveCamera.FrameType;
-            fliProCameraManager.ActiveCamera.FrameType = DrataNo.FliPro.FliFrameType.FLI_FRAME_TYPE_NORMAL;
+            fliProCameraManager.ActiveCamera.FrameType = DrataNo.FliPro.FliFrameType.NORMAL;
 
             Exposure(0, true);
 
@@ -459,24 +459,24 @@ namespace SolbeRio.TestViewModel
 
             DrataNo.FliPro.FliTriggerMode TriggerModeVal = fliProCameraManager.ActiveCamera.TriggerMode;
             DrataNo.FliPro.FliShutterControl ShutterVal = fliProCameraManager.ActiveCamera.Shutter;
-            fliProCameraManager.ActiveCamera.TriggerMode = DrataNo.FliPro.FliTriggerMode.Trigger_External;
-            fliProCameraManager.ActiveCamera.Shutter = DrataNo.FliPro.FliShutterControl.Auto_Exposure_Control_External_Trigger;
+            fliProCameraManager.ActiveCamera.TriggerMode = DrataNo.FliPro.FliTriggerMode.EXTERNAL_LOW;
+            fliProCameraManager.ActiveCamera.Shutter = DrataNo.FliPro.FliShutterControl.EXTERNAL_TRIGGER;
 
             fliProCameraManager.ActiveCamera.SetTriggerMode(fliProCameraManager.ActiveCamera.TriggerMode);
 
             // The exposure is converted to an absolute time and extended by the shutter open delay
             // unless the shutter is under manual control.
             long ExposureTime = fliProCameraManager.ActiveCamera.GetAbsoluteExposureTime(fliProCameraManager.ActiveCamera.ExposureTime, fliProCameraManager.ActiveCamera.ExposureUnits);
-            long ShutterOpenDelay = fliProCameraManager.ActiveCamera.GetAbsoluteExposureTime(fliProCameraManager.ActiveCamera.ShutterOpenDelay, DrataNo.FliProCamera.ExposureUnits_Enum.Microseconds);
+            long ShutterOpenDelay = fliProCameraManager.ActiveCamera.GetAbsoluteExposureTime(fliProCameraManager.ActiveCamera.ShutterOpenDelay, DrataNo.FliProCamera.ExposureUnits_Enum.units_uSecs);
 
             if (!(fliProCameraManager.ActiveCamera.ManualShutterControlEnabled))
                 ExposureTime += ShutterOpenDelay;
 
-            if ((fliProCameraManager.ActiveCamera.Type == DrataNo.FliPro.CameraType.FLI_CAMERA_ML_USB))
+            if ((fliProCameraManager.ActiveCamera.Type == DrataNo.FliPro.CameraType.GEN1))
             {
                 ExposureTime = (int)((int)(ExposureTime));
             }
-            else if ((fliProCameraManager.ActiveCamera.Type == DrataNo.FliPro.CameraType.FLI_CAMERA_MO_USB))
+            else if ((fliProCameraManager.ActiveCamera.Type == DrataNo.FliPro.CameraType.GEN1))
             {
                 // For this camera type the absolute time is divided by 1000000 before being used
                 // as milliseconds. ML_USB keeps the value unchanged.
@@ -543,8 +543,8 @@ namespace SolbeRio.TestViewModel
                 // falling edge.
                 SerialPortDriver.SendDataCommand("Y1", 1000, true);
 
-                fliProCameraManager.ActiveCamera.TriggerMode = DrataNo.FliPro.FliTriggerMode.Trigger_Dedicated_Source;
-                fliProCameraManager.ActiveCamera.Shutter = DrataNo.FliPro.FliShutterControl.Auto_Exposure_Control;
+                fliProCameraManager.ActiveCamera.TriggerMode = DrataNo.FliPro.FliTriggerMode.INTERNAL;
+                fliProCameraManager.ActiveCamera.Shutter = DrataNo.FliPro.FliShutterControl.EXPOSURE_CONTROL;
 
                 fliProCameraManager.ActiveCamera.SetTriggerMode(fliProCameraManager.ActiveCamera.TriggerMode);
 
@@ -656,9 +656,9 @@ namespace SolbeRio.TestViewModel
             nRowIndex = csvClass.AddRow();
             csvClass.PutData(nRowIndex, COLUMN_INDEX_ROW, "Exposure Time Camera: " + fliProCameraManager.GetNameValue(FliProCameraManager.NameEntryType.ExposureTimeCamera, currentFrame, "", FliFrame.FliImageType.Merged));
             nRowIndex = csvClass.AddRow();
-            csvClass.PutData(nRowIndex, COLUMN_INDEX_ROW, "Gains: " + fliProCameraManager.GetNameValue(FliProCameraManager.NameEntryType.MergeGains, currentFrame, "", FliFrame.FliImageType.Merged).Replace(",", " "));
+            csvClass.PutData(nRowIndex, COLUMN_INDEX_ROW, "Gains: " + fliProCameraManager.GetNameValue(FliProCameraManager.NameEntryType.Gain, currentFrame, "", FliFrame.FliImageType.Merged).Replace(",", " "));
             nRowIndex = csvClass.AddRow();
-            csvClass.PutData(nRowIndex, COLUMN_INDEX_ROW, "Temperature: " + fliProCameraManager.GetNameValue(FliProCameraManager.NameEntryType.Temerature, currentFrame, "", FliFrame.FliImageType.Merged));
+            csvClass.PutData(nRowIndex, COLUMN_INDEX_ROW, "Temperature: " + fliProCameraManager.GetNameValue(FliProCameraManager.NameEntryType.SensorTemperature, currentFrame, "", FliFrame.FliImageType.Merged));
             // Only HDR frames get merge parameters and per-pixel rows. Other frames produce a file
             // with just the four header rows.
             if (currentFrame.FrameMetaData.HDRMode)
@@ -754,7 +754,7 @@ namespace SolbeRio.TestViewModel
                         pixelHGRef = (UInt16)Math.Floor(pixelHGRef * gain);
                         csvClass.PutData(nRowIndex, COLUMN_INDEX_HIGH_ADU_PIXEL, pixelHGRef.ToString("0"));
 
-                        UInt16 pixelMerged = currentFrame.GetPixel(FliFrame.FliImageType.HardwareMerged, nRow, nColumn);
+                        UInt16 pixelMerged = currentFrame.GetPixel(FliFrame.FliImageType.Merged, nRow, nColumn);
                         csvClass.PutData(nRowIndex, COLUMN_INDEX_MERGED_PIXEL, pixelMerged.ToString());
                         // The source is LOW when the merged value equals the low-gain merged
                         // pixel, and this is checked first when both match. It is HIGH when the

@@ -148,7 +148,7 @@ namespace SolbeRio.TestViewModel
                 // Only this camera type gets the version, ADC gain and offset, temperature and
                 // register block. Other cameras go straight from the serial number to the region
                 // and sigma sections.
-                if (fliProCameraManager.ActiveCamera.Type == CameraType.LABLX_10M)
+                if (fliProCameraManager.ActiveCamera.Type == CameraType.GEN2)
                 {
                     csvRowIndexReadNoiseShot = csvFileReadNoiseShot.AddRow();
                     // Substring(2) drops the first two characters of the raw version string. It
@@ -168,11 +168,11 @@ namespace SolbeRio.TestViewModel
                     // This same four-way camera test picks between the register-based path and the
                     // gain-table path throughout the method. Any change has to be repeated in
                     // every copy.
-                    if (fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRODEVTYPE_LABLX_100M.GetHashCode()
+                    if (fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_FTM.GetHashCode()
                         ||
-                        fliProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRODEVTYPE_BLACKFLY
-                        || fliProCameraManager.ActiveCamera.Type == CameraType.LAB_CMOS_100M
-                        || fliProCameraManager.ActiveCamera.Type == CameraType.LABLX_BLACKFLY)
+                        fliProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_FTM
+                        || fliProCameraManager.ActiveCamera.Type == CameraType.GEN2
+                        || fliProCameraManager.ActiveCamera.Type == CameraType.GEN2)
                     {
                         csvFileReadNoiseShot.PutData(csvRowIndexReadNoiseShot, COLUMN_INDEX_EXPOSE, GetGainString(ADC1_Gain, GainList));
                     }
@@ -186,11 +186,11 @@ namespace SolbeRio.TestViewModel
                     csvFileReadNoiseShot.PutData(csvRowIndexReadNoiseShot, COLUMN_INDEX_MEAN_1, GetGainString(ADC1_Offset, OffsetList));
                     csvFileReadNoiseShot.PutData(csvRowIndexReadNoiseShot, COLUMN_INDEX_MEAN_2, "S0_TEMP:");
 
-                    if (fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRODEVTYPE_LABLX_100M.GetHashCode()
+                    if (fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_FTM.GetHashCode()
                         ||
-                        fliProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRODEVTYPE_BLACKFLY
-                        || fliProCameraManager.ActiveCamera.Type == CameraType.LAB_CMOS_100M
-                        || fliProCameraManager.ActiveCamera.Type == CameraType.LABLX_BLACKFLY)
+                        fliProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_FTM
+                        || fliProCameraManager.ActiveCamera.Type == CameraType.GEN2
+                        || fliProCameraManager.ActiveCamera.Type == CameraType.GEN2)
                     {
                         csvFileReadNoiseShot.PutData(csvRowIndexReadNoiseShot, COLUMN_INDEX_NOISE_2, S0_Temperature_Raw);
                     }
@@ -206,7 +206,7 @@ namespace SolbeRio.TestViewModel
                     // This checks DisplayCamera, not ActiveCamera. When it is the 10M device, both
                     // converted temperatures are overwritten with sensor 0's Celsius reading, so
                     // the S0 and S1 rows show the same value.
-                    if (fliProCameraManager.DisplayCamera.DeviceType == FPRODEVICETYPE.FPRODEVTYPE_LABLX_10M.GetHashCode())
+                    if (fliProCameraManager.DisplayCamera.DeviceType == FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_IMX183.GetHashCode())
                     {
                         fliProCameraManager.DisplayCamera.GetTemperatures(ref SensorCelsius0, ref SensorFahrenheit0, ref SensorCelsius1);
                         S0_Temperature_Converted = SensorCelsius0.ToString("0.0") + "C";
@@ -218,11 +218,11 @@ namespace SolbeRio.TestViewModel
                     csvRowIndexReadNoiseShot = csvFileReadNoiseShot.AddRow();
                     csvFileReadNoiseShot.PutData(csvRowIndexReadNoiseShot, COLUMN_INDEX_INDEX, "ADC 2:");
 
-                    if (fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRODEVTYPE_LABLX_100M.GetHashCode()
+                    if (fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_FTM.GetHashCode()
                         ||
-                        fliProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRODEVTYPE_BLACKFLY
-                        || fliProCameraManager.ActiveCamera.Type == CameraType.LAB_CMOS_100M
-                        || fliProCameraManager.ActiveCamera.Type == CameraType.LABLX_BLACKFLY)
+                        fliProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_FTM
+                        || fliProCameraManager.ActiveCamera.Type == CameraType.GEN2
+                        || fliProCameraManager.ActiveCamera.Type == CameraType.GEN2)
                     {
                         csvFileReadNoiseShot.PutData(csvRowIndexReadNoiseShot, COLUMN_INDEX_EXPOSE, GetGainString(ADC2_Gain, GainList));
                     }
@@ -235,11 +235,11 @@ namespace SolbeRio.TestViewModel
                     csvFileReadNoiseShot.PutData(csvRowIndexReadNoiseShot, COLUMN_INDEX_MEAN_1, GetGainString(ADC2_Offset, OffsetList));
                     csvFileReadNoiseShot.PutData(csvRowIndexReadNoiseShot, COLUMN_INDEX_MEAN_2, "S1_TEMP:");
 
-                    if (fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRODEVTYPE_LABLX_100M.GetHashCode()
+                    if (fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_FTM.GetHashCode()
                         ||
-                        fliProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRODEVTYPE_BLACKFLY
-                        || fliProCameraManager.ActiveCamera.Type == CameraType.LAB_CMOS_100M
-                        || fliProCameraManager.ActiveCamera.Type == CameraType.LABLX_BLACKFLY)
+                        fliProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_FTM
+                        || fliProCameraManager.ActiveCamera.Type == CameraType.GEN2
+                        || fliProCameraManager.ActiveCamera.Type == CameraType.GEN2)
                     {
                         csvFileReadNoiseShot.PutData(csvRowIndexReadNoiseShot, COLUMN_INDEX_NOISE_2, S1_Temperature_Raw);
                     }
@@ -254,11 +254,11 @@ namespace SolbeRio.TestViewModel
 
                     // Record the ADC registers and flag those that are not nominal
                     if (
-                        fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRODEVTYPE_LABLX_100M.GetHashCode()
+                        fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_FTM.GetHashCode()
                         ||
-                         fliProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRODEVTYPE_BLACKFLY
-                        || fliProCameraManager.ActiveCamera.Type == CameraType.LAB_CMOS_100M
-                        || fliProCameraManager.ActiveCamera.Type == CameraType.LABLX_BLACKFLY)
+                         fliProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_FTM
+                        || fliProCameraManager.ActiveCamera.Type == CameraType.GEN2
+                        || fliProCameraManager.ActiveCamera.Type == CameraType.GEN2)
                     {
                         // The register dump and range check apply only to the register-based
                         // camera family. The register values are hex strings read elsewhere.
@@ -387,11 +387,11 @@ namespace SolbeRio.TestViewModel
                 csvRowIndexReadNoiseShot = csvFileReadNoiseShot.AddRow();
                 csvRowIndexReadNoiseShot = csvFileReadNoiseShot.AddRow();
 
-                if (fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRODEVTYPE_LABLX_100M.GetHashCode()
+                if (fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_FTM.GetHashCode()
                         ||
-                        fliProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRODEVTYPE_BLACKFLY
-                        || fliProCameraManager.ActiveCamera.Type == CameraType.LAB_CMOS_100M
-                        || fliProCameraManager.ActiveCamera.Type == CameraType.LABLX_BLACKFLY)
+                        fliProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_FTM
+                        || fliProCameraManager.ActiveCamera.Type == CameraType.GEN2
+                        || fliProCameraManager.ActiveCamera.Type == CameraType.GEN2)
                 {
                     csvFileReadNoiseShot.PutData(csvRowIndexReadNoiseShot, COLUMN_INDEX_INDEX, "Sensor 0 Sigma Values Counts for Image at index = " + MiddleImageExposureIndex);
                 }
@@ -429,11 +429,11 @@ namespace SolbeRio.TestViewModel
 
                 csvRowIndexReadNoiseShot = csvFileReadNoiseShot.AddRow();
 
-                if (fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRODEVTYPE_LABLX_100M.GetHashCode()
+                if (fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_FTM.GetHashCode()
                         ||
-                        fliProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRODEVTYPE_BLACKFLY
-                        || fliProCameraManager.ActiveCamera.Type == CameraType.LAB_CMOS_100M
-                        || fliProCameraManager.ActiveCamera.Type == CameraType.LABLX_BLACKFLY)
+                        fliProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_FTM
+                        || fliProCameraManager.ActiveCamera.Type == CameraType.GEN2
+                        || fliProCameraManager.ActiveCamera.Type == CameraType.GEN2)
                 {
                     csvFileReadNoiseShot.PutData(csvRowIndexReadNoiseShot, COLUMN_INDEX_INDEX, "Sensor 1 Sigma Values Counts for Image at index = " + MiddleImageExposureIndex);
                 }
@@ -461,11 +461,11 @@ namespace SolbeRio.TestViewModel
                 // This is the validation section of the data
                 csvRowIndexReadNoiseShot = csvFileReadNoiseShot.AddRow();
 
-                if (fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRODEVTYPE_LABLX_100M.GetHashCode()
+                if (fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_FTM.GetHashCode()
                         ||
-                        fliProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRODEVTYPE_BLACKFLY
-                        || fliProCameraManager.ActiveCamera.Type == CameraType.LAB_CMOS_100M
-                        || fliProCameraManager.ActiveCamera.Type == CameraType.LABLX_BLACKFLY)
+                        fliProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_FTM
+                        || fliProCameraManager.ActiveCamera.Type == CameraType.GEN2
+                        || fliProCameraManager.ActiveCamera.Type == CameraType.GEN2)
                 {
                     csvFileReadNoiseShot.PutData(csvRowIndexReadNoiseShot, COLUMN_INDEX_INDEX, "Data for Sensor 0");
                 }
@@ -739,18 +739,18 @@ namespace SolbeRio.TestViewModel
 
                 // Sensor 1 data
                 if (!UseRegionFile ||
-                        !(fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRODEVTYPE_LABLX_100M.GetHashCode()
+                        !(fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_FTM.GetHashCode()
                         ||
-                        fliProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRODEVTYPE_BLACKFLY))
+                        fliProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_FTM))
                 {
                     csvRowIndexReadNoiseShot = csvFileReadNoiseShot.AddRow();
                     csvRowIndexReadNoiseShot = csvFileReadNoiseShot.AddRow();
 
-                    if (fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRODEVTYPE_LABLX_100M.GetHashCode()
+                    if (fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_FTM.GetHashCode()
                         ||
-                        fliProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRODEVTYPE_BLACKFLY
-                        || fliProCameraManager.ActiveCamera.Type == CameraType.LAB_CMOS_100M
-                        || fliProCameraManager.ActiveCamera.Type == CameraType.LABLX_BLACKFLY)
+                        fliProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_FTM
+                        || fliProCameraManager.ActiveCamera.Type == CameraType.GEN2
+                        || fliProCameraManager.ActiveCamera.Type == CameraType.GEN2)
                     {
                         csvFileReadNoiseShot.PutData(csvRowIndexReadNoiseShot, COLUMN_INDEX_INDEX, "Data for Sensor 1");
                     }

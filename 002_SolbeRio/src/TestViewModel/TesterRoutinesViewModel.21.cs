@@ -212,8 +212,8 @@ namespace SolbeRio.TestViewModel
             // without statistics.
             ErrorAlreadyRaised = false;
 
-            fliProCameraManager.ActiveCamera.FrameCountType = FliPro.FliFrameCount.SINGLE_FRAME;
-            fliProCameraManager.ActiveCamera.FrameType = FliPro.FliFrameType.NORMAL_FRAME;
+            fliProCameraManager.ActiveCamera.FrameCountType = FliPro.FliFrameCount.SINGLE;
+            fliProCameraManager.ActiveCamera.FrameType = FliPro.FliFrameType.NORMAL;
 
             fliProCameraManager.StatusProgressInitialize(true);
 
@@ -247,7 +247,7 @@ namespace SolbeRio.TestViewModel
 
             int milliSecondsToSleep = (int)fliProCameraManager.ActiveCamera.GetAbsoluteExposureTime(PauseTime, PauseUnits);
 
-            if (fliProCameraManager.ActiveCamera.Type == FliPro.CameraType.FLI_PRO_SCILEX)
+            if (fliProCameraManager.ActiveCamera.Type == FliPro.CameraType.GEN1)
             {
                 // For this camera type GetAbsoluteExposureTime is divided by 1,000,000 to get the
                 // Thread.Sleep argument.
@@ -267,7 +267,7 @@ namespace SolbeRio.TestViewModel
 
             FliFrame frame = null;
 
-            FliPro.FliFrameType frameType = FliPro.FliFrameType.DARK_FRAME;
+            FliPro.FliFrameType frameType = FliPro.FliFrameType.DARK;
             double baseTemp = 0.0;
             double cfTemp = 0.0;
             double ambientTemp = 0.0;
@@ -287,7 +287,7 @@ namespace SolbeRio.TestViewModel
             // Get preliminary preflash images before starting the 'cycse'
             if (UsePreliminaryPreflashes)
             {
-                frameType = FliPro.FliFrameType.PREFLASH_FRAME;
+                frameType = FliPro.FliFrameType.FLOOD;
 
                 for (int i = 0; i < PreliminaryPreflashCount; i++)
                 {
@@ -315,11 +315,11 @@ namespace SolbeRio.TestViewModel
                 // Otherwise the same slot is grabbed as a dark with the preflash exposure.
                 if ((PreFlashNumberOfTimes && (i < PreFlashCount)) || (PreFlashSkipCycles && ((i == 0) || ((PreFlashSkipCyclesCount == 0) || (i % (PreFlashSkipCyclesCount + 1) == 0)))))
                 {
-                    frameType = FliPro.FliFrameType.PREFLASH_FRAME;
+                    frameType = FliPro.FliFrameType.FLOOD;
                 }
                 else
                 {
-                    frameType = FliPro.FliFrameType.DARK_FRAME;
+                    frameType = FliPro.FliFrameType.DARK;
                 }
 
                 // Now a preflash
@@ -335,16 +335,16 @@ namespace SolbeRio.TestViewModel
                 {
                     // The frame is grabbed with zero exposure, but the row is logged as DARK with
                     // ExposureTime.
-                    frame = GrabImage(FliPro.FliFrameType.NO_LIGHT_PREFLASH_FRAME, 0, ExposureUnits, ref baseTemp, ref cfTemp, ref ambientTemp);
-                    ProcessFrame(csvClass, frame, (i + 1), FliPro.FliFrameType.DARK_FRAME, fileRegions, ExposureTime, ExposureUnits, baseTemp, cfTemp, ambientTemp);
+                    frame = GrabImage(FliPro.FliFrameType.DARK, 0, ExposureUnits, ref baseTemp, ref cfTemp, ref ambientTemp);
+                    ProcessFrame(csvClass, frame, (i + 1), FliPro.FliFrameType.DARK, fileRegions, ExposureTime, ExposureUnits, baseTemp, cfTemp, ambientTemp);
                     if (fliProCameraManager.ActiveCamera.IsAborted == true)
                     {
                         break;
                     }
                 }
 
-                frame = GrabImage(FliPro.FliFrameType.NORMAL_FRAME, ExposureTime, ExposureUnits, ref baseTemp, ref cfTemp, ref ambientTemp);
-                ProcessFrame(csvClass, frame, (i + 1), FliPro.FliFrameType.NORMAL_FRAME, fileRegions, ExposureTime, ExposureUnits, baseTemp, cfTemp, ambientTemp);
+                frame = GrabImage(FliPro.FliFrameType.NORMAL, ExposureTime, ExposureUnits, ref baseTemp, ref cfTemp, ref ambientTemp);
+                ProcessFrame(csvClass, frame, (i + 1), FliPro.FliFrameType.NORMAL, fileRegions, ExposureTime, ExposureUnits, baseTemp, cfTemp, ambientTemp);
                 if (fliProCameraManager.ActiveCamera.IsAborted == true)
                 {
                     break;
@@ -354,8 +354,8 @@ namespace SolbeRio.TestViewModel
                 // the same cycle number.
                 if (FlashSequenceFlushGhosting == false)
                 {
-                    frame = GrabImage(FliPro.FliFrameType.NORMAL_FRAME, ExposureTime, ExposureUnits, ref baseTemp, ref cfTemp, ref ambientTemp);
-                    ProcessFrame(csvClass, frame, (i + 1), FliPro.FliFrameType.NORMAL_FRAME, fileRegions, ExposureTime, ExposureUnits, baseTemp, cfTemp, ambientTemp);
+                    frame = GrabImage(FliPro.FliFrameType.NORMAL, ExposureTime, ExposureUnits, ref baseTemp, ref cfTemp, ref ambientTemp);
+                    ProcessFrame(csvClass, frame, (i + 1), FliPro.FliFrameType.NORMAL, fileRegions, ExposureTime, ExposureUnits, baseTemp, cfTemp, ambientTemp);
                 }
 
                 // We need to grab the dark frames now ... or two cycles later ('live' or 'cached').
@@ -367,8 +367,8 @@ namespace SolbeRio.TestViewModel
                 // Grab a 'Live' dark frame
                 if (FlashSequenceLiveDarks)
                 {
-                    frame = GrabImage(FliPro.FliFrameType.DARK_FRAME, ExposureTime, ExposureUnits, ref baseTemp, ref cfTemp, ref ambientTemp);
-                    ProcessFrame(csvClass, frame, (i + 1), FliPro.FliFrameType.DARK_FRAME, fileRegions, ExposureTime, ExposureUnits, baseTemp, cfTemp, ambientTemp);
+                    frame = GrabImage(FliPro.FliFrameType.DARK, ExposureTime, ExposureUnits, ref baseTemp, ref cfTemp, ref ambientTemp);
+                    ProcessFrame(csvClass, frame, (i + 1), FliPro.FliFrameType.DARK, fileRegions, ExposureTime, ExposureUnits, baseTemp, cfTemp, ambientTemp);
                     if (fliProCameraManager.ActiveCamera.IsAborted == true)
                     {
                         break;
@@ -435,7 +435,7 @@ namespace SolbeRio.TestViewModel
             fliProCameraManager.ActiveCamera.ExposureTime = exposureTimeValue;
             fliProCameraManager.ActiveCamera.ExposureUnits = units;
 
-            if (frameType == FliPro.FliFrameType.PREFLASH_FRAME)
+            if (frameType == FliPro.FliFrameType.FLOOD)
             {
                 // The LED on-time equals the preflash exposure in the camera's absolute units.
                 // Forced property change makes the LED settings get sent even when they equal the
@@ -469,7 +469,7 @@ namespace SolbeRio.TestViewModel
 
             FliFrame frame = fliProCameraManager.ActiveCamera.GetLatestFrame();
 
-            if (frameType == FliPro.FliFrameType.PREFLASH_FRAME)
+            if (frameType == FliPro.FliFrameType.FLOOD)
             {
                 // The LED is turned off after every preflash so that later normal and dark frames
                 // are not lit.
@@ -552,21 +552,21 @@ namespace SolbeRio.TestViewModel
                 // The exposure logged as seconds uses a per-model divisor. The divisors differ
                 // from the one used for the sleep time in FlashSequence.
                 double valueToPut = fliProCameraManager.ActiveCamera.GetAbsoluteExposureTime(exposureTimeValue, units);
-                if (fliProCameraManager.ActiveCamera.Type == FliPro.CameraType.FLI_PROLINE_16)
+                if (fliProCameraManager.ActiveCamera.Type == FliPro.CameraType.GEN1)
                 {
                     valueToPut /= 1000;
                 }
-                else if (fliProCameraManager.ActiveCamera.Type == FliPro.CameraType.FLI_PRO_SCILEX)
+                else if (fliProCameraManager.ActiveCamera.Type == FliPro.CameraType.GEN1)
                 {
                     valueToPut /= 100000;
                 }
 
                 string name = "DARK";
-                if (frameType == FliPro.FliFrameType.PREFLASH_FRAME)
+                if (frameType == FliPro.FliFrameType.FLOOD)
                 {
                     name = "RBI";
                 }
-                else if (frameType == FliPro.FliFrameType.NORMAL_FRAME)
+                else if (frameType == FliPro.FliFrameType.NORMAL)
                 {
                     name = "NORMAL";
                 }
@@ -588,7 +588,7 @@ namespace SolbeRio.TestViewModel
                 for (int i = 0; i < fileRegions.Count; ++i)
                 {
                     FliPro.FliRectangle filearea = fileRegions[i];
-                    this.Compute(frame, ref filearea, ref mean, ref stdDev, ref min, ref max, FliFrame.FliImageType.PROCESSED_IMAGE);
+                    this.Compute(frame, ref filearea, ref mean, ref stdDev, ref min, ref max, FliFrame.FliImageType.LowGain);
 
                     // The clamped region is stored back so later frames reuse it and
                     // RegionsChanged stays meaningful.
@@ -622,11 +622,11 @@ namespace SolbeRio.TestViewModel
                 int row = csvClass.AddRow();
 
                 double valueToPut = fliProCameraManager.ActiveCamera.GetAbsoluteExposureTime(pauseTimeValue, units);
-                if (fliProCameraManager.ActiveCamera.Type == FliPro.CameraType.FLI_PROLINE_16)
+                if (fliProCameraManager.ActiveCamera.Type == FliPro.CameraType.GEN1)
                 {
                     valueToPut /= 1000;
                 }
-                else if (fliProCameraManager.ActiveCamera.Type == FliPro.CameraType.FLI_PRO_SCILEX)
+                else if (fliProCameraManager.ActiveCamera.Type == FliPro.CameraType.GEN1)
                 {
                     valueToPut /= 100000;
                 }
@@ -703,9 +703,9 @@ namespace SolbeRio.TestViewModel
                 // so the per-pixel sums stay small enough for int.
                 if (tArray == null)
                 {
-                    preArray = tempFrame.GetPixelArray(FliFrame.FliImageType.PREFLASH_IMAGE);
-                    tArray = tempFrame.GetPixelArray(FliFrame.FliImageType.DARK_IMAGE);
-                    normalArray = tempFrame.GetPixelArray(FliFrame.FliImageType.NORMAL_IMAGE);
+                    preArray = tempFrame.GetPixelArray(FliFrame.FliImageType.HighGain);
+                    tArray = tempFrame.GetPixelArray(FliFrame.FliImageType.LowGain);
+                    normalArray = tempFrame.GetPixelArray(FliFrame.FliImageType.Merged);
 
                     avgArray = new int[tArray.Length];
                     Array.Clear(avgArray, 0, avgArray.Length);
@@ -727,9 +727,9 @@ namespace SolbeRio.TestViewModel
                 }
                 else
                 {
-                    tempPreArray = tempFrame.GetPixelArray(FliFrame.FliImageType.PREFLASH_IMAGE);
-                    tempDarkArray = tempFrame.GetPixelArray(FliFrame.FliImageType.DARK_IMAGE);
-                    tempNormalArray = tempFrame.GetPixelArray(FliFrame.FliImageType.NORMAL_IMAGE);
+                    tempPreArray = tempFrame.GetPixelArray(FliFrame.FliImageType.HighGain);
+                    tempDarkArray = tempFrame.GetPixelArray(FliFrame.FliImageType.LowGain);
+                    tempNormalArray = tempFrame.GetPixelArray(FliFrame.FliImageType.Merged);
 
 
                     // A frame whose dark size differs is skipped before fileCount is incremented,
@@ -810,7 +810,7 @@ namespace SolbeRio.TestViewModel
             // Only the averaged dark plane is written into the file.
             Buffer.BlockCopy(tArray, 0, frame.RawData, tempFrame.FrameMetaData.MetadataLength, tempFrame.FrameAreaWHTotal.H * tempFrame.FrameAreaWHTotal.W * 2);
 
-            cameraP.SaveBINFile(frame, file, FliProCamera.File_Type.BIN_FILE);
+            cameraP.SaveBINFile(frame, file, FliProCamera.File_Type.RawData);
 
             cameraP.LastFrameQueued = frame;
 

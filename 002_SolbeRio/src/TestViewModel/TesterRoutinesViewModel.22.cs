@@ -66,7 +66,7 @@ namespace SolbeRio.TestViewModel
                 // Starts the running minimum at 65535, above any value a short can hold, so the
                 // first pixel always replaces it.
                 int num = ushort.MaxValue;
-                ImageType = FliFrame.FliImageType.LowGainRaw;
+                ImageType = FliFrame.FliImageType.LowGain;
                 for (int i = 0; i < imageWhite.ArrayAreaWH.H; i++)
                 {
                     for (int j = 0; j < imageWhite.ArrayAreaWH.W; j++)
@@ -142,7 +142,7 @@ namespace SolbeRio.TestViewModel
                 Buffer.BlockCopy(metadataArray, 0, fliFrame.RawData, 0, fliFrame.FrameMetaData.MetadataLength);
                 Buffer.BlockCopy(array, 0, fliFrame.RawData, fliFrame.FrameMetaData.MetadataLength, imageWhite.ArrayAreaWH.H * imageWhite.ArrayAreaWH.W * 2);
 
-                fliProCameraFromFile.SaveBINFile(fliFrame, directoryName, DrataNo.FliProCamera.File_Type.RCD);
+                fliProCameraFromFile.SaveBINFile(fliFrame, directoryName, DrataNo.FliProCamera.File_Type.RawData);
 
                 fliProCameraFromFile.LastFrameQueued = fliFrame;
                 DiagSubroutine = "Final";
@@ -198,13 +198,13 @@ namespace SolbeRio.TestViewModel
                 {
                     array = fliFrame.GetPixelArray(FliFrame.FliImageType.HighGain);
                     array2 = fliFrame.GetPixelArray(FliFrame.FliImageType.LowGain);
-                    array3 = fliFrame.GetPixelArray(FliFrame.FliImageType.Brightest);
+                    array3 = fliFrame.GetPixelArray(FliFrame.FliImageType.Merged);
                 }
                 else
                 {
                     array4 = fliFrame.GetPixelArray(FliFrame.FliImageType.HighGain);
                     array5 = fliFrame.GetPixelArray(FliFrame.FliImageType.LowGain);
-                    array6 = fliFrame.GetPixelArray(FliFrame.FliImageType.Brightest);
+                    array6 = fliFrame.GetPixelArray(FliFrame.FliImageType.Merged);
                     // A frame whose low-gain plane has a different length from the first one is
                     // skipped. It adds nothing to the sum.
                     if (array5.Length != array2.Length)
@@ -280,7 +280,7 @@ namespace SolbeRio.TestViewModel
             fliProCameraManager.SetActiveCamera(directoryName);
             FrameQueue.InsertFrame(fliFrame2);
             fliProCameraManager.OnActiveJobCompleteAction(new FliProCameraManager.ActiveJobCompleteEventArgs(!fliProCameraManager.ActiveCamera.IsAborted));
-            fliProCameraFromFile.SaveBINFile(fliFrame2, directoryName, DrataNo.FliProCamera.File_Type.RCD);
+            fliProCameraFromFile.SaveBINFile(fliFrame2, directoryName, DrataNo.FliProCamera.File_Type.RawData);
             fliProCameraFromFile.LastFrameQueued = fliFrame2;
             DiagSubroutine = "Final";
             FrameQueue.InsertFrame(fliFrame2);
@@ -315,7 +315,7 @@ namespace SolbeRio.TestViewModel
             // pixels after the metadata header.
             Buffer.BlockCopy(array3, 0, fliFrame3.RawData, fliFrame.FrameMetaData.MetadataLength, fliFrame.FrameAreaWHTotal.H * fliFrame.FrameAreaWHTotal.W * 2);
 
-            fliProCameraFromFile2.SaveBINFile(fliFrame3, directoryName2, DrataNo.FliProCamera.File_Type.RCD);
+            fliProCameraFromFile2.SaveBINFile(fliFrame3, directoryName2, DrataNo.FliProCamera.File_Type.RawData);
 
             routineActive = false;
             fliProCameraManager.PublishStatus("Done", true);
@@ -430,7 +430,7 @@ namespace SolbeRio.TestViewModel
             DrataNo.FliPro.FliShutterControl shutter = this.fliProCameraManager.ActiveCamera.Shutter;
             // The frame count is forced to Single so each grab returns one frame to measure.
             this.fliProCameraManager.ActiveCamera.ManualShutterControlEnabled = true;
-            this.fliProCameraManager.ActiveCamera.FrameCountType = DrataNo.FliPro.FliFrameCount.Single;
+            this.fliProCameraManager.ActiveCamera.FrameCountType = DrataNo.FliPro.FliFrameCount.SINGLE;
             this.UseQuickerGain = false;
             this.LinearDistribution = true;
             this.MinimumSignalFitADU = 1;
@@ -439,7 +439,7 @@ namespace SolbeRio.TestViewModel
             if (this.fliProCameraManager.ActiveCamera.ExposureDelayTime > 0L)
             {
                 long absoluteExposureTime = this.fliProCameraManager.ActiveCamera.GetAbsoluteExposureTime(this.fliProCameraManager.ActiveCamera.ExposureDelayTime, this.fliProCameraManager.ActiveCamera.ExposureDelayUnits);
-                num9 = this.fliProCameraManager.ActiveCamera.ConvertAbsoluteTimeToUnits(absoluteExposureTime, DrataNo.FliProCamera.ExposureUnits_Enum.MSecs);
+                num9 = this.fliProCameraManager.ActiveCamera.ConvertAbsoluteTimeToUnits(absoluteExposureTime, DrataNo.FliProCamera.ExposureUnits_Enum.units_mSecs);
             }
             // When the current mode name has neither "High" nor "HDR", the first mode that does is
             // selected. If none matches, the mode is left unchanged.
@@ -489,18 +489,18 @@ namespace SolbeRio.TestViewModel
             if (this.UseTesterforExposure)
             {
                 this.LEDOnTimeValue = (long)(num5 = 5);
-                this.LEDOnTimeUnits = DrataNo.FliProCamera.ExposureUnits_Enum.MSecs;
+                this.LEDOnTimeUnits = DrataNo.FliProCamera.ExposureUnits_Enum.units_mSecs;
                 this.fliProCameraManager.ActiveCamera.SetForcePropertyChange(true);
-                this.fliProCameraManager.ActiveCamera.Shutter = DrataNo.FliPro.FliShutterControl.AlwaysOpen;
+                this.fliProCameraManager.ActiveCamera.Shutter = DrataNo.FliPro.FliShutterControl.OPEN;
                 this.fliProCameraManager.ActiveCamera.SetForcePropertyChange(false);
                 num10 = 110;
             }
             else
             {
                 this.LEDOnTimeValue = (long)(num5 = 500);
-                this.LEDOnTimeUnits = DrataNo.FliProCamera.ExposureUnits_Enum.USecs;
+                this.LEDOnTimeUnits = DrataNo.FliProCamera.ExposureUnits_Enum.units_uSecs;
             }
-            this.fliProCameraManager.ActiveCamera.ExposureUnits = DrataNo.FliProCamera.ExposureUnits_Enum.MSecs;
+            this.fliProCameraManager.ActiveCamera.ExposureUnits = DrataNo.FliProCamera.ExposureUnits_Enum.units_mSecs;
             // The latest frame is the reference, so GetNextFrame returns a frame grabbed after it.
             imageDark = this.fliProCameraManager.ActiveCamera.GetLatestFrame();
             bool flag = false;
@@ -516,7 +516,7 @@ namespace SolbeRio.TestViewModel
                 this.LinearGrab(this.UseTesterforExposure ? absoluteTime : 0L, false, num9);
                 imageBrightest = this.fliProCameraManager.ActiveCamera.GetNextFrame(imageDark);
                 // When Compute returns true, the search aborts.
-                if (this.Compute(imageBrightest, ref rect, ref num3, ref num4, this.UseHighImage ? FliFrame.FliImageType.HighGainRaw : FliFrame.FliImageType.LowGainRaw))
+                if (this.Compute(imageBrightest, ref rect, ref num3, ref num4, this.UseHighImage ? FliFrame.FliImageType.HighGain : FliFrame.FliImageType.LowGain))
                 {
                     this.fliProCameraManager.ActiveCamera.IsAborted = true;
                     break;
@@ -531,7 +531,7 @@ namespace SolbeRio.TestViewModel
                 {
                     "LED on time ",
                     this.LEDOnTimeValue.ToString(),
-                    (this.LEDOnTimeUnits == DrataNo.FliProCamera.ExposureUnits_Enum.USecs) ? "us" : "ms",
+                    (this.LEDOnTimeUnits == DrataNo.FliProCamera.ExposureUnits_Enum.units_uSecs) ? "us" : "ms",
                     " - mean = ",
                     num3.ToString("0.00")
                 }));
@@ -556,12 +556,12 @@ namespace SolbeRio.TestViewModel
                     // When the estimated step drops to 1 ms or less, every time value switches to
                     // microseconds so smaller steps are possible. For example, 3 ms becomes 3000
                     // us.
-                    if (num5 <= 1 && this.LEDOnTimeUnits == DrataNo.FliProCamera.ExposureUnits_Enum.MSecs)
+                    if (num5 <= 1 && this.LEDOnTimeUnits == DrataNo.FliProCamera.ExposureUnits_Enum.units_mSecs)
                     {
                         num11 *= 1000L;
                         num13 *= 1000L;
                         this.LEDOnTimeValue *= 1000L;
-                        this.LEDOnTimeUnits = DrataNo.FliProCamera.ExposureUnits_Enum.USecs;
+                        this.LEDOnTimeUnits = DrataNo.FliProCamera.ExposureUnits_Enum.units_uSecs;
                         num5 *= 1000;
                         num10 *= 1000;
                         if (num3 > num)
@@ -596,12 +596,12 @@ namespace SolbeRio.TestViewModel
                         // exists and the search aborts.
                         if (num13 - num11 <= 1L)
                         {
-                            if (this.LEDOnTimeUnits == DrataNo.FliProCamera.ExposureUnits_Enum.MSecs)
+                            if (this.LEDOnTimeUnits == DrataNo.FliProCamera.ExposureUnits_Enum.units_mSecs)
                             {
                                 num11 *= 1000L;
                                 num13 *= 1000L;
                                 this.LEDOnTimeValue *= 1000L;
-                                this.LEDOnTimeUnits = DrataNo.FliProCamera.ExposureUnits_Enum.USecs;
+                                this.LEDOnTimeUnits = DrataNo.FliProCamera.ExposureUnits_Enum.units_uSecs;
                                 num5 *= 1000;
                                 num10 *= 1000;
                             }
@@ -619,12 +619,12 @@ namespace SolbeRio.TestViewModel
                         // With no lower bound yet, the step is halved and the on-time backs off.
                         // At exactly 1 ms it first switches to microseconds so it can go below 1
                         // ms.
-                        if (this.LEDOnTimeValue == 1L && this.LEDOnTimeUnits == DrataNo.FliProCamera.ExposureUnits_Enum.MSecs)
+                        if (this.LEDOnTimeValue == 1L && this.LEDOnTimeUnits == DrataNo.FliProCamera.ExposureUnits_Enum.units_mSecs)
                         {
                             num11 *= 1000L;
                             num13 *= 1000L;
                             this.LEDOnTimeValue *= 1000L;
-                            this.LEDOnTimeUnits = DrataNo.FliProCamera.ExposureUnits_Enum.USecs;
+                            this.LEDOnTimeUnits = DrataNo.FliProCamera.ExposureUnits_Enum.units_uSecs;
                             num5 *= 1000;
                         }
                         num5 = Math.Max(num5 / 2, 1);
@@ -671,7 +671,7 @@ namespace SolbeRio.TestViewModel
             this.fliProCameraManager.OnActiveJobCompleteAction(new FliProCameraManager.ActiveJobCompleteEventArgs(!this.fliProCameraManager.ActiveCamera.IsAborted));
             // The purge runs after restore and completion, so frames grabbed during the search are
             // cleared.
-            this.fliProCameraManager.ActiveCamera.StartBackgroundFrameParsing(DrataNo.FliProCamera.PurgeActionEnum.PurgeAllFrames);
+            this.fliProCameraManager.ActiveCamera.StartBackgroundFrameParsing(DrataNo.FliProCamera.PurgeActionEnum.ForcePurge);
         }
 
         /// <summary>

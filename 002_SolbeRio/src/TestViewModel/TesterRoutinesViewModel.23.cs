@@ -293,23 +293,23 @@ namespace SolbeRio.TestViewModel
             // Units not listed here leave the factor at 0, so the result is 0 ms.
             switch (units)
             {
-                case DrataNo.FliProCamera.ExposureUnits_Enum.exposureUnitMicroseconds:
+                case DrataNo.FliProCamera.ExposureUnits_Enum.units_uSecs:
                     durationTime = 0.001;
                     break;
 
-                case DrataNo.FliProCamera.ExposureUnits_Enum.exposureUnitMilliseconds:
+                case DrataNo.FliProCamera.ExposureUnits_Enum.units_mSecs:
                     durationTime = 1.0;
                     break;
 
-                case DrataNo.FliProCamera.ExposureUnits_Enum.exposureUnitSeconds:
+                case DrataNo.FliProCamera.ExposureUnits_Enum.units_secs:
                     durationTime = 1000.0;
                     break;
 
-                case DrataNo.FliProCamera.ExposureUnits_Enum.exposureUnitMinutes:
+                case DrataNo.FliProCamera.ExposureUnits_Enum.units_mins:
                     durationTime = 60000.0;
                     break;
 
-                case DrataNo.FliProCamera.ExposureUnits_Enum.exposureUnitHours:
+                case DrataNo.FliProCamera.ExposureUnits_Enum.units_hours:
                     durationTime = 3.6E+6;
                     break;
             }
@@ -936,10 +936,10 @@ namespace SolbeRio.TestViewModel
                         CSVClass resultCSV                  = WriteProcessImageListHeader(ref fileName, ref resultText, true,
                                                                                             fliProCameraManager.ActiveCamera.HighGainIndex, fliProCameraManager.ActiveCamera.LowGainIndex);
 
-                        WriteProcessImageListArrays(FliFrame.FliImageType.Low, resultCSV, times, rgns,
+                        WriteProcessImageListArrays(FliFrame.FliImageType.LowGain, resultCSV, times, rgns,
                                                     lowMean, lowSig, lowSDev, lowBias, lowBiasdev,
                                                     ref resultText);
-                        WriteProcessImageListArrays(FliFrame.FliImageType.High, resultCSV, times, rgns,
+                        WriteProcessImageListArrays(FliFrame.FliImageType.HighGain, resultCSV, times, rgns,
                                                     highMean, highSig, highSDev, highBias, highBiasdev,
                                                     ref resultText);
                         WriteProcessImageListArrays(FliFrame.FliImageType.Merged, resultCSV, times, rgns,

@@ -68,8 +68,8 @@ namespace SolbeRio.TestViewModel
 
             // determine if GSense400 or GSense2020 based on DeviceType
             bool isGSense400 =
-                fliProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRODEVICETYPE_GSENSE2020 ||
-                fliProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRODEVICETYPE_GSENSE400;
+                fliProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE2020 ||
+                fliProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE400;
 
             long imageDelayInUnits = 0;
             FliFrameType saveFrameType = fliProCameraManager.ActiveCamera.FrameType;
@@ -113,14 +113,14 @@ namespace SolbeRio.TestViewModel
             // turn on/off the shutter as needed
             fliProCameraManager.ActiveCamera.SetForcePropertyChange(true);
             fliProCameraManager.ActiveCamera.ManualShutterControlEnabled = true;
-            fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.FliShutter_Manual_Open;
+            fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.OPEN;
             fliProCameraManager.ActiveCamera.SetForcePropertyChange(false);
 
             long UnitsOfExposureTimeInMicroseconds;
             if (fliProCameraManager.ActiveCamera.ExposureDelayTime > 0)
             {
                 UnitsOfExposureTimeInMicroseconds = fliProCameraManager.ActiveCamera.GetAbsoluteExposureTime(fliProCameraManager.ActiveCamera.ExposureDelayTime, fliProCameraManager.ActiveCamera.ExposureDelayUnits);
-                imageDelayInUnits = fliProCameraManager.ActiveCamera.ConvertAbsoluteTimeToUnits(UnitsOfExposureTimeInMicroseconds, FliProCamera.ExposureUnits_Enum.Milliseconds);
+                imageDelayInUnits = fliProCameraManager.ActiveCamera.ConvertAbsoluteTimeToUnits(UnitsOfExposureTimeInMicroseconds, FliProCamera.ExposureUnits_Enum.units_mSecs);
             }
 
             // The merge needs both gain images, so if the current mode's name contains neither
@@ -281,7 +281,7 @@ namespace SolbeRio.TestViewModel
                     // we are externally calculation Merge so set the dll merge override
                     // Use the EOM settings we have.
                     fliProCameraManager.ActiveCamera.MergeOverride = true;
-                    fliProCameraManager.ActiveCamera.FrameCountType = FliFrameCount.One;
+                    fliProCameraManager.ActiveCamera.FrameCountType = FliFrameCount.SINGLE;
 
                     UseQuickerGain = false;
                     LinearDistribution = true;
@@ -357,16 +357,16 @@ namespace SolbeRio.TestViewModel
                     if (UseTesterforExposure)
                     {
                         LEDOnTimeValue = ExposureUnitsDelta = 5;
-                        LEDOnTimeUnits = FliProCamera.ExposureUnits_Enum.Milliseconds;
+                        LEDOnTimeUnits = FliProCamera.ExposureUnits_Enum.units_mSecs;
 
                         fliProCameraManager.ActiveCamera.SetForcePropertyChange(true);
-                        fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.FliShutter_Manual_Closed;
+                        fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.CLOSE;
                         fliProCameraManager.ActiveCamera.SetForcePropertyChange(false);
                     }
                     else
                     {
                         LEDOnTimeValue = ExposureUnitsDelta = 500;
-                        LEDOnTimeUnits = FliProCamera.ExposureUnits_Enum.Microseconds;
+                        LEDOnTimeUnits = FliProCamera.ExposureUnits_Enum.units_uSecs;
                     }
 
                     // The R2 target is set from the sensor family. A client run uses the family
@@ -398,7 +398,7 @@ namespace SolbeRio.TestViewModel
 
                     // note: code was writtent o work with microseconds because this
                     // was flip pro frame grabbers.  The FliPro expects Milliseconds.
-                    fliProCameraManager.ActiveCamera.ExposureUnits = FliProCamera.ExposureUnits_Enum.Milliseconds;
+                    fliProCameraManager.ActiveCamera.ExposureUnits = FliProCamera.ExposureUnits_Enum.units_mSecs;
                     FliFrame LastFrame;
                     FliFrame workArea;
                     LastFrame = fliProCameraManager.ActiveCamera.GetLatestFrame();
@@ -420,7 +420,7 @@ namespace SolbeRio.TestViewModel
                         LEDOnTime = FliProCamera.GetTimeFromUnits(LEDOnTimeValue, LEDOnTimeUnits);
                         // The exposure is the LED on-time in milliseconds plus
                         // ROI_FIFO_CTRL_STATUS, so the exposure always spans the whole LED pulse.
-                        fliProCameraManager.ActiveCamera.ExposureTime = (long)(FliProCamera.ConvertTimeToUnits(LEDOnTime, FliProCamera.ExposureUnits_Enum.Milliseconds) + ROI_FIFO_CTRL_STATUS);
+                        fliProCameraManager.ActiveCamera.ExposureTime = (long)(FliProCamera.ConvertTimeToUnits(LEDOnTime, FliProCamera.ExposureUnits_Enum.units_mSecs) + ROI_FIFO_CTRL_STATUS);
 
                         // Safety limit on the exposure. Past 5000 the threshold was never reached,
                         // which usually means the LED is not lit, so the routine aborts.
@@ -456,7 +456,7 @@ namespace SolbeRio.TestViewModel
                         }
 
                         // compute values, leave the loop when Compute reports true
-                        if (Compute(workArea, ref aRegion, ref MeanADUValue, ref SigmaADUValue, FliFrame.FliImageType.ImageHighGainFrame))
+                        if (Compute(workArea, ref aRegion, ref MeanADUValue, ref SigmaADUValue, FliFrame.FliImageType.HighGain))
                         {
                             break;
                         }
@@ -470,7 +470,7 @@ namespace SolbeRio.TestViewModel
 
                         LastFrame = workArea;
 
-                        PostStatus("LED on time " + LEDOnTimeValue.ToString() + (LEDOnTimeUnits == FliProCamera.ExposureUnits_Enum.Microseconds ? "us" : "ms") + " - mean = " + MeanADUValue.ToString("0.00") + " Expo = " + fliProCameraManager.ActiveCamera.ExposureTime.ToString());
+                        PostStatus("LED on time " + LEDOnTimeValue.ToString() + (LEDOnTimeUnits == FliProCamera.ExposureUnits_Enum.units_uSecs ? "us" : "ms") + " - mean = " + MeanADUValue.ToString("0.00") + " Expo = " + fliProCameraManager.ActiveCamera.ExposureTime.ToString());
 
                         if (MeanADUValue < fliProCameraManager.ActiveCamera.HighLowThreshold)
                         {
@@ -498,13 +498,13 @@ namespace SolbeRio.TestViewModel
                             // the search, so every value in the search is rescaled to
                             // microseconds. For example, a lower bound of 3ms becomes 3000us. The
                             // step is then recomputed at the finer resolution.
-                            if (ExposureUnitsDelta <= 1 && LEDOnTimeUnits == FliProCamera.ExposureUnits_Enum.Milliseconds)
+                            if (ExposureUnitsDelta <= 1 && LEDOnTimeUnits == FliProCamera.ExposureUnits_Enum.units_mSecs)
                             {
                                 LoopLowerBound *= 1000;
                                 LoopUpperBound *= 1000;
 
                                 LEDOnTimeValue *= 1000;
-                                LEDOnTimeUnits = FliProCamera.ExposureUnits_Enum.Microseconds;
+                                LEDOnTimeUnits = FliProCamera.ExposureUnits_Enum.units_uSecs;
 
                                 ExposureUnitsDelta *= 1000;
                                 OldExposureUnitsDelta *= 1000;
@@ -539,13 +539,13 @@ namespace SolbeRio.TestViewModel
 
                             if (LoopLowerBound > 0)
                             {
-                                if (LoopUpperBound - LoopLowerBound <= 1 && LEDOnTimeUnits == FliProCamera.ExposureUnits_Enum.Milliseconds)
+                                if (LoopUpperBound - LoopLowerBound <= 1 && LEDOnTimeUnits == FliProCamera.ExposureUnits_Enum.units_mSecs)
                                 {
                                     LoopLowerBound *= 1000;
                                     LoopUpperBound *= 1000;
 
                                     LEDOnTimeValue *= 1000;
-                                    LEDOnTimeUnits = FliProCamera.ExposureUnits_Enum.Microseconds;
+                                    LEDOnTimeUnits = FliProCamera.ExposureUnits_Enum.units_uSecs;
 
                                     ExposureUnitsDelta *= 1000;
                                     OldExposureUnitsDelta *= 1000;
@@ -564,13 +564,13 @@ namespace SolbeRio.TestViewModel
                                 if (LEDOnTimeValue >= LoopUpperBound)
                                 {
                                     long curTime = fliProCameraManager.ActiveCamera.GetAbsoluteExposureTime(fliProCameraManager.ActiveCamera.ExposureDelayTime, fliProCameraManager.ActiveCamera.ExposureDelayUnits);
-                                    long threshold = fliProCameraManager.ActiveCamera.GetAbsoluteExposureTime(50, FliProCamera.ExposureUnits_Enum.Milliseconds);
+                                    long threshold = fliProCameraManager.ActiveCamera.GetAbsoluteExposureTime(50, FliProCamera.ExposureUnits_Enum.units_mSecs);
                                     if (curTime < threshold)
                                     {
                                         fliProCameraManager.ActiveCamera.ExposureDelayTime = 50;
-                                        fliProCameraManager.ActiveCamera.ExposureDelayUnits = FliProCamera.ExposureUnits_Enum.Milliseconds;
+                                        fliProCameraManager.ActiveCamera.ExposureDelayUnits = FliProCamera.ExposureUnits_Enum.units_mSecs;
 
-                                        imageDelayInUnits = fliProCameraManager.ActiveCamera.ConvertAbsoluteTimeToUnits(threshold, FliProCamera.ExposureUnits_Enum.Milliseconds);
+                                        imageDelayInUnits = fliProCameraManager.ActiveCamera.ConvertAbsoluteTimeToUnits(threshold, FliProCamera.ExposureUnits_Enum.units_mSecs);
                                         ExposureUnitsDelta = 0;
                                         OldExposureUnitsDelta = 0;
                                         ExposureValue = 0;
@@ -589,13 +589,13 @@ namespace SolbeRio.TestViewModel
                                 // The overshoot came before any under-threshold point, so there is
                                 // no lower bound. The on-time is halved downward instead, after
                                 // switching to microseconds if it is already down to 1ms.
-                                if (LEDOnTimeValue == 1 && LEDOnTimeUnits == FliProCamera.ExposureUnits_Enum.Milliseconds)
+                                if (LEDOnTimeValue == 1 && LEDOnTimeUnits == FliProCamera.ExposureUnits_Enum.units_mSecs)
                                 {
                                     LoopLowerBound *= 1000;
                                     LoopUpperBound *= 1000;
 
                                     LEDOnTimeValue *= 1000;
-                                    LEDOnTimeUnits = FliProCamera.ExposureUnits_Enum.Microseconds;
+                                    LEDOnTimeUnits = FliProCamera.ExposureUnits_Enum.units_uSecs;
 
                                     ExposureUnitsDelta *= 1000;
                                     OldExposureUnitsDelta *= 1000;
@@ -618,12 +618,12 @@ namespace SolbeRio.TestViewModel
                         if (MeanADUValue > 0.0 && (MeanADUValue * 1.01 <= ExposureValue))
                         {
                             long curTime = fliProCameraManager.ActiveCamera.GetAbsoluteExposureTime(fliProCameraManager.ActiveCamera.ExposureDelayTime, fliProCameraManager.ActiveCamera.ExposureDelayUnits);
-                            long threshold = fliProCameraManager.ActiveCamera.GetAbsoluteExposureTime(50, FliProCamera.ExposureUnits_Enum.Milliseconds);
+                            long threshold = fliProCameraManager.ActiveCamera.GetAbsoluteExposureTime(50, FliProCamera.ExposureUnits_Enum.units_mSecs);
 
                             if (curTime < threshold)
                             {
                                 fliProCameraManager.ActiveCamera.ExposureDelayTime = 50;
-                                fliProCameraManager.ActiveCamera.ExposureDelayUnits = FliProCamera.ExposureUnits_Enum.Milliseconds;
+                                fliProCameraManager.ActiveCamera.ExposureDelayUnits = FliProCamera.ExposureUnits_Enum.units_mSecs;
 
                                 ExposureUnitsDelta = 0;
                                 OldExposureUnitsDelta = 0;
@@ -663,7 +663,7 @@ namespace SolbeRio.TestViewModel
 
                         // The exposure is sized for the longest LED on-time in the series, so
                         // every step fits inside one exposure.
-                        fliProCameraManager.ActiveCamera.ExposureTime = (long)(FliProCamera.ConvertTimeToUnits(MaxLEDOnTime, FliProCamera.ExposureUnits_Enum.Milliseconds) + ROI_FIFO_CTRL_STATUS);
+                        fliProCameraManager.ActiveCamera.ExposureTime = (long)(FliProCamera.ConvertTimeToUnits(MaxLEDOnTime, FliProCamera.ExposureUnits_Enum.units_mSecs) + ROI_FIFO_CTRL_STATUS);
 
                         // redim the output arrays
                         for (int i = 0; i < NUM_QUADS; i++)
@@ -690,7 +690,7 @@ namespace SolbeRio.TestViewModel
                         // The shutter is opened again for the reference frames and the series,
                         // since it may have been closed for the tester-driven search.
                         fliProCameraManager.ActiveCamera.SetForcePropertyChange(true);
-                        fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.FliShutter_Manual_Open;
+                        fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.OPEN;
                         fliProCameraManager.ActiveCamera.SetForcePropertyChange(false);
 
                         workArea = CaptureReferenceFrames(ref SaveCompleteReferenceFrame, ref SaveReferenceFrame_avg, ref SaveReferenceFrame2_avg, ref SaveReferenceFrame3_avg, ref SaveReferenceFrame, ref SaveReferenceFrame2, ref SaveReferenceFrame3);
@@ -793,9 +793,9 @@ namespace SolbeRio.TestViewModel
                             {
                                 // save off the data for future use
                                 CSVClass CSV = WriteProcessImageListHeader(ref FileName, ref CSVFileName, true, fliProCameraManager.ActiveCamera.HighGainIndex, fliProCameraManager.ActiveCamera.LowGainIndex);
-                                WriteProcessImageListArrays(FliFrame.FliImageType.ImageLowGainFrame, CSV, Times, Calc, LowMeans, LowSigmas, LowMeansADU2, LowSlopes, LowIntercepts, ref CSVFileName);
-                                WriteProcessImageListArrays(FliFrame.FliImageType.ImageHighGainFrame, CSV, Times, Calc, HighMeans, HighSigmas, HighMeansADU2, HighSlopes, HighIntercepts, ref CSVFileName);
-                                WriteProcessImageListArrays(FliFrame.FliImageType.ImageMergedFFP, CSV, Times, Calc, MeanHighsFlip, HighSigmasFlip, MeanHighADU2Flip, HighSlopesFlip, HighInterceptsFlip, ref CSVFileName);
+                                WriteProcessImageListArrays(FliFrame.FliImageType.LowGain, CSV, Times, Calc, LowMeans, LowSigmas, LowMeansADU2, LowSlopes, LowIntercepts, ref CSVFileName);
+                                WriteProcessImageListArrays(FliFrame.FliImageType.HighGain, CSV, Times, Calc, HighMeans, HighSigmas, HighMeansADU2, HighSlopes, HighIntercepts, ref CSVFileName);
+                                WriteProcessImageListArrays(FliFrame.FliImageType.Merged, CSV, Times, Calc, MeanHighsFlip, HighSigmasFlip, MeanHighADU2Flip, HighSlopesFlip, HighInterceptsFlip, ref CSVFileName);
                                 CSV.UpdateCSV(FileName);
                             }
                         }
@@ -805,7 +805,7 @@ namespace SolbeRio.TestViewModel
                         if (UseTesterforExposure)
                         {
                             fliProCameraManager.ActiveCamera.SetForcePropertyChange(true);
-                            fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.FliShutter_Manual_Closed;
+                            fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.CLOSE;
                             fliProCameraManager.ActiveCamera.SetForcePropertyChange(false);
                         }
 
@@ -843,9 +843,9 @@ namespace SolbeRio.TestViewModel
                                 {
                                     // save off the data for future use
                                     CSVClass CSV = WriteProcessImageListHeader(ref FileName, ref CSVFileName, true, fliProCameraManager.ActiveCamera.HighGainIndex, fliProCameraManager.ActiveCamera.LowGainIndex);
-                                    WriteProcessImageListArrays(FliFrame.FliImageType.ImageLowGainFrame, CSV, Times, Calc, LowMeans, LowSigmas, LowMeansADU2, LowSlopes, LowIntercepts, ref CSVFileName);
-                                    WriteProcessImageListArrays(FliFrame.FliImageType.ImageHighGainFrame, CSV, Times, Calc, HighMeans, HighSigmas, HighMeansADU2, HighSlopes, HighIntercepts, ref CSVFileName);
-                                    WriteProcessImageListArrays(FliFrame.FliImageType.ImageMergedFFP, CSV, Times, Calc, MeanHighsFlip, HighSigmasFlip, MeanHighADU2Flip, HighSlopesFlip, HighInterceptsFlip, ref CSVFileName);
+                                    WriteProcessImageListArrays(FliFrame.FliImageType.LowGain, CSV, Times, Calc, LowMeans, LowSigmas, LowMeansADU2, LowSlopes, LowIntercepts, ref CSVFileName);
+                                    WriteProcessImageListArrays(FliFrame.FliImageType.HighGain, CSV, Times, Calc, HighMeans, HighSigmas, HighMeansADU2, HighSlopes, HighIntercepts, ref CSVFileName);
+                                    WriteProcessImageListArrays(FliFrame.FliImageType.Merged, CSV, Times, Calc, MeanHighsFlip, HighSigmasFlip, MeanHighADU2Flip, HighSlopesFlip, HighInterceptsFlip, ref CSVFileName);
                                     CSV.UpdateCSV(FileName);
                                 }
 
@@ -913,11 +913,11 @@ namespace SolbeRio.TestViewModel
                             {
                                 CSVClass CSV = WriteProcessImageListHeader(ref FileName, ref CSVFileName, true, fliProCameraManager.ActiveCamera.HighGainIndex, fliProCameraManager.ActiveCamera.LowGainIndex);
                                 // write out the final stack
-                                WriteProcessImageListArrays(FliFrame.FliImageType.ImageLowGainFrame, CSV, Times, Calc, LowMeans, LowSigmas, LowMeansADU2, LowSlopes, LowIntercepts, ref CSVFileName);
-                                WriteProcessImageListArrays(FliFrame.FliImageType.ImageHighGainFrame, CSV, Times, Calc, HighMeans, HighSigmas, HighMeansADU2, HighSlopes, HighIntercepts, ref CSVFileName);
+                                WriteProcessImageListArrays(FliFrame.FliImageType.LowGain, CSV, Times, Calc, LowMeans, LowSigmas, LowMeansADU2, LowSlopes, LowIntercepts, ref CSVFileName);
+                                WriteProcessImageListArrays(FliFrame.FliImageType.HighGain, CSV, Times, Calc, HighMeans, HighSigmas, HighMeansADU2, HighSlopes, HighIntercepts, ref CSVFileName);
                                 // we want to cal the final merge with proper values
                                 UpdateMergeWithCorrectGainAndOffset(HighMeans, HighSigmas, LowMeans, LowSigmas, MeanHighsFlip, HighSigmasFlip);
-                                WriteProcessImageListArrays(FliFrame.FliImageType.ImageMergedFFP, CSV, Times, Calc, MeanHighsFlip, HighSigmasFlip, MeanHighADU2Flip, HighSlopesFlip, HighInterceptsFlip, ref CSVFileName);
+                                WriteProcessImageListArrays(FliFrame.FliImageType.Merged, CSV, Times, Calc, MeanHighsFlip, HighSigmasFlip, MeanHighADU2Flip, HighSlopesFlip, HighInterceptsFlip, ref CSVFileName);
                                 CSV.UpdateCSV(FileName);
                             }
                         }
@@ -1007,7 +1007,7 @@ namespace SolbeRio.TestViewModel
             // restarted.
             fliProCameraManager.OnActiveJobCompleteAction(new FliProCameraManager.ActiveJobCompleteEventArgs(!fliProCameraManager.ActiveCamera.IsAborted, null));
 
-            fliProCameraManager.ActiveCamera.StartBackgroundFrameParsing(FliProCamera.PurgeActionEnum.StartAcquisition);
+            fliProCameraManager.ActiveCamera.StartBackgroundFrameParsing(FliProCamera.PurgeActionEnum.WaitPurge);
         }// private void MergeCalculate()
     }
 }

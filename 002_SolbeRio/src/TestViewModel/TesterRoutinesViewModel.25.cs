@@ -477,7 +477,7 @@ namespace SolbeRio.TestViewModel
 
             // For this sensor type, the low-signal window shrinks from the top end instead of the
             // start.
-            if (fliProCameraManager.ActiveCamera.DeviceType == DrataNo.FliPro.FPRODEVICETYPE.GSENSE6060BSIInGaAs.GetHashCode())     // Lower signal side has only 6 values. It uses a separate algorithm.
+            if (fliProCameraManager.ActiveCamera.DeviceType == DrataNo.FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE6060.GetHashCode())     // Lower signal side has only 6 values. It uses a separate algorithm.
             {
                 // grower + 1 < end keeps at least two points in the fit, so the loop stops even if
                 // the target R² is never reached.
@@ -702,7 +702,7 @@ namespace SolbeRio.TestViewModel
                 // For this sensor type, the first runaway result re-seeds the calculated reference
                 // values instead of failing. firstTimeForList2 is cleared after every call, so
                 // this is allowed only once.
-                if (   fliProCameraManager.ActiveCamera.DeviceType == DrataNo.FliPro.FPRODEVICETYPE.GSENSE6060BSIInGaAs.GetHashCode()
+                if (   fliProCameraManager.ActiveCamera.DeviceType == DrataNo.FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE6060.GetHashCode()
                     && firstTimeForList2)
                 {
                     CalculatedGainRatio = fliProCameraManager.ActiveCamera.GainRatio;

@@ -777,8 +777,8 @@ namespace SolbeRio.TestViewModel
 
             // Values from files or defaults are in microseconds, so the units are set to match
             // before the values are applied.
-            LEDOnTimeLowUnits = Fli.ExposureUnits_Enum.ExposureUnits_US;
-            LEDOnTimeHighUnits = Fli.ExposureUnits_Enum.ExposureUnits_US;
+            LEDOnTimeLowUnits = Fli.ExposureUnits_Enum.units_uSecs;
+            LEDOnTimeHighUnits = Fli.ExposureUnits_Enum.units_uSecs;
 
             for (int index = 0; index < modeRectQuickerGainList.Count; index++)
             {

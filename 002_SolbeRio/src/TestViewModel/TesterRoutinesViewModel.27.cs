@@ -81,8 +81,8 @@ namespace SolbeRio.TestViewModel
             int SavedHighGainIndex = fliProCameraManager.ActiveCamera.HighGainIndex;
             int SavedLowGainIndex = fliProCameraManager.ActiveCamera.LowGainIndex;
             FliFrameType SavedFrameType = fliProCameraManager.ActiveCamera.FrameType;
-            fliProCameraManager.ActiveCamera.FrameCountType = FliFrameCount.FrameCount1;
-            fliProCameraManager.ActiveCamera.FrameType = FliFrameType.FliFrameTypeData;
+            fliProCameraManager.ActiveCamera.FrameCountType = FliFrameCount.SINGLE;
+            fliProCameraManager.ActiveCamera.FrameType = FliFrameType.NORMAL;
 
             for (int testSequence = 0; testSequence < Testing.Count; testSequence++)
             {
@@ -252,16 +252,16 @@ namespace SolbeRio.TestViewModel
                     MaximumSignalFitADU.ToString() + " ADU.");
                     N = csv.AddRow();
                     csv.PutData(N, COLUMN_INDEX_MAIN,
-                    "Mode: " + fliProCameraManager.GetNameValue(NameEntryType.ModeName, null));
+                    "Mode: " + fliProCameraManager.GetNameValue(NameEntryType.Mode, null));
                     N = csv.AddRow();
                     csv.PutData(N, COLUMN_INDEX_MAIN,
-                    "Gains: " + fliProCameraManager.GetNameValue(NameEntryType.GainName, null).Replace(",", " "));
+                    "Gains: " + fliProCameraManager.GetNameValue(NameEntryType.Gain, null).Replace(",", " "));
                     N = csv.AddRow();
                     csv.PutData(N, COLUMN_INDEX_MAIN,
                     "Exposure Time: " + fliProCameraManager.ActiveCamera.ExposureClock);
                     N = csv.AddRow();
                     csv.PutData(N, COLUMN_INDEX_MAIN,
-                    "Temperature: " + fliProCameraManager.GetNameValue(NameEntryType.Temperature, null));
+                    "Temperature: " + fliProCameraManager.GetNameValue(NameEntryType.SensorTemperature, null));
 
                     if (IgnoreDistantPixels)
                     {
@@ -341,11 +341,11 @@ namespace SolbeRio.TestViewModel
                 "ADU\n" + "=====\t" +
                 "=====\t" + "=====\t" +
                 "=====\n" + "\n" +
-                FliFrame.FliImageType.Low.ToString() + "\n";
+                FliFrame.FliImageType.LowGain.ToString() + "\n";
                 if (!string.IsNullOrEmpty(CSVFilePath))
                 {
                     N = csv.AddRow();
-                    csv.PutData(N, COLUMN_INDEX_MAIN, FliFrame.FliImageType.Low.ToString());
+                    csv.PutData(N, COLUMN_INDEX_MAIN, FliFrame.FliImageType.LowGain.ToString());
                     if (RegionsChanged)
                     {
                         csv.PutData(N, COLUMN_INDEX_RAW_ADU,
@@ -622,7 +622,7 @@ namespace SolbeRio.TestViewModel
                 // after the low-gain section, into the same file and text.
                 if (isHighGain)
                 {
-                    ProcessImageList(FliFrame.FliImageType.High, csv, times, rgns, highMean, highSig, highSDev, highBias, highBiasdev, ref results);
+                    ProcessImageList(FliFrame.FliImageType.HighGain, csv, times, rgns, highMean, highSig, highSDev, highBias, highBiasdev, ref results);
                     ProcessImageList(FliFrame.FliImageType.Merged, csv, times, rgns, mergedMean, mergedSig, mergedSDev, mergedBias, mergedBiasdev, ref results);
                 }
                 if (!String.IsNullOrEmpty(CSVFilePath))

@@ -102,16 +102,16 @@ namespace SolbeRio.TestViewModel
 					csv.PutData(row, COLUMN_INDEX_MAIN, "Using points with signal levels between " + MinimumSignalFitADU + " and " + MaximumSignalFitADU + " ADU.");
 
 					row = csv.AddRow();
-					csv.PutData(row, COLUMN_INDEX_MAIN, "Mode: " + fliProCameraManager.GetNameValue(FliProCameraManager.NameEntryType.AMPS, null, "", FliFrame.FliImageType.IMAGE_ALL));
+					csv.PutData(row, COLUMN_INDEX_MAIN, "Mode: " + fliProCameraManager.GetNameValue(FliProCameraManager.NameEntryType.Mode, null, "", FliFrame.FliImageType.Merged));
 
 					row = csv.AddRow();
-					csv.PutData(row, COLUMN_INDEX_MAIN, "Gains: " + fliProCameraManager.GetNameValue(FliProCameraManager.NameEntryType.GAIN_VALUES, null, "", FliFrame.FliImageType.IMAGE_ALL).Replace(",", " "));
+					csv.PutData(row, COLUMN_INDEX_MAIN, "Gains: " + fliProCameraManager.GetNameValue(FliProCameraManager.NameEntryType.Gain, null, "", FliFrame.FliImageType.Merged).Replace(",", " "));
 				
 					row = csv.AddRow();
 					csv.PutData(row, COLUMN_INDEX_MAIN, "Exposure Time: " + fliProCameraManager.ActiveCamera.ExposureClock);
 				
 					row = csv.AddRow();
-					csv.PutData(row, COLUMN_INDEX_MAIN, "Temperature: " + fliProCameraManager.GetNameValue(FliProCameraManager.NameEntryType.TEMPERATURE, null, "", FliFrame.FliImageType.IMAGE_ALL));
+					csv.PutData(row, COLUMN_INDEX_MAIN, "Temperature: " + fliProCameraManager.GetNameValue(FliProCameraManager.NameEntryType.SensorTemperature, null, "", FliFrame.FliImageType.Merged));
 
 					if (IgnoreDistantPixels)
 					{
@@ -175,12 +175,12 @@ namespace SolbeRio.TestViewModel
 				}
 				#endregion
 
-				resultString = "Linear Exposure Results:\nQuad\tSlope\tIntcpt\tR^2\n\tADU/us\tADU\n=====\t=====\t=====\t=====\n\n" + FliFrame.FliImageType.IMAGE_RAW.ToString() + "\n";
+				resultString = "Linear Exposure Results:\nQuad\tSlope\tIntcpt\tR^2\n\tADU/us\tADU\n=====\t=====\t=====\t=====\n\n" + FliFrame.FliImageType.LowGain.ToString() + "\n";
 
 				if (!string.IsNullOrEmpty(CSVFilePath))
 				{
 					row = csv.AddRow();
-					csv.PutData(row, COLUMN_INDEX_MAIN, FliFrame.FliImageType.IMAGE_RAW.ToString());
+					csv.PutData(row, COLUMN_INDEX_MAIN, FliFrame.FliImageType.LowGain.ToString());
 					if (RegionsChanged)
                     {
 						csv.PutData(row, COLUMN_INDEX_RAW_ADU, "NOTE: Some regions were modified because they were outside of the image boundary.");
@@ -479,8 +479,8 @@ namespace SolbeRio.TestViewModel
 				{
 					// HDR and merge analyses run after RAW and append to the same csv and result
 					// text, so their output follows the RAW section.
-					ProcessImageListPlusGainValues(FliFrame.FliImageType.IMAGE_HDR, csv, times, rgns, highMean, highSig, highSDev, highBias, highBiasdev, readnoiseArrHDR, ref resultString);
-					ProcessImageListPlusGainValues(FliFrame.FliImageType.IMAGE_MERGE, csv, times, rgns, mergedMean, mergedSig, mergedSDev, mergedBias, mergedBiasdev, readnoiseArrMerge, ref resultString);
+					ProcessImageListPlusGainValues(FliFrame.FliImageType.HighGain, csv, times, rgns, highMean, highSig, highSDev, highBias, highBiasdev, readnoiseArrHDR, ref resultString);
+					ProcessImageListPlusGainValues(FliFrame.FliImageType.Merged, csv, times, rgns, mergedMean, mergedSig, mergedSDev, mergedBias, mergedBiasdev, readnoiseArrMerge, ref resultString);
 				}
 
 				if (!string.IsNullOrEmpty(CSVFilePath))

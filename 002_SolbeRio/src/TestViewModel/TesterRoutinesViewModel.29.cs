@@ -63,22 +63,22 @@ namespace SolbeRio.TestViewModel
             if (UseTesterforExposure)
             {
                 LEDOnTimeValue = deltaLEDOnTime = 5;
-                LEDOnTimeUnits = FliProCamera.ExposureUnits_Enum.MilliSeconds;
+                LEDOnTimeUnits = FliProCamera.ExposureUnits_Enum.units_mSecs;
                 fliProCameraManager.ActiveCamera.SetForcePropertyChange(true);
-                fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.Test;
+                fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.EXPOSURE_CONTROL;
                 fliProCameraManager.ActiveCamera.SetForcePropertyChange(false);
             }
             else
             {
                 // Start with arbitrary delay ...
                 LEDOnTimeValue = deltaLEDOnTime = 500;
-                LEDOnTimeUnits = FliProCamera.ExposureUnits_Enum.MicroSeconds;
+                LEDOnTimeUnits = FliProCamera.ExposureUnits_Enum.units_uSecs;
 
             }
             if (fliProCameraManager.ActiveCamera.ExposureDelayTime > 0)
             {
                 long absoluteDelayTime = fliProCameraManager.ActiveCamera.GetAbsoluteExposureTime(fliProCameraManager.ActiveCamera.ExposureDelayTime, fliProCameraManager.ActiveCamera.ExposureDelayUnits);
-                delayTime = fliProCameraManager.ActiveCamera.ConvertAbsoluteTimeToUnits(absoluteDelayTime, FliProCamera.ExposureUnits_Enum.MilliSeconds);
+                delayTime = fliProCameraManager.ActiveCamera.ConvertAbsoluteTimeToUnits(absoluteDelayTime, FliProCamera.ExposureUnits_Enum.units_mSecs);
             }
 
             // Keeps stepping the LED on time until the mean reaches HighLowThreshold, an abort is
@@ -92,7 +92,7 @@ namespace SolbeRio.TestViewModel
                 // The exposure is set a little longer than the LED on time. It is converted to
                 // milliseconds, with ROI_FIFO_CTRL_STATUS added, so the whole LED pulse falls
                 // inside the exposure.
-                fliProCameraManager.ActiveCamera.ExposureTime = (long)(ConvertTimeToUnits(LEDOnTime, FliProCamera.ExposureUnits_Enum.MilliSeconds) + ROI_FIFO_CTRL_STATUS);
+                fliProCameraManager.ActiveCamera.ExposureTime = (long)(ConvertTimeToUnits(LEDOnTime, FliProCamera.ExposureUnits_Enum.units_mSecs) + ROI_FIFO_CTRL_STATUS);
                 frame = LinearGrab(LEDOnTime, false, delayTime);
                 if (Compute(frame, ref region, ref intensity, ref maximumMeanDelta, FliFrame.FliImageType.Raw) == true)
                 {
@@ -105,7 +105,7 @@ namespace SolbeRio.TestViewModel
                     fliProCameraManager.ActiveCamera.SetFrameIsInUse(lastFrame, false);
                 }
                 lastFrame = frame;
-                PostStatus("LED on time " + LEDOnTimeValue.ToString() + (LEDOnTimeUnits == FliProCamera.ExposureUnits_Enum.MicroSeconds ? "us" : "ms") +
+                PostStatus("LED on time " + LEDOnTimeValue.ToString() + (LEDOnTimeUnits == FliProCamera.ExposureUnits_Enum.units_uSecs ? "us" : "ms") +
                     " - mean = " + intensity.ToString("0.00")+ " Expo = "+ fliProCameraManager.ActiveCamera.ExposureTime.ToString());
 
                 if (intensity < fliProCameraManager.ActiveCamera.HighLowThreshold)
@@ -131,7 +131,7 @@ namespace SolbeRio.TestViewModel
 
                     // Avoid using huge deltas --- small LED on times are
                     // truncated, so even modest deltas can be very large.
-                    if (deltaLEDOnTime <= 1 && LEDOnTimeUnits == FliProCamera.ExposureUnits_Enum.MilliSeconds)
+                    if (deltaLEDOnTime <= 1 && LEDOnTimeUnits == FliProCamera.ExposureUnits_Enum.units_mSecs)
                     {
 
                         // Whole milliseconds can no longer take a step of one unit or less, so
@@ -141,7 +141,7 @@ namespace SolbeRio.TestViewModel
                         savedLEDOnTimeValue *= 1000;
                         goodLEDOnTimeValue *= 1000;
                         LEDOnTimeValue *= 1000;
-                        LEDOnTimeUnits = FliProCamera.ExposureUnits_Enum.MicroSeconds;
+                        LEDOnTimeUnits = FliProCamera.ExposureUnits_Enum.units_uSecs;
                         deltaLEDOnTime *= 1000;
                         savedDeltaLEDOnTime *= 1000;
                         if (intensity > lastMeanValue)
@@ -187,12 +187,12 @@ namespace SolbeRio.TestViewModel
                     {
                         // A gap of one millisecond or less cannot be halved in whole milliseconds,
                         // so all values switch to microseconds before the midpoint is taken.
-                        if ((goodLEDOnTimeValue - savedLEDOnTimeValue) <= 1 && LEDOnTimeUnits == FliProCamera.ExposureUnits_Enum.MilliSeconds)
+                        if ((goodLEDOnTimeValue - savedLEDOnTimeValue) <= 1 && LEDOnTimeUnits == FliProCamera.ExposureUnits_Enum.units_mSecs)
                         {
                             savedLEDOnTimeValue *= 1000;
                             goodLEDOnTimeValue *= 1000;
                             LEDOnTimeValue *= 1000;
-                            LEDOnTimeUnits = FliProCamera.ExposureUnits_Enum.MicroSeconds;
+                            LEDOnTimeUnits = FliProCamera.ExposureUnits_Enum.units_uSecs;
                             deltaLEDOnTime *= 1000;
                             savedDeltaLEDOnTime *= 1000;
                         }
@@ -206,17 +206,17 @@ namespace SolbeRio.TestViewModel
                         if (LEDOnTimeValue >= goodLEDOnTimeValue)
                         {
                             long absoluteDelayTime = fliProCameraManager.ActiveCamera.GetAbsoluteExposureTime(fliProCameraManager.ActiveCamera.ExposureDelayTime, fliProCameraManager.ActiveCamera.ExposureDelayUnits);
-                            long maxAbsoluteDelayTime = fliProCameraManager.ActiveCamera.GetAbsoluteExposureTime(50, ExposureUnits_Enum.MilliSeconds);
+                            long maxAbsoluteDelayTime = fliProCameraManager.ActiveCamera.GetAbsoluteExposureTime(50, ExposureUnits_Enum.units_mSecs);
 
                             //step up the pause time to enable the led to stabilize.
                             if (absoluteDelayTime < maxAbsoluteDelayTime)
                             {
                                 fliProCameraManager.ActiveCamera.ExposureDelayTime = 50;
-                                fliProCameraManager.ActiveCamera.ExposureDelayUnits = FliProCamera.ExposureUnits_Enum.MilliSeconds;
+                                fliProCameraManager.ActiveCamera.ExposureDelayUnits = FliProCamera.ExposureUnits_Enum.units_mSecs;
                                 // delayTime is kept in milliseconds because it is passed straight
                                 // to LinearGrab as the pause. It must follow the new
                                 // ExposureDelayTime or later grabs would still use the old pause.
-                                delayTime = fliProCameraManager.ActiveCamera.ConvertAbsoluteTimeToUnits(maxAbsoluteDelayTime,FliProCamera.ExposureUnits_Enum.MilliSeconds);
+                                delayTime = fliProCameraManager.ActiveCamera.ConvertAbsoluteTimeToUnits(maxAbsoluteDelayTime,FliProCamera.ExposureUnits_Enum.units_mSecs);
                                 deltaLEDOnTime = 0;
                                 savedDeltaLEDOnTime = 0;
                                 lastMeanValue = 0;
@@ -233,12 +233,12 @@ namespace SolbeRio.TestViewModel
                     else
                     {
                         // Seems to be the first time over threshold ...
-                        if (LEDOnTimeValue == 1 && LEDOnTimeUnits == FliProCamera.ExposureUnits_Enum.MilliSeconds)
+                        if (LEDOnTimeValue == 1 && LEDOnTimeUnits == FliProCamera.ExposureUnits_Enum.units_mSecs)
                         {
                             savedLEDOnTimeValue *= 1000;
                             goodLEDOnTimeValue *= 1000;
                             LEDOnTimeValue *= 1000;
-                            LEDOnTimeUnits = FliProCamera.ExposureUnits_Enum.MicroSeconds;
+                            LEDOnTimeUnits = FliProCamera.ExposureUnits_Enum.units_uSecs;
                             deltaLEDOnTime *= 1000;
                             savedDeltaLEDOnTime *= 1000;
                         }
@@ -263,11 +263,11 @@ namespace SolbeRio.TestViewModel
                 if (intensity > 0 && intensity * 1.01 <= lastMeanValue)
                 {
                     long absoluteDelayTime = fliProCameraManager.ActiveCamera.GetAbsoluteExposureTime(fliProCameraManager.ActiveCamera.ExposureDelayTime, fliProCameraManager.ActiveCamera.ExposureDelayUnits);
-                    long maxAbsoluteDelayTime = fliProCameraManager.ActiveCamera.GetAbsoluteExposureTime(50, ExposureUnits_Enum.MilliSeconds);
+                    long maxAbsoluteDelayTime = fliProCameraManager.ActiveCamera.GetAbsoluteExposureTime(50, ExposureUnits_Enum.units_mSecs);
                     if (absoluteDelayTime < maxAbsoluteDelayTime)
                     {
                         fliProCameraManager.ActiveCamera.ExposureDelayTime = 50;
-                        fliProCameraManager.ActiveCamera.ExposureDelayUnits = FliProCamera.ExposureUnits_Enum.MilliSeconds;
+                        fliProCameraManager.ActiveCamera.ExposureDelayUnits = FliProCamera.ExposureUnits_Enum.units_mSecs;
                         deltaLEDOnTime = 0;
                         savedDeltaLEDOnTime = 0;
                         lastMeanValue = 0;
@@ -352,11 +352,11 @@ namespace SolbeRio.TestViewModel
             fliProCameraManager.ActiveCamera.SetupHardwareMerge();
 
             fliProCameraManager.PublishStatus("Flushing Sensor ... ", false);
-            fliProCameraManager.ActiveCamera.FrameCountType = DrataNo.FliPro.FliFrameCount.Multiple;
-            fliProCameraManager.ActiveCamera.FrameType = DrataNo.FliPro.FliFrameType.Continuous;
+            fliProCameraManager.ActiveCamera.FrameCountType = DrataNo.FliPro.FliFrameCount.MULTIPLE;
+            fliProCameraManager.ActiveCamera.FrameType = DrataNo.FliPro.FliFrameType.NORMAL;
             fliProCameraManager.StatusProgressInitialize(true);
             fliProCameraManager.SetStatusProgress(4);
-            ImageType = FliFrame.FliImageType.Low;
+            ImageType = FliFrame.FliImageType.LowGain;
 
             // Limits capture to a square centred on the image area, CONTINUOUS_PROGRESS_BAR_COUNT
             // pixels to each side of the centre. Pixel arrays and the 2D copies then follow this
@@ -459,8 +459,8 @@ namespace SolbeRio.TestViewModel
                     // The first good frame becomes the base. Its arrays from GetPixelArray are
                     // changed in place by outlier clamping, and the high array is handed back
                     // through baseHighDummyArray.
-                    baseHighDummyArray = frame.GetPixelArray(FliFrame.FliImageType.High);
-                    baseLowPixelArray = frame.GetPixelArray(DrataNo.FliFrame.FliImageType.Low);
+                    baseHighDummyArray = frame.GetPixelArray(FliFrame.FliImageType.HighGain);
+                    baseLowPixelArray = frame.GetPixelArray(DrataNo.FliFrame.FliImageType.LowGain);
                     baseMergePixelArray = frame.GetPixelArray(DrataNo.FliFrame.FliImageType.Merged);
                     if (baseLowPixelArray == null) {
                         fliProCameraManager.ActiveCamera.IsAborted = true;
@@ -516,8 +516,8 @@ namespace SolbeRio.TestViewModel
                 else
                 {
                     // Get pixel arrays ...
-                    workHighPixelArray = frame.GetPixelArray(FliFrame.FliImageType.High);
-                    workLowPixelArray = frame.GetPixelArray(DrataNo.FliFrame.FliImageType.Low);
+                    workHighPixelArray = frame.GetPixelArray(FliFrame.FliImageType.HighGain);
+                    workLowPixelArray = frame.GetPixelArray(DrataNo.FliFrame.FliImageType.LowGain);
                     workMergePixelArray = frame.GetPixelArray(DrataNo.FliFrame.FliImageType.Merged);
                     if (workLowPixelArray == null) {
                         fliProCameraManager.ActiveCamera.IsAborted = true;
@@ -623,7 +623,7 @@ namespace SolbeRio.TestViewModel
             diffHighDummyPixelArray = null;
             diffMergeDummyPixelArray = null;
             
-            if (frame.GetPixelArray(FliFrame.FliImageType.High) != null) {
+            if (frame.GetPixelArray(FliFrame.FliImageType.HighGain) != null) {
                 diffHighDummyPixelArray = CopyToTwoDimensionalArray(frame, diffHighPixelArray);
                 diffMergeDummyPixelArray = CopyToTwoDimensionalArray(frame, diffMergePixelArray);
             }

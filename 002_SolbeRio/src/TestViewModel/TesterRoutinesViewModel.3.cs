@@ -568,8 +568,8 @@ namespace SolbeRio.TestViewModel
 
             fliProCameraManager.PublishStatus("Quicker Gain from Files ... ", false);
 
-            fliProCameraManager.ActiveCamera.FrameCountType = FliPro.FliFrameCount.Single;
-            fliProCameraManager.ActiveCamera.FrameType = FliPro.FliFrameType.Snapshot;
+            fliProCameraManager.ActiveCamera.FrameCountType = FliPro.FliFrameCount.SINGLE;
+            fliProCameraManager.ActiveCamera.FrameType = FliPro.FliFrameType.NORMAL;
 
             fliProCameraManager.StatusProgressInitialize(true);
             // The progress total is one step per listed file. For example, 1 low bias, 0 high
@@ -607,8 +607,8 @@ namespace SolbeRio.TestViewModel
 
                 fliProCameraManager.PublishStatus("Quicker Gain from Files ... ", false);
 
-                fliProCameraManager.ActiveCamera.FrameCountType = FliPro.FliFrameCount.Single;
-                fliProCameraManager.ActiveCamera.FrameType = FliPro.FliFrameType.Snapshot;
+                fliProCameraManager.ActiveCamera.FrameCountType = FliPro.FliFrameCount.SINGLE;
+                fliProCameraManager.ActiveCamera.FrameType = FliPro.FliFrameType.NORMAL;
 
                 fliFrame1 = ((FliProCameraFromFile)cameraRaw1).ProcessFileData("");
 
@@ -643,8 +643,8 @@ namespace SolbeRio.TestViewModel
 
                 fliProCameraManager.ActiveCamera = cameraRawHigh0;
 
-                fliProCameraManager.ActiveCamera.FrameCountType = FliPro.FliFrameCount.Single;
-                fliProCameraManager.ActiveCamera.FrameType = FliPro.FliFrameType.Snapshot;
+                fliProCameraManager.ActiveCamera.FrameCountType = FliPro.FliFrameCount.SINGLE;
+                fliProCameraManager.ActiveCamera.FrameType = FliPro.FliFrameType.NORMAL;
 
                 fliFrameBiasLow = ((FliProCameraFromFile)cameraRawHigh0).ProcessFileData("");
 
@@ -683,8 +683,8 @@ namespace SolbeRio.TestViewModel
 
                     fliProCameraManager.PublishStatus("Quicker Gain from Files ... ", false);
 
-                    fliProCameraManager.ActiveCamera.FrameCountType = FliPro.FliFrameCount.Single;
-                    fliProCameraManager.ActiveCamera.FrameType = FliPro.FliFrameType.Snapshot;
+                    fliProCameraManager.ActiveCamera.FrameCountType = FliPro.FliFrameCount.SINGLE;
+                    fliProCameraManager.ActiveCamera.FrameType = FliPro.FliFrameType.NORMAL;
 
                     fliFrameBiasHigh = ((FliProCameraFromFile)cameraRawHigh1).ProcessFileData("");
 

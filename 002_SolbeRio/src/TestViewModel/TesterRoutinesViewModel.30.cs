@@ -39,11 +39,11 @@ namespace SolbeRio.TestViewModel
 
             fliProCameraManager.PublishStatus("Capturing References ... ", false);
 
-            fliProCameraManager.ActiveCamera.FrameCountType = FliPro.FliFrameCount.Continuous;
-            fliProCameraManager.ActiveCamera.FrameType = FliPro.FliFrameType.Normal;
+            fliProCameraManager.ActiveCamera.FrameCountType = FliPro.FliFrameCount.CONTINUOUS;
+            fliProCameraManager.ActiveCamera.FrameType = FliPro.FliFrameType.NORMAL;
             fliProCameraManager.StatusProgressInitialize(true);
             fliProCameraManager.SetStatusProgress(ReferenceDataFrames + 4);
-            ImageType = FliFrame.FliImageType.Low;
+            ImageType = FliFrame.FliImageType.LowGain;
             if (Center200x200 && !usingFileRegions)
                 fliProCameraManager.ActiveCamera.ImageArea = new FliPro.FliRectangle(xmid - 100, ymid - 100, xmid + 99, ymid + 99);
             lastImage = fliProCameraManager.ActiveCamera.GetLatestFrame();
@@ -110,8 +110,8 @@ namespace SolbeRio.TestViewModel
                 // per-pixel difference from it, and the mean is rebuilt at the end.
                 if (baseLowDummyArray == null)
                 {
-                    baseHighDummyArray = latestImage.GetPixelArray(FliFrame.FliImageType.High);
-                    baseLowDummyArray = latestImage.GetPixelArray(FliFrame.FliImageType.Low);
+                    baseHighDummyArray = latestImage.GetPixelArray(FliFrame.FliImageType.HighGain);
+                    baseLowDummyArray = latestImage.GetPixelArray(FliFrame.FliImageType.LowGain);
                     baseMergeDummyArray = latestImage.GetPixelArray(FliFrame.FliImageType.Merged);
                     // A frame without a Low array stops the whole capture by setting IsAborted.
                     // The method then returns early at the abort check.
@@ -176,8 +176,8 @@ namespace SolbeRio.TestViewModel
                 }
                 else
                 {
-                    highDummyArray = latestImage.GetPixelArray(FliFrame.FliImageType.High);
-                    lowDummyArray = latestImage.GetPixelArray(FliFrame.FliImageType.Low);
+                    highDummyArray = latestImage.GetPixelArray(FliFrame.FliImageType.HighGain);
+                    lowDummyArray = latestImage.GetPixelArray(FliFrame.FliImageType.LowGain);
                     mergeDummyArray = latestImage.GetPixelArray(FliFrame.FliImageType.Merged);
                     if (lowDummyArray == null)
                     {
@@ -368,10 +368,10 @@ namespace SolbeRio.TestViewModel
                         // Low channel. Low is used only when the merge settings and frame metadata
                         // say this frame carries that type.
                         if (fliProCameraManager.ActiveCamera.HardwareMergeAll
-                            || (imageType == FliFrame.FliImageType.High && fliProCameraManager.ActiveCamera.HardwareMergeHigh && Image.FrameMetaData.IsHighFrame)
+                            || (imageType == FliFrame.FliImageType.HighGain && fliProCameraManager.ActiveCamera.HardwareMergeHigh && Image.FrameMetaData.IsHighFrame)
                             || (imageType == FliFrame.FliImageType.Merged && fliProCameraManager.ActiveCamera.HardwareMergeMerged && Image.FrameMetaData.IsMergedFrame))
                         {
-                            pixArray = Image.GetPixelArray(FliFrame.FliImageType.Low);
+                            pixArray = Image.GetPixelArray(FliFrame.FliImageType.LowGain);
                         }
                     }
                 }
@@ -521,7 +521,7 @@ namespace SolbeRio.TestViewModel
                 pixArray = Image.GetPixelArray(imageType);
                 if (pixArray == null)
                 {
-                    pixArray = Image.GetPixelArray(FliFrame.FliImageType.Low);
+                    pixArray = Image.GetPixelArray(FliFrame.FliImageType.LowGain);
                 }
             }
             return pixArray;
@@ -549,7 +549,7 @@ namespace SolbeRio.TestViewModel
             // the camera even if the values look unchanged.
             fliProCameraManager.ActiveCamera.SetForcePropertyChange(true);
             fliProCameraManager.ActiveCamera.ManualShutterControlEnabled = true;
-            fliProCameraManager.ActiveCamera.Shutter = FliPro.FliShutterControl.Normal;
+            fliProCameraManager.ActiveCamera.Shutter = FliPro.FliShutterControl.EXPOSURE_CONTROL;
             fliProCameraManager.ActiveCamera.SetForcePropertyChange(false);
             RegionsChanged = false;
             List<FliPro.FliRectangle> rgns = new List<FliPro.FliRectangle>();
@@ -610,7 +610,7 @@ namespace SolbeRio.TestViewModel
             // Completion is reported after the settings are restored and routineActive is cleared.
             // Background frame parsing restarts last.
             fliProCameraManager.OnActiveJobCompleteAction(new FliProCameraManager.ActiveJobCompleteEventArgs(!fliProCameraManager.ActiveCamera.IsAborted, null));
-            fliProCameraManager.ActiveCamera.StartBackgroundFrameParsing(FliProCamera.PurgeActionEnum.DontPurgeListWhenFinished);
+            fliProCameraManager.ActiveCamera.StartBackgroundFrameParsing(FliProCamera.PurgeActionEnum.WaitPurge);
         }
     }
 }

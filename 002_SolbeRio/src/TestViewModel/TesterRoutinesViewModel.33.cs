@@ -56,7 +56,7 @@ namespace SolbeRio.TestViewModel
 							// The high and merged biases are only taken when the passed frame has
 							// a high-gain array. Otherwise they keep whatever the caller's arrays
 							// already held.
-							if (Image.GetPixelArray(DrataNo.FliFrame.FliImageType.High) != null)
+							if (Image.GetPixelArray(DrataNo.FliFrame.FliImageType.HighGain) != null)
 							{
 								if (SubtractReferencePixels && Compute(Image, diffHighDummyPixelArray, ref region, ref mean, ref stdDev))
 								{
@@ -98,7 +98,7 @@ namespace SolbeRio.TestViewModel
 					// later grab. It is set back to Disabled after the loop.
 					if (UseTesterforExposure)
 					{
-						fliProCameraManager.ActiveCamera.Shutter = DrataNo.FliPro.FliShutterControl.Trigger;
+						fliProCameraManager.ActiveCamera.Shutter = DrataNo.FliPro.FliShutterControl.EXTERNAL_TRIGGER;
 					}
 				}
 				// A non-short-circuit OR; both operands are plain reads.
@@ -106,7 +106,7 @@ namespace SolbeRio.TestViewModel
 				{
 					break;
 				}
-				fliProCameraManager.ActiveCamera.FrameType = DrataNo.FliPro.FliFrameType.Normal;
+				fliProCameraManager.ActiveCamera.FrameType = DrataNo.FliPro.FliFrameType.NORMAL;
 				if (Center200x200 && !usingFileRegions)
 				{
 					// A 200 x 200 window around the center of the area read at entry, with
@@ -184,7 +184,7 @@ namespace SolbeRio.TestViewModel
 				DrataNo.FliFrame lowHwImage = null;
 				DrataNo.FliFrame highHwImage = null;
 				DrataNo.FliFrame mergedHwImage = null;
-				DrataNo.FliFrame.FliImageType liHigh = DrataNo.FliFrame.FliImageType.High;
+				DrataNo.FliFrame.FliImageType liHigh = DrataNo.FliFrame.FliImageType.HighGain;
 				DrataNo.FliFrame.FliImageType liMerge = DrataNo.FliFrame.FliImageType.Merged;
 				// Each hardware-merge frame follows the one before it. With HardwareMergeAll they
 				// come as low, then high, then merged, each read after the previous. With only one
@@ -220,11 +220,11 @@ namespace SolbeRio.TestViewModel
 					// from the Low array instead.
 					if (highHwImage?.GetPixelArray(liHigh) == null)
 					{
-						liHigh = DrataNo.FliFrame.FliImageType.Low;
+						liHigh = DrataNo.FliFrame.FliImageType.LowGain;
 					}
 					if (mergedHwImage?.GetPixelArray(liMerge) == null)
 					{
-						liMerge = DrataNo.FliFrame.FliImageType.Low;
+						liMerge = DrataNo.FliFrame.FliImageType.LowGain;
 					}
 				}
 				// Adds AddFramePixelsFrameCount - 1 more exposures pixel by pixel into the arrays
@@ -233,11 +233,11 @@ namespace SolbeRio.TestViewModel
 				if (AddFramePixels)
 				{
 					DrataNo.FliFrame addedImage = Image;
-					ushort[] lowPixels = Image.GetPixelArray(DrataNo.FliFrame.FliImageType.Low);
-					ushort[] highPixels = Image.GetPixelArray(DrataNo.FliFrame.FliImageType.High);
+					ushort[] lowPixels = Image.GetPixelArray(DrataNo.FliFrame.FliImageType.LowGain);
+					ushort[] highPixels = Image.GetPixelArray(DrataNo.FliFrame.FliImageType.HighGain);
 					ushort[] mergedPixels = Image.GetPixelArray(DrataNo.FliFrame.FliImageType.Merged);
-					ushort[] lowHwPixels = GetTargetPixelArray(lowHwImage, DrataNo.FliFrame.FliImageType.Low);
-					ushort[] highHwPixels = GetTargetPixelArray(highHwImage, DrataNo.FliFrame.FliImageType.High);
+					ushort[] lowHwPixels = GetTargetPixelArray(lowHwImage, DrataNo.FliFrame.FliImageType.LowGain);
+					ushort[] highHwPixels = GetTargetPixelArray(highHwImage, DrataNo.FliFrame.FliImageType.HighGain);
 					ushort[] mergedHwPixels = GetTargetPixelArray(mergedHwImage, DrataNo.FliFrame.FliImageType.Merged);
 					for (int j = 1; j < AddFramePixelsFrameCount; j++)
 					{
@@ -258,13 +258,13 @@ namespace SolbeRio.TestViewModel
 							fliProCameraManager.ActiveCamera.IsAborted = true;
 							break;
 						}
-						ushort[] addLowPixels = addedImage.GetPixelArray(DrataNo.FliFrame.FliImageType.Low);
-						ushort[] addHighPixels = addedImage.GetPixelArray(DrataNo.FliFrame.FliImageType.High);
+						ushort[] addLowPixels = addedImage.GetPixelArray(DrataNo.FliFrame.FliImageType.LowGain);
+						ushort[] addHighPixels = addedImage.GetPixelArray(DrataNo.FliFrame.FliImageType.HighGain);
 						ushort[] addMergedPixels = addedImage.GetPixelArray(DrataNo.FliFrame.FliImageType.Merged);
 						// Uses ref, so the call can replace addedImage with the frame that holds
 						// the hardware-merge data.
-						ushort[] addLowHwPixels = GetPixelArrayHWMerge(ref addedImage, DrataNo.FliFrame.FliImageType.Low);
-						ushort[] addHighHwPixels = GetPixelArrayHWMerge(ref addedImage, DrataNo.FliFrame.FliImageType.High);
+						ushort[] addLowHwPixels = GetPixelArrayHWMerge(ref addedImage, DrataNo.FliFrame.FliImageType.LowGain);
+						ushort[] addHighHwPixels = GetPixelArrayHWMerge(ref addedImage, DrataNo.FliFrame.FliImageType.HighGain);
 						ushort[] addMergedHwPixels = GetPixelArrayHWMerge(ref addedImage, DrataNo.FliFrame.FliImageType.Merged);
 						for (int k = 0; k < lowPixels.Length; k++)
 						{
@@ -298,11 +298,11 @@ namespace SolbeRio.TestViewModel
 						fliProCameraManager.ActiveCamera.IsAborted = true;
 						break;
 					}
-					Image.SetPixelArray(DrataNo.FliFrame.FliImageType.Low, Image.ImageMode, lowPixels);
-					Image.SetPixelArray(DrataNo.FliFrame.FliImageType.High, Image.ImageMode, highPixels);
+					Image.SetPixelArray(DrataNo.FliFrame.FliImageType.LowGain, Image.ImageMode, lowPixels);
+					Image.SetPixelArray(DrataNo.FliFrame.FliImageType.HighGain, Image.ImageMode, highPixels);
 					Image.SetPixelArray(DrataNo.FliFrame.FliImageType.Merged, Image.ImageMode, mergedPixels);
-					SetPixelArrayHardwareMerge(lowHwImage, DrataNo.FliFrame.FliImageType.Low, lowHwPixels);
-					SetPixelArrayHardwareMerge(highHwImage, DrataNo.FliFrame.FliImageType.High, highHwPixels);
+					SetPixelArrayHardwareMerge(lowHwImage, DrataNo.FliFrame.FliImageType.LowGain, lowHwPixels);
+					SetPixelArrayHardwareMerge(highHwImage, DrataNo.FliFrame.FliImageType.HighGain, highHwPixels);
 					SetPixelArrayHardwareMerge(mergedHwImage, DrataNo.FliFrame.FliImageType.Merged, mergedHwPixels);
 				}
 				// Quicker gain takes a second frame at the same exposure. The per-pixel difference
@@ -324,8 +324,8 @@ namespace SolbeRio.TestViewModel
 					if (AddFramePixels)
 					{
 						DrataNo.FliFrame addedSecondImage = null;
-						ushort[] secondLowPixels = secondImage.GetPixelArray(DrataNo.FliFrame.FliImageType.Low);
-						ushort[] secondHighPixels = secondImage.GetPixelArray(DrataNo.FliFrame.FliImageType.High);
+						ushort[] secondLowPixels = secondImage.GetPixelArray(DrataNo.FliFrame.FliImageType.LowGain);
+						ushort[] secondHighPixels = secondImage.GetPixelArray(DrataNo.FliFrame.FliImageType.HighGain);
 						ushort[] secondMergedPixels = secondImage.GetPixelArray(DrataNo.FliFrame.FliImageType.Merged);
 						for (int j = 1; j < AddFramePixelsFrameCount; j++)
 						{
@@ -345,8 +345,8 @@ namespace SolbeRio.TestViewModel
 								fliProCameraManager.ActiveCamera.IsAborted = true;
 								break;
 							}
-							ushort[] addSecondLowPixels = addedSecondImage.GetPixelArray(DrataNo.FliFrame.FliImageType.Low);
-							ushort[] addSecondHighPixels = addedSecondImage.GetPixelArray(DrataNo.FliFrame.FliImageType.High);
+							ushort[] addSecondLowPixels = addedSecondImage.GetPixelArray(DrataNo.FliFrame.FliImageType.LowGain);
+							ushort[] addSecondHighPixels = addedSecondImage.GetPixelArray(DrataNo.FliFrame.FliImageType.HighGain);
 							ushort[] addSecondMergedPixels = addedSecondImage.GetPixelArray(DrataNo.FliFrame.FliImageType.Merged);
 							for (int k = 0; k < secondLowPixels.Length; k++)
 							{
@@ -366,8 +366,8 @@ namespace SolbeRio.TestViewModel
 							fliProCameraManager.ActiveCamera.IsAborted = true;
 							break;
 						}
-						secondImage.SetPixelArray(DrataNo.FliFrame.FliImageType.Low, secondImage.ImageMode, secondLowPixels);
-						secondImage.SetPixelArray(DrataNo.FliFrame.FliImageType.High, secondImage.ImageMode, secondHighPixels);
+						secondImage.SetPixelArray(DrataNo.FliFrame.FliImageType.LowGain, secondImage.ImageMode, secondLowPixels);
+						secondImage.SetPixelArray(DrataNo.FliFrame.FliImageType.HighGain, secondImage.ImageMode, secondHighPixels);
 						secondImage.SetPixelArray(DrataNo.FliFrame.FliImageType.Merged, secondImage.ImageMode, secondMergedPixels);
 					}
 					// The low-gain outlier band is a fixed 5 sigma. The high and merged bands use
@@ -391,8 +391,8 @@ namespace SolbeRio.TestViewModel
 						{
 							// Pixel reads skip the leading dummy columns and rows, so [j, k] lines
 							// up with the active area.
-							ushort pixel = Image.GetPixel(DrataNo.FliFrame.FliImageType.Low, k + fliProCameraManager.DisplayCamera.PreDummyPixelNum, j + Image.FrameMetaData.PreDummyRows);
-							ushort secondPixel = secondImage.GetPixel(DrataNo.FliFrame.FliImageType.Low, k + fliProCameraManager.DisplayCamera.PreDummyPixelNum, j + Image.FrameMetaData.PreDummyRows);
+							ushort pixel = Image.GetPixel(DrataNo.FliFrame.FliImageType.LowGain, k + fliProCameraManager.DisplayCamera.PreDummyPixelNum, j + Image.FrameMetaData.PreDummyRows);
+							ushort secondPixel = secondImage.GetPixel(DrataNo.FliFrame.FliImageType.LowGain, k + fliProCameraManager.DisplayCamera.PreDummyPixelNum, j + Image.FrameMetaData.PreDummyRows);
 							if (IgnoreDistantPixels)
 							{
 								// A pixel outside the band in either frame adds zero difference
@@ -418,8 +418,8 @@ namespace SolbeRio.TestViewModel
 							}
 							if (isHdr)
 							{
-								pixel = Image.GetPixel(DrataNo.FliFrame.FliImageType.High, k + fliProCameraManager.DisplayCamera.PreDummyPixelNum, j + Image.FrameMetaData.PreDummyRows);
-								secondPixel = secondImage.GetPixel(DrataNo.FliFrame.FliImageType.High, k + fliProCameraManager.DisplayCamera.PreDummyPixelNum, j + Image.FrameMetaData.PreDummyRows);
+								pixel = Image.GetPixel(DrataNo.FliFrame.FliImageType.HighGain, k + fliProCameraManager.DisplayCamera.PreDummyPixelNum, j + Image.FrameMetaData.PreDummyRows);
+								secondPixel = secondImage.GetPixel(DrataNo.FliFrame.FliImageType.HighGain, k + fliProCameraManager.DisplayCamera.PreDummyPixelNum, j + Image.FrameMetaData.PreDummyRows);
 								if (IgnoreDistantPixels)
 								{
 									if (Image.HighGainImageStatistics == null || secondImage.HighGainImageStatistics == null || (double)pixel > Image.HighGainImageStatistics.Mean + highLimit || (double)pixel < Image.HighGainImageStatistics.Mean - highLimit || (double)secondPixel > secondImage.HighGainImageStatistics.Mean + secondHighLimit || (double)secondPixel < secondImage.HighGainImageStatistics.Mean - secondHighLimit)
@@ -488,7 +488,7 @@ namespace SolbeRio.TestViewModel
 					}
 					else
 					{
-						if (Compute(Image, ref region2, ref mean, ref stdDev, DrataNo.FliFrame.FliImageType.Low))
+						if (Compute(Image, ref region2, ref mean, ref stdDev, DrataNo.FliFrame.FliImageType.LowGain))
 						{
 							failed = true;
 							break;
@@ -506,7 +506,7 @@ namespace SolbeRio.TestViewModel
 					lowSDev[j][i] = rgns[j].stddev;
 					if (lowHwImage != null)
 					{
-						if (Compute(lowHwImage, ref region2, ref mean, ref stdDev, DrataNo.FliFrame.FliImageType.Low))
+						if (Compute(lowHwImage, ref region2, ref mean, ref stdDev, DrataNo.FliFrame.FliImageType.LowGain))
 						{
 							failed = true;
 							break;
@@ -523,7 +523,7 @@ namespace SolbeRio.TestViewModel
 						}
 						else
 						{
-							if (Compute(Image, ref region2, ref mean, ref stdDev, DrataNo.FliFrame.FliImageType.High))
+							if (Compute(Image, ref region2, ref mean, ref stdDev, DrataNo.FliFrame.FliImageType.HighGain))
 							{
 								failed = true;
 								break;
@@ -582,7 +582,7 @@ namespace SolbeRio.TestViewModel
 			}
 			// Runs on every exit, including abort and failure, so the trigger shutter mode does
 			// not carry over.
-			fliProCameraManager.ActiveCamera.Shutter = DrataNo.FliPro.FliShutterControl.Disabled;
+			fliProCameraManager.ActiveCamera.Shutter = DrataNo.FliPro.FliShutterControl.EXPOSURE_CONTROL;
 			return i;
 		}
 	}

@@ -44,7 +44,7 @@ namespace SolbeRio.TestViewModel
                 // The exposure delay is normalised to microseconds, the same unit the exposure
                 // times are converted to below.
                 long absExposureTime = fliProCameraManager.ActiveCamera.GetAbsoluteExposureTime(fliProCameraManager.ActiveCamera.ExposureDelayTime, fliProCameraManager.ActiveCamera.ExposureDelayUnits);
-                exposureDelay = fliProCameraManager.ActiveCamera.ConvertAbsoluteTimeToUnits(absExposureTime, ExposureUnits_Enum.Microseconds);
+                exposureDelay = fliProCameraManager.ActiveCamera.ConvertAbsoluteTimeToUnits(absExposureTime, ExposureUnits_Enum.units_uSecs);
             }
             // Reset here so it stays false unless a bias frame actually carries a High pixel
             // array.
@@ -57,11 +57,11 @@ namespace SolbeRio.TestViewModel
                 expectedFrames = (times.Length + 2 + 1) * 2;
             }
 
-            fliProCameraManager.ActiveCamera.FrameCountType = FliFrameCount.MULTI_FRAME_COUNT;
-            fliProCameraManager.ActiveCamera.FrameType = FliFrameType.Normal;
+            fliProCameraManager.ActiveCamera.FrameCountType = FliFrameCount.MULTIPLE;
+            fliProCameraManager.ActiveCamera.FrameType = FliFrameType.NORMAL;
             fliProCameraManager.StatusProgressInitialize(true);
             fliProCameraManager.SetStatusProgress(expectedFrames);
-            ImageType = FliFrame.FliImageType.Low;
+            ImageType = FliFrame.FliImageType.LowGain;
             for (index = 0; index < times.Length; index++)
             {
                 // Exposure times are in seconds and converted to microseconds, rounding up. For
@@ -72,7 +72,7 @@ namespace SolbeRio.TestViewModel
                 if (index == 0)
                 {
                     // grab the bias frames first before deduce
-                    fliProCameraManager.ActiveCamera.FrameType = FliFrameType.BLACK_REFERENCE;
+                    fliProCameraManager.ActiveCamera.FrameType = FliFrameType.BIAS;
                     // Three bias grabs (0, 1, 2) are taken, but only the last frame is analysed.
                     // The earlier ones are taken before the frame that is measured.
                     for (int _biasgrabloop = 0; _biasgrabloop <= 2; _biasgrabloop++)
@@ -124,7 +124,7 @@ namespace SolbeRio.TestViewModel
                     // Gain indices are read from the bias frame's metadata, so they reflect the
                     // settings in force when the bias was taken. They are read again per region
                     // below with the same result.
-                    if (image.GetPixelArray(FliFrame.FliImageType.High) != null)
+                    if (image.GetPixelArray(FliFrame.FliImageType.HighGain) != null)
                     {
                         isHighGain = true;
                         HighGainValue = fliProCameraManager.ActiveCamera.GetGainValueFromMetadataIndex(fliProCameraManager.ActiveCamera.HighGainTable, image.FrameMetaData.HighGain).Index;
@@ -135,7 +135,7 @@ namespace SolbeRio.TestViewModel
                         FliRectangle regionVar = rgns[q].region;
                         // Compute returns true on failure. Any failure stops the region loop and,
                         // through gotError, the exposure loop.
-                        if (Compute(image, ref regionVar, ref mean, ref stdDev, FliFrame.FliImageType.Low))
+                        if (Compute(image, ref regionVar, ref mean, ref stdDev, FliFrame.FliImageType.LowGain))
                         {
                             gotError = true;
                             break;
@@ -148,13 +148,13 @@ namespace SolbeRio.TestViewModel
                         rgns[q].stddev = stdDev;
                         lowBias[q] = rgns[q].mean;
                         lowBiasdev[q] = rgns[q].stddev;
-                        if (image.GetPixelArray(FliFrame.FliImageType.High) != null)
+                        if (image.GetPixelArray(FliFrame.FliImageType.HighGain) != null)
                         {
                             isHighGain = true;
                             HighGainValue = fliProCameraManager.ActiveCamera.GetGainValueFromMetadataIndex(fliProCameraManager.ActiveCamera.HighGainTable, image.FrameMetaData.HighGain).Index;
                             LowGainValue = fliProCameraManager.ActiveCamera.GetGainValueFromMetadataIndex(fliProCameraManager.ActiveCamera.LowGainTable, image.FrameMetaData.LowGain).Index;
 
-                            if (Compute(image, ref regionVar, ref mean, ref stdDev, FliFrame.FliImageType.High))
+                            if (Compute(image, ref regionVar, ref mean, ref stdDev, FliFrame.FliImageType.HighGain))
                             {
                                 gotError = true;
                                 break;
@@ -166,7 +166,7 @@ namespace SolbeRio.TestViewModel
                             rgns[q].stddev = stdDev;
                             highBias[q] = rgns[q].mean;
                             highBiasdev[q] = rgns[q].stddev;
-                            if (Compute(image, ref regionVar, ref mean, ref stdDev, FliFrame.FliImageType.Regions))
+                            if (Compute(image, ref regionVar, ref mean, ref stdDev, FliFrame.FliImageType.Merged))
                             {
                                 gotError = true;
                                 break;
@@ -187,7 +187,7 @@ namespace SolbeRio.TestViewModel
                     // until it is restored at the end.
                     if (!fliProCameraManager.ActiveCamera.ManualShutterControlEnabled) // only close shutter if it isn't manually closed
                     {
-                        fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.CLOSECONTINUOUSLY;
+                        fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.CLOSE;
                     }
                 }
                 // Non-short-circuit OR of two bools. Both are only read, so the result is the same
@@ -198,7 +198,7 @@ namespace SolbeRio.TestViewModel
                 }
                 // FrameType is set back to Normal on every pass, because the first pass switched
                 // it to BLACK_REFERENCE for the bias grabs.
-                fliProCameraManager.ActiveCamera.FrameType = FliFrameType.Normal;
+                fliProCameraManager.ActiveCamera.FrameType = FliFrameType.NORMAL;
                 if (Center200x200 && !usingFileRegions)
                 {
                     fliProCameraManager.ActiveCamera.ImageArea =
@@ -225,7 +225,7 @@ namespace SolbeRio.TestViewModel
                 {
                     //*** Low Gain
                     FliRectangle regionVar = rgns[q].region;
-                    if (Compute(image, ref regionVar, ref mean, ref stdDev, FliFrame.FliImageType.Low))
+                    if (Compute(image, ref regionVar, ref mean, ref stdDev, FliFrame.FliImageType.LowGain))
                     {
                         gotError = true;
                         break;
@@ -240,9 +240,9 @@ namespace SolbeRio.TestViewModel
                     lowSig[q][index] = rgns[q].mean - lowMean[q][0];
                     lowSDev[q][index] = rgns[q].stddev;
                     //*** High Gain and Reg Merge
-                    if (image.GetPixelArray(FliFrame.FliImageType.High) != null)
+                    if (image.GetPixelArray(FliFrame.FliImageType.HighGain) != null)
                     {
-                        if (Compute(image, ref regionVar, ref mean, ref stdDev, FliFrame.FliImageType.High))
+                        if (Compute(image, ref regionVar, ref mean, ref stdDev, FliFrame.FliImageType.HighGain))
                         {
                             gotError = true;
                             break;
@@ -252,7 +252,7 @@ namespace SolbeRio.TestViewModel
                         highMean[q][index] = rgns[q].mean;
                         highSig[q][index] = rgns[q].mean - highMean[q][0];
                         highSDev[q][index] = rgns[q].stddev;
-                        if (Compute(image, ref regionVar, ref mean, ref stdDev, FliFrame.FliImageType.Regions))
+                        if (Compute(image, ref regionVar, ref mean, ref stdDev, FliFrame.FliImageType.Merged))
                         {
                             gotError = true;
                             break;
@@ -279,7 +279,7 @@ namespace SolbeRio.TestViewModel
             // set.
             if (!fliProCameraManager.ActiveCamera.ManualShutterControlEnabled) // only close shutter if it isn't manually closed
             {
-                fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.NONE;
+                fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.EXPOSURE_CONTROL;
             }
             // Returns how many exposure times were fully processed. On abort or a Compute error
             // the loop breaks with index still at the failing exposure, so the caller sees only
@@ -321,9 +321,9 @@ namespace SolbeRio.TestViewModel
             if (fliProCameraManager.ActiveCamera.ExposureDelayTime > 0)
             {
                 long absExposureTime = fliProCameraManager.ActiveCamera.GetAbsoluteExposureTime(fliProCameraManager.ActiveCamera.ExposureDelayTime, fliProCameraManager.ActiveCamera.ExposureDelayUnits);
-                exposureDelay = fliProCameraManager.ActiveCamera.ConvertAbsoluteTimeToUnits(absExposureTime, ExposureUnits_Enum.Microseconds);
+                exposureDelay = fliProCameraManager.ActiveCamera.ConvertAbsoluteTimeToUnits(absExposureTime, ExposureUnits_Enum.units_uSecs);
             }
-            fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.NONE;
+            fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.EXPOSURE_CONTROL;
             // High gain is inferred from the HDR setting here, not from a captured frame as in
             // ProcessLinearFrames.
             isHighGain = fliProCameraManager.ActiveCamera.HDRSetting != FPROHDR.FPRO_HDR_DISABLED;
@@ -373,7 +373,7 @@ namespace SolbeRio.TestViewModel
             {
                 // Gain indices are taken from the reference frame only when one was captured and
                 // has a High array. Otherwise the caller's ref values are left unchanged.
-                if (referenceFrame != null && referenceFrame.GetPixelArray(FliFrame.FliImageType.High) != null)
+                if (referenceFrame != null && referenceFrame.GetPixelArray(FliFrame.FliImageType.HighGain) != null)
                 {
                     HighGainValue = fliProCameraManager.ActiveCamera.GetGainValueFromMetadataIndex(fliProCameraManager.ActiveCamera.HighGainTable, referenceFrame.FrameMetaData.HighGain).Index;
                     LowGainValue = fliProCameraManager.ActiveCamera.GetGainValueFromMetadataIndex(fliProCameraManager.ActiveCamera.LowGainTable, referenceFrame.FrameMetaData.LowGain).Index;
@@ -383,7 +383,7 @@ namespace SolbeRio.TestViewModel
                 // is restored.
                 if (UseTesterforExposure)
                 {
-                    fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.CLOSECONTINUOUSLY;
+                    fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.CLOSE;
                 }
                 index = ProcessLinearExposure(ref referenceFrame,
                               expectedFrames,
@@ -398,7 +398,7 @@ namespace SolbeRio.TestViewModel
 
                 if (UseTesterforExposure)
                 {
-                    fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.NONE;
+                    fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.EXPOSURE_CONTROL;
                 }
             }
 
@@ -424,7 +424,7 @@ namespace SolbeRio.TestViewModel
                 }
                 else
                 {
-                    image.SetPixelArray(FliFrame.FliImageType.Low, image.ImageMode, pixelArray);
+                    image.SetPixelArray(FliFrame.FliImageType.LowGain, image.ImageMode, pixelArray);
                 }
             }
         }
@@ -487,13 +487,13 @@ namespace SolbeRio.TestViewModel
                 row = analysisCSV.AddRow();
                 analysisCSV.PutData(row, COLUMN_INDEX_MAIN, "Using points with signal levels between " + MinimumSignalFitADU.ToString() + " and " + MaximumSignalFitADU.ToString() + " ADU.");
                 row = analysisCSV.AddRow();
-                analysisCSV.PutData(row, COLUMN_INDEX_MAIN, "Mode: " + fliProCameraManager.GetNameValue(FliProCameraManager.NameEntryType.ImageMode, null, "", FliFrame.FliImageType.Low));
+                analysisCSV.PutData(row, COLUMN_INDEX_MAIN, "Mode: " + fliProCameraManager.GetNameValue(FliProCameraManager.NameEntryType.Mode, null, "", FliFrame.FliImageType.LowGain));
                 row = analysisCSV.AddRow();
-                analysisCSV.PutData(row, COLUMN_INDEX_MAIN, "Gains: " + fliProCameraManager.GetNameValue(FliProCameraManager.NameEntryType.ImageGain, null, "", FliFrame.FliImageType.Low).Replace(",", " "));
+                analysisCSV.PutData(row, COLUMN_INDEX_MAIN, "Gains: " + fliProCameraManager.GetNameValue(FliProCameraManager.NameEntryType.Gain, null, "", FliFrame.FliImageType.LowGain).Replace(",", " "));
                 row = analysisCSV.AddRow();
                 analysisCSV.PutData(row, COLUMN_INDEX_MAIN, "Exposure Time: " + fliProCameraManager.ActiveCamera.ExposureClock);
                 row = analysisCSV.AddRow();
-                analysisCSV.PutData(row, COLUMN_INDEX_MAIN, "Temperature: " + fliProCameraManager.GetNameValue(FliProCameraManager.NameEntryType.Temperature, null, "", FliFrame.FliImageType.Low));
+                analysisCSV.PutData(row, COLUMN_INDEX_MAIN, "Temperature: " + fliProCameraManager.GetNameValue(FliProCameraManager.NameEntryType.SensorTemperature, null, "", FliFrame.FliImageType.LowGain));
                 if (IgnoreDistantPixels)
                 {
                     row = analysisCSV.AddRow();

@@ -368,7 +368,7 @@ namespace SolbeRio.TestViewModel
 				for ( int x = 0; x < Image.FrameAreaWH.W - 16; x += 16 )
 				{
 					FliPro.FliRectangle area = new FliPro.FliRectangle( x - 1, y - 1, x + 16, y + 16 );
-					if ( Compute( Image, ref area, ref mean, ref stddev, FliFrame.FliImageType.Signal ) )
+					if ( Compute( Image, ref area, ref mean, ref stddev, FliFrame.FliImageType.LowGain ) )
 					{
 						return allsum;
 					}
@@ -446,7 +446,7 @@ namespace SolbeRio.TestViewModel
 				}
 				// HDR modes report more lines, so the dialog is made taller for them.
 				FliProCamera.SimpleReportViewer.ShowDialog( dataShow, "Quicker Gain Data", Process.GetCurrentProcess().MainWindowHandle, 600,
-					fliProCameraManager.ActiveCamera.HDRSetting != DrataNo.FliPro.FPROHDR.eMODE_NONE ? 400 : 230 );
+					fliProCameraManager.ActiveCamera.HDRSetting != DrataNo.FliPro.FPROHDR.FPRO_HDR_DISABLED ? 400 : 230 );
 			}
 			fliProCameraManager.ActiveCamera.FrameType = saveFT;
 			fliProCameraManager.ActiveCamera.ExposureTime = ET;

@@ -62,7 +62,7 @@ namespace SolbeRio.TestViewModel
                 roi = fileRegions[i];
                 // stdEventHigh is passed only as scratch here; it is overwritten before any of its
                 // values are read.
-                Compute(DarkImage1Low, ref roi, ref darkPatchAverageImage1, ref stdEventHigh, FliImageType.LOW);
+                Compute(DarkImage1Low, ref roi, ref darkPatchAverageImage1, ref stdEventHigh, FliImageType.LowGain);
                 // Compute takes the region by ref and may change it. Writing it back keeps later
                 // passes on the same adjusted patch.
                 fileRegions[i] = roi;
@@ -71,7 +71,7 @@ namespace SolbeRio.TestViewModel
                 // be present whenever Image1High is not null.
                 if (Image1High != null)
                 {
-                    Compute(DarkImage1High, ref roi, ref darkPatchAverageImage1High, ref stdEventHigh, FliImageType.HIGH);
+                    Compute(DarkImage1High, ref roi, ref darkPatchAverageImage1High, ref stdEventHigh, FliImageType.HighGain);
                     meanDark1High[i] = darkPatchAverageImage1High;
                 }
             }
@@ -79,7 +79,7 @@ namespace SolbeRio.TestViewModel
             {
                 // Hold onto mean pixel values of each patch for bias calculations
                 roi = fileRegions[i];
-                Compute(DarkImage2Low, ref roi, ref darkPatchAverageImage2, ref stdEventHigh, FliImageType.LOW);
+                Compute(DarkImage2Low, ref roi, ref darkPatchAverageImage2, ref stdEventHigh, FliImageType.LowGain);
                 fileRegions[i] = roi;
                 // The second pass averages each patch with the first dark frame, so meanDark1 ends
                 // up as the bias of the two dark frames. It must run after the first loop has
@@ -87,7 +87,7 @@ namespace SolbeRio.TestViewModel
                 meanDark1[i] = (meanDark1[i] + darkPatchAverageImage2) / 2;
                 if (Image1High != null)
                 {
-                    Compute(DarkImage2High, ref roi, ref darkPatchAverageImage2High, ref stdEventHigh, FliImageType.HIGH);
+                    Compute(DarkImage2High, ref roi, ref darkPatchAverageImage2High, ref stdEventHigh, FliImageType.HighGain);
                     meanDark1High[i] = (meanDark1High[i] + darkPatchAverageImage2High) / 2;
                 }
             }
@@ -118,8 +118,8 @@ namespace SolbeRio.TestViewModel
                 for (int j = 0; j < fliProCameraManager.ActiveCamera.ArrayAreaWH.W; j++)
                 {
                     // Dark images
-                    var pixel1 = DarkImage1Low.GetPixel(FliImageType.LOW, j + fliProCameraManager.DisplayCamera.PreDummyPixelNum, i + DarkImage1Low.FrameMetaData.PreDummyRows);
-                    var pixel2 = DarkImage2Low.GetPixel(FliImageType.LOW, j + fliProCameraManager.DisplayCamera.PreDummyPixelNum, i + DarkImage2Low.FrameMetaData.PreDummyRows);
+                    var pixel1 = DarkImage1Low.GetPixel(FliImageType.LowGain, j + fliProCameraManager.DisplayCamera.PreDummyPixelNum, i + DarkImage1Low.FrameMetaData.PreDummyRows);
+                    var pixel2 = DarkImage2Low.GetPixel(FliImageType.LowGain, j + fliProCameraManager.DisplayCamera.PreDummyPixelNum, i + DarkImage2Low.FrameMetaData.PreDummyRows);
                     // Ignore spikes in low gain
                     if (IgnoreDistantPixels)
                     {
@@ -144,8 +144,8 @@ namespace SolbeRio.TestViewModel
                     // Ignore spikes in high gain, using values from Ignore value slider in UI
                     if (Image1High != null)
                     {
-                        pixel1 = DarkImage1High.GetPixel(FliImageType.HIGH, j + fliProCameraManager.DisplayCamera.PreDummyPixelNum, i + DarkImage1High.FrameMetaData.PreDummyRows);
-                        pixel2 = DarkImage2High.GetPixel(FliImageType.HIGH, j + fliProCameraManager.DisplayCamera.PreDummyPixelNum, i + DarkImage2High.FrameMetaData.PreDummyRows);
+                        pixel1 = DarkImage1High.GetPixel(FliImageType.HighGain, j + fliProCameraManager.DisplayCamera.PreDummyPixelNum, i + DarkImage1High.FrameMetaData.PreDummyRows);
+                        pixel2 = DarkImage2High.GetPixel(FliImageType.HighGain, j + fliProCameraManager.DisplayCamera.PreDummyPixelNum, i + DarkImage2High.FrameMetaData.PreDummyRows);
                         if (IgnoreDistantPixels)
                         {
                             if (DarkImage1High.HighGainImageStatistics == null || DarkImage2High.HighGainImageStatistics == null || pixel1 > DarkImage1High.HighGainImageStatistics.Mean + darkImage1StdDev || pixel1 < DarkImage1High.HighGainImageStatistics.Mean - darkImage1StdDev || pixel2 > DarkImage2High.HighGainImageStatistics.Mean + darkImage2StdDev || pixel2 < DarkImage2High.HighGainImageStatistics.Mean - darkImage2StdDev)
@@ -195,13 +195,13 @@ namespace SolbeRio.TestViewModel
             for (int i = 0; i < fileRegions.Count; i++)
             {
                 roi = fileRegions[i];
-                Compute(Image1, ref roi, ref darkPatchAverageImage1, ref stdEvent, FliImageType.LOW);
+                Compute(Image1, ref roi, ref darkPatchAverageImage1, ref stdEvent, FliImageType.LowGain);
                 fileRegions[i] = roi;
                 meanSignal[i] = darkPatchAverageImage1;
                 noises[i] = stdEvent;
                 if (Image1High != null)
                 {
-                    Compute(Image1High, ref roi, ref darkPatchAverageImage1High, ref stdEventHigh, FliImageType.HIGH);
+                    Compute(Image1High, ref roi, ref darkPatchAverageImage1High, ref stdEventHigh, FliImageType.HighGain);
                     meanSignalHigh[i] = darkPatchAverageImage1High;
                     noises1[i] = stdEventHigh;
                 }
@@ -216,7 +216,7 @@ namespace SolbeRio.TestViewModel
                 // This write-back comes before Compute, so a region changed by this call is not
                 // stored.
                 fileRegions[i] = roi;
-                Compute(Image2, ref roi, ref darkPatchAverageImage2, ref stdEvent, FliImageType.LOW);
+                Compute(Image2, ref roi, ref darkPatchAverageImage2, ref stdEvent, FliImageType.LowGain);
                 // Average pixel value in patch from both images
                 meanSignal[i] = (meanSignal[i] + darkPatchAverageImage2) / 2;
                 // Dark-subtracted signal per patch. This uses the averaged bias, so it must run
@@ -224,7 +224,7 @@ namespace SolbeRio.TestViewModel
                 diffMeanSignal[i] = meanSignal[i] - meanDark1[i];
                 if (Image2High != null)
                 {
-                    Compute(Image2High, ref roi, ref darkPatchAverageImage2High, ref stdEventHigh, FliImageType.HIGH);
+                    Compute(Image2High, ref roi, ref darkPatchAverageImage2High, ref stdEventHigh, FliImageType.HighGain);
                     meanSignalHigh[i] = (meanSignalHigh[i] + darkPatchAverageImage2High) / 2;
                     diffMeanSignalHigh[i] = meanSignalHigh[i] - meanDark1High[i];
                 }
@@ -246,8 +246,8 @@ namespace SolbeRio.TestViewModel
             {
                 for (int j = 0; j < fliProCameraManager.ActiveCamera.ArrayAreaWH.W; j++)
                 {
-                    var pixel1 = Image1.GetPixel(FliImageType.LOW, j + fliProCameraManager.DisplayCamera.PreDummyPixelNum, i + Image1.FrameMetaData.PreDummyRows);
-                    var pixel2 = Image2.GetPixel(FliImageType.LOW, j + fliProCameraManager.DisplayCamera.PreDummyPixelNum, i + Image2.FrameMetaData.PreDummyRows);
+                    var pixel1 = Image1.GetPixel(FliImageType.LowGain, j + fliProCameraManager.DisplayCamera.PreDummyPixelNum, i + Image1.FrameMetaData.PreDummyRows);
+                    var pixel2 = Image2.GetPixel(FliImageType.LowGain, j + fliProCameraManager.DisplayCamera.PreDummyPixelNum, i + Image2.FrameMetaData.PreDummyRows);
                     // Ignore pixels more than 5 sigma from mean in low gain
                     if (IgnoreDistantPixels)
                     {
@@ -266,8 +266,8 @@ namespace SolbeRio.TestViewModel
                     }
                     if (Image1High != null)
                     {
-                        pixel1 = Image1High.GetPixel(FliImageType.HIGH, j + fliProCameraManager.DisplayCamera.PreDummyPixelNum, i + Image1High.FrameMetaData.PreDummyRows);
-                        pixel2 = Image2High.GetPixel(FliImageType.HIGH, j + fliProCameraManager.DisplayCamera.PreDummyPixelNum, i + Image2High.FrameMetaData.PreDummyRows);
+                        pixel1 = Image1High.GetPixel(FliImageType.HighGain, j + fliProCameraManager.DisplayCamera.PreDummyPixelNum, i + Image1High.FrameMetaData.PreDummyRows);
+                        pixel2 = Image2High.GetPixel(FliImageType.HighGain, j + fliProCameraManager.DisplayCamera.PreDummyPixelNum, i + Image2High.FrameMetaData.PreDummyRows);
                         // Ignore pixels beyond ignore value sigma from mean, using slider on UI
                         if (IgnoreDistantPixels)
                         {
@@ -404,7 +404,7 @@ namespace SolbeRio.TestViewModel
             long[] patchSumsLow = new long[regionWidth];
             long[] patchSumsHigh = new long[regionWidth];
             // When Compute returns true, the frame is left unchanged.
-            if (Compute(Image, ref reg, ref dictAveragedPixel, ref stdDevLow, FliImageType.LOW))
+            if (Compute(Image, ref reg, ref dictAveragedPixel, ref stdDevLow, FliImageType.LowGain))
             {
                 return;
             }
@@ -413,7 +413,7 @@ namespace SolbeRio.TestViewModel
             Array.Clear(patchSumsLow, 0, regionWidth);
             if (Image.FrameMetaData.HDRMode)
             {
-                if (Compute(Image, ref reg, ref dictAveragedPixel, ref stdDevHigh, FliImageType.HIGH))
+                if (Compute(Image, ref reg, ref dictAveragedPixel, ref stdDevHigh, FliImageType.HighGain))
                 {
                     return;
                 }
@@ -428,10 +428,10 @@ namespace SolbeRio.TestViewModel
                 {
                     // The index named regionHeight actually counts columns. It restarts at 0 for
                     // every row, so each slot accumulates the sum of one column.
-                    patchSumsLow[regionHeight] += Image.GetPixel(FliImageType.LOW, j + fliProCameraManager.DisplayCamera.PreDummyPixelNum, i + Image.FrameMetaData.PreDummyRows);
+                    patchSumsLow[regionHeight] += Image.GetPixel(FliImageType.LowGain, j + fliProCameraManager.DisplayCamera.PreDummyPixelNum, i + Image.FrameMetaData.PreDummyRows);
                     if (Image.FrameMetaData.HDRMode)
                     {
-                        patchSumsHigh[regionHeight] += Image.GetPixel(FliImageType.HIGH, j + fliProCameraManager.DisplayCamera.PreDummyPixelNum, i + Image.FrameMetaData.PreDummyRows);
+                        patchSumsHigh[regionHeight] += Image.GetPixel(FliImageType.HighGain, j + fliProCameraManager.DisplayCamera.PreDummyPixelNum, i + Image.FrameMetaData.PreDummyRows);
                     }
                     regionHeight++;
                 }
@@ -456,7 +456,7 @@ namespace SolbeRio.TestViewModel
                     {
                         // SetPixel is called without the dummy offsets that GetPixel uses above,
                         // so it writes with raw coordinates.
-                        Image.SetPixel(FliImageType.LOW, j, i, averagedPixelValue);
+                        Image.SetPixel(FliImageType.LowGain, j, i, averagedPixelValue);
                     }
                     numRemovedLow++;
                 }
@@ -467,7 +467,7 @@ namespace SolbeRio.TestViewModel
                     {
                         for (i = reg.UL.Y + 1; i < reg.LR.Y - 1; i++)
                         {
-                            Image.SetPixel(FliImageType.HIGH, j, i, averagedPixelValueHigh);
+                            Image.SetPixel(FliImageType.HighGain, j, i, averagedPixelValueHigh);
                         }
                         numRemovedHigh++;
                     }

@@ -38,7 +38,7 @@ namespace SolbeRio.TestViewModel
         {
             string outpath = string.Empty;
             CSVLibrary.CSVClass csvClass = new CSVLibrary.CSVClass();
-            FliFrame.FliImageType it = FliFrame.FliImageType.VALID_IMAGE;       
+            FliFrame.FliImageType it = FliFrame.FliImageType.LowGain;       
             if (!string.IsNullOrEmpty (CSVFilePath))
             {
                 // The file name comes from the first low gain frame. GetValidFilename then fixes
@@ -297,9 +297,9 @@ namespace SolbeRio.TestViewModel
                                     }
                                     // The high gain pixels are read with the BIAS_FRAME type,
                                     // while the low gain ones use VALID_IMAGE.
-                                    csvClass.PutData(row, COLUMN_INDEX_REGION_temp, BiasImageHigh.GetPixel(FliFrame.FliImageType.BIAS_FRAME, Xaxis + fliProCameraManager.DisplayCamera.PreDummyPixelNum, Yaxis + BiasImageHigh.FrameMetaData.PreDummyRows).ToString());
-                                    csvClass.PutData(row, COLUMN_INDEX_LED_ON_TIME_Temp, Image1High.GetPixel(FliFrame.FliImageType.BIAS_FRAME, Xaxis + fliProCameraManager.DisplayCamera.PreDummyPixelNum, Yaxis + Image1High.FrameMetaData.PreDummyRows).ToString());
-                                    csvClass.PutData(row, COLUMN_INDEX_SIGNAL_ADU_temp, Image2High.GetPixel(FliFrame.FliImageType.BIAS_FRAME, Xaxis + fliProCameraManager.DisplayCamera.PreDummyPixelNum, Yaxis + Image2High.FrameMetaData.PreDummyRows).ToString());
+                                    csvClass.PutData(row, COLUMN_INDEX_REGION_temp, BiasImageHigh.GetPixel(FliFrame.FliImageType.HighGain, Xaxis + fliProCameraManager.DisplayCamera.PreDummyPixelNum, Yaxis + BiasImageHigh.FrameMetaData.PreDummyRows).ToString());
+                                    csvClass.PutData(row, COLUMN_INDEX_LED_ON_TIME_Temp, Image1High.GetPixel(FliFrame.FliImageType.HighGain, Xaxis + fliProCameraManager.DisplayCamera.PreDummyPixelNum, Yaxis + Image1High.FrameMetaData.PreDummyRows).ToString());
+                                    csvClass.PutData(row, COLUMN_INDEX_SIGNAL_ADU_temp, Image2High.GetPixel(FliFrame.FliImageType.HighGain, Xaxis + fliProCameraManager.DisplayCamera.PreDummyPixelNum, Yaxis + Image2High.FrameMetaData.PreDummyRows).ToString());
                                 }
                             }
                         }
@@ -371,7 +371,7 @@ namespace SolbeRio.TestViewModel
                 FliRectangle region = tArea[i].region;
                 // Compute may change the region, for example by clipping it. The adjusted
                 // rectangle is stored back, not the requested one.
-                if (Compute(Image, ref region, ref mean, ref sd, FliFrame.FliImageType.RAW_IMAGE))
+                if (Compute(Image, ref region, ref mean, ref sd, FliFrame.FliImageType.LowGain))
                 {
                     MessageBox.Show("AnalizeFlatness: Compute error.", "Warning", MessageBoxButton.OK, MessageBoxImage.Exclamation, MessageBoxResult.OK, MessageBoxOptions.DefaultDesktopOnly);
                     return false;

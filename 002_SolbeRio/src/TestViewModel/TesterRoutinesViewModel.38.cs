@@ -139,7 +139,7 @@ namespace SolbeRio.TestViewModel
                     // A true return from Compute ends the scan early and returns the running sum
                     // of tile means, not a flatness ratio, so callers cannot tell the two apart by
                     // type.
-                    if (Compute(Image, ref region, ref mean, ref stddev, FliImageType.IMG_COLORED))
+                    if (Compute(Image, ref region, ref mean, ref stddev, FliImageType.LowGain))
                     {
                         return meanTotal;
                     }
@@ -182,7 +182,7 @@ namespace SolbeRio.TestViewModel
                 {
                     testArea.region = new FliRectangle(x, y, x + 16 - 1, y + 16 - 1);
                     FliRectangle region = testArea.region;
-                    if (ComputeSummed(Image1, Image2, ref region, ref mean, ref stddev, FliImageType.IMG_COLORED))
+                    if (ComputeSummed(Image1, Image2, ref region, ref mean, ref stddev, FliImageType.LowGain))
                     {
                         return meanTotal;
                     }
@@ -329,7 +329,7 @@ namespace SolbeRio.TestViewModel
             bool originalManualShutterControlEnabled = fliProCameraManager.ActiveCamera.ManualShutterControlEnabled;
             FliShutterControl originalShutter = fliProCameraManager.ActiveCamera.Shutter;
             fliProCameraManager.ActiveCamera.ManualShutterControlEnabled = true;
-            fliProCameraManager.ActiveCamera.FrameCountType = FliFrameCount.FRAMES_1;
+            fliProCameraManager.ActiveCamera.FrameCountType = FliFrameCount.SINGLE;
             fliProCameraManager.ActiveCamera.FrameType = FliFrameType.NORMAL;
             fliProCameraManager.StatusProgressInitialize(true);
             fliProCameraManager.SetStatusProgress(200);

@@ -87,7 +87,7 @@ namespace SolbeRio.TestViewModel
                 {
                     if (MessageBox.Show("The camera's temperature is quite different from the spec, test anyway?", "Target Temperature not Achieved", MessageBoxButton.YesNo, MessageBoxImage.Exclamation, MessageBoxResult.OK, MessageBoxOptions.DefaultDesktopOnly) == MessageBoxResult.No)
                     {
-                        fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.CLOSED;
+                        fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.CLOSE;
                         fliProCameraManager.PublishStatus("stopped with temperature issue...Done", true);
                         return;
                     }
@@ -177,9 +177,9 @@ namespace SolbeRio.TestViewModel
             firstFrame = fliProCameraManager.ActiveCamera.GetLatestFrame();
             // A gain channel is processed only when the first frame holds pixel data for it. Every
             // later step keeps to these three flags.
-            bool hasCR = (firstFrame.GetPixelArray(FliImageType.CR) != null);
-            bool hasGR = (firstFrame.GetPixelArray(FliImageType.GR) != null);
-            bool hasMR = (firstFrame.GetPixelArray(FliImageType.MR) != null);
+            bool hasCR = (firstFrame.GetPixelArray(FliImageType.HighGain) != null);
+            bool hasGR = (firstFrame.GetPixelArray(FliImageType.LowGain) != null);
+            bool hasMR = (firstFrame.GetPixelArray(FliImageType.Merged) != null);
             ushort[] referenceBuffer = null;
             short[,] crReferencePixels = null, grReferencePixels = null, mrReferencePixels = null;
             double[,] crReference = null, grReference = null, mrReference = null;
@@ -245,7 +245,7 @@ namespace SolbeRio.TestViewModel
                         // taken from the reference minus a dark frame.
                         if ((onTime == startTime) && (collectionMode == CollectionModes.log))
                         {
-                            fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.CLOSED;
+                            fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.CLOSE;
                             fliProCameraManager.ActiveCamera.FrameType = FliFrameType.NORMAL;
                             fliProCameraManager.ActiveCamera.ImageArea = exposureArea;
                             // Two throwaway exposures clear charge left over from earlier frames
@@ -285,21 +285,21 @@ namespace SolbeRio.TestViewModel
                                 FliRectangle area = grOverscanAreas[regionIndex].region;
                                 if (hasGR)
                                 {
-                                    ComputeSummed(firstFrame, secondFrame, ref area, ref mean, ref stdDev, FliImageType.GR);
+                                    ComputeSummed(firstFrame, secondFrame, ref area, ref mean, ref stdDev, FliImageType.LowGain);
                                     grOverscanAreas[regionIndex].region = area;
                                     grOverscanAreas[regionIndex].mean = mean;
                                     grOverscanAreas[regionIndex].stddev = stdDev;
                                 }
                                 if (hasCR)
                                 {
-                                    ComputeSummed(firstFrame, secondFrame, ref area, ref mean, ref stdDev, FliImageType.CR);
+                                    ComputeSummed(firstFrame, secondFrame, ref area, ref mean, ref stdDev, FliImageType.HighGain);
                                     crOverscanAreas[regionIndex].region = area;
                                     crOverscanAreas[regionIndex].mean = mean;
                                     crOverscanAreas[regionIndex].stddev = stdDev;
                                 }
                                 if (hasMR)
                                 {
-                                    ComputeSummed(firstFrame, secondFrame, ref area, ref mean, ref stdDev, FliImageType.MR);
+                                    ComputeSummed(firstFrame, secondFrame, ref area, ref mean, ref stdDev, FliImageType.Merged);
                                     mrOverscanAreas[regionIndex].region = area;
                                     mrOverscanAreas[regionIndex].mean = mean;
                                     mrOverscanAreas[regionIndex].stddev = stdDev;
@@ -307,29 +307,29 @@ namespace SolbeRio.TestViewModel
                                 area = grAreas[regionIndex].region;
                                 if (hasGR)
                                 {
-                                    ComputeSummed(firstFrame, secondFrame, ref area, ref mean, ref stdDev, FliImageType.GR);
+                                    ComputeSummed(firstFrame, secondFrame, ref area, ref mean, ref stdDev, FliImageType.LowGain);
                                     grAreas[regionIndex].region = area;
                                     grAreas[regionIndex].mean = mean;
                                     grAreas[regionIndex].stddev = stdDev;
-                                    RemoveBadColumns(firstFrame, grOverscanAreas[regionIndex].region, FliImageType.GR);
+                                    RemoveBadColumns(firstFrame, grOverscanAreas[regionIndex].region, FliImageType.LowGain);
                                     grReadNoise[regionIndex] = grAreas[regionIndex].stddev;
                                 }
                                 if (hasCR)
                                 {
-                                    ComputeSummed(firstFrame, secondFrame, ref area, ref mean, ref stdDev, FliImageType.CR);
+                                    ComputeSummed(firstFrame, secondFrame, ref area, ref mean, ref stdDev, FliImageType.HighGain);
                                     crAreas[regionIndex].region = area;
                                     crAreas[regionIndex].mean = mean;
                                     crAreas[regionIndex].stddev = stdDev;
-                                    RemoveBadColumns(firstFrame, crOverscanAreas[regionIndex].region, FliImageType.CR);
+                                    RemoveBadColumns(firstFrame, crOverscanAreas[regionIndex].region, FliImageType.HighGain);
                                     crReadNoise[regionIndex] = crAreas[regionIndex].stddev;
                                 }
                                 if (hasMR)
                                 {
-                                    ComputeSummed(firstFrame, secondFrame, ref area, ref mean, ref stdDev, FliImageType.MR);
+                                    ComputeSummed(firstFrame, secondFrame, ref area, ref mean, ref stdDev, FliImageType.Merged);
                                     mrAreas[regionIndex].region = area;
                                     mrAreas[regionIndex].mean = mean;
                                     mrAreas[regionIndex].stddev = stdDev;
-                                    RemoveBadColumns(firstFrame, mrOverscanAreas[regionIndex].region, FliImageType.MR);
+                                    RemoveBadColumns(firstFrame, mrOverscanAreas[regionIndex].region, FliImageType.Merged);
                                     mrReadNoise[regionIndex] = mrAreas[regionIndex].stddev;
                                 }
                                 for (int pixelRow = 0; pixelRow < fliProCameraManager.ActiveCamera.ImageAreaWH.H; pixelRow++)
@@ -338,15 +338,15 @@ namespace SolbeRio.TestViewModel
                                     {
                                         if (hasGR)
                                         {
-                                            grDifference[pixelRow, pixelColumn] = (short)(grReference[pixelRow, pixelColumn] - firstFrame.GetPixel(FliImageType.GR, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + firstFrame.FrameMetaData.PreDummyRows));
+                                            grDifference[pixelRow, pixelColumn] = (short)(grReference[pixelRow, pixelColumn] - firstFrame.GetPixel(FliImageType.LowGain, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + firstFrame.FrameMetaData.PreDummyRows));
                                         }
                                         if (hasCR)
                                         {
-                                            crDifference[pixelRow, pixelColumn] = (short)(crReference[pixelRow, pixelColumn] - firstFrame.GetPixel(FliImageType.CR, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + firstFrame.FrameMetaData.PreDummyRows));
+                                            crDifference[pixelRow, pixelColumn] = (short)(crReference[pixelRow, pixelColumn] - firstFrame.GetPixel(FliImageType.HighGain, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + firstFrame.FrameMetaData.PreDummyRows));
                                         }
                                         if (hasMR)
                                         {
-                                            mrDifference[pixelRow, pixelColumn] = (short)(mrReference[pixelRow, pixelColumn] - firstFrame.GetPixel(FliImageType.MR, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + firstFrame.FrameMetaData.PreDummyRows));
+                                            mrDifference[pixelRow, pixelColumn] = (short)(mrReference[pixelRow, pixelColumn] - firstFrame.GetPixel(FliImageType.Merged, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + firstFrame.FrameMetaData.PreDummyRows));
                                         }
                                     }
                                 }
@@ -369,7 +369,7 @@ namespace SolbeRio.TestViewModel
                             }
                         }
                         fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.OPEN;
-                        fliProCameraManager.ActiveCamera.FrameType = FliFrameType.BLINKY;
+                        fliProCameraManager.ActiveCamera.FrameType = FliFrameType.NORMAL;
                         if (fliProCameraManager.ActiveCamera.IsAborted)
                         {
                             break;
@@ -384,7 +384,7 @@ namespace SolbeRio.TestViewModel
                         {
                             break;
                         }
-                        fliProCameraManager.ActiveCamera.FrameType = FliFrameType.BLINKY;
+                        fliProCameraManager.ActiveCamera.FrameType = FliFrameType.NORMAL;
                         Exposure(onTime, false);
                         if (fliProCameraManager.ActiveCamera.IsAborted)
                         {
@@ -418,7 +418,7 @@ namespace SolbeRio.TestViewModel
                         FliRectangle area = grOverscanAreas[regionIndex].region;
                         if (hasGR)
                         {
-                            ComputeSummed(firstFrame, secondFrame, ref area, ref mean, ref stdDev, FliImageType.GR);
+                            ComputeSummed(firstFrame, secondFrame, ref area, ref mean, ref stdDev, FliImageType.LowGain);
                             grOverscanAreas[regionIndex].region = area;
                             grOverscanAreas[regionIndex].mean = mean;
                             grOverscanAreas[regionIndex].stddev = stdDev;
@@ -427,7 +427,7 @@ namespace SolbeRio.TestViewModel
                         }
                         if (hasCR)
                         {
-                            ComputeSummed(firstFrame, secondFrame, ref area, ref mean, ref stdDev, FliImageType.CR);
+                            ComputeSummed(firstFrame, secondFrame, ref area, ref mean, ref stdDev, FliImageType.HighGain);
                             crOverscanAreas[regionIndex].region = area;
                             crOverscanAreas[regionIndex].mean = mean;
                             crOverscanAreas[regionIndex].stddev = stdDev;
@@ -436,7 +436,7 @@ namespace SolbeRio.TestViewModel
                         }
                         if (hasMR)
                         {
-                            ComputeSummed(firstFrame, secondFrame, ref area, ref mean, ref stdDev, FliImageType.MR);
+                            ComputeSummed(firstFrame, secondFrame, ref area, ref mean, ref stdDev, FliImageType.Merged);
                             mrOverscanAreas[regionIndex].region = area;
                             mrOverscanAreas[regionIndex].mean = mean;
                             mrOverscanAreas[regionIndex].stddev = stdDev;
@@ -446,7 +446,7 @@ namespace SolbeRio.TestViewModel
                         area = grAreas[regionIndex].region;
                         if (hasGR)
                         {
-                            ComputeSummed(firstFrame, secondFrame, ref area, ref mean, ref stdDev, FliImageType.GR);
+                            ComputeSummed(firstFrame, secondFrame, ref area, ref mean, ref stdDev, FliImageType.LowGain);
                             grAreas[regionIndex].region = area;
                             grAreas[regionIndex].mean = mean;
                             grAreas[regionIndex].stddev = stdDev;
@@ -456,7 +456,7 @@ namespace SolbeRio.TestViewModel
                         }
                         if (hasCR)
                         {
-                            ComputeSummed(firstFrame, secondFrame, ref area, ref mean, ref stdDev, FliImageType.CR);
+                            ComputeSummed(firstFrame, secondFrame, ref area, ref mean, ref stdDev, FliImageType.HighGain);
                             crAreas[regionIndex].region = area;
                             crAreas[regionIndex].mean = mean;
                             crAreas[regionIndex].stddev = stdDev;
@@ -466,7 +466,7 @@ namespace SolbeRio.TestViewModel
                         }
                         if (hasMR)
                         {
-                            ComputeSummed(firstFrame, secondFrame, ref area, ref mean, ref stdDev, FliImageType.MR);
+                            ComputeSummed(firstFrame, secondFrame, ref area, ref mean, ref stdDev, FliImageType.Merged);
                             mrAreas[regionIndex].region = area;
                             mrAreas[regionIndex].mean = mean;
                             mrAreas[regionIndex].stddev = stdDev;
@@ -484,15 +484,15 @@ namespace SolbeRio.TestViewModel
                         {
                             if (hasGR)
                             {
-                                grDifference[pixelRow, pixelColumn] = (short)(secondFrame.GetPixel(FliImageType.GR, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + secondFrame.FrameMetaData.PreDummyRows) - firstFrame.GetPixel(FliImageType.GR, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + firstFrame.FrameMetaData.PreDummyRows));
+                                grDifference[pixelRow, pixelColumn] = (short)(secondFrame.GetPixel(FliImageType.LowGain, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + secondFrame.FrameMetaData.PreDummyRows) - firstFrame.GetPixel(FliImageType.LowGain, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + firstFrame.FrameMetaData.PreDummyRows));
                             }
                             if (hasCR)
                             {
-                                crDifference[pixelRow, pixelColumn] = (short)(secondFrame.GetPixel(FliImageType.CR, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + secondFrame.FrameMetaData.PreDummyRows) - firstFrame.GetPixel(FliImageType.CR, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + firstFrame.FrameMetaData.PreDummyRows));
+                                crDifference[pixelRow, pixelColumn] = (short)(secondFrame.GetPixel(FliImageType.HighGain, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + secondFrame.FrameMetaData.PreDummyRows) - firstFrame.GetPixel(FliImageType.HighGain, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + firstFrame.FrameMetaData.PreDummyRows));
                             }
                             if (hasMR)
                             {
-                                mrDifference[pixelRow, pixelColumn] = (short)(secondFrame.GetPixel(FliImageType.MR, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + secondFrame.FrameMetaData.PreDummyRows) - firstFrame.GetPixel(FliImageType.MR, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + firstFrame.FrameMetaData.PreDummyRows));
+                                mrDifference[pixelRow, pixelColumn] = (short)(secondFrame.GetPixel(FliImageType.Merged, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + secondFrame.FrameMetaData.PreDummyRows) - firstFrame.GetPixel(FliImageType.Merged, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + firstFrame.FrameMetaData.PreDummyRows));
                             }
                         }
                     }
@@ -554,7 +554,7 @@ namespace SolbeRio.TestViewModel
                             FliRectangle area = grOverscanAreas[regionIndex].region;
                             if (hasGR)
                             {
-                                Compute(thirdFrame, ref area, ref mean, ref stdDev, FliImageType.GR);
+                                Compute(thirdFrame, ref area, ref mean, ref stdDev, FliImageType.LowGain);
                                 grOverscanAreas[regionIndex].region = area;
                                 grOverscanAreas[regionIndex].mean = mean;
                                 grOverscanAreas[regionIndex].stddev = stdDev;
@@ -563,7 +563,7 @@ namespace SolbeRio.TestViewModel
                             }
                             if (hasCR)
                             {
-                                Compute(thirdFrame, ref area, ref mean, ref stdDev, FliImageType.CR);
+                                Compute(thirdFrame, ref area, ref mean, ref stdDev, FliImageType.HighGain);
                                 crOverscanAreas[regionIndex].region = area;
                                 crOverscanAreas[regionIndex].mean = mean;
                                 crOverscanAreas[regionIndex].stddev = stdDev;
@@ -572,7 +572,7 @@ namespace SolbeRio.TestViewModel
                             }
                             if (hasMR)
                             {
-                                Compute(thirdFrame, ref area, ref mean, ref stdDev, FliImageType.MR);
+                                Compute(thirdFrame, ref area, ref mean, ref stdDev, FliImageType.Merged);
                                 mrOverscanAreas[regionIndex].region = area;
                                 mrOverscanAreas[regionIndex].mean = mean;
                                 mrOverscanAreas[regionIndex].stddev = stdDev;
@@ -586,15 +586,15 @@ namespace SolbeRio.TestViewModel
                             {
                                 if (hasGR)
                                 {
-                                    grDifference[pixelRow, pixelColumn] = (short)(thirdFrame.GetPixel(FliImageType.GR, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + thirdFrame.FrameMetaData.PreDummyRows) - secondFrame.GetPixel(FliImageType.GR, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + secondFrame.FrameMetaData.PreDummyRows));
+                                    grDifference[pixelRow, pixelColumn] = (short)(thirdFrame.GetPixel(FliImageType.LowGain, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + thirdFrame.FrameMetaData.PreDummyRows) - secondFrame.GetPixel(FliImageType.LowGain, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + secondFrame.FrameMetaData.PreDummyRows));
                                 }
                                 if (hasCR)
                                 {
-                                    crDifference[pixelRow, pixelColumn] = (short)(thirdFrame.GetPixel(FliImageType.CR, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + thirdFrame.FrameMetaData.PreDummyRows) - secondFrame.GetPixel(FliImageType.CR, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + secondFrame.FrameMetaData.PreDummyRows));
+                                    crDifference[pixelRow, pixelColumn] = (short)(thirdFrame.GetPixel(FliImageType.HighGain, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + thirdFrame.FrameMetaData.PreDummyRows) - secondFrame.GetPixel(FliImageType.HighGain, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + secondFrame.FrameMetaData.PreDummyRows));
                                 }
                                 if (hasMR)
                                 {
-                                    mrDifference[pixelRow, pixelColumn] = (short)(thirdFrame.GetPixel(FliImageType.MR, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + thirdFrame.FrameMetaData.PreDummyRows) - secondFrame.GetPixel(FliImageType.MR, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + secondFrame.FrameMetaData.PreDummyRows));
+                                    mrDifference[pixelRow, pixelColumn] = (short)(thirdFrame.GetPixel(FliImageType.Merged, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + thirdFrame.FrameMetaData.PreDummyRows) - secondFrame.GetPixel(FliImageType.Merged, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + secondFrame.FrameMetaData.PreDummyRows));
                                 }
                             }
                         }
@@ -606,15 +606,15 @@ namespace SolbeRio.TestViewModel
                                 {
                                     // This difference is read without the pre-dummy offsets that
                                     // the other differences use.
-                                    grSecondDifference[pixelRow, pixelColumn] = (short)(secondFrame.GetPixel(FliImageType.GR, pixelColumn, pixelRow) - firstFrame.GetPixel(FliImageType.GR, pixelColumn, pixelRow));
+                                    grSecondDifference[pixelRow, pixelColumn] = (short)(secondFrame.GetPixel(FliImageType.LowGain, pixelColumn, pixelRow) - firstFrame.GetPixel(FliImageType.LowGain, pixelColumn, pixelRow));
                                 }
                                 if (hasCR)
                                 {
-                                    crSecondDifference[pixelRow, pixelColumn] = (short)(secondFrame.GetPixel(FliImageType.CR, pixelColumn, pixelRow) - firstFrame.GetPixel(FliImageType.CR, pixelColumn, pixelRow));
+                                    crSecondDifference[pixelRow, pixelColumn] = (short)(secondFrame.GetPixel(FliImageType.HighGain, pixelColumn, pixelRow) - firstFrame.GetPixel(FliImageType.HighGain, pixelColumn, pixelRow));
                                 }
                                 if (hasMR)
                                 {
-                                    mrSecondDifference[pixelRow, pixelColumn] = (short)(secondFrame.GetPixel(FliImageType.MR, pixelColumn, pixelRow) - firstFrame.GetPixel(FliImageType.MR, pixelColumn, pixelRow));
+                                    mrSecondDifference[pixelRow, pixelColumn] = (short)(secondFrame.GetPixel(FliImageType.Merged, pixelColumn, pixelRow) - firstFrame.GetPixel(FliImageType.Merged, pixelColumn, pixelRow));
                                 }
                             }
                         }
@@ -623,7 +623,7 @@ namespace SolbeRio.TestViewModel
                             FliRectangle area = grAreas[regionIndex].region;
                             if (hasGR)
                             {
-                                Compute(thirdFrame, ref area, ref mean, ref stdDev, FliImageType.GR);
+                                Compute(thirdFrame, ref area, ref mean, ref stdDev, FliImageType.LowGain);
                                 grAreas[regionIndex].region = area;
                                 grAreas[regionIndex].mean = mean;
                                 grAreas[regionIndex].stddev = stdDev;
@@ -652,7 +652,7 @@ namespace SolbeRio.TestViewModel
                             }
                             if (hasCR)
                             {
-                                Compute(thirdFrame, ref area, ref mean, ref stdDev, FliImageType.CR);
+                                Compute(thirdFrame, ref area, ref mean, ref stdDev, FliImageType.HighGain);
                                 crAreas[regionIndex].region = area;
                                 crAreas[regionIndex].mean = mean;
                                 crAreas[regionIndex].stddev = stdDev;
@@ -676,7 +676,7 @@ namespace SolbeRio.TestViewModel
                             }
                             if (hasMR)
                             {
-                                Compute(thirdFrame, ref area, ref mean, ref stdDev, FliImageType.MR);
+                                Compute(thirdFrame, ref area, ref mean, ref stdDev, FliImageType.Merged);
                                 mrAreas[regionIndex].region = area;
                                 mrAreas[regionIndex].mean = mean;
                                 mrAreas[regionIndex].stddev = stdDev;
@@ -877,7 +877,7 @@ namespace SolbeRio.TestViewModel
                 // blinky failure. The data is not used and the shutter is closed.
                 if (pointCount < 10)
                 {
-                    fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.CLOSED;
+                    fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.CLOSE;
                     MessageBox.Show("Something's gone wrong with PTC data collection, there should be lots more data points.", "Warning", MessageBoxButton.OK, MessageBoxImage.Exclamation, MessageBoxResult.OK, MessageBoxOptions.DefaultDesktopOnly);
                     fliProCameraManager.PublishStatus("stopped with data collection issue...Done", true);
                     return;
@@ -984,7 +984,7 @@ namespace SolbeRio.TestViewModel
                     }
                 }
             }
-            fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.CLOSED;
+            fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.CLOSE;
             {
                 int fitStart = 0, fitEnd = 0;
                 double[] fitSlopes = new double[fileRegions.Count];
@@ -1034,7 +1034,7 @@ namespace SolbeRio.TestViewModel
                 {
                 }
                 WriteLogGraphFileData(fileRegions.Count, validPoints, grSignalData, grSdData);
-                WriteFullwellResults(fullwellIndices, grSignalRegion, grSignalData, ledOnTimes, exposureArea, imageArea, grAreas, grOverscanAreas, FliImageType.GR);
+                WriteFullwellResults(fullwellIndices, grSignalRegion, grSignalData, ledOnTimes, exposureArea, imageArea, grAreas, grOverscanAreas, FliImageType.LowGain);
 
                 if (fliProCameraManager.ActiveCamera.IsAborted)
                 {
@@ -1124,7 +1124,7 @@ namespace SolbeRio.TestViewModel
                         {
                         }
                         WriteLogGraphFileData(fileRegions.Count, validPoints, crSignalData, crSdData);
-                        WriteFullwellResults(fullwellIndices, crSignalRegion, crSignalData, ledOnTimes, exposureArea, imageArea, crAreas, crOverscanAreas, FliImageType.CR);
+                        WriteFullwellResults(fullwellIndices, crSignalRegion, crSignalData, ledOnTimes, exposureArea, imageArea, crAreas, crOverscanAreas, FliImageType.HighGain);
                     }
                 }
 
@@ -1215,7 +1215,7 @@ namespace SolbeRio.TestViewModel
                         {
                         }
                         WriteLogGraphFileData(fileRegions.Count, validPoints, mrSignalData, mrSdData);
-                        WriteFullwellResults(fullwellIndices, mrSignalRegion, mrSignalData, ledOnTimes, exposureArea, imageArea, mrAreas, mrOverscanAreas, FliImageType.MR);
+                        WriteFullwellResults(fullwellIndices, mrSignalRegion, mrSignalData, ledOnTimes, exposureArea, imageArea, mrAreas, mrOverscanAreas, FliImageType.Merged);
                     }
 
                 }

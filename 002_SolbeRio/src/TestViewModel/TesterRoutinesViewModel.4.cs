@@ -98,7 +98,7 @@ namespace SolbeRio.TestViewModel
                 int rowStart = csv.AddColumn();
                 bool firstRow = false;
                 int csvRowNumber = csv.AddRow();
-                if (frame.GetPixelArray(FliFrame.FliImageType.Low) != null) {
+                if (frame.GetPixelArray(FliFrame.FliImageType.LowGain) != null) {
                     csv.PutData(csvRowNumber, rowStart, "Low Image");
                     csvRowNumber = csv.AddRow();
                     csvRowNumber = csv.AddRow();
@@ -112,12 +112,12 @@ namespace SolbeRio.TestViewModel
                         csvRowNumber = csv.AddRow();
                         csv.PutData(csvRowNumber, rowStart, y.ToString());
                         for (int x = 0; x < frame.FrameAreaWHTotal.W; x++) {
-                            ushort pixelValue = frame.GetPixel(FliFrame.FliImageType.Low, y, x);
+                            ushort pixelValue = frame.GetPixel(FliFrame.FliImageType.LowGain, y, x);
                             csv.PutData(csvRowNumber, rowStart + x + 1, pixelValue.ToString());
                         }
                     }
                 }
-                if (frame.GetPixelArray(FliFrame.FliImageType.High) != null) {
+                if (frame.GetPixelArray(FliFrame.FliImageType.HighGain) != null) {
                     csvRowNumber = csv.AddRow();
                     csvRowNumber = csv.AddRow();
                     csvRowNumber = csv.AddRow();
@@ -144,7 +144,7 @@ namespace SolbeRio.TestViewModel
                         csvRowNumber = csv.AddRow();
                         csv.PutData(csvRowNumber, rowStart, y.ToString());
                         for (int x = 0; x < frame.FrameAreaWHTotal.W; x++) {
-                            ushort pixelValue = frame.GetPixel(FliFrame.FliImageType.High, y, x);
+                            ushort pixelValue = frame.GetPixel(FliFrame.FliImageType.HighGain, y, x);
                             csv.PutData(csvRowNumber, rowStart + x + 1, pixelValue.ToString());
                         }
                     }
@@ -350,8 +350,8 @@ namespace SolbeRio.TestViewModel
             bool arraySizeIncorrect = false;
             string errorIDs = string.Empty;
             for (int fileCounter = 0; fileCounter < frameList.Count; fileCounter++) {
-                ushort[] pixelArrayHigh = frameList[fileCounter].GetPixelArray(FliFrame.FliImageType.High);
-                ushort[] pixelArrayLow = frameList[fileCounter].GetPixelArray(FliFrame.FliImageType.Low);
+                ushort[] pixelArrayHigh = frameList[fileCounter].GetPixelArray(FliFrame.FliImageType.HighGain);
+                ushort[] pixelArrayLow = frameList[fileCounter].GetPixelArray(FliFrame.FliImageType.LowGain);
                 // Only the low array is checked against the DSNU length. A mismatched frame is
                 // skipped and its CameraID is listed in the message at the end.
                 if (pixelArrayLow.Length != fliProCameraManager.DSNUFrameLow.Length) { arraySizeIncorrect = true; errorIDs += "\n" + frameList[fileCounter].CameraID; }
@@ -612,12 +612,12 @@ namespace SolbeRio.TestViewModel
                 // frame1 is passed twice, so the CSV layout comes from the first frame only.
                 CSVClass csvFile = OpenRatioCSVFile(ref csvFileName, frame1, frame1, ref csvHighChartLine, ref csvLowChartLine);
 
-                ushort[] pixelArrayHigh1 = frame1.GetPixelArray(FliFrame.FliImageType.High);
-                ushort[] pixelArrayLow1 = frame1.GetPixelArray(FliFrame.FliImageType.Low);
+                ushort[] pixelArrayHigh1 = frame1.GetPixelArray(FliFrame.FliImageType.HighGain);
+                ushort[] pixelArrayLow1 = frame1.GetPixelArray(FliFrame.FliImageType.LowGain);
                 ushort[] pixelArrayMerged1 = frame1.GetPixelArray(FliFrame.FliImageType.Merged);
 
-                ushort[] pixelArrayHigh2 = frame2.GetPixelArray(FliFrame.FliImageType.High);
-                ushort[] pixelArrayLow2 = frame2.GetPixelArray(FliFrame.FliImageType.Low);
+                ushort[] pixelArrayHigh2 = frame2.GetPixelArray(FliFrame.FliImageType.HighGain);
+                ushort[] pixelArrayLow2 = frame2.GetPixelArray(FliFrame.FliImageType.LowGain);
                 ushort[] pixelArrayMerged2 = frame2.GetPixelArray(FliFrame.FliImageType.Merged);
 
                 ushort[] pixelArrayFrame1Working = null;

@@ -69,7 +69,7 @@ namespace SolbeRio.TestViewModel
 
           fliProCameraManager.ActiveCamera.HBin = 1;
           fliProCameraManager.ActiveCamera.VBin = 1;
-          fliProCameraManager.ActiveCamera.FrameType = FliFrameType.Frame;
+          fliProCameraManager.ActiveCamera.FrameType = FliFrameType.NORMAL;
           // Binning and area are set before the bias exposure, and the later dark and flats reuse
           // them until the bright flats switch to imageArea.
           fliProCameraManager.ActiveCamera.ImageArea = exposureArea;         // use full exposure window for illumination of the array effect.
@@ -88,7 +88,7 @@ namespace SolbeRio.TestViewModel
           FliFrame frame = fliProCameraManager.ActiveCamera.GetLatestFrame();
           FITSImageProcessing.SaveFitsFile(filename, frame, fileType);
 
-          fliProCameraManager.ActiveCamera.FrameType = FliFrameType.DarkFrame;
+          fliProCameraManager.ActiveCamera.FrameType = FliFrameType.DARK;
 
           if (fliProCameraManager.ActiveCamera.IsAborted)
             return;
@@ -106,7 +106,7 @@ namespace SolbeRio.TestViewModel
 
           // Both F1 and F2 use this frame type and the 2/3-well duration, so they form a matched
           // pair.
-          fliProCameraManager.ActiveCamera.FrameType = FliFrameType.NormalFrame;    // NOTE the second light frame will use normal frame type as well.
+          fliProCameraManager.ActiveCamera.FrameType = FliFrameType.NORMAL;    // NOTE the second light frame will use normal frame type as well.
 
           if (fliProCameraManager.ActiveCamera.IsAborted)
             return;
@@ -176,7 +176,7 @@ namespace SolbeRio.TestViewModel
 
           // flatness in overscan: take a frame that is bias only, and give it to the software that tests some flat regions.
 
-          fliProCameraManager.ActiveCamera.FrameType = FliFrameType.DarkFrame;
+          fliProCameraManager.ActiveCamera.FrameType = FliFrameType.DARK;
           // Reverts to the full exposure window that the flatness exposures used, after the bright
           // flats ran on imageArea.
           fliProCameraManager.ActiveCamera.ImageArea = exposureArea;    // look at the whole overscan area, but only bias current, not CTE.
@@ -216,9 +216,9 @@ namespace SolbeRio.TestViewModel
     private bool SubtractArrays(FliFrame image, double[] HighReferenceArray, double[] LowReferenceArray, double[] MergedReferenceArray)
     {
       int res = 0;
-      ushort[] lc = image.GetPixelArray(FliFrame.FliImageType.LowGainCorrected);
-      ushort[] hc = image.GetPixelArray(FliFrame.FliImageType.HighGainCorrected);
-      ushort[] mc = image.GetPixelArray(FliFrame.FliImageType.MergedCorrected);
+      ushort[] lc = image.GetPixelArray(FliFrame.FliImageType.LowGain);
+      ushort[] hc = image.GetPixelArray(FliFrame.FliImageType.HighGain);
+      ushort[] mc = image.GetPixelArray(FliFrame.FliImageType.Merged);
 
       // Only the low-gain length is checked; the high and merged references are assumed to match
       // it too.

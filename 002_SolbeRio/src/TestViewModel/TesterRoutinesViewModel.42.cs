@@ -203,7 +203,7 @@ namespace SolbeRio.TestViewModel
         /// Read together with _ExposureUnits below: 19 in milliseconds is a 19 ms default exposure.
         /// </summary>
         protected long _ExposureTime = 19;
-        protected FliProCamera.ExposureUnits_Enum _ExposureUnits = FliProCamera.ExposureUnits_Enum.MilliSeconds;
+        protected FliProCamera.ExposureUnits_Enum _ExposureUnits = FliProCamera.ExposureUnits_Enum.units_mSecs;
         private bool _FlashSequencePrimary = true;
         private long _PauseFlashSliderValue = 1;
         protected long _PauseTime = 1;
@@ -212,7 +212,7 @@ namespace SolbeRio.TestViewModel
         /// hours:minutes:seconds.milliseconds, so 1 s becomes "00:00:01.000".
         /// </summary>
         protected string _PauseTimeClock = "00:00:01.000";
-        protected FliProCamera.ExposureUnits_Enum _PauseUnits = FliProCamera.ExposureUnits_Enum.Seconds;
+        protected FliProCamera.ExposureUnits_Enum _PauseUnits = FliProCamera.ExposureUnits_Enum.units_secs;
         private int _PreFlashCount = 1;
         private bool _PreFlashNumberOfTimes = true;
         private int _PreliminaryPreflashCount = 10;
@@ -244,7 +244,7 @@ namespace SolbeRio.TestViewModel
         /// The ghosting duration is read in these units, so the default value of 10 below means 10
         /// ms.
         /// </summary>
-        private FliProCamera.ExposureUnits_Enum _GhostingDurationUnits = FliProCamera.ExposureUnits_Enum.MilliSeconds;
+        private FliProCamera.ExposureUnits_Enum _GhostingDurationUnits = FliProCamera.ExposureUnits_Enum.units_mSecs;
         private long _GhostingDurationValue = 10;
         private int _RangeIncrement = 1;
         private int _RunNumber = 1;
@@ -280,17 +280,17 @@ namespace SolbeRio.TestViewModel
         protected bool _SubtractReferencePixels = true;
         protected string _HighExposureClock = "00:00:00.600";
         private long _HighExposureTimeSliderValue = 1;
-        private FliProCamera.ExposureUnits_Enum _HighExposureUnits = FliProCamera.ExposureUnits_Enum.MilliSeconds;
+        private FliProCamera.ExposureUnits_Enum _HighExposureUnits = FliProCamera.ExposureUnits_Enum.units_mSecs;
         private bool _IncludeImageData = true;
         protected string _LowExposureClock = "00:00:00.600";
         private long _LowExposureTimeSliderValue = 1;
-        private FliProCamera.ExposureUnits_Enum _LowExposureUnits = FliProCamera.ExposureUnits_Enum.MilliSeconds;
+        private FliProCamera.ExposureUnits_Enum _LowExposureUnits = FliProCamera.ExposureUnits_Enum.units_mSecs;
         /// <summary>
         /// Taken from the shared frame queue when the field is initialized, which happens before
         /// the constructor body and before Initialize runs.
         /// </summary>
         private FliFrameQueue FrameQueue = FliFrameQueue.Instance;
-        private FliFrame.FliImageType MainImageType = FliFrame.FliImageType.PROCESSED;
+        private FliFrame.FliImageType MainImageType = FliFrame.FliImageType.LowGain;
         private string HexTextBoxPreviousString = string.Empty;
         private string _ActivePortName = string.Empty;
         /// <summary>
@@ -327,23 +327,23 @@ namespace SolbeRio.TestViewModel
         private long _ExposureTimeSliderValue = 1;
         private int _FlushSaturatedCount = 1;
         private int _FrameCountSliderValue = 10;
-        private FliFrame.FliImageType _ImageType = FliFrame.FliImageType.PROCESSED;
+        private FliFrame.FliImageType _ImageType = FliFrame.FliImageType.LowGain;
         private bool _IgnoreDistantPixels = true;
         private int _IgnoreValue = 5;
         private long _LEDOnTimeHigh = 1;
         private string _LEDOnTimeHighClock = "0:00.000";
         private int _LEDOnTimeHighSliderValue = 1;
-        private FliProCamera.ExposureUnits_Enum _LEDOnTimeHighUnits = FliProCamera.ExposureUnits_Enum.MilliSeconds;
+        private FliProCamera.ExposureUnits_Enum _LEDOnTimeHighUnits = FliProCamera.ExposureUnits_Enum.units_mSecs;
         private long _LEDOnTimeHighValue = 1;
         private long _LEDOnTimeLow = 1;
         private string _LEDOnTimeLowClock = "0:00.000";
         private int _LEDOnTimeLowSliderValue = 1;
-        private FliProCamera.ExposureUnits_Enum _LEDOnTimeLowUnits = FliProCamera.ExposureUnits_Enum.MilliSeconds;
+        private FliProCamera.ExposureUnits_Enum _LEDOnTimeLowUnits = FliProCamera.ExposureUnits_Enum.units_mSecs;
         private long _LEDOnTimeLowValue = 1;
         private long _LEDOnTime = 1;
         private string _LEDOnTimeClock = "0:00.000";
         private int _LEDOnTimeSliderValue = 1;
-        private FliProCamera.ExposureUnits_Enum _LEDOnTimeUnits = FliProCamera.ExposureUnits_Enum.MilliSeconds;
+        private FliProCamera.ExposureUnits_Enum _LEDOnTimeUnits = FliProCamera.ExposureUnits_Enum.units_mSecs;
         private long _LEDOnTimeValue = 1;
         private LEDs_Enum _LEDsEnum = LEDs_Enum.LEDs_Center;
         private int _LEDsValue = 248;
@@ -362,7 +362,7 @@ namespace SolbeRio.TestViewModel
         private int _NumberOfTestFrames = 10;
         private string _PreflashExposureTimeClock = "0:00.000";
         private long _PreflashExposureTimeSliderValue = 1;
-        private FliProCamera.ExposureUnits_Enum _PreflashExposureTimeUnits = FliProCamera.ExposureUnits_Enum.MilliSeconds;
+        private FliProCamera.ExposureUnits_Enum _PreflashExposureTimeUnits = FliProCamera.ExposureUnits_Enum.units_mSecs;
         private int _PreflashExposureTimeValue = 1;
         private string _RegistersBlockText = string.Empty;
         private string _Results = string.Empty;
@@ -408,7 +408,7 @@ namespace SolbeRio.TestViewModel
         protected string _ExposureAClock = "00:00:00.005";
         protected long _ExposureATime = 5;
         private long _ExposureATimeSliderValue = 5;
-        protected FliProCamera.ExposureUnits_Enum _ExposureAUnits = FliProCamera.ExposureUnits_Enum.MilliSeconds;
+        protected FliProCamera.ExposureUnits_Enum _ExposureAUnits = FliProCamera.ExposureUnits_Enum.units_mSecs;
         /// <summary>
         /// Clock text matching the B exposure default: 50 in milliseconds gives "00:00:00.050".
         /// This keeps a tenfold ratio between the A and B defaults.
@@ -416,7 +416,7 @@ namespace SolbeRio.TestViewModel
         protected string _ExposureBClock = "00:00:00.050";
         protected long _ExposureBTime = 50;
         private long _ExposureBTimeSliderValue = 50;
-        protected FliProCamera.ExposureUnits_Enum _ExposureBUnits = FliProCamera.ExposureUnits_Enum.MilliSeconds;
+        protected FliProCamera.ExposureUnits_Enum _ExposureBUnits = FliProCamera.ExposureUnits_Enum.units_mSecs;
         protected string _ImageFileA = string.Empty;
         protected string _ImageFileB = string.Empty;
         private double _AverageRowFilterValue = 1;

@@ -41,11 +41,11 @@ namespace SolbeRio.TestViewModel
           // Each label maps to a camera exposure unit. The order here is the order offered to the
           // user, from smallest to largest.
           TimeUnitList = new List<TimeUnitClass>() {
-                                new TimeUnitClass { ValueString = "usec", ValueEnum=FliProCamera.ExposureUnits_Enum.Usec },
-                                new TimeUnitClass { ValueString = "msec", ValueEnum=FliProCamera.ExposureUnits_Enum.Msec },
-                                new TimeUnitClass { ValueString = "secs", ValueEnum=FliProCamera.ExposureUnits_Enum.Seconds },
-                                new TimeUnitClass { ValueString = "mins", ValueEnum=FliProCamera.ExposureUnits_Enum.Minutes },
-                                new TimeUnitClass { ValueString = "hrs", ValueEnum=FliProCamera.ExposureUnits_Enum.Hours }
+                                new TimeUnitClass { ValueString = "usec", ValueEnum=FliProCamera.ExposureUnits_Enum.units_uSecs },
+                                new TimeUnitClass { ValueString = "msec", ValueEnum=FliProCamera.ExposureUnits_Enum.units_mSecs },
+                                new TimeUnitClass { ValueString = "secs", ValueEnum=FliProCamera.ExposureUnits_Enum.units_secs },
+                                new TimeUnitClass { ValueString = "mins", ValueEnum=FliProCamera.ExposureUnits_Enum.units_mins },
+                                new TimeUnitClass { ValueString = "hrs", ValueEnum=FliProCamera.ExposureUnits_Enum.units_hours }
                                                    };
           
           // The same hex labelling is used as for the device addresses. "Other" has no fixed

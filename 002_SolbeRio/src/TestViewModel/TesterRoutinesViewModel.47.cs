@@ -502,12 +502,12 @@ namespace SolbeRio.TestViewModel
                 }
                 // Even after the selection above, the active camera may be a file source, a
                 // generator or disconnected. All of these are rejected with a message.
-                if (fliProCameraManager.ActiveCamera.Type == CameraType.GENERIC_FILE)
+                if (fliProCameraManager.ActiveCamera.Type == CameraType.FILE)
                 {
                     MessageBox.Show("Tests are not valid for Files. Select a Camera from the drop list.", "Warning", MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.OK, MessageBoxOptions.DefaultDesktopOnly);
                 }
-                else if (fliProCameraManager.ActiveCamera.Type == CameraType.CONTOUR_GENERATOR ||
-                      fliProCameraManager.ActiveCamera.Type == CameraType.NO_CAMERA)
+                else if (fliProCameraManager.ActiveCamera.Type == CameraType.GENERATED ||
+                      fliProCameraManager.ActiveCamera.Type == CameraType.UNKNOWN)
                 {
                     MessageBox.Show("Tests are not valid for Generated Bitmaps. Select a Camera from the drop list.", "Warning", MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.OK, MessageBoxOptions.DefaultDesktopOnly);
                 }

@@ -85,7 +85,7 @@ namespace SolbeRio.TestViewModel
                 col = csvClass.AddColumn();
             }
 
-            if (frame1.GetPixelArray(DrataNo.FliFrame.FliImageType.RawLowGainImage) != null)
+            if (frame1.GetPixelArray(DrataNo.FliFrame.FliImageType.LowGainDummy) != null)
             {
                 row = csvClass.AddRow();
 
@@ -95,7 +95,7 @@ namespace SolbeRio.TestViewModel
                 lowStartRow = SetupGridHeader(csvClass);
             }
 
-            if (frame1.GetPixelArray(DrataNo.FliFrame.FliImageType.RawLowGainImage) != null)
+            if (frame1.GetPixelArray(DrataNo.FliFrame.FliImageType.LowGainDummy) != null)
             {
                 row = csvClass.AddRow();
 
@@ -498,13 +498,13 @@ namespace SolbeRio.TestViewModel
                 {
                     // Region coordinates are absolute sensor positions, so the frame's start
                     // column and row are subtracted to index the image.
-                    pixelValue = (int)newFrame.GetPixel(DrataNo.FliFrame.FliImageType.RawLowGainImage,
+                    pixelValue = (int)newFrame.GetPixel(DrataNo.FliFrame.FliImageType.LowGainDummy,
                         x - newFrame.FrameMetaData.ImageStartColumn, y - newFrame.FrameMetaData.ImageStartRow);
                     csvClass.PutData(row, column, pixelValue.ToString());
 
                     if (highImage != null)
                     {
-                        pixelValue = (int)newFrame.GetPixel(DrataNo.FliFrame.FliImageType.RawHighGainImage,
+                        pixelValue = (int)newFrame.GetPixel(DrataNo.FliFrame.FliImageType.HighGainDummy,
                         x - newFrame.FrameMetaData.ImageStartColumn, y - newFrame.FrameMetaData.ImageStartRow);
                         csvClass.PutData(row2, column, pixelValue.ToString());
                     }
@@ -549,7 +549,7 @@ namespace SolbeRio.TestViewModel
             bool missedFile = false;
             string missedFiles = "The following files were invalid and could not be used:\n";
 
-            fliProCameraManager.ActiveCamera.FrameCountType = (DrataNo.FliPro.FliFrameCount.Single);
+            fliProCameraManager.ActiveCamera.FrameCountType = (DrataNo.FliPro.FliFrameCount.SINGLE);
             fliProCameraManager.StatusProgressInitialize(true);
 
             fliProCameraManager.SetStatusProgress(fileNames.Count());
@@ -610,8 +610,8 @@ namespace SolbeRio.TestViewModel
                         fliProCameraManager.ActiveCamera.MaxImageHeight = tempFrame.FrameMetaData.VerticalPixels;
                     }
 
-                    highTempImage = tempFrame.GetPixelArray(DrataNo.FliFrame.FliImageType.RawHighGainImage);
-                    lowTempImage = tempFrame.GetPixelArray(DrataNo.FliFrame.FliImageType.RawLowGainImage);
+                    highTempImage = tempFrame.GetPixelArray(DrataNo.FliFrame.FliImageType.HighGainDummy);
+                    lowTempImage = tempFrame.GetPixelArray(DrataNo.FliFrame.FliImageType.LowGainDummy);
 
                     if (highTempImage != null)
                     {
@@ -995,7 +995,7 @@ namespace SolbeRio.TestViewModel
             // restarts background frame parsing.
             fliProCameraManager.OnActiveJobCompleteAction(
                 new DrataNo.FliProCameraManager.ActiveJobCompleteEventArgs((!fliProCameraManager.ActiveCamera.IsAborted), null));
-            fliProCameraManager.ActiveCamera.StartBackgroundFrameParsing(DrataNo.FliProCamera.PurgeActionEnum.SolicitedStopSequence);
+            fliProCameraManager.ActiveCamera.StartBackgroundFrameParsing(DrataNo.FliProCamera.PurgeActionEnum.FinalPurge);
             fliProCameraManager.PublishStatus(status, true);
         }
 

@@ -412,7 +412,7 @@ namespace SolbeRio.TestViewModel
             LGcamera.ClearFrameList();
             DrataNo.FliFrame LowGainFrame = ((DrataNo.FliProCameraFromFile)LGcamera).ProcessFileData("", 0, 0);
             LowGainFrame.ParseRawImageData(LGcamera);
-            LGcamera.AddFrame(LowGainFrame, DrataNo.FliProCamera.PurgeActionEnum.ClearQueue);
+            LGcamera.AddFrame(LowGainFrame, DrataNo.FliProCamera.PurgeActionEnum.ForcePurge);
             LGcamera.CurrentFrame = LowGainFrame;
             LGcamera.CurrentFrameIndex = 1;
 
@@ -429,7 +429,7 @@ namespace SolbeRio.TestViewModel
             HGcamera.ClearFrameList();
             DrataNo.FliFrame HighGainFrame = ((DrataNo.FliProCameraFromFile)HGcamera).ProcessFileData("", 0, 0);
             HighGainFrame.ParseRawImageData(HGcamera);
-            HGcamera.AddFrame(HighGainFrame, DrataNo.FliProCamera.PurgeActionEnum.ClearQueue);
+            HGcamera.AddFrame(HighGainFrame, DrataNo.FliProCamera.PurgeActionEnum.ForcePurge);
             HGcamera.CurrentFrame = HighGainFrame;
             HGcamera.CurrentFrameIndex = 1;
 
@@ -465,12 +465,12 @@ namespace SolbeRio.TestViewModel
             
             MergedCamera.DeviceType = LGcamera.DeviceType;
             // The gain table is chosen to match the device type copied from the source camera.
-            if ( ( MergedCamera.DeviceType == DrataNo.FliPro.FPRODEVICETYPE.FPRODEVICETYPE_RAPIDXV2.GetHashCode()) ||
-                 ( MergedCamera.DeviceType == DrataNo.FliPro.FPRODEVICETYPE.FPRODEVICETYPE_RAPIDXV6.GetHashCode()) )
+            if ( ( MergedCamera.DeviceType == DrataNo.FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE400.GetHashCode()) ||
+                 ( MergedCamera.DeviceType == DrataNo.FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE400.GetHashCode()) )
             {
                 MergedCamera.SetDefaultGainTablesKepler0400(true);
             }
-            else if ( MergedCamera.DeviceType == DrataNo.FliPro.FPRODEVICETYPE.FPRODEVICETYPE_KEPLERV4.GetHashCode() )
+            else if ( MergedCamera.DeviceType == DrataNo.FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_KEPLER_KL4040.GetHashCode() )
             {
                 MergedCamera.SetDefaultGainTablesKepler4040(true);
             }
@@ -665,7 +665,7 @@ namespace SolbeRio.TestViewModel
             DrataNo.FliPro.FliFrameCount FrameCount = fliProCameraManager.ActiveCamera.FrameCountType;
             // Forces single-frame capture for the two grabs. The original setting is restored at
             // the end.
-            fliProCameraManager.ActiveCamera.FrameCountType = DrataNo.FliPro.FliFrameCount.One;
+            fliProCameraManager.ActiveCamera.FrameCountType = DrataNo.FliPro.FliFrameCount.SINGLE;
             
             if(this.UseTesterforExposure == true)
             {

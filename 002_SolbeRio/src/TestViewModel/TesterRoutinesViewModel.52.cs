@@ -315,7 +315,7 @@ namespace SolbeRio.TestViewModel {
                 }
 
                 displayFrame.ParseRawImageData(sourceImageCamera, 0);
-                _ = sourceImageCamera.AddFrame(displayFrame, FliProCamera.PurgeActionEnum.LeaveLast);
+                _ = sourceImageCamera.AddFrame(displayFrame, FliProCamera.PurgeActionEnum.WaitPurge);
                 sourceImageCamera.CurrentFrame = displayFrame;
                 sourceImageCamera.CurrentFrameIndex = 1;
             }

@@ -152,8 +152,8 @@ namespace SolbeRio.TestViewModel
                 fliProCameraManager.ActiveCamera.ExposureUnits = ExposureAUnits;
 
                 // Capture state parameters
-                fliProCameraManager.ActiveCamera.FrameCountType = FliPro.FliFrameCount.Continuous_1;
-                fliProCameraManager.ActiveCamera.FrameType = FliPro.FliFrameType.Normal;
+                fliProCameraManager.ActiveCamera.FrameCountType = FliPro.FliFrameCount.CONTINUOUS;
+                fliProCameraManager.ActiveCamera.FrameType = FliPro.FliFrameType.NORMAL;
 
                 expA = GetExposureString(ExposureATime, ExposureAUnits);
 
@@ -203,8 +203,8 @@ namespace SolbeRio.TestViewModel
                     fliProCameraManager.ActiveCamera.ExposureUnits = ExposureBUnits;
 
                     // Capture state parameters
-                    fliProCameraManager.ActiveCamera.FrameCountType = FliPro.FliFrameCount.Continuous_1;
-                    fliProCameraManager.ActiveCamera.FrameType = FliPro.FliFrameType.Normal;
+                    fliProCameraManager.ActiveCamera.FrameCountType = FliPro.FliFrameCount.CONTINUOUS;
+                    fliProCameraManager.ActiveCamera.FrameType = FliPro.FliFrameType.NORMAL;
 
                     expB = GetExposureString(ExposureBTime, ExposureBUnits);
 
@@ -334,8 +334,8 @@ namespace SolbeRio.TestViewModel
             {
                 FliPro.FliRectangle fullArea = new FliPro.FliRectangle(imageA.FrameAreaWHTotal);
 
-                Compute(imageA, ref fullArea, ref lowMean, ref lowStdDev, FliFrame.FliImageType.LowGainCorrected);
-                Compute(imageA, ref fullArea, ref highMean, ref highStdDev, FliFrame.FliImageType.HighGainCorrected);
+                Compute(imageA, ref fullArea, ref lowMean, ref lowStdDev, FliFrame.FliImageType.LowGain);
+                Compute(imageA, ref fullArea, ref highMean, ref highStdDev, FliFrame.FliImageType.HighGain);
             }
 
             // Process all rows in the image CCD
@@ -751,23 +751,23 @@ namespace SolbeRio.TestViewModel
             // Any other unit leaves only the number, with no suffix.
             switch (units)
             {
-                case FliProCamera.ExposureUnits_Enum.uSecs:
+                case FliProCamera.ExposureUnits_Enum.units_uSecs:
                     exposureString += "uSecs";
                     break;
 
-                case FliProCamera.ExposureUnits_Enum.mSecs:
+                case FliProCamera.ExposureUnits_Enum.units_mSecs:
                     exposureString += "mSecs";
                     break;
 
-                case FliProCamera.ExposureUnits_Enum.Secs:
+                case FliProCamera.ExposureUnits_Enum.units_secs:
                     exposureString += "secs";
                     break;
 
-                case FliProCamera.ExposureUnits_Enum.Mins:
+                case FliProCamera.ExposureUnits_Enum.units_mins:
                     exposureString += "mins";
                     break;
 
-                case FliProCamera.ExposureUnits_Enum.Hrs:
+                case FliProCamera.ExposureUnits_Enum.units_hours:
                     exposureString += "hrs";
                     break;
             }
@@ -787,7 +787,7 @@ namespace SolbeRio.TestViewModel
             {
                 // The exposure strings are built into the name so that runs with different
                 // exposures do not overwrite each other's files.
-                Filename = "DarkFrameUniformityStats-Camera_" + fliProCameraManager.ActiveCamera.SerialNumber + "_" + fliProCameraManager.GetNameValue(FliProCameraManager.NameEntryType.CCDSensorType, fliFrameA, "", FliFrame.FliImageType.LowGainCorrected) + "_ExpA-" + expA + ",ExpB-" + expB + "," + fliProCameraManager.ActiveCamera.Model + ",";
+                Filename = "DarkFrameUniformityStats-Camera_" + fliProCameraManager.ActiveCamera.SerialNumber + "_" + fliProCameraManager.GetNameValue(FliProCameraManager.NameEntryType.CameraModel, fliFrameA, "", FliFrame.FliImageType.LowGain) + "_ExpA-" + expA + ",ExpB-" + expB + "," + fliProCameraManager.ActiveCamera.Model + ",";
                 // The final name comes from GetValidFilename, and it is used both for reading and
                 // for the later UpdateCSV call.
                 Filename = GetValidFilename(csvFilePath, Filename, FILE_EXTENSION_CSV);
@@ -816,7 +816,7 @@ namespace SolbeRio.TestViewModel
                     // Camera temperature during capture of the Images
 
                     row = csv.AddRow();
-                    string strTempData = "Temperature A: " + fliProCameraManager.GetNameValue(FliProCameraManager.NameEntryType.CCDSensorType, fliFrameA, "", FliFrame.FliImageType.LowGainCorrected);
+                    string strTempData = "Temperature A: " + fliProCameraManager.GetNameValue(FliProCameraManager.NameEntryType.CameraModel, fliFrameA, "", FliFrame.FliImageType.LowGain);
                     double ambi = 0;
                     double led = 0;
                     double peltier = 0;
@@ -834,7 +834,7 @@ namespace SolbeRio.TestViewModel
                     if (!UseImageAOnlyForDarkFrameUniformity)
                     {
                         row = csv.AddRow();
-                        strTempData = "Temperature B: " + fliProCameraManager.GetNameValue(FliProCameraManager.NameEntryType.CCDSensorType, fliFrameB, "", FliFrame.FliImageType.LowGainCorrected);
+                        strTempData = "Temperature B: " + fliProCameraManager.GetNameValue(FliProCameraManager.NameEntryType.CameraModel, fliFrameB, "", FliFrame.FliImageType.LowGain);
 
                         if (fliProCameraManager.DisplayCamera.DeviceType == FliPro.FPRODEVICETYPE.DevCamerLinear.GetHashCode())
                         {
@@ -861,7 +861,7 @@ namespace SolbeRio.TestViewModel
                     // Camera temperature during capture of the Images
 
                     row = csv.AddRow();
-                    string strTempData = "Temperature A: " + fliProCameraManager.GetNameValue(FliProCameraManager.NameEntryType.CCDSensorType, fliFrameA, "", FliFrame.FliImageType.LowGainCorrected);
+                    string strTempData = "Temperature A: " + fliProCameraManager.GetNameValue(FliProCameraManager.NameEntryType.CameraModel, fliFrameA, "", FliFrame.FliImageType.LowGain);
                     double ambi = 0;
                     double led = 0;
                     double peltier = 0;
@@ -877,7 +877,7 @@ namespace SolbeRio.TestViewModel
                     if (!UseImageAOnlyForDarkFrameUniformity)
                     {
                         row = csv.AddRow();
-                        strTempData = "Temperature B: " + fliProCameraManager.GetNameValue(FliProCameraManager.NameEntryType.CCDSensorType, fliFrameB, "", FliFrame.FliImageType.LowGainCorrected);
+                        strTempData = "Temperature B: " + fliProCameraManager.GetNameValue(FliProCameraManager.NameEntryType.CameraModel, fliFrameB, "", FliFrame.FliImageType.LowGain);
 
                         if (fliProCameraManager.DisplayCamera.DeviceType == FliPro.FPRODEVICETYPE.DevCamerLinear.GetHashCode())
                         {

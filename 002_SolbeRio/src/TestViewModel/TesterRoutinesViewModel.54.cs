@@ -233,8 +233,8 @@ namespace SolbeRio.TestViewModel
             // frame carries both the high and low statistics. The user's settings were saved above
             // and are restored at the end.
             fliProCameraManager.IsCheckedAllImages = true;
-            fliProCameraManager.ActiveCamera.FrameCountType = FliFrameCount.FliFrameCount_1;
-            fliProCameraManager.ActiveCamera.FrameType = FliFrameType.FliFrameType_Merged;
+            fliProCameraManager.ActiveCamera.FrameCountType = FliFrameCount.SINGLE;
+            fliProCameraManager.ActiveCamera.FrameType = FliFrameType.NORMAL;
 
             // First set the FliProCamera to the max possible low and high gains.
 
@@ -328,7 +328,7 @@ namespace SolbeRio.TestViewModel
                     {
                         // Must be single channel
 
-                        if (fliProCameraManager.ActiveCamera.HDRSetting != FPROHDR.FPROHDR_FORCE_OFF)
+                        if (fliProCameraManager.ActiveCamera.HDRSetting != FPROHDR.FPRO_HDR_DISABLED)
                         {
                             // Use high gain.
 
@@ -484,7 +484,7 @@ namespace SolbeRio.TestViewModel
                 // mode 0's first entry is not uniform, the low and uniform value is taken from
                 // slot 1 and the high value from slot 0. Only mode 0 is checked, and that choice
                 // is applied to every mode.
-                if ((fliProCameraManager.ActiveCamera.FactoryConfig.modes != null) && (fliProCameraManager.ActiveCamera.FactoryConfig.modes[0].pBlackLevel != null) && (fliProCameraManager.ActiveCamera.FactoryConfig.modes[0].pBlackLevel[0].eChannel != (ulong)FPROBLACKADJUSTCHAN.FPROBADJUSTCHAN_UNIFORM))
+                if ((fliProCameraManager.ActiveCamera.FactoryConfig.modes != null) && (fliProCameraManager.ActiveCamera.FactoryConfig.modes[0].pBlackLevel != null) && (fliProCameraManager.ActiveCamera.FactoryConfig.modes[0].pBlackLevel[0].eChannel != (ulong)FPROBLACKADJUSTCHAN.FPRO_BLACK_ADJUST_CHAN_LDR))
                 {
                     BlackLevelValueIndex = 1;
                 }
@@ -578,7 +578,7 @@ namespace SolbeRio.TestViewModel
             // another routine.
             routineActive = false;
             fliProCameraManager.OnActiveJobCompleteAction(new DrataNo.FliProCameraManager.ActiveJobCompleteEventArgs(!fliProCameraManager.ActiveCamera.IsAborted, fliFrame));
-            fliProCameraManager.ActiveCamera.StartBackgroundFrameParsing(PurgeActionEnum.PurgeAction_NoQueueWait);
+            fliProCameraManager.ActiveCamera.StartBackgroundFrameParsing(PurgeActionEnum.ForcePurge);
         }
 
         /// <summary>
@@ -649,9 +649,9 @@ namespace SolbeRio.TestViewModel
         /// </summary>
         private void CalculateMedianPixels(List<ushort[]> highImageList, List<ushort[]> lowImageList, List<ushort[]> mergedImageList, FliFrame fliFrame, int fileNameCount)
         {
-            ushort[] highImagePixelArray = fliFrame.GetPixelArray(FliImageType.Image_High);
-            ushort[] lowImagePixelArray = fliFrame.GetPixelArray(FliImageType.Image_Low);
-            ushort[] mergedImagePixelArray = fliFrame.GetPixelArray(FliImageType.Image_Merged);
+            ushort[] highImagePixelArray = fliFrame.GetPixelArray(FliImageType.HighGain);
+            ushort[] lowImagePixelArray = fliFrame.GetPixelArray(FliImageType.LowGain);
+            ushort[] mergedImagePixelArray = fliFrame.GetPixelArray(FliImageType.Merged);
 
             // The list size is taken from the last image type present in the frame, so when
             // several types are present their lists are expected to stay the same length.
@@ -756,9 +756,9 @@ namespace SolbeRio.TestViewModel
 
         private void CalculateNoiseReduction(string fileName, FliFrame fliFrame)
         {
-            ushort[] highImagePixelArray = fliFrame.GetPixelArray(FliImageType.Image_High);
-            ushort[] lowImagePixelArray = fliFrame.GetPixelArray(FliImageType.Image_Low);
-            ushort[] mergedImagePixelArray = fliFrame.GetPixelArray(FliImageType.Image_Merged);
+            ushort[] highImagePixelArray = fliFrame.GetPixelArray(FliImageType.HighGain);
+            ushort[] lowImagePixelArray = fliFrame.GetPixelArray(FliImageType.LowGain);
+            ushort[] mergedImagePixelArray = fliFrame.GetPixelArray(FliImageType.Merged);
 
             // A null audit CSV is passed, so batch noise reduction writes no audit rows.
             ProcessNoiseReduction(null, fliFrame, highImagePixelArray, lowImagePixelArray, mergedImagePixelArray);
@@ -789,9 +789,9 @@ namespace SolbeRio.TestViewModel
 
         private void CalculateRowFilter(string fileName, FliFrame fliFrame)
         {
-            ushort[] highImagePixelArray = fliFrame.GetPixelArray(FliImageType.Image_High);
-            ushort[] lowImagePixelArray = fliFrame.GetPixelArray(FliImageType.Image_Low);
-            ushort[] mergedImagePixelArray = fliFrame.GetPixelArray(FliImageType.Image_Merged);
+            ushort[] highImagePixelArray = fliFrame.GetPixelArray(FliImageType.HighGain);
+            ushort[] lowImagePixelArray = fliFrame.GetPixelArray(FliImageType.LowGain);
+            ushort[] mergedImagePixelArray = fliFrame.GetPixelArray(FliImageType.Merged);
 
             ProcessRowFilter(fliFrame, highImagePixelArray, lowImagePixelArray, mergedImagePixelArray);
 
@@ -818,9 +818,9 @@ namespace SolbeRio.TestViewModel
 
         private void CalculateWeightedPixelFiles(string fileName, FliFrame fliFrame, double[,] weightingArray)
         {
-            ushort[] highImagePixelArray = fliFrame.GetPixelArray(FliImageType.Image_High);
-            ushort[] lowImagePixelArray = fliFrame.GetPixelArray(FliImageType.Image_Low);
-            ushort[] mergedImagePixelArray = fliFrame.GetPixelArray(FliImageType.Image_Merged);
+            ushort[] highImagePixelArray = fliFrame.GetPixelArray(FliImageType.HighGain);
+            ushort[] lowImagePixelArray = fliFrame.GetPixelArray(FliImageType.LowGain);
+            ushort[] mergedImagePixelArray = fliFrame.GetPixelArray(FliImageType.Merged);
 
             ProcessWeightedPixels(fliFrame, highImagePixelArray, lowImagePixelArray, mergedImagePixelArray, weightingArray);
 
@@ -898,9 +898,9 @@ namespace SolbeRio.TestViewModel
 
                 if (fliFrame != null)
                 {
-                    highImagePixelArray = fliFrame.GetPixelArray(FliImageType.Image_High);
-                    lowImagePixelArray = fliFrame.GetPixelArray(FliImageType.Image_Low);
-                    mergedImagePixelArray = fliFrame.GetPixelArray(FliImageType.Image_Merged);
+                    highImagePixelArray = fliFrame.GetPixelArray(FliImageType.HighGain);
+                    lowImagePixelArray = fliFrame.GetPixelArray(FliImageType.LowGain);
+                    mergedImagePixelArray = fliFrame.GetPixelArray(FliImageType.Merged);
 
                     fliProCameraManager.StatusProgressInitialize();
                     fliProCameraManager.SetStatusProgress(1);
@@ -981,7 +981,7 @@ namespace SolbeRio.TestViewModel
 
             routineActive = false;
             fliProCameraManager.OnActiveJobCompleteAction(new DrataNo.FliProCameraManager.ActiveJobCompleteEventArgs(!fliProCameraManager.ActiveCamera.IsAborted));
-            fliProCameraManager.ActiveCamera.StartBackgroundFrameParsing(PurgeActionEnum.PurgeAction_NoQueueWait);
+            fliProCameraManager.ActiveCamera.StartBackgroundFrameParsing(PurgeActionEnum.ForcePurge);
         }
     }
 }

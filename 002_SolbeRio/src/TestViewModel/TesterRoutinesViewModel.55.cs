@@ -114,7 +114,7 @@ namespace SolbeRio.TestViewModel
          }
          // The active camera is switched to single-frame counting before the queue is used for the
          // stacked result.
-         fliProCameraManager.ActiveCamera.FrameCountType = FliPro.FliFrameCount.Single;
+         fliProCameraManager.ActiveCamera.FrameCountType = FliPro.FliFrameCount.SINGLE;
          fliProCameraManager.StatusProgressInitialize(true);
          fliProCameraManager.SetStatusProgress(fileNames.Count());
          foreach (string fileName in fileNames)
@@ -501,7 +501,7 @@ namespace SolbeRio.TestViewModel
                newFrame.IsInUse = false;
                tempFromFileCamera.LastFrameQueued = newFrame;
                newFrame.ParseRawImageData(tempFromFileCamera, 0);
-               tempFromFileCamera.AddFrame(newFrame, DrataNo.FliProCamera.PurgeActionEnum.PurgeNone);
+               tempFromFileCamera.AddFrame(newFrame, DrataNo.FliProCamera.PurgeActionEnum.WaitPurge);
                tempFromFileCamera.CurrentFrame = newFrame;
                tempFromFileCamera.CurrentFrameIndex = 1;
             }

@@ -446,7 +446,7 @@ namespace SolbeRio.TestViewModel
             if (fliProCameraManager.ActiveCamera.ExposureDelayTime > 0)
             {
                 Int64 exposureDelayTimeInUsec = fliProCameraManager.ActiveCamera.GetAbsoluteExposureTime(fliProCameraManager.ActiveCamera.ExposureDelayTime, fliProCameraManager.ActiveCamera.ExposureDelayUnits);
-                downTime = fliProCameraManager.ActiveCamera.ConvertAbsoluteTimeToUnits(exposureDelayTimeInUsec, FliProCamera.ExposureUnits_Enum.Usec);
+                downTime = fliProCameraManager.ActiveCamera.ConvertAbsoluteTimeToUnits(exposureDelayTimeInUsec, FliProCamera.ExposureUnits_Enum.units_uSecs);
             }
 
             // Initialize all arrays for all frame testing.
@@ -496,7 +496,7 @@ namespace SolbeRio.TestViewModel
 
             // Disable Binning squared.
             fliProCameraManager.ActiveCamera.BinningSquared = false;
-            fliProCameraManager.ActiveCamera.FrameType = FliPro.FliFrameType.FliFrameTypeDark;
+            fliProCameraManager.ActiveCamera.FrameType = FliPro.FliFrameType.DARK;
 
             // first dark frames to flush
             for (int loop = 0; loop <= 2; loop++)
@@ -533,7 +533,7 @@ namespace SolbeRio.TestViewModel
                     }
 
                     //dark frame
-                    fliProCameraManager.ActiveCamera.FrameType = FliPro.FliFrameType.FliFrameTypeDark;
+                    fliProCameraManager.ActiveCamera.FrameType = FliPro.FliFrameType.DARK;
 
                     LinearGrab(0, false, downTime);
                     frame = fliProCameraManager.ActiveCamera.GetLatestFrame();
@@ -551,7 +551,7 @@ namespace SolbeRio.TestViewModel
                     // Compute returning true stops the loop and sets noise. That path does not set
                     // IsAborted, so the averaging, fit and report below still run over the whole
                     // range, including entries never filled.
-                    if (Compute(frame, ref region, ref measurement, ref noiseDiff, FliFrame.FliImageType.Region1))
+                    if (Compute(frame, ref region, ref measurement, ref noiseDiff, FliFrame.FliImageType.LowGain))
                     {
                         noise = true;
                         break;
@@ -559,7 +559,7 @@ namespace SolbeRio.TestViewModel
                     bias[loop] = measurement;
 
                     //open frame
-                    fliProCameraManager.ActiveCamera.FrameType = FliPro.FliFrameType.FliFrameTypeNormal;
+                    fliProCameraManager.ActiveCamera.FrameType = FliPro.FliFrameType.NORMAL;
 
                     LinearGrab(LEDOnTime, false, downTime);
                     frame = fliProCameraManager.ActiveCamera.GetLatestFrame();
@@ -569,7 +569,7 @@ namespace SolbeRio.TestViewModel
                         break;
                     }
 
-                    if (Compute(frame, ref region, ref measurement, ref noiseDiff, FliFrame.FliImageType.Region1))
+                    if (Compute(frame, ref region, ref measurement, ref noiseDiff, FliFrame.FliImageType.LowGain))
                     {
                         noise = true;
                         break;
@@ -745,7 +745,7 @@ namespace SolbeRio.TestViewModel
             LEDOnTime = FliProCamera.GetTimeFromUnits(LEDOnTimeValue, LEDOnTimeUnits);
 
             FliPro.FliFrameCount frameCountTypeSave = fliProCameraManager.ActiveCamera.FrameCountType;
-            fliProCameraManager.ActiveCamera.FrameCountType = FliPro.FliFrameCount.Single;
+            fliProCameraManager.ActiveCamera.FrameCountType = FliPro.FliFrameCount.SINGLE;
 
             if (UseTesterforExposure)
             {
@@ -854,7 +854,7 @@ namespace SolbeRio.TestViewModel
                 // the frame type is Normal. LEDs_Other sends the free value LEDsValue, and any
                 // other choice sends the enum's numeric value; GetHashCode of an enum returns its
                 // underlying integer. For example, LEDs_Center sends "L128".
-                string LEDArrayState = (LEDduration > 0) && (fliProCameraManager.ActiveCamera.FrameType == (FliPro.FliFrameType.FliFrameTypeNormal)) ? LEDsEnum == LEDs_Enum.LEDs_Other ? LEDsValue.ToString() : LEDsEnum.GetHashCode().ToString() : "0";
+                string LEDArrayState = (LEDduration > 0) && (fliProCameraManager.ActiveCamera.FrameType == (FliPro.FliFrameType.NORMAL)) ? LEDsEnum == LEDs_Enum.LEDs_Other ? LEDsValue.ToString() : LEDsEnum.GetHashCode().ToString() : "0";
                 // The duration is scaled by BlinkyFrequency before being sent as the "D" pulse
                 // width, so the tester receives a count in its own units rather than the raw time.
                 LEDduration = (Int64)(BlinkyFrequency * LEDduration);

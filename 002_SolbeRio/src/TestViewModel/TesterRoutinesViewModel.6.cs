@@ -686,7 +686,7 @@ namespace SolbeRio.TestViewModel
         {
             // The high gain array is fetched only to decide whether the second block of header
             // rows is written.
-            ushort[] highGainPixels = newFrame.GetPixelArray(FliFrame.FliImageType.HIGH_GAIN);
+            ushort[] highGainPixels = newFrame.GetPixelArray(FliFrame.FliImageType.HighGain);
 
             //headers for file - first column for all is serial number - row 0
             int column = csvClass.AddColumn();
@@ -887,8 +887,8 @@ namespace SolbeRio.TestViewModel
                             invalidFilesList = invalidFilesList + fileName + "\n";
                             continue;
                         }
-                        highImg = newFrame.GetPixelArray(FliFrame.FliImageType.HIGH_GAIN);
-                        lowImg = newFrame.GetPixelArray(FliFrame.FliImageType.LOW_GAIN);
+                        highImg = newFrame.GetPixelArray(FliFrame.FliImageType.HighGain);
+                        lowImg = newFrame.GetPixelArray(FliFrame.FliImageType.LowGain);
                         // Only the high plane length is compared later, so a file whose low plane
                         // differs in length from the first file's can still index past the end
                         // below.

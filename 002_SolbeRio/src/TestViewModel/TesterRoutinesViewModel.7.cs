@@ -43,7 +43,7 @@ namespace SolbeRio.TestViewModel
              }
              else
              {
-                 imageType = FliFrame.FliImageType.Merge;
+                 imageType = FliFrame.FliImageType.Merged;
              }
 
              int topCount = 0;
@@ -533,7 +533,7 @@ namespace SolbeRio.TestViewModel
 
             ushort[] lowGainArray = frame.GetPixelArray(FliFrame.FliImageType.LowGain);
             ushort[] highGainArray = frame.GetPixelArray(FliFrame.FliImageType.HighGain);
-            ushort[] mergeArray = frame.GetPixelArray(FliFrame.FliImageType.Merge);
+            ushort[] mergeArray = frame.GetPixelArray(FliFrame.FliImageType.Merged);
 
             // An image type the frame does not contain leaves its mean at default and its sector
             // arrays null.

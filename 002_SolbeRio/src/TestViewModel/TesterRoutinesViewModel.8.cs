@@ -798,11 +798,11 @@ namespace SolbeRio.TestViewModel
             // A message is shown when the checkbox and the camera trigger mode agree (both
             // external, or both non-external).
             if ((ExternalTriggerDataCapture == true &&
-                    (fliProCameraManager.ActiveCamera.TriggerMode == DrataNo.FliPro.FliTriggerMode.EXTERNAL ||
-                    fliProCameraManager.ActiveCamera.TriggerMode == DrataNo.FliPro.FliTriggerMode.EXTERNAL_UNLIMITED)) ||
+                    (fliProCameraManager.ActiveCamera.TriggerMode == DrataNo.FliPro.FliTriggerMode.EXTERNAL_LOW ||
+                    fliProCameraManager.ActiveCamera.TriggerMode == DrataNo.FliPro.FliTriggerMode.EXTERNAL_CONTROL_LOW)) ||
                     (ExternalTriggerDataCapture == false && 
-                    fliProCameraManager.ActiveCamera.TriggerMode != DrataNo.FliPro.FliTriggerMode.EXTERNAL &&
-                    fliProCameraManager.ActiveCamera.TriggerMode != DrataNo.FliPro.FliTriggerMode.EXTERNAL_UNLIMITED))
+                    fliProCameraManager.ActiveCamera.TriggerMode != DrataNo.FliPro.FliTriggerMode.EXTERNAL_LOW &&
+                    fliProCameraManager.ActiveCamera.TriggerMode != DrataNo.FliPro.FliTriggerMode.EXTERNAL_CONTROL_LOW))
             {
                 MessageBox.Show("The Trigger mode selected does not match the FTM Trigger mode.\nChange the Trigger mode on the Trigger tab or in the test routine\nFTM Diagnostics");
                 routineActive = false;

@@ -266,14 +266,14 @@ namespace SolbeRio.TestViewModel
         {
             FliFrame frame = fliProCameraManager.DisplayCamera.GetCurrentFrame( false );
             ParseP3Results = string.Empty;
-            if ( frame != null && frame.GetPixelArray( FliFrame.FliImageType.PRIMARY_2D_3 ) != null )
+            if ( frame != null && frame.GetPixelArray( FliFrame.FliImageType.LowGain ) != null )
             {
-                int startPixel = frame.GetPixel( FliFrame.FliImageType.PRIMARY_2D_3, 3, 0 );
+                int startPixel = frame.GetPixel( FliFrame.FliImageType.LowGain, 3, 0 );
                 int pixel1 = startPixel;
                 int pixel2 = 0;
                 for ( int row = 1; row < frame.FrameAreaWHTotal.H; row++ )
                 {
-                    pixel2 = frame.GetPixel( FliFrame.FliImageType.PRIMARY_2D_3, 3, row );
+                    pixel2 = frame.GetPixel( FliFrame.FliImageType.LowGain, 3, row );
                     // A break in the +1 sequence closes the current run and starts a new one at
                     // pixel2.
                     if ( pixel1 + 1 != pixel2 )

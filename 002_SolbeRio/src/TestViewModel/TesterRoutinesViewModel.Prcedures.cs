@@ -30,13 +30,13 @@ namespace SolbeRio.TestViewModel
 
             // Count and frame type are reset to Normal first so that settings left over from an
             // earlier procedure do not carry into this run.
-            fliProCameraManager.ActiveCamera.FrameCountType = FliFrameCount.Normal;
-            fliProCameraManager.ActiveCamera.FrameType = FliFrameType.Normal;
+            fliProCameraManager.ActiveCamera.FrameCountType = FliFrameCount.SINGLE;
+            fliProCameraManager.ActiveCamera.FrameType = FliFrameType.NORMAL;
             fliProCameraManager.StatusProgressInitialize(true);
             // Progress runs over one step per captured frame. That is 4 without high dynamic range
             // (two dark and two lit frames at low exposure) and 8 with it (the same four again at
             // high exposure).
-            fliProCameraManager.SetStatusProgress((fliProCameraManager.ActiveCamera.HDRSetting != FPROHDR.fphdr_off) ? 8 : 4);
+            fliProCameraManager.SetStatusProgress((fliProCameraManager.ActiveCamera.HDRSetting != FPROHDR.FPRO_HDR_DISABLED) ? 8 : 4);
             if (UseTesterforExposure)
             {
                 // The "X" command is sent to the tester only when the tester drives exposure, and
@@ -47,13 +47,13 @@ namespace SolbeRio.TestViewModel
             // The array area is set to the full image width and height so that every frame covers
             // the same area.
             fliProCameraManager.ActiveCamera.SetArrayAreaWH(fliProCameraManager.ActiveCamera.ImageAreaWH);
-            fliProCameraManager.ActiveCamera.FrameType = FliFrameType.Dark;
+            fliProCameraManager.ActiveCamera.FrameType = FliFrameType.DARK;
             fliProCameraManager.ActiveCamera.ExposureTime = LowExposureTime;
             fliProCameraManager.ActiveCamera.ExposureUnits = LowExposureUnits;
             long LEDOnTimeInMusec = FliProCamera.GetTimeFromUnits(LEDOnTimeLowValue, LEDOnTimeLowUnits);
             // Dark frames are taken with the shutter under manual control and held closed.
             fliProCameraManager.ActiveCamera.ManualShutterControlEnabled = true;
-            fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.Closed;
+            fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.CLOSE;
             if (UseTesterforExposure)
             {
                 // With the tester driving exposure, a dark frame is requested with zero LED time
@@ -193,7 +193,7 @@ namespace SolbeRio.TestViewModel
 
             // The high-exposure dark pair is captured only when HDR is enabled. With HDR off, the
             // dark frames are taken at low exposure only.
-            if (fliProCameraManager.ActiveCamera.HDRSetting != FPROHDR.fphdr_off)
+            if (fliProCameraManager.ActiveCamera.HDRSetting != FPROHDR.FPRO_HDR_DISABLED)
             {
                 fliProCameraManager.ActiveCamera.ExposureTime = HighExposureTime;
                 fliProCameraManager.ActiveCamera.ExposureUnits = HighExposureUnits;
@@ -315,10 +315,10 @@ namespace SolbeRio.TestViewModel
 
             // From here on the shutter is open. Every early return below closes it again before
             // returning, and the normal path closes it just before evaluation.
-            fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.Open;
-            fliProCameraManager.ActiveCamera.FrameCountType = FliFrameCount.Normal;
+            fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.OPEN;
+            fliProCameraManager.ActiveCamera.FrameCountType = FliFrameCount.SINGLE;
             // The frame type changes from Dark back to Normal for the lit frames.
-            fliProCameraManager.ActiveCamera.FrameType = FliFrameType.Normal;
+            fliProCameraManager.ActiveCamera.FrameType = FliFrameType.NORMAL;
             fliProCameraManager.ActiveCamera.ExposureTime = LowExposureTime;
             fliProCameraManager.ActiveCamera.ExposureUnits = LowExposureUnits;
             // Lit frames start at low exposure again, because the HDR branch above may have left
@@ -376,7 +376,7 @@ namespace SolbeRio.TestViewModel
             if (fliProCameraManager.ActiveCamera.IsAborted)
             {
                 // The shutter is closed before returning on an abort so that it is not left open.
-                fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.Closed;
+                fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.CLOSE;
                 return string.Empty;
             }
 
@@ -387,13 +387,13 @@ namespace SolbeRio.TestViewModel
             fliFrameLightHigh1 = null;
             if (!fliFrameLightLow1.IsValid || fliProCameraManager.ActiveCamera.IsAborted)
             {
-                fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.Closed;
+                fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.CLOSE;
                 return string.Empty;
             }
 
             // With HDR on, the high lit frame is captured right after the matching low one, and
             // the same pattern is used for the second pair.
-            if (fliProCameraManager.ActiveCamera.HDRSetting != FPROHDR.fphdr_off)
+            if (fliProCameraManager.ActiveCamera.HDRSetting != FPROHDR.FPRO_HDR_DISABLED)
             {
                 fliProCameraManager.ActiveCamera.ExposureTime = HighExposureTime;
                 fliProCameraManager.ActiveCamera.ExposureUnits = HighExposureUnits;
@@ -444,7 +444,7 @@ namespace SolbeRio.TestViewModel
                 }
                 if (fliProCameraManager.ActiveCamera.IsAborted)
                 {
-                    fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.Closed;
+                    fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.CLOSE;
                     return string.Empty;
                 }
 
@@ -452,7 +452,7 @@ namespace SolbeRio.TestViewModel
 
                 if (!fliFrameLightHigh1.IsValid || fliProCameraManager.ActiveCamera.IsAborted)
                 {
-                    fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.Closed;
+                    fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.CLOSE;
                     return string.Empty;
                 }
 
@@ -465,7 +465,7 @@ namespace SolbeRio.TestViewModel
 
             if (fliProCameraManager.ActiveCamera.IsAborted)
             {
-                fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.Closed;
+                fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.CLOSE;
                 return string.Empty;
             }
 
@@ -518,7 +518,7 @@ namespace SolbeRio.TestViewModel
             }
             if (fliProCameraManager.ActiveCamera.IsAborted)
             {
-                fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.Closed;
+                fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.CLOSE;
                 return string.Empty;
             }
             fliFrameLightLow2 = fliProCameraManager.ActiveCamera.GetLatestFrame();
@@ -526,11 +526,11 @@ namespace SolbeRio.TestViewModel
             fliFrameLightHigh2 = null;
             if (!fliFrameLightLow2.IsValid || fliProCameraManager.ActiveCamera.IsAborted)
             {
-                fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.Closed;
+                fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.CLOSE;
                 return string.Empty;
             }
 
-            if (fliProCameraManager.ActiveCamera.HDRSetting != FPROHDR.fphdr_off)
+            if (fliProCameraManager.ActiveCamera.HDRSetting != FPROHDR.FPRO_HDR_DISABLED)
             {
                 fliProCameraManager.ActiveCamera.ExposureTime = HighExposureTime;
                 fliProCameraManager.ActiveCamera.ExposureUnits = HighExposureUnits;
@@ -581,7 +581,7 @@ namespace SolbeRio.TestViewModel
                 }
                 if (fliProCameraManager.ActiveCamera.IsAborted)
                 {
-                    fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.Closed;
+                    fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.CLOSE;
                     return string.Empty;
                 }
 
@@ -589,13 +589,13 @@ namespace SolbeRio.TestViewModel
 
                 if (!fliFrameLightHigh2.IsValid || fliProCameraManager.ActiveCamera.IsAborted)
                 {
-                    fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.Closed;
+                    fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.CLOSE;
                     return string.Empty;
                 }
             }
             // All captures have succeeded, so the shutter is closed before the frames are handed
             // on for evaluation.
-            fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.Closed;
+            fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.CLOSE;
 
             // Frames are passed in dark-then-light order with the low and high pairs interleaved.
             // Any high frames are null when HDR is off, and fileRegions is forwarded unchanged.
