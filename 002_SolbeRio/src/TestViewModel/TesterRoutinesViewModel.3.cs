@@ -128,7 +128,7 @@ namespace SolbeRio.TestViewModel
                 // any comparison.
                 fliFrame2.ParseRawImageData(camera2);
 
-                camera2.AddFrame(fliFrame2);
+                camera2.AddFrame(fliFrame2, FliProCamera.PurgeActionEnum.WaitPurge);
 
                 camera2.CurrentFrame = fliFrame2;
                 // The frame list was cleared and then given this one frame, so it becomes the
@@ -159,7 +159,7 @@ namespace SolbeRio.TestViewModel
 
             fliFrame1.ParseRawImageData(camera1);
 
-            camera1.AddFrame(fliFrame1);
+            camera1.AddFrame(fliFrame1, FliProCamera.PurgeActionEnum.WaitPurge);
 
             camera1.CurrentFrame = fliFrame1;
             camera1.CurrentFrameIndex = 1;

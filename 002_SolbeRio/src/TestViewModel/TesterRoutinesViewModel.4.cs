@@ -683,7 +683,7 @@ namespace SolbeRio.TestViewModel
                 csvFile.UpdateCSV(csvFileName);
                 // The result file sits next to PRNUFile1, named RatioResults with a unique suffix
                 // from GetValidFilename.
-                string fileNameResults = frame1.Camera.GetValidFilename(Path.GetDirectoryName(PRNUFile1), "RatioResults", ".rcd");
+                string fileNameResults = FliProCamera.GetValidFilename(Path.GetDirectoryName(PRNUFile1), "RatioResults", ".rcd");
                 FliProCameraFromFile fileCamera = (FliProCameraFromFile)fliProCameraManager.CreateFromFileCamera(fileNameResults);
                 fileCamera.ClearFrameList();
                 FliFrame frameResults = frame1.CopyToNewFrame();

@@ -455,7 +455,7 @@ namespace SolbeRio.TestViewModel
             }
 
             // The merged file name is made unique within the folder of the first selected file.
-            string newFileName = LGcamera.GetValidFilename(Path.GetDirectoryName(HighGainFile), MANUALLY_MERGED_FILE_NAME, ".rcd");
+            string newFileName = FliProCamera.GetValidFilename(Path.GetDirectoryName(HighGainFile), MANUALLY_MERGED_FILE_NAME, ".rcd");
             DrataNo.FliProCamera MergedCamera = fliProCameraManager.CreateFromFileCamera(newFileName);
             MergedCamera.ClearFrameList();
 

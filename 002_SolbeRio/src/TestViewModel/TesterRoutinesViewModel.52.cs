@@ -315,7 +315,7 @@ namespace SolbeRio.TestViewModel {
                 }
 
                 displayFrame.ParseRawImageData(sourceImageCamera, 0);
-                _ = sourceImageCamera.AddFrame(displayFrame, FliProCamera.PurgeActionEnum.WaitPurge);
+                sourceImageCamera.AddFrame(displayFrame, FliProCamera.PurgeActionEnum.WaitPurge);
                 sourceImageCamera.CurrentFrame = displayFrame;
                 sourceImageCamera.CurrentFrameIndex = 1;
             }
@@ -551,7 +551,7 @@ namespace SolbeRio.TestViewModel {
 
             // The result file is named in the directory of the first reference file.
             // GetValidFilename is given the base name and extension to build from.
-            var diffFilePath = sourceImageCamera.GetValidFilename(Path.GetDirectoryName(biasFileList[0]), "DifferenceResults", ".rcd");
+            var diffFilePath = FliProCamera.GetValidFilename(Path.GetDirectoryName(biasFileList[0]), "DifferenceResults", ".rcd");
             var outputCamera = fliProCameraManager.CreateFromFileCamera(diffFilePath);
             outputCamera.ClearFrameList();
 
@@ -614,7 +614,7 @@ namespace SolbeRio.TestViewModel {
             outputCamera.LastFrameQueued = outputFrame;
             // The output camera becomes active before the frame is queued, so the queued frame
             // shows as the new difference image.
-            _ = fliProCameraManager.SetActiveCamera(diffFilePath);
+            fliProCameraManager.SetActiveCamera(diffFilePath);
 
             DiagSubroutine = "Final";
             _ = FrameQueue.InsertFrame(outputFrame);

@@ -359,7 +359,7 @@ namespace SolbeRio.TestViewModel
          }
          // The result is named "StackedResults" and placed in the first file's folder, using the
          // first file's extension.
-         stackFileName = fliProCameraManager.ActiveCamera.GetValidFilename(Path.GetDirectoryName(fileNames[0]),
+         stackFileName = FliProCamera.GetValidFilename(Path.GetDirectoryName(fileNames[0]),
                                                                             "StackedResults",
                                                                             Path.GetExtension(fileNames[0]));
          FliProCamera newcamera = fliProCameraManager.CreateFromFileCamera(stackFileName);
