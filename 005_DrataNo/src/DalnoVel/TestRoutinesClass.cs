@@ -37,7 +37,9 @@ namespace DalnoVel
                 // GetType returns null if the type name no longer matches, and the next line would
                 // then throw inside the constructor.
                 TesterRoutinesViewModel = asm.GetType("SolbeRio.TestViewModel.TesterRoutinesViewModel");
-                trvm = Activator.CreateInstance(TesterRoutinesViewModel);
+                // The view model's own singleton, the object the panels reach as
+                // TesterRoutinesViewModel.Instance.
+                trvm = TesterRoutinesViewModel.GetProperty("Instance", BindingFlags.Public | BindingFlags.Static).GetValue(null);
 
                 // Null when the add-on has no public ImageType property; the setter below then
                 // only keeps the local copy.
