@@ -5,7 +5,6 @@ using System.Windows;
 
 using CSVLibrary;
 using DrataNo;
-using DalnoVel;
 using CalteBex.Mvvm;
 
 namespace SolbeRio

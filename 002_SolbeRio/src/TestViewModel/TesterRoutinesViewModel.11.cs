@@ -1,12 +1,7 @@
 using System;
-using System.Windows;
 
-using DalnoVel;
 using DrataNo;
-using CalteBex;
 using CalteBex.Mvvm;
-using System.Collections.Concurrent;
-using ZalneNia;
 
 
 

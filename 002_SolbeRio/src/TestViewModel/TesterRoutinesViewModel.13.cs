@@ -1,19 +1,12 @@
 using System;
 using System.Collections.ObjectModel;
-using DrataNo;
 using CalteBex.Mvvm;
 using SolbeRio.TestView;
 using System.Windows;
 using System.Windows.Input;
 using System.Threading;
-using System.Windows.Forms;
-using Microsoft.Win32;
 using static DrataNo.FliProCamera;
 using System.IO;
-using System.Diagnostics;
-using DalnoVel;
-using System.Reflection;
-using System.Runtime.CompilerServices;
 
 namespace SolbeRio.TestViewModel
 {

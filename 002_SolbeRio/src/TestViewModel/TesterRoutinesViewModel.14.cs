@@ -1,4 +1,3 @@
-using CalteBex;
 using CalteBex.Mvvm;
 using System;
 using System.Collections.Generic;

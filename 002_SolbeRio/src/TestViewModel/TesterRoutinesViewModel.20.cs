@@ -1,13 +1,6 @@
-using CSVLibrary;
-using DrataNo;
 using static DrataNo.FliPro;
-using DalnoVel;
-using FliRectangle = DrataNo.FliPro.FliRectangle;
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Drawing;
-using System.Windows.Forms;
 using CalteBex.Mvvm;
 using static System.Math;
 

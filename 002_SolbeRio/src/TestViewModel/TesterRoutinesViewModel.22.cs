@@ -1,18 +1,9 @@
-using ZalneNia;
 using DrataNo;
 using static DrataNo.FliPro;
-using DalnoVel;
-using CalteBex;
 using CalteBex.Mvvm;
 using System;
 using System.Collections.Generic;
-using System.Drawing.Imaging;
 using System.IO;
-using System.Linq;
-using System.Runtime.InteropServices;
-using System.Timers;
-using System.Windows;
-using System.Windows.Interop;
 
 namespace SolbeRio.TestViewModel
 {

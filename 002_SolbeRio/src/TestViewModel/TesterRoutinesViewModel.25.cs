@@ -1,11 +1,5 @@
 using System;
-using System.Windows;
 using CalteBex.Mvvm;
-using System.Timers;
-using DrataNo;
-using DalnoVel;
-using ZalneNia;
-using static DrataNo.FliProCameraManager;
 
 
 namespace SolbeRio.TestViewModel

@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using CSVLibrary;
 using DrataNo;
 using CalteBex.Mvvm;

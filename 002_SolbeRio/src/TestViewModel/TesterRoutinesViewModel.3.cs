@@ -8,7 +8,6 @@ using System.Windows;
 using CSVLibrary;
 
 using DrataNo;
-using CalteBex;
 using CalteBex.Mvvm;
 
 namespace SolbeRio.TestViewModel

@@ -1,6 +1,5 @@
 using CSVLibrary;
 using DrataNo;
-using CalteBex;
 using CalteBex.Mvvm;
 using System;
 using System.Threading;

@@ -2,13 +2,10 @@ using CalteBex.Mvvm;
 using DrataNo;
 using System;
 using System.Collections.Generic;
-using System.Windows;
 using static DrataNo.FliProCamera;
 using static DrataNo.FliFrame;
 
 using static DrataNo.FliPro;
-using System.Linq;
-using DalnoVel;
 
 namespace SolbeRio.TestViewModel
 {

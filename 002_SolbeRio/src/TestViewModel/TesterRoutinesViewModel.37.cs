@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Windows;
 
 
@@ -15,11 +14,9 @@ using System.Windows;
 
 
 using CalteBex.Mvvm;
-using System.Windows.Threading;
 
 
 
-using ZalneNia;
 using DrataNo;
 using static DrataNo.FliPro;
 

@@ -1,13 +1,10 @@
 using CSVLibrary;
 using DrataNo;
 using static DrataNo.FliPro;
-using CalteBex;
 using CalteBex.Mvvm;
 using System;
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
 using static DrataNo.FliFrame;
-using static CalteBex.Mvvm.ObservableProperties;
 
 namespace SolbeRio.TestViewModel
 {

@@ -1,14 +1,8 @@
 using DrataNo;
 using CalteBex.Mvvm;
 using System;
-using System.Windows.Threading;
-using System.Runtime.CompilerServices;
-using System.IO;
 using System.Collections.Generic;
-using SolbeRio.Properties;
 using System.Windows;
-using System.Drawing.Imaging;
-using CSVLibrary;
 using static DrataNo.FliPro;
 using static DrataNo.FliFrame;
 

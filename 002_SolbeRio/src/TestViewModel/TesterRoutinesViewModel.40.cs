@@ -1,14 +1,9 @@
 using CSVLibrary;
 using DrataNo;
 using static DrataNo.FliPro;
-using DalnoVel;
-using CalteBex;
 using CalteBex.Mvvm;
-using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using System.Windows;
 
 namespace SolbeRio.TestViewModel
 {

@@ -1,22 +1,13 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Documents;
-using System.Windows.Interop;
-using System.Windows.Threading;
-using System.Drawing;
 
 
 using CSVLibrary;
-using CalteBex;
 using CalteBex.Mvvm;
 
-using DalnoVel;
 
 
-using DrataNo;
 using static DrataNo.FliProCameraManager;
 using static DrataNo.FliPro;
 

@@ -1,12 +1,5 @@
-using SolbeRio;
 using DrataNo;
 using CalteBex.Mvvm;
-using System.Drawing.Imaging;
-using System.IO.Ports;
-using System.Net.Sockets;
-using System.Windows;
-using System.Windows.Forms;
-using MessageBox = System.Windows.MessageBox;
 
 namespace SolbeRio.TestViewModel
 {

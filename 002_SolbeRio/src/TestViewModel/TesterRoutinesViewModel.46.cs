@@ -1,11 +1,7 @@
 using DrataNo;
-using CalteBex;
 using CalteBex.Mvvm;
 using ZalneNia;
-using System;
-using System.Windows.Threading;
 using static DrataNo.FliFrame;
-using System.Windows.Forms.Integration;
 
 namespace SolbeRio.TestViewModel
 {

@@ -1,10 +1,8 @@
 using System;
 using System.Windows;
 
-using Microsoft.Win32;
 
 using DrataNo;
-using DalnoVel;
 using System.Linq;
 
 namespace SolbeRio.TestViewModel

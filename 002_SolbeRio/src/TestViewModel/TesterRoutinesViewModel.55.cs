@@ -1,10 +1,7 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.IO;
-using System.Windows.Threading;
-using System.Windows.Controls;
 using System.Threading;
 using DrataNo;
 using CalteBex.Mvvm;

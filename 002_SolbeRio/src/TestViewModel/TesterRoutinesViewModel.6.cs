@@ -3,10 +3,6 @@ using System.Linq;
 using System.Windows;
 using CalteBex.Mvvm;
 using DrataNo;
-using static DrataNo.BaseTypes;
-using DalnoVel;
-using System.IO;
-using System.Windows.Ink;
 using CSVLibrary;
 
 namespace SolbeRio.TestViewModel

@@ -1,15 +1,9 @@
 using DrataNo;
-using static DrataNo.BaseTypes;
-using CalteBex;
 using CalteBex.Mvvm;
-using DalnoVel;
-using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Windows;
-using System.Windows.Controls;
-using ZalneNia;
 
 namespace SolbeRio.TestViewModel
 {

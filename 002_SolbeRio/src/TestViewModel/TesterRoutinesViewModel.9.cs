@@ -1,17 +1,9 @@
 using DrataNo;
-using CalteBex;
 using CalteBex.Mvvm;
-using FTC100;
-using FTC100.Device;
 using FTC100.Device.FPGA;
-using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using System.Threading;
-using System.Timers;
 using System.Windows;
-using Timer = System.Timers.Timer;
 
 namespace SolbeRio.TestViewModel
 {

@@ -1,12 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Windows;
-using System.Windows.Media;
-using Microsoft.Win32;
 
-using Color = System.Windows.Media.Color;
 
 namespace SolbeRio.TestViewModel
 {
