@@ -1,7 +1,6 @@
 using CSVLibrary;
 using DrataNo;
 using CalteBex.Mvvm;
-using SolbeRio.TestView;
 using System;
 using System.Collections.ObjectModel;
 using System.Windows;

@@ -4,7 +4,6 @@ using System.IO;
 using DrataNo;
 using static DrataNo.FliPro;
 using System.Windows;
-using System.Runtime.InteropServices;
 
 namespace SolbeRio.TestViewModel
 {

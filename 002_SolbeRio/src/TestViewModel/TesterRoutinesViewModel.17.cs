@@ -1,17 +1,14 @@
 #pragma warning disable 1591                // Disable warnings for missing XML comments
 
 using DrataNo;
-using DalnoVel;
 using CalteBex.Mvvm;
 using System;
 using System.Collections.Generic;
-using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Windows;
 using CSVLibrary;
-using Drawing = System.Drawing;
 
 namespace SolbeRio.TestViewModel
 {

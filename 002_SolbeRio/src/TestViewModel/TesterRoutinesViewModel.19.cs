@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Threading;
-using System.Windows.Controls;
 using System.Collections.Generic;
 using CSVLibrary;
 using CalteBex.Mvvm;

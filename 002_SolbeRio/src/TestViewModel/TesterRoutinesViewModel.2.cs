@@ -1,14 +1,7 @@
 using System;
-using System.Drawing;
 using System.Windows;
-using System.Windows.Shapes;
-using System.Windows.Controls;
-using System.Threading;
 using CalteBex.Mvvm;
-using CSVLibrary;
-using Microsoft.Win32;
 using DrataNo;
-using DalnoVel;
 
 namespace SolbeRio.TestViewModel
 {

@@ -5,9 +5,6 @@ using System.Windows;
 using System.IO;
 using DrataNo;
 using System.Threading;
-using System.Windows.Controls;
-using Microsoft.Win32;
-using System.Reflection;
 using CalteBex.Mvvm;
 using CSVLibrary;
 

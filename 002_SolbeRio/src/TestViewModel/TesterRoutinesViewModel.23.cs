@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -7,14 +6,11 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 
-using Microsoft.Win32;
 
 using CSVLibrary;
 using DrataNo;
-using ZalneNia;
 
 using CalteBex.Mvvm;
-using DalnoVel;
 
 namespace SolbeRio.TestViewModel
 {

@@ -3,18 +3,10 @@ namespace SolbeRio.TestViewModel
     using CSVLibrary;
     using DrataNo;
     using static DrataNo.FliPro;
-    using DalnoVel;
-    using CalteBex;
     using CalteBex.Mvvm;
-    using ZalneNia;
-    using Microsoft.Win32;
     using System;
     using System.Collections.Generic;
-    using System.Diagnostics;
     using System.Linq;
-    using System.Threading;
-    using System.Windows;
-    using System.Windows.Forms;
 
     /// <summary>
     /// This the primary Model for the Test

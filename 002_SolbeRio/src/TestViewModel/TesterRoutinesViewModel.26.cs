@@ -1,15 +1,11 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Windows;
-using System.Windows.Controls;
 using CSVLibrary;
 using System.Threading;
 
-using ZalneNia;
 
-using DalnoVel;
 
 using CalteBex.Mvvm;
 

@@ -1,11 +1,8 @@
 using System;
 using DrataNo;
 using System.Windows;
-using System.Windows.Threading;
 using System.Threading;
 using CalteBex.Mvvm;
-using DalnoVel;
-using CalteBex;
 using static DrataNo.FliPro;
 using static DrataNo.FliProCamera;
 

@@ -1,10 +1,7 @@
-using SolbeRio.Properties;
 using DrataNo;
-using DalnoVel;
 using CalteBex.Mvvm;
 using System;
 using System.Collections.Generic;
-using System.Drawing;
 using System.Linq;
 using System.Threading;
 using System.Windows;

@@ -2,10 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using CalteBex.Mvvm;
-using CalteBex;
 using System.Windows;
 using System.Threading;
-using System.Windows.Controls;
 using DrataNo;
 using CSVLibrary;
 

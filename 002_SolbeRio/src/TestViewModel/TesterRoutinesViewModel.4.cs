@@ -1,16 +1,9 @@
 using CSVLibrary;
 using DrataNo;
-using DalnoVel;
-using Microsoft.Win32;
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.Drawing;
 using System.IO;
-using System.Runtime.InteropServices;
-using System.Text.RegularExpressions;
-using System.Threading;
 using System.Windows;
 using CalteBex.Mvvm;
 

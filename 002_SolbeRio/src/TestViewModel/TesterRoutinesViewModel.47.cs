@@ -2,23 +2,13 @@
 
 using System;
 using System.Windows;
-using System.Collections.Concurrent;
 using System.Linq;
-using System.IO;
-using System.Drawing;
-using System.Drawing.Imaging;
 using System.Diagnostics;
-using System.Diagnostics.Eventing.Reader;
 using System.Threading;
-using System.Windows.Controls;
-using System.Windows.Threading;
-using System.Security.Policy;
 
 using DrataNo;
 using static DrataNo.FliPro;
 using CalteBex.Mvvm;
-using CalteBex;
-using ZalneNia;
 
 #endregion
 

@@ -5,8 +5,6 @@ using System.Linq;
 using System.Threading;
 using System.Windows;
 using DrataNo;
-using CalteBex;
-using DalnoVel;
 
 namespace SolbeRio.TestViewModel
 {

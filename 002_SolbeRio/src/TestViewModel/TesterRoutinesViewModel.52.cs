@@ -1,7 +1,5 @@
 namespace SolbeRio.TestViewModel {
     using DrataNo;
-    using DalnoVel;
-    using CalteBex;
     using CalteBex.Mvvm;
     using System;
     using System.Collections.Generic;

@@ -2,7 +2,6 @@ using CSVLibrary;
 using DrataNo;
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Windows;

@@ -1,22 +1,13 @@
 using System;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Windows;
-using System.Windows.Threading;
-using Microsoft.Win32;
-using Forms = System.Windows.Forms;
-using CalteBex;
 using DrataNo;
-using DalnoVel;
 using CalteBex.Mvvm;
 using System.Collections.Generic;
 using System.Threading;
 using static DrataNo.FliProCamera;
-using static DrataNo.FliProCameraManager;
 using static DrataNo.FliFrame;
 using static DrataNo.FliPro;
-using System.Windows.Controls;
-using System.Windows.Media.TextFormatting;
 
 namespace SolbeRio.TestViewModel
 {

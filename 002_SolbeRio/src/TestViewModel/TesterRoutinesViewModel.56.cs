@@ -7,14 +7,11 @@ namespace SolbeRio.TestViewModel
     using System.Windows;
     using System.Threading;
     using System.Collections.Generic;
-    using System.Drawing;
     
-    using Microsoft.Win32;
 
     using CSVLibrary;
     using CalteBex.Mvvm;
 
-    using DalnoVel;
     using DrataNo;
 
     /// <summary>

@@ -2,13 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using CalteBex.Mvvm;
-using ZalneNia;
 using DrataNo;
 using System.Threading;
-using Microsoft.Win32;
-using System.Windows.Controls;
 using System.Windows.Forms;
-using CalteBex;
 
 namespace SolbeRio.TestViewModel
 {
