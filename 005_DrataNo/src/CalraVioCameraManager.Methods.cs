@@ -1,19 +1,12 @@
-using FliCL;
-using DrataNo.Converter;
-using DrataNo.ViewModels;
-using FliSdk;
 using Microsoft.Win32;
 using System;
 using System.Collections.ObjectModel;
-using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Runtime.InteropServices;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Threading;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Threading;
 using System.Xml.Serialization;
 
@@ -466,12 +459,12 @@ namespace DrataNo
         /// Does nothing when there is no active camera. The message is logged here and also passed
         /// to the camera.
         /// </summary>
-        public void PublishStatus(string text, bool isAppend)
+        public void PublishStatus(string text, bool updatestatus = false)
         {
             if (ActiveCamera != null)
             {
                 LogEvent("PublishStatus: " + text);
-                ActiveCamera.PublishStatus(text, isAppend);
+                ActiveCamera.PublishStatus(text, updatestatus);
 
             }
         }

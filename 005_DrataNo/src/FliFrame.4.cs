@@ -1,15 +1,5 @@
-using BaseTypes;
-using CSharpFITS;
-using DrataNo;
-using CalteBex;
 using System;
-using System.Drawing;
-using System.Drawing.Imaging;
-using System.Linq;
 using System.Windows;
-using System.Windows.Media;
-using static DrataNo.FliPro;
-using Rectangle = System.Drawing.Rectangle;
 
 namespace DrataNo
 {

@@ -1,8 +1,5 @@
-using FliPro;   // For native library access
 using System;
-using System.Linq;
 using System.Windows;
-using static DrataNo.FliFrame;
 
 namespace DrataNo
 {

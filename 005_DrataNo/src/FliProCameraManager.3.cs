@@ -1,12 +1,7 @@
-using CSharpFITS;
-using CalteBex;
 using CalteBex.Mvvm;
-using CalteBex.Utilities;
 using CalteBex.Usb;
 using System;
-using System.CodeDom;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Drawing.Imaging;
 using System.Threading;
 using System.Windows;
@@ -614,6 +609,9 @@ namespace DrataNo {
         /// </summary>
         public virtual void OnFinishDialogAction(FinishDialogEventArgs e) {
             EventHandler<FinishDialogEventArgs> handler = FinishDialogAction;
+            FinishDialogFilename = e.Filename;
+            FinishDialogMessage = e.Message;
+            FinishDialogTitle = e.Title;
             if (handler != null) {
                 handler(this, e);
             }

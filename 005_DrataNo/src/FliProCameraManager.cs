@@ -1,11 +1,6 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Windows;
-using CalteBex;
-using FliProCCDControl;
-using FliUsbCCDControl;
-using CSharpFITS;
 
 namespace DrataNo
 {
