@@ -3,6 +3,7 @@ using System.Linq;
 using System.Windows;
 using CalteBex.Mvvm;
 using DrataNo;
+using static DrataNo.BaseTypes;
 using CSVLibrary;
 
 namespace SolbeRio.TestViewModel

@@ -1,4 +1,5 @@
 using DrataNo;
+using static DrataNo.BaseTypes;
 using CalteBex.Mvvm;
 using System;
 using System.Collections.Generic;
