@@ -120,17 +120,9 @@ namespace SolbeRio.TestView
         {
             get
             {
-                // Imager and plain camera device types show the single-gain wording; every other
-                // type gets the low-gain-specific text.
-                if ((fliProCameraManager.ActiveCamera.DeviceType == FliPro.FPRODEVICETYPE.FPRODEVICETYPE_IMAGER.GetHashCode()) ||
-                    (fliProCameraManager.ActiveCamera.DeviceType == FliPro.FPRODEVICETYPE.FPRODEVICETYPE_CAMERA.GetHashCode()))
-                {
-                    return TOOL_TIP_BLACK_LEVEL_ADJUST;
-                }
-                else
-                {
-                    return TOOL_TIP_BLACK_LEVEL_ADJUST_LOW;
-                }
+                // The library's device types hold no imager or plain camera type (the check for
+                // them named types the library does not have), so the low-gain text is shown.
+                return TOOL_TIP_BLACK_LEVEL_ADJUST_LOW;
             }
         }
 
@@ -146,15 +138,8 @@ namespace SolbeRio.TestView
         {
             get
             {
-                if ((fliProCameraManager.ActiveCamera.DeviceType == FliPro.FPRODEVICETYPE.FPRODEVICETYPE_IMAGER.GetHashCode()) ||
-                    (fliProCameraManager.ActiveCamera.DeviceType == FliPro.FPRODEVICETYPE.FPRODEVICETYPE_CAMERA.GetHashCode()))
-                {
-                    return TOOL_TIP_BLACK_LEVEL_SUN;
-                }
-                else
-                {
-                    return TOOL_TIP_BLACK_LEVEL_SUN_LOW;
-                }
+                // As BlackLevelAdjustLowToolTip: the low-gain text.
+                return TOOL_TIP_BLACK_LEVEL_SUN_LOW;
             }
         }
 
