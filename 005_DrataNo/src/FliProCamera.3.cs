@@ -324,7 +324,7 @@ namespace DrataNo
         #region Gain tables and merge data
         public GainOffsetPair[,] ManufacturersDefaultGainOffsetPairArray;
         public FPROUNPACKEDIMAGES UnpackedImages;
-        public CSFENG_CFGCAM FactoryConfig { get; set; }
+        public CSFENG_CFGCAM FactoryConfig;
 
         // Pinned reference frames handed to the camera for its hardware merge
         protected GCHandle bufGcAdditiveHigh;

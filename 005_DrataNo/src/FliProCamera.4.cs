@@ -869,9 +869,19 @@ namespace DrataNo
             return 0;
         }
 
-        public virtual long GetExposureTimeLimit(long value, ExposureUnits_Enum unit, bool enforceLowLimits)
+        public virtual long GetExposureTimeLimit(long value, ExposureUnits_Enum unit, bool enforceLowLimits = true)
         {
             return value;
+        }
+
+        /// <summary>
+        /// Limits the exposure time and the exposure delay time, each in its own unit. The units and
+        /// the delay are passed by ref so that the caller writes all three back to the camera.
+        /// </summary>
+        public long GetExposureTimeLimit(long value, ref ExposureUnits_Enum unit, ref long delayTime, ref ExposureUnits_Enum delayUnit, bool enforceLowLimits = true)
+        {
+            delayTime = GetExposureTimeLimit(delayTime, delayUnit, enforceLowLimits);
+            return GetExposureTimeLimit(value, unit, enforceLowLimits);
         }
 
         public virtual int GetRemainingExposureTime()
