@@ -1787,6 +1787,33 @@ namespace DrataNo
             set { SetValue(ref _FactoryChangesMade, value, "FactoryChangesMade"); }
         }
 
+        // The start-up values of FactoryConfig that the factory panels edit
+        public double FactoryTempSetpoint
+        {
+            get { return FactoryConfig.cfgStartup.dblTemperatureSetPoint; }
+            set { FactoryConfig.cfgStartup.dblTemperatureSetPoint = value; }
+        }
+        public uint FactoryCoolerDAC
+        {
+            get { return FactoryConfig.cfgStartup.uiCoolerDAC; }
+            set { FactoryConfig.cfgStartup.uiCoolerDAC = value; }
+        }
+        public uint FactoryFan
+        {
+            get { return FactoryConfig.cfgStartup.uiFanPercent; }
+            set { FactoryConfig.cfgStartup.uiFanPercent = value; }
+        }
+        public bool FactoryFanEnabled
+        {
+            get { return FactoryConfig.cfgStartup.bFanEnabled; }
+            set { FactoryConfig.cfgStartup.bFanEnabled = value; }
+        }
+        public uint FactoryHeater
+        {
+            get { return FactoryConfig.cfgStartup.uiHeaterPercent; }
+            set { FactoryConfig.cfgStartup.uiHeaterPercent = value; }
+        }
+
         public int ProcessedFrameThroughputCount { get; set; }
 
         /// <summary>
