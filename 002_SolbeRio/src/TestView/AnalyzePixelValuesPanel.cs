@@ -1,9 +1,7 @@
 using System;
-using System.Windows.Controls;
 using System.Windows;
 using System.Threading;
 
-using SolbeRio;
 using SolbeRio.TestViewModel;
 
 namespace SolbeRio.TestView

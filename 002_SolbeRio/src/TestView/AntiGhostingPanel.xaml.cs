@@ -1,8 +1,6 @@
 using SolbeRio.TestViewModel;
 using DrataNo;
 using CalteBex.Mvvm;
-using System;
-using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;

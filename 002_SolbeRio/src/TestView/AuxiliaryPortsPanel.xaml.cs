@@ -1,6 +1,5 @@
 using SolbeRio.TestViewModel;
 using CalteBex.Mvvm;
-using System.Windows.Controls;
 
 namespace SolbeRio.TestView
 {

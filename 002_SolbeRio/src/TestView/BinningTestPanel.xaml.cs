@@ -7,7 +7,6 @@ using System.Windows.Input;
 using Xceed.Wpf.Toolkit;
 using DrataNo;
 using SolbeRio.TestViewModel;
-using System.Diagnostics;
 
 namespace SolbeRio.TestView
 {

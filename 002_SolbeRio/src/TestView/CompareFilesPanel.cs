@@ -1,11 +1,9 @@
 using System;
-using System.Windows.Controls;
 using System.Windows;
 using System.Threading;
 using System.Text.RegularExpressions;
 using System.Windows.Input;
 
-using SolbeRio;
 using SolbeRio.TestViewModel;
 
 namespace SolbeRio.TestView

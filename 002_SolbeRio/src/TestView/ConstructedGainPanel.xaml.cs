@@ -2,7 +2,6 @@ namespace SolbeRio.TestView {
     using DrataNo;
     using SolbeRio.TestViewModel;
     using CalteBex.Mvvm;
-    using ZalneNia;
     using System;
     using System.Text.RegularExpressions;
     using System.Threading;

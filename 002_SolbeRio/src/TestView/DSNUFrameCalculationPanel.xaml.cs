@@ -2,12 +2,9 @@ using DrataNo;
 using SolbeRio.TestViewModel;
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Documents;
 using System.Windows.Input;
 
 namespace SolbeRio.TestView

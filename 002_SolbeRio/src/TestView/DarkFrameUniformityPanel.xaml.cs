@@ -3,13 +3,10 @@ using CalteBex.Mvvm;
 using DrataNo;
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Documents;
 using System.Windows.Input;
 
 namespace SolbeRio.TestView

@@ -2,7 +2,6 @@ using CalteBex.Mvvm;
 using System;
 using System.Threading;
 using System.Windows;
-using System.Windows.Controls;
 
 namespace SolbeRio.TestView
 {

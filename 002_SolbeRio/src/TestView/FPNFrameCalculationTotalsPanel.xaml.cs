@@ -5,9 +5,7 @@ using System;
 using System.Threading;
 using System.Windows;
 using static SolbeRio.TestViewModel.TesterRoutinesViewModel;
-using static System.Diagnostics.Debug;
 using ZalneNia;
-using System.Windows.Controls;
 using System.Windows.Input;
 using System.Text.RegularExpressions;
 

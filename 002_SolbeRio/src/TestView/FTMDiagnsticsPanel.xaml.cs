@@ -1,15 +1,12 @@
 using DrataNo;
 using SolbeRio.TestViewModel;
 using System;
-using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using CalteBex.Mvvm;
-using DalnoVel;
 
 namespace SolbeRio.TestView
 {

@@ -1,9 +1,6 @@
 using System;
 using System.Windows;
-using System.Windows.Controls;
 
-using CalteBex.Mvvm;
-using DrataNo;
 
 namespace SolbeRio.TestView
 {

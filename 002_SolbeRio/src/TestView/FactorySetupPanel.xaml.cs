@@ -1,11 +1,9 @@
 namespace SolbeRio.TestView
 {
     using System;
-    using System.CodeDom.Compiler;
     using System.IO;
     using System.Threading;
     using System.Windows;
-    using System.Windows.Controls;
     using System.Windows.Forms;
     using DrataNo;
     using SolbeRio.TestViewModel;

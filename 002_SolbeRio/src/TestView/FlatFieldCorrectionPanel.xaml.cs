@@ -3,7 +3,6 @@ using DrataNo;
 using CalteBex.Mvvm;
 using System;
 using System.IO;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;

@@ -2,12 +2,10 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Timers;
 using System.Text.RegularExpressions;
 using SolbeRio.TestViewModel;
 using DrataNo;
 using CalteBex.Mvvm;
-using DalnoVel;
 
 namespace SolbeRio.TestView
 {

@@ -2,7 +2,6 @@ using SolbeRio.TestViewModel;
 using CalteBex.Mvvm;
 using System;
 using System.Windows;
-using System.Windows.Controls;
 
 namespace SolbeRio.TestView
 {

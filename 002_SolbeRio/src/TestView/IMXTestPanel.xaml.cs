@@ -2,18 +2,11 @@ using SolbeRio.TestViewModel;
 using DrataNo;
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Media.Animation;
-using System.Windows.Threading;
-using System.Threading;
-using ZalneNia;
-using CalteBex;
 using CalteBex.Mvvm;
-using System.ComponentModel;
 
 namespace SolbeRio.TestView
 {

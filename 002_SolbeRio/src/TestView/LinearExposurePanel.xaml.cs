@@ -4,13 +4,10 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Threading;
-using System.Timers;
 using System.Text.RegularExpressions;
-using System.IO;
 using SolbeRio.TestViewModel;
 using DrataNo;
 using CalteBex.Mvvm;
-using DalnoVel;
 
 namespace SolbeRio.TestView
 {

@@ -1,8 +1,6 @@
 using System;
 using System.Threading;
 using System.Windows;
-using System.Windows.Controls;
-using Microsoft.Win32;
 using static SolbeRio.TestViewModel.TesterRoutinesViewModel;
 
 using DrataNo;

@@ -2,10 +2,8 @@ using DrataNo;
 using SolbeRio.TestViewModel;
 using CalteBex.Mvvm;
 using System;
-using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Shapes;
 
 namespace SolbeRio.TestView
 {

@@ -11,7 +11,6 @@ using DrataNo;
 using System.Threading;
 using System.Windows.Threading;
 using CalteBex.Mvvm;
-using CalteBex;
 using static DrataNo.FliProCamera;
 
 namespace SolbeRio.TestView

@@ -1,11 +1,9 @@
 using System;
-using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Text.RegularExpressions;
 
-using CalteBex;
 using CalteBex.Mvvm;
 using DrataNo;
 using SolbeRio.TestViewModel;

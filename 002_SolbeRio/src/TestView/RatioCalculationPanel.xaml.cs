@@ -7,7 +7,6 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Input;
 using static SolbeRio.TestViewModel.TesterRoutinesViewModel;
-using static System.Diagnostics.Debug;
 
 namespace SolbeRio.TestView {
     /// <summary>

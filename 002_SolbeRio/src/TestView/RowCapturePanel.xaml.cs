@@ -4,7 +4,6 @@ namespace SolbeRio.TestView {
     using DrataNo;
     using ZalneNia;
     using System;
-    using System.ComponentModel;
     using System.IO;
     using System.Text.RegularExpressions;
     using System.Threading;

@@ -1,11 +1,7 @@
 using System;
 using System.IO;
-using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows;
-using System.Windows.Controls;
-using Microsoft.Win32;
 using static SolbeRio.TestViewModel.TesterRoutinesViewModel;
 
 using DrataNo;

@@ -1,24 +1,13 @@
 namespace SolbeRio.TestView {
 	using SolbeRio.TestViewModel;
 	using DrataNo;
-	using CalteBex;
 	using CalteBex.Mvvm;
 	using System;
 	using System.Collections.Generic;
 	using System.Threading;
 	using System.Windows;
-	using System.Windows.Annotations;
-	using System.Windows.Automation;
 	using System.Windows.Controls;
-	using System.Windows.Controls.Primitives;
-	using System.Windows.Documents;
-	using System.Windows.Ink;
 	using System.Windows.Input;
-	using System.Windows.Markup;
-	using System.Windows.Media.Animation;
-	using System.Windows.Media.Media3D;
-	using System.Windows.Media.TextFormatting;
-	using System.Windows.Shell;
 	using TestViewModel = SolbeRio.TestViewModel;
 
 	public partial class StackFramesPanel : ObservableUserControl {

@@ -1,6 +1,4 @@
-using System;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Input;
 using DrataNo;
 using SolbeRio.TestViewModel;
