@@ -702,7 +702,24 @@ namespace DrataNo
             FPRO_CAM_DEVICE_TYPE_KEPLER_KL47000 = 0x0F000004,
             FPRO_CAM_DEVICE_TYPE_KEPLER_BSI_KL26000 = 0x0F000005,
             FPRO_CAM_DEVICE_TYPE_KEPLER_KL4040_AF = 0x0F000006,
-            FPRO_CAM_DEVICE_TYPE_KEPLER_KL45000_AF = 0x0F000007
+            FPRO_CAM_DEVICE_TYPE_KEPLER_KL45000_AF = 0x0F000007,
+            // The devices that the tester routines single out by these names; the code holds no
+            // known code for them either, so they too take values in the unused range.
+            FPRO_ML_DEVICE_TYPE = 0x0F000008,
+            FPRO_ML_DEVICE_TYPE1 = 0x0F000009,
+            DevCamerLinear = 0x0F00000A,
+            FPRO_DEV_KITE = 0x0F00000B,
+            FPRO_DEV_LANCEHARQ = 0x0F00000C,
+            FPRODEVICETYPE_USBI = 0x0F00000D,
+            FPRODEVICETYPE_TRIPLEASO = 0x0F00000E,
+            FPRODEVICETYPE_SINGLEASO = 0x0F00000F,
+            FPRODEVICE_MAX10_C0 = 0x0F000010,
+            FPRODEVICE_MAXII_C0 = 0x0F000011,
+            FPRODEVICE_EEV85 = 0x0F000012,
+            FPRODEVICE_EEV85_OL = 0x0F000013,
+            FPRO02_KAF0400STD_RGB = 0x0F000014,
+            DEVICE_TYPE_VALKYRIE = 0x0F000015,
+            FdHamamatsu = 0x0F000016
         }
 
         /// <summary>

@@ -452,7 +452,7 @@ namespace SolbeRio.TestViewModel
                 CameraList = new ObservableCollection<CameraClass>();
                 for (int index = 0; index < fliProCameraManager.AvailableCameras.Count; index++) {
                     if (fliProCameraManager.AvailableCameras[index].IsLegacyCamera || fliProCameraManager.AvailableCameras[index].IsGen2Camera) {
-                        CameraClass newCamera = new CameraClass(fliProCameraManager.AvailableCameras[index].Camera == fliProCameraManager.ActiveCamera, index + 1, fliProCameraManager.AvailableCameras[index].Text, fliProCameraManager.AvailableCameras[index].Camera);
+                        CameraClass newCamera = new CameraClass(fliProCameraManager.AvailableCameras[index].Camera == fliProCameraManager.ActiveCamera, index + 1, fliProCameraManager.AvailableCameras[index].ToString(), fliProCameraManager.AvailableCameras[index].Camera);
                         CameraList.Add(newCamera);
                     }
                 }

@@ -604,7 +604,7 @@ namespace SolbeRio.TestViewModel
                     }
 
                     // setup the image size properties based on the loaded frame
-                    if (fliProCameraManager.ActiveCamera.DeviceType == DrataNo.FliCameraDevice.FdiDevice.FdHamamatsu)
+                    if (fliProCameraManager.ActiveCamera.DeviceType == (int)DrataNo.FliPro.FPRODEVICETYPE.FdHamamatsu)
                     {
                         fliProCameraManager.ActiveCamera.MaxImageWidth = tempFrame.FrameMetaData.HorizontalPixels;
                         fliProCameraManager.ActiveCamera.MaxImageHeight = tempFrame.FrameMetaData.VerticalPixels;
