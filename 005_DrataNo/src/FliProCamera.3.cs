@@ -755,6 +755,15 @@ namespace DrataNo
             }
         }
 
+        /// <summary>
+        /// The other button of the LED pair: true while the LED is not held on.
+        /// </summary>
+        public bool LEDOff
+        {
+            get { return !LEDOn; }
+            set { LEDOn = !value; }
+        }
+
         private uint _LEDOnDuration;
         public uint LEDOnDuration
         {
@@ -1812,6 +1821,104 @@ namespace DrataNo
         {
             get { return FactoryConfig.cfgStartup.uiHeaterPercent; }
             set { FactoryConfig.cfgStartup.uiHeaterPercent = value; }
+        }
+
+        // The mode of FactoryConfig that the factory edits show; the values below are that
+        // mode's entries (the DAC rows at its low-gain index).
+        private int _FactoryMode;
+        public int FactoryMode
+        {
+            get { return _FactoryMode; }
+            set
+            {
+                if (SetValue(ref _FactoryMode, value, "FactoryMode"))
+                {
+                    RefreshFactoryAtoD();
+                    FactoryGainChanged();
+                }
+            }
+        }
+        private ObservableCollection<NameValuePair> _FactorySupportedModes = new ObservableCollection<NameValuePair>();
+        public ObservableCollection<NameValuePair> FactorySupportedModes
+        {
+            get { return _FactorySupportedModes; }
+        }
+        private string _FactoryAddMode;
+        public string FactoryAddMode
+        {
+            get { return _FactoryAddMode; }
+            set { SetValue(ref _FactoryAddMode, value, "FactoryAddMode"); }
+        }
+        public int FactoryLowGainIndex
+        {
+            get { return HasFactoryMode ? FactoryConfig.modes[FactoryMode].iLowGainIndex : 0; }
+        }
+        public int FactoryHighGainIndex
+        {
+            get { return HasFactoryMode ? FactoryConfig.modes[FactoryMode].iHighGainIndex : 0; }
+        }
+        public uint FactoryBlackLevelLow
+        {
+            get { return GetFactoryBlack(true, false); }
+        }
+        public uint FactoryBlackLevelHigh
+        {
+            get { return GetFactoryBlack(true, true); }
+        }
+        public uint FactoryBlackSunLow
+        {
+            get { return GetFactoryBlack(false, false); }
+        }
+        public uint FactoryBlackSunHigh
+        {
+            get { return GetFactoryBlack(false, true); }
+        }
+        public int FactoryDAC1Ch0 { get { return GetFactoryDAC(true, 0); } }
+        public int FactoryDAC1Ch1 { get { return GetFactoryDAC(true, 1); } }
+        public int FactoryDAC1Ch2 { get { return GetFactoryDAC(true, 2); } }
+        public int FactoryDAC1Ch3 { get { return GetFactoryDAC(true, 3); } }
+        public int FactoryDAC2Ch0 { get { return GetFactoryDAC(false, 0); } }
+        public int FactoryDAC2Ch1 { get { return GetFactoryDAC(false, 1); } }
+        public int FactoryDAC2Ch2 { get { return GetFactoryDAC(false, 2); } }
+        public int FactoryDAC2Ch3 { get { return GetFactoryDAC(false, 3); } }
+
+        // The sensor A-to-D registers of the factory mode, as rows the factory panel edits
+        private ObservableCollection<FactoryAtoDValuesClass> _FactoryAtoD1 = new ObservableCollection<FactoryAtoDValuesClass>();
+        public ObservableCollection<FactoryAtoDValuesClass> FactoryAtoD1
+        {
+            get { return _FactoryAtoD1; }
+        }
+        private ObservableCollection<FactoryAtoDValuesClass> _FactoryAtoD2 = new ObservableCollection<FactoryAtoDValuesClass>();
+        public ObservableCollection<FactoryAtoDValuesClass> FactoryAtoD2
+        {
+            get { return _FactoryAtoD2; }
+        }
+
+        // The shutter delays that the factory panel edits and ApplyToRam hands to the camera;
+        // FactoryConfig holds no shutter delay, so they start from the camera's own.
+        private int _FactoryShutterOpenDelay;
+        public int FactoryShutterOpenDelay
+        {
+            get { return _FactoryShutterOpenDelay; }
+            set { SetValue(ref _FactoryShutterOpenDelay, value, "FactoryShutterOpenDelay"); }
+        }
+        private int _FactoryShutterCloseDelay;
+        public int FactoryShutterCloseDelay
+        {
+            get { return _FactoryShutterCloseDelay; }
+            set { SetValue(ref _FactoryShutterCloseDelay, value, "FactoryShutterCloseDelay"); }
+        }
+
+        /// <summary>
+        /// I2C device ids of the two image DACs, as the raw DAC commands address them.
+        /// </summary>
+        public byte DAC1
+        {
+            get { return (byte)DeviceID_Enum.I2C_DEVICE_ID_DAC_1; }
+        }
+        public byte DAC2
+        {
+            get { return (byte)DeviceID_Enum.I2C_DEVICE_ID_DAC_2; }
         }
 
         public int ProcessedFrameThroughputCount { get; set; }

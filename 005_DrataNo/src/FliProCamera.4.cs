@@ -754,6 +754,37 @@ namespace DrataNo
         }
 
         /// <summary>
+        /// Returns to the pool the listed frames that a run left unprocessed, except the current
+        /// frame and frames still being processed.
+        /// </summary>
+        public void DisgardUnprocessedFrames()
+        {
+            bool frameListChanged = false;
+            lock (FrameListLock)
+            {
+                FliFrame current = CurrentFrame;
+                for (int index = FrameList.Count - 1; index >= 0; index--)
+                {
+                    FliFrame frame = FrameList[index];
+                    if (!frame.IsCapturedAndProcessed && !frame.IsProcessing && frame != current)
+                    {
+                        FrameList.RemoveAt(index);
+                        frame.IsQueued = false;
+                        frame.IsInUse = false;
+                        FramePool.Enqueue(frame);
+                        frameListChanged = true;
+                    }
+                }
+                _CurrentFrameIndex = FrameList.IndexOf(current) + 1;
+            }
+            if (frameListChanged)
+            {
+                OnPropertyChanged("CurrentFrameIndex");
+                OnFrameListChanged(new FrameListEventArgs(false));
+            }
+        }
+
+        /// <summary>
         /// Copies the capture settings of another camera onto this one.
         /// </summary>
         public void CopyCameraProperties(FliProCamera source)
@@ -1001,6 +1032,29 @@ namespace DrataNo
             return 0;
         }
 
+        /// <summary>
+        /// Hands the manager's hardware-merge choice to the camera before a grab, with the merge
+        /// frames this camera is set to. False only when a wanted merge could not be set.
+        /// </summary>
+        public bool SetupHardwareMerge()
+        {
+            if (fliProCameraManager == null)
+            {
+                fliProCameraManager = FliProCameraManager.Instance;
+            }
+            int result = SetHardwareMergeEnable(fliProCameraManager.UseHardwareMerge, fliProCameraManager.SaveFilesInTIFFFormat, HardwareMergeLow, HardwareMergeHigh);
+            return result >= 0 || !fliProCameraManager.UseHardwareMerge;
+        }
+
+        /// <summary>
+        /// Stores the ADC gain and offset codes of the FTM board in its non-volatile memory.
+        /// Returns the native status; a camera without an FTM board has nothing to store.
+        /// </summary>
+        public virtual int FTMCommitToNVM(ushort adc1Gain, ushort adc1Offset, ushort adc2Gain, ushort adc2Offset)
+        {
+            return -1;
+        }
+
         public virtual bool SetReferenceFrames(ushort[] additiveHighGainFrame, ushort[] additiveLowGainFrame, ushort[] multiplicativeHighGainFrame, ushort[] multiplicativeLowGainFrame)
         {
             return false;
@@ -1122,17 +1176,161 @@ namespace DrataNo
 
         #region Factory configuration
         /// <summary>
-        /// Reads the factory configuration once, so the Factory* edits start from it.
+        /// Reads the factory configuration once and starts the Factory* edits from it.
         /// </summary>
         public void InitializeFactory()
         {
             if (FactoryConfig.modes == null)
             {
-                CSFENG_CFGCAM config = new CSFENG_CFGCAM();
-                if (IsConnected && Handle >= 0 && NativeMethods.CSFENGCam_GetConfig(Handle, ref config) >= 0)
+                GetFactoryConfig();
+            }
+            PopulateFactoryEdits();
+        }
+
+        /// <summary>
+        /// Reads the factory configuration from the camera into FactoryConfig. Returns the native
+        /// status: negative on failure, when FactoryConfig stays as it was.
+        /// </summary>
+        public int GetFactoryConfig()
+        {
+            CSFENG_CFGCAM config = new CSFENG_CFGCAM();
+            int result = (IsConnected && Handle >= 0) ? NativeMethods.CSFENGCam_GetConfig(Handle, ref config) : -1;
+            if (result >= 0)
+            {
+                FactoryConfig = config;
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// Writes FactoryConfig, with the A-to-D edits, into the camera's factory memory. Returns
+        /// the native status (0 on success); the pending-changes flag clears on success.
+        /// </summary>
+        public int CommitFactoryChanges()
+        {
+            StoreFactoryAtoD();
+            int result = (IsConnected && Handle >= 0 && FactoryConfig.modes != null) ? NativeMethods.CSFENGCam_SetConfig(Handle, ref FactoryConfig) : -1;
+            if (result >= 0)
+            {
+                FactoryChangesMade = false;
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// Hands the cooler DAC value to the camera now, without writing the factory memory.
+        /// </summary>
+        public virtual void SetFactoryCoolerDACApply(uint value)
+        {
+            CoolerDAC = value;
+        }
+
+        /// <summary>
+        /// Tells the views that the values of the factory mode have changed (another mode or gain
+        /// index, DAC values read back, a configuration loaded).
+        /// </summary>
+        public void FactoryGainChanged()
+        {
+            foreach (string name in FactoryValueNames)
+            {
+                OnPropertyChanged(name);
+            }
+        }
+
+        private static readonly string[] FactoryValueNames =
+        {
+            "FactoryLowGainIndex", "FactoryHighGainIndex", "FactoryBlackLevelLow", "FactoryBlackLevelHigh",
+            "FactoryBlackSunLow", "FactoryBlackSunHigh", "FactoryDAC1Ch0", "FactoryDAC1Ch1", "FactoryDAC1Ch2",
+            "FactoryDAC1Ch3", "FactoryDAC2Ch0", "FactoryDAC2Ch1", "FactoryDAC2Ch2", "FactoryDAC2Ch3",
+            "FactoryTempSetpoint", "FactoryCoolerDAC", "FactoryFan", "FactoryFanEnabled", "FactoryHeater"
+        };
+
+        /// <summary>
+        /// Lists the modes of FactoryConfig and starts the factory edits at the camera's mode and
+        /// shutter delays.
+        /// </summary>
+        private void PopulateFactoryEdits()
+        {
+            FactorySupportedModes.Clear();
+            for (int i = 0; FactoryConfig.modes != null && i < FactoryConfig.modes.Length; i++)
+            {
+                FactorySupportedModes.Add(new NameValuePair(FactoryConfig.modes[i].modeInfo.Name, (int)FactoryConfig.modes[i].modeInfo.Index));
+            }
+            // The A-to-D rows shown belong to the configuration that was replaced.
+            factoryAtoD1Registers = null;
+            _FactoryMode = Math.Max(FactoryModeIndex, 0);
+            OnPropertyChanged("FactoryMode");
+            RefreshFactoryAtoD();
+            FactoryGainChanged();
+            FactoryShutterOpenDelay = ShutterOpenDelay;
+            FactoryShutterCloseDelay = ShutterCloseDelay;
+        }
+
+        private bool HasFactoryMode
+        {
+            get { return FactoryConfig.modes != null && FactoryMode >= 0 && FactoryMode < FactoryConfig.modes.Length; }
+        }
+
+        /// <summary>
+        /// The black level or black sun value of the factory mode's low (LDR) or high (HDR)
+        /// channel; 0 when the mode has no entry for that channel.
+        /// </summary>
+        private uint GetFactoryBlack(bool isBlackLevel, bool isHigh)
+        {
+            MFENG_CFGBLACK[] table = !HasFactoryMode ? null : isBlackLevel ? FactoryConfig.modes[FactoryMode].pBlackLevel : FactoryConfig.modes[FactoryMode].pBlackSun;
+            uint channel = (uint)(isHigh ? FPROBLACKADJUSTCHAN.FPRO_BLACK_ADJUST_CHAN_HDR : FPROBLACKADJUSTCHAN.FPRO_BLACK_ADJUST_CHAN_LDR);
+            for (int i = 0; table != null && i < table.Length; i++)
+            {
+                if (table[i].eChannel == channel)
                 {
-                    FactoryConfig = config;
+                    return table[i].uiValue;
                 }
+            }
+            return 0;
+        }
+
+        /// <summary>
+        /// A channel of image DAC 1 or 2 in the factory mode's row for its low-gain index.
+        /// </summary>
+        private int GetFactoryDAC(bool isDAC1, int channel)
+        {
+            int[,] table = !HasFactoryMode ? null : isDAC1 ? FactoryConfig.modes[FactoryMode].dacImage1 : FactoryConfig.modes[FactoryMode].dacImage2;
+            int row = FactoryLowGainIndex;
+            return (table != null && row >= 0 && row < table.GetLength(0)) ? table[row, channel] : 0;
+        }
+
+        // The A-to-D 1 registers that FactoryAtoD1 was filled from, so its edits go back there
+        private MFENG_CFGREG[] factoryAtoD1Registers;
+
+        /// <summary>
+        /// Fills FactoryAtoD1/2 from the factory mode, after keeping the edits of the rows shown.
+        /// </summary>
+        private void RefreshFactoryAtoD()
+        {
+            StoreFactoryAtoD();
+            factoryAtoD1Registers = HasFactoryMode ? FactoryConfig.modes[FactoryMode].pCfgSensorAtoD1 : null;
+            FillFactoryAtoD(FactoryAtoD1, factoryAtoD1Registers);
+            FillFactoryAtoD(FactoryAtoD2, HasFactoryMode ? FactoryConfig.modes[FactoryMode].pCfgSensorAtoD2 : null);
+        }
+
+        private static void FillFactoryAtoD(ObservableCollection<FactoryAtoDValuesClass> rows, MFENG_CFGREG[] registers)
+        {
+            rows.Clear();
+            for (int i = 0; registers != null && i < registers.Length; i++)
+            {
+                rows.Add(new FactoryAtoDValuesClass(registers[i].uiRegister.ToString("X"), registers[i].uiValue));
+            }
+        }
+
+        /// <summary>
+        /// Copies the values edited in FactoryAtoD1 back into the registers it was filled from
+        /// (the A-to-D 2 rows are not editable).
+        /// </summary>
+        protected void StoreFactoryAtoD()
+        {
+            for (int i = 0; factoryAtoD1Registers != null && i < factoryAtoD1Registers.Length && i < FactoryAtoD1.Count; i++)
+            {
+                factoryAtoD1Registers[i].uiValue = FactoryAtoD1[i].Value;
             }
         }
 
@@ -1152,6 +1350,7 @@ namespace DrataNo
                 LowGainIndex = config.modes[Mode].iLowGainIndex;
                 HighGainIndex = config.modes[Mode].iHighGainIndex;
             }
+            PopulateFactoryEdits();
         }
 
         private int FactoryModeIndex

@@ -238,6 +238,24 @@ namespace DrataNo
             return IsDeviceReady ? NativeMethods.FENGFTM_WriteRegister(Handle, uiRegister, uiValue) : -1;
         }
 
+        public override int FTMCommitToNVM(ushort adc1Gain, ushort adc1Offset, ushort adc2Gain, ushort adc2Offset)
+        {
+            FTMGAINS gains = new FTMGAINS();
+            gains.uiADC1Gain = adc1Gain;
+            gains.uiADC1Offset = adc1Offset;
+            gains.uiADC2Gain = adc2Gain;
+            gains.uiADC2Offset = adc2Offset;
+            return IsDeviceReady ? NativeMethods.FENGFTM_CommitToNVM(Handle, ref gains) : -1;
+        }
+
+        public override void SetFactoryCoolerDACApply(uint value)
+        {
+            if (IsDeviceReady && NativeMethods.FENG8051_SetCoolerDAC(Handle, value) >= 0)
+            {
+                CoolerDAC = value;
+            }
+        }
+
         public override void WriteToFlashMemory(uint uiDevice, uint uiRegister, uint uiValue, uint uiMask)
         {
             if (IsDeviceReady)

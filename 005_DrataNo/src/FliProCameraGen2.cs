@@ -227,6 +227,7 @@ namespace DrataNo
         }
 
         public override int SaveFactoryConfigFromFile(string fileName) {
+            StoreFactoryAtoD();
             FliPro.CSFENG_CFGCAM config = this.FactoryConfig;
             StringBuilder temp = new StringBuilder(fileName);
             int ret = -1;

@@ -495,6 +495,13 @@ namespace DrataNo
         [DllImport("libflieng.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, EntryPoint = "FENGFTM_WriteRegister")]
         internal static extern Int32 FENGFTM_WriteRegister(Int32 iHandle, UInt32 uiRegister, UInt16 uiValue);
 
+        /// <summary>
+        /// Stores the FTM board's ADC gains and offsets in its non-volatile memory. Declared from
+        /// its caller (FliProCameraGen2.FTMCommitToNVM) and FTMGAINS; the library is not here.
+        /// </summary>
+        [DllImport("libflieng.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, EntryPoint = "FENGFTM_CommitToNVM")]
+        internal static extern Int32 FENGFTM_CommitToNVM(Int32 iHandle, ref FTMGAINS gains);
+
         [DllImport("libflieng.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, EntryPoint = "FENG_Read8051Register8")]
         internal static extern Int32 FENG_Read8051Register8(Int32 iHandle, UInt32 uiRegister, out UInt32 uiValue);
 
