@@ -1,11 +1,9 @@
 using System;
 using System.ComponentModel;
 using System.Text;
-using System.Windows;
 using CalteBex.Mvvm;
 using System.Runtime.InteropServices;
 using System.Windows.Interop;
-using System.Windows.Controls;
 
 /* Notes 
  *   -- native dll must be in the same directory as this library and the calling .exe

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Windows;
 
-using CalteBex;
 using Microsoft.Office.Interop.Excel;
 
 namespace DrataNo

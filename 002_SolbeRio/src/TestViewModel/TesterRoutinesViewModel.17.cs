@@ -5,7 +5,6 @@ using CalteBex.Mvvm;
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Threading;
 using System.Windows;
 using CSVLibrary;

@@ -6,7 +6,6 @@ namespace SolbeRio.TestViewModel
     using CalteBex.Mvvm;
     using System;
     using System.Collections.Generic;
-    using System.Linq;
 
     /// <summary>
     /// This the primary Model for the Test

@@ -2,7 +2,6 @@ using DrataNo;
 using CalteBex.Mvvm;
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Threading;
 using System.Windows;
 

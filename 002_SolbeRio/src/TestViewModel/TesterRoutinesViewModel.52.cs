@@ -4,7 +4,6 @@ namespace SolbeRio.TestViewModel {
     using System;
     using System.Collections.Generic;
     using System.IO;
-    using System.Linq;
     using System.Windows;
 
     /// <seealso cref="CalteBex.Mvvm.ObservableProperties" />

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using CalteBex.Mvvm;
 using DrataNo;
 using System.Threading;
