@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Windows;
 
-using CalteBex;
 using Microsoft.Office.Interop.Excel;
 
 namespace DrataNo
@@ -227,6 +226,7 @@ namespace DrataNo
         }
 
         public override int SaveFactoryConfigFromFile(string fileName) {
+            StoreFactoryAtoD();
             FliPro.CSFENG_CFGCAM config = this.FactoryConfig;
             StringBuilder temp = new StringBuilder(fileName);
             int ret = -1;

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Documents;
 using System.Windows.Input;
 
 namespace SolbeRio.TestView
@@ -87,11 +86,11 @@ namespace SolbeRio.TestView
         private void Initialize()
         {
             ExposureUnitList = new List<TesterRoutinesViewModel.ExposureUnitClass>
-            { new TesterRoutinesViewModel.ExposureUnitClass{ValueString = "usec", ValueEnum = FliProCamera.ExposureUnits_Enum.E_uSecs},
-                new TesterRoutinesViewModel.ExposureUnitClass{ValueString = "msec", ValueEnum = FliProCamera.ExposureUnits_Enum.E_mSecs},
-                new TesterRoutinesViewModel.ExposureUnitClass{ValueString = "secs", ValueEnum = FliProCamera.ExposureUnits_Enum.E_Secs},
-                new TesterRoutinesViewModel.ExposureUnitClass{ValueString = "mins", ValueEnum = FliProCamera.ExposureUnits_Enum.E_Mins},
-                new TesterRoutinesViewModel.ExposureUnitClass{ValueString = "hrs", ValueEnum = FliProCamera.ExposureUnits_Enum.E_Hrs}
+            { new TesterRoutinesViewModel.ExposureUnitClass{ValueString = "usec", ValueEnum = FliProCamera.ExposureUnits_Enum.units_uSecs},
+                new TesterRoutinesViewModel.ExposureUnitClass{ValueString = "msec", ValueEnum = FliProCamera.ExposureUnits_Enum.units_mSecs},
+                new TesterRoutinesViewModel.ExposureUnitClass{ValueString = "secs", ValueEnum = FliProCamera.ExposureUnits_Enum.units_secs},
+                new TesterRoutinesViewModel.ExposureUnitClass{ValueString = "mins", ValueEnum = FliProCamera.ExposureUnits_Enum.units_mins},
+                new TesterRoutinesViewModel.ExposureUnitClass{ValueString = "hrs", ValueEnum = FliProCamera.ExposureUnits_Enum.units_hours}
             };
         }
 

@@ -2,14 +2,12 @@ namespace SolbeRio.TestView {
     using DrataNo;
     using SolbeRio.TestViewModel;
     using CalteBex.Mvvm;
-    using ZalneNia;
     using System;
     using System.Text.RegularExpressions;
     using System.Threading;
     using System.Windows;
     using System.Windows.Controls;
     using System.Windows.Input;
-    using Xceed.Wpf.Toolkit;
 
     /// <summary>
     /// Interaction logic for ConstructedGainPanel.xaml

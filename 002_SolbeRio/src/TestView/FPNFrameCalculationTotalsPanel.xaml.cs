@@ -5,9 +5,7 @@ using System;
 using System.Threading;
 using System.Windows;
 using static SolbeRio.TestViewModel.TesterRoutinesViewModel;
-using static System.Diagnostics.Debug;
 using ZalneNia;
-using System.Windows.Controls;
 using System.Windows.Input;
 using System.Text.RegularExpressions;
 
@@ -46,12 +44,12 @@ namespace SolbeRio.TestView {
 
             InitializeComponent();
 
-            DataContext = new vm<FPNFrameCalculationTotalsPanel, ControlPanelViewModel, TesterRoutinesViewModel, FliProCamera>(
-                this,
-                cpvm,
-                trvm,
-                fliProCameraManager.ActiveCamera
-            )
+            DataContext = new {
+                This = this,
+                Cpvm = cpvm,
+                Trvm = trvm,
+                Camera = fliProCameraManager.ActiveCamera
+            }
             ;
 
             IsVisibleChanged += NotifyVisibleChangedProc;

@@ -3,11 +3,9 @@ using DrataNo;
 using CalteBex.Mvvm;
 using System;
 using System.IO;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
-using Xceed.Wpf.Toolkit;
 using static SolbeRio.TestViewModel.TesterRoutinesViewModel;
 
 namespace SolbeRio.TestView

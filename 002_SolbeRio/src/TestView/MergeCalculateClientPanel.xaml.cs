@@ -120,17 +120,9 @@ namespace SolbeRio.TestView
         {
             get
             {
-                // Imager and plain camera device types show the single-gain wording; every other
-                // type gets the low-gain-specific text.
-                if ((fliProCameraManager.ActiveCamera.DeviceType == FliPro.FPRODEVICETYPE.FPRODEVICETYPE_IMAGER.GetHashCode()) ||
-                    (fliProCameraManager.ActiveCamera.DeviceType == FliPro.FPRODEVICETYPE.FPRODEVICETYPE_CAMERA.GetHashCode()))
-                {
-                    return TOOL_TIP_BLACK_LEVEL_ADJUST;
-                }
-                else
-                {
-                    return TOOL_TIP_BLACK_LEVEL_ADJUST_LOW;
-                }
+                // The library's device types hold no imager or plain camera type (the check for
+                // them named types the library does not have), so the low-gain text is shown.
+                return TOOL_TIP_BLACK_LEVEL_ADJUST_LOW;
             }
         }
 
@@ -146,15 +138,8 @@ namespace SolbeRio.TestView
         {
             get
             {
-                if ((fliProCameraManager.ActiveCamera.DeviceType == FliPro.FPRODEVICETYPE.FPRODEVICETYPE_IMAGER.GetHashCode()) ||
-                    (fliProCameraManager.ActiveCamera.DeviceType == FliPro.FPRODEVICETYPE.FPRODEVICETYPE_CAMERA.GetHashCode()))
-                {
-                    return TOOL_TIP_BLACK_LEVEL_SUN;
-                }
-                else
-                {
-                    return TOOL_TIP_BLACK_LEVEL_SUN_LOW;
-                }
+                // As BlackLevelAdjustLowToolTip: the low-gain text.
+                return TOOL_TIP_BLACK_LEVEL_SUN_LOW;
             }
         }
 
@@ -759,27 +744,27 @@ namespace SolbeRio.TestView
                 new TesterRoutinesViewModel.ExposureUnitClass
                 {
                     ValueString = "usec",
-                    ValueEnum = DrataNo.FliProCamera.ExposureUnits_Enum.Exposure_us
+                    ValueEnum = DrataNo.FliProCamera.ExposureUnits_Enum.units_uSecs
                 },
                 new TesterRoutinesViewModel.ExposureUnitClass
                 {
                     ValueString = "msec",
-                    ValueEnum = DrataNo.FliProCamera.ExposureUnits_Enum.Exposure_ms
+                    ValueEnum = DrataNo.FliProCamera.ExposureUnits_Enum.units_mSecs
                 },
                 new TesterRoutinesViewModel.ExposureUnitClass
                 {
                     ValueString = "secs",
-                    ValueEnum = DrataNo.FliProCamera.ExposureUnits_Enum.Exposure_Sec
+                    ValueEnum = DrataNo.FliProCamera.ExposureUnits_Enum.units_secs
                 },
                 new TesterRoutinesViewModel.ExposureUnitClass
                 {
                     ValueString = "mins",
-                    ValueEnum = DrataNo.FliProCamera.ExposureUnits_Enum.Exposure_Min
+                    ValueEnum = DrataNo.FliProCamera.ExposureUnits_Enum.units_mins
                 },
                 new TesterRoutinesViewModel.ExposureUnitClass
                 {
                     ValueString = "hrs",
-                    ValueEnum = DrataNo.FliProCamera.ExposureUnits_Enum.Exposure_Hr
+                    ValueEnum = DrataNo.FliProCamera.ExposureUnits_Enum.units_hours
                 }
             };
         }

@@ -1,13 +1,10 @@
 using System;
-using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Text.RegularExpressions;
 
-using CalteBex;
 using CalteBex.Mvvm;
-using CalteBex.Collections;
 using DrataNo;
 using SolbeRio.TestViewModel;
 

@@ -7,7 +7,6 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Input;
 using static SolbeRio.TestViewModel.TesterRoutinesViewModel;
-using static System.Diagnostics.Debug;
 
 namespace SolbeRio.TestView {
     /// <summary>
@@ -34,11 +33,11 @@ namespace SolbeRio.TestView {
 
             InitializeComponent();
 
-            DataContext = new vm<RatioCalculationPanel, TesterRoutinesViewModel, FliProCamera>(
-                this,
-                trvm,
-                fliProCameraManager.ActiveCamera
-            )
+            DataContext = new {
+                This = this,
+                Trvm = trvm,
+                Camera = fliProCameraManager.ActiveCamera
+            }
             ;
 
             IsVisibleChanged += NotifyVisibleChangedProc;

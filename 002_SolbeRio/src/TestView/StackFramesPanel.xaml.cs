@@ -1,24 +1,13 @@
 namespace SolbeRio.TestView {
 	using SolbeRio.TestViewModel;
 	using DrataNo;
-	using CalteBex;
 	using CalteBex.Mvvm;
 	using System;
 	using System.Collections.Generic;
 	using System.Threading;
 	using System.Windows;
-	using System.Windows.Annotations;
-	using System.Windows.Automation;
 	using System.Windows.Controls;
-	using System.Windows.Controls.Primitives;
-	using System.Windows.Documents;
-	using System.Windows.Ink;
 	using System.Windows.Input;
-	using System.Windows.Markup;
-	using System.Windows.Media.Animation;
-	using System.Windows.Media.Media3D;
-	using System.Windows.Media.TextFormatting;
-	using System.Windows.Shell;
 	using TestViewModel = SolbeRio.TestViewModel;
 
 	public partial class StackFramesPanel : ObservableUserControl {
@@ -65,11 +54,11 @@ namespace SolbeRio.TestView {
 		private void Initialize() {
 			// Set Exposure unit list.		
 			ExposureUnitList			= new List<TesterRoutinesViewModel.ExposureUnitClass>() {
-				new TesterRoutinesViewModel.ExposureUnitClass() { ValueString = "usec",	ValueEnum = FliProCamera.ExposureUnits_Enum.EXPOSURE_UNITS_MICROSECONDS },
-				new TesterRoutinesViewModel.ExposureUnitClass() { ValueString = "msec",	ValueEnum = FliProCamera.ExposureUnits_Enum.EXPOSURE_UNITS_MILLISECONDS },
-				new TesterRoutinesViewModel.ExposureUnitClass() { ValueString = "secs",	ValueEnum = FliProCamera.ExposureUnits_Enum.EXPOSURE_UNITS_SECONDS },
-				new TesterRoutinesViewModel.ExposureUnitClass() { ValueString = "mins",	ValueEnum = FliProCamera.ExposureUnits_Enum.EXPOSURE_UNITS_MINUTES },
-				new TesterRoutinesViewModel.ExposureUnitClass() { ValueString = "hrs",	ValueEnum = FliProCamera.ExposureUnits_Enum.EXPOSURE_UNITS_HOURS }
+				new TesterRoutinesViewModel.ExposureUnitClass() { ValueString = "usec",	ValueEnum = FliProCamera.ExposureUnits_Enum.units_uSecs },
+				new TesterRoutinesViewModel.ExposureUnitClass() { ValueString = "msec",	ValueEnum = FliProCamera.ExposureUnits_Enum.units_mSecs },
+				new TesterRoutinesViewModel.ExposureUnitClass() { ValueString = "secs",	ValueEnum = FliProCamera.ExposureUnits_Enum.units_secs },
+				new TesterRoutinesViewModel.ExposureUnitClass() { ValueString = "mins",	ValueEnum = FliProCamera.ExposureUnits_Enum.units_mins },
+				new TesterRoutinesViewModel.ExposureUnitClass() { ValueString = "hrs",	ValueEnum = FliProCamera.ExposureUnits_Enum.units_hours }
 			};
 		}
 

@@ -1,12 +1,8 @@
-using System;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Input;
 using DrataNo;
 using SolbeRio.TestViewModel;
 using CalteBex.Mvvm;
-using CalteBexResources;
-using System.Resources;
 using System.Text.RegularExpressions;
 
 

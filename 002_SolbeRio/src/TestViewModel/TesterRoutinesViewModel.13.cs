@@ -1,27 +1,12 @@
 using System;
 using System.Collections.ObjectModel;
-using ZalneNia.CameraAddressTableViewModel.CameraRegisterTable;
-using ZalneNia.CameraService;
-using DrataNo;
 using CalteBex.Mvvm;
 using SolbeRio.TestView;
 using System.Windows;
-using SolbeRio.TestModel;
 using System.Windows.Input;
 using System.Threading;
-using System.Windows.Forms;
-using Microsoft.Win32;
 using static DrataNo.FliProCamera;
-using ZalneNia.FileService;
-using static DalnoVel.StackedFrames;
 using System.IO;
-using System.Diagnostics;
-using DalnoVel;
-using System.Reflection;
-using static DalnoVel.DalnoVel;
-using DrataNo.Messaging;
-using CalteBex.Extensions;
-using System.Runtime.CompilerServices;
 
 namespace SolbeRio.TestViewModel
 {
@@ -290,10 +275,6 @@ namespace SolbeRio.TestViewModel
         public string ExposureToolTip { get { return TOOL_TIP_EXPOSURE; } }
         public string ExposureUnitToolTip { get { return TOOL_TIP_EXPOSURE_UNIT; } }
 
-        /// <summary>
-        /// Changing the file list refreshes its tooltip, which shows one file per line.
-        /// </summary>
-        public string FileList { get { return _FileList; } set { if (SetValue(ref _FileList, value, nameof(FileList))) { OnPropertyChanged(nameof(FileListTextBoxToolTip)); } } }
         public string FileListTextBoxToolTip { get { if (!string.IsNullOrEmpty(FileList)) { return FileList.Replace(";", "\n"); } return TOOL_TIP_FILE_LIST; } }
         public string FileListToolTip { get { return TOOL_TIP_FILE_LIST; } }
 

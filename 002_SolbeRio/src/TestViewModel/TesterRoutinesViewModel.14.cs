@@ -1,4 +1,3 @@
-using CalteBex;
 using CalteBex.Mvvm;
 using System;
 using System.Collections.Generic;
@@ -10,21 +9,6 @@ namespace SolbeRio.TestViewModel
 {
     public partial class TesterRoutinesViewModel : ObservableProperties
     {
-        #region String Backing fields
-
-        private string _CSVFilePathFinalRun;
-        private string _ExposureInputFile;
-        private string _FileList;
-        private string _HighFiles;
-        private string _NormalFiles;
-        private string _ParamCSVFileLinearity;
-        private string _ParamCSVFileQuickerGain;
-        private string _RegionDefinitionFile;
-        private string _StackedFrameSourceFile;
-        private string _SubtractFile;
-
-        #endregion String Backing fields
-
         /// <summary>
         /// Builds the next unused numbered name for a file in a folder, as
         /// path\filename&lt;N&gt;extension, where N is the smallest positive integer not already
@@ -568,12 +552,12 @@ namespace SolbeRio.TestViewModel
                 return;
             }
 
-            if (fliProCameraManager.ActiveCamera.FrameCountType == DrataNo.FliPro.FliFrameCount.Continuous)
+            if (fliProCameraManager.ActiveCamera.FrameCountType == DrataNo.FliPro.FliFrameCount.CONTINUOUS)
             {
                 CyclesCount = 1;
             }
-            else if (fliProCameraManager.ActiveCamera.FrameCountType == DrataNo.FliPro.FliFrameCount.Burst ||
-                     fliProCameraManager.ActiveCamera.FrameCountType == DrataNo.FliPro.FliFrameCount.Multiple)
+            else if (fliProCameraManager.ActiveCamera.FrameCountType == DrataNo.FliPro.FliFrameCount.MULTIPLE ||
+                     fliProCameraManager.ActiveCamera.FrameCountType == DrataNo.FliPro.FliFrameCount.MULTIPLE)
             {
                 CyclesCount = fliProCameraManager.ActiveCamera.MultipleFrameCount;
             }
@@ -605,7 +589,7 @@ namespace SolbeRio.TestViewModel
                 // Each cycle grabs in Continuous frame mode using the camera's present frame type
                 // and exposure; the temperatures are read back through the refs and then not used
                 // here.
-                GrabImage(DrataNo.FliPro.FliFrameCount.Continuous, fliProCameraManager.ActiveCamera.FrameType, fliProCameraManager.ActiveCamera.ExposureTime, fliProCameraManager.ActiveCamera.ExposureUnits, ref baseTemp, ref cfTemp, ref ambientTemp);
+                GrabImage(DrataNo.FliPro.FliFrameCount.CONTINUOUS, fliProCameraManager.ActiveCamera.FrameType, fliProCameraManager.ActiveCamera.ExposureTime, fliProCameraManager.ActiveCamera.ExposureUnits, ref baseTemp, ref cfTemp, ref ambientTemp);
                 if (fliProCameraManager.ActiveCamera.IsAborted) break;
 
                 if (!FilterWheelContinuous)

@@ -1,83 +1,23 @@
 using System;
-using System.Linq;
 using System.Threading;
-using System.Windows.Controls;
 using System.Collections.Generic;
 using CSVLibrary;
 using CalteBex.Mvvm;
 using DrataNo;
-using DrataNo.FliPro;
+using static DrataNo.FliPro;
 
 namespace SolbeRio.TestViewModel
 {
     public partial class TesterRoutinesViewModel : ObservableProperties
     {
-        #region Auto Beam Sweep
-
-        public const int CONTINUOUS_PROGRESS_BAR_COUNT = 100;
-        #endregion Auto Beam Sweep
-
-        #region Private/Protected constants
-
-        // For 16810 camera (new version of code that always starts the sensor 1 scrambling on an even location - so always the same pixel alignment)
-        // start sensor2: 4098
-        // stop sensor1: 4093
-        // stop sensor2: 8189
-        //
-        // Follows the same only for rows that are not divisible by 3
-        private const int START_SENSOR_2_X = 4098;
-        private const int STOP_SENSOR_1_X = 4093;
-        private const int STOP_SENSOR_2_X = 8189;
-
-        private const double PRNU_WHOLE_IMAGE_MAX_RATIO_THRESHOLD = 10;
-        private const double PRNU_WHOLE_IMAGE_MIN_RATIO_THRESHOLD = -10;
-
-        private const int STATS_PRNU_NEG_4_PERCENT_150_1_COL = 23;
-        private const int STATS_PRNU_NEG_2_PERCENT_150_1_COL = 24;
-        private const int STATS_PRNU_POS_4_PERCENT_150_1_COL = 26;
-        private const int STATS_PRNU_POS_10_WHOLE_IMAGE_1_COL = 28;
-        private const int STATS_CONVERSION_GAIN_1_COL = 29;
-        private const int STATS_NEG_5_SIG_1_COL = 31;
-        private const int STATS_NEG_3_SIG_1_COL = 33;
-        private const int STATS_NEG_2_SIG_1_COL = 34;
-        private const int STATS_NEG_1_SIG_1_COL = 35;
-        private const int STATS_MEDIAN_SIG_1_COL = 36;
-        private const int STATS_POS_1_SIG_1_COL = 37;
-        private const int STATS_POS_2_SIG_1_COL = 38;
-        private const int STATS_POS_3_SIG_1_COL = 39;
-        private const int STATS_POS_4_SIG_1_COL = 40;
-        private const int STATS_POS_5_SIG_1_COL = 41;
-        #endregion Private/Protected constants
-
         #region Public/Internal variables
 
-        public string CSVFilePath { get; set; }
-
-        public int MiddleImageExposureIndex { get; set; }
-
-        public string StatsCSVFile { get; set; }
-
         // Diagnostic Subroutine mode
-        public bool ApplyFlatFieldCorrection { get; set; }
-        public bool SubtractReferenceFiles { get; set; }
-        public string DiagSubroutine { get; set; }
+        public bool ApplyFlatFieldCorrection { get { return _ApplyFlatFieldCorrection; } set { SetValue(ref _ApplyFlatFieldCorrection, value); } }
+        public bool SubtractReferenceFiles { get { return _SubtractReferenceFiles; } set { SetValue(ref _SubtractReferenceFiles, value); } }
 
         #endregion Public/Internal variables
 
-        #region Private/Protected variables
-        
-        private int ArrayLength;
-        private ushort[] BaseHighDummyArray;
-        private ushort[] BaseLowDummyArray;
-        private ushort[] BaseMergedDummyArray;
-        private double[] DiffHighDummyArray;
-        private double[] DiffLowDummyArray;
-        private double[] DiffMergedDummyArray;
-        private int FrameCount;
-        private FliProCameraManager fliProCameraManager;
-        private bool WriteStackImageComplete;
-        private FliFrameQueue FrameQueue;
-        #endregion Private/Protected variables
         private List<double[]> ProcessPRNUImages(List<double[]> signalList,
                                                  double sensorMean1, double sensorMean2,
                                                  int[] sigmaArray,
@@ -102,8 +42,8 @@ namespace SolbeRio.TestViewModel
             if (fliProCameraManager.ActiveCamera.DeviceType != FPRODEVICETYPE.FPRODEVICETYPE_TRIPLEASO.GetHashCode())
             {
                 if (fliProCameraManager.ActiveCamera.DeviceType != FPRODEVICETYPE.FPRODEVICETYPE_SINGLEASO.GetHashCode() &&
-                   fliProCameraManager.ActiveCamera.Type != CameraType.ML3___G3_100 &&
-                    fliProCameraManager.ActiveCamera.Type != CameraType.NULL)
+                   fliProCameraManager.ActiveCamera.Type != CameraType.GEN1 &&
+                    fliProCameraManager.ActiveCamera.Type != CameraType.UNKNOWN)
                 {
                     // Two halves of ImageWidth each lose a 150-pixel window plus one pixel. With
                     // ImageWidth 4096 that gives (4096 - 151) * 2 = 7890 slots.
@@ -582,9 +522,7 @@ namespace SolbeRio.TestViewModel
             return fliFrame;
         }
 
-        public int StackFrameCount { get; set; }
-
-        public bool UseShiftedAveraging { get; set; }
+        public int StackFrameCount { get { return _StackFrameCount; } set { SetValue(ref _StackFrameCount, value); } }
 
         /// <summary>
         /// Produces the PRNU, kadc and full-well-charge CSV reports from the per-exposure signal

@@ -1,24 +1,7 @@
-using CameraControl.Device.Classes;
-using CSVLibrary;
-using EmergentCameraSDK;
-using DrataNo;
-using DrataNo.FliPro;
-using DalnoVel;
-using FliRectangle = DrataNo.FliPro.FliRectangle;
-using FliImage = DrataNo.FliPro.FliImage;
-using GalroLor3.TestFramework;
+using static DrataNo.FliPro;
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Drawing;
-using System.Windows.Forms;
-using static GalroLor3.PortableLibraryGlobals;
-using static DalnoVel.DalnoVelClass;
-using static DalnoVel.TestBoard;
-using static DalnoVel.Tester_ADC_Routines;
-using static CalteBex.CalteBexClass;
-using static CalteBex.Mvvm;
-using static CalteBex.Utilities;
+using CalteBex.Mvvm;
 using static System.Math;
 
 namespace SolbeRio.TestViewModel
@@ -158,7 +141,7 @@ namespace SolbeRio.TestViewModel
                 // Only this camera type gets the version, ADC gain and offset, temperature and
                 // register block. Other cameras go straight from the serial number to the region
                 // and sigma sections.
-                if (fliProCameraManager.ActiveCamera.Type == CameraType.LABLX_10M)
+                if (fliProCameraManager.ActiveCamera.Type == CameraType.GEN2)
                 {
                     csvRowIndexReadNoiseShot = csvFileReadNoiseShot.AddRow();
                     // Substring(2) drops the first two characters of the raw version string. It
@@ -178,11 +161,11 @@ namespace SolbeRio.TestViewModel
                     // This same four-way camera test picks between the register-based path and the
                     // gain-table path throughout the method. Any change has to be repeated in
                     // every copy.
-                    if (fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRODEVTYPE_LABLX_100M.GetHashCode()
+                    if (fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_FTM.GetHashCode()
                         ||
-                        fliProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRODEVTYPE_BLACKFLY
-                        || fliProCameraManager.ActiveCamera.Type == CameraType.LAB_CMOS_100M
-                        || fliProCameraManager.ActiveCamera.Type == CameraType.LABLX_BLACKFLY)
+                        fliProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_FTM
+                        || fliProCameraManager.ActiveCamera.Type == CameraType.GEN2
+                        || fliProCameraManager.ActiveCamera.Type == CameraType.GEN2)
                     {
                         csvFileReadNoiseShot.PutData(csvRowIndexReadNoiseShot, COLUMN_INDEX_EXPOSE, GetGainString(ADC1_Gain, GainList));
                     }
@@ -196,11 +179,11 @@ namespace SolbeRio.TestViewModel
                     csvFileReadNoiseShot.PutData(csvRowIndexReadNoiseShot, COLUMN_INDEX_MEAN_1, GetGainString(ADC1_Offset, OffsetList));
                     csvFileReadNoiseShot.PutData(csvRowIndexReadNoiseShot, COLUMN_INDEX_MEAN_2, "S0_TEMP:");
 
-                    if (fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRODEVTYPE_LABLX_100M.GetHashCode()
+                    if (fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_FTM.GetHashCode()
                         ||
-                        fliProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRODEVTYPE_BLACKFLY
-                        || fliProCameraManager.ActiveCamera.Type == CameraType.LAB_CMOS_100M
-                        || fliProCameraManager.ActiveCamera.Type == CameraType.LABLX_BLACKFLY)
+                        fliProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_FTM
+                        || fliProCameraManager.ActiveCamera.Type == CameraType.GEN2
+                        || fliProCameraManager.ActiveCamera.Type == CameraType.GEN2)
                     {
                         csvFileReadNoiseShot.PutData(csvRowIndexReadNoiseShot, COLUMN_INDEX_NOISE_2, S0_Temperature_Raw);
                     }
@@ -216,7 +199,7 @@ namespace SolbeRio.TestViewModel
                     // This checks DisplayCamera, not ActiveCamera. When it is the 10M device, both
                     // converted temperatures are overwritten with sensor 0's Celsius reading, so
                     // the S0 and S1 rows show the same value.
-                    if (fliProCameraManager.DisplayCamera.DeviceType == FPRODEVICETYPE.FPRODEVTYPE_LABLX_10M.GetHashCode())
+                    if (fliProCameraManager.DisplayCamera.DeviceType == FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_IMX183.GetHashCode())
                     {
                         fliProCameraManager.DisplayCamera.GetTemperatures(ref SensorCelsius0, ref SensorFahrenheit0, ref SensorCelsius1);
                         S0_Temperature_Converted = SensorCelsius0.ToString("0.0") + "C";
@@ -228,11 +211,11 @@ namespace SolbeRio.TestViewModel
                     csvRowIndexReadNoiseShot = csvFileReadNoiseShot.AddRow();
                     csvFileReadNoiseShot.PutData(csvRowIndexReadNoiseShot, COLUMN_INDEX_INDEX, "ADC 2:");
 
-                    if (fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRODEVTYPE_LABLX_100M.GetHashCode()
+                    if (fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_FTM.GetHashCode()
                         ||
-                        fliProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRODEVTYPE_BLACKFLY
-                        || fliProCameraManager.ActiveCamera.Type == CameraType.LAB_CMOS_100M
-                        || fliProCameraManager.ActiveCamera.Type == CameraType.LABLX_BLACKFLY)
+                        fliProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_FTM
+                        || fliProCameraManager.ActiveCamera.Type == CameraType.GEN2
+                        || fliProCameraManager.ActiveCamera.Type == CameraType.GEN2)
                     {
                         csvFileReadNoiseShot.PutData(csvRowIndexReadNoiseShot, COLUMN_INDEX_EXPOSE, GetGainString(ADC2_Gain, GainList));
                     }
@@ -245,11 +228,11 @@ namespace SolbeRio.TestViewModel
                     csvFileReadNoiseShot.PutData(csvRowIndexReadNoiseShot, COLUMN_INDEX_MEAN_1, GetGainString(ADC2_Offset, OffsetList));
                     csvFileReadNoiseShot.PutData(csvRowIndexReadNoiseShot, COLUMN_INDEX_MEAN_2, "S1_TEMP:");
 
-                    if (fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRODEVTYPE_LABLX_100M.GetHashCode()
+                    if (fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_FTM.GetHashCode()
                         ||
-                        fliProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRODEVTYPE_BLACKFLY
-                        || fliProCameraManager.ActiveCamera.Type == CameraType.LAB_CMOS_100M
-                        || fliProCameraManager.ActiveCamera.Type == CameraType.LABLX_BLACKFLY)
+                        fliProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_FTM
+                        || fliProCameraManager.ActiveCamera.Type == CameraType.GEN2
+                        || fliProCameraManager.ActiveCamera.Type == CameraType.GEN2)
                     {
                         csvFileReadNoiseShot.PutData(csvRowIndexReadNoiseShot, COLUMN_INDEX_NOISE_2, S1_Temperature_Raw);
                     }
@@ -264,11 +247,11 @@ namespace SolbeRio.TestViewModel
 
                     // Record the ADC registers and flag those that are not nominal
                     if (
-                        fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRODEVTYPE_LABLX_100M.GetHashCode()
+                        fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_FTM.GetHashCode()
                         ||
-                         fliProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRODEVTYPE_BLACKFLY
-                        || fliProCameraManager.ActiveCamera.Type == CameraType.LAB_CMOS_100M
-                        || fliProCameraManager.ActiveCamera.Type == CameraType.LABLX_BLACKFLY)
+                         fliProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_FTM
+                        || fliProCameraManager.ActiveCamera.Type == CameraType.GEN2
+                        || fliProCameraManager.ActiveCamera.Type == CameraType.GEN2)
                     {
                         // The register dump and range check apply only to the register-based
                         // camera family. The register values are hex strings read elsewhere.
@@ -301,12 +284,12 @@ namespace SolbeRio.TestViewModel
                             // Each tolerance is ADCRegsValidationValue percent of the nominal,
                             // rounded to a whole count. For example, nominal 129 at 10 percent
                             // gives 12.9, which rounds to 13, so the accepted range is 116 to 142.
-                            Int32 i0x41MinVal = (Int32)Round(ADC_REGISTER_0x41_NOMINAL_VALUE * ADCRegsValidationValue / 100, 0);
-                            Int32 i0x43MinVal = (Int32)Round(ADC_REGISTER_0x43_NOMINAL_VALUE * ADCRegsValidationValue / 100, 0);
-                            Int32 i0x44MinVal = (Int32)Round(129 * ADCRegsValidationValue / 100, 0);
-                            Int32 i0x45MinVal = (Int32)Round(ADC_REGISTER_0x45_NOMINAL_VALUE * ADCRegsValidationValue / 100, 0);
-                            Int32 i0x46MinVal = (Int32)Round(129 * ADCRegsValidationValue / 100, 0);
-                            Int32 i0x47MinVal = (Int32)Round(129 * ADCRegsValidationValue / 100, 0);
+                            Int32 i0x41MinVal = (Int32)Round(ADC_REGISTER_0x41_NOMINAL_VALUE * ADCRegsValidationValue / 100.0, 0);
+                            Int32 i0x43MinVal = (Int32)Round(ADC_REGISTER_0x43_NOMINAL_VALUE * ADCRegsValidationValue / 100.0, 0);
+                            Int32 i0x44MinVal = (Int32)Round(129 * ADCRegsValidationValue / 100.0, 0);
+                            Int32 i0x45MinVal = (Int32)Round(ADC_REGISTER_0x45_NOMINAL_VALUE * ADCRegsValidationValue / 100.0, 0);
+                            Int32 i0x46MinVal = (Int32)Round(129 * ADCRegsValidationValue / 100.0, 0);
+                            Int32 i0x47MinVal = (Int32)Round(129 * ADCRegsValidationValue / 100.0, 0);
 
                             // The combined test decides whether to add an error row at all. The
                             // per-register tests inside it must use the same bounds, or the row
@@ -397,11 +380,11 @@ namespace SolbeRio.TestViewModel
                 csvRowIndexReadNoiseShot = csvFileReadNoiseShot.AddRow();
                 csvRowIndexReadNoiseShot = csvFileReadNoiseShot.AddRow();
 
-                if (fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRODEVTYPE_LABLX_100M.GetHashCode()
+                if (fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_FTM.GetHashCode()
                         ||
-                        fliProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRODEVTYPE_BLACKFLY
-                        || fliProCameraManager.ActiveCamera.Type == CameraType.LAB_CMOS_100M
-                        || fliProCameraManager.ActiveCamera.Type == CameraType.LABLX_BLACKFLY)
+                        fliProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_FTM
+                        || fliProCameraManager.ActiveCamera.Type == CameraType.GEN2
+                        || fliProCameraManager.ActiveCamera.Type == CameraType.GEN2)
                 {
                     csvFileReadNoiseShot.PutData(csvRowIndexReadNoiseShot, COLUMN_INDEX_INDEX, "Sensor 0 Sigma Values Counts for Image at index = " + MiddleImageExposureIndex);
                 }
@@ -439,11 +422,11 @@ namespace SolbeRio.TestViewModel
 
                 csvRowIndexReadNoiseShot = csvFileReadNoiseShot.AddRow();
 
-                if (fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRODEVTYPE_LABLX_100M.GetHashCode()
+                if (fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_FTM.GetHashCode()
                         ||
-                        fliProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRODEVTYPE_BLACKFLY
-                        || fliProCameraManager.ActiveCamera.Type == CameraType.LAB_CMOS_100M
-                        || fliProCameraManager.ActiveCamera.Type == CameraType.LABLX_BLACKFLY)
+                        fliProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_FTM
+                        || fliProCameraManager.ActiveCamera.Type == CameraType.GEN2
+                        || fliProCameraManager.ActiveCamera.Type == CameraType.GEN2)
                 {
                     csvFileReadNoiseShot.PutData(csvRowIndexReadNoiseShot, COLUMN_INDEX_INDEX, "Sensor 1 Sigma Values Counts for Image at index = " + MiddleImageExposureIndex);
                 }
@@ -471,11 +454,11 @@ namespace SolbeRio.TestViewModel
                 // This is the validation section of the data
                 csvRowIndexReadNoiseShot = csvFileReadNoiseShot.AddRow();
 
-                if (fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRODEVTYPE_LABLX_100M.GetHashCode()
+                if (fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_FTM.GetHashCode()
                         ||
-                        fliProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRODEVTYPE_BLACKFLY
-                        || fliProCameraManager.ActiveCamera.Type == CameraType.LAB_CMOS_100M
-                        || fliProCameraManager.ActiveCamera.Type == CameraType.LABLX_BLACKFLY)
+                        fliProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_FTM
+                        || fliProCameraManager.ActiveCamera.Type == CameraType.GEN2
+                        || fliProCameraManager.ActiveCamera.Type == CameraType.GEN2)
                 {
                     csvFileReadNoiseShot.PutData(csvRowIndexReadNoiseShot, COLUMN_INDEX_INDEX, "Data for Sensor 0");
                 }
@@ -749,18 +732,18 @@ namespace SolbeRio.TestViewModel
 
                 // Sensor 1 data
                 if (!UseRegionFile ||
-                        !(fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRODEVTYPE_LABLX_100M.GetHashCode()
+                        !(fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_FTM.GetHashCode()
                         ||
-                        fliProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRODEVTYPE_BLACKFLY))
+                        fliProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_FTM))
                 {
                     csvRowIndexReadNoiseShot = csvFileReadNoiseShot.AddRow();
                     csvRowIndexReadNoiseShot = csvFileReadNoiseShot.AddRow();
 
-                    if (fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRODEVTYPE_LABLX_100M.GetHashCode()
+                    if (fliProCameraManager.ActiveCamera.DeviceType == FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_FTM.GetHashCode()
                         ||
-                        fliProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRODEVTYPE_BLACKFLY
-                        || fliProCameraManager.ActiveCamera.Type == CameraType.LAB_CMOS_100M
-                        || fliProCameraManager.ActiveCamera.Type == CameraType.LABLX_BLACKFLY)
+                        fliProCameraManager.ActiveCamera.DeviceType == (int)FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_FTM
+                        || fliProCameraManager.ActiveCamera.Type == CameraType.GEN2
+                        || fliProCameraManager.ActiveCamera.Type == CameraType.GEN2)
                     {
                         csvFileReadNoiseShot.PutData(csvRowIndexReadNoiseShot, COLUMN_INDEX_INDEX, "Data for Sensor 1");
                     }

@@ -1,15 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Linq;
 using System.Windows;
-using System.Windows.Controls;
 using CSVLibrary;
 using System.Threading;
 
-using ZalneNia;
 
-using DalnoVel;
 
 using CalteBex.Mvvm;
 
@@ -777,8 +772,8 @@ namespace SolbeRio.TestViewModel
 
             // Values from files or defaults are in microseconds, so the units are set to match
             // before the values are applied.
-            LEDOnTimeLowUnits = Fli.ExposureUnits_Enum.ExposureUnits_US;
-            LEDOnTimeHighUnits = Fli.ExposureUnits_Enum.ExposureUnits_US;
+            LEDOnTimeLowUnits = Fli.ExposureUnits_Enum.units_uSecs;
+            LEDOnTimeHighUnits = Fli.ExposureUnits_Enum.units_uSecs;
 
             for (int index = 0; index < modeRectQuickerGainList.Count; index++)
             {

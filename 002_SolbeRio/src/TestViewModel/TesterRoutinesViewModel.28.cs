@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using CSVLibrary;
 using DrataNo;
 using CalteBex.Mvvm;
@@ -9,62 +8,7 @@ namespace SolbeRio.TestViewModel
 	/// <summary> RelayCommand-based viewmodel for FliProTester display </summary>
 	public partial class TesterRoutinesViewModel : ObservableProperties
 	{
-		// file extensions for writes
-		public const String FILE_EXTENSION_CSV = ".csv";
-
-		#region CSV_Analysis
-		private const string COLUMN_NAME_MAIN = "Main";
-		private const string COLUMN_NAME_EXPOSE_TIME = "t LED(us)";
-		private const string COLUMN_NAME_RAW_ADU = "RAW(ADU)";
-		private const string COLUMN_NAME_SIGNAL_ADU = "Signal(ADU)";
-		private const string COLUMN_NAME_STD_DEV = "Std Dev";
-		private const string COLUMN_NAME_SHOT = "~Shot";
-		private const string COLUMN_NAME_LOG10_SIG = "log10(sig)";
-		private const string COLUMN_NAME_LOG10_SHOT = "log10(shot)";
-		private const string COLUMN_NAME_SIG_CALC = "Sig(calc)";
-		private const string COLUMN_NAME_PERCENT_ERROR = "%error";
-		private const string COLUMN_NAME_ANALYSIS_OFS = "Ofs";
-
-		private int COLUMN_INDEX_MAIN;
-		private int COLUMN_INDEX_EXPOSE_TIME;
-		private int COLUMN_INDEX_RAW_ADU;
-		private int COLUMN_INDEX_SIGNAL_ADU;
-		private int COLUMN_INDEX_STD_DEV;
-		private int COLUMN_INDEX_SHOT;
-		private int COLUMN_INDEX_LOG10_SIG;
-		private int COLUMN_INDEX_LOG10_SHOT;
-		private int COLUMN_INDEX_SIG_CALC;
-		private int COLUMN_INDEX_PERCENT_ERROR;
-		private int COLUMN_INDEX_HW_MERGE_HIGH;
-		private int COLUMN_INDEX_HW_MERGE_LOW;
-		private int COLUMN_INDEX_HW_MERGE_MERGED;
-
-		private const string COLUMN_HEADER_GAIN = "Gain";
-		#endregion
-
-		#region UI handling properties
-
-		private FliProCameraManager fliProCameraManager;
-
-		/// <summary> file path to write CSV Analysis; if empty, no results will be written to file </summary>
-		public String CSVFilePath { get; set; }
-		private bool usingFileRegions { get; set; }
-
-        public bool DoubleExposure { get; set; }
-        public String ExposureClock { get; set; }
-		public bool IgnoreDistantPixels { get; set; }
-		public int IgnoreValue { get; set; }
-		public int MaximumSignalFitADU { get; set; }
-		public int MinimumSignalFitADU { get; set; }
-		public bool RegionsChanged { get; set; }
-
-		public string Results { get; set; }
-        public bool UseQuickerGain { get; set; }
-
-		#endregion
 		#region Analysis Routines
-
-		private int NUM_QUADS;
 
 		private string AnalyzeLinearDataPlusGainValues(int frame, double[] times, TestArea[] rgns, bool isHighGain, int HighGainValue, int LowGainValue, double[][] lowMean, double[][] lowSig, double[][] lowSDev, double[] lowBias, double[] lowBiasdev, double[][] highMean, double[][] highSig, double[][] highSDev, double[] highBias, double[] highBiasdev, double[][] mergedMean, double[][] mergedSig, double[][] mergedSDev, double[] mergedBias, double[] mergedBiasdev, double[] readnoiseArr, double[] readnoiseArrHDR, double[] readnoiseArrMerge)
 		{
@@ -157,16 +101,16 @@ namespace SolbeRio.TestViewModel
 					csv.PutData(row, COLUMN_INDEX_MAIN, "Using points with signal levels between " + MinimumSignalFitADU + " and " + MaximumSignalFitADU + " ADU.");
 
 					row = csv.AddRow();
-					csv.PutData(row, COLUMN_INDEX_MAIN, "Mode: " + fliProCameraManager.GetNameValue(FliProCameraManager.NameEntryType.AMPS, null, "", FliFrame.FliImageType.IMAGE_ALL));
+					csv.PutData(row, COLUMN_INDEX_MAIN, "Mode: " + fliProCameraManager.GetNameValue(FliProCameraManager.NameEntryType.Mode, null, "", FliFrame.FliImageType.Merged));
 
 					row = csv.AddRow();
-					csv.PutData(row, COLUMN_INDEX_MAIN, "Gains: " + fliProCameraManager.GetNameValue(FliProCameraManager.NameEntryType.GAIN_VALUES, null, "", FliFrame.FliImageType.IMAGE_ALL).Replace(",", " "));
+					csv.PutData(row, COLUMN_INDEX_MAIN, "Gains: " + fliProCameraManager.GetNameValue(FliProCameraManager.NameEntryType.Gain, null, "", FliFrame.FliImageType.Merged).Replace(",", " "));
 				
 					row = csv.AddRow();
 					csv.PutData(row, COLUMN_INDEX_MAIN, "Exposure Time: " + fliProCameraManager.ActiveCamera.ExposureClock);
 				
 					row = csv.AddRow();
-					csv.PutData(row, COLUMN_INDEX_MAIN, "Temperature: " + fliProCameraManager.GetNameValue(FliProCameraManager.NameEntryType.TEMPERATURE, null, "", FliFrame.FliImageType.IMAGE_ALL));
+					csv.PutData(row, COLUMN_INDEX_MAIN, "Temperature: " + fliProCameraManager.GetNameValue(FliProCameraManager.NameEntryType.SensorTemperature, null, "", FliFrame.FliImageType.Merged));
 
 					if (IgnoreDistantPixels)
 					{
@@ -230,12 +174,12 @@ namespace SolbeRio.TestViewModel
 				}
 				#endregion
 
-				resultString = "Linear Exposure Results:\nQuad\tSlope\tIntcpt\tR^2\n\tADU/us\tADU\n=====\t=====\t=====\t=====\n\n" + FliFrame.FliImageType.IMAGE_RAW.ToString() + "\n";
+				resultString = "Linear Exposure Results:\nQuad\tSlope\tIntcpt\tR^2\n\tADU/us\tADU\n=====\t=====\t=====\t=====\n\n" + FliFrame.FliImageType.LowGain.ToString() + "\n";
 
 				if (!string.IsNullOrEmpty(CSVFilePath))
 				{
 					row = csv.AddRow();
-					csv.PutData(row, COLUMN_INDEX_MAIN, FliFrame.FliImageType.IMAGE_RAW.ToString());
+					csv.PutData(row, COLUMN_INDEX_MAIN, FliFrame.FliImageType.LowGain.ToString());
 					if (RegionsChanged)
                     {
 						csv.PutData(row, COLUMN_INDEX_RAW_ADU, "NOTE: Some regions were modified because they were outside of the image boundary.");
@@ -534,8 +478,8 @@ namespace SolbeRio.TestViewModel
 				{
 					// HDR and merge analyses run after RAW and append to the same csv and result
 					// text, so their output follows the RAW section.
-					ProcessImageListPlusGainValues(FliFrame.FliImageType.IMAGE_HDR, csv, times, rgns, highMean, highSig, highSDev, highBias, highBiasdev, readnoiseArrHDR, ref resultString);
-					ProcessImageListPlusGainValues(FliFrame.FliImageType.IMAGE_MERGE, csv, times, rgns, mergedMean, mergedSig, mergedSDev, mergedBias, mergedBiasdev, readnoiseArrMerge, ref resultString);
+					ProcessImageListPlusGainValues(FliFrame.FliImageType.HighGain, csv, times, rgns, highMean, highSig, highSDev, highBias, highBiasdev, readnoiseArrHDR, ref resultString);
+					ProcessImageListPlusGainValues(FliFrame.FliImageType.Merged, csv, times, rgns, mergedMean, mergedSig, mergedSDev, mergedBias, mergedBiasdev, readnoiseArrMerge, ref resultString);
 				}
 
 				if (!string.IsNullOrEmpty(CSVFilePath))

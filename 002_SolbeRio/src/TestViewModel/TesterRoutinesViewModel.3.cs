@@ -8,72 +8,15 @@ using System.Windows;
 using CSVLibrary;
 
 using DrataNo;
-using CalteBex;
 using CalteBex.Mvvm;
 
 namespace SolbeRio.TestViewModel
 {
     public partial class TesterRoutinesViewModel : ObservableProperties
     {
-        public const string COLUMN_HEADER_COUNT = "Count";
-        public const string COLUMN_HEADER_FILE_1_VALUE = "File 1";
-        public const string COLUMN_HEADER_FILE_2_VALUE = "File 2";
-
-        private int COLUMN_INDEX_COUNT;
-        private int COLUMN_INDEX_FILE_1_VALUE;
-        private int COLUMN_INDEX_FILE_2_VALUE;
-        private int COLUMN_INDEX_X;
-        private int COLUMN_INDEX_Y;
-
-        public const int CONTINUOUS_PROGRESS_BAR_COUNT = 100;
-
-        public const string FILE_EXTENSION_CSV = ".csv";
-
-        private FliProCameraManager fliProCameraManager;
-
-        private const int IMAGE_DIFFERENCE_FACTOR = 50;
-
-        FliFrameQueue FrameQueue;
-
 		#region Properties
 
-		public string CompareFile1 { get; set; }
-
-        public bool CompareFile1ToDisplayedImage { get; set; }
-
-        public string CompareFile2 { get; set; }
-
-        public bool CompareHighGainImage { get; set; }
-
-        public bool CompareLowGainImage { get; set; }
-
-        public bool CompareMergedImage { get; set; }
-
-        public bool CompareMultiplyByGainRatio { get; set; }
-
-        public int DifferencesCount { get; set; }
-
-        public string BiasFileHighList { get; set; }
-
-        public string BiasFileLowList { get; set; }
-
-        public string CSVFilePath { get; set; }
-
-        public string HighFiles { get; set; }
-
-        public string NormalFiles { get; set; }
-
-        public long ExposureTime { get; set; }
-
-        bool routineActive { get; set; }
-
-        public long LEDOnTime { get; set; }
-
-        public FliProCamera.ExposureUnits_Enum LEDOnTimeUnits { get; set; }
-
-        public long LEDOnTimeValue { get; set; }
-
-        public string Results { get; set; }
+        public long ExposureTime { get { return _ExposureTime; } set { SetValue(ref _ExposureTime, value); } }
 
         #endregion
 
@@ -184,7 +127,7 @@ namespace SolbeRio.TestViewModel
                 // any comparison.
                 fliFrame2.ParseRawImageData(camera2);
 
-                camera2.AddFrame(fliFrame2);
+                camera2.AddFrame(fliFrame2, FliProCamera.PurgeActionEnum.WaitPurge);
 
                 camera2.CurrentFrame = fliFrame2;
                 // The frame list was cleared and then given this one frame, so it becomes the
@@ -215,7 +158,7 @@ namespace SolbeRio.TestViewModel
 
             fliFrame1.ParseRawImageData(camera1);
 
-            camera1.AddFrame(fliFrame1);
+            camera1.AddFrame(fliFrame1, FliProCamera.PurgeActionEnum.WaitPurge);
 
             camera1.CurrentFrame = fliFrame1;
             camera1.CurrentFrameIndex = 1;
@@ -624,8 +567,8 @@ namespace SolbeRio.TestViewModel
 
             fliProCameraManager.PublishStatus("Quicker Gain from Files ... ", false);
 
-            fliProCameraManager.ActiveCamera.FrameCountType = FliPro.FliFrameCount.Single;
-            fliProCameraManager.ActiveCamera.FrameType = FliPro.FliFrameType.Snapshot;
+            fliProCameraManager.ActiveCamera.FrameCountType = FliPro.FliFrameCount.SINGLE;
+            fliProCameraManager.ActiveCamera.FrameType = FliPro.FliFrameType.NORMAL;
 
             fliProCameraManager.StatusProgressInitialize(true);
             // The progress total is one step per listed file. For example, 1 low bias, 0 high
@@ -663,8 +606,8 @@ namespace SolbeRio.TestViewModel
 
                 fliProCameraManager.PublishStatus("Quicker Gain from Files ... ", false);
 
-                fliProCameraManager.ActiveCamera.FrameCountType = FliPro.FliFrameCount.Single;
-                fliProCameraManager.ActiveCamera.FrameType = FliPro.FliFrameType.Snapshot;
+                fliProCameraManager.ActiveCamera.FrameCountType = FliPro.FliFrameCount.SINGLE;
+                fliProCameraManager.ActiveCamera.FrameType = FliPro.FliFrameType.NORMAL;
 
                 fliFrame1 = ((FliProCameraFromFile)cameraRaw1).ProcessFileData("");
 
@@ -699,8 +642,8 @@ namespace SolbeRio.TestViewModel
 
                 fliProCameraManager.ActiveCamera = cameraRawHigh0;
 
-                fliProCameraManager.ActiveCamera.FrameCountType = FliPro.FliFrameCount.Single;
-                fliProCameraManager.ActiveCamera.FrameType = FliPro.FliFrameType.Snapshot;
+                fliProCameraManager.ActiveCamera.FrameCountType = FliPro.FliFrameCount.SINGLE;
+                fliProCameraManager.ActiveCamera.FrameType = FliPro.FliFrameType.NORMAL;
 
                 fliFrameBiasLow = ((FliProCameraFromFile)cameraRawHigh0).ProcessFileData("");
 
@@ -739,8 +682,8 @@ namespace SolbeRio.TestViewModel
 
                     fliProCameraManager.PublishStatus("Quicker Gain from Files ... ", false);
 
-                    fliProCameraManager.ActiveCamera.FrameCountType = FliPro.FliFrameCount.Single;
-                    fliProCameraManager.ActiveCamera.FrameType = FliPro.FliFrameType.Snapshot;
+                    fliProCameraManager.ActiveCamera.FrameCountType = FliPro.FliFrameCount.SINGLE;
+                    fliProCameraManager.ActiveCamera.FrameType = FliPro.FliFrameType.NORMAL;
 
                     fliFrameBiasHigh = ((FliProCameraFromFile)cameraRawHigh1).ProcessFileData("");
 

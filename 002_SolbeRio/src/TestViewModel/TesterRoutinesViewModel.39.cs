@@ -1,19 +1,10 @@
 using DrataNo;
 using CalteBex.Mvvm;
 using System;
-using System.Windows.Threading;
-using System.Runtime.CompilerServices;
-using System.IO;
 using System.Collections.Generic;
-using SolbeRio.Properties;
 using System.Windows;
-using System.Drawing.Imaging;
-using static SolbeRio.Commons;
-using CSVLibrary;
 using static DrataNo.FliPro;
 using static DrataNo.FliFrame;
-using static DummyCameraWithImages.DummyCameraWithImages;
-using static CalteBex.FileAccess;
 
 namespace SolbeRio.TestViewModel
 {
@@ -90,7 +81,7 @@ namespace SolbeRio.TestViewModel
                 {
                     if (MessageBox.Show("The camera's temperature is quite different from the spec, test anyway?", "Target Temperature not Achieved", MessageBoxButton.YesNo, MessageBoxImage.Exclamation, MessageBoxResult.OK, MessageBoxOptions.DefaultDesktopOnly) == MessageBoxResult.No)
                     {
-                        fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.CLOSED;
+                        fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.CLOSE;
                         fliProCameraManager.PublishStatus("stopped with temperature issue...Done", true);
                         return;
                     }
@@ -180,9 +171,9 @@ namespace SolbeRio.TestViewModel
             firstFrame = fliProCameraManager.ActiveCamera.GetLatestFrame();
             // A gain channel is processed only when the first frame holds pixel data for it. Every
             // later step keeps to these three flags.
-            bool hasCR = (firstFrame.GetPixelArray(FliImageType.CR) != null);
-            bool hasGR = (firstFrame.GetPixelArray(FliImageType.GR) != null);
-            bool hasMR = (firstFrame.GetPixelArray(FliImageType.MR) != null);
+            bool hasCR = (firstFrame.GetPixelArray(FliImageType.HighGain) != null);
+            bool hasGR = (firstFrame.GetPixelArray(FliImageType.LowGain) != null);
+            bool hasMR = (firstFrame.GetPixelArray(FliImageType.Merged) != null);
             ushort[] referenceBuffer = null;
             short[,] crReferencePixels = null, grReferencePixels = null, mrReferencePixels = null;
             double[,] crReference = null, grReference = null, mrReference = null;
@@ -248,7 +239,7 @@ namespace SolbeRio.TestViewModel
                         // taken from the reference minus a dark frame.
                         if ((onTime == startTime) && (collectionMode == CollectionModes.log))
                         {
-                            fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.CLOSED;
+                            fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.CLOSE;
                             fliProCameraManager.ActiveCamera.FrameType = FliFrameType.NORMAL;
                             fliProCameraManager.ActiveCamera.ImageArea = exposureArea;
                             // Two throwaway exposures clear charge left over from earlier frames
@@ -288,21 +279,21 @@ namespace SolbeRio.TestViewModel
                                 FliRectangle area = grOverscanAreas[regionIndex].region;
                                 if (hasGR)
                                 {
-                                    ComputeSummed(firstFrame, secondFrame, ref area, ref mean, ref stdDev, FliImageType.GR);
+                                    ComputeSummed(firstFrame, secondFrame, ref area, ref mean, ref stdDev, FliImageType.LowGain);
                                     grOverscanAreas[regionIndex].region = area;
                                     grOverscanAreas[regionIndex].mean = mean;
                                     grOverscanAreas[regionIndex].stddev = stdDev;
                                 }
                                 if (hasCR)
                                 {
-                                    ComputeSummed(firstFrame, secondFrame, ref area, ref mean, ref stdDev, FliImageType.CR);
+                                    ComputeSummed(firstFrame, secondFrame, ref area, ref mean, ref stdDev, FliImageType.HighGain);
                                     crOverscanAreas[regionIndex].region = area;
                                     crOverscanAreas[regionIndex].mean = mean;
                                     crOverscanAreas[regionIndex].stddev = stdDev;
                                 }
                                 if (hasMR)
                                 {
-                                    ComputeSummed(firstFrame, secondFrame, ref area, ref mean, ref stdDev, FliImageType.MR);
+                                    ComputeSummed(firstFrame, secondFrame, ref area, ref mean, ref stdDev, FliImageType.Merged);
                                     mrOverscanAreas[regionIndex].region = area;
                                     mrOverscanAreas[regionIndex].mean = mean;
                                     mrOverscanAreas[regionIndex].stddev = stdDev;
@@ -310,29 +301,29 @@ namespace SolbeRio.TestViewModel
                                 area = grAreas[regionIndex].region;
                                 if (hasGR)
                                 {
-                                    ComputeSummed(firstFrame, secondFrame, ref area, ref mean, ref stdDev, FliImageType.GR);
+                                    ComputeSummed(firstFrame, secondFrame, ref area, ref mean, ref stdDev, FliImageType.LowGain);
                                     grAreas[regionIndex].region = area;
                                     grAreas[regionIndex].mean = mean;
                                     grAreas[regionIndex].stddev = stdDev;
-                                    RemoveBadColumns(firstFrame, grOverscanAreas[regionIndex].region, FliImageType.GR);
+                                    RemoveBadColumns(firstFrame, grOverscanAreas[regionIndex].region, FliImageType.LowGain);
                                     grReadNoise[regionIndex] = grAreas[regionIndex].stddev;
                                 }
                                 if (hasCR)
                                 {
-                                    ComputeSummed(firstFrame, secondFrame, ref area, ref mean, ref stdDev, FliImageType.CR);
+                                    ComputeSummed(firstFrame, secondFrame, ref area, ref mean, ref stdDev, FliImageType.HighGain);
                                     crAreas[regionIndex].region = area;
                                     crAreas[regionIndex].mean = mean;
                                     crAreas[regionIndex].stddev = stdDev;
-                                    RemoveBadColumns(firstFrame, crOverscanAreas[regionIndex].region, FliImageType.CR);
+                                    RemoveBadColumns(firstFrame, crOverscanAreas[regionIndex].region, FliImageType.HighGain);
                                     crReadNoise[regionIndex] = crAreas[regionIndex].stddev;
                                 }
                                 if (hasMR)
                                 {
-                                    ComputeSummed(firstFrame, secondFrame, ref area, ref mean, ref stdDev, FliImageType.MR);
+                                    ComputeSummed(firstFrame, secondFrame, ref area, ref mean, ref stdDev, FliImageType.Merged);
                                     mrAreas[regionIndex].region = area;
                                     mrAreas[regionIndex].mean = mean;
                                     mrAreas[regionIndex].stddev = stdDev;
-                                    RemoveBadColumns(firstFrame, mrOverscanAreas[regionIndex].region, FliImageType.MR);
+                                    RemoveBadColumns(firstFrame, mrOverscanAreas[regionIndex].region, FliImageType.Merged);
                                     mrReadNoise[regionIndex] = mrAreas[regionIndex].stddev;
                                 }
                                 for (int pixelRow = 0; pixelRow < fliProCameraManager.ActiveCamera.ImageAreaWH.H; pixelRow++)
@@ -341,15 +332,15 @@ namespace SolbeRio.TestViewModel
                                     {
                                         if (hasGR)
                                         {
-                                            grDifference[pixelRow, pixelColumn] = (short)(grReference[pixelRow, pixelColumn] - firstFrame.GetPixel(FliImageType.GR, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + firstFrame.FrameMetaData.PreDummyRows));
+                                            grDifference[pixelRow, pixelColumn] = (short)(grReference[pixelRow, pixelColumn] - firstFrame.GetPixel(FliImageType.LowGain, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + firstFrame.FrameMetaData.PreDummyRows));
                                         }
                                         if (hasCR)
                                         {
-                                            crDifference[pixelRow, pixelColumn] = (short)(crReference[pixelRow, pixelColumn] - firstFrame.GetPixel(FliImageType.CR, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + firstFrame.FrameMetaData.PreDummyRows));
+                                            crDifference[pixelRow, pixelColumn] = (short)(crReference[pixelRow, pixelColumn] - firstFrame.GetPixel(FliImageType.HighGain, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + firstFrame.FrameMetaData.PreDummyRows));
                                         }
                                         if (hasMR)
                                         {
-                                            mrDifference[pixelRow, pixelColumn] = (short)(mrReference[pixelRow, pixelColumn] - firstFrame.GetPixel(FliImageType.MR, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + firstFrame.FrameMetaData.PreDummyRows));
+                                            mrDifference[pixelRow, pixelColumn] = (short)(mrReference[pixelRow, pixelColumn] - firstFrame.GetPixel(FliImageType.Merged, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + firstFrame.FrameMetaData.PreDummyRows));
                                         }
                                     }
                                 }
@@ -372,7 +363,7 @@ namespace SolbeRio.TestViewModel
                             }
                         }
                         fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.OPEN;
-                        fliProCameraManager.ActiveCamera.FrameType = FliFrameType.BLINKY;
+                        fliProCameraManager.ActiveCamera.FrameType = FliFrameType.NORMAL;
                         if (fliProCameraManager.ActiveCamera.IsAborted)
                         {
                             break;
@@ -387,7 +378,7 @@ namespace SolbeRio.TestViewModel
                         {
                             break;
                         }
-                        fliProCameraManager.ActiveCamera.FrameType = FliFrameType.BLINKY;
+                        fliProCameraManager.ActiveCamera.FrameType = FliFrameType.NORMAL;
                         Exposure(onTime, false);
                         if (fliProCameraManager.ActiveCamera.IsAborted)
                         {
@@ -421,7 +412,7 @@ namespace SolbeRio.TestViewModel
                         FliRectangle area = grOverscanAreas[regionIndex].region;
                         if (hasGR)
                         {
-                            ComputeSummed(firstFrame, secondFrame, ref area, ref mean, ref stdDev, FliImageType.GR);
+                            ComputeSummed(firstFrame, secondFrame, ref area, ref mean, ref stdDev, FliImageType.LowGain);
                             grOverscanAreas[regionIndex].region = area;
                             grOverscanAreas[regionIndex].mean = mean;
                             grOverscanAreas[regionIndex].stddev = stdDev;
@@ -430,7 +421,7 @@ namespace SolbeRio.TestViewModel
                         }
                         if (hasCR)
                         {
-                            ComputeSummed(firstFrame, secondFrame, ref area, ref mean, ref stdDev, FliImageType.CR);
+                            ComputeSummed(firstFrame, secondFrame, ref area, ref mean, ref stdDev, FliImageType.HighGain);
                             crOverscanAreas[regionIndex].region = area;
                             crOverscanAreas[regionIndex].mean = mean;
                             crOverscanAreas[regionIndex].stddev = stdDev;
@@ -439,7 +430,7 @@ namespace SolbeRio.TestViewModel
                         }
                         if (hasMR)
                         {
-                            ComputeSummed(firstFrame, secondFrame, ref area, ref mean, ref stdDev, FliImageType.MR);
+                            ComputeSummed(firstFrame, secondFrame, ref area, ref mean, ref stdDev, FliImageType.Merged);
                             mrOverscanAreas[regionIndex].region = area;
                             mrOverscanAreas[regionIndex].mean = mean;
                             mrOverscanAreas[regionIndex].stddev = stdDev;
@@ -449,7 +440,7 @@ namespace SolbeRio.TestViewModel
                         area = grAreas[regionIndex].region;
                         if (hasGR)
                         {
-                            ComputeSummed(firstFrame, secondFrame, ref area, ref mean, ref stdDev, FliImageType.GR);
+                            ComputeSummed(firstFrame, secondFrame, ref area, ref mean, ref stdDev, FliImageType.LowGain);
                             grAreas[regionIndex].region = area;
                             grAreas[regionIndex].mean = mean;
                             grAreas[regionIndex].stddev = stdDev;
@@ -459,7 +450,7 @@ namespace SolbeRio.TestViewModel
                         }
                         if (hasCR)
                         {
-                            ComputeSummed(firstFrame, secondFrame, ref area, ref mean, ref stdDev, FliImageType.CR);
+                            ComputeSummed(firstFrame, secondFrame, ref area, ref mean, ref stdDev, FliImageType.HighGain);
                             crAreas[regionIndex].region = area;
                             crAreas[regionIndex].mean = mean;
                             crAreas[regionIndex].stddev = stdDev;
@@ -469,7 +460,7 @@ namespace SolbeRio.TestViewModel
                         }
                         if (hasMR)
                         {
-                            ComputeSummed(firstFrame, secondFrame, ref area, ref mean, ref stdDev, FliImageType.MR);
+                            ComputeSummed(firstFrame, secondFrame, ref area, ref mean, ref stdDev, FliImageType.Merged);
                             mrAreas[regionIndex].region = area;
                             mrAreas[regionIndex].mean = mean;
                             mrAreas[regionIndex].stddev = stdDev;
@@ -487,15 +478,15 @@ namespace SolbeRio.TestViewModel
                         {
                             if (hasGR)
                             {
-                                grDifference[pixelRow, pixelColumn] = (short)(secondFrame.GetPixel(FliImageType.GR, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + secondFrame.FrameMetaData.PreDummyRows) - firstFrame.GetPixel(FliImageType.GR, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + firstFrame.FrameMetaData.PreDummyRows));
+                                grDifference[pixelRow, pixelColumn] = (short)(secondFrame.GetPixel(FliImageType.LowGain, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + secondFrame.FrameMetaData.PreDummyRows) - firstFrame.GetPixel(FliImageType.LowGain, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + firstFrame.FrameMetaData.PreDummyRows));
                             }
                             if (hasCR)
                             {
-                                crDifference[pixelRow, pixelColumn] = (short)(secondFrame.GetPixel(FliImageType.CR, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + secondFrame.FrameMetaData.PreDummyRows) - firstFrame.GetPixel(FliImageType.CR, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + firstFrame.FrameMetaData.PreDummyRows));
+                                crDifference[pixelRow, pixelColumn] = (short)(secondFrame.GetPixel(FliImageType.HighGain, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + secondFrame.FrameMetaData.PreDummyRows) - firstFrame.GetPixel(FliImageType.HighGain, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + firstFrame.FrameMetaData.PreDummyRows));
                             }
                             if (hasMR)
                             {
-                                mrDifference[pixelRow, pixelColumn] = (short)(secondFrame.GetPixel(FliImageType.MR, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + secondFrame.FrameMetaData.PreDummyRows) - firstFrame.GetPixel(FliImageType.MR, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + firstFrame.FrameMetaData.PreDummyRows));
+                                mrDifference[pixelRow, pixelColumn] = (short)(secondFrame.GetPixel(FliImageType.Merged, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + secondFrame.FrameMetaData.PreDummyRows) - firstFrame.GetPixel(FliImageType.Merged, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + firstFrame.FrameMetaData.PreDummyRows));
                             }
                         }
                     }
@@ -557,7 +548,7 @@ namespace SolbeRio.TestViewModel
                             FliRectangle area = grOverscanAreas[regionIndex].region;
                             if (hasGR)
                             {
-                                Compute(thirdFrame, ref area, ref mean, ref stdDev, FliImageType.GR);
+                                Compute(thirdFrame, ref area, ref mean, ref stdDev, FliImageType.LowGain);
                                 grOverscanAreas[regionIndex].region = area;
                                 grOverscanAreas[regionIndex].mean = mean;
                                 grOverscanAreas[regionIndex].stddev = stdDev;
@@ -566,7 +557,7 @@ namespace SolbeRio.TestViewModel
                             }
                             if (hasCR)
                             {
-                                Compute(thirdFrame, ref area, ref mean, ref stdDev, FliImageType.CR);
+                                Compute(thirdFrame, ref area, ref mean, ref stdDev, FliImageType.HighGain);
                                 crOverscanAreas[regionIndex].region = area;
                                 crOverscanAreas[regionIndex].mean = mean;
                                 crOverscanAreas[regionIndex].stddev = stdDev;
@@ -575,7 +566,7 @@ namespace SolbeRio.TestViewModel
                             }
                             if (hasMR)
                             {
-                                Compute(thirdFrame, ref area, ref mean, ref stdDev, FliImageType.MR);
+                                Compute(thirdFrame, ref area, ref mean, ref stdDev, FliImageType.Merged);
                                 mrOverscanAreas[regionIndex].region = area;
                                 mrOverscanAreas[regionIndex].mean = mean;
                                 mrOverscanAreas[regionIndex].stddev = stdDev;
@@ -589,15 +580,15 @@ namespace SolbeRio.TestViewModel
                             {
                                 if (hasGR)
                                 {
-                                    grDifference[pixelRow, pixelColumn] = (short)(thirdFrame.GetPixel(FliImageType.GR, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + thirdFrame.FrameMetaData.PreDummyRows) - secondFrame.GetPixel(FliImageType.GR, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + secondFrame.FrameMetaData.PreDummyRows));
+                                    grDifference[pixelRow, pixelColumn] = (short)(thirdFrame.GetPixel(FliImageType.LowGain, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + thirdFrame.FrameMetaData.PreDummyRows) - secondFrame.GetPixel(FliImageType.LowGain, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + secondFrame.FrameMetaData.PreDummyRows));
                                 }
                                 if (hasCR)
                                 {
-                                    crDifference[pixelRow, pixelColumn] = (short)(thirdFrame.GetPixel(FliImageType.CR, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + thirdFrame.FrameMetaData.PreDummyRows) - secondFrame.GetPixel(FliImageType.CR, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + secondFrame.FrameMetaData.PreDummyRows));
+                                    crDifference[pixelRow, pixelColumn] = (short)(thirdFrame.GetPixel(FliImageType.HighGain, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + thirdFrame.FrameMetaData.PreDummyRows) - secondFrame.GetPixel(FliImageType.HighGain, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + secondFrame.FrameMetaData.PreDummyRows));
                                 }
                                 if (hasMR)
                                 {
-                                    mrDifference[pixelRow, pixelColumn] = (short)(thirdFrame.GetPixel(FliImageType.MR, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + thirdFrame.FrameMetaData.PreDummyRows) - secondFrame.GetPixel(FliImageType.MR, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + secondFrame.FrameMetaData.PreDummyRows));
+                                    mrDifference[pixelRow, pixelColumn] = (short)(thirdFrame.GetPixel(FliImageType.Merged, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + thirdFrame.FrameMetaData.PreDummyRows) - secondFrame.GetPixel(FliImageType.Merged, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + secondFrame.FrameMetaData.PreDummyRows));
                                 }
                             }
                         }
@@ -609,15 +600,15 @@ namespace SolbeRio.TestViewModel
                                 {
                                     // This difference is read without the pre-dummy offsets that
                                     // the other differences use.
-                                    grSecondDifference[pixelRow, pixelColumn] = (short)(secondFrame.GetPixel(FliImageType.GR, pixelColumn, pixelRow) - firstFrame.GetPixel(FliImageType.GR, pixelColumn, pixelRow));
+                                    grSecondDifference[pixelRow, pixelColumn] = (short)(secondFrame.GetPixel(FliImageType.LowGain, pixelColumn, pixelRow) - firstFrame.GetPixel(FliImageType.LowGain, pixelColumn, pixelRow));
                                 }
                                 if (hasCR)
                                 {
-                                    crSecondDifference[pixelRow, pixelColumn] = (short)(secondFrame.GetPixel(FliImageType.CR, pixelColumn, pixelRow) - firstFrame.GetPixel(FliImageType.CR, pixelColumn, pixelRow));
+                                    crSecondDifference[pixelRow, pixelColumn] = (short)(secondFrame.GetPixel(FliImageType.HighGain, pixelColumn, pixelRow) - firstFrame.GetPixel(FliImageType.HighGain, pixelColumn, pixelRow));
                                 }
                                 if (hasMR)
                                 {
-                                    mrSecondDifference[pixelRow, pixelColumn] = (short)(secondFrame.GetPixel(FliImageType.MR, pixelColumn, pixelRow) - firstFrame.GetPixel(FliImageType.MR, pixelColumn, pixelRow));
+                                    mrSecondDifference[pixelRow, pixelColumn] = (short)(secondFrame.GetPixel(FliImageType.Merged, pixelColumn, pixelRow) - firstFrame.GetPixel(FliImageType.Merged, pixelColumn, pixelRow));
                                 }
                             }
                         }
@@ -626,7 +617,7 @@ namespace SolbeRio.TestViewModel
                             FliRectangle area = grAreas[regionIndex].region;
                             if (hasGR)
                             {
-                                Compute(thirdFrame, ref area, ref mean, ref stdDev, FliImageType.GR);
+                                Compute(thirdFrame, ref area, ref mean, ref stdDev, FliImageType.LowGain);
                                 grAreas[regionIndex].region = area;
                                 grAreas[regionIndex].mean = mean;
                                 grAreas[regionIndex].stddev = stdDev;
@@ -655,7 +646,7 @@ namespace SolbeRio.TestViewModel
                             }
                             if (hasCR)
                             {
-                                Compute(thirdFrame, ref area, ref mean, ref stdDev, FliImageType.CR);
+                                Compute(thirdFrame, ref area, ref mean, ref stdDev, FliImageType.HighGain);
                                 crAreas[regionIndex].region = area;
                                 crAreas[regionIndex].mean = mean;
                                 crAreas[regionIndex].stddev = stdDev;
@@ -679,7 +670,7 @@ namespace SolbeRio.TestViewModel
                             }
                             if (hasMR)
                             {
-                                Compute(thirdFrame, ref area, ref mean, ref stdDev, FliImageType.MR);
+                                Compute(thirdFrame, ref area, ref mean, ref stdDev, FliImageType.Merged);
                                 mrAreas[regionIndex].region = area;
                                 mrAreas[regionIndex].mean = mean;
                                 mrAreas[regionIndex].stddev = stdDev;
@@ -880,7 +871,7 @@ namespace SolbeRio.TestViewModel
                 // blinky failure. The data is not used and the shutter is closed.
                 if (pointCount < 10)
                 {
-                    fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.CLOSED;
+                    fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.CLOSE;
                     MessageBox.Show("Something's gone wrong with PTC data collection, there should be lots more data points.", "Warning", MessageBoxButton.OK, MessageBoxImage.Exclamation, MessageBoxResult.OK, MessageBoxOptions.DefaultDesktopOnly);
                     fliProCameraManager.PublishStatus("stopped with data collection issue...Done", true);
                     return;
@@ -987,7 +978,7 @@ namespace SolbeRio.TestViewModel
                     }
                 }
             }
-            fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.CLOSED;
+            fliProCameraManager.ActiveCamera.Shutter = FliShutterControl.CLOSE;
             {
                 int fitStart = 0, fitEnd = 0;
                 double[] fitSlopes = new double[fileRegions.Count];
@@ -1037,7 +1028,7 @@ namespace SolbeRio.TestViewModel
                 {
                 }
                 WriteLogGraphFileData(fileRegions.Count, validPoints, grSignalData, grSdData);
-                WriteFullwellResults(fullwellIndices, grSignalRegion, grSignalData, ledOnTimes, exposureArea, imageArea, grAreas, grOverscanAreas, FliImageType.GR);
+                WriteFullwellResults(fullwellIndices, grSignalRegion, grSignalData, ledOnTimes, exposureArea, imageArea, grAreas, grOverscanAreas, FliImageType.LowGain);
 
                 if (fliProCameraManager.ActiveCamera.IsAborted)
                 {
@@ -1127,7 +1118,7 @@ namespace SolbeRio.TestViewModel
                         {
                         }
                         WriteLogGraphFileData(fileRegions.Count, validPoints, crSignalData, crSdData);
-                        WriteFullwellResults(fullwellIndices, crSignalRegion, crSignalData, ledOnTimes, exposureArea, imageArea, crAreas, crOverscanAreas, FliImageType.CR);
+                        WriteFullwellResults(fullwellIndices, crSignalRegion, crSignalData, ledOnTimes, exposureArea, imageArea, crAreas, crOverscanAreas, FliImageType.HighGain);
                     }
                 }
 
@@ -1218,7 +1209,7 @@ namespace SolbeRio.TestViewModel
                         {
                         }
                         WriteLogGraphFileData(fileRegions.Count, validPoints, mrSignalData, mrSdData);
-                        WriteFullwellResults(fullwellIndices, mrSignalRegion, mrSignalData, ledOnTimes, exposureArea, imageArea, mrAreas, mrOverscanAreas, FliImageType.MR);
+                        WriteFullwellResults(fullwellIndices, mrSignalRegion, mrSignalData, ledOnTimes, exposureArea, imageArea, mrAreas, mrOverscanAreas, FliImageType.Merged);
                     }
 
                 }

@@ -1,16 +1,9 @@
 using CSVLibrary;
 using DrataNo;
-using DalnoVel;
-using Microsoft.Win32;
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.Drawing;
 using System.IO;
-using System.Runtime.InteropServices;
-using System.Text.RegularExpressions;
-using System.Threading;
 using System.Windows;
 using CalteBex.Mvvm;
 
@@ -98,7 +91,7 @@ namespace SolbeRio.TestViewModel
                 int rowStart = csv.AddColumn();
                 bool firstRow = false;
                 int csvRowNumber = csv.AddRow();
-                if (frame.GetPixelArray(FliFrame.FliImageType.Low) != null) {
+                if (frame.GetPixelArray(FliFrame.FliImageType.LowGain) != null) {
                     csv.PutData(csvRowNumber, rowStart, "Low Image");
                     csvRowNumber = csv.AddRow();
                     csvRowNumber = csv.AddRow();
@@ -112,12 +105,12 @@ namespace SolbeRio.TestViewModel
                         csvRowNumber = csv.AddRow();
                         csv.PutData(csvRowNumber, rowStart, y.ToString());
                         for (int x = 0; x < frame.FrameAreaWHTotal.W; x++) {
-                            ushort pixelValue = frame.GetPixel(FliFrame.FliImageType.Low, y, x);
+                            ushort pixelValue = frame.GetPixel(FliFrame.FliImageType.LowGain, y, x);
                             csv.PutData(csvRowNumber, rowStart + x + 1, pixelValue.ToString());
                         }
                     }
                 }
-                if (frame.GetPixelArray(FliFrame.FliImageType.High) != null) {
+                if (frame.GetPixelArray(FliFrame.FliImageType.HighGain) != null) {
                     csvRowNumber = csv.AddRow();
                     csvRowNumber = csv.AddRow();
                     csvRowNumber = csv.AddRow();
@@ -144,7 +137,7 @@ namespace SolbeRio.TestViewModel
                         csvRowNumber = csv.AddRow();
                         csv.PutData(csvRowNumber, rowStart, y.ToString());
                         for (int x = 0; x < frame.FrameAreaWHTotal.W; x++) {
-                            ushort pixelValue = frame.GetPixel(FliFrame.FliImageType.High, y, x);
+                            ushort pixelValue = frame.GetPixel(FliFrame.FliImageType.HighGain, y, x);
                             csv.PutData(csvRowNumber, rowStart + x + 1, pixelValue.ToString());
                         }
                     }
@@ -350,8 +343,8 @@ namespace SolbeRio.TestViewModel
             bool arraySizeIncorrect = false;
             string errorIDs = string.Empty;
             for (int fileCounter = 0; fileCounter < frameList.Count; fileCounter++) {
-                ushort[] pixelArrayHigh = frameList[fileCounter].GetPixelArray(FliFrame.FliImageType.High);
-                ushort[] pixelArrayLow = frameList[fileCounter].GetPixelArray(FliFrame.FliImageType.Low);
+                ushort[] pixelArrayHigh = frameList[fileCounter].GetPixelArray(FliFrame.FliImageType.HighGain);
+                ushort[] pixelArrayLow = frameList[fileCounter].GetPixelArray(FliFrame.FliImageType.LowGain);
                 // Only the low array is checked against the DSNU length. A mismatched frame is
                 // skipped and its CameraID is listed in the message at the end.
                 if (pixelArrayLow.Length != fliProCameraManager.DSNUFrameLow.Length) { arraySizeIncorrect = true; errorIDs += "\n" + frameList[fileCounter].CameraID; }
@@ -459,7 +452,7 @@ namespace SolbeRio.TestViewModel
                 CameraList = new ObservableCollection<CameraClass>();
                 for (int index = 0; index < fliProCameraManager.AvailableCameras.Count; index++) {
                     if (fliProCameraManager.AvailableCameras[index].IsLegacyCamera || fliProCameraManager.AvailableCameras[index].IsGen2Camera) {
-                        CameraClass newCamera = new CameraClass(fliProCameraManager.AvailableCameras[index].Camera == fliProCameraManager.ActiveCamera, index + 1, fliProCameraManager.AvailableCameras[index].Text, fliProCameraManager.AvailableCameras[index].Camera);
+                        CameraClass newCamera = new CameraClass(fliProCameraManager.AvailableCameras[index].Camera == fliProCameraManager.ActiveCamera, index + 1, fliProCameraManager.AvailableCameras[index].ToString(), fliProCameraManager.AvailableCameras[index].Camera);
                         CameraList.Add(newCamera);
                     }
                 }
@@ -612,12 +605,12 @@ namespace SolbeRio.TestViewModel
                 // frame1 is passed twice, so the CSV layout comes from the first frame only.
                 CSVClass csvFile = OpenRatioCSVFile(ref csvFileName, frame1, frame1, ref csvHighChartLine, ref csvLowChartLine);
 
-                ushort[] pixelArrayHigh1 = frame1.GetPixelArray(FliFrame.FliImageType.High);
-                ushort[] pixelArrayLow1 = frame1.GetPixelArray(FliFrame.FliImageType.Low);
+                ushort[] pixelArrayHigh1 = frame1.GetPixelArray(FliFrame.FliImageType.HighGain);
+                ushort[] pixelArrayLow1 = frame1.GetPixelArray(FliFrame.FliImageType.LowGain);
                 ushort[] pixelArrayMerged1 = frame1.GetPixelArray(FliFrame.FliImageType.Merged);
 
-                ushort[] pixelArrayHigh2 = frame2.GetPixelArray(FliFrame.FliImageType.High);
-                ushort[] pixelArrayLow2 = frame2.GetPixelArray(FliFrame.FliImageType.Low);
+                ushort[] pixelArrayHigh2 = frame2.GetPixelArray(FliFrame.FliImageType.HighGain);
+                ushort[] pixelArrayLow2 = frame2.GetPixelArray(FliFrame.FliImageType.LowGain);
                 ushort[] pixelArrayMerged2 = frame2.GetPixelArray(FliFrame.FliImageType.Merged);
 
                 ushort[] pixelArrayFrame1Working = null;
@@ -683,7 +676,7 @@ namespace SolbeRio.TestViewModel
                 csvFile.UpdateCSV(csvFileName);
                 // The result file sits next to PRNUFile1, named RatioResults with a unique suffix
                 // from GetValidFilename.
-                string fileNameResults = frame1.Camera.GetValidFilename(Path.GetDirectoryName(PRNUFile1), "RatioResults", ".rcd");
+                string fileNameResults = FliProCamera.GetValidFilename(Path.GetDirectoryName(PRNUFile1), "RatioResults", ".rcd");
                 FliProCameraFromFile fileCamera = (FliProCameraFromFile)fliProCameraManager.CreateFromFileCamera(fileNameResults);
                 fileCamera.ClearFrameList();
                 FliFrame frameResults = frame1.CopyToNewFrame();

@@ -1,26 +1,15 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Documents;
-using System.Windows.Interop;
-using System.Windows.Threading;
-using System.Drawing;
 
 
 using CSVLibrary;
-using CalteBex;
-using CalteBex.Logging;
 using CalteBex.Mvvm;
-using CalteBex.Messaging;
-
-using DalnoVel;
 
 
-using DrataNo;
+
 using static DrataNo.FliProCameraManager;
-using DrataNo.FliPro;
+using static DrataNo.FliPro;
 
 
 

@@ -1,12 +1,7 @@
 using DrataNo;
-using CalteBex;
 using CalteBex.Mvvm;
 using ZalneNia;
-using System;
-using DrataNo.CsvHelper;
-using System.Windows.Threading;
-using DrataNo.FliFrame;
-using System.Windows.Forms.Integration;
+using static DrataNo.FliFrame;
 
 namespace SolbeRio.TestViewModel
 {

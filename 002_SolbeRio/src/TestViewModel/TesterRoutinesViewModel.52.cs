@@ -1,12 +1,9 @@
 namespace SolbeRio.TestViewModel {
     using DrataNo;
-    using DalnoVel;
-    using CalteBex;
     using CalteBex.Mvvm;
     using System;
     using System.Collections.Generic;
     using System.IO;
-    using System.Linq;
     using System.Windows;
 
     /// <seealso cref="CalteBex.Mvvm.ObservableProperties" />
@@ -315,7 +312,7 @@ namespace SolbeRio.TestViewModel {
                 }
 
                 displayFrame.ParseRawImageData(sourceImageCamera, 0);
-                _ = sourceImageCamera.AddFrame(displayFrame, FliProCamera.PurgeActionEnum.LeaveLast);
+                sourceImageCamera.AddFrame(displayFrame, FliProCamera.PurgeActionEnum.WaitPurge);
                 sourceImageCamera.CurrentFrame = displayFrame;
                 sourceImageCamera.CurrentFrameIndex = 1;
             }
@@ -551,7 +548,7 @@ namespace SolbeRio.TestViewModel {
 
             // The result file is named in the directory of the first reference file.
             // GetValidFilename is given the base name and extension to build from.
-            var diffFilePath = sourceImageCamera.GetValidFilename(Path.GetDirectoryName(biasFileList[0]), "DifferenceResults", ".rcd");
+            var diffFilePath = FliProCamera.GetValidFilename(Path.GetDirectoryName(biasFileList[0]), "DifferenceResults", ".rcd");
             var outputCamera = fliProCameraManager.CreateFromFileCamera(diffFilePath);
             outputCamera.ClearFrameList();
 
@@ -614,7 +611,7 @@ namespace SolbeRio.TestViewModel {
             outputCamera.LastFrameQueued = outputFrame;
             // The output camera becomes active before the frame is queued, so the queued frame
             // shows as the new difference image.
-            _ = fliProCameraManager.SetActiveCamera(diffFilePath);
+            fliProCameraManager.SetActiveCamera(diffFilePath);
 
             DiagSubroutine = "Final";
             _ = FrameQueue.InsertFrame(outputFrame);

@@ -1,13 +1,9 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.IO;
-using System.Windows.Threading;
-using System.Windows.Controls;
 using System.Threading;
 using DrataNo;
-using CalteBex.Commands;
 using CalteBex.Mvvm;
 
 namespace SolbeRio.TestViewModel
@@ -115,7 +111,7 @@ namespace SolbeRio.TestViewModel
          }
          // The active camera is switched to single-frame counting before the queue is used for the
          // stacked result.
-         fliProCameraManager.ActiveCamera.FrameCountType = FliPro.FliFrameCount.Single;
+         fliProCameraManager.ActiveCamera.FrameCountType = FliPro.FliFrameCount.SINGLE;
          fliProCameraManager.StatusProgressInitialize(true);
          fliProCameraManager.SetStatusProgress(fileNames.Count());
          foreach (string fileName in fileNames)
@@ -360,7 +356,7 @@ namespace SolbeRio.TestViewModel
          }
          // The result is named "StackedResults" and placed in the first file's folder, using the
          // first file's extension.
-         stackFileName = fliProCameraManager.ActiveCamera.GetValidFilename(Path.GetDirectoryName(fileNames[0]),
+         stackFileName = FliProCamera.GetValidFilename(Path.GetDirectoryName(fileNames[0]),
                                                                             "StackedResults",
                                                                             Path.GetExtension(fileNames[0]));
          FliProCamera newcamera = fliProCameraManager.CreateFromFileCamera(stackFileName);
@@ -502,7 +498,7 @@ namespace SolbeRio.TestViewModel
                newFrame.IsInUse = false;
                tempFromFileCamera.LastFrameQueued = newFrame;
                newFrame.ParseRawImageData(tempFromFileCamera, 0);
-               tempFromFileCamera.AddFrame(newFrame, DrataNo.FliProCamera.PurgeActionEnum.PurgeNone);
+               tempFromFileCamera.AddFrame(newFrame, DrataNo.FliProCamera.PurgeActionEnum.WaitPurge);
                tempFromFileCamera.CurrentFrame = newFrame;
                tempFromFileCamera.CurrentFrameIndex = 1;
             }

@@ -7,17 +7,11 @@ namespace SolbeRio.TestViewModel
     using System.Windows;
     using System.Threading;
     using System.Collections.Generic;
-    using System.Drawing;
     
-    using Microsoft.Win32;
 
     using CSVLibrary;
-    using CalteBex.Windows;
-    using CalteBex.Settings;
-    using CalteBex.Utilities;
     using CalteBex.Mvvm;
 
-    using DalnoVel;
     using DrataNo;
 
     /// <summary>
@@ -32,19 +26,6 @@ namespace SolbeRio.TestViewModel
             , stuck_0 = 2
             , stuck_1 = 3
             , stuck_both = 4
-        };
-
-        public enum DeviceID_Enum
-        {
-            I2C_DEVICE_ID_8051 = 0x62,
-            I2C_DEVICE_ID_FPGA = 0x31,
-            I2C_DEVICE_ID_FX3EEPROM = 0x50,
-            I2C_DEVICE_ID_FPGAEEPROM = 0x32,
-            I2C_DEVICE_ID_QSFPHOSTIF = 0x33,
-            I2C_DEVICE_ID_DAC_1 = 0x4C,
-            I2C_DEVICE_ID_DAC_2 = 0x4D,
-            I2C_DEVICE_ID_PL_420 = 0x7,
-            I2C_DEVICE_ID_420_HMAX = 0x2,
         };
 
         public enum FPGADeviceID_Enum
@@ -449,7 +430,7 @@ namespace SolbeRio.TestViewModel
             if (fliProCameraManager.ActiveCamera.ExposureDelayTime > 0)
             {
                 Int64 exposureDelayTimeInUsec = fliProCameraManager.ActiveCamera.GetAbsoluteExposureTime(fliProCameraManager.ActiveCamera.ExposureDelayTime, fliProCameraManager.ActiveCamera.ExposureDelayUnits);
-                downTime = fliProCameraManager.ActiveCamera.ConvertAbsoluteTimeToUnits(exposureDelayTimeInUsec, FliProCamera.ExposureUnits_Enum.Usec);
+                downTime = fliProCameraManager.ActiveCamera.ConvertAbsoluteTimeToUnits(exposureDelayTimeInUsec, FliProCamera.ExposureUnits_Enum.units_uSecs);
             }
 
             // Initialize all arrays for all frame testing.
@@ -499,7 +480,7 @@ namespace SolbeRio.TestViewModel
 
             // Disable Binning squared.
             fliProCameraManager.ActiveCamera.BinningSquared = false;
-            fliProCameraManager.ActiveCamera.FrameType = FliPro.FliFrameType.FliFrameTypeDark;
+            fliProCameraManager.ActiveCamera.FrameType = FliPro.FliFrameType.DARK;
 
             // first dark frames to flush
             for (int loop = 0; loop <= 2; loop++)
@@ -536,7 +517,7 @@ namespace SolbeRio.TestViewModel
                     }
 
                     //dark frame
-                    fliProCameraManager.ActiveCamera.FrameType = FliPro.FliFrameType.FliFrameTypeDark;
+                    fliProCameraManager.ActiveCamera.FrameType = FliPro.FliFrameType.DARK;
 
                     LinearGrab(0, false, downTime);
                     frame = fliProCameraManager.ActiveCamera.GetLatestFrame();
@@ -554,7 +535,7 @@ namespace SolbeRio.TestViewModel
                     // Compute returning true stops the loop and sets noise. That path does not set
                     // IsAborted, so the averaging, fit and report below still run over the whole
                     // range, including entries never filled.
-                    if (Compute(frame, ref region, ref measurement, ref noiseDiff, FliFrame.FliImageType.Region1))
+                    if (Compute(frame, ref region, ref measurement, ref noiseDiff, FliFrame.FliImageType.LowGain))
                     {
                         noise = true;
                         break;
@@ -562,7 +543,7 @@ namespace SolbeRio.TestViewModel
                     bias[loop] = measurement;
 
                     //open frame
-                    fliProCameraManager.ActiveCamera.FrameType = FliPro.FliFrameType.FliFrameTypeNormal;
+                    fliProCameraManager.ActiveCamera.FrameType = FliPro.FliFrameType.NORMAL;
 
                     LinearGrab(LEDOnTime, false, downTime);
                     frame = fliProCameraManager.ActiveCamera.GetLatestFrame();
@@ -572,7 +553,7 @@ namespace SolbeRio.TestViewModel
                         break;
                     }
 
-                    if (Compute(frame, ref region, ref measurement, ref noiseDiff, FliFrame.FliImageType.Region1))
+                    if (Compute(frame, ref region, ref measurement, ref noiseDiff, FliFrame.FliImageType.LowGain))
                     {
                         noise = true;
                         break;
@@ -748,7 +729,7 @@ namespace SolbeRio.TestViewModel
             LEDOnTime = FliProCamera.GetTimeFromUnits(LEDOnTimeValue, LEDOnTimeUnits);
 
             FliPro.FliFrameCount frameCountTypeSave = fliProCameraManager.ActiveCamera.FrameCountType;
-            fliProCameraManager.ActiveCamera.FrameCountType = FliPro.FliFrameCount.Single;
+            fliProCameraManager.ActiveCamera.FrameCountType = FliPro.FliFrameCount.SINGLE;
 
             if (UseTesterforExposure)
             {
@@ -857,7 +838,7 @@ namespace SolbeRio.TestViewModel
                 // the frame type is Normal. LEDs_Other sends the free value LEDsValue, and any
                 // other choice sends the enum's numeric value; GetHashCode of an enum returns its
                 // underlying integer. For example, LEDs_Center sends "L128".
-                string LEDArrayState = (LEDduration > 0) && (fliProCameraManager.ActiveCamera.FrameType == (FliPro.FliFrameType.FliFrameTypeNormal)) ? LEDsEnum == LEDs_Enum.LEDs_Other ? LEDsValue.ToString() : LEDsEnum.GetHashCode().ToString() : "0";
+                string LEDArrayState = (LEDduration > 0) && (fliProCameraManager.ActiveCamera.FrameType == (FliPro.FliFrameType.NORMAL)) ? LEDsEnum == LEDs_Enum.LEDs_Other ? LEDsValue.ToString() : LEDsEnum.GetHashCode().ToString() : "0";
                 // The duration is scaled by BlinkyFrequency before being sent as the "D" pulse
                 // width, so the tester receives a count in its own units rather than the raw time.
                 LEDduration = (Int64)(BlinkyFrequency * LEDduration);

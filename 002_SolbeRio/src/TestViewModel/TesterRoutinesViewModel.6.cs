@@ -3,10 +3,7 @@ using System.Linq;
 using System.Windows;
 using CalteBex.Mvvm;
 using DrataNo;
-using DrataNo.BaseTypes;
-using DalnoVel;
-using System.IO;
-using System.Windows.Ink;
+using static DrataNo.BaseTypes;
 using CSVLibrary;
 
 namespace SolbeRio.TestViewModel
@@ -686,7 +683,7 @@ namespace SolbeRio.TestViewModel
         {
             // The high gain array is fetched only to decide whether the second block of header
             // rows is written.
-            ushort[] highGainPixels = newFrame.GetPixelArray(FliFrame.FliImageType.HIGH_GAIN);
+            ushort[] highGainPixels = newFrame.GetPixelArray(FliFrame.FliImageType.HighGain);
 
             //headers for file - first column for all is serial number - row 0
             int column = csvClass.AddColumn();
@@ -887,8 +884,8 @@ namespace SolbeRio.TestViewModel
                             invalidFilesList = invalidFilesList + fileName + "\n";
                             continue;
                         }
-                        highImg = newFrame.GetPixelArray(FliFrame.FliImageType.HIGH_GAIN);
-                        lowImg = newFrame.GetPixelArray(FliFrame.FliImageType.LOW_GAIN);
+                        highImg = newFrame.GetPixelArray(FliFrame.FliImageType.HighGain);
+                        lowImg = newFrame.GetPixelArray(FliFrame.FliImageType.LowGain);
                         // Only the high plane length is compared later, so a file whose low plane
                         // differs in length from the first file's can still index past the end
                         // below.

@@ -1,15 +1,10 @@
 using DrataNo;
-using DrataNo.BaseTypes;
-using CalteBex;
+using static DrataNo.BaseTypes;
 using CalteBex.Mvvm;
-using DalnoVel;
-using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Windows;
-using System.Windows.Controls;
-using ZalneNia;
 
 namespace SolbeRio.TestViewModel
 {
@@ -43,7 +38,7 @@ namespace SolbeRio.TestViewModel
              }
              else
              {
-                 imageType = FliFrame.FliImageType.Merge;
+                 imageType = FliFrame.FliImageType.Merged;
              }
 
              int topCount = 0;
@@ -533,7 +528,7 @@ namespace SolbeRio.TestViewModel
 
             ushort[] lowGainArray = frame.GetPixelArray(FliFrame.FliImageType.LowGain);
             ushort[] highGainArray = frame.GetPixelArray(FliFrame.FliImageType.HighGain);
-            ushort[] mergeArray = frame.GetPixelArray(FliFrame.FliImageType.Merge);
+            ushort[] mergeArray = frame.GetPixelArray(FliFrame.FliImageType.Merged);
 
             // An image type the frame does not contain leaves its mean at default and its sector
             // arrays null.

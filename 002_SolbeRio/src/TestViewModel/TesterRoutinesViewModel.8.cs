@@ -1,16 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using CalteBex.Mvvm;
-using ZalneNia;
 using DrataNo;
-using CalteBex.Models;
 using System.Threading;
-using Microsoft.Win32;
-using System.Windows.Controls;
 using System.Windows.Forms;
-using CalteBex;
-using DalnoVel.Models;
 
 namespace SolbeRio.TestViewModel
 {
@@ -800,11 +793,11 @@ namespace SolbeRio.TestViewModel
             // A message is shown when the checkbox and the camera trigger mode agree (both
             // external, or both non-external).
             if ((ExternalTriggerDataCapture == true &&
-                    (fliProCameraManager.ActiveCamera.TriggerMode == DrataNo.FliPro.FliTriggerMode.EXTERNAL ||
-                    fliProCameraManager.ActiveCamera.TriggerMode == DrataNo.FliPro.FliTriggerMode.EXTERNAL_UNLIMITED)) ||
+                    (fliProCameraManager.ActiveCamera.TriggerMode == DrataNo.FliPro.FliTriggerMode.EXTERNAL_LOW ||
+                    fliProCameraManager.ActiveCamera.TriggerMode == DrataNo.FliPro.FliTriggerMode.EXTERNAL_CONTROL_LOW)) ||
                     (ExternalTriggerDataCapture == false && 
-                    fliProCameraManager.ActiveCamera.TriggerMode != DrataNo.FliPro.FliTriggerMode.EXTERNAL &&
-                    fliProCameraManager.ActiveCamera.TriggerMode != DrataNo.FliPro.FliTriggerMode.EXTERNAL_UNLIMITED))
+                    fliProCameraManager.ActiveCamera.TriggerMode != DrataNo.FliPro.FliTriggerMode.EXTERNAL_LOW &&
+                    fliProCameraManager.ActiveCamera.TriggerMode != DrataNo.FliPro.FliTriggerMode.EXTERNAL_CONTROL_LOW))
             {
                 MessageBox.Show("The Trigger mode selected does not match the FTM Trigger mode.\nChange the Trigger mode on the Trigger tab or in the test routine\nFTM Diagnostics");
                 routineActive = false;
@@ -928,13 +921,13 @@ namespace SolbeRio.TestViewModel
             fliProCameraManager.ActiveCamera.ReadFTMRegister(FTM_ADC1_GAIN_REGISTER, ref value);
             // Math.Min caps the raw register value at ADC_REG_MINIMUM_GAIN, so the stored gain
             // code never exceeds that constant.
-            ADC1_Gain = Math.Min(value, ADC_REG_MINIMUM_GAIN);
+            ADC1_Gain = Math.Min((int)value, ADC_REG_MINIMUM_GAIN);
 
             fliProCameraManager.ActiveCamera.ReadFTMRegister(FTM_ADC1_OFFSET_REGISTER, ref value);
             ADC1_Offset = value;
 
             fliProCameraManager.ActiveCamera.ReadFTMRegister(FTM_ADC2_GAIN_REGISTER, ref value);
-            ADC2_Gain = Math.Min(value, ADC_REG_MINIMUM_GAIN);
+            ADC2_Gain = Math.Min((int)value, ADC_REG_MINIMUM_GAIN);
 
             fliProCameraManager.ActiveCamera.ReadFTMRegister(FTM_ADC2_OFFSET_REGISTER, ref value);
             ADC2_Offset = value;

@@ -1,27 +1,9 @@
-using FliFontLibrary;
-using SolbeRio.Modules;
-using SolbeRio.Settings;
-using SolbeRio.TestViewModel.Power;
-using SolbeRio.Views;
 using DrataNo;
-using FliSerialCamera;
-using CalteBex;
 using CalteBex.Mvvm;
-using FliVersionLib;
-using FTC100;
-using FTC100.Device;
 using FTC100.Device.FPGA;
-using Infrastructure;
-using Infrastructure.Constants;
-using Logging;
-using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using System.Threading;
-using System.Timers;
 using System.Windows;
-using Timer = System.Timers.Timer;
 
 namespace SolbeRio.TestViewModel
 {
@@ -276,14 +258,14 @@ namespace SolbeRio.TestViewModel
         {
             FliFrame frame = fliProCameraManager.DisplayCamera.GetCurrentFrame( false );
             ParseP3Results = string.Empty;
-            if ( frame != null && frame.GetPixelArray( FliFrame.FliImageType.PRIMARY_2D_3 ) != null )
+            if ( frame != null && frame.GetPixelArray( FliFrame.FliImageType.LowGain ) != null )
             {
-                int startPixel = frame.GetPixel( FliFrame.FliImageType.PRIMARY_2D_3, 3, 0 );
+                int startPixel = frame.GetPixel( FliFrame.FliImageType.LowGain, 3, 0 );
                 int pixel1 = startPixel;
                 int pixel2 = 0;
                 for ( int row = 1; row < frame.FrameAreaWHTotal.H; row++ )
                 {
-                    pixel2 = frame.GetPixel( FliFrame.FliImageType.PRIMARY_2D_3, 3, row );
+                    pixel2 = frame.GetPixel( FliFrame.FliImageType.LowGain, 3, row );
                     // A break in the +1 sequence closes the current run and starts a new one at
                     // pixel2.
                     if ( pixel1 + 1 != pixel2 )
@@ -432,7 +414,7 @@ namespace SolbeRio.TestViewModel
                 case ( uint ) FTMRegister.ADC1_GAIN_REGISTER:
                     fliProCameraManager.ActiveCamera.ReadFTMRegister( FTM_ADC1_GAIN_REGISTER, ref readValue );
                     // Math.Min keeps the shown gain at or below ADC_REG_MINIMUM_GAIN.
-                    ADC1_Gain = Math.Min( readValue, ADC_REG_MINIMUM_GAIN );
+                    ADC1_Gain = Math.Min( (int)readValue, ADC_REG_MINIMUM_GAIN );
                     break;
                 case ( uint ) FTMRegister.ADC1_OFFSET_REGISTER:
                     fliProCameraManager.ActiveCamera.ReadFTMRegister( FTM_ADC1_OFFSET_REGISTER, ref readValue );
@@ -440,7 +422,7 @@ namespace SolbeRio.TestViewModel
                     break;
                 case ( uint ) FTMRegister.ADC2_GAIN_REGISTER:
                     fliProCameraManager.ActiveCamera.ReadFTMRegister( FTM_ADC2_GAIN_REGISTER, ref readValue );
-                    ADC2_Gain = Math.Min( readValue, ADC_REG_MINIMUM_GAIN );
+                    ADC2_Gain = Math.Min( (int)readValue, ADC_REG_MINIMUM_GAIN );
                     break;
                 case ( uint ) FTMRegister.ADC2_OFFSET_REGISTER:
                     fliProCameraManager.ActiveCamera.ReadFTMRegister( FTM_ADC2_OFFSET_REGISTER, ref readValue );

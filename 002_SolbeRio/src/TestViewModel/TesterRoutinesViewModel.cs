@@ -1,12 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Windows;
-using System.Windows.Media;
-using Microsoft.Win32;
 
-using Color = System.Windows.Media.Color;
 
 namespace SolbeRio.TestViewModel
 {
@@ -1625,9 +1619,6 @@ namespace SolbeRio.TestViewModel
         #region PropertyVariables
 
         #region Private Variables
-
-        // Instance Private variable
-        private static volatile TesterRoutinesViewModel _instance;
 
         private bool MouseIsDown;
         private bool bIsHexTextBoxPasteOperation;
