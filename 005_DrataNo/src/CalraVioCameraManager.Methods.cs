@@ -2,12 +2,10 @@ using Microsoft.Win32;
 using System;
 using System.Collections.ObjectModel;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Threading;
 using System.Windows;
-using System.Windows.Threading;
 using System.Xml.Serialization;
 
 namespace DrataNo

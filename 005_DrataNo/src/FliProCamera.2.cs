@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.IO;
-using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Forms;
 using System.Xml.Serialization;

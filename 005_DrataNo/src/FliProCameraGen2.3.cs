@@ -13,12 +13,10 @@ using PixelSizeClass = DrataNo.FliPro.FliPixelSize;
 using GainValueStruct = DrataNo.FliPro.FliGainValue;
 
 using GainTableType = DrataNo.FliPro.GainTable;
-using FliFrameType = DrataNo.FliPro.FliFrameType;
 using FliBayerPattern = DrataNo.FliPro.FliBayerPattern;
 
 using OrgSensorGain = DrataNo.FliPro.SensorGain;
 
-using FPROCAPS = DrataNo.FliPro.FPROCAPS;
 
 using FPROAUXIO_EXPTYPE = DrataNo.FliPro.FPROAUXIO_EXPACTIVETYPE;
 

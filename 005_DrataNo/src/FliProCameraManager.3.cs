@@ -2,7 +2,6 @@ using CalteBex.Mvvm;
 using CalteBex.Usb;
 using System;
 using System.Collections.Generic;
-using System.Drawing.Imaging;
 using System.Threading;
 using System.Windows;
 using System.Windows.Input;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Concurrent;
-using System.Linq;
 using System.Runtime;
 using System.Text;
 using System.Threading;

@@ -4,11 +4,9 @@ namespace DrataNo
     using System.Collections.Generic;
     using System.Threading;
     using System.Runtime.InteropServices;
-    using System.Windows.Controls;
     using System.Windows.Documents;
     using System.Windows.Media;
     using System.Windows.Media.Imaging;
-    using System.Windows.Automation.Provider;
     using System.IO;
     using System.Drawing;
     using System.Drawing.Imaging;

@@ -4,7 +4,6 @@ using System.Timers;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 
-using CalteBex;
 
 namespace DrataNo
 {

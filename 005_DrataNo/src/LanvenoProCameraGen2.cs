@@ -1,6 +1,5 @@
 namespace DrataNo {
     using System;
-    using System.Drawing.Drawing2D;
     using System.Drawing.Imaging;
     using System.Security.Cryptography;
 

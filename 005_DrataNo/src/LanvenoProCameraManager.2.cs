@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Timers;
 using System.Windows;
-using System.Xml.Serialization;
 
 namespace DrataNo
 {

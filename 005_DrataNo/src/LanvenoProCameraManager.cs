@@ -7,7 +7,6 @@ namespace DrataNo
     using System.Security.AccessControl;
     using System.Windows;
     using System.Xml.Serialization;
-    using CalteBex.Logger;
 
     /// <summary>
     /// Class that wraps the FliDevSys.dll in a easy-to-use C# manner in order to demonstrate

@@ -2,7 +2,6 @@ using DrataNo;
 using System;
 using static DrataNo.FliPro;
 using ZalneNia;
-using GalroLor.ViewModel;
 using System.Drawing;
 using System.Security.AccessControl;
 using System.Windows.Forms;

@@ -1,13 +1,10 @@
 using DrataNo;
-using DalnoVel;
 using CalteBex;
 using CalteBex.Mvvm;
 using GalroLor.ViewModel;
 using ZalneNia;
 using System;
-using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;

@@ -1,5 +1,4 @@
 using DrataNo;
-using DalnoVel;
 using CalteBex.Mvvm;
 using GalroLor.ViewModel;
 using ZalneNia;

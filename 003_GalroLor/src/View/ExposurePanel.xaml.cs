@@ -4,13 +4,11 @@ namespace GalroLor.View
 	using CalteBex.Mvvm;
     using System;
     using System.Collections.Generic;
-    using System.Linq;
     using System.Text.RegularExpressions;
     using System.Threading;
     using System.Windows;
     using System.Windows.Controls;
     using System.Windows.Input;
-    using System.Windows.Threading;
  
     public partial class ExposurePanel : ObservableUserControl
     {

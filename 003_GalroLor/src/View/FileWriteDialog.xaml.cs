@@ -1,7 +1,6 @@
 namespace GalroLor.View
 {
     using System.Windows;
-    using System.Windows.Controls;
 
     using DrataNo;
 

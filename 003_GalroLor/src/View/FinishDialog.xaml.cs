@@ -1,5 +1,4 @@
 using DrataNo;
-using CalteBex.Mvvm;
 using System.Windows;
 
 namespace GalroLor.View

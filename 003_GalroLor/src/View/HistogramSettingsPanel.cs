@@ -1,6 +1,5 @@
 using DrataNo;
 using ZalneNia;
-using System;
 using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;

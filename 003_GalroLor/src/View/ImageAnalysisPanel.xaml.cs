@@ -5,7 +5,6 @@ using System;
 using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Input;
-using static GalroLor.ViewModel.ImagePanelViewModel;
 
 namespace GalroLor.View
 {

@@ -1,10 +1,8 @@
 using System;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using SharpDX.Direct2D1;
-using SharpDX.Direct3D;
 using SharpDX.Mathematics.Interop;
 using FeatureLevel = SharpDX.Direct3D.FeatureLevel;
 using GalroLor.ViewModel;

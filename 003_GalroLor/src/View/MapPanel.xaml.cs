@@ -1,5 +1,4 @@
 using CalteBex.Mvvm;
-using System.Windows.Controls;
 
 namespace GalroLor.View
 {

@@ -1,11 +1,9 @@
 using DrataNo;
 using System;
-using System.IO;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Xml.Linq;
 
 namespace GalroLor.View
 {

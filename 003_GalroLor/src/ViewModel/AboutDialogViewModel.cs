@@ -1,5 +1,4 @@
 using System;
-using System.Windows;
 using System.Linq;
 using System.Windows.Controls;
 using System.Windows.Forms;
@@ -8,7 +7,6 @@ namespace GalroLor.ViewModel
 {
     using DrataNo;
     using CalteBex.Mvvm;
-    using DalnoVel;
 
     public class AboutDialogViewModel : ObservableProperties
     {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 using System.Runtime.InteropServices;
-using System.Windows.Resources;
 using System.IO;
 using CalteBex.Mvvm;
 using DrataNo;

@@ -1,17 +1,13 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Data;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Text.RegularExpressions;
 using CalteBex.Mvvm;
 using DrataNo;
-using static DrataNo.FliPro;
 using ZalneNia;
-using System.Runtime.CompilerServices;
 
 namespace GalroLor.View
 {

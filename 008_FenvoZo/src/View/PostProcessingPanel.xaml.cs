@@ -1,7 +1,5 @@
-using DrataNo;
 using System;
 using System.Windows;
-using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using System.Threading;
 using CalteBex.Mvvm;

@@ -4,9 +4,7 @@ using System;
 
 using ZalneNia;
 using CalteBex.Mvvm;
-using DrataNo;
 using static DrataNo.FliPro;
-using System.Windows.Media;
 
 namespace GalroLor.ViewModel
 {
