@@ -620,6 +620,12 @@ namespace SolbeRio.TestViewModel
                         case Routine_Enum.Routine_SetRegisters:
                             ReadRegister();
                             break;
+                        case Routine_Enum.Routine_SetRegistersBlock:
+                            ReadRegistersBlock();
+                            break;
+                        case Routine_Enum.Routine_Colbalt230xADCCalibration:
+                            ReadFPGARegister();
+                            break;
                         case Routine_Enum.Routine_SeriesTestLinearity:
                             SeriesTestLinearity();
                             break;
