@@ -408,11 +408,12 @@ namespace SolbeRio.TestViewModel
                 fliProCameraManager.StatusProgressIncrement(true);
             }
 
-            // The first array of each sorted list holds the median of every pixel.
+            // Each list keeps the lower half of every pixel's values, so its last array holds the
+            // median of every pixel.
             if (UseMedianPixels && (lastFrame != null) && !RoutineAborted)
             {
-                WriteConvertedFrame(lastFrame, (lowImageList.Count > 0) ? lowImageList[0] : null, (highImageList.Count > 0) ? highImageList[0] : null,
-                    (mergedImageList.Count > 0) ? mergedImageList[0] : null, OutputFilePath, "MedianPixels", Path.GetExtension(fileNames[0]));
+                WriteConvertedFrame(lastFrame, (lowImageList.Count > 0) ? lowImageList[lowImageList.Count - 1] : null, (highImageList.Count > 0) ? highImageList[highImageList.Count - 1] : null,
+                    (mergedImageList.Count > 0) ? mergedImageList[mergedImageList.Count - 1] : null, OutputFilePath, "MedianPixels", Path.GetExtension(fileNames[0]));
             }
             fliProCameraManager.StatusProgressFinished();
 
@@ -597,7 +598,8 @@ namespace SolbeRio.TestViewModel
         }
 
         /// <summary>
-        /// Sorts every pixel across the arrays of the list, largest value first.
+        /// Sorts every pixel across the arrays of the list, smallest value first, so the last array
+        /// holds the largest value that CalculateMedianPixels lowers.
         /// </summary>
         private void SortedImageListDown(List<ushort[]> imageList)
         {
@@ -615,7 +617,7 @@ namespace SolbeRio.TestViewModel
                 Array.Sort(values);
                 for (int i = 0; i < values.Length; i++)
                 {
-                    imageList[i][pixel] = values[values.Length - 1 - i];
+                    imageList[i][pixel] = values[i];
                 }
             }
         }
