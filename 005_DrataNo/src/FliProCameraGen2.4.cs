@@ -263,13 +263,15 @@ namespace DrataNo
         }
 
         /// <summary>
-        /// Writes a register of an I2C device behind the camera: the 8-bit address byte (7-bit id
+        /// Writes a register of an I2C device behind the camera in the packet the register
+        /// routines (TesterRoutinesViewModel.WriteRegister) send: the 8-bit address byte (7-bit id
         /// shifted left, write bit clear), the register address (two bytes for the 8051, one for
-        /// the others) and the value's bytes, most significant first.
+        /// the others) and the value in four bytes, most significant first. (Those routines give
+        /// the DACs another layout; no caller here writes a DAC.)
         /// </summary>
         public override void WriteRegister(DeviceID_Enum deviceId, int address, ulong value)
         {
-            byte[] data = new byte[12];
+            byte[] data = new byte[7];
             int length = 0;
             data[length++] = (byte)(deviceId.GetHashCode() << 1);
             if (deviceId == DeviceID_Enum.I2C_DEVICE_ID_8051)
@@ -277,8 +279,7 @@ namespace DrataNo
                 data[length++] = (byte)((address >> 8) & 0xFF);
             }
             data[length++] = (byte)(address & 0xFF);
-            int valueBytes = (value > 0xFFFFFFFF) ? 8 : (value > 0xFFFF) ? 4 : (value > 0xFF) ? 2 : 1;
-            for (int i = valueBytes - 1; i >= 0; i--)
+            for (int i = 3; i >= 0; i--)
             {
                 data[length++] = (byte)((value >> (8 * i)) & 0xFF);
             }
