@@ -389,11 +389,17 @@ namespace SolbeRio.TestViewModel
 
         /// <summary>
         /// Sets the camera's LED duration when its LED is switched off: lit for LEDOnTime during each
-        /// exposure while LEDOnDuringExposure is set, otherwise not at all.
+        /// exposure while LEDOnDuringExposure is set, otherwise not at all. The duration is sent even
+        /// when it equals the cached one: switching the LED on sets the camera's duration without
+        /// the property.
         /// </summary>
         public void SetLEDDuration()
         {
-            fliProCameraManager.ActiveCamera.LEDOnDuration = LEDOnDuringExposure ? (uint)LEDOnTime : 0;
+            FliProCamera camera = fliProCameraManager.ActiveCamera;
+            bool forcePropertyChange = camera.GetForcePropertyChange();
+            camera.SetForcePropertyChange(true);
+            camera.LEDOnDuration = LEDOnDuringExposure ? (uint)LEDOnTime : 0;
+            camera.SetForcePropertyChange(forcePropertyChange);
         }
 
         #endregion
