@@ -1419,8 +1419,7 @@ namespace DrataNo
             {
                 return;
             }
-            CSFENG_CFGCAM config = FactoryConfig;
-            MFENG_CFGBLACK[] table = isBlackLevel ? config.modes[mode].pBlackLevel : config.modes[mode].pBlackSun;
+            MFENG_CFGBLACK[] table = isBlackLevel ? FactoryConfig.modes[mode].pBlackLevel : FactoryConfig.modes[mode].pBlackSun;
             uint channel = (uint)(isHigh ? FPROBLACKADJUSTCHAN.FPRO_BLACK_ADJUST_CHAN_HDR : FPROBLACKADJUSTCHAN.FPRO_BLACK_ADJUST_CHAN_LDR);
             for (int i = 0; table != null && i < table.Length; i++)
             {
@@ -1429,14 +1428,11 @@ namespace DrataNo
                     table[i].uiValue = value;
                 }
             }
-            FactoryConfig = config;
         }
 
         protected void UpdateFactoryConfigWithFanEnabled(bool enabled)
         {
-            CSFENG_CFGCAM config = FactoryConfig;
-            config.cfgStartup.bFanEnabled = enabled;
-            FactoryConfig = config;
+            FactoryConfig.cfgStartup.bFanEnabled = enabled;
         }
 
         protected void UpdateFactoryConfigWithLowGainIndex(uint value)
@@ -1444,9 +1440,7 @@ namespace DrataNo
             int mode = FactoryModeIndex;
             if (mode >= 0)
             {
-                CSFENG_CFGCAM config = FactoryConfig;
-                config.modes[mode].iLowGainIndex = (int)value;
-                FactoryConfig = config;
+                FactoryConfig.modes[mode].iLowGainIndex = (int)value;
             }
         }
 
@@ -1455,9 +1449,7 @@ namespace DrataNo
             int mode = FactoryModeIndex;
             if (mode >= 0)
             {
-                CSFENG_CFGCAM config = FactoryConfig;
-                config.modes[mode].iHighGainIndex = (int)value;
-                FactoryConfig = config;
+                FactoryConfig.modes[mode].iHighGainIndex = (int)value;
             }
         }
         #endregion
