@@ -312,6 +312,18 @@ namespace SolbeRio.TestViewModel
                     case Routine_Enum.Routine_FPNFrameCalculationTotals:
                         FPNFrameCalculationTotals();
                         break;
+                    case Routine_Enum.Routine_GenerateFrame:
+                        // Start runs the panel's first action whose files are given: the difference
+                        // of Base and Subtract File, else the average of the File List.
+                        if (!string.IsNullOrEmpty(BaseFile) && !string.IsNullOrEmpty(SubtractFile))
+                        {
+                            GenerateDifference();
+                        }
+                        else
+                        {
+                            GenerateAverage();
+                        }
+                        break;
                     case Routine_Enum.Routine_FTMExposureSequence:
                     case Routine_Enum.Routine_ISBExposureSequence:
                         // With image files selected, the sequence is processed from files.
