@@ -47,6 +47,9 @@ namespace DrataNo
             TemperatureStatusTimer.AutoReset = true;
             TemperatureStatusTimer.Elapsed += TemperatureStatusTimerEvent;
 
+            // The grab choices of a camera type that does not set its own in Initialize.
+            SetDefaultFliFrameCountList();
+            SetDefaultFliFrameTypeList();
             Initialize();
         }
         #endregion
@@ -347,19 +350,41 @@ namespace DrataNo
         }
 
         /// <summary>
-        /// Captures one frame outside the capture job and waits for it. The frame is valid when
-        /// the camera returned the whole frame.
+        /// The viewer's grab. The capture job takes the frames of the frame count type (one,
+        /// MultipleFrameCount, or 0: continuous until aborted; the stream types stream them) and
+        /// queues each one, so it is shown and written; a legacy camera runs its own grab. Waits
+        /// until the grab ends or is aborted and returns the last frame queued, or null if none.
         /// </summary>
         public FliFrame GetCompletedFrame()
         {
-            int framesize = FrameDataBytes;
-            FliFrame frame = new FliFrame(this, framesize);
-
-            SetStartCapture(1);
-            frame.RawDataLength = GetRawImageFrame(frame, frame.RawData, framesize, false);
-            frame.IsValid = (frame.RawDataLength == framesize);
-            SetStopCapture();
-            return frame;
+            FliFrame lastFrame = LastFrameQueued;
+            if (IsLegacyCamera)
+            {
+                GrabFrame(FrameCountType);
+            }
+            else
+            {
+                switch (FrameCountType)
+                {
+                    case FliFrameCount.SINGLE:
+                    case FliFrameCount.STREAM_SINGLE:
+                        FrameCount = 1;
+                        break;
+                    case FliFrameCount.MULTIPLE:
+                    case FliFrameCount.STREAM_MULTIPLE:
+                        FrameCount = MultipleFrameCount;
+                        break;
+                    default:
+                        FrameCount = 0;
+                        break;
+                }
+                StartCapture();
+            }
+            while (IsCapturing && !IsAborted)
+            {
+                System.Threading.Thread.Sleep(10);
+            }
+            return LastFrameQueued != lastFrame ? LastFrameQueued : null;
         }
 
         /// <summary>
@@ -847,6 +872,18 @@ namespace DrataNo
             ADUsPerElectron = source.ADUsPerElectron;
             MergeOverride = source.MergeOverride;
             CorrectHistogram = source.CorrectHistogram;
+            IsSaveExposureToBINFileChecked = source.IsSaveExposureToBINFileChecked;
+            IsSaveExposureToFITFileChecked = source.IsSaveExposureToFITFileChecked;
+            IsSaveExposureToJPEGFileChecked = source.IsSaveExposureToJPEGFileChecked;
+            IsSaveExposureToPNGFileChecked = source.IsSaveExposureToPNGFileChecked;
+            IsSaveExposureToRAWFileChecked = source.IsSaveExposureToRAWFileChecked;
+            IsSaveExposureToRCDFileChecked = source.IsSaveExposureToRCDFileChecked;
+            IsSaveExposureToTIFFFileChecked = source.IsSaveExposureToTIFFFileChecked;
+            IsSaveMetaDataToFileChecked = source.IsSaveMetaDataToFileChecked;
+            SaveSectorsAsFiles = source.SaveSectorsAsFiles;
+            UseLowGainImageChecked = source.UseLowGainImageChecked;
+            UseHighGainImageChecked = source.UseHighGainImageChecked;
+            UseMergedImageChecked = source.UseMergedImageChecked;
         }
 
         /// <summary>

@@ -10,6 +10,10 @@ namespace DrataNo
         {
             Type = CameraType.GEN2;
             DeviceInfo = deviceInfo;
+            if (StreamVisible)
+            {
+                AddFibreFrameCountTypes();
+            }
             SerialNumber = deviceInfo.cSerialNo ?? "";
             Model = deviceInfo.cFriendlyName ?? "";
             fliProCameraManager = FliProCameraManager.Instance;

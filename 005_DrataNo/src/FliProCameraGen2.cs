@@ -389,6 +389,19 @@ namespace DrataNo
             return (ret >= 0);
         }
 
+        /// <summary>
+        /// End Grab: a stream is stopped; a capture is stopped, so the frame being exposed is read
+        /// out.
+        /// </summary>
+        public override void EndExposure() {
+            if (FrameCountType == FliPro.FliFrameCount.STREAM_SINGLE || FrameCountType == FliPro.FliFrameCount.STREAM_MULTIPLE || FrameCountType == FliPro.FliFrameCount.STREAM_CONTINUOUS) {
+                StreamComplete();
+            }
+            else if (this.Handle >= 0) {
+                NativeMethods.FPROFrame_CaptureStop(this.Handle);
+            }
+        }
+
         public override void StreamComplete() {
             LogEvent("Calling NativeMethods.FPROFrame_StreamStop.");
             NativeMethods.FPROFrame_StreamStop(this.Handle);

@@ -523,11 +523,13 @@ namespace DrataNo
         }
 
         /// <summary>
-        /// Performs a single frame capture on the camera.
+        /// Performs a single frame capture on the camera: the capture job takes one frame and
+        /// clears IsCapturing when it ends.
         /// </summary>
         public virtual void GrabFrame()
         {
-            IsCapturing = true;
+            FrameCount = 1;
+            StartCapture();
         }
 
         /// <summary>
@@ -535,7 +537,7 @@ namespace DrataNo
         /// </summary>
         public virtual void GrabFrame(FliFrameCount frameCount)
         {
-            IsCapturing = true;
+            GrabFrame();
         }
 
         /// <summary>

@@ -431,6 +431,8 @@ namespace GalroLor
 			fliProCameraManager.SetActiveCamera(e.Frame.CameraID);
 
 			cameraAcquired.SetCaptureComplete(e.Frame);
+			// The frame joins its camera's FrameList and becomes the current frame, which shows it.
+			cameraAcquired.AddFrame(e.Frame, FliProCamera.PurgeActionEnum.WaitPurge);
 		}
 
 		private void NotifyHistogramColumnRowDefinedActionProc(object sender, EventArgs e)

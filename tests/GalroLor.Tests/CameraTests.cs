@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using DrataNo;
 using Xunit;
 using Units = DrataNo.FliProCamera.ExposureUnits_Enum;
@@ -102,6 +103,25 @@ namespace GalroLor.Tests
             Assert.True(target.NVSubframeSaved);
             Assert.Equal(16, target.NVSubframeXOffset);
             Assert.Equal(1024, target.NVSubframeWidth);
+        }
+
+        [Fact]
+        public void EveryCameraOffersItsGrabChoicesAndAnOpenedFileKeepsTheSaveFormats()
+        {
+            // The grab title looks the frame type up in FliFrameTypeList; a camera without the
+            // lists stopped the program on its first Grab.
+            var camera = new FliProCamera();
+            Assert.Contains(camera.FliFrameTypeList, x => x.Value == camera.FrameType);
+            Assert.Equal(new[] { FliPro.FliFrameCount.SINGLE, FliPro.FliFrameCount.MULTIPLE, FliPro.FliFrameCount.CONTINUOUS },
+                camera.FliFrameCountList.Select(x => x.Value));
+
+            camera.IsSaveExposureToFITFileChecked = true;
+            camera.UseMergedImageChecked = true;
+            var fromFile = new FliProCamera();
+            fromFile.CopyCameraProperties(camera);
+            Assert.True(fromFile.IsSaveExposureToFITFileChecked);
+            Assert.True(fromFile.UseMergedImageChecked);
+            Assert.False(fromFile.IsSaveExposureToTIFFFileChecked);
         }
     }
 }

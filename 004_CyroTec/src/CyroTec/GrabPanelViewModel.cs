@@ -221,6 +221,13 @@ namespace ZalneNia
                     return;
                 }
 
+                // The first call hands the grab to a worker, so the UI thread stays free for Stop
+                // Grab and End Grab; the worker waits out a capture still running, then grabs.
+                if (firstCall)
+                {
+                    new Thread(StartGrabThread).Start();
+                    return;
+                }
                 StartGrabSimple();
             }
             catch (Exception e)
