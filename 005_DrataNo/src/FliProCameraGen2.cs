@@ -391,13 +391,14 @@ namespace DrataNo
 
         /// <summary>
         /// End Grab: a stream is stopped; a capture is stopped, so the frame being exposed is read
-        /// out.
+        /// out as the grab's last.
         /// </summary>
         public override void EndExposure() {
             if (FrameCountType == FliPro.FliFrameCount.STREAM_SINGLE || FrameCountType == FliPro.FliFrameCount.STREAM_MULTIPLE || FrameCountType == FliPro.FliFrameCount.STREAM_CONTINUOUS) {
                 StreamComplete();
             }
             else if (this.Handle >= 0) {
+                FrameCount = (int)FramesCaptured + 1;
                 NativeMethods.FPROFrame_CaptureStop(this.Handle);
             }
         }
