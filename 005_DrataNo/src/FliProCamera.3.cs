@@ -123,7 +123,11 @@ namespace DrataNo
         public int CurrentFrameIndex
         {
             get { return _CurrentFrameIndex; }
-            set { SetValue(ref _CurrentFrameIndex, value, "CurrentFrameIndex"); }
+            set
+            {
+                // A changed index shows its frame the way a captured frame is shown.
+                if (SetValue(ref _CurrentFrameIndex, value, "CurrentFrameIndex")) SetCurrentFrameIndex(CurrentFrame);
+            }
         }
 
         /// <summary>
