@@ -48,7 +48,10 @@ namespace Microsoft.Office.Interop.Excel
                     while (reader.Read())
                     {
                         object[] row = new object[reader.FieldCount];
-                        reader.GetValues(row);
+                        for (int i = 0; i < row.Length; i++)
+                        {
+                            row[i] = reader.GetValue(i);
+                        }
                         rows.Add(row);
                     }
                     sheets.Add(new _Worksheet(rows));

@@ -51,6 +51,8 @@ namespace SolbeRio.TestViewModel
                             // bindings even when they are unchanged.
                             fliProCameraManager.AvailableCameras[i].Camera.SetForcePropertyChange(true);
                             fliProCameraManager.AvailableCameras[i].Camera.InitializeFactory();
+                            CreateFactoryOtherRegisters();
+                            OnFactoryRefreshAction(new EventArgs());
                             // Cleared after InitializeFactory so that values loaded during
                             // initialization do not count as user changes.
                             fliProCameraManager.AvailableCameras[i].Camera.FactoryChangesMade = false;

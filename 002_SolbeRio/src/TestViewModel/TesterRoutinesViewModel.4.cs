@@ -105,7 +105,7 @@ namespace SolbeRio.TestViewModel
                         csvRowNumber = csv.AddRow();
                         csv.PutData(csvRowNumber, rowStart, y.ToString());
                         for (int x = 0; x < frame.FrameAreaWHTotal.W; x++) {
-                            ushort pixelValue = frame.GetPixel(FliFrame.FliImageType.LowGain, y, x);
+                            ushort pixelValue = frame.GetPixel(FliFrame.FliImageType.LowGain, x, y);
                             csv.PutData(csvRowNumber, rowStart + x + 1, pixelValue.ToString());
                         }
                     }
@@ -137,7 +137,7 @@ namespace SolbeRio.TestViewModel
                         csvRowNumber = csv.AddRow();
                         csv.PutData(csvRowNumber, rowStart, y.ToString());
                         for (int x = 0; x < frame.FrameAreaWHTotal.W; x++) {
-                            ushort pixelValue = frame.GetPixel(FliFrame.FliImageType.HighGain, y, x);
+                            ushort pixelValue = frame.GetPixel(FliFrame.FliImageType.HighGain, x, y);
                             csv.PutData(csvRowNumber, rowStart + x + 1, pixelValue.ToString());
                         }
                     }
@@ -166,7 +166,7 @@ namespace SolbeRio.TestViewModel
                         csvRowNumber = csv.AddRow();
                         csv.PutData(csvRowNumber, rowStart, y.ToString());
                         for (int x = 0; x < frame.FrameAreaWHTotal.W; x++) {
-                            ushort pixelValue = frame.GetPixel(FliFrame.FliImageType.Merged, y, x);
+                            ushort pixelValue = frame.GetPixel(FliFrame.FliImageType.Merged, x, y);
                             csv.PutData(csvRowNumber, rowStart + x + 1, pixelValue.ToString());
                         }
                     }

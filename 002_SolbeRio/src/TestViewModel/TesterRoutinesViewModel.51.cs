@@ -97,8 +97,8 @@ namespace SolbeRio.TestViewModel
             SetRegisterStatus = string.Empty;
 
             // Set-up data bytes
-            if ((DeviceIDEnum == DeviceID_Enum.I2C_DEVICE_ID_DAC_1)
-                || (DeviceIDEnum == DeviceID_Enum.I2C_DEVICE_ID_DAC_2))
+            if ((deviceIDEnum == DeviceID_Enum.I2C_DEVICE_ID_DAC_1)
+                || (deviceIDEnum == DeviceID_Enum.I2C_DEVICE_ID_DAC_2))
             {
                 // Set up two data bytes containing specific 8-Bit data value
                 dataByteArray = new byte[2];
@@ -132,8 +132,8 @@ namespace SolbeRio.TestViewModel
                 System.Buffer.BlockCopy(dataByteArray, 0, txpacket, 3, numDataBtyes);
                 dataLength = 3 + numDataBtyes;
             }
-            else if((DeviceIDEnum == DeviceID_Enum.I2C_DEVICE_ID_DAC_1)
-                || (DeviceIDEnum == DeviceID_Enum.I2C_DEVICE_ID_DAC_2))
+            else if((deviceIDEnum == DeviceID_Enum.I2C_DEVICE_ID_DAC_1)
+                || (deviceIDEnum == DeviceID_Enum.I2C_DEVICE_ID_DAC_2))
             {
                 // The page bits 0x10 are combined with the address shifted left one bit, and the
                 // cast keeps only the low 8 bits; address 3 gives 0x16. The packet is then 2 + 2 =
