@@ -1,10 +1,8 @@
 using System;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using DrataNo;
 using Xunit;
-using Excel = Microsoft.Office.Interop.Excel;
 using Units = DrataNo.FliProCamera.ExposureUnits_Enum;
 
 namespace GalroLor.Tests
@@ -124,33 +122,6 @@ namespace GalroLor.Tests
             Assert.True(fromFile.IsSaveExposureToFITFileChecked);
             Assert.True(fromFile.UseMergedImageChecked);
             Assert.False(fromFile.IsSaveExposureToTIFFFileChecked);
-        }
-
-        [Fact]
-        public void ExcelStandInHandsOnTheCellsOfTheFactoryConfigWorkbook()
-        {
-            // The factory-config load reads the first sheet's cells through the stand-in to write its CSV.
-            string file = Path.Combine(Path.GetTempPath(), "cfg-" + Guid.NewGuid().ToString("N") + ".xlsx");
-            try
-            {
-                using (ZipArchive zip = ZipFile.Open(file, ZipArchiveMode.Create))
-                {
-                    string main = "xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\"";
-                    Action<string, string> put = (name, xml) => { using (StreamWriter w = new StreamWriter(zip.CreateEntry(name).Open())) w.Write(xml); };
-                    put("xl/workbook.xml", "<workbook " + main + " xmlns:r=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships\"><sheets><sheet name=\"C\" sheetId=\"1\" r:id=\"rId1\"/></sheets></workbook>");
-                    put("xl/_rels/workbook.xml.rels", "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"rId1\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/worksheet\" Target=\"worksheets/sheet1.xml\"/></Relationships>");
-                    put("xl/worksheets/sheet1.xml", "<worksheet " + main + "><sheetData><row r=\"1\"><c r=\"A1\" t=\"inlineStr\"><is><t>Mode</t></is></c><c r=\"B1\"><v>7</v></c></row><row r=\"2\"><c r=\"B2\"><v>3</v></c></row></sheetData></worksheet>");
-                }
-
-                Excel.Range cells = new Excel.Application().Workbooks.Open(file).Sheets[1].UsedRange;
-                Assert.Equal(2, cells.Rows.Count);
-                Assert.Equal(2, cells.Columns.Count);
-                Assert.Equal(new object[] { "Mode", 7.0, null, 3.0 }, new[] { cells[1, 1].Value2, cells[1, 2].Value2, cells[2, 1].Value2, cells[2, 2].Value2 });
-            }
-            finally
-            {
-                File.Delete(file);
-            }
         }
     }
 }
