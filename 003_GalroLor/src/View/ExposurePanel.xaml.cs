@@ -128,6 +128,9 @@ namespace GalroLor.View
                 new ExposureUnitClass{ ValueString = "hrs",  ValueEnum = FliProCamera.ExposureUnits_Enum.units_hours  },
             };
 
+            // The list is made after the DataContext is set, so the unit boxes' ItemsSource
+            // bindings (This.ExposureUnitList) are told that it is there.
+            OnPropertyChanged("ExposureUnitList");
         }
         #endregion
 

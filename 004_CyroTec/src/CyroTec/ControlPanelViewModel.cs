@@ -59,9 +59,10 @@ namespace ZalneNia
         private string _MergeSettingsOutputFilePath = "";
         /// <summary>
         /// The window layout shown (WINDOW_ONE_INDEX or WINDOW_THREE_INDEX), and the user's choice
-        /// of one window, which SetWindowDisplayToSingle falls back to.
+        /// of one window, which SetWindowDisplayToSingle falls back to. The layout starts at the one
+        /// window MainWindow shows at start (its three-window panel starts collapsed).
         /// </summary>
-        private int _WindowsRBValue = WINDOW_THREE_INDEX;
+        private int _WindowsRBValue = WINDOW_ONE_INDEX;
         private bool _WindowsRBValue1 = false;
 
         /// <summary>
