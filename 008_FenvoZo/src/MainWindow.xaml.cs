@@ -1340,8 +1340,8 @@ namespace GalroLor
 		}
 
 		/// <summary>
-		/// A refusal from CloseAllowed cancels the close. Settings are saved before the camera
-		/// manager and the frame queue are closed.
+		/// A refusal from CloseAllowed cancels the close. Settings, with the window's normal
+		/// bounds and state, are saved before the camera manager and the frame queue are closed.
 		/// </summary>
 		private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
 		{
@@ -1351,6 +1351,11 @@ namespace GalroLor
 				{
 					cpvm.UpdateToolSettings();
 					trvm.UpdateToolSettings();
+					fliProCameraManager.MainWindowHeight = (int)this.RestoreBounds.Height;
+					fliProCameraManager.MainWindowLeft = (int)this.RestoreBounds.Left;
+					fliProCameraManager.MainWindowTop = (int)this.RestoreBounds.Top;
+					fliProCameraManager.MainWindowWidth = (int)this.RestoreBounds.Width;
+					fliProCameraManager.MainWindowState = this.WindowState;
 					fliProCameraManager.Close();
 					FrameQueue.Close();
 				}
