@@ -331,8 +331,9 @@ namespace DrataNo
 
                 //
                 // Write the configuration to the file containg the serial number, if necessary
+                // (not for the placeholder camera shown while none is found: it has no serial number)
                 //
-                if (ActiveCamera.Type != FliPro.CameraType.FILE && ActiveCamera.Type != FliPro.CameraType.GENERATED)
+                if (ActiveCamera.Type != FliPro.CameraType.FILE && ActiveCamera.Type != FliPro.CameraType.GENERATED && ActiveCamera.Type != FliPro.CameraType.UNKNOWN)
                 {
                     // The file name is the serial number plus ".xml"; two cameras reporting the
                     // same serial number share one file.
