@@ -596,7 +596,8 @@ namespace DrataNo
 
         /// <summary>
         /// An existing camera for the same file is reused, so opening one file twice does not add a
-        /// second list entry.
+        /// second list entry. The entry is added on the UI thread, as the routines call this from
+        /// their own thread.
         /// </summary>
         public FliProCamera CreateFromFileCamera(string FileName)
         {
@@ -608,7 +609,7 @@ namespace DrataNo
                 FliProCameraFromFile camera = new FliProCameraFromFile(FileName);
                 camera.ActivateLogging(LoggingActive);
                 FliProCameraListEntry entry = new FliProCameraListEntry(camera);
-                AvailableCameras.Add(entry);
+                CalteBex.Mvvm.MvvmUtils.Invoke(() => AvailableCameras.Add(entry));
                 fromFileCamera = camera;
             }
             return fromFileCamera;

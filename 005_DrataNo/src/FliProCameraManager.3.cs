@@ -387,7 +387,7 @@ namespace DrataNo {
                     }
                     fliProCamera.EngineeringBuild = EngineeringBuild;
                     fliProCamera.ImmediateExposureVisible = (EngineeringBuild || fliProCamera.TriggerMode != FliTriggerMode.INTERNAL) && fliProCamera.TriggerMode != FliTriggerMode.DATE_TIME;
-                    AvailableCameras.Add(fliProCameraListEntry);
+                    MvvmUtils.Invoke(() => AvailableCameras.Add(fliProCameraListEntry));
                     index = AvailableCameras.Count - 1;
                 } else {
                     AvailableCameras[index].insertDate = DateTime.Now;
