@@ -496,11 +496,13 @@ namespace DrataNo
                 if ((object)entry == (object)AvailableCameras[i])
                 {
                     // Keeps ActiveIndex on the same entry after removal. For example, with active
-                    // 3, removing 1 makes it 2. Removing the active entry falls back to 0.
+                    // 3, removing 1 makes it 2. Removing the active entry falls back to 0, through
+                    // -1 so the setter sees a change even when the removed entry was at 0.
                     int ex = ActiveIndex;
                     AvailableCameras.RemoveAt(i);
                     if (ex == i)
                     {
+                        ActiveIndex = -1;
                         ActiveIndex = 0;
                     }
                     else if (ex > i)
