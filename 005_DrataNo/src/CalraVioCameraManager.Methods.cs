@@ -172,10 +172,8 @@ namespace DrataNo
                     // and binning choice, and the saved settings don't replace it.
                     if (!camera.NVSubframeSaved)
                     {
-                        camera.ImageUpperLeftX = ToolSettings.ImageUpperLeftX;
-                        camera.ImageUpperLeftY = ToolSettings.ImageUpperLeftY;
-                        camera.ImageWidth = ToolSettings.ImageWidth;
-                        camera.ImageHeight = ToolSettings.ImageHeight;
+                        camera.ImageAreaWH = new FliRectangleWH(ToolSettings.ImageUpperLeftX, ToolSettings.ImageUpperLeftY,
+                            ToolSettings.ImageWidth, ToolSettings.ImageHeight);
                         camera.IsChecked_1_2 = ToolSettings.IsChecked_1_2;
                         camera.IsChecked_1_4 = ToolSettings.IsChecked_1_4;
                         camera.IsChecked_1_8 = ToolSettings.IsChecked_1_8;

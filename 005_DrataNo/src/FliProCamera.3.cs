@@ -1444,32 +1444,33 @@ namespace DrataNo
             set { SetValue(ref _IsChecked_1_16, value, "IsChecked_1_16"); }
         }
 
-        private int _ImageUpperLeftX;
+        /// <summary>
+        /// ImageUpperLeftX/Y, ImageWidth and ImageHeight are views of ImageAreaWH: setting one
+        /// sets the image area with that part changed. To move the whole area at once, set
+        /// ImageAreaWH.
+        /// </summary>
         public int ImageUpperLeftX
         {
-            get { return _ImageUpperLeftX; }
-            set { SetValue(ref _ImageUpperLeftX, value, "ImageUpperLeftX"); }
+            get { return ImageAreaWH.UL.X; }
+            set { ImageAreaWH = new FliRectangleWH(value, ImageUpperLeftY, ImageWidth, ImageHeight); }
         }
 
-        private int _ImageUpperLeftY;
         public int ImageUpperLeftY
         {
-            get { return _ImageUpperLeftY; }
-            set { SetValue(ref _ImageUpperLeftY, value, "ImageUpperLeftY"); }
+            get { return ImageAreaWH.UL.Y; }
+            set { ImageAreaWH = new FliRectangleWH(ImageUpperLeftX, value, ImageWidth, ImageHeight); }
         }
 
-        private int _ImageWidth;
         public int ImageWidth
         {
-            get { return _ImageWidth; }
-            set { SetValue(ref _ImageWidth, value, "ImageWidth"); }
+            get { return ImageAreaWH.W; }
+            set { ImageAreaWH = new FliRectangleWH(ImageUpperLeftX, ImageUpperLeftY, value, ImageHeight); }
         }
 
-        private int _ImageHeight;
         public int ImageHeight
         {
-            get { return _ImageHeight; }
-            set { SetValue(ref _ImageHeight, value, "ImageHeight"); }
+            get { return ImageAreaWH.H; }
+            set { ImageAreaWH = new FliRectangleWH(ImageUpperLeftX, ImageUpperLeftY, ImageWidth, value); }
         }
 
         private int _ReferenceColCount;

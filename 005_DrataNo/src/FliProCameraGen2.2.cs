@@ -46,8 +46,9 @@ namespace DrataNo{
         /// </summary>
         protected override void SetImageArea(FliRectangleWH value){
             int status = 0;
-            // The width check only resets the stored ImageUpperLeftX and ImageWidth. It does not
-            // change value, so later steps still see the caller's X and W.
+            // The width check resets the stored area's X and width (ImageUpperLeftX and ImageWidth
+            // set ImageAreaWH, which comes back here with the clamped area). It does not change
+            // value, so later steps still see the caller's X and W.
             if(MaxImageWidth > 0 && value.UL.X + value.W > MaxImageWidth){
                 ImageUpperLeftX = 0;
                 ImageWidth = MaxImageWidth;

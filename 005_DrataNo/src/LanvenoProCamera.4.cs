@@ -91,10 +91,7 @@ namespace DrataNo
             if (NVSubframeSaved)
             {
                 IsCheckedCustom = true;
-                ImageUpperLeftX = NVSubframeXOffset;
-                ImageUpperLeftY = NVSubframeYOffset;
-                ImageWidth = NVSubframeWidth;
-                ImageHeight = NVSubframeHeight;
+                ImageAreaWH = new FliRectangleWH(NVSubframeXOffset, NVSubframeYOffset, NVSubframeWidth, NVSubframeHeight);
             }
             else
             {

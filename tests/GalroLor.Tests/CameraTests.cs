@@ -123,5 +123,20 @@ namespace GalroLor.Tests
             Assert.True(fromFile.UseMergedImageChecked);
             Assert.False(fromFile.IsSaveExposureToTIFFFileChecked);
         }
+
+        [Fact]
+        public void CustomROIIsTheImageAreaAndGetSaveMoveIt()
+        {
+            var camera = new MemoryNVCamera();
+            camera.ImageAreaWH = new FliPro.FliRectangleWH(10, 20, 300, 400);
+            Assert.Equal(new[] { 10, 20, 300, 400 }, new[] { camera.ImageUpperLeftX, camera.ImageUpperLeftY, camera.ImageWidth, camera.ImageHeight });
+            camera.ImageWidth = 100;
+            Assert.Equal(new FliPro.FliRectangle(10, 20, 109, 419), camera.ImageArea);
+
+            camera.SaveCustomROI();
+            camera.ImageAreaWH = new FliPro.FliRectangleWH(0, 0, 2048, 2048);
+            camera.GetCustomROI();
+            Assert.Equal(new FliPro.FliRectangleWH(10, 20, 100, 400), camera.ImageAreaWH);
+        }
     }
 }

@@ -972,10 +972,8 @@ namespace SolbeRio.TestViewModel
             LEDOnTime = saveLEDOnTime;
 
             // Restore crop conditions
-            fliProCameraManager.ActiveCamera.ImageUpperLeftX = saveImage_UpperLeftX;
-            fliProCameraManager.ActiveCamera.ImageUpperLeftY = saveImage_UpperLeftY;
-            fliProCameraManager.ActiveCamera.ImageWidth = saveImage_Width;
-            fliProCameraManager.ActiveCamera.ImageHeight = saveImage_Height;
+            fliProCameraManager.ActiveCamera.ImageAreaWH = new FliRectangleWH(saveImage_UpperLeftX, saveImage_UpperLeftY,
+                saveImage_Width, saveImage_Height);
             fliProCameraManager.ActiveCamera.IsCheckedWholeImage = wasWholeImage;
             fliProCameraManager.ActiveCamera.IsCheckedCustom = wasCustom;
 

@@ -985,10 +985,8 @@ namespace SolbeRio.TestViewModel
             fliProCameraManager.ActiveCamera.LEDOnDuration = saveLEDOnDuration;
             fliProCameraManager.ActiveCamera.IsCheckedWholeImage = saveIsCheckedWholeImage;
             fliProCameraManager.ActiveCamera.IsCheckedCustom = saveIsCheckedCustom;
-            fliProCameraManager.ActiveCamera.ImageUpperLeftX = saveImageUpperLeftX;
-            fliProCameraManager.ActiveCamera.ImageUpperLeftY = saveImageUpperLeftY;
-            fliProCameraManager.ActiveCamera.ImageWidth = saveImageWidth;
-            fliProCameraManager.ActiveCamera.ImageHeight = saveImageHeight;
+            fliProCameraManager.ActiveCamera.ImageAreaWH = new FliRectangleWH(saveImageUpperLeftX, saveImageUpperLeftY,
+                saveImageWidth, saveImageHeight);
 
             fliProCameraManager.StatusProgressFinished();
             fliProCameraManager.PublishStatus(MergeCalculateProgressString, true);
