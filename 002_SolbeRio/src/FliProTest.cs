@@ -10,6 +10,8 @@ namespace SolbeRio
         static FliProCamera camera = null;
         static int firstErrorByte = 0;
 
+        // STA: examining an attached camera sets the WPF wait cursor, which needs it.
+        [STAThread]
         static void Main(string[] args)
         {
             try
