@@ -172,10 +172,8 @@ namespace DrataNo
                     // and binning choice, and the saved settings don't replace it.
                     if (!camera.NVSubframeSaved)
                     {
-                        camera.ImageUpperLeftX = ToolSettings.ImageUpperLeftX;
-                        camera.ImageUpperLeftY = ToolSettings.ImageUpperLeftY;
-                        camera.ImageWidth = ToolSettings.ImageWidth;
-                        camera.ImageHeight = ToolSettings.ImageHeight;
+                        camera.ImageAreaWH = new FliRectangleWH(ToolSettings.ImageUpperLeftX, ToolSettings.ImageUpperLeftY,
+                            ToolSettings.ImageWidth, ToolSettings.ImageHeight);
                         camera.IsChecked_1_2 = ToolSettings.IsChecked_1_2;
                         camera.IsChecked_1_4 = ToolSettings.IsChecked_1_4;
                         camera.IsChecked_1_8 = ToolSettings.IsChecked_1_8;
@@ -496,11 +494,13 @@ namespace DrataNo
                 if ((object)entry == (object)AvailableCameras[i])
                 {
                     // Keeps ActiveIndex on the same entry after removal. For example, with active
-                    // 3, removing 1 makes it 2. Removing the active entry falls back to 0.
+                    // 3, removing 1 makes it 2. Removing the active entry falls back to 0, through
+                    // -1 so the setter sees a change even when the removed entry was at 0.
                     int ex = ActiveIndex;
                     AvailableCameras.RemoveAt(i);
                     if (ex == i)
                     {
+                        ActiveIndex = -1;
                         ActiveIndex = 0;
                     }
                     else if (ex > i)
