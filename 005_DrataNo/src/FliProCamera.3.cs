@@ -231,6 +231,10 @@ namespace DrataNo
                 {
                     SetImageArea(value);
                     OnPropertyChanged("ImageAreaWH");
+                    OnPropertyChanged("ImageUpperLeftX");
+                    OnPropertyChanged("ImageUpperLeftY");
+                    OnPropertyChanged("ImageWidth");
+                    OnPropertyChanged("ImageHeight");
                 }
             }
         }
@@ -244,6 +248,10 @@ namespace DrataNo
                 {
                     SetImageArea(value);
                     OnPropertyChanged("ImageAreaWH");
+                    OnPropertyChanged("ImageUpperLeftX");
+                    OnPropertyChanged("ImageUpperLeftY");
+                    OnPropertyChanged("ImageWidth");
+                    OnPropertyChanged("ImageHeight");
                 }
             }
         }
