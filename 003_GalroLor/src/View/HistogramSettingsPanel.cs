@@ -173,12 +173,12 @@ namespace GalroLor.View
         private void ResetHistogramSettings_Click(object sender, RoutedEventArgs e)
         {
             // The defaults come from whichever camera is active at the moment of the click. Only
-            // the two percentage boxes and the three check boxes are written here. Every other box
-            // keeps what the user entered.
+            // the two percentages (into the view model the boxes are bound to, which Apply reads)
+            // and the three check boxes are written here. Every other box keeps what the user entered.
             DrataNo.FliProCamera.HistogramSettings currSettings = fliProCameraManager.ActiveCamera.GetHistogramDefaults();
 
-            txtBrightestThreshold.Text = currSettings.BrightestThreshold.ToString();
-            txtDimmestThreshold.Text = currSettings.DimmestThreshold.ToString();
+            cpvm.BrightestThreshold = currSettings.BrightestThreshold;
+            cpvm.DimmestThreshold = currSettings.DimmestThreshold;
             ckbDiscardPixels.IsChecked = currSettings.IsDiscardPixelsChecked;
             ckbLogScale.IsChecked = currSettings.IsUseLogScaleChecked;
             ckbAbsoluteThresholds.IsChecked = currSettings.IsUseAbsoluteThresholdsChecked;
