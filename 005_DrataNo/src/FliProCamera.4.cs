@@ -353,7 +353,8 @@ namespace DrataNo
         /// The viewer's grab. The capture job takes the frames of the frame count type (one,
         /// MultipleFrameCount, or 0: continuous until aborted; the stream types stream them) and
         /// queues each one, so it is shown and written; a legacy camera runs its own grab. Waits
-        /// until the grab ends or is aborted and returns the last frame queued, or null if none.
+        /// until the capture has ended, also after an abort, and returns the last frame queued, or
+        /// null if none.
         /// </summary>
         public FliFrame GetCompletedFrame()
         {
@@ -380,7 +381,7 @@ namespace DrataNo
                 }
                 StartCapture();
             }
-            while (IsCapturing && !IsAborted)
+            while (IsCapturing)
             {
                 System.Threading.Thread.Sleep(10);
             }

@@ -403,6 +403,16 @@ namespace DrataNo
             }
         }
 
+        /// <summary>
+        /// Stop Grab: a stream is ended as well, as End Grab ends it.
+        /// </summary>
+        public override void CancelExposure() {
+            base.CancelExposure();
+            if (FrameCountType == FliPro.FliFrameCount.STREAM_SINGLE || FrameCountType == FliPro.FliFrameCount.STREAM_MULTIPLE || FrameCountType == FliPro.FliFrameCount.STREAM_CONTINUOUS) {
+                StreamComplete();
+            }
+        }
+
         public override void StreamComplete() {
             LogEvent("Calling NativeMethods.FPROFrame_StreamStop.");
             NativeMethods.FPROFrame_StreamStop(this.Handle);

@@ -185,6 +185,7 @@ namespace GalroLor
 					fliProCameraManager.ActiveCameraAction += NotifyActiveCameraActionProc;
 					fliProCameraManager.ActiveBackgroundWriteFileAction += NotifyActiveBackgroundWriteFileActionProc;
 					fliProCameraManager.FinishDialogAction += NotifyFinishDialogActionProc;
+					fliProCameraManager.RefreshAllImagesAction += NotifyRefreshAllImagesActionProc;
 
 					InitializeContentsMenu();
 				}
@@ -418,21 +419,26 @@ namespace GalroLor
 			}
 
 			// When the new frame's upper-left corner differs from the previous one, rectangles
-			// drawn in the old coordinates are cleared from all panels.
+			// drawn in the old coordinates are cleared from all panels, on the window's thread.
 			if (lastFrameQueued != null && lastFrameQueued.IsValid && (lastFrameQueued.FrameAreaWH.UL.X != e.Frame.FrameAreaWH.UL.X ||
 				lastFrameQueued.FrameAreaWH.UL.Y != e.Frame.FrameAreaWH.UL.Y))
 			{
-				ipvm1.ClearHistogramRectangle();
-				ipvm2.ClearHistogramRectangle();
-				ipvm3.ClearHistogramRectangle();
+				Dispatcher.Invoke(() =>
+				{
+					ipvm1.ClearHistogramRectangle();
+					ipvm2.ClearHistogramRectangle();
+					ipvm3.ClearHistogramRectangle();
+				});
 			}
 			// Makes the frame's camera active before the capture is completed. Switching cameras
 			// and completing the capture both follow from this one queue event.
 			fliProCameraManager.SetActiveCamera(e.Frame.CameraID);
 
-			cameraAcquired.SetCaptureComplete(e.Frame);
-			// The frame joins its camera's FrameList and becomes the current frame, which shows it.
+			// The frame joins its camera's FrameList before the capture is marked complete, so a
+			// routine woken by the completion finds it; it is then shown as the current frame.
 			cameraAcquired.AddFrame(e.Frame, FliProCamera.PurgeActionEnum.WaitPurge);
+			cameraAcquired.SetCaptureComplete(e.Frame);
+			cameraAcquired.SetCurrentFrameIndex(e.Frame);
 		}
 
 		private void NotifyHistogramColumnRowDefinedActionProc(object sender, EventArgs e)
@@ -819,6 +825,21 @@ namespace GalroLor
 		private void NotifyProfileSingleDefinedActionProc(object sender, EventArgs e)
 		{
 			WindowWithOnePanel.SetProfileSingle();
+		}
+
+		/// <summary>
+		/// A post-processing setting changed: the current frame is processed again with it and
+		/// shown again on the window's thread.
+		/// </summary>
+		private void NotifyRefreshAllImagesActionProc(object sender, EventArgs e)
+		{
+			FliProCamera camera = fliProCameraManager.DisplayCamera;
+			FliFrame frame = camera.GetCurrentFrame();
+			if (frame != null && frame.IsValid)
+			{
+				frame.ReprocessPixelArrays(camera);
+				Dispatcher.Invoke(() => NotifyActiveCameraActionProc(this, new FliProCameraManager.ActiveCameraEventArgs(camera)));
+			}
 		}
 
 		private void NotifyRefreshImageActionProc(object sender, EventArgs e)

@@ -254,11 +254,18 @@ namespace GalroLor.View
 
         #region EVENT_HANDLERS
         /// <summary>
-        /// Uses the active camera's RegionAreaWH, not the four text boxes directly. It needs
-        /// SetImagePanelViewModel to have run first, since mainVM starts out null.
+        /// When the four boxes hold numbers, they set the cameras' region; the active camera's
+        /// RegionAreaWH is then applied. It needs SetImagePanelViewModel to have run first, since
+        /// mainVM starts out null.
         /// </summary>
         private void ApplyRegion_Click(object sender, RoutedEventArgs e)
         {
+            int x, y, width, height;
+            if (int.TryParse(txtRegionUpperLeftX.Text, out x) && int.TryParse(txtRegionUpperLeftY.Text, out y) &&
+                int.TryParse(txtRegionWidth.Text, out width) && int.TryParse(txtRegionHeight.Text, out height))
+            {
+                fliProCameraManager.SetCameraRegion(x, y, width, height);
+            }
             mainVM.ApplyRegionDefinition(fliProCameraManager.ActiveCamera.RegionAreaWH);
         }
 

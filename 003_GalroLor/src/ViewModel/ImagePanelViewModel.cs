@@ -1741,6 +1741,8 @@ namespace GalroLor.ViewModel
             mapImage = mapImg;
             if (mapImg != null)
             {
+                // The overview shows this view model's image, as the image panel does.
+                mapImg.SetBinding(Image.SourceProperty, new System.Windows.Data.Binding("FliImageSource") { Source = this });
                 if (mapImageList == null)
                     mapImageList = new List<Image>();
                 mapImageList.Add(mapImg);
