@@ -1146,9 +1146,11 @@ namespace DrataNo
                     ptrSetting += Marshal.SizeOf(mfRegs);
                 }
             }
+            // The other registers are always an array, empty when there are none, since the
+            // Factory window lists, saves and deletes them.
+            cscfgStartup.pOtherRegs = new MFENG_CFGREG[cscfgStartup.uiNumOtherRegs];
             if (cscfgStartup.uiNumOtherRegs != 0)
             {
-                cscfgStartup.pOtherRegs = new MFENG_CFGREG[cscfgStartup.uiNumOtherRegs];
                 ptrSetting = mcfgStartup.pOtherRegs;
                 for (UInt32 cnt = 0; (cnt < cscfgStartup.uiNumOtherRegs && ptrSetting != IntPtr.Zero); cnt++)
                 {
