@@ -72,6 +72,8 @@ namespace SolbeRio.TestView
             InitializeComponent();
             fliProCameraManager = FliProCameraManager.Instance;
             trvm = TesterRoutinesViewModel.Instance;
+            // The unit list is filled before the DataContext, so the units box binds to a filled list.
+            Initialize();
 
             // Define the DataContext for this Panel
             this.DataContext = new
@@ -81,7 +83,6 @@ namespace SolbeRio.TestView
                 TesterRoutinesViewModel = trvm,
                 IMXTestPanel = this,
             };
-            Initialize();
             // Rebinds the panel whenever the manager reports a different active camera.
             fliProCameraManager.NewActiveCameraActionSecondary += NotifyNewActiveCameraActionProc;
             // Work that must run each time the panel is shown is triggered from here.
