@@ -30,6 +30,8 @@ namespace SolbeRio.TestView {
 
 			trvm.ExposureUnits = FliProCamera.ExposureUnits_Enum.units_secs;
 			trvm.ExposureTime = 19;
+			// The unit list is filled before the DataContext, so the units box binds to a filled list.
+			Initialize();
 
 			this.DataContext = new {
 				That = this,
@@ -40,7 +42,6 @@ namespace SolbeRio.TestView {
 			};
 			// The panel subscribes to camera changes so its DataContext follows the active camera.
 			fliProCameraManager.NewActiveCameraActionSecondary += NotifyNewActiveCameraActionProc;
-			Initialize();
 		}
 
 		private void Initialize() {
