@@ -4,6 +4,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows;
+using CalteBex.Mvvm;
 
 using LocalPixelFormatEnum = DrataNo.FliPro.FPRO_PIXEL_FORMAT;
 using BinRatioClass = DrataNo.FliPro.BinRatio;
@@ -83,7 +84,7 @@ namespace DrataNo
 
                 // SupportedModes is bound to the UI, so every change to it is marshalled to the
                 // dispatcher thread.
-                Application.Current.Dispatcher.Invoke((Action)(() =>
+                MvvmUtils.Invoke((Action)(() =>
                 {
                     //Clear existing Supported Modes:
                     SupportedModes.Clear();
@@ -108,13 +109,13 @@ namespace DrataNo
                     // becomes the displayed CameraMode.
                     if (syssenseMode.Index == Selected)
                     {
-                        Application.Current.Dispatcher.Invoke((Action)(() =>
+                        MvvmUtils.Invoke((Action)(() =>
                             {
                                 CameraMode = syssenseMode.Name;
                             }));
                     }
 
-                    Application.Current.Dispatcher.Invoke((Action)(() =>
+                    MvvmUtils.Invoke((Action)(() =>
                              {
                                  SupportedModes.Add(new NameValuePair(syssenseMode.Name, (int)syssenseMode.Index));
                              }));
@@ -426,7 +427,7 @@ namespace DrataNo
                 SupportedBinRatios.Add(new BinRatioClass(0, 1, 1));
             }
 
-            Application.Current.Dispatcher.Invoke((Action)(() =>
+            MvvmUtils.Invoke((Action)(() =>
             {
                 FillSupportedPixelFormats(cap);
             }));
@@ -476,7 +477,7 @@ namespace DrataNo
                 MaxPixelDepth = 16;
                 PostDummyPixelNum = 50;
                 PreDummyPixelNum = 50;
-                Application.Current.Dispatcher.Invoke((Action)(() =>
+                MvvmUtils.Invoke((Action)(() =>
                 {
                     AddSupportedPixelFormats(LocalPixelFormatEnum.PFORMAT_MONO16);
                 }));

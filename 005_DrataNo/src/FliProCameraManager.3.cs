@@ -166,13 +166,13 @@ namespace DrataNo {
                 int i = 0;
                 int index = 0;
                 int status = -1;
-                Mouse.OverrideCursor = System.Windows.Input.Cursors.Wait;
+                if (Application.Current != null) Mouse.OverrideCursor = System.Windows.Input.Cursors.Wait;
                 // A device with this PID is accepted only when its manufacturer string is exactly
                 // "PixeLINK". A null or empty manufacturer also makes it return early, and the
                 // wait cursor is cleared before that return.
                 if (usbDeviceInfo.PID == FLI_PRO_CAMERA_PIXELINK_PID &&
                     (string.IsNullOrEmpty(usbDeviceInfo.Manufacturer) || !usbDeviceInfo.Manufacturer.Equals("PixeLINK"))) {
-                    Mouse.OverrideCursor = null;
+                    if (Application.Current != null) Mouse.OverrideCursor = null;
                     return;
                 }
                 // The first query waits one second, then it polls up to 30 times, one second
@@ -185,7 +185,7 @@ namespace DrataNo {
                         break;
                     System.Threading.Thread.Sleep(1000);
                 }
-                Mouse.OverrideCursor = null;
+                if (Application.Current != null) Mouse.OverrideCursor = null;
                 if (fliProCameras.Count == 0) {
                     System.Windows.MessageBox.Show("Could not find the attached camera.", "Warning", MessageBoxButton.OK, MessageBoxImage.Exclamation, MessageBoxResult.OK, MessageBoxOptions.DefaultDesktopOnly);
                     return;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows;
+using CalteBex.Mvvm;
 
 namespace DrataNo
 {
@@ -58,7 +59,7 @@ namespace DrataNo
           // The collections are rebuilt on the UI thread because WPF-bound ObservableCollections
           // must be changed there. Invoke is synchronous, so the captured loop variable i is still
           // the current value when the lambda runs.
-          Application.Current.Dispatcher.Invoke(() =>
+          MvvmUtils.Invoke(() =>
           {
             LowGainTable.Add(orderedList[i]);
             HighGainTable.Add(orderedList[i]);
@@ -227,7 +228,7 @@ namespace DrataNo
 
         // The tables are filled on the UI thread because they are WPF-bound ObservableCollections.
         // Each entry's Index equals its position, which the index-based arrays below rely on.
-        Application.Current.Dispatcher.Invoke(() =>
+        MvvmUtils.Invoke(() =>
         {
           // The low-gain table has 58 settings with gains from 400 to 16500.
           LowGainTable.Add(new SensorGain(0, 400, 0));
