@@ -10,7 +10,7 @@ namespace SolbeRio
         static FliProCamera camera = null;
         static int firstErrorByte = 0;
 
-        // STA: examining an attached camera sets the WPF wait cursor, which needs it.
+        // STA, like the viewer's UI thread, which the camera library is written for.
         [STAThread]
         static void Main(string[] args)
         {

@@ -696,8 +696,8 @@ namespace DrataNo
                 //
                 switch (e.Info.Key)
                 {
-                    // Each device kind is examined through MvvmUtils.Invoke, keeping the examine
-                    // work off this event's direct call path.
+                    // Each device kind is examined through MvvmUtils.Invoke: on the UI thread when
+                    // there is an Application, in place otherwise.
                     case FLI_LEGACY_CAMERA_KEY:
                     {
                         MvvmUtils.Invoke(() => ExamineLegacyCamera(e.Info));
