@@ -138,5 +138,15 @@ namespace GalroLor.Tests
             camera.GetCustomROI();
             Assert.Equal(new FliPro.FliRectangleWH(10, 20, 100, 400), camera.ImageAreaWH);
         }
+
+        [Fact]
+        public void FactoryStartupWithNoOtherRegistersGetsAnEmptyArray()
+        {
+            var marshal = typeof(FliPro).Assembly.GetType("DrataNo.NativeMethods").GetMethod("MarshalStartupToManaged",
+                System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
+            object[] args = { new FliPro.MFENG_CAMSTARTUP(), new FliPro.CSFENG_CAMSTARTUP() };
+            marshal.Invoke(null, args);
+            Assert.Empty(((FliPro.CSFENG_CAMSTARTUP)args[1]).pOtherRegs);
+        }
     }
 }
