@@ -290,6 +290,13 @@ namespace GalroLor
 		/// </summary>
 		private void NotifyActiveCameraActionProc(object sender, FliProCameraManager.ActiveCameraEventArgs e)
 		{
+			// A frame queued or aborted on a worker thread is shown on the window's thread, where
+			// the panels' images are made.
+			if (!Dispatcher.CheckAccess())
+			{
+				Dispatcher.Invoke(() => NotifyActiveCameraActionProc(sender, e));
+				return;
+			}
 			try
 			{
 				currentFrame = e.Camera.GetCurrentFrame();
@@ -431,8 +438,9 @@ namespace GalroLor
 				});
 			}
 			// Makes the frame's camera active before the capture is completed. Switching cameras
-			// and completing the capture both follow from this one queue event.
-			fliProCameraManager.SetActiveCamera(e.Frame.CameraID);
+			// and completing the capture both follow from this one queue event. Switching sets the
+			// panels' data, so it runs on the window's thread.
+			Dispatcher.Invoke(() => fliProCameraManager.SetActiveCamera(e.Frame.CameraID));
 
 			// The frame joins its camera's FrameList before the capture is marked complete, so a
 			// routine woken by the completion finds it; it is then shown as the current frame.
@@ -829,7 +837,7 @@ namespace GalroLor
 
 		/// <summary>
 		/// A post-processing setting changed: the current frame is processed again with it and
-		/// shown again on the window's thread.
+		/// shown again.
 		/// </summary>
 		private void NotifyRefreshAllImagesActionProc(object sender, EventArgs e)
 		{
@@ -838,7 +846,7 @@ namespace GalroLor
 			if (frame != null && frame.IsValid)
 			{
 				frame.ReprocessPixelArrays(camera);
-				Dispatcher.Invoke(() => NotifyActiveCameraActionProc(this, new FliProCameraManager.ActiveCameraEventArgs(camera)));
+				NotifyActiveCameraActionProc(this, new FliProCameraManager.ActiveCameraEventArgs(camera));
 			}
 		}
 
