@@ -1114,6 +1114,14 @@ namespace DrataNo
             set { SetValue(ref _PostDummyPixelNum, value, "PostDummyPixelNum"); }
         }
 
+        /// <summary>
+        /// Sends the enabled pre- and post-frame reference row counts (0 where disabled).
+        /// </summary>
+        private void ApplyFrameReferenceRows()
+        {
+            SetFrameReferenceRows(PreFrameDummyRowsEnabled ? PreFrameDummyRowCount : 0, PostFrameDummyRowsEnabled ? PostFrameDummyRowCount : 0);
+        }
+
         private bool _PreFrameDummyRowsEnabled;
         public bool PreFrameDummyRowsEnabled
         {
@@ -1122,7 +1130,7 @@ namespace DrataNo
             {
                 if (SetValue(ref _PreFrameDummyRowsEnabled, value, "PreFrameDummyRowsEnabled"))
                 {
-                    SetFrameReferenceRows(value ? PreFrameDummyRowCount : 0, PostFrameDummyRowsEnabled ? PostFrameDummyRowCount : 0);
+                    ApplyFrameReferenceRows();
                 }
             }
         }
@@ -1135,7 +1143,7 @@ namespace DrataNo
             {
                 if (SetValue(ref _PreFrameDummyRowCount, value, "PreFrameDummyRowCount"))
                 {
-                    SetFrameReferenceRows(PreFrameDummyRowsEnabled ? value : 0, PostFrameDummyRowsEnabled ? PostFrameDummyRowCount : 0);
+                    ApplyFrameReferenceRows();
                 }
             }
         }
@@ -1148,7 +1156,7 @@ namespace DrataNo
             {
                 if (SetValue(ref _PostFrameDummyRowsEnabled, value, "PostFrameDummyRowsEnabled"))
                 {
-                    SetFrameReferenceRows(PreFrameDummyRowsEnabled ? PreFrameDummyRowCount : 0, value ? PostFrameDummyRowCount : 0);
+                    ApplyFrameReferenceRows();
                 }
             }
         }
@@ -1161,7 +1169,7 @@ namespace DrataNo
             {
                 if (SetValue(ref _PostFrameDummyRowCount, value, "PostFrameDummyRowCount"))
                 {
-                    SetFrameReferenceRows(PreFrameDummyRowsEnabled ? PreFrameDummyRowCount : 0, PostFrameDummyRowsEnabled ? value : 0);
+                    ApplyFrameReferenceRows();
                 }
             }
         }
