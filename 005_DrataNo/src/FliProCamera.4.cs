@@ -381,7 +381,11 @@ namespace DrataNo
                 }
                 StartCapture();
             }
-            while (IsCapturing)
+            // A stream ends with IsCapturing; the capture job's grab ends with the job, since a
+            // camera that bypasses continuous capture keeps IsCapturing set after it.
+            bool captureJob = !IsLegacyCamera && FrameCountType != FliFrameCount.STREAM_SINGLE
+                && FrameCountType != FliFrameCount.STREAM_MULTIPLE && FrameCountType != FliFrameCount.STREAM_CONTINUOUS;
+            while (captureJob ? !FrameCaptureJob.Wait(TimeSpan.Zero) : IsCapturing)
             {
                 System.Threading.Thread.Sleep(10);
             }
@@ -781,7 +785,8 @@ namespace DrataNo
         #region Frames
         /// <summary>
         /// Puts a captured frame at the front of FrameList (newest first), makes it current and
-        /// recycles the frames beyond the ones kept.
+        /// recycles the frames beyond the ones kept. A frame that is not valid, such as one an
+        /// abort ended, leaves the current frame as it was.
         /// </summary>
         public void AddFrame(FliFrame frame, PurgeActionEnum forcePurge)
         {
@@ -789,12 +794,13 @@ namespace DrataNo
             {
                 return;
             }
+            FliFrame current = CurrentFrame;
             lock (FrameListLock)
             {
                 FrameList.Remove(frame);
                 FrameList.Insert(0, frame);
             }
-            SetCurrentFrameIndex(frame);
+            SetCurrentFrameIndex(frame.IsValid || current == null ? frame : current);
             OnFrameListChanged(new FrameListEventArgs(true));
             PurgeFrameList(forcePurge);
         }

@@ -534,12 +534,13 @@ namespace DrataNo
 
         public void Initialize()
         {
-            // Metadata is set first; then every state flag is reset so the frame can be reused as
-            // a new one.
+            // Metadata is set first; then every state flag is reset and the corrected arrays are
+            // dropped, so the frame can be reused as a new one.
             SetMetadata(Camera);
 
             RawDataLength = 0;
             IsQueued = false;
+            IsValid = false;
             IsProcessed = false;
             IsProcessing = false;
             IsCapturedAndProcessed = false;
@@ -549,6 +550,7 @@ namespace DrataNo
             UnscrambleImage = false;
             UnscrambleImageBandWidth = 0;
             TestName = string.Empty;
+            ClearPostProcessingArrays();
         }
     }
 }

@@ -290,13 +290,6 @@ namespace GalroLor
 		/// </summary>
 		private void NotifyActiveCameraActionProc(object sender, FliProCameraManager.ActiveCameraEventArgs e)
 		{
-			// A frame queued or aborted on a worker thread is shown on the window's thread, where
-			// the panels' images are made.
-			if (!Dispatcher.CheckAccess())
-			{
-				Dispatcher.Invoke(() => NotifyActiveCameraActionProc(sender, e));
-				return;
-			}
 			try
 			{
 				currentFrame = e.Camera.GetCurrentFrame();
@@ -837,15 +830,19 @@ namespace GalroLor
 
 		/// <summary>
 		/// A post-processing setting changed: the current frame is processed again with it and
-		/// shown again.
+		/// shown again. A frame being processed is left to that processing, and while a test
+		/// routine runs the frame is shown as the routine left it.
 		/// </summary>
 		private void NotifyRefreshAllImagesActionProc(object sender, EventArgs e)
 		{
 			FliProCamera camera = fliProCameraManager.DisplayCamera;
 			FliFrame frame = camera.GetCurrentFrame();
-			if (frame != null && frame.IsValid)
+			if (frame != null && frame.IsValid && !frame.IsProcessing)
 			{
-				frame.ReprocessPixelArrays(camera);
+				if (!fliProCameraManager.TestRoutineActive)
+				{
+					frame.ReprocessPixelArrays(camera);
+				}
 				NotifyActiveCameraActionProc(this, new FliProCameraManager.ActiveCameraEventArgs(camera));
 			}
 		}
