@@ -9,6 +9,8 @@ namespace SolbeRio
     {
         static FliProCamera camera = null;
         static int firstErrorByte = 0;
+        // Set by SettingsAction once the manager has applied a camera's saved settings.
+        static System.Threading.ManualResetEvent settingsApplied = new System.Threading.ManualResetEvent(false);
 
         // STA, like the viewer's UI thread, which the camera library is written for.
         [STAThread]
@@ -38,15 +40,28 @@ namespace SolbeRio
                 // Find a camera
                 //
                 DateTime start = DateTime.Now;
-                // Polls until a camera is found. Moving start ahead 5 s each time limits the
-                // waiting message to once per 5 s instead of once per poll.
-                while ((camera = camMgr.FindCamera(FliPro.CameraType.GEN2, true)) == null)
+                camMgr.SettingsAction += CamMgr_SettingsAction;
+                // A camera attached at the start was examined, and given its saved settings,
+                // inside FliProCameraManager.Instance, so it is taken at once.
+                camera = camMgr.FindCamera(FliPro.CameraType.GEN2, true);
+                // Otherwise this polls until a camera is found. Moving start ahead 5 s each time
+                // limits the waiting message to once per 5 s instead of once per poll. A camera
+                // plugged in while this waits is listed before the manager, on the USB monitor's
+                // thread, writes its saved settings to it and raises SettingsAction, so it is
+                // taken only once SettingsAction has been raised; else those writes would race
+                // with the settings made below, the test image mode among them.
+                while (camera == null)
                 {
                     if (start <= DateTime.Now)
                     {
                         Console.WriteLine("    Waiting for a Gen2 Camera to be connected...");
 
                         start += TimeSpan.FromSeconds(5);
+                    }
+
+                    if (settingsApplied.WaitOne(0))
+                    {
+                        camera = camMgr.FindCamera(FliPro.CameraType.GEN2, true);
                     }
                 }
 
@@ -196,6 +211,13 @@ namespace SolbeRio
                 info = Console.ReadKey();   
             }
 
+        }
+
+        // Raised on the thread that examined the camera, right after its saved settings were
+        // written to it.
+        static void CamMgr_SettingsAction(object sender, EventArgs e)
+        {
+            settingsApplied.Set();
         }
 
         // This event is called on the event thread, so be quick and don't block waiting on other 
