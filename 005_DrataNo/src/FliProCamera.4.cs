@@ -383,8 +383,7 @@ namespace DrataNo
             }
             // A stream ends with IsCapturing; the capture job's grab ends with the job, since a
             // camera that bypasses continuous capture keeps IsCapturing set after it.
-            bool captureJob = !IsLegacyCamera && FrameCountType != FliFrameCount.STREAM_SINGLE
-                && FrameCountType != FliFrameCount.STREAM_MULTIPLE && FrameCountType != FliFrameCount.STREAM_CONTINUOUS;
+            bool captureJob = !IsLegacyCamera && !IsStreamFrameCountType;
             while (captureJob ? !FrameCaptureJob.Wait(TimeSpan.Zero) : IsCapturing)
             {
                 System.Threading.Thread.Sleep(10);

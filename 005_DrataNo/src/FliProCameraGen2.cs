@@ -394,7 +394,7 @@ namespace DrataNo
         /// out as the grab's last.
         /// </summary>
         public override void EndExposure() {
-            if (FrameCountType == FliPro.FliFrameCount.STREAM_SINGLE || FrameCountType == FliPro.FliFrameCount.STREAM_MULTIPLE || FrameCountType == FliPro.FliFrameCount.STREAM_CONTINUOUS) {
+            if (IsStreamFrameCountType) {
                 StreamComplete();
             }
             else if (this.Handle >= 0) {
@@ -408,7 +408,7 @@ namespace DrataNo
         /// </summary>
         public override void CancelExposure() {
             base.CancelExposure();
-            if (FrameCountType == FliPro.FliFrameCount.STREAM_SINGLE || FrameCountType == FliPro.FliFrameCount.STREAM_MULTIPLE || FrameCountType == FliPro.FliFrameCount.STREAM_CONTINUOUS) {
+            if (IsStreamFrameCountType) {
                 StreamComplete();
             }
         }

@@ -354,6 +354,14 @@ namespace DrataNo
         {
         }
 
+        /// <summary>
+        /// The frame count types that stream their frames rather than run the capture job.
+        /// </summary>
+        public bool IsStreamFrameCountType
+        {
+            get { return FrameCountType == FliFrameCount.STREAM_SINGLE || FrameCountType == FliFrameCount.STREAM_MULTIPLE || FrameCountType == FliFrameCount.STREAM_CONTINUOUS; }
+        }
+
         public bool IsBypassCameraContinuous()
         {
             // These device types always bypass continuous capture, whatever BypassCameraContinuous
@@ -397,7 +405,7 @@ namespace DrataNo
                 SetIsCapturingLocked(true);
                 IsAborted = false;
 
-                if (FrameCountType == FliFrameCount.STREAM_SINGLE || FrameCountType == FliFrameCount.STREAM_MULTIPLE || FrameCountType == FliFrameCount.STREAM_CONTINUOUS)
+                if (IsStreamFrameCountType)
                 {
                     start = StartStreaming();
                 }
