@@ -230,11 +230,7 @@ namespace DrataNo
                 if (SetValue(ref _ImageArea, value, "ImageArea"))
                 {
                     SetImageArea(value);
-                    OnPropertyChanged("ImageAreaWH");
-                    OnPropertyChanged("ImageUpperLeftX");
-                    OnPropertyChanged("ImageUpperLeftY");
-                    OnPropertyChanged("ImageWidth");
-                    OnPropertyChanged("ImageHeight");
+                    RaiseImageAreaChanged();
                 }
             }
         }
@@ -247,13 +243,30 @@ namespace DrataNo
                 if (SetValue(ref _ImageArea, new FliRectangle(value), "ImageArea"))
                 {
                     SetImageArea(value);
-                    OnPropertyChanged("ImageAreaWH");
-                    OnPropertyChanged("ImageUpperLeftX");
-                    OnPropertyChanged("ImageUpperLeftY");
-                    OnPropertyChanged("ImageWidth");
-                    OnPropertyChanged("ImageHeight");
+                    RaiseImageAreaChanged();
                 }
             }
+        }
+
+        /// <summary>
+        /// Stores the area without programming the camera, as a camera's SetImageArea does when
+        /// it clamps the area to the sensor.
+        /// </summary>
+        protected void StoreImageArea(FliRectangleWH area)
+        {
+            if (SetValue(ref _ImageArea, new FliRectangle(area), "ImageArea"))
+            {
+                RaiseImageAreaChanged();
+            }
+        }
+
+        private void RaiseImageAreaChanged()
+        {
+            OnPropertyChanged("ImageAreaWH");
+            OnPropertyChanged("ImageUpperLeftX");
+            OnPropertyChanged("ImageUpperLeftY");
+            OnPropertyChanged("ImageWidth");
+            OnPropertyChanged("ImageHeight");
         }
 
         public FliRectangleWH RequestedImageAreaWH { get; set; }

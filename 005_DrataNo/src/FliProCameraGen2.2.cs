@@ -46,21 +46,22 @@ namespace DrataNo{
         /// </summary>
         protected override void SetImageArea(FliRectangleWH value){
             int status = 0;
-            // The width check resets the stored area's X and width (ImageUpperLeftX and ImageWidth
-            // set ImageAreaWH, which comes back here with the clamped area). It does not change
+            // The width check only resets the stored area's X and width. It does not change
             // value, so later steps still see the caller's X and W.
+            FliRectangleWH stored = ImageAreaWH;
             if(MaxImageWidth > 0 && value.UL.X + value.W > MaxImageWidth){
-                ImageUpperLeftX = 0;
-                ImageWidth = MaxImageWidth;
+                stored.UL.X = 0;
+                stored.W = MaxImageWidth;
             }
             // The height check also rewrites value, so every later branch uses the full sensor
             // height once the request runs past the bottom edge.
             if(MaxImageHeight > 0 && value.UL.Y + value.H > MaxImageHeight){
                 value.UL.Y = 0;
                 value.H = MaxImageHeight;
-                ImageUpperLeftY = 0;
-                ImageHeight = MaxImageHeight;
+                stored.UL.Y = 0;
+                stored.H = MaxImageHeight;
             }
+            StoreImageArea(stored);
             if(IsConnected){
                 // A negative handle means there is no usable device. The capture is flagged as
                 // aborted rather than calling the SDK.
