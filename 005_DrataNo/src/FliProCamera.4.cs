@@ -1349,9 +1349,27 @@ namespace DrataNo
             FactoryShutterCloseDelay = ShutterCloseDelay;
         }
 
+        private bool IsFactoryMode(int mode)
+        {
+            return FactoryConfig.modes != null && mode >= 0 && mode < FactoryConfig.modes.Length;
+        }
+
         private bool HasFactoryMode
         {
-            get { return FactoryConfig.modes != null && FactoryMode >= 0 && FactoryMode < FactoryConfig.modes.Length; }
+            get { return IsFactoryMode(FactoryMode); }
+        }
+
+        /// <summary>
+        /// The black level or black sun table of a factory mode; null when there is no such mode.
+        /// </summary>
+        private MFENG_CFGBLACK[] GetFactoryBlackTable(int mode, bool isBlackLevel)
+        {
+            return !IsFactoryMode(mode) ? null : isBlackLevel ? FactoryConfig.modes[mode].pBlackLevel : FactoryConfig.modes[mode].pBlackSun;
+        }
+
+        private static uint GetFactoryBlackChannel(bool isHigh)
+        {
+            return (uint)(isHigh ? FPROBLACKADJUSTCHAN.FPRO_BLACK_ADJUST_CHAN_HDR : FPROBLACKADJUSTCHAN.FPRO_BLACK_ADJUST_CHAN_LDR);
         }
 
         /// <summary>
@@ -1360,8 +1378,8 @@ namespace DrataNo
         /// </summary>
         private uint GetFactoryBlack(bool isBlackLevel, bool isHigh)
         {
-            MFENG_CFGBLACK[] table = !HasFactoryMode ? null : isBlackLevel ? FactoryConfig.modes[FactoryMode].pBlackLevel : FactoryConfig.modes[FactoryMode].pBlackSun;
-            uint channel = (uint)(isHigh ? FPROBLACKADJUSTCHAN.FPRO_BLACK_ADJUST_CHAN_HDR : FPROBLACKADJUSTCHAN.FPRO_BLACK_ADJUST_CHAN_LDR);
+            MFENG_CFGBLACK[] table = GetFactoryBlackTable(FactoryMode, isBlackLevel);
+            uint channel = GetFactoryBlackChannel(isHigh);
             for (int i = 0; table != null && i < table.Length; i++)
             {
                 if (table[i].eChannel == channel)
@@ -1428,7 +1446,7 @@ namespace DrataNo
             FanPower = config.cfgStartup.uiFanPercent;
             HeaterPower = config.cfgStartup.uiHeaterPercent;
             CoolerDAC = config.cfgStartup.uiCoolerDAC;
-            if (config.modes != null && Mode >= 0 && Mode < config.modes.Length)
+            if (FactoryModeIndex >= 0)
             {
                 LowGainIndex = config.modes[Mode].iLowGainIndex;
                 HighGainIndex = config.modes[Mode].iHighGainIndex;
@@ -1438,7 +1456,7 @@ namespace DrataNo
 
         private int FactoryModeIndex
         {
-            get { return (FactoryConfig.modes != null && Mode >= 0 && Mode < FactoryConfig.modes.Length) ? Mode : -1; }
+            get { return IsFactoryMode(Mode) ? Mode : -1; }
         }
 
         protected void UpdateFactoryConfigWithBlackLevel(uint value, bool isHigh)
@@ -1457,13 +1475,8 @@ namespace DrataNo
         /// </summary>
         private void UpdateFactoryBlack(uint value, bool isBlackLevel, bool isHigh)
         {
-            int mode = FactoryModeIndex;
-            if (mode < 0)
-            {
-                return;
-            }
-            MFENG_CFGBLACK[] table = isBlackLevel ? FactoryConfig.modes[mode].pBlackLevel : FactoryConfig.modes[mode].pBlackSun;
-            uint channel = (uint)(isHigh ? FPROBLACKADJUSTCHAN.FPRO_BLACK_ADJUST_CHAN_HDR : FPROBLACKADJUSTCHAN.FPRO_BLACK_ADJUST_CHAN_LDR);
+            MFENG_CFGBLACK[] table = GetFactoryBlackTable(Mode, isBlackLevel);
+            uint channel = GetFactoryBlackChannel(isHigh);
             for (int i = 0; table != null && i < table.Length; i++)
             {
                 if (table[i].eChannel == channel)
