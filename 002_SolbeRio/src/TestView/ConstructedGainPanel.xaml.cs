@@ -39,13 +39,8 @@ namespace SolbeRio.TestView {
 
         // ******************************************************************
         private void BrowseBiasFileLow_Click(object sender, RoutedEventArgs e) {
-            // The dialog result is stored even when empty, but the text box is only overwritten
-            // when a path came back, so cancelling keeps the previous text on screen.
+            // The dialog result is stored even when empty, and the bound text box shows it.
             trvm.BiasFileLowList = trvm.OpenBiasFileList();
-
-            if (!string.IsNullOrEmpty(trvm.BiasFileLowList)) {
-                txtLowBiasFile.Text = trvm.BiasFileLowList;
-            }
 
             // Raised after the view model is updated so bindings that read the list see the new
             // value.
@@ -60,10 +55,6 @@ namespace SolbeRio.TestView {
         // ******************************************************************
         private void BrowseBiasFileHigh_Click(object sender, RoutedEventArgs e) {
             trvm.BiasFileHighList = trvm.OpenBiasFileList();
-
-            if (!string.IsNullOrEmpty(trvm.BiasFileHighList)) {
-                txtHighBiasFile.Text = trvm.BiasFileHighList;
-            }
 
             OnPropertyChanged("BiasFileHighList");
 

@@ -100,11 +100,12 @@ namespace GalroLor.View
 
             fliProCameraManager = FliProCameraManager.Instance;
 
-            // The controller wraps the camera that is active at construction time.
-            // NotifyNewActiveCameraActionProc rebuilds it when the active camera changes.
-            this.DataContext = new { Camera = fliProCameraManager.ActiveCamera, This = this };
-
+            // The unit list is made before the DataContext, which holds the camera that is active
+            // at construction time. NotifyNewActiveCameraActionProc rebuilds it when the active
+            // camera changes.
             Initialize();
+
+            this.DataContext = new { Camera = fliProCameraManager.ActiveCamera, This = this };
 
             // The handler is subscribed to the singleton manager and never removed, so the manager
             // keeps this panel alive.
@@ -127,10 +128,6 @@ namespace GalroLor.View
                 new ExposureUnitClass{ ValueString = "mins", ValueEnum = FliProCamera.ExposureUnits_Enum.units_mins },
                 new ExposureUnitClass{ ValueString = "hrs",  ValueEnum = FliProCamera.ExposureUnits_Enum.units_hours  },
             };
-
-            // The list is made after the DataContext is set, so the unit boxes' ItemsSource
-            // bindings (This.ExposureUnitList) are told that it is there.
-            OnPropertyChanged("ExposureUnitList");
         }
         #endregion
 
