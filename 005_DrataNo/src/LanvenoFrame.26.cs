@@ -516,6 +516,10 @@ namespace DrataNo
 
         public void ReprocessPixelArrays(FliProCamera camera)
         {
+            // The post-processing starts afresh: the subtracted and corrected arrays and their
+            // flag are dropped, so the reparse applies the corrections ticked now.
+            ClearPostProcessingArrays();
+            CorrectedAgainstSubtractFrame = false;
             ParseRawImageData(camera, (int)(0));
             // The cached merged transformed array is cleared after reparsing so it is rebuilt from
             // the new data.
@@ -547,6 +551,7 @@ namespace DrataNo
             IsWrittenToDisk = false;
             IsInUse = false;
             IsTestFrame = false;
+            CorrectedAgainstSubtractFrame = false;
             UnscrambleImage = false;
             UnscrambleImageBandWidth = 0;
             TestName = string.Empty;

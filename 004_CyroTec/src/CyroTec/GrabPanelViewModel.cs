@@ -117,13 +117,15 @@ namespace ZalneNia
         void StartGrabThread()
         {
             // Polls every 10 ms until the active camera stops capturing, then starts a fresh grab
-            // that is not a first call, with a frame count of 0.
-            while (fliProCameraManager.ActiveCamera.IsCapturing)
+            // that is not a first call, with a frame count of 0. A camera that bypasses continuous
+            // capture keeps IsCapturing after End Grab and is restarted by StartCapture, so it
+            // skips the wait, as in StartCapture.
+            while (fliProCameraManager.ActiveCamera.IsCapturing && !fliProCameraManager.ActiveCamera.IsBypassCameraContinuous())
             {
                 autoEvent.WaitOne(10);
             }
 
-            if (!fliProCameraManager.ActiveCamera.IsCapturing)
+            if (!fliProCameraManager.ActiveCamera.IsCapturing || fliProCameraManager.ActiveCamera.IsBypassCameraContinuous())
             {
                 StartGrab(false, 0);
             }
