@@ -168,7 +168,7 @@ namespace SolbeRio
                         Console.WriteLine(camera.DumpFrameBuffer(f, 256, 0));
 
                         // write to file:
-                        File.Open("FrameData" + fileCount++, FileMode.OpenOrCreate).Write(f.RawData, 0, f.RawData.Length);
+                        using (FileStream fs = File.Open("FrameData" + fileCount++, FileMode.Create)) fs.Write(f.RawData, 0, f.RawData.Length);
 
                         // At most 10 error lines are printed, but every error is counted. Any
                         // nonzero result, including a pure length mismatch, triggers the dump.
@@ -270,6 +270,7 @@ namespace SolbeRio
             int pixelCount = height * width;
             int expectedLength = camera.FrameDataBytes;
             bool row0detected = false;
+            bool firstErrorFound = false;
 
             firstErrorByte = -1;
 
@@ -303,7 +304,7 @@ namespace SolbeRio
                 if (n % 2 == 0)
                 {
                     actualData = (int)frame.RawData[i++] << 4;
-                    actualData += (frame.RawData[i] & 0xF0) >> 4;
+                    actualData += i < expectedLength ? (frame.RawData[i] & 0xF0) >> 4 : 0;
                 }
                 else
                 {
@@ -397,11 +398,11 @@ namespace SolbeRio
                 }
                 n++;
                 y0++;
-                // While exactly one error has been counted, this keeps the offset of the last byte
-                // read.
-                if (errors == 1)
+                // When the first error is counted, this keeps the offset of the last byte read.
+                if (errors > 0 && !firstErrorFound)
                 {
                     firstErrorByte = i - 1;
+                    firstErrorFound = true;
                 }
             }
 
