@@ -127,7 +127,7 @@ namespace SolbeRio.TestView
         }
 
         /// <summary>
-        /// Rejects any typed composition that is not all digits, so the Convert.ToInt32 calls on
+        /// Rejects any typed composition that is not all digits, so the Convert calls on
         /// LostFocus see digit-only typed text.
         /// </summary>
         private void NumberValidationTextBox(object sender, TextCompositionEventArgs e)
@@ -147,7 +147,7 @@ namespace SolbeRio.TestView
             {
                 ExposureTimeText.Text = "0";
             }
-            Int64 num = Convert.ToInt32(ExposureTimeText.Text);
+            Int64 num = Convert.ToInt64(ExposureTimeText.Text);
             Int64 initialExposureTimeValue = num; //save the initial value
             FliProCamera.ExposureUnits_Enum exposureUnits = fliProCameraManager.ActiveCamera.ExposureUnits,
                                             exposureDelayUnits = fliProCameraManager.ActiveCamera.ExposureDelayUnits;
@@ -179,7 +179,7 @@ namespace SolbeRio.TestView
             long newExpValue = fliProCameraManager.ActiveCamera.ExposureTime;
             if (!String.IsNullOrEmpty(ExposureTimeText.Text))
             {
-                newExpValue = Convert.ToInt32(ExposureTimeText.Text);
+                newExpValue = Convert.ToInt64(ExposureTimeText.Text);
             }
 
             // Saves and restores the outer flag value rather than clearing it. A call nested
