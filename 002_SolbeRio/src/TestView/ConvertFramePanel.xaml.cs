@@ -433,11 +433,12 @@ namespace SolbeRio.TestView
 		{
 			TextBox textBox = (TextBox)sender;
 
-			if (!string.IsNullOrEmpty(textBox.Text) && !textBox.Text.EndsWith("-") && !textBox.Text.EndsWith("."))
+			double value;
+			if (!string.IsNullOrEmpty(textBox.Text) && !textBox.Text.EndsWith("-") && !textBox.Text.EndsWith(".") && double.TryParse(textBox.Text, out value))
 			{
-				// This line only sees text that has already passed NumberValidationRealTextBox,
-				// and text ending in "-" or "." is skipped before it.
-				this.trvm.ImagePixelMultiplier = Convert.ToDouble(textBox.Text);
+				// Only text that parses as a number is pushed, and text ending in "-" or "." is
+				// skipped before it.
+				this.trvm.ImagePixelMultiplier = value;
 			}
 
 			textBox.SelectionStart = textBox.Text.Length;
