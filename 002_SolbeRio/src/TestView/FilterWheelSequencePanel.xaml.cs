@@ -83,20 +83,23 @@ namespace SolbeRio.TestView {
 			// An empty box is treated as zero and then clamped to the camera limit, so the box
 			// never stays empty after losing focus.
 			if (string.IsNullOrEmpty(ExposureTimeText.Text)) { ExposureTimeText.Text = "0"; }
-			long currVal = Convert.ToInt32(ExposureTimeText.Text);
+			long currVal;
+			bool parsed = long.TryParse(ExposureTimeText.Text, out currVal);
+			if (!parsed) { currVal = fliProCameraManager.ActiveCamera.ExposureTime; }
 			long origVal = currVal;
 			currVal = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(currVal, fliProCameraManager.ActiveCamera.ExposureUnits, true);
 			// The text is rewritten only when clamping changed the value, which avoids a needless
 			// TextChanged pass.
-			if (currVal != origVal) { ExposureTimeText.Text = currVal.ToString(); }
+			if (currVal != origVal || !parsed) { ExposureTimeText.Text = currVal.ToString(); }
 		}
 		private void ExposureTimeTextChanged(object sender, TextChangedEventArgs e) {
 			// Empty text falls back to the camera's current exposure time so the slider and clock
 			// still get a value.
 			long lastDefinedExposureTime = fliProCameraManager.ActiveCamera.ExposureTime;
-			// Convert.ToInt32 throws on text that is not a plain integer; the input filter still
-			// lets commas through.
-			if (!string.IsNullOrEmpty(ExposureTimeText.Text)) { lastDefinedExposureTime = Convert.ToInt32(ExposureTimeText.Text); }
+			// Text that does not parse as an integer keeps that fallback value; the input filter
+			// still lets commas through.
+			long parsedExposureTime;
+			if (!string.IsNullOrEmpty(ExposureTimeText.Text) && long.TryParse(ExposureTimeText.Text, out parsedExposureTime)) { lastDefinedExposureTime = parsedExposureTime; }
 			// The previous flag value is saved and restored instead of being cleared, so a nested
 			// call leaves the outer caller's suppression in place.
 			bool wasInExposureTimeTextChanged = IsInExposureTimeTextChanged;
@@ -131,7 +134,8 @@ namespace SolbeRio.TestView {
 			if (string.IsNullOrEmpty(MultipleFrameCountText.Text)) { MultipleFrameCountText.Text = "1"; }
 			// Empty or values below 1 are replaced by 1, so at least one frame is always
 			// requested.
-			if (Convert.ToInt32(MultipleFrameCountText.Text) < 1) { MultipleFrameCountText.Text = "1"; }
+			int frameCount;
+			if (!int.TryParse(MultipleFrameCountText.Text, out frameCount) || frameCount < 1) { MultipleFrameCountText.Text = "1"; }
 		}
 
 		private void NotifyNewActiveCameraActionProc(object sender, FliProCameraManager.ActiveCameraEventArgs e) {
