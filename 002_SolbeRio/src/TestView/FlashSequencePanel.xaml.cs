@@ -100,7 +100,7 @@ namespace SolbeRio.TestView
             long exposure_time = 0;
             if (!string.IsNullOrEmpty(ExposureTimeText.Text))
             {
-                exposure_time = System.Convert.ToInt32(ExposureTimeText.Text);
+                long.TryParse(ExposureTimeText.Text, out exposure_time);
             }
 
             // While this flag is set, slrExposureFlash_ValueChanged does nothing, so setting the
@@ -178,9 +178,8 @@ namespace SolbeRio.TestView
 
             long pause_time = System.Convert.ToInt32(tb.Text);
             long pause_time_limited = pause_time;
-            // Pause time is clamped with the camera's exposure limit and the exposure units, not
-            // the pause units.
-            pause_time_limited = this.fliProCameraManager.ActiveCamera.GetExposureTimeLimit(pause_time, this.fliProCameraManager.ActiveCamera.ExposureUnits, true);
+            // Pause time is clamped with the camera's exposure limit and the pause units.
+            pause_time_limited = this.fliProCameraManager.ActiveCamera.GetExposureTimeLimit(pause_time, trvm.PauseUnits, true);
             if (pause_time_limited != pause_time)
             {
                 tb.Text = pause_time_limited.ToString();
