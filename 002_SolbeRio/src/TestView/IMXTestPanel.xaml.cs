@@ -138,7 +138,12 @@ namespace SolbeRio.TestView
             {
                 tb.Text = 0.ToString();
             }
-            Int64 tempvalue = Convert.ToInt32(tb.Text);
+            Int64 tempvalue;
+            if (!Int64.TryParse(tb.Text, out tempvalue))
+            {
+                tempvalue = 0;
+                tb.Text = 0.ToString();
+            }
             Int64 temp = tempvalue;
             DrataNo.FliProCamera.ExposureUnits_Enum exp = fliProCameraManager.ActiveCamera.ExposureUnits;
             DrataNo.FliProCamera.ExposureUnits_Enum expdly = fliProCameraManager.ActiveCamera.ExposureDelayUnits;
@@ -173,7 +178,11 @@ namespace SolbeRio.TestView
             Int64 value = fliProCameraManager.ActiveCamera.ExposureTime;
             if (!String.IsNullOrEmpty(ExposureTimeText.Text))
             {
-                value = Convert.ToInt32(ExposureTimeText.Text);
+                Int64 parsed;
+                if (Int64.TryParse(ExposureTimeText.Text, out parsed))
+                {
+                    value = parsed;
+                }
             }
 
             // Use to protect against recursion
