@@ -126,11 +126,11 @@ namespace SolbeRio.TestView
         private void ExposureDelayTimeTextChanged(object sender, TextChangedEventArgs e)
         {
             // An empty box counts as zero delay. The text is digits only by PreviewTextInput, but
-            // Convert.ToInt32 throws on a value past Int32 range.
+            // Convert.ToInt64 throws on a value past Int64 range.
             long exposureTime = 0;
             if (!string.IsNullOrEmpty(this.ExposureDelayTimeText.Text))
             {
-                exposureTime = Convert.ToInt32(this.ExposureDelayTimeText.Text);
+                exposureTime = Convert.ToInt64(this.ExposureDelayTimeText.Text);
             }
 
             // The flag is held while the slider value and clock are recomputed, so the slider's
@@ -143,7 +143,7 @@ namespace SolbeRio.TestView
 
         /// <summary>
         /// Runs when the exposure box loses focus. An empty box becomes "0" first, so the later
-        /// Convert.ToInt32 always has digits to parse.
+        /// Convert.ToInt64 always has digits to parse.
         /// </summary>
         private void ExposureTimeText_LostFocus(object sender, RoutedEventArgs e)
         {
@@ -154,7 +154,7 @@ namespace SolbeRio.TestView
                 textBox.Text = "0";
             }
 
-            Int64 newExposureTime = Convert.ToInt32(textBox.Text);
+            Int64 newExposureTime = Convert.ToInt64(textBox.Text);
             Int64 origExposureTime = newExposureTime;
 
             FliProCamera.ExposureUnits_Enum exposureUnits = fliProCameraManager.ActiveCamera.ExposureUnits;
@@ -185,7 +185,7 @@ namespace SolbeRio.TestView
             long exposureTime = fliProCameraManager.ActiveCamera.ExposureTime;
             if (!string.IsNullOrEmpty(this.ExposureTimeText.Text))
             {
-                exposureTime = Convert.ToInt32(this.ExposureTimeText.Text);
+                exposureTime = Convert.ToInt64(this.ExposureTimeText.Text);
             }
             // The old flag is saved and restored rather than cleared, because this also runs
             // inside guarded sections such as the LostFocus path and camera rebinding; clearing it
