@@ -112,7 +112,12 @@ namespace SolbeRio.TestView
             // GetExposureTimeLimit can change the units, delay time and delay units through its
             // ref arguments. All three are copied back to the camera below so they stay consistent
             // with the returned time.
-            long exposureTime = Convert.ToInt32(tb.Text);
+            long exposureTime;
+            if (!long.TryParse(tb.Text, out exposureTime))
+            {
+                exposureTime = fliProCameraManager.ActiveCamera.ExposureTime;
+                tb.Text = exposureTime.ToString();
+            }
             long temp = exposureTime;
 
             ExposureUnits_Enum exposureUnits = fliProCameraManager.ActiveCamera.ExposureUnits;
@@ -140,9 +145,10 @@ namespace SolbeRio.TestView
         private void ExposureTimeTextChanged(object sender, TextChangedEventArgs e)
         {
             long exposureTime = fliProCameraManager.ActiveCamera.ExposureTime;
-            if (!string.IsNullOrEmpty(ExposureTimeText.Text))
+            long parsedTime;
+            if (!string.IsNullOrEmpty(ExposureTimeText.Text) && long.TryParse(ExposureTimeText.Text, out parsedTime))
             {
-                exposureTime = Convert.ToInt32(ExposureTimeText.Text);
+                exposureTime = parsedTime;
             }
 
             // The previous flag value is saved and restored, not simply cleared, so a nested call
