@@ -120,11 +120,12 @@ namespace SolbeRio.TestView
             // An empty box keeps the time already held in the view model rather than reading it as
             // zero.
             Int64 exposureTime = this.trvm.HighExposureTime;
-            if (!string.IsNullOrEmpty(this.HighExposureTimeText.Text))
+            Int64 parsed;
+            if (!string.IsNullOrEmpty(this.HighExposureTimeText.Text) && Int64.TryParse(this.HighExposureTimeText.Text, out parsed))
             {
-                // Convert.ToInt32 throws on text beyond Int32 range, such as a long string of
-                // digits; NumberValidationTextBox only blocks non-digit characters, not length.
-                exposureTime = Convert.ToInt32(this.HighExposureTimeText.Text);
+                // Text beyond Int64 range, such as a long string of digits, keeps the current
+                // time; NumberValidationTextBox only blocks non-digit characters, not length.
+                exposureTime = parsed;
             }
             // The previous flag value is saved and restored rather than cleared, so a nested call
             // does not clear the guard early for an outer one.
@@ -172,10 +173,11 @@ namespace SolbeRio.TestView
         private void LowExposureTimeTextChanged(object sender, TextChangedEventArgs e)
         {
             Int64 exposureTime = this.trvm.LowExposureTime;
-            if (!string.IsNullOrEmpty(this.LowExposureTimeText.Text))
+            Int64 parsed;
+            if (!string.IsNullOrEmpty(this.LowExposureTimeText.Text) && Int64.TryParse(this.LowExposureTimeText.Text, out parsed))
             {
-                // Same Int32 limit as the high exposure box.
-                exposureTime = Convert.ToInt32(this.LowExposureTimeText.Text);
+                // Same Int64 limit as the high exposure box.
+                exposureTime = parsed;
             }
             bool temp = this.IsInExposureTimeTextChanged;
             this.IsInExposureTimeTextChanged = true;
