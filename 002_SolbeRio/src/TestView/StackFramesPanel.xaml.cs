@@ -234,7 +234,7 @@ namespace SolbeRio.TestView {
 			if (string.IsNullOrEmpty(exposureTimeText.Text)) {
 				exposureTimeText.Text				= "0";
 			}
-			long exposureTime						= Convert.ToInt32(exposureTimeText.Text);
+			long exposureTime						= Convert.ToInt64(exposureTimeText.Text);
 			long prevExposureTime					= exposureTime;
 			FliProCamera.ExposureUnits_Enum units	= fliProCameraManager.ActiveCamera.ExposureUnits;
 			FliProCamera.ExposureUnits_Enum delayUnits	= fliProCameraManager.ActiveCamera.ExposureDelayUnits;
@@ -252,7 +252,7 @@ namespace SolbeRio.TestView {
 		private void ExposureTimeTextChanged(object sender, TextChangedEventArgs e) {
 			long exposureTime			= fliProCameraManager.ActiveCamera.ExposureTime;
 			if (!string.IsNullOrEmpty(ExposureTimeText.Text)) {
-				exposureTime			= Convert.ToInt32(this.ExposureTimeText.Text);
+				exposureTime			= Convert.ToInt64(this.ExposureTimeText.Text);
 			}
 			bool	hold				= IsInExposureTimeTextChanged;
 			IsInExposureTimeTextChanged = true;
