@@ -47,7 +47,11 @@ namespace SolbeRio.TestView
             {
                 ExposureTimeTextBox.Text = "0";
             }
-            long UserEnteredValue = Convert.ToInt32(ExposureTimeTextBox.Text);
+            long UserEnteredValue;
+            if (!long.TryParse(ExposureTimeTextBox.Text, out UserEnteredValue))
+            {
+                UserEnteredValue = long.MaxValue;
+            }
             long LimitValue = UserEnteredValue;
             long ExposureDelayTime = fliProCameraManager.ActiveCamera.ExposureDelayTime;
             FliProCamera.ExposureUnits_Enum ExposureUnits = fliProCameraManager.ActiveCamera.ExposureUnits;
@@ -68,7 +72,11 @@ namespace SolbeRio.TestView
             long SliderValue = fliProCameraManager.ActiveCamera.ExposureTime;
             if (!string.IsNullOrEmpty(ExposureTimeText.Text))
             {
-                SliderValue = Convert.ToInt32(ExposureTimeText.Text);
+                long ParsedValue;
+                if (long.TryParse(ExposureTimeText.Text, out ParsedValue))
+                {
+                    SliderValue = ParsedValue;
+                }
             }
             bool IsInExposureTimeTextChangedSave = IsInExposureTimeTextChanged;
             IsInExposureTimeTextChanged = true;
