@@ -203,7 +203,7 @@ namespace SolbeRio.TestViewModel
 
             // registerID still holds the register of the read that failed, because the chain stops
             // updating it once ret goes negative, so the message names the failing register.
-            if (ret < 0)
+            if (ret < 0 && raiseError)
             {
 
                 // DefaultDesktopOnly shows the box on the default desktop without an owner window,
@@ -611,7 +611,7 @@ namespace SolbeRio.TestViewModel
         }
 
         /// <summary>
-        /// Returns false only when the user cancels. Only the first connected camera with pending
+        /// Returns false when the user cancels or the commit fails. Only the first connected camera with pending
         /// changes triggers the prompt, and answering Yes commits every connected camera that has
         /// changes.
         /// </summary>
@@ -636,7 +636,7 @@ namespace SolbeRio.TestViewModel
                         result = boxResult != MessageBoxResult.Cancel;
                         if (boxResult == MessageBoxResult.Yes)
                         {
-                            CommitToDevice(true);         // With this flag all connected cameras and ram changes will be committed
+                            result = CommitToDevice(true) >= 0;         // With this flag all connected cameras and ram changes will be committed
                         }
                         break;
                     }
@@ -671,6 +671,7 @@ namespace SolbeRio.TestViewModel
                 if (fliProCameraManager.ActiveCamera.FactoryConfig.modes[i].modeInfo.Index != mode)
                 {
                     modes[count] = fliProCameraManager.ActiveCamera.FactoryConfig.modes[i];
+                    modes[count].modeInfo.Index = (uint)count;
                     count++;
                 }
                 else
