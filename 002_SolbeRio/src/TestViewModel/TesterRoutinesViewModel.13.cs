@@ -31,8 +31,8 @@ namespace SolbeRio.TestViewModel
             try
             {
                 // The flag is set as soon as the window object is created. If anything later in
-                // the block throws, the flag stays true and the window cannot be opened again
-                // until it is closed.
+                // the block throws, the catch below clears the flag so the window can be opened
+                // again.
                 if (!FactoryConfigWindowCreated)
                 {
                     Mouse.OverrideCursor = System.Windows.Input.Cursors.Wait;
@@ -64,8 +64,8 @@ namespace SolbeRio.TestViewModel
                     // the window closes.
                     factoryConfigWindow.CloseFactoryConfigWindowAction += FactoryConfigWindowClosed;
                     factoryConfigWindow.Show();
-                    // The cursor is reset only on the success path. If an exception is thrown, the
-                    // wait cursor set above stays in place.
+                    // The cursor is reset here on the success path and in the catch below if an
+                    // exception is thrown.
                     Mouse.OverrideCursor = null;
                 }
             }
@@ -74,6 +74,8 @@ namespace SolbeRio.TestViewModel
                 System.Windows.MessageBox.Show("Error in TesterRoutinesViewModel.StartThread:\n" + ex.Message + "\n\n" + ex.StackTrace, "Warning", MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.OK, System.Windows.MessageBoxOptions.DefaultDesktopOnly);
                 // routineActive is cleared on failure.
                 routineActive = false;
+                FactoryConfigWindowCreated = false;
+                Mouse.OverrideCursor = null;
             }
         }
         private void FactoryConfigWindowClosed(object sender, EventArgs e)
