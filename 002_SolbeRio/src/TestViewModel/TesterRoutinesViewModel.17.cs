@@ -209,7 +209,7 @@ namespace SolbeRio.TestViewModel
                 // Setup constants.
                 int preDummyCount = savedFrameList[0].FrameMetaData.PreDummyPixelsPerRow / 2;
                 int postDummyCount = savedFrameList[0].FrameMetaData.PostDummyPixelsPerRow / 2;
-                int StartPrnu = Math.Min(savedFrameList[0].LowGainDummyPixelArray[0], savedFrameList[0].FrameAreaWHTotal.W / 2);
+                int StartPrnu = savedFrameList[0].FrameAreaWH.W / 2;
                 int xStart = 0;
                 int yStart = 0;
                 int xStop = StartPrnu;
