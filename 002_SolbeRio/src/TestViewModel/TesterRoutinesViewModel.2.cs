@@ -234,9 +234,9 @@ namespace SolbeRio.TestViewModel
             // AuxStates holds bits ORed in by CheckedAuxiliaryPins1and2 during Exposure. Bits 1
             // and 2 belong to AUX1 and bits 4 and 8 to AUX2. A value of 3 in a pair means both
             // levels were seen.
-            if (AuxStates != 5)
+            if (AuxStates != 0)
             {
-                // The value 0 falls through every case and leaves the earlier result in place.
+                // The value 0 is handled below and marks both pins as not tested.
                 switch (AuxStates & 3)
                 {
                     case 1: // Working but not low
@@ -279,7 +279,7 @@ namespace SolbeRio.TestViewModel
 
                 Exposure(1000, true);
 
-                if (AuxStates != 5)
+                if (AuxStates != 0)
                 {
                     switch (AuxStates & 3)
                     {
@@ -327,7 +327,7 @@ namespace SolbeRio.TestViewModel
 
                 // In this phase both levels must have been seen on a pin (pair value 3 or 12) for
                 // it to be isOK. A pin that only read the first state is marked stuck_0.
-                if (AuxStates != 15)
+                if (AuxStates != 0)
                 {
                     switch (AuxStates & 3)
                     {
@@ -389,8 +389,8 @@ namespace SolbeRio.TestViewModel
             if (ActiveRoutine == Routine_Enum.Routine_AuxiliaryPorts)
             {
                 serialPortResults = SerialPortDriver.SendDataCommand("P0", 1000, true);
-                serialPortResults.Replace("/r", "");
-                serialPortResults.Replace("/n", "");
+                serialPortResults = serialPortResults.Replace("\r", "");
+                serialPortResults = serialPortResults.Replace("\n", "");
                 int Results = 0;
 
                 try
