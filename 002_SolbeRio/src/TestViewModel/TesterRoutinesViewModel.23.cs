@@ -1009,7 +1009,7 @@ namespace SolbeRio.TestViewModel
                     lowThreshold_R2 = highThreshold_R2;
                     // The low fit starts from the point count the high fit settled on. It stops
                     // once it reaches the target or once only four points remain.
-                    while (lowR2_R2 < R2TargetPercent && 3 < lowThreshold_R2)
+                    do
                     {
                         //y=a+bx
                         lmsfitR2(times, lowSig[0], (int)MRU.Polynomial.ORD_LINEAR, lowThreshold_R2, ref lowOffset_R2, ref lowSlope_R2, ref lowR2_R2);
@@ -1017,7 +1017,7 @@ namespace SolbeRio.TestViewModel
                         {
                             lowThreshold_R2 -= 1;
                         }
-                    }
+                    } while (lowR2_R2 < R2TargetPercent && 3 < lowThreshold_R2);
 
                     // The gain ratio for this run is the ratio of the two fitted offsets. For
                     // example, offsets of 160.0 high and 10.0 low give a ratio of 16.0.
