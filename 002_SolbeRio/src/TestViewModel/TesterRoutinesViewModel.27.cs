@@ -365,8 +365,8 @@ namespace SolbeRio.TestViewModel
                 }
                 // Analyze Data
 
-                BegQualReserved = COLUMN_INDEX_RAW_ADU - 2;
-                ColLoop = COLUMN_INDEX_SIGNAL_ADU - 2;
+                BegQualReserved = (usingFileRegions ? COLUMN_INDEX_RAW_ADU : COLUMN_INDEX_SIGNAL_ADU) - 2;
+                ColLoop = (usingFileRegions ? COLUMN_INDEX_SIGNAL_ADU : COLUMN_INDEX_RAW_ADU) - 2;
 
                 for (int QuadNum = 0; QuadNum < NUM_QUADS; QuadNum++)
                 {
