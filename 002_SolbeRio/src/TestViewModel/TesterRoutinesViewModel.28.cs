@@ -455,6 +455,9 @@ namespace SolbeRio.TestViewModel
 							{
 								RAW_ADU_OFFSET_ROW = csv.AddRow();
 								csv.PutData(RAW_ADU_OFFSET_ROW, COLUMN_INDEX_LOG10_SIG, "Slope(log(shot)/log(sig))");
+								double logM = 0, logB = 0;
+								lmsfit(Log10ShotArr[quad], Log10LinearitySigCompare[quad], saturationFrame, lastNonSaturationFrame + 1, ref logM, ref logB);
+								logSlope[quad] = logM;
 								csv.PutData(RAW_ADU_OFFSET_ROW, COLUMN_INDEX_LOG10_SHOT, logSlope[quad].ToString());
 								csv.PutData(RAW_ADU_OFFSET_ROW, COLUMN_INDEX_SIG_CALC, "Sum err^2");
 								csv.PutData(RAW_ADU_OFFSET_ROW, COLUMN_INDEX_PERCENT_ERROR, sumLinearitySquaredError[quad].ToString());
