@@ -140,8 +140,7 @@ namespace SolbeRio.TestViewModel
                         // For example, with mean 1000, SD 10 and IgnoreValue 3, pixels outside
                         // 970..1030 become 1000. The mean is truncated to ushort.
                         distantLowDimit = latestImage.LowGainImageStatistics.StandardDeviation * IgnoreValue;
-                        // Missing statistics give a limit of 0, so any pixel not exactly at the
-                        // mean is replaced.
+                        // Missing statistics give a limit of 0, and that array is left unfiltered.
                         distantHighDimit = (latestImage.HighGainImageStatistics == null) ? 0.0 : latestImage.HighGainImageStatistics.StandardDeviation * IgnoreValue;
                         distantMergedDimit = (latestImage.MergedImageStatistics == null) ? 0.0 : latestImage.MergedImageStatistics.StandardDeviation * IgnoreValue;
                         for (int idx = 0; idx < baseLowDummyArray.Length; idx++)
@@ -151,7 +150,7 @@ namespace SolbeRio.TestViewModel
                             {
                                 baseLowDummyArray[idx] = (ushort)latestImage.LowGainImageStatistics.Mean;
                             }
-                            if (baseHighDummyArray != null)
+                            if (baseHighDummyArray != null && latestImage.HighGainImageStatistics != null)
                             {
                                 if (baseHighDummyArray[idx] > latestImage.HighGainImageStatistics.Mean + distantHighDimit
                                     || baseHighDummyArray[idx] < latestImage.HighGainImageStatistics.Mean - distantHighDimit)
@@ -159,7 +158,7 @@ namespace SolbeRio.TestViewModel
                                     baseHighDummyArray[idx] = (ushort)latestImage.HighGainImageStatistics.Mean;
                                 }
                             }
-                            if (baseMergeDummyArray != null)
+                            if (baseMergeDummyArray != null && latestImage.MergedImageStatistics != null)
                             {
                                 if (baseMergeDummyArray[idx] > latestImage.MergedImageStatistics.Mean + distantMergedDimit
                                     || baseMergeDummyArray[idx] < latestImage.MergedImageStatistics.Mean - distantMergedDimit)
@@ -215,7 +214,7 @@ namespace SolbeRio.TestViewModel
                             if (baseHighDummyArray != null)
                             {
                                 val = highDummyArray[idx];
-                                if (IgnoreDistantPixels)
+                                if (IgnoreDistantPixels && latestImage.HighGainImageStatistics != null)
                                 {
                                     if (highDummyArray[idx] > latestImage.HighGainImageStatistics.Mean + distantHighDimit
                                         || highDummyArray[idx] < latestImage.HighGainImageStatistics.Mean - distantHighDimit)
@@ -230,7 +229,7 @@ namespace SolbeRio.TestViewModel
                                     diffHighData[idx] = (short)(val - diffHighData[idx]);
 
                                 val = mergeDummyArray[idx];
-                                if (IgnoreDistantPixels)
+                                if (IgnoreDistantPixels && latestImage.MergedImageStatistics != null)
                                 {
                                     if (mergeDummyArray[idx] > latestImage.MergedImageStatistics.Mean + distantMergedDimit
                                         || mergeDummyArray[idx] < latestImage.MergedImageStatistics.Mean - distantMergedDimit)
