@@ -615,8 +615,8 @@ namespace SolbeRio.TestViewModel
                                 csvClass.PutData(activeCsvRow, COLUMN_INDEX_EXPOSE_TIME, (1000000.0 * times[m]).ToString("0"));
                             }
 
-                            csvClass.PutData(activeCsvRow, lastUsedCol, sig[quadInd][m].ToString());
-                            csvClass.PutData(activeCsvRow, lastUsedCol2, mean[quadInd][m].ToString());
+                            csvClass.PutData(activeCsvRow, lastUsedCol, (usingFileRegions ? sig[quadInd][m] : mean[quadInd][m]).ToString());
+                            csvClass.PutData(activeCsvRow, lastUsedCol2, (usingFileRegions ? mean[quadInd][m] : sig[quadInd][m]).ToString());
 
                             if (!usingFileRegions)
                             {
@@ -634,6 +634,10 @@ namespace SolbeRio.TestViewModel
                         }
                         if (!usingFileRegions)
                         {
+                            // slope of log(shot) against log(sig) over the valid signal range
+                            lmsfit(lg[quadInd], sqrtm[quadInd], firstValid, lastValid + 1, ref dummy, ref dummy2);
+                            logSlope[quadInd] = dummy;
+
                             // format end marks...
                             activeCsvRow = csvClass.AddRow();
 
