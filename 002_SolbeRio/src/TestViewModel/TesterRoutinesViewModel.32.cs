@@ -181,8 +181,8 @@ namespace SolbeRio.TestViewModel
                         }
                         else
                         {
-                            csvClass.PutData(quadRow, COLUMN_INDEX_SIG_CALC, linSlopeSig[0].ToString());
-                            csvClass.PutData(quadRow, COLUMN_INDEX_PERCENT_ERROR, linYinterceptSig[0].ToString());
+                            csvClass.PutData(quadRow, COLUMN_INDEX_SIG_CALC, linSlopeSig[iquad].ToString());
+                            csvClass.PutData(quadRow, COLUMN_INDEX_PERCENT_ERROR, linYinterceptSig[iquad].ToString());
                             // Without regions, the fit coefficients sit on fitRow and the formulas
                             // below use quadRow, which is one past it. Spreadsheet rows count from
                             // 1, so quadRow as a row number points at fitRow.
@@ -278,10 +278,10 @@ namespace SolbeRio.TestViewModel
                             // variance). The denominator can reach zero or go negative, which
                             // gives infinity or a negative gain.
                             double PRNU_Gain_Slope = sig[iquad][i] / ((sdev[iquad][i] * sdev[iquad][i]) - ((double)2 * readnoiseArr[iquad] * readnoiseArr[iquad]));
-                            csvClass.PutData(baseRow, columnIndex_RAW_ADU, sig[iquad][i].ToString());
-                            csvClass.PutData(baseRow, columnIndex_SIGNAL_ADU, (PRNU_Gain_Slope * readnoiseArr[iquad]).ToString());
                             if (usingFileRegions == true)
                             {
+                                csvClass.PutData(baseRow, columnIndex_RAW_ADU, sig[iquad][i].ToString());
+                                csvClass.PutData(baseRow, columnIndex_SIGNAL_ADU, (PRNU_Gain_Slope * readnoiseArr[iquad]).ToString());
                                 csvClass.PutData(baseRow, columnIndex_STD_DEV, (PRNU_Gain_Slope).ToString("0.00"));
                                 if (i == 0)
                                 {
@@ -294,6 +294,8 @@ namespace SolbeRio.TestViewModel
                             }
                             else
                             {
+                                csvClass.PutData(baseRow, COLUMN_INDEX_RAW_ADU, mean[iquad][i].ToString());
+                                csvClass.PutData(baseRow, COLUMN_INDEX_SIGNAL_ADU, sig[iquad][i].ToString());
                                 csvClass.PutData(baseRow, COLUMN_INDEX_STD_DEV, sdev[iquad][i].ToString());
                                 csvClass.PutData(baseRow, COLUMN_INDEX_SHOT, x.ToString());
                                 csvClass.PutData(baseRow, COLUMN_INDEX_LOG10_SIG, LogOfMeanMinusBias[iquad][i].ToString());
