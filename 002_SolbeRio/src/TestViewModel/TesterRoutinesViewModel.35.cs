@@ -275,7 +275,7 @@ namespace SolbeRio.TestViewModel
 					area.LR.X = Image.FrameMetaData.ImageStopColumn;
 					if ( area.UL.X > area.LR.X )
 					{
-						area.UL.X = 0;
+						area.UL.X = Image.FrameMetaData.ImageStartColumn;
 					}
 					RegionsChanged = true;
 				}
@@ -284,7 +284,7 @@ namespace SolbeRio.TestViewModel
 					area.LR.Y = Image.FrameMetaData.ImageStopRow;
 					if ( area.UL.Y > area.LR.Y )
 					{
-						area.UL.Y = 0;
+						area.UL.Y = Image.FrameMetaData.ImageStartRow;
 					}
 					RegionsChanged = true;
 				}
