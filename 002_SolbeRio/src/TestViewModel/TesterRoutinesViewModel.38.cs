@@ -201,12 +201,12 @@ namespace SolbeRio.TestViewModel
             return (((maxMean - minMean) * testCount) / meanTotal);
         }
         /// <summary>
-        /// Least-squares line fit over x[start..end). n counts end-start+1 points while the loop
-        /// sums only end-start of them, so the sums and n refer to different point counts.
+        /// Least-squares line fit over x[start..end). n counts the end-start points that the loop
+        /// sums.
         /// </summary>
         private void lmsfit(List<double> x, List<double> y, int start, int end, ref double slope, ref double intercept)
         {
-            int n = end - start + 1;
+            int n = end - start;
             double sy = 0.0;
             double stt = 0.0;
             double sxoss = 0.0;
@@ -320,8 +320,8 @@ namespace SolbeRio.TestViewModel
                 return;
             }
             routineActive = true;
-            // Image area, shutter mode and shutter are saved so they can be restored at the end;
-            // the aborted path returns before restoring them.
+            // Image area, shutter mode and shutter are saved so they can be restored on every
+            // exit.
             FliRectangle originalImageArea = fliProCameraManager.ActiveCamera.ImageArea;
             bool originalManualShutterControlEnabled = fliProCameraManager.ActiveCamera.ManualShutterControlEnabled;
             FliShutterControl originalShutter = fliProCameraManager.ActiveCamera.Shutter;
@@ -336,6 +336,9 @@ namespace SolbeRio.TestViewModel
             List<FliRectangle> fileRegions = GetRegionFileData(1u, 1u);
             if (fileRegions == null)
             {
+                fliProCameraManager.ActiveCamera.ImageArea = originalImageArea;
+                fliProCameraManager.ActiveCamera.ManualShutterControlEnabled = originalManualShutterControlEnabled;
+                fliProCameraManager.ActiveCamera.Shutter = originalShutter;
                 routineActive = false;
                 fliProCameraManager.OnActiveJobCompleteAction(new FliProCameraManager.ActiveJobCompleteEventArgs(false, null));
                 return;
@@ -377,6 +380,9 @@ namespace SolbeRio.TestViewModel
             else
             {
                 fliProCameraManager.PublishStatus("Aborted", true);
+                fliProCameraManager.ActiveCamera.ImageArea = originalImageArea;
+                fliProCameraManager.ActiveCamera.ManualShutterControlEnabled = originalManualShutterControlEnabled;
+                fliProCameraManager.ActiveCamera.Shutter = originalShutter;
                 routineActive = false;
                 fliProCameraManager.OnActiveJobCompleteAction(new FliProCameraManager.ActiveJobCompleteEventArgs(false, null));
                 return;
@@ -427,9 +433,9 @@ namespace SolbeRio.TestViewModel
                 linesum = 0;
                 for (X = reg.UL.X + 1; X < reg.LR.X - 1; X++)
                 {
-                    // Reads add the camera's pre-dummy pixel and row offsets, but SetPixel below
-                    // writes at the unshifted X, Y.
-                    linemean[linesum] += Image.GetPixel(ImageType, X + fliProCameraManager.DisplayCamera.PreDummyPixelNum, Y + Image.FrameMetaData.PreDummyRows);
+                    // Reads add the camera's pre-dummy pixel and row offsets, and SetPixel below
+                    // writes at the same shifted X, Y.
+                    linemean[linesum] += Image.GetPixel(imageType, X + fliProCameraManager.DisplayCamera.PreDummyPixelNum, Y + Image.FrameMetaData.PreDummyRows);
                     linesum++;
                 } /* for X */
                 ymax++;
@@ -448,7 +454,7 @@ namespace SolbeRio.TestViewModel
 
                     for (Y = reg.UL.Y + 1; Y < reg.LR.Y - 1; Y++)
                     {
-                        Image.SetPixel(ImageType, X, Y, (ushort)tmp);
+                        Image.SetPixel(imageType, X + fliProCameraManager.DisplayCamera.PreDummyPixelNum, Y + Image.FrameMetaData.PreDummyRows, (ushort)tmp);
                     }
                     lsbad_columns++;
                 }
