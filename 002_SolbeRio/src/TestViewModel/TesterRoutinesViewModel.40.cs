@@ -217,7 +217,7 @@ namespace SolbeRio.TestViewModel
 
       // Only the low-gain length is checked; the high and merged references are assumed to match
       // it too.
-      if (LowReferenceArray.Length != lc.Length)
+      if (lc != null && LowReferenceArray.Length != lc.Length)
       {
         return false;
       }
