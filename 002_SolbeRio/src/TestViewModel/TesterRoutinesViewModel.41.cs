@@ -177,6 +177,7 @@ namespace SolbeRio.TestViewModel
                 log10ddevreadnoise = 0.0;
                 double _sh = 0;
                 double P = 0;
+                numKp = 0;
                 bool SignalBetween = true;
                 knee[i1] = 0;
 
@@ -201,7 +202,7 @@ namespace SolbeRio.TestViewModel
                         knee[i1] = (ulong)((dur[i]) * 1000000);
                     }
                     // Fpn actually keeps the largest linear signal seen in the region. The summary
-                    // rows report it as full well in ADU, square it for e-, and use it as the
+                    // rows report it as full well in ADU, multiply it by K for e-, and use it as the
                     // numerator of the dynamic range.
                     Fpn[i1] = Math.Max(Fpn[i1], shot1);
                     double shot2;
@@ -218,7 +219,7 @@ namespace SolbeRio.TestViewModel
                     }
 
                     double temp;
-                    if (log10ddevreadnoise > 0) temp = shot1 / log10ddevreadnoise;                                                          // Ideal Gain
+                    if (log10ddevreadnoise > 0) temp = shot1 / Math.Pow(log10ddevreadnoise, 2);                                             // Ideal Gain
                     else temp = 0.0;
 
                     double _k;
@@ -404,7 +405,7 @@ namespace SolbeRio.TestViewModel
                     csvClass.PutData(row, COLUMN_INDEX_ANALYSIS_RAW, !double.IsNaN(K[r]) ? K[r].ToString() : string.Empty);
                     csvClass.PutData(row, COLUMN_INDEX_ANALYSIS_OFS, !double.IsNaN(Fpn[r]) ? Fpn[r].ToString() : string.Empty);
 
-                    csvClass.PutData(row, COLUMN_INDEX_ANALYSIS_SIG, !double.IsNaN(Fpn[r]) ? (Fpn[r] * Fpn[r]).ToString() : string.Empty);
+                    csvClass.PutData(row, COLUMN_INDEX_ANALYSIS_SIG, !double.IsNaN(Fpn[r]) ? (Fpn[r] * K[r]).ToString() : string.Empty);
                     csvClass.PutData(row, COLUMN_INDEX_ANALYSIS_TTL_NOISE, knee[r].ToString());
 
                     // This is the dynamic range in dB, 20·log10(full well / read noise). For
