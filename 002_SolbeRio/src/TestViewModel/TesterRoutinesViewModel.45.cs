@@ -99,8 +99,17 @@ public partial class TesterRoutinesViewModel : CalteBex.Mvvm.ObservablePropertie
           this.LEDsValue = TesterRoutinesViewModel.LEDs_Enum.LEDs_Center.GetHashCode();
         else
           this.LEDsValue = TesterRoutinesViewModel.LEDs_Enum.LEDs_All.GetHashCode();
-      } else
-        this.LEDsValue = Convert.ToInt32(textBox.Text, 16);
+      } else {
+        try {
+          this.LEDsValue = Convert.ToInt32(textBox.Text, 16);
+        } catch (Exception ex) when (ex is FormatException || ex is OverflowException) {
+          // Text that is not hex puts the previous value back, stepping through another value so
+          // the bound text is repopulated.
+          int ledsValue = this.LEDsValue;
+          this.LEDsValue = ledsValue == TesterRoutinesViewModel.LEDs_Enum.LEDs_All.GetHashCode() ? TesterRoutinesViewModel.LEDs_Enum.LEDs_Center.GetHashCode() : TesterRoutinesViewModel.LEDs_Enum.LEDs_All.GetHashCode();
+          this.LEDsValue = ledsValue;
+        }
+      }
     }
     public void NumberValidationHexTextBox(object sender, TextCompositionEventArgs e) {
       System.Text.RegularExpressions.Regex regex = new System.Text.RegularExpressions.Regex("^[0-9A-Fa-f]+$");
