@@ -146,7 +146,7 @@ namespace SolbeRio.TestViewModel
 
         // Index 3 is the byte that holds the control bit, so at least 4 bytes are needed before it
         // can be modified.
-        if (result.Length > 3)
+        if (result != null && result.Length > 3)
         {
           if (this.NoSensorAvailable)
           {
@@ -583,6 +583,8 @@ namespace SolbeRio.TestViewModel
             catch (Exception ex)
             {
               MessageBox.Show("Error encountered converting Data to mask: " + parseResult[line] + "\n\nError: " + ex.Message, "Warning", MessageBoxButton.OK, MessageBoxImage.Exclamation, MessageBoxResult.OK, MessageBoxOptions.DefaultDesktopOnly);
+              // End transfer
+              WriteRegister(DeviceIDEnum, CFG_HOST_ADDR, 0x0);
               fliProCameraManager.PublishStatus("Error.", true);
               return;
             }
