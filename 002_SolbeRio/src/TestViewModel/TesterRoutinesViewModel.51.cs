@@ -618,7 +618,7 @@ namespace SolbeRio.TestViewModel
             Thread thread = new Thread(() => { GrabTwoAndSubtractClickThread(); });
 
             // this is for the case where FrameGrabInProgress drops to false - to abort it.
-            if(GrabButtonText.Equals(GRAB_TWO_AND_SUBTRACT_BUTTON_TEXT_ABORT))
+            if(GrabTwoAndSubtractButtonText.Equals(GRAB_TWO_AND_SUBTRACT_BUTTON_TEXT_ABORT))
             {
                 // A second click while the button reads Abort cancels the exposure instead of
                 // starting another grab.
