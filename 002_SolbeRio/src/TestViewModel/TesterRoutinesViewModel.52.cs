@@ -109,7 +109,7 @@ namespace SolbeRio.TestViewModel {
                     xIndex < ((frame.FrameAreaWH.W / 2) + (frame.FrameMetaData.PreDummyPixelsPerRow / 2)); xIndex++) {
                     arrayWithoutDummyPixels[arrayIndex++] = dummyArray[xIndex + rowOffset];
                 }
-                for (int xIndex = (SENSOR_1_WIDTH + frame.FrameMetaData.PreDummyPixelsPerRow + (frame.FrameMetaData.PostDummyPixelsPerRow / 2));
+                for (int xIndex = (frame.FrameAreaWH.W / 2) + frame.FrameMetaData.PreDummyPixelsPerRow + (frame.FrameMetaData.PostDummyPixelsPerRow / 2);
                     xIndex < frame.FrameAreaWHTotal.W - frame.FrameMetaData.PostDummyPixelsPerRow / 2; xIndex++) {
                     arrayWithoutDummyPixels[arrayIndex++] = dummyArray[xIndex + rowOffset];
                 }
@@ -448,12 +448,12 @@ namespace SolbeRio.TestViewModel {
                 Array.Clear(outputLowGainPixels, 0, outputLowGainPixels.Length);
             }
             // High-gain and merged output exist only for HDR frames that carry those channels.
-            if (displayFrame.FrameMetaData.HDRMode == true && frameHighGainPixels != null) {
+            if (displayFrame.FrameMetaData.HDRMode == true && frameHighGainPixels != null && biasHighGainPixels != null) {
                 countOfHighGainPixels = biasHighGainPixels.Length;
                 outputHighGainPixels = new ushort[biasHighGainPixels.Length];
                 Array.Clear(outputHighGainPixels, 0, outputHighGainPixels.Length);
             }
-            if (displayFrame.FrameMetaData.HDRMode == true && frameMergedPixels != null) {
+            if (displayFrame.FrameMetaData.HDRMode == true && frameMergedPixels != null && biasMergedPixels != null) {
                 countOfHighGainPixels = biasMergedPixels.Length;
                 outputMergedPixels = new ushort[biasMergedPixels.Length];
                 Array.Clear(outputMergedPixels, 0, outputMergedPixels.Length);
@@ -481,7 +481,7 @@ namespace SolbeRio.TestViewModel {
                     if (diff < 0) diff = 0;
                     outputLowGainPixels[pixelIndex] = (ushort)diff;
                 }
-                if (displayFrame.FrameMetaData.HDRMode == true && frameHighGainPixels != null) {
+                if (displayFrame.FrameMetaData.HDRMode == true && frameHighGainPixels != null && biasHighGainPixels != null) {
                     if (frameHighGainPixels[pixelIndex] < highlowcutoff) frameHighGainPixels[pixelIndex] = highlowcutoff;
                     if (frameHighGainPixels[pixelIndex] > highhighcutoff) frameHighGainPixels[pixelIndex] = highhighcutoff;
 
@@ -490,7 +490,7 @@ namespace SolbeRio.TestViewModel {
                     if (diff < 0) diff = 0;
                     outputHighGainPixels[pixelIndex] = (ushort)diff;
                 }
-                if (displayFrame.FrameMetaData.HDRMode == true && frameMergedPixels != null) {
+                if (displayFrame.FrameMetaData.HDRMode == true && frameMergedPixels != null && biasMergedPixels != null) {
                     if (frameMergedPixels[pixelIndex] < mergedlowcutoff) frameMergedPixels[pixelIndex] = mergedlowcutoff;
                     if (frameMergedPixels[pixelIndex] > mergedhighcutoff) frameMergedPixels[pixelIndex] = mergedhighcutoff;
 
@@ -504,8 +504,8 @@ namespace SolbeRio.TestViewModel {
             // The region totals come from GetPixel on the original frames, not from the clamped or
             // stripped arrays, so they ignore cutoffs and offsets.
             if (UseRegionFile) {
-                if ((regionListFromFile[0].UL.X + regionListFromFile[0].LR.X < biasFrame.FrameAreaWHTotal.W) &&
-                    (regionListFromFile[0].UL.Y + regionListFromFile[0].LR.Y < biasFrame.FrameAreaWHTotal.H)) {
+                if ((regionListFromFile[0].LR.X < biasFrame.FrameAreaWHTotal.W) &&
+                    (regionListFromFile[0].LR.Y < biasFrame.FrameAreaWHTotal.H)) {
 
                     long biasTotal = 0;
                     long biasTotalMerged = 0;
