@@ -355,7 +355,7 @@ namespace SolbeRio.TestViewModel
                                 {
                                     // There is a problem with saturation when the black level offset is too high with the high gain.  (MCN 2475)
 
-                                    fliProCameraManager.ActiveCamera.BlackLevelLow -= FTM_S0_TEMPERATURE_REGISTER;
+                                    fliProCameraManager.ActiveCamera.BlackLevelLow -= 10;
 
                                     DimmestHighLowImageValues[ModeIndex, 0] = 0xFFFF;
                                     FrameCount = 0;
