@@ -517,7 +517,7 @@ namespace SolbeRio.TestViewModel
 
       /// <summary>
       /// Builds the per-pixel mean of the reference files into the ref arrays. It returns the last
-      /// readable reference frame, or null if none could be read.
+      /// reference frame used, or null if none could be read.
       /// </summary>
       private FliFrame ProcessBiasFileList(string[] biasFileNames, ref double[] biasLowDummyArray, ref double[] biasHighDummyArray, ref double[] biasMergedDummyArray)
       {
@@ -540,13 +540,13 @@ namespace SolbeRio.TestViewModel
          fliProCameraManager.StatusProgressInitialize(true);
          fliProCameraManager.SetStatusProgress(biasFileNames.Length);
          int frameArraySize = 0;
+         int biasFrameCount = 0;
          foreach (string biasFileName in biasFileNames)
          {
             biasFileFrame = GetFileFrame(biasFileName);
             if (biasFileFrame != null)
             {
-               biasFrame = biasFileFrame;
-               if (biasFrameLowPixel == null)
+               if (biasFrameLowPixel == null && biasFrameHighPixel == null && biasFrameMergedPixel == null)
                {
                   biasFrameLowPixel = biasFileFrame.GetPixelArray(FliFrame.FliImageType.LowGain);
                   biasFrameHighPixel = biasFileFrame.GetPixelArray(FliFrame.FliImageType.HighGain);
@@ -581,9 +581,9 @@ namespace SolbeRio.TestViewModel
                       (biasFrameHighPixel != null && fileFrameHighPixel != null && biasFrameHighPixel.Length != fileFrameHighPixel.Length))
                   {
                      MessageBox.Show("Reference file frames are not all the same size.\nUsing those that were.");
-                     // On a size mismatch this returns before the averaged arrays are built, so
-                     // the outputs keep the values set at entry.
-                     return biasFrame;
+                     // On a size mismatch the remaining files are skipped and the averaged arrays
+                     // are built from the frames read so far.
+                     break;
                   }
 
                   for (int pixelArrayIndex = 0; pixelArrayIndex < frameArraySize; pixelArrayIndex++)
@@ -605,6 +605,8 @@ namespace SolbeRio.TestViewModel
                      }
                   }
                }
+               biasFrame = biasFileFrame;
+               biasFrameCount++;
             }
             fliProCameraManager.StatusProgressIncrement(true);
          }
@@ -613,10 +615,9 @@ namespace SolbeRio.TestViewModel
             biasLowDummyArray = new double[biasFrameLowPixel.Length];
             for (int i = 0; i < biasFrameLowPixel.Length; i++)
             {
-               // Mean = first + (sum of differences)/N, where N counts every listed name,
-               // including unreadable ones. For example, 100 with differences 2 and 4 over 3 names
-               // gives 102.
-               biasLowDummyArray[i] = biasFrameLowPixel[i] + ((double)biasLowValuesArray[i] / (double)biasFileNames.Length);
+               // Mean = first + (sum of differences)/N, where N counts every reference frame
+               // used. For example, 100 with differences 2 and 4 over 3 frames gives 102.
+               biasLowDummyArray[i] = biasFrameLowPixel[i] + ((double)biasLowValuesArray[i] / (double)biasFrameCount);
             }
          }
          if (biasFrameHighPixel != null)
@@ -624,7 +625,7 @@ namespace SolbeRio.TestViewModel
             biasHighDummyArray = new double[biasFrameHighPixel.Length];
             for (int i = 0; i < biasFrameHighPixel.Length; i++)
             {
-               biasHighDummyArray[i] = biasFrameHighPixel[i] + ((double)biasHighValuesArray[i] / (double)biasFileNames.Length);
+               biasHighDummyArray[i] = biasFrameHighPixel[i] + ((double)biasHighValuesArray[i] / (double)biasFrameCount);
             }
          }
          if (biasFrameMergedPixel != null)
@@ -632,7 +633,7 @@ namespace SolbeRio.TestViewModel
             biasMergedDummyArray = new double[biasFrameMergedPixel.Length];
             for (int i = 0; i < biasFrameMergedPixel.Length; i++)
             {
-               biasMergedDummyArray[i] = biasFrameMergedPixel[i] + ((double)biasMergedValuesArray[i] / (double)biasFileNames.Length);
+               biasMergedDummyArray[i] = biasFrameMergedPixel[i] + ((double)biasMergedValuesArray[i] / (double)biasFrameCount);
             }
          }
          fliProCameraManager.StatusProgressFinished();
