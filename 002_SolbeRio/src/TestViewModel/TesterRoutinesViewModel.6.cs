@@ -805,7 +805,7 @@ namespace SolbeRio.TestViewModel
         /// outputs. The planes are averaged separately. Failed or mismatched files are added to
         /// invalidFilesList and skipped. If correction files are off, or the list is empty,
         /// identity arrays are returned: all 0 for DSNU and all 1 otherwise. Returns false when the
-        /// user cancels or a read throws.
+        /// user cancels, a read throws or no file is valid.
         /// </summary>
         private bool StackFilesDouble(string[] fileNames, ref double[] highImage, ref double[] lowImage, ref bool invalidFilesFound, ref string invalidFilesList, ref double gainRatio, bool isDSNU, int imageArraySizeHint)
         {
@@ -935,8 +935,8 @@ namespace SolbeRio.TestViewModel
                         return false;
                     }
                 }
-                // With no valid files, highImage stays null and true is still returned. The caller
-                // then dereferences it.
+                // With no valid files, highImage stays null and false is returned once the list
+                // has been shown.
                 if (fileCount == 0)
                 {
                     invalidFilesFound = true;
@@ -956,6 +956,7 @@ namespace SolbeRio.TestViewModel
                 fliProCameraManager.StatusProgressFinished();
                 // The caller may show this same list again.
                 if (invalidFilesFound) MessageBox.Show(invalidFilesList);
+                if (fileCount == 0) return false;
             }
             else
             {
