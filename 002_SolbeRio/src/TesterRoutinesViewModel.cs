@@ -287,7 +287,6 @@ namespace SolbeRio
                     
                     MessageBox.Show(message, "Check Data Test Results", MessageBoxButton.OK, MessageBoxImage.Information, MessageBoxResult.OK, MessageBoxOptions.DefaultDesktopOnly);
                     this.fliProCameraManager.PublishStatus("Done.", true);
-                    routineActive = false;
                 }
             }
 
