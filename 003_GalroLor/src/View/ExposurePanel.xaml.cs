@@ -224,10 +224,10 @@ namespace GalroLor.View
                     newText += tb.Text.Substring(tb.SelectionStart + tb.SelectionLength);
                 }
 
-                // Convert.ToInt32 throws OverflowException when the digits run past int range, for
-                // example pasting "99999999999". The only check before this point is that the text
-                // is all digits.
-                long newValue = Convert.ToInt32(newText);
+                // Digits past the range of long are treated as long.MaxValue, so the cap below
+                // applies. The only check before this point is that the text is all digits.
+                long newValue;
+                if (!long.TryParse(newText, out newValue)) newValue = long.MaxValue;
 
                 //--------------------------------------------------------
                 // Truncate the value at 100000, which is Exposure Time 
@@ -593,27 +593,27 @@ namespace GalroLor.View
             // update the Exposure Time if the value changed event properly detects it was a mouse change. 
             if (!IsInExposureTimeTextChanged && MouseIsDown)
             {
-                // The delay slider limits and refreshes its value using ExposureUnits, but the
-                // delay clock is built with ExposureDelayUnits.
+                // The delay slider limits its value using ExposureDelayUnits, and the delay clock
+                // is built with ExposureDelayUnits.
                 if (e.NewValue < 11)
                 {
-                    fliProCameraManager.ActiveCamera.ExposureDelayTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(Convert.ToInt32(e.NewValue), fliProCameraManager.ActiveCamera.ExposureUnits, true);
+                    fliProCameraManager.ActiveCamera.ExposureDelayTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(Convert.ToInt32(e.NewValue), fliProCameraManager.ActiveCamera.ExposureDelayUnits, true);
                 }
                 else if (e.NewValue < 29)
                 {
-                    fliProCameraManager.ActiveCamera.ExposureDelayTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(10 + Convert.ToInt32((e.NewValue - 10) * 5), fliProCameraManager.ActiveCamera.ExposureUnits, true);
+                    fliProCameraManager.ActiveCamera.ExposureDelayTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(10 + Convert.ToInt32((e.NewValue - 10) * 5), fliProCameraManager.ActiveCamera.ExposureDelayUnits, true);
                 }
                 else if (e.NewValue < 119)
                 {
-                    fliProCameraManager.ActiveCamera.ExposureDelayTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(100 + Convert.ToInt32((e.NewValue - 29) * 10), fliProCameraManager.ActiveCamera.ExposureUnits, true);
+                    fliProCameraManager.ActiveCamera.ExposureDelayTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(100 + Convert.ToInt32((e.NewValue - 29) * 10), fliProCameraManager.ActiveCamera.ExposureDelayUnits, true);
                 }
                 else if (e.NewValue < 209)
                 {
-                    fliProCameraManager.ActiveCamera.ExposureDelayTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(1000 + Convert.ToInt32((e.NewValue - 119) * 100), fliProCameraManager.ActiveCamera.ExposureUnits, true);
+                    fliProCameraManager.ActiveCamera.ExposureDelayTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(1000 + Convert.ToInt32((e.NewValue - 119) * 100), fliProCameraManager.ActiveCamera.ExposureDelayUnits, true);
                 }
                 else
                 {
-                    fliProCameraManager.ActiveCamera.ExposureDelayTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(10000 + Convert.ToInt32((e.NewValue - 209) * 1000), fliProCameraManager.ActiveCamera.ExposureUnits, true);
+                    fliProCameraManager.ActiveCamera.ExposureDelayTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(10000 + Convert.ToInt32((e.NewValue - 209) * 1000), fliProCameraManager.ActiveCamera.ExposureDelayUnits, true);
                 }
 
                 Units_SelectionChanged(null, null);
@@ -626,27 +626,27 @@ namespace GalroLor.View
             // update the Exposure Time if the value changed event properly detects it was a mouse change. 
             if (!IsInExposureTimeTextChanged && MouseIsDown)
             {
-                // The frame interval slider limits its value using ExposureUnits, while its clock
-                // uses ExposureFrameIntervalUnits.
+                // The frame interval slider limits its value using ExposureFrameIntervalUnits, as
+                // its clock does.
                 if (e.NewValue < 11)
                 {
-                    fliProCameraManager.ActiveCamera.ExposureFrameIntervalTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(Convert.ToInt32(e.NewValue), fliProCameraManager.ActiveCamera.ExposureUnits, true);
+                    fliProCameraManager.ActiveCamera.ExposureFrameIntervalTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(Convert.ToInt32(e.NewValue), fliProCameraManager.ActiveCamera.ExposureFrameIntervalUnits, true);
                 }
                 else if (e.NewValue < 29)
                 {
-                    fliProCameraManager.ActiveCamera.ExposureFrameIntervalTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(10 + Convert.ToInt32((e.NewValue - 10) * 5), fliProCameraManager.ActiveCamera.ExposureUnits, true);
+                    fliProCameraManager.ActiveCamera.ExposureFrameIntervalTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(10 + Convert.ToInt32((e.NewValue - 10) * 5), fliProCameraManager.ActiveCamera.ExposureFrameIntervalUnits, true);
                 }
                 else if (e.NewValue < 119)
                 {
-                    fliProCameraManager.ActiveCamera.ExposureFrameIntervalTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(100 + Convert.ToInt32((e.NewValue - 29) * 10), fliProCameraManager.ActiveCamera.ExposureUnits, true);
+                    fliProCameraManager.ActiveCamera.ExposureFrameIntervalTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(100 + Convert.ToInt32((e.NewValue - 29) * 10), fliProCameraManager.ActiveCamera.ExposureFrameIntervalUnits, true);
                 }
                 else if (e.NewValue < 209)
                 {
-                    fliProCameraManager.ActiveCamera.ExposureFrameIntervalTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(1000 + Convert.ToInt32((e.NewValue - 119) * 100), fliProCameraManager.ActiveCamera.ExposureUnits, true);
+                    fliProCameraManager.ActiveCamera.ExposureFrameIntervalTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(1000 + Convert.ToInt32((e.NewValue - 119) * 100), fliProCameraManager.ActiveCamera.ExposureFrameIntervalUnits, true);
                 }
                 else
                 {
-                    fliProCameraManager.ActiveCamera.ExposureFrameIntervalTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(10000 + Convert.ToInt32((e.NewValue - 209) * 1000), fliProCameraManager.ActiveCamera.ExposureUnits, true);
+                    fliProCameraManager.ActiveCamera.ExposureFrameIntervalTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(10000 + Convert.ToInt32((e.NewValue - 209) * 1000), fliProCameraManager.ActiveCamera.ExposureFrameIntervalUnits, true);
                 }
 
                 Units_SelectionChanged(null, null);
