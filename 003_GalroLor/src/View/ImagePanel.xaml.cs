@@ -199,7 +199,7 @@ namespace GalroLor.View
 
         private void border_SizeChanged(object sender, SizeChangedEventArgs e)
         {
-            if (isInitialized)
+            if (isInitialized && ipvm != null)
             {
                 // ipvm is non-null only when this panel's own SetImagePanelViewModel ran; the
                 // static flag alone does not guarantee it.
@@ -236,8 +236,10 @@ namespace GalroLor.View
 
         private void GrabPanel_MouseWheel(object sender, MouseWheelEventArgs e)
         {
-            // Setting the shared flag here enables size handling on every panel before a view
-            // model may be set, and ipvm must already be attached for the call below.
+            // Setting the shared flag here enables size handling on every panel, so it is set
+            // only once this panel's view model is attached.
+            if (ipvm == null)
+                return;
             isInitialized = true;
             if (!fliProCameraManager.USE_D3D11_IMAGE)
                 ipvm.GrabPanel_MouseWheel(image, e);    // zoom
@@ -329,7 +331,7 @@ namespace GalroLor.View
 
         private void ImageGrid_SizeChanged(object sender, SizeChangedEventArgs e)
         {
-            if (isInitialized)
+            if (isInitialized && ipvm != null)
             {
                 if (!fliProCameraManager.USE_D3D11_IMAGE)
                 {
