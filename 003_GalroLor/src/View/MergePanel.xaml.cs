@@ -85,10 +85,9 @@ namespace GalroLor.View
         public void SetDataContext(ControlPanelViewModel vm)
         {
             cpvm = vm;
-            // This context carries only ControlPanelViewModel and ThisClass, so bindings through
-            // FliProCameraManager or FliProCamera resolve to nothing until an active camera change
-            // puts all four members back.
-            DataContext = new { ControlPanelViewModel = cpvm, ThisClass = this };
+            // This context carries the same four members as the constructor and the active camera
+            // change handler.
+            DataContext = new { FliProCameraManager = fliProCameraManager, FliProCamera = fliProCameraManager.ActiveCamera, ControlPanelViewModel = cpvm, ThisClass = this };
         }
 
         #region ToolTips
