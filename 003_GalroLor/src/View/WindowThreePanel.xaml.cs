@@ -88,14 +88,14 @@ namespace GalroLor.View
                 if (frame.GetTransformedPixelArray( topVM.ImageType ) != null)
                 {
                     SwitchTopAndMainImageButton_Click( null, null );
-                    // This is read after the swap, so it reflects what the top panel holds once
+                    // This is read after the swap, so it reflects what the main panel holds once
                     // the settings have been exchanged.
-                    ret = topVM.ImageType;
+                    ret = mainVM.ImageType;
                 }
                 else if (frame.GetTransformedPixelArray( bottomVM.ImageType ) != null)
                 {
                     SwitchBottomAndMainImageButton_Click( null, null );
-                    ret = bottomVM.ImageType;
+                    ret = mainVM.ImageType;
                 }
             }
 
@@ -128,13 +128,13 @@ namespace GalroLor.View
                 topVM.ImageType == DrataNo.FliFrame.FliImageType.LowGainDummy)
             {
                 SwitchTopAndMainImageButton_Click(null, null);
-                ret = topVM.ImageType;
+                ret = mainVM.ImageType;
             }
             else if (bottomVM.ImageType == DrataNo.FliFrame.FliImageType.LowGain ||
                      bottomVM.ImageType == DrataNo.FliFrame.FliImageType.LowGainDummy)
             {
                 SwitchBottomAndMainImageButton_Click(null, null);
-                ret = bottomVM.ImageType;
+                ret = mainVM.ImageType;
             }
 
             // If no side panel holds a low-gain type, the main panel is left as it is.
