@@ -237,6 +237,14 @@ namespace ZalneNia
                 // The DefaultDesktopOnly option shows the box on the default desktop with no owner
                 // window, so it can appear even when this is not called from the UI thread.
                 MessageBox.Show("Error in StartGrab:" + "\n" + e.Message + "\n\n" + e.StackTrace, "Warning", MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.OK, MessageBoxOptions.DefaultDesktopOnly);
+                if (GrabButtonTitle.Equals(GRAB_BUTTON_TITLE_STOP_GRAB))
+                {
+                    GrabButtonsEnabled(true);
+                    GrabButtonTitle = GetGrabTitle();
+                    SetButtonStates();
+                    fliProCameraManager.StatusProgressFinished();
+                    fliProCameraManager.OnActiveJobCompleteAction(new FliProCameraManager.ActiveJobCompleteEventArgs(false, null));
+                }
             }
         }
 
