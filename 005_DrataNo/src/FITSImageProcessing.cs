@@ -171,8 +171,10 @@ namespace DrataNo
         public FliFrame OpenFitsFile(FliProCamera camera, string pathfitsfile)
         {
             FliFrame frame = new FliFrame(camera);
-            Stream filestream = new FileStream(pathfitsfile, FileMode.Open, FileAccess.Read, FileShare.Read);
-            ProcessFits(camera, frame, filestream);
+            using (Stream filestream = new FileStream(pathfitsfile, FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                ProcessFits(camera, frame, filestream);
+            }
             return frame;
         }
 
@@ -271,8 +273,7 @@ namespace DrataNo
                                 ushort[,] twoDim = (ushort[,])image.Data.DataArray;
 
                                 // The header lookups in this branch assume every key is present;
-                                // the surrounding catch swallows any exception, leaving the frame
-                                // with whatever metadata was set before the failing key.
+                                // the surrounding catch passes any exception on to the caller.
                                 type = (FliFrame.FliImageType)image.Header.GetIntValue(FITS_KEY_IMAGE_TYPE);
                                 mode = (FliFrame.FliImageMode)image.Header.GetIntValue(FITS_KEY_IMAGE_MODE);
                                 ExposureTime = image.Header.GetIntValue(FITS_KEY_EXPOSURE_TIME);
@@ -434,13 +435,13 @@ namespace DrataNo
                                     // frame.FrameMetaData is the same object as metaData, assigned
                                     // earlier, so this copies the high gain index already set
                                     // there.
-                                    metaData.HighGain = frame.FrameMetaData.LowGain;
+                                    metaData.HighGain = frame.FrameMetaData.HighGain;
                                     camera.LowGainIndex = metaData.LowGain;
                                 }
                                 else
                                 {
-                                    metaData.HighGain = GetGainIndex(camera, gain);
-                                    metaData.LowGain = frame.FrameMetaData.HighGain;
+                                    metaData.HighGain = GetHighGainIndex(camera, gain);
+                                    metaData.LowGain = frame.FrameMetaData.LowGain;
                                     camera.HighGainIndex = metaData.HighGain;
                                 }
 
@@ -594,9 +595,9 @@ namespace DrataNo
 
                                         for (int k = 0; k < theseNums.Length; k++)
                                         {
-                                            // Int samples are cast straight to ushort, so values
-                                            // outside 0 to 65535 wrap instead of saturating.
-                                            twoRecDim[j, k] = (ushort)theseNums[k];
+                                            // Int samples are clamped to 0 to 65535 before the
+                                            // cast to ushort.
+                                            twoRecDim[j, k] = (ushort)Math.Max(0, Math.Min((int)UInt16.MaxValue, theseNums[k]));
                                             tmpInt = theseNums[k];
 
                                             // blank is set to 0 earlier and never changed, so no
@@ -683,6 +684,7 @@ namespace DrataNo
                         catch (Exception e)
                         {
                             string error = e.Message;
+                            throw;
                         }
                     }
                 }
@@ -913,13 +915,26 @@ namespace DrataNo
 
         private int GetGainIndex(FliProCamera camera, Double gain)
         {
-            // The match is an exact double comparison against the low gain table only, and applies
-            // to both channels; a value not found in the table gives index 0.
+            // The match is an exact double comparison against the low gain table only; a value
+            // not found in the table gives index 0.
             for (int i = 0; i < camera.LowGainTable.Count; i++)
             {
                 if (camera.LowGainTable[i].Gain == gain)
                 {
                     return camera.LowGainTable[i].Index;
+                }
+            }
+
+            return 0;
+        }
+
+        private int GetHighGainIndex(FliProCamera camera, Double gain)
+        {
+            for (int i = 0; i < camera.HighGainTable.Count; i++)
+            {
+                if (camera.HighGainTable[i].Gain == gain)
+                {
+                    return camera.HighGainTable[i].Index;
                 }
             }
 
