@@ -464,7 +464,7 @@ namespace DrataNo
                             // binned full height.
                             int aux_start_second_half_in_rows = secondHalfRowsYStart * 2 - (targetYStart + targetHeight);
                             first_row = PreRows + (targetYStart - aux_start_second_half_in_rows);
-                            last_row = secondHalfRowsYStart * 2 - 2 * first_row;
+                            last_row = secondHalfRowsYStart * 2 - 2 * aux_start_second_half_in_rows;
                         }
                         else
                         {
