@@ -9,9 +9,9 @@ namespace DrataNo
         {
             int imageHeight = (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1) / frameMetaData.VerticalBinning;
             int imageWidth = (frameMetaData.ImageStopColumn - frameMetaData.ImageStartColumn + 1) / frameMetaData.HorizontalBinning;
-            // Here the row width counts post-dummy pixels but not pre-dummy ones. It is used only
+            // Here the row width counts both pre- and post-dummy pixels. It is used only
             // for whole dummy rows, and it must match the pair count above.
-            int rowPixelCount = (frameMetaData.ImageStopColumn - frameMetaData.ImageStartColumn + 1 + frameMetaData.PostDummyPixelsPerRow) / frameMetaData.HorizontalBinning;
+            int rowPixelCount = (frameMetaData.ImageStopColumn - frameMetaData.ImageStartColumn + 1 + frameMetaData.PreDummyPixelsPerRow + frameMetaData.PostDummyPixelsPerRow) / frameMetaData.HorizontalBinning;
             int preDummyColumnCount = frameMetaData.PreDummyPixelsPerRow / frameMetaData.HorizontalBinning;
             int postDummyColumnCount = frameMetaData.PostDummyPixelsPerRow / frameMetaData.HorizontalBinning;
 
@@ -19,6 +19,7 @@ namespace DrataNo
             FliPro.FliRectangleWH workArea = Camera.TargetImageAreaWHList[0];
             // The target area is held in sensor pixels. It is divided here so it compares directly
             // with binned column indices.
+            workArea.UL.X = workArea.UL.X / FrameMetaData.HorizontalBinning;
             workArea.W = workArea.W / FrameMetaData.HorizontalBinning;
             workArea.H = workArea.H / FrameMetaData.VerticalBinning;
             // This is an exclusive bound: a pair counts when UL.X <= colIndex < UL.X + W.
@@ -617,15 +618,16 @@ namespace DrataNo
         {
             int imageHeight = (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1) / frameMetaData.VerticalBinning;
             int imageWidth = (frameMetaData.ImageStopColumn - frameMetaData.ImageStartColumn + 1) / frameMetaData.HorizontalBinning;
-            // Here the row width includes post-dummy pixels but not pre-dummy ones. It drives both
+            // Here the row width includes both pre- and post-dummy pixels. It drives both
             // the dummy-row loops and the row offset between gains.
-            int rowPixelCount = (frameMetaData.ImageStopColumn - frameMetaData.ImageStartColumn + 1 + frameMetaData.PostDummyPixelsPerRow) / frameMetaData.HorizontalBinning;
+            int rowPixelCount = (frameMetaData.ImageStopColumn - frameMetaData.ImageStartColumn + 1 + frameMetaData.PreDummyPixelsPerRow + frameMetaData.PostDummyPixelsPerRow) / frameMetaData.HorizontalBinning;
             int preDummyColumnCount = frameMetaData.PreDummyPixelsPerRow / frameMetaData.HorizontalBinning;
             int postDummyColumnCount = frameMetaData.PostDummyPixelsPerRow / frameMetaData.HorizontalBinning;
             int highAndLowGainByteOffset = (int)(rowPixelCount * 1.5);  // 1.5 is because twelve bit pixel is 1.5 byte
 
             FliPro.FliRectangleWH workArea = Camera.TargetImageAreaWHList[0];
-            // This converts the target size to binned units, to match colIndex.
+            // This converts the target area to binned units, to match colIndex.
+            workArea.UL.X = workArea.UL.X / FrameMetaData.HorizontalBinning;
             workArea.W = workArea.W / FrameMetaData.HorizontalBinning;
             workArea.H = workArea.H / FrameMetaData.VerticalBinning;
             int rightCoordX = workArea.UL.X + workArea.W;
