@@ -515,10 +515,9 @@ namespace DrataNo
                     val = 0;
                     for (int i = 0; i < pixelArrayHDR.Length; i++)
                     {
-                        // Same decoding as the low gain loop but without the MAXDATAVALUE mask. A
-                        // ref of 0 gives 65536 / 8.0 = 8192 subtracted, and the clamp below floors
-                        // the result at zero.
-                        double refVal = (double)(65536 - refDummyArrayHDR[i]) / 8.0;
+                        // Same decoding as the low gain loop, including the MAXDATAVALUE mask, and
+                        // the clamp below floors the result at zero.
+                        double refVal = (double)((65536 - refDummyArrayHDR[i]) & MAXDATAVALUE) / 8.0;
                         val = (int)((double)pixelArrayHDR[i] - refVal);
 
                         if (val < 0)
