@@ -284,8 +284,8 @@ namespace DrataNo
 
 						// The Height and Width of the PlaneInfo needs to be the HEIGHT and WIDTH of the images acquire or the summary page algorithm below
 						// will not not perform correctly provided that the post dummy pixel row corrections are made to the image
-						info.Resolution.Height = FrameAreaWH.H;
-						info.Resolution.Width = FrameAreaWH.W;
+						info.Resolution.Height = this.FrameAreaWHTotal.H;
+						info.Resolution.Width = this.FrameAreaWHTotal.W;
 						info.Data = frame.HighGainCorrectedPixelArray;
 						info.ArrayOffset = new BaseTypes.IntPoint();
 						info.ArrayOffset.X = 0;
@@ -512,7 +512,7 @@ namespace DrataNo
 			int firstRowAfterExposure = frameMetaData.PreDummyRows + imageHeight;
 
 			int halfRowVal = Convert.ToInt32(imageWidth * 1.5);
-			int rawDataLengthPredict = halfRowVal * 2 + frameMetaData.PostDummyPixelsPerRow;
+			int rawDataLengthPredict = halfRowVal * 2 + (frameMetaData.PostDummyPixelsPerRow * 3) / 2;
 			int rawDataLength2 = frameMetaData.PreDummyRows + imageHeight + frameMetaData.PostDummyRows;
 
 			// This is the number of pixels per channel in one row. The loops interleave channels
