@@ -612,6 +612,11 @@ namespace DrataNo
             lowGainArray = frame.GetPixelArray(FliImageType.LowGainDummy);
             if (lowGainArray != null)
             {
+                // When merged data is already shown, bring back the unmerged low gain data first
+                // so the merge starts again from it.
+                if (frame.MergedLowGainPixelArray != null && ReferenceEquals(frame.LowGainImageStatistics, frame.MergedLowGainImageStatistics))
+                    RestoreNotMergedLowGainImage();
+
                 // Clear this no matter what and then recalculate with new ADU change
                 frame.MergedLowGainPixelArray = null;
 
