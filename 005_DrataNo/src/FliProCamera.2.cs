@@ -437,15 +437,15 @@ namespace DrataNo
 
                 if (writeFileClass.IsSaveExposureToFITFileChecked)
                 {
+                    bool isMultipleFitsImages = (writeFileClass.UseLowGainImageChecked ? 1 : 0) + (writeFileClass.UseHighGainImageChecked ? 1 : 0) + (writeFileClass.UseMergedImageChecked ? 1 : 0) > 1;
                     if (writeFileClass.UseLowGainImageChecked)
                     {
                         if (writeFileClass.IsForceFilenameUse)
                         {
-                            // With forced naming, FITS names carry no gain tag. If low, high and
-                            // merged are all selected they get the same path, and each write
-                            // deletes and replaces the previous one, so only the last selected
-                            // image survives.
-                            filename = writeFileClass.Folder + "\\" + writeFileClass.FileNameBase + writeFileClass.NameHint + FILE_EXTENSION_FIT;
+                            // With forced naming, FITS names carry a gain tag only when more than
+                            // one gain image is selected, so each selected image gets its own
+                            // path. A single selected image keeps the untagged name.
+                            filename = writeFileClass.Folder + "\\" + writeFileClass.FileNameBase + (isMultipleFitsImages ? "_Low_" : "") + writeFileClass.NameHint + FILE_EXTENSION_FIT;
                             if (File.Exists(filename))
                             {
                                 // A failed delete is ignored. The save that follows must then cope
@@ -467,9 +467,9 @@ namespace DrataNo
                     {
                         if (writeFileClass.IsForceFilenameUse)
                         {
-                            // Same path as the low-gain FITS name under forced naming. Turning on
-                            // more than one gain image overwrites the earlier file.
-                            filename = writeFileClass.Folder + "\\" + writeFileClass.FileNameBase + writeFileClass.NameHint + FILE_EXTENSION_FIT;
+                            // Tagged with the gain under forced naming when more than one gain
+                            // image is selected.
+                            filename = writeFileClass.Folder + "\\" + writeFileClass.FileNameBase + (isMultipleFitsImages ? "_High_" : "") + writeFileClass.NameHint + FILE_EXTENSION_FIT;
                             if (File.Exists(filename))
                             {
                                 try { File.Delete(filename); } catch { }
@@ -486,9 +486,9 @@ namespace DrataNo
                     {
                         if (writeFileClass.IsForceFilenameUse)
                         {
-                            // Same shared forced FITS path. Merged is written last, so it is the
-                            // one kept when several gain images are selected.
-                            filename = writeFileClass.Folder + "\\" + writeFileClass.FileNameBase + writeFileClass.NameHint + FILE_EXTENSION_FIT;
+                            // Tagged with the gain under forced naming when more than one gain
+                            // image is selected.
+                            filename = writeFileClass.Folder + "\\" + writeFileClass.FileNameBase + (isMultipleFitsImages ? "_Merge_" : "") + writeFileClass.NameHint + FILE_EXTENSION_FIT;
                             if (File.Exists(filename))
                             {
                                 try { File.Delete(filename); } catch { }
@@ -508,7 +508,7 @@ namespace DrataNo
                     {
                         if (writeFileClass.IsForceFilenameUse)
                         {
-                            // Unlike FITS, forced JPEG names include a gain tag between
+                            // Forced JPEG names always include a gain tag between
                             // underscores, e.g. base "Run" and hint "7" give "Run_Low_7.jpg". The
                             // three gain images therefore never collide.
                             filename = writeFileClass.Folder + "\\" + writeFileClass.FileNameBase + "_Low_" + writeFileClass.NameHint + FILE_EXTENSION_JPEG;
