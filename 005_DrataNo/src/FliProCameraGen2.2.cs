@@ -394,19 +394,21 @@ namespace DrataNo{
                                         if(UnpackedImages.eMergeFormat == FPRO_IMAGE_FORMAT.IFORMAT_NONE){
                                             byte[] rawMetaData = new byte[UnpackedImages.uiMetaDataSize];
                                             Marshal.Copy(UnpackedImages.pMetaData, rawMetaData, 0, (int)UnpackedImages.uiMetaDataSize);
-                                            byte[] rawMergedImageData = new byte[UnpackedImages.uiMergedBufferSize];
+                                            ulong imageBufferSize = UnpackedImages.pMergedImage != IntPtr.Zero ? UnpackedImages.uiMergedBufferSize
+                                                : (UnpackedImages.pLowImage != IntPtr.Zero ? UnpackedImages.uiLowBufferSize : UnpackedImages.uiHighBufferSize);
+                                            byte[] rawMergedImageData = new byte[imageBufferSize];
                                             if(UnpackedImages.pMergedImage != IntPtr.Zero){
-                                                Marshal.Copy(UnpackedImages.pMergedImage, rawMergedImageData, 0, (int)UnpackedImages.uiMergedBufferSize);
+                                                Marshal.Copy(UnpackedImages.pMergedImage, rawMergedImageData, 0, (int)imageBufferSize);
                                             }else if(UnpackedImages.pLowImage != IntPtr.Zero){
-                                                Marshal.Copy(UnpackedImages.pLowImage, rawMergedImageData, 0, (int)UnpackedImages.uiMergedBufferSize);
+                                                Marshal.Copy(UnpackedImages.pLowImage, rawMergedImageData, 0, (int)imageBufferSize);
                                             }else if(UnpackedImages.pHighImage != IntPtr.Zero){
-                                                Marshal.Copy(UnpackedImages.pHighImage, rawMergedImageData, 0, (int)UnpackedImages.uiMergedBufferSize);
+                                                Marshal.Copy(UnpackedImages.pHighImage, rawMergedImageData, 0, (int)imageBufferSize);
                                             }
-                                            if(UnpackedImages.uiMetaDataSize + UnpackedImages.uiMergedBufferSize > (ulong)frame.RawData.Length){
-                                                frame.ReallocateFrameBuffer((int)(UnpackedImages.uiMetaDataSize + UnpackedImages.uiMergedBufferSize));
+                                            if(UnpackedImages.uiMetaDataSize + imageBufferSize > (ulong)frame.RawData.Length){
+                                                frame.ReallocateFrameBuffer((int)(UnpackedImages.uiMetaDataSize + imageBufferSize));
                                             }
                                             Array.Copy(rawMetaData, 0, frame.RawData, 0, (int)UnpackedImages.uiMetaDataSize);
-                                            Array.Copy(rawMergedImageData, 0, frame.RawData, (int)UnpackedImages.uiMetaDataSize, (int)UnpackedImages.uiMergedBufferSize);
+                                            Array.Copy(rawMergedImageData, 0, frame.RawData, (int)UnpackedImages.uiMetaDataSize, (int)imageBufferSize);
                                         }else if(UnpackedImages.eMergeFormat == FPRO_IMAGE_FORMAT.IFORMAT_TIFF){
                                             // An empty TIFF buffer aborts the active camera and
                                             // returns 0 bytes.
