@@ -450,9 +450,9 @@ namespace DrataNo
             RowScanTime = cap[(int)FliPro.FPROCAPS.FPROCAP_ROW_SCAN_TIME];
 
             HInverseScanSupported = (cap[(int)FliPro.FPROCAPS.FPROCAP_IMAGE_INVERTABLE] & FPROCAP_IMAGE_HORIZONTAL_INVERTABLE) == FPROCAP_IMAGE_HORIZONTAL_INVERTABLE;
-            // Vertical invertibility is read from bit 0 of the max-pixel-height capability, not
-            // from the invertable capability word used for horizontal.
-            VInverseScanSupported = (cap[(int)FliPro.FPROCAPS.FPROCAP_MAX_PIXEL_HEIGHT] & 1) == 1;
+            // Vertical invertibility is read from the same invertable capability word used for
+            // horizontal.
+            VInverseScanSupported = (cap[(int)FliPro.FPROCAPS.FPROCAP_IMAGE_INVERTABLE] & FPROCAP_IMAGE_VERTICAL_INVERTABLE) == FPROCAP_IMAGE_VERTICAL_INVERTABLE;
                 
 
             // Note: If PreDummyPixelNum is not 0, then one must utilize preDummyPixelNum + postDummyPixelNum + ImageAreaWidth for offset calculation and padding.
