@@ -868,7 +868,7 @@ namespace DrataNo
             }
             else if (value == FliFrameType.BIAS)
             {
-                ThrowOnError(NativeMethods.FLISetFrameType(Handle, FliFrameType.NORMAL.GetHashCode()), "SetFrameTypeForced");
+                ThrowOnError(NativeMethods.FLISetFrameType(Handle, FliFrameType.DARK.GetHashCode()), "SetFrameTypeForced");
             }
         }
 
@@ -890,7 +890,7 @@ namespace DrataNo
                 IsAborted = true;
                 return;
             }
-            value = GetAbsoluteExposureTime(value, unit);
+            value = (FrameType == FliFrameType.BIAS) ? 0 : GetAbsoluteExposureTime(value, unit);
 
             ThrowOnError(NativeMethods.FLISetExposureTime(Handle, (int)value), "SetExposure");
         }
@@ -1646,19 +1646,27 @@ namespace DrataNo
             else
             {
                 FliProCameraManager.NameThread("GrabFrameTimerEvent");
-                ThrowOnError(NativeMethods.FLIGetDeviceStatus(Handle, out h), "GrabFrameTimerEvent");
-                // In continuous mode the exposure status is not queried, so val stays 0. The ready
-                // test below then relies on the device status alone.
-                if (FrameCountType != FliFrameCount.CONTINUOUS)
+                try
                 {
-                    ThrowOnError(status = NativeMethods.FLIGetExposureStatus(Handle, out val), "GrabFrameTimerEvent");
-                    if (status != 0)
+                    ThrowOnError(NativeMethods.FLIGetDeviceStatus(Handle, out h), "GrabFrameTimerEvent");
+                    // In continuous mode the exposure status is not queried, so val stays 0. The ready
+                    // test below then relies on the device status alone.
+                    if (FrameCountType != FliFrameCount.CONTINUOUS)
                     {
-                        EndGrabFrame();
-                        CameraError();
-                        ProcessingComplete();
-                        return;
+                        ThrowOnError(status = NativeMethods.FLIGetExposureStatus(Handle, out val), "GrabFrameTimerEvent");
+                        if (status != 0)
+                        {
+                            EndGrabFrame();
+                            CameraError();
+                            ProcessingComplete();
+                            return;
+                        }
                     }
+                }
+                catch
+                {
+                    ProcessingComplete();
+                    throw;
                 }
 
                 // Only the low two bits select the displayed state: 0 idle, 1 waiting for trigger,
