@@ -78,7 +78,12 @@ namespace DrataNo
                             "\nWidth needs to be " + ActiveCamera.MaxImageWidth.ToString() +
                             ", Height needs to be " + ActiveCamera.MaxImageHeight.ToString() +
                             "\nFile: " + HighFile);
-                        // This return happens before the saved settings are written back.
+                        // The saved settings are written back before this return.
+                        _ApplyFlatFieldCorrection = tmpFlatField;
+                        _SubtractReferenceFiles = tmpSubRef;
+                        _UseDSNUFiles = tmpUseDSNU;
+                        _UsePRNUFiles = tmpUsePRNU;
+                        _IsUseAPIForMerge = tmpUseAPI;
                         return false;
                     }
                     else
@@ -108,7 +113,12 @@ namespace DrataNo
                         MessageBox.Show("The selected file is not large enough to cover the entire sensor:" +
                             "\nWidth needs to be " + ActiveCamera.MaxImageWidth.ToString() +
                             ", Height needs to be " + ActiveCamera.MaxImageHeight.ToString());
-                        // This return happens before the saved settings are written back.
+                        // The saved settings are written back before this return.
+                        _ApplyFlatFieldCorrection = tmpFlatField;
+                        _SubtractReferenceFiles = tmpSubRef;
+                        _UseDSNUFiles = tmpUseDSNU;
+                        _UsePRNUFiles = tmpUsePRNU;
+                        _IsUseAPIForMerge = tmpUseAPI;
                         return false;
                     }
                     else
@@ -128,7 +138,7 @@ namespace DrataNo
                 }
             }
 
-            // The settings captured at the start are restored only on this path.
+            // The settings captured at the start are restored here as well.
             _ApplyFlatFieldCorrection = tmpFlatField;
             _SubtractReferenceFiles = tmpSubRef;
             _UseDSNUFiles = tmpUseDSNU;
