@@ -555,9 +555,9 @@ namespace DrataNo
             // error out if negative
             if (startX < 0 || startY < 0)
                 return false;
-            // An existing array is kept and only cleared. The averages index it by value, so it
-            // must still cover 0 to 65535.
-            if (HistogramData == null)
+            // An existing array of at least 65536 entries is kept and only cleared. The averages
+            // index it by value, so it must still cover 0 to 65535.
+            if (HistogramData == null || HistogramData.Length < 65536)
                 HistogramData = new double[65536];
             if (HistogramData == null) return false;
 
@@ -937,9 +937,9 @@ namespace DrataNo
             // error out if negative
             if (startX < 0 || startY < 0)
                 return false;
-            // An existing array is kept and only cleared. It must still hold 65536 entries for the
-            // value indexing below.
-            if (HistogramData == null)
+            // An existing array of at least 65536 entries is kept and only cleared. It must still
+            // hold 65536 entries for the value indexing below.
+            if (HistogramData == null || HistogramData.Length < 65536)
                 HistogramData = new double[65536];
             if (HistogramData == null) return false;
 
