@@ -675,17 +675,17 @@ namespace DrataNo
             {
                 long dummyRows = Math.Max(0L, (long)frameMetaData.PreDummyRows) + Math.Max(0L, (long)frameMetaData.PostDummyRows);
                 long imageRows = Math.Max(0L, cameraRowsToRead);
-                // Only dummy rows skip offset bytes in this layout, so a negative offset matters
-                // only when dummy rows exist.
-                if (offset < 0 && dummyRows > 0)
+                // Every row skips offset bytes of the other gain in this layout, so a negative
+                // offset matters whenever rows exist.
+                if (offset < 0 && dummyRows + imageRows > 0)
                 {
                     throw new ArgumentException("Frame metadata describes a negative row length.");
                 }
                 long rowPairs = PackedPairs(cameraColsToRead) + PackedPairs(postDummyColsToRead);
-                // Every row reads image pairs and then post-dummy pairs. Dummy rows additionally
-                // skip offset bytes between the two runs.
+                // Every row reads image pairs and then post-dummy pairs, and skips offset bytes
+                // between the two runs.
                 CheckPackedFrameBounds(rawData, currentIndex,
-                    checked(dummyRows * offset + (dummyRows + imageRows) * rowPairs * 3),
+                    checked((dummyRows + imageRows) * offset + (dummyRows + imageRows) * rowPairs * 3),
                     LowGainDummyPixelArray, checked((dummyRows + imageRows) * rowPairs * 2));
 
                 fixed (UInt16* dummycbufferp2 = LowGainDummyPixelArray)
@@ -775,6 +775,7 @@ namespace DrataNo
                         }
 
                         //do post dummy columns
+                        rawBuffer += offset;
                         for (int rpixel = 0; (rpixel < postDummyColsToRead); rpixel += 2)
                         {
                             byte tmp0 = rawBuffer[1];
