@@ -543,9 +543,9 @@ namespace DrataNo
             if (frameMetaData.ImageStopRow + 1 >= frameMetaData.VerticalPixels / 2 && frameMetaData.ImageStartRow < frameMetaData.VerticalPixels / 2)
             {
                 Int32 newLoopRowMax = 0;
-                if (frameMetaData.VerticalPixels - frameMetaData.ImageStopRow < frameMetaData.ImageStartRow)
+                if (frameMetaData.VerticalPixels - (frameMetaData.ImageStopRow + 1) < frameMetaData.ImageStartRow)
                 {
-                    newLoopRowMax = (frameMetaData.ImageStopRow - (int)(Math.Ceiling((double)frameMetaData.VerticalPixels / 2)));
+                    newLoopRowMax = (frameMetaData.ImageStopRow + 1 - (int)(Math.Ceiling((double)frameMetaData.VerticalPixels / 2)));
                 }
                 else
                 {
