@@ -412,8 +412,8 @@ namespace DrataNo
 
             // Calculate the target image area
             FliRectangleWH targetImageArea = Camera.TargetImageAreaWHList[0];
-            // Unlike the other variant, UL.X is not scaled by binning here. Only the width and
-            // height are divided.
+            // As in the other variant, UL.X, the width and the height are scaled by binning.
+            targetImageArea.UL.X = targetImageArea.UL.X / FrameMetaData.HorizontalBinning;
             targetImageArea.W = targetImageArea.W / FrameMetaData.HorizontalBinning;
             targetImageArea.H = targetImageArea.H / FrameMetaData.VerticalBinning;
             int targetWidthRightX = targetImageArea.UL.X + targetImageArea.W;
@@ -716,9 +716,9 @@ namespace DrataNo
             int preDummyPixels = frameMetaData.PreDummyPixelsPerRow / frameMetaData.HorizontalBinning;
             int postDummyPixels = frameMetaData.PostDummyPixelsPerRow / frameMetaData.HorizontalBinning;
             // The 1.5 factor is 12-bit packing expressed in bytes: two pixels in 3 bytes. Example:
-            // 1000 columns means skipping 1500 bytes. The cast truncates, so an odd column count
-            // loses half a byte.
-            int highGainOnlyImagePixelSkip = (int)(trimmedImageCols * 1.5);  // Skip  every n pixels when not reading the low gain data
+            // 1000 columns means skipping 1500 bytes. An odd column count is rounded up to a whole
+            // pair, matching the packed line.
+            int highGainOnlyImagePixelSkip = (int)(PackedPixelPairs(trimmedImageCols) * 3);  // Skip  every n pixels when not reading the low gain data
 
             try
             {
