@@ -29,9 +29,9 @@ namespace DrataNo
             // This is the packed byte count for one row of image pixels at 12 bits each. For
             // example, 2048 pixels give 3072 bytes.
             int dummyLowGainImageRowLength = Convert.ToInt32(lowGainImageRowLength * 1.5);
-            // Post dummy pixels are added as a pixel count, not as 1.5x bytes. This is the per-row
-            // bound used only by the truncation check.
-            int rawLowGainRowSize = dummyLowGainImageRowLength + frameMetaData.PostDummyPixelsPerRow;
+            // Each iteration reads two packed image rows plus one set of post dummy pixels packed
+            // two per 3-byte group. This is the per-iteration bound used only by the truncation check.
+            int rawLowGainRowSize = 2 * dummyLowGainImageRowLength + ((frameMetaData.PostDummyPixelsPerRow + 1) / 2) * 3;
             int totalDummyRowsLowGain = frameMetaData.PreDummyRows + numberOfImageRows + frameMetaData.PostDummyRows;
             // Pixels per channel plane in a row. Row length must divide evenly by
             // NumberOfDataChannels, or the trailing columns are never filled.
@@ -41,7 +41,7 @@ namespace DrataNo
             // morRowIndex so that out-of-order captures can be repositioned.
             for (int lowGainDummyPixelArrayRowIndex = 0, lowGainPixelArrayRowIndex = 0, morRowIndex = 0; morRowIndex < totalDummyRowsLowGain; morRowIndex++)
             {
-                // Stop as soon as a full raw row is not available in either the declared length or
+                // Stop as soon as a full raw row pair is not available in either the declared length or
                 // the actual buffer. This keeps reads in bounds for truncated frames, and rows not
                 // yet written keep their prior contents.
                 if ((currentIndex + rawLowGainRowSize > rawDataLength) || (currentIndex + rawLowGainRowSize > rawData.Length))
