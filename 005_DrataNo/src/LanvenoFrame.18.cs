@@ -101,19 +101,21 @@ namespace DrataNo
                             ptr3 = ptr2;
                             ptr2 += num3;
                         }
-
-                        // Both destinations are checked, because each reference pair below is
-                        // written through both pointers.
-                        EnsurePixelSpan(ptr, ptr2, num3, lowGainDummyPixelArray.Length);
-                        EnsurePixelSpan(ptr, ptr3, num3, lowGainDummyPixelArray.Length);
-                        for (int k = 0; k < num3; k += 2)
+                        else
                         {
-                            byte b2 = rawData[currentIndex + 1];
-                            *ptr2 = (*ptr3 = (ushort)((rawData[currentIndex] << 4) | (b2 >> 4)));
-                            ptr2[1] = (ptr3[1] = (ushort)(((b2 & 0xF) << 8) | rawData[currentIndex + 2]));
-                            currentIndex += 3;
-                            ptr3 += 2;
-                            ptr2 += 2;
+                            // Both destinations are checked, because each reference pair below is
+                            // written through both pointers.
+                            EnsurePixelSpan(ptr, ptr2, num3, lowGainDummyPixelArray.Length);
+                            EnsurePixelSpan(ptr, ptr3, num3, lowGainDummyPixelArray.Length);
+                            for (int k = 0; k < num3; k += 2)
+                            {
+                                byte b2 = rawData[currentIndex + 1];
+                                *ptr2 = (*ptr3 = (ushort)((rawData[currentIndex] << 4) | (b2 >> 4)));
+                                ptr2[1] = (ptr3[1] = (ushort)(((b2 & 0xF) << 8) | rawData[currentIndex + 2]));
+                                currentIndex += 3;
+                                ptr3 += 2;
+                                ptr2 += 2;
+                            }
                         }
                     }
 
@@ -136,17 +138,19 @@ namespace DrataNo
                             ptr3 = ptr2;
                             ptr2 += num3;
                         }
-
-                        EnsurePixelSpan(ptr, ptr2, num3, lowGainDummyPixelArray.Length);
-                        EnsurePixelSpan(ptr, ptr3, num3, lowGainDummyPixelArray.Length);
-                        for (int n = 0; n < num3; n += 2)
+                        else
                         {
-                            byte b4 = rawData[currentIndex + 1];
-                            *ptr2 = (*ptr3 = (ushort)((rawData[currentIndex] << 4) | (b4 >> 4)));
-                            ptr2[1] = (ptr3[1] = (ushort)(((b4 & 0xF) << 8) | rawData[currentIndex + 2]));
-                            currentIndex += 3;
-                            ptr3 += 2;
-                            ptr2 += 2;
+                            EnsurePixelSpan(ptr, ptr2, num3, lowGainDummyPixelArray.Length);
+                            EnsurePixelSpan(ptr, ptr3, num3, lowGainDummyPixelArray.Length);
+                            for (int n = 0; n < num3; n += 2)
+                            {
+                                byte b4 = rawData[currentIndex + 1];
+                                *ptr2 = (*ptr3 = (ushort)((rawData[currentIndex] << 4) | (b4 >> 4)));
+                                ptr2[1] = (ptr3[1] = (ushort)(((b4 & 0xF) << 8) | rawData[currentIndex + 2]));
+                                currentIndex += 3;
+                                ptr3 += 2;
+                                ptr2 += 2;
+                            }
                         }
                     }
 
@@ -486,14 +490,14 @@ namespace DrataNo
             int num6 = (frameMetaData.PreDummyRows + (frameMetaData.ImageStopRow - num2) + 1) / frameMetaData.VerticalBinning;
             // Loop row where post-reference rows begin. From here the cursor is placed after all
             // pre-reference and image rows.
-            int num7 = frameMetaData.PreDummyRows / frameMetaData.VerticalBinning + num3;
+            int num7 = frameMetaData.PreDummyRows / frameMetaData.VerticalBinning + (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1) / frameMetaData.VerticalBinning;
             int num8 = frameMetaData.PostDummyPixelsPerRow / frameMetaData.HorizontalBinning;
             // Bytes needed for one row of image pixels at 1.5 bytes per 12-bit pixel. For 2048
             // pixels that is 3072 bytes.
             int num9 = Convert.ToInt32((double)num4 * 1.5);
-            // Per-row threshold for the truncation check: image bytes plus the reference pixel
-            // count.
-            int num10 = num9 + frameMetaData.PostDummyPixelsPerRow / frameMetaData.HorizontalBinning;
+            // Per-row threshold for the truncation check: image bytes plus the reference
+            // bytes.
+            int num10 = num9 + Convert.ToInt32((double)num8 * 1.5);
 
             try
             {
