@@ -184,8 +184,8 @@ namespace DrataNo
                         {
                             for (int i = 0; i < frameMetaData.PostDummyPixelsPerRow / frameMetaData.HorizontalBinning; i = i + 2)
                             {
-                                lowGainDummyPixelArray[index + i] = (ushort)((rawData[currentIndex] << 4) | ((rawData[currentIndex + 1] & 240) >> 4));
-                                lowGainDummyPixelArray[index + i + 1] = (ushort)(((rawData[currentIndex + 1] & 15) << 8) | rawData[currentIndex + 2]);
+                                lowGainDummyPixelArray[index + imageColumnCount + i] = (ushort)((rawData[currentIndex] << 4) | ((rawData[currentIndex + 1] & 240) >> 4));
+                                lowGainDummyPixelArray[index + imageColumnCount + i + 1] = (ushort)(((rawData[currentIndex + 1] & 15) << 8) | rawData[currentIndex + 2]);
                                 currentIndex += 3;
                             }
                         }
@@ -274,9 +274,9 @@ namespace DrataNo
                             currentIndex += 3;
                         }
                     }
-                    // Here the dummy advance divides by VerticalBinning, while the unpack loop
-                    // above divides by HorizontalBinning.
-                    index += (frameMetaData.PostDummyPixelsPerRow / frameMetaData.VerticalBinning);
+                    // Here the dummy advance divides by HorizontalBinning, as the unpack loop
+                    // above does.
+                    index += (frameMetaData.PostDummyPixelsPerRow / frameMetaData.HorizontalBinning);
                 }
             }
 
