@@ -698,6 +698,8 @@ namespace DrataNo
                     Buffer.BlockCopy(lowGainDummyPixelArray, dataIndexCounter * 2, lowGainDummyPixelArray, dataIndexCounter * 2 - tmpImageStopColumn * 2, frameMetaData.PostDummyPixelsPerRow * 2);
                     dataIndexCounter += frameMetaData.PostDummyPixelsPerRow;
                 }
+                else
+                    dataIndexCounter += frameMetaData.PostDummyPixelsPerRow;
             }
 
             if ((lowGainImageStatistics.Dimmest.Value < 10 || lowGainImageStatistics.Dimmest.Value == 65535) && lowGainImageStatistics.HistogramData[0] > 0)
