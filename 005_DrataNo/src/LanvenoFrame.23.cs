@@ -150,7 +150,7 @@ namespace DrataNo
                             {
                                 BaseTypes.PixelInfo newPix = new BaseTypes.PixelInfo();
                                 newPix.Value = highGainComp1;
-                                newPix.Position.X = height;
+                                newPix.Position.X = height + (channel * halfWidth);
                                 newPix.Position.Y = row;
                                 HighGainThresholdPixels.Add(newPix);
                             }
@@ -158,7 +158,7 @@ namespace DrataNo
                             {
                                 BaseTypes.PixelInfo newPix = new BaseTypes.PixelInfo();
                                 newPix.Value = highGainComp2;
-                                newPix.Position.X = height + 1;
+                                newPix.Position.X = height + ((channel + 1) * halfWidth);
                                 newPix.Position.Y = row;
                                 HighGainThresholdPixels.Add(newPix);
                             }
