@@ -132,10 +132,10 @@ namespace DrataNo
             int beginDummyRowIndex = frameMetaData.PreDummyRows + rowsInActiveImage;
 
             // Not referenced by the unpack loop except through rowPlusDummyPixels, which acts as
-            // the per-row look-ahead in the bounds check. Example: a width of 1024 gives 1536,
+            // the per-row-pair look-ahead in the bounds check. Example: a width of 1024 gives 1536,
             // which is also the number of bytes that 1024 packed 12-bit pixels take.
             int halfRowPlusDummyPixels = Convert.ToInt32(dummyLowGainRowWidth * 1.5);
-            int rowPlusDummyPixels = halfRowPlusDummyPixels + frameMetaData.PostDummyPixelsPerRow;
+            int rowPlusDummyPixels = (2 * halfRowPlusDummyPixels) + (((frameMetaData.PostDummyPixelsPerRow + 1) / 2) * 3);
             int totalRowsFromDummyReadout = frameMetaData.PreDummyRows + rowsInActiveImage + frameMetaData.PostDummyRows;
             // Samples per channel in one row. The width must divide evenly by
             // NumberOfDataChannels, and the channel count is stepped in pairs, so it must be even.
@@ -154,7 +154,7 @@ namespace DrataNo
             {
                 // Stop rather than read past the end of the received data. The check uses both the
                 // reported length and the real buffer length, because either one can be the
-                // smaller. The check only looks one row ahead. A frame cut short leaves the rest
+                // smaller. The check only looks one row pair ahead. A frame cut short leaves the rest
                 // of the output as it was, but Mean and StandardDeviation are still divided by the
                 // full active pixel count.
                 if (currentIndex + rowPlusDummyPixels > rawDataLength || currentIndex + rowPlusDummyPixels > rawData.Length)
