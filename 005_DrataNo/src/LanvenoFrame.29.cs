@@ -296,8 +296,8 @@ namespace DrataNo
             }
 
             // blockStart is a byte offset: each map row is 4096 ushorts, 8192 bytes, so row i
-            // starts at i * 8192. It is taken from i here, before the branches below move i, so
-            // later BlockCopy calls repeat this row.
+            // starts at i * 8192. It is taken from i here; branches below that move i reset it
+            // to the crossover row, so later BlockCopy calls repeat that row.
             int blockStart = i * 8192;
             int blockLen = 8192;
 
@@ -351,6 +351,7 @@ namespace DrataNo
                     for (int j = 0; j < 4096; j++)
                         Camera.MergeMapPixelArray[i, j] = (ushort)Math.Min(65535, Math.Max((int)lowGainValue, Math.Max(0, ((j * gainRatio) - lineOffset) * electrons)));
 
+                    blockStart = i * blockLen;
                     i = i + 1;
 
                     for ( ; i < 4096; i++)  // Range 2 > 4095
@@ -401,6 +402,7 @@ namespace DrataNo
                             }
                         }
 
+                        blockStart = i * blockLen;
                         i = i + 1;
 
                         for ( ; i < 4096; i++)  // Range 2 > 4095
