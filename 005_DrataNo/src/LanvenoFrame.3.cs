@@ -412,13 +412,19 @@ namespace DrataNo
                         mergeDummyTransPtr = dummyMergedTransPtr + startIndex;
                     }
 
-                    // In this loop the high-gain reader starts only bytesInRow ahead on every
-                    // device type. The GSENSE branch below still reads the single post-dummy run.
+                    // In this loop the high-gain reader starts bytesInRow ahead, plus the low-gain
+                    // post-dummy bytes on other device types. The GSENSE branch below still reads
+                    // the single post-dummy run.
                     for (int r = 0; r < frameMetaData.PostDummyRows; r++)
                     {
 
                         tempRawDataPtr = rawdataPtr;
                         rawdataPtr += bytesInRow;
+
+                        if (!isGSense400)
+                        {
+                            rawdataPtr += postDummyRowLength;
+                        }
 
                         // This uses the same whole-row bounds rule as the other loops.
                         if (tempRawDataPtr + rowLength > endPtr)//bounday check - 8/16/2018
