@@ -19,7 +19,7 @@ namespace DrataNo
             int totalDummyPixelsPerRow = (frameMetaData.ImageStopColumn - frameMetaData.ImageStartColumn + 1 + frameMetaData.PostDummyPixelsPerRow) / frameMetaData.HorizontalBinning;
             DateTime startTime = System.DateTime.Now;
             if (Camera.DeviceType == FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE2020.GetHashCode() || Camera.DeviceType == FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE400.GetHashCode())
-                rawDataBytesSingleImage += frameMetaData.PostDummyPixelsPerRow / frameMetaData.HorizontalBinning;
+                rawDataBytesSingleImage += 3 * ((postDummyPixelsPerRow + 1) / 2);
             else
                 rawDataBytesSingleImage += (frameMetaData.PostDummyPixelsPerRow / frameMetaData.HorizontalBinning) * 2;
             try
