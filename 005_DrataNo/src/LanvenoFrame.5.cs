@@ -649,8 +649,9 @@ namespace DrataNo
                         }
                     }
 
-                    // Each post-dummy row is read as totalCols pixels per pointer, continuing from
-                    // where each pointer stopped after the last image row.
+                    // Each post-dummy row is read as totalCols pixels per pointer, with both
+                    // pointers starting together where the last image row ended.
+                    RIDptr = RIDptrC;
                     for (i = 0; i < frameMetaData.PostDummyRows; ++i)
                     {
                         for (j = 0; j < totalCols; j += 2)
@@ -916,6 +917,7 @@ namespace DrataNo
                         }
                     }
 
+                    RIDptr = RIDptrC;
                     for (i = 0; i < frameMetaData.PostDummyRows; ++i)
                     {
                         for (j = 0; j < totalCols; j += 2)
