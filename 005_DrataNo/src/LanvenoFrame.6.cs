@@ -196,7 +196,7 @@ namespace DrataNo
                                 long preRows = Math.Max(0, frameMetaData.PreDummyRows);
                                 long postRows = Math.Max(0, frameMetaData.PostDummyRows);
                                 long totalRows = preRows + Math.Max(0, rows) + postRows;
-                                CheckFrameRange(rawData, currentIndex, currentIndex + (preRows + postRows) * pairs * 3);
+                                CheckFrameRange(rawData, currentIndex, currentIndex + totalRows * pairs * 3);
                                 CheckFrameRange(LowGainDummyPixelArray, 0, totalRows * pairs * 2);
                                 CheckFrameRange(LowGainDummyTransformedArray, 0, totalRows * pairs * 2);
                                 for(int row = 0; row < frameMetaData.PreDummyRows; row++)
@@ -212,6 +212,7 @@ namespace DrataNo
                                         lptrLowGainDummyTransArray += 2;
                                     }
                                 }
+                                currentIndex = (int)(lptrRawData - ptr_rawData);
                                 for (int row = 0; row < rows; row++)
                                 {
                                     for (int column = 0; column < cols; column += 2, currentIndex += 3, lptrLowGainDummyPixArray += 2, lptrLowGainDummyTransArray += 2)
@@ -225,6 +226,7 @@ namespace DrataNo
                                         LowGainImageStatistics.HistogramData[lptrLowGainDummyPixArray[1]]++;
                                     }
                                 }
+                                lptrRawData = ptr_rawData + currentIndex;
                                 for (int row = 0; row < frameMetaData.PostDummyRows; row++)
                                 {
                                     for (int column = 0; column < cols; column += 2, lptrRawData += 3)
@@ -277,7 +279,7 @@ namespace DrataNo
                                 long lo = Math.Max(0, tgtAreaWH.UL.X);
                                 long hi = Math.Min(cols, tgtImageLimit);
                                 long targetPairs = hi > lo ? (hi + 1) / 2 - (lo + 1) / 2 : 0;
-                                CheckFrameRange(rawData, currentIndex, currentIndex + (preRows + postRows) * pairs * 3);
+                                CheckFrameRange(rawData, currentIndex, currentIndex + totalRows * pairs * 3);
                                 CheckFrameRange(LowGainDummyPixelArray, 0, totalRows * pairs * 2);
                                 CheckFrameRange(LowGainDummyTransformedArray, 0, totalRows * targetPairs * 2);
                                 for (int row = 0; row < frameMetaData.PreDummyRows; row++)
@@ -296,6 +298,7 @@ namespace DrataNo
                                         lptrLowGainDummyPixArray += 2;
                                     }
                                 }
+                                currentIndex = (int)(lptrRawData - ptr_rawData);
                                 for (int row = 0; row < rows; row++)
                                 {
                                     for (int column = 0; column < cols; column += 2, currentIndex += 3, lptrLowGainDummyPixArray += 2)
@@ -313,6 +316,7 @@ namespace DrataNo
                                         LowGainImageStatistics.HistogramData[lptrLowGainDummyPixArray[1]]++;
                                     }
                                 }
+                                lptrRawData = ptr_rawData + currentIndex;
                                 for (int row = 0; row < frameMetaData.PostDummyRows; row++)
                                 {
                                     for (int column = 0; column < cols; column += 2, lptrRawData += 3)
@@ -574,12 +578,12 @@ namespace DrataNo
                 targRows = preDummyRows + tgtAreaWH.H + postDummyRows;
                 newLowGainDummyPixelArray = new ushort[(targRows) * (tgtAreaWH.W + postDummyPixPerRow)];
                 // Extract Target Array and place it into lower Gain newLowGainDummyPixelArray
-                for (int row = tgtAreaWH.UL.Y; row < targRows; row++)
+                for (int row = 0; row < targRows; row++)
                 {
-                    Buffer.BlockCopy(LowGainDummyPixelArray, ((row) * FrameAreaWHTotal.W + tgtAreaWH.UL.X) * 2, newLowGainDummyPixelArray, row * targCols * 2, tgtAreaWH.W * 2);
+                    Buffer.BlockCopy(LowGainDummyPixelArray, ((row + tgtAreaWH.UL.Y) * FrameAreaWHTotal.W + tgtAreaWH.UL.X) * 2, newLowGainDummyPixelArray, row * targCols * 2, tgtAreaWH.W * 2);
                     if (postDummyPixPerRow > 0)
                     {
-                        Buffer.BlockCopy(LowGainDummyPixelArray, ((row) * FrameAreaWHTotal.W + FrameAreaWH.W) * 2, newLowGainDummyPixelArray, (row * targCols + tgtAreaWH.W) * 2, postDummyPixPerRow * 2);
+                        Buffer.BlockCopy(LowGainDummyPixelArray, ((row + tgtAreaWH.UL.Y) * FrameAreaWHTotal.W + FrameAreaWH.W) * 2, newLowGainDummyPixelArray, (row * targCols + tgtAreaWH.W) * 2, postDummyPixPerRow * 2);
                     }
                 }
 
