@@ -117,7 +117,7 @@ namespace DrataNo
             // Convert.ToInt32 rounds half to even, so for odd widths this can differ from the
             // bytes the unpack loop actually consumes.
             int hglgRowBoundary = Convert.ToInt32(imageRowLength * 1.5); // 50% is artificial. For Delta, the HGLG boundary is at 70.832%.
-            int totalInputRowLength = hglgRowBoundary + frameMetaData.PostDummyPixelsPerRow / frameMetaData.HorizontalBinning;
+            int totalInputRowLength = hglgRowBoundary + ((frameMetaData.PostDummyPixelsPerRow / frameMetaData.HorizontalBinning + 1) / 2) * 3;
             int totalImageRows = frameMetaData.PreDummyRows / frameMetaData.VerticalBinning + rows + frameMetaData.PostDummyRows / frameMetaData.VerticalBinning;
             int postRoiDummyPixels = frameMetaData.PostDummyPixelsPerRow / frameMetaData.HorizontalBinning;
 
@@ -654,11 +654,10 @@ namespace DrataNo
 
                                 sum[destPtrIndex] += *ptr2 + ptr2[1];
                                 sumsq[destPtrIndex] += *ptr2 * *ptr2 + ptr2[1] * ptr2[1];
-                                // These increments use the HighGainImageStatistics member for both
-                                // row parities, while sums and extremes use the entry for the
+                                // The histogram, sums and extremes all use the entry for the
                                 // row's gain.
-                                HighGainImageStatistics.HistogramData[*ptr2]++;
-                                HighGainImageStatistics.HistogramData[ptr2[1]]++;
+                                imageStatisticsArray[destPtrIndex].HistogramData[*ptr2]++;
+                                imageStatisticsArray[destPtrIndex].HistogramData[ptr2[1]]++;
                                 // Find Extremes
                                 if (*ptr2 > imageStatisticsArray[destPtrIndex].Brightest.Value)
                                 {
