@@ -110,7 +110,7 @@ namespace DrataNo
                         ushort FirstWord, SecondWord;
 
                         // Pre Dummy Rows
-                        for (int rcount = 0; rcount < frameMetaData.PreDummyRows; rcount++)
+                        for (int rcount = 0; rcount < frameMetaData.PreDummyRows / frameMetaData.VerticalBinning; rcount++)
                         {
                             // Don't access memory that does not exist
                             // If there wasn't enough data in this serial read to complete this row.
@@ -563,7 +563,7 @@ namespace DrataNo
                         ushort FirstWord, SecondWord;
 
                         // Pre Dummy Rows
-                        for (int rcount = 0; rcount < frameMetaData.PreDummyRows; rcount++)
+                        for (int rcount = 0; rcount < frameMetaData.PreDummyRows / frameMetaData.VerticalBinning; rcount++)
                         {
                             // Don't access memory that does not exist
                             // If there wasn't enough data in this serial read to complete this row.
