@@ -79,7 +79,7 @@ namespace DrataNo
                 // Negative row counts are clamped to 0 to match the loops, which simply do not run
                 // for them. The sum is done in long so three large counts cannot overflow.
                 long rowCount = (long)Math.Max(0, frameMetaData.PreDummyRows) + Math.Max(0, imageHeight) + Math.Max(0, frameMetaData.PostDummyRows);
-                // If this check throws, the empty catch below takes it, so the destination arrays
+                // If this check throws, the exception reaches the caller, the destination arrays
                 // keep their previous contents and the time is still logged.
                 CheckFrameBounds(rawData, currentIndex, imageWidth, dummyWidth, rowCount, sourceImageWidthDummy, false,
                     LowGainDummyPixelArray, HighGainDummyPixelArray, MergedDummyPixelArray,
@@ -390,9 +390,11 @@ namespace DrataNo
                     }
                 }
             }
-            catch { }
-            TimeSpan loopexittime = DateTime.Now - loopentrytime;
-            Camera.LogEvent("Critical Loop time: " + loopexittime.Seconds.ToString("00") + "." + loopexittime.Milliseconds.ToString("000") + " (SFN=" + StaticFrameNumber.ToString() + ")" );
+            finally
+            {
+                TimeSpan loopexittime = DateTime.Now - loopentrytime;
+                Camera.LogEvent("Critical Loop time: " + loopexittime.Seconds.ToString("00") + "." + loopexittime.Milliseconds.ToString("000") + " (SFN=" + StaticFrameNumber.ToString() + ")" );
+            }
         }
 
         /// <summary>
@@ -565,9 +567,11 @@ namespace DrataNo
                     }
                 }
             }
-            catch { }
-            TimeSpan loopexittime = DateTime.Now - loopentrytime;
-            Camera.LogEvent("Critical Loop time: " + loopexittime.Seconds.ToString("00") + "." + loopexittime.Milliseconds.ToString("000") + " (SFN=" + StaticFrameNumber.ToString() + ")");
+            finally
+            {
+                TimeSpan loopexittime = DateTime.Now - loopentrytime;
+                Camera.LogEvent("Critical Loop time: " + loopexittime.Seconds.ToString("00") + "." + loopexittime.Milliseconds.ToString("000") + " (SFN=" + StaticFrameNumber.ToString() + ")");
+            }
         }
 
 
@@ -744,9 +748,11 @@ namespace DrataNo
                     }
                 }
             }
-            catch { }
-            TimeSpan loopexittime = DateTime.Now - loopentrytime;
-            Camera.LogEvent("Critical Loop time: " + loopexittime.Seconds.ToString("00") + "." + loopexittime.Milliseconds.ToString("000") + " (SFN=" + StaticFrameNumber.ToString() + ")");
+            finally
+            {
+                TimeSpan loopexittime = DateTime.Now - loopentrytime;
+                Camera.LogEvent("Critical Loop time: " + loopexittime.Seconds.ToString("00") + "." + loopexittime.Milliseconds.ToString("000") + " (SFN=" + StaticFrameNumber.ToString() + ")");
+            }
         }
 
 
@@ -927,11 +933,13 @@ namespace DrataNo
                     }
                 }
             }
-            catch { }
-            // Only the Seconds and Milliseconds components are formatted, so the logged text shows
-            // the part of the elapsed time below one minute.
-            TimeSpan loopexittime = DateTime.Now - loopentrytime;
-            Camera.LogEvent("Critical Loop time: " + loopexittime.Seconds.ToString("00") + "." + loopexittime.Milliseconds.ToString("000") + " (SFN=" + StaticFrameNumber.ToString() + ")");
+            finally
+            {
+                // Only the Seconds and Milliseconds components are formatted, so the logged text shows
+                // the part of the elapsed time below one minute.
+                TimeSpan loopexittime = DateTime.Now - loopentrytime;
+                Camera.LogEvent("Critical Loop time: " + loopexittime.Seconds.ToString("00") + "." + loopexittime.Milliseconds.ToString("000") + " (SFN=" + StaticFrameNumber.ToString() + ")");
+            }
 
         }
     }
