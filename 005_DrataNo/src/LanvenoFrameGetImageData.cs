@@ -255,7 +255,7 @@ namespace DrataNo
                         if (!(Camera.DeviceType == FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE400.GetHashCode()))
                         {
                             //preDummyPixels
-                            for (var k = 0; k < postDummyPixels; k += 2, ptrCurrentBytePairRead += 3)
+                            for (var k = 0; k < preDummyPixels; k += 2, ptrCurrentBytePairRead += 3)
                             {
                                 // For every device type except GSENSE400, the pre-dummy pixels of
                                 // an image row are decoded ahead of the image pixels.
