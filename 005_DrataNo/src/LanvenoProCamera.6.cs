@@ -28,7 +28,7 @@ namespace DrataNo
             // "scan_" when it is false.
             string name2 = fileName + "_" + (addDate ? DateTime.Now.ToString("yyyy_MM_dd") + "_" : "");
 
-            // Collects one name per saved format, in save order. WriteFileSectors indexes into it
+            // Collects one low-gain name per checked format, in save order. WriteFileSectors indexes into it
             // by position, so the order here must match the order used there.
             List<string> nameList = new List<string>();
 
@@ -39,7 +39,7 @@ namespace DrataNo
                     if (UseLowGainImageChecked)
                     {
                         fileName = GetValidFilename(folder, name2 + "Low_", FILE_EXTENSION_FIT);
-                        // Only low-gain names, plus the single-file names, are added to nameList.
+                        // Only low-gain names, plus the RCD name when its box is checked, are added to nameList.
                         // High-gain and merged names never enter it.
                         nameList.Add(fileName);
                         FITSImageProcessing.SaveFitsFile(fileName, frame, FliFrame.FliImageType.LowGainDummy);
@@ -47,20 +47,17 @@ namespace DrataNo
                     if (UseHighGainImageChecked)
                     {
                         fileName = GetValidFilename(folder, name2 + "High_", FILE_EXTENSION_FIT);
-                        nameList.Add(fileName);
                         FITSImageProcessing.SaveFitsFile(fileName, frame, FliFrame.FliImageType.HighGainDummy);
                     }
                     if (UseMergedImageChecked)
                     {
                         fileName = GetValidFilename(folder, name2 + "Merge_", FILE_EXTENSION_FIT);
-                        nameList.Add(fileName);
                         FITSImageProcessing.SaveFitsFile(fileName, frame, FliFrame.FliImageType.MergedDummy);
                     }
                 }
                 else
                 {
                     fileName = GetValidFilename(folder, name2, FILE_EXTENSION_FIT);
-                    nameList.Add(fileName);
                     FITSImageProcessing.SaveFitsFile(fileName, frame, FliFrame.FliImageType.LowGainDummy);
                 }
             }
@@ -94,7 +91,6 @@ namespace DrataNo
                 else
                 {
                     fileName = GetValidFilename(folder, name2, FILE_EXTENSION_JPEG);
-                    nameList.Add(fileName);
                     wbm = SaveImageFile8Bit(frame, fileName, ImageFormat.Jpeg, wbm, frame.GetTransformedPixelArray(FliFrame.FliImageType.LowGain));
                 }
             }
@@ -125,7 +121,6 @@ namespace DrataNo
                 else
                 {
                     fileName = GetValidFilename(folder, name2, FILE_EXTENSION_PNG);
-                    nameList.Add(fileName);
                     wbm = SaveImageFile(frame, fileName, ImageFormat.Png, wbm, frame.GetPixelArray(FliFrame.FliImageType.LowGain));
                 }
             }
@@ -156,7 +151,6 @@ namespace DrataNo
                 else
                 {
                     fileName = GetValidFilename(folder, name2, FILE_EXTENSION_BIN);
-                    nameList.Add(fileName);
                     SaveBINFile(frame, fileName, File_Type.Low);
                 }
             }
@@ -165,7 +159,10 @@ namespace DrataNo
             if (IsSaveExposureToRCDFileChecked || extension.Equals(FILE_EXTENSION_RCD, StringComparison.OrdinalIgnoreCase))
             {
                 fileName = GetValidFilename(folder, name2 + "RCDData_", FILE_EXTENSION_RCD);
-                nameList.Add(fileName);
+                if (IsSaveExposureToRCDFileChecked)
+                {
+                    nameList.Add(fileName);
+                }
                 SaveBINFile(frame, fileName, File_Type.RawData);
             }
 
@@ -198,7 +195,6 @@ namespace DrataNo
                 else
                 {
                     fileName = GetValidFilename(folder, name2, FILE_EXTENSION_RAW);
-                    nameList.Add(fileName);
                     SaveRAWFile(frame.GetPixelArray(FliFrame.FliImageType.LowGain), fileName);
                 }
             }
@@ -229,7 +225,6 @@ namespace DrataNo
                 else
                 {
                     fileName = GetValidFilename(folder, name2, FILE_EXTENSION_TIFF);
-                    nameList.Add(fileName);
                     wbm = SaveImageFile(frame, fileName, ImageFormat.Tiff, wbm, frame.GetPixelArray(FliFrame.FliImageType.LowGain), IsTiffCompressionZIPChecked ? TiffCompressOption.Zip : TiffCompressOption.None);
                 }
             }
@@ -373,13 +368,14 @@ namespace DrataNo
                 frameSector.LowGainDummyPixelArray = frameSector.CopyToOneDimensionalArray(rawData);
 
                 i = 0;
+                wbm = null;
 
                 // nameList is read by position, one entry per checked format in the fixed order
                 // FIT, JPEG, PNG, BIN, RCD, RAW, TIFF. This matches the order in which
                 // WriteFileWithFileName adds names, so the two lists must keep the same order. The
                 // counter i is reset for every sector so that each sector uses the same base names
                 // again.
-                if (IsSaveExposureToFITFileChecked)
+                if (IsSaveExposureToFITFileChecked && UseLowGainImageChecked)
                 {
                     name = nameList[i];
                     index = name.LastIndexOf(".");
@@ -391,7 +387,7 @@ namespace DrataNo
 
                     FITSImageProcessing.SaveFitsFile(name, frameSector, FliFrame.FliImageType.LowGainDummy);
                 }
-                if (IsSaveExposureToJPEGFileChecked)
+                if (IsSaveExposureToJPEGFileChecked && UseLowGainImageChecked)
                 {
                     name = nameList[i];
                     index = name.LastIndexOf(".");
@@ -400,7 +396,7 @@ namespace DrataNo
 
                     wbm = SaveImageFile8Bit(frameSector, name, ImageFormat.Jpeg, wbm, frameSector.GetTransformedPixelArray(FliFrame.FliImageType.LowGain));
                 }
-                if (IsSaveExposureToPNGFileChecked)
+                if (IsSaveExposureToPNGFileChecked && UseLowGainImageChecked)
                 {
                     name = nameList[i];
                     index = name.LastIndexOf(".");
@@ -409,7 +405,7 @@ namespace DrataNo
 
                     wbm = SaveImageFile(frameSector, name, ImageFormat.Png, wbm, frameSector.GetPixelArray(FliFrame.FliImageType.LowGain));
                 }
-                if (IsSaveExposureToBINFileChecked)
+                if (IsSaveExposureToBINFileChecked && UseLowGainImageChecked)
                 {
                     name = nameList[i];
                     index = name.LastIndexOf(".");
@@ -429,7 +425,7 @@ namespace DrataNo
                     // carries no raw buffer of its own.
                     SaveBINFile(frameSector, name, File_Type.Low);
                 }
-                if (IsSaveExposureToRAWFileChecked)
+                if (IsSaveExposureToRAWFileChecked && UseLowGainImageChecked)
                 {
                     name = nameList[i];
                     index = name.LastIndexOf(".");
@@ -438,7 +434,7 @@ namespace DrataNo
 
                     SaveRAWFile(frameSector.GetPixelArray(FliFrame.FliImageType.LowGain), name);
                 }
-                if (IsSaveExposureToTIFFFileChecked)
+                if (IsSaveExposureToTIFFFileChecked && UseLowGainImageChecked)
                 {
                     name = nameList[i];
                     index = name.LastIndexOf(".");
@@ -671,10 +667,12 @@ namespace DrataNo
                     Bitmap bitmap = new Bitmap(frame.FrameAreaWHTotal.W, frame.FrameAreaWHTotal.H, System.Drawing.Imaging.PixelFormat.Format16bppGrayScale);
                     BitmapData bitmapData = bitmap.LockBits(new Rectangle(0, 0, bitmap.Width, bitmap.Height), ImageLockMode.WriteOnly, System.Drawing.Imaging.PixelFormat.Format16bppGrayScale);
 
-                    // The buffer is copied in one block, ignoring the bitmap stride. Rows only
-                    // line up when the stride equals W*2 bytes. GDI+ pads each row to a multiple
-                    // of 4 bytes, so this holds only for even widths.
-                    System.Runtime.InteropServices.Marshal.Copy(byteArray, 0, bitmapData.Scan0, byteArray.Length);
+                    // The buffer is copied row by row, because GDI+ pads each row to a multiple
+                    // of 4 bytes, so the stride can be larger than W*2 bytes.
+                    for (int row = 0; row < bitmap.Height; row++)
+                    {
+                        System.Runtime.InteropServices.Marshal.Copy(byteArray, row * bitmap.Width * 2, bitmapData.Scan0 + row * bitmapData.Stride, bitmap.Width * 2);
+                    }
 
                     bitmap.UnlockBits(bitmapData);
 
