@@ -29,7 +29,10 @@ namespace DrataNo
 
                     Bitmap bitmap8 = new Bitmap(frame.FrameAreaWHTotal.W, frame.FrameAreaWHTotal.H, System.Drawing.Imaging.PixelFormat.Format8bppIndexed);
                     BitmapData bitmapData8 = bitmap8.LockBits(new Rectangle(0, 0, bitmap8.Width, bitmap8.Height), ImageLockMode.WriteOnly, System.Drawing.Imaging.PixelFormat.Format8bppIndexed);
-                    Marshal.Copy(tempArray8, 0, bitmapData8.Scan0, tempArray8.Length);
+                    for (int row = 0; row < bitmap8.Height; row++)
+                    {
+                        Marshal.Copy(tempArray8, row * bitmap8.Width, IntPtr.Add(bitmapData8.Scan0, row * bitmapData8.Stride), bitmap8.Width);
+                    }
                     bitmap8.UnlockBits(bitmapData8);
 
                     var rect = new Rectangle(0, 0, frame.FrameAreaWHTotal.W, frame.FrameAreaWHTotal.H);
@@ -107,7 +110,10 @@ namespace DrataNo
                 }
                 Bitmap bitmap8 = new Bitmap(frame.FrameAreaWHTotal.W, frame.FrameAreaWHTotal.H, System.Drawing.Imaging.PixelFormat.Format8bppIndexed);
                 BitmapData bitmapData8 = bitmap8.LockBits(new Rectangle(0, 0, bitmap8.Width, bitmap8.Height), ImageLockMode.WriteOnly, System.Drawing.Imaging.PixelFormat.Format8bppIndexed);
-                Marshal.Copy(tempArray8, 0, bitmapData8.Scan0, tempArray8.Length);
+                for (int row = 0; row < bitmap8.Height; row++)
+                {
+                    Marshal.Copy(tempArray8, row * bitmap8.Width, IntPtr.Add(bitmapData8.Scan0, row * bitmapData8.Stride), bitmap8.Width);
+                }
                 bitmap8.UnlockBits(bitmapData8);
 
                 var rect = new Rectangle(0, 0, frame.FrameAreaWHTotal.W, frame.FrameAreaWHTotal.H);
