@@ -134,10 +134,11 @@ namespace DrataNo {
                             reg_val = (reg_val * 0x100) + buffer[i];
                             reg_val2 = (reg_val2 * 0x100) + PIXELINK_BLACK_LEVEL_OFF;
                         }
-                        // The write branch sends only the PL_420 and HMAX ids as device writes.
-                        // The 8051 falls through to the plain register write, unlike in SendRaw.
+                        // The write branch sends the PL_420, HMAX and 8051 ids as device writes,
+                        // as in SendRaw.
                         if ((i2cId == (uint)DeviceID_Enum.I2C_DEVICE_ID_PL_420) ||
-                            (i2cId == (uint)DeviceID_Enum.I2C_DEVICE_ID_420_HMAX))
+                            (i2cId == (uint)DeviceID_Enum.I2C_DEVICE_ID_420_HMAX) ||
+                            (i2cId == (uint)DeviceID_Enum.I2C_DEVICE_ID_8051))
                         {
                             retVal = NativeMethods.FPROCmd_WriteDeviceReg(Handle, i2cId, reg_addr, reg_val, reg_val2);
                         }
