@@ -361,7 +361,7 @@ namespace DrataNo
           double blackInstalledLow = LowGainTable[i].Gain;
           // The int cast truncates the scaled gain, so a case matches only on an exact integer
           // result.
-          switch ((int)(blackInstalledLow * GAIN_SCALE_FACTOR))
+          switch ((int)blackInstalledLow)
           {
             case 1000:
               blackLow = 12.5;
