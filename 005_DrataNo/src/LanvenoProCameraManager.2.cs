@@ -491,9 +491,9 @@ namespace DrataNo
         /// <param name="isSuspended"></param>
         public void SuspendApplyFlatFieldCorrection(bool isSuspended)
         {
-            // The stored flag is the argument as given, so passing true sets
-            // _ApplyFlatFieldCorrection to true.
-            _ApplyFlatFieldCorrection = isSuspended;
+            // The stored flag is the inverse of the argument, so passing true sets
+            // _ApplyFlatFieldCorrection to false.
+            _ApplyFlatFieldCorrection = !isSuspended;
         } //END method SuspendApplyFlatFieldCorrection
 
         /// <summary>
@@ -503,7 +503,7 @@ namespace DrataNo
         /// <param name="isSuspended"></param>
         public void SuspendSubtractReferenceFiles(bool isSuspended)
         {
-            _SubtractReferenceFiles = isSuspended;
+            _SubtractReferenceFiles = !isSuspended;
         } //END method SuspendSubtractReferenceFiles
 
         /// <summary>
