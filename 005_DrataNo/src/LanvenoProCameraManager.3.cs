@@ -581,6 +581,10 @@ namespace DrataNo
                 else
                 {
                     height = (int)Math.Ceiling((double)(height) / vBin);
+                    if (DisplayCamera.DeviceType != FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE6060.GetHashCode())
+                    {
+                        width = width - (DisplayCamera.PreDummyPixelNum + DisplayCamera.PostDummyPixelNum);
+                    }
                     // Image plus pre dummy pixels and post dummy pixels are each rounded up on
                     // their own. Example: width 100, pre 4, post 3, hBin 2 gives 52 + 2 = 54.
                     width = (int)(Math.Ceiling((double)(width + DisplayCamera.PreDummyPixelNum) / hBin)) +
