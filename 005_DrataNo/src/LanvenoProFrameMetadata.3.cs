@@ -209,9 +209,8 @@ namespace DrataNo
                 Array.Copy(UnusedBytesAfterFPGATemperature, 0, metaData, offset, 2);  // 2 unused
                 offset += 2;
                 // This flag byte starts at 0xFF and each true flag subtracts its bit, so here a
-                // cleared bit means true, the opposite of the status byte above. Both filter wheel
-                // flags subtract 2, so when both are true the total reaches 255 - 4 = 251 and bit
-                // 2 is cleared as well. That cannot be told apart from IsCorrectedFrame.
+                // cleared bit means true, the opposite of the status byte above. Filter wheel 1
+                // uses bit 1 and filter wheel 2 uses bit 0.
                 metaData[offset] = 0xFF;
                 metaData[offset] -= (Byte)(UseShiftedAveraging ? 128 : 0);            // 1 set for shifted averaging
                 metaData[offset] -= (Byte)(IsStackedFrame ? 64 : 0);               // 1 is this frame stacked
@@ -220,7 +219,7 @@ namespace DrataNo
                 metaData[offset] -= (Byte)(IsSoftwareBinning ? 8 : 0);             // 1 is this frame software binned
                 metaData[offset] -= (Byte)(IsCorrectedFrame ? 4 : 0);              // 1 is this frame corrected
                 metaData[offset] -= (Byte)(IsFilterWheel1Used ? 2 : 0);    // 1 is filter wheel 1 used
-                metaData[offset] -= (Byte)(IsFilterWheel2Used ? 2 : 0);    // 1 is filter wheel 2 used
+                metaData[offset] -= (Byte)(IsFilterWheel2Used ? 1 : 0);    // 1 is filter wheel 2 used
                 offset++;
 
                 StoreValue(TestLowGainAbsolute, metaData, ref offset, sizeof(Int16));  // 2 test low gain absolute value
@@ -358,7 +357,7 @@ namespace DrataNo
                 metaData[offset] -= (Byte)(IsSoftwareBinning ? 8 : 0);             // 1 is this frame software binned
                 metaData[offset] -= (Byte)(IsCorrectedFrame ? 4 : 0);              // 1 is this frame corrected
                 metaData[offset] -= (Byte)(IsFilterWheel1Used ? 2 : 0);                     // 1 is filter wheel 1 used
-                metaData[offset] -= (Byte)(IsFilterWheel2Used ? 2 : 0);                     // 1 is filter wheel 2 used
+                metaData[offset] -= (Byte)(IsFilterWheel2Used ? 1 : 0);                     // 1 is filter wheel 2 used
                 offset++;
 
                 StoreValue(TestLowGainAbsolute, metaData, ref offset, sizeof(Int16));  // 2 test low gain absolute value
@@ -551,7 +550,7 @@ namespace DrataNo
                 metaData[offset] -= (Byte)(IsSoftwareBinning ? 8 : 0);             // 1 is this frame software binned
                 metaData[offset] -= (Byte)(IsCorrectedFrame ? 4 : 0);              // 1 is this frame corrected
                 metaData[offset] -= (Byte)(IsFilterWheel1Used ? 2 : 0);    // 1 is filter wheel 1 used
-                metaData[offset] -= (Byte)(IsFilterWheel2Used ? 2 : 0);    // 1 is filter wheel 2 used
+                metaData[offset] -= (Byte)(IsFilterWheel2Used ? 1 : 0);    // 1 is filter wheel 2 used
                 offset++;
 
                 StoreValue(TestLowGainAbsolute, metaData, ref offset, sizeof(Int16));  // 2 test low gain absolute value
@@ -747,7 +746,7 @@ namespace DrataNo
                 metaData[offset] -= (Byte)(IsSoftwareBinning ? 8 : 0);             // 1 is this frame software binned
                 metaData[offset] -= (Byte)(IsCorrectedFrame ? 4 : 0);              // 1 is this frame corrected
                 metaData[offset] -= (Byte)(IsFilterWheel1Used ? 2 : 0);    // 1 is filter wheel 1 used
-                metaData[offset] -= (Byte)(IsFilterWheel2Used ? 2 : 0);    // 1 is filter wheel 2 used
+                metaData[offset] -= (Byte)(IsFilterWheel2Used ? 1 : 0);    // 1 is filter wheel 2 used
                 offset++;
 
                 StoreValue(TestLowGainAbsolute, metaData, ref offset, sizeof(Int16));  // 2 test low gain absolute value
