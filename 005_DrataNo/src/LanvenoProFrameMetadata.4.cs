@@ -595,7 +595,7 @@ namespace DrataNo
             IsSoftwareBinning = (metadata[currentIndex] & 0x08) == 0;
             IsCorrectedFrame = (metadata[currentIndex] & 0x04) == 0;
             IsFilterWheel1Used = (metadata[currentIndex] & 0x02) == 0;
-            IsFilterWheel2Used = (metadata[currentIndex] & 0x02) == 0;
+            IsFilterWheel2Used = (metadata[currentIndex] & 0x01) == 0;
 
             currentIndex++;
             Array.Copy(metadata, currentIndex, twoByte, 0, 2);
