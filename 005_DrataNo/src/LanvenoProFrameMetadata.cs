@@ -116,7 +116,7 @@ namespace DrataNo
         private const int TEST_IS_SOFTWARE_BINNING_MASK = 0x08;
         private const int TEST_IS_CORRECTED_FRAME_MASK = 0x04;
         private const int TEST_IS_FILTER_WHEEL_1_USED_MASK = 0x02;
-        private const int TEST_IS_FILTER_WHEEL_2_USED_MASK = 0x02;
+        private const int TEST_IS_FILTER_WHEEL_2_USED_MASK = 0x01;
         private const int TEST_LOW_GAIN_ABSOLUTE_SIZE = 2;
         private const int TEST_HIGH_GAIN_ABSOLUTE_SIZE = 2;
         private const int FIRMWARE_VERSION_SIZE = 4;
@@ -181,7 +181,7 @@ namespace DrataNo
         public const int MILLISECS_PER_HOUR = 3600000;
         public const int MILLISECS_PER_MIN = 60000;
         public const int MILLISECS_PER_SEC = 1000;
-        public const string METADATA_SIZE_IFD = "/ifd/{{ushort=1000}";
+        public const string METADATA_SIZE_IFD = "/ifd/{ushort=1000}";
         public const string METADATA_BYTES_IFD = "/ifd/{byte array}";
 
         /// <summary>
