@@ -220,11 +220,14 @@ namespace CalteBex.Jobs
             }
             catch (ThreadInterruptedException)
             {
-                // An interrupt is treated as normal exit only after a stop; otherwise it
-                // propagates and ends the thread.
-                if (!_shutdown)
+                // An interrupt is treated as normal exit only after a stop or once a restart has
+                // replaced this thread; otherwise it propagates and ends the thread.
+                lock (_syncObject)
                 {
-                    throw;
+                    if (!_shutdown && ReferenceEquals(_thread, Thread.CurrentThread))
+                    {
+                        throw;
+                    }
                 }
             }
             catch (Exception)
