@@ -122,7 +122,7 @@ namespace CalteBex.Jobs
                     // With waitBeforeAction, the first run comes one period after Start.
                     DateTime lastActionStartTime = DateTime.UtcNow;
 
-                    while (!_stopped)
+                    while (!_stopped && _thread == Thread.CurrentThread)
                     {
                         if (_waitBeforeAction)
                         {
@@ -153,7 +153,7 @@ namespace CalteBex.Jobs
             }
             catch (ThreadInterruptedException)
             {
-                if (!_stopped)
+                if (!_stopped && _thread == Thread.CurrentThread)
                 {
                     throw;
                 }
