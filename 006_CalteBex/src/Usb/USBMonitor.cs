@@ -98,7 +98,7 @@ namespace CalteBex.Usb
                             ClassGuid = (obj["ClassGuid"] == null ? null : obj["ClassGuid"].ToString());
                             Manufacturer = (obj["Manufacturer"] == null ? null : obj["Manufacturer"].ToString());
                             PNPClass = (obj["PNPClass"] == null ? null : obj["PNPClass"].ToString());
-                            HardwareID = (obj["HardwareID"] == null ? null : obj["HardwareID"].ToString());
+                            HardwareID = (obj["HardwareID"] == null ? null : string.Join(";", (string[])obj["HardwareID"]));
 
                             REV = getField(HardwareID, "&REV_", 4);
 
