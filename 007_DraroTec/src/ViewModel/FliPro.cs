@@ -1357,10 +1357,10 @@ namespace DraroTec.ViewModel
             get
             {
                 // The builder is handed to the native call as a writable character buffer. The
-                // length passed is the builder's maximum capacity, not its current length.
+                // length passed is the builder's capacity, not its current length.
                 StringBuilder version = new StringBuilder(MAX_STRING_LEN);
                 version.Append("0");
-                ThrowOnError(NativeMethods.FPROCam_GetAPIVersion(version, (uint)version.MaxCapacity));
+                ThrowOnError(NativeMethods.FPROCam_GetAPIVersion(version, (uint)version.Capacity));
                 return (version.ToString());
             }
         }
