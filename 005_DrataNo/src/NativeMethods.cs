@@ -950,7 +950,7 @@ namespace DrataNo
             MFENG_CFGIMAGEDAC image = new MFENG_CFGIMAGEDAC();
             dacImages = null;
 
-            if (uiNumDACs != 0)
+            if (uiNumDACs != 0 && CameraCapabilities.LowGain > 0)
             {
                 // Rows span CameraCapabilities.LowGain, so the capabilities must have been read
                 // first (CSFENGCam_GetConfig or GetCapabilities); otherwise the grid has whatever
