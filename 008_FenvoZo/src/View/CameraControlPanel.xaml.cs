@@ -418,10 +418,12 @@ namespace GalroLor.View
         private void TargetTemperature_KeyUp(object sender, KeyEventArgs e)
         {
             TextBox tb = (TextBox) sender;
+            double targetValue;
             if (!String.IsNullOrEmpty(tb.Text) &&
                 !tb.Text.EndsWith("-") &&
-                !tb.Text.EndsWith("."))
-                fliProCameraManager.ActiveCamera.TargetTemperature = Convert.ToDouble(tb.Text);
+                !tb.Text.EndsWith(".") &&
+                Double.TryParse(tb.Text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out targetValue))
+                fliProCameraManager.ActiveCamera.TargetTemperature = targetValue;
             //Move Cursor to End (Like Text Editor) for consistency
             tb.SelectionStart = tb.Text.Length;
         }
