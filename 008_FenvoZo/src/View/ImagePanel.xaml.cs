@@ -63,7 +63,7 @@ namespace FenvoZo.View
             this.DataContext = new { ipvm, panel = this };
             ipvm.ZoomAction += NotifyZoomAction;
             // isInitialized is static, so setting it here enables size handling in every
-            // ImagePanel, including ones whose ipvm is still null.
+            // ImagePanel; the size handlers skip ones whose ipvm is still null.
             isInitialized = true;
         }
         #endregion
@@ -110,7 +110,7 @@ namespace FenvoZo.View
         private void border_SizeChanged(object sender, SizeChangedEventArgs e)
         {
             // Size events can fire during InitializeComponent, before a view model exists.
-            if (isInitialized)
+            if (isInitialized && ipvm != null)
             {
                 ipvm.BorderSizeChanged(e);
             }
@@ -180,7 +180,7 @@ namespace FenvoZo.View
 
         private void ImageGrid_SizeChanged(object sender, SizeChangedEventArgs e)
         {
-            if (isInitialized)
+            if (isInitialized && ipvm != null)
             {
                 ipvm.ImageGrid_SizeChanged(this, border, image, ImageGridColumn.ActualWidth, ImageGridRow.ActualHeight);
             }
