@@ -420,7 +420,7 @@ namespace FenvoZo.ViewModel
                 Action = MouseActionEnum.MouseLeftButtonDown,
                 MouseArgs = e,
                 xOffset = start.X / border.ActualWidth,
-                yOffset = start.Y / border.ActualHeight,
+                yOffset = start.Y / border.ActualWidth,
             };
             OnMouseAction(mouseArgs);
         }
@@ -1093,9 +1093,10 @@ namespace FenvoZo.ViewModel
             {
                 currentRotate -= 90;
             }
-            // Keeps the angle in the range -270 to 270. GetCurrentImageWidth and
+            // Keeps the angle in the range 0 to 270. GetCurrentImageWidth and
             // GetCurrentImageHeight check only 90 and 270.
             currentRotate %= 360;
+            if (currentRotate < 0) currentRotate += 360;
             SetTransformations();
             if (currentTop == ImageTopOrientation.north)
             {
@@ -1401,15 +1402,15 @@ namespace FenvoZo.ViewModel
                     {
                         Title = IMAGE_TITLE_HIGH_GAIN + IMAGE_TITLE_FPN_CORRECTED;
                     }
-                    else if (metaData.CameraModel.Equals("DifferenceResults"))
+                    else if (metaData != null && metaData.CameraModel.Equals("DifferenceResults"))
                     {
                         Title = IMAGE_TITLE_HIGH_GAIN + IMAGE_TITLE_DIFFERENCE;
                     }
-                    else if (metaData.CameraModel.Equals("FlatFieldCorrectedResults"))
+                    else if (metaData != null && metaData.CameraModel.Equals("FlatFieldCorrectedResults"))
                     {
                         Title = IMAGE_TITLE_HIGH_GAIN + IMAGE_TITLE_FLAT_FIELD_CORRECTED;
                     }
-                    else if (metaData.CameraModel.Equals("MergedResults"))
+                    else if (metaData != null && metaData.CameraModel.Equals("MergedResults"))
                     {
                         Title = IMAGE_TITLE_HIGH_GAIN + IMAGE_TITLE_MANUALLY_MERGED;
                     }
@@ -1432,15 +1433,15 @@ namespace FenvoZo.ViewModel
                     {
                         Title = IMAGE_TITLE_LOW_GAIN + IMAGE_TITLE_FPN_CORRECTED;
                     }
-                    else if (metaData.CameraModel.Equals("DifferenceResults"))
+                    else if (metaData != null && metaData.CameraModel.Equals("DifferenceResults"))
                     {
                         Title = IMAGE_TITLE_LOW_GAIN + IMAGE_TITLE_DIFFERENCE;
                     }
-                    else if (metaData.CameraModel.Equals("FlatFieldCorrectedResults"))
+                    else if (metaData != null && metaData.CameraModel.Equals("FlatFieldCorrectedResults"))
                     {
                         Title = IMAGE_TITLE_LOW_GAIN + IMAGE_TITLE_FLAT_FIELD_CORRECTED;
                     }
-                    else if (metaData.CameraModel.Equals("MergedResults"))
+                    else if (metaData != null && metaData.CameraModel.Equals("MergedResults"))
                     {
                         Title = IMAGE_TITLE_LOW_GAIN + IMAGE_TITLE_MANUALLY_MERGED;
                     }
@@ -1471,15 +1472,15 @@ namespace FenvoZo.ViewModel
                     {
                         Title = IMAGE_TITLE_MERGED + " - " + IMAGE_TITLE_FPN_CORRECTED;
                     }
-                    else if (metaData.CameraModel.Equals("DifferenceResults"))
+                    else if (metaData != null && metaData.CameraModel.Equals("DifferenceResults"))
                     {
                         Title = IMAGE_TITLE_MERGED + " - " + IMAGE_TITLE_DIFFERENCE;
                     }
-                    else if (metaData.CameraModel.Equals("FlatFieldCorrectedResults"))
+                    else if (metaData != null && metaData.CameraModel.Equals("FlatFieldCorrectedResults"))
                     {
                         Title = IMAGE_TITLE_MERGED + " - " + IMAGE_TITLE_FLAT_FIELD_CORRECTED;
                     }
-                    else if (metaData.CameraModel.Equals("MergedResults"))
+                    else if (metaData != null && metaData.CameraModel.Equals("MergedResults"))
                     {
                         Title = IMAGE_TITLE_MERGED + " - " + IMAGE_TITLE_MANUALLY_MERGED;
                     }
@@ -2225,13 +2226,6 @@ namespace FenvoZo.ViewModel
             // user dragged.
             if (startP.X > currP.X)
             {
-                if(currentFrame != null && currentFrame.FrameMetaData != null)
-                {
-                    currP.X += currentFrame.FrameAreaWH.UL.X;
-                    startP.X += currentFrame.FrameAreaWH.UL.X;
-                    currP.Y += currentFrame.FrameAreaWH.UL.Y;
-                    startP.Y += currentFrame.FrameAreaWH.UL.Y;
-                }
                 mwvm.HistogramDefinedInImage(currP, startP, startP.X - currP.X, startP.Y - currP.Y, analyze, false);
                 if (mwvm.ImageAnalysisValue == ControlPanelViewModel.ImageAnalysisEnum.ColumnRowHistogramRegion)
                 {
