@@ -200,9 +200,10 @@ namespace SolbeRio.TestView
 			// The value is pushed only when the text looks complete. An empty box, a lone "-" or a
 			// text ending in "." is a partial entry that is still being typed, so the view model
 			// keeps its previous value until a digit follows.
-			if (!string.IsNullOrEmpty(textBox.Text) && !textBox.Text.EndsWith("-") && !textBox.Text.EndsWith("."))
+			double value;
+			if (!string.IsNullOrEmpty(textBox.Text) && !textBox.Text.EndsWith("-") && !textBox.Text.EndsWith(".") && double.TryParse(textBox.Text, out value))
 			{
-				this.trvm.AverageRowFilterValue = Convert.ToDouble(textBox.Text);
+				this.trvm.AverageRowFilterValue = value;
 			}
 
 			// The caret is put back at the end after every key, so typing continues to append.
