@@ -85,7 +85,7 @@ namespace SolbeRio.TestView
             {
                 textBox.Text = "0";
             }
-            long exposureTime = System.Convert.ToInt32(textBox.Text);
+            long exposureTime = System.Convert.ToInt64(textBox.Text);
             long Time = exposureTime;
             FliProCamera.ExposureUnits_Enum triggerUnit = fliProCameraManager.ActiveCamera.ExposureUnits;
             FliProCamera.ExposureUnits_Enum delayUnit = fliProCameraManager.ActiveCamera.ExposureDelayUnits;
@@ -106,7 +106,7 @@ namespace SolbeRio.TestView
             long exposureTime = fliProCameraManager.ActiveCamera.ExposureTime;
             if (!string.IsNullOrEmpty(ExposureTimeText.Text))
             {
-                exposureTime = System.Convert.ToInt32(ExposureTimeText.Text);
+                exposureTime = System.Convert.ToInt64(ExposureTimeText.Text);
             }
             bool temp = IsInExposureTimeTextChanged;
             IsInExposureTimeTextChanged = true;

@@ -84,7 +84,7 @@ namespace SolbeRio.TestView
             // The camera clamps the typed value to its exposure limit, and the box is rewritten
             // only when clamping changed the value, which avoids a needless TextChanged round
             // trip.
-            long exposure_time = System.Convert.ToInt32(tb.Text);
+            long exposure_time = System.Convert.ToInt64(tb.Text);
             long exposure_time_limited = exposure_time;
             exposure_time_limited = this.fliProCameraManager.ActiveCamera.GetExposureTimeLimit(exposure_time, this.fliProCameraManager.ActiveCamera.ExposureUnits, true);
             if (exposure_time_limited != exposure_time)
@@ -176,7 +176,7 @@ namespace SolbeRio.TestView
                 tb.Text = "0";
             }
 
-            long pause_time = System.Convert.ToInt32(tb.Text);
+            long pause_time = System.Convert.ToInt64(tb.Text);
             long pause_time_limited = pause_time;
             // Pause time is clamped with the camera's exposure limit and the pause units.
             pause_time_limited = this.fliProCameraManager.ActiveCamera.GetExposureTimeLimit(pause_time, trvm.PauseUnits, true);
@@ -191,7 +191,7 @@ namespace SolbeRio.TestView
             long pause_time = 0;
             if (!string.IsNullOrEmpty(PauseTimeText.Text))
             {
-                pause_time = System.Convert.ToInt32(PauseTimeText.Text);
+                pause_time = System.Convert.ToInt64(PauseTimeText.Text);
             }
 
             // Same guard as for exposure, so slrPauseFlash_ValueChanged ignores the slider move
@@ -214,7 +214,7 @@ namespace SolbeRio.TestView
             long exposure_time = 0;
             if (!string.IsNullOrEmpty(PreflashExposureTimeText.Text))
             {
-                exposure_time = System.Convert.ToInt32(PreflashExposureTimeText.Text);
+                exposure_time = System.Convert.ToInt64(PreflashExposureTimeText.Text);
             }
 
             trvm.IsInPreflashExposureTimeTextChanged = true;

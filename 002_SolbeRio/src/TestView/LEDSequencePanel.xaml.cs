@@ -78,9 +78,9 @@ namespace SolbeRio.TestView
             {
                 SenderTextBox.Text = "0";
             }
-            // The preview handler lets only digits in, but a digit string longer than Int32 allows
-            // still makes Convert.ToInt32 throw.
-            long SenderValue = Convert.ToInt32(SenderTextBox.Text);   //proposed value
+            // The preview handler lets only digits in, but a digit string longer than Int64 allows
+            // still makes Convert.ToInt64 throw.
+            long SenderValue = Convert.ToInt64(SenderTextBox.Text);   //proposed value
             //need to make sure the value that is entered does not exceed the ExposureDelayTime
             long ExposureTimeCorrected = SenderValue;
 
@@ -106,10 +106,10 @@ namespace SolbeRio.TestView
         private void ExposureDelayTimeTextChanged(object sender, TextChangedEventArgs e)
         {
             // An empty delay box counts as 0.
-            int SenderValue = 0;
+            long SenderValue = 0;
             if (!string.IsNullOrEmpty(ExposureDelayTimeText.Text))
             {
-                SenderValue = Convert.ToInt32(ExposureDelayTimeText.Text);
+                SenderValue = Convert.ToInt64(ExposureDelayTimeText.Text);
             }
             // Keeps slrExposureDelay_ValueChanged from treating the slider move below as an
             // operator drag.
@@ -126,7 +126,7 @@ namespace SolbeRio.TestView
             long SenderValue = fliProCameraManager.ActiveCamera.ExposureTime;
             if (!string.IsNullOrEmpty(ExposureTimeText.Text))
             {
-                SenderValue = Convert.ToInt32(ExposureTimeText.Text);
+                SenderValue = Convert.ToInt64(ExposureTimeText.Text);
             }
             //we want to see if I'm the one that set the value. Helps later on when the callback comes in as to whether or not to reload the textboxes
             bool WasInExposTimeText = IsInExposureTimeTextChanged;

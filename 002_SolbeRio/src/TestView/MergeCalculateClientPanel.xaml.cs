@@ -405,14 +405,14 @@ namespace SolbeRio.TestView
 
         private void ExposureDelayTimeTextChanged(object sender, TextChangedEventArgs e)
         {
-            int value = 0;
+            long value = 0;
 
             if (!String.IsNullOrEmpty(ExposureDelayTimeText.Text))
             {
                 // An empty box counts as zero. Text that is not a number, or a value too large for
-                // an int, makes Convert.ToInt32 throw; the preview handlers filter only typed
+                // a long, makes Convert.ToInt64 throw; the preview handlers filter only typed
                 // characters, not pasted text.
-                value = Convert.ToInt32(ExposureDelayTimeText.Text);
+                value = Convert.ToInt64(ExposureDelayTimeText.Text);
             }
 
             // The flag stays raised while the slider value is pushed, so
