@@ -66,10 +66,10 @@ namespace SolbeRio.TestViewModel
                 {
                     area.LR.X = Image.FrameMetaData.ImageStopColumn;
                     // When clamping the right edge leaves the left edge past it, the left edge is
-                    // reset to zero rather than to the start column.
+                    // reset to the start column.
                     if (area.UL.X > area.LR.X)
                     {
-                        area.UL.X = 0;
+                        area.UL.X = Image.FrameMetaData.ImageStartColumn;
                     }
                     RegionsChanged = true;
                 }
@@ -79,7 +79,7 @@ namespace SolbeRio.TestViewModel
                     area.LR.Y = Image.FrameMetaData.ImageStopRow;
                     if (area.UL.Y > area.LR.Y)
                     {
-                        area.UL.Y = 0;
+                        area.UL.Y = Image.FrameMetaData.ImageStartRow;
                     }
                     RegionsChanged = true;
                 }

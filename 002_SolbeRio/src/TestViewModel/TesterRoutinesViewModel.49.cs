@@ -53,10 +53,10 @@ namespace SolbeRio.TestViewModel
                 {
                     area.LR.X = Image.FrameMetaData.ImageStopColumn / Image.FrameMetaData.HorizontalBinning;
                     // If clamping the right edge leaves the left edge past it, the left edge
-                    // restarts at 0 so the region is not inverted.
+                    // restarts at the start column so the region is not inverted.
                     if (area.UL.X > area.LR.X)
                     {
-                        area.UL.X = 0;
+                        area.UL.X = Image.FrameMetaData.ImageStartColumn / Image.FrameMetaData.HorizontalBinning;
                     }
                     RegionsChanged = true;
                 }
@@ -65,7 +65,7 @@ namespace SolbeRio.TestViewModel
                     area.LR.Y = Image.FrameMetaData.ImageStopRow / Image.FrameMetaData.VerticalBinning;
                     if (area.UL.Y > area.LR.Y)
                     {
-                        area.UL.Y = 0;
+                        area.UL.Y = Image.FrameMetaData.ImageStartRow / Image.FrameMetaData.VerticalBinning;
                     }
                     RegionsChanged = true;
                 }
@@ -170,7 +170,7 @@ namespace SolbeRio.TestViewModel
                     area.LR.X = Image1.FrameMetaData.ImageStopColumn / Image1.FrameMetaData.HorizontalBinning;
                     if (area.UL.X > area.LR.X)
                     {
-                        area.UL.X = 0;
+                        area.UL.X = Image1.FrameMetaData.ImageStartColumn / Image1.FrameMetaData.HorizontalBinning;
                     }
                     RegionsChanged = true;
                 }
@@ -179,7 +179,7 @@ namespace SolbeRio.TestViewModel
                     area.LR.Y = (Image1.FrameMetaData.ImageStopRow + Image1.FrameMetaData.PostDummyRows) / Image1.FrameMetaData.VerticalBinning;
                     if (area.UL.Y > area.LR.Y)
                     {
-                        area.UL.Y = 0;
+                        area.UL.Y = Image1.FrameMetaData.ImageStartRow / Image1.FrameMetaData.VerticalBinning;
                     }
                     RegionsChanged = true;
                 }
@@ -206,7 +206,7 @@ namespace SolbeRio.TestViewModel
                     area.LR.X = Image2.FrameMetaData.ImageStopColumn / Image2.FrameMetaData.HorizontalBinning;
                     if (area.UL.X > area.LR.X)
                     {
-                        area.UL.X = 0;
+                        area.UL.X = Image2.FrameMetaData.ImageStartColumn / Image2.FrameMetaData.HorizontalBinning;
                     }
                     RegionsChanged = true;
                 }
@@ -215,7 +215,7 @@ namespace SolbeRio.TestViewModel
                     area.LR.Y = (Image2.FrameMetaData.ImageStopRow + Image2.FrameMetaData.PostDummyRows) / Image2.FrameMetaData.VerticalBinning;
                     if (area.UL.Y > area.LR.Y)
                     {
-                        area.UL.Y = 0;
+                        area.UL.Y = Image2.FrameMetaData.ImageStartRow / Image2.FrameMetaData.VerticalBinning;
                     }
                     RegionsChanged = true;
                 }
@@ -310,7 +310,7 @@ namespace SolbeRio.TestViewModel
                     area.LR.X = Image.FrameMetaData.ImageStopColumn / Image.FrameMetaData.HorizontalBinning;
                     if (area.UL.X > area.LR.X)
                     {
-                        area.UL.X = 0;
+                        area.UL.X = Image.FrameMetaData.ImageStartColumn / Image.FrameMetaData.HorizontalBinning;
                     }
                     RegionsChanged = true;
                 }
@@ -319,7 +319,7 @@ namespace SolbeRio.TestViewModel
                     area.LR.Y = Image.FrameMetaData.ImageStopRow / Image.FrameMetaData.VerticalBinning;
                     if (area.UL.Y > area.LR.Y)
                     {
-                        area.UL.Y = 0;
+                        area.UL.Y = Image.FrameMetaData.ImageStartRow / Image.FrameMetaData.VerticalBinning;
                     }
                     RegionsChanged = true;
                 }
