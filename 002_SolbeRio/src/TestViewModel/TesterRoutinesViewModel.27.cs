@@ -600,6 +600,8 @@ namespace SolbeRio.TestViewModel
                                 // The summary row is appended after the preallocated block, so it
                                 // follows the last exposure row.
                                 Bookm = csv.AddRow();
+                                double logIntercept = 0;
+                                lmsfit(logSig[QuadNum], logShot[QuadNum], fitMinFrom, fitMaxTo + 1, ref logSlope[QuadNum], ref logIntercept);
                                 csv.PutData(Bookm, COLUMN_INDEX_LOG10_SIG, "Slope(log(shot)/log(sig))");
                                 csv.PutData(Bookm, COLUMN_INDEX_LOG10_SHOT, logSlope[QuadNum].ToString());
                                 csv.PutData(Bookm, COLUMN_INDEX_SIG_CALC, "Sum err^2");

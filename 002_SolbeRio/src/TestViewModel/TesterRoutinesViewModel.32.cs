@@ -316,7 +316,8 @@ namespace SolbeRio.TestViewModel
                         {
                             baseRow = csvClass.AddRow();
                             csvClass.PutData(baseRow, COLUMN_INDEX_LOG10_SIG, "Slope(log(shot)/log(sig))");
-                            // meanAvg is never filled in this method, so this always writes 0.
+                            // meanAvg takes the slope of log(shot) against log(sig) over the fit range.
+                            lmsfit(LogOfMeanMinusBias[iquad], LogOfShot[iquad], rangeStart, rangeEnd + 1, ref meanAvg[iquad], ref x);
                             csvClass.PutData(baseRow, COLUMN_INDEX_LOG10_SHOT, meanAvg[iquad].ToString());
                             csvClass.PutData(baseRow, COLUMN_INDEX_SIG_CALC, "Sum err^2");
                             csvClass.PutData(baseRow, COLUMN_INDEX_PERCENT_ERROR, PRNUSigDiffAvg[iquad].ToString());
