@@ -422,11 +422,10 @@ namespace SolbeRio.TestViewModel
 
 								double readnoise1 = lowSig[quad][i] / (lowSDev[quad][i] * lowSDev[quad][i] - 2 * readNoiseVar);
 
-								csv.PutData(RAW_ADU_OFFSET_ROW, RAW_ADU_OFFSET, lowSig[quad][i].ToString("0.0"));
-								csv.PutData(RAW_ADU_OFFSET_ROW, SIGNAL_ADU_OFFSET, (readnoise1 * readnoiseArr[quad]).ToString("0.00"));
-
 								if (usingFileRegions)
 								{
+									csv.PutData(RAW_ADU_OFFSET_ROW, RAW_ADU_OFFSET, lowSig[quad][i].ToString("0.0"));
+									csv.PutData(RAW_ADU_OFFSET_ROW, SIGNAL_ADU_OFFSET, (readnoise1 * readnoiseArr[quad]).ToString("0.00"));
 									csv.PutData(RAW_ADU_OFFSET_ROW, STD_DEV_OFFSET, readnoise1.ToString("0.00"));
 									// The first exposure gets FPN 0 instead of the computed value.
 									if (i == 0)
@@ -440,6 +439,8 @@ namespace SolbeRio.TestViewModel
 								}
 								else
 								{
+									csv.PutData(RAW_ADU_OFFSET_ROW, COLUMN_INDEX_RAW_ADU, lowMean[quad][i].ToString());
+									csv.PutData(RAW_ADU_OFFSET_ROW, COLUMN_INDEX_SIGNAL_ADU, lowSig[quad][i].ToString());
 									csv.PutData(RAW_ADU_OFFSET_ROW, COLUMN_INDEX_STD_DEV, lowSDev[quad][i].ToString());
 									csv.PutData(RAW_ADU_OFFSET_ROW, COLUMN_INDEX_SHOT, shotsdev.ToString());
 									csv.PutData(RAW_ADU_OFFSET_ROW, COLUMN_INDEX_LOG10_SIG, Log10ShotArr[quad][i].ToString());
