@@ -291,16 +291,15 @@ namespace FenvoZo.View {
         private void slrExposureDelay_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e) {
             if (!IsInExposureTimeTextChanged && MouseIsDown) {
                 if (e.NewValue < 11) {
-                    // These limits are checked against ExposureUnits, not the delay units.
-                    fliProCameraManager.ActiveCamera.ExposureDelayTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(Convert.ToInt32(e.NewValue), fliProCameraManager.ActiveCamera.ExposureUnits, true);
+                    fliProCameraManager.ActiveCamera.ExposureDelayTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(Convert.ToInt32(e.NewValue), fliProCameraManager.ActiveCamera.ExposureDelayUnits, true);
                 } else if (e.NewValue < 29) {
-                    fliProCameraManager.ActiveCamera.ExposureDelayTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(10 + Convert.ToInt32((e.NewValue - 10) * 5), fliProCameraManager.ActiveCamera.ExposureUnits, true);
+                    fliProCameraManager.ActiveCamera.ExposureDelayTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(10 + Convert.ToInt32((e.NewValue - 10) * 5), fliProCameraManager.ActiveCamera.ExposureDelayUnits, true);
                 } else if (e.NewValue < 119) {
-                    fliProCameraManager.ActiveCamera.ExposureDelayTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(100 + Convert.ToInt32((e.NewValue - 29) * 10), fliProCameraManager.ActiveCamera.ExposureUnits, true);
+                    fliProCameraManager.ActiveCamera.ExposureDelayTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(100 + Convert.ToInt32((e.NewValue - 29) * 10), fliProCameraManager.ActiveCamera.ExposureDelayUnits, true);
                 } else if (e.NewValue < 209) {
-                    fliProCameraManager.ActiveCamera.ExposureDelayTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(1000 + Convert.ToInt32((e.NewValue - 119) * 100), fliProCameraManager.ActiveCamera.ExposureUnits, true);
+                    fliProCameraManager.ActiveCamera.ExposureDelayTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(1000 + Convert.ToInt32((e.NewValue - 119) * 100), fliProCameraManager.ActiveCamera.ExposureDelayUnits, true);
                 } else {
-                    fliProCameraManager.ActiveCamera.ExposureDelayTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(10000 + Convert.ToInt32((e.NewValue - 209) * 1000), fliProCameraManager.ActiveCamera.ExposureUnits, true);
+                    fliProCameraManager.ActiveCamera.ExposureDelayTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(10000 + Convert.ToInt32((e.NewValue - 209) * 1000), fliProCameraManager.ActiveCamera.ExposureDelayUnits, true);
                 }
 
                 Units_SelectionChanged(null, null);
@@ -310,16 +309,15 @@ namespace FenvoZo.View {
         private void slrExposureFrameInterval_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e) {
             if (!IsInExposureTimeTextChanged && MouseIsDown) {
                 if (e.NewValue < 11) {
-                    // These limits are checked against ExposureUnits, not the interval units.
-                    fliProCameraManager.ActiveCamera.ExposureFrameIntervalTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(Convert.ToInt32(e.NewValue), fliProCameraManager.ActiveCamera.ExposureUnits, true);
+                    fliProCameraManager.ActiveCamera.ExposureFrameIntervalTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(Convert.ToInt32(e.NewValue), fliProCameraManager.ActiveCamera.ExposureFrameIntervalUnits, true);
                 } else if (e.NewValue < 29) {
-                    fliProCameraManager.ActiveCamera.ExposureFrameIntervalTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(10 + Convert.ToInt32((e.NewValue - 10) * 5), fliProCameraManager.ActiveCamera.ExposureUnits, true);
+                    fliProCameraManager.ActiveCamera.ExposureFrameIntervalTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(10 + Convert.ToInt32((e.NewValue - 10) * 5), fliProCameraManager.ActiveCamera.ExposureFrameIntervalUnits, true);
                 } else if (e.NewValue < 119) {
-                    fliProCameraManager.ActiveCamera.ExposureFrameIntervalTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(100 + Convert.ToInt32((e.NewValue - 29) * 10), fliProCameraManager.ActiveCamera.ExposureUnits, true);
+                    fliProCameraManager.ActiveCamera.ExposureFrameIntervalTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(100 + Convert.ToInt32((e.NewValue - 29) * 10), fliProCameraManager.ActiveCamera.ExposureFrameIntervalUnits, true);
                 } else if (e.NewValue < 209) {
-                    fliProCameraManager.ActiveCamera.ExposureFrameIntervalTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(1000 + Convert.ToInt32((e.NewValue - 119) * 100), fliProCameraManager.ActiveCamera.ExposureUnits, true);
+                    fliProCameraManager.ActiveCamera.ExposureFrameIntervalTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(1000 + Convert.ToInt32((e.NewValue - 119) * 100), fliProCameraManager.ActiveCamera.ExposureFrameIntervalUnits, true);
                 } else {
-                    fliProCameraManager.ActiveCamera.ExposureFrameIntervalTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(10000 + Convert.ToInt32((e.NewValue - 209) * 1000), fliProCameraManager.ActiveCamera.ExposureUnits, true);
+                    fliProCameraManager.ActiveCamera.ExposureFrameIntervalTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(10000 + Convert.ToInt32((e.NewValue - 209) * 1000), fliProCameraManager.ActiveCamera.ExposureFrameIntervalUnits, true);
                 }
 
                 Units_SelectionChanged(null, null);
