@@ -89,11 +89,10 @@ namespace FenvoZo.View {
                     str += t.Text.Substring(t.SelectionStart + t.SelectionLength);
                 }
 
-                int val = Convert.ToInt32(str);
+                int val;
+                if (!int.TryParse(str, out val)) val = int.MaxValue;
                 // Caps typed values at 100000; the box text is overwritten and the keystroke
-                // swallowed. Because the regex allows only digits and the cap is applied per
-                // keystroke, the box stays within int range during typing, though a very long
-                // paste could still exceed it.
+                // swallowed. Digits past int range count as int.MaxValue, so they are capped too.
                 if (val > 100000) {
                     t.Text = "100000";
                     str = "100000";
