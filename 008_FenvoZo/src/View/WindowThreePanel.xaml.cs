@@ -70,12 +70,12 @@ namespace FenvoZo.View
                 if (frame.GetTransformedPixelArray(this.topVM.ImageType) != null)
                 {
                     this.SwitchTopAndMainImageButton_Click(null, null);
-                    newImageType = this.topVM.ImageType;
+                    newImageType = this.mainVM.ImageType;
                 }
                 else if (frame.GetTransformedPixelArray(this.bottomVM.ImageType) != null)
                 {
                     this.SwitchBottomAndMainImageButton_Click(null, null);
-                    newImageType = this.bottomVM.ImageType;
+                    newImageType = this.mainVM.ImageType;
                 }
             }
             return newImageType;
@@ -91,12 +91,12 @@ namespace FenvoZo.View
             if ( this.topVM.ImageType == DrataNo.FliFrame.FliImageType.LOW_GAIN || this.topVM.ImageType == DrataNo.FliFrame.FliImageType.LOW_GAIN_WITH_CALIBRATION)
             {
                 this.SwitchTopAndMainImageButton_Click(null, null);
-                newImageType = this.topVM.ImageType;
+                newImageType = this.mainVM.ImageType;
             }
             else if (this.bottomVM.ImageType == DrataNo.FliFrame.FliImageType.LOW_GAIN || this.bottomVM.ImageType == DrataNo.FliFrame.FliImageType.LOW_GAIN_WITH_CALIBRATION)
             {
                 this.SwitchBottomAndMainImageButton_Click(null, null);
-                newImageType = this.bottomVM.ImageType;
+                newImageType = this.mainVM.ImageType;
             }
             return newImageType;
         }
