@@ -448,7 +448,7 @@ namespace GalroLor.ViewModel
                 Action = MouseActionEnum.MouseLeftButtonDown,
                 MouseArgs = e,
                 xOffset = start.X / border.ActualWidth,
-                yOffset = start.Y / border.ActualHeight
+                yOffset = start.Y / border.ActualWidth
             };
 
             OnMouseAction(args);
