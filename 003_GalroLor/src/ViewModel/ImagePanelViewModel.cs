@@ -1287,9 +1287,9 @@ namespace GalroLor.ViewModel
             {
                 currentRotate -= 90;
             }
-            // The angle stays in -270..270, because a C# remainder keeps the sign of the left
-            // operand. Checks elsewhere test only 90 and 270.
+            // The angle is kept in 0..270, as checks elsewhere test only 90 and 270.
             currentRotate %= 360;
+            if (currentRotate < 0) currentRotate += 360;
 
             SetTransformations();
 
