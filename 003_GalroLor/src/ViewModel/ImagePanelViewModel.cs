@@ -2616,14 +2616,6 @@ namespace GalroLor.ViewModel
             // The corners are passed lowest first, whichever way the drag went.
             if (brImg.X > tlImg.X)
             {
-                if (currentFrame != null && currentFrame.FrameMetaData != null)
-                {
-                    tlImg.X += currentFrame.FrameAreaWH.UL.X;
-                    brImg.X += currentFrame.FrameAreaWH.UL.X;
-
-                    tlImg.Y += currentFrame.FrameAreaWH.UL.Y;
-                    brImg.Y += currentFrame.FrameAreaWH.UL.Y;
-                }
                 mwvm.HistogramDefinedInImage(tlImg, brImg, brImg.X - tlImg.X, brImg.Y - tlImg.Y, analyze);
                 if (mwvm.ImageAnalysisValue == ControlPanelViewModel.ImageAnalysisEnum.RegionHistogram)
                     mwvm.HistogramColumnRowRegionDefinedInImage(tlImg, brImg, brImg.X - tlImg.X, brImg.Y - tlImg.Y, analyze);
