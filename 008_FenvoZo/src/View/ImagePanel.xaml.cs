@@ -118,8 +118,10 @@ namespace FenvoZo.View
 
         private void GrabPanel_MouseWheel(object sender, MouseWheelEventArgs e)
         {
-            // Wheel input arrives only after layout, so this marks the panel ready; ipvm must
-            // already be set or this throws.
+            // Wheel input arrives only after layout, so this marks the panel ready once its
+            // view model is set.
+            if (ipvm == null)
+                return;
             isInitialized = true;
             ipvm.GrabPanel_MouseWheel(image, e);
         }
