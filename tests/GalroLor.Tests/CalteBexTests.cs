@@ -59,6 +59,28 @@ namespace GalroLor.Tests
         }
 
         [Fact]
+        public void PeriodicJobRestartedRightAfterStopEndsTheOldThreadQuietly()
+        {
+            Thread first = null;
+            bool release = false;
+            var entered = new ManualResetEventSlim();
+            var job = new PeriodicJob(() =>
+            {
+                if (first != null) return;
+                first = Thread.CurrentThread;
+                entered.Set();
+                while (!Volatile.Read(ref release)) { }   // busy, so the interrupt waits for the next sleep
+            }, TimeSpan.FromMilliseconds(10), false);
+            job.Start();
+            Assert.True(entered.Wait(Limit));
+            job.Stop();
+            job.Start();
+            Volatile.Write(ref release, true);
+            Assert.True(first.Join(Limit));   // an unhandled interrupt here ends the test process
+            job.Stop();
+        }
+
+        [Fact]
         public void ConsumerJobConsumesInOrderDrainsOnStopAndDropsPastMax()
         {
             var got = new ConcurrentQueue<int>();
@@ -76,6 +98,36 @@ namespace GalroLor.Tests
             Assert.True(SpinWait.SpinUntil(() => got.Count == 3, Limit));
             Thread.Sleep(50);
             Assert.Equal(new[] { 1, 2, 3 }, got.ToArray());
+        }
+
+        [Fact]
+        public void ConsumerJobRestartedRightAfterHardStopEndsTheOldThreadQuietly()
+        {
+            var got = new ConcurrentQueue<int>();
+            Thread first = null;
+            bool release = false;
+            var entered = new ManualResetEventSlim();
+            var job = new ConsumerJob<int>(i =>
+            {
+                if (first == null)
+                {
+                    first = Thread.CurrentThread;
+                    entered.Set();
+                    while (!Volatile.Read(ref release)) { }   // busy, so the interrupt waits for the next wait
+                }
+                got.Enqueue(i);
+            });
+            job.Start();
+            job.Enqueue(1);
+            Assert.True(entered.Wait(Limit));
+            job.HardStop();
+            job.Start();
+            Volatile.Write(ref release, true);
+            Assert.True(first.Join(Limit));   // an unhandled interrupt here ends the test process
+            job.Enqueue(2);
+            Assert.True(SpinWait.SpinUntil(() => got.Count == 2, Limit));
+            Assert.Equal(new[] { 1, 2 }, got.ToArray());
+            job.Stop();
         }
 
         [Fact]
