@@ -478,7 +478,6 @@ namespace DrataNo
                         else
                         {
                             filename = GetValidFilename(writeFileClass.Folder, writeFileClass.FileNameBase + "High_", FILE_EXTENSION_FIT);
-                            filenames.Add(filename);
                         }
                         FITSImageProcessing.SaveFitsFile(filename, writeFileClass.Frame, FliFrame.FliImageType.HighGainDummy);
                     }
@@ -497,7 +496,6 @@ namespace DrataNo
                         else
                         {
                             filename = GetValidFilename(writeFileClass.Folder, writeFileClass.FileNameBase + "Merge_", FILE_EXTENSION_FIT);
-                            filenames.Add(filename);
                         }
                         FITSImageProcessing.SaveFitsFile(filename, writeFileClass.Frame, FliFrame.FliImageType.MergedDummy);
                     }
@@ -539,7 +537,6 @@ namespace DrataNo
                         else
                         {
                             filename = GetValidFilename(writeFileClass.Folder, writeFileClass.FileNameBase + "High_", FILE_EXTENSION_JPEG);
-                            filenames.Add(filename);
                         }
                         // bmsrcH carries the high-gain bitmap from JPEG to PNG to TIFF, following
                         // the same pattern as bmsrcL.
@@ -558,7 +555,6 @@ namespace DrataNo
                         else
                         {
                             filename = GetValidFilename(writeFileClass.Folder, writeFileClass.FileNameBase + "Merge_", FILE_EXTENSION_JPEG);
-                            filenames.Add(filename);
                         }
                         bmsrcM = SaveImageFile8Bit(writeFileClass.Frame, filename, ImageFormat.Jpeg, bmsrcM, writeFileClass.Frame.GetTransformedPixelArray(FliFrame.FliImageType.Merged));
                     }
@@ -597,7 +593,6 @@ namespace DrataNo
                         else
                         {
                             filename = GetValidFilename(writeFileClass.Folder, writeFileClass.FileNameBase + "High_", FILE_EXTENSION_PNG);
-                            filenames.Add(filename);
                         }
                         bmsrcH = SaveImageFile8Bit(writeFileClass.Frame, filename, ImageFormat.Png, bmsrcH, writeFileClass.Frame.GetTransformedPixelArray(FliFrame.FliImageType.HighGain));
                     }
@@ -614,7 +609,6 @@ namespace DrataNo
                         else
                         {
                             filename = GetValidFilename(writeFileClass.Folder, writeFileClass.FileNameBase + "Merge_", FILE_EXTENSION_PNG);
-                            filenames.Add(filename);
                         }
                         bmsrcM = SaveImageFile8Bit(writeFileClass.Frame, filename, ImageFormat.Png, bmsrcM, writeFileClass.Frame.GetTransformedPixelArray(FliFrame.FliImageType.Merged));
                     }
@@ -653,7 +647,6 @@ namespace DrataNo
                         else
                         {
                             filename = GetValidFilename(writeFileClass.Folder, writeFileClass.FileNameBase + "High_", FILE_EXTENSION_BIN);
-                            filenames.Add(filename);
                         }
                         SaveBINFile(writeFileClass.Frame, filename, File_Type.High);
                     }
@@ -670,7 +663,6 @@ namespace DrataNo
                         else
                         {
                             filename = GetValidFilename(writeFileClass.Folder, writeFileClass.FileNameBase + "Merge_", FILE_EXTENSION_BIN);
-                            filenames.Add(filename);
                         }
                         SaveBINFile(writeFileClass.Frame, filename, File_Type.Merged);
                     }
@@ -693,7 +685,10 @@ namespace DrataNo
                     else
                     {
                         filename = GetValidFilename(writeFileClass.Folder, writeFileClass.FileNameBase + "RCDData_", FILE_EXTENSION_RCD);
-                        filenames.Add(filename);
+                        if (writeFileClass.IsSaveExposureToRCDFileChecked)
+                        {
+                            filenames.Add(filename);
+                        }
                     }
                     // A single RCD file per frame holds raw data, not one file per gain image.
                     SaveBINFile(writeFileClass.Frame, filename, File_Type.RawData);
@@ -730,7 +725,6 @@ namespace DrataNo
                                 try { File.Delete(filename); } catch { }
                             }
                         }
-                        else
                         {
                             filename = GetValidFilename(writeFileClass.Folder, writeFileClass.FileNameBase + "High_", FILE_EXTENSION_RAW);
                             filenames.Add(filename);
@@ -747,7 +741,6 @@ namespace DrataNo
                                 try { File.Delete(filename); } catch { }
                             }
                         }
-                        else
                         {
                             filename = GetValidFilename(writeFileClass.Folder, writeFileClass.FileNameBase + "Merge_", FILE_EXTENSION_RAW);
                             filenames.Add(filename);
@@ -786,7 +779,6 @@ namespace DrataNo
                                 try { File.Delete(filename); } catch { }
                             }
                         }
-                        else
                         {
                             filename = GetValidFilename(writeFileClass.Folder, writeFileClass.FileNameBase + "High_", FILE_EXTENSION_TIFF);
                             filenames.Add(filename);
@@ -803,7 +795,6 @@ namespace DrataNo
                                 try { File.Delete(filename); } catch { }
                             }
                         }
-                        else
                         {
                             filename = GetValidFilename(writeFileClass.Folder, writeFileClass.FileNameBase + "Merge_", FILE_EXTENSION_TIFF);
                             filenames.Add(filename);
