@@ -148,5 +148,28 @@ namespace GalroLor.Tests
             marshal.Invoke(null, args);
             Assert.Empty(((FliPro.CSFENG_CAMSTARTUP)args[1]).pOtherRegs);
         }
+
+        [Fact]
+        public void FactoryModeReadBeforeTheCapabilitiesConvertsWithoutADACGrid()
+        {
+            var marshal = typeof(FliPro).Assembly.GetType("DrataNo.NativeMethods").GetMethod("MarshalModeToManaged",
+                System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
+            IntPtr dac = System.Runtime.InteropServices.Marshal.AllocHGlobal(8);
+            try
+            {
+                System.Runtime.InteropServices.Marshal.StructureToPtr(new FliPro.MFENG_CFGIMAGEDAC { uiChannel = 0, uiValue = 300 }, dac, false);
+                var mode = new FliPro.MFENG_CFGMODES { iLowGainIndex = 2, uiNumDACImage1 = 1, dacImage1 = dac };
+                object[] args = { mode, new FliPro.CSFENG_CFGMODES() };
+                marshal.Invoke(null, args);
+                var converted = (FliPro.CSFENG_CFGMODES)args[1];
+                Assert.Equal(2, converted.iLowGainIndex);
+                Assert.Equal(1u, converted.uiNumDACImage1);
+                Assert.Null(converted.dacImage1);
+            }
+            finally
+            {
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(dac);
+            }
+        }
     }
 }
