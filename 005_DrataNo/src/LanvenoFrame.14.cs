@@ -21,11 +21,12 @@ namespace DrataNo
             // odd column count the fraction is dropped.
             int lowBytesSkip = (int)(cols * 1.5);
 
-            // Only the first target area in the list is used. Its width and height are scaled down
-            // by the binning so they match the unpacked column and row counts.
+            // Only the first target area in the list is used. Its left edge, width and height are
+            // scaled down by the binning so they match the unpacked column and row counts.
             FliRectangleWH cameraTargetImageWH = Camera.TargetImageAreaWHList[0];
             cameraTargetImageWH.W /= FrameMetaData.HorizontalBinning;
             cameraTargetImageWH.H /= FrameMetaData.VerticalBinning;
+            cameraTargetImageWH.UL.X /= FrameMetaData.HorizontalBinning;
             // iMax is one past the last target column, in binned columns. A pixel pair counts
             // toward the statistics when its start column is in [UL.X, iMax).
             int iMax = cameraTargetImageWH.UL.X + cameraTargetImageWH.W;
@@ -547,6 +548,7 @@ namespace DrataNo
             FliRectangleWH cameraTargetImageWH = Camera.TargetImageAreaWHList[0];
             cameraTargetImageWH.W /= FrameMetaData.HorizontalBinning;
             cameraTargetImageWH.H /= FrameMetaData.VerticalBinning;
+            cameraTargetImageWH.UL.X /= FrameMetaData.HorizontalBinning;
             int iMax = cameraTargetImageWH.UL.X + cameraTargetImageWH.W;
 
             try

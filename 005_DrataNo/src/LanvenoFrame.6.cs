@@ -258,6 +258,7 @@ namespace DrataNo
             FliRectangleWH tgtAreaWH = Camera.TargetImageAreaWHList[0];
             tgtAreaWH.W /= FrameMetaData.HorizontalBinning;
             tgtAreaWH.H /= FrameMetaData.VerticalBinning;
+            tgtAreaWH.UL.X /= FrameMetaData.HorizontalBinning;
             int tgtImageLimit = tgtAreaWH.UL.X + tgtAreaWH.W;
             try
             {
