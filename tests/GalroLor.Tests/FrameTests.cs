@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Concurrent;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using DrataNo;
 using Xunit;
 
@@ -41,6 +43,32 @@ namespace GalroLor.Tests
             Assert.Equal(0x4D657461, FliProFrameMetadata.GetMetadataMagicNumberFromArray(raw));
             Assert.Equal(384, FliProFrameMetadata.GetMetadataLengthFromArray(raw));
             Assert.Equal(0, FliProFrameMetadata.GetMetadataMagicNumberFromArray(new byte[6]));
+        }
+
+        [Fact]
+        public void LegacyLowGainUnpack_StopsCleanlyWhenTheNextRowPairIsCutShort()
+        {
+            // Frame and metadata are made without their constructors (which need the camera manager):
+            // two image rows and two post dummy rows of 4 columns on 2 channels, 2 post dummy pixels
+            // per row pair.
+            var frame = (FliFrame)RuntimeHelpers.GetUninitializedObject(typeof(FliFrame));
+            frame.FrameAreaWHTotal = new FliPro.FliRectangleWH(0, 0, 6, 4);
+            var metadata = (FliProFrameMetadata)RuntimeHelpers.GetUninitializedObject(typeof(FliProFrameMetadata));
+            metadata.ImageStopRow = 1;
+            metadata.ImageStopColumn = 3;
+            metadata.PostDummyRows = 2;
+            metadata.PostDummyPixelsPerRow = 2;
+            metadata.NumberOfDataChannels = 2;
+            // One row pair is 15 bytes; the second pair is cut off after 9 of them.
+            byte[] raw = { 0x00, 0x10, 0x02, 0x00, 0x30, 0x04, 0x00, 0x50, 0x06, 0x00, 0x70, 0x08, 0x00, 0x90, 0x0A,
+                0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF };
+            object[] args = { raw, 0, new ushort[24], new ushort[8], null, null, metadata, (uint)raw.Length };
+
+            typeof(FliFrame).GetMethod("GetUnscrambledImageDataLowGainOnly", BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(frame, args);
+
+            Assert.Equal(new ushort[] { 1, 5, 2, 6, 3, 7, 4, 8 }, (ushort[])args[3]);
+            Assert.Equal(new ushort[] { 9, 10 }, ((ushort[])args[2])[4..6]);
         }
     }
 }
