@@ -99,7 +99,7 @@ namespace DrataNo
                         if ((Camera.DeviceType != FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE2020.GetHashCode()) && (!(Camera.DeviceType == FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE400.GetHashCode())))
                         {
                             //Pre Dummy Pixels
-                            for (var k = 0; k < postDummyPixels; k += 2, ptrCurrentBytePairRead += 3)
+                            for (var k = 0; k < preDummyPixels; k += 2, ptrCurrentBytePairRead += 3)
                             {
                                 // Each three-byte group holds two 12-bit pixels, and the middle
                                 // byte is shared between them. For bytes 0xAB 0xCD 0xEF, the first
@@ -393,7 +393,7 @@ namespace DrataNo
                         if ((Camera.DeviceType != FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE2020.GetHashCode()) && (!(Camera.DeviceType == FliPro.FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE400.GetHashCode())))
                         {
                             //Process preDuumyPixels
-                            for (var k = 0; k < postDummyPixels; k += 2, ptrCurrentBytePairRead += 3)
+                            for (var k = 0; k < preDummyPixels; k += 2, ptrCurrentBytePairRead += 3)
                             {
                                 //inline conversion function 
                                 byte commonByte = *(ptrCurrentBytePairRead + 1);
@@ -524,8 +524,6 @@ namespace DrataNo
 
             // Determine post and pre dummy values
             var preDummyPixels = frameMetaData.PreDummyPixelsPerRow / frameMetaData.HorizontalBinning;
-            // Unlike the HDR decoder, this one decodes the pre-dummy loops with preDummyPixels and
-            // the post-dummy loops with postDummyPixels.
             var postDummyPixels = frameMetaData.PostDummyPixelsPerRow / frameMetaData.HorizontalBinning;
             // This variable and totalRows below are computed but not used by the loops in this
             // method.
