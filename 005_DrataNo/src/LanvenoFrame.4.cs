@@ -357,9 +357,11 @@ namespace DrataNo
                     }
                 }
             }
-            catch { }
-            TimeSpan interval = System.DateTime.Now - startTime;
-            Camera.LogEvent("Critical Loop time: " + interval.Seconds.ToString("00") + "." + interval.Milliseconds.ToString("000") + " (SFN=" + StaticFrameNumber + ")");
+            finally
+            {
+                TimeSpan interval = System.DateTime.Now - startTime;
+                Camera.LogEvent("Critical Loop time: " + interval.Seconds.ToString("00") + "." + interval.Milliseconds.ToString("000") + " (SFN=" + StaticFrameNumber + ")");
+            }
         }
         unsafe private void GetImageDataAllImages400DummyDataReuse(byte[] rawData, int currentIndex, FliProFrameMetadata frameMetaData, uint rawDataLength)
         {
@@ -587,9 +589,11 @@ namespace DrataNo
                     }
                 }
             }
-            catch { }
-            TimeSpan interval = System.DateTime.Now - startTime;
-            Camera.LogEvent("Critical Loop time: " + interval.Seconds.ToString("00") + "." + interval.Milliseconds.ToString("000") + " (SFN=" + StaticFrameNumber + ")");
+            finally
+            {
+                TimeSpan interval = System.DateTime.Now - startTime;
+                Camera.LogEvent("Critical Loop time: " + interval.Seconds.ToString("00") + "." + interval.Milliseconds.ToString("000") + " (SFN=" + StaticFrameNumber + ")");
+            }
         }
     }
 }
