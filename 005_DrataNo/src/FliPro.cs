@@ -2354,7 +2354,7 @@ namespace DrataNo
                 szVersion.Append("0");
                 // ThrowOnError does not throw, so after a failed call the getter still returns
                 // whatever the builder holds.
-                ThrowOnError(NativeMethods.FPROCam_GetAPIVersion(szVersion, (uint)szVersion.MaxCapacity), "LibVersion");
+                ThrowOnError(NativeMethods.FPROCam_GetAPIVersion(szVersion, (uint)szVersion.Capacity), "LibVersion");
                 return szVersion.ToString();
             }
         }
