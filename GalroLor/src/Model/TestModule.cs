@@ -270,7 +270,7 @@ namespace GalroLor.Model
 
             // One target area 200 wide and 2048 tall starting at column 1000 is added for the
             // generated camera.
-            FliRectangleWH rectForTestImage = new FliRectangleWH(1000, 0, 200, 2048);
+            FliRectangleWH rectForTestImage = new FliRectangleWH(1000, 0, 200, IMAGE_HEIGHT_IN_PIXELS);
             thisCamera.TargetImageAreaWHList.Add(rectForTestImage);
 
 

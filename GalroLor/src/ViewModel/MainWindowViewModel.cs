@@ -21,7 +21,7 @@ namespace GalroLor.ViewModel
         private ControlPanelViewModel cpvm;
         private Visibility _AnalysisDoubleVisibility = Visibility.Collapsed;
         private Visibility _AnalysisSingleVisibility = Visibility.Collapsed;
-        private int _HistogramAreaHeight = 180;
+        private int _HistogramAreaHeight = HISTOGRAM_AREA_HEIGHT;
         private System.Windows.Int32Rect _HistogramRegion;
         private string _HistogramText = string.Empty;
         private string _ImagePixelText = string.Empty;
