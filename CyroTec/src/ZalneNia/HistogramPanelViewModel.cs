@@ -1742,7 +1742,7 @@ namespace ZalneNia
 
                     for (pixelIndex = 0; pixelIndex < imgstat.HistogramData.Length; pixelIndex++)
                     {
-                        curValue = (double)imgstat.HistogramData[pixelIndex];
+                        curValue = imgstat.HistogramData[pixelIndex];
                         if ((firstPoint) && (curValue > 0))
                         {
                             curves.Add(new System.Windows.Point(pixelIndex, max));
@@ -1878,7 +1878,7 @@ namespace ZalneNia
                     // read at k.
                     for (pixelIndex = Region.X; pixelIndex < Region.X + Region.Width; pixelIndex++)
                     {
-                        curValue = (double)imgstat.HistogramData[pixelIndex - Region.X];
+                        curValue = imgstat.HistogramData[pixelIndex - Region.X];
                         if ((firstPoint) && (curValue > 0))
                         {
                             curves.Add(new System.Windows.Point(pixelIndex, max));
@@ -2006,7 +2006,7 @@ namespace ZalneNia
 
                     for (pixelIndex = Region.Y; pixelIndex < Region.Y + Region.Height; pixelIndex++)
                     {
-                        curValue = (double)imgstat.HistogramData[pixelIndex - Region.Y];
+                        curValue = imgstat.HistogramData[pixelIndex - Region.Y];
                         if ((firstPoint) && (curValue > 0))
                         {
                             curves.Add(new System.Windows.Point(pixelIndex, max));
@@ -2127,7 +2127,7 @@ namespace ZalneNia
 
                         for (pixelIndex = 0; pixelIndex < imgstat.HistogramData.Length; pixelIndex++)
                         {
-                            curValue = (double)imgstat.HistogramData[pixelIndex];
+                            curValue = imgstat.HistogramData[pixelIndex];
                             if ((firstPoint) && (curValue > 0))
                             {
                                 curves.Add(new System.Windows.Point(pixelIndex, max));

@@ -101,7 +101,7 @@ namespace DraroTec.ViewModel
 		public FliFrame GetCompletedFrame()
 		{
 			//Getting a new video frame
-			int framesize = (int)PixelsToBytes(ImageAreaWH.W, ImageAreaWH.H);
+			int framesize = PixelsToBytes(ImageAreaWH.W, ImageAreaWH.H);
 			// The buffer is sized from the current image area. For the full 4096 x 4096 area that
 			// is 50,331,894 bytes (see PixelsToBytes).
 			FliFrame Frame = new FliFrame((uint)framesize);
@@ -312,7 +312,7 @@ namespace DraroTec.ViewModel
 					SetExposure(ExposureTime, ExposureDelayTime, ExposureUnits, ExposureDelayUnits,false);
 
 					// Set the image size for the camera
-					ImageAreaWH = new FliPro.FliRectangleWH(0, (int)0, MaxImageWidth, (int)MaxImageWidth);
+					ImageAreaWH = new FliPro.FliRectangleWH(0, 0, MaxImageWidth, MaxImageWidth);
 				}
 			}
 		}
@@ -453,7 +453,7 @@ namespace DraroTec.ViewModel
 		    int numPixels = width * height;
 
 			// Round up as needed.
-			int length = MetaDataSize + (((numPixels * PixelDepth) + (int)7) / (int)8);
+			int length = MetaDataSize + (((numPixels * PixelDepth) + 7) / 8);
 
 			return length;
 		}
@@ -511,7 +511,7 @@ namespace DraroTec.ViewModel
                 }
 
 				// 0 always for X because we want to always get the whole width.
-				FliRectangleWH frameWH = new FliRectangleWH( 0, (int)value.UL.Y, MaxImageWidth, (int)value.H );
+				FliRectangleWH frameWH = new FliRectangleWH( 0, value.UL.Y, MaxImageWidth, value.H );
 				int results = NativeMethods.FPROFrame_SetImageArea(Handle, (uint)frameWH.UL.X, (uint)frameWH.UL.Y, (uint)frameWH.W, (uint)frameWH.H);
 			}
 		}

@@ -215,7 +215,7 @@ namespace GalroLor.Model
             {
                 // Within a row, pixels alternate between 10 and 4095, which gives the checkered
                 // look.
-                ushort valueToAssign = (ushort)(nextADUValue == MIN_12_BIT_VALUE ? MAX_12_BIT_VALUE : MIN_12_BIT_VALUE);
+                ushort valueToAssign = nextADUValue == MIN_12_BIT_VALUE ? MAX_12_BIT_VALUE : MIN_12_BIT_VALUE;
                 /* Place the MSB of the larger of the two pixels into the byte array. */
                 AcquireThreadFliFrame.RawData[(pixelPosition) + (yyy)] = (byte)(valueToAssign >> 4);
                 /* Place the MSB of the smaller of the two pixels into the byte array. */

@@ -854,8 +854,8 @@ namespace GalroLor.ViewModel
                 deltaY = (border.ActualHeight - image.ActualHeight * m.M11) / 2;
             }
 
-            double ImageWidthTemp = currentFrame != null ? (int)this.ImageWidth : image.ActualWidth;
-            double ImageHeightTemp = currentFrame != null ? (int)this.ImageHeight : image.ActualHeight;
+            double ImageWidthTemp = currentFrame != null ? this.ImageWidth : image.ActualWidth;
+            double ImageHeightTemp = currentFrame != null ? this.ImageHeight : image.ActualHeight;
             double originX = currentFrame != null ? currentFrame.FrameAreaWH.UL.X : 0;
             double originY = currentFrame != null ? currentFrame.FrameAreaWH.UL.Y : 0;
             // The frame origin is not added here, because UL is taken as relative to the displayed
@@ -896,7 +896,7 @@ namespace GalroLor.ViewModel
 
                 case ControlPanelViewModel.ImageAnalysisEnum.ColumnAndRowProfile:
                 case ControlPanelViewModel.ImageAnalysisEnum.ColumnAndRowHistogram:
-                    SetColumnRowHistogramPoint((System.Windows.Controls.Image)image, pt);
+                    SetColumnRowHistogramPoint(image, pt);
                     SetHistogramColumnRow(pImg);
                     break;
 
@@ -907,7 +907,7 @@ namespace GalroLor.ViewModel
 
                 case ControlPanelViewModel.ImageAnalysisEnum.SingleLineProfile:
                 case ControlPanelViewModel.ImageAnalysisEnum.SingleLineHistogram:
-                    SetSingleHistogramPoint((System.Windows.Controls.Image)image, pt, false);
+                    SetSingleHistogramPoint(image, pt, false);
                     SetHistogramSingle(pImg);
                     break;
             }
@@ -2560,8 +2560,8 @@ namespace GalroLor.ViewModel
             pImg.X = Math.Min(image.ActualWidth * m.M11, pImg.X);
             pImg.Y = Math.Min(image.ActualHeight * m.M11, pImg.Y);
 
-            double ImageWidthTemp = currentFrame != null ? (int)this.ImageWidth : image.ActualWidth;
-            double ImageHeightTemp = currentFrame != null ? (int)this.ImageHeight : image.ActualHeight;
+            double ImageWidthTemp = currentFrame != null ? this.ImageWidth : image.ActualWidth;
+            double ImageHeightTemp = currentFrame != null ? this.ImageHeight : image.ActualHeight;
             double originX = currentFrame != null ? currentFrame.FrameAreaWH.UL.X : 0;
             double originY = currentFrame != null ? currentFrame.FrameAreaWH.UL.Y : 0;
             foreach (var rec in histoRectangleList)
@@ -2663,8 +2663,8 @@ namespace GalroLor.ViewModel
             p1.X = Math.Min(border.ActualWidth - deltaX, p1.X);
             p1.Y = Math.Min(border.ActualHeight - deltaY, p1.Y);
 
-            double ImageWidthTemp = currentFrame != null ? (int)this.ImageWidth : image.ActualWidth;
-            double ImageHeightTemp = currentFrame != null ? (int)this.ImageHeight : image.ActualHeight;
+            double ImageWidthTemp = currentFrame != null ? this.ImageWidth : image.ActualWidth;
+            double ImageHeightTemp = currentFrame != null ? this.ImageHeight : image.ActualHeight;
             double originX = currentFrame != null ? currentFrame.FrameAreaWH.UL.X : 0;
             double originY = currentFrame != null ? currentFrame.FrameAreaWH.UL.Y : 0;
             double xScale = image.ActualWidth / ImageWidthTemp;
@@ -2709,8 +2709,8 @@ namespace GalroLor.ViewModel
             Point tlImg = new Point();
             Point brImg = new Point();
 
-            double ImageWidthTemp = currentFrame != null ? (int)this.ImageWidth : image.ActualWidth;
-            double ImageHeightTemp = currentFrame != null ? (int)this.ImageHeight : image.ActualHeight;
+            double ImageWidthTemp = currentFrame != null ? this.ImageWidth : image.ActualWidth;
+            double ImageHeightTemp = currentFrame != null ? this.ImageHeight : image.ActualHeight;
             double x1 = currentFrame != null ? currentFrame.FrameAreaWH.UL.X : 0;
             double y1 = currentFrame != null ? currentFrame.FrameAreaWH.UL.Y : 0;
             if (histoRectangleList.Count > 0 && histoRectangleList[0].Width > 1 && histoRectangleList[0].Height > 1)
