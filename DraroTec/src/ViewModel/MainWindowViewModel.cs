@@ -453,9 +453,7 @@ namespace DraroTec.ViewModel
 		    int numPixels = width * height;
 
 			// Round up as needed.
-			int length = MetaDataSize + (((numPixels * PixelDepth) + 7) / 8);
-
-			return length;
+			return MetaDataSize + (((numPixels * PixelDepth) + 7) / 8);
 		}
 
         /// <summary>

@@ -1250,8 +1250,7 @@ namespace FenvoZo.ViewModel
                 ImageWidth = 2048;
                 ImageHeight = 2048;
             }
-            Size s = new Size(ImageWidth, ImageHeight);
-            return s;
+            return new Size(ImageWidth, ImageHeight);
         }
 
         /// <summary>
