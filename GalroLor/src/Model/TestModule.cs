@@ -36,8 +36,8 @@ namespace GalroLor.Model
             FliProFrameMetadata m_frameMetaData = new FliProFrameMetadata();
             // Two 12-bit pixels pack into three bytes, so a row takes 1.5 bytes per pixel: 2048
             // pixels give 3072 bytes.
-            int tempWidth = Convert.ToInt32(AcquireThreadFliFrame.FrameAreaWH.W * 1.5);
-            int imageLengthInBytes = tempWidth * AcquireThreadFliFrame.FrameAreaWH.H;
+            int rowLengthInBytes = Convert.ToInt32(AcquireThreadFliFrame.FrameAreaWH.W * 1.5);
+            int imageLengthInBytes = rowLengthInBytes * AcquireThreadFliFrame.FrameAreaWH.H;
             // HDR frames carry a low-gain and a high-gain image, so twice the image length follows
             // the metadata: 2 × 3072 × 2048 plus the metadata length.
             AcquireThreadFliFrame.RawDataLength = (uint)(imageLengthInBytes + imageLengthInBytes + m_frameMetaData.MetadataLength);
@@ -65,33 +65,33 @@ namespace GalroLor.Model
 
             // Each pass writes one pair of pixels (three bytes) into the first image row and the
             // same position one row width further on.
-            for (int xxx = 0; xxx < imageLengthInBytes; xxx += 3)
+            for (int byteIndex = 0; byteIndex < imageLengthInBytes; byteIndex += 3)
             {
 
                 // The paired value mirrors the current one against 4095, so the two rows run in
                 // opposite directions; at 10 it uses 4094 instead of 4085.
                 ushort nextValue = (ushort)(CurrentAduValue == MIN_12_BIT_VALUE ? MAX_12_BIT_VALUE - 1 : MAX_12_BIT_VALUE - CurrentAduValue);
                 /* Place the MSB of the larger of the two pixels into the byte array. */
-                AcquireThreadFliFrame.RawData[(pixelPosition) + (xxx)] = (byte)(nextValue >> 4);
+                AcquireThreadFliFrame.RawData[(pixelPosition) + (byteIndex)] = (byte)(nextValue >> 4);
                 /* Place the MSB of the smaller of the two pixels into the byte array. */
-                AcquireThreadFliFrame.RawData[(pixelPosition) + tempWidth + (xxx)] = (byte)((CurrentAduValue >> 4));
+                AcquireThreadFliFrame.RawData[(pixelPosition) + rowLengthInBytes + (byteIndex)] = (byte)((CurrentAduValue >> 4));
 
                 /* Place the LSB of the larger of the two pixels and the MSB of the digit after into the byte array. */
-                AcquireThreadFliFrame.RawData[(pixelPosition) + (xxx) + 1] = (byte)(nextValue << 4 | (nextValue + 1) >> 8);
+                AcquireThreadFliFrame.RawData[(pixelPosition) + (byteIndex) + 1] = (byte)(nextValue << 4 | (nextValue + 1) >> 8);
                 /* Place the LSB of the smaller of the two pixels and the MSB of the digit after into the byte array. */
-                AcquireThreadFliFrame.RawData[(pixelPosition) + tempWidth + (xxx) + 1] =
+                AcquireThreadFliFrame.RawData[(pixelPosition) + rowLengthInBytes + (byteIndex) + 1] =
                                                                                         (byte)((CurrentAduValue << 4) | (CurrentAduValue + 1) >> 8);
 
                 /* Place the rest of the larger and smaller bytes into the raw data byte array. */
-                AcquireThreadFliFrame.RawData[(pixelPosition) + (xxx) + 2] = (byte)((nextValue + 1) & 0xff);
-                AcquireThreadFliFrame.RawData[(pixelPosition) + tempWidth + (xxx) + 2] = (byte)((CurrentAduValue + 1) & 0xff);
+                AcquireThreadFliFrame.RawData[(pixelPosition) + (byteIndex) + 2] = (byte)((nextValue + 1) & 0xff);
+                AcquireThreadFliFrame.RawData[(pixelPosition) + rowLengthInBytes + (byteIndex) + 2] = (byte)((CurrentAduValue + 1) & 0xff);
 
 
                 // At the end of each row the position skips one row width, because the row below
                 // was already filled as the partner row.
-                if (((xxx + 3) % tempWidth) == 0)
+                if (((byteIndex + 3) % rowLengthInBytes) == 0)
                 {
-                    pixelPosition += tempWidth;
+                    pixelPosition += rowLengthInBytes;
                 }
 
                 /* So ultimately we get all the way up to 4093. Then we start incrementing the smaller one until it's equal to 4095. */
@@ -185,8 +185,8 @@ namespace GalroLor.Model
 
             /* Set the raw data length to the image size plus the length of the metadata. */
             FliProFrameMetadata m_frameMetaData = new FliProFrameMetadata();
-            int tempWidth = Convert.ToInt32(AcquireThreadFliFrame.FrameAreaWH.W * 1.5);
-            int imageLengthInBytes = tempWidth * AcquireThreadFliFrame.FrameAreaWH.H;
+            int rowLengthInBytes = Convert.ToInt32(AcquireThreadFliFrame.FrameAreaWH.W * 1.5);
+            int imageLengthInBytes = rowLengthInBytes * AcquireThreadFliFrame.FrameAreaWH.H;
             AcquireThreadFliFrame.RawDataLength = (uint)(imageLengthInBytes + imageLengthInBytes + m_frameMetaData.MetadataLength);
 
             m_frameMetaData.PostDummyPixelsPerRow = 0;
@@ -211,30 +211,30 @@ namespace GalroLor.Model
             int pixelPosition = m_frameMetaData.MetadataLength;
 
             /* Generate the checkered pattern. */
-            for (int yyy = 0; yyy < imageLengthInBytes; yyy += 3)
+            for (int byteIndex = 0; byteIndex < imageLengthInBytes; byteIndex += 3)
             {
                 // Within a row, pixels alternate between 10 and 4095, which gives the checkered
                 // look.
                 ushort valueToAssign = nextADUValue == MIN_12_BIT_VALUE ? MAX_12_BIT_VALUE : MIN_12_BIT_VALUE;
                 /* Place the MSB of the larger of the two pixels into the byte array. */
-                AcquireThreadFliFrame.RawData[(pixelPosition) + (yyy)] = (byte)(valueToAssign >> 4);
+                AcquireThreadFliFrame.RawData[(pixelPosition) + (byteIndex)] = (byte)(valueToAssign >> 4);
                 /* Place the MSB of the smaller of the two pixels into the byte array. */
-                AcquireThreadFliFrame.RawData[(pixelPosition) + tempWidth + (yyy)] = (byte)((nextADUValue >> 4));
+                AcquireThreadFliFrame.RawData[(pixelPosition) + rowLengthInBytes + (byteIndex)] = (byte)((nextADUValue >> 4));
 
                 /* Place the LSB of the larger of the two pixels and the MSB of the digit after into the byte array. */
-                AcquireThreadFliFrame.RawData[(pixelPosition) + (yyy) + 1] = (byte)(valueToAssign << 4 | nextADUValue >> 8);
+                AcquireThreadFliFrame.RawData[(pixelPosition) + (byteIndex) + 1] = (byte)(valueToAssign << 4 | nextADUValue >> 8);
                 /* Place the LSB of the smaller of the two pixels and the MSB of the digit after into the byte array. */
-                AcquireThreadFliFrame.RawData[(pixelPosition) + tempWidth + (yyy) + 1] = (byte)((nextADUValue << 4) | valueToAssign >> 8);
+                AcquireThreadFliFrame.RawData[(pixelPosition) + rowLengthInBytes + (byteIndex) + 1] = (byte)((nextADUValue << 4) | valueToAssign >> 8);
 
                 /* Place the rest of the larger and smaller bytes into the raw data byte array. */
-                AcquireThreadFliFrame.RawData[(pixelPosition) + (yyy) + 2] = (byte)((nextADUValue) & 0xff);
-                AcquireThreadFliFrame.RawData[(pixelPosition) + tempWidth + (yyy) + 2] = (byte)((valueToAssign) & 0xff);
+                AcquireThreadFliFrame.RawData[(pixelPosition) + (byteIndex) + 2] = (byte)((nextADUValue) & 0xff);
+                AcquireThreadFliFrame.RawData[(pixelPosition) + rowLengthInBytes + (byteIndex) + 2] = (byte)((valueToAssign) & 0xff);
 
 
-                if (((yyy + 3) % tempWidth) == 0)
+                if (((byteIndex + 3) % rowLengthInBytes) == 0)
                 {
                     /* Move the pixel position to the next row. */
-                    pixelPosition += tempWidth;
+                    pixelPosition += rowLengthInBytes;
                     // The starting value flips each row pair, so adjacent row pairs are out of
                     // phase and form checks.
                     nextADUValue = nextADUValue == MIN_12_BIT_VALUE ? MAX_12_BIT_VALUE : MIN_12_BIT_VALUE;
