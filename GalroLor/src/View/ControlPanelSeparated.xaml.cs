@@ -117,23 +117,23 @@ namespace GalroLor.View
                         stackPanel.VerticalAlignment = VerticalAlignment.Stretch;
                         Grid.SetRow(stackPanel, 1);
 
-                        ObservableUserControl oUserControl7 = null;
+                        ObservableUserControl testerRoutinesPanel = null;
 
                         // Now examine the declared types
                         foreach (Type type in types)
                         {
                             if (type.Name.Equals("TesterRoutinesPanel"))
                             {
-                                oUserControl7 = Activator.CreateInstance(type) as ObservableUserControl;
+                                testerRoutinesPanel = Activator.CreateInstance(type) as ObservableUserControl;
                                 break;
                             }
                         }
 
-                        if (oUserControl7 != null)
+                        if (testerRoutinesPanel != null)
                         {
                             // A fixed name so that other code can find the panel by name.
-                            oUserControl7.SetValue(NameProperty, "TesterRoutinesPanelUserControl");
-                            stackPanel.Children.Add(oUserControl7);
+                            testerRoutinesPanel.SetValue(NameProperty, "TesterRoutinesPanelUserControl");
+                            stackPanel.Children.Add(testerRoutinesPanel);
                         }
                         else
                             return;
