@@ -22,7 +22,7 @@ namespace DrataNo
             {
                 if (forDisplay)
                 {
-                    // FRI-365: Display with the new camera changed to a new browser window. It should always default to showing the last image.
+                    // Display with the new camera changed to a new browser window. It should always default to showing the last image.
                     if (CurrentFrameIndex > 0 &&
                         CurrentFrameIndex <= FrameList.Count &&
                         FrameList[CurrentFrameIndex - 1].IsCapturedAndProcessed)
@@ -731,13 +731,13 @@ namespace DrataNo
                 GCSettings.LatencyMode = currentMode;
             }
 
-            //FRI-257: Bypass Camera based on a timer was not stopping after the first grab.
+            //Bypass Camera based on a timer was not stopping after the first grab.
             //This was ticketed to clean up scatter and dark plus grabs. This also affects Multiple Frame and Continous timer based bypass.
             // If we are in continuous grab mode then check the timer, otherwise Stop Grabbing the Frames Immediately!
             // UPDATE (06/08/2017)
             // We can't stop grabbing here because if we are at the end of a testroutine we could mess with our IsEveryXSecondsRunning timer.
             // Instead we will allow it to do one more capture then inform the timer it only needs to do one more check.
-            // This solves the issue FRI-257 because if we are past 30 seconds, the timer will only notice once we are done capturing.
+            // This solves the issue because if we are past 30 seconds, the timer will only notice once we are done capturing.
             if (fliProCameraManager.DisplayCamera.IsBypassCameraContinuous())
             {
                 // We only want to stop after a single grab if we are in multiple grab mode or single grab mode. Unless something special has been done by the test routines!
@@ -930,7 +930,7 @@ namespace DrataNo
 
                     myTimeSpan = DateTime.Now - processingStart2;
                     LogEvent("FramePool.TryDequeue: " + myTimeSpan.Seconds.ToString("0") + "." + myTimeSpan.Milliseconds.ToString("000"));
-                    //FRI-100 OverNights, waittimevalue*2 is too long for the wait period. 
+                    //OverNights, waittimevalue*2 is too long for the wait period. 
                     long waitTimeValue = GetExposureTimeInMS(ExposureTime, ExposureUnits) + GetExposureTimeInMS(ExposureDelayTime, ExposureDelayUnits);
                     TimeSpan waitTimeSpan = DateTime.Now - lastCaptureTime;
                     if (waitTimeSpan.TotalMilliseconds < waitTimeValue)

@@ -70,23 +70,23 @@ namespace DrataNo
 
         public List<WriteFileSettingsClass> WriteFileList;
 
-        // Ticket#2013082710000063 - Fix for crash when updating camera model number for the preview frame height
-        // for V2: Ticket#2013101510000016 Fix for crash when updating camera model number for the preview frame area
+        // Fix for crash when updating camera model number for the preview frame height
+        // for V2: Fix for crash when updating camera model number for the preview frame area
         protected virtual void SetBinning()
         {
         }
 
-        // Ticket#2013082710000063 - Fix for crash when updating camera model number for the preview frame height        
+        // Fix for crash when updating camera model number for the preview frame height        
         protected virtual void SetBlackLevel(uint value, bool isHigh)
         {
         }
 
-        // Ticket#2013082710000063 - Fix for crash when updating camera model number for the preview frame height
+        // Fix for crash when updating camera model number for the preview frame height
         protected virtual void SetBlackSun(uint value, bool isHigh)
         {
         }
 
-        // Ticket#2013093010000071 - Handle line offset values that occur outside of table bounds              
+        // Handle line offset values that occur outside of table bounds              
         public void UpdateMergeValues()
         {
             var mergeOffsetIndex = GetMergeLineOffsetIndex(HighGainIndex, LowGainIndex);
@@ -119,8 +119,7 @@ namespace DrataNo
             OnMergeValuesChangeAction(new EventArgs());
         }
 
-        // Ticket#2013082710000063 - Fix for crash when updating camera model number for the preview frame height
-        //   Also applies to Case#2013111110000029 
+        // Fix for crash when updating camera model number for the preview frame height
         protected virtual void SetQuadrantValues()
         {
         }
@@ -156,7 +155,7 @@ namespace DrataNo
             }
         }
 
-        // Case#2013102310000019 - Added functionality to cancel file write for frame period (FPS) of MobileCam (V13, V14, and V15) cameras.
+        // Added functionality to cancel file write for frame period (FPS) of MobileCam (V13, V14, and V15) cameras.
         public void CancelBackgroundFileWrite()
         {
             LogEvent(string.Format("CancelBackgroundFileWrite called."));
@@ -238,7 +237,7 @@ namespace DrataNo
             }
         }
 
-        // Case#2013080610000037 - Fix for File saving of only serialized part of acquisition interval.
+        // Fix for File saving of only serialized part of acquisition interval.
         private int GetRemainingFramesCount()
         {
             int totalRemainingFrames = WriteFileList.Count;

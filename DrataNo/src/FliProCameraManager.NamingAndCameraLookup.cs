@@ -209,9 +209,6 @@ namespace DrataNo
         /// <summary>
         /// Get Name Value by type.
         /// </summary>
-        /// <remarks>
-        /// ETC-541
-        /// </remarks>
         public String GetNameValue(NameEntryType nameEntry, FliFrame frame, String DiagSubName = "", FliFrame.FliImageType imageType = FliFrame.FliImageType.LowGainDummy)
         {
             // Any value that cannot be computed leaves this empty string. The catch below also
@@ -695,7 +692,7 @@ namespace DrataNo
         /// Free camera list lock.
         /// </summary>
         /// <remarks>
-        /// ETC-414 This function is to prevent reentrancy with FPROCam_GetCameraList API.
+        /// This function is to prevent reentrancy with FPROCam_GetCameraList API.
         /// </remarks>
         private void FreeCameraListLock()
         {
@@ -710,7 +707,7 @@ namespace DrataNo
         /// Get camera list lock.
         /// </summary>
         /// <remarks>
-        /// ETC-414 This function is to prevent reentrancy with FPROCam_GetCameraList API.
+        /// This function is to prevent reentrancy with FPROCam_GetCameraList API.
         /// </remarks>
         private void GetCameraListLock()
         {
@@ -749,7 +746,7 @@ namespace DrataNo
             int result;
             List<FPRODEVICEINFO> deviceList = new List<FPRODEVICEINFO>();
 
-            GetCameraListLock();    // ETC-414 Lock access to Device info
+            GetCameraListLock();    // Lock access to Device info
             try
             {
                 result = NativeMethods.FPROCam_GetCameraList(DevInfo, ref ncameras);
@@ -768,7 +765,7 @@ namespace DrataNo
                 deviceList.Add(DevInfo[index]);
             }
 
-            FreeCameraListLock();   // ETC-414 Free lock on Device info, a new Camera Advance could come in from a different thread. The lock would make it wait until we are done reading the result from Device Info.
+            FreeCameraListLock();   // Free lock on Device info, a new Camera Advance could come in from a different thread. The lock would make it wait until we are done reading the result from Device Info.
             return deviceList;
         }
 
