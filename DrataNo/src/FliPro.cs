@@ -2350,7 +2350,7 @@ namespace DrataNo
             get
             {
                 // A new builder and a new native call on every read; the version is not cached.
-                StringBuilder szVersion = new StringBuilder((int)FliPro.MAX_STRING_LEN);
+                StringBuilder szVersion = new StringBuilder(FliPro.MAX_STRING_LEN);
                 szVersion.Append("0");
                 // ThrowOnError does not throw, so after a failed call the getter still returns
                 // whatever the builder holds.

@@ -182,7 +182,7 @@ namespace DrataNo
             for (int lowGainIndex = 0; lowGainIndex < DNETableLG.Count; lowGainIndex++)
             {
                 // Update the e/count values
-                int lgIndex = GetFactoryElectronsPerCountLowIndex((int)DNETableLG[lowGainIndex].Index);
+                int lgIndex = GetFactoryElectronsPerCountLowIndex(DNETableLG[lowGainIndex].Index);
                 if (lgIndex >= 0)
                     DNETableLG[lowGainIndex].Gain = FactoryElectronsPerCountLowGainList[lgIndex].ElectronsPerCount;
 
@@ -192,7 +192,7 @@ namespace DrataNo
                     // each high-gain entry is updated once rather than 64 times.
                     if (lowGainIndex == 0)
                     {
-                        int hgIndex = GetFactoryElectronsPerCountHighIndex((int)DNETableHG[highGainIndex].Index);
+                        int hgIndex = GetFactoryElectronsPerCountHighIndex(DNETableHG[highGainIndex].Index);
                         if (hgIndex >= 0)
                             DNETableHG[highGainIndex].Gain = FactoryElectronsPerCountHighGainList[hgIndex].ElectronsPerCount;
                     }
@@ -202,7 +202,7 @@ namespace DrataNo
                     // Besides returning the index, a successful lookup overwrites the camera's
                     // active gain, black level, temperature and line-offset properties. After the
                     // loop they hold the values from the last matching pair.
-                    int foundMergeOffsetListIndex = GetMergeLineOffsetIndex((int)DNETableHG[highGainIndex].Index, (int)DNETableLG[lowGainIndex].Index); // Get the DNET index
+                    int foundMergeOffsetListIndex = GetMergeLineOffsetIndex(DNETableHG[highGainIndex].Index, DNETableLG[lowGainIndex].Index); // Get the DNET index
                     if (foundMergeOffsetListIndex < 0)
                     {
                         // With no stored merge entry, the default line offsets scale with the

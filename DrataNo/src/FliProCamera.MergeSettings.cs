@@ -747,13 +747,13 @@ namespace DrataNo
                 Array.Reverse(tmp2Bytes);
             // Here the length is read as unsigned 16 bits, while the header check in the read
             // methods reads it as signed.
-            NVLength = (UInt16)BitConverter.ToUInt16(tmp2Bytes, 0);
+            NVLength = BitConverter.ToUInt16(tmp2Bytes, 0);
             ndx += 2;
 
             Array.Copy(data, ndx, tmp2Bytes, 0, 2);
             if (BitConverter.IsLittleEndian)
                 Array.Reverse(tmp2Bytes);
-            NVVersion = (UInt16)BitConverter.ToUInt16(tmp2Bytes, 0);
+            NVVersion = BitConverter.ToUInt16(tmp2Bytes, 0);
             ndx += 2;
 
             // Versions 1 to 3 are parsed with their own layouts and then written back at once as

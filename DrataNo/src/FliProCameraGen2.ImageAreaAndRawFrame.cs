@@ -295,10 +295,10 @@ namespace DrataNo{
                                     // Example: H 1000, 8 pre, 8 post, VBin 2 gives 508.
                                     int nPreFrameDummyRows = RequestedImageAreaWH.H;
                                     if(PreFrameDummyRowsEnabled){
-                                        nPreFrameDummyRows += (int)PreFrameDummyRowCount;
+                                        nPreFrameDummyRows += PreFrameDummyRowCount;
                                     }
                                     if(PostFrameDummyRowsEnabled){
-                                        nPreFrameDummyRows += (int)PostFrameDummyRowCount;
+                                        nPreFrameDummyRows += PostFrameDummyRowCount;
                                     }
                                     nPreFrameDummyRows /= (int)VBin;
                                     int framePixelCount = 0;

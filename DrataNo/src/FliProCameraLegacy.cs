@@ -805,7 +805,7 @@ namespace DrataNo
                 IsAborted = true;
                 return;
             }
-            ThrowOnError(NativeMethods.FLISetCameraMode(Handle, (int)value), "SetMode");
+            ThrowOnError(NativeMethods.FLISetCameraMode(Handle, value), "SetMode");
         }
 
         protected override void SetHeaterEnable(bool value)
@@ -1217,9 +1217,9 @@ namespace DrataNo
         {
             // The overscan strip starts 120 columns past the image edge and ends 120 columns short
             // of the 500-column overscan, giving 260 columns.
-            return new FliRectangle((Int32)ImageArea.LR.X + PTCOVSBORDER,
+            return new FliRectangle(ImageArea.LR.X + PTCOVSBORDER,
                                 rec.UL.Y + PTCNRMBORDER,
-                                (Int32)ImageArea.LR.X + PTCOVS - PTCOVSBORDER,
+                                ImageArea.LR.X + PTCOVS - PTCOVSBORDER,
                                 rec.LR.Y - 2 - PTCNRMBORDER);
         }
 
@@ -1340,11 +1340,11 @@ namespace DrataNo
 
             // if hardware channel averaging enabled
             if (ApplyChannelAveragingVisible && ApplyChannelAveraging &&
-                ((ImageAreaWH.UL.X != 0) || (ImageAreaWH.W < (int)arrayAreaWH.W))
+                ((ImageAreaWH.UL.X != 0) || (ImageAreaWH.W < arrayAreaWH.W))
                 )
             {
                 TargetImageAreaWHList.Add(visibleWH);
-                visibleWH = new FliRectangleWH(0, visibleWH.UL.Y, Math.Max((ImageAreaWH.UL.X + ImageAreaWH.W), (int)arrayAreaWH.W), ImageAreaWH.H);
+                visibleWH = new FliRectangleWH(0, visibleWH.UL.Y, Math.Max((ImageAreaWH.UL.X + ImageAreaWH.W), arrayAreaWH.W), ImageAreaWH.H);
             }
 
             // The order matters here. SetFrameType re-applies the exposure, and SetFrameTypeForced

@@ -204,10 +204,7 @@ namespace DrataNo
             set { _PixelinkBlackLevelText = value; }
         }
 
-        /// <summary>
-        /// The (int) cast on an int literal has no effect. The stored default is simply 32.
-        /// </summary>
-        private int _PixelinkBlackLevelValue = (int)32;
+        private int _PixelinkBlackLevelValue = 32;
         public int PixelinkBlackLevelValue
         {
             get { return _PixelinkBlackLevelValue; }
