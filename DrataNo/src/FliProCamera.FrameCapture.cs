@@ -508,9 +508,7 @@ namespace DrataNo
         /// <returns>The sensor area.</returns>
         public virtual FliRectangle GetSensorArea()
         {
-            FliRectangle area = new FliRectangle();
-
-            return area;
+            return new FliRectangle();
         }
 
         public virtual FliRectangle GetVisibleArea()
@@ -1042,8 +1040,7 @@ namespace DrataNo
 
             // FliRectangle takes inclusive corners, hence the -1 and the +1 in the width
             // calculations.
-            FliRectangle newRect = new FliRectangle(newLeft, newTop, newLeft + newWidth - 1, newTop + newHeight - 1);
-            return newRect;
+            return new FliRectangle(newLeft, newTop, newLeft + newWidth - 1, newTop + newHeight - 1);
         }
 
         private FliFrame GetUnprocessedFrame(FliFrame prevFrame = null)

@@ -1473,9 +1473,7 @@ namespace DrataNo
 		/// <returns></returns>
         protected virtual ObservableCollection<BinRatio> GetBinningTable(int pTableSizeBytes)
         {
-            ObservableCollection<BinRatio> curBinRatioTable = new ObservableCollection<BinRatio>();
-
-            return curBinRatioTable;
+            return new ObservableCollection<BinRatio>();
         }
 
         /// <summary>

@@ -771,8 +771,7 @@ namespace DrataNo
 
         public string GetFileName()
         {
-            string result = string.Empty;
-            return result;
+            return string.Empty;
         }
 
         /// <summary>
