@@ -749,19 +749,19 @@ namespace DrataNo
         public struct FPRODEVICEVERSIONS
         {
             /// camera firmware revision string
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = FliPro.FPRO_VERSION_STRING_MAXLEN)]
             public string FirmwareVersion;
 
             /// camera fpga firmware revision string
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = FliPro.FPRO_VERSION_STRING_MAXLEN)]
             public string FPGAVersion;
 
             /// camera host to controller revision string (deprecated)
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = FliPro.FPRO_VERSION_STRING_MAXLEN)]
             public string ControllerVersion;
 
             /// camera host controller hardware revision string
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = FliPro.FPRO_VERSION_STRING_MAXLEN)]
             public string HostHardwareVersion;
         };
 

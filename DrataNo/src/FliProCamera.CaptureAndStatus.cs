@@ -523,7 +523,7 @@ namespace DrataNo
                         // The sensor reading is clamped to -1000 when it falls below the int
                         // range. Otherwise it would be published as Temperature and formatted into
                         // the status text.
-                        if (ht < -2147483648)
+                        if (ht < int.MinValue)
                         {
                             ht = -1000;
                         }

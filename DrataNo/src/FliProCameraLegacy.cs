@@ -68,8 +68,8 @@ namespace DrataNo
             SupportedBinRatios.Add(new BinRatio(2, 2, 4));
 
             BinRatioCount = 3;
-            MaxHBin = 255;
-            MaxVBin = 255;
+            MaxHBin = MAX_LEGACY_SENSOR_BINNING_AVAILABLE;
+            MaxVBin = MAX_LEGACY_SENSOR_BINNING_AVAILABLE;
         }
 
         new public FliPro.FliDeviceId DeviceId { get; set; } = new FliDeviceId();
@@ -298,8 +298,8 @@ namespace DrataNo
 
         public override void GetCameraMaxBinning()
         {
-            MaxHBin = 255;
-            MaxVBin = 255;
+            MaxHBin = MAX_LEGACY_SENSOR_BINNING_AVAILABLE;
+            MaxVBin = MAX_LEGACY_SENSOR_BINNING_AVAILABLE;
         }
 
         public override int GetRemainingExposureTime()

@@ -741,8 +741,8 @@ namespace DrataNo
         {
             // Room for at most 16 cameras. ncameras goes in as the buffer capacity and comes back
             // as the number of cameras found.
-            FPRODEVICEINFO[] DevInfo = new FPRODEVICEINFO[16];
-            uint ncameras = 16;
+            FPRODEVICEINFO[] DevInfo = new FPRODEVICEINFO[FPRO_MAX_CONNECTED_CAMERAS];
+            uint ncameras = FPRO_MAX_CONNECTED_CAMERAS;
             int result;
             List<FPRODEVICEINFO> deviceList = new List<FPRODEVICEINFO>();
 
