@@ -255,9 +255,9 @@ namespace DrataNo
             {
                 try
                 {
-                    TimeSpan span1;
-                    TimeSpan span2;
-                    double num1 = 0, num2 = 0;
+                    TimeSpan actualSpan;
+                    TimeSpan displaySpan;
+                    double actualFrameRate = 0, displayFrameRate = 0;
 
                     ActualStatusProgressValue++;
                     // The timestamp arrays form a 100-slot ring; the index wraps from 99 back to
@@ -270,16 +270,16 @@ namespace DrataNo
                     // 25.00 fps.
                     if (ActualStatusProgressValue < 100)
                     {
-                        span1 = StatusStartTimeActualArray[StatusStartTimeActualCurrentIndex] - StatusStartTimeActualArray[0];
-                        num1 = ActualStatusProgressValue / span1.TotalSeconds;
+                        actualSpan = StatusStartTimeActualArray[StatusStartTimeActualCurrentIndex] - StatusStartTimeActualArray[0];
+                        actualFrameRate = ActualStatusProgressValue / actualSpan.TotalSeconds;
                     }
                     else
                     {
                         // Once the ring is full, the next slot holds the oldest stamp, so the rate
                         // covers the last 100 frames only. For example, 100 frames over 4 s gives
                         // 25.00 fps.
-                        span1 = StatusStartTimeActualArray[StatusStartTimeActualCurrentIndex] - StatusStartTimeActualArray[NextIndex];
-                        num1 = 100 / span1.TotalSeconds;
+                        actualSpan = StatusStartTimeActualArray[StatusStartTimeActualCurrentIndex] - StatusStartTimeActualArray[NextIndex];
+                        actualFrameRate = 100 / actualSpan.TotalSeconds;
                     }
 
                     if (processed)
@@ -295,21 +295,21 @@ namespace DrataNo
                     {
                         if (ActualStatusDisplayProgressValue < 100)
                         {
-                            span2 = StatusStartTimeDisplayArray[StatusStartTimeDisplayCurrentIndex] - StatusStartTimeDisplayArray[0];
-                            num2 = ActualStatusDisplayProgressValue / span2.TotalSeconds;
+                            displaySpan = StatusStartTimeDisplayArray[StatusStartTimeDisplayCurrentIndex] - StatusStartTimeDisplayArray[0];
+                            displayFrameRate = ActualStatusDisplayProgressValue / displaySpan.TotalSeconds;
                         }
                         else
                         {
-                            span2 = StatusStartTimeDisplayArray[StatusStartTimeDisplayCurrentIndex] - StatusStartTimeDisplayArray[NextDisplayIndex];
-                            num2 = 100 / span2.TotalSeconds;
+                            displaySpan = StatusStartTimeDisplayArray[StatusStartTimeDisplayCurrentIndex] - StatusStartTimeDisplayArray[NextDisplayIndex];
+                            displayFrameRate = 100 / displaySpan.TotalSeconds;
                         }
                     }
                     // A zero span, as when two frames arrive in the same clock tick, leaves the
                     // last shown rate unchanged.
-                    if (span1.TotalSeconds > 0)
+                    if (actualSpan.TotalSeconds > 0)
                     {
                         ActualStatusFrameRate =
-                            num1.ToString("0.00") + "/" + num2.ToString("0.00") + " fps";
+                            actualFrameRate.ToString("0.00") + "/" + displayFrameRate.ToString("0.00") + " fps";
                     }
                 }
                 catch
@@ -340,22 +340,22 @@ namespace DrataNo
             {
                 try
                 {
-                    TimeSpan span1;
-                    TimeSpan span2;
-                    double num1 = 0, num2 = 0;
+                    TimeSpan actualSpan;
+                    TimeSpan displaySpan;
+                    double actualFrameRate = 0, displayFrameRate = 0;
 
                     // This uses the capture ring as it stands without stamping a new capture time;
                     // only the display ring advances here.
                     int NextIndex = (StatusStartTimeActualCurrentIndex + 1) % 100;
                     if (ActualStatusProgressValue < 100)
                     {
-                        span1 = StatusStartTimeActualArray[StatusStartTimeActualCurrentIndex] - StatusStartTimeActualArray[0];
-                        num1 = ActualStatusProgressValue / span1.TotalSeconds;
+                        actualSpan = StatusStartTimeActualArray[StatusStartTimeActualCurrentIndex] - StatusStartTimeActualArray[0];
+                        actualFrameRate = ActualStatusProgressValue / actualSpan.TotalSeconds;
                     }
                     else
                     {
-                        span1 = StatusStartTimeActualArray[StatusStartTimeActualCurrentIndex] - StatusStartTimeActualArray[NextIndex];
-                        num1 = 100 / span1.TotalSeconds;
+                        actualSpan = StatusStartTimeActualArray[StatusStartTimeActualCurrentIndex] - StatusStartTimeActualArray[NextIndex];
+                        actualFrameRate = 100 / actualSpan.TotalSeconds;
                     }
 
                     ActualStatusDisplayProgressValue++;
@@ -364,18 +364,18 @@ namespace DrataNo
                     int NextDisplayIndex = (StatusStartTimeDisplayCurrentIndex + 1) % 100;
                     if (ActualStatusDisplayProgressValue < 100)
                     {
-                        span2 = StatusStartTimeDisplayArray[StatusStartTimeDisplayCurrentIndex] - StatusStartTimeDisplayArray[0];
-                        num2 = ActualStatusDisplayProgressValue / span2.TotalSeconds;
+                        displaySpan = StatusStartTimeDisplayArray[StatusStartTimeDisplayCurrentIndex] - StatusStartTimeDisplayArray[0];
+                        displayFrameRate = ActualStatusDisplayProgressValue / displaySpan.TotalSeconds;
                     }
                     else
                     {
-                        span2 = StatusStartTimeDisplayArray[StatusStartTimeDisplayCurrentIndex] - StatusStartTimeDisplayArray[NextDisplayIndex];
-                        num2 = 100 / span2.TotalSeconds;
+                        displaySpan = StatusStartTimeDisplayArray[StatusStartTimeDisplayCurrentIndex] - StatusStartTimeDisplayArray[NextDisplayIndex];
+                        displayFrameRate = 100 / displaySpan.TotalSeconds;
                     }
-                    if (span1.TotalSeconds > 0)
+                    if (actualSpan.TotalSeconds > 0)
                     {
                         ActualStatusFrameRate =
-                            num1.ToString("0.00") + "/" + num2.ToString("0.00") + " fps";
+                            actualFrameRate.ToString("0.00") + "/" + displayFrameRate.ToString("0.00") + " fps";
                     }
                 }
                 catch

@@ -766,9 +766,9 @@ namespace DrataNo
         {
             // Save the three flags so they can be put back at the end; the backing fields are
             // written directly so no property setter runs while reference files are being read.
-            bool temp = IsUseAPIForMerge;
-            bool temp2 = SubtractReferenceFiles;
-            bool temp3 = ApplyFlatFieldCorrection;
+            bool savedIsUseAPIForMerge = IsUseAPIForMerge;
+            bool savedSubtractReferenceFiles = SubtractReferenceFiles;
+            bool savedApplyFlatFieldCorrection = ApplyFlatFieldCorrection;
             // Only the two size checks return false; an unreadable file leaves its array unchanged
             // and still returns true.
             bool ret = true;
@@ -841,9 +841,9 @@ namespace DrataNo
                 }
             }
 
-            _ApplyFlatFieldCorrection = temp3;
-            _SubtractReferenceFiles = temp2;
-            _IsUseAPIForMerge = temp;
+            _ApplyFlatFieldCorrection = savedApplyFlatFieldCorrection;
+            _SubtractReferenceFiles = savedSubtractReferenceFiles;
+            _IsUseAPIForMerge = savedIsUseAPIForMerge;
 
             return ret;
         }
