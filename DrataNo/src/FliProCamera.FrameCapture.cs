@@ -846,7 +846,7 @@ namespace DrataNo
                     // The high-gain pass (num is 2 once the second pass has run) has its metadata
                     // rewritten in place to flag HighGainOnlyImage; this is skipped when the
                     // metadata would fill the whole buffer.
-                    if (frame.IsValid && (fliProCameraManager.ActiveCamera.HardwareMergeHigh || num == 2))// We are merging high and low on the server, we need to set ansr.HighGainOnlyImage = true;
+                    if (frame.IsValid && (fliProCameraManager.ActiveCamera.HardwareMergeHigh || num == 2))// We are merging high and low on the server, we need to set metadata.HighGainOnlyImage = true;
                     {
                         int metaDataLength = FliProFrameMetadata.GetMetadataLengthFromArray(frame.RawData);
                         if (metaDataLength < frame.RawData.Length)
@@ -854,9 +854,9 @@ namespace DrataNo
                             LogEvent("metaDataLength("+ metaDataLength+") < frame.RawData.Length(" + frame.RawData.Length + ") setting HighGainOnlyImage = true (SFN=" + frame.StaticFrameNumber + ")");
                             byte[] mdBuf = new byte[metaDataLength];
                             Buffer.BlockCopy(frame.RawData, 0, mdBuf, 0, mdBuf.Length);
-                            FliProFrameMetadata ansr = new FliProFrameMetadata(mdBuf, FliPro.CameraType.GEN2);
-                            ansr.HighGainOnlyImage = true;
-                            mdBuf = ansr.GetByteArray(false);
+                            FliProFrameMetadata metadata = new FliProFrameMetadata(mdBuf, FliPro.CameraType.GEN2);
+                            metadata.HighGainOnlyImage = true;
+                            mdBuf = metadata.GetByteArray(false);
                             Buffer.BlockCopy(mdBuf, 0, frame.RawData, 0, mdBuf.Length);
                         }
                     }

@@ -281,21 +281,21 @@ namespace DrataNo
         }
 
         public override void StartConfigCapture(string originalConfigFile, string workingConfigFile) {
-            StringBuilder temp = new StringBuilder(originalConfigFile);
-            StringBuilder temp2 = new StringBuilder(workingConfigFile);
+            StringBuilder originalFile = new StringBuilder(originalConfigFile);
+            StringBuilder workingFile = new StringBuilder(workingConfigFile);
 
             if (this.IsConnected) {
                 if (this.Handle < 0) {
                     this.IsAborted = true;
                 }
                 else {
-                    NativeMethods.FENGCam_StartEOLConfigW(this.Handle, temp, temp2);
+                    NativeMethods.FENGCam_StartEOLConfigW(this.Handle, originalFile, workingFile);
                 }
             }
         }
 
         public override int UpdateConfigCapture(string workingConfigFile) {
-            StringBuilder temp2 = new StringBuilder(workingConfigFile);
+            StringBuilder workingFile = new StringBuilder(workingConfigFile);
             int retval = 0;
 
             if (this.IsConnected) {
@@ -304,7 +304,7 @@ namespace DrataNo
                     return retval;
                 }
                 else {
-                    retval = NativeMethods.FENGCam_UpdateEOLConfigW(this.Handle, temp2, null);
+                    retval = NativeMethods.FENGCam_UpdateEOLConfigW(this.Handle, workingFile, null);
                 }
             }
 

@@ -304,15 +304,15 @@ namespace DrataNo
 
         public override int GetRemainingExposureTime()
         {
-            int valr = 0;
+            int remainingTime = 0;
             if (Handle < 0)
             {
                 IsAborted = true;
-                return valr;
+                return remainingTime;
             }
-            ThrowOnError(NativeMethods.FLIGetExposureStatus(Handle, out valr), "GetRemainingExposureTime");
+            ThrowOnError(NativeMethods.FLIGetExposureStatus(Handle, out remainingTime), "GetRemainingExposureTime");
 
-            return valr;
+            return remainingTime;
         }
 
         public override int GetTemperatures(ref double AmbientTemp, ref double BaseTemp, ref double CoolerTemp)
@@ -1765,7 +1765,7 @@ namespace DrataNo
 
         private bool SetIsProcessing()
         {
-            bool yep = false;
+            bool flagTaken = false;
             // This is an atomic test-and-set that returns true only for the caller that takes the
             // flag.
             lock (FrameProcessingLock)
@@ -1773,10 +1773,10 @@ namespace DrataNo
                 if (!IsProcessing)
                 {
                     IsProcessing = true;
-                    yep = IsProcessing;
+                    flagTaken = IsProcessing;
                 }
             }
-            return yep;
+            return flagTaken;
         }
         /// <summary>
         /// This polls every 10 ms as a fallback in case a Set is consumed by a different waiter.
@@ -1784,13 +1784,13 @@ namespace DrataNo
         /// </summary>
         private bool WaitForIsProcessing()
         {
-            bool yep = SetIsProcessing();
-            while (!yep)
+            bool flagTaken = SetIsProcessing();
+            while (!flagTaken)
             {
                 autoEvent.WaitOne(10);
-                yep = SetIsProcessing();
+                flagTaken = SetIsProcessing();
             }
-            return yep;
+            return flagTaken;
         }
 
 
