@@ -293,14 +293,14 @@ namespace DrataNo{
                                     // The row count is the area height plus any pre- and
                                     // post-frame dummy rows, divided by the vertical binning.
                                     // Example: H 1000, 8 pre, 8 post, VBin 2 gives 508.
-                                    int nPreFrameDummyRows = RequestedImageAreaWH.H;
+                                    int rowCount = RequestedImageAreaWH.H;
                                     if(PreFrameDummyRowsEnabled){
-                                        nPreFrameDummyRows += PreFrameDummyRowCount;
+                                        rowCount += PreFrameDummyRowCount;
                                     }
                                     if(PostFrameDummyRowsEnabled){
-                                        nPreFrameDummyRows += PostFrameDummyRowCount;
+                                        rowCount += PostFrameDummyRowCount;
                                     }
-                                    nPreFrameDummyRows /= (int)VBin;
+                                    rowCount /= (int)VBin;
                                     int framePixelCount = 0;
                                     if(DeviceType == FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_DC230_42.GetHashCode()
                                         || DeviceType == FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_DC230_84.GetHashCode()
