@@ -381,7 +381,7 @@ namespace DrataNo
 
             LogEvent("Entering StartCapture");
 
-            DateTime dt1 = DateTime.Now;
+            DateTime waitStart = DateTime.Now;
 
             // Polls every 2 ms until the previous capture clears IsCapturing. Cameras that bypass
             // continuous capture, and aborted captures, skip the wait. There is no timeout, so a
@@ -391,7 +391,7 @@ namespace DrataNo
                 Thread.Sleep(2);
             }
 
-            TimeSpan span = (DateTime.Now - dt1);
+            TimeSpan span = (DateTime.Now - waitStart);
             LogEvent("StartCapture had to wait for IsCapturing flag this long: " + span.Minutes.ToString("00") + ":" + span.Seconds.ToString("00") + "." + span.Milliseconds.ToString("000"));
 
 

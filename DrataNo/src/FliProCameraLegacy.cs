@@ -1085,9 +1085,9 @@ namespace DrataNo
             ForcePropertyChange = true;
 
             // populate serial number
-            var sb1 = new StringBuilder(64);
-            NativeMethods.FLIGetSerialString(Handle, sb1, (IntPtr)sb1.Capacity);
-            SerialNumber = sb1.ToString();
+            var serialNumberText = new StringBuilder(64);
+            NativeMethods.FLIGetSerialString(Handle, serialNumberText, (IntPtr)serialNumberText.Capacity);
+            SerialNumber = serialNumberText.ToString();
 
             int val = 0;
             // populate HW version
@@ -1100,9 +1100,9 @@ namespace DrataNo
             FwVersion = (int)fwRevision;
 
             // populate Model
-            var sb2 = new StringBuilder(64);
-            NativeMethods.FLIGetModel(Handle, sb2, (IntPtr)64);
-            Model = sb2.ToString();
+            var modelText = new StringBuilder(64);
+            NativeMethods.FLIGetModel(Handle, modelText, (IntPtr)64);
+            Model = modelText.ToString();
 
             // populate ArrayArea
             FliRectangle tempRect = new FliRectangle();
