@@ -305,17 +305,17 @@ namespace DrataNo
                                 // is treated as the largest layout of 384 bytes.
                                 switch (metaData.MetadataVersion)
                                 {
-                                    case 1:
-                                        metaData.MetadataLength = 156;
+                                    case FliProFrameMetadata.META_DATA_VERSION_1:
+                                        metaData.MetadataLength = FliProFrameMetadata.META_DATA_LENGTH_VERSION_1;
                                         break;
-                                    case 2:
-                                        metaData.MetadataLength = 246;
+                                    case FliProFrameMetadata.META_DATA_VERSION_2:
+                                        metaData.MetadataLength = FliProFrameMetadata.META_DATA_LENGTH_VERSION_2;
                                         break;
-                                    case 3:
-                                        metaData.MetadataLength = 384;
+                                    case FliProFrameMetadata.META_DATA_VERSION_3:
+                                        metaData.MetadataLength = FliProFrameMetadata.META_DATA_LENGTH_VERSION_3;
                                         break;
                                     default:
-                                        metaData.MetadataLength = 384;
+                                        metaData.MetadataLength = FliProFrameMetadata.META_DATA_LENGTH_VERSION_4;
                                         break;
                                 }
                                    
@@ -466,7 +466,7 @@ namespace DrataNo
                                 // filter wheel indexes exist only in metadata versions after 1, so
                                 // version 1 files skip them; SaveFitsFile applies the same rule
                                 // when writing.
-                                if (metaData.MetadataVersion != 1)
+                                if (metaData.MetadataVersion != FliProFrameMetadata.META_DATA_VERSION_1)
                                 {
                                     // Latitude is read and parsed first; longitude is read here
                                     // but parsed further down, after the version strings, and
@@ -885,7 +885,7 @@ namespace DrataNo
                 // six fractional digits.
                 img.AddValue(FITS_KEY_FILE_CREATE_TIME, DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fff000"), FITS_KEY_FILE_CREATE_TIME_COMMENT);
 
-                if (frame.FrameMetaData.MetadataVersion != 1)
+                if (frame.FrameMetaData.MetadataVersion != FliProFrameMetadata.META_DATA_VERSION_1)
                 {
                     double latLong = frame.FrameMetaData.CreateDirection(frame.FrameMetaData.LatitudeRaw);
                     img.AddValue(FITS_KEY_GEO_LAT, latLong, FITS_KEY_GEO_LAT_COMMENT);

@@ -43,7 +43,7 @@ namespace DrataNo
                         // A wrong magic number means either a TIFF file whose header must be
                         // stripped, or a bad frame that is logged, written out as a bad file and
                         // ended.
-                        if (resim != 1298494561)
+                        if (resim != FliProFrameMetadata.MAGIC_NUMBER)
                         {
                             // continue for .tiff files
                             if (fliProCameraManager.UseHardwareMerge && fliProCameraManager.SaveFilesInTIFFFormat)
@@ -175,7 +175,7 @@ namespace DrataNo
 
                     // The magic number is checked again on the parsed metadata, so a frame that
                     // was already invalid stays invalid even when the number matches.
-                    IsValid = IsValid && (FrameMetaData.MagicNumber == 1298494561) ? true : false;
+                    IsValid = IsValid && (FrameMetaData.MagicNumber == FliProFrameMetadata.MAGIC_NUMBER) ? true : false;
 
                     if (!IsValid)
                     {

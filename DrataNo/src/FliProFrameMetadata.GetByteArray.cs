@@ -46,7 +46,7 @@ namespace DrataNo
             Array.Copy(Encoding.ASCII.GetBytes(CameraSerialNumber), 0, metaData, offset, CameraSerialNumber.Length);  //16 ascii chars max
             offset += CAMERA_SERIAL_NUMBER_SIZE;
 
-            if (MetadataVersion == 1)
+            if (MetadataVersion == META_DATA_VERSION_1)
             {
                 // The capture date is packed into 16 bits as (year - 2000) << 9 | month << 5 |
                 // day, giving 7 bits of year, 4 of month and 5 of day. For example, 2021-03-15
@@ -228,7 +228,7 @@ namespace DrataNo
                 // just after the serial number.
                 StoreValue(FirmwareVersion, metaData, ref offset, sizeof(uint));        // 4 firmware version
             }
-            else if (MetadataVersion == 2)
+            else if (MetadataVersion == META_DATA_VERSION_2)
             {
                 StoreValue(FirmwareVersion, metaData, ref offset, sizeof(uint));        // 4 firmware version
                 StoreValue(TemperatureSetPoint & 0xffff, metaData, ref offset, sizeof(Int16));             // 2 temperature set point
@@ -420,7 +420,7 @@ namespace DrataNo
                 Array.Copy(UnusedBytesAtTheEnd, 0, metaData, offset, UnusedBytesAtTheEnd.Length);  // 8 unused bytes
                 offset += UnusedBytesAtTheEnd.Length;
             }
-            else if (MetadataVersion == 3)
+            else if (MetadataVersion == META_DATA_VERSION_3)
             {
                 // From version 3 on, HorizontalBinning grows to 2 bytes, and VerticalBinning moves
                 // into the 2 bytes that were unused after the FPGA temperature.

@@ -68,7 +68,7 @@ namespace DrataNo
         {
             // The string is built here only for version 1 metadata or when none is cached.
             // Otherwise the stored CaptureString is returned unchanged.
-            if (MetadataVersion == 1 || String.IsNullOrEmpty(CaptureString))
+            if (MetadataVersion == META_DATA_VERSION_1 || String.IsNullOrEmpty(CaptureString))
             {
                 // CaptureTime is in 100 ns units, so dividing by 10000 gives milliseconds. For
                 // example, 452967890000 becomes 45296789 ms, which is 12:34:56.789.

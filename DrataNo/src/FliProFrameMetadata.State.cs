@@ -197,9 +197,9 @@ namespace DrataNo
         public FliProFrameMetadata()
         {
             FliProCameraManager camMgr = FliProCameraManager.Instance;
-            MagicNumber = 0x4D657461;
-            this.MetadataLength = 384;
-            this.MetadataVersion = 4; // version 4 384 bytes
+            MagicNumber = MAGIC_NUMBER;
+            this.MetadataLength = META_DATA_LENGTH_VERSION_4;
+            this.MetadataVersion = META_DATA_VERSION_4; // version 4 384 bytes
 
             DateTime utcCaptureTime = DateTime.UtcNow;
             CaptureYear = utcCaptureTime.Year;

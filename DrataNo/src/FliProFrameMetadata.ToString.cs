@@ -74,7 +74,7 @@ namespace DrataNo
 
             // Layout 1 has no GPS, date-string, pixel-size or merge fields. It also prints the
             // capture date as separate year, month and day lines, plus a raw capture-time count.
-            if (MetadataVersion == 1)
+            if (MetadataVersion == META_DATA_VERSION_1)
             {
                 // Lists the bytes that follow the FPGA temperature as comma-separated two-digit
                 // hex, with no separator before the first byte.
@@ -160,7 +160,7 @@ namespace DrataNo
                                  "TestHighGainAbsolute  = " + GetGainAbsoluteString(TestHighGainAbsolute) + Environment.NewLine + Environment.NewLine +
                                  "FirmwareVersion       = 0x" + (FirmwareVersion.ToString("X8")) + Environment.NewLine;
             }
-            else if (MetadataVersion == 2)
+            else if (MetadataVersion == META_DATA_VERSION_2)
             {
                 // Layouts 2, 3 and later guard both byte arrays against null. A missing array
                 // prints as an empty "[]" instead of throwing.
@@ -291,7 +291,7 @@ namespace DrataNo
                     metadataString = "Metadata is Invalid.";
                 }
             }
-            else if (MetadataVersion == 3)
+            else if (MetadataVersion == META_DATA_VERSION_3)
             {
                 // Layout 3 adds the four quadrant flags, the frame-stall flag and time, and both
                 // filter-wheel indexes to layout 2. Binning is printed as four hex digits instead
