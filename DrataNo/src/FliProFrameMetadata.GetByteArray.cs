@@ -405,9 +405,9 @@ namespace DrataNo
                 // The ratio is stored as thousandths in a 4-byte integer. For example, 12.345
                 // becomes 12345. Convert.ToInt32 rounds half to even, and a value above about 2.1
                 // million throws OverflowException.
-                StoreValue(Convert.ToInt32(MergeGainRatio * 1000), metaData, ref offset, sizeof(uint));  // 4 merge gain ratio
+                StoreValue(Convert.ToInt32(MergeGainRatio * MERGE_GAIN_RATIO_DIVISOR), metaData, ref offset, sizeof(uint));  // 4 merge gain ratio
                 StoreValue(MergeLineOffset, metaData, ref offset, sizeof(Int16));  // 2 merge line offset
-                StoreValue(Convert.ToInt32(HighGainADUe * 1000), metaData, ref offset, sizeof(uint));  // 4 high gain ADUe
+                StoreValue(Convert.ToInt32(HighGainADUe * HIGH_GAIN_ADUE_DIVISOR), metaData, ref offset, sizeof(uint));  // 4 high gain ADUe
                 // This byte is set from the flags but offset is not advanced in version 2. The
                 // unused-bytes copy that follows starts at the same position and overwrites it
                 // with zero.
@@ -586,9 +586,9 @@ namespace DrataNo
                 offset++;
                 StoreValue(BlackLevelAdjustHigh, metaData, ref offset, 3);  // 3 black level adjust high gain
                 StoreValue(BlackLevelSunHigh, metaData, ref offset, 2);  // 2 black level sun high gain
-                StoreValue(Convert.ToInt32(MergeGainRatio * 1000), metaData, ref offset, sizeof(uint));  // 4 merge gain ratio
+                StoreValue(Convert.ToInt32(MergeGainRatio * MERGE_GAIN_RATIO_DIVISOR), metaData, ref offset, sizeof(uint));  // 4 merge gain ratio
                 StoreValue(MergeLineOffset, metaData, ref offset, sizeof(Int16));  // 2 merge line offset
-                StoreValue(Convert.ToInt32(HighGainADUe * 1000), metaData, ref offset, sizeof(uint));  // 4 high gain ADUe
+                StoreValue(Convert.ToInt32(HighGainADUe * HIGH_GAIN_ADUE_DIVISOR), metaData, ref offset, sizeof(uint));  // 4 high gain ADUe
                 metaData[offset] = (Byte)(HighGainOnlyImage ? 128 : 0);                    // 1 set for high gain only
                 metaData[offset] += (Byte)(CMS2Image ? 64 : 0);                     // 1 set for CMS2 images
                 offset++;
@@ -782,9 +782,9 @@ namespace DrataNo
                 offset++;
                 StoreValue(BlackLevelAdjustHigh, metaData, ref offset, 3);  // 3 black level adjust high gain
                 StoreValue(BlackLevelSunHigh, metaData, ref offset, 2);  // 2 black level sun high gain
-                StoreValue(Convert.ToInt32(MergeGainRatio * 1000), metaData, ref offset, sizeof(uint));  // 4 merge gain ratio
+                StoreValue(Convert.ToInt32(MergeGainRatio * MERGE_GAIN_RATIO_DIVISOR), metaData, ref offset, sizeof(uint));  // 4 merge gain ratio
                 StoreValue(MergeLineOffset, metaData, ref offset, sizeof(Int16));  // 2 merge line offset
-                StoreValue(Convert.ToInt32(HighGainADUe * 1000), metaData, ref offset, sizeof(uint));  // 4 high gain ADUe
+                StoreValue(Convert.ToInt32(HighGainADUe * HIGH_GAIN_ADUE_DIVISOR), metaData, ref offset, sizeof(uint));  // 4 high gain ADUe
                 metaData[offset] = (Byte)(HighGainOnlyImage ? 128 : 0);                    // 1 set for high gain only
                 metaData[offset] += (Byte)(CMS2Image ? 64 : 0);                     // 1 set for CMS2 images
                 offset++;

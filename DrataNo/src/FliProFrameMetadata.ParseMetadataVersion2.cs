@@ -343,7 +343,7 @@ namespace DrataNo
             if (BitConverter.IsLittleEndian) Array.Reverse(byteArray4);
             // Stored in thousandths; a raw value of 1500 gives a ratio of 1.5. The Captured copy
             // keeps the value read from the header when the working value is changed later.
-            MergeGainRatio = BitConverter.ToInt32(byteArray4, 0) / 1000.0;
+            MergeGainRatio = BitConverter.ToInt32(byteArray4, 0) / MERGE_GAIN_RATIO_DIVISOR;
             CapturedMergeGainRatio = MergeGainRatio;
             currentIndex += 4;
 
@@ -355,7 +355,7 @@ namespace DrataNo
 
             Array.Copy(metadata, currentIndex, byteArray4, 0, 4);
             if (BitConverter.IsLittleEndian) Array.Reverse(byteArray4);
-            HighGainADUe = BitConverter.ToInt32(byteArray4, 0) / 1000.0;
+            HighGainADUe = BitConverter.ToInt32(byteArray4, 0) / HIGH_GAIN_ADUE_DIVISOR;
             CapturedHighGainADUe = HighGainADUe;
             currentIndex += 4;
 

@@ -467,7 +467,7 @@ namespace DrataNo
                 Array.Reverse(fourByte);
             }
             // Ratios are stored as signed integers in thousandths; for example 2500 becomes 2.5.
-            MergeGainRatio = ((double)(BitConverter.ToInt32(fourByte, 0)) / 1000.0);
+            MergeGainRatio = ((double)(BitConverter.ToInt32(fourByte, 0)) / MERGE_GAIN_RATIO_DIVISOR);
             // The captured values keep the as-recorded setting even if the working value is
             // changed later.
             CapturedMergeGainRatio = MergeGainRatio;
@@ -487,7 +487,7 @@ namespace DrataNo
             {
                 Array.Reverse(fourByte);
             }
-            HighGainADUe = ((double)(BitConverter.ToInt32(fourByte, 0)) / 1000.0);
+            HighGainADUe = ((double)(BitConverter.ToInt32(fourByte, 0)) / HIGH_GAIN_ADUE_DIVISOR);
             CapturedHighGainADUe = HighGainADUe;
             currentIndex += 4;
 

@@ -276,9 +276,9 @@ namespace DrataNo
                                      "VerticalPixelSize     = " + (VerticalPixelSize / 10.0).ToString("0.0") + " (0x" + (VerticalPixelSize.ToString("X2")) + ") - (measured in 0.1 µm)" + Environment.NewLine +
                                      "BlackLevelAdjustHigh  = " + (BlackLevelAdjustHigh.ToString()) + " (0x" + ((BlackLevelAdjustHigh).ToString("X4")) + ")" + Environment.NewLine +
                                      "BlackLevelSunHigh     = " + (BlackLevelSunHigh.ToString()) + " (0x" + ((BlackLevelSunHigh).ToString("X4")) + ")" + Environment.NewLine + Environment.NewLine +
-                                     "MergeGainRatio       = " + (MergeGainRatio.ToString("0.000")) + " (0x" + (Convert.ToInt32(MergeGainRatio * 1000.0).ToString("X4")) + ")" + Environment.NewLine +
+                                     "MergeGainRatio       = " + (MergeGainRatio.ToString("0.000")) + " (0x" + (Convert.ToInt32(MergeGainRatio * MERGE_GAIN_RATIO_DIVISOR).ToString("X4")) + ")" + Environment.NewLine +
                                      "MergeLineOffset      = " + (MergeLineOffset.ToString()) + Environment.NewLine +
-                                     "HighGainADUe         = " + (HighGainADUe.ToString("0.000")) + " (0x" + (Convert.ToInt32(HighGainADUe * 1000.0).ToString("X4")) + ")" + Environment.NewLine + Environment.NewLine +
+                                     "HighGainADUe         = " + (HighGainADUe.ToString("0.000")) + " (0x" + (Convert.ToInt32(HighGainADUe * HIGH_GAIN_ADUE_DIVISOR).ToString("X4")) + ")" + Environment.NewLine + Environment.NewLine +
                                      "ControlBlock3        = " + (ControlBlock3.ToString()) + " (0x" + (ControlBlock3.ToString("X2")) + ")" + Environment.NewLine + Environment.NewLine +
                                      "HighGainOnlyImage    = " + (HighGainOnlyImage.ToString()) + Environment.NewLine +
                                      "CMS2Image            = " + (CMS2Image.ToString()) + Environment.NewLine + Environment.NewLine +
@@ -402,9 +402,9 @@ namespace DrataNo
                                      "VerticalPixelSize     = " + (VerticalPixelSize / 10.0).ToString("0.0") + " (0x" + (VerticalPixelSize.ToString("X2")) + ") - (measured in 0.1 µm)" + Environment.NewLine +
                                      "BlackLevelAdjustHigh  = " + (BlackLevelAdjustHigh.ToString()) + " (0x" + ((BlackLevelAdjustHigh).ToString("X4")) + ")" + Environment.NewLine +
                                      "BlackLevelSunHigh     = " + (BlackLevelSunHigh.ToString()) + " (0x" + ((BlackLevelSunHigh).ToString("X4")) + ")" + Environment.NewLine + Environment.NewLine +
-                                     "MergeGainRatio       = " + (MergeGainRatio.ToString("0.000")) + " (0x" + ((Convert.ToInt64(MergeGainRatio * 1000.0)).ToString("X4")) + ")" + Environment.NewLine +
+                                     "MergeGainRatio       = " + (MergeGainRatio.ToString("0.000")) + " (0x" + ((Convert.ToInt64(MergeGainRatio * MERGE_GAIN_RATIO_DIVISOR)).ToString("X4")) + ")" + Environment.NewLine +
                                      "MergeLineOffset      = " + (MergeLineOffset.ToString()) + Environment.NewLine +
-                                     "HighGainADUe         = " + (HighGainADUe.ToString("0.000")) + " (0x" + ((Convert.ToInt64(HighGainADUe * 1000.0)).ToString("X4")) + ")" + Environment.NewLine + Environment.NewLine +
+                                     "HighGainADUe         = " + (HighGainADUe.ToString("0.000")) + " (0x" + ((Convert.ToInt64(HighGainADUe * HIGH_GAIN_ADUE_DIVISOR)).ToString("X4")) + ")" + Environment.NewLine + Environment.NewLine +
                                      "ControlBlock3        = " + (ControlBlock3.ToString()) + " (0x" + (ControlBlock3.ToString("X2")) + ")" + Environment.NewLine + Environment.NewLine +
                                      "HighGainOnlyImage    = " + (HighGainOnlyImage.ToString()) + Environment.NewLine +
                                      "CMS2Image            = " + (CMS2Image.ToString()) + Environment.NewLine + Environment.NewLine +
@@ -522,9 +522,9 @@ namespace DrataNo
                                      "VerticalPixelSize     = " + (VerticalPixelSize / 10.0).ToString("0.0") + " (0x" + (VerticalPixelSize.ToString("X2")) + ") - (measured in 0.1 µm)" + Environment.NewLine +
                                      "BlackLevelAdjustHigh  = " + (BlackLevelAdjustHigh.ToString()) + " (0x" + ((BlackLevelAdjustHigh).ToString("X4")) + ")" + Environment.NewLine +
                                      "BlackLevelSunHigh     = " + (BlackLevelSunHigh.ToString()) + " (0x" + ((BlackLevelSunHigh).ToString("X4")) + ")" + Environment.NewLine + Environment.NewLine +
-                                     "MergeGainRatio       = " + (MergeGainRatio.ToString("0.000")) + " (0x" + ((Convert.ToInt64(MergeGainRatio * 1000.0)).ToString("X4")) + ")" + Environment.NewLine +
+                                     "MergeGainRatio       = " + (MergeGainRatio.ToString("0.000")) + " (0x" + ((Convert.ToInt64(MergeGainRatio * MERGE_GAIN_RATIO_DIVISOR)).ToString("X4")) + ")" + Environment.NewLine +
                                      "MergeLineOffset      = " + (MergeLineOffset.ToString()) + Environment.NewLine +
-                                     "HighGainADUe         = " + (HighGainADUe.ToString("0.000")) + " (0x" + ((Convert.ToInt64(HighGainADUe * 1000.0)).ToString("X4")) + ")" + Environment.NewLine + Environment.NewLine +
+                                     "HighGainADUe         = " + (HighGainADUe.ToString("0.000")) + " (0x" + ((Convert.ToInt64(HighGainADUe * HIGH_GAIN_ADUE_DIVISOR)).ToString("X4")) + ")" + Environment.NewLine + Environment.NewLine +
                                      "ControlBlock3        = " + (ControlBlock3.ToString()) + " (0x" + (ControlBlock3.ToString("X2")) + ")" + Environment.NewLine + Environment.NewLine +
                                      "HighGainOnlyImage    = " + (HighGainOnlyImage.ToString()) + Environment.NewLine +
                                      "CMS2Image            = " + (CMS2Image.ToString()) + Environment.NewLine + Environment.NewLine +

@@ -402,7 +402,7 @@ namespace DrataNo
                 Array.Reverse(FOUR_BYTE_BUFFER);
             // Stored as thousandths. Example: raw 1500 gives 1.5. The Captured copy keeps the
             // header value if MergeGainRatio is changed later.
-            MergeGainRatio = (double)BitConverter.ToInt32(FOUR_BYTE_BUFFER, 0) / 1000;
+            MergeGainRatio = (double)BitConverter.ToInt32(FOUR_BYTE_BUFFER, 0) / MERGE_GAIN_RATIO_DIVISOR;
             CapturedMergeGainRatio = MergeGainRatio;
             currentIndex += 4;
 
@@ -417,7 +417,7 @@ namespace DrataNo
             if (BitConverter.IsLittleEndian)
                 Array.Reverse(FOUR_BYTE_BUFFER);
             // Also thousandths. Example: raw 250 gives 0.25.
-            HighGainADUe = (double)BitConverter.ToInt32(FOUR_BYTE_BUFFER, 0) / 1000;
+            HighGainADUe = (double)BitConverter.ToInt32(FOUR_BYTE_BUFFER, 0) / HIGH_GAIN_ADUE_DIVISOR;
             CapturedHighGainADUe = HighGainADUe;
             currentIndex += 4;
 
