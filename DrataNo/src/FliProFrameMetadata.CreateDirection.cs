@@ -10,7 +10,7 @@ namespace DrataNo
         public double CreateDirection(uint rawData)
         {
             double theta = (rawData & DIRECTION_DEGREES_MASK);
-            theta = theta / 600000.0;
+            theta = theta / DIRECTION_DEGREES_DIVISOR;
             // A clear flag bit negates the angle, so zero raw data yields negative zero.
             if ((rawData & DIRECTION_FLAG_MASK) == 0)
                 theta *= -1;

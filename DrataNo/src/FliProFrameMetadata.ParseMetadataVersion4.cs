@@ -536,8 +536,8 @@ namespace DrataNo
         public void ParseDirection(UInt32 reading, ref bool directionFlag, ref int degrees, ref double minutes)
         {
             directionFlag = (reading & DIRECTION_FLAG_MASK) == DIRECTION_FLAG_MASK;
-            degrees = (int)((reading & DIRECTION_DEGREES_MASK) / 600000);
-            minutes = (((double)(reading & DIRECTION_DEGREES_MASK) / 600000) - degrees) * 60;
+            degrees = (int)((reading & DIRECTION_DEGREES_MASK) / DIRECTION_DEGREES_DIVISOR);
+            minutes = (((double)(reading & DIRECTION_DEGREES_MASK) / DIRECTION_DEGREES_DIVISOR) - degrees) * 60;
         }
 
         /// <summary>
@@ -549,16 +549,16 @@ namespace DrataNo
         {
             if (location < 0)
             {
-                rawData = Convert.ToUInt32((location * -1) * 600000.0);
+                rawData = Convert.ToUInt32((location * -1) * DIRECTION_DEGREES_DIVISOR);
             }
             else
             {
-                rawData = Convert.ToUInt32(location * 600000.0) + DIRECTION_FLAG_MASK;
+                rawData = Convert.ToUInt32(location * DIRECTION_DEGREES_DIVISOR) + DIRECTION_FLAG_MASK;
             }
 
             directionFlag = (rawData & DIRECTION_FLAG_MASK) == DIRECTION_FLAG_MASK;
-            degrees = (int)((rawData & DIRECTION_DEGREES_MASK) / 600000);
-            minutes = (((double)(rawData & DIRECTION_DEGREES_MASK) / 600000) - degrees) * 60;
+            degrees = (int)((rawData & DIRECTION_DEGREES_MASK) / DIRECTION_DEGREES_DIVISOR);
+            minutes = (((double)(rawData & DIRECTION_DEGREES_MASK) / DIRECTION_DEGREES_DIVISOR) - degrees) * 60;
         }
 
 
