@@ -72,14 +72,14 @@ namespace DrataNo
             {
                 // CaptureTime is in 100 ns units, so dividing by 10000 gives milliseconds. For
                 // example, 452967890000 becomes 45296789 ms, which is 12:34:56.789.
-                double timeInMicroSeconds = CaptureTime / 10000; // Convert the time to milliseconds
-                long hour = (long)((double)timeInMicroSeconds / 3600000); // 1 hour = 3600000 Milliseconds
-                timeInMicroSeconds = timeInMicroSeconds - hour * 3600000;
-                long min = (long)((double)timeInMicroSeconds / 60000); // 1 min = 60000 Milliseconds
-                timeInMicroSeconds = timeInMicroSeconds - min * 60000;
-                long sec = (long)((double)timeInMicroSeconds / 1000); // 1 sec = 1000 Milliseconds
-                timeInMicroSeconds = timeInMicroSeconds - sec * 1000;
-                long millsec = (long)timeInMicroSeconds;
+                double timeInMilliseconds = CaptureTime / 10000; // Convert the time to milliseconds
+                long hour = (long)((double)timeInMilliseconds / 3600000); // 1 hour = 3600000 Milliseconds
+                timeInMilliseconds = timeInMilliseconds - hour * 3600000;
+                long min = (long)((double)timeInMilliseconds / 60000); // 1 min = 60000 Milliseconds
+                timeInMilliseconds = timeInMilliseconds - min * 60000;
+                long sec = (long)((double)timeInMilliseconds / 1000); // 1 sec = 1000 Milliseconds
+                timeInMilliseconds = timeInMilliseconds - sec * 1000;
+                long millsec = (long)timeInMilliseconds;
                 DateTime captureDateTime = new DateTime(CaptureYear, CaptureMonth, CaptureDay, (int)hour, (int)min, (int)sec, (int)millsec);
                 // The three literal zeros fill the microsecond digits, giving "...56.789000".
                 CaptureString = captureDateTime.ToString("yyyy-MM-ddTHH:mm:ss.fff000");
