@@ -73,12 +73,12 @@ namespace DrataNo
                 // CaptureTime is in 100 ns units, so dividing by 10000 gives milliseconds. For
                 // example, 452967890000 becomes 45296789 ms, which is 12:34:56.789.
                 double timeInMilliseconds = CaptureTime / 10000; // Convert the time to milliseconds
-                long hour = (long)((double)timeInMilliseconds / 3600000); // 1 hour = 3600000 Milliseconds
-                timeInMilliseconds = timeInMilliseconds - hour * 3600000;
-                long min = (long)((double)timeInMilliseconds / 60000); // 1 min = 60000 Milliseconds
-                timeInMilliseconds = timeInMilliseconds - min * 60000;
-                long sec = (long)((double)timeInMilliseconds / 1000); // 1 sec = 1000 Milliseconds
-                timeInMilliseconds = timeInMilliseconds - sec * 1000;
+                long hour = (long)(timeInMilliseconds / MILLISECS_PER_HOUR); // 1 hour = 3600000 Milliseconds
+                timeInMilliseconds = timeInMilliseconds - hour * MILLISECS_PER_HOUR;
+                long min = (long)(timeInMilliseconds / MILLISECS_PER_MIN); // 1 min = 60000 Milliseconds
+                timeInMilliseconds = timeInMilliseconds - min * MILLISECS_PER_MIN;
+                long sec = (long)(timeInMilliseconds / MILLISECS_PER_SEC); // 1 sec = 1000 Milliseconds
+                timeInMilliseconds = timeInMilliseconds - sec * MILLISECS_PER_SEC;
                 long millsec = (long)timeInMilliseconds;
                 DateTime captureDateTime = new DateTime(CaptureYear, CaptureMonth, CaptureDay, (int)hour, (int)min, (int)sec, (int)millsec);
                 // The three literal zeros fill the microsecond digits, giving "...56.789000".
