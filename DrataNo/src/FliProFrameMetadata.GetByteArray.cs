@@ -105,14 +105,14 @@ namespace DrataNo
                 // The vertical scan bit is inverted compared with the others: it is set when
                 // VerticalScanDirectionInvert is false.
                 metaData[offset] = (Byte)(
-                    (DeadPixelCorrection ? 1 << 7 : 0) +                         // 1 set is using onsensor FPN/PRNU
-                    (PixelOrderedImage ? 1 << 6 : 0) +                         // 1 set is Pixel Ordered Image Mode
-                    (HDRMode ? 1 << 5 : 0) +                         // 1 set is using hdr mode
-                    (LowNoise ? 1 << 4 : 0) +                         // 1 set is using Low Noise
-                    (LowDarkCurrent ? 1 << 3 : 0) +                         // 1 set is using Low Dark Current
-                    (HorizontalScanDirectionInvert ? 1 << 2 : 0) +                         // 1 set is horizontal scan direction inverted
-                    (VerticalScanDirectionInvert ? 0 : 1 << 1) +                         // 1 set is vertical scan direction not inverted
-                    (NonRowAllignedImage ? 1 << 0 : 0));                         // 1 set non row alligned image 
+                    (DeadPixelCorrection ? DEAD_PIXEL_CORRECTION_MASK : 0) +                         // 1 set is using onsensor FPN/PRNU
+                    (PixelOrderedImage ? PIXEL_ORDERED_IMAGE_MASK : 0) +                         // 1 set is Pixel Ordered Image Mode
+                    (HDRMode ? HDR_MODE : 0) +                         // 1 set is using hdr mode
+                    (LowNoise ? LOW_NOISE_MASK : 0) +                         // 1 set is using Low Noise
+                    (LowDarkCurrent ? LOW_DARK_CURRENT_MASK : 0) +                         // 1 set is using Low Dark Current
+                    (HorizontalScanDirectionInvert ? HORIZONTAL_SCAN_DIRECTION_INVERT_MASK : 0) +                         // 1 set is horizontal scan direction inverted
+                    (VerticalScanDirectionInvert ? 0 : VERTICAL_SCAN_DIRECTION_INVERT_MASK) +                         // 1 set is vertical scan direction not inverted
+                    (NonRowAllignedImage ? NON_ROW_ALLIGNED_IMAGE_MASK : 0));                         // 1 set non row alligned image 
                 offset++;
                 metaData[offset] = (Byte)HorizontalBinning;              // 1 horizontal binning level
                 offset++;
@@ -193,14 +193,14 @@ namespace DrataNo
                 // *_OFF_MASK, so a set bit means the flag is true. A mask that clears more than
                 // one bit would also wipe out the other flags.
                 metaData[offset] = 0xFF;
-                metaData[offset] = (Byte)(metaData[offset] & (BackSideIlluminated ? 0xFF : 0x7F));            // 1 set is backside illuminated
-                metaData[offset] = (Byte)(metaData[offset] & (GPSLocked ? 0xFF : GPS_LOCKED_OFF_MASK));       // 1 set is gps locked
-                metaData[offset] = (Byte)(metaData[offset] & (QuadrantUpperLeft ? 0xFF : QUADRANT_UPPER_LEFT_OFF_MASK));       // 1 set if 1st quad is present
-                metaData[offset] = (Byte)(metaData[offset] & (QuadrantUpperRight ? 0xFF : QUADRANT_UPPER_RIGHT_OFF_MASK));       // 1 set if 2nd quad is present
-                metaData[offset] = (Byte)(metaData[offset] & (QuadrantLowerLeft ? 0xFF : QUADRANT_LOWER_LEFT_OFF_MASK));       // 1 set if 3rd quad is present
-                metaData[offset] = (Byte)(metaData[offset] & (QuadrantLowerRight ? 0xFF : QUADRANT_LOWER_RIGHT_OFF_MASK));       // 1 set if 4th quad is present
-                metaData[offset] = (Byte)(metaData[offset] & (GlobalReset ? 0xFF : GLOBAL_RESET_OFF_MASK));    // 1 set is global reset
-                metaData[offset] = (Byte)(metaData[offset] & (GPSError ? 0xFF : GPS_ERROR_OFF_MASK));      // 1 set is GPS error
+                metaData[offset] = (Byte)(metaData[offset] & (BackSideIlluminated ? BACK_SIDE_ILLUMINATED_ON_MASK : BACK_SIDE_ILLUMINATED_OFF_MASK));            // 1 set is backside illuminated
+                metaData[offset] = (Byte)(metaData[offset] & (GPSLocked ? GPS_LOCKED_ON_MASK : GPS_LOCKED_OFF_MASK));       // 1 set is gps locked
+                metaData[offset] = (Byte)(metaData[offset] & (QuadrantUpperLeft ? QUADRANT_ON_MASK : QUADRANT_UPPER_LEFT_OFF_MASK));       // 1 set if 1st quad is present
+                metaData[offset] = (Byte)(metaData[offset] & (QuadrantUpperRight ? QUADRANT_ON_MASK : QUADRANT_UPPER_RIGHT_OFF_MASK));       // 1 set if 2nd quad is present
+                metaData[offset] = (Byte)(metaData[offset] & (QuadrantLowerLeft ? QUADRANT_ON_MASK : QUADRANT_LOWER_LEFT_OFF_MASK));       // 1 set if 3rd quad is present
+                metaData[offset] = (Byte)(metaData[offset] & (QuadrantLowerRight ? QUADRANT_ON_MASK : QUADRANT_LOWER_RIGHT_OFF_MASK));       // 1 set if 4th quad is present
+                metaData[offset] = (Byte)(metaData[offset] & (GlobalReset ? GLOBAL_RESET_ON_MASK : GLOBAL_RESET_OFF_MASK));    // 1 set is global reset
+                metaData[offset] = (Byte)(metaData[offset] & (GPSError ? GPS_ERROR_ON_MASK : GPS_ERROR_OFF_MASK));      // 1 set is GPS error
                 offset++;  // 1 bits Status info
 
                 StoreValue(BaseTemperature, metaData, ref offset, sizeof(Int16));  // 2 base plate temp
@@ -212,14 +212,14 @@ namespace DrataNo
                 // cleared bit means true, the opposite of the status byte above. Filter wheel 1
                 // uses bit 1 and filter wheel 2 uses bit 0.
                 metaData[offset] = 0xFF;
-                metaData[offset] -= (Byte)(UseShiftedAveraging ? 128 : 0);            // 1 set for shifted averaging
-                metaData[offset] -= (Byte)(IsStackedFrame ? 64 : 0);               // 1 is this frame stacked
-                metaData[offset] -= (Byte)(IsHighFrame ? 32 : 0);                  // 1 is this frame high gain
-                metaData[offset] -= (Byte)(IsMergedFrame ? 16 : 0);                // 1 is this frame merged high and low gain
-                metaData[offset] -= (Byte)(IsSoftwareBinning ? 8 : 0);             // 1 is this frame software binned
-                metaData[offset] -= (Byte)(IsCorrectedFrame ? 4 : 0);              // 1 is this frame corrected
-                metaData[offset] -= (Byte)(IsFilterWheel1Used ? 2 : 0);    // 1 is filter wheel 1 used
-                metaData[offset] -= (Byte)(IsFilterWheel2Used ? 1 : 0);    // 1 is filter wheel 2 used
+                metaData[offset] -= (Byte)(UseShiftedAveraging ? TEST_USE_SHIFTED_AVERAGING_MASK : 0);            // 1 set for shifted averaging
+                metaData[offset] -= (Byte)(IsStackedFrame ? TEST_IS_STACKED_FRAME_MASK : 0);               // 1 is this frame stacked
+                metaData[offset] -= (Byte)(IsHighFrame ? TEST_IS_HIGH_FRAME_MASK : 0);                  // 1 is this frame high gain
+                metaData[offset] -= (Byte)(IsMergedFrame ? TEST_IS_MERGED_FRAME_MASK : 0);                // 1 is this frame merged high and low gain
+                metaData[offset] -= (Byte)(IsSoftwareBinning ? TEST_IS_SOFTWARE_BINNING_MASK : 0);             // 1 is this frame software binned
+                metaData[offset] -= (Byte)(IsCorrectedFrame ? TEST_IS_CORRECTED_FRAME_MASK : 0);              // 1 is this frame corrected
+                metaData[offset] -= (Byte)(IsFilterWheel1Used ? TEST_IS_FILTER_WHEEL_1_USED_MASK : 0);    // 1 is filter wheel 1 used
+                metaData[offset] -= (Byte)(IsFilterWheel2Used ? TEST_IS_FILTER_WHEEL_2_USED_MASK : 0);    // 1 is filter wheel 2 used
                 offset++;
 
                 StoreValue(TestLowGainAbsolute, metaData, ref offset, sizeof(Int16));  // 2 test low gain absolute value
@@ -263,14 +263,14 @@ namespace DrataNo
                 metaData[offset] = (Byte)PreDummyPixelsPerRow;        // 1 dummy pixels per row pre-row of Pixels
                 offset++;
                 metaData[offset] = (Byte)(
-                    (DeadPixelCorrection ? 1 << 7 : 0) +                         // 1 set is using onsensor FPN/PRNU
-                    (PixelOrderedImage ? 1 << 6 : 0) +                         // 1 set is Pixel Ordered Image Mode
-                    (HDRMode ? 1 << 5 : 0) +                         // 1 set is using hdr mode
-                    (LowNoise ? 1 << 4 : 0) +                         // 1 set is using Low Noise
-                    (LowDarkCurrent ? 1 << 3 : 0) +                         // 1 set is using Low Dark Current
-                    (HorizontalScanDirectionInvert ? 1 << 2 : 0) +                         // 1 set is horizontal scan direction inverted
-                    (VerticalScanDirectionInvert ? 0 : 1 << 1) +                         // 1 set is vertical scan direction not inverted
-                    (NonRowAllignedImage ? 1 << 0 : 0));                         // 1 set non row alligned image 
+                    (DeadPixelCorrection ? DEAD_PIXEL_CORRECTION_MASK : 0) +                         // 1 set is using onsensor FPN/PRNU
+                    (PixelOrderedImage ? PIXEL_ORDERED_IMAGE_MASK : 0) +                         // 1 set is Pixel Ordered Image Mode
+                    (HDRMode ? HDR_MODE : 0) +                         // 1 set is using hdr mode
+                    (LowNoise ? LOW_NOISE_MASK : 0) +                         // 1 set is using Low Noise
+                    (LowDarkCurrent ? LOW_DARK_CURRENT_MASK : 0) +                         // 1 set is using Low Dark Current
+                    (HorizontalScanDirectionInvert ? HORIZONTAL_SCAN_DIRECTION_INVERT_MASK : 0) +                         // 1 set is horizontal scan direction inverted
+                    (VerticalScanDirectionInvert ? 0 : VERTICAL_SCAN_DIRECTION_INVERT_MASK) +                         // 1 set is vertical scan direction not inverted
+                    (NonRowAllignedImage ? NON_ROW_ALLIGNED_IMAGE_MASK : 0));                         // 1 set non row alligned image 
                 offset++;
                 metaData[offset] = (Byte)HorizontalBinning;              // 1 horizontal binning level
                 offset++;
@@ -339,10 +339,10 @@ namespace DrataNo
                 offset++;
 
                 metaData[offset] = 0xFF;
-                metaData[offset] = (Byte)(metaData[offset] & (BackSideIlluminated ? 0xFF : 0x7F));            // 1 set is backside illuminated
-                metaData[offset] = (Byte)(metaData[offset] & (GPSLocked ? 0xFF : GPS_LOCKED_OFF_MASK));       // 1 set is gps locked
-                metaData[offset] = (Byte)(metaData[offset] & (GlobalReset ? 0xFF : GLOBAL_RESET_OFF_MASK));    // 1 set is global reset
-                metaData[offset] = (Byte)(metaData[offset] & (GPSError ? 0xFF : GPS_ERROR_OFF_MASK));      // 1 set is GPS error
+                metaData[offset] = (Byte)(metaData[offset] & (BackSideIlluminated ? BACK_SIDE_ILLUMINATED_ON_MASK : BACK_SIDE_ILLUMINATED_OFF_MASK));            // 1 set is backside illuminated
+                metaData[offset] = (Byte)(metaData[offset] & (GPSLocked ? GPS_LOCKED_ON_MASK : GPS_LOCKED_OFF_MASK));       // 1 set is gps locked
+                metaData[offset] = (Byte)(metaData[offset] & (GlobalReset ? GLOBAL_RESET_ON_MASK : GLOBAL_RESET_OFF_MASK));    // 1 set is global reset
+                metaData[offset] = (Byte)(metaData[offset] & (GPSError ? GPS_ERROR_ON_MASK : GPS_ERROR_OFF_MASK));      // 1 set is GPS error
                 offset++;  // 1 bits Status info
 
                 StoreValue(BaseTemperature, metaData, ref offset, sizeof(Int16));  // 2 base plate temp
@@ -350,14 +350,14 @@ namespace DrataNo
                 Array.Copy(UnusedBytesAfterFPGATemperature, 0, metaData, offset, 2);  // 2 unused
                 offset += 2;
                 metaData[offset] = 0xFF;
-                metaData[offset] -= (Byte)(UseShiftedAveraging ? 128 : 0);             // 1 set for shifted averaging
-                metaData[offset] -= (Byte)(IsStackedFrame ? 64 : 0);               // 1 is this frame stacked
-                metaData[offset] -= (Byte)(IsHighFrame ? 32 : 0);                  // 1 is this frame high gain
-                metaData[offset] -= (Byte)(IsMergedFrame ? 16 : 0);                // 1 is this frame merged high and low gain
-                metaData[offset] -= (Byte)(IsSoftwareBinning ? 8 : 0);             // 1 is this frame software binned
-                metaData[offset] -= (Byte)(IsCorrectedFrame ? 4 : 0);              // 1 is this frame corrected
-                metaData[offset] -= (Byte)(IsFilterWheel1Used ? 2 : 0);                     // 1 is filter wheel 1 used
-                metaData[offset] -= (Byte)(IsFilterWheel2Used ? 1 : 0);                     // 1 is filter wheel 2 used
+                metaData[offset] -= (Byte)(UseShiftedAveraging ? TEST_USE_SHIFTED_AVERAGING_MASK : 0);             // 1 set for shifted averaging
+                metaData[offset] -= (Byte)(IsStackedFrame ? TEST_IS_STACKED_FRAME_MASK : 0);               // 1 is this frame stacked
+                metaData[offset] -= (Byte)(IsHighFrame ? TEST_IS_HIGH_FRAME_MASK : 0);                  // 1 is this frame high gain
+                metaData[offset] -= (Byte)(IsMergedFrame ? TEST_IS_MERGED_FRAME_MASK : 0);                // 1 is this frame merged high and low gain
+                metaData[offset] -= (Byte)(IsSoftwareBinning ? TEST_IS_SOFTWARE_BINNING_MASK : 0);             // 1 is this frame software binned
+                metaData[offset] -= (Byte)(IsCorrectedFrame ? TEST_IS_CORRECTED_FRAME_MASK : 0);              // 1 is this frame corrected
+                metaData[offset] -= (Byte)(IsFilterWheel1Used ? TEST_IS_FILTER_WHEEL_1_USED_MASK : 0);                     // 1 is filter wheel 1 used
+                metaData[offset] -= (Byte)(IsFilterWheel2Used ? TEST_IS_FILTER_WHEEL_2_USED_MASK : 0);                     // 1 is filter wheel 2 used
                 offset++;
 
                 StoreValue(TestLowGainAbsolute, metaData, ref offset, sizeof(Int16));  // 2 test low gain absolute value
@@ -411,8 +411,8 @@ namespace DrataNo
                 // This byte is set from the flags but offset is not advanced in version 2. The
                 // unused-bytes copy that follows starts at the same position and overwrites it
                 // with zero.
-                metaData[offset] = (Byte)(HighGainOnlyImage ? 128 : 0);                    // 1 set for high gain only
-                metaData[offset] += (Byte)(CMS2Image ? 64 : 0);                     // 1 set for CMS2 images
+                metaData[offset] = (Byte)(HighGainOnlyImage ? HIGH_GAIN_ONLY_IMAGE_MASK : 0);                    // 1 set for high gain only
+                metaData[offset] += (Byte)(CMS2Image ? CMS2_IMAGE_MASK : 0);                     // 1 set for CMS2 images
                 // A new zero-filled array replaces UnusedBytesAtTheEnd on the object. Its size
                 // comes from UNUSED_BYTES_AFTER_LONGITUDE_SIZE, which has to match the space left
                 // before MetadataLength.
@@ -456,14 +456,14 @@ namespace DrataNo
                 metaData[offset] = (Byte)PreDummyPixelsPerRow;        // 1 dummy pixels per row pre-row of Pixels
                 offset++;
                 metaData[offset] = (Byte)(
-                    (DeadPixelCorrection ? 1 << 7 : 0) +                         // 1 set is using onsensor FPN/PRNU
-                    (PixelOrderedImage ? 1 << 6 : 0) +                         // 1 set is Pixel Ordered Image Mode
-                    (HDRMode ? 1 << 5 : 0) +                         // 1 set is using hdr mode
-                    (LowNoise ? 1 << 4 : 0) +                         // 1 set is using Low Noise
-                    (LowDarkCurrent ? 1 << 3 : 0) +                         // 1 set is using Low Dark Current
-                    (HorizontalScanDirectionInvert ? 1 << 2 : 0) +                         // 1 set is horizontal scan direction inverted
-                    (VerticalScanDirectionInvert ? 0 : 1 << 1) +                         // 1 set is vertical scan direction not inverted
-                    (NonRowAllignedImage ? 1 << 0 : 0));                         // 1 set non row alligned image 
+                    (DeadPixelCorrection ? DEAD_PIXEL_CORRECTION_MASK : 0) +                         // 1 set is using onsensor FPN/PRNU
+                    (PixelOrderedImage ? PIXEL_ORDERED_IMAGE_MASK : 0) +                         // 1 set is Pixel Ordered Image Mode
+                    (HDRMode ? HDR_MODE : 0) +                         // 1 set is using hdr mode
+                    (LowNoise ? LOW_NOISE_MASK : 0) +                         // 1 set is using Low Noise
+                    (LowDarkCurrent ? LOW_DARK_CURRENT_MASK : 0) +                         // 1 set is using Low Dark Current
+                    (HorizontalScanDirectionInvert ? HORIZONTAL_SCAN_DIRECTION_INVERT_MASK : 0) +                         // 1 set is horizontal scan direction inverted
+                    (VerticalScanDirectionInvert ? 0 : VERTICAL_SCAN_DIRECTION_INVERT_MASK) +                         // 1 set is vertical scan direction not inverted
+                    (NonRowAllignedImage ? NON_ROW_ALLIGNED_IMAGE_MASK : 0));                         // 1 set non row alligned image 
                 offset++;
                 StoreValue(HorizontalBinning, metaData, ref offset, sizeof(Int16));              // 2 horizontal binning level
                 StoreValue(BlackLevelAdjust, metaData, ref offset, 3);  // 3 black level adjust
@@ -529,28 +529,28 @@ namespace DrataNo
                 offset++;
 
                 metaData[offset] = 0xFF;
-                metaData[offset] = (Byte)(metaData[offset] & (BackSideIlluminated ? 0xFF : 0x7F));            // 1 set is backside illuminated
-                metaData[offset] = (Byte)(metaData[offset] & (GPSLocked ? 0xFF : GPS_LOCKED_OFF_MASK));       // 1 set is gps locked
-                metaData[offset] = (Byte)(metaData[offset] & (QuadrantUpperLeft ? 0xFF : QUADRANT_UPPER_LEFT_OFF_MASK));       // 1 set if 1st quad is present
-                metaData[offset] = (Byte)(metaData[offset] & (QuadrantUpperRight ? 0xFF : QUADRANT_UPPER_RIGHT_OFF_MASK));       // 1 set if 2nd quad is present
-                metaData[offset] = (Byte)(metaData[offset] & (QuadrantLowerLeft ? 0xFF : QUADRANT_LOWER_LEFT_OFF_MASK));       // 1 set if 3rd quad is present
-                metaData[offset] = (Byte)(metaData[offset] & (QuadrantLowerRight ? 0xFF : QUADRANT_LOWER_RIGHT_OFF_MASK));       // 1 set if 4th quad is present
-                metaData[offset] = (Byte)(metaData[offset] & (GlobalReset ? 0xFF : GLOBAL_RESET_OFF_MASK));    // 1 set is global reset
-                metaData[offset] = (Byte)(metaData[offset] & (GPSError ? 0xFF : GPS_ERROR_OFF_MASK));      // 1 set is GPS error
+                metaData[offset] = (Byte)(metaData[offset] & (BackSideIlluminated ? BACK_SIDE_ILLUMINATED_ON_MASK : BACK_SIDE_ILLUMINATED_OFF_MASK));            // 1 set is backside illuminated
+                metaData[offset] = (Byte)(metaData[offset] & (GPSLocked ? GPS_LOCKED_ON_MASK : GPS_LOCKED_OFF_MASK));       // 1 set is gps locked
+                metaData[offset] = (Byte)(metaData[offset] & (QuadrantUpperLeft ? QUADRANT_ON_MASK : QUADRANT_UPPER_LEFT_OFF_MASK));       // 1 set if 1st quad is present
+                metaData[offset] = (Byte)(metaData[offset] & (QuadrantUpperRight ? QUADRANT_ON_MASK : QUADRANT_UPPER_RIGHT_OFF_MASK));       // 1 set if 2nd quad is present
+                metaData[offset] = (Byte)(metaData[offset] & (QuadrantLowerLeft ? QUADRANT_ON_MASK : QUADRANT_LOWER_LEFT_OFF_MASK));       // 1 set if 3rd quad is present
+                metaData[offset] = (Byte)(metaData[offset] & (QuadrantLowerRight ? QUADRANT_ON_MASK : QUADRANT_LOWER_RIGHT_OFF_MASK));       // 1 set if 4th quad is present
+                metaData[offset] = (Byte)(metaData[offset] & (GlobalReset ? GLOBAL_RESET_ON_MASK : GLOBAL_RESET_OFF_MASK));    // 1 set is global reset
+                metaData[offset] = (Byte)(metaData[offset] & (GPSError ? GPS_ERROR_ON_MASK : GPS_ERROR_OFF_MASK));      // 1 set is GPS error
                 offset++;  // 1 bits Status info
 
                 StoreValue(BaseTemperature, metaData, ref offset, sizeof(Int16));  // 2 base plate temp
                 StoreValue(FPGATemperature, metaData, ref offset, sizeof(Int16));  // 2 cable temp
                 StoreValue(VerticalBinning, metaData, ref offset, sizeof(Int16));
                 metaData[offset] = 0xFF;
-                metaData[offset] -= (Byte)(UseShiftedAveraging ? 128 : 0);            // 1 set for shifted averaging
-                metaData[offset] -= (Byte)(IsStackedFrame ? 64 : 0);               // 1 is this frame stacked
-                metaData[offset] -= (Byte)(IsHighFrame ? 32 : 0);                  // 1 is this frame high gain
-                metaData[offset] -= (Byte)(IsMergedFrame ? 16 : 0);                // 1 is this frame merged high and low gain
-                metaData[offset] -= (Byte)(IsSoftwareBinning ? 8 : 0);             // 1 is this frame software binned
-                metaData[offset] -= (Byte)(IsCorrectedFrame ? 4 : 0);              // 1 is this frame corrected
-                metaData[offset] -= (Byte)(IsFilterWheel1Used ? 2 : 0);    // 1 is filter wheel 1 used
-                metaData[offset] -= (Byte)(IsFilterWheel2Used ? 1 : 0);    // 1 is filter wheel 2 used
+                metaData[offset] -= (Byte)(UseShiftedAveraging ? TEST_USE_SHIFTED_AVERAGING_MASK : 0);            // 1 set for shifted averaging
+                metaData[offset] -= (Byte)(IsStackedFrame ? TEST_IS_STACKED_FRAME_MASK : 0);               // 1 is this frame stacked
+                metaData[offset] -= (Byte)(IsHighFrame ? TEST_IS_HIGH_FRAME_MASK : 0);                  // 1 is this frame high gain
+                metaData[offset] -= (Byte)(IsMergedFrame ? TEST_IS_MERGED_FRAME_MASK : 0);                // 1 is this frame merged high and low gain
+                metaData[offset] -= (Byte)(IsSoftwareBinning ? TEST_IS_SOFTWARE_BINNING_MASK : 0);             // 1 is this frame software binned
+                metaData[offset] -= (Byte)(IsCorrectedFrame ? TEST_IS_CORRECTED_FRAME_MASK : 0);              // 1 is this frame corrected
+                metaData[offset] -= (Byte)(IsFilterWheel1Used ? TEST_IS_FILTER_WHEEL_1_USED_MASK : 0);    // 1 is filter wheel 1 used
+                metaData[offset] -= (Byte)(IsFilterWheel2Used ? TEST_IS_FILTER_WHEEL_2_USED_MASK : 0);    // 1 is filter wheel 2 used
                 offset++;
 
                 StoreValue(TestLowGainAbsolute, metaData, ref offset, sizeof(Int16));  // 2 test low gain absolute value
@@ -589,8 +589,8 @@ namespace DrataNo
                 StoreValue(Convert.ToInt32(MergeGainRatio * MERGE_GAIN_RATIO_DIVISOR), metaData, ref offset, sizeof(uint));  // 4 merge gain ratio
                 StoreValue(MergeLineOffset, metaData, ref offset, sizeof(Int16));  // 2 merge line offset
                 StoreValue(Convert.ToInt32(HighGainADUe * HIGH_GAIN_ADUE_DIVISOR), metaData, ref offset, sizeof(uint));  // 4 high gain ADUe
-                metaData[offset] = (Byte)(HighGainOnlyImage ? 128 : 0);                    // 1 set for high gain only
-                metaData[offset] += (Byte)(CMS2Image ? 64 : 0);                     // 1 set for CMS2 images
+                metaData[offset] = (Byte)(HighGainOnlyImage ? HIGH_GAIN_ONLY_IMAGE_MASK : 0);                    // 1 set for high gain only
+                metaData[offset] += (Byte)(CMS2Image ? CMS2_IMAGE_MASK : 0);                     // 1 set for CMS2 images
                 offset++;
                 // Bit 15 carries the stalled flag and the low 15 bits carry the time in
                 // milliseconds. For example, 300 ms with the flag set gives 0x812C. A time of
@@ -647,14 +647,14 @@ namespace DrataNo
                 metaData[offset] = (Byte)PreDummyPixelsPerRow;        // 1 dummy pixels per row pre-row of Pixels
                 offset++;
                 metaData[offset] = (Byte)(
-                    (DeadPixelCorrection ? 1 << 7 : 0) +                         // 1 set is using onsensor FPN/PRNU
-                    (PixelOrderedImage ? 1 << 6 : 0) +                         // 1 set is Pixel Ordered Image Mode
-                    (HDRMode ? 1 << 5 : 0) +                         // 1 set is using hdr mode
-                    (LowNoise ? 1 << 4 : 0) +                         // 1 set is using Low Noise
-                    (LowDarkCurrent ? 1 << 3 : 0) +                         // 1 set is using Low Dark Current
-                    (HorizontalScanDirectionInvert ? 1 << 2 : 0) +                         // 1 set is horizontal scan direction inverted
-                    (VerticalScanDirectionInvert ? 0 : 1 << 1) +                         // 1 set is vertical scan direction not inverted
-                    (NonRowAllignedImage ? 1 << 0 : 0));                         // 1 set non row alligned image 
+                    (DeadPixelCorrection ? DEAD_PIXEL_CORRECTION_MASK : 0) +                         // 1 set is using onsensor FPN/PRNU
+                    (PixelOrderedImage ? PIXEL_ORDERED_IMAGE_MASK : 0) +                         // 1 set is Pixel Ordered Image Mode
+                    (HDRMode ? HDR_MODE : 0) +                         // 1 set is using hdr mode
+                    (LowNoise ? LOW_NOISE_MASK : 0) +                         // 1 set is using Low Noise
+                    (LowDarkCurrent ? LOW_DARK_CURRENT_MASK : 0) +                         // 1 set is using Low Dark Current
+                    (HorizontalScanDirectionInvert ? HORIZONTAL_SCAN_DIRECTION_INVERT_MASK : 0) +                         // 1 set is horizontal scan direction inverted
+                    (VerticalScanDirectionInvert ? 0 : VERTICAL_SCAN_DIRECTION_INVERT_MASK) +                         // 1 set is vertical scan direction not inverted
+                    (NonRowAllignedImage ? NON_ROW_ALLIGNED_IMAGE_MASK : 0));                         // 1 set non row alligned image 
                 offset++;
                 StoreValue(HorizontalBinning, metaData, ref offset, sizeof(Int16));              // 2 horizontal binning level
                 StoreValue(BlackLevelAdjust, metaData, ref offset, 3);  // 3 black level adjust
@@ -725,28 +725,28 @@ namespace DrataNo
                 offset++;
 
                 metaData[offset] = 0xFF;
-                metaData[offset] = (Byte)(metaData[offset] & (BackSideIlluminated ? 0xFF : 0x7F));            // 1 set is backside illuminated
-                metaData[offset] = (Byte)(metaData[offset] & (GPSLocked ? 0xFF : GPS_LOCKED_OFF_MASK));       // 1 set is gps locked
-                metaData[offset] = (Byte)(metaData[offset] & (QuadrantUpperLeft ? 0xFF : QUADRANT_UPPER_LEFT_OFF_MASK));       // 1 set if 1st quad is present
-                metaData[offset] = (Byte)(metaData[offset] & (QuadrantUpperRight ? 0xFF : QUADRANT_UPPER_RIGHT_OFF_MASK));       // 1 set if 2nd quad is present
-                metaData[offset] = (Byte)(metaData[offset] & (QuadrantLowerLeft ? 0xFF : QUADRANT_LOWER_LEFT_OFF_MASK));       // 1 set if 3rd quad is present
-                metaData[offset] = (Byte)(metaData[offset] & (QuadrantLowerRight ? 0xFF : QUADRANT_LOWER_RIGHT_OFF_MASK));       // 1 set if 4th quad is present
-                metaData[offset] = (Byte)(metaData[offset] & (GlobalReset ? 0xFF : GLOBAL_RESET_OFF_MASK));    // 1 set is global reset
-                metaData[offset] = (Byte)(metaData[offset] & (GPSError ? 0xFF : GPS_ERROR_OFF_MASK));      // 1 set is GPS error
+                metaData[offset] = (Byte)(metaData[offset] & (BackSideIlluminated ? BACK_SIDE_ILLUMINATED_ON_MASK : BACK_SIDE_ILLUMINATED_OFF_MASK));            // 1 set is backside illuminated
+                metaData[offset] = (Byte)(metaData[offset] & (GPSLocked ? GPS_LOCKED_ON_MASK : GPS_LOCKED_OFF_MASK));       // 1 set is gps locked
+                metaData[offset] = (Byte)(metaData[offset] & (QuadrantUpperLeft ? QUADRANT_ON_MASK : QUADRANT_UPPER_LEFT_OFF_MASK));       // 1 set if 1st quad is present
+                metaData[offset] = (Byte)(metaData[offset] & (QuadrantUpperRight ? QUADRANT_ON_MASK : QUADRANT_UPPER_RIGHT_OFF_MASK));       // 1 set if 2nd quad is present
+                metaData[offset] = (Byte)(metaData[offset] & (QuadrantLowerLeft ? QUADRANT_ON_MASK : QUADRANT_LOWER_LEFT_OFF_MASK));       // 1 set if 3rd quad is present
+                metaData[offset] = (Byte)(metaData[offset] & (QuadrantLowerRight ? QUADRANT_ON_MASK : QUADRANT_LOWER_RIGHT_OFF_MASK));       // 1 set if 4th quad is present
+                metaData[offset] = (Byte)(metaData[offset] & (GlobalReset ? GLOBAL_RESET_ON_MASK : GLOBAL_RESET_OFF_MASK));    // 1 set is global reset
+                metaData[offset] = (Byte)(metaData[offset] & (GPSError ? GPS_ERROR_ON_MASK : GPS_ERROR_OFF_MASK));      // 1 set is GPS error
                 offset++;  // 1 bits Status info
 
                 StoreValue(BaseTemperature, metaData, ref offset, sizeof(Int16));  // 2 base plate temp
                 StoreValue(FPGATemperature, metaData, ref offset, sizeof(Int16));  // 2 cable temp
                 StoreValue(VerticalBinning, metaData, ref offset, sizeof(Int16));              // 2 vertical binning level
                 metaData[offset] = 0xFF;
-                metaData[offset] -= (Byte)(UseShiftedAveraging ? 128 : 0);            // 1 set for shifted averaging
-                metaData[offset] -= (Byte)(IsStackedFrame ? 64 : 0);               // 1 is this frame stacked
-                metaData[offset] -= (Byte)(IsHighFrame ? 32 : 0);                  // 1 is this frame high gain
-                metaData[offset] -= (Byte)(IsMergedFrame ? 16 : 0);                // 1 is this frame merged high and low gain
-                metaData[offset] -= (Byte)(IsSoftwareBinning ? 8 : 0);             // 1 is this frame software binned
-                metaData[offset] -= (Byte)(IsCorrectedFrame ? 4 : 0);              // 1 is this frame corrected
-                metaData[offset] -= (Byte)(IsFilterWheel1Used ? 2 : 0);    // 1 is filter wheel 1 used
-                metaData[offset] -= (Byte)(IsFilterWheel2Used ? 1 : 0);    // 1 is filter wheel 2 used
+                metaData[offset] -= (Byte)(UseShiftedAveraging ? TEST_USE_SHIFTED_AVERAGING_MASK : 0);            // 1 set for shifted averaging
+                metaData[offset] -= (Byte)(IsStackedFrame ? TEST_IS_STACKED_FRAME_MASK : 0);               // 1 is this frame stacked
+                metaData[offset] -= (Byte)(IsHighFrame ? TEST_IS_HIGH_FRAME_MASK : 0);                  // 1 is this frame high gain
+                metaData[offset] -= (Byte)(IsMergedFrame ? TEST_IS_MERGED_FRAME_MASK : 0);                // 1 is this frame merged high and low gain
+                metaData[offset] -= (Byte)(IsSoftwareBinning ? TEST_IS_SOFTWARE_BINNING_MASK : 0);             // 1 is this frame software binned
+                metaData[offset] -= (Byte)(IsCorrectedFrame ? TEST_IS_CORRECTED_FRAME_MASK : 0);              // 1 is this frame corrected
+                metaData[offset] -= (Byte)(IsFilterWheel1Used ? TEST_IS_FILTER_WHEEL_1_USED_MASK : 0);    // 1 is filter wheel 1 used
+                metaData[offset] -= (Byte)(IsFilterWheel2Used ? TEST_IS_FILTER_WHEEL_2_USED_MASK : 0);    // 1 is filter wheel 2 used
                 offset++;
 
                 StoreValue(TestLowGainAbsolute, metaData, ref offset, sizeof(Int16));  // 2 test low gain absolute value
@@ -785,8 +785,8 @@ namespace DrataNo
                 StoreValue(Convert.ToInt32(MergeGainRatio * MERGE_GAIN_RATIO_DIVISOR), metaData, ref offset, sizeof(uint));  // 4 merge gain ratio
                 StoreValue(MergeLineOffset, metaData, ref offset, sizeof(Int16));  // 2 merge line offset
                 StoreValue(Convert.ToInt32(HighGainADUe * HIGH_GAIN_ADUE_DIVISOR), metaData, ref offset, sizeof(uint));  // 4 high gain ADUe
-                metaData[offset] = (Byte)(HighGainOnlyImage ? 128 : 0);                    // 1 set for high gain only
-                metaData[offset] += (Byte)(CMS2Image ? 64 : 0);                     // 1 set for CMS2 images
+                metaData[offset] = (Byte)(HighGainOnlyImage ? HIGH_GAIN_ONLY_IMAGE_MASK : 0);                    // 1 set for high gain only
+                metaData[offset] += (Byte)(CMS2Image ? CMS2_IMAGE_MASK : 0);                     // 1 set for CMS2 images
                 offset++;
                 UInt32 temp32 = FrameStalledTimeMS + (FrameStalledFlag ? (UInt32)(0x8000) : (UInt32)0);
                 StoreValue(temp32, metaData, ref offset, 2);  // 2 frame stalled time MS and flag

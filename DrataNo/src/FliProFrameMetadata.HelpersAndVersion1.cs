@@ -380,14 +380,14 @@ namespace DrataNo
 
             currentIndex++;
             ControlBlock = metadata[currentIndex];
-            DeadPixelCorrection = (metadata[currentIndex] & 0x80) > 0;
-            PixelOrderedImage = (metadata[currentIndex] & 0x40) > 0;
-            HDRMode = (metadata[currentIndex] & 0x20) > 0;
-            LowNoise = (metadata[currentIndex] & 0x10) > 0;
-            LowDarkCurrent = (metadata[currentIndex] & 0x08) > 0;
-            HorizontalScanDirectionInvert = (metadata[currentIndex] & 0x04) > 0;
-            VerticalScanDirectionInvert = (metadata[currentIndex] & 0x02) == 0; // Reverse to match the meta data;
-            NonRowAllignedImage = (metadata[currentIndex] & 0x01) > 0;
+            DeadPixelCorrection = (metadata[currentIndex] & DEAD_PIXEL_CORRECTION_MASK) > 0;
+            PixelOrderedImage = (metadata[currentIndex] & PIXEL_ORDERED_IMAGE_MASK) > 0;
+            HDRMode = (metadata[currentIndex] & HDR_MODE) > 0;
+            LowNoise = (metadata[currentIndex] & LOW_NOISE_MASK) > 0;
+            LowDarkCurrent = (metadata[currentIndex] & LOW_DARK_CURRENT_MASK) > 0;
+            HorizontalScanDirectionInvert = (metadata[currentIndex] & HORIZONTAL_SCAN_DIRECTION_INVERT_MASK) > 0;
+            VerticalScanDirectionInvert = (metadata[currentIndex] & VERTICAL_SCAN_DIRECTION_INVERT_MASK) == 0; // Reverse to match the meta data;
+            NonRowAllignedImage = (metadata[currentIndex] & NON_ROW_ALLIGNED_IMAGE_MASK) > 0;
 
             currentIndex++;
             HorizontalBinning = metadata[currentIndex];
@@ -561,7 +561,7 @@ namespace DrataNo
 
             currentIndex++;
             ControlBlock2 = metadata[currentIndex];
-            BackSideIlluminated = (metadata[currentIndex] & 0x80) > 0;
+            BackSideIlluminated = (metadata[currentIndex] & BACK_SIDE_ILLUMINATED_MASK) > 0;
             // The version 1 block has no GPS field, so GPSLocked is always false here.
             GPSLocked = false;
 
@@ -588,14 +588,14 @@ namespace DrataNo
             currentIndex += 2;
             ControlBlockTest = metadata[currentIndex];
             // In this control byte a flag counts as set when its bit is clear.
-            UseShiftedAveraging = (metadata[currentIndex] & 0x80) == 0;
-            IsStackedFrame = (metadata[currentIndex] & 0x40) == 0;
-            IsHighFrame = (metadata[currentIndex] & 0x20) == 0;
-            IsMergedFrame = (metadata[currentIndex] & 0x10) == 0;
-            IsSoftwareBinning = (metadata[currentIndex] & 0x08) == 0;
-            IsCorrectedFrame = (metadata[currentIndex] & 0x04) == 0;
-            IsFilterWheel1Used = (metadata[currentIndex] & 0x02) == 0;
-            IsFilterWheel2Used = (metadata[currentIndex] & 0x01) == 0;
+            UseShiftedAveraging = (metadata[currentIndex] & TEST_USE_SHIFTED_AVERAGING_MASK) == 0;
+            IsStackedFrame = (metadata[currentIndex] & TEST_IS_STACKED_FRAME_MASK) == 0;
+            IsHighFrame = (metadata[currentIndex] & TEST_IS_HIGH_FRAME_MASK) == 0;
+            IsMergedFrame = (metadata[currentIndex] & TEST_IS_MERGED_FRAME_MASK) == 0;
+            IsSoftwareBinning = (metadata[currentIndex] & TEST_IS_SOFTWARE_BINNING_MASK) == 0;
+            IsCorrectedFrame = (metadata[currentIndex] & TEST_IS_CORRECTED_FRAME_MASK) == 0;
+            IsFilterWheel1Used = (metadata[currentIndex] & TEST_IS_FILTER_WHEEL_1_USED_MASK) == 0;
+            IsFilterWheel2Used = (metadata[currentIndex] & TEST_IS_FILTER_WHEEL_2_USED_MASK) == 0;
 
             currentIndex++;
             Array.Copy(metadata, currentIndex, twoByte, 0, 2);

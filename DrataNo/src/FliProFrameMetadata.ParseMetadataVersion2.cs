@@ -98,10 +98,10 @@ namespace DrataNo
             currentIndex += 1;
 
             ControlBlock = metadata[currentIndex];
-            DeadPixelCorrection = ((metadata[currentIndex] & 0x80) > 0);
-            PixelOrderedImage = ((metadata[currentIndex] & 0x40) > 0);
-            HDRMode = ((metadata[currentIndex] & 0x20) > 0);
-            LowNoise = ((metadata[currentIndex] & 0x10) > 0);
+            DeadPixelCorrection = ((metadata[currentIndex] & DEAD_PIXEL_CORRECTION_MASK) > 0);
+            PixelOrderedImage = ((metadata[currentIndex] & PIXEL_ORDERED_IMAGE_MASK) > 0);
+            HDRMode = ((metadata[currentIndex] & HDR_MODE) > 0);
+            LowNoise = ((metadata[currentIndex] & LOW_NOISE_MASK) > 0);
             LowDarkCurrent = ((metadata[currentIndex] & 0x8) > 0);
             HorizontalScanDirectionInvert = ((metadata[currentIndex] & 0x4) > 0);
             // Unlike the other flags in this byte, this one is true when its bit is clear.
@@ -227,8 +227,8 @@ namespace DrataNo
             currentIndex += 1;
 
             ControlBlock2 = metadata[currentIndex];
-            BackSideIlluminated = ((metadata[currentIndex] & 0x80) > 0);
-            GPSLocked = ((metadata[currentIndex] & 0x40) > 0);
+            BackSideIlluminated = ((metadata[currentIndex] & BACK_SIDE_ILLUMINATED_MASK) > 0);
+            GPSLocked = ((metadata[currentIndex] & GPS_LOCKED_MASK) > 0);
             GlobalReset = ((metadata[currentIndex] & 0x2) > 0);
             GPSError = ((metadata[currentIndex] & 0x1) > 0);
             currentIndex += 1;
@@ -249,10 +249,10 @@ namespace DrataNo
 
             ControlBlockTest = metadata[currentIndex];
             // In this byte every flag is true when its bit is clear.
-            UseShiftedAveraging = ((metadata[currentIndex] & 0x80) == 0);
-            IsStackedFrame = ((metadata[currentIndex] & 0x40) == 0);
-            IsHighFrame = ((metadata[currentIndex] & 0x20) == 0);
-            IsMergedFrame = ((metadata[currentIndex] & 0x10) == 0);
+            UseShiftedAveraging = ((metadata[currentIndex] & TEST_USE_SHIFTED_AVERAGING_MASK) == 0);
+            IsStackedFrame = ((metadata[currentIndex] & TEST_IS_STACKED_FRAME_MASK) == 0);
+            IsHighFrame = ((metadata[currentIndex] & TEST_IS_HIGH_FRAME_MASK) == 0);
+            IsMergedFrame = ((metadata[currentIndex] & TEST_IS_MERGED_FRAME_MASK) == 0);
             IsSoftwareBinning = ((metadata[currentIndex] & 0x8) == 0);
             IsCorrectedFrame = ((metadata[currentIndex] & 0x4) == 0);
             IsFilterWheel1Used = ((metadata[currentIndex] & 0x2) == 0);
@@ -360,8 +360,8 @@ namespace DrataNo
             currentIndex += 4;
 
             ControlBlock3 = metadata[currentIndex];
-            HighGainOnlyImage = ((metadata[currentIndex] & 0x80) > 0);
-            CMS2Image = ((metadata[currentIndex] & 0x40) > 0);
+            HighGainOnlyImage = ((metadata[currentIndex] & HIGH_GAIN_ONLY_IMAGE_MASK) > 0);
+            CMS2Image = ((metadata[currentIndex] & CMS2_IMAGE_MASK) > 0);
             currentIndex += 1;
 
             // The trailing reserved bytes are copied out rather than skipped, so they can be kept

@@ -121,15 +121,15 @@ namespace DrataNo
             currentIndex++;
 
             ControlBlock = (int)metadata[currentIndex];
-            DeadPixelCorrection = ((metadata[currentIndex] & 0x80) > 0);
-            PixelOrderedImage = ((metadata[currentIndex] & 0x40) > 0);
-            HDRMode = ((metadata[currentIndex] & 0x20) > 0);
-            LowNoise = ((metadata[currentIndex] & 0x10) > 0);
-            LowDarkCurrent = ((metadata[currentIndex] & 0x08) > 0);
-            HorizontalScanDirectionInvert = ((metadata[currentIndex] & 0x04) > 0);
+            DeadPixelCorrection = ((metadata[currentIndex] & DEAD_PIXEL_CORRECTION_MASK) > 0);
+            PixelOrderedImage = ((metadata[currentIndex] & PIXEL_ORDERED_IMAGE_MASK) > 0);
+            HDRMode = ((metadata[currentIndex] & HDR_MODE) > 0);
+            LowNoise = ((metadata[currentIndex] & LOW_NOISE_MASK) > 0);
+            LowDarkCurrent = ((metadata[currentIndex] & LOW_DARK_CURRENT_MASK) > 0);
+            HorizontalScanDirectionInvert = ((metadata[currentIndex] & HORIZONTAL_SCAN_DIRECTION_INVERT_MASK) > 0);
             // Unlike the other flags in this byte, this one is true when its bit is clear.
-            VerticalScanDirectionInvert = ((metadata[currentIndex] & 0x02) == 0);
-            NonRowAllignedImage = ((metadata[currentIndex] & 0x01) > 0);
+            VerticalScanDirectionInvert = ((metadata[currentIndex] & VERTICAL_SCAN_DIRECTION_INVERT_MASK) == 0);
+            NonRowAllignedImage = ((metadata[currentIndex] & NON_ROW_ALLIGNED_IMAGE_MASK) > 0);
             currentIndex++;
 
             Array.Copy(metadata, currentIndex, twoByte, 0, 2);
@@ -306,14 +306,14 @@ namespace DrataNo
             currentIndex++;
 
             ControlBlock2 = (int)(metadata[currentIndex]);
-            BackSideIlluminated = ((metadata[currentIndex] & 0x80) > 0);
-            GPSLocked = ((metadata[currentIndex] & 0x40) > 0);
-            QuadrantUpperLeft = ((metadata[currentIndex] & 0x20) > 0);
-            QuadrantUpperRight = ((metadata[currentIndex] & 0x10) > 0);
-            QuadrantLowerLeft = ((metadata[currentIndex] & 0x08) > 0);
-            QuadrantLowerRight = ((metadata[currentIndex] & 0x04) > 0);
-            GlobalReset = ((metadata[currentIndex] & 0x02) > 0);
-            GPSError = ((metadata[currentIndex] & 0x01) > 0);
+            BackSideIlluminated = ((metadata[currentIndex] & BACK_SIDE_ILLUMINATED_MASK) > 0);
+            GPSLocked = ((metadata[currentIndex] & GPS_LOCKED_MASK) > 0);
+            QuadrantUpperLeft = ((metadata[currentIndex] & QUADRANT_UPPER_LEFT_ON_MASK) > 0);
+            QuadrantUpperRight = ((metadata[currentIndex] & QUADRANT_UPPER_RIGHT_ON_MASK) > 0);
+            QuadrantLowerLeft = ((metadata[currentIndex] & QUADRANT_LOWER_LEFT_ON_MASK) > 0);
+            QuadrantLowerRight = ((metadata[currentIndex] & QUADRANT_LOWER_RIGHT_ON_MASK) > 0);
+            GlobalReset = ((metadata[currentIndex] & GLOBAL_RESET_MASK) > 0);
+            GPSError = ((metadata[currentIndex] & GPS_ERROR_MASK) > 0);
             currentIndex++;
 
             // No quadrant bit set means every quadrant is treated as active.
@@ -362,14 +362,14 @@ namespace DrataNo
             // Every flag in this byte is true when its bit is clear, which is the reverse of the
             // earlier control blocks.
             ControlBlockTest = (int)(metadata[currentIndex]);
-            UseShiftedAveraging = ((metadata[currentIndex] & 0x80) == 0);
-            IsStackedFrame = ((metadata[currentIndex] & 0x40) == 0);
-            IsHighFrame = ((metadata[currentIndex] & 0x20) == 0);
-            IsMergedFrame = ((metadata[currentIndex] & 0x10) == 0);
-            IsSoftwareBinning = ((metadata[currentIndex] & 0x08) == 0);
-            IsCorrectedFrame = ((metadata[currentIndex] & 0x04) == 0);
-            IsFilterWheel1Used = ((metadata[currentIndex] & 0x02) == 0);
-            IsFilterWheel2Used = ((metadata[currentIndex] & 0x01) == 0);
+            UseShiftedAveraging = ((metadata[currentIndex] & TEST_USE_SHIFTED_AVERAGING_MASK) == 0);
+            IsStackedFrame = ((metadata[currentIndex] & TEST_IS_STACKED_FRAME_MASK) == 0);
+            IsHighFrame = ((metadata[currentIndex] & TEST_IS_HIGH_FRAME_MASK) == 0);
+            IsMergedFrame = ((metadata[currentIndex] & TEST_IS_MERGED_FRAME_MASK) == 0);
+            IsSoftwareBinning = ((metadata[currentIndex] & TEST_IS_SOFTWARE_BINNING_MASK) == 0);
+            IsCorrectedFrame = ((metadata[currentIndex] & TEST_IS_CORRECTED_FRAME_MASK) == 0);
+            IsFilterWheel1Used = ((metadata[currentIndex] & TEST_IS_FILTER_WHEEL_1_USED_MASK) == 0);
+            IsFilterWheel2Used = ((metadata[currentIndex] & TEST_IS_FILTER_WHEEL_2_USED_MASK) == 0);
             currentIndex++;
 
             Array.Copy(metadata, currentIndex, twoByte, 0, 2);
@@ -492,8 +492,8 @@ namespace DrataNo
             currentIndex += 4;
 
             ControlBlock3 = (int)metadata[currentIndex];
-            HighGainOnlyImage = ((metadata[currentIndex] & 0x80) > 0);
-            CMS2Image = ((metadata[currentIndex] & 0x40) > 0);
+            HighGainOnlyImage = ((metadata[currentIndex] & HIGH_GAIN_ONLY_IMAGE_MASK) > 0);
+            CMS2Image = ((metadata[currentIndex] & CMS2_IMAGE_MASK) > 0);
             currentIndex += 1;
 
             Array.Copy(metadata, currentIndex, twoByte, 0, 2);
