@@ -595,7 +595,7 @@ namespace DrataNo
                 // Bit 15 carries the stalled flag and the low 15 bits carry the time in
                 // milliseconds. For example, 300 ms with the flag set gives 0x812C. A time of
                 // 32768 ms or more runs into the flag bit, and only 2 bytes are written.
-                UInt32 temp32 = FrameStalledTimeMS + (FrameStalledFlag ? (UInt32)(0x8000) : (UInt32)0);
+                UInt32 temp32 = FrameStalledTimeMS + (FrameStalledFlag ? FRAME_STALLED_FLAG_MASK : (UInt32)0);
                 StoreValue(temp32, metaData, ref offset, 2);  // 2 frame stalled time MS and flag
 
                 metaData[offset] = FilterWheelIndex1;  // 1 filter wheel 1 indexOffset
@@ -788,7 +788,7 @@ namespace DrataNo
                 metaData[offset] = (Byte)(HighGainOnlyImage ? HIGH_GAIN_ONLY_IMAGE_MASK : 0);                    // 1 set for high gain only
                 metaData[offset] += (Byte)(CMS2Image ? CMS2_IMAGE_MASK : 0);                     // 1 set for CMS2 images
                 offset++;
-                UInt32 temp32 = FrameStalledTimeMS + (FrameStalledFlag ? (UInt32)(0x8000) : (UInt32)0);
+                UInt32 temp32 = FrameStalledTimeMS + (FrameStalledFlag ? FRAME_STALLED_FLAG_MASK : (UInt32)0);
                 StoreValue(temp32, metaData, ref offset, 2);  // 2 frame stalled time MS and flag
                 metaData[offset] = FilterWheelIndex1;  // 1 filter wheel 1 indexOffset
                 offset++;

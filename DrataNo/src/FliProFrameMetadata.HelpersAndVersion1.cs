@@ -41,8 +41,8 @@ namespace DrataNo
             // The value is sign-magnitude, not two's complement. Bit 15 is the sign and the low 15
             // bits are tenths of a degree. For example, 0x80FA gives 250 with the sign set, which
             // is "-25.0".
-            int sign = ((ushort)(sensorTemp) & 0x8000) == 0x8000 ? -1 : 1;
-            return (((double)((ushort)(sensorTemp) & 0x7fff) * (double)sign) / 10).ToString("0.0");
+            int sign = ((ushort)(sensorTemp) & NEGATIVE_SHORT_MASK) == NEGATIVE_SHORT_MASK ? -1 : 1;
+            return (((double)((ushort)(sensorTemp) & NEGATIVE_SHORT_CLEAR_MASK) * (double)sign) / 10).ToString("0.0");
         }
 
         /// <summary>
