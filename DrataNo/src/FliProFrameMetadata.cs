@@ -23,7 +23,7 @@ namespace DrataNo
             // Sign multiplier for the sign-magnitude delay fields; CheckForSignMagnitude sets it
             // through ref before each use, so a stale value from the previous field is overwritten
             // each time.
-            int self = 1;
+            int commandDelaySign = 1;
             // Strips everything except letters, digits, whitespace, '-', ':' and '.', so padding
             // bytes in fixed-width text fields vanish before Trim.
             Regex rgx = new Regex(@"[^a-zA-Z0-9\s\-\:\.]");
@@ -138,33 +138,33 @@ namespace DrataNo
             // Only the high byte is passed before the reverse, because at this point index 0 still
             // holds the most significant byte; moving this below the reverse would test the wrong
             // byte.
-            TWO_BYTE_BUFFER[0] = CheckForSignMagnitude(TWO_BYTE_BUFFER[0], ref self); // We're storing the sign bit into an unused MSB, so check for it
+            TWO_BYTE_BUFFER[0] = CheckForSignMagnitude(TWO_BYTE_BUFFER[0], ref commandDelaySign); // We're storing the sign bit into an unused MSB, so check for it
             if (BitConverter.IsLittleEndian)
                 Array.Reverse(TWO_BYTE_BUFFER);
-            // The magnitude comes from the cleaned bytes and self restores the sign, so a stored
+            // The magnitude comes from the cleaned bytes and commandDelaySign restores the sign, so a stored
             // negative delay comes out as a negative int.
-            ShutterOpenDelay = BitConverter.ToInt16(TWO_BYTE_BUFFER, 0) * self;
+            ShutterOpenDelay = BitConverter.ToInt16(TWO_BYTE_BUFFER, 0) * commandDelaySign;
             currentIndex += 2;
 
             Array.Copy(metadata, currentIndex, TWO_BYTE_BUFFER, 0, 2);
-            TWO_BYTE_BUFFER[0] = CheckForSignMagnitude(TWO_BYTE_BUFFER[0], ref self);
+            TWO_BYTE_BUFFER[0] = CheckForSignMagnitude(TWO_BYTE_BUFFER[0], ref commandDelaySign);
             if (BitConverter.IsLittleEndian)
                 Array.Reverse(TWO_BYTE_BUFFER);
-            ShutterCloseDelay = BitConverter.ToInt16(TWO_BYTE_BUFFER, 0) * self;
+            ShutterCloseDelay = BitConverter.ToInt16(TWO_BYTE_BUFFER, 0) * commandDelaySign;
             currentIndex += 2;
 
             Array.Copy(metadata, currentIndex, TWO_BYTE_BUFFER, 0, 2);
-            TWO_BYTE_BUFFER[0] = CheckForSignMagnitude(TWO_BYTE_BUFFER[0], ref self);
+            TWO_BYTE_BUFFER[0] = CheckForSignMagnitude(TWO_BYTE_BUFFER[0], ref commandDelaySign);
             if (BitConverter.IsLittleEndian)
                 Array.Reverse(TWO_BYTE_BUFFER);
-            IlluminationStartDelay = BitConverter.ToInt16(TWO_BYTE_BUFFER, 0) * self;
+            IlluminationStartDelay = BitConverter.ToInt16(TWO_BYTE_BUFFER, 0) * commandDelaySign;
             currentIndex += 2;
 
             Array.Copy(metadata, currentIndex, TWO_BYTE_BUFFER, 0, 2);
-            TWO_BYTE_BUFFER[0] = CheckForSignMagnitude(TWO_BYTE_BUFFER[0], ref self);
+            TWO_BYTE_BUFFER[0] = CheckForSignMagnitude(TWO_BYTE_BUFFER[0], ref commandDelaySign);
             if (BitConverter.IsLittleEndian)
                 Array.Reverse(TWO_BYTE_BUFFER);
-            IlluminationStopDelay = BitConverter.ToInt16(TWO_BYTE_BUFFER, 0) * self;
+            IlluminationStopDelay = BitConverter.ToInt16(TWO_BYTE_BUFFER, 0) * commandDelaySign;
             currentIndex += 2;
 
             Array.Copy(metadata, currentIndex, TWO_BYTE_BUFFER, 0, 2);
