@@ -38,12 +38,12 @@ namespace DrataNo
 
                     if (!fliProCameraManager.IsUseAPIForMerge || camera.DeviceType == FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_LSGEN.GetHashCode())
                     {
-                        int resim = FliProFrameMetadata.GetMetadataMagicNumberFromArray(RawData);
+                        int magicNumber = FliProFrameMetadata.GetMetadataMagicNumberFromArray(RawData);
 
                         // A wrong magic number means either a TIFF file whose header must be
                         // stripped, or a bad frame that is logged, written out as a bad file and
                         // ended.
-                        if (resim != FliProFrameMetadata.MAGIC_NUMBER)
+                        if (magicNumber != FliProFrameMetadata.MAGIC_NUMBER)
                         {
                             // continue for .tiff files
                             if (fliProCameraManager.UseHardwareMerge && fliProCameraManager.SaveFilesInTIFFFormat)
