@@ -107,15 +107,15 @@ namespace DrataNo
                                             byte* lowGainTranformedImagePtr = lowGainTransformxedArray;
                                             byte* highGainTranformedImagePtr = highGainTransformxedArray;
                                             byte* mergedTranformedImagePtr = mergedTransformxedArray;
-                                            // uartrawlineptr walks the low-gain line of the
+                                            // rawlineptr walks the low-gain line of the
                                             // current row, and nextlineptr walks the high-gain
                                             // line that follows it.
-                                            byte* uartrawlineptr = rawDataPtr + currentIndex;
-                                            // Each row loop moves uartrawlineptr to where
+                                            byte* rawlineptr = rawDataPtr + currentIndex;
+                                            // Each row loop moves rawlineptr to where
                                             // nextlineptr stopped. After a row, that is the start
                                             // of the next low-gain line, so rows are read back to
                                             // back with no gaps.
-                                            byte* nextlineptr = uartrawlineptr;
+                                            byte* nextlineptr = rawlineptr;
 
                                             int counterPreDummyRows = 0;
                                             for (; counterPreDummyRows < frameMetaData.PreDummyRows; counterPreDummyRows++)
@@ -123,7 +123,7 @@ namespace DrataNo
                                                 // The low-gain line starts where the previous row's
                                                 // reading ended. On the first row, that is
                                                 // currentIndex.
-                                                uartrawlineptr = nextlineptr;
+                                                rawlineptr = nextlineptr;
                                                 // The high-gain line starts one packed line length
                                                 // later.
                                                 nextlineptr = nextlineptr + sourceImageWidthDummy;
@@ -138,12 +138,12 @@ namespace DrataNo
                                                     // byte0 << 4 | high nibble of byte1, and the second
                                                     // is low nibble of byte1 << 8 | byte2. For example,
                                                     // bytes 0xAB 0xCD 0xEF give 0xABC and 0xDEF.
-                                                    byte temp = uartrawlineptr[1];
-                                                    *lowGainImagePtr = (UInt16)((*uartrawlineptr << 4) | (temp >> 4));
+                                                    byte temp = rawlineptr[1];
+                                                    *lowGainImagePtr = (UInt16)((*rawlineptr << 4) | (temp >> 4));
                                                     // The display map is indexed with the raw 12-bit
                                                     // value (0..4095) before the shift below is applied,
                                                     // so the map needs 4096 entries.
-                                                    lowGainImagePtr[1] = (UInt16)(((temp & 15) << 8) | uartrawlineptr[2]);
+                                                    lowGainImagePtr[1] = (UInt16)(((temp & 15) << 8) | rawlineptr[2]);
                                                     *lowGainTranformedImagePtr = Camera.LowGainTransformedMapArray[*lowGainImagePtr];
                                                     lowGainTranformedImagePtr[1] = Camera.LowGainTransformedMapArray[lowGainImagePtr[1]];
 
@@ -173,7 +173,7 @@ namespace DrataNo
                                                     mergedTranformedImagePtr += 2;
                                                     // Both line pointers advance together, so the low
                                                     // and high pixels always come from the same column.
-                                                    uartrawlineptr += 3;
+                                                    rawlineptr += 3;
                                                     nextlineptr += 3;
                                                 }
 
@@ -224,14 +224,14 @@ namespace DrataNo
                                             //////////////IMAGE LINES////////////////////////
                                             for (; counter < imageHeight; counter++)
                                             {
-                                                uartrawlineptr = nextlineptr;
+                                                rawlineptr = nextlineptr;
                                                 nextlineptr = nextlineptr + sourceImageWidthDummy;
                                                 int counterImageRowCount = 0;
                                                 for (; counterImageRowCount < imageWidth; counterImageRowCount += 2)
                                                 {
-                                                    byte temp1 = uartrawlineptr[1];
-                                                    *lowGainImagePtr = (UInt16)((*uartrawlineptr << 4) | (temp1 >> 4));
-                                                    lowGainImagePtr[1] = (UInt16)(((temp1 & 15) << 8) | uartrawlineptr[2]);
+                                                    byte temp1 = rawlineptr[1];
+                                                    *lowGainImagePtr = (UInt16)((*rawlineptr << 4) | (temp1 >> 4));
+                                                    lowGainImagePtr[1] = (UInt16)(((temp1 & 15) << 8) | rawlineptr[2]);
                                                     *lowGainTranformedImagePtr = Camera.LowGainTransformedMapArray[*lowGainImagePtr];
                                                     lowGainTranformedImagePtr[1] = Camera.LowGainTransformedMapArray[lowGainImagePtr[1]];
 
@@ -271,7 +271,7 @@ namespace DrataNo
                                                     highGainTranformedImagePtr += 2;
                                                     mergedImagePtr += 2;
                                                     mergedTranformedImagePtr += 2;
-                                                    uartrawlineptr += 3;
+                                                    rawlineptr += 3;
                                                     nextlineptr += 3;
                                                 }
 
@@ -313,14 +313,14 @@ namespace DrataNo
                                             // rows but are not counted in the histograms.
                                             for (; postDummyCounter < frameMetaData.PostDummyRows; postDummyCounter++)
                                             {
-                                                uartrawlineptr = nextlineptr;
+                                                rawlineptr = nextlineptr;
                                                 nextlineptr = nextlineptr + sourceImageWidthDummy;
                                                 int counterImageRowCount = 0;
                                                 for (; counterImageRowCount < imageWidth; counterImageRowCount += 2)
                                                 {
-                                                    byte temp = uartrawlineptr[1];
-                                                    *lowGainImagePtr = (UInt16)((*uartrawlineptr << 4) | (temp >> 4));
-                                                    lowGainImagePtr[1] = (UInt16)(((temp & 15) << 8) | uartrawlineptr[2]);
+                                                    byte temp = rawlineptr[1];
+                                                    *lowGainImagePtr = (UInt16)((*rawlineptr << 4) | (temp >> 4));
+                                                    lowGainImagePtr[1] = (UInt16)(((temp & 15) << 8) | rawlineptr[2]);
                                                     *lowGainTranformedImagePtr = Camera.LowGainTransformedMapArray[*lowGainImagePtr];
                                                     lowGainTranformedImagePtr[1] = Camera.LowGainTransformedMapArray[lowGainImagePtr[1]];
 
@@ -346,7 +346,7 @@ namespace DrataNo
                                                     highGainTranformedImagePtr += 2;
                                                     mergedImagePtr += 2;
                                                     mergedTranformedImagePtr += 2;
-                                                    uartrawlineptr += 3;
+                                                    rawlineptr += 3;
                                                     nextlineptr += 3;
                                                 }
 
@@ -430,7 +430,7 @@ namespace DrataNo
                             byte* highGainTranformedImagePtr = highGainTransformxedArray;
                             // A single pointer is enough here because only one line per row is
                             // decoded.
-                            byte* uartrawlineptr = rawDataPtr + currentIndex;
+                            byte* rawlineptr = rawDataPtr + currentIndex;
 
                             int counterPreDummyRows = 0;
                             for (; counterPreDummyRows < frameMetaData.PreDummyRows; counterPreDummyRows++)
@@ -441,7 +441,7 @@ namespace DrataNo
                                 {
                                     // After this skip, the pointer is on the high-gain line, and
                                     // the dummy pixels that follow it are read from there.
-                                    uartrawlineptr = uartrawlineptr + sourceImageWidthDummy;
+                                    rawlineptr = rawlineptr + sourceImageWidthDummy;
                                 }
 
                                 int counterImageRowCount = 0;
@@ -450,15 +450,15 @@ namespace DrataNo
                                 // values stay in 0..4095.
                                 for (; counterImageRowCount < imageWidth; counterImageRowCount += 2)
                                 {
-                                    byte temp = uartrawlineptr[1];
-                                    *highGainImagePtr = (UInt16)((*uartrawlineptr << 4) | (temp >> 4));
-                                    highGainImagePtr[1] = (UInt16)(((temp & 15) << 8) | uartrawlineptr[2]);
+                                    byte temp = rawlineptr[1];
+                                    *highGainImagePtr = (UInt16)((*rawlineptr << 4) | (temp >> 4));
+                                    highGainImagePtr[1] = (UInt16)(((temp & 15) << 8) | rawlineptr[2]);
                                     *highGainTranformedImagePtr = Camera.HighGainTransformedMapArray[*highGainImagePtr];
                                     highGainTranformedImagePtr[1] = Camera.HighGainTransformedMapArray[highGainImagePtr[1]];
 
                                     highGainImagePtr += 2;
                                     highGainTranformedImagePtr += 2;
-                                    uartrawlineptr += 3;
+                                    rawlineptr += 3;
                                 }
 
                                 int counterDummyWidth = 0;
@@ -467,15 +467,15 @@ namespace DrataNo
                                 // next row's start.
                                 for (; counterDummyWidth < dummyWidth; counterDummyWidth += 2)
                                 {
-                                    byte temp = uartrawlineptr[1];
-                                    *highGainImagePtr = (UInt16)((*uartrawlineptr << 4) | (temp >> 4));
-                                    highGainImagePtr[1] = (UInt16)(((temp & 15) << 8) | uartrawlineptr[2]);
+                                    byte temp = rawlineptr[1];
+                                    *highGainImagePtr = (UInt16)((*rawlineptr << 4) | (temp >> 4));
+                                    highGainImagePtr[1] = (UInt16)(((temp & 15) << 8) | rawlineptr[2]);
                                     *highGainTranformedImagePtr = Camera.HighGainTransformedMapArray[*highGainImagePtr];
                                     highGainTranformedImagePtr[1] = Camera.HighGainTransformedMapArray[highGainImagePtr[1]];
 
                                     highGainImagePtr += 2;
                                     highGainTranformedImagePtr += 2;
-                                    uartrawlineptr += 3;
+                                    rawlineptr += 3;
                                 }
                             }
 
@@ -485,14 +485,14 @@ namespace DrataNo
                             {
                                 if (!frameMetaData.HighGainOnlyImage)
                                 {
-                                    uartrawlineptr = uartrawlineptr + sourceImageWidthDummy;
+                                    rawlineptr = rawlineptr + sourceImageWidthDummy;
                                 }
                                 int counterImageRowCount = 0;
                                 for (; counterImageRowCount < imageWidth; counterImageRowCount += 2)
                                 {
-                                    byte temp1 = uartrawlineptr[1];
-                                    *highGainImagePtr = (UInt16)((*uartrawlineptr << 4) | (temp1 >> 4));
-                                    highGainImagePtr[1] = (UInt16)(((temp1 & 15) << 8) | uartrawlineptr[2]);
+                                    byte temp1 = rawlineptr[1];
+                                    *highGainImagePtr = (UInt16)((*rawlineptr << 4) | (temp1 >> 4));
+                                    highGainImagePtr[1] = (UInt16)(((temp1 & 15) << 8) | rawlineptr[2]);
                                     *highGainTranformedImagePtr = Camera.HighGainTransformedMapArray[*highGainImagePtr];
                                     highGainTranformedImagePtr[1] = Camera.HighGainTransformedMapArray[highGainImagePtr[1]];
 
@@ -503,21 +503,21 @@ namespace DrataNo
 
                                     highGainImagePtr += 2;
                                     highGainTranformedImagePtr += 2;
-                                    uartrawlineptr += 3;
+                                    rawlineptr += 3;
                                 }
 
                                 int counterDummyWidth = 0;
                                 for (; counterDummyWidth < dummyWidth; counterDummyWidth += 2)
                                 {
-                                    byte temp1 = uartrawlineptr[1];
-                                    *highGainImagePtr = (UInt16)((*uartrawlineptr << 4) | (temp1 >> 4));
-                                    highGainImagePtr[1] = (UInt16)(((temp1 & 15) << 8) | uartrawlineptr[2]);
+                                    byte temp1 = rawlineptr[1];
+                                    *highGainImagePtr = (UInt16)((*rawlineptr << 4) | (temp1 >> 4));
+                                    highGainImagePtr[1] = (UInt16)(((temp1 & 15) << 8) | rawlineptr[2]);
                                     *highGainTranformedImagePtr = Camera.HighGainTransformedMapArray[*highGainImagePtr];
                                     highGainTranformedImagePtr[1] = Camera.HighGainTransformedMapArray[highGainImagePtr[1]];
 
                                     highGainImagePtr += 2;
                                     highGainTranformedImagePtr += 2;
-                                    uartrawlineptr += 3;
+                                    rawlineptr += 3;
                                 }
                             }
 
@@ -529,38 +529,38 @@ namespace DrataNo
                             {
                                 if (!frameMetaData.HighGainOnlyImage)
                                 {
-                                    uartrawlineptr = uartrawlineptr + sourceImageWidthDummy;
+                                    rawlineptr = rawlineptr + sourceImageWidthDummy;
                                 }
 
                                 int counterImageRowCount = 0;
 
                                 for (; counterImageRowCount < imageWidth; counterImageRowCount += 2)
                                 {
-                                    byte temp = uartrawlineptr[1];
-                                    *highGainImagePtr = (UInt16)((*uartrawlineptr << 4) | (temp >> 4));
-                                    highGainImagePtr[1] = (UInt16)(((temp & 15) << 8) | uartrawlineptr[2]);
+                                    byte temp = rawlineptr[1];
+                                    *highGainImagePtr = (UInt16)((*rawlineptr << 4) | (temp >> 4));
+                                    highGainImagePtr[1] = (UInt16)(((temp & 15) << 8) | rawlineptr[2]);
 
                                     *highGainTranformedImagePtr = Camera.HighGainTransformedMapArray[*highGainImagePtr];
                                     highGainTranformedImagePtr[1] = Camera.HighGainTransformedMapArray[highGainImagePtr[1]];
 
                                     highGainImagePtr += 2;
                                     highGainTranformedImagePtr += 2;
-                                    uartrawlineptr += 3;
+                                    rawlineptr += 3;
                                 }
 
                                 int counterDummyWidth = 0;
                                 for (; counterDummyWidth < dummyWidth; counterDummyWidth += 2)
                                 {
-                                    byte temp = uartrawlineptr[1];
-                                    *highGainImagePtr = (UInt16)((*uartrawlineptr << 4) | (temp >> 4));
-                                    highGainImagePtr[1] = (UInt16)(((temp & 15) << 8) | uartrawlineptr[2]);
+                                    byte temp = rawlineptr[1];
+                                    *highGainImagePtr = (UInt16)((*rawlineptr << 4) | (temp >> 4));
+                                    highGainImagePtr[1] = (UInt16)(((temp & 15) << 8) | rawlineptr[2]);
 
                                     *highGainTranformedImagePtr = Camera.HighGainTransformedMapArray[*highGainImagePtr];
                                     highGainTranformedImagePtr[1] = Camera.HighGainTransformedMapArray[highGainImagePtr[1]];
 
                                     highGainImagePtr += 2;
                                     highGainTranformedImagePtr += 2;
-                                    uartrawlineptr += 3;
+                                    rawlineptr += 3;
                                 }
                             }
                         }
@@ -605,22 +605,22 @@ namespace DrataNo
                         {
                             ushort* highGainImagePtr = highGainPixelArray;
                             byte* highGainTranformedImagePtr = highGainTransformxedArray;
-                            byte* uartrawlineptr = rawDataPtr + currentIndex;
+                            byte* rawlineptr = rawDataPtr + currentIndex;
 
                             int counterPreDummyRows = 0;
                             for (; counterPreDummyRows < frameMetaData.PreDummyRows; counterPreDummyRows++)
                             {
                                 if (!frameMetaData.HighGainOnlyImage)
                                 {
-                                    uartrawlineptr = uartrawlineptr + sourceImageWidthDummy;
+                                    rawlineptr = rawlineptr + sourceImageWidthDummy;
                                 }
 
                                 int counterImageRowCount = 0;
                                 for (; counterImageRowCount < imageWidth; counterImageRowCount += 2)
                                 {
-                                    byte temp = uartrawlineptr[1];
-                                    *highGainImagePtr = (UInt16)((*uartrawlineptr << 4) | (temp >> 4));
-                                    highGainImagePtr[1] = (UInt16)(((temp & 15) << 8) | uartrawlineptr[2]);
+                                    byte temp = rawlineptr[1];
+                                    *highGainImagePtr = (UInt16)((*rawlineptr << 4) | (temp >> 4));
+                                    highGainImagePtr[1] = (UInt16)(((temp & 15) << 8) | rawlineptr[2]);
                                     *highGainTranformedImagePtr = Camera.HighGainTransformedMapArray[*highGainImagePtr];
                                     highGainTranformedImagePtr[1] = Camera.HighGainTransformedMapArray[highGainImagePtr[1]];
                                     *highGainImagePtr = (UInt16)(*highGainImagePtr << 4);
@@ -628,16 +628,16 @@ namespace DrataNo
 
                                     highGainImagePtr += 2;
                                     highGainTranformedImagePtr += 2;
-                                    uartrawlineptr += 3;
+                                    rawlineptr += 3;
 
                                 }
 
                                 int counterDummyWidth = 0;
                                 for (; counterDummyWidth < dummyWidth; counterDummyWidth += 2)
                                 {
-                                    byte temp = uartrawlineptr[1];
-                                    *highGainImagePtr = (UInt16)((*uartrawlineptr << 4) | (temp >> 4));
-                                    highGainImagePtr[1] = (UInt16)(((temp & 15) << 8) | uartrawlineptr[2]);
+                                    byte temp = rawlineptr[1];
+                                    *highGainImagePtr = (UInt16)((*rawlineptr << 4) | (temp >> 4));
+                                    highGainImagePtr[1] = (UInt16)(((temp & 15) << 8) | rawlineptr[2]);
                                     *highGainTranformedImagePtr = Camera.HighGainTransformedMapArray[*highGainImagePtr];
                                     highGainTranformedImagePtr[1] = Camera.HighGainTransformedMapArray[highGainImagePtr[1]];
 
@@ -647,7 +647,7 @@ namespace DrataNo
 
                                     highGainImagePtr += 2;
                                     highGainTranformedImagePtr += 2;
-                                    uartrawlineptr += 3;
+                                    rawlineptr += 3;
                                 }
                             }
 
@@ -657,14 +657,14 @@ namespace DrataNo
                             {
                                 if (!frameMetaData.HighGainOnlyImage)
                                 {
-                                    uartrawlineptr = uartrawlineptr + sourceImageWidthDummy;
+                                    rawlineptr = rawlineptr + sourceImageWidthDummy;
                                 }
                                 int counterImageRowCount = 0;
                                 for (; counterImageRowCount < imageWidth; counterImageRowCount += 2)
                                 {
-                                    byte temp1 = uartrawlineptr[1];
-                                    *highGainImagePtr = (UInt16)((*uartrawlineptr << 4) | (temp1 >> 4));
-                                    highGainImagePtr[1] = (UInt16)(((temp1 & 15) << 8) | uartrawlineptr[2]);
+                                    byte temp1 = rawlineptr[1];
+                                    *highGainImagePtr = (UInt16)((*rawlineptr << 4) | (temp1 >> 4));
+                                    highGainImagePtr[1] = (UInt16)(((temp1 & 15) << 8) | rawlineptr[2]);
                                     *highGainTranformedImagePtr = Camera.HighGainTransformedMapArray[*highGainImagePtr];
                                     highGainTranformedImagePtr[1] = Camera.HighGainTransformedMapArray[highGainImagePtr[1]];
 
@@ -678,15 +678,15 @@ namespace DrataNo
 
                                     highGainImagePtr += 2;
                                     highGainTranformedImagePtr += 2;
-                                    uartrawlineptr += 3;
+                                    rawlineptr += 3;
                                 }
 
                                 int counterDummyWidth = 0;
                                 for (; counterDummyWidth < dummyWidth; counterDummyWidth += 2)
                                 {
-                                    byte temp1 = uartrawlineptr[1];
-                                    *highGainImagePtr = (UInt16)((*uartrawlineptr << 4) | (temp1 >> 4));
-                                    highGainImagePtr[1] = (UInt16)(((temp1 & 15) << 8) | uartrawlineptr[2]);
+                                    byte temp1 = rawlineptr[1];
+                                    *highGainImagePtr = (UInt16)((*rawlineptr << 4) | (temp1 >> 4));
+                                    highGainImagePtr[1] = (UInt16)(((temp1 & 15) << 8) | rawlineptr[2]);
                                     *highGainTranformedImagePtr = Camera.HighGainTransformedMapArray[*highGainImagePtr];
                                     highGainTranformedImagePtr[1] = Camera.HighGainTransformedMapArray[highGainImagePtr[1]];
 
@@ -695,7 +695,7 @@ namespace DrataNo
 
                                     highGainImagePtr += 2;
                                     highGainTranformedImagePtr += 2;
-                                    uartrawlineptr += 3;
+                                    rawlineptr += 3;
                                 }
                             }
 
@@ -705,16 +705,16 @@ namespace DrataNo
                             {
                                 if (!frameMetaData.HighGainOnlyImage)
                                 {
-                                    uartrawlineptr = uartrawlineptr + sourceImageWidthDummy;
+                                    rawlineptr = rawlineptr + sourceImageWidthDummy;
                                 }
 
                                 int counterImageRowCount = 0;
 
                                 for (; counterImageRowCount < imageWidth; counterImageRowCount += 2)
                                 {
-                                    byte temp = uartrawlineptr[1];
-                                    *highGainImagePtr = (UInt16)((*uartrawlineptr << 4) | (temp >> 4));
-                                    highGainImagePtr[1] = (UInt16)(((temp & 15) << 8) | uartrawlineptr[2]);
+                                    byte temp = rawlineptr[1];
+                                    *highGainImagePtr = (UInt16)((*rawlineptr << 4) | (temp >> 4));
+                                    highGainImagePtr[1] = (UInt16)(((temp & 15) << 8) | rawlineptr[2]);
 
                                     *highGainTranformedImagePtr = Camera.HighGainTransformedMapArray[*highGainImagePtr];
                                     highGainTranformedImagePtr[1] = Camera.HighGainTransformedMapArray[highGainImagePtr[1]];
@@ -724,15 +724,15 @@ namespace DrataNo
 
                                     highGainImagePtr += 2;
                                     highGainTranformedImagePtr += 2;
-                                    uartrawlineptr += 3;
+                                    rawlineptr += 3;
                                 }
 
                                 int counterDummyWidth = 0;
                                 for (; counterDummyWidth < dummyWidth; counterDummyWidth += 2)
                                 {
-                                    byte temp = uartrawlineptr[1];
-                                    *highGainImagePtr = (UInt16)((*uartrawlineptr << 4) | (temp >> 4));
-                                    highGainImagePtr[1] = (UInt16)(((temp & 15) << 8) | uartrawlineptr[2]);
+                                    byte temp = rawlineptr[1];
+                                    *highGainImagePtr = (UInt16)((*rawlineptr << 4) | (temp >> 4));
+                                    highGainImagePtr[1] = (UInt16)(((temp & 15) << 8) | rawlineptr[2]);
                                     *highGainTranformedImagePtr = Camera.HighGainTransformedMapArray[*highGainImagePtr];
                                     highGainTranformedImagePtr[1] = Camera.HighGainTransformedMapArray[highGainImagePtr[1]];
 
@@ -741,7 +741,7 @@ namespace DrataNo
 
                                     highGainImagePtr += 2;
                                     highGainTranformedImagePtr += 2;
-                                    uartrawlineptr += 3;
+                                    rawlineptr += 3;
                                 }
                             }
                         }
@@ -793,7 +793,7 @@ namespace DrataNo
                             byte* lowGainTranformedImagePtr = lowGainTransformxedArray;
                             // The pointer starts on the first row's low-gain line, with no leading
                             // skip.
-                            byte* uartrawlineptr = rawDataPtr + currentIndex;
+                            byte* rawlineptr = rawDataPtr + currentIndex;
 
                             int counterPreDummyRows = 0;
                             for (; counterPreDummyRows < frameMetaData.PreDummyRows; counterPreDummyRows++)
@@ -804,37 +804,37 @@ namespace DrataNo
                                 // The low-gain line is read first, so no skip is needed before it.
                                 for (; counterImageRowCount < imageWidth; counterImageRowCount += 2)
                                 {
-                                    byte temp = uartrawlineptr[1];
-                                    *lowGainImagePtr = (UInt16)((*uartrawlineptr << 4) | (temp >> 4));
-                                    lowGainImagePtr[1] = (UInt16)(((temp & 15) << 8) | uartrawlineptr[2]);
+                                    byte temp = rawlineptr[1];
+                                    *lowGainImagePtr = (UInt16)((*rawlineptr << 4) | (temp >> 4));
+                                    lowGainImagePtr[1] = (UInt16)(((temp & 15) << 8) | rawlineptr[2]);
                                     *lowGainTranformedImagePtr = Camera.LowGainTransformedMapArray[*lowGainImagePtr];
                                     lowGainTranformedImagePtr[1] = Camera.LowGainTransformedMapArray[lowGainImagePtr[1]];
 
                                     lowGainImagePtr += 2;
                                     lowGainTranformedImagePtr += 2;
 
-                                    uartrawlineptr += 3;
+                                    rawlineptr += 3;
                                 }
 
                                 // This steps over the high-gain line so the dummy pixels are read
                                 // from after it. When dummyWidth is 0, it also moves the pointer
                                 // to the next row's low-gain line.
-                                uartrawlineptr = uartrawlineptr + sourceImageWidthDummy;
+                                rawlineptr = rawlineptr + sourceImageWidthDummy;
 
                                 int counterDummyWidth = 0;
                                 // Dummy pixels are taken from after the high-gain line but stored
                                 // in the low-gain image.
                                 for (; counterDummyWidth < dummyWidth; counterDummyWidth += 2)
                                 {
-                                    byte temp = uartrawlineptr[1];
-                                    *lowGainImagePtr = (UInt16)((*uartrawlineptr << 4) | (temp >> 4));
-                                    lowGainImagePtr[1] = (UInt16)(((temp & 15) << 8) | uartrawlineptr[2]);
+                                    byte temp = rawlineptr[1];
+                                    *lowGainImagePtr = (UInt16)((*rawlineptr << 4) | (temp >> 4));
+                                    lowGainImagePtr[1] = (UInt16)(((temp & 15) << 8) | rawlineptr[2]);
                                     *lowGainTranformedImagePtr = Camera.LowGainTransformedMapArray[*lowGainImagePtr];
                                     lowGainTranformedImagePtr[1] = Camera.LowGainTransformedMapArray[lowGainImagePtr[1]];
 
                                     lowGainImagePtr += 2;
                                     lowGainTranformedImagePtr += 2;
-                                    uartrawlineptr += 3;
+                                    rawlineptr += 3;
 
                                 }
                             }
@@ -851,9 +851,9 @@ namespace DrataNo
                                 {
 
 
-                                    byte temp = uartrawlineptr[1];
-                                    *lowGainImagePtr = (UInt16)((*uartrawlineptr << 4) | (temp >> 4));
-                                    lowGainImagePtr[1] = (UInt16)(((temp & 15) << 8) | uartrawlineptr[2]);
+                                    byte temp = rawlineptr[1];
+                                    *lowGainImagePtr = (UInt16)((*rawlineptr << 4) | (temp >> 4));
+                                    lowGainImagePtr[1] = (UInt16)(((temp & 15) << 8) | rawlineptr[2]);
                                     *lowGainTranformedImagePtr = Camera.LowGainTransformedMapArray[*lowGainImagePtr];
                                     lowGainTranformedImagePtr[1] = Camera.LowGainTransformedMapArray[lowGainImagePtr[1]];
                                     // Histogram indices here are unshifted 12-bit values, below
@@ -863,27 +863,27 @@ namespace DrataNo
                                     lowGainImagePtr += 2;
                                     lowGainTranformedImagePtr += 2;
 
-                                    uartrawlineptr += 3;
+                                    rawlineptr += 3;
                                 }
 
                                 // The skip has to come after the image pixels and before the
                                 // dummies. Placing it before the image pixels would read the
                                 // high-gain line instead.
-                                uartrawlineptr = uartrawlineptr + sourceImageWidthDummy;
+                                rawlineptr = rawlineptr + sourceImageWidthDummy;
 
                                 int counterDummyWidth = 0;
                                 for (; counterDummyWidth < dummyWidth; counterDummyWidth += 2)
                                 {
 
-                                    byte temp = uartrawlineptr[1];
-                                    *lowGainImagePtr = (UInt16)((*uartrawlineptr << 4) | (temp >> 4));
-                                    lowGainImagePtr[1] = (UInt16)(((temp & 15) << 8) | uartrawlineptr[2]);
+                                    byte temp = rawlineptr[1];
+                                    *lowGainImagePtr = (UInt16)((*rawlineptr << 4) | (temp >> 4));
+                                    lowGainImagePtr[1] = (UInt16)(((temp & 15) << 8) | rawlineptr[2]);
                                     *lowGainTranformedImagePtr = Camera.LowGainTransformedMapArray[*lowGainImagePtr];
                                     lowGainTranformedImagePtr[1] = Camera.LowGainTransformedMapArray[lowGainImagePtr[1]];
 
                                     lowGainImagePtr += 2;
                                     lowGainTranformedImagePtr += 2;
-                                    uartrawlineptr += 3;
+                                    rawlineptr += 3;
                                 }
                             }
 
@@ -897,36 +897,36 @@ namespace DrataNo
                                 for (; counterImageRowCount < imageWidth; counterImageRowCount += 2)
                                 {
 
-                                    byte temp = uartrawlineptr[1];
-                                    *lowGainImagePtr = (UInt16)((*uartrawlineptr << 4) | (temp >> 4));
-                                    lowGainImagePtr[1] = (UInt16)(((temp & 15) << 8) | uartrawlineptr[2]);
+                                    byte temp = rawlineptr[1];
+                                    *lowGainImagePtr = (UInt16)((*rawlineptr << 4) | (temp >> 4));
+                                    lowGainImagePtr[1] = (UInt16)(((temp & 15) << 8) | rawlineptr[2]);
 
                                     *lowGainTranformedImagePtr = Camera.LowGainTransformedMapArray[*lowGainImagePtr];
                                     lowGainTranformedImagePtr[1] = Camera.LowGainTransformedMapArray[lowGainImagePtr[1]];
 
                                     lowGainImagePtr += 2;
                                     lowGainTranformedImagePtr += 2;
-                                    uartrawlineptr += 3;
+                                    rawlineptr += 3;
                                 }
 
                                 // In the last post-dummy row, this skip can move the pointer past
                                 // the checked range, but no read follows unless dummy pixels
                                 // exist, and those are included in the check.
-                                uartrawlineptr = uartrawlineptr + sourceImageWidthDummy;
+                                rawlineptr = rawlineptr + sourceImageWidthDummy;
 
                                 int counterDummyWidth = 0;
                                 for (; counterDummyWidth < dummyWidth; counterDummyWidth += 2)
                                 {
-                                    byte temp = uartrawlineptr[1];
-                                    *lowGainImagePtr = (UInt16)((*uartrawlineptr << 4) | (temp >> 4));
-                                    lowGainImagePtr[1] = (UInt16)(((temp & 15) << 8) | uartrawlineptr[2]);
+                                    byte temp = rawlineptr[1];
+                                    *lowGainImagePtr = (UInt16)((*rawlineptr << 4) | (temp >> 4));
+                                    lowGainImagePtr[1] = (UInt16)(((temp & 15) << 8) | rawlineptr[2]);
 
                                     *lowGainTranformedImagePtr = Camera.LowGainTransformedMapArray[*lowGainImagePtr];
                                     lowGainTranformedImagePtr[1] = Camera.LowGainTransformedMapArray[lowGainImagePtr[1]];
 
                                     lowGainImagePtr += 2;
                                     lowGainTranformedImagePtr += 2;
-                                    uartrawlineptr += 3;
+                                    rawlineptr += 3;
                                 }
                             }
                         }
