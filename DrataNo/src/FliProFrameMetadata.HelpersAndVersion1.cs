@@ -91,8 +91,7 @@ namespace DrataNo
         public String GetGainAbsoluteString(int gainAbsolute)
         {
             // Gain is stored in hundredths, so 150 gives "1.500".
-            String val = (((double)gainAbsolute) / 100).ToString("0.000");
-            return val;
+            return (((double)gainAbsolute) / 100).ToString("0.000");
         }
         /// <summary>
         /// Bytes 0 to 3 are the big-endian frame length and bytes 4 to 5 are the big-endian
