@@ -86,7 +86,7 @@ namespace DrataNo
             {
                 Array.Reverse(fourByte);
             }
-            ExposureTime = (Int32)(BitConverter.ToInt32(fourByte, 0));
+            ExposureTime = BitConverter.ToInt32(fourByte, 0);
             currentIndex += 4;
 
             Array.Copy(metadata, currentIndex, twoByte, 0, 2);
@@ -148,7 +148,7 @@ namespace DrataNo
             {
                 Array.Reverse(fourByte);
             }
-            BlackLevelAdjust = (int)(BitConverter.ToInt32(fourByte, 0));
+            BlackLevelAdjust = BitConverter.ToInt32(fourByte, 0);
             currentIndex += 3;
 
             Array.Copy(metadata, currentIndex, twoByte, 0, 2);
@@ -450,7 +450,7 @@ namespace DrataNo
             {
                 Array.Reverse(fourByte);
             }
-            BlackLevelAdjustHigh = (int)(BitConverter.ToInt32(fourByte, 0));
+            BlackLevelAdjustHigh = BitConverter.ToInt32(fourByte, 0);
             currentIndex += 3;
 
             Array.Copy(metadata, currentIndex, twoByte, 0, 2);

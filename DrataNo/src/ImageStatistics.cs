@@ -323,7 +323,7 @@ namespace DrataNo
             }
             // Population deviation from the running sums: sqrt((sum of squares - sum * sum / N) /
             // N). Example: pixels 2 and 4 give (20 - 36 / 2) / 2 = 1, so a deviation of 1.
-            StandardDeviation = (double)Math.Sqrt((double)(power - T1 * T1 / CenterMean1) / CenterMean1);
+            StandardDeviation = Math.Sqrt((double)(power - T1 * T1 / CenterMean1) / CenterMean1);
             sum = 0;
             Mode = 0;
             AntiMode = 0;
@@ -469,7 +469,7 @@ namespace DrataNo
                     }
                     if (idx >= Info.DoubleData.Length) break;
                 }
-                StandardDeviation = (double)Math.Sqrt((double)(power - T1 * T1 / CenterMean1) / CenterMean1);
+                StandardDeviation = Math.Sqrt((double)(power - T1 * T1 / CenterMean1) / CenterMean1);
                 sum = 0;
                 Mode = 0;
                 AntiMode = 0;
@@ -644,7 +644,7 @@ namespace DrataNo
                 if (idx >= Info.Data.Length) break;
             }
 
-            StandardDeviation = (double)Math.Sqrt((double)(power - T1 * T1 / CenterMean1) / CenterMean1);
+            StandardDeviation = Math.Sqrt((double)(power - T1 * T1 / CenterMean1) / CenterMean1);
 
             sum = 0;
             Mode = 0;
@@ -874,7 +874,7 @@ namespace DrataNo
                 if (idx >= Info.Data.Length) break;
             }
 
-            StandardDeviation = (double)Math.Sqrt((double)(power - T1 * T1 / CenterMean1) / CenterMean1);
+            StandardDeviation = Math.Sqrt((double)(power - T1 * T1 / CenterMean1) / CenterMean1);
             sum = 0;
             Mode = 0;
             double antiMode = double.MaxValue;
@@ -1019,7 +1019,7 @@ namespace DrataNo
                 if (idx >= Info.Data.Length) break;
             }
 
-            StandardDeviation = (double)Math.Sqrt((double)(power - T1 * T1 / CenterMean1) / CenterMean1);
+            StandardDeviation = Math.Sqrt((double)(power - T1 * T1 / CenterMean1) / CenterMean1);
 
             sum = 0;
             Mode = 0;
@@ -1235,7 +1235,7 @@ namespace DrataNo
                 if (idx >= Info.Data.Length) break;
             }
 
-            StandardDeviation = (double)Math.Sqrt((double)(power - T1 * T1 / CenterMean1) / CenterMean1);
+            StandardDeviation = Math.Sqrt((double)(power - T1 * T1 / CenterMean1) / CenterMean1);
             sum = 0;
             Mode = 0;
             double antiMode = double.MaxValue;
@@ -1365,7 +1365,7 @@ namespace DrataNo
                 if (idx >= Info.Data.Length) break;
             }
 
-            StandardDeviation = (double)Math.Sqrt((double)(power - T1 * T1 / CenterMean1) / CenterMean1);
+            StandardDeviation = Math.Sqrt((double)(power - T1 * T1 / CenterMean1) / CenterMean1);
 
             sum = 0;
             Mode = 0;
@@ -1470,7 +1470,7 @@ namespace DrataNo
                 sum += (temp * temp);
             }
 
-            StandardDeviation = (double)Math.Sqrt((double)(power - T1 * T1 / CenterMean1) / CenterMean1);
+            StandardDeviation = Math.Sqrt((double)(power - T1 * T1 / CenterMean1) / CenterMean1);
 
             sum = 0;
             Mode = 0;
@@ -1576,7 +1576,7 @@ namespace DrataNo
                 sum += (temp * temp);
             }
 
-            StandardDeviation = (double)Math.Sqrt((double)(power - T1 * T1 / CenterMean1) / CenterMean1);
+            StandardDeviation = Math.Sqrt((double)(power - T1 * T1 / CenterMean1) / CenterMean1);
 
             sum = 0;
             Mode = 0;
