@@ -323,9 +323,9 @@ namespace DrataNo
                     // electrons above 1 it can pass the threshold, so i steps back until the
                     // scaled value is at or below it; with electrons below 1 it steps forward
                     // until it reaches the threshold.
-                    if (lowGainValue > (int)Camera.HighLowThreshold)
+                    if (lowGainValue > Camera.HighLowThreshold)
                     {
-                        while (lowGainValue > (int)Camera.HighLowThreshold)
+                        while (lowGainValue > Camera.HighLowThreshold)
                         {
                             i = i - 1;
                             lowGainValue = (ushort)Math.Min(65535, (i * electrons));
@@ -335,7 +335,7 @@ namespace DrataNo
                     {
                         // The i < 4095 bound keeps i + 1 inside the 4096-row map, so electrons
                         // below 1 cannot run past the end while the threshold is never reached.
-                        while ((lowGainValue < (int)Camera.HighLowThreshold) && (i < 4095))
+                        while ((lowGainValue < Camera.HighLowThreshold) && (i < 4095))
                         {
                             i = i + 1;
                             lowGainValue = (ushort)Math.Min(65535, (i * electrons));
@@ -363,9 +363,9 @@ namespace DrataNo
                 {
                     if (fliProCameraManager.MergeAlgorithm_HighAboveLowBelow)
                     {
-                        if (lowGainValue > (int)Camera.HighLowThreshold)
+                        if (lowGainValue > Camera.HighLowThreshold)
                         {
-                            while (lowGainValue > (int)Camera.HighLowThreshold)
+                            while (lowGainValue > Camera.HighLowThreshold)
                             {
                                 i = i - 1;
                                 lowGainValue = (ushort)Math.Min(65535, (i * electrons));
@@ -373,7 +373,7 @@ namespace DrataNo
                         }
                         else
                         {
-                            while ((lowGainValue < (int)Camera.HighLowThreshold) && (i < 4095))
+                            while ((lowGainValue < Camera.HighLowThreshold) && (i < 4095))
                             {
                                 i = i + 1;
                                 lowGainValue = (ushort)Math.Min(65535, (i * electrons));
@@ -391,7 +391,7 @@ namespace DrataNo
                             // the high-gain value. Above it, the same value is copied into every
                             // lower high-gain row, so low-gain wins in that column whatever the
                             // high-gain reading.
-                            if (Camera.MergeMapPixelArray[i, j] <= (int)Camera.HighLowThreshold)
+                            if (Camera.MergeMapPixelArray[i, j] <= Camera.HighLowThreshold)
                                 Camera.MergeMapPixelArray[i, j] = lowGainValue;
                             else
                             {
@@ -424,7 +424,7 @@ namespace DrataNo
                             // more than HighLowDiffFactor. From that column on, the row takes the
                             // scaled low-gain values. The break stops the scan after that first
                             // column.
-                            while ((lowGainValue < (int)Camera.HighLowThreshold) && (i < 4095))
+                            while ((lowGainValue < Camera.HighLowThreshold) && (i < 4095))
                             {
                                 for (int j = 0; j < 4096; j++)
                                 {
@@ -562,8 +562,8 @@ namespace DrataNo
             }
             else
             {
-                dimmest = (ushort)stats.LCutoff;
-                brightest = (ushort)stats.UCutoff;
+                dimmest = stats.LCutoff;
+                brightest = stats.UCutoff;
             }
 
             // The +1 keeps the divisor positive when brightest equals dimmest. For example,

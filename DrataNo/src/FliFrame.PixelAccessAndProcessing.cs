@@ -183,15 +183,15 @@ namespace DrataNo
                 + targetImageAreaWH.W.ToString() + "," + targetImageAreaWH.H.ToString() + "), (SFN=" + StaticFrameNumber.ToString() + ")");
 
                 //compute target image area width and height divide with binning
-                targetImageAreaWH.W /= (int)FrameMetaData.HorizontalBinning;
-                targetImageAreaWH.H /= (int)FrameMetaData.VerticalBinning;
+                targetImageAreaWH.W /= FrameMetaData.HorizontalBinning;
+                targetImageAreaWH.H /= FrameMetaData.VerticalBinning;
 
                 //divide PreDummyRows and PostDummyRows with VerticalBinning
-                int dividedTargetPreDummyRows = (int)(this.FrameMetaData.PreDummyRows / FrameMetaData.VerticalBinning);
-                int dividedTargetPostDummyRows = (int)(this.FrameMetaData.PostDummyRows / FrameMetaData.VerticalBinning);
+                int dividedTargetPreDummyRows = this.FrameMetaData.PreDummyRows / FrameMetaData.VerticalBinning;
+                int dividedTargetPostDummyRows = this.FrameMetaData.PostDummyRows / FrameMetaData.VerticalBinning;
 
                 //divide PostDummyPixelsPerRow with HorizontalBinning
-                int dividedTargetPostDummyPixelsPerRow = (int)(this.FrameMetaData.PostDummyPixelsPerRow / FrameMetaData.HorizontalBinning);
+                int dividedTargetPostDummyPixelsPerRow = this.FrameMetaData.PostDummyPixelsPerRow / FrameMetaData.HorizontalBinning;
 
                 int dividedWPlusPostDummyW = targetImageAreaWH.W + dividedTargetPostDummyPixelsPerRow;
 
@@ -307,7 +307,7 @@ namespace DrataNo
                             LowGainImageStatistics.UseAbsoluteThresholdsChecked = false;
                         }
 
-                        LowGainImageStatistics.Analyze(new System.Windows.Int32Rect(0, 0, FrameAreaWH.W, FrameAreaWH.H), (int)Camera.PreDummyPixelNum, (int)FrameMetaData.PreDummyRows, fliProCameraManager.ImageAndDummyData);
+                        LowGainImageStatistics.Analyze(new System.Windows.Int32Rect(0, 0, FrameAreaWH.W, FrameAreaWH.H), Camera.PreDummyPixelNum, FrameMetaData.PreDummyRows, fliProCameraManager.ImageAndDummyData);
 
                         this.LowGainDummyTransformedArray = TransformImageArray(this.LowGainDummyPixelArray, LowGainImageStatistics);
 
@@ -337,7 +337,7 @@ namespace DrataNo
                             {
                                 HighGainImageStatistics.UseAbsoluteThresholdsChecked = false;
                             }
-                            HighGainImageStatistics.Analyze(new System.Windows.Int32Rect(0, 0, FrameAreaWH.W, FrameAreaWH.H), (int)Camera.PreDummyPixelNum, (int)FrameMetaData.PreDummyRows, fliProCameraManager.ImageAndDummyData);
+                            HighGainImageStatistics.Analyze(new System.Windows.Int32Rect(0, 0, FrameAreaWH.W, FrameAreaWH.H), Camera.PreDummyPixelNum, FrameMetaData.PreDummyRows, fliProCameraManager.ImageAndDummyData);
                             this.HighGainDummyTransformedArray = TransformImageArray(this.HighGainDummyPixelArray, HighGainImageStatistics);
                         }
 
@@ -361,7 +361,7 @@ namespace DrataNo
                 {
                     // The source is read with the total stride and offset by PreDummyRows, so
                     // dummy rows are skipped but dummy columns to the right of W are never read.
-                    result[y, x] = dummyPixelArray[(y + (int)(FrameMetaData.PreDummyRows)) * (int)(FrameAreaWHTotal.W) + x];
+                    result[y, x] = dummyPixelArray[(y + FrameMetaData.PreDummyRows) * FrameAreaWHTotal.W + x];
                 }
             }
             return result;
@@ -520,7 +520,7 @@ namespace DrataNo
             // flag are dropped, so the reparse applies the corrections ticked now.
             ClearPostProcessingArrays();
             CorrectedAgainstSubtractFrame = false;
-            ParseRawImageData(camera, (int)(0));
+            ParseRawImageData(camera, 0);
             // The cached merged transformed array is cleared after reparsing so it is rebuilt from
             // the new data.
             MergedDummyTransformedArray = null;

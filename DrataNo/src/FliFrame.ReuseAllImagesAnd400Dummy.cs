@@ -92,7 +92,7 @@ namespace DrataNo
                     // Even rows read no dummy bytes from the stream. They only reserve
                     // preDummyPixelsPerRow slots in both outputs and remember where those slots
                     // are, so the next odd row can fill them.
-                    if ((i & (Int32)1) == 0)             // always do this no matter what.
+                    if ((i & 1) == 0)             // always do this no matter what.
                     { 
                         LGpctr = LGptr; LGptr += preDummyPixelsPerRow;
                         LGTActr = LGTAptr; LGTAptr += preDummyPixelsPerRow;
@@ -153,7 +153,7 @@ namespace DrataNo
 
                     // Same pairing as in the pre-dummy rows: an even row reserves dummy slots and
                     // the following odd row fills them.
-                    if ((i & (Int32)1) == 0)             // If i is an even number
+                    if ((i & 1) == 0)             // If i is an even number
                     {
                         LGpctr = LGptr; LGptr += preDummyPixelsPerRow;
                         LGTActr = LGTAptr; LGTAptr += preDummyPixelsPerRow;
@@ -198,7 +198,7 @@ namespace DrataNo
 
                         RIDptr += 3;
                     }
-                    if ((i & (Int32)1) == 0)             // If i is an even number, then pull twice.
+                    if ((i & 1) == 0)             // If i is an even number, then pull twice.
                     {
                         LGpctr = LGptr; LGptr += preDummyPixelsPerRow;
                         LGTActr = LGTAptr; LGTAptr += preDummyPixelsPerRow;

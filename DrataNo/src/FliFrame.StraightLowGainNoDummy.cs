@@ -153,7 +153,7 @@ namespace DrataNo
                 }
 
                 // pixelTotalValue is reused here as a cumulative pixel count, not a sum of values.
-                pixelTotalValue += (double)(lowGainImageStatistics.HistogramData[h]);
+                pixelTotalValue += lowGainImageStatistics.HistogramData[h];
             }
             // Absolute thresholds replace both cutoffs with fixed values and skip the mode clamp
             // below.
@@ -180,7 +180,7 @@ namespace DrataNo
                         lowGainImageStatistics.UCutoff = (ushort)h;
                     }
 
-                    pixelTotalValue += (double)(lowGainImageStatistics.HistogramData[h]);
+                    pixelTotalValue += lowGainImageStatistics.HistogramData[h];
                 }
 
                 // If the upper cutoff falls to or below the peak, it is raised to the mode.
@@ -407,7 +407,7 @@ namespace DrataNo
                     lowGainImageStatistics.LCutoff = (ushort)h;
                 }
 
-                pixelTotalValue += (double)(lowGainImageStatistics.HistogramData[h]);
+                pixelTotalValue += lowGainImageStatistics.HistogramData[h];
             }
             if (lowGainImageStatistics.UseAbsoluteThresholdsChecked)
             {
@@ -429,7 +429,7 @@ namespace DrataNo
                         lowGainImageStatistics.UCutoff = (ushort)h;
                     }
 
-                    pixelTotalValue += (double)(lowGainImageStatistics.HistogramData[h]);
+                    pixelTotalValue += lowGainImageStatistics.HistogramData[h];
                 }
 
                 if (lowGainImageStatistics.UCutoff <= (lowGainImageStatistics.Mode))
@@ -722,7 +722,7 @@ namespace DrataNo
                     lowGainImageStatistics.LCutoff = (ushort)h;
                 }
 
-                pixelTotalValue += (double)(lowGainImageStatistics.HistogramData[h]);
+                pixelTotalValue += lowGainImageStatistics.HistogramData[h];
             }
 
             if (lowGainImageStatistics.UseAbsoluteThresholdsChecked)
@@ -745,7 +745,7 @@ namespace DrataNo
                         lowGainImageStatistics.UCutoff = (ushort)h;
                     }
 
-                    pixelTotalValue += (double)(lowGainImageStatistics.HistogramData[h]);
+                    pixelTotalValue += lowGainImageStatistics.HistogramData[h];
                 }
 
                 if (lowGainImageStatistics.UCutoff <= (lowGainImageStatistics.Mode))
@@ -806,7 +806,7 @@ namespace DrataNo
                     highGainImageStatistics.LCutoff = (ushort)h;
                 }
 
-                pixelHighTotalValue += (double)(highGainImageStatistics.HistogramData[h]);
+                pixelHighTotalValue += highGainImageStatistics.HistogramData[h];
             }
             // High-gain statistics have their own absolute-threshold flag, so one gain can use
             // fixed limits while the other uses the histogram.

@@ -782,8 +782,8 @@ namespace DrataNo
                                         // stands when the call starts, because the stats below do
                                         // not change it. For example, a slope of 255/4095 maps
                                         // 4095 to 255.
-                                        currentLowGainTransformedPixel[0] = (byte)(((ushort)(*currentPixel) * imageStats[rowOfPixelsType].slope));//area of this calculation for optimization
-                                        currentLowGainTransformedPixel[1] = (byte)(((ushort)(currentPixel[1]) * imageStats[rowOfPixelsType].slope));//area of this calculation for optimization
+                                        currentLowGainTransformedPixel[0] = (byte)(((*currentPixel) * imageStats[rowOfPixelsType].slope));//area of this calculation for optimization
+                                        currentLowGainTransformedPixel[1] = (byte)(((currentPixel[1]) * imageStats[rowOfPixelsType].slope));//area of this calculation for optimization
 
                                         //update the stats
                                         sum[rowOfPixelsType] += ((int)(*currentPixel)) + (currentPixel[1]);

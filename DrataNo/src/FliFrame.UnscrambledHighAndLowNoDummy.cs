@@ -19,8 +19,8 @@ namespace DrataNo
             int count = 0;
 
             // Image Stats vars
-            int imageHeight = (int)(frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1);
-            int imageWidth = (int)(frameMetaData.ImageStopColumn - frameMetaData.ImageStartColumn + 1);
+            int imageHeight = frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1;
+            int imageWidth = frameMetaData.ImageStopColumn - frameMetaData.ImageStartColumn + 1;
             int imagePixelCount = imageWidth * imageHeight;
             // Each data channel covers a contiguous band of halfWidth columns. For example, width
             // 8 with 4 channels gives halfWidth 2, so channel 2 fills columns 4 and 5. An
@@ -76,28 +76,28 @@ namespace DrataNo
                         if (lowGainComp1 > lowGainImageStatistics.Brightest.Value)
                         {
                             lowGainImageStatistics.Brightest.Value = lowGainComp1;
-                            lowGainImageStatistics.Brightest.Position.X = (int)(height + (channel * halfWidth));
-                            lowGainImageStatistics.Brightest.Position.Y = (int)(row);
+                            lowGainImageStatistics.Brightest.Position.X = height + (channel * halfWidth);
+                            lowGainImageStatistics.Brightest.Position.Y = row;
                         }
                         if (lowGainComp2 > lowGainImageStatistics.Brightest.Value)
                         {
                             lowGainImageStatistics.Brightest.Value = lowGainComp2;
-                            lowGainImageStatistics.Brightest.Position.X = (int)(height + ((channel + 1) * halfWidth));
-                            lowGainImageStatistics.Brightest.Position.Y = (int)(row);
+                            lowGainImageStatistics.Brightest.Position.X = height + ((channel + 1) * halfWidth);
+                            lowGainImageStatistics.Brightest.Position.Y = row;
                         }
                         // Zero is skipped here so that Dimmest means the dimmest nonzero pixel.
                         // Zeros are handled after the loop.
                         if (lowGainComp1 < lowGainImageStatistics.Dimmest.Value && lowGainComp1 > 0)
                         {
                             lowGainImageStatistics.Dimmest.Value = lowGainComp1;
-                            lowGainImageStatistics.Dimmest.Position.X = (int)(height + (channel * halfWidth));
-                            lowGainImageStatistics.Dimmest.Position.Y = (int)(row);
+                            lowGainImageStatistics.Dimmest.Position.X = height + (channel * halfWidth);
+                            lowGainImageStatistics.Dimmest.Position.Y = row;
                         }
                         if (lowGainComp2 < lowGainImageStatistics.Dimmest.Value && lowGainComp2 > 0)
                         {
                             lowGainImageStatistics.Dimmest.Value = lowGainComp2;
-                            lowGainImageStatistics.Dimmest.Position.X = (int)(height + ((channel + 1) * halfWidth));
-                            lowGainImageStatistics.Dimmest.Position.Y = (int)(row);
+                            lowGainImageStatistics.Dimmest.Position.X = height + ((channel + 1) * halfWidth);
+                            lowGainImageStatistics.Dimmest.Position.Y = row;
                         }
                     }
                     for (int channel = 0; channel < frameMetaData.NumberOfDataChannels; channel += 2)
@@ -119,26 +119,26 @@ namespace DrataNo
                         if (highGainComp1 > highGainImageStatistics.Brightest.Value)
                         {
                             highGainImageStatistics.Brightest.Value = highGainComp1;
-                            highGainImageStatistics.Brightest.Position.X = (int)(height + ((channel)*halfWidth));
-                            highGainImageStatistics.Brightest.Position.Y = (int)(row);
+                            highGainImageStatistics.Brightest.Position.X = height + ((channel)*halfWidth);
+                            highGainImageStatistics.Brightest.Position.Y = row;
                         }
                         if (highGainComp2 > highGainImageStatistics.Brightest.Value)
                         {
                             highGainImageStatistics.Brightest.Value = highGainComp2;
-                            highGainImageStatistics.Brightest.Position.X = (int)(height + ((channel + 1) * halfWidth));
-                            highGainImageStatistics.Brightest.Position.Y = (int)(row);
+                            highGainImageStatistics.Brightest.Position.X = height + ((channel + 1) * halfWidth);
+                            highGainImageStatistics.Brightest.Position.Y = row;
                         }
                         if (highGainComp1 < highGainImageStatistics.Dimmest.Value && highGainComp1 > 0)
                         {
                             highGainImageStatistics.Dimmest.Value = highGainComp1;
-                            highGainImageStatistics.Dimmest.Position.X = (int)(height + ((channel)*halfWidth));
-                            highGainImageStatistics.Dimmest.Position.Y = (int)(row);
+                            highGainImageStatistics.Dimmest.Position.X = height + ((channel)*halfWidth);
+                            highGainImageStatistics.Dimmest.Position.Y = row;
                         }
                         if (highGainComp2 < highGainImageStatistics.Dimmest.Value && highGainComp2 > 0)
                         {
                             highGainImageStatistics.Dimmest.Value = highGainComp2;
-                            highGainImageStatistics.Dimmest.Position.X = (int)(height + ((channel + 1) * halfWidth));
-                            highGainImageStatistics.Dimmest.Position.Y = (int)(row);
+                            highGainImageStatistics.Dimmest.Position.X = height + ((channel + 1) * halfWidth);
+                            highGainImageStatistics.Dimmest.Position.Y = row;
                         }
 
                         //Create a list of pixels near the high-low gain threshold.  
@@ -368,8 +368,8 @@ namespace DrataNo
             int rows = 0;
 
             // Image Stats vars
-            int imageHeight = (int)(frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1);
-            int imageWidth = (int)(frameMetaData.ImageStopColumn - frameMetaData.ImageStartColumn + 1);
+            int imageHeight = frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1;
+            int imageWidth = frameMetaData.ImageStopColumn - frameMetaData.ImageStartColumn + 1;
             int imagePixelCount = imageWidth * imageHeight;
             int halfWidth = imageWidth / frameMetaData.NumberOfDataChannels;
             double lowGainPixelSum = 0.0, highGainPixelSum = 0.0, lowGainSumSquared = 0.0, highGainSumSquared = 0.0, histogramMax = 0.0, histogramSum = 0.0;
@@ -408,26 +408,26 @@ namespace DrataNo
                         if (lowGainComp1 > lowGainImageStatistics.Brightest.Value)
                         {
                             lowGainImageStatistics.Brightest.Value = lowGainComp1;
-                            lowGainImageStatistics.Brightest.Position.X = (int)(height + (channel * halfWidth));
-                            lowGainImageStatistics.Brightest.Position.Y = (int)(row);
+                            lowGainImageStatistics.Brightest.Position.X = height + (channel * halfWidth);
+                            lowGainImageStatistics.Brightest.Position.Y = row;
                         }
                         if (lowGainComp2 > lowGainImageStatistics.Brightest.Value)
                         {
                             lowGainImageStatistics.Brightest.Value = lowGainComp2;
-                            lowGainImageStatistics.Brightest.Position.X = (int)(height + ((channel + 1) * halfWidth));
-                            lowGainImageStatistics.Brightest.Position.Y = (int)(row);
+                            lowGainImageStatistics.Brightest.Position.X = height + ((channel + 1) * halfWidth);
+                            lowGainImageStatistics.Brightest.Position.Y = row;
                         }
                         if (lowGainComp1 < lowGainImageStatistics.Dimmest.Value && lowGainComp1 > 0)
                         {
                             lowGainImageStatistics.Dimmest.Value = lowGainComp1;
-                            lowGainImageStatistics.Dimmest.Position.X = (int)(height + (channel * halfWidth));
-                            lowGainImageStatistics.Dimmest.Position.Y = (int)(row);
+                            lowGainImageStatistics.Dimmest.Position.X = height + (channel * halfWidth);
+                            lowGainImageStatistics.Dimmest.Position.Y = row;
                         }
                         if (lowGainComp2 < lowGainImageStatistics.Dimmest.Value && lowGainComp2 > 0)
                         {
                             lowGainImageStatistics.Dimmest.Value = lowGainComp2;
-                            lowGainImageStatistics.Dimmest.Position.X = (int)(height + ((channel + 1) * halfWidth));
-                            lowGainImageStatistics.Dimmest.Position.Y = (int)(row);
+                            lowGainImageStatistics.Dimmest.Position.X = height + ((channel + 1) * halfWidth);
+                            lowGainImageStatistics.Dimmest.Position.Y = row;
                         }
                     }
                     for (int channel = 0; channel < frameMetaData.NumberOfDataChannels; channel += 2)
@@ -449,26 +449,26 @@ namespace DrataNo
                         if (highGainComp1 > highGainImageStatistics.Brightest.Value)
                         {
                             highGainImageStatistics.Brightest.Value = highGainComp1;
-                            highGainImageStatistics.Brightest.Position.X = (int)(height + ((channel) * halfWidth));
-                            highGainImageStatistics.Brightest.Position.Y = (int)(row);
+                            highGainImageStatistics.Brightest.Position.X = height + ((channel) * halfWidth);
+                            highGainImageStatistics.Brightest.Position.Y = row;
                         }
                         if (highGainComp2 > highGainImageStatistics.Brightest.Value)
                         {
                             highGainImageStatistics.Brightest.Value = highGainComp2;
-                            highGainImageStatistics.Brightest.Position.X = (int)(height + ((channel + 1) * halfWidth));
-                            highGainImageStatistics.Brightest.Position.Y = (int)(row);
+                            highGainImageStatistics.Brightest.Position.X = height + ((channel + 1) * halfWidth);
+                            highGainImageStatistics.Brightest.Position.Y = row;
                         }
                         if (highGainComp1 < highGainImageStatistics.Dimmest.Value && highGainComp1 > 0)
                         {
                             highGainImageStatistics.Dimmest.Value = highGainComp1;
-                            highGainImageStatistics.Dimmest.Position.X = (int)(height + ((channel) * halfWidth));
-                            highGainImageStatistics.Dimmest.Position.Y = (int)(row);
+                            highGainImageStatistics.Dimmest.Position.X = height + ((channel) * halfWidth);
+                            highGainImageStatistics.Dimmest.Position.Y = row;
                         }
                         if (highGainComp2 < highGainImageStatistics.Dimmest.Value && highGainComp2 > 0)
                         {
                             highGainImageStatistics.Dimmest.Value = highGainComp2;
-                            highGainImageStatistics.Dimmest.Position.X = (int)(height + ((channel + 1) * halfWidth));
-                            highGainImageStatistics.Dimmest.Position.Y = (int)(row);
+                            highGainImageStatistics.Dimmest.Position.X = height + ((channel + 1) * halfWidth);
+                            highGainImageStatistics.Dimmest.Position.Y = row;
                         }
                     }
                 }

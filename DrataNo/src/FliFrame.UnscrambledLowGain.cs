@@ -118,8 +118,8 @@ namespace DrataNo
                 {
                     // BlockCopy counts bytes, so ushort offsets and lengths are doubled. Both rows
                     // of the pair are copied, the second one row length further on.
-                    Buffer.BlockCopy(lowGainDummyPixelArray, (int)rawDataDummyOffset * 2, lowGainPixelArray, (int)(lowGainPixelArrayRowIndex * 2), lowGainImageRowLength * 2);
-                    Buffer.BlockCopy(lowGainDummyPixelArray, (int)(rawDataDummyOffset + lowGainFullImageRowLength) * 2, lowGainPixelArray, (int)((lowGainPixelArrayRowIndex + lowGainImageRowLength) * 2), lowGainImageRowLength * 2);
+                    Buffer.BlockCopy(lowGainDummyPixelArray, rawDataDummyOffset * 2, lowGainPixelArray, lowGainPixelArrayRowIndex * 2, lowGainImageRowLength * 2);
+                    Buffer.BlockCopy(lowGainDummyPixelArray, (rawDataDummyOffset + lowGainFullImageRowLength) * 2, lowGainPixelArray, (lowGainPixelArrayRowIndex + lowGainImageRowLength) * 2, lowGainImageRowLength * 2);
 
                     // This advances past the first row of the pair. The second row's advance
                     // happens after morRowIndex is incremented below.
@@ -142,7 +142,7 @@ namespace DrataNo
                     }
                     // The same dummy pixels are duplicated into the second row of the pair,
                     // because only one set is read from the raw data.
-                    Buffer.BlockCopy(lowGainDummyPixelArray, (int)rawDataDummyOffset * 2, lowGainDummyPixelArray, (int)(rawDataDummyOffset + lowGainFullImageRowLength) * 2,
+                    Buffer.BlockCopy(lowGainDummyPixelArray, rawDataDummyOffset * 2, lowGainDummyPixelArray, (rawDataDummyOffset + lowGainFullImageRowLength) * 2,
                                         frameMetaData.PostDummyPixelsPerRow * 2);
                     rawDataDummyOffset += frameMetaData.PostDummyPixelsPerRow;
                 }
@@ -295,9 +295,9 @@ namespace DrataNo
                 }
 
                 // Repack Low Gain image without dummy pixels
-                Buffer.BlockCopy(lowGainDummyPixelArray, (int)rawDataDummyOffset * 2, lowGainPixelArray, (int)incomingArrayIndex * 2, lowGainImageRowLength * 2);
+                Buffer.BlockCopy(lowGainDummyPixelArray, rawDataDummyOffset * 2, lowGainPixelArray, incomingArrayIndex * 2, lowGainImageRowLength * 2);
                 // The second row's image pixels follow the first row's in the packed output.
-                Buffer.BlockCopy(lowGainDummyPixelArray, (int)(rawDataDummyOffset + lowGainFullImageRowLength) * 2, lowGainPixelArray, (int)(incomingArrayIndex + lowGainImageRowLength) * 2, lowGainImageRowLength * 2);
+                Buffer.BlockCopy(lowGainDummyPixelArray, (rawDataDummyOffset + lowGainFullImageRowLength) * 2, lowGainPixelArray, (incomingArrayIndex + lowGainImageRowLength) * 2, lowGainImageRowLength * 2);
                 incomingArrayIndex += lowGainImageRowLength;
                 rawDataDummyOffset += lowGainImageRowLength;
 
@@ -313,7 +313,7 @@ namespace DrataNo
                 }
                 // The single set of dummy pixels read from the raw data is mirrored into the
                 // second row of the pair.
-                Buffer.BlockCopy(lowGainDummyPixelArray, (int)rawDataDummyOffset * 2, lowGainDummyPixelArray, (int)(rawDataDummyOffset + lowGainFullImageRowLength) * 2,
+                Buffer.BlockCopy(lowGainDummyPixelArray, rawDataDummyOffset * 2, lowGainDummyPixelArray, (rawDataDummyOffset + lowGainFullImageRowLength) * 2,
                     frameMetaData.PostDummyPixelsPerRow * 2);
                 rawDataDummyOffset += frameMetaData.PostDummyPixelsPerRow;
                 // The extra i increment accounts for the second row of the pair.
