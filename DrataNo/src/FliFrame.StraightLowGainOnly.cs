@@ -16,12 +16,12 @@ namespace DrataNo
         {
             // Total rows after binning, dummy rows included. Integer division truncates, so a
             // remainder row that does not fill a bin is dropped.
-            int num = (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1 + frameMetaData.PreDummyRows + frameMetaData.PostDummyRows) / frameMetaData.VerticalBinning;
-            int num2 = (frameMetaData.ImageStopColumn - frameMetaData.ImageStartColumn + 1) / frameMetaData.HorizontalBinning;
-            int num3 = (frameMetaData.ImageStopColumn - frameMetaData.ImageStartColumn + 1 + frameMetaData.PostDummyPixelsPerRow) / frameMetaData.HorizontalBinning;
+            int totalRows = (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1 + frameMetaData.PreDummyRows + frameMetaData.PostDummyRows) / frameMetaData.VerticalBinning;
+            int imageColumns = (frameMetaData.ImageStopColumn - frameMetaData.ImageStartColumn + 1) / frameMetaData.HorizontalBinning;
+            int columnsWithDummy = (frameMetaData.ImageStopColumn - frameMetaData.ImageStartColumn + 1 + frameMetaData.PostDummyPixelsPerRow) / frameMetaData.HorizontalBinning;
             // Post-dummy pixels per row after binning. They follow the image columns within each
             // image row.
-            int num4 = frameMetaData.PostDummyPixelsPerRow / frameMetaData.HorizontalBinning;
+            int postDummyColumns = frameMetaData.PostDummyPixelsPerRow / frameMetaData.HorizontalBinning;
             try
             {
                 // Writes below go through a raw pointer, so nothing checks them against the array
@@ -30,28 +30,28 @@ namespace DrataNo
                 {
                     ushort* ptr2 = ptr;
                     ushort* ptr3 = ptr;
-                    // Image rows only. Rows from num5 up to num are treated as dummy rows and come
+                    // Image rows only. Rows from imageRows up to totalRows are treated as dummy rows and come
                     // after all image rows.
-                    int num5 = (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1) / frameMetaData.VerticalBinning;
+                    int imageRows = (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1) / frameMetaData.VerticalBinning;
                     // Pixel count used as the divisor for the mean and deviation. With zero image
                     // rows or columns this is 0, and Mean comes out NaN.
-                    int num6 = num5 * num2;
+                    int statsPixelCount = imageRows * imageColumns;
                     // Each inner loop writes two pixels per step, so an odd width writes one extra
                     // slot. PairedCount rounds each width up to even before comparing. For
                     // example, 3 rows of 5 image and 1 dummy pixel need 3 * (6 + 2) = 24 slots.
-                    if (Math.Max(0, num5) * (PairedCount(num2) + PairedCount(num4)) + Math.Max(0, num - num5) * PairedCount(num3) > lowGainDummyPixelArray.Length)
+                    if (Math.Max(0, imageRows) * (PairedCount(imageColumns) + PairedCount(postDummyColumns)) + Math.Max(0, totalRows - imageRows) * PairedCount(columnsWithDummy) > lowGainDummyPixelArray.Length)
                     {
                         throw new IndexOutOfRangeException("Frame dimensions exceed the pixel buffer size.");
                     }
-                    double num7 = 0.0;
-                    double num8 = 0.0;
+                    double runningSum = 0.0;
+                    double sumOfSquares = 0.0;
                     // Start values are chosen so the first nonzero pixel replaces both. Dimmest
                     // stays 65535 if every pixel is zero.
                     lowGainImageStatistics.Brightest.Value = 0u;
                     lowGainImageStatistics.Dimmest.Value = 65535u;
-                    for (int i = 0; i < num5; i++)
+                    for (int i = 0; i < imageRows; i++)
                     {
-                        for (int j = 0; j < num2; j += 2)
+                        for (int j = 0; j < imageColumns; j += 2)
                         {
                             // Three packed bytes hold two 12-bit pixels. The first pixel is byte0
                             // followed by the high nibble of byte1; the second is the low nibble
@@ -60,10 +60,10 @@ namespace DrataNo
                             byte b = rawData[currentIndex + 1];
                             *ptr2 = (ushort)((uint)(rawData[currentIndex] << 4) | (uint)(b >> 4));
                             *(ptr2 + 1) = (ushort)(((uint)(b & 0xF) << 8) | rawData[currentIndex + 2]);
-                            num7 += *ptr2 + *(ptr2 + 1);
+                            runningSum += *ptr2 + *(ptr2 + 1);
                             // The largest square is 4095 * 4095 = 16,769,025, so each product fits
                             // in uint before it is added to the double sum.
-                            num8 += ((uint)(*ptr2 * *ptr2) + (uint)(*(ptr2 + 1) * *(ptr2 + 1)));
+                            sumOfSquares += ((uint)(*ptr2 * *ptr2) + (uint)(*(ptr2 + 1) * *(ptr2 + 1)));
                             // HistogramData must hold at least 4096 bins. These methods only add
                             // to it and never clear it.
                             lowGainImageStatistics.HistogramData[(int)(*ptr2)]++;
@@ -102,7 +102,7 @@ namespace DrataNo
                         }
                         // Dummy pixels are unpacked so the buffer keeps the row layout, but they
                         // are left out of the statistics.
-                        for (int j = 0; j < num4; j += 2)
+                        for (int j = 0; j < postDummyColumns; j += 2)
                         {
                             byte b = rawData[currentIndex + 1];
                             *(ptr2++) = (ushort)((uint)(rawData[currentIndex] << 4) | (uint)(b >> 4));
@@ -110,9 +110,9 @@ namespace DrataNo
                             currentIndex += 3;
                         }
                     }
-                    for (int i = num5; i < num; i++)
+                    for (int i = imageRows; i < totalRows; i++)
                     {
-                        for (int j = 0; j < num3; j += 2)
+                        for (int j = 0; j < columnsWithDummy; j += 2)
                         {
                             byte b = rawData[currentIndex + 1];
                             *(ptr2++) = (ushort)((uint)(rawData[currentIndex] << 4) | (uint)(b >> 4));
@@ -132,17 +132,17 @@ namespace DrataNo
                     // This is the midpoint of the value range, not the histogram median. For
                     // example, Dimmest 100 and Brightest 301 give 202 / 2 + 100 = 201.
                     lowGainImageStatistics.Median = (lowGainImageStatistics.Brightest.Value - lowGainImageStatistics.Dimmest.Value + 1) / 2 + lowGainImageStatistics.Dimmest.Value;
-                    lowGainImageStatistics.Mean = num7 / num6;
+                    lowGainImageStatistics.Mean = runningSum / statsPixelCount;
                     // Population deviation, sqrt((sum of squares - sum * sum / n) / n). For pixels
                     // 1 and 3: sqrt((10 - 16/2) / 2) = 1.
-                    lowGainImageStatistics.StandardDeviation = Math.Sqrt((num8 - num7 * num7 / (double)num6) / (double)num6);
+                    lowGainImageStatistics.StandardDeviation = Math.Sqrt((sumOfSquares - runningSum * runningSum / (double)statsPixelCount) / (double)statsPixelCount);
 
-                    num7 = 0.0; //running sum of bins
-                    double num9 = 0.0; // Max bin value for mode
-                    double num10 = double.MaxValue; // Min bin value for Antimode
+                    runningSum = 0.0; //running sum of bins
+                    double maxBinCount = 0.0; // Max bin value for mode
+                    double minBinCount = double.MaxValue; // Min bin value for Antimode
                     // Number of pixels allowed below LCutoff. For example, 1000 pixels with
                     // LDCutoff 0.01 gives 10.
-                    double num11 = num6 * lowGainImageStatistics.LDCutoff;
+                    double cutoffCount = statsPixelCount * lowGainImageStatistics.LDCutoff;
                     lowGainImageStatistics.Mode = 0;
                     lowGainImageStatistics.AntiMode = 0;
 
@@ -151,23 +151,23 @@ namespace DrataNo
                     // bin for both Mode and AntiMode.
                     for (long i = lowGainImageStatistics.Dimmest.Value; i <= lowGainImageStatistics.Brightest.Value; i++)
                     {
-                        if (lowGainImageStatistics.HistogramData[i] > num9)
+                        if (lowGainImageStatistics.HistogramData[i] > maxBinCount)
                         {
-                            num9 = lowGainImageStatistics.HistogramData[i];
+                            maxBinCount = lowGainImageStatistics.HistogramData[i];
                             lowGainImageStatistics.Mode = i;
                         }
-                        if (lowGainImageStatistics.HistogramData[i] < num10)
+                        if (lowGainImageStatistics.HistogramData[i] < minBinCount)
                         {
-                            num10 = lowGainImageStatistics.HistogramData[i];
+                            minBinCount = lowGainImageStatistics.HistogramData[i];
                             lowGainImageStatistics.AntiMode = i;
                         }
                         // LCutoff ends at the last bin whose count of pixels below it is still
                         // under the target. With bins 0:4, 1:8 and a target of 10, it ends at 1.
-                        if (num7 < num11)
+                        if (runningSum < cutoffCount)
                         {
                             lowGainImageStatistics.LCutoff = (ushort)i;
                         }
-                        num7 += lowGainImageStatistics.HistogramData[i];
+                        runningSum += lowGainImageStatistics.HistogramData[i];
                     }
 
                     // Absolute thresholds override the histogram-derived LCutoff and skip the
@@ -179,18 +179,18 @@ namespace DrataNo
                     }
                     else
                     {
-                        num7 = 0; //running sum of bins
-                        num11 = num6* lowGainImageStatistics.UDCutoff;
+                        runningSum = 0; //running sum of bins
+                        cutoffCount = statsPixelCount* lowGainImageStatistics.UDCutoff;
 
                         // This mirrors the lower scan, counting down from Brightest, so UDCutoff
                         // is the fraction of pixels allowed above UCutoff.
                         for (long i = lowGainImageStatistics.Brightest.Value; i >= lowGainImageStatistics.Dimmest.Value; i--)
                         {
-                            if (num7 < num11)
+                            if (runningSum < cutoffCount)
                             {
                                 lowGainImageStatistics.UCutoff = (ushort)i;
                             }
-                            num7 += lowGainImageStatistics.HistogramData[i];
+                            runningSum += lowGainImageStatistics.HistogramData[i];
                         }
                         // UCutoff is kept at or above Mode. If that leaves LCutoff at or above
                         // UCutoff, LCutoff falls back to Dimmest, or to 0 when the frame has a
@@ -225,38 +225,38 @@ namespace DrataNo
         /// </summary>
         private unsafe void GetStraightImageDataWithTotalStatsLowGainOnly(byte[] rawData, int currentIndex, ref ushort[] lowGainDummyPixelArray,  FliProFrameMetadata frameMetaData, uint rawDataLength, ref ImageStatistics lowGainImageStatistics)
         {
-            int num = (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1 + frameMetaData.PreDummyRows + frameMetaData.PostDummyRows) / frameMetaData.VerticalBinning;
-            int num2 = (frameMetaData.ImageStopColumn - frameMetaData.ImageStartColumn + 1) / frameMetaData.HorizontalBinning;
-            int num3 = (frameMetaData.ImageStopColumn - frameMetaData.ImageStartColumn + 1 + frameMetaData.PostDummyPixelsPerRow) / frameMetaData.HorizontalBinning;
-            int num4 = frameMetaData.PostDummyPixelsPerRow / frameMetaData.HorizontalBinning;
+            int totalRows = (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1 + frameMetaData.PreDummyRows + frameMetaData.PostDummyRows) / frameMetaData.VerticalBinning;
+            int imageColumns = (frameMetaData.ImageStopColumn - frameMetaData.ImageStartColumn + 1) / frameMetaData.HorizontalBinning;
+            int columnsWithDummy = (frameMetaData.ImageStopColumn - frameMetaData.ImageStartColumn + 1 + frameMetaData.PostDummyPixelsPerRow) / frameMetaData.HorizontalBinning;
+            int postDummyColumns = frameMetaData.PostDummyPixelsPerRow / frameMetaData.HorizontalBinning;
             try
             {
                 fixed (ushort* ptr = lowGainDummyPixelArray)
                 {
                     ushort* ptr2 = ptr;
                     ushort* ptr3 = ptr;
-                    int num5 = (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1) / frameMetaData.VerticalBinning;
+                    int imageRows = (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1) / frameMetaData.VerticalBinning;
                     // The divisor counts every unpacked pixel, dummy rows and columns included.
-                    int num6 = num * num3;
-                    // Rows are num3 wide here, so the rounded width is num3 alone. For example, 4
+                    int statsPixelCount = totalRows * columnsWithDummy;
+                    // Rows are columnsWithDummy wide here, so the rounded width is columnsWithDummy alone. For example, 4
                     // rows of 7 pixels need 4 * 8 = 32 slots.
-                    if (Math.Max(0, num) * PairedCount(num3) > lowGainDummyPixelArray.Length)
+                    if (Math.Max(0, totalRows) * PairedCount(columnsWithDummy) > lowGainDummyPixelArray.Length)
                     {
                         throw new IndexOutOfRangeException("Frame dimensions exceed the pixel buffer size.");
                     }
-                    double num7 = 0.0;
-                    double num8 = 0.0;
+                    double runningSum = 0.0;
+                    double sumOfSquares = 0.0;
                     lowGainImageStatistics.Brightest.Value = 0u;
                     lowGainImageStatistics.Dimmest.Value = 65535u;
-                    for (int i = 0; i < num; i++)
+                    for (int i = 0; i < totalRows; i++)
                     {
-                        for (int j = 0; j < num3; j += 2)
+                        for (int j = 0; j < columnsWithDummy; j += 2)
                         {
                             byte b = rawData[currentIndex + 1];
                             *ptr2 = (ushort)((uint)(rawData[currentIndex] << 4) | (uint)(b >> 4));
                             *(ptr2 + 1) = (ushort)(((uint)(b & 0xF) << 8) | rawData[currentIndex + 2]);
-                            num7 += *ptr2 + *(ptr2 + 1);
-                            num8 += ((uint)(*ptr2 * *ptr2) + (uint)(*(ptr2 + 1) * *(ptr2 + 1)));
+                            runningSum += *ptr2 + *(ptr2 + 1);
+                            sumOfSquares += ((uint)(*ptr2 * *ptr2) + (uint)(*(ptr2 + 1) * *(ptr2 + 1)));
                             lowGainImageStatistics.HistogramData[(int)(*ptr2)]++;
                             lowGainImageStatistics.HistogramData[(int)(*(ptr2 + 1))]++;
                             if (*ptr2 > lowGainImageStatistics.Brightest.Value)
@@ -294,33 +294,33 @@ namespace DrataNo
                     }
 
                     lowGainImageStatistics.Median = (lowGainImageStatistics.Brightest.Value - lowGainImageStatistics.Dimmest.Value + 1) / 2 + lowGainImageStatistics.Dimmest.Value;
-                    lowGainImageStatistics.Mean = num7 / num6;
-                    lowGainImageStatistics.StandardDeviation = Math.Sqrt((num8 - num7 * num7 / (double)num6) / (double)num6);
+                    lowGainImageStatistics.Mean = runningSum / statsPixelCount;
+                    lowGainImageStatistics.StandardDeviation = Math.Sqrt((sumOfSquares - runningSum * runningSum / (double)statsPixelCount) / (double)statsPixelCount);
 
-                    num7 = 0.0; //running sum of bins
-                    double num9 = 0.0; // Max bin value for mode
-                    double num10 = double.MaxValue; // Min bin value for Antimode
-                    double num11 = num6 * lowGainImageStatistics.LDCutoff;
+                    runningSum = 0.0; //running sum of bins
+                    double maxBinCount = 0.0; // Max bin value for mode
+                    double minBinCount = double.MaxValue; // Min bin value for Antimode
+                    double cutoffCount = statsPixelCount * lowGainImageStatistics.LDCutoff;
                     lowGainImageStatistics.Mode = 0;
                     lowGainImageStatistics.AntiMode = 0;
 
                     for (long i = lowGainImageStatistics.Dimmest.Value; i <= lowGainImageStatistics.Brightest.Value; i++)
                     {
-                        if (lowGainImageStatistics.HistogramData[i] > num9)
+                        if (lowGainImageStatistics.HistogramData[i] > maxBinCount)
                         {
-                            num9 = lowGainImageStatistics.HistogramData[i];
+                            maxBinCount = lowGainImageStatistics.HistogramData[i];
                             lowGainImageStatistics.Mode = i;
                         }
-                        if (lowGainImageStatistics.HistogramData[i] < num10)
+                        if (lowGainImageStatistics.HistogramData[i] < minBinCount)
                         {
-                            num10 = lowGainImageStatistics.HistogramData[i];
+                            minBinCount = lowGainImageStatistics.HistogramData[i];
                             lowGainImageStatistics.AntiMode = i;
                         }
-                        if (num7 < num11)
+                        if (runningSum < cutoffCount)
                         {
                             lowGainImageStatistics.LCutoff = (ushort)i;
                         }
-                        num7 += lowGainImageStatistics.HistogramData[i];
+                        runningSum += lowGainImageStatistics.HistogramData[i];
                     }
 
                     if (lowGainImageStatistics.UseAbsoluteThresholdsChecked)
@@ -330,16 +330,16 @@ namespace DrataNo
                     }
                     else
                     {
-                        num7 = 0; //running sum of bins
-                        num11 = num6 * lowGainImageStatistics.UDCutoff;
+                        runningSum = 0; //running sum of bins
+                        cutoffCount = statsPixelCount * lowGainImageStatistics.UDCutoff;
 
                         for (long i = lowGainImageStatistics.Brightest.Value; i >= lowGainImageStatistics.Dimmest.Value; i--)
                         {
-                            if (num7 < num11)
+                            if (runningSum < cutoffCount)
                             {
                                 lowGainImageStatistics.UCutoff = (ushort)i;
                             }
-                            num7 += lowGainImageStatistics.HistogramData[i];
+                            runningSum += lowGainImageStatistics.HistogramData[i];
                         }
                         if (lowGainImageStatistics.UCutoff <= lowGainImageStatistics.Mode)
                         {
@@ -371,10 +371,10 @@ namespace DrataNo
         /// </summary>
         private unsafe void GetStraightImageDataWithTotalStatsLowGainOnly(byte[] rawData, int currentIndex, ref ushort[] lowGainDummyPixelArray, ref byte[] lowGainDummyTransformedArray, FliProFrameMetadata frameMetaData, uint rawDataLength, ref ImageStatistics lowGainImageStatistics)
         {
-            int num = (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1 + frameMetaData.PreDummyRows + frameMetaData.PostDummyRows) / frameMetaData.VerticalBinning;
-            int num2 = (frameMetaData.ImageStopColumn - frameMetaData.ImageStartColumn + 1) / frameMetaData.HorizontalBinning;
-            int num3 = (frameMetaData.ImageStopColumn - frameMetaData.ImageStartColumn + 1 + frameMetaData.PostDummyPixelsPerRow) / frameMetaData.HorizontalBinning;
-            int num4 = frameMetaData.PostDummyPixelsPerRow / frameMetaData.HorizontalBinning;
+            int totalRows = (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1 + frameMetaData.PreDummyRows + frameMetaData.PostDummyRows) / frameMetaData.VerticalBinning;
+            int imageColumns = (frameMetaData.ImageStopColumn - frameMetaData.ImageStartColumn + 1) / frameMetaData.HorizontalBinning;
+            int columnsWithDummy = (frameMetaData.ImageStopColumn - frameMetaData.ImageStartColumn + 1 + frameMetaData.PostDummyPixelsPerRow) / frameMetaData.HorizontalBinning;
+            int postDummyColumns = frameMetaData.PostDummyPixelsPerRow / frameMetaData.HorizontalBinning;
             try
             {
                 fixed (ushort* ptr = lowGainDummyPixelArray)
@@ -384,22 +384,22 @@ namespace DrataNo
                         ushort* ptr2 = ptr;
                         ushort* ptr3 = ptr;
                         byte* ptr4 = ptr1;
-                        int num5 = (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1) / frameMetaData.VerticalBinning;
-                        int num6 = num * num3;
+                        int imageRows = (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1) / frameMetaData.VerticalBinning;
+                        int statsPixelCount = totalRows * columnsWithDummy;
                         // The 8-bit array advances in step with the pixel array, so both must hold
                         // the rounded pixel count.
-                        long requiredPixels = Math.Max(0, num) * PairedCount(num3);
+                        long requiredPixels = Math.Max(0, totalRows) * PairedCount(columnsWithDummy);
                         if (requiredPixels > lowGainDummyPixelArray.Length || requiredPixels > lowGainDummyTransformedArray.Length)
                         {
                             throw new IndexOutOfRangeException("Frame dimensions exceed the pixel buffer size.");
                         }
-                        double num7 = 0.0;
-                        double num8 = 0.0;
+                        double runningSum = 0.0;
+                        double sumOfSquares = 0.0;
                         lowGainImageStatistics.Brightest.Value = 0u;
                         lowGainImageStatistics.Dimmest.Value = 65535u;
-                        for (int i = 0; i < num; i++)
+                        for (int i = 0; i < totalRows; i++)
                         {
-                            for (int j = 0; j < num3; j += 2)
+                            for (int j = 0; j < columnsWithDummy; j += 2)
                             {
                                 // The first pixel's top 8 bits are exactly byte0. The second
                                 // pixel's top 8 bits come from shifting the unpacked value right
@@ -409,8 +409,8 @@ namespace DrataNo
                                 *ptr2 = (ushort)((uint)(rawData[currentIndex] << 4) | (uint)(b >> 4));
                                 *(ptr2 + 1) = (ushort)(((uint)(b & 0xF) << 8) | rawData[currentIndex + 2]);
                                 *(ptr4 + 1) = (byte)(*(ptr2 + 1) >> 4);
-                                num7 += *ptr2 + *(ptr2 + 1);
-                                num8 += ((uint)(*ptr2 * *ptr2) + (uint)(*(ptr2 + 1) * *(ptr2 + 1)));
+                                runningSum += *ptr2 + *(ptr2 + 1);
+                                sumOfSquares += ((uint)(*ptr2 * *ptr2) + (uint)(*(ptr2 + 1) * *(ptr2 + 1)));
                                 lowGainImageStatistics.HistogramData[(int)(*ptr2)]++;
                                 lowGainImageStatistics.HistogramData[(int)(*(ptr2 + 1))]++;
                                 if (*ptr2 > lowGainImageStatistics.Brightest.Value)
@@ -449,33 +449,33 @@ namespace DrataNo
                         }
 
                         lowGainImageStatistics.Median = (lowGainImageStatistics.Brightest.Value - lowGainImageStatistics.Dimmest.Value + 1) / 2 + lowGainImageStatistics.Dimmest.Value;
-                        lowGainImageStatistics.Mean = num7 / num6;
-                        lowGainImageStatistics.StandardDeviation = Math.Sqrt((num8 - num7 * num7 / (double)num6) / (double)num6);
+                        lowGainImageStatistics.Mean = runningSum / statsPixelCount;
+                        lowGainImageStatistics.StandardDeviation = Math.Sqrt((sumOfSquares - runningSum * runningSum / (double)statsPixelCount) / (double)statsPixelCount);
 
-                        num7 = 0.0; //running sum of bins
-                        double num9 = 0.0; // Max bin value for mode
-                        double num10 = double.MaxValue; // Min bin value for Antimode
-                        double num11 = num6 * lowGainImageStatistics.LDCutoff;
+                        runningSum = 0.0; //running sum of bins
+                        double maxBinCount = 0.0; // Max bin value for mode
+                        double minBinCount = double.MaxValue; // Min bin value for Antimode
+                        double cutoffCount = statsPixelCount * lowGainImageStatistics.LDCutoff;
                         lowGainImageStatistics.Mode = 0;
                         lowGainImageStatistics.AntiMode = 0;
 
                         for (long i = lowGainImageStatistics.Dimmest.Value; i <= lowGainImageStatistics.Brightest.Value; i++)
                         {
-                            if (lowGainImageStatistics.HistogramData[i] > num9)
+                            if (lowGainImageStatistics.HistogramData[i] > maxBinCount)
                             {
-                                num9 = lowGainImageStatistics.HistogramData[i];
+                                maxBinCount = lowGainImageStatistics.HistogramData[i];
                                 lowGainImageStatistics.Mode = i;
                             }
-                            if (lowGainImageStatistics.HistogramData[i] < num10)
+                            if (lowGainImageStatistics.HistogramData[i] < minBinCount)
                             {
-                                num10 = lowGainImageStatistics.HistogramData[i];
+                                minBinCount = lowGainImageStatistics.HistogramData[i];
                                 lowGainImageStatistics.AntiMode = i;
                             }
-                            if (num7 < num11)
+                            if (runningSum < cutoffCount)
                             {
                                 lowGainImageStatistics.LCutoff = (ushort)i;
                             }
-                            num7 += lowGainImageStatistics.HistogramData[i];
+                            runningSum += lowGainImageStatistics.HistogramData[i];
                         }
 
                         if (lowGainImageStatistics.UseAbsoluteThresholdsChecked)
@@ -485,16 +485,16 @@ namespace DrataNo
                         }
                         else
                         {
-                            num7 = 0; //running sum of bins
-                            num11 = num6 * lowGainImageStatistics.UDCutoff;
+                            runningSum = 0; //running sum of bins
+                            cutoffCount = statsPixelCount * lowGainImageStatistics.UDCutoff;
 
                             for (long i = lowGainImageStatistics.Brightest.Value; i >= lowGainImageStatistics.Dimmest.Value; i--)
                             {
-                                if (num7 < num11)
+                                if (runningSum < cutoffCount)
                                 {
                                     lowGainImageStatistics.UCutoff = (ushort)i;
                                 }
-                                num7 += lowGainImageStatistics.HistogramData[i];
+                                runningSum += lowGainImageStatistics.HistogramData[i];
                             }
                             if (lowGainImageStatistics.UCutoff <= lowGainImageStatistics.Mode)
                             {
@@ -536,34 +536,34 @@ namespace DrataNo
         /// </summary>
         private void GetUnscrambledImageDataWithStats(byte[] rawData, int currentIndex, ref ushort[] lowGainDummyPixelArray, ref ushort[] lowGainPixelArray, ref ushort[] highGainDummyPixelArray, ref ushort[] highGainPixelArray, FliProFrameMetadata frameMetaData, uint rawDataLength, ref ImageStatistics lowGainImageStatistics, ref ImageStatistics highGainImageStatistics)
         {
-            int currentRow = (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1) / frameMetaData.VerticalBinning;
-            int num2 = (frameMetaData.ImageStopColumn - frameMetaData.ImageStartColumn + 1) / frameMetaData.HorizontalBinning;
+            int imageRows = (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1) / frameMetaData.VerticalBinning;
+            int imageColumns = (frameMetaData.ImageStopColumn - frameMetaData.ImageStartColumn + 1) / frameMetaData.HorizontalBinning;
             // Each dummy-row count is binned separately before being added, so each one truncates
             // on its own.
-            int num3 = frameMetaData.PreDummyRows / frameMetaData.VerticalBinning + currentRow + frameMetaData.PostDummyRows / frameMetaData.VerticalBinning;
-            int num4 = num2 * num3;
-            int num5;
+            int totalRows = frameMetaData.PreDummyRows / frameMetaData.VerticalBinning + imageRows + frameMetaData.PostDummyRows / frameMetaData.VerticalBinning;
+            int imagePixelUnits = imageColumns * totalRows;
+            int dummyPixelUnits;
             // For these two device types, the post-dummy pixel total is halved.
             if (Camera.DeviceType != FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE2020.GetHashCode() && Camera.DeviceType != FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_GSENSE400.GetHashCode())
-            num5 = frameMetaData.PostDummyPixelsPerRow / frameMetaData.HorizontalBinning * num3;
+            dummyPixelUnits = frameMetaData.PostDummyPixelsPerRow / frameMetaData.HorizontalBinning * totalRows;
             else
-            num5 = frameMetaData.PostDummyPixelsPerRow / frameMetaData.HorizontalBinning * num3 / 2;
-            int num6 = num4 + num5;
+            dummyPixelUnits = frameMetaData.PostDummyPixelsPerRow / frameMetaData.HorizontalBinning * totalRows / 2;
+            int totalPixelUnits = imagePixelUnits + dummyPixelUnits;
             // Two pixels take 3 bytes, so the frame needs 1.5 bytes per pixel. The flag is set
             // when either the reported length or the buffer is shorter than that.
-            bool flag = num6 * 1.5 > (double)rawDataLength || num6 * 1.5 > (double)rawData.Length;
+            bool tooShortData = totalPixelUnits * 1.5 > (double)rawDataLength || totalPixelUnits * 1.5 > (double)rawData.Length;
             // A non-row-aligned image has a nonzero starting exposure row, which forces the
             // general routine below.
-            int num7 = frameMetaData.NonRowAllignedImage ? frameMetaData.StartingExposureRow : 0;
+            int imageRowStartPosition = frameMetaData.NonRowAllignedImage ? frameMetaData.StartingExposureRow : 0;
             if (frameMetaData.HDRMode)
             {
                 // HDR frames carry both gain images, so twice as many pixels, and the length check
                 // is repeated with the doubled count.
-                num6 *= 2;
-                flag = num6 * 1.5 > (double)rawDataLength || num6 * 1.5 > (double)rawData.Length;
+                totalPixelUnits *= 2;
+                tooShortData = totalPixelUnits * 1.5 > (double)rawDataLength || totalPixelUnits * 1.5 > (double)rawData.Length;
                 // Dummy rows, short data, or a nonzero start row all go to the routine that
                 // handles every row layout.
-                if (frameMetaData.PreDummyRows > 0 || frameMetaData.PostDummyRows > 0 || flag || num7 > 0)
+                if (frameMetaData.PreDummyRows > 0 || frameMetaData.PostDummyRows > 0 || tooShortData || imageRowStartPosition > 0)
                 {
                     if (frameMetaData.PixelOrderedImage)
                     { 
@@ -587,7 +587,7 @@ namespace DrataNo
                         GetUnscrambledImageDataWithStatsHighAndLowGainNoDummyData(rawData, currentIndex, ref lowGainDummyPixelArray, ref lowGainPixelArray, ref highGainDummyPixelArray, ref highGainPixelArray, frameMetaData, rawDataLength, ref lowGainImageStatistics, ref highGainImageStatistics);
                 }
             }
-            else if (frameMetaData.PreDummyRows > 0 || frameMetaData.PostDummyRows > 0 || flag || num7 > 0)
+            else if (frameMetaData.PreDummyRows > 0 || frameMetaData.PostDummyRows > 0 || tooShortData || imageRowStartPosition > 0)
             {
                 if (frameMetaData.PixelOrderedImage)
                     GetStraightImageDataWithStatsLowGainOnly(rawData, currentIndex, ref lowGainDummyPixelArray, ref lowGainPixelArray, ref highGainDummyPixelArray, ref highGainPixelArray, frameMetaData, rawDataLength, ref lowGainImageStatistics, ref highGainImageStatistics);
