@@ -8,13 +8,13 @@ namespace DrataNo
         private unsafe void GetStraightImageDataWithStatsLowGainOnly400DummyData(byte[] rawData, int currentIndex, ref ushort[] lowGainDummyPixelArray, FliProFrameMetadata frameMetaData, uint rawDataLength, ref ImageStatistics lowGainImageStatistics)
         {
             // Total rows in the buffer after binning: image rows plus pre- and post-reference
-            // rows. Only the first num4 rows feed the statistics.
-            int num = (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1 + frameMetaData.PreDummyRows + frameMetaData.PostDummyRows) / frameMetaData.VerticalBinning;
+            // rows. Only the first imageRows rows feed the statistics.
+            int totalRows = (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1 + frameMetaData.PreDummyRows + frameMetaData.PostDummyRows) / frameMetaData.VerticalBinning;
             // Image pixels per binned row. The inner loops step by two, so an odd count still
             // unpacks a final pair.
-            int num2 = (frameMetaData.ImageStopColumn - frameMetaData.ImageStartColumn + 1) / frameMetaData.HorizontalBinning;
+            int imageColumns = (frameMetaData.ImageStopColumn - frameMetaData.ImageStartColumn + 1) / frameMetaData.HorizontalBinning;
             // Reference (dummy) pixels stored after each binned image row.
-            int num3 = frameMetaData.PostDummyPixelsPerRow / frameMetaData.HorizontalBinning;
+            int postDummyColumns = frameMetaData.PostDummyPixelsPerRow / frameMetaData.HorizontalBinning;
 
             try
             {
@@ -26,12 +26,12 @@ namespace DrataNo
                     // previous even row's reference block starts.
                     ushort* ptr2 = ptr;
                     ushort* ptr3 = ptr;
-                    int num4 = (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1) / frameMetaData.VerticalBinning;
+                    int imageRows = (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1) / frameMetaData.VerticalBinning;
                     // Divisor for Mean and StandardDeviation. It counts image pixels only, because
                     // reference pixels are not added to the sums in this method.
-                    int num5 = num4 * num2;
-                    double num6 = 0.0;
-                    double num7 = 0.0;
+                    int statsPixelCount = imageRows * imageColumns;
+                    double runningSum = 0.0;
+                    double sumOfSquares = 0.0;
                     // Seed values sit outside the 12-bit range, so the first real pixel always
                     // replaces them.
                     lowGainImageStatistics.Brightest.Value = 0u;
@@ -39,12 +39,12 @@ namespace DrataNo
                     // zero, it stays 65535 until the fix-up after the loops.
                     lowGainImageStatistics.Dimmest.Value = 65535u;
 
-                    for (int i = 0; i < num4; i++)
+                    for (int i = 0; i < imageRows; i++)
                     {
                         // Throws before any write when the row would run past the array. The catch
                         // below then reports it.
-                        EnsurePixelSpan(ptr, ptr2, num2, lowGainDummyPixelArray.Length);
-                        for (int j = 0; j < num2; j += 2)
+                        EnsurePixelSpan(ptr, ptr2, imageColumns, lowGainDummyPixelArray.Length);
+                        for (int j = 0; j < imageColumns; j += 2)
                         {
                             // Three packed bytes hold two 12-bit pixels. For bytes 0xAB, 0xCD,
                             // 0xEF, the first pixel is 0xABC and the second is 0xDEF.
@@ -53,8 +53,8 @@ namespace DrataNo
                             ptr2[1] = (ushort)(((b & 0xF) << 8) | rawData[currentIndex + 2]);
                             // Running sum and sum of squares allow a single-pass variance. Each
                             // square is at most 4095², so the int products cannot overflow.
-                            num6 += *ptr2 + ptr2[1];
-                            num7 += (*ptr2 * *ptr2) + (ptr2[1] * ptr2[1]);
+                            runningSum += *ptr2 + ptr2[1];
+                            sumOfSquares += (*ptr2 * *ptr2) + (ptr2[1] * ptr2[1]);
                             // HistogramData is indexed by the raw value, so it needs at least 4096
                             // entries for 12-bit data.
                             lowGainImageStatistics.HistogramData[*ptr2]++;
@@ -99,15 +99,15 @@ namespace DrataNo
                         if ((i & 1) == 0)
                         {
                             ptr3 = ptr2;
-                            ptr2 += num3;
+                            ptr2 += postDummyColumns;
                         }
                         else
                         {
                             // Both destinations are checked, because each reference pair below is
                             // written through both pointers.
-                            EnsurePixelSpan(ptr, ptr2, num3, lowGainDummyPixelArray.Length);
-                            EnsurePixelSpan(ptr, ptr3, num3, lowGainDummyPixelArray.Length);
-                            for (int k = 0; k < num3; k += 2)
+                            EnsurePixelSpan(ptr, ptr2, postDummyColumns, lowGainDummyPixelArray.Length);
+                            EnsurePixelSpan(ptr, ptr3, postDummyColumns, lowGainDummyPixelArray.Length);
+                            for (int k = 0; k < postDummyColumns; k += 2)
                             {
                                 byte b2 = rawData[currentIndex + 1];
                                 *ptr2 = (*ptr3 = (ushort)((rawData[currentIndex] << 4) | (b2 >> 4)));
@@ -121,10 +121,10 @@ namespace DrataNo
 
                     // Reference rows after the image rows are unpacked into the buffer but add
                     // nothing to the sums, histogram or extremes.
-                    for (int l = num4; l < num; l++)
+                    for (int l = imageRows; l < totalRows; l++)
                     {
-                        EnsurePixelSpan(ptr, ptr2, num2, lowGainDummyPixelArray.Length);
-                        for (int m = 0; m < num2; m += 2)
+                        EnsurePixelSpan(ptr, ptr2, imageColumns, lowGainDummyPixelArray.Length);
+                        for (int m = 0; m < imageColumns; m += 2)
                         {
                             byte b3 = rawData[currentIndex + 1];
                             *ptr2 = (ushort)((rawData[currentIndex] << 4) | (b3 >> 4));
@@ -136,13 +136,13 @@ namespace DrataNo
                         if ((l & 1) == 0)
                         {
                             ptr3 = ptr2;
-                            ptr2 += num3;
+                            ptr2 += postDummyColumns;
                         }
                         else
                         {
-                            EnsurePixelSpan(ptr, ptr2, num3, lowGainDummyPixelArray.Length);
-                            EnsurePixelSpan(ptr, ptr3, num3, lowGainDummyPixelArray.Length);
-                            for (int n = 0; n < num3; n += 2)
+                            EnsurePixelSpan(ptr, ptr2, postDummyColumns, lowGainDummyPixelArray.Length);
+                            EnsurePixelSpan(ptr, ptr3, postDummyColumns, lowGainDummyPixelArray.Length);
+                            for (int n = 0; n < postDummyColumns; n += 2)
                             {
                                 byte b4 = rawData[currentIndex + 1];
                                 *ptr2 = (*ptr3 = (ushort)((rawData[currentIndex] << 4) | (b4 >> 4)));
@@ -164,46 +164,46 @@ namespace DrataNo
                     // Midpoint of the value range, rounded up, not the true median. For Dimmest
                     // 100 and Brightest 201: (201 - 100 + 1) / 2 + 100 = 151.
                     lowGainImageStatistics.Median = (lowGainImageStatistics.Brightest.Value - lowGainImageStatistics.Dimmest.Value + 1u) / 2u + lowGainImageStatistics.Dimmest.Value;
-                    lowGainImageStatistics.Mean = num6 / (double)num5;
+                    lowGainImageStatistics.Mean = runningSum / (double)statsPixelCount;
                     // Population deviation: sqrt((Σx² − (Σx)²/N)/N). The divisor is N, not N−1.
-                    lowGainImageStatistics.StandardDeviation = Math.Sqrt((num7 - num6 * num6 / (double)num5) / (double)num5);
-                    num6 = 0.0;
-                    double num8 = 0.0;
-                    double num9 = double.MaxValue;
+                    lowGainImageStatistics.StandardDeviation = Math.Sqrt((sumOfSquares - runningSum * runningSum / (double)statsPixelCount) / (double)statsPixelCount);
+                    runningSum = 0.0;
+                    double maxBinCount = 0.0;
+                    double minBinCount = double.MaxValue;
                     // Lower cutoff target, as a pixel count. With 1,000,000 pixels and LDCutoff
                     // 0.01, LCutoff becomes the first level whose running count reaches 10,000.
-                    double num10 = num5 * lowGainImageStatistics.LDCutoff;
+                    double cutoffCount = statsPixelCount * lowGainImageStatistics.LDCutoff;
                     lowGainImageStatistics.Mode = 0.0;
                     lowGainImageStatistics.AntiMode = 0.0;
                     // The scan runs only from Dimmest to Brightest. Levels outside that range
                     // cannot become Mode, AntiMode or a cutoff.
-                    for (long num11 = lowGainImageStatistics.Dimmest.Value; num11 <= lowGainImageStatistics.Brightest.Value; num11++)
+                    for (long bin = lowGainImageStatistics.Dimmest.Value; bin <= lowGainImageStatistics.Brightest.Value; bin++)
                     {
                         // A strict comparison keeps the lowest value on ties, for Mode here and
                         // AntiMode below.
-                        if (lowGainImageStatistics.HistogramData[num11] > num8)
+                        if (lowGainImageStatistics.HistogramData[bin] > maxBinCount)
                         {
-                            num8 = lowGainImageStatistics.HistogramData[num11];
-                            lowGainImageStatistics.Mode = num11;
+                            maxBinCount = lowGainImageStatistics.HistogramData[bin];
+                            lowGainImageStatistics.Mode = bin;
                         }
 
-                        if (lowGainImageStatistics.HistogramData[num11] < num9)
+                        if (lowGainImageStatistics.HistogramData[bin] < minBinCount)
                         {
-                            num9 = lowGainImageStatistics.HistogramData[num11];
-                            lowGainImageStatistics.AntiMode = num11;
+                            minBinCount = lowGainImageStatistics.HistogramData[bin];
+                            lowGainImageStatistics.AntiMode = bin;
                         }
 
                         // LCutoff keeps updating while the count below the current level is still
                         // under the target. It ends on the level where the target is first
                         // crossed.
-                        if (num6 < num10)
+                        if (runningSum < cutoffCount)
                         {
-                            lowGainImageStatistics.LCutoff = (ushort)num11;
+                            lowGainImageStatistics.LCutoff = (ushort)bin;
                         }
 
                         // The count is added after the comparison, so the current level's own
                         // pixels do not decide whether it qualifies.
-                        num6 += lowGainImageStatistics.HistogramData[num11];
+                        runningSum += lowGainImageStatistics.HistogramData[bin];
                     }
 
                     // Absolute thresholds replace the percentile cutoffs entirely, so the UCutoff
@@ -215,18 +215,18 @@ namespace DrataNo
                     }
                     else
                     {
-                        num6 = 0.0;
-                        num10 = num5 * lowGainImageStatistics.UDCutoff;
+                        runningSum = 0.0;
+                        cutoffCount = statsPixelCount * lowGainImageStatistics.UDCutoff;
                         // Mirror of the lower scan, counting down from Brightest against the
                         // UDCutoff fraction.
-                        for (long num12 = lowGainImageStatistics.Brightest.Value; num12 >= lowGainImageStatistics.Dimmest.Value; num12--)
+                        for (long bin = lowGainImageStatistics.Brightest.Value; bin >= lowGainImageStatistics.Dimmest.Value; bin--)
                         {
-                            if (num6 < num10)
+                            if (runningSum < cutoffCount)
                             {
-                                lowGainImageStatistics.UCutoff = (ushort)num12;
+                                lowGainImageStatistics.UCutoff = (ushort)bin;
                             }
 
-                            num6 += lowGainImageStatistics.HistogramData[num12];
+                            runningSum += lowGainImageStatistics.HistogramData[bin];
                         }
 
                         // Keeps the upper cutoff above the peak of the histogram. If that
@@ -264,11 +264,11 @@ namespace DrataNo
         /// </summary>
         private unsafe void GetStraightImageDataWithTotalStatsLowGainOnly400DummyData(byte[] rawData, int currentIndex, ref ushort[] lowGainDummyPixelArray, FliProFrameMetadata frameMetaData, uint rawDataLength, ref ImageStatistics lowGainImageStatistics)
         {
-            int num = (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1 + frameMetaData.PreDummyRows + frameMetaData.PostDummyRows) / frameMetaData.VerticalBinning;
-            int num2 = (frameMetaData.ImageStopColumn - frameMetaData.ImageStartColumn + 1) / frameMetaData.HorizontalBinning;
+            int totalRows = (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1 + frameMetaData.PreDummyRows + frameMetaData.PostDummyRows) / frameMetaData.VerticalBinning;
+            int imageColumns = (frameMetaData.ImageStopColumn - frameMetaData.ImageStartColumn + 1) / frameMetaData.HorizontalBinning;
             // Full stored row width: image pixels plus reference pixels.
-            int num3 = (frameMetaData.ImageStopColumn - frameMetaData.ImageStartColumn + 1 + frameMetaData.PostDummyPixelsPerRow) / frameMetaData.HorizontalBinning;
-            int num4 = frameMetaData.PostDummyPixelsPerRow / frameMetaData.HorizontalBinning;
+            int columnsWithDummy = (frameMetaData.ImageStopColumn - frameMetaData.ImageStartColumn + 1 + frameMetaData.PostDummyPixelsPerRow) / frameMetaData.HorizontalBinning;
+            int postDummyColumns = frameMetaData.PostDummyPixelsPerRow / frameMetaData.HorizontalBinning;
 
             try
             {
@@ -276,27 +276,27 @@ namespace DrataNo
                 {
                     ushort* ptr2 = ptr;
                     ushort* ptr3 = ptr;
-                    int num5 = (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1) / frameMetaData.VerticalBinning;
+                    int imageRows = (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1) / frameMetaData.VerticalBinning;
                     // Divisor covers every row at the full width, because reference pixels enter
                     // the sums here.
-                    int num6 = num * num3;
-                    double num7 = 0.0;
-                    double num8 = 0.0;
+                    int statsPixelCount = totalRows * columnsWithDummy;
+                    double runningSum = 0.0;
+                    double sumOfSquares = 0.0;
                     lowGainImageStatistics.Brightest.Value = 0u;
                     lowGainImageStatistics.Dimmest.Value = 65535u;
 
                     // Statistics are gathered across all rows, including pre- and post-reference
                     // rows, unlike the image-only variant.
-                    for (int i = 0; i < num; i++)
+                    for (int i = 0; i < totalRows; i++)
                     {
-                        EnsurePixelSpan(ptr, ptr2, num2, lowGainDummyPixelArray.Length);
-                        for (int j = 0; j < num2; j += 2)
+                        EnsurePixelSpan(ptr, ptr2, imageColumns, lowGainDummyPixelArray.Length);
+                        for (int j = 0; j < imageColumns; j += 2)
                         {
                             byte b = rawData[currentIndex + 1];
                             *ptr2 = (ushort)((rawData[currentIndex] << 4) | (b >> 4));
                             ptr2[1] = (ushort)(((b & 0xF) << 8) | rawData[currentIndex + 2]);
-                            num7 += *ptr2 + ptr2[1];
-                            num8 += (*ptr2 * *ptr2) + (ptr2[1] * ptr2[1]);
+                            runningSum += *ptr2 + ptr2[1];
+                            sumOfSquares += (*ptr2 * *ptr2) + (ptr2[1] * ptr2[1]);
                             lowGainImageStatistics.HistogramData[*ptr2]++;
                             lowGainImageStatistics.HistogramData[ptr2[1]]++;
 
@@ -337,22 +337,22 @@ namespace DrataNo
                         if ((i & 1) == 0)
                         {
                             ptr3 = ptr2;
-                            ptr2 += num4;
+                            ptr2 += postDummyColumns;
                         }
                         else
                         {
-                            EnsurePixelSpan(ptr, ptr2, num4, lowGainDummyPixelArray.Length);
-                            EnsurePixelSpan(ptr, ptr3, num4, lowGainDummyPixelArray.Length);
-                            for (int k = 0; k < num4; k += 2)
+                            EnsurePixelSpan(ptr, ptr2, postDummyColumns, lowGainDummyPixelArray.Length);
+                            EnsurePixelSpan(ptr, ptr3, postDummyColumns, lowGainDummyPixelArray.Length);
+                            for (int k = 0; k < postDummyColumns; k += 2)
                             {
                                 byte b2 = rawData[currentIndex + 1];
                                 *ptr2 = (*ptr3 = (ushort)((rawData[currentIndex] << 4) | (b2 >> 4)));
                                 ptr2[1] = (ptr3[1] = (ushort)(((b2 & 0xF) << 8) | rawData[currentIndex + 2]));
                                 // Each reference value is stored in two rows, so it is weighted
                                 // twice in the sums and counted twice in the histogram. This keeps
-                                // the totals consistent with the divisor num6.
-                                num7 += 2.0 * (*ptr2 + ptr2[1]);
-                                num8 += 2.0 * ((*ptr2 * *ptr2) + (ptr2[1] * ptr2[1]));
+                                // the totals consistent with the divisor statsPixelCount.
+                                runningSum += 2.0 * (*ptr2 + ptr2[1]);
+                                sumOfSquares += 2.0 * ((*ptr2 * *ptr2) + (ptr2[1] * ptr2[1]));
                                 lowGainImageStatistics.HistogramData[*ptr3]++;
                                 lowGainImageStatistics.HistogramData[ptr3[1]]++;
                                 lowGainImageStatistics.HistogramData[*ptr2]++;
@@ -400,34 +400,34 @@ namespace DrataNo
                     }
 
                     lowGainImageStatistics.Median = (lowGainImageStatistics.Brightest.Value - lowGainImageStatistics.Dimmest.Value + 1u) / 2u + lowGainImageStatistics.Dimmest.Value;
-                    lowGainImageStatistics.Mean = num7 / (double)num6;
-                    lowGainImageStatistics.StandardDeviation = Math.Sqrt((num8 - num7 * num7 / (double)num6) / (double)num6);
-                    num7 = 0.0;
-                    double num9 = 0.0;
-                    double num10 = double.MaxValue;
-                    double num11 = num6 * lowGainImageStatistics.LDCutoff;
+                    lowGainImageStatistics.Mean = runningSum / (double)statsPixelCount;
+                    lowGainImageStatistics.StandardDeviation = Math.Sqrt((sumOfSquares - runningSum * runningSum / (double)statsPixelCount) / (double)statsPixelCount);
+                    runningSum = 0.0;
+                    double maxBinCount = 0.0;
+                    double minBinCount = double.MaxValue;
+                    double cutoffCount = statsPixelCount * lowGainImageStatistics.LDCutoff;
                     lowGainImageStatistics.Mode = 0.0;
                     lowGainImageStatistics.AntiMode = 0.0;
-                    for (long num12 = lowGainImageStatistics.Dimmest.Value; num12 <= lowGainImageStatistics.Brightest.Value; num12++)
+                    for (long bin = lowGainImageStatistics.Dimmest.Value; bin <= lowGainImageStatistics.Brightest.Value; bin++)
                     {
-                        if (lowGainImageStatistics.HistogramData[num12] > num9)
+                        if (lowGainImageStatistics.HistogramData[bin] > maxBinCount)
                         {
-                            num9 = lowGainImageStatistics.HistogramData[num12];
-                            lowGainImageStatistics.Mode = num12;
+                            maxBinCount = lowGainImageStatistics.HistogramData[bin];
+                            lowGainImageStatistics.Mode = bin;
                         }
 
-                        if (lowGainImageStatistics.HistogramData[num12] < num10)
+                        if (lowGainImageStatistics.HistogramData[bin] < minBinCount)
                         {
-                            num10 = lowGainImageStatistics.HistogramData[num12];
-                            lowGainImageStatistics.AntiMode = num12;
+                            minBinCount = lowGainImageStatistics.HistogramData[bin];
+                            lowGainImageStatistics.AntiMode = bin;
                         }
 
-                        if (num7 < num11)
+                        if (runningSum < cutoffCount)
                         {
-                            lowGainImageStatistics.LCutoff = (ushort)num12;
+                            lowGainImageStatistics.LCutoff = (ushort)bin;
                         }
 
-                        num7 += lowGainImageStatistics.HistogramData[num12];
+                        runningSum += lowGainImageStatistics.HistogramData[bin];
                     }
 
                     if (lowGainImageStatistics.UseAbsoluteThresholdsChecked)
@@ -437,16 +437,16 @@ namespace DrataNo
                     }
                     else
                     {
-                        num7 = 0.0;
-                        num11 = num6 * lowGainImageStatistics.UDCutoff;
-                        for (long num13 = lowGainImageStatistics.Brightest.Value; num13 >= lowGainImageStatistics.Dimmest.Value; num13--)
+                        runningSum = 0.0;
+                        cutoffCount = statsPixelCount * lowGainImageStatistics.UDCutoff;
+                        for (long bin = lowGainImageStatistics.Brightest.Value; bin >= lowGainImageStatistics.Dimmest.Value; bin--)
                         {
-                            if (num7 < num11)
+                            if (runningSum < cutoffCount)
                             {
-                                lowGainImageStatistics.UCutoff = (ushort)num13;
+                                lowGainImageStatistics.UCutoff = (ushort)bin;
                             }
 
-                            num7 += lowGainImageStatistics.HistogramData[num13];
+                            runningSum += lowGainImageStatistics.HistogramData[bin];
                         }
 
                         if (lowGainImageStatistics.UCutoff <= lowGainImageStatistics.Mode)
@@ -479,25 +479,25 @@ namespace DrataNo
         /// </summary>
         private unsafe void GetStraightImageDataWithTotalStatsLowGainOnlyIncomplete(byte[] rawData, int currentIndex, ref ushort[] lowGainDummyPixelArray, FliProFrameMetadata frameMetaData, uint rawDataLength, ref ImageStatistics lowGainImageStatistics)
         {
-            int num = 0;
+            int cursorOffset = 0;
             // Row offset used only when the frame does not begin on row alignment. Zero disables
             // all the repositioning below.
-            int num2 = (frameMetaData.NonRowAllignedImage ? frameMetaData.StartingExposureRow : 0);
-            int num3 = (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1 + frameMetaData.PreDummyRows + frameMetaData.PostDummyRows) / frameMetaData.VerticalBinning;
-            int num4 = (frameMetaData.ImageStopColumn - frameMetaData.ImageStartColumn + 1) / frameMetaData.HorizontalBinning;
-            int num5 = (frameMetaData.ImageStopColumn - frameMetaData.ImageStartColumn + 1 + frameMetaData.PostDummyPixelsPerRow) / frameMetaData.HorizontalBinning;
+            int imageRowStartPosition = (frameMetaData.NonRowAllignedImage ? frameMetaData.StartingExposureRow : 0);
+            int totalRows = (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1 + frameMetaData.PreDummyRows + frameMetaData.PostDummyRows) / frameMetaData.VerticalBinning;
+            int imageColumns = (frameMetaData.ImageStopColumn - frameMetaData.ImageStartColumn + 1) / frameMetaData.HorizontalBinning;
+            int columnsWithDummy = (frameMetaData.ImageStopColumn - frameMetaData.ImageStartColumn + 1 + frameMetaData.PostDummyPixelsPerRow) / frameMetaData.HorizontalBinning;
             // Loop row at which writing jumps back to the start of the image area.
-            int num6 = (frameMetaData.PreDummyRows + (frameMetaData.ImageStopRow - num2) + 1) / frameMetaData.VerticalBinning;
+            int imageRestartRow = (frameMetaData.PreDummyRows + (frameMetaData.ImageStopRow - imageRowStartPosition) + 1) / frameMetaData.VerticalBinning;
             // Loop row where post-reference rows begin. From here the cursor is placed after all
             // pre-reference and image rows.
-            int num7 = frameMetaData.PreDummyRows / frameMetaData.VerticalBinning + (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1) / frameMetaData.VerticalBinning;
-            int num8 = frameMetaData.PostDummyPixelsPerRow / frameMetaData.HorizontalBinning;
+            int postDummyStartRow = frameMetaData.PreDummyRows / frameMetaData.VerticalBinning + (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1) / frameMetaData.VerticalBinning;
+            int postDummyColumns = frameMetaData.PostDummyPixelsPerRow / frameMetaData.HorizontalBinning;
             // Bytes needed for one row of image pixels at 1.5 bytes per 12-bit pixel. For 2048
             // pixels that is 3072 bytes.
-            int num9 = Convert.ToInt32((double)num4 * 1.5);
+            int imageRowBytes = Convert.ToInt32((double)imageColumns * 1.5);
             // Per-row threshold for the truncation check: image bytes plus the reference
             // bytes.
-            int num10 = num9 + Convert.ToInt32((double)num8 * 1.5);
+            int rowBytesWithDummy = imageRowBytes + Convert.ToInt32((double)postDummyColumns * 1.5);
 
             try
             {
@@ -505,57 +505,57 @@ namespace DrataNo
                 {
                     ushort* ptr2 = ptr;
                     ushort* ptr3 = ptr;
-                    int num11 = (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1) / frameMetaData.VerticalBinning;
-                    int num12 = num3 * num5;
-                    double num13 = 0.0;
-                    double num14 = 0.0;
+                    int imageRows = (frameMetaData.ImageStopRow - frameMetaData.ImageStartRow + 1) / frameMetaData.VerticalBinning;
+                    int statsPixelCount = totalRows * columnsWithDummy;
+                    double runningSum = 0.0;
+                    double sumOfSquares = 0.0;
                     lowGainImageStatistics.Brightest.Value = 0u;
                     lowGainImageStatistics.Dimmest.Value = 65535u;
 
-                    for (int i = 0; i < num3; i++)
+                    for (int i = 0; i < totalRows; i++)
                     {
                         // Stops cleanly on short data instead of reading past the end. Rows not
                         // reached keep whatever the buffer held before, but the divisors still
                         // count them.
-                        if (currentIndex + num10 > rawDataLength || currentIndex + num10 > rawData.Length)
+                        if (currentIndex + rowBytesWithDummy > rawDataLength || currentIndex + rowBytesWithDummy > rawData.Length)
                         {
                             break;
                         }
 
                         // On a shifted frame, the first image row is written at its exposure
                         // position.
-                        if (i == frameMetaData.PreDummyRows && num2 > 0)
+                        if (i == frameMetaData.PreDummyRows && imageRowStartPosition > 0)
                         {
-                            num = (frameMetaData.PreDummyRows + (num2 - frameMetaData.ImageStartRow)) * num5;
-                            ptr2 = ptr + num;
+                            cursorOffset = (frameMetaData.PreDummyRows + (imageRowStartPosition - frameMetaData.ImageStartRow)) * columnsWithDummy;
+                            ptr2 = ptr + cursorOffset;
                         }
 
                         // After the rows at the bottom are filled, writing moves to the top of the
                         // image area.
-                        if (i == num6 && num2 > 0)
+                        if (i == imageRestartRow && imageRowStartPosition > 0)
                         {
-                            num = frameMetaData.PreDummyRows * num5;
-                            ptr2 = ptr + num;
+                            cursorOffset = frameMetaData.PreDummyRows * columnsWithDummy;
+                            ptr2 = ptr + cursorOffset;
                         }
 
                         // Fixes the position of the post-reference rows regardless of earlier
                         // jumps.
-                        if (i == num7)
+                        if (i == postDummyStartRow)
                         {
-                            num = num7 * num5;
-                            ptr2 = ptr + num;
+                            cursorOffset = postDummyStartRow * columnsWithDummy;
+                            ptr2 = ptr + cursorOffset;
                         }
 
-                        EnsurePixelSpan(ptr, ptr2, num4, lowGainDummyPixelArray.Length);
-                        for (int j = 0; j < num4; j += 2)
+                        EnsurePixelSpan(ptr, ptr2, imageColumns, lowGainDummyPixelArray.Length);
+                        for (int j = 0; j < imageColumns; j += 2)
                         {
                             byte b = rawData[currentIndex + 1];
                             *ptr2 = (ushort)((rawData[currentIndex] << 4) | (b >> 4));
                             ptr2[1] = (ushort)(((b & 0xF) << 8) | rawData[currentIndex + 2]);
                             // Casting to ulong before adding keeps the sum unsigned. It is then
                             // widened to double.
-                            num13 += (ulong)*ptr2 + (ulong)ptr2[1];
-                            num14 += (*ptr2 * *ptr2) + (ptr2[1] * ptr2[1]);
+                            runningSum += (ulong)*ptr2 + (ulong)ptr2[1];
+                            sumOfSquares += (*ptr2 * *ptr2) + (ptr2[1] * ptr2[1]);
                             lowGainImageStatistics.HistogramData[*ptr2]++;
                             lowGainImageStatistics.HistogramData[ptr2[1]]++;
 
@@ -598,13 +598,13 @@ namespace DrataNo
                             if ((i & 1) == 0)
                             {
                                 ptr3 = ptr2;
-                                ptr2 += num8;
+                                ptr2 += postDummyColumns;
                             }
                             else
                             {
-                                EnsurePixelSpan(ptr, ptr2, num8, lowGainDummyPixelArray.Length);
-                                EnsurePixelSpan(ptr, ptr3, num8, lowGainDummyPixelArray.Length);
-                                for (int k = 0; k < num8; k += 2)
+                                EnsurePixelSpan(ptr, ptr2, postDummyColumns, lowGainDummyPixelArray.Length);
+                                EnsurePixelSpan(ptr, ptr3, postDummyColumns, lowGainDummyPixelArray.Length);
+                                for (int k = 0; k < postDummyColumns; k += 2)
                                 {
                                     byte b2 = rawData[currentIndex + 1];
                                     ushort* ptr4;
@@ -616,8 +616,8 @@ namespace DrataNo
                                     // previous row ends up holding this pair.
                                     ptr2[1] = (value = (ushort)(((b2 & 0xF) << 8) | rawData[currentIndex + 2]));
                                     *ptr5 = value;
-                                    num13 += 2.0 * (*ptr2 + ptr2[1]);
-                                    num14 += 2.0 * ((*ptr2 * *ptr2) + (ptr2[1] * ptr2[1]));
+                                    runningSum += 2.0 * (*ptr2 + ptr2[1]);
+                                    sumOfSquares += 2.0 * ((*ptr2 * *ptr2) + (ptr2[1] * ptr2[1]));
                                     // Each value is counted once for each of the two rows that
                                     // hold it.
                                     lowGainImageStatistics.HistogramData[*ptr4]++;
@@ -662,14 +662,14 @@ namespace DrataNo
                         {
                             // Non-shared layout: reference pixels are unpacked and measured like
                             // image pixels, once per row.
-                            EnsurePixelSpan(ptr, ptr2, num8, lowGainDummyPixelArray.Length);
-                            for (int l = 0; l < num8; l += 2)
+                            EnsurePixelSpan(ptr, ptr2, postDummyColumns, lowGainDummyPixelArray.Length);
+                            for (int l = 0; l < postDummyColumns; l += 2)
                             {
                                 byte b3 = rawData[currentIndex + 1];
                                 *ptr2 = (ushort)((rawData[currentIndex] << 4) | (b3 >> 4));
                                 ptr2[1] = (ushort)(((b3 & 0xF) << 8) | rawData[currentIndex + 2]);
-                                num13 += (ulong)*ptr2 + (ulong)ptr2[1];
-                                num14 += (*ptr2 * *ptr2) + (ptr2[1] * ptr2[1]);
+                                runningSum += (ulong)*ptr2 + (ulong)ptr2[1];
+                                sumOfSquares += (*ptr2 * *ptr2) + (ptr2[1] * ptr2[1]);
                                 lowGainImageStatistics.HistogramData[*ptr2]++;
                                 lowGainImageStatistics.HistogramData[ptr2[1]]++;
 
@@ -717,34 +717,34 @@ namespace DrataNo
                     lowGainImageStatistics.Median = (lowGainImageStatistics.Brightest.Value - lowGainImageStatistics.Dimmest.Value + 1u) / 2u + lowGainImageStatistics.Dimmest.Value;
                     // The divisor assumes every row arrived. On a truncated frame, Mean and
                     // StandardDeviation are taken over rows that were never read.
-                    lowGainImageStatistics.Mean = num13 / (double)num12;
-                    lowGainImageStatistics.StandardDeviation = Math.Sqrt((num14 - num13 * num13 / (double)num12) / (double)num12);
-                    num13 = 0.0;
-                    double num15 = 0.0;
-                    double num16 = double.MaxValue;
-                    double num17 = num12 * lowGainImageStatistics.LDCutoff;
+                    lowGainImageStatistics.Mean = runningSum / (double)statsPixelCount;
+                    lowGainImageStatistics.StandardDeviation = Math.Sqrt((sumOfSquares - runningSum * runningSum / (double)statsPixelCount) / (double)statsPixelCount);
+                    runningSum = 0.0;
+                    double maxBinCount = 0.0;
+                    double minBinCount = double.MaxValue;
+                    double cutoffCount = statsPixelCount * lowGainImageStatistics.LDCutoff;
                     lowGainImageStatistics.Mode = 0.0;
                     lowGainImageStatistics.AntiMode = 0.0;
-                    for (long num18 = lowGainImageStatistics.Dimmest.Value; num18 <= lowGainImageStatistics.Brightest.Value; num18++)
+                    for (long bin = lowGainImageStatistics.Dimmest.Value; bin <= lowGainImageStatistics.Brightest.Value; bin++)
                     {
-                        if (lowGainImageStatistics.HistogramData[num18] > num15)
+                        if (lowGainImageStatistics.HistogramData[bin] > maxBinCount)
                         {
-                            num15 = lowGainImageStatistics.HistogramData[num18];
-                            lowGainImageStatistics.Mode = num18;
+                            maxBinCount = lowGainImageStatistics.HistogramData[bin];
+                            lowGainImageStatistics.Mode = bin;
                         }
 
-                        if (lowGainImageStatistics.HistogramData[num18] < num16)
+                        if (lowGainImageStatistics.HistogramData[bin] < minBinCount)
                         {
-                            num16 = lowGainImageStatistics.HistogramData[num18];
-                            lowGainImageStatistics.AntiMode = num18;
+                            minBinCount = lowGainImageStatistics.HistogramData[bin];
+                            lowGainImageStatistics.AntiMode = bin;
                         }
 
-                        if (num13 < num17)
+                        if (runningSum < cutoffCount)
                         {
-                            lowGainImageStatistics.LCutoff = (ushort)num18;
+                            lowGainImageStatistics.LCutoff = (ushort)bin;
                         }
 
-                        num13 += lowGainImageStatistics.HistogramData[num18];
+                        runningSum += lowGainImageStatistics.HistogramData[bin];
                     }
 
                     if (lowGainImageStatistics.UseAbsoluteThresholdsChecked)
@@ -754,16 +754,16 @@ namespace DrataNo
                     }
                     else
                     {
-                        num13 = 0.0;
-                        num17 = num12 * lowGainImageStatistics.UDCutoff;
-                        for (long num19 = lowGainImageStatistics.Brightest.Value; num19 >= lowGainImageStatistics.Dimmest.Value; num19--)
+                        runningSum = 0.0;
+                        cutoffCount = statsPixelCount * lowGainImageStatistics.UDCutoff;
+                        for (long bin = lowGainImageStatistics.Brightest.Value; bin >= lowGainImageStatistics.Dimmest.Value; bin--)
                         {
-                            if (num13 < num17)
+                            if (runningSum < cutoffCount)
                             {
-                                lowGainImageStatistics.UCutoff = (ushort)num19;
+                                lowGainImageStatistics.UCutoff = (ushort)bin;
                             }
 
-                            num13 += lowGainImageStatistics.HistogramData[num19];
+                            runningSum += lowGainImageStatistics.HistogramData[bin];
                         }
 
                         if (lowGainImageStatistics.UCutoff <= lowGainImageStatistics.Mode)
