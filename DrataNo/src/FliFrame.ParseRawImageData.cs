@@ -289,7 +289,7 @@ namespace DrataNo
                 // Statistics are built unless the speed-up path is active, except 16-bit frames
                 // from device types other than the three listed, which always get them.
                 if (SpeedupCodeActive == false ||
-                    (BitsPerPixel == 16 &&
+                    (BitsPerPixel == BITS_PER_PIXEL_16 &&
                     camera.DeviceType != FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_DC230_42.GetHashCode() &&
                     camera.DeviceType != FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_DC230_84.GetHashCode() &&
                     camera.DeviceType != FPRODEVICETYPE.FPRO_CAM_DEVICE_TYPE_DC4320.GetHashCode()))
@@ -356,7 +356,7 @@ namespace DrataNo
                         }
                     }
                 }
-                if (this.BitsPerPixel == 12)
+                if (this.BitsPerPixel == BITS_PER_PIXEL_12)
                 {
                     parseNumber.Add(3);
                     if (!SpeedupCodeActive)
@@ -467,7 +467,7 @@ namespace DrataNo
                         {
                             // Data is 1 byte per pixel only at 8 bits; every other depth is stored
                             // as 2 bytes.
-                            int numBytes = this.BitsPerPixel == 8 ? 1 : 2;
+                            int numBytes = this.BitsPerPixel == BITS_PER_PIXEL_8 ? 1 : 2;
 
                             int rowSize = Convert.ToInt32(FrameAreaWHTotal.W * numBytes);
                             // This is the size of one gain plane in bytes. For example, a total

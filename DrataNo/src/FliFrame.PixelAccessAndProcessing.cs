@@ -259,8 +259,8 @@ namespace DrataNo
                         }
                         // The cropped arrays hold 16-bit samples, so the frame depth is set to 16
                         // regardless of the earlier value.
-                        BitsPerPixel = 16;
-                        FrameMetaData.DataPixelBitDepth = 16;
+                        BitsPerPixel = BITS_PER_PIXEL_16;
+                        FrameMetaData.DataPixelBitDepth = BITS_PER_PIXEL_16;
 
                         //This is needed for the FliLSU application, which needs to get to ImageStop Row/Column for knowing metadata for saved FITS File.
                         FrameMetaData.ImageStartColumn = targetImageAreaWH.UL.X;
@@ -432,7 +432,7 @@ namespace DrataNo
             }
             // The crop and merge steps run only when the speedup path is off or the frame is
             // 16-bit.
-            if (!SpeedupCodeActive || BitsPerPixel == 16)
+            if (!SpeedupCodeActive || BitsPerPixel == BITS_PER_PIXEL_16)
             {
                 GetTargetArrays();
                 GetMergedPixelArrayFromRawData();

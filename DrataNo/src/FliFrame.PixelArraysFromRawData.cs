@@ -200,13 +200,13 @@ namespace DrataNo
         {
             switch (this.BitsPerPixel)
             {
-                case 8:
+                case BITS_PER_PIXEL_8:
                     this.GetPixelArrayFromRawData8Bits(FrameData, imageType);
                     break;
-                case 12:
+                case BITS_PER_PIXEL_12:
                     this.GetPixelArrayFromRawData12Bits(FrameData, imageType);
                     break;
-                case 16:
+                case BITS_PER_PIXEL_16:
                     this.GetPixelArrayFromRawData16Bits(FrameData, imageType);
                     break;
             }

@@ -512,8 +512,8 @@ namespace DrataNo
                         }
                     }
 
-                    BitsPerPixel = 16;
-                    FrameMetaData.DataPixelBitDepth = 16;
+                    BitsPerPixel = BITS_PER_PIXEL_16;
+                    FrameMetaData.DataPixelBitDepth = BITS_PER_PIXEL_16;
                     FrameAreaWH = new FliRectangleWH(0, 0, tgtAreaWH.W, tgtAreaWH.H);
                     FrameMetaData.ImageStartColumn = tgtAreaWH.UL.X;
                     FrameMetaData.ImageStopColumn = tgtAreaWH.UL.X + tgtAreaWH.W - 1;
@@ -588,8 +588,8 @@ namespace DrataNo
                     }
                 }
 
-                BitsPerPixel = 16;
-                FrameMetaData.DataPixelBitDepth = 16;
+                BitsPerPixel = BITS_PER_PIXEL_16;
+                FrameMetaData.DataPixelBitDepth = BITS_PER_PIXEL_16;
                 FrameAreaWH = new FliRectangleWH(0, 0, tgtAreaWH.W, tgtAreaWH.H);
                 FrameMetaData.ImageStartColumn = tgtAreaWH.UL.X;
                 FrameMetaData.ImageStopColumn = tgtAreaWH.UL.X + tgtAreaWH.W - 1;

@@ -639,8 +639,8 @@ namespace DrataNo
                         }
                     }
                 }
-                BitsPerPixel = 16;
-                FrameMetaData.DataPixelBitDepth = 16;
+                BitsPerPixel = BITS_PER_PIXEL_16;
+                FrameMetaData.DataPixelBitDepth = BITS_PER_PIXEL_16;
 
                 // FrameAreaWH is the binned image window and FrameAreaWHTotal is the whole buffer
                 // including the mirrored halves.
@@ -720,8 +720,8 @@ namespace DrataNo
                         }
                     }
                 }
-                BitsPerPixel = 16;
-                FrameMetaData.DataPixelBitDepth = 16;
+                BitsPerPixel = BITS_PER_PIXEL_16;
+                FrameMetaData.DataPixelBitDepth = BITS_PER_PIXEL_16;
 
                 FrameAreaWH = new FliRectangleWH(0, 0, loopColumnMaxBinned, loopRowMaxBinned);
                 FrameAreaWHTotal = new FliRectangleWH(0, 0, maxHorizCopy, rowLoopCnt);
@@ -827,8 +827,8 @@ namespace DrataNo
                         }
                     }
                 }
-                BitsPerPixel = 16;
-                FrameMetaData.DataPixelBitDepth = 16;
+                BitsPerPixel = BITS_PER_PIXEL_16;
+                FrameMetaData.DataPixelBitDepth = BITS_PER_PIXEL_16;
 
                 FrameAreaWH = new FliRectangleWH(0, 0, trueColsize, trueRowsize);
                 FrameAreaWHTotal = new FliRectangleWH(0, 0, maxHorizCopy, loopRowMax);
@@ -901,8 +901,8 @@ namespace DrataNo
                         }
                     }
                 }
-                BitsPerPixel = 16;
-                FrameMetaData.DataPixelBitDepth = 16;
+                BitsPerPixel = BITS_PER_PIXEL_16;
+                FrameMetaData.DataPixelBitDepth = BITS_PER_PIXEL_16;
 
                 FrameAreaWH = new FliRectangleWH(0, 0, loopColumnNormal, loopRowNormal);
                 FrameAreaWHTotal = new FliRectangleWH(0, 0, loopColumnCnt, loopRowCnt);

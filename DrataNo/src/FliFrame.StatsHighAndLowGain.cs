@@ -296,7 +296,7 @@ namespace DrataNo
                 lowGainImageStatistics.Dimmest.Value = 255;
                 // Any depth other than 8 bits is taken as 2 bytes per pixel. For example, a width
                 // of 1024 at 16 bits gives a stride of 2048.
-                int bytesPerPixel = (BitsPerPixel == 8) ? 1 : 2;
+                int bytesPerPixel = (BitsPerPixel == BITS_PER_PIXEL_8) ? 1 : 2;
                 var stride = Convert.ToInt32(FrameAreaWHTotal.W * bytesPerPixel);
                 var frameByteCount = stride * FrameAreaWHTotal.H;
                 int index = 0;

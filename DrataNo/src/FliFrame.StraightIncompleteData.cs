@@ -80,8 +80,8 @@ namespace DrataNo
                         }
 
                         // Replace the Pixel Array with the Target Area Pixel Area
-                        BitsPerPixel = 16;
-                        FrameMetaData.DataPixelBitDepth = 16;
+                        BitsPerPixel = BITS_PER_PIXEL_16;
+                        FrameMetaData.DataPixelBitDepth = BITS_PER_PIXEL_16;
                         FrameAreaWH = new FliPro.FliRectangleWH(0, 0, taw.W, taw.H);
 
                         FrameMetaData.ImageStartColumn = taw.UL.X;

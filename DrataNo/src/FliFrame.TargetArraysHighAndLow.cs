@@ -106,8 +106,8 @@ namespace DrataNo
                         ++row_current;
                     }
                     #endregion Post Rows
-                    BitsPerPixel = 16;
-                    FrameMetaData.DataPixelBitDepth = 16;
+                    BitsPerPixel = BITS_PER_PIXEL_16;
+                    FrameMetaData.DataPixelBitDepth = BITS_PER_PIXEL_16;
                     // The geometry is replaced only after all copies are done, because the loops
                     // above index the source with the old FrameAreaWH and FrameAreaWHTotal.
                     FrameAreaWH = new FliRectangleWH(0, 0, TargetImageAreaWH.W, TargetImageAreaWH.H);
@@ -249,8 +249,8 @@ namespace DrataNo
                         ++row_current;
                     }
                     #endregion Post Rows
-                    BitsPerPixel = 16;
-                    FrameMetaData.DataPixelBitDepth = 16;
+                    BitsPerPixel = BITS_PER_PIXEL_16;
+                    FrameMetaData.DataPixelBitDepth = BITS_PER_PIXEL_16;
                     FrameAreaWH = new FliRectangleWH(0, 0, TargetImageAreaWH.W, TargetImageAreaWH.H);
                     // The row and column metadata are rewritten from the target region, so a later
                     // call compares against the cropped frame.
@@ -326,8 +326,8 @@ namespace DrataNo
                         ++row_current;
                     }
                     #endregion Post Rows
-                    BitsPerPixel = 16;
-                    FrameMetaData.DataPixelBitDepth = 16;
+                    BitsPerPixel = BITS_PER_PIXEL_16;
+                    FrameMetaData.DataPixelBitDepth = BITS_PER_PIXEL_16;
                     FrameAreaWH = new FliRectangleWH(0, 0, TargetImageAreaWH.W, TargetImageAreaWH.H);
                     FrameMetaData.ImageStartRow = TargetImageAreaWH.UL.Y;
                     FrameMetaData.ImageStopRow = TargetImageAreaWH.UL.Y + TargetImageAreaWH.H - 1;
@@ -498,8 +498,8 @@ namespace DrataNo
                         ++row_current;
                     }
                     #endregion Post Rows
-                    BitsPerPixel = 16;
-                    FrameMetaData.DataPixelBitDepth = 16;
+                    BitsPerPixel = BITS_PER_PIXEL_16;
+                    FrameMetaData.DataPixelBitDepth = BITS_PER_PIXEL_16;
                     // The stored geometry is binned, but the row and column metadata below stay in
                     // sensor pixels.
                     FrameAreaWH = new FliRectangleWH(0, 0, targetWidth, targetHeight);
@@ -601,8 +601,8 @@ namespace DrataNo
                         ++row_current;
                     }
                     #endregion Post Rows
-                    BitsPerPixel = 16;
-                    FrameMetaData.DataPixelBitDepth = 16;
+                    BitsPerPixel = BITS_PER_PIXEL_16;
+                    FrameMetaData.DataPixelBitDepth = BITS_PER_PIXEL_16;
                     FrameAreaWH = new FliRectangleWH(0, 0, targetWidth, targetHeight);
                     FrameMetaData.ImageStartRow = TargetImageAreaWH.UL.Y;
                     FrameMetaData.ImageStopRow = TargetImageAreaWH.UL.Y + TargetImageAreaWH.H - 1;
