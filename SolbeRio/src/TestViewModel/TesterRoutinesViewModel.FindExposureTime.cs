@@ -53,10 +53,10 @@ namespace SolbeRio.TestViewModel
 
                 // The array is sized from the base image only. The subtract frame is read with the
                 // same indices, so both files are expected to share one geometry.
-                var array = new short[imageWhite.ArrayAreaWH.H, imageWhite.ArrayAreaWH.W];
+                var differenceArray = new short[imageWhite.ArrayAreaWH.H, imageWhite.ArrayAreaWH.W];
                 // Starts the running minimum at 65535, above any value a short can hold, so the
                 // first pixel always replaces it.
-                int num = ushort.MaxValue;
+                int minimum = ushort.MaxValue;
                 ImageType = FliFrame.FliImageType.LowGain;
                 for (int i = 0; i < imageWhite.ArrayAreaWH.H; i++)
                 {
@@ -64,37 +64,37 @@ namespace SolbeRio.TestViewModel
                     {
                         // The subtraction is done in int and then cast to short. Values outside
                         // -32768..32767 wrap instead of clamping.
-                        array[i, j] = (short)(subtractFrame.GetPixel(ImageType, j, i) - baseFrame.GetPixel(ImageType, j, i));
-                        if (array[i, j] < num)
+                        differenceArray[i, j] = (short)(subtractFrame.GetPixel(ImageType, j, i) - baseFrame.GetPixel(ImageType, j, i));
+                        if (differenceArray[i, j] < minimum)
                         {
-                            num = array[i, j];
+                            minimum = differenceArray[i, j];
                         }
                     }
                 }
 
-                double num2 = 0.0;
-                double num3 = 0.0;
+                double mean = 0.0;
+                double stddev = 0.0;
                 // Region statistics are taken on the signed difference before the offset below is
                 // added, so the means are not raised by the shift. Compute may replace a region
                 // with an adjusted one, which is why it is written back into the list.
                 for (int k = 0; k < regions.Count; k++)
                 {
                     FliRectangle region = regions[k];
-                    Compute(baseFrame, array, ref region, ref num2, ref num3);
+                    Compute(baseFrame, differenceArray, ref region, ref mean, ref stddev);
                     regions[k] = region;
                 }
                 // When any pixel is negative, every pixel is raised by the magnitude of the
                 // minimum so the smallest becomes 0. For example, a minimum of -120 adds 120
                 // everywhere, so -120 becomes 0 and 500 becomes 620. Nothing is shifted when the
                 // minimum is 0 or above.
-                if (num < 0)
+                if (minimum < 0)
                 {
-                    int shift = Math.Abs(num);
+                    int shift = Math.Abs(minimum);
                     for (int k = 0; k < imageWhite.ArrayAreaWH.H; k++)
                     {
                         for (int j = 0; j < imageWhite.ArrayAreaWH.W; j++)
                         {
-                            array[k, j] += (short)shift;
+                            differenceArray[k, j] += (short)shift;
                         }
                     }
                 }
@@ -131,7 +131,7 @@ namespace SolbeRio.TestViewModel
                 fliFrame.FrameMetaData.HighGain = fliProCameraManager.ActiveCamera.GetMetadataIndexFromGainIndex(fliProCameraManager.ActiveCamera.HighGainTable, fliProCameraManager.ActiveCamera.HighGainIndex);
                 fliFrame.FrameMetaData.LowGain = fliProCameraManager.ActiveCamera.GetMetadataIndexFromGainIndex(fliProCameraManager.ActiveCamera.LowGainTable, fliProCameraManager.ActiveCamera.LowGainIndex);
                 Buffer.BlockCopy(metadataArray, 0, fliFrame.RawData, 0, fliFrame.FrameMetaData.MetadataLength);
-                Buffer.BlockCopy(array, 0, fliFrame.RawData, fliFrame.FrameMetaData.MetadataLength, imageWhite.ArrayAreaWH.H * imageWhite.ArrayAreaWH.W * 2);
+                Buffer.BlockCopy(differenceArray, 0, fliFrame.RawData, fliFrame.FrameMetaData.MetadataLength, imageWhite.ArrayAreaWH.H * imageWhite.ArrayAreaWH.W * 2);
 
                 fliProCameraFromFile.SaveBINFile(fliFrame, directoryName, DrataNo.FliProCamera.File_Type.RawData);
 
@@ -157,12 +157,12 @@ namespace SolbeRio.TestViewModel
         public void GenerateSum()
         {
             FliFrame fliFrame = null;
-            ushort[] array = null;
-            ushort[] array2 = null;
-            ushort[] array3 = null;
-            ushort[] array4 = null;
-            ushort[] array5 = null;
-            ushort[] array6 = null;
+            ushort[] highGainSum = null;
+            ushort[] lowGainSum = null;
+            ushort[] mergedSum = null;
+            ushort[] highGainPixels = null;
+            ushort[] lowGainPixels = null;
+            ushort[] mergedPixels = null;
             // Split never returns an empty array, so the length check below does not stop an empty
             // FileList. In that case the single entry is an empty string.
             var strArray = FileList.Split(new char[]
@@ -185,34 +185,34 @@ namespace SolbeRio.TestViewModel
                 fliFrame = GetFileFrame(strArray[i]);
                 // The first frame's pixel arrays become the running sums. Later frames are added
                 // into them in place.
-                if (array2 == null)
+                if (lowGainSum == null)
                 {
-                    array = fliFrame.GetPixelArray(FliFrame.FliImageType.HighGain);
-                    array2 = fliFrame.GetPixelArray(FliFrame.FliImageType.LowGain);
-                    array3 = fliFrame.GetPixelArray(FliFrame.FliImageType.Merged);
+                    highGainSum = fliFrame.GetPixelArray(FliFrame.FliImageType.HighGain);
+                    lowGainSum = fliFrame.GetPixelArray(FliFrame.FliImageType.LowGain);
+                    mergedSum = fliFrame.GetPixelArray(FliFrame.FliImageType.Merged);
                 }
                 else
                 {
-                    array4 = fliFrame.GetPixelArray(FliFrame.FliImageType.HighGain);
-                    array5 = fliFrame.GetPixelArray(FliFrame.FliImageType.LowGain);
-                    array6 = fliFrame.GetPixelArray(FliFrame.FliImageType.Merged);
+                    highGainPixels = fliFrame.GetPixelArray(FliFrame.FliImageType.HighGain);
+                    lowGainPixels = fliFrame.GetPixelArray(FliFrame.FliImageType.LowGain);
+                    mergedPixels = fliFrame.GetPixelArray(FliFrame.FliImageType.Merged);
                     // A frame whose low-gain plane has a different length from the first one is
                     // skipped. It adds nothing to the sum.
-                    if (array5.Length != array2.Length)
+                    if (lowGainPixels.Length != lowGainSum.Length)
                     {
                         continue;
                     }
-                    for (int j = 0; j < array2.Length; j++)
+                    for (int j = 0; j < lowGainSum.Length; j++)
                     {
                         // Each sum saturates at 65535 instead of wrapping. For example, 40000 +
                         // 30000 is stored as 65535.
-                        array2[j] = (ushort)Math.Min(65535, array5[j] + array2[j]);
+                        lowGainSum[j] = (ushort)Math.Min(65535, lowGainPixels[j] + lowGainSum[j]);
                         // The high-gain and brightest planes are added only when the first frame
                         // had a high-gain plane.
-                        if (array != null)
+                        if (highGainSum != null)
                         {
-                            array[j] = (ushort)Math.Min(65535, array4[j] + array[j]);
-                            array3[j] = (ushort)Math.Min(65535, array6[j] + array3[j]);
+                            highGainSum[j] = (ushort)Math.Min(65535, highGainPixels[j] + highGainSum[j]);
+                            mergedSum[j] = (ushort)Math.Min(65535, mergedPixels[j] + mergedSum[j]);
                         }
                     }
                 }
@@ -235,24 +235,24 @@ namespace SolbeRio.TestViewModel
             fliFrame2.IsQueued = false;
             fliFrame2.IsTestFrame = false;
             fliFrame2.TestName = "SumResults";
-            if (array2 != null)
+            if (lowGainSum != null)
             {
                 fliFrame2.LowGainImageStatistics = new ImageStatistics();
             }
-            if (array != null)
+            if (highGainSum != null)
             {
                 fliFrame2.HighGainImageStatistics = new ImageStatistics();
             }
             fliFrame2.FrameMetaData.IsStackedFrame = true;
             // The summed low- and high-gain arrays become this frame's image data. RawData is
             // cleared next, so the file is written from these arrays.
-            fliFrame2.SetAverageArrays(array2, array, null);
+            fliFrame2.SetAverageArrays(lowGainSum, highGainSum, null);
             fliFrame2.RawData = null;
             fliFrame2.BitsPerPixel = 16;
             fliFrame2.FrameMetaData.DataPixelBitDepth = 16.GetHashCode();
             fliFrame2.FrameMetaData.SensorPixelBitDepth = 16.GetHashCode();
             // HDR is flagged only when a high-gain plane was summed.
-            fliFrame2.FrameMetaData.HDRMode = array != null;
+            fliFrame2.FrameMetaData.HDRMode = highGainSum != null;
             fliFrame2.FrameMetaData.PixelOrderedImage = true;
             fliFrame2.FrameMetaData.CameraSerialNumber = "SumResults";
             fliFrame2.FrameMetaData.UseShiftedAveraging = false;
@@ -304,7 +304,7 @@ namespace SolbeRio.TestViewModel
             Buffer.BlockCopy(metadataArray, 0, fliFrame3.RawData, 0, fliFrame.FrameMetaData.MetadataLength);
             // The merged file holds the summed brightest plane as FrameAreaWHTotal.H*W 16-bit
             // pixels after the metadata header.
-            Buffer.BlockCopy(array3, 0, fliFrame3.RawData, fliFrame.FrameMetaData.MetadataLength, fliFrame.FrameAreaWHTotal.H * fliFrame.FrameAreaWHTotal.W * 2);
+            Buffer.BlockCopy(mergedSum, 0, fliFrame3.RawData, fliFrame.FrameMetaData.MetadataLength, fliFrame.FrameAreaWHTotal.H * fliFrame.FrameAreaWHTotal.W * 2);
 
             fliProCameraFromFile2.SaveBINFile(fliFrame3, directoryName2, DrataNo.FliProCamera.File_Type.RawData);
 
@@ -385,15 +385,15 @@ namespace SolbeRio.TestViewModel
         /// </summary>
         private void FindExposureTime()
         {
-            double num = 0.0;
-            double num2 = 0.0;
+            double previousMean = 0.0;
+            double olderMean = 0.0;
             FliFrame imageBrightest;
             FliFrame imageDark;
             FliRectangle rect;
-            double num3 = 0.0;
-            double num4 = 0.0;
+            double mean = 0.0;
+            double stddev = 0.0;
             long exposureDelayTime = this.fliProCameraManager.ActiveCamera.ExposureDelayTime;
-            int num5 = 0;
+            int step = 0;
             string status = "Done";
             if (this.routineActive)
             {
@@ -406,7 +406,7 @@ namespace SolbeRio.TestViewModel
             bool isCheckedHighImagesOnly = this.fliProCameraManager.IsCheckedHighImagesOnly;
             bool isCheckedLowImagesOnly = this.fliProCameraManager.IsCheckedLowImagesOnly;
             bool isCheckedMergedImagesOnly = this.fliProCameraManager.IsCheckedMergedImagesOnly;
-            long num9 = 0L;
+            long frameDelay = 0L;
             DrataNo.FliPro.FliFrameType frameType = this.fliProCameraManager.ActiveCamera.FrameType;
             DrataNo.FliPro.FliFrameCount frameCountType = this.fliProCameraManager.ActiveCamera.FrameCountType;
             int numberOfTestFrames = this.NumberOfTestFrames;
@@ -430,7 +430,7 @@ namespace SolbeRio.TestViewModel
             if (this.fliProCameraManager.ActiveCamera.ExposureDelayTime > 0L)
             {
                 long absoluteExposureTime = this.fliProCameraManager.ActiveCamera.GetAbsoluteExposureTime(this.fliProCameraManager.ActiveCamera.ExposureDelayTime, this.fliProCameraManager.ActiveCamera.ExposureDelayUnits);
-                num9 = this.fliProCameraManager.ActiveCamera.ConvertAbsoluteTimeToUnits(absoluteExposureTime, DrataNo.FliProCamera.ExposureUnits_Enum.units_mSecs);
+                frameDelay = this.fliProCameraManager.ActiveCamera.ConvertAbsoluteTimeToUnits(absoluteExposureTime, DrataNo.FliProCamera.ExposureUnits_Enum.units_mSecs);
             }
             // When the current mode name has neither "High" nor "HDR", the first mode that does is
             // selected. If none matches, the mode is left unchanged.
@@ -473,41 +473,41 @@ namespace SolbeRio.TestViewModel
             this.usingFileRegions = true;
             rect = list[0];
             this.PostFindExposureTimeStatus("Calculating Threshold LED on time...");
-            int num10 = 0;
+            int extraExposureTime = 0;
             // With the tester, the search starts at 5 ms with the shutter held open, and 110 is
             // added to the exposure on top of the LED time. Without it, the search starts at 500
-            // us. num5 starts equal to the initial on-time and later holds the step size.
+            // us. step starts equal to the initial on-time and later holds the step size.
             if (this.UseTesterforExposure)
             {
-                this.LEDOnTimeValue = (long)(num5 = 5);
+                this.LEDOnTimeValue = (long)(step = 5);
                 this.LEDOnTimeUnits = DrataNo.FliProCamera.ExposureUnits_Enum.units_mSecs;
                 this.fliProCameraManager.ActiveCamera.SetForcePropertyChange(true);
                 this.fliProCameraManager.ActiveCamera.Shutter = DrataNo.FliPro.FliShutterControl.OPEN;
                 this.fliProCameraManager.ActiveCamera.SetForcePropertyChange(false);
-                num10 = 110;
+                extraExposureTime = 110;
             }
             else
             {
-                this.LEDOnTimeValue = (long)(num5 = 500);
+                this.LEDOnTimeValue = (long)(step = 500);
                 this.LEDOnTimeUnits = DrataNo.FliProCamera.ExposureUnits_Enum.units_uSecs;
             }
             this.fliProCameraManager.ActiveCamera.ExposureUnits = DrataNo.FliProCamera.ExposureUnits_Enum.units_mSecs;
             // The latest frame is the reference, so GetNextFrame returns a frame grabbed after it.
             imageDark = this.fliProCameraManager.ActiveCamera.GetLatestFrame();
-            bool flag = false;
-            // num11 is the highest on-time seen below target, and num13 the lowest seen above it.
-            // flag becomes true once an upper bound exists.
-            long num11 = 0L;
-            long num13 = 0L;
+            bool hasUpperBound = false;
+            // lowerBound is the highest on-time seen below target, and upperBound the lowest seen above it.
+            // hasUpperBound becomes true once an upper bound exists.
+            long lowerBound = 0L;
+            long upperBound = 0L;
             while (!this.fliProCameraManager.ActiveCamera.IsAborted)
             {                
                 long absoluteTime = DrataNo.FliProCamera.GetTimeFromUnits(this.LEDOnTimeValue, this.LEDOnTimeUnits);
                 this.fliProCameraManager.ActiveCamera.ExposureUnits = this.LEDOnTimeUnits;
-                this.fliProCameraManager.ActiveCamera.ExposureTime = (long)(this.LEDOnTimeValue + num10);
-                this.LinearGrab(this.UseTesterforExposure ? absoluteTime : 0L, false, num9);
+                this.fliProCameraManager.ActiveCamera.ExposureTime = (long)(this.LEDOnTimeValue + extraExposureTime);
+                this.LinearGrab(this.UseTesterforExposure ? absoluteTime : 0L, false, frameDelay);
                 imageBrightest = this.fliProCameraManager.ActiveCamera.GetNextFrame(imageDark);
                 // When Compute returns true, the search aborts.
-                if (this.Compute(imageBrightest, ref rect, ref num3, ref num4, this.UseHighImage ? FliFrame.FliImageType.HighGain : FliFrame.FliImageType.LowGain))
+                if (this.Compute(imageBrightest, ref rect, ref mean, ref stddev, this.UseHighImage ? FliFrame.FliImageType.HighGain : FliFrame.FliImageType.LowGain))
                 {
                     this.fliProCameraManager.ActiveCamera.IsAborted = true;
                     break;
@@ -524,77 +524,77 @@ namespace SolbeRio.TestViewModel
                     this.LEDOnTimeValue.ToString(),
                     (this.LEDOnTimeUnits == DrataNo.FliProCamera.ExposureUnits_Enum.units_uSecs) ? "us" : "ms",
                     " - mean = ",
-                    num3.ToString("0.00")
+                    mean.ToString("0.00")
                 }));
                 // Both bounds are strict, so a mean exactly at target plus or minus the tolerance
                 // does not stop the search.
-                if (num3 > (double)this.TargetMeanValue - this.ToleranceForMean && num3 < (double)this.TargetMeanValue + this.ToleranceForMean)
+                if (mean > (double)this.TargetMeanValue - this.ToleranceForMean && mean < (double)this.TargetMeanValue + this.ToleranceForMean)
                 {
                     break;
                 }
-                if (num3 < (double)this.TargetMeanValue)
+                if (mean < (double)this.TargetMeanValue)
                 {
                     // The step is re-estimated only when the mean rose over the previous reading.
                     // It assumes the mean scales linearly with on-time. For example, 500 us giving
                     // a mean of 1000 against a target of 3000 yields a step of 1000, moving to
                     // 1500 us.
-                    if (num3 > num)
+                    if (mean > previousMean)
                     {
-                        num5 = (int)((double)this.LEDOnTimeValue / num3 * (double)this.TargetMeanValue - (double)this.LEDOnTimeValue);
+                        step = (int)((double)this.LEDOnTimeValue / mean * (double)this.TargetMeanValue - (double)this.LEDOnTimeValue);
                     }
-                    num11 = this.LEDOnTimeValue;
+                    lowerBound = this.LEDOnTimeValue;
 
                     // When the estimated step drops to 1 ms or less, every time value switches to
                     // microseconds so smaller steps are possible. For example, 3 ms becomes 3000
                     // us.
-                    if (num5 <= 1 && this.LEDOnTimeUnits == DrataNo.FliProCamera.ExposureUnits_Enum.units_mSecs)
+                    if (step <= 1 && this.LEDOnTimeUnits == DrataNo.FliProCamera.ExposureUnits_Enum.units_mSecs)
                     {
-                        num11 *= 1000L;
-                        num13 *= 1000L;
+                        lowerBound *= 1000L;
+                        upperBound *= 1000L;
                         this.LEDOnTimeValue *= 1000L;
                         this.LEDOnTimeUnits = DrataNo.FliProCamera.ExposureUnits_Enum.units_uSecs;
-                        num5 *= 1000;
-                        num10 *= 1000;
-                        if (num3 > num)
+                        step *= 1000;
+                        extraExposureTime *= 1000;
+                        if (mean > previousMean)
                         {
-                            num5 = (int)((double)this.LEDOnTimeValue / num3 * (double)this.TargetMeanValue - (double)this.LEDOnTimeValue);
+                            step = (int)((double)this.LEDOnTimeValue / mean * (double)this.TargetMeanValue - (double)this.LEDOnTimeValue);
                         }
                     }
                     // Once an upper bound is known, a step that would pass it is cut to half the
                     // remaining gap.
-                    if (flag && this.LEDOnTimeValue + (long)num5 > num13)
+                    if (hasUpperBound && this.LEDOnTimeValue + (long)step > upperBound)
                     {
-                        num5 = (int)((num13 - this.LEDOnTimeValue) / 2L);
+                        step = (int)((upperBound - this.LEDOnTimeValue) / 2L);
                     }
                     // The step is always at least one unit, so the on-time keeps increasing.
-                    this.LEDOnTimeValue += (long)Math.Max(num5, 1);
-                    if (flag && this.LEDOnTimeValue >= num13)
+                    this.LEDOnTimeValue += (long)Math.Max(step, 1);
+                    if (hasUpperBound && this.LEDOnTimeValue >= upperBound)
                     {
-                        this.LEDOnTimeValue = num13;
+                        this.LEDOnTimeValue = upperBound;
                         break;
                     }
                 }
                 else
                 {
-                    flag = true;
-                    num13 = this.LEDOnTimeValue;
+                    hasUpperBound = true;
+                    upperBound = this.LEDOnTimeValue;
                     // When a lower bound exists, the next try is the midpoint of the two bounds.
                     // For example, bounds of 1200 and 1600 give 1400.
-                    if (num11 > 0L)
+                    if (lowerBound > 0L)
                     {
                         // Once the bounds are 1 unit apart in milliseconds, the search moves to
                         // microseconds. When they are 1 unit apart in microseconds, no finer step
                         // exists and the search aborts.
-                        if (num13 - num11 <= 1L)
+                        if (upperBound - lowerBound <= 1L)
                         {
                             if (this.LEDOnTimeUnits == DrataNo.FliProCamera.ExposureUnits_Enum.units_mSecs)
                             {
-                                num11 *= 1000L;
-                                num13 *= 1000L;
+                                lowerBound *= 1000L;
+                                upperBound *= 1000L;
                                 this.LEDOnTimeValue *= 1000L;
                                 this.LEDOnTimeUnits = DrataNo.FliProCamera.ExposureUnits_Enum.units_uSecs;
-                                num5 *= 1000;
-                                num10 *= 1000;
+                                step *= 1000;
+                                extraExposureTime *= 1000;
                             }
                             else
                             {
@@ -602,8 +602,8 @@ namespace SolbeRio.TestViewModel
                                 break;
                             }
                         }
-                        num5 = Math.Max((int)((num13 - num11) / 2L), 1);
-                        this.LEDOnTimeValue = num11 + (long)num5;
+                        step = Math.Max((int)((upperBound - lowerBound) / 2L), 1);
+                        this.LEDOnTimeValue = lowerBound + (long)step;
                     }
                     else
                     {
@@ -612,22 +612,22 @@ namespace SolbeRio.TestViewModel
                         // ms.
                         if (this.LEDOnTimeValue == 1L && this.LEDOnTimeUnits == DrataNo.FliProCamera.ExposureUnits_Enum.units_mSecs)
                         {
-                            num11 *= 1000L;
-                            num13 *= 1000L;
+                            lowerBound *= 1000L;
+                            upperBound *= 1000L;
                             this.LEDOnTimeValue *= 1000L;
                             this.LEDOnTimeUnits = DrataNo.FliProCamera.ExposureUnits_Enum.units_uSecs;
-                            num5 *= 1000;
+                            step *= 1000;
                         }
-                        num5 = Math.Max(num5 / 2, 1);
-                        this.LEDOnTimeValue -= (long)num5;
+                        step = Math.Max(step / 2, 1);
+                        this.LEDOnTimeValue -= (long)step;
                     }
                     // The mean history is rolled back to the reading before this overshoot. A
                     // later proportional step is then based on a reading below target.
-                    num3 = num2;
-                    num = num3 - 1.0;
+                    mean = olderMean;
+                    previousMean = mean - 1.0;
                 }
-                num2 = num;
-                num = num3;
+                olderMean = previousMean;
+                previousMean = mean;
             }
             // Settings are put back whether the search found a time, aborted, or ran out of
             // resolution. The LED time that was found stays in LEDOnTimeValue.
