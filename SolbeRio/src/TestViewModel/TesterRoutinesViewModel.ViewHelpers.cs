@@ -117,45 +117,45 @@ public partial class TesterRoutinesViewModel : CalteBex.Mvvm.ObservablePropertie
       if (e.Handled)
         return;
       TextBox textBox = (TextBox) sender;
-      string str1 = textBox.Text;
+      string hexText = textBox.Text;
       // Caret position after the typed text lands, measured in the full text including any "0x"
       // prefix.
-      int num1 = textBox.SelectionStart + e.Text.Length;
+      int caretIndex = textBox.SelectionStart + e.Text.Length;
       if (textBox.Text.StartsWith("0x", StringComparison.OrdinalIgnoreCase)) {
-        str1 = textBox.Text.Substring(2);
+        hexText = textBox.Text.Substring(2);
         // The prefix is dropped from the rewritten text, so the caret shifts left by two, but
         // never before the end of the typed text.
-        num1 = Math.Max(e.Text.Length, num1 - 2);
+        caretIndex = Math.Max(e.Text.Length, caretIndex - 2);
       }
       if (textBox.SelectionStart == 0) {
         // Typing at the start replaces the selected characters and keeps what follows them.
-        string str2 = str1.Substring(Math.Min(textBox.SelectionLength, str1.Length));
-        if (str2.Length > 0) {
-          string str3 = e.Text + str2;
+        string textAfterSelection = hexText.Substring(Math.Min(textBox.SelectionLength, hexText.Length));
+        if (textAfterSelection.Length > 0) {
+          string newText = e.Text + textAfterSelection;
           // Eight hex digits are the most a 32-bit value holds; extra trailing digits are cut off.
-          if (str3.Length > 8)
-            str3 = str3.Substring(0, 8);
+          if (newText.Length > 8)
+            newText = newText.Substring(0, 8);
           // Parsing and reformatting drops leading zeros and uppercases the digits, e.g. "0a3"
           // becomes "A3"; a value above 7FFFFFFF makes ToInt32 throw an OverflowException.
-          textBox.Text = Convert.ToInt32(str3, 16).ToString("X");
+          textBox.Text = Convert.ToInt32(newText, 16).ToString("X");
         } else
           textBox.Text = Convert.ToInt32(e.Text, 16).ToString("X");
-        textBox.SelectionStart = num1;
+        textBox.SelectionStart = caretIndex;
       } else {
         // Text after the selection is taken from the unstripped text, while the part before the
         // caret comes from the prefix-free copy.
-        string str2 = textBox.Text.Substring(textBox.SelectionStart + textBox.SelectionLength);
-        string str3 = str1.Substring(0, num1 - e.Text.Length);
+        string textAfterSelection = textBox.Text.Substring(textBox.SelectionStart + textBox.SelectionLength);
+        string textBeforeCaret = hexText.Substring(0, caretIndex - e.Text.Length);
         // Leading zeros are stripped so the caret position computed next matches the reformatted
         // text.
-        for (; str3.Length > 0 && str3.Substring(0, 1).Equals("0"); str3 = str3.Substring(1)) {}
-        string str4 = str3 + e.Text + str2;
-        int num2 = str3.Length + e.Text.Length;
-        if (str4.Length > 8)
-          str4 = str4.Substring(0, 8);
-        textBox.Text = Convert.ToInt32(str4, 16).ToString("X");
+        for (; textBeforeCaret.Length > 0 && textBeforeCaret.Substring(0, 1).Equals("0"); textBeforeCaret = textBeforeCaret.Substring(1)) {}
+        string newText = textBeforeCaret + e.Text + textAfterSelection;
+        int newCaretIndex = textBeforeCaret.Length + e.Text.Length;
+        if (newText.Length > 8)
+          newText = newText.Substring(0, 8);
+        textBox.Text = Convert.ToInt32(newText, 16).ToString("X");
         // Caret goes just after the inserted digits, counted in the zero-stripped text.
-        textBox.SelectionStart = num2;
+        textBox.SelectionStart = newCaretIndex;
         textBox.SelectionLength = 0;
       }
       // The box text has already been rewritten here, so the original keystroke is suppressed to
