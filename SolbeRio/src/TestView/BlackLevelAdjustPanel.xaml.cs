@@ -147,15 +147,15 @@ namespace SolbeRio.TestView
             {
                 ExposureTimeText.Text = "0";
             }
-            Int64 num = Convert.ToInt64(ExposureTimeText.Text);
-            Int64 initialExposureTimeValue = num; //save the initial value
+            Int64 exposureTime = Convert.ToInt64(ExposureTimeText.Text);
+            Int64 initialExposureTimeValue = exposureTime; //save the initial value
             FliProCamera.ExposureUnits_Enum exposureUnits = fliProCameraManager.ActiveCamera.ExposureUnits,
                                             exposureDelayUnits = fliProCameraManager.ActiveCamera.ExposureDelayUnits;
             Int64 exposureDelayTime = fliProCameraManager.ActiveCamera.ExposureDelayTime;
             // Passes the units, delay time and delay units by ref. The limit check can change them
             // together with the time, so all three are written back to the camera before the text
             // is compared.
-            num = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(num, ref exposureUnits, //also updates exposureUnits, exposureDelayTime & exposureDelayUnits
+            exposureTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(exposureTime, ref exposureUnits, //also updates exposureUnits, exposureDelayTime & exposureDelayUnits
                                                                  ref exposureDelayTime, ref exposureDelayUnits,
                                                                  true);
             fliProCameraManager.ActiveCamera.ExposureUnits = exposureUnits;
@@ -163,9 +163,9 @@ namespace SolbeRio.TestView
             fliProCameraManager.ActiveCamera.ExposureDelayUnits = exposureDelayUnits;
             // The text is rewritten only when clamping changed the value. The direct call then
             // resyncs the slider and clock with the clamped number.
-            if (num != initialExposureTimeValue)
+            if (exposureTime != initialExposureTimeValue)
             {
-                ExposureTimeText.Text = num.ToString();
+                ExposureTimeText.Text = exposureTime.ToString();
                 ExposureTimeTextChanged(null, null);
             }
         }
@@ -203,8 +203,8 @@ namespace SolbeRio.TestView
             {
                 FrameCountText.Text = "1";
             }
-            Int64 num = Convert.ToInt32(FrameCountText.Text);
-            if (num < 1)
+            Int64 frameCount = Convert.ToInt32(FrameCountText.Text);
+            if (frameCount < 1)
             {
                 FrameCountText.Text = "1";
             }
