@@ -599,11 +599,11 @@ namespace SolbeRio.TestViewModel
             FliFrame frame2 = GetFileFrame(PRNUFile2);
 
             if (frame1 != null && frame2 != null && ValidFiles(frame1, frame2)) {
-                int csvHighChartLine = -1;
-                int csvLowChartLine = -1;
+                int csvLowGainLine = -1;
+                int csvHighGainLine = -1;
                 string csvFileName = string.Empty;
                 // frame1 is passed twice, so the CSV layout comes from the first frame only.
-                CSVClass csvFile = OpenRatioCSVFile(ref csvFileName, frame1, frame1, ref csvHighChartLine, ref csvLowChartLine);
+                CSVClass csvFile = OpenRatioCSVFile(ref csvFileName, frame1, frame1, ref csvLowGainLine, ref csvHighGainLine);
 
                 ushort[] pixelArrayHigh1 = frame1.GetPixelArray(FliFrame.FliImageType.HighGain);
                 ushort[] pixelArrayLow1 = frame1.GetPixelArray(FliFrame.FliImageType.LowGain);
@@ -636,40 +636,40 @@ namespace SolbeRio.TestViewModel
                             // A zero divisor pixel yields Infinity or NaN, and the ushort cast of
                             // that gives an unspecified value. Ratios times the multiplier above
                             // 65535 wrap. Example: 1.5 * 1000 stores 1500.
-                            double value1 = (pixelArrayLow1[index] / (double)pixelArrayLow2[index]);
+                            double lowGainRatio = (pixelArrayLow1[index] / (double)pixelArrayLow2[index]);
                             // This working array exists whenever low1 is non-null, but the guard
                             // also needs low2, so it is written only when both frames have a low
                             // image.
-                            pixelArrayFrame1Working[index] = (ushort)Math.Round(value1 * RatioMultiplier, 0);
-                            if (csvHighChartLine > 0) {
+                            pixelArrayFrame1Working[index] = (ushort)Math.Round(lowGainRatio * RatioMultiplier, 0);
+                            if (csvLowGainLine > 0) {
                                 if (y >= ImagePixelTopLeftY && y <= ImagePixelBottomRightY && x >= ImagePixelTopLeftX && x <= ImagePixelBottomRightX) {
                                     // CSV column 1 maps to ImagePixelTopLeftX, and column 0 is
                                     // left for labels.
-                                    csvFile.PutData(csvHighChartLine, x - ImagePixelTopLeftX + 1, Math.Round(value1, 3).ToString());
+                                    csvFile.PutData(csvLowGainLine, x - ImagePixelTopLeftX + 1, Math.Round(lowGainRatio, 3).ToString());
                                 }
                             }
                         }
                         if (pixelArrayHigh1 != null && pixelArrayHigh2 != null) {
-                            double value2 = (pixelArrayHigh1[index] / (double)pixelArrayHigh2[index]);
+                            double highGainRatio = (pixelArrayHigh1[index] / (double)pixelArrayHigh2[index]);
                             // The high-ratio array is allocated only in HDR mode. With high arrays
                             // present but HDRMode false, this line would dereference null.
-                            pixelArrayFrame2Working[index] = (ushort)Math.Round(value2 * RatioMultiplier, 0);
-                            if (csvLowChartLine > 0) {
+                            pixelArrayFrame2Working[index] = (ushort)Math.Round(highGainRatio * RatioMultiplier, 0);
+                            if (csvHighGainLine > 0) {
                                 if (y >= ImagePixelTopLeftY && y <= ImagePixelBottomRightY && x >= ImagePixelTopLeftX && x <= ImagePixelBottomRightX) {
-                                    csvFile.PutData(csvLowChartLine, x - ImagePixelTopLeftX + 1, Math.Round(value2, 3).ToString());
+                                    csvFile.PutData(csvHighGainLine, x - ImagePixelTopLeftX + 1, Math.Round(highGainRatio, 3).ToString());
                                 }
                             }
                         }
                         if (pixelArrayMerged1 != null && pixelArrayMerged2 != null) {
-                            double value3 = (pixelArrayMerged1[index] / (double)pixelArrayMerged2[index]);
-                            pixelArrayResultWorking[index] = (ushort)Math.Round(value3 * RatioMultiplier, 0);
+                            double mergedRatio = (pixelArrayMerged1[index] / (double)pixelArrayMerged2[index]);
+                            pixelArrayResultWorking[index] = (ushort)Math.Round(mergedRatio * RatioMultiplier, 0);
                         }
                     }
                     // CSV lines advance once per source row inside the rectangle, so each chart
                     // holds one line per selected row.
                     if (y >= ImagePixelTopLeftY && y <= ImagePixelBottomRightY) {
-                        if (csvHighChartLine > 0) { csvHighChartLine++; }
-                        if (csvLowChartLine > 0) { csvLowChartLine++; }
+                        if (csvLowGainLine > 0) { csvLowGainLine++; }
+                        if (csvHighGainLine > 0) { csvHighGainLine++; }
                     }
                 }
 
