@@ -467,7 +467,7 @@ namespace SolbeRio.TestViewModel
 
             if ((fliProCameraManager.ActiveCamera.Type == DrataNo.FliPro.CameraType.GEN1))
             {
-                ExposureTime = (int)((int)(ExposureTime));
+                ExposureTime = (int)(ExposureTime);
             }
             else if ((fliProCameraManager.ActiveCamera.Type == DrataNo.FliPro.CameraType.GEN1))
             {

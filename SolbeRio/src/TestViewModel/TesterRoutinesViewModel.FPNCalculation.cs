@@ -815,7 +815,7 @@ namespace SolbeRio.TestViewModel
                 return;
             }
 
-            int numFPNPixels = (int)((highImage != null) ? highImage.Length : lowImage.Length);
+            int numFPNPixels = (highImage != null) ? highImage.Length : lowImage.Length;
             // The merged array exists only when high-gain data exists. The low-gain array is
             // always allocated and stays zero if there was no low-gain data.
             ushort[] mergedPixelArray = (highImage != null) ? new ushort[numFPNPixels] : null;

@@ -503,7 +503,7 @@ namespace SolbeRio.TestViewModel
             {                
                 long absoluteTime = DrataNo.FliProCamera.GetTimeFromUnits(this.LEDOnTimeValue, this.LEDOnTimeUnits);
                 this.fliProCameraManager.ActiveCamera.ExposureUnits = this.LEDOnTimeUnits;
-                this.fliProCameraManager.ActiveCamera.ExposureTime = (long)(this.LEDOnTimeValue + extraExposureTime);
+                this.fliProCameraManager.ActiveCamera.ExposureTime = this.LEDOnTimeValue + extraExposureTime;
                 this.LinearGrab(this.UseTesterforExposure ? absoluteTime : 0L, false, frameDelay);
                 imageBrightest = this.fliProCameraManager.ActiveCamera.GetNextFrame(imageDark);
                 // When Compute returns true, the search aborts.

@@ -781,8 +781,8 @@ namespace SolbeRio.TestViewModel
             // Metadata is taken from the last frame read, then marked as 16-bit pixel-ordered to
             // match the ushort data written below.
             frame.FrameMetaData = tempFrame.FrameMetaData;
-            frame.FrameMetaData.DataPixelBitDepth = ((int)16);
-            frame.FrameMetaData.SensorPixelBitDepth = ((int)16);
+            frame.FrameMetaData.DataPixelBitDepth = 16;
+            frame.FrameMetaData.SensorPixelBitDepth = 16;
             frame.FrameMetaData.PixelOrderedImage = true;
 
             //align bytes of header as C+ would with a this.Internal struct

@@ -553,8 +553,8 @@ namespace SolbeRio.TestViewModel
             if (UseImageFilesForExposureSequence == true)
             {
                 // when reading image files from a folder, the headers exposure & Temps are used, vs. grabbed or computed.
-                int expo = (int)(exposureIndex);
-                int count = (int)(countIndex);
+                int expo = exposureIndex;
+                int count = countIndex;
 
                 // Files are matched by step and frame index, two digits each; step 3, frame 1
                 // gives "*-03-01.*", and only the first match is used.

@@ -43,8 +43,8 @@ namespace SolbeRio.TestViewModel
             StatusListText = string.Empty;
 
             //if we are not already in the High low Dyna mode then change to it
-            if (!fliProCameraManager.ActiveCamera.SupportedModes[(int)fliProCameraManager.ActiveCamera.Mode].Name.Contains("High") && 
-                !fliProCameraManager.ActiveCamera.SupportedModes[(int)fliProCameraManager.ActiveCamera.Mode].Name.Contains("HDR"))
+            if (!fliProCameraManager.ActiveCamera.SupportedModes[fliProCameraManager.ActiveCamera.Mode].Name.Contains("High") && 
+                !fliProCameraManager.ActiveCamera.SupportedModes[fliProCameraManager.ActiveCamera.Mode].Name.Contains("HDR"))
             {
                 //set the mode to high low or hdr
                 for (int i = 0; i < fliProCameraManager.ActiveCamera.SupportedModes.Count; i++)

@@ -465,8 +465,8 @@ namespace SolbeRio.TestViewModel
             // binning of 1.
             tmpFliFrame.FrameMetaData.HorizontalBinning = (int)(fliProCameraManager.ActiveCamera.UseSoftwareBinning ? 1 : fliProCameraManager.ActiveCamera.HBin);
             tmpFliFrame.FrameMetaData.VerticalBinning = (int)(fliProCameraManager.ActiveCamera.UseSoftwareBinning ? 1 : fliProCameraManager.ActiveCamera.VBin);
-            tmpFliFrame.FrameMetaData.HighGain = (int)fliProCameraManager.ActiveCamera.GetMetadataIndexFromGainIndex(fliProCameraManager.ActiveCamera.HighGainTable, fliProCameraManager.ActiveCamera.HighGainIndex);
-            tmpFliFrame.FrameMetaData.LowGain = (int)fliProCameraManager.ActiveCamera.GetMetadataIndexFromGainIndex(fliProCameraManager.ActiveCamera.LowGainTable, fliProCameraManager.ActiveCamera.LowGainIndex);
+            tmpFliFrame.FrameMetaData.HighGain = fliProCameraManager.ActiveCamera.GetMetadataIndexFromGainIndex(fliProCameraManager.ActiveCamera.HighGainTable, fliProCameraManager.ActiveCamera.HighGainIndex);
+            tmpFliFrame.FrameMetaData.LowGain = fliProCameraManager.ActiveCamera.GetMetadataIndexFromGainIndex(fliProCameraManager.ActiveCamera.LowGainTable, fliProCameraManager.ActiveCamera.LowGainIndex);
             tmpFliFrame.FrameMetaData.PreDummyPixelsPerRow = fliFrame.FrameMetaData.PreDummyPixelsPerRow;
             tmpFliFrame.FrameMetaData.PostDummyPixelsPerRow = fliFrame.FrameMetaData.PostDummyPixelsPerRow;
 

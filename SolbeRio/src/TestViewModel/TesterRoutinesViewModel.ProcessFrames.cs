@@ -325,7 +325,7 @@ namespace SolbeRio.TestViewModel
                     // Without a bias frame the bias is 0, so the signal is the raw pixel value.
                     if (biasFrame != null)
                     {
-                        biasValue = (ushort)biasFrame.LowGainDummyPixelArray[indexing];
+                        biasValue = biasFrame.LowGainDummyPixelArray[indexing];
                     }
                     else
                     {
@@ -368,7 +368,7 @@ namespace SolbeRio.TestViewModel
                         ushort biasValue;
                         if (biasFrame != null)
                         {
-                            biasValue = (ushort)biasFrame.LowGainDummyPixelArray[indexing];
+                            biasValue = biasFrame.LowGainDummyPixelArray[indexing];
                         }
                         else
                         {
@@ -445,7 +445,7 @@ namespace SolbeRio.TestViewModel
                                     ushort biasValue;
                                     if (biasFrame != null)
                                     {
-                                        biasValue = (ushort)biasFrame.LowGainDummyPixelArray[indexing];
+                                        biasValue = biasFrame.LowGainDummyPixelArray[indexing];
                                     }
                                     else
                                     {
@@ -516,7 +516,7 @@ namespace SolbeRio.TestViewModel
                                 ushort biasValue;
                                 if (biasFrame != null)
                                 {
-                                    biasValue = (ushort)biasFrame.HighGainDummyPixelArray[indexing];
+                                    biasValue = biasFrame.HighGainDummyPixelArray[indexing];
                                 }
                                 else
                                 {
@@ -549,7 +549,7 @@ namespace SolbeRio.TestViewModel
                                     ushort biasValue;
                                     if (biasFrame != null)
                                     {
-                                        biasValue = (ushort)biasFrame.HighGainDummyPixelArray[indexing];
+                                        biasValue = biasFrame.HighGainDummyPixelArray[indexing];
                                     }
                                     else
                                     {

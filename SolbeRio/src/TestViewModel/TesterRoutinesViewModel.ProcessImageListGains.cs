@@ -114,8 +114,8 @@ namespace SolbeRio.TestViewModel
                 for (int i = 0; i < fCount; i++)
                 {
                     meanLinearExpected[iquad] = (double)(times[i] * linSlopeToSig[iquad]) + slopeOfSigVsTime[iquad];
-                    totalLinearDiff[iquad] += (double)(Math.Pow((mean[iquad][i] - meanLinearExpected[iquad]), 2));
-                    meanAvgDiff[iquad] += (double)Math.Pow((mean[iquad][i] - mean2bfit[iquad]), 2);
+                    totalLinearDiff[iquad] += Math.Pow((mean[iquad][i] - meanLinearExpected[iquad]), 2);
+                    meanAvgDiff[iquad] += Math.Pow((mean[iquad][i] - mean2bfit[iquad]), 2);
                 }
                 // R squared of the whole-series fit: 1 minus residual sum of squares over total
                 // sum of squares. If every mean is equal the denominator is zero and the result is
@@ -141,7 +141,7 @@ namespace SolbeRio.TestViewModel
                         // PRNUSigDiffAvg keeps a running sum of squared residuals over the fit
                         // range, not an average; it is written as "Sum err^2".
                         PRNUSigDiffLin[iquad][i] = ((double)((1000000) * times[i] * linSlopeSig[iquad]) + linYinterceptSig[iquad]);
-                        PRNUSigDiff[iquad] = (double)Math.Pow((PRNUSigDiffLin[iquad][i] - sig[iquad][i]), 2);
+                        PRNUSigDiff[iquad] = Math.Pow((PRNUSigDiffLin[iquad][i] - sig[iquad][i]), 2);
                         PRNUSigDiffAvg[iquad] += PRNUSigDiff[iquad];
                     }
 
@@ -241,7 +241,7 @@ namespace SolbeRio.TestViewModel
                             // microsecond meets time in seconds; this PRNUSigDiff value is not
                             // written out.
                             PRNUSigDiffLin[iquad][i] = (times[i] * linSlopeSig[iquad]) + linYinterceptSig[iquad];
-                            PRNUSigDiff[iquad] = (double)(Math.Pow((PRNUSigDiffLin[iquad][i] - sig[iquad][i]), 2));
+                            PRNUSigDiff[iquad] = Math.Pow((PRNUSigDiffLin[iquad][i] - sig[iquad][i]), 2);
 
                             if (sdev[iquad][i] > biasdev[iquad])
                             {

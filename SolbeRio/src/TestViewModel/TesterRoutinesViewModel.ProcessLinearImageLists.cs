@@ -143,21 +143,21 @@ namespace SolbeRio.TestViewModel
                         if (Temperature1Checked)
                         {
                             cpvm.Temperature1 = fliProCameraManager.ActiveCamera.Temperature1 = Math.Round(fliProCameraManager.ActiveCamera.Temperature, 1);
-                            cpvm.LineOffset1 = (int)(fliProCameraManager.ActiveCamera.LineOffset1 = (int)BestFitLineOffset);
+                            cpvm.LineOffset1 = fliProCameraManager.ActiveCamera.LineOffset1 = (int)BestFitLineOffset;
                             fliProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
                         }
 
                         else if (Temperature2Checked)
                         {
                             cpvm.Temperature2 = fliProCameraManager.ActiveCamera.Temperature2 = Math.Round(fliProCameraManager.ActiveCamera.Temperature, 1);
-                            cpvm.LineOffset2 = (int)(fliProCameraManager.ActiveCamera.LineOffset2 = (int)BestFitLineOffset);
+                            cpvm.LineOffset2 = fliProCameraManager.ActiveCamera.LineOffset2 = (int)BestFitLineOffset;
                             fliProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
                         }
 
                         else
                         {
                             cpvm.Temperature3 = fliProCameraManager.ActiveCamera.Temperature3 = Math.Round(fliProCameraManager.ActiveCamera.Temperature, 1);
-                            cpvm.LineOffset3 = (int)(fliProCameraManager.ActiveCamera.LineOffset3 = (int)BestFitLineOffset);
+                            cpvm.LineOffset3 = fliProCameraManager.ActiveCamera.LineOffset3 = (int)BestFitLineOffset;
                             fliProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
                         }
 
@@ -174,21 +174,21 @@ namespace SolbeRio.TestViewModel
                     if (Temperature1Checked)
                     {
                         cpvm.Temperature1 = fliProCameraManager.ActiveCamera.Temperature1 = Math.Round(fliProCameraManager.ActiveCamera.Temperature, 1);
-                        cpvm.LineOffset1 = (int)(fliProCameraManager.ActiveCamera.LineOffset1 = (int)BestFitLineOffset);
+                        cpvm.LineOffset1 = fliProCameraManager.ActiveCamera.LineOffset1 = (int)BestFitLineOffset;
                         fliProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
                     }
 
                     else if (Temperature2Checked)
                     {
                         cpvm.Temperature2 = fliProCameraManager.ActiveCamera.Temperature2 = Math.Round(fliProCameraManager.ActiveCamera.Temperature, 1);
-                        cpvm.LineOffset2 = (int)(fliProCameraManager.ActiveCamera.LineOffset2 = (int)BestFitLineOffset);
+                        cpvm.LineOffset2 = fliProCameraManager.ActiveCamera.LineOffset2 = (int)BestFitLineOffset;
                         fliProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
                     }
 
                     else
                     {
                         cpvm.Temperature3 = fliProCameraManager.ActiveCamera.Temperature3 = Math.Round(fliProCameraManager.ActiveCamera.Temperature, 1);
-                        cpvm.LineOffset3 = (int)(fliProCameraManager.ActiveCamera.LineOffset3 = (int)BestFitLineOffset);
+                        cpvm.LineOffset3 = fliProCameraManager.ActiveCamera.LineOffset3 = (int)BestFitLineOffset;
                         fliProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
                     }
 
@@ -222,21 +222,21 @@ namespace SolbeRio.TestViewModel
                     if (Temperature1Checked)
                     {
                         cpvm.Temperature1 = fliProCameraManager.ActiveCamera.Temperature1 = Math.Round(fliProCameraManager.ActiveCamera.Temperature, 1);
-                        cpvm.LineOffset1 = (int)(fliProCameraManager.ActiveCamera.LineOffset1 = (int)BestFitLineOffset);
+                        cpvm.LineOffset1 = fliProCameraManager.ActiveCamera.LineOffset1 = (int)BestFitLineOffset;
                         fliProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
                     }
 
                     else if (Temperature2Checked)
                     {
                         cpvm.Temperature2 = fliProCameraManager.ActiveCamera.Temperature2 = Math.Round(fliProCameraManager.ActiveCamera.Temperature, 1);
-                        cpvm.LineOffset2 = (int)(fliProCameraManager.ActiveCamera.LineOffset2 = (int)BestFitLineOffset);
+                        cpvm.LineOffset2 = fliProCameraManager.ActiveCamera.LineOffset2 = (int)BestFitLineOffset;
                         fliProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
                     }
 
                     else
                     {
                         cpvm.Temperature3 = fliProCameraManager.ActiveCamera.Temperature3 = Math.Round(fliProCameraManager.ActiveCamera.Temperature, 1);
-                        cpvm.LineOffset3 = (int)(fliProCameraManager.ActiveCamera.LineOffset3 = (int)BestFitLineOffset);
+                        cpvm.LineOffset3 = fliProCameraManager.ActiveCamera.LineOffset3 = (int)BestFitLineOffset;
                         fliProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
                     }
 
@@ -283,21 +283,21 @@ namespace SolbeRio.TestViewModel
                         if (Temperature1Checked)
                         {
                             cpvm.Temperature1 = fliProCameraManager.ActiveCamera.Temperature1 = Math.Round(fliProCameraManager.ActiveCamera.Temperature, 1);
-                            cpvm.LineOffset1 = (int)(fliProCameraManager.ActiveCamera.LineOffset1 = (int)BestFitLineOffset);
+                            cpvm.LineOffset1 = fliProCameraManager.ActiveCamera.LineOffset1 = (int)BestFitLineOffset;
                             fliProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
                         }
 
                         else if (Temperature2Checked)
                         {
                             cpvm.Temperature2 = fliProCameraManager.ActiveCamera.Temperature2 = Math.Round(fliProCameraManager.ActiveCamera.Temperature, 1);
-                            cpvm.LineOffset2 =(int)(fliProCameraManager.ActiveCamera.LineOffset2 = (int)BestFitLineOffset);
+                            cpvm.LineOffset2 = fliProCameraManager.ActiveCamera.LineOffset2 = (int)BestFitLineOffset;
                             fliProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
                         }
 
                         else
                         {
                             cpvm.Temperature3 = fliProCameraManager.ActiveCamera.Temperature3 = Math.Round(fliProCameraManager.ActiveCamera.Temperature, 1);
-                            cpvm.LineOffset3 = (int)(fliProCameraManager.ActiveCamera.LineOffset3 = (int)BestFitLineOffset);
+                            cpvm.LineOffset3 = fliProCameraManager.ActiveCamera.LineOffset3 = (int)BestFitLineOffset;
                             fliProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
                         }
 
@@ -325,21 +325,21 @@ namespace SolbeRio.TestViewModel
                     if (Temperature1Checked)
                     {
                         cpvm.Temperature1 = fliProCameraManager.ActiveCamera.Temperature1 = Math.Round(fliProCameraManager.ActiveCamera.Temperature, 1);
-                        cpvm.LineOffset1 = (int)(fliProCameraManager.ActiveCamera.LineOffset1 = (int)BestFitLineOffset);
+                        cpvm.LineOffset1 = fliProCameraManager.ActiveCamera.LineOffset1 = (int)BestFitLineOffset;
                         fliProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
                     }
 
                     else if (Temperature2Checked)
                     {
                         cpvm.Temperature2 = fliProCameraManager.ActiveCamera.Temperature2 = Math.Round(fliProCameraManager.ActiveCamera.Temperature, 1);
-                        cpvm.LineOffset2 = (int)(fliProCameraManager.ActiveCamera.LineOffset2 = (int)BestFitLineOffset);
+                        cpvm.LineOffset2 = fliProCameraManager.ActiveCamera.LineOffset2 = (int)BestFitLineOffset;
                         fliProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
                     }
 
                     else
                     {
                         cpvm.Temperature3 = fliProCameraManager.ActiveCamera.Temperature3 = Math.Round(fliProCameraManager.ActiveCamera.Temperature, 1);
-                        cpvm.LineOffset3 = (int)(fliProCameraManager.ActiveCamera.LineOffset3 = (int)BestFitLineOffset);
+                        cpvm.LineOffset3 = fliProCameraManager.ActiveCamera.LineOffset3 = (int)BestFitLineOffset;
                         fliProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
                     }
 
@@ -529,21 +529,21 @@ namespace SolbeRio.TestViewModel
                     if (Temperature1Checked)
                     {
                         cpvm.Temperature1 = fliProCameraManager.ActiveCamera.Temperature1 = Math.Round(fliProCameraManager.ActiveCamera.Temperature, 1);
-                        cpvm.LineOffset1 = (int)(fliProCameraManager.ActiveCamera.LineOffset1 = (int)BestFitLineOffset);
+                        cpvm.LineOffset1 = fliProCameraManager.ActiveCamera.LineOffset1 = (int)BestFitLineOffset;
                         fliProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
                     }
 
                     else if (Temperature2Checked)
                     {
                         cpvm.Temperature2 = fliProCameraManager.ActiveCamera.Temperature2 = Math.Round(fliProCameraManager.ActiveCamera.Temperature, 1);
-                        cpvm.LineOffset2 = (int)(fliProCameraManager.ActiveCamera.LineOffset2 = (int)BestFitLineOffset);
+                        cpvm.LineOffset2 = fliProCameraManager.ActiveCamera.LineOffset2 = (int)BestFitLineOffset;
                         fliProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
                     }
 
                     else
                     {
                         cpvm.Temperature3 = fliProCameraManager.ActiveCamera.Temperature3 = Math.Round(fliProCameraManager.ActiveCamera.Temperature, 1);
-                        cpvm.LineOffset3 = (int)(fliProCameraManager.ActiveCamera.LineOffset3 = (int)BestFitLineOffset);
+                        cpvm.LineOffset3 = fliProCameraManager.ActiveCamera.LineOffset3 = (int)BestFitLineOffset;
                         fliProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
                     }
 
@@ -595,21 +595,21 @@ namespace SolbeRio.TestViewModel
                     if (Temperature1Checked)
                     {
                         cpvm.Temperature1 = fliProCameraManager.ActiveCamera.Temperature1 = Math.Round(fliProCameraManager.ActiveCamera.Temperature, 1);
-                        cpvm.LineOffset1 = (int)(fliProCameraManager.ActiveCamera.LineOffset1 = (int)BestFitLineOffset);
+                        cpvm.LineOffset1 = fliProCameraManager.ActiveCamera.LineOffset1 = (int)BestFitLineOffset;
                         fliProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
                     }
 
                     else if (Temperature2Checked)
                     {
                         cpvm.Temperature2 = fliProCameraManager.ActiveCamera.Temperature2 = Math.Round(fliProCameraManager.ActiveCamera.Temperature, 1);
-                        cpvm.LineOffset2 = (int)(fliProCameraManager.ActiveCamera.LineOffset2 = (int)BestFitLineOffset);
+                        cpvm.LineOffset2 = fliProCameraManager.ActiveCamera.LineOffset2 = (int)BestFitLineOffset;
                         fliProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
                     }
 
                     else
                     {
                         cpvm.Temperature3 = fliProCameraManager.ActiveCamera.Temperature3 = Math.Round(fliProCameraManager.ActiveCamera.Temperature, 1);
-                        cpvm.LineOffset3 = (int)(fliProCameraManager.ActiveCamera.LineOffset3 = (int)BestFitLineOffset);
+                        cpvm.LineOffset3 = fliProCameraManager.ActiveCamera.LineOffset3 = (int)BestFitLineOffset;
                         fliProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
                     }
 
@@ -631,21 +631,21 @@ namespace SolbeRio.TestViewModel
                 if (Temperature1Checked)
                 {
                     cpvm.Temperature1 = fliProCameraManager.ActiveCamera.Temperature1 = Math.Round(fliProCameraManager.ActiveCamera.Temperature, 1);
-                    cpvm.LineOffset1 = (int)(fliProCameraManager.ActiveCamera.LineOffset1 = (int)BestFitLineOffset);
+                    cpvm.LineOffset1 = fliProCameraManager.ActiveCamera.LineOffset1 = (int)BestFitLineOffset;
                     fliProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
                 }
 
                 else if (Temperature2Checked)
                 {
                     cpvm.Temperature2 = fliProCameraManager.ActiveCamera.Temperature2 = Math.Round(fliProCameraManager.ActiveCamera.Temperature, 1);
-                    cpvm.LineOffset2 = (int)(fliProCameraManager.ActiveCamera.LineOffset2 = (int)BestFitLineOffset);
+                    cpvm.LineOffset2 = fliProCameraManager.ActiveCamera.LineOffset2 = (int)BestFitLineOffset;
                     fliProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
                 }
 
                 else
                 {
                     cpvm.Temperature3 = fliProCameraManager.ActiveCamera.Temperature3 = Math.Round(fliProCameraManager.ActiveCamera.Temperature, 1);
-                    cpvm.LineOffset3 = (int)(fliProCameraManager.ActiveCamera.LineOffset3 = (int)BestFitLineOffset);
+                    cpvm.LineOffset3 = fliProCameraManager.ActiveCamera.LineOffset3 = (int)BestFitLineOffset;
                     fliProCameraManager.ActiveCamera.LineOffset = (int)BestFitLineOffset;
                 }
             }

@@ -697,8 +697,8 @@ namespace SolbeRio.TestViewModel
                 frameResults.SetAverageArrays(pixelArrayFrame1Working, pixelArrayFrame2Working, pixelArrayResultWorking);
                 frameResults.RawData = null;
                 frameResults.BitsPerPixel = 16;
-                frameResults.FrameMetaData.DataPixelBitDepth = ((int)16);
-                frameResults.FrameMetaData.SensorPixelBitDepth = ((int)16);
+                frameResults.FrameMetaData.DataPixelBitDepth = 16;
+                frameResults.FrameMetaData.SensorPixelBitDepth = 16;
                 frameResults.FrameMetaData.HDRMode = pixelArrayFrame2Working != null;
                 frameResults.FrameMetaData.PixelOrderedImage = true;
                 frameResults.FrameMetaData.CameraModel = "RatioResults";

@@ -644,7 +644,7 @@ namespace SolbeRio.TestViewModel
       {
          // The file list is separated by ';'. An empty list still yields one empty entry, which is
          // later reported as an invalid file.
-         string[] fileNames = ImageFiles.Split((char)(';'));
+         string[] fileNames = ImageFiles.Split(';');
          if (fileNames.Length > 0) { AverageImageFiles(fileNames, savedUseShiftedAveraging, biasLowDummyArray, biasHighDummyArray, biasMergedDummyArray); }
       }
       #endregion
