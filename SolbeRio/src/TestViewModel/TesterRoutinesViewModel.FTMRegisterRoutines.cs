@@ -126,23 +126,23 @@ namespace SolbeRio.TestViewModel
             // There is no default case. A register not listed here is written with 0.
             switch ( register ) // out of range is handled by textboxs;
             {
-                case ( uint ) FTMRegister.R0_CONFIG:
+                case FTMRegister.R0_CONFIG:
                     try { writeValue = Convert.ToUInt16( R0_Config_Raw, 16 ); }
                     catch ( Exception ex ) { MessageBox.Show( "Invalid R0 Config Register value.\n\nError: " + ex.Message ); return; }
                     break;
-                case ( uint ) FTMRegister.S0_CONFIG:
+                case FTMRegister.S0_CONFIG:
                     try { writeValue = Convert.ToUInt16( S0_Config_Raw, 16 ); }
                     catch ( Exception ex ) { MessageBox.Show( "Invalid S0 Config Register value.\n\nError: " + ex.Message ); return; }
                     break;
-                case ( uint ) FTMRegister.S1_CONFIG:
+                case FTMRegister.S1_CONFIG:
                     try { writeValue = Convert.ToUInt16( S1_Config_Raw, 16 ); }
                     catch ( Exception ex ) { MessageBox.Show( "Invalid S1 Config Register value.\n\nError: " + ex.Message ); return; }
                     break;
-                case ( uint ) FTMRegister.IDLE_PATTERN:
+                case FTMRegister.IDLE_PATTERN:
                     try { writeValue = Convert.ToUInt16( Idle_Pattern_Raw, 16 ); }
                     catch ( Exception ex ) { MessageBox.Show( "Invalid Idle Pattern Register value.\n\nError: " + ex.Message ); return; }
                     break;
-                case ( uint ) FTMRegister.UNDER_TEMPERATURE:
+                case FTMRegister.UNDER_TEMPERATURE:
                     try { writeValue = Convert.ToUInt16( Under_Temperature_Raw, 16 ); }
                     catch ( Exception ex ) { MessageBox.Show( "Invalid Under Temperature Register value.\n\nError: " + ex.Message ); return; }
                     break;
@@ -325,17 +325,17 @@ namespace SolbeRio.TestViewModel
 
             switch ( register )
             {
-                case ( uint ) FTMRegister.HDL_VERSION:
+                case FTMRegister.HDL_VERSION:
                     fliProCameraManager.ActiveCamera.ReadFTMRegister( FTMRegister.HDL_VERSION, ref readValue );
                     HDL_Version_Raw = "0x" + readValue.ToString( "X4" );
                     HDL_Version_Converted = ( ( readValue & 0xFF00 ) >> 8 ).ToString() + "." + ( readValue & 0xFF ).ToString(); // <Major> . <minor>
                     break;
-                case ( uint ) FTMRegister.FTM_SERIAL:
+                case FTMRegister.FTM_SERIAL:
                     fliProCameraManager.ActiveCamera.ReadFTMRegister( FTMRegister.FTM_SERIAL, ref readValue );
                     FTM_Serial_Raw = "0x" + readValue.ToString( "X4" );
                     FTM_Serial_Converted = ( ( readValue & 0xF000 ) >> 12 ).ToString() + "." + ( readValue & 0xFFF ).ToString(); // <Sensor 1> . <Sensor 0>
                     break;
-                case ( uint ) FTMRegister.STATUS:
+                case FTMRegister.STATUS:
                     fliProCameraManager.ActiveCamera.ReadFTMRegister( FTMRegister.STATUS, ref readValue );
                     Status_Raw = "0x" + readValue.ToString( "X4" );
                     // Shows status bits 6..0, most significant first. For example, 0x0023 shows
@@ -348,7 +348,7 @@ namespace SolbeRio.TestViewModel
                         + ( ( readValue & ( 1 << 1 ) ) == ( 1 << 1 ) ? "1" : "0" ) // status bit 1 (command interface is ready)
                         + ( ( readValue & ( 1 << 0 ) ) == ( 1 << 0 ) ? "1" : "0" ); // status bit 0 (is_ready_to_image)
                     break;
-                case ( uint ) FTMRegister.R0_CONFIG:
+                case FTMRegister.R0_CONFIG:
                     fliProCameraManager.ActiveCamera.ReadFTMRegister( FTMRegister.R0_CONFIG, ref readValue );
                     R0_Config_Raw = "0x" + readValue.ToString( "X4" );
                     R0_Config_Converted = ( ( readValue & ( 1 << 14 ) ) == ( 1 << 14 ) ? "1" : "0" ) // Sensor 2 serialized bit depth
@@ -363,36 +363,36 @@ namespace SolbeRio.TestViewModel
                     // the value just read. It is cleared right after.
                     IsOnlyReadRegister = true;
                     // Any nonzero result of the mask sets the flag.
-                    ExternalTriggerDataCapture = ( readValue & ( ushort ) R0_Config.EXT_TRIGGER_DATA_CAPTURE ) > 0;
+                    ExternalTriggerDataCapture = ( readValue & R0_Config.EXT_TRIGGER_DATA_CAPTURE ) > 0;
                     IsOnlyReadRegister = false;
                     break;
-                case ( uint ) FTMRegister.S0_CONFIG:
+                case FTMRegister.S0_CONFIG:
                     fliProCameraManager.ActiveCamera.ReadFTMRegister( FTMRegister.S0_CONFIG, ref readValue );
                     S0_Config_Raw = "0x" + readValue.ToString( "X4" );
                     // Only the low three bits are shown, as one decimal number from 0 to 7.
                     S0_Config_Converted = ( readValue & ( ushort ) 0x07 ).ToString(); // [2 Gain][1 ADC]
                     break;
-                case ( uint ) FTMRegister.S1_CONFIG:
+                case FTMRegister.S1_CONFIG:
                     fliProCameraManager.ActiveCamera.ReadFTMRegister( FTMRegister.S1_CONFIG, ref readValue );
                     S1_Config_Raw = "0x" + readValue.ToString( "X4" );
                     S1_Config_Converted = ( readValue & ( ushort ) 0x07 ).ToString(); // [2 Gain][1 ADC]
                     break;
-                case ( uint ) FTMRegister.EXPOSURE:
+                case FTMRegister.EXPOSURE:
                     fliProCameraManager.ActiveCamera.ReadFTMRegister( FTMRegister.EXPOSURE, ref readValue );
                     Exposure_Raw = "0x" + readValue.ToString( "X4" );
                     Exposure_Converted = readValue.ToString();
                     break;
-                case ( uint ) FTMRegister.NUM_PIXELS:
+                case FTMRegister.NUM_PIXELS:
                     fliProCameraManager.ActiveCamera.ReadFTMRegister( FTMRegister.NUM_PIXELS, ref readValue );
                     NumPixels_Raw = "0x" + readValue.ToString( "X4" );
                     NumPixels_Converted = readValue.ToString();
                     break;
-                case ( uint ) FTMRegister.FRAME_COUNT:
+                case FTMRegister.FRAME_COUNT:
                     fliProCameraManager.ActiveCamera.ReadFTMRegister( FTMRegister.FRAME_COUNT, ref readValue );
                     Frame_Count_Raw = "0x" + readValue.ToString( "X4" );
                     Frame_Count_Converted = readValue.ToString();
                     break;
-                case ( uint ) FTMRegister.S0_TEMPERATURE:
+                case FTMRegister.S0_TEMPERATURE:
                     // The same preset as in FTMReadRegistersForDisplay, so both paths show the
                     // same value when the read leaves readValue as it is.
                     readValue = 0xFFFF;
@@ -400,103 +400,103 @@ namespace SolbeRio.TestViewModel
                     S0_Temperature_Raw = "0x" + readValue.ToString( "X4" );
                     S0_Temperature_Converted = GetTemperatureValue( readValue );
                     break;
-                case ( uint ) FTMRegister.S1_TEMPERATURE:
+                case FTMRegister.S1_TEMPERATURE:
                     readValue = 0x0FE0;
                     fliProCameraManager.ActiveCamera.ReadFTMRegister( FTM_S1_TEMPERATURE_REGISTER, ref readValue );
                     S1_Temperature_Raw = "0x" + readValue.ToString( "X4" );
                     S1_Temperature_Converted = GetTemperatureValue( readValue );
                     break;
-                case ( uint ) FTMRegister.IDLE_PATTERN:
+                case FTMRegister.IDLE_PATTERN:
                     fliProCameraManager.ActiveCamera.ReadFTMRegister( FTM_IDLE_PATTERN_REGISTER, ref readValue );
                     Idle_Pattern_Raw = "0x" + readValue.ToString( "X4" );
                     Idle_Pattern_Converted = readValue.ToString();
                     break;
-                case ( uint ) FTMRegister.ADC1_GAIN_REGISTER:
+                case FTMRegister.ADC1_GAIN_REGISTER:
                     fliProCameraManager.ActiveCamera.ReadFTMRegister( FTM_ADC1_GAIN_REGISTER, ref readValue );
                     // Math.Min keeps the shown gain at or below ADC_REG_MINIMUM_GAIN.
                     ADC1_Gain = Math.Min( (int)readValue, ADC_REG_MINIMUM_GAIN );
                     break;
-                case ( uint ) FTMRegister.ADC1_OFFSET_REGISTER:
+                case FTMRegister.ADC1_OFFSET_REGISTER:
                     fliProCameraManager.ActiveCamera.ReadFTMRegister( FTM_ADC1_OFFSET_REGISTER, ref readValue );
                     ADC1_Offset = readValue;
                     break;
-                case ( uint ) FTMRegister.ADC2_GAIN_REGISTER:
+                case FTMRegister.ADC2_GAIN_REGISTER:
                     fliProCameraManager.ActiveCamera.ReadFTMRegister( FTM_ADC2_GAIN_REGISTER, ref readValue );
                     ADC2_Gain = Math.Min( (int)readValue, ADC_REG_MINIMUM_GAIN );
                     break;
-                case ( uint ) FTMRegister.ADC2_OFFSET_REGISTER:
+                case FTMRegister.ADC2_OFFSET_REGISTER:
                     fliProCameraManager.ActiveCamera.ReadFTMRegister( FTM_ADC2_OFFSET_REGISTER, ref readValue );
                     ADC2_Offset = readValue;
                     break;
 
                 // Voltage sensor values
-                case ( uint ) FTMRegister.VOLTAGE_SENSOR_0:
+                case FTMRegister.VOLTAGE_SENSOR_0:
                     fliProCameraManager.ActiveCamera.ReadFTMRegister( FTM_ADC_0x40_REGISTER, ref readValue );
                     Adc_0x40_Raw = "0x" + readValue.ToString( "X4" );
                     Adc_0x40_Converted = ( readValue * MV_PER_LSB + 0 ).ToString( "0.0" );
                     break;
 
-                case ( uint ) FTMRegister.VOLTAGE_SENSOR_1:
+                case FTMRegister.VOLTAGE_SENSOR_1:
                     fliProCameraManager.ActiveCamera.ReadFTMRegister( FTM_ADC_0x41_REGISTER, ref readValue );
                     Adc_0x41_Raw = "0x" + readValue.ToString( "X4" );
                     Adc_0x41_Converted = ( readValue * MV_PER_LSB + 0 ).ToString( "0.0" );
                     break;
 
-                case ( uint ) FTMRegister.VOLTAGE_SENSOR_2:
+                case FTMRegister.VOLTAGE_SENSOR_2:
                     fliProCameraManager.ActiveCamera.ReadFTMRegister( FTM_ADC_0x42_REGISTER, ref readValue );
                     Adc_0x42_Raw = "0x" + readValue.ToString( "X4" );
                     Adc_0x42_Converted = ( readValue * MV_PER_LSB + 0 ).ToString( "0.0" );
                     break;
 
-                case ( uint ) FTMRegister.VOLTAGE_SENSOR_3:
+                case FTMRegister.VOLTAGE_SENSOR_3:
                     fliProCameraManager.ActiveCamera.ReadFTMRegister( FTM_ADC_0x43_REGISTER, ref readValue );
                     Adc_0x43_Raw = "0x" + readValue.ToString( "X4" );
                     Adc_0x43_Converted = ( readValue * MV_PER_LSB + 0 ).ToString( "0.0" );
                     break;
 
-                case ( uint ) FTMRegister.VOLTAGE_SENSOR_4:
+                case FTMRegister.VOLTAGE_SENSOR_4:
                     fliProCameraManager.ActiveCamera.ReadFTMRegister( FTMRegister.FTM_ADC_0x44_REGISTER, ref readValue );
                     Adc_0x44_Raw = "0x" + readValue.ToString( "X4" );
                     Adc_0x44_Converted = ( readValue * MV_PER_LSB + 0 ).ToString( "0.0" );
                     break;
 
-                case ( uint ) FTMRegister.VOLTAGE_SENSOR_5:
+                case FTMRegister.VOLTAGE_SENSOR_5:
                     fliProCameraManager.ActiveCamera.ReadFTMRegister( FTM_ADC_0x45_REGISTER, ref readValue );
                     Adc_0x45_Raw = "0x" + readValue.ToString( "X4" );
                     Adc_0x45_Converted = ( readValue * MV_PER_LSB + 0 ).ToString( "0.0" );
                     break;
 
-                case ( uint ) FTMRegister.VOLTAGE_SENSOR_6:
+                case FTMRegister.VOLTAGE_SENSOR_6:
                     fliProCameraManager.ActiveCamera.ReadFTMRegister( FTMRegister.FTM_ADC_0x46_REGISTER, ref readValue );
                     Adc_0x46_Raw = "0x" + readValue.ToString( "X4" );
                     Adc_0x46_Converted = ( readValue * MV_PER_LSB + 0 ).ToString( "0.0" );
                     break;
 
-                case ( uint ) FTMRegister.VOLTAGE_SENSOR_7:
+                case FTMRegister.VOLTAGE_SENSOR_7:
                     fliProCameraManager.ActiveCamera.ReadFTMRegister( FTM_ADC_0x47_REGISTER, ref readValue );
                     Adc_0x47_Raw = "0x" + readValue.ToString( "X4" );
                     Adc_0x47_Converted = ( readValue * MV_PER_LSB + 0 ).ToString( "0.0" );
                     break;
 
                 // Temperature limits use the same 0.125 per step scale as the sensor temperatures.
-                case ( uint ) FTMRegister.UNDER_TEMPERATURE:
+                case FTMRegister.UNDER_TEMPERATURE:
                     fliProCameraManager.ActiveCamera.ReadFTMRegister( FTM_UNDER_TEMPERATURE_REGISTER, ref readValue );
                     Under_Temperature_Raw = "0x" + readValue.ToString( "X4" );
                     Under_Temperature_Converted = GetTemperatureValue( readValue );
                     break;
-                case ( uint ) FTMRegister.OVER_TEMPERATURE:
+                case FTMRegister.OVER_TEMPERATURE:
                     fliProCameraManager.ActiveCamera.ReadFTMRegister( FTM_OVER_TEMPERATURE_REGISTER, ref readValue );
                     Over_Temperature_Raw = "0x" + readValue.ToString( "X4" );
                     Over_Temperature_Converted = GetTemperatureValue( readValue );
                     break;
 
-                case ( uint ) FTMRegister.S0_DESC_1_REGISTER:
+                case FTMRegister.S0_DESC_1_REGISTER:
                     fliProCameraManager.ActiveCamera.ReadFTMRegister( FTM_S0_DESC_1_REGISTER, ref readValue );
                     S0_DESC_1_Raw = "0x" + readValue.ToString( "X4" );
                     S0_DESC_1_Converted = readValue.ToString();
                     break;
 
-                case ( uint ) FTMRegister.S1_DESC_1_REGISTER:
+                case FTMRegister.S1_DESC_1_REGISTER:
                     fliProCameraManager.ActiveCamera.ReadFTMRegister( FTM_S1_DESC_1_REGISTER, ref readValue );
                     S1_DESC_1_Raw = "0x" + readValue.ToString( "X4" );
                     S1_DESC_1_Converted = readValue.ToString();

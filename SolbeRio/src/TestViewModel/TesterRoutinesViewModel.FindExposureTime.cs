@@ -528,11 +528,11 @@ namespace SolbeRio.TestViewModel
                 }));
                 // Both bounds are strict, so a mean exactly at target plus or minus the tolerance
                 // does not stop the search.
-                if (mean > (double)this.TargetMeanValue - this.ToleranceForMean && mean < (double)this.TargetMeanValue + this.ToleranceForMean)
+                if (mean > this.TargetMeanValue - this.ToleranceForMean && mean < this.TargetMeanValue + this.ToleranceForMean)
                 {
                     break;
                 }
-                if (mean < (double)this.TargetMeanValue)
+                if (mean < this.TargetMeanValue)
                 {
                     // The step is re-estimated only when the mean rose over the previous reading.
                     // It assumes the mean scales linearly with on-time. For example, 500 us giving
@@ -540,7 +540,7 @@ namespace SolbeRio.TestViewModel
                     // 1500 us.
                     if (mean > previousMean)
                     {
-                        step = (int)((double)this.LEDOnTimeValue / mean * (double)this.TargetMeanValue - (double)this.LEDOnTimeValue);
+                        step = (int)((double)this.LEDOnTimeValue / mean * this.TargetMeanValue - (double)this.LEDOnTimeValue);
                     }
                     lowerBound = this.LEDOnTimeValue;
 
@@ -557,7 +557,7 @@ namespace SolbeRio.TestViewModel
                         extraExposureTime *= 1000;
                         if (mean > previousMean)
                         {
-                            step = (int)((double)this.LEDOnTimeValue / mean * (double)this.TargetMeanValue - (double)this.LEDOnTimeValue);
+                            step = (int)((double)this.LEDOnTimeValue / mean * this.TargetMeanValue - (double)this.LEDOnTimeValue);
                         }
                     }
                     // Once an upper bound is known, a step that would pass it is cut to half the
