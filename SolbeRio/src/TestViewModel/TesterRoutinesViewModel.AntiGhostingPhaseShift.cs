@@ -312,8 +312,7 @@ namespace SolbeRio.TestViewModel
             val = val * durationTime;
             // The value goes through an int cast, so any result beyond the int range does not
             // survive. Fractions are truncated, so 500 microseconds gives 0 ms.
-            value = (int)val;
-            return value;
+            return (int)val;
         }
 
         /// <summary>

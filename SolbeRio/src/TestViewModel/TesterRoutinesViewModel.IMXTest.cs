@@ -303,7 +303,7 @@ namespace SolbeRio
             private double DeltaNoiseCalculation(ushort[] image1, ushort[] image2, int width, int height, DrataNo.FliPro.FliRectangle region, double offset1, double offset2)
             {
                 int i, j;
-                double s, diff, pixels;
+                double diff, pixels;
                 double sum = 0;
                 double sumsquares = 0;
 
@@ -334,8 +334,7 @@ namespace SolbeRio
                 }
                 double sqrSums = sum * sum;
                 // Population variance comes from sum(d^2)/n - (sum(d)/n)^2.
-                s = Math.Sqrt((sumsquares - sqrSums / pixels) / pixels) / Math.Sqrt(2);
-                return s;
+                return Math.Sqrt((sumsquares - sqrSums / pixels) / pixels) / Math.Sqrt(2);
             }
 
             private long FindExposureForDN(long exposureHint, ref double targetMean, double targetTolerance)
