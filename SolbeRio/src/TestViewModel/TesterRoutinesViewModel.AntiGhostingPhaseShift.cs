@@ -266,10 +266,10 @@ namespace SolbeRio.TestViewModel
             // while the merge setup is still going.
             routineActive = false;
 
-            bool ret2 = fliProCameraManager.ActiveCamera.SetupHardwareMerge();
+            bool mergeSetupSucceeded = fliProCameraManager.ActiveCamera.SetupHardwareMerge();
             // A failed merge setup marks the camera as aborted. In that case no frame is grabbed
             // and no job-complete event is raised.
-            fliProCameraManager.ActiveCamera.IsAborted = ret2 ? false : true;
+            fliProCameraManager.ActiveCamera.IsAborted = mergeSetupSucceeded ? false : true;
 
             if (fliProCameraManager.ActiveCamera.IsAborted == false)
             {

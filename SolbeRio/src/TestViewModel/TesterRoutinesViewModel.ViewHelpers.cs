@@ -42,10 +42,10 @@ public partial class TesterRoutinesViewModel : CalteBex.Mvvm.ObservablePropertie
       return this.CloseFactoryAllowed();
     }
     public string GetActiveRoutineName() {
-      string empty = string.Empty;
+      string routineName = string.Empty;
       if (this.routineActive)
-        empty = this.DiagSubroutine;
-      return empty;
+        routineName = this.DiagSubroutine;
+      return routineName;
     }
     public bool GetIsEqualRowsAboveAndBelowMidlineSelected() {
       return this.EqualRowsAboveAndBelowMidline;
