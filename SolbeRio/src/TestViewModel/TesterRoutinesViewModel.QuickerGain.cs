@@ -435,7 +435,7 @@ namespace SolbeRio.TestViewModel
 			long ET = fliProCameraManager.ActiveCamera.ExposureTime;
 			FliProCamera.ExposureUnits_Enum ETU = fliProCameraManager.ActiveCamera.ExposureUnits;
 			bool ETM = fliProCameraManager.ActiveCamera.ManualShutterControlEnabled;
-			FliPro.FliShutterControl dvrsh = fliProCameraManager.ActiveCamera.Shutter;
+			FliPro.FliShutterControl saveShutterControl = fliProCameraManager.ActiveCamera.Shutter;
 			fliProCameraManager.ActiveCamera.ManualShutterControlEnabled = true;
 			string dataShow = QuickerGain( rgns );
 			if ( !string.IsNullOrEmpty( dataShow ) )
@@ -452,7 +452,7 @@ namespace SolbeRio.TestViewModel
 			fliProCameraManager.ActiveCamera.ExposureTime = ET;
 			fliProCameraManager.ActiveCamera.ExposureUnits = ETU;
 			fliProCameraManager.ActiveCamera.ManualShutterControlEnabled = ETM;
-			fliProCameraManager.ActiveCamera.Shutter = dvrsh;
+			fliProCameraManager.ActiveCamera.Shutter = saveShutterControl;
 			if ( fliProCameraManager.ActiveCamera.IsAborted )
 			{
 				fliProCameraManager.PublishStatus( "Aborted", true );
