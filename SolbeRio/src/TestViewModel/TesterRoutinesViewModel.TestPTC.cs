@@ -24,7 +24,7 @@ namespace SolbeRio.TestViewModel
             FliFrame thirdFrame = null;
             double mean = 0, stdDev = 0;
             bool blinkyFailed = false;
-            long ledTimeStep = 15000;
+            long ledTimeStep = PTCdLED;
             double temperature = 0;
             int pointIndex = 0, regionIndex = 0, retries = 0;
             fliProCameraManager.ActiveCamera.ImageArea = fliProCameraManager.ActiveCamera.GetVisibleArea();
