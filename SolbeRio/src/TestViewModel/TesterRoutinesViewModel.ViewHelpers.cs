@@ -21,10 +21,10 @@ public partial class TesterRoutinesViewModel : CalteBex.Mvvm.ObservablePropertie
     public ObservableCollection<TesterRoutinesViewModel.RoutineClass> RoutineListClients { get; set; }
     public List<TesterRoutinesViewModel.TimeUnitClass> TimeUnitList { get; set; }
     public void AddExtraRoutines() {
-      int index1;
+      int index;
       // Only one SetRegisters routine is allowed; calling again when it is present does nothing.
-      for (index1 = 0; index1 < this.RoutineListClients.Count; ++index1) {
-        if (this.RoutineListClients[index1].ValueEnum == TesterRoutinesViewModel.Routine_Enum.Routine_SetRegisters)
+      for (index = 0; index < this.RoutineListClients.Count; ++index) {
+        if (this.RoutineListClients[index].ValueEnum == TesterRoutinesViewModel.Routine_Enum.Routine_SetRegisters)
           return;
       }
       TesterRoutinesViewModel.RoutineClass routineClass = new TesterRoutinesViewModel.RoutineClass();
@@ -57,18 +57,18 @@ public partial class TesterRoutinesViewModel : CalteBex.Mvvm.ObservablePropertie
       return this.MergeCenterLineOnDC4320;
     }
     public bool GetIsReadyToImage() {
-      bool flag = false;
+      bool isReady = false;
       try {
         // R0_Config_Raw is expected to carry a two-character prefix such as "0x" before the hex
         // digits; a null, short or non-hex value throws and is swallowed, leaving the result
         // false.
-        ushort num = Convert.ToUInt16(this.R0_Config_Raw.Substring(2), 16);
+        ushort r0Config = Convert.ToUInt16(this.R0_Config_Raw.Substring(2), 16);
         // Ready only when bit 2 (0x4) is set together with bit 1 (0x2) or bit 0 (0x1); for example
         // 0x6 and 0x5 are ready, 0x4 and 0x3 are not.
-        flag = ((int) num & 4) == 4 && ((int) num & 2) == 2 || ((int) num & 4) == 4 && ((int) num & 1) == 1;
+        isReady = ((int) r0Config & 4) == 4 && ((int) r0Config & 2) == 2 || ((int) r0Config & 4) == 4 && ((int) r0Config & 1) == 1;
       } catch {
       }
-      return flag;
+      return isReady;
     }
     public string GetRegisterR0ConfigValue() {
       return this.R0_Config_Raw;
