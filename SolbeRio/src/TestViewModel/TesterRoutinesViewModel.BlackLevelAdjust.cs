@@ -353,7 +353,7 @@ namespace SolbeRio.TestViewModel
                                 }
                                 else if ((fliFrame.HighGainImageStatistics.Dimmest.Value > 20) && (fliFrame.LowGainImageStatistics.Dimmest.Value > 125))
                                 {
-                                    // There is a problem with saturation when the black level offset is too high with the high gain.  (MCN 2475)
+                                    // There is a problem with saturation when the black level offset is too high with the high gain.
 
                                     fliProCameraManager.ActiveCamera.BlackLevelLow -= 10;
 
@@ -516,7 +516,7 @@ namespace SolbeRio.TestViewModel
                         // In the EEPROM, 0 = no offset, 1 = an offset of -1, -1 = an offset of +1. Because GetSub gets a 16 bit value, 0 = 0 and 
                         // -1 = 0xFFFF is the lowest value.  So now that an offset of -1 can really mean an offset of -1024, 
                         // -1 = an offset of -1024, -1024 = an offset of -1, -1025 = 0xFFFF is the lowest value and the -BlackLevelAdjustOffset
-                        // compensation no longer works.  Also, BL Adjust now is always run with '0' for the BlackLevelAdjustOffset.  MCN 2641.
+                        // compensation no longer works.  Also, BL Adjust now is always run with '0' for the BlackLevelAdjustOffset.
 
                         fliProCameraManager.ActiveCamera.FactoryConfig.modes[ModeIndex].pBlackLevel[BlackLevelValueIndex].uiValue = 
                             fliProCameraManager.ActiveCamera.FactoryConfig.modes[ModeIndex].pBlackLevel[BlackLevelValueIndex].uiValue - 
@@ -540,7 +540,7 @@ namespace SolbeRio.TestViewModel
                             // values.
                             ResultString += fliProCameraManager.ActiveCamera.FactoryConfig.modes[ModeIndex].pBlackLevel[(BlackLevelValueIndex + 1) % 2].uiValue.ToString().PadRight(12);
 
-                            fliProCameraManager.ActiveCamera.FactoryConfig.modes[ModeIndex].pBlackLevel[(BlackLevelValueIndex + 1) % 2].uiValue = fliProCameraManager.ActiveCamera.FactoryConfig.modes[ModeIndex].pBlackLevel[(BlackLevelValueIndex + 1) % 2].uiValue - DimmestHighLowImageValues[ModeIndex, 1] + (uint)BlackLevelAdjustOffset; // See MCN 2641 comment.
+                            fliProCameraManager.ActiveCamera.FactoryConfig.modes[ModeIndex].pBlackLevel[(BlackLevelValueIndex + 1) % 2].uiValue = fliProCameraManager.ActiveCamera.FactoryConfig.modes[ModeIndex].pBlackLevel[(BlackLevelValueIndex + 1) % 2].uiValue - DimmestHighLowImageValues[ModeIndex, 1] + (uint)BlackLevelAdjustOffset; // See the EEPROM offset comment above.
 
                             ResultString += (DimmestHighLowImageValues[ModeIndex, 1].ToString().PadRight(8) + fliProCameraManager.ActiveCamera.FactoryConfig.modes[ModeIndex].pBlackLevel[(BlackLevelValueIndex + 1) % 2].uiValue.ToString() + "\n");
                         }
