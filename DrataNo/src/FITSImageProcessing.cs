@@ -1,4 +1,5 @@
 using System;
+using System.Collections.ObjectModel;
 using System.IO;
 using System.Drawing;
 using nom.tam.fits;
@@ -431,7 +432,7 @@ namespace DrataNo
                                 // channel keeps the index already on the frame metadata.
                                 if (type == FliFrame.FliImageType.LowGain || type == FliFrame.FliImageType.LowGainDummy)
                                 {
-                                    metaData.LowGain = GetGainIndex(camera, gain);
+                                    metaData.LowGain = GetGainIndex(camera.LowGainTable, gain);
                                     // frame.FrameMetaData is the same object as metaData, assigned
                                     // earlier, so this copies the high gain index already set
                                     // there.
@@ -440,7 +441,7 @@ namespace DrataNo
                                 }
                                 else
                                 {
-                                    metaData.HighGain = GetHighGainIndex(camera, gain);
+                                    metaData.HighGain = GetGainIndex(camera.HighGainTable, gain);
                                     metaData.LowGain = frame.FrameMetaData.LowGain;
                                     camera.HighGainIndex = metaData.HighGain;
                                 }
@@ -913,28 +914,15 @@ namespace DrataNo
 
         }
 
-        private int GetGainIndex(FliProCamera camera, Double gain)
+        private int GetGainIndex(ObservableCollection<FliPro.SensorGain> table, Double gain)
         {
-            // The match is an exact double comparison against the low gain table only; a value
+            // The match is an exact double comparison against the given channel's table; a value
             // not found in the table gives index 0.
-            for (int i = 0; i < camera.LowGainTable.Count; i++)
+            for (int i = 0; i < table.Count; i++)
             {
-                if (camera.LowGainTable[i].Gain == gain)
+                if (table[i].Gain == gain)
                 {
-                    return camera.LowGainTable[i].Index;
-                }
-            }
-
-            return 0;
-        }
-
-        private int GetHighGainIndex(FliProCamera camera, Double gain)
-        {
-            for (int i = 0; i < camera.HighGainTable.Count; i++)
-            {
-                if (camera.HighGainTable[i].Gain == gain)
-                {
-                    return camera.HighGainTable[i].Index;
+                    return table[i].Index;
                 }
             }
 
