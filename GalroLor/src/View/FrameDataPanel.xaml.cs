@@ -776,7 +776,8 @@ namespace GalroLor.View
             definedRegions = GetRegionFileData();
 
             // A null list means the operator cancelled or a row was unreadable, and the current
-            // image area is then left untouched. An empty list is still applied.
+            // image area is then left untouched. An empty list still ticks Custom and keeps the
+            // current image area.
             if (definedRegions != null)
             {
                 // Extract the ROI values.
@@ -814,8 +815,9 @@ namespace GalroLor.View
                 // Set the custom radio button.
                 fliProCameraManager.ActiveCamera.IsCheckedCustom = true;
 
-                // Apply the ROI values.
-                fliProCameraManager.ActiveCamera.ImageArea = new DrataNo.FliPro.FliRectangle(x0, y0, x1, y1);
+                // Apply the ROI values. The corners above start swapped as seeds for the search;
+                // with no regions none is replaced, so the current area is kept, not inverted.
+                fliProCameraManager.ActiveCamera.ImageArea = definedRegions.Count > 0 ? new DrataNo.FliPro.FliRectangle(x0, y0, x1, y1) : fliProCameraManager.ActiveCamera.ImageArea;
             }
         }
 
