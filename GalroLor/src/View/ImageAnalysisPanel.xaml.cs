@@ -97,9 +97,8 @@ namespace GalroLor.View
         #region METHODS
 
         /// <summary>
-        /// Stores the view model so later rebuilds of the context include it. This context has no
-        /// FliProCamera entry, so camera bindings go unresolved until the next active-camera
-        /// notification.
+        /// Stores the view model so later rebuilds of the context include it. This context carries
+        /// the same entries as the constructor and the active-camera handler.
         /// </summary>
         public void SetDataContext(ControlPanelViewModel vm)
         {
@@ -108,6 +107,7 @@ namespace GalroLor.View
             {
                 ControlPanelViewModel = cpvm,
                 FliProCameraManager = fliProCameraManager,
+                FliProCamera = fliProCameraManager.ActiveCamera,
                 ImageAnalysisPanel = this
             };
         }
