@@ -244,7 +244,7 @@ namespace SolbeRio.TestView {
 		#endregion
 		#region slrLEDOnTime_MouseLeave()
 		private void slrLEDOnTime_MouseLeave(object sender, MouseEventArgs e) {
-			trvm.slrLEDOnTime_MouseEnter(sender, e);
+			trvm.slrLEDOnTime_MouseLeave(sender, e);
 		}
 		#endregion
 		#region slrLEDOnTime_ValueChanged()

@@ -193,7 +193,7 @@ namespace SolbeRio.TestView
         }
         private void slrLEDOnTime_MouseLeave(object sender, System.Windows.Input.MouseEventArgs e)
         {
-            trvm.slrLEDOnTime_MouseEnter(sender, e);
+            trvm.slrLEDOnTime_MouseLeave(sender, e);
         }
         private void slrLEDOnTime_ValueChanged(object sender, System.Windows.RoutedPropertyChangedEventArgs<double> e)
         {

@@ -132,7 +132,7 @@ namespace SolbeRio.TestView
 
         private void slrLEDOnTime_MouseLeave(object sender, MouseEventArgs e)
         {
-            trvm.slrLEDOnTime_MouseEnter(sender, e);
+            trvm.slrLEDOnTime_MouseLeave(sender, e);
         }
 
         private void slrLEDOnTime_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
