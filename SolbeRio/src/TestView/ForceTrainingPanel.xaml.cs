@@ -81,16 +81,17 @@ namespace SolbeRio.TestView
         }
 
         /// <summary>
-        /// Pushes minutes to the manager on every key while the box holds text. An empty box is
+        /// Pushes minutes to the manager on every key while the box holds a whole number. An empty box is
         /// left alone here; LostFocus turns it into zero. The caret is moved to the end after each
         /// key.
         /// </summary>
         private void ForceMinutes_KeyUp(object sender, KeyEventArgs e) 
         {
             TextBox textBox = (TextBox)sender;
-            if (!(String.IsNullOrEmpty(textBox.Text)))
+            int minutes;
+            if (!(String.IsNullOrEmpty(textBox.Text)) && int.TryParse(textBox.Text, out minutes))
             {
-                this.fliProCameraManager.AutoForceTrainingMinutes = Convert.ToInt32(textBox.Text);
+                this.fliProCameraManager.AutoForceTrainingMinutes = minutes;
             }
             textBox.SelectionStart = textBox.Text.Length;
         }
@@ -99,9 +100,10 @@ namespace SolbeRio.TestView
             TextBox textBox = (TextBox)sender;
             if (!(String.IsNullOrEmpty(textBox.Text)))
             {
-                if (textBox.Text.EndsWith(".") != true)
+                double temperature;
+                if (textBox.Text.EndsWith(".") != true && double.TryParse(textBox.Text, out temperature))
                 {
-                    this.fliProCameraManager.AutoForceRangeTemperature = Convert.ToDouble(textBox.Text);
+                    this.fliProCameraManager.AutoForceRangeTemperature = temperature;
                 }
             }
             textBox.SelectionStart = textBox.Text.Length;
@@ -111,11 +113,12 @@ namespace SolbeRio.TestView
             TextBox textBox = (TextBox)sender;
             if (!(String.IsNullOrEmpty(textBox.Text)))
             {
-                if (textBox.Text.EndsWith(".") != true)
+                double temperature;
+                if (textBox.Text.EndsWith(".") != true && double.TryParse(textBox.Text, out temperature))
                 {
                     // Same rule as the range temperature: the manager is written only when the
-                    // text has no trailing ".".
-                    this.fliProCameraManager.AutoForceTrainOnXilinxTemperature = Convert.ToDouble(textBox.Text);
+                    // text has no trailing "." and parses as a number.
+                    this.fliProCameraManager.AutoForceTrainOnXilinxTemperature = temperature;
                 }
             }
             textBox.SelectionStart = textBox.Text.Length;
