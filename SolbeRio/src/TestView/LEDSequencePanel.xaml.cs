@@ -222,23 +222,23 @@ namespace SolbeRio.TestView
                 if (e.NewValue < 11)
                     //[1 -> 10] by 1
                     fliProCameraManager.ActiveCamera.ExposureDelayTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(Convert.ToInt32(e.NewValue),
-                            fliProCameraManager.ActiveCamera.ExposureUnits, true);
+                            fliProCameraManager.ActiveCamera.ExposureDelayUnits, true);
                 else if (e.NewValue < 29)
                     //[15 -> 100] by 5
                     fliProCameraManager.ActiveCamera.ExposureDelayTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(10 + (Convert.ToInt32((e.NewValue - 10d) * 5)),
-                            fliProCameraManager.ActiveCamera.ExposureUnits, true);
+                            fliProCameraManager.ActiveCamera.ExposureDelayUnits, true);
                 else if (e.NewValue < 119)
                     //[100 -> 990] by 10
                     fliProCameraManager.ActiveCamera.ExposureDelayTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(100 + (Convert.ToInt32((e.NewValue - 29d) * 10)),
-                            fliProCameraManager.ActiveCamera.ExposureUnits, true);
+                            fliProCameraManager.ActiveCamera.ExposureDelayUnits, true);
                 else if (e.NewValue < 209)
                     //[1000 -> 9900] by 100
                     fliProCameraManager.ActiveCamera.ExposureDelayTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(1000 + (Convert.ToInt32((e.NewValue - 119d) * 100)),
-                            fliProCameraManager.ActiveCamera.ExposureUnits, true);
+                            fliProCameraManager.ActiveCamera.ExposureDelayUnits, true);
                 else
                     //10000 and up by 1000
                     fliProCameraManager.ActiveCamera.ExposureDelayTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(10000 + (Convert.ToInt32((e.NewValue - 209d) * 1000)),
-                            fliProCameraManager.ActiveCamera.ExposureUnits, true);
+                            fliProCameraManager.ActiveCamera.ExposureDelayUnits, true);
                 // Runs the units handler so the stored exposure time is clamped again and its
                 // clock is refreshed once the delay has moved.
                 Units_SelectionChanged(null, null);
