@@ -85,7 +85,11 @@ namespace SolbeRio.TestView
             {
                 textBox.Text = "0";
             }
-            long exposureTime = System.Convert.ToInt64(textBox.Text);
+            long exposureTime;
+            if (!long.TryParse(textBox.Text, out exposureTime))
+            {
+                exposureTime = long.MaxValue;
+            }
             long Time = exposureTime;
             FliProCamera.ExposureUnits_Enum triggerUnit = fliProCameraManager.ActiveCamera.ExposureUnits;
             FliProCamera.ExposureUnits_Enum delayUnit = fliProCameraManager.ActiveCamera.ExposureDelayUnits;
@@ -104,9 +108,10 @@ namespace SolbeRio.TestView
         private void ExposureTimeTextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
         {
             long exposureTime = fliProCameraManager.ActiveCamera.ExposureTime;
-            if (!string.IsNullOrEmpty(ExposureTimeText.Text))
+            long parsedTime;
+            if (!string.IsNullOrEmpty(ExposureTimeText.Text) && long.TryParse(ExposureTimeText.Text, out parsedTime))
             {
-                exposureTime = System.Convert.ToInt64(ExposureTimeText.Text);
+                exposureTime = parsedTime;
             }
             bool temp = IsInExposureTimeTextChanged;
             IsInExposureTimeTextChanged = true;

@@ -78,9 +78,14 @@ namespace SolbeRio.TestView
             {
                 SenderTextBox.Text = "0";
             }
-            // The preview handler lets only digits in, but a digit string longer than Int64 allows
-            // still makes Convert.ToInt64 throw.
-            long SenderValue = Convert.ToInt64(SenderTextBox.Text);   //proposed value
+            // The preview handler lets only digits in, but a space or a digit string longer than
+            // Int64 allows still gets through; such text is taken as the largest value, for the
+            // limit below to clamp.
+            long SenderValue;   //proposed value
+            if (!long.TryParse(SenderTextBox.Text, out SenderValue))
+            {
+                SenderValue = long.MaxValue;
+            }
             //need to make sure the value that is entered does not exceed the ExposureDelayTime
             long ExposureTimeCorrected = SenderValue;
 
@@ -107,9 +112,10 @@ namespace SolbeRio.TestView
         {
             // An empty delay box counts as 0.
             long SenderValue = 0;
-            if (!string.IsNullOrEmpty(ExposureDelayTimeText.Text))
+            long ParsedValue;
+            if (!string.IsNullOrEmpty(ExposureDelayTimeText.Text) && long.TryParse(ExposureDelayTimeText.Text, out ParsedValue))
             {
-                SenderValue = Convert.ToInt64(ExposureDelayTimeText.Text);
+                SenderValue = ParsedValue;
             }
             // Keeps slrExposureDelay_ValueChanged from treating the slider move below as an
             // operator drag.
@@ -124,9 +130,10 @@ namespace SolbeRio.TestView
             // When the box is empty, the camera's current exposure time is used instead of 0, so
             // the slider and clock keep their position.
             long SenderValue = fliProCameraManager.ActiveCamera.ExposureTime;
-            if (!string.IsNullOrEmpty(ExposureTimeText.Text))
+            long ParsedValue;
+            if (!string.IsNullOrEmpty(ExposureTimeText.Text) && long.TryParse(ExposureTimeText.Text, out ParsedValue))
             {
-                SenderValue = Convert.ToInt64(ExposureTimeText.Text);
+                SenderValue = ParsedValue;
             }
             //we want to see if I'm the one that set the value. Helps later on when the callback comes in as to whether or not to reload the textboxes
             bool WasInExposTimeText = IsInExposureTimeTextChanged;

@@ -125,12 +125,13 @@ namespace SolbeRio.TestView
 
         private void ExposureDelayTimeTextChanged(object sender, TextChangedEventArgs e)
         {
-            // An empty box counts as zero delay. The text is digits only by PreviewTextInput, but
-            // Convert.ToInt64 throws on a value past Int64 range.
+            // An empty box counts as zero delay, and so does text that is not a number in Int64
+            // range (a space or too many digits can get past PreviewTextInput).
             long exposureTime = 0;
-            if (!string.IsNullOrEmpty(this.ExposureDelayTimeText.Text))
+            long parsedTime;
+            if (!string.IsNullOrEmpty(this.ExposureDelayTimeText.Text) && long.TryParse(this.ExposureDelayTimeText.Text, out parsedTime))
             {
-                exposureTime = Convert.ToInt64(this.ExposureDelayTimeText.Text);
+                exposureTime = parsedTime;
             }
 
             // The flag is held while the slider value and clock are recomputed, so the slider's
@@ -142,8 +143,8 @@ namespace SolbeRio.TestView
         }
 
         /// <summary>
-        /// Runs when the exposure box loses focus. An empty box becomes "0" first, so the later
-        /// Convert.ToInt64 always has digits to parse.
+        /// Runs when the exposure box loses focus. An empty box becomes "0" first; text that does
+        /// not parse is taken as the largest value, for GetExposureTimeLimit to clamp.
         /// </summary>
         private void ExposureTimeText_LostFocus(object sender, RoutedEventArgs e)
         {
@@ -154,7 +155,11 @@ namespace SolbeRio.TestView
                 textBox.Text = "0";
             }
 
-            Int64 newExposureTime = Convert.ToInt64(textBox.Text);
+            Int64 newExposureTime;
+            if (!Int64.TryParse(textBox.Text, out newExposureTime))
+            {
+                newExposureTime = Int64.MaxValue;
+            }
             Int64 origExposureTime = newExposureTime;
 
             FliProCamera.ExposureUnits_Enum exposureUnits = fliProCameraManager.ActiveCamera.ExposureUnits;
@@ -183,9 +188,10 @@ namespace SolbeRio.TestView
         private void ExposureTimeTextChanged(object sender, TextChangedEventArgs e)
         {
             long exposureTime = fliProCameraManager.ActiveCamera.ExposureTime;
-            if (!string.IsNullOrEmpty(this.ExposureTimeText.Text))
+            long parsedTime;
+            if (!string.IsNullOrEmpty(this.ExposureTimeText.Text) && long.TryParse(this.ExposureTimeText.Text, out parsedTime))
             {
-                exposureTime = Convert.ToInt64(this.ExposureTimeText.Text);
+                exposureTime = parsedTime;
             }
             // The old flag is saved and restored rather than cleared, because this also runs
             // inside guarded sections such as the LostFocus path and camera rebinding; clearing it
