@@ -78,9 +78,14 @@ namespace SolbeRio.TestView
             {
                 SenderTextBox.Text = "0";
             }
-            // The preview handler lets only digits in, but a digit string longer than Int64 allows
-            // still makes Convert.ToInt64 throw.
-            long SenderValue = Convert.ToInt64(SenderTextBox.Text);   //proposed value
+            // The preview handler lets only digits in, but a space or a digit string longer than
+            // Int64 allows still gets through; such text is taken as the largest value, for the
+            // limit below to clamp.
+            long SenderValue;   //proposed value
+            if (!long.TryParse(SenderTextBox.Text, out SenderValue))
+            {
+                SenderValue = long.MaxValue;
+            }
             //need to make sure the value that is entered does not exceed the ExposureDelayTime
             long ExposureTimeCorrected = SenderValue;
 
@@ -107,9 +112,10 @@ namespace SolbeRio.TestView
         {
             // An empty delay box counts as 0.
             long SenderValue = 0;
-            if (!string.IsNullOrEmpty(ExposureDelayTimeText.Text))
+            long ParsedValue;
+            if (!string.IsNullOrEmpty(ExposureDelayTimeText.Text) && long.TryParse(ExposureDelayTimeText.Text, out ParsedValue))
             {
-                SenderValue = Convert.ToInt64(ExposureDelayTimeText.Text);
+                SenderValue = ParsedValue;
             }
             // Keeps slrExposureDelay_ValueChanged from treating the slider move below as an
             // operator drag.
@@ -124,9 +130,10 @@ namespace SolbeRio.TestView
             // When the box is empty, the camera's current exposure time is used instead of 0, so
             // the slider and clock keep their position.
             long SenderValue = fliProCameraManager.ActiveCamera.ExposureTime;
-            if (!string.IsNullOrEmpty(ExposureTimeText.Text))
+            long ParsedValue;
+            if (!string.IsNullOrEmpty(ExposureTimeText.Text) && long.TryParse(ExposureTimeText.Text, out ParsedValue))
             {
-                SenderValue = Convert.ToInt64(ExposureTimeText.Text);
+                SenderValue = ParsedValue;
             }
             //we want to see if I'm the one that set the value. Helps later on when the callback comes in as to whether or not to reload the textboxes
             bool WasInExposTimeText = IsInExposureTimeTextChanged;
@@ -193,7 +200,7 @@ namespace SolbeRio.TestView
         }
         private void slrLEDOnTime_MouseLeave(object sender, System.Windows.Input.MouseEventArgs e)
         {
-            trvm.slrLEDOnTime_MouseEnter(sender, e);
+            trvm.slrLEDOnTime_MouseLeave(sender, e);
         }
         private void slrLEDOnTime_ValueChanged(object sender, System.Windows.RoutedPropertyChangedEventArgs<double> e)
         {
@@ -222,23 +229,23 @@ namespace SolbeRio.TestView
                 if (e.NewValue < 11)
                     //[1 -> 10] by 1
                     fliProCameraManager.ActiveCamera.ExposureDelayTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(Convert.ToInt32(e.NewValue),
-                            fliProCameraManager.ActiveCamera.ExposureUnits, true);
+                            fliProCameraManager.ActiveCamera.ExposureDelayUnits, true);
                 else if (e.NewValue < 29)
                     //[15 -> 100] by 5
                     fliProCameraManager.ActiveCamera.ExposureDelayTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(10 + (Convert.ToInt32((e.NewValue - 10d) * 5)),
-                            fliProCameraManager.ActiveCamera.ExposureUnits, true);
+                            fliProCameraManager.ActiveCamera.ExposureDelayUnits, true);
                 else if (e.NewValue < 119)
                     //[100 -> 990] by 10
                     fliProCameraManager.ActiveCamera.ExposureDelayTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(100 + (Convert.ToInt32((e.NewValue - 29d) * 10)),
-                            fliProCameraManager.ActiveCamera.ExposureUnits, true);
+                            fliProCameraManager.ActiveCamera.ExposureDelayUnits, true);
                 else if (e.NewValue < 209)
                     //[1000 -> 9900] by 100
                     fliProCameraManager.ActiveCamera.ExposureDelayTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(1000 + (Convert.ToInt32((e.NewValue - 119d) * 100)),
-                            fliProCameraManager.ActiveCamera.ExposureUnits, true);
+                            fliProCameraManager.ActiveCamera.ExposureDelayUnits, true);
                 else
                     //10000 and up by 1000
                     fliProCameraManager.ActiveCamera.ExposureDelayTime = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(10000 + (Convert.ToInt32((e.NewValue - 209d) * 1000)),
-                            fliProCameraManager.ActiveCamera.ExposureUnits, true);
+                            fliProCameraManager.ActiveCamera.ExposureDelayUnits, true);
                 // Runs the units handler so the stored exposure time is clamped again and its
                 // clock is refreshed once the delay has moved.
                 Units_SelectionChanged(null, null);
