@@ -450,9 +450,16 @@ namespace SolbeRio.TestViewModel
             if (!string.IsNullOrEmpty(RegionDefinitionFile))
             {
                 list = this.GetRegionFileData(1u, 1u);
-                // A region file that gives no regions ends the job as failed before any grab.
+                // A region file that gives no regions ends the job as failed before any grab,
+                // with the settings changed above put back.
                 if (list == null || list.Count == 0)
                 {
+                    this.fliProCameraManager.ActiveCamera.ManualShutterControlEnabled = manualShutterControlEnabled;
+                    this.fliProCameraManager.ActiveCamera.FrameCountType = frameCountType;
+                    this.UseQuickerGain = useQuickerGain;
+                    this.LinearDistribution = linearDistribution;
+                    this.MinimumSignalFitADU = minimumSignalFitADU;
+                    this.MaximumSignalFitADU = maximumSignalFitADU;
                     this.routineActive = false;
                     this.fliProCameraManager.OnActiveJobCompleteAction(new FliProCameraManager.ActiveJobCompleteEventArgs(false));
                     return;
