@@ -564,7 +564,7 @@ namespace SolbeRio.TestViewModel
             else
             {
                 // This also sets TestRoutineActiveContinuous on the manager through the property
-                // setter, and the setting is kept after the run ends.
+                // setter; both are cleared again when the run ends.
                 FilterWheelContinuous = true;
             }
 
@@ -600,6 +600,7 @@ namespace SolbeRio.TestViewModel
             // bar and the flag are always reset.
             fliProCameraManager.StatusProgressFinished();
 
+            FilterWheelContinuous = false;
             routineActive = false;
             // The job is reported as successful only when the camera was not aborted.
             fliProCameraManager.OnActiveJobCompleteAction(new DrataNo.FliProCameraManager.ActiveJobCompleteEventArgs(!fliProCameraManager.ActiveCamera.IsAborted, null));
