@@ -705,7 +705,7 @@ namespace SolbeRio.TestViewModel
                 }
                 else
                 {
-                    fliFrame1 = fliFrame0;
+                    fliFrameBiasHigh = fliFrameBiasLow;
                 }
             }
             else
