@@ -445,7 +445,7 @@ namespace SolbeRio.TestViewModel
 									if (Image.MergedImageStatistics == null || secondImage.MergedImageStatistics == null || (double)pixel > Image.MergedImageStatistics.Mean + mergedLimit || (double)pixel < Image.MergedImageStatistics.Mean - mergedLimit || (double)secondPixel > secondImage.MergedImageStatistics.Mean + secondMergedLimit || (double)secondPixel < secondImage.MergedImageStatistics.Mean - secondMergedLimit)
 									{
 										mergedDiffPixels[j, k] = 0;
-										mergedMeanPixels[j, k] = Image.HighGainImageStatistics.Mean;
+										mergedMeanPixels[j, k] = Image.MergedImageStatistics.Mean;
 									}
 									else
 									{
