@@ -451,9 +451,8 @@ namespace SolbeRio.TestViewModel
                 {
                     for (i = reg.UL.Y + 1; i < reg.LR.Y - 1; i++)
                     {
-                        // SetPixel is called without the dummy offsets that GetPixel uses above,
-                        // so it writes with raw coordinates.
-                        Image.SetPixel(FliImageType.LowGain, j, i, averagedPixelValue);
+                        // SetPixel is given the same shifted X, Y that GetPixel is given above.
+                        Image.SetPixel(FliImageType.LowGain, j + fliProCameraManager.DisplayCamera.PreDummyPixelNum, i + Image.FrameMetaData.PreDummyRows, averagedPixelValue);
                     }
                     numRemovedLow++;
                 }
@@ -464,7 +463,7 @@ namespace SolbeRio.TestViewModel
                     {
                         for (i = reg.UL.Y + 1; i < reg.LR.Y - 1; i++)
                         {
-                            Image.SetPixel(FliImageType.HighGain, j, i, averagedPixelValueHigh);
+                            Image.SetPixel(FliImageType.HighGain, j + fliProCameraManager.DisplayCamera.PreDummyPixelNum, i + Image.FrameMetaData.PreDummyRows, averagedPixelValueHigh);
                         }
                         numRemovedHigh++;
                     }
