@@ -292,8 +292,8 @@ namespace SolbeRio.TestViewModel
                                         row = csvClass.AddRow();
                                         maxrow = row;
                                     }
-                                    // The high gain pixels are read with the BIAS_FRAME type,
-                                    // while the low gain ones use VALID_IMAGE.
+                                    // The high gain pixels are read with the HighGain type,
+                                    // as the low gain ones are with LowGain.
                                     csvClass.PutData(row, COLUMN_INDEX_REGION_temp, BiasImageHigh.GetPixel(FliFrame.FliImageType.HighGain, Xaxis + fliProCameraManager.DisplayCamera.PreDummyPixelNum, Yaxis + BiasImageHigh.FrameMetaData.PreDummyRows).ToString());
                                     csvClass.PutData(row, COLUMN_INDEX_LED_ON_TIME_Temp, Image1High.GetPixel(FliFrame.FliImageType.HighGain, Xaxis + fliProCameraManager.DisplayCamera.PreDummyPixelNum, Yaxis + Image1High.FrameMetaData.PreDummyRows).ToString());
                                     csvClass.PutData(row, COLUMN_INDEX_SIGNAL_ADU_temp, Image2High.GetPixel(FliFrame.FliImageType.HighGain, Xaxis + fliProCameraManager.DisplayCamera.PreDummyPixelNum, Yaxis + Image2High.FrameMetaData.PreDummyRows).ToString());
