@@ -95,7 +95,7 @@ namespace SolbeRio.TestViewModel
                 lowStartRow = SetupGridHeader(csvClass);
             }
 
-            if (frame1.GetPixelArray(DrataNo.FliFrame.FliImageType.LowGainDummy) != null)
+            if (frame1.GetPixelArray(DrataNo.FliFrame.FliImageType.HighGainDummy) != null)
             {
                 row = csvClass.AddRow();
 
