@@ -532,12 +532,13 @@ namespace SolbeRio.TestViewModel
                         new FliPro.FliPoint(frame.FrameMetaData.ImageStartColumn / frame.FrameMetaData.HorizontalBinning, frame.FrameMetaData.ImageStartRow / frame.FrameMetaData.VerticalBinning),
                         new FliPro.FliPoint(frame.FrameMetaData.ImageStopColumn / frame.FrameMetaData.HorizontalBinning, frame.FrameMetaData.ImageStopRow / frame.FrameMetaData.VerticalBinning));
 
-                    // Compute returning true stops the loop and sets noise. That path does not set
-                    // IsAborted, so the averaging, fit and report below still run over the whole
-                    // range, including entries never filled.
+                    // Compute returning true stops the loop, sets noise and flags IsAborted, so the
+                    // averaging, fit and report below are skipped rather than run over entries
+                    // never filled.
                     if (Compute(frame, ref region, ref measurement, ref noiseDiff, FliFrame.FliImageType.LowGain))
                     {
                         noise = true;
+                        fliProCameraManager.ActiveCamera.IsAborted = true;
                         break;
                     }
                     bias[loop] = measurement;
@@ -556,6 +557,7 @@ namespace SolbeRio.TestViewModel
                     if (Compute(frame, ref region, ref measurement, ref noiseDiff, FliFrame.FliImageType.LowGain))
                     {
                         noise = true;
+                        fliProCameraManager.ActiveCamera.IsAborted = true;
                         break;
                     }
                     // Signal is the lit-frame mean minus the dark mean at the same bin. The bias
