@@ -473,7 +473,7 @@ namespace SolbeRio.TestViewModel
          /// </summary>
          double GetSectorMean(ushort[] pixelArray, int startX, int startY, int stopX, int stopY, int imageWidth)
          {
-             int sum = 0;
+             long sum = 0;
              int count = 0;
 
              for (int row = startY; row < stopY; row++ )
