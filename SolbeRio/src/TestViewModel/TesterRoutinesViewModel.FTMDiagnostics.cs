@@ -790,12 +790,12 @@ namespace SolbeRio.TestViewModel
 
             routineActive = true;
 
-            // A message is shown when the checkbox and the camera trigger mode agree (both
-            // external, or both non-external).
-            if ((ExternalTriggerDataCapture == true &&
+            // A message is shown when the checkbox and the camera trigger mode differ (checked
+            // with a non-external mode, or unchecked with an external one).
+            if ((ExternalTriggerDataCapture == false &&
                     (fliProCameraManager.ActiveCamera.TriggerMode == DrataNo.FliPro.FliTriggerMode.EXTERNAL_LOW ||
                     fliProCameraManager.ActiveCamera.TriggerMode == DrataNo.FliPro.FliTriggerMode.EXTERNAL_CONTROL_LOW)) ||
-                    (ExternalTriggerDataCapture == false && 
+                    (ExternalTriggerDataCapture == true && 
                     fliProCameraManager.ActiveCamera.TriggerMode != DrataNo.FliPro.FliTriggerMode.EXTERNAL_LOW &&
                     fliProCameraManager.ActiveCamera.TriggerMode != DrataNo.FliPro.FliTriggerMode.EXTERNAL_CONTROL_LOW))
             {
