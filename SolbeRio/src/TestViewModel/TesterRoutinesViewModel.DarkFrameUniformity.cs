@@ -139,7 +139,7 @@ namespace SolbeRio.TestViewModel
                 long exposureTime = fliProCameraManager.ActiveCamera.ExposureTime;
                 // Saved so the camera can be put back after the grabs. Every failure exit below
                 // restores the same three settings before it returns.
-                FliProCamera.ExposureUnits_Enum exposureDelayUnits = fliProCameraManager.ActiveCamera.ExposureUnits;
+                FliProCamera.ExposureUnits_Enum exposureUnits = fliProCameraManager.ActiveCamera.ExposureUnits;
                 FliPro.FliFrameType frameType = fliProCameraManager.ActiveCamera.FrameType;
 
                 // Start the work related to the progress bar
@@ -189,7 +189,7 @@ namespace SolbeRio.TestViewModel
                     routineActive = false;
                     fliProCameraManager.PublishStatus("Failed", true);
                     fliProCameraManager.ActiveCamera.ExposureTime = exposureTime;
-                    fliProCameraManager.ActiveCamera.ExposureUnits = exposureDelayUnits;
+                    fliProCameraManager.ActiveCamera.ExposureUnits = exposureUnits;
                     fliProCameraManager.ActiveCamera.FrameType = frameType;
                     fliProCameraManager.StatusProgressFinished();
                     return;
@@ -226,7 +226,7 @@ namespace SolbeRio.TestViewModel
                         routineActive = false;
                         fliProCameraManager.PublishStatus("Failed", true);
                         fliProCameraManager.ActiveCamera.ExposureTime = exposureTime;
-                        fliProCameraManager.ActiveCamera.ExposureUnits = exposureDelayUnits;
+                        fliProCameraManager.ActiveCamera.ExposureUnits = exposureUnits;
                         fliProCameraManager.ActiveCamera.FrameType = frameType;
                         fliProCameraManager.StatusProgressFinished();
                         return;
@@ -235,7 +235,7 @@ namespace SolbeRio.TestViewModel
 
                 // restore the pre-grab camera settings
                 fliProCameraManager.ActiveCamera.ExposureTime = exposureTime;
-                fliProCameraManager.ActiveCamera.ExposureUnits = exposureDelayUnits;
+                fliProCameraManager.ActiveCamera.ExposureUnits = exposureUnits;
                 fliProCameraManager.ActiveCamera.FrameType = frameType;
 
                 fliProCameraManager.StatusProgressFinished();
