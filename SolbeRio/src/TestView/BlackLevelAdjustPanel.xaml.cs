@@ -127,8 +127,8 @@ namespace SolbeRio.TestView
         }
 
         /// <summary>
-        /// Rejects any typed composition that is not all digits, so the Convert calls on
-        /// LostFocus see digit-only typed text.
+        /// Rejects any typed composition that is not all digits. A typed space raises no
+        /// PreviewTextInput, so the handlers below still parse with TryParse.
         /// </summary>
         private void NumberValidationTextBox(object sender, TextCompositionEventArgs e)
         {
@@ -147,7 +147,11 @@ namespace SolbeRio.TestView
             {
                 ExposureTimeText.Text = "0";
             }
-            Int64 exposureTime = Convert.ToInt64(ExposureTimeText.Text);
+            Int64 exposureTime;
+            if (!Int64.TryParse(ExposureTimeText.Text, out exposureTime))
+            {
+                exposureTime = Int64.MaxValue;
+            }
             Int64 initialExposureTimeValue = exposureTime; //save the initial value
             FliProCamera.ExposureUnits_Enum exposureUnits = fliProCameraManager.ActiveCamera.ExposureUnits,
                                             exposureDelayUnits = fliProCameraManager.ActiveCamera.ExposureDelayUnits;
@@ -177,9 +181,10 @@ namespace SolbeRio.TestView
         private void ExposureTimeTextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
         {
             long newExpValue = fliProCameraManager.ActiveCamera.ExposureTime;
-            if (!String.IsNullOrEmpty(ExposureTimeText.Text))
+            long parsedExpValue;
+            if (!String.IsNullOrEmpty(ExposureTimeText.Text) && long.TryParse(ExposureTimeText.Text, out parsedExpValue))
             {
-                newExpValue = Convert.ToInt64(ExposureTimeText.Text);
+                newExpValue = parsedExpValue;
             }
 
             // Saves and restores the outer flag value rather than clearing it. A call nested
@@ -203,8 +208,8 @@ namespace SolbeRio.TestView
             {
                 FrameCountText.Text = "1";
             }
-            Int64 frameCount = Convert.ToInt32(FrameCountText.Text);
-            if (frameCount < 1)
+            int frameCount;
+            if (!int.TryParse(FrameCountText.Text, out frameCount) || frameCount < 1)
             {
                 FrameCountText.Text = "1";
             }

@@ -65,9 +65,10 @@ namespace SolbeRio.TestView
                 tb.Text = "1";
             }
 
-            // Input is limited to digits, so the text parses as an int unless it is too long for
-            // Int32, in which case Convert throws.
-            if (System.Convert.ToInt32(tb.Text) < 1)
+            // Typed input is limited to digits, but a space or a digit string too long for Int32
+            // still gets through; such text is reset like a count below 1.
+            int cycles_count;
+            if (!int.TryParse(tb.Text, out cycles_count) || cycles_count < 1)
             {
                 tb.Text = "1";
             }
@@ -84,7 +85,11 @@ namespace SolbeRio.TestView
             // The camera clamps the typed value to its exposure limit, and the box is rewritten
             // only when clamping changed the value, which avoids a needless TextChanged round
             // trip.
-            long exposure_time = System.Convert.ToInt64(tb.Text);
+            long exposure_time;
+            if (!long.TryParse(tb.Text, out exposure_time))
+            {
+                exposure_time = long.MaxValue;
+            }
             long exposure_time_limited = exposure_time;
             exposure_time_limited = this.fliProCameraManager.ActiveCamera.GetExposureTimeLimit(exposure_time, this.fliProCameraManager.ActiveCamera.ExposureUnits, true);
             if (exposure_time_limited != exposure_time)
@@ -176,7 +181,11 @@ namespace SolbeRio.TestView
                 tb.Text = "0";
             }
 
-            long pause_time = System.Convert.ToInt64(tb.Text);
+            long pause_time;
+            if (!long.TryParse(tb.Text, out pause_time))
+            {
+                pause_time = long.MaxValue;
+            }
             long pause_time_limited = pause_time;
             // Pause time is clamped with the camera's exposure limit and the pause units.
             pause_time_limited = this.fliProCameraManager.ActiveCamera.GetExposureTimeLimit(pause_time, trvm.PauseUnits, true);
@@ -191,7 +200,7 @@ namespace SolbeRio.TestView
             long pause_time = 0;
             if (!string.IsNullOrEmpty(PauseTimeText.Text))
             {
-                pause_time = System.Convert.ToInt64(PauseTimeText.Text);
+                long.TryParse(PauseTimeText.Text, out pause_time);
             }
 
             // Same guard as for exposure, so slrPauseFlash_ValueChanged ignores the slider move
@@ -214,7 +223,7 @@ namespace SolbeRio.TestView
             long exposure_time = 0;
             if (!string.IsNullOrEmpty(PreflashExposureTimeText.Text))
             {
-                exposure_time = System.Convert.ToInt64(PreflashExposureTimeText.Text);
+                long.TryParse(PreflashExposureTimeText.Text, out exposure_time);
             }
 
             trvm.IsInPreflashExposureTimeTextChanged = true;

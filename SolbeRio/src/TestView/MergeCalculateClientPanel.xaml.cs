@@ -409,10 +409,9 @@ namespace SolbeRio.TestView
 
             if (!String.IsNullOrEmpty(ExposureDelayTimeText.Text))
             {
-                // An empty box counts as zero. Text that is not a number, or a value too large for
-                // a long, makes Convert.ToInt64 throw; the preview handlers filter only typed
-                // characters, not pasted text.
-                value = Convert.ToInt64(ExposureDelayTimeText.Text);
+                // An empty box counts as zero, and so does text that is not a number in Int64
+                // range (a space or too many digits can get past the preview handler).
+                long.TryParse(ExposureDelayTimeText.Text, out value);
             }
 
             // The flag stays raised while the slider value is pushed, so
@@ -609,9 +608,13 @@ namespace SolbeRio.TestView
                     text += textBox.Text.Substring(textBox.SelectionStart + textBox.SelectionLength);
                 }
 
-                // The text holds only digits at this point, but a long enough string can still
-                // overflow an int and throw.
-                int value = Convert.ToInt32(text);
+                // The typed text is digits, but the box may already hold a space or so many digits
+                // that the result overflows an int; such text is taken as the largest value.
+                int value;
+                if (!int.TryParse(text, out value))
+                {
+                    value = int.MaxValue;
+                }
 
                 // A value over the camera's maximum is replaced with the maximum, and the
                 // keystroke is swallowed so the typed character is not added after it.
@@ -640,7 +643,11 @@ namespace SolbeRio.TestView
                     text += textBox.Text.Substring(textBox.SelectionStart + textBox.SelectionLength);
                 }
 
-                int value = Convert.ToInt32(text);
+                int value;
+                if (!int.TryParse(text, out value))
+                {
+                    value = int.MaxValue;
+                }
 
                 if (value > fliProCameraManager.ActiveCamera.MaxBlackSun)
                 {

@@ -322,7 +322,13 @@ namespace SolbeRio.TestView
                     newText += tb.Text.Substring(tb.SelectionStart + tb.SelectionLength);
                 }
 
-                int newValue = Convert.ToInt32(newText);
+                // A space already in the box, or too many digits, does not parse; such text is
+                // taken as the largest value, so the box is set to "47".
+                int newValue;
+                if (!int.TryParse(newText, out newValue))
+                {
+                    newValue = int.MaxValue;
+                }
 
                 if (newValue > 47)
                 {

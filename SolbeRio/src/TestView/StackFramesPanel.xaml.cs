@@ -224,7 +224,8 @@ namespace SolbeRio.TestView {
 			if (string.IsNullOrEmpty(frameCountText.Text)) {
 				frameCountText.Text = this.FrameCountText.Text;
 			}
-			if (Convert.ToInt32(frameCountText.Text) < 1) {
+			int divisorCount;
+			if (!int.TryParse(frameCountText.Text, out divisorCount) || divisorCount < 1) {
 				frameCountText.Text = this.FrameCountText.Text;
 			}
 		}
@@ -234,7 +235,10 @@ namespace SolbeRio.TestView {
 			if (string.IsNullOrEmpty(exposureTimeText.Text)) {
 				exposureTimeText.Text				= "0";
 			}
-			long exposureTime						= Convert.ToInt64(exposureTimeText.Text);
+			long exposureTime;
+			if (!long.TryParse(exposureTimeText.Text, out exposureTime)) {
+				exposureTime						= long.MaxValue;
+			}
 			long prevExposureTime					= exposureTime;
 			FliProCamera.ExposureUnits_Enum units	= fliProCameraManager.ActiveCamera.ExposureUnits;
 			FliProCamera.ExposureUnits_Enum delayUnits	= fliProCameraManager.ActiveCamera.ExposureDelayUnits;
@@ -251,8 +255,9 @@ namespace SolbeRio.TestView {
 
 		private void ExposureTimeTextChanged(object sender, TextChangedEventArgs e) {
 			long exposureTime			= fliProCameraManager.ActiveCamera.ExposureTime;
-			if (!string.IsNullOrEmpty(ExposureTimeText.Text)) {
-				exposureTime			= Convert.ToInt64(this.ExposureTimeText.Text);
+			long	parsedTime;
+			if (!string.IsNullOrEmpty(ExposureTimeText.Text) && long.TryParse(this.ExposureTimeText.Text, out parsedTime)) {
+				exposureTime			= parsedTime;
 			}
 			bool	hold				= IsInExposureTimeTextChanged;
 			IsInExposureTimeTextChanged = true;
@@ -268,7 +273,8 @@ namespace SolbeRio.TestView {
 			if (string.IsNullOrEmpty(frameCountText.Text)) {
 				frameCountText.Text	= "1";
 			}
-			if (Convert.ToInt32(frameCountText.Text) < 1) {
+			int frameCount;
+			if (!int.TryParse(frameCountText.Text, out frameCount) || frameCount < 1) {
 				frameCountText.Text = "1";
 			}
 		}
