@@ -110,9 +110,10 @@ namespace GalroLor.View
                 {
                     fullText += tb.Text.Substring(tb.SelectionStart + tb.SelectionLength);
                 }
-                // Only digit input reaches this point, because the regex check above has already
-                // passed.
-                int TextValue = Convert.ToInt32(fullText);
+                // The typed text is digits, but the box may already hold a space or too many
+                // digits; text that does not parse is taken as the largest value.
+                int TextValue;
+                if (!int.TryParse(fullText, out TextValue)) TextValue = int.MaxValue;
                 // Anything above 255 is replaced by the maximum rather than rejected. Typing "0"
                 // into "30" gives "300", so the box shows "255" instead.
                 if (TextValue > 255)

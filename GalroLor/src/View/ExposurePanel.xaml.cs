@@ -271,7 +271,8 @@ namespace GalroLor.View
                 tb.Text = "0";
             }
 
-            long newValue = Convert.ToInt32(tb.Text);
+            long newValue;
+            if (!long.TryParse(tb.Text, out newValue)) newValue = long.MaxValue;
             long OldValue = newValue;
 
             // The clearing exposure is limited against ClearingExposureUnits, using the overload
@@ -293,7 +294,7 @@ namespace GalroLor.View
 
             if (!String.IsNullOrEmpty(ClearingExposureTimeText.Text))
             {
-                ExposureClearingTimeValue = Convert.ToInt32(ClearingExposureTimeText.Text);
+                long.TryParse(ClearingExposureTimeText.Text, out ExposureClearingTimeValue);
             }
 
             // The flag stays set while the slider value is moved programmatically, so the slider
@@ -325,7 +326,7 @@ namespace GalroLor.View
 
             if (!String.IsNullOrEmpty(ClearingLEDOnTimeText.Text))
             {
-                ExposureLEDOnTimeValue = Convert.ToInt32(ClearingLEDOnTimeText.Text);
+                int.TryParse(ClearingLEDOnTimeText.Text, out ExposureLEDOnTimeValue);
             }
 
             this.IsInExposureTimeTextChanged = true;
@@ -355,7 +356,7 @@ namespace GalroLor.View
 
             if (!String.IsNullOrEmpty(ExposureDelayTimeText.Text))
             {
-                ExposureDelayValue = Convert.ToInt32(ExposureDelayTimeText.Text);
+                long.TryParse(ExposureDelayTimeText.Text, out ExposureDelayValue);
             }
 
             this.IsInExposureTimeTextChanged = true;
@@ -371,13 +372,13 @@ namespace GalroLor.View
         #region ExposureFrameIntervalTimeTextChanged 
         private void ExposureFrameIntervalTimeTextChanged(object sender, TextChangedEventArgs e)
         {
-            // This handler parses with Convert.ToInt64, while the other text handlers use
-            // Convert.ToInt32.
+            // As in the other text handlers, text that does not parse (a space can get past
+            // PreviewTextInput) counts as 0, the same as an empty box.
             long ExposureStartDelay = 0;
 
             if (!String.IsNullOrEmpty(ExposureFrameIntervalTimeText.Text))
             {
-                ExposureStartDelay = Convert.ToInt64(ExposureFrameIntervalTimeText.Text);
+                long.TryParse(ExposureFrameIntervalTimeText.Text, out ExposureStartDelay);
             }
 
             this.IsInExposureTimeTextChanged = true;
@@ -404,7 +405,8 @@ namespace GalroLor.View
                 tb.Text = "0";
             }
 
-            long newValue = Convert.ToInt32(tb.Text);
+            long newValue;
+            if (!long.TryParse(tb.Text, out newValue)) newValue = long.MaxValue;
             long OldValue = newValue;
 
             FliProCamera.ExposureUnits_Enum PropertyUnits = fliProCameraManager.ActiveCamera.ExposureUnits;
@@ -435,7 +437,7 @@ namespace GalroLor.View
 
             if (!String.IsNullOrEmpty(ExposureTimeText.Text))
             {
-                ExposureTimeValue = Convert.ToInt32(ExposureTimeText.Text);
+                long.TryParse(ExposureTimeText.Text, out ExposureTimeValue);
             }
 
             this.IsInExposureTimeTextChanged = true;

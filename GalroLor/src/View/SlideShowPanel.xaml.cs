@@ -211,9 +211,13 @@ namespace GalroLor.View
                 {
                     wholeString += txt.Text.Substring(txt.SelectionStart + txt.SelectionLength);
                 }
-                // Convert.ToInt32 throws on overflow, so a long enough run of digits raises an
-                // exception here.
-                int newNum = Convert.ToInt32(wholeString);
+                // A space already in the box, or a run of digits too long for an int, does not
+                // parse; such text is taken as the largest value, so the frame count is shown.
+                int newNum;
+                if (!int.TryParse(wholeString, out newNum))
+                {
+                    newNum = int.MaxValue;
+                }
                 int fCount = fliProCameraManager.DisplayCamera.FrameList.Count;
                 if (newNum > fCount)
                 {
@@ -252,14 +256,15 @@ namespace GalroLor.View
 
         /// <summary>
         /// The flag is raised while the slider is moved programmatically, so
-        /// slrCurrentFrame_ValueChanged does not write the index back and loop. Convert.ToInt32
-        /// throws if the text is not a number that fits in an int.
+        /// slrCurrentFrame_ValueChanged does not write the index back and loop. Text that is not a
+        /// number that fits in an int is left alone, as an empty box is.
         /// </summary>
         private void CurrentFrameIndexTextChanged(object sender, TextChangedEventArgs e)
         {
-            if (!String.IsNullOrEmpty(CurrentFrameIndexText.Text))
+            int frameIndex;
+            if (!String.IsNullOrEmpty(CurrentFrameIndexText.Text) && int.TryParse(CurrentFrameIndexText.Text, out frameIndex))
             {
-                fliProCameraManager.DisplayCamera.CurrentFrameIndex = Convert.ToInt32(CurrentFrameIndexText.Text);
+                fliProCameraManager.DisplayCamera.CurrentFrameIndex = frameIndex;
                 cpvm.OnHistogramDataAction(new EventArgs());
             }
             IsInCurrentFrameIndexTextChanged = true;
