@@ -189,7 +189,7 @@ namespace FenvoZo.View {
 
             // An empty box counts as zero so clearing the text still moves the slider and clock.
             if (!string.IsNullOrEmpty(ExposureDelayTimeText.Text)) {
-                val = Convert.ToInt32(ExposureDelayTimeText.Text);
+                int.TryParse(ExposureDelayTimeText.Text, out val);
             }
 
             // Set around slider updates so the slider ValueChanged handlers ignore changes caused
@@ -206,7 +206,7 @@ namespace FenvoZo.View {
         private void ExposureFrameIntervalTimeTextChanged(object sender, TextChangedEventArgs e) {
             int val = 0;
             if (!string.IsNullOrEmpty(ExposureFrameIntervalTimeText.Text)) {
-                val = Convert.ToInt32(ExposureFrameIntervalTimeText.Text);
+                int.TryParse(ExposureFrameIntervalTimeText.Text, out val);
             }
 
             IsInExposureTimeTextChanged = true;
@@ -225,7 +225,8 @@ namespace FenvoZo.View {
                 TB.Text = "0";
             }
 
-            int val = Convert.ToInt32(TB.Text);
+            int val;
+            if (!int.TryParse(TB.Text, out val)) val = int.MaxValue;
             int origVal = val;
             // Clamping here passes true, unlike the per-keystroke check.
             val = fliProCameraManager.ActiveCamera.GetExposureTimeLimit(val, fliProCameraManager.ActiveCamera.ExposureUnits, true);
@@ -239,7 +240,7 @@ namespace FenvoZo.View {
             int val = 0;
 
             if (!string.IsNullOrEmpty(ExposureTimeText.Text)) {
-                val = Convert.ToInt32(ExposureTimeText.Text);
+                int.TryParse(ExposureTimeText.Text, out val);
             }
 
             IsInExposureTimeTextChanged = true;
