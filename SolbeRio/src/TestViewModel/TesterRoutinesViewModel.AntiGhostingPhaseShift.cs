@@ -388,8 +388,8 @@ namespace SolbeRio.TestViewModel
             int iTemp = 0;
             if (!string.IsNullOrEmpty(newText))
             {
-                // Non-numeric text makes Convert.ToInt32 throw here. Empty text is treated as 0.
-                iTemp = Convert.ToInt32(newText);
+                // Non-numeric text, like empty text, is treated as 0.
+                int.TryParse(newText, out iTemp);
             }
 
             if (iTemp < 11)

@@ -620,13 +620,13 @@ namespace SolbeRio.TestViewModel
 
         public void UpdateBlackLevelAdjustFrameCountSlider(string newText)
         {
-            // Empty text sets the slider to 0, which means no frames are captured per mode. Text
-            // that is not a number makes Convert.ToInt32 throw.
+            // Empty text, or text that is not a number, sets the slider to 0, which means no
+            // frames are captured per mode.
             int NewFrameCount = 0;
 
             if (string.IsNullOrEmpty(newText) == false)
             {
-                NewFrameCount = Convert.ToInt32(newText);
+                int.TryParse(newText, out NewFrameCount);
             }
 
             BlackLevelAdjustFrameCountSliderValue = NewFrameCount;

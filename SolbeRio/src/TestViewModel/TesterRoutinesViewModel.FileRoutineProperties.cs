@@ -355,7 +355,7 @@ namespace SolbeRio.TestViewModel
             int sliderValue = 0;
             if (!String.IsNullOrEmpty(newText))
             {
-                sliderValue = Convert.ToInt32(newText);
+                int.TryParse(newText, out sliderValue);
             }
 
             FrameCountSliderValue = sliderValue;

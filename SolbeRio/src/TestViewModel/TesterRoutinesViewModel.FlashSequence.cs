@@ -651,12 +651,11 @@ namespace SolbeRio.TestViewModel
 
         public void UpdateCyclesCountSlider(string newText)
         {
-            // Empty text maps to 0. Non-numeric text makes Convert.ToInt32 throw a
-            // FormatException.
+            // Empty or non-numeric text maps to 0.
             int sliderValue = 0;
             if (!String.IsNullOrEmpty(newText))
             {
-                sliderValue = Convert.ToInt32(newText);
+                int.TryParse(newText, out sliderValue);
             }
 
             CyclesCountSliderValue = sliderValue;

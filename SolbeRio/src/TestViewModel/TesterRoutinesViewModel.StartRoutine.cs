@@ -684,8 +684,8 @@ namespace SolbeRio.TestViewModel
             int newValue = 0;
             if (!string.IsNullOrEmpty(newText))
             {
-                // Text that is not an integer makes Convert.ToInt32 throw.
-                newValue = Convert.ToInt32(newText);
+                // Text that is not an integer gives 0, as empty text does.
+                int.TryParse(newText, out newValue);
             }
 
             if (newValue < 11)
@@ -727,7 +727,7 @@ namespace SolbeRio.TestViewModel
             int newValue = 0;
             if (!string.IsNullOrEmpty(newText))
             {
-                newValue = Convert.ToInt32(newText);
+                int.TryParse(newText, out newValue);
             }
 
             if (newValue < 11)
@@ -766,7 +766,7 @@ namespace SolbeRio.TestViewModel
             int newValue = 0;
             if (!string.IsNullOrEmpty(newText))
             {
-                newValue = Convert.ToInt32(newText);
+                int.TryParse(newText, out newValue);
             }
 
             if (newValue < 11)
