@@ -99,17 +99,17 @@ namespace DrataNo{
                         RequestedImageAreaWH = new FliRectangleWH(0, value.UL.Y, MaxImageWidth, value.H);
                     }
                     try{
-                        // The camera is given the caller's rows (value.UL.Y, value.H). The
-                        // symmetric rows worked out above are only kept in RequestedImageAreaWH.
+                        // The camera is given the rows worked out above, the same ones kept in
+                        // RequestedImageAreaWH.
                         status = NativeMethods.FPROFrame_SetImageArea(Handle, (uint)RequestedImageAreaWH.UL.X,
-                            (uint)value.UL.Y, (uint)RequestedImageAreaWH.W, (uint)value.H);
+                            (uint)RequestedImageAreaWH.UL.Y, (uint)RequestedImageAreaWH.W, (uint)RequestedImageAreaWH.H);
                     }catch(Exception ex){
                         MessageBox.Show("Error in SetImageArea: " + ex + 
                             "\n\nHandle = " + Handle +
                             "\nRequestedImageAreaWH.UL.X = " + RequestedImageAreaWH.UL.X +
-                            "\nvalue.UL.Y = " + value.UL.Y +
+                            "\nRequestedImageAreaWH.UL.Y = " + RequestedImageAreaWH.UL.Y +
                             "\nRequestedImageAreaWH.W = " + RequestedImageAreaWH.W +
-                            "\nvalue.H = " + value.H,
+                            "\nRequestedImageAreaWH.H = " + RequestedImageAreaWH.H,
                             "Warning", MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.OK, MessageBoxOptions.DefaultDesktopOnly);
                     }
                 }else{
