@@ -673,8 +673,8 @@ namespace DrataNo
                         Array.Clear(_fliFrame.HighGainCorrectedImageStatistics.HistogramData, 0,
                                     _fliFrame.HighGainCorrectedImageStatistics.HistogramData.Length);
                         frameMeta = new PlaneInfo();
-                        frameMeta.Resolution.Height = this.FrameAreaWH.H;
-                        frameMeta.Resolution.Width = this.FrameAreaWH.W;
+                        frameMeta.Resolution.Height = this.FrameAreaWHTotal.H;
+                        frameMeta.Resolution.Width = this.FrameAreaWHTotal.W;
                         frameMeta.Data = _fliFrame.HighGainCorrectedPixelArray;
                         frameMeta.ArrayOffset.X = 0;
                         frameMeta.ArrayOffset.Y = 0;

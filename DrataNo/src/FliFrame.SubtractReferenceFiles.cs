@@ -534,8 +534,8 @@ namespace DrataNo
 
                     planeInfo = new PlaneInfo();
                     planeInfo.Resolution = new IntSize();
-                    planeInfo.Resolution.Height = this.FrameAreaWH.H;
-                    planeInfo.Resolution.Width = this.FrameAreaWH.W;
+                    planeInfo.Resolution.Height = this.FrameAreaWHTotal.H;
+                    planeInfo.Resolution.Width = this.FrameAreaWHTotal.W;
                     planeInfo.Data = fliFrame.HighGainSubtractPixelArray;
                     planeInfo.ArrayOffset = new IntPoint();
                     planeInfo.ArrayOffset.X = 0;
