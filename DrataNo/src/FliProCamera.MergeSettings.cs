@@ -150,8 +150,8 @@ namespace DrataNo
                 ADUsPerElectron = NVADUsPerElectron;
                 GainRatio = NVGainRatio;
 
-                // Offset to first FactoryLineOffsetData record
-                if (FactoryMergeLineOffsetList != null && FactoryMergeLineOffsetList.Count > 0)
+                // Offset to first LineOffsetData record
+                if (MergeLineOffsetList != null && MergeLineOffsetList.Count > 0)
                 {
                     HighGainIndex = MergeLineOffsetList[0].HighGainIndex;
                     LowGainIndex = MergeLineOffsetList[0].LowGainIndex;

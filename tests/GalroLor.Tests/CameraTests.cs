@@ -106,6 +106,24 @@ namespace GalroLor.Tests
         }
 
         [Fact]
+        public void StorageWithOnlyFactoryLineOffsetsIsReadAndKept()
+        {
+            var source = new MemoryNVCamera();
+            source.NVGainRatio = 16.25;
+            source.FactoryMergeLineOffsetList.Add(new FliProCamera.MergeLineOffsetClass(3000, 100, 80, 0, 0, 12.5, -12.25, 1800, 4, 1850, 19, 1990));
+            source.NVNumberOfFactoryMergeLineOffsets = 1;
+            byte[] bytes = source.GetByteArray();
+
+            var target = new MemoryNVCamera { NV = bytes };
+            target.SetDefaultGainTables();
+            target.ReadDefaultMergeSettings();
+
+            Assert.Equal(bytes, target.NV);
+            Assert.Single(target.FactoryMergeLineOffsetList);
+            Assert.Equal(16.25, target.GainRatio);
+        }
+
+        [Fact]
         public void EveryCameraOffersItsGrabChoicesAndAnOpenedFileKeepsTheSaveFormats()
         {
             // The grab title looks the frame type up in FliFrameTypeList; a camera without the
