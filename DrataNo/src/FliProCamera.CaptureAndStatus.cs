@@ -199,10 +199,9 @@ namespace DrataNo
 
                     #region Set Gain Offset Pair Array entries
 
-                    // Besides returning the index, a successful lookup overwrites the camera's
-                    // active gain, black level, temperature and line-offset properties. After the
-                    // loop they hold the values from the last matching pair.
-                    int foundMergeOffsetListIndex = GetMergeLineOffsetIndex(DNETableHG[highGainIndex].Index, DNETableLG[lowGainIndex].Index); // Get the DNET index
+                    // A plain lookup, so the camera's active gain, black level, temperature and
+                    // line-offset properties keep the values of the selected pair.
+                    int foundMergeOffsetListIndex = MergeLineOffsetList.FindIndex(p => p.HighGainIndex == DNETableHG[highGainIndex].Index && p.LowGainIndex == DNETableLG[lowGainIndex].Index); // Get the DNET index
                     if (foundMergeOffsetListIndex < 0)
                     {
                         // With no stored merge entry, the default line offsets scale with the

@@ -163,7 +163,7 @@ namespace DrataNo
           }
           // A negative result means this high/low pair has no stored merge entry. The pair then
           // takes the global ratio, temperatures and line offsets.
-          int mergeIndex = GetMergeLineOffsetIndex(DNETableHG[h].Index, DNETableLG[l].Index);
+          int mergeIndex = MergeLineOffsetList.FindIndex(p => p.HighGainIndex == DNETableHG[h].Index && p.LowGainIndex == DNETableLG[l].Index);
           if (mergeIndex < 0)
           {
             GainOffsetPairArray[DNETableLG[l].Index, DNETableHG[h].Index].gainRatio = GainRatio;
@@ -413,7 +413,7 @@ namespace DrataNo
           }
           // A negative result means no stored entry for this pair. The global ratio of 14.32 and
           // the restored temperatures and line offsets are used instead.
-          int mergeIndex = GetMergeLineOffsetIndex(DNETableHG[h].Index, DNETableLG[l].Index);
+          int mergeIndex = MergeLineOffsetList.FindIndex(p => p.HighGainIndex == DNETableHG[h].Index && p.LowGainIndex == DNETableLG[l].Index);
           if (mergeIndex < 0)
           {
             GainOffsetPairArray[DNETableLG[l].Index, DNETableHG[h].Index].gainRatio = GainRatio;

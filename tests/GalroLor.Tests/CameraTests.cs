@@ -124,6 +124,24 @@ namespace GalroLor.Tests
         }
 
         [Fact]
+        public void RebuildingGainTablesKeepsTheSelectedPairsMergeValues()
+        {
+            var source = new MemoryNVCamera();
+            source.FactoryMergeLineOffsetList.Add(new FliProCamera.MergeLineOffsetClass(3000, 100, 80, 5, 5, 12.5, -10, 1800, 5, 1850, 20, 1990));
+            source.MergeLineOffsetList.Add(new FliProCamera.MergeLineOffsetClass(3800, 120, 90, 7, 7, 14.32, -10, 1900, 5, 2000, 20, 2100));
+            source.NVNumberOfFactoryMergeLineOffsets = 1;
+            source.NVNumberOfMergeLineOffsets = 1;
+
+            var camera = new MemoryNVCamera { NV = source.GetByteArray() };
+            camera.UpdateDefaultGainTablesKepler4040();
+
+            Assert.Equal(new[] { 5, 5 }, new[] { camera.HighGainIndex, camera.LowGainIndex });
+            Assert.Equal(12.5, camera.GainRatio);
+            Assert.Equal(1800, camera.LineOffset1);
+            Assert.Equal(14.32, camera.GainOffsetPairArray[7, 7].gainRatio);
+        }
+
+        [Fact]
         public void EveryCameraOffersItsGrabChoicesAndAnOpenedFileKeepsTheSaveFormats()
         {
             // The grab title looks the frame type up in FliFrameTypeList; a camera without the
