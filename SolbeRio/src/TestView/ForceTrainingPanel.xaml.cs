@@ -81,9 +81,9 @@ namespace SolbeRio.TestView
         }
 
         /// <summary>
-        /// Pushes minutes to the manager on every key while the box holds a whole number. An empty box is
-        /// left alone here; LostFocus turns it into zero. The caret is moved to the end after each
-        /// key.
+        /// Pushes minutes to the manager on every key while the box holds a whole number. An empty
+        /// box is left alone here; LostFocus turns it into zero. The caret is moved to the end after
+        /// each key.
         /// </summary>
         private void ForceMinutes_KeyUp(object sender, KeyEventArgs e) 
         {
