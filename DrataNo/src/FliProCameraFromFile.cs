@@ -93,10 +93,14 @@ namespace DrataNo
             if (String.IsNullOrEmpty(fileName))
                 fileName = this.FileName;
 
+            // The format is chosen from the file's own extension, so a dot in a folder name is
+            // not taken for one.
+            string extension = Path.GetExtension(fileName);
+
             //
             // TIF FILES
             //
-            if (fileName.IndexOf(FILE_EXTENSION_TIF, StringComparison.OrdinalIgnoreCase) >= 0)
+            if (extension.IndexOf(FILE_EXTENSION_TIF, StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 Stream imageStreamSource = new FileStream(fileName, FileMode.Open, FileAccess.Read,
                     FileShare.Read);
@@ -136,7 +140,7 @@ namespace DrataNo
             //
             // JPG FILES
             //
-            else if (fileName.IndexOf(".j", StringComparison.OrdinalIgnoreCase) >= 0)
+            else if (extension.IndexOf(".j", StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 Stream imageStreamSource = new FileStream(fileName, FileMode.Open, FileAccess.Read,
               FileShare.Read);
@@ -155,7 +159,7 @@ namespace DrataNo
             //
             // PNG FILES
             //
-            else if (fileName.IndexOf(".p", StringComparison.OrdinalIgnoreCase) >= 0)
+            else if (extension.IndexOf(".p", StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 Stream imageStreamSource = new FileStream(fileName, FileMode.Open, FileAccess.Read,
                     FileShare.Read);
@@ -171,7 +175,9 @@ namespace DrataNo
                 fliFrame.IsValid = true;
 
             }
-            else if (fileName.IndexOf(".f", StringComparison.OrdinalIgnoreCase) >= 0)
+            else if (extension.Equals(FILE_EXTENSION_FIT, StringComparison.OrdinalIgnoreCase) ||
+                     extension.Equals(FILE_EXTENSION_FITS, StringComparison.OrdinalIgnoreCase) ||
+                     extension.Equals(".fts", StringComparison.OrdinalIgnoreCase))
             {
                 var cFITS = new FITSImageProcessing();
                 fliFrame = cFITS.OpenFitsFile(this, fileName);
@@ -181,7 +187,7 @@ namespace DrataNo
                 fliFrame.IsValid = true;
 
             }
-            else if (fileName.IndexOf(FILE_EXTENSION_RAW, StringComparison.OrdinalIgnoreCase) >= 0)
+            else if (extension.IndexOf(FILE_EXTENSION_RAW, StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 fliFrame = new FliFrame(this, 0);
 
@@ -225,7 +231,7 @@ namespace DrataNo
                 fliFrame.FrameMetaData.IsSoftwareBinning = false;
 
             }
-            else if (fileName.IndexOf(".bmp", StringComparison.OrdinalIgnoreCase) >= 0)
+            else if (extension.IndexOf(".bmp", StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 //
                 // BMP FILES
