@@ -95,7 +95,7 @@ namespace DrataNo
                             if (FlatFrameHigh == null)
                             {
                                 FlatFrameHigh = fliFrameLow.GetPixelArray(FliFrame.FliImageType.HighGainDummy);
-                                FlatFrameHigh = GetCroppedFrame(DisplayCamera.RequestedImageAreaWH, fliFrameLow, FlatFrameHigh);
+                                FlatFrameHigh = GetCroppedFrame(DisplayCamera.VisibleAreaWH, fliFrameLow, FlatFrameHigh);
                             }
                         }
                     }
@@ -303,9 +303,9 @@ namespace DrataNo
                         {
                             BiasFrameHigh = fliFrameHigh.GetPixelArray(FliFrame.FliImageType.LowGainDummy);
                         }
-                        // The high bias plane is cropped to the requested area. Its length is then
-                        // checked against the visible area further down.
-                        BiasFrameHigh = GetCroppedFrame(DisplayCamera.RequestedImageAreaWH, fliFrameHigh, BiasFrameHigh);
+                        // The high bias plane is cropped to the visible area, the area its length is
+                        // checked against further down.
+                        BiasFrameHigh = GetCroppedFrame(DisplayCamera.VisibleAreaWH, fliFrameHigh, BiasFrameHigh);
                     }
                 }
 
