@@ -23,36 +23,35 @@ namespace DrataNo
             if (currentFrame.HighGainCorrectedPixelArray != null)
             {
                 // The current subtract setting chooses the baseline to go back to: the
-                // reference-subtracted set or the raw set. These are reference assignments, not
-                // copies, so afterwards each Dummy field and its source field share one array. Any
-                // later in-place write to either one, such as an Array.Copy into a Dummy array,
-                // changes both.
+                // reference-subtracted set or the raw set. The Dummy fields get copies, not the
+                // baseline arrays themselves, because later corrections are copied into the Dummy
+                // arrays in place and would otherwise overwrite the baseline.
                 if (fliProCameraManager.SubtractReferenceFiles)
                 {
-                    currentFrame.HighGainDummyPixelArray = currentFrame.HighGainSubtractPixelArray;
-                    currentFrame.HighGainDummyTransformedArray = currentFrame.HighGainSubtractTransformedArray;
+                    currentFrame.HighGainDummyPixelArray = (ushort[])currentFrame.HighGainSubtractPixelArray?.Clone();
+                    currentFrame.HighGainDummyTransformedArray = (byte[])currentFrame.HighGainSubtractTransformedArray?.Clone();
                     currentFrame.HighGainImageStatistics = currentFrame.HighGainSubtractImageStatistics;
 
-                    currentFrame.LowGainDummyPixelArray = currentFrame.LowGainSubtractPixelArray;
-                    currentFrame.LowGainDummyTransformedArray = currentFrame.LowGainSubtractTransformedArray;
+                    currentFrame.LowGainDummyPixelArray = (ushort[])currentFrame.LowGainSubtractPixelArray?.Clone();
+                    currentFrame.LowGainDummyTransformedArray = (byte[])currentFrame.LowGainSubtractTransformedArray?.Clone();
                     currentFrame.LowGainImageStatistics = currentFrame.LowGainSubtractImageStatistics;
 
-                    currentFrame.MergedDummyPixelArray = currentFrame.MergedSubtractPixelArray;
-                    currentFrame.MergedDummyTransformedArray = currentFrame.MergedSubtractTransformedArray;
+                    currentFrame.MergedDummyPixelArray = (ushort[])currentFrame.MergedSubtractPixelArray?.Clone();
+                    currentFrame.MergedDummyTransformedArray = (byte[])currentFrame.MergedSubtractTransformedArray?.Clone();
                     currentFrame.MergedImageStatistics = currentFrame.MergedSubtractImageStatistics;
                 }
                 else
                 {
-                    currentFrame.HighGainDummyPixelArray = currentFrame.HighGainNotSubtractPixelArray;
-                    currentFrame.HighGainDummyTransformedArray = currentFrame.HighGainNotSubtractTransformedArray;
+                    currentFrame.HighGainDummyPixelArray = (ushort[])currentFrame.HighGainNotSubtractPixelArray?.Clone();
+                    currentFrame.HighGainDummyTransformedArray = (byte[])currentFrame.HighGainNotSubtractTransformedArray?.Clone();
                     currentFrame.HighGainImageStatistics = currentFrame.HighGainNotSubtractImageStatistics;
 
-                    currentFrame.LowGainDummyPixelArray = currentFrame.LowGainNotSubtractPixelArray;
-                    currentFrame.LowGainDummyTransformedArray = currentFrame.LowGainNotSubtractTransformedArray;
+                    currentFrame.LowGainDummyPixelArray = (ushort[])currentFrame.LowGainNotSubtractPixelArray?.Clone();
+                    currentFrame.LowGainDummyTransformedArray = (byte[])currentFrame.LowGainNotSubtractTransformedArray?.Clone();
                     currentFrame.LowGainImageStatistics = currentFrame.LowGainNotSubtractImageStatistics;
 
-                    currentFrame.MergedDummyPixelArray = currentFrame.MergedNotSubtractPixelArray;
-                    currentFrame.MergedDummyTransformedArray = currentFrame.MergedNotSubtractTransformedArray;
+                    currentFrame.MergedDummyPixelArray = (ushort[])currentFrame.MergedNotSubtractPixelArray?.Clone();
+                    currentFrame.MergedDummyTransformedArray = (byte[])currentFrame.MergedNotSubtractTransformedArray?.Clone();
                     currentFrame.MergedImageStatistics = currentFrame.MergedNotSubtractImageStatistics;
                 }
             }

@@ -535,18 +535,19 @@ namespace DrataNo
             // check uses high gain alone, and all three channels are restored together.
             if (frame.HighGainSubtractPixelArray != null)
             {
-                // The not subtract arrays are assigned by reference, not copied, so the shown
-                // arrays and the not subtract arrays then share the same storage.
-                frame.HighGainDummyPixelArray = frame.HighGainNotSubtractPixelArray;
-                frame.HighGainDummyTransformedArray = frame.HighGainNotSubtractTransformedArray;
+                // The shown arrays get copies of the not subtract arrays, which may be kept below
+                // as the raw baseline; a later subtraction or correction is copied into the shown
+                // arrays in place and would otherwise overwrite that baseline.
+                frame.HighGainDummyPixelArray = (ushort[])frame.HighGainNotSubtractPixelArray?.Clone();
+                frame.HighGainDummyTransformedArray = (byte[])frame.HighGainNotSubtractTransformedArray?.Clone();
                 frame.HighGainImageStatistics = frame.HighGainNotSubtractImageStatistics;
 
-                frame.LowGainDummyPixelArray = frame.LowGainNotSubtractPixelArray;
-                frame.LowGainDummyTransformedArray = frame.LowGainNotSubtractTransformedArray;
+                frame.LowGainDummyPixelArray = (ushort[])frame.LowGainNotSubtractPixelArray?.Clone();
+                frame.LowGainDummyTransformedArray = (byte[])frame.LowGainNotSubtractTransformedArray?.Clone();
                 frame.LowGainImageStatistics = frame.LowGainNotSubtractImageStatistics;
 
-                frame.MergedDummyPixelArray = frame.MergedNotSubtractPixelArray;
-                frame.MergedDummyTransformedArray = frame.MergedNotSubtractTransformedArray;
+                frame.MergedDummyPixelArray = (ushort[])frame.MergedNotSubtractPixelArray?.Clone();
+                frame.MergedDummyTransformedArray = (byte[])frame.MergedNotSubtractTransformedArray?.Clone();
                 frame.MergedImageStatistics = frame.MergedNotSubtractImageStatistics;
             }
 
