@@ -1017,7 +1017,7 @@ namespace CyneNex
             // overloads.
             int dimLevel = (int)((top - (double)Dimmest + 1.0) * 0.2 + (double)Dimmest);
             int lowerBound = dimLevel;
-            int midLevel = (int)((top - (double)dimLevel) / 2.0);
+            int midLevel = (int)((top - (double)dimLevel) / 2.0 + (double)dimLevel);
             int topLevel = (int)top;
             double lowBandHigh = 0.0;
             double lowBandLow = 0.0;
