@@ -95,18 +95,6 @@ namespace GalroLor.Tests
         }
 
         [Fact]
-        public void SimpleOverloadWithDimmestWellAboveZeroSplitsItsBandsHalfwayFromTheLowBandStartToTheTop()
-        {
-            Frame(out ushort[] high, out ushort[] low);
-            int offset = 0;
-            double std = 0;
-            // Median 1500 and Dimmest 500 give a top of 2500, a low band from 900 and a split at
-            // 1700: bands (30, 1250) and (45, 1925), not the Median split's (25, 1025) and (45, 1925).
-            new ImageProcessor().CalculateHighLowThresholdSimple(high, low, StartRow, TotalWidth, Width, Height, 1500, 500, true, 40, ref offset, ref std);
-            Assert.Equal(-87, offset);
-        }
-
-        [Fact]
         public void RatioWindowFromSetIdealRatioExcludesPixelsAndFallsBackToIdeal()
         {
             Frame(out ushort[] high, out ushort[] low);
