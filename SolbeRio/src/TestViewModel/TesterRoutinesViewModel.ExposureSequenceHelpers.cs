@@ -241,12 +241,14 @@ namespace SolbeRio.TestViewModel
                         pixelArray2[index2] = savedFrameList[1].LowGainDummyPixelArray[index2];
                     }
 
+                    // Each pixel less the bias is scaled by its column's PRNU ratio, the Low
+                    // exposure's column average over the High exposure's.
                     int j = 0;
                     for (int x = xStart; x < xStop; x++)
                     {
                         index2 = w + preDummyCount + x;
-                        pixelArray1[index2] = (ushort)Math.Round(((savedFrameList[0].LowGainDummyPixelArray[index2] - biasFrame.LowGainDummyPixelArray[index2]) * signalList1[ExposureIndexLow][j] / signalList1[ExposureIndexLow][j]), 0);
-                        pixelArray2[index2] = (ushort)Math.Round(((savedFrameList[1].LowGainDummyPixelArray[index2] - biasFrame.LowGainDummyPixelArray[index2]) * signalList2[ExposureIndexLow][j] / signalList2[ExposureIndexLow][j]), 0);
+                        pixelArray1[index2] = (ushort)Math.Round(((savedFrameList[0].LowGainDummyPixelArray[index2] - biasFrame.LowGainDummyPixelArray[index2]) * signalList1[ExposureIndexLow][j] / signalList1[ExposureIndexHigh][j]), 0);
+                        pixelArray2[index2] = (ushort)Math.Round(((savedFrameList[1].LowGainDummyPixelArray[index2] - biasFrame.LowGainDummyPixelArray[index2]) * signalList2[ExposureIndexLow][j] / signalList2[ExposureIndexHigh][j]), 0);
                         j++;
                     }
                     
@@ -264,8 +266,8 @@ namespace SolbeRio.TestViewModel
                         for (int x = StartPrnu; x < StartPrnu + StartPrnu; x++)
                         {
                             index2 = w + savedFrameList[0].FrameMetaData.PreDummyPixelsPerRow + postDummyCount + x;
-                            pixelArray1[index2] = (ushort)Math.Round(((savedFrameList[0].LowGainDummyPixelArray[index2] - biasFrame.LowGainDummyPixelArray[index2]) * signalList1[ExposureIndexLow][j] / signalList1[ExposureIndexLow][j]), 0);
-                            pixelArray2[index2] = (ushort)Math.Round(((savedFrameList[1].LowGainDummyPixelArray[index2] - biasFrame.LowGainDummyPixelArray[index2]) * signalList2[ExposureIndexLow][j] / signalList2[ExposureIndexLow][j]), 0);
+                            pixelArray1[index2] = (ushort)Math.Round(((savedFrameList[0].LowGainDummyPixelArray[index2] - biasFrame.LowGainDummyPixelArray[index2]) * signalList1[ExposureIndexLow][j] / signalList1[ExposureIndexHigh][j]), 0);
+                            pixelArray2[index2] = (ushort)Math.Round(((savedFrameList[1].LowGainDummyPixelArray[index2] - biasFrame.LowGainDummyPixelArray[index2]) * signalList2[ExposureIndexLow][j] / signalList2[ExposureIndexHigh][j]), 0);
                             j++;
                         }
 
