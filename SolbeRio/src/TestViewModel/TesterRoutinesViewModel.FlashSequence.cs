@@ -241,14 +241,9 @@ namespace SolbeRio.TestViewModel
                 }
             }
 
-            int milliSecondsToSleep = (int)fliProCameraManager.ActiveCamera.GetAbsoluteExposureTime(PauseTime, PauseUnits);
-
-            if (fliProCameraManager.ActiveCamera.Type == FliPro.CameraType.GEN1)
-            {
-                // For this camera type GetAbsoluteExposureTime is divided by 1,000,000 to get the
-                // Thread.Sleep argument.
-                milliSecondsToSleep /= 1000000;
-            }
+            // The camera converts the pause to milliseconds for Thread.Sleep (its absolute time is
+            // milliseconds on GEN1 cameras and microseconds on the others).
+            int milliSecondsToSleep = (int)fliProCameraManager.ActiveCamera.GetExposureTimeInMS(PauseTime, PauseUnits);
 
             // Captures the image area as it stands before the array area is set to the full image
             // area.
