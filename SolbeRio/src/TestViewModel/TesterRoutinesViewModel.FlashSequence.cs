@@ -540,16 +540,16 @@ namespace SolbeRio.TestViewModel
                 // Create a row of info
                 int row = csvClass.AddRow();
 
-                // The exposure logged as seconds uses a per-model divisor. The divisors differ
-                // from the one used for the sleep time in FlashSequence.
+                // The exposure is logged in seconds. The camera's absolute time is milliseconds on
+                // GEN1 cameras and microseconds on the others.
                 double valueToPut = fliProCameraManager.ActiveCamera.GetAbsoluteExposureTime(exposureTimeValue, units);
                 if (fliProCameraManager.ActiveCamera.Type == FliPro.CameraType.GEN1)
                 {
                     valueToPut /= 1000;
                 }
-                else if (fliProCameraManager.ActiveCamera.Type == FliPro.CameraType.GEN1)
+                else
                 {
-                    valueToPut /= 100000;
+                    valueToPut /= 1000000;
                 }
 
                 string name = "DARK";
@@ -617,9 +617,9 @@ namespace SolbeRio.TestViewModel
                 {
                     valueToPut /= 1000;
                 }
-                else if (fliProCameraManager.ActiveCamera.Type == FliPro.CameraType.GEN1)
+                else
                 {
-                    valueToPut /= 100000;
+                    valueToPut /= 1000000;
                 }
 
                 // Pause rows fill only the first three columns and leave the region statistics
