@@ -624,6 +624,7 @@ namespace SolbeRio.TestViewModel
                             this.LEDOnTimeValue *= 1000L;
                             this.LEDOnTimeUnits = DrataNo.FliProCamera.ExposureUnits_Enum.units_uSecs;
                             step *= 1000;
+                            extraExposureTime *= 1000;
                         }
                         step = Math.Max(step / 2, 1);
                         this.LEDOnTimeValue -= (long)step;
