@@ -135,8 +135,16 @@ namespace SolbeRio.TestViewModel
                 regions = GetRegionFileData(fliProCameraManager.ActiveCamera.HBin, fliProCameraManager.ActiveCamera.VBin);
 
                 // if no region quit because useless code will go into endless loop.
+                // The settings changed above are put back first.
                 if (regions == null || regions.Count == 0)
                 {
+                    fliProCameraManager.IsCheckedAllImages = SaveIsCheckedAllImages;
+                    fliProCameraManager.IsCheckedHighImagesOnly = SaveIsCheckedHighImagesOnly;
+                    fliProCameraManager.IsCheckedLowImagesOnly = SaveIsCheckedLowImagesOnly;
+                    fliProCameraManager.IsCheckedMergedImagesOnly = SaveIsCheckedMergedImagesOnly;
+                    fliProCameraManager.ActiveCamera.ManualShutterControlEnabled = saveManualShutterControl;
+                    fliProCameraManager.ActiveCamera.Shutter = saveShutterControl;
+                    NumberOfTestFrames = saveNumberOfTestFrames;
                     routineActive = false;
                     fliProCameraManager.OnActiveJobCompleteAction(new FliProCameraManager.ActiveJobCompleteEventArgs(result: false, Frame: null));
                     return;
@@ -289,8 +297,27 @@ namespace SolbeRio.TestViewModel
                     {
                         if (System.Windows.MessageBox.Show("The Temperature of the sensor (" + fliProCameraManager.ActiveCamera.Temperature.ToString("0.0") + ") is not at\nthe target Temperature (" + aTempToUse.ToString("0.0") + ") for\nthe selected Merge Calculate run (" + (Temperature1Checked ? "1" : Temperature2Checked ? "2" : "3") + ").\n\nDo you want to continue?", "Temperature Out of Range", System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Warning, System.Windows.MessageBoxResult.OK, System.Windows.MessageBoxOptions.DefaultDesktopOnly) == System.Windows.MessageBoxResult.No)
                         {
+                            // The settings changed so far are put back, as at the end.
+                            fliProCameraManager.ActiveCamera.MergeOverride = SaveMergeOverride;
+                            fliProCameraManager.ActiveCamera.FrameCountType = saveFrameCount;
+                            fliProCameraManager.IsCheckedAllImages = SaveIsCheckedAllImages;
+                            fliProCameraManager.IsCheckedHighImagesOnly = SaveIsCheckedHighImagesOnly;
+                            fliProCameraManager.IsCheckedLowImagesOnly = SaveIsCheckedLowImagesOnly;
+                            fliProCameraManager.IsCheckedMergedImagesOnly = SaveIsCheckedMergedImagesOnly;
+                            fliProCameraManager.ActiveCamera.ManualShutterControlEnabled = saveManualShutterControl;
+                            fliProCameraManager.ActiveCamera.Shutter = saveShutterControl;
+                            NumberOfTestFrames = saveNumberOfTestFrames;
+                            UseQuickerGain = saveUseQuickerGain;
+                            LinearDistribution = saveLinearDistribution;
+                            MinimumSignalFitADU = saveMinimumSignalFitADU;
+                            MaximumSignalFitADU = saveMaximumSignalFitADU;
+                            fliProCameraManager.ActiveCamera.IsCheckedWholeImage = saveIsCheckedWholeImage;
+                            fliProCameraManager.ActiveCamera.IsCheckedCustom = saveIsCheckedCustom;
+                            fliProCameraManager.ActiveCamera.ImageAreaWH = new FliRectangleWH(saveImageUpperLeftX, saveImageUpperLeftY,
+                                saveImageWidth, saveImageHeight);
                             fliProCameraManager.PublishStatus("Cancelled.", true);
                             routineActive = false;
+                            fliProCameraManager.OnActiveJobCompleteAction(new FliProCameraManager.ActiveJobCompleteEventArgs(result: false, Frame: null));
                             return;
                         }
                     }
@@ -956,7 +983,7 @@ namespace SolbeRio.TestViewModel
             }
 
             // Every setting changed by the run is restored, whether it finished, failed or was
-            // aborted. The early returns above skip this restore.
+            // aborted. The early returns above put back what was changed before them instead.
             fliProCameraManager.ActiveCamera.MergeOverride = SaveMergeOverride;
             fliProCameraManager.ActiveCamera.FrameType = saveFrameType;
             fliProCameraManager.ActiveCamera.FrameCountType = saveFrameCount;
