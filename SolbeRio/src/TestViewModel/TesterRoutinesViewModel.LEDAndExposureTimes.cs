@@ -255,8 +255,8 @@ namespace SolbeRio.TestViewModel
 
                 // The mean dropped at least one percent below the best mean so far even though the
                 // on time did not shrink, which is read as an unstable LED. As at line 169, the 50
-                // ms delay is tried once before the search gives up. Unlike there, delayTime is
-                // left unchanged in this branch.
+                // ms delay is tried once before the search gives up, and delayTime follows it as
+                // there.
                 if (intensity > 0 && intensity * 1.01 <= lastMeanValue)
                 {
                     long absoluteDelayTime = fliProCameraManager.ActiveCamera.GetAbsoluteExposureTime(fliProCameraManager.ActiveCamera.ExposureDelayTime, fliProCameraManager.ActiveCamera.ExposureDelayUnits);
@@ -265,6 +265,7 @@ namespace SolbeRio.TestViewModel
                     {
                         fliProCameraManager.ActiveCamera.ExposureDelayTime = 50;
                         fliProCameraManager.ActiveCamera.ExposureDelayUnits = FliProCamera.ExposureUnits_Enum.units_mSecs;
+                        delayTime = fliProCameraManager.ActiveCamera.ConvertAbsoluteTimeToUnits(maxAbsoluteDelayTime,FliProCamera.ExposureUnits_Enum.units_mSecs);
                         deltaLEDOnTime = 0;
                         savedDeltaLEDOnTime = 0;
                         lastMeanValue = 0;
