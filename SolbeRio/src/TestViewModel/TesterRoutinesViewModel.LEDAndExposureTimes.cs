@@ -282,13 +282,16 @@ namespace SolbeRio.TestViewModel
                 lastMaxDelta = lastMeanValue;
                 lastMeanValue = Math.Max(intensity, lastMeanValue);
                 // A running result is published on every pass. Above the 10,000,000 cap the search
-                // is given up: the prior MaxLEDOnTime is restored and the method returns right
-                // away. That early return skips restoring the camera mode, acknowledgment and
-                // hardware merge settings.
+                // is given up: the prior MaxLEDOnTime, the camera mode, acknowledgment and
+                // hardware merge settings are restored and the method returns right away.
                 MaxLEDOnTime = (int)GetTimeFromUnits(LEDOnTimeValue, LEDOnTimeUnits);
                 if (MaxLEDOnTime > 10000000)
                 {
                     MaxLEDOnTime = savedLEDOnTime;
+                    fliProCameraManager.ActiveCamera.Mode = savedCameraMode;
+                    fliProCameraManager.FrameAcknowledgmentMode = savedFrameAcknowledgmentMode;
+                    fliProCameraManager.UseHardwareMerge = savedUseHardwareMerge;
+                    fliProCameraManager.ActiveCamera.SetupHardwareMerge();
                     return;
                 }
             }
