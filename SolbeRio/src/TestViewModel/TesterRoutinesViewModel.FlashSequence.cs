@@ -241,14 +241,9 @@ namespace SolbeRio.TestViewModel
                 }
             }
 
-            int milliSecondsToSleep = (int)fliProCameraManager.ActiveCamera.GetAbsoluteExposureTime(PauseTime, PauseUnits);
-
-            if (fliProCameraManager.ActiveCamera.Type == FliPro.CameraType.GEN1)
-            {
-                // For this camera type GetAbsoluteExposureTime is divided by 1,000,000 to get the
-                // Thread.Sleep argument.
-                milliSecondsToSleep /= 1000000;
-            }
+            // The camera converts the pause to milliseconds for Thread.Sleep (its absolute time is
+            // milliseconds on GEN1 cameras and microseconds on the others).
+            int milliSecondsToSleep = (int)fliProCameraManager.ActiveCamera.GetExposureTimeInMS(PauseTime, PauseUnits);
 
             // Captures the image area as it stands before the array area is set to the full image
             // area.
@@ -545,16 +540,16 @@ namespace SolbeRio.TestViewModel
                 // Create a row of info
                 int row = csvClass.AddRow();
 
-                // The exposure logged as seconds uses a per-model divisor. The divisors differ
-                // from the one used for the sleep time in FlashSequence.
+                // The exposure is logged in seconds. The camera's absolute time is milliseconds on
+                // GEN1 cameras and microseconds on the others.
                 double valueToPut = fliProCameraManager.ActiveCamera.GetAbsoluteExposureTime(exposureTimeValue, units);
                 if (fliProCameraManager.ActiveCamera.Type == FliPro.CameraType.GEN1)
                 {
                     valueToPut /= 1000;
                 }
-                else if (fliProCameraManager.ActiveCamera.Type == FliPro.CameraType.GEN1)
+                else
                 {
-                    valueToPut /= 100000;
+                    valueToPut /= 1000000;
                 }
 
                 string name = "DARK";
@@ -622,9 +617,9 @@ namespace SolbeRio.TestViewModel
                 {
                     valueToPut /= 1000;
                 }
-                else if (fliProCameraManager.ActiveCamera.Type == FliPro.CameraType.GEN1)
+                else
                 {
-                    valueToPut /= 100000;
+                    valueToPut /= 1000000;
                 }
 
                 // Pause rows fill only the first three columns and leave the region statistics

@@ -255,8 +255,8 @@ namespace SolbeRio.TestViewModel
 
                 // The mean dropped at least one percent below the best mean so far even though the
                 // on time did not shrink, which is read as an unstable LED. As at line 169, the 50
-                // ms delay is tried once before the search gives up. Unlike there, delayTime is
-                // left unchanged in this branch.
+                // ms delay is tried once before the search gives up, and delayTime follows it as
+                // there.
                 if (intensity > 0 && intensity * 1.01 <= lastMeanValue)
                 {
                     long absoluteDelayTime = fliProCameraManager.ActiveCamera.GetAbsoluteExposureTime(fliProCameraManager.ActiveCamera.ExposureDelayTime, fliProCameraManager.ActiveCamera.ExposureDelayUnits);
@@ -265,6 +265,7 @@ namespace SolbeRio.TestViewModel
                     {
                         fliProCameraManager.ActiveCamera.ExposureDelayTime = 50;
                         fliProCameraManager.ActiveCamera.ExposureDelayUnits = FliProCamera.ExposureUnits_Enum.units_mSecs;
+                        delayTime = fliProCameraManager.ActiveCamera.ConvertAbsoluteTimeToUnits(maxAbsoluteDelayTime,FliProCamera.ExposureUnits_Enum.units_mSecs);
                         deltaLEDOnTime = 0;
                         savedDeltaLEDOnTime = 0;
                         lastMeanValue = 0;
@@ -281,13 +282,16 @@ namespace SolbeRio.TestViewModel
                 lastMaxDelta = lastMeanValue;
                 lastMeanValue = Math.Max(intensity, lastMeanValue);
                 // A running result is published on every pass. Above the 10,000,000 cap the search
-                // is given up: the prior MaxLEDOnTime is restored and the method returns right
-                // away. That early return skips restoring the camera mode, acknowledgment and
-                // hardware merge settings.
+                // is given up: the prior MaxLEDOnTime, the camera mode, acknowledgment and
+                // hardware merge settings are restored and the method returns right away.
                 MaxLEDOnTime = (int)GetTimeFromUnits(LEDOnTimeValue, LEDOnTimeUnits);
                 if (MaxLEDOnTime > 10000000)
                 {
                     MaxLEDOnTime = savedLEDOnTime;
+                    fliProCameraManager.ActiveCamera.Mode = savedCameraMode;
+                    fliProCameraManager.FrameAcknowledgmentMode = savedFrameAcknowledgmentMode;
+                    fliProCameraManager.UseHardwareMerge = savedUseHardwareMerge;
+                    fliProCameraManager.ActiveCamera.SetupHardwareMerge();
                     return;
                 }
             }
