@@ -26,8 +26,8 @@ namespace FenvoZo.View
 			InitializeComponent();
 
 			this.fliProCameraManager = FliProCameraManager.Instance;
-			// This camera DataContext is replaced once SetDataContext runs, but a later camera
-			// change sets it back to the camera.
+			// This camera DataContext is replaced once SetDataContext runs; a later camera change
+			// rebuilds the view-model wrapper instead.
 			this.DataContext = this.fliProCameraManager.ActiveCamera;
 			base.OnPropertyChanged("StreamVisible");
 
@@ -171,8 +171,9 @@ namespace FenvoZo.View
 			//DataContext is reset this way for making it change from one resolution to another
 			DataContext = null;
 			// Assigning the same camera object again would not count as a DataContext change, so
-			// it is cleared to null first to force every binding to re-evaluate.
-			this.DataContext = this.fliProCameraManager.ActiveCamera;
+			// it is cleared to null first to force every binding to re-evaluate. Once SetDataContext
+			// has run, the view-model wrapper is rebuilt so its bindings keep resolving.
+			this.DataContext = this.cpvm == null ? (object)this.fliProCameraManager.ActiveCamera : new PublicProperties<ControlPanelViewModel, ControlPanel>(this.cpvm, this);
 			// StreamVisible reads from ActiveCamera, so it must be raised again after every camera
 			// change to show or hide the Stream tab.
 			base.OnPropertyChanged("StreamVisible");

@@ -393,12 +393,12 @@ namespace GalroLor.View
         #region Event Handles
         /// <summary>
         /// Clearing to null first forces every binding to re-evaluate, even when the new anonymous
-        /// object has the same shape. This also drops the Vm context set by SetDataContext.
+        /// object has the same shape. Once SetDataContext has run, its Vm context is rebuilt.
         /// </summary>
         private void NotifyNewActiveCameraActionProc(object sender, FliProCameraManager.ActiveCameraEventArgs e)
         {
             DataContext = null;
-            DataContext = new { Camera = fliProCameraManager.ActiveCamera, This = this };
+            DataContext = cpvm == null ? (object)new { Camera = fliProCameraManager.ActiveCamera, This = this } : new { Vm = cpvm, This = this };
             OnPropertyChanged("StreamVisible");
         }
 #endregion
