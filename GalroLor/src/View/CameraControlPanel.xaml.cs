@@ -29,11 +29,12 @@ namespace GalroLor.View
         {
             InitializeComponent();
             fliProCameraManager = FliProCameraManager.Instance;
+            // ResolutionList has no change notification, so it is made before the bindings read it.
+            Initialize();
             // The anonymous object exposes the active camera and this control to the XAML
             // bindings, so bindings can reach both "ActiveCamera.X" and the control's own
             // properties such as the tooltips.
             DataContext = new { ActiveCamera = fliProCameraManager.ActiveCamera, CameraControlPanel = this };
-            Initialize();
             // Removing the handler before adding it means this control holds at most one
             // subscription on the singleton manager, even if this code runs more than once for the
             // same instance.

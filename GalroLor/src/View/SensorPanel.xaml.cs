@@ -54,6 +54,10 @@ namespace GalroLor.View
 
             // Manager setup
             fliProCameraManager = FliProCameraManager.Instance;
+            // The lists must be filled before the bindings read them. They are plain properties
+            // without change notification, so they are not re-read if replaced later.
+            Initialize();
+
             // Parent exposes this control's lists, tooltips and enable flags to the XAML.
             // ActiveCamera exposes the camera's settings.
             this.DataContext = new
@@ -61,10 +65,6 @@ namespace GalroLor.View
                     ActiveCamera = fliProCameraManager.ActiveCamera,
                     Parent = this
                 };
-
-            // The lists must be filled before the bindings read them. They are plain properties
-            // without change notification, so they are not re-read if replaced later.
-            Initialize();
 
             // Removing the handler before adding it keeps it from being attached twice. Removing a
             // handler that is not attached has no effect.
