@@ -235,7 +235,10 @@ namespace GalroLor.View
                     str += textbox.Text.Substring(textbox.SelectionStart + textbox.SelectionLength);
                 }
 
-                int val = Convert.ToInt32(str);
+                // The typed text is digits, but the box may already hold a space or too many
+                // digits; text that does not parse is taken as the largest value.
+                int val;
+                if (!int.TryParse(str, out val)) val = int.MaxValue;
 
                 if (val > fliProCameraManager.ActiveCamera.MaxBlackLevel)
                 {
@@ -267,7 +270,10 @@ namespace GalroLor.View
                     str += textbox.Text.Substring(textbox.SelectionStart + textbox.SelectionLength);
                 }
 
-                int val = Convert.ToInt32(str);
+                // The typed text is digits, but the box may already hold a space or too many
+                // digits; text that does not parse is taken as the largest value.
+                int val;
+                if (!int.TryParse(str, out val)) val = int.MaxValue;
 
                 if (val > fliProCameraManager.ActiveCamera.MaxBlackSun)
                 {
