@@ -49,7 +49,7 @@ namespace SolbeRio.TestViewModel
              int bottomRightSum = 0;
              ushort pixel1, pixel2;
              // Integer halves. For example, a 2048 x 2048 frame gives half = 1024 and middle =
-             // 1024, so the vertical pass compares columns 1024 and 1025 on every row.
+             // 1024, so the vertical pass compares columns 1023 and 1024 on every row.
              int half = frame.FrameAreaWHTotal.H / 2;
              int middle = frame.FrameAreaWHTotal.W / 2;
 
@@ -57,8 +57,8 @@ namespace SolbeRio.TestViewModel
              // the bottom half, so top and bottom counts can differ.
              for (int row = 0; row < half; row++)
              {
-                 pixel1 = frame.GetPixel(imageType, middle, row);
-                 pixel2 = frame.GetPixel(imageType, middle + 1, row);
+                 pixel1 = frame.GetPixel(imageType, middle - 1, row);
+                 pixel2 = frame.GetPixel(imageType, middle, row);
                  // Promoting the ushort values to int lets the subtraction go negative before
                  // Math.Abs. A pair at 1200 and 1195 with a threshold of 10 is kept.
                  if (Math.Abs(pixel1 - pixel2) <= QuarterImageDifferenceThreshold)
@@ -68,8 +68,8 @@ namespace SolbeRio.TestViewModel
                      topCount += 1;
                  }
 
-                 pixel1 = frame.GetPixel(imageType, middle, row + half);
-                 pixel2 = frame.GetPixel(imageType, middle + 1, row + half);
+                 pixel1 = frame.GetPixel(imageType, middle - 1, row + half);
+                 pixel2 = frame.GetPixel(imageType, middle, row + half);
                  if (Math.Abs(pixel1 - pixel2) <= QuarterImageDifferenceThreshold)
                  {
                      bottomLeftSum += pixel1;
@@ -103,10 +103,10 @@ namespace SolbeRio.TestViewModel
              bottomRightSum = 0;
              for (int col = 0; col < middle; col++)
              {
-                 // Compares row half with row half + 1 at each column. The left half is scanned
+                 // Compares row half - 1 with row half at each column. The left half is scanned
                  // directly and the right half is scanned at col + middle.
-                 pixel1 = frame.GetPixel(imageType, col, half);
-                 pixel2 = frame.GetPixel(imageType, col, half + 1);
+                 pixel1 = frame.GetPixel(imageType, col, half - 1);
+                 pixel2 = frame.GetPixel(imageType, col, half);
                  if (Math.Abs(pixel1 - pixel2) <= QuarterImageDifferenceThreshold)
                  {
                      topLeftSum += pixel1;
@@ -114,8 +114,8 @@ namespace SolbeRio.TestViewModel
                      topCount += 1;
                  }
 
-                 pixel1 = frame.GetPixel(imageType, col + middle, half);
-                 pixel2 = frame.GetPixel(imageType, col + middle, half + 1);
+                 pixel1 = frame.GetPixel(imageType, col + middle, half - 1);
+                 pixel2 = frame.GetPixel(imageType, col + middle, half);
                  if (Math.Abs(pixel1 - pixel2) <= QuarterImageDifferenceThreshold)
                  {
                      topRightSum += pixel1;
