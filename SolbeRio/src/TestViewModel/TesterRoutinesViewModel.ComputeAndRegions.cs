@@ -100,7 +100,7 @@ namespace SolbeRio.TestViewModel
             {
                 for (int x = leftBnd; x <= rightBnd; x++)
                 {
-                    px = Image.GetPixel(imageType, x + fliProCameraManager.DisplayCamera.PreDummyPixelNum, y + Image.FrameMetaData.PreDummyRows);
+                    px = Image.GetPixel(imageType, x, y);
                     pixels++;
                     sum += px;
                     sumSquared += px * px;
