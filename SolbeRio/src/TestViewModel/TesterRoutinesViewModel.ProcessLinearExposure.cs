@@ -425,7 +425,7 @@ namespace SolbeRio.TestViewModel
 									if (Image.HighGainImageStatistics == null || secondImage.HighGainImageStatistics == null || (double)pixel > Image.HighGainImageStatistics.Mean + highLimit || (double)pixel < Image.HighGainImageStatistics.Mean - highLimit || (double)secondPixel > secondImage.HighGainImageStatistics.Mean + secondHighLimit || (double)secondPixel < secondImage.HighGainImageStatistics.Mean - secondHighLimit)
 									{
 										highDiffPixels[j, k] = 0;
-										highMeanPixels[j, k] = Image.HighGainImageStatistics.Mean;
+										highMeanPixels[j, k] = ((Image.HighGainImageStatistics == null) ? ((secondPixel + pixel) / 2.0) : Image.HighGainImageStatistics.Mean);
 									}
 									else
 									{
@@ -445,7 +445,7 @@ namespace SolbeRio.TestViewModel
 									if (Image.MergedImageStatistics == null || secondImage.MergedImageStatistics == null || (double)pixel > Image.MergedImageStatistics.Mean + mergedLimit || (double)pixel < Image.MergedImageStatistics.Mean - mergedLimit || (double)secondPixel > secondImage.MergedImageStatistics.Mean + secondMergedLimit || (double)secondPixel < secondImage.MergedImageStatistics.Mean - secondMergedLimit)
 									{
 										mergedDiffPixels[j, k] = 0;
-										mergedMeanPixels[j, k] = Image.MergedImageStatistics.Mean;
+										mergedMeanPixels[j, k] = ((Image.MergedImageStatistics == null) ? ((secondPixel + pixel) / 2.0) : Image.MergedImageStatistics.Mean);
 									}
 									else
 									{
