@@ -657,7 +657,7 @@ namespace SolbeRio.TestViewModel
                                 crAreas[regionIndex].region = area;
                                 crDifferenceSd[regionIndex] += stdDev;
                                 Compute(thirdFrame, crSecondDifference, ref area, ref mean, ref stdDev);
-                                grAreas[regionIndex].region = area;
+                                crAreas[regionIndex].region = area;
                                 crDifferenceSd[regionIndex] += stdDev;
                                 crOverscanMean[regionIndex] /= 3;
                                 crBiasData[regionIndex].Add(crOverscanMean[regionIndex]);
@@ -674,7 +674,7 @@ namespace SolbeRio.TestViewModel
                                 mrAreas[regionIndex].region = area;
                                 mrAreas[regionIndex].mean = mean;
                                 mrAreas[regionIndex].stddev = stdDev;
-                                area = mrOverscanAreas[regionIndex].region;
+                                area = mrAreas[regionIndex].region;
                                 mrFlatness[regionIndex] += Flatness(thirdFrame, mrAreas[regionIndex].region);
                                 mrSignalMean[regionIndex] += mrAreas[regionIndex].mean;
                                 mrSignalSd[regionIndex] += mrAreas[regionIndex].stddev;
