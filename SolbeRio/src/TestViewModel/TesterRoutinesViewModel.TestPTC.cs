@@ -527,11 +527,10 @@ namespace SolbeRio.TestViewModel
                                 break;
                             }
                             thirdFrame = fliProCameraManager.ActiveCamera.GetLatestFrame();
-                            // On the third frame, any reply that is not empty counts as an error
-                            // and triggers a retry. The lit pair above instead compares the reply
-                            // with NO_BLINKY_ERRORS.
+                            // As for the lit pair above, any reply other than NO_BLINKY_ERRORS
+                            // retakes the third frame.
                             string blinkyResponse = SerialPortDriver.SendDataCommand("X", 1000, true);
-                            if (string.IsNullOrEmpty(blinkyResponse))
+                            if (blinkyResponse.Equals(NO_BLINKY_ERRORS))
                             {
                                 break;
                             }
