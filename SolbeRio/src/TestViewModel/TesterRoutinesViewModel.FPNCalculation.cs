@@ -78,9 +78,9 @@ namespace SolbeRio.TestViewModel
             csvClass.PutData(row, 3, ImagePixelBottomRightX.ToString());
             csvClass.PutData(row, 4, ImagePixelBottomRightY.ToString());
 
-            // Widens the grid to one column per region row plus the label column. For example, a
-            // region 10 rows tall adds 6 columns to the existing 5, for 11 in total.
-            for (int i = 0; i < ((ImagePixelBottomRightY - ImagePixelTopLeftY + 1) - 4); i++)
+            // Widens the grid to one column per region column plus the label column. For example,
+            // a region 10 columns wide adds 6 columns to the existing 5, for 11 in total.
+            for (int i = 0; i < ((ImagePixelBottomRightX - ImagePixelTopLeftX + 1) - 4); i++)
             {
                 col = csvClass.AddColumn();
             }
