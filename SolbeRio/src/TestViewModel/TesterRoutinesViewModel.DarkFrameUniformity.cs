@@ -348,10 +348,10 @@ namespace SolbeRio.TestViewModel
                 for (int xPosIndex = 0; xPosIndex < imageWidthNumColumns; xPosIndex++)
                 {
                     // Set the x offset, width, and he boundaries
-                    squareWidth = (((xPosIndex + 1) < (imageWidthNumColumns - 1)) ? AnalysisSquareSize : ((xPosIndex + 1) < imageWidthNumColumns) ? imageA.FrameAreaWH.W % AnalysisSquareSize : imageA.FrameAreaWH.W % AnalysisOffsetShiftSize);
+                    squareWidth = Math.Min(AnalysisSquareSize, imageA.FrameAreaWH.W - xPosIndex * AnalysisOffsetShiftSize);
 
                     // Set the y offset, height, and the boundaries
-                    squareHeight = (((yPosIndex + 1) < (imageHeightNumRows - 1)) ? AnalysisSquareSize : ((yPosIndex + 1) < imageHeightNumRows) ? imageA.FrameAreaWH.H % AnalysisSquareSize : imageA.FrameAreaWH.H % AnalysisOffsetShiftSize);
+                    squareHeight = Math.Min(AnalysisSquareSize, imageA.FrameAreaWH.H - yPosIndex * AnalysisOffsetShiftSize);
 
                     // The analysis selection block of pixels
                     FliPro.FliRectangle fliRectangle = new FliPro.FliRectangle(new FliPro.FliPoint(xPosIndex * AnalysisOffsetShiftSize, yPosIndex * AnalysisOffsetShiftSize), new FliPro.FliSize(squareWidth, squareHeight));
