@@ -573,7 +573,7 @@ namespace SolbeRio.TestViewModel
             int yMax = region.LR.Y;
 
             // for all columns in the cropped area
-            for (int x = xMin; x < xMax; x++)
+            for (int x = xMin; x <= xMax; x++)
             {
                 // check if the current column should be skipped in the mean calculation
                 if (!omitted.Contains(x))
@@ -585,7 +585,7 @@ namespace SolbeRio.TestViewModel
                     int points = 0;
 
                     // for all rows in the cropped area
-                    for (int y = yMin; y < yMax; y++)
+                    for (int y = yMin; y <= yMax; y++)
                     {
                         // sum the pixel values and their squares
                         ushort pix = fliFrameA.GetPixel(FliFrame.FliImageType.LowGain, x, y);
@@ -685,9 +685,9 @@ namespace SolbeRio.TestViewModel
             int yMax = region.LR.Y;
 
             // Count the pixel values of the given image frames
-            for (int y = yMin; y < yMax; y++)
+            for (int y = yMin; y <= yMax; y++)
             {
-                for (int x = xMin; x < xMax; x++)
+                for (int x = xMin; x <= xMax; x++)
                 {
                     lowDataA[fliFrameA.GetPixel(FliFrame.FliImageType.LowGain, x, y)]++;
                     lowDataB[fliFrameB.GetPixel(FliFrame.FliImageType.LowGain, x, y)]++;
