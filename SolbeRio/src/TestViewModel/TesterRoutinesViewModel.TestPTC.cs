@@ -597,17 +597,15 @@ namespace SolbeRio.TestViewModel
                             {
                                 if (hasGR)
                                 {
-                                    // This difference is read without the pre-dummy offsets that
-                                    // the other differences use.
-                                    grSecondDifference[pixelRow, pixelColumn] = (short)(secondFrame.GetPixel(FliImageType.LowGain, pixelColumn, pixelRow) - firstFrame.GetPixel(FliImageType.LowGain, pixelColumn, pixelRow));
+                                    grSecondDifference[pixelRow, pixelColumn] = (short)(secondFrame.GetPixel(FliImageType.LowGain, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + secondFrame.FrameMetaData.PreDummyRows) - firstFrame.GetPixel(FliImageType.LowGain, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + firstFrame.FrameMetaData.PreDummyRows));
                                 }
                                 if (hasCR)
                                 {
-                                    crSecondDifference[pixelRow, pixelColumn] = (short)(secondFrame.GetPixel(FliImageType.HighGain, pixelColumn, pixelRow) - firstFrame.GetPixel(FliImageType.HighGain, pixelColumn, pixelRow));
+                                    crSecondDifference[pixelRow, pixelColumn] = (short)(secondFrame.GetPixel(FliImageType.HighGain, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + secondFrame.FrameMetaData.PreDummyRows) - firstFrame.GetPixel(FliImageType.HighGain, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + firstFrame.FrameMetaData.PreDummyRows));
                                 }
                                 if (hasMR)
                                 {
-                                    mrSecondDifference[pixelRow, pixelColumn] = (short)(secondFrame.GetPixel(FliImageType.Merged, pixelColumn, pixelRow) - firstFrame.GetPixel(FliImageType.Merged, pixelColumn, pixelRow));
+                                    mrSecondDifference[pixelRow, pixelColumn] = (short)(secondFrame.GetPixel(FliImageType.Merged, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + secondFrame.FrameMetaData.PreDummyRows) - firstFrame.GetPixel(FliImageType.Merged, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + firstFrame.FrameMetaData.PreDummyRows));
                                 }
                             }
                         }
