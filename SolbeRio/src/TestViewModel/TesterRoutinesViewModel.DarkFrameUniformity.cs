@@ -348,10 +348,10 @@ namespace SolbeRio.TestViewModel
                 for (int xPosIndex = 0; xPosIndex < imageWidthNumColumns; xPosIndex++)
                 {
                     // Set the x offset, width, and he boundaries
-                    squareWidth = (((xPosIndex + 1) < (imageWidthNumColumns - 1)) ? AnalysisSquareSize : ((xPosIndex + 1) < imageWidthNumColumns) ? imageA.FrameAreaWH.W % AnalysisSquareSize : imageA.FrameAreaWH.W % AnalysisOffsetShiftSize);
+                    squareWidth = Math.Min(AnalysisSquareSize, imageA.FrameAreaWH.W - xPosIndex * AnalysisOffsetShiftSize);
 
                     // Set the y offset, height, and the boundaries
-                    squareHeight = (((yPosIndex + 1) < (imageHeightNumRows - 1)) ? AnalysisSquareSize : ((yPosIndex + 1) < imageHeightNumRows) ? imageA.FrameAreaWH.H % AnalysisSquareSize : imageA.FrameAreaWH.H % AnalysisOffsetShiftSize);
+                    squareHeight = Math.Min(AnalysisSquareSize, imageA.FrameAreaWH.H - yPosIndex * AnalysisOffsetShiftSize);
 
                     // The analysis selection block of pixels
                     FliPro.FliRectangle fliRectangle = new FliPro.FliRectangle(new FliPro.FliPoint(xPosIndex * AnalysisOffsetShiftSize, yPosIndex * AnalysisOffsetShiftSize), new FliPro.FliSize(squareWidth, squareHeight));
@@ -573,7 +573,7 @@ namespace SolbeRio.TestViewModel
             int yMax = region.LR.Y;
 
             // for all columns in the cropped area
-            for (int x = xMin; x < xMax; x++)
+            for (int x = xMin; x <= xMax; x++)
             {
                 // check if the current column should be skipped in the mean calculation
                 if (!omitted.Contains(x))
@@ -585,7 +585,7 @@ namespace SolbeRio.TestViewModel
                     int points = 0;
 
                     // for all rows in the cropped area
-                    for (int y = yMin; y < yMax; y++)
+                    for (int y = yMin; y <= yMax; y++)
                     {
                         // sum the pixel values and their squares
                         ushort pix = fliFrameA.GetPixel(FliFrame.FliImageType.LowGain, x, y);
@@ -685,9 +685,9 @@ namespace SolbeRio.TestViewModel
             int yMax = region.LR.Y;
 
             // Count the pixel values of the given image frames
-            for (int y = yMin; y < yMax; y++)
+            for (int y = yMin; y <= yMax; y++)
             {
-                for (int x = xMin; x < xMax; x++)
+                for (int x = xMin; x <= xMax; x++)
                 {
                     lowDataA[fliFrameA.GetPixel(FliFrame.FliImageType.LowGain, x, y)]++;
                     lowDataB[fliFrameB.GetPixel(FliFrame.FliImageType.LowGain, x, y)]++;

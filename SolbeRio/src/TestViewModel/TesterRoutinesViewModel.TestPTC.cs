@@ -527,11 +527,10 @@ namespace SolbeRio.TestViewModel
                                 break;
                             }
                             thirdFrame = fliProCameraManager.ActiveCamera.GetLatestFrame();
-                            // On the third frame, any reply that is not empty counts as an error
-                            // and triggers a retry. The lit pair above instead compares the reply
-                            // with NO_BLINKY_ERRORS.
+                            // As for the lit pair above, any reply other than NO_BLINKY_ERRORS
+                            // retakes the third frame.
                             string blinkyResponse = SerialPortDriver.SendDataCommand("X", 1000, true);
-                            if (string.IsNullOrEmpty(blinkyResponse))
+                            if (blinkyResponse.Equals(NO_BLINKY_ERRORS))
                             {
                                 break;
                             }
@@ -598,17 +597,15 @@ namespace SolbeRio.TestViewModel
                             {
                                 if (hasGR)
                                 {
-                                    // This difference is read without the pre-dummy offsets that
-                                    // the other differences use.
-                                    grSecondDifference[pixelRow, pixelColumn] = (short)(secondFrame.GetPixel(FliImageType.LowGain, pixelColumn, pixelRow) - firstFrame.GetPixel(FliImageType.LowGain, pixelColumn, pixelRow));
+                                    grSecondDifference[pixelRow, pixelColumn] = (short)(secondFrame.GetPixel(FliImageType.LowGain, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + secondFrame.FrameMetaData.PreDummyRows) - firstFrame.GetPixel(FliImageType.LowGain, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + firstFrame.FrameMetaData.PreDummyRows));
                                 }
                                 if (hasCR)
                                 {
-                                    crSecondDifference[pixelRow, pixelColumn] = (short)(secondFrame.GetPixel(FliImageType.HighGain, pixelColumn, pixelRow) - firstFrame.GetPixel(FliImageType.HighGain, pixelColumn, pixelRow));
+                                    crSecondDifference[pixelRow, pixelColumn] = (short)(secondFrame.GetPixel(FliImageType.HighGain, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + secondFrame.FrameMetaData.PreDummyRows) - firstFrame.GetPixel(FliImageType.HighGain, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + firstFrame.FrameMetaData.PreDummyRows));
                                 }
                                 if (hasMR)
                                 {
-                                    mrSecondDifference[pixelRow, pixelColumn] = (short)(secondFrame.GetPixel(FliImageType.Merged, pixelColumn, pixelRow) - firstFrame.GetPixel(FliImageType.Merged, pixelColumn, pixelRow));
+                                    mrSecondDifference[pixelRow, pixelColumn] = (short)(secondFrame.GetPixel(FliImageType.Merged, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + secondFrame.FrameMetaData.PreDummyRows) - firstFrame.GetPixel(FliImageType.Merged, pixelColumn + fliProCameraManager.DisplayCamera.PreDummyPixelNum, pixelRow + firstFrame.FrameMetaData.PreDummyRows));
                                 }
                             }
                         }
@@ -657,7 +654,7 @@ namespace SolbeRio.TestViewModel
                                 crAreas[regionIndex].region = area;
                                 crDifferenceSd[regionIndex] += stdDev;
                                 Compute(thirdFrame, crSecondDifference, ref area, ref mean, ref stdDev);
-                                grAreas[regionIndex].region = area;
+                                crAreas[regionIndex].region = area;
                                 crDifferenceSd[regionIndex] += stdDev;
                                 crOverscanMean[regionIndex] /= 3;
                                 crBiasData[regionIndex].Add(crOverscanMean[regionIndex]);
@@ -674,7 +671,7 @@ namespace SolbeRio.TestViewModel
                                 mrAreas[regionIndex].region = area;
                                 mrAreas[regionIndex].mean = mean;
                                 mrAreas[regionIndex].stddev = stdDev;
-                                area = mrOverscanAreas[regionIndex].region;
+                                area = mrAreas[regionIndex].region;
                                 mrFlatness[regionIndex] += Flatness(thirdFrame, mrAreas[regionIndex].region);
                                 mrSignalMean[regionIndex] += mrAreas[regionIndex].mean;
                                 mrSignalSd[regionIndex] += mrAreas[regionIndex].stddev;
