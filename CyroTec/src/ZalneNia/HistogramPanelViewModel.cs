@@ -932,6 +932,9 @@ namespace ZalneNia
                     // OnMouseMove clamps to Count - 2 so that this point is never hovered.
                     curves.Add(new System.Windows.Point(i, maxValue));
                     ImagePoints = curves;
+                    // A histogram keeps no per-point values, so a profile's statistics are dropped
+                    // and GetNearestValue reads the count from this curve.
+                    imageStatistics = null;
 
                     // change the displayed histogram
                     SetHistogramPoints(ImagePoints, TitleText);
@@ -1097,6 +1100,7 @@ namespace ZalneNia
                     }	// end for pixels
                     curves.Add(new System.Windows.Point(i, maxValue));
                     ImagePoints = curves;
+                    imageStatistics = null;
 
                     // change the displayed histogram
                     SetHistogramPoints(ImagePoints, IMAGE_HISTOGRAM_TITLE);
@@ -1266,6 +1270,7 @@ namespace ZalneNia
                     }	// end for pixels
                     curves.Add(new System.Windows.Point(i, maxValue));
                     ImagePoints = curves;
+                    imageStatistics = null;
 
                     // change the displayed histogram
                     SetHistogramPoints(ImagePoints, IMAGE_HISTOGRAM_TITLE);
@@ -1411,6 +1416,7 @@ namespace ZalneNia
                     }	// end for pixels
                     curves.Add(new System.Windows.Point(i, maxValue));
                     ImagePoints = curves;
+                    imageStatistics = null;
 
                     // change the displayed histogram
                     SetHistogramPoints(ImagePoints, IMAGE_HISTOGRAM_TITLE);
@@ -1586,6 +1592,7 @@ namespace ZalneNia
                         }	// end for pixels
                         curves.Add(new System.Windows.Point(i, maxValue));
                         ImagePoints = curves;
+                        imageStatistics = null;
 
                         // change the displayed histogram
                         SetHistogramPoints(ImagePoints, IMAGE_HISTOGRAM_TITLE);
