@@ -176,10 +176,8 @@ namespace DrataNo
             }
             catch
             {
-                // Any failure while reading or parsing erases the storage, so the next read finds
-                // no valid magic number and falls back to the defaults.
-                EraseNVStorage();
-
+                // Any failure while reading or parsing falls back to the defaults in memory only;
+                // the stored calibration is left as it is, so a later read can still find it.
                 ADUsPerElectron = 0;
                 GainRatio = 0;
                 Temperature1 = -10;

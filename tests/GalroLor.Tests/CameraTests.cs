@@ -15,9 +15,11 @@ namespace GalroLor.Tests
         class MemoryNVCamera : FliProCamera
         {
             public byte[] NV = new byte[0];
+            public bool ReadFails;
 
             protected override void ReadNVStorage(uint uiOffset, byte[] pData, uint uiLength)
             {
+                if (ReadFails) throw new IOException("read failed");
                 Array.Copy(NV, uiOffset, pData, 0, Math.Min(uiLength, NV.Length - uiOffset));
             }
 
@@ -121,6 +123,16 @@ namespace GalroLor.Tests
             Assert.Equal(bytes, target.NV);
             Assert.Single(target.FactoryMergeLineOffsetList);
             Assert.Equal(16.25, target.GainRatio);
+        }
+
+        [Fact]
+        public void AFailedNVReadLeavesTheStoredCalibration()
+        {
+            byte[] stored = new MemoryNVCamera().GetByteArray();
+            var camera = new MemoryNVCamera { NV = stored, ReadFails = true };
+
+            camera.ReadDefaultMergeSettings();
+            Assert.Equal(stored, camera.NV);
         }
 
         [Fact]
