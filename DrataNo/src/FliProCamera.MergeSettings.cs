@@ -347,10 +347,8 @@ namespace DrataNo
             }
             catch
             {
-                // A failed restore erases the storage, which leaves the camera in the unconfigured
-                // state.
-                EraseNVStorage();
-
+                // A failed restore shows the unconfigured defaults but leaves the stored
+                // calibration on the camera as it is.
                 ADUsPerElectron = 0;
                 GainRatio = 0;
                 Temperature1 = -10;

@@ -133,6 +133,8 @@ namespace GalroLor.Tests
 
             camera.ReadDefaultMergeSettings();
             Assert.Equal(stored, camera.NV);
+            camera.RestoreMergeSettingsFromFactoryDefaults();
+            Assert.Equal(stored, camera.NV);
         }
 
         [Fact]
