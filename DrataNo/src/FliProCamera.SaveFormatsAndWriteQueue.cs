@@ -313,6 +313,9 @@ namespace DrataNo
         {
             // will need to extract meta data if available
             FliProFrameMetadata frameMetadata = new FliProFrameMetadata(fliFrame.RawMetaData, cameraType);
+            // A 24-bit colour image is read as 8-bit gray, so it takes the 8-bit path below.
+            if (bitmapSource.Format.BitsPerPixel == 24)
+                bitmapSource = new FormatConvertedBitmap(bitmapSource, PixelFormats.Gray8, null, 0);
             // Formats of 8 bits per pixel use 1 byte; every other format is counted as 2 bytes per
             // pixel. That includes 32-bit, which is packed down to 16 bits below.
             int bytesPerPixel = bitmapSource.Format.BitsPerPixel == 8 ? 1 : 2;

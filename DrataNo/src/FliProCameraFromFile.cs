@@ -753,6 +753,10 @@ namespace DrataNo
             //
             var frameMetaData = new FliProFrameMetadata(fliFrame.RawMetaData, cameraType);
 
+            // A 24-bit colour image is read as 8-bit gray, so it takes the 8-bit path below.
+            if (bitmapSource.Format.BitsPerPixel == 24)
+                bitmapSource = new FormatConvertedBitmap(bitmapSource, System.Windows.Media.PixelFormats.Gray8, null, 0);
+
             // An 8 bpp source uses one byte per pixel in a row. Every other format is treated as
             // two bytes per pixel, and 32 bpp sources are reduced to 16 bits below.
             Int32 rowBytes = Convert.ToInt32(bitmapSource.PixelWidth * (bitmapSource.Format.BitsPerPixel == 8 ? 1 : 2));
