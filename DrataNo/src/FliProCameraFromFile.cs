@@ -197,9 +197,9 @@ namespace DrataNo
                 fliFrame.FrameMetaData = new FliProFrameMetadata();
 
                 // A raw file carries no dimensions, so the caller must pass width and height whose
-                // product equals the file length in bytes. For example, a 100 x 50 image needs a
-                // 5000-byte file. If the sizes do not match, the method returns null.
-                if (width * height != fliFrame.RawDataLength)
+                // 16-bit pixels fill the file exactly. For example, a 100 x 50 image needs a
+                // 10000-byte file. If the sizes do not match, the method returns null.
+                if (width * height * 2 != fliFrame.RawDataLength)
                 {
                     MessageBox.Show("Raw files do not contain image dimensions", "Warning", MessageBoxButton.OK,
                    MessageBoxImage.Warning, MessageBoxResult.OK, MessageBoxOptions.DefaultDesktopOnly);
