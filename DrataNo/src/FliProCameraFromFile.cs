@@ -300,7 +300,7 @@ namespace DrataNo
                 Buffer.BlockCopy(frameByteData, 0, fliFrame.RawData, fliFrame.RawMetaData.Length, frameByteData.Length);
 
 
-                fliFrame.RawDataLength = (UInt32)fliFrame.RawMetaData.Length;
+                fliFrame.RawDataLength = (UInt32)fliFrame.RawData.Length;
 
                 fliFrame.IsValid = true;
             }
