@@ -791,8 +791,8 @@ namespace DrataNo
 
                 FliProCameraManager fliProCameraManager = FliProCameraManager.Instance;
 
-                // The camera is looked up by the frame's camera ID and used for the mode string
-                // and gain lookups below.
+                // The camera is looked up by the frame's camera ID and used for the gain lookups
+                // below.
                 FliProCamera camera = fliProCameraManager.GetFliProCamera(frame.CameraID);
 
                 // The image type being saved forces the high or merged flag on; otherwise the flag
@@ -864,8 +864,8 @@ namespace DrataNo
                 double ccdTemp = (double)frame.FrameMetaData.SensorColdTemp / 10d;
                 img.AddValue(FITS_KEY_CCD_TEMPERATURE, ccdTemp, FITS_KEY_CCD_TEMPERATURE_COMMENT);
                 img.AddValue(FITS_KEY_SENSOR_TEMPERATURE, frame.FrameMetaData.GetConvertedTemperature(frame.FrameMetaData.SensorTemp), FITS_KEY_SENSOR_TEMPERATURE_COMMENT);
-                // The mode is written as a string here but ProcessFits reads it with GetIntValue.
-                img.AddValue(FITS_KEY_IMAGE_MODE, camera.GetModeString((int)frame.ImageMode), FITS_KEY_IMAGE_MODE_COMMENT);
+                // The mode is written as its number, which ProcessFits reads back with GetIntValue.
+                img.AddValue(FITS_KEY_IMAGE_MODE, (int)frame.ImageMode, FITS_KEY_IMAGE_MODE_COMMENT);
                 img.AddValue(FITS_KEY_IMAGE_TYPE, (int)imageType, FITS_KEY_IMAGE_TYPE_COMMENT);
 
                 // Only the gain of the channel being saved is written; ProcessFits maps it back to

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.ObjectModel;
+using System.IO;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using DrataNo;
@@ -46,6 +48,39 @@ namespace GalroLor.Tests
             Assert.False(loaded.IsFilterWheel1Used);
             Assert.True(loaded.IsFilterWheel2Used);
             Assert.False(loaded.IsCorrectedFrame);
+        }
+
+        [Fact]
+        public void FitsFileStoresTheImageModeAsTheNumberItIsReadBackAs()
+        {
+            var camera = new FliProCamera { SerialNumber = "SN1" };
+            camera.SetDefaultGainTables();
+            var frame = (FliFrame)RuntimeHelpers.GetUninitializedObject(typeof(FliFrame));
+            typeof(FliFrame).GetProperty("Camera").SetValue(frame, camera);
+            frame.CameraID = "SN1";
+            frame.ImageMode = FliFrame.FliImageMode.HDR;
+            frame.FrameAreaWHTotal = new FliPro.FliRectangleWH(0, 0, 2, 2);
+            frame.LowGainDummyPixelArray = new ushort[4];
+            frame.FrameMetaData = (FliProFrameMetadata)RuntimeHelpers.GetUninitializedObject(typeof(FliProFrameMetadata));
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".fits");
+            try
+            {
+                WithManager(() =>
+                {
+                    typeof(FliProCameraManager).GetProperty("AvailableCameras").SetValue(FliProCameraManager.Instance,
+                        new ObservableCollection<FliProCameraManager.FliProCameraListEntry> { new FliProCameraManager.FliProCameraListEntry(camera) });
+                    FITSImageProcessing.SaveFitsFile(path, frame, FliFrame.FliImageType.LowGain);
+                    return 0;
+                });
+                using (FileStream stream = File.OpenRead(path))
+                {
+                    Assert.Equal((int)FliFrame.FliImageMode.HDR, new nom.tam.fits.Fits(stream).ReadHDU().Header.GetIntValue("CAM-MODE"));
+                }
+            }
+            finally
+            {
+                File.Delete(path);
+            }
         }
     }
 }
