@@ -375,9 +375,11 @@ namespace DrataNo
         public override void SetupOverScan(int overScanLength)
         {
             ImageArea = GetVisibleArea();
-            // The overscan is added as extra rows below the visible area. Width is unchanged.
+            // The overscan is added as PTCOVS extra columns right of the visible area, where
+            // GetExposureArea and OverScanData place it. Height is unchanged, so overScanLength
+            // (the rows a Gen2 camera adds below) is not needed here.
             ImageArea = new FliRectangle(ImageArea.UL.X, ImageArea.UL.Y,
-                                         ImageArea.LR.X, ImageArea.LR.Y + overScanLength);
+                                         ImageArea.LR.X + PTCOVS, ImageArea.LR.Y);
         }
         public override void TriggerExposure()
         {
