@@ -515,10 +515,11 @@ namespace DrataNo
                     for (int i = 0; i < totalRows; i++)
                     {
                         // Stops cleanly on short data instead of reading past the end. Rows not
-                        // reached keep whatever the buffer held before, but the divisors still
-                        // count them.
+                        // reached keep whatever the buffer held before, and the divisors count
+                        // only the rows read (at least one, so an empty frame keeps a 0 mean).
                         if (currentIndex + rowBytesWithDummy > rawDataLength || currentIndex + rowBytesWithDummy > rawData.Length)
                         {
+                            statsPixelCount = Math.Max(i, 1) * columnsWithDummy;
                             break;
                         }
 
@@ -715,8 +716,7 @@ namespace DrataNo
                     }
 
                     lowGainImageStatistics.Median = (lowGainImageStatistics.Brightest.Value - lowGainImageStatistics.Dimmest.Value + 1u) / 2u + lowGainImageStatistics.Dimmest.Value;
-                    // The divisor assumes every row arrived. On a truncated frame, Mean and
-                    // StandardDeviation are taken over rows that were never read.
+                    // On a truncated frame the divisor holds only the rows that were read.
                     lowGainImageStatistics.Mean = runningSum / (double)statsPixelCount;
                     lowGainImageStatistics.StandardDeviation = Math.Sqrt((sumOfSquares - runningSum * runningSum / (double)statsPixelCount) / (double)statsPixelCount);
                     runningSum = 0.0;
