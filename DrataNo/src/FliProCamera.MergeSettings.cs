@@ -176,10 +176,8 @@ namespace DrataNo
             }
             catch
             {
-                // Any failure while reading or parsing erases the storage, so the next read finds
-                // no valid magic number and falls back to the defaults.
-                EraseNVStorage();
-
+                // Any failure while reading or parsing falls back to the defaults in memory only;
+                // the stored calibration is left as it is, so a later read can still find it.
                 ADUsPerElectron = 0;
                 GainRatio = 0;
                 Temperature1 = -10;
@@ -349,10 +347,8 @@ namespace DrataNo
             }
             catch
             {
-                // A failed restore erases the storage, which leaves the camera in the unconfigured
-                // state.
-                EraseNVStorage();
-
+                // A failed restore shows the unconfigured defaults but leaves the stored
+                // calibration on the camera as it is.
                 ADUsPerElectron = 0;
                 GainRatio = 0;
                 Temperature1 = -10;

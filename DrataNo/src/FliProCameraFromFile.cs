@@ -197,9 +197,9 @@ namespace DrataNo
                 fliFrame.FrameMetaData = new FliProFrameMetadata();
 
                 // A raw file carries no dimensions, so the caller must pass width and height whose
-                // product equals the file length in bytes. For example, a 100 x 50 image needs a
-                // 5000-byte file. If the sizes do not match, the method returns null.
-                if (width * height != fliFrame.RawDataLength)
+                // 16-bit pixels fill the file exactly. For example, a 100 x 50 image needs a
+                // 10000-byte file. If the sizes do not match, the method returns null.
+                if (width * height * 2 != fliFrame.RawDataLength)
                 {
                     MessageBox.Show("Raw files do not contain image dimensions", "Warning", MessageBoxButton.OK,
                    MessageBoxImage.Warning, MessageBoxResult.OK, MessageBoxOptions.DefaultDesktopOnly);
@@ -300,7 +300,7 @@ namespace DrataNo
                 Buffer.BlockCopy(frameByteData, 0, fliFrame.RawData, fliFrame.RawMetaData.Length, frameByteData.Length);
 
 
-                fliFrame.RawDataLength = (UInt32)fliFrame.RawMetaData.Length;
+                fliFrame.RawDataLength = (UInt32)fliFrame.RawData.Length;
 
                 fliFrame.IsValid = true;
             }
@@ -752,6 +752,10 @@ namespace DrataNo
             // Get frame metadata which was saved in the file prior to saving it.
             //
             var frameMetaData = new FliProFrameMetadata(fliFrame.RawMetaData, cameraType);
+
+            // A 24-bit colour image is read as 8-bit gray, so it takes the 8-bit path below.
+            if (bitmapSource.Format.BitsPerPixel == 24)
+                bitmapSource = new FormatConvertedBitmap(bitmapSource, System.Windows.Media.PixelFormats.Gray8, null, 0);
 
             // An 8 bpp source uses one byte per pixel in a row. Every other format is treated as
             // two bytes per pixel, and 32 bpp sources are reduced to 16 bits below.
