@@ -163,12 +163,11 @@ namespace SolbeRio.TestViewModel
             ushort[] highGainPixels = null;
             ushort[] lowGainPixels = null;
             ushort[] mergedPixels = null;
-            // Split never returns an empty array, so the length check below does not stop an empty
-            // FileList. In that case the single entry is an empty string.
+            // Empty entries are dropped, so an empty FileList gives no files and returns below.
             var strArray = FileList.Split(new char[]
             {
                 ';'
-            });
+            }, StringSplitOptions.RemoveEmptyEntries);
             if (strArray.Length == 0)
             {
                 return;

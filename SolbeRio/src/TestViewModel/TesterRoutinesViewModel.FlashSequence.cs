@@ -678,7 +678,7 @@ namespace SolbeRio.TestViewModel
 
             string[] files;
 
-            files = FileList.Split(new char[] { ';' });
+            files = FileList.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
             // Do we have enough data to work with?
             if (files.Length == 0)
             {
