@@ -412,6 +412,9 @@ namespace SolbeRio.TestViewModel
 
             if (fliProCameraManager.ActiveCamera.IsAborted)
             {
+                fliProCameraManager.FrameAcknowledgmentMode = savedFrameAcknowledgmentMode;
+                fliProCameraManager.UseHardwareMerge = savedUseHardwareMerge;
+                fliProCameraManager.ActiveCamera.SetupHardwareMerge();
                 return frame;
             }
 
@@ -598,6 +601,9 @@ namespace SolbeRio.TestViewModel
 
             if (fliProCameraManager.ActiveCamera.IsAborted)
             {
+                fliProCameraManager.FrameAcknowledgmentMode = savedFrameAcknowledgmentMode;
+                fliProCameraManager.UseHardwareMerge = savedUseHardwareMerge;
+                fliProCameraManager.ActiveCamera.SetupHardwareMerge();
                 return frame;
             }
 
@@ -629,8 +635,7 @@ namespace SolbeRio.TestViewModel
                 diffMergeDummyPixelArray = CopyToTwoDimensionalArray(frame, diffMergePixelArray);
             }
 
-            // Settings are restored only on the normal path. Both abort returns above exit with
-            // acknowledgment and hardware merge still turned off.
+            // The abort returns above restore the same settings.
             fliProCameraManager.FrameAcknowledgmentMode = savedFrameAcknowledgmentMode;
             fliProCameraManager.UseHardwareMerge = savedUseHardwareMerge;
             fliProCameraManager.ActiveCamera.SetupHardwareMerge();
