@@ -68,19 +68,19 @@ namespace SolbeRio.TestViewModel
                 }
             }
 
-            // The column indexes start three below their base because each loop pass adds three
-            // first, which gives every quad its own group of three columns.
-            int columnIndex_RAW_ADU = COLUMN_INDEX_RAW_ADU - 3;
-            int columnIndex_SIGNAL_ADU = COLUMN_INDEX_SIGNAL_ADU - 3;
-            int columnIndex_STD_DEV = COLUMN_INDEX_STD_DEV - 3;
-            int columnIndex_SHOT = COLUMN_INDEX_SHOT - 3;
+            // The column indexes start four below their base because each loop pass adds four
+            // first, which gives every quad its own group of four columns.
+            int columnIndex_RAW_ADU = COLUMN_INDEX_RAW_ADU - 4;
+            int columnIndex_SIGNAL_ADU = COLUMN_INDEX_SIGNAL_ADU - 4;
+            int columnIndex_STD_DEV = COLUMN_INDEX_STD_DEV - 4;
+            int columnIndex_SHOT = COLUMN_INDEX_SHOT - 4;
 
             for (int iquad = 0; iquad < NUM_QUADS; iquad++)
             {
-                columnIndex_RAW_ADU += 3;
-                columnIndex_SIGNAL_ADU += 3;
-                columnIndex_STD_DEV += 3;
-                columnIndex_SHOT += 3;
+                columnIndex_RAW_ADU += 4;
+                columnIndex_SIGNAL_ADU += 4;
+                columnIndex_STD_DEV += 4;
+                columnIndex_SHOT += 4;
 
                 // lmsfit writes the fitted slope into x and the intercept into linYStartOfSig;
                 // despite its name, slopeOfSigVsTime holds the intercept of mean against time.
@@ -158,7 +158,7 @@ namespace SolbeRio.TestViewModel
                         baseRow = 0;
 
                         // All quads share the rows after fitRow, and each quad writes only to its
-                        // own three-column group.
+                        // own four-column group.
                         quadRow = fitRow;
 
                         if (usingFileRegions == true)
