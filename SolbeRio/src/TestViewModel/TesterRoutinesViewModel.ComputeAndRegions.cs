@@ -2,6 +2,7 @@ namespace SolbeRio.TestViewModel
 {
     using System;
     using System.Collections.Generic;
+    using System.Globalization;
     using System.Linq;
     using System.Text.RegularExpressions;
     using System.Windows;
@@ -672,7 +673,7 @@ namespace SolbeRio.TestViewModel
                                 // The "V" reply must hold at least two numbers, the version and
                                 // then the serial number; otherwise indexing throws and the next
                                 // port is tried.
-                                double[] Versions = (from Match x in Regex.Matches(result, REGEX_MATCH_DOUBLE) select double.Parse(x.Value)).ToArray();
+                                double[] Versions = (from Match x in Regex.Matches(result, REGEX_MATCH_DOUBLE) select double.Parse(x.Value, CultureInfo.InvariantCulture)).ToArray();
                                 BlinkyVersion = Versions[0];
                                 BlinkySerialNumber = Convert.ToInt32(Versions[1]);
                                 HasPort = true;
@@ -710,7 +711,7 @@ namespace SolbeRio.TestViewModel
                 {
                     // A reply without a number gives an empty match, which makes the conversion
                     // throw.
-                    BlinkyFrequency = Convert.ToDouble(Regex.Match(result, REGEX_MATCH_DOUBLE).Value);
+                    BlinkyFrequency = Convert.ToDouble(Regex.Match(result, REGEX_MATCH_DOUBLE).Value, CultureInfo.InvariantCulture);
                 }
                 catch (Exception)
                 {
@@ -724,7 +725,7 @@ namespace SolbeRio.TestViewModel
                 result = SerialPortDriver.SendDataCommand("B", 1000, true);
                 try
                 {
-                    BlinkyVref = Convert.ToDouble(Regex.Match(result, REGEX_MATCH_DOUBLE).Value);
+                    BlinkyVref = Convert.ToDouble(Regex.Match(result, REGEX_MATCH_DOUBLE).Value, CultureInfo.InvariantCulture);
                 }
                 catch
                 {
@@ -737,7 +738,7 @@ namespace SolbeRio.TestViewModel
                 {
                     // The "I" reply must hold two numbers; the second is truncated to an integer
                     // before it is stored.
-                    double[] Calibrations = (from Match x in Regex.Matches(result, REGEX_MATCH_DOUBLE) select double.Parse(x.Value)).ToArray();
+                    double[] Calibrations = (from Match x in Regex.Matches(result, REGEX_MATCH_DOUBLE) select double.Parse(x.Value, CultureInfo.InvariantCulture)).ToArray();
                     BlinkyIAttn = Calibrations[0];
                     BlinkyIOffset = Convert.ToInt32(Calibrations[1]);
                 }
@@ -752,7 +753,7 @@ namespace SolbeRio.TestViewModel
                 {
                     // This formula depends on BlinkyVref, so the "B" query must succeed before
                     // this step.
-                    BlinkyAmbient = ((Convert.ToDouble(Regex.Match(result, REGEX_MATCH_DOUBLE).Value) * BlinkyVref / 0x01000000) - TOFFSET) / TGAIN;
+                    BlinkyAmbient = ((Convert.ToDouble(Regex.Match(result, REGEX_MATCH_DOUBLE).Value, CultureInfo.InvariantCulture) * BlinkyVref / 0x01000000) - TOFFSET) / TGAIN;
                 }
                 catch
                 {
