@@ -182,6 +182,12 @@ namespace SolbeRio.TestViewModel
             for (int i = 0; i < strArray.Length; i++)
             {
                 fliFrame = GetFileFrame(strArray[i]);
+                // A missing or unreadable file ends the sum with nothing saved.
+                if (fliFrame == null)
+                {
+                    routineActive = false;
+                    return;
+                }
                 // The first frame's pixel arrays become the running sums. Later frames are added
                 // into them in place.
                 if (lowGainSum == null)

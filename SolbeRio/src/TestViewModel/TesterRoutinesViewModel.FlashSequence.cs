@@ -688,6 +688,11 @@ namespace SolbeRio.TestViewModel
             for (int i = 0; i < files.Length; i++)
             {
                 tempFrame = GetFileFrame(files[i]);
+                // A missing or unreadable file ends the average with nothing saved.
+                if (tempFrame == null)
+                {
+                    return;
+                }
 
                 // The first file becomes the base frame. Later files add their difference from it,
                 // so the per-pixel sums stay small enough for int.
