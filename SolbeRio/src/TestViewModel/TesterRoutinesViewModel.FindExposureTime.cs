@@ -163,12 +163,11 @@ namespace SolbeRio.TestViewModel
             ushort[] highGainPixels = null;
             ushort[] lowGainPixels = null;
             ushort[] mergedPixels = null;
-            // Split never returns an empty array, so the length check below does not stop an empty
-            // FileList. In that case the single entry is an empty string.
+            // Empty entries are dropped, so an empty FileList gives no files and returns below.
             var strArray = FileList.Split(new char[]
             {
                 ';'
-            });
+            }, StringSplitOptions.RemoveEmptyEntries);
             if (strArray.Length == 0)
             {
                 return;
@@ -183,6 +182,12 @@ namespace SolbeRio.TestViewModel
             for (int i = 0; i < strArray.Length; i++)
             {
                 fliFrame = GetFileFrame(strArray[i]);
+                // A missing or unreadable file ends the sum with nothing saved.
+                if (fliFrame == null)
+                {
+                    routineActive = false;
+                    return;
+                }
                 // The first frame's pixel arrays become the running sums. Later frames are added
                 // into them in place.
                 if (lowGainSum == null)

@@ -678,7 +678,7 @@ namespace SolbeRio.TestViewModel
 
             string[] files;
 
-            files = FileList.Split(new char[] { ';' });
+            files = FileList.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
             // Do we have enough data to work with?
             if (files.Length == 0)
             {
@@ -688,6 +688,11 @@ namespace SolbeRio.TestViewModel
             for (int i = 0; i < files.Length; i++)
             {
                 tempFrame = GetFileFrame(files[i]);
+                // A missing or unreadable file ends the average with nothing saved.
+                if (tempFrame == null)
+                {
+                    return;
+                }
 
                 // The first file becomes the base frame. Later files add their difference from it,
                 // so the per-pixel sums stay small enough for int.
