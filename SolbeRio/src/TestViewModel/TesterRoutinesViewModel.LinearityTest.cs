@@ -632,10 +632,11 @@ namespace SolbeRio.TestViewModel
 
          void PostLinearityRow(CSVLibrary.CSVClass csvClass, double exposureTime, double mean, double[] meansArray)
          {
-             // All values are written with three decimals.
+             // All values are written with three decimals. An image type the frame lacks has no
+             // sector array and leaves its sector cells empty.
              csvClass.PutData(CurrentRow, ExposureCol, exposureTime.ToString("0.000"));
              csvClass.PutData(CurrentRow, WholeCol, mean.ToString("0.000"));
-             for (int i = 0; i < meansArray.Length; i++)
+             for (int i = 0; meansArray != null && i < meansArray.Length; i++)
                  csvClass.PutData(CurrentRow, Sect1Col + i, meansArray[i].ToString("0.000"));
          }
 
