@@ -168,6 +168,12 @@ namespace SolbeRio.TestViewModel
 							break;
 						}
 					}
+					// The breaks above leave only the retry loop; an abort or invalid frame ends
+					// the sweep here, before its statistics are stored.
+					if (fliProCameraManager.ActiveCamera.IsAborted)
+					{
+						break;
+					}
 					if (Image.HighGainImageStatistics != null)
 					{
 						lastHighMean = Image.HighGainImageStatistics.Mean;
@@ -291,11 +297,10 @@ namespace SolbeRio.TestViewModel
 							}
 						}
 					}
-					// After an abort mid-sum, an invalid last frame ends the sweep before the
-					// partial sums are written back.
-					if (addedImage != null && !addedImage.IsValid)
+					// An abort or invalid frame mid-sum ends the sweep before the partial sums are
+					// written back.
+					if (fliProCameraManager.ActiveCamera.IsAborted)
 					{
-						fliProCameraManager.ActiveCamera.IsAborted = true;
 						break;
 					}
 					Image.SetPixelArray(DrataNo.FliFrame.FliImageType.LowGain, Image.ImageMode, lowPixels);
@@ -361,9 +366,8 @@ namespace SolbeRio.TestViewModel
 								}
 							}
 						}
-						if (addedSecondImage != null && !addedSecondImage.IsValid)
+						if (fliProCameraManager.ActiveCamera.IsAborted)
 						{
-							fliProCameraManager.ActiveCamera.IsAborted = true;
 							break;
 						}
 						secondImage.SetPixelArray(DrataNo.FliFrame.FliImageType.LowGain, secondImage.ImageMode, secondLowPixels);
