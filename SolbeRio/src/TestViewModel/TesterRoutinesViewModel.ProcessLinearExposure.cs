@@ -153,8 +153,8 @@ namespace SolbeRio.TestViewModel
 						ClearHardwareMergeImages(Image);
 						Image = LinearGrab(us, false, interFrameDelay);
 						// Frames without high-gain statistics are grabbed again until one has
-						// them, or until an abort.
-						while (!fliProCameraManager.ActiveCamera.IsAborted && Image.HighGainImageStatistics == null)
+						// them, or until an abort. A missing frame ends the sweep like an invalid one.
+						while (!fliProCameraManager.ActiveCamera.IsAborted && Image != null && Image.HighGainImageStatistics == null)
 						{
 							Image = LinearGrab(us, false, interFrameDelay);
 						}
@@ -162,7 +162,7 @@ namespace SolbeRio.TestViewModel
 						{
 							break;
 						}
-						if (!Image.IsValid)
+						if (Image == null || !Image.IsValid)
 						{
 							fliProCameraManager.ActiveCamera.IsAborted = true;
 							break;
@@ -257,9 +257,7 @@ namespace SolbeRio.TestViewModel
 						{
 							break;
 						}
-						// A null frame passes this check and then fails at the GetPixelArray call
-						// below.
-						if (addedImage != null && !addedImage.IsValid)
+						if (addedImage == null || !addedImage.IsValid)
 						{
 							fliProCameraManager.ActiveCamera.IsAborted = true;
 							break;
@@ -321,7 +319,7 @@ namespace SolbeRio.TestViewModel
 						break;
 					}
 					ClearHardwareMergeImages(secondImage);
-					if (!secondImage.IsValid)
+					if (secondImage == null || !secondImage.IsValid)
 					{
 						fliProCameraManager.ActiveCamera.IsAborted = true;
 						break;
@@ -345,7 +343,7 @@ namespace SolbeRio.TestViewModel
 							{
 								break;
 							}
-							if (addedSecondImage != null && !addedSecondImage.IsValid)
+							if (addedSecondImage == null || !addedSecondImage.IsValid)
 							{
 								fliProCameraManager.ActiveCamera.IsAborted = true;
 								break;
