@@ -661,9 +661,9 @@ namespace SolbeRio.TestViewModel
                 PostStatus("Low  s:" + varb1.ToString("0.0000") + " i:" + lowline.ToString("0.0") + " r2:" + varr2low.ToString("0.0000") + " ind:[" + grower.ToString() + "-" + end.ToString() + ")");
                 PostStatus("sdiff:" + ((vara1 - varb1) / vara1).ToString("0.00%") + " idiff:" + ((lowline - highline) / highline).ToString("0.00%"));
 
-                // The ratio is corrected by the slope only while neither lock is set. The user
-                // lock alone does not stop it here.
-                if (!InternalLockGainRatio && !CalculatedLockGainRatio)
+                // The ratio is corrected by the slope only while no lock is set, the user's
+                // lock included.
+                if (!LockGainRatio && !InternalLockGainRatio && !CalculatedLockGainRatio)
                 {
                     fliProCameraManager.ActiveCamera.GainRatio = fliProCameraManager.ActiveCamera.GainRatio + fliProCameraManager.ActiveCamera.GainRatio * sloperatio;
                     cpvm.GainRatio = Math.Round(fliProCameraManager.ActiveCamera.GainRatio, 2);
