@@ -542,6 +542,12 @@ namespace SolbeRio.TestViewModel
                                 break;
                             }
                         }
+                        // As for the pair, an abort or a failed third frame stops the sweep
+                        // before the frame is used.
+                        if (fliProCameraManager.ActiveCamera.IsAborted || blinkyFailed)
+                        {
+                            break;
+                        }
                         for (regionIndex = 0; regionIndex < fileRegions.Count; regionIndex++)
                         {
                             FliRectangle area = grOverscanAreas[regionIndex].region;
