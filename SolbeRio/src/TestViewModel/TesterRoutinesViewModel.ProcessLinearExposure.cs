@@ -153,8 +153,8 @@ namespace SolbeRio.TestViewModel
 						ClearHardwareMergeImages(Image);
 						Image = LinearGrab(us, false, interFrameDelay);
 						// Frames without high-gain statistics are grabbed again until one has
-						// them, or until an abort.
-						while (!fliProCameraManager.ActiveCamera.IsAborted && Image.HighGainImageStatistics == null)
+						// them, or until an abort. A missing frame ends the sweep like an invalid one.
+						while (!fliProCameraManager.ActiveCamera.IsAborted && Image != null && Image.HighGainImageStatistics == null)
 						{
 							Image = LinearGrab(us, false, interFrameDelay);
 						}
@@ -162,11 +162,17 @@ namespace SolbeRio.TestViewModel
 						{
 							break;
 						}
-						if (!Image.IsValid)
+						if (Image == null || !Image.IsValid)
 						{
 							fliProCameraManager.ActiveCamera.IsAborted = true;
 							break;
 						}
+					}
+					// The breaks above leave only the retry loop; an abort or invalid frame ends
+					// the sweep here, before its statistics are stored.
+					if (fliProCameraManager.ActiveCamera.IsAborted)
+					{
+						break;
 					}
 					if (Image.HighGainImageStatistics != null)
 					{
@@ -251,9 +257,7 @@ namespace SolbeRio.TestViewModel
 						{
 							break;
 						}
-						// A null frame passes this check and then fails at the GetPixelArray call
-						// below.
-						if (addedImage != null && !addedImage.IsValid)
+						if (addedImage == null || !addedImage.IsValid)
 						{
 							fliProCameraManager.ActiveCamera.IsAborted = true;
 							break;
@@ -291,11 +295,10 @@ namespace SolbeRio.TestViewModel
 							}
 						}
 					}
-					// After an abort mid-sum, an invalid last frame ends the sweep before the
-					// partial sums are written back.
-					if (addedImage != null && !addedImage.IsValid)
+					// An abort or invalid frame mid-sum ends the sweep before the partial sums are
+					// written back.
+					if (fliProCameraManager.ActiveCamera.IsAborted)
 					{
-						fliProCameraManager.ActiveCamera.IsAborted = true;
 						break;
 					}
 					Image.SetPixelArray(DrataNo.FliFrame.FliImageType.LowGain, Image.ImageMode, lowPixels);
@@ -316,7 +319,7 @@ namespace SolbeRio.TestViewModel
 						break;
 					}
 					ClearHardwareMergeImages(secondImage);
-					if (!secondImage.IsValid)
+					if (secondImage == null || !secondImage.IsValid)
 					{
 						fliProCameraManager.ActiveCamera.IsAborted = true;
 						break;
@@ -340,7 +343,7 @@ namespace SolbeRio.TestViewModel
 							{
 								break;
 							}
-							if (addedSecondImage != null && !addedSecondImage.IsValid)
+							if (addedSecondImage == null || !addedSecondImage.IsValid)
 							{
 								fliProCameraManager.ActiveCamera.IsAborted = true;
 								break;
@@ -361,9 +364,8 @@ namespace SolbeRio.TestViewModel
 								}
 							}
 						}
-						if (addedSecondImage != null && !addedSecondImage.IsValid)
+						if (fliProCameraManager.ActiveCamera.IsAborted)
 						{
-							fliProCameraManager.ActiveCamera.IsAborted = true;
 							break;
 						}
 						secondImage.SetPixelArray(DrataNo.FliFrame.FliImageType.LowGain, secondImage.ImageMode, secondLowPixels);
