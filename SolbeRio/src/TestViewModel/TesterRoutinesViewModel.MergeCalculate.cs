@@ -761,27 +761,30 @@ namespace SolbeRio.TestViewModel
                         }
 
                         // The gain ratio and line offset the camera now holds are taken as the
-                        // best fit. The line offset is stored in the slot for whichever
-                        // temperature is active.
+                        // best fit. Unless the run failed or was aborted, the line offset is
+                        // stored in the slot for whichever temperature is active.
                         BestFitGainRatioFound = true;
                         BestFitGainRatio = fliProCameraManager.ActiveCamera.GainRatio;
                         BestFitLineOffsetFound = true;
                         BestFitLineOffset = fliProCameraManager.ActiveCamera.LineOffset;
 
-                        if (Temperature1Checked)
+                        if (!fliProCameraManager.ActiveCamera.IsAborted)
                         {
-                            cpvm.Temperature1 = fliProCameraManager.ActiveCamera.Temperature1 = Math.Round(fliProCameraManager.ActiveCamera.Temperature, 1);
-                            fliProCameraManager.ActiveCamera.LineOffset = cpvm.LineOffset1 = fliProCameraManager.ActiveCamera.LineOffset1 = (int)BestFitLineOffset;
-                        }
-                        else if (Temperature2Checked)
-                        {
-                            cpvm.Temperature2 = fliProCameraManager.ActiveCamera.Temperature2 = Math.Round(fliProCameraManager.ActiveCamera.Temperature, 1);
-                            fliProCameraManager.ActiveCamera.LineOffset = cpvm.LineOffset2 = fliProCameraManager.ActiveCamera.LineOffset2 = (int)BestFitLineOffset;
-                        }
-                        else
-                        {
-                            cpvm.Temperature3 = fliProCameraManager.ActiveCamera.Temperature3 = Math.Round(fliProCameraManager.ActiveCamera.Temperature, 1);
-                            fliProCameraManager.ActiveCamera.LineOffset = cpvm.LineOffset3 = fliProCameraManager.ActiveCamera.LineOffset3 = (int)BestFitLineOffset;
+                            if (Temperature1Checked)
+                            {
+                                cpvm.Temperature1 = fliProCameraManager.ActiveCamera.Temperature1 = Math.Round(fliProCameraManager.ActiveCamera.Temperature, 1);
+                                fliProCameraManager.ActiveCamera.LineOffset = cpvm.LineOffset1 = fliProCameraManager.ActiveCamera.LineOffset1 = (int)BestFitLineOffset;
+                            }
+                            else if (Temperature2Checked)
+                            {
+                                cpvm.Temperature2 = fliProCameraManager.ActiveCamera.Temperature2 = Math.Round(fliProCameraManager.ActiveCamera.Temperature, 1);
+                                fliProCameraManager.ActiveCamera.LineOffset = cpvm.LineOffset2 = fliProCameraManager.ActiveCamera.LineOffset2 = (int)BestFitLineOffset;
+                            }
+                            else
+                            {
+                                cpvm.Temperature3 = fliProCameraManager.ActiveCamera.Temperature3 = Math.Round(fliProCameraManager.ActiveCamera.Temperature, 1);
+                                fliProCameraManager.ActiveCamera.LineOffset = cpvm.LineOffset3 = fliProCameraManager.ActiveCamera.LineOffset3 = (int)BestFitLineOffset;
+                            }
                         }
 
                         // The gain ratio is locked after the first fit, so later passes adjust
