@@ -225,7 +225,8 @@ namespace SolbeRio.TestViewModel
 
                 // Scaling rewrites the low-gain arrays in place, so the frames no longer hold
                 // their loaded values afterwards. Any later comparison that reads the low-gain
-                // layer sees the scaled pixels.
+                // layer sees the scaled pixels. The displayed frame is scaled in a copy, so the
+                // image on screen keeps its values.
                 if (CompareMultiplyByGainRatio)
                 {
                     // A frame's ratio is used only when that frame also has a high-gain layer.
@@ -240,6 +241,12 @@ namespace SolbeRio.TestViewModel
                     if (fliFrame2.HighGainDummyPixelArray != null)
                     {
                         lowGainRatio2 = fliFrame2.FrameMetaData.MergeGainRatio;
+                    }
+
+                    if (CompareFile1ToDisplayedImage)
+                    {
+                        fliFrame2 = fliFrame2.CopyToNewFrame();
+                        fliFrame2.LowGainDummyPixelArray = (ushort[])fliFrame2.LowGainDummyPixelArray.Clone();
                     }
 
                     // The loop runs over frame 1's array length, which matches frame 2 only
