@@ -1043,10 +1043,10 @@ namespace SolbeRio.TestViewModel
                     {
                         CreateRawDataCollectionHeader(csvClass, fileRegions, false, true, "High");
                         pointCount = 0;
-                        // The CR and MR tables repeat the step rule of the final sweep, so that
-                        // they have the same number of rows as the data already gathered.
+                        // The CR and MR tables take one row for every point gathered in both
+                        // sweeps, so that they have the same number of rows as the GR table.
                         long replayTime = startTime;
-                        while (replayTime <= endTime)
+                        while (pointCount < crSignalData[0].Count)
                         {
                             int columnOffset = 0;
                             csvRow = csvClass.AddRow();
