@@ -1136,7 +1136,7 @@ namespace SolbeRio.TestViewModel
                         CreateRawDataCollectionHeader(csvClass, fileRegions, false, true, "Merged");
                         pointCount = 0;
                         long replayTime = startTime;
-                        while (replayTime <= endTime)
+                        while (pointCount < mrSignalData[0].Count)
                         {
                             int columnOffset = 0;
                             csvRow = csvClass.AddRow();
