@@ -335,7 +335,7 @@ namespace DrataNo
             // The sector header is rewritten to describe a plain 16-bit, pixel-ordered, unbinned
             // image that is W/8 pixels wide. The savers below use this header rather than the
             // header of the full frame.
-            frameSector.FrameMetaData = frame.FrameMetaData;
+            frameSector.FrameMetaData = new FliProFrameMetadata(frame.FrameMetaData.GetByteArray(false), frame.Camera.Type);
             frameSector.FrameAreaWH = new FliPro.FliRectangleWH(0, 0, frame.FrameAreaWH.W / 8, frame.FrameAreaWH.H);
             frameSector.FrameMetaData.DataPixelBitDepth = 16;
             frameSector.FrameMetaData.SensorPixelBitDepth = 16;
