@@ -541,6 +541,10 @@ namespace DrataNo
         private void GetRawDataFromBitmapSource(FliFrame fliFrame, BitmapSource bitmapSource, FliProFrameMetadata frameMetaData = null)
         {
 
+            // A 24- or 32-bit colour image is read as 8-bit gray, so it takes the 8-bit path below.
+            if (bitmapSource.Format.BitsPerPixel == 24 || bitmapSource.Format.BitsPerPixel == 32)
+                bitmapSource = new FormatConvertedBitmap(bitmapSource, System.Windows.Media.PixelFormats.Gray8, null, 0);
+
             Int32 rowBytes = Convert.ToInt32(bitmapSource.PixelWidth * 2);
             Int32 totalBytes = rowBytes * bitmapSource.PixelHeight;
 
@@ -650,6 +654,10 @@ namespace DrataNo
         /// </summary>
         private void GetRawDataFromBitmapSourceJPEG(FliFrame fliFrame, BitmapSource bitmapSource)
         {
+
+            // A 24- or 32-bit colour image is read as 8-bit gray, so it takes the 8-bit path below.
+            if (bitmapSource.Format.BitsPerPixel == 24 || bitmapSource.Format.BitsPerPixel == 32)
+                bitmapSource = new FormatConvertedBitmap(bitmapSource, System.Windows.Media.PixelFormats.Gray8, null, 0);
 
             //
             // This will be placed at the top of the flat file, followed by the 16bit gray scale pixels
