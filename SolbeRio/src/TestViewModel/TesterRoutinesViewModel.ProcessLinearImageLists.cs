@@ -276,9 +276,8 @@ namespace SolbeRio.TestViewModel
                     // Integer division halves the offset difference. For example, 7 - 2 = 5 gives
                     // 2.
                     interceptDiff = (BestFitLineOffset - fliProCameraManager.ActiveCamera.LineOffset ) / 2;
-                    // BestFitInterceptDiff is a fraction, while LineOffsetDiff is compared against
-                    // percent elsewhere. This check uses them without scaling.
-                    if (Math.Abs(BestFitInterceptDiff) <= LineOffsetDiff)
+                    // BestFitInterceptDiff is a fraction and LineOffsetDiff a percent.
+                    if (Math.Abs(BestFitInterceptDiff * 100) <= LineOffsetDiff)
                     {
                         if (Temperature1Checked)
                         {
