@@ -319,7 +319,7 @@ namespace SolbeRio.TestViewModel
 
                 InternalLockGainRatio = true;
                 interceptDiff = (BestFitLineOffset - fliProCameraManager.ActiveCamera.LineOffset) / 2;
-                if (Math.Abs(BestFitInterceptDiff) <= LineOffsetDiff)
+                if (Math.Abs(BestFitInterceptDiff * 100) <= LineOffsetDiff)
                 {
                     if (Temperature1Checked)
                     {
